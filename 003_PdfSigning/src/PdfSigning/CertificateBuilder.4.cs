@@ -1,0 +1,963 @@
+using System;
+using App.Core;
+
+namespace PdfSigning {
+
+internal partial class CertificateBuilder  {
+
+	/// <summary>
+	/// Maps a SubjectPublicKeyInfo to a key object by the runtime type of its parsed key data: an
+	/// RSA structure, a bare integer (DSA public value) or a bit string (EC or EdDSA point). Any
+	/// other shape throws error 280.
+	/// </summary>
+	public static IPublicKeyInfo ImportPublicKey(SubjectPublicKeyInfo keyInfo)
+	{
+		IPublicKeyInfo result = null;
+		Asn1Element2 keyData = keyInfo.keyParser;
+		if ((object)keyData is RsaPublicKeyInfo) {
+			try {
+				AsymmetricKeyFactory factory = GetHashAlgorithmInstance("RSA");
+				BigNumber modulus = new BigNumber(1, ((RsaPublicKeyInfo)keyData).modulus.Content);
+				BigNumber exponent = new BigNumber(1, ((RsaPublicKeyInfo)keyData).exponent.Content);
+				result = factory._0BH(new RsaKeyParameters(modulus, exponent));
+			} catch (System.Exception) {
+				string message = "Could not validate key data.";
+				throw new PdfException(280, message);
+			}
+		} else if ((object)keyData is Asn1RawInteger) {
+			try {
+				DerReaderHelper parameters = new DerReaderHelper();
+				// The DSA domain values p, q and g come from the algorithm parameters, not from
+				// the key bits. Only the public value Y is taken from keyData.
+				parameters.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				BigNumber publicValue = new BigNumber(1, ((Asn1RawInteger)keyData).Content);
+				BigNumber primeP = new BigNumber(1, parameters._y5B.Content);
+				BigNumber primeQ = new BigNumber(1, parameters._FMg.Content);
+				BigNumber generator = new BigNumber(1, parameters._N8E.Content);
+				KeyParameters dsaKey = new DsaPublicKeySpec(publicValue, primeP, primeQ, generator);
+				result = GetHashAlgorithmInstance("DSA")._0BH(dsaKey);
+			} catch (System.Exception) {
+				string message = "Could not validate key data.";
+				throw new PdfException(280, message);
+			}
+		} else if ((object)keyData is Asn1BitString) {
+			try {
+				// The curve OID is read from the parameters element when it is present. Otherwise
+				// it is read from the algorithm OID itself, which is where the EdDSA and
+				// X25519/X448 OIDs are placed.
+				string oid = "";
+				Asn1Element2 element = keyInfo.algorithmIdentifier._9MF;
+				if (element.IsEncoded) {
+					oid = ((Asn1ObjectIdentifier)element).ObjectId;
+				}
+				if (!element.IsEncoded) {
+					element = keyInfo.algorithmIdentifier._44D;
+					oid = ((Asn1ObjectIdentifier)element).ObjectId;
+				}
+				int curveId = EccCurveParams._WWh(oid);
+				// These four OIDs (Ed25519, Ed448, X25519, X448) keep the raw key bytes as they
+				// are. Every other OID is treated as a Weierstrass curve point and split into X
+				// and Y.
+				if (oid.Equals("1.3.101.112") || oid.Equals("1.3.101.113") || oid.Equals("1.3.101.110") || oid.Equals("1.3.101.111")) {
+					EdDsaAlgorithm algorithm = new EdDsaAlgorithm(curveId);
+					result = new EdDsaPublicKey(keyData.Content, algorithm);
+				} else {
+					EcDomainParameters domain = EcKeyData.GetCurveParameters(curveId);
+					// A leading zero byte is trimmed before the point is parsed, so the first byte
+					// the parser sees is the point-format byte.
+					byte[] point = CryptoHelper2.TrimLeadingZero(keyData.Content);
+					EccCurveParams curve = new EccCurveParams();
+					curve._FMe(oid);
+					curve._lid(point);
+					result = new EcPublicKey(new BigNumber(1, curve._4C), new BigNumber(1, curve._3Id), domain, oid);
+				}
+			} catch (System.Exception) {
+				string message = "Could not validate key data.";
+				throw new PdfException(280, message);
+			}
+		} else {
+			throw new PdfException(280, "Unrecognized public key format.");
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Returns the DER SubjectPublicKeyInfo wrapped in a PEM block labelled "PUBLIC KEY".
+	/// </summary>
+	public static string PublicKeyToPem(SubjectPublicKeyInfo keyInfo)
+	{
+		return StringUtil._flC(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+	}
+
+	/// <summary>
+	/// Collects the extensions carried in the PKCS#9 extensionRequest attribute
+	/// (1.2.840.113549.1.9.14). Other attributes are ignored here and are shown by FormatAttributes
+	/// instead.
+	/// </summary>
+	public static ExtensionSet GetCertificateAttributes(Asn1Sequence attributes)
+	{
+		ExtensionSet result = new ExtensionSet();
+		for (int index = 0; index < attributes.ChildCount(); index++) {
+			PrivateKeyAttribute attribute = (PrivateKeyAttribute)attributes.GetChild(index);
+			if (attribute._y9E.ObjectId.Equals("1.2.840.113549.1.9.14")) {
+				DerStream reader = new DerStream(attribute._Ytg.GetChild(0).Content);
+				int position = 0;
+				DerStream entry = null;
+				// There is no explicit count. Entries are read by increasing index until
+				// GetSubReaderAt throws, and that exception is the only loop exit. A malformed
+				// entry after valid ones therefore truncates the list silently.
+				while (true) {
+					try {
+						entry = reader.GetSubReaderAt(position);
+					} catch (System.Exception) {
+						break;
+					}
+					string oid = entry.ReadOidStringAt(0);
+					// Only the OID and the value at index 1 are read. An entry that carries a
+					// critical flag at index 1 would have that flag taken as its value.
+					DerStream value = entry.GetSubReaderAt(1);
+					Extension4 extension = new Extension4();
+					extension.ExtensionId.ObjectId = oid;
+					extension.ExtensionValue.Content = value.Data;
+					// Every extension taken from a request is marked non-critical, whatever the
+					// request encoded.
+					extension.Critical.IsEncoded = false;
+					result.AddChild(extension);
+					position++;
+				}
+			}
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Text form of every attribute except extensionRequest. Each line holds BrainpoolP384CurveId
+	/// bytes as lowercase hex separated by colons.
+	/// </summary>
+	public static string FormatAttributes(string indent, Asn1Sequence attributes)
+	{
+		string text = "";
+		for (int index = 0; index < attributes.ChildCount(); index++) {
+			PrivateKeyAttribute attribute = (PrivateKeyAttribute)attributes.GetChild(index);
+			string oid = attribute._y9E.ObjectId;
+			if (!oid.Equals("1.2.840.113549.1.9.14")) {
+				text = text + indent + oid + ":\n";
+				text += FormatHexGrouped(attribute._Ytg.GetChild(0).Content, indent + "    ", ":", false, BrainpoolP384CurveId, "\n");
+			}
+		}
+		return text;
+	}
+
+	public static App.Core.ObjectList BuildExtensionList(ExtensionSet extensions)
+	{
+		App.Core.ObjectList result = new App.Core.ObjectList();
+		for (int index = 0; index < extensions.ChildCount(); index++) {
+			Extension4 extension = (Extension4)extensions.GetChild(index);
+			// The critical flag is true only when the BOOLEAN is encoded and its first content
+			// byte is nonzero. An absent flag means false.
+			result.Add(new X509Extension(extension.ExtensionId.ObjectId, extension.ExtensionValue.Content,
+				extension.Critical.GetEncoded() && extension.Critical.Content[0] != 0));
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// An empty list yields an empty string, so the "Requested Extension" header is left out
+	/// entirely.
+	/// </summary>
+	public static string FormatExtensions(string indent, App.Core.ObjectList extensions)
+	{
+		if (extensions.Count == 0) {
+			return "";
+		}
+		string text = indent + "Requested Extension:\n";
+		string nameIndent = indent + "    ";
+		string valueIndent = indent + "        ";
+		for (int index = 0; index < extensions.Count; index++) {
+			X509Extension extension = (X509Extension)extensions[index];
+			if (extension.GetOid().Equals("2.5.29.14")) {
+				text = text + nameIndent + "X509v3 Subject Key Identifier:\n";
+			} else if (extension.GetOid().Equals("2.5.29.15")) {
+				text = text + nameIndent + "X509v3 Key Usage:\n";
+			} else if (extension.GetOid().Equals("2.5.29.17")) {
+				text = text + nameIndent + "X509 Subject Alternative Name:\n";
+				text = text + valueIndent + FormatSubjectAltNames(extension.GetValue()) + "\n";
+				// Subject Alternative Name is decoded to readable names and skips the generic hex
+				// dump below. Every other OID, known or not, gets a hex dump.
+				continue;
+			} else if (extension.GetOid().Equals("2.5.29.19")) {
+				text = text + nameIndent + "X509v3 Basic Constraints:\n";
+			} else if (extension.GetOid().Equals("2.5.29.31")) {
+				text = text + nameIndent + "X509v3 CRL Distribution Points:\n";
+			} else if (extension.GetOid().Equals("2.5.29.32")) {
+				text = text + nameIndent + "X509v3 Certificate Policies:\n";
+			} else if (extension.GetOid().Equals("2.5.29.35")) {
+				text = text + nameIndent + "X509v3 Authority Key Identifier:\n";
+			} else if (extension.GetOid().Equals("2.5.29.37")) {
+				text = text + nameIndent + "X509v3 Extended Key Usage:\n";
+			} else {
+				text = text + nameIndent + extension.GetOid() + ":\n";
+			}
+			text += FormatHexGrouped(extension.GetValue(), valueIndent, ":", false, BrainpoolP384CurveId, "\n");
+		}
+		return text;
+	}
+
+	/// <summary>
+	/// Null or empty input returns an empty string, not an encoded empty list. The result is the
+	/// OIDs joined by ", ".
+	/// </summary>
+	public static string FormatNameList(byte[] data) {
+		if (data == null || data.Length == 0) {
+			return "";
+		}
+		string text = "";
+		ExtendedKeyUsageSet usages = new ExtendedKeyUsageSet();
+		usages.DecodeComplete(data);
+		for (int index = 0; index < usages.ChildCount(); index++) {
+			text = text + (text.Length > 0 ? ", " : "") + ((Asn1ObjectIdentifier)usages.GetChild(index)).ObjectId;
+		}
+		return text;
+	}
+
+	/// <summary>
+	/// Inverse of FormatNameList: comma-separated OIDs are trimmed and encoded. An empty input
+	/// still goes through the split and is not treated specially.
+	/// </summary>
+	public static byte[] ParseNameList(string list) {
+		ExtendedKeyUsageSet usages = new ExtendedKeyUsageSet();
+		string[] names = StringUtil._n6c(list, ",");
+		foreach (string name in names) {
+			string trimmed = name.Trim();
+			Asn1ObjectIdentifier oid = new Asn1ObjectIdentifier();
+			oid.ObjectId = trimmed;
+			usages.AddChild(oid);
+		}
+		return usages.GetEncodedBytes();
+	}
+
+	public static int ComputeChecksum(byte[] data)
+	{
+		if (data == null || data.Length == 0) {
+			return 0;
+		}
+		Asn1BitString bits = new Asn1BitString();
+		bits.DecodeComplete(data);
+		// Masked with ByteMask, so only the low bits of the helper's result survive. Null or empty
+		// input returns 0 without decoding.
+		return StringUtil._0tG(bits.Content, 0, bits.Content.Length) & ByteMask;
+	}
+
+	/// <summary>
+	/// Each comma-separated name is compared against every entry in KeyUsageNames, and the bits of
+	/// all matches are ORed together. Unknown names add nothing, and duplicates are harmless.
+	/// </summary>
+	public static int PurposeNamesToFlags(string names)
+	{
+		int flags = 0;
+		string[] parts = StringUtil._n6c(names, ",");
+		foreach (string part in parts) {
+			string name = part.Trim();
+			for (int index = 0; index < KeyUsageNames.Length; index++) {
+				if (StringUtil._H5A(name, KeyUsageNames[index])) {
+					flags |= KeyUsageBits[index];
+				}
+			}
+		}
+		return flags;
+	}
+
+	public static string FlagsToPurposeNames(int flags)
+	{
+		if (flags == 0) {
+			return "";
+		}
+		string text = "";
+		for (int index = 0; index < KeyUsageBits.Length; index++) {
+			// A table entry matches only when all of its bits are set, so a multi-bit entry is
+			// skipped when only some of its bits are present.
+			if ((flags & KeyUsageBits[index]) == KeyUsageBits[index]) {
+				if (text.Length > 0) {
+					text += ", ";
+				}
+				text += KeyUsageNames[index];
+			}
+			// The bits of each entry are cleared whether or not it matched. Whatever remains after
+			// the loop is an unnamed bit, and it is reported in hex as "Other Purposes".
+			flags &= ~KeyUsageBits[index];
+		}
+		if (flags != 0) {
+			if (text.Length > 0) {
+				text += ", ";
+			}
+			text = text + "Other Purposes: " + StringUtil._0LA(flags, 4);
+		}
+		return text;
+	}
+
+	public static byte[] ReadFileBytes(string path)
+	{
+		App.Core.FileInfoWrapper file = new App.Core.FileInfoWrapper(path);
+		// A path that is not well formed returns an empty array instead of throwing, so callers
+		// see no data rather than an error.
+		if (!CoreUtilities.IsWellFormedPath(path)) {
+			return SecurityProviderBase.EmptyBytes;
+		}
+		ByteBuffer buffer = new ByteBuffer();
+		// The file is read in 64 KiB chunks and appended to a growing buffer until a read returns
+		// 0.
+		byte[] chunk = new byte[65536];
+		int read = 0;
+		App.Core.ByteBuffer stream = null;
+		try {
+			stream = new App.Core.ByteBuffer(file);
+			while ((read = stream._IQd(chunk)) > 0) {
+				buffer._VQA(chunk, 0, read);
+			}
+			// The stream is closed here on success, and again in finally on every path. Any error
+			// from that second close is swallowed so it cannot hide the result or the original
+			// exception.
+			stream._GiF();
+		} catch (System.Exception) {
+			throw new PdfException(305, "Could not read file (" + file._iJc() + ").");
+		} finally {
+			if (stream != null) {
+				try {
+					stream._GiF();
+				} catch (System.Exception) {
+				}
+			}
+		}
+		return buffer._SxF();
+	}
+
+	/// <summary>
+	/// Accepts either a path to a CSR file or the CSR text itself. When details is non-empty,
+	/// details[0] receives a text dump of the request.
+	/// </summary>
+	public static Certificate2 ParseCertificateRequest(string csr, string[] details)
+	{
+		Certificate2 result = null;
+		byte[] der;
+		CertificateRequest request;
+		App.Core.ObjectList extensions;
+		// A string that looks like a path is replaced by that file's contents. Everything after
+		// this works on text.
+		if (CoreUtilities.IsWellFormedPath(csr)) {
+			try {
+				csr = StringUtil._QnC(ReadFileBytes(csr));
+			} catch (System.Exception ex) {
+				throw new PdfException(303, "Failed to open CSR file. (Error: " + PdfException._3xf(ex) + ")");
+			}
+		}
+		// Tries the "NEW CERTIFICATE REQUEST" PEM label first, then "CERTIFICATE REQUEST". If
+		// neither matches, the text itself is converted to bytes and treated as DER.
+		der = GetPemPayload(csr, "NEW CERTIFICATE REQUEST");
+		if (der == null) {
+			der = GetPemPayload(csr, "CERTIFICATE REQUEST");
+		}
+		if (der == null) {
+			der = StringUtil._kOH(csr);
+		}
+		request = new CertificateRequest();
+		try {
+			request.DecodeComplete(der);
+		} catch (System.Exception ex) {
+			throw new PdfException(0, "Failed to parse CSR ASN.1 data. (Error: " + PdfException._3xf(ex) + ")");
+		}
+		try {
+			DerStream reader = new DerStream(der);
+			byte[] requestInfo = reader.ReadBytesAt(0);
+			reader = new DerStream(requestInfo);
+			// The signed bytes are the prefix of requestInfo up to the position reached after
+			// seeking to element 1. Changing the seek index changes the bytes being verified.
+			reader.SeekToIndex(1);
+			byte[] signedData = StringUtil._gIh(requestInfo, 0, reader.GetPosition());
+			CryptoEngine verifier = new CryptoEngine();
+			// Only RSA and DSA produce parameters here. Any other key type makes
+			// GetPublicKeyParameters throw, and that is reported below as a signature failure.
+			object publicKey = GetPublicKeyParameters(request._tHE._ZrH);
+			// The hash is chosen from the signature algorithm OID. An OID missing from
+			// HashAlgorithmFromOid also ends up as a verify failure.
+			string hashAlgorithm = HashAlgorithmFromOid(request._Hxc._44D.ObjectId);
+			byte[] hash = CryptoEngine.ComputeHash(hashAlgorithm, signedData);
+			if (publicKey is System.Security.Cryptography.RSAParameters) {
+				verifier.ImportRsaParameters((System.Security.Cryptography.RSAParameters)publicKey);
+				// A leading zero byte is trimmed from the signature before it is verified.
+				if (!verifier.VerifyHash(CryptoHelper2.TrimLeadingZero(request._xSF.Content), hash, hashAlgorithm)) {
+					throw new System.Exception("Verify Failed.");
+				}
+			} else if (publicKey is System.Security.Cryptography.DSAParameters) {
+				verifier.ImportDsaParameters((System.Security.Cryptography.DSAParameters)publicKey);
+				if (!verifier.VerifyDsa(CryptoHelper2.TrimLeadingZero(request._xSF.Content), hash, hashAlgorithm)) {
+					throw new System.Exception("Verify Failed.");
+				}
+			}
+		} catch (System.Exception ex) {
+			throw new PdfException(0, "Failed to verify CSR signature. (Error: " + PdfException._3xf(ex) + ")");
+		}
+		result = new Certificate2(StringUtil._kOH(PublicKeyToPem(request._tHE._ZrH)));
+		result.GetCertificate()._K8A(true);
+		result.GetCertificate()._92G(request._tHE._5Cb._Ax + "");
+		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request._Hxc._44D.ObjectId));
+		result.GetCertificate()._Wrg(EncodeBuffer(request._tHE._uhc._tqB));
+		result.GetCertificate()._92d(EncodeBufferWrapped(request._tHE._uhc._tqB, true));
+		extensions = BuildExtensionList(GetCertificateAttributes(request._tHE._KlD));
+		result.GetCertificate()._OsB(extensions);
+		// The template is built first and the placeholders are replaced afterwards. Any literal
+		// "{n}" inside the appended dump text would be replaced as well.
+		if (details != null && details.Length != 0) {
+			details[0] = "Certificate Request:\n    Data:\n        Version: {0} (0x{1})\n        Subject: {2}\n        Subject Public Key Info:\n            Public Key Algorithm: {3}\n                Public-Key: ({4} bit)\n" +
+				FormatKeyDetails(request._tHE._ZrH, "                ", BrainpoolP384CurveId, "\n") +
+				"        Attributes:\n" +
+				FormatExtensions("        ", extensions) +
+				FormatAttributes("        ", request._tHE._KlD) +
+				"    Signature Algorithm: {5}\n" +
+				FormatHexGrouped(request._xSF.Content, "         ", ":", false, BrainpoolP384CurveId, "\n");
+			details[0] = details[0].Replace("{0}", result.GetFriendlyName());
+			details[0] = details[0].Replace("{1}", StringUtil._fW(request._tHE._5Cb._Ax));
+			details[0] = details[0].Replace("{2}", result.GetSubjectIdentifier());
+			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request._tHE._ZrH.algorithmIdentifier._44D.ObjectId + ")");
+			details[0] = details[0].Replace("{4}", result.GetVersion().ToString());
+			details[0] = details[0].Replace("{5}", result.GetPublicKeyHash() + " (" + request._Hxc._44D.ObjectId + ")");
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Each byte becomes two hex digits followed by separator, for example 0x3A gives "3a:". The
+	/// indent starts every line of bytesPerLine bytes.
+	/// </summary>
+	public static string FormatHexGrouped(byte[] data, string indent, string separator, bool upperCase, int bytesPerLine, string lineEnd)
+	{
+		System.Text.StringBuilder builder = new System.Text.StringBuilder();
+		int index = 0;
+		char[] digits;
+		digits = upperCase ? new char[]{
+		'0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F'
+		} : new char[]{
+		'0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'a', 'b', 'c', 'd', 'e', 'f'
+		};
+		for (; index < data.Length; index++) {
+			if (index % bytesPerLine == 0) {
+				builder.Append(indent);
+			}
+			builder.Append(digits[(data[index] & 240) >> 4]);
+			// The byte is masked with CurveBrainpoolP320r1 to pick the low digit from the table.
+			builder.Append(digits[data[index] & CurveBrainpoolP320r1]);
+			builder.Append(separator);
+			// No line break is written after the final byte, so the single lineEnd added after the
+			// loop ends the last line exactly once. Empty data yields only lineEnd.
+			if ((index + 1) % bytesPerLine == 0 && index + 1 < data.Length) {
+				builder.Append(lineEnd);
+			}
+		}
+		builder.Append(lineEnd);
+		return builder + "";
+	}
+
+	public static string FormatKeyDetails(SubjectPublicKeyInfo keyInfo, string indent, int bytesPerLine, string lineEnd)
+	{
+		System.Text.StringBuilder builder = new System.Text.StringBuilder();
+		Asn1Element2 keyData = keyInfo.keyParser;
+		if ((object)keyData is RsaPublicKeyInfo) {
+			try {
+				builder.Append(indent + "Modulus:\n");
+				builder.Append(FormatHexGrouped(((RsaPublicKeyInfo)keyData).modulus.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(indent + "Exponent: ");
+				BigNumber exponent = new BigNumber(1, ((RsaPublicKeyInfo)keyData).exponent.Content);
+				builder.Append(exponent._ZVE() + " (0x");
+				builder.Append(StringUtil._fW(exponent._ZVE()));
+				builder.Append(")\n");
+			} catch (System.Exception) {
+				// Unlike ImportPublicKey, a decoding failure here does not throw. It leaves
+				// "Error." in the text so the rest of the dump can still be produced.
+				builder.Append(indent + "Error.");
+			}
+		} else if ((object)keyData is Asn1RawInteger) {
+			try {
+				DerReaderHelper parameters = new DerReaderHelper();
+				parameters.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				builder.Append(indent + "pub:\n");
+				builder.Append(FormatHexGrouped(((Asn1RawInteger)keyData).Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(indent + "P:\n");
+				builder.Append(FormatHexGrouped(parameters._y5B.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(indent + "Q:\n");
+				builder.Append(FormatHexGrouped(parameters._FMg.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(indent + "G:\n");
+				builder.Append(FormatHexGrouped(parameters._N8E.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+			} catch (System.Exception) {
+				builder.Append(indent + "Error.");
+			}
+		} else {
+			builder.Append(indent + "Data:\n");
+			// Key types other than RSA and DSA are dumped as raw hex and ignore the bytesPerLine
+			// and lineEnd arguments.
+			builder.Append(FormatHexGrouped(keyData.Content, indent + "    ", ":", false, BrainpoolP384CurveId, "\n"));
+		}
+		return builder + "";
+	}
+
+	public static object GetPublicKeyParameters(SubjectPublicKeyInfo keyInfo)
+	{
+		Asn1Element2 keyData = keyInfo.keyParser;
+		object parameters = null;
+		if ((object)keyData is RsaPublicKeyInfo) {
+			try {
+				parameters = new System.Security.Cryptography.RSAParameters {
+					Modulus = ((RsaPublicKeyInfo)keyData).modulus.Content, Exponent = ((RsaPublicKeyInfo)keyData).exponent.Content
+				};
+			} catch (System.Exception) {
+				throw new PdfException(0, "Failed to parse RSA public key.");
+			}
+		} else if ((object)keyData is Asn1RawInteger) {
+			try {
+				DerReaderHelper domain = new DerReaderHelper();
+				domain.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				parameters = new System.Security.Cryptography.DSAParameters { Y = ((Asn1RawInteger)keyData).Content, P = domain._y5B.Content, Q = domain._FMg.Content, G = domain._N8E.Content };
+			} catch (System.Exception) {
+				throw new PdfException(0, "Failed to parse DSA public key.");
+			}
+		} else {
+			throw new PdfException(0, "Failed to parse public key.");
+		}
+		return parameters;
+	}
+
+	public static string HashAlgorithmFromOid(string oid)
+	{
+		// Both DSA-with-SHA1 and RSA OIDs are accepted. Any other OID throws, including ECDSA
+		// signature OIDs.
+		if (oid.Equals("1.2.840.10040.4.3")) {
+			return "SHA1";
+		} else if (oid.Equals("2.16.840.1.101.3.4.3.2")) {
+			return "SHA256";
+		} else if (oid.Equals("1.2.840.113549.1.1.5")) {
+			return "SHA1";
+		} else if (oid.Equals("1.2.840.113549.1.1.11")) {
+			return "SHA256";
+		} else if (oid.Equals("1.2.840.113549.1.1.12")) {
+			return "SHA384";
+		} else if (oid.Equals("1.2.840.113549.1.1.13")) {
+			return "SHA512";
+		}
+
+		throw new PdfException(0, "Unknown signature Hash algorithm: " + oid + ".");
+	}
+
+	public static byte[] EncryptPkcs8Key(string password, byte[] keyData)
+	{
+		byte[] salt;
+		string cipherOid;
+		int keyLength, ivLength;
+		// The FIPS branch uses AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
+		// The other branch uses RC2-CBC with an 8-byte salt and IV.
+		if (SecurityProviderBase.UseFipsCompliantApi) {
+			salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
+			cipherOid = "2.16.840.1.101.3.4.1.42";
+			keyLength = 32;
+			ivLength = BrainpoolP384CurveId;
+		} else {
+			salt = CryptoEngine.GenerateRandomBytes(8);
+			cipherOid = "1.2.840.113549.3.7";
+			keyLength = CurveBrainpoolP512t1;
+			ivLength = 8;
+		}
+		int iterations = 2048;
+		string prf = "hmacsha1";
+		byte[] key = new byte[keyLength];
+		byte[] iv = new byte[ivLength];
+		byte[] derived;
+		Asn1Writer writer;
+		try {
+			// A single PBKDF2 output supplies both secrets: the first keyLength bytes become the
+			// key and the next ivLength bytes become the IV.
+			derived = CryptoEngine.DerivePbkdf2(prf, StringUtil._qTc(password), salt, iterations, key.Length + iv.Length);
+		} catch (System.Exception ex) {
+			throw new PdfException(9999, ex.Message);
+		}
+		System.Array.Copy(derived, 0, key, 0, key.Length);
+		System.Array.Copy(derived, key.Length, iv, 0, iv.Length);
+		EncryptedContent content = new EncryptedContent();
+		content.Algorithm._7iF = "1.2.840.113549.1.5.13";
+		// The PBES2 parameters record the cipher, salt, iteration count and IV so that a reader
+		// can derive the same key again.
+		content.Algorithm._fnC = CreatePbkdf2Scheme(cipherOid, "1.2.840.113549.2.7", salt, iterations, iv);
+		content.Data = EncryptPrivateKeyBag(keyData, cipherOid, key, iv);
+		writer = new Asn1Writer();
+		content.WriteEncrypted(writer);
+		return writer.ToArray();
+	}
+
+	public static string ExportPrivateKeyPem(string pem, string password)
+	{
+		KeyStoreEntry entry = new KeyStoreEntry();
+		ImportPemPrivateKey(entry, pem);
+		if (entry.KeyType == 1) {
+			RsaKeyData rsaKey = (RsaKeyData)BuildKeyRecord(entry, "");
+			System.Security.Cryptography.RSAParameters parameters;
+			parameters = new System.Security.Cryptography.RSAParameters();
+			parameters.Exponent = rsaKey.PublicExponent == null ? null : rsaKey.PublicExponent._F5c();
+			parameters.Modulus = rsaKey.Modulus == null ? null : rsaKey.Modulus._F5c();
+			parameters.D = rsaKey.PrivateExponent == null ? null : rsaKey.PrivateExponent._F5c();
+			parameters.DP = rsaKey.ExponentP == null ? null : rsaKey.ExponentP._F5c();
+			parameters.DQ = rsaKey.ExponentQ == null ? null : rsaKey.ExponentQ._F5c();
+			parameters.P = rsaKey.PrimeP == null ? null : rsaKey.PrimeP._F5c();
+			parameters.Q = rsaKey.PrimeQ == null ? null : rsaKey.PrimeQ._F5c();
+			parameters.InverseQ = rsaKey.Coefficient == null ? null : rsaKey.Coefficient._F5c();
+			// With an empty password the traditional PEM is returned unencrypted. Otherwise it is
+			// wrapped in an encrypted PEM block under the same label.
+			if (StringUtil._4WA(password)) {
+				return RsaToPem(parameters);
+			}
+			return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(RsaToPem(parameters)), "RSA PRIVATE KEY"),
+			"RSA PRIVATE KEY", password));
+		} else if (entry.KeyType == 2) {
+			DsaKeyData dsaKey = (DsaKeyData)BuildKeyRecord(entry, "");
+			System.Security.Cryptography.DSAParameters parameters;
+			parameters = new System.Security.Cryptography.DSAParameters();
+			parameters.P = dsaKey.PrimeP == null ? null : dsaKey.PrimeP._F5c();
+			parameters.Q = dsaKey.PrimeQ == null ? null : dsaKey.PrimeQ._F5c();
+			parameters.G = dsaKey.Generator == null ? null : dsaKey.Generator._F5c();
+			parameters.X = dsaKey.PrivateValue == null ? null : dsaKey.PrivateValue._F5c();
+			parameters.Y = dsaKey.PublicValue == null ? null : dsaKey.PublicValue._F5c();
+			if (StringUtil._4WA(password)) {
+				return DsaToPem(parameters);
+			}
+			return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(DsaToPem(parameters)), "DSA PRIVATE KEY"),
+			"DSA PRIVATE KEY", password));
+		}
+		// Key types other than RSA and DSA produce an empty string, not an error.
+		return "";
+	}
+
+	public static string ExportPkcs8Pem(string pem, string password)
+	{
+		// The input must carry an unencrypted "PRIVATE KEY" block. With a password, the output is
+		// relabelled "ENCRYPTED PRIVATE KEY".
+		byte[] keyData = StringUtil._6wE(StringUtil._kOH(pem), "PRIVATE KEY");
+		if (StringUtil._4WA(password)) {
+			return StringUtil._QnC(StringUtil._Ufd(keyData, "PRIVATE KEY"));
+		}
+		return StringUtil._QnC(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
+	}
+
+	public static SubjectPublicKeyInfo ExtractPublicKey(KeyStoreEntry entry)
+	{
+		SubjectPublicKeyInfo result = new SubjectPublicKeyInfo();
+		if (entry.IsRsa()) {
+			// The RSA or DSA parameters are normalised in place before export, so the entry passed
+			// in is modified.
+			CryptoHelper2.NormalizeRsaParameters(ref entry.RsaParameters);
+		}
+		if (entry.IsDsa()) {
+			CryptoHelper2.NormalizeDsaParameters(ref entry.DsaParameters);
+		}
+		byte[] der = StringUtil._6wE(StringUtil._kOH(ExportPkcs8Unencrypted(entry)), "PUBLIC KEY");
+		result.DecodeComplete(der);
+		return result;
+	}
+
+	public static void StorePublicKey(KeyStoreEntry entry, SubjectPublicKeyInfo keyInfo)
+	{
+		string pem = StringUtil._flC(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+		LoadPemKey(entry, pem);
+	}
+
+	public static AsymmetricKeyBase ParsePpkFromData(string data)
+	{
+		KeyStoreEntry entry = new KeyStoreEntry();
+		ImportPemPrivateKey(entry, data);
+		return BuildKeyRecord(entry, "");
+	}
+
+	public static AsymmetricKeyBase ParseOpenSshFromText(string text)
+	{
+		KeyStoreEntry entry = new KeyStoreEntry();
+		LoadPemPublicKey(entry, text);
+		return BuildKeyRecord(entry, "");
+	}
+
+	public static AsymmetricKeyBase ParsePpkFromText(string text)
+	{
+		KeyStoreEntry entry = new KeyStoreEntry();
+		ImportPemPrivateKey(entry, text);
+		return BuildKeyRecord(entry, "");
+	}
+
+	public static AsymmetricKeyBase ParseOpenSshFromData(string data)
+	{
+		KeyStoreEntry entry = new KeyStoreEntry();
+		LoadPemPublicKey(entry, data);
+		return BuildKeyRecord(entry, "");
+	}
+
+	/// <summary>
+	/// Builds a key object from the filled parameters of entry. Missing or empty RSA and DSA
+	/// components are left unset rather than set to zero. An unknown KeyType returns null.
+	/// </summary>
+	public static AsymmetricKeyBase BuildKeyRecord(KeyStoreEntry entry, string provider)
+	{
+		AsymmetricKeyBase result = null;
+		if (entry.KeyType == 1) {
+			RsaKeyData rsaKey = new RsaKeyData();
+			if (entry.RsaParameters.Modulus != null && entry.RsaParameters.Modulus.Length != 0) {
+				rsaKey.Modulus = new BigNumber(1, entry.RsaParameters.Modulus);
+			}
+			if (entry.RsaParameters.Exponent != null && entry.RsaParameters.Exponent.Length != 0) {
+				rsaKey.PublicExponent = new BigNumber(1, entry.RsaParameters.Exponent);
+			}
+			if (entry.RsaParameters.D != null && entry.RsaParameters.D.Length != 0) {
+				rsaKey.PrivateExponent = new BigNumber(1, entry.RsaParameters.D);
+			}
+			if (entry.RsaParameters.P != null && entry.RsaParameters.P.Length != 0) {
+				rsaKey.PrimeP = new BigNumber(1, entry.RsaParameters.P);
+			}
+			if (entry.RsaParameters.Q != null && entry.RsaParameters.Q.Length != 0) {
+				rsaKey.PrimeQ = new BigNumber(1, entry.RsaParameters.Q);
+			}
+			if (entry.RsaParameters.DP != null && entry.RsaParameters.DP.Length != 0) {
+				rsaKey.ExponentP = new BigNumber(1, entry.RsaParameters.DP);
+			}
+			if (entry.RsaParameters.DQ != null && entry.RsaParameters.DQ.Length != 0) {
+				rsaKey.ExponentQ = new BigNumber(1, entry.RsaParameters.DQ);
+			}
+			if (entry.RsaParameters.InverseQ != null && entry.RsaParameters.InverseQ.Length != 0) {
+				rsaKey.Coefficient = new BigNumber(1, entry.RsaParameters.InverseQ);
+			}
+			rsaKey.ImportWithProvider(provider);
+			result = rsaKey;
+		} else if (entry.KeyType == 3) {
+			EcKeyData ecKey = new EcKeyData();
+			ecKey.CurveId = entry.EcParameters._6;
+			// When only the private value is present, the public point is derived first so that
+			// PublicX and PublicY can be set.
+			if (entry.EcParameters._rug() && !entry.EcParameters._Cb()) {
+				entry.EcParameters._I();
+			}
+			if (entry.EcParameters._Cb()) {
+				ecKey.PublicX = new BigNumber(1, entry.EcParameters._4C);
+				ecKey.PublicY = new BigNumber(1, entry.EcParameters._3Id);
+			}
+			if (entry.EcParameters._rug()) {
+				ecKey.PrivateValue = new BigNumber(1, entry.EcParameters._bbg);
+			}
+			ecKey.ImportEcKey(provider);
+			result = ecKey;
+		} else if (entry.KeyType == 4) {
+			// A missing "comment" property becomes an empty string.
+			string comment = (string)CoreUtilities.SyncGet(entry.Properties, "comment");
+			if (entry.EdParameters._rug() && !entry.EdParameters._Cb()) {
+				entry.EdParameters._I();
+			}
+			result = new EdDsaKeyData(entry.EdParameters._6,
+			entry.EdParameters._nlg, entry.EdParameters._2Db, comment == null ? "" : comment, provider);
+		} else if (entry.KeyType == 2) {
+			DsaKeyData dsaKey = new DsaKeyData();
+			if (entry.DsaParameters.P != null && entry.DsaParameters.P.Length != 0) {
+				dsaKey.PrimeP = new BigNumber(1, entry.DsaParameters.P);
+			}
+			if (entry.DsaParameters.Q != null && entry.DsaParameters.Q.Length != 0) {
+				dsaKey.PrimeQ = new BigNumber(1, entry.DsaParameters.Q);
+			}
+			if (entry.DsaParameters.G != null && entry.DsaParameters.G.Length != 0) {
+				dsaKey.Generator = new BigNumber(1, entry.DsaParameters.G);
+			}
+			if (entry.DsaParameters.Y != null && entry.DsaParameters.Y.Length != 0) {
+				dsaKey.PublicValue = new BigNumber(1, entry.DsaParameters.Y);
+			}
+			if (entry.DsaParameters.X != null && entry.DsaParameters.X.Length != 0) {
+				dsaKey.PrivateValue = new BigNumber(1, entry.DsaParameters.X);
+			}
+			dsaKey.ImportWithProvider(provider);
+			result = dsaKey;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Writes a PuTTY-User-Key-File-2. The MAC covers the key type, encryption, comment and both
+	/// blobs, and it is computed before the private blob is encrypted.
+	/// </summary>
+	public static byte[] ExportPuttyKeyFile(KeyStoreEntry entry, string password, string comment)
+	{
+		string keyType = "";
+		string keyComment = comment;
+		string mac = "";
+		// Any non-empty password selects AES-256-CBC. An empty password selects no encryption.
+		string encryption = password.Length > 0 ? "aes256-cbc" : "none";
+		TlsBuffer privateBlob = new TlsBuffer();
+		TlsBuffer publicBlob = new TlsBuffer();
+		Asn1Time time = new Asn1Time();
+		int algorithm = entry.KeyType;
+		TextBuilder privateData;
+		DigestWriter privateEncoder;
+		string publicLines, privateLines;
+		if (algorithm == 1) {
+			keyType = RsaAlgorithmName;
+			// An empty comment is replaced by a default made from the key type and the current UTC
+			// date.
+			if (keyComment.Length == 0) {
+				keyComment = "rsa-key-" + time.FormatUtc("yyyyMMdd");
+			}
+			publicBlob._XFe(RsaAlgorithmName);
+			publicBlob._Uuf(entry.RsaParameters.Exponent);
+			publicBlob._Uuf(entry.RsaParameters.Modulus);
+			privateBlob._Uuf(entry.RsaParameters.D);
+			privateBlob._Uuf(entry.RsaParameters.P);
+			privateBlob._Uuf(entry.RsaParameters.Q);
+			privateBlob._Uuf(entry.RsaParameters.InverseQ);
+		} else if (algorithm == 2) {
+			keyType = DssAlgorithmName;
+			if (keyComment.Length == 0) {
+				keyComment = "dsa-key-" + time.FormatUtc("yyyyMMdd");
+			}
+			publicBlob._XFe(DssAlgorithmName);
+			publicBlob._Uuf(entry.DsaParameters.P);
+			publicBlob._Uuf(entry.DsaParameters.Q);
+			publicBlob._Uuf(entry.DsaParameters.G);
+			publicBlob._Uuf(entry.DsaParameters.Y);
+			privateBlob._Uuf(entry.DsaParameters.X);
+		} else if (algorithm == 3) {
+			if (keyComment.Length == 0) {
+				keyComment = "ecdsa-key-" + time.FormatUtc("yyyyMMdd");
+			}
+			int curve = entry.EcParameters._6;
+			// Only curve ids 0, 1 and 2 map to an SSH curve name. Any other id throws.
+			if (curve == 0) {
+				keyType = EcdsaP256KeyType;
+				publicBlob._XFe(EcdsaP256KeyType);
+				publicBlob._XFe("nistp256");
+			} else if (curve == 1) {
+				keyType = EcdsaP384KeyType;
+				publicBlob._XFe(EcdsaP384KeyType);
+				publicBlob._XFe("nistp384");
+			} else if (curve == 2) {
+				keyType = EcdsaP521KeyType;
+				publicBlob._XFe(EcdsaP521KeyType);
+				publicBlob._XFe("nistp521");
+			} else {
+				throw new PdfException(283, "Unsupported algorithm.");
+			}
+			byte[] point = entry.EcParameters._bcG(false);
+			publicBlob._Uuf(point);
+			privateBlob._jLe(entry.EcParameters._bbg, 0, entry.EcParameters._bbg.Length);
+		} else if (algorithm == 4) {
+			byte[] publicKey = entry.EdParameters._nlg;
+			string edKeyType = entry.EdParameters._6 == 3 ? Ed25519KeyType : Ed448KeyType;
+			keyType = edKeyType;
+			if (keyComment.Length == 0) {
+				keyComment = (entry.EdParameters._6 == 3 ? "ed25519-key-" : "ed448-key-") + time.FormatUtc("yyyyMMdd");
+			}
+			publicBlob._XFe(edKeyType);
+			publicBlob._Uuf(publicKey);
+			byte[] privateKey = entry.EdParameters._2Db;
+			privateBlob._3mg(privateKey.Length);
+			privateBlob._Lhc(privateKey);
+		} else {
+			throw new PdfException("Unsupported key algorithm.");
+		}
+
+		if (password.Length > 0) {
+			// Rounds the private blob length up to the next multiple of BrainpoolP384CurveId,
+			// because CBC here uses no padding. The filler bytes are the leading bytes of a SHA-1
+			// hash of the blob itself.
+			int padding = (privateBlob._DnD() + BrainpoolP384CurveId - 1) / BrainpoolP384CurveId * BrainpoolP384CurveId - privateBlob._DnD();
+			if (padding > 0) {
+				try {
+					byte[] hash = CryptoEngine.ComputeHash("SHA1", privateBlob._fWE());
+					privateBlob._ZOF(hash, 0, padding);
+				} catch (System.Exception ex) {
+					throw new PdfException(283, PdfException._3xf(ex));
+				}
+			}
+		}
+		try {
+			TextBuilder macKey = new TextBuilder();
+			// The MAC key is the SHA-1 hash of this fixed string, with the password appended when
+			// there is one.
+			macKey._GxD("putty-private-key-file-mac-key");
+			if (password.Length > 0) {
+				macKey._R5(password);
+			}
+			TlsBuffer macData = new TlsBuffer();
+			macData._XFe(keyType);
+			macData._XFe(encryption);
+			macData._XFe(keyComment);
+			macData._Uuf(publicBlob._fWE());
+			macData._Uuf(privateBlob._fWE());
+			CryptoEngine hmac = new CryptoEngine();
+			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey._UDD()));
+			hmac.UpdateHmacRange(macData._fWE(), 0, macData._DnD(), true);
+			mac = StringUtil._GhE(hmac.FinishHmac());
+		} catch (System.Exception ex) {
+			throw new PdfException(283, PdfException._3xf(ex));
+		}
+		privateData = new TextBuilder();
+		if (password.Length > 0) {
+			try {
+				byte[] key = new byte[32];
+				byte[] iv = new byte[BrainpoolP384CurveId];
+				byte[] data = privateBlob._fWE();
+				if (StringUtil._H5A(encryption, "aes256-cbc")) {
+					CryptoEngine cipher = new CryptoEngine();
+					TlsBuffer keyInput = new TlsBuffer();
+					keyInput._3mg(0);
+					keyInput._Lhc(StringUtil._qTc(password));
+					// The AES key is SHA-1(counter 0 || password) followed by SHA-1(counter 1 ||
+					// password), and the two hashes are cut to fill the 32-byte key.
+					byte[] keyPart1 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());
+					keyInput._stf();
+					keyInput._3mg(1);
+					keyInput._Lhc(StringUtil._qTc(password));
+					byte[] keyPart2 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());
+					System.Array.Copy(keyPart1, 0, key, 0, CurveBrainpoolP224t1);
+					System.Array.Copy(keyPart2, 0, key, CurveBrainpoolP224t1, CurveBrainpoolP192r1);
+					// The IV is all zeros, so the same password always yields the same key and IV.
+					App.Core.ArrayHelper._X3h<byte>(iv, 0);
+					cipher.InitializeSymmetric("aes", key, iv, false, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None);
+					try {
+						data = cipher.EncryptBlocks(data, 0, data.Length, true);
+						privateData._ioe(data);
+					} catch (System.Exception ex) {
+						throw new PdfException(283, PdfException._3xf(ex));
+					}
+				}
+			} catch (System.Security.Cryptography.CryptographicException ex) {
+				throw new PdfException(271, "Failed to encode PPK private key: " + PdfException._3xf(ex));
+			}
+		} else {
+			privateData._ioe(privateBlob._fWE());
+		}
+
+		DigestWriter publicEncoder = new DigestWriter(null, new object());
+		privateEncoder = new DigestWriter(null, new object());
+		publicEncoder._CBH(publicBlob._fWE(), 0, publicBlob._DnD());
+		publicEncoder._EfD(1);
+		// Both blobs are base64-encoded at 64 characters per line. The trailing CRLF is removed
+		// because the header text supplies its own line breaks.
+		publicEncoder._1mB(64);
+		publicEncoder._Vmd(2);
+		privateEncoder._CBH(privateData._UDD(), 0, privateData._SuB());
+		privateEncoder._EfD(1);
+		privateEncoder._1mB(64);
+		privateEncoder._Vmd(2);
+		publicLines = StringUtil._flC(publicEncoder._fre());
+		if (publicLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
+			publicLines = StringUtil._5LD(publicLines, 0, publicLines.Length - 2);
+		}
+		privateLines = StringUtil._flC(privateEncoder._fre());
+		if (privateLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
+			privateLines = StringUtil._5LD(privateLines, 0, privateLines.Length - 2);
+		}
+		// The line counts assume 48 bytes per 64-character base64 line, rounded up. For example,
+		// 279 bytes give (279 + 47) / 48 = 6 lines.
+		return StringUtil._kOH(
+		"PuTTY-User-Key-File-2: " + keyType + "\r\nEncryption: " + encryption + "\r\nComment: " +
+		keyComment + "\r\nPublic-Lines: " +
+		((publicBlob._DnD() + 47) / 48).ToString() + "\r\n" +
+		publicLines + "\r\nPrivate-Lines: " + ((privateData._SuB() + 47) / 48).ToString() + "\r\n" +
+		privateLines + "\r\nPrivate-MAC: " + mac + "\r\n");
+	}
+}
+}

@@ -1,0 +1,462 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using App.Core;
+
+namespace PdfSigning
+{
+    internal partial class ClientHandshake : IStreamBuffer
+    {
+        private async Task SendFragmentsAsync(TlsBuffer fragments)
+        {
+            int fragmentOffset = 0;
+            bool hasMoreFragments = true;
+
+            while (hasMoreFragments) {
+                TlsBuffer record = ExtractRecord(fragments, fragmentOffset);
+                if (record == null || record._DnD() == 0)
+                {
+                    hasMoreFragments = false;
+                }
+                else
+                {
+                    fragmentOffset += record._DnD();
+                    await SendFinishedAsync(record);
+                }
+            }
+        }
+
+        private async Task<int> ParseExtensionsAsync(TlsBuffer reader)
+        {
+            int extensionsLength = reader._FCH();
+            int bytesRead = 0;
+
+            while (bytesRead < extensionsLength) {
+                int extensionType = reader._FCH() & 0x0000FFFF;   /* Extension type */
+                int extensionLength = reader._FCH();              /* Extension length */
+                // The count advances by the declared length before the body is read. The loop
+                // therefore ends on the declared total even when a case below consumes a different
+                // number of bytes.
+                bytesRead += 4 + extensionLength;
+
+                switch (extensionType)
+                {
+                case 0:                                /* Server Name Indication */
+                    reader._ZNH(extensionLength);
+                    break;
+                case 1:                               /* Maximum Fragment Size */
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: EXT_MAX_FRAGMENT_LENGTH");
+                    break;
+                case 10:                           /* Supported Groups */
+                    // The list reader's byte count must equal the declared extension length. A
+                    // mismatch is answered with alert 50.
+                    if (ReadLengthPrefixedList(reader, 0x2, 0x2, new ObjectList()) != extensionLength)
+                        await SendAlertMessageAsync(50, "Invalid EXT_SUPPORTED_GROUPS size.");
+                    break;
+                case 16: /* Server ALPN support */
+                    {
+                        reader._FCH(); /* Overall length - ignore since we'll just read until there's no more to read in this extension */
+                        // The overall list length was read just above, so the count starts at 2.
+                        // Each name then adds its length plus one length byte.
+                        int nameBytesRead = 2; /* Number of bytes read from the overall message - recall that 2 bytes is for the ext length, last of which we've already read */
+                        // The field is reset so that names from an earlier handshake do not carry
+                        // over into this one.
+                        certificateIssuer = "";
+                        while (nameBytesRead < extensionLength) {
+                            int nameLength = reader._c5C() & 0xff; /* Length of next protocol name */
+                            // Names are joined with commas, and empty names are skipped. For
+                            // example, "h2" followed by "http/1.1" gives "h2,http/1.1".
+                            if (nameLength > 0 && certificateIssuer.Length > 0) certificateIssuer += ",";
+                            if (nameLength > 0) certificateIssuer += StringUtil._QnC(reader._fQf(nameLength));
+                            nameBytesRead += nameLength + 1; /* Length of name plus 1-byte length indicator */
+                        }
+                    }
+                    break;
+                case 19:                                /* Client supported Certificate Types */
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: EXT_CLIENT_CERTIFICATE_TYPE");
+                    break;
+                case 14:                                /* SRTP support */
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: EXT_USE_SRTP");
+                    break;
+                case 15:                                  /* Heartbeat support */
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: EXT_HEARTBEAT");
+                    break;
+                case 42:                               /* Early Data Indication */
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: EXT_EARLY_DATA");
+                    break;
+                case 57:
+                    // This extension's bytes are kept whole rather than skipped, so later steps
+                    // can use them.
+                    extraExtensionData = reader._fQf(extensionLength);
+                    break;
+                default:
+                    reader._ZNH(extensionLength);
+                    await SendAlertMessageAsync(47, "Unsupported extension: " + extensionType);
+                    break;
+                }
+            }
+            // This runs only after every extension has been consumed. The next state depends on
+            // whether the connection is already established.
+            handshakeState = isEstablished ? 8 : ReadStateData;
+            // The 2 added covers the extensions-length field itself, so the caller can advance
+            // past the whole block. For example, one SNI extension with 5 bytes of data returns 4
+            // + 5 + 2 = 11.
+            return bytesRead + 2;
+        }
+
+
+
+
+        private async Task SendAlertAsync(int level, int description)
+        {
+            TlsBuffer message = new TlsBuffer(2);
+            message._EMc(level);
+            message._EMc(description);
+            // The pending context's version is preferred while a new handshake is under way. When
+            // it is null, the active context supplies the version.
+            short version = (pendingContext != null) ? pendingContext._RsA : activeContext._RsA;
+            await SendHandshakeMessageAsync(21, version, message);
+        }
+
+
+
+        private async Task SendCertificateAsync()
+        {
+            TlsBuffer message = CreateMessageHeader(11);
+            CertificateMessage certificateMessage = new CertificateMessage(true);
+            // A null context is sent as an empty byte array, so the message always carries a
+            // context field.
+            certificateMessage.CertificateContext = (pendingContext._SxE == null) ? SecurityProviderBase.EmptyBytes : pendingContext._SxE;
+
+            if (clientOptions == null)
+            {
+                // Without local credentials, an empty certificate list is still sent. The status
+                // is raised only when both context flags are set.
+                if (pendingContext._a9f && pendingContext._RBf) RaiseStatus("Client certificate is not specified.");
+            }
+            else
+            {
+                Certificate2[] chain = null;
+                try
+                {
+                    ObjectList extraCertificates = new ObjectList();
+
+                    // Certificates from the text store keyed by the host name are added to chain
+                    // building. They are also added to the trusted set if the chain needs
+                    // completing.
+                    if (!StringUtil._4WA(sniHostName))
+                    {
+                        CertificateStore store = new CertificateStore();
+                        store.LoadFromText(sniHostName);
+                        ObjectList storedCertificates = store.GetAllCertificates();
+                        for (int i = 0; i < storedCertificates.Count; i++)
+                            extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i])._gKb()));
+                    }
+
+                    chain = clientOptions.BuildChain(extraCertificates);
+                    // The chain counts as incomplete when it is empty or when its last element is
+                    // not the same certificate (the IsSameCertificate check). In that case
+                    // completion is tried against the system bundles plus the extra certificates.
+                    if (chain.Length == 0 || !chain[chain.Length - 1].IsSameCertificate())
+                    {
+                        List<Certificate2> trustedCertificates = new List<Certificate2>();
+                        // The paths are separated by semicolons. They cover the usual Linux
+                        // locations of the CA bundle.
+                        List<Certificate2> platformCertificates = CertificateBuilder.LoadPlatformCertificates("/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem", true);
+                        for (int i = 0; i < platformCertificates.Count; i++)
+                            trustedCertificates.Add(platformCertificates[i]);
+
+                        for (int i = 0; i < extraCertificates.Count; i++)
+                            trustedCertificates.Add((Certificate2)extraCertificates[i]);
+
+                        List<Certificate2> partialChain = new List<Certificate2>();
+                        for (int i = 0; i < chain.Length; i++)
+                            partialChain.Add(chain[i]);
+
+                        if (!CertificateBuilder.TryCompleteChain(partialChain, trustedCertificates))
+                            RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                    }
+                }
+                catch (PdfException)
+                {
+                    RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                    // If chain building throws, only the local certificate itself is sent.
+                    chain = new Certificate2[] { clientOptions };
+                }
+
+                for (int i = 0; chain != null && i < chain.Length; i++)
+                {
+                    // The last element is left out whenever the chain has more than one entry. A
+                    // single-entry chain is still sent whole.
+                    if (i == (chain.Length - 1) && i > 0)
+                        break;
+                    certificateMessage.Certificates.Add(chain[i].GetEncodedData());
+                }
+
+                // The public key hash is stored once the chain has been written.
+                proxyPassword = clientOptions.GetPublicKeyHash();
+            }
+
+            // The message is passed to ProcessRecordAsync only after the whole certificate list
+            // has been serialized into it.
+            message._Lhc(certificateMessage.Serialize());
+            await ProcessRecordAsync(message);
+
+            if (clientOptions != null)
+                RaiseStatus("Certificate sent to peer");
+        }
+
+        private async Task SendCertificateRawAsync()
+        {
+            TlsBuffer message = CreateMessageHeader(11);
+            if (clientOptions != null)
+            {
+                TlsBuffer certificates;
+                certificates = new TlsBuffer();
+
+                Certificate2[] chain = null;
+                try
+                {
+                    ObjectList extraCertificates = new ObjectList();
+
+                    if (!StringUtil._4WA(sniHostName))
+                    {
+                        CertificateStore store = new CertificateStore();
+                        store.LoadFromText(sniHostName);
+                        {
+                            ObjectList storedCertificates = store.GetAllCertificates();
+                            for (int i = 0; i < storedCertificates.Count; i++)
+                                extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i])._gKb()));
+                        }
+                    }
+
+                    chain = clientOptions.BuildChain(extraCertificates);
+                    {
+                        bool incomplete;
+
+                        incomplete = chain.Length == 0 || !chain[chain.Length - 1].IsSameCertificate();
+                        if (incomplete)
+                        {
+                            List<Certificate2> trustedCertificates = new List<Certificate2>();
+                            {
+                                List<Certificate2> platformCertificates = CertificateBuilder.LoadPlatformCertificates("/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem", true);
+                                for (int i = 0; i < platformCertificates.Count; i++)
+                                    trustedCertificates.Add(platformCertificates[i]);
+                            }
+
+                            for (int i = 0; i < extraCertificates.Count; i++)
+                                trustedCertificates.Add((Certificate2)extraCertificates[i]);
+                            List<Certificate2> partialChain = new List<Certificate2>();
+                            {
+                                for (int i = 0; i < chain.Length; i++)
+                                    partialChain.Add(chain[i]);
+                            }
+
+                            if (!CertificateBuilder.TryCompleteChain(partialChain, trustedCertificates))
+                                RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                        }
+                    }
+                }
+                catch (PdfException)
+                {
+                    RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                    chain = new Certificate2[] { clientOptions };
+                }
+
+                for (int i = 0; chain != null && i < chain.Length; i++)
+                {
+                    if (i == (chain.Length - 1) && i > 0)
+                        break;
+                    {
+                        byte[] encoded = chain[i].GetEncodedData();
+                        // Empty or null encodings are skipped, so no zero-length entry is written.
+                        if (encoded != null && encoded.Length > 0)
+                        {
+                            // Each certificate gets its own length prefix. The whole list gets an
+                            // outer length prefix written below.
+                            certificates._UHF(encoded.Length);
+                            certificates._Lhc(encoded);
+                        }
+                    }
+                }
+
+                message._UHF(certificates._DnD());
+                message._ZOF(certificates._WBD(), 0, certificates._DnD());
+                proxyPassword = clientOptions.GetPublicKeyHash();
+            }
+            else
+            {
+                // A zero list length produces an empty Certificate message, which is sent when
+                // there are no local credentials.
+                message._UHF(0);
+                if (pendingContext._a9f && pendingContext._RBf) RaiseStatus("Client certificate is not specified.");
+            }
+
+            await ProcessRecordAsync(message);
+
+            if (clientOptions != null)
+                RaiseStatus("Certificate sent to peer");
+        }
+
+        /* Build and send CertificateRequest message body */
+        private async Task SendCertificateRequestAuthoritiesAsync()
+        {
+            TlsBuffer message = CreateMessageHeader(13);
+
+            CertificateRequest request = new CertificateRequest();
+            request.RequestContext = (pendingContext._SxE != null) ? pendingContext._SxE : SecurityProviderBase.EmptyBytes;
+
+            TlsExtension extension = new TlsExtension();
+            extension.SetSignatureAlgorithmNames(keyExchangeModes);
+            request.Extensions._Xfc(extension);
+
+            message._Lhc(request.Serialize());
+
+            await ProcessRecordAsync(message);
+
+            RaiseStatus("CertificateRequest message sent");
+        }
+
+        private async Task SendCertificateRequestAsync()
+        {
+            TlsBuffer message = CreateMessageHeader(13);
+            // This count must match the number of type bytes written after it.
+            message._EMc(2); /* certificate_types length */
+            message._EMc(1);
+            message._EMc(2);
+
+            // The signature_algorithms list is written only when this context check passes.
+            if (pendingContext._6fB())
+            {
+                /* Add signature_algorithms */
+                byte[] signatureAlgorithms = ParseSignatureAlgorithms("sha256-rsa,sha1-dsa");
+                message._XAc(signatureAlgorithms.Length);
+                message._Lhc(signatureAlgorithms);
+            }
+
+            List<Certificate2> authorities = CertificateBuilder.LoadPlatformCertificates("/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem", true);
+
+            // The position is saved so that the placeholder written next can be patched with the
+            // real authorities length after the loop.
+            int lengthPosition = message._glA();
+            message._XAc(0); /* We'll fix this up later */
+            {
+                int authoritiesLength = 0;
+                for (int i = 0; i < authorities.Count; i++)
+                {
+                    byte[] encodedName = DistinguishedName.Encode(authorities[i].GetSubjectIdentifier());
+                    // The check covers the name plus its 2-byte prefix against the record limit.
+                    // When it fails, the list is cut short and the names already written are kept.
+                    if (message._glA() + encodedName.Length + 2 > MaxRecordSize)
+                    {
+                        RaiseStatus("CA certificates list exceeds 16K. The list will be truncated.");
+                        break;
+                    }
+                    message._XAc(encodedName.Length);
+                    message._Lhc(encodedName);
+                    // The running total includes each 2-byte prefix. For example, names of 60 and
+                    // 80 bytes give 144.
+                    authoritiesLength += encodedName.Length + 2;
+                }
+                message._wef(lengthPosition, authoritiesLength);
+            }
+
+            await ProcessRecordAsync(message);
+
+            // The state is advanced only after the request has been handed to ProcessRecordAsync.
+            handshakeState = 3;
+
+            RaiseStatus("CertificateRequest message sent");
+        }
+
+
+        /* Calculate and send CertificateVerify message*/
+        private async Task SendCertificateVerifyAsync()
+        {
+            if (clientOptions != null)
+            {
+                TlsBuffer message = CreateMessageHeader(15);
+                byte[] handshakeHash;
+                handshakeHash = GetHandshakeHash();
+                WriteHexDump("Calc certificate verify, hsMessages:", handshakeHash);
+
+                /* Calculate the signature */
+                byte[] toVerify;
+
+                // The signed input is derived from the transcript hash by the pending context, not
+                // from the raw hash.
+                toVerify = pendingContext._48c(handshakeHash, true);
+                WriteHexDump("Calc certificate verify, toVerify:", toVerify);
+
+                string hashName = TlsConstants.GetSignatureHashName(pendingContext._r5A);
+                // The same scheme value chooses both the hash name and whether PSS padding is
+                // used. It is also the value written into the message.
+                bool usePss = pendingContext._wBb(pendingContext._r5A);
+                byte[] signature = pendingContext._PWF(toVerify, hashName, usePss);
+                WriteHexDump("Calc certificate verify, signature:", signature);
+
+                /* Construct actual message */
+                PskIdentity verify = new PskIdentity(true);
+                verify.ObfuscatedTicketAge = pendingContext._r5A;
+                verify.Identity = signature;
+
+                message._Lhc(verify.Serialize());
+                await ProcessRecordAsync(message);
+            }
+        }
+
+        private async Task SendCertificateVerifyLegacyAsync()
+        {
+            if(clientOptions!=null)
+               {
+                TlsBuffer message = CreateMessageHeader(15);
+				byte[] handshakeHash;
+                handshakeHash = GetHandshakeHash();
+                WriteHexDump("Calc certificate verify, hsMessages:", handshakeHash);
+
+            /* Calculate the signature */
+            string hashAlgorithm = "SHA1";
+
+            // Only kind 1 keys switch away from SHA1, according to the _ClC value. For example, 0
+            // selects MD5SHA1 and 2 selects SHA384. Any other key keeps SHA1.
+            if (pendingContext._Mfg.GetKeyAlgorithmKind() == 1)
+            {
+                if (pendingContext._ClC == 0)
+                {
+                    hashAlgorithm = "MD5SHA1";
+                }
+                if (pendingContext._ClC == 1)
+                    hashAlgorithm = "SHA256";
+                if (pendingContext._ClC == 2)
+                    hashAlgorithm = "SHA384";
+            }
+
+            // In this older path the transcript hash is signed directly, without PSS.
+            byte[] signature = pendingContext._PWF(handshakeHash, hashAlgorithm, false);
+            WriteHexDump("Calc certificate verify, signature:", signature);
+
+            /* Construct actual message */
+            if(pendingContext._6fB())
+               {
+                  bool isRsa = (pendingContext._Mfg.GetKeyAlgorithmKind()==1);
+					string hashName="sha1";
+					// The advertised hash must match the one used to sign above. When _ClC is 0,
+					// the signing hash is MD5SHA1 but the name written here is sha1.
+					if(isRsa && pendingContext._ClC == 1)
+						hashName="sha256";
+					if (isRsa && pendingContext._ClC == 2)
+						hashName = "sha384";
+                 message._Lhc(ParseSignatureAlgorithms(hashName+ (isRsa ? "-rsa" : "-dsa")));
+                 proxyPassword =  FormatKeyLogLabel(pendingContext._Mfg,hashName,false);
+               }
+            message._XAc(signature.Length);
+            message._Lhc(signature);
+           await ProcessRecordAsync(message);
+               }
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System.Collections;
+using System.Threading.Tasks;
+
+#pragma warning disable 1591
+
+namespace PdfSigning {
+	internal class SslControlProxy : ConnectionManager {
+		private DnsQueryClient client;
+		private int recordLength;
+		private int headerBytesRead;
+		public SslControlProxy(object obj, DnsQueryClient client) : base(null, obj) {
+			this.client = client;
+			recordLength = 0;
+			headerBytesRead = 0;
+		}
+		public async Task SendRecord(byte[] payload) {
+			// Resets the reply header state so the reply to this record is parsed from scratch.
+			recordLength = 0;
+			headerBytesRead = 0;
+			ByteBuffer buffer = new ByteBuffer();
+			// Two-byte big-endian length prefix, so payloads longer than 65535 bytes wrap. For 300
+			// bytes the prefix is 0x01, 0x2C.
+			buffer._x7F((byte)(payload.Length >> 8 & 255));
+			buffer._x7F((byte)(payload.Length & 255));
+			buffer._wiG(payload);
+			await SendBytesAsync2(buffer._SxF());
+		}
+		public override Task OnStatusAsync(int statusCode, string description) {
+			return Task.CompletedTask;
+		}
+		public void LogEvent(string host, int port, string message) {
+		}
+		public override void FireSSLStatus(string message) {
+		}
+		public override void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
+		}
+		public override async Task SendDataAsync(byte[] data, bool eol) {
+			// Read the two-byte length header of the record first.
+			int offset = 0;
+			// Big-endian length: the first header byte lands in bits 8-15, the second in bits 0-7.
+			// headerBytesRead survives across calls, so a header split over two chunks still
+			// assembles.
+			for (; headerBytesRead < 2 && offset < data.Length; offset++) {
+				headerBytesRead = headerBytesRead + 1;
+				recordLength = recordLength | (255 & data[offset]) << 8 * (2 - headerBytesRead);
+			}
+			// Returns when the header is still incomplete or the chunk held only header bytes,
+			// leaving the partial state for the next call.
+			if (headerBytesRead != 2 || offset >= data.Length) {
+				return;
+			}
+			if (offset > 0) {
+				byte[] rest = new byte[data.Length - offset];
+				CoreUtilities.CopyBytes(data, offset, rest, 0, rest.Length);
+				data = rest;
+			}
+			await client.SendDataAsync(data, GetRemoteHost(), GetRemotePort());
+			// recordLength counts down the payload still expected; the connection closes once it
+			// reaches zero or below.
+			recordLength = recordLength - data.Length;
+			if (recordLength > 0) {
+				return;
+			}
+			try {
+				await CloseCoreAsync(false, false);
+			} catch (PdfException) {
+			}
+		}
+		public override Task ProcessStatusAsync(int statusCode, string description) {
+			return Task.CompletedTask;
+		}
+		public override void OnStatusMessage(int indType, string inData) {
+			client.NotifyStatus(indType, inData);
+		}
+		public override Task ShutdownAsync2() {
+			return Task.CompletedTask;
+		}
+	}
+
+	internal class DnsSocketTransport : ConnectionManager, IAsyncFlags {
+		private DnsQueryClient client;
+		private IDocumentOperations operations;
+		private bool active;
+		private Hashtable records = new Hashtable();
+		public DnsSocketTransport(object implementation, object obj, DnsQueryClient client) : base(null, obj) {
+			this.client = client;
+			if (implementation is IDocumentOperations) {
+				operations = (IDocumentOperations)implementation;
+			}
+			if (this.client.GetTransportMode() == 2) {
+				SetModeEnabled(true);
+			}
+		}
+		public bool IsOpen() {
+			return active;
+		}
+		public void SetOpen(bool enable) {
+			// Enabling an already active control throws; disabling is always allowed.
+			if (IsOpen() & enable) {
+				throw new PdfException(104, "Control is already Active.");
+			}
+			SetFlowLimit(client._Azf());
+			active = enable;
+			// Each activation starts with empty per-host reply buffers.
+			records = new Hashtable();
+		}
+		public async Task WriteAsyncBytes(byte[] data) {
+			// Null or empty data sends nothing and opens no connection.
+			if (data == null || data.Length == 0) {
+				return;
+			}
+			int length = data.Length;
+			string host = client._mNh();
+			int port = client._8XC();
+			// Prefix the data with its two-byte length.
+			byte[] prefix = StringUtil._Hth(length, 2);
+			data = StringUtil._iAD(prefix, data);
+			length += 2;
+			await ConnectAsync(0);
+			if (IsConnected()) {
+				// Reconnects only when the target host or port differs from the current
+				// connection.
+				if (!(GetRemoteHost().Equals(host) && GetRemotePort() == port)) {
+					await SetActiveAsync(false);
+					SetRemoteHost(host);
+					SetRemotePort(port);
+					await SetActiveAsync(true);
+				}
+			} else {
+				SetLocalHost(client._3bH());
+				SetLocalPort(client._vGf());
+				SetRemoteHost(host);
+				SetRemotePort(port);
+				await SetActiveAsync(true);
+			}
+			await SendRangeAsync2(data, 0, length);
+		}
+		private async Task SetActiveAsync(bool enable) {
+			// Uses a fixed limit of 60 while the connection state changes, then restores the
+			// client's configured limit.
+			SetFlowLimit(60);
+			await ShutdownAsync(enable);
+			SetFlowLimit(client._Azf());
+		}
+		private async Task SendCachedRecordAsync(byte[] data, string host, int port) {
+			string key = host + ":" + port.ToString();
+			ByteBuffer buffer = null;
+			if (!records.ContainsKey(key)) {
+				buffer = new ByteBuffer();
+				CoreUtilities.SyncSet(records, key, buffer);
+			} else {
+				buffer = (ByteBuffer)CoreUtilities.SyncGet(records, key);
+			}
+			buffer._wiG(data);
+			// The first two buffered bytes give the record length. The buffer must hold that many
+			// bytes before anything is passed on.
+			int length = StringUtil._0tG(buffer._SxF(), 0, 2);
+			if (buffer._PBD() < length) {
+				return;
+			}
+			// Replies are buffered per "host:port" key, so interleaved chunks from different peers
+			// never mix.
+			await client.SendDataAsync(buffer._IHf(2), host, port);
+			// Drops the delivered record and its two-byte prefix, keeping any bytes of a following
+			// record.
+			buffer._kVA(0, length + 2);
+			try {
+				await CloseCoreAsync(false, false);
+			} catch (PdfException) {
+			}
+		}
+		public override async Task SendDataAsync(byte[] data, bool eol) {
+			await SendCachedRecordAsync(data, GetRemoteHost(), GetRemotePort());
+		}
+		public override void OnStatusMessage(int indType, string inData) {
+			if (operations != null) {
+				operations.AddPage(indType, inData);
+			}
+		}
+		public override void FireSSLStatus(string message) {
+			if (operations != null) {
+				operations.ImportForm(GetLocalAddress(), GetRemotePort(), message);
+			}
+		}
+		public override void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
+			if (operations != null) {
+				operations.ExportForm(GetRemoteHost(), GetRemotePort(), certEncoded, certSubject, certIssuer, status, accept);
+			}
+		}
+		public void Open() {
+			base._WNg();
+		}
+		public async Task OpenAsync() {
+			await base._qRh();
+		}
+		public async Task CloseAsync3() {
+			await base._D1d();
+		}
+	}
+}

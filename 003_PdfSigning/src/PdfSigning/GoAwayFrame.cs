@@ -1,0 +1,58 @@
+using App.Core;
+
+
+namespace PdfSigning{
+internal class GoAwayFrame : Http2Frame{
+
+private int lastStreamId; /* 31-bit Last-Stream-ID */
+private int errorCode; /* 32-bit Error code */
+private byte[] debugData; /* Additional diagnositic information */
+
+
+public void SetLastStreamId(int value){ lastStreamId = value; }
+public void SetErrorCode(int value){ errorCode = value; }
+public void SetDebugData(byte[] value){ debugData = value; }
+
+public int GetLastStreamId(){ return lastStreamId; }
+public int GetErrorCode(){ return errorCode; }
+public byte[] GetDebugData(){ return debugData; }
+
+
+
+
+
+
+
+public override byte[] Serialize(){/* Return DATA needed write to the backing Stream */
+TlsBuffer msgbuffer = new TlsBuffer();
+
+
+msgbuffer._3mg(lastStreamId);
+msgbuffer._3mg(errorCode);
+if (debugData != null){ msgbuffer._Lhc(debugData); }
+
+SetFrameType(0x7);
+SetPayload(msgbuffer._fWE());
+return base.Serialize();
+}
+
+
+
+
+
+
+public override void Deserialize(byte[] frame){
+base.Deserialize(frame);/* Fill out the generic frame as specified from the backing Stream */
+
+TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
+
+
+lastStreamId = msgbuffer._cPA();
+errorCode = msgbuffer._cPA();
+if (msgbuffer._nmg() > 0){
+debugData = msgbuffer._iQg();
+}
+}
+
+}
+}

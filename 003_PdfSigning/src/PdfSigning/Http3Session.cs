@@ -1,0 +1,586 @@
+namespace PdfSigning {
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.IO;
+using App.Core;
+
+
+internal class Http3Session : ConnectionHost {
+	// QUIC Stream Type
+	private const int ControlStreamType = 0x00;
+	private const int PushStreamType = 0x01;
+	private const int EncoderStreamType = 0x02;
+	private const int DecoderStreamType = 0x03;
+	private const int H3NoError = 256;
+
+	private HttpConnection _connection;
+	private QpackCodec _qpack;
+
+	private bool _pushEnabled = false;
+
+	private long _ourControlStreamId = -1;
+	private long _peerControlStreamId = -1;
+
+	private long _ourEncoderStreamId = -1;
+	private long _peerEncoderStreamId = -1;
+
+	private long _ourDecoderStreamId = -1;
+	private long _peerDecoderStreamId = -1;
+
+	private Hashtable _pushStreams = new Hashtable();
+
+	private long _maxHeaderListSize = 2147483647;
+
+	private long _qpackMaxTableCapacity = 1048576;//1MB
+	private long _qpackBlockedStreams = 10;
+	private long _peerMaxFieldSectionSize = -1;
+
+	private ObjectList _pushHeaders = new ObjectList();
+	private Hashtable _streamBuffers = new Hashtable();
+	private Hashtable _requestStreams = new Hashtable();
+
+
+	public Http3Session(HttpConnection a) : base(null, a._rHc()) {
+		_connection = a;
+
+		ApplyConnectionSettings();
+	}
+
+	public long GetMaxHeaderListSize() {
+		return _maxHeaderListSize;
+	}
+
+	public void SetMaxHeaderListSize(long a) {
+		_maxHeaderListSize = a;
+	}
+
+	public bool IsPushEnabled() {
+		return _pushEnabled;
+	}
+
+	public void SetPushEnabled(bool a) {
+		_pushEnabled = a;
+	}
+
+	public async Task StartAsync(bool a) {
+		if (a) {
+			await InitializeStreamsAsync();
+		} else {
+			await ShutdownAsync();
+		}
+
+	}
+
+	public async Task InitializeStreamsAsync() {
+		ResetState();
+
+		await _Ash("ConnectionTimeout=" + _connection.GetRetryCount());
+		_Wvf = _connection._Azf();
+		await _giE(_connection.GetRemoteHost(), _connection.GetRemotePort());
+
+		_ourControlStreamId = _P4A();
+		ObjectList h = new ObjectList();
+		SettingsFrame2 s = new SettingsFrame2();
+		s.SetQpackMaxTableCapacity(_qpackMaxTableCapacity);
+		s.SetQpackMaxBlockedStreams(_qpackBlockedStreams);
+		h.Add(s);
+		// The header-list limit is reused as the MAX_PUSH_ID value, and the frame is sent only
+		// when that limit is positive.
+		if (GetMaxHeaderListSize() > 0) {
+			MaxPushIdFrame w = new MaxPushIdFrame();
+			w.SetMaxPushId(GetMaxHeaderListSize());
+			h.Add(w);
+		}
+		// The control stream must begin with SETTINGS; the stream type byte is written ahead of
+		// the frames.
+		await SendFramesAsync(_ourControlStreamId, h, ControlStreamType, false);
+
+		_ourEncoderStreamId = _P4A();
+		// The encoder and decoder streams are opened by writing only their one-byte stream type.
+		await _UB(_ourEncoderStreamId, new byte[] { EncoderStreamType }, 0, 1);
+
+		_ourDecoderStreamId = _P4A();
+		await _UB(_ourDecoderStreamId, new byte[] { DecoderStreamType }, 0, 1);
+
+		LogMessage(3, "Open Our Encoder Stream(id=" + _ourEncoderStreamId + ")", "Info");
+		LogMessage(3, "Open Our Decoder Stream(id=" + _ourDecoderStreamId + ")", "Info");
+
+		// Our table limits are applied to the codec only after the SETTINGS frame that announces
+		// them has been sent.
+		_qpack.SetLimits(true, _qpackMaxTableCapacity, _qpackBlockedStreams);
+	}
+
+	public async Task ShutdownAsync() {
+		await _CzA();
+	}
+
+	public async Task<ObjectList> BuildRequestHeadersAsync(string a, string b, string c) {
+		ObjectList h = new ObjectList();
+		h.Add(":method");
+		h.Add(b.ToUpper(CultureInfo.InvariantCulture));
+		h.Add(":scheme");
+		h.Add(a);
+		h.Add(":path");
+		h.Add(c);
+		h.Add(":authority");
+
+		// The port is added to :authority only when it differs from the scheme's default (443 for
+		// https, 80 otherwise).
+		int d = a.ToLower(CultureInfo.InvariantCulture).Equals("https") ? 443 : 80;
+		h.Add(_connection.GetPath2() + (_connection.GetPort() != d ? ":" + _connection.GetPort() : ""));
+
+		foreach (string f in StringUtil._n6c(await _connection.ReadStringLimitAsync(b, false), "\r\n")) {
+			int j = f.IndexOf(":", StringComparison.Ordinal);
+			if (j >= 0) {
+				string k = StringUtil._5LD(f, 0, j).Trim();
+				string l = StringUtil._kdg(f, j + 1).Trim();
+				// Host and Connection are dropped because :authority replaces Host, and
+				// connection-specific headers cannot be sent in HTTP/3.
+				if (StringUtil._H5A(k, "Host")
+					|| StringUtil._H5A(k, "Connection")) {
+					continue;
+				}
+				h.Add(k);
+				h.Add(l);
+			}
+		}
+
+		return h;
+	}
+
+	public long RegisterRequestStream() {
+		long a = _Wah();
+		CoreUtilities.SyncSet(_requestStreams, a, a);
+
+		return a;
+	}
+
+	public async Task SendRequestHeadersAsync(long a, ObjectList b, bool c) {
+		TlsBuffer f = new TlsBuffer();
+		TlsBuffer g = new TlsBuffer();
+
+		// Encoding can also produce encoder-stream instructions; they are sent before the HEADERS
+		// frame that depends on them.
+		_qpack.EncodeFieldSection(b, g, f);
+		if (g._DnD() > 0) {
+			await _UB(_ourEncoderStreamId, g._fWE(), 0, g._DnD());
+		}
+
+		HeadersFrame e = new HeadersFrame();
+		e.SetData(f._fWE());
+		LogMessage(3, "==> stream id: " + a + ", frame: " + e, "Frame");
+		PacketBuffer d = new PacketBuffer();
+		e.WriteTo(d);
+		await _LTh(a, d._fWE(), 0, d._DnD(), c);
+	}
+
+	public async Task SendBodyAsync(long a, ByteStream b, bool c) {
+		_connection.LogDebug2("Sending Body", "Info");
+		try {
+			int d = 0;
+			byte[] buffer = null;
+
+			buffer = new byte[1024 * 1024 * 5];
+
+			// Data is read in 5 MB blocks. A block shorter than the buffer marks the last DATA
+			// frame and ends the stream; a body that fills the last block exactly sends no
+			// end-of-stream flag here.
+			while ((d = (await b._GvG(buffer, 0, buffer.Length))) > 0) {
+				if (_connection.GetLogLevel() >= 3) {
+					_connection.LogWarning(StringUtil._HTd(StringUtil._zLH(8, buffer, 0, d, true)), "RequestBody");
+				}
+
+				DataFrame2 f = new DataFrame2();
+				// A full block reuses the buffer itself, while a partial block is copied to its
+				// exact length.
+				f.SetData(d == buffer.Length ? buffer : StringUtil._gIh(buffer, 0, d));
+				await SendFrameAsync(a, f, -1, d < buffer.Length);
+			}
+			buffer = null;
+		} catch (Exception ex) {
+			string i = "Failed to send body: " + PdfException._3xf(ex);
+			throw new PdfException(ex, 0x97, i);
+		} finally {
+			// The source stream is closed only when the caller asks for it, and close errors are
+			// ignored so the finish log still runs.
+			if (c) {
+				try {
+					b._GiF();
+				} catch (IOException) { }
+			}
+			_connection.LogDebug2("Finished sending body", "Info");
+		}
+	}
+
+	public async Task CloseRequestStreamAsync(long a) {
+		// Closes the stream with code 0x100, the same value as H3NoError.
+		await _5Vf(a, ((long)0x100));
+		_requestStreams.Remove(a);
+	}
+
+
+
+	public void ApplyConnectionSettings() {
+		AsyncResultHelper._s9C(_Ash("KeepAlive=true"));
+		_MmH("h3");
+		AsyncResultHelper._s9C(_Ash("MaxCloseDelay=0"));
+
+		ResetState();
+	}
+
+	public void Release() {
+		_connection = null;
+	}
+
+
+	/// <summary>
+	/// Builds a fresh codec and forgets every stream id and buffer, so a reconnect starts with no
+	/// stale QPACK or stream state.
+	/// </summary>
+	private void ResetState() {
+		_qpack = new QpackCodec(this);
+
+		_dh(_pushEnabled ? _connection.GetLogLevel() : 0);
+
+		_Pfh((int)_qlogLevel);
+
+		_ourControlStreamId = -1;
+		_peerControlStreamId = -1;
+
+		_ourEncoderStreamId = -1;
+		_peerEncoderStreamId = -1;
+
+		_ourDecoderStreamId = -1;
+		_peerDecoderStreamId = -1;
+
+		_pushStreams.Clear();
+		_streamBuffers.Clear();
+		_requestStreams.Clear();
+
+		_contentLength = -1;
+	}
+
+
+	private string GetStreamName(long a) {
+		if (a == _ourControlStreamId) {
+			return "Our Control Stream";
+		} else if (a == _peerControlStreamId) {
+			return "Peer Control Stream";
+		} else if (a == _ourEncoderStreamId) {
+			return "Our Encoder Stream";
+		} else if (a == _peerEncoderStreamId) {
+			return "Peer Encoder Stream";
+		} else if (a == _ourDecoderStreamId) {
+			return "Our Decoder Stream";
+		} else if (a == _peerDecoderStreamId) {
+			return "Peer Decoder Stream";
+		} else if (_requestStreams.ContainsKey(a)) {
+			return "Request/Response Stream";
+		} else if (_pushStreams.ContainsKey(a)) {
+			return "Push Stream";
+		} else {
+			return "Unknown stream";
+		}
+	}
+
+
+	/// <summary>
+	/// Moves the ":status" name/value pair to the front of the list, which holds alternating names
+	/// and values. Nothing changes when it is already first or absent.
+	/// </summary>
+	private void MoveStatusFirst(ObjectList a) {
+		int b = a.IndexOf(":status");
+		if (b > 0) {
+			string c = (string)a[b + 1];
+			a.RemoveAt(b + 1);
+			a.RemoveAt(b);
+			a._Uj(":status", 0);
+			a._Uj(c, 1);
+		}
+	}
+
+	private long _contentLength = -1;
+
+	/// <summary>
+	/// The last content-length header wins; the name match is case-insensitive because the list
+	/// holds plain name/value pairs.
+	/// </summary>
+	private void ParseContentLength(ObjectList a) {
+		for (int b = 0; b < a.Count; b += 2) {
+			if (StringUtil._H5A((string)a[b], "content-length")) {
+				_contentLength = StringUtil._gCA((string)a[b + 1]);
+			}
+		}
+	}
+
+	/// <summary>
+	/// A response counts as complete only when no unread bytes remain buffered and either the
+	/// stream has received FIN or the Content-Length has been reached. A missing stream also counts
+	/// as complete, so the caller never waits on it.
+	/// </summary>
+	private bool IsResponseComplete(long a) {
+		QuicStream b = _kiE(a);
+		if (b == null) {
+			return true;
+		} else {
+			PacketBuffer c = (PacketBuffer)CoreUtilities.SyncGet(_streamBuffers, a);
+			if (c != null && c._DnD() > 0) {
+				return false;
+			} else if (b.HasReceivedFin()) {
+				return true;
+			} else if (_contentLength > 0 && _connection.GetTotalBytes2() >= _contentLength) {
+				return true;
+			} else {
+				return false;
+			}
+		}
+	}
+
+	private long _qlogLevel = 1;
+
+	public void LogMessage(int a, string b, string c) {
+		_connection.OnSocksReply(a, b, c);
+	}
+
+	public override void OnStreamReset(long a) {
+	}
+
+	private async Task SendFramesAsync(long a, ObjectList b, int c, bool d) {
+		StringBuilder sb = new StringBuilder();
+		PacketBuffer e = new PacketBuffer();
+		if (c >= 0) {
+			e._EMc(c);
+		}
+
+		for (int f = 0; f < b.Count; f++) {
+			Http3Frame g = (Http3Frame)b[f];
+
+			g.WriteTo(e);
+			if (f > 0) {
+				sb.Append("\r\n");
+			}
+			sb.Append("Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")\r\n==> " + g);
+		}
+		
+		await _LTh(a, e._fWE(), 0, e._DnD(), d);
+		LogMessage(3, sb.ToString(), "Info");
+	}
+
+	private async Task SendFrameAsync(long a, Http3Frame b, int c, bool d) {
+		PacketBuffer e = new PacketBuffer();
+		if (c >= 0) {
+			e._EMc(c);
+		}
+
+		b.WriteTo(e);
+		await _LTh(a, e._fWE(), 0, e._DnD(), d);
+		LogMessage(3, "Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")", "Info");
+		LogMessage(3, "==> " + b, "Frame");
+	}
+
+	private async Task ProcessFrameAsync(long a, Http3Frame b) {
+		LogMessage(3, "Receiving (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")", "Info");
+		LogMessage(3, "<== " + b, "Frame");
+
+		switch (b.GetFrameType()) {
+			case 0x00:
+				await _connection.DispatchAsync(2, ((DataFrame2)b).GetData());
+				if (IsResponseComplete(a)) {
+					await _connection.DispatchAsync(3, "");
+				}
+				break;
+
+			case 0x01:
+				ObjectList c = new ObjectList();
+				PacketBuffer d = new PacketBuffer();
+				// Decoder-stream instructions produced while decoding must be sent on our decoder
+				// stream so the peer can release or advance its dynamic table.
+				_qpack.DecodeFieldSection(((HeadersFrame)b).GetData(), c, a, d);
+				if (d._DnD() > 0) {
+					await _fXD(_ourDecoderStreamId, d._fWE(), 0, d._DnD(), false);
+				}
+
+				// Each header is dispatched as its own name/value pair, with ":status" first,
+				// followed by the end-of-headers event (1) and, if the response is already
+				// complete, the end-of-response event (3).
+				MoveStatusFirst(c);
+				ObjectList e = new ObjectList();
+				for (int f = 0; f < c.Count; f += 2) {
+					e.Clear();
+					e.Add(c[f]);
+					e.Add(c[f + 1]);
+					await _connection.DispatchAsync(0, e);
+				}
+				ParseContentLength(c);
+				await _connection.DispatchAsync(1, "");
+				if (IsResponseComplete(a)) {
+					await _connection.DispatchAsync(3, "");
+				}
+				break;
+
+			case 0x04:
+				SettingsFrame2 i = (SettingsFrame2)b;
+				_peerMaxFieldSectionSize = i.GetMaxFieldSectionSize();
+				_qpack.SetLimits(false, i.GetQpackMaxTableCapacity(), i.GetQpackMaxBlockedStreams());
+				break;
+
+			case 0x05:
+				_pushHeaders.Clear();
+				PacketBuffer j = new PacketBuffer();
+				_qpack.DecodeFieldSection(((PushPromiseFrame2)b).GetEncodedFieldSection(), _pushHeaders, a, j);
+				if (j._DnD() > 0) {
+					await _fXD(_ourDecoderStreamId, j._fWE(), 0, j._DnD(), false);
+				}
+				break;
+		}
+	}
+
+
+	public override async Task OnStreamDataAsync(long a, byte[] b, int c, int d) {
+		try {
+			PacketBuffer e = (PacketBuffer)CoreUtilities.SyncGet(_streamBuffers, a);
+			if (e == null) {
+				// The first byte of a new peer-initiated unidirectional stream is its stream type;
+				// it is read only when no buffer exists yet, so later chunks of the same stream
+				// are never re-typed.
+				if (_kiE(a).GetStreamType() == 3) {
+					byte f = b[0];
+					if (f == 0) {
+						LogMessage(3, "Peer Control Stream opened(id=" + a + ")", "Info");
+						_peerControlStreamId = a;
+					} else if (f == 1) {
+						// A push stream carries a variable-length push id after the type byte; the
+						// offset and count are advanced past it here and past the type byte below,
+						// so only frame bytes reach the buffer.
+						PacketBuffer h = new PacketBuffer(StringUtil._gIh(b, 1, b.Length - 1));
+						long k = h.ReadVarInt();
+						CoreUtilities.SyncSet(_pushStreams, a, k);
+						LogMessage(3, "Peer Push Stream opened(id=" + a + ", push id=" + k + ")", "Info");
+						c += h._glA();
+						d -= h._glA();
+					} else if (f == 2) {
+						LogMessage(3, "Peer Encoder Stream opened(id=" + a + ")", "Info");
+						_peerEncoderStreamId = a;
+					} else if (f == 3) {
+						LogMessage(3, "Peer Decoder Stream opened(id=" + a + ")", "Info");
+						_peerDecoderStreamId = a;
+					} else {
+						// Data on an unknown stream type is reported and dropped without creating
+						// a buffer, so the next chunk on that stream is again treated as its
+						// first.
+						ReportError(202, "Unknown Server Initiated Unidirectional Stream: " + a + ", ignore the data: " + StringUtil._GhE(b));
+						return;
+					}
+					c += 1;
+					d -= 1;
+				}
+
+				e = new PacketBuffer();
+				CoreUtilities.SyncSet(_streamBuffers, a, e);
+			}
+			// Bytes left unread from an earlier chunk stay in the buffer, and the new data is
+			// appended after them, so a frame split across chunks can be parsed once it is
+			// complete.
+			e._EgB(e._DnD());
+
+			e._ZOF(b, c, d);
+
+			if (e._DnD() == 0) {
+				return;
+			}
+
+			e._52();
+			if (a == _peerEncoderStreamId) {
+				PacketBuffer i = new PacketBuffer();
+				_qpack.ProcessEncoderInstructions(e, i);
+				if (i._DnD() > 0) {
+					await _fXD(_ourDecoderStreamId, i._fWE(), 0, i._DnD(), false);
+				}
+
+			} else if (a == _peerDecoderStreamId) {
+				_qpack.ProcessDecoderInstructions(e);
+
+			} else if (a == _peerControlStreamId || _pushStreams.ContainsKey(a) || _requestStreams.ContainsKey(a)) {
+				// Frames are read until the buffer is empty or ReadFrame returns null; a null
+				// result leaves the partial frame buffered for the next chunk.
+				while (e._nmg() > 0) {
+					Http3Frame j = Http3Frame.ReadFrame(e);
+					if (j == null) {
+						break;
+					}
+
+					await ProcessFrameAsync(a, j);
+				}
+			} else {
+				LogMessage(3, "Unknown stream(id=" + a + "), ignore the data", "Info");
+			}
+
+			e = null;
+
+		} catch (Exception ex) {
+			LogMessage(1, "Error: " + PdfException._3xf(ex), "Info");
+			_connection._q7b(ex);
+		}
+	}
+
+	public override void OnStreamClosed(long a) {
+		LogMessage(3, GetStreamName(a) + " is close(id=" + a + ")", "Info");
+
+		if (_requestStreams.ContainsKey(a)) {
+			_requestStreams.Remove(a);
+		}
+
+		if (_streamBuffers.ContainsKey(a)) {
+			_streamBuffers.Remove(a);
+		}
+
+		if (_pushStreams.ContainsKey(a)) {
+			_pushStreams.Remove(a);
+		}
+	}
+
+	public override void OnGoAway(string a) {
+		_connection.RaiseSslStatus2(a);
+	}
+
+	public override void ForwardRawData(byte[] a, string b, string c, string d, bool[] e) {
+		_connection.RaiseSslServerAuthentication(a, b, c, d, e);
+	}
+
+	public override async Task CloseSessionAsync(int a, string b) {
+		await _connection.OnStatusAsync(a, b);
+	}
+
+	public override void LogEvent(string a, int b, string c) {
+		_connection.LogMessage(a, b, c, "");
+	}
+
+	public override async Task AbortWithErrorAsync(int a, string b) {
+		// Zero and the no-error code only pass on a status; any other positive code is also raised
+		// to the connection as an exception.
+		if (a > 0 && a != H3NoError) {
+			_connection._q7b(new PdfException(a, b));
+		}
+		await _connection.ProcessStatusAsync(a, b);
+	}
+
+	public override void ReportError(int a, string b) {
+		_connection.OnStatusMessage(a, b);
+	}
+
+	public override void LogQuicError(int a, string b, string c) {
+		_connection.OnSocksReply(a, "[QUIC]" + b, c);
+	}
+
+	public override void OnStreamHeadersEnd(long a) {
+	}
+}
+}

@@ -1,0 +1,10 @@
+namespace PdfSigning
+{
+using App.Core;
+internal class KeyShareEntry
+{
+	public int Group = -1;
+	public byte[] KeyExchange = SecurityProviderBase.EmptyBytes;
+}
+
+}

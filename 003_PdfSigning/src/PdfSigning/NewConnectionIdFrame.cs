@@ -1,0 +1,51 @@
+namespace PdfSigning
+{
+    internal class NewConnectionIdFrame : Frame
+    {
+        public NewConnectionIdFrame()
+        {
+            FrameType = 24;
+        }
+
+        public override void Read(PacketBuffer buffer)
+        {
+            SequenceNumber = buffer.ReadVarInt();
+            RetirePriorTo = buffer.ReadVarInt();
+            int length = buffer._c5C() & 255;
+            ConnectionId = buffer._fQf(length);
+            StatelessResetToken = buffer._fQf(16);
+        }
+
+        public override void Write(PacketBuffer buffer)
+        {
+            buffer._EMc(24);
+            buffer.WriteVarInt(SequenceNumber);
+            buffer.WriteVarInt(RetirePriorTo);
+            buffer._EMc(ConnectionId.Length);
+            buffer._Lhc(ConnectionId);
+            buffer._Lhc(StatelessResetToken);
+        }
+
+        public override string ToString()
+        {
+            return string.Concat(new string[]
+            {
+                "NEW_CONN_ID: (SeqNum: ",
+                SequenceNumber.ToString(),
+                ", RetirePriorTo: ",
+                RetirePriorTo.ToString(),
+                ", ConnId: ",
+                ProtocolUtil.ToHex(ConnectionId),
+                ")"
+            });
+        }
+
+        public long SequenceNumber;
+
+        public long RetirePriorTo;
+
+        public byte[] ConnectionId;
+
+        public byte[] StatelessResetToken;
+    }
+}

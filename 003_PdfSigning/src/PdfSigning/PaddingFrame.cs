@@ -1,0 +1,51 @@
+namespace PdfSigning
+{
+    internal class PaddingFrame : Frame
+    {
+        public int PaddingLength;
+
+        public PaddingFrame()
+        {
+            PaddingLength = 1;
+            FrameType = 0;
+        }
+
+        public PaddingFrame(int length)
+        {
+            PaddingLength = length;
+            FrameType = 0;
+        }
+
+        public override bool IsAckEliciting()
+        {
+            return false;
+        }
+
+        public override void Read(PacketBuffer buffer)
+        {
+            int start = buffer._glA();
+            int position = start;
+            while (position < buffer._DnD() && buffer._bjD(position) == 0)
+            {
+                position++;
+            }
+            buffer._EgB(position);
+            PaddingLength = position - start;
+        }
+
+        public override void Write(PacketBuffer buffer)
+        {
+            byte[] padding = new byte[PaddingLength];
+            for (int i = 0; i < padding.Length; i++)
+            {
+                padding[i] = 0;
+            }
+            buffer._Lhc(padding);
+        }
+
+        public override string ToString()
+        {
+            return "PADDING: (" + PaddingLength.ToString() + ")";
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace PdfSigning
+{
+    internal class PathChallengeFrame : Frame
+    {
+        public PathChallengeFrame()
+        {
+            FrameType = 26;
+        }
+
+        public PathChallengeFrame(byte[] challengeData)
+        {
+            FrameType = 26;
+            ChallengeData = challengeData;
+        }
+
+        public override void Read(PacketBuffer buffer)
+        {
+            ChallengeData = buffer._fQf(8);
+        }
+
+        public override void Write(PacketBuffer buffer)
+        {
+            buffer._EMc(26);
+            buffer._Lhc(ChallengeData);
+        }
+
+        public override string ToString()
+        {
+            return string.Concat("PATH_CHALLENGE: (Data: ", ProtocolUtil.ToHex(ChallengeData), ")");
+        }
+
+        public byte[] ChallengeData;
+    }
+}

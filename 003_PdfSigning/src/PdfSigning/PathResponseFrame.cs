@@ -1,0 +1,34 @@
+namespace PdfSigning
+{
+    internal class PathResponseFrame : Frame
+    {
+        public PathResponseFrame()
+        {
+            FrameType = 27;
+        }
+
+        public PathResponseFrame(byte[] responseData)
+        {
+            FrameType = 27;
+            ResponseData = responseData;
+        }
+
+        public override void Read(PacketBuffer buffer)
+        {
+            ResponseData = buffer._fQf(8);
+        }
+
+        public override void Write(PacketBuffer buffer)
+        {
+            buffer._EMc(27);
+            buffer._Lhc(ResponseData);
+        }
+
+        public override string ToString()
+        {
+            return string.Concat("PATH_RESPONSE: (Data: ", ProtocolUtil.ToHex(ResponseData), ")");
+        }
+
+        public byte[] ResponseData;
+    }
+}

@@ -1,0 +1,20 @@
+namespace PdfSigning
+{
+    internal class PingFrame : Frame
+    {
+        public PingFrame()
+        {
+            FrameType = 1;
+        }
+
+        public override void Write(PacketBuffer buffer)
+        {
+            buffer._EMc(1);
+        }
+
+        public override string ToString()
+        {
+            return "PING:";
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System.Security.Cryptography;
+
+namespace PdfSigning {
+    /// <summary>
+    /// Encrypt-side transform despite its name, handed out by CreateEncryptor.
+    /// </summary>
+    class TripleCipher64Decryptor : DecryptionTransform {
+		uint[] key1Schedule = new uint[32];
+		uint[] key2Schedule = new uint[32];
+		uint[] key3Schedule = new uint[32];
+
+		internal TripleCipher64Decryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
+		{
+			DesCipher._xgd(key, 0, key1Schedule);
+			DesCipher._xgd(key, 8, key2Schedule);
+
+			if (key.Length == 24)
+			{
+				key3Schedule = new uint[32];
+				DesCipher._xgd(key, 16, key3Schedule);
+			}
+			else
+			{
+				// The 16-byte key path: the third stage reuses key 1.
+				key3Schedule = key1Schedule;
+			}
+
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
+		}
+
+		override protected void DecryptBlock()
+		{
+			if (mode == CipherMode.CFB || mode == CipherMode.OFB)
+			{
+				TripleCipher64Core.EncryptBlock(workingBlock, key1Schedule, key2Schedule, key3Schedule);
+			}
+			else
+			{
+				TripleCipher64Core.DecryptBlock(workingBlock, key1Schedule, key2Schedule, key3Schedule);
+			}
+		}
+    }
+}

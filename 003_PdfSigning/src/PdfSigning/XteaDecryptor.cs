@@ -1,0 +1,29 @@
+using System.Security.Cryptography;
+
+namespace PdfSigning
+{
+	sealed internal class XteaDecryptor : DecryptionTransform
+	{
+		private uint[] keyWords = new uint[4];
+
+		internal XteaDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode, System.Security.Cryptography.PaddingMode paddingMode, int feedbackSize) : base(iv, iv.Length, iv.Length, cipherMode, paddingMode, feedbackSize)
+		{
+            //convert key bytes into integer array to be used by the block cipher
+            PdfSigning.XteaCore2.LoadKeyWords(key, this.keyWords);
+            this.canReuseTransform = true;
+            this.canTransformMultipleBlocks = true;
+		}
+
+
+		protected override void DecryptBlock()
+		{
+			//decrypt based on the ciphermode that was selected
+			if (this.mode == System.Security.Cryptography.CipherMode.CFB || this.mode == System.Security.Cryptography.CipherMode.OFB)
+			{
+                PdfSigning.XteaCore2.EncryptBlocks(this.workingBlock, this.keyWords);
+				return;
+			}
+			PdfSigning.XteaCore2.DecryptBlocks(this.workingBlock, this.keyWords);
+		}
+	}
+}

@@ -1,0 +1,1666 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+using System.IO;
+using App.CertificateStorage;
+
+namespace PdfSigning2
+{
+	//
+	//  PDF document signing and encryption.
+	//
+
+	internal partial class AcroFormSigner : CloneableBase, IDigestPipeline
+	{
+		private bool IncludeAnnotationNames;
+		protected internal bool IsEncrypted;
+		protected internal bool IncludeFieldNames;
+		private bool isLinearized;
+		private bool isLoaded;
+		public bool IsSignatureUpdated;
+		public bool IsModified;
+		public bool Adobe8Compatibility;
+		private int lastObjectNumber;
+		private int ObjectCount;
+		public int Flags;
+		private SecurityHandler securityHandler;
+		public IChainBuilder Context;
+		private ByteStreamReader outputFile;
+		private TempFile stagingFile;
+		private TempFile backupFile;
+		private bool isDirty;
+		private bool outputOpened;
+		public bool IsIncremental;
+		private byte[] originalData;
+		private byte[] remoteSignature;
+		private AcroFormSigner.IFontPathResolver fontPathResolver;
+		public PdfDocument Document = new PdfDocument();
+		public bool IncludeAllFields = true;
+		public bool UseObjectStreams = true;
+		private int decryptionMode = 1;
+		public IList<AnnotationRef> Pages = new List<AnnotationRef>();
+		private IList<PendingObject> pendingObjects = new List<PendingObject>();
+		public IList<PdfStream2> EmbeddedFiles = new List<PdfStream2>();
+		private IList<PdfStream2> hiddenPages = new List<PdfStream2>();
+		private IList<PdfSignature> signatures = new List<PdfSignature>();
+		private IList<SignatureContext> lockedSignatures = new List<SignatureContext>();
+		private IList<CertificateDetails> signatureFields = new List<CertificateDetails>();
+		private IList<string> pendingNames = new List<string>();
+		public RevocationInfoArchive ObjectTable = new RevocationInfoArchive();
+		private DocumentState documentState = new DocumentState();
+		public string CustomPropertyKey = "";
+		public string FilePath = "";
+		public readonly IList<Certificate2> ExtraObjects = new List<Certificate2>();
+		private TextBuilder dataBuffer = new TextBuilder();
+		public List<string> FontDirectories = new List<string>();
+		public string DefaultFont = "Arial";
+		private Dictionary<string, string> fontFilesByName = new Dictionary<string, string>();
+		internal List<string> ExtraNames = new List<string>();
+		internal List<FontLoader> ExtraItems = new List<FontLoader>();
+		internal List<TextShaper> ExtraRecords = new List<TextShaper>();
+
+		// Constructor
+		public AcroFormSigner()
+		{
+			Reset();
+		}
+
+
+		// Assign owner
+		public void SetHandlerFactory(IChainBuilder factory)
+			{
+			Context = factory;
+
+			ObjectTable.SetLogger(factory);
+			}
+
+		// Reset to initial state
+		public void Reset()
+			{
+			CustomPropertyKey = "nsoftware.IPWorksPDF.AttachedData";
+			FilePath = "";
+
+			ExtraObjects.Clear();
+			Pages.Clear();
+			pendingObjects.Clear();
+
+			EmbeddedFiles.Clear();
+			hiddenPages.Clear();
+
+			signatures.Clear();
+			lockedSignatures.Clear();
+
+			signatureFields.Clear();
+
+			pendingNames.Clear();
+
+			IsIncremental = false;
+			IncludeAnnotationNames = false;
+			IsEncrypted = false;
+			IncludeFieldNames = false;
+			isLinearized = false;
+			isLoaded = false;
+			isDirty = false;
+			IsSignatureUpdated = false;
+			IsModified = false;
+			Adobe8Compatibility = false;
+			IncludeAllFields = true;
+			UseObjectStreams = true;
+
+			lastObjectNumber = 0;
+			decryptionMode = 1;
+			ObjectCount = 0;
+			Flags = 0;
+
+			ObjectTable.Clear();
+			documentState.Reset();
+
+			Document.Reset(true);
+
+			if (securityHandler != null)
+				{
+				securityHandler.ClearExcludedObjects();
+				securityHandler = null;
+				}
+
+			originalData = null;
+			remoteSignature = null;
+
+			dataBuffer.Clear();
+
+			FontDirectories.Clear();
+			fontFilesByName.Clear();
+			DefaultFont = "Arial";
+			Cleanup();
+			}
+
+		// Open document for signature verification and decryption or viewing, adding incremental updates
+		public void Open(ByteStreamReader input, bool decrypt)
+			{
+			// reset
+			Cleanup();
+
+			// copy stream to ms to avoid overwriting changes
+			long streamOffset = -1;
+			long position = -1;
+			try
+				{
+				streamOffset = input.GetStreamOffset();
+				position = input.GetPosition();
+				}
+			catch (Exception)
+				{
+				// ignore any exceptions
+				}
+
+			ByteStreamReader source = null;
+			// Input is staged when its position cannot be read (-1), is at the start, or the
+			// reader has a nonzero stream offset; otherwise the caller's seekable stream is parsed
+			// in place.
+			if (position <= 0 || streamOffset != 0)
+				{
+				// With a file path set, the copy goes to a temporary file opened read-write;
+				// without one, the whole input is buffered in memory.
+				if (FilePath.Length > 0)
+					{
+					// use temporary file
+					stagingFile = CreateTempFile(FilePath);
+					ByteStreamAdapter tempStream = ByteStreamAdapter.FromFile(stagingFile.GetPath(), false);
+					// The copy starts at offset 0, so any bytes before the reader's current
+					// position are kept in the staged copy.
+					PdfHelper.CopyStreamFromOffset(input, 0, tempStream);
+					tempStream.Flush();
+					outputFile = ByteStreamReader.FromFile(stagingFile.GetPath(), "rw");
+					}
+				else
+					{
+					// if i/o stream or non-seekable input stream, use memory stream
+					ByteBuffer buffer = new ByteBuffer();
+					PdfHelper.CopyStreamTo(input, buffer);
+					outputFile = ByteStreamReader.FromBytes(buffer.GetBuffer(), 0, buffer.GetLength());
+					}
+
+				source = outputFile;
+				// Marks that the reader in outputFile belongs to this object; Cleanup flushes it
+				// and drops the temporary files.
+				outputOpened = true;
+				}
+			else
+				{
+				// seekable input stream can be used directly
+				source = input;
+				}
+
+			LoadDocument(source, decrypt);
+
+			// Set only after LoadDocument returns, so a failed parse leaves the document reported
+			// as not loaded.
+			isLoaded = true;
+			}
+
+		// Return the sealed signature that takes a remotely computed value
+		public PdfSignature FindRemoteSignature()
+			{
+			int index;
+			// Returns the first sealed signature whose handler is type 6 and whose format is
+			// PKCS#7 or PKCS#1, or whose contents mark it as waiting for a remote value; returns
+			// null if none match.
+			for (index = 0; index < signatures.Count; index++)
+				{
+				PdfSignature signature = signatures[index];
+				if (signature.IsSealed)
+					{
+					SecurityHandler handler = signature.GetSecurityHandler();
+					// Only type-6 handlers are cast to PdfSignatureHandler; any other handler type
+					// would make the cast fail.
+					if (SecurityHandler.IsSameHandler(handler, 6))
+						{
+						PdfSignatureHandler signatureHandler = (PdfSignatureHandler)handler;
+						if (signatureHandler.GetRequestedFormat() == SignatureFormat.Pkcs7 || signatureHandler.GetRequestedFormat() == SignatureFormat.Pkcs1)
+							return signature;
+						// if type is unknown figure out the format by checking encoded data
+						byte[] contents = signatureHandler.GetContents();
+						bool isEmpty = false;
+
+						// if contents is empty or consists of 2 zero-bytes 
+						// assume remote signature
+						if (contents.Length == 0 ||
+						    (contents.Length == 2 && contents[0] == 0 && contents[1] == 0))
+							{
+							isEmpty = true;
+							}
+
+						if (isEmpty)
+							{
+							signatureHandler.SetRequestedFormat(SignatureFormat.Pkcs7);
+							return signature;
+							}
+
+						// Otherwise the contents are parsed as CMS; a first signer whose signature
+						// equals the placeholder value means only the raw signature is remote, so
+						// the format becomes PKCS#1.
+						CmsMessageHandler message = new CmsMessageHandler();
+						message.Load(contents);
+
+						SignerInfo signer = message.GetFirstSignerInfo();
+						if (signer != null)
+							{
+							if (StringHelper.AreEqual(signer.Signature, CharClassTable.PlaceholderSignature))
+								{
+								signatureHandler.SetRequestedFormat(SignatureFormat.Pkcs1);
+								return signature;
+								}
+							}
+						}
+					}
+				}
+
+			return null;
+			}
+
+		// Save updated PDF with changes
+		public void Save(ByteStreamAdapter output, bool append, int signOptions)
+			{
+			// update remote signature and exit
+			if (remoteSignature != null && remoteSignature.Length != 0)
+				{
+				PdfSignature remote = FindRemoteSignature();
+				if (remote == null)
+					throw new EngineException(816, "Cannot find remote signature.");
+
+				PdfSignatureHandler handler = (PdfSignatureHandler)remote.GetSecurityHandler();
+	
+				CmsMessageHandler message = new CmsMessageHandler();
+				// For PKCS#1 the remote bytes replace only the signer's signature inside the
+				// existing CMS; otherwise the remote bytes are the whole CMS message.
+				if (handler.GetRequestedFormat() == SignatureFormat.Pkcs1)
+					{
+					byte[] contents = handler.GetContents();
+					message.Load(contents);
+					message.GetFirstSignerInfo().Signature = remoteSignature;
+					}
+				else
+					{
+					message.Load(remoteSignature);
+					}
+
+				// The timestamp is added before encoding so it is counted against the size check
+				// below.
+				if (handler.IsTsaConfigured())
+					{
+					message.AddSignatureTimestamp(handler.GetTsaClient());
+					}
+
+				byte[] encoded = message.EncodeSignedData();
+
+				// copy up to sig.Length bytes and pad sig with zeros
+				long offset = remote.Contents.EndOffset;
+
+				PdfHelper.CopyStreamFromOffset(Document.Source, 0, output);
+
+				byte[] placeholder = remote.Contents.DecodeString();
+				// The reserved space cannot grow without breaking the signed byte range, so a
+				// larger encoding fails. For example, 4000 encoded bytes in an 8192-byte
+				// placeholder are zero-padded to 8192.
+				if (encoded.Length > placeholder.Length)
+					throw new EngineException(816, "Cannot update remote signature. Invalid signature length.");
+
+				byte[] padded = new byte[placeholder.Length];
+				ListUtil.Fill<byte>(padded, 0);
+				ArrayUtil.Copy(encoded, 0, padded, 0, encoded.Length);
+
+				byte[] hex = PdfString.EncodeString(padded, 1);
+
+				WriteAt(output, offset, hex);
+
+				// done, remote signature is updated
+				return;
+				}
+
+			// Bit 4 of Flags requests a hybrid cross-reference on save.
+			if ((Flags & 4) != 0)
+				{
+				Document.IsHybridXRef = true;
+				}
+
+			// After a signature update only that update is written; the normal signing path below
+			// is skipped.
+			if (IsSignatureUpdated)
+				{
+				SaveSignatureUpdate(output);
+				return;
+				}
+
+			bool hasUnsigned = false;
+			bool anySealed = false;
+
+			ByteStreamAdapter tempOutput = null;
+			// make a temporary copy if primary destination can't be reused
+			bool useTemp = false;
+
+			// WriteMode 0 writes a new document and WriteMode 1 preserves the existing one. Any
+			// sealed signature forces mode 0; with no signatures at all, mode 1 is used.
+			if (signatures.Count > 0 || lockedSignatures.Count > 0)
+				{
+				PdfSignature first = null;
+
+				for (int i = 0; i < signatures.Count; i++)
+					{
+					PdfSignature signature = signatures[i];
+					if (i == 0)
+						first = signature;
+					if (signature.IsSealed)
+						{
+						anySealed = true;
+						break;
+						}
+					}
+
+				// if there is a signature, new document will be created
+				if (anySealed)
+					{
+					// create new document
+					Document.WriteMode = 0;
+					}
+				else
+					{
+					// preserved document
+					Document.WriteMode = 1;
+					}
+
+				// check if there are unsigned signatures
+				for (int i = 0; i < signatures.Count; i++)
+					{
+					if (!signatures[i].IsSealed)
+						{
+						hasUnsigned = true;
+						break;
+						}
+					}
+
+				// first is only null when signatures is empty, and then hasUnsigned is false, so
+				// the && never dereferences null here.
+				if (hasUnsigned && first.SignatureKind == 1)
+					{
+					// update cross-reference table and trailer
+					if (!CanUpdateInPlace())
+						{
+						throw new EngineException(883, "Unsupported document format.");
+						}
+					UpdateDocumentCatalog();
+					}
+
+				// Without an encryption request, any signature still forces mode 0 even when none
+				// is sealed.
+				if (!IncludeAnnotationNames && signatures.Count > 0)
+					{
+					Document.WriteMode = 0;
+					}
+				}
+			else
+				{
+				Document.WriteMode = 1;
+				anySealed = false;
+				}
+
+			bool prepared = PrepareForSave();
+			// A preserved document with no signatures to add or lock is written out as is; Prev is
+			// removed first so no previous cross-reference section is pointed to.
+			if (Document.WriteMode == 1)
+				{
+				Document.Trailer.RemoveKey("Prev");
+
+				// If there are no signatures or new objects we have nothing to save
+				if (signatures.Count == 0 && lockedSignatures.Count == 0)
+					{
+					Document.SaveTo(output);
+					return;
+					}
+				}
+
+			bool reencrypt = false;
+
+			// determine whether decryption is going to be used for encryption too
+			if (IncludeFieldNames)
+				{
+				for (int i = 0; i < signatures.Count; i++)
+					{
+					if (!signatures[i].IsSealed)
+						{
+						reencrypt = true;
+						break;
+						}
+					}
+
+				if (reencrypt == false && decryptionMode == 3)
+					reencrypt = true;
+				}
+
+			if (reencrypt)
+				{
+				// Re-encryption depends on the encryption data that mode 3 keeps, so any other
+				// mode fails here.
+				if (decryptionMode != 3)
+					throw new EngineException(876, "Invalid decryption mode.");
+
+				// decrypt everything and re-encrypt after signing
+				PrepareObjects(true, false, 0, false, null, false);
+				PrepareObjects(false, true, ObjectCount, true, null, false);
+				}
+
+			if (Document.WriteMode == 0) // new document
+				{
+				if (prepared || IsModified)
+					{
+					if (!useTemp)
+						{
+						tempOutput = OpenInputStream();
+						useTemp = true;
+						}
+					Document.SaveTo(tempOutput);
+					WriteDocument(tempOutput, reencrypt);
+					}
+				}
+
+			bool firstSealed = false;
+
+			if (signatures.Count > 0)
+				{
+				firstSealed = signatures[0].IsSealed;
+				}
+
+			// Because && binds tighter than ||, this is (encryption or decryption requested and no
+			// re-encryption) or (repair needed and the first signature not sealed).
+			if ((IncludeAnnotationNames || IncludeFieldNames) && !reencrypt || Document.NeedsRepair && !firstSealed)
+				{
+				if (Document.WriteMode == 0)
+					{
+					if (reencrypt)
+						{
+						Document.SetSecurityHandler(null);
+						}
+
+					// The new document is written to the temporary stream first, then reopened in
+					// preserve mode so the signature goes in as an incremental update.
+					Document.WriteMode = 1;
+					Document.Trailer.RemoveKey("Prev");
+
+					if (!useTemp)
+						{
+						tempOutput = OpenInputStream();
+						useTemp = true;
+						}
+					Document.SaveTo(tempOutput);
+
+					WriteDocument(tempOutput, reencrypt);
+					}
+				}
+
+			PrepareSignatures();
+
+			bool saved = false;
+			// sign all unsigned signature dictionaries
+			List<PdfSignature> pendingSignatures = new List<PdfSignature>();
+			List<PdfObject> updatedObjects = new List<PdfObject>();
+
+			int index = 0;
+			for (index = 0; index < signatures.Count; index++)
+				{
+				PdfSignature signature = signatures[index];
+				if (!signature.IsSealed)
+					{
+					pendingSignatures.Add(signature);
+					}
+				}
+
+			for (index = 0; index < pendingSignatures.Count; index++)
+				{
+				PdfSignature pending = pendingSignatures[index];
+
+				bool hasMore;
+				if (hasUnsigned)
+					{
+					// prepare document structures for incremental update
+					int objectCount = GetObjectTable().GetCount();
+					// The catalog, AcroForm and Fields objects are collected once on the first
+					// pending signature and reused for later ones, so they are prepared before and
+					// after each signing step.
+					if (IncludeAnnotationNames || reencrypt)
+						{
+						// update Root dictionary and its AcroForm fields
+						PdfObject root = Document.Trailer.ResolveValue("Root", true);
+						if (root != null)
+							{
+							if (updatedObjects.Count == 0)
+								{
+								updatedObjects.Add(root);
+								if (PdfObject.IsType(root, 4))
+									{
+									root = ((PdfDictionary)root).ResolveValue("AcroForm", true);
+									if (PdfObject.IsType(root, 4))
+										{
+										updatedObjects.Add(root);
+										root = ((PdfDictionary)root).ResolveValue("Fields", true);
+										if (PdfObject.IsType(root, 1))
+											{
+											updatedObjects.Add(root);
+											}
+										}
+									}
+								}
+							PrepareObjects(true, true, objectCount, false, updatedObjects, true);
+							}
+						}
+
+					SignDocument(anySealed, append, signOptions);
+
+					if (IncludeAnnotationNames || reencrypt)
+						{
+						PrepareObjects(true, true, objectCount, reencrypt, updatedObjects, false);
+						}
+					}
+
+				// hasMore is true for every pending signature except the last; each earlier one is
+				// written and re-read before the next is applied.
+				hasMore = index < pendingSignatures.Count - 1;
+				bool needsTemp = false;
+				try
+					{
+					// A temporary stream is used when the output cannot seek, is not empty, or
+					// more signatures follow, because InsertSignature patches bytes that were
+					// already written. If a stream property throws, a temporary stream is assumed.
+					needsTemp = !useTemp &&
+						   // - is stream append-only
+						(!output.CanSeek() || hasMore ||
+						// - is stream empty
+						output.GetPosition() != 0);
+					}
+				catch (Exception)
+					{
+					// property is not supported by underlaying stream
+					needsTemp = true;
+					}
+
+				if (needsTemp)
+					{
+					tempOutput = OpenInputStream();
+					useTemp = true;
+					}
+
+				ByteStreamAdapter target = null;
+				if (useTemp)
+					{
+					target = tempOutput;
+					}
+				else
+					{
+					target = output;
+					}
+
+				Document.SaveTo(target);
+
+				saved = true;
+
+				// sign
+				if (hasUnsigned)
+					{
+					InsertSignature(target, anySealed);
+					}
+
+				// Sealing inside the loop means a later WriteDocument or save sees this signature
+				// as already signed.
+				pending.IsSealed = true;
+
+				if (hasMore)
+					{
+					WriteDocument(target, false);
+					}
+				}
+
+			if (useTemp)
+				{
+				// All staged output is copied to the caller's stream in one final pass.
+				PdfHelper.CopyFromPosition(tempOutput, 0, output);
+				tempOutput.Flush();
+				}
+			else if (!saved)
+				{
+				// if there were no signing, changes should be saved manually
+				Document.SaveTo(output);
+				}
+			}
+
+		// Clear internal state
+		public void Cleanup()
+			{
+			isDirty = false;
+			isLoaded = false;
+			signatureFields.Clear();
+
+			signatures.Clear();
+			int count = EmbeddedFiles.Count;
+			// Embedded file entries are reset but stay in the list; only the signatures and
+			// signature fields are cleared.
+			for (int i = 0; i < count; i++)
+				{
+				PdfStream2 file = EmbeddedFiles[i];
+				file.Reset();
+				}
+
+			if (outputFile != null)
+				{
+				outputFile.Flush();
+				outputFile = null;
+				}
+
+			ReleaseTempFiles();
+			}
+
+		// Mark document as changed
+		public void MarkDirty()
+			{
+			isDirty = true;
+			}
+
+		// Was document loaded
+		public bool IsLoaded()
+			{
+			return isLoaded;
+			}
+
+		// Return security handler
+		public SecurityHandler GetSecurityHandler()
+			{
+			return securityHandler;
+			}
+
+		// Set security handler
+		public void SetSecurityHandler(SecurityHandler handler)
+			{
+			securityHandler = handler;
+			}
+
+		// Move signature to the locked list
+		public void LockSignature(int index, SignatureReplaceOptions options)
+			{
+			if (IsSignatureUpdated)
+				{
+				throw new EngineException(864, "Cannot modify document after signature update.");
+				}
+
+			// Locked signatures leave the signature list, so later indices move down by one.
+			SignatureContext context = new SignatureContext(signatures[index], options);
+			lockedSignatures.Add(context);
+
+			// delete signature
+			signatures.RemoveAt(index);
+			}
+
+		// Move embedded file to the hidden list
+		public void HidePage(int index)
+			{
+			int count = EmbeddedFiles.Count;
+			if (index < 0 || index >= count)
+				{
+				throw new EngineException(815, "Index out of bounds.");
+				}
+
+			PdfStream2 file = EmbeddedFiles[index];
+			hiddenPages.Add(file);
+
+			// delete attachment
+			EmbeddedFiles.RemoveAt(index);
+			}
+
+		// Return document version code
+		public int GetObjectCount()
+			{
+			return Document.ParseVersionCode();
+			}
+
+		// Set document version
+		public void SetDocumentText(string text)
+			{
+			Document.SetVersion(text);
+			}
+
+		// Return original data
+		public byte[] GetOriginalData()
+			{
+			return originalData;
+			}
+
+		// Return remote signature value
+		public byte[] GetSignatureData()
+			{
+			return remoteSignature;
+			}
+
+		// Set remote signature value
+		public void SetSignatureData(byte[] data)
+			{
+			remoteSignature = data;
+			}
+
+		// Copies the properties of the specified signature field to a signature.
+		public void ApplySignatureField(int index, PdfSignature signature)
+			{
+			CertificateDetails field = GetSignatureField(index);
+
+			signature.SignatureDictionary = field.Dictionary;
+			signature.HasLongTermData = true;
+			signature.IsTimestamped = false;
+			signature.TimeStampUrl = field.Subject;
+
+			signature.SetPageIndex(field.KeyUsage);
+
+			signature.Format = field.KeyAlgorithm;
+
+			// copy properties
+			signature.Warnings.Clear();
+			for (int i = 0; i < field.AltNames.Count; i++)
+				{
+				signature.Warnings.Add(field.AltNames[i]);
+				}
+
+			signature.ValidationLevel = field.PathLength;
+			}
+
+		// Add signature.
+		public void AddSignature(PdfSignature signature)
+			{
+			signatures.Add(signature);
+			}
+
+		// Return signatures count
+		public int GetSignatureCount()
+			{
+			return signatures.Count;
+			}
+
+		// Return signature
+		public PdfSignature GetSignature(int index)
+			{
+			return signatures[index];
+			}
+
+		// Encrypt document 
+		public void Encrypt(string userPassword, string ownerPassword)
+			{
+			// check for signatures
+
+			int count = signatures.Count;
+			if (count > 0)
+				{
+				// unsigned signatures can be accepted
+				int index = 0;
+				// Any sealed signature rejects encryption. After the loop, index equals count, so
+				// more than one unsigned signature is also rejected.
+				for (; index < count; index++)
+					{
+					if (signatures[index].IsSealed)
+						{
+						throw new EngineException(861, "Cannot encrypt signed document.");
+						}
+					}
+
+				if (index > 1)
+					{
+					throw new EngineException(858, "Cannot sign and encrypt document with more than one signature.");
+					}
+				}
+
+			if (IsSignatureUpdated)
+				{
+				throw new EngineException(864, "Cannot modify document after signature update.");
+				}
+
+			// The flag is set before ApplyEncryption, so Save treats the document as an encryption
+			// request.
+			IncludeAnnotationNames = true;
+			ApplyEncryption(userPassword, ownerPassword);
+			}
+
+		// Return signature fields count
+		public int GetSignatureFieldCount()
+			{
+			return signatureFields.Count;
+			}
+
+		// Return signature field
+		public CertificateDetails GetSignatureField(int index)
+			{
+			int count = signatureFields.Count;
+			if (index >= count || index < 0)
+				{
+				throw new EngineException(815, "SignatureField out of bounds.");
+				}
+
+			return signatureFields[index];
+			}
+
+		// Apply password encryption
+		public void ApplyEncryption(string userPassword, string ownerPassword)
+			{
+			if (IsEncrypted)
+				{
+				throw new EngineException(859, "Cannot encrypt encrypted document.");
+				}
+
+			PrepareForSave();
+
+			// Handler type 1 is the password handler. On a decrypted document with valid
+			// passwords, existing objects are only prepared and no new Encrypt dictionary is
+			// added.
+			if (SecurityHandler.IsSameHandler(securityHandler, 1))
+				{
+				StandardSecurityHandler standard = (StandardSecurityHandler)securityHandler;
+				if (IncludeFieldNames)
+					{
+					if (standard.ArePasswordsInvalid(userPassword, ownerPassword))
+						{
+						if (decryptionMode != 1)
+							{
+							ClearDecryption();
+							}
+						}
+					else
+						{
+						// preserve everything as is - will copy encrypted data as is
+						PrepareObjects(true, true, 0, false, null, false);
+						return;
+						}
+					}
+
+				standard.OnPasswordSet(userPassword, ownerPassword);
+				}
+
+			// update trailer dictionary and root dictionary of result document
+			securityHandler.PrepareEncryptionDictionary(Document);
+			// update all objects
+			PrepareObjects(true, true, 0, false, null, false);
+
+			// create the encryption dictionary
+			PdfDictionary encryptDictionary = PdfDictionary.Create(Document);
+			encryptDictionary.SetSeparatorData(PdfConstants.LineBreak);
+			encryptDictionary.SetPrefix(PdfConstants.LineBreak);
+			RegisterObject(encryptDictionary);
+
+			PdfIndirectObject indirect = PdfIndirectObject.Create(Document);
+			indirect.SetValue(encryptDictionary);
+			// The Encrypt dictionary takes the next free object number. Size is set one higher to
+			// cover it; for example, lastObjectNumber 41 gives object 42 and Size 43.
+			indirect.ObjectNumber = lastObjectNumber + 1;
+			indirect.Generation = 0;
+			Document.AddIndirectObject(indirect);
+			// add the "Encrypt" entry to the trailer
+			PdfReference reference = PdfReference.Create(Document);
+			reference.SetSeparator(' ');
+			reference.SetReference(lastObjectNumber + 1, 0);
+			Document.Trailer.SetAutoRebuild(true);
+			Document.Trailer.AddEntry("Encrypt", reference);
+
+			UpdateSize(lastObjectNumber + 2);
+
+			// added new object with data to encrypt
+			lastObjectNumber++;
+			}
+
+		public void Decrypt()
+			{
+			// A document that is already decrypted is left unchanged, so calling this twice has no
+			// further effect.
+			if (!IncludeFieldNames)
+				{
+				DecryptDocument();
+				InitObjects();
+				ReadSignatures();
+				Reset2();
+				}
+			}
+
+		public bool HasSignatures()
+			{
+			return signatures.Count > 0;
+			}
+
+		public bool HasSignedSignature()
+			{
+			int count = signatures.Count;
+
+			for (int i = 0; i < count; i++)
+				{
+				if (signatures[i].IsSealed)
+					return true;
+				}
+
+			return false;
+			}
+
+		public bool IsEncryptedDocument()
+			{
+			return IsEncrypted;
+			}
+
+		public bool IsDecryptedDocument()
+			{
+			return IncludeFieldNames;
+			}
+
+		public bool HasEmptyUserPassword()
+			{
+			//user password is empty and the document would be decrypted silently
+
+			if (SecurityHandler.IsSameHandler(securityHandler, 1))
+				{
+				StandardSecurityHandler standard = (StandardSecurityHandler)securityHandler;
+				if (standard.UserPasswordMatches())
+					{
+					// Returns true only when the stored user password matched and is empty, so the
+					// document opens without a prompt.
+					return standard.GetUserPassword().Equals("");
+					}
+				}
+
+			return false;
+			}
+
+		// Return document id
+		public PdfArray GetDocumentId()
+			{
+			PdfDictionary trailer = Document.Trailer;
+			PdfObject id = trailer.GetValue("ID");
+
+			if (id == null)
+				{
+				// create id
+				if (IsEncrypted)
+					{
+					return null;
+					}
+
+				PdfArray ids = PdfArray.Create(Document);
+				WriteIdentifiers(ids);
+
+				trailer.SetValue("ID", ids);
+
+				return ids;
+				}
+
+			if (PdfObject.IsType(id, 1))
+				{
+				return (PdfArray)id;
+				}
+			throw new EngineException(878, "Invalid document Id.");
+			}
+
+		// Return page entries count
+		public int GetAttachmentCount()
+			{
+			return Pages.Count;
+			}
+
+		// Select decryption mode
+		public void SetDecryptionMode(int mode)
+			{
+			// For decrypted documents it is not possible to change decryption mode - they need to be reopened
+			if (IncludeFieldNames)
+				{
+				throw new EngineException(835, "Cannot change decryption mode for opened document.");
+				}
+
+			decryptionMode = mode;
+			}
+
+		// Return decryption mode
+		public int GetDecryptionMode()
+			{
+			return decryptionMode;
+			}
+
+		// Load validation information into the object table
+		public void WriteObjectTable()
+			{
+			LoadValidationInfo(ObjectTable);
+			}
+
+		private void WriteIdentifiers(PdfArray ids)
+			{
+			// The entropy combines the current time, the source position, the highest object
+			// number and up to 100 page references. Both ID entries get the same MD5 digest, since
+			// the document is new.
+			TextBuilder entropy = new TextBuilder();
+			entropy.Append(DateTimeValue.FormatNowUs());
+			entropy.AppendInt((int)Document.GetSource().GetPosition());
+			entropy.AppendInt(lastObjectNumber);
+
+			// take references to page entries as entropy
+			int count = Pages.Count;
+			if (count > 100)
+				{
+				count = 100;
+				}
+			for (int i = 0; i < count; i++)
+				{
+				AnnotationRef page = Pages[i];
+				entropy.AppendValue(page.Reference);
+				}
+			byte[] digest = PdfHelper.ComputeMd5(entropy.ToBytes());
+
+			PdfString first = PdfString.Create(Document);
+			PdfString second = PdfString.Create(Document);
+
+			first.SetFormat(1);
+			second.SetFormat(1);
+
+			first.SetValue(digest);
+			second.SetValue(digest);
+
+			ids.SetFormatted(true);
+			ids.Add(first);
+			ids.Add(second);
+			}
+
+		// Enumerate signature dictionaries and signature content
+		public void GetSignatureContents(IList<PdfObject> contents)
+			{
+			contents.Clear();
+			PdfDictionary dictionary = null;
+			PdfObject value = null;
+
+			// enumerate signatures
+			int index = 0;
+			int count;
+			// For unencrypted documents, the usage-rights contents come first, then signature
+			// fields in pre-order tree order.
+			if (!IsEncrypted)
+				{
+				// forms and signatures
+				PdfObject root = Document.Trailer.ResolveValue("Root", true);
+				if (root != null)
+					{
+					if (PdfObject.IsType(root, 4))
+						{
+						PdfDictionary catalog = (PdfDictionary)root;
+						value = catalog.ResolveValue("Perms", true);
+						if (PdfObject.IsType(value, 4))
+							{
+							dictionary = (PdfDictionary)value;
+							value = dictionary.ResolveValue("UR3", true);
+							if (PdfObject.IsType(value, 4))
+								{
+								dictionary = (PdfDictionary)value;
+								value = dictionary.GetValue("Contents");
+								if (PdfObject.IsType(value, 14))
+									{
+									contents.Add(value);
+									}
+								}
+							}
+
+						value = catalog.ResolveValue("AcroForm", true);
+						if (PdfObject.IsType(value, 4))
+							{
+							dictionary = (PdfDictionary)value;
+							value = dictionary.ResolveValue("Fields", true);
+							if (PdfObject.IsType(value, 1))
+								{
+								// sort fields in pre-order tree order
+								PdfArray fields = (PdfArray)value;
+								List<PdfDictionary> fieldList = new List<PdfDictionary>();
+								for (int i = 0; i < fields.GetCount(); i++)
+									{
+									value = fields.Get(i);
+									if (PdfObject.IsType(value, 12))
+										{
+										value = ((PdfReference)value).GetResolvedValue();
+										}
+
+									if (PdfObject.IsType(value, 4))
+										{
+										fieldList.Add((PdfDictionary)value);
+										}
+									}
+
+								// flatten tree structures
+								FlattenFieldTree(fieldList);
+
+								PdfObject field = null;
+								for (int i = 0; i < fieldList.Count; i++)
+									{
+									field = fieldList[i];
+									if (PdfObject.IsType(field, 12))
+										{
+										field = ((PdfReference)field).GetResolvedValue();
+										}
+
+									if (PdfObject.IsType(field, 4))
+										{
+										dictionary = (PdfDictionary)field;
+										PdfObject fieldType = dictionary.GetValue("FT");
+										if (PdfObject.IsType(fieldType, 9))
+											{
+											if (StringHelper.EqualsIgnoreCase(((PdfName)fieldType).GetName(), "sig"))
+												{
+												value = dictionary.ResolveValue("V", true);
+												if (PdfObject.IsType(value, 4))
+													{
+													dictionary = (PdfDictionary)value;
+													value = dictionary.GetValue("Contents");
+													if (PdfObject.IsType(value, 14))
+														{
+														contents.Add(value);
+														}
+													}
+												}
+											}
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+			else
+				{
+				// form fields and signatures are encrypted
+				count = Document.ObjectTable.GetCount();
+				index = 0;
+				for (; index < count; index++)
+					{
+					value = Document.ObjectTable.Get(index);
+					if (PdfObject.IsType(value, 12))
+						{
+						PdfIndirectObject target = ((PdfReference)value).ResolveTarget();
+
+						try
+							{
+							if (target != null)
+								value = target.GetValue();
+							else
+								value = null;
+							}
+						catch (EngineException)
+							{
+							value = null;
+							}
+						}
+					else if (PdfObject.IsType(value, 8))
+						{
+						value = ((PdfIndirectObject)value).GetValue();
+						}
+
+					if (PdfObject.IsType(value, 4))
+						{
+						dictionary = (PdfDictionary)value;
+						string type = dictionary.GetStringValue("Type", "", false);
+						if (type.Length == 0)
+							{
+							type = dictionary.GetStringValue("FT", "", false);
+							}
+
+						if (type.Equals("Catalog"))
+							{
+							value = dictionary.GetValue("Perms");
+							if (!PdfObject.IsType(value, 4))
+								continue;
+							dictionary = (PdfDictionary)value;
+
+							type = "";
+							}
+
+						if (type.Length == 0)
+							{
+							// try to use Perms/UR3 chain
+							PdfObject usageRights = dictionary.GetValue("UR3");
+							if (usageRights != null)
+								{
+								if (!PdfObject.IsType(usageRights, 4))
+									continue;
+
+								value = usageRights;
+								dictionary = (PdfDictionary)value;
+								type = dictionary.GetStringValue("Type", "", false);
+								}
+							}
+
+						// A dictionary without a usable Type still counts when it has both
+						// SubFilter and ByteRange.
+						if (type.Equals("Sig") || type.Equals("DocTimeStamp") || dictionary.ContainsKey("SubFilter") && dictionary.ContainsKey("ByteRange"))
+							{
+							value = dictionary.GetValue("Contents");
+							if (PdfObject.IsType(value, 14))
+								{
+								contents.Add(value);
+								}
+							}
+						}
+					}
+				}
+
+			count = contents.Count;
+			index = 0;
+			// count is fixed before the loop, so DigestValue strings appended here are not scanned
+			// again.
+			for (; index < count; index++)
+				{
+				value = contents[index];
+				if (PdfObject.IsType(value, 14))
+					{
+					value = value.Parent;
+					if (PdfObject.IsType(value, 4))
+						{
+						dictionary = (PdfDictionary)value;
+						PdfArray references = dictionary.GetArray("Reference", false);
+						if (references != null)
+							{
+							for (int i = 0; i < references.GetCount(); i++)
+								{
+								value = references.GetResolved(i, true);
+								if (PdfObject.IsType(value, 4))
+									{
+									dictionary = (PdfDictionary)value;
+									value = dictionary.GetValue("DigestValue");
+									if (PdfObject.IsType(value, 14))
+										{
+										contents.Add(value);
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+
+		// flatten field tree
+		private void FlattenFieldTree(IList<PdfDictionary> fields)
+			{
+			List<PdfDictionary> pending = new List<PdfDictionary>();
+			int index;
+			for (index = 0; index < fields.Count; index++)
+				{
+				pending.Add(fields[index]);
+				}
+
+			fields.Clear();
+
+			// Each kid is inserted right after its parent in sibling order, so the list grows in
+			// pre-order. Dictionaries already in fields are skipped, which stops cycles in Kids.
+			for (int position = 0; pending.Count > position; position++)
+				{
+				PdfDictionary node = pending[position];
+
+				// add kids
+				PdfObject kidsValue = node.ResolveValue("Kids", true);
+				if (PdfObject.IsType(kidsValue, 1))
+					{
+					PdfArray kids = (PdfArray)kidsValue;
+					// follow through the branch - add kids and move other elements
+					for (index = 0; index < kids.GetCount(); index++)
+						{
+						PdfObject kid = kids.GetResolved(index, true);
+						if (PdfObject.IsType(kid, 4) && !fields.Contains((PdfDictionary)kid))
+							{
+							// When there are fewer entries after the current position than the
+							// kid's slot, the kid is appended instead, so the insert index never
+							// runs past the end.
+							if (index + 1 > pending.Count - position)
+								{
+								pending.Add((PdfDictionary)kid);
+								}
+							else
+								{
+								// insert in order to leave pre-order 
+								pending.Insert(index + 1 + position, (PdfDictionary)kid);
+								}
+							}
+						}
+					}
+
+				// add to elements table removing duplicates
+				node = pending[position];
+				if (!fields.Contains(node))
+					{
+					fields.Add(node);
+					}
+				}
+			}
+
+		// open internal
+		private void LoadDocument(ByteStreamReader source, bool decrypt)
+			{
+			// set init state
+			Document.Reset(true);
+
+			// open core
+			Document.SetSource(source);
+			Document.ReadDocument();
+
+			IsEncrypted = Document.IsEncrypted();
+			// When encryption is found together with compressed objects, security is loaded before
+			// InitObjects; otherwise InitObjects runs first.
+			if (IsEncrypted && Document.HasCompressedObjects)
+				{
+				LoadSecurity(true);
+
+				if (decrypt)
+					{
+					// Close runs before decryption, and signatures are read again from the
+					// decrypted objects.
+					Close();
+					DecryptDocument();
+					InitObjects();
+					ReadSignatures();
+					}
+				}
+			else
+				{
+				InitObjects();
+				LoadSecurity(true);
+				}
+
+			Reset2();
+			}
+
+		// Clear pending objects collection
+		private void ClearPendingObjects()
+			{
+			pendingObjects.Clear();
+			}
+
+		// Clear page entries collection
+		private void ClearAttachments()
+			{
+			Pages.Clear();
+			}
+
+		private void PrepareLoad()
+			{
+			}
+
+		// Preload document cryptographic context
+		private void LoadSecurity(bool prepare)
+			{
+			if (prepare)
+				{
+				PrepareLoad();
+				}
+
+			// try to preload encryption dictionary
+			PdfDictionary encryptDictionary = Document.GetEncryptDictionary();
+			if (encryptDictionary != null)
+				{
+				// encrypted
+				IsEncrypted = true;
+				InitSecurityHandler(encryptDictionary);
+				}
+			else
+				{
+				// not encrypted, read signatures
+				ReadSignatures();
+				}
+			}
+
+		// Create and set up the security handler from the encryption dictionary
+		private void InitSecurityHandler(PdfDictionary encryptDictionary)
+			{
+			string filter = null;
+			string subFilter = null;
+			string streamFilter = null;
+			string stringFilter = null;
+			PdfDictionary cryptFilters = null;
+			int version = 0;
+			int length = 0;
+
+			// Any parse error in the Encrypt dictionary leaves the handler unset and returns
+			// quietly instead of failing the open.
+			try
+				{
+				filter = encryptDictionary.GetStringValue("Filter", "", true);
+				subFilter = encryptDictionary.GetStringValue("SubFilter", "", false);
+
+				streamFilter = encryptDictionary.GetStringValue("StmF", "Identity", false);
+				stringFilter = encryptDictionary.GetStringValue("StrF", "Identity", false);
+
+				version = encryptDictionary.GetInteger("V", 0, false);
+				// Length defaults to 40 bits, and version 1 always uses 40-bit keys.
+				length = encryptDictionary.GetInteger("Length", 40, false);
+
+				PdfObject filters = encryptDictionary.ResolveValue("CF", true);
+				if (PdfObject.IsType(filters, 4))
+					{
+					cryptFilters = (PdfDictionary)filters;
+					}
+				else
+					{
+					cryptFilters = null;
+					}
+				}
+			catch (EngineException)
+				{
+				// ignore error
+				return;
+				}
+
+			// create the security handler
+			if (securityHandler == null)
+				{
+				securityHandler = Context.FindChainCertificate(filter, subFilter, true, false);
+				}
+
+			if (securityHandler == null)
+				throw new EngineException(891, "Invalid security handler.");
+
+			// set the link back to document object
+			securityHandler.Document = this;
+
+			// set the security handler parameters
+			securityHandler.ReadSecurityDictionary(encryptDictionary);
+			securityHandler.ApplyDictionaryExtras(encryptDictionary);
+
+			// Object streams are blocked while the handler reads, and the finally block always
+			// unblocks them, even if reading throws.
+			Document.ObjStreamsBlocked = true;
+			try
+				{
+				securityHandler.PrepareForReading(Document);
+
+				securityHandler.OnPrepareWriter(Document);
+				}
+			finally
+				{
+				Document.ObjStreamsBlocked = false;
+				}
+
+			// create the stream and string crypto
+			if (cryptFilters != null)
+				{
+				securityHandler.ReadStreamAndStringFilters(cryptFilters, streamFilter, stringFilter);
+
+				securityHandler.OnSetFilters(cryptFilters, streamFilter, stringFilter);
+				}
+			else
+				{
+				// set default values for encryption parameters
+				securityHandler.StreamVersion = 1;
+				securityHandler.StringVersion = 1;
+				if (version == 1)
+					{
+					securityHandler.KeyBits = 40;
+					securityHandler.MaxKeyBits = 40;
+					}
+				else
+					{
+					securityHandler.KeyBits = length;
+					securityHandler.MaxKeyBits = length;
+					}
+				}
+			}
+
+		// Remove everything encrypted
+		public void ClearDecryption()
+			{
+			if (!IncludeFieldNames)
+				{
+				throw new EngineException(891, "Document should be decrypted.");
+				}
+
+			// Mode 1 has already removed the Encrypt entry during decryption, so only the other
+			// modes need the extra pass.
+			if (decryptionMode != 1)
+				{
+				PrepareObjects(false, true, 0, false, null, true);
+				RemoveEncryptionDictionary();
+				}
+
+			decryptionMode = 1;
+			}
+
+		// Decrypt document
+		private void DecryptDocument()
+			{
+			if (!IsEncrypted)
+				throw new EngineException(860, "The document is not encrypted.");
+			if (IsSignatureUpdated)
+				throw new EngineException(864, "Cannot modify document after signature update.");
+			if (securityHandler == null)
+				throw new EngineException(891, "Security handler not found.");
+
+			// set ownership for document and all it items
+			Document.SetSecurityHandler(this);
+
+			if (decryptionMode == 1)
+				{
+				PrepareObjects(true, true, 0, false, null, true);
+				}
+			else
+				{
+				PrepareObjects(true, false, 0, false, null, true);
+				Document.SetSecurityHandler(this);
+				}
+
+			// Mode 3 keeps the Encrypt dictionary so Save can encrypt again with the same
+			// settings.
+			if (decryptionMode != 3)
+				{
+				RemoveEncryptionDictionary();
+				}
+
+			IsEncrypted = false;
+			IncludeFieldNames = true;
+
+			// store initial count of objects
+			PdfArray objectTable = GetObjectTable();
+			// ObjectCount separates objects loaded at open from objects added later; Save uses it
+			// as the start index when preparing objects for re-encryption.
+			ObjectCount = objectTable.GetCount();
+			}
+
+		// Remove encryption dictionary
+		private void RemoveEncryptionDictionary()
+			{
+			PdfObject encrypt = Document.Trailer.GetValue("Encrypt");
+			if (encrypt != null)
+				{
+				Document.Trailer.RemoveKey("Encrypt");
+				}
+
+			// release referenced object
+			if (PdfObject.IsType(encrypt, 12))
+				{
+				PdfIndirectObject target = ((PdfReference)encrypt).ResolveTarget();
+				if (target != null)
+					{
+					target.ClearRefCount();
+					}
+				}
+			}
+
+		// Extract info
+		private void InitObjects()
+			{
+			isLinearized = false;
+
+			int index = 0;
+			int count = Document.ObjectTable.GetCount();
+			// The loop stops one short of the end, so index always points at a valid entry when
+			// count is greater than 0.
+			for (; index < count - 1; index++)
+				{
+				if (!PdfObject.IsType(Document.ObjectTable.Get(index), 3))
+					{
+					break;
+					}
+				}
+
+			PdfObject value = null;
+			if (index < count)
+				{
+				value = Document.ObjectTable.Get(index);
+				if (PdfObject.IsType(value, 12))
+					{
+					value = ((PdfReference)value).GetResolvedValue();
+					if (PdfObject.IsType(value, 4))
+						{
+						PdfDictionary linearization = (PdfDictionary)value;
+						// Linearized counts only if it rounds to 1 and L, O, E, N and T are
+						// present. H must be an array, or opening fails.
+						if (PdfHelper.RoundToLong(linearization.GetReal("Linearized", 0, false)) == 1)
+							{
+							try
+								{
+								linearization.GetInteger("L", 0, true);
+								linearization.GetInteger("O", 0, true);
+								linearization.GetInteger("E", 0, true);
+								linearization.GetInteger("N", 0, true);
+								linearization.GetInteger("T", 0, true);
+								linearization.GetInteger("P", 0, false);
+								value = linearization.GetValue("H");
+								}
+							catch (EngineException)
+								{
+								throw new EngineException(881, "Invalid linearization dictionary.");
+								}
+
+							if (!PdfObject.IsType(value, 1))
+								throw new EngineException(1022, "");
+
+							isLinearized = true;
+							}
+						}
+					}
+				}
+
+			// determine objects count
+			value = Document.Trailer.GetValue("Size");
+			if (PdfObject.IsType(value, 11))
+				{
+				// Size is one more than the highest object number; a larger object number actually
+				// found in the document takes precedence.
+				lastObjectNumber = ((PdfReal)value).GetInt() - 1;
+				}
+			else
+				{
+				lastObjectNumber = 0;
+				}
+
+			// compare size to max object number
+			index = Document.GetMaxObjectNumber();
+			if (index > lastObjectNumber)
+				{
+				lastObjectNumber = index;
+				}
+
+			ReadPages();
+
+			ReadScripts();
+
+			// Embedded files are not read while the document is still encrypted.
+			if (!IsEncrypted)
+				{
+				ReadEmbeddedFiles();
+				}
+			}
+		}
+	}

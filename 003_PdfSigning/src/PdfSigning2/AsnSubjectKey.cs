@@ -1,0 +1,15 @@
+using App.CertificateStorage;
+using PdfSigning2;
+
+namespace PdfSigning2
+{
+	/// <summary>
+	/// An AlgorithmIdentifier2 under its own name.
+	/// </summary>
+	internal class AsnSubjectKey : AlgorithmIdentifier2
+	{
+		public AsnSubjectKey()
+		{
+		}
+	}
+}

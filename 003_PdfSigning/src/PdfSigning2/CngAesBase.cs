@@ -1,0 +1,359 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace PdfSigning2 {
+internal abstract partial class CngAesBase : AuthenticatedCipher {
+
+    /// <summary>
+    /// Flag values for the auth-info flags field; the persist bit makes CNG carry the MAC state
+    /// across calls.
+    /// </summary>
+    internal static int FlagNone = 0;
+    internal static int FlagPersistState = 1;
+    internal static int FlagClearState = 2;
+
+    private bool disposed;
+    protected nint algorithmHandle = IntPtr.Zero;
+    private nint keyHandle = IntPtr.Zero;
+    private nint keyObject = IntPtr.Zero;
+    private string chainingMode = BCryptNative._VyE;
+    public static string ProviderName = "Microsoft Primitive Provider";
+
+    public CngAesBase() {
+        // AES uses 128-bit blocks and 128/192/256-bit keys. _COc is set to 96 to 128 bits in 8-bit
+        // steps.
+        LegalBlockSizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
+        LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 64) };
+        _COc = new KeySizes[] { new KeySizes(96, 128, 8) };
+        BlockSizeValue = 128;
+        KeySizeValue = 128;
+        FeedbackSizeValue = 128;
+
+        // Failure of this default setup is ignored so that construction still succeeds.
+        try {
+            _WkA(128);
+        }
+        catch(CryptographicException) {
+        }
+
+        if(BCryptNative._78F(out algorithmHandle, "AES", ProviderName, 0) != 0) {
+            throw new EngineException(1003, "Cannot open AES algorithm provider.");
+        }
+    }
+
+    /// <summary>
+    /// True for every chaining mode except _2wD.
+    /// </summary>
+    public bool UsesAuthenticatedMode {
+    get {
+      return chainingMode != BCryptNative._2wD;
+    }
+}
+
+    public override IIncrementalCryptoTransform CreateEncryptor(byte[] a, byte[] b, byte[] c) {
+        if(a != null) {
+            SetKey(a);
+        }
+        if(b != null) {
+            SetIV(b);
+        }
+        if(c != null) {
+            _Omf(c);
+        }
+
+        return new CngEncryptor(this);
+    }
+
+    public override IIncrementalCryptoTransform CreateDecryptor(byte[] a, byte[] b, byte[] c, byte[] d) {
+        if(a != null) {
+            SetKey(a);
+        }
+        if(b != null) {
+            SetIV(b);
+        }
+        if(c != null) {
+            _Omf(c);
+        }
+        if(d != null) {
+            _Z5D(d);
+        }
+
+        return new CngDecryptor(this);
+    }
+
+    public override void GenerateKey() {
+        SetKey(CryptoHelpers.GenerateRandomBytes(KeySizeValue / 8));
+    }
+
+    public override void SetKey(byte[] a) {
+        base.SetKey(a);
+        ImportKey();
+    }
+
+    ~CngAesBase()
+	{
+		Dispose(false);
+    }
+
+    /// <summary>
+    /// Each import frees the previous key and allocates a key object of the size the provider
+    /// reports.
+    /// </summary>
+    private void ImportKey() {
+        int a = BitConverter.ToInt32(BCryptNative._xFh(algorithmHandle, BCryptNative._coG), 0);
+        _Lre();
+        keyObject = Marshal.AllocHGlobal(a);
+
+        int b = 4; // sizeof(uint)
+        int c = 4;
+        // Key data blob: magic, version (4 bytes), key length (4 bytes), then the raw key bytes.
+        byte[] d = new byte[BCryptNative._9z.Length + b + c + Key.Length];
+        int e = 0;
+        SystemUtilities.CopyBytes(BCryptNative._9z, 0, d, e, BCryptNative._9z.Length);
+        e += BCryptNative._9z.Length;
+        d[e] = 1; // KEY_DATA_BLOB_VERSION1
+        e += b;
+        SystemUtilities.CopyBytes(BitConverter.GetBytes(Key.Length), 0, d, e, c);
+        e += c;
+        SystemUtilities.CopyBytes(Key, 0, d, e, Key.Length);
+
+        uint f = BCryptNative._M3f(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, a, d, d.Length, 0);
+        if(f != 0) {
+            throw new EngineException(1004, string.Format("Cannot import key, status code:{0}", f));
+        }
+    }
+
+    private class CngTransform : IIncrementalCryptoTransform {
+        private CngAesBase owner;
+        private BCryptNative._50f authInfo;
+        private byte[] ivBuffer;
+		private bool isEncryptor;
+        private bool finalCalled;
+
+        public CngTransform(CngAesBase a, bool b) {
+            owner = a;
+            isEncryptor = b;
+            if(b) {
+                InitializeAuthInfo(a.IV, a._1AB(), PdfConstants.EmptyBytes, a._02E());
+            }
+            else {
+                InitializeAuthInfo(a.IV, a._1AB(), a._wDc(), a._02E());
+            }
+        }
+
+        /// <summary>
+        /// d is in bits; when no tag is given, a zero-filled buffer of d/8 bytes is used.
+        /// </summary>
+        private void InitializeAuthInfo(byte[] a, byte[] b, byte[] c, int d) {
+            // The IV buffer passed to CNG must be as large as the algorithm's block length.
+            try {
+                byte[] e = BCryptNative._xFh(owner.algorithmHandle, BCryptNative._Qqe);
+                // Bytes 4 to 7 of the returned block-length property are read as the length.
+                int f = BitConverter.ToInt32(
+                    new byte[] { e[4], e[5], e[6], e[7] }, 0);
+                ivBuffer = new byte[f];
+
+                if(c == null || c.Length == 0) {
+					c = new byte[d/8];
+                }
+
+				// The previous auth info is released before it is replaced, so reinitializing does
+				// not leak it.
+				authInfo.Dispose();
+				authInfo = new BCryptNative._50f(a, b, c, f);
+
+                if(owner.UsesAuthenticatedMode) {
+                    authInfo._F3G |= CngAesBase.FlagPersistState;
+                }
+            }
+            catch {
+                Dispose();
+                throw;
+            }
+        }
+
+        public byte[] FinishTransform() {
+            // Copies the tag that CNG produced, as many bytes as the auth info reports.
+            byte[] o = new byte[authInfo._r8b];
+            Marshal.Copy(authInfo._Awg, o, 0, authInfo._r8b);
+            return o;
+        }
+
+        public void SetTransformKey(byte[] a) {
+            authInfo._Zeb(a);
+        }
+
+        public bool CanReuseTransform {
+        get {
+          return false;
+        }
+    }
+
+        public bool CanTransformMultipleBlocks {
+        get {
+          return true;
+        }
+    }
+
+        public int InputBlockSize {
+        get {
+          return owner.BlockSize;
+        }
+    }
+
+        public int OutputBlockSize {
+        get {
+          return owner.BlockSize;
+        }
+    }
+
+        /// <summary>
+        /// Outside authenticated mode nothing is written and 0 is returned.
+        /// </summary>
+        public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset) {
+            if(owner.UsesAuthenticatedMode) {
+                byte[] o = TransformData(inputBuffer, inputOffset, inputCount);
+                Array.Copy(o, 0, outputBuffer, outputOffset, o.Length);
+                return o.Length;
+            }
+
+            return 0;
+        }
+
+        public byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount) {
+            // Repeated final calls return empty, so the tag step and the clearing of the persist
+            // flag happen only once.
+            if(finalCalled) { // already called
+                return PdfConstants.EmptyBytes;
+            }
+            finalCalled = true;
+
+            if(!isEncryptor && owner.chainingMode == BCryptNative._VyE) {
+                string o = "Failed to decrypt: invalid cipher/tag.";
+                // The expected tag length is compared with the length held in auth info before
+                // decrypting.
+                if(owner._02E()/8 != FinishTransform().Length) {
+                    throw new EngineException(2001, o);
+                }
+            }
+
+            // Clear the flag for mode chaining after the very last block.
+            authInfo._F3G &= ~CngAesBase.FlagPersistState;
+
+            return TransformData(inputBuffer, inputOffset, inputCount);
+        }
+
+        private byte[] TransformData(byte[] a, int b, int c) {
+            byte[] o = null;
+            try {
+                // Copies a subrange into a temporary buffer, which is cleared afterwards; the
+                // caller's own array is never cleared.
+                if(b > 0 || c != a.Length) {
+                    o = new byte[c];
+                    Array.Copy(a, b, o, 0, o.Length);
+                }
+                else {
+                    o = a;
+                }
+
+                if(isEncryptor) {
+                    return BCryptNative._sNh(owner.keyHandle, o, ivBuffer, ref authInfo);
+                }
+                else {
+                    return BCryptNative._vHh(owner.keyHandle, o, ivBuffer, ref authInfo);
+                }
+            }
+			finally
+			{
+				if (o != a)
+				{
+					Array.Clear(o, 0, o.Length);
+				}
+			}
+		}
+
+        ~CngTransform() {
+            Dispose(false);
+        }
+
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool a) {
+            authInfo.Dispose();
+        }
+
+        /// <summary>
+        /// Puts back the IV, nonce and tag for a new message; the owner's size is set to match d.
+        /// </summary>
+        public void Reinitialize(byte[] a, byte[] b, byte[] c, int d) {
+            finalCalled = false;
+            InitializeAuthInfo(a, b, c, d);
+            owner._WkA(d);
+        }
+    }
+
+    internal class CngEncryptor : EncryptionTransformBase, IIncrementalCryptoTransform {
+		private CngAesBase.CngTransform transform;
+		/// <summary>
+		/// CBC with no padding is given only to the base class; the actual chaining comes from the
+		/// CNG transform.
+		/// </summary>
+		public CngEncryptor(CngAesBase a) : base(a.IV, a.BlockSize/8, a.BlockSize/8, CipherMode.CBC, PaddingMode.None, a.FeedbackSize) {
+			transform = new CngAesBase.CngTransform(a, true);
+			usesAead = true;
+        }
+
+        public override void ProcessAad(byte[] a, byte[] b, int c) {
+            transform.Reinitialize(a, b, PdfConstants.EmptyBytes, c);
+        }
+
+        protected override void EncryptBlock() {
+            transform.TransformBlock(workBlock, 0, workBlock.Length, workBlock, 0);
+        }
+
+        public override byte[] TransformFinalBlock(byte[] a, int b, int c) {
+            return transform.TransformFinalBlock(a, b, c);
+        }
+
+        public byte[] FinishTransform() {
+            return transform.FinishTransform();
+        }
+
+        public void SetTransformKey(byte[] a) {
+        }
+    }
+
+    internal class CngDecryptor : DecryptionTransformBase, IIncrementalCryptoTransform {
+		private CngAesBase.CngTransform transform;
+		public CngDecryptor(CngAesBase a) : base(a.IV, a.BlockSize/8, a.BlockSize/8, CipherMode.CBC, PaddingMode.None, a.FeedbackSize) {
+			transform = new CngAesBase.CngTransform(a, false);
+			usesAead = true;
+        }
+
+        public override void ProcessAad(byte[] a, byte[] b, byte[] c, int d) {
+            transform.Reinitialize(a, b, c, d);
+        }
+
+        protected override void DecryptBlock() {
+            transform.TransformBlock(workBlock, 0, workBlock.Length, workBlock, 0);
+        }
+
+        public override byte[] TransformFinalBlock(byte[] a, int b, int c) {
+            return transform.TransformFinalBlock(a, b, c);
+        }
+
+        public byte[] FinishTransform() {
+            throw new NotSupportedException();
+        }
+
+        public void SetTransformKey(byte[] a) {
+            transform.SetTransformKey(a);
+        }
+    }
+}
+}

@@ -1,0 +1,19 @@
+using System.Text;
+using System.Security.Cryptography;
+
+namespace PdfSigning2 {
+internal class CngAesGcm : CngAesBase {
+
+    public CngAesGcm() {
+        byte[] a = Encoding.Unicode.GetBytes(BCryptNative._VyE);
+        // Sets the chaining-mode property on the algorithm handle to the mode that CngAesBase uses
+        // as its default.
+        BCryptNative._EJf(algorithmHandle, BCryptNative._m, a);
+    }
+
+    public override void GenerateIV() {
+        // A 12-byte nonce is the standard GCM IV length.
+        SetIV(CryptoHelpers.GenerateRandomBytes(12));
+    }
+}
+}

@@ -1,0 +1,51 @@
+using System;
+#if NEEDS_SYSTEM_WEB
+using System.Web;
+#endif
+using System.Security.Cryptography;
+
+namespace PdfSigning2 {
+  internal partial class CngKeyedHashBase : KeyedHashAlgorithm {
+    private static NativeLockToken _lock = new NativeLockToken();
+    private readonly string _algorithm;
+    private IntPtr _hashHandle = IntPtr.Zero;
+
+    protected CngKeyedHashBase(string algorithm, byte[] key) {
+      _algorithm = algorithm;
+      if (key == null) {
+        key = new byte[0];
+      }
+      Key = key;
+      HashSizeValue = CryptoHelpers.GetHashSizeByName(algorithm);
+    }
+
+    protected override void HashCore(byte[] data, int offset, int count) {
+      if (_hashHandle == IntPtr.Zero) {
+        _NGG(_algorithm, Key);
+      }
+      byte[] buffer;
+      if ((offset == 0) && (data.Length == count)) {
+        buffer = data;
+      }
+      else {
+        buffer = new byte[count];
+        Array.Copy(data, offset, buffer, 0, count);
+      }
+      int status = BCryptNative._YZB(_hashHandle, buffer, count, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Cannot hash data. Error: " + status.ToString());
+      }
+    }
+
+    protected override byte[] HashFinal() {
+      int length = (int) BitConverter.ToInt32(BCryptNative._xFh(_hashHandle, BCryptNative._kTf), 0);
+      byte[] hash = new byte[length];
+      int status = BCryptNative._BEb(_hashHandle, hash, length, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Cannot finish hash. Error: " + status.ToString());
+      }
+
+      return hash;
+    }
+  }
+}

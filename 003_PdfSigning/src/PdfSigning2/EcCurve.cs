@@ -1,0 +1,119 @@
+using System;
+
+namespace PdfSigning2
+{
+    /// <summary>
+    /// A curve over a finite field. This class is a subset of ECParameterSpec, and intended as an immutable structure to be used as a part of the domain parameters for an elliptic curve scheme.
+    /// </summary>
+    internal class EcCurve
+    {
+        public ILengthProvider GetField()
+        {
+            return _field;
+        }
+
+        public BigNumber2 GetCoefficientA()
+        {
+            return _coefficientA;
+        }
+
+        public BigNumber2 GetCoefficientB()
+        {
+            return _coefficientB;
+        }
+
+        /// <summary>
+        /// Returns a copy so callers cannot change the stored seed.
+        /// </summary>
+        public byte[] GetSeed()
+        {
+            if (_seed != null)
+            {
+                return StringHelper.CopyBytes(_seed);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The seed is optional and copied on entry to keep the curve immutable.
+        /// </summary>
+        public EcCurve(ILengthProvider field, BigNumber2 a, BigNumber2 b, byte[] seed)
+        {
+            if (field == null)
+            {
+                throw new NullReferenceException("field is null");
+            }
+            if (a == null)
+            {
+                throw new NullReferenceException("first coefficient is null");
+            }
+            if (b == null)
+            {
+                throw new NullReferenceException("second coefficient is null");
+            }
+            CheckCoefficient(field, a, "first coefficient");
+            CheckCoefficient(field, b, "second coefficient");
+            _field = field;
+            _coefficientA = a;
+            _coefficientB = b;
+            if (seed != null)
+            {
+                _seed = StringHelper.CopyBytes(seed);
+            }
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+            {
+                return false;
+            }
+            if (this == obj)
+            {
+                return true;
+            }
+            if (obj.GetType() != GetType())
+            {
+                return false;
+            }
+            EcCurve curve = (EcCurve)obj;
+            // Object.Equals on byte arrays compares references, so two curves with separately
+            // supplied equal seeds compare unequal.
+            return (_field.Equals(curve._field) && _coefficientA.Equals(curve._coefficientA) && _coefficientB.Equals(curve._coefficientB) && (Object.Equals(_seed, curve._seed)));
+        }
+
+        public override int GetHashCode()
+        {
+            return (_field.GetHashCode() << 6) + (_coefficientA.GetHashCode() << 4)
+                    + (_coefficientB.GetHashCode() << 2) + ((_seed == null) ? 0 : _seed.Length);
+        }
+
+
+
+        /// <summary>
+        /// For prime fields a coefficient must lie in [0, p-1]; for example with p = 23, 23 is too
+        /// large and -1 is negative. Other field types are not checked.
+        /// </summary>
+        private static void CheckCoefficient(ILengthProvider field, BigNumber2 coefficient, string label)
+        {
+            if (field is PrimeField)
+            {
+                // CompareTo must return exactly 1, so p equal to the coefficient also fails.
+                if (((PrimeField)field).GetPrime().CompareTo(coefficient) != 1)
+                {
+                    throw new ArgumentException(label + " is too large");
+                }
+                if (coefficient.Signum() < 0)
+                {
+                    throw new ArgumentException(label + " is negative");
+                }
+            }
+        }
+
+
+        private ILengthProvider _field;
+        private BigNumber2 _coefficientA;
+        private BigNumber2 _coefficientB;
+        private byte[] _seed;
+    }
+}

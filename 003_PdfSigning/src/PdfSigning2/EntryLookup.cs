@@ -1,0 +1,77 @@
+namespace PdfSigning2 {
+/// <summary>
+/// Loads key table records from a file and picks one matching a requested type.
+/// </summary>
+internal class EntryLookup {
+  public int protocolVersion,format;
+  public App.CertificateStorage.ObjectList entries=new App.CertificateStorage.ObjectList();
+  public TextBuilder sourcePath=new TextBuilder();
+  public TextBuilder serviceName=new TextBuilder();
+  public TextBuilder realmName=new TextBuilder();
+  public TextBuilder output=new TextBuilder();
+  public void Load() {
+    PacketBuffer buffer=new PacketBuffer(CertificateHelper.ReadFileBytes(sourcePath._syh()));
+    // File starts with two bytes; the second is the record format passed to each record.
+    protocolVersion=buffer.ReadByte();
+    format=buffer.ReadByte();
+    // Records are read until no bytes remain, so a truncated tail makes a read fail.
+    while (buffer.GetRemainingLength()>0) {
+      EntryRecord x=new EntryRecord();
+      x.Read(format,buffer);
+      entries.Add(x);
+    }
+  }
+  public bool FindEntry(int krb5ReturnServerType, string authenticationType, int kerberosOptions) {
+    // With no source path nothing was loaded, so no entry can match.
+    if (sourcePath._hSe()>0) {
+      App.CertificateStorage.ObjectList idx=new App.CertificateStorage.ObjectList();
+      for (int i=0;i<entries.Count;i++) {
+        EntryRecord x=(EntryRecord)entries[i];
+        if (krb5ReturnServerType==x.ServiceType)
+         idx.Add(i); // candidates for each KDC server type
+      }
+      // Filters only narrow a list of more than one candidate and stop once one is left, so a
+      // single match is never dropped.
+      if (idx.Count>1&&!StringHelper._mZA(authenticationType)) {
+        for (int j=idx.Count-1;j>=0&&idx.Count>1;j--) {
+          if (!((EntryRecord)entries._GUb((int)idx[j])).Principal._jBD(authenticationType))
+           idx.RemoveAt(j); // candidate not supporting this authenticationType can be removed
+        }
+      }
+      if (idx.Count>1&&kerberosOptions>0) {
+        for (int k=idx.Count-1;k>=0&&idx.Count>1;k--) {
+          EntryRecord x2=(EntryRecord)entries._GUb((int)idx[k]); // decreasing order
+          // The trailing value, when set, takes precedence over the byte read before it.
+          int ki=x2.Extra>0 ? x2.Extra : x2.Lifetime;
+          if (ki<=0||ki!=kerberosOptions)
+            idx.RemoveAt(k);
+        }
+      }
+      if (idx.Count>0) {
+        // With several survivors the earliest record in the file wins.
+        EntryRecord x3=(EntryRecord)entries._GUb((int)idx[0]);
+        serviceName._0ee(x3.Service._jRf(),x3.Service._GeC());
+        realmName._1lB(x3.Principal);
+        output._sYC();
+        // Components are joined with '/', e.g. HTTP and host give "HTTP/host".
+        for (int j2=0;j2<x3.ComponentCount;j2++) {
+          if (j2!=0)
+            output._M7c("/");
+          output._M7c(x3.Arguments._KbC(j2));
+        }
+        return true;
+      }
+    }
+    return false;
+  }
+  public void Reset() {
+    protocolVersion=0;
+    format=0;
+    entries.Clear();
+    sourcePath._sYC();
+    serviceName._sYC();
+    realmName._sYC();
+    output._sYC();
+  }
+}
+}

@@ -1,0 +1,510 @@
+using System;
+using System.IO;
+using System.Security;
+using System.Security.Cryptography;
+using System.Diagnostics.Contracts;
+using PdfSigning2;
+namespace PdfSigning2 {
+  internal class ManagedDsa : DsaAlgorithm {
+    
+#region Properties
+    public override string KeyExchangeAlgorithm => null;
+    
+    public override string SignatureAlgorithm => "http://www.w3.org/2000/09/xmldsig#dsa-sha1";
+    
+#endregion
+    
+    
+    
+    public 
+    ManagedDsa() : base() {
+      LegalKeySizesValue = new KeySizes[] { new KeySizes(minSize:512, maxSize:4096, skipSize:64) };
+      KeySizeValue = 1024;
+    }
+    
+    #region Constants and Fields
+    public const int ConcatenatedFormat = 0;
+    
+    public const int DerFormat = 1;
+    
+    private const int QBits = 160;
+    
+    private int _counter;
+    
+    private BigNumber2 _p;
+    
+    private BigNumber2 _q;
+    
+    private BigNumber2 _g;
+    
+    private BigNumber2 _y;
+    
+    private BigNumber2 _x;
+    
+    private BigNumber2 _seed;
+    
+    private int _signatureFormat;
+    
+    private static BigNumber2 _two = BigNumber2.ValueOf(2);
+    
+    private static BigNumber2 _twoPow160 = _two.Pow(160);
+    
+    private HashAlgorithm _hash = new Sha1Hash();
+    #endregion
+    
+    #region Methods
+    
+    
+    public void 
+    SetSignatureFormat(
+        int 
+        format) {
+      _signatureFormat = format;
+    }
+    
+    public int 
+    GetSignatureFormat() {
+      return _signatureFormat;
+    }
+    
+    public override byte[] 
+    CreateSignature(
+        byte[] 
+        rgbHash) {
+      if (rgbHash == null) {
+        throw new ArgumentNullException("rgbHash");
+      }
+      if (_g == null) {
+        throw new CryptographicException("DSA parameters not set.");
+      }
+      if (_x == null) {
+        throw new CryptographicException("Cannot sign without a private key.");
+      }
+      int 
+      length = _q.BitLength() / 8;
+      for (; ; ) {
+        byte[] 
+        randomBytes = CryptoHelpers.GenerateRandomBytes(length);
+        BigNumber2 
+        k = new BigNumber2(1, randomBytes);
+        if (!k.Equals(BigNumber2.Zero) && 
+          k.CompareTo(_q) < 0) {
+          BigNumber2 
+          m = new BigNumber2(1, rgbHash);
+          BigNumber2 
+          r = _g.ModPow(k, _p).Mod(_q);
+          BigNumber2 
+          kInverse = k.ModInverse(_q);
+          BigNumber2 
+          sum = m.Add(_x.Multiply(r));
+          BigNumber2 
+          s = kInverse.Multiply(sum).Mod(_q);
+          byte[] 
+          rBytes = CryptoHelpers.ExportBigNumberTrimmed(r);
+          byte[] 
+          sBytes = CryptoHelpers.ExportBigNumberTrimmed(s);
+          if (rBytes.Length == length  && 
+            sBytes.Length == length) {
+            byte[] 
+            signature = null;
+            if (_signatureFormat == 0) {
+              signature = new byte[rBytes.Length + sBytes.Length];
+              Array.Copy(rBytes, 0, signature, 0, rBytes.Length);
+              Array.Copy(sBytes, 0, signature, rBytes.Length, sBytes.Length);
+            }
+            else if (_signatureFormat == 1) {
+              signature = CryptoHelpers.EncodeDerSignature(rBytes, sBytes);
+            }
+            else {
+              throw new CryptographicException("Unknown signature format");
+            }
+            return signature;
+          }
+        }
+      }
+    }
+    
+    private void 
+    GenerateParameters() {
+      int 
+      qBits = 0;
+      RandomSource 
+      random = new RandomSource();
+      if (KeySizeValue >= 512 && KeySizeValue <= 4096 && KeySizeValue % 64 == 0) {
+        qBits = KeySizeValue < 2048 ? QBits : 256;
+      }
+      BigNumber2 
+      qMin = _two.Pow(qBits - 1);
+      BigNumber2 
+      qMax = _two.Pow(qBits).Subtract(BigNumber2.One);
+      BigNumber2 
+      pMin = _two.Pow(KeySizeValue - 1);
+      BigNumber2 
+      pMax = _two.Pow(KeySizeValue).Subtract(BigNumber2.One);
+      do {
+        _q = CryptoHelpers.ComputeModularSquareRoot(qMin, qMax, BigNumber2.Zero, BigNumber2.One, random);
+        _p = CryptoHelpers.ComputeModularSquareRoot(pMin, pMax, BigNumber2.One, _q, random);
+      } while (_p == null);
+      BigNumber2 
+      h = _two;
+      BigNumber2 
+      exponent = _p.Subtract(BigNumber2.One).Divide(_q);
+      for (; h.CompareTo(_p.Subtract(BigNumber2.One)) < 0; h = h.Add(BigNumber2.One)) {
+        _g = h.ModPow(exponent, _p);
+        if (_g.CompareTo(BigNumber2.One) > 0) {
+          break;
+        }
+      }
+      _x = new BigNumber2(qBits, random);
+      for (; _x.CompareTo(BigNumber2.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber2(qBits, random)) {
+      }
+      _y = _g.ModPow(_x, _p);
+    }
+    
+    private void 
+    GenerateFips186Parameters() {
+      RandomSource 
+      random = new RandomSource();
+      byte[] 
+      seedBytes = new byte[20];
+      bool 
+      found = false;
+      while (!found) {
+        random.NextBytes(seedBytes);
+        _seed = new BigNumber2(1, seedBytes);
+        byte[] 
+        nextSeed = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber2.One).Mod(_twoPow160));
+        byte[] 
+        seedHash = _hash.ComputeHash(seedBytes);
+        byte[] 
+        nextSeedHash = _hash.ComputeHash(nextSeed);
+        byte[] 
+        qBytes = new byte[20];
+        for (int i = 0; i < qBytes.Length; i++) {
+          qBytes[i] = (byte)(seedHash[i] ^ nextSeedHash[i]);
+        }
+        qBytes[0] |= 128;
+        qBytes[19] |= 1;
+        _q = new BigNumber2(1, qBytes);
+        if (!_q.IsProbablePrime(20)) {
+          continue;
+        }
+        int 
+        offset = 2;
+        int 
+        n = (KeySizeValue - 1) / QBits;
+        int 
+        remainder = (KeySizeValue - 1) % QBits;
+        BigNumber2 
+        w = null;
+        for (_counter = 0; _counter < 4096; _counter++) {
+          int 
+          k;
+          for (k = 0; k <= n; k++) {
+            byte[] 
+            input = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber2.ValueOf(offset)).Add(BigNumber2.ValueOf(k)).Mod(_twoPow160));
+            BigNumber2 
+            v = new BigNumber2(1, _hash.ComputeHash(input));
+            if (k == 0) {
+              w = v;
+            }
+            else if (k == n) {
+              w = w.Add(v.Mod(_two.Pow(remainder)).Multiply(_two.Pow(k * QBits)));
+            }
+            else {
+              w = w.Add(v.Multiply(_two.Pow(k * QBits)));
+            }
+          }
+          BigNumber2 
+          candidate = w.Add(_two.Pow(KeySizeValue - 1));
+          BigNumber2 
+          c = candidate.Mod(_two.Multiply(_q));
+          _p = candidate.Subtract(c.Subtract(BigNumber2.One));
+          if (_p.CompareTo(_two.Pow(KeySizeValue - 1)) >= 0 && _p.IsProbablePrime(10)) {
+            found = true;
+            break;
+          }
+          offset = offset + n + 1;
+        }
+      }
+      BigNumber2 
+      h = _two;
+      BigNumber2 
+      exponent = _p.Subtract(BigNumber2.One).Divide(_q);
+      for (; h.CompareTo(_p.Subtract(BigNumber2.One)) < 0; h = h.Add(BigNumber2.One)) {
+        _g = h.ModPow(exponent, _p);
+        if (_g.CompareTo(BigNumber2.One) > 0) {
+          break;
+        }
+      }
+      _x = new BigNumber2(QBits, random);
+      for (; _x.CompareTo(BigNumber2.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber2(
+        QBits, 
+        random)) {
+      }
+      _y = _g.ModPow(_x, _p);
+    }
+    
+    public override DSAParameters 
+    ExportParameters(
+        bool 
+        includePrivateParameters) {
+      if (_g == null) {
+        GenerateParameters();
+      }
+      DSAParameters 
+      parameters = default(DSAParameters);
+      parameters.P = CryptoHelpers.ExportBigNumberTrimmed(_p);
+      parameters.Q = CryptoHelpers.ExportBigNumberTrimmed(_q);
+      parameters.G = CryptoHelpers.ExportBigNumberTrimmed(_g);
+      if (_y != null) {
+        parameters.Y = CryptoHelpers.ExportBigNumberTrimmed(_y);
+      }
+      if (includePrivateParameters) {
+        parameters.X = CryptoHelpers.ExportBigNumberTrimmed(_x);
+      }
+      return parameters;
+    }
+    
+    public DSAParameters 
+    ExportParametersWithGeneration(
+        bool 
+        includePrivateParameters, 
+        bool 
+        useFips186Generation) {
+      if (_g == null & useFips186Generation) {
+        GenerateFips186Parameters();
+      }
+      return ExportParameters(includePrivateParameters);
+    }
+    
+    public override void 
+    ImportParameters(
+        DSAParameters 
+        parameters) {
+      BigNumber2 
+      p = null;
+      BigNumber2 
+      q = null;
+      if (parameters.P == null || (p = new BigNumber2(1, parameters.P)).Sign() == 0 || 
+        parameters.Q == null || 
+        (q = new BigNumber2(
+        1, 
+        parameters.Q)).Sign() == 0 || 
+        parameters.G == null || (parameters.Y == null && parameters.X == null)) {
+        throw new CryptographicException("Specified DSA parameters are invalid.");
+      }
+      KeySizeValue = p.BitLength();
+      _p = p;
+      _q = q;
+      _g = new BigNumber2(1, parameters.G);
+      if (parameters.Y != null) {
+        _y = new BigNumber2(1, parameters.Y);
+      }
+      if (parameters.X != null) {
+        _x = new BigNumber2(1, parameters.X);
+      }
+    }
+    
+    public byte[] 
+    SignStream(
+        Stream 
+        inputStream) {
+      return CreateSignature(_hash.ComputeHash(inputStream));
+    }
+    
+    public byte[] 
+    SignData(
+        byte[] 
+        buffer) {
+      return SignBuffer(buffer, 0, buffer.Length);
+    }
+    
+    public byte[] 
+    SignBuffer(
+        byte[] 
+        buffer, 
+        int 
+        offset, 
+        int 
+        count) {
+      return CreateSignature(_hash.ComputeHash(buffer, offset, count));
+    }
+    
+    public byte[] 
+    SignHashWithAlgorithm(
+        byte[] 
+        rgbHash, 
+        string 
+        hashAlgorithm) {
+      if (rgbHash == null) {
+        throw new ArgumentNullException("rgbHash");
+      }
+      if (hashAlgorithm == null || !hashAlgorithm.Equals("SHA1") && !hashAlgorithm.Equals("1.3.14.3.2.26") && 
+        !hashAlgorithm.Equals("SHA256") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.1") && 
+        !hashAlgorithm.Equals("SHA384") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.2") && 
+        !hashAlgorithm.Equals("SHA512") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.3") && 
+        !hashAlgorithm.Equals("SHA224") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.4") && 
+        !hashAlgorithm.Equals("RIPEMD160")) {
+        throw new CryptographicException("DSA signatures require SHA1, SHA256, SHA384, SHA512, SHA224, or RIPEMD160.");
+      }
+      return CreateSignature(rgbHash);
+    }
+    
+    public bool 
+    VerifyData(
+        byte[] 
+        data, 
+        byte[] 
+        signature) {
+      return VerifySignature(_hash.ComputeHash(data), signature);
+    }
+    
+    public bool 
+    VerifyHashWithAlgorithm(
+        byte[] 
+        rgbHash, 
+        string 
+        hashAlgorithm, 
+        byte[] 
+        signature) {
+      if (rgbHash == null) {
+        throw new ArgumentNullException("rgbHash");
+      }
+      if (hashAlgorithm == null || !hashAlgorithm.Equals("SHA1") && !hashAlgorithm.Equals("1.3.14.3.2.26") && 
+        !hashAlgorithm.Equals("SHA256") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.1") && 
+        !hashAlgorithm.Equals("SHA384") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.2") && 
+        !hashAlgorithm.Equals("SHA512") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.3") && 
+        !hashAlgorithm.Equals("SHA224") && !hashAlgorithm.Equals("2.16.840.1.101.3.4.2.4") && 
+        !hashAlgorithm.Equals("RIPEMD160")) {
+        throw new CryptographicException("DSA signatures require SHA1, SHA256, SHA384, SHA512, SHA224, or RIPEMD160.");
+      }
+      return VerifySignature(rgbHash, signature);
+    }
+    
+    public override bool 
+    VerifySignature(
+        byte[] 
+        rgbHash, 
+        byte[] 
+        rgbSignature) {
+      if (rgbHash == null) {
+        throw new ArgumentNullException("rgbHash");
+      }
+      if (rgbSignature == null) {
+        throw new ArgumentNullException("rgbSignature");
+      }
+      if (_g == null) {
+        throw new CryptographicException("DSA parameters not set.");
+      }
+      if (rgbSignature.Length < rgbHash.Length) {
+        return false;
+      }
+      byte[] 
+      rBytes = null;
+      byte[] 
+      sBytes = null;
+      if (IsDerEncoded(rgbSignature)) {
+        int 
+        totalLength = rgbSignature[1];
+        int 
+        position = 3;
+        rBytes = new byte[(int)rgbSignature[position++]];
+        Array.Copy(rgbSignature, position, rBytes, 0, rBytes.Length);
+        position += rBytes.Length + 1;
+        int 
+        sLength = rgbSignature[position++];
+        if (sLength <= 0) {
+          return false;
+        }
+        sBytes = new byte[sLength];
+        Array.Copy(rgbSignature, position, sBytes, 0, sBytes.Length);
+        if (totalLength != sBytes.Length + rBytes.Length + 4) {
+          return false;
+        }
+      }
+      else {
+        rBytes = new byte[rgbHash.Length];
+        Array.Copy(rgbSignature, 0, rBytes, 0, rgbHash.Length);
+        int 
+        sLength = rgbSignature.Length - rgbHash.Length;
+        if (sLength <= 0) {
+          return false;
+        }
+        sBytes = new byte[sLength];
+        Array.Copy(rgbSignature, rgbHash.Length, sBytes, 0, rgbSignature.Length - rgbHash.Length);
+      }
+      BigNumber2 
+      r = new BigNumber2(1, rBytes);
+      BigNumber2 
+      s = new BigNumber2(1, sBytes);
+      if (BigNumber2.Zero.CompareTo(r) >= 0 || _q.CompareTo(r) <= 0) {
+        return false;
+      }
+      if (BigNumber2.Zero.CompareTo(s) >= 0 || _q.CompareTo(s) <= 0) {
+        return false;
+      }
+      BigNumber2 
+      m = new BigNumber2(1, rgbHash);
+      BigNumber2 
+      w = s.ModInverse(_q);
+      BigNumber2 
+      u1 = m.Multiply(w).Mod(_q);
+      BigNumber2 
+      u2 = r.Multiply(w).Mod(_q);
+      BigNumber2 
+      gPart = _g.ModPow(u1, _p);
+      BigNumber2 
+      yPart = _y.ModPow(u2, _p);
+      return gPart.Multiply(yPart).Mod(_p).Mod(_q).Equals(r);
+    }
+    
+    public void 
+    Reset() {
+      _counter = 0;
+      _hash = new Sha1Hash();
+      _p = null;
+      _q = null;
+      _g = null;
+      _y = null;
+      _x = null;
+      _seed = null;
+    }
+    
+    ~ManagedDsa() {
+      Dispose(false);
+    }
+
+    protected override void Dispose(bool disposing) {
+    }
+    
+    private static bool 
+    IsDerEncoded(
+        byte[] 
+        data) {
+      if (data == null || data.Length < 6) {
+        return false;
+      }
+      int 
+      position = 0;
+      if (data[position++] != 48) {
+        return false;
+      }
+      if (position + (data[position++] & 255) > data.Length) {
+        return false;
+      }
+      if (data[position++] != 2) {
+        return false;
+      }
+      position += (data[position] & 255) + 1;
+      if (position >= data.Length) {
+        return false;
+      }
+      if (data[position++] != 2) {
+        return false;
+      }
+      return position + (data[position] & 255) < data.Length;
+    }
+#endregion
+  }
+}

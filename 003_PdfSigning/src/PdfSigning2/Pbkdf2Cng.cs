@@ -1,0 +1,38 @@
+using System;
+#if NEEDS_SYSTEM_WEB
+using System.Web;
+#endif
+using System.Security.Cryptography;
+using System.Net.Sockets;
+
+namespace PdfSigning2 {
+  internal class Pbkdf2Cng {
+    private static NativeLockToken _lock = new NativeLockToken();
+
+    public static byte[] DeriveBytesPbkdf2(int iterations, String hashName, byte[] password, byte[] salt, int length) {
+      String algorithm;
+      if ("HMACSHA1" == hashName) {
+        algorithm = BCryptNative._fLg;
+      }
+      else if ("HMACSHA384" == hashName) {
+        algorithm = BCryptNative._faD;
+      }
+      else if ("HMACSHA256" == hashName) {
+        algorithm = BCryptNative._POA;
+      }
+      else if ("HMACSHA512" == hashName) {
+        algorithm = BCryptNative._oad;
+      }
+      else {
+        throw new CryptographicException("Unsupported PBKDF2 hash algorithm in FIPS compliant mode: " + hashName);
+      }
+      byte[] derived = new byte[length];
+      int status = BCryptNative._MbF(_lock._pvh(algorithm), password, password.Length, salt, salt.Length, iterations, derived, length, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Derive Key Error: " + status.ToString());
+      }
+
+      return derived;
+    }
+  }
+}

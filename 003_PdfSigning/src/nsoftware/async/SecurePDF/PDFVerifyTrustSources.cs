@@ -1,0 +1,14 @@
+namespace nsoftware.@async.SecurePDF{
+  /// <summary>
+  /// Specifies the source of the certificate trust.
+  /// </summary>
+  public enum PDFVerifyTrustSources {
+    /// <summary>
+    /// Numbering matches the signing trust sources; zero, the default, means manual trust.
+    /// </summary>
+    tsManual = 0, /// <summary>No default, trust must be handled manually.</summary>
+    tsLocal = 1, /// <summary>Use local trusted roots for trust, this is the default for verification.</summary>
+    tsTrustedLists = 2, /// <summary>AATL and EUTL lists, this is the default for signing.</summary>
+    tsLocalAndTrustedLists = 3 /// <summary>Both local and trusted lists will be checked.</summary>
+  }
+}
