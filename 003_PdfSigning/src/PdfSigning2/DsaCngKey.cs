@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Web;
 #endif
 #if CORE_WINFORMS
-using System.Windows.Forms;
 #endif
 
 namespace PdfSigning2 {

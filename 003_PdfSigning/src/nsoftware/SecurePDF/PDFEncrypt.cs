@@ -1,7 +1,6 @@
 namespace nsoftware.SecurePDF {
 	using System;
 	using System.ComponentModel;
-	using System.Windows.Forms;
 	using System.Threading;
 	using System.Security;
 	using System.IO;

@@ -1,7 +1,6 @@
 namespace nsoftware.SecurePDF {
 	using System;
 	using System.ComponentModel;
-	using System.Windows.Forms;
 	using System.Text;
 	using System.Security;
 	using System.Net.Sockets;
