@@ -17,7 +17,9 @@ abstract class BaseDocumentSigner : IDocumentSigner
     {
         // This OID identifies SHA-512, so the digest passed in must be a SHA-512 value.
         var digestIdentifier = new DerObjectIdentifier("2.16.840.1.101.3.4.2.3");
-        var algorithmIdentifier = new AlgorithmIdentifier(digestIdentifier);
+        // PKCS#1 v1.5 DigestInfo carries NULL parameters; verifiers compare the encoding byte for
+        // byte.
+        var algorithmIdentifier = new AlgorithmIdentifier(digestIdentifier, DerNull.Instance);
         var digestInfo = new DigestInfo(algorithmIdentifier, digest);
         // The DER DigestInfo is what PKCS#1 v1.5 signs when the key holder does not add the prefix
         // itself.
