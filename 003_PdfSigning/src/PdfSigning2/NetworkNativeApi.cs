@@ -373,7 +373,7 @@ namespace PdfSigning2 {
     }
     public static void DhcpReleaseRenew(string adapterName,bool renew)
     {
-      nsoftware.Sys.Internal.Public.SystemIPHlpAPI.DHCPReleaseRenew(adapterName,renew);
+      nsoftware.Sys.Internal.Public.SystemIPHlpAPI.DHCPReleaseRenew(adapterName,!renew);
     }
     public static void GetAdapterInfo(IList adapters,bool includeAll)
     {

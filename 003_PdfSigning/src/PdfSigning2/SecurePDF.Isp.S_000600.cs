@@ -306,6 +306,50 @@ namespace PdfSigning2 {
     private static bool _initialized = false;
 
     private static string _cachedProxy = "";
+
+    /// <summary>
+    /// The proxy the current user's Internet settings choose for url ("host:port", or a list
+    /// separated by ';'), "" for a direct connection. Automatic detection and configuration
+    /// scripts are run through WinHTTP; the bypass list that applies is appended to bypass.
+    /// </summary>
+    public static string GetProxyForUrl(string url, TextBuilder bypass) {
+      IeProxyConfig config = new IeProxyConfig();
+      if (!WinHttpGetIEProxyConfigForCurrentUser(ref config)) {
+        return "";
+      }
+      string proxy = config.Proxy == null ? "" : config.Proxy;
+      string proxyBypass = config.ProxyBypass;
+      if (config.AutoDetect || !String.IsNullOrEmpty(config.AutoConfigUrl)) {
+        IntPtr session = WinHttpOpen("", AccessTypeNoProxy, null, null, 0);
+        if (session != IntPtr.Zero) {
+          try {
+            AutoProxyOptions options = new AutoProxyOptions();
+            if (config.AutoDetect) {
+              options.Flags = AutoProxyAutoDetect;
+              options.AutoDetectFlags = AutoDetectTypeDhcp | AutoDetectTypeDnsA;
+            }
+            if (!String.IsNullOrEmpty(config.AutoConfigUrl)) {
+              options.Flags |= AutoProxyConfigUrl;
+              options.AutoConfigUrl = config.AutoConfigUrl;
+            }
+            options.AutoLogonIfChallenged = true;
+            ProxyInfo info;
+            // A script or detection that fails leaves the static settings in force.
+            if (WinHttpGetProxyForUrl(session, url, ref options, out info)) {
+              proxy = (info.AccessType == AccessTypeNamedProxy && info.Proxy != null) ? info.Proxy : "";
+              proxyBypass = info.ProxyBypass;
+            }
+          }
+          finally {
+            WinHttpCloseHandle(session);
+          }
+        }
+      }
+      if (bypass != null && !String.IsNullOrEmpty(proxyBypass)) {
+        bypass.Append(proxyBypass);
+      }
+      return proxy;
+    }
   }
 
   internal class Base64EncodeStream: StreamAdapter {
@@ -482,13 +526,13 @@ namespace PdfSigning2 {
       _text = text;
       _dataStream = dataStream;
       SerialAndIssuer identifier = new SerialAndIssuer();
-      identifier.nullField._Rff._npH = "1.2.840.113549.1.9.16.3.8";
-      identifier.nullField._RKd.SetConstructed(false);
+      identifier.nullField.AlgorithmOid.oidString = "1.2.840.113549.1.9.16.3.8";
+      identifier.nullField.Parameters.SetConstructed(false);
       identifier.issuerName._7rh._JeG = new DataContentParser();
       identifier.issuerName._jBd._npH = "1.2.840.113549.1.7.1";
       EncodeResult encoded = new ContentInfo2() {
-        ExplicitContent = { _JeG = identifier },
-        ContentTypeHeader = { _npH = "1.2.840.113549.1.9.16.1.9" }
+        ExplicitContent = { Inner = identifier },
+        ContentTypeHeader = { oidString = "1.2.840.113549.1.9.16.1.9" }
       }.Serialize();
       _header = StringHelper._eah(encoded.Content, 0, encoded.PrefixLength);
       _trailer = StringHelper._eah(encoded.Content, encoded.PrefixLength, encoded.Content.Length - encoded.PrefixLength);

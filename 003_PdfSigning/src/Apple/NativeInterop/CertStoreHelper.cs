@@ -763,5 +763,629 @@ internal class CertStoreHelper {
 	internal static unsafe void FreeCryptObject(IntPtr storageProviderHandle) {
 		WinSSL.NCryptFreeObject(storageProviderHandle);
 	}
+
+	// X509_ASN_ENCODING | PKCS_7_ASN_ENCODING
+	private const int CertEncoding = 65537;
+	private const int X509Encoding = 1;
+	private const int X500NameString = 3;
+	private const int KeyProviderInfoProperty = 2;
+	private const int FriendlyNameProperty = 11;
+	private const int FindSha1Hash = 0x10000;
+	private const int FindExisting = 0xD0000;
+	private const uint NoMoreItems = 0x8009002A;
+	private const uint BadKeyset = 0x80090016;
+	private const int NCryptPkcsKeyName = 45;
+	private const int NCryptPkcsSecret = 46;
+	private const uint DoNotFinalize = 0x400;
+
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+	private struct SchannelCred {
+		public int dwVersion;
+		public int cCreds;
+		public IntPtr paCred;
+		public IntPtr hRootStore;
+		public int cMappers;
+		public IntPtr aphMappers;
+		public int cSupportedAlgs;
+		public IntPtr palgSupportedAlgs;
+		public int grbitEnabledProtocols;
+		public int dwMinimumCipherStrength;
+		public int dwMaximumCipherStrength;
+		public int dwSessionLifespan;
+		public int dwFlags;
+		public int dwCredFormat;
+	}
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static unsafe extern uint NCryptImportKey(IntPtr provider, IntPtr importKey, string blobType, NCryptBufferDesc* parameters, out IntPtr key, byte[] data, int dataLength, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static unsafe extern uint NCryptExportKey(IntPtr key, IntPtr exportKey, string blobType, NCryptBufferDesc* parameters, byte[] output, int outputLength, out int resultLength, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static extern uint NCryptOpenKey(IntPtr provider, out IntPtr key, string keyName, int legacyKeySpec, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static extern uint NCryptSetProperty(IntPtr handle, string property, byte[] data, int dataLength, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static extern uint NCryptGetProperty(IntPtr handle, string property, byte[] output, int outputLength, out int resultLength, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll")]
+	private static extern uint NCryptFinalizeKey(IntPtr key, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll")]
+	private static extern uint NCryptDeleteKey(IntPtr key, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	private static extern uint NCryptEnumKeys(IntPtr provider, string scope, out IntPtr keyName, ref IntPtr enumState, uint flags);
+
+	[System.Runtime.InteropServices.DllImport("ncrypt.dll")]
+	private static extern uint NCryptFreeBuffer(IntPtr buffer);
+
+	/// <summary>
+	/// Acquires Schannel credentials (SCHANNEL_CRED) for the given protocols, cipher suites
+	/// (CALG_ names separated by ',' or ';') and minimum cipher strength. A client uses the given
+	/// certificate only (or the default one when useDefaultCredentials is set) and validates the
+	/// server itself; a server that authenticates clients leaves their certificates unmapped for the
+	/// caller to check. credentials is filled when given, otherwise a new handle is returned.
+	/// </summary>
+	internal unsafe static SecHandle AcquireCredentials(int enabledProtocols, bool clientMode, bool authenticateClients, bool useDefaultCredentials, int cipherStrength, string enabledCipherSuites, string provider, IntPtr certificate, SecHandle credentials) {
+		System.Collections.Generic.List<int> algorithms = new System.Collections.Generic.List<int>();
+		if (!string.IsNullOrEmpty(enabledCipherSuites)) {
+			foreach (string name in enabledCipherSuites.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+				uint algId = 0;
+				if (TryGetCryptAlgorithmId(name, ref algId)) {
+					algorithms.Add((int)algId);
+				}
+			}
+		}
+		int[] algorithmArray = algorithms.ToArray();
+		IntPtr certificateArray = certificate;
+		SchannelCred cred = new SchannelCred();
+		// SCHANNEL_CRED_VERSION
+		cred.dwVersion = 4;
+		cred.grbitEnabledProtocols = enabledProtocols;
+		cred.dwMinimumCipherStrength = cipherStrength;
+		if (clientMode) {
+			// SCH_CRED_MANUAL_CRED_VALIDATION, then SCH_CRED_USE_DEFAULT_CREDS or SCH_CRED_NO_DEFAULT_CREDS
+			cred.dwFlags = 0x8 | (useDefaultCredentials ? 0x40 : 0x10);
+		}
+		else if (authenticateClients) {
+			// SCH_CRED_NO_SYSTEM_MAPPER
+			cred.dwFlags = 0x2;
+		}
+		if (credentials == null) {
+			credentials = new SecHandle();
+		}
+		ulong expiry = 0;
+		int status;
+		fixed (int* algorithmPointer = algorithmArray) {
+			cred.cSupportedAlgs = algorithmArray.Length;
+			cred.palgSupportedAlgs = algorithmArray.Length == 0 ? IntPtr.Zero : (IntPtr)algorithmPointer;
+			if (certificate != IntPtr.Zero) {
+				cred.cCreds = 1;
+				cred.paCred = (IntPtr)(&certificateArray);
+			}
+			// SECPKG_CRED_OUTBOUND for a client, SECPKG_CRED_INBOUND for a server
+			status = SecurityBase.AcquireCredentialsHandle(null, string.IsNullOrEmpty(provider) ? "Microsoft Unified Security Protocol Provider" : provider, clientMode ? 2u : 1u, IntPtr.Zero, (IntPtr)(&cred), IntPtr.Zero, IntPtr.Zero, credentials, ref expiry);
+		}
+		if (status != 0) {
+			throw new NSSystemException("Cannot acquire security credentials: " + QosNativeMethods.FormatErrorMessage(status));
+		}
+		return credentials;
+	}
+
+	/// <summary>
+	/// Decodes an encoded certificate, adds it to the store with addDisposition and returns the
+	/// added context in certContext.
+	/// </summary>
+	internal static void AddEncodedCertificateToStore(IntPtr certStore, byte[] encoded, int addDisposition, ref IntPtr certContext) {
+		IntPtr added;
+		if (!CryptApi.CertAddEncodedCertificateToStore(certStore, CertEncoding, encoded, encoded.Length, addDisposition, out added)) {
+			throw new NSSystemException("Can't add certificate to store: " + QosNativeMethods.GetLastErrorMessage());
+		}
+		certContext = added;
+	}
+
+	/// <summary>
+	/// Finds a certificate: by its encoded bytes when they are given, otherwise by subject ("" or "*"
+	/// takes any). A subject whose normalized form equals the certificate's wins over one that only
+	/// occurs in it; with preferPrivateKey a certificate with a private key wins over one without.
+	/// The caller owns the returned context; zero means none matched.
+	/// </summary>
+	internal unsafe static IntPtr FindCertificate(IntPtr certStore, string subject, byte[] encoded, bool preferPrivateKey) {
+		if (encoded != null && encoded.Length > 0) {
+			IntPtr wanted = WinSSL.CertCreateCertificateContext(CertEncoding, encoded, encoded.Length);
+			if (wanted == IntPtr.Zero) {
+				throw new NSSystemException("The certificate could not be decoded: " + QosNativeMethods.GetLastErrorMessage());
+			}
+			try {
+				return CryptApi.CertFindCertificateInStore(certStore, CertEncoding, 0, FindExisting, (void*)wanted, IntPtr.Zero);
+			}
+			finally {
+				CryptApi.CertFreeCertificateContext(wanted);
+			}
+		}
+		bool any = string.IsNullOrEmpty(subject) || subject == "*";
+		string normalized = any ? "" : NormalizeDistinguishedName(subject);
+		IntPtr best = IntPtr.Zero;
+		int bestScore = 0;
+		IntPtr current = IntPtr.Zero;
+		while ((current = CryptApi.CertEnumCertificatesInStore(certStore, current)) != IntPtr.Zero) {
+			string name = GetSubject(current);
+			int score = 0;
+			if (any || NormalizeDistinguishedName(name) == normalized) {
+				score = 2;
+			}
+			else if (MatchesDistinguishedName(subject, name)) {
+				score = 1;
+			}
+			if (score == 0) {
+				continue;
+			}
+			if (preferPrivateKey && GetPrivateKeyContainer(current).Length > 0) {
+				score += 2;
+			}
+			if (score > bestScore) {
+				if (best != IntPtr.Zero) {
+					CryptApi.CertFreeCertificateContext(best);
+				}
+				best = CryptApi.CertDuplicateCertificateContext(current);
+				bestScore = score;
+			}
+		}
+		return best;
+	}
+
+	/// <summary>
+	/// The certificate whose SHA-1 thumbprint is given, or zero.
+	/// </summary>
+	internal unsafe static IntPtr FindCertificateByThumbprint(IntPtr certStore, byte[] thumbprint) {
+		fixed (byte* data = thumbprint) {
+			CRYPT_BLOB blob = new CRYPT_BLOB();
+			blob.cbData = thumbprint.Length;
+			blob.pbData = (IntPtr)data;
+			return CryptApi.CertFindCertificateInStore(certStore, CertEncoding, 0, FindSha1Hash, &blob, IntPtr.Zero);
+		}
+	}
+
+	/// <summary>
+	/// The certificate with the given issuer name and serial number (hex), or zero.
+	/// </summary>
+	internal static IntPtr FindIssuerCertificate(IntPtr certStore, string issuer, string serialNumber) {
+		string normalized = NormalizeDistinguishedName(issuer);
+		string serial = serialNumber.Replace(" ", "").Replace(":", "").TrimStart('0').ToUpperInvariant();
+		IntPtr current = IntPtr.Zero;
+		while ((current = CryptApi.CertEnumCertificatesInStore(certStore, current)) != IntPtr.Zero) {
+			if (GetSerialNumber(current).TrimStart('0') != serial) {
+				continue;
+			}
+			string name = GetIssuer(current);
+			if (NormalizeDistinguishedName(name) == normalized || MatchesDistinguishedName(issuer, name)) {
+				return CryptApi.CertDuplicateCertificateContext(current);
+			}
+		}
+		return IntPtr.Zero;
+	}
+
+	/// <summary>
+	/// The subjects of the certificate's chain, from the certificate up to its root.
+	/// </summary>
+	internal static ArrayList GetChainSubjects(IntPtr certContext) {
+		ArrayList subjects = new ArrayList();
+		IntPtr chainContext = CertEncodingHelper.GetChainContext(certContext, 0);
+		try {
+			if (CertEncodingHelper.GetChainCount(chainContext) == 0) {
+				return subjects;
+			}
+			IntPtr chain = CertEncodingHelper.GetFirstChain(chainContext);
+			IntPtr elements = System.Runtime.InteropServices.Marshal.ReadIntPtr(chain, CertLayout.ChainArray);
+			int count = CertEncodingHelper.GetChainElementCount(chain);
+			for (int i = 0; i < count; i++) {
+				IntPtr element = System.Runtime.InteropServices.Marshal.ReadIntPtr(elements, i * IntPtr.Size);
+				subjects.Add(GetSubject(CertEncodingHelper.GetElementCertificate(element)));
+			}
+		}
+		finally {
+			WinSSL.CertFreeCertificateChain(chainContext);
+		}
+		return subjects;
+	}
+
+	internal static byte[] GetDerEncoded(IntPtr certContext) {
+		int length = System.Runtime.InteropServices.Marshal.ReadInt32(certContext, CertLayout.ContextEncodedLength);
+		byte[] encoded = new byte[length];
+		System.Runtime.InteropServices.Marshal.Copy(System.Runtime.InteropServices.Marshal.ReadIntPtr(certContext, CertLayout.ContextEncoded), encoded, 0, length);
+		return encoded;
+	}
+
+	/// <summary>
+	/// The start of validity in local time, formatted with DateFormatPattern.
+	/// </summary>
+	internal static string GetEffectiveDate(IntPtr certContext) {
+		return KernelNativeMethods.FormatFileTime(CertLayout.ReadFileTime(CertLayout.Info(certContext), CertLayout.InfoNotBefore), DateFormatPattern);
+	}
+
+	internal static string GetExpirationDate(IntPtr certContext) {
+		return KernelNativeMethods.FormatFileTime(CertLayout.ReadFileTime(CertLayout.Info(certContext), CertLayout.InfoNotAfter), DateFormatPattern);
+	}
+
+	internal static int GetExtensionCount(IntPtr certContext) {
+		return System.Runtime.InteropServices.Marshal.ReadInt32(CertLayout.Info(certContext), CertLayout.InfoExtensionCount);
+	}
+
+	/// <summary>
+	/// The first CERT_EXTENSION for a zero extension, otherwise the one after it.
+	/// </summary>
+	internal static IntPtr GetNextExtension(IntPtr certContext, IntPtr extension) {
+		if (extension == IntPtr.Zero) {
+			return System.Runtime.InteropServices.Marshal.ReadIntPtr(CertLayout.Info(certContext), CertLayout.InfoExtensions);
+		}
+		return CertLayout.Offset(extension, CertLayout.ExtensionSize);
+	}
+
+	internal static string GetExtensionOid(IntPtr extension) {
+		return CertLayout.ReadAlgorithmOid(extension, 0);
+	}
+
+	internal static byte[] GetExtensionValue(IntPtr extension) {
+		return CertLayout.ReadBlobBytes(extension, CertLayout.ExtensionValue);
+	}
+
+	internal static bool IsExtensionCritical(IntPtr extension) {
+		return System.Runtime.InteropServices.Marshal.ReadInt32(extension, CertLayout.ExtensionCritical) != 0;
+	}
+
+	internal static string GetIssuer(IntPtr certContext) {
+		return NameToString(CertLayout.Offset(CertLayout.Info(certContext), CertLayout.InfoIssuer));
+	}
+
+	internal static byte[] GetIssuerAsn(IntPtr certContext) {
+		return CertLayout.ReadBlobBytes(CertLayout.Info(certContext), CertLayout.InfoIssuer);
+	}
+
+	internal static string GetSubject(IntPtr certContext) {
+		return NameToString(CertLayout.Offset(CertLayout.Info(certContext), CertLayout.InfoSubject));
+	}
+
+	internal static byte[] GetSubjectAsn(IntPtr certContext) {
+		return CertLayout.ReadBlobBytes(CertLayout.Info(certContext), CertLayout.InfoSubject);
+	}
+
+	/// <summary>
+	/// The encoded algorithm parameters of a public key (for DSA the domain parameters, for EC
+	/// the curve).
+	/// </summary>
+	internal unsafe static byte[] GetParameterBytes(CERT_PUBLIC_KEY_INFO value) {
+		byte[] bytes = new byte[value.Algorithm.Parameters.cbData];
+		if (bytes.Length > 0) {
+			System.Runtime.InteropServices.Marshal.Copy(value.Algorithm.Parameters.pbData, bytes, 0, bytes.Length);
+		}
+		return bytes;
+	}
+
+	/// <summary>
+	/// The key container name from the certificate's key provider info, or "" when the
+	/// certificate has no private key attached.
+	/// </summary>
+	internal unsafe static string GetPrivateKeyContainer(IntPtr certContext) {
+		int length = 0;
+		if (!CryptApi.CertGetCertificateContextProperty(certContext, KeyProviderInfoProperty, null, ref length) || length == 0) {
+			return "";
+		}
+		byte[] data = new byte[length];
+		fixed (byte* buffer = data) {
+			if (!CryptApi.CertGetCertificateContextProperty(certContext, KeyProviderInfoProperty, data, ref length)) {
+				return "";
+			}
+			NativeBuffer* info = (NativeBuffer*)buffer;
+			return info->Name == null ? "" : new string(info->Name);
+		}
+	}
+
+	internal static int GetPublicKeyLength(IntPtr certContext) {
+		return CryptApi.CertGetPublicKeyLength(CertEncoding, CertLayout.Offset(CertLayout.Info(certContext), CertLayout.InfoPublicKey));
+	}
+
+	internal static string GetPublicKeyAlgorithm(IntPtr certContext) {
+		return OidToAlgorithmName(CertLayout.ReadAlgorithmOid(CertLayout.Info(certContext), CertLayout.InfoPublicKey));
+	}
+
+	internal static string GetSignatureAlgorithm(IntPtr certContext) {
+		return OidToAlgorithmName(CertLayout.ReadAlgorithmOid(CertLayout.Info(certContext), CertLayout.InfoSignatureAlgorithm));
+	}
+
+	/// <summary>
+	/// The serial number in upper-case hex, most significant byte first (CryptoAPI keeps it
+	/// little-endian).
+	/// </summary>
+	internal static string GetSerialNumber(IntPtr certContext) {
+		byte[] serial = CertLayout.ReadBlobBytes(CertLayout.Info(certContext), CertLayout.InfoSerial);
+		StringBuilder text = new StringBuilder();
+		for (int i = serial.Length - 1; i >= 0; i--) {
+			text.Append(serial[i].ToString("X2"));
+		}
+		return text.ToString();
+	}
+
+	internal unsafe static CERT_PUBLIC_KEY_INFO GetSubjectPublicKeyInfo(IntPtr certContext) {
+		IntPtr info = CertLayout.Info(certContext);
+		int key = CertLayout.InfoPublicKey;
+		int p = IntPtr.Size;
+		CERT_PUBLIC_KEY_INFO result = new CERT_PUBLIC_KEY_INFO();
+		result.Algorithm = CertLayout.ReadAlgorithm(info, key);
+		// The CRYPT_BIT_BLOB follows the 3P-byte algorithm identifier.
+		result.PublicKey.cbData = System.Runtime.InteropServices.Marshal.ReadInt32(info, key + 3 * p);
+		result.PublicKey.pbData = (byte*)System.Runtime.InteropServices.Marshal.ReadIntPtr(info, key + 4 * p);
+		result.PublicKey.cUnusedBits = System.Runtime.InteropServices.Marshal.ReadInt32(info, key + 5 * p);
+		return result;
+	}
+
+	/// <summary>
+	/// "V1", "V2" or "V3"; "" for any other version.
+	/// </summary>
+	internal static string GetVersion(IntPtr certContext) {
+		int version = System.Runtime.InteropServices.Marshal.ReadInt32(CertLayout.Info(certContext), CertLayout.InfoVersion);
+		return (version >= 0 && version <= 2) ? "V" + (version + 1) : "";
+	}
+
+	/// <summary>
+	/// Opens PFX data as a temporary store; persistKey keeps the imported keys after the store is
+	/// closed.
+	/// </summary>
+	internal unsafe static IntPtr OpenPfxStore(byte[] pfx, string password, bool persistKey) {
+		byte[] data = DecodeArmoredData(pfx);
+		fixed (byte* pointer = data) {
+			CRYPT_BLOB blob = new CRYPT_BLOB();
+			blob.cbData = data.Length;
+			blob.pbData = (IntPtr)pointer;
+			return OpenBlobStoreWithScope(blob, password, persistKey);
+		}
+	}
+
+	/// <summary>
+	/// Opens PFX data (raw, or Base64 with an optional PEM header) with the given import flags; an
+	/// empty password that fails is retried as none.
+	/// </summary>
+	internal unsafe static IntPtr OpenPfxStoreWithFlags(byte[] pfx, string password, uint flags) {
+		byte[] data = DecodeArmoredData(pfx);
+		IntPtr store;
+		fixed (byte* pointer = data) {
+			CRYPT_BLOB blob = new CRYPT_BLOB();
+			blob.cbData = data.Length;
+			blob.pbData = (IntPtr)pointer;
+			store = CryptApi._fpH(&blob, password, flags);
+			if (store == IntPtr.Zero && password != null && password.Length == 0) {
+				store = CryptApi._fpH(&blob, null, flags);
+			}
+		}
+		if (store == IntPtr.Zero) {
+			throw new NSSystemException("Cannot open certificate store: " + QosNativeMethods.GetLastErrorMessage());
+		}
+		return store;
+	}
+
+	/// <summary>
+	/// Opens PKCS #7 certificate data (raw or Base64) as an in-memory store.
+	/// </summary>
+	internal unsafe static IntPtr OpenP7bStore(byte[] store) {
+		byte[] data = DecodeArmoredData(store);
+		IntPtr handle;
+		fixed (byte* pointer = data) {
+			CRYPT_BLOB blob = new CRYPT_BLOB();
+			blob.cbData = data.Length;
+			blob.pbData = (IntPtr)pointer;
+			// CERT_STORE_PROV_PKCS7
+			handle = CryptApi.CertOpenStore(new IntPtr(5), CertEncoding, IntPtr.Zero, 0, &blob);
+		}
+		if (handle == IntPtr.Zero) {
+			throw new NSSystemException("Cannot open certificate store: " + QosNativeMethods.GetLastErrorMessage());
+		}
+		return handle;
+	}
+
+	/// <summary>
+	/// The certificate's friendly name, or "" when none is set.
+	/// </summary>
+	internal static string GetFriendlyName(IntPtr certContext) {
+		int length = 0;
+		if (!CryptApi.CertGetCertificateContextProperty(certContext, FriendlyNameProperty, null, ref length) || length == 0) {
+			return "";
+		}
+		byte[] data = new byte[length];
+		if (!CryptApi.CertGetCertificateContextProperty(certContext, FriendlyNameProperty, data, ref length)) {
+			return "";
+		}
+		return Encoding.Unicode.GetString(data, 0, length).TrimEnd('\0');
+	}
+
+	/// <summary>
+	/// Imports a key blob of blobType into the CNG provider under keyName, with keyUsage as its
+	/// key usage property (when above zero) and the TPM migration password when one is given.
+	/// </summary>
+	internal unsafe static void ImportCngKey(string keyName, byte[] data, int dataLength, uint flags, int keyUsage, string providerName, string blobType, string migrationPassword) {
+		IntPtr provider = OpenStorageProvider(providerName);
+		IntPtr key = IntPtr.Zero;
+		try {
+			char[] name = (keyName + "\0").ToCharArray();
+			fixed (char* namePointer = name) {
+				BCryptBuffer buffer = new BCryptBuffer();
+				buffer.BufferType = NCryptPkcsKeyName;
+				buffer.cbBuffer = (uint)(name.Length * 2);
+				buffer.pvBuffer = (IntPtr)namePointer;
+				NCryptBufferDesc parameters = new NCryptBufferDesc();
+				parameters.cBuffers = 1;
+				parameters.pBuffers = &buffer;
+				CheckNCrypt(NCryptImportKey(provider, IntPtr.Zero, blobType, &parameters, out key, data, dataLength, flags | DoNotFinalize), "Cannot import key");
+			}
+			if (keyUsage > 0) {
+				byte[] usage = BitConverter.GetBytes(keyUsage);
+				CheckNCrypt(NCryptSetProperty(key, "Key Usage", usage, usage.Length, 0), "Cannot set key usage");
+			}
+			if (!string.IsNullOrEmpty(migrationPassword)) {
+				byte[] password = Encoding.Unicode.GetBytes(migrationPassword + "\0");
+				CheckNCrypt(NCryptSetProperty(key, "PCP_MIGRATIONPASSWORD", password, password.Length, 0), "Cannot set migration password");
+			}
+			CheckNCrypt(NCryptFinalizeKey(key, 0), "Cannot finalize key");
+		}
+		finally {
+			if (key != IntPtr.Zero) {
+				WinSSL.NCryptFreeObject(key);
+			}
+			FreeCryptObject(provider);
+		}
+	}
+
+	/// <summary>
+	/// Exports the named key as blobType; a PKCS #8 export is encrypted with password when one is
+	/// given.
+	/// </summary>
+	internal unsafe static byte[] ExportCngKey(string keyName, string providerName, string blobType, string password) {
+		IntPtr provider = OpenStorageProvider(providerName);
+		IntPtr key = IntPtr.Zero;
+		try {
+			CheckNCrypt(NCryptOpenKey(provider, out key, keyName, 0, 0), "Cannot open key");
+			char[] secret = ((password == null ? "" : password) + "\0").ToCharArray();
+			fixed (char* secretPointer = secret) {
+				BCryptBuffer buffer = new BCryptBuffer();
+				buffer.BufferType = NCryptPkcsSecret;
+				buffer.cbBuffer = (uint)(secret.Length * 2);
+				buffer.pvBuffer = (IntPtr)secretPointer;
+				NCryptBufferDesc parameters = new NCryptBufferDesc();
+				parameters.cBuffers = 1;
+				parameters.pBuffers = &buffer;
+				NCryptBufferDesc* list = string.IsNullOrEmpty(password) ? null : &parameters;
+				int length;
+				CheckNCrypt(NCryptExportKey(key, IntPtr.Zero, blobType, list, null, 0, out length, 0), "Cannot export key");
+				byte[] output = new byte[length];
+				CheckNCrypt(NCryptExportKey(key, IntPtr.Zero, blobType, list, output, output.Length, out length, 0), "Cannot export key");
+				if (length != output.Length) {
+					Array.Resize(ref output, length);
+				}
+				return output;
+			}
+		}
+		finally {
+			if (key != IntPtr.Zero) {
+				WinSSL.NCryptFreeObject(key);
+			}
+			FreeCryptObject(provider);
+		}
+	}
+
+	/// <summary>
+	/// Deletes the named key; flags go to the key lookup (for example the machine key flag).
+	/// </summary>
+	internal static void DeleteCngKey(string keyName, uint flags, string providerName) {
+		IntPtr provider = OpenStorageProvider(providerName);
+		try {
+			IntPtr key;
+			CheckNCrypt(NCryptOpenKey(provider, out key, keyName, 0, flags), "Cannot open key");
+			// The key handle is freed by a successful delete.
+			uint status = NCryptDeleteKey(key, 0);
+			if (status != 0) {
+				WinSSL.NCryptFreeObject(key);
+				CheckNCrypt(status, "Cannot delete key");
+			}
+		}
+		finally {
+			FreeCryptObject(provider);
+		}
+	}
+
+	/// <summary>
+	/// Reads the next key of the provider into keyName, keyAlg, keyLen (bits, 0 when the key
+	/// cannot be opened) and keySpec (the legacy key spec). Returns false when no key is left;
+	/// the enumeration state is then released.
+	/// </summary>
+	internal static bool EnumerateCngKeys(IntPtr provider, ref IntPtr enumState, uint flags, ref string keyName, ref string keyAlg, ref int keyLen, ref int keySpec) {
+		IntPtr item;
+		uint status = NCryptEnumKeys(provider, null, out item, ref enumState, flags);
+		if (status == NoMoreItems) {
+			if (enumState != IntPtr.Zero) {
+				NCryptFreeBuffer(enumState);
+				enumState = IntPtr.Zero;
+			}
+			return false;
+		}
+		CheckNCrypt(status, "Cannot enumerate keys");
+		try {
+			// NCryptKeyName: name, algorithm, legacy key spec, flags.
+			int p = IntPtr.Size;
+			keyName = System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.ReadIntPtr(item, 0));
+			keyAlg = System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.ReadIntPtr(item, p));
+			keySpec = System.Runtime.InteropServices.Marshal.ReadInt32(item, 2 * p);
+		}
+		finally {
+			NCryptFreeBuffer(item);
+		}
+		keyLen = 0;
+		IntPtr key;
+		if (NCryptOpenKey(provider, out key, keyName, 0, flags) == 0) {
+			byte[] length = new byte[4];
+			int size;
+			if (NCryptGetProperty(key, "Length", length, length.Length, out size, 0) == 0) {
+				keyLen = BitConverter.ToInt32(length, 0);
+			}
+			WinSSL.NCryptFreeObject(key);
+		}
+		return true;
+	}
+
+	internal static bool CngKeyExists(string keyName, string providerName) {
+		IntPtr provider = OpenStorageProvider(providerName);
+		try {
+			IntPtr key;
+			uint status = NCryptOpenKey(provider, out key, keyName, 0, 0);
+			if (status == 0) {
+				WinSSL.NCryptFreeObject(key);
+				return true;
+			}
+			if (status == BadKeyset) {
+				return false;
+			}
+			CheckNCrypt(status, "Cannot open key");
+			return false;
+		}
+		finally {
+			FreeCryptObject(provider);
+		}
+	}
+
+	private static void CheckNCrypt(uint status, string action) {
+		if (status != 0) {
+			throw new NSSystemException(action + ": " + QosNativeMethods.FormatErrorMessage((int)status));
+		}
+	}
+
+	/// <summary>
+	/// The X.500 text of a CERT_NAME_BLOB, in the order of its encoding ("C=US, O=Org, CN=Name").
+	/// </summary>
+	private static string NameToString(IntPtr nameBlob) {
+		int length = CryptApi.CertNameToStr(X509Encoding, nameBlob, X500NameString, null, 0);
+		char[] text = new char[length];
+		length = CryptApi.CertNameToStr(X509Encoding, nameBlob, X500NameString, text, text.Length);
+		return new string(text, 0, Math.Max(0, length - 1));
+	}
+
+	/// <summary>
+	/// Store data may come as Base64 text, with or without PEM header and footer lines; such data
+	/// is decoded, anything else is taken as it is.
+	/// </summary>
+	private static byte[] DecodeArmoredData(byte[] data) {
+		StringBuilder text = new StringBuilder();
+		foreach (string line in Encoding.ASCII.GetString(data).Split('\n')) {
+			if (!line.TrimStart().StartsWith("-----", StringComparison.Ordinal)) {
+				text.Append(line.Trim());
+			}
+		}
+		try {
+			return Convert.FromBase64String(text.ToString());
+		}
+		catch (FormatException) {
+			return data;
+		}
+	}
 }
 }

@@ -78,6 +78,8 @@ namespace Apple.NativeInterop {
 		internal static extern bool GetVersionEx (ref OsVersionInfo pVerInfo);
 		[DllImport("kernel32.dll")]
 		private extern static bool IsWow64Process([In] IntPtr hProcess, out bool lpSystemInfo);
+		[DllImport("ntdll.dll", CharSet=CharSet.Unicode)]
+		private extern static int RtlGetVersion(ref OsVersionInfo versionInfo);
 		#endregion
 
 		#region Utility Functions
@@ -270,12 +272,29 @@ namespace Apple.NativeInterop {
 		/// Packs the first two values into the high and low words of an integer.
 		/// </summary>
 		internal static int PackTwoWords() {
-			int[] info = _0oG();
+			int[] info = GetVersionNumbers();
 			// The first value takes the high 16 bits and the second is masked to its low 16 bits;
 			// for example, 6 and 1 give 0x00060001.
 			return (info[0] << 16) | (info[1] & 0xffff);
 		}
 
+
+		/// <summary>
+		/// The running Windows version as major, minor, build and service pack major numbers, read
+		/// with RtlGetVersion, which reports the real version whatever the application manifest says.
+		/// </summary>
+		internal static int[] GetVersionNumbers() {
+			if(Environment.OSVersion.Platform != PlatformID.Win32NT) {
+				throw new System.SystemException(String.Format("RtlGetVersion not supported on current operating system ({0}).", Environment.OSVersion.ToString()));
+			}
+			OsVersionInfo v = new OsVersionInfo();
+			v.StructSize = Marshal.SizeOf(typeof(OsVersionInfo));
+			int status = RtlGetVersion(ref v);
+			if (status != 0) {
+				throw new System.SystemException(String.Format("RtlGetVersion failed (0x{0:X8}).", status));
+			}
+			return new int[] { v.MajorVersion, v.MinorVersion, v.BuildNumber, v.ServicePackMajor };
+		}
 
 		/// <summary>
 		/// Returns true if this is a 64 bit operating system.

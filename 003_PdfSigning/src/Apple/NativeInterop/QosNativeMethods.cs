@@ -131,6 +131,31 @@ namespace Apple.NativeInterop {
 			return h;
 		}
 
+		/// <summary>
+		/// Frees memory from AllocHLocal and clears the handle; a zero handle is left alone.
+		/// </summary>
+		internal static void FreeHLocal(ref IntPtr handle) {
+			if (handle == System.IntPtr.Zero) {
+				return;
+			}
+			IntPtr result;
+			switch (Environment.OSVersion.Platform) {
+				case PlatformID.Win32NT:
+					result = LocalFreeNt(handle);
+					break;
+				case PlatformID.WinCE:
+					result = LocalFreeCe(handle);
+					break;
+				default:
+					throw new System.SystemException(String.Format("FreeHLocal not supported on current operating system ({0}).", Environment.OSVersion.ToString()));
+			}
+			// LocalFree gives the handle back when it fails.
+			if (result != System.IntPtr.Zero) {
+				throw new nsoftware.Sys.Internal.Public.CSystemException (GetLastErrorCode());
+			}
+			handle = System.IntPtr.Zero;
+		}
+
 		internal static bool ReadPerformanceCounter (ref long value) {
 			switch (Environment.OSVersion.Platform) {
 				case PlatformID.Win32NT:

@@ -321,6 +321,62 @@ namespace Apple.NativeInterop {
                 }
             }
         }
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct SslPolicyPara {
+            public int cbSize;
+            public uint dwAuthType;
+            public int fdwChecks;
+            public IntPtr pwszServerName;
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct PolicyPara {
+            public int cbSize;
+            public int dwFlags;
+            public IntPtr pvExtraPolicyPara;
+        }
+
+        /// <summary>
+        /// Copies the bytes a buffer describes; an empty buffer gives an empty array.
+        /// </summary>
+        internal static unsafe byte[] GetBufferBytes(SecBuffer buffer) {
+            if (buffer.pvBuffer == null || buffer.cbBuffer <= 0) {
+                return new byte[0];
+            }
+            byte[] bytes = new byte[buffer.cbBuffer];
+            System.Runtime.InteropServices.Marshal.Copy((IntPtr)buffer.pvBuffer, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        /// <summary>
+        /// Reads the peer's certificate context (SECPKG_ATTR_REMOTE_CERT_CONTEXT); the caller frees
+        /// it.
+        /// </summary>
+        internal static unsafe int QueryRemoteCertificate(SecHandle context, ref IntPtr certificate) {
+            fixed (IntPtr* certificatePtr = &certificate) {
+                return SecurityBase.QueryContextAttributes(context, 0x53, certificatePtr);
+            }
+        }
+
+        /// <summary>
+        /// Checks a chain against the SSL policy (CERT_CHAIN_POLICY_SSL) for authType (1 client,
+        /// 2 server), with principal as the expected server name and sslSecurityFlags as the checks
+        /// to leave out. The verdict is in status.dwError; false means the check could not run.
+        /// </summary>
+        internal static unsafe bool VerifyChainPolicy(string principal, IntPtr chainContext, uint authType, int sslSecurityFlags, ref CERT_CHAIN_POLICY_STATUS status) {
+            fixed (char* serverName = principal) {
+                SslPolicyPara ssl = new SslPolicyPara();
+                ssl.cbSize = sizeof(SslPolicyPara);
+                ssl.dwAuthType = authType;
+                ssl.fdwChecks = sslSecurityFlags;
+                ssl.pwszServerName = (IntPtr)serverName;
+                PolicyPara para = new PolicyPara();
+                para.cbSize = sizeof(PolicyPara);
+                para.pvExtraPolicyPara = (IntPtr)(&ssl);
+                status.cbSize = sizeof(CERT_CHAIN_POLICY_STATUS);
+                return CryptApi.CertVerifyCertificateChainPolicy(new IntPtr(4), chainContext, &para, ref status);
+            }
+        }
     }
 	#pragma warning restore CS1591 //skip docs on internal class
 }

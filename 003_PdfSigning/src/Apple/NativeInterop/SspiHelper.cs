@@ -284,6 +284,116 @@ namespace Apple.NativeInterop {
 			}
 		}
 
+		/// <summary>
+		/// SEC_WINNT_AUTH_IDENTITY_W: user, domain and password with their lengths in characters,
+		/// then the character-set flag.
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
+		private struct AuthIdentity {
+			public IntPtr User;
+			public int UserLength;
+			public IntPtr Domain;
+			public int DomainLength;
+			public IntPtr Password;
+			public int PasswordLength;
+			public int Flags;
+		}
+
+		/// <summary>
+		/// Acquires outbound credentials of package for user (the logged-on user when user is empty)
+		/// and starts an empty context for the first token. With useTargetName the credentials are
+		/// bound to principal.
+		/// </summary>
+		private static void AcquireCredentials(string principal, string package, string user, string domain, string password, bool useTargetName, ref SecHandle credentials, ref SecHandle context) {
+			IntPtr identity = IntPtr.Zero;
+			IntPtr userText = IntPtr.Zero, domainText = IntPtr.Zero, passwordText = IntPtr.Zero;
+			try {
+				if (!string.IsNullOrEmpty(user)) {
+					AuthIdentity auth = new AuthIdentity();
+					userText = Marshal.StringToHGlobalUni(user);
+					domainText = Marshal.StringToHGlobalUni(domain == null ? "" : domain);
+					passwordText = Marshal.StringToHGlobalUni(password == null ? "" : password);
+					auth.User = userText;
+					auth.UserLength = user.Length;
+					auth.Domain = domainText;
+					auth.DomainLength = domain == null ? 0 : domain.Length;
+					auth.Password = passwordText;
+					auth.PasswordLength = password == null ? 0 : password.Length;
+					// SEC_WINNT_AUTH_IDENTITY_UNICODE
+					auth.Flags = 2;
+					identity = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(AuthIdentity)));
+					Marshal.StructureToPtr(auth, identity, false);
+				}
+				SecHandle newCredentials = new SecHandle();
+				ulong expiry = 0;
+				// SECPKG_CRED_OUTBOUND
+				int status = AcquireCredentialsHandle(useTargetName ? principal : null, package, 2, IntPtr.Zero, identity, IntPtr.Zero, IntPtr.Zero, newCredentials, ref expiry);
+				if (status < 0) {
+					throw new SystemException(string.Format("Could not acquire credentials ({0:X8}): {1}", status, QosNativeMethods.FormatErrorMessage(status)));
+				}
+				credentials = newCredentials;
+				context = new SecHandle();
+			}
+			finally {
+				if (identity != IntPtr.Zero) Marshal.FreeHGlobal(identity);
+				if (userText != IntPtr.Zero) Marshal.FreeHGlobal(userText);
+				if (domainText != IntPtr.Zero) Marshal.FreeHGlobal(domainText);
+				if (passwordText != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(passwordText);
+			}
+		}
+
+		/// <summary>
+		/// The next token of an exchange already started: inputToken (the peer's last token) goes in,
+		/// with the TLS channel bindings when asked for, and the context is updated in place. Returns
+		/// null when the provider has nothing more to send.
+		/// </summary>
+		private static unsafe byte[] ContinueToken(string targetName, byte[] inputToken, bool useTargetName, ref SecHandle credentials, ref SecHandle context, ref SecHandle tlsContext, bool useChannelBindings, uint contextRequirements, ref int status) {
+			SecBufferDesc outputDesc, inputDesc;
+			SecBuffer outputBuffer;
+			SecBuffer* inputBuffers = stackalloc SecBuffer[2];
+			uint contextAttributes = 0;
+			ulong expiry = 0;
+			byte[] token = null;
+			byte[] buffer = new byte[16384];
+
+			fixed (byte* bufferPtr = buffer, inputPtr = inputToken) {
+				outputBuffer.pvBuffer = bufferPtr;
+				outputBuffer.BufferType = 2 /*SECBUFFER_TOKEN*/;
+				outputBuffer.cbBuffer = buffer.Length;
+				outputDesc.cBuffers = 1;
+				outputDesc.pBuffers = &outputBuffer;
+				outputDesc.ulVersion = 0;
+
+				inputBuffers[0].pvBuffer = inputPtr;
+				inputBuffers[0].BufferType = 2 /*SECBUFFER_TOKEN*/;
+				inputBuffers[0].cbBuffer = inputToken.Length;
+				inputDesc.cBuffers = 1;
+				inputDesc.pBuffers = inputBuffers;
+				inputDesc.ulVersion = 0;
+
+				if (useChannelBindings && tlsContext != null) {
+					SecPkgContext_Bindings bindings;
+					status = QueryContextAttributes(tlsContext, 26, &bindings); //SECPKG_ATTR_ENDPOINT_BINDINGS
+					if (status < 0) {
+						throw new SystemException(string.Format("Error querying Channel Bindings token for TLS ({0:X8}): {1}", status, QosNativeMethods.GetLastErrorMessage()));
+					}
+					inputBuffers[1].BufferType = 14; //SECBUFFER_CHANNEL_BINDINGS
+					inputBuffers[1].cbBuffer = (int)bindings.BindingsLength;
+					inputBuffers[1].pvBuffer = (byte*)bindings.Bindings;
+					inputDesc.cBuffers = 2;
+				}
+
+				status = InitializeSecurityContext(credentials, context, useTargetName ? targetName : null, contextRequirements, 0, 0x00000010/*SECURITY_NATIVE_DREP*/, &inputDesc, 0, context, &outputDesc, ref contextAttributes, ref expiry);
+				if (status < 0) {
+					throw new SystemException(String.Format("Could not initialize security context ({0:X8}): {1}", status, QosNativeMethods.GetLastErrorMessage()));
+				}
+				if (outputBuffer.cbBuffer != 0) {
+					token = new byte[outputBuffer.cbBuffer];
+					Array.Copy(buffer, 0, token, 0, token.Length);
+				}
+			}
+			return token;
+		}
 	}
 	#pragma warning restore CS1591
 

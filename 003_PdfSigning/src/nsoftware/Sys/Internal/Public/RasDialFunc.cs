@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 namespace nsoftware.Sys.Internal.Public
@@ -9,7 +8,6 @@ namespace nsoftware.Sys.Internal.Public
 	/// a dial may still call back.
 	/// </summary>
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.MayFail)]
 	[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
 	internal delegate void RasDialFunc(int unMsg, int rasconnstate, int dwError);
 } // end of namespace nsoftware.Sys.Internal.Public

@@ -4,12 +4,12 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// Field order follows the native service-entry record; the aliases pointer is held as an int here.
+/// Field order follows the native service-entry record; aliases points to the native alias list.
 /// </summary>
 [EditorBrowsable(EditorBrowsableState.Never)]
 internal struct servent {
   public String name;
-  public int aliases;
+  public IntPtr aliases;
   public short port;
   public String protocol;
 }

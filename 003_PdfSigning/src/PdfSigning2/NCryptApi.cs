@@ -1,0 +1,145 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace PdfSigning2 {
+  /// <summary>
+  /// The CNG key storage functions of ncrypt.dll used by the CNG key classes. Each returns the
+  /// SECURITY_STATUS as unsigned: 0 for success, 0x8009xxxx codes for errors. Sizes are asked for
+  /// with a null output buffer first.
+  /// </summary>
+  internal static class NCryptApi {
+    private const string NCryptLibrary = "ncrypt.dll";
+
+    /// <summary>NCRYPT_PAD_PKCS1_FLAG.</summary>
+    internal const uint _CED = 2;
+    /// <summary>NCRYPT_PAD_OAEP_FLAG.</summary>
+    internal const uint _W5A = 4;
+    /// <summary>NCRYPT_PAD_PSS_FLAG.</summary>
+    internal const uint _uYB = 8;
+    /// <summary>Export policy: NCRYPT_ALLOW_EXPORT_FLAG | NCRYPT_ALLOW_PLAINTEXT_EXPORT_FLAG.</summary>
+    internal const int _f5b = 3;
+    /// <summary>MS_KEY_STORAGE_PROVIDER.</summary>
+    internal const string _d3A = "Microsoft Software Key Storage Provider";
+
+    /// <summary>
+    /// BCRYPT_OAEP_PADDING_INFO as ncrypt.dll reads it.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct OaepPaddingInfo {
+      public IntPtr pszAlgId;
+      public IntPtr pbLabel;
+      public int cbLabel;
+    }
+
+    /// <summary>NCryptExportKey.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptExportKey", CharSet = CharSet.Unicode)]
+    internal static extern uint _Wng(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameterList, byte[] output, int outputLength, out int resultLength, int flags);
+
+    /// <summary>NCryptImportKey.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptImportKey", CharSet = CharSet.Unicode)]
+    internal static extern uint _Rp(IntPtr provider, IntPtr importKey, string blobType, IntPtr parameterList, out IntPtr key, byte[] data, int dataLength, int flags);
+
+    /// <summary>NCryptOpenStorageProvider.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptOpenStorageProvider", CharSet = CharSet.Unicode)]
+    internal static extern uint _AlE(out IntPtr provider, string providerName, int flags);
+
+    /// <summary>NCryptSetProperty.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptSetProperty", CharSet = CharSet.Unicode)]
+    internal static extern uint _29D(IntPtr handle, string property, byte[] data, int dataLength, uint flags);
+
+    /// <summary>NCryptSecretAgreement: the shared secret of a private and a public key.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptSecretAgreement")]
+    internal static extern uint _zDD(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
+
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptFreeObject")]
+    private static extern uint NCryptFreeObject(IntPtr handle);
+
+    /// <summary>
+    /// Frees a provider, key or secret handle and clears it; a zero handle is left alone.
+    /// </summary>
+    internal static void _ush(ref IntPtr handle) {
+      if (handle != IntPtr.Zero) {
+        NCryptFreeObject(handle);
+        handle = IntPtr.Zero;
+      }
+    }
+
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptEncrypt")]
+    private static extern uint NCryptEncrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags);
+
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptDecrypt")]
+    private static extern uint NCryptDecrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags);
+
+    /// <summary>NCryptEncrypt without padding info (PKCS #1 v1.5 with _CED).</summary>
+    internal static uint _grC(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
+      return NCryptEncrypt(key, input, inputLength, paddingInfo, output, outputLength, out resultLength, flags);
+    }
+
+    /// <summary>NCryptDecrypt without padding info.</summary>
+    internal static uint _vtA(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
+      return NCryptDecrypt(key, input, inputLength, paddingInfo, output, outputLength, out resultLength, flags);
+    }
+
+    /// <summary>NCryptEncrypt with OAEP padding.</summary>
+    internal static uint _hOE(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+      return WithOaep(ref padding, (IntPtr info, out int length) => NCryptEncrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
+    }
+
+    /// <summary>NCryptDecrypt with OAEP padding.</summary>
+    internal static uint _tIh(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+      return WithOaep(ref padding, (IntPtr info, out int length) => NCryptDecrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
+    }
+
+    private delegate uint OaepCall(IntPtr paddingInfo, out int resultLength);
+
+    /// <summary>
+    /// Runs call with the OAEP padding info laid out in native memory: the hash name as a wide
+    /// string and the first _sGd bytes of the label.
+    /// </summary>
+    private static uint WithOaep(ref BCryptNative._rXe padding, OaepCall call, out int resultLength) {
+      OaepPaddingInfo info = new OaepPaddingInfo();
+      IntPtr native = IntPtr.Zero;
+      try {
+        info.pszAlgId = padding._USD == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(padding._USD);
+        int labelLength = padding._47f == null ? 0 : Math.Min(padding._sGd, padding._47f.Length);
+        if (labelLength > 0) {
+          info.pbLabel = Marshal.AllocHGlobal(labelLength);
+          Marshal.Copy(padding._47f, 0, info.pbLabel, labelLength);
+        }
+        info.cbLabel = labelLength;
+        native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(OaepPaddingInfo)));
+        Marshal.StructureToPtr(info, native, false);
+        return call(native, out resultLength);
+      }
+      finally {
+        if (native != IntPtr.Zero) Marshal.FreeHGlobal(native);
+        if (info.pszAlgId != IntPtr.Zero) Marshal.FreeHGlobal(info.pszAlgId);
+        if (info.pbLabel != IntPtr.Zero) Marshal.FreeHGlobal(info.pbLabel);
+      }
+    }
+
+    /// <summary>NCryptSignHash with PSS padding.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
+    internal static extern uint _One(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+
+    /// <summary>NCryptSignHash with PKCS #1 v1.5 padding.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
+    internal static extern uint _GNh(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+
+    /// <summary>NCryptSignHash without padding info (DSA, ECDSA).</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
+    internal static extern uint _w2h(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+
+    /// <summary>NCryptVerifySignature with PSS padding.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
+    internal static extern uint _bpG(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+
+    /// <summary>NCryptVerifySignature with PKCS #1 v1.5 padding.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
+    internal static extern uint _VDD(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+
+    /// <summary>NCryptVerifySignature without padding info (DSA, ECDSA).</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
+    internal static extern uint _DrG(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+  }
+}
