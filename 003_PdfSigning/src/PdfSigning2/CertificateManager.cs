@@ -363,7 +363,7 @@ namespace PdfSigning2
         /// text; otherwise the new value is stored and an empty string is returned. Names not
         /// handled here fall through to the base class.
         /// </summary>
-        protected internal override string ApplySetting(SettingsReader setting)
+        protected internal override string ProcessOption(SettingsReader setting)
         {
 
             if (setting._HvE("CertValidityTime"))
@@ -1438,7 +1438,7 @@ namespace PdfSigning2
                 return "";
             }
 
-            return base.ApplySetting(setting);
+            return base.ProcessOption(setting);
         }
 
         internal void LoadCertificate(string data)
@@ -2403,7 +2403,7 @@ namespace PdfSigning2
 
                     // 1.2.840.113549.1.9.14 is the PKCS#9 extensionRequest attribute, which
                     // carries the requested extensions inside the request.
-                    attribute.Oid._npH = "1.2.840.113549.1.9.14";
+                    attribute.Oid.oidString = "1.2.840.113549.1.9.14";
                     attribute.Values._Bsb(value);
 
                     attributes.Add(attribute);

@@ -607,7 +607,7 @@ namespace PdfSigning2
 			for (int i = 0; i < signedData.extensionsField.ChildCount(); i++)
 			{
 				SignerInfo3 signerInfo = (SignerInfo3)signedData.extensionsField.GetChild(i);
-				string text = CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Issuer.Name);
+				string text = CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Name.Entries);
 				string text2 = StringHelper.ToHex(signerInfo.SignerIdentifier.SerialNumber.content);
 				byte[] keyId = signerInfo.SubjectKeyId.content;
 				EngineException[] array2 = new EngineException[1];
@@ -649,7 +649,7 @@ namespace PdfSigning2
 					Log(stream, 2, category, "CMSVersion      : " + extended.Info.Version.intValue);
 					LogCertificate(stream, category, extended.Info.Certificate);
 					Log(stream, 2, category, "UnauthAttributes: " + StringHelper.ToHex(extended.Info.Attributes.content));
-					Log(stream, 2, category, "SignatureAlg    : " + extended.SignatureAlgorithm.AlgorithmOid.OidString + " (" + CertificateHelper.GetSignatureAlgorithmName(extended.SignatureAlgorithm.AlgorithmOid.OidString) + ")");
+					Log(stream, 2, category, "SignatureAlg    : " + extended.SignatureAlgorithm.AlgorithmOid.oidString + " (" + CertificateHelper.GetSignatureAlgorithmName(extended.SignatureAlgorithm.AlgorithmOid.oidString) + ")");
 					Log(stream, 2, category, "SignatureVal    : (" + extended.Signature.content.Length + " bytes) " + StringHelper.ToHex(extended.Signature.content));
 				}
 				Log(stream, 2, category, "-----END Certificate " + i + "-----");
@@ -663,12 +663,12 @@ namespace PdfSigning2
 			}
 			TbsCertificate tbs = certificate.Tbs;
 			Log(stream, 2, category, "Version          : " + ((VersionNumber)tbs.Version.Inner).intValue);
-			Log(stream, 2, category, "Issuer           : " + CertificateHelper.NormalizeDn(CertificateHelper.ToBase64(tbs.Issuer.Name)));
+			Log(stream, 2, category, "Issuer           : " + CertificateHelper.NormalizeDn(CertificateHelper.ToBase64(tbs.Issuer.Entries)));
 			Log(stream, 2, category, "SerialNumber     : " + StringHelper.ToHex(tbs.Serial.content));
-			Log(stream, 2, category, "Subject          : " + CertificateHelper.ToBase64(tbs.Subject.Name));
+			Log(stream, 2, category, "Subject          : " + CertificateHelper.ToBase64(tbs.Subject.Entries));
 			Log(stream, 2, category, "ValidityFrom     : " + tbs.ValidityPeriod.NotBefore.ToFullTimeString());
 			Log(stream, 2, category, "ValidityTo       : " + tbs.ValidityPeriod.NotAfter.ToFullTimeString());
-			Log(stream, 2, category, "PublicKeyAlg     : " + tbs.SubjectPublicKey.Algorithm.AlgorithmOid.OidString + CertificateHelper.GetOidName(tbs.SubjectPublicKey.Algorithm.AlgorithmOid.OidString));
+			Log(stream, 2, category, "PublicKeyAlg     : " + tbs.SubjectPublicKey.Algorithm.AlgorithmOid.oidString + CertificateHelper.GetOidName(tbs.SubjectPublicKey.Algorithm.AlgorithmOid.oidString));
 			if (tbs.IssuerUniqueId.IsConstructed())
 			{
 				Log(stream, 2, category, "IssuerUniqueID   : " + StringHelper.ToHex(tbs.IssuerUniqueId.content));
@@ -681,7 +681,7 @@ namespace PdfSigning2
 			{
 				Log(stream, 2, category, "Extensions       : " + StringHelper.ToHex(tbs.Extensions.content));
 			}
-			Log(stream, 2, category, "SignatureAlg     : " + certificate.SignatureAlgorithm.AlgorithmOid.OidString + " (" + CertificateHelper.GetSignatureAlgorithmName(certificate.SignatureAlgorithm.AlgorithmOid.OidString) + ")");
+			Log(stream, 2, category, "SignatureAlg     : " + certificate.SignatureAlgorithm.AlgorithmOid.oidString + " (" + CertificateHelper.GetSignatureAlgorithmName(certificate.SignatureAlgorithm.AlgorithmOid.oidString) + ")");
 			Log(stream, 2, category, "SignatureVal     : (" + certificate.Signature.content.Length + " bytes) " + StringHelper.ToHex(certificate.Signature.content));
 		}
 
@@ -702,17 +702,17 @@ namespace PdfSigning2
 				}
 				else
 				{
-					Log(stream, 2, category, "Issuer       : " + CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Issuer.Name));
+					Log(stream, 2, category, "Issuer       : " + CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Name.Entries));
 					Log(stream, 2, category, "SerialNumber : " + StringHelper.ToHex(signerInfo.SignerIdentifier.SerialNumber.content));
 				}
-				Log(stream, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.AlgorithmOid.OidString + " (" + ObjectIdentifiers.HashNameFromOid(signerInfo.DigestAlgorithm.AlgorithmOid.OidString) + ")");
+				Log(stream, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.AlgorithmOid.oidString + " (" + ObjectIdentifiers.HashNameFromOid(signerInfo.DigestAlgorithm.AlgorithmOid.oidString) + ")");
 				if (signerInfo.SignedAttrs.IsConstructed())
 				{
 					for (int j = 0; j < signerInfo.SignedAttrs.ChildCount(); j++)
 					{
 						Attribute2 attribute = (Attribute2)signerInfo.SignedAttrs.GetChild(j);
 						Asn1Element element = attribute.Values.GetChild(0);
-						if (attribute.Oid.OidString.Equals("1.2.840.113549.1.9.4"))
+						if (attribute.Oid.oidString.Equals("1.2.840.113549.1.9.4"))
 						{
 							Asn1OctetStringElement octets = new Asn1OctetStringElement();
 							octets.DecodeExact(element.GetEncoded());
@@ -720,16 +720,16 @@ namespace PdfSigning2
 						}
 						else
 						{
-							Log(stream, 2, category, "SignedAttr " + j + " : (" + attribute.Oid.OidString + ") " + StringHelper.ToHex(element.GetEncoded()));
+							Log(stream, 2, category, "SignedAttr " + j + " : (" + attribute.Oid.oidString + ") " + StringHelper.ToHex(element.GetEncoded()));
 						}
 					}
 				}
-				Log(stream, 2, category, "SignatureAlg : " + signerInfo.SignatureAlgorithm.AlgorithmOid.OidString + " (" + CertificateHelper.GetSignatureAlgorithmName(signerInfo.SignatureAlgorithm.AlgorithmOid.OidString) + ") ");
-				if (signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.10"))
+				Log(stream, 2, category, "SignatureAlg : " + signerInfo.SignatureAlgorithm.AlgorithmOid.oidString + " (" + CertificateHelper.GetSignatureAlgorithmName(signerInfo.SignatureAlgorithm.AlgorithmOid.oidString) + ") ");
+				if (signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.10"))
 				{
 					RsaPssParameters pss = (RsaPssParameters)signerInfo.SignatureAlgorithm.Parameters;
-					Log(stream, 2, category, "PSS sigAlgorithm:     " + pss.HashAlgorithm.AlgorithmOid.OidString);
-					Log(stream, 2, category, "PSS maskGenAlgorithm: " + pss.MaskGen.Algorithm.AlgorithmOid.OidString);
+					Log(stream, 2, category, "PSS sigAlgorithm:     " + pss.HashAlgorithm.AlgorithmOid.oidString);
+					Log(stream, 2, category, "PSS maskGenAlgorithm: " + pss.MaskGen.HashAlgorithm.AlgorithmOid.oidString);
 					Log(stream, 2, category, "PSS saltLength:       " + pss.SaltLength.intValue);
 				}
 				Log(stream, 2, category, "SignatureVal : (" + signerInfo.Signature.content.Length + " bytes) " + StringHelper.ToHex(signerInfo.Signature.content));
@@ -754,14 +754,14 @@ namespace PdfSigning2
 				TbsCertificate3 signedData = (TbsCertificate3)info.ExplicitContent.Inner;
 				DigestAlgorithmIdentifier digestAlgorithm = (DigestAlgorithmIdentifier)signedData.serialNumber.GetChild(0);
 				SignerInfo3 signerInfo = (SignerInfo3)signedData.extensionsField.GetChild(signerIndex);
-				if (!signerInfo.DigestAlgorithm.AlgorithmOid.OidString.Equals(digestAlgorithm.AlgorithmOid.OidString))
+				if (!signerInfo.DigestAlgorithm.AlgorithmOid.oidString.Equals(digestAlgorithm.AlgorithmOid.oidString))
 				{
 					throw new EncryptionException(10220, "Mismatch in message digest algorithm information.");
 				}
-				result.ContactInfo = ObjectIdentifiers.SignatureSchemeNameFromOid(signerInfo.SignatureAlgorithm.AlgorithmOid.OidString);
+				result.ContactInfo = ObjectIdentifiers.SignatureSchemeNameFromOid(signerInfo.SignatureAlgorithm.AlgorithmOid.oidString);
 				// The RSASSA-PSS OID carries explicit parameters. Its salt length is passed on to
 				// verification, where -1 means no PSS.
-				bool flag = signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.10");
+				bool flag = signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.10");
 				int num = -1;
 				if (flag)
 				{
@@ -771,13 +771,13 @@ namespace PdfSigning2
 				{
 					throw new EngineException(10192, "S/MIME message was not signed with RSASSA-PSS.");
 				}
-				if (!signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.AlgorithmOid.OidString.Equals("1.2.840.10045.4.3.4") && !flag)
+				if (!signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.10045.4.3.4") && !flag)
 				{
-					throw new EncryptionException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.AlgorithmOid.OidString);
+					throw new EncryptionException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.AlgorithmOid.oidString);
 				}
 				string serial = StringHelper.ToHex(signerInfo.SignerIdentifier.SerialNumber.content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 				byte[] signature = signerInfo.Signature.content;
-				string issuer = CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Issuer.Name);
+				string issuer = CertificateHelper.ToBase64(signerInfo.SignerIdentifier.Name.Entries);
 				byte[] keyId = signerInfo.SubjectKeyId.content;
 				EngineException[] array = new EngineException[1];
 				Log(this.trace, 1, "VERIFY", "Attempting to find a matching certificate in SignerCerts. SignerCerts count: " + this.signerCerts.Count);
@@ -853,12 +853,12 @@ namespace PdfSigning2
 					{
 						documentLogger.LogEntry(280, array3[0]);
 					}
-					if (num2 != TlsConstants.NoError)
+					if (num2 != TlsConstants.ValidationOk)
 					{
 						throw new EngineException(280, array4[0]);
 					}
 				}
-				string hashName = ObjectIdentifiers.HashNameFromOidOrEmpty(digestAlgorithm.AlgorithmOid.OidString);
+				string hashName = ObjectIdentifiers.HashNameFromOidOrEmpty(digestAlgorithm.AlgorithmOid.oidString);
 				if (hashName.Equals("md5"))
 				{
 					result.Reason = "md5";
@@ -891,7 +891,7 @@ namespace PdfSigning2
 				}
 				else
 				{
-					throw new EncryptionException(10196, "Unsupported hash algorithm: " + digestAlgorithm.AlgorithmOid.OidString);
+					throw new EncryptionException(10196, "Unsupported hash algorithm: " + digestAlgorithm.AlgorithmOid.oidString);
 				}
 				byte[] array5 = StringHelper.CopyBytes(result.SignatureBuffer);
 				Log(this.trace, 2, "VERIFY", "Computed hash: " + StringHelper.ToHex(array5));
@@ -911,14 +911,14 @@ namespace PdfSigning2
 					// restores the SET tag before hashing; without it no valid signature would
 					// verify.
 					array6[0] = 49;
-					signedBytes = HashAttributes(array6, digestAlgorithm.AlgorithmOid.OidString);
+					signedBytes = HashAttributes(array6, digestAlgorithm.AlgorithmOid.oidString);
 					bool flag3 = false;
 					// A messageDigest attribute must hold exactly one value that equals the
 					// computed digest. S/MIME capabilities and signing time are optional. An
 					// unparseable signing time is logged and does not fail verification.
 					for (int k = 0; k < signerInfo.SignedAttrs.ChildCount(); k++)
 					{
-						if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.OidString.Equals("1.2.840.113549.1.9.4"))
+						if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.oidString.Equals("1.2.840.113549.1.9.4"))
 						{
 							AttributeValueSet values = ((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Values;
 							if (values.ChildCount() != 1)
@@ -934,7 +934,7 @@ namespace PdfSigning2
 							}
 							flag3 = true;
 						}
-						else if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.OidString.Equals("1.2.840.113549.1.9.15"))
+						else if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.oidString.Equals("1.2.840.113549.1.9.15"))
 						{
 							AttributeValueSet values2 = ((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Values;
 							if (values2.ChildCount() >= 1)
@@ -943,7 +943,7 @@ namespace PdfSigning2
 								result.Location = ParseSmimeCapabilities(element2.content);
 							}
 						}
-						else if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.OidString.Equals("1.2.840.113549.1.9.5"))
+						else if (((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Oid.oidString.Equals("1.2.840.113549.1.9.5"))
 						{
 							AttributeValueSet values3 = ((Attribute2)signerInfo.SignedAttrs.GetChild(k)).Values;
 							if (values3.ChildCount() >= 1)
@@ -1037,7 +1037,7 @@ namespace PdfSigning2
 				if (stream != null && stream.GetPosition() >= 2 && stream.IsComplete())
 				{
 					TextBuilder builder = new TextBuilder();
-					builder.Format("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateHelper.NormalizeDn(certificate.GetIssuerDn()), certificate.GetSerialNumber() });
+					builder.AppendFormat("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateHelper.NormalizeDn(certificate.GetIssuerDn()), certificate.GetSerialNumber() });
 					builder.AppendFormat("SignerInfo issuer: %s, serialNumber: %s", new object[] { CertificateHelper.NormalizeDn(issuer), serial });
 					Log(stream, 2, "VERIFY", builder.GetText());
 				}

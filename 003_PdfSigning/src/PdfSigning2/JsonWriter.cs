@@ -793,7 +793,7 @@ namespace PdfSigning2 {
                     case ScopeProperty:
                         break;
                     default:
-                        data = LineBreak + data;
+                        data = LineEnding + data;
                         break;
                 }
             }

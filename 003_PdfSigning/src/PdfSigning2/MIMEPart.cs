@@ -421,7 +421,7 @@ namespace PdfSigning2
     public static string RemoveInvalidFileNameChars(string value)
     {
       App.CertificateStorage.TextBuilder f = new App.CertificateStorage.TextBuilder(value);
-      for (int i = 0; i < f.Length; i++)
+      for (int i = 0; i < f.Length(); i++)
       {
         char c = f[i];
         bool ok = false;
@@ -1130,7 +1130,7 @@ namespace PdfSigning2
 
       if (name.Length > 0)
       {
-        if (sbOut.Length > 0)
+        if (sbOut.Length() > 0)
         {
           sbOut.Append("; ");
         }
@@ -1139,7 +1139,7 @@ namespace PdfSigning2
 
       if (contentTypeParameters.Length > 0)
       {
-        if (sbOut.Length > 0)
+        if (sbOut.Length() > 0)
         {
           sbOut.Append("; ");
         }
@@ -1164,13 +1164,13 @@ namespace PdfSigning2
         strhdr.Append("name=\"" + nm + "\"");
       if (f.Length > 0)
       {
-        if (strhdr.Length > 0)
+        if (strhdr.Length() > 0)
           strhdr.Append("; ");
         strhdr.Append("filename=\"" + f + "\"");
       }
       if (dispositionParameters.Length > 0)
       {
-        if (strhdr.Length > 0)
+        if (strhdr.Length() > 0)
           strhdr.Append("; ");
         strhdr.Append(dispositionParameters);
       }

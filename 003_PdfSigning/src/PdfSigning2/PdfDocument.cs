@@ -663,7 +663,7 @@ namespace PdfSigning2
                 index = line.LastIndexOf(' ');
                 if (index >= 0)
                 {
-                    line.RemoveFirst(index);
+                    line.RemoveFirst(index + 1);
                     lineStart = PdfHelper.ReadIntOrDefault(line, -1);
                 }
             }
@@ -2868,11 +2868,11 @@ namespace PdfSigning2
         private void WriteXRefLine(ByteBuffer a, int b, int c, char d, PdfNumberFormatter e)
         {
             e.Clear();
-            e.AppendPadded(b, 10, '0');
+            e.PadLeft(b, 10, '0');
             a.AppendString(e.GetText());
             a.AppendChar(' ');
             e.Clear();
-            e.AppendPadded(c, 5, '0');
+            e.PadLeft(c, 5, '0');
             a.AppendString(e.GetText());
             a.AppendChar(' ');
             a.AppendChar(d);

@@ -3920,12 +3920,12 @@ namespace PdfSigning2
 								token.SetSubstring(line.GetText(), space);
 								line.RemoveStart(space + 1);
 								int width = token.ToInt();
-								font.WidthArray.SetWidth(code, width);
+								font.WidthArray.AddCharWidth(code, width);
 							}
 							else
 							{
 								int width = line.ToInt();
-								font.WidthArray.SetWidth(code, width);
+								font.WidthArray.AddCharWidth(code, width);
 							}
 						}
 					}
@@ -4006,7 +4006,7 @@ namespace PdfSigning2
 												{
 													glyphMap[code * 2] = (byte)(position >> 8);
 													glyphMap[code * 2 + 1] = (byte)(position & 255);
-													font.WidthArray.SetWidth(code, width);
+													font.WidthArray.AddCharWidth(code, width);
 												}
 											}
 											// The width of the .notdef glyph becomes the missing
@@ -4362,7 +4362,7 @@ namespace PdfSigning2
 				{
 					intent = (PdfDictionary)profile;
 					profile = intent.GetValue("DestOutputProfile");
-					if(CompareIgnoreCase(intentName, intent.GetStringValue("S", "", false)) == 0)
+					if(CompareText(intentName, intent.GetStringValue("S", "", false)) == 0)
 					{
 						found = true;
 						break;
@@ -4388,7 +4388,7 @@ namespace PdfSigning2
 				else
 				{
 					PdfStream stream = PdfStream.Create(signerDocument.Document);
-					stream.SetEndPadding(PdfConstants.LineEnding);
+					stream.SetEndPadding(PdfConstants.EndOfLineBytes);
 					PdfHelper.InitStreamFromReference(signerDocument.Document, stream);
 					stream.GetDictionary().SetInteger("N", 3, false);
 					byte[] iccData = new byte[CharClassTable.SrgbProfilePart1.Length + CharClassTable.SrgbProfilePart2.Length + CharClassTable.SrgbProfilePart3.Length + CharClassTable.SrgbProfilePart4.Length];
@@ -5181,7 +5181,7 @@ namespace PdfSigning2
 				if(CompareText("ImageData", pair[0]) == 0)
 				{
 					string data = pair[1];
-					if(CertificateHelper.IsBase64String(data))
+					if(StringHelper.IsBase64(StringHelper.ToBytes(data)))
 					{
 						image.ImageData.SetBytes(StringHelper.FromBase64(data));
 					}
@@ -5252,6 +5252,22 @@ namespace PdfSigning2
 		{
 			return CompareText("true", value) == 0;
 		}
+		/// <summary>
+		/// Case-insensitive ordinal comparison (both sides lowercased with the invariant culture);
+		/// 0 means equal. Property and option names are matched with it.
+		/// </summary>
+		protected internal int CompareText(string first, string second)
+		{
+			return string.CompareOrdinal(first.ToLowerInvariant(), second.ToLowerInvariant());
+		}
+		/// <summary>
+		/// CompareText over at most the first length characters of each string, e.g. "CustomText"
+		/// and "customtext[2].Text" with 10 compare equal.
+		/// </summary>
+		protected internal int CompareTextPrefix(string first, string second, int length)
+		{
+			return CompareText(first.Substring(0, Math.Min(first.Length, length)), second.Substring(0, Math.Min(second.Length, length)));
+		}
 		private void LogTimestamp(TimestampInfo timestamp)
 		{
 			if(GetLogLevel() >= 2)
@@ -5313,9 +5329,9 @@ namespace PdfSigning2
 			LineReader reader = new LineReader();
 			reader.SetTrim(true);
 			reader.SetText(value);
-			while(reader.HasNext())
+			while(reader.HasMoreTokens())
 			{
-				string option = reader.Next();
+				string option = reader.NextToken();
 				if(StringHelper.EqualsIgnoreCase(option, "Print"))
 				{
 					widget.ShowLabels = true;
@@ -5398,12 +5414,12 @@ namespace PdfSigning2
 			text = text.Replace("first", "0");
 			text = text.Replace("last", (pageCount - 1).ToString());
 			LineReader reader = new LineReader();
-			reader.SetTextAndDelimiter(text, ",");
+			reader.SetTextAndDelimiters(text, ",");
 			reader.SetTrim(true);
 			TextBuilder token = new TextBuilder();
-			while(reader.HasNext())
+			while(reader.HasMoreTokens())
 			{
-				token.Set(reader.Next());
+				token.Set(reader.NextToken());
 				int page = token.ToInt();
 				if(page >= 0 && page < pageCount)
 				{
@@ -5492,15 +5508,15 @@ namespace PdfSigning2
 		public SecurityHandler FindChainCertificate(string filterName, string subFilter, bool allowLegacy, bool preferModern)
 		{
 			SecurityHandler handler = null;
-			if(CompareIgnoreCase("Standard", filterName) == 0)
+			if(CompareText("Standard", filterName) == 0)
 			{
 				handler = CreateStandardHandler();
 			}
-			else if(allowLegacy && CompareIgnoreCase("nsoftware.SecurePDF.Encrypt", filterName) == 0)
+			else if(allowLegacy && CompareText("nsoftware.SecurePDF.Encrypt", filterName) == 0)
 			{
 				handler = CreatePublicKeyHandler();
 			}
-			else if(CompareIgnoreCase("nsoftware.SecurePDF", filterName) == 0)
+			else if(CompareText("nsoftware.SecurePDF", filterName) == 0)
 			{
 				handler = CreateSignatureHandler();
 			}

@@ -182,7 +182,7 @@ namespace PdfSigning2
 
 					new Thread(ResolveLocalHostThread).Start();
 
-					while (localAddress == null && Host.resolveError == null) {
+					while (localAddress == null && Host.PendingException == null) {
 						Host.WaitForTimeout();
 					}
 				}  finally {
@@ -823,7 +823,7 @@ namespace PdfSigning2
 
 		protected override void OpenSocket() { // Connect
 			
-			Host.resolveError = null;
+			Host.PendingException = null;
 
 			// Clear state indicators so new connection can be established
 
@@ -831,7 +831,7 @@ namespace PdfSigning2
 			ConnectionState = 0;
 
 			if (remoteAddress == null) {
-				if (Host.UsesFirewall()) {
+				if (Host.IsFirewallActive()) {
 					throw new EngineException(102, "The FirewallHost address is invalid.");
 				} else {
 					throw new EngineException(102, "The RemoteHost address is invalid.");
@@ -857,7 +857,7 @@ namespace PdfSigning2
 				OwnerSocket = null;
 			} else {
 				if (GetIPVersion() == 3) {
-					Host.Log(3, "HappyEyeballs: Local Address: " + localHost + ", Remote Address: " + remoteHost, "Info");
+					Host.OnLog(3, "HappyEyeballs: Local Address: " + localHost + ", Remote Address: " + remoteHost, "Info");
 					happyEyeballs.Prepare(localHost, remoteHost);
 					
 					// With a route already known, the candidates saved by an earlier TryConnect
@@ -867,14 +867,14 @@ namespace PdfSigning2
 							remoteAddress = happyEyeballs.GetRemoteCandidate();
 							localAddress = happyEyeballs.GetLocalCandidate();
 						}
-						Host.Log(3, "HappyEyeballs: Connect to remote host with " + (happyEyeballs.IsIPv6() ? "IPv6" : "IPv4"), "Info");
+						Host.OnLog(3, "HappyEyeballs: Connect to remote host with " + (happyEyeballs.IsIPv6() ? "IPv6" : "IPv4"), "Info");
 					} else {
 						// No known route, so a direct connect is tried. On failure, both names are
 						// resolved again through the non-preferring path.
 						ActiveSocket = happyEyeballs.TryConnect(localPort, remotePort, IsKeepAlive());
 						
 						if (ActiveSocket == null) {
-							Host.Log(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
+							Host.OnLog(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
 							try {
 								IPAddress laddr = (StringHelper.IsNullOrEmpty(localHost) ? IPAddress.Any : SystemUtilities.ResolveHostAddress(localHost, false));
 								IPAddress raddr = SystemUtilities.ResolveHostAddress(remoteHost, false);
@@ -882,7 +882,7 @@ namespace PdfSigning2
 								localAddress = laddr;
 							} catch (Exception) {}
 						} else {
-							Host.Log(3, "HappyEyeballs: Connected to remote host with IPv6 successfully", "Info");
+							Host.OnLog(3, "HappyEyeballs: Connected to remote host with IPv6 successfully", "Info");
 						}
 					}
 				}
@@ -956,7 +956,7 @@ namespace PdfSigning2
 						try {
 							ActiveSocket.Connect(new IPEndPoint(remoteAddress, remotePort));
 						} catch (Exception ex) {
-							LastError = new EngineException(ex, CodeConnectionFailed, "Connection failed: " + ex.Message);
+							LastError = new EngineException(ex, CodeConnectFailed, "Connection failed: " + ex.Message);
 						}
 					}
 				}
@@ -975,11 +975,11 @@ namespace PdfSigning2
 				if (LastError == null) {
 					happyEyeballs.SetRouteFound(true);
 					happyEyeballs.SetIPv6(remoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
-					Host.Log(3, "HappyEyeballs: Connected to remote host with " + (happyEyeballs.IsIPv6() ? "IPv6" : "IPv4") + " successfully", "Info");
+					Host.OnLog(3, "HappyEyeballs: Connected to remote host with " + (happyEyeballs.IsIPv6() ? "IPv6" : "IPv4") + " successfully", "Info");
 					return;
 				}
 				
-				Host.Log(3, "Failed to connect to the remote host", "Info");
+				Host.OnLog(3, "Failed to connect to the remote host", "Info");
 				happyEyeballs.Reset();
 			}
 		}
@@ -1114,7 +1114,7 @@ namespace PdfSigning2
 						}
 					}
 				} catch (Exception ex) {
-					Host.resolveError = new EngineException(ex);
+					Host.PendingException = new EngineException(ex);
 				}
 
 				localResolveToken = null;			
@@ -1149,7 +1149,7 @@ namespace PdfSigning2
 						if (localAddress != null && localAddress.AddressFamily != remoteAddress.AddressFamily) localAddress = null;
 					}
 				} catch (Exception ex) {
-					Host.resolveError = new EngineException(ex);
+					Host.PendingException = new EngineException(ex);
 				}
 			
 				SystemUtilities.NotifyAllWaiters(SyncRoot);
@@ -1270,7 +1270,7 @@ namespace PdfSigning2
 						try {
 							OnConnected();
 						} catch (EngineException ex) {
-							if (ex.GetCode() == CodeFileError && Host.GetRecordFile().Length > 0 && !System.IO.File.Exists(Host.GetRecordFile())) {
+							if (ex.GetCode() == OpenFileErrorCode && Host.GetRecordFile().Length > 0 && !System.IO.File.Exists(Host.GetRecordFile())) {
 								try { ResetFilter(); } catch {}
 								OnFailed(ex);
 								return;

@@ -50,10 +50,9 @@ namespace PdfSigning2 {
 			Advance(count);
 			return count;
 		}
-		public override int Write(byte[] buffer, int offset, int length) {
-			int count = inner.Write(buffer,offset,length);
-			Advance(count);
-			return count;
+		public override void Write(byte[] buffer, int offset, int length) {
+			inner.Write(buffer,offset,length);
+			Advance(length);
 		}
 		public override long Seek(long offset) {
 			long result = inner.Seek(offset);

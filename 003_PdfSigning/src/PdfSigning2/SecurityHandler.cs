@@ -1071,8 +1071,8 @@ namespace PdfSigning2 {
 				if (keySize > 16) {
 					keySize = 16;
 				}
-				// Truncates the buffer to keySize. The MD5 digest was appended after the prefix,
-				// so this keeps the leading bytes of the buffer, not the digest alone.
+				// The buffer now holds the MD5 digest alone; truncating keeps its first keySize
+				// bytes as the object key.
 				key._heE(keySize);
 			}
 			return;

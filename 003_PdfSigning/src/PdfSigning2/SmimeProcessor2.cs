@@ -121,10 +121,10 @@ namespace PdfSigning2
 
         public string HandleRequest(SettingsReader setting)
         {
-            return ProcessProperty(setting);
+            return ProcessOption(setting);
         }
 
-        protected internal override string ProcessProperty(SettingsReader setting)
+        protected internal override string ProcessOption(SettingsReader setting)
         {
             if (setting.Is("GenerateSignatureTimestamp"))
             {
@@ -460,10 +460,10 @@ namespace PdfSigning2
             else if (setting.Is("UseFIPSCompliantAPI"))
             {
                 if (setting.IsGet())
-                    return base.ProcessProperty(setting);
+                    return base.ProcessOption(setting);
                 else
                 {
-                    base.ProcessProperty(setting);
+                    base.ProcessOption(setting);
                     if (setting.GetBool() && CipherAlgorithm.Equals(OidMap.ToOid("3DES")) && !CryptoProvider.AllowsAesCfbInFips())
                         SetCipherAlgorithm("AESCBC256");
                 }
@@ -502,7 +502,7 @@ namespace PdfSigning2
                 else
                     return GetUseInternalSecurity().ToString() ?? "";
             }
-            return base.ProcessProperty(setting);
+            return base.ProcessOption(setting);
         }
 
         public bool IsSignedContent()
@@ -772,7 +772,7 @@ namespace PdfSigning2
             {
                 if (((TextPair)headers[i]).GetName().Length > 0)
                     text = text + ((TextPair)headers[i]).GetName() + ":";
-                text = text + " " + ((TextPair)headers[i]).GetValue() + CrLf;
+                text = text + " " + ((TextPair)headers[i]).GetValue() + LineEnding;
             }
             return text;
         }
@@ -937,7 +937,7 @@ namespace PdfSigning2
                 TextPair header = ((TextPair)headers[i]);
                 if (header.GetName().Length > 0)
                     text = text + header.GetName() + ": ";
-                text = text + header.GetValue() + CrLf;
+                text = text + header.GetValue() + LineEnding;
             }
             return text;
         }
@@ -1417,7 +1417,7 @@ namespace PdfSigning2
         {
             ContentInfo2 contentInfo = new ContentInfo2();
             contentInfo.DecodeExact(data);
-            TbsCertificate3 signedData = (TbsCertificate3)contentInfo.ExplicitContent.Value;
+            TbsCertificate3 signedData = (TbsCertificate3)contentInfo.ExplicitContent.Inner;
             var subjects = new TextBuilder();
             for (int i = 0;i < signedData.optionalFieldZero.Count();i++)
             {
@@ -1433,8 +1433,8 @@ namespace PdfSigning2
                 }
                 if (certificate != null)
                 {
-                    if (subjects.Length > 0)
-                        subjects.Append(CrLf);
+                    if (subjects.Length() > 0)
+                        subjects.Append(LineEnding);
                     subjects.Append(certificate.GetFriendlyName());
                 }
             }
@@ -1759,7 +1759,7 @@ namespace PdfSigning2
         public static string FoldHeaderLine(string name, string value, int maxLength)
         {
             if (!value.Equals("") && !name.Equals(""))
-                return HeaderFolder.Fold(name + ": ", value, maxLength, "") + CrLf;
+                return HeaderFolder.Fold(name + ": ", value, maxLength, "") + LineEnding;
             return "";
         }
 

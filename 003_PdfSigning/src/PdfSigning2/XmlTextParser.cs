@@ -375,7 +375,7 @@ namespace PdfSigning2
 			return _attributes;
 		}
 
-		protected internal override string GetOption(SettingsReader option)
+		protected internal override string ProcessOption(SettingsReader option)
 		{
 			if (option.IsName(@"IgnoreBadAttributePrefixes"))
 			{
@@ -576,7 +576,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				return base.GetOption(option);
+				return base.ProcessOption(option);
 			}
 			return "";
 		}
@@ -1623,7 +1623,7 @@ namespace PdfSigning2
 			return _currentNode.GetNamespaceUri();
 		}
 
-		public string GetElementText()
+		public string GetText()
 		{
 			if (_currentNode == null)
 			{
@@ -1688,7 +1688,7 @@ namespace PdfSigning2
 			LineReader tokens = new LineReader(path, "/");
 			// Empty tokens are kept, so "a//b" yields an empty step that the node's own evaluation
 			// sees.
-			tokens.SetReturnEmpty(true);
+			tokens.SetSkipEmptyTokens(false);
 			if (tokens.HasMoreTokens() && node != null)
 			{
 				node = node.EvaluatePath(tokens, absolute, _processNamespaces, _includeMarkupNodes);
@@ -1773,7 +1773,7 @@ namespace PdfSigning2
 				if (PathExists(path))
 				{
 					ValidatePath(path);
-					result.Set(GetElementText());
+					result.Set(GetText());
 				}
 			}
 			catch (Exception) { }
@@ -1963,7 +1963,7 @@ namespace PdfSigning2
 			{
 				DecodeStandardEntity(_buffer, _entityStart, _entityEnd, result);
 			}
-			if (result.Length == 0)
+			if (result.Length() == 0)
 			{
 				// not a standard entity
 				string name = GetRange(_entityStart, _entityEnd);

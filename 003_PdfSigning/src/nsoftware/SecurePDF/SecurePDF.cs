@@ -216,7 +216,7 @@ namespace nsoftware.SecurePDF{
 				if (rtk != null && rtk.Length > 0) return rtk;
 				try { 
 					int diagFlags = 0;
-					rtk = LicenseHelper.GetRuntimeLicense(57, typeof(CertMgr), ref diagFlags);
+					rtk = LicenseHelper.GetRuntimeKey(57, typeof(CertMgr), ref diagFlags);
 				} catch (Exception e) {;}
 				return rtk ?? "";
 			}
@@ -239,7 +239,7 @@ namespace nsoftware.SecurePDF{
 		/// </summary>
 		private void RTKCheck() {
 			if (!rtk_pass) {
-				LicenseHelper.CheckRuntimeLicense(57, typeof(CertMgr), rtk);
+				LicenseHelper.CheckRuntimeKey(57, typeof(CertMgr), rtk);
 				rtk_pass = true;
 			}
 		}
@@ -990,7 +990,7 @@ namespace nsoftware.SecurePDF{
 			if (ble == null) {
 				string rtk = null;
 				int diagFlags = 0;
-				try {rtk = LicenseHelper.GetRuntimeLicense(57, type, ref diagFlags);} catch (Exception e) {;}
+				try {rtk = LicenseHelper.GetRuntimeKey(57, type, ref diagFlags);} catch (Exception e) {;}
 				if (rtk != null)
 					context.SetSavedLicenseKey(type, rtk);
 			}
