@@ -31,7 +31,7 @@ namespace PdfSigning2
             // The handler must be created and set as the document before ResetDefaults and the
             // resource map use it.
             formHandler = new AcroFormHandler(this);
-            SetDocument(formHandler);
+            AttachDocument(formHandler);
 
             // Events reach the host only when the owner implements the interface. Otherwise events
             // stays null.
@@ -2485,7 +2485,7 @@ namespace PdfSigning2
                         }
                     }
 
-                    document.Document.SetOption(130, "1.3");
+                    document.Document.UpgradeVersion(130, "1.3");
                 }
                 else
                 {
@@ -2726,7 +2726,7 @@ namespace PdfSigning2
         {
             PageContentBuilder builder = new PageContentBuilder(GetFormHandler());
 
-            builder.ProcessPage(page.PageDictionary, GetFormHandler().forceSpacing);
+            builder.ProcessPage(page.Dictionary, GetFormHandler().forceSpacing);
 
             // An index outside the current range appends the page builder instead of inserting it.
             if (index < 0 || index >= GetFormHandler().contentStreams.Count)

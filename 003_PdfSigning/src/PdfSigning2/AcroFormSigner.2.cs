@@ -65,7 +65,7 @@ namespace PdfSigning2 {
       {
         PdfSigning2.PdfDictionary pageDict=pageList[index];
         PdfSigning2.AnnotationRef page=new PdfSigning2.AnnotationRef();
-        page.PageDictionary=pageDict;
+        page.Dictionary=pageDict;
         node=pageDict;
         mediaBox=null;
         cropBox=null;
@@ -294,7 +294,7 @@ namespace PdfSigning2 {
                           date=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
                           attachment.Timeout=PdfSigning2.PdfHelper.ParseDate(date);
                           parameters.GetBytesInto("CheckSum",false,buffer);
-                          attachment.DecodedData=StringHelper.ToHexString(buffer.ToArray());
+                          attachment.DecodedData=StringHelper.CopyBytes(buffer.ToArray());
                         }
                         else
                         {
@@ -649,7 +649,7 @@ namespace PdfSigning2 {
               {
                 int i=0;while(i<Pages.Count)
                 {
-                  if(ReferenceEquals(Pages[i].PageDictionary,pageRef))
+                  if(ReferenceEquals(Pages[i].Dictionary,pageRef))
                   {
                     pageIndex=i;
                     break;
@@ -663,9 +663,9 @@ namespace PdfSigning2 {
                 int i=0;while(i<Pages.Count&&pageIndex<0)
                 {
                   PdfSigning2.AnnotationRef page=Pages[i];
-                  if(page.PageDictionary!=null)
+                  if(page.Dictionary!=null)
                   {
-                    PdfSigning2.PdfArray annots=page.PageDictionary.GetArray("Annots",false);
+                    PdfSigning2.PdfArray annots=page.Dictionary.GetArray("Annots",false);
                     if(annots!=null)
                     {
                       int annotIndex=0;while(annotIndex<annots.GetCount())
@@ -1018,7 +1018,7 @@ namespace PdfSigning2 {
       signatureDict.GetBytesInto("ContactInfo",false,buffer);
       signature.Location=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
       signatureDict.GetBytesInto(CustomPropertyKey,false,buffer);
-      signature.DocumentDigest=StringHelper.ToHexString(buffer.ToArray());
+      signature.DocumentDigest=StringHelper.CopyBytes(buffer.ToArray());
       signatureDict.GetInteger("R",0,false);
       signatureDict.GetInteger("V",0,false);
       PdfSigning2.PdfDictionary buildProperties=signatureDict.GetDictionary("Prop_Build",false);
@@ -1033,7 +1033,7 @@ namespace PdfSigning2 {
         pageRef=field.GetDictionary("P",false);
         index=0;while(index<Pages.Count)
         {
-          if(ReferenceEquals(Pages[index].PageDictionary,pageRef))
+          if(ReferenceEquals(Pages[index].Dictionary,pageRef))
           {
             pageIndex=index;
             break;
@@ -1048,17 +1048,17 @@ namespace PdfSigning2 {
           PdfSigning2.PdfObject rectY2=rect.Get(3);
           if(PdfSigning2.PdfObject.IsType(rectX1,11)&&PdfSigning2.PdfObject.IsType(rectY1,11)&&PdfSigning2.PdfObject.IsType(rectX2,11)&&PdfSigning2.PdfObject.IsType(rectY2,11))
           {
-            signature.PageState.IsHidden=false;
-            signature.PageState.IsInvisible=false;
+            signature.PageState.ShowBackground=false;
+            signature.PageState.ShowPublicKeyLabel=false;
             signature.PageState.Left=((PdfSigning2.PdfReal)rectX1).GetDouble();
-            signature.PageState.Bottom=((PdfSigning2.PdfReal)rectY1).GetDouble();
+            signature.PageState.Top=((PdfSigning2.PdfReal)rectY1).GetDouble();
             double x2=((PdfSigning2.PdfReal)rectX2).GetDouble();
             double y2=((PdfSigning2.PdfReal)rectY2).GetDouble();
             // Width and height are taken from the rectangle as given, without normalising corner
             // order, so reversed corners give negative sizes and count as invisible.
-            signature.PageState.Width=x2-signature.PageState.Left;
-            signature.PageState.Height=y2-signature.PageState.Bottom;
-            if(signature.PageState.Width<1e-05||signature.PageState.Height<1e-05)
+            signature.PageState.HorizontalPadding=x2-signature.PageState.Left;
+            signature.PageState.VerticalPadding=y2-signature.PageState.Top;
+            if(signature.PageState.HorizontalPadding<1e-05||signature.PageState.VerticalPadding<1e-05)
             {
               invisible=true;
             }
@@ -1070,7 +1070,7 @@ namespace PdfSigning2 {
       signature.SetPageIndex(pageIndex);
       if(buildProperties!=null)
       {
-        signature.ValidationState.LoadBuildProperties(buildProperties);
+        signature.ValidationState.FromDictionary(buildProperties);
       }
       // ByteRange must hold start and length pairs, so an odd count is rejected before reading.
       if(byteRange.GetCount()%2!=0)

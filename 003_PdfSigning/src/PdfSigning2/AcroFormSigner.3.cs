@@ -282,8 +282,8 @@ namespace PdfSigning2 {
 					PdfIndirectObject	appRect=null;
 					if(sigInfo.GetPageIndex()>=0 && sigInfo.GetPageIndex()<pages) {
 						pageInfo=Pages[sigInfo.GetPageIndex()];
-						if(PdfObject.IsType(pageInfo.PageDictionary.Parent,8)) {
-							appRect=(PdfIndirectObject)pageInfo.PageDictionary.Parent;
+						if(PdfObject.IsType(pageInfo.Dictionary.Parent,8)) {
+							appRect=(PdfIndirectObject)pageInfo.Dictionary.Parent;
 						}
 					}
 					if(sigInfo.PageState.HasMultiplePages()==false || sigInfo.SignatureKind==1) {
@@ -592,7 +592,7 @@ namespace PdfSigning2 {
 						}
 						for(int i2=0;i2<pages;i2++) {
 							if(sigInfo.PageState.ContainsPageIndex(i2)) {
-								PdfObject	alt=Pages[i2].PageDictionary.Parent;
+								PdfObject	alt=Pages[i2].Dictionary.Parent;
 								if(!object.ReferenceEquals(alt,appRect) && PdfObject.IsType(alt,8)) {
 									if(fieldReference!=null) {
 										PdfDictionary	altPage=(PdfDictionary)((PdfIndirectObject)alt).GetValue();
@@ -626,7 +626,7 @@ namespace PdfSigning2 {
 
 				int	objectNumber=0;
 				int	generation=0;
-				PdfIndirectObject	sigRef=AddIndirectObject(dict,objectNumber,generation);
+				PdfIndirectObject	sigRef=AddObject(dict,objectNumber,generation);
 				objectNumber=sigRef.ObjectNumber;
 				generation=sigRef.Generation;
 
@@ -664,8 +664,8 @@ namespace PdfSigning2 {
 					// name the other widget entries
 					for(int pageNo=0;pageNo<pages;pageNo++) {
 						AnnotationRef	pi=Pages[pageNo];
-						if(pi.PageDictionary!=null) {
-							PdfObject	annotsValue=pi.PageDictionary.ResolveValue("Annots",true);
+						if(pi.Dictionary!=null) {
+							PdfObject	annotsValue=pi.Dictionary.ResolveValue("Annots",true);
 							if(PdfObject.IsType(annotsValue,1)) {
 								PdfArray	annots=(PdfArray)annotsValue;
 								int	n=annots.GetCount();
@@ -793,11 +793,11 @@ namespace PdfSigning2 {
 				}
 			}
 			LineReader	reader=new LineReader();
-			reader.SetIgnoreEmpty(true);
-			reader.SetInput(textLayer,"\r\n");
+			reader.SetSkipEmptyTokens(true);
+			reader.SetTextAndDelimiters(textLayer,"\r\n");
 			// At most four non-empty lines are taken from the text layer.
-			for(int i=0;i<4 && reader.HasMore();i++) {
-				string	str=reader.ReadNext();
+			for(int i=0;i<4 && reader.HasMoreTokens();i++) {
+				string	str=reader.NextToken();
 				lines.Add(ConvertText(str,sigInfo.PageState));
 			}
 			layerText.SetText(ConvertText(layerName,sigInfo.PageState));

@@ -17,7 +17,7 @@ namespace PdfSigning2 {
             // Counts are taken before the try, so the finally block knows how many entries to
             // keep.
             fontCount = signature.PageState.Fonts.Count;
-            fontObjectCount = signature.PageState.FontObjects.Count;
+            fontObjectCount = signature.PageState.Resources.Count;
             try {
                 PdfDictionary appearanceDict = PdfDictionary.Create(this.Document);
                 appearanceDict.SetAutoRebuild(true);
@@ -185,7 +185,7 @@ namespace PdfSigning2 {
                 layer2Dict.AddEntry("Matrix", matrix);
                 layer2Dict.SetName("Type", "XObject", false);
                 bbox = PdfArray.Create(this.Document);
-                if (signature.PageState.HasBorder) {
+                if (signature.PageState.IsCertified) {
                     bbox.AddDouble(1.0);
                     bbox.AddDouble(1.0);
                     // For 90 and 270 the layer is drawn turned a quarter, so the box swaps width
@@ -219,8 +219,8 @@ namespace PdfSigning2 {
                 // and font object again for this appearance, instead of reusing numbers from an
                 // earlier pass.
                 i = 0;
-                while (i < signature.PageState.FontObjects.Count) {
-                    signature.PageState.FontObjects[i].ObjectNumber = 0;
+                while (i < signature.PageState.Resources.Count) {
+                    signature.PageState.Resources[i].ObjectNumber = 0;
                     i++;
                 }
                 i = 0;
@@ -239,18 +239,18 @@ namespace PdfSigning2 {
                 needEncoding = false;
                 // A CustomFont wins over a StandardFont. Items that have a label but no font of
                 // their own, and whose Text is empty or "T1_0", take on the page's main font here.
-                if (signature.PageState.StandardFont != StandardFontKind.psfUnknown || signature.PageState.CustomFont != null) {
-                    if (signature.PageState.CustomFont != null) {
-                        signature.PageState.StandardFont = StandardFontKind.psfUnknown;
+                if (signature.PageState.FieldKind != StandardFontKind.psfUnknown || signature.PageState.Certificate != null) {
+                    if (signature.PageState.Certificate != null) {
+                        signature.PageState.FieldKind = StandardFontKind.psfUnknown;
                     }
                     needFonts = !signature.PageState.FieldFontsOnly;
                     i = 0;
-                    while (i < signature.PageState.Items.Count) {
-                        AppearanceContent item = signature.PageState.Items[i];
+                    while (i < signature.PageState.Operations.Count) {
+                        AppearanceContent item = signature.PageState.Operations[i];
                         if (item.Alignment == StandardFontKind.psfUnknown && item.Outline == null && item.Label.Length > 0) {
                             if (item.Text.Length == 0 || item.Text.Equals("T1_0")) {
-                                item.Alignment = signature.PageState.StandardFont;
-                                item.Outline = signature.PageState.CustomFont;
+                                item.Alignment = signature.PageState.FieldKind;
+                                item.Outline = signature.PageState.Certificate;
                             }
                         }
                         i++;
@@ -259,10 +259,10 @@ namespace PdfSigning2 {
                     // handed to the items, so they are used per item but are never added as T1_0
                     // below.
                     if (signature.PageState.FieldFontsOnly) {
-                        signature.PageState.CustomFont = null;
-                        signature.PageState.StandardFont = StandardFontKind.psfUnknown;
+                        signature.PageState.Certificate = null;
+                        signature.PageState.FieldKind = StandardFontKind.psfUnknown;
                     }
-                    if (signature.PageState.StandardFont != StandardFontKind.psfUnknown) {
+                    if (signature.PageState.FieldKind != StandardFontKind.psfUnknown) {
                         needEncoding = true;
                     }
                 }
@@ -270,8 +270,8 @@ namespace PdfSigning2 {
                 // without a label keeps neither. Only items that still hold a font decide
                 // needFonts and needEncoding.
                 i = 0;
-                while (i < signature.PageState.Items.Count) {
-                    AppearanceContent item = signature.PageState.Items[i];
+                while (i < signature.PageState.Operations.Count) {
+                    AppearanceContent item = signature.PageState.Operations[i];
                     if (item.Outline != null) {
                         item.Alignment = StandardFontKind.psfUnknown;
                     }
@@ -289,30 +289,30 @@ namespace PdfSigning2 {
                     i++;
                 }
                 if (needFonts) {
-                    if (signature.PageState.StandardFont != StandardFontKind.psfUnknown) {
+                    if (signature.PageState.FieldKind != StandardFontKind.psfUnknown) {
                         Type1Font mainFont = new Type1Font();
-                        mainFont.BaseFontName = GetStandardFontName(signature.PageState.StandardFont);
+                        mainFont.BaseFontName = GetStandardFontName(signature.PageState.FieldKind);
                         mainFont.Alias = "T1_0";
                         signature.PageState.AddFont(mainFont);
                     }
                     bool found = false;
                     i = 0;
-                    while (i < signature.PageState.Items.Count) {
-                        AppearanceContent item = signature.PageState.Items[i];
+                    while (i < signature.PageState.Operations.Count) {
+                        AppearanceContent item = signature.PageState.Operations[i];
                         // Font aliases are chosen in a fixed order. The main font gets T1_0. An
                         // item whose font an earlier item already uses takes that item's alias; if
                         // several match, the last of them wins. Any other item gets a new alias
                         // from its 1-based position, for example TS_3 for index 2.
                         if (item.Alignment != StandardFontKind.psfUnknown && item.Label.Length > 0) {
                             found = false;
-                            if (item.Alignment == signature.PageState.StandardFont) {
+                            if (item.Alignment == signature.PageState.FieldKind) {
                                 item.Text = "T1_0";
                                 found = true;
                             }
                             if (!found) {
                                 int j = 0;
                                 while (j <= i - 1) {
-                                    AppearanceContent previous = signature.PageState.Items[j];
+                                    AppearanceContent previous = signature.PageState.Operations[j];
                                     if (previous.Alignment == item.Alignment) {
                                         item.Text = previous.Text;
                                         found = true;
@@ -330,30 +330,30 @@ namespace PdfSigning2 {
                         }
                         i++;
                     }
-                    if (signature.PageState.CustomFont != null) {
-                        TextShaper mainShaper = new TextShaper(signature.PageState.CustomFont);
+                    if (signature.PageState.Certificate != null) {
+                        TextShaper mainShaper = new TextShaper(signature.PageState.Certificate);
                         mainShaper.Features = "T1_0";
                         int index = shapers.Count;
                         shapers.Add(mainShaper);
-                        signature.PageState.MainShaper = shapers[index];
+                        signature.PageState.SigningKey = shapers[index];
                     }
                     i = 0;
                     // Outline items follow the same rule as the standard fonts above, but they
                     // share a TextShaper as well as the alias. All text for one font therefore
                     // goes through a single shaper.
-                    while (i < signature.PageState.Items.Count) {
-                        AppearanceContent item = signature.PageState.Items[i];
+                    while (i < signature.PageState.Operations.Count) {
+                        AppearanceContent item = signature.PageState.Operations[i];
                         if (item.Outline != null && item.Label.Length > 0) {
                             found = false;
-                            if (item.Outline == signature.PageState.CustomFont) {
+                            if (item.Outline == signature.PageState.Certificate) {
                                 item.Text = "T1_0";
-                                item.Brush = signature.PageState.MainShaper;
+                                item.Brush = signature.PageState.SigningKey;
                                 found = true;
                             }
                             if (!found) {
                                 int j = 0;
                                 while (j <= i - 1) {
-                                    AppearanceContent previous = signature.PageState.Items[j];
+                                    AppearanceContent previous = signature.PageState.Operations[j];
                                     if (previous.Outline == item.Outline) {
                                         item.Text = previous.Text;
                                         item.Brush = previous.Brush;
@@ -377,7 +377,7 @@ namespace PdfSigning2 {
                 // If no font was added and no shaper exists, Helvetica is added. This happens
                 // unless FieldFontsOnly is set and there are no items.
                 if (signature.PageState.Fonts.Count == 0 && shapers.Count == 0) {
-                    if (!signature.PageState.FieldFontsOnly || signature.PageState.Items.Count > 0) {
+                    if (!signature.PageState.FieldFontsOnly || signature.PageState.Operations.Count > 0) {
                         Type1Font defaultFont = new Type1Font();
                         defaultFont.BaseFontName = "Helvetica";
                         signature.PageState.AddFont(defaultFont);
@@ -398,14 +398,14 @@ namespace PdfSigning2 {
                     // glyph collection below. glyphCount is a one-element array so
                     // CollectUsedGlyphs can update it, and glyphCodes can hold at most maxGlyphs
                     // codes.
-                    if (signature.PageState.MainShaper != null) {
-                        signature.PageState.MainShaper.AppendText(line1.GetText());
-                        signature.PageState.MainShaper.AppendText(line2.GetText());
-                        signature.PageState.MainShaper.AppendText(line3.GetText());
-                        signature.PageState.MainShaper.AppendText(line5.GetText());
-                        signature.PageState.MainShaper.AppendText(line4.GetText());
+                    if (signature.PageState.SigningKey != null) {
+                        signature.PageState.SigningKey.AppendText(line1.GetText());
+                        signature.PageState.SigningKey.AppendText(line2.GetText());
+                        signature.PageState.SigningKey.AppendText(line3.GetText());
+                        signature.PageState.SigningKey.AppendText(line5.GetText());
+                        signature.PageState.SigningKey.AppendText(line4.GetText());
                         for (int k = 0; k < extraLines.Count; k++) {
-                            signature.PageState.MainShaper.AppendText(extraLines[k]);
+                            signature.PageState.SigningKey.AppendText(extraLines[k]);
                         }
                     } else {
                         CollectUsedGlyphs(line1.GetText(), glyphCount, glyphCodes, maxGlyphs);
@@ -418,8 +418,8 @@ namespace PdfSigning2 {
                         }
                     }
                     i = 0;
-                    while (i < signature.PageState.Items.Count) {
-                        AppearanceContent item = signature.PageState.Items[i];
+                    while (i < signature.PageState.Operations.Count) {
+                        AppearanceContent item = signature.PageState.Operations[i];
                         if (item.Label.Length > 0) {
                             if (item.Brush != null) {
                                 item.Brush.AppendText(ConvertText(item.Label, signature.PageState));
@@ -435,14 +435,14 @@ namespace PdfSigning2 {
                     // "Uni" followed by the code's 4 bytes.
                     if (glyphCount[0] > 0) {
                         EncodingDictionary encoding = new EncodingDictionary();
-                        signature.PageState.AddEncoding(encoding);
+                        signature.PageState.AddResource(encoding);
                         encoding.SetBaseEncoding("WinAnsiEncoding");
                         TextBuilder glyphName = new TextBuilder();
                         i = 0;
                         while (i < glyphCount[0]) {
                             glyphName.Clear();
-                            if (signature.PageState.GlyphNames != null) {
-                                signature.PageState.GlyphNames.AppendName(glyphCodes[i], glyphName);
+                            if (signature.PageState.Layout != null) {
+                                signature.PageState.Layout.AppendName(glyphCodes[i], glyphName);
                             }
                             if (glyphName.GetLength() == 0) {
                                 glyphName.SetText(GetGlyphName(glyphCodes[i]));
@@ -478,7 +478,7 @@ namespace PdfSigning2 {
                         // The layout index base is signatures.Count times 26 plus the shaper's
                         // position, so it changes both with the number of signatures and with each
                         // shaper.
-                        shaper.Layout(signature.PageState.Fonts, signature.PageState.FontObjects, this.signatures.Count * 26 + i, subsetFonts, layoutOption);
+                        shaper.Layout(signature.PageState.Fonts, signature.PageState.Resources, this.signatures.Count * 26 + i, subsetFonts, layoutOption);
                         i++;
                     }
                 }
@@ -487,8 +487,8 @@ namespace PdfSigning2 {
                 // is given T1_0 so the content stream always has a name to use.
                 if (signature.PageState.Fonts.Count > 0) {
                     i = 0;
-                    while (i < signature.PageState.FontObjects.Count) {
-                        ObjectWriterBase fontObject = signature.PageState.FontObjects[i];
+                    while (i < signature.PageState.Resources.Count) {
+                        ObjectWriterBase fontObject = signature.PageState.Resources[i];
                         if (fontObject.ObjectNumber == 0) {
                             fontObject.WriteObject(this);
                         }
@@ -527,10 +527,10 @@ namespace PdfSigning2 {
                 resources.AddEntry("ProcSet", procSet);
                 // The background image is listed under the name SBBgImg. Other images are written
                 // even when Comment is empty, but only those with a Comment get a resource name.
-                if (signature.PageState.Images.Count > 0 || signature.PageState.BackgroundStyle == PageBackgroundStyle.pbsCustom) {
+                if (signature.PageState.Images.Count > 0 || signature.PageState.Border == PageBackgroundStyle.pbsCustom) {
                     PdfDictionary imageResources = PdfDictionary.Create(this.Document);
-                    if (signature.PageState.BackgroundStyle == PageBackgroundStyle.pbsCustom) {
-                        PdfIndirectObject background = signature.PageState.BackgroundImage.Write(this);
+                    if (signature.PageState.Border == PageBackgroundStyle.pbsCustom) {
+                        PdfIndirectObject background = signature.PageState.Graphics.Write(this);
                         PdfHelper.AddReferenceEntry(imageResources, this, background.ObjectNumber, background.Generation, "SBBgImg");
                     }
                     i = 0;
@@ -547,14 +547,14 @@ namespace PdfSigning2 {
                 }
                 // CustomContent, when present, replaces the generated drawing for n2 as it is.
                 // Compression is applied after either path.
-                if (signature.PageState.CustomContent.Length == 0) {
+                if (signature.PageState.ImageData.Length == 0) {
                     builder.Clear();
-                    this.DrawCellContent(signature, width, height, rotation, glyphCount[0], glyphCodes, line3.GetText(), line5.GetText(), line1.GetText(), line2.GetText(), line4.GetText(), extraLines, signature.PageState.HasBorder, builder);
+                    this.DrawCellContent(signature, width, height, rotation, glyphCount[0], glyphCodes, line3.GetText(), line5.GetText(), line1.GetText(), line2.GetText(), line4.GetText(), extraLines, signature.PageState.IsCertified, builder);
                     layer2.SetData(builder.ToBytes());
                 } else {
-                    layer2.SetData(signature.PageState.CustomContent);
+                    layer2.SetData(signature.PageState.ImageData);
                 }
-                if (signature.PageState.Compress) {
+                if (signature.PageState.UseLayerSeparation) {
                     PdfHelper.ApplyFlateFilter(layer2, false);
                 }
             } finally {
@@ -562,10 +562,10 @@ namespace PdfSigning2 {
                 // that local list, so they are cleared here so that no item keeps a shaper from an
                 // earlier run.
                 if (shapers.Count > 0) {
-                    signature.PageState.MainShaper = null;
+                    signature.PageState.SigningKey = null;
                     i = 0;
-                    while (i < signature.PageState.Items.Count) {
-                        signature.PageState.Items[i].Brush = null;
+                    while (i < signature.PageState.Operations.Count) {
+                        signature.PageState.Operations[i].Brush = null;
                         i++;
                     }
                     shapers.Clear();
@@ -577,9 +577,9 @@ namespace PdfSigning2 {
                     i = signature.PageState.Fonts.Count - 1;
                     signature.PageState.Fonts.RemoveAt(i);
                 }
-                while (fontObjectCount < signature.PageState.FontObjects.Count) {
-                    i = signature.PageState.FontObjects.Count - 1;
-                    signature.PageState.FontObjects.RemoveAt(i);
+                while (fontObjectCount < signature.PageState.Resources.Count) {
+                    i = signature.PageState.Resources.Count - 1;
+                    signature.PageState.Resources.RemoveAt(i);
                 }
             }
         }

@@ -175,9 +175,9 @@ namespace PdfSigning2 {
                         offsetX = 0;
                         offsetY = 0;
 
-                        if (signature.PageState.Graphics.ImageWidth > 0 && signature.PageState.Graphics.ImageHeight > 0) {
-                            scaleX = 1.0 * boxWidth / signature.PageState.Graphics.ImageWidth;
-                            scaleY = 1.0 * boxHeight / signature.PageState.Graphics.ImageHeight;
+                        if (signature.PageState.Graphics.Width > 0 && signature.PageState.Graphics.Height > 0) {
+                            scaleX = 1.0 * boxWidth / signature.PageState.Graphics.Width;
+                            scaleY = 1.0 * boxHeight / signature.PageState.Graphics.Height;
                         }
                         else {
                             scaleX = 1;
@@ -198,8 +198,8 @@ namespace PdfSigning2 {
 
                         // Unlike the branch above, there is no guard here for a zero image size. A
                         // zero gives an infinite or NaN scale.
-                        scaleX = signature.PageState.PreviewWidth / signature.PageState.Graphics.ImageWidth;
-                        scaleY = signature.PageState.PreviewHeight / signature.PageState.Graphics.ImageHeight;
+                        scaleX = signature.PageState.PreviewWidth / signature.PageState.Graphics.Width;
+                        scaleY = signature.PageState.PreviewHeight / signature.PageState.Graphics.Height;
                     }
                 }
                 else {
@@ -335,7 +335,7 @@ namespace PdfSigning2 {
                         output.Append("q 66 0 0 66 0 0 cm /SBBgImg Do Q\r\n");
                     }
                     else {
-                        output.AppendFormat("q %d 0 0 %d 0 0 cm /SBBgImg Do Q\r\n", signature.PageState.Graphics.ImageWidth, signature.PageState.Graphics.ImageHeight);
+                        output.AppendFormat("q %d 0 0 %d 0 0 cm /SBBgImg Do Q\r\n", signature.PageState.Graphics.Width, signature.PageState.Graphics.Height);
                     }
                 }
                 else {
@@ -1122,7 +1122,7 @@ namespace PdfSigning2 {
 
             int count = Pages.Count;
             for (int i = 0; i < count; i++) {
-                PdfObject parent = Pages[i].Target.Parent;
+                PdfObject parent = Pages[i].Dictionary.Parent;
                 // The page being signed is skipped. Its shared array stays as it is.
                 if (parent == page || !PdfObject.IsType(parent, 8)) {
                     continue;

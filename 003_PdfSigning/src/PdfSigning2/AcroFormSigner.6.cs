@@ -6,7 +6,7 @@ namespace PdfSigning2 {
             PdfObject current = null;
             System.Collections.Generic.IList<PdfReference> resourceRefs = new System.Collections.Generic.List<PdfReference>();
             for (int pageCount = ((System.Collections.Generic.ICollection<AnnotationRef>)Pages).Count, pageIndex = 0; pageIndex < pageCount; ++pageIndex) {
-                PdfDictionary pageDict = Pages[pageIndex].PageDictionary;
+                PdfDictionary pageDict = Pages[pageIndex].Dictionary;
                 // Resources are inherited, so a page without its own /Resources takes the nearest
                 // ancestor's through the /Parent chain.
                 PdfObject resources = pageDict.ResolveValue("Resources", false);
@@ -338,11 +338,11 @@ namespace PdfSigning2 {
                 return;
             }
             LineReader reader = new LineReader();
-            reader.Init(directories, "\r\n");
+            reader.SetTextAndDelimiters(directories, "\r\n");
             // Blank lines are skipped so empty directory entries are not added.
-            reader.SetTrimEmpty(true);
-            while (reader.HasMore()) {
-                FontDirectories.Add(reader.Next());
+            reader.SetSkipEmptyTokens(true);
+            while (reader.HasMoreTokens()) {
+                FontDirectories.Add(reader.NextToken());
             }
         }
         private string GetExtension(App.CertificateStorage.TempFile file) {

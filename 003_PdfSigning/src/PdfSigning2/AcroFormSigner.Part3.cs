@@ -40,7 +40,7 @@ namespace PdfSigning2
                     for (int i = 0; i < pageCount; i++)
                     {
                         AnnotationRef pageRef = (AnnotationRef) Pages[i];
-                        pageList.Add(pageRef.PageDictionary);
+                        pageList.Add(pageRef.Dictionary);
                     }
                 }
                 else

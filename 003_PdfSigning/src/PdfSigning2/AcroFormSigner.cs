@@ -1018,6 +1018,134 @@ namespace PdfSigning2
 			return decryptionMode;
 			}
 
+		/// <summary>
+		/// Adds value to the document as an indirect object and returns that object. Object number
+		/// 0 takes the next free number and raises the trailer's Size to cover it; the numbers of
+		/// an object added before replace that object's value instead.
+		/// </summary>
+		public PdfIndirectObject AddObject(PdfObject value, int objectNumber, int generation)
+			{
+			if (objectNumber != 0)
+				{
+				PdfReference existing = Document.ObjectTable.FindReference(objectNumber, generation);
+				PdfIndirectObject target = existing == null ? null : existing.ResolveTarget();
+				if (target != null)
+					{
+					target.SetValue(value);
+					existing.NotifyChanged();
+					return target;
+					}
+				}
+			else
+				{
+				objectNumber = lastObjectNumber + 1;
+				generation = 0;
+				UpdateSize(objectNumber + 1);
+				lastObjectNumber = objectNumber;
+				}
+			PdfIndirectObject indirect = PdfIndirectObject.Create(Document);
+			indirect.SetValue(value);
+			indirect.ObjectNumber = objectNumber;
+			indirect.Generation = generation;
+			Document.AddIndirectObject(indirect);
+			return indirect;
+			}
+
+		// Set the trailer's Size (one more than the highest object number)
+		private void UpdateSize(int size)
+			{
+			Document.Trailer.SetAutoRebuild(true);
+			Document.Trailer.SetInteger("Size", size, true);
+			}
+
+		/// <summary>
+		/// Sets the /Action of a field lock dictionary (SigFieldLock): All, Include or Exclude.
+		/// </summary>
+		private static void SetLockAction(PdfDictionary lockDict, FieldMatchMode mode)
+			{
+			string action = mode == FieldMatchMode.fmaInclude ? "Include" : mode == FieldMatchMode.fmaExclude ? "Exclude" : "All";
+			lockDict.SetName("Action", action, true);
+			}
+
+		/// <summary>
+		/// Appends a field name to the /Fields array of a lock dictionary, creating the array.
+		/// </summary>
+		private static void AddLockField(AcroFormSigner signer, PdfDictionary lockDict, string fieldName)
+			{
+			PdfArray fields = lockDict.GetArray("Fields", false);
+			if (fields == null)
+				{
+				fields = PdfArray.Create(signer.Document);
+				fields.SetFormatted(true);
+				lockDict.AddEntry("Fields", fields);
+				}
+			ByteBuffer text = new ByteBuffer();
+			PdfHelper.WriteTextString(fieldName, text);
+			PdfString name = PdfString.Create(signer.Document);
+			name.SetBytes(text.ToArray());
+			fields.Add(name);
+			}
+
+		private static void AddLockFields(AcroFormSigner signer, PdfDictionary lockDict, IList<string> fieldNames)
+			{
+			for (int i = 0; i < fieldNames.Count; i++)
+				{
+				if (fieldNames[i].Length > 0)
+					{
+					AddLockField(signer, lockDict, fieldNames[i]);
+					}
+				}
+			}
+
+		/// <summary>
+		/// A signature field name not used yet: Signature1, Signature2, ... skipping the names of
+		/// the existing fields. The name is recorded so the next call does not return it again.
+		/// </summary>
+		private string CreateFieldName()
+			{
+			int number = 1;
+			while (pendingNames.Contains("Signature" + number.ToString()))
+				{
+				number++;
+				}
+			string name = "Signature" + number.ToString();
+			pendingNames.Add(name);
+			return name;
+			}
+
+		/// <summary>
+		/// True when the /Fields array already refers to the indirect object holding the field.
+		/// </summary>
+		private static bool IsFieldListed(PdfArray fields, PdfDictionary field)
+			{
+			PdfIndirectObject holder = field.Parent as PdfIndirectObject;
+			if (holder == null)
+				{
+				return false;
+				}
+			for (int i = 0; i < fields.GetCount(); i++)
+				{
+				PdfObject item = fields.Get(i);
+				if (PdfObject.IsType(item, 12) && ((PdfReference)item).GetObjectNumber() == holder.ObjectNumber && ((PdfReference)item).GetGeneration() == holder.Generation)
+					{
+					return true;
+					}
+				}
+			return false;
+			}
+
+		/// <summary>
+		/// Readies the AcroForm for a new signature: NeedAppearances is removed, because a viewer
+		/// that regenerates field appearances would change the signed document.
+		/// </summary>
+		private static void PrepareAcroForm(PdfDictionary acroForm)
+			{
+			if (acroForm.GetValue("NeedAppearances") != null)
+				{
+				acroForm.RemoveKey("NeedAppearances");
+				}
+			}
+
 		// Load validation information into the object table
 		public void WriteObjectTable()
 			{

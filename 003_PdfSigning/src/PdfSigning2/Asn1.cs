@@ -405,7 +405,7 @@ namespace PdfSigning2
 	{
 		internal RdnSequenceCache Name = new RdnSequenceCache();
 
-		internal RawTaggedValue Extensions = new RawTaggedValue();
+		internal RawTaggedValue SerialNumber = new RawTaggedValue();
 
 		public NameWithExtensions()
 		{
@@ -416,7 +416,7 @@ namespace PdfSigning2
 		{
 			BerCodec inner = new BerCodec();
 			Name.EncodeTo(inner);
-			Extensions.EncodeTo(inner);
+			SerialNumber.EncodeTo(inner);
 			inner.SetExplicitTag(expectedTag);
 			codec.WriteEncoded(inner.EncodeToResult());
 		}
@@ -428,8 +428,8 @@ namespace PdfSigning2
 			{
 				return offset;
 			}
-			offset = Extensions.Decode(data, offset);
-			if (!Extensions.complete)
+			offset = SerialNumber.Decode(data, offset);
+			if (!SerialNumber.complete)
 			{
 				return offset;
 			}

@@ -41,7 +41,7 @@ namespace PdfSigning2 {
 			protection.DecodeExact(reader.GetChild(0).GetChild(0).GetData());
 			// Only the PBES2 identifier is accepted for the store protection; any other algorithm
 			// fails before the MAC is checked.
-			if (!protection.AlgorithmOid.Id.Equals("1.2.840.113549.1.5.13")) {
+			if (!protection.AlgorithmOid.oidString.Equals("1.2.840.113549.1.5.13")) {
 				throw new PdfSigning2.EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 			}
 			reader.GetChild(0).GetChild(1).ParseChildren();
@@ -52,7 +52,7 @@ namespace PdfSigning2 {
 			}
 			AlgorithmIdentifier2 macAlgorithm = new AlgorithmIdentifier2();
 			macAlgorithm.DecodeExact(reader.GetChild(1).GetChild(0).GetData());
-			string macOid = macAlgorithm.AlgorithmOid.Id;
+			string macOid = macAlgorithm.AlgorithmOid.oidString;
 			macAlgorithm = new AlgorithmIdentifier2();
 			macAlgorithm.DecodeExact(reader.GetChild(1).GetChild(1).GetData());
 			reader.GetChild(1).GetChild(2).ParseChildren();
@@ -140,7 +140,7 @@ namespace PdfSigning2 {
 		void ReadSecretKey(BerCodec entry) {
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
 			protection.DecodeExact(entry.GetChild(0).GetData());
-			if (!protection.AlgorithmOid.Id.Equals("1.2.840.113549.1.5.13")) {
+			if (!protection.AlgorithmOid.oidString.Equals("1.2.840.113549.1.5.13")) {
 				throw new PdfSigning2.EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 			}
 			byte[] encryptedKey = entry.GetChild(1).ReadContent();
@@ -157,14 +157,14 @@ namespace PdfSigning2 {
 		void ReadPrivateKey(BerCodec entry) {
 			AlgorithmIdentifier2 protection = new AlgorithmIdentifier2();
 			protection.DecodeExact(entry.GetChild(0).GetData());
-			if (!protection.AlgorithmOid.Id.Equals("1.2.840.113549.1.5.13")) {
+			if (!protection.AlgorithmOid.oidString.Equals("1.2.840.113549.1.5.13")) {
 				throw new PdfSigning2.EngineException("BCFKS KeyStore cannot recognize protection algorithm.");
 			}
 			byte[] encryptedKey = entry.GetChild(1).ReadContent();
 			byte[] keyData = Decrypt(encryptedKey, "PRIVATE_KEY_ENCRYPTION", protection.Parameters);
 			CertificateRequestInfo keyInfo = new CertificateRequestInfo();
 			keyInfo.DecodeExact(keyData);
-			privateKeyAlgorithm = keyInfo.Algorithm.AlgorithmOid.Id;
+			privateKeyAlgorithm = keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 			PrivateKeyEntries.Add((object)StringHelper.BytesToString(StringHelper.ToPem(keyInfo.GetEncoded(), "PRIVATE KEY")));
 		}
 
@@ -177,7 +177,7 @@ namespace PdfSigning2 {
 			int iterations = 0;
 			int keySize = 0;
 			AlgorithmIdentifier2 prf = new AlgorithmIdentifier2();
-			if (!macAlgorithm.AlgorithmOid.Id.Equals("1.2.840.113549.1.5.12")) {
+			if (!macAlgorithm.AlgorithmOid.oidString.Equals("1.2.840.113549.1.5.12")) {
 				throw new PdfSigning2.EngineException("BCFKS KeyStore: unrecognized MAC PBKD.");
 			}
 			BerCodec parameters = new BerCodec(macAlgorithm.Parameters.GetEncoded());
@@ -200,7 +200,7 @@ namespace PdfSigning2 {
 				{
 					throw new PdfSigning2.EngineException("HMAC algorithm \"" + macOid + "\" is not supported.");
 				}
-				return CryptoProvider.ComputeHmac("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keySize, prf.AlgorithmOid.Id), content);
+				return CryptoProvider.ComputeHmac("HMACSHA512", DeriveKey("INTEGRITY_CHECK", salt, iterations, keySize, prf.AlgorithmOid.oidString), content);
 			}
 			catch (System.Exception) { }
 
@@ -239,7 +239,7 @@ namespace PdfSigning2 {
 				nonce = parameters.GetChild(1).GetChild(1).GetChild(0).ReadContent();
 				macLength = parameters.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
 			}
-			byte[] key = DeriveKey(purpose, salt, iterations, keySize, prf.AlgorithmOid.Id);
+			byte[] key = DeriveKey(purpose, salt, iterations, keySize, prf.AlgorithmOid.oidString);
 			try
 			{
 				CryptoProvider cipher = new CryptoProvider();

@@ -712,7 +712,7 @@ namespace PdfSigning2
 
         protected void OnFailed(EngineException error)
         {
-            if (connectMode == StateIdle && Host.ConnectError == null) Host.ConnectError = error;
+            if (connectMode == StateIdle && Host.PendingException == null) Host.PendingException = error;
 
             ReportError(error); // error
             
@@ -975,32 +975,32 @@ namespace PdfSigning2
 
         public virtual void ReportError(EngineException error)
         {
-            Host.FireError(error);
+            Host.OnConnected(error);
         }
 
         public virtual void NotifyError(EngineException error)
         {
-            if (Host != null) Host.FireDisconnected(error);
+            if (Host != null) Host.OnDisconnected(error);
         }
 
         public virtual void DeliverData(byte[] data, bool complete)
         {
-            Host.FireDataIn(data, complete);
+            Host.OnDataArrived(data, complete);
         }
 
         public virtual void ReportHostError(EngineException error)
         {
-            Host.FireHostError(error);
+            Host.OnWriteError(error);
         }
 
         public virtual void OnDisconnected()
         {
-            Host.FireConnected();
+            Host.OnWritable();
         }
         
         public virtual void OnWouldBlock()
         {
-            Host.FireWouldBlock();
+            Host.ClearReadyToSend();
         }
 
         public virtual void SendControl(int type, byte[] data)

@@ -1334,9 +1334,9 @@ namespace PdfSigning2 {
 						IPdfDocumentPart dsaKey = (IPdfDocumentPart) publicKey;
 						if (dsaKey != null) {
 							blob.WriteString("ssh-dss");
-							blob.WriteBlob(dsaKey.GetColorSpace()._ZpA()._ryf()); //p
-							blob.WriteBlob(dsaKey.GetColorSpace()._q1e()._ryf()); //q
-							blob.WriteBlob(dsaKey.GetColorSpace()._jUc()._ryf()); //g
+							blob.WriteBlob(dsaKey.GetColorSpace().GetPrimaryProfile()._ryf()); //p
+							blob.WriteBlob(dsaKey.GetColorSpace().GetSecondaryProfile()._ryf()); //q
+							blob.WriteBlob(dsaKey.GetColorSpace().GetDeviceProfile()._ryf()); //g
 							blob.WriteBlob(dsaKey.GetPartResult()._ryf()); //y
 						}
 					}
@@ -1346,8 +1346,8 @@ namespace PdfSigning2 {
 							// OpenSSH notation for ECDSA algorithms, as defined in RFC 5656, sections 6 - 8
 							CurveNames point = new CurveNames();
 							point._bYD = EcKeyData.GetCurveIdFromParams(ecKey.GetElement());
-							point._6wf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData()._Old()), point._wHC()); // Qx
-							point._UVf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData()._Wyf()), point._wHC()); // Qy
+							point._6wf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineXCoord()), point._wHC()); // Qx
+							point._UVf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineYCoord()), point._wHC()); // Qy
 							String curveName = EcKeyData.GetCurveName(point._bYD);
 							blob.WriteString("ecdsa-sha2-" + curveName);
 							blob.WriteString(curveName);
@@ -1359,7 +1359,7 @@ namespace PdfSigning2 {
 						// https://tools.ietf.org/html/draft-ietf-curdle-pkix-10#section-4
 						if (edKey != null) {
 							CurveNames point = new CurveNames();
-							point._bYD = edKey.GetAlgorithmParams()._nAd();
+							point._bYD = edKey.GetAlgorithmParams().GetAlgorithmId();
 							point._xwG = edKey.GetPublicKeyBytes();
 							// Curve id 3 selects ssh-ed25519; any other id is written as
 							// ssh-ed448.
@@ -1426,12 +1426,12 @@ namespace PdfSigning2 {
 			CertificateStore container = GetPfxContainer();
 			if (container.SelectedCertificate() != null) {
 				return container.SelectedCertificate().Certificate
-						  ._LCf
-						  ._8Bd
-						  ._KVg
-						  ._KHg
-						  ._Rff
-						  ._npH;
+						  .Certificate
+						  .Tbs
+						  .SubjectPublicKey
+						  .Algorithm
+						  .AlgorithmOid
+						  .oidString;
 			}
 			return "";
 		}
@@ -1440,11 +1440,11 @@ namespace PdfSigning2 {
 			CertificateStore container = GetPfxContainer();
 			if (container.SelectedCertificate() != null) {
 				return container.SelectedCertificate().Certificate
-						 ._LCf
-						 ._8Bd
-						 ._1PH
-						 ._Rff
-						 ._npH;
+						 .Certificate
+						 .Tbs
+						 .SignatureAlgorithm
+						 .AlgorithmOid
+						 .oidString;
 			}
 			return "";
 		}

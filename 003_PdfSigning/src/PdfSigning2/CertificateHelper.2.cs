@@ -47,9 +47,9 @@ namespace PdfSigning2
 					EncryptedData pbeParams = new EncryptedData();
 					pbeParams.algorithm.content = salt;
 					pbeParams.encryptedValue.intValue = 2000;
-					keyBag.oidHolder._Rff._npH = keyAlgorithm;
+					keyBag.oidHolder.AlgorithmOid.oidString = keyAlgorithm;
 					
-					keyBag.oidHolder._RKd = pbeParams;
+					keyBag.oidHolder.Parameters = pbeParams;
 					keyBag.parameterValue.content = DeriveAndEncryptKey(privateKeyInfo.GetEncoded(), keyAlgorithm, pbeParams.algorithm.content, pbeParams.encryptedValue.intValue, password);
 				}
 				else
@@ -87,17 +87,17 @@ namespace PdfSigning2
 					PbeParameters pbes2 = BuildPbeParameters(keyAlgorithm, "1.2.840.113549.2.9", salt, 2000, iv);
 					AsnBuilder builder = new AsnBuilder();
 					pbes2.WriteTo(builder);
-					keyBag.oidHolder._Rff._npH = "1.2.840.113549.1.5.13";
-					keyBag.oidHolder._RKd.DecodeContents(builder.ToBytes());
+					keyBag.oidHolder.AlgorithmOid.oidString = "1.2.840.113549.1.5.13";
+					keyBag.oidHolder.Parameters.DecodeContents(builder.ToBytes());
 					keyBag.parameterValue.content = EncryptWithPbe(privateKeyInfo.GetEncoded(), keyAlgorithm, derivedKey, iv);
 				}
 				localKeyId = new PkcsAttribute();
-				localKeyId.Oid._npH = "1.2.840.113549.1.9.21";
+				localKeyId.Oid.oidString = "1.2.840.113549.1.9.21";
 				Asn1OctetStringElement keyIdValue = new Asn1OctetStringElement();
 				keyIdValue.content = StringHelper._nQf(16777216);
 				localKeyId.Values.AddChild(keyIdValue);
 				PkcsAttribute friendlyName = new PkcsAttribute();
-				friendlyName.Oid._npH = "1.2.840.113549.1.9.20";
+				friendlyName.Oid.oidString = "1.2.840.113549.1.9.20";
 				string name = "";
 				for (int i = 0; i < 18; i++)
 				{
@@ -108,8 +108,8 @@ namespace PdfSigning2
 				nameValue.content = StringHelper._K6c(name, "UTF-16BE");
 				friendlyName.Values.AddChild(nameValue);
 				SafeContents keyBagEntry = new SafeContents();
-				keyBagEntry.bagId._npH = "1.2.840.113549.1.12.10.1.2";
-				keyBagEntry.bagValue._JeG = keyBag;
+				keyBagEntry.bagId.oidString = "1.2.840.113549.1.12.10.1.2";
+				keyBagEntry.bagValue.Inner = keyBag;
 				keyBagEntry.bagAttributes.AddChild(localKeyId);
 				keyBagEntry.bagAttributes.AddChild(friendlyName);
 				SafeContentsSequence keyBags = new SafeContentsSequence();
@@ -117,8 +117,8 @@ namespace PdfSigning2
 				DataContentParser keyData = new DataContentParser();
 				keyData.content = keyBags.GetEncoded();
 				keyContentInfo = new ContentInfo2();
-				keyContentInfo.ContentTypeHeader._npH = "1.2.840.113549.1.7.1";
-				keyContentInfo.ExplicitContent._JeG = keyData;
+				keyContentInfo.ContentTypeHeader.oidString = "1.2.840.113549.1.7.1";
+				keyContentInfo.ExplicitContent.Inner = keyData;
 			}
 			X509CertificateBag certBag = new X509CertificateBag();
 			certBag.content = certificate.GetEncoded();
@@ -150,15 +150,15 @@ namespace PdfSigning2
 			CryptoProvider.FillRandomBytes(salt, 0, salt.Length);
 			VersionedKeyHeader encryptedCerts = new VersionedKeyHeader();
 			encryptedCerts.versionNumber.intValue = 0;
-			encryptedCerts.keyValue._8zA._npH = "1.2.840.113549.1.7.1";
-			encryptedCerts.keyValue._HJF._Rff._npH = certAlgorithm;
+			encryptedCerts.keyValue.Header.oidString = "1.2.840.113549.1.7.1";
+			encryptedCerts.keyValue.Digest.AlgorithmOid.oidString = certAlgorithm;
 			if (certUsesPkcs12Pbe)
 			{
 				EncryptedData pbeParams = new EncryptedData();
 				pbeParams.algorithm.content = salt;
 				pbeParams.encryptedValue.intValue = 2000;
-				encryptedCerts.keyValue._HJF._RKd = pbeParams;
-				encryptedCerts.keyValue._MrH.content = DeriveAndEncryptKey(certBags.GetEncoded(), certAlgorithm, pbeParams.algorithm.content, pbeParams.encryptedValue.intValue, password);
+				encryptedCerts.keyValue.Digest.Parameters = pbeParams;
+				encryptedCerts.keyValue.TaggedValue.content = DeriveAndEncryptKey(certBags.GetEncoded(), certAlgorithm, pbeParams.algorithm.content, pbeParams.encryptedValue.intValue, password);
 			}
 			else
 			{
@@ -195,13 +195,13 @@ namespace PdfSigning2
 				PbeParameters pbes2 = BuildPbeParameters(certAlgorithm, "1.2.840.113549.2.9", salt, 2000, iv);
 				AsnBuilder builder = new AsnBuilder();
 				pbes2.WriteTo(builder);
-				encryptedCerts.keyValue._HJF._Rff._npH = "1.2.840.113549.1.5.13";
-				encryptedCerts.keyValue._HJF._RKd.DecodeContents(builder.ToBytes());
-				encryptedCerts.keyValue._MrH.content = EncryptWithPbe(certBags.GetEncoded(), certAlgorithm, derivedKey, iv);
+				encryptedCerts.keyValue.Digest.AlgorithmOid.oidString = "1.2.840.113549.1.5.13";
+				encryptedCerts.keyValue.Digest.Parameters.DecodeContents(builder.ToBytes());
+				encryptedCerts.keyValue.TaggedValue.content = EncryptWithPbe(certBags.GetEncoded(), certAlgorithm, derivedKey, iv);
 			}
 			ContentInfo2 certContentInfo = new ContentInfo2();
-			certContentInfo.ContentTypeHeader._npH = "1.2.840.113549.1.7.6";
-			certContentInfo.ExplicitContent._JeG = encryptedCerts;
+			certContentInfo.ContentTypeHeader.oidString = "1.2.840.113549.1.7.6";
+			certContentInfo.ExplicitContent.Inner = encryptedCerts;
 			ContentInfoSequence authSafe = new ContentInfoSequence();
 			if (keyContentInfo != null)
 			{
@@ -215,11 +215,11 @@ namespace PdfSigning2
 			}
 			else
 			{
-				macData.algorithmId._Clh._Rff._npH = "1.3.14.3.2.26";
-				macData.algorithmId._Clh._RKd.SetConstructed(false);
+				macData.algorithmId.algorithmOid.AlgorithmOid.oidString = "1.3.14.3.2.26";
+				macData.algorithmId.algorithmOid.Parameters.SetConstructed(false);
 				salt = CryptoProvider.GenerateRandomBytes(20);
 				macData.parameters.content = salt;
-				macData.algorithmId._8HE.content = ComputeKeyMac(authSafe.GetEncoded(), salt, password);
+				macData.algorithmId.algorithmParameters.content = ComputeKeyMac(authSafe.GetEncoded(), salt, password);
 				macData.data.SetConstructed(false);
 			}
 			return new Pkcs12Pfx()
@@ -227,8 +227,8 @@ namespace PdfSigning2
 				version = { intValue = 3 },
 				contentInfo =
 				{
-					ContentTypeHeader = { _npH = "1.2.840.113549.1.7.1" },
-					ExplicitContent = { _JeG = new Asn1OctetStringElement(authSafe.GetEncoded())
+					ContentTypeHeader = { oidString = "1.2.840.113549.1.7.1" },
+					ExplicitContent = { Inner = new Asn1OctetStringElement(authSafe.GetEncoded())
 				}
 				},
 				safeContents = macData
@@ -273,42 +273,42 @@ namespace PdfSigning2
 			VersionNumber version = new VersionNumber();
 			version.intValue = 2;
 			X509Certificate3 certificate = new X509Certificate3();
-			certificate.Tbs._EQA._JeG = version;
-			certificate.Tbs._iVh.content = new BigNumber2(1, StringHelper._nQf(serialNumber))._ryf();
+			certificate.Tbs.Version.Inner = version;
+			certificate.Tbs.Serial.content = new BigNumber(1, StringHelper._nQf(serialNumber))._ryf();
 			if (issuer == null)
 			{
-				certificate.Tbs._pZg._oqC = BuildDerFromBase64(subject);
+				certificate.Tbs.Issuer.Entries = BuildDerFromBase64(subject);
 			}
 			else
 			{
 				X509Certificate3 issuerCertificate = new X509Certificate3();
 				issuerCertificate.DecodeExact(issuer.GetDerBytes());
-				certificate.Tbs._pZg._oqC = issuerCertificate.Tbs._GEC._oqC;
+				certificate.Tbs.Issuer.Entries = issuerCertificate.Tbs.Subject.Entries;
 			}
 			int[] tagHolder = new int[1];
-			Asn1TimeElement notBefore = certificate.Tbs._jOf._W6A;
+			Asn1TimeElement notBefore = certificate.Tbs.ValidityPeriod.NotBefore;
 			DateTime now = DateTime.UtcNow;
 			notBefore.timeString = FormatUtcTime(now.AddDays((double)startOffsetDays), tagHolder);
-			certificate.Tbs._jOf._W6A.expectedTag = tagHolder[0];
-			Asn1TimeElement notAfter = certificate.Tbs._jOf._9Xd;
+			certificate.Tbs.ValidityPeriod.NotBefore.expectedTag = tagHolder[0];
+			Asn1TimeElement notAfter = certificate.Tbs.ValidityPeriod.NotAfter;
 			now = DateTime.UtcNow;
 			now = now.AddDays((double)startOffsetDays);
 			notAfter.timeString = FormatUtcTime(now.AddDays((double)validityDays), tagHolder);
-			certificate.Tbs._jOf._9Xd.expectedTag = tagHolder[0];
-			certificate.Tbs._GEC._oqC = BuildDerFromBase64(subject);
+			certificate.Tbs.ValidityPeriod.NotAfter.expectedTag = tagHolder[0];
+			certificate.Tbs.Subject.Entries = BuildDerFromBase64(subject);
 			byte[] signature = null;
-			certificate.Tbs._KVg = LoadPublicKey(key);
-			certificate.Tbs._1PH._Rff._npH = signatureOid;
+			certificate.Tbs.SubjectPublicKey = LoadPublicKey(key);
+			certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString = signatureOid;
 			if (extensions != null && extensions.Count > 0)
 			{
-				certificate.Tbs._8Nb.lengthKnown = true;
+				certificate.Tbs.Extensions.lengthKnown = true;
 				ExtensionSequence extensionList = new ExtensionSequence();
 				for (int i = 0; i < extensions.Count; i++)
 				{
 					PayloadRecord record = (PayloadRecord)extensions[i];
 					string extensionOid = record.GetLabel();
 					Extension2 extension = new Extension2();
-					extension.extensionId._npH = extensionOid;
+					extension.extensionId.oidString = extensionOid;
 					extension.extensionValue.content = record.GetPayload();
 					if (record.GetIsActive())
 					{
@@ -324,9 +324,9 @@ namespace PdfSigning2
 					}
 					extensionList.AddChild(extension);
 				}
-				certificate.Tbs._8Nb.content = extensionList.GetEncoded();
+				certificate.Tbs.Extensions.content = extensionList.GetEncoded();
 			}
-			certificate.SignatureAlgorithm._Rff._npH = signatureOid;
+			certificate.SignatureAlgorithm.AlgorithmOid.oidString = signatureOid;
 			if (issuer != null)
 			{
 				if (issuer.GetKeyAlgorithmId() == 1)
@@ -351,7 +351,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				certificate.SignatureAlgorithm._Rff._npH = signatureOid;
+				certificate.SignatureAlgorithm.AlgorithmOid.oidString = signatureOid;
 				string hashName = "SHA1";
 				if (key.IsRsa())
 				{
@@ -363,7 +363,7 @@ namespace PdfSigning2
 				}
 				else if (key.IsEdDsa())
 				{
-					certificate.SignatureAlgorithm._RKd.SetConstructed(false);
+					certificate.SignatureAlgorithm.Parameters.SetConstructed(false);
 				}
 				signature = SignatureHelper.SignDataWithKey(key, certificate.Tbs.GetEncoded(), hashName, false, true, 1);
 			}
@@ -376,39 +376,39 @@ namespace PdfSigning2
 		public static ExchangeBlock CreateCertificateRequest(KeyStore key, string subject, string hashAlgorithm, ObjectList extensions)
 		{
 			ExchangeBlock request = new ExchangeBlock();
-			request.first._Q0B.intValue = 0;
-			request.first._F1g._oqC = BuildDerFromBase64(subject);
-			request.first._uKg = LoadPublicKey(key);
-			request.second._Rff._npH = OidFromAlgorithmName(hashAlgorithm);
+			request.first.first.intValue = 0;
+			request.first.second.Entries = BuildDerFromBase64(subject);
+			request.first.third = LoadPublicKey(key);
+			request.second.AlgorithmOid.oidString = OidFromAlgorithmName(hashAlgorithm);
 			if (extensions != null && extensions.Count > 0)
 			{
-				request.first._B1b.lengthKnown = true;
-				request.first._B1b.children = extensions;
+				request.first.fourth.lengthKnown = true;
+				request.first.fourth.children = extensions;
 			}
 			if (key.IsDsa())
 			{
-				request.second._Rff._npH = "1.2.840.10040.4.3";
-				request.second._RKd.SetConstructed(false);
+				request.second.AlgorithmOid.oidString = "1.2.840.10040.4.3";
+				request.second.Parameters.SetConstructed(false);
 			}
 			if (key.IsEcdsa())
 			{
-				request.second._Rff._npH = SignatureOidFromKeyType(key.EcdsaKey._bYD);
-				request.second._RKd.SetConstructed(false);
+				request.second.AlgorithmOid.oidString = SignatureOidFromKeyType(key.EcdsaKey._bYD);
+				request.second.Parameters.SetConstructed(false);
 			}
 			else if (key.IsEdDsa())
 			{
-				request.second._Rff._npH = key.EdDsaKey._pZE();
-				request.second._RKd.SetConstructed(false);
+				request.second.AlgorithmOid.oidString = key.EdDsaKey._pZE();
+				request.second.Parameters.SetConstructed(false);
 			}
 			byte[] signature = null;
 			string hashName = "SHA1";
 			if (key.IsRsa())
 			{
-				hashName = HashAlgorithmFromOid(request.second._Rff._npH);
+				hashName = HashAlgorithmFromOid(request.second.AlgorithmOid.oidString);
 			}
 			else if (key.IsEcdsa())
 			{
-				hashName = EcdsaHashFromOid(request.second._Rff._npH);
+				hashName = EcdsaHashFromOid(request.second.AlgorithmOid.oidString);
 			}
 			signature = SignatureHelper.SignDataWithKey(key, request.first.GetEncoded(), hashName, false, true, 1);
 			byte[] bitString = new byte[signature.Length + 1];
@@ -439,9 +439,9 @@ namespace PdfSigning2
 				throw new EngineException(271, "Invalid CSR. " + EngineException._cCC(ex));
 			}
 			KeyStore key = new KeyStore();
-			SetPublicKey(key, request.first._uKg);
-			string subject = ToBase64(request.first._F1g._oqC);
-			ObjectList extensions = BuildExtensionList(ReadExtensionRequests(request.first._B1b));
+			SetPublicKey(key, request.first.third);
+			string subject = ToBase64(request.first.second.Entries);
+			ObjectList extensions = BuildExtensionList(ReadExtensionRequests(request.first.fourth));
 			try
 			{
 				byte[] encoded = CreateCertificate(key, subject, serialNumber, startOffsetDays, validityDays, issuer, extensions, hashAlgorithm).GetEncoded();
@@ -468,7 +468,7 @@ namespace PdfSigning2
 		public static bool VerifyCertificateSignature(X509Certificate3 certificate, Certificate2 issuer)
 		{
 			AlgorithmIdentifier algorithm = new AlgorithmIdentifier();
-			algorithm.Algorithm = certificate.SignatureAlgorithm._Rff._npH;
+			algorithm.Algorithm = certificate.SignatureAlgorithm.AlgorithmOid.oidString;
 			byte[] signature = StringHelper._eah(certificate.Signature.content, 1, certificate.Signature.content.Length - 1);
 			return VerifySignatureData(issuer, signature, certificate.Tbs.GetEncoded(), algorithm);
 		}
@@ -765,11 +765,11 @@ namespace PdfSigning2
 		private static void AddCertificateBag(SafeContentsSequence bags, PkcsAttribute attribute, X509CertificateBag certificateBag)
 		{
 			CertBag certBag = new CertBag();
-			certBag.certBagId._npH = "1.2.840.113549.1.9.22.1";
-			certBag.certValue._JeG = certificateBag;
+			certBag.certBagId.oidString = "1.2.840.113549.1.9.22.1";
+			certBag.certValue.Inner = certificateBag;
 			SafeContents entry = new SafeContents();
-			entry.bagId._npH = "1.2.840.113549.1.12.10.1.3";
-			entry.bagValue._JeG = certBag;
+			entry.bagId.oidString = "1.2.840.113549.1.12.10.1.3";
+			entry.bagValue.Inner = certBag;
 			if (attribute != null)
 			{
 				entry.bagAttributes.AddChild(attribute);
@@ -1001,7 +1001,7 @@ namespace PdfSigning2
 		{
 			if (StringHelper._mZA(allowed))
 			{
-				return TlsConstants._A5D;
+				return TlsConstants.ValidationOk;
 			}
 			string text = certificate.GetSignatureDigest().Trim();
 			bool flag = true;
@@ -1075,7 +1075,7 @@ namespace PdfSigning2
 				error[0] = "Unsupported certificate signature algorithm (" + text + "). Supported signature algorithms: " + allowed;
 				return 280u;
 			}
-			return TlsConstants._A5D;
+			return TlsConstants.ValidationOk;
 		}
 	}
 }

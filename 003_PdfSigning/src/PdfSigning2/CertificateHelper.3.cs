@@ -18,7 +18,7 @@ namespace PdfSigning2
 			{
 				// When StringHelper._mZA holds for the server name, no comparison is made and the
 				// same value as a successful match is returned.
-				return TlsConstants._A5D;
+				return TlsConstants.ValidationOk;
 			}
 
 			// The name check passes if either the subject common name or a subjectAltName entry
@@ -41,7 +41,7 @@ namespace PdfSigning2
 				return 275;
 			}
 
-			return TlsConstants._A5D;
+			return TlsConstants.ValidationOk;
 		}
 
 
@@ -115,7 +115,7 @@ namespace PdfSigning2
 				{
 					// Offset 3 drops the "cn=" prefix. Because the component was lowercased, the
 					// certificate name is compared in lowercase.
-					return HostNameMatcher._DLc(hostName, StringHelper._zuE(component, 3), true);
+					return WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 3), true);
 				}
 			}
 			return false;
@@ -141,14 +141,14 @@ namespace PdfSigning2
 				{
 					// Offset 4 drops "dns:"; offset 3 below drops "ip:". Components with any other
 					// prefix are ignored.
-					if (HostNameMatcher._DLc(hostName, StringHelper._zuE(component, 4), true))
+					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 4), true))
 					{
 						return true;
 					}
 				}
 				else if (component.StartsWith("ip:", StringComparison.Ordinal))
 				{
-					if (HostNameMatcher._DLc(hostName, StringHelper._zuE(component, 3), true))
+					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 3), true))
 					{
 						return true;
 					}
@@ -1064,7 +1064,7 @@ namespace PdfSigning2
 			//  For RSA keys the value is the modulus; the key size is based on the size of the modulus
 			//  (similar to C# CryptoGraphic RSA key class).
 			//
-			int bitLength = new BigNumber2(1, value)._JwF();
+			int bitLength = new BigNumber(1, value)._JwF();
 			const int bitsPerByte = 8;
 
 			// Worked values: 2047 bits becomes 2048, 1 becomes 8, 1025 becomes 1032, and 0 stays
@@ -1093,7 +1093,7 @@ namespace PdfSigning2
 			if (publicKey is Asn1BigIntegerElement)
 			{
 				DssParameters dssParams = new DssParameters();
-				dssParams.DecodeExact(keyInfo.Algorithm._RKd.GetEncoded());
+				dssParams.DecodeExact(keyInfo.Algorithm.Parameters.GetEncoded());
 				return GetPaddedBitLength(dssParams.prime.content);
 			}
 
@@ -1102,13 +1102,13 @@ namespace PdfSigning2
 				Asn1Element curveOid;
 				// For a bit-string key the curve OID is read from the parameters when their length
 				// is known; otherwise _Rff is used.
-				if (keyInfo.Algorithm._RKd.lengthKnown)
+				if (keyInfo.Algorithm.Parameters.lengthKnown)
 				{
-					curveOid = keyInfo.Algorithm._RKd;
+					curveOid = keyInfo.Algorithm.Parameters;
 				}
 				else
 				{
-					curveOid = keyInfo.Algorithm._Rff;
+					curveOid = keyInfo.Algorithm.AlgorithmOid;
 				}
 
 				String curveOidString = ((Asn1ObjectIdentifierElement) curveOid).oidString;
@@ -1122,7 +1122,7 @@ namespace PdfSigning2
 
 		public static String GetPublicKeyAlgorithmName(SubjectPublicKeyInfo2 keyInfo)
 		{
-			String algorithmOid = keyInfo.Algorithm._Rff.oidString;
+			String algorithmOid = keyInfo.Algorithm.AlgorithmOid.oidString;
 
 			// The PSS OID is reported as plain RSA, so callers cannot tell the two apart from this
 			// name.

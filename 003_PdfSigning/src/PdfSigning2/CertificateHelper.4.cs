@@ -21,8 +21,8 @@ namespace PdfSigning2
 				try
 				{
 					KeyFactory _rsaKeyMath = CreateDigest("RSA");
-					BigNumber2 _modulus = new BigNumber2(1, ((RsaPublicKey2)_pubKeyInfo).Modulus.content);
-					BigNumber2 _exponent = new BigNumber2(1, ((RsaPublicKey2)_pubKeyInfo).PublicExponent.content);
+					BigNumber _modulus = new BigNumber(1, ((RsaPublicKey2)_pubKeyInfo).Modulus.content);
+					BigNumber _exponent = new BigNumber(1, ((RsaPublicKey2)_pubKeyInfo).PublicExponent.content);
 
 					_ret = _rsaKeyMath.CreatePublicKey(new AsymmetricKeyPair(_modulus, _exponent));
 				}
@@ -39,10 +39,10 @@ namespace PdfSigning2
 					DssParameters _params = new DssParameters();
 					_params.DecodeExact(_subjectKeyInfo.Algorithm.Parameters.GetEncoded());
 
-					BigNumber2 _pub = new BigNumber2(1, ((Asn1BigIntegerElement)_pubKeyInfo).content);
-					BigNumber2 _p = new BigNumber2(1, _params.prime.content);
-					BigNumber2 _q = new BigNumber2(1, _params.subPrime.content);
-					BigNumber2 _g = new BigNumber2(1, _params.generator.content);
+					BigNumber _pub = new BigNumber(1, ((Asn1BigIntegerElement)_pubKeyInfo).content);
+					BigNumber _p = new BigNumber(1, _params.prime.content);
+					BigNumber _q = new BigNumber(1, _params.subPrime.content);
+					BigNumber _g = new BigNumber(1, _params.generator.content);
 
 					AsymmetricKeyParameter _pubKey = new DsaPublicKeySpec(_pub, _p, _q, _g);
 
@@ -87,7 +87,7 @@ namespace PdfSigning2
 						CurveNames _point = new CurveNames();
 						_point.SetCurveOid(_packageName);
 						_point.DecodePoint(_publicFieldBytes);
-						_ret = new EcPublicKey(new BigNumber2(1, _point.X), new BigNumber2(1, _point.Y), _curveInfo, _packageName);
+						_ret = new EcPublicKey(new BigNumber(1, _point.X), new BigNumber(1, _point.Y), _curveInfo, _packageName);
 					}
 				}
 				catch (Exception)
@@ -378,7 +378,7 @@ namespace PdfSigning2
 				_seq.SeekElement(1);
 				byte[] _tbsCert = StringHelper.Slice(_signedCert, 0, _seq.GetPosition());
 				CryptoProvider _verifier = new CryptoProvider();
-				object _pubKey = GetPublicKeyParameters(_reqInfo.first.SubjectPublicKeyInfo);
+				object _pubKey = GetPublicKeyParameters(_reqInfo.first.third);
 				string _sigOID = GetHashAlgorithmName(_reqInfo.second.AlgorithmOid.oidString);
 				byte[] _sig = CryptoProvider.ComputeHash(_sigOID, _tbsCert);
 				// Only RSA and DSA signatures are checked. GetPublicKeyParameters throws for other
@@ -401,14 +401,14 @@ namespace PdfSigning2
 				throw new EngineException(0, "Failed to verify CSR signature. (Error: " + EngineException.GetMessage(_verifyError) + ")");
 			}
 
-			Certificate2 _req = new Certificate2(StringHelper.ToBytes(ToPemPublicKey(_reqInfo.first.SubjectPublicKeyInfo)));
-			_req.GetCertificateData().SetRequest(true);
-			_req.GetCertificateData().SetVersion(_reqInfo.first.Version.Number.ToString());
-			_req.GetCertificateData().SetSignatureAlgorithm(GetSignatureAlgorithmName(_reqInfo.second.AlgorithmOid.oidString));
-			_req.GetCertificateData().SetSubject(ToBase64(_reqInfo.first.Subject.Name));
-			_req.GetCertificateData().SetSubjectWrapped(ToBase64Wrapped(_reqInfo.first.Subject.Name, true));
-			ObjectList _csrattrs = BuildExtensionList(ReadExtensionRequests(_reqInfo.first.Attributes));
-			_req.GetCertificateData().SetExtensions(_csrattrs);
+			Certificate2 _req = new Certificate2(StringHelper.ToBytes(ToPemPublicKey(_reqInfo.first.third)));
+			_req.GetCertificateData().SetIsEnabled(true);
+			_req.GetCertificateData().SetVersion(_reqInfo.first.first.intValue.ToString());
+			_req.GetCertificateData().SetSubject(GetSignatureAlgorithmName(_reqInfo.second.AlgorithmOid.oidString));
+			_req.GetCertificateData().SetThumbprint(ToBase64(_reqInfo.first.second.Entries));
+			_req.GetCertificateData().SetFriendlyName(ToBase64Wrapped(_reqInfo.first.second.Entries, true));
+			ObjectList _csrattrs = BuildExtensionList(ReadExtensionRequests(_reqInfo.first.fourth));
+			_req.GetCertificateData().SetAttributes(_csrattrs);
 			if (_details != null && _details.Length != 0)
 			{
 				string _text = "Certificate Request:\n" +
@@ -418,19 +418,19 @@ namespace PdfSigning2
 							"        Subject Public Key Info:\n" +
 							"            Public Key Algorithm: {3}\n" +
 							"                Public-Key: ({4} bit)\n" +
-							FormatPublicKeyDetails(_reqInfo.first.SubjectPublicKeyInfo, "                ", BlockLength, "\n") +
+							FormatPublicKeyDetails(_reqInfo.first.third, "                ", BlockLength, "\n") +
 							"        Attributes:\n" +
 							FormatExtensions("        ", _csrattrs) +
-							FormatAttributes("        ", _reqInfo.first.Attributes) +
+							FormatAttributes("        ", _reqInfo.first.fourth) +
 							"    Signature Algorithm: {5}\n" +
 							FormatHexBlock(_reqInfo.third.content, "         ", ":", false, BlockLength, "\n");
 				// Placeholders are replaced by plain text substitution, so a value containing
 				// "{n}" inserted earlier could be replaced again by a later call.
 				_details[0] = _text
 					.Replace("{0}", _req.GetSubjectKeyHash())
-					.Replace("{1}", StringHelper.ToHexString(_reqInfo.first.Version.Number))
+					.Replace("{1}", StringHelper.ToHexString(_reqInfo.first.first.intValue))
 					.Replace("{2}", _req.GetSubjectDn())
-					.Replace("{3}", _req.GetKeyAlgorithmName() + " (" + _reqInfo.first.SubjectPublicKeyInfo.Algorithm.AlgorithmOid.oidString + ")")
+					.Replace("{3}", _req.GetKeyAlgorithmName() + " (" + _reqInfo.first.third.Algorithm.AlgorithmOid.oidString + ")")
 					.Replace("{4}", _req.GetVersion().ToString())
 					.Replace("{5}", _req.GetSignatureDigest() + " (" + _reqInfo.second.AlgorithmOid.oidString + ")");
 			}
@@ -475,7 +475,7 @@ namespace PdfSigning2
 					_sb.Append(_prefix + "Modulus:\n");
 					_sb.Append(FormatHexBlock(((RsaPublicKey2)_pubKeyInfo).Modulus.content, _prefix + "    ", ":", false, _elsPerLine, _lineSep));
 					_sb.Append(_prefix + "Exponent: ");
-					BigNumber2 _exponent = new BigNumber2(1, ((RsaPublicKey2)_pubKeyInfo).PublicExponent.content);
+					BigNumber _exponent = new BigNumber(1, ((RsaPublicKey2)_pubKeyInfo).PublicExponent.content);
 					_sb.Append(_exponent.IntValue().ToString() + " (0x");
 					_sb.Append(StringHelper.ToHexString(_exponent.IntValue()));
 					_sb.Append(")\n");
@@ -620,7 +620,7 @@ namespace PdfSigning2
 			ArrayUtil.Copy(_derived, _key.Length, _iv, 0, _iv.Length);
 			EncryptedPayload _payload = new EncryptedPayload();
 			_payload.Fields.Algorithm = "1.2.840.113549.1.5.13";
-			_payload.Fields.Parameters = BuildPbeParameters(_cipherOid, "1.2.840.113549.2.7", _salt, _iterations, _iv);
+			_payload.Fields.ParsedParameters = BuildPbeParameters(_cipherOid, "1.2.840.113549.2.7", _salt, _iterations, _iv);
 			_payload.Payload = EncryptWithPbe(_data, _cipherOid, _key, _iv);
 			AsnBuilder _builder = new AsnBuilder();
 			_payload.WriteTo(_builder);
@@ -737,21 +737,21 @@ namespace PdfSigning2
 			{
 				RsaKeyData _rsaKey = new RsaKeyData();
 				if (_store.RsaKey.Modulus != null && _store.RsaKey.Modulus.Length != 0)
-					_rsaKey.Modulus = new BigNumber2(1, _store.RsaKey.Modulus);
+					_rsaKey.Modulus = new BigNumber(1, _store.RsaKey.Modulus);
 				if (_store.RsaKey.Exponent != null && _store.RsaKey.Exponent.Length != 0)
-					_rsaKey.PublicExponent = new BigNumber2(1, _store.RsaKey.Exponent);
+					_rsaKey.PublicExponent = new BigNumber(1, _store.RsaKey.Exponent);
 				if (_store.RsaKey.D != null && _store.RsaKey.D.Length != 0)
-					_rsaKey.PrivateExponent = new BigNumber2(1, _store.RsaKey.D);
+					_rsaKey.PrivateExponent = new BigNumber(1, _store.RsaKey.D);
 				if (_store.RsaKey.P != null && _store.RsaKey.P.Length != 0)
-					_rsaKey.PrimeP = new BigNumber2(1, _store.RsaKey.P);
+					_rsaKey.PrimeP = new BigNumber(1, _store.RsaKey.P);
 				if (_store.RsaKey.Q != null && _store.RsaKey.Q.Length != 0)
-					_rsaKey.PrimeQ = new BigNumber2(1, _store.RsaKey.Q);
+					_rsaKey.PrimeQ = new BigNumber(1, _store.RsaKey.Q);
 				if (_store.RsaKey.DP != null && _store.RsaKey.DP.Length != 0)
-					_rsaKey.PrimeExponentP = new BigNumber2(1, _store.RsaKey.DP);
+					_rsaKey.PrimeExponentP = new BigNumber(1, _store.RsaKey.DP);
 				if (_store.RsaKey.DQ != null && _store.RsaKey.DQ.Length != 0)
-					_rsaKey.PrimeExponentQ = new BigNumber2(1, _store.RsaKey.DQ);
+					_rsaKey.PrimeExponentQ = new BigNumber(1, _store.RsaKey.DQ);
 				if (_store.RsaKey.InverseQ != null && _store.RsaKey.InverseQ.Length != 0)
-					_rsaKey.CrtCoefficient = new BigNumber2(1, _store.RsaKey.InverseQ);
+					_rsaKey.CrtCoefficient = new BigNumber(1, _store.RsaKey.InverseQ);
 				_rsaKey.BuildRsaKeys(_password);
 				_ret = _rsaKey;
 			}
@@ -763,11 +763,11 @@ namespace PdfSigning2
 					_store.EcdsaKey.ComputePublicKey();
 				if (_store.EcdsaKey.HasPublicKey())
 				{
-					_ecKey.PointX = new BigNumber2(1, _store.EcdsaKey.X);
-					_ecKey.PointY = new BigNumber2(1, _store.EcdsaKey.Y);
+					_ecKey.PointX = new BigNumber(1, _store.EcdsaKey.X);
+					_ecKey.PointY = new BigNumber(1, _store.EcdsaKey.Y);
 				}
 				if (_store.EcdsaKey.HasPrivateKey())
-					_ecKey.PrivateValue = new BigNumber2(1, _store.EcdsaKey.D);
+					_ecKey.PrivateValue = new BigNumber(1, _store.EcdsaKey.D);
 				_ecKey.BuildEcKeys(_password);
 				_ret = _ecKey;
 			}
@@ -782,15 +782,15 @@ namespace PdfSigning2
 			{
 				DsaKeyData _dsaKey = new DsaKeyData();
 				if (_store.DsaKey.P != null && _store.DsaKey.P.Length != 0)
-					_dsaKey.Prime = new BigNumber2(1, _store.DsaKey.P);
+					_dsaKey.Prime = new BigNumber(1, _store.DsaKey.P);
 				if (_store.DsaKey.Q != null && _store.DsaKey.Q.Length != 0)
-					_dsaKey.SubPrime = new BigNumber2(1, _store.DsaKey.Q);
+					_dsaKey.SubPrime = new BigNumber(1, _store.DsaKey.Q);
 				if (_store.DsaKey.G != null && _store.DsaKey.G.Length != 0)
-					_dsaKey.Generator = new BigNumber2(1, _store.DsaKey.G);
+					_dsaKey.Generator = new BigNumber(1, _store.DsaKey.G);
 				if (_store.DsaKey.Y != null && _store.DsaKey.Y.Length != 0)
-					_dsaKey.PublicValue = new BigNumber2(1, _store.DsaKey.Y);
+					_dsaKey.PublicValue = new BigNumber(1, _store.DsaKey.Y);
 				if (_store.DsaKey.X != null && _store.DsaKey.X.Length != 0)
-					_dsaKey.PrivateValue = new BigNumber2(1, _store.DsaKey.X);
+					_dsaKey.PrivateValue = new BigNumber(1, _store.DsaKey.X);
 				_dsaKey.BuildDsaKeys(_password);
 				_ret = _dsaKey;
 			}

@@ -362,6 +362,20 @@ namespace PdfSigning2
         /// without a colon leaves both empty, so the caller's name check fails; the position still
         /// moves past that line.
         /// </summary>
+        /// <summary>
+        /// Reads the line that starts at position into line[0], without its CR/LF ending, and
+        /// returns the position after that ending (the text length for the last line).
+        /// </summary>
+        private static int ReadLine(string text, int position, string[] line)
+        {
+            int end = text.IndexOf('\n', position);
+            int next = end < 0 ? text.Length : end + 1;
+            if (end < 0) end = text.Length;
+            if (end > position && text[end - 1] == '\r') end--;
+            line[0] = end > position ? text.Substring(position, end - position) : "";
+            return next;
+        }
+
         private static int ReadPpkHeaderLine(string text, int position, string[] header)
         {
             header[0] = "";

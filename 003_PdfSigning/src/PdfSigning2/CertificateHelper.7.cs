@@ -390,12 +390,12 @@ namespace PdfSigning2
 		public static void FillCrtParameters(KeyStore keyinfo) {
 
 			if ((keyinfo.RsaKey.D != null && keyinfo.RsaKey.D.Length != 0) && (keyinfo.RsaKey.P != null && keyinfo.RsaKey.P.Length != 0) && (keyinfo.RsaKey.Q != null && keyinfo.RsaKey.Q.Length != 0)) {
-				BigNumber2 bD = new BigNumber2(1, keyinfo.RsaKey.D);
-				BigNumber2 bP = new BigNumber2(1, keyinfo.RsaKey.P);
-				BigNumber2 bQ = new BigNumber2(1, keyinfo.RsaKey.Q);
+				BigNumber bD = new BigNumber(1, keyinfo.RsaKey.D);
+				BigNumber bP = new BigNumber(1, keyinfo.RsaKey.P);
+				BigNumber bQ = new BigNumber(1, keyinfo.RsaKey.Q);
 
-				keyinfo.RsaKey.DP = bD.Mod(bP.Subtract(BigNumber2.One)).ToByteArrayUnsigned();
-				keyinfo.RsaKey.DQ = bD.Mod(bQ.Subtract(BigNumber2.One)).ToByteArrayUnsigned();
+				keyinfo.RsaKey.DP = bD.Mod(bP.Subtract(BigNumber.One)).ToByteArrayUnsigned();
+				keyinfo.RsaKey.DQ = bD.Mod(bQ.Subtract(BigNumber.One)).ToByteArrayUnsigned();
 				keyinfo.RsaKey.InverseQ = bQ.ModInverse(bP).ToByteArrayUnsigned();
 			}
 		}
@@ -422,7 +422,7 @@ namespace PdfSigning2
 				// hash.
 				if (cert.HasPkcs12Entry() && pk)
 				{
-					return EncodePfx(cert.SelectedCertificate().Data.Certificate, pass, cert.ActiveKey(), null, kdfAlgorithm, kdfOptions);
+					return EncodePfx(cert.SelectedCertificate().Certificate.Certificate, pass, cert.ActiveKey(), null, kdfAlgorithm, kdfOptions);
 				}
 				else if (cert.GetCertificateHash().Length != 0)
 				{
@@ -445,7 +445,7 @@ namespace PdfSigning2
 			{
 				if (cert.HasPkcs12Entry())
 				{
-					return EncodePfx(cert.SelectedCertificate().Data.Certificate, pass, cert.ActiveKey(), null, kdfAlgorithm, kdfOptions);
+					return EncodePfx(cert.SelectedCertificate().Certificate.Certificate, pass, cert.ActiveKey(), null, kdfAlgorithm, kdfOptions);
 				}
 				else if (cert.HasKeyEntry())	// Robust export support using Fake Cert
 				{
@@ -465,7 +465,7 @@ namespace PdfSigning2
 				}
 				else if (cert.HasCertEntry())
 				{
-					return EncodePfx(cert.SelectedCertificate().Data.Certificate, pass, null, null, kdfAlgorithm, kdfOptions);
+					return EncodePfx(cert.SelectedCertificate().Certificate.Certificate, pass, null, null, kdfAlgorithm, kdfOptions);
 				}
 			}
 			else if (StringHelper.EqualsIgnoreCase(format, "P7B"))
@@ -1062,8 +1062,8 @@ namespace PdfSigning2
 			if (v1 == null && v2 == null) return true;
 
 			if (v1 == null || v2 == null) return false;
-			BigNumber2 b1 = new BigNumber2(1, v1);
-			BigNumber2 b2 = new BigNumber2(1, v2);
+			BigNumber b1 = new BigNumber(1, v1);
+			BigNumber b2 = new BigNumber(1, v2);
 			return b1.Equals(b2);
 		}
 
@@ -1081,12 +1081,12 @@ namespace PdfSigning2
 			//Field ID: field type OID followed by the prime
 			var parameters = new BerCodec(extKeyIn.ReadContent());
 			parameters.DecodeOid();
-			PrimeField field = new PrimeField(new BigNumber2(1, parameters.ReadContent()));
+			PrimeField field = new PrimeField(new BigNumber(1, parameters.ReadContent()));
 
 			//Curve Parameters
 			var curveSeq = new BerCodec(extKeyIn.ReadContent());
-			BigNumber2 a = new BigNumber2(1, curveSeq.ReadContent());
-			BigNumber2 b = new BigNumber2(1, curveSeq.ReadContent());
+			BigNumber a = new BigNumber(1, curveSeq.ReadContent());
+			BigNumber b = new BigNumber(1, curveSeq.ReadContent());
 
 			//Get seed if exists
 			byte[] seed = null;
@@ -1111,10 +1111,10 @@ namespace PdfSigning2
 			{
 				throw new EngineException("Unsupported ECPoint format.");
 			}
-			EcPoint point = new EcPoint(new BigNumber2(1, x), new BigNumber2(1, y));
+			EcPoint point = new EcPoint(new BigNumber(1, x), new BigNumber(1, y));
 
 			//Get the order of the base point
-			BigNumber2 order = new BigNumber2(1, extKeyIn.ReadContent());
+			BigNumber order = new BigNumber(1, extKeyIn.ReadContent());
 
 			// The cofactor is optional and defaults to 1 when absent.
 			int h = 1;

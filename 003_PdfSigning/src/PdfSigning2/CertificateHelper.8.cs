@@ -121,7 +121,7 @@ internal partial class CertificateHelper {
 		if( status == TlsConstants.CertExpired ) {
 			s += "The certificate or one of the certificates in the certificate chain has expired.";
 		}
-		if( status == TlsConstants.CertUntrustedRoot ) {
+		if( status == TlsConstants.CertUntrusted ) {
 			if( s.Length > 0 ) s += "\r\n";
 			s += "The certificate or certificate chain is based on an untrusted root.";
 		}
@@ -210,13 +210,13 @@ internal partial class CertificateHelper {
 	/// </summary>
 	private static CertificateChoice FindChainNeighbor( CertificateChoice certificate, App.CertificateStorage.ObjectList candidates, bool findParent )
 	{
-		string subject = ToBase64( certificate.Certificate.TbsCertificate.Subject.RawBytes );
-		string issuer = ToBase64( certificate.Certificate.TbsCertificate.Issuer.RawBytes );
+		string subject = ToBase64( certificate.Certificate.Tbs.Subject.Entries );
+		string issuer = ToBase64( certificate.Certificate.Tbs.Issuer.Entries );
 
 		if( findParent ) {
 			for( int i = 0; i < candidates.Count; i++ ) {
 				CertificateChoice candidate = (CertificateChoice)candidates[i];
-				string candidateSubject = ToBase64( candidate.Certificate.TbsCertificate.Subject.RawBytes );
+				string candidateSubject = ToBase64( candidate.Certificate.Tbs.Subject.Entries );
 				if( issuer.Equals( candidateSubject ) ) {
 					candidates.RemoveAt( i );
 					return candidate;
@@ -225,7 +225,7 @@ internal partial class CertificateHelper {
 		} else {
 			for( int i = 0; i < candidates.Count; i++ ) {
 				CertificateChoice candidate = (CertificateChoice)candidates[i];
-				string candidateIssuer = ToBase64( candidate.Certificate.TbsCertificate.Issuer.RawBytes );
+				string candidateIssuer = ToBase64( candidate.Certificate.Tbs.Issuer.Entries );
 				if( subject.Equals( candidateIssuer ) ) {
 					candidates.RemoveAt( i );
 					return candidate;

@@ -379,7 +379,7 @@ public const int ByteMask = 255;
    builder._ZP("</"+name+">");
   }
 
-  private static byte[] ToByteArray(BigNumber2 value){
+  private static byte[] ToByteArray(BigNumber value){
    if (value==null) return null;
    return value._ryf();
   }
@@ -511,6 +511,234 @@ internal static bool IsCfAvailable()
  return nsoftware.Sys.Internal.Public.CFLib.IsCFAvailable();
 }
 
+/// <summary>
+/// Builds the Windows chain of a certificate context and returns its trust status: the error bits
+/// in errorStatus (0 when trusted) and the info bits in infoStatus.
+/// </summary>
+public static void VerifyNativeChain(IntPtr certContext, ref int errorStatus, ref int infoStatus)
+{
+ IntPtr chainContext=Apple.NativeInterop.CertEncodingHelper.GetChainContext(certContext,0);
+ try {
+  nsoftware.Sys.Internal.Public.CERT_TRUST_STATUS status=Apple.NativeInterop.CertEncodingHelper.GetTrustStatus(chainContext);
+  errorStatus=status.dwErrorStatus;
+  infoStatus=status.dwInfoStatus;
+ }
+ finally {
+  nsoftware.Sys.Internal.Public.WinSSL.CertFreeCertificateChain(chainContext);
+ }
+}
+
+/// <summary>
+/// The decoded body of the "-----BEGIN label-----" block in text; null when the text holds no
+/// such block.
+/// </summary>
+public static byte[] GetPemContent(string text, string label)
+{
+ if (text==null || text.IndexOf("-----BEGIN "+label+"-----",StringComparison.Ordinal)<0) return null;
+ return StringHelper.DecodePem(StringHelper.ToBytes(text),label);
+}
+
+/// <summary>
+/// Index of the first certificate (CertificateChoice or TrustedCertificateEntry) whose subject
+/// the given subject contains, as is or normalised; failing that, of the first whose subject
+/// contains the given one ignoring case; -1 when none matches. A null, empty or "*" subject takes
+/// the first certificate. Null entries are skipped.
+/// </summary>
+public static int FindIndexBySubject(ObjectList entries, string subject)
+{
+ int partialMatch=-1;
+ for (int i=0; i<entries.Count; i++) {
+  CertificateChoice choice=entries[i] is TrustedCertificateEntry ? ((TrustedCertificateEntry)entries[i]).Certificate : entries[i] as CertificateChoice;
+  if (choice==null || choice.Certificate==null) continue;
+  if (subject==null || subject.Length==0 || subject.Equals("*")) return i;
+  string name=ToBase64(choice.Certificate.Tbs.Subject.Entries);
+  if (ContainsName(name,subject)) return i;
+  if (partialMatch<0 && (name.ToLowerInvariant().Contains(subject.ToLowerInvariant()) || NormalizeDn(name).ToLowerInvariant().Contains(NormalizeDn(subject.ToLowerInvariant())))) partialMatch=i;
+ }
+ return partialMatch;
+}
+
+/// <summary>
+/// The name of a certificate store type (CertStoreTypes value); the file and blob variants share
+/// one name.
+/// </summary>
+public static string GetFormatName(int storeType)
+{
+ switch (storeType) {
+  case 0: return "User";
+  case 1: return "Machine";
+  case 2: case 3: return "PFX";
+  case 4: case 5: return "JKS";
+  case 6: case 7: return "PEM";
+  case 8: case 9: return "Public Key";
+  case 10: case 13: return "SSH Public Key";
+  case 11: case 12: return "P7B";
+  case 14: case 15: return "PPK";
+  case 16: case 17: return "XML";
+  case 18: case 19: return "JWK";
+  case 20: return "Security Key";
+  case 21: case 22: return "BCFKS";
+  case 23: return "PKCS11";
+  case 99: return "Auto";
+  default: return "Unknown";
+ }
+}
+
+/// <summary>
+/// Splits PEM text into its blocks. For each "-----BEGIN label-----" ... "-----END label-----"
+/// block the label goes to tags, its "Name: value" header lines to headers (a Hashtable, or null
+/// when it has none) and its base64 body, decoded, to bodies. False when the text holds no block.
+/// </summary>
+protected internal static bool ParsePemData(string text, ObjectList tags, ObjectList headers, ObjectList bodies)
+{
+ int position=0;
+ while (true) {
+  int begin=text.IndexOf("-----BEGIN ",position,StringComparison.Ordinal);
+  if (begin<0) break;
+  int labelEnd=text.IndexOf("-----",begin+11,StringComparison.Ordinal);
+  if (labelEnd<0) break;
+  string label=text.Substring(begin+11,labelEnd-begin-11).Trim();
+  string endLine="-----END "+label+"-----";
+  int bodyStart=labelEnd+5;
+  int end=text.IndexOf(endLine,bodyStart,StringComparison.Ordinal);
+  if (end<0) throw new EngineException(280,"Invalid PEM data: missing END "+label+" line.");
+  System.Collections.Hashtable header=null;
+  System.Text.StringBuilder body=new System.Text.StringBuilder();
+  foreach (string rawLine in text.Substring(bodyStart,end-bodyStart).Split('\n')) {
+   string line=rawLine.Trim();
+   int colon=line.IndexOf(':');
+   if (colon>0) {
+    if (header==null) header=new System.Collections.Hashtable();
+    header[line.Substring(0,colon).Trim()]=line.Substring(colon+1).Trim();
+   }
+   else body.Append(line);
+  }
+  tags.Add(label);
+  headers.Add(header);
+  bodies.Add(StringHelper.FromBase64(body.ToString()));
+  position=end+endLine.Length;
+ }
+ return tags.Count>0;
+}
+
+/// <summary>
+/// Fills the store from key material, whatever its format: PEM text (certificates, PKCS#7, and
+/// private or public keys, each key then paired with its certificate), else binary PFX, DER
+/// certificate, PKCS#7 or BCFKS, tried in that order with the password where one is used. With
+/// allowText, short printable data that names an existing file is read from that file instead
+/// (isText is then set). resultCode receives the CertStoreTypes value found, the blob variant for
+/// data given in memory and the file variant for a file; trace gets a line per step. Throws 271
+/// when nothing in the data can be read.
+/// </summary>
+public static void LoadKeyMaterial(CertificateStore store, byte[] data, bool allowText, string password, TextBuilder trace, bool[] isText, int[] resultCode)
+{
+ store.Reset();
+ if (isText!=null) isText[0]=false;
+ if (resultCode!=null) resultCode[0]=0;
+ bool fromFile=false;
+ if (allowText && data.Length<1024 && !StringHelper.IsBinary(data)) {
+  string path=StringHelper.BytesToString(data).Trim();
+  if (!path.StartsWith("-----BEGIN ",StringComparison.OrdinalIgnoreCase) && PdfHelper.IsValidFileName(path) && File.Exists(path)) {
+   if (trace!=null) trace.Append("Input data is in file format.\r\n");
+   data=ReadFileBytes(path);
+   fromFile=true;
+   if (isText!=null) isText[0]=true;
+  }
+ }
+ ObjectList tags=new ObjectList();
+ ObjectList headers=new ObjectList();
+ ObjectList bodies=new ObjectList();
+ if (!StringHelper.IsBinary(data) && ParsePemData(StringHelper.BytesToString(data),tags,headers,bodies)) {
+  if (trace!=null) trace.Append("Parsed PEM input data successfully.\r\n");
+  for (int i=0; i<tags.Count; i++) {
+   string tag=(string)tags[i];
+   byte[] body=(byte[])bodies[i];
+   if (trace!=null) trace.Append("current tag: "+tag+"\r\n");
+   StoreEntry entry=new StoreEntry();
+   entry.RawBytes=body;
+   int code;
+   if (tag.Equals("PKCS7")) {
+    entry.CertPackEntry=new Pkcs7CertificateLoader();
+    entry.CertPackEntry.LoadCertificates(body);
+    code=fromFile ? 11 : 12;
+   }
+   else if (tag.Equals("CERTIFICATE") || tag.Equals("X509 CERTIFICATE") || tag.Equals("TRUSTED CERTIFICATE")) {
+    entry.CertEntry=new TrustedCertificateEntry(body);
+    code=fromFile ? 6 : 7;
+   }
+   else if (tag.Equals("ENCRYPTED PRIVATE KEY")) {
+    entry.KeyEntry=new KeyStore();
+    ParsePkcs8Key(entry.KeyEntry,body,false,true,password);
+    code=fromFile ? 6 : 7;
+   }
+   else if (tag.EndsWith("PRIVATE KEY") || tag.EndsWith("PUBLIC KEY")) {
+    if (headers[i]!=null && ((System.Collections.Hashtable)headers[i]).ContainsKey("DEK-Info")) {
+     throw new EngineException(271,"Cannot open certificate store: the "+tag+" is encrypted with a legacy PEM cipher; use PKCS#8 encryption.");
+    }
+    entry.KeyEntry=new KeyStore();
+    LoadKeyText(entry.KeyEntry,StringHelper.BytesToString(StringHelper.ToPem(body,tag)));
+    code=tag.EndsWith("PUBLIC KEY") ? (fromFile ? 8 : 9) : (fromFile ? 6 : 7);
+   }
+   else {
+    if (trace!=null) trace.Append("Unknown PEM tag "+tag+" skipped.\r\n");
+    continue;
+   }
+   store.AddEntry(entry);
+   if (resultCode!=null && resultCode[0]==0) resultCode[0]=code;
+  }
+  store.LinkKeysToCertificates();
+  if (store.IsEmpty()) throw new EngineException(271,"Cannot open certificate store: no certificate or key found in the PEM data.");
+  return;
+ }
+ EngineException lastError=null;
+ StoreEntry binary=new StoreEntry();
+ binary.RawBytes=data;
+ try {
+  binary.Pkcs12Bag=new Pkcs12Container();
+  binary.Pkcs12Bag.ParseContainer(data,password);
+  if (trace!=null) trace.Append("Input data is a PFX store.\r\n");
+  store.AddEntry(binary);
+  if (resultCode!=null) resultCode[0]=fromFile ? 2 : 3;
+  return;
+ }
+ catch (Exception ex) { binary.Pkcs12Bag=null; lastError=ex as EngineException ?? new EngineException(ex); }
+ try {
+  binary.CertEntry=new TrustedCertificateEntry(data);
+  if (trace!=null) trace.Append("Input data is a DER certificate.\r\n");
+  store.AddEntry(binary);
+  if (resultCode!=null) resultCode[0]=fromFile ? 6 : 7;
+  return;
+ }
+ catch (Exception) { binary.CertEntry=null; }
+ try {
+  binary.CertPackEntry=new Pkcs7CertificateLoader();
+  binary.CertPackEntry.LoadCertificates(data);
+  if (trace!=null) trace.Append("Input data is a PKCS#7 certificate list.\r\n");
+  store.AddEntry(binary);
+  if (resultCode!=null) resultCode[0]=fromFile ? 11 : 12;
+  return;
+ }
+ catch (Exception) { binary.CertPackEntry=null; }
+ try {
+  binary.ChainEntry=new BcfksKeyStore();
+  binary.ChainEntry.LoadStore(data,password);
+  if (trace!=null) trace.Append("Input data is a BCFKS store.\r\n");
+  store.AddEntry(binary);
+  if (resultCode!=null) resultCode[0]=fromFile ? 21 : 22;
+  return;
+ }
+ catch (Exception) { binary.ChainEntry=null; }
+ throw new EngineException(271,"Cannot open certificate store: "+(lastError==null ? "unknown format." : EngineException.GetMessage(lastError)));
+}
+
+/// <summary>
+/// Appends every certificate of a PEM text (see SplitPemCertificates) to the list.
+/// </summary>
+public static void LoadCertificateList(string text, IList<Certificate2> certificates)
+{
+ foreach (Certificate2 certificate in SplitPemCertificates(text)) certificates.Add(certificate);
+}
+
   /// <summary>
   /// Status bit 32 marks an untrusted root and is cleared only when a trust source accepts the
   /// chain; returns true only when status ends at zero.
@@ -524,7 +752,7 @@ internal static bool IsCfAvailable()
    // is matched against the root store.
    if (pinned) {
     if (details==null) details=new int[1];
-    status[0]=0;_YxD(chain[0].GetNativeHandle(),ref status[0],ref details[0]);
+    status[0]=0;VerifyNativeChain(chain[0].GetNativeHandle(),ref status[0],ref details[0]);
     }
    else {
       List<Certificate2> roots=GetTrustedRootCas(includeLocalMachine);
@@ -788,7 +1016,7 @@ internal static bool IsCfAvailable()
   /// </summary>
   private static CertificateRequestInfo BuildRsaPkcs8(System.Security.Cryptography.RSAParameters parameters){
    RsaPrivateKey key=new RsaPrivateKey();
-   key.version._C9E=0;
+   key.version.intValue=0;
    key.modulus.content=PrependZeroByte(parameters.Modulus);
    key.publicExponent.content=PrependZeroByte(parameters.Exponent);
    key.privateExponent.content=PrependZeroByte(parameters.D);
@@ -800,10 +1028,10 @@ internal static bool IsCfAvailable()
    key.otherPrimeInfos.lengthKnown=false;
 
    CertificateRequestInfo info=new CertificateRequestInfo();
-   info._Y5F._C9E=0;
-   info._kqd._Rff.oidString="1.2.840.113549.1.1.1";
-   info._5I.content=key.GetEncoded();
-   info._YPA.lengthKnown=true;
+   info.Version.intValue=0;
+   info.PrivateKeyAlgorithm.AlgorithmOid.oidString="1.2.840.113549.1.1.1";
+   info.PrivateKeyData.content=key.GetEncoded();
+   info.attributes.lengthKnown=true;
    return info;
   }
 
@@ -816,29 +1044,29 @@ internal static bool IsCfAvailable()
    privateValue.content=PrependZeroByte(parameters.X);
 
    CertificateRequestInfo info=new CertificateRequestInfo();
-   info._Y5F._C9E=0;
-   info._kqd._Rff.oidString="1.2.840.10040.4.1";
-   info._kqd._RKd=domain;
-   info._5I.content=privateValue.GetEncoded();
-   info._YPA.lengthKnown=true;
+   info.Version.intValue=0;
+   info.PrivateKeyAlgorithm.AlgorithmOid.oidString="1.2.840.10040.4.1";
+   info.PrivateKeyAlgorithm.Parameters=domain;
+   info.PrivateKeyData.content=privateValue.GetEncoded();
+   info.attributes.lengthKnown=true;
    return info;
   }
 
   private static CertificateRequestInfo BuildEcPkcs8(CurveNames key){
    CertificateRequestInfo info=new CertificateRequestInfo();
-   info._Y5F._C9E=0;
+   info.Version.intValue=0;
    // One branch writes a raw private key octet string and, when a public key exists, version 1
    // with the public key as tagged attribute 129; the other writes an ECPrivateKey sequence with
    // version 1 and the public point under explicit tag 1 (161), with the curve OID as parameters.
    if (key._fBG()) {
     BerCodec codec=new BerCodec();
     codec.WriteOctets(key._Ukb);
-    info._5I.content=codec.EncodeToBytes();
-    info._kqd._Rff.oidString=key._pZE();
-    info._kqd._RKd.lengthKnown=false;
-    info._YPA.lengthKnown=false;
+    info.PrivateKeyData.content=codec.EncodeToBytes();
+    info.PrivateKeyAlgorithm.AlgorithmOid.oidString=key._pZE();
+    info.PrivateKeyAlgorithm.Parameters.lengthKnown=false;
+    info.attributes.lengthKnown=false;
     if (key._gpd()) {
-     info._Y5F._C9E=1;
+     info.Version.intValue=1;
      BerCodec publicCodec=new BerCodec();
      publicCodec.WriteBytesWithTag(key._xwG,129);
      info.rawAttributes=publicCodec.EncodeToBytes();
@@ -855,12 +1083,12 @@ internal static bool IsCfAvailable()
     codec.WriteUnsignedBytes(publicBytes,3);
     codec.EndExplicitSequence();
     codec.EndSequence();
-    info._5I.content=codec.EncodeToBytes();
+    info.PrivateKeyData.content=codec.EncodeToBytes();
     Asn1ObjectIdentifierElement curve=new Asn1ObjectIdentifierElement();
     curve.oidString=key._pZE();
-    info._kqd._Rff.oidString="1.2.840.10045.2.1";
-    info._kqd._RKd=curve;
-    info._YPA.lengthKnown=true;
+    info.PrivateKeyAlgorithm.AlgorithmOid.oidString="1.2.840.10045.2.1";
+    info.PrivateKeyAlgorithm.Parameters=curve;
+    info.attributes.lengthKnown=true;
    }
    return info;
   }

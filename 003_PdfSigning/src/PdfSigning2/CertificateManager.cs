@@ -643,7 +643,7 @@ namespace PdfSigning2
                     if (setting._TNd() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { _lme = StringHelper._DJd(setting._TNd(), 2) }._Xoc();
+                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting._TNd(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -686,7 +686,7 @@ namespace PdfSigning2
                     if (setting._TNd() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { _lme = StringHelper._DJd(setting._TNd(), 2) }._Xoc();
+                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting._TNd(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -739,7 +739,7 @@ namespace PdfSigning2
                     // an empty list.
                     bool isEmpty = StringHelper._mZA(setting._idf());
 
-                    var value = isEmpty ? null : CertificateHelper.ParseSubjectAltNames(setting._idf())._Xoc();
+                    var value = isEmpty ? null : CertificateHelper.ParseSubjectAltNames(setting._idf()).GetEncoded();
 
                     SetCustomExtension("2.5.29.17", value);
                 }
@@ -1939,7 +1939,7 @@ namespace PdfSigning2
                     if (kspName.Equals("Microsoft Platform Crypto Provider"))
                     {
 
-                        store.CreateInPlatformStore(certStore.ActiveKey(), certStore.SelectedCertificate()._L3b(), _importCertAction, migrationPassword);
+                        store.CreateInPlatformStore(certStore.ActiveKey(), certStore.SelectedCertificate().GetEncoded(), _importCertAction, migrationPassword);
                     }
 
                     // PKCS12
@@ -2068,7 +2068,7 @@ namespace PdfSigning2
                 if (store is CertificateStore2)
                 {
 
-                    container = ((CertificateStore2)(store)).CreateSignedRequest(container.SelectedCertificate()._32b._LCf, password, CertificateHelper.GetPublicKeyAlgorithmName(_certificate.GetKeyAlgorithmId()), _tpmMigrationPassword, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
+                    container = ((CertificateStore2)(store)).CreateSignedRequest(container.SelectedCertificate().Certificate.Certificate, password, CertificateHelper.GetPublicKeyAlgorithmName(_certificate.GetKeyAlgorithmId()), _tpmMigrationPassword, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
                 }
 
                 recreated = true;
@@ -2339,7 +2339,7 @@ namespace PdfSigning2
                     BerCodec encoded = new BerCodec();
                     encoded.SetSequenceTag();
                     encoded.WriteOid("2.5.29.17");
-                    encoded.WriteOctets(altNames._Xoc());
+                    encoded.WriteOctets(altNames.GetEncoded());
 
                     if (extensionSequence == null)
                     {
@@ -2357,12 +2357,12 @@ namespace PdfSigning2
                 {
 
                     Asn1BitStringElement usageBits = new Asn1BitStringElement();
-                    usageBits._lme = StringHelper._DJd(_requestUsageFlags, 2);
+                    usageBits.content = StringHelper._DJd(_requestUsageFlags, 2);
 
                     BerCodec encoded = new BerCodec();
                     encoded.SetSequenceTag();
                     encoded.WriteOid("2.5.29.15");
-                    encoded.WriteOctets(usageBits._Xoc());
+                    encoded.WriteOctets(usageBits.GetEncoded());
 
                     if (extensionSequence == null)
                     {
@@ -2399,12 +2399,12 @@ namespace PdfSigning2
 
                     Asn1ImplicitElement value = new Asn1ImplicitElement();
 
-                    value._Ox(extensionSequence.EncodeToBytes());
+                    value.DecodeExact(extensionSequence.EncodeToBytes());
 
                     // 1.2.840.113549.1.9.14 is the PKCS#9 extensionRequest attribute, which
                     // carries the requested extensions inside the request.
                     attribute.Oid.oidString = "1.2.840.113549.1.9.14";
-                    attribute.Values._Bsb(value);
+                    attribute.Values.AddChild(value);
 
                     attributes.Add(attribute);
                 }
@@ -2441,7 +2441,7 @@ namespace PdfSigning2
                     }
                 }
 
-                return StringHelper._pG(StringHelper._Dff(CertificateHelper.CreateCertificateRequest(key, subject, _signatureAlgorithm, attributes)._Xoc(), "CERTIFICATE REQUEST"));
+                return StringHelper._pG(StringHelper._Dff(CertificateHelper.CreateCertificateRequest(key, subject, _signatureAlgorithm, attributes).GetEncoded(), "CERTIFICATE REQUEST"));
             }
             catch (Exception ex)
             {
@@ -2572,7 +2572,7 @@ namespace PdfSigning2
                 while (cryptGetProvParam(provider.GetProviderHandle(), 2, buffer, ref length, enumFlags))
                 {
 
-                    _4xf();
+                    ThrowPendingError();
 
                     enumFlags = 0;
 
@@ -2677,7 +2677,7 @@ namespace PdfSigning2
                 if (!EnumSystemStores(65536, IntPtr.Zero, IntPtr.Zero, _storeEnumCallback))
                 {
 
-                    _4xf();
+                    ThrowPendingError();
 
                     var message = string.Format("Error enumerating certificate stores: {0}", FormatLastError());
 
@@ -2712,7 +2712,7 @@ namespace PdfSigning2
                 if (!EnumSystemStores(131072, IntPtr.Zero, IntPtr.Zero, _storeEnumCallback))
                 {
 
-                    _4xf();
+                    ThrowPendingError();
 
                     var message = string.Format("Error enumerating certificate stores: {0}", FormatLastError());
 
@@ -2969,7 +2969,7 @@ namespace PdfSigning2
             WriteStoreName(Marshal.PtrToStringUni(storeName));
             // Enumeration continues while _LVe is null. Returning false stops the native
             // enumeration after the current store.
-            return (_LVe == null);
+            return (DeferredException == null);
         }
 
         internal virtual void WriteCertChain(byte[] certEncoded, string subject, string issuer, string serialNumber, int trustStatus, int trustInfo)

@@ -4,7 +4,7 @@ using PdfSigning2;
 namespace PdfSigning2
 {
 	/// <summary>
-	/// Certificate request body: version, subject, key info, then optional [0] attributes and any
+	/// Certificate request body: Version, PrivateKeyAlgorithm, key info, then optional [0] attributes and any
 	/// leftover bytes kept raw.
 	/// </summary>
 	internal class CertificateRequestInfo : Asn1Element
@@ -14,9 +14,9 @@ namespace PdfSigning2
 		/// </summary>
 		internal byte[] rawAttributes = null;
 		private bool attributesChecked = false;
-		internal VersionNumber version = new VersionNumber();
-		internal AsnSubjectKey subject = new AsnSubjectKey();
-		internal AsnAttributes subjectPublicKeyInfo = new AsnAttributes();
+		internal VersionNumber Version = new VersionNumber();
+		internal AsnSubjectKey PrivateKeyAlgorithm = new AsnSubjectKey();
+		internal AsnAttributes PrivateKeyData = new AsnAttributes();
 		internal AttributeSet attributes = new AttributeSet();
 
 		public CertificateRequestInfo()
@@ -30,9 +30,9 @@ namespace PdfSigning2
 		public override void EncodeTo(BerCodec writer)
 		{
 			BerCodec encoder = new BerCodec();
-			version.EncodeTo(encoder);
-			subject.EncodeTo(encoder);
-			subjectPublicKeyInfo.EncodeTo(encoder);
+			Version.EncodeTo(encoder);
+			PrivateKeyAlgorithm.EncodeTo(encoder);
+			PrivateKeyData.EncodeTo(encoder);
 			if (attributes.IsConstructed())
 			{
 				attributes.SetTag(160);
@@ -51,18 +51,18 @@ namespace PdfSigning2
 		{
 			// End of this element's content, used to detect trailing data.
 			int end = offset + contentLength;
-			offset = version.Decode(data, offset);
-			if (!version.complete)
+			offset = Version.Decode(data, offset);
+			if (!Version.complete)
 			{
 				return offset;
 			}
-			offset = subject.Decode(data, offset);
-			if (!subject.complete)
+			offset = PrivateKeyAlgorithm.Decode(data, offset);
+			if (!PrivateKeyAlgorithm.complete)
 			{
 				return offset;
 			}
-			offset = subjectPublicKeyInfo.Decode(data, offset);
-			if (!subjectPublicKeyInfo.complete)
+			offset = PrivateKeyData.Decode(data, offset);
+			if (!PrivateKeyData.complete)
 			{
 				return offset;
 			}

@@ -396,7 +396,7 @@ internal class CertificateStore
 						pair.CertPart = EntryAt( j ).CertEntry;
 						EntryAt( j ).KeyPairRef = pair;
 						EntryAt( j ).CertEntry = null;
-						linked.AddInt( j );
+						linked.AddNumber( j );
 					}
 				}
 			}
@@ -464,8 +464,8 @@ internal class Pkcs12Container
 		pfx.DecodeExact( data );
 
 		ContentInfoSequence2 sequence = new ContentInfoSequence2();
-		if( pfx.contentInfo.ContentData.Inner is DataContentParser ) {
-			AsnParser parser = new AsnParser( ((DataContentParser)pfx.contentInfo.ContentData.Inner).content );
+		if( pfx.contentInfo.ExplicitContent.Inner is DataContentParser ) {
+			AsnParser parser = new AsnParser( ((DataContentParser)pfx.contentInfo.ExplicitContent.Inner).content );
 			sequence.ReadContentInfoSequence( parser );
 		}
 
@@ -475,7 +475,7 @@ internal class Pkcs12Container
 				ParseSafeContents( info.RawData );
 			} else if( info.EncryptedDataValue != null ) {
 				VersionedData encrypted = info.EncryptedDataValue;
-				byte[] decrypted = DecryptWithFallback( encrypted.Payload.EncryptedContent.GetOctets(), encrypted.Payload.ContentEncryptionAlgorithm );
+				byte[] decrypted = DecryptWithFallback( encrypted.Payload.PathValues.GetOctets(), encrypted.Payload.PathAlgorithm );
 				ParseSafeContents( decrypted );
 			}
 		}
@@ -518,7 +518,7 @@ internal class Pkcs12Container
 				CertBag certBag = (CertBag)(object)bag.bagValue.Inner;
 				// Only X.509 certificate bags are read; the three lists stay index-aligned by
 				// adding one entry to each per certificate.
-				if( certBag.certBagId.Id.Equals( "1.2.840.113549.1.9.22.1" ) ) { // certificate
+				if( certBag.certBagId.oidString.Equals( "1.2.840.113549.1.9.22.1" ) ) { // certificate
 					CertificateChoice certificate = new CertificateChoice();
 					certificate.DecodeExact( ((X509CertificateBag)(object)certBag.certValue.Inner).content );
 					FriendlyNames.Add( GetBagAttribute( bag.bagAttributes.children, "1.2.840.113549.1.9.21" ) );
@@ -541,7 +541,7 @@ internal class Pkcs12Container
 	{
 		for( int i = 0; i < attributes.Count; i++ ) {
 			PkcsAttribute attribute = (PkcsAttribute)attributes[i];
-			if( attribute.Oid.Id.Equals( oid ) ) {
+			if( attribute.Oid.oidString.Equals( oid ) ) {
 				Asn1Element element = attribute.Values.GetChild( 0 );
 				byte[] value = element.content;
 				// Values come back only for the tag that each branch checks, and every other case
@@ -707,29 +707,29 @@ internal class Pkcs12Container
 			throw new EngineException( 500, "Private key could not be parsed." );
 		}
 		// Also records the algorithm in a field so the RSA branch can reuse it.
-		string oid = keyAlgorithmOid = keyInfo.KeyAlgorithm.AlgorithmOid.Id;
+		string oid = keyAlgorithmOid = keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 		if( oid.Equals( "1.2.840.113549.1.1.1" ) ) {
 			byte[] keyData = StringHelper.CopyBytes( keyInfo.PrivateKeyData.content );
 			keyInfo = new CertificateRequestInfo();
-			keyInfo.Version.Number = 0;
-			keyInfo.KeyAlgorithm.AlgorithmOid.Id = keyAlgorithmOid;
+			keyInfo.Version.intValue = 0;
+			keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString = keyAlgorithmOid;
 			keyInfo.PrivateKeyData.content = keyData;
 			return StringHelper.CopyBytes( keyInfo.GetEncoded() );
 		} else if( oid.Equals( "1.2.840.10040.4.1" ) ) {
 			byte[] keyData = StringHelper.CopyBytes( keyInfo.PrivateKeyData.content );
-			return StringHelper.CopyBytes( new CertificateRequestInfo() { Version = { Number = 0 }, KeyAlgorithm = keyInfo.KeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded() );
+			return StringHelper.CopyBytes( new CertificateRequestInfo() { Version = { intValue = 0 }, PrivateKeyAlgorithm = keyInfo.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded() );
 		} else if( oid.Equals( "1.2.840.10045.2.1" ) ) {
 			byte[] keyData = StringHelper.CopyBytes( keyInfo.PrivateKeyData.content );
-			return StringHelper.CopyBytes( new CertificateRequestInfo() { Version = { Number = 0 }, KeyAlgorithm = keyInfo.KeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded() );
+			return StringHelper.CopyBytes( new CertificateRequestInfo() { Version = { intValue = 0 }, PrivateKeyAlgorithm = keyInfo.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded() );
 		} else if( oid.Equals( "1.3.101.112" ) || oid.Equals( "1.3.101.113" ) ) {
 			byte[] keyData = StringHelper.CopyBytes( keyInfo.PrivateKeyData.content );
 			// Edwards keys are written as version 1 so that they can carry the public key.
-			CertificateRequestInfo normalized = new CertificateRequestInfo() { Version = { Number = 1 }, KeyAlgorithm = keyInfo.KeyAlgorithm, PrivateKeyData = { content = keyData } };
+			CertificateRequestInfo normalized = new CertificateRequestInfo() { Version = { intValue = 1 }, PrivateKeyAlgorithm = keyInfo.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } };
 			// When the public key is missing it is computed from the private key and stored under
 			// context tag 1.
 			if( keyInfo.rawAttributes == null || keyInfo.rawAttributes.Length == 0 ) {
 				CurveNames curve = new CurveNames();
-				curve.SetAlgorithmOid( keyInfo.KeyAlgorithm.AlgorithmOid.Id );
+				curve.SetAlgorithmOid( keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString );
 				BerCodec reader = new BerCodec( keyData );
 				curve.PrivateKey = reader.ReadContent();
 				curve.ComputePublicKey();
@@ -741,10 +741,10 @@ internal class Pkcs12Container
 			return StringHelper.CopyBytes( normalized.GetEncoded() );
 		} else if( oid.Equals( "1.3.101.110" ) || oid.Equals( "1.3.101.111" ) ) {
 			byte[] keyData = StringHelper.CopyBytes( keyInfo.PrivateKeyData.content );
-			CertificateRequestInfo normalized = new CertificateRequestInfo() { Version = { Number = 1 }, KeyAlgorithm = keyInfo.KeyAlgorithm, PrivateKeyData = { content = keyData } };
+			CertificateRequestInfo normalized = new CertificateRequestInfo() { Version = { intValue = 1 }, PrivateKeyAlgorithm = keyInfo.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } };
 			if( keyInfo.rawAttributes == null || keyInfo.rawAttributes.Length == 0 ) {
 				CurveNames curve = new CurveNames();
-				curve.SetAlgorithmOid( keyInfo.KeyAlgorithm.AlgorithmOid.Id );
+				curve.SetAlgorithmOid( keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString );
 				BerCodec reader = new BerCodec( keyData );
 				curve.PrivateKey = reader.ReadContent();
 				curve.ComputePublicKey();

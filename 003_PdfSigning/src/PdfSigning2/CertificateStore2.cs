@@ -546,7 +546,7 @@ namespace PdfSigning2
 			KeyStore key = CertificateHelper.ImportPublicKeyBlob(NetworkNativeApi.ExportCngKey(GetDocumentValue(""), providerName, keyArg1, keyArg2));
 			byte[] array = CertificateHelper.EncodePfx(certificate, password, key, null, pfxArg1, pfxArg2);
 			CertificateStore store = new CertificateStore();
-			CertificateHelper.LoadFromBytes(store, array, password);
+			store.LoadBytes(array, true, password);
 			return store;
 		}
 

@@ -883,11 +883,11 @@ namespace PdfSigning2 {
                     }
                     byte[] serialBytes = StringHelper.HexToBytes(serial);
                     int entryCount = 0;
-                    if (crl.hashAlgorithm.RevokedCertificates != null) {
-                        entryCount = crl.hashAlgorithm.RevokedCertificates.Count;
+                    if (crl.hashAlgorithm.Requests != null) {
+                        entryCount = crl.hashAlgorithm.Requests.Count;
                     }
                     for (int j = 0; j < entryCount; j++) {
-                        Request entry = crl.hashAlgorithm.RevokedCertificates[j];
+                        Request entry = crl.hashAlgorithm.Requests[j];
                         if (CertificateHelper.BigIntegersEqual(entry.HashedValue, serialBytes)) {
                             string revocationDate = entry.SerialNumberText;
                             if (!StringHelper.IsNullOrEmpty(c)) {
@@ -1016,7 +1016,7 @@ namespace PdfSigning2 {
                 Log(2, "Finished downloading OCSP issuer certificate.");
                 CertificateStore store = new CertificateStore();
                 try {
-                    CertificateHelper.LoadKeyMaterial(store, issuerData, false, "", null, null, null);
+                    store.LoadBytes(issuerData, false, "");
                 } catch (System.Exception) {
                     string message = "\nFailed to decode issuer certificate.";
                     Log(2, message);
@@ -1154,8 +1154,8 @@ namespace PdfSigning2 {
         }
 
         private string GetEntrySubject(TrustedCertificateEntry a) {
-            if (a.Certificate != null && a.Certificate.Content != null) {
-                return CertificateHelper.ToBase64(a.Certificate.Content.Subject.Name.Value);
+            if (a.Certificate != null && a.Certificate.Certificate != null) {
+                return CertificateHelper.ToBase64(a.Certificate.Certificate.Tbs.Subject.Entries);
             }
             return "";
         }
@@ -1430,7 +1430,7 @@ namespace PdfSigning2 {
         private bool IsCrlApplicable(OcspCertId a, Certificate4 b, DateTimeValue c) {
             // A CRL applies when its issuer matches the certificate's issuer and its NextUpdate is
             // not earlier than the moment. A null moment or a null NextUpdate never matches.
-            if (a.hashAlgorithm.Issuer.Equals(b.TbsCertificate.Issuer) && c != null && a.hashAlgorithm.NextUpdate != null) {
+            if (a.hashAlgorithm.IssuerName.Equals(b.TbsCertificate.Issuer) && c != null && a.hashAlgorithm.NextUpdate != null) {
                 if (PdfHelper.CompareDates(a.hashAlgorithm.NextUpdate, c) >= 0) {
                     return true;
                 }

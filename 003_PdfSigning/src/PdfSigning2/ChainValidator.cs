@@ -208,7 +208,7 @@ namespace PdfSigning2
         }
         public uint VerifyChain(Certificate2 a, String[] b, String[] c)
         {
-            uint d = TlsConstants.CertOk;
+            uint d = TlsConstants.ValidationOk;
 
             try
             {
@@ -260,7 +260,7 @@ namespace PdfSigning2
 
         public uint EvaluateChainStatus(List<Certificate2> a, int[] b, String[] c, int[] d)
         {
-            uint e = TlsConstants.CertOk;
+            uint e = TlsConstants.ValidationOk;
 
             if (!stopAtTrustedRoot)
             {
@@ -292,7 +292,7 @@ namespace PdfSigning2
                 for (int g = 1; g < a.Count; g++)
                 {
                     Certificate2 k = a[g];
-                    if (!k.GetBasicConstraints().IsCa)
+                    if (!k.GetBasicConstraints().Flag)
                     {
                         b[0] |= ChainStatusPolicyInvalid;
                         if (d != null)
@@ -434,7 +434,7 @@ namespace PdfSigning2
                 }
                 else
                 {
-                    e = TlsConstants.CertOk;
+                    e = TlsConstants.ValidationOk;
                     c[0] = "OK";
                 }
             }
@@ -555,7 +555,7 @@ namespace PdfSigning2
                 CertificateStore q = new CertificateStore();
                 try
                 {
-                    CertificateHelper.LoadFromBytes(q, p, "");
+                    q.LoadBytes(p, true, "");
                 }
                 catch (Exception)
                 {
@@ -624,7 +624,7 @@ namespace PdfSigning2
                     }
                 }
 
-                throw new EngineException(RevokedCode, "The certificate was revoked. The revocation date is: " + k.RevokedInfo.RevocationTime + ". Reason: " + k.RevokedInfo.Reason.ToString());
+                throw new EngineException(RevokedCode, "The certificate was revoked. The revocation date is: " + k.RevokedInfo.RevocationTime + ". Reason: " + k.RevokedInfo.RevocationReason.ToString());
             }
             else if (k.Status == 2)
             {

@@ -22,7 +22,7 @@ namespace PdfSigning2
 		{
 			PdfArray array = PdfArray.Create(signer.Document);
 			array.SetValueBytes(PdfConstants.EmptyBytes);
-			array.SetPrefix(signer.Document.ArrayPrefix);
+			array.SetPrefix(signer.Document.LineEnding);
 			array.SetSeparator(' ');
 			array.SetFormatted(false);
 

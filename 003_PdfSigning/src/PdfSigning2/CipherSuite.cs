@@ -1176,7 +1176,7 @@ namespace PdfSigning2 {
 
         public int GetRecordIvSize(int a) {
             if (a == 0x0303
-                        || SecurityParameters._9ud((short)(a & 0xFFFF))
+                        || SecurityParameters.IsTls13Version((short)(a & 0xFFFF))
                         || (a & 0xFFFF) == 0xFEFD
                 ) {
                 return recordIvSize;

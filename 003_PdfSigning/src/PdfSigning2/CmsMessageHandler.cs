@@ -226,9 +226,9 @@ namespace PdfSigning2
             // hashing.
             if (content == null || content.Length == 0)
             {
-                if (!contentIsDigest && (signedData.EncapsulatedContent._AiE != null))
+                if (!contentIsDigest && (signedData.EncapsulatedContent.ContentBytes != null))
                 {
-                    content = signedData.EncapsulatedContent._u5;
+                    content = signedData.EncapsulatedContent.ContentBytes;
                 }
             }
             string errorMessage = "";
@@ -284,12 +284,12 @@ namespace PdfSigning2
             {
                 throw new EngineException(10196, "CMS signature was not signed with RSA-PSS.");
             }
-            string issuer = signer.Sid._EhA._EFe.ToString();
-            string serial = StringHelper._l1F(signer.Sid._EhA._UtD);
+            string issuer = signer.Sid.IssuerAndSerial.Issuer.ToString();
+            string serial = StringHelper._l1F(signer.Sid.IssuerAndSerial.SerialNumber);
             string subjectKeyId = "";
-            if (signer.Sid._clF != null)
+            if (signer.Sid.SubjectKeyIdentifier != null)
             {
-                subjectKeyId = StringHelper._l1F(signer.Sid._clF);
+                subjectKeyId = StringHelper._l1F(signer.Sid.SubjectKeyIdentifier);
             }
             Certificate2 certificate = FindSignerCertificate(info, index, certificates);
             if (logger != null)
@@ -493,7 +493,7 @@ namespace PdfSigning2
                 Certificate4 parsed = new Certificate4();
                 AsnParser certificateParser = new AsnParser(derBytes);
                 parsed.ReadFrom(certificateParser);
-                if (!StringHelper._WqG(parsed.TbsCertificate._cPF, issuerSerial.Serial))
+                if (!StringHelper._WqG(parsed.TbsCertificate.SerialNumber, issuerSerial.Serial))
                 {
                     return false;
                 }
@@ -503,12 +503,12 @@ namespace PdfSigning2
                 {
                     return false;
                 }
-                DistinguishedName issuerName = issuerSerial.Issuers[0]._Gaf;
+                DistinguishedName issuerName = issuerSerial.Issuers[0].DirectoryName;
                 if (issuerName == null)
                 {
                     return false;
                 }
-                if (!issuerName.Equals(parsed.TbsCertificate._7OE))
+                if (!issuerName.Equals(parsed.TbsCertificate.Issuer))
                 {
                     return false;
                 }
@@ -529,9 +529,9 @@ namespace PdfSigning2
             parsed.ReadFrom(certificateParser);
             
             IssuerSerial issuerSerial = new IssuerSerial();
-            issuerSerial.Serial = parsed.TbsCertificate._cPF;
-            issuerSerial.IssuerUid = parsed.TbsCertificate._eMH;
-            issuerSerial.AddDirectoryName(parsed.TbsCertificate._7OE.Entries);
+            issuerSerial.Serial = parsed.TbsCertificate.SerialNumber;
+            issuerSerial.IssuerUid = parsed.TbsCertificate.IssuerUniqueId;
+            issuerSerial.AddDirectoryName(parsed.TbsCertificate.Issuer.Entries);
             AsnBuilder builder = new AsnBuilder();
             // Only one of the two forms is added per call; the V2 branch returns early.
             if (useVersion2)
@@ -565,8 +565,8 @@ namespace PdfSigning2
             Certificate3 policyInfo = new Certificate3();
             policyInfo.Subject = subject;
             string algorithmOid = OidMap.ToOid(algorithmName);
-            policyInfo.PublicKey._BHF.Algorithm = algorithmOid;
-            policyInfo.PublicKey._Q7h = keyData;
+            policyInfo.PublicKey.Algorithm.Algorithm = algorithmOid;
+            policyInfo.PublicKey.KeyBytes = keyData;
             AsnBuilder builder = new AsnBuilder();
             if ((policyUri != null && policyUri.Length > 0) || (noticeText != null && noticeText.Length > 0))
             {
@@ -704,9 +704,9 @@ namespace PdfSigning2
                     }
                     else if (choice.OtherCertificate != null)
                     {
-                        if (choice.OtherCertificate._2Jd.Equals("1.3.6.1.5.5.7.16.2"))
+                        if (choice.OtherCertificate.Oid.Equals("1.3.6.1.5.5.7.16.2"))
                         {
-                            OcspSingleResponse response = PdfHelper.ReadKeyFromBytes(choice.OtherCertificate._FUb);
+                            OcspSingleResponse response = PdfHelper.ReadKeyFromBytes(choice.OtherCertificate.Data);
                             archive.AddOcspResponse(response);
                         }
                     }
@@ -890,9 +890,9 @@ namespace PdfSigning2
                 CertificateChoice3 choice = choices[i];
                 if (choice.OtherCertificate != null)
                 {
-                    if (choice.OtherCertificate._2Jd.Equals("1.3.6.1.5.5.7.16.2"))
+                    if (choice.OtherCertificate.Oid.Equals("1.3.6.1.5.5.7.16.2"))
                     {
-                        OcspSingleResponse response = PdfHelper.ReadKeyFromBytes(choice.OtherCertificate._FUb);
+                        OcspSingleResponse response = PdfHelper.ReadKeyFromBytes(choice.OtherCertificate.Data);
                         result.Add(response);
                     }
                 }
@@ -973,9 +973,9 @@ namespace PdfSigning2
             RawContentInfo embedded = new RawContentInfo();
             AsnParser embeddedParser = new AsnParser(data);
             embedded.ReadContentInfo(embeddedParser);
-            if (embedded._o1 != null)
+            if (embedded.SignedDataValue != null)
             {
-                AddCertificateChoices(embedded._o1.OtherCertificates, result);
+                AddCertificateChoices(embedded.SignedDataValue.OtherCertificates, result);
             }
         }
         /// <summary>
@@ -1010,7 +1010,7 @@ namespace PdfSigning2
         {
             SignedData signedData = info.SignedDataValue;
             SignerInfo signer = signedData.SignerInfos[index];
-            if (signer.Sid._EhA != null)
+            if (signer.Sid.IssuerAndSerial != null)
             {
                 if (signedData.OtherCertificates != null)
                 {
@@ -1019,7 +1019,7 @@ namespace PdfSigning2
                     {
                         CertificateChoice4 choice;
                         choice = signedData.OtherCertificates[i];
-                        if (((choice.CertificateValue != null) && StringHelper._WqG(choice.CertificateValue.TbsCertificate._cPF, signer.Sid._EhA._UtD)) && choice.CertificateValue.TbsCertificate._7OE.Equals(signer.Sid._EhA._EFe))
+                        if (((choice.CertificateValue != null) && StringHelper._WqG(choice.CertificateValue.TbsCertificate.SerialNumber, signer.Sid.IssuerAndSerial.SerialNumber)) && choice.CertificateValue.TbsCertificate.Issuer.Equals(signer.Sid.IssuerAndSerial.Issuer))
                         {
                             return ToCertificate(choice.CertificateValue);
                         }
@@ -1027,8 +1027,8 @@ namespace PdfSigning2
                 }
                 if (candidates != null)
                 {
-                    string serial = StringHelper._l1F(signer.Sid._EhA._UtD);
-                    string issuer = signer.Sid._EhA._EFe.ToString();
+                    string serial = StringHelper._l1F(signer.Sid.IssuerAndSerial.SerialNumber);
+                    string issuer = signer.Sid.IssuerAndSerial.Issuer.ToString();
                     int count = candidates.Count;
                     for (int j = 0; j < count; j++)
                     {
@@ -1159,7 +1159,7 @@ namespace PdfSigning2
                     // skipped.
                     if (response.ResponseBytes != null)
                     {
-                        revocationValues.RevocationList.Add(response.ResponseBytes.basicResponse);
+                        revocationValues.RevocationList.Add(response.ResponseBytes.BasicResponse);
                     }
                 }
                 revocationValues.WriteCertificateChoice(builder);
@@ -1199,7 +1199,7 @@ namespace PdfSigning2
                     response.status = 0;
                     response.ResponseBytes = new OcspResponseBytes();
                     response.ResponseBytes.responseType = "1.3.6.1.5.5.7.48.1.1";
-                    response.ResponseBytes.basicResponse = revocationValues.RevocationList[i];
+                    response.ResponseBytes.BasicResponse = revocationValues.RevocationList[i];
                     archive.AddOcspResponse(response);
                 }
             }

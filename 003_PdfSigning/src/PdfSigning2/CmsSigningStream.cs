@@ -190,22 +190,22 @@ namespace PdfSigning2
             DigestAlgorithmIdentifier digestAlgorithm = SignedMimeStream.CreateDigestAlgorithm(hashAlgorithm);
 
             TbsCertificate3 signedData = new TbsCertificate3();
-            signedData.version.IntValue = 1;
+            signedData.version.intValue = 1;
             signedData.serialNumber.AddChild(digestAlgorithm);
-            signedData.issuer.ContentTypeHeader.Value = contentType;
+            signedData.issuer.ContentTypeHeader.oidString = contentType;
 
             // With no content, a DataContentParser element is used so the data can be streamed
             // between header and trailer; with content, the data is embedded as an octet string.
             if (content == null)
-                signedData.issuer.ExplicitContent.Element = new DataContentParser();
+                signedData.issuer.ExplicitContent.Inner = new DataContentParser();
             else
-                signedData.issuer.ExplicitContent.Element = new Asn1OctetStringElement(content);
+                signedData.issuer.ExplicitContent.Inner = new Asn1OctetStringElement(content);
 
             signedData.issuer.ExplicitContent.SetConstructed(true);
             signedData.optionalFieldZero.SetConstructed(includeCertificates);
             
             if (!headerBuilt)
-                Log(logger, 1, "Using signature hash algorithm: " + digestAlgorithm.AlgorithmOid.Value + " (" + ObjectIdentifiers.HashNameFromOid(digestAlgorithm.AlgorithmOid.Value) + ")", "SIGN");
+                Log(logger, 1, "Using signature hash algorithm: " + digestAlgorithm.AlgorithmOid.oidString + " (" + ObjectIdentifiers.HashNameFromOid(digestAlgorithm.AlgorithmOid.oidString) + ")", "SIGN");
 
             ExtendedCertificatesSet sc = new ExtendedCertificatesSet();
             for (int si = 0; si < certificates.Count; si++)
@@ -227,7 +227,7 @@ namespace PdfSigning2
             CmsSignatureVerifier.LogSignerInfos(logger, "SIGN", signedData);
             // 1.2.840.113549.1.7.2 is the PKCS#7 signed-data content type that wraps the signed
             // data.
-            return new ContentInfo2(){ ContentTypeHeader = { Value = "1.2.840.113549.1.7.2" }, ExplicitContent = { Element = signedData } }.Serialize();
+            return new ContentInfo2(){ ContentTypeHeader = { oidString = "1.2.840.113549.1.7.2" }, ExplicitContent = { Inner = signedData } }.Serialize();
         }
 
         public static byte[] Sign(byte[] content, byte[] digest, bool attributesFlag, bool includeCertificates, bool includeChain, int hashAlgorithm, ObjectList certificates, bool signerInfoFlag1, bool signerInfoFlag2, int signerInfoOption, string contentType, bool headerBuilt, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes, IDataStream logger)

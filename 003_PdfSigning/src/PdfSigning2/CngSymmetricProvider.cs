@@ -9,7 +9,7 @@ namespace PdfSigning2 {
 /// </summary>
 internal class CngSymmetricProvider : SymmetricTransformBase {
 
-    public override void Initialize(string a, byte[] b, byte[] c, bool d, System.Security.Cryptography.CipherMode e, System.Security.Cryptography.PaddingMode o, string p) {
+    public override void InitializeCipher(string a, byte[] b, byte[] c, bool d, System.Security.Cryptography.CipherMode e, System.Security.Cryptography.PaddingMode o, string p) {
         if(!PdfConstants._pQD()) {
             throw new System.Security.Cryptography.CryptographicException("CNG implementation is only applicable on Windows.");
         }

@@ -108,7 +108,7 @@ namespace PdfSigning2
 			}
 			if (ErrorCode >= 256 && ErrorCode <= 511)
 			{
-				return TlsConstants._U9F((int)(ErrorCode - 256));
+				return TlsConstants.GetAlertDescription((int)(ErrorCode - 256));
 			}
 			if (ErrorCode == 0)
 			{

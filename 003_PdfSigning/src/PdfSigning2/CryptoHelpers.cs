@@ -689,7 +689,7 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
    /// <summary>
    /// Drops one leading zero byte from the big-endian export.
    /// </summary>
-   public static byte[] ExportBigNumberTrimmed( BigNumber2 value) {
+   public static byte[] ExportBigNumberTrimmed( BigNumber value) {
       return TrimLeadingZeroByte( value.ToByteArray());
    }
    /// <summary>
@@ -703,7 +703,7 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
       }
       return data;
    }
-   public static byte[] ExportBigNumberPadded( BigNumber2 value) {
+   public static byte[] ExportBigNumberPadded( BigNumber value) {
       return PadLeadingZeroByte( value.ToByteArray());
    }
    /// <summary>
@@ -902,17 +902,17 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
   /// high]. An odd step is doubled after the value is adjusted. Otherwise the candidates from low
   /// are sieved and each one is tested with IsProbablePrime(20). Returns null if none is found.
   /// </summary>
-  private static BigNumber2 FindPrimeInRange( BigNumber2 low, BigNumber2 high, BigNumber2 value, BigNumber2 step) {
-      BigNumber2 remainder = value.Remainder( step);
-      BigNumber2 two = BigNumber2.FromLong( 2L);
-      if( !remainder.Equals( BigNumber2.Zero)) {
+  private static BigNumber FindPrimeInRange( BigNumber low, BigNumber high, BigNumber value, BigNumber step) {
+      BigNumber remainder = value.Remainder( step);
+      BigNumber two = BigNumber.FromLong( 2L);
+      if( !remainder.Equals( BigNumber.Zero)) {
          if( low.CompareTo( remainder) <= 0 && remainder.CompareTo( high) <= 0) {
             return remainder;
          }
          return null;
       }
       if( step.TestBit( 0)) {
-         return FindPrimeInRange( low, high, BigNumber2.Zero.Subtract( value).Multiply( step).Mod( two).Add( value), step.Multiply( two));
+         return FindPrimeInRange( low, high, BigNumber.Zero.Subtract( value).Multiply( step).Mod( two).Add( value), step.Multiply( two));
       }
       low = value.Subtract( low).Mod( step).Add( low);
       if( low.CompareTo( high) == 1) {
@@ -934,8 +934,8 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
   /// returning null if nothing is found. It returns the result only when no other candidate exists
   /// above it. Otherwise it keeps drawing random values.
   /// </summary>
-  public static BigNumber2 ComputeModularSquareRoot( BigNumber2 low, BigNumber2 high, BigNumber2 value, BigNumber2 step, RandomSource random) {
-      BigNumber2 result;
+  public static BigNumber ComputeModularSquareRoot( BigNumber low, BigNumber high, BigNumber value, BigNumber step, RandomSource random) {
+      BigNumber result;
       int attempts = 0;
       do {
          if( (attempts = attempts + 1) == 16) {
@@ -949,14 +949,14 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
                return null;
             }
          }
-         BigNumber2 range = high.Subtract( low);
+         BigNumber range = high.Subtract( low);
          do {
             // Rejection sampling: draws with the bit length of the range until the value is at
             // most the range, so the result stays within [low, high].
-            result = new BigNumber2( range.BitLength(), random);
+            result = new BigNumber( range.BitLength(), random);
          } while( result.CompareTo( range) > 0);
          result = result.Add( low);
-         BigNumber2 upper = result.Add( step.Multiply( BigNumber2.FromLong( high.BitLength())));
+         BigNumber upper = result.Add( step.Multiply( BigNumber.FromLong( high.BitLength())));
          if( upper.CompareTo( high) > 0) {
             upper = high;
          }

@@ -496,9 +496,9 @@ namespace PdfSigning2
             if (IsPlatformMode()) throw new CryptographicException("RSA Primitive Encrypt is not supported in the platform implementation");
             if (GetRsaProvider().GetRsaParameters().Modulus == null || GetRsaProvider().GetRsaParameters().Exponent == null)
                 throw new CryptographicException("RSA parameters not set (public key data missing).");
-            BigNumber2 modulus = new BigNumber2(1, GetRsaProvider().GetRsaParameters().Modulus);
-            BigNumber2 exponent = new BigNumber2(1, GetRsaProvider().GetRsaParameters().Exponent);
-            BigNumber2 input = new BigNumber2(1, data);
+            BigNumber modulus = new BigNumber(1, GetRsaProvider().GetRsaParameters().Modulus);
+            BigNumber exponent = new BigNumber(1, GetRsaProvider().GetRsaParameters().Exponent);
+            BigNumber input = new BigNumber(1, data);
             return input.ModPow(exponent, modulus).ToByteArray();
         }
 
@@ -511,28 +511,28 @@ namespace PdfSigning2
             if ((GetRsaProvider().GetRsaParameters().D == null || GetRsaProvider().GetRsaParameters().Modulus == null))
                 if (GetRsaProvider().GetRsaParameters().P == null || GetRsaProvider().GetRsaParameters().Q == null || GetRsaProvider().GetRsaParameters().InverseQ == null)
                     throw new CryptographicException("RSA parameters not set (private key data missing).");
-            BigNumber2 input = new BigNumber2(1, data);
+            BigNumber input = new BigNumber(1, data);
             // The CRT path requires all five CRT parameters. Otherwise it falls back to plain
             // d-exponentiation below.
             if (GetRsaProvider().GetRsaParameters().DP != null && GetRsaProvider().GetRsaParameters().DQ != null && GetRsaProvider().GetRsaParameters().P != null && GetRsaProvider().GetRsaParameters().Q != null && GetRsaProvider().GetRsaParameters().InverseQ != null)
             {
-                BigNumber2 dp = new BigNumber2(1, GetRsaProvider().GetRsaParameters().DP);
-                BigNumber2 dq = new BigNumber2(1, GetRsaProvider().GetRsaParameters().DQ);
-                BigNumber2 p = new BigNumber2(1, GetRsaProvider().GetRsaParameters().P);
-                BigNumber2 q = new BigNumber2(1, GetRsaProvider().GetRsaParameters().Q);
-                BigNumber2 inverseQ = new BigNumber2(1, GetRsaProvider().GetRsaParameters().InverseQ);
-                BigNumber2 m1 = input.ModPow(dp, p);
-                BigNumber2 m2 = input.ModPow(dq, q);
+                BigNumber dp = new BigNumber(1, GetRsaProvider().GetRsaParameters().DP);
+                BigNumber dq = new BigNumber(1, GetRsaProvider().GetRsaParameters().DQ);
+                BigNumber p = new BigNumber(1, GetRsaProvider().GetRsaParameters().P);
+                BigNumber q = new BigNumber(1, GetRsaProvider().GetRsaParameters().Q);
+                BigNumber inverseQ = new BigNumber(1, GetRsaProvider().GetRsaParameters().InverseQ);
+                BigNumber m1 = input.ModPow(dp, p);
+                BigNumber m2 = input.ModPow(dq, q);
                 // CRT recombination: h = (m1 - m2) * qInv mod p, and the message is m2 + q*h. The
                 // order of the subtraction matters because qInv is the inverse of q modulo p.
-                BigNumber2 h = m1.Subtract(m2).Multiply(inverseQ).Mod(p);
-                BigNumber2 qh = q.Multiply(h);
+                BigNumber h = m1.Subtract(m2).Multiply(inverseQ).Mod(p);
+                BigNumber qh = q.Multiply(h);
                 return m2.Add(qh).ToByteArray();
             }
             if ((GetRsaProvider().GetRsaParameters().D != null && GetRsaProvider().GetRsaParameters().Modulus != null))
             {
-                BigNumber2 d = new BigNumber2(1, GetRsaProvider().GetRsaParameters().D);
-                BigNumber2 modulus = new BigNumber2(1, GetRsaProvider().GetRsaParameters().Modulus);
+                BigNumber d = new BigNumber(1, GetRsaProvider().GetRsaParameters().D);
+                BigNumber modulus = new BigNumber(1, GetRsaProvider().GetRsaParameters().Modulus);
                 return input.ModPow(d, modulus).ToByteArray();
             }
             throw new CryptographicException("RSA parameters not set (private key data missing).");
@@ -1034,22 +1034,22 @@ namespace PdfSigning2
             }
         }
 
-        public static BigNumber2[] GenerateBlindingPair(BigNumber2 value, BigNumber2 modulus, int bits)
+        public static BigNumber[] GenerateBlindingPair(BigNumber value, BigNumber modulus, int bits)
         {
             if (IsFipsMode() || IsPlatformMode()) return ModularMathProvider.GenerateBlindingPair(value, modulus, bits);
-            BigNumber2[] pair = new BigNumber2[2];
+            BigNumber[] pair = new BigNumber[2];
             // The blinding exponent is random non-zero bytes of bits/8 length, so bits below 8
             // give an empty value.
-            pair[0] = new BigNumber2(1, GenerateRandomBytes(bits / 8));
+            pair[0] = new BigNumber(1, GenerateRandomBytes(bits / 8));
             pair[1] = value.ModPow(pair[0], modulus);
             return pair;
         }
 
-        public static BigNumber2 ModularExponentiate(BigNumber2 value, BigNumber2 exponent, BigNumber2 modulus, BigNumber2 auxiliary)
+        public static BigNumber ModularExponentiate(BigNumber value, BigNumber exponent, BigNumber modulus, BigNumber auxiliary)
         {
             if (IsFipsMode() || IsPlatformMode())
             {
-                return new BigNumber2(1, ModularMathProvider.ModularExponentiate(value, exponent, modulus, auxiliary));
+                return new BigNumber(1, ModularMathProvider.ModularExponentiate(value, exponent, modulus, auxiliary));
             }
             return value.ModPow(exponent, modulus);
         }

@@ -254,13 +254,13 @@ namespace PdfSigning2
 		//
 		private void FinishAuthenticated()
 		{
-			SignedDataWithAttributes signedData = ((SignedDataWithAttributes)(this.contentInfo.ExplicitContent.Value));
-			byte[] nonce = ((PbeParameters2)(signedData.Body.Algorithm.Parameters)).Salt.content;
+			SignedDataWithAttributes signedData = ((SignedDataWithAttributes)(this.contentInfo.ExplicitContent.Inner));
+			byte[] nonce = ((PbeParameters2)(signedData.Body.Digest.Parameters)).Salt.content;
 			byte[] tag = signedData.ContentDigest.content;
 			ByteBuffer2 aad = new ByteBuffer2();
-			if (signedData.SignedAttributes.Header != null)
+			if (signedData.SignedAttributes.RawEncoding != null)
 			{
-				byte[] header = signedData.SignedAttributes.Header;
+				byte[] header = signedData.SignedAttributes.RawEncoding;
 				aad.Append(header);
 				aad.Append(signedData.SignedAttributes.content);
 				// A two-byte header whose second byte is 0x80 is an indefinite-length encoding, so
@@ -285,7 +285,7 @@ namespace PdfSigning2
 				}
 				else
 				{
-					((AesCcmMode.GcmDecryptor)this.transform).ProcessAad(nonce, aad.ToArray(), tag, tag.Length * 8);
+					((GcmAlgorithm.GcmDecryptor)this.transform).ProcessAad(nonce, aad.ToArray(), tag, tag.Length * 8);
 				}
 			}
 			catch (Exception ex)
@@ -310,7 +310,7 @@ namespace PdfSigning2
 		//
 		private static bool IssuerMatches(string issuerDn, NameWithExtensions issuerSerial)
 		{
-			string expected = CertificateHelper.NormalizeDn(CertificateHelper.ToBase64(issuerSerial.Name.Encoded));
+			string expected = CertificateHelper.NormalizeDn(CertificateHelper.ToBase64(issuerSerial.Name.Entries));
 			string actual = CertificateHelper.NormalizeDn(issuerDn);
 			return expected.Equals(actual);
 		}
@@ -322,7 +322,7 @@ namespace PdfSigning2
 			{
 				return -1;
 			}
-			byte[] serialBytes = new BigNumber2(1, issuerSerial.Extensions.content).ToByteArray();
+			byte[] serialBytes = new BigNumber(1, issuerSerial.SerialNumber.content).ToByteArray();
 			for (var index = 0; (index < candidates.Count); index += 1)
 			{
 				Certificate2 digitalId = ((Certificate2)(candidates[index]));
@@ -360,26 +360,26 @@ namespace PdfSigning2
 			if (target == null || target.GetPosition() < 2 || !target.IsComplete())
 				return;
 			//
-			Log(target, 2, label, "RecipientInfo count: " + content.Signers.GetCount().ToString());
-			for (var index = 0; index < content.Signers.GetCount(); index += 1)
+			Log(target, 2, label, "RecipientInfo count: " + content.Signers.ChildCount().ToString());
+			for (var index = 0; index < content.Signers.ChildCount(); index += 1)
 			{
-				EncryptedContentInfo info = (EncryptedContentInfo)content.Signers.GetItem(index);
+				EncryptedContentInfo info = (EncryptedContentInfo)content.Signers.GetChild(index);
 				Log(target, 2, label, "-----BEGIN RecipientInfo " + index.ToString() + "-----");
-				Log(target, 2, label, "CMSVersion      : " + (info.Version.Value).ToString());
+				Log(target, 2, label, "CMSVersion      : " + (info.Version.intValue).ToString());
 				if (info.ImplicitOctets.content.Length != 0)
 				{
 					Log(target, 2, label, "SubjectKeyIdentifier   : " + StringHelper.ToHex(info.ImplicitOctets.content));
 				}
 				else
 				{
-					Log(target, 2, label, "Issuer          : " + CertificateHelper.ToBase64(info.VersionZeroBody.Name.Encoded));
-					Log(target, 2, label, "SerialNumber    : " + StringHelper.ToHex(info.VersionZeroBody.Extensions.content));
+					Log(target, 2, label, "Issuer          : " + CertificateHelper.ToBase64(info.VersionZeroBody.Name.Entries));
+					Log(target, 2, label, "SerialNumber    : " + StringHelper.ToHex(info.VersionZeroBody.SerialNumber.content));
 				}
-				Log(target, 2, label, "KeyEncryptionAlg: " + info.ContentAlgorithm.AlgorithmId.Oid + " (" + CertificateHelper.GetOidName(info.ContentAlgorithm.AlgorithmId.Oid) + ")");
+				Log(target, 2, label, "KeyEncryptionAlg: " + info.ContentAlgorithm.AlgorithmOid.oidString + " (" + CertificateHelper.GetOidName(info.ContentAlgorithm.AlgorithmOid.oidString) + ")");
 				Log(target, 3, label, "EncryptedKey    : (" + info.EncryptedContent.content.Length.ToString() + " bytes) " + StringHelper.ToHex(info.EncryptedContent.content));
 				Log(target, 2, label, "-----END RecipientInfo " + index.ToString() + "-----");
 			}
-			Log(target, 2, label, "ContentEncryptionAlg: " + content.Body.Algorithm.AlgorithmId.Oid + " (" + CertificateHelper.GetOidName(content.Body.Algorithm.AlgorithmId.Oid) + ") ");
+			Log(target, 2, label, "ContentEncryptionAlg: " + content.Body.Digest.AlgorithmOid.oidString + " (" + CertificateHelper.GetOidName(content.Body.Digest.AlgorithmOid.oidString) + ") ");
 		}
 		//
 		public void FinishDecrypt()

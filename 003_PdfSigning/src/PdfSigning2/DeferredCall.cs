@@ -98,25 +98,25 @@ namespace PdfSigning2 {
                 action = 0;
                 switch (localAction) {
                 case ActionText:
-                    parent.OnText(statusText);
+                    parent.FireSSLStatus(statusText);
                     break;
                 case ActionResponse:
-                    parent.OnResponse(response, statusLine, statusCode, statusText, nlFlag);
+                    parent.FireSSLServerAuthentication(response, statusLine, statusCode, statusText, nlFlag);
                     break;
                 case ActionCallback:
-                    parent.OnCallback(error, data1, data2);
+                    parent.OnSslResult(error, data1, data2);
                     break;
                 case ActionCancel:
-                    parent.OnCancel(error);
+                    parent.OnSslHandshakeComplete(error);
                     break;
                 case ActionError:
-                    parent.OnError(error);
+                    parent.SetConnectionResult(error);
                     break;
                 case ActionMessageError:
-                    parent.OnMessageError(name, error);
+                    parent.ReportConnectionStatus(name, error);
                     break;
                 case ActionFatalError:
-                    parent.OnFatalError(error);
+                    parent.RaiseDisconnected(error);
                     break;
                 }
                 

@@ -3,11 +3,11 @@ using System;
 namespace PdfSigning2 {
 	internal class DsaKeyData : KeyDataBase
 	{
-		public BigNumber2 PrivateValue;
-		public BigNumber2 Prime;
-		public BigNumber2 SubPrime;
-		public BigNumber2 Generator;
-		public BigNumber2 PublicValue;
+		public BigNumber PrivateValue;
+		public BigNumber Prime;
+		public BigNumber SubPrime;
+		public BigNumber Generator;
+		public BigNumber PublicValue;
 		public DsaKeyData() {
 			KeyType = 2;
 		}

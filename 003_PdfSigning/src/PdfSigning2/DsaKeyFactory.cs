@@ -43,26 +43,26 @@ namespace PdfSigning2
         /// </summary>
         private class DsaParameters : IColorProfileSource
         {
-            private BigNumber2 _prime;
-            private BigNumber2 _subprime;
-            private BigNumber2 _generator;
+            private BigNumber _prime;
+            private BigNumber _subprime;
+            private BigNumber _generator;
 
-            public BigNumber2 GetPrimaryProfile()
+            public BigNumber GetPrimaryProfile()
             {
                 return _prime;
             }
 
-            public BigNumber2 GetSecondaryProfile()
+            public BigNumber GetSecondaryProfile()
             {
                 return _subprime;
             }
 
-            public BigNumber2 GetDeviceProfile()
+            public BigNumber GetDeviceProfile()
             {
                 return _generator;
             }
 
-            internal DsaParameters(BigNumber2 p, BigNumber2 q, BigNumber2 g)
+            internal DsaParameters(BigNumber p, BigNumber q, BigNumber g)
             {
                 _prime = p;
                 _subprime = q;
@@ -75,10 +75,10 @@ namespace PdfSigning2
         /// </summary>
         private class DsaPublicKey : IPdfDocumentPart, IColorSpaceProvider, EcParameters, IBytesProvider
         {
-            private BigNumber2 _publicValue;
+            private BigNumber _publicValue;
             private IColorProfileSource _parameters;
 
-            public BigNumber2 GetPartResult()
+            public BigNumber GetPartResult()
             {
                 return _publicValue;
             }
@@ -161,10 +161,10 @@ namespace PdfSigning2
         /// </summary>
         private class DsaPrivateKey : IPdfComposite, IColorSpaceProvider, IPdfObject, IBytesProvider
         {
-            private BigNumber2 _privateValue;
+            private BigNumber _privateValue;
             private IColorProfileSource _parameters;
 
-            public BigNumber2 GetResultHandle()
+            public BigNumber GetResultHandle()
             {
                 return _privateValue;
             }

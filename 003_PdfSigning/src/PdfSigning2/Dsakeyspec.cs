@@ -5,27 +5,27 @@ namespace PdfSigning2
     /// </summary>
     internal class DsaPublicKeySpec : AsymmetricKeyParameter
     {
-        private BigNumber2 _publicValue;
-        private BigNumber2 _prime;
-        private BigNumber2 _subprime;
-        private BigNumber2 _generator;
+        private BigNumber _publicValue;
+        private BigNumber _prime;
+        private BigNumber _subprime;
+        private BigNumber _generator;
 
-        public BigNumber2 GetPublicValue()
+        public BigNumber GetPublicValue()
         {
             return _publicValue;
         }
 
-        public BigNumber2 GetPrime()
+        public BigNumber GetPrime()
         {
             return _prime;
         }
 
-        public BigNumber2 GetSubprime()
+        public BigNumber GetSubprime()
         {
             return _subprime;
         }
 
-        public BigNumber2 GetGenerator()
+        public BigNumber GetGenerator()
         {
             return _generator;
         }
@@ -34,7 +34,7 @@ namespace PdfSigning2
         /// Arguments follow DSA naming: y public value, p prime, q subprime, g generator; none is
         /// checked for null.
         /// </summary>
-        public DsaPublicKeySpec(BigNumber2 y, BigNumber2 p, BigNumber2 q, BigNumber2 g)
+        public DsaPublicKeySpec(BigNumber y, BigNumber p, BigNumber q, BigNumber g)
         {
             _publicValue = y;
             _prime = p;
@@ -48,27 +48,27 @@ namespace PdfSigning2
     /// </summary>
     internal class DsaPrivateKeySpec : AsymmetricKeyParameter
     {
-        private BigNumber2 _privateValue;
-        private BigNumber2 _prime;
-        private BigNumber2 _subprime;
-        private BigNumber2 _generator;
+        private BigNumber _privateValue;
+        private BigNumber _prime;
+        private BigNumber _subprime;
+        private BigNumber _generator;
 
-        public BigNumber2 GetPrivateValue()
+        public BigNumber GetPrivateValue()
         {
             return _privateValue;
         }
 
-        public BigNumber2 GetPrime()
+        public BigNumber GetPrime()
         {
             return _prime;
         }
 
-        public BigNumber2 GetSubprime()
+        public BigNumber GetSubprime()
         {
             return _subprime;
         }
 
-        public BigNumber2 GetGenerator()
+        public BigNumber GetGenerator()
         {
             return _generator;
         }
@@ -76,7 +76,7 @@ namespace PdfSigning2
         /// <summary>
         /// The first argument is the private value x despite its name; no values are validated.
         /// </summary>
-        public DsaPrivateKeySpec(BigNumber2 Y, BigNumber2 p, BigNumber2 q, BigNumber2 g)
+        public DsaPrivateKeySpec(BigNumber Y, BigNumber p, BigNumber q, BigNumber g)
         {
             _privateValue = Y;
             _prime = p;

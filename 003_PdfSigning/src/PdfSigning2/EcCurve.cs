@@ -12,12 +12,12 @@ namespace PdfSigning2
             return _field;
         }
 
-        public BigNumber2 GetCoefficientA()
+        public BigNumber GetCoefficientA()
         {
             return _coefficientA;
         }
 
-        public BigNumber2 GetCoefficientB()
+        public BigNumber GetCoefficientB()
         {
             return _coefficientB;
         }
@@ -37,7 +37,7 @@ namespace PdfSigning2
         /// <summary>
         /// The seed is optional and copied on entry to keep the curve immutable.
         /// </summary>
-        public EcCurve(ILengthProvider field, BigNumber2 a, BigNumber2 b, byte[] seed)
+        public EcCurve(ILengthProvider field, BigNumber a, BigNumber b, byte[] seed)
         {
             if (field == null)
             {
@@ -94,7 +94,7 @@ namespace PdfSigning2
         /// For prime fields a coefficient must lie in [0, p-1]; for example with p = 23, 23 is too
         /// large and -1 is negative. Other field types are not checked.
         /// </summary>
-        private static void CheckCoefficient(ILengthProvider field, BigNumber2 coefficient, string label)
+        private static void CheckCoefficient(ILengthProvider field, BigNumber coefficient, string label)
         {
             if (field is PrimeField)
             {
@@ -112,8 +112,8 @@ namespace PdfSigning2
 
 
         private ILengthProvider _field;
-        private BigNumber2 _coefficientA;
-        private BigNumber2 _coefficientB;
+        private BigNumber _coefficientA;
+        private BigNumber _coefficientB;
         private byte[] _seed;
     }
 }

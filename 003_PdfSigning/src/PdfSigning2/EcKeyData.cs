@@ -3,9 +3,9 @@ using System;
 namespace PdfSigning2 {
 	internal class EcKeyData : KeyDataBase
 	{
-		public BigNumber2 PointX;
-		public BigNumber2 PointY;
-		public BigNumber2 PrivateValue;
+		public BigNumber PointX;
+		public BigNumber PointY;
+		public BigNumber PrivateValue;
 		public int CurveId = -1;
 		public EcKeyData() {
 			KeyType = 3;
@@ -65,7 +65,7 @@ namespace PdfSigning2 {
 				throw new System.Security.Cryptography.CryptographicException("Error decoding key: Unsupported EC curve.");
 			}
 			// The values in the curve spec are unsigned big-endian magnitudes, hence sign 1.
-			return new PdfSigning2.EcDomainParameters(new PdfSigning2.EcCurve(new PdfSigning2.PrimeField(new PdfSigning2.BigNumber2(1, spec.Prime)), new PdfSigning2.BigNumber2(1, spec.CoefficientA), new PdfSigning2.BigNumber2(1, spec.CoefficientB), null), new PdfSigning2.EcPoint(new PdfSigning2.BigNumber2(1, spec.GeneratorX), new PdfSigning2.BigNumber2(1, spec.GeneratorY)), new PdfSigning2.BigNumber2(1, spec.Order), spec.Cofactor);
+			return new PdfSigning2.EcDomainParameters(new PdfSigning2.EcCurve(new PdfSigning2.PrimeField(new PdfSigning2.BigNumber(1, spec.Prime)), new PdfSigning2.BigNumber(1, spec.CoefficientA), new PdfSigning2.BigNumber(1, spec.CoefficientB), null), new PdfSigning2.EcPoint(new PdfSigning2.BigNumber(1, spec.GeneratorX), new PdfSigning2.BigNumber(1, spec.GeneratorY)), new PdfSigning2.BigNumber(1, spec.Order), spec.Cofactor);
 		}
 
 		public static int GetCurveIdFromName(string name) {
@@ -104,7 +104,7 @@ namespace PdfSigning2 {
 			return PdfSigning2.CurveNames.GetCurveIdFromKey(spec.GetKey());
 		}
 
-		protected internal static byte[] GetBytesOrNull(BigNumber2 value) {
+		protected internal static byte[] GetBytesOrNull(BigNumber value) {
 			if (value == null) {
 				return null;
 			}

@@ -4,12 +4,12 @@ namespace PdfSigning2 {
 	/// </summary>
 	internal class EcPrivateKey : PdfSigning2.ISignatureContext, PdfSigning2.IPdfObject, PdfSigning2.IBytesProvider, PdfSigning2.IElementProvider
 	{
-		protected internal PdfSigning2.BigNumber2 PrivateValue;
-		protected internal PdfSigning2.BigNumber2 PointX;
-		protected internal PdfSigning2.BigNumber2 PointY;
+		protected internal PdfSigning2.BigNumber PrivateValue;
+		protected internal PdfSigning2.BigNumber PointX;
+		protected internal PdfSigning2.BigNumber PointY;
 		PdfSigning2.EcDomainParameters domainParameters;
 		string curveOid;
-		public EcPrivateKey(PdfSigning2.BigNumber2 privateValue, PdfSigning2.BigNumber2 x, PdfSigning2.BigNumber2 y, PdfSigning2.EcDomainParameters parameters, string oid) {
+		public EcPrivateKey(PdfSigning2.BigNumber privateValue, PdfSigning2.BigNumber x, PdfSigning2.BigNumber y, PdfSigning2.EcDomainParameters parameters, string oid) {
 			PrivateValue = privateValue;
 			PointX = x;
 			PointY = y;
@@ -17,7 +17,7 @@ namespace PdfSigning2 {
 			curveOid = oid;
 		}
 
-		public PdfSigning2.BigNumber2 GetContextResult() {
+		public PdfSigning2.BigNumber GetContextResult() {
 			return PrivateValue;
 		}
 

@@ -9,7 +9,7 @@ namespace PdfSigning2 {
 		PdfSigning2.EcPoint point;
 		PdfSigning2.EcDomainParameters domainParameters;
 		string curveOid;
-		public EcPublicKey(PdfSigning2.BigNumber2 x, PdfSigning2.BigNumber2 y, PdfSigning2.EcDomainParameters parameters, string oid) {
+		public EcPublicKey(PdfSigning2.BigNumber x, PdfSigning2.BigNumber y, PdfSigning2.EcDomainParameters parameters, string oid) {
 			point = new PdfSigning2.EcPoint(x, y);
 			domainParameters = parameters;
 			curveOid = oid;

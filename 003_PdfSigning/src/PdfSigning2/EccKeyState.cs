@@ -20,12 +20,12 @@ namespace PdfSigning2
 			return this.GetEncodedPoint();
 		}
 
-		public override void ProcessClientCertificate(BigNumber2 certificate)
+		public override void ProcessClientCertificate(BigNumber certificate)
 		{
 
 		}
 
-		public override void ProcessServerCertificate(BigNumber2 certificate)
+		public override void ProcessServerCertificate(BigNumber certificate)
 		{
 
 		}

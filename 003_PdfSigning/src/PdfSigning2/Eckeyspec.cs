@@ -19,7 +19,7 @@ namespace PdfSigning2
             return _basePoint;
         }
 
-        public BigNumber2 GetOrder()
+        public BigNumber GetOrder()
         {
             return _order;
         }
@@ -34,7 +34,7 @@ namespace PdfSigning2
         /// n must be strictly positive and h at least 1; null arguments throw
         /// NullReferenceException rather than ArgumentNullException.
         /// </summary>
-        public EcDomainParameters(EcCurve curve, EcPoint g, BigNumber2 n, int h)
+        public EcDomainParameters(EcCurve curve, EcPoint g, BigNumber n, int h)
         {
             if (curve == null)
             {
@@ -64,7 +64,7 @@ namespace PdfSigning2
 
         private EcCurve _curve;
         private EcPoint _basePoint;
-        private BigNumber2 _order;
+        private BigNumber _order;
         private int _cofactor;
     }
 
@@ -111,7 +111,7 @@ namespace PdfSigning2
     /// </summary>
     internal class EcPrivateKeySpec : AsymmetricKeyParameter
     {
-        public BigNumber2 GetPrivateValue()
+        public BigNumber GetPrivateValue()
         {
             return _privateValue;
         }
@@ -124,7 +124,7 @@ namespace PdfSigning2
         /// <summary>
         /// Only null is checked; the range of s against the order is not validated.
         /// </summary>
-        public EcPrivateKeySpec(BigNumber2 s, EcDomainParameters parameters)
+        public EcPrivateKeySpec(BigNumber s, EcDomainParameters parameters)
         {
             if (s == null)
             {
@@ -138,7 +138,7 @@ namespace PdfSigning2
             _parameters = parameters;
         }
 
-        private BigNumber2 _privateValue;
+        private BigNumber _privateValue;
         private EcDomainParameters _parameters;
     }
 }

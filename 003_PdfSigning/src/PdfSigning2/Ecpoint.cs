@@ -18,7 +18,7 @@ namespace PdfSigning2
             _affineX = _affineY = null;
         }
 
-        public EcPoint(BigNumber2 x, BigNumber2 y)
+        public EcPoint(BigNumber x, BigNumber y)
         {
             if (x == null || y == null)
             {
@@ -29,11 +29,11 @@ namespace PdfSigning2
             _affineY = y;
         }
 
-        public BigNumber2 GetAffineXCoord()
+        public BigNumber GetAffineXCoord()
         {
             return _affineX;
         }
-        public BigNumber2 GetAffineYCoord()
+        public BigNumber GetAffineYCoord()
         {
             return _affineY;
         }
@@ -78,7 +78,7 @@ namespace PdfSigning2
         }
 
 
-        private BigNumber2 _affineX;
-        private BigNumber2 _affineY;
+        private BigNumber _affineX;
+        private BigNumber _affineY;
     }
 }

@@ -31,10 +31,10 @@ namespace PdfSigning2 {
     /// Internal Object. Part of the core cryptographic engine.
     /// </summary>
     internal class ElGamalCipher : ElGamalBase {
-        private BigNumber2 prime;
-        private BigNumber2 generator;
-        private BigNumber2 publicValue;
-        private BigNumber2 privateValue;
+        private BigNumber prime;
+        private BigNumber generator;
+        private BigNumber publicValue;
+        private BigNumber privateValue;
 
         public ElGamalCipher() {
             // Key sizes from 512 to 4096 bits in steps of 64; the default is 1024.
@@ -64,19 +64,19 @@ namespace PdfSigning2 {
             return ExportElGamalParameters(includePrivateParameters);
         }
         public override void ImportElGamalParameters(ElGamalParameters parameters) {
-            BigNumber2 g = null;
+            BigNumber g = null;
             // The prime is parsed as a positive big-endian number, and a zero value is rejected
             // together with a missing generator or public value.
-            if(parameters.Prime == null || ((g = new BigNumber2(1, parameters.Prime))._DIC() == 0)
+            if(parameters.Prime == null || ((g = new BigNumber(1, parameters.Prime))._DIC() == 0)
                 || parameters.Generator == null || parameters.PublicValue == null)
                 throw new CryptographicException("Specified ElGamal parameters are invalid.");
             // The key size follows the bit length of the imported prime, not the size chosen at
             // construction.
             KeySizeValue = g._JwF();
             prime = g;
-            generator = new BigNumber2(1, parameters.Generator);
-            if(parameters.PublicValue != null) publicValue = new BigNumber2(1, parameters.PublicValue);
-            if(parameters.PrivateValue != null) privateValue = new BigNumber2(1, parameters.PrivateValue);
+            generator = new BigNumber(1, parameters.Generator);
+            if(parameters.PublicValue != null) publicValue = new BigNumber(1, parameters.PublicValue);
+            if(parameters.PrivateValue != null) privateValue = new BigNumber(1, parameters.PrivateValue);
         }
         public override string KeyExchangeAlgorithm { get { return null; } }
         public override string SignatureAlgorithm { get { return "http://www.w3.org/2000/09/xmldsig#elgamal"; } }
@@ -92,10 +92,10 @@ namespace PdfSigning2 {
 
             // Byte length of the modulus, rounded up; a 1024-bit prime gives 128 bytes.
             int keylen = (prime._JwF() + 7)/8;
-            BigNumber2 c1 = new BigNumber2(1, rgb[0]);
-            BigNumber2 c2 = new BigNumber2(1, rgb[1]);
+            BigNumber c1 = new BigNumber(1, rgb[0]);
+            BigNumber c2 = new BigNumber(1, rgb[1]);
             // Computes c1^(p-1-x) * c2 mod p, which is c2 / c1^x, recovering the padded message.
-            byte[] ret = c1._Lyg(prime._BYh(BigNumber2._ZXf)._BYh(privateValue), prime)._ZbD(c2)._rgB(prime)._ryf();
+            byte[] ret = c1._Lyg(prime._BYh(BigNumber._ZXf)._BYh(privateValue), prime)._ZbD(c2)._rgB(prime)._ryf();
             if(ret.Length > keylen) throw new CryptographicException("Invalid cipher text length.");
             // After conversion to bytes the leading zero of the padded block is gone, so the first
             // byte is the block type and must be at most 2.
@@ -131,16 +131,16 @@ namespace PdfSigning2 {
             for(int ix = 2; ix < keylen - rgb.Length-1; ix++)
                 if(rndpad[ix] == 0) rndpad[ix] = 1;
             Array.Copy(rgb, 0, rndpad, keylen-rgb.Length, rgb.Length);
-            BigNumber2 m = new BigNumber2(1, rndpad);
+            BigNumber m = new BigNumber(1, rndpad);
             // The ephemeral exponent k is drawn at random; if it reaches p-1 or more, one more
             // draw is made.
-            BigNumber2 k = new BigNumber2(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
-            if(k._J8B(prime._BYh(BigNumber2._ZXf)) > 0)
-                k = new BigNumber2(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
+            BigNumber k = new BigNumber(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
+            if(k._J8B(prime._BYh(BigNumber._ZXf)) > 0)
+                k = new BigNumber(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
             // c1 = g^k mod p.
             byte[][] ret = new byte[][]{ generator._Lyg(k, prime)._ryf(), null};
             // c2 = m * y^k mod p
-            BigNumber2 kres = publicValue._Lyg(k, prime);
+            BigNumber kres = publicValue._Lyg(k, prime);
             ret[1] = m._ZbD(kres)._rgB(prime)._ryf();
             return ret;
         }
@@ -160,20 +160,20 @@ namespace PdfSigning2 {
             // full key pair is requested, in which case the size table is used.
             int primesize = KeySizeValue-1;
             if(!onlyPublicKey) primesize = GetExponentSize(KeySizeValue);
-            BigNumber2 t = new BigNumber2(primesize, 100, rng);
-            prime = new BigNumber2(KeySizeValue, 100, rng); // generate a new large prime
-            BigNumber2 one,gmodp;
+            BigNumber t = new BigNumber(primesize, 100, rng);
+            prime = new BigNumber(KeySizeValue, 100, rng); // generate a new large prime
+            BigNumber one,gmodp;
             // Generators are redrawn while g^2 or g^t mod p equals 1, which rules out elements of
             // very small order.
             do {
-                generator = new BigNumber2(KeySizeValue/2, rng);
-                one = generator._Lyg(new BigNumber2(2, rng), prime);
+                generator = new BigNumber(KeySizeValue/2, rng);
+                one = generator._Lyg(new BigNumber(2, rng), prime);
                 gmodp = generator._Lyg(t, prime);
             } while(one._DIC() == 1 || gmodp._DIC() == 1);
             // The private exponent is redrawn until it is below p-1.
             do {
-                privateValue = new BigNumber2(KeySizeValue, rng);
-            } while(privateValue._J8B(prime._BYh(BigNumber2._ZXf)) >= 0);
+                privateValue = new BigNumber(KeySizeValue, rng);
+            } while(privateValue._J8B(prime._BYh(BigNumber._ZXf)) >= 0);
             publicValue = generator._Lyg(privateValue, prime);
         }
         /// <summary>

@@ -57,7 +57,7 @@ internal class EntryLookup {
         for (int j2=0;j2<x3.ComponentCount;j2++) {
           if (j2!=0)
             output._M7c("/");
-          output._M7c(x3.Arguments._KbC(j2));
+          output._M7c(x3.Arguments.GetString(j2));
         }
         return true;
       }

@@ -40,7 +40,7 @@ internal class FontInfo{
 			
 			PdfObject toUnicode = dictionary.GetValue("ToUnicode");
 			if (toUnicode is PdfReference && ((PdfReference)toUnicode).ResolveTarget() != null) {
-				toUnicode = ((PdfReference)toUnicode).ResolveTarget()._16f();
+				toUnicode = ((PdfReference)toUnicode).ResolveTarget().GetValue();
 			}
 			if (toUnicode is PdfStream) {
 				ByteBuffer data = new ByteBuffer();
@@ -114,7 +114,7 @@ internal class FontInfo{
 			
 			PdfObject widths = dictionary.GetValue("Widths");
 			if (widths is PdfReference && ((PdfReference)widths).ResolveTarget() != null) {
-				widths = ((PdfReference)widths).ResolveTarget()._16f();
+				widths = ((PdfReference)widths).ResolveTarget().GetValue();
 			}
 			charWidths.Clear();
 			if (widths is PdfArray) {

@@ -777,7 +777,7 @@ for (int i = 0; i < glyphs.Count; i++)
 GlyphEntry entry = glyphs[i];
 if (entry.GlyphId > 0 && entry.GlyphId <= 65535)
 {
-cidFont.WidthArray.SetWidth(entry.GlyphId, ToPdfUnits(entry.WidthIndex));
+cidFont.WidthArray.AddCharWidth(entry.GlyphId, ToPdfUnits(entry.WidthIndex));
 cidToGid[entry.GlyphId * 2] = (byte)(i >> 8);
 cidToGid[entry.GlyphId * 2 + 1] = (byte)(i & 255);
 cidSet[entry.GlyphId / 8] |= (byte)(1 << (7 - entry.GlyphId % 8));
@@ -791,7 +791,7 @@ for (int code = 1; code <= 65535; code++)
 int glyph = MapCharToGlyph(code);
 if (glyph > 0)
 {
-cidFont.WidthArray.SetWidth(code, ToPdfUnits(GetAdvanceWidth(glyph)));
+cidFont.WidthArray.AddCharWidth(code, ToPdfUnits(GetAdvanceWidth(glyph)));
 cidToGid[code * 2] = (byte)(glyph >> 8);
 cidToGid[code * 2 + 1] = (byte)(glyph & 255);
 cidSet[code / 8] |= (byte)(1 << (7 - code % 8));

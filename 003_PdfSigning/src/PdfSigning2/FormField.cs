@@ -539,8 +539,8 @@ namespace PdfSigning2 {
                                 if (normal != null) {
                                     for (int i = 0; i < normal.GetCount(); i++) {
                                         if (!StringHelper._PK(normal.GetKeyAt(i), "Off")) {
-                                            oldName = normal.GetEntryAt(i)._JGD;
-                                            normal.GetEntryAt(i)._JGD = onValue;
+                                            oldName = normal.GetEntryAt(i).Key;
+                                            normal.GetEntryAt(i).Key = onValue;
                                             break;
                                         }
                                     }
@@ -550,7 +550,7 @@ namespace PdfSigning2 {
                                 if (down != null) {
                                     for (int i = 0; i < down.GetCount(); i++) {
                                         if (!StringHelper._PK(down.GetKeyAt(i), "Off")) {
-                                            down.GetEntryAt(i)._JGD = onValue;
+                                            down.GetEntryAt(i).Key = onValue;
                                             break;
                                         }
                                     }
@@ -1296,7 +1296,7 @@ namespace PdfSigning2 {
                             // Under PDF/A the highlight colour follows the page's colour space, so
                             // the appearance does not bring in a second process colour model.
                             if (EnforcePdfA && pageIndex >= 0 && pageIndex < processor.contentStreams.Count) {
-                                cmyk = processor.contentStreams[pageIndex]._m5b();
+                                cmyk = processor.contentStreams[pageIndex].HasCmykColorSpace();
                             }
 
                             if (!cmyk) {
@@ -2066,8 +2066,8 @@ namespace PdfSigning2 {
                         PdfHelper.AddReferenceEntry(fonts, processor, font.ObjectNumber, font.Generation, font.Alias);
                         fonts.SetAutoRebuild(true);
                         if (pageIndex > -1 && pageIndex < processor.contentStreams.Count) {
-                            PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex]._xeA(), processor, font.ObjectNumber, font.Generation, font.Alias);
-                            processor.contentStreams[pageIndex]._xeA().SetAutoRebuild(true);
+                            PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex].GetFontResources(), processor, font.ObjectNumber, font.Generation, font.Alias);
+                            processor.contentStreams[pageIndex].GetFontResources().SetAutoRebuild(true);
                         }
 
                         if (resources != null) {
@@ -2096,8 +2096,8 @@ namespace PdfSigning2 {
             PdfHelper.AddReferenceEntry(fonts, processor, newFont.ObjectNumber, newFont.Generation, newFont.Alias);
             fonts.SetAutoRebuild(true);
             if (pageIndex > -1 && pageIndex < processor.contentStreams.Count) {
-                PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex]._xeA(), processor, newFont.ObjectNumber, newFont.Generation, newFont.Alias);
-                processor.contentStreams[pageIndex]._xeA().SetAutoRebuild(true);
+                PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex].GetFontResources(), processor, newFont.ObjectNumber, newFont.Generation, newFont.Alias);
+                processor.contentStreams[pageIndex].GetFontResources().SetAutoRebuild(true);
             }
 
             if (resources != null) {
@@ -2117,10 +2117,10 @@ namespace PdfSigning2 {
 
         public void AddFontIfMissing(string alias, int objectNumber, int generation, PageContentProcessor processor) {
             if (pageIndex > -1 && pageIndex < processor.contentStreams.Count) {
-                PdfDictionary existing = processor.contentStreams[pageIndex]._xeA().GetDictionary(alias, false);
+                PdfDictionary existing = processor.contentStreams[pageIndex].GetFontResources().GetDictionary(alias, false);
                 if (existing == null) {
-                    PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex]._xeA(), processor, objectNumber, generation, alias);
-                    processor.contentStreams[pageIndex]._xeA().SetAutoRebuild(true);
+                    PdfHelper.AddReferenceEntry(processor.contentStreams[pageIndex].GetFontResources(), processor, objectNumber, generation, alias);
+                    processor.contentStreams[pageIndex].GetFontResources().SetAutoRebuild(true);
                 }
             }
         }

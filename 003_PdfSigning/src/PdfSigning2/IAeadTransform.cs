@@ -117,6 +117,31 @@ namespace PdfSigning2
 			SectorSize = size;
 		}
 
+		/// <summary>
+		/// The "initial tweak" option of SymmetricTransformFactory: the first sector number.
+		/// </summary>
+		public void SetInitialTweak(long tweakValue)
+		{
+			SetSector(tweakValue);
+		}
+
+		/// <summary>
+		/// The "data unit length" option of SymmetricTransformFactory: the sector size in bytes.
+		/// </summary>
+		public void SetDataUnitLength(int length)
+		{
+			SetSectorSize(length);
+		}
+
+		/// <summary>
+		/// The XTS message block length CryptoProvider passes (as AesCngCipher's
+		/// SetKeyWithBlockLength does to CNG): the sector size in bytes.
+		/// </summary>
+		public void SetBlockLength(int length)
+		{
+			SetSectorSize(length);
+		}
+
 		private void ComputeTweak()
 		{
 			// The sector number is written into the 16-byte tweak, which is then encrypted under

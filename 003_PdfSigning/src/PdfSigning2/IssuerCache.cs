@@ -121,7 +121,7 @@ internal class IssuerCache   {
         return OcspRequest.TryFindMatchingResponse( chain, certificate, issuer, thisUpdateText, nextUpdateText);
         }
     private static bool IsValidResponder(Certificate4 primaryCert, Certificate4 cert, DateTimeValue MHS, DateTimeValue MHEx, DateTimeValue validationTime, bool trustResponder, int toleranceSeconds) {
-        IList<string> ekuOIDs = cert.TbsCertificate._Q3e(   );
+        IList<string> ekuOIDs = cert.TbsCertificate.GetExtendedKeyUsage(   );
                 bool hasEKU = (ekuOIDs != null)
                               && ekuOIDs.Contains("1.3.6.1.5.5.7.3.9");
                 DateTimeValue lowerBound = new DateTimeValue( validationTime.GetDateTime( ));
@@ -132,8 +132,8 @@ internal class IssuerCache   {
                 // A responder is accepted if it is the issuer itself. It is also accepted if it
                 // has OCSP signing and is either trusted outright or issued by the issuer's
                 // subject.
-                if (primaryCert != null && primaryCert.TbsCertificate._EaB(cert.TbsCertificate)
-                    || (trustResponder || primaryCert != null && cert.TbsCertificate._7OE.Equals( primaryCert.TbsCertificate._eCD)) && hasEKU) {
+                if (primaryCert != null && primaryCert.TbsCertificate.IsSameAs(cert.TbsCertificate)
+                    || (trustResponder || primaryCert != null && cert.TbsCertificate.Issuer.Equals( primaryCert.TbsCertificate.Subject)) && hasEKU) {
                     // The time window: thisUpdate is later than the validation time minus the
                     // tolerance, or the validation time falls within thisUpdate..nextUpdate, or,
                     // when there is no nextUpdate, within thisUpdate..thisUpdate plus the
@@ -149,9 +149,9 @@ internal class IssuerCache   {
         }
 
     private static Certificate4 FindEmbeddedResponder(OcspSingleResponse chain) {
-        if (chain.ResponseBytes != null && chain.ResponseBytes._LOh._fPA != null) {
-            for (int i=0; i<chain.ResponseBytes._LOh._fPA.Count; i++) {
-                Certificate4 cert = chain.ResponseBytes._LOh._fPA[i];
+        if (chain.ResponseBytes != null && chain.ResponseBytes.BasicResponse.Certificates != null) {
+            for (int i=0; i<chain.ResponseBytes.BasicResponse.Certificates.Count; i++) {
+                Certificate4 cert = chain.ResponseBytes.BasicResponse.Certificates[i];
                 if (IsResponderCertificate( chain, cert))
                     return cert;
                 }
@@ -161,14 +161,14 @@ internal class IssuerCache   {
 
     private static bool IsResponderCertificate( OcspSingleResponse chain, Certificate4 cert) {
         if (chain.ResponseBytes != null) {
-            byte[] fingerprint = chain.ResponseBytes._LOh._zMA._kyC;
+            byte[] fingerprint = chain.ResponseBytes.BasicResponse.ResponseContent.ResponderKeyHash;
             // A 20-byte responder id is compared with the SHA-1 hash of the certificate's field;
             // any other length falls back to a name comparison.
             if (fingerprint != null && fingerprint.Length == 20) {
-                return StringHelper._WqG( PdfHelper.ComputeHashByName( "SHA1", cert.TbsCertificate._TBc._aHD), fingerprint);
+                return StringHelper._WqG( PdfHelper.ComputeHashByName( "SHA1", cert.TbsCertificate.SubjectPublicKeyInfo.PublicKey), fingerprint);
                 }
-            if (chain.ResponseBytes._LOh._zMA._0XD != null)
-                return chain.ResponseBytes._LOh._zMA._0XD.Equals( cert.TbsCertificate._eCD);
+            if (chain.ResponseBytes.BasicResponse.ResponseContent.ResponderName != null)
+                return chain.ResponseBytes.BasicResponse.ResponseContent.ResponderName.Equals( cert.TbsCertificate.Subject);
             }
         return false;
         }

@@ -352,17 +352,17 @@ internal class KeyStore
 			// parameters come back unchanged apart from the checks above.
 			if (parameters.D != null && parameters.Exponent != null && parameters.P != null && parameters.Q != null)
 			{
-				BigNumber2 privateExponent = new BigNumber2(1, parameters.D);
-				BigNumber2 p = new BigNumber2(1, parameters.P);
-				BigNumber2 q = new BigNumber2(1, parameters.Q);
+				BigNumber privateExponent = new BigNumber(1, parameters.D);
+				BigNumber p = new BigNumber(1, parameters.P);
+				BigNumber q = new BigNumber(1, parameters.Q);
 				if (parameters.DP == null)
 				{
 					// DP = D mod (P-1). With D=7 and P=5 this gives DP=3.
-					parameters.DP = privateExponent.Mod(p.Subtract(BigNumber2.One)).ToByteArrayUnsigned();
+					parameters.DP = privateExponent.Mod(p.Subtract(BigNumber.One)).ToByteArrayUnsigned();
 				}
 				if (parameters.DQ == null)
 				{
-					parameters.DQ = privateExponent.Mod(q.Subtract(BigNumber2.One)).ToByteArrayUnsigned();
+					parameters.DQ = privateExponent.Mod(q.Subtract(BigNumber.One)).ToByteArrayUnsigned();
 				}
 				if (parameters.InverseQ == null)
 				{
@@ -395,9 +395,9 @@ internal class KeyStore
 		}
 		if (parameters.Y == null)
 		{
-			BigNumber2 g = new BigNumber2(1, parameters.G);
-			BigNumber2 p = new BigNumber2(1, parameters.P);
-			BigNumber2 x = new BigNumber2(1, parameters.X);
+			BigNumber g = new BigNumber(1, parameters.G);
+			BigNumber p = new BigNumber(1, parameters.P);
+			BigNumber x = new BigNumber(1, parameters.X);
 			// Y = G^X mod P. With G=2, X=3, P=7 this gives Y=1.
 			parameters.Y = g.ModPow(x, p).ToByteArrayUnsigned();
 		}

@@ -241,9 +241,22 @@ namespace PdfSigning2
 			if (!skipEmptyTokens)
 			{
 				currentPosition++;
-				return StringHelper.Substring(text, num, currentPosition - 1);
+				return Trimmed(StringHelper.Substring(text, num, currentPosition - 1));
 			}
-			return StringHelper.Substring(text, num, currentPosition);
+			return Trimmed(StringHelper.Substring(text, num, currentPosition));
+		}
+
+		/// <summary>
+		/// With SetTrim(true) each token is returned without leading and trailing whitespace.
+		/// </summary>
+		public void SetTrim(bool a)
+		{
+			trimTokens = a;
+		}
+
+		private string Trimmed(string a)
+		{
+			return trimTokens ? a.Trim() : a;
 		}
 		
 		public string NextTokenWithDelimiters(string a)
@@ -361,6 +374,8 @@ namespace PdfSigning2
 		private bool delimitersChanged;
 		
 		private bool quotesEnabled;
+
+		private bool trimTokens;
 		
 		private char maxDelimiterChar;
 	}

@@ -296,7 +296,7 @@ namespace PdfSigning2
       {
         // Parts created by a body take the raw-content flag and default charset from that body.
         SetContentRaw(body.GetAutoJapaneseCharset());
-        charset = body.GetDefaultCharset();
+        charset = body.GetCharset();
       }
     }
 
@@ -1003,7 +1003,7 @@ namespace PdfSigning2
         IsContentReady = true;
         if (StringHelper.IsNullOrEmpty(charset))
         {
-          charset = parentBody.GetDefaultCharset();
+          charset = parentBody.GetCharset();
         }
 
         parentBody = null;
@@ -1036,7 +1036,7 @@ namespace PdfSigning2
       {
         try
         {
-          len = contentStream.GetLength();
+          len = (int)contentStream.GetLength();
         }
         catch (System.Exception)
         {

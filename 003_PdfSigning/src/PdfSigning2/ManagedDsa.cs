@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Diagnostics.Contracts;
 using PdfSigning2;
 namespace PdfSigning2 {
-  internal class ManagedDsa : DsaAlgorithm {
+  internal class ManagedDsa : DSA {
     
 #region Properties
     public override string KeyExchangeAlgorithm => null;
@@ -31,23 +31,23 @@ namespace PdfSigning2 {
     
     private int _counter;
     
-    private BigNumber2 _p;
+    private BigNumber _p;
     
-    private BigNumber2 _q;
+    private BigNumber _q;
     
-    private BigNumber2 _g;
+    private BigNumber _g;
     
-    private BigNumber2 _y;
+    private BigNumber _y;
     
-    private BigNumber2 _x;
+    private BigNumber _x;
     
-    private BigNumber2 _seed;
+    private BigNumber _seed;
     
     private int _signatureFormat;
     
-    private static BigNumber2 _two = BigNumber2.ValueOf(2);
+    private static BigNumber _two = BigNumber.ValueOf(2);
     
-    private static BigNumber2 _twoPow160 = _two.Pow(160);
+    private static BigNumber _twoPow160 = _two.Pow(160);
     
     private HashAlgorithm _hash = new Sha1Hash();
     #endregion
@@ -85,19 +85,19 @@ namespace PdfSigning2 {
       for (; ; ) {
         byte[] 
         randomBytes = CryptoHelpers.GenerateRandomBytes(length);
-        BigNumber2 
-        k = new BigNumber2(1, randomBytes);
-        if (!k.Equals(BigNumber2.Zero) && 
+        BigNumber 
+        k = new BigNumber(1, randomBytes);
+        if (!k.Equals(BigNumber.Zero) && 
           k.CompareTo(_q) < 0) {
-          BigNumber2 
-          m = new BigNumber2(1, rgbHash);
-          BigNumber2 
+          BigNumber 
+          m = new BigNumber(1, rgbHash);
+          BigNumber 
           r = _g.ModPow(k, _p).Mod(_q);
-          BigNumber2 
+          BigNumber 
           kInverse = k.ModInverse(_q);
-          BigNumber2 
+          BigNumber 
           sum = m.Add(_x.Multiply(r));
-          BigNumber2 
+          BigNumber 
           s = kInverse.Multiply(sum).Mod(_q);
           byte[] 
           rBytes = CryptoHelpers.ExportBigNumberTrimmed(r);
@@ -133,30 +133,30 @@ namespace PdfSigning2 {
       if (KeySizeValue >= 512 && KeySizeValue <= 4096 && KeySizeValue % 64 == 0) {
         qBits = KeySizeValue < 2048 ? QBits : 256;
       }
-      BigNumber2 
+      BigNumber 
       qMin = _two.Pow(qBits - 1);
-      BigNumber2 
-      qMax = _two.Pow(qBits).Subtract(BigNumber2.One);
-      BigNumber2 
+      BigNumber 
+      qMax = _two.Pow(qBits).Subtract(BigNumber.One);
+      BigNumber 
       pMin = _two.Pow(KeySizeValue - 1);
-      BigNumber2 
-      pMax = _two.Pow(KeySizeValue).Subtract(BigNumber2.One);
+      BigNumber 
+      pMax = _two.Pow(KeySizeValue).Subtract(BigNumber.One);
       do {
-        _q = CryptoHelpers.ComputeModularSquareRoot(qMin, qMax, BigNumber2.Zero, BigNumber2.One, random);
-        _p = CryptoHelpers.ComputeModularSquareRoot(pMin, pMax, BigNumber2.One, _q, random);
+        _q = CryptoHelpers.ComputeModularSquareRoot(qMin, qMax, BigNumber.Zero, BigNumber.One, random);
+        _p = CryptoHelpers.ComputeModularSquareRoot(pMin, pMax, BigNumber.One, _q, random);
       } while (_p == null);
-      BigNumber2 
+      BigNumber 
       h = _two;
-      BigNumber2 
-      exponent = _p.Subtract(BigNumber2.One).Divide(_q);
-      for (; h.CompareTo(_p.Subtract(BigNumber2.One)) < 0; h = h.Add(BigNumber2.One)) {
+      BigNumber 
+      exponent = _p.Subtract(BigNumber.One).Divide(_q);
+      for (; h.CompareTo(_p.Subtract(BigNumber.One)) < 0; h = h.Add(BigNumber.One)) {
         _g = h.ModPow(exponent, _p);
-        if (_g.CompareTo(BigNumber2.One) > 0) {
+        if (_g.CompareTo(BigNumber.One) > 0) {
           break;
         }
       }
-      _x = new BigNumber2(qBits, random);
-      for (; _x.CompareTo(BigNumber2.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber2(qBits, random)) {
+      _x = new BigNumber(qBits, random);
+      for (; _x.CompareTo(BigNumber.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber(qBits, random)) {
       }
       _y = _g.ModPow(_x, _p);
     }
@@ -171,9 +171,9 @@ namespace PdfSigning2 {
       found = false;
       while (!found) {
         random.NextBytes(seedBytes);
-        _seed = new BigNumber2(1, seedBytes);
+        _seed = new BigNumber(1, seedBytes);
         byte[] 
-        nextSeed = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber2.One).Mod(_twoPow160));
+        nextSeed = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber.One).Mod(_twoPow160));
         byte[] 
         seedHash = _hash.ComputeHash(seedBytes);
         byte[] 
@@ -185,7 +185,7 @@ namespace PdfSigning2 {
         }
         qBytes[0] |= 128;
         qBytes[19] |= 1;
-        _q = new BigNumber2(1, qBytes);
+        _q = new BigNumber(1, qBytes);
         if (!_q.IsProbablePrime(20)) {
           continue;
         }
@@ -195,16 +195,16 @@ namespace PdfSigning2 {
         n = (KeySizeValue - 1) / QBits;
         int 
         remainder = (KeySizeValue - 1) % QBits;
-        BigNumber2 
+        BigNumber 
         w = null;
         for (_counter = 0; _counter < 4096; _counter++) {
           int 
           k;
           for (k = 0; k <= n; k++) {
             byte[] 
-            input = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber2.ValueOf(offset)).Add(BigNumber2.ValueOf(k)).Mod(_twoPow160));
-            BigNumber2 
-            v = new BigNumber2(1, _hash.ComputeHash(input));
+            input = CryptoHelpers.ExportBigNumberTrimmed(_seed.Add(BigNumber.ValueOf(offset)).Add(BigNumber.ValueOf(k)).Mod(_twoPow160));
+            BigNumber 
+            v = new BigNumber(1, _hash.ComputeHash(input));
             if (k == 0) {
               w = v;
             }
@@ -215,11 +215,11 @@ namespace PdfSigning2 {
               w = w.Add(v.Multiply(_two.Pow(k * QBits)));
             }
           }
-          BigNumber2 
+          BigNumber 
           candidate = w.Add(_two.Pow(KeySizeValue - 1));
-          BigNumber2 
+          BigNumber 
           c = candidate.Mod(_two.Multiply(_q));
-          _p = candidate.Subtract(c.Subtract(BigNumber2.One));
+          _p = candidate.Subtract(c.Subtract(BigNumber.One));
           if (_p.CompareTo(_two.Pow(KeySizeValue - 1)) >= 0 && _p.IsProbablePrime(10)) {
             found = true;
             break;
@@ -227,18 +227,18 @@ namespace PdfSigning2 {
           offset = offset + n + 1;
         }
       }
-      BigNumber2 
+      BigNumber 
       h = _two;
-      BigNumber2 
-      exponent = _p.Subtract(BigNumber2.One).Divide(_q);
-      for (; h.CompareTo(_p.Subtract(BigNumber2.One)) < 0; h = h.Add(BigNumber2.One)) {
+      BigNumber 
+      exponent = _p.Subtract(BigNumber.One).Divide(_q);
+      for (; h.CompareTo(_p.Subtract(BigNumber.One)) < 0; h = h.Add(BigNumber.One)) {
         _g = h.ModPow(exponent, _p);
-        if (_g.CompareTo(BigNumber2.One) > 0) {
+        if (_g.CompareTo(BigNumber.One) > 0) {
           break;
         }
       }
-      _x = new BigNumber2(QBits, random);
-      for (; _x.CompareTo(BigNumber2.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber2(
+      _x = new BigNumber(QBits, random);
+      for (; _x.CompareTo(BigNumber.Zero) <= 0 || _x.CompareTo(_q) >= 0; _x = new BigNumber(
         QBits, 
         random)) {
       }
@@ -282,13 +282,13 @@ namespace PdfSigning2 {
     ImportParameters(
         DSAParameters 
         parameters) {
-      BigNumber2 
+      BigNumber 
       p = null;
-      BigNumber2 
+      BigNumber 
       q = null;
-      if (parameters.P == null || (p = new BigNumber2(1, parameters.P)).Sign() == 0 || 
+      if (parameters.P == null || (p = new BigNumber(1, parameters.P)).Sign() == 0 || 
         parameters.Q == null || 
-        (q = new BigNumber2(
+        (q = new BigNumber(
         1, 
         parameters.Q)).Sign() == 0 || 
         parameters.G == null || (parameters.Y == null && parameters.X == null)) {
@@ -297,12 +297,12 @@ namespace PdfSigning2 {
       KeySizeValue = p.BitLength();
       _p = p;
       _q = q;
-      _g = new BigNumber2(1, parameters.G);
+      _g = new BigNumber(1, parameters.G);
       if (parameters.Y != null) {
-        _y = new BigNumber2(1, parameters.Y);
+        _y = new BigNumber(1, parameters.Y);
       }
       if (parameters.X != null) {
-        _x = new BigNumber2(1, parameters.X);
+        _x = new BigNumber(1, parameters.X);
       }
     }
     
@@ -434,27 +434,27 @@ namespace PdfSigning2 {
         sBytes = new byte[sLength];
         Array.Copy(rgbSignature, rgbHash.Length, sBytes, 0, rgbSignature.Length - rgbHash.Length);
       }
-      BigNumber2 
-      r = new BigNumber2(1, rBytes);
-      BigNumber2 
-      s = new BigNumber2(1, sBytes);
-      if (BigNumber2.Zero.CompareTo(r) >= 0 || _q.CompareTo(r) <= 0) {
+      BigNumber 
+      r = new BigNumber(1, rBytes);
+      BigNumber 
+      s = new BigNumber(1, sBytes);
+      if (BigNumber.Zero.CompareTo(r) >= 0 || _q.CompareTo(r) <= 0) {
         return false;
       }
-      if (BigNumber2.Zero.CompareTo(s) >= 0 || _q.CompareTo(s) <= 0) {
+      if (BigNumber.Zero.CompareTo(s) >= 0 || _q.CompareTo(s) <= 0) {
         return false;
       }
-      BigNumber2 
-      m = new BigNumber2(1, rgbHash);
-      BigNumber2 
+      BigNumber 
+      m = new BigNumber(1, rgbHash);
+      BigNumber 
       w = s.ModInverse(_q);
-      BigNumber2 
+      BigNumber 
       u1 = m.Multiply(w).Mod(_q);
-      BigNumber2 
+      BigNumber 
       u2 = r.Multiply(w).Mod(_q);
-      BigNumber2 
+      BigNumber 
       gPart = _g.ModPow(u1, _p);
-      BigNumber2 
+      BigNumber 
       yPart = _y.ModPow(u2, _p);
       return gPart.Multiply(yPart).Mod(_p).Mod(_q).Equals(r);
     }

@@ -24,14 +24,14 @@ namespace PdfSigning2 {
 		private static byte [] Md5Sha1Marker = {36};
 		private static byte [] EmptyPrefix = new byte [0];
 		private const string InvalidCipherText = "Invalid cipher text. The data may not have been encrypted with the public key corresponding to the specified private key data.";
-		private BigNumber2 modulus;
-		private BigNumber2 exponent;
-		private BigNumber2 privateExponent;
-		private BigNumber2 primeP;
-		private BigNumber2 primeQ;
-		private BigNumber2 inverseQ;
-		private BigNumber2 exponentP;
-		private BigNumber2 exponentQ;
+		private BigNumber modulus;
+		private BigNumber exponent;
+		private BigNumber privateExponent;
+		private BigNumber primeP;
+		private BigNumber primeQ;
+		private BigNumber inverseQ;
+		private BigNumber exponentP;
+		private BigNumber exponentQ;
 		private static HashAlgorithm GetHashAlgorithm (object algorithm) {
 			if (algorithm == null) {
 				throw new ArgumentNullException ("halg");
@@ -47,12 +47,12 @@ namespace PdfSigning2 {
 			return hash;
 		}
 		private byte [] PublicOperation (byte [] input) {
-			BigNumber2 value;
+			BigNumber value;
 			byte [] result;
 			byte [] padded;
 			if (modulus == null || exponent == null)
 				throw new CryptographicException ("RSA parameters not set (public key data missing).");
-			value = new BigNumber2 (1, input);
+			value = new BigNumber (1, input);
 			result = CryptoHelpers.ExportBigNumberTrimmed (value.ModPow (exponent, modulus));
 			if (result.Length < KeySizeValue / 8) {
 				padded = new byte [KeySizeValue / 8];
@@ -62,18 +62,18 @@ namespace PdfSigning2 {
 			return result;
 		}
 		private byte [] PrivateOperation (byte [] input) {
-			BigNumber2 value;
+			BigNumber value;
 			byte [] result = null;
 			if (privateExponent == null || modulus == null) {
 				if (primeP == null || primeQ == null || inverseQ == null)
 					throw new CryptographicException ("RSA parameters not set (private key data missing).");
 			}
-			value = new BigNumber2 (1, input);
+			value = new BigNumber (1, input);
 			if (exponentP != null && exponentQ != null && primeP != null && primeQ != null && inverseQ != null) {
-				BigNumber2 m1 = value.ModPow (exponentP, primeP);
-				BigNumber2 m2 = value.ModPow (exponentQ, primeQ);
-				BigNumber2 h = m1.Subtract (m2).Multiply (inverseQ).Mod (primeP);
-				BigNumber2 qh = primeQ.Multiply (h);
+				BigNumber m1 = value.ModPow (exponentP, primeP);
+				BigNumber m2 = value.ModPow (exponentQ, primeQ);
+				BigNumber h = m1.Subtract (m2).Multiply (inverseQ).Mod (primeP);
+				BigNumber qh = primeQ.Multiply (h);
 				result = m2.Add (qh).GetBytes ();
 			} else if (privateExponent != null && modulus != null) {
 				result = value.ModPow (privateExponent, modulus).GetBytes ();
@@ -295,28 +295,28 @@ namespace PdfSigning2 {
 			return parameters;
 		}
 		public override void ImportParameters (RSAParameters parameters) {
-			BigNumber2 n = null;
-			BigNumber2 e = null;
-			BigNumber2 d = null;
+			BigNumber n = null;
+			BigNumber e = null;
+			BigNumber d = null;
 			if (parameters.Modulus == null) {
 				throw new CryptographicException ("Missing RSA parameter: Modulus.");
 			}
-			n = new BigNumber2 (1, parameters.Modulus);
-			if (n.Equals (BigNumber2.Zero)) {
+			n = new BigNumber (1, parameters.Modulus);
+			if (n.Equals (BigNumber.Zero)) {
 				throw new CryptographicException ("Invalid RSA parameter: Modulus cannot be zero.");
 			}
 			if ((parameters.Exponent == null) && (parameters.D == null)) {
 				throw new CryptographicException ("Missing RSA parameters: Public or Private exponent must be present.");
 			}
 			if (parameters.Exponent != null) {
-				e = new BigNumber2 (1, parameters.Exponent);
-				if (e.Equals (BigNumber2.Zero)) {
+				e = new BigNumber (1, parameters.Exponent);
+				if (e.Equals (BigNumber.Zero)) {
 					throw new CryptographicException ("Invalid RSA parameter: Exponent cannot be zero.");
 				}
 			}
 			if (parameters.D != null) {
-				d = new BigNumber2 (1, parameters.D);
-				if (d.Equals (BigNumber2.Zero)) {
+				d = new BigNumber (1, parameters.D);
+				if (d.Equals (BigNumber.Zero)) {
 					throw new CryptographicException ("Invalid RSA paramete: D cannot be zero.");
 				}
 			}
@@ -325,23 +325,23 @@ namespace PdfSigning2 {
 			exponent = e;
 			privateExponent = d;
 			if ((parameters.P != null) && (parameters.P.Length != 0)) {
-				primeP = new BigNumber2 (1, parameters.P);
+				primeP = new BigNumber (1, parameters.P);
 			}
 			if ((parameters.Q != null) && (parameters.Q.Length != 0)) {
-				primeQ = new BigNumber2 (1, parameters.Q);
+				primeQ = new BigNumber (1, parameters.Q);
 			}
 			if ((parameters.DP != null) && (parameters.DP.Length != 0)) {
-				exponentP = new BigNumber2 (1, parameters.DP);
+				exponentP = new BigNumber (1, parameters.DP);
 			} else if (privateExponent != null && primeP != null) {
-				exponentP = privateExponent.Mod (primeP.Subtract (BigNumber2.One));
+				exponentP = privateExponent.Mod (primeP.Subtract (BigNumber.One));
 			}
 			if ((parameters.DQ != null) && (parameters.DQ.Length != 0)) {
-				exponentQ = new BigNumber2 (1, parameters.DQ);
+				exponentQ = new BigNumber (1, parameters.DQ);
 			} else if (privateExponent != null && primeQ != null) {
-				exponentQ = privateExponent.Mod (primeQ.Subtract (BigNumber2.One));
+				exponentQ = privateExponent.Mod (primeQ.Subtract (BigNumber.One));
 			}
 			if ((parameters.InverseQ != null) && (parameters.InverseQ.Length != 0)) {
-				inverseQ = new BigNumber2 (1, parameters.InverseQ);
+				inverseQ = new BigNumber (1, parameters.InverseQ);
 			} else if (primeP != null && primeQ != null) {
 				inverseQ = primeQ.ModInverse (primeP);
 			}
@@ -687,26 +687,26 @@ namespace PdfSigning2 {
 			return;
 		}
 		private void GenerateKeyPairInRange () {
-			exponent = new BigNumber2 ("65537");
+			exponent = new BigNumber ("65537");
 			RandomSource random = new RandomSource ();
-			BigNumber2 two = BigNumber2.ValueOf (2);
-			BigNumber2 lowerBound = BigNumber2.ValueOf (182).ShiftLeft (KeySizeValue / 2 - 8);
-			BigNumber2 upperBound = two.Pow (KeySizeValue / 2).Subtract (BigNumber2.One);
-			primeP = CryptoHelpers.ComputeModularSquareRoot (lowerBound, upperBound, BigNumber2.Zero, BigNumber2.One, random);
-			BigNumber2 pMinusOne, qMinusOne, phi;
+			BigNumber two = BigNumber.ValueOf (2);
+			BigNumber lowerBound = BigNumber.ValueOf (182).ShiftLeft (KeySizeValue / 2 - 8);
+			BigNumber upperBound = two.Pow (KeySizeValue / 2).Subtract (BigNumber.One);
+			primeP = CryptoHelpers.ComputeModularSquareRoot (lowerBound, upperBound, BigNumber.Zero, BigNumber.One, random);
+			BigNumber pMinusOne, qMinusOne, phi;
 			while (true) {
-				primeQ = new BigNumber2 (KeySizeValue / 2, 100, random);
+				primeQ = new BigNumber (KeySizeValue / 2, 100, random);
 				if (primeP.CompareTo (primeQ) < 0) {
-					BigNumber2 swap = primeP;
+					BigNumber swap = primeP;
 					primeP = primeQ;
 					primeQ = swap;
 				}
 				modulus = primeP.Multiply (primeQ);
 				if (modulus.BitLength () == KeySizeValue) {
-					pMinusOne = primeP.Subtract (BigNumber2.One);
-					qMinusOne = primeQ.Subtract (BigNumber2.One);
+					pMinusOne = primeP.Subtract (BigNumber.One);
+					qMinusOne = primeQ.Subtract (BigNumber.One);
 					phi = pMinusOne.Multiply (qMinusOne);
-					if (exponent.Gcd (phi).Equals (BigNumber2.One)) {
+					if (exponent.Gcd (phi).Equals (BigNumber.One)) {
 						break;
 					}
 				}
@@ -719,22 +719,22 @@ namespace PdfSigning2 {
 			return;
 		}
 		private void GenerateKeyPair () {
-			exponent = new BigNumber2 ("65537");
+			exponent = new BigNumber ("65537");
 			RandomSource random = new RandomSource ();
 			while (true) {
-				primeP = new BigNumber2 (KeySizeValue / 2, 100, random);
-				primeQ = new BigNumber2 (KeySizeValue / 2, 100, random);
+				primeP = new BigNumber (KeySizeValue / 2, 100, random);
+				primeQ = new BigNumber (KeySizeValue / 2, 100, random);
 				if (primeP.CompareTo (primeQ) < 0) {
-					BigNumber2 swap = primeP;
+					BigNumber swap = primeP;
 					primeP = primeQ;
 					primeQ = swap;
 				}
 				modulus = primeP.Multiply (primeQ);
 				if (modulus.BitLength () == KeySizeValue) {
-					BigNumber2 pMinusOne = primeP.Subtract (BigNumber2.One);
-					BigNumber2 qMinusOne = primeQ.Subtract (BigNumber2.One);
-					BigNumber2 phi = pMinusOne.Multiply (qMinusOne);
-					if (exponent.Gcd (phi).Equals (BigNumber2.One)) {
+					BigNumber pMinusOne = primeP.Subtract (BigNumber.One);
+					BigNumber qMinusOne = primeQ.Subtract (BigNumber.One);
+					BigNumber phi = pMinusOne.Multiply (qMinusOne);
+					if (exponent.Gcd (phi).Equals (BigNumber.One)) {
 						privateExponent = exponent.ModInverse (phi);
 						exponentP = exponent.ModInverse (pMinusOne);
 						exponentQ = exponent.ModInverse (qMinusOne);

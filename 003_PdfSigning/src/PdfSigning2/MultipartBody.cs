@@ -425,7 +425,7 @@ namespace PdfSigning2
 						source=inputStream;
 						try
 						{
-							startPosition=inputStream._MA();
+							startPosition=(int)inputStream._MA();
 						}
 						catch(System.IO.IOException) {}
 						closeSource=false;
@@ -446,7 +446,7 @@ namespace PdfSigning2
 					}
 					catch(System.IO.IOException)
 					{
-						throw new EngineException(_u3B, "Could not create temporary file.");
+						throw new EngineException(ErrorCannotOpenFile, "Could not create temporary file.");
 					}
 				}
 				else

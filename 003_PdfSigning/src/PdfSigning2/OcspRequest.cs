@@ -201,7 +201,7 @@ namespace PdfSigning2
 				AlgorithmIdentifier2 algorithm = new AlgorithmIdentifier2();
 				// The algorithm identifier says SHA-1, matching the "SHA1" passed to the signing
 				// call below.
-				algorithm.AlgorithmOid.Value = "1.3.14.3.2.26";
+				algorithm.AlgorithmOid.oidString = "1.3.14.3.2.26";
 
 				byte[] signature = SignatureHelper.SignDataWithOptions (certificate, data, "SHA1", false, true, 1);
 				codec.BeginSequence();
@@ -232,7 +232,7 @@ namespace PdfSigning2
 				Extension3 extension = extensions[i];
 				string id = extension.ExtnId;
 				Extension2 encoded = new Extension2 ();
-				encoded.extensionId.Value = id;
+				encoded.extensionId.oidString = id;
 				encoded.extensionValue.content = extension.ExtnValue;
 				encoded.critical.lengthKnown = false;
 				sequence.AddChild(encoded);
@@ -250,13 +250,13 @@ namespace PdfSigning2
 			byte[] nameHash, keyHash;
 			TrustedCertificateEntry certificateEntry = new TrustedCertificateEntry(certificateData);
 
-			TbsCertificate issuerTbs = issuerEntry.Certificate.Body.Tbs;
-			TbsCertificate certificateTbs = certificateEntry.Certificate.Body.Tbs;
+			TbsCertificate issuerTbs = issuerEntry.Certificate.Certificate.Tbs;
+			TbsCertificate certificateTbs = certificateEntry.Certificate.Certificate.Tbs;
 
 			try {
-				nameHash = CryptoProvider.ComputeHash(algorithm, issuerTbs.Subject.Encoded);
+				nameHash = CryptoProvider.ComputeHash(algorithm, issuerTbs.Subject.RawBytes);
 
-				BerCodec keyCodec = new BerCodec(issuerTbs.SubjectPublicKey.KeyData.GetEncoded());
+				BerCodec keyCodec = new BerCodec(issuerTbs.SubjectPublicKey.KeyBitString.GetEncoded());
 				keyHash = CryptoProvider.ComputeHash(algorithm, keyCodec.ReadBitString());
 			} catch (EngineException) {
 				throw;
@@ -292,8 +292,8 @@ namespace PdfSigning2
 			}
 			// This is the object identifier of the basic response type, the only type handled
 			// here.
-			if (!response.ResponseBytes.ResponseType.Equals ("1.3.6.1.5.5.7.48.1.1")) {
-				throw new EngineException (280, "Unknown ResponseType: " + response.ResponseBytes.ResponseType);
+			if (!response.ResponseBytes.responseType.Equals ("1.3.6.1.5.5.7.48.1.1")) {
+				throw new EngineException (280, "Unknown ResponseType: " + response.ResponseBytes.responseType);
 			}
 			ProcessBasicResponse (response.ResponseBytes.BasicResponse);
 
@@ -339,11 +339,11 @@ namespace PdfSigning2
 					// hash. Any other length is treated as a name and matched against each
 					// certificate's subject.
 					if (responderId.Length == 40) {
-						if (!StringHelper.ToHex (CryptoProvider.ComputeHash ("SHA1", candidate.TbsCertificate.PublicKeyInfo.KeyBytes)).Equals (responderId)) {
+						if (!StringHelper.ToHex (CryptoProvider.ComputeHash ("SHA1", candidate.TbsCertificate.SubjectPublicKeyInfo.PublicKey)).Equals (responderId)) {
 							continue;
 						}
 					} else {
-						if (!CertificateHelper.ContainsName (response.Certificates[i].TbsCertificate.SubjectName.ToString (), responderId)) {
+						if (!CertificateHelper.ContainsName (response.Certificates[i].TbsCertificate.Subject.ToString (), responderId)) {
 							continue;
 						}
 					}

@@ -71,7 +71,7 @@ namespace PdfSigning2 {
             }
             if (IsConnected())
             {
-                Write(data, 0, length);
+                SendBytesRange(data, 0, length);
                 return;
             }
             pendingData.Write(data, 0, length);

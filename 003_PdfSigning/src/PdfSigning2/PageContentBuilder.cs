@@ -259,7 +259,7 @@ namespace PdfSigning2
 				int objectNumber = 0;
 				int generation = 0;
 				
-				PdfIndirectObject indirect = processor.RegisterObject(stream, objectNumber, generation);
+				PdfIndirectObject indirect = processor.AddObject(stream, objectNumber, generation);
 				objectNumber = indirect.ObjectNumber;
 				generation = indirect.Generation;
 				

@@ -111,7 +111,7 @@ internal class PageContentProcessor : AcroFormSigner{
         {
             PageContentBuilder currentPage = CreateContentStream();
             contentStreams.Add(currentPage);
-            currentPage.ProcessPage(Pages[i]._EvE, forceSpacing);
+            currentPage.ProcessPage(Pages[i].Dictionary, forceSpacing);
         }
     }
 	/// <summary>
@@ -239,7 +239,7 @@ internal class PageContentProcessor : AcroFormSigner{
 	                            }
 	                        }
 	                    }
-	                    Document._czD(130, "1.3");
+	                    Document.UpgradeVersion(130, "1.3");
     	        	}
     	        }
     	        finally {

@@ -142,26 +142,26 @@ namespace PdfSigning2
 				throw new EngineException(815, "Invalid parameter: Page.");
 			}
 			AnnotationRef page = (AnnotationRef)document.Pages[pageIndex];
-			if (CompareNames("Contents", name) == 0)
+			if (CompareText("Contents", name) == 0)
 			{
 				result.SetString(ContentStreamUtil.BytesToString(ContentStreamUtil.GetPageContent(page.Dictionary)));
 			}
-			else if (CompareNames("ContentsLen", name) == 0)
+			else if (CompareText("ContentsLen", name) == 0)
 			{
 				byte[] content = ContentStreamUtil.GetPageContent(page.Dictionary);
 				result.SetInt(content.Length);
 			}
-			else if (CompareNames("ContentsBase64", name) == 0)
+			else if (CompareText("ContentsBase64", name) == 0)
 			{
 				byte[] content = ContentStreamUtil.GetPageContent(page.Dictionary);
 				result.SetString(StringHelper.ToBase64(content));
 			}
-			else if (CompareNames("ContentsHex", name) == 0)
+			else if (CompareText("ContentsHex", name) == 0)
 			{
 				byte[] content = ContentStreamUtil.GetPageContent(page.Dictionary);
 				result.SetString(StringHelper.ToHex(content));
 			}
-			else if (CompareNames("BleedLowerLeftX", name) == 0 || CompareNames("BleedLowerLeftY", name) == 0 || CompareNames("BleedUpperRightX", name) == 0 || CompareNames("BleedUpperRightY", name) == 0)
+			else if (CompareText("BleedLowerLeftX", name) == 0 || CompareText("BleedLowerLeftY", name) == 0 || CompareText("BleedUpperRightX", name) == 0 || CompareText("BleedUpperRightY", name) == 0)
 			{
 				PdfArray box = (PdfArray)page.Dictionary.GetArray("BleedBox", false);
 				// The result stays empty when the box is missing, does not have four entries, or
@@ -169,19 +169,19 @@ namespace PdfSigning2
 				if (box != null && box.GetCount() == 4)
 				{
 					PdfObject value = null;
-					if (CompareNames("BleedLowerLeftX", name) == 0)
+					if (CompareText("BleedLowerLeftX", name) == 0)
 					{
 						value = box.Get(0);
 					}
-					else if (CompareNames("BleedLowerLeftY", name) == 0)
+					else if (CompareText("BleedLowerLeftY", name) == 0)
 					{
 						value = box.Get(1);
 					}
-					else if (CompareNames("BleedUpperRightX", name) == 0)
+					else if (CompareText("BleedUpperRightX", name) == 0)
 					{
 						value = box.Get(2);
 					}
-					else if (CompareNames("BleedUpperRightY", name) == 0)
+					else if (CompareText("BleedUpperRightY", name) == 0)
 					{
 						value = box.Get(3);
 					}
@@ -192,25 +192,25 @@ namespace PdfSigning2
 					}
 				}
 			}
-			else if (CompareNames("TrimLowerLeftX", name) == 0 || CompareNames("TrimLowerLeftY", name) == 0 || CompareNames("TrimUpperRightX", name) == 0 || CompareNames("TrimUpperRightY", name) == 0)
+			else if (CompareText("TrimLowerLeftX", name) == 0 || CompareText("TrimLowerLeftY", name) == 0 || CompareText("TrimUpperRightX", name) == 0 || CompareText("TrimUpperRightY", name) == 0)
 			{
 				PdfArray box = (PdfArray)page.Dictionary.GetArray("TrimBox", false);
 				if (box != null && box.GetCount() == 4)
 				{
 					PdfObject value = null;
-					if (CompareNames("TrimLowerLeftX", name) == 0)
+					if (CompareText("TrimLowerLeftX", name) == 0)
 					{
 						value = box.Get(0);
 					}
-					else if (CompareNames("TrimLowerLeftY", name) == 0)
+					else if (CompareText("TrimLowerLeftY", name) == 0)
 					{
 						value = box.Get(1);
 					}
-					else if (CompareNames("TrimUpperRightX", name) == 0)
+					else if (CompareText("TrimUpperRightX", name) == 0)
 					{
 						value = box.Get(2);
 					}
-					else if (CompareNames("TrimUpperRightY", name) == 0)
+					else if (CompareText("TrimUpperRightY", name) == 0)
 					{
 						value = box.Get(3);
 					}
@@ -220,25 +220,25 @@ namespace PdfSigning2
 					}
 				}
 			}
-			else if (CompareNames("ArtLowerLeftX", name) == 0 || CompareNames("ArtLowerLeftY", name) == 0 || CompareNames("ArtUpperRightX", name) == 0 || CompareNames("ArtUpperRightY", name) == 0)
+			else if (CompareText("ArtLowerLeftX", name) == 0 || CompareText("ArtLowerLeftY", name) == 0 || CompareText("ArtUpperRightX", name) == 0 || CompareText("ArtUpperRightY", name) == 0)
 			{
 				PdfArray box = (PdfArray)page.Dictionary.GetArray("ArtBox", false);
 				if (box != null && box.GetCount() == 4)
 				{
 					PdfObject value = null;
-					if (CompareNames("ArtLowerLeftX", name) == 0)
+					if (CompareText("ArtLowerLeftX", name) == 0)
 					{
 						value = box.Get(0);
 					}
-					else if (CompareNames("ArtLowerLeftY", name) == 0)
+					else if (CompareText("ArtLowerLeftY", name) == 0)
 					{
 						value = box.Get(1);
 					}
-					else if (CompareNames("ArtUpperRightX", name) == 0)
+					else if (CompareText("ArtUpperRightX", name) == 0)
 					{
 						value = box.Get(2);
 					}
-					else if (CompareNames("ArtUpperRightY", name) == 0)
+					else if (CompareText("ArtUpperRightY", name) == 0)
 					{
 						value = box.Get(3);
 					}

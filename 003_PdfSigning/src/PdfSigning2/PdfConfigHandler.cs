@@ -15,7 +15,7 @@ internal class PdfConfigHandler : PdfSigner
   /// silently.
   /// </summary>
   public PdfConfigHandler(object owner, object context) : base(context){
-    SetFormSigner(formSigner);
+    AttachDocument(formSigner);
     if (owner is ILicensedComponent) {
       component = (ILicensedComponent)owner;
     }
@@ -64,7 +64,7 @@ internal class PdfConfigHandler : PdfSigner
     base.ResetDefaults();
     // Clears any password left over from the base defaults so a reset never keeps a previous
     // password.
-    SetPassword("");
+    SetUserPassword("");
   }
   public override void OnWarning(int code, string description){
     if (component != null) {

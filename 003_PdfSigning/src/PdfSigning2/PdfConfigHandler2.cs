@@ -9,7 +9,7 @@ namespace PdfSigning2 {
     private AcroFormSigner _signer = new AcroFormSigner();
     public PdfConfigHandler2(object owner, object parent)
               : base(parent) {
-      AttachSigner(_signer);
+      AttachDocument(_signer);
       // Events are forwarded only when the owner implements IErrorEvents; otherwise every callback
       // below does nothing.
       if (owner is IErrorEvents)

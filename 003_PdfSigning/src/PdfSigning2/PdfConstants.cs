@@ -313,5 +313,27 @@ namespace PdfSigning2
                 DeferredException = null;
             }
         }
+
+        // ------------------------------------------------------------ security provider (issue 11)
+
+        /// <summary>
+        /// Reasons this instance uses the internal security implementation instead of the platform
+        /// one: bit 1 is set by SetUseInternalSecurity, the others by the subclass.
+        /// </summary>
+        protected internal int securityFlags;
+
+        public void SetUseInternalSecurity(bool value)
+        {
+            if (value) securityFlags |= 1;
+            else securityFlags &= ~1;
+        }
+
+        public void SetSecurityProvider(int flags) { securityFlags = flags; }
+
+        /// <summary>True when any flag is set or the platform security API is off process-wide.</summary>
+        public bool GetUseInternalSecurity() { return securityFlags != 0 || !UsePlatformSecurityApi; }
+
+        /// <summary>Length of a string, 0 for null.</summary>
+        protected internal static int StringLength(string text) { return text == null ? 0 : text.Length; }
     }
 }

@@ -789,7 +789,7 @@ namespace PdfSigning2
         /// Entries are joined with ", " using each entry's own text form; this output is for
         /// diagnostics only.
         /// </summary>
-        public override string ToDebugString()
+        public override string ToString()
         {
             StringBuilder builder = new StringBuilder();
             for (int i = 0, count = Entries.Count; i < count; i++)

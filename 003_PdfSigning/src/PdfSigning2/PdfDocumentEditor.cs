@@ -40,11 +40,11 @@ namespace PdfSigning2
     public PdfDocumentEditor(object a, object b) : base(a, b)
     {
       contentProcessor = new PageContentProcessor(this);
-      RegisterProcessor(contentProcessor);
+      AttachDocument(contentProcessor);
       if (a is IReplaceTextEvents)
         events = (IReplaceTextEvents)a;
       ResetDefaults();
-      contentProcessor.GetResourceMap().SetSink(this);
+      contentProcessor.GetResourceMap().SetOwner(this);
     }
 
     //Methods
@@ -657,12 +657,12 @@ namespace PdfSigning2
         {
           PdfImage a = contentProcessor.xObjects[b];
           int c = 0;
-          for (; c < contentProcessor.GetResourceMap().GetEntryCount(); c++)
+          for (; c < contentProcessor.GetResourceMap().ItemCount(); c++)
           {
-            if (contentProcessor.GetResourceMap().GetEntry(c).GetSource() == a)
+            if (contentProcessor.GetResourceMap().GetItemAt(c).GetSource() == a)
               break;
           }
-          if (c == contentProcessor.GetResourceMap().GetEntryCount())
+          if (c == contentProcessor.GetResourceMap().ItemCount())
           {
             isSigned = true;
             break;
@@ -671,9 +671,9 @@ namespace PdfSigning2
       }
       if (!isSigned)
       {
-        for (int c = 0; c < contentProcessor.GetResourceMap().GetEntryCount(); c++)
+        for (int c = 0; c < contentProcessor.GetResourceMap().ItemCount(); c++)
         {
-          if (contentProcessor.GetResourceMap().GetEntry(c).GetSource() == null)
+          if (contentProcessor.GetResourceMap().GetItemAt(c).GetSource() == null)
           {
             isSigned = true;
             break;
@@ -708,14 +708,14 @@ namespace PdfSigning2
       {
         PdfImage c = contentProcessor.xObjects[b];
         int d = 0;
-        for (; d < contentProcessor.GetResourceMap().GetEntryCount(); d++)
+        for (; d < contentProcessor.GetResourceMap().ItemCount(); d++)
         {
-          if (contentProcessor.GetResourceMap().GetEntry(d).GetSource() == c)
+          if (contentProcessor.GetResourceMap().GetItemAt(d).GetSource() == c)
             break;
         }
         // Reaching the end of the map means no entry points to this image, so it is removed from
         // every content stream and its object is released.
-        if (d == contentProcessor.GetResourceMap().GetEntryCount())
+        if (d == contentProcessor.GetResourceMap().ItemCount())
         {
           foreach (PageContentBuilder f in contentProcessor.contentStreams)
             f.RemoveXObject(c);
@@ -724,9 +724,9 @@ namespace PdfSigning2
             h.ClearRefCount();
         }
       }
-      for (b = 0; b < contentProcessor.GetResourceMap().GetEntryCount(); b++)
+      for (b = 0; b < contentProcessor.GetResourceMap().ItemCount(); b++)
       {
-        EmbeddedImage i = contentProcessor.GetResourceMap().GetEntry(b);
+        EmbeddedImage i = contentProcessor.GetResourceMap().GetItemAt(b);
         if (i.GetSource() == null)
         {
           // Each pending entry carries its own cursor state and placement strings, which overwrite
@@ -745,7 +745,7 @@ namespace PdfSigning2
           skewYText = i.Creator;
           ComputeTransform(k.Width, k.Height);
           j.AddConcatMatrix(transformMatrix);
-          j.AddXObjectInvoke("").SetXObject(k);
+          j.AddXObjectInvoke("").SetImage(k);
           j.AddText("Q");
         }
       }
@@ -928,7 +928,7 @@ namespace PdfSigning2
       else
         i.SetColorSpace("RGB");
       i.ImageData.Append(b);
-      e.AddXObjectInvoke("").SetXObject(i);
+      e.AddXObjectInvoke("").SetImage(i);
       e.AddText("Q");
       isSigned = true;
     }
@@ -1160,7 +1160,7 @@ namespace PdfSigning2
       try
       {
         bool e = false;
-        if (b != null && GetLength(b) > 0)
+        if (b != null && StringLength(b) > 0)
         {
           f = ByteStreamAdapter.FromFile(b, false);
         }
@@ -1330,10 +1330,10 @@ namespace PdfSigning2
             h = g;
           string j = StringHelper.Substring(e[0], 0, h + 1);
           string k = StringHelper.SubstringFrom(e[0], h + 1);
-          string m = a.GetNamespaces().FindPrefix(j);
+          string m = a.GetNamespaces().GetPrefixByUri(j);
           if (m.Length == 0)
           {
-            m = a.GetKnownNamespaces().FindPrefix(j);
+            m = a.GetKnownNamespaces().GetPrefixByUri(j);
             if (m.Length == 0)
             {
               if (d != ValueKind.Unknown)
@@ -1459,7 +1459,7 @@ namespace PdfSigning2
       {
         int g = d.GetKnownNamespaces().IndexOfPrefix(a);
         if (g > -1)
-          d.GetNamespaces().AddNamespace(a, d.GetKnownNamespaces().GetAt(g).GetUri());
+          d.GetNamespaces().AddNamespace(a, d.GetKnownNamespaces().GetEntry(g).GetUri());
         else
           throw new EngineException(1015, "Cannot create element with unknown prefix.");
       }
@@ -1470,7 +1470,7 @@ namespace PdfSigning2
         {
           RdfDescription q = new RdfDescription();
           d.GetRdfDescriptions().Add(q);
-          d.GetNamespaces().AddNamespace("rdf", d.GetKnownNamespaces().FindUri("rdf"));
+          d.GetNamespaces().AddNamespace("rdf", d.GetKnownNamespaces().GetUriByPrefix("rdf"));
         }
         p = d.GetRdfDescriptions()[0].GetChildNodes();
       }

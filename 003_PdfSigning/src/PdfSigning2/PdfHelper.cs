@@ -749,7 +749,7 @@ namespace PdfSigning2
         {
             int objectNumber = 0;
             int generation = 0;
-            PdfIndirectObject indirect = signer.AllocateObjectId(element, objectNumber, generation);
+            PdfIndirectObject indirect = signer.AddObject(element, objectNumber, generation);
             objectNumber = indirect.ObjectNumber;
             generation = indirect.Generation;
             WriteObjectNumbers(signer, objectNumber, generation, reference);
@@ -779,7 +779,7 @@ namespace PdfSigning2
             ApplyFlateFilter(stream, false);
             int objectNumber = 0;
             int generation = 0;
-            PdfIndirectObject indirect = signer.AllocateObjectId(stream, objectNumber, generation);
+            PdfIndirectObject indirect = signer.AddObject(stream, objectNumber, generation);
             objectNumber = indirect.ObjectNumber;
             generation = indirect.Generation;
             PdfReference reference = PdfReference.Create(signer.Document);
@@ -866,7 +866,7 @@ namespace PdfSigning2
                     }
                     else
                     {
-                        return resolved.Document.ObjectTable.GetReference(((PdfIndirectObject)resolved).ObjectNumber, ((PdfIndirectObject)resolved).Generation);
+                        return resolved.Document.ObjectTable.FindReference(((PdfIndirectObject)resolved).ObjectNumber, ((PdfIndirectObject)resolved).Generation);
                     }
                 }
                 else

@@ -96,7 +96,7 @@ namespace PdfSigning2 {
 			a.WriteBytes(Suffix);
 		}
 	}
-	public override string ToDebugString() {
+	public override string ToString() {
 		TextBuilder a = new TextBuilder();
 		a.Append("\"");
 		a.Append("Type: ");
@@ -742,14 +742,13 @@ internal class PdfArray : PdfValueObject {
 			}
 		}
 	}
-	public override string ToDebugString() {
+	public override string ToString() {
 		StringBuilder a = new StringBuilder();
 		a.Append('[');
 		for (int b = _items.Count, c = 0; c < b; c++) {
 			if (c > 0) {
 				a.Append(" ");
 			}
-			// Items are listed with ToString, not ToDebugString.
 			a.Append(_items[c].ToString());
 		}
 		a.Append(']');
@@ -762,7 +761,7 @@ internal class PdfKeyValue : CloneableBase {
 	public PdfObject GetValue() { return _value; }
 	public void SetValue(PdfObject a) { _value = a; }
 	public string Key = "";
-	public override string ToSummaryString() { return Key + ": " + _value; }
+	public override string ToString() { return Key + ": " + _value; }
 }
 #pragma warning restore 649
 } //End of namespace

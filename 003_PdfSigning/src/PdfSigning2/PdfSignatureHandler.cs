@@ -252,10 +252,10 @@ namespace PdfSigning2
       /// </summary>
       public override void ApplyCryptFlags(bool[] a)
       {
-        Document3 = Document._N7A;
+        Document3 = Document.Document;
         a[0] = false;
         
-        Document._dwA();
+        Document.WriteObjectTable();
         ReadDssValidationInfo();
         if (CollectValidationInfo)
         {
@@ -351,13 +351,13 @@ namespace PdfSigning2
         AsnParser parser = new AsnParser(Options.GetDerBytes());
         certificate.ReadFrom(parser);
         AsnBuilder builder = new AsnBuilder();
-        certificate.TbsCertificate._7OE._hxe(builder);
+        certificate.TbsCertificate.Issuer.WriteTo(builder);
         // The issuer name is counted twice, here and again below, with 24 bytes of overhead per
         // use.
         int issuerSize = builder.ToBytes().Length + 24;
         size += issuerSize;
         // FlagEnableLtv is used as a 16-byte overhead for the serial number field.
-        size += certificate.TbsCertificate._cPF.Length + FlagEnableLtv;
+        size += certificate.TbsCertificate.SerialNumber.Length + FlagEnableLtv;
         // For key algorithm 1 the signature length follows the key size in bits. For example, 2048
         // / 8 + 1 = 257 bytes, plus 16 + 24 overhead, gives 297. Any other algorithm gets a flat
         // 3072 bytes.
@@ -526,7 +526,7 @@ namespace PdfSigning2
         
         if (DeveloperExtensionLevel != 0)
         {
-          PdfDictionary catalog = Document._nID();
+          PdfDictionary catalog = Document.GetCatalog();
           PdfDictionary extensions = catalog.GetDictionary("Extensions", false);
           
           if (extensions == null)
@@ -618,7 +618,7 @@ namespace PdfSigning2
         
         if (DeveloperExtensionLevel != 0)
         {
-          PdfDictionary catalog = Document._nID();
+          PdfDictionary catalog = Document.GetCatalog();
           PdfDictionary extensions = catalog.GetDictionary("Extensions", false);
           
           if (extensions == null)
@@ -671,7 +671,7 @@ namespace PdfSigning2
       {
         if (Document != null)
         {
-          return Document._eoH;
+          return Document.ObjectTable;
         }
         return null;
       }
@@ -855,7 +855,7 @@ namespace PdfSigning2
           // nothing further into b.
           if (requestedFormat == SignatureFormat.Pkcs7)
           {
-            Document._hcE(a);
+            Document.UpdateDigest(a);
             b._9gE();
             return;
           }
@@ -1074,12 +1074,12 @@ namespace PdfSigning2
         
         System.Collections.Generic.List<string> otherTypes = new System.Collections.Generic.List<string>();
         LineReader tokenizer = new LineReader();
-        tokenizer._88d(CommitmentTypeList, ",");
-        tokenizer._r6E(true);
+        tokenizer.SetTextAndDelimiters(CommitmentTypeList, ",");
+        tokenizer.SetSkipEmptyTokens(true);
         
-        while (tokenizer._ywG())
+        while (tokenizer.HasMoreTokens())
         {
-          string commitmentType = tokenizer._POg();
+          string commitmentType = tokenizer.NextToken();
           commitmentType = commitmentType.Trim();
           
           if (commitmentType.Equals("ProofOfOrigin"))
@@ -1532,7 +1532,7 @@ namespace PdfSigning2
         byte[] data;
         data = PdfConstants.EmptyBytes;
         
-        PdfDictionary dss = Document._nID().GetDictionary("DSS", false);
+        PdfDictionary dss = Document.GetCatalog().GetDictionary("DSS", false);
         if (dss != null)
         {
           PdfDictionary vri = dss.GetDictionary("VRI", false);
@@ -1720,7 +1720,7 @@ namespace PdfSigning2
         
         if (a.OtherData.Count > 0 || a.CrlCount() > 0 || a.OcspCount() > 0)
         {
-          PdfDictionary catalog = Document._nID();
+          PdfDictionary catalog = Document.GetCatalog();
           
           bool dssCreated = false;
           PdfDictionary dss = catalog.GetDictionary("DSS", false);

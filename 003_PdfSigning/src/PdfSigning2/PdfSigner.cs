@@ -83,6 +83,8 @@ namespace PdfSigning2
         protected internal int pdfALevel;
         protected internal double mediaBoxOffsetX;
         protected internal double mediaBoxOffsetY;
+        // Width (1/1000 em) given to glyphs a CID font lists no width for: the PDF default for DW.
+        private const int DefaultGlyphWidth = 1000;
         protected internal AcroFormSigner document;
         private int rc4KeyBits;
         private int networkTimeout;
@@ -1228,7 +1230,7 @@ namespace PdfSigning2
 				{
 					for(int pageIndex = 0; pageIndex < document.Pages.Count; pageIndex++)
 					{
-						PdfArray mediaBox = document.Pages[pageIndex].PageDictionary.GetArray("MediaBox", false);
+						PdfArray mediaBox = document.Pages[pageIndex].Dictionary.GetArray("MediaBox", false);
 						// Only a four-entry MediaBox (llx lly urx ury) is touched; entries 2 and 3
 						// are the upper-right corner, so the offsets here replace the page width
 						// and height rather than shifting the box.
@@ -2219,17 +2221,17 @@ namespace PdfSigning2
 		{
 			if(objectStreamMode == 1)
 			{
-				document.Document.UseObjectStreams = true;
+				document.Document.UsesXRefStreams = true;
 				return;
 			}
 			if(objectStreamMode == 2)
 			{
-				document.Document.UseObjectStreams = false;
+				document.Document.UsesXRefStreams = false;
 				return;
 			}
-			if(document.Document.HasObjectStreams())
+			if(document.Document.IsXRefStreamMode())
 			{
-				document.Document.UseObjectStreams = true;
+				document.Document.UsesXRefStreams = true;
 			}
 		}
 		private void ReadEncryptionAlgorithm()
@@ -4768,42 +4770,42 @@ namespace PdfSigning2
 			}
 			if(CompareText("CropLowerLeftX", name) == 0)
 			{
-				output.AppendDouble(page.CropLowerLeftX);
+				output.AppendDouble(page.CropLeft);
 				return;
 			}
 			if(CompareText("CropLowerLeftY", name) == 0)
 			{
-				output.AppendDouble(page.CropLowerLeftY);
+				output.AppendDouble(page.CropBottom);
 				return;
 			}
 			if(CompareText("CropUpperRightX", name) == 0)
 			{
-				output.AppendDouble(page.CropUpperRightX);
+				output.AppendDouble(page.CropRight);
 				return;
 			}
 			if(CompareText("CropUpperRightY", name) == 0)
 			{
-				output.AppendDouble(page.CropUpperRightY);
+				output.AppendDouble(page.CropTop);
 				return;
 			}
 			if(CompareText("MediaLowerLeftX", name) == 0)
 			{
-				output.AppendDouble(page.MediaLowerLeftX);
+				output.AppendDouble(page.MediaLeft);
 				return;
 			}
 			if(CompareText("MediaLowerLeftY", name) == 0)
 			{
-				output.AppendDouble(page.MediaLowerLeftY);
+				output.AppendDouble(page.MediaBottom);
 				return;
 			}
 			if(CompareText("MediaUpperRightX", name) == 0)
 			{
-				output.AppendDouble(page.MediaUpperRightX);
+				output.AppendDouble(page.MediaRight);
 				return;
 			}
 			if(CompareText("MediaUpperRightY", name) == 0)
 			{
-				output.AppendDouble(page.MediaUpperRightY);
+				output.AppendDouble(page.MediaTop);
 				return;
 			}
 			throw new EngineException(815, "Unknown page property \"" + name + "\".");

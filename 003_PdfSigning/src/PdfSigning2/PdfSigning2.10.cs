@@ -123,12 +123,12 @@ namespace PdfSigning2
       ByteBuffer digest = new ByteBuffer();
       if (SignatureKind == 0 || SignatureKind == 1 || SignatureKind == 2)
       {
-        if (_securityHandler.Document == null || _securityHandler.Document.Document.GetReader() == null)
+        if (_securityHandler.Document == null || _securityHandler.Document.Document.GetSource() == null)
         {
           throw new EngineException(891, "Document not found.");
         }
 
-        ByteStreamReader reader = _securityHandler.Document.Document.GetReader();
+        ByteStreamReader reader = _securityHandler.Document.Document.GetSource();
         long savedOffset = reader.GetStreamOffset();
         try
         {
@@ -215,7 +215,7 @@ namespace PdfSigning2
       long length = ComputeSignedLength();
       // Copying starts at offset 0 and covers the length returned by ComputeSignedLength, which
       // throws first if the ranges do not cover the whole file.
-      PdfHelper.CopyRange(Document.Document.GetReader(), _rangeOffsets[0], length, output, true);
+      PdfHelper.CopyRange(Document.Document.GetSource(), _rangeOffsets[0], length, output, true);
     }
 
     public bool IsByteRangeValid()
@@ -254,7 +254,7 @@ namespace PdfSigning2
         return false;
       }
 
-      ByteStreamReader reader = Document.Document.GetReader();
+      ByteStreamReader reader = Document.Document.GetSource();
       // The second range must end at or past the reader's current position, else the trailing
       // bytes are checked: FindEndOffset must land inside the second range, so nothing after the
       // signed data goes unsigned.
@@ -263,7 +263,7 @@ namespace PdfSigning2
         long savedOffset = reader.GetStreamOffset();
         try
         {
-          position = _securityHandler.Document.Document.FindEndOffset(reader, _rangeOffsets[1] + _rangeLengths[1]);
+          position = _securityHandler.Document.Document.FindLastStartXRef(reader, _rangeOffsets[1] + _rangeLengths[1]);
         }
         finally
         {
@@ -421,7 +421,7 @@ namespace PdfSigning2
         throw new EngineException(857, "Byte range does not cover the entire document.");
       }
 
-      ByteStreamReader reader = Document.Document.GetReader();
+      ByteStreamReader reader = Document.Document.GetSource();
       if (_rangeOffsets[1] + _rangeLengths[1] < reader.GetPosition())
       {
         long savedOffset = reader.GetStreamOffset();
@@ -429,7 +429,7 @@ namespace PdfSigning2
         {
           // The stream position is saved and restored around this search so the caller's read
           // position is left unchanged.
-          position = _securityHandler.Document.Document.FindEndOffset(reader, _rangeOffsets[1] + _rangeLengths[1]);
+          position = _securityHandler.Document.Document.FindLastStartXRef(reader, _rangeOffsets[1] + _rangeLengths[1]);
         }
         finally
         {
@@ -555,8 +555,8 @@ namespace PdfSigning2
         SetAllowedCountries(allowedCountries);
 
         LineReader tokens = new LineReader();
-        tokens.SetSkipEmpty(true);
-        tokens.SetText(_content, ";");
+        tokens.SetSkipEmptyTokens(true);
+        tokens.SetTextAndDelimiters(_content, ";");
 
         while (tokens.HasMoreTokens())
         {
@@ -756,8 +756,8 @@ namespace PdfSigning2
     public static void Import(string data)
     {
       LineReader lines = new LineReader();
-      lines.SetText(data, "\n");
-      lines.SetSkipEmpty(true);
+      lines.SetTextAndDelimiters(data, "\n");
+      lines.SetSkipEmptyTokens(true);
 
       lock (_lock)
       {
@@ -766,13 +766,13 @@ namespace PdfSigning2
 
         while (lines.HasMoreTokens())
         {
-          string url = lines.ReadNext();
+          string url = lines.NextToken();
           url = url.Trim();
           // Only lines starting with "http" count as URLs, and the line after each one is taken as
           // its encoded content. Import replaces the whole cache.
           if (url.Length != 0 && url.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("http", StringComparison.OrdinalIgnoreCase))
           {
-            string content = StringHelper.BytesToString(StringHelper.DecodeBytes(lines.ReadNext()));
+            string content = StringHelper.BytesToString(StringHelper.DecodeBytes(lines.NextToken()));
             Store(url, content);
           }
         }

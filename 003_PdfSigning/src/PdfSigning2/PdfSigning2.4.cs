@@ -210,7 +210,7 @@ internal class TlsConstants {
 	public const int ProtocolNull = 0;
 	public const int ProtocolOne = 1;
 	public const int ProtocolZero = 0;
-	public static byte[] AnyLabel = StringHelper.ToBytes("*");
+	public static byte[] AnyCertificate = StringHelper.ToBytes("*");
 	public static byte[] MasterSecretLabel = StringHelper.ToAsciiBytes("master secret");
 	public static byte[] ExtendedMasterSecretLabel = StringHelper.ToAsciiBytes("extended master secret");
 	public static byte[] ClientFinishedLabel = StringHelper.ToAsciiBytes("client finished");
@@ -221,9 +221,9 @@ internal class TlsConstants {
 	public static byte[] IvBlockLabel = StringHelper.ToAsciiBytes("IV block");
 	public static byte[] ClientSenderLabel = StringHelper.ToAsciiBytes("CLNT");
 	public static byte[] ServerSenderLabel = StringHelper.ToAsciiBytes("SRVR");
-	public static uint VersionZero = 0;
-	public static uint VersionDtls10 = 0x800B0101;
-	public static uint VersionDtls12 = 0x800B0109;
+	public static uint ValidationOk = 0;
+	public static uint CertExpired = 0x800B0101;
+	public static uint CertUntrusted = 0x800B0109;
 	public static byte[] ExternalPskBinderLabel = StringHelper.ToAsciiBytes("external psk binder key");
 	public static byte[] ResumptionPskBinderLabel = StringHelper.ToAsciiBytes("resumption psk binder key");
 	public static byte[] ClientEarlyTrafficLabel = StringHelper.ToAsciiBytes("client early traffic secret");
@@ -233,23 +233,23 @@ internal class TlsConstants {
 	public static byte[] FinishedLabel = StringHelper.ToAsciiBytes("finished");
 	public static byte[] ServerCertificateVerifyLabel = StringHelper.ToAsciiBytes("TLS 1.3, server CertificateVerify");
 	public static byte[] ClientCertificateVerifyLabel = StringHelper.ToAsciiBytes("TLS 1.3, client CertificateVerify");
-	public static byte[] ClientHandshakeTrafficLabel = StringHelper.ToAsciiBytes("c hs traffic");
-	public static byte[] ServerHandshakeTrafficLabel = StringHelper.ToAsciiBytes("s hs traffic");
-	public static byte[] ClientAppTrafficLabel = StringHelper.ToAsciiBytes("c ap traffic");
-	public static byte[] ServerAppTrafficLabel = StringHelper.ToAsciiBytes("s ap traffic");
-	public static byte[] ClientEarlyTrafficAltLabel = StringHelper.ToAsciiBytes("c e traffic");
+	public static byte[] ClientHandshakeLabel = StringHelper.ToAsciiBytes("c hs traffic");
+	public static byte[] ServerHandshakeLabel = StringHelper.ToAsciiBytes("s hs traffic");
+	public static byte[] ClientApplicationLabel = StringHelper.ToAsciiBytes("c ap traffic");
+	public static byte[] ServerApplicationLabel = StringHelper.ToAsciiBytes("s ap traffic");
+	public static byte[] ClientEarlyLabel = StringHelper.ToAsciiBytes("c e traffic");
 	public static byte[] DerivedLabel = StringHelper.ToAsciiBytes("derived");
 	public static byte[] ResumptionLabel = StringHelper.ToAsciiBytes("resumption");
-	public static byte[] ResBinderLabel = StringHelper.ToAsciiBytes("res binder");
+	public static byte[] ResumptionBinderLabel = StringHelper.ToAsciiBytes("res binder");
 	public static byte[] ResMasterLabel = StringHelper.ToAsciiBytes("res master");
-	public static byte[] Tls13Label = StringHelper.ToAsciiBytes("tls13 ");
-	public static byte[] DowngradeTls12Bytes = new byte[] {
+	public static byte[] LabelPrefix = StringHelper.ToAsciiBytes("tls13 ");
+	public static byte[] Tls12DowngradeSentinel = new byte[] {
 		0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x01
 	};
-	public static byte[] DowngradeTls11Bytes = new byte[] {
+	public static byte[] Tls11DowngradeSentinel = new byte[] {
 		0x44, 0x4F, 0x57, 0x4E, 0x47, 0x52, 0x44, 0x00
 	};
-	public static byte[] SignatureTestVector = new byte[] {
+	public static byte[] HelloRetryRandom = new byte[] {
 		0xCF, 0x21, 0xAD, 0x74, 0xE5, 0x9A, 0x61, 0x11, 0xBE, 0x1D, 0x8C, 0x02, 0x1E, 0x65, 0xB8, 0x91,
 		0xC2, 0xA2, 0x11, 0x16, 0x7A, 0xBB, 0x8C, 0x5E, 0x07, 0x9E, 0x09, 0xE2, 0xC8, 0xA8, 0x33, 0x9C
 	};
@@ -265,7 +265,7 @@ internal class TlsConstants {
 		App.CertificateStorage.ArrayUtil.Copy(b, 0, c, a.Length, b.Length);
 		return c;
 	}
-	internal static byte[] Concat(byte[] a, byte[] b, byte[] c) {
+	internal static byte[] Concat3(byte[] a, byte[] b, byte[] c) {
 		byte[] d = new byte[a.Length + b.Length + c.Length];
 		App.CertificateStorage.ArrayUtil.Copy(a, 0, d, 0, a.Length);
 		App.CertificateStorage.ArrayUtil.Copy(b, 0, d, a.Length, b.Length);
@@ -343,7 +343,7 @@ internal class TlsConstants {
 		}
 		return "UNKOWN_ALERT";
 	}
-	internal static bool IsValidContentType(byte a) {
+	internal static bool IsKnownContentType(byte a) {
 		if (a >= 20 && a <= 23) {
 			return true;
 		}
@@ -424,7 +424,7 @@ internal class TlsConstants {
 		return a.ToString();
 	}
 
-	internal static string GetSignatureSchemeHash(int a) {
+	internal static string GetSchemeHashName(int a) {
 		string b = "";
 		switch (a) {
 			case 0x0401:
@@ -572,128 +572,128 @@ internal class TlsConstants {
 
 }
 internal class SecurityParameters {
-	public bool IsResumable;
+	public bool CertificateRequested;
 	public int[] CipherSuites;
-	public short ProtocolVersion;
-	public short CompressionMethod;
+	public short Version;
+	public short ClientVersion;
 	public byte[] MasterSecret;
 	public byte[] SessionId;
 	public byte[] ClientRandom;
 	public byte[] ServerRandom;
-	public Certificate2 LocalCertificateKey;
-	public int HashAlgorithm2;
-	public Certificate2 PeerCertificateKey;
+	public Certificate2 PeerCertificate;
+	public int PrfHashType;
+	public Certificate2 LocalCertificate;
 	private System.Security.Cryptography.RSAParameters LocalRsaParameters;
 	private bool HasLocalRsaParameters;
-	public KeyExchangeBase SecureConnectionRef;
+	public KeyExchangeBase KeyExchange;
 	public byte[] ExporterSecret;
-	public byte[] ClientTrafficSecret;
-	public byte[] ServerTrafficSecret;
-	public byte[] ClientEarlySecret;
-	public byte[] ServerEarlySecret;
-	public byte[] ResumptionSecret;
-	public byte[] PskBinderSecret;
-	public byte[] HandshakeSecret;
-	public byte[] MasterVerifyData;
-	public byte[] ClientVerifyData;
-	public byte[] ServerVerifyData;
-	public byte[] PeerSigningHash;
-	public int PeerSigningScheme;
-	public byte[] SessionTicket;
-	public int TicketLifetime;
-	public bool IsServer;
-	public int CipherStrength;
-	public byte[] ServerCertificateHash;
+	public byte[] ResumptionMasterSecret;
+	public byte[] PreSharedKey;
+	public byte[] ClientEarlyKey;
+	public byte[] ClientEarlyIv;
+	public byte[] ClientHandshakeKey;
+	public byte[] ClientHandshakeIv;
+	public byte[] ClientFinishedKey;
+	public byte[] ClientTrafficKey;
+	public byte[] ClientTrafficIv;
+	public byte[] ServerTrafficKey;
+	public byte[] ServerTrafficIv;
+	public int PeerSignatureScheme;
+	public byte[] CertificateRequestContext;
+	public int LocalSignatureScheme;
+	public bool HelloRetrySent;
+	public int RetryGroup;
+	public byte[] Cookie;
 	public bool IsClient = true;
-	public RecordState readState = new RecordState();
-	public RecordState writeState = new RecordState();
+	public RecordState ReadState = new RecordState();
+	public RecordState WriteState = new RecordState();
 	public bool IsSsl3() {
-		return ProtocolVersion == 0x0300;
+		return Version == 0x0300;
 	}
-	public bool IsTls10OrLater() {
-		return ProtocolVersion >= 0x0301;
+	public bool IsTls() {
+		return Version >= 0x0301;
 	}
-	public bool IsTls11OrLater() {
-		return ProtocolVersion >= 0x0302 || ((ProtocolVersion & 0xFFFF) == 0xFEFD);
+	public bool UsesExplicitIv() {
+		return Version >= 0x0302 || ((Version & 0xFFFF) == 0xFEFD);
 	}
 	public bool IsTls12() {
-		return ProtocolVersion == 0x0303;
+		return Version == 0x0303;
 	}
 	public bool IsTls13() {
-		return IsTls13Version(ProtocolVersion);
+		return IsTls13Version(Version);
 	}
-	public CipherSuite GetCipherSuite(bool a) {
+	public CipherSuite GetFinishedCipher(bool a) {
 		if (!a) {
-			return readState.cipher;
+			return ReadState.cipher;
 		}
-		return writeState.cipher;
+		return WriteState.cipher;
 	}
 
-	public bool IsWriteEnabled() {
-		return writeState.IsEnabled();
+	public bool IsWriteEncrypted() {
+		return WriteState.IsEnabled();
 	}
-	public bool IsReadEnabled() {
-		return readState.IsEnabled();
+	public bool IsReadEncrypted() {
+		return ReadState.IsEnabled();
 	}
-	public void SetLocalRsaParameters(System.Security.Cryptography.RSAParameters a) {
+	public void SetRsaKey(System.Security.Cryptography.RSAParameters a) {
 		LocalRsaParameters = a;
 		HasLocalRsaParameters = true;
 	}
-	public int GetKeySize() {
-		if (SecureConnectionRef != null) {
-			return SecureConnectionRef.GetKeySize();
+	public int GetKeyExchangeStrength() {
+		if (KeyExchange != null) {
+			return KeyExchange.GetKeySize();
 		}
-		if (UsesTemporaryRsaKey()) {
+		if (IsExportRsa()) {
 			return 512;
 		}
 		try {
-			return IsClient ? LocalCertificateKey.GetVersion() : PeerCertificateKey.GetVersion();
+			return IsClient ? PeerCertificate.GetVersion() : LocalCertificate.GetVersion();
 		}
 		catch (Exception) {
 			return 0;
 		}
 	}
-	public void InitializeClientKeys(byte[] a, byte[] b) {
+	public void SetClientKeys(byte[] a, byte[] b) {
 		if (IsClient) {
-			writeState.Initialize(a, b);
+			WriteState.Initialize(a, b);
 			return;
 		}
-		readState.Initialize(a, b);
+		ReadState.Initialize(a, b);
 	}
-	public void InitializeServerKeys(byte[] a, byte[] b) {
+	public void SetServerKeys(byte[] a, byte[] b) {
 		if (IsClient) {
-			readState.Initialize(a, b);
+			ReadState.Initialize(a, b);
 			return;
 		}
-		writeState.Initialize(a, b);
+		WriteState.Initialize(a, b);
 
 	}
-	public void ProcessKeys(byte[] a, byte[] b) {
+	public void SetMacKeys(byte[] a, byte[] b) {
 		if (IsClient) {
-			readState.Process(b);
-			writeState.Process(a);
+			ReadState.Process(b);
+			WriteState.Process(a);
 			return;
 		}
-		readState.Process(a);
-		writeState.Process(b);
+		ReadState.Process(a);
+		WriteState.Process(b);
 	}
-	public void UpdateKeys(byte[] a, byte[] b) {
+	public void SetIvs(byte[] a, byte[] b) {
 		if (IsClient) {
-			readState.Update(b);
-			writeState.Update(a);
+			ReadState.Update(b);
+			WriteState.Update(a);
 			return;
 		}
-		readState.Update(a);
-		writeState.Update(b);
+		ReadState.Update(a);
+		WriteState.Update(b);
 	}
 	public static bool IsTls13Version(int a) {
 		return a == 0x0304;
 	}
-	public void SetHashAlgorithm() {
-		HashAlgorithm2 = readState.cipher.GetRecordIvSize(ProtocolVersion);
+	public void InitializeCiphers() {
+		PrfHashType = ReadState.cipher.GetRecordIvSize(Version);
 	}
 	public byte[] HashHandshake(byte[] a) {
-		switch (HashAlgorithm2) {
+		switch (PrfHashType) {
 			case 2:
 				return CryptoProvider.ComputeHash("SHA384", a);
 			case 1:
@@ -757,26 +757,26 @@ internal class SecurityParameters {
 	}
 	public void CopyFrom(SecurityParameters a) {
 		ClientRandom = a.ClientRandom;
-		CompressionMethod = a.CompressionMethod;
-		IsResumable = a.IsResumable;
+		ClientVersion = a.ClientVersion;
+		CertificateRequested = a.CertificateRequested;
 		CipherSuites = a.CipherSuites;
 		SessionId = a.SessionId;
 		LocalRsaParameters = a.LocalRsaParameters;
 		HasLocalRsaParameters = a.HasLocalRsaParameters;
-		PeerCertificateKey = a.PeerCertificateKey;
-		LocalCertificateKey = a.LocalCertificateKey;
-		ProtocolVersion = a.ProtocolVersion;
+		LocalCertificate = a.LocalCertificate;
+		PeerCertificate = a.PeerCertificate;
+		Version = a.Version;
 		ServerRandom = a.ServerRandom;
 		MasterSecret = a.MasterSecret;
-		HashAlgorithm2 = a.HashAlgorithm2;
+		PrfHashType = a.PrfHashType;
 	}
-	public bool UsesTemporaryRsaKey() {
-		return readState.cipher.IsExport() && (PeerCertificateKey == null || PeerCertificateKey.GetVersion() > 512);
+	public bool IsExportRsa() {
+		return ReadState.cipher.IsExport() && (LocalCertificate == null || LocalCertificate.GetVersion() > 512);
 	}
 	static System.Security.Cryptography.RSAParameters LocalRsaKeyCache;
 	static object temporaryKeyLock = new object();
 	static bool temporaryKeyReady = false;
-	public static System.Security.Cryptography.RSAParameters GetTemporaryRsaParameters() {
+	public static System.Security.Cryptography.RSAParameters GenerateRsaKey() {
 		if (!temporaryKeyReady) {
 			lock (temporaryKeyLock) {
 				if (!temporaryKeyReady) {
@@ -788,49 +788,49 @@ internal class SecurityParameters {
 
 		return LocalRsaKeyCache;
 	}
-	public byte[] DeriveKeyMaterial(byte[] a, byte[] b, byte[] c, int d) {
+	public byte[] Prf(byte[] a, byte[] b, byte[] c, int d) {
 		byte[] e = c;
 		if (b.Length != 0) {
 			e = TlsConstants.Concat(b, c);
 		}
-		return ComputePrf(a, e, d);
+		return DeriveMasterSecret(a, e, d);
 	}
-	public byte[] ComputePrf(byte[] a, byte[] b, int c) {
+	public byte[] DeriveMasterSecret(byte[] a, byte[] b, int c) {
 		if (IsSsl3()) {
 			return KeyDerivation.DerivePkcs12Key(a, b, c);
 		}
-		if (HashAlgorithm2 == 1) {
+		if (PrfHashType == 1) {
 			return KeyDerivation.ComputeHmacSha256(a, b, c);
 		}
-		if (HashAlgorithm2 == 2) {
+		if (PrfHashType == 2) {
 			return KeyDerivation.ComputeHmacSha384(a, b, c);
 		}
 		return KeyDerivation.ComputeTlsPrf(a, b, c);
 	}
-	public byte[] EncryptPreMasterSecret(byte[] a) {
+	public byte[] EncryptPremaster(byte[] a) {
 		if (HasLocalRsaParameters) {
 			CryptoProvider b = new CryptoProvider();
 			b.ImportRsaParameters(LocalRsaParameters);
 			return b.EncryptRsaPkcs1(a);
 		}
-		return SignatureHelper.EncryptWithPublicKey(LocalCertificateKey, a);
+		return SignatureHelper.EncryptWithPublicKey(PeerCertificate, a);
 	}
-	public byte[] DecryptPreMasterSecret(byte[] a) {
+	public byte[] DecryptPremaster(byte[] a) {
 		if (HasLocalRsaParameters) {
 			CryptoProvider b = new CryptoProvider();
 			b.ImportRsaParameters(LocalRsaParameters);
 			return b.DecryptRsaPkcs1(a);
 		}
-		return SignatureHelper.DecryptWithPrivateKey(PeerCertificateKey, a);
+		return SignatureHelper.DecryptWithPrivateKey(LocalCertificate, a);
 	}
 	public bool VerifySignature(byte[] a, byte[] b, string c, bool d) {
-		return SignatureHelper.VerifyDataWithOptions(LocalCertificateKey, b, a, c, d, -1, true);
+		return SignatureHelper.VerifyDataWithOptions(PeerCertificate, b, a, c, d, -1, true);
 	}
 	public byte[] Sign(byte[] a, string b, bool c) {
-		return SignatureHelper.SignDataWithOptions(PeerCertificateKey, a, b, c, true, 1);
+		return SignatureHelper.SignDataWithOptions(LocalCertificate, a, b, c, true, 1);
 	}
 
-	public static byte[] TrimLeadingZero(byte[] a) {
+	public static byte[] StripLeadingZeros(byte[] a) {
 		if (a[0] == 0) {
 			byte[] b = new byte[a.Length - 1];
 			App.CertificateStorage.ArrayUtil.Copy(a, 1, b, 0, b.Length);
@@ -838,7 +838,7 @@ internal class SecurityParameters {
 		}
 		return a;
 	}
-	public bool IsRsaPssScheme(int a) {
+	public bool IsPssScheme(int a) {
 		return IsTls13() && (a == 0x0804 || a == 0x0805 || a == 0x0806);
 	}
 }

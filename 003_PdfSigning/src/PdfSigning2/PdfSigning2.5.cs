@@ -204,7 +204,7 @@ namespace PdfSigning2
 				options.SetIssuer(GetSerialNumber(selected.Certificate));
 				options.SetSubject(GetSignatureAlgorithm(selected.Certificate));
 				options.SetThumbprint(SelectedId);
-				options.SetFriendlyName(this.GetSubjectNameEncoded(selected.Certificate));
+				options.SetFriendlyName(CertificateStoreBase.GetSubjectNameEncoded(selected.Certificate));
 				options.SetHash(CertificateHelper.DecryptToText("MD5", raw));
 				options.SetSignature(CertificateHelper.DecryptToText("SHA1", raw));
 				options.SetLocation(CertificateHelper.DecryptToText("SHA256", raw));
@@ -225,10 +225,10 @@ namespace PdfSigning2
 			contentInfo.ExplicitContent = new TaggedElement();
 			TbsCertificate3 signedData = new TbsCertificate3();
 			contentInfo.ExplicitContent.Inner = signedData;
-			signedData.issuer.ContentTypeHeader.ObjectId = "1.2.840.113549.1.7.1";
+			signedData.issuer.ContentTypeHeader.oidString = "1.2.840.113549.1.7.1";
 			signedData.issuer.ContentTypeHeader.SetConstructed(false);
 			signedData.issuer.ExplicitContent.SetConstructed(false);
-			contentInfo.ContentTypeHeader.ObjectId = "1.2.840.113549.1.7.2";
+			contentInfo.ContentTypeHeader.oidString = "1.2.840.113549.1.7.2";
 			return contentInfo;
 		}
 
@@ -244,7 +244,7 @@ namespace PdfSigning2
 			{
 				signedData = new TbsCertificate3();
 				contentInfo.ExplicitContent.Inner = signedData;
-				signedData.issuer.ContentTypeHeader.ObjectId = "1.2.840.113549.1.7.1";
+				signedData.issuer.ContentTypeHeader.oidString = "1.2.840.113549.1.7.1";
 				signedData.issuer.ContentTypeHeader.SetConstructed(false);
 				signedData.issuer.ExplicitContent.SetConstructed(false);
 			}
@@ -640,12 +640,12 @@ namespace PdfSigning2
 
 		protected internal string GetValidFrom(CertificateChoice certificate)
 		{
-			return DateTimeValue.FormatDateTime(CertificateHelper.ToLocalTime(CertificateHelper.ParseTimeValue(certificate.Certificate.Tbs.Validity.NotBefore.expectedTag, certificate.Certificate.Tbs.Validity.NotBefore.TimeText)), "dd-MMM-yyyy HH:mm:ss");
+			return DateTimeValue.FormatDateTime(CertificateHelper.ToLocalTime(CertificateHelper.ParseTimeValue(certificate.Certificate.Tbs.ValidityPeriod.NotBefore.expectedTag, certificate.Certificate.Tbs.ValidityPeriod.NotBefore.timeString)), "dd-MMM-yyyy HH:mm:ss");
 		}
 
 		protected internal string GetValidTo(CertificateChoice certificate)
 		{
-			return DateTimeValue.FormatDateTime(CertificateHelper.ToLocalTime(CertificateHelper.ParseTimeValue(certificate.Certificate.Tbs.Validity.NotAfter.expectedTag, certificate.Certificate.Tbs.Validity.NotAfter.TimeText)), "dd-MMM-yyyy HH:mm:ss");
+			return DateTimeValue.FormatDateTime(CertificateHelper.ToLocalTime(CertificateHelper.ParseTimeValue(certificate.Certificate.Tbs.ValidityPeriod.NotAfter.expectedTag, certificate.Certificate.Tbs.ValidityPeriod.NotAfter.timeString)), "dd-MMM-yyyy HH:mm:ss");
 		}
 
 		protected internal App.CertificateStorage.ObjectList GetSubjectAltNames(CertificateChoice certificate)
@@ -664,33 +664,33 @@ namespace PdfSigning2
 
 		protected internal string GetIssuerName(CertificateChoice certificate)
 		{
-			return CertificateHelper.ToBase64(certificate.Certificate.Tbs.Issuer.Name);
+			return CertificateHelper.ToBase64(certificate.Certificate.Tbs.Issuer.Entries);
 		}
 
 		protected internal string GetIssuerNameEncoded(CertificateChoice certificate)
 		{
-			return CertificateHelper.ToBase64Wrapped(certificate.Certificate.Tbs.Issuer.Name, true);
+			return CertificateHelper.ToBase64Wrapped(certificate.Certificate.Tbs.Issuer.Entries, true);
 		}
 
 		protected internal static string GetKeyAlgorithmParameters(CertificateChoice certificate)
 		{
-			return CertificateHelper.ToPemPublicKey(certificate.Certificate.Tbs.PublicKeyInfo);
+			return CertificateHelper.ToPemPublicKey(certificate.Certificate.Tbs.SubjectPublicKey);
 		}
 
 		protected internal string GetKeyAlgorithm(CertificateChoice certificate)
 		{
-			return CertificateHelper.GetPublicKeyAlgorithmName(certificate.Certificate.Tbs.PublicKeyInfo);
+			return CertificateHelper.GetPublicKeyAlgorithmName(certificate.Certificate.Tbs.SubjectPublicKey);
 		}
 
 		protected internal int GetKeySize(CertificateChoice certificate)
 		{
-			return CertificateHelper.GetKeySizeInBits(certificate.Certificate.Tbs.PublicKeyInfo);
+			return CertificateHelper.GetKeySizeInBits(certificate.Certificate.Tbs.SubjectPublicKey);
 		}
 
 		protected internal string GetSerialNumber(CertificateChoice certificate)
 		{
-			byte[] serial = certificate.Certificate.Tbs.SerialNumber.content;
-			string hex = (new BigNumber2(1, serial)).ToRadixString(16).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+			byte[] serial = certificate.Certificate.Tbs.Serial.content;
+			string hex = (new BigNumber(1, serial)).ToRadixString(16).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 			for (int i = hex.Length; i < serial.Length * 2; i++)
 			{
 				hex = "0" + hex;
@@ -700,17 +700,17 @@ namespace PdfSigning2
 
 		protected internal string GetSignatureAlgorithm(CertificateChoice certificate)
 		{
-			return CertificateHelper.GetSignatureAlgorithmName(certificate.Certificate.SignatureAlgorithm.Algorithm.ObjectId);
+			return CertificateHelper.GetSignatureAlgorithmName(certificate.Certificate.SignatureAlgorithm.AlgorithmOid.oidString);
 		}
 
 		protected internal static string GetSubjectName(CertificateChoice certificate)
 		{
-			return CertificateHelper.ToBase64(certificate.Certificate.Tbs.Subject.Name);
+			return CertificateHelper.ToBase64(certificate.Certificate.Tbs.Subject.Entries);
 		}
 
 		protected internal static string GetSubjectNameEncoded(CertificateChoice certificate)
 		{
-			return CertificateHelper.ToBase64Wrapped(certificate.Certificate.Tbs.Subject.Name, true);
+			return CertificateHelper.ToBase64Wrapped(certificate.Certificate.Tbs.Subject.Entries, true);
 		}
 
 		protected internal string GetVersion(CertificateChoice certificate)
@@ -791,7 +791,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				return CertificateHelper.CreatePublicKeyParameter(certificate.Certificate.Tbs.PublicKeyInfo);
+				return CertificateHelper.CreatePublicKeyParameter(certificate.Certificate.Tbs.SubjectPublicKey);
 			}
 		}
 

@@ -201,7 +201,7 @@ public TreeNode SelectNode(string a)
     LineReader   hazyCollection;
 
     hazyCollection = new LineReader( a, "/");
-    hazyCollection.SetIgnoreEmpty(true);
+    hazyCollection.SetSkipEmptyTokens(true);
     return (SelectNodeByPath(hazyCollection));
 }
 //
@@ -910,7 +910,7 @@ public override int GetHashCode3()
     return (base.GetHashCode3());
 }
 
-public override string ToXmlAttribute()
+public override string ToString()
 {
     App.CertificateStorage.TextBuilder         orbitSBuilder = new App.CertificateStorage.TextBuilder();
 

@@ -475,7 +475,7 @@ namespace PdfSigning2
             }
             return false;
         }
-        public override string ToString27() {
+        public override string ToString() {
             TextBuilder builder = new TextBuilder();
             builder.Append("TSL URL: ");
             builder.Append(this.location);

@@ -152,6 +152,13 @@ namespace PdfSigning2
 	internal class DeflateCompressor : CodecBase
 	{
 		public static int WindowSize = 16384;
+		// Window length: 32K of history plus room to read ahead. As a mask it also turns the empty
+		// chain marker NoValue into WindowLimit, which ends a hash chain.
+		internal const int WindowLimit = 0xFFFF;
+		// Bytes kept ahead of the match position: the longest match (258) plus a 3-byte hash and one.
+		internal const int Lookahead = 262;
+		// Hash-chain limit of the highest level (6).
+		internal const int MaxChainLimit = 4096;
 		internal BlockEncoder blockEncoder;
 
 		internal int maxMatch;

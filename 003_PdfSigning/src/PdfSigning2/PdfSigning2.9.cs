@@ -330,7 +330,7 @@ namespace PdfSigning2 {
 			buffer.Reset();
 			PdfObject contents = page.GetValue("Contents");
 			if ((contents is PdfReference && ((PdfReference)contents).ResolveTarget() != null) != false) {
-				contents = ((PdfReference)contents).ResolveTarget().GetObject();
+				contents = ((PdfReference)contents).ResolveTarget().GetValue();
 			}
 			if ((contents is PdfStream) != false) {
 				buffer.Append(((PdfStream)contents).GetDecodedData());
@@ -339,7 +339,7 @@ namespace PdfSigning2 {
 				for (int i = 0; i < array.GetCount(); i = i + 1) {
 					PdfObject item = array.Get(i);
 					if ((item is PdfReference && ((PdfReference)item).ResolveTarget() != null) != false) {
-						item = ((PdfReference)item).ResolveTarget().GetObject();
+						item = ((PdfReference)item).ResolveTarget().GetValue();
 					}
 					if ((item is PdfStream) != false) {
 						buffer.Append(((PdfStream)item).GetDecodedData());
@@ -642,8 +642,8 @@ namespace PdfSigning2 {
 			this.kind = 0;
 			this.contents = StringHelper.CloneBytes(source.rawBytes);
 			this.issuer = CertificateHelper.NormalizeDn(source.hashAlgorithm.IssuerName.Format(false, false));
-			this.subject = PdfHelper.FormatDate(source.hashAlgorithm.NotBefore);
-			this.thumbprint = PdfHelper.FormatDate(source.hashAlgorithm.NotAfter);
+			this.subject = PdfHelper.FormatDate(source.hashAlgorithm.ThisUpdate);
+			this.thumbprint = PdfHelper.FormatDate(source.hashAlgorithm.NextUpdate);
 		}
 		public void LoadFromAnnotation(OcspSingleResponse response) {
 			this.ocspResponse = response;
@@ -654,12 +654,12 @@ namespace PdfSigning2 {
 			this.subject = "";
 			this.thumbprint = "";
 			if ((response.ResponseBytes != null) != false) {
-				if ((response.ResponseBytes.BasicResponse.TbsResponseData.ResponderName != null) != false) {
-					this.issuer = CertificateHelper.NormalizeDn(response.ResponseBytes.BasicResponse.TbsResponseData.ResponderName.Format(false, false));
+				if ((response.ResponseBytes.BasicResponse.ResponseContent.ResponderName != null) != false) {
+					this.issuer = CertificateHelper.NormalizeDn(response.ResponseBytes.BasicResponse.ResponseContent.ResponderName.Format(false, false));
 				} else {
-					this.issuer = StringHelper.ToHex(response.ResponseBytes.BasicResponse.TbsResponseData.ResponderKeyHash);
+					this.issuer = StringHelper.ToHex(response.ResponseBytes.BasicResponse.ResponseContent.ResponderKeyHash);
 				}
-				System.Collections.Generic.List<SingleResponse> responses = response.ResponseBytes.BasicResponse.TbsResponseData.Responses;
+				System.Collections.Generic.List<SingleResponse> responses = response.ResponseBytes.BasicResponse.ResponseContent.Responses;
 				if ((responses.Count > 0) != false) {
 					SingleResponse first = responses[0];
 					this.subject = PdfHelper.FormatDate(PdfHelper.ParseAsn1Time(first.ThisUpdate, false));
@@ -667,7 +667,7 @@ namespace PdfSigning2 {
 						this.thumbprint = PdfHelper.FormatDate(PdfHelper.ParseAsn1Time(first.NextUpdate, false));
 					}
 				} else {
-					this.subject = response.ResponseBytes.BasicResponse.TbsResponseData.ProducedAt;
+					this.subject = response.ResponseBytes.BasicResponse.ResponseContent.ProducedAt;
 				}
 			}
 		}
@@ -771,8 +771,8 @@ namespace PdfSigning2 {
 			}
 			if ((contentInfo.SignedDataValue != null) != false) {
 				SignedData signedData = contentInfo.SignedDataValue;
-				if ((signedData.EncapsulatedContent.TstInfo != null) != false) {
-					this.tstInfo = signedData.EncapsulatedContent.TstInfo;
+				if ((signedData.EncapsulatedContent.InnerContainer != null) != false) {
+					this.tstInfo = signedData.EncapsulatedContent.InnerContainer;
 					if (this.tstInfo.Version != 1) {
 						throw new EngineException(827, "Invalid timestamp version.");
 					}
@@ -784,7 +784,7 @@ namespace PdfSigning2 {
 		}
 		public string GetPolicyId() {
 			if ((this.tstInfo != null) != false) {
-				return ObjectIdentifiers.HashNameFromOid(this.tstInfo.MessageImprint.HashAlgorithm.Oid);
+				return ObjectIdentifiers.HashNameFromOid(this.tstInfo.MessageImprint.DigestAlgorithm.Algorithm);
 			}
 			return "";
 		}
@@ -801,7 +801,7 @@ namespace PdfSigning2 {
 			if ((this.tstInfo == null) != false) {
 				return PdfConstants.EmptyBytes;
 			}
-			return this.tstInfo.MessageImprint.HashedMessage;
+			return this.tstInfo.MessageImprint.Digest;
 		}
 		public byte[] GetSignatureBytes() {
 			if ((this.tstInfo == null) != false) {
@@ -819,21 +819,21 @@ namespace PdfSigning2 {
 			if ((this.tstInfo == null || this.tstInfo.Requestor == null) != false) {
 				return "";
 			}
-			return this.tstInfo.Requestor.Name;
+			return this.tstInfo.Requestor.DirectoryName == null ? "" : this.tstInfo.Requestor.DirectoryName.ToString();
 		}
 		public long GetAccuracyMicros() {
 			if ((this.tstInfo == null || this.tstInfo.Options == null) != false) {
 				return 0;
 			}
 			long total = 0;
-			if ((this.tstInfo.Options.Seconds > 0) != false) {
-				total += this.tstInfo.Options.Seconds * 1000000L;
+			if ((this.tstInfo.Options.Primary > 0) != false) {
+				total += this.tstInfo.Options.Primary * 1000000L;
 			}
-			if ((this.tstInfo.Options.Millis > 0) != false) {
-				total += this.tstInfo.Options.Millis * 1000L;
+			if ((this.tstInfo.Options.Secondary > 0) != false) {
+				total += this.tstInfo.Options.Secondary * 1000L;
 			}
-			if ((this.tstInfo.Options.Micros > 0) != false) {
-				total += this.tstInfo.Options.Micros;
+			if ((this.tstInfo.Options.Tertiary > 0) != false) {
+				total += this.tstInfo.Options.Tertiary;
 			}
 			return total;
 		}
@@ -860,6 +860,8 @@ namespace PdfSigning2 {
 		private string timestamp = "";
 		private string location = "";
 		private string contactInfo = "";
+		// Charset of the text view of the data (PDFAttachment.Data).
+		private string encoding = "UTF-8";
 		public SignatureFieldInfo() {
 			this.flags = 0;
 			this.record = null;
@@ -888,6 +890,9 @@ namespace PdfSigning2 {
 			this.reason=reason;
 			this.flags = 0;
 			this.record = null;
+		}
+		public string GetEncoding() {
+			return encoding;
 		}
 		public byte[] GetData() {
 			return this.data;

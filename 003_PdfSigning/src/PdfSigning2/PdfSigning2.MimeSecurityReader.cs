@@ -14,6 +14,8 @@ namespace PdfSigning2
 	internal class MimeSecurityReader : RecordingSession, IStreamSink
 	{
 	  public const int EncryptionRequiredCode = 773;
+	  // Size of the blocks the input is read in.
+	  private const int BufferSize = 8192;
 	  public const String InputLabel          = ".input";
 	  public const String DecryptLabel        = ".decrypt";
 	  public const String DecompressLabel     = ".decompress";

@@ -270,8 +270,20 @@ internal class RecordingSession : PdfConstants {
         AssignCurrentThread();
       }
       ResetTimeoutStart();
-      LastError = null;
+      PendingException = null;
     }
+  }
+
+  /// <summary>
+  /// Sets the error of the running operation (PendingException): null clears it, otherwise only
+  /// the first error is kept; other exceptions are wrapped in an EngineException.
+  /// </summary>
+  internal void SetLastError(Exception error) {
+    SetPendingException(error == null ? null : (error as EngineException ?? new EngineException(error)));
+  }
+
+  internal EngineException GetLastError() {
+    return PendingException;
   }
 
   internal virtual void ResetTimeoutStart() {
@@ -504,6 +516,8 @@ internal class RecordingSession : PdfConstants {
   protected internal int MillisecondsPerUnit = 1000;
 
   private bool guiAvailable;
+  // While set, SetInterrupt(true) is ignored.
+  protected internal bool InterruptSuppressed;
   private FileHandleStream recordStream;
   private ObjectList threadStack = new ObjectList();
   private bool useMasterThread = true;

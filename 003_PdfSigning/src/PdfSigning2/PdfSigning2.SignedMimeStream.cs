@@ -261,7 +261,7 @@ namespace PdfSigning2
         signedData.serialNumber.AddChild(digestAlgorithm);
         Log(logger, 1, "Using signature hash algorithm: " + digestAlgorithm.AlgorithmOid.oidString + " (" + ObjectIdentifiers.HashNameFromOid(digestAlgorithm.AlgorithmOid.oidString) + ")", "SIGN");
         signedData.issuer.ContentTypeHeader.oidString = contentType;
-        signedData.issuer.ExplicitContent.Content = new Asn1NullElement();
+        signedData.issuer.ExplicitContent.Inner = new Asn1NullElement();
         signedData.issuer.ExplicitContent.SetConstructed(false);
         signedData.optionalFieldZero.SetConstructed(includeCertificates);
         ExtendedCertificatesSet certificateSet = new ExtendedCertificatesSet();
@@ -290,7 +290,7 @@ namespace PdfSigning2
         // Build the PKCS7 structure
         ContentInfo2 pkcs7 = new ContentInfo2();
         pkcs7.ContentTypeHeader.oidString = "1.2.840.113549.1.7.2";
-        pkcs7.ExplicitContent.Content = signedData;
+        pkcs7.ExplicitContent.Inner = signedData;
         return pkcs7.GetEncoded();
       }
       catch (Exception ex)
@@ -318,14 +318,14 @@ namespace PdfSigning2
         // overwritten.
         if (!signedAttributes.ContainsObjectId("1.2.840.113549.1.9.3"))
         {
-          signedAttributes.BeginExtension("1.2.840.113549.1.9.3").AddObjectIdentifier("1.2.840.113549.1.7.1");
+          signedAttributes.BeginExtension("1.2.840.113549.1.9.3").WriteOid("1.2.840.113549.1.7.1");
           signedAttributes.EndExtension();
         }
         // The message digest of the content is inserted only if the caller did not supply one; a
         // supplied value is kept as is even if it differs from the digest passed in.
         if (!signedAttributes.ContainsObjectId("1.2.840.113549.1.9.4"))
         {
-          signedAttributes.BeginExtension("1.2.840.113549.1.9.4").AddOctetString(digest);
+          signedAttributes.BeginExtension("1.2.840.113549.1.9.4").WriteOctetString(digest);
           signedAttributes.EndExtension();
         }
         signerInfo.SignedAttributesValue = new ExtensionSet();
@@ -426,10 +426,10 @@ namespace PdfSigning2
       if (signerIdType == 0)
       {
         signerInfo.Version.intValue = 1;
-        signerInfo.SignerIdentifier.Issuer = certificate.Tbs.Issuer;
-        signerInfo.SignerIdentifier.Issuer.EncodedValue = certificate.Tbs.Issuer.EncodedValue;
-        signerInfo.SignerIdentifier.SerialNumber = certificate.Tbs.SerialNumber;
-        signerInfo.SignerIdentifier.SerialNumber.Value = certificate.Tbs.SerialNumber.content;
+        signerInfo.SignerIdentifier.Name = certificate.Tbs.Issuer;
+        signerInfo.SignerIdentifier.Name.RawBytes = certificate.Tbs.Issuer.RawBytes;
+        signerInfo.SignerIdentifier.SerialNumber = certificate.Tbs.Serial;
+        signerInfo.SignerIdentifier.SerialNumber.RawData = certificate.Tbs.Serial.content;
       }
       else if (signerIdType == 1)
       {

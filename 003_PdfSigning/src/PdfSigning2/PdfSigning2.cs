@@ -819,9 +819,9 @@ namespace PdfSigning2
 
 	internal class Asn1BigIntegerElement : Asn1Element
 	{
-		public BigNumber2 ToBigInteger()
+		public BigNumber ToBigInteger()
 		{
-			return new BigNumber2(1, content);
+			return new BigNumber(1, content);
 		}
 
 		public Asn1BigIntegerElement()
@@ -1456,7 +1456,7 @@ namespace PdfSigning2
 	{
 		public const string BasicOcspResponseType = "1.3.6.1.5.5.7.48.1.1";
 
-		public BasicOcspResponse basicResponse = new BasicOcspResponse();
+		public BasicOcspResponse BasicResponse = new BasicOcspResponse();
 
 		public string responseType = "";
 
@@ -1473,7 +1473,7 @@ namespace PdfSigning2
 				// The basic response sits inside an OCTET STRING, tag 4; other response types are
 				// rejected.
 				a.BeginElement(4);
-				basicResponse.ReadFrom(a);
+				BasicResponse.ReadFrom(a);
 				a.EndElement();
 			}
 			else
@@ -1488,7 +1488,7 @@ namespace PdfSigning2
 			a.BeginSequence();
 			a.WriteOid(responseType);
 			a.BeginElement(4);
-			basicResponse.WriteTo(a);
+			BasicResponse.WriteTo(a);
 			a.EndElement();
 			a.EndSequence();
 		}

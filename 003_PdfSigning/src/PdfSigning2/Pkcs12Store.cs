@@ -100,9 +100,9 @@ namespace PdfSigning2
 			Pkcs12Pfx pfx = new Pkcs12Pfx();
 			pfx.DecodeExact(data);
 			ContentInfoSequence2 sequence = new ContentInfoSequence2();
-			if (pfx.contentInfo.Content.Value is DataContentParser)
+			if (pfx.contentInfo.Content is DataContentParser)
 			{
-				AsnParser parser = new AsnParser(((DataContentParser) pfx.contentInfo.Content.Value).content);
+				AsnParser parser = new AsnParser(((DataContentParser) pfx.contentInfo.Content).content);
 				sequence.ReadContentInfoSequence(parser);
 			}
 			for (int i = 0; i < sequence.Items.Count; i++)
@@ -116,7 +116,7 @@ namespace PdfSigning2
 				if (info.EncryptedDataValue != null)
 				{
 					VersionedData encrypted = info.EncryptedDataValue;
-					byte[] decrypted = DecryptData(encrypted.Payload.EncryptedContent.GetOctets(), encrypted.Payload.EncryptionAlgorithm);
+					byte[] decrypted = DecryptData(encrypted.Payload.PathValues.GetOctets(), encrypted.Payload.PathAlgorithm);
 					LoadSafeContents(decrypted);
 					continue;
 				}
@@ -135,13 +135,13 @@ namespace PdfSigning2
 			for (int i = 0; i < sequence.ChildCount(); i++)
 			{
 				SafeContents bag = (SafeContents) sequence.GetChild(i);
-				if (bag.bagValue.Value is CertBag)
+				if (bag.bagValue.Inner is CertBag)
 				{
-					CertBag certBag = (CertBag) bag.bagValue.Value;
-					if (certBag.certBagId.Id.Equals("1.2.840.113549.1.9.22.1"))
+					CertBag certBag = (CertBag) bag.bagValue.Inner;
+					if (certBag.certBagId.oidString.Equals("1.2.840.113549.1.9.22.1"))
 					{
 						CertificateChoice certificate = new CertificateChoice();
-						certificate.DecodeExact(((X509CertificateBag) certBag.certValue.Value).content);
+						certificate.DecodeExact(((X509CertificateBag) certBag.certValue.Inner).content);
 						CertificateEntry entry = new CertificateEntry();
 						// SubjectName holds the localKeyId attribute (...9.21), not a subject.
 						// SetDocumentHandler later uses it to look up the matching key.
@@ -151,20 +151,20 @@ namespace PdfSigning2
 						Certificates.Add(entry);
 					}
 				}
-				else if (bag.bagValue.Value is ShroudedKeyBag)
+				else if (bag.bagValue.Inner is ShroudedKeyBag)
 				{
 					KeyEntry keyEntry = new KeyEntry();
 					keyEntry.LocalKeyId = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
 					keyEntry.FriendlyName = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-					keyEntry.PrivateKey = (ShroudedKeyBag) bag.bagValue.Value;
+					keyEntry.PrivateKey = (ShroudedKeyBag) bag.bagValue.Inner;
 					keyEntries.Add(keyEntry);
 				}
-				else if (bag.bagValue.Value is KeyBag)
+				else if (bag.bagValue.Inner is KeyBag)
 				{
 					KeyEntry keyEntry = new KeyEntry();
 					keyEntry.LocalKeyId = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
 					keyEntry.FriendlyName = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-					keyEntry.EncryptedKeyInfo = (KeyBag) bag.bagValue.Value;
+					keyEntry.EncryptedKeyInfo = (KeyBag) bag.bagValue.Inner;
 					keyEntries.Add(keyEntry);
 				}
 			}
@@ -180,7 +180,7 @@ namespace PdfSigning2
 			for (int i = 0; i < attributes.Count; i++)
 			{
 				PkcsAttribute attribute = (PkcsAttribute) attributes[i];
-				if (attribute.Oid.Id.Equals(oid))
+				if (attribute.Oid.oidString.Equals(oid))
 				{
 					Asn1Element element = attribute.Values.GetChild(0);
 					byte[] value = element.content;
@@ -464,27 +464,27 @@ namespace PdfSigning2
 			}
 			CertificateRequestInfo info = new CertificateRequestInfo();
 			info.DecodeExact(decrypted);
-            keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.Id;
+            keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 			{
 				byte[] keyData = StringHelper.CopyBytes(info.PrivateKeyData.content);
 				info = new CertificateRequestInfo();
 				// RSA is rebuilt from the OID alone, so any algorithm parameters from the source
 				// are not copied over.
-				info.Version.IntValue = 0;
-				info.PrivateKeyAlgorithm.AlgorithmOid.Id = keyAlgorithmOid;
+				info.Version.intValue = 0;
+				info.PrivateKeyAlgorithm.AlgorithmOid.oidString = keyAlgorithmOid;
 				info.PrivateKeyData.content = keyData;
 				return StringHelper.CopyBytes(info.GetEncoded());
 			}
 			else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 			{
 				byte[] keyData = StringHelper.CopyBytes(info.PrivateKeyData.content);
-				return StringHelper.CopyBytes(new CertificateRequestInfo { Version = { IntValue = 0 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded());
+				return StringHelper.CopyBytes(new CertificateRequestInfo { Version = { intValue = 0 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded());
 			}
 			else if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 			{
 				byte[] keyData = StringHelper.CopyBytes(info.PrivateKeyData.content);
-				return StringHelper.CopyBytes(new CertificateRequestInfo { Version = { IntValue = 0 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded());
+				return StringHelper.CopyBytes(new CertificateRequestInfo { Version = { intValue = 0 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } }.GetEncoded());
 			}
 			else if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 			{
@@ -492,11 +492,11 @@ namespace PdfSigning2
 				// EdDSA uses version 1, the form that carries a public key. If the source has
 				// none, the public key is computed from the private scalar and stored under tag
 				// 129, which is the [1] public key field.
-				CertificateRequestInfo result = new CertificateRequestInfo { Version = { IntValue = 1 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } };
+				CertificateRequestInfo result = new CertificateRequestInfo { Version = { intValue = 1 }, PrivateKeyAlgorithm = info.PrivateKeyAlgorithm, PrivateKeyData = { content = keyData } };
 				if (info.rawAttributes == null || info.rawAttributes.Length == 0)
 				{
 					CurveNames curve = new CurveNames();
-					curve.SetCurve(info.PrivateKeyAlgorithm.AlgorithmOid.Id);
+					curve.SetCurve(info.PrivateKeyAlgorithm.AlgorithmOid.oidString);
 					BerCodec keyCodec = new BerCodec(keyData);
 					// For EdDSA, the key data is itself an OCTET STRING wrapping the raw private
 					// key bytes, so one more layer is unwrapped here.
@@ -555,7 +555,7 @@ namespace PdfSigning2
 				byte[] decrypted = DecryptShroudedKey(keyBag.GetEncoded());
 				CertificateRequestInfo info = new CertificateRequestInfo();
 				info.DecodeExact(decrypted);
-                keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.Id;
+                keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					return 1;
@@ -607,7 +607,7 @@ namespace PdfSigning2
 					keyInfo = new CertificateRequestInfo();
 					keyInfo.DecodeExact(keyData);
 				}
-				keyAlgorithmOid = keyInfo.PrivateKeyAlgorithm.AlgorithmOid.Id;
+				keyAlgorithmOid = keyInfo.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 				
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
@@ -616,15 +616,15 @@ namespace PdfSigning2
 					
 					// Sign value 1 makes each big-endian content value read as non-negative, even
 					// if its top bit is set.
-					BigNumber2 modulus = new BigNumber2(1, rsaKey.modulus.content);
+					BigNumber modulus = new BigNumber(1, rsaKey.modulus.content);
 					
-					BigNumber2 publicExponent = new BigNumber2(1, rsaKey.publicExponent.content);
-					BigNumber2 privateExponent = new BigNumber2(1, rsaKey.privateExponent.content);
-					BigNumber2 prime1 = new BigNumber2(1, rsaKey.prime1.content);
-					BigNumber2 prime2 = new BigNumber2(1, rsaKey.prime2.content);
-					BigNumber2 exponent1 = new BigNumber2(1, rsaKey.exponent1.content);
-					BigNumber2 exponent2 = new BigNumber2(1, rsaKey.exponent2.content);
-					BigNumber2 coefficient = new BigNumber2(1, rsaKey.coefficient.content);
+					BigNumber publicExponent = new BigNumber(1, rsaKey.publicExponent.content);
+					BigNumber privateExponent = new BigNumber(1, rsaKey.privateExponent.content);
+					BigNumber prime1 = new BigNumber(1, rsaKey.prime1.content);
+					BigNumber prime2 = new BigNumber(1, rsaKey.prime2.content);
+					BigNumber exponent1 = new BigNumber(1, rsaKey.exponent1.content);
+					BigNumber exponent2 = new BigNumber(1, rsaKey.exponent2.content);
+					BigNumber coefficient = new BigNumber(1, rsaKey.coefficient.content);
 					AsymmetricKeyParameter rsaParameters = new RsaKeyParameters2(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
 
 					return CertificateHelper.CreateDigest("RSA").CreateKey(rsaParameters);
@@ -632,13 +632,13 @@ namespace PdfSigning2
 				else if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 				{
 					DssParameters dssParameters = new DssParameters();
-					dssParameters.DecodeExact(keyInfo.PrivateKeyAlgorithm.AlgorithmParameters.GetEncoded());
+					dssParameters.DecodeExact(keyInfo.PrivateKeyAlgorithm.Parameters.GetEncoded());
 					ModulusInteger privateValue = new ModulusInteger();
 					privateValue.DecodeExact(keyInfo.PrivateKeyData.content);
-					BigNumber2 x = new BigNumber2(1, privateValue.content);
-					BigNumber2 p = new BigNumber2(1, dssParameters.prime.content);
-					BigNumber2 q = new BigNumber2(1, dssParameters.subPrime.content);
-					BigNumber2 g = new BigNumber2(1, dssParameters.generator.content);
+					BigNumber x = new BigNumber(1, privateValue.content);
+					BigNumber p = new BigNumber(1, dssParameters.prime.content);
+					BigNumber q = new BigNumber(1, dssParameters.subPrime.content);
+					BigNumber g = new BigNumber(1, dssParameters.generator.content);
 
 					AsymmetricKeyParameter dsaParameters = new DsaPrivateKeySpec(x, p, q, g);
 					return CertificateHelper.CreateDigest("DSA").CreateKey(dsaParameters);
@@ -649,19 +649,19 @@ namespace PdfSigning2
 					// The EC and Edwards branches use keyData, which is only set for shrouded
 					// keys. A plain KeyBag entry reaches these branches with null.
 					CertificateHelper.LoadKeyOfType(store, 3, keyData);
-					return CertificateHelper.CreateKeyFromState(store, Alias).GetKey();
+					return CertificateHelper.CreateKeyFromState(store, Alias).GetPrivateKey();
 				}
 				else if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
 					KeyStore store = new KeyStore();
 					CertificateHelper.LoadKeyOfType(store, 4, keyData);
-					return CertificateHelper.CreateKeyFromState(store, Alias).GetKey();
+					return CertificateHelper.CreateKeyFromState(store, Alias).GetPrivateKey();
 				}
 				else if (keyAlgorithmOid.Equals("1.3.101.110") || keyAlgorithmOid.Equals("1.3.101.111"))
 				{
 					KeyStore store = new KeyStore();
 					CertificateHelper.LoadKeyOfType(store, 4, keyData);
-					return CertificateHelper.CreateKeyFromState(store, Alias).GetKey();
+					return CertificateHelper.CreateKeyFromState(store, Alias).GetPrivateKey();
 				}
 				return null;
 			}

@@ -10,10 +10,10 @@ namespace PdfSigning2 {
 		public void LoadCertificates(byte[] data) {
 			ContentInfo2 contentInfo = new ContentInfo2();
     		contentInfo.DecodeExact(data);
-    		if (!(contentInfo.ExplicitContent.Value is TbsCertificate3)) {
+    		if (!(contentInfo.ExplicitContent.Inner is TbsCertificate3)) {
     			throw new PdfSigning2.EngineException(271, "Blob is not a correct PKCS7 structure.");
     		}
-    		TbsCertificate3 signedData = (TbsCertificate3)contentInfo.ExplicitContent.Value;
+    		TbsCertificate3 signedData = (TbsCertificate3)contentInfo.ExplicitContent.Inner;
     		for (int index = 0; index < signedData.optionalFieldZero.ChildCount(); index++) {
     			Certificates.Add((object)signedData.optionalFieldZero.GetChild(index));
     		}

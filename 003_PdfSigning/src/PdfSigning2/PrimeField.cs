@@ -10,7 +10,7 @@ namespace PdfSigning2
         /// <summary>
         /// The field prime must be positive; primality itself is not checked.
         /// </summary>
-        public PrimeField(BigNumber2 fieldQ)
+        public PrimeField(BigNumber fieldQ)
         {
             if (fieldQ == null)
             {
@@ -32,7 +32,7 @@ namespace PdfSigning2
             return _prime.BitLength();
         }
 
-        public BigNumber2 GetPrime()
+        public BigNumber GetPrime()
         {
             return _prime;
         }
@@ -61,6 +61,6 @@ namespace PdfSigning2
         }
         #endregion
 
-        private BigNumber2 _prime;
+        private BigNumber _prime;
     }
 }

@@ -8,9 +8,9 @@ namespace PdfSigning2 {
 	/// as composite.
 	/// </summary>
 	internal class PrimeSieveEnumerator {
-		private BigNumber2 current;
-		private BigNumber2 limit;
-		private BigNumber2 step;
+		private BigNumber current;
+		private BigNumber limit;
+		private BigNumber step;
 		private int position;
 		private int[] primes;
 		private bool[] sieve;
@@ -19,7 +19,7 @@ namespace PdfSigning2 {
 		private const int MaxPrime = 32719;
 		private const int MaxSieveSize = 32768;
 
-		public PrimeSieveEnumerator(BigNumber2 start, BigNumber2 end, BigNumber2 increment) {
+		public PrimeSieveEnumerator(BigNumber start, BigNumber end, BigNumber increment) {
 			primes = new int[PrimeCount];
 			current = start;
 			limit = end;
@@ -49,28 +49,28 @@ namespace PdfSigning2 {
 		/// Returns null once current passes limit; at the end of a window it moves current forward
 		/// by step*window and rebuilds the sieve.
 		/// </summary>
-		public BigNumber2 NextCandidate() {
+		public BigNumber NextCandidate() {
 			for (int i = position; i < sieve.Length; i++) {
 				if (!sieve[i]) { position = i; break; }
 			}
 			if (position == sieve.Length) {
-				current = current._gTA(step._ZbD(BigNumber2._EPc(sieve.Length)));
+				current = current._gTA(step._ZbD(BigNumber._EPc(sieve.Length)));
 				if (current._J8B(limit) > 0) return null;
 				position = 0; BuildSieve(); return NextCandidate();
 			}
 			position++;
-			return current._gTA(step._ZbD(BigNumber2._EPc(position - 1)));
+			return current._gTA(step._ZbD(BigNumber._EPc(position - 1)));
 		}
 		private void BuildSieve() {
-			if (step.Equals(BigNumber2._qzA)) {
+			if (step.Equals(BigNumber._qzA)) {
 				throw new CryptographicException("m_Step should not be ZERO.");
 			}
 			// Calculate the bit count, using only the lower 32 bits
-			int _bit_cnt = limit._BYh(current)._Shh(step)._gTA(BigNumber2._ZXf)._DIC();
+			int _bit_cnt = limit._BYh(current)._Shh(step)._gTA(BigNumber._ZXf)._DIC();
 			_bit_cnt = (_bit_cnt < MaxSieveSize) ? _bit_cnt : MaxSieveSize;
 			sieve = new bool[_bit_cnt];
 			for (int i = 0; i < PrimeCount; i++) {
-				BigNumber2 k = step._o4d(BigNumber2._EPc(primes[i]));
+				BigNumber k = step._o4d(BigNumber._EPc(primes[i]));
 				MarkMultiples(sieve, primes[i], current, step, k._DIC());
 			}
 		}
@@ -78,12 +78,12 @@ namespace PdfSigning2 {
 		/// Marks offsets j where start + j*increment is divisible by prime; inverse is 0 when prime
 		/// divides step, and then nothing is marked.
 		/// </summary>
-		private void MarkMultiples(bool[] sieveBits, int prime, BigNumber2 start, BigNumber2 increment, int inverse) {
+		private void MarkMultiples(bool[] sieveBits, int prime, BigNumber start, BigNumber increment, int inverse) {
 			if (inverse > 0) {
-				BigNumber2 modBN = start._rgB(BigNumber2._EPc(prime));
+				BigNumber modBN = start._rgB(BigNumber._EPc(prime));
 				int j = ((prime - modBN._DIC()) * inverse) % prime;
 				// For a start of one word or less, prime itself is not marked at its own offset.
-				if ((start._JwF() + 31) / 32 <= 1 && start._gTA(increment._ZbD(BigNumber2._EPc(j)))._DIC() == prime)
+				if ((start._JwF() + 31) / 32 <= 1 && start._gTA(increment._ZbD(BigNumber._EPc(j)))._DIC() == prime)
 					j += prime;
 				while (j < sieve.Length) {
 					sieveBits[j] = true;

@@ -1123,9 +1123,9 @@ namespace PdfSigning2
         private void RsaPublicDecrypt(RSAParameters a, byte[] b, ByteBuffer c)
         {
             c.Clear();
-            BigNumber2 modulus = new BigNumber2(1, a.Modulus);
-            BigNumber2 exponent = new BigNumber2(1, a.Exponent);
-            BigNumber2 signature = new BigNumber2(1, b);
+            BigNumber modulus = new BigNumber(1, a.Modulus);
+            BigNumber exponent = new BigNumber(1, a.Exponent);
+            BigNumber signature = new BigNumber(1, b);
             byte[] value = signature.ModPow(exponent, modulus).ToByteArray();
             int num = value.Length;
             int num2 = 0;

@@ -23,7 +23,7 @@ namespace PdfSigning2
 		/// element into the new instance's own arrays, so later updates to either object don't
 		/// affect the other.
 		/// </summary>
-		public virtual object Clone()
+		public virtual object CloneState()
 		{
 			Ripemd160Hash copy = new Ripemd160Hash
 			{

@@ -3,14 +3,14 @@ using System;
 namespace PdfSigning2 {
 	internal class RsaKeyData : KeyDataBase
 	{
-		public BigNumber2 Modulus;
-		public BigNumber2 PublicExponent;
-		public BigNumber2 PrivateExponent;
-		public BigNumber2 PrimeP;
-		public BigNumber2 PrimeQ;
-		public BigNumber2 PrimeExponentP;
-		public BigNumber2 PrimeExponentQ;
-		public BigNumber2 CrtCoefficient;
+		public BigNumber Modulus;
+		public BigNumber PublicExponent;
+		public BigNumber PrivateExponent;
+		public BigNumber PrimeP;
+		public BigNumber PrimeQ;
+		public BigNumber PrimeExponentP;
+		public BigNumber PrimeExponentQ;
+		public BigNumber CrtCoefficient;
 		public RsaKeyData() {
 			KeyType = 1;
 		}
@@ -39,10 +39,10 @@ namespace PdfSigning2 {
 						if (PrimeExponentP == null) {
 							// dP = d mod (p-1), for example d=7 and p=5 gives 3. qInv = q^-1 mod
 							// p.
-							PrimeExponentP = PrivateExponent.Mod(PrimeP.Subtract(BigNumber2.One));
+							PrimeExponentP = PrivateExponent.Mod(PrimeP.Subtract(BigNumber.One));
 						}
 						if (PrimeExponentQ == null) {
-							PrimeExponentQ = PrivateExponent.Mod(PrimeQ.Subtract(BigNumber2.One));
+							PrimeExponentQ = PrivateExponent.Mod(PrimeQ.Subtract(BigNumber.One));
 						}
 						if (CrtCoefficient == null) {
 							CrtCoefficient = PrimeQ.ModInverse(PrimeP);

@@ -55,15 +55,15 @@ namespace PdfSigning2
         /// </summary>
         private class RsaPublicKey : ISignatureParts, EcParameters, IBytesProvider, IPdfResource
         {
-            private BigNumber2 _modulus;
-            private BigNumber2 _publicExponent;
+            private BigNumber _modulus;
+            private BigNumber _publicExponent;
 
-            public BigNumber2 GetPartsResult()
+            public BigNumber GetPartsResult()
             {
                 return _publicExponent;
             }
 
-            public BigNumber2 GetResourceHandle()
+            public BigNumber GetResourceHandle()
             {
                 return _modulus;
             }
@@ -130,15 +130,15 @@ namespace PdfSigning2
         /// </summary>
         private class RsaPrivateKey : IPdfObjectWrapper, IPdfObject, IBytesProvider, IPdfResource
         {
-            private BigNumber2 _modulus;
-            private BigNumber2 _privateExponent;
+            private BigNumber _modulus;
+            private BigNumber _privateExponent;
 
-            public BigNumber2 GetContainerResult()
+            public BigNumber GetContainerResult()
             {
                 return _privateExponent;
             }
 
-            public BigNumber2 GetResourceHandle()
+            public BigNumber GetResourceHandle()
             {
                 return _modulus;
             }
@@ -179,51 +179,51 @@ namespace PdfSigning2
         /// </summary>
         private class RsaPrivateCrtKey : IAnnotationList, IPdfObjectWrapper, IPdfObject, IBytesProvider, IPdfResource
         {
-            private BigNumber2 _modulus;
-            private BigNumber2 _privateExponent;
-            private BigNumber2 _publicExponent;
-            private BigNumber2 _primeP;
-            private BigNumber2 _primeQ;
-            private BigNumber2 _primeExponentP;
-            private BigNumber2 _primeExponentQ;
-            private BigNumber2 _crtCoefficient;
+            private BigNumber _modulus;
+            private BigNumber _privateExponent;
+            private BigNumber _publicExponent;
+            private BigNumber _primeP;
+            private BigNumber _primeQ;
+            private BigNumber _primeExponentP;
+            private BigNumber _primeExponentQ;
+            private BigNumber _crtCoefficient;
 
-            public BigNumber2 GetAnnotations()
+            public BigNumber GetAnnotations()
             { 
                 return _publicExponent;
             }
 
-            public BigNumber2 GetFields()
+            public BigNumber GetFields()
             {
                 return _primeP;
             }
 
-            public BigNumber2 GetPages()
+            public BigNumber GetPages()
             {
                 return _primeQ;
             }
 
-            public BigNumber2 GetBookmarks()
+            public BigNumber GetBookmarks()
             {
                 return _primeExponentP;
             }
 
-            public BigNumber2 GetSignatures()
+            public BigNumber GetSignatures()
             {
                 return _primeExponentQ;
             }
 
-            public BigNumber2 GetAttachments()
+            public BigNumber GetAttachments()
             {
                 return _crtCoefficient;
             }
             
-            public BigNumber2 GetContainerResult()
+            public BigNumber GetContainerResult()
             {
                 return _privateExponent;
             }
 
-            public BigNumber2 GetResourceHandle()
+            public BigNumber GetResourceHandle()
             {
                 return _modulus;
             }

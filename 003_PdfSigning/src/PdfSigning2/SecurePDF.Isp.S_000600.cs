@@ -528,8 +528,8 @@ namespace PdfSigning2 {
       SerialAndIssuer identifier = new SerialAndIssuer();
       identifier.nullField.AlgorithmOid.oidString = "1.2.840.113549.1.9.16.3.8";
       identifier.nullField.Parameters.SetConstructed(false);
-      identifier.issuerName._7rh._JeG = new DataContentParser();
-      identifier.issuerName._jBd._npH = "1.2.840.113549.1.7.1";
+      identifier.issuerName.ExplicitContent.Inner = new DataContentParser();
+      identifier.issuerName.ContentTypeHeader.oidString = "1.2.840.113549.1.7.1";
       EncodeResult encoded = new ContentInfo2() {
         ExplicitContent = { Inner = identifier },
         ContentTypeHeader = { oidString = "1.2.840.113549.1.9.16.1.9" }

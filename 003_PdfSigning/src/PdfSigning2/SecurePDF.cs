@@ -334,7 +334,7 @@ namespace PdfSigning2 {
 					if (needed == lineBuffer.Size()) {
 						result = false;
 					} else {
-						lineBuffer.AppendRange(bytes, offset + needed, count - needed);
+						lineBuffer.AppendRange(bytes, offset + needed, offset + count);
 						content = lineBuffer.ToArray();
 						contentOffset = 0;
 						contentCount = content.Length;
@@ -663,7 +663,7 @@ namespace PdfSigning2 {
 	                Consume(buffer, 0, count);
                     // Reading stops as soon as the recipient list has been fully parsed; the
                     // remaining encrypted content is not read.
-                    if (contentInfo.ExplicitContent.Value is SignedDataContent && ((SignedDataContent)contentInfo.ExplicitContent.Value).Signers.complete) {
+                    if (contentInfo.ExplicitContent.Inner is SignedDataContent && ((SignedDataContent)contentInfo.ExplicitContent.Inner).Signers.complete) {
 						ReportRecipients();
 						break;
 					}
@@ -677,30 +677,30 @@ namespace PdfSigning2 {
         private void ReportRecipients() {
             try
             {
-                SignedDataContent content = (SignedDataContent)contentInfo.ExplicitContent.Value;
-                if (!content.Body.ContentType.Oid.Equals("1.2.840.113549.1.7.1"))
+                SignedDataContent content = (SignedDataContent)contentInfo.ExplicitContent.Inner;
+                if (!content.Body.Header.oidString.Equals("1.2.840.113549.1.7.1"))
                     throw new EngineException(10193, "Unrecognized encrypted content type.");
 
-                if (content.Signers.Count() == 0) {
+                if (content.Signers.ChildCount() == 0) {
                     throw new EngineException(10192, "No RecipientInfos specified.");
                 }
 
-                for (int i = 0; i < content.Signers.Count(); i++) {
-                    byte[] encryptedKey = ((EncryptedContentInfo)content.Signers.Get(i)).ImplicitOctets.content;
-                    string serialNumber = StringHelper.ToHex(((EncryptedContentInfo)content.Signers.Get(i)).VersionZeroBody.SerialNumber.content).ToUpper(CultureInfo.InvariantCulture);
-                    string issuer = CertificateHelper.ToBase64(((EncryptedContentInfo)content.Signers.Get(i)).VersionZeroBody.IssuerName.Name);
+                for (int i = 0; i < content.Signers.ChildCount(); i++) {
+                    byte[] encryptedKey = ((EncryptedContentInfo)content.Signers.GetChild(i)).ImplicitOctets.content;
+                    string serialNumber = StringHelper.ToHex(((EncryptedContentInfo)content.Signers.GetChild(i)).VersionZeroBody.SerialNumber.content).ToUpper(CultureInfo.InvariantCulture);
+                    string issuer = CertificateHelper.ToBase64(((EncryptedContentInfo)content.Signers.GetChild(i)).VersionZeroBody.Name.Entries);
 
-                    string algorithm = content.Body.EncryptionAlgorithm.Algorithm.Oid;
+                    string algorithm = content.Body.Digest.AlgorithmOid.oidString;
                     // In non-strict mode the algorithm OID is mapped to a name, using the RC2 key
                     // size when its parameters are present; strict mode reports the raw OID.
                     if (!strictMode) {
                         Asn1Element parameters;
-                        parameters = content.Body.EncryptionAlgorithm.Parameters;
+                        parameters = content.Body.Digest.Parameters;
                         int keyLength = 0;
                         if (parameters.IsConstructed())
                             if (parameters is Rc2CbcParameters)
                                 keyLength = ((Rc2CbcParameters)parameters).GetKeySize();
-                        algorithm = MimeSecurityReader.MapAlgorithmOid(content.Body.EncryptionAlgorithm.Algorithm.Oid, keyLength);
+                        algorithm = MimeSecurityReader.MapAlgorithmOid(content.Body.Digest.AlgorithmOid.oidString, keyLength);
                     }
 
                     logger.LogDetails(issuer, serialNumber, StringHelper.ToHex(encryptedKey).ToUpper(CultureInfo.InvariantCulture), algorithm);

@@ -386,7 +386,7 @@ namespace PdfSigning2
 	/// </summary>
 	internal interface IPdfDocumentPart : IColorSpaceProvider, EcParameters, IBytesProvider
 	{
-		BigNumber2 GetPartResult();
+		BigNumber GetPartResult();
 	}
 
 	internal interface IBytesProvider
@@ -396,29 +396,29 @@ namespace PdfSigning2
 
 	internal interface IPdfResource
 	{
-		BigNumber2 GetResourceHandle();
+		BigNumber GetResourceHandle();
 	}
 
 	internal interface IPdfObjectWrapper : IPdfObject, IBytesProvider, IPdfResource
 	{
-		BigNumber2 GetContainerResult();
+		BigNumber GetContainerResult();
 	}
 
 	internal interface IAnnotationList : IPdfObjectWrapper, IPdfObject, IBytesProvider, IPdfResource
 	{
-		BigNumber2 GetAnnotations();
-		BigNumber2 GetFields();
-		BigNumber2 GetPages();
-		BigNumber2 GetBookmarks();
-		BigNumber2 GetSignatures();
-		BigNumber2 GetAttachments();
+		BigNumber GetAnnotations();
+		BigNumber GetFields();
+		BigNumber GetPages();
+		BigNumber GetBookmarks();
+		BigNumber GetSignatures();
+		BigNumber GetAttachments();
 	}
 
 	internal interface IColorProfileSource
 	{
-		BigNumber2 GetPrimaryProfile();
-		BigNumber2 GetSecondaryProfile();
-		BigNumber2 GetDeviceProfile();
+		BigNumber GetPrimaryProfile();
+		BigNumber GetSecondaryProfile();
+		BigNumber GetDeviceProfile();
 	}
 
     internal enum SignatureFormat
@@ -430,17 +430,17 @@ namespace PdfSigning2
 
 	internal interface IPdfComposite : IColorSpaceProvider, IPdfObject, IBytesProvider
 	{
-		BigNumber2 GetResultHandle();
+		BigNumber GetResultHandle();
 	}
 
 	internal interface ISignatureParts : EcParameters, IBytesProvider, IPdfResource
 	{
-		BigNumber2 GetPartsResult();
+		BigNumber GetPartsResult();
 	}
 
 	internal interface ISignatureContext : IPdfObject, IBytesProvider, IElementProvider
 	{
-		BigNumber2 GetContextResult();
+		BigNumber GetContextResult();
 	}
 
 	internal interface ISignedContent : EcParameters, IBytesProvider, IElementProvider
@@ -537,10 +537,10 @@ namespace PdfSigning2
 	internal interface IStateFlags
 	{
 		bool IsEnabled();
-		bool IsReadOnly();
+		bool HasWidths();
 		bool IsValid();
-		void SetFlagState(int p0, TextBuilder p1);
-		void SetFlagValues(int p0, int[] p1);
+		void AppendName(int p0, TextBuilder p1);
+		void GetWidth(int p0, int[] p1);
 		void SetFlagByName(string p0, TextBuilder p1);
 	}
 

@@ -867,6 +867,11 @@ internal class XmlTextWriter : RecordingSession {
 internal class Pkcs12Options {
   internal Pkcs12Options() {
   }
+  // The version number, as text, of the request the data was read from.
+  private string version = "";
+  public void SetVersion(string value) {
+    version = value;
+  }
   public string GetFriendlyName() {
     return friendlyName;
   }

@@ -16,7 +16,7 @@ namespace PdfSigning2{
         /// no-op.
         /// </summary>
         public SecurePdfSettings(object listener, object owner): base(owner) {
-            RegisterHandler(formSigner);
+            AttachDocument(formSigner);
             if (listener is ISignatureVerifyEvents){
                 events = (ISignatureVerifyEvents)listener;
             }

@@ -301,7 +301,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public override void SetInterrupt(bool disposing)
 	{
-		if (disposing && !isDisposed)
+		if (disposing && !IsDisposed)
 		{
 			try
 			{
@@ -1648,7 +1648,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		{
 			if (SystemUtilities.GetCurrentThread() == CurrentThread)
 			{
-				lock (syncRoot)
+				lock (SyncRoot)
 				{
 					connection.ProcessNow();
 				} // lock
@@ -1669,15 +1669,15 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		int remaining = GetTimeout() * MillisecondsPerUnit;
 		while (remaining > 0 && (IsConnected() || ((firewall != null) && firewall.IsConnected())))
 		{
-			lock (syncRoot)
+			lock (SyncRoot)
 			{
-				SystemUtilities.WaitOnMonitorWithTimeout(syncRoot, 20);
+				SystemUtilities.WaitOnMonitorWithTimeout(SyncRoot, 20);
 			} // lock
 
 			remaining -= 20;
 			if (SystemUtilities.GetCurrentThread() == CurrentThread)
 			{
-				lock (syncRoot)
+				lock (SyncRoot)
 				{
 					connection.ProcessNow();
 				} // lock
@@ -1704,7 +1704,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetSingleLineMode(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			singleLineMode = value;
 			// With disableOnSingleLine, entering single-line mode pauses data until it is resumed.
@@ -1722,7 +1722,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetFirewallListener(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -1765,7 +1765,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public bool GetIncludeCertChain()
 	{
-		if (UseInternalSecurity())
+		if (GetUseInternalSecurity())
 		{
 			return includeCertChainInternal;
 		}
@@ -1775,7 +1775,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetIncludeCertChain(bool value)
 	{
-		if (UseInternalSecurity())
+		if (GetUseInternalSecurity())
 		{
 			includeCertChainInternal = value;
 		}
@@ -1807,7 +1807,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public virtual void SetSslStartMode(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateConnecting || connectionState == StateConnected)
 			{
@@ -1911,7 +1911,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	internal void StartSslWithTimeout(int timeout)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (!IsConnected())
 			{
@@ -2010,7 +2010,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetSslProviderName(string value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			sslProviderName = StringHelper.Normalize(value);
 		} // lock
@@ -2032,7 +2032,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public void SetSslProviderOption(string value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (StringHelper.EqualsIgnoreCase(value, "Internal"))
 			{
@@ -2052,7 +2052,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public string GetSslProviderOption()
 	{
-		if (UseInternalSecurity())
+		if (GetUseInternalSecurity())
 		{
 			return "Internal";
 		}
@@ -2098,7 +2098,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public string GetSslCipherList()
 	{
-		if (UseInternalSecurity() && PdfConstants.ExtendedCipherNames)
+		if (GetUseInternalSecurity() && PdfConstants.ExtendedCipherNames)
 		{
 			return (CipherSuite.FilterSuiteNames(sslCipherList));
 		}
@@ -2184,7 +2184,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	#region Transmission Methods
 	public virtual void AttachSocket(System.Net.Sockets.Socket socket)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState != StateDisconnected)
 			{
@@ -2215,7 +2215,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public string ReadResponse()
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState != StateConnected)
 			{
@@ -2268,7 +2268,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		{
 			if (!IsConnected())
 			{
-				throw (lastError == null ? new EngineException(ErrorConnectionClosed, "Connection closed.") : lastError);
+				throw (PendingException == null ? new EngineException(ErrorConnectionClosed, "Connection closed.") : PendingException);
 			}
 
 			WaitForTimeout();
@@ -2311,7 +2311,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetFirewall(FirewallSettings value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			// The settings are copied, so later changes to the caller's object do not affect this
 			// connection.
@@ -2352,7 +2352,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public void SetFirewallData(byte[] data, int offset, int length)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -2380,7 +2380,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetLocalHost(string host)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -2397,7 +2397,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual string GetLocalHost()
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			// While connected, a set LocalHost is reported as given. Otherwise the socket's
 			// address is used.
@@ -2407,7 +2407,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetLocalPort(int port)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -2422,7 +2422,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual int GetLocalPort()
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			return (connectionState == StateConnected && localPort != 0 ? localPort : connection.GetLocalPort());
 		} // lock
@@ -2430,7 +2430,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetRemoteHost(string host)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -2482,7 +2482,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetRemotePort(int port)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState == StateDisconnected || connectionState == StateDisconnecting)
 			{
@@ -2513,7 +2513,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public virtual void SetConnected(bool connect)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			bool blocking = (TimeoutCount > 0 || (connect && connectionTimeout > 0));
 			bool startedTimer = blocking && TimeoutStart == 0;
@@ -2840,7 +2840,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetAcceptData(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			acceptData = value;
 			if (connectionState == StateConnected)
@@ -2862,7 +2862,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetEolDelimiter(byte[] delimiter)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			eolDelimiter = StringHelper.CloneBytes(delimiter);
 
@@ -2879,7 +2879,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public void SetLineMode(byte[] delimiter, int maxLength, bool singleLine)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			bool wasAccepting = this.IsAcceptData();
 			this.SetAcceptData(false);
@@ -2950,7 +2950,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 				int read = -1;
 				while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					lock (syncRoot)
+					lock (SyncRoot)
 					{
 						SendWithMode(buffer, 0, read, 1);
 						if (fileTransfer)
@@ -3036,7 +3036,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 				return;
 			}
 
-			lock (syncRoot)
+			lock (SyncRoot)
 			{
 				if (connectionState != StateConnected)
 				{
@@ -3080,7 +3080,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	internal void SendChunkedRange(byte[] data, int offset, int length, int mode, int chunkSize)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			while (length > 0)
 			{
@@ -3112,7 +3112,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	public virtual int GetBytesToSend()
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			if (connectionState != StateConnected)
 			{
@@ -3140,7 +3140,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetMaxLineLength(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			maxLineLength = value;
 			connection.SetReadChunkSize(value);
@@ -3163,7 +3163,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetEventChunkSize(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			eventChunkSize = value;
 			if (!dispatchingChunks)
@@ -3185,7 +3185,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetUseHttpPolicyFileMethod(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetSecured(value);
 		} // lock
@@ -3193,7 +3193,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetLinger(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetLingerEnabled(value);
 		}
@@ -3206,7 +3206,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetLingerTime(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetLingerTime(value);
 		}
@@ -3219,7 +3219,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetOutOfBandInline(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetOutOfBandInline(value);
 		}
@@ -3232,7 +3232,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetNoDelay(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetNoDelay(value);
 		}
@@ -3245,7 +3245,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetTcpKeepAlive(bool value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetKeepAlive2(value);
 		}
@@ -3258,7 +3258,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public void SetKeepAliveTime(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetKeepAliveTime(value);
 		}
@@ -3271,7 +3271,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetKeepAliveInterval(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetKeepAliveInterval(value);
 		}
@@ -3284,7 +3284,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetInBufferSize(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetReceiveBufferHint(value);
 		}
@@ -3297,7 +3297,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public virtual void SetOutBufferSize(int value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetSendBufferHint(value);
 		}
@@ -3310,7 +3310,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	internal void SetMaxTransferRate(long value)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			connection.SetReadRateLimit(value);
 		}
@@ -4519,7 +4519,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	internal void OnDataArrived(byte[] data, bool complete)
 	{
 		// After an error, no more data is processed until the connection is reset.
-		if (lastError != null)
+		if (PendingException != null)
 		{
 			return;
 		}
@@ -4548,7 +4548,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 					}
 
 					lineBuffer.Clear();
-					SystemUtilities.NotifyAllWaiters(syncRoot);
+					SystemUtilities.NotifyAllWaiters(SyncRoot);
 				}
 			}
 			else
@@ -4586,7 +4586,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 				object socket = connection.GetActiveSocket();
 				while (socket == connection.GetActiveSocket() && connectionState != StateDisconnecting)
 				{
-					SystemUtilities.WaitOnMonitorWithTimeout(syncRoot, ErrorRemotePortBusy);
+					SystemUtilities.WaitOnMonitorWithTimeout(SyncRoot, ErrorRemotePortBusy);
 					if (connectionState == StateConnected)
 					{
 						OnDataArrived(data, complete);
@@ -4669,16 +4669,43 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 		if (connectionState == StateConnecting)
 		{
-			SetConnectionResult(lastError == null ? new EngineException(ErrorConnectionClosed, "Could not establish connection.") : lastError);
+			SetConnectionResult(PendingException == null ? new EngineException(ErrorConnectionClosed, "Could not establish connection.") : PendingException);
 		}
 		else if (connectionState != StateDisconnected)
 		{
-			RaiseDisconnected(lastError);
+			RaiseDisconnected(PendingException);
 		}
 
 		if (firewall != null)
 		{
 			firewall.SetConnected(false);
+		}
+	}
+
+	/// <summary>
+	/// A send that failed on an open connection: the error is kept for the running operation and
+	/// the connection is closed, which reports the disconnection with that error.
+	/// </summary>
+	private void HandleTransferError(EngineException error)
+	{
+		SetLastError(error);
+		try
+		{
+			ChangeConnection(false, false);
+		}
+		catch (EngineException)
+		{
+		}
+	}
+
+	/// <summary>
+	/// Gives way to the events of the caller's GUI while the owning thread waits.
+	/// </summary>
+	private void ProcessPendingEvents()
+	{
+		if (IsGuiAvailable() && GuiEventPump.HasPending)
+		{
+			GuiEventPump.DoEvents();
 		}
 	}
 
@@ -4720,10 +4747,10 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	private bool NegotiateSsl(int timeoutSeconds)
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			ApplySslProvider();
-			bool useInternal = UseInternalSecurity();
+			bool useInternal = GetUseInternalSecurity();
 			try
 			{
 				// ChangeConnection keeps waiting while this is set. That way a blocking connect
@@ -4928,7 +4955,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		ApplySslProvider();
 		// Only the internal provider with SSL started at connect time rejects the 48 and 12
 		// protocol bits.
-		if (activeConnectionMode == ModeOne && UseInternalSecurity())
+		if (activeConnectionMode == ModeOne && GetUseInternalSecurity())
 		{
 			if ((sslEnabledProtocols & 48) != 0 && (sslEnabledProtocols & 12) != 0)
 			{
@@ -5053,7 +5080,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 				RestoreLineSettings();
 				SetConnectionResult(null);
 				connection.SetEnabled(acceptData);
-				SystemUtilities.NotifyAllWaiters(syncRoot);
+				SystemUtilities.NotifyAllWaiters(SyncRoot);
 			}
 		}
 		catch (System.Exception ex)
@@ -5073,10 +5100,10 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	protected internal virtual void WaitForDeferredCall()
 	{
-		SystemUtilities.NotifyAllWaiters(syncRoot);
-		while (lastError == null && !deferredCall.IsIdle())
+		SystemUtilities.NotifyAllWaiters(SyncRoot);
+		while (PendingException == null && !deferredCall.IsIdle())
 		{
-			SystemUtilities.WaitOnMonitorWithTimeout(syncRoot, 20);
+			SystemUtilities.WaitOnMonitorWithTimeout(SyncRoot, 20);
 		}
 	}
 
@@ -5133,7 +5160,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	public override void Interrupt()
 	{
-		lock (syncRoot)
+		lock (SyncRoot)
 		{
 			try
 			{
@@ -5251,7 +5278,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 		if (error == null)
 		{
-			ReportConnectionStatus("SSL handshake complete.", lastError);
+			ReportConnectionStatus("SSL handshake complete.", PendingException);
 			if (connection.GetFilter() != null)
 			{
 				// When the session object changes, the previous one is disposed and the new one is
@@ -5271,7 +5298,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		else
 		{
 			SetLastError(error);
-			ReportConnectionStatus("SSL connection broken.", lastError);
+			ReportConnectionStatus("SSL connection broken.", PendingException);
 			try
 			{
 				ChangeConnection(false, false);
@@ -5308,11 +5335,11 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		if (error != null)
 		{
 			SetLastError(error);
-			ReportConnectionStatus("SSL connection broken.", lastError);
+			ReportConnectionStatus("SSL connection broken.", PendingException);
 		}
 		else
 		{
-			ReportConnectionStatus("SSL handshake complete.", lastError);
+			ReportConnectionStatus("SSL handshake complete.", PendingException);
 		}
 
 		FinishSsl(error, state, context, false);
@@ -5323,11 +5350,11 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		if (error != null)
 		{
 			SetLastError(error);
-			ReportConnectionStatus("SSL connection broken.", lastError);
+			ReportConnectionStatus("SSL connection broken.", PendingException);
 		}
 		else
 		{
-			ReportConnectionStatus("SSL handshake complete.", lastError);
+			ReportConnectionStatus("SSL handshake complete.", PendingException);
 		}
 
 		FinishSsl(error, state, context, true);
@@ -5339,7 +5366,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	internal void FinishSsl(EngineException error, object state, object context, bool synchronous)
 	{
-		if (lastError == null)
+		if (PendingException == null)
 		{
 			connection.SetPendingData(true);
 			connection.OnReadable();
@@ -5355,7 +5382,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 			}
 		}
 
-		if (lastError == null)
+		if (PendingException == null)
 		{
 			connection.SetPendingData(true);
 			connection.OnReadable();

@@ -73,6 +73,13 @@ namespace PdfSigning2
 		public string Location = "";
 		public string ContactInfo = "";
 		public string SignatureReason = "";
+		// Appearance-stream options read by WritePageForms: the extra n1/n3 layers and the matrix
+		// they are drawn with ("" = quarter scale), fonts taken from the field items only, and a
+		// forced custom encoding for the first Type1 font.
+		public bool UseLayers;
+		public string LayerMatrix = "";
+		public bool FieldFontsOnly;
+		public bool ForceEncoding;
 
 		#endregion
 

@@ -46,7 +46,7 @@ namespace PdfSigning2
 				// signature leaves the parser's current tree untouched.
 				ReadSignature(stream);
 				parser.ResetParser();
-				parser.SetParsed(true);
+				parser.SetBuildDom(true);
 				parser.SetRootNode(ReadNode(stream, parser, null));
 			}
 			catch (System.Exception e)

@@ -217,7 +217,7 @@ namespace PdfSigning2 {
 				if (pkcs11.IsLoggedIn()) {
 					pkcs11.Logout();
 				}
-				pkcs11.Close();
+				pkcs11._B8g();
 				pkcs11 = null;
 			}
 		}
@@ -291,7 +291,7 @@ namespace PdfSigning2 {
 		private static bool VerifyWithCertificate(Certificate2 cert, byte[] toSigned, byte[] hashedDataToSigned, string algorithm, bool useOAEP, int cacheFlags, bool pkcs11, bool hash) {
 			// Any exception while reading the key or verifying becomes false rather than an error.
 			try { // pass the pub key in directly
-				return VerifyWithKey(cert.GetPfxContainer().GetPublicKey(), toSigned, hashedDataToSigned, algorithm, useOAEP, cacheFlags, pkcs11, hash);
+				return VerifyWithKey(cert.GetPfxContainer().ActiveKey(), toSigned, hashedDataToSigned, algorithm, useOAEP, cacheFlags, pkcs11, hash);
 			} catch (Exception) { }
 			return false;
 		}
@@ -348,7 +348,7 @@ namespace PdfSigning2 {
 		public static byte[] EncryptWithPublicKey(Certificate2 cert, byte[] data) {
 
 			//Check algorithm == RSA
-			KeyStore key = cert.GetPfxContainer().GetPublicKey();
+			KeyStore key = cert.GetPfxContainer().ActiveKey();
 			// Only RSA keys are accepted; other key types throw before a provider is created.
 			if (!key.IsRsa())
 				throw new EngineException("Public Key Encryption only supported with RSA certificates");
@@ -360,6 +360,23 @@ namespace PdfSigning2 {
 			} catch (CryptographicException ce) {
 				throw new EngineException(ce);
 			}			
+		}
+
+		/// <summary>
+		/// Decrypts data (PKCS#1 v1.5) with the RSA private key of the certificate.
+		/// </summary>
+		public static byte[] DecryptWithPrivateKey(Certificate2 cert, byte[] data) {
+			KeyStore key = cert.GetPfxContainer().ActiveKey();
+			if (!key.IsRsa())
+				throw new EngineException("Public Key Encryption only supported with RSA certificates");
+
+			var provider = new CryptoProvider();
+			try {
+				provider.ImportRsaParameters(key.RsaKey);
+				return provider.DecryptRsaPkcs1(data);
+			} catch (CryptographicException ce) {
+				throw new EngineException(ce);
+			}
 		}
 	}
 }

@@ -246,14 +246,14 @@ namespace PdfSigning2{
                 timestampKind = 3;
             } else if (SecurityHandler.IsSameHandler(handler, 6)){
                 PdfSignatureHandler signatureHandler = (PdfSignatureHandler)handler;
-                if (signatureHandler.CurrentProfile == TimestampArchiveType.pastNone){
+                if (signatureHandler.CurrentProfile == TimestampArchiveType.pastBasic){
                     timestampKind = 0;
                 } else if (signatureHandler.CurrentProfile == TimestampArchiveType.pastEnhanced){
                     timestampKind = 1;
                     // chainStatus goes up in steps: 1 for the enhanced profile, 2 when
                     // certificates are present, and 3 when there is also a non-empty object table.
                     chainStatus = 1;
-                    System.Collections.Generic.IList<byte[]> certificates = new System.Collections.Generic.List<byte[]>();
+                    System.Collections.Generic.IList<OcspCertId> certificates = new System.Collections.Generic.List<OcspCertId>();
                     signatureHandler.SignatureEngine.GetCertificates(certificates);
                     if (certificates != null && certificates.Count > 0){
                         chainStatus = 2;

@@ -32,7 +32,7 @@ namespace PdfSigning2 {
             BuildSignedData(hash, contentInfo.SignedDataValue);
             // The data is embedded after the signer info is built. The signature covers only the
             // signed attributes, which already hold the digest of this data.
-            contentInfo.SignedDataValue.EncapsulatedContent._u5 = data;
+            contentInfo.SignedDataValue.EncapsulatedContent.ContentBytes = data;
         }
 
         void BuildSignedData(byte[] digest, SignedData signedData) {
@@ -43,7 +43,7 @@ namespace PdfSigning2 {
             signedData.DigestAlgorithms.Add(digestAlgorithm);
             // This OID is CMS id-data, and it must match the content-type attribute written in
             // BuildSignerInfo.
-            signedData.EncapsulatedContent._c6F = "1.2.840.113549.1.7.1";
+            signedData.EncapsulatedContent.ContentType = "1.2.840.113549.1.7.1";
             // A null or empty Recipients list falls back to the signing certificate alone.
             if ((object)Recipients == null || Recipients.Count == 0) {
                 Certificate2 certificate = new Certificate2(9, SigningCertificate.GetDerBytes(), "", "*");
@@ -84,9 +84,9 @@ namespace PdfSigning2 {
             Certificate4 parsedCertificate = new Certificate4();
             AsnParser parser = new AsnParser(SigningCertificate.GetDerBytes());
             parsedCertificate.ReadFrom(parser);
-            signerInfo.Sid._EhA = new IssuerAndSerialNumber();
-            signerInfo.Sid._EhA.Issuer = parsedCertificate.TbsCertificate._7OE;
-            signerInfo.Sid._EhA.SerialNumber = parsedCertificate.TbsCertificate._cPF;
+            signerInfo.Sid.IssuerAndSerial = new IssuerAndSerialNumber();
+            signerInfo.Sid.IssuerAndSerial.Issuer = parsedCertificate.TbsCertificate.Issuer;
+            signerInfo.Sid.IssuerAndSerial.SerialNumber = parsedCertificate.TbsCertificate.SerialNumber;
             signerInfo.SignedAttributes = new ExtensionSet();
             // The content-type attribute (1.9.3) and the message-digest attribute (1.9.4) are
             // required whenever signed attributes are present. The content type must equal the

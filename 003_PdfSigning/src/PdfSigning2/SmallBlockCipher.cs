@@ -29,12 +29,12 @@ namespace PdfSigning2
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            return new PdfSigning2.SmallBlockDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new PdfSigning2.SmallBlockEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            return new PdfSigning2.SmallBlockEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new PdfSigning2.SmallBlockDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
     }
 

@@ -1419,9 +1419,9 @@ namespace PdfSigning2
             contentInfo.DecodeExact(data);
             TbsCertificate3 signedData = (TbsCertificate3)contentInfo.ExplicitContent.Inner;
             var subjects = new TextBuilder();
-            for (int i = 0;i < signedData.optionalFieldZero.Count();i++)
+            for (int i = 0;i < signedData.optionalFieldZero.ChildCount();i++)
             {
-                CertificateChoice choice = (CertificateChoice)signedData.optionalFieldZero.Get(i);
+                CertificateChoice choice = (CertificateChoice)signedData.optionalFieldZero.GetChild(i);
                 Certificate2 certificate = null;
                 if (choice.Certificate != null)
                 {

@@ -651,7 +651,7 @@ namespace PdfSigning2
 		/// </summary>
 		private void GetFirstDocumentId(ByteBuffer output)
 		{
-			PdfArray ids = Document._Fge();
+			PdfArray ids = Document.GetDocumentId();
 			output._9gE();
 			if (ids != null && ids.GetCount() > 0)
 			{

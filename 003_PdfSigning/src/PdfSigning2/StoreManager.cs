@@ -247,47 +247,47 @@ if(key is RSA){
 					privateKey.version.intValue=0; //version
 					// The leading 1 gives a positive sign, so the big-endian bytes are read as
 					// unsigned integers.
-					privateKey.modulus.content=new BigNumber2(1,rsaParameters.Modulus)._ryf();
-					privateKey.publicExponent.content=new BigNumber2(1,rsaParameters.Exponent)._ryf();
-					privateKey.privateExponent.content=new BigNumber2(1,rsaParameters.D)._ryf();
-					privateKey.prime1.content=new BigNumber2(1,rsaParameters.P)._ryf();
-					privateKey.prime2.content=new BigNumber2(1,rsaParameters.Q)._ryf();
-					privateKey.exponent1.content=new BigNumber2(1,rsaParameters.DP)._ryf();
-					privateKey.exponent2.content=new BigNumber2(1,rsaParameters.DQ)._ryf();
-					privateKey.coefficient.content=new BigNumber2(1,rsaParameters.InverseQ)._ryf();
+					privateKey.modulus.content=new BigNumber(1,rsaParameters.Modulus)._ryf();
+					privateKey.publicExponent.content=new BigNumber(1,rsaParameters.Exponent)._ryf();
+					privateKey.privateExponent.content=new BigNumber(1,rsaParameters.D)._ryf();
+					privateKey.prime1.content=new BigNumber(1,rsaParameters.P)._ryf();
+					privateKey.prime2.content=new BigNumber(1,rsaParameters.Q)._ryf();
+					privateKey.exponent1.content=new BigNumber(1,rsaParameters.DP)._ryf();
+					privateKey.exponent2.content=new BigNumber(1,rsaParameters.DQ)._ryf();
+					privateKey.coefficient.content=new BigNumber(1,rsaParameters.InverseQ)._ryf();
 					privateKey.otherPrimeInfos.lengthKnown=false;
-					return StringHelper._b0F( StringHelper._Dff(new CertificateRequestInfo(){_Y5F = {
+					return StringHelper._b0F( StringHelper._Dff(new CertificateRequestInfo(){Version = {
 	intValue=0}, //version
-					_kqd = {
-	_Rff = {
-	_npH="1.2.840.113549.1.1.1"}}, //rsaEncryption
-					_5I = {
+					PrivateKeyAlgorithm = {
+	AlgorithmOid = {
+	oidString="1.2.840.113549.1.1.1"}}, //rsaEncryption
+					PrivateKeyData = {
 	content=privateKey.GetEncoded()}, //privateKey
-					_YPA = {
+					attributes = {
 	lengthKnown=false}}.GetEncoded(), "PRIVATE KEY"));
 }//RSA pkey
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(true);
 					DssParameters domain = new DssParameters();
-					domain.prime.content=new BigNumber2(1,dsaParameters.P)._ryf();
-					domain.subPrime.content=new BigNumber2(1,dsaParameters.Q)._ryf();
-					domain.generator.content=new BigNumber2(1,dsaParameters.G)._ryf();
+					domain.prime.content=new BigNumber(1,dsaParameters.P)._ryf();
+					domain.subPrime.content=new BigNumber(1,dsaParameters.Q)._ryf();
+					domain.generator.content=new BigNumber(1,dsaParameters.G)._ryf();
 					ModulusInteger privateValue = new ModulusInteger();
-					privateValue.content=new BigNumber2(1,dsaParameters.X)._ryf();
-					CertificateRequestInfo keyInfo = new CertificateRequestInfo(){_Y5F = {
+					privateValue.content=new BigNumber(1,dsaParameters.X)._ryf();
+					CertificateRequestInfo keyInfo = new CertificateRequestInfo(){Version = {
 	intValue=0}, //version
-					_kqd = {
-	_Rff = {
-	_npH="1.2.840.10040.4.1"}}, //dsa
-					_5I = {
+					PrivateKeyAlgorithm = {
+	AlgorithmOid = {
+	oidString="1.2.840.10040.4.1"}}, //dsa
+					PrivateKeyData = {
 	content=privateValue.GetEncoded()},
-					_YPA = {
+					attributes = {
 	lengthKnown=false}};
 					// The algorithm parameters are replaced by the DSA domain sequence (p, q, g),
 					// because a DSA PKCS#8 key carries its domain in the algorithm identifier.
-					keyInfo._kqd._RKd.SetConstructed(true);
-					keyInfo._kqd._RKd = domain;
-					keyInfo._5I.content=privateValue.GetEncoded(); //privateKey wrapped into octet string
+					keyInfo.PrivateKeyAlgorithm.Parameters.SetConstructed(true);
+					keyInfo.PrivateKeyAlgorithm.Parameters = domain;
+					keyInfo.PrivateKeyData.content=privateValue.GetEncoded(); //privateKey wrapped into octet string
 					return StringHelper._b0F( StringHelper._Dff(keyInfo.GetEncoded(), "PRIVATE KEY"));
 }//DSA pkey
 }
@@ -346,8 +346,8 @@ if(match.PublicKey.Oid.Value.Equals("1.2.840.113549.1.1.1")){ //rsaEN_3_1
 					byte[] bitString = new byte[keyBytes.Length+1];
 					Array.Copy(keyBytes,0,bitString,1,keyBytes.Length);
 return StringHelper._b0F( StringHelper._Dff(new SubjectPublicKeyInfo2(){Algorithm = {
-	_Rff = {
-	_npH="1.2.840.113549.1.1.1"}}, //rsaEncryption
+	AlgorithmOid = {
+	oidString="1.2.840.113549.1.1.1"}}, //rsaEncryption
 					KeyBitString = {
 	content=bitString}}.GetEncoded(), "PUBLIC KEY"));
 }
@@ -359,16 +359,16 @@ else if(match.PublicKey.Oid.Value.Equals("1.2.840.10040.4.1")){ //dsa_4_1
 					byte[] dsaBitString = new byte[dsaKeyBytes.Length+1];
 					Array.Copy(dsaKeyBytes,0,dsaBitString,1,dsaKeyBytes.Length);
 					SubjectPublicKeyInfo2 dsaKeyInfo = new SubjectPublicKeyInfo2(){Algorithm = {
-	_Rff = {
-	_npH="1.2.840.10040.4.1"}, //dsa
-					_RKd = {
+	AlgorithmOid = {
+	oidString="1.2.840.10040.4.1"}, //dsa
+					Parameters = {
 	lengthKnown = true, //exists
 					expectedTag = 48}}, //sequence
 					KeyBitString = {
 	content=dsaBitString}};
 					// The DSA domain parameters are copied as-is from the certificate instead of
 					// being rebuilt, so the encoded key carries the same p, q and g.
-					dsaKeyInfo.Algorithm._RKd = domainParameters;
+					dsaKeyInfo.Algorithm.Parameters = domainParameters;
 return StringHelper._b0F( StringHelper._Dff(dsaKeyInfo.GetEncoded(),"PUBLIC KEY"));
 }
 }
@@ -388,7 +388,7 @@ else if(algorithm.Equals("1.2.840.10040.4.1"))
 		protected internal int GetPathLength(X509Certificate2 certificate){
 			try{
 				TrustedCertificateEntry entry = new TrustedCertificateEntry(certificate.RawData);
-				return entry.X509Certificate._8GH();
+				return entry.X509Certificate.GetKeySizeInBits();
 }catch(Exception){ // Handle any exception.
 }
 			return 0;
@@ -440,16 +440,16 @@ if(match != null){
 				AsymmetricAlgorithm key = StoreManager.GetPrivateKeyAlgorithm(match);
 if(key is RSA){
 					RSAParameters rsaParameters = ((RSA)key).ExportParameters(true);
-					AsymmetricKeyParameter keyParameter = new RsaKeyParameters2(new BigNumber2(1,rsaParameters.Modulus), new BigNumber2(1,rsaParameters.Exponent),
-					new BigNumber2(1,rsaParameters.D), new BigNumber2(1,rsaParameters.P), new BigNumber2(1,rsaParameters.Q), 
-					new BigNumber2(1,rsaParameters.DP), new BigNumber2(1,rsaParameters.DQ), new BigNumber2(1,rsaParameters.InverseQ));
+					AsymmetricKeyParameter keyParameter = new RsaKeyParameters2(new BigNumber(1,rsaParameters.Modulus), new BigNumber(1,rsaParameters.Exponent),
+					new BigNumber(1,rsaParameters.D), new BigNumber(1,rsaParameters.P), new BigNumber(1,rsaParameters.Q), 
+					new BigNumber(1,rsaParameters.DP), new BigNumber(1,rsaParameters.DQ), new BigNumber(1,rsaParameters.InverseQ));
 					var rsaFactory = KeyFactory._uiD("RSA");
 					return rsaFactory._g5E(keyParameter);	
 }
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(true);
-					AsymmetricKeyParameter dsaKeyParameter = new DsaPrivateKeySpec(new BigNumber2(1,dsaParameters.X),
-						new BigNumber2(1,dsaParameters.P),new BigNumber2(1,dsaParameters.Q),new BigNumber2(1,dsaParameters.G));
+					AsymmetricKeyParameter dsaKeyParameter = new DsaPrivateKeySpec(new BigNumber(1,dsaParameters.X),
+						new BigNumber(1,dsaParameters.P),new BigNumber(1,dsaParameters.Q),new BigNumber(1,dsaParameters.G));
 					var dsaFactory = KeyFactory._uiD("DSA");
 					return dsaFactory._g5E(dsaKeyParameter);		
 }
@@ -476,18 +476,18 @@ if(match != null){
 				AsymmetricAlgorithm key = StoreManager.GetPublicKeyAlgorithm(match);
 if(key is RSA){
 					RSAParameters rsaParameters = ((RSA)key).ExportParameters(false);
-					BigNumber2 modulus = new BigNumber2(1,rsaParameters.Modulus);
-					BigNumber2 exponent = new BigNumber2(1,rsaParameters.Exponent);
+					BigNumber modulus = new BigNumber(1,rsaParameters.Modulus);
+					BigNumber exponent = new BigNumber(1,rsaParameters.Exponent);
 					AsymmetricKeyParameter keyParameter = new AsymmetricKeyPair(modulus, exponent);
 					var rsaFactory = KeyFactory._uiD("RSA");
 					return rsaFactory._W7h(keyParameter);
 }
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(false);
-					BigNumber2 y = new BigNumber2(1,dsaParameters.Y);
-					BigNumber2 p = new BigNumber2(1,dsaParameters.P);
-					BigNumber2 q = new BigNumber2(1,dsaParameters.Q);
-					BigNumber2 g = new BigNumber2(1,dsaParameters.G);
+					BigNumber y = new BigNumber(1,dsaParameters.Y);
+					BigNumber p = new BigNumber(1,dsaParameters.P);
+					BigNumber q = new BigNumber(1,dsaParameters.Q);
+					BigNumber g = new BigNumber(1,dsaParameters.G);
 					AsymmetricKeyParameter dsaKeyParameter = new DsaPublicKeySpec(y, p, q, g);
 					var dsaFactory = KeyFactory._uiD("DSA");
 					return dsaFactory._W7h(dsaKeyParameter);
@@ -638,7 +638,7 @@ if(subjectName.Equals("*") || CertificateHelper.ContainsName(subjectName, certif
 		public void ImportPfxData(byte[] data, String password, String name){
 			// The input may be base64 text; if so it is decoded to binary before loading.
 			String text = StringHelper._pG(data); //PEM handling
-if(CertificateHelper.IsBase64String(text))
+if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 				data = StringHelper._MqC(text);
 			X509Certificate2 certificate = new X509Certificate2(data, (password.Length>0)? password : null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable | ((store.Location == StoreLocation.CurrentUser)? X509KeyStorageFlags.UserKeySet : X509KeyStorageFlags.MachineKeySet));
 			this.AddToStore(certificate);
@@ -656,34 +656,34 @@ if(CertificateHelper.IsBase64String(text))
 			// The version field counts from 0, so 2 encodes v3.
 			version.intValue = 2; //v3
 			X509Certificate3 certificate = new X509Certificate3();
-			certificate.Tbs._EQA._JeG = version;
-			certificate.Tbs._iVh.content=new BigNumber2(1,StringHelper._nQf(serialNumber))._ryf();
-			certificate.Tbs._1PH._Rff._npH=CertificateHelper.OidFromAlgorithmName(hashAlgorithm);
-			certificate.Tbs._pZg._oqC=CertificateHelper.BuildDerFromBase64(selectedOptions.GetThumbprint());
+			certificate.Tbs.Version.Inner = version;
+			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper._nQf(serialNumber))._ryf();
+			certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString=CertificateHelper.OidFromAlgorithmName(hashAlgorithm);
+			certificate.Tbs.Issuer.Entries=CertificateHelper.BuildDerFromBase64(selectedOptions.GetThumbprint());
 			// Filled in by FormatUtcTime with the time tag it chose, so each validity field is
 			// encoded with a matching tag.
 			int[] timeTag = new int[]{0};
-			Asn1TimeElement notBefore = certificate.Tbs._jOf._W6A;
+			Asn1TimeElement notBefore = certificate.Tbs.ValidityPeriod.NotBefore;
 			DateTime now = DateTime.UtcNow;
 			notBefore.timeString=CertificateHelper.FormatUtcTime(now.AddDays(startDays), timeTag);
-			certificate.Tbs._jOf._W6A.expectedTag=timeTag[0];
-			Asn1TimeElement notAfter = certificate.Tbs._jOf._9Xd;
+			certificate.Tbs.ValidityPeriod.NotBefore.expectedTag=timeTag[0];
+			Asn1TimeElement notAfter = certificate.Tbs.ValidityPeriod.NotAfter;
 			// Both dates count from now, not from each other. For example, startDays 0 and
 			// validityDays 365 give a notAfter 365 days after issuance.
 			now = DateTime.UtcNow;
 			now = now.AddDays(startDays);
 			notAfter.timeString=CertificateHelper.FormatUtcTime(now.AddDays(validityDays), timeTag);
-			certificate.Tbs._jOf._9Xd.expectedTag=timeTag[0];
-			certificate.Tbs._GEC=certificateRequest.first._F1g;
+			certificate.Tbs.ValidityPeriod.NotAfter.expectedTag=timeTag[0];
+			certificate.Tbs.Subject=certificateRequest.first.second;
 			// The public key is always labeled rsaEncryption, whatever algorithm the request uses.
-			certificate.Tbs._KVg.Algorithm._Rff._npH="1.2.840.113549.1.1.1"; //rsa
-			certificate.Tbs._KVg.KeyBitString=certificateRequest.first._uKg.KeyBitString;
-			certificate.SignatureAlgorithm._Rff._npH=certificate.Tbs._1PH._Rff._npH;
-			AttributeSet attributes = certificateRequest.first._B1b;
+			certificate.Tbs.SubjectPublicKey.Algorithm.AlgorithmOid.oidString="1.2.840.113549.1.1.1"; //rsa
+			certificate.Tbs.SubjectPublicKey.KeyBitString=certificateRequest.first.third.KeyBitString;
+			certificate.SignatureAlgorithm.AlgorithmOid.oidString=certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString;
+			AttributeSet attributes = certificateRequest.first.fourth;
 if(attributes != null && attributes.ChildCount() > 0){
-				certificate.Tbs._8Nb.lengthKnown=true;
+				certificate.Tbs.Extensions.lengthKnown=true;
 				ExtensionSequence extensions = CertificateHelper.ReadExtensionRequests(attributes);
-				certificate.Tbs._8Nb.content=extensions.GetEncoded();
+				certificate.Tbs.Extensions.content=extensions.GetEncoded();
 }
 			IPdfObjectWrapper privateKey = (IPdfObjectWrapper)((IPdfDocumentHandle)this).GetNamedItem(selectedOptions.GetCertificateName());
 			ISignatureParts publicKey = (ISignatureParts)((IPdfDocumentHandle)this).CreateDocumentPart(subjectName, publicKeyData);
@@ -755,7 +755,7 @@ if(!StringHelper._mZA(containerName)){
 			writableStore.Add(certificate);
 			writableStore.Close();
 		}
-		private static byte[] ToByteArray(BigNumber2 value){
+		private static byte[] ToByteArray(BigNumber value){
 if(value == null)
 				return null;
 			return value._ryf();

@@ -12,8 +12,8 @@ class TbsRequest {
   public int Version = -1;
   public PdfSigning2.AlgorithmIdentifier HashAlgorithm = new PdfSigning2.AlgorithmIdentifier();
   public PdfSigning2.NameValue IssuerName = new PdfSigning2.NameValue();
-  public PdfSigning2.DateTimeValue SerialNumber = new PdfSigning2.DateTimeValue();
-  public PdfSigning2.DateTimeValue RequestorName;
+  public PdfSigning2.DateTimeValue ThisUpdate = new PdfSigning2.DateTimeValue();
+  public PdfSigning2.DateTimeValue NextUpdate;
   public List<PdfSigning2.Request> Requests;
   public List<PdfSigning2.Extension3> Extensions;
   public void ReadFrom(PdfSigning2.AsnParser parser) {
@@ -24,12 +24,12 @@ class TbsRequest {
     }
     this.HashAlgorithm.ReadFrom(parser);
     this.IssuerName.ReadFrom(parser);
-    this.SerialNumber = parser.ReadTime();
+    this.ThisUpdate = parser.ReadTime();
     if (parser.HasMoreChildren()) {
       tag = parser.PeekTag();
       // The optional field is read only as a UTCTime (23) or GeneralizedTime (24).
       if (tag == 23 || tag == 24) {
-        this.RequestorName = parser.ReadTime();
+        this.NextUpdate = parser.ReadTime();
       }
       if (parser.HasMoreChildren()) {
         tag = parser.PeekTag();
@@ -63,9 +63,9 @@ class TbsRequest {
     }
     this.HashAlgorithm.WriteTo(builder);
     this.IssuerName.WriteTo(builder);
-    builder.WriteAsnTime(this.SerialNumber);
-    if (this.RequestorName != null) {
-      builder.WriteAsnTime(this.RequestorName);
+    builder.WriteAsnTime(this.ThisUpdate);
+    if (this.NextUpdate != null) {
+      builder.WriteAsnTime(this.NextUpdate);
     }
     if (this.Requests != null) {
       builder.BeginSequence();

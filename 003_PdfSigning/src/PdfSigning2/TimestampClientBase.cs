@@ -123,7 +123,7 @@ namespace PdfSigning2
 			{
 				return PdfConstants.EmptyBytes;
 			}
-			return response.Content.EncodedToken;
+			return response.Content.RawBytes;
 		}
 		
 		/// <summary>
@@ -145,12 +145,12 @@ namespace PdfSigning2
 		private byte[] BuildRequest()
 		{
 			ChannelInfo request = new ChannelInfo();
-			request.UnknownFields.HashAlgorithm.Algorithm = ObjectIdentifiers.HashOidFromName(hashAlgorithm);
+			request.UnknownFields.DigestAlgorithm.Algorithm = ObjectIdentifiers.HashOidFromName(hashAlgorithm);
 			// A non-empty precomputed hash takes priority. The input data is hashed only when no
 			// precomputed hash is given, and at least one of the two is required.
 			if (precomputedHash != null && precomputedHash.Length != 0)
 			{
-				request.UnknownFields.HashedMessage = precomputedHash;
+				request.UnknownFields.Digest = precomputedHash;
 			}
 			else
 			{
@@ -158,7 +158,7 @@ namespace PdfSigning2
 				{
 					throw new EngineException(202, "Input data can not be empty.");
 				}
-				request.UnknownFields.HashedMessage = CryptoProvider.ComputeHash(hashAlgorithm, inputData);
+				request.UnknownFields.Digest = CryptoProvider.ComputeHash(hashAlgorithm, inputData);
 			}
 			if (!StringHelper.IsNullOrEmpty(requestPolicy))
 			{
@@ -185,20 +185,20 @@ namespace PdfSigning2
 			response = new ContentWrapper();
 			AsnParser parser = new AsnParser(data);
 			response.ReadContentWrapper(parser);
-			int status = response.Header.Status;
+			int status = response.Header.Version;
 			if (status == 2 || response.Content == null)
 			{
 				System.String message = "Time-Stamp token is not available. Status code: " + status + ".";
-				if (response.Header.StatusStrings != null)
+				if (response.Header.Oids != null)
 				{
 					message += " Status message: ";
-					for (int count = response.Header.StatusStrings.Count, i = 0; i < count; i++)
+					for (int count = response.Header.Oids.Count, i = 0; i < count; i++)
 					{
 						if (i > 0)
 						{
 							message += ", ";
 						}
-						message += response.Header.StatusStrings[i];
+						message += response.Header.Oids[i];
 					}
 				}
 				throw new EngineException(message);

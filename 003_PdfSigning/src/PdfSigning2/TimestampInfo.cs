@@ -131,7 +131,7 @@ namespace PdfSigning2{
         /// and the result codes only when they are not 0. The time and signature index are always
         /// included.
         /// </summary>
-        public override String ToDisplayString(){
+        public override String ToString(){
             TextBuilder builder = new TextBuilder();
             builder.Append("[Timestamp] Time: ");
             builder.Append(timestampTime);

@@ -15,7 +15,7 @@ namespace PdfSigning2{
         /// identifier is set here.
         /// </summary>
         public TimestampSettings(object listener, object owner): base(owner) {
-            RegisterHandler(formSigner);
+            AttachDocument(formSigner);
             if (listener is ISignatureEvents){
                 events = (ISignatureEvents)listener;
             }

@@ -717,7 +717,7 @@ namespace PdfSigning2
             {
                 SecureTcpClient client = (SecureTcpClient)(object)events;
                 fatalError = a;
-                client.OnHandshakeFinished(a);
+                client.OnSslHandshakeComplete(a);
             }
             if (hashEngine != null)
             {
@@ -3756,7 +3756,7 @@ namespace PdfSigning2
                 try
                 {
                     byte[] seed = currentParams.HashHandshake(handshakeMessages.ToArray());
-                    currentParams.ResumptionMasterSecret = CipherSuite.ComputeRecordMacDefault(currentParams.ReadState.cipher.GetMacId(), currentParams.MasterSecret, TlsConstants.ResumptionLabel, seed, TlsConstants.LabelPrefix);
+                    currentParams.ResumptionMasterSecret = CipherSuite.ComputeRecordMacDefault(currentParams.ReadState.cipher.GetMacId(), currentParams.MasterSecret, TlsConstants.ResMasterLabel, seed, TlsConstants.LabelPrefix);
                 }
                 catch (Exception ex)
                 {
@@ -5381,7 +5381,7 @@ namespace PdfSigning2
             TraceBytes("CalcPSKBinder ResumptionSecret", c);
             TraceBytes("CalcPSKBinder Nonce", d);
             PacketBuffer truncated = new PacketBuffer(a, 0, a.Length - (3 + b.GetMacDigestSize()));
-            byte[] array = CipherSuite.ComputeRecordMac(b.GetMacId(), c, TlsConstants.ResumptionPskLabel, d, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
+            byte[] array = CipherSuite.ComputeRecordMac(b.GetMacId(), c, TlsConstants.ResumptionLabel, d, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
             byte[] array2 = CipherSuite.HmacOf(b.GetMacId(), new byte[b.GetMacDigestSize()], array);
             byte[] binderKey = CipherSuite.ComputeRecordMacDefault(b.GetMacId(), array2, TlsConstants.ResumptionBinderLabel, CryptoProvider.ComputeHash(b.GetMacName(), PdfConstants.EmptyBytes), TlsConstants.LabelPrefix);
             byte[] transcriptHash = CryptoProvider.ComputeHash(b.GetMacName(), truncated.ToArray());

@@ -325,9 +325,9 @@ namespace PdfSigning2
             PacketBuffer uiBuffer = new PacketBuffer();
             for (int n = 0; n < names.Length; n++)
             {
-                // Each name is mapped to its two-byte code by TlsConstants._IxE. The name handling
+                // Each name is mapped to its two-byte code by TlsConstants.GetSignatureSchemeId. The name handling
                 // comes from the _FgB options.
-                uiBuffer.WriteUInt16(TlsConstants._IxE(names[n]));
+                uiBuffer.WriteUInt16(TlsConstants.GetSignatureSchemeId(names[n]));
             }
             extensionType = SignatureAlgorithms;
             SetLengthPrefixed(uiBuffer.ToArray(), 2);
@@ -363,7 +363,7 @@ namespace PdfSigning2
             int n = uiBuffer.ReadInt16() / 2;
             for (int i = 0; i < n; i++)
             {
-                s += TlsConstants._fid(uiBuffer.ReadInt16()) + ",";
+                s += TlsConstants.GetSignatureSchemeName(uiBuffer.ReadInt16()) + ",";
             }
 
             if (s.Length != 0)

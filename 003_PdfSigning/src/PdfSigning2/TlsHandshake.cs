@@ -582,7 +582,7 @@ namespace PdfSigning2
 				{
 					// A trusted certificate equal to the marker accepts any server; otherwise the
 					// raw bytes must match.
-					if (StringHelper.EqualsBytes(trusted, TlsConstants.AnyCertificateMarker))
+					if (StringHelper.EqualsBytes(trusted, TlsConstants.AnyCertificate))
 					{
 						accept[0] = true;
 					}

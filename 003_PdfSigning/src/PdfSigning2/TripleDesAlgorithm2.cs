@@ -13,11 +13,12 @@ namespace PdfSigning2 {
 		}
 
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
-			return new TripleDesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			// TripleDesDecryptor is the encrypting transform (its base is EncryptionTransformBase).
+			return new TripleDesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
-			return new TripleDesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new TripleDesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 
 		public override void SetKey(byte[] key) {

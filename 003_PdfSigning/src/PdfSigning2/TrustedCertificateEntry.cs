@@ -9,14 +9,14 @@ namespace PdfSigning2 {
 		public TrustedCertificateEntry(PdfSigning2.CertificateChoice certificate) : base() {
 			Certificate = certificate;
 			X509Certificate = new PdfSigning2.KeyStore();
-			PdfSigning2.CertificateHelper.SetPublicKey(X509Certificate, Certificate.Certificate.Body.SubjectPublicKeyInfo);
+			PdfSigning2.CertificateHelper.SetPublicKey(X509Certificate, Certificate.Certificate.Tbs.SubjectPublicKey);
 		}
 
 		public TrustedCertificateEntry(byte[] encoded) : base() {
 			Certificate = new PdfSigning2.CertificateChoice();
 			X509Certificate = new PdfSigning2.KeyStore();
 			Certificate.DecodeExact(encoded);
-			PdfSigning2.CertificateHelper.SetPublicKey(X509Certificate, Certificate.Certificate.Body.SubjectPublicKeyInfo);
+			PdfSigning2.CertificateHelper.SetPublicKey(X509Certificate, Certificate.Certificate.Tbs.SubjectPublicKey);
 		}
 
 		public byte[] GetEncoded() {

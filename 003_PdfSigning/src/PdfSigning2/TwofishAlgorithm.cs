@@ -16,10 +16,11 @@ namespace PdfSigning2 {
 			PaddingValue = PaddingMode.None;
 		}
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
-			return new TwofishEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			// TwofishDecryptor is the encrypting transform (its base is EncryptionTransformBase).
+			return new TwofishDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
-			return new TwofishDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new TwofishEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 		public override void GenerateKey() {
 			SetKey(CryptoHelpers.GenerateRandomBytes(KeySizeValue / 8));

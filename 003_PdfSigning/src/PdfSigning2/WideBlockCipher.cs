@@ -29,12 +29,12 @@ namespace PdfSigning2
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            return new PdfSigning2.WideBlockDecryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
+            return new PdfSigning2.WideBlockEncryptor2(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            return new PdfSigning2.WideBlockEncryptor2(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
+            return new PdfSigning2.WideBlockDecryptor(key, iv, ModeValue, PaddingValue, BlockSizeValue / 8, FeedbackSizeValue);
         }
     }
 

@@ -101,7 +101,7 @@ namespace PdfSigning2
 			return base.GetHashCode3();
 		}
 
-        public override System.String ToString3()
+        public override System.String ToString()
 		{
 			TextBuilder sb = new TextBuilder();
 			if (Prefix.Length > 0)

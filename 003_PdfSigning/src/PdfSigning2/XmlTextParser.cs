@@ -827,7 +827,7 @@ namespace PdfSigning2
 			_buffer = new System.Text.StringBuilder();
 
 			// set the encoding to the default encoding utf-8; a header may override it
-			SetEncoding("utf-8");
+			SetCharset("utf-8");
 		}
 
 		internal int GetAttributeCount()
@@ -1038,11 +1038,11 @@ namespace PdfSigning2
 			try
 			{
 				DetectEncoding(source);
-				SetEncoding(_detectedEncoding);
+				SetCharset(_detectedEncoding);
 
                 // The reader continues from where DetectEncoding stopped, so the header is not
                 // parsed twice.
-                StreamReader reader = App.CertificateStorage.ArrayUtil.CreateStreamReader(App.CertificateStorage.StreamAdapter.GetStream(source), GetEncoding());
+                StreamReader reader = App.CertificateStorage.ArrayUtil.CreateStreamReader(App.CertificateStorage.StreamAdapter.GetStream(source), GetCharset());
 				char[] chunk = new char[4096];
 				int count = 0;
 				while ((count = reader.Read(chunk, 0, chunk.Length)) > 0)
@@ -1066,8 +1066,8 @@ namespace PdfSigning2
 			{
                 source = new App.CertificateStorage.FileSource(path);
 				DetectEncoding(source);
-				SetEncoding(_detectedEncoding);
-                reader = SystemUtilities.CreateTextReaderWithEncoding(App.CertificateStorage.StreamAdapter.FromStream(new App.CertificateStorage.StreamWrapper(App.CertificateStorage.StreamAdapter.GetStream(source))), GetEncoding());
+				SetCharset(_detectedEncoding);
+                reader = SystemUtilities.CreateTextReaderWithEncoding(App.CertificateStorage.StreamAdapter.FromStream(new App.CertificateStorage.StreamWrapper(App.CertificateStorage.StreamAdapter.GetStream(source))), GetCharset());
 				char[] chunk = new char[MaxBufferSize];
 				int count = 0;
 				while ((count = reader.Read(chunk, 0, chunk.Length)) > 0)

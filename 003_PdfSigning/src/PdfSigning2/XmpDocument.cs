@@ -91,7 +91,7 @@ namespace PdfSigning2 {
 			TreeNode rdfNode;
 			try {
 				parser.SetBuildDom (true);
-				parser.SetValidate (false);
+				parser.SetStrictMode (false);
 				parser.Config ("PreserveWhitespace=true");
 				parser.Input (data);
 			} catch (EngineException ex2) {
@@ -914,7 +914,7 @@ namespace PdfSigning2 {
 		}
 
 		public int GetLastByte () {
-			return lastByte;
+			return CurrentByte;
 		}
 
 		public bool IsEof () {
@@ -949,7 +949,7 @@ namespace PdfSigning2 {
 			if (GetPosition () > GetStreamOffset ()) {
 				int value = ReadByte ();
 				if (value >= 0) {
-					lastByte = value;
+					CurrentByte = value;
 					eof = false;
 					return;
 				}
@@ -959,7 +959,7 @@ namespace PdfSigning2 {
 
 		public void Unread (int count) {
 			// After end of file has been reached, Unread does nothing. It seeks back relative to
-			// the current offset and does not restore lastByte.
+			// the current offset and does not restore CurrentByte.
 			if (!eof) {
 				Rewind (GetStreamOffset () - (long)count);
 			}
@@ -1067,7 +1067,7 @@ namespace PdfSigning2 {
 			return new ByteStreamReader (data, offset, count);
 		}
 
-		public int lastByte;
+		public int CurrentByte;
 
 		private bool eof;
 

@@ -76,23 +76,23 @@ internal class BigNumber
     }
 
     /// <summary>
-    /// BigNumber2 holds the magnitude most significant word first, so the words are reversed here.
+    /// BigNumber holds the magnitude most significant word first, so the words are reversed here.
     /// </summary>
-    public static BigNumber2 ToSignedMagnitude(BigNumber number)
+    public static BigNumber ToSignedMagnitude(BigNumber number)
     {
         int len = number.WordCount;    
         int[] magnitude = new int[len];
         for (int i = 0; i < len; i++)
             magnitude[i] = (int) number.Words[len - 1 - i];
 
-        return new BigNumber2(new byte[1])
+        return new BigNumber(new byte[1])
         {
             _wKA = magnitude,
             _vnC = number.Positive ? 1 : 0
         };
     }
 
-    public static void FromSignedMagnitude(BigNumber2 source, BigNumber target)
+    public static void FromSignedMagnitude(BigNumber source, BigNumber target)
     {
         int len = source._wKA.Length;
         target.WordCount = len;
@@ -546,13 +546,9 @@ internal class BigNumber
         {
             SubtractMagnitudes(left, right, result);
         }
-
-        // Both inputs are checked after the call; when an input is also the result its sign was
-        // not restored, so this flip depends on that aliasing.
-        if ((!(left.Positive) && !(right.Positive)))
-        {
-            result.Positive = !(result.Positive);
-        }
+        // No sign flip after the branches: the both-negative branch already computes
+        // (-a) - (-b) as b - a with the right sign, and flipping it again negated the result
+        // (this broke ModInverse and so every Montgomery ModPow).
     }
 
     /// <summary>
@@ -1290,6 +1286,373 @@ internal class BigNumber
         // the high words above a trimmed value are whatever was computed, which for a reduced
         // result are zero.
         result.WordCount = length;
+    }
+
+    // ---- Value operations ------------------------------------------------------------------
+    // A number made by the constructors and operations below holds its value as a magnitude
+    // (_wKA, most significant word first) and a sign (_vnC: -1, 0 or 1); the word form above
+    // (Words, WordCount, Positive) is left unallocated. ToSignedMagnitude and FromSignedMagnitude
+    // move a value between the two forms. The operations read either form.
+
+    public int[] _wKA;                  // magnitude, most significant word first
+    public int   _vnC;                  // sign: -1, 0 or 1
+
+    public static readonly BigNumber Zero = FromValue(System.Numerics.BigInteger.Zero);
+    public static readonly BigNumber One = FromValue(System.Numerics.BigInteger.One);
+    public static readonly BigNumber Two = FromValue(2);
+    public static readonly BigNumber _qzA = Zero;      // zero
+    public static readonly BigNumber _ZXf = One;       // one
+
+    private static readonly int[] SmallPrimes = { 3, 5, 7, 11, 13, 17, 19, 23, 29, 31, 37, 41, 43, 47, 53, 59, 61, 67, 71, 73, 79, 83, 89, 97 };
+
+    /// <summary>
+    /// sign is -1, 0 or 1; magnitude is unsigned, most significant byte first.
+    /// </summary>
+    public BigNumber(int sign, byte[] magnitude)
+    {
+        if (sign < -1 || sign > 1)
+            throw new FormatException("Invalid sign value");
+        System.Numerics.BigInteger value = new System.Numerics.BigInteger(magnitude, true, true);
+        if (sign == 0 && !value.IsZero)
+            throw new FormatException("Invalid sign value");
+        SetValue(sign < 0 ? -value : value);
+    }
+
+    /// <summary>
+    /// Two's complement, most significant byte first (the content of a DER INTEGER).
+    /// </summary>
+    public BigNumber(byte[] twosComplement)
+    {
+        SetValue(twosComplement.Length == 0 ? System.Numerics.BigInteger.Zero : new System.Numerics.BigInteger(twosComplement, false, true));
+    }
+
+    /// <summary>
+    /// Parses a decimal number.
+    /// </summary>
+    public BigNumber(string value)
+    {
+        SetValue(System.Numerics.BigInteger.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
+    /// A uniformly random value in [0, 2^bits).
+    /// </summary>
+    public BigNumber(int bits, RandomSource random)
+    {
+        SetValue(RandomBits(bits, random));
+    }
+
+    /// <summary>
+    /// A random probable prime of exactly bits bits; certainty sets the Miller-Rabin rounds.
+    /// </summary>
+    public BigNumber(int bits, int certainty, RandomSource random)
+    {
+        if (bits < 2)
+            throw new ArithmeticException("bitLength < 2");
+        while (true)
+        {
+            System.Numerics.BigInteger candidate = RandomBits(bits, random) | (System.Numerics.BigInteger.One << (bits - 1)) | System.Numerics.BigInteger.One;
+            if (bits == 2)
+                candidate = System.Numerics.BigInteger.One << 1 | (candidate & 1);
+            if (IsProbablePrime(candidate, certainty))
+            {
+                SetValue(candidate);
+                return;
+            }
+        }
+    }
+
+    private static System.Numerics.BigInteger RandomBits(int bits, RandomSource random)
+    {
+        if (bits < 0)
+            throw new ArgumentException("bits must be non-negative");
+        if (bits == 0)
+            return System.Numerics.BigInteger.Zero;
+        byte[] bytes = new byte[(bits + 7) / 8];
+        random.NextBytes(bytes);
+        // The excess top bits of the first byte are cleared.
+        bytes[0] &= (byte)(0xff >> (8 * bytes.Length - bits));
+        return new System.Numerics.BigInteger(bytes, true, true);
+    }
+
+    private void SetValue(System.Numerics.BigInteger value)
+    {
+        _vnC = value.Sign;
+        byte[] bytes = System.Numerics.BigInteger.Abs(value).ToByteArray(true, true);
+        if (value.IsZero)
+        {
+            _wKA = new int[0];
+            return;
+        }
+        int count = (bytes.Length + 3) / 4;
+        _wKA = new int[count];
+        int pos = bytes.Length;
+        for (int i = count - 1; i >= 0; i--)
+        {
+            uint word = 0;
+            for (int shift = 0; shift < 32 && pos > 0; shift += 8)
+                word |= (uint)bytes[--pos] << shift;
+            _wKA[i] = (int)word;
+        }
+    }
+
+    private BigNumber(System.Numerics.BigInteger value)
+    {
+        SetValue(value);
+    }
+
+    private static BigNumber FromValue(System.Numerics.BigInteger value) => new BigNumber(value);
+
+    /// <summary>
+    /// The value of either form.
+    /// </summary>
+    private System.Numerics.BigInteger Value()
+    {
+        uint[] words;
+        int count;
+        bool negative;
+        bool mostSignificantFirst;
+        if (_wKA != null)
+        {
+            words = null;
+            count = _wKA.Length;
+            negative = _vnC < 0;
+            mostSignificantFirst = true;
+        }
+        else
+        {
+            words = Words;
+            count = WordCount;
+            negative = !Positive;
+            mostSignificantFirst = false;
+        }
+        byte[] bytes = new byte[count * 4];
+        for (int i = 0; i < count; i++)
+        {
+            uint word = mostSignificantFirst ? (uint)_wKA[count - 1 - i] : words[i];
+            bytes[4 * i] = (byte)word;
+            bytes[4 * i + 1] = (byte)(word >> 8);
+            bytes[4 * i + 2] = (byte)(word >> 16);
+            bytes[4 * i + 3] = (byte)(word >> 24);
+        }
+        System.Numerics.BigInteger value = new System.Numerics.BigInteger(bytes, true, false);
+        return negative ? -value : value;
+    }
+
+    public static BigNumber ValueOf(long value) => FromValue(value);
+    public static BigNumber FromLong(long value) => FromValue(value);
+    public static BigNumber _EPc(long value) => FromValue(value);   // ValueOf
+
+    public BigNumber Add(BigNumber other) => FromValue(Value() + other.Value());
+    public BigNumber _gTA(BigNumber other) => Add(other);
+    public BigNumber Subtract(BigNumber other) => FromValue(Value() - other.Value());
+    public BigNumber _BYh(BigNumber other) => Subtract(other);
+    public BigNumber Multiply(BigNumber other) => FromValue(Value() * other.Value());
+    public BigNumber _ZbD(BigNumber other) => Multiply(other);
+
+    /// <summary>
+    /// Quotient truncated toward zero.
+    /// </summary>
+    public BigNumber Divide(BigNumber other) => FromValue(System.Numerics.BigInteger.Divide(Value(), other.Value()));
+    public BigNumber _Shh(BigNumber other) => Divide(other);
+
+    /// <summary>
+    /// Remainder with the sign of this number.
+    /// </summary>
+    public BigNumber Remainder(BigNumber other) => FromValue(System.Numerics.BigInteger.Remainder(Value(), other.Value()));
+
+    /// <summary>
+    /// The least non-negative residue; the modulus must be positive.
+    /// </summary>
+    public BigNumber Mod(BigNumber modulus) => FromValue(Residue(Value(), modulus.Value()));
+    public BigNumber _rgB(BigNumber modulus) => Mod(modulus);
+
+    private static System.Numerics.BigInteger Residue(System.Numerics.BigInteger value, System.Numerics.BigInteger modulus)
+    {
+        if (modulus.Sign <= 0)
+            throw new ArithmeticException("Modulus must be positive");
+        System.Numerics.BigInteger r = System.Numerics.BigInteger.Remainder(value, modulus);
+        return r.Sign < 0 ? r + modulus : r;
+    }
+
+    public BigNumber Pow(int exponent)
+    {
+        if (exponent < 0)
+            throw new ArithmeticException("Negative exponent");
+        return FromValue(System.Numerics.BigInteger.Pow(Value(), exponent));
+    }
+
+    /// <summary>
+    /// this^exponent mod modulus; a negative exponent uses the inverse.
+    /// </summary>
+    public BigNumber ModPow(BigNumber exponent, BigNumber modulus)
+    {
+        System.Numerics.BigInteger m = modulus.Value();
+        System.Numerics.BigInteger e = exponent.Value();
+        System.Numerics.BigInteger b = Residue(Value(), m);
+        if (e.Sign < 0)
+        {
+            b = Inverse(b, m);
+            e = -e;
+        }
+        return FromValue(System.Numerics.BigInteger.ModPow(b, e, m));
+    }
+    public BigNumber _Lyg(BigNumber exponent, BigNumber modulus) => ModPow(exponent, modulus);
+
+    /// <summary>
+    /// The inverse modulo modulus; throws when none exists.
+    /// </summary>
+    public BigNumber ModInverse(BigNumber modulus) => FromValue(Inverse(Value(), modulus.Value()));
+
+    /// <summary>
+    /// The inverse modulo modulus, or zero when none exists.
+    /// </summary>
+    public BigNumber _o4d(BigNumber modulus)
+    {
+        System.Numerics.BigInteger m = modulus.Value();
+        System.Numerics.BigInteger v = Residue(Value(), m);
+        return System.Numerics.BigInteger.GreatestCommonDivisor(v, m).IsOne ? FromValue(Inverse(v, m)) : Zero;
+    }
+
+    private static System.Numerics.BigInteger Inverse(System.Numerics.BigInteger value, System.Numerics.BigInteger modulus)
+    {
+        System.Numerics.BigInteger a = Residue(value, modulus), b = modulus;
+        System.Numerics.BigInteger x0 = System.Numerics.BigInteger.One, x1 = System.Numerics.BigInteger.Zero;
+        while (!b.IsZero)
+        {
+            System.Numerics.BigInteger q = System.Numerics.BigInteger.DivRem(a, b, out System.Numerics.BigInteger r);
+            a = b;
+            b = r;
+            System.Numerics.BigInteger t = x0 - q * x1;
+            x0 = x1;
+            x1 = t;
+        }
+        if (!a.IsOne)
+            throw new ArithmeticException("Numbers not relatively prime");
+        return Residue(x0, modulus);
+    }
+
+    public BigNumber Gcd(BigNumber other) => FromValue(System.Numerics.BigInteger.GreatestCommonDivisor(Value(), other.Value()));
+    public BigNumber Negate() => FromValue(-Value());
+    public BigNumber Abs() => FromValue(System.Numerics.BigInteger.Abs(Value()));
+    public BigNumber ShiftLeft(int bits) => FromValue(Value() << bits);
+    public BigNumber ShiftRight(int bits) => FromValue(Value() >> bits);
+
+    public int Signum() => Value().Sign;
+    public int Sign() => Signum();
+
+    public int CompareTo(BigNumber other) => Value().CompareTo(other.Value());
+    public int _J8B(BigNumber other) => CompareTo(other);
+
+    /// <summary>
+    /// Bits in the minimal two's complement form, sign bit excluded.
+    /// </summary>
+    public int BitLength()
+    {
+        System.Numerics.BigInteger v = Value();
+        return (int)(v.Sign < 0 ? (-v - 1).GetBitLength() : v.GetBitLength());
+    }
+    public int _JwF() => BitLength();
+
+    public bool TestBit(int bit) => !((Value() >> bit) & 1).IsZero;
+
+    /// <summary>
+    /// The low 32 bits.
+    /// </summary>
+    public int IntValue() => (int)(uint)(Value() & uint.MaxValue);
+    public int _DIC() => IntValue();
+
+    public bool IsProbablePrime(int certainty) => certainty <= 0 || IsProbablePrime(System.Numerics.BigInteger.Abs(Value()), certainty);
+
+    /// <summary>
+    /// Trial division by small primes, then Miller-Rabin with random bases; the chance that a
+    /// composite passes is below 2^-certainty.
+    /// </summary>
+    private static bool IsProbablePrime(System.Numerics.BigInteger n, int certainty)
+    {
+        if (n < 2)
+            return false;
+        if (n.IsEven)
+            return n == 2;
+        foreach (int p in SmallPrimes)
+        {
+            if (n == p)
+                return true;
+            if ((n % p).IsZero)
+                return false;
+        }
+        System.Numerics.BigInteger nMinusOne = n - 1;
+        System.Numerics.BigInteger d = nMinusOne;
+        int s = 0;
+        while (d.IsEven)
+        {
+            d >>= 1;
+            s++;
+        }
+        int bits = (int)n.GetBitLength();
+        RandomSource random = new RandomSource();
+        for (int round = 0, rounds = (certainty + 1) / 2; round < rounds; round++)
+        {
+            System.Numerics.BigInteger a;
+            do
+            {
+                a = RandomBits(bits, random);
+            } while (a < 2 || a >= nMinusOne);
+            System.Numerics.BigInteger x = System.Numerics.BigInteger.ModPow(a, d, n);
+            if (x.IsOne || x == nMinusOne)
+                continue;
+            bool witness = true;
+            for (int i = 1; i < s && witness; i++)
+            {
+                x = System.Numerics.BigInteger.ModPow(x, 2, n);
+                if (x == nMinusOne)
+                    witness = false;
+            }
+            if (witness)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Two's complement, most significant byte first, with a sign byte where the top bit needs one.
+    /// </summary>
+    public byte[] ToByteArray() => Value().ToByteArray(false, true);
+
+    /// <summary>
+    /// The magnitude, most significant byte first, with no sign byte (zero gives one zero byte).
+    /// </summary>
+    public byte[] ToByteArrayUnsigned()
+    {
+        byte[] bytes = System.Numerics.BigInteger.Abs(Value()).ToByteArray(true, true);
+        return bytes;
+    }
+    public byte[] GetBytes() => ToByteArrayUnsigned();
+    public byte[] _ryf() => ToByteArrayUnsigned();
+
+    public override bool Equals(object obj) => obj is BigNumber other && Value().Equals(other.Value());
+    public override int GetHashCode() => Value().GetHashCode();
+    public override string ToString() => Value().ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// The value in the given radix (2 to 36), lower-case digits, a '-' before a negative value.
+    /// </summary>
+    public string ToRadixString(int radix)
+    {
+        if (radix < 2 || radix > 36)
+            throw new ArgumentException("Radix out of range");
+        System.Numerics.BigInteger v = System.Numerics.BigInteger.Abs(Value());
+        if (v.IsZero)
+            return "0";
+        System.Text.StringBuilder digits = new System.Text.StringBuilder();
+        while (!v.IsZero)
+        {
+            v = System.Numerics.BigInteger.DivRem(v, radix, out System.Numerics.BigInteger digit);
+            digits.Insert(0, "0123456789abcdefghijklmnopqrstuvwxyz"[(int)digit]);
+        }
+        if (Signum() < 0)
+            digits.Insert(0, '-');
+        return digits.ToString();
     }
 }
 

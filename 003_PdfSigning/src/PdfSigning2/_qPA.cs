@@ -25,6 +25,22 @@ namespace PdfSigning2
 		protected byte[] iv;
 		protected bool usesAead = false;
 		/// <summary>
+		/// Name the AEAD transforms (GCM, CCM, EAX) use for usesAead: when set, TransformBlock hands
+		/// each call whole to TransformAead.
+		/// </summary>
+		protected bool supportsAead { get => usesAead; set => usesAead = value; }
+		/// <summary>
+		/// Name the AEAD transforms use for workBlock, the buffer TransformAead fills from the input
+		/// and copies to the output around EncryptBlock/DecryptBlock.
+		/// </summary>
+		protected byte[] blockBuffer { get => workBlock; set => workBlock = value; }
+		/// <summary>
+		/// Set by the AEAD transforms to mark that they buffer data and defer the transform to the
+		/// final block (the tag needs all data); nothing here reads them.
+		/// </summary>
+		protected bool bufferData;
+		protected bool deferTransform;
+		/// <summary>
 		/// Holds up to two blocks of pending CTS data, which are needed to swap the final two
 		/// blocks.
 		/// </summary>

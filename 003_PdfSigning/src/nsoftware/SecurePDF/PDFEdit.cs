@@ -52,7 +52,7 @@ namespace nsoftware.SecurePDF {
 				// Sets the engine defaults: empty input and output files, no overwrite, and an
 				// empty password. Engine errors during setup are swallowed, so the license checks
 				// below still run.
-				obj.SetProductName("SecurePDF");obj.SetBuildInfo("9350");obj.SetInputFile("");obj.SetOutputFile("");obj.SetOverwrite(false);obj.SetUserPassword("");
+				obj.SetProductName("SecurePDF");obj.SetBuildNumber("9350");obj.SetInputFile("");obj.SetOutputFile("");obj.SetOverwrite(false);obj.SetUserPassword("");
 			}
 			catch (PdfSigning2.EngineException) { }
 
@@ -147,7 +147,7 @@ namespace nsoftware.SecurePDF {
 		/// </summary>
 		private void RTKCheck() { 
 			if (rtk_pass) return;
-			PdfSigning2.LicenseHelper.VerifyRuntimeKey(21, typeof(PDFEdit), rtk);
+			PdfSigning2.LicenseHelper.CheckRuntimeKey(21, typeof(PDFEdit), rtk);
 			rtk_pass = true;
 		}
 
@@ -805,7 +805,7 @@ namespace nsoftware.SecurePDF {
 				return "24";
 			}
 			if (configurationString == "LicenseInfo") {
-				return PdfSigning2.LicenseHelper.VerifyKey(21, typeof(nsoftware.SecurePDF.PDFEdit), rtk, "");
+				return PdfSigning2.LicenseHelper.GetLicenseInfo(21, typeof(nsoftware.SecurePDF.PDFEdit), rtk, "");
 			}
 			if (configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture)) {
 				PdfSigning2.LicenseHelper.SetEditionAndPlatform(configurationString.Substring("SetEditionAndPlat=".Length));
@@ -815,7 +815,7 @@ namespace nsoftware.SecurePDF {
 			// an '=' follows, meaning it is a setting rather than a query. The expectation is
 			// recorded before the setting reaches the engine.
 			if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) {
-				PdfSigning2.LicenseHelper.SetFipsModeExpectation(rtk);
+				PdfSigning2.LicenseHelper.EnableFipsMode(rtk);
 			}
 			RTKCheck();
 			try {

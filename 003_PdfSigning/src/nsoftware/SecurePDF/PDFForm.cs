@@ -888,12 +888,12 @@ public class PDFForm : System.ComponentModel.Component, IDocumentInfoEvents {
     // The part after "SetEditionAndPlat=" is passed through unparsed, and "" is returned without
     // reaching the engine.
     if (configurationString.StartsWith("SetEditionAndPlat=", System.StringComparison.InvariantCulture)) {
-      LicenseHelper.SetEnabledEditions(configurationString.Substring("SetEditionAndPlat=".Length));
+      LicenseHelper.SetEditionAndPlatform(configurationString.Substring("SetEditionAndPlat=".Length));
       return "";
     }
-    // A "UseFIPSCompliantAPI" setting with an '=' after the name also applies the key's release
-    // bits before the setting is forwarded. Names are matched case-insensitively after trimming.
-    if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", System.StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) { LicenseHelper.SetReleaseBits(rtk); }
+    // A "UseFIPSCompliantAPI" setting with an '=' after the name also records the FIPS request
+    // before the setting is forwarded. Names are matched case-insensitively after trimming.
+    if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", System.StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) { LicenseHelper.EnableFipsMode(rtk); }
     RTKCheck();
     try {
       return obj.Config(configurationString);

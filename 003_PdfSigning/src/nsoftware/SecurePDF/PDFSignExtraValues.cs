@@ -41,7 +41,7 @@ namespace nsoftware.SecurePDF {
 					#pragma warning restore 219
 
 					try {
-						key0 = PdfSigning2.LicenseHelper._KaB(11, type, ref key1);
+						key0 = PdfSigning2.LicenseHelper.GetRuntimeKey(11, type, ref key1);
 					} catch (System.Exception) { }
 
 					if (key0 != null) { 

@@ -146,7 +146,7 @@ namespace nsoftware.SecurePDF {
                   int k_index = 0;
                   // Lookup failures are ignored, so the getter never throws; it returns "" when no
                   // key is found.
-                  rtk = PdfSigning2.LicenseHelper.GetKeyByIndex(12,typeof(PDFVerify), ref k_index);
+                  rtk = PdfSigning2.LicenseHelper.GetRuntimeKey(12,typeof(PDFVerify), ref k_index);
                 } catch(Exception) { }          
                 return rtk ?? "";
             }
@@ -798,7 +798,7 @@ namespace nsoftware.SecurePDF {
             if (configurationString == "MajorVersion")
                 return "24";
             if (configurationString == "LicenseInfo")
-                return PdfSigning2.LicenseHelper.GetRtkUsage(12, typeof(PDFVerify), rtk, "");
+                return PdfSigning2.LicenseHelper.GetLicenseInfo(12, typeof(PDFVerify), rtk, "");
             // The prefix is matched ordinally and case-sensitively. The rest of the string after
             // "=" is passed on as is.
             if (configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture)) {
@@ -809,7 +809,7 @@ namespace nsoftware.SecurePDF {
             // after the first character and runs before the string is forwarded to the engine
             // below.
             if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) {
-                PdfSigning2.LicenseHelper.SetFipsMode(rtk);
+                PdfSigning2.LicenseHelper.EnableFipsMode(rtk);
             }
 			// A null configurationString passes the equality tests but throws
 			// NullReferenceException at the StartsWith call above, so callers must pass a non-null
@@ -1398,7 +1398,7 @@ namespace nsoftware.SecurePDF {
     /// </summary>
     private void RTKCheck() {
             if (!rtk_pass) {
-                PdfSigning2.LicenseHelper.CheckRtk(12, typeof(PDFVerify), rtk);
+                PdfSigning2.LicenseHelper.CheckRuntimeKey(12, typeof(PDFVerify), rtk);
                 rtk_pass = true;
             }
         }

@@ -54,7 +54,7 @@ internal class PDFVerifyExtraValues : LicenseProvider {
       try {
         // The short argument and the flags passed by reference are handed to LicenseHelper
         // unchanged; a lookup that throws counts as having no key.
-        licenseKey = LicenseHelper.GetLicenseKey(((short) (12)), type, ref keyFlags);
+        licenseKey = LicenseHelper.GetRuntimeKey(12, type, ref keyFlags);
       }
       catch (Exception) {
         licenseKey = null;

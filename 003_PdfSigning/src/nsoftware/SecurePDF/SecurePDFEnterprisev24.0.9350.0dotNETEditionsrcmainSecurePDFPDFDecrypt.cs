@@ -243,7 +243,7 @@ namespace nsoftware.SecurePDF {
     /// </summary>
     private void RTKCheck() {
       if (rtk_pass == false) {
-        PdfSigning2.LicenseHelper.ValidateRuntimeKey(14, typeof(PDFDecrypt), rtk);
+        PdfSigning2.LicenseHelper.CheckRuntimeKey(14, typeof(PDFDecrypt), rtk);
         rtk_pass = true;
       }
     }
@@ -633,7 +633,7 @@ namespace nsoftware.SecurePDF {
       // info stay readable without a valid runtime key. A null string throws in StartsWith before
       // reaching the null test further on. The FIPS setting is enabled here and is then still
       // passed on to the engine.
-      if (configurationString == "NodeID") {return PdfSigning2.NodeInfo.GetNodeId();} if (configurationString == "BuildInfo") {return "24.0.9350";} if (configurationString == "MajorVersion") {return "24";} if (configurationString == "LicenseInfo") {return PdfSigning2.LicenseHelper.GetLicenseInfo(14, typeof(PDFDecrypt), rtk, "");} if (configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture)) { PdfSigning2.LicenseHelper.SetEditionAndPlatform(configurationString.Substring("SetEditionAndPlat=".Length)); return ""; } if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) PdfSigning2.LicenseHelper.EnableFips(rtk);
+      if (configurationString == "NodeID") {return PdfSigning2.NodeInfo.GetNodeId();} if (configurationString == "BuildInfo") {return "24.0.9350";} if (configurationString == "MajorVersion") {return "24";} if (configurationString == "LicenseInfo") {return PdfSigning2.LicenseHelper.GetLicenseInfo(14, typeof(PDFDecrypt), rtk, "");} if (configurationString.StartsWith("SetEditionAndPlat=", StringComparison.InvariantCulture)) { PdfSigning2.LicenseHelper.SetEditionAndPlatform(configurationString.Substring("SetEditionAndPlat=".Length)); return ""; } if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0) PdfSigning2.LicenseHelper.EnableFipsMode(rtk);
       RTKCheck();
       try {
         return this.obj.Config(configurationString);
