@@ -987,11 +987,11 @@ namespace PdfSigning2
 			CopyContext _publicEncoder = new CopyContext(null, new object());
 			CopyContext _privateEncoder = new CopyContext(null, new object());
 			_publicEncoder.SetInput(_publicBlob.ToArray(), 0, _publicBlob.GetDataLength());
-			_publicEncoder.SetMode(1);
+			_publicEncoder.SetFormat(CopyContext.FormatBase64);
 			_publicEncoder.SetLineLength(64);
 			_publicEncoder.SetLineBreak(2);
 			_privateEncoder.SetInput(_privateOut.GetBytes(), 0, _privateOut.GetLength());
-			_privateEncoder.SetMode(1);
+			_privateEncoder.SetFormat(CopyContext.FormatBase64);
 			_privateEncoder.SetLineLength(64);
 			_privateEncoder.SetLineBreak(2);
 

@@ -2608,6 +2608,82 @@ namespace PdfSigning2
             throw new EngineException(_hGh, message);
         }
 
+        // Writes one KeyList row for the container's key of the given spec (1 AT_KEYEXCHANGE,
+        // 2 AT_SIGNATURE), with its ALG_ID (KP_ALGID) and bit length (KP_KEYLEN); nothing when the
+        // container holds no key of that spec.
+        private void _GGe(CspKeyContainer container, int keySpec, string containerName)
+        {
+            if (!container.TryGetUserKey(keySpec))
+            {
+                return;
+            }
+            byte[] value = new byte[4];
+            int valueLength = value.Length;
+            int algorithmId = cryptGetKeyParam(container.GetKeyHandle(), 7, value, ref valueLength, 0) ? BitConverter.ToInt32(value, 0) : 0;
+            valueLength = value.Length;
+            int keyLength = cryptGetKeyParam(container.GetKeyHandle(), 9, value, ref valueLength, 0) ? BitConverter.ToInt32(value, 0) : 0;
+            string algorithm;
+            switch (algorithmId)
+            {
+                case 0xA400: algorithm = "RSA_KEYX"; break;
+                case 0x2400: algorithm = "RSA_SIGN"; break;
+                case 0x2200: algorithm = "DSS_SIGN"; break;
+                case 0xAA01: algorithm = "DH_SF"; break;
+                case 0xAA02: algorithm = "DH_EPHEM"; break;
+                default: algorithm = algorithmId.ToString("X4"); break;
+            }
+            WriteKeyList(containerName, keySpec, algorithm, keyLength);
+        }
+
+        // Writes one KeyList row per key of a CNG key storage provider.
+        private void _M2c(string providerName)
+        {
+            IntPtr provider = IntPtr.Zero;
+            try
+            {
+                provider = OpenCngStorageProvider(providerName);
+                IntPtr enumState = IntPtr.Zero;
+                string keyName = "", algorithm = "";
+                int keyLength = 0, keySpec = 0;
+                while (nsoftware.Sys.Internal.Public.CertLib.CngEnumKeys(provider, ref enumState, 0, ref keyName, ref algorithm, ref keyLength, ref keySpec))
+                {
+                    ThrowPendingError();
+                    WriteKeyList(keyName, keySpec, algorithm, keyLength);
+                }
+            }
+            finally
+            {
+                if (provider != IntPtr.Zero)
+                {
+                    CloseCngStorageProvider(provider);
+                }
+            }
+        }
+
+        // True where Windows can read AES-256 protected PFX files (Windows 10 1709, build 16299,
+        // and later); older systems get the legacy PBES1 defaults.
+        private static bool _mze()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(10, 0, 16299);
+        }
+
+        // Deletes a key by name: from the CNG key storage provider when it is there, otherwise
+        // the CSP key container of that name (CRYPT_DELETEKEYSET).
+        internal void DeleteKey(string keyName)
+        {
+            if (!_pQD())
+            {
+                throw new EngineException(_hGh, "Functionality not available on " + PlatformInfo._bmC() + ".");
+            }
+            if (CngKeyExists(keyName, _kspName))
+            {
+                DeleteCngKey(keyName, (uint)(_storeLocation == 1 ? 32 : 0), _kspName);
+                return;
+            }
+            CspKeyContainer container = new CspKeyContainer();
+            container.AcquireContextCore(_cspName, keyName, 0x10);
+        }
+
         private string ReadNullTerminatedString(byte[] buffer)
         {
 

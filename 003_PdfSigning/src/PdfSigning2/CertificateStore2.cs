@@ -349,6 +349,17 @@ namespace PdfSigning2
 			return empty;
 		}
 
+		// The public key of a native certificate context, read from its DER encoding the same way
+		// the base class reads its own entries (GetPublicKeyOf); null for no certificate.
+		private EcParameters GetKey(IntPtr certificate)
+		{
+			if (certificate == IntPtr.Zero)
+			{
+				return null;
+			}
+			return GetPublicKeyOf(new TrustedCertificateEntry(CertLib.GetDEREncoded(certificate)).Certificate);
+		}
+
 		public EcParameters GetPrivateKey()
 		{
 			return GetKey(currentCertificate);
@@ -477,6 +488,53 @@ namespace PdfSigning2
 			}
 		}
 
+		// Imports the certificate matching subject, with its private key, from PKCS#12 data.
+		internal void _5IC(byte[] pkcs12, string subject, string password, int addDisposition)
+		{
+			nint pfxStore;
+			try
+			{
+				pfxStore = CertLib.OpenPFXStore(pkcs12, password, true);
+			}
+			catch (NSSystemException exc)
+			{
+				throw new EngineException(exc, 282, exc.Message);
+			}
+			ImportFoundCertificate(pfxStore, subject, true, addDisposition);
+		}
+
+		// Imports the certificate matching subject from a PKCS#7 certificate collection.
+		internal void _lPd(byte[] pkcs7, string subject, int addDisposition)
+		{
+			nint p7bStore;
+			try
+			{
+				p7bStore = CertLib.OpenP7BCertStore(pkcs7);
+			}
+			catch (NSSystemException exc)
+			{
+				throw new EngineException(exc, 282, exc.Message);
+			}
+			ImportFoundCertificate(p7bStore, subject, false, addDisposition);
+		}
+
+		// Imports one DER-encoded certificate.
+		internal void _dlG(byte[] encoded, int addDisposition)
+		{
+			nint context = IntPtr.Zero;
+			AddEncodedToStore(encoded, addDisposition, ref context);
+		}
+
+		private void ImportFoundCertificate(nint sourceStore, string subject, bool preferPrivateKey, int addDisposition)
+		{
+			nint certificate = CertLib.FindCert(sourceStore, subject, null, preferPrivateKey);
+			if (certificate == IntPtr.Zero)
+			{
+				throw new EngineException(282, "No certificate matching the subject \"" + subject + "\" was found.");
+			}
+			AddToStore(certificate, addDisposition);
+		}
+
 		public override void SetDocumentHandler(CertificateManager manager)
 		{
 			if (ContentType >= 6)
@@ -494,7 +552,7 @@ namespace PdfSigning2
 			string serialNumber;
 			while (true)
 			{
-				CheckCancel();
+				manager.ThrowPendingError();
 				intPtr = FindInStore(num, 0, intPtr2);
 				intPtr2 = intPtr;
 				if (intPtr == IntPtr.Zero)
@@ -502,7 +560,7 @@ namespace PdfSigning2
 					break;
 				}
 
-				CheckCancel();
+				manager.ThrowPendingError();
 				string subject = CertLib.GetSubject(intPtr);
 				string issuer = CertLib.GetIssuer(intPtr);
 				serialNumber = CertLib.GetSerialNumber(intPtr);

@@ -90,7 +90,7 @@ namespace PdfSigning2
 		//
 		public byte[] GetDigestValue()
 		{
-			return dataSource.GetValue();
+			return dataSource.GetDigest();
 		}
 		//Recipient info stuff
 		public App.CertificateStorage.ObjectList GetRecipients()
@@ -673,14 +673,14 @@ namespace PdfSigning2
 			context.SetInput(seed);
 			try
 			{
-				context.Process(0x00000001);
-				context.Complete(0x00000002);
+				context.SetFormat(CopyContext.FormatBase64);
+				context.Encode();
 			}
 			catch (EngineException)
 			{
 				//ignore
 			}
-			return "boundary" + StringHelper.EncodeBytes(context.GetResult());
+			return "boundary" + StringHelper.EncodeBytes(context.GetOutput());
 		}
 		//
 		private static void Log(IDataStream target, int level, string message)

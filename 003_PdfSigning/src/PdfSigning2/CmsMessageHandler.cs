@@ -1089,7 +1089,7 @@ namespace PdfSigning2
                 else if (choice.ExtendedCertificateChoice != null)
                 {
                     builder.Reset();
-                    choice.ExtendedCertificateChoice._dM._6zB.WriteTo(builder);
+                    choice.ExtendedCertificateChoice.Info.Certificate.WriteTo(builder);
                     Certificate2 certificate = new Certificate2(builder.ToBytes());
                     result.Add(certificate);
                 }
@@ -1205,7 +1205,7 @@ namespace PdfSigning2
             }
             else if (revocationValues.ProtectedItem != null)
             {
-                archive.AddUnsupportedData(revocationValues.ProtectedItem._OaB);
+                archive.AddUnsupportedData(revocationValues.ProtectedItem.Trailer);
             }
         }
         private void ReadRevocationArchive(byte[] data, RevocationInfoArchive archive)

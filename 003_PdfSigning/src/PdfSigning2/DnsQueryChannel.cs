@@ -19,7 +19,7 @@ namespace PdfSigning2
 
 		public DnsQueryChannel (object caller, object owner, DnsResolver resolver)
 			 : base (null, owner) {
-			SetInternalMode(true);
+			SetSslEnabled(true);
 			_resolver = resolver;
 			if (caller is IFormFieldSink)  										   {
 				_caller = (IFormFieldSink)caller;
@@ -96,11 +96,11 @@ namespace PdfSigning2
 			//fire Response event with response
 			_resolver.ForwardData (buffer.ToArray (), host, port);
 
-			//wait for request completely finished
+			//close the connection, ignoring errors
 			try {
-				WaitForCompletion (false, false);
+				ChangeConnection (false, false);
 			} catch (EngineException) {
-				//ignore timeout
+				//ignore
 			}
 			buffer.Clear ();
 
@@ -125,13 +125,13 @@ namespace PdfSigning2
 
 		//accessors for base class methods
 		public void ToggleChecked() {
-			SecureLink ();
+			ResetTimeoutStart ();
 		}
 		public void ResetChecked() {
-			UpdateTimeout ();
+			Interrupt ();
 		}
 		public void ClearCheckData() {
-			UpdateBytesSent ();
+			WaitForTimeout ();
 		}
 
 	}//end class

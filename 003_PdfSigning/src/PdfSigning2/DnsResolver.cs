@@ -86,7 +86,7 @@ namespace PdfSigning2
 			useTcp = false;
 			connectionMode = ModeUdp;
 			SetTransportMode(SourceAnswers);
-			_5NB(60);
+			SetTimeout(60);
 			dohUrl = "";
 			dohMethod = DohDefault;
 			useIdns = false;
@@ -99,7 +99,7 @@ namespace PdfSigning2
 			ClearResults();
 			try
 			{
-				_QH(true);
+				SetUseConnection(true);
 			}
 			catch (EngineException ex)
 			{ }
@@ -212,7 +212,7 @@ namespace PdfSigning2
 				default:
 					{
 						transport = new TcpTransport(sink, _5ph, this);
-						((TcpTransport)(transport)).SetTimeout(_3YA());
+						((TcpTransport)(transport)).SetTimeout(GetTimeout());
 						break;
 					}
 			}
@@ -248,18 +248,18 @@ namespace PdfSigning2
 			recordSource = a;
 		}
 
-		public override void Process()
+		public override void Interrupt()
 		{
 			InterruptTransport();
-			if (useTcp && tcpConnection._hC())
+			if (useTcp && tcpConnection.IsConnected())
 			{
 				tcpConnection.Interrupt();
 			}
 		}
 
-		internal override void Tick(int a)
+		internal override void WaitMilliseconds(int a)
 		{
-			base.Tick(a);
+			base.WaitMilliseconds(a);
 			tcpConnection.WaitMilliseconds(a);
 		}
 
@@ -292,7 +292,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				_fXe(a);
+				SendData(a);
 			}
 		}
 
@@ -304,7 +304,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				_tRh();
+				WaitForTimeout();
 			}
 		}
 
@@ -316,7 +316,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				_IwB();
+				ResetTimeoutStart();
 			}
 		}
 
@@ -335,16 +335,16 @@ namespace PdfSigning2
 		private void Connect()
 		{
 			LogInfo("Connect to DNS Server: " + _fkh() + ":" + _NzB().ToString(), "Info");
-			tcpConnection._Adg(null);
+			tcpConnection.SetLastError(null);
 			if (useTcp)
 			{
 				LogTrace("UseTCP is enabled", "Info");
-				if (!(tcpConnection._hC()))
+				if (!(tcpConnection.IsConnected()))
 				{
-					tcpConnection.SetTimeout(_3YA());
-					tcpConnection._7xc(_fkh());
-					tcpConnection._0bg(_NzB());
-					tcpConnection._LLB(true, true);
+					tcpConnection.SetTimeout(GetTimeout());
+					tcpConnection.SetRemoteHost(_fkh());
+					tcpConnection.SetRemotePort(_NzB());
+					tcpConnection.ChangeConnection(true, true);
 				}
 				else
 				{
@@ -365,7 +365,7 @@ namespace PdfSigning2
 		private void Disconnect()
 		{
 			SetTransportActive(false);
-			tcpConnection._LLB(false, true);
+			tcpConnection.ChangeConnection(false, true);
 		}
 
 		private void SendQuery(string a)
@@ -496,13 +496,13 @@ namespace PdfSigning2
 					// The id stays in 0..32767.
 					nextRequestId &= 0x7FFF;
 					StartTransportTimer();
-					tcpConnection._IwB();
+					tcpConnection.ResetTimeoutStart();
 					SendPacket(
 						sendBuffer._C5e()
 					);
 					// The wait happens only with a positive timeout; otherwise the call returns at
 					// once and the result arrives through FireResult.
-					if (_3YA() > 0)
+					if (GetTimeout() > 0)
 					{
 						// ForwardData sets statusText before it notifies, so an empty status means
 						// no reply has been handled yet.
@@ -532,7 +532,7 @@ namespace PdfSigning2
 			}
 			records[sectionNumber].Add(
 				new DnsRecord(
-					data, cls, name, type, ttl
+					data, cls, name, ttl, type
 				)
 			);
 		}
@@ -697,7 +697,7 @@ namespace PdfSigning2
 				{
 					records[2].Add(record);
 				}
-				if (protocolLogEnabled || _7cC >= 3)
+				if (protocolLogEnabled || GetLogLevel() >= 3)
 				{
 					LogRecord(record);
 				}
@@ -923,7 +923,7 @@ namespace PdfSigning2
 				}
 				// Records are logged only after all of them are parsed, and only when the protocol
 				// log is on or the log level is at least 3.
-				for (int i = 0; i < SourceAll && ( protocolLogEnabled || _7cC >= 3 ) ; i++)
+				for (int i = 0; i < SourceAll && ( protocolLogEnabled || GetLogLevel() >= 3 ) ; i++)
 				{
 					if (records[i].Count > 0)
 					{
@@ -954,7 +954,7 @@ namespace PdfSigning2
 			{
 				// This runs even when parsing throws. The connection is closed only when the
 				// timeout value is positive and a status has been set.
-				if (_1Yh > 0 && statusText.Length > 0)
+				if (TimeoutCount > 0 && statusText.Length > 0)
 				{
 					try
 					{
@@ -967,7 +967,7 @@ namespace PdfSigning2
 				if (connectionMode == ModeAuto)
 				{
 					// The retry reuses queryName, which for a reverse lookup already holds the
-					// arpa form; a retry failure is passed to _Adg and is not rethrown.
+					// arpa form; a retry failure is kept as the pending error (SetLastError) and is not rethrown.
 					if (useTcp)
 					{
 						try
@@ -976,7 +976,7 @@ namespace PdfSigning2
 						}
 						catch (EngineException retryError)
 						{
-							_Adg(retryError);
+							SetLastError(retryError);
 						}
 					}
 				}
@@ -1065,7 +1065,7 @@ namespace PdfSigning2
 			}
 		}
 
-		protected internal override string HandleCommand(SettingsReader a)
+		protected internal override string ProcessOption(SettingsReader a)
 		{
 			if (a._HvE("DNSProtocolLog")) 
 			{
@@ -1119,7 +1119,7 @@ namespace PdfSigning2
 			}
 			else 
 			{
-				return base.HandleCommand(a);
+				return base.ProcessOption(a);
 			}
 			return "";
 		}
@@ -1135,8 +1135,8 @@ namespace PdfSigning2
 
 		public void LogMessage(int level, string message, string logType)
 		{
-			// Only messages at or below the current level _7cC are forwarded to the host.
-			if (level > _7cC)
+			// Only messages at or below the current log level are forwarded to the host.
+			if (level > GetLogLevel())
 			{
 				return;
 			}
@@ -1301,7 +1301,7 @@ namespace PdfSigning2
 			packet._qvE((byte)((a.Length >> 8) & 0xFF));
 			packet._qvE((byte)(a.Length & 0xFF));
 			packet._4pc(a);
-			_rBe(
+			SendBytes(
 				packet._C5e()
 			);
 		}
@@ -1343,7 +1343,7 @@ namespace PdfSigning2
 				// Each chunk after the prefix is passed on separately, so a reply split across
 				// reads reaches ForwardData in parts.
 				resolver.ForwardData(
-					data, _lsb(), _yh()
+					data, GetRemoteHost(), GetRemotePort()
 				);
 				remaining -= data.Length;
 				// The connection is closed once the announced length has been received.
@@ -1351,7 +1351,7 @@ namespace PdfSigning2
 				{
 					try
 					{
-						_LLB(false, false);
+						ChangeConnection(false, false);
 					}
 					catch (EngineException ex)
 					{ }
@@ -1388,11 +1388,11 @@ namespace PdfSigning2
 			{
 				sink = (IFormFieldSink)owner;
 			}
-			// Transport mode 2 turns on _lUF at construction, so changing the mode later requires
+			// Transport mode 2 turns on TLS (SetSslEnabled) at construction, so changing the mode later requires
 			// a new transport.
 			if (resolver.GetTransportMode() == DnsResolver.SourceAdditional)
 			{
-				_lUF(true);
+				SetSslEnabled(true);
 			}
 		}
 
@@ -1409,7 +1409,7 @@ namespace PdfSigning2
 				string message = "Control is already Active.";
 				throw new EngineException(104, message);
 			}
-			SetTimeout(resolver._3YA());
+			SetTimeout(resolver.GetTimeout());
 			active = value;
 			pending = new System.Collections.Hashtable();
 		}
@@ -1430,27 +1430,27 @@ namespace PdfSigning2
 			);
 			length += 2;
 			WaitMilliseconds(0);
-			if (_hC())
+			if (IsConnected())
 			{
 				// An open connection to a different server or port is closed and reopened before
 				// sending.
-				if (!(_lsb().Equals(server)) || _yh() != port)
+				if (!(GetRemoteHost().Equals(server)) || GetRemotePort() != port)
 				{
 					ChangeConnection(false);
-					_7xc(server);
-					_0bg(port);
+					SetRemoteHost(server);
+					SetRemotePort(port);
 					ChangeConnection(true);
 				}
 			}
 			else
 			{
-				_tiC(resolver._J1B());
-				_zmG(resolver._Wld());
-				_7xc(server);
-				_0bg(port);
+				SetLocalHost(resolver._J1B());
+				SetLocalPort(resolver._Wld());
+				SetRemoteHost(server);
+				SetRemotePort(port);
 				ChangeConnection(true);
 			}
-			_N0B(a, 0, length);
+			SendRange(a, 0, length);
 		}
 
 		private void ChangeConnection(bool connect)
@@ -1458,8 +1458,8 @@ namespace PdfSigning2
 			// Connect and disconnect use a 60-second timeout, then the resolver's timeout is
 			// restored.
 			SetTimeout(60);
-			_vYA(connect);
-			SetTimeout(resolver._3YA());
+			SetConnected(connect);
+			SetTimeout(resolver.GetTimeout());
 		}
 
 		private void AppendData(byte[] data, string host, int port)
@@ -1499,7 +1499,7 @@ namespace PdfSigning2
 				buffer._Bv(0, messageLength + 2);
 				try
 				{
-					_LLB(false, false);
+					ChangeConnection(false, false);
 				}
 				catch (EngineException ex)
 				{ }
@@ -1508,7 +1508,7 @@ namespace PdfSigning2
 
 		public override void OnDataReceived(byte[] data, bool endOfLine)
 		{
-			AppendData(data, _lsb(), _yh());
+			AppendData(data, GetRemoteHost(), GetRemotePort());
 		}
 
 		public override void OnStatusLine(int code, string description)
@@ -1523,7 +1523,7 @@ namespace PdfSigning2
 		{
 			if (sink != null)
 			{
-				sink.ExportFieldData(_w0G(), _yh(), message);
+				sink.ExportFieldData(GetRemoteHostIP(), GetRemotePort(), message);
 			}
 		}
 
@@ -1531,23 +1531,23 @@ namespace PdfSigning2
 		{
 			if (sink != null)
 			{
-				sink.ImportFieldData(_lsb(), _yh(), certificate, fingerprint, issuer, status, accept);
+				sink.ImportFieldData(GetRemoteHost(), GetRemotePort(), certificate, fingerprint, issuer, status, accept);
 			}
 		}
 
 		public void ToggleChecked()
 		{
-			base._IwB();
+			base.ResetTimeoutStart();
 		}
 
 		public void ResetChecked()
 		{
-			base._SXf();
+			base.Interrupt();
 		}
 
 		public void ClearCheckData()
 		{
-			base._tRh();
+			base.WaitForTimeout();
 		}
 	}
 }

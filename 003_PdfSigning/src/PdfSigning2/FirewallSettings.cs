@@ -164,17 +164,17 @@ namespace PdfSigning2
 			//32767 is maximum size, but we are well beneath this
 			CopyContext encoder = new CopyContext (null , new object ());
 			encoder.SetFormat (1);
-			encoder.SetMaxLength (65535);
-			encoder.SetInputData (StringHelper.GetBytes (_user + ":" + _password));
+			encoder.SetLineLength (65535);
+			encoder.SetInput (StringHelper.GetBytes (_user + ":" + _password));
 
 			try {
-				encoder.Process (2);
+				encoder.Encode ();
 			} catch (EngineException) {
 				//will ignore
 				//this shouldn't happen if we're setting the correct values
 			}
 
-			_authorization = StringHelper.GetAsciiString (encoder.GetOutputData ());
+			_authorization = StringHelper.GetAsciiString (encoder.GetOutput ());
 
 		} //end method
 

@@ -57,7 +57,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		private long streamLimit = 1;
 
-		public Http3Connection(DnsTransport transport) : base(null, transport._hxb()) {
+		public Http3Connection(DnsTransport transport) : base(null, transport.GetSyncRoot()) {
 			client = transport;
 			Configure();
 		}
@@ -89,10 +89,10 @@ namespace PdfSigning2 {
 		public void SendPreface() {
 			Reset();
 
-			_SpF("ConnectionTimeout=" + client._RtF());
-			_1Yh = client._3YA();
+			Config("ConnectionTimeout=" + client.GetConnectionTimeout());
+			TimeoutCount = client.GetTimeout();
 
-			_wlb(client._lsb(), client._yh());
+			_wlb(client.GetRemoteHost(), client.GetRemotePort());
 
 			ourControlStreamId = _liB();
 
@@ -119,12 +119,12 @@ namespace PdfSigning2 {
 			ourEncoderStreamId = _liB();
 			// The single leading byte 0x02 marks this stream as our QPACK encoder stream; later
 			// encoder instructions from SendHeaders are appended after it.
-			_khe(ourEncoderStreamId, new byte[] { 0x02 }, 0, 1);
+			_bSf(ourEncoderStreamId, new byte[] { 0x02 }, 0, 1, false);
 
 			ourDecoderStreamId = _liB();
 			// The leading byte 0x03 marks our QPACK decoder stream; the header handlers write
 			// their acknowledgements here.
-			_khe(ourDecoderStreamId, new byte[] { 0x03 }, 0, 1);
+			_bSf(ourDecoderStreamId, new byte[] { 0x03 }, 0, 1, false);
 
 			Log(0x03, "Open Our Encoder Stream(id=" + ourEncoderStreamId + ")", "Info");
 			Log(0x03, "Open Our Decoder Stream(id=" + ourDecoderStreamId + ")", "Info");
@@ -182,7 +182,7 @@ namespace PdfSigning2 {
 			PacketBuffer encoderData = new PacketBuffer();
 			qpack.EncodeHeaders(headers, encoderData, fieldSection);
 			if (encoderData.GetDataLength() > 0) {
-				_khe(ourEncoderStreamId, encoderData.ToArray(), 0, encoderData.GetDataLength());
+				_bSf(ourEncoderStreamId, encoderData.ToArray(), 0, encoderData.GetDataLength(), false);
 			}
 
 			HeadersFrame frame = new HeadersFrame();
@@ -201,14 +201,14 @@ namespace PdfSigning2 {
 		/// </summary>
 		public void SendBody(long streamId, StreamAdapter body, bool closeBody) {
 			try {
-				client._t5h("Sending Body", "Info");
+				client.OnLog(2, "Sending Body", "Info");
 				int count = 0;
 				byte[] buffer = null;
 				buffer = new byte[5242880];
 
 				while ((count = body._6CD(buffer, 0, buffer.Length)) > 0) {
-					if (client._P6D() >= 0x03) {
-						client._MCH(StringHelper._gmc(StringHelper._Xxf(8, buffer, 0, count, true)), "RequestBody");
+					if (client.GetLogLevel() >= 0x03) {
+						client.OnLog(3, StringHelper._gmc(StringHelper._Xxf(8, buffer, 0, count, true)), "RequestBody");
 					}
 					DataFrame frame = new DataFrame();
 					// A full buffer is sent as it is; a partial read is copied down to exactly
@@ -232,7 +232,7 @@ namespace PdfSigning2 {
 
 					}
 				}
-				client._t5h("Finished sending body", "Info");
+				client.OnLog(2, "Finished sending body", "Info");
 			}
 		}
 		public void CloseRequestStream(long streamId) {
@@ -240,10 +240,10 @@ namespace PdfSigning2 {
 			requestStreams.Remove(streamId);
 		}
 		public void Configure() {
-			_SpF("KeepAlive=true");
+			Config("KeepAlive=true");
 			_FWg("h3");
 
-			_SpF("MaxCloseDelay=0");
+			Config("MaxCloseDelay=0");
 			Reset();
 		}
 		public void Detach() {
@@ -255,7 +255,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		private void Reset() {
 			qpack = new QpackCodec(this);
-			_W3d(verboseLogging ? client._P6D() : 0);
+			_W3d(verboseLogging ? client.GetLogLevel() : 0);
 			_EeF((int)streamLimit);
 
 			ourControlStreamId = -1;
@@ -330,7 +330,7 @@ namespace PdfSigning2 {
 						if (decoderData.GetDataLength() > 0) {
 							// Our decoder-stream acknowledgements for this header block are
 							// written before the headers are passed up.
-							_DYd(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+							_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 						}
 
 						// Putting :status first lets the client see the status before any other
@@ -371,7 +371,7 @@ namespace PdfSigning2 {
 						PushPromiseFrame pushPromise = (PushPromiseFrame)frame;
 						qpack.DecodeFieldSection(pushPromise.GetFieldSection(), pushPromiseHeaders, streamId, decoderData);
 						if (decoderData.GetDataLength() > 0) {
-							_DYd(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+							_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 						}
 
 						break;
@@ -459,7 +459,7 @@ namespace PdfSigning2 {
 			return false;
 		}
 		public void Log(int level, String message, String logType) {
-			client._Lgg(level, message, logType);
+			client.OnLog(level, message, logType);
 		}
 		public override void OnStreamWritable(long streamId) {
 		}
@@ -524,7 +524,7 @@ namespace PdfSigning2 {
 					VarIntBuffer decoderData = new VarIntBuffer();
 					qpack.ProcessEncoderInstructions(buffer, decoderData);
 					if (decoderData.GetDataLength() > 0) {
-						_DYd(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+						_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 					}
 				}
 				else if (streamId == peerDecoderStreamId) {
@@ -551,7 +551,7 @@ namespace PdfSigning2 {
 			}
 			catch (Exception ex) {
 				Log(0x01, "Error: " + EngineException._cCC(ex), "Info");
-				client._Adg(ex);
+				client.SetLastError(ex);
 			}
 		}
 		public override void OnStreamClosed(long streamId) {
@@ -568,30 +568,30 @@ namespace PdfSigning2 {
 			}
 		}
 		public override void OnWarning(String message) {
-			client._pgb(message);
+			client.OnLog(1, message, "Warning");
 		}
 		public override void OnPeerCertificate(byte[] certEncoded, String certSubject, String certIssuer, String status, bool[] accept) {
-			client._3Yf(certEncoded, certSubject, certIssuer, status, accept);
+			client.FireSSLServerAuthentication(certEncoded, certSubject, certIssuer, status, accept);
 		}
 		public override void OnConnectionError(int code, String description) {
-			client._YTA(code, description);
+			client.FireError(code, description);
 		}
 		public override void OnAddressResolved(String remoteHost, int remotePort, String description) {
-			client._wvc(remoteHost, remotePort, description, "");
+			client.OnConnectionStatus(remoteHost, remotePort, description, "");
 		}
 		public override void OnConnectionClosed(int code, String description) {
 			// Codes 0 and H3NoError count as a normal close. Only other positive codes are raised
 			// as errors before the close event.
 			if ((code > 0) && (code != H3NoError)) {
-				client._Adg(new EngineException(code, description));
+				client.SetLastError(new EngineException(code, description));
 			}
-			client._r7g(code, description);
+			client.OnError(code, description);
 		}
 		public override void OnFatalError(int code, String description) {
-			client._KkG(code, description);
+			client.SetLastError(new EngineException(code, description));
 		}
 		public override void OnQuicLog(int level, String message, String logType) {
-			client._Lgg(level, "[QUIC]" + message, logType);
+			client.OnLog(level, "[QUIC]" + message, logType);
 		}
 		public override void OnStreamAborted(long streamId) {
 		}

@@ -15,7 +15,7 @@ namespace PdfSigning2 {
 	/// multiplied by 1000 before the wait.
 	/// </summary>
 	public void ConfigureRequest(int a, int b, int c, FirewallSettings d, ProxyCredentials e) { _timeout = a; _retryCount = b; _retryDelay = c; _firewall = d; _proxy = e; }
-	public void ApplyTlsOptions(Certificate2 a) { _transport.SetTlsOptions(a); }
+	public void ApplyTlsOptions(Certificate2 a) { _transport.SetSslCertificate(a); }
 	/// <summary>
 	/// Restores the defaults: a 60 timeout, one retry (so two attempts in all), no delay, and
 	/// online mode.
@@ -30,7 +30,7 @@ namespace PdfSigning2 {
 		_retryDelay = 0;
 		_interrupted = false;
 	}
-	public void ResetInterrupt() { _interrupted = false; _transport.SetAbortSignal(null); }
+	public void ResetInterrupt() { _interrupted = false; _transport.SetLastError(null); }
 	public void Interrupt() { _transport.Interrupt(); _interrupted = true; }
 	/// <summary>
 	/// Headers arrive as a flat list of name and value pairs: [name0, value0, name1, ...]. A list
@@ -79,7 +79,7 @@ namespace PdfSigning2 {
 					q.AddMilliseconds(o);
 					while (p.CompareTo2(q) < 0) {
 						try {
-							_transport.DoEvents();
+							_transport.WaitBrief();
 						} catch (Exception ) {
 						}
 						p = DateTimeValue.CreateNow();

@@ -16,7 +16,7 @@ namespace PdfSigning2
 			// After Detach, messages are dropped without error.
 			if (_host != null)
 			{
-				_host._5xA(code, "[Kerberos] " + message, "Kerberos");
+				_host.OnLog(code, "[Kerberos] " + message, "Kerberos");
 			}
 		}
 
@@ -25,7 +25,7 @@ namespace PdfSigning2
 			if (_host != null)
 			{
 				// Direction messages always use code 3, and errors ignore the source argument.
-				_host._5xA(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
+				_host.OnLog(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
 			}
 		}
 

@@ -434,7 +434,7 @@ namespace PdfSigning2
 
 				// Only contentOffset..contentOffset+encodedLength of the source is read, so each
 				// part sees just its own bytes.
-				copyContext._99c=new LimitedStream(source,part.contentOffset,part.encodedLength,closeSource);
+				copyContext.Input=new LimitedStream(source,part.contentOffset,part.encodedLength,closeSource);
 
 				TempFile tempFile=null;
 				if(toTempFile)
@@ -442,7 +442,7 @@ namespace PdfSigning2
 					try
 					{
 						tempFile=TempFile._W0C(tempFilePath);
-						copyContext._jjC=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(tempFile))));
+						copyContext.Output=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(tempFile))));
 					}
 					catch(System.IO.IOException)
 					{
@@ -451,7 +451,7 @@ namespace PdfSigning2
 				}
 				else
 				{
-					copyContext._jjC=new MemoryBuffer();
+					copyContext.Output=new MemoryBuffer();
 				}
 
 				try
@@ -462,24 +462,27 @@ namespace PdfSigning2
 					switch(part.GetTransferEncodingIndex())
 					{
 						case 1:
-							copyContext._KNe(ignoreInvalidQp);
+							copyContext.SetFormat(CopyContext.FormatQuotedPrintable);
+							copyContext.SetIgnoreInvalidQuotedPrintable(ignoreInvalidQp);
+							copyContext.DecodeStream();
 							break;
 						case 2:
-							copyContext._Tnb();
+							copyContext.SetFormat(CopyContext.FormatBase64);
+							copyContext.DecodeStream();
 							break;
 						case 5:
 							if(part.encodedLength>0)
 							{
-								copyContext._VQc();
-								copyContext._tzD();
+								copyContext.SetFormat(CopyContext.FormatUUEncode);
+								copyContext.DecodeStream();
 							}
 							break;
 						default: 
 							int count;
 							byte[] buffer=new byte[65536];
-							while((count=copyContext._99c.Read(buffer))>0) 
+							while((count=copyContext.Input.Read(buffer))>0) 
 							{
-								copyContext._jjC._tbD(buffer,0,count);
+								copyContext.Output._tbD(buffer,0,count);
 							}
 							break;
 					}
@@ -495,25 +498,25 @@ namespace PdfSigning2
 				}
 				else
 				{
-					part.contentBytes=((MemoryBuffer) copyContext._jjC)._Yih();
+					part.contentBytes=((MemoryBuffer) copyContext.Output)._Yih();
 				}
 			}
 			finally
 			{
 				// A caller's seekable stream is never closed here, because the caller owns it.
-				if(copyContext._99c!=null && HeaderFoldRaw!=lastAction)
+				if(copyContext.Input!=null && HeaderFoldRaw!=lastAction)
 				{
 					try
 					{
-						copyContext._99c.Close();
+						copyContext.Input.Close();
 					}
 					catch(System.IO.IOException) {}
 				}
-				if(copyContext._jjC!=null)
+				if(copyContext.Output!=null)
 				{
 					try
 					{
-						copyContext._jjC.Close();
+						copyContext.Output.Close();
 					}
 					catch(System.IO.IOException) {}
 				}
@@ -528,8 +531,8 @@ namespace PdfSigning2
 					catch(System.IO.IOException) {}
 				}
 
-				copyContext._99c=null;
-				copyContext._jjC=null;
+				copyContext.Input=null;
+				copyContext.Output=null;
 			}
 		}
 
@@ -948,8 +951,8 @@ namespace PdfSigning2
 				// totalLength starts at 1, so this division cannot be by zero. For example, parts
 				// of 300 and 699 bytes give a total of 1000 and shares of 29% and 69%.
 				int share=(int) (((long) length*100)/totalLength);
-				copyContext._99c=new ProgressStream(source,length,progressDone,progressDone+share,this,_5ph);
-				copyContext._jjC=output;
+				copyContext.Input=new ProgressStream(source,length,progressDone,progressDone+share,this,_5ph);
+				copyContext.Output=output;
 				progressDone+=share;
 				
 				try
@@ -957,17 +960,20 @@ namespace PdfSigning2
 					switch(part.GetTransferEncodingIndex())
 					{
 						case 1:
-							copyContext._cGH();
+							copyContext.SetFormat(CopyContext.FormatQuotedPrintable);
+							copyContext.EncodeStream();
 							break;
 						case 2:
-							copyContext._nAA();
+							copyContext.SetFormat(CopyContext.FormatBase64);
+							copyContext.SetLineLength(76);
+							copyContext.EncodeStream();
 							break;
 						default: 
 							int count;
 							byte[] buffer=new byte[20000];
-							while((count=copyContext._99c.Read(buffer))>0) 
+							while((count=copyContext.Input.Read(buffer))>0) 
 							{
-								copyContext._jjC._tbD(buffer,0,count);
+								copyContext.Output._tbD(buffer,0,count);
 							}
 							break;
 					}
@@ -979,17 +985,17 @@ namespace PdfSigning2
 			}
 			finally
 			{
-				if(copyContext._99c!=null)
+				if(copyContext.Input!=null)
 				{
 					try
 					{
-						copyContext._99c.Close();
+						copyContext.Input.Close();
 					}
 					catch(System.IO.IOException) {}
 				}
 	
-				copyContext._99c=null;
-				copyContext._jjC=null;
+				copyContext.Input=null;
+				copyContext.Output=null;
 			}
 		}
 

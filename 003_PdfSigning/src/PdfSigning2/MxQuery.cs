@@ -40,7 +40,7 @@ private void Initialize() {
   activeRequestId = 0;
   statusText = "";
 
-  _5NB(60);
+  SetTimeout(60);
 
   try {
     SetPort(DnsPort);
@@ -113,9 +113,9 @@ public void SendQuery(string name) {
     if (activeRequestId != 0) {
       throw new EngineException (BusyErrorCode, "Busy performing current action.");
     }
-    // activeRequestId is only set when _1Yh is above zero; otherwise it stays 0 and the wait loop
+    // activeRequestId is only set when the timeout (TimeoutCount) is above zero; otherwise it stays 0 and the wait loop
     // below returns at once without waiting for an answer.
-    if (_1Yh > 0) {
+    if (TimeoutCount > 0) {
       activeRequestId = nextRequestId;
     }
     mailServer = "";
@@ -180,16 +180,16 @@ public void SendQuery(string name) {
     if (!_ohG()) {
       _tE(true);
     }
-    _fXe(packet);
+    SendData(packet);
     lock(_5ph) {
       while (_ohG() && activeRequestId != 0) {
-        // Milliseconds left come from the start time plus _1Yh times _uRd; a value of zero or less
+        // Milliseconds left come from the start time plus the timeout in milliseconds; a value of zero or less
         // ends the wait with error 201.
-        int remaining = (int)(startTime + _1Yh * _uRd - ArrayUtil._UO());
+        int remaining = (int)(startTime + TimeoutCount * MillisecondsPerUnit - ArrayUtil._UO());
         if (remaining <= 0) {
           throw new EngineException (201, "Timeout.");
         }
-        _BLe(remaining);
+        WaitMilliseconds(remaining);
       }
     }
   } finally {

@@ -62,8 +62,8 @@ namespace PdfSigning2 {
             }
             else
             {
-                SetActivityTimeout(host.GetActivityTimeout());
-                SetCloseTimeout(host.GetCloseTimeout());
+                SetDelay(host.GetActivityTimeout());
+                SetLingerTime(host.GetCloseTimeout());
                 SetRemoteHost(addr);
                 SetRemotePort(port);
 

@@ -1433,7 +1433,7 @@ namespace PdfSigning2
           for (int i = 0; i < otherCount; i++)
           {
             OcspExtension other = a.GetOtherRevInfo(i);
-            size += other.oid.Length + other._GfG.Length + FlagPerItemOverhead;
+            size += other.oid.Length + other.value.Length + FlagPerItemOverhead;
           }
         }
 

@@ -77,7 +77,7 @@ internal class Http2Session {
 	}
 
 	public void SendPreface() {
-		transport.WriteString(Preface);
+		transport.SendText(Preface);
 		ConfigMessage settings = new ConfigMessage();
 		settings.SetFieldThree(maxConcurrentStreams);
 		settings.SetFieldFour(initialWindowSize);
@@ -149,7 +149,7 @@ internal class Http2Session {
 		if (timeoutSeconds > 0) {
 			deadline = ArrayUtil.CurrentTimeMillis() + (timeoutSeconds * 1000);
 		}
-		transport.SendBytes(buffer, offset, length, mode);
+		transport.SendWithMode(buffer, offset, length, mode);
 	}
 
 	public void NotifyTransport(int code, object value) {
@@ -158,11 +158,11 @@ internal class Http2Session {
 	}
 
 	public void LogMessage(string message, string category) {
-		transport.LogMessage(message, category);
+		transport.OnLog(2, message, category);
 	}
 
 	public void LogFrame(string message, string category) {
-		transport.LogFrame(message, category);
+		transport.OnLog(3, message, category);
 	}
 }
 

@@ -115,7 +115,7 @@ namespace PdfSigning2 {
 								dictEnd = dictEnd + 1;
 							}
 							if ((name.Equals("Span")) != false) {
-								current.AddSpanProperties().ParseProperties(StringHelper.Slice(content, 2, dictEnd));
+								current.AddSpanProperties().SetProperties(StringHelper.Slice(content, 2, dictEnd));
 							} else {
 								current.AddText("/" + name + " " + StringHelper.Slice(content, 0, dictEnd + 2));
 							}

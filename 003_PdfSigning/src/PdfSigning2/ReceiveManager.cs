@@ -25,7 +25,7 @@ namespace PdfSigning2
 				return;
 			}
 			_ackGenerators[packet.GetPacketType()].OnPacketReceived(packet);
-			Connection._QJE()._JGG(packet.GetPacketType(), false, _ackGenerators[packet.GetPacketType()].LargestReceived);
+			Connection.GetCryptoState().UpdateAckState(packet.GetPacketType(), false, _ackGenerators[packet.GetPacketType()].LargestReceived);
 		}
 
 		public AckFrame GetAckFrame(int packetType, bool force)
@@ -65,7 +65,7 @@ namespace PdfSigning2
 
 		public void Log(string message)
 		{
-			Connection._bU("[Receive Manager] " + message);
+			Connection.Log("[Receive Manager] " + message);
 		}
 	}
 }

@@ -30,6 +30,8 @@ namespace PdfSigning2
     private int maxMessageSize;
     private int trailerSize;
     private int maxRecordSize;
+    // First record length above the TLS plaintext maximum of 2^14 bytes (RFC 8446 5.1).
+    private readonly int recordSizeLimit = 16385;
     private byte[] receiveBuffer;
     private byte[] sendBuffer;
     private SecurityCredentials credentials;

@@ -446,19 +446,17 @@ namespace PdfSigning2
         internal static byte[] Compress(byte[] data)
         {
             CopyContext context = new CopyContext(null, new object());
-            context.SetInputBytes(data);
-            context.SetMode(1);
-            context.SetDirection(1);
-            return context.Execute();
+            context.SetInput(data);
+            context.SetFormat(CopyContext.FormatBase64);
+            return context.Decode();
        }
 
         internal static byte[] CompressRange(byte[] data, int offset, int count)
         {
             CopyContext context = new CopyContext(null, new object());
-            context.SetInputRange(data, offset, count);
-            context.SetMode(1);
-            context.SetDirection(2);
-            return context.ExecuteRange();
+            context.SetInput(data, offset, count);
+            context.SetFormat(CopyContext.FormatBase64);
+            return context.Encode();
         }
 
         private void CheckDigitalId()

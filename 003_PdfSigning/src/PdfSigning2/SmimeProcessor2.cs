@@ -1429,7 +1429,7 @@ namespace PdfSigning2
                 }
                 else if (choice.Extended != null)
                 {
-                    certificate = new Certificate2(choice.Extended.Value.Certificate.GetEncoded());
+                    certificate = new Certificate2(choice.Extended.Info.Certificate.GetEncoded());
                 }
                 if (certificate != null)
                 {

@@ -46,7 +46,7 @@ namespace PdfSigning2
       base.OnConnect();
     }
 
-    protected internal override string HandleCommand(SettingsReader request)
+    protected internal override string ProcessOption(SettingsReader request)
     {
       if (request.IsKey("UseConnection"))
       {
@@ -73,7 +73,7 @@ namespace PdfSigning2
         this.SendData(data);
         return "";
       }
-      return base.HandleCommand(request);
+      return base.ProcessOption(request);
     }
 
     public override void ForwardData(byte[] data, string text, int length)
