@@ -383,7 +383,7 @@ namespace PdfSigning2
 				if (hasUnsigned && first.SignatureKind == 1)
 					{
 					// update cross-reference table and trailer
-					if (!CanUpdateInPlace())
+					if (!SupportsReferences())
 						{
 						throw new EngineException(883, "Unsupported document format.");
 						}
@@ -628,6 +628,825 @@ namespace PdfSigning2
 				// if there were no signing, changes should be saved manually
 				Document.SaveTo(output);
 				}
+			}
+
+		/// <summary>
+		/// Whether the document has what a DocMDP or FieldMDP reference digest is computed over: a
+		/// catalog whose Pages entry is a page tree, a readable information dictionary, and, where
+		/// present, an AcroForm with a Fields array and a Names dictionary.
+		/// </summary>
+		public bool SupportsReferences()
+			{
+			PdfDictionary catalog;
+			try
+				{
+				catalog = GetCatalog();
+				GetInfoDictionary();
+				}
+			catch (EngineException)
+				{
+				return false;
+				}
+			if (catalog == null || !PdfObject.IsType(catalog.ResolveValue("Pages", true), 4))
+				{
+				return false;
+				}
+			PdfObject acroForm = catalog.ResolveValue("AcroForm", true);
+			if (acroForm != null && (!PdfObject.IsType(acroForm, 4) || !PdfObject.IsType(((PdfDictionary)acroForm).ResolveValue("Fields", true), 1)))
+				{
+				return false;
+				}
+			PdfObject names = catalog.ResolveValue("Names", true);
+			return names == null || PdfObject.IsType(names, 4);
+			}
+
+		/// <summary>
+		/// Writes the document with the recomputed value of the updated signature (see
+		/// PdfSignature.ComputeSignatureValue): the source is copied as it is and the value,
+		/// zero-padded to the reserved size, replaces the old one inside its Contents string, so
+		/// the signed byte ranges stay as they were.
+		/// </summary>
+		private void SaveSignatureUpdate(ByteStreamAdapter output)
+			{
+			PdfSignature updated = null;
+			for (int i = 0; i < signatures.Count; i++)
+				{
+				if (signatures[i].SignatureValue.Length > 0)
+					{
+					updated = signatures[i];
+					break;
+					}
+				}
+			if (updated == null || updated.Contents == null)
+				{
+				throw new EngineException(855, "Invalid signature contents.");
+				}
+
+			PdfHelper.CopyStreamFromOffset(Document.Source, 0, output);
+
+			byte[] placeholder = updated.Contents.DecodeString();
+			if (updated.SignatureValue.Length > placeholder.Length)
+				{
+				throw new EngineException(866, "Not enough space for signature.");
+				}
+			byte[] padded = new byte[placeholder.Length];
+			ArrayUtil.Copy(updated.SignatureValue, 0, padded, 0, updated.SignatureValue.Length);
+			WriteAt(output, updated.Contents.EndOffset, PdfString.EncodeString(padded, 1));
+			}
+
+		/// <summary>
+		/// Writes the attachment changes into the document before it is saved. Removed files leave
+		/// the EmbeddedFiles name tree with their file specification and stream objects; new and
+		/// changed files get their stream (a new one compressed), Params, file specification and
+		/// name-tree entry, and an AF entry in the catalog when a relationship is set. Returns true
+		/// when the document changed.
+		/// </summary>
+		private bool PrepareForSave()
+			{
+			bool changed = false;
+			ByteBuffer buffer = new ByteBuffer();
+
+			// Removed files: the pair whose value is the file specification leaves the Names array
+			// that listed it.
+			for (int i = 0; i < hiddenPages.Count; i++)
+				{
+				PdfStream2 file = hiddenPages[i];
+				PdfArray names = file.Filters;
+				if (names == null || file.StreamDictionary == null)
+					{
+					continue;
+					}
+				for (int pair = 0; pair < names.GetCount() >> 1; pair++)
+					{
+					PdfObject value = names.Get((pair << 1) + 1);
+					PdfObject target = PdfObject.IsType(value, 12) ? ((PdfReference)value).ResolveValue(true) : value;
+					if (target != file.StreamDictionary)
+						{
+						continue;
+						}
+					// An EF entry held by reference is dropped; an inline one leaves with the
+					// specification.
+					if (PdfObject.IsType(file.StreamDictionary.GetValue("EF"), 12))
+						{
+						file.StreamDictionary.RemoveKey("EF");
+						}
+					RemoveIndirectObject(file.Source);
+					// The key is taken first, since removing the value would shift its index.
+					PdfObject key = names.Get(pair << 1);
+					names.SetFormatted(true);
+					names.Remove(key);
+					names.Remove(value);
+					MarkObjectChanged(names);
+					RemoveIndirectObject(file.StreamDictionary);
+					changed = true;
+					break;
+					}
+				}
+
+			// New and changed files. A file already listed and unchanged is left alone.
+			for (int i = 0; i < EmbeddedFiles.Count; i++)
+				{
+				PdfStream2 file = EmbeddedFiles[i];
+				if (!file.IsDirty && file.Filters != null)
+					{
+					continue;
+					}
+				changed = true;
+
+				// A file with no stream gets a new one holding its content.
+				bool existingStream = file.Source != null;
+				PdfStream stream = file.Source;
+				if (!existingStream)
+					{
+					stream = PdfStream.Create(Document);
+					PdfHelper.CreateStreamObject(stream, Document);
+					file.SaveContent(buffer);
+					stream.SetData(buffer.ToArray());
+					file.Source = stream;
+					}
+				PdfDictionary streamDict = stream.GetDictionary();
+				streamDict.SetAutoRebuild(true);
+				streamDict.SetName("Subtype", StringHelper.IsNullOrEmpty(file.Creator) ? "application/octet-stream" : file.Creator, true);
+
+				PdfDictionary parameters = streamDict.GetDictionary("Params", false);
+				bool existingParams = parameters != null;
+				if (!existingParams)
+					{
+					parameters = PdfDictionary.Create(Document);
+					}
+				parameters.SetAutoRebuild(true);
+				// A size of -1 stands for an unknown size and is not written.
+				if (file.Length >= 0)
+					{
+					parameters.SetInteger("Size", file.Length, true);
+					}
+				// Bit 2 of Flags selects the date form with apostrophes around the offset minutes.
+				bool apostrophes = (Flags & 2) != 0;
+				PdfHelper.WriteDateValue(file.Clock, apostrophes, buffer);
+				if (buffer.GetLength() > 0)
+					{
+					parameters.SetBuffer("CreationDate", buffer, true);
+					}
+				// Without a modification time the file's last write time is taken, or now.
+				if (file.Timeout == null)
+					{
+					try
+						{
+						file.Timeout = file.GetFilePath().Length > 0 ? new DateTimeValue(System.IO.File.GetLastWriteTime(file.GetFilePath())) : DateTimeValue.CreateNow();
+						}
+					catch (Exception)
+						{
+						file.Timeout = DateTimeValue.CreateNow();
+						}
+					}
+				PdfHelper.WriteDateValue(file.Timeout, apostrophes, buffer);
+				parameters.SetBuffer("ModDate", buffer, true);
+				if (file.DecodedData.Length > 0)
+					{
+					parameters.SetBytes("CheckSum", file.DecodedData, 1, true);
+					}
+				if (!existingParams)
+					{
+					streamDict.AddEntry("Params", parameters);
+					}
+
+				// An existing stream keeps its numbers and is rewritten; a new one is compressed
+				// and takes the next free number.
+				int streamNumber;
+				int streamGeneration;
+				if (existingStream)
+					{
+					PdfIndirectObject holder = stream.Parent as PdfIndirectObject;
+					streamNumber = holder == null ? -1 : holder.ObjectNumber;
+					streamGeneration = holder == null ? -1 : holder.Generation;
+					MarkObjectChanged(stream);
+					}
+				else
+					{
+					PdfHelper.ApplyFlateFilter(stream, false);
+					PdfIndirectObject holder = AddObject(stream, 0, 0);
+					streamNumber = holder.ObjectNumber;
+					streamGeneration = holder.Generation;
+					}
+
+				bool existingSpec = file.StreamDictionary != null;
+				PdfDictionary spec = existingSpec ? file.StreamDictionary : PdfDictionary.Create(Document);
+				spec.SetAutoRebuild(true);
+				// F takes the file name as bytes; the Unicode name goes into UF, and into F as well
+				// when there is no plain name.
+				string fileName = file.Author;
+				if (fileName.Length > 0)
+					{
+					buffer.SetText(fileName);
+					spec.SetBuffer("F", buffer, true);
+					}
+				string unicodeName = file.Subject;
+				if (unicodeName.Length > 0)
+					{
+					PdfHelper.WriteTextString(unicodeName, buffer);
+					if (fileName.Length == 0)
+						{
+						spec.SetBuffer("F", buffer, true);
+						}
+					spec.SetBuffer("UF", buffer, true);
+					}
+				// A relationship also lists the specification in the catalog's AF array.
+				if (file.Producer.Length > 0)
+					{
+					spec.SetName("AFRelationship", file.Producer, true);
+					if (file.Resources == null)
+						{
+						file.Resources = GetCatalog();
+						}
+					}
+				else
+					{
+					spec.RemoveKey("AFRelationship");
+					}
+				PdfHelper.WriteTextString(file.Keywords, buffer);
+				spec.SetBuffer("Desc", buffer, true);
+				spec.SetName("Type", "Filespec", true);
+
+				PdfDictionary ef = spec.GetDictionary("EF", false);
+				bool existingEf = ef != null;
+				if (!existingEf)
+					{
+					ef = PdfDictionary.Create(Document);
+					}
+				ef.SetAutoRebuild(true);
+				if (streamNumber >= 0 && streamGeneration >= 0)
+					{
+					if (!ef.ContainsKey("F"))
+						{
+						PdfHelper.AddReferenceEntry(ef, this, streamNumber, streamGeneration, "F");
+						}
+					if (!ef.ContainsKey("UF") && unicodeName.Length > 0)
+						{
+						PdfHelper.AddReferenceEntry(ef, this, streamNumber, streamGeneration, "UF");
+						}
+					}
+				if (!existingEf)
+					{
+					spec.AddEntry("EF", ef);
+					}
+
+				int specNumber;
+				int specGeneration;
+				if (existingSpec)
+					{
+					PdfIndirectObject holder = spec.Parent as PdfIndirectObject;
+					specNumber = holder == null ? -1 : holder.ObjectNumber;
+					specGeneration = holder == null ? -1 : holder.Generation;
+					MarkObjectChanged(spec);
+					}
+				else
+					{
+					PdfIndirectObject holder = AddObject(spec, 0, 0);
+					specNumber = holder.ObjectNumber;
+					specGeneration = holder.Generation;
+					}
+
+				PdfDictionary afOwner = file.Resources;
+				if (afOwner != null && specNumber >= 0 && specGeneration >= 0)
+					{
+					afOwner.SetAutoRebuild(true);
+					PdfArray af = afOwner.GetArray("AF", false);
+					if (af == null)
+						{
+						af = PdfArray.Create(Document);
+						af.SetFormatted(true);
+						afOwner.AddEntry("AF", af);
+						}
+					af.SetFormatted(true);
+					if (!ListsReference(af, specNumber, specGeneration))
+						{
+						PdfReference reference = PdfReference.Create(Document);
+						PdfHelper.WriteObjectNumbers(this, specNumber, specGeneration, reference);
+						af.Add(reference);
+						}
+					MarkObjectChanged(af);
+					MarkObjectChanged(afOwner);
+					}
+
+				// The Names dictionary and its EmbeddedFiles tree are created when missing.
+				PdfDictionary namesDict = GetNamesDictionary();
+				if (namesDict == null)
+					{
+					PdfDictionary catalog = GetCatalog();
+					if (catalog == null)
+						{
+						break;
+						}
+					namesDict = PdfDictionary.Create(Document);
+					namesDict.SetAutoRebuild(true);
+					catalog.SetAutoRebuild(true);
+					PdfHelper.AddElementReference(catalog, this, namesDict, "Names");
+					MarkObjectChanged(catalog);
+					}
+				PdfDictionary treeRoot = null;
+				PdfObject embedded = namesDict.GetValue("EmbeddedFiles");
+				if (embedded == null)
+					{
+					treeRoot = PdfDictionary.Create(Document);
+					treeRoot.SetAutoRebuild(true);
+					namesDict.SetAutoRebuild(true);
+					PdfHelper.AddElementReference(namesDict, this, treeRoot, "EmbeddedFiles");
+					MarkObjectChanged(namesDict);
+					}
+				else
+					{
+					while (PdfObject.IsType(embedded, 12))
+						{
+						PdfObject next = ((PdfReference)embedded).ResolveValue(true);
+						if (next == embedded)
+							{
+							break;
+							}
+						embedded = next;
+						}
+					if (PdfObject.IsType(embedded, 4))
+						{
+						treeRoot = (PdfDictionary)embedded;
+						}
+					}
+
+				if (treeRoot != null)
+					{
+					PdfDictionary leaf = FindNameTreeLeaf(treeRoot);
+					PdfArray names = leaf.GetArray("Names", false);
+					leaf.SetAutoRebuild(true);
+					if (names == null)
+						{
+						names = PdfArray.Create(Document);
+						leaf.SetValue("Names", names);
+						}
+					names.SetFormatted(true);
+
+					// A changed file listed without a name has its entry put back under its file
+					// name.
+					if (file.IsDirty && existingSpec && file.Title.Length == 0)
+						{
+						for (int pair = 0; pair + 1 < names.GetCount(); pair += 2)
+							{
+							PdfObject value = names.Get(pair + 1);
+							if (PdfObject.IsType(names.Get(pair), 14) && PdfObject.IsType(value, 12) &&
+								((PdfReference)value).GetObjectNumber() == specNumber && ((PdfReference)value).GetGeneration() == specGeneration)
+								{
+								names.RemoveAt(pair);
+								names.RemoveAt(pair);
+								file.Title = file.Author;
+								InsertNameEntry(names, file.Title, specNumber, specGeneration);
+								break;
+								}
+							}
+						}
+
+					if (!existingSpec)
+						{
+						// A new entry is named by its file name, else by its position.
+						if (file.Title.Length == 0)
+							{
+							file.Title = file.Author.Length > 0 ? file.Author : i.ToString();
+							}
+						InsertNameEntry(names, file.Title, specNumber, specGeneration);
+						if (file.Filters == null)
+							{
+							file.Filters = names;
+							}
+						WidenLimits(leaf, file.Title);
+						file.StreamDictionary = spec;
+						}
+					MarkObjectChanged(names);
+					MarkObjectChanged(leaf);
+					}
+
+				file.IsDirty = false;
+				}
+			return changed;
+			}
+
+		/// <summary>
+		/// The node of the name tree that takes a new entry: the last leaf holding Names, else
+		/// the last node without Kids, else the root.
+		/// </summary>
+		private PdfDictionary FindNameTreeLeaf(PdfDictionary root)
+			{
+			List<PdfDictionary> nodes = new List<PdfDictionary>();
+			CollectKidFields(root, nodes);
+			for (int i = nodes.Count - 1; i >= 0; i--)
+				{
+				if (nodes[i].GetValue("Kids") == null && nodes[i].GetArray("Names", false) != null)
+					{
+					return nodes[i];
+					}
+				}
+			for (int i = nodes.Count - 1; i >= 0; i--)
+				{
+				if (nodes[i].GetValue("Kids") == null)
+					{
+					return nodes[i];
+					}
+				}
+			return root;
+			}
+
+		/// <summary>
+		/// Inserts the key/reference pair into a name-tree Names array at its sorted place.
+		/// </summary>
+		private void InsertNameEntry(PdfArray names, string name, int objectNumber, int generation)
+			{
+			ByteBuffer text = new ByteBuffer();
+			PdfHelper.WriteTextString(name, text);
+			byte[] key = text.ToArray();
+			int index = names.GetCount() & ~1;
+			for (int pair = 0; pair + 1 < names.GetCount(); pair += 2)
+				{
+				PdfObject existing = names.Get(pair);
+				if (PdfObject.IsType(existing, 14) && PdfHelper.CompareBytes(((PdfString)existing).DecodeString(), key) > 0)
+					{
+					index = pair;
+					break;
+					}
+				}
+			PdfString keyString = PdfString.Create(Document);
+			keyString.SetValue(key);
+			PdfReference reference = PdfReference.Create(Document);
+			PdfHelper.WriteObjectNumbers(this, objectNumber, generation, reference);
+			names.Insert(reference, index);
+			names.Insert(keyString, index);
+			}
+
+		/// <summary>
+		/// Widens a leaf's Limits (two strings) so that they take in name.
+		/// </summary>
+		private static void WidenLimits(PdfDictionary leaf, string name)
+			{
+			PdfArray limits = leaf.GetArray("Limits", false);
+			if (limits == null || limits.GetCount() != 2 || !PdfObject.IsType(limits.Get(0), 14) || !PdfObject.IsType(limits.Get(1), 14))
+				{
+				return;
+				}
+			ByteBuffer text = new ByteBuffer();
+			PdfHelper.WriteTextString(name, text);
+			byte[] key = text.ToArray();
+			PdfString lower = (PdfString)limits.Get(0);
+			PdfString upper = (PdfString)limits.Get(1);
+			if (PdfHelper.CompareBytes(lower.DecodeString(), key) > 0)
+				{
+				lower.SetValue(key);
+				}
+			if (PdfHelper.CompareBytes(key, upper.DecodeString()) > 0)
+				{
+				upper.SetValue(key);
+				}
+			limits.SetFormatted(true);
+			}
+
+		private static bool ListsReference(PdfArray array, int objectNumber, int generation)
+			{
+			for (int i = 0; i < array.GetCount(); i++)
+				{
+				PdfObject item = array.Get(i);
+				if (PdfObject.IsType(item, 12) && ((PdfReference)item).GetObjectNumber() == objectNumber && ((PdfReference)item).GetGeneration() == generation)
+					{
+					return true;
+					}
+				}
+			return false;
+			}
+
+		/// <summary>
+		/// Marks the indirect object that holds value (directly or through its containers) as
+		/// changed, so an incremental save writes it again.
+		/// </summary>
+		private static void MarkObjectChanged(PdfObject value)
+			{
+			PdfObject current = value;
+			while (current != null && !PdfObject.IsType(current, 8))
+				{
+				current = current.GetParent();
+				}
+			if (current != null)
+				{
+				PdfIndirectObject holder = (PdfIndirectObject)current;
+				holder.NotifyChanged();
+				holder.IncrementRefCount();
+				}
+			}
+
+		/// <summary>
+		/// Takes the indirect object holding value out of the object table, so it is no longer
+		/// written; a value the table does not hold is left alone.
+		/// </summary>
+		private void RemoveIndirectObject(PdfObject value)
+			{
+			if (value == null)
+				{
+				return;
+				}
+			int index = Document.IndexOfObject(value);
+			if (index >= 0)
+				{
+				try
+					{
+					Document.ObjectTable.Remove(Document.ObjectTable.Get(index));
+					}
+				catch (EngineException)
+					{
+					}
+				}
+			}
+
+		/// <summary>
+		/// Takes the removed signatures (LockSignature) out of the document. Each one's field is
+		/// looked for in the AcroForm field tree; by its replace option the whole field goes, and
+		/// its widgets are unlinked wherever they are referenced, or only the signature value,
+		/// together with the appearance unless that is kept. A usage-rights or certification
+		/// entry in Perms that names a removed signature goes too. Returns true when a removed
+		/// signature was found.
+		/// </summary>
+		private bool PrepareSignatures()
+			{
+			if (lockedSignatures.Count == 0)
+				{
+				return false;
+				}
+			PdfObject rootValue = Document.Trailer.GetValue("Root");
+			if (!PdfObject.IsType(rootValue, 12))
+				{
+				return false;
+				}
+			PdfObject root = ((PdfReference)rootValue).ResolveForWrite();
+			if (!PdfObject.IsType(root, 4))
+				{
+				return false;
+				}
+			PdfDictionary catalog = (PdfDictionary)root;
+			catalog.SetAutoRebuild(true);
+			int originalCount = lockedSignatures.Count;
+
+			PdfDictionary perms = catalog.GetDictionary("Perms", false);
+			if (perms != null)
+				{
+				string[] keys = { "UR3", "DocMDP" };
+				foreach (string key in keys)
+					{
+					SignatureContext context = FindLockedSignature(perms.ResolveValue(key, true));
+					if (context != null)
+						{
+						perms.SetAutoRebuild(true);
+						perms.RemoveKey(key);
+						MarkObjectChanged(perms);
+						// A usage-rights signature has no field, so it is done here.
+						if (key.Equals("UR3"))
+							{
+							lockedSignatures.Remove(context);
+							}
+						}
+					}
+				}
+
+			PdfObject acroFormValue = catalog.GetValue("AcroForm");
+			if (PdfObject.IsType(acroFormValue, 12))
+				{
+				acroFormValue = ((PdfReference)acroFormValue).ResolveForWrite();
+				}
+			if (acroFormValue == null && lockedSignatures.Count == 0)
+				{
+				return originalCount != 0;
+				}
+			if (!PdfObject.IsType(acroFormValue, 4))
+				{
+				throw new EngineException(821, "Invalid AcroForm entry.");
+				}
+			PdfDictionary acroForm = (PdfDictionary)acroFormValue;
+			acroForm.SetAutoRebuild(true);
+			PdfObject fieldsValue = acroForm.GetValue("Fields");
+			if (PdfObject.IsType(fieldsValue, 12))
+				{
+				fieldsValue = ((PdfReference)fieldsValue).ResolveForWrite();
+				}
+			if (!PdfObject.IsType(fieldsValue, 1))
+				{
+				throw new EngineException(821, "Invalid AcroForm entry.");
+				}
+			PdfArray fields = (PdfArray)fieldsValue;
+
+			List<PdfObject> visited = new List<PdfObject>();
+			List<PdfReference> widgets = new List<PdfReference>();
+			// Fields are walked from last to first, so a field taken out does not shift the ones
+			// still to be visited.
+			for (int index = fields.GetCount() - 1; index >= 0; index--)
+				{
+				RemoveSignatureField(fields.Get(index), fields, visited, widgets);
+				}
+			visited.Clear();
+			// Repeats while a pass adds widgets to unlink (an emptied OBJR reached by reference).
+			for (int count = 0; count != widgets.Count; count = widgets.Count)
+				{
+				RemoveReferences(Document.Trailer, visited, widgets);
+				}
+			return lockedSignatures.Count != originalCount;
+			}
+
+		private SignatureContext FindLockedSignature(PdfObject signatureDictionary)
+			{
+			if (signatureDictionary == null)
+				{
+				return null;
+				}
+			for (int i = 0; i < lockedSignatures.Count; i++)
+				{
+				if (lockedSignatures[i].Document.SignatureDictionary == signatureDictionary)
+					{
+					return lockedSignatures[i];
+					}
+				}
+			return null;
+			}
+
+		/// <summary>
+		/// Looks for removed signatures in the field item of container and its kids, and removes
+		/// them as their replace option says.
+		/// </summary>
+		private void RemoveSignatureField(PdfObject item, PdfArray container, IList<PdfObject> visited, IList<PdfReference> widgets)
+			{
+			PdfObject resolved = PdfObject.IsType(item, 12) ? ((PdfReference)item).ResolveValue(true) : item;
+			if (!PdfObject.IsType(resolved, 4) || visited.Contains(resolved))
+				{
+				return;
+				}
+			visited.Add(resolved);
+			PdfDictionary field = (PdfDictionary)resolved;
+			PdfArray kids = field.GetArray("Kids", false);
+			if (kids != null)
+				{
+				for (int k = kids.GetCount() - 1; k >= 0; k--)
+					{
+					RemoveSignatureField(kids.Get(k), kids, visited, widgets);
+					}
+				}
+			SignatureContext context = FindLockedSignature(field.ResolveValue("V", true));
+			if (context == null)
+				{
+				return;
+				}
+			lockedSignatures.Remove(context);
+			field.SetAutoRebuild(true);
+			if (context.Signer == SignatureReplaceOptions.sroFull)
+				{
+				container.SetFormatted(true);
+				container.Remove(item);
+				MarkObjectChanged(container);
+				// The field's widgets: the field itself when it is one, and its widget kids.
+				if (PdfObject.IsType(item, 12))
+					{
+					widgets.Add((PdfReference)item);
+					}
+				if (kids != null)
+					{
+					for (int k = 0; k < kids.GetCount(); k++)
+						{
+						if (PdfObject.IsType(kids.Get(k), 12))
+							{
+							widgets.Add((PdfReference)kids.Get(k));
+							}
+						}
+					}
+				return;
+				}
+			// The field stays as an empty signature field.
+			field.RemoveKey("V");
+			if (context.Signer == SignatureReplaceOptions.sroKeepField)
+				{
+				if (field.GetStringValue("Subtype", "", false).Equals("Widget"))
+					{
+					ResetAppearance(field);
+					}
+				for (int k = 0; kids != null && k < kids.GetCount(); k++)
+					{
+					PdfObject kid = kids.GetResolved(k, true);
+					if (PdfObject.IsType(kid, 4) && ((PdfDictionary)kid).GetStringValue("Subtype", "", false).Equals("Widget"))
+						{
+						((PdfDictionary)kid).SetAutoRebuild(true);
+						ResetAppearance((PdfDictionary)kid);
+						MarkObjectChanged(kid);
+						}
+					}
+				}
+			MarkObjectChanged(field);
+			}
+
+		/// <summary>
+		/// Drops every reference to one of the widgets from item and what it reaches. An OBJR
+		/// dictionary that refers to one is emptied and taken out of its container (or, when only
+		/// reached by reference, that reference joins the widgets). Within one container the walk
+		/// stops at the first change. Returns true when item itself changed and is not held by
+		/// reference; a changed object reached by reference is marked for writing instead.
+		/// </summary>
+		private bool RemoveReferences(PdfObject item, IList<PdfObject> visited, IList<PdfReference> widgets)
+			{
+			bool changed = false;
+			PdfObject resolved = PdfObject.IsType(item, 12) ? ((PdfReference)item).ResolveValue(true) : item;
+			visited.Add(resolved);
+			if (PdfObject.IsType(resolved, 1) || PdfObject.IsType(resolved, 4))
+				{
+				PdfDictionary dictionary = PdfObject.IsType(resolved, 4) ? (PdfDictionary)resolved : null;
+				PdfArray array = dictionary == null ? (PdfArray)resolved : null;
+				int count = dictionary != null ? dictionary.GetCount() : array.GetCount();
+				for (int index = count - 1; index >= 0; index--)
+					{
+					PdfObject child = dictionary != null ? dictionary.GetObjectAt(index) : array.Get(index);
+					bool seen = false;
+					if (PdfObject.IsType(child, 12))
+						{
+						PdfReference reference = (PdfReference)child;
+						for (int i = 0; i < widgets.Count; i++)
+							{
+							if (reference.GetObjectNumber() == widgets[i].GetObjectNumber() && reference.GetGeneration() == widgets[i].GetGeneration())
+								{
+								seen = true;
+								break;
+								}
+							}
+						}
+					if (seen)
+						{
+						if (dictionary != null)
+							{
+							if (dictionary.GetStringValue("Type", "", false).Equals("OBJR"))
+								{
+								dictionary.ClearEntries();
+								PdfObject parent = dictionary.GetParent();
+								if (PdfObject.IsType(parent, 4))
+									{
+									((PdfDictionary)parent).RemoveValue(dictionary);
+									((PdfDictionary)parent).SetAutoRebuild(true);
+									MarkObjectChanged(parent);
+									}
+								else if (PdfObject.IsType(parent, 1))
+									{
+									((PdfArray)parent).SetFormatted(true);
+									((PdfArray)parent).Remove(dictionary);
+									MarkObjectChanged(parent);
+									}
+								else if (PdfObject.IsType(item, 12))
+									{
+									widgets.Add((PdfReference)item);
+									}
+								changed = true;
+								break;
+								}
+							dictionary.RemoveAt(index);
+							}
+						else
+							{
+							array.RemoveAt(index);
+							}
+						changed = true;
+						continue;
+						}
+					try
+						{
+						if (PdfObject.IsType(child, 12))
+							{
+							PdfObject target = ((PdfReference)child).ResolveValue(true);
+							if (target != null && visited.IndexOf(target) < 0 && !changed)
+								{
+								changed = RemoveReferences(child, visited, widgets);
+								}
+							}
+						else if (child != null && visited.IndexOf(child) < 0 && !changed)
+							{
+							changed = RemoveReferences(child, visited, widgets);
+							}
+						}
+					catch (EngineException)
+						{
+						}
+					}
+				if (changed)
+					{
+					if (dictionary != null)
+						{
+						dictionary.SetAutoRebuild(true);
+						}
+					else
+						{
+						array.SetFormatted(true);
+						}
+					}
+				}
+			else if (PdfObject.IsType(resolved, 13))
+				{
+				changed = RemoveReferences(((PdfStream)resolved).GetDictionary(), visited, widgets);
+				}
+			if (changed && PdfObject.IsType(item, 12))
+				{
+				((PdfReference)item).ResolveForWrite();
+				changed = false;
+				}
+			return changed;
 			}
 
 		// Clear internal state

@@ -806,5 +806,29 @@ namespace PdfSigning2 {
 			Dispose(true);
 			GC.SuppressFinalize(this);
 		}
+		/// <summary>
+		/// Destroys the data and tweak keys and frees their key objects; the algorithm provider is
+		/// kept for the next key.
+		/// </summary>
+		private void ReleaseKey() {
+			BCryptNative.DestroyKey(ref _keyHandle);
+			BCryptNative.DestroyKey(ref _tweakKeyHandle);
+			if (_keyObject != IntPtr.Zero) {
+				Marshal.FreeHGlobal(_keyObject);
+				_keyObject = IntPtr.Zero;
+			}
+			if (_tweakKeyObject != IntPtr.Zero) {
+				Marshal.FreeHGlobal(_tweakKeyObject);
+				_tweakKeyObject = IntPtr.Zero;
+			}
+		}
+		/// <summary>
+		/// Releases the keys and closes the algorithm provider; the same from Dispose and from the
+		/// finalizer, since only native resources are held.
+		/// </summary>
+		private void Dispose(bool disposing) {
+			ReleaseKey();
+			BCryptNative.CloseAlgorithmProvider(ref _algorithmHandle);
+		}
 	}
 }

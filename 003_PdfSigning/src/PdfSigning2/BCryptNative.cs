@@ -290,6 +290,47 @@ namespace PdfSigning2 {
     [DllImport(BCryptLibrary, EntryPoint = "BCryptDeriveKeyPBKDF2")]
     internal static extern int _MbF(IntPtr prf, byte[] password, int passwordLength, byte[] salt, int saltLength, long iterations, byte[] derivedKey, int derivedKeyLength, int flags);
 
+    /// <summary>BCryptCreateHash: a hash object, keyed with secret when the provider is an HMAC one.</summary>
+    [DllImport(BCryptLibrary, EntryPoint = "BCryptCreateHash")]
+    internal static extern int CreateHash(IntPtr algorithm, out IntPtr hash, IntPtr hashObject, int hashObjectLength, byte[] secret, int secretLength, int flags);
+
+    /// <summary>BCryptDuplicateHash: a copy of a hash object with its state.</summary>
+    [DllImport(BCryptLibrary, EntryPoint = "BCryptDuplicateHash")]
+    internal static extern int DuplicateHash(IntPtr hash, out IntPtr newHash, IntPtr hashObject, int hashObjectLength, int flags);
+
+    [DllImport(BCryptLibrary, EntryPoint = "BCryptDestroyHash")]
+    private static extern int BCryptDestroyHash(IntPtr hash);
+
+    [DllImport(BCryptLibrary, EntryPoint = "BCryptDestroyKey")]
+    private static extern int BCryptDestroyKey(IntPtr key);
+
+    [DllImport(BCryptLibrary, EntryPoint = "BCryptCloseAlgorithmProvider")]
+    private static extern int BCryptCloseAlgorithmProvider(IntPtr algorithm, int flags);
+
+    /// <summary>Destroys a hash object and clears the handle; a zero handle is left alone.</summary>
+    internal static void DestroyHash(ref IntPtr hash) {
+      if (hash != IntPtr.Zero) {
+        BCryptDestroyHash(hash);
+        hash = IntPtr.Zero;
+      }
+    }
+
+    /// <summary>Destroys a key and clears the handle; a zero handle is left alone.</summary>
+    internal static void DestroyKey(ref IntPtr key) {
+      if (key != IntPtr.Zero) {
+        BCryptDestroyKey(key);
+        key = IntPtr.Zero;
+      }
+    }
+
+    /// <summary>Closes an algorithm provider and clears the handle; a zero handle is left alone.</summary>
+    internal static void CloseAlgorithmProvider(ref IntPtr algorithm) {
+      if (algorithm != IntPtr.Zero) {
+        BCryptCloseAlgorithmProvider(algorithm, 0);
+        algorithm = IntPtr.Zero;
+      }
+    }
+
     private static byte[] Trim(byte[] data, int length) {
       if (length != data.Length) {
         Array.Resize(ref data, length);

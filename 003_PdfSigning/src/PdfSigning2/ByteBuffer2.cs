@@ -55,6 +55,7 @@ namespace PdfSigning2
         public byte[] ToArray() { return GetRange(0, length); }
         public byte[] GetBytes() { return ToArray(); }
         public byte[] _C5e() { return ToArray(); }
+        public byte[] GetOctets() { return ToArray(); }
 
         /// <summary>The backing array; only its first GetLength() bytes are content.</summary>
         public byte[] GetBuffer() { return data; }

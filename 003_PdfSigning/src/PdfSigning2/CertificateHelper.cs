@@ -250,8 +250,8 @@ public const int ByteMask = 255;
      curveId=EcKeyData.GetCurveIdFromParams(domain);
     // Both public coordinates are sized with the same curve id, so the id must be known before
     // this point.
-    keyData._6wf=CurveNames._W9A(ToByteArray(publicKey.GetSignedData()._Old()),CurveNames._7mc(curveId));
-    keyData._UVf =CurveNames._W9A(ToByteArray(publicKey.GetSignedData()._Wyf()),CurveNames._7mc(curveId));
+    keyData._6wf=CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames._7mc(curveId));
+    keyData._UVf =CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames._7mc(curveId));
     }
    if (domain!=null) {
     // A domain that maps to no known curve leaves the id at -1, which is rejected here rather than

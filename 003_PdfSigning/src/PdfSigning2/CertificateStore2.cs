@@ -15,6 +15,8 @@ namespace PdfSigning2
 		internal string displayName = "";
 		private ObjectList items = new ObjectList();
 		private bool exportable = true;
+		// CERT_STORE_OPEN_EXISTING_FLAG: a system store is opened, never created.
+		private const int StoreLocation = 0x00004000;
 
 		#region Constructors
 
@@ -545,7 +547,7 @@ namespace PdfSigning2
 			// Enumeration feeds each found handle back as the previous one until a zero handle
 			// ends the loop. The cancel check runs before each lookup and before each report, so
 			// cancelling can stop the walk between certificates.
-			SetCurrentEntry(null);
+			SetPendingException(null);
 			int num = 65537;
 			IntPtr intPtr = IntPtr.Zero;
 			IntPtr intPtr2 = IntPtr.Zero;
@@ -833,6 +835,152 @@ namespace PdfSigning2
 	            }
             }
             return currentCertificate;
+		}
+
+		/// <summary>
+		/// Sets the certificate context this store hands out as its document handle; an earlier
+		/// context is freed.
+		/// </summary>
+		public override void ReleaseDocument(nint handle)
+		{
+			if (currentCertificate != IntPtr.Zero && currentCertificate != handle)
+			{
+				Apple.NativeInterop.CryptApi.CertFreeCertificateContext(currentCertificate);
+			}
+			currentCertificate = handle;
+		}
+
+		/// <summary>
+		/// A context of the certificate named subject with this store's private key attached: the
+		/// certificate and key go into a PKCS #12 block that CryptoAPI imports, and the certificate
+		/// is taken from there with its key. Without a private key, or without such a certificate,
+		/// the current context is given back unchanged.
+		/// </summary>
+		private nint FindPrivateKey(string subject)
+		{
+			if (PrimaryKey == null || PrimaryKey.GetPrivateKey() == null)
+			{
+				return currentCertificate;
+			}
+			CertificateEntry entry = null;
+			for (int i = 0; i < Certificates.Count; i++)
+			{
+				CertificateEntry candidate = (CertificateEntry)Certificates.GetItem(i);
+				if (GetSubjectName(candidate.Certificate).Equals(subject))
+				{
+					entry = candidate;
+					break;
+				}
+			}
+			if (entry == null || entry.Certificate.Certificate == null)
+			{
+				return currentCertificate;
+			}
+			KeyStore key = new KeyStore();
+			CertificateHelper.ImportKeyData(key, PrimaryKey);
+			string password = GetPassword();
+			// AES-256-CBC for key and certificates, as the certificate manager uses by default.
+			byte[] pfx = CertificateHelper.EncodePfx(entry.Certificate.Certificate, password, key, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
+			nint context;
+			try
+			{
+				nint pfxStore = CertLib.OpenPFXStore(pfx, password, false);
+				context = CertLib.FindCert(pfxStore, subject, null, true);
+			}
+			catch (NSSystemException exc)
+			{
+				throw new EngineException(exc, 271, exc.Message);
+			}
+			return context == IntPtr.Zero ? currentCertificate : context;
+		}
+
+		/// <summary>
+		/// Creates an exportable RSA key pair of keyLength bits (AT_KEYEXCHANGE) in the CSP key
+		/// container keyName (a new container when the name is empty) and a certificate for
+		/// subject holding its public key, signed by that key (selfSigned) or by the issuer that
+		/// SelectedId and LastResult name. The certificate goes into the store with its key
+		/// linked, and becomes the current one.
+		/// </summary>
+		private void CreateCertificate(string subject, int serialNumber, int daysOffset, int validityDays, string keyName, int keyLength, bool selfSigned, string hashAlgorithm)
+		{
+			if (storeHandle == IntPtr.Zero)
+			{
+				throw new EngineException(271, "Error opening certificate store.");
+			}
+			if (StringHelper._mZA(keyName))
+			{
+				keyName = Guid.NewGuid().ToString();
+			}
+			if (keyLength <= 0)
+			{
+				keyLength = 2048;
+			}
+			const int keySpec = 1;
+			CspKeyContainer container = new CspKeyContainer();
+			try
+			{
+				container.AcquireContextWithContainer(null, keyName);
+				container.GenerateKey(keySpec, (uint)keyLength);
+
+				CAPIBlob subjectName = new CAPIBlob();
+				try
+				{
+					subjectName.EncodeName(subject);
+				}
+				catch (NSSystemException exc)
+				{
+					throw new EngineException(exc, 283, exc.Message);
+				}
+				CERT_INFO certInfo = CreateCertInfo(subjectName.GetBlob(), serialNumber, daysOffset, validityDays, SignatureOid(hashAlgorithm));
+				CERT_PUBLIC_KEY_INFO publicKey = default(CERT_PUBLIC_KEY_INFO);
+				CertMgrLib.CryptExportPublicKeyInfo(2048, container.GetProviderHandle(), keySpec, ref publicKey);
+				certInfo.SubjectPublicKeyInfo = publicKey;
+
+				byte[] encoded;
+				if (selfSigned)
+				{
+					certInfo.Issuer = certInfo.Subject;
+					int length = 8192;
+					byte[] buffer = new byte[length];
+					try
+					{
+						CertMgrLib.CryptSignAndEncodeCertificate(container.GetProviderHandle(), keySpec, certInfo, certInfo.SignatureAlgorithm, buffer, ref length);
+					}
+					catch (NSSystemException exc)
+					{
+						throw new EngineException(exc, 283, exc.Message);
+					}
+					encoded = StringHelper.Range(buffer, 0, length);
+				}
+				else
+				{
+					encoded = SignCertificate(certInfo);
+				}
+
+				nint context = DecodeCertificate(encoded);
+				CertMgrLib.CertSetCertificateContextProperty(keyName, null, 0u, keySpec, CspKeyContainer.ProviderTypeRsaFull, context);
+				// CERT_STORE_ADD_REPLACE_EXISTING
+				AddToStore(context, 3);
+				ReleaseDocument(context);
+			}
+			finally
+			{
+				container.ReleaseHandles();
+			}
+		}
+
+		/// <summary>
+		/// The RSA signature OID for a hash name; SHA-1 unless another known hash is named.
+		/// </summary>
+		private static string SignatureOid(string hashAlgorithm)
+		{
+			string name = hashAlgorithm == null ? "" : hashAlgorithm.ToLower().Replace("-", "");
+			if (name.Equals("md2")) return "1.2.840.113549.1.1.2";
+			if (name.Equals("md5")) return "1.2.840.113549.1.1.4";
+			if (name.Equals("sha256")) return "1.2.840.113549.1.1.11";
+			if (name.Equals("sha384")) return "1.2.840.113549.1.1.12";
+			if (name.Equals("sha512")) return "1.2.840.113549.1.1.13";
+			return "1.2.840.113549.1.1.5";
 		}
 
 		private void WritePadded(ByteBuffer2 buffer, byte[] data, int offset, int count)

@@ -98,6 +98,29 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     }
 
     /// <summary>
+    /// Destroys the key and frees its key object; the algorithm provider is kept.
+    /// </summary>
+    private void _Lre() {
+        BCryptNative.DestroyKey(ref keyHandle);
+        if(keyObject != IntPtr.Zero) {
+            Marshal.FreeHGlobal(keyObject);
+            keyObject = IntPtr.Zero;
+        }
+    }
+
+    /// <summary>
+    /// Releases the key and closes the algorithm provider once.
+    /// </summary>
+    protected override void Dispose(bool disposing) {
+        if(!disposed) {
+            _Lre();
+            BCryptNative.CloseAlgorithmProvider(ref algorithmHandle);
+            disposed = true;
+        }
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
     /// Each import frees the previous key and allocates a key object of the size the provider
     /// reports.
     /// </summary>

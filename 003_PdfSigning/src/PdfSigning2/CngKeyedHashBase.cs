@@ -37,6 +37,29 @@ namespace PdfSigning2 {
       }
     }
 
+    /// <summary>
+    /// Drops the hash object; the next data starts a new one with the key then in force.
+    /// </summary>
+    public override void Initialize() {
+      BCryptNative.DestroyHash(ref _hashHandle);
+    }
+
+    /// <summary>
+    /// Creates the HMAC object of the algorithm ("SHA256", ...) keyed with key.
+    /// </summary>
+    private void _NGG(string algorithm, byte[] key) {
+      IntPtr provider = _lock._pvh(algorithm);
+      int status = BCryptNative.CreateHash(provider, out _hashHandle, IntPtr.Zero, 0, key, key.Length, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Cannot create hash. Error: " + status.ToString());
+      }
+    }
+
+    protected override void Dispose(bool disposing) {
+      BCryptNative.DestroyHash(ref _hashHandle);
+      base.Dispose(disposing);
+    }
+
     protected override byte[] HashFinal() {
       int length = (int) BitConverter.ToInt32(BCryptNative._xFh(_hashHandle, BCryptNative._kTf), 0);
       byte[] hash = new byte[length];

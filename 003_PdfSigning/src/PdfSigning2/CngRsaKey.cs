@@ -89,21 +89,17 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         StringHelper._DpE(f, h, 4); // version is ignored for now.
         h += 4;
 
-        // Header layout after magic and version: exponent length, modulus length, then prime
-        // lengths only for private blobs.
+        // Header layout after magic and bit length: exponent length, modulus length, then the
+        // two prime lengths, which a public blob carries as well (as zero).
         int i = (int)StringHelper._DpE(f, h, 4);
         h += 4;
         int j = (int)StringHelper._DpE(f, h, 4);
         h += 4;
 
-        int k = 0;
-        int l = 0;
-        if(g == BCryptNative._5cD || g == BCryptNative._yEf) {
-            k = (int)StringHelper._DpE(f, h, 4);
-            h += 4;
-            l = (int)StringHelper._DpE(f, h, 4);
-            h += 4;
-        }
+        int k = (int)StringHelper._DpE(f, h, 4);
+        h += 4;
+        int l = (int)StringHelper._DpE(f, h, 4);
+        h += 4;
 
         // Fields follow the header back to back in this order, so each copy advances h by the
         // length just read.
@@ -412,6 +408,121 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     }
 
     public CngRsaKey() {
+    }
+
+    /// <summary>
+    /// Imports a as the key (a BCRYPT_RSAKEY_BLOB): the full private blob when every private part
+    /// is there, the private blob with P and Q only (CNG then works out the CRT values), else the
+    /// public blob. Any earlier key is freed first.
+    /// </summary>
+    private void _VDc(System.Security.Cryptography.RSAParameters a) {
+        if(a.Exponent == null || a.Exponent.Length == 0 || a.Modulus == null || a.Modulus.Length == 0) {
+            throw new EngineException("Specified RSA keys are invalid.");
+        }
+        bool primes = a.P != null && a.P.Length > 0 && a.Q != null && a.Q.Length > 0;
+        bool full = primes && a.D != null && a.D.Length > 0 && a.DP != null && a.DP.Length > 0 &&
+          a.DQ != null && a.DQ.Length > 0 && a.InverseQ != null && a.InverseQ.Length > 0;
+        string blobType = full ? BCryptNative._5cD : (primes ? BCryptNative._yEf : BCryptNative._WPC);
+        int p = primes ? a.P.Length : 0;
+        int q = primes ? a.Q.Length : 0;
+
+        ByteBuffer2 blob = new ByteBuffer2();
+        blob.Append(full ? BCryptNative._WPB : (primes ? BCryptNative._DhA : BCryptNative._TTB));
+        blob.Append(BitConverter.GetBytes((int)new System.Numerics.BigInteger(a.Modulus, true, true).GetBitLength()));
+        blob.Append(BitConverter.GetBytes(a.Exponent.Length));
+        blob.Append(BitConverter.GetBytes(a.Modulus.Length));
+        blob.Append(BitConverter.GetBytes(p));
+        blob.Append(BitConverter.GetBytes(q));
+        blob.Append(a.Exponent);
+        blob.Append(a.Modulus);
+        if(primes) {
+            blob.Append(a.P);
+            blob.Append(a.Q);
+        }
+        if(full) {
+            blob.Append(PadLeft(a.DP, p));
+            blob.Append(PadLeft(a.DQ, q));
+            blob.Append(PadLeft(a.InverseQ, p));
+            blob.Append(PadLeft(a.D, a.Modulus.Length));
+        }
+
+        nint provider = IntPtr.Zero;
+        try {
+            CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+            NCryptApi._ush(ref keyHandle);
+            byte[] data = blob.ToArray();
+            CheckStatus(NCryptApi._Rp(provider, IntPtr.Zero, blobType, IntPtr.Zero, out keyHandle, data, data.Length, 0));
+        }
+        finally {
+            NCryptApi._ush(ref provider);
+        }
+        rsaParameters = a;
+    }
+
+    /// <summary>
+    /// Creates a new exportable key of a bits in place of any earlier one.
+    /// </summary>
+    private void _wEF(int a) {
+        nint provider = IntPtr.Zero;
+        try {
+            CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+            NCryptApi._ush(ref keyHandle);
+            CheckStatus(NCryptApi.CreatePersistedKey(provider, out keyHandle, algorithmName, null, 0, 0));
+            byte[] length = BitConverter.GetBytes(a);
+            CheckStatus(NCryptApi._29D(keyHandle, "Length", length, length.Length, 0));
+            byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
+            CheckStatus(NCryptApi._29D(keyHandle, "Export Policy", policy, policy.Length, 0));
+            CheckStatus(NCryptApi.FinalizeKey(keyHandle, 0));
+        }
+        finally {
+            NCryptApi._ush(ref provider);
+        }
+    }
+
+    /// <summary>
+    /// Frees the key; the next export creates a new one.
+    /// </summary>
+    public void ClearRsaKey() {
+        NCryptApi._ush(ref keyHandle);
+        rsaParameters = new RSAParameters();
+    }
+
+    /// <summary>
+    /// Takes over the CNG key handle a (it is freed with this key), or with a zero handle opens the
+    /// key that the software key storage provider keeps under the name b. The public part is read
+    /// into the parameters.
+    /// </summary>
+    public void LoadKeyHandle(nint a, string b) {
+        NCryptApi._ush(ref keyHandle);
+        if(a == IntPtr.Zero && !StringHelper._mZA(b)) {
+            nint provider = IntPtr.Zero;
+            try {
+                CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+                CheckStatus(NCryptApi.OpenKey(provider, out keyHandle, b, 0, 0));
+            }
+            finally {
+                NCryptApi._ush(ref provider);
+            }
+        }
+        else {
+            keyHandle = a;
+        }
+        if(keyHandle == IntPtr.Zero) {
+            throw new EngineException("Specified RSA keys are invalid.");
+        }
+        ExportKeyBlob(false, ref rsaParameters);
+    }
+
+    /// <summary>
+    /// a left-padded with zeros to length bytes (CNG blobs hold each value at its full size).
+    /// </summary>
+    private static byte[] PadLeft(byte[] a, int length) {
+        if(a.Length >= length) {
+            return a;
+        }
+        byte[] b = new byte[length];
+        Array.Copy(a, 0, b, length - a.Length, a.Length);
+        return b;
     }
 
 	public override void FromXmlString(string a) {

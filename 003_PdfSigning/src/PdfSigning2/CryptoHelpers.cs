@@ -430,6 +430,62 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
    public static byte[] SignHashWithOptions( object key, byte[] hash, string hashAlgorithm, bool option, string mgfHashAlgorithm, int saltLength, bool flag) {
       return SignHashInternal( key, hash, hashAlgorithm, option, mgfHashAlgorithm, saltLength, flag, true);
    }
+   /// <summary>
+   /// The signing counterpart of VerifyHashInternal: RSAParameters, CurveNames or DSAParameters
+   /// sign the hash with the provider CreateAsymmetricAlgorithm gives. usePss selects RSA-PSS and
+   /// rawHash an RSA signature over the hash as given, without the DigestInfo of hashAlgorithm;
+   /// the CSP can do neither, so those go to ManagedRsa. With wrapErrors a CryptographicException
+   /// is rethrown as EngineException.
+   /// </summary>
+   public static byte[] SignHashInternal( object key, byte[] hash, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool rawHash, bool wrapErrors) {
+      try {
+         if( key is RSAParameters) {
+            RSAParameters rsaParameters = (RSAParameters) key;
+            AsymmetricAlgorithm rsaAlgorithm = CreateAsymmetricAlgorithm( "RSA");
+            if( rsaAlgorithm is RSACryptoServiceProvider && !usePss && !rawHash) {
+               RSACryptoServiceProvider rsaProvider = (RSACryptoServiceProvider) rsaAlgorithm;
+               NormalizeRsaParameters( ref rsaParameters);
+               rsaProvider.ImportParameters( rsaParameters);
+               return rsaProvider.SignHash( hash, hashAlgorithm);
+            }
+            ManagedRsa managedRsa = rsaAlgorithm as ManagedRsa ?? new ManagedRsa();
+            managedRsa.ImportParameters( rsaParameters);
+            if( rawHash) {
+               return managedRsa.SignRawHash( hash, usePss, mgfHashAlgorithm, saltLength);
+            }
+            return managedRsa.SignHashPadded( hash, hashAlgorithm, usePss, mgfHashAlgorithm, saltLength);
+         }
+         if( key is CurveNames) {
+            AsymmetricAlgorithm ecAlgorithm = CreateAsymmetricAlgorithm( "ECDSA");
+            if( ecAlgorithm is EcdsaCngKey) {
+               EcdsaCngKey cngKey = (EcdsaCngKey) ecAlgorithm;
+               cngKey.ImportEccParameters( (CurveNames) key);
+               return cngKey.SignHashNative( hash);
+            }
+            EccAlgorithm ecc = (EccAlgorithm) ecAlgorithm;
+            ecc.ImportParameters( (CurveNames) key);
+            return ecc.SignHash( hash);
+         }
+         // As in VerifyHashInternal, any other key is handled as DSAParameters.
+         AsymmetricAlgorithm dsaAlgorithm = CreateAsymmetricAlgorithm( "DSA");
+         if( dsaAlgorithm is DSACryptoServiceProvider) {
+            DSACryptoServiceProvider dsaProvider = (DSACryptoServiceProvider) dsaAlgorithm;
+            DSAParameters dsaParameters = (DSAParameters) key;
+            NormalizeDsaParameters( ref dsaParameters);
+            dsaProvider.ImportParameters( dsaParameters);
+            return dsaProvider.SignHash( hash, hashAlgorithm);
+         }
+         ManagedDsa managedDsa = (ManagedDsa) dsaAlgorithm;
+         managedDsa.ImportParameters( (DSAParameters) key);
+         return managedDsa.SignHashWithAlgorithm( hash, hashAlgorithm);
+      }
+      catch( CryptographicException ex) {
+         if( wrapErrors) {
+            throw new EngineException( (Exception) ex);
+         }
+         throw;
+      }
+   }
    public static bool VerifyData( object key, byte[] signature, byte[] data, string hashAlgorithm) {
       return VerifyDataInternal( key, signature, data, hashAlgorithm, false);
    }

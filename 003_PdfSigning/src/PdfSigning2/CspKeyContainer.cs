@@ -54,6 +54,22 @@ namespace PdfSigning2 {
 			_HcH();	// release keyHandle if neccessary
 		}
 
+		// releases the provider handle if there is one
+		private void _b0A() {
+			if (providerHandle != IntPtr.Zero) {
+				WinSSL.CryptReleaseContext.Invoke( providerHandle, 0 );
+				providerHandle = IntPtr.Zero;
+			}
+		}
+
+		// releases the key handle if there is one
+		private void _HcH() {
+			if (keyHandle != IntPtr.Zero) {
+				WinSSL.CryptDestroyKey( keyHandle );
+				keyHandle = IntPtr.Zero;
+			}
+		}
+
 		// returns the provider type from the provider string
 		// takes the string by reference and removes the ":type" suffix from the string
 		public static uint ParseProviderType( ref string s ) {

@@ -174,5 +174,112 @@ namespace PdfSigning2 {
     }
 
     private IntPtr _keyHandle = IntPtr.Zero;
+
+    /// <summary>
+    /// Imports the parameters as a BCRYPT_DSA_KEY_BLOB (keys up to 1024 bits with a 20-byte Q) or
+    /// a BCRYPT_DSA_KEY_BLOB_V2 (FIPS 186-3), private when X is given. Without a seed, Count is
+    /// 0xFFFFFFFF and the seed all 0xFF bytes. Any earlier key is freed first.
+    /// </summary>
+    private void _hQD(DSAParameters parameters) {
+      if (parameters.P == null || parameters.Q == null || parameters.G == null || parameters.Y == null) {
+        throw new EngineException("Specified DSA keys are invalid.");
+      }
+      int keyLength = parameters.P.Length;
+      int groupSize = parameters.Q.Length;
+      bool isPrivate = parameters.X != null && parameters.X.Length > 0;
+      bool isVersion2 = keyLength > 128 || groupSize != 20;
+      int seedLength = isVersion2 ? groupSize : 20;
+      byte[] seed = parameters.Seed;
+      byte[] count = new byte[4];
+      if (seed == null || seed.Length == 0) {
+        seed = new byte[seedLength];
+        for (int i = 0; i < seed.Length; i++) {
+          seed[i] = 0xFF;
+        }
+        count[0] = count[1] = count[2] = count[3] = 0xFF;
+      }
+      else {
+        // Count is held big-endian.
+        count[0] = (byte)(parameters.Counter >> 24);
+        count[1] = (byte)(parameters.Counter >> 16);
+        count[2] = (byte)(parameters.Counter >> 8);
+        count[3] = (byte)parameters.Counter;
+        seedLength = seed.Length;
+      }
+      ByteBuffer2 blob = new ByteBuffer2();
+      if (!isVersion2) {
+        blob.Append(isPrivate ? BCryptNative._Ni : BCryptNative._4Fc);
+        blob.Append(BitConverter.GetBytes(keyLength));
+        blob.Append(count);
+        blob.Append(PadLeft(seed, 20));
+        blob.Append(PadLeft(parameters.Q, 20));
+      }
+      else {
+        blob.Append(isPrivate ? BCryptNative._Er : BCryptNative._0WD);
+        blob.Append(BitConverter.GetBytes(keyLength));
+        // DSA_HASH_ALGORITHM_SHA1, _SHA256 or _SHA512 by the size of Q; DSA_FIPS186_3.
+        blob.Append(BitConverter.GetBytes(groupSize <= 20 ? 0 : (groupSize <= 32 ? 1 : 2)));
+        blob.Append(BitConverter.GetBytes(1));
+        blob.Append(BitConverter.GetBytes(seedLength));
+        blob.Append(BitConverter.GetBytes(groupSize));
+        blob.Append(count);
+        blob.Append(seed);
+        blob.Append(parameters.Q);
+      }
+      blob.Append(PadLeft(parameters.P, keyLength));
+      blob.Append(PadLeft(parameters.G, keyLength));
+      blob.Append(PadLeft(parameters.Y, keyLength));
+      if (isPrivate) {
+        blob.Append(PadLeft(parameters.X, isVersion2 ? groupSize : 20));
+      }
+      IntPtr provider = IntPtr.Zero;
+      try {
+        CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+        NCryptApi._ush(ref _keyHandle);
+        byte[] data = blob.ToArray();
+        CheckStatus(NCryptApi._Rp(provider, IntPtr.Zero, isPrivate ? BCryptNative._pTC : BCryptNative._24G, IntPtr.Zero, out _keyHandle, data, data.Length, 0));
+      }
+      finally {
+        NCryptApi._ush(ref provider);
+      }
+      _parameters = parameters;
+    }
+
+    /// <summary>
+    /// Creates a new exportable key of keySize bits in place of any earlier one.
+    /// </summary>
+    private void _NMD(int keySize) {
+      IntPtr provider = IntPtr.Zero;
+      try {
+        CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+        NCryptApi._ush(ref _keyHandle);
+        CheckStatus(NCryptApi.CreatePersistedKey(provider, out _keyHandle, _algorithmName, null, 0, 0));
+        byte[] length = BitConverter.GetBytes(keySize);
+        CheckStatus(NCryptApi._29D(_keyHandle, "Length", length, length.Length, 0));
+        byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
+        CheckStatus(NCryptApi._29D(_keyHandle, "Export Policy", policy, policy.Length, 0));
+        CheckStatus(NCryptApi.FinalizeKey(_keyHandle, 0));
+      }
+      finally {
+        NCryptApi._ush(ref provider);
+      }
+    }
+
+    /// <summary>
+    /// Frees the key; the next export creates a new one.
+    /// </summary>
+    public void ClearDsaKey() {
+      NCryptApi._ush(ref _keyHandle);
+      _parameters = new DSAParameters();
+    }
+
+    private static byte[] PadLeft(byte[] value, int length) {
+      if (value.Length >= length) {
+        return value;
+      }
+      byte[] padded = new byte[length];
+      Array.Copy(value, 0, padded, length - value.Length, value.Length);
+      return padded;
+    }
   }
 }

@@ -45,7 +45,7 @@ namespace PdfSigning2 {
 		/// Equality compares the coordinates and the curve identifier only, not the domain
 		/// parameters.
 		/// </summary>
-		public override bool EqualsKey(object other) {
+		public override bool Equals(object other) {
 			if (!(other is PdfSigning2.EcPublicKey)) {
 				return false;
 			}
@@ -54,11 +54,10 @@ namespace PdfSigning2 {
 		}
 
 		/// <summary>
-		/// The hash comes from the base class and does not follow EqualsKey, so equal keys can hash
-		/// differently.
+		/// Built from the fields Equals compares, so equal keys hash alike.
 		/// </summary>
-		public override int GetKeyHashCode() {
-			return base.GetHashCode();
+		public override int GetHashCode() {
+			return point.GetAffineXCoord().GetHashCode() ^ point.GetAffineYCoord().GetHashCode() ^ curveOid.GetHashCode();
 		}
 	}
 }

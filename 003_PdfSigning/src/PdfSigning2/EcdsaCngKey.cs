@@ -113,7 +113,7 @@ namespace PdfSigning2 {
     }
 
     public void ImportKeyHandle(IntPtr handle) {
-      _WAc(handle, "");
+      LoadKeyHandle(handle, "");
     }
 
     public void ImportEccParameters(CurveNames keyParams) {
@@ -182,7 +182,7 @@ namespace PdfSigning2 {
     }
 
     public byte[] AgreeSharedSecret(CurveNames otherKey, String kdfName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
-      return _BDA(otherKey, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
+      return _BDA(otherKey, kdfName, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
     }
 
     private byte[] SignHashWithKey(byte[] hash) {
@@ -373,6 +373,145 @@ namespace PdfSigning2 {
         return "";
       default:
         return "";
+      }
+    }
+
+    /// <summary>
+    /// Frees the key and clears the parameters.
+    /// </summary>
+    public void ResetKeyState() {
+      NCryptApi._ush(ref _keyHandle);
+      _keyParams.Clear();
+    }
+
+    /// <summary>
+    /// Takes over the CNG key handle (it is freed with this key), or with a zero handle opens the
+    /// key that the software key storage provider keeps under name. The public key is read into
+    /// the parameters.
+    /// </summary>
+    public void LoadKeyHandle(IntPtr handle, String name) {
+      NCryptApi._ush(ref _keyHandle);
+      if (handle == IntPtr.Zero && !StringHelper._mZA(name)) {
+        IntPtr provider = IntPtr.Zero;
+        try {
+          OpenProvider(ref provider);
+          CheckStatus(NCryptApi.OpenKey(provider, out _keyHandle, name, 0, 0));
+        }
+        finally {
+          NCryptApi._ush(ref provider);
+        }
+      }
+      else {
+        _keyHandle = handle;
+      }
+      if (_keyHandle == IntPtr.Zero) {
+        throw new EngineException("Specified ECC keys are invalid.");
+      }
+      ExportKeyBlob(false, _keyHandle, ref _keyParams);
+    }
+
+    /// <summary>
+    /// Creates an exportable key on the stored curve in place of any earlier one: P-256, P-384
+    /// and P-521 by their algorithm names, the secp...k1 curves through the generic ECDSA
+    /// algorithm and its curve name property.
+    /// </summary>
+    private void _Ysf() {
+      IntPtr provider = IntPtr.Zero;
+      try {
+        OpenProvider(ref provider);
+        NCryptApi._ush(ref _keyHandle);
+        String algorithm = GetAlgorithmName();
+        CheckStatus(NCryptApi.CreatePersistedKey(provider, out _keyHandle, algorithm, null, 0, 0));
+        if (algorithm == _algorithmEcdsa) {
+          String curve = GetCurveName();
+          if (curve.Length == 0) {
+            throw new EngineException("Cannot create key with CNG.");
+          }
+          byte[] curveName = System.Text.Encoding.Unicode.GetBytes(curve + "\0");
+          CheckStatus(NCryptApi._29D(_keyHandle, _eccCurveNameProperty, curveName, curveName.Length, 0));
+        }
+        byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
+        CheckStatus(NCryptApi._29D(_keyHandle, "Export Policy", policy, policy.Length, 0));
+        CheckStatus(NCryptApi.FinalizeKey(_keyHandle, 0));
+      }
+      finally {
+        NCryptApi._ush(ref provider);
+      }
+    }
+
+    /// <summary>
+    /// Agrees a secret with otherKey and derives from it with the CNG KDF kdfName: HASH or HMAC
+    /// over prepend, secret and append (the HMAC keyed with hmacKey, or with the secret when there
+    /// is none), TLS_PRF with prepend as the label and append as the 64-byte seed (48 bytes out),
+    /// or TRUNCATE, the raw secret.
+    /// </summary>
+    private byte[] _nph(CurveNames otherKey, String kdfName, int kdf, byte[] prepend, byte[] append, byte[] hmacKey) {
+      int[] types;
+      byte[][] values;
+      int flags = 0;
+      int length = 0;
+      if (kdfName == TlsPrfKdfName) {
+        // KDF_TLS_PRF_LABEL, KDF_TLS_PRF_SEED
+        types = new int[] { 4, 5 };
+        values = new byte[][] { prepend, append };
+        length = 48;
+      }
+      else if (kdfName == TruncateKdfName) {
+        types = new int[0];
+        values = new byte[0][];
+      }
+      else {
+        // KDF_HASH_ALGORITHM, KDF_SECRET_PREPEND, KDF_SECRET_APPEND, KDF_HMAC_KEY
+        byte[] hashName = System.Text.Encoding.Unicode.GetBytes(GetHashName(kdf) + "\0");
+        types = new int[] { 0, 1, 2, 3 };
+        values = new byte[][] { hashName, prepend, append, kdfName == HmacKdfName ? hmacKey : null };
+        if (kdfName == HmacKdfName && (hmacKey == null || hmacKey.Length == 0)) {
+          flags = NCryptApi.UseSecretAsHmacKey;
+        }
+      }
+      byte[] result = DeriveFromSecret(otherKey, kdfName, types, values, length, flags);
+      // The raw secret comes out little-endian; callers expect the big-endian value.
+      if (kdfName == TruncateKdfName) {
+        Array.Reverse(result);
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// Agrees a secret with otherKey and derives from it with the SP 800-56A concatenation KDF
+    /// over hashName; the output is one digest long.
+    /// </summary>
+    private byte[] _BDA(CurveNames otherKey, String hashName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
+      if (StringHelper._mZA(hashName)) {
+        hashName = "SHA256";
+      }
+      // KDF_HASH_ALGORITHM, KDF_ALGORITHMID, KDF_PARTYUINFO, KDF_PARTYVINFO, KDF_SUPPPUBINFO,
+      // KDF_SUPPPRIVINFO
+      int[] types = new int[] { 0, 8, 9, 10, 11, 12 };
+      byte[][] values = new byte[][] { System.Text.Encoding.Unicode.GetBytes(hashName.ToUpper() + "\0"), algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo };
+      int length = CryptoHelpers.GetHashSizeByName(hashName) / 8;
+      return DeriveFromSecret(otherKey, ConcatKdfName, types, values, length, 0);
+    }
+
+    /// <summary>
+    /// The two-call pattern over NCryptDeriveKey; with length 0 the size is asked for first.
+    /// </summary>
+    private byte[] DeriveFromSecret(CurveNames otherKey, String kdfName, int[] types, byte[][] values, int length, int flags) {
+      IntPtr secret = CreateSecretAgreement(otherKey);
+      try {
+        int size = length;
+        if (size == 0) {
+          CheckStatus(NCryptApi.DeriveKey(secret, kdfName, types, values, null, 0, out size, flags));
+        }
+        byte[] result = new byte[size];
+        CheckStatus(NCryptApi.DeriveKey(secret, kdfName, types, values, result, result.Length, out size, flags));
+        if (size != result.Length) {
+          Array.Resize(ref result, size);
+        }
+        return result;
+      }
+      finally {
+        NCryptApi._ush(ref secret);
       }
     }
 

@@ -42,7 +42,7 @@ namespace PdfSigning2 {
 		/// <summary>
 		/// Only the key bytes are compared, not the algorithm.
 		/// </summary>
-		public override bool EqualsKey(object other) {
+		public override bool Equals(object other) {
 			if (!(other is PdfSigning2.EdDsaPublicKey)) {
 				return false;
 			}
@@ -50,8 +50,13 @@ namespace PdfSigning2 {
 			return PdfSigning2.ByteBuffer2.AreEqual(GetPublicKeyBytes(), otherKey.GetPublicKeyBytes());
 		}
 
-		public override int GetKeyHashCode() {
-			return base.GetHashCode();
+		/// <summary>
+		/// Built from the key bytes Equals compares, so equal keys hash alike.
+		/// </summary>
+		public override int GetHashCode() {
+			System.HashCode hash = new System.HashCode();
+			hash.AddBytes(publicKeyBytes ?? new byte[0]);
+			return hash.ToHashCode();
 		}
 	}
 }

@@ -51,6 +51,73 @@ namespace PdfSigning2 {
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSecretAgreement")]
     internal static extern uint _zDD(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
 
+    /// <summary>NCryptCreatePersistedKey: a new key of an algorithm; a null name makes it ephemeral.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptCreatePersistedKey", CharSet = CharSet.Unicode)]
+    internal static extern uint CreatePersistedKey(IntPtr provider, out IntPtr key, string algorithm, string keyName, int legacyKeySpec, int flags);
+
+    /// <summary>NCryptFinalizeKey: completes a key created with CreatePersistedKey.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptFinalizeKey")]
+    internal static extern uint FinalizeKey(IntPtr key, int flags);
+
+    /// <summary>NCryptOpenKey: opens a key the provider keeps under keyName.</summary>
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptOpenKey", CharSet = CharSet.Unicode)]
+    internal static extern uint OpenKey(IntPtr provider, out IntPtr key, string keyName, int legacyKeySpec, int flags);
+
+    /// <summary>KDF_USE_SECRET_AS_HMAC_KEY_FLAG.</summary>
+    internal const int UseSecretAsHmacKey = 1;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NCryptBuffer {
+      public int cbBuffer;
+      public int BufferType;
+      public IntPtr pvBuffer;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NCryptBufferDesc {
+      public int ulVersion;
+      public int cBuffers;
+      public IntPtr pBuffers;
+    }
+
+    [DllImport(NCryptLibrary, EntryPoint = "NCryptDeriveKey", CharSet = CharSet.Unicode)]
+    private static extern uint NCryptDeriveKey(IntPtr secret, string kdf, IntPtr parameterList, byte[] derivedKey, int derivedKeyLength, out int resultLength, int flags);
+
+    /// <summary>
+    /// NCryptDeriveKey with a parameter list of the given KDF_* buffer types and values (a null or
+    /// empty value is left out). A null output asks for the size only.
+    /// </summary>
+    internal static uint DeriveKey(IntPtr secret, string kdf, int[] types, byte[][] values, byte[] output, int outputLength, out int resultLength, int flags) {
+      int count = 0;
+      for (int i = 0; i < types.Length; i++) {
+        if (values[i] != null && values[i].Length > 0) count++;
+      }
+      int bufferSize = Marshal.SizeOf(typeof(NCryptBuffer));
+      IntPtr[] blocks = new IntPtr[types.Length];
+      IntPtr buffers = Marshal.AllocHGlobal(Math.Max(1, count * bufferSize));
+      IntPtr desc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NCryptBufferDesc)));
+      try {
+        int n = 0;
+        for (int i = 0; i < types.Length; i++) {
+          if (values[i] == null || values[i].Length == 0) continue;
+          blocks[i] = Marshal.AllocHGlobal(values[i].Length);
+          Marshal.Copy(values[i], 0, blocks[i], values[i].Length);
+          NCryptBuffer buffer = new NCryptBuffer { cbBuffer = values[i].Length, BufferType = types[i], pvBuffer = blocks[i] };
+          Marshal.StructureToPtr(buffer, buffers + n * bufferSize, false);
+          n++;
+        }
+        Marshal.StructureToPtr(new NCryptBufferDesc { ulVersion = 0, cBuffers = count, pBuffers = buffers }, desc, false);
+        return NCryptDeriveKey(secret, kdf, count == 0 ? IntPtr.Zero : desc, output, outputLength, out resultLength, flags);
+      }
+      finally {
+        for (int i = 0; i < blocks.Length; i++) {
+          if (blocks[i] != IntPtr.Zero) Marshal.FreeHGlobal(blocks[i]);
+        }
+        Marshal.FreeHGlobal(buffers);
+        Marshal.FreeHGlobal(desc);
+      }
+    }
+
     [DllImport(NCryptLibrary, EntryPoint = "NCryptFreeObject")]
     private static extern uint NCryptFreeObject(IntPtr handle);
 

@@ -12,9 +12,21 @@ namespace PdfSigning2 {
     private const int HmacFlag = 8;
 
     private readonly Dictionary<string, IntPtr> handles = new Dictionary<string, IntPtr>();
+    private readonly int flags = HmacFlag;
+
+    internal NativeLockToken() {
+    }
 
     /// <summary>
-    /// The HMAC provider handle for a hash algorithm name such as "SHA256".
+    /// A token whose providers open with these flags instead; 0 gives plain hash providers.
+    /// </summary>
+    internal NativeLockToken(int flags) {
+      this.flags = flags;
+    }
+
+    /// <summary>
+    /// The provider handle (HMAC unless other flags were given) for a hash algorithm name such as
+    /// "SHA256".
     /// </summary>
     internal IntPtr _pvh(string algorithm) {
       lock (handles) {
@@ -22,7 +34,7 @@ namespace PdfSigning2 {
         if (handles.TryGetValue(algorithm, out handle)) {
           return handle;
         }
-        int status = BCryptNative.OpenAlgorithmProvider(out handle, algorithm, null, HmacFlag);
+        int status = BCryptNative.OpenAlgorithmProvider(out handle, algorithm, null, flags);
         if (status != 0) {
           throw new EngineException(1003, "Cannot open " + algorithm + " algorithm provider. Error: " + status.ToString());
         }

@@ -543,6 +543,8 @@ namespace PdfSigning2
 					{
 						return false;
 					}
+					// A sibling belongs to this node's parent.
+					node.parent = parent;
 					// When this node is first, previous is null and InsertAfter puts the node at
 					// the front, which is still "before this".
 					parent.InsertAfter(previous, node);
@@ -553,6 +555,7 @@ namespace PdfSigning2
 					{
 						return false;
 					}
+					node.parent = parent;
 					parent.InsertAfter(this, node);
 					break;
 

@@ -383,13 +383,14 @@ namespace PdfSigning2
             }
         }
         /// <summary>
-        /// Single-byte text is written as is. Any other text falls back to UTF-16BE with a marker,
-        /// and that path clears the buffer first.
+        /// Replaces the buffer's content with the text: single-byte text as is, any other text as
+        /// UTF-16BE with a marker.
         /// </summary>
         public static void WriteTextString(string text, ByteBuffer output)
         {
             if (StringHelper.IsSingleByte(text))
             {
+                output.Clear();
                 output.AppendAscii(text);
             }
             else

@@ -437,6 +437,29 @@ namespace PdfSigning2
 			ReleaseResources(true);
 			GC.SuppressFinalize(this);
 		}
+
+		/// <summary>
+		/// Destroys the key and frees its key object; the algorithm provider is kept.
+		/// </summary>
+		private void ReleaseKey()
+		{
+			BCryptNative.DestroyKey(ref keyHandle);
+			if (keyObject != IntPtr.Zero)
+			{
+				Marshal.FreeHGlobal(keyObject);
+				keyObject = IntPtr.Zero;
+			}
+		}
+
+		/// <summary>
+		/// Releases the key and closes the algorithm provider, from Close and from the finalizer
+		/// alike, since only native resources are held.
+		/// </summary>
+		private void ReleaseResources(bool disposing)
+		{
+			ReleaseKey();
+			BCryptNative.CloseAlgorithmProvider(ref algorithmHandle);
+		}
 	}
 
 	internal class Asn1Element

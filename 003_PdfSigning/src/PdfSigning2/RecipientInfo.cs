@@ -115,7 +115,7 @@ namespace PdfSigning2
             AsnParser parser = new AsnParser(inBytes);
             info.ReadContentInfo(parser);
             AsnBuilder builder = new AsnBuilder();
-            info.EnvelopedDataValue.Settings.UseRevisionFive = flag;
+            info.EnvelopedDataValue.CertificatePathValue.UseTaggedForm = flag;
             info.WriteContentInfo(builder);
             this.EncryptedKey = builder.ToBytes();
         }

@@ -6,7 +6,7 @@ using System.Web;
 
 namespace PdfSigning2 {
   internal partial class Sha1CngHash : IPdfBuffer {
-    private static NativeLockToken _lock = new NativeLockToken();
+    private static NativeLockToken _lock = new NativeLockToken(0);
     private IntPtr _hashHandle = IntPtr.Zero;
     private String _algorithm = "SHA1";
     private byte[] _result = new byte[0];
@@ -51,6 +51,38 @@ namespace PdfSigning2 {
 
     public byte[] GetBufferData() {
       return _result;
+    }
+
+    /// <summary>
+    /// Starts a new hash of the named algorithm ("sha256", "SHA-384", ...) in place of any
+    /// earlier one.
+    /// </summary>
+    public void SetBufferName(string name) {
+      _algorithm = name;
+      BCryptNative.DestroyHash(ref _hashHandle);
+      IntPtr provider = _lock._pvh(name.ToUpperInvariant().Replace("-", ""));
+      int status = BCryptNative.CreateHash(provider, out _hashHandle, IntPtr.Zero, 0, null, 0, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Cannot create hash. Error: " + status.ToString());
+      }
+    }
+
+    /// <summary>
+    /// A copy that carries on from the data hashed so far.
+    /// </summary>
+    public IPdfBuffer Clone() {
+      Sha1CngHash copy = new Sha1CngHash();
+      copy._algorithm = _algorithm;
+      copy._result = _result;
+      int status = BCryptNative.DuplicateHash(_hashHandle, out copy._hashHandle, IntPtr.Zero, 0, 0);
+      if (status != 0) {
+        throw new EngineException(1005, "Cannot duplicate hash. Error: " + status.ToString());
+      }
+      return copy;
+    }
+
+    ~Sha1CngHash() {
+      BCryptNative.DestroyHash(ref _hashHandle);
     }
   }
 }

@@ -53,6 +53,17 @@ namespace PdfSigning2 {
 		}
 
 		/// <summary>
+		/// Signs with the private key that the certificate's store exports with it; a certificate
+		/// whose key cannot be exported fails with the store's error.
+		/// </summary>
+		private static byte[] SignWithCertificate(Certificate2 cert, byte[] toBeSigned, string hashAlgorithm, bool useOAEP, bool useCache, int cacheFlags, bool hashBeforeSign) {
+			if (cert == null) {
+				throw new EngineException("Signing Error: Cannot get the private key from the certificate.");
+			}
+			return SignWithKey(cert.GetPfxContainer().ActiveKey(), toBeSigned, hashAlgorithm, useOAEP, useCache, cacheFlags, hashBeforeSign);
+		}
+
+		/// <summary>
 		/// hashBeforeSign decides whether toBeSigned is raw data to hash here or a hash that is
 		/// signed as given.
 		/// </summary>

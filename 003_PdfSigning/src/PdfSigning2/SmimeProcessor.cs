@@ -327,6 +327,103 @@ namespace PdfSigning2
         }
 
         /// <summary>
+        /// Verifies a signed message through CryptoAPI: a multipart/signed entity, whose first part
+        /// is the signed content and whose second the detached signature, or an opaque signed-data
+        /// blob. With a verified certificate set, that certificate is taken as the signer;
+        /// otherwise the signer comes from the message. The signed entity is written out as
+        /// Decrypt writes its result, and the signer becomes the verified certificate.
+        /// </summary>
+        public virtual void Verify(App.CertificateStorage.StreamAdapter input, App.CertificateStorage.StreamAdapter output, App.CertificateStorage.ObjectList inputHeaders, App.CertificateStorage.ObjectList outputHeaders)
+        {
+            byte[] data = ReadStreamBytes(input);
+            byte[] signature = null;
+            byte[] content = null;
+            string boundary = GetBoundary(inputHeaders);
+            if (boundary.Length > 0)
+            {
+                // The signed part runs from after the first boundary line to the CRLF before the
+                // next boundary, the same bytes Sign signs.
+                ByteBuffer2 buffer = new ByteBuffer2();
+                buffer.SetBytes(data);
+                byte[] marker = StringHelper.GetBytes("--" + boundary);
+                int first = buffer.IndexOf(marker);
+                int second = first < 0 ? -1 : buffer.IndexOfFrom(marker, first + marker.Length);
+                int closing = second < 0 ? -1 : buffer.IndexOfFrom(marker, second + marker.Length);
+                if (first < 0 || second < 0)
+                {
+                    throw new EngineException(10196, "Unable to verify signature: invalid multipart/signed message.");
+                }
+                int start = first + marker.Length + 2;
+                content = buffer.SubArray(start, second - 2);
+                byte[] part = buffer.SubArray(second + marker.Length + 2, closing < 0 ? buffer.GetLength() : closing - 2);
+                int bodyStart = ByteBuffer2.IndexOf(part, PdfConstants.HeaderTerminator);
+                signature = DecodeIfNeeded(bodyStart < 0 ? part : StringHelper.Range(part, bodyStart + 4, part.Length - bodyStart - 4));
+            }
+            else
+            {
+                signature = DecodeIfNeeded(data);
+            }
+            IntPtr signerArgument = IntPtr.Zero;
+            SystemCrypto.CryptGetSignerCertificateCallbackDelegate callback = null;
+            if (this.HasVerifiedCertificate())
+            {
+                this.signerCertificateCallback = this.GetSignerCertificate;
+                callback = this.signerCertificateCallback;
+                signerArgument = this.processor.VerifiedCertificate.GetNativeHandle();
+            }
+            byte[] signerCertificate;
+            byte[] signed;
+            try
+            {
+                signed = SystemCrypto.VerifyMessage(signature, content, callback, signerArgument, out signerCertificate);
+            }
+            catch (NSSystemException e)
+            {
+                throw new EngineException(e, 10196, "Unable to verify signature: " + e.Message);
+            }
+            this.processor.ComputeDigest(signed);
+            if (signerCertificate.Length > 0)
+            {
+                this.processor.VerifiedCertificate = new Certificate2(signerCertificate);
+            }
+            this.WriteDecryptedContent(signed, App.CertificateStorage.StreamAdapter.ToStream(output));
+        }
+
+        /// <summary>
+        /// The boundary of a multipart/signed Content-Type among the headers, or "".
+        /// </summary>
+        private static string GetBoundary(App.CertificateStorage.ObjectList headers)
+        {
+            for (int i = 0; i < headers.GetCount(); i++)
+            {
+                TextPair header = (TextPair)headers.GetItem(i);
+                if (!header.GetName().Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+                string value = header.GetValue();
+                if (value.IndexOf("multipart/signed", StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    return "";
+                }
+                int position = value.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+                if (position < 0)
+                {
+                    return "";
+                }
+                string boundary = value.Substring(position + 9).Trim();
+                if (boundary.StartsWith("\"", StringComparison.Ordinal))
+                {
+                    int end = boundary.IndexOf('"', 1);
+                    return end < 0 ? boundary.Substring(1) : boundary.Substring(1, end - 1);
+                }
+                int stop = boundary.IndexOfAny(new char[] { ';', ' ', '\t', '\r', '\n' });
+                return stop < 0 ? boundary : boundary.Substring(0, stop);
+            }
+            return "";
+        }
+
+        /// <summary>
         /// Builds one native certificate context per recipient, stripping PEM armor when it is
         /// present; a recipient with no encoded bytes gets a zero context.
         /// </summary>

@@ -688,9 +688,9 @@ namespace PdfSigning2
             for (int i = length - 1; i >= 0; i--) value = (value << 8) | buffer[offset + i];
             return value;
         }
-        // CNG key blobs store their fields little-endian.
+        // CNG key blobs store their fields little-endian, except the big-endian DSA Count (_X8F).
         internal static long _DpE(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
-        internal static long _X8F(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
+        internal static long _X8F(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
 
         internal static int ReadInt32(byte[] buffer, int offset, int length, bool littleEndian) { return (int)(littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length)); }
         internal static long ReadUInt32(byte[] buffer, int offset, int length, bool littleEndian) { return littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length); }

@@ -3,7 +3,8 @@ namespace PdfSigning2
     using System.IO;
 
     /// <summary>
-    /// Raw deflate with no zlib header, at level 4 unless SetLevel is called. The writer and the
+    /// Zlib data (header, deflate data, Adler-32 trailer, as FlateDecode wants it), at level 4
+    /// unless SetLevel is called. The inflater does not insist on the trailer. The writer and the
     /// inflater are created lazily and reused across calls.
     /// </summary>
     internal class ZlibCodec
@@ -35,7 +36,6 @@ namespace PdfSigning2
                 {
                     this.outputStream = new MemoryStream();
                     this.writer = new ZlibWriter(App.CertificateStorage.StreamAdapter.FromStream(this.outputStream));
-                    this.writer.SetNoWrap(true);
                     this.writer.SetLevel(this.level);
                 }
                 this.writer.Write(data, offset, count);

@@ -95,6 +95,25 @@ namespace nsoftware.Sys.Internal.Public
 		[DllImport(Crypt32Library, SetLastError = true)]
 		private static extern bool CryptDecryptMessage(ref DecryptMessagePara para, byte[] encryptedBlob, int encryptedBlobLength, byte[] decrypted, ref int decryptedLength, IntPtr exchangeCert);
 
+		[StructLayout(LayoutKind.Sequential)]
+		private struct VerifyMessagePara
+		{
+			public int cbSize;
+			public int dwMsgAndCertEncodingType;
+			public IntPtr hCryptProv;
+			public IntPtr pfnGetSignerCertificate;
+			public IntPtr pvGetArg;
+		}
+
+		[DllImport(Crypt32Library, SetLastError = true)]
+		private static extern bool CryptVerifyMessageSignature(ref VerifyMessagePara para, int signerIndex, byte[] signedBlob, int signedBlobLength, byte[] decoded, ref int decodedLength, out IntPtr signerCertificate);
+
+		[DllImport(Crypt32Library, SetLastError = true)]
+		private static extern bool CryptVerifyDetachedMessageSignature(ref VerifyMessagePara para, int signerIndex, byte[] detachedSignBlob, int detachedSignBlobLength, int toBeSignedCount, IntPtr* toBeSigned, int* toBeSignedLength, out IntPtr signerCertificate);
+
+		[DllImport(Crypt32Library)]
+		private static extern bool CertFreeCertificateContext(IntPtr certificate);
+
 		[DllImport(Advapi32Library, SetLastError = true)]
 		private static extern bool CryptCreateHash(IntPtr provider, int algorithmId, IntPtr key, int flags, out IntPtr hash);
 
@@ -268,6 +287,70 @@ namespace nsoftware.Sys.Internal.Public
 				if (auxInfo != IntPtr.Zero)
 					Marshal.FreeHGlobal(auxInfo);
 				Marshal.FreeHGlobal(oid);
+			}
+		}
+
+		/// <summary>
+		/// Verifies the first signer of a PKCS #7 SignedData: the enclosed content when
+		/// detachedContent is null, else a detached signature over detachedContent. getSigner, when
+		/// given, is asked for the signer's certificate with getArgument; without it the
+		/// certificates the message carries are searched. Returns the signed content and, in
+		/// signerCertificate, the DER encoding of the signer's certificate.
+		/// </summary>
+		internal static byte[] VerifyMessage(byte[] signedBlob, byte[] detachedContent, CryptGetSignerCertificateCallbackDelegate getSigner, IntPtr getArgument, out byte[] signerCertificate)
+		{
+			VerifyMessagePara para = new VerifyMessagePara();
+			para.cbSize = Marshal.SizeOf(typeof(VerifyMessagePara));
+			para.dwMsgAndCertEncodingType = MessageEncoding;
+			para.pfnGetSignerCertificate = getSigner == null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(getSigner);
+			para.pvGetArg = getArgument;
+			IntPtr signer = IntPtr.Zero;
+			byte[] content;
+			try
+			{
+				if (detachedContent == null)
+				{
+					int size = 0;
+					if (!CryptVerifyMessageSignature(ref para, 0, signedBlob, signedBlob.Length, null, ref size, out signer))
+					{
+						throw LastError("Cannot verify the signature");
+					}
+					if (signer != IntPtr.Zero && signer != getArgument)
+					{
+						CertFreeCertificateContext(signer);
+					}
+					signer = IntPtr.Zero;
+					content = new byte[size];
+					if (!CryptVerifyMessageSignature(ref para, 0, signedBlob, signedBlob.Length, content, ref size, out signer))
+					{
+						throw LastError("Cannot verify the signature");
+					}
+					content = Truncate(content, size);
+				}
+				else
+				{
+					content = detachedContent;
+					fixed (byte* data = detachedContent)
+					{
+						IntPtr pointer = (IntPtr)data;
+						int length = detachedContent.Length;
+						if (!CryptVerifyDetachedMessageSignature(ref para, 0, signedBlob, signedBlob.Length, 1, &pointer, &length, out signer))
+						{
+							throw LastError("Cannot verify the signature");
+						}
+					}
+				}
+				signerCertificate = signer == IntPtr.Zero ? new byte[0] : CertLib.GetDEREncoded(signer);
+				return content;
+			}
+			finally
+			{
+				// The context getSigner handed over belongs to its owner and stays open.
+				if (signer != IntPtr.Zero && signer != getArgument)
+				{
+					CertFreeCertificateContext(signer);
+				}
+				GC.KeepAlive(getSigner);
 			}
 		}
 

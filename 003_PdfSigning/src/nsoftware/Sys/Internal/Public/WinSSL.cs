@@ -83,6 +83,10 @@ namespace nsoftware.Sys.Internal.Public
 		[DllImport(Advapi32Library, EntryPoint = "CryptGetUserKey", SetLastError = true)]
 		private static extern bool NativeCryptGetUserKey(IntPtr provider, int keySpec, ref IntPtr key);
 
+		/// <summary>CryptDestroyKey: releases a CryptoAPI key handle.</summary>
+		[DllImport(Advapi32Library, EntryPoint = "CryptDestroyKey", SetLastError = true)]
+		internal static extern bool CryptDestroyKey(IntPtr key);
+
 		[DllImport(Advapi32Library, EntryPoint = "CryptGenKey", SetLastError = true)]
 		private static extern bool NativeCryptGenKey(IntPtr provider, int algorithmId, uint flags, ref IntPtr key);
 

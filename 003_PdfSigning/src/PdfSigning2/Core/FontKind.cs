@@ -1,4 +1,4 @@
-namespace PdfSigning2
+namespace PdfSigning2.Core
 {
 	/// <summary>
 	/// The kind numbers that FontDictionary.GetKind returns for each font class.
