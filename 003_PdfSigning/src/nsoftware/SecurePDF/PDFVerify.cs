@@ -792,7 +792,7 @@ namespace nsoftware.SecurePDF {
 			// These keys are answered before RTKCheck, so they work without a valid runtime
 			// license.
 			if (configurationString == "NodeID")
-				return PdfSigning2.NodeInfo.GetInstanceNodeId();
+				return PdfSigning2.NodeInfo.GetNodeId();
 			if (configurationString == "BuildInfo")
 				return "24.0.9350";
             if (configurationString == "MajorVersion")

@@ -130,9 +130,9 @@ namespace Solrabex.Hsm.Core.Services
                     SignatureHashAlgorithm = "SHA512",
                     SigningCert = nsoftwareCert,
                     SignatureProfile = TimestampServiceEnable && !string.IsNullOrEmpty(TimestampServiceUrl)
-                        ? PDFSignSignatureProfiles.aProfileLTV
-                        : PDFSignSignatureProfiles.aProfileCAdESB,
-                    ValidationPolicy = PDFSignValidationPolicies.vpCertificate,
+                        ? PDFSignSignatureProfiles.pfBaselineLT
+                        : PDFSignSignatureProfiles.pfBaselineB,
+                    ValidationPolicy = PDFSignValidationPolicies.vpBestEffort,
                     Password = password, //SetOwnerPassword and SetAllowedPermissions cannot make locked pdf when used password. and owner password can preloaded pdf document only.
                     RuntimeLicense = "RUNTIME_LICENSE_PLACEHOLDER"
                 };
@@ -212,7 +212,7 @@ namespace Solrabex.Hsm.Core.Services
                         pdfSign.Reset();
                         pdfSign.InputData = signedPdf;
                         pdfSign.TimestampServer = TimestampServiceUrl;
-                        pdfSign.ValidationPolicy = PDFSignValidationPolicies.vpCertificate;
+                        pdfSign.ValidationPolicy = PDFSignValidationPolicies.vpBestEffort;
                         pdfSign.Config("TimestampHashAlgorithm=SHA512"); // If you need a specific algorithm other than the default one SHA256, you can configure it with this entry.
                         pdfSign.Update(); // Use Update() instead of Sign() to upgrade to LTV
             
