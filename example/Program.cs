@@ -29,14 +29,14 @@ using var provider = services.BuildServiceProvider();
 
 // "--tsa URL" may stand anywhere after the command; the other arguments are positional.
 var positional = args.ToList();
-string? tsa = null;
+string tsa = null;
 int tsaAt = positional.IndexOf("--tsa");
 if (tsaAt >= 0 && tsaAt + 1 < positional.Count)
 {
     tsa = positional[tsaAt + 1];
     positional.RemoveRange(tsaAt, 2);
 }
-string? Arg(int i) => i < positional.Count ? positional[i] : null;
+string Arg(int i) => i < positional.Count ? positional[i] : null;
 
 try
 {
