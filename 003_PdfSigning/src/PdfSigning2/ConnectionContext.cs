@@ -1299,9 +1299,17 @@ namespace PdfSigning2
 				shortPacket.SetDestinationConnectionId(destinationId);
 				packet = shortPacket;
 			}
+			int payload = 0;
 			for (int i = 0; i < frames.Count; i++)
 			{
 				packet.AddFrame((Frame)frames[i]);
+				payload += ((Frame)frames[i]).GetWireLength();
+			}
+			// Header protection samples 16 bytes from 4 bytes past the packet number, so short
+			// payloads are padded (RFC 9001 5.4.2).
+			if (payload < 4)
+			{
+				packet.AddFrame(new PaddingFrame(4 - payload));
 			}
 			packet.SetPacketNumber(nextPacketNumber[space]++);
 			handshake.SetProtectorPacketNumber(space, true, keyState.GetLargestAcked(space));

@@ -304,7 +304,7 @@ namespace PdfSigning2
 				SetRemotePort(uri.Port);
 				SetSslStartMode(secure ? ModeOne : ModeThree);
 			}
-			SetSslServerName(secure ? uri.Host : "");
+			SetSslServerName(secure && !viaProxy ? uri.Host : "");
 			ClearResponse();
 			readState = ReadStatus;
 			headOnly = method == "HEAD";
