@@ -342,5 +342,8 @@ public class JobTests(HsmServerFixture hsm)
         Assert.InRange(program.Length, 1, new FileInfo(SignatureExtensions.FontLocation + "DejaVuSans.ttf").Length / 2);
         byte[] cidToGid = json.Object(cidFont.GetProperty("/CIDToGIDMap").GetString()!).Data();
         Assert.All("Ab\u00e9 signer01".Distinct(), c => Assert.NotEqual(0, cidToGid[2 * c] << 8 | cidToGid[2 * c + 1]));
+        // The codes are the characters themselves, so ToUnicode maps each of them to itself.
+        string toUnicode = System.Text.Encoding.ASCII.GetString(json.Object(font.GetProperty("/ToUnicode").GetString()!).Data());
+        Assert.All("Ab\u00e9 signer01".Distinct(), c => Assert.Contains($"<{(int)c:x4}><{(int)c:x4}><{(int)c:x4}>", toUnicode));
     }
 }

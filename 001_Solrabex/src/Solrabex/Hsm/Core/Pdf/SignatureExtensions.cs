@@ -61,10 +61,10 @@ end
         private const string PLACEHOLDER_BFRANGE = "{bfrange}";
         private const string PLACEHOLDER_BFRANGESIZE = "{bfrangesize}";
         /// <summary>
-        /// Index 1 fills both range ends with the glyph id and index 0 fills the target with the
-        /// Unicode value, so each line maps exactly one glyph.
+        /// Index 1, the Unicode value, fills both range ends and the target: the stamp's codes are
+        /// Unicode values (the CID map is indexed by them), so each line maps one code to itself.
         /// </summary>
-        private const string BFRANGE_FORMAT = "<{1}><{1}><{0}>";
+        private const string BFRANGE_FORMAT = "<{1}><{1}><{1}>";
         /// <summary>
         /// Lower-case hex without padding; callers pad to four digits, so 0x5C becomes "005c".
         /// </summary>
