@@ -107,14 +107,9 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
         // instead of parsing the bytes on each call.
         cert = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(certBytes);
 
-        // cache certificate
-        memoryCache.Set(cacheKey, cert, CreateCacheEntryOptions(HsmSettings, new PostEvictionCallbackRegistration()
-        {
-            EvictionCallback = (key, value, reason, state) =>
-            {
-                (value as System.Security.Cryptography.X509Certificates.X509Certificate2)?.Dispose();
-            }
-        }));
+        // cache certificate; an evicted instance is not disposed because callers may still hold it,
+        // so it is released by the garbage collector once unreferenced
+        memoryCache.Set(cacheKey, cert, CreateCacheEntryOptions(HsmSettings));
 
         return cert;
     }
@@ -221,8 +216,8 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
     }
 
     /// <summary>
-    /// The optional eviction callback is added only when given, so entries without disposable
-    /// values get no callback.
+    /// The optional eviction callback is added only when given, so entries that need none get
+    /// no callback.
     /// </summary>
     private static MemoryCacheEntryOptions CreateCacheEntryOptions(HsmSettings hsmSettings, PostEvictionCallbackRegistration? postEvictionCallback = null)
     {
