@@ -52,7 +52,7 @@ public class RuleTests(HsmServerFixture hsm)
     }
 
     // A catalog with Metadata counts as PDF/A: a password is refused unless
-    // IgnorePdfAEncryptionStandard is set; without a password the document is signed.
+    // IgnorePdfAEncryptionStandard is set; without a password the document is signed, unencrypted.
     [Theory]
     [InlineData(false, "user-pw", "refused")]
     [InlineData(true, "user-pw", "needs the password")]
@@ -72,8 +72,8 @@ public class RuleTests(HsmServerFixture hsm)
         byte[] signed = await sign;
         Pdfs.Signature(signed);
         Assert.Equal(expected == "needs the password", Record.Exception(() => Pdfs.Qpdf(signed)) is InvalidDataException);
-        if (password != null)
-            Pdfs.Qpdf(signed, password);
+        // Without the password, a PDF/A document is left unencrypted.
+        Assert.Equal(password != null, Pdfs.Qpdf(signed, password ?? "").GetProperty("encrypt").GetProperty("encrypted").GetBoolean());
     }
 
     // Appearance id 0 takes the certificate's default (none: id 0 itself); page 0 puts the widget

@@ -309,7 +309,8 @@ internal class PdfDocumentSigner : BaseDocumentSigner, IPdfDocumentSigner
 
     public async Task SignAsync(Stream io, Certificate cert, TElX509Certificate signingCertificate, string password, SignatureAppearance sap)
     {
-        // Signing always encrypts: when a user password is accepted that is used, otherwise only
+        // Signing encrypts unless the document is PDF/A and IgnorePdfAEncryptionStandard is unset:
+        // when a user password is accepted that is used, otherwise only
         // the owner password with SetPermission's rights is applied.
         bool isPasswordSet = false;
         using var certStorage = new TElMemoryCertStorage();
@@ -363,7 +364,7 @@ internal class PdfDocumentSigner : BaseDocumentSigner, IPdfDocumentSigner
             throw new InvalidOperationException("PDF/A standard does not allow Encryption");
         }
         
-        if (!isPasswordSet)
+        if (!isPasswordSet && (metaData == null || IgnorePdfAEncryptionStandard))
         {
             using (var encHandler = new TElPDFPasswordSecurityHandler())
             {
