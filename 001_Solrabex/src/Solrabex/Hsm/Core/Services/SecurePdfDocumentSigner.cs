@@ -211,6 +211,7 @@ namespace Solrabex.Hsm.Core.Services
                         // where Sign would add a new one.
                         pdfSign.Reset();
                         pdfSign.InputData = signedPdf;
+                        pdfSign.Password = password;
                         pdfSign.TimestampServer = TimestampServiceUrl;
                         pdfSign.ValidationPolicy = PDFSignValidationPolicies.vpBestEffort;
                         pdfSign.Config("TimestampHashAlgorithm=SHA512"); // If you need a specific algorithm other than the default one SHA256, you can configure it with this entry.
