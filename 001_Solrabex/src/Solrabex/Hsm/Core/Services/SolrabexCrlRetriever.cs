@@ -43,8 +43,9 @@ class SolrabexCrlRetriever : TElCustomCRLRetriever
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, Location);
             // Blocks on the request because the overridden method is synchronous; the response
-            // status is not checked before reading.
+            // status is checked before reading.
             using var res = client.SendAsync(req).Result;
+            res.EnsureSuccessStatusCode();
             buffer = res.Content.ReadAsByteArrayAsync().Result;
         }
 
