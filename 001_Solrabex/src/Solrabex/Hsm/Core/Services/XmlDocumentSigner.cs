@@ -68,6 +68,8 @@ namespace Solrabex.Hsm.Core.Services
 
                 // Create XAdES processor
                 SBXMLAdESIntf.TElXAdESSigner xadesSigner = new SBXMLAdESIntf.TElXAdESSigner();
+                SBHTTPSClient.TElHTTPSClient httpClient = null;
+                SBHTTPTSPClient.TElHTTPTSPClient tspClient = null;
                 try
                 {
                     // Create an instance of XML Processor
@@ -138,24 +140,20 @@ namespace Solrabex.Hsm.Core.Services
                     // URL, plain BES is produced.
                     if (TimestampServiceEnable)
                     {
-                        using (var httpClient = new SBHTTPSClient.TElHTTPSClient())
+                        httpClient = new SBHTTPSClient.TElHTTPSClient();
+                        tspClient = new SBHTTPTSPClient.TElHTTPTSPClient
                         {
-                            using (var tspClient = new SBHTTPTSPClient.TElHTTPTSPClient
-                            {
-                                HTTPClient = httpClient,
-                                URL = TimestampServiceUrl,
-                                HashAlgorithm = TimestampHashAlgorithmSha512,
-                                CMSSignHashAlgorithm = TimestampHashAlgorithmSha512
-                            })
-                            {
-                                // Add signature timestamp with specified time stamping authority from TSA client 
-                                xadesSigner.AddSignatureTimestamp(tspClient);
-                            
-                                // Generate a XAdES-T enveloped signature 
-                                // [XAdES Baseline Profile, Level T(imestamp)]
-                                xadesSigner.Generate(XAdESFormT);
-                            }
-                        }
+                            HTTPClient = httpClient,
+                            URL = TimestampServiceUrl,
+                            HashAlgorithm = TimestampHashAlgorithmSha512,
+                            CMSSignHashAlgorithm = TimestampHashAlgorithmSha512
+                        };
+                        // Add signature timestamp with specified time stamping authority from TSA client 
+                        xadesSigner.AddSignatureTimestamp(tspClient);
+                    
+                        // Generate a XAdES-T enveloped signature 
+                        // [XAdES Baseline Profile, Level T(imestamp)]
+                        xadesSigner.Generate(XAdESFormT);
                     }
                     else
                     {
@@ -178,6 +176,10 @@ namespace Solrabex.Hsm.Core.Services
                 {
                     if (xadesSigner != null)
                         xadesSigner.Dispose();
+                    if (tspClient != null)
+                        tspClient.Dispose();
+                    if (httpClient != null)
+                        httpClient.Dispose();
                 }
             }
             finally
