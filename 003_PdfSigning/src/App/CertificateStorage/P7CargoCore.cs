@@ -124,10 +124,10 @@ namespace App.CertificateStorage {
       } // end if
       
       int nextInt = NextByte();
-      // End of data is reported as -1 when nothing has been read, unlike the usual Stream contract
-      // of returning 0; callers looping on "> 0" or "!= 0" must account for this.
+      // End of data is reported as 0 when nothing has been read, following the usual Stream
+      // contract, so callers looping on "> 0" or "!= 0" stop there.
       if (nextInt == -1) {
-        return -1;
+        return 0;
       }
       
       // The first byte is read outside the try, so an IOException there propagates; later failures
