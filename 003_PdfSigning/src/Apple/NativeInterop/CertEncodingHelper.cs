@@ -1,27 +1,31 @@
 namespace Apple.NativeInterop {
 using System;
 using nsoftware.Sys.Internal.Public;
+using System.Runtime.InteropServices;
 
 internal partial class CertEncodingHelper {
 
 	internal unsafe static void SetSignatureAlgorithmObjId(byte[] buff, ref CERT_INFO certInfo) {
-        fixed (byte* pBuff = buff) {
-			certInfo.SignatureAlgorithm.pszObjId = pBuff;
+        {
+			IntPtr pBuff = Marshal.AllocHGlobal(buff.Length);
+			Marshal.Copy(buff, 0, pBuff, buff.Length);
+			certInfo.SignatureAlgorithm.pszObjId = (byte*)pBuff;
 		}
 	}
 
 	/// <summary>
-	/// Uses a char buffer of capacity elements as raw storage, so it holds 2 × capacity bytes. The
+	/// Uses an unmanaged buffer of 2 × capacity bytes as raw storage. The
 	/// native call writes the structure plus the data it points to. Only the structure is copied
 	/// out, so its pointers refer into that buffer.
 	/// </summary>
 	internal unsafe static void ExportPublicKeyInfo(int capacity, IntPtr certContext, int hashTemp, ref CERT_PUBLIC_KEY_INFO pPublicKeyInfo) {
-		char[] hunk = new char[capacity];
-        fixed (char* pPublicKeyInfoHunk = hunk) {
+		char* pPublicKeyInfoHunk = (char*)Marshal.AllocHGlobal(2 * capacity);
+        {
 			CERT_PUBLIC_KEY_INFO* pPublicKeyInfoP = (CERT_PUBLIC_KEY_INFO*)pPublicKeyInfoHunk;
 			if (!CryptApi._zcD(certContext, hashTemp, 65537, pPublicKeyInfoP, ref capacity)) {
 				// The error code is read but not included in the message.
 				QosNativeMethods.GetLastErrorCode();
+				Marshal.FreeHGlobal((IntPtr)pPublicKeyInfoHunk);
 				throw new NSSystemException("Can't export public key.");
 			}
 			pPublicKeyInfo = *(CERT_PUBLIC_KEY_INFO*)pPublicKeyInfoHunk;
