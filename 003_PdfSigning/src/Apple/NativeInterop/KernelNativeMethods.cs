@@ -74,7 +74,7 @@ namespace Apple.NativeInterop {
 		private extern static int FormatMessageNt (int flags, IntPtr source, int messageId, int languageID, ref string buffer, int len, IntPtr args);
 		[DllImport (CoreDllLibrary, CharSet=CharSet.Auto, EntryPoint="FormatMessage")]
 		private extern static int FormatMessageCe (int flags, IntPtr source, int messageId, int languageID, ref string buffer, int len, IntPtr args);
-		[DllImport(Kernel32Library)]
+		[DllImport(Kernel32Library, CharSet=CharSet.Auto)]
 		internal static extern bool GetVersionEx (ref OsVersionInfo pVerInfo);
 		[DllImport("kernel32.dll")]
 		private extern static bool IsWow64Process([In] IntPtr hProcess, out bool lpSystemInfo);
