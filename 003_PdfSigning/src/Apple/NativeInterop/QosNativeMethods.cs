@@ -94,7 +94,7 @@ namespace Apple.NativeInterop {
 		[DllImport (QWaveLibrary, CharSet=CharSet.Auto, EntryPoint="QOSRemoveSocketFromFlow")]
 		private extern static bool QOSRemoveSocketFromFlow (IntPtr handle, IntPtr socket, int id, int flags);
 		[DllImport (QWaveLibrary, CharSet=CharSet.Auto, EntryPoint="QOSSetFlow")]
-		private extern static bool QOSSetFlow (IntPtr handle, int id, int param, long inSize, byte[] inParam, int outSize, IntPtr outParam);
+		private extern static bool QOSSetFlow (IntPtr handle, int id, int param, int inSize, byte[] inParam, int outSize, IntPtr outParam);
 
 		[DllImport (User32Library, CharSet=CharSet.Auto)]
 		internal extern static int RegisterWindowMessage (string msg);
@@ -391,8 +391,8 @@ namespace Apple.NativeInterop {
 			if (data == null)
 				return IntPtr.Zero;
 			// The buffer comes from LocalAlloc with zero init, so it must be freed with LocalFree.
-			IntPtr p = AllocHLocal(data.Length);
-			Marshal.Copy(data, 0, p, data.Length);
+			IntPtr p = AllocHLocal(count);
+			Marshal.Copy(data, offset, p, count);
 			return p;
 		}
 
