@@ -811,8 +811,8 @@ namespace Apple.NativeInterop
     internal int Flags => ReadInt32(FlagsOffset);
 
     /// <summary>
-    /// The 16 values are read from FlagsOffset, not ExtraFlagsOffset, so the first entry equals
-    /// Flags; the 64-byte span is 16 ints of 4 bytes each.
+    /// The 16 values are read from ExtraFlagsOffset, just after Flags; the 64-byte span is 16 ints
+    /// of 4 bytes each.
     /// </summary>
     internal int[] ExtraFlags
     {
@@ -821,7 +821,7 @@ namespace Apple.NativeInterop
         int[] array = new int[16];
         for (int i = 0; i < 16; i++)
         {
-          array[i] = ReadInt32(FlagsOffset + i * 4);
+          array[i] = ReadInt32(ExtraFlagsOffset + i * 4);
         }
 
         return array;
