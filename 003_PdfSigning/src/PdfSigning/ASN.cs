@@ -4,6 +4,7 @@ namespace PdfSigning
 	internal class SignerAlgorithm : Asn1Element2
 	{
 		private bool parametersProbed;
+		private bool parametersChosen;
 		internal Asn1ObjectIdentifier algorithmId = new Asn1ObjectIdentifier();
 		public Asn1Element2 parameters = new Asn1Element2();
 		public SignerAlgorithm()
@@ -44,11 +45,11 @@ namespace PdfSigning
 			// placeholder is swapped for a typed parser before it is decoded.
 			if (this.parameters.GetEncoded())
 			{
-				if (this.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.10"))
+				if (!this.parametersChosen && this.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.10"))
 				{
 					this.parameters = new PssParameters();
 				}
-				else
+				else if (!this.parametersChosen)
 				{
 					if (this.algorithmId.ObjectId.Equals("1.2.840.10045.2.1"))
 					{
@@ -95,6 +96,7 @@ namespace PdfSigning
 				}
 				// Identifiers not matched above keep the generic element, which was created with
 				// tag checking off, so any parameter type decodes.
+				this.parametersChosen = true;
 				offset = this.parameters.DecodeFrom(data, offset);
 				if (!this.parameters.IsComplete)
 				{
@@ -449,6 +451,10 @@ namespace PdfSigning
 			if (this.certificates.GetEncoded())
 			{
 				offset = this.certificates.DecodeFrom(data, offset);
+				if (!this.certificates.IsComplete)
+				{
+					return offset;
+				}
 			}
 			offset = this.encapsulated.DecodeFrom(data, offset);
 			if (!this.encapsulated.IsComplete)
@@ -798,6 +804,7 @@ namespace PdfSigning
 		internal IAsyncWriter contentSink;
 		internal int decodedLength;
 		private long consumedLength;
+		private bool primitiveContent;
 		/// <summary>
 		/// -2 means the header has not been read yet. -1, as returned by ReadLength, means
 		/// indefinite length.
@@ -824,6 +831,7 @@ namespace PdfSigning
 			{
 				try
 				{
+					this.primitiveContent = (data[offset] & 32) == 0;
 					reader.ReadTag();
 					this.declaredLength = reader.ReadLength();
 				}
@@ -836,6 +844,21 @@ namespace PdfSigning
 			}
 			if (this.declaredLength != -1L)
 			{
+				if (this.primitiveContent)
+				{
+					offset = reader.Position();
+					int count = (int)Math.Min(this.declaredLength - this.consumedLength, (long)(data.Length - offset));
+					byte[] rawChunk = new byte[count];
+					Array.Copy(data, offset, rawChunk, 0, count);
+					this.consumedLength += count;
+					this.decodedLength += count;
+					this.WriteChunk(rawChunk);
+					if (this.consumedLength >= this.declaredLength)
+					{
+						this.IsComplete = true;
+					}
+					return offset + count;
+				}
 				while (this.consumedLength < this.declaredLength)
 				{
 					try
@@ -847,7 +870,7 @@ namespace PdfSigning
 						// 2-byte header adds 12.
 						this.consumedLength += reader.Position() - offset;
 						this.decodedLength += chunk.Length;
-						App.Core.AsyncResultHelper.Post(this.contentSink.WriteAsync(chunk, 0, chunk.Length));
+						this.WriteChunk(chunk);
 					}
 					catch (System.Exception)
 					{
@@ -866,7 +889,7 @@ namespace PdfSigning
 					offset = reader.Position();
 					byte[] chunk = reader.ReadContent();
 					this.decodedLength += chunk.Length;
-					App.Core.AsyncResultHelper.Post(this.contentSink.WriteAsync(chunk, 0, chunk.Length));
+					this.WriteChunk(chunk);
 				}
 				catch (System.Exception)
 				{
@@ -881,6 +904,17 @@ namespace PdfSigning
 		public override void Encode(DerStream output)
 		{
 			throw new PdfException(702, "CompressedDataContent.append() is not supported.");
+		}
+		private void WriteChunk(byte[] chunk)
+		{
+			if (this.contentSink != null)
+			{
+				App.Core.AsyncResultHelper.Post(this.contentSink.WriteAsync(chunk, 0, chunk.Length));
+			}
+			else
+			{
+				this.AppendContent(chunk, 0, chunk.Length);
+			}
 		}
 	}
 	/// <summary>
@@ -1266,6 +1300,7 @@ namespace PdfSigning
 		private bool crlsProbed;
 		private bool ocspProbed;
 		private bool extrasProbed;
+		private bool certificateSetStarted;
 		internal ExplicitTagWrapper certificateSet = new ExplicitTagWrapper(160);
 		internal DigestAlgorithmSet digestAlgorithms = new DigestAlgorithmSet();
 		internal SignerAlgorithm signatureAlgorithm = new SignerAlgorithm();
@@ -1325,9 +1360,14 @@ namespace PdfSigning
 			{
 				return offset;
 			}
-			if (this.ReadByteAt(data, offset) == 160)
+			if (this.certificateSetStarted || this.ReadByteAt(data, offset) == 160)
 			{
+				this.certificateSetStarted = true;
 				offset = this.certificateSet.DecodeFrom(data, offset);
+				if (!this.certificateSet.IsComplete)
+				{
+					return offset;
+				}
 			}
 			else
 			{
