@@ -43,8 +43,8 @@ namespace PdfSigning {
 			// The list is written only when flagged, so a key decoded without extra primes
 			// re-encodes without it.
 			if (OtherPrimes.GetEncoded()) {
-				// 160 is 0xA0, the context-specific constructed tag [0].
-				OtherPrimes.SetTag(160);
+				// 48 is 0x30, the plain SEQUENCE tag the decoder probes for.
+				OtherPrimes.SetTag(48);
 				OtherPrimes.Encode(b);
 			}
 			b.SetExplicitTag(ExpectedTag);
