@@ -15,6 +15,7 @@ namespace PdfSigning
         private uint[] tweakKeys;
         private byte[] tweak;
         private long sectorNumber;
+        private int sectorBlock;
         private bool encrypting, disposed;
         private uint[] encryptKeys = new uint[64], decryptKeys = new uint[64];
         private int rounds = 10;
@@ -85,6 +86,7 @@ namespace PdfSigning
         /// </summary>
         private void ComputeTweak()
         {
+            sectorBlock = 0;
             StringUtil._H8F(sectorNumber, tweak, 0, BlockLength);
             AesCipher._PND(tweak, tweakKeys, rounds);
         }
@@ -142,19 +144,20 @@ namespace PdfSigning
                 // Every SectorSize / 16 blocks (32 for 512) the sector number goes up and the
                 // tweak is recomputed. SectorSize must be at least 16, or this division is by
                 // zero.
-                if ((block % (SectorSize / BlockLength) == 0) && (block != 0))
+                if ((sectorBlock % (SectorSize / BlockLength) == 0) && (sectorBlock != 0))
                 { sectorNumber++; ComputeTweak(); }
                 for (int i = 0; i < BlockLength; i++) { buffer[i] ^= tweak[i]; }
                 ProcessBuffer();
                 for (int i = 0; i < BlockLength; i++) { buffer[i] ^= tweak[i]; }
                 MultiplyTweak();
+                sectorBlock++;
 
                 Array.Copy(buffer, 0, output, outputOffset, BlockLength); outputOffset += BlockLength;
             }
 
             // The same boundary check for the block after the loop, so the stealing pair starts
             // with the next sector's tweak.
-            if ((block % (SectorSize / BlockLength) == 0) && (block != 0))
+            if ((sectorBlock % (SectorSize / BlockLength) == 0) && (sectorBlock != 0))
             { sectorNumber++; ComputeTweak(); }
             if (remainder > 0)
             {
