@@ -238,8 +238,7 @@ namespace PdfSigning
             byte[] data = stream.DecodeValue();
             int dataLength = data.Length;
 
-            // String decryption chooses RC4 by the string filter method, while the AES branch
-            // below tests the stream crypt filter method.
+            // String decryption chooses RC4 or AES by the string filter method.
             if (encryptionAlgorithm == 1 || encryptionAlgorithm == 2 || (encryptionAlgorithm == 4 && stringFilterMethod == 1))  //RC4
             {
                 await InitCipherAsync(stream, false);
@@ -247,7 +246,7 @@ namespace PdfSigning
                 byte[] decryptKey = DecryptBlock(rc4Cipher, data, 0, dataLength, true);
                 await stream.WriteEncodedAsync(decryptKey);
             }
-            else if ((encryptionAlgorithm == 4 && cryptFilterMethod == 2) || (encryptionAlgorithm == 5 && cryptFilterMethod == 3))
+            else if ((encryptionAlgorithm == 4 && stringFilterMethod == 2) || (encryptionAlgorithm == 5 && stringFilterMethod == 3))
             {
                 // A string with a bad length can still go ahead if StringUtil.IsValidData accepts
                 // it. Only data it rejects throws here.
