@@ -26,9 +26,9 @@ namespace PdfSigning
 			if (PdfObject.IsType(CurrentObject, 4))
 			{
 				string typeName = await ((ConfigNode)CurrentObject).GetTextOrAsync("Type", "", false);
-				// A dictionary whose Type is Page is hashed from a fixed set of its entries only,
-				// and the method returns right after.
-				if (typeName.Equals("Page"))
+				// A dictionary whose Type is Page and that is not already being visited is hashed
+				// from a fixed set of its entries only, and the method returns right after.
+				if (typeName.Equals("Page") && VisitingObjects.IndexOf(CurrentObject) < 0)
 				{
 					await ProcessKidsAsync(Output, (ConfigNode)CurrentObject, VisitingObjects, WrittenObjects);
 					return;
