@@ -72,7 +72,7 @@ namespace PdfSigning {
 						bool hasFont = false;
 						// A new radio button reuses the N, D and R appearances and MK entry of the
 						// first sibling widget that has AP.
-						PdfArray pageData = await (await field.Parent.GetDictionaryAsync()).GetQuadAsync("Kids", false);
+						PdfArray pageData = field.Parent != null ? await (await field.Parent.GetDictionaryAsync()).GetQuadAsync("Kids", false) : null;
 						if (pageData != null) {
 							for (int kidIndex = 0; kidIndex < pageData.Count(); ++kidIndex) {
 								PdfObject candidate = await pageData.GetAsync(kidIndex, true);
