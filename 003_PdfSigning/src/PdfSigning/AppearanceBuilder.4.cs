@@ -228,6 +228,7 @@ namespace PdfSigning
 		private async Task DrawContentAsync(string widthExpression, string heightExpression, byte[] imageData)
 		{
 			PageRewriter page = handler.Pages[Cursor.GetPageIndex()];
+			page.AddToken("q");
 			// Unlike DrawImageAsync, the raw content is scaled only by the parsed factors (default
 			// 1.0) and anchored at the cursor Y without subtracting a height.
 			double[] matrix = new double[6]
@@ -241,6 +242,7 @@ namespace PdfSigning
 			};
 			page.AddTransformValues(matrix);
 			page.AddToken(ContentStreamParser.BytesToString(imageData));
+			page.AddToken("Q");
 			if (isEnforced && ContainsFillColor(imageData))
 			{
 				await AddOutputIntentAsync("GTS_PDFA1", context);
