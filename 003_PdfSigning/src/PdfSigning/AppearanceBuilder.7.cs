@@ -187,9 +187,8 @@ namespace PdfSigning
 				}
 				catch (Exception) {
 				}
-				// The shift is sized from the width of GetAlternateName() in this font, not from
-				// the text argument being drawn, so the two strings can differ.
-				double textWidth = CommentScanner.MeasureTextWidth(field.GetAlternateName(), font);
+				// The shift is sized from the width of the text argument being drawn in this font.
+				double textWidth = CommentScanner.MeasureTextWidth(text, font);
 				if (alignment == 1) {
 					// Centering adds half the free space: width 100 and text width 40 move x right
 					// by 30.
