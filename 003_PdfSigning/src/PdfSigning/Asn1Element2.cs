@@ -145,6 +145,7 @@ namespace PdfSigning
 								// content in OnDecoded.
 								if (!IsIndefinite && ContentLength == 0) {
 										IsComplete = true;
+										EndOffset = b;
 										return b;
 								}
 								if (CheckTag) {
@@ -155,6 +156,7 @@ namespace PdfSigning
 						// value is available.
 						b = DecodeContent(a, b);
 						if (IsComplete) {
+								EndOffset = b;
 								OnDecoded();
 						}
 						return b;
@@ -193,7 +195,7 @@ namespace PdfSigning
 				////////////////////////////////////////
 				public byte[] ExtractRaw(byte[] a) {
 						// Valid only after decoding has completed, because EndOffset is set only
-						// in DecodeEndOfContents.
+						// when the element completes.
 						return StringUtil.SubArray(a, StartOffset, EndOffset - StartOffset);
 				}
 				//////////////// protected internal methods ////////////////
@@ -309,9 +311,9 @@ namespace PdfSigning
 				////////////////////////////////////////
 				public bool HasMoreData(byte[] a, int b) {
 						if (IsIndefinite) {
-								// Indefinite form: tests whether the next two bytes are the 00 00
-								// end marker.
-								return ((b + 1) < a.Length) && ((a[b] & 0xFF) == 0) && ((a[(b + 1)] & 0xFF) == 0);
+								// Indefinite form: data remains unless the next two bytes are the
+								// 00 00 end marker.
+								return (b < a.Length) && !(((b + 1) < a.Length) && ((a[b] & 0xFF) == 0) && ((a[(b + 1)] & 0xFF) == 0));
 						} else {
 								// Definite form: the element ends HeaderLength + ContentLength
 								// bytes after StartOffset.
@@ -686,6 +688,8 @@ namespace PdfSigning
 				//////////////// Private members ////////////////
 				// Number of bytes decoded
 				private int DecodedBytes = 0;
+				// Position where the child being decoded started
+				private int ChildStart = 0;
 				//////////////// public members ////////////////
 				// base abstract methods
 				public abstract override void Encode(DerStream a);
@@ -731,6 +735,7 @@ namespace PdfSigning
 								if (c > 0 && !GetChild(c - 1).IsComplete) {
 										d = GetChild(c - 1);
 								} else {
+										ChildStart = b;
 										d = CreateChild();
 										Children.Add(d);
 								}
@@ -743,9 +748,9 @@ namespace PdfSigning
 										return b;
 								}
 								d.AdoptTag();
-								// Only definite-length children add a meaningful size here. An
-								// indefinite child has ContentLength 0 and HeaderLength 0.
-								b = CheckChildEnd(d.HeaderLength + d.ContentLength, a, b);
+								// Each child adds the bytes it actually took, including the end
+								// marker of an indefinite child.
+								b = CheckChildEnd(b - ChildStart, a, b);
 						}
 						return b;
 				}
@@ -1305,9 +1310,10 @@ namespace PdfSigning
 								RevokedInfo.WriteWithTag(a, 161);
 								break;
 						case StatusUnknown: // Unknown
-								// Unknown status is written as tag 0x82 with a one-byte zero
-								// value, not as an empty element like "good".
-								a.WriteElement(130, new byte[1]);
+								// Unknown status is written as tag 0x82 with an empty value,
+								// like "good".
+								a.BeginElement(130);
+								a.EndElement();
 								break;
 						default:
 								throw new PdfException(445, "Unsupported CertStatus " + StatusKind.ToString());
