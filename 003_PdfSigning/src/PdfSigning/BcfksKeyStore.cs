@@ -270,7 +270,10 @@ namespace PdfSigning
             if (parameterStream.GetChild(1).GetChild(0).ReadOidString().Equals("2.16.840.1.101.3.4.1.47"))
             {
                 nonce = parameterStream.GetChild(1).GetChild(1).GetChild(0).ReadBytes();
-                icvLength = parameterStream.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
+                if (parameterStream.GetChild(1).GetChild(1).GetChildCount() > 1)
+                {
+                    icvLength = parameterStream.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
+                }
             }
 
             byte[] key = this.DeriveKey(purpose, salt, iterations, keyLength, prf.algorithmId.Oid);
