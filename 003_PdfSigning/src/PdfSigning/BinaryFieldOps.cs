@@ -1556,7 +1556,7 @@ namespace PdfSigning
 				SubtractModulo(x2, t1, xb, ref an);
 				SubtractModulo(t3, an, xb, ref x2);
 				MultiplyModCore(x2, t2, xb, t4, t5, e, ref t3);
-				MultiplyModCore(t1, b, xb, t4, t5, e, ref x2);
+				MultiplyModCore(t1, a2, xb, t4, t5, e, ref x2);
 				SubtractModulo(t3, x2, xb, ref an2);
 			}
 		}
