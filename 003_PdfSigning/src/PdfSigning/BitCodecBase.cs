@@ -102,12 +102,12 @@ namespace PdfSigning
 		}
 
 		/// <summary>
-		/// Returns -1 once the input range is used up and the bit buffer is empty; otherwise the
+		/// Returns -1 once the input range is used up; otherwise the
 		/// next input byte as 0 to 255.
 		/// </summary>
 		internal int ReadInputByte()
 		{
-			if (!IsDrained())
+			if (inputPosition < inputEnd)
 			{
 				return inputData[inputPosition++] & 255;
 			}
