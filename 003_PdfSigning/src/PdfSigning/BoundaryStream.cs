@@ -48,9 +48,16 @@ namespace PdfSigning {
 				index = ByteBuffer.IndexOf(buffer, boundary, index, dataEnd);
 				// When a terminator is required, a match counts only if followed by '-', CR, LF,
 				// space or tab; otherwise the scan resumes past it. A match whose next byte lies
-				// beyond the array is accepted as is.
-				if (!requireTerminator || index == -1 || buffer.Length <= index + boundary.Length)
+				// beyond the buffered data is decided after a refill; at end of data it is accepted.
+				if (!requireTerminator || index == -1)
 					break;
+				if (index + boundary.Length >= dataEnd) {
+					if (hasMoreData) {
+						scanLimit = index;
+						index = -1;
+					}
+					break;
+				}
 				byte next = buffer[index + boundary.Length];
 				if (next == (byte)'-' || next == (byte)'\r' || next == (byte)'\n' ||  next == (byte)' ' || next == (byte)'\t')
 					break;
