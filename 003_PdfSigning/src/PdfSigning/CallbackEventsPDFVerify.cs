@@ -284,9 +284,8 @@ namespace PdfSigning
 			{
 				status = 0;
 			}
-			// This runs on every path, so a null handler fails here even after the status has been
-			// set.
-			summary = PdfUtil.DigestAlgorithmName(handler.HashAlgorithmId);
+			// This runs on every path; with a null handler the summary is left empty.
+			summary = handler != null ? PdfUtil.DigestAlgorithmName(handler.HashAlgorithmId) : "";
 		}
 		/// <summary>
 		/// Describes a signature field that has no signature yet. Status 3 is used, and the four
