@@ -43,7 +43,7 @@ namespace PdfSigning
             }
             else
             {
-                new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeOid.ObjectId);
+                throw new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeOid.ObjectId);
             }
             offset = DecodeEndOfContents(data, offset);
             return offset;
