@@ -580,6 +580,7 @@ namespace PdfSigning
                     }
                 }
 
+                this.certificateStore = null;
                 throw new PdfException(288, "Cannot export certificate.");
             }
             else
@@ -705,7 +706,7 @@ namespace PdfSigning
         {
             Certificate2[] chain = this.GetChain();
             ContentInfoDecoder message = Pkcs7Importer.CreateEmptyMessage();
-            for (int i = 0; i < chain.Length; i++)
+            for (int i = 0; chain != null && i < chain.Length; i++)
             {
                 byte[] encoded = chain[i].GetEncodedData();
                 Pkcs7Importer.AddCertificate(message, encoded);
