@@ -612,7 +612,10 @@ namespace PdfSigning
 				var hashName = "SHA1";
 				if (certificate.GetKeyAlgorithmKind() == 1)
 				{
-					hashName = GetHashNameFromRsaOid(algorithm.AlgorithmOid);
+					if (!algorithm.AlgorithmOid.Equals("1.2.840.113549.1.1.10"))
+					{
+						hashName = GetHashNameFromRsaOid(algorithm.AlgorithmOid);
+					}
 					// RSASSA-PSS verification uses the PSS parameters parsed from the algorithm
 					// identifier for the mask function and salt length.
 					if (algorithm.AlgorithmOid.Equals("1.2.840.113549.1.1.10"))
