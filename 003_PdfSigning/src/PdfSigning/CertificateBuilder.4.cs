@@ -113,15 +113,25 @@ internal partial class CertificateBuilder  {
 						break;
 					}
 					string oid = entry.ReadOidStringAt(0);
-					// Only the OID and the value at index 1 are read. An entry that carries a
-					// critical flag at index 1 would have that flag taken as its value.
+					// When a third element is present, index 1 holds the critical flag and
+					// index 2 holds the value. Otherwise the value is at index 1.
 					DerStream value = entry.GetSubReaderAt(1);
+					DerStream critical = null;
+					try {
+						DerStream next = entry.GetSubReaderAt(2);
+						critical = value;
+						value = next;
+					} catch (System.Exception) {
+					}
 					Extension4 extension = new Extension4();
 					extension.ExtensionId.ObjectId = oid;
 					extension.ExtensionValue.Content = value.Data;
-					// Every extension taken from a request is marked non-critical, whatever the
-					// request encoded.
-					extension.Critical.IsEncoded = false;
+					// The critical flag is kept only when the request encoded one. Otherwise the
+					// extension is marked non-critical.
+					extension.Critical.IsEncoded = critical != null;
+					if (critical != null) {
+						extension.Critical.Content = critical.Data;
+					}
 					result.AddChild(extension);
 					position++;
 				}
