@@ -135,6 +135,10 @@ internal partial class CertificateBuilder {
                         continue;
                     }
 
+                    if (entry.KeyType == KeyTypeEdDsa && (name.Equals("crv") || name.Equals("x") || name.Equals("d"))) {
+                        continue;
+                    }
+
                     if (valueType == JwkPropertyNull) {
                         json._VPc(",\"%s\":null", name);
                     } else if (valueType == JwkPropertyString) {
