@@ -326,7 +326,7 @@ namespace PdfSigning {
     public static string ConvertKeyToPpk(string keyb64, string algName, string passphrase) {
       KeyStoreEntry keypair = new KeyStoreEntry();
       LoadPemKey(keypair, keyb64);
-      return StringUtil.BytesToString(ExportPuttyKeyFile(keypair, algName, passphrase));
+      return StringUtil.BytesToString(ExportPuttyKeyFile(keypair, passphrase, algName));
     }
 
     // precompute CRT values
