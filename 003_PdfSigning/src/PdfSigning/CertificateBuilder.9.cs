@@ -382,8 +382,7 @@ namespace PdfSigning
                         throw new PdfException(271, "No certificate in the store matches the given subject.");
                     }
                 }
-				// Unlike the other kinds, a missing match here does not throw and leaves the
-				// selection unchanged.
+				// As with the other kinds, a missing match here throws.
 				if (((StoreEntry)entries[0]).Set != null)
 				{
 					BcfksData x509 = ((StoreEntry)entries[0]).Set;
@@ -393,6 +392,10 @@ namespace PdfSigning
 						x509.SelectedCertificate = new CertificateParser((CertificateChoice3)x509.Certificates[i]);
 						// load the key that belongs to the selected certificate
 						CertificateBuilder.LoadPemKey(x509.Key, (string)x509.KeyTexts[i]);
+					}
+					else
+					{
+						throw new PdfException(271, "No certificate in the store matches the given subject.");
 					}
 				}
 			}
@@ -417,9 +420,9 @@ namespace PdfSigning
 					if (csp.Key != null)
 						candidates.Add(null); // keys don't do this
 					if (csp.Pem != null)
-						candidates.Add(csp.Pem.Certificate);
+						candidates.Add(csp.Pem.Certificate != null ? csp.Pem.Certificate.Parsed : null);
 					if (csp.Set != null)
-						candidates.Add(csp.Set.SelectedCertificate);
+						candidates.Add(csp.Set.SelectedCertificate.Parsed);
 				}
 				selectedIndex = CertificateBuilder.FindMatchingEntry(candidates, subject);
 				if (selectedIndex < 0)
@@ -431,9 +434,9 @@ namespace PdfSigning
 
 		public byte[] GetRawData()
 		{
-			// GetSelectedEntry can return null on an empty store, and dereferencing it here would
-			// then throw.
-			if (GetSelectedEntry().Subjects != null)
+			// GetSelectedEntry can return null on an empty store, in which case empty bytes are
+			// returned.
+			if (GetSelectedEntry() != null && GetSelectedEntry().Subjects != null)
 				return GetSelectedEntry().Subjects.RawData;
 			return SecurityProviderBase.EmptyBytes;
 		}
@@ -768,12 +771,14 @@ namespace PdfSigning
 					}
 				}
 			}
-			// reverse iterate as to not mess up the indices:
-			for (int i = t.ItemCount() - 1; i >= 0; i--)
+			Utilities.ByteArrayList moved = new Utilities.ByteArrayList();
+			for (int i = 0; i < t.ItemCount(); i++)
+				moved.Add(GetEntry(t.ParseIntAt(i)));
+			// reverse iterate so the first linked entry ends up at the front:
+			for (int i = moved.Count - 1; i >= 0; i--)
 			{
-				int index = t.ParseIntAt(i);
-				StoreEntry j = GetEntry(index);
-				entries.RemoveAt(index);
+				StoreEntry j = (StoreEntry)moved[i];
+				entries.Remove(j);
 				entries.InsertAt(j, 0);
 			}
 			return t.ItemCount() > 0;
