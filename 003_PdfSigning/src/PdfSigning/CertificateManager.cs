@@ -104,11 +104,15 @@ namespace PdfSigning
 		internal void SetCurrentCertificate(Certificate2 a)
 		{
 			_certificate = a;
-			// A null certificate keeps the previous extension list, which CreateCsrAsync and
-			// CreateCertificateAsync still read.
+			// A null certificate clears the extension list, which CreateCsrAsync and
+			// CreateCertificateAsync read.
 			if (a != null)
 			{
 				_certExtensions = a.LoadExtensions();
+			}
+			else
+			{
+				_certExtensions = new App.Core.ObjectList();
 			}
 		}
 		internal void SetStoreType(int a)
@@ -1992,9 +1996,8 @@ namespace PdfSigning
 		{
 			_publicExponent = 65537;
 			_keyType = 1;
-			// Clearing the certificate here also leaves the extension list from the last
-			// certificate untouched, because SetCurrentCertificate only reloads extensions for a
-			// non-null value.
+			// Clearing the certificate here also clears the extension list from the last
+			// certificate.
 			SetCurrentCertificate(null);
 			_storeType = 0;
 			_store = StringUtil._qTc("MY");
