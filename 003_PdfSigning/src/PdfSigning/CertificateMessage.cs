@@ -23,6 +23,7 @@ internal class CertificateMessage
 		int listLength = reader.ReadUInt24();
 		if (listLength == 0)
 		{
+			offset[0] = reader.GetPosition();
 			return;
 		}
 		byte[] list = reader.ReadBytes(listLength);
