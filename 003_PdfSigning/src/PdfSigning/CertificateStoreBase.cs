@@ -511,6 +511,11 @@ match=entry;
 
 }
 
+if(match==null)
+ {
+return null;
+}
+
 return GetKeyObject(match.Certificate);
 }
 
