@@ -1345,7 +1345,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						continue;
 					}
 
-					string serial = certificate.GetSignatureAlgorithmName();
+					string serial = certificate.GetSerialNumber();
 					if(serial.Length % 2 != 0)
 					{
 						serial = "0" + serial;
@@ -1770,7 +1770,6 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				if(IsExcluded(list[i]))
 				{
 					list.RemoveAt(i);
-					break;
 				}
 			}
 		}
