@@ -37,6 +37,7 @@ namespace PdfSigning
 		public void Initialize(byte[] key, byte[] nonce, long counter)
 		{
 			LoadState(_state, key, nonce, counter);
+			_position = 0;
 		}
 
 		public void Encrypt(byte[] data)
