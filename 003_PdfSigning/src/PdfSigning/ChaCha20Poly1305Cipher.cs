@@ -73,6 +73,7 @@ namespace PdfSigning
 			_tagBits = tagBits;
 			_initialCounter = counter;
 			_encrypting = encrypting;
+			_dataLength = 0;
 			_poly1305.Reset();
 
 			return;
@@ -208,12 +209,13 @@ namespace PdfSigning
 				{
 					throw new CryptographicException("tag not exists.");
 				}
-				if (!CryptographicOperations.FixedTimeEquals(expectedTag, _poly1305.GetTag()))
+				if (!CryptographicOperations.FixedTimeEquals(expectedTag, _poly1305.GetTag().AsSpan(0, _tagBits / 8)))
 				{
 					throw new PdfException(2001, "Failed to decrypt: invalid cipher/tag.");
 				}
 			}
 			_state = StateInitial;
+			_dataLength = 0;
 
 			return processed;
 		}
