@@ -1315,7 +1315,7 @@ namespace PdfSigning
 
 		public CipherSuite Clone()
 		{
-			return new CipherSuite(name, id, keyExchange, hashId, cipherName, keySize * 8, prfHash, protocolMask);
+			return new CipherSuite(name, id, keyExchange, hashId, cipherName, keySize * 8, prfHash, protocolMask, minProtocolVersion);
 		}
 
 		private static CipherSuite FindByName(string suiteName)
