@@ -27,8 +27,8 @@ RaiseStatus("Encrypted Extensions message sent");}
 internal async Task SendClientKeyExchangeAsync()
 {byte[] PreMasterSecret;
 PreMasterSecret = CryptoEngine.GenerateRandomBytes(MasterSecretLength);
-// The first two bytes of the random secret are overwritten with the cipher suite, high byte first;
-// for example, 0x1301 gives 0x13 then 0x01.
+// The first two bytes of the random secret are overwritten with the version offered in the
+// ClientHello (held in CipherSuite), high byte first; for example, 0x0303 gives 0x03 then 0x03.
 PreMasterSecret[0] = (byte)(pendingContext.CipherSuite >> 8);
 PreMasterSecret[1] = (byte)(pendingContext.CipherSuite & 0xFF);
 TlsBuffer message;
@@ -63,7 +63,7 @@ await ProcessRecordAsync (message);
 RaiseStatus("Finished message sent");}
 
 internal async Task ProcessRecordAsync(TlsBuffer Message)
-{WriteRecordHeader(Message);handshakeMessages.Append(Message.GetBuffer());
+{WriteRecordHeader(Message);handshakeMessages.Append(Message.ToArray());
 await SendHandshakeMessageAsync (22, pendingContext.ProtocolVersion, Message);
 }
 
