@@ -61,10 +61,9 @@ namespace PdfSigning
             }
             // positions at beginning
             buffer.Rewind();
-            // The condition is strictly greater than 4, so a message with an empty body (exactly 4
-            // bytes) left at the end of the buffer is not handled here. It stays in the leftover
-            // bytes until more data arrives.
-            while (buffer.Remaining() > 4) {
+            // The condition is at least 4, so a message with an empty body (exactly 4 bytes) left
+            // at the end of the buffer is handled here as well.
+            while (buffer.Remaining() >= 4) {
                 // Every handshake message starts with a 1-byte type and a 3-byte big-endian
                 // length, so the length is peeked at Position()+1 without moving the read
                 // position. Example: header bytes 0B 00 01 2C give type 11 and length 300.
