@@ -165,6 +165,11 @@ namespace PdfSigning
                             // against an empty value.
                             if (length == 0)
                             {
+                                if (this.handshakeState == HandshakeStateClosed)
+                                {
+                                    await this.SendAlertAsync(2, 40);
+                                    throw new PdfException(AlertCodeInternal, "Invalid EXT_RENEGOTIATION_INFO");
+                                }
                                 this.verifyBuffer = SecurityProviderBase.EmptyBytes;
                                 this.handshakeHash = SecurityProviderBase.EmptyBytes;
                                 this.isFinished = true;
@@ -213,6 +218,11 @@ namespace PdfSigning
                 // leaves the same state.
                 if (suites[suiteIndex] == 255)
                 {
+                    if (this.handshakeState == HandshakeStateClosed)
+                    {
+                        await this.SendAlertAsync(2, 40);
+                        throw new PdfException(AlertCodeInternal, "Invalid EXT_RENEGOTIATION_INFO");
+                    }
                     this.isFinished = true;
                     this.handshakeHash = SecurityProviderBase.EmptyBytes;
                     this.verifyBuffer = SecurityProviderBase.EmptyBytes;
