@@ -30,9 +30,10 @@ namespace PdfSigning
 			keyParams._MWg(reader._fQf(reader._FCH()));
 			keyParams._sb(reader._fQf(reader._FCH()));
 			keyParams._5wb(reader._fQf(reader._FCH()));
-			// Without secure renegotiation, a prime shorter than 1024 bits (for example 128 bytes
-			// * 8 = 1024 passes, 127 bytes = 1016 fails) is fatal: alert level 2 is sent before
-			// the exception, so the peer learns why the handshake ends.
+			// Unless weak keys are allowed (secureRenegotiation holds the allow-weak-DH-keys
+			// setting), a prime shorter than 1024 bits (for example 128 bytes * 8 = 1024 passes,
+			// 127 bytes = 1016 fails) is fatal: alert level 2 is sent before the exception, so the
+			// peer learns why the handshake ends.
 			bool flag = !this.secureRenegotiation && keyParams._mNc().Length * 8 < 1024;
 			if (flag)
 			{
@@ -78,6 +79,10 @@ namespace PdfSigning
 					if (flag6)
 					{
 						hashName = "SHA1";
+					}
+					else if (scheme == 1281)
+					{
+						hashName = "SHA384";
 					}
 					else
 					{
