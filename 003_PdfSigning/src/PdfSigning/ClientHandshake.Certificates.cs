@@ -179,6 +179,8 @@ namespace PdfSigning
 
                         if (!CertificateBuilder.TryCompleteChain(partialChain, trustedCertificates))
                             RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                        else
+                            chain = partialChain.ToArray();
                     }
                 }
                 catch (PdfException)
@@ -258,6 +260,8 @@ namespace PdfSigning
 
                             if (!CertificateBuilder.TryCompleteChain(partialChain, trustedCertificates))
                                 RaiseAlert(AlertCodeClose, "Could not get certificate chain for our certificate");
+                            else
+                                chain = partialChain.ToArray();
                         }
                     }
                 }
