@@ -204,7 +204,7 @@ namespace PdfSigning
 					// The mismatch is accumulated with OR and XOR instead of returning early, so
 					// every padding byte is examined whatever its value. With paddingLength 3 and
 					// 20 decrypted bytes, j runs over 18, 17 and 16.
-					for (var j = byDecryptedDataLength - 2; j > byDecryptedDataLength - 1 - paddingLength; j--)
+					for (var j = byDecryptedDataLength - 2; j >= byDecryptedDataLength - 1 - paddingLength; j--)
 					{
 						paddingMismatch |= byDecryptedData[j] ^ (byte)paddingLength;
 					}
@@ -475,8 +475,6 @@ namespace PdfSigning
 				}
 				await ReadServerHelloAsync();
 			}
-
-			await ReadBytesAsync(pendingAppData, 0, pendingAppData.Length);
 		}
 	}
 }
