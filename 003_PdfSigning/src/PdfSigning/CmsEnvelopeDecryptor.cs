@@ -77,8 +77,9 @@ namespace PdfSigning
 					{
 						data = decoder.Decode(data, offset, count);
 						count = data.Length;
+						offset = 0;
 					}
-					this.FeedDecoder(data, 0, count);
+					this.FeedDecoder(data, offset, count);
 					// Reading stops as soon as the recipient list is complete; the rest of the
 					// stream is not read.
 					if (this.contentDecoder.contentTag.Value is SignedDataContent && ((SignedDataContent)this.contentDecoder.contentTag.Value).signerInfos.IsComplete)
@@ -131,8 +132,9 @@ namespace PdfSigning
 					{
 						data = decoder.Decode(data, offset, count);
 						count = data.Length;
+						offset = 0;
 					}
-					this.FeedDecoder(data, 0, count);
+					this.FeedDecoder(data, offset, count);
 					if (this.contentDecoder.contentTag.Value is SignedDataContent && ((SignedDataContent)this.contentDecoder.contentTag.Value).signerInfos.IsComplete)
 					{
 						this.ReadRecipientInfos();
