@@ -164,6 +164,7 @@ int errorCode = 0;
 for (int i = 0; i < signerCount; i++) {
 try {
 VerifySigner(data, isHash, contentInfo, i, requirePss);
+errorMessage = "";
 break;
 }catch(Exception ex) {
 if (errorMessage.Length == 0) { errorMessage = "Unable to verify signature: " + PdfSigning.PdfException.GetErrorMessage(ex);
