@@ -81,7 +81,7 @@ namespace PdfSigning
             }
             offset += 4;
             // This 4-byte field is read and skipped. The header is four 4-byte fields, then two
-            // more prime lengths for private blobs.
+            // more prime lengths that only private blobs use.
             StringUtil._5EH(array, offset, 4);
             offset += 4;
             int exponentLength = (int)StringUtil._5EH(array, offset, 4);
@@ -90,14 +90,18 @@ namespace PdfSigning
             offset += 4;
             int prime1Length = 0;
             int prime2Length = 0;
-            // Only the two private blob kinds carry the prime-length fields. Reading them for a
-            // public blob would shift every later offset by 8 bytes.
+            // Every blob kind carries the prime-length fields, but only the two private blob kinds
+            // use them. For other kinds the 8 bytes are skipped.
             if (text == BCryptNative2._gpD || text == BCryptNative2._Q1E)
             {
                 prime1Length = (int)StringUtil._5EH(array, offset, 4);
                 offset += 4;
                 prime2Length = (int)StringUtil._5EH(array, offset, 4);
                 offset += 4;
+            }
+            else
+            {
+                offset += 8;
             }
             // Fields follow the header with no gaps, in the order exponent, modulus, P, Q. Each
             // offset is the running sum of the lengths before it.
