@@ -42,7 +42,7 @@ namespace PdfSigning {
     internal async Task<Tile> GetWidgetAsync(PdfDocument document, int pageIndex, bool throwIfMissing)
     {
       List<Tile> widgets = await GetWidgetsAsync(document);
-      if (widgets != null && pageIndex < widgets.Count) {
+      if (widgets != null && pageIndex >= 0 && pageIndex < widgets.Count) {
         return widgets[pageIndex];
       }
       // When throwIfMissing is false, an index past the last widget yields null.
