@@ -99,8 +99,8 @@ namespace PdfSigning {
 					annotations = PdfArray.Create((await this.GetDictionaryAsync()).GetSource());
 					await pageNode.AddEntryAsync("Annots", annotations);
 				}
-				// Annots is appended to without a membership check, so each pass with
-				// includeHidden adds the node once more.
+				// Annots is appended to without a membership check; the only includeHidden caller,
+				// AnnotateAsync, runs once for a newly created node.
 				await annotations.AddAsync(this.node);
 				await annotations.MarkChangedAsync(true);
 				PdfObject owner = annotations.parent;
@@ -273,11 +273,11 @@ namespace PdfSigning {
 					}
 				}
 				else {
-					// Clearing the value removes both V and AS; text and list boxes are redrawn,
-					// other types keep their old appearance.
+					// Clearing the value removes both V and AS; text, combo and list boxes are
+					// redrawn, other types keep their old appearance.
 					await (await this.GetDictionaryAsync()).RemoveAsync("V");
 					await (await this.GetDictionaryAsync()).RemoveAsync("AS");
-					if (this.fieldType == FormFieldType.Text || this.fieldType == FormFieldType.ListBox) {
+					if (this.fieldType == FormFieldType.Text || this.fieldType == FormFieldType.ComboBox || this.fieldType == FormFieldType.ListBox) {
 						ready = true;
 					}
 				}
