@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace PdfSigning
 {
-	class CommentScanner : DocumentBase
+	partial class CommentScanner : DocumentBase
 	{
 		public async Task AddCheckBoxAppearanceAsync(PdfDocument Source, Tile YesOption, Tile OffOption)
 		{
