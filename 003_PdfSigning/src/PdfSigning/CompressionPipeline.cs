@@ -196,7 +196,7 @@ namespace PdfSigning
 #pragma warning disable CS1998
 		public virtual async Task FlushSinkAsync()
 		{
-			Sink.Lock();
+			await Sink.ResetAsync();
 		}
 #pragma warning restore CS1998
 
