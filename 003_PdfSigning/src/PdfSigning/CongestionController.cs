@@ -95,8 +95,8 @@ namespace PdfSigning
 				// acked bytes.
 				if (bytesAckedInAvoidance >= congestionWindow)
 				{
+					bytesAckedInAvoidance -= congestionWindow;
 					congestionWindow += maxDatagramSize;
-					bytesAckedInAvoidance -= maxDatagramSize;
 				}
 			}
 			LogCongestion("On packet acked");
