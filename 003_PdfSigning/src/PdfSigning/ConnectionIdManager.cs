@@ -80,7 +80,7 @@ namespace PdfSigning
 
 		/// <summary>
 		/// The retire threshold never goes backward, so a stale lower value is ignored. The list
-		/// being sorted lets the loop stop at the first higher number.
+		/// being sorted lets the loop stop at the first number that is not lower.
 		/// </summary>
 		public void RetireConnectionIds(long priorTo)
 		{
@@ -92,7 +92,7 @@ namespace PdfSigning
 			for (int i = 0; i < remoteIds.Count; i++)
 			{
 				ConnectionId id = (ConnectionId)remoteIds[i];
-				if (id.SequenceNumber > priorTo)
+				if (id.SequenceNumber >= priorTo)
 				{
 					break;
 				}
