@@ -19,7 +19,6 @@ namespace PdfSigning
 
 		private async System.Threading.Tasks.Task ReconnectAsync()
 		{
-			RaiseInterruptAsync();
 			try
 			{
 				// A PdfException during close is swallowed so the interrupt below is still raised.
