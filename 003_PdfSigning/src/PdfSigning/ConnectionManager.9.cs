@@ -97,7 +97,8 @@ namespace PdfSigning {
     }
 
     private async Task HttpConnectAsync() {
-      string request = "CONNECT " + remoteHost + ":" + remotePort.ToString() + " HTTP/1.0\r\nHost: " + remoteHost + ":" + remotePort.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + BuildUserAgentHeader() + "\r\n";
+      string host = CoreUtilities.IsIPv6Text(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+      string request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nHost: " + host + ":" + remotePort.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + BuildUserAgentHeader() + "\r\n";
       await ProcessChallengeAsync(StringUtil.GetBytes(request));
       // Extra request bytes, if any, follow the CONNECT header as a separate send.
       if (requestBytes.Length != 0) {
@@ -114,7 +115,8 @@ namespace PdfSigning {
     private async Task HttpConnectBasicAsync() {
       string authorization = BuildNtlmMessage(GetAuthScheme(), proxy.GetUser(), proxy.GetPassword(), GetRemoteHost(), "");
       OnSocksReply(2, GetCertificateSubject(), "Info");
-      string request = "CONNECT " + remoteHost + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + authorization + "\r\nProxy-Connection: Keep-Alive\r\n" + BuildUserAgentHeader() + "\r\n";
+      string host = CoreUtilities.IsIPv6Text(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+      string request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + authorization + "\r\nProxy-Connection: Keep-Alive\r\n" + BuildUserAgentHeader() + "\r\n";
       await ProcessChallengeAsync(StringUtil.GetBytes(request));
       if (requestBytes.Length != 0) {
         await ProcessChallengeAsync(requestBytes);
