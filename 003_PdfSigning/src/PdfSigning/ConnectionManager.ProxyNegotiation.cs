@@ -212,7 +212,7 @@ namespace PdfSigning
 					{
 						// bytesRead counts body bytes against contentLength, which is either the
 						// Content-Length value or the current chunk's size.
-						owner.bytesRead += Body.Length;
+						owner.bytesRead += owner.sentHeaders.GetLength();
 						if (!owner.chunked && owner.bytesRead < owner.contentLength)
 						{
 							return false;
