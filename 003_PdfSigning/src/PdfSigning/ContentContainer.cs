@@ -175,16 +175,16 @@ internal class ContentContainer: ContentContainer2
 											string[] nextReplacement = new string[] { replacementText };
 											if (AllowReplacement(offset, searchText, nextReplacement))
 											{
-												// Positions are taken from the original text, so a
-												// replacement of a different length can shift later
-												// cuts inside newText.
-												if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
+												// Positions are taken from the original text and moved
+												// by the change in length that newText has had so far.
+												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
+												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + nextReplacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
 												}
 												else
 												{
-													newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + nextReplacement[0];
+													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0];
 												}
 											}
 											count++;
@@ -222,7 +222,18 @@ internal class ContentContainer: ContentContainer2
 			{
 				// A nested container runs its own search from its own text, and its count is added
 				// to this one.
+				int nestedLength = ((ContentContainer)element).ExtractText().Length;
 				count += ((ContentContainer)element).ReplaceText(searchText, replacementText);
+				offset += nestedLength;
+				// Matches that start inside the nested text were handled there.
+				if (matchIndex < offset)
+				{
+					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
+					if (matchIndex == -1)
+					{
+						return count;
+					}
+				}
 			}
 		}
 		return count;
@@ -300,13 +311,14 @@ internal class ContentContainer: ContentContainer2
 											string[] nextReplacement = new string[] { replacementText };
 											if (AllowReplacement(offset, searchText, nextReplacement))
 											{
-												if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
+												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
+												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + nextReplacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
 												}
 												else
 												{
-													newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + nextReplacement[0];
+													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0];
 												}
 											}
 											count++;
@@ -337,7 +349,17 @@ internal class ContentContainer: ContentContainer2
 			}
 			else if (element is ContentContainer)
 			{
+				int nestedLength = (await ((ContentContainer)element).ExtractTextAsync()).Length;
 				count += await ((ContentContainer)element).ReplaceTextAsync(searchText, replacementText);
+				offset += nestedLength;
+				if (matchIndex < offset)
+				{
+					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
+					if (matchIndex == -1)
+					{
+						return count;
+					}
+				}
 			}
 		}
 		return count;
