@@ -105,7 +105,7 @@ namespace PdfSigning
                 // optional fields are read.
                 if (i + 7 > lineBuffer.Length) return false;
                 int flg = lineBuffer[i++];
-                if ((flg & 0xD0) != 0)
+                if ((flg & 0xE0) != 0)
                 {
                     throw new PdfException(
                         102,
@@ -779,9 +779,9 @@ namespace PdfSigning
                         this.source._94F();
                     }
                 }
+                // Only the bytes actually delivered are removed from the buffered total.
+                bufferedBytes -= i;
             }
-            // Only the bytes actually delivered are removed from the buffered total.
-            bufferedBytes -= i;
             return i;
         }
 
