@@ -233,7 +233,7 @@ namespace PdfSigning {
 									Array.Copy(operands, 0, matrixArgs, 0, 6);
 									current.AddTransform(matrixArgs);
 								} else {
-									current.AddToken(StringUtil.SubstringBetween(content, 0, pos + 1));
+									current.AddToken(StringUtil.SubstringBetween(content, 0, pos));
 								}
 								content = StringUtil.SubstringFrom(content, pos).Trim();
 								continue;
@@ -280,7 +280,7 @@ namespace PdfSigning {
 								current.AddOperation("Tj", null, page.CreateContentStream(literal, font));
 								content = StringUtil.SubstringFrom(content, 1).Trim();
 							} else {
-								current.AddToken("(" + literal + ")");
+								current.AddToken(literal);
 							}
 						} else {
 							current.AddToken(content);
@@ -294,6 +294,8 @@ namespace PdfSigning {
 							if (content.StartsWith("Tj", StringComparison.Ordinal)) {
 								current.AddOperation("Tj", null, page.CreateContentStream(hexString, font));
 								content = StringUtil.SubstringFrom(content, 2).Trim();
+							} else {
+								current.AddToken(hexString);
 							}
 						} else {
 							content = "";
