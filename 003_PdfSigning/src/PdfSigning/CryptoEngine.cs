@@ -558,15 +558,15 @@ namespace PdfSigning {
             if (IsFipsMode() || IsPlatformMode()) { return new BigNumber(1, PrimitiveOps.ModMultiply(a, b, c, d)); }
             return a.ModPow(b, c);
         }
-        public void FillNonZeroRandom(byte[] a, int b, int c) {
+        public void FillAllRandom(byte[] a, int b, int c) {
             // A null buffer or a zero count is a no-op.
             if (a == null || c == 0) { return; }
             // The whole-buffer case fills in place. Otherwise a temporary buffer is filled and
             // copied, clamped to the room after offset b.
-            if (b == 0 && c == a.Length) { AsRandom().GetNonZeroBytes(a); return; }
+            if (b == 0 && c == a.Length) { AsRandom().GetBytes(a); return; }
             c = Math.Min(c, a.Length - b);
             byte[] d = new byte[c];
-            AsRandom().GetNonZeroBytes(d);
+            AsRandom().GetBytes(d);
             Array.Copy(d, 0, a, b, c);
         }
         public void InitializeRandom(string a) {
@@ -582,7 +582,7 @@ namespace PdfSigning {
         public static byte[] GenerateRandomBytes(int a) { byte[] b = new byte[a]; FillRandom(b, 0, a); return b; }
         /// <summary>
         /// The three shared generators are created lazily with double-checked locking. Every byte
-        /// comes from GetNonZeroBytes, so the output never contains 0x00.
+        /// comes from GetBytes, so the output may contain any byte value.
         /// </summary>
         public static void FillRandom(byte[] a, int b, int c) {
             // The Hash_DRBG setting takes priority. In FIPS mode it throws instead of falling back
@@ -590,16 +590,16 @@ namespace PdfSigning {
             if (SecurityProviderBase.RngAlgorithm == 2) {
                 if (IsFipsMode()) { throw new PdfException("Hash_DRBG is not supported in FIPS mode."); }
                 if (drbgRandom.IsUninitialized()) { lock (drbgRandom) { if (drbgRandom.IsUninitialized()) { drbgRandom.InitializeRandom(HashDrbgName); } } }
-                drbgRandom.FillNonZeroRandom(a, b, c);
+                drbgRandom.FillAllRandom(a, b, c);
                 return;
             }
             if (IsFipsMode()) {
                 if (fipsRandom.IsUninitialized()) { lock (fipsRandom) { if (fipsRandom.IsUninitialized()) { fipsRandom.InitializeRandom(RngName); } } }
-                fipsRandom.FillNonZeroRandom(a, b, c);
+                fipsRandom.FillAllRandom(a, b, c);
                 return;
             }
             if (sharedRandom.IsUninitialized()) { lock (sharedRandom) { if (sharedRandom.IsUninitialized()) { sharedRandom.InitializeRandom(RngName); } } }
-            sharedRandom.FillNonZeroRandom(a, b, c);
+            sharedRandom.FillAllRandom(a, b, c);
         }
         public static int NextRandomInt() {
             byte[] a = GenerateRandomBytes(4);
@@ -676,8 +676,8 @@ namespace PdfSigning {
         public void ComputeUmacFinal(byte[] a) { AsUmac().Final(a); }
         public static byte[] ComputeBlake2(string a, byte[] b, int c, byte[] d) {
             CryptoEngine e = new CryptoEngine();
-            // The name a is ignored; BLAKE2s is always used.
-            try { e.InitializeBlake2Internal("blake2s", b, c); e.UpdateBlake2(d, true); return e.FinishBlake2(); }
+            // The name a selects the BLAKE2 variant.
+            try { e.InitializeBlake2Internal(a, b, c); e.UpdateBlake2(d, true); return e.FinishBlake2(); }
             catch (Exception p) { throw new PdfException(p); }
         }
         public void InitializeBlake2(string a, byte[] b) { InitializeBlake2Internal(a, b, 256); }
