@@ -77,8 +77,7 @@ namespace PdfSigning
 			// block has been held back.
 			outoff = inblock.Length;
 
-			// Reading starts at cachePos so that input bytes carried over from the previous round
-			// stay at the front of inbuf.
+			// Reading starts at cachePos, which each round leaves at the front of inbuf.
 			while ((count = await input.ReadAsync(inbuf, cachePos, inbuf.Length - cachePos)) > 0)
 			{
 				readcount = cachePos + count;
@@ -120,13 +119,12 @@ namespace PdfSigning
 				Array.Copy(inbuf, cachePos + readcount - outoff, inblock, 0, outoff);
 				readcount -= outoff;
 				havedata = true;
-				outbytes = transform.TransformBlock(inbuf, cachePos, readcount, inbuf, 0);
+				outbytes = (readcount > 0) ? transform.TransformBlock(inbuf, cachePos, readcount, inbuf, 0) : 0;
 				await output.WriteAsync(inbuf, 0, outbytes);
 				ousize += outbytes;
-				// Input that TransformBlock did not consume is moved to the front of inbuf and
-				// carried into the next read through cachePos.
-				Array.Copy(inbuf, (cachePos + readcount - outbytes), inbuf, 0, (readcount - outbytes));
-				cachePos = (readcount - outbytes);
+				// TransformBlock consumes all of its input, so the next read starts at the front
+				// of inbuf.
+				cachePos = 0;
 			}
 			// An empty input never sets havedata, so TransformFinalBlock is not called and zero
 			// bytes are returned.
@@ -595,7 +593,7 @@ namespace PdfSigning
 			// even modulus.
 			if (modulus.TestBit(0))
 			{
-				return FindPrimeInRange(min, max, BigNumber.One.Subtract(residue).Multiply(modulus).Mod(two).Add(residue), modulus.Multiply(two));
+				return FindPrimeInRange(min, max, BigNumber.One.Subtract(residue).Mod(two).Multiply(modulus).Add(residue), modulus.Multiply(two));
 			}
 			// Lifts min to the first value at or above min that is in the residue class. Example:
 			// min 10, residue 2, modulus 6 gives (2-10) mod 6 = 4, so the scan starts at 14.
@@ -604,7 +602,8 @@ namespace PdfSigning
 			{
 				return null;
 			}
-			PrimeCandidateGenerator generator = new PrimeCandidateGenerator(min, max, modulus), candidate = generator.NextCandidate();
+			PrimeCandidateGenerator generator = new PrimeCandidateGenerator(min, max, modulus);
+			BigNumber candidate = generator.NextCandidate();
 			while (candidate != null)
 			{
 				// 20 rounds of the probabilistic primality test.
@@ -726,7 +725,7 @@ namespace PdfSigning
 			for (int i = 0; i < legalSizes.Length; i++)
 			{
 				KeySizes sizes = legalSizes[i];
-				if (keySize >= GetMinSize(sizes) && keySize <= GetMaxSize(sizes) && (keySize - GetMinSize(sizes)) % GetSkipSize(sizes) == 0)
+				if (keySize >= GetMinSize(sizes) && keySize <= GetMaxSize(sizes) && (GetSkipSize(sizes) == 0 ? keySize == GetMinSize(sizes) : (keySize - GetMinSize(sizes)) % GetSkipSize(sizes) == 0))
 				{
 					return true;
 				}
