@@ -340,6 +340,12 @@ namespace PdfSigning {
 			nonceCount = StringUtil._4WA(authNc) ? 0 : (int)StringUtil._gCA(authNc);
 			qop = authQop;
 			cnonce = authCnonce;
+			if (authAlgorithm.Length == 0) {
+				authAlgorithm = "MD5";
+			}
+			if (!authAlgorithm.StartsWith("MD5", StringComparison.Ordinal)) {
+				throw new PdfException(0, "Invalid auth algorithm");
+			}
 			algorithm = authAlgorithm;
 			username = userName;
 			return resp;
@@ -385,9 +391,12 @@ namespace PdfSigning {
 				}
 			}
 			if (end == -1) {
-				// With no ending comma the value runs to the end of the header, which also leaves
-				// out the closing quote.
-				end = header.Length - 1;
+				// With no ending comma the value runs to the end of the header, leaving out a
+				// closing quote if there is one.
+				end = header.Length;
+				if (end > start && header[end - 1] == '"') {
+					end--;
+				}
 			}
 			string value = StringUtil._5LD(header, start, end);
 			return value;
