@@ -51,7 +51,7 @@ namespace PdfSigning
 
             if (Choice == 0x1A)
             {
-                a.WriteGeneralString(Text);
+                a.WriteElement(Choice, StringUtil.GetBytes(Text));
                 return;
             }
 
