@@ -146,6 +146,15 @@ namespace PdfSigning {
         }
 
         public Utilities.ByteArrayList GetCurrentRecords() {
+            if (recordSource == RecordSourceAll) {
+                Utilities.ByteArrayList all = new Utilities.ByteArrayList();
+                for (int i = 0; i < records.Length; i++) {
+                    for (int j = 0; j < records[i].Count; j++) {
+                        all.Add((DnsRecord)records[i][j]);
+                    }
+                }
+                return all;
+            }
             return records[recordSource];
         }
 
@@ -603,7 +612,7 @@ namespace PdfSigning {
                 int depth = reader.GetStackSize();
                 JsonElement answers = GetJsonArray(reader, "/json/Answer");
                 JsonElement additional = GetJsonArray(reader, "/json/Additional");
-                JsonElement authority = GetJsonArray(reader, "/json/authority");
+                JsonElement authority = GetJsonArray(reader, "/json/Authority");
                 text = "\t\tquestions = " + question.GetCount() + ", answers = " + answers.GetCount() + ", authority records = " + authority.GetCount() + ", additional = " + additional.GetCount();
                 string questionName = "";
                 if (depth == 0) {
