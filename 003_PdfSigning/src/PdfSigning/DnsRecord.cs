@@ -218,8 +218,10 @@ namespace PdfSigning {
         public byte[] GetFieldByName(string fieldName) {
             string[] fieldNames = _recordTypes[GetRecordType()].Items;
             for (int i = 0; i < fieldNames.Length; ++i) {
-                if (StringUtil._H5A(fieldName, fieldNames[i]))
+                if (StringUtil._H5A(fieldName, fieldNames[i])) {
+                    SetFieldIndex(i);
                     return GetFieldBytes(i);
+                }
             }
             throw new PdfException(221, "No such field exists for this record type.");
         }
@@ -504,11 +506,11 @@ namespace PdfSigning {
                                 _fieldBuffer._hQH();
                                 byte bit = 0x80;
 
-                                // The WKS service map runs to the end of the whole buffer, not to
-                                // the record's data length. Each set bit is written as its bit
+                                // The WKS service map runs to the end of the record's data. Each
+                                // set bit is written as its bit
                                 // position, most significant bit first, e.g. first byte 0x60 gives
                                 // "1 2".
-                                for (int bitcount = 0; offset < _buffer.Length; offset++)
+                                for (int bitcount = 0; offset < _buffer.Length && offset < _offset + _dataLength; offset++)
                                     for (int i = 0; i < 8; i++, bitcount++)
                                         if ((_buffer[offset] & (bit >> i)) != 0) {
                                             if (_fieldBuffer._PBD() > 0)
@@ -540,8 +542,8 @@ namespace PdfSigning {
                             }
                         }
                         break;
-                    // NAPTR holds two 2-byte numbers followed by four fields that are all read
-                    // with ReadName here.
+                    // NAPTR holds two 2-byte numbers followed by three character strings and a
+                    // name.
                     case TypeNAPTR:
                         _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
                         offset += 2;
@@ -552,13 +554,13 @@ namespace PdfSigning {
                             offset += 2;
 
                             if (fieldNum != 1) {
-                                offset = ReadName(_buffer, offset, _fieldBuffer);
+                                offset = ReadCharString(_buffer, offset, _fieldBuffer);
 
                                 if (fieldNum != 2) {
-                                    offset = ReadName(_buffer, offset, _fieldBuffer);
+                                    offset = ReadCharString(_buffer, offset, _fieldBuffer);
 
                                     if (fieldNum != 3) {
-                                        offset = ReadName(_buffer, offset, _fieldBuffer);
+                                        offset = ReadCharString(_buffer, offset, _fieldBuffer);
 
                                         if (fieldNum != 4)
                                             offset = ReadName(_buffer, offset, _fieldBuffer);
@@ -590,8 +592,8 @@ namespace PdfSigning {
                             }
                         }
                         break;
-                    // A6 starts with a 1-byte prefix length; the remaining suffix length is passed
-                    // as TypeTXT (16) minus the prefix.
+                    // A6 starts with a 1-byte prefix length; the suffix holds the remaining 128
+                    // minus prefix bits, padded to whole bytes.
                     case TypeA6:
                         int prefix = (int)StringUtil._LuG(_buffer, offset, 1);
 
@@ -600,11 +602,12 @@ namespace PdfSigning {
 
                         if (fieldNum != 0) {
                             offset++;
+                            int suffixLen = (128 - prefix + 7) / 8;
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._Yqg(_buffer, offset, TypeTXT - prefix) ?? ""));
+                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._Yqg(_buffer, offset, suffixLen) ?? ""));
 
                             if (fieldNum != 1)
-                                ReadName(_buffer, TypeTXT, _fieldBuffer);
+                                ReadName(_buffer, offset + suffixLen, _fieldBuffer);
                         }
                         break;
                     default: {
@@ -651,6 +654,12 @@ namespace PdfSigning {
         private static int ReadName(byte[] buffer, int offset, ByteBuffer d) {
             d._hQH();
             return ReadLabels(buffer, offset, d, true);
+        }
+
+        private static int ReadCharString(byte[] buffer, int offset, ByteBuffer d) {
+            d._hQH();
+            d._wiG(StringUtil._gIh(buffer, offset + 1, buffer[offset] & 0xFF));
+            return offset + (buffer[offset] & 0xFF) + 1;
         }
 
         private static int ReadNameWithOption(byte[] buffer, int offset, ByteBuffer d, bool followPointers) {
