@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 namespace PdfSigning
 {
@@ -17,9 +18,17 @@ namespace PdfSigning
             // lookups made while copying can already point back to this page.
             await PdfUtil.ResolveObjectAsync(context, dict, document);
             AddMapping(secondBox.Name, PdfUtil.ResolvePageContent(pageInfo.Document), document, false);
-            for (int count = 0; count < pageInfo.Document.ChildCount(); count++)
+            string[] inheritedKeys = { "Resources", "MediaBox", "CropBox", "Rotate" };
+            HashSet<string> presentKeys = new HashSet<string>();
+            int childCount = pageInfo.Document.ChildCount();
+            for (int count = 0; count < childCount + inheritedKeys.Length; count++)
             {
-                string key = pageInfo.Document.GetNameAt(count);
+                string key = count < childCount ? pageInfo.Document.GetNameAt(count) : inheritedKeys[count - childCount];
+                if (count >= childCount && presentKeys.Contains(key))
+                {
+                    continue;
+                }
+                presentKeys.Add(key);
                 // In strict mode with sequenceNumber 1, the page's Group entry is dropped from the
                 // copy.
                 if (isEnforced && sequenceNumber == 1 && StringUtil._H5A(key, "Group"))
@@ -37,6 +46,10 @@ namespace PdfSigning
                 else
                 {
                     value = await pageInfo.Document.GetChildAsync(count);
+                }
+                if (value == null && count >= childCount)
+                {
+                    continue;
                 }
                 bool isResource = IsResourceKind(key);
                 if (value is Tile)
