@@ -55,6 +55,7 @@ internal partial class DocumentProcessor : PdfPageEditor, IFieldOptions {
 				catch (Exception) {
 					// Do nothing.
 				}
+				packet.Close();
 			}
 		}
 	}

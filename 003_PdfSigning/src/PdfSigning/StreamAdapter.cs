@@ -177,6 +177,16 @@ namespace PdfSigning {
             }
         }
 
+        /// <summary>
+        /// Closes a file opened by OpenFile; a wrapped stream is left open for its owner.
+        /// </summary>
+        public void Close() {
+            if (this._file != null) {
+                this._file.Close();
+                this._file = null;
+            }
+        }
+
         public bool IsClosed() {
             return this._file == null && this._stream == null;
         }
