@@ -211,9 +211,9 @@ namespace PdfSigning
             entries.Add((object)new HeaderField("accept", "application/dns-message"));  //30
             entries.Add((object)new HeaderField("accept-encoding", "gzip, deflate, br"));  //31
             entries.Add((object)new HeaderField("accept-ranges", "bytes"));  //32
-            entries.Add((object)new HeaderField("accept-control-allow-headers", "cache-control"));  //33
-            entries.Add((object)new HeaderField("accept-control-allow-headers", "content-type"));  //34
-            entries.Add((object)new HeaderField("accept-control-allow-origin", "*"));  //35
+            entries.Add((object)new HeaderField("access-control-allow-headers", "cache-control"));  //33
+            entries.Add((object)new HeaderField("access-control-allow-headers", "content-type"));  //34
+            entries.Add((object)new HeaderField("access-control-allow-origin", "*"));  //35
             entries.Add((object)new HeaderField("cache-control", "max-age=0"));  //36
             entries.Add((object)new HeaderField("cache-control", "max-age=2592000"));  //37
             entries.Add((object)new HeaderField("cache-control", "max-age=604800"));  //38
@@ -240,7 +240,7 @@ namespace PdfSigning
             entries.Add((object)new HeaderField("vary", "accept-encoding"));  //59
             entries.Add((object)new HeaderField("vary", "origin"));  //60
             entries.Add((object)new HeaderField("x-content-type-options", "nosniff"));  //61
-            entries.Add((object)new HeaderField("x-xss-protection", "1; mode-block"));  //62
+            entries.Add((object)new HeaderField("x-xss-protection", "1; mode=block"));  //62
             entries.Add((object)new HeaderField(":status", "100"));  //63
             entries.Add((object)new HeaderField(":status", "204"));  //64
             entries.Add((object)new HeaderField(":status", "206"));  //65
@@ -253,12 +253,12 @@ namespace PdfSigning
             entries.Add((object)new HeaderField("accept-language", ""));  //72
             entries.Add((object)new HeaderField("access-control-allow-credentials", "FALSE"));  //73
             entries.Add((object)new HeaderField("access-control-allow-credentials", "TRUE"));  //74
-            entries.Add((object)new HeaderField("accept-control-allow-headers", "*"));  //75
-            entries.Add((object)new HeaderField("accept-control-allow-methods", "get"));  //76
-            entries.Add((object)new HeaderField("accept-control-allow-methods", "get, post, options"));  //77
-            entries.Add((object)new HeaderField("accept-control-allow-methods", "options"));  //78
-            entries.Add((object)new HeaderField("accept-control-expose-headers", "content-length"));  //79
-            entries.Add((object)new HeaderField("accept-control-request-headers", "content-type"));  //80
+            entries.Add((object)new HeaderField("access-control-allow-headers", "*"));  //75
+            entries.Add((object)new HeaderField("access-control-allow-methods", "get"));  //76
+            entries.Add((object)new HeaderField("access-control-allow-methods", "get, post, options"));  //77
+            entries.Add((object)new HeaderField("access-control-allow-methods", "options"));  //78
+            entries.Add((object)new HeaderField("access-control-expose-headers", "content-length"));  //79
+            entries.Add((object)new HeaderField("access-control-request-headers", "content-type"));  //80
             entries.Add((object)new HeaderField("access-control-request-method", "get"));  //81
             entries.Add((object)new HeaderField("access-control-request-method", "post"));  //82
             entries.Add((object)new HeaderField("alt-svc", "clear"));  //83
