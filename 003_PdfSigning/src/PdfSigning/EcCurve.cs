@@ -91,7 +91,7 @@ namespace PdfSigning {
             return finiteField.Equals(otherCurve.finiteField) &&
                 firstCoefficient.Equals(otherCurve.firstCoefficient) &&
                 secondCoefficient.Equals(otherCurve.secondCoefficient) &&
-                Equals(seedBytes, otherCurve.seedBytes);
+                System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(seedBytes, otherCurve.seedBytes);
         }
 
         /// <summary>
