@@ -53,6 +53,10 @@ namespace PdfSigning
         /// </summary>
         public EccCurveParams GetKeyAt(int a)
         {
+            if (this._parameters.CurveId != a)
+            {
+                this._parameters = new EccCurveParams();
+            }
             this._parameters.CurveId = a;
             return this.CloneKeyParameters(true);
         }
