@@ -164,6 +164,8 @@ namespace PdfSigning
 
         public bool VerifyDataWith(byte[] data, byte[] signature, HashAlgorithm hashAlgorithm)
         {
+            if (_keyParams.UsesEdDsa())
+                return VerifyEdSignature(data, signature, false, EmptyBytes);
             return VerifyHash(hashAlgorithm.ComputeHash(data), signature);
         }
 
@@ -1174,6 +1176,18 @@ namespace PdfSigning
                 // bytes stay outside the MAC.
                 if (dataLength > 0)
                 {
+                    ((HashAlgorithm)_hmac).TransformBlock(_pending, 0, dataLength, _pending, 0);
+                }
+                mac = ComputeMac(_hmac, _macSharedInfo, _standardLayout);
+                // The tag is compared before decryption, and the plaintext is returned only if it
+                // matches.
+                if (!MacEquals(mac, _pending, dataLength, mac.Length))
+                {
+                    throw new CryptographicException("Failed to decrypt.");
+                }
+
+                if (dataLength > 0)
+                {
                     try
                     {
                         result = _cipherTransform.TransformFinalBlock(_pending, 0, dataLength);
@@ -1182,15 +1196,6 @@ namespace PdfSigning
                     {
                         throw new CryptographicException(ex.Message);
                     }
-
-                    ((HashAlgorithm)_hmac).TransformBlock(_pending, 0, dataLength, _pending, 0);
-                }
-                mac = ComputeMac(_hmac, _macSharedInfo, _standardLayout);
-                // The tag is compared after decryption, and the plaintext is returned only if it
-                // matches.
-                if (!MacEquals(mac, _pending, dataLength, mac.Length))
-                {
-                    throw new CryptographicException("Failed to decrypt.");
                 }
 
                 return result;
