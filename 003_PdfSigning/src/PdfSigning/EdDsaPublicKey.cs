@@ -70,11 +70,20 @@ namespace PdfSigning
 		}
 
 		/// <summary>
-		/// The hash ignores the key bytes, so equal keys may hash differently.
+		/// The hash is taken from the key bytes only, so equal keys hash alike.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			byte[] bytes = GetKeyBytes();
+			int hash = 0;
+			if (bytes != null)
+			{
+				foreach (byte b in bytes)
+				{
+					hash = unchecked(hash * 31 + b);
+				}
+			}
+			return hash;
 		}
 	}
 }
