@@ -41,6 +41,7 @@ internal class ExtensionList
 		{
 			Entries.Add(new TlsExtension());
 			extension = ((TlsExtension)Entries[Entries.Count -1]);
+			extension.Type = type;
 		}
 		return extension;
 	}
