@@ -112,8 +112,8 @@ namespace PdfSigning {
         /// These three setters do not check the connected state, unlike the others.
         /// </summary>
         public void SetPassiveMode(bool passiveMode) { _passiveMode = passiveMode; }
-        public void SetBypassList(string bypassList) { _bypassList = bypassList; }
-        public void SetProxyScript(string proxyScript) { _proxyScript = proxyScript; }
+        public void SetBypassList(string bypassList) { _bypassList = (bypassList != null ? bypassList : ""); }
+        public void SetProxyScript(string proxyScript) { _proxyScript = (proxyScript != null ? proxyScript : ""); }
 
         /// <summary>
         /// Derives the authorization value from "user:password" and recomputes it every time the
