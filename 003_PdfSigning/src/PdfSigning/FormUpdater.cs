@@ -44,6 +44,7 @@ namespace PdfSigning
                     fields = PdfArray.Create(Document2.GetSource());
                     await Document2.AddEntryAsync("Fields", fields);
                     await fields.SetDirtyAsync(true);
+                    await Document2.SetEnabledAsync(true);
                 }
             }
         }
