@@ -111,7 +111,7 @@ namespace PdfSigning
             }
 
             public override void UpdateAad(byte[] nonce, byte[] associatedData, byte[] tag, int tagSize)
-            { AesOcbCipher._Cie(state, false, key, nonce, associatedData, tagSize); }
+            { state.Tag = tag; AesOcbCipher._Cie(state, false, key, nonce, associatedData, tagSize); }
 
             protected override void DecryptBlock() { }
 
