@@ -153,9 +153,9 @@ namespace PdfSigning {
 			}
 			buffer._wiG(data);
 			// The first two buffered bytes give the record length. The buffer must hold that many
-			// bytes before anything is passed on.
+			// bytes plus the two-byte prefix before anything is passed on.
 			int length = StringUtil._0tG(buffer._SxF(), 0, 2);
-			if (buffer._PBD() < length) {
+			if (buffer._PBD() < length + 2) {
 				return;
 			}
 			// Replies are buffered per "host:port" key, so interleaved chunks from different peers
