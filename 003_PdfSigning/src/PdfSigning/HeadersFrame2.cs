@@ -342,7 +342,7 @@ name = DecodeString(msgbuffer);
 value = DecodeString(msgbuffer);
 table.AddEntry(name,value);
 table.EvictTo(session._xuh()._dTf()); /* Set the default table size, no update ,one way update */
-}else if ((firstOctet & 0x10) == 0x10){ //literal header field never indexed
+}else if ((firstOctet & 0x30) == 0x10){ //literal header field never indexed
 if (firstOctet != 0x10){
 index = DecodeInteger(msgbuffer,4);
 name = table.GetEntry(index).GetName(); /* Name */
