@@ -305,7 +305,7 @@ namespace PdfSigning
             {
                 // Clock.Now2() is compared against a deadline built by adding timeoutSeconds *
                 // 1000, so both are in milliseconds; e.g. 30 seconds gives Now2() + 30000.
-                if (Clock.Now2() > timeoutDeadline)
+                if (session != null && Clock.Now2() > timeoutDeadline)
                 {
                     // Reset Http2 stream.
                     await session.ResetAsync();
