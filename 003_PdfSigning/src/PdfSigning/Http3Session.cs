@@ -314,6 +314,7 @@ internal class Http3Session : ConnectionHost {
 	/// holds plain name/value pairs.
 	/// </summary>
 	private void ParseContentLength(ObjectList a) {
+		_contentLength = -1;
 		for (int b = 0; b < a.Count; b += 2) {
 			if (StringUtil._H5A((string)a[b], "content-length")) {
 				_contentLength = StringUtil._gCA((string)a[b + 1]);
