@@ -915,9 +915,9 @@ namespace PdfSigning
                 }
                 else
                 {
-                    // Port list is written as one integer in text form, using the same form as the
-                    // count option above.
-                    await kerberosConfig._Ash("IntermediateTGSKDCPorts=" + Store._32E().ToString());
+                    // Port list is written as text, using the same form as the host list option
+                    // above.
+                    await kerberosConfig._Ash("IntermediateTGSKDCPorts=" + Store._awg());
                     return "";
                 }
             }
