@@ -182,7 +182,7 @@ namespace PdfSigning
                             // The length is the in-memory payload plus GetDataLength. For example,
                             // 100 buffered bytes plus 400 streamed bytes gives "Content-Length:
                             // 500".
-                            writer.Append(("Content-Length: ") + (this.payloadBuffer.Length + this.GetDataLength()).ToString() + "\r\n");
+                            writer.Append(("Content-Length: ") + ((this.payloadBuffer == null ? 0 : this.payloadBuffer.Length) + this.GetDataLength()).ToString() + "\r\n");
                         }
                     }
                 }
