@@ -444,10 +444,10 @@ namespace PdfSigning
               if (connectionState == 1)
               {
                 // With a known content length, a chunk is cut back to the bytes still expected;
-                // bytesReceived already includes this chunk at this point, so this only works as
-                // intended once the count is adjusted.
+                // bytesReceived already includes this chunk at this point, so the count before it
+                // is used for the remaining length.
                 if (contentLength > 0)
-                  received = Math.Min(received, (int)(contentLength - bytesReceived));
+                  received = (int)Math.Max(0L, Math.Min((long)received, contentLength - (bytesReceived - received)));
                 if (received > 0)
                   bodyBuffer2.Write(ReadBuffer, 0, received);
                 responseCode = received;
