@@ -683,8 +683,8 @@ namespace PdfSigning {
 			return "";
 		}
 		/// <summary>
-		/// Same list as GetRegistryProxyHost. Only "scheme=" entries and entries without "=" give a
-		/// port. A non-numeric port makes int.Parse throw FormatException. With no match the result
+		/// Same list as GetRegistryProxyHost. Only "scheme=" and "scheme://" entries and entries
+		/// without "=" or "://" give a port. A non-numeric port makes int.Parse throw FormatException. With no match the result
 		/// is 0, which callers treat as no proxy.
 		/// </summary>
 		private int GetRegistryProxyPort(string proxyScheme) {
@@ -698,8 +698,8 @@ namespace PdfSigning {
 				int separator = entry.IndexOf("=", StringComparison.Ordinal);
 				int ps = entry.LastIndexOf(":", StringComparison.Ordinal);
 				if (ps > -1) {
-					if (separator < 0 && !proxyScheme.Equals("socks")) return int.Parse(StringUtil.SubstringFrom(entry, ps + 1).Trim());
-					if (entry.StartsWith(proxyScheme + "=", StringComparison.Ordinal)) return int.Parse(StringUtil.SubstringFrom(entry, ps + 1).Trim());
+					if (separator < 0 && entry.IndexOf("://", StringComparison.Ordinal) < 0 && !proxyScheme.Equals("socks")) return int.Parse(StringUtil.SubstringFrom(entry, ps + 1).Trim());
+					if (entry.StartsWith(proxyScheme + "=", StringComparison.Ordinal) || entry.StartsWith(proxyScheme + "://", StringComparison.Ordinal)) return int.Parse(StringUtil.SubstringFrom(entry, ps + 1).Trim());
 				}
 			}
 			return result;
