@@ -49,9 +49,9 @@ namespace PdfSigning {
 				value = source.GetDictionary().FindValue("ImageMask");
 				if (value != null && value is PdfBoolean && ((PdfBoolean)value).IsTrue()) {
 					value = source.GetDictionary().FindValue("Decode");
-					// An image mask whose Decode array starts with 0 counts as a normal mask. Any
-					// other Decode array, or none at all, counts as inverted.
-					if (value != null && value is PdfArray && ((PdfArray)value).GetCount() == 2 && ((PdfArray)value).GetItem(0) is NumericField && ((NumericField)((PdfArray)value).GetItem(0)).AsInt() == 0) {
+					// An image mask whose Decode array starts with 0, or that has no Decode array,
+					// counts as a normal mask. Any other Decode array counts as inverted.
+					if (value == null || (value is PdfArray && ((PdfArray)value).GetCount() == 2 && ((PdfArray)value).GetItem(0) is NumericField && ((NumericField)((PdfArray)value).GetItem(0)).AsInt() == 0)) {
 						SetImageType(ImageType.pitMask);
 					} else {
 						SetImageType(ImageType.pitMaskInverted);
