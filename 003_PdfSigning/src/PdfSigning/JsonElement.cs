@@ -229,6 +229,9 @@ namespace PdfSigning {
 												}
 												// The index written is the one from the text, not
 												// the adjusted position.
+												if (result == null) {
+													return null;
+												}
 												result._index = ParseNumber(indexText);
 											} else {
 												if (position != 1) {
@@ -261,6 +264,9 @@ namespace PdfSigning {
 														--back;
 													}
 													result = result._prevSibling;
+												}
+												if (result == null) {
+													return null;
 												}
 												result._index = lastIndex;
 											} else {
@@ -332,6 +338,9 @@ namespace PdfSigning {
 							}
 							result = result._nextSibling;
 						}
+						if (result == null) {
+							return null;
+						}
 						result._index = ParseNumber(indexText);
 					} else {
 						if (indexText.StartsWith("last()", StringComparison.Ordinal)) {
@@ -355,6 +364,9 @@ namespace PdfSigning {
 									--back;
 								}
 								result = result._prevSibling;
+							}
+							if (result == null) {
+								return null;
 							}
 							result._index = lastIndex;
 						} else {
@@ -458,9 +470,9 @@ namespace PdfSigning {
 		}
 
 		public bool Insert(JsonElement node, int position) {
-			// For the sibling cases the parent is set to this node, not to the node's actual new
-			// parent.
-			node._parent = this;
+			// For the sibling cases the parent is set to this node's parent, which is the node's
+			// actual new parent.
+			node._parent = (position == 0 || position == 1) ? _parent : this;
 
 			switch (position) {
 				case 0:
@@ -481,7 +493,7 @@ namespace PdfSigning {
 					break;
 				case 2:
 					//FIRSTCHILD
-					_InsertFirst(node);
+					_InsertAfter(null, node);
 					break;
 				case 3:
 					//LASTCHILD
@@ -533,7 +545,9 @@ namespace PdfSigning {
 
 		public void RemoveByPath(string path) {
 			JsonElement node = FindByPath(path);
-			RemoveChild(node);
+			if (node != null) {
+				RemoveChild(node);
+			}
 		}
 
 		/// <summary>
