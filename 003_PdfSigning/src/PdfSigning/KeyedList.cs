@@ -29,13 +29,13 @@ namespace PdfSigning {
 			DoubleLinkedList.ListNode en = list.GetTail();
 
 			for (; en != null; en = en.Previous) {
-				if ((long)en.Tag < key) {
+				if ((long)en.Tag <= key) {
 					break;
 				}
 			}
 
 			DoubleLinkedList.ListNode t = null;
-			// No smaller key was found, so the value becomes the new first node, or the only one
+			// No smaller or equal key was found, so the value becomes the new first node, or the only one
 			// if the list was empty.
 			if (en == null) {
 				t = list.IsEmpty() ? list.AddLast(value) : list.InsertBefore(list.GetHead(), value);
