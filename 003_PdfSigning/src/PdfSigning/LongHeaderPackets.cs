@@ -407,7 +407,10 @@ namespace PdfSigning
 			{
 				b.DeriveApplicationKeys();
 			}
-			catch (Exception ex) { }
+			catch (Exception ex)
+			{
+				throw new PdfException("Failed to compute app keys: " + PdfException.GetMessage(ex));
+			}
 			WritePayload(a, c, b.ClientApplicationCipherAccess());
 			EncodedLength = a.GetPosition() - c;
 		}
