@@ -250,7 +250,7 @@ namespace PdfSigning {
 			// When the window cannot hold the pending input, the data is moved down so that only
 			// the last 32768 bytes before the current position remain as history, and the hash
 			// tables are shifted by the same amount.
-			if (((blockState + inputEnd) - inputPosition) >= MaxStoredLength) {
+			if (((blockState + inputEnd) - inputPosition) >= MaxStoredLength && headerState > 32768) {
 				int b = headerState - 32768;
 				System.Array.Copy(codeLengths, b, codeLengths, 0, blockState - b);
 				ShiftHashTables(b);
