@@ -61,7 +61,7 @@ namespace PdfSigning {
                 if (k.CompareTo(_q) >= 0) {
                     continue;
                 }
-                BigNumber m = new BigNumber(1, rgbHash);
+                BigNumber m = TruncateHash(rgbHash);
                 BigNumber r = _g.ModPow(k, _p).Mod(_q);
                 BigNumber kInverse = k.ModInverse(_q);
                 BigNumber sum = m.Add(_x.Multiply(r));
@@ -88,6 +88,15 @@ namespace PdfSigning {
                 array4 = CryptoHelper2.EncodeDsaSignature(array2, array3);
             }
             return array4;
+        }
+
+        private BigNumber TruncateHash(byte[] rgbHash) {
+            BigNumber m = new BigNumber(1, rgbHash);
+            int excess = rgbHash.Length * 8 - _q.GetBitLength();
+            if (excess > 0) {
+                m = m.Divide(_two.Pow(excess));
+            }
+            return m;
         }
 
         private void GenerateParameters() {
@@ -249,14 +258,14 @@ namespace PdfSigning {
             _p = p;
             _q = q;
             _g = new BigNumber(1, parameters.G);
+            _x = (parameters.X != null) ? new BigNumber(1, parameters.X) : null;
             if (parameters.Y != null) {
                 _y = new BigNumber(1, parameters.Y);
+            } else {
+                _y = _g.ModPow(_x, _p);
             }
-            // Fields absent from the import keep their previous values, so an old x or y can
-            // remain paired with new p, q and g.
-            if (parameters.X != null) {
-                _x = new BigNumber(1, parameters.X);
-            }
+            // A missing x clears any previous private key; a missing y is derived from x, so no
+            // old value remains paired with new p, q and g.
         }
 
         public async Task<byte[]> SignStreamAsync(ByteStream source) {
@@ -307,11 +316,6 @@ namespace PdfSigning {
             if (_g == null) {
                 throw new CryptographicException("DSA parameters not set.");
             }
-            // A signature shorter than the hash cannot hold r in the concatenated layout, so it is
-            // rejected before any slicing.
-            if (rgbSignature.Length < rgbHash.Length) {
-                return false;
-            }
             byte[] array = null;
             byte[] array2 = null;
             if (IsDerEncoded(rgbSignature)) {
@@ -335,18 +339,16 @@ namespace PdfSigning {
                     return false;
                 }
             } else {
-                // Without DER, the signature is split at the hash length: the first rgbHash.Length
-                // bytes are r and the rest are s. This matches SignHash's concatenated output only
-                // when the hash length equals the byte length of q, e.g. 20 and 20 for a 160-bit
-                // q.
-                array = new byte[rgbHash.Length];
-                Array.Copy(rgbSignature, 0, array, 0, rgbHash.Length);
-                int num4 = rgbSignature.Length - rgbHash.Length;
+                // Without DER, the signature is split in half: the first half is r and the rest
+                // is s, matching SignHash's concatenated output, e.g. 20 and 20 for a 160-bit q.
+                array = new byte[rgbSignature.Length / 2];
+                Array.Copy(rgbSignature, 0, array, 0, array.Length);
+                int num4 = rgbSignature.Length - array.Length;
                 if (num4 <= 0) {
                     return false;
                 }
                 array2 = new byte[num4];
-                Array.Copy(rgbSignature, rgbHash.Length, array2, 0, rgbSignature.Length - rgbHash.Length);
+                Array.Copy(rgbSignature, array.Length, array2, 0, num4);
             }
             BigNumber r = new BigNumber(1, array);
             BigNumber s = new BigNumber(1, array2);
@@ -358,7 +360,7 @@ namespace PdfSigning {
             if (BigNumber.Zero.CompareTo(s) >= 0 || _q.CompareTo(s) <= 0) {
                 return false;
             }
-            BigNumber m = new BigNumber(1, rgbHash);
+            BigNumber m = TruncateHash(rgbHash);
             BigNumber w = s.ModInverse(_q);
             BigNumber u1 = m.Multiply(w).Mod(_q);
             BigNumber u2 = r.Multiply(w).Mod(_q);
