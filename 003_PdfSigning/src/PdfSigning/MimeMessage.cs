@@ -1273,9 +1273,9 @@ namespace PdfSigning
 				NameWithText header = (NameWithText)headers[i];
 				header.SetValue(CharsetState._vkc(header.GetValue()));
 			}
-			// Parts are added only after their headers are applied, so Count - 1 is the index of
-			// the last part already stored; the top-level message reports -1.
-			int index = _parts.Count - 1;
+			// Parts are added only after their headers are applied, so Count is the index this
+			// part will take; the top-level message reports -1.
+			int index = _parts.Count;
 			if (ReferenceEquals(part, _message)) { index = -1; }
 			for (int i = 0; i < headers.Count; i++) {
 				NameWithText header = (NameWithText)(headers[i]);
