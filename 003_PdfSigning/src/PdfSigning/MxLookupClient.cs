@@ -1,5 +1,6 @@
 namespace PdfSigning {
 	using System;
+	using System.Collections.Generic;
 	using System.Threading;
 	using System.Threading.Tasks;
 	using System.Text;
@@ -312,6 +313,7 @@ namespace PdfSigning {
 						}
 						string bestServer = "";
 						int bestPreference = 65535;
+						List<Tuple<string, int, int>> mxRecords = new List<Tuple<string, int, int>>();
 						for (int answer = 0; answer < answerCount; answer++) {
 							App.Core.TextBuilder answerName = new App.Core.TextBuilder();
 							pos = ReadName(data, pos, answerName);
@@ -342,12 +344,20 @@ namespace PdfSigning {
 									bestPreference = preference;
 									bestServer = answerName.GetText();
 								}
-								OnMxRecord(id, queryName.GetText(), answerName.GetText(), preference, ttl, responseCode, "OK", flag);
+								mxRecords.Add(Tuple.Create(answerName.GetText(), preference, ttl));
 							}
 							pos += dataLength;
 						}
 						mailServer = bestServer;
+						if (mxRecords.Count == 0) {
+							statusText = "No mail servers were found.";
+							OnMxRecord(id, queryName.GetText(), "", 0, 0, 100, statusText, flag);
+							return;
+						}
 						statusText = "OK";
+						foreach (Tuple<string, int, int> record in mxRecords) {
+							OnMxRecord(id, queryName.GetText(), record.Item1, record.Item2, record.Item3, responseCode, "OK", flag);
+						}
 						return;
 				}
 				ReadName(data, pos, queryName);
