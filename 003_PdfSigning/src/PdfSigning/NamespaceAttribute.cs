@@ -100,9 +100,9 @@ namespace PdfSigning
 			{
 				builder._yRG(prefix + ":");
 			}
-			// Switches to single quotes only when a double quote appears after the first character
-			// of the value.
-			char quote = attributeValue.IndexOf("\"", StringComparison.Ordinal) > 0 ? '\'' : '"';
+			// Switches to single quotes when a double quote appears anywhere
+			// in the value.
+			char quote = attributeValue.IndexOf("\"", StringComparison.Ordinal) >= 0 ? '\'' : '"';
 			builder._yRG(localName + "=" + quote + attributeValue + quote);
 			return builder._ZkF();
 		}
