@@ -249,7 +249,11 @@ if(p!=1)return null;
 else{
 if(p<1|| p>childCount)return null;
 if(!b){
-if(o.Length==0)e=(NavNode)GetFilteredChildNodes(d)[p-1];
+if(o.Length==0){
+ObjectList fl=GetFilteredChildNodes(d);
+if(p>fl.Count)return null;
+e=(NavNode)fl[p-1];
+}
 else {
 e=firstChild;
 // Counts only children whose name matches, so "x[2]" is the second x, not the second child; when d
@@ -276,11 +280,11 @@ ax=by.Length-1;
 // compare against a.
 char @if=by[ax];
 if(@if=='\"'|| @if=='\''){
-while(by[p]==@if)p++;
+while(p<ax && by[p]==@if)p++;
 }
 @if=by[ax];
 if(@if=='\"'|| @if=='\''){
-while(by[ax]==@if)ax--;
+while(ax>=p && by[ax]==@if)ax--;
 }
 ep=StringUtil._5LD( by, p,ax+1).Trim();
 }
@@ -324,6 +328,7 @@ return e;
 }
 public bool MatchesName(String a){
 if(a.Length==0||a.Equals("*"))return true;
+if(nodeInfo==null)return false;
 return nodeInfo.Matches(a);
 }
 static bool IsNumeric(String a){
@@ -363,8 +368,9 @@ if(a.nextSibling!=null)a.nextSibling.previousSibling=a;
 if(parent!=null){
 parent.childCount++;
 if(parent.lastChild==this)parent.lastChild=a;
+parent.cachedChildren=null;
 }
-// Clears this node's cache, not the parent's.
+// Clears this node's cache as well as the parent's.
 cachedChildren=null;
 }
 //add the element to the list of children
@@ -386,6 +392,7 @@ a.nextSibling=b;
 b.previousSibling=a;
 b.nextSibling=z;
 if(z==null)lastChild=b;
+else z.previousSibling=b;
 cachedChildren=null;
 }
 void InsertFirst(NavNode e){
@@ -405,7 +412,7 @@ cachedChildren=null;
 // removes the child selected by the path
 public void RemoveMatchingNodes(String a){
 NavNode b=SelectNodes(a);
-RemoveChild( b);
+if(b!=null)RemoveChild( b);
 }
 //removes child based on the object reference
 public void RemoveChild(NavNode a){
@@ -449,6 +456,7 @@ public void InsertChildAt(NavNode  a,int b){
 // Inserts after the child at that index, so index 0 places it second; a missing index places it
 // first.
 NavNode c=GetChildAt(b);
+a.parent=this;
 InsertAfterChild(c,a);
 }
 public void InsertNodeAt(NavNode a,int b){
@@ -482,7 +490,10 @@ textBuffer.Append(a);
 }
 public override Object Clone(){
 // Shallow copy: the clone shares links, lists, buffer and nodeInfo with the original.
-return MemberwiseClone();
+NavNode a=(NavNode)MemberwiseClone();
+a.ownsNodeInfo=false;
+ownsNodeInfo=false;
+return a;
 }
 //and virtual methods. there are overridden by specialized nodes for comments and text
 public virtual bool IsComment(){
