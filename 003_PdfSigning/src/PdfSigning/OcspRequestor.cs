@@ -348,6 +348,7 @@ internal class OcspRequestor
           asn1.WriteRawBytes( cert.GetEncodedData() );
         
           asn1.EndSequence();
+        asn1.EndExplicit();
         asn1.EndSequence();
         
 
