@@ -1360,9 +1360,8 @@ internal partial class PdfDocument : DocumentBase {
             if (!XrefRebuilt) {
                 // There was no attempt to repair an invalid file
                 if (PdfUtil.IsInExtendedRange (code) || PdfUtil.IsSpecialCode (code)) {
-                    // This call is not awaited, so the retry below may run before the rebuild
-                    // finishes.
-                    RebuildXrefAllAsync(reader);
+                    // The rebuild is awaited so that the retry below reads the finished table.
+                    await RebuildXrefAllAsync(reader);
                     return await ReadIndirectObjectAsync(reader, objectNumber, generation);
                 }
             } 
