@@ -263,8 +263,8 @@ namespace PdfSigning
 		{
 			byte[] d = SerializeFrames();
 			// The length field counts packet number bytes, frame bytes and a 16-byte tag. Example:
-			// 100 frame bytes with packet number 300 give 100 + 2 + 16 = 118.
-			int e = d.Length + GetPacketNumberSize() + 16;
+			// 100 frame bytes with a 2-byte packet number give 100 + 2 + 16 = 118.
+			int e = d.Length + GetPacketNumberLength(PacketNumber, c) + 16;
 			a.WriteVarInt(e);
 			try
 			{
@@ -456,7 +456,7 @@ namespace PdfSigning
 			// The upper bound stops the candidate from going past the largest packet number
 			// allowed.
 			if (z0 <= e - p && z0 < 0x4000000000000000L - o) return z0 + o;
-			if (z0 > e + p) return z0 - o;
+			if (z0 > e + p && z0 >= o) return z0 - o;
 			return z0;
 		}
 
