@@ -200,8 +200,8 @@ namespace PdfSigning
 				else
 				{
 					// The ack covers the top of this range, so only the lower part remains.
-					removed.Add(range.Start);
 					removed.Add(start);
+					removed.Add(range.End);
 					range.End = start - 1;
 					range = range.Next;
 				}
