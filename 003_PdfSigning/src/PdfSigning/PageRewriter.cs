@@ -198,6 +198,7 @@ namespace PdfSigning {
 
 					// close the block
 					block = null;
+					line = null;
 				}
 			}
 
