@@ -157,10 +157,10 @@ namespace PdfSigning
 					if (prev != null)
 					{
 						// A Prev value that is not a valid number stops loading, and the sections
-						// already read are kept without a rebuild.
+						// already read are kept without a rebuild when there are any.
 						if (!PdfObject.IsType(prev, 11) || !((NumericField)prev).IsValidNumber())
 						{
-							return;
+							break;
 						}
 						prevOffset = ((NumericField)prev).AsInt();
 					}
@@ -306,6 +306,7 @@ namespace PdfSigning
 									if (generation < 0 || objectOffset < 0)
 									{
 										ResetXref();
+										aborted = true;
 										break;
 									}
 									if (isFree)
@@ -318,6 +319,10 @@ namespace PdfSigning
 									}
 									Xref._eOd(index, generation, offset, false, false);
 									index++;
+								}
+								if (aborted)
+								{
+									break;
 								}
 							}
 						}
