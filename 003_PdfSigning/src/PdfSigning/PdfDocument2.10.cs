@@ -69,10 +69,10 @@ namespace PdfSigning
 				{
 					ConfigNode kid = kids[j];
 					// A kid with its own Kids entry is a field node rather than a terminal widget,
-					// so its page is recorded instead of the kid.
+					// so the kid itself is recorded and its Kids are expanded later.
 					if (await kid.FindValueAsync("Kids") != null)
 					{
-						signatureFields.Add(page);
+						signatureFields.Add(kid);
 						continue;
 					}
 					PdfObject fieldType = await kid.FindValueAsync("FT");
