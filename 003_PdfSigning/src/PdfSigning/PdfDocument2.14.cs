@@ -895,11 +895,11 @@ namespace PdfSigning
                     }
 
                     // Annotations that are not signature fields and have no NM are given a
-                    // generated unique NM. This loop reads the page at GetRevision() on every
-                    // pass, not the page at the loop index.
+                    // generated unique NM. This loop reads the page at the loop index on every
+                    // pass.
                     for (int retries = 0; retries < length; retries++)
                     {
-                        Annotation page = this.Annotations[reader.GetRevision()];
+                        Annotation page = this.Annotations[retries];
                         if (page.PageNode == null)
                         {
                             continue;
