@@ -496,9 +496,9 @@ namespace PdfSigning {
                                     await limit.WriteTextAsync(inputBuffer._17D());
                                 }
                                 limit = (PdfString)currentResult;
-                                // outputBuffer still holds the lower bound here. The upper bound
-                                // is appended to it, so this comparison is against the combined
-                                // bytes.
+                                // A fresh buffer holds only the upper bound, so this comparison
+                                // is against the upper bound alone.
+                                outputBuffer = new ByteBuffer2();
                                 limit.AppendDecodedTo(outputBuffer);
                                 if (StringUtil._TrC(inputBuffer._17D(), outputBuffer._17D()) > 0) {
                                     await limit.WriteTextAsync(inputBuffer._17D());
