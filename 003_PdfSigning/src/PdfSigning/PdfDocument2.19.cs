@@ -69,7 +69,7 @@ namespace PdfSigning {
 			await acroForm.WriteToAsync("DA", false, appearance);
 			// A form without a DA entry gets Helvetica, auto size (0 Tf), black fill.
 			if (appearance.GetLength() == 0) {
-				appearance.Append("/helv 0 Tf 0 g ");
+				appearance.Append("/Helv 0 Tf 0 g ");
 				await acroForm.SetFromWriterAsync("DA", appearance, false);
 			}
 
