@@ -530,9 +530,8 @@ namespace PdfSigning
                 int[] position = new int[1];
                 ByteBuffer2 buffer = new ByteBuffer2();
                 string source = PdfUtil.ReturnSame(text);
-                // The loop runs only while extraCount is less than the length of extraChars, so
-                // when extraCount reaches that length no text is encoded.
-                while (position[0] < source.Length && extraCount < extraChars.Length)
+                // The loop reads every code point of the source text.
+                while (position[0] < source.Length)
                 {
                     code = PdfUtil.ReadUtf16CodePoint(source, position, source.Length);
                     // The code 65535 is skipped.
@@ -568,7 +567,8 @@ namespace PdfSigning
             {
                 encoded = PdfString.EncodeBytes(StringUtil.GetBytes(text), 1);
             }
-            // The result is appended to the output, leaving any existing contents in place.
+            // The result replaces any existing contents of the output.
+            output.Clear();
             output.AppendBytes(encoded);
         }
         private void AppendFormattedDate(string date, string format, TextBuilder output)
