@@ -22,6 +22,7 @@ namespace PdfSigning
         if (PdfObject.IsType(current, 1))
         {
           PdfArray kidArray = (PdfArray)current;
+          int insertAt = nodeIndex + 1;
           for (int kidIndex = 0; kidIndex < kidArray._fRD(); kidIndex++)
           {
             PdfObject kid = await kidArray._ymF(kidIndex, true);
@@ -29,10 +30,9 @@ namespace PdfSigning
             // to an ancestor or repeat a node does not loop forever or record a node twice.
             if (PdfObject.IsType(kid, 4) && !nodes.Contains((ConfigNode)kid))
             {
-              // Kids go at nodeIndex + kidIndex + 1 to keep their order. If an earlier kid was
-              // skipped, later ones shift down by one, which still keeps them after the current
-              // node.
-              nodes.Insert(nodeIndex + kidIndex + 1, (ConfigNode)kid);
+              // Kids go one after another right after the current node to keep their order. A
+              // skipped kid takes no slot, so later ones still follow the current node.
+              nodes.Insert(insertAt++, (ConfigNode)kid);
             }
           }
         }
