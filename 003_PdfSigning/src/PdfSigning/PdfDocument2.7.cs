@@ -26,7 +26,7 @@ namespace PdfSigning
             int count;
             ConfigNode encryptDictionary;
 
-            // Any failure reading these entries abandons loading silently, leaving the security
+            // Any failure reading these entries is passed on to the caller, leaving the security
             // handler unset; only a missing Filter is treated as required here.
             try
             {
@@ -52,7 +52,7 @@ namespace PdfSigning
             }
             catch (PdfException)
             {
-                return;
+                throw;
             }
 
             // A handler that was already assigned is reused, so one created by earlier setup is
