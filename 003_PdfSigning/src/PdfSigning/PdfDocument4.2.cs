@@ -755,7 +755,8 @@ namespace PdfSigning {
             int width = 0;
             int height = 0;
             for (int i = 0; i < lines.Length; i++) {
-                string[] pair = StringUtil.Split(lines[i], "=", true, false);
+                int eq = lines[i].IndexOf('=');
+                string[] pair = eq < 0 ? StringUtil.Split(lines[i], "=", true, false) : new string[] { lines[i].Substring(0, eq).Trim(), lines[i].Substring(eq + 1).Trim() };
                 if (pair.Length != 2) {
                     throw new PdfException(815, "Invalid WidgetText.");
                 }
