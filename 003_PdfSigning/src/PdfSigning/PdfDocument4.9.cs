@@ -190,7 +190,7 @@ namespace PdfSigning
 
                     writer.CidToGidMapBytes = cidToGid;
                 }
-                catch (System.Exception) { }
+                catch (System.Exception) { throw; }
             } // try read file
             finally
             {
