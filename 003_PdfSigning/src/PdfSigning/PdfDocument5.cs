@@ -189,7 +189,7 @@ namespace PdfSigning
 						for (int i = 0; i < operations.Count; i++)
 						{
 							Operation operation = operations[i];
-							if (operation.GetText().GetFont() != null)
+							if (operation.GetText() != null && operation.GetText().GetFont() != null)
 							{
 								String fontName = operation.GetText().GetFont().GetBaseFont();
 								// Each base font name is kept once, so each font below is loaded
@@ -213,7 +213,7 @@ namespace PdfSigning
 								await font.LoadAsync(this);
 								foreach (Operation operation in operations)
 								{
-									if (operation.GetText().GetFont().GetBaseFont().Equals(fontNames[i]))
+									if (UsesFont(operation, fontNames[i]))
 									{
 										operation.GetText().GetFontOperator().SetFontName(font.FontFileName);
 										ConfigNode pageFonts = await operation.GetPage().GetFontsAsync();
@@ -235,7 +235,7 @@ namespace PdfSigning
 								measurer.Reset();
 								foreach (Operation operation in operations)
 								{
-									if (operation.GetText().GetFont().GetBaseFont().Equals(fontNames[i]))
+									if (UsesFont(operation, fontNames[i]))
 									{
 										measurer.Append(operation.GetText().GetValue());
 									}
@@ -263,7 +263,7 @@ namespace PdfSigning
 								}
 								foreach (Operation operation in operations)
 								{
-									if (operation.GetText().GetFont().GetBaseFont().Equals(fontNames[i]))
+									if (UsesFont(operation, fontNames[i]))
 									{
 										TextBuilder builder = new TextBuilder();
 										measurer.WriteEncoded(operation.GetText().GetValue(), builder);
@@ -350,6 +350,11 @@ namespace PdfSigning
 			{
 				await page.ProcessAnnotationsAsync(embedAll, pageIndex);
 			}
+    }
+
+    private static bool UsesFont(Operation operation, String fontName)
+    {
+      return operation.GetText() != null && operation.GetText().GetFont() != null && operation.GetText().GetFont().GetBaseFont().Equals(fontName);
     }
 
     public List<PageRewriter> GetPages()
