@@ -30,8 +30,9 @@ namespace PdfSigning
 		// Copies all properties to image target. target's previous value is replaced.
 		public void CopyTo(PdfImage target)
 		{
-			// Reset also resets the target's old Mask in place, which affects any other image
-			// sharing that mask.
+			// The target's old Mask is detached first so that Reset does not clear it in place
+			// for any other image sharing that mask.
+			target.Mask = null;
 			target.Reset();
 			target.imageType = this.imageType;
 			target.colorSpace = this.colorSpace;
@@ -64,7 +65,7 @@ namespace PdfSigning
 			if ((Mask != null && Mask.HasImageData()) || (decodeValues != null && decodeValues.Count > 0))
 			{
 				if ((imageType != ImageType.pitJPEG2000 && imageType != ImageType.pitJPEG && imageType != ImageType.pitCustom) ||
-					(Mask != null && Mask.imageType != ImageType.pitMask && Mask.imageType != ImageType.pitMaskInverted))
+					(Mask != null && Mask.HasImageData() && Mask.imageType != ImageType.pitMask && Mask.imageType != ImageType.pitMaskInverted))
 				{
 					throw new PdfException(810, "Unsupported mask image type.");
 				}
