@@ -133,7 +133,7 @@ namespace PdfSigning {
 					// Unlike RightPadding, a malformed default page size throws instead of falling
 					// back to a default. A value of 0 means new pages keep the template page's
 					// size.
-					ratio = Double.Parse(frmMSG.GetValue());
+					ratio = Double.Parse(frmMSG.GetValue(), CultureInfo.InvariantCulture);
 					return "";
 				}
 			}
@@ -141,7 +141,7 @@ namespace PdfSigning {
 				if(frmMSG.IsBareKey()) {
 					return PdfUtil.DoubleToText(elapsedSeconds);
 				} else {
-					elapsedSeconds = Double.Parse(frmMSG.GetValue());
+					elapsedSeconds = Double.Parse(frmMSG.GetValue(), CultureInfo.InvariantCulture);
 					return "";
 				}
 			}
@@ -308,7 +308,7 @@ namespace PdfSigning {
 					} else {
 						Cursor.SetIndex(PI);
 					}
-					Cursor.SetHeight(tY - context.Annotations[PI].Height);
+					Cursor.SetHeight(tY - PH);
 				}
 			}
 		}
@@ -468,14 +468,16 @@ namespace PdfSigning {
 				PdfObject UpperRightY = oldMediaBox.Get(3);
 
 				// A default page width or height of 0 means keep the template's value. A non-zero
-				// value is written into the template's MediaBox array before it is copied.
+				// value replaces it in the new page's MediaBox only.
+				double NewUpperRightX = ((NumericField) UpperRightX).AsDouble();
+				double NewUpperRightY = ((NumericField) UpperRightY).AsDouble();
 				if(this.ratio != 0) {
-					await ((NumericField) UpperRightX).SetDoubleAsync(this.ratio);
+					NewUpperRightX = this.ratio;
 				}
 				if(this.elapsedSeconds != 0) {
-					await ((NumericField) UpperRightY).SetDoubleAsync(this.elapsedSeconds);
+					NewUpperRightY = this.elapsedSeconds;
 				}
-				await NPD.SetDoubleQuadAsync("MediaBox", ((NumericField) LowerLeftX).AsDouble(), ((NumericField) LowerLeftY).AsDouble(), ((NumericField) UpperRightX).AsDouble(), ((NumericField) UpperRightY).AsDouble(), true);
+				await NPD.SetDoubleQuadAsync("MediaBox", ((NumericField) LowerLeftX).AsDouble(), ((NumericField) LowerLeftY).AsDouble(), NewUpperRightX, NewUpperRightY, true);
 				LowerLeftX = null;
 				LowerLeftY = null;
 				UpperRightX = null;
