@@ -84,8 +84,8 @@ namespace PdfSigning
             timestampClientEnabled = false;
             TimestampPolicy = null;
             this.TimestampToken = null;
-            Reason = null;
-            Location = null;
+            Reason = "";
+            Location = "";
             PolicyIdentifier = null;
             CommitmentTypes = "";
             ValidationResult = SignatureValidity.casvUnknown;
