@@ -41,7 +41,7 @@ namespace PdfSigning {
 					foreach (string line in lines) {
 						if (line.Contains("beginbfchar")) {
 							inChars = true;
-						} else if (line.Equals("endbfchar")) {
+						} else if (line.Trim().Equals("endbfchar")) {
 							inChars = false;
 						} else if (inChars) {
 							string[] pair = StringUtil.Split(line.Trim().Replace(" ", "").Replace("><", " ").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
@@ -50,7 +50,7 @@ namespace PdfSigning {
 							}
 						} else if (line.Contains("beginbfrange")) {
 							inRanges = true;
-						} else if (line.Equals("endbfrange")) {
+						} else if (line.Trim().Equals("endbfrange")) {
 							inRanges = false;
 						} else if (inRanges) {
 							string[] fields = StringUtil.Split(line.Trim().Replace(" ", "").Replace("><", " ").Replace(">[", " [").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
@@ -72,7 +72,7 @@ namespace PdfSigning {
 										end = maxCode;
 									}
 									for (long code = start; code <= end; ++code) {
-										UnicodeMap[StringUtil.ToHex((int)code, low.Length / 2, true)] = string.Format("{0:X}", (Convert.ToInt64(destination, 16) + code - start)).ToUpper(CultureInfo.InvariantCulture);
+										UnicodeMap[StringUtil.ToHex((int)code, low.Length / 2, true)] = string.Format("{0:X}", (Convert.ToInt64(destination, 16) + code - start)).ToUpper(CultureInfo.InvariantCulture).PadLeft(destination.Length, '0');
 									}
 								}
 							}
