@@ -301,7 +301,7 @@ namespace PdfSigning {
 					if(ReadByte() != 0)throw new PdfException(DecodeErrorCode,"Error decoding.");
 			}
 			x = ((PeekByte() & 0x80)!=0)?(-1):0;
-			for(int i = 0; i < ContentLength; i++)
+			for(int i = 0; i < Math.Min(ContentLength, 4); i++)
 				x = (x << 8) | ReadByte();
 			return x;
 		}
@@ -511,7 +511,7 @@ namespace PdfSigning {
 		internal int ReadEnumeratedAt(int index)
 		{
 			SeekToIndex(index);
-			return PeekByte();
+			return ReadInteger();
 		}
 
 		internal int TryReadEnumerated()
@@ -560,7 +560,10 @@ namespace PdfSigning {
 				}
 			}
 			else
+			{
+				IsIndefinite = false;
 				ContentLength = tagoffs;
+			}
 			if(ContentLength < 0)
 				throw new PdfException(DecodeErrorCode,"Error decoding.");
 		}
