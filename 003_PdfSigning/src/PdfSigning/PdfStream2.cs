@@ -41,6 +41,7 @@ namespace PdfSigning
 		{
 			base.SetData(a);
 			plainFlag = true;
+			decodedCache = SecurityProviderBase.EmptyBytes;
 			// Extracting at once sets or clears the flagged state to match the new data.
 			ExtractStreamContent();
 		}
@@ -49,6 +50,7 @@ namespace PdfSigning
 		{
 			await base.SetDataAsync(a);
 			plainFlag = true;
+			decodedCache = SecurityProviderBase.EmptyBytes;
 			await ExtractStreamContentAsync();
 		}
 
@@ -422,10 +424,10 @@ namespace PdfSigning
             if (dictionary != null)
             {
                 int num = dictionary.GetInt("Length", 0, false);
-                // A /Length larger than the trimmed size is accepted only while it stays below the
-                // span from the body start to the end of the data, so a body that really ends in
+                // A /Length larger than the trimmed size is accepted only while it stays within the
+                // span from the body start to the "endstream" keyword, so a body that really ends in
                 // CR or LF keeps its final byte.
-                if (num > num2 && num < count - i)
+                if (num > num2 && num <= count - 9 - i)
                 {
                     num2 = num;
                 }
@@ -519,7 +521,7 @@ namespace PdfSigning
             if (dictionary != null)
             {
                 int num2 = await dictionary.GetIntAsync("Length", 0, false);
-                if (num2 > num && num2 < count - i)
+                if (num2 > num && num2 <= count - 9 - i)
                 {
                     num = num2;
                 }
