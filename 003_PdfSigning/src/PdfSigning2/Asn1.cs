@@ -668,6 +668,8 @@ namespace PdfSigning2
 	{
 		private bool parametersChecked;
 
+		private bool parametersChosen;
+
 		internal Asn1ObjectIdentifierElement AlgorithmOid = new Asn1ObjectIdentifierElement();
 
 		public Asn1Element Parameters = new Asn1Element();
@@ -711,7 +713,11 @@ namespace PdfSigning2
 			}
 			if (Parameters.IsConstructed())
 			{
-				if (AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.10"))
+				if (parametersChosen)
+				{
+					// A resumed call goes on with the parser chosen on the first pass.
+				}
+				else if (AlgorithmOid.oidString.Equals("1.2.840.113549.1.1.10"))
 				{
 					// Replacing Parameters here discards the default element. Oids not listed
 					// below keep a generic element that accepts any tag.
@@ -747,6 +753,7 @@ namespace PdfSigning2
 				{
 					Parameters = new PbeParameters2();
 				}
+				parametersChosen = true;
 				offset = Parameters.Decode(data, offset);
 				if (!Parameters.complete)
 				{
@@ -1141,9 +1148,11 @@ namespace PdfSigning2
 			}
 			if (SignedAttributes.IsConstructed())
 			{
-				// The completion of the signed attributes is not checked here, so ContentDigest
-				// decoding follows immediately.
 				offset = SignedAttributes.Decode(data, offset);
+				if (!SignedAttributes.complete)
+				{
+					return offset;
+				}
 			}
 			offset = ContentDigest.Decode(data, offset);
 			if (!ContentDigest.complete)
