@@ -77,8 +77,11 @@ namespace PdfSigning2{
       if (offset >= buffer.Length) {
         return offset;
       }
-      if (this.ReadByte(buffer, offset) == 160) {
+      if (this.Version.headerParsed || this.ReadByte(buffer, offset) == 160) {
         offset = this.Version.Decode(buffer, offset);
+        if (!this.Version.complete) {
+          return offset;
+        }
       }
       else if (!this.Version.complete) {
         this.Version.SetConstructed(false);
