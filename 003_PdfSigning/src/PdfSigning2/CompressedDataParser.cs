@@ -3,14 +3,14 @@ using App.CertificateStorage;
 namespace PdfSigning2{
   /// <summary>
   /// Streams the octet string of compressed content straight into Output and counts the payload
-  /// bytes in TotalLength. Output must be set before Decode runs, because chunks are written to it
-  /// unconditionally.
+  /// bytes in TotalLength. Without an Output the chunks are kept in the content instead.
   /// </summary>
   internal class CompressedDataParser : Asn1OctetStringElement {
     internal IStreamWriter Output;
     internal int TotalLength;
     private long bytesRead;
     private long declaredLength;
+    private bool primitiveContent;
     public CompressedDataParser() 
       : base() {
       this.expectedTag = 4;
@@ -34,6 +34,7 @@ namespace PdfSigning2{
       // offset and the header is read again on the next call.
       if (this.declaredLength == -2) {
         try {
+          this.primitiveContent = (buffer[offset] & 0x20) == 0;
           parser.ReadTag();
           this.declaredLength = parser.ReadLength();
         }
@@ -49,7 +50,7 @@ namespace PdfSigning2{
             offset = parser.GetPosition();
             byte[] chunk = parser.ReadContentBytes();
             this.TotalLength += chunk.Length;
-            this.Output.WriteStreamBytes(chunk, 0, chunk.Length);
+            this.WriteChunk(chunk);
           }
           catch (Exception) {
             return offset;
@@ -60,6 +61,21 @@ namespace PdfSigning2{
         // indefinite-length content.
         return parser.GetPosition() + 2;
       }
+      if (this.primitiveContent) {
+        // A primitive octet string holds the payload itself, so its bytes are passed on as they
+        // arrive.
+        offset = parser.GetPosition();
+        int count = (int)Math.Min(this.declaredLength - this.bytesRead, (long)(buffer.Length - offset));
+        byte[] raw = new byte[count];
+        Array.Copy(buffer, offset, raw, 0, count);
+        this.bytesRead += count;
+        this.TotalLength += count;
+        this.WriteChunk(raw);
+        if (this.bytesRead >= this.declaredLength) {
+          this.complete = true;
+        }
+        return offset + count;
+      }
       while (this.bytesRead < this.declaredLength) {
         try {
           offset = parser.GetPosition();
@@ -68,7 +84,7 @@ namespace PdfSigning2{
           // the full content octets. For example, a 3-byte header plus 1000 data bytes adds 1003.
           this.bytesRead += (parser.GetPosition() - offset);
           this.TotalLength += chunk.Length;
-          this.Output.WriteStreamBytes(chunk, 0, chunk.Length);
+          this.WriteChunk(chunk);
         }
         catch (Exception) {
           return offset;
@@ -79,6 +95,14 @@ namespace PdfSigning2{
     }
     public override void EncodeTo(BerCodec codec) {
       throw new EngineException(702, "CompressedDataContent.append() is not supported.");
+    }
+    private void WriteChunk(byte[] chunk) {
+      if (this.Output != null) {
+        this.Output.WriteStreamBytes(chunk, 0, chunk.Length);
+      }
+      else {
+        this.AppendContent(chunk, 0, chunk.Length);
+      }
     }
   }
 }
