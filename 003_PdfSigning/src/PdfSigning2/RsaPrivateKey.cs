@@ -47,9 +47,8 @@ namespace PdfSigning2
 			// Extra primes are written only when decode or a caller marked them present.
 			if (otherPrimeInfos.IsConstructed())
 			{
-				// The tag is set to [0] before writing, while the decode check looks for SEQUENCE
-				// (48).
-				otherPrimeInfos.SetTag(160);
+				// 48 is 0x30, the plain SEQUENCE tag the decode check looks for.
+				otherPrimeInfos.SetTag(48);
 				otherPrimeInfos.EncodeTo(encoder);
 			}
 			encoder.SetExplicitTag(expectedTag);
