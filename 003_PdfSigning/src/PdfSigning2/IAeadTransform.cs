@@ -18,6 +18,8 @@ namespace PdfSigning2
 
 		private long sectorNumber;
 
+		private int sectorBlock;
+
 		private bool encrypting = false;
 
 		private uint[] encKeys = new uint[64];
@@ -146,6 +148,7 @@ namespace PdfSigning2
 		{
 			// The sector number is written into the 16-byte tweak, which is then encrypted under
 			// the tweak key.
+			sectorBlock = 0;
 			StringHelper.WriteLittleEndian(sectorNumber, tweak, 0, 16);
 			AesEngine.EncryptBlock(tweak, tweakKeys, rounds);
 		}
@@ -215,9 +218,8 @@ namespace PdfSigning2
 				Array.Copy(input, inputOffset, workBlock, 0, 16);
 				inputOffset += 16;
 				// Every SectorSize / 16 blocks (32 for 512) the sector number advances and the
-				// tweak is rebuilt. The block index restarts at 0 on each call, so boundaries
-				// count from the start of this call.
-				if (i % (SectorSize / 16) == 0 && i != 0)
+				// tweak is rebuilt. The blocks of a sector are counted across calls.
+				if (sectorBlock % (SectorSize / 16) == 0 && sectorBlock != 0)
 				{
 					sectorNumber++;
 					ComputeTweak();
@@ -232,12 +234,13 @@ namespace PdfSigning2
 					workBlock[k] ^= tweak[k];
 				}
 				MultiplyTweak();
+				sectorBlock++;
 				Array.Copy(workBlock, 0, output, outputOffset, 16);
 				outputOffset += 16;
 			}
 			// If the blocks processed end exactly on a sector boundary, the sector advances before
 			// the tail.
-			if (i % (SectorSize / 16) == 0 && i != 0)
+			if (sectorBlock % (SectorSize / 16) == 0 && sectorBlock != 0)
 			{
 				sectorNumber++;
 				ComputeTweak();
