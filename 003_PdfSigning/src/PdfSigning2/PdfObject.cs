@@ -539,7 +539,7 @@ internal class PdfString : PdfObject {
 		return d.ToArray();
 	}
 	public void WriteString(ByteBuffer a) {
-		a.AppendBytes(DecodeString());
+		a.Assign(DecodeString());
 	}
 	public void SetText(string a) {
 		byte[] b = StringHelper.GetTextBytes(a);
