@@ -901,7 +901,7 @@ namespace PdfSigning2 {
 				InitializeRc4(value, true);
 				byte[] encrypted = RunCipherEncrypt(_rc4Cipher, data, 0, length, true);
 				value.SetValue(encrypted);
-			} else if ((CryptMethod == 4 && _streamCryptMethod == 2) || (CryptMethod == 5 && _streamCryptMethod == 3)) {
+			} else if ((CryptMethod == 4 && _stringCryptMethod == 2) || (CryptMethod == 5 && _stringCryptMethod == 3)) {
 				byte[] iv = new byte[16];
 				CryptoProvider.FillRandomBytes(iv, 0, iv.Length);
 				InitializeAes(value, iv, true);
@@ -947,7 +947,7 @@ namespace PdfSigning2 {
 				InitializeRc4(value, false);
 				byte[] decrypted = RunCipherDecrypt(_rc4Cipher, data, 0, length, true);
 				value.SetValue(decrypted);
-			} else if ((CryptMethod == 4 && _streamCryptMethod == 2) || (CryptMethod == 5 && _streamCryptMethod == 3)) {
+			} else if ((CryptMethod == 4 && _stringCryptMethod == 2) || (CryptMethod == 5 && _stringCryptMethod == 3)) {
 				// Data that fails the block-size check is still accepted when StringHelper._uWd
 				// approves it.
 				if ((length < 16 || length % 16 != 0) && !(StringHelper._uWd(data))) {
@@ -1236,7 +1236,7 @@ namespace PdfSigning2 {
 			byte[] digest;
 			if (cached.Length != 0) {
 				hash.AppendHashDataRange(cached, 0, cached.Length, false);
-			} else if (PdfObject.IsType(value, 4) && ((PdfDictionary) value).GetStringValue("Type", "", false).Equals("Page")) {
+			} else if (PdfObject.IsType(value, 4) && ((PdfDictionary) value).GetStringValue("Type", "", false).Equals("Page") && visited.IndexOf(value) < 0) {
 				HashPage(hash, (PdfDictionary) value, visited, hashed);
 			} else {
 				byte[] intBytes = new byte[4];
