@@ -1189,12 +1189,14 @@ namespace PdfSigning2
         public void AddRawContent(string name, byte[] content, string scaleX, string scaleY)
         {
             PageContentBuilder builder = formHandler.contentStreams[Cursor.GetLayer()];
+            builder.AddText("q");
             // The matrix scales the content and moves its origin to the cursor. Unparsable scales
             // count as 1.
             double[] matrix = { PdfHelper.ParseDoubleOrDefault(scaleX, 1), 0, 0, PdfHelper.ParseDoubleOrDefault(scaleY, 1), Cursor.GetX(), Cursor.GetY() };
 
             builder.AddConcatMatrix(matrix);
             builder.AddText(ContentStreamUtil.BytesToString(content));
+            builder.AddText("Q");
 
             // An output intent is added only when the raw content contains colour operators.
             if (enforcePdfA && HasColorOperator(content))
@@ -1347,9 +1349,8 @@ namespace PdfSigning2
                 {
                 }
 
-                // The offset is measured from the current value even when the text passed in is a
-                // button caption.
-                double textWidth = FormField.MeasureTextWidth(field.GetCurrentValue(), style);
+                // The offset is measured from the text being drawn, value or button caption.
+                double textWidth = FormField.MeasureTextWidth(text, style);
 
                 if (alignment == 1)
                 {
@@ -2128,7 +2129,7 @@ namespace PdfSigning2
                         // A new radio button copies the appearance of the first sibling that has
                         // AP, so all buttons in a group look alike. The built-in streams are used
                         // only when no sibling has one.
-                        PdfArray siblings = field.ParentField.GetWidgetDictionary().GetArray("Kids", false);
+                        PdfArray siblings = field.ParentField != null ? field.ParentField.GetWidgetDictionary().GetArray("Kids", false) : null;
 
                         if (siblings != null)
                         {
