@@ -586,6 +586,7 @@ namespace PdfSigning2
 				if (!indefinite && contentLength == 0)
 				{
 					complete = true;
+					endOffset = offset;
 					return offset;
 				}
 				if (checkTag)
@@ -596,6 +597,7 @@ namespace PdfSigning2
 			offset = DecodeContent(data, offset);
 			if (complete)
 			{
+				endOffset = offset;
 				OnDecoded();
 			}
 			return offset;
@@ -759,9 +761,9 @@ namespace PdfSigning2
 
 		public bool HasRemainingContent(byte[] data, int offset)
 		{
-			// For indefinite length, more children remain only while the next two bytes are 00 00;
-			// for definite length, the check is the element's end offset.
-			return indefinite ? (offset + 1 < data.Length && (int)data[offset] == 0 && (int)data[offset + 1] == 0) : (offset < startOffset + headerLength + contentLength);
+			// For indefinite length, more children remain unless the next two bytes are 00 00; for
+			// definite length, the check is the element's end offset.
+			return indefinite ? (offset < data.Length && !(offset + 1 < data.Length && (int)data[offset] == 0 && (int)data[offset + 1] == 0)) : (offset < startOffset + headerLength + contentLength);
 		}
 	}
 
@@ -1129,6 +1131,8 @@ namespace PdfSigning2
 
 		private int consumedLength;
 
+		private int childStart;
+
 		public Asn1ConstructedElement()
 		{
 			expectedTag = 49;
@@ -1165,6 +1169,7 @@ namespace PdfSigning2
 				}
 				else
 				{
+					childStart = offset;
 					asn = CreateChildElement();
 					children.Add(asn);
 				}
@@ -1177,10 +1182,10 @@ namespace PdfSigning2
 					return offset;
 				}
 				asn.UseReadTag();
-				// The child's full encoded size, header plus content, counts toward this element's
-				// length; completion is reached once the sum covers contentLength, or on a 00 00
-				// pair when the length is indefinite.
-				offset = AdvanceChildLength(asn.headerLength + asn.contentLength, data, offset);
+				// The bytes the child actually took, including the end marker of an indefinite
+				// child, count toward this element's length; completion is reached once the sum
+				// covers contentLength, or on a 00 00 pair when the length is indefinite.
+				offset = AdvanceChildLength(offset - childStart, data, offset);
 			}
 			return offset;
 		}
