@@ -243,9 +243,9 @@ namespace PdfSigning2 {
         }
         this.RevokedInfo.WriteTo(builder, 161);
       } else if (this.Status == 2) {
-        // Unknown status is written with one zero content byte, while good status is written with
-        // empty content.
-        builder.WriteTlv(130, new byte[1]);
+        // Unknown status is written with empty content, like good status.
+        builder.BeginElement(130);
+        builder.EndElement();
       } else {
         throw new EngineException(445, "Unsupported CertStatus " + this.Status.ToString());
       }
