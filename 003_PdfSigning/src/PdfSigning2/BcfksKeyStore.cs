@@ -237,7 +237,10 @@ namespace PdfSigning2 {
 			if (parameters.GetChild(1).GetChild(0).ReadOid().Equals("2.16.840.1.101.3.4.1.47"))
 			{
 				nonce = parameters.GetChild(1).GetChild(1).GetChild(0).ReadContent();
-				macLength = parameters.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
+				if (parameters.GetChild(1).GetChild(1).GetChildCount() > 1)
+				{
+					macLength = parameters.GetChild(1).GetChild(1).GetChild(1).ReadInteger();
+				}
 			}
 			byte[] key = DeriveKey(purpose, salt, iterations, keySize, prf.AlgorithmOid.oidString);
 			try
