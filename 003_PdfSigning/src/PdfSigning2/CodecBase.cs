@@ -124,12 +124,11 @@ namespace PdfSigning2
         }
 
         /// <summary>
-        /// Returns -1 when the input is used up. Because the exhaustion test also needs the bit
-        /// buffer to be empty, pending output can hold back reading.
+        /// Returns -1 when the input is used up; otherwise the next input byte as 0 to 255.
         /// </summary>
         internal int ReadInputByte()
         {
-            if (!this.IsInputExhausted())
+            if (this.InputOffset < this.InputEnd)
             {
                 return (this.InputBuffer[this.InputOffset++] & 0xff);
             }
