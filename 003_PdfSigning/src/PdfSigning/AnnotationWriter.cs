@@ -508,9 +508,8 @@ namespace PdfSigning
 				value.WriteEncoded(data);
 				return;
 			}
-			// This AES test reads cryptFilterMethod, the stream filter method, while the RC4 test
-			// above reads stringFilterMethod.
-			if ((encryptionAlgorithm == 4 && cryptFilterMethod == 2) || (encryptionAlgorithm == 5 && cryptFilterMethod == 3))
+			// Like the RC4 test above, this AES test reads stringFilterMethod.
+			if ((encryptionAlgorithm == 4 && stringFilterMethod == 2) || (encryptionAlgorithm == 5 && stringFilterMethod == 3))
 			{
 				// For strings, a wrong length is accepted only when StringUtil.IsBlank reports the
 				// content blank. Such content of 16 bytes or less still becomes empty.
