@@ -104,8 +104,7 @@ internal partial class AnnotationWriter : DocumentBase
                             // holds its decoded content before any cipher runs over it.
                             Stream.SetEncodedBytes(plainData, dataLength);
                             // The RC4 path: algorithms 1 and 2, or 4 when the string filter method
-                            // is 1. It tests stringFilterMethod, while the two branches after it
-                            // test cryptFilterMethod.
+                            // is 1. The AES branch after it also tests stringFilterMethod.
                             if (owner.encryptionAlgorithm == 1 || owner.encryptionAlgorithm == 2 || (owner.encryptionAlgorithm == 4 && owner.stringFilterMethod == 1))
                             {
                                 if (AwaitPending(owner.InitCipherAsync(Stream, true).GetAwaiter(), 1))
@@ -114,7 +113,7 @@ internal partial class AnnotationWriter : DocumentBase
                                 }
                                 step = 1;
                             }
-                            else if ((owner.encryptionAlgorithm == 4 && owner.cryptFilterMethod == 2) || (owner.encryptionAlgorithm == 5 && owner.cryptFilterMethod == 3))
+                            else if ((owner.encryptionAlgorithm == 4 && owner.stringFilterMethod == 2) || (owner.encryptionAlgorithm == 5 && owner.stringFilterMethod == 3))
                             {
                                 // The AES path. Each string gets a fresh random 16-byte
                                 // initialization vector, which is then written out together with
