@@ -99,10 +99,19 @@ namespace PdfSigning2
         // The search starts at the current read position, so boundaries already consumed are never
         // found again.
         i = ByteBuffer2.IndexOf(buffer, boundary, i, bufferEnd);
-        // Without strict mode the first match wins. A match whose next byte would lie past the
-        // array is also accepted, since that byte cannot be checked.
-        if (false == strictBoundary || -1 == i || buffer.Length <= (i + boundary.Length))
+        // Without strict mode the first match wins. A match whose next byte lies past the filled
+        // part is decided after a refill; at end of data it is accepted.
+        if (false == strictBoundary || -1 == i)
         {
+          break;
+        }
+        if (bufferEnd <= (i + boundary.Length))
+        {
+          if (hasMoreData)
+          {
+            safePosition = i;
+            i = -1;
+          }
           break;
         }
         byte j = buffer[i + boundary.Length];
