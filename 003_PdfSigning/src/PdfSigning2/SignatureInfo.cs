@@ -267,8 +267,8 @@ namespace PdfSigning2{
             } else{
                 timestampKind = 0;
             }
-            // Reads handler.HashId even on paths where handler was left null.
-            issuerName = PdfHelper.HashAlgorithmName(handler.HashId);
+            // With a null handler the name is left empty.
+            issuerName = handler != null ? PdfHelper.HashAlgorithmName(handler.HashId) : "";
         }
 
         /// <summary>
