@@ -1363,7 +1363,7 @@ internal class CertBag : Asn1Element {
         return offset;
       }
     } else {
-      new EngineException(224,"Unrecognized Content-Type object identifier " + certBagId.oidString);
+      throw new EngineException(224,"Unrecognized Content-Type object identifier " + certBagId.oidString);
     }
 
     offset = ReadEndOfContents(data,offset);
