@@ -467,6 +467,7 @@ namespace PdfSigning2 {
 					catch (Exception) {
 					}
 				}
+				pfxContainer = null;
 				throw new EngineException(288, "Cannot export certificate.");
 			}
 			return pfxContainer;
@@ -567,7 +568,7 @@ namespace PdfSigning2 {
 			// return all certificates in chain, encoded together
 			Certificate2[] chain = GetChainFromStore();
 			ContentInfo2 signedData = Pkcs7Store.CreateSignedData();
-			for (int i = 0; i < chain.Length; i++) {
+			for (int i = 0; chain != null && i < chain.Length; i++) {
 				byte[] der = chain[i].GetDerBytes();
 				Pkcs7Store.AppendCertificate(signedData, der);
 			}
