@@ -480,7 +480,10 @@ namespace PdfSigning2
 				string text = "SHA1";
 				if (issuer.GetKeyAlgorithmId() == 1)
 				{
-					text = HashAlgorithmFromOid(algorithm.Algorithm);
+					if (!algorithm.Algorithm.Equals("1.2.840.113549.1.1.10"))
+					{
+						text = HashAlgorithmFromOid(algorithm.Algorithm);
+					}
 					if (algorithm.Algorithm.Equals("1.2.840.113549.1.1.10"))
 					{
 						CryptoProvider provider = new CryptoProvider();
