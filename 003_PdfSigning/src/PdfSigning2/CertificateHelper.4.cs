@@ -110,8 +110,8 @@ namespace PdfSigning2
 
 		/// <summary>
 		/// Collects extensions only from the extensionRequest attribute (1.2.840.113549.1.9.14).
-		/// Each child of its first value becomes one extension. The criticality flag is cleared, so
-		/// BuildExtensionList reports every extension as not critical.
+		/// Each child of its first value becomes one extension. The criticality flag is kept when
+		/// the request encoded one; otherwise the extension is not critical.
 		/// </summary>
 		public static ExtensionSequence ReadExtensionRequests(AttributeSet _attributes)
 		{
@@ -138,10 +138,25 @@ namespace PdfSigning2
 						}
 						string _oid = _item.ReadOidStringAt(0);
 						BerCodec _value = _item.ReadChildAt(1);
+						BerCodec _critical = null;
+						// With a third element, index 1 is the critical flag and index 2 the value.
+						try
+						{
+							BerCodec _next = _item.ReadChildAt(2);
+							_critical = _value;
+							_value = _next;
+						}
+						catch (Exception)
+						{
+						}
 						Extension2 _ext = new Extension2();
 						_ext.extensionId.oidString = _oid;
 						_ext.extensionValue.content = _value.Data;
-						_ext.critical.lengthKnown = false;
+						_ext.critical.lengthKnown = _critical != null;
+						if (_critical != null)
+						{
+							_ext.critical.content = _critical.Data;
+						}
 						_ret.AddChild(_ext);
 						_index++;
 					}
