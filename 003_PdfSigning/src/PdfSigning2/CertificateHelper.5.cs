@@ -114,7 +114,9 @@ namespace PdfSigning2
               !("q".Equals(key) || "dp".Equals(key) || "dq".Equals(key) ||
               "qi".Equals(key)) &&
               !((priv.KeyType == 3) && ("crv".Equals(key) || "x".Equals(key) ||
-              "y".Equals(key) || "d".Equals(key))))
+              "y".Equals(key) || "d".Equals(key))) &&
+              !((priv.KeyType == 4) && ("crv".Equals(key) || "x".Equals(key) ||
+              "d".Equals(key))))
             {
               if (valType == 5)
                 output.AppendFormat(",\"%s\":null", key);
