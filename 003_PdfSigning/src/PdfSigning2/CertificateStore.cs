@@ -81,12 +81,10 @@ internal class CertificateStore
 			if( ((StoreEntry)entries[0]).ChainEntry != null ) {
 				BcfksKeyStore keyStore = ((StoreEntry)entries[0]).ChainEntry;
 				int index = CertificateHelper.FindIndexBySubject( keyStore.CertificateEntries, subjectName );
-				// No match here leaves the entry as it was and throws nothing, unlike the other
-				// two kinds.
 				if( index >= 0 ) {
 					keyStore.CertificateEntry = new TrustedCertificateEntry( (CertificateChoice)keyStore.CertificateEntries[index] );
 					CertificateHelper.ParsePemKey( keyStore.LoadedCertificate, (string)keyStore.PrivateKeyEntries[index] );
-				}
+				} else throw new EngineException( 271, "No certificate in the store matches the given subject." );
 			}
 		} else {
 			// Candidates are added in the same order as entries so their index can serve as
@@ -111,8 +109,8 @@ internal class CertificateStore
 	
 	public byte[] GetSelectedRawBytes()
 	{
-		// Throws when the store is empty, because CurrentEntry then returns null.
-		if( CurrentEntry().Pkcs12Bag != null ) return CurrentEntry().Pkcs12Bag.RawContainer;
+		// An empty store, where CurrentEntry returns null, gives empty bytes.
+		if( CurrentEntry() != null && CurrentEntry().Pkcs12Bag != null ) return CurrentEntry().Pkcs12Bag.RawContainer;
 		return PdfConstants.EmptyBytes;
 	}
 	
@@ -401,12 +399,14 @@ internal class CertificateStore
 				}
 			}
 		}
-		// Walking backwards while inserting each one at the front leaves the paired entries in
-		// their original relative order.
-		for( int i = linked.GetCount()- 1; i >= 0; i-- ) {
-			int j = linked.GetInt( i );
-			StoreEntry entry = EntryAt( j );
-			entries.RemoveAt( j );
+		// The paired entries are taken before any move, since each move shifts the indexes.
+		// Walking backwards while inserting each one at the front leaves them in their original
+		// relative order.
+		App.CertificateStorage.ObjectList moved = new App.CertificateStorage.ObjectList();
+		for( int i = 0; i < linked.GetCount(); i++ ) moved.Add( EntryAt( linked.GetInt( i ) ) );
+		for( int i = moved.Count - 1; i >= 0; i-- ) {
+			StoreEntry entry = (StoreEntry)moved[i];
+			entries.Remove( entry );
 			entries.InsertAt( entry, 0 );
 		}
 		return linked.GetCount() > 0;
