@@ -144,14 +144,18 @@ namespace PdfSigning2
         internal void SetCertificate(Certificate2 certificate)
         {
 
-            // Extensions are reloaded only for a non-null certificate. Clearing the certificate
-            // keeps the previous list, which CreateCsr and CreateCertificate still read.
+            // Extensions are reloaded for a non-null certificate. Clearing the certificate
+            // clears the list, which CreateCsr and CreateCertificate read.
             _certificate = certificate;
 
             if (certificate != null)
             {
 
                 _extensions = certificate.LoadExtensions();
+            }
+            else
+            {
+                _extensions = new ObjectList();
             }
         }
 
@@ -2704,7 +2708,7 @@ namespace PdfSigning2
 
             // Only the fields set here go back to defaults. Key length, validity, formats,
             // algorithms, log level, custom extensions and keys keep their current values.
-            // SetCertificate(null) leaves the loaded extension list unchanged.
+            // SetCertificate(null) also clears the loaded extension list.
             _publicExponent = 65537;
             _keyType = 1;
 
