@@ -28,9 +28,9 @@ namespace PdfSigning2
             }
 
             int certificateListSize = uiBuffer.ReadInt24();
-            // An empty chain returns without moving offset.
             if (certificateListSize == 0)
             {
+                offset[0] = uiBuffer.GetPosition();
                 return;
             }
 
