@@ -779,6 +779,11 @@ namespace PdfSigning2
 					}
 				}
 
+				if (selected == null)
+				{
+					return null;
+				}
+
 				return this.GetPublicKeyOf(selected.Certificate);
 			}
 		}
