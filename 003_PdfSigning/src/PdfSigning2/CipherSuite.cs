@@ -1372,7 +1372,7 @@ namespace PdfSigning2 {
         }
 
         public CipherSuite Clone()  {
-            return new CipherSuite(this.name, this.suiteId, this.keyExchange, this.macId, this.cipherName, this.keyLength * 8, this.recordIvSize, this.flags);
+            return new CipherSuite(this.name, this.suiteId, this.keyExchange, this.macId, this.cipherName, this.keyLength * 8, this.recordIvSize, this.flags, this.tlsVersion);
         }
 
         private static CipherSuite FindSuiteByName(string a)  {
