@@ -835,7 +835,7 @@ namespace PdfSigning2
         private void SendHandshake(PacketBuffer a)
         {
             SetHandshakeLength(a);
-            handshakeMessages.WriteBytes(a.GetRawData());
+            handshakeMessages.WriteBytes(a.ToArray());
             SendRecord(22, pendingParams.Version, a);
         }
 
@@ -1490,7 +1490,7 @@ namespace PdfSigning2
                 byte[] array8 = ComputeMac(currentParams.ReadState, array7, num8, num10 - num8, num11, b);
                 if (!currentParams.ReadState.cipher.IsRc4() && currentParams.IsTls())
                 {
-                    for (int j = num6 - 2; j > num6 - 1 - num7; j--)
+                    for (int j = num6 - 2; j >= num6 - 1 - num7; j--)
                     {
                         if (array7[j] != (byte)num7)
                         {
@@ -1634,7 +1634,6 @@ namespace PdfSigning2
                     WaitForData();
                 }
             }
-            DeliverData(pendingAppData, 0, pendingAppData.Length);
         }
 
         private void ProcessEndOfEarlyData(PacketBuffer a)
@@ -1740,7 +1739,7 @@ namespace PdfSigning2
                 buffer.WriteBytes(a);
             }
             buffer.ResetPosition();
-            while (buffer.GetRemainingLength() > 4)
+            while (buffer.GetRemainingLength() >= 4)
             {
                 int length2 = StringHelper.ReadBigEndian(buffer.GetBytes(buffer.GetPosition() + 1, 3), 0, 3);
                 if (buffer.GetRemainingLength() < length2 + 4)
@@ -2105,6 +2104,11 @@ namespace PdfSigning2
                             int length = info.ReadByte();
                             if (length == 0)
                             {
+                                if (state == AlertUnexpectedMessage)
+                                {
+                                    SendAlert(2, 40);
+                                    throw new EngineException(DecodeErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
+                                }
                                 clientVerifyData = (serverVerifyData = PdfConstants.EmptyBytes);
                             }
                             else
@@ -2136,6 +2140,11 @@ namespace PdfSigning2
             {
                 if (array3[n] == 255)
                 {
+                    if (state == AlertUnexpectedMessage)
+                    {
+                        SendAlert(2, 40);
+                        throw new EngineException(DecodeErrorCode, "Invalid EXT_RENEGOTIATION_INFO");
+                    }
                     secureRenegotiation = true;
                     serverVerifyData = (clientVerifyData = PdfConstants.EmptyBytes);
                 }
@@ -3485,6 +3494,10 @@ namespace PdfSigning2
                     {
                         text = "SHA1";
                     }
+                    else if (num3 == 1281)
+                    {
+                        text = "SHA384";
+                    }
                     else if (num3 == 1025)
                     {
                         text = "SHA256";
@@ -4439,6 +4452,10 @@ namespace PdfSigning2
                         {
                             ReportWarning(CertificateChainErrorCode, "Could not get certificate chain for our certificate");
                         }
+                        else
+                        {
+                            array = list3.ToArray();
+                        }
                     }
                 }
                 catch (EngineException)
@@ -4522,6 +4539,10 @@ namespace PdfSigning2
                         if (!flag)
                         {
                             ReportWarning(CertificateChainErrorCode, "Could not get certificate chain for our certificate");
+                        }
+                        else
+                        {
+                            array = list3.ToArray();
                         }
                     }
                 }
