@@ -657,10 +657,11 @@ namespace PdfSigning2 {
 					if (decoder != null) {
 						buffer = decoder.Decode(buffer, offset, count);
 						count = buffer.Length;
+						offset = 0;
 					}
-	                // Decoded bytes are always passed from offset 0 because Decode returns a fresh
-	                // array.
-	                Consume(buffer, 0, count);
+	                // Decoded bytes start at offset 0 because Decode returns a fresh array; a
+	                // parser buffer without decoding keeps the parser's offset.
+	                Consume(buffer, offset, count);
                     // Reading stops as soon as the recipient list has been fully parsed; the
                     // remaining encrypted content is not read.
                     if (contentInfo.ExplicitContent.Inner is SignedDataContent && ((SignedDataContent)contentInfo.ExplicitContent.Inner).Signers.complete) {
