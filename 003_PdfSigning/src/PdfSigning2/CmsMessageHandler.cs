@@ -234,14 +234,14 @@ namespace PdfSigning2
             string errorMessage = "";
             int errorCode = 0;
             // Signers are tried in order, and the loop stops at the first one that verifies. Only
-            // the first failure's message and code are kept. Note that errorMessage is never
-            // cleared once a later signer succeeds, so any earlier failure is still thrown after
-            // the loop.
+            // the first failure's message and code are kept, and they are cleared once a later
+            // signer verifies.
             for (int i = 0; i < signerCount; i++)
             {
                 try
                 {
                     VerifySigner(content, contentIsDigest, info, i, requirePss);
+                    errorMessage = "";
                 }
                 catch (Exception ex)
                 {
