@@ -803,11 +803,11 @@ namespace PdfSigning2 {
                             }
                         }
                     } else {
-                        // An empty value clears both /V and /AS. Only text and list boxes then get
+                        // An empty value clears both /V and /AS. Text, combo and list boxes then get
                         // a rebuilt, empty appearance.
                         GetWidgetDictionary().RemoveKey("V");
                         GetWidgetDictionary().RemoveKey("AS");
-                        if (kind == FormFieldKind.Text || kind == FormFieldKind.ListBox) {
+                        if (kind == FormFieldKind.Text || kind == FormFieldKind.ComboBox || kind == FormFieldKind.ListBox) {
                             rebuildAppearance = true;
                         }
                     }
@@ -1925,8 +1925,7 @@ namespace PdfSigning2 {
 
         public PdfReference GetPage(PdfDocument document, int index, bool throwIfMissing) {
             List<PdfReference> pages = GetPages(document);
-            // Only the upper bound is checked. A negative index throws from the list itself.
-            if (pages != null && index < pages.Count) {
+            if (pages != null && index >= 0 && index < pages.Count) {
                 return pages[index];
             }
 
