@@ -1212,8 +1212,8 @@ namespace PdfSigning2 {
         State = CongestionAvoidanceState;
         BytesAckedInAvoidance += packet.Size;
         if (BytesAckedInAvoidance >= CongestionWindow) {
+          BytesAckedInAvoidance -= CongestionWindow;
           CongestionWindow += MaxDatagramSize;
-          BytesAckedInAvoidance -= MaxDatagramSize;
         }
         
       }
