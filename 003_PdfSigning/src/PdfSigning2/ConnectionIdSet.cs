@@ -3,7 +3,7 @@ using App.CertificateStorage;
 namespace PdfSigning2 {
     /// <summary>
     /// Tracks the local and remote connection ids. remoteIds is kept sorted by sequence number so
-    /// that retiring can stop at the first higher sequence.
+    /// that retiring can stop at the first sequence that is not lower.
     /// </summary>
     internal class ConnectionIdSet {
         private ConnectionId localId;
@@ -76,9 +76,9 @@ namespace PdfSigning2 {
             retiredPriorTo = retirePriorTo;
             for (int i = 0; i < remoteIds.Count; i++) {
                 ConnectionId id = (ConnectionId)remoteIds[i];
-                // Relies on the ascending order of remoteIds: every entry up to the first sequence
-                // above retirePriorTo is retired. The entry equal to retirePriorTo is retired too.
-                if (id.Sequence > retirePriorTo) {
+                // Relies on the ascending order of remoteIds: every entry below retirePriorTo is
+                // retired, up to the first sequence that is not lower.
+                if (id.Sequence >= retirePriorTo) {
                     break;
                 }
                 id.State = ConnectionId.StateRetired;
