@@ -40,7 +40,8 @@ namespace PdfSigning {
 
             // HTTP CONNECT asks the proxy for a tunnel to the remote host and port, for example
             // "CONNECT host:443 HTTP/1.0".
-            request = "CONNECT " + remoteHost + ":" + Convert.ToString(remotePort) + " HTTP/1.0\r\n";
+            string host = CoreUtilities.IsIPv6Text(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+            request = "CONNECT " + host + ":" + Convert.ToString(remotePort) + " HTTP/1.0\r\n";
             var credentials = proxy._NWE();
             // The Basic authorization header is added only when credentials are non-empty.
             if (credentials.Length > 0) {
