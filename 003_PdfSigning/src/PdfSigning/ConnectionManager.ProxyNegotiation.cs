@@ -272,13 +272,14 @@ namespace PdfSigning
 			{
 				// The digest URI defaults to "host:port" of the target, for example
 				// "example.org:443", unless the proxy sets its own auth URI.
-				string uri = StringUtil.IsNullOrEmpty(owner.proxy.GetAuthUri()) ? owner.GetRemoteHost() + ":" + owner.GetRemotePort().ToString() : owner.proxy.GetAuthUri();
+				string host = CoreUtilities.IsIPv6Text(owner.GetRemoteHost()) ? "[" + owner.GetRemoteHost() + "]" : owner.GetRemoteHost();
+				string uri = StringUtil.IsNullOrEmpty(owner.proxy.GetAuthUri()) ? host + ":" + owner.GetRemotePort().ToString() : owner.proxy.GetAuthUri();
 				owner.responseHeaders.SetCredentials(owner.proxy.GetUser(), owner.proxy.GetPassword());
 				owner.responseHeaders.SetRequest("CONNECT", uri, SecurityProviderBase.EmptyBytes);
 				string authorization = owner.responseHeaders.GetAuthorization();
 				// Content-Length 0 and Keep-Alive ask the proxy to keep this connection, which
 				// carried the challenge, open for the authorized CONNECT.
-				string request = "CONNECT " + owner.GetRemoteHost() + ":" + owner.GetRemotePort().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + authorization + "\r\n" + owner.BuildUserAgentHeader() + "\r\n";
+				string request = "CONNECT " + host + ":" + owner.GetRemotePort().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + authorization + "\r\n" + owner.BuildUserAgentHeader() + "\r\n";
 				TaskAwaiter taskAwaiter = owner.ProcessChallengeAsync(StringUtil.GetBytes(request)).GetAwaiter();
 				// If the send completes at once, the phase moves on here. Otherwise the resume at
 				// State 2 sets the same phase.
@@ -602,7 +603,7 @@ namespace PdfSigning
 				TaskAwaiter taskAwaiter = owner.ProcessChallengeAsync(StringUtil.GetBytes(string.Concat(new object[]
 				{
 					"CONNECT ",
-					owner.GetRemoteHost(),
+					CoreUtilities.IsIPv6Text(owner.GetRemoteHost()) ? "[" + owner.GetRemoteHost() + "]" : owner.GetRemoteHost(),
 					":",
 					owner.GetRemotePort(),
 					" HTTP/1.0\r\nProxy-Authorization: ",
