@@ -132,19 +132,19 @@ namespace PdfSigning2
                                         }
 										
 										// More matches may fall inside the same run. fullText
-										// offsets are used against newText, so these offsets
-										// assume earlier replacements in this run kept the same
-										// length.
+										// offsets are moved by the change in length that newText
+										// has had so far.
 										if (matchIndex + searchText.Length < runStart + runText.Length) {
 											matchIndex = fullText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.OrdinalIgnoreCase);
 											while (matchIndex != -1 && runStart + runText.Length > matchIndex) {
                                                 string[] moreReplacements = new string[] {replacement};
                                                 if (IsReplacementAllowed(textOffset, searchText, moreReplacements)) {
-                                                    if (matchIndex - runStart + searchText.Length < newText.Length) {
-                                                        newText = StringHelper.SubstringRange(newText, 0, matchIndex - runStart) + moreReplacements[0] + StringHelper.SubstringFrom(newText, matchIndex - runStart + searchText.Length);
+                                                    int cut = matchIndex - runStart + newText.Length - runText.Length;
+                                                    if (cut + searchText.Length < newText.Length) {
+                                                        newText = StringHelper.SubstringRange(newText, 0, cut) + moreReplacements[0] + StringHelper.SubstringFrom(newText, cut + searchText.Length);
                                                     }
                                                     else {
-                                                        newText = StringHelper.SubstringRange(newText, 0, matchIndex - runStart) + moreReplacements[0];
+                                                        newText = StringHelper.SubstringRange(newText, 0, cut) + moreReplacements[0];
                                                     }
                                                 }
 												count++;
@@ -174,15 +174,24 @@ namespace PdfSigning2
 							i++;
                         }
 					}
-					// textOffset advances only for text objects. Text shown by Tj or TJ operators
-					// placed directly in this container adds nothing here, although GetText
-					// includes it.
+					// textOffset advances for text objects and nested containers. Text shown by Tj
+					// or TJ operators placed directly in this container adds nothing here, although
+					// GetText includes it.
 					textOffset = textOffset + objectText.Length;
                 }
 				else if (node is ContentContainer2) {
                     // Nested containers search their own text on their own, so a match that
                     // crosses a container boundary is not found.
+                    int nestedLength = ((ContentContainer2)node).GetText().Length;
                     count = count + ((ContentContainer2)node).ReplaceText(searchText, replacement);
+                    textOffset = textOffset + nestedLength;
+                    // Matches that start inside the nested text were handled there.
+                    if (matchIndex < textOffset) {
+                        matchIndex = fullText.IndexOf(searchText, textOffset, StringComparison.OrdinalIgnoreCase);
+                        if (matchIndex == -1) {
+                            return count;
+                        }
+                    }
                 }
             }
 			
