@@ -182,7 +182,7 @@ namespace PdfSigning2 {
 								ArrayUtil.Copy(operands, 0, matrix, 0, 6);
 								current.AddConcatMatrix(matrix);
 							} else {
-								current.AddText(StringHelper.Slice(content, 0, pos + 1));
+								current.AddText(StringHelper.Slice(content, 0, pos));
 							}
 							content = StringHelper.SliceFrom(content, pos).Trim();
 							continue;
@@ -222,7 +222,7 @@ namespace PdfSigning2 {
 								current.AddOperator("Tj", null, builder.CreateTextRun(literal, currentFont));
 								content = StringHelper.SliceFrom(content, 1).Trim();
 							} else {
-								current.AddText("(" + literal + ")");
+								current.AddText(literal);
 							}
 						} else {
 							current.AddText(content);
@@ -236,6 +236,8 @@ namespace PdfSigning2 {
 							if ((content.StartsWith("Tj", StringComparison.Ordinal) != false)) {
 								current.AddOperator("Tj", null, builder.CreateTextRun(hexText, currentFont));
 								content = StringHelper.SliceFrom(content, 2).Trim();
+							} else {
+								current.AddText(hexText);
 							}
 						} else {
 							content = "";
