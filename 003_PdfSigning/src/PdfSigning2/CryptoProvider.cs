@@ -1054,7 +1054,7 @@ namespace PdfSigning2
             return value.ModPow(exponent, modulus);
         }
 
-        public void FillNonZeroRandom(byte[] buffer, int offset, int count)
+        public void FillAllRandom(byte[] buffer, int offset, int count)
         {
             // A null buffer or a zero count is a no-op.
             if (buffer == null || count == 0)
@@ -1063,14 +1063,14 @@ namespace PdfSigning2
             }
             if (offset == 0 && count == buffer.Length)
             {
-                GetRandom().GetNonZeroBytes(buffer);
+                GetRandom().GetBytes(buffer);
                 return;
             }
             // Clamps count so the copy never runs past the end of buffer. A negative offset or one
             // beyond the buffer length is not handled here.
             count = Math.Min(count, buffer.Length - offset);
             byte[] temp = new byte[count];
-            GetRandom().GetNonZeroBytes(temp);
+            GetRandom().GetBytes(temp);
             Array.Copy(temp, 0, buffer, offset, count);
         }
 
@@ -1118,9 +1118,7 @@ namespace PdfSigning2
                         }
                     }
                 }
-                // All random output from these shared generators is non-zero bytes, so callers
-                // never receive a zero byte.
-                _drbgRandom.FillNonZeroRandom(buffer, offset, count);
+                _drbgRandom.FillAllRandom(buffer, offset, count);
                 return;
             }
             if (IsFipsMode())
@@ -1135,7 +1133,7 @@ namespace PdfSigning2
                         }
                     }
                 }
-                _fipsRandom.FillNonZeroRandom(buffer, offset, count);
+                _fipsRandom.FillAllRandom(buffer, offset, count);
                 return;
             }
             if (_sharedRandom.IsUninitialized())
@@ -1148,7 +1146,7 @@ namespace PdfSigning2
                     }
                 }
             }
-            _sharedRandom.FillNonZeroRandom(buffer, offset, count);
+            _sharedRandom.FillAllRandom(buffer, offset, count);
         }
 
         public static int NextRandomInt()
@@ -1304,9 +1302,7 @@ namespace PdfSigning2
             CryptoProvider provider = new CryptoProvider();
             try
             {
-                // The algorithm argument is not used here. This helper always initialises
-                // "blake2s".
-                provider.InitializeBlake2("blake2s", key, outputBits);
+                provider.InitializeBlake2(algorithm, key, outputBits);
                 provider.HashBlake2(data, true);
                 return provider.FinishBlake2();
             }
