@@ -857,7 +857,7 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
    public static bool IsValidKeySize( KeySizes[] sizes, int keySize) {
       for( int i = 0; i < sizes.Length; i++) {
          KeySizes range = sizes[i];
-         if( (keySize >= GetMinKeySize( range) && keySize <= GetMaxKeySize( range)) && ((keySize -  GetMinKeySize( range)) % GetKeySizeStep( range)) == 0) {
+         if( (keySize >= GetMinKeySize( range) && keySize <= GetMaxKeySize( range)) && (GetKeySizeStep( range) == 0 ? keySize == GetMinKeySize( range) : ((keySize -  GetMinKeySize( range)) % GetKeySizeStep( range)) == 0)) {
             return true;
          }
       }
@@ -932,13 +932,11 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
        System.Array.Copy(buffer, available - pendingLength, pending, 0, pendingLength);
        available -= pendingLength;
        hasPending = true;
-       written = transform.TransformBlock(buffer, offset, available, buffer, 0);
+       written = available > 0 ? transform.TransformBlock(buffer, offset, available, buffer, 0) : 0;
        output.Write(buffer, 0, written);
        total += written;
-       // Any input bytes the transform did not consume in this call are moved to the front and
-       // carried into the next read through offset.
-       System.Array.Copy(buffer, offset + available - written, buffer, 0, available - written);
-       offset = available - written;
+       // TransformBlock consumes all of its input, so the next read starts at the front of buffer.
+       offset = 0;
      }
 
      if (hasPending)
@@ -968,7 +966,7 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
          return null;
       }
       if( step.TestBit( 0)) {
-         return FindPrimeInRange( low, high, BigNumber.Zero.Subtract( value).Multiply( step).Mod( two).Add( value), step.Multiply( two));
+         return FindPrimeInRange( low, high, BigNumber.One.Subtract( value).Mod( two).Multiply( step).Add( value), step.Multiply( two));
       }
       low = value.Subtract( low).Mod( step).Add( low);
       if( low.CompareTo( high) == 1) {
