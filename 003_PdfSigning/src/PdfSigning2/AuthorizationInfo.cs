@@ -329,6 +329,10 @@ namespace PdfSigning2 {
                 throw new EngineException(0, "Invalid auth opaque");
             if (!nonce.Equals(authNonce))
                 throw new EngineException(0, "Invalid auth nonce");
+            if (algorithm.Length == 0)
+                algorithm = "MD5";
+            if (!algorithm.StartsWith("MD5", StringComparison.Ordinal))
+                throw new EngineException(0, "Invalid auth algorithm");
 
             // A missing nc leaves the count at zero.
             nonceCount = StringHelper.IsNullOrEmpty(nc) ? 0 : (int)StringHelper.ParseNumber(nc);
