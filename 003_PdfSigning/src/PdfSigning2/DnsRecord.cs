@@ -210,6 +210,7 @@ namespace PdfSigning2
 			{
 				if (StringHelper.EqualsIgnoreCase (fieldName , names[i]))
 				{
+					SetFieldIndex (i);
 					return FormatField (i);
 				}
 			}
@@ -526,7 +527,7 @@ namespace PdfSigning2
 								_outBuffer.Clear ();
 								mask = 128;
 								int port = 0;
-								for ( ; pos < _buffer.Length ; pos++) {
+								for ( ; pos < _buffer.Length && pos < _offset + _dataLength ; pos++) {
 									for (int bit = 0 ; bit < 8 ; bit++) {
 										if ((_buffer [pos] & mask >> bit) != 0) {
 											if (_outBuffer.GetLength () > 0) {
@@ -570,13 +571,13 @@ namespace PdfSigning2
 							pos += 2;
 							if (index != 1)
 							{
-								pos = ReadDomainName (_buffer, pos, _outBuffer);
+								pos = ReadCharacterString (_buffer, pos, _outBuffer);
 								if (index != 2)
 								{
-									pos = ReadDomainName (_buffer, pos, _outBuffer);
+									pos = ReadCharacterString (_buffer, pos, _outBuffer);
 									if (index != 3)
 									{
-										pos = ReadDomainName (_buffer, pos, _outBuffer);
+										pos = ReadCharacterString (_buffer, pos, _outBuffer);
 										if (index != 4)
 										{
 											pos = ReadDomainName (_buffer, pos, _outBuffer);
@@ -617,11 +618,12 @@ namespace PdfSigning2
 						if (index != 0)
 						{
 							pos++;
+							int suffixLength = (128 - prefixLength + 7) / 8;
 							_outBuffer.Clear ();
-							_outBuffer.Append (StringHelper.GetBytes (StringHelper.FormatBytes (_buffer, pos, TypeTxt - prefixLength) ?? ""));
+							_outBuffer.Append (StringHelper.GetBytes (StringHelper.FormatBytes (_buffer, pos, suffixLength) ?? ""));
 							if (index != 1)
 							{
-								ReadDomainName (_buffer , TypeTxt , _outBuffer);
+								ReadDomainName (_buffer , pos + suffixLength , _outBuffer);
 							}
 						}
 						break;
@@ -649,6 +651,12 @@ namespace PdfSigning2
 		private static int ReadDomainName(byte[] data , int pos , ByteBuffer2 output) {
 			output.Clear ();
 			return ParseDomainName (data , pos , output , true);
+		}
+
+		private static int ReadCharacterString(byte[] data , int pos , ByteBuffer2 output) {
+			output.Clear ();
+			output.Append (StringHelper.SubArray (data, pos + 1, data[pos] & 255));
+			return pos + (data[pos] & 255) + 1;
 		}
 
 		private static int ParseDomainName(byte[] data , int pos , ByteBuffer2 output , bool decompress) {
