@@ -130,6 +130,15 @@ namespace PdfSigning2
 
 		public App.CertificateStorage.ObjectList GetCurrentRecords()
 		{
+			if (recordSource == SourceAll)
+			{
+				App.CertificateStorage.ObjectList all = new App.CertificateStorage.ObjectList();
+				for (int i = 0; i < records.Length; i++)
+				{
+					all.AddRange(records[i]);
+				}
+				return all;
+			}
 			return records[recordSource];
 		}
 
@@ -744,7 +753,7 @@ namespace PdfSigning2
 				int questionKind = reader.GetLineNumber();
 				NavigableNode answers = GetJsonNode(reader, "/json/Answer");
 				NavigableNode additional = GetJsonNode(reader, "/json/Additional");
-				NavigableNode authority = GetJsonNode(reader, "/json/authority");
+				NavigableNode authority = GetJsonNode(reader, "/json/Authority");
 				line = "\t\tquestions = " + questions.CountChildren().ToString();
 				line += ", answers = " + answers.CountChildren().ToString();
 				line += ", authority records = " + authority.CountChildren().ToString();
