@@ -326,9 +326,14 @@ namespace PdfSigning2
       // Registering the source page itself first means references back to the page, such as an
       // annotation's P entry, resolve to the new copy instead of recursing.
       AddMapping(pendingPage.PageLabel, PdfHelper.FindPageNode(a.PageDictionary), d, false);
-      for (int g = 0; g < a.PageDictionary.GetCount(); g++)
+      string[] inheritedKeys = { "Resources", "MediaBox", "CropBox", "Rotate" };
+      int keyCount = a.PageDictionary.GetCount();
+      for (int g = 0; g < keyCount + inheritedKeys.Length; g++)
       {
-        string h = a.PageDictionary.GetKeyAt(g);
+        // After the page's own keys, the inheritable ones it lacks are taken from its parents.
+        string h = g < keyCount ? a.PageDictionary.GetKeyAt(g) : inheritedKeys[g - keyCount];
+        if (g >= keyCount && a.PageDictionary.ContainsKey(h))
+          continue;
         // At PDF/A level 1 the page Group entry is dropped from the copy.
         if (enforcePdfA && pdfALevel == 1 && StringHelper.AreEqual(h, "Group"))
           continue;
@@ -337,6 +342,8 @@ namespace PdfSigning2
           e = PdfHelper.FindInheritedAttribute(a.PageDictionary, h, false);
         else
           e = a.PageDictionary.GetObjectAt(g);
+        if (e == null && g >= keyCount)
+          continue;
         bool f = IsCopyByReference(h);
         if (e is PdfReference)
         {
@@ -1193,6 +1200,7 @@ namespace PdfSigning2
           catch (Exception)
           {
           }
+          f.Close();
         }
       }
     }
