@@ -233,6 +233,8 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		negotiatedProtocols = "";
 		caCerts = "";
 		clientCaCerts = "";
+		keyLogFile = "";
+		sessionOptions = new CodecOptions();
 		allowWeakDhKeys = false;
 		logSslPackets = false;
 		sslDebugEnabled = false;
@@ -259,6 +261,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		responseEncoding = null;
 		raiseProxyReadErrors = true;
 		useNtlmV2 = true;
+		maskSensitiveData = true;
 		kerberosKdc = "";
 		responseLength = 0;
 		eventChunkSize = 0;
@@ -3353,7 +3356,8 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	void SendHttpConnect()
 	{
-		string request = "CONNECT " + remoteHost + ":" + remotePort.ToString() + " HTTP/1.0\r\n";
+		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		string request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\n";
 		string authorization = firewall.GetAuthorization();
 		if (authorization.Length > 0)
 		{
@@ -3557,7 +3561,8 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	{
 		string token = CreateAuthToken(GetAuthScheme(), firewall.GetUser(), firewall.GetPassword(), GetRemoteHost(), "");
 		OnLog(2, GetAuthLog(), "Info");
-		String request = "CONNECT " + remoteHost + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + token + "\r\nProxy-Connection: Keep-Alive\r\n" + GetUserAgentHeader() + LineEnding;
+		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		String request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + token + "\r\nProxy-Connection: Keep-Alive\r\n" + GetUserAgentHeader() + LineEnding;
 		SendRaw(StringHelper.StringToBytes((request).ToString()));
 		if (firewallData.Length != 0)
 		{
@@ -3590,7 +3595,8 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	void SendDigestConnect()
 	{
-		String request = "CONNECT " + remoteHost + ":" + remotePort.ToString() + " HTTP/1.0\r\nHost: " + remoteHost + ":" + remotePort.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + GetUserAgentHeader() + LineEnding;
+		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		String request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nHost: " + host + ":" + remotePort.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + GetUserAgentHeader() + LineEnding;
 		SendRaw(StringHelper.StringToBytes((request).ToString()));
 		if (firewallData.Length != 0)
 		{
@@ -3733,7 +3739,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 			break;
 
 		case 3:
-			bodyRead += data.Length;
+			bodyRead += lineBuffer.Length();
 			if (!chunked && bodyRead < bodyLength)
 			{
 				break;
@@ -3761,13 +3767,14 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		case 4:
 			// FirewallTunnelDigestAuthURI, stored in the bypass list field, overrides the digest
 			// URI. Without it the URI is host:port.
-			string uri = StringHelper.IsNullOrEmpty(firewall.GetBypassList()) ? GetRemoteHost() + ":" + GetRemotePort().ToString() : firewall.GetBypassList();
+			string host = SystemUtilities.IsIPv6Literal(GetRemoteHost()) ? "[" + GetRemoteHost() + "]" : GetRemoteHost();
+			string uri = StringHelper.IsNullOrEmpty(firewall.GetBypassList()) ? host + ":" + GetRemotePort().ToString() : firewall.GetBypassList();
 
 			digestAuthenticator.SetCredentials(firewall.GetUser(), firewall.GetPassword());
 			digestAuthenticator.SetRequest("CONNECT", uri, PdfConstants.EmptyBytes);
 			string authorization = digestAuthenticator.GetAuthorization();
 
-			String request = "CONNECT " + GetRemoteHost() + ":" + GetRemotePort().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + authorization + LineEnding + GetUserAgentHeader() + LineEnding;
+			String request = "CONNECT " + host + ":" + GetRemotePort().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + authorization + LineEnding + GetUserAgentHeader() + LineEnding;
 			SendRaw(StringHelper.StringToBytes((request).ToString()));
 			firewallStep = 5;
 			break;
@@ -3923,7 +3930,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 			// The request is built as 11 parts, matching ConnectRequestPartCount.
 			string[] parts = new string[ConnectRequestPartCount];
 			parts[0] = "CONNECT ";
-			parts[1] = GetRemoteHost();
+			parts[1] = SystemUtilities.IsIPv6Literal(GetRemoteHost()) ? "[" + GetRemoteHost() + "]" : GetRemoteHost();
 			parts[2] = ":";
 			parts[3] = GetRemotePort().ToString();
 			parts[4] = " HTTP/1.0\r\nProxy-Authorization: ";
