@@ -679,8 +679,8 @@ internal class BufferedPipeStream : StreamAdapter {
 					connection.ProcessNow();
 				}
 			}
+			bufferedBytes -= total;
 		}
-		bufferedBytes -= total;
 		return total;
 	}
     
