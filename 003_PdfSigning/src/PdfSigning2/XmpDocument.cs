@@ -1221,6 +1221,16 @@ namespace PdfSigning2 {
 			}
 		}
 
+		/// <summary>
+		/// Closes a file opened by FromFile; a wrapped stream is left open for its owner.
+		/// </summary>
+		public void Close () {
+			if (file != null) {
+				file.Close ();
+				file = null;
+			}
+		}
+
 		public bool IsClosed () {
 			if (file == null) {
 				return (stream == null);
