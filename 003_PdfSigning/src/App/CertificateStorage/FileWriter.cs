@@ -62,5 +62,6 @@ namespace App.CertificateStorage
         public void Write(byte[] buffer) { file.Write(buffer, 0, buffer.Length); }
         public void Write(byte[] buffer, int offset, int count) { file.Write(buffer, offset, count); }
         public void Flush() { file.Flush(); }
+        public void Close() { file.Dispose(); }
     }
 }
