@@ -697,7 +697,7 @@ internal class QpackTable{
 			entries.Add((object)new HeaderField("vary", "accept-encoding"));
 			entries.Add((object)new HeaderField("vary", "origin"));
 			entries.Add((object)new HeaderField("x-content-type-options", "nosniff"));
-			entries.Add((object)new HeaderField("x-xss-protection", "1; mode-block"));
+			entries.Add((object)new HeaderField("x-xss-protection", "1; mode=block"));
 			entries.Add((object)new HeaderField(":status", "100"));
 			entries.Add((object)new HeaderField(":status", "204"));
 			entries.Add((object)new HeaderField(":status", "206"));
