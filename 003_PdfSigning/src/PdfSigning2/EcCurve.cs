@@ -77,9 +77,7 @@ namespace PdfSigning2
                 return false;
             }
             EcCurve curve = (EcCurve)obj;
-            // Object.Equals on byte arrays compares references, so two curves with separately
-            // supplied equal seeds compare unequal.
-            return (_field.Equals(curve._field) && _coefficientA.Equals(curve._coefficientA) && _coefficientB.Equals(curve._coefficientB) && (Object.Equals(_seed, curve._seed)));
+            return (_field.Equals(curve._field) && _coefficientA.Equals(curve._coefficientA) && _coefficientB.Equals(curve._coefficientB) && (System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(_seed, curve._seed)));
         }
 
         public override int GetHashCode()
