@@ -48,6 +48,9 @@ namespace PdfSigning2 {
 
     public CurveNames GetKeyHandleAt(int curve) {
       // This permanently changes the stored curve before exporting. It is not a read-only lookup.
+      if (_keyParams._bYD != curve) {
+        _keyParams = new CurveNames();
+      }
       _keyParams._bYD = curve;
       return BuildExportedKey(true);
     }
