@@ -136,6 +136,10 @@ return VerifyHash(hash.ComputeHash(data),signature);
 public bool VerifyDataWithHash(byte[] data,byte[] signature,
 System.Security.Cryptography.HashAlgorithm hash)
 {
+if(keyParams.IsEdwardsCurve())
+{
+return EddsaVerify(data,signature,false,EmptyBytes);
+}
 return VerifyHash(hash.ComputeHash(data),signature);
 }
 public byte[] SignHash(byte[] hash)
@@ -1162,18 +1166,10 @@ else
 byte[] result=EmptyBytes;
 if(dataLength>0)
 {
-try
-{
-result=cipherTransform.TransformFinalBlock(pendingData,0,dataLength);
-}
-catch(System.Exception ex)
-{
-throw new System.Security.Cryptography.CryptographicException(ex.Message);
-}
 ((System.Security.Cryptography.HashAlgorithm)mac).TransformBlock(pendingData,0,dataLength,pendingData,0);
 }
-// Every expected MAC byte must equal the received one; the first mismatch throws. The plaintext is
-// only returned after a full match.
+// Every expected MAC byte must equal the received one; the first mismatch throws. The ciphertext is
+// only decrypted after a full match.
 byte[] expected=ComputeMac(mac,macSharedInfo,includeEphemeralKey);
 for(int i=0;i<expected.Length;i++)
 {
@@ -1181,6 +1177,17 @@ if(expected[i]!=
 pendingData[dataLength+i])
 {
 throw new System.Security.Cryptography.CryptographicException("Failed to decrypt.");
+}
+}
+if(dataLength>0)
+{
+try
+{
+result=cipherTransform.TransformFinalBlock(pendingData,0,dataLength);
+}
+catch(System.Exception ex)
+{
+throw new System.Security.Cryptography.CryptographicException(ex.Message);
 }
 }
 return result;
