@@ -73,10 +73,9 @@ namespace PdfSigning2
             TlsExtension exElement = Find(type);
             if (exElement == null && add)
             {
-                // The new extension keeps type 0 (ServerName) until a setter assigns its type. A
-                // caller that sets no type leaves a ServerName entry behind.
                 Items.Add(new TlsExtension());
                 exElement = (TlsExtension)Items[Items.Count - 1];
+                exElement.extensionType = type;
             }
             return exElement;
         }
