@@ -149,11 +149,11 @@ namespace PdfSigning2
 		}
 
 		public void SetBypassList(string value) {
-			_bypassList = value;
+			_bypassList = value != null ? value : "";
 		}
 
 		public void SetTag(string value) {
-			_tag = value;
+			_tag = value != null ? value : "";
 		}
 
 		private void UpdateAuthorization() {
