@@ -39,6 +39,7 @@ namespace PdfSigning2{
                 fields = PdfArray.Create(AcroForm.GetDocument());
                 AcroForm.AddEntry("Fields", fields);
                 fields.SetFormatted(true);
+                AcroForm.SetAutoRebuild(true);
             }
         }
 
