@@ -1494,9 +1494,9 @@ namespace PdfSigning2
 				0,
 				2
 			);
-			// The buffered length includes the 2-byte prefix, so this test passes two bytes early;
-			// a reply is forwarded once the buffer holds at least the announced length.
-			if (buffer._TgE() >= messageLength)
+			// A reply is forwarded once the buffer holds the announced length plus the 2-byte
+			// prefix.
+			if (buffer._TgE() >= messageLength + 2)
 			{
 				resolver.ForwardData(
 					buffer._Z8f(2),
