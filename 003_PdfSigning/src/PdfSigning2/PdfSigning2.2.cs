@@ -108,7 +108,7 @@ internal class Http2Session {
 		if (timeoutSeconds <= 0) {
 			return;
 		}
-		if (ArrayUtil.CurrentTimeMillis() > deadline) {
+		if (currentStream != null && ArrayUtil.CurrentTimeMillis() > deadline) {
 			currentStream.OnTimeout();
 		}
 	}
