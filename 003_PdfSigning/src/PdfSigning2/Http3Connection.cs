@@ -423,6 +423,7 @@ namespace PdfSigning2 {
 			}
 		}
 		private void ReadContentLength(ObjectList headers) {
+			contentLength = -1;
 			for (int i = 0; i < headers.Count; i += 0x02) {
 				if (StringHelper._PK((String)headers[i], "content-length")) {
 					contentLength = StringHelper._J0e((String)headers[i + 1]);
