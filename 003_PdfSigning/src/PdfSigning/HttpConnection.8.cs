@@ -70,7 +70,7 @@ namespace PdfSigning {
 				// Upload size is counted only when measuring is asked for and authentication is
 				// needed; otherwise it stays zero.
 				if(MeasureUpload && NeedsAuthentication()) {
-					uploadSize = GetDataLength() + payloadBuffer.Length;
+					uploadSize = GetDataLength() + (payloadBuffer == null ? 0 : payloadBuffer.Length);
 				}
 
 				ObjectList headers = await http3Session.BuildHeadersAsync(urlScheme, Url, (isDisposed ? proxyList : serverPath));
@@ -106,7 +106,7 @@ namespace PdfSigning {
 						OnProgress(0);
 					}
 
-					if(payloadBuffer.Length > 0) {
+					if(payloadBuffer != null && payloadBuffer.Length > 0) {
 						LogDebug2("Preparing PostData", InfoCategory);
 						await http3Session.SendDataAsync(connectionId, new ByteArrayContent(payloadBuffer), true);
 					}
