@@ -508,7 +508,7 @@ namespace PdfSigning2 {
 				value = stream.GetDictionary().GetValue("ImageMask");
 				if ((value is PdfBoolean && ((PdfBoolean)value).IsTrue()) != false) {
 					value = stream.GetDictionary().GetValue("Decode");
-					if ((value is PdfArray && ((PdfArray)value).GetCount() == 2 && ((PdfArray)value).Get(0) is PdfReal && ((PdfReal)((PdfArray)value).Get(0)).GetInt() == 0) != false) {
+					if ((value == null || (value is PdfArray && ((PdfArray)value).GetCount() == 2 && ((PdfArray)value).Get(0) is PdfReal && ((PdfReal)((PdfArray)value).Get(0)).GetInt() == 0)) != false) {
 						this.SetImageType(PdfImageType.pitMask);
 						return;
 					}
