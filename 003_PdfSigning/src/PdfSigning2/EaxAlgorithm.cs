@@ -161,6 +161,7 @@ namespace PdfSigning2
 
 			public override void ProcessAad(byte[] iv, byte[] associatedData, byte[] tag, int tagSize)
 			{
+				state.tag = tag;
 				AesOcbEngine.Init(state, false, key, iv, associatedData, tagSize);
 			}
 
