@@ -39,6 +39,9 @@ namespace PdfSigning2 {
 		/// <returns>the newly generated key</returns>
 		public CurveNames GetKeyHandleAt(int bitSize) {
 			// The curve size must be set before the export that generates the key.
+			if (_ecc.GetCurveSize() != bitSize) {
+				_ecc = new EccAlgorithm();
+			}
 			_ecc.SetCurveSize(bitSize);
 			return _ecc.ExportParameters(true);
 		}
