@@ -414,6 +414,10 @@ namespace PdfSigning
 		}
 		public EccCurveParams GetKeyAt(int curveId)
 		{
+			if (algorithm.GetCurveId() != curveId)
+			{
+				algorithm = new EdDsaAlgorithm2();
+			}
 			algorithm.SetCurveId(curveId);
 			return algorithm.ExportCopy(true);
 		}
