@@ -560,7 +560,7 @@ namespace PdfSigning2
 					break;
 
 				case 2:
-					InsertFirst(node);
+					InsertAfter(null, node);
 					break;
 
 				case 3:
