@@ -26,14 +26,14 @@ namespace PdfSigning2
 			NodeList2.Node cur = nodes.GetTail();
 			while (cur != null)
 			{
-				if ((long) cur.Extra < pos)
+				if ((long) cur.Extra <= pos)
 				{
 					break;
 				}
 				cur = cur.Previous;
 			}
 			NodeList2.Node ret = null;
-			// No smaller position was found, so the new node goes first, or becomes the only node
+			// No smaller or equal position was found, so the new node goes first, or becomes the only node
 			// when the list is empty.
 			if (cur == null)
 			{
