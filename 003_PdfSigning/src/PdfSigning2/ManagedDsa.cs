@@ -90,7 +90,7 @@ namespace PdfSigning2 {
         if (!k.Equals(BigNumber.Zero) && 
           k.CompareTo(_q) < 0) {
           BigNumber 
-          m = new BigNumber(1, rgbHash);
+          m = TruncateHash(rgbHash);
           BigNumber 
           r = _g.ModPow(k, _p).Mod(_q);
           BigNumber 
@@ -122,6 +122,17 @@ namespace PdfSigning2 {
           }
         }
       }
+    }
+    
+    private BigNumber 
+    TruncateHash(
+        byte[] 
+        rgbHash) {
+      BigNumber 
+      m = new BigNumber(1, rgbHash);
+      int 
+      excess = rgbHash.Length * 8 - _q.BitLength();
+      return (excess > 0) ? m.ShiftRight(excess) : m;
     }
     
     private void 
@@ -298,12 +309,8 @@ namespace PdfSigning2 {
       _p = p;
       _q = q;
       _g = new BigNumber(1, parameters.G);
-      if (parameters.Y != null) {
-        _y = new BigNumber(1, parameters.Y);
-      }
-      if (parameters.X != null) {
-        _x = new BigNumber(1, parameters.X);
-      }
+      _x = (parameters.X != null) ? new BigNumber(1, parameters.X) : null;
+      _y = (parameters.Y != null) ? new BigNumber(1, parameters.Y) : _g.ModPow(_x, _p);
     }
     
     public byte[] 
@@ -397,9 +404,6 @@ namespace PdfSigning2 {
       if (_g == null) {
         throw new CryptographicException("DSA parameters not set.");
       }
-      if (rgbSignature.Length < rgbHash.Length) {
-        return false;
-      }
       byte[] 
       rBytes = null;
       byte[] 
@@ -424,15 +428,15 @@ namespace PdfSigning2 {
         }
       }
       else {
-        rBytes = new byte[rgbHash.Length];
-        Array.Copy(rgbSignature, 0, rBytes, 0, rgbHash.Length);
+        rBytes = new byte[rgbSignature.Length / 2];
+        Array.Copy(rgbSignature, 0, rBytes, 0, rBytes.Length);
         int 
-        sLength = rgbSignature.Length - rgbHash.Length;
+        sLength = rgbSignature.Length - rBytes.Length;
         if (sLength <= 0) {
           return false;
         }
         sBytes = new byte[sLength];
-        Array.Copy(rgbSignature, rgbHash.Length, sBytes, 0, rgbSignature.Length - rgbHash.Length);
+        Array.Copy(rgbSignature, rBytes.Length, sBytes, 0, sLength);
       }
       BigNumber 
       r = new BigNumber(1, rBytes);
@@ -445,7 +449,7 @@ namespace PdfSigning2 {
         return false;
       }
       BigNumber 
-      m = new BigNumber(1, rgbHash);
+      m = TruncateHash(rgbHash);
       BigNumber 
       w = s.ModInverse(_q);
       BigNumber 
