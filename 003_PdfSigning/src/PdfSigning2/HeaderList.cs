@@ -166,7 +166,7 @@ namespace PdfSigning2 {
 
                         // A nameless line such as ": more" is joined as a word onto the previous
                         // header rather than added as its own entry.
-                        if (name.Length == 0) {
+                        if (name.Length == 0 && headers.Count > 0) {
                             // Raw (no name) text in the headers block
                             ((TextPair) ListUtil.Last(headers)).AppendWord(value);
                         }
