@@ -278,8 +278,8 @@ namespace PdfSigning2
 
 		/// <summary>
 		/// Parses headerBytes into the given part. The main part is reported to listeners with
-		/// index -1. Any other part is reported with the index of the last part in the list, which
-		/// assumes the part is added right after this call.
+		/// index -1. Any other part is reported with the index it takes when it is added right
+		/// after this call.
 		/// </summary>
 		private void ParseHeaders(MimePart part)
 		{
@@ -298,7 +298,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				partIndex=parts.Count-1;
+				partIndex=parts.Count;
 			}
 			for(int i=0;i<headers.Count;i++)
 			{
