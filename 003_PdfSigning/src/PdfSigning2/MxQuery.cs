@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using App.CertificateStorage;
 
 namespace PdfSigning2 {
@@ -395,6 +396,7 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
       }
       string bestServer = "";
       int bestPreference = 65535;
+      List<Tuple<string, int, int>> records = new List<Tuple<string, int, int>>();
       for (int j = 0; j < answerCount; j++) {
         TextBuilder recordName = new TextBuilder();
         pos = ReadName(data, pos, recordName);
@@ -427,12 +429,20 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
             bestPreference = preference;
             bestServer = recordName._q4D();
           }
-          RaiseResult (requestId, name._q4D (), recordName._q4D (), preference, ttl, responseCode, "OK", flag);
+          records.Add(Tuple.Create(recordName._q4D (), preference, ttl));
         }
         pos += dataLength;
       }
       mailServer = bestServer;
+      if (records.Count == 0) {
+        statusText = "No mail servers were found.";
+        RaiseResult (requestId, name._q4D (), "", 0, 0, 100, statusText, flag);
+        return;
+      }
       statusText = "OK";
+      foreach (Tuple<string, int, int> record in records) {
+        RaiseResult (requestId, name._q4D (), record.Item1, record.Item2, record.Item3, responseCode, "OK", flag);
+      }
     }
     
     return;
