@@ -108,9 +108,8 @@ namespace PdfSigning2
 			{
 				sb.Append(Prefix + ":");
 			}
-			// Single quotes are used when the value contains a double quote after its first
-			// character. A quote at index 0 does not trigger the switch.
-			char quote = Value.IndexOf("\"", System.StringComparison.OrdinalIgnoreCase) > 0?'\'':'"';
+			// Single quotes are used when the value contains a double quote anywhere.
+			char quote = Value.IndexOf("\"", System.StringComparison.OrdinalIgnoreCase) >= 0?'\'':'"';
 			sb.Append(LocalName + "=" + quote + Value + quote);
 			return sb.GetText();
 		}
