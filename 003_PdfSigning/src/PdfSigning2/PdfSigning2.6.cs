@@ -327,7 +327,9 @@ public TreeNode EvaluatePath(LineReader a, bool b, bool c, bool d)
                             // Uses the child cache, which is built the first time with whichever
                             // filter d asked for, so a later call with the other filter gets the
                             // first call's list.
-                            v = (TreeNode)(GetChildNodes(d)[j-1]);
+                            App.CertificateStorage.ObjectList w = GetChildNodes(d);
+                            if (j > w.Count) { return (null); }
+                            v = (TreeNode)(w[j-1]);
                         }
                         else
                         {
@@ -494,6 +496,10 @@ public bool MatchesName(string a)
     {
         return (true);
     }
+    if (_name == null)
+    {
+        return (false);
+    }
     return (_name.Matches(a));
 }
 
@@ -581,8 +587,8 @@ public void InsertAfter(TreeNode a)
         {
             _parent._lastChild = a;
         }
+        _parent.ChildCache = null;
     }
-    // Clears this node's cache, not the parent's.
     ChildCache = null;
 }
 //  push this onto end of my children
@@ -610,6 +616,8 @@ private void InsertChildAfter(TreeNode a, TreeNode b)
         b._previous = a; b._next = c;
         if (c == null)
             { _lastChild = b; }
+        else
+            { c._previous = b; }
     }
     ChildCache = null;
 }
@@ -734,6 +742,7 @@ public void InsertAtIndex(TreeNode a, int b)
     // end gives a null anchor and inserts at the front.
     TreeNode      c = GetNodeAt(b);
 
+    a._parent = this;
     InsertChildAfter(c, a);
 }
 //
@@ -792,9 +801,12 @@ public void AppendText(string a)
 //
 public override Object Clone()
 {
-    // Shallow copy: the clone shares its links, lists, name and text buffer with this node, and
-    // _ownsName is copied unchanged.
-    return MemberwiseClone();
+    // Shallow copy: the clone shares its links, lists, name and text buffer with this node, so
+    // neither owns the shared name any more.
+    TreeNode a = (TreeNode)MemberwiseClone();
+    a._ownsName = false;
+    _ownsName = false;
+    return a;
 }
 
 public virtual bool IsComment()
