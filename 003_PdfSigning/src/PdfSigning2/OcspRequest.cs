@@ -214,6 +214,7 @@ namespace PdfSigning2
 				codec.BeginSequence();
 				codec.WriteRaw (certificate.GetDerBytes ());
 				codec.EndSequence ();
+				codec.EndExplicitSequence ();
 				codec.EndSequence ();
 			} catch (EngineException) { 
 				throw;
