@@ -175,10 +175,9 @@ namespace PdfSigning2{
                             arm = arm.Next;
                             RemoveRange(nextArm);
                         } else {
-                            // Trims the tail. The recorded pair is arm.Start and lo, not the span
-                            // that was actually cut.
-                            removed.Add(arm.Start);
+                            // Trims the tail, so the removed span is lo to arm.End.
                             removed.Add(lo);
+                            removed.Add(arm.End);
                             arm.End = lo - 1;
                             arm = arm.Next;
                         }
