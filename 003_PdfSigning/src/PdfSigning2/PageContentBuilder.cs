@@ -189,6 +189,7 @@ namespace PdfSigning2
                     }
 					
                     collector = null;
+                    line = null;
                 }
             }
 			
