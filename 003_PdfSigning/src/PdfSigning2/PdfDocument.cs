@@ -717,10 +717,10 @@ namespace PdfSigning2
                     if (prevValue != null)
                     {
                         // A Prev that is not a number ends the walk at once, keeping the entries
-                        // read so far without a rebuild.
+                        // read so far without a rebuild when there are any.
                         if (!PdfObject.IsType(prevValue, 11) || !((PdfReal)prevValue).IsNumeric())
                         {
-                            return;
+                            break;
                         }
                         prev = ((PdfReal)prevValue).GetInt();
                     }
@@ -868,8 +868,9 @@ namespace PdfSigning2
                                             int generation = PdfHelper.ReadIntOrDefault(field, -1);
                                             if (generation < 0 || offset < 0)
                                             {
-                                                // bad entry: drop the table and go on with the next section
+                                                // bad entry: drop the table and rebuild it
                                                 ClearXRefTable();
+                                                needsRebuild = true;
                                                 break;
                                             }
                                             long entryOffset;
@@ -886,6 +887,10 @@ namespace PdfSigning2
                                             XRefTable.AddEntry(number, generation, entryOffset, false, false);
                                             number++;
                                         }
+                                    }
+                                    if (needsRebuild)
+                                    {
+                                        break;
                                     }
                                 }
                             }
