@@ -437,7 +437,7 @@ namespace PdfSigning2
 		/// </summary>
 		private void FillWindow()
 		{
-			if (level + InputEnd - InputOffset >= WindowLimit)
+			if (level + InputEnd - InputOffset >= WindowLimit && flags > 32768)
 			{
 				int shift = flags - 32768;
 				Array.Copy(window, shift, window, 0, level - shift);
