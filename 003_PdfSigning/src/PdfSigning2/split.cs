@@ -212,10 +212,7 @@ namespace PdfSigning2 {
     /// </summary>
     protected internal void WriteEncryptedPayload(VarIntBuffer buffer, int headerStart, PacketProtector protector) {
       byte[] payload = SerializeFrames();
-      // GetEncodedPacketNumberLength sizes from the packet number's absolute value, while
-      // EncryptPayload writes the length from GetPacketNumberLength; the length field matches the
-      // bytes written only when both return the same size.
-      int length = payload.Length + GetEncodedPacketNumberLength() + 16;
+      int length = payload.Length + GetPacketNumberLength(PacketNumber, protector) + 16;
       buffer.WriteVarInt(length);
 			try {
       	EncryptPayload(buffer, headerStart, payload, protector);
@@ -390,7 +387,7 @@ namespace PdfSigning2 {
 
       // A candidate more than half a window above expected belongs to the previous window, so it
       // is moved down one window.
-      if (candidate > expected + halfWindow) {
+      if (candidate > expected + halfWindow && candidate >= window) {
         return candidate - window;
       }
 
@@ -763,12 +760,11 @@ namespace PdfSigning2 {
       Flags |= handshake.GetKeyPhase() << 2;
       buffer.WriteByte(Flags);
       buffer.WriteBytes(DestinationConnectionId);
-      // Errors from creating application keys are swallowed here; the client application protector
-      // is used as it is.
       try {
         handshake.CreateApplicationProtectors();
-			} catch (Exception) {
-			}
+      } catch (Exception ex) {
+        throw new EngineException("Failed to compute app keys: " + EngineException.GetErrorMessage(ex));
+      }
       WriteEncryptedPayloadUnsized(buffer, start, handshake.GetClientAppProtector());
       Length = buffer.GetPosition() - start;
     }
