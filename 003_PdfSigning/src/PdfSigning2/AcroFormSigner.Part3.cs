@@ -58,9 +58,9 @@ namespace PdfSigning2
                         PdfObject value = annotation.GetValue("Kids");
                         if (value != null)
                         {
-                            // An annotation with Kids adds its page, not the annotation itself;
-                            // the Kids are expanded later.
-                            fields.Add(page);
+                            // An annotation with Kids adds the annotation itself; the Kids are
+                            // expanded later.
+                            fields.Add(annotation);
                         }
                         else
                         {
@@ -86,15 +86,16 @@ namespace PdfSigning2
                 PdfObject kids = fields[i].ResolveValue("Kids", true);
                 if (PdfObject.IsType(kids, 1))
                 {
+                    int insertAt = i + 1;
                     for (int j = 0; j < ((PdfArray) kids).GetCount(); j++)
                     {
                         PdfObject kid = ((PdfArray) kids).GetResolved(j, true);
                         if (PdfObject.IsType(kid, 4) && !fields.Contains((PdfDictionary) kid))
                         {
-                            // Kids are inserted right after their parent so the list stays in
-                            // depth-first order; Contains skips fields already seen, which stops
-                            // cycles.
-                            fields.Insert(i + j + 1, (PdfDictionary) kid);
+                            // Kids are inserted one after another right after their parent so
+                            // the list stays in depth-first order; a skipped kid takes no slot.
+                            // Contains skips fields already seen, which stops cycles.
+                            fields.Insert(insertAt++, (PdfDictionary) kid);
                         }
                     }
                 }
