@@ -648,9 +648,8 @@ namespace PdfSigning2 {
 
                     ByteBuffer bytes = new ByteBuffer();
                     string identity = PdfHelper.IdentityString(text);
-                    // Encoding stops once glyphCount reaches glyphs.Length. With a full table,
-                    // text after that point is dropped from this call.
-                    while ((position[0] < identity.Length) && glyphCount < glyphs.Length) {
+                    // Every code point of the text is read.
+                    while (position[0] < identity.Length) {
                         codePoint = PdfHelper.ReadCodePoint(identity, position, identity.Length);
                         // 65535 is skipped, and the character at that position produces no byte.
                         if (codePoint == 65535) {
@@ -684,6 +683,8 @@ namespace PdfSigning2 {
                         encoded = PdfString.EncodeString(StringHelper.GetBytes(text), 1);
                     }
                 }
+                // The result replaces any existing contents of the output.
+                output.Clear();
                 output.AppendBytes(encoded);
             }
         }
