@@ -1764,12 +1764,13 @@ namespace PdfSigning2 {
 				if (PdfObject.IsType(value, 1)) {
 					PdfArray kids = (PdfArray) value;
 					int count = kids.GetCount();
+					int insertAt = 1;
 					for (int i = 0; i < count; i++) {
 						value = kids.GetResolved(i, true);
 						if (PdfObject.IsType(value, 4)) {
-							// Kids are inserted right after the current node, so the tree is
-							// listed in pre-order.
-							pending.Insert(i + 1, (PdfDictionary) value);
+							// Kids are inserted one after another right after the current node,
+							// so the tree is listed in pre-order; a skipped kid takes no slot.
+							pending.Insert(insertAt++, (PdfDictionary) value);
 						}
 					}
 				}
