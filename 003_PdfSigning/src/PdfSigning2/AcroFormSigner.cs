@@ -2360,8 +2360,8 @@ namespace PdfSigning2
 			int version = 0;
 			int length = 0;
 
-			// Any parse error in the Encrypt dictionary leaves the handler unset and returns
-			// quietly instead of failing the open.
+			// Any parse error in the Encrypt dictionary is passed on to the caller, leaving the
+			// handler unset.
 			try
 				{
 				filter = encryptDictionary.GetStringValue("Filter", "", true);
@@ -2386,8 +2386,7 @@ namespace PdfSigning2
 				}
 			catch (EngineException)
 				{
-				// ignore error
-				return;
+				throw;
 				}
 
 			// create the security handler
