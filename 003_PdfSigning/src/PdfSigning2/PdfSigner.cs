@@ -4109,16 +4109,12 @@ namespace PdfSigning2
 						}
 					}
 				}
-				// If parsing throws midway, this step and the glyph-map assignment are skipped and
-				// the descriptor keeps partial values.
+				// A read or parse error is passed on to the caller.
 				if(descriptor.MissingWidth == 0)
 				{
 					descriptor.MissingWidth = 600;
 				}
 				font.CidToGidMap = glyphMap;
-			}
-			catch(Exception)
-			{
 			}
 			finally
 			{
@@ -5175,7 +5171,9 @@ namespace PdfSigning2
 			int height = 0;
 			for(int i = 0; i < entries.Length; i++)
 			{
-				string[] pair = StringHelper.Split(entries[i], "=", true, false);
+				// Only the first '=' separates, so base64 padding stays in the value.
+				int eq = entries[i].IndexOf('=');
+				string[] pair = eq < 0 ? StringHelper.Split(entries[i], "=", true, false) : new string[] { entries[i].Substring(0, eq).Trim(), entries[i].Substring(eq + 1).Trim() };
 				if(pair.Length != 2)
 				{
 					throw new EngineException(815, "Invalid WidgetText.");
