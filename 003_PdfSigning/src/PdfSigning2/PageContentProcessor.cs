@@ -178,7 +178,7 @@ internal class PageContentProcessor : AcroFormSigner{
 	                        t3.Alias = "F" + PdfHelper.GenerateRandomId();
 	                        t3.WriteObject(this);
 	                        foreach (ContentOperator token in textTokens) {
-	                            if (token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
+	                            if (token.GetTextOperand().GetFontInfo() != null && token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
 	                            	token.GetTextOperand().GetFontSelector().SetFontName(t3.Alias);
 	                            	if (!token.GetOwnerBlock().GetFontResources().ContainsKey(t3.Alias)) {
 	                            		PdfHelper.AddReferenceEntry(token.GetOwnerBlock().GetFontResources(), this, t3.ObjectNumber, t3.Generation, t3.Alias);
@@ -192,7 +192,7 @@ internal class PageContentProcessor : AcroFormSigner{
     	        		TextShaper embedFont = GetOrLoadFont(embedFonts[i]);
 	                    embedFont.Reset();
 	                    foreach (ContentOperator token in textTokens) {
-	                        if (token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
+	                        if (token.GetTextOperand().GetFontInfo() != null && token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
 	                            embedFont.AppendText(token.GetTextOperand().GetDecodedText());	
 	                        }
 	                    }
@@ -214,7 +214,7 @@ internal class PageContentProcessor : AcroFormSigner{
 	                        }
 	                    }
 	                    foreach (ContentOperator token in textTokens) {
-	                        if (token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
+	                        if (token.GetTextOperand().GetFontInfo() != null && token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
 	                            TextBuilder encoded = new TextBuilder();
                                 embedFont.WriteGlyphString(token.GetTextOperand().GetDecodedText(), encoded);
                                 token.GetTextOperand().SetRawText(encoded._syh());
