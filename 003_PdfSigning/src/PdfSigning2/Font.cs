@@ -407,6 +407,8 @@ Width=0;Height=0;
 maskStream=null;
 softMaskStream=null;}
 public void CopyTo(ImageXObject target){
+// The target's old mask is detached first, so Reset does not clear a mask it shares.
+target.MaskImage=null;
 target.Reset();
 target.imageType=imageType;
 target.colorSpace=colorSpace;
@@ -432,7 +434,7 @@ throw new EngineException(810,"Unsupported image type.");}
 // Masking is allowed only on a colour image, and an explicit mask must itself be a mask type.
 if((MaskImage!=null&&MaskImage.HasMask())||(maskRanges!=null&&maskRanges.Count>0)){
 if((imageType!=PdfImageType.pitJPEG2000&&imageType!=PdfImageType.pitJPEG&&imageType!=PdfImageType.pitCustom)
-||(MaskImage!=null
+||(MaskImage!=null&&MaskImage.HasMask()
 &&MaskImage.imageType!=PdfImageType.pitMask
 &&MaskImage.imageType!=PdfImageType.pitMaskInverted)){
 throw new EngineException(810,
