@@ -113,9 +113,9 @@ namespace PdfSigning2
 				{
 					return PdfHelper.FormatNumber(mediaBoxOffsetX);
 				}
-				// double.Parse throws on bad input and uses the current culture. A value of 0
+				// double.Parse throws on bad input and uses the invariant culture. A value of 0
 				// leaves new pages with the sibling's MediaBox size.
-				mediaBoxOffsetX = double.Parse(option.GetString());
+				mediaBoxOffsetX = double.Parse(option.GetString(), CultureInfo.InvariantCulture);
 			}
 			else if (option.IsOption("DefaultPageHeight"))
 			{
@@ -123,7 +123,7 @@ namespace PdfSigning2
 				{
 					return PdfHelper.FormatNumber(mediaBoxOffsetY);
 				}
-				mediaBoxOffsetY = double.Parse(option.GetString());
+				mediaBoxOffsetY = double.Parse(option.GetString(), CultureInfo.InvariantCulture);
 			}
 			else
 			{
@@ -378,7 +378,7 @@ namespace PdfSigning2
 					{
 						Cursor.SetLayer(layer);
 					}
-					Cursor.SetY(posY - document.Pages[layer].Height);
+					Cursor.SetY(posY - pageHeight);
 				}
 			}
 		}
@@ -595,17 +595,18 @@ namespace PdfSigning2
 				PdfObject bottom = mediaBox.Get(1);
 				PdfObject right = mediaBox.Get(2);
 				PdfObject top = mediaBox.Get(3);
-				// This writes into the sibling's own MediaBox number objects, and only then copies
-				// them to the new page.
+				// A non-zero default size replaces the sibling's value in the new page's MediaBox only.
+				double newRight = ((PdfReal)right).GetDouble();
+				double newTop = ((PdfReal)top).GetDouble();
 				if (mediaBoxOffsetX != 0)
 				{
-					((PdfReal)right).SetDouble(mediaBoxOffsetX);
+					newRight = mediaBoxOffsetX;
 				}
 				if (mediaBoxOffsetY != 0)
 				{
-					((PdfReal)top).SetDouble(mediaBoxOffsetY);
+					newTop = mediaBoxOffsetY;
 				}
-				newPage.SetRectangle("MediaBox", ((PdfReal)left).GetDouble(), ((PdfReal)bottom).GetDouble(), ((PdfReal)right).GetDouble(), ((PdfReal)top).GetDouble(), true);
+				newPage.SetRectangle("MediaBox", ((PdfReal)left).GetDouble(), ((PdfReal)bottom).GetDouble(), newRight, newTop, true);
 			}
 			newPage.SetAutoRebuild(true);
 			return reference;
