@@ -161,11 +161,10 @@ namespace PdfSigning2
             value = Math.Round(value, 12);
             if (value % 1 == 0)
             {
-                return value.ToString("F0");
+                return value.ToString("F0", System.Globalization.CultureInfo.InvariantCulture);
             }
-            // F10 uses the current culture, so the decimal separator can differ from the invariant
-            // output of IntToString.
-            return value.ToString("F10").TrimEnd('0');
+            // The invariant culture keeps '.' as the decimal separator, as PDF numbers need.
+            return value.ToString("F10", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0');
         }
         /// <summary>
         /// Pairs are ordered by the high part first, and the low part only breaks ties. Example:
