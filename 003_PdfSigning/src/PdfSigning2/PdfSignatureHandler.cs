@@ -89,8 +89,8 @@ namespace PdfSigning2
         tsaEnabled = false;
         TimestampPolicy = null;
         SignatureTimestamp = null;
-        SignatureReason = null;
-        SignatureLocation = null;
+        SignatureReason = "";
+        SignatureLocation = "";
         PolicyName = null;
         CommitmentTypeList = "";
         ValidationOutcome = SignatureValidationStatus.casvUnknown;
