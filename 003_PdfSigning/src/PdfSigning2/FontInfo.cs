@@ -51,7 +51,7 @@ internal class FontInfo{
 				foreach (string line in lines) {
 					if (line.Contains("beginbfchar")) {
 						inCharMap = true;
-					} else if (line.Equals("endbfchar")) {
+					} else if (line.Trim().Equals("endbfchar")) {
 						inCharMap = false;
 					} else if (inCharMap) {
 						// A bfchar line such as "<0041> <0042>" becomes the tokens "0041" and
@@ -62,16 +62,16 @@ internal class FontInfo{
 						}
 					} else if (line.Contains("beginbfrange")) {
 						inRangeMap = true;
-					} else if (line.Equals("endbfrange")) {
+					} else if (line.Trim().Equals("endbfrange")) {
 						inRangeMap = false;
 					} else if (inRangeMap) {
-						string[] tokens = StringHelper._zLG(line.Trim().Replace(" ", "").Replace("><", " ").Replace(">\\[", " \\[").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
+						string[] tokens = StringHelper._zLG(line.Trim().Replace(" ", "").Replace("><", " ").Replace(">[", " [").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
 						if (tokens.Length >= 3) {
 							string srcCodeLoText = tokens[0];
 							string srcCodeHiText = tokens[1];
 							if (tokens[2].StartsWith("[", System.StringComparison.Ordinal)) {
 								for (int i = 2; i < tokens.Length; i++) {
-									string dstCodeText = tokens[i].Replace("\\[", "").Replace("\\]", "");
+									string dstCodeText = tokens[i].Replace("[", "").Replace("]", "");
 									if (dstCodeText.Length > 0) {
 										// In the array form, each destination in turn maps to the
 										// low code plus its offset. For example, <10> <12> [<41>
@@ -93,9 +93,9 @@ internal class FontInfo{
 								string dstCodeLo = tokens[2];
 								// The loop counter is a long so that the comparison against the
 								// upper limit cannot overflow. Destinations are the low value plus
-								// the offset, for example <20> <22> <0041> gives 22 → "43".
+								// the offset, for example <20> <22> <0041> gives 22 → "0043".
 								for (long srcCode = srcCodeLo; srcCode <= srcCodeHi; srcCode++) {
-									unicodeMap[StringHelper._m4((int)srcCode, codeBytes, true)] = string.Format("{0:X}", System.Convert.ToInt64(dstCodeLo, 16) + (srcCode - srcCodeLo)).ToUpper(CultureInfo.InvariantCulture);
+									unicodeMap[StringHelper._m4((int)srcCode, codeBytes, true)] = string.Format("{0:X}", System.Convert.ToInt64(dstCodeLo, 16) + (srcCode - srcCodeLo)).ToUpper(CultureInfo.InvariantCulture).PadLeft(dstCodeLo.Length, '0');
 								}
 							}
 						}
