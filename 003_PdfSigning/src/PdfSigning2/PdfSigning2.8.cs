@@ -1458,11 +1458,16 @@ namespace PdfSigning2
 			throw new System.IO.IOException();
 		}
 
+		/// <summary>
+		/// A file input is closed here, so its handle is released; a second call does nothing.
+		/// </summary>
 		public void Flush()
 		{
 			if (file != null)
 			{
 				file.Flush();
+				file.Close();
+				file = null;
 			}
 		}
 
