@@ -357,9 +357,9 @@ namespace PdfSigning2
                 {
                     int declared = _dictionary.GetInteger("Length", 0, false);
                     // A declared Length is used only if it is longer than the trimmed body and
-                    // still fits before the end, so an end-of-line that belongs to the data is
-                    // kept.
-                    if (declared > count && declared < length - start)
+                    // still fits before "endstream", so an end-of-line that belongs to the data
+                    // is kept.
+                    if (declared > count && declared <= length - 9 - start)
                     {
                         count = declared;
                     }
