@@ -3356,7 +3356,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// </summary>
 	void SendHttpConnect()
 	{
-		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		string host = BracketIPv6(remoteHost);
 		string request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\n";
 		string authorization = firewall.GetAuthorization();
 		if (authorization.Length > 0)
@@ -3561,7 +3561,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	{
 		string token = CreateAuthToken(GetAuthScheme(), firewall.GetUser(), firewall.GetPassword(), GetRemoteHost(), "");
 		OnLog(2, GetAuthLog(), "Info");
-		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		string host = BracketIPv6(remoteHost);
 		String request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + token + "\r\nProxy-Connection: Keep-Alive\r\n" + GetUserAgentHeader() + LineEnding;
 		SendRaw(StringHelper.StringToBytes((request).ToString()));
 		if (firewallData.Length != 0)
@@ -3575,13 +3575,14 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 	/// <summary>
 	/// IPv6 literals are bracketed so the port colon stays unambiguous.
 	/// </summary>
+	static string BracketIPv6(string host)
+	{
+		return SystemUtilities.IsIPv6Literal(host) ? "[" + host + "]" : host;
+	}
+
 	void SendNegotiateConnect()
 	{
-		string host = remoteHost;
-		if (SystemUtilities.IsIPv6Literal(remoteHost))
-		{
-			host = "[" + host + "]";
-		}
+		string host = BracketIPv6(remoteHost);
 
 		string request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nProxy-Authorization: Negotiate " + firewall.GetAuthorization() + "\r\nProxy-Connection: Keep-Alive\r\n" + GetUserAgentHeader() + LineEnding;
 		SendRaw(StringHelper.StringToBytes((request).ToString()));
@@ -3595,7 +3596,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 
 	void SendDigestConnect()
 	{
-		string host = SystemUtilities.IsIPv6Literal(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
+		string host = BracketIPv6(remoteHost);
 		String request = "CONNECT " + host + ":" + remotePort.ToString() + " HTTP/1.0\r\nHost: " + host + ":" + remotePort.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + GetUserAgentHeader() + LineEnding;
 		SendRaw(StringHelper.StringToBytes((request).ToString()));
 		if (firewallData.Length != 0)
@@ -3767,7 +3768,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 		case 4:
 			// FirewallTunnelDigestAuthURI, stored in the bypass list field, overrides the digest
 			// URI. Without it the URI is host:port.
-			string host = SystemUtilities.IsIPv6Literal(GetRemoteHost()) ? "[" + GetRemoteHost() + "]" : GetRemoteHost();
+			string host = BracketIPv6(GetRemoteHost());
 			string uri = StringHelper.IsNullOrEmpty(firewall.GetBypassList()) ? host + ":" + GetRemotePort().ToString() : firewall.GetBypassList();
 
 			digestAuthenticator.SetCredentials(firewall.GetUser(), firewall.GetPassword());
@@ -3930,7 +3931,7 @@ internal class SecureTcpClient : RecordingSession, ISslEvents
 			// The request is built as 11 parts, matching ConnectRequestPartCount.
 			string[] parts = new string[ConnectRequestPartCount];
 			parts[0] = "CONNECT ";
-			parts[1] = SystemUtilities.IsIPv6Literal(GetRemoteHost()) ? "[" + GetRemoteHost() + "]" : GetRemoteHost();
+			parts[1] = BracketIPv6(GetRemoteHost());
 			parts[2] = ":";
 			parts[3] = GetRemotePort().ToString();
 			parts[4] = " HTTP/1.0\r\nProxy-Authorization: ";
