@@ -79,11 +79,7 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
 
         // Both expirations use CacheDuration, so the sliding window never extends an entry beyond
         // the absolute limit.
-        memoryCache.Set(cacheKey, certBytes, new MemoryCacheEntryOptions()
-        {
-            AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(HsmSettings.CacheDuration),
-            SlidingExpiration = TimeSpan.FromSeconds(HsmSettings.CacheDuration)
-        });
+        memoryCache.Set(cacheKey, certBytes, CreateCacheEntryOptions(HsmSettings));
 
         return certBytes;
     }
@@ -215,24 +211,13 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
         return result;
     }
 
-    /// <summary>
-    /// The optional eviction callback is added only when given, so entries that need none get
-    /// no callback.
-    /// </summary>
-    private static MemoryCacheEntryOptions CreateCacheEntryOptions(HsmSettings hsmSettings, PostEvictionCallbackRegistration? postEvictionCallback = null)
+    private static MemoryCacheEntryOptions CreateCacheEntryOptions(HsmSettings hsmSettings)
     {
-        var res = new MemoryCacheEntryOptions()
+        return new MemoryCacheEntryOptions()
         {
             AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(hsmSettings.CacheDuration),
             SlidingExpiration = TimeSpan.FromSeconds(hsmSettings.CacheDuration)
         };
-
-        if (postEvictionCallback != null)
-        {
-            res.PostEvictionCallbacks.Add(postEvictionCallback);
-        }
-
-        return res;
     }
 
     private static string CreateCacheKey(string prefix, params object?[] args)
