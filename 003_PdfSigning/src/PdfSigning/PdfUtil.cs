@@ -166,13 +166,13 @@ namespace PdfSigning
             value = Math.Round(value, 12);
             if (((double)(value) % 1) == 0)
             {
-                return value.ToString("F0");
+                return value.ToString("F0", invariantCulture);
             }
 
             // At most 10 decimals, with trailing zeros trimmed. Example: 1.25 becomes
-            // "1.2500000000", then "1.25". These two format calls pass no culture, so the decimal
-            // separator follows the current culture.
-            return value.ToString("F10").TrimEnd('0');
+            // "1.2500000000", then "1.25". These two format calls use the invariant culture, so the
+            // decimal separator is always '.'.
+            return value.ToString("F10", invariantCulture).TrimEnd('0');
         }
         /// <summary>
         /// Orders by the major number first, then the minor one. Returns -1, 0 or 1.
@@ -221,6 +221,7 @@ namespace PdfSigning
             // Row length in bytes, rounded up to a whole byte. Example: columns=5, colors=1,
             // bits=1 gives (5+7)/8 = 1 byte.
             int rowLength = ((((columns * colors) * bitsPerComponent) + 7) / 8);
+            int bpp = (((colors * bitsPerComponent) + 7) / 8);
             // A trailing partial row is dropped rather than decoded. Example: with rowLength 9, a
             // length of 25 is cut to 20, which is two full rows.
             if (((length % (rowLength + 1)) != 0))
@@ -255,8 +256,8 @@ namespace PdfSigning
                     continue;
                 }
 
-                // Filter type 1 adds the byte to its left. This works per byte, not per pixel, so
-                // it only matches PNG when a pixel is one byte wide.
+                // Filter type 1 adds the byte one pixel to its left. Bytes of the first pixel have
+                // no left neighbour and are copied as they are.
                 if ((data[offset] == 1))
                 {
                     offset = (offset + 1);
@@ -266,7 +267,7 @@ namespace PdfSigning
                     {
                         // The sum wraps modulo 256 through the byte cast, as the PNG filter
                         // arithmetic requires.
-                        output[(outPos + i)] = ((byte)(data[(offset + i)] + output[((outPos + i) - 1)]));
+                        output[(outPos + i)] = ((byte)(data[(offset + i)] + ((i < bpp) ? 0 : output[((outPos + i) - bpp)])));
                         previousRow[i] = output[(outPos + i)];
                     }
 
@@ -303,7 +304,7 @@ namespace PdfSigning
                     {
                         // The sum is done in int before the shift, so left+above up to 510 does
                         // not wrap before halving.
-                        output[(outPos + i)] = ((byte)((data[(offset + i)] & 255) + (((output[((outPos + i) - 1)] & 255) + (previousRow[i] & 255)) >> 1)));
+                        output[(outPos + i)] = ((byte)((data[(offset + i)] & 255) + ((((i < bpp) ? 0 : (output[((outPos + i) - bpp)] & 255)) + (previousRow[i] & 255)) >> 1)));
                         previousRow[i] = output[(outPos + i)];
                     }
 
@@ -314,7 +315,7 @@ namespace PdfSigning
                 }
 
                 // Filter type 4 uses the Paeth predictor. The previous row is copied only after
-                // the whole row is decoded, because each byte needs previousRow[i-1], which is the
+                // the whole row is decoded, because each byte needs previousRow[i-bpp], which is the
                 // upper-left value, still unchanged.
                 if ((data[offset] == 4))
                 {
@@ -322,7 +323,7 @@ namespace PdfSigning
                     output[outPos] = ((byte)(data[offset] + PaethPredictor(0, previousRow[0], 0)));
                     for (i = 1; (i < rowLength); i = (i + 1))
                     {
-                        output[(outPos + i)] = ((byte)(data[(offset + i)] + PaethPredictor(output[((outPos + i) - 1)], previousRow[i], previousRow[(i - 1)])))
+                        output[(outPos + i)] = ((byte)(data[(offset + i)] + PaethPredictor(((i < bpp) ? 0 : output[((outPos + i) - bpp)]), previousRow[i], ((i < bpp) ? 0 : previousRow[(i - bpp)]))))
                         ;
                     }
 
