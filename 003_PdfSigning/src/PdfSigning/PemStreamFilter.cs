@@ -98,7 +98,7 @@ namespace PdfSigning
 					}
 					else
 					{
-						this.pending.AppendRange(inBytes, offset + num, length - num);
+						this.pending.AppendRange(inBytes, offset + num, offset + length);
 						this.outputBuffer = this.pending.ToArray();
 						this.outputOffset = 0;
 						this.outputCount = this.outputBuffer.Length;
