@@ -151,7 +151,7 @@ current=issuer;
 sorted.InsertAt(current,0);
 }
 
-current=(CertificateEntry)sorted[0];
+current=(CertificateEntry)sorted[sorted.Count-1];
 while(true)
  {
 CertificateEntry subject=FindLinked(current,entries,false);
