@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using App.Core;
 
@@ -55,8 +56,11 @@ namespace PdfSigning
         protected internal override void EncodePayload() {
             PacketBuffer buffer = new PacketBuffer();
             buffer.WriteVarInt(pushId);
-            buffer.WriteLengthPrefixedBytes(encodedFieldSection);
-            SetPayload(buffer.ToArray());
+            byte[] head = buffer.ToArray();
+            byte[] payload = new byte[head.Length + encodedFieldSection.Length];
+            Buffer.BlockCopy(head, 0, payload, 0, head.Length);
+            Buffer.BlockCopy(encodedFieldSection, 0, payload, head.Length, encodedFieldSection.Length);
+            SetPayload(payload);
         }
 
         /// <summary>
