@@ -176,7 +176,7 @@ namespace PdfSigning
                     //静态表和动态表的类型
                     bool isStatic = (first & 0x40) == 0x40;
                     long index = DecodeInteger(stream, 6);
-                    HeaderField field = isStatic ? staticTable.GetEntry((int)index) : decoderTable.GetEntry((int)index);
+                    HeaderField field = isStatic ? staticTable.GetEntry((int)index) : decoderTable.GetEntry((int)(baseIndex - index - 1));
                     name = field.GetName();
                     value = field.GetValue();
                     if (!isStatic) {
@@ -218,7 +218,7 @@ namespace PdfSigning
                 fieldList.Add((object)value);
             }
             //发送解码器指令
-            if (!(blocked) && requiredInsertCount > 0) {
+            if (requiredInsertCount > 0) {
                 EncodeInteger(decoderInstStream, 0x80, streamId, 7);
                 session.LogMessage(3, "[Decoder Instruction]: Section Acknowledgement", "Info");
             }
