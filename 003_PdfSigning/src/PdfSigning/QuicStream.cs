@@ -46,6 +46,11 @@ namespace PdfSigning
 		private bool finRequested;
 
 		/// <summary>
+		/// FIN has been put on an outgoing frame
+		/// </summary>
+		private bool finSent;
+
+		/// <summary>
 		/// Set when the stream was reset
 		/// </summary>
 		private bool resetPending;
@@ -136,8 +141,8 @@ namespace PdfSigning
 			/// flag the stream's existence
 			active = true;
 
-			// Overwritten by every frame, so a later frame without FIN clears a FIN seen earlier.
-			finReceived = frame.IsFinal();
+			// Once a frame with FIN is seen, later frames without FIN do not clear it.
+			finReceived |= frame.IsFinal();
 
 			// A frame with no offset field starts at offset 0.
 			long offset = frame.HasOffset() ? frame.Offset : 0;
@@ -247,10 +252,11 @@ namespace PdfSigning
 			}
 
 			// FIN goes only on the frame that empties the buffer after the writer ended the data.
-			// A resent frame can carry it too.
-			if (null != output && finRequested && sendBuffer.GetLength() == 0)
+			// A resent frame carries it only if it ends at the current send offset.
+			if (null != output && finRequested && sendBuffer.GetLength() == 0 && output.Offset + output.Data.Length == sendOffset)
 			{
 				output.SetFinal(true);
+				finSent = true;
 			}
 
 			return output;
@@ -291,20 +297,21 @@ namespace PdfSigning
 		public Utilities.ByteArrayList GetPendingControlFrames()
 		{
 			var listOfFrames = new Utilities.ByteArrayList();
-			if (CanSendFinOrReset())
+			if ((closed || finRequested) && CanSendFinOrReset())
 			{
 				// A zero error code means a normal close, sent as an empty STREAM frame with FIN
 				// at the current offset. Any other code is sent as RESET_STREAM.
 				if (errorCode == 0)
 				{
 					listOfFrames.Add(new StreamFrame(streamId, sendOffset, 0, SecurityProviderBase.EmptyBytes, true));
+					finSent = true;
 				}
 				else
 				{
 					listOfFrames.Add(new ResetStreamFrame(streamId, errorCode, sendOffset));
 				}
 			}
-			if (CanSendStopSending())
+			if (closed && CanSendStopSending())
 			{
 				listOfFrames.Add(new StopSendingFrame(streamId, errorCode));
 			}
@@ -358,9 +365,9 @@ namespace PdfSigning
 
 		private bool CanSendFinOrReset()
 		{
-			// Once the writer has requested FIN, the data path sends it, so no separate control
-			// frame is made here.
-			if (finRequested)
+			// Once the writer has requested FIN, the data path sends it while data is pending, so
+			// no separate control frame is made then, nor once FIN was sent.
+			if (finRequested && (finSent || HasPendingData()))
 			{
 				return false;
 			}
