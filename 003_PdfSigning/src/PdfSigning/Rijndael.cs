@@ -12,7 +12,7 @@ namespace PdfSigning {
 			
 			BlockSizeValue = 64;
 			FeedbackSizeValue = 64;
-			KeySizeValue = 64;
+			KeySizeValue = SecurityProviderBase.AllowWeakKeyLengths ? 64 : 128;
 			ModeValue = CipherMode.CBC;
 			PaddingValue = PaddingMode.None;
 		}
