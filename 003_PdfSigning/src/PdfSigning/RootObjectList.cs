@@ -61,7 +61,18 @@ namespace PdfSigning
 		{
 			RemoveReference(existing);
 		}
-		AddReference(item);
+		try
+		{
+			AddReference(item);
+		}
+		catch
+		{
+			if (existing != null)
+			{
+				AddReference(existing);
+			}
+			throw;
+		}
 		base.Replace(index, item);
 	}
 
@@ -72,7 +83,18 @@ namespace PdfSigning
 		{
 			RemoveReference(existing);
 		}
-		AddReference(item);
+		try
+		{
+			AddReference(item);
+		}
+		catch
+		{
+			if (existing != null)
+			{
+				AddReference(existing);
+			}
+			throw;
+		}
 		await base.ReplaceAsync(index, item);
 	}
 
