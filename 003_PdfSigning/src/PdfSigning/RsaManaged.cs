@@ -258,7 +258,8 @@ namespace PdfSigning {
         } else if (hash != null) {
             labelHash = hash.ComputeHash(label);
         } else {
-            labelHash = Sha1EmptyHash;
+            using (HashAlgorithm sha1 = SHA1.Create())
+                labelHash = sha1.ComputeHash(label);
         }
 
 
@@ -380,7 +381,8 @@ namespace PdfSigning {
         } else if (hash != null) {
             labelHash = hash.ComputeHash(label);
         } else {
-            labelHash = Sha1EmptyHash; // Default to SHA1 hash of the empty string
+            using (HashAlgorithm sha1 = SHA1.Create())
+                labelHash = sha1.ComputeHash(label); // Default to SHA1 hash of the label
         }
 
         int i = 0;
@@ -497,13 +499,14 @@ namespace PdfSigning {
         p = new RSAParameters();
         p.Modulus = _modulus.ToByteArray();
         p.Exponent = CryptoHelper2.ExportTrimmedBytes(_exponent);
-        p.P = CryptoHelper2.ExportTrimmedBytes(_p);
-        p.Q = CryptoHelper2.ExportTrimmedBytes(_q);
-        p.DP = CryptoHelper2.ExportTrimmedBytes(_dp);
-        p.DQ = CryptoHelper2.ExportTrimmedBytes(_dq);
-        p.InverseQ = CryptoHelper2.ExportTrimmedBytes(_inverseQ);
-        if (includePrivateParameters)
+        if (includePrivateParameters) {
+          p.P = CryptoHelper2.ExportTrimmedBytes(_p);
+          p.Q = CryptoHelper2.ExportTrimmedBytes(_q);
+          p.DP = CryptoHelper2.ExportTrimmedBytes(_dp);
+          p.DQ = CryptoHelper2.ExportTrimmedBytes(_dq);
+          p.InverseQ = CryptoHelper2.ExportTrimmedBytes(_inverseQ);
           p.D = CryptoHelper2.ExportTrimmedBytes(_d);
+        }
         return p;
       }
 
@@ -535,6 +538,11 @@ namespace PdfSigning {
         _modulus = modulus;
         _exponent = exponent;
         _d = d;
+        _p = null;
+        _q = null;
+        _dp = null;
+        _dq = null;
+        _inverseQ = null;
         if (parameters.P != null && parameters.P.Length > 0)
           _p = new BigNumber(1, parameters.P);
         if (parameters.Q != null && parameters.Q.Length > 0)
