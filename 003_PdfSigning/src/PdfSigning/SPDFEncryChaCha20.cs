@@ -53,6 +53,7 @@ internal class SalsaEngine
 		SetupState(state, key, iv, counter, algorithmMode);
 		mode = algorithmMode;
 		rounds = roundCount;
+		position = 0;
 	}
 
 	/// <summary>
