@@ -67,7 +67,7 @@ namespace PdfSigning
             }
             else
             {
-                new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeId.ObjectId);
+                throw new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeId.ObjectId);
             }
             // Attributes are looked for only when bytes remain. The check runs once and peeks for
             // the SET tag 49.
