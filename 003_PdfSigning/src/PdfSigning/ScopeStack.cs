@@ -42,6 +42,8 @@ namespace PdfSigning
 						this.scopes.Add(null);
 					this.pendingPushes = 0;
 				}
+				else if (this.scopes.Count > 0 && this.scopes[this.scopes.Count - 1] == null)
+					this.scopes.RemoveAt(this.scopes.Count - 1);
 				this.currentList = new List<NamespaceDeclaration>();
 				this.scopes.Add(this.currentList);
 			}
