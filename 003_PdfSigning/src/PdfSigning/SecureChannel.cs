@@ -429,9 +429,8 @@ namespace PdfSigning
 						// 3 passes null.
 						if (kind == 2)
 						{
-							// The array is sized to the remaining length, but only the first chunk
-							// bytes are filled.
-							byte[] plain = new byte[dataLength];
+							// The array is sized to the chunk and holds exactly its bytes.
+							byte[] plain = new byte[chunk];
 							Array.Copy(rawData, dataOffset, plain, 0, chunk);
 
 							stream.WriteBytesSync(plain);
