@@ -853,6 +853,9 @@ namespace PdfSigning {
 				case 7:
 					typeObject = new Asn1OctetString();
 					break;
+				default:
+					typeObject = new Asn1Element2();
+					break;
 			}
 			// The element tag is rebuilt as a context-specific primitive tag from the low nibble.
 			// For example, a read byte of 0x82 gives option 2 and ExpectedTag 0x82.
@@ -935,7 +938,7 @@ namespace PdfSigning {
 					return position;
 				}
 			} else {
-				new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeOid.ObjectId);
+				throw new PdfException(224, "Unrecognized Content-Type object identifier " + ContentTypeOid.ObjectId);
 			}
 			position = DecodeEndOfContents(data, position);
 			return position;
