@@ -1356,17 +1356,19 @@ namespace PdfSigning
 
                 long b1 = identify[i];
                 // Writes base-128 digits, most significant first, with the high bit set on all but
-                // the last. Example 840 becomes 86 48. A value of exactly 128 skips this loop and
-                // is written as the single byte 0x80.
-                while (b1 > 128)
+                // the last. Example 840 becomes 86 48, and 128 becomes 81 00.
+                if (b1 >= 128)
                 {
                     long base1 = 128;
-                    for (; (base1 * 128) < b1; base1 *= 128) { }
+                    for (; base1 <= b1 / 128; base1 *= 128) { }
 
-                    long b0 = b1 / base1;
-                    tmp._x7F((byte)(b0 | 0x80));
+                    for (; base1 >= 128; base1 /= 128)
+                    {
+                        long b0 = b1 / base1;
+                        tmp._x7F((byte)(b0 | 0x80));
 
-                    b1 -= b0 * base1;
+                        b1 -= b0 * base1;
+                    }
                 }
                 tmp._x7F((byte)(b1 & 0xFF));
             }
