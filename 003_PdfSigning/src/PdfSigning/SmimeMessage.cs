@@ -587,7 +587,7 @@ namespace PdfSigning
 
 		public async Task SetOutputStreamAsync(App.Core.ByteStream a)
 		{
-			InputStream = a;
+			OutputStream = a;
 		}
 
 		public void SetInputStream(App.Core.ByteStream a)
@@ -597,7 +597,7 @@ namespace PdfSigning
 
 		public async Task SetInputStreamAsync(App.Core.ByteStream a)
 		{
-			OutputStream = a;
+			InputStream = a;
 		}
 
 		public void SetOutputStream(App.Core.ByteStream a)
@@ -659,12 +659,12 @@ namespace PdfSigning
 
 		public async Task DecryptAndVerifyAsync()
 		{
-			await RunOperationAsync(6);
+			await RunOperationAsync(7);
 		}
 
 		public void DecryptAndVerifySync()
 		{
-			RunOperation(6);
+			RunOperation(7);
 		}
 
 		public async Task DecompressAsync2()
@@ -679,12 +679,12 @@ namespace PdfSigning
 
 		public async Task VerifyAsync()
 		{
-			await RunOperationAsync(1);
+			await RunOperationAsync(6);
 		}
 
 		public void VerifySync()
 		{
-			RunOperation(1);
+			RunOperation(6);
 		}
 
 		public void SetHashAlgorithm(int a)
@@ -1971,7 +1971,7 @@ namespace PdfSigning
 			obj.SetRecipientCertFilePath(RecipientCertFile);
 			obj.SetCertificateList(GetCertificateList());
 			obj.SetRequireSignerMatch(verifyCertChain);
-			obj.ProcessHeadersAndContent(HeadersToString(Signers), activeInput);
+			obj.ProcessHeadersAndContent(HeadersToString(Recipients), activeInput);
 			ParseSigners(obj.GetCurrentHeaders());
 			DecryptionCertificate = obj.GetSignerCertificate();
 			SignerCertificates = obj.GetSignerCertificates();
@@ -2005,7 +2005,7 @@ namespace PdfSigning
 			obj.SetRecipientCertFilePath(RecipientCertFile);
 			obj.SetCertificateList(GetCertificateList());
 			obj.SetRequireSignerMatch(verifyCertChain);
-			await obj.ProcessHeadersAndContentAsync(HeadersToString(Signers), activeInput);
+			await obj.ProcessHeadersAndContentAsync(HeadersToString(Recipients), activeInput);
 			ParseSigners(obj.GetCurrentHeaders());
 			DecryptionCertificate = obj.GetSignerCertificate();
 			SignerCertificates = obj.GetSignerCertificates();
