@@ -850,10 +850,25 @@ namespace PdfSigning {
                         {
                             if (PendingBuffer != null)
                             {
-                                Array.Copy(PendingBuffer, 0, RingBuffer, WriteIndex, a);
+                                // Copied in contiguous runs that fit the free space, so the copy
+                                // neither crosses the end of RingBuffer nor overwrites unread bytes.
+                                int n = 0;
+                                while (n < a)
+                                {
+                                    int m = Math.Min(a - n, GetFreeSpace());
+                                    if (m <= 0)
+                                    {
+                                        await FlushQueueAsync();
+                                        m = Math.Min(a - n, GetFreeSpace());
+                                        if (m <= 0) break;
+                                    }
+                                    Array.Copy(PendingBuffer, n, RingBuffer, WriteIndex, m);
+                                    Host.TraceData(1, RingBuffer, WriteIndex, m);
+                                    WriteIndex = WrapIndex(WriteIndex, m);
+                                    n += m;
+                                }
                             }
-                            else
-                                a = 0;
+                            a = 0;
 
                             IsSessionPending = false;
                             Session = null;
@@ -1082,7 +1097,8 @@ namespace PdfSigning {
 
         public void WriteBytesSync(byte[] a)
         {
-            SendCommandAsync(LastTransferCount, a);
+            var n = LastTransferCount;
+            Task.Run(() => SendCommandAsync(n, a)).GetAwaiter().GetResult();
         }
 
         public void SetSink(PdfException a)
