@@ -68,7 +68,7 @@ namespace PdfSigning {
 				// When a later file cannot be opened, the series is taken as finished: the stream
 				// becomes null, series mode is switched off and the index goes back to the last
 				// file opened, so later reads return -1 or 0 instead of throwing.
-				if (segmentIndex > 0) {
+				if (segmentIndex > 1) {
 					innerStream = null;
 					isSplit = false;
 					segmentIndex--;
@@ -231,7 +231,10 @@ namespace PdfSigning {
 		}
 
 		public override bool IsEndOfStream() {
-			return innerStream.IsEndOfStream();
+			if (isSplit && innerStream != null && innerStream.IsEndOfStream()) {
+				OpenNextSegment(fileName);
+			}
+			return innerStream == null || innerStream.IsEndOfStream();
 		}
 
 		public int GetSegmentIndex() {
