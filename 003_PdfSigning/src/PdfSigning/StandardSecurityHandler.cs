@@ -333,6 +333,7 @@ namespace PdfSigning
                 // disagrees with P or EncryptMetadata rejects the document.
                 if (!VerifyPerms())
                 {
+                    fileKey._kfd();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
                 key._9sb(fileKey._2l());
@@ -388,6 +389,7 @@ namespace PdfSigning
                 }
                 if (!VerifyPerms())
                 {
+                    fileKey._kfd();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
                 key._9sb(fileKey._2l());
