@@ -54,7 +54,8 @@ namespace PdfSigning {
 		public int AppendToLast(string text) {
 			int last = items.Count - 1;
 			String combined = (String) items[last] + text;
-			items._DnE(combined, last);
+			items.RemoveAt(last);
+			items.Add(combined);
 			return 0;
 		}
 
@@ -87,7 +88,7 @@ namespace PdfSigning {
 		}
 
 		public void Clear() {
-			items._6lc(0);
+			items = new ObjectList();
 		}
 
 		/// <summary>
@@ -119,11 +120,11 @@ namespace PdfSigning {
 			var builder = new StringBuilder("[");
 
 			if (items.Count > 0) {
-				builder.Append(items[0].ToString());
+				builder.Append(GetAt(0));
 
 				for (var i = 1; i < items.Count; i++) {
 					builder.Append(",");
-					builder.Append(items[i].ToString());
+					builder.Append(GetAt(i));
 				}
 			}
 
