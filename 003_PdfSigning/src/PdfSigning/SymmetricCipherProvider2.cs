@@ -84,12 +84,12 @@ internal class SymmetricCipherProvider2 : SymmetricCipherBase
 	}
 
 	/// <summary>
-	/// With zero padding, the final output has trailing zero bytes trimmed. Index 0 is never
+	/// With zero padding, the final decrypted output has trailing zero bytes trimmed. Index 0 is never
 	/// trimmed, so an all-zero output keeps 1 byte.
 	/// </summary>
 	public override byte[] Transform(byte[] data, int offset, int count, bool final)
 	{
-		if (final && symmetricAlgorithm.Padding == PaddingMode.Zeros)
+		if (final && isDecryptor && symmetricAlgorithm.Padding == PaddingMode.Zeros)
 		{
 			byte[] output = base.Transform(data, offset, count, final);
 			int lastIndex = output.Length - 1;
