@@ -163,7 +163,14 @@ namespace PdfSigning {
       catch (PdfException ex) {
         error = ex;
       }
-      CloseStream();
+      try {
+        CloseStream();
+      }
+      catch (PdfException ex) {
+        if (error == null) {
+          error = ex;
+        }
+      }
       _elements.Clear();
       _state = 0;
       _depth = 0;
@@ -182,7 +189,14 @@ namespace PdfSigning {
       catch (PdfException ex) {
         error = ex;
       }
-      CloseStream();
+      try {
+        CloseStream();
+      }
+      catch (PdfException ex) {
+        if (error == null) {
+          error = ex;
+        }
+      }
       _elements.Clear();
       _state = 0;
       _depth = 0;
@@ -884,17 +898,22 @@ namespace PdfSigning {
     }
 
     private void CloseStream() {
+      PdfException error = null;
       if (_closeActiveStream && (_activeStream != null)) {
         try {
           _activeStream.Close();
         }
-        catch (IOException) {
+        catch (IOException ex) {
+          error = new PdfException(ex);
         }
       }
       // The supplied stream is forgotten as well, so the next document needs SetStream or
       // SetFilePath again, or it goes to the buffer.
       _outputStream = _activeStream = null;
       _hasOutput = false;
+      if (error != null) {
+        throw error;
+      }
     }
 
     private string Escape(string text) {
