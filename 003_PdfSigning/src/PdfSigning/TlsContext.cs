@@ -298,8 +298,8 @@ namespace PdfSigning
 		private static RSAParameters cachedRsaParameters;
 		private static bool cachedRsaParametersReady = false;
 		/// <summary>
-		/// Double-checked lock so the 512-bit RSA key is generated once per process and then shared
-		/// by all connections.
+		/// Generates a fresh 512-bit RSA key on each call, so no temporary key is shared between
+		/// connections.
 		/// </summary>
 		public static RSAParameters GetCachedRsaParameters()
 		{
@@ -310,8 +310,7 @@ namespace PdfSigning
 				{
 					if (!cachedRsaParametersReady)
 					{
-						cachedRsaParameters = CryptoEngine.GenerateRsaKeyParameters(512);
-						cachedRsaParametersReady = true;
+						return CryptoEngine.GenerateRsaKeyParameters(512);
 					}
 				}
 			}
