@@ -266,7 +266,7 @@ namespace PdfSigning
         private delegate int DestroyObjectFunction(IntPtr hSession, IntPtr hObject);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate int WaitForSlotEventFunction(IntPtr flags, ref uint slotId, IntPtr pReserved);
+        private delegate int WaitForSlotEventFunction(IntPtr flags, ref CLong slotId, IntPtr pReserved);
         #endregion
 
         #region Types
@@ -725,7 +725,7 @@ namespace PdfSigning
 
         void PollSlotEvents()
         {
-            UInt32 eventSlot = 0;
+            CLong eventSlot = new CLong(0);
             while (!stopPolling)
             {
                 // A flags value of 1 is CKF_DONT_BLOCK, so the call returns CKR_NO_EVENT at once
@@ -750,13 +750,16 @@ namespace PdfSigning
                         // event is dropped.
                         continue;
                     }
-                    UInt32[] slotList = new UInt32[(int)count];
+                    // Each native slot id takes two entries where CK_ULONG is 8 bytes. The low
+                    // half comes first on little-endian platforms.
+                    int width = TokenManager.IsLongEightBytes() ? 2 : 1;
+                    UInt32[] slotList = new UInt32[(int)count * width];
                     getSlotList(true, slotList, ref count);
 
                     bool found = false;
                     for (int i = 0; i < (int)count; i++)
                     {
-                        if (slotList[i] == eventSlot)
+                        if ((long)slotList[i * width] == (long)eventSlot.Value)
                         {
                             found = true;
                             break;
@@ -764,7 +767,7 @@ namespace PdfSigning
                     }
                     // If the event slot still holds a token, the event is an insertion (0).
                     // Otherwise it is a removal (1).
-                    OnSlotEvent((int)eventSlot, found ? ZeroE : OneE);
+                    OnSlotEvent((int)eventSlot.Value, found ? ZeroE : OneE);
                 }
             }
         }
@@ -784,7 +787,11 @@ namespace PdfSigning
             // Logout comes before CloseSession. If C_Logout fails, the exception leaves the
             // session open and loggedIn still true.
             int result = logout(sessionHandle);
-            CheckResult(result, "C_Logout");
+            // CKR_USER_NOT_LOGGED_IN is expected when no C_Login call was made.
+            if (result != 0x00000101)
+            {
+                CheckResult(result, "C_Logout");
+            }
 
             result = closeSession(sessionHandle);
             CheckResult(result, "C_CloseSession");
