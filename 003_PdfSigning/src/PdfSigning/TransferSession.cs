@@ -358,8 +358,8 @@ namespace PdfSigning {
 
         protected internal async Task ProcessSourceAsync(ByteStream source, int offset, int mode, bool flag, ByteStream target) {
             try {
-                // The offset argument is passed on as CopySourceAsync's mode parameter.
-                await CopySourceAsync(source, offset, target);
+                // The mode argument is passed on as CopySourceAsync's mode parameter.
+                await CopySourceAsync(source, mode, target);
             } finally {
                 // A stream supplied by the caller through RemoteStream is left open when the
                 // session is not active. Streams this class opened itself are always closed.
@@ -550,7 +550,7 @@ namespace PdfSigning {
 
                     // Mode 1 writes to the target without raising data events or counting bytes.
                     if (mode != 1) {
-                        await ReceiveDataAsync(count, buffer);
+                        await ReceiveDataAsync(count, StringUtil.Slice(buffer, offset, count));
                     }
                 } catch (IOException ex) {
                     throw new PdfException(304, ex.Message);
