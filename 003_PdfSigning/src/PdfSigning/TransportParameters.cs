@@ -109,9 +109,9 @@ namespace PdfSigning
 				buffer.WriteVarInt(15L);
 				buffer.WriteLengthPrefixedBytes(InitialSourceConnectionId);
 			}
-			// Written only when a version is set and the list has more than one entry; the length
+			// Written only when a version is set and the list has at least one entry; the length
 			// is 4 bytes for the chosen version plus 4 for each listed one, e.g. 3 others give 16.
-			if (Version > 0 && OtherVersions.Length > 1)
+			if (Version > 0 && OtherVersions.Length > 0)
 			{
 				buffer.WriteVarInt(17L);
 				buffer.WriteVarInt(4 * OtherVersions.Length + 4);
@@ -199,6 +199,9 @@ namespace PdfSigning
 					break;
 				case 14:
 					ActiveConnectionIdLimit = (int)buffer.ReadSizedVarInt();
+					break;
+				case 15:
+					InitialSourceConnectionId = buffer.ReadBytes((int)buffer.ReadVarInt());
 					break;
 				// The first four bytes are the chosen version and the rest are other versions,
 				// four bytes each; a trailing part shorter than four bytes is ignored.
