@@ -943,7 +943,7 @@ namespace PdfSigning
 			table.Values7[segCount] = 0xFFFF;
 			table.Values10[segCount] = 1;
 			segCount++;
-			table.Value1 = 4 + 8 * segCount;
+			table.Value1 = 16 + 8 * segCount;
 			table.Value2 = 0;
 			table.Value3 = segCount * 2;
 			int power = HighestPowerOfTwo(segCount);
@@ -1267,8 +1267,8 @@ namespace PdfSigning
 			{
 				throw new PdfException(826, "Unsupported OpenType font file format version.");
 			}
-			post.Value2 = PdfUtil.ReadInt16BE(data, offset);
-			offset += 2;
+			post.Value2 = PdfUtil.ReadInt32BE(data, offset);
+			offset += 4;
 			post.Value3 = PdfUtil.ReadInt16BE(data, offset);
 			offset += 2;
 			post.Value4 = PdfUtil.ReadInt16BE(data, offset);
