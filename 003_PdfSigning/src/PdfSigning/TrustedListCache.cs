@@ -65,8 +65,9 @@ namespace PdfSigning {
         ///<summary>Gets all TSL data.</summary>
         ///<returns>All TSLs in a LF delimited string of each location and its content.</returns>
         public static string ExportCache() {
-			// Reads the lists without taking the lock.
+			// Reads the lists while holding the lock.
 			TextBuilder builder = new TextBuilder();
+			lock (syncRoot) {
 			int count = locations.Count;
 			for (int i = 0; i < count; i++) {
 				builder.Append(locations[i]);
@@ -76,6 +77,7 @@ namespace PdfSigning {
 				// content line per location.
 				builder.AppendText(content, content.Length, false);
 				builder.AppendChar('\n');
+			}
 			}
 			return builder.GetText();
 		}
