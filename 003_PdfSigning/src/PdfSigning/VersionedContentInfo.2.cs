@@ -206,6 +206,11 @@ namespace PdfSigning
             {
                 ChoiceItem ridmsg = new ChoiceItem();
                 ridmsg.ReadChoice(a);
+                if (ridmsg.SequenceValue == null && ridmsg.Tagged161Value == null && ridmsg.Tagged162Value == null
+                    && ridmsg.Tagged163Value == null && ridmsg.Tagged164Value == null)
+                {
+                    throw new PdfException(446, "Unexpected tag in signer set.");
+                }
                 Signers.Add(ridmsg);
             }
 
