@@ -24,6 +24,10 @@ namespace PdfSigning {
 			return MatchAt(text, textPos, mask, maskPos, false);
 		}
 
+		private static bool InRange(char start, char end, char c) {
+			return (start <= c && end >= c) || (start >= c && end <= c);
+		}
+
 		/// <summary>
 		/// The whole text must be used up; a mask that matches only a prefix returns false.
 		/// </summary>
@@ -71,7 +75,8 @@ namespace PdfSigning {
 				  return false;
 				}
 				// single char check
-				if (mask[maskPos] == text[textPos]) {
+				if (mask[maskPos] == text[textPos] ||
+					(ignoreCase && Char.ToUpper(mask[maskPos], CultureInfo.InvariantCulture) == Char.ToUpper(text[textPos], CultureInfo.InvariantCulture))) {
 				  break;
 				}
 				/* A "-" names a range if it is neither first or last in
@@ -84,8 +89,9 @@ namespace PdfSigning {
 				  char end = mask[maskPos + 2];
 				  // Bounds may be written in either order, so "[z-a]" matches the same characters
 				  // as "[a-z]".
-				  if ((start <= text[textPos] && end >= text[textPos]) || 
-					  (start >= text[textPos] && end <= text[textPos])) {
+				  if (InRange(start, end, text[textPos]) ||
+					  (ignoreCase && (InRange(start, end, Char.ToUpper(text[textPos], CultureInfo.InvariantCulture)) ||
+									  InRange(start, end, Char.ToLower(text[textPos], CultureInfo.InvariantCulture))))) {
 					break;
 				  }
 				  maskPos += 2;
