@@ -645,7 +645,7 @@ namespace PdfSigning
 			byte[] decoded = new byte[size];
             // The decode writes into a fixed 2048-byte buffer and size is passed by reference, so
             // it holds the decoded length after the call.
-            if (!nsoftware.Sys.Internal.Public.WinSSL.CryptDecodeObject(65537, 4u, der, decoded.Length, 0u, decoded, ref size)) { throw new CSystemException(); }
+            if (!nsoftware.Sys.Internal.Public.WinSSL.CryptDecodeObject(65537, 4u, der, der.Length, 0u, decoded, ref size)) { throw new CSystemException(); }
 			nsoftware.Sys.Internal.Public.CERT_REQUEST_INFO requestInfo = nsoftware.Sys.Internal.Public.CertMgrLib.SetCSR(decoded);
 			// The default is the SHA1 RSA OID, so an unknown hashAlgorithm silently falls back to
 			// it instead of failing. The match ignores case.
