@@ -409,9 +409,9 @@ namespace PdfSigning
             }
 
             /// <summary>
-            /// Returns the CSP key container name of the public key. The cast assumes a CSP-backed
-            /// key, so a key of another kind, or no match for RSA/DSA, throws instead of returning
-            /// an empty string.
+            /// Returns the CSP key container name of the certificate's private key. The cast assumes
+            /// a CSP-backed key, so a key of another kind, or no private key, throws instead of
+            /// returning an empty string.
             /// </summary>
             public string GetValue(string name)
             {
@@ -427,7 +427,7 @@ namespace PdfSigning
                 }
                 if (found != null)
                 {
-                    return ((ICspAsymmetricAlgorithm) GetPublicKeyAlgorithm(found)).CspKeyContainerInfo.KeyContainerName;
+                    return ((ICspAsymmetricAlgorithm) found.PrivateKey).CspKeyContainerInfo.KeyContainerName;
                 }
                 return "";
             }
