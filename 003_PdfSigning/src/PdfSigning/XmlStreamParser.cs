@@ -1378,7 +1378,7 @@ namespace PdfSigning
             EnsureOwnCharClasses();
             for (int i = 0; i < chars.Length; i++)
             {
-                _charClasses[chars[i]] |= 1;
+                _charClasses[chars[i]] |= CharName;
             }
             _nameChars = chars;
         }
@@ -3490,6 +3490,12 @@ namespace PdfSigning
                             bool isEnd = c == '>';
                             if (c == '&')
                             {
+                                if (!_attrHasEntities)
+                                {
+                                    _attrHasEntities = true;
+                                    _valueBuilder.SetLength(0);
+                                }
+                                _tokenEnd = _position - 1;
                                 _state = StateUnquotedEntity;
                                 _entityStart = _position;
                                 break;
@@ -4282,6 +4288,12 @@ namespace PdfSigning
                             bool isEnd = c == '>';
                             if (c == '&')
                             {
+                                if (!_attrHasEntities)
+                                {
+                                    _attrHasEntities = true;
+                                    _valueBuilder.SetLength(0);
+                                }
+                                _tokenEnd = _position - 1;
                                 _state = StateUnquotedEntity;
                                 _entityStart = _position;
                                 break;
