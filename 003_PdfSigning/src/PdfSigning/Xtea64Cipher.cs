@@ -12,9 +12,9 @@ namespace PdfSigning {
 		{
 			LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
 			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			// This counts single-word updates, not cycles. The XteaCore loops run this many
+			// This counts full cycles, not single-word updates. The XteaCore loops run this many
 			// iterations, each of which updates both halves.
-			rounds = 64;
+			rounds = 32;
 			BlockSizeValue = 64;
 			FeedbackSizeValue = 64;
 			KeySizeValue = 128;
