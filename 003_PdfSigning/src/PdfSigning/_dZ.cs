@@ -165,7 +165,7 @@ namespace PdfSigning
 				// The split is at the first dot, so "report.tar.gz" gives base "report" and
 				// extension ".tar.gz".
 				dotIndex = fileName.IndexOf(".", StringComparison.OrdinalIgnoreCase);
-				if (dotIndex != -1)
+				if (dotIndex > 0)
 				{
 					basePath = Path.Combine(saveDirectory, StringUtil.Substring(fileName, 0, dotIndex));
 
@@ -174,8 +174,8 @@ namespace PdfSigning
 				else
 				{
 					basePath = Path.Combine(saveDirectory, fileName);
-					// A name without a dot gets no extension, overriding the one derived from the
-					// content type.
+					// A name without a dot after its first character gets no extension, overriding
+					// the one derived from the content type.
 					extension = "";
 				}
 			}
@@ -525,7 +525,7 @@ namespace PdfSigning
 			}
 			// The first free writable path wins; if none is found, the last candidate tried is
 			// returned anyway.
-			for (int index = 1; index <= Int32.MaxValue; index++) 
+			for (int index = 1; index < Int32.MaxValue; index++) 
 			{
 				path = basePath + "-duplicate-" + index.ToString() + extension;
 				file = new FileInfoWrapper(path);
