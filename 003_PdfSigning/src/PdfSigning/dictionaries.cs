@@ -43,10 +43,8 @@ namespace PdfSigning {
         if (FontStretch.Length > 0) await node.SetTextAsync("FontStretch",FontStretch); // word
         if (FontWeight > 0) await node.SetIntAsync("FontWeight",FontWeight);// long
         await node.SetIntAsync("Flags",Flags); // required
-        // The bounding box is written only when left differs from bottom or right differs from
-        // top, so a default all-zero box (or any box with left equal to bottom and right equal to
-        // top) leaves FontBBox out.
-        if (BBoxLeft != BBoxBottom || BBoxRight != BBoxTop) await node.SetIntQuadAsync("FontBBox",BBoxLeft,BBoxBottom,BBoxRight,BBoxTop); // required  // four longs
+        // The bounding box is always written, since FontBBox is a required entry.
+        await node.SetIntQuadAsync("FontBBox",BBoxLeft,BBoxBottom,BBoxRight,BBoxTop); // required  // four longs
         await node.SetDoubleAsync("ItalicAngle",ItalicAngle); // required
         // Ascent and Descent are tested against zero rather than greater than zero because either
         // may be negative; a zero value is omitted.
