@@ -9,8 +9,8 @@ using System.IO;
 
 namespace PdfSigning {
 	/// <summary>
-	/// Writes output over a series of files named from a pattern; when maxSize is above zero, each
-	/// file holds at most maxSize bytes before the next one is opened.
+	/// Writes output over a series of files named from a pattern; when maxSize is above zero and the
+	/// name holds a pattern, each file holds at most maxSize bytes before the next one is opened.
 	/// </summary>
 	internal class SplitFileWriter : ByteStream {
 		internal ByteStream innerStream;
@@ -23,6 +23,9 @@ namespace PdfSigning {
 			maxSize = b;
 			fileName = a;
 			overwrite = c;
+			if (a.IndexOf("?", StringComparison.Ordinal) <= 0) {
+				maxSize = 0;
+			}
 
 			OpenNextSegment(a);
 		}
