@@ -555,9 +555,9 @@ namespace PdfSigning {
                 WordOps._Jpf(ref denominators[1], temp.Words);
                 WordOps._SWh(ref result[1], temp.TripleWords);
                 i = 2;
-                // Relational binds looser than shift, so the bound is 1 << (bits - 1). That is 16
+                // The bound is (1 << bits) - 1, so every entry of the table is filled. That is 31
                 // for bits 5.
-                for (; i <= 1 << bits - 1; i++) {
+                for (; i <= (1 << bits) - 1; i++) {
                     WordOps._nlF(ref point, step);
                     WordOps._ZW(ref temp, point);
                     WordOps._Jpf(ref denominators[i], temp.Words);
@@ -568,7 +568,7 @@ namespace PdfSigning {
             // applied to all three word blocks of its entry.
             WordOps._0I(ref inverses, denominators, 1 << bits);
             i = 0;
-            for (; i <= 1 << bits - 1; i++) {
+            for (; i <= (1 << bits) - 1; i++) {
                 WordOps._Cnb(ref scratch, result[i].FirstWords, inverses[i]);
                 WordOps._jaC(ref scratch);
                 WordOps._Jpf(ref result[i].FirstWords, scratch);
