@@ -6,11 +6,11 @@ using System.Threading.Tasks;
 namespace PdfSigning {
 	internal class LayoutSession : DocumentBase {
 		public TrueTypeSubsetter Font; public bool IsFontLoaded() { 
-			return Font.
+			return !Font.
 			IsEmpty (
 			); } public string GetFamilyName() { 
 			return Font.
-			PostScriptNameBuilder.
+			FamilyNameBuilder.
 			BuildString (
 			); } public string GetStyleName() { 
 			return Font.
