@@ -70,7 +70,9 @@ namespace PdfSigning {
 			} else {
 				// The mask 4294967294 clears only bit 0 of the field flags; for example, 3 is
 				// hashed as 2. The unchecked cast keeps the low 32 bits.
-				await ((NumericField) current).SetIntAsync(unchecked((int) (((NumericField) current).AsInt() & 4294967294L)));
+				NumericField masked = NumericField.Create(context);
+				await masked.SetIntAsync(unchecked((int) (((NumericField) current).AsInt() & 4294967294L)));
+				current = masked;
 			}
 			await AnnotationWriter.EncryptAllAsync(buffer, current, objects, extraObjects, false);
 
@@ -81,7 +83,9 @@ namespace PdfSigning {
 			} else {
 				// Only the low seven annotation flag bits are kept; for example, 0x1FF is hashed
 				// as 0x7F.
-				await ((NumericField) current).SetIntAsync(((NumericField) current).AsInt() & 127);
+				NumericField masked = NumericField.Create(context);
+				await masked.SetIntAsync(((NumericField) current).AsInt() & 127);
+				current = masked;
 			}
 			await AnnotationWriter.EncryptAllAsync(buffer, current, objects, extraObjects, false);
 
