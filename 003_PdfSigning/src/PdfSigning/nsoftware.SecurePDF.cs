@@ -278,13 +278,27 @@ namespace PdfSigning
 
 		private int ReadInt(App.Core.ByteStream a)
 		{
-			a.Read(this.intBuffer, 0, 4);
+			for (int n = 0, r; n < 4; n += r)
+			{
+				r = a.Read(this.intBuffer, n, 4 - n);
+				if (r <= 0)
+				{
+					throw new EndOfStreamException();
+				}
+			}
 			return StringUtil.ToInt32(this.intBuffer, 0, 4);
 		}
 
 		private async Task<int> ReadIntAsync(App.Core.ByteStream a)
 		{
-			await a.ReadAsync(this.intBuffer, 0, 4);
+			for (int n = 0, r; n < 4; n += r)
+			{
+				r = await a.ReadAsync(this.intBuffer, n, 4 - n);
+				if (r <= 0)
+				{
+					throw new EndOfStreamException();
+				}
+			}
 			return StringUtil.ToInt32(this.intBuffer, 0, 4);
 		}
 	}
