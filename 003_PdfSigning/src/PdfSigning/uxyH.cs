@@ -335,7 +335,7 @@ namespace PdfSigning
             int can = b >> 5;
             int c = b & 31;
             // Shifting by more words than the number holds yields zero.
-            if (can > a.Length)
+            if (can >= a.Length)
             {
                 a.Length = 1;
                 a.Words[0] = 0;
@@ -357,7 +357,7 @@ namespace PdfSigning
                     a.Words[i] = (a.Words[i + can + 1] << (32 - c)) | (a.Words[i + can] >> c);
                 }
                 a.Words[a.Length - can - 1] = a.Words[a.Length - 1] >> c;
-                if (a.Words[a.Length - can - 1] == 0)
+                if (a.Words[a.Length - can - 1] == 0 && a.Length - can > 1)
                 {
                     a.Length = a.Length - can - 1;
                 }
