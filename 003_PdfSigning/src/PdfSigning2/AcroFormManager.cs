@@ -1343,7 +1343,7 @@ namespace PdfSigning2
                 {
                     // An unparsable width leaves fieldWidth at 0, so centring and right-align move
                     // the text left of the anchor by the text width, or half of it.
-                    fieldWidth = double.Parse(field.GetWidth());
+                    fieldWidth = double.Parse(field.GetWidth(), CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
@@ -1485,7 +1485,7 @@ namespace PdfSigning2
                 // field's left edge.
                 try
                 {
-                    x += double.Parse(field.GetWidth());
+                    x += double.Parse(field.GetWidth(), CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
@@ -1493,12 +1493,21 @@ namespace PdfSigning2
             }
             else if (field.GetRotation() == 180)
             {
-                // The 180-degree matrix adds no offset, so the content is mirrored around the
-                // field's lower-left corner.
+                // For 180 degrees the content would extend below and left of the anchor, so x and
+                // y are shifted by the field width and height.
                 matrix[0] = -1;
                 matrix[1] = 0;
                 matrix[2] = 0;
                 matrix[3] = -1;
+
+                try
+                {
+                    x += double.Parse(field.GetWidth(), CultureInfo.InvariantCulture);
+                    y += double.Parse(field.GetHeight(), CultureInfo.InvariantCulture);
+                }
+                catch (Exception)
+                {
+                }
             }
             else if (field.GetRotation() == 270)
             {
@@ -1511,7 +1520,7 @@ namespace PdfSigning2
 
                 try
                 {
-                    y += double.Parse(field.GetHeight());
+                    y += double.Parse(field.GetHeight(), CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
@@ -1567,7 +1576,7 @@ namespace PdfSigning2
                     {
                         // Unparsable coordinates fall back to 0, which places the field at the
                         // page origin.
-                        x = double.Parse(field.GetLeft());
+                        x = double.Parse(field.GetLeft(), CultureInfo.InvariantCulture);
                     }
                     catch (Exception)
                     {
@@ -1575,7 +1584,7 @@ namespace PdfSigning2
 
                     try
                     {
-                        y = double.Parse(field.GetBottom());
+                        y = double.Parse(field.GetBottom(), CultureInfo.InvariantCulture);
                     }
                     catch (Exception)
                     {
@@ -1664,7 +1673,7 @@ namespace PdfSigning2
                                 // ValueOnly draws the value on one baseline just below the top
                                 // edge. Example: bottom 100, height 50, font size 12 gives y =
                                 // 138.
-                                y += double.Parse(field.GetHeight());
+                                y += double.Parse(field.GetHeight(), CultureInfo.InvariantCulture);
                             }
                             catch (Exception)
                             {
@@ -2615,11 +2624,11 @@ namespace PdfSigning2
             fields.Clear();
 
             int untitledCounter = 1;
-            PdfArray formFields = GetFormHandler().AcroForm.GetArray("Fields", false);
+            PdfArray formFields = GetFormHandler().AcroForm == null ? null : GetFormHandler().AcroForm.GetArray("Fields", false);
 
             // Fields entries must be references. A direct dictionary throws 1202 and stops
             // loading.
-            for (int i = 0; i < formFields.GetCount(); i++)
+            for (int i = 0; formFields != null && i < formFields.GetCount(); i++)
             {
                 PdfObject entry = formFields.GetResolved(i, false);
 
@@ -2659,10 +2668,10 @@ namespace PdfSigning2
                                 }
                             }
 
-                            // Widgets found on pages but not reached through Fields are appended
-                            // to Fields and loaded as top-level fields, so every page widget
-                            // becomes manageable.
-                            if (!known)
+                            // When the form has a Fields array, widgets found on pages but not
+                            // reached through it are appended to Fields and loaded as top-level
+                            // fields, so every page widget becomes manageable.
+                            if (!known && formFields != null)
                             {
                                 formFields.Add(annot);
                                 formFields.SetFormatted(true);
