@@ -38,7 +38,7 @@ namespace PdfSigning2 {
           expandedNodes.Add(current);
           PdfSigning2.PdfArray kids=current.GetArray("Kids",false);
           int insertAt=index+1;
-          int kidCount=kids.GetCount();int kidIndex=0;while(kidIndex<kidCount)
+          int kidCount=kids!=null?kids.GetCount():0;int kidIndex=0;while(kidIndex<kidCount)
           {
             PdfSigning2.PdfObject kid=kids.GetResolved(kidIndex,true);
             if(PdfSigning2.PdfObject.IsType(kid,4))
