@@ -2305,6 +2305,13 @@ namespace PdfSigning2
 				{
 				InitObjects();
 				LoadSecurity(true);
+
+				if (decrypt && IsEncrypted)
+					{
+					DecryptDocument();
+					InitObjects();
+					ReadSignatures();
+					}
 				}
 
 			Reset2();
