@@ -52,6 +52,7 @@ namespace PdfSigning2
 		{
 			int i = items.Count - 1;
 			string text = (string) items[i] + a;
+			items.RemoveElementAt(i);
 			items.InsertElementAt(text, i);
 			return 0;
 		}
@@ -92,7 +93,7 @@ namespace PdfSigning2
 		
 		public void Clear()
 		{
-			items.RemoveElementAt(0);
+			items.Clear();
 		}
 		
 		/// <summary>
