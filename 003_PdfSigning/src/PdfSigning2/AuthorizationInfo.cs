@@ -158,7 +158,7 @@ namespace PdfSigning2 {
                 nc = userName + ":" + authRealm + ":" + userPassword;
                 // For MD5-sess, A1 becomes H(user:realm:password) ":" nonce ":" cnonce, which ties
                 // the key to this client nonce.
-                if (authAlgorithm.Equals("MD5-sess"))
+                if (authAlgorithm.Equals("MD5-sess", StringComparison.OrdinalIgnoreCase))
                     nc = Hash(digestAlg, nc) + ":" + authNonce + ":" + cnonce;
             }
             string a2 = requestMethod + ":" + requestUri;
