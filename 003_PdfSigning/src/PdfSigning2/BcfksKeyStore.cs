@@ -108,6 +108,12 @@ namespace PdfSigning2 {
 			if (entry.GetChildCount() == 6) {
 				StringHelper.DecodeUtf8(entry.GetChild(5).ReadContent());
 			}
+			if (entryType == EntryCertificate) {
+				PdfSigning2.CertificateChoice trustedCertificate = new PdfSigning2.CertificateChoice();
+				trustedCertificate.DecodeExact(entryData);
+				CertificateEntries.Add((object)trustedCertificate);
+				return;
+			}
 			// The certificate chain is appended after the key, so CertificateEntries holds every
 			// chain in entry order.
 			if (entryType == 1 || entryType == 3) {
