@@ -956,7 +956,7 @@ namespace PdfSigning2
 
 		internal void WriteOidTagged(string oid, int tag)
 		{
-			this.WriteOidEncoded(ParseOidString(oid), 6);
+			this.WriteOidEncoded(ParseOidString(oid), tag);
 		}
 
 		internal void WriteOid(string oid)
