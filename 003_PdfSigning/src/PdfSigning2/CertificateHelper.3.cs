@@ -1049,7 +1049,7 @@ namespace PdfSigning2
 
 			return new Attribute2
 			{
-				Oid = { oidString = "1.2.840.113549.1.9.14" },
+				Oid = { oidString = "2.5.29.17" },
 				Values = { content = names.GetEncoded() }
 			};
 		}
