@@ -442,7 +442,7 @@ namespace PdfSigning2
 				// Placeholders are replaced by plain text substitution, so a value containing
 				// "{n}" inserted earlier could be replaced again by a later call.
 				_details[0] = _text
-					.Replace("{0}", _req.GetSubjectKeyHash())
+					.Replace("{0}", _reqInfo.first.first.intValue.ToString())
 					.Replace("{1}", StringHelper.ToHexString(_reqInfo.first.first.intValue))
 					.Replace("{2}", _req.GetSubjectDn())
 					.Replace("{3}", _req.GetKeyAlgorithmName() + " (" + _reqInfo.first.third.Algorithm.AlgorithmOid.oidString + ")")
