@@ -554,7 +554,7 @@ namespace PdfSigning2
 					// PEM is resolved by calling this method again with a concrete format. RSA and
 					// DSA use PKCS1, other key types use PKCS8. A private key request takes
 					// priority over a certificate.
-					return ExportKey(cert, (cert.ActiveKey().IsRsa() || cert.ActiveKey().IsDsa()) ? "PKCS1" : "PKCS8", true, pass, options, kdfAlgorithm, kdfOptions);
+					return ExportKey(cert, (cert.ActiveKey() != null && (cert.ActiveKey().IsRsa() || cert.ActiveKey().IsDsa())) ? "PKCS1" : "PKCS8", true, pass, options, kdfAlgorithm, kdfOptions);
 				}
 				else if (cert.SelectedCertificate() != null) {
 					return ExportKey(cert, "X509", false, pass, options, kdfAlgorithm, kdfOptions);
@@ -896,6 +896,7 @@ namespace PdfSigning2
 			while (i < parents.Length) {
 				Certificate2 parent = parents[i++];
 				if (StringHelper.BytesEqual(cur.GetDerBytes(), parent.GetDerBytes())) continue;
+				if (ChainHasCertificate(certchain, parent)) continue;
 
 				try {
 					if (VerifyCertificate(cur.GetDerBytes(), parent.GetDerBytes())) {
@@ -915,6 +916,13 @@ namespace PdfSigning2
 			}
 
 			return certdata.GetEncoded();
+		}
+
+		private static bool ChainHasCertificate(ObjectList chain, Certificate2 c) {
+			for (int k = 0; k < chain.Count; k++) {
+				if (StringHelper.BytesEqual(((Certificate2)chain[k]).GetDerBytes(), c.GetDerBytes())) return true;
+			}
+			return false;
 		}
 
 		/*
