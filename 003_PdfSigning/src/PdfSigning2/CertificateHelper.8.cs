@@ -14,8 +14,8 @@ internal partial class CertificateHelper {
 	public static string[] KeyUsageNames = {"Digital Signature", "Non-Repudiation", "Key Encipherment", "Data Encipherment", "Key Agreement", "Certificate Signing", "CRL Signing", "Encipher Only", "Decipher Only"};
 
 	/// <summary>
-	/// Splits text at each BEGIN CERTIFICATE marker; any text before the first marker becomes its
-	/// own part, and null or empty text yields an empty list.
+	/// Splits text at each BEGIN CERTIFICATE marker; any text before the first marker is skipped,
+	/// and null or empty text yields an empty list.
 	/// </summary>
 	public static List<Certificate2> SplitPemCertificates( string text )
 	{
@@ -42,8 +42,9 @@ internal partial class CertificateHelper {
 
 		List<Certificate2> result = new List<Certificate2>();
 		for( int i = 0; i < parts.Count; i++ ) {
-			// Every part, including a leading fragment without a marker, is turned into a
-			// certificate.
+			// A leading fragment without a marker is skipped when certificates follow it; every
+			// other part is turned into a certificate.
+			if( parts.Count > 1 && parts[i].IndexOf( "-----BEGIN CERTIFICATE-----", StringComparison.Ordinal ) < 0 ) continue;
 			result.Add( new Certificate2( 7, parts[i], "", "*" ) );
 		}
 		return result;
