@@ -469,7 +469,7 @@ public const int ByteMask = 255;
      FileInfo info=new FileInfo(path);
      // A symbolic link is followed one step so the cache key is the target path; different links
      // to one file share an entry.
-     if (StringHelper._mZA(info.LinkTarget)==false) path=info.LinkTarget;
+     if (StringHelper._mZA(info.LinkTarget)==false) path=Path.GetFullPath(Path.Combine(info.DirectoryName,info.LinkTarget));
 
      TempFile file=new TempFile(path);
      // Missing files are skipped silently.
