@@ -2582,6 +2582,8 @@ namespace PdfSigning2
 
                     containerName = ReadNullTerminatedString(buffer);
 
+                    length = buffer.Length - 1;
+
                     CspKeyContainer container = new CspKeyContainer();
 
                     try
