@@ -63,7 +63,7 @@ namespace PdfSigning2
 				CloseDocument();
 				return;
 			}
-			WriteDocumentPage(ContentType, data, Password);
+			WriteDocumentPage(ContentType, RawData, Password);
 		}
 
 		public byte[] GetCertificate()
