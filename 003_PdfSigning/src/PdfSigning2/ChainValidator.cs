@@ -323,7 +323,7 @@ namespace PdfSigning2
                         b[0] |= ChainStatusUsageInvalid;
                         if (d != null)
                         {
-                            d[g] |= 8;
+                            d[0] |= 8;
                         }
                     }
                 }
@@ -417,7 +417,7 @@ namespace PdfSigning2
             }
             else if ((b[0] & ChainStatusException) == 0)
             {
-                if (b[0] != 0)
+                if ((b[0] & ~(ChainStatusPolicyInvalid | ChainStatusUsageInvalid)) != 0)
                 {
                     e = TlsConstants.CertUntrusted;
                     c[0] = "A certification chain processed correctly but terminated in a root certificate not trusted by the trust provider.";
@@ -653,7 +653,7 @@ namespace PdfSigning2
                     {
                         throw new EngineException(280, "CRL check failed: CRL is not supported by the certificate.");
                     }
-                    return;
+                    continue;
                 }
 
                 try
