@@ -217,13 +217,12 @@ namespace PdfSigning2
 		{
 			value = value.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 			this.cipherAlgorithm = StringHelper.Normalize(value);
-			// The RC2 OID appears in three branches, so an OID input always takes the first and
-			// gets a 40-bit key.
-			if (cipherAlgorithm.Equals("RC2CBC40") || cipherAlgorithm.Equals("1.2.840.113549.3.2"))
+			// A bare RC2 OID takes the 128-bit RC2 branch.
+			if (cipherAlgorithm.Equals("RC2CBC40"))
 			{
 				this.keySize = 40;
 			}
-			else if (cipherAlgorithm.Equals("RC2CBC64") || cipherAlgorithm.Equals("1.2.840.113549.3.2"))
+			else if (cipherAlgorithm.Equals("RC2CBC64"))
 			{
 				this.keySize = 64;
 			}
