@@ -1089,7 +1089,7 @@ namespace PdfSigning2
 
 			if (index > 0 && bitCount % 32 > 0)
 			{
-				buffer[index - 1] = buffer[index - 1] & ((uint)(1 >> bitCount % 32) - 1);
+				buffer[index - 1] = buffer[index - 1] & ((uint)(1 << bitCount % 32) - 1);
 			}
 
 			while (index < bufferLength)
