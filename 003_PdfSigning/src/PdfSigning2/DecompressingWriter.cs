@@ -111,16 +111,30 @@ namespace PdfSigning2
             codec.SetInput(data, offset, length);
             int produced = 0;
             byte[] output = new byte[65536];
-            while ((produced = codec.ReadOutput(output, 0, output.Length)) > 0)
+            byte[] next = new byte[65536];
+            produced = codec.ReadOutput(output, 0, output.Length);
+            while (produced > 0 || last)
             {
+                int following = produced > 0 ? codec.ReadOutput(next, 0, next.Length) : 0;
+                bool final = last && following <= 0;
                 if (decodeBlocks)
                 {
-                    sink.DecodeStreamBlock(output, 0, produced, last);
+                    sink.DecodeStreamBlock(output, 0, Math.Max(produced, 0), final);
                 }
                 else
                 {
-                    sink.ReadStreamBlock(output, 0, produced, last);
+                    sink.ReadStreamBlock(output, 0, Math.Max(produced, 0), final);
                 }
+
+                if (final)
+                {
+                    break;
+                }
+
+                byte[] swap = output;
+                output = next;
+                next = swap;
+                produced = following;
             }
         }
 
@@ -136,6 +150,10 @@ namespace PdfSigning2
             if (pendingLength > 0)
             {
                 Inflate(pending, 0, pendingLength, true);
+            }
+            else
+            {
+                Inflate(pending, 0, 0, true);
             }
 
             // Ending before the content structure is complete is reported as missing data.
