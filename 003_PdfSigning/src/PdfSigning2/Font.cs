@@ -184,8 +184,8 @@ FilterRef.Name=name;FilterRef.ModifiedDate=date;FilterRef.Revision=revision;}
 public void SetPubSec(DateTimeValue date,int revision){
 PubSecRef.ModifiedDate=date;PubSecRef.Revision=revision;}
 public void SetSigQ(int revision,bool preview){
-// Only Revision and IsPreview are assigned here; HasPreview is left unchanged.
-SigQRef.Revision=revision;SigQRef.IsPreview=preview;}}
+// Revision and IsPreview are assigned here, and HasPreview is set so the Preview key is written.
+SigQRef.Revision=revision;SigQRef.IsPreview=preview;SigQRef.HasPreview=true;}}
 internal class SignatureSettings {
 public bool LockFlag;
 public System.Collections.Generic.IList<string> Filters
@@ -398,8 +398,7 @@ BitsPerComponent=0;
 Comment="";
 Interpolate=false;
 maskRanges.Clear();
-// MaskImage may be shared with a copy made by CopyTo, so this reset also clears the other image's
-// mask.
+// CopyTo gives each copy its own MaskImage, so this reset clears only this image's mask.
 if(MaskImage!=null){
 MaskImage.Reset();}
 ImageData.Clear();
@@ -416,8 +415,9 @@ target.BitsPerComponent=BitsPerComponent;
 target.Comment=Comment;
 target.Interpolate=Interpolate;
 StringHelper.CopyList(target.maskRanges,maskRanges);
-// The mask image and the streams are assigned by reference, not duplicated.
-target.MaskImage=MaskImage;
+// The mask image is duplicated; the streams are assigned by reference.
+if(MaskImage!=null){target.MaskImage=new ImageXObject();MaskImage.CopyTo(target.MaskImage);}
+else {target.MaskImage=null;}
 target.ImageData.SetBytes(ImageData.GetBytes());
 target.Width=Width;
 target.Height=Height;
@@ -667,9 +667,8 @@ dict.SetName("FontStretch",FontStretch,false);}
 if(FontWeight>0){
 dict.SetInteger("FontWeight",FontWeight,false);}
 dict.SetInteger("Flags",Flags,false);
-// The box is omitted when left equals bottom and right equals top, which includes the all-zero
-// default.
-if(BBoxLeft!=BBoxBottom || BBoxRight!=BBoxTop){
+// The box is omitted only when all four edges are zero, the default.
+if(BBoxLeft!=0 || BBoxBottom!=0 || BBoxRight!=0 || BBoxTop!=0){
 dict.SetRectangleInt("FontBBox",BBoxLeft,BBoxBottom,BBoxRight,BBoxTop,false);}
 dict.SetReal("ItalicAngle",ItalicAngle,false);
 if(Ascent!=0){
