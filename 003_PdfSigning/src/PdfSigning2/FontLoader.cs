@@ -9,11 +9,11 @@ internal class FontLoader : CloneableBase {
 
     // methods
     public bool HasGlyphData() {
-        return Face.IsEmpty();
+        return !Face.IsEmpty();
     }
 
     public string GetFamilyName() {
-        return Face.PostScriptName.GetText();
+        return Face.FamilyName.GetText();
     }
 
     public string GetStyleName() {
