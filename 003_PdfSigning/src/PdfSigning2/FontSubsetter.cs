@@ -474,7 +474,7 @@ throw new EngineException(826, "Unsupported OpenType font file format version.")
 }
 flags = PdfHelper.ReadInt16BigEndian(entry.Payload, offset) & 65535;
 offset += 2;
-int componentId = PdfHelper.ReadInt16BigEndian(entry.Payload, offset);
+int componentId = PdfHelper.ReadInt16BigEndian(entry.Payload, offset) & 65535;
 int index = -1;
 for (int j = 0; j < glyphs.Count; j++)
 {
@@ -1211,8 +1211,8 @@ if (post.Value1 != 65536 && post.Value1 != 131072 && post.Value1 != 151552 && po
 {
 throw new EngineException(826, "Unsupported OpenType font file format version.");
 }
-post.Value2 = PdfHelper.ReadInt16BigEndian(data, offset);
-offset += 2;
+post.Value2 = PdfHelper.ReadInt32BigEndian(data, offset);
+offset += 4;
 post.Value3 = PdfHelper.ReadInt16BigEndian(data, offset);
 offset += 2;
 post.Value4 = PdfHelper.ReadInt16BigEndian(data, offset);
