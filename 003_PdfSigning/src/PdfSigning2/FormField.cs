@@ -1,6 +1,7 @@
 namespace PdfSigning2 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
 
     class FormField : CloneableBase {
         public static string DefaultFieldName = "Untitled";
@@ -1003,7 +1004,7 @@ namespace PdfSigning2 {
                                             ContentOperator op = (ContentOperator)parent.GetChildren()[j];
                                             if (op.GetOperands().Length == 1) {
                                                 try {
-                                                    double size = double.Parse(op.GetOperands()[0]);
+                                                    double size = double.Parse(op.GetOperands()[0], CultureInfo.InvariantCulture);
                                                     fontStyle = new TextStyle();
                                                     fontStyle.SetFontName(fontName);
                                                     fontStyle.SetFontSize(size);
@@ -1072,7 +1073,7 @@ namespace PdfSigning2 {
                                         content.CollectTextShowOperators("Tf", tfOps);
                                         if (tfOps.Count > 0 && tfOps[0].GetOperands().Length >= 1) {
                                             try {
-                                                double size = double.Parse(tfOps[0].GetOperands()[tfOps[0].GetOperands().Length - 1]);
+                                                double size = double.Parse(tfOps[0].GetOperands()[tfOps[0].GetOperands().Length - 1], CultureInfo.InvariantCulture);
                                                 fontStyle = new TextStyle();
                                                 fontStyle.SetFontSize(size);
                                             } catch (Exception) {
@@ -2012,7 +2013,7 @@ namespace PdfSigning2 {
                 PdfObject fontObj = fonts.ResolveObjectAt(i, true);
                 if (PdfObject.IsType(fontObj, 4)) {
                     PdfDictionary fontDict = (PdfDictionary)fontObj;
-                    if (StringHelper._PK(baseFont, fontDict.GetStringValue("BaseFont", "", false))) {
+                    if (StringHelper._PK(baseFont, fontDict.GetStringValue("BaseFont", "", false)) && PdfObject.IsType(fonts.ResolveObjectAt(i, false), 12)) {
                         PdfObject fontRef = fonts.ResolveObjectAt(i, false);
                         if (PdfObject.IsType(fontRef, 12)) {
                             AddFontIfMissing(fonts.GetKeyAt(i), ((PdfReference)fontRef).GetObjectNumber(), ((PdfReference)fontRef).GetGeneration(), processor);
@@ -2150,7 +2151,7 @@ namespace PdfSigning2 {
                         content.CollectTextShowOperators("Tf", tfOps);
                         if (tfOps.Count > 0 && tfOps[0].GetOperands().Length >= 1) {
                             try {
-                                double size = double.Parse(tfOps[0].GetOperands()[tfOps[0].GetOperands().Length - 1]);
+                                double size = double.Parse(tfOps[0].GetOperands()[tfOps[0].GetOperands().Length - 1], CultureInfo.InvariantCulture);
                                 style = new TextStyle();
                                 style.SetFontSize(size);
                             } catch (Exception) {
@@ -2172,7 +2173,7 @@ namespace PdfSigning2 {
 
                             try {
                                 style.SetFontName(StringHelper._zuE(tokens[i - 2], 1));
-                                style.SetFontSize(double.Parse(tokens[i - 1]));
+                                style.SetFontSize(double.Parse(tokens[i - 1], CultureInfo.InvariantCulture));
                             } catch (Exception) {
                                 style = null;
                             }
@@ -2182,7 +2183,7 @@ namespace PdfSigning2 {
                             }
 
                             try {
-                                style.SetRgbColor(double.Parse(tokens[i - 3]), double.Parse(tokens[i - 2]), double.Parse(tokens[i - 1]));
+                                style.SetRgbColor(double.Parse(tokens[i - 3], CultureInfo.InvariantCulture), double.Parse(tokens[i - 2], CultureInfo.InvariantCulture), double.Parse(tokens[i - 1], CultureInfo.InvariantCulture));
                             } catch (Exception) {
                                 style = null;
                             }
@@ -2192,7 +2193,7 @@ namespace PdfSigning2 {
                             }
 
                             try {
-                                style.SetCmykColor(double.Parse(tokens[i - 4]), double.Parse(tokens[i - 3]), double.Parse(tokens[i - 2]), double.Parse(tokens[i - 1]));
+                                style.SetCmykColor(double.Parse(tokens[i - 4], CultureInfo.InvariantCulture), double.Parse(tokens[i - 3], CultureInfo.InvariantCulture), double.Parse(tokens[i - 2], CultureInfo.InvariantCulture), double.Parse(tokens[i - 1], CultureInfo.InvariantCulture));
                             } catch (Exception) {
                                 style = null;
                             }
