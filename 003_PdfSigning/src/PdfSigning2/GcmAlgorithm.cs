@@ -225,12 +225,14 @@ namespace PdfSigning2
 				// is returned only if every byte matches.
 				byte[] array3 = new byte[tag.Length];
 				AesGcmEngine.GetTag(state, array3);
+				int diff = 0;
 				for (int i = 0; i < tag.Length; i++)
 				{
-					if (array3[i] != tag[i])
-					{
-						throw new EngineException(2001, exionMessage);
-					}
+					diff |= array3[i] ^ tag[i];
+				}
+				if (diff != 0)
+				{
+					throw new EngineException(2001, exionMessage);
 				}
 				return array;
 			}
