@@ -73,7 +73,7 @@ namespace PdfSigning2
 			}
 			int start = offset;
 			Asn1Element element = null;
-			// The low nibble picks the element type; other values leave element null.
+			// The low nibble picks the element type; other values are read as raw octets.
 			int tagNumber = ReadByte(data, offset) & 15;
 			nameType = tagNumber;
 			switch (tagNumber)
@@ -99,6 +99,11 @@ namespace PdfSigning2
 					break;
 				}
 				case 7:
+				{
+					element = new Asn1OctetStringElement();
+					break;
+				}
+				default:
 				{
 					element = new Asn1OctetStringElement();
 					break;
