@@ -44,9 +44,15 @@ namespace PdfSigning2 {
             else throw new CryptographicException("Could not create Hash_DRBG: \""+name+"\" not supported.");
         }
         /// <summary>
-        /// Output is not filtered, so zero bytes can still appear.
+        /// Zero bytes in the output are replaced with fresh non-zero bytes.
         /// </summary>
-        public override void GetNonZeroBytes(byte[] data) { GetBytes(data); }
+        public override void GetNonZeroBytes(byte[] data) {
+            GetBytes(data);
+            byte[] one = new byte[1];
+            for(int i = 0; i < data.Length; i++) {
+                while(data[i] == 0) { GetBytes(one); data[i] = one[0]; }
+            }
+        }
         public override void GetBytes(byte[] data) { Generate(data, null); }
         public void Generate(byte[] rndBytes, byte[] addtnlInput) {
             // An empty request returns before instantiation, so no entropy is consumed.
