@@ -18,7 +18,7 @@ namespace PdfSigning2 {
         /// long.
         /// </summary>
         private int bufferCount, blockSize = 64;
-        public static HashAlgorithm CreateDefault() { return Create("HMAC"); }
+        public static HashAlgorithm CreateDefault() { return Create("HMACSHA1"); }
         public static HashAlgorithm Create(string algname) {
             if(StringHelper._PK(algname, "HMACSHA1")) return new HmacSha1();
             else if(StringHelper._PK(algname, "HMACMD5")) return new HmacMd5();
