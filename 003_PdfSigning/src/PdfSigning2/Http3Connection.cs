@@ -195,9 +195,9 @@ namespace PdfSigning2 {
 			_bSf(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
 		}
 		/// <summary>
-		/// Reads the body in chunks of 5 MiB (5242880 bytes). A read shorter than the buffer sets
-		/// fin on that DATA frame. When the body length is an exact multiple of the buffer size,
-		/// the loop stops on a zero read and no fin is sent from here.
+		/// Reads the body in chunks of 5 MiB (5242880 bytes). Each chunk goes out as a DATA frame
+		/// without fin. Once a read returns zero, fin is sent on its own, so every body, even an
+		/// empty one, ends with fin.
 		/// </summary>
 		public void SendBody(long streamId, StreamAdapter body, bool closeBody) {
 			try {
@@ -214,8 +214,9 @@ namespace PdfSigning2 {
 					// A full buffer is sent as it is; a partial read is copied down to exactly
 					// count bytes.
 					frame.SetData((count == buffer.Length) ? buffer : StringHelper._eah(buffer, 0, count));
-					SendFrame(streamId, frame, -1, (count < buffer.Length));
+					SendFrame(streamId, frame, -1, false);
 				}
+				_bSf(streamId, new byte[0], 0, 0, true);
 			}
 			catch (Exception ex) {
 				String message = "Failed to send body: " + EngineException._cCC(ex);
