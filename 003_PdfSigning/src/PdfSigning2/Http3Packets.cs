@@ -302,8 +302,11 @@ namespace PdfSigning2 {
 		protected internal override void EncodePayload() {
 			VarIntBuffer buffer = new VarIntBuffer();
 			buffer.WriteVarInt(pushId);
-			buffer.WriteByteArray(fieldSection);
-			SetPayloadBytes(buffer.ToArray());
+			byte[] head = buffer.ToArray();
+			byte[] data = new byte[head.Length + fieldSection.Length];
+			System.Buffer.BlockCopy(head, 0, data, 0, head.Length);
+			System.Buffer.BlockCopy(fieldSection, 0, data, head.Length, fieldSection.Length);
+			SetPayloadBytes(data);
 		}
 		protected internal override void DecodePayload() {
 			VarIntBuffer buffer = new VarIntBuffer(payload);
