@@ -41,6 +41,8 @@ namespace PdfSigning2
 		public void SetText(string a)
 		{
 			text = a;
+			maxPosition = text.Length;
+			SetMaxDelimiterChar();
 		}
 		
 		public void SetTextWithLength(string a, int b)
@@ -196,6 +198,8 @@ namespace PdfSigning2
 					{
 						break;
 					}
+					i--;
+					continue;
 				}
 				if (c <= maxDelimiterChar && delimiters.IndexOf(c) >= 0)
 				{
@@ -350,6 +354,8 @@ namespace PdfSigning2
 					{
 						break;
 					}
+					i--;
+					continue;
 				}
 				if (c <= maxDelimiterChar && delimiters.IndexOf(c) >= 0)
 				{
