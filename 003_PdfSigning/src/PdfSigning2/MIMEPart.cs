@@ -271,7 +271,8 @@ namespace PdfSigning2
     {
       SetContentType("text/plain");
       SetHeadersFromText(headers);
-      SetTransferEncodingIndex(encoding);
+      if (encoding >= 0)
+        SetTransferEncodingIndex(encoding);
       SetContentBytes(bytes);
     }
 
@@ -942,6 +943,7 @@ namespace PdfSigning2
         SetFileNameRaw("");
         transferEncodingName = "";
         contentType = "";
+        textContent = "";
       }
       if (transferEncodingName.Length == 0 && contentType.Length == 0)
       {
