@@ -66,13 +66,13 @@ namespace PdfSigning2
     }
 
     /// <summary>
-    /// With zero padding, trailing zero bytes are stripped from the final output, which also
+    /// With zero padding, trailing zero bytes are stripped from the final decrypted output, which also
     /// removes any genuine trailing zeros in the data. At least one byte is always kept, so output
     /// of all zeros becomes a single zero byte.
     /// </summary>
     public override byte[] TransformTrimZeroPadding(byte[] data, int offset, int count, bool final)
     {
-      if (final && this.algorithm.Padding == PaddingMode.Zeros)
+      if (final && this.decrypting && this.algorithm.Padding == PaddingMode.Zeros)
       {
         byte[] transformed = base.TransformTrimZeroPadding(data, offset, count, final);
         int length = transformed.Length - 1;
