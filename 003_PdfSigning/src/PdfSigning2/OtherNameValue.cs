@@ -56,9 +56,8 @@ namespace PdfSigning2
 				}
 				else
 				{
-					// The exception is created but not thrown, so decoding goes on without reading
-					// the value.
-					new EngineException(224, "Unrecognized Content-Type object identifier " + typeId.oidString);
+					// Any other OID is not supported, so decoding stops here.
+					throw new EngineException(224, "Unrecognized Content-Type object identifier " + typeId.oidString);
 				}
 			}
 			offset = ReadEndOfContents(data, offset);
