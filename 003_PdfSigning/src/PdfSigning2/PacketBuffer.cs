@@ -48,9 +48,8 @@ namespace PdfSigning2
         // ------------------------------------------------
 
         public void RemoveRange(int index, int count) {
-            // Checked against the array length, not DataLength, so bytes beyond the valid data can
-            // also be removed.
-            if (index + count > this.Data.Length) {
+            // Checked against DataLength, so only valid data can be removed.
+            if (index + count > this.DataLength) {
                 throw new EngineException("");
             }
             byte[] remaining = new byte[this.Data.Length - count];
@@ -59,10 +58,10 @@ namespace PdfSigning2
             }
             ArrayUtil.Copy(this.Data, index + count, remaining, index, remaining.Length - index);
             this.Data = remaining;
-            // After removal the whole remaining array counts as data and the position moves to its
-            // end, so any spare capacity is absorbed into DataLength.
-            this.Position = this.Data.Length;
-            this.DataLength = this.Data.Length;
+            // After removal the valid data shrinks by count and the position moves to its end;
+            // any spare capacity stays outside DataLength.
+            this.DataLength -= count;
+            this.Position = this.DataLength;
         }
 
         public void SetData(byte[] data) {
@@ -340,7 +339,10 @@ namespace PdfSigning2
                     this.WriteBytes(buf);
                     return;
                 }
+                int savedPosition = this.Position;
+                this.Position = this.DataLength;
                 this.EnsureCapacity(buf.Length);
+                this.Position = savedPosition;
                 // Moves the tail up by buf.Length so the new bytes can be copied into the gap.
                 ArrayUtil.Copy(this.Data, loc, this.Data, loc + buf.Length, this.DataLength - loc);
                 ArrayUtil.Copy(buf, 0, this.Data, loc, buf.Length);
