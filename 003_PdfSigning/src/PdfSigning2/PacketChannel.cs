@@ -104,23 +104,26 @@ namespace PdfSigning2 {
             }
 
             t.Append(data);
-            if (t.Length() < 4)
+            while (t.Length() >= 4)
             {
-                return;
-            }
-            byte[] buffered = t.ToArray();
-            int length = StringHelper.BytesToInt(buffered, 0, 4);
-            if (length < 0)
-            {
-                t.Clear();
-                return;
-            }
-            if ((long)t.Length() >= (long)length + 4)
-            {
-                byte[] packet = new byte[length];
-                Array.Copy(buffered, 4, packet, 0, length);
-                host.DeliverPacket(packet, remoteHost, remotePort);
-                t.Remove(0, length + 4);
+                byte[] buffered = t.ToArray();
+                int length = StringHelper.BytesToInt(buffered, 0, 4);
+                if (length < 0)
+                {
+                    t.Clear();
+                    return;
+                }
+                if ((long)t.Length() >= (long)length + 4)
+                {
+                    byte[] packet = new byte[length];
+                    Array.Copy(buffered, 4, packet, 0, length);
+                    host.DeliverPacket(packet, remoteHost, remotePort);
+                    t.Remove(0, length + 4);
+                }
+                else
+                {
+                    return;
+                }
             }
             
         }
@@ -138,7 +141,10 @@ namespace PdfSigning2 {
         }
         public override void OnStatusLine(int code, string text)
         {
-            bookmarkSink.SetBookmarkTitle(code, text);
+            if (bookmarkSink != null)
+            {
+                bookmarkSink.SetBookmarkTitle(code, text);
+            }
         }
         public override void OnFlush()
         {
