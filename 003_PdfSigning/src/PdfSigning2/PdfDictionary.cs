@@ -167,9 +167,10 @@ namespace PdfSigning2
         /// <param name="index">Zero-based offset of the pair to remove.</param>
         public void RemoveAt(int index)
         {
-            // No change notification is sent here, so with automatic rebuild on the serial form
-            // keeps the removed entry until the next change.
+            // A change notification is sent here, so with automatic rebuild on the serial form
+            // drops the removed entry.
             Entries.RemoveAt(index);
+            NotifyChanged();
         }
 
         /// <summary class="internalapi">
@@ -180,13 +181,14 @@ namespace PdfSigning2
         {
             int i;
             int count = Entries.Count;
-            // Matching is by object identity and only the first matching entry is removed; nothing
-            // is rebuilt afterwards.
+            // Matching is by object identity and only the first matching entry is removed; the
+            // serial form is rebuilt afterwards when automatic rebuild is on.
             for (i = 0; i < count; i++)
             {
                 if (Entries[i].GetValue() == value)
                 {
                     Entries.RemoveAt(i);
+                    NotifyChanged();
                     break;
                 }
             }
