@@ -237,7 +237,7 @@ namespace PdfSigning2
                 // into the original's final line.
                 if (PdfHelper.LacksCharFlagEight(Source.ReadByte()))
                 {
-                    a.SetLength(0x10);
+                    a.Write(new byte[] { 10 }, 0, 1);
                     position += 1;
                 }
                 a.Write(LineEnding, 0, LineEnding.Length);
@@ -1791,7 +1791,7 @@ namespace PdfSigning2
                         }
                         else
                         {
-                            return result;
+                            return true;
                         }
                     }
                     // The last entry added points at a cross-reference stream object. It is
