@@ -872,7 +872,7 @@ namespace PdfSigning2
         if (horizontalAlignment == 1)
           tx = gcx + (tx - gcx) * System.Math.Cos(l) - (ty - gcy) * System.Math.Sin(l);
         if (verticalAlignment == 1)
-          ty = gcy + (tx - gcx) * System.Math.Sin(l) + (ty - gcy) * System.Math.Cos(l);
+          ty = gcy + (-a / 2) * System.Math.Sin(l) + (ty - gcy) * System.Math.Cos(l);
       }
       // The six values form a PDF matrix [a b c d e f]. Example: scale 2, rotation 90, no skew
       // gives cos=0, sin=1, so op1=0, op2=2, op3=-1 times scaleY, op4=0.
@@ -915,6 +915,8 @@ namespace PdfSigning2
       // The image matrix is pre-scaled by the pixel size because an image XObject maps onto the
       // unit square; without this it would draw one unit in size.
       transformMatrix[0] = transformMatrix[0] * c;
+      transformMatrix[1] = transformMatrix[1] * c;
+      transformMatrix[2] = transformMatrix[2] * d;
       transformMatrix[3] = transformMatrix[3] * d;
       e.AddConcatMatrix(transformMatrix);
       PdfImage i = e.AddXObject("", null);
