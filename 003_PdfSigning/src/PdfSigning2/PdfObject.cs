@@ -194,7 +194,7 @@ internal class PdfName : PdfObject {
 			// A #xx escape must be followed by two characters. For example, "/A#20B" has a space
 			// for its second character.
 			if (c == '#') {
-				if ((b + 2) > RawBytes.Length) {
+				if ((b + 2) >= RawBytes.Length) {
 					return "";
 				}
 				int d = PdfHelper.ParseIntOrDefault(StringHelper.GetAsciiSubstring(RawBytes, b + 1, 2), -1);
