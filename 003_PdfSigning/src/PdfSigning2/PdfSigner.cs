@@ -2654,9 +2654,9 @@ namespace PdfSigning2
 		}
 		private void ApplyPolicy(PdfSignatureHandler handler)
 		{
-			// The stored policy name is upper-cased in place, so later equality checks against the
-			// BR.* names work regardless of the case the caller used.
-			policyName = policyName.ToUpper(CultureInfo.InvariantCulture);
+			// The stored policy name is replaced in place by the matching BR.* spelling, so later
+			// equality checks against the BR.* names work regardless of the case the caller used.
+			policyName = CanonicalPolicyName(policyName);
 			handler.PolicyName = policyName;
 			int level = GetSignatureLevel();
 			// Levels 1 and 2 and the BR RB/RT policies turn off validation-info collection; levels
@@ -2687,6 +2687,18 @@ namespace PdfSigning2
 			{
 				handler.CollectValidationInfo = true;
 			}
+		}
+		private static string CanonicalPolicyName(string name)
+		{
+			string[] known = new string[] { "BR.AD_RB_v1_0", "BR.AD_RB_v1_1", "BR.AD_RT_v1_0", "BR.AD_RT_v1_1", "BR.AD_RC_v1_1", "BR.AD_RC_v1_2", "BR.AD_RA_v1_1", "BR.AD_RA_v1_2" };
+			for(int i = 0; i < known.Length; i++)
+			{
+				if(StringHelper.EqualsIgnoreCase(known[i], name))
+				{
+					return known[i];
+				}
+			}
+			return name;
 		}
 		private int GetEffectiveValidationPolicy()
 		{
