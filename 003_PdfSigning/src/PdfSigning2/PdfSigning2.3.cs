@@ -166,7 +166,7 @@ internal class QpackCodec {
 				throw new EngineException(DecompressionFailedCode, "Failed to parse RequiredInsertCount");
 			}
 
-			long maxValue = decoderTable.evictedCount + maxEntries;
+			long maxValue = decoderTable.GetInsertCount() + maxEntries;
 			requiredInsertCount = (((maxValue) / (fullRange) ) * (fullRange)) + encodedInsertCount - 1;
 
 			if(requiredInsertCount > maxValue)
@@ -200,6 +200,7 @@ internal class QpackCodec {
 		{
 			bool isStatic = (first & 0x40) == 0x40;
 			long index = DecodeInteger(input, 6);
+			if(!isStatic) index = baseIndex - 1 - index - decoderTable.evictedCount;
 
 			HeaderField field = GetTableEntry(isStatic ? staticTable : decoderTable, index, DecompressionFailedCode);
 
@@ -212,7 +213,7 @@ internal class QpackCodec {
 		//Indexed Field Line with Post-Base Index: 0001xxxx
 		else if((first & 0xF0) == 0x10)
 		{
-			long postBaseIndex = baseIndex + DecodeInteger(input, 4);
+			long postBaseIndex = baseIndex + DecodeInteger(input, 4) - decoderTable.evictedCount;
 
 			HeaderField field = GetTableEntry(decoderTable, postBaseIndex, DecompressionFailedCode);
 
@@ -235,7 +236,7 @@ internal class QpackCodec {
 		//Literal Field Line with Post-Base Name Reference: 0000Nxxx
 		else if((first & 0xF0) == 0x0)
 		{
-			long postBaseIndex = baseIndex + DecodeInteger(input, 3);
+			long postBaseIndex = baseIndex + DecodeInteger(input, 3) - decoderTable.evictedCount;
 
 			name = GetTableEntry(decoderTable, postBaseIndex, DecompressionFailedCode).GetName();
 			value = DecodeStringLiteral(input,7);
@@ -257,7 +258,7 @@ internal class QpackCodec {
 		}
 
 		//Send header acknowledgement
-		if(dynamicReference == false)
+		if(dynamicReference || requiredInsertCount > 0)
 		{
 			if(requiredInsertCount > 0)
 			{
@@ -623,6 +624,14 @@ internal class QpackTable{
 
 	public int InsertEntry(string name, string value)
 	{
+		long entrySize = name.Length + value.Length + 32;
+		while(isDynamic && entries.Count > 0 && totalSize + entrySize > capacity)
+		{
+			HeaderField oldest = (HeaderField)entries[0];
+			totalSize -= oldest.GetName().Length + oldest.GetValue().Length + 32;
+			entries.Remove((object)oldest);
+			evictedCount++;
+		}
 		entries.Add((object)new HeaderField(name,value));
 
 		totalSize+= name.Length + value.Length + 32;
@@ -687,7 +696,7 @@ internal class QpackTable{
 			entries.Add((object)new HeaderField("content-type", "image/jpeg"));
 			entries.Add((object)new HeaderField("content-type", "image/png"));
 			entries.Add((object)new HeaderField("content-type", "text/css"));
-			entries.Add((object)new HeaderField("content-type", "text/html;charset=utf-8"));
+			entries.Add((object)new HeaderField("content-type", "text/html; charset=utf-8"));
 			entries.Add((object)new HeaderField("content-type", "text/plain"));
 			entries.Add((object)new HeaderField("content-type", "text/plain;charset=utf-8"));
 			entries.Add((object)new HeaderField("range", "bytes=0-"));
