@@ -111,7 +111,7 @@ namespace PdfSigning2
 				{
 					current = issuerEntry;
 				}
-				current = (CertificateEntry)sorted[0];
+				current = (CertificateEntry)sorted[sorted.Count - 1];
 				CertificateEntry subjectEntry;
 				while ((subjectEntry = this.FindLinked(current, entries, false)) != null)
 				{
