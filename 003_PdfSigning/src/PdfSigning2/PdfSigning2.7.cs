@@ -136,7 +136,7 @@ namespace PdfSigning2
                     continue;
                 }
                 this.RefreshList(index);
-                index = 1;
+                index++;
                 count = this.lists.Count;
             }
         }
