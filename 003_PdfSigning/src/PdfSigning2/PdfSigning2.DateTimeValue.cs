@@ -468,7 +468,7 @@ internal class DateTimeValue {
     try {
       // The offset and Z are already stripped, so the stored value is the wall-clock time; the
       // separate timeZone field carries the zone.
-      SetDateTime(DateTime.ParseExact(text, format, GetFormatInfo(), System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.AdjustToUniversal));
+      SetDateTime(DateTime.ParseExact(text, format, GetFormatInfo(), ((zulu || offset.Length > 0) ? System.Globalization.DateTimeStyles.AssumeUniversal : System.Globalization.DateTimeStyles.AssumeLocal) | System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.AdjustToUniversal));
     } catch (Exception) {
       throw new EngineException(202, "Failed to parse date string '" + original + "'");
     }
@@ -622,7 +622,7 @@ internal class DateTimeValue {
      * Returns string of current date/time in the specified format in Zulu TimeZone.
      */
   public string FormatUtc(string format) {
-    return FormatDateTime(dateTime.ToUniversalTime(), format);
+    return FormatDateTime(ToUtc().dateTime, format);
   }
 
   /**
