@@ -1237,7 +1237,7 @@ namespace PdfSigning2
 			{
 				limit = count;
 			}
-			for (int index = offset; index < limit; index++)
+			for (int index = offset; index < offset + limit; index++)
 			{
 				if ((data[index] < 43 && data[index] != 32 && data[index] != 13 && data[index] != 10 && data[index] != 9) || data[index] > 122)
 				{
