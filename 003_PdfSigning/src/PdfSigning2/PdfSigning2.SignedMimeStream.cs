@@ -272,7 +272,7 @@ namespace PdfSigning2
           Certificate2 signer = (Certificate2)certificates[i];
           Log(logger, 1, "Signing with certificate \"" + CertificateHelper.NormalizeDn(signer.GetIssuerDn()) + "\"", "SIGN");
           X509Certificate3 certificate = LoadSignerCertificate(signer);
-          SignerInfo3 signerInfo = BuildSignerInfo(digest, digestAlgorithm, includeSignedAttributes, certificate, signer, signerOption, usePss, signerIdType, smimeCapabilities, signedAttributes, unsignedAttributes);
+          SignerInfo3 signerInfo = BuildSignerInfo(digest, digestAlgorithm, includeSignedAttributes, certificate, signer, signerOption, usePss, signerIdType, smimeCapabilities, signedAttributes, unsignedAttributes, contentType);
           signedData.extensionsField.AddChild(signerInfo);
           if (includeCertificates)
           {
@@ -310,6 +310,11 @@ namespace PdfSigning2
 
     public static SignerInfo3 BuildSignerInfo(byte[] digest, DigestAlgorithmIdentifier digestAlgorithm, bool includeSignedAttributes, X509Certificate3 certificate, Certificate2 signer, bool signerOption, bool usePss, int signerIdType, string smimeCapabilities, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes)
     {
+      return BuildSignerInfo(digest, digestAlgorithm, includeSignedAttributes, certificate, signer, signerOption, usePss, signerIdType, smimeCapabilities, signedAttributes, unsignedAttributes, "1.2.840.113549.1.7.1");
+    }
+
+    private static SignerInfo3 BuildSignerInfo(byte[] digest, DigestAlgorithmIdentifier digestAlgorithm, bool includeSignedAttributes, X509Certificate3 certificate, Certificate2 signer, bool signerOption, bool usePss, int signerIdType, string smimeCapabilities, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes, string contentType)
+    {
       SignerInfo3 signerInfo = new SignerInfo3();
       // Caller-supplied signed attributes: add the content type and message digest if missing, then hash them
       if (signedAttributes != null)
@@ -318,7 +323,7 @@ namespace PdfSigning2
         // overwritten.
         if (!signedAttributes.ContainsObjectId("1.2.840.113549.1.9.3"))
         {
-          signedAttributes.BeginExtension("1.2.840.113549.1.9.3").WriteOid("1.2.840.113549.1.7.1");
+          signedAttributes.BeginExtension("1.2.840.113549.1.9.3").WriteOid(contentType);
           signedAttributes.EndExtension();
         }
         // The message digest of the content is inserted only if the caller did not supply one; a
@@ -358,7 +363,7 @@ namespace PdfSigning2
         Attribute2 contentTypeAttr = new Attribute2();
         contentTypeAttr.Oid.oidString = "1.2.840.113549.1.9.3"; // content-type attribute
         Asn1ObjectIdentifierElement contentTypeOid = new Asn1ObjectIdentifierElement();
-        contentTypeOid.oidString = "1.2.840.113549.1.7.1"; // PKCS#7 Data type
+        contentTypeOid.oidString = contentType; // SignedData content type
         contentTypeAttr.Values.AddChild(contentTypeOid);
         signerInfo.SignedAttrs.AddChild(contentTypeAttr);
         Attribute2 signingTimeAttr = new Attribute2();
