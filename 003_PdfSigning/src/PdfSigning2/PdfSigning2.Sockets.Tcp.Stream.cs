@@ -115,9 +115,9 @@ namespace PdfSigning2
 
 					new Thread(ResolveRemoteHostThread).Start();
 
-					// Loops until the resolver sets an address. The local variant also stops on a
-					// resolve error.
-					while (remoteAddress == null) {
+					// Loops until the resolver sets an address or records a resolve error, as the
+					// local variant does.
+					while (remoteAddress == null && Host.PendingException == null) {
 						Host.WaitForTimeout();
 					}
 
@@ -913,6 +913,7 @@ namespace PdfSigning2
 				}
 				connecting = true;
 			}
+			bool failed = true;
 			try {
 				if (!ActiveSocket.Connected) {
 					if (localPort == 0 && GetAllowReconnect()) {
@@ -965,6 +966,7 @@ namespace PdfSigning2
 				// memory allocation is on.
 				CallerBuffer = (Host.reduceMemoryAllocation ? new byte[RingBuffer.Length] : null);
 
+				failed = LastError != null;
 				OnConnectCompleted(ActiveSocket);
 			}
 			catch{}
@@ -972,7 +974,7 @@ namespace PdfSigning2
 			// On success the route and family are remembered for the next Prepare. On failure
 			// Reset clears the names so the next Prepare recomputes.
 			if (GetIPVersion() == 3) {
-				if (LastError == null) {
+				if (!failed) {
 					happyEyeballs.SetRouteFound(true);
 					happyEyeballs.SetIPv6(remoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
 					Host.OnLog(3, "HappyEyeballs: Connected to remote host with " + (happyEyeballs.IsIPv6() ? "IPv6" : "IPv4") + " successfully", "Info");
