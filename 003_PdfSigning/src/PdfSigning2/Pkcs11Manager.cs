@@ -669,20 +669,29 @@ namespace PdfSigning2
 			bool hardwareLogin = (slot.Capacity & HardwareSlotFlag) > 0;
 			// A hardware slot (CKF_HW_SLOT) always goes through C_Login, even with an empty PIN.
 			// Other slots skip login when no PIN is given.
-			if ( hardwareLogin || !string.IsNullOrEmpty(pin) )
+			try
 			{
-				result = loginFunction(sessionHandle, userType, pin, new IntPtr(pin.Length));
-				// Only for hardware slots is CKR_USER_ALREADY_LOGGED_IN accepted as success.
-				// Elsewhere every non-OK code throws.
-				if (hardwareLogin == true)
+				if ( hardwareLogin || !string.IsNullOrEmpty(pin) )
 				{
-					if (result != ResultOk && result != UserAlreadyLoggedIn)
+					result = loginFunction(sessionHandle, userType, pin, new IntPtr(pin == null ? 0 : pin.Length));
+					// Only for hardware slots is CKR_USER_ALREADY_LOGGED_IN accepted as success.
+					// Elsewhere every non-OK code throws.
+					if (hardwareLogin == true)
+					{
+						if (result != ResultOk && result != UserAlreadyLoggedIn)
+							CheckResult(result, "C_Login");
+					}
+					else
+					{
 						CheckResult(result, "C_Login");
+					}
 				}
-				else
-				{
-					CheckResult(result, "C_Login");
-				}
+			}
+			catch
+			{
+				closeSessionFunction(sessionHandle);
+				sessionHandle = IntPtr.Zero;
+				throw;
 			}
 
 			// Set even when no C_Login was sent, so this means a session is open, not that the
@@ -701,7 +710,10 @@ namespace PdfSigning2
 			// C_Logout runs before C_CloseSession. If C_Logout throws, the session is not closed
 			// and loggedIn stays true.
 			int result = logoutFunction(sessionHandle);
-			CheckResult(result, "C_Logout");
+			// CKR_USER_NOT_LOGGED_IN is accepted, since Login sends no C_Login without a PIN on
+			// non-hardware slots.
+			if (result != 0x00000101) // CKR_USER_NOT_LOGGED_IN
+				CheckResult(result, "C_Logout");
 				
 			result = closeSessionFunction(sessionHandle);
 			CheckResult(result, "C_CloseSession");
