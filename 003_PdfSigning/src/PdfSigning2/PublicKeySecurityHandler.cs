@@ -417,6 +417,7 @@ namespace PdfSigning2
             // A fresh random seed is drawn on every call, so each recipient's encrypted key must
             // be rebuilt after it. This happens in the loop below.
             CryptoProvider.FillRandomBytes(this._seed, 0, this._seed.Length);
+            this._keyReady = false;
             int b = 0;
             int num = this._recipients.Count;
             // The loop stops at the first recipient that has a certificate. The sum only needs to
