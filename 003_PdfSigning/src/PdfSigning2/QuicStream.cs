@@ -99,7 +99,7 @@ namespace PdfSigning2
 		public byte[] ReadReceived(StreamFrame frame)
 		{
 			_active = true;
-			_finReceived = frame.IsFin();
+			_finReceived |= frame.IsFin();
 			// A frame without an offset is taken to start at offset zero.
 			long offset = ((!frame.HasOffset()) ? 0L : frame.Offset);
 			// Receive returns -1 for a duplicate and 1 for an out-of-order frame. Either way the
@@ -184,9 +184,9 @@ namespace PdfSigning2
 				// frame.Offset.
 				SystemUtilities.SetSynchronized(_inFlight, frame.Offset, frame);
 			}
-			// FIN rides on the frame that empties the send buffer, even when that frame is a
-			// resent lost frame.
-			if (frame != null && _finPending && _sendBuffer.GetLength() == 0)
+			// FIN rides on the frame that reaches the stream end once the send buffer is empty,
+			// including a resent lost frame that ends there.
+			if (frame != null && _finPending && _sendBuffer.GetLength() == 0 && frame.Offset + frame.Data.Length == _sendOffset)
 			{
 				frame.SetFin(true);
 			}
