@@ -15,9 +15,9 @@ namespace PdfSigning2
       this.rsa = new RSACryptoServiceProvider();
       this.rsa.ImportParameters(value);
       this.parameters = value;
-      // The modulus byte length is rounded to a multiple of 8; for example, 256 bytes gives 256,
-      // and 257 bytes gives 256.
-      this.keySize = (this.parameters.Modulus.Length + 4) / 8 * 8;
+      // The modulus byte length is rounded to a multiple of 8 and converted to bits; for example,
+      // 256 bytes gives 2048, and 257 bytes gives 2048.
+      this.keySize = (this.parameters.Modulus.Length + 4) / 8 * 8 * 8;
     }
 
     public RSAParameters GetRsaParameters() => this.parameters;
