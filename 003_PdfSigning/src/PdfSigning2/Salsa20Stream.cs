@@ -51,6 +51,7 @@ namespace PdfSigning2
       Salsa20Stream.SetupState(this.state, key, iv, counter, variant);
       this.variant = variant;
       this.rounds = rounds;
+      this.position = 0;
     }
 
     public void TransformBytes(byte[] data)
