@@ -206,7 +206,12 @@ namespace PdfSigning2
     public void SetHashHandler(IHashEngine engine)
     {
       this.hashEngine = engine;
-      this.receiveBuffer = new byte[65536];
+      byte[] previous = this.receiveBuffer;
+      this.receiveBuffer = new byte[System.Math.Max(65536, this.bufferedLength)];
+      if (previous != null)
+      {
+        System.Array.Copy((System.Array) previous, 0, (System.Array) this.receiveBuffer, 0, this.bufferedLength);
+      }
       this.remoteClosed = false;
       this.receiveEncrypted = this.sendEncrypted = false;
       this.connectionInfo = "";
