@@ -80,10 +80,13 @@ namespace PdfSigning2 {
   internal class DnsHelper {
     /// <summary>
     /// Opens a key under HKEY_LOCAL_MACHINE and reads NameServer, falling back to DhcpNameServer
-    /// when that value is empty. The key is not checked for null before use.
+    /// when that value is empty. Returns an empty string when the key is missing.
     /// </summary>
     public static string ReadRegistryDnsServer(string keyPath) {
       Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
+      if (key == null) {
+        return String.Empty;
+      }
       string server = (string)(key.GetValue("NameServer", ""));
       if (server.Length == 0) {
         server = (string)(key.GetValue("DhcpNameServer", ""));
@@ -258,7 +261,7 @@ namespace PdfSigning2 {
       public uint AutoDetectFlags;
       [MarshalAs(UnmanagedType.LPWStr)]
       public string AutoConfigUrl;
-      public uint ReservedPointer;
+      public IntPtr ReservedPointer;
       public uint ReservedFlags;
       public bool AutoLogonIfChallenged;
     }
