@@ -82,6 +82,7 @@ internal class ScopedAttributeList {
   /// </summary>
   public void Add3(NamespaceDeclaration declaration) {
     if (currentList == null) {
+      bool fillSlot = pendingScopes == 0 && scopes.Count > 0 && scopes[scopes.Count - 1] == null;
       if (pendingScopes > 0) {
         for (int i = 0; i < pendingScopes - 1; i++) {
           scopes.Add(null);
@@ -91,7 +92,11 @@ internal class ScopedAttributeList {
       }
 
       currentList = new List<NamespaceDeclaration>();
-      scopes.Add(currentList);
+      if (fillSlot) {
+        scopes[scopes.Count - 1] = currentList;
+      } else {
+        scopes.Add(currentList);
+      }
     }
 
     currentList.Add(declaration);
@@ -1228,7 +1233,7 @@ internal class SafeContents : Asn1Element {
         return offset;
       }
     } else {
-      new EngineException(224,
+      throw new EngineException(224,
                "Unrecognized Content-Type object identifier "
                + bagId.oidString);
     }
