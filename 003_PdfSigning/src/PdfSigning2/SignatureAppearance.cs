@@ -178,8 +178,8 @@ namespace PdfSigning2
 
 		public void CopyFrom(SignatureAppearance other)
 		{
-			// Copies everything except the Operations list, which ends up shared with the source,
-			// so later adds to either affect both.
+			// Copies everything; the Operations list is a new container holding the source's
+			// entries.
 			_document = other._document;
 
 			ShowLabels = other.ShowLabels;
@@ -264,7 +264,7 @@ namespace PdfSigning2
 			Images.Clear();
 			StringHelper.AddRange<ImageXObject>(Images, other.Images);
 
-			Operations = other.Operations;
+			Operations = new System.Collections.Generic.List<AppearanceContent>(other.Operations);
 
 			other.Graphics.CopyTo(Graphics);
 
