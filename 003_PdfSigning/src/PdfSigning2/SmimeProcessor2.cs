@@ -1279,7 +1279,7 @@ namespace PdfSigning2
             encoder.SetAttributeFlags(RecipientInfoType);
             encoder.SetSigningDays(SignerInfoType);
             encoder.SetSignedAttributes(SmimeCapabilities);
-            StreamAdapter encoded = encoder.BuildPipeline(InputStream, true, false, true, MimeHeaders, ApplyBase64Encoding, StepIdle);
+            StreamAdapter encoded = encoder.BuildPipeline(InputStream, true, false, true, IncludeInternalHeaders ? MimeHeaders : "", ApplyBase64Encoding, StepIdle);
             try
             {
                 if (OutputAsText)
@@ -1473,7 +1473,7 @@ namespace PdfSigning2
             reader.SetRecipientCertFile(RecipientCertificateFileName);
             reader.SetSignerCertificates(BuildTrustedCertificates());
             reader.SetVerifyContentOnly(VerifyCertChain);
-            reader.ProcessMessage(FormatHeaderList(ResultHeaders), InputStream);
+            reader.ProcessMessage(FormatHeaderList(ContentHeaders), InputStream);
             ParseResultHeaders(reader.GetCurrentHeaders());
             VerifiedCertificate = reader.GetSignerCertificate();
             SignerCertificates = reader.GetSignerList();
