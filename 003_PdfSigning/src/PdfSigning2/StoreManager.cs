@@ -317,8 +317,13 @@ if(match != null)
 if(name.Equals(certificate.FriendlyName) || name.Equals(certificate.Subject))
 					match = certificate;
 			}
-if(match != null)
-				return ((ICspAsymmetricAlgorithm)StoreManager.GetPublicKeyAlgorithm(match)).CspKeyContainerInfo.KeyContainerName;
+if(match != null){
+				AsymmetricAlgorithm key = StoreManager.GetPrivateKeyAlgorithm(match);
+if(key is ICspAsymmetricAlgorithm)
+					return ((ICspAsymmetricAlgorithm)key).CspKeyContainerInfo.KeyContainerName;
+if(key is RSACng)
+					return ((RSACng)key).Key.KeyName;
+}
 			return "";
 		}
 		/// <summary>
@@ -712,8 +717,8 @@ if(privateKey is IAnnotationList){
 			CryptoProvider provider = new CryptoProvider();
 			provider.ImportRsaParameters(rsaParameters);
 			byte[] signature = provider.SignRsaHash(CryptoProvider.ComputeHash(hashAlgorithm, certificate.Tbs.GetEncoded()), hashAlgorithm);
-// When the first byte is not zero, one zero byte is put in front of the signature.
-if(signature != null && signature.Length != 0 && signature[0] != 0){
+// One zero byte, the unused-bits count, is put in front of the signature.
+if(signature != null && signature.Length != 0){
 				byte[] padded = new byte[signature.Length + 1];
 				ArrayUtil._gGG(signature,0,padded,1,signature.Length);
 				certificate.Signature.content = padded;
@@ -740,10 +745,10 @@ else
 			System.Security.Cryptography.RSACryptoServiceProvider containerKey = new System.Security.Cryptography.RSACryptoServiceProvider(parameters);
 			X509Certificate2 certificate = new X509Certificate2(StringHelper._cQA(certificateData, "CERTIFICATE"));
 if(!StringHelper._mZA(containerName)){
-				RSACryptoServiceProvider certificateKey = GetPublicKeyAlgorithm(certificate) as RSACryptoServiceProvider;
-				byte[] certificateBlob = certificateKey.ExportCspBlob(false);
-				byte[] containerBlob = containerKey.ExportCspBlob(false);
-				if(!StringHelper._WqG(certificateBlob, containerBlob))
+				RSA certificateKey = GetPublicKeyAlgorithm(certificate) as RSA;
+				RSAParameters certificateParameters = certificateKey.ExportParameters(false);
+				RSAParameters containerParameters = containerKey.ExportParameters(false);
+				if(!StringHelper._WqG(certificateParameters.Modulus, containerParameters.Modulus) || !StringHelper._WqG(certificateParameters.Exponent, containerParameters.Exponent))
 				    throw new EngineException(282, "The public key doesn't match!"); //The public key doesn't match!
 }
 			certificate = CopyWithKey(certificate, containerKey);
