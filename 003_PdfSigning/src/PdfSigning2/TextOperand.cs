@@ -53,7 +53,7 @@ internal class TextOperand : ContentNode{
 			}
 			string encoding = fontInfo.GetEncodingName();
 			if (encoding.Equals("WinAnsiEncoding")) {
-				baseEncoding = "iso-8859-1";
+				baseEncoding = "windows-1252";
 			} else if (encoding.Equals("MacRomanEncoding")) {
 				baseEncoding = "macintosh";	
 			}
@@ -84,7 +84,8 @@ internal class TextOperand : ContentNode{
 			} else if (c == '>' && ltMode) {
 				ltMode = false;
 				i++;
-			} else if (c == '\\' && i + 3 < decodedText.Length && IsInteger(StringHelper._GSg(decodedText, i + 1, i + 4))) {
+			} else if (c == '\\' && i + 3 < decodedText.Length && IsInteger(StringHelper._GSg(decodedText, i + 1, i + 4))
+					&& !(parenMode && fontInfo != null && fontInfo.unicodeMap != null && fontInfo.unicodeMap.Count > 0)) {
 				string ujc = StringHelper._m4(PdfHelper.ParseIntWithBase(StringHelper._GSg(decodedText, i + 1, i + 4), 8), dctl / 2, true);
 				if (fontInfo != null) {
 					string uc = fontInfo.LookupUnicode(ujc);
@@ -98,7 +99,10 @@ internal class TextOperand : ContentNode{
 				if (c == '\\' && i + 1 < decodedText.Length) {
 					i++;
 					c = decodedText[i];
-					switch (c) {
+					if (i + 2 < decodedText.Length && IsInteger(StringHelper._GSg(decodedText, i, i + 3))) {
+						c = (char)PdfHelper.ParseIntWithBase(StringHelper._GSg(decodedText, i, i + 3), 8);
+						i += 2;
+					} else switch (c) {
 					case 'n':
 						c = '\n';
 						break;
