@@ -319,7 +319,6 @@ namespace PdfSigning2
 				responderId = StringHelper.ToHex (response.ResponseContent.ResponderKeyHash);
 			}
 			producedAt = response.ResponseContent.ProducedAt;
-			singleResponses = response.ResponseContent.Responses;
 			responseExtensions = response.ResponseContent.Extensions;
 
 			// The nonce is checked only when the request carried one. In that case the response
@@ -378,6 +377,7 @@ namespace PdfSigning2
 			} catch (Exception) {
 				throw new EngineException (280, "Invalid signature value");
 			}
+			singleResponses = response.ResponseContent.Responses;
 		}
 
 		/// <summary>
