@@ -589,6 +589,10 @@ namespace PdfSigning2
 			{
 				lastChild = node;
 			}
+			else
+			{
+				following.previous = node;
+			}
 		}
 		private void InsertFirst(NavigableNode node)
 		{
@@ -685,6 +689,7 @@ namespace PdfSigning2
 		public void InsertChildAt(NavigableNode node, int index)
 		{
 			NavigableNode child = GetChildAt(index);
+			node.parent = this;
 			InsertAfter(child, node);
 		}
 		public void PlaceChildAt(NavigableNode node, int index)
