@@ -455,10 +455,14 @@ namespace PdfSigning {
       }
     }
     /// <summary>
-    /// This returns the same bytes as GetBytes, so the output can contain zeros.
+    /// Zero bytes in the output are replaced with fresh non-zero bytes.
     /// </summary>
     public override void GetNonZeroBytes(Byte[] data) {
       GetBytes (data);
+      byte[] one = new byte[1];
+      for (int i = 0; i < data.Length; i++) {
+        while (data[i] == 0) { GetBytes (one); data[i] = one[0]; }
+      }
     }
     public override void GetBytes(Byte[] data) {
       Generate (data, null);
