@@ -646,7 +646,7 @@ namespace PdfSigning {
     private byte[] _buffer;
     private int _bufferLength;
     public static HashAlgorithm CreateDefaultHmac() {
-      return Create ("HMAC");
+      return Create ("HMACSHA1");
     }
     public static HashAlgorithm Create(string algorithm) {
       if (StringUtil._H5A (algorithm, "HMACSHA1")) {
