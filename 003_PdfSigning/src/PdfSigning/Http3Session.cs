@@ -190,9 +190,8 @@ internal class Http3Session : ConnectionHost {
 
 			buffer = new byte[1024 * 1024 * 5];
 
-			// Data is read in 5 MB blocks. A block shorter than the buffer marks the last DATA
-			// frame and ends the stream; a body that fills the last block exactly sends no
-			// end-of-stream flag here.
+			// Data is read in 5 MB blocks, each sent as a DATA frame without the end-of-stream
+			// flag. Once a read returns zero, the flag is sent on its own, so every body ends it.
 			while ((d = (await b._GvG(buffer, 0, buffer.Length))) > 0) {
 				if (_connection.GetLogLevel() >= 3) {
 					_connection.LogWarning(StringUtil._HTd(StringUtil._zLH(8, buffer, 0, d, true)), "RequestBody");
@@ -202,8 +201,9 @@ internal class Http3Session : ConnectionHost {
 				// A full block reuses the buffer itself, while a partial block is copied to its
 				// exact length.
 				f.SetData(d == buffer.Length ? buffer : StringUtil._gIh(buffer, 0, d));
-				await SendFrameAsync(a, f, -1, d < buffer.Length);
+				await SendFrameAsync(a, f, -1, false);
 			}
+			await _LTh(a, new byte[0], 0, 0, true);
 			buffer = null;
 		} catch (Exception ex) {
 			string i = "Failed to send body: " + PdfException._3xf(ex);
