@@ -47,12 +47,10 @@ namespace PdfSigning {
             quoteAware = false;
         }
 
-        /// <summary>
-        /// Sets only the text; the stored length and position are not updated, so Initialize or a
-        /// constructor sets up a new text for scanning.
-        /// </summary>
         public void SetText(string value) {
             text = value;
+            textLength = text.Length;
+            UpdateMaxDelimiter();
         }
 
         public void SetTextOffset(string value, int offset) {
