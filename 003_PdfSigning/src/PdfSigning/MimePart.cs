@@ -155,8 +155,8 @@ namespace PdfSigning {
 			SetContentType("text/plain");
 			ParseHeaders(headers);
 			// Runs after header parsing, so the integer encoding wins over any
-			// Content-Transfer-Encoding header; -1 clears the name.
-			SetTransferEncoding(transferEncoding);
+			// Content-Transfer-Encoding header; -1 keeps the parsed one.
+			if(transferEncoding>=0) SetTransferEncoding(transferEncoding);
 			SetContent(data);
 		}
 		#endregion Constructors
@@ -614,6 +614,7 @@ namespace PdfSigning {
 				ApplyFileName("");
 				TransferEncodingName="";
 				ContentType="";
+				SourceFile="";
 			}
 			// Detection runs only when neither an encoding nor a media type is set, so values from
 			// parsed headers or a file name take precedence.
