@@ -519,6 +519,8 @@ namespace PdfSigning {
 			node._nextSibling = next;
 			if (next == null) {
 				_lastChild = node;
+			} else {
+				next._prevSibling = node;
 			}
 		}
 
@@ -609,6 +611,7 @@ namespace PdfSigning {
 		public void InsertChildAt(JsonElement node, int index) {
 			// The node goes after the child at index. When there is no child there, it goes first.
 			JsonElement prev = GetChild(index);
+			node._parent = this;
 			_InsertAfter(prev, node);
 		}
 
