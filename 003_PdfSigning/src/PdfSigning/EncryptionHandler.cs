@@ -372,6 +372,7 @@ namespace PdfSigning {
             // A new 20-byte seed is drawn on every encryption run. Each recipient's encrypted
             // envelope wraps this seed, so it must be filled before the loop below.
             CryptoEngine.FillRandom(seed, 0, seed.Length);
+            keyComputed = false;
 
             // At least one recipient must report a positive status. The loop stops at the first
             // positive one, and an empty recipient list also throws.
