@@ -204,7 +204,10 @@ namespace PdfSigning
 		public async Task AttachSink(IAsyncStream m)
 		{
 			stream = m;
-			buffer = new byte[65536];
+			byte[] previous = buffer;
+			buffer = new byte[Math.Max(65536, bufferLength)];
+			if (previous != null)
+				Array.Copy(previous, 0, buffer, 0, bufferLength);
 			closeNotifyReceived = false;
 			secured = encrypting = false;
 			applicationProtocol = "";
