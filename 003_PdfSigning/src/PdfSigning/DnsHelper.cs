@@ -4,11 +4,13 @@ using nsoftware.Sys.Internal.Public;
 namespace PdfSigning {
   internal class DnsHelper {
     /// <summary>
-    /// Opens under HKEY_LOCAL_MACHINE; a missing key makes OpenSubKey return null and the next line
-    /// throws.
+    /// Opens under HKEY_LOCAL_MACHINE; a missing key gives an empty string.
     /// </summary>
     public static string ReadDnsServersFromKey(string keyPath) {
       RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
+      if (registryKey == null) {
+        return "";
+      }
       // A statically set NameServer wins; DhcpNameServer is read only when that value is empty or
       // absent.
       string text = (string)registryKey.GetValue("NameServer", "");
