@@ -124,7 +124,7 @@ namespace PdfSigning {
       [MarshalAs(UnmanagedType.LPWStr)]
       public string AutoConfigUrl;
 
-      public uint Reserved;
+      public IntPtr Reserved;
 
       public uint AutoLogonPolicy;
 
