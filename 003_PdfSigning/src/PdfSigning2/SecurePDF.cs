@@ -637,10 +637,12 @@ namespace PdfSigning2 {
 				// decoding, otherwise plain-text detection may do so; checkFormat is then cleared
 				// so later blocks are never re-tested.
 				while ((count = input.Read(buffer)) > 0) {
+					byte[] data = buffer;
+					offset = 0;
 					if (pemParser.Feed(buffer, 0, count)) {
 						// The parser may return the caller's array at an offset or a new array, so
-						// buffer is reassigned; the next Read then writes into that array.
-						buffer = pemParser.GetBuffer();
+						// data is reassigned; the read buffer itself is kept for the next Read.
+						data = pemParser.GetBuffer();
 						offset = pemParser.GetOffset();
 						count = pemParser.GetLength();
 						if (decoder == null && pemParser.IsComplete()) {
@@ -649,19 +651,19 @@ namespace PdfSigning2 {
 						}
 					}
 					if (checkFormat) {
-						if (MimeSecurityReader.IsPlainTextBlock(buffer, offset, count)) {
+						if (MimeSecurityReader.IsPlainTextBlock(data, offset, count)) {
 							decoder = new Base64Decoder();
 						}
 						checkFormat = false;
 					}
 					if (decoder != null) {
-						buffer = decoder.Decode(buffer, offset, count);
-						count = buffer.Length;
+						data = decoder.Decode(data, offset, count);
+						count = data.Length;
 						offset = 0;
 					}
 	                // Decoded bytes start at offset 0 because Decode returns a fresh array; a
 	                // parser buffer without decoding keeps the parser's offset.
-	                Consume(buffer, offset, count);
+	                Consume(data, offset, count);
                     // Reading stops as soon as the recipient list has been fully parsed; the
                     // remaining encrypted content is not read.
                     if (contentInfo.ExplicitContent.Inner is SignedDataContent && ((SignedDataContent)contentInfo.ExplicitContent.Inner).Signers.complete) {
