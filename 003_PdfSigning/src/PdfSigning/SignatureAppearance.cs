@@ -262,9 +262,9 @@ namespace PdfSigning {
       StringUtil.AddAll<TransformBase>(Annotations, source.Annotations);
       ImageResources.Clear();
       StringUtil.AddAll<PdfImage>(ImageResources, source.ImageResources);
-      // ContentStreams is assigned, not copied, so both appearances share one list afterwards;
-      // AddImage on either one adds to both.
-      ContentStreams = source.ContentStreams;
+      // ContentStreams is a new list holding the source's entries, so AddImage on one appearance
+      // leaves the other unchanged.
+      ContentStreams = new System.Collections.Generic.List<TextFontInfo>(source.ContentStreams);
       // Fonts is copied into this object's own instance rather than shared.
       source.Fonts.CopyTo(Fonts);
       Signer = source.Signer;
