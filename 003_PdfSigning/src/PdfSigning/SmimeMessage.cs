@@ -1623,7 +1623,7 @@ namespace PdfSigning
 			obj.SetEncryptionFlags(recipientInfoType);
 			obj.SetDigestAlgorithmId(signerInfoType);
 			obj.SetSignatureDescription(SmimeCapabilities);
-			App.Core.ByteStream a = obj.CreateEncodingStream(activeInput, true, false, true, ContentHeaders, ApplyBase64Encoding, 0);
+			App.Core.ByteStream a = obj.CreateEncodingStream(activeInput, true, false, true, IncludeInternalHeaders ? ContentHeaders : "", ApplyBase64Encoding, 0);
 			try
 			{
 				if (IncludeHeaders)
@@ -1678,7 +1678,7 @@ namespace PdfSigning
 			obj.SetEncryptionFlags(recipientInfoType);
 			obj.SetDigestAlgorithmId(signerInfoType);
 			obj.SetSignatureDescription(SmimeCapabilities);
-			App.Core.ByteStream input = obj.CreateEncodingStream(activeInput, true, false, true, ContentHeaders, ApplyBase64Encoding, 0);
+			App.Core.ByteStream input = obj.CreateEncodingStream(activeInput, true, false, true, IncludeInternalHeaders ? ContentHeaders : "", ApplyBase64Encoding, 0);
 			try
 			{
 				if (IncludeHeaders)
