@@ -1012,10 +1012,9 @@ namespace PdfSigning
 	            CryptoEngine engine = new CryptoEngine();
 	            engine.ImportRsaParameters(rsaparameters);
 	            byte[] array2 = engine.SignHash(CryptoEngine.ComputeHash(hashAlgorithm, certificate.signedBundle.GetEncodedBytes()), hashAlgorithm);
-	            // A leading zero byte is added when the signature starts with a non-zero byte. It
-	            // appears to serve as the BIT STRING unused-bits count. An empty or zero-led
+	            // A leading zero byte, the BIT STRING unused-bits count, is added. An empty
 	            // signature is stored as is.
-	            if (array2 != null && array2.Length != 0 && array2[0] != 0)
+	            if (array2 != null && array2.Length != 0)
 	            {
 		            byte[] array3 = new byte[array2.Length + 1];
 		            Clock._nKC(array2, 0, array3, 1, array2.Length);
