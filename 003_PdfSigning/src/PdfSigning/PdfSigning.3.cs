@@ -279,7 +279,7 @@ namespace PdfSigning {
 				}
 				string fontEncoding = font.GetEncoding();
 				if (fontEncoding.Equals("WinAnsiEncoding")) {
-					charset = "iso-8859-1";
+					charset = "windows-1252";
 				} else if (fontEncoding.Equals("MacRomanEncoding")) {
 					charset = "macintosh";
 				}
@@ -310,7 +310,8 @@ namespace PdfSigning {
 				} else if (current == '>' && inHex) {
 					inHex = false;
 					index++;
-				} else if (current == '\\' && index + 3 < decodedText.Length && IsInteger(StringUtil.SubstringRange(decodedText, index + 1, index + 4))) {
+				} else if (current == '\\' && index + 3 < decodedText.Length && IsInteger(StringUtil.SubstringRange(decodedText, index + 1, index + 4))
+						&& !(inLiteral && font != null && font.UnicodeMap != null && font.UnicodeMap.Count > 0)) {
 					string code = StringUtil.ToHex(PdfUtil.ParseIntInBase(StringUtil.SubstringRange(decodedText, index + 1, index + 4), 8), codeLength / 2, true);
 					if (font != null) {
 						string unicode = font.LookupUnicode(code);
@@ -324,7 +325,10 @@ namespace PdfSigning {
 					if (current == '\\' && index + 1 < decodedText.Length) {
 						index++;
 						current = decodedText[index];
-						switch (current) {
+						if (index + 2 < decodedText.Length && IsInteger(StringUtil.SubstringRange(decodedText, index, index + 3))) {
+							current = (char)PdfUtil.ParseIntInBase(StringUtil.SubstringRange(decodedText, index, index + 3), 8);
+							index += 2;
+						} else switch (current) {
 							case 'n':
 								current = '\n';
 								break;
