@@ -1634,6 +1634,7 @@ namespace PdfSigning2
                     WaitForData();
                 }
             }
+            pendingAppData = null;
         }
 
         private void ProcessEndOfEarlyData(PacketBuffer a)
@@ -2933,7 +2934,7 @@ namespace PdfSigning2
                     {
                         num3--;
                     }
-                    if (num3 == 0)
+                    if (num3 < 0 && HasTls13Flag())
                     {
                         FailWithAlert(47, str);
                     }
