@@ -555,6 +555,7 @@ namespace PdfSigning2
                 ByteStreamAdapter staging = ByteStreamAdapter.FromFile(stagingFile.GetPath(), false);
                 PdfHelper.CopyFromPosition(source, 0, staging);
                 staging.Flush();
+                staging.Close();
                 outputFile = ByteStreamReader.FromFile(stagingFile.GetPath(), "rw");
             }
             else
