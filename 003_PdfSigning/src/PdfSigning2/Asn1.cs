@@ -1170,6 +1170,10 @@ namespace PdfSigning2
 				if (UnsignedAttributes.IsConstructed())
 				{
 					offset = UnsignedAttributes.Decode(data, offset);
+					if (!UnsignedAttributes.complete)
+					{
+						return offset;
+					}
 				}
 			}
 			offset = ReadEndOfContents(data, offset);
