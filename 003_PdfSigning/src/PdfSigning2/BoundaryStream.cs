@@ -244,7 +244,7 @@ namespace PdfSigning2
       }
       // Reading past safePosition could miss a boundary split across refills, so the buffer is
       // shifted first and the read is retried.
-      if (position == safePosition)
+      if (position >= safePosition)
       {
         ShiftBuffer();
         FindBoundary();
