@@ -170,6 +170,7 @@ namespace PdfSigning2
 					// position are kept in the staged copy.
 					PdfHelper.CopyStreamFromOffset(input, 0, tempStream);
 					tempStream.Flush();
+					tempStream.Close();
 					outputFile = ByteStreamReader.FromFile(stagingFile.GetPath(), "rw");
 					}
 				else
