@@ -188,6 +188,7 @@ namespace PdfSigning
 				StreamAdapter sourceStream = StreamAdapter.OpenFile(this.primaryTempFile.GetPath(), false);
 				await PdfUtil.CopyBytesAsync(TargetStream, 0, sourceStream);
 				await sourceStream.FlushAsync();
+				sourceStream.Close();
 				this.signOptions = LineReader.FromFile(this.primaryTempFile.GetPath(), "rw");
 			}
 			else
