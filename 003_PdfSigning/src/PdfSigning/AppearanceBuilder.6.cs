@@ -152,14 +152,14 @@ namespace PdfSigning
 					// flatten.
 					try
 					{
-						left = double.Parse(item.GetLeft());
+						left = double.Parse(item.GetLeft(), System.Globalization.CultureInfo.InvariantCulture);
 					}
 					catch (Exception)
 					{
 					}
 					try
 					{
-						top = double.Parse(item.GetTop());
+						top = double.Parse(item.GetTop(), System.Globalization.CultureInfo.InvariantCulture);
 					}
 					catch (Exception)
 					{
@@ -240,7 +240,7 @@ namespace PdfSigning
 										// The top is moved down by the field height, then back up
 										// by the text height. For example, with top 100, height 20
 										// and text height 12, the text is drawn at 108.
-										top += double.Parse(item.GetHeight());
+										top += double.Parse(item.GetHeight(), System.Globalization.CultureInfo.InvariantCulture);
 									}
 									catch (Exception)
 									{

@@ -183,7 +183,7 @@ namespace PdfSigning
 				// If GetWidth() does not parse as a double, width stays 0, so centering and right
 				// alignment move x left by half or all of the text width.
 				try {
-					width = double.Parse(field.GetWidth());
+					width = double.Parse(field.GetWidth(), System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch (Exception) {
 				}
