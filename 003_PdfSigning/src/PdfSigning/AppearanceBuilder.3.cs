@@ -53,8 +53,8 @@ namespace PdfSigning {
             // fields and then page widgets.
             items.Clear();
             int count = 1;
-            PdfArray fields = await GetHandler()._Eyc.GetQuadAsync("Fields", false);
-            for (int i = 0; i < fields._fRD(); i++) {
+            PdfArray fields = GetHandler()._Eyc == null ? null : await GetHandler()._Eyc.GetQuadAsync("Fields", false);
+            for (int i = 0; fields != null && i < fields._fRD(); i++) {
                 PdfObject field = await fields._ymF(i, false);
                 if (PdfObject.IsType(field, 12))
                     count = await InsertItemAsync((Tile)field, null, count);
@@ -83,10 +83,10 @@ namespace PdfSigning {
                                     }
                                 }
 
-                                // Widgets not reachable from the form's Fields array are appended
-                                // to that array and also numbered, so page-only widgets still
-                                // become fields.
-                                if (!found) { // We need to deal with a widget.
+                                // When the form has a Fields array, widgets not reachable from it
+                                // are appended to that array and also numbered, so page-only
+                                // widgets still become fields.
+                                if (!found && fields != null) { // We need to deal with a widget.
                                     await fields.AddAsync(annot);
                                     await fields._OZg(true);
                                     count = await InsertItemAsync((Tile)annot, null, count);
