@@ -163,7 +163,7 @@ namespace PdfSigning {
 				ha1Input = username + ":" + realm + ":" + password;
 				// MD5-sess hashes the credentials once more together with the server nonce and the
 				// client nonce.
-				if (algorithm.Equals("MD5-sess")) {
+				if (algorithm.Equals("MD5-sess", StringComparison.OrdinalIgnoreCase)) {
 					ha1Input = Hash(hashAlgorithm, ha1Input) + ":" + nonce + ":" + clientNonce;
 				}
 			}
