@@ -117,7 +117,8 @@ namespace PdfSigning
         /// <summary>
         /// Entry layout is type, identifier, two ASCII time values, data, and an optional comment;
         /// only type and data are kept. Types 1 and 3 carry a private key plus its chain. Types 2
-        /// and 4 carry a secret key, which is decrypted and dropped. Any other type throws.
+        /// and 4 carry a secret key, which is decrypted and dropped. Type 0 carries a trusted
+        /// certificate. Any other type throws.
         /// </summary>
         private void ParseObjectData(DerStream entry)
         {
@@ -129,6 +130,14 @@ namespace PdfSigning
             if (entry.GetChildCount() == 6)
             {
                 StringUtil.GetUtf8String(entry.GetChild(5).ReadBytes());
+            }
+
+            if (type == EntryTypeCertificate)
+            {
+                CertificateChoice3 trusted = new CertificateChoice3();
+                trusted.DecodeComplete(entryData);
+                this.Certificates.Add(trusted);
+                return;
             }
 
             if (type == 1 || type == 3)
