@@ -1184,7 +1184,7 @@ namespace PdfSigning
 			{
 				AttributeType = 
 				{
-					ObjectId = "1.2.840.113549.1.9.14"
+					ObjectId = "2.5.29.17"
 				},
 				AttributeValue = 
 				{
