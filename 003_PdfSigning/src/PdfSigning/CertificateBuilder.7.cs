@@ -449,7 +449,7 @@ namespace PdfSigning {
         if (forceprivkey) {
           // PEM recurses into a concrete format: PKCS1 for RSA and DSA keys, PKCS8 for the others,
           // and X509 when only the certificate is wanted.
-          return ExportKey(self, (self).GetActiveKey().IsRsa() || (self).GetActiveKey().IsDsa() ? "PKCS1" : "PKCS8", true, pw, args, sCertTag, hwprompt);
+          return ExportKey(self, (self).GetActiveKey() != null && ((self).GetActiveKey().IsRsa() || (self).GetActiveKey().IsDsa()) ? "PKCS1" : "PKCS8", true, pw, args, sCertTag, hwprompt);
         } else if (self.GetCurrentCertificate() != null) {
           return ExportKey(self, "X509", false, pw, args, sCertTag, hwprompt);
         } else if ((self).GetActiveKey() != null) {
@@ -711,9 +711,9 @@ namespace PdfSigning {
       // the search and keeps what has been found so far.
       for (int i = 0; i < chainCerts.Length; i++) {
         Certificate2 candidate = chainCerts[i];
-        // Skipping the certificate identical to current avoids matching a self-signed certificate
-        // to itself forever.
-        if (!StringUtil.ArrayEquals(current.GetEncodedData(), candidate.GetEncodedData())) {
+        // Skipping the certificate identical to current, or one already in the chain, avoids
+        // matching a self-signed certificate to itself, or two cross-signed roots, forever.
+        if (!StringUtil.ArrayEquals(current.GetEncodedData(), candidate.GetEncodedData()) && !al.Contains(candidate)) {
           try {
             if (VerifyPemCertificateSignature(current.GetEncodedData(), candidate.GetEncodedData())) {
               al.InsertAt(candidate, 0);
