@@ -8,7 +8,7 @@ namespace PdfSigning
 		/// <summary>
 		/// Splits text into blocks that each start at a "-----BEGIN CERTIFICATE-----" marker and
 		/// parses each block into a Certificate2. Null or empty text yields an empty list. Any text
-		/// before the first marker becomes its own block and is parsed like the rest.
+		/// before the first marker is skipped when certificates follow it.
 		/// </summary>
 		static public System.Collections.Generic.List<Certificate2> SplitPemCertificates(string text)
 		{
@@ -51,6 +51,7 @@ namespace PdfSigning
 			{
 				// Each block is parsed with the arguments 7, "", "*". Any parse failure comes from
 				// the Certificate2 constructor and is not caught here.
+				if (blocks.Count > 1 && blocks[i].IndexOf("-----BEGIN CERTIFICATE-----", System.StringComparison.Ordinal) < 0) continue;
 				ret.Add(new Certificate2(7, blocks[i], "", "*"));
 			}
 			return ret;
