@@ -1843,6 +1843,7 @@ namespace PdfSigning
 					ThrowPendingException();
 					enumFlags = 0;
 					container = ReadNullTerminatedString(buffer);
+					length = buffer.Length - 1;
 					CspHandle handle = new CspHandle();
 					try
 					{
