@@ -269,8 +269,9 @@ namespace PdfSigning
         /// </param>
         public void RemoveAt(int index)
         {
-            // This removes by position only. The serialized data is not rebuilt here.
+            // This removes by position only; an enabled dictionary is serialized again.
             this.Children.RemoveAt(index);
+            this.PrepareWrite();
         }
         /// <summary>
         ///   Removes the first occurrence of the specified dictionary item.
@@ -289,6 +290,7 @@ namespace PdfSigning
                 if (this.Children[i].GetItem() == value)
                 {
                     this.Children.RemoveAt(i);
+                    this.PrepareWrite();
                     return;
                 }
             }
