@@ -1452,12 +1452,12 @@ internal partial class PdfDocument : DocumentBase {
                     }
                 } else {
                     // Any other failure retries with the limit set to where the failing object
-                    // began. If that retry gives false, the original error is rethrown. When a
-                    // retry is made, this call returns found, which is still false at that point.
+                    // began. If that retry gives false, the original error is rethrown; a
+                    // successful retry makes this call succeed.
                     if (!RebuildXrefTable (reader, position)) {
                         throw error;
                     }
-                    return found;
+                    return true;
                 }
             }
 
