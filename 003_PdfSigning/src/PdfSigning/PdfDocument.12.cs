@@ -61,7 +61,7 @@ namespace PdfSigning {
             if (!(await RebuildXrefTableAsync(stream, offset))) {
               throw ex;
             }
-            return hasStartXref;
+            return true;
           }
         }
         // Two integers followed by an object keyword form a header; the entry points at the first
