@@ -124,6 +124,8 @@ namespace PdfSigning {
       // Scales the bounds by the pixel size, because an image is drawn in unit space. For example,
       // 200×100 pixels gives a 200 by 100 box.
       bounds[0] = bounds[0] * width;
+      bounds[1] = bounds[1] * width;
+      bounds[2] = bounds[2] * height;
       bounds[3] = bounds[3] * height;
       page.AddTransformValues(bounds);
       ImageXObject image = page.AddAnnotation("", null);
