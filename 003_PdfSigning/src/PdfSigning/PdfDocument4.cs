@@ -768,9 +768,13 @@ namespace PdfSigning {
         }
 
         private void ConfigurePolicy(PdfSignatureHandler handler) {
-            // The alias is uppercased with the invariant culture so policy matching does not
-            // depend on the current locale.
-            alias = alias.ToUpper(CultureInfo.InvariantCulture);
+            // The alias is replaced by the matching BR.* spelling, so the handler's policy
+            // matching does not depend on the case the caller used.
+            foreach (string policy in new string[] { "BR.AD_RB_v1_0", "BR.AD_RB_v1_1", "BR.AD_RT_v1_0", "BR.AD_RT_v1_1", "BR.AD_RC_v1_1", "BR.AD_RC_v1_2", "BR.AD_RA_v1_1", "BR.AD_RA_v1_2" }) {
+                if (IsPolicy(policy)) {
+                    alias = policy;
+                }
+            }
             handler.PolicyIdentifier = alias;
 
             int policyKind = GetNonceLength();
