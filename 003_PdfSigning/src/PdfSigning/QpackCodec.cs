@@ -144,7 +144,7 @@ namespace PdfSigning
                     throw new PdfException(DecompressionFailedError, "Failed to parse RequiredInsertCount");
                 }
 
-                long maxValue = decoderTable.KnownReceivedCount + maxEntries;
+                long maxValue = decoderTable.GetInsertCount() + maxEntries;
                 requiredInsertCount = ((maxValue / fullRange) * fullRange) + encodedInsertCount - 1;
                 if (requiredInsertCount > maxValue) {
                     if (requiredInsertCount <= fullRange) {
