@@ -230,7 +230,7 @@ namespace PdfSigning
             entries.Add((object)new HeaderField("content-type", "image/jpeg"));  //49
             entries.Add((object)new HeaderField("content-type", "image/png"));  //50
             entries.Add((object)new HeaderField("content-type", "text/css"));  //51
-            entries.Add((object)new HeaderField("content-type", "text/html;charset=utf-8"));  //52
+            entries.Add((object)new HeaderField("content-type", "text/html; charset=utf-8"));  //52
             entries.Add((object)new HeaderField("content-type", "text/plain"));  //53
             entries.Add((object)new HeaderField("content-type", "text/plain;charset=utf-8"));  //54
             entries.Add((object)new HeaderField("range", "bytes=0-"));  //55
