@@ -17,6 +17,7 @@ internal App.CertificateStorage.ObjectList  Namespaces, Attributes, ChildCache;
 internal int       LineNumber, StartOffset, LinePosition, EndOffset;
 private int        _childCount;
 private bool          _ownsName;
+private bool          _cacheFiltered;
 private StringBuilder _text;
 private EntityName  _name;
 
@@ -142,9 +143,11 @@ public int GetNodeCount()  { return (_childCount);}
 public App.CertificateStorage.ObjectList GetChildElements()  { return GetChildNodes(true); }
 public App.CertificateStorage.ObjectList GetChildNodes(bool a)
 {
-    // The cache is filled once and returned until a tree change clears it.
-    if (ChildCache==null)
+    // The cache is filled for the requested filter and returned until a tree change or a request
+    // with the other filter rebuilds it.
+    if (ChildCache==null || _cacheFiltered != a)
     {
+        _cacheFiltered = a;
         ChildCache = new App.CertificateStorage.ObjectList(_childCount);
         for (TreeNode b = _firstChild; b != null; b = b._next)
         {
@@ -324,9 +327,7 @@ public TreeNode EvaluatePath(LineReader a, bool b, bool c, bool d)
                     {
                         if (i.Length == 0)
                         {
-                            // Uses the child cache, which is built the first time with whichever
-                            // filter d asked for, so a later call with the other filter gets the
-                            // first call's list.
+                            // Uses the child cache built with the filter d asked for.
                             App.CertificateStorage.ObjectList w = GetChildNodes(d);
                             if (j > w.Count) { return (null); }
                             v = (TreeNode)(w[j-1]);
