@@ -11,6 +11,7 @@ private NavNode parent,previousSibling,nextSibling,firstChild,lastChild;
 internal ObjectList Namespaces;
 internal ObjectList Attributes;
 internal ObjectList cachedChildren;
+private bool cachedFiltered;
 StringBuilder textBuffer;
 internal int startPosition;
 internal int lineNumber;
@@ -159,11 +160,12 @@ public ObjectList GetChildNodes(){
 return GetFilteredChildNodes( true);
 }
 /// <summary>
-/// The list is built once and reused until a tree change clears it, so the filter argument only
-/// takes effect on the first call after a change.
+/// The list is built for the requested filter and reused until a tree change or a request with
+/// the other filter rebuilds it.
 /// </summary>
 public ObjectList GetFilteredChildNodes(bool a){
-if(cachedChildren==null){
+if(cachedChildren==null || cachedFiltered!=a){
+cachedFiltered=a;
 cachedChildren=new ObjectList( childCount);
 for(NavNode b=firstChild;b!=null;b=b.nextSibling){
 if(a){
