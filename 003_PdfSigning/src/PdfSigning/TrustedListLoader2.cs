@@ -164,9 +164,8 @@ namespace PdfSigning
                 if (trustList.GetUrl().Length > 0 && trustList.IsExpired())
                 {
                     await RefreshEntryAsync(num);
-                    // A refresh can replace or append an entry, so the scan restarts and the count
-                    // is re-read instead of trusting the old index and size.
-                    num = 0;
+                    // A refresh can replace or append an entry, so the count is re-read instead of
+                    // trusting the old size; the scan goes on with the next entry.
                     count = trustedLists.Count;
                 }
                 num++;
