@@ -24,7 +24,7 @@ namespace PdfSigning2 {
 				pos = pos + 1;
 			}
 			try {
-				double value = Double.Parse(StringHelper.Slice(text, numberStart, pos));
+				double value = Double.Parse(StringHelper.Slice(text, numberStart, pos), CultureInfo.InvariantCulture);
 				return new SensorReading(true, value, pos);
 			}
 			catch(System.FormatException ) {
@@ -127,7 +127,6 @@ namespace PdfSigning2 {
 				} else if (((content.StartsWith("BDC", StringComparison.Ordinal) != false)) || content.StartsWith("BMC", StringComparison.Ordinal) != false) {
 					current = current.AddMarkedContent(StringHelper.Slice(content, 0, 3));
 					content = StringHelper.SliceFrom(content, 3).Trim();
-					currentFont = null;
 				} else if ((content.StartsWith("EMC", StringComparison.Ordinal) != false)) {
 					current = current.GetParent();
 					content = StringHelper.SliceFrom(content, 3).Trim();
@@ -433,7 +432,7 @@ namespace PdfSigning2 {
 			this.operatorName = operatorName;
 		}
 		public override string Serialize() {
-			return "/" + this.fontName + " " + Convert.ToString(this.fontSize) + " " + this.operatorName + " ";
+			return "/" + this.fontName + " " + Convert.ToString(this.fontSize, CultureInfo.InvariantCulture) + " " + this.operatorName + " ";
 		}
 		public string GetFontName() {
 			return this.fontName;
