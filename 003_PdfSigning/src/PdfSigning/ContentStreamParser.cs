@@ -164,9 +164,6 @@ namespace PdfSigning {
 					// its parent.
 					current = current.AddMarkedContentTag(StringUtil.SubstringBetween(content, 0, 3));
 					content = StringUtil.SubstringFrom(content, 3).Trim();
-					// Clearing the font here means text inside the tag is not given the font from
-					// before it.
-					font = null;  //A new text block must be indicated with a new font.
 				} else if (content.StartsWith("EMC", StringComparison.Ordinal)) {
 					current = current.GetParent();
 					content = StringUtil.SubstringFrom(content, 3).Trim();
