@@ -568,7 +568,7 @@ namespace PdfSigning
 
         public string FormatUtc(string a)
         {
-            return FormatDate(_dateTime.ToUniversalTime(), a);
+            return FormatDate(ToUtc()._dateTime, a);
         }
 
         /// <summary>
