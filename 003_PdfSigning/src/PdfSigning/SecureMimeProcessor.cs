@@ -1713,8 +1713,6 @@ namespace PdfSigning
 
 		/// <summary>
 		/// Scans at most the first 5000 bytes. It accepts tab, CR, LF, space and bytes 43 to 122.
-		/// The limit is compared to the index, not to offset plus count, so with a non-zero offset
-		/// fewer bytes are checked.
 		/// </summary>
 		public static bool IsAsciiHeaderText(byte[] data, int offset, int count)
 		{
@@ -1723,7 +1721,7 @@ namespace PdfSigning
 			{
 				limit = count;
 			}
-			for (int i = offset; i < limit; i++)
+			for (int i = offset; i < offset + limit; i++)
 			{
 				if ((data[i] < 43 && data[i] != 32 && data[i] != 13 && data[i] != 10 && data[i] != 9) || data[i] > 122)
 				{
