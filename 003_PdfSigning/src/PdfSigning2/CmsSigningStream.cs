@@ -216,7 +216,7 @@ namespace PdfSigning2
                 X509Certificate3 @add = SignedMimeStream.LoadSignerCertificate(sv);
                 if (includeCertificates)
                     SignedMimeStream.AddCertificateChain(sc, sv, @add, includeChain);
-                signedData.extensionsField.AddChild(SignedMimeStream.BuildSignerInfo(digest, digestAlgorithm, attributesFlag, @add, sv, signerInfoFlag1, signerInfoFlag2, signerInfoOption, "", signedAttributes, unsignedAttributes));
+                signedData.extensionsField.AddChild(SignedMimeStream.BuildSignerInfo(digest, digestAlgorithm, attributesFlag, @add, sv, signerInfoFlag1, signerInfoFlag2, signerInfoOption, "", signedAttributes, unsignedAttributes, contentType));
             }
             // The collected certificate set replaces the field only when certificates are to be
             // included.

@@ -308,12 +308,7 @@ namespace PdfSigning2
       }
     }
 
-    public static SignerInfo3 BuildSignerInfo(byte[] digest, DigestAlgorithmIdentifier digestAlgorithm, bool includeSignedAttributes, X509Certificate3 certificate, Certificate2 signer, bool signerOption, bool usePss, int signerIdType, string smimeCapabilities, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes)
-    {
-      return BuildSignerInfo(digest, digestAlgorithm, includeSignedAttributes, certificate, signer, signerOption, usePss, signerIdType, smimeCapabilities, signedAttributes, unsignedAttributes, "1.2.840.113549.1.7.1");
-    }
-
-    private static SignerInfo3 BuildSignerInfo(byte[] digest, DigestAlgorithmIdentifier digestAlgorithm, bool includeSignedAttributes, X509Certificate3 certificate, Certificate2 signer, bool signerOption, bool usePss, int signerIdType, string smimeCapabilities, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes, string contentType)
+    public static SignerInfo3 BuildSignerInfo(byte[] digest, DigestAlgorithmIdentifier digestAlgorithm, bool includeSignedAttributes, X509Certificate3 certificate, Certificate2 signer, bool signerOption, bool usePss, int signerIdType, string smimeCapabilities, ExtensionSet signedAttributes, ExtensionSet unsignedAttributes, string contentType)
     {
       SignerInfo3 signerInfo = new SignerInfo3();
       // Caller-supplied signed attributes: add the content type and message digest if missing, then hash them
