@@ -358,7 +358,7 @@ namespace PdfSigning
 					Certificate2 certificate = (Certificate2)certs[i];
 					DetachedSignStream.Log(logger, 1, "Signing with certificate \"" + CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()) + "\"", "SIGN");
 					EncryptedContentInfo certificateInfo = DetachedSignStream.ParseCertificate(certificate);
-					SignerInfo2 item = DetachedSignStream.CreateSignerInfo(input, digestAlgorithm, addSignedAttributes, certificateInfo, certificate, signingOption, usePss, signerIdentifierType, capabilities, signedAttributes, unsignedAttributes);
+					SignerInfo2 item = DetachedSignStream.CreateSignerInfo(input, digestAlgorithm, addSignedAttributes, certificateInfo, certificate, signingOption, usePss, signerIdentifierType, capabilities, signedAttributes, unsignedAttributes, signedContentType);
 					signedData.SignerInfos.AddChild(item);
 					if (includeCertificates)
 					{
@@ -399,7 +399,7 @@ namespace PdfSigning
 		/// the digest of the DER SET OF signed attributes. The content digest is carried in the
 		/// messageDigest attribute.
 		/// </summary>
-		public static SignerInfo2 CreateSignerInfo(byte[] input, DigestAlgorithmEntry hashAlg, bool addSignedAttributes, EncryptedContentInfo issuerSerialNumber, Certificate2 signingCert, bool signingOption, bool usePss, int signerIdentifierType, string capabilities, AttributeSet signedAttributes, AttributeSet unsignedAttributes)
+		public static SignerInfo2 CreateSignerInfo(byte[] input, DigestAlgorithmEntry hashAlg, bool addSignedAttributes, EncryptedContentInfo issuerSerialNumber, Certificate2 signingCert, bool signingOption, bool usePss, int signerIdentifierType, string capabilities, AttributeSet signedAttributes, AttributeSet unsignedAttributes, string contentType)
 		{
 			SignerInfo2 signerInfo = new SignerInfo2();
 			byte[] array = input;
@@ -409,7 +409,7 @@ namespace PdfSigning
 				// out. A caller-supplied messageDigest is kept as is.
 				if (!signedAttributes.ContainsAttribute("1.2.840.113549.1.9.3"))
 				{
-					signedAttributes.BeginAttribute("1.2.840.113549.1.9.3").AddObjectIdentifier("1.2.840.113549.1.7.1");
+					signedAttributes.BeginAttribute("1.2.840.113549.1.9.3").AddObjectIdentifier(contentType);
 					signedAttributes.EndAttribute();
 				}
 				if (!signedAttributes.ContainsAttribute("1.2.840.113549.1.9.4"))
@@ -444,7 +444,7 @@ namespace PdfSigning
 				PrivateKeyAttribute contentTypeAttribute = new PrivateKeyAttribute();
 				contentTypeAttribute.AttributeType.ObjectId = "1.2.840.113549.1.9.3";
 				Asn1ObjectIdentifier contentTypeOid = new Asn1ObjectIdentifier();
-				contentTypeOid.ObjectId = "1.2.840.113549.1.7.1";
+				contentTypeOid.ObjectId = contentType;
 				contentTypeAttribute.Values.AddChild(contentTypeOid);
 				signerInfo.SignedAttributesTag.AddChild(contentTypeAttribute);
 				PrivateKeyAttribute signingTimeAttribute = new PrivateKeyAttribute();

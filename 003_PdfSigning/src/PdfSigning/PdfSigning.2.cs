@@ -286,7 +286,7 @@ namespace PdfSigning
 				{
 					DetachedSignStream.AddCertificates(certificateSet, certificate, signerAlgorithm, includeChain);
 				}
-				signedData.SignerInfos.AddChild(DetachedSignStream.CreateSignerInfo(digest, digestEntry, useSignedAttributes, signerAlgorithm, certificate, includeSigningTime, includeSigningCertificate, signaturePolicy, "", signedAttributes, unsignedAttributes));
+				signedData.SignerInfos.AddChild(DetachedSignStream.CreateSignerInfo(digest, digestEntry, useSignedAttributes, signerAlgorithm, certificate, includeSigningTime, includeSigningCertificate, signaturePolicy, "", signedAttributes, unsignedAttributes, contentType));
 			}
 			if (includeCertificates)
 			{
