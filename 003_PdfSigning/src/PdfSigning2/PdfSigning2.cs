@@ -70,7 +70,7 @@ namespace PdfSigning2
 
 		public bool CanTransformMultipleBlocks => true;
 
-		public bool CanReuseTransform => true;
+		public bool CanReuseTransform => false;
 
 		private TripleDesNativeEngine engine = new TripleDesNativeEngine();
 
