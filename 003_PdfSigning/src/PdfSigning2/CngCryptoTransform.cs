@@ -25,7 +25,7 @@ internal class CngCryptoTransform : ICryptoTransform {
 
     public bool CanReuseTransform {
     get {
-      return true;
+      return false;
     }
 }
 
