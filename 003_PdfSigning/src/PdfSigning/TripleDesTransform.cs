@@ -27,7 +27,7 @@ namespace PdfSigning
 		/// Test whether this instance can be reused.
 		/// </summary>
 		public bool CanReuseTransform { 
-			get { return true; }
+			get { return false; }
 		}
 
 		#region Constructor
