@@ -37,7 +37,7 @@ namespace PdfSigning
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
