@@ -688,30 +688,39 @@ namespace PdfSigning
 
             // A login is also attempted when a PIN is given but the token does not require one. In
             // that case any nonzero result throws.
-            if (loginRequired || !string.IsNullOrEmpty(pin))
+            try
             {
-                result = login(sessionHandle, userType, pin, new IntPtr(pin.Length));
-                if (loginRequired)
+                if (loginRequired || !string.IsNullOrEmpty(pin))
                 {
-                    switch (result)
+                    result = login(sessionHandle, userType, pin, new IntPtr(pin == null ? 0 : pin.Length));
+                    if (loginRequired)
                     {
-                        // All sessions with a token share the same login state, so C_Login
-                        // may report CKR_USER_ALREADY_LOGGED_IN when another session of this
-                        // application is already logged in. This is accepted as success.
+                        switch (result)
+                        {
+                            // All sessions with a token share the same login state, so C_Login
+                            // may report CKR_USER_ALREADY_LOGGED_IN when another session of this
+                            // application is already logged in. This is accepted as success.
 
-                        case CkrUserAlreadyLoggedIn:
-                        case SuccessCode:
-                            break;
+                            case CkrUserAlreadyLoggedIn:
+                            case SuccessCode:
+                                break;
 
-                        default:
-                            CheckResult(result, "C_Login");
-                            break;
+                            default:
+                                CheckResult(result, "C_Login");
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        CheckResult(result, "C_Login");
                     }
                 }
-                else
-                {
-                    CheckResult(result, "C_Login");
-                }
+            }
+            catch
+            {
+                closeSession(sessionHandle);
+                sessionHandle = IntPtr.Zero;
+                throw;
             }
 
             // From here the component counts as logged in even when no C_Login call was made,
