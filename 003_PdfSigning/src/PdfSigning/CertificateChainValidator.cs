@@ -351,7 +351,7 @@ namespace PdfSigning
 					if (!StringUtil.Contains(m, l[n])) {
 						b[0] |= InvalidUsageFlag;
 						if (d != null) {
-							d[n] |= 0x00000008;
+							d[0] |= 0x00000008;
 						}
 					}
 				}
@@ -418,7 +418,7 @@ namespace PdfSigning
 				c[0] = "A required certificate is not within its validity period.";
 			}
 			else if ((b[0] & ProcessingErrorFlag) == 0) {
-				if (b[0] != 0) {
+				if ((b[0] & ~(PolicyConstraintFlag | InvalidUsageFlag)) != 0) {
 					e = TlsConstants.ErrorCodeUnsupported;
 					c[0] = "A certification chain processed correctly but terminated in a root certificate not trusted by the trust provider.";
 				}
@@ -493,7 +493,7 @@ namespace PdfSigning
 					if (!StringUtil.Contains(m, l[n])) {
 						b[0] |= InvalidUsageFlag;
 						if (d != null) {
-							d[n] |= 0x00000008;
+							d[0] |= 0x00000008;
 						}
 					}
 				}
@@ -560,7 +560,7 @@ namespace PdfSigning
 				c[0] = "A required certificate is not within its validity period.";
 			}
 			else if ((b[0] & ProcessingErrorFlag) == 0) {
-				if (b[0] != 0) {
+				if ((b[0] & ~(PolicyConstraintFlag | InvalidUsageFlag)) != 0) {
 					e = TlsConstants.ErrorCodeUnsupported;
 					c[0] = "A certification chain processed correctly but terminated in a root certificate not trusted by the trust provider.";
 				}
@@ -876,7 +876,7 @@ namespace PdfSigning
 					if (b) {
 						throw new PdfException(280, "CRL check failed: CRL is not supported by the certificate.");
 					}
-					break;
+					continue;
 				}
 
 				try {
