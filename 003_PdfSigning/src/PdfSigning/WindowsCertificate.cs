@@ -69,7 +69,7 @@ namespace PdfSigning
 			}
 			// The password must be set before the certificate, since SourceName is read here to
 			// open the store.
-			WriteSection(ProviderType, data, SourceName);
+			WriteSection(ProviderType, RawData, SourceName);
         }
         
         public byte[] GetCertificate()
