@@ -211,11 +211,10 @@ namespace PdfSigning
             // Input is upper-cased with the invariant culture before matching, so "aescbc256" and
             // "AESCBC256" give the same result.
             this.algorithm = StringUtil._OqA(_value.ToUpper(CultureInfo.InvariantCulture));
-            // The RC2 size branches test the same OID, so a bare RC2 OID always stops at the first
-            // branch with 40 bits. Only the names RC2CBC64 and RC2CBC128 reach the later branches.
-            if (this.algorithm.Equals("RC2CBC40") || this.algorithm.Equals("1.2.840.113549.3.2"))
+            // A bare RC2 OID takes the 128-bit RC2 branch.
+            if (this.algorithm.Equals("RC2CBC40"))
                 this.keyLength = 40;
-            else if (this.algorithm.Equals("RC2CBC64") || this.algorithm.Equals("1.2.840.113549.3.2"))
+            else if (this.algorithm.Equals("RC2CBC64"))
                 this.keyLength = 64;
             else if (this.algorithm.Equals("RC2CBC128") || this.algorithm.Equals("1.2.840.113549.3.2"))
                 this.keyLength = 128;
