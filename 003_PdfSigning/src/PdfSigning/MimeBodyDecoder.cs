@@ -84,30 +84,50 @@ namespace PdfSigning {
 
 		private void Decompress(byte[] buf, int off, int len, bool done) {
 			_codec.SetInput(buf, off, len);
-			int i;
 			byte[] tmpbuf = new byte[65536];
-			while ((i = _codec.Read(tmpbuf, 0, tmpbuf.Length)) > 0) {
+			byte[] nextbuf = new byte[65536];
+			int i = _codec.Read(tmpbuf, 0, tmpbuf.Length);
+			while (i > 0 || done) {
+				int j = i > 0 ? _codec.Read(nextbuf, 0, nextbuf.Length) : 0;
+				bool last = done && j <= 0;
 				// The compressed flag picks which output callback receives the decompressed bytes.
 				if (_isCompressed) {
-					_output.ReadChunk(tmpbuf, 0, i, done);
+					_output.ReadChunk(tmpbuf, 0, Math.Max(i, 0), last);
 				}
 				else {
-					_output.WriteChunk(tmpbuf, 0, i, done);
+					_output.WriteChunk(tmpbuf, 0, Math.Max(i, 0), last);
 				}
+				if (last) {
+					break;
+				}
+				byte[] swap = tmpbuf;
+				tmpbuf = nextbuf;
+				nextbuf = swap;
+				i = j;
 			}
 		}
 
 		private async Task DecompressAsync(byte[] buf, int off, int len, bool done) {
 			await _codec.SetInputAsync(buf, off, len);
-			int i;
 			byte[] tmpbuf = new byte[65536];
-			while ((i = await _codec.ReadAsync(tmpbuf, 0, tmpbuf.Length)) > 0) {
+			byte[] nextbuf = new byte[65536];
+			int i = await _codec.ReadAsync(tmpbuf, 0, tmpbuf.Length);
+			while (i > 0 || done) {
+				int j = i > 0 ? await _codec.ReadAsync(nextbuf, 0, nextbuf.Length) : 0;
+				bool last = done && j <= 0;
 				if (_isCompressed) {
-					await _output.ReadChunkAsync(tmpbuf, 0, i, done);
+					await _output.ReadChunkAsync(tmpbuf, 0, Math.Max(i, 0), last);
 				}
 				else {
-					await _output.WriteChunkAsync(tmpbuf, 0, i, done);
+					await _output.WriteChunkAsync(tmpbuf, 0, Math.Max(i, 0), last);
 				}
+				if (last) {
+					break;
+				}
+				byte[] swap = tmpbuf;
+				tmpbuf = nextbuf;
+				nextbuf = swap;
+				i = j;
 			}
 		}
 
@@ -117,9 +137,7 @@ namespace PdfSigning {
 			if (tmp != null) {
 				Write(tmp, 0, tmp.Length);
 			}
-			if (_pendingCount > 0) {
-				Decompress(_pending, 0, _pendingCount, true);
-			}
+			Decompress(_pending, 0, _pendingCount, true);
 			// Ending before the content structure is fully parsed is treated as missing data.
 			if (!_decoder.IsComplete) { throw new SmimeStoreException(447, "No more data."); }
 			_codec.End();
@@ -130,9 +148,7 @@ namespace PdfSigning {
 			if (tmp != null) {
 				Write(tmp, 0, tmp.Length);
 			}
-			if (_pendingCount > 0) {
-				await DecompressAsync(_pending, 0, _pendingCount, true);
-			}
+			await DecompressAsync(_pending, 0, _pendingCount, true);
 			if (!_decoder.IsComplete) { throw new SmimeStoreException(447, "No more data."); }
 			await _codec.EndAsync();
 		}
