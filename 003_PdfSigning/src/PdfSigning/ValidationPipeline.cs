@@ -103,8 +103,9 @@ namespace PdfSigning
 		public void ConfigurePreview(int revision,bool strict)
 		{
 			Preview.Revision=revision;
-			// Does not set PreviewDone, so this flag alone is never written by RunAsync.
+			// Sets PreviewDone, so the Preview flag is written.
 			Preview.Strict=strict;
+			Preview.PreviewDone=true;
 		}
 	}
 }
