@@ -40,9 +40,12 @@ namespace PdfSigning
 			target.Label = this.Label;
 			target.Interpolate = this.Interpolate;
 			StringUtil.CopyList<int>(target.decodeValues, this.decodeValues);
-			// The mask image and both streams are shared with the source, not copied; only Data
-			// and the pair list are copied.
-			target.Mask = this.Mask;
+			// The mask image is copied; both streams are shared with the source.
+			if (this.Mask != null)
+			{
+				target.Mask = new PdfImage();
+				this.Mask.CopyTo(target.Mask);
+			}
 			target.Data.Write(this.Data.ToArray());
 			target.Width = this.Width;
 			target.Height = this.Height;
