@@ -133,7 +133,8 @@ namespace PdfSigning2
 										
 										// More matches may fall inside the same run. fullText
 										// offsets are moved by the change in length that newText
-										// has had so far.
+										// has had so far. A match that runs past this run is left
+										// for the next run, which removes its tail.
 										if (matchIndex + searchText.Length < runStart + runText.Length) {
 											matchIndex = fullText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.OrdinalIgnoreCase);
 											while (matchIndex != -1 && runStart + runText.Length > matchIndex) {
@@ -148,6 +149,9 @@ namespace PdfSigning2
                                                     }
                                                 }
 												count++;
+												if (matchIndex + searchText.Length > runStart + runText.Length) {
+													break;
+												}
                                                 matchIndex = fullText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.OrdinalIgnoreCase);
                                             }
                                         }
@@ -174,10 +178,19 @@ namespace PdfSigning2
 							i++;
                         }
 					}
-					// textOffset advances for text objects and nested containers. Text shown by Tj
-					// or TJ operators placed directly in this container adds nothing here, although
-					// GetText includes it.
+					// textOffset advances for text objects, nested containers and Tj or TJ
+					// operators placed directly in this container, as GetText includes them all.
 					textOffset = textOffset + objectText.Length;
+                }
+				else if (node is ContentOperator && ("TJ".Equals(((ContentOperator)node).GetOperatorName()) || "Tj".Equals(((ContentOperator)node).GetOperatorName()))) {
+                    textOffset = textOffset + ((ContentOperator)node).GetTextOperand().GetDecodedText().Length;
+                    // Matches that start inside this text are not replaced here.
+                    if (matchIndex < textOffset) {
+                        matchIndex = fullText.IndexOf(searchText, textOffset, StringComparison.OrdinalIgnoreCase);
+                        if (matchIndex == -1) {
+                            return count;
+                        }
+                    }
                 }
 				else if (node is ContentContainer2) {
                     // Nested containers search their own text on their own, so a match that
