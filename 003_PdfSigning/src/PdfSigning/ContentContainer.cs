@@ -188,6 +188,12 @@ internal class ContentContainer: ContentContainer2
 												}
 											}
 											count++;
+											// A match that runs past this chunk is left for the
+											// next chunk, which removes its tail.
+											if (matchIndex + searchText.Length > (chunkStart + chunkText.Length))
+											{
+												break;
+											}
 											matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
 										}
 									}
@@ -217,6 +223,21 @@ internal class ContentContainer: ContentContainer2
 					}
 				}
 				offset += blockText.Length;
+			}
+			else if (element is Operation
+				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
+			{
+				// Text shown directly in this container counts in allText, so offset moves past
+				// it; matches that start inside it are not replaced here.
+				offset += ((Operation)element).GetText()._90B().Length;
+				if (matchIndex < offset)
+				{
+					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
+					if (matchIndex == -1)
+					{
+						return count;
+					}
+				}
 			}
 			else if (element is ContentContainer)
 			{
@@ -322,6 +343,12 @@ internal class ContentContainer: ContentContainer2
 												}
 											}
 											count++;
+											// A match that runs past this chunk is left for the
+											// next chunk, which removes its tail.
+											if (matchIndex + searchText.Length > (chunkStart + chunkText.Length))
+											{
+												break;
+											}
 											matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
 										}
 									}
@@ -346,6 +373,21 @@ internal class ContentContainer: ContentContainer2
 					}
 				}
 				offset += blockText.Length;
+			}
+			else if (element is Operation
+				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
+			{
+				// Text shown directly in this container counts in allText, so offset moves past
+				// it; matches that start inside it are not replaced here.
+				offset += ((Operation)element).GetText()._90B().Length;
+				if (matchIndex < offset)
+				{
+					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
+					if (matchIndex == -1)
+					{
+						return count;
+					}
+				}
 			}
 			else if (element is ContentContainer)
 			{
