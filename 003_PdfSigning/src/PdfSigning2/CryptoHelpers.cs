@@ -929,7 +929,7 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
        if (pendingLength == 0)
          pendingLength = System.Math.Min(available, pending.Length);
 
-       System.Array.Copy(buffer, available - pendingLength, pending, 0, pendingLength);
+       System.Array.Copy(buffer, offset + available - pendingLength, pending, 0, pendingLength);
        available -= pendingLength;
        hasPending = true;
        written = available > 0 ? transform.TransformBlock(buffer, offset, available, buffer, 0) : 0;
