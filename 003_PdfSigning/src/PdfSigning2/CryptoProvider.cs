@@ -1038,7 +1038,7 @@ namespace PdfSigning2
         {
             if (IsFipsMode() || IsPlatformMode()) return ModularMathProvider.GenerateBlindingPair(value, modulus, bits);
             BigNumber[] pair = new BigNumber[2];
-            // The blinding exponent is random non-zero bytes of bits/8 length, so bits below 8
+            // The blinding exponent is random bytes of bits/8 length, so bits below 8
             // give an empty value.
             pair[0] = new BigNumber(1, GenerateRandomBytes(bits / 8));
             pair[1] = value.ModPow(pair[0], modulus);
