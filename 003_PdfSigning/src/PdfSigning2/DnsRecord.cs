@@ -130,6 +130,9 @@ namespace PdfSigning2
 			_recordClass = recordClass;
 			_recordType = recordType;
 			_dataLength = valueBegin;
+			_configName = name;
+			_configType = recordType;
+			_configClass = recordClass;
 		} //end constructor
 
 		public byte[] GetData() {
@@ -393,7 +396,7 @@ namespace PdfSigning2
 								_outBuffer.WriteBytes (doubleColon);
 								if (bestLength == 5)
 								{
-									_outBuffer.WriteBytes (StringHelper.GetBytes ("::ffff:"));
+									_outBuffer.WriteBytes (StringHelper.GetBytes ("ffff:"));
 								} // end if
 
 								//add as v4 address with 3 dots
