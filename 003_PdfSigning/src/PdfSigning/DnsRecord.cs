@@ -139,6 +139,9 @@ namespace PdfSigning {
             _ttl = ttl;
             _type = type;
             _dataLength = rdLength;
+            _key = dname;
+            _textType = type;
+            _textTtl = ttl;
         }
 
         /// <summary>
@@ -378,7 +381,7 @@ namespace PdfSigning {
                             ) {
                                 _fieldBuffer._TLg(doubleColon);
                                 if (bestlen == 5)
-                                    _fieldBuffer._TLg(StringUtil._qTc("::ffff:"));
+                                    _fieldBuffer._TLg(StringUtil._qTc("ffff:"));
 
                                 // TypePTR (12) and TypeNULL (10) are used here only as byte
                                 // offsets into the 16-byte address, not as record types.
