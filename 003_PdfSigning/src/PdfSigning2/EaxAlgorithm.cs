@@ -195,12 +195,14 @@ namespace PdfSigning2
 				// Finish writes the computed tag into array2. The decrypted array is returned only
 				// if every byte matches state.tag.
 				AesOcbEngine.Finish(state, array, array2);
+				int diff = 0;
 				for (int i = 0; i < state.TagSize; i++)
 				{
-					if (array2[i] != state.tag[i])
-					{
-						throw new EngineException(2001, exionMessage);
-					}
+					diff |= array2[i] ^ state.tag[i];
+				}
+				if (diff != 0)
+				{
+					throw new EngineException(2001, exionMessage);
 				}
 				return array;
 			}
