@@ -147,9 +147,11 @@ namespace PdfSigning
                 //check tag integrity
                 byte[] computedTag = new byte[tag.Length];
                 AesGcmCipher._xqf(state, computedTag);
-                // Stops at the first differing byte.
+                // Every byte is compared, so the time taken does not show where they differ.
+                int diff = 0;
                 for (int f = 0; f < tag.Length; f++)
-                { if (computedTag[f] != tag[f]) throw new PdfException(2001, error); }
+                { diff |= computedTag[f] ^ tag[f]; }
+                if (diff != 0) throw new PdfException(2001, error);
                 return result;
             }
 
