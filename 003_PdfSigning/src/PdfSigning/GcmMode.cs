@@ -134,8 +134,10 @@ namespace PdfSigning
                 // Decrypts in place into data before comparing. data is returned only after all
                 // tag bytes match.
                 AesOcbCipher._bgb(state, data, computedTag);
+                int diff = 0;
                 for (int f = 0; f < state.NonceLength; f++)
-                { if (computedTag[f] != state.Tag[f]) throw new PdfException(2001, error); }
+                { diff |= computedTag[f] ^ state.Tag[f]; }
+                if (diff != 0) throw new PdfException(2001, error);
                 return data;
             }
 
