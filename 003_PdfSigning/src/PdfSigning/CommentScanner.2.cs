@@ -44,7 +44,7 @@ namespace PdfSigning
 
                 string typeName = Name;
                 string baseFont = await ((ConfigNode)entry).GetTextOrAsync("BaseFont", "", false);
-                if (!StringUtil.Matches(typeName, baseFont))
+                if (!StringUtil.Matches(typeName, baseFont) || !PdfObject.IsType(await kidDict.ResolveChildAsync(index, false), 12))
                 {
                     continue;
                 }
@@ -70,8 +70,8 @@ namespace PdfSigning
                         await Dictionary.SetEnabledAsync(true);
                     }
 
-                    // This cast assumes the entry was an indirect reference; a direct font
-                    // dictionary in /DR would fail here when Dictionary is set.
+                    // objectRef is an indirect reference, since direct font dictionaries in /DR
+                    // are skipped above.
                     await PdfUtil.WriteNamedRefAsync(fieldDict, Context, ((Tile)objectRef).GetRow(), ((Tile)objectRef).GetColumn(), kidDict.GetNameAt(index));
                     await fieldDict.SetEnabledAsync(true);
                 }
