@@ -327,6 +327,7 @@ namespace PdfSigning2
 			}
 			if (!this.VerifyPerms())
 			{
+				this._encryptionKey._9gE();
 				throw new EngineException(848, "Failed to verify permissions.");
 			}
 			key._ApH(this._encryptionKey._jRf());
