@@ -163,11 +163,11 @@ namespace PdfSigning2
 			string text = "[";
 			if (items.Count > 0)
 			{
-				text += items[0].ToString();
+				text += GetString(0);
 				for (int i = 1; i < items.Count; i++)
 				{
 					text += ",";
-					text += items[i].ToString();
+					text += GetString(i);
 				}
 			}
 			text += "]";
