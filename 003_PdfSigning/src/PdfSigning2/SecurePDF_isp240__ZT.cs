@@ -384,7 +384,13 @@ internal class XmlTextWriter : RecordingSession {
       pending = e;
     }
 
-    CloseOutput();
+    try {
+      CloseOutput();
+    } catch (EngineException e) {
+      if (pending == null) {
+        pending = e;
+      }
+    }
     elementStack.Clear();
     state = 0;
     depth = 0;
@@ -809,15 +815,20 @@ internal class XmlTextWriter : RecordingSession {
     }
   }
   private void CloseOutput() {
+    EngineException error = null;
     if (closeActiveStream && activeStream != null) {
       try {
         activeStream.Close();
-      } catch (IOException) {
+      } catch (IOException e) {
+        error = new EngineException(e);
       }
     }
 
     outputStream = activeStream = null;
     hasOutput = false;
+    if (error != null) {
+      throw error;
+    }
   }
   /// <summary>
   /// '&amp;' must be replaced first; otherwise the '&amp;' of "&amp;lt;" would become
