@@ -780,8 +780,7 @@ internal class SecurityParameters {
 		if (!temporaryKeyReady) {
 			lock (temporaryKeyLock) {
 				if (!temporaryKeyReady) {
-					LocalRsaKeyCache = CryptoProvider.GenerateRsaParameters(512);
-					temporaryKeyReady = true;
+					return CryptoProvider.GenerateRsaParameters(512);
 				}
 			}
 		}
