@@ -109,14 +109,15 @@ namespace PdfSigning2
 			CheckResult(getSlotListFunction(false, null, ref count), "C_GetSlotList");
 			if (count == IntPtr.Zero)
 				return;
-			uint[] slotList = new uint[(int)count];
+			int width = IsLongEightBytes() ? 2 : 1;
+			uint[] slotList = new uint[(int)count * width];
 			CheckResult(getSlotListFunction(false, slotList, ref count), "C_GetSlotList");
 			for (int i = 0; i < (int)count; i++)
 			{
 				SlotInfo slotInfo;
 				TokenInfo tokenInfo;
-				bool hasToken = ReadSlot(new IntPtr(slotList[i]), out slotInfo, out tokenInfo);
-				slots.Add(new DeviceEntry((int)slotList[i],
+				bool hasToken = ReadSlot(new IntPtr(slotList[i * width]), out slotInfo, out tokenInfo);
+				slots.Add(new DeviceEntry((int)slotList[i * width],
 					hasToken ? TrimField(tokenInfo.Label) : "",
 					TrimField(slotInfo.Description),
 					hasToken,

@@ -273,7 +273,7 @@ namespace PdfSigning2
 
 		// The C_WaitForSlotEvent function delegate
 		[UnmanagedFunctionPointerAttribute(CallingConvention.Cdecl)]
-		private delegate int WaitForSlotEventDelegate(IntPtr flags, ref uint slotId, IntPtr pReserved);
+		private delegate int WaitForSlotEventDelegate(IntPtr flags, ref CLong slotId, IntPtr pReserved);
 
 		// Device event listener thread
 		private Thread watchThread;
@@ -1039,7 +1039,7 @@ namespace PdfSigning2
 		//
 		private void WatchSlotEvents()
 		{
-			uint slotId = 0;
+			CLong slotId = new CLong(0);
 
 			while (!stopWatching)
 			{
@@ -1060,7 +1060,10 @@ namespace PdfSigning2
 					if ( count == IntPtr.Zero )
 						continue;
 
-					uint[] slotList = new uint[(int)count];
+					// Each native slot id takes two entries where CK_ULONG is 8 bytes. The low
+					// half comes first on little-endian platforms.
+					int width = IsLongEightBytes() ? 2 : 1;
+					uint[] slotList = new uint[(int)count * width];
 					// tokenPresent=true lists only slots holding a token, so an absent slotId
 					// means the token was removed.
 					getSlotListFunction(true, slotList, ref count);
@@ -1068,7 +1071,7 @@ namespace PdfSigning2
 					bool present = false;
 					for (int i = 0; i < (int)count; i++)
 					{
-						if (slotList[i] == slotId)
+						if ((long)slotList[i * width] == (long)slotId.Value)
 						{
 							present = true;
 							break;
@@ -1077,7 +1080,7 @@ namespace PdfSigning2
 
 					// Status 0 reports insertion and 1 reports removal. RaiseSlotEvent sets
 					// Succeeded only for 0.
-					RaiseSlotEvent((int)slotId, (!present ? 1 : 0));
+					RaiseSlotEvent((int)slotId.Value, (!present ? 1 : 0));
 				}
 			}
 		}
