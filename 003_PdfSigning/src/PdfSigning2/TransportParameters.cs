@@ -116,10 +116,10 @@ namespace PdfSigning2 {
                 output.WriteByteArray(InitialSourceConnectionId);
             }
 
-            // Written only when there is a chosen version and at least two other versions. The
+            // Written only when there is a chosen version and at least one other version. The
             // length covers one 4-byte chosen version plus 4 bytes for each other version; with 3
             // others that gives 16.
-            if (ChosenVersion > 0 && OtherVersions.Length > 1) {
+            if (ChosenVersion > 0 && OtherVersions.Length > 0) {
                 output.WriteVarInt(ParamVersionInformation);
                 output.WriteVarInt(OtherVersions.Length * 4 + 4);
                 output.WriteUInt32(ChosenVersion);
@@ -205,6 +205,9 @@ namespace PdfSigning2 {
                         break;
                     case ParamActiveConnectionIdLimit:
                         this.ActiveConnectionIdLimit = (int) param.ReadLengthPrefixedVarInt();
+                        break;
+                    case ParamInitialSourceConnectionId:
+                        this.InitialSourceConnectionId = param.ReadBytes((int) param.ReadVarInt());
                         break;
                     case ParamVersionInformation:
                         // The value is parsed from its own sub-buffer, so a short or overlong
