@@ -733,21 +733,24 @@ namespace PdfSigning2
     }
 
     /// <summary>
-    /// Each entry is written as a URL line followed by a content line. Unlike the other members,
-    /// this one reads the lists without taking the lock.
+    /// Each entry is written as a URL line followed by a content line. Like the other members,
+    /// this one reads the lists while holding the lock.
     /// </summary>
     public static string Export()
     {
       TextBuilder builder = new TextBuilder();
 
-      int count = _urls.Count;
-      for (int i = 0; i < count; i++)
+      lock (_lock)
       {
-        builder.Append(_urls[i]);
-        builder.AppendChar('\n');
-        string content = _contents[i];
-        builder.AppendRange(content, content.Length, false);
-        builder.AppendChar('\n');
+        int count = _urls.Count;
+        for (int i = 0; i < count; i++)
+        {
+          builder.Append(_urls[i]);
+          builder.AppendChar('\n');
+          string content = _contents[i];
+          builder.AppendRange(content, content.Length, false);
+          builder.AppendChar('\n');
+        }
       }
 
       return builder.Build();
