@@ -34,6 +34,10 @@ namespace PdfSigning2 {
 			while (parser.HasMoreChildren()) {
 				BlockChoice si = new BlockChoice();
 				si.ReadBlockChoice(parser);
+				if (si.PrivateKeyBlockItem == null && si.RecipientSetItem == null && si.EncryptedContentItem == null
+					&& si.VersionedItem == null && si.TaggedQuickItem == null) {
+					throw new EngineException(446, "Unexpected tag in signer set.");
+				}
 				Blocks.Add(si);
 			}
 			parser.EndSet();
