@@ -25,10 +25,15 @@ namespace PdfSigning2
 			return MatchWildcardFrom(a, b, c, d, false);
 		}
 		
+		private static bool InRange(char a, char b, char c)
+		{
+			return (a <= c && b >= c) || (a >= c && b <= c);
+		}
+		
 		/// <summary>
 		/// Matches text a from b against pattern c from d. '*' matches any run, '?' one character,
 		/// and [..] a set or range given in either order (z-a works like a-z). A backslash makes
-		/// the next pattern character literal. e makes only literal comparisons case-insensitive.
+		/// the next pattern character literal. e makes the comparisons case-insensitive.
 		/// </summary>
 		public static bool MatchWildcardFrom(char[] a, int b, char[] c, int d, bool e)
 		{
@@ -80,7 +85,8 @@ namespace PdfSigning2
 						{
 							return false;
 						}
-						if (c[d] == a[b])
+						if (c[d] == a[b] ||
+							(e && char.ToUpper(c[d], CultureInfo.InvariantCulture) == char.ToUpper(a[b], CultureInfo.InvariantCulture)))
 						{
 							break;
 						}
@@ -91,7 +97,9 @@ namespace PdfSigning2
 								return false;
 							}
 							char c2 = c[d + 2];
-							if ((c[d] <= a[b] && c2 >= a[b]) || (c[d] >= a[b] && c2 <= a[b]))
+							if (InRange(c[d], c2, a[b]) ||
+								(e && (InRange(c[d], c2, char.ToUpper(a[b], CultureInfo.InvariantCulture)) ||
+									   InRange(c[d], c2, char.ToLower(a[b], CultureInfo.InvariantCulture)))))
 							{
 								break;
 							}
