@@ -696,7 +696,7 @@ namespace PdfSigning2
 			// the CSystemException is thrown.
 			int num = 2048;
 			byte[] array2 = new byte[num];
-			if (!WinSSL.CryptDecodeObject(65537, 4, array, array2.Length, 0, array2, ref num))
+			if (!WinSSL.CryptDecodeObject(65537, 4, array, array.Length, 0, array2, ref num))
 			{
 				throw new CSystemException();
 			}
