@@ -3162,6 +3162,12 @@ namespace PdfSigning2
 			bool close = ch == '>';
 			if (ch == '&')
 			{
+				if (!_valueHasEntities)
+				{
+					_valueHasEntities = true;
+					_valueBuilder.SetLength(0);
+				}
+				_nameEnd = _position - 1;
 				_state = StateUnquotedValueEntity;
 				_entityStart = _position;
 				return;
