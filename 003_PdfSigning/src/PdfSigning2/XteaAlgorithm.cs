@@ -2,14 +2,14 @@ using System.Security.Cryptography;
 
 namespace PdfSigning2 {
 	/// <summary>
-	/// 64-bit block, 128-bit key; rounds defaults to 64 and can be changed with SetRounds.
+	/// 64-bit block, 128-bit key; rounds defaults to 32 full cycles and can be changed with SetRounds.
 	/// </summary>
 	internal class XteaAlgorithm : ExtendedSymmetricAlgorithm {
 		private int rounds;
 		public XteaAlgorithm() {
 			LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
 			LegalBlockSizesValue = new KeySizes[] { new KeySizes(64, 64, 0) };
-			rounds = 64;
+			rounds = 32;
 			BlockSizeValue = 64;
 			FeedbackSizeValue = BlockSizeValue;
 			KeySizeValue = 128;
