@@ -75,15 +75,15 @@ namespace PdfSigning2
 				Directory.CreateDirectory(outputDirectory);
 			}
 			// Without a name the extension comes from the content type; a name keeps its own
-			// extension (from its first dot), or none.
+			// extension (from its first dot after the first character), or none.
 			string lowerType = contentType.ToLowerInvariant();
 			string extension = lowerType.Contains("x12") ? ".x12" : lowerType.Contains("edifact") ? ".edifact" : lowerType.Contains("xml") ? ".xml" : ".edi";
 			string basePath;
 			if (name.Length > 0)
 			{
 				int dot = name.IndexOf('.');
-				basePath = Path.Combine(outputDirectory, dot != -1 ? name.Substring(0, dot) : name);
-				extension = dot != -1 ? name.Substring(dot) : "";
+				basePath = Path.Combine(outputDirectory, dot > 0 ? name.Substring(0, dot) : name);
+				extension = dot > 0 ? name.Substring(dot) : "";
 			}
 			else
 			{
