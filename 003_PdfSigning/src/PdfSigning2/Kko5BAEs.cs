@@ -385,9 +385,9 @@ namespace PdfSigning2
 				CurveMath._RgA(ref pivots[1], converted.Pivot);
 				CurveMath._J9g(ref table[1], converted.Trio);
 
-				// With 5 bits, this fills indices 2 through 16. Each one is the previous point
+				// With 5 bits, this fills indices 2 through 31. Each one is the previous point
 				// combined with the doubled entry, built once from point.
-				for(i = 2; i <= 1 << (bits - 1); ++i)
+				for(i = 2; i <= (1 << bits) - 1; ++i)
 				{
 					CurveMath._vbD(ref point, doubled);
 
@@ -400,8 +400,8 @@ namespace PdfSigning2
 			CurveMath._fYf(ref inverses, pivots, 1 << bits);
 
 
-			// Only indices 0 to 1 << (bits - 1) are rewritten here, which is 0 to 16 for 5 bits.
-			for(i = 0; i <= 1 << (bits - 1); ++i)
+			// Every index, 0 to (1 << bits) - 1, is rewritten here, which is 0 to 31 for 5 bits.
+			for(i = 0; i <= (1 << bits) - 1; ++i)
 			{
 				CurveMath._DCe(ref scratch, table[i].XPart, inverses[i]);
 				CurveMath._MqF(ref scratch);
