@@ -1177,13 +1177,15 @@ namespace PdfSigning2 {
 				HashAction(fieldHash, (PdfDictionary) value, visited, hashed);
 			}
 			// Bit 0 of Ff is masked off before hashing, so changing only that flag does not alter
-			// the field digest. Note that the stored field value is overwritten.
+			// the field digest. The masked value is a new object, so the stored field value stays.
 			value = GetInheritedValue(field, "Ff");
 			if (!(PdfObject.IsType(value, 11))) {
 				value = PdfReal.Create(document);
 				((PdfReal) value).SetInt(0);
 			} else {
-				((PdfReal) value).SetInt((int)(((PdfReal) value).GetInt() & 4294967294L));
+				PdfReal masked = PdfReal.Create(document);
+				masked.SetInt((int)(((PdfReal) value).GetInt() & 4294967294L));
+				value = masked;
 			}
 			HashObject(fieldHash, value, visited, hashed, false);
 			value = field.GetValue("F");
@@ -1191,7 +1193,9 @@ namespace PdfSigning2 {
 				value = PdfReal.Create(document);
 				((PdfReal) value).SetInt(0);
 			} else {
-				((PdfReal) value).SetInt(((PdfReal) value).GetInt() & 127);
+				PdfReal masked = PdfReal.Create(document);
+				masked.SetInt(((PdfReal) value).GetInt() & 127);
+				value = masked;
 			}
 			HashObject(fieldHash, value, visited, hashed, false);
 			value = field.ResolveValue("Lock", true);
