@@ -328,7 +328,7 @@ internal class BigNumber
         }
         int wordShift = bits >> 5;
         int bitShift = bits & 31;
-        if (wordShift > number.WordCount)
+        if (wordShift >= number.WordCount)
         {
             number.WordCount = 1;
             number.Words[0] = 0;
@@ -353,7 +353,7 @@ internal class BigNumber
                     number.Words[i] = (number.Words[i + wordShift + 1] << (32 - bitShift)) | (number.Words[i + wordShift] >> bitShift);
                 }
                 number.Words[number.WordCount - wordShift - 1] = number.Words[number.WordCount - 1] >> bitShift;
-                if (number.Words[number.WordCount - wordShift - 1] == 0)
+                if (number.Words[number.WordCount - wordShift - 1] == 0 && number.WordCount - wordShift > 1)
                 {
                     number.WordCount = number.WordCount - wordShift - 1;
                 }
