@@ -219,6 +219,7 @@ namespace PdfSigning2
                 throw new EngineException(808, "Invalid PNG data.");
             }
             int rowLength = (int)rowBytes;
+            int bpp = (colors * bitsPerComponent + 7) / 8;
             // A trailing partial row is dropped rather than rejected. Example: with 9-byte encoded
             // rows, 30 input bytes are cut to 27, giving 3 rows and 24 output bytes.
             if (length % (rowLength + 1) != 0)
@@ -254,17 +255,15 @@ namespace PdfSigning2
                 else if (data[offset] == 1) // Sub
                 {
                     offset++;
-                    // The Sub filter uses the byte to the left, and the first byte of a row has no
-                    // left neighbour, so it is copied unchanged. This works per byte, not per
-                    // pixel, so for multi-byte pixels it differs from the PNG rule of subtracting
-                    // the pixel to the left.
+                    // The Sub filter uses the byte one pixel to the left; the bytes of the first
+                    // pixel have no left neighbour, so they are copied unchanged.
                     output[outPos] = data[offset];
                     prevRow[0] = output[outPos];
                     for (int i = 1; i < rowLength; i++)
                     {
                         // The sum wraps modulo 256 through the byte cast, which matches the way
                         // the filter was applied.
-                        output[outPos + i] = (byte)(data[offset + i] + output[outPos + i - 1]);
+                        output[outPos + i] = (byte)(data[offset + i] + (i < bpp ? 0 : output[outPos + i - bpp]));
                         prevRow[i] = output[outPos + i];
                     }
                     offset += rowLength;
@@ -296,7 +295,7 @@ namespace PdfSigning2
                         // Operator precedence makes this left + up shifted right by one, which is
                         // the floor of their average, computed in int before the shift so the
                         // ninth bit is not lost.
-                        output[outPos + i] = (byte)((data[offset + i] & 0xFF) + ((output[outPos + i - 1] & 0xFF) + (prevRow[i] & 0xFF) >> 1));
+                        output[outPos + i] = (byte)((data[offset + i] & 0xFF) + ((i < bpp ? 0 : output[outPos + i - bpp] & 0xFF) + (prevRow[i] & 0xFF) >> 1));
                         prevRow[i] = output[outPos + i];
                     }
 
@@ -313,10 +312,10 @@ namespace PdfSigning2
                     output[outPos] = (byte)(data[offset] + PaethPredict(0, prevRow[0], 0));
                     for (int i = 1; i < rowLength; i++)
                     {
-                        // Paeth reads prevRow[i - 1] as the upper-left byte, so prevRow must not
+                        // Paeth reads prevRow[i - bpp] as the upper-left byte, so prevRow must not
                         // be updated until the whole row is decoded. This is why the copy is done
                         // in a separate loop below.
-                        output[outPos + i] = (byte)(data[offset + i] + PaethPredict(output[outPos + i - 1], prevRow[i], prevRow[i - 1]));
+                        output[outPos + i] = (byte)(data[offset + i] + PaethPredict(i < bpp ? 0 : output[outPos + i - bpp], prevRow[i], i < bpp ? 0 : prevRow[i - bpp]));
                     }
 
                     for (int i = 0; i < rowLength; i++)
