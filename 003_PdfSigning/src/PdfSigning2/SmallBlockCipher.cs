@@ -12,7 +12,7 @@ namespace PdfSigning2
             LegalBlockSizesValue[0] = new KeySizes(64, 64, 0);
             BlockSizeValue = 64;
             FeedbackSizeValue = 64;
-            KeySizeValue = 64;
+            KeySizeValue = PdfSigning2.PdfConstants.AllowShortKeys ? 64 : 128;
             ModeValue = CipherMode.CBC;
             PaddingValue = PaddingMode.None;
         }
