@@ -70,7 +70,18 @@ namespace PdfSigning2
             {
                 RemoveReference(old);
             }
-            AddReference(obj);
+            try
+            {
+                AddReference(obj);
+            }
+            catch
+            {
+                if (old != null)
+                {
+                    AddReference(old);
+                }
+                throw;
+            }
             base.Set(index, obj);
         }
 
