@@ -133,7 +133,7 @@ namespace PdfSigning2 {
 				else labelHash = EmptySha1;
 			} else if (hash != null)
 				labelHash = hash.ComputeHash (label);
-			else labelHash = EmptySha1;
+			else using (HashAlgorithm sha1 = SHA1.Create ()) labelHash = sha1.ComputeHash (label);
 			int index;
 			for (index = 0; index < hashLength; index++) check |= db [index] ^ labelHash [index];
 			for (index = hashLength; index < keyLength - hashLength - 2; index++)
@@ -209,7 +209,7 @@ namespace PdfSigning2 {
 				else if (hashLength == 64) labelHash = EmptySha512;
 				else labelHash = EmptySha1;
 			} else if (hash != null) labelHash = hash.ComputeHash (label);
-			else labelHash = EmptySha1;
+			else using (HashAlgorithm sha1 = SHA1.Create ()) labelHash = sha1.ComputeHash (label);
 			int offset = 0;
 			Array.Copy (labelHash, 0, db, offset, labelHash.Length);
 			offset += hashLength;
@@ -284,12 +284,12 @@ namespace PdfSigning2 {
 			parameters = new RSAParameters ();
 			parameters.Modulus = modulus.GetBytes ();
 			parameters.Exponent = CryptoHelpers.ExportBigNumberTrimmed (exponent);
-			parameters.P = CryptoHelpers.ExportBigNumberTrimmed (primeP);
-			parameters.Q = CryptoHelpers.ExportBigNumberTrimmed (primeQ);
-			parameters.DP = CryptoHelpers.ExportBigNumberTrimmed (exponentP);
-			parameters.DQ = CryptoHelpers.ExportBigNumberTrimmed (exponentQ);
-			parameters.InverseQ = CryptoHelpers.ExportBigNumberTrimmed (inverseQ);
 			if (includePrivateParameters == true) {
+				parameters.P = CryptoHelpers.ExportBigNumberTrimmed (primeP);
+				parameters.Q = CryptoHelpers.ExportBigNumberTrimmed (primeQ);
+				parameters.DP = CryptoHelpers.ExportBigNumberTrimmed (exponentP);
+				parameters.DQ = CryptoHelpers.ExportBigNumberTrimmed (exponentQ);
+				parameters.InverseQ = CryptoHelpers.ExportBigNumberTrimmed (inverseQ);
 				parameters.D = CryptoHelpers.ExportBigNumberTrimmed (privateExponent);
 			}
 			return parameters;
@@ -324,6 +324,7 @@ namespace PdfSigning2 {
 			modulus = n;
 			exponent = e;
 			privateExponent = d;
+			primeP = primeQ = exponentP = exponentQ = inverseQ = null;
 			if ((parameters.P != null) && (parameters.P.Length != 0)) {
 				primeP = new BigNumber (1, parameters.P);
 			}
