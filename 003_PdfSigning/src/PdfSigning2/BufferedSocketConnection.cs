@@ -764,13 +764,25 @@ namespace PdfSigning2
                         if (FilterBuffer != null) // still has content
                         {
                             // Bytes left in FilterBuffer after the filter closes are copied back
-                            // into the ring at WriteEnd, and are then counted as received.
-                            Array.Copy(FilterBuffer, 0, RingBuffer, WriteEnd, count);
+                            // into the ring in runs that fit the free space, so the copy neither
+                            // crosses the end of RingBuffer nor overwrites unread bytes.
+                            int done = 0;
+                            while (done < count)
+                            {
+                                int run = Math.Min(count - done, GetFreeSpace());
+                                if (run <= 0)
+                                {
+                                    ProcessNow();
+                                    run = Math.Min(count - done, GetFreeSpace());
+                                    if (run <= 0) break;
+                                }
+                                Array.Copy(FilterBuffer, done, RingBuffer, WriteEnd, run);
+                                Host.RecordDataSegment(1, RingBuffer, WriteEnd, run);
+                                WriteEnd = WrapIndex(WriteEnd, run);
+                                done += run;
+                            }
                         }
-                        else
-                        {
-                            count = 0; // discarded
-                        }
+                        count = 0;
                         ReplayPending = false;
                         filterState = null;
                         Filter = null;
