@@ -294,27 +294,13 @@ namespace PdfSigning
 		{
 			return PrimaryHashContext.Transform.IsExport() && (RemoteKey == null || RemoteKey.GetVersion() > 512);
 		}
-		private static object cachedKeyLock = new object();
-		private static RSAParameters cachedRsaParameters;
-		private static bool cachedRsaParametersReady = false;
 		/// <summary>
 		/// Generates a fresh 512-bit RSA key on each call, so no temporary key is shared between
 		/// connections.
 		/// </summary>
 		public static RSAParameters GetCachedRsaParameters()
 		{
-			if (!cachedRsaParametersReady)
-			{
-				object keyLock = cachedKeyLock;
-				lock (keyLock)
-				{
-					if (!cachedRsaParametersReady)
-					{
-						return CryptoEngine.GenerateRsaKeyParameters(512);
-					}
-				}
-			}
-			return cachedRsaParameters;
+			return CryptoEngine.GenerateRsaKeyParameters(512);
 		}
 		/// <summary>
 		/// An empty label leaves the seed as passed; otherwise the label goes in front, e.g. a

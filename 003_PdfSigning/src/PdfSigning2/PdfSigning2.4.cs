@@ -773,19 +773,8 @@ internal class SecurityParameters {
 	public bool IsExportRsa() {
 		return ReadState.cipher.IsExport() && (LocalCertificate == null || LocalCertificate.GetVersion() > 512);
 	}
-	static System.Security.Cryptography.RSAParameters LocalRsaKeyCache;
-	static object temporaryKeyLock = new object();
-	static bool temporaryKeyReady = false;
 	public static System.Security.Cryptography.RSAParameters GenerateRsaKey() {
-		if (!temporaryKeyReady) {
-			lock (temporaryKeyLock) {
-				if (!temporaryKeyReady) {
-					return CryptoProvider.GenerateRsaParameters(512);
-				}
-			}
-		}
-
-		return LocalRsaKeyCache;
+		return CryptoProvider.GenerateRsaParameters(512);
 	}
 	public byte[] Prf(byte[] a, byte[] b, byte[] c, int d) {
 		byte[] e = c;
