@@ -54,7 +54,18 @@ namespace PdfSigning
 
 	public override void Replace(int index, PdfObject item)
 	{
-		PdfObject existing = GetItem(index);
+		ReplaceReference(GetItem(index), item);
+		base.Replace(index, item);
+	}
+
+	public override async Task ReplaceAsync(int index, PdfObject item)
+	{
+		ReplaceReference(GetItem(index), item);
+		await base.ReplaceAsync(index, item);
+	}
+
+	private void ReplaceReference(PdfObject existing, PdfObject item)
+	{
 		// The old entry is dropped first so that replacing an entry with an equal reference does
 		// not fail as a duplicate.
 		if (existing != null)
@@ -73,29 +84,6 @@ namespace PdfSigning
 			}
 			throw;
 		}
-		base.Replace(index, item);
-	}
-
-	public override async Task ReplaceAsync(int index, PdfObject item)
-	{
-		PdfObject existing = GetItem(index);
-		if (existing != null)
-		{
-			RemoveReference(existing);
-		}
-		try
-		{
-			AddReference(item);
-		}
-		catch
-		{
-			if (existing != null)
-			{
-				AddReference(existing);
-			}
-			throw;
-		}
-		await base.ReplaceAsync(index, item);
 	}
 
 	public override void Clear()
