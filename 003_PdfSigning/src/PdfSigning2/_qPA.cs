@@ -48,7 +48,7 @@ namespace PdfSigning2
 		protected int ctsBufferLength;
 
 		/// <summary>
-		/// Tracks how far into the current counter keystream block encryption has got, so calls
+		/// Tracks how far into the current counter keystream block a transform has got, so calls
 		/// that split mid-block can resume.
 		/// </summary>
 		protected int segmentOffset;
@@ -739,23 +739,33 @@ namespace PdfSigning2
 		{
 			while (count > 0)
 			{
-                // Each call starts at a new block boundary; nothing tracks a position within a
-                // block here.
-                Array.Copy(iv, 0, workBlock, 0, inputBlockSize);
-				DecryptBlock();
-				int length = inputBlockSize;
-				if (count < inputBlockSize)
+                // A new keystream block is only made at a block boundary; otherwise the current
+                // one continues.
+                if (segmentOffset == 0)
+                {
+                    Array.Copy(iv, 0, workBlock, 0, inputBlockSize);
+                    DecryptBlock();
+                }
+
+				int start = segmentOffset;
+				int length = inputBlockSize - start;
+				if (length > count)
 				{
 					length = count;
+					segmentOffset += length;
+				}
+				else
+				{
+					IncrementCounter(iv);
+					segmentOffset = 0;
 				}
 
-				for (int j = 0; j < length; j++)
+				for (int j = start, end = start + length; j < end; j++)
 				{
 					output[outputOffset++] = (byte)(workBlock[j] ^ input[inputOffset++]);
 				}
 
 				count -= length;
-				IncrementCounter(iv);
 			}
 		}
 
