@@ -1108,7 +1108,7 @@ while(blocks>0)
 {
 try
 {
-taken=cipherTransform.TransformBlock(buffer,position,output.Length,
+taken=cipherTransform.TransformBlock(buffer,position,blocks*blockSize,
 output,outputOffset);
 }
 catch(System.Exception ex)
@@ -1116,10 +1116,14 @@ catch(System.Exception ex)
 throw new System.Security.Cryptography.CryptographicException(ex.Message);
 }
 outputOffset+=taken;
-position+=taken;
-available-=taken;
-payload-=taken;
+position+=blocks*blockSize;
+available-=blocks*blockSize;
+payload-=blocks*blockSize;
 blocks=payload/blockSize-1;
+}
+if(outputOffset<output.Length)
+{
+System.Array.Resize(ref output,outputOffset);
 }
 }
 }
