@@ -132,8 +132,8 @@ namespace nsoftware.SecurePDF {
 		// wrap up objects into PDFAttachment
 		//
 		private static Object Wrap(Object o) {
-			// Both this path and the list built by Clone, which holds PDFAttachment objects, hand
-			// over items already of the target type, so both directions pass them through.
+			// Callers may hand over items already of the target type, so both directions pass
+			// them through.
 			if (o is PDFAttachment)
 				return o; // already wrapped
 			return new PDFAttachment((PdfSigning2.SignatureFieldInfo) o);
@@ -268,7 +268,7 @@ namespace nsoftware.SecurePDF {
 		public object Clone() {
 			ObjectList newList = new ObjectList();
 			for (int i = 0; i < this.Count; i++) {
-				newList.Add(this[i].Clone());
+				newList.Add(UnwrapHelper(this[i].Clone()));
 			}
 			return new PDFAttachmentList(newList, this.readOnly);
 		}
