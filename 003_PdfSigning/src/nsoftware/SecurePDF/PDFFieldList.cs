@@ -207,7 +207,7 @@ public sealed class PDFFieldList : ICloneable, IList<PDFField>, IList {
     // affect the other; the read-only flag is carried over.
     ObjectList newColl = new ObjectList();
     for (int i = 0; i < Count; ++i)
-      newColl.Add(this[i].Clone());
+      newColl.Add(UnwrapHelper(this[i].Clone()));
     return new PDFFieldList(newColl, readOnly);
   }
 }
