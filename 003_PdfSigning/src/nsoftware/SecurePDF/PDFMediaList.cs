@@ -361,7 +361,7 @@ using System.Runtime.CompilerServices;
       // Items are cloned one by one, so the copy shares no inner objects with this list. The copy
       // keeps the read-only flag, so cloning a locked list yields a locked list.
       App.CertificateStorage.ObjectList newList = new App.CertificateStorage.ObjectList();
-      for (int i=0;i<Count;i++) newList.Add(this[i].Clone());
+      for (int i=0;i<Count;i++) newList.Add(UnwrapHelper(this[i].Clone()));
       return new PDFMediaList(newList, this.readOnly); 
     }
 
