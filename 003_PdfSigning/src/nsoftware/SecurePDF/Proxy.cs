@@ -569,7 +569,7 @@ namespace nsoftware.SecurePDF {
 		{
 		    ObjectList tmp = new ObjectList();
 			for (int i = 0; i < this.Count; i++)
-				tmp.Add(this[i].Clone());
+				tmp.Add(((Proxy)this[i].Clone()).Unwrap());
 			return new ProxyList(tmp, this.readOnly);
 		}
 	}
