@@ -9,7 +9,7 @@ namespace nsoftware.Sys.Internal.Public
 	/// marshaled size before use.
 	/// </summary>
 	[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-	[StructLayout(LayoutKind.Sequential)]
+	[StructLayout(LayoutKind.Sequential, Pack = 4)]
 	internal struct MY_RASDIALDLG
 	{
 		// MY_RASDIALDLG
@@ -24,7 +24,7 @@ namespace nsoftware.Sys.Internal.Public
 		//      ULONG_PTR reserved;
 		//      ULONG_PTR reserved2;
 		public int dwSize;
-		public int hwndOwnder;
+		public IntPtr hwndOwnder;
 		public int dwFlags;
 		public int xDlg;
 		public int yDlg;
