@@ -25,7 +25,7 @@ namespace nsoftware.Sys.Internal.Public
 		public string pszName;
 		[MarshalAsAttribute(UnmanagedType.LPWStr)]
 		public string pszAlgid;
-		public UInt64 dwLegacyKeySpec;
-		public UInt64 dwFlags;
+		public UInt32 dwLegacyKeySpec;
+		public UInt32 dwFlags;
 	}
 } // end of namespace nsoftware.Sys.Internal.Public
