@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace nsoftware.Sys.Internal.Public
 {
 	[EditorBrowsableAttribute(EditorBrowsableState.Never)]
-	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal unsafe struct SecPkgContext_Bindings
 	{
 		/// <summary>
