@@ -160,13 +160,12 @@ namespace nsoftware.@async.SecurePDF {
 		/// </summary>
 		public async Task CheckCRL(CancellationToken cancellationToken) {			
 			RTKCheck();
+			// Once the component is disposed its semaphores are disposed too, so the wait is
+			// skipped; waiting on a disposed SemaphoreSlim throws ObjectDisposedException.
+			if (!this.disposed)
+				await CheckCRLGuard.WaitAsync(cancellationToken);
 			try
 			{
-				// Once the component is disposed its semaphores are disposed too, so the wait is
-				// skipped; waiting on a disposed SemaphoreSlim throws ObjectDisposedException.
-				if (!this.disposed)
-					await CheckCRLGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.CheckCrlAsync();
 			}
@@ -192,11 +191,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task CheckOCSP(CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await CheckOCSPGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await CheckOCSPGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.CheckOcspAsync();
 			}
@@ -235,11 +233,10 @@ namespace nsoftware.@async.SecurePDF {
 				LicenseHelper.CheckFips(this.rtk);
 			// All other keys go to the core object and are serialized by ConfigGuard.
 			RTKCheck();
+			if (!this.disposed)
+				await ConfigGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ConfigGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ProcessConfigNameAsync(configurationString);
 			}
@@ -259,11 +256,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task CreateCertificate(string certSubject, int serialNumber, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await CreateCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await CreateCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.CreateCertificateAsync(certSubject, serialNumber);
 			}
@@ -283,11 +279,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task CreateKey(string keyName, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await CreateKeyGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await CreateKeyGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.GenerateKeyAsync(keyName);
 			}
@@ -307,11 +302,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task DeleteCertificate(CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await DeleteCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await DeleteCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.DeleteCertificateAsync();
 			}
@@ -331,11 +325,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task DeleteKey(string keyName, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await DeleteKeyGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await DeleteKeyGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ReservedOperationAsync(keyName);
 			}
@@ -355,11 +348,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task ExportCertificate(string certFile, string password, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await ExportCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ExportCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ExportCertificateAsync(certFile, password);
 			}
@@ -379,11 +371,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> GenerateCSR(string certSubject, string keyName, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await GenerateCSRGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await GenerateCSRGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.CreateCsrAsync(certSubject, keyName);
 			}
@@ -403,11 +394,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task ImportCertificate(string certFile, string password, string subject, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await ImportCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ImportCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ImportCertificateAsync(certFile, password, subject);
 			}
@@ -427,11 +417,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task ImportSignedCSR(byte[] signedCSR, string keyName, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await ImportSignedCSRGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ImportSignedCSRGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ImportSignedCsrAsync(signedCSR, keyName);
 			}
@@ -451,11 +440,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task IssueCertificate(string certSubject, int serialNumber, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await IssueCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await IssueCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.IssueCertificateAsync(certSubject, serialNumber);
 			}
@@ -475,11 +463,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ListCertificateStores(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ListCertificateStoresGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ListCertificateStoresGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.EnumerateStoresAsync();
 			}
@@ -499,11 +486,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ListKeys(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ListKeysGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ListKeysGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ListKeyContainersAsync();
 			}
@@ -523,11 +509,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ListMachineStores(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ListMachineStoresGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ListMachineStoresGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.EnumerateMachineStoresAsync();
 			}
@@ -547,11 +532,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ListStoreCertificates(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ListStoreCertificatesGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ListStoreCertificatesGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ListCertificatesAsync();
 			}
@@ -571,11 +555,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task ReadCertificate(string fileName, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await ReadCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ReadCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.LoadCertificateAsync(fileName);
 			}
@@ -595,11 +578,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ReadCSR(string CSR, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ReadCSRGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ReadCSRGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ParseCertificateBlobAsync(CSR);
 			}
@@ -619,11 +601,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task Reset(CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await ResetGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ResetGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ResetToDefaultsAsync();
 			}
@@ -643,11 +624,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task SaveCertificate(string fileName, CancellationToken cancellationToken) {			
 			RTKCheck();
+			if (!this.disposed)
+				await SaveCertificateGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await SaveCertificateGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.SaveCertificateFileAsync(fileName);
 			}
@@ -667,11 +647,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> ShowCertificateChain(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await ShowCertificateChainGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await ShowCertificateChainGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ListCertificateDetailsAsync();
 			}
@@ -691,11 +670,10 @@ namespace nsoftware.@async.SecurePDF {
 	
 		public async Task<string> SignCSR(byte[] CSR, int serialNumber, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!this.disposed)
+				await SignCSRGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!this.disposed)
-					await SignCSRGuard.WaitAsync(cancellationToken);
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.SignCsrAsync(CSR, serialNumber);
 			}
