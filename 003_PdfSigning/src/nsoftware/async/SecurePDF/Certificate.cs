@@ -965,7 +965,7 @@ namespace nsoftware.@async.SecurePDF {
             // not shared objects.
             ObjectList newList = new ObjectList();
             for (int i = 0; i < Count; i++) {
-                newList.Add(this[i].Clone());
+                newList.Add(((Certificate) this[i].Clone()).Unwrap());
             }
             return new CertificateList(newList, readOnly);
         }
