@@ -491,12 +491,12 @@ namespace nsoftware.async.SecurePDF
 		/// </summary>
 		public async Task Close(CancellationToken cancellationToken)
 		{	RTKCheck();
+			// After Dispose the semaphores are disposed, so they are neither awaited nor
+			// released.
+			if (!disposed)
+				await CloseGuard.WaitAsync(cancellationToken);
 			try
 			{
-				// After Dispose the semaphores are disposed, so they are neither awaited nor
-				// released.
-				if (!disposed)
-					await CloseGuard.WaitAsync(cancellationToken);
 				// The token is stored on the shared configuration object. Concurrent calls of
 				// different methods therefore overwrite each other's token.
 				obj.SetCancellationToken(cancellationToken);
@@ -535,10 +535,10 @@ namespace nsoftware.async.SecurePDF
 			if ((configurationString != null) && (configurationString.Trim ().StartsWith ("UseFIPSCompliantAPI", StringComparison.OrdinalIgnoreCase)) && (configurationString.IndexOf ('=') > 0))
 				PdfSigning.LicenseHelper._X3G(rtk);
 			RTKCheck();
+			if (!disposed)
+				await ConfigGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!disposed)
-					await ConfigGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ProcessConfigNameAsync(configurationString);
 			}
@@ -562,10 +562,10 @@ namespace nsoftware.async.SecurePDF
 	
 		public async Task Encrypt(CancellationToken cancellationToken)
 		{	RTKCheck();
+			if (!disposed)
+				await EncryptGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!disposed)
-					await EncryptGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.SignAsync();
 			}
@@ -589,10 +589,10 @@ namespace nsoftware.async.SecurePDF
 	
 		public async Task<bool> Encrypted(CancellationToken cancellationToken)
 		{	RTKCheck();
+			if (!disposed)
+				await EncryptedGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!disposed)
-					await EncryptedGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ValidateAsync();
 			}
@@ -616,10 +616,10 @@ namespace nsoftware.async.SecurePDF
 	
 		public async Task Open(CancellationToken cancellationToken)
 		{	RTKCheck();
+			if (!disposed)
+				await OpenGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!disposed)
-					await OpenGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.OpenAsync();
 			}
@@ -643,10 +643,10 @@ namespace nsoftware.async.SecurePDF
 	
 		public async Task Reset(CancellationToken cancellationToken)
 		{	RTKCheck();
+			if (!disposed)
+				await ResetGuard.WaitAsync(cancellationToken);
 			try
 			{
-				if (!disposed)
-					await ResetGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.RunAsync2();
 			}
@@ -670,10 +670,10 @@ namespace nsoftware.async.SecurePDF
 
 		public async Task SetInputStream(Stream inputStream, CancellationToken cancellationToken)
         {	RTKCheck();
+			if (!disposed)
+				await SetInputStreamGuard.WaitAsync(cancellationToken);
             try
             {
-				if (!disposed)
-					await SetInputStreamGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// The stream is wrapped before use. The same wrapper call is used for output
 				// streams.
@@ -699,10 +699,10 @@ namespace nsoftware.async.SecurePDF
 
 		public async Task SetOutputStream(Stream outputStream, CancellationToken cancellationToken)
         {	RTKCheck();
+			if (!disposed)
+				await SetOutputStreamGuard.WaitAsync(cancellationToken);
             try
             {
-				if (!disposed)
-					await SetOutputStreamGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.LoadKeyAsync(App.Core.ByteStream._LbH(outputStream));
 			}
