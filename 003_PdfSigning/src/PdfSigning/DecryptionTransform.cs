@@ -191,32 +191,38 @@ namespace PdfSigning
             return finalBytes;
         }
 
-        /// <summary>
-        /// Unlike encryption there is no partialOffset here: each call starts on a fresh counter
-        /// block, and the counter is advanced even after a partial block.
-        /// </summary>
         protected override void ProcessCtr(byte[] input, int inputOffset, int count, byte[] output, int outputOffset)
         {
             while (count > 0)
             {
-                Array.Copy(this.initialVector, 0, this.workingBlock, 0, this.inputBlockSize);
-
-                this.DecryptBlock();
-
-                int segment = this.inputBlockSize;
-                if (count < this.inputBlockSize)
+                // A keystream block is made only at a block boundary; partialOffset keeps unused
+                // keystream between calls.
+                if (this.partialOffset == 0)
                 {
-                    segment = count;
+                    Array.Copy(this.initialVector, 0, this.workingBlock, 0, this.inputBlockSize);
+
+                    this.DecryptBlock();
                 }
 
-                for (int i = 0; i < segment; i++)
+                int offset = this.partialOffset;
+                int segment = this.inputBlockSize - offset;
+                if (segment > count)
                 {
-                    output[outputOffset++] = (byte)(this.workingBlock[i] ^ input[inputOffset++]);
+                    segment = count;
+                    this.partialOffset += segment;
+                }
+                else
+                {
+                    this.IncrementCounter(this.initialVector);
+                    this.partialOffset = 0;
+                }
+
+                for (int end = offset + segment; offset < end; offset++)
+                {
+                    output[outputOffset++] = (byte)(this.workingBlock[offset] ^ input[inputOffset++]);
                 }
 
                 count -= segment;
-
-                this.IncrementCounter(this.initialVector);
             }
         }
         // for GCM support.
