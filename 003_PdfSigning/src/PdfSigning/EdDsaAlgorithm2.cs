@@ -1099,7 +1099,7 @@ namespace PdfSigning
                     {
                         try
                         {
-                            length = _cipherTransform.TransformBlock(buffer, position, output.Length, output, outputOffset);
+                            length = _cipherTransform.TransformBlock(buffer, position, blocks * blockSize, output, outputOffset);
                         }
                         catch (Exception ex)
                         {
@@ -1107,12 +1107,17 @@ namespace PdfSigning
                         }
 
                         outputOffset += length;
-                        position += length;
-                        available -= length;
-                        remaining -= length;
+                        position += blocks * blockSize;
+                        available -= blocks * blockSize;
+                        remaining -= blocks * blockSize;
                         // Recompute so the last block and the tag stay held back however much
                         // input arrives in one call.
                         blocks = remaining / blockSize - 1;
+                    }
+
+                    if (outputOffset < output.Length)
+                    {
+                        Array.Resize(ref output, outputOffset);
                     }
 
                 } // nothing to transform yet if nothing
