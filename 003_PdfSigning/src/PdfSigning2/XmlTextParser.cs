@@ -1514,7 +1514,7 @@ namespace PdfSigning2
 
 			if (_buildDom)
 			{
-				if (requireDom && _currentNode == null)
+				if (requireDom && GetRootNode() == null)
 				{
 					throw new EngineException(ErrorDomUnavailable, @"DOM tree unavailable: no XML markup was found in input text.");
 				}
@@ -2251,7 +2251,7 @@ namespace PdfSigning2
 			OnComment(comment);
 			if (_includeMarkupNodes)
 			{
-				AddNode(new ProcessingInstructionNode(_currentNode, comment, _elementStart, _position));
+				AddNode(new CommentNode(_currentNode, comment, _elementStart, _position));
 			}
 			_rawStart = _rawEnd;
 		}
@@ -2302,7 +2302,7 @@ namespace PdfSigning2
 			OnHeader(header);
 			if (_includeMarkupNodes)
 			{
-				AddNode(new CommentNode(_currentNode, header, _elementStart, _position));
+				AddNode(new ProcessingInstructionNode(_currentNode, header, _elementStart, _position));
 			}
 			// The header's pseudo-attributes are reported or stored only for this event, and are
 			// not left for the next element.
