@@ -1649,7 +1649,7 @@ namespace PdfSigning
             {
                 throw new PdfException(ErrUnbalancedDocument, "Document contains unbalanced elements.");
             }
-            if (_buildDom && (requireDom && CurrentNode == null))
+            if (_buildDom && (requireDom && GetDocumentRoot() == null))
             {
                 throw new PdfException(ErrDomUnavailable, "DOM tree unavailable: no XML markup was found in input text.");
             }
@@ -2502,7 +2502,7 @@ namespace PdfSigning
             OnComment(text);
             if (_includeNonElementNodes)
             {
-                AttachNode(new TextNode(CurrentNode, text, _elementOffset, _position));
+                AttachNode(new CommentNode(CurrentNode, text, _elementOffset, _position));
             }
             _rawStart = _rawEnd;
         }
@@ -2554,7 +2554,7 @@ namespace PdfSigning
             OnDeclaration(text);
             if (_includeNonElementNodes)
             {
-                AttachNode(new CommentNode(CurrentNode, text, _elementOffset, _position));
+                AttachNode(new TextNode(CurrentNode, text, _elementOffset, _position));
             }
             // Declaration pairs are only temporary attributes, and are cleared so they do not leak
             // into the next element.
