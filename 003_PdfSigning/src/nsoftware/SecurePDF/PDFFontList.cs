@@ -192,7 +192,7 @@ public sealed class PDFFontList : ICloneable, IList<PDFFont>, IList {
     // The new list gets cloned items and the same read-only flag.
     ObjectList newColl = new ObjectList();
     for (int i = 0; i < Count; ++i)
-      newColl.Add(this[i].Clone());
+      newColl.Add(UnwrapHelper(this[i].Clone()));
     return new PDFFontList(newColl, readOnly);
   }
 
