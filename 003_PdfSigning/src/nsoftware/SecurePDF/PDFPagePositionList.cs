@@ -350,7 +350,7 @@ using System.Runtime.CompilerServices;
     {
       // The clone is deep: each position is cloned, and the read-only flag is kept.
       App.CertificateStorage.ObjectList newList = new App.CertificateStorage.ObjectList();
-      for (int i=0;i<Count;i++) newList.Add(this[i].Clone());
+      for (int i=0;i<Count;i++) newList.Add(UnwrapHelper(this[i].Clone()));
       return new PDFPagePositionList(newList, this.readOnly); 
     }
 
