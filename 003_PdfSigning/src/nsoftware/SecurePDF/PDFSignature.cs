@@ -698,7 +698,7 @@ namespace nsoftware.SecurePDF {
 		{
 		    ObjectList tmp = new ObjectList();
 			for (int i = 0; i < this.Count; i++)
-				tmp.Add(this[i].Clone());
+				tmp.Add(UnwrapHelper(this[i].Clone()));
 			return new PDFSignatureList(tmp, this.readOnly);
 		}
 	}
