@@ -468,7 +468,7 @@ public sealed class CertExtensionList : ICloneable, IList<CertExtension>, IColle
     // makes this[index].Clone() throw.
     ObjectList copy = new ObjectList();
     for (int index = 0; (index < Count); index++) {
-      copy.Add(this[index].Clone());
+      copy.Add(UnwrapHelper(this[index].Clone()));
     }
     return new CertExtensionList(((IList) (copy)), this.readOnly);
   }
@@ -1506,7 +1506,7 @@ public sealed class CertificateList : ICloneable, IList<Certificate>, ICollectio
     // Deep copy that keeps the read-only flag; a null entry makes the clone step throw.
     ObjectList copy = new ObjectList();
     for (int index = 0; (index < Count); index++) {
-      copy.Add(this[index].Clone());
+      copy.Add(UnwrapHelper(this[index].Clone()));
     }
     return new CertificateList(((IList) (copy)), this.readOnly);
   }
