@@ -408,7 +408,7 @@ namespace nsoftware.async.SecurePDF {
     public Object Clone() {
       App.Core.ObjectList innerList = new App.Core.ObjectList();
       for (int i = 0; i < Count; i++) {
-	      innerList.Add(this[i].Clone());
+	      innerList.Add(UnwrapHelper(this[i].Clone()));
       }
       return new FirewallList((IList) innerList, readOnly);
     }
