@@ -430,7 +430,7 @@ namespace nsoftware.@async.SecurePDF {
             // A deep copy into a new list that keeps the same read-only flag. Each element is
             // cloned, so edits to the copy's extensions do not reach the original.
             for (int i = 0; i < Count; i++) {
-                newList.Add(this[i].Clone());
+                newList.Add(UnwrapHelper(this[i].Clone()));
             }
             return new CertExtensionList(newList, readOnly);
         }
