@@ -349,7 +349,7 @@ namespace nsoftware.@async.SecurePDF {
     public object Clone() {
       App.Core.ObjectList newList = new App.Core.ObjectList();
       for (int i = 0; i < this.Count; i++) {
-        newList.Add(this[i].Clone());
+        newList.Add(UnwrapHelper(this[i].Clone()));
       }
       return new PDFPagePositionList(newList, readOnly);
     }
