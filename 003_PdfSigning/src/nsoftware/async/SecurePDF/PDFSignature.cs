@@ -364,7 +364,7 @@ namespace nsoftware.@async.SecurePDF{
 		public object Clone() {
 			ObjectList clone = new ObjectList();
 			for (int i = 0; i < Count; i++)
-				clone.Add(this[i].Clone());
+				clone.Add(UnwrapHelper(this[i].Clone()));
 			return new PDFSignatureList(clone, readOnly);
 		}
 	}
