@@ -866,9 +866,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
   /// </summary>
   public async Task AddAttachment(String fileName, String description, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await AddAttachmentGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await AddAttachmentGuard.WaitAsync(cancellationToken);
       // The token is stored on the shared processor rather than passed as an argument, so it
       // applies to whatever the processor is doing until it is reset.
       obj.SetCancellationToken(cancellationToken);
@@ -892,9 +892,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task AddBitmap(String format, byte[] bitmapBytes, Int32 width, Int32 height, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await AddBitmapGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await AddBitmapGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.WriteBytesAsync(format, bitmapBytes, width, height);
     } catch (PdfException __ex) {
@@ -913,9 +913,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task AddDrawing(String format, byte[] drawingBytes, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await AddDrawingGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await AddDrawingGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.SaveBytesAsync(format, drawingBytes);
     } catch (PdfException __ex) {
@@ -934,9 +934,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task AddTextBlock(String text, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await AddTextBlockGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await AddTextBlockGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.LoadAsync(text);
     } catch (PdfException __ex) {
@@ -955,9 +955,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task AppendPage(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await AppendPageGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await AppendPageGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.FlushAsync();
     } catch (PdfException __ex) {
@@ -976,9 +976,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task Close(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await CloseGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await CloseGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.CloseAsync();
     } catch (PdfException __ex) {
@@ -1017,9 +1017,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
     }
     
     RTKCheck();
+    if (!disposed)
+      await ConfigGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await ConfigGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.ProcessConfigNameAsync(configurationString);
     } catch (PdfException __ex) {
@@ -1038,9 +1038,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task Convert(String format, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await ConvertGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await ConvertGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.DeleteAsync(format);
     } catch (PdfException __ex) {
@@ -1059,9 +1059,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task CreateNew(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await CreateNewGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await CreateNewGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.CreateNewAsync();
     } catch (PdfException __ex) {
@@ -1080,9 +1080,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<bool> Encrypted(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await EncryptedGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await EncryptedGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.IsEncryptedAsync();
     } catch (PdfException __ex) {
@@ -1101,9 +1101,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<string> GetDocumentProperty(String documentProperty, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await GetDocumentPropertyGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await GetDocumentPropertyGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.ReadFileAsync(documentProperty);
     } catch (PdfException __ex) {
@@ -1122,9 +1122,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<string> GetDocumentText(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await GetDocumentTextGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await GetDocumentTextGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.GetTextAsync();
     } catch (PdfException __ex) {
@@ -1143,9 +1143,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<string> GetPageProperty(Int32 pageIndex, String pageProperty, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await GetPagePropertyGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await GetPagePropertyGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.GetPagePropertyAsync(pageIndex, pageProperty);
     } catch (PdfException __ex) {
@@ -1164,9 +1164,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<string> GetPageText(Int32 pageIndex, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await GetPageTextGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await GetPageTextGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.GetCellTextAsync(pageIndex);
     } catch (PdfException __ex) {
@@ -1185,9 +1185,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task InsertPage(Int32 pageIndex, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await InsertPageGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await InsertPageGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.ClearRowAsync(pageIndex);
     } catch (PdfException __ex) {
@@ -1206,9 +1206,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task Open(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await OpenGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await OpenGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.OpenAsync();
     } catch (PdfException __ex) {
@@ -1227,9 +1227,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task RemoveAttachment(Int32 index, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await RemoveAttachmentGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await RemoveAttachmentGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.RemoveAttachmentAsync(index);
     } catch (PdfException __ex) {
@@ -1248,9 +1248,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task RemovePage(Int32 pageIndex, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await RemovePageGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await RemovePageGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.LoadRowAsync(pageIndex);
     } catch (PdfException __ex) {
@@ -1269,9 +1269,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task RemovePages(Int32 pageIndex, Int32 count, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await RemovePagesGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await RemovePagesGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.MoveAsync(pageIndex, count);
     } catch (PdfException __ex) {
@@ -1290,9 +1290,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<int> ReplaceDocumentText(String pattern, String value, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await ReplaceDocumentTextGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await ReplaceDocumentTextGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.FindIndexAsync(pattern, value);
     } catch (PdfException __ex) {
@@ -1311,9 +1311,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task<int> ReplacePageText(Int32 pageIndex, String pattern, String value, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await ReplacePageTextGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await ReplacePageTextGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       return await obj.AddRowAsync(pageIndex, pattern, value);
     } catch (PdfException __ex) {
@@ -1332,9 +1332,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task Reset(CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await ResetGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await ResetGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.ResetAsync();
     } catch (PdfException __ex) {
@@ -1353,9 +1353,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SaveAttachment(Int32 index, String fileName, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SaveAttachmentGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SaveAttachmentGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.SaveAttachmentAsync(index, fileName);
     } catch (PdfException __ex) {
@@ -1374,9 +1374,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SaveMedia(Int32 index, String fileName, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SaveMediaGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SaveMediaGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.SetCellAsync(index, fileName);
     } catch (PdfException __ex) {
@@ -1395,9 +1395,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SelectPage(Int32 pageIndex, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SelectPageGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SelectPageGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.DeleteRowAsync(pageIndex);
     } catch (PdfException __ex) {
@@ -1416,9 +1416,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetAlignment(Int32 horizontalAlignment, Int32 verticalAlignment, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetAlignmentGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetAlignmentGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.MoveToAsync(horizontalAlignment, verticalAlignment);
     } catch (PdfException __ex) {
@@ -1437,9 +1437,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetDocumentProperty(String documentProperty, String value, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetDocumentPropertyGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetDocumentPropertyGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.SetAttributeAsync(documentProperty, value);
     } catch (PdfException __ex) {
@@ -1458,9 +1458,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetFont(String name, String size, String style, String color, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetFontGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetFontGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.SetFontAsync(name, size, style, color);
     } catch (PdfException __ex) {
@@ -1479,9 +1479,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetInputStream(System.IO.Stream inputStream, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetInputStreamGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetInputStreamGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       // The .NET stream is wrapped before being handed to the processor. The caller keeps
       // ownership of inputStream.
@@ -1502,9 +1502,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetOutputStream(System.IO.Stream outputStream, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetOutputStreamGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetOutputStreamGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       // Same wrapping for the output side. Output is written to the caller's stream.
       await obj.SetOutputStreamAsync(ByteStream.Wrap(outputStream));
@@ -1524,9 +1524,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetPosition(Int32 pageIndex, String X, String Y, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetPositionGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetPositionGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.WriteCellAsync(pageIndex, X, Y);
     } catch (PdfException __ex) {
@@ -1545,9 +1545,9 @@ public class PDFEdit : System.ComponentModel.Component, IReplaceEvents {
 
   public async Task SetTransform(String translationX, String translationY, String scaleX, String scaleY, String rotation, String skewA, String skewB, CancellationToken cancellationToken) {
     RTKCheck();
+    if (!disposed)
+      await SetTransformGuard.WaitAsync(cancellationToken);
     try {
-      if (!disposed)
-        await SetTransformGuard.WaitAsync(cancellationToken);
       obj.SetCancellationToken(cancellationToken);
       await obj.ConfigureAsync(translationX, translationY, scaleX, scaleY, rotation, skewA, skewB);
     } catch (PdfException __ex) {
