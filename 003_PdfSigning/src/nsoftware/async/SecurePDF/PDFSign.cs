@@ -1479,13 +1479,12 @@ namespace nsoftware.@async.SecurePDF {
 		/// </summary>
 		public async Task AddAttachment(String fileName, String description, CancellationToken cancellationToken) {
 			RTKCheck();
+			// After Dispose the semaphores are disposed, so the guard is skipped entirely. In
+			// that case the call proceeds unsynchronised against the engine.
+			if (!disposed) {
+				await AddAttachmentGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				// After Dispose the semaphores are disposed, so the guard is skipped entirely. In
-				// that case the call proceeds unsynchronised against the engine.
-				if (!disposed) {
-					await AddAttachmentGuard.WaitAsync(cancellationToken);
-				}
-
 				// The token is stored on the shared engine, not passed per call. It is reset to
 				// None in finally, so a later call never inherits a cancelled token. Each method
 				// has its own semaphore, so two different methods can still overlap and overwrite
@@ -1513,11 +1512,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task AddTimestamp(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await AddTimestampGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await AddTimestampGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				// Despite the engine method's name, this performs the AddTimestamp operation. Each
 				// public method maps to one engine call, and that mapping must be preserved.
@@ -1539,11 +1537,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task Close(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await CloseGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await CloseGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.HandshakeAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1586,11 +1583,10 @@ namespace nsoftware.@async.SecurePDF {
 				PdfSigning.LicenseHelper.EnableFipsMode(rtk);
 			}
 			RTKCheck();
+			if (!disposed) {
+				await ConfigGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await ConfigGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ProcessConfigNameAsync(configurationString);
 			} catch(PdfSigning.PdfException e) {
@@ -1610,11 +1606,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task<bool> Encrypted(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await EncryptedGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await EncryptedGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ValidateAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1634,11 +1629,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task<string> GetPageProperty(int pageIndex, string pageProperty, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await GetPagePropertyGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await GetPagePropertyGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.EncryptAsync(pageIndex, pageProperty);
 			} catch(PdfSigning.PdfException e) {
@@ -1658,11 +1652,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task<string> GetWidgetProperty(int signatureIndex, string widgetProperty, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await GetWidgetPropertyGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await GetWidgetPropertyGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.DecryptAsync(signatureIndex, widgetProperty);
 			} catch(PdfSigning.PdfException e) {
@@ -1686,11 +1679,10 @@ namespace nsoftware.@async.SecurePDF {
 		/// </summary>
 		public async Task Interrupt(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await InterruptGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await InterruptGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.InterruptAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1710,11 +1702,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task Open(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await OpenGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await OpenGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.OpenAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1734,11 +1725,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task RemoveAttachment(int index, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await RemoveAttachmentGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await RemoveAttachmentGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ReceiveAsync(index);
 			} catch(PdfSigning.PdfException e) {
@@ -1758,11 +1748,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task Reset(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await ResetGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await ResetGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.RunAsync2();
 			} catch(PdfSigning.PdfException e) {
@@ -1782,11 +1771,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task SaveAttachment(int index, String fileName, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SaveAttachmentGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SaveAttachmentGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.StoreAsync(index, fileName);
 			} catch(PdfSigning.PdfException e) {
@@ -1806,11 +1794,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task SetInputStream(System.IO.Stream inputStream, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SetInputStreamGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SetInputStreamGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				// The caller's stream is wrapped, not copied. It must stay open until processing
 				// finishes.
@@ -1832,11 +1819,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task SetOutputStream(System.IO.Stream outputStream, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SetOutputStreamGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SetOutputStreamGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				// The output stream is also only wrapped, so it must stay writable through the
 				// later operation that produces output.
@@ -1858,11 +1844,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task SetWidgetProperty(string widgetProperty, string value, CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SetWidgetPropertyGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SetWidgetPropertyGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.ExportAsync(widgetProperty, value);
 			} catch(PdfSigning.PdfException e) {
@@ -1882,11 +1867,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task Sign(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SignGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SignGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.FinishAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1906,11 +1890,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task<bool> Signed(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await SignedGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await SignedGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.VerifyAsync();
 			} catch(PdfSigning.PdfException e) {
@@ -1930,11 +1913,10 @@ namespace nsoftware.@async.SecurePDF {
 		}
 		public async Task Update(CancellationToken cancellationToken) {
 			RTKCheck();
+			if (!disposed) {
+				await UpdateGuard.WaitAsync(cancellationToken);
+			}
 			try {
-				if (!disposed) {
-					await UpdateGuard.WaitAsync(cancellationToken);
-				}
-
 				obj.SetCancellationToken(cancellationToken);
 				await obj.RefreshAsync();
 			} catch(PdfSigning.PdfException e) {
