@@ -1350,11 +1350,11 @@ namespace nsoftware.async.SecurePDF {
 			// then takes its guard, then places the token on the shared obj, and finally clears
 			// the token and releases the guard.
 			RTKCheck();
+			// After disposal the guard is neither awaited nor released, because a disposed
+			// SemaphoreSlim would throw ObjectDisposedException.
+			if (!disposed)
+				await CloseGuard.WaitAsync(cancellationToken);
 			try  {
-				// After disposal the guard is neither awaited nor released, because a disposed
-				// SemaphoreSlim would throw ObjectDisposedException.
-				if (!disposed)
-					await CloseGuard.WaitAsync(cancellationToken);
 				// The token lives on the shared obj rather than being passed as a parameter, so an
 				// operation running under another guard at the same moment can see or overwrite
 				// it.
@@ -1418,9 +1418,9 @@ namespace nsoftware.async.SecurePDF {
 	if (configurationString != null && configurationString.Trim().StartsWith("UseFIPSCompliantAPI", StringComparison.CurrentCultureIgnoreCase) && configurationString.IndexOf('=') > 0)
 				LicenseHelper.CheckFipsLicense(rtk);
 			RTKCheck();
+			if (!disposed)
+				await ConfigGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await ConfigGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ProcessConfigNameAsync(configurationString);
 			}
@@ -1458,9 +1458,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task<bool> Encrypted(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await EncryptedGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await EncryptedGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.ValidateAsync();
 			}
@@ -1518,9 +1518,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task<string> GetPageProperty(int pageIndex, string pageProperty, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await GetPagePropertyGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await GetPagePropertyGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// pageIndex is zero-based. Unsupported property names are handled inside obj.
 				return await obj.EncryptAsync(pageIndex, pageProperty);
@@ -1585,9 +1585,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task GetSignedVersion(int signatureIndex, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await GetSignedVersionGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await GetSignedVersionGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// signatureIndex is zero-based. The isolated revision replaces the current
 				// document state in obj.
@@ -1632,9 +1632,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task Interrupt(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await InterruptGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await InterruptGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// This call takes its own guard, so it can run while another operation holds a
 				// different guard.
@@ -1675,9 +1675,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task Open(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await OpenGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await OpenGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.OpenAsync();
 				return;
@@ -1716,9 +1716,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task Reset(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await ResetGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await ResetGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.RunAsync2();
 				return;
@@ -1761,9 +1761,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task SaveAttachment(int index, string fileName, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await SaveAttachmentGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await SaveAttachmentGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.StoreAsync(index, fileName);
 				return;
@@ -1808,9 +1808,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task SetInputStream(Stream inputStream, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await SetInputStreamGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await SetInputStreamGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// The stream is wrapped and handed to obj, which reads from it during later
 				// processing. The caller must keep it open until then.
@@ -1853,9 +1853,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task SetOutputStream(Stream outputStream, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await SetOutputStreamGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await SetOutputStreamGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// As with the input stream, obj writes to this stream during later operations, so
 				// it must stay open and writable until they finish.
@@ -1896,9 +1896,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task<bool> Signed(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await SignedGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await SignedGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				return await obj.VerifyAsync();
 			}
@@ -1954,9 +1954,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task Unsign(int signatureIndex, int unsignKind, System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await UnsignGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await UnsignGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				// unsignKind takes the values 0, 1 or 2 listed in the remarks. Checking its range
 				// is left to obj.
@@ -2001,9 +2001,9 @@ namespace nsoftware.async.SecurePDF {
 		public async System.Threading.Tasks.Task Verify(System.Threading.CancellationToken cancellationToken)
 		{
 			RTKCheck();
+			if (!disposed)
+				await VerifyGuard.WaitAsync(cancellationToken);
 			try  {
-				if (!disposed)
-					await VerifyGuard.WaitAsync(cancellationToken);
 				obj.SetCancellationToken(cancellationToken);
 				await obj.RenewAsync();
 				return;
