@@ -1023,7 +1023,7 @@ namespace PdfSigning2
         /// <returns> the string value.</returns>
         public string ReadUtf8String()
         {
-            return ReadStringValue();
+            return StringHelper.DecodeUtf8(ReadContentBytes());
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace PdfSigning2 {
 			if (TextTag == 0x1E) {
 				Text = parser.ReadBmpString(); // BMPString
 			} else if (TextTag == 0x0C) {
-				Text = System.Text.Encoding.UTF8.GetString(parser.ReadContentBytes()); // UTF8String
+				Text = parser.ReadUtf8String(); // UTF8String
 			} else if (TextTag == 0x1A) {
 				Text = parser.ReadGeneralString(); // VisibleString
 			} else {

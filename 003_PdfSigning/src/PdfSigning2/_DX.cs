@@ -328,7 +328,7 @@ namespace PdfSigning2 {
         this.Value = parser.ReadStringValue();
         break;
       case 12:
-        this.Value = System.Text.Encoding.UTF8.GetString(parser.ReadContentBytes());
+        this.Value = parser.ReadUtf8String();
         break;
       case 22:
         this.Value = parser.ReadIA5String();
