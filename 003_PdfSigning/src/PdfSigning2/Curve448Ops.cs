@@ -115,7 +115,7 @@ namespace PdfSigning2
         /// <summary>
         /// dst = src.
         /// </summary>
-        internal static void _RgA(ref UIntRecord dst, UIntRecord src)
+        internal static void CopyElement(ref UIntRecord dst, UIntRecord src)
         {
             Store(ref dst, Load(src));
         }
@@ -123,7 +123,7 @@ namespace PdfSigning2
         /// <summary>
         /// dst = a * b.
         /// </summary>
-        internal static void _DCe(ref UIntRecord dst, UIntRecord a, UIntRecord b)
+        internal static void MultiplyElements(ref UIntRecord dst, UIntRecord a, UIntRecord b)
         {
             ulong[] x = Load(a), y = Load(b);
             ulong[] c = new ulong[31];
@@ -144,15 +144,15 @@ namespace PdfSigning2
         /// <summary>
         /// dst = a^2.
         /// </summary>
-        internal static void _9rE(ref UIntRecord dst, UIntRecord a)
+        internal static void SquareElement(ref UIntRecord dst, UIntRecord a)
         {
-            _DCe(ref dst, a, a);
+            MultiplyElements(ref dst, a, a);
         }
 
         /// <summary>
         /// dst = a + b.
         /// </summary>
-        internal static void _c1E(ref UIntRecord dst, UIntRecord a, UIntRecord b)
+        internal static void AddElements(ref UIntRecord dst, UIntRecord a, UIntRecord b)
         {
             ulong[] x = Load(a), y = Load(b);
             for (int i = 0; i < 16; i++)
@@ -163,7 +163,7 @@ namespace PdfSigning2
         /// <summary>
         /// dst = a - b, computed as a + 2p - b.
         /// </summary>
-        internal static void _NMg(ref UIntRecord dst, UIntRecord a, UIntRecord b)
+        internal static void SubtractElements(ref UIntRecord dst, UIntRecord a, UIntRecord b)
         {
             ulong[] x = Load(a), y = Load(b);
             for (int i = 0; i < 16; i++)
@@ -174,7 +174,7 @@ namespace PdfSigning2
         /// <summary>
         /// dst = -a.
         /// </summary>
-        internal static void _Pob(ref UIntRecord dst, UIntRecord a)
+        internal static void NegateElement(ref UIntRecord dst, UIntRecord a)
         {
             ulong[] y = Load(a);
             ulong[] x = new ulong[16];
@@ -186,7 +186,7 @@ namespace PdfSigning2
         /// <summary>
         /// dst = a * w for a word of up to 34 bits.
         /// </summary>
-        internal static void _VSB(ref UIntRecord dst, UIntRecord a, ulong w)
+        internal static void MultiplyByWord(ref UIntRecord dst, UIntRecord a, ulong w)
         {
             ulong[] x = Load(a);
             ulong low = w & LimbMask, high = w >> 28;
@@ -206,7 +206,7 @@ namespace PdfSigning2
         /// <summary>
         /// x = x + w.
         /// </summary>
-        internal static void _ZJh(ref UIntRecord x, uint w)
+        internal static void AddWord(ref UIntRecord x, uint w)
         {
             ulong[] a = Load(x);
             a[0] += w;
@@ -216,7 +216,7 @@ namespace PdfSigning2
         /// <summary>
         /// x = x - w.
         /// </summary>
-        internal static void _Nwe(ref UIntRecord x, uint w)
+        internal static void SubtractWord(ref UIntRecord x, uint w)
         {
             ulong[] a = Load(x);
             for (int i = 0; i < 16; i++)
@@ -228,7 +228,7 @@ namespace PdfSigning2
         /// <summary>
         /// x = w.
         /// </summary>
-        internal static void _IlG(UIntRecord x, uint w)
+        internal static void SetWord(UIntRecord x, uint w)
         {
             ulong[] a = new ulong[16];
             a[0] = w;
@@ -238,7 +238,7 @@ namespace PdfSigning2
         /// <summary>
         /// All ones (-1) when a is zero modulo p, else 0.
         /// </summary>
-        internal static int _p6E(UIntRecord a)
+        internal static int IsZeroMask(UIntRecord a)
         {
             return ToInteger(a).IsZero ? -1 : 0;
         }
@@ -254,7 +254,7 @@ namespace PdfSigning2
         /// <summary>
         /// The canonical representative (below p).
         /// </summary>
-        internal static void _MqF(ref UIntRecord x)
+        internal static void Canonicalize(ref UIntRecord x)
         {
             FromInteger(ref x, ToInteger(x));
         }
@@ -262,20 +262,20 @@ namespace PdfSigning2
         /// <summary>
         /// Carries the limbs below 2^28.
         /// </summary>
-        internal static void _btB(ref UIntRecord x)
+        internal static void CarryLimbs(ref UIntRecord x)
         {
             Store(ref x, Load(x));
         }
 
-        internal static void _EAc(UIntRecord x)
+        internal static void CarryLimbsInPlace(UIntRecord x)
         {
-            _btB(ref x);
+            CarryLimbs(ref x);
         }
 
         /// <summary>
         /// dst = a^((p - 3) / 4), the inverse square root of a when a is a square.
         /// </summary>
-        internal static void _8Jh(ref UIntRecord dst, UIntRecord a)
+        internal static void InverseSquareRoot(ref UIntRecord dst, UIntRecord a)
         {
             FromInteger(ref dst, BigInteger.ModPow(ToInteger(a), (P448 - 3) / 4, P448));
         }
@@ -289,54 +289,54 @@ namespace PdfSigning2
         /// output[i] = 1 / input[i] for the first count elements, with one inversion in all
         /// (Montgomery's trick); a zero input makes every output zero.
         /// </summary>
-        internal static void _fYf(ref UIntRecord[] output, UIntRecord[] input, int count)
+        internal static void BatchInvert(ref UIntRecord[] output, UIntRecord[] input, int count)
         {
             if (count == 0)
                 return;
             UIntRecord[] prefix = new UIntRecord[count];
-            _RgA(ref prefix[0], input[0]);
+            CopyElement(ref prefix[0], input[0]);
             for (int i = 1; i < count; i++)
-                _DCe(ref prefix[i], prefix[i - 1], input[i]);
+                MultiplyElements(ref prefix[i], prefix[i - 1], input[i]);
             UIntRecord running = null;
             Invert(ref running, prefix[count - 1]);
             for (int i = count - 1; i > 0; i--)
             {
                 UIntRecord value = null;
-                _DCe(ref value, running, prefix[i - 1]);
+                MultiplyElements(ref value, running, prefix[i - 1]);
                 UIntRecord next = null;
-                _DCe(ref next, running, input[i]);
-                _RgA(ref output[i], value);
+                MultiplyElements(ref next, running, input[i]);
+                CopyElement(ref output[i], value);
                 running = next;
             }
-            _RgA(ref output[0], running);
+            CopyElement(ref output[0], running);
         }
 
         /// <summary>
         /// Swaps a and b when swap is nonzero.
         /// </summary>
-        internal static void _LDE(ref UIntRecord a, ref UIntRecord b, int swap)
+        internal static void ConditionalSwap(ref UIntRecord a, ref UIntRecord b, int swap)
         {
             if (swap == 0)
                 return;
             UIntRecord t = null;
-            _RgA(ref t, a);
-            _RgA(ref a, b);
-            _RgA(ref b, t);
+            CopyElement(ref t, a);
+            CopyElement(ref a, b);
+            CopyElement(ref b, t);
         }
 
         /// <summary>
         /// Negates x when mask is nonzero.
         /// </summary>
-        internal static void _lKe(ref UIntRecord x, uint mask)
+        internal static void ConditionalNegate(ref UIntRecord x, uint mask)
         {
             if (mask != 0)
-                _Pob(ref x, x);
+                NegateElement(ref x, x);
         }
 
         private static UIntRecord Small(uint w)
         {
             UIntRecord r = new UIntRecord();
-            _IlG(r, w);
+            SetWord(r, w);
             return r;
         }
 
@@ -348,11 +348,11 @@ namespace PdfSigning2
         {
             if (dst == null)
                 dst = new BlockFive();
-            _RgA(ref dst.Block1, src.Block1);
-            _RgA(ref dst.Block2, src.Block2);
-            _RgA(ref dst.Block3, src.Block3);
-            _RgA(ref dst.Block4, src.Block4);
-            _RgA(ref dst.Block5, src.Block5);
+            CopyElement(ref dst.Block1, src.Block1);
+            CopyElement(ref dst.Block2, src.Block2);
+            CopyElement(ref dst.Block3, src.Block3);
+            CopyElement(ref dst.Block4, src.Block4);
+            CopyElement(ref dst.Block5, src.Block5);
         }
 
         /// <summary>
@@ -360,11 +360,11 @@ namespace PdfSigning2
         /// </summary>
         internal static void _9ic(BlockFive p)
         {
-            _IlG(p.Block1, 0);
-            _IlG(p.Block2, 1);
-            _IlG(p.Block3, 1);
-            _IlG(p.Block4, 0);
-            _IlG(p.Block5, 1);
+            SetWord(p.Block1, 0);
+            SetWord(p.Block2, 1);
+            SetWord(p.Block3, 1);
+            SetWord(p.Block4, 0);
+            SetWord(p.Block5, 1);
         }
 
         /// <summary>
@@ -374,11 +374,11 @@ namespace PdfSigning2
         {
             if (dst == null)
                 dst = new BlockFive();
-            _RgA(ref dst.Block1, src.Low);
-            _RgA(ref dst.Block2, src.High);
-            _IlG(dst.Block3, 1);
-            _RgA(ref dst.Block4, src.Low);
-            _RgA(ref dst.Block5, src.High);
+            CopyElement(ref dst.Block1, src.Low);
+            CopyElement(ref dst.Block2, src.High);
+            SetWord(dst.Block3, 1);
+            CopyElement(ref dst.Block4, src.Low);
+            CopyElement(ref dst.Block5, src.High);
         }
 
         /// <summary>
@@ -387,22 +387,22 @@ namespace PdfSigning2
         internal static void _9Uc(BlockFive p)
         {
             UIntRecord a = null, b = null, c = null, e = null, f = null, g = null, h = null, s = null;
-            _9rE(ref a, p.Block1);
-            _9rE(ref b, p.Block2);
-            _9rE(ref c, p.Block3);
-            _c1E(ref c, c, c);
-            _c1E(ref s, p.Block1, p.Block2);
-            _9rE(ref e, s);
-            _NMg(ref e, e, a);
-            _NMg(ref e, e, b);
-            _c1E(ref g, a, b);
-            _NMg(ref f, g, c);
-            _NMg(ref h, a, b);
-            _DCe(ref p.Block1, e, f);
-            _DCe(ref p.Block2, g, h);
-            _DCe(ref p.Block3, f, g);
-            _RgA(ref p.Block4, e);
-            _RgA(ref p.Block5, h);
+            SquareElement(ref a, p.Block1);
+            SquareElement(ref b, p.Block2);
+            SquareElement(ref c, p.Block3);
+            AddElements(ref c, c, c);
+            AddElements(ref s, p.Block1, p.Block2);
+            SquareElement(ref e, s);
+            SubtractElements(ref e, e, a);
+            SubtractElements(ref e, e, b);
+            AddElements(ref g, a, b);
+            SubtractElements(ref f, g, c);
+            SubtractElements(ref h, a, b);
+            MultiplyElements(ref p.Block1, e, f);
+            MultiplyElements(ref p.Block2, g, h);
+            MultiplyElements(ref p.Block3, f, g);
+            CopyElement(ref p.Block4, e);
+            CopyElement(ref p.Block5, h);
         }
 
         /// <summary>
@@ -411,27 +411,27 @@ namespace PdfSigning2
         internal static void _7d(ref BlockFive p, BlockFive q)
         {
             UIntRecord a = null, b = null, c = null, d = null, e = null, f = null, g = null, h = null, t1 = null, t2 = null, s1 = null, s2 = null;
-            _DCe(ref a, p.Block1, q.Block1);
-            _DCe(ref b, p.Block2, q.Block2);
-            _DCe(ref t1, p.Block4, p.Block5);
-            _DCe(ref t2, q.Block4, q.Block5);
-            _DCe(ref c, t1, t2);
-            _VSB(ref c, c, 39081);
-            _Pob(ref c, c);
-            _DCe(ref d, p.Block3, q.Block3);
-            _c1E(ref s1, p.Block1, p.Block2);
-            _c1E(ref s2, q.Block1, q.Block2);
-            _DCe(ref e, s1, s2);
-            _NMg(ref e, e, a);
-            _NMg(ref e, e, b);
-            _NMg(ref f, d, c);
-            _c1E(ref g, d, c);
-            _NMg(ref h, b, a);
-            _DCe(ref p.Block1, e, f);
-            _DCe(ref p.Block2, g, h);
-            _DCe(ref p.Block3, f, g);
-            _RgA(ref p.Block4, e);
-            _RgA(ref p.Block5, h);
+            MultiplyElements(ref a, p.Block1, q.Block1);
+            MultiplyElements(ref b, p.Block2, q.Block2);
+            MultiplyElements(ref t1, p.Block4, p.Block5);
+            MultiplyElements(ref t2, q.Block4, q.Block5);
+            MultiplyElements(ref c, t1, t2);
+            MultiplyByWord(ref c, c, 39081);
+            NegateElement(ref c, c);
+            MultiplyElements(ref d, p.Block3, q.Block3);
+            AddElements(ref s1, p.Block1, p.Block2);
+            AddElements(ref s2, q.Block1, q.Block2);
+            MultiplyElements(ref e, s1, s2);
+            SubtractElements(ref e, e, a);
+            SubtractElements(ref e, e, b);
+            SubtractElements(ref f, d, c);
+            AddElements(ref g, d, c);
+            SubtractElements(ref h, b, a);
+            MultiplyElements(ref p.Block1, e, f);
+            MultiplyElements(ref p.Block2, g, h);
+            MultiplyElements(ref p.Block3, f, g);
+            CopyElement(ref p.Block4, e);
+            CopyElement(ref p.Block5, h);
         }
 
         /// <summary>
@@ -443,20 +443,20 @@ namespace PdfSigning2
             if (dst == null)
                 dst = new BlockGroup();
             UIntRecord xx = null, yy = null, zz = null, xy = null, sum = null, diff = null, w = null;
-            _9rE(ref xx, src.Block1);
-            _9rE(ref yy, src.Block2);
-            _9rE(ref zz, src.Block3);
-            _DCe(ref xy, src.Block1, src.Block2);
-            _c1E(ref xy, xy, xy);
-            _c1E(ref sum, yy, xx);
-            _NMg(ref diff, yy, xx);
-            _c1E(ref w, zz, zz);
-            _NMg(ref w, w, sum);
-            _DCe(ref dst.Stage1, xy, w);
-            _DCe(ref dst.Stage2, sum, diff);
-            _DCe(ref dst.Stage3, diff, w);
-            _RgA(ref dst.Stage4, xy);
-            _RgA(ref dst.Stage5, sum);
+            SquareElement(ref xx, src.Block1);
+            SquareElement(ref yy, src.Block2);
+            SquareElement(ref zz, src.Block3);
+            MultiplyElements(ref xy, src.Block1, src.Block2);
+            AddElements(ref xy, xy, xy);
+            AddElements(ref sum, yy, xx);
+            SubtractElements(ref diff, yy, xx);
+            AddElements(ref w, zz, zz);
+            SubtractElements(ref w, w, sum);
+            MultiplyElements(ref dst.Stage1, xy, w);
+            MultiplyElements(ref dst.Stage2, sum, diff);
+            MultiplyElements(ref dst.Stage3, diff, w);
+            CopyElement(ref dst.Stage4, xy);
+            CopyElement(ref dst.Stage5, sum);
         }
 
         internal static void ToBlockGroup(ref BlockGroup dst, BlockFive src)
@@ -520,11 +520,11 @@ namespace PdfSigning2
         {
             if (dst == null)
                 dst = new BlockGroup();
-            _RgA(ref dst.Stage1, src.Stage1);
-            _RgA(ref dst.Stage2, src.Stage2);
-            _RgA(ref dst.Stage3, src.Stage3);
-            _RgA(ref dst.Stage4, src.Stage4);
-            _RgA(ref dst.Stage5, src.Stage5);
+            CopyElement(ref dst.Stage1, src.Stage1);
+            CopyElement(ref dst.Stage2, src.Stage2);
+            CopyElement(ref dst.Stage3, src.Stage3);
+            CopyElement(ref dst.Stage4, src.Stage4);
+            CopyElement(ref dst.Stage5, src.Stage5);
         }
 
         /// <summary>
@@ -532,11 +532,11 @@ namespace PdfSigning2
         /// </summary>
         internal static void _oUb(BlockGroup p)
         {
-            _IlG(p.Stage1, 0);
-            _IlG(p.Stage2, 1);
-            _IlG(p.Stage3, 1);
-            _IlG(p.Stage4, 0);
-            _IlG(p.Stage5, 1);
+            SetWord(p.Stage1, 0);
+            SetWord(p.Stage2, 1);
+            SetWord(p.Stage3, 1);
+            SetWord(p.Stage4, 0);
+            SetWord(p.Stage5, 1);
         }
 
         /// <summary>
@@ -545,23 +545,23 @@ namespace PdfSigning2
         internal static void _gyd(BlockGroup p)
         {
             UIntRecord a = null, b = null, c = null, d = null, e = null, f = null, g = null, h = null, s = null;
-            _9rE(ref a, p.Stage1);
-            _9rE(ref b, p.Stage2);
-            _9rE(ref c, p.Stage3);
-            _c1E(ref c, c, c);
-            _Pob(ref d, a);
-            _c1E(ref s, p.Stage1, p.Stage2);
-            _9rE(ref e, s);
-            _NMg(ref e, e, a);
-            _NMg(ref e, e, b);
-            _c1E(ref g, d, b);
-            _NMg(ref f, g, c);
-            _NMg(ref h, d, b);
-            _DCe(ref p.Stage1, e, f);
-            _DCe(ref p.Stage2, g, h);
-            _DCe(ref p.Stage3, f, g);
-            _RgA(ref p.Stage4, e);
-            _RgA(ref p.Stage5, h);
+            SquareElement(ref a, p.Stage1);
+            SquareElement(ref b, p.Stage2);
+            SquareElement(ref c, p.Stage3);
+            AddElements(ref c, c, c);
+            NegateElement(ref d, a);
+            AddElements(ref s, p.Stage1, p.Stage2);
+            SquareElement(ref e, s);
+            SubtractElements(ref e, e, a);
+            SubtractElements(ref e, e, b);
+            AddElements(ref g, d, b);
+            SubtractElements(ref f, g, c);
+            SubtractElements(ref h, d, b);
+            MultiplyElements(ref p.Stage1, e, f);
+            MultiplyElements(ref p.Stage2, g, h);
+            MultiplyElements(ref p.Stage3, f, g);
+            CopyElement(ref p.Stage4, e);
+            CopyElement(ref p.Stage5, h);
         }
 
         /// <summary>
@@ -572,27 +572,27 @@ namespace PdfSigning2
         private static void AddNiels(BlockGroup p, UIntRecord na, UIntRecord nb, UIntRecord nc, UIntRecord z, bool subtract)
         {
             UIntRecord a = null, b = null, c = null, d = null, e = null, f = null, g = null, h = null, diff = null, sum = null, t = null;
-            _NMg(ref diff, p.Stage2, p.Stage1);
-            _c1E(ref sum, p.Stage2, p.Stage1);
-            _DCe(ref a, diff, subtract ? nb : na);
-            _DCe(ref b, sum, subtract ? na : nb);
-            _DCe(ref t, p.Stage4, p.Stage5);
-            _DCe(ref c, t, nc);
+            SubtractElements(ref diff, p.Stage2, p.Stage1);
+            AddElements(ref sum, p.Stage2, p.Stage1);
+            MultiplyElements(ref a, diff, subtract ? nb : na);
+            MultiplyElements(ref b, sum, subtract ? na : nb);
+            MultiplyElements(ref t, p.Stage4, p.Stage5);
+            MultiplyElements(ref c, t, nc);
             if (subtract)
-                _Pob(ref c, c);
+                NegateElement(ref c, c);
             if (z == null)
-                _RgA(ref d, p.Stage3);
+                CopyElement(ref d, p.Stage3);
             else
-                _DCe(ref d, p.Stage3, z);
-            _NMg(ref e, b, a);
-            _NMg(ref f, d, c);
-            _c1E(ref g, d, c);
-            _c1E(ref h, b, a);
-            _DCe(ref p.Stage1, e, f);
-            _DCe(ref p.Stage2, g, h);
-            _DCe(ref p.Stage3, f, g);
-            _RgA(ref p.Stage4, e);
-            _RgA(ref p.Stage5, h);
+                MultiplyElements(ref d, p.Stage3, z);
+            SubtractElements(ref e, b, a);
+            SubtractElements(ref f, d, c);
+            AddElements(ref g, d, c);
+            AddElements(ref h, b, a);
+            MultiplyElements(ref p.Stage1, e, f);
+            MultiplyElements(ref p.Stage2, g, h);
+            MultiplyElements(ref p.Stage3, f, g);
+            CopyElement(ref p.Stage4, e);
+            CopyElement(ref p.Stage5, h);
         }
 
         internal static void _vbD(ref BlockGroup p, TrioWithBlock q) => AddNiels(p, q.Trio.XPart, q.Trio.YPart, q.Trio.ZPart, q.Pivot, false);
@@ -609,12 +609,12 @@ namespace PdfSigning2
             if (dst == null)
                 dst = new TrioWithBlock();
             UIntRecord t = null;
-            _NMg(ref dst.Trio.XPart, src.Stage2, src.Stage1);
-            _c1E(ref dst.Trio.YPart, src.Stage2, src.Stage1);
-            _DCe(ref t, src.Stage4, src.Stage5);
-            _VSB(ref t, t, (ulong)(-2 * TwistD));
-            _Pob(ref dst.Trio.ZPart, t);
-            _c1E(ref dst.Pivot, src.Stage3, src.Stage3);
+            SubtractElements(ref dst.Trio.XPart, src.Stage2, src.Stage1);
+            AddElements(ref dst.Trio.YPart, src.Stage2, src.Stage1);
+            MultiplyElements(ref t, src.Stage4, src.Stage5);
+            MultiplyByWord(ref t, t, (ulong)(-2 * TwistD));
+            NegateElement(ref dst.Trio.ZPart, t);
+            AddElements(ref dst.Pivot, src.Stage3, src.Stage3);
         }
 
         internal static void ToTrio(ref TrioWithBlock dst, BlockGroup src)
@@ -630,13 +630,13 @@ namespace PdfSigning2
             if (dst == null)
                 dst = new BlockGroup();
             UIntRecord diff = null, sum = null;
-            _NMg(ref diff, src.Trio.YPart, src.Trio.XPart);
-            _c1E(ref sum, src.Trio.YPart, src.Trio.XPart);
-            _DCe(ref dst.Stage1, diff, src.Pivot);
-            _DCe(ref dst.Stage2, sum, src.Pivot);
-            _9rE(ref dst.Stage3, src.Pivot);
-            _RgA(ref dst.Stage4, diff);
-            _RgA(ref dst.Stage5, sum);
+            SubtractElements(ref diff, src.Trio.YPart, src.Trio.XPart);
+            AddElements(ref sum, src.Trio.YPart, src.Trio.XPart);
+            MultiplyElements(ref dst.Stage1, diff, src.Pivot);
+            MultiplyElements(ref dst.Stage2, sum, src.Pivot);
+            SquareElement(ref dst.Stage3, src.Pivot);
+            CopyElement(ref dst.Stage4, diff);
+            CopyElement(ref dst.Stage5, sum);
         }
 
         /// <summary>
@@ -647,22 +647,22 @@ namespace PdfSigning2
             if (dst == null)
                 dst = new BlockGroup();
             UIntRecord diff = null, sum = null;
-            _NMg(ref diff, src.YPart, src.XPart);
-            _c1E(ref sum, src.YPart, src.XPart);
-            _RgA(ref dst.Stage1, diff);
-            _RgA(ref dst.Stage2, sum);
-            _IlG(dst.Stage3, 1);
-            _RgA(ref dst.Stage4, diff);
-            _RgA(ref dst.Stage5, sum);
+            SubtractElements(ref diff, src.YPart, src.XPart);
+            AddElements(ref sum, src.YPart, src.XPart);
+            CopyElement(ref dst.Stage1, diff);
+            CopyElement(ref dst.Stage2, sum);
+            SetWord(dst.Stage3, 1);
+            CopyElement(ref dst.Stage4, diff);
+            CopyElement(ref dst.Stage5, sum);
         }
 
         internal static void _J9g(ref BlockTrio dst, BlockTrio src)
         {
             if (dst == null)
                 dst = new BlockTrio();
-            _RgA(ref dst.XPart, src.XPart);
-            _RgA(ref dst.YPart, src.YPart);
-            _RgA(ref dst.ZPart, src.ZPart);
+            CopyElement(ref dst.XPart, src.XPart);
+            CopyElement(ref dst.YPart, src.YPart);
+            CopyElement(ref dst.ZPart, src.ZPart);
         }
 
         internal static void _pqf(ref TrioWithBlock dst, TrioWithBlock src)
@@ -670,7 +670,7 @@ namespace PdfSigning2
             if (dst == null)
                 dst = new TrioWithBlock();
             _J9g(ref dst.Trio, src.Trio);
-            _RgA(ref dst.Pivot, src.Pivot);
+            CopyElement(ref dst.Pivot, src.Pivot);
         }
 
         /// <summary>
@@ -680,8 +680,8 @@ namespace PdfSigning2
         {
             UIntRecord half = p.XPart;
             FromInteger(ref half, (P448 + 1) / 2);
-            _RgA(ref p.YPart, half);
-            _IlG(p.ZPart, 0);
+            CopyElement(ref p.YPart, half);
+            SetWord(p.ZPart, 0);
         }
 
         /// <summary>
@@ -689,10 +689,10 @@ namespace PdfSigning2
         /// </summary>
         internal static void _m5e(TrioWithBlock p)
         {
-            _IlG(p.Trio.XPart, 1);
-            _IlG(p.Trio.YPart, 1);
-            _IlG(p.Trio.ZPart, 0);
-            _IlG(p.Pivot, 2);
+            SetWord(p.Trio.XPart, 1);
+            SetWord(p.Trio.YPart, 1);
+            SetWord(p.Trio.ZPart, 0);
+            SetWord(p.Pivot, 2);
         }
 
         /// <summary>
@@ -700,11 +700,11 @@ namespace PdfSigning2
         /// </summary>
         internal static void NormalizeGroup(BlockGroup p)
         {
-            _MqF(ref p.Stage1);
-            _MqF(ref p.Stage2);
-            _MqF(ref p.Stage3);
-            _MqF(ref p.Stage4);
-            _MqF(ref p.Stage5);
+            Canonicalize(ref p.Stage1);
+            Canonicalize(ref p.Stage2);
+            Canonicalize(ref p.Stage3);
+            Canonicalize(ref p.Stage4);
+            Canonicalize(ref p.Stage5);
         }
 
         /// <summary>
@@ -714,8 +714,8 @@ namespace PdfSigning2
         {
             UIntRecord inverse = null;
             Invert(ref inverse, p.Stage3);
-            _DCe(ref dst, p.Stage2, inverse);
-            _MqF(ref dst);
+            MultiplyElements(ref dst, p.Stage2, inverse);
+            Canonicalize(ref dst);
         }
 
         /// <summary>

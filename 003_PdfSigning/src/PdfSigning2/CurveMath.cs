@@ -8,7 +8,7 @@ namespace PdfSigning2
 		#region Public functions
 
 		/// <summary>
-		/// The output is a masked flag from _p6E on Stage4. Stage4 and Stage5 are overwritten at
+		/// The output is a masked flag from IsZeroMask on Stage4. Stage4 and Stage5 are overwritten at
 		/// the end with Stage1 and Stage2.
 		/// </summary>
 		public static int EncodePoint(ref BlockGroup point, UIntRecord baseValue, UIntRecord value)
@@ -16,51 +16,51 @@ namespace PdfSigning2
 			UIntRecord temp = new UIntRecord();
 			UIntRecord other = new UIntRecord();
 
- 			_9rE(ref point.Stage3, value);
+ 			SquareElement(ref point.Stage3, value);
 
-			_RgA(ref point.Stage2, point.Stage3);
-			_ZJh(ref point.Stage2, 0x1);
-			_9rE(ref point.Stage1, point.Stage2);
+			CopyElement(ref point.Stage2, point.Stage3);
+			AddWord(ref point.Stage2, 0x1);
+			SquareElement(ref point.Stage1, point.Stage2);
 
-			_VSB(ref point.Stage2, point.Stage1, 39082);
-			_Pob(ref point.Stage1, point.Stage2);
-			_c1E(ref point.Stage2, point.Stage3, point.Stage3);
-			_c1E(ref point.Stage5, point.Stage2, point.Stage2);
-			_c1E(ref point.Stage2, point.Stage5, point.Stage1);
-			_9rE(ref point.Stage1, point.Stage3);
-			_Nwe(ref point.Stage1, 0x1);
-			_Pob(ref point.Stage5, point.Stage1);
+			MultiplyByWord(ref point.Stage2, point.Stage1, 39082);
+			NegateElement(ref point.Stage1, point.Stage2);
+			AddElements(ref point.Stage2, point.Stage3, point.Stage3);
+			AddElements(ref point.Stage5, point.Stage2, point.Stage2);
+			AddElements(ref point.Stage2, point.Stage5, point.Stage1);
+			SquareElement(ref point.Stage1, point.Stage3);
+			SubtractWord(ref point.Stage1, 0x1);
+			NegateElement(ref point.Stage5, point.Stage1);
 
-			_DCe(ref point.Stage1, baseValue, point.Stage5);
-			_DCe(ref temp, point.Stage1, point.Stage2);
-			_DCe(ref point.Stage4, temp, point.Stage2);
-			_DCe(ref point.Stage5, point.Stage1, point.Stage4);
-			_DCe(ref point.Stage4, point.Stage5, temp);
-			_DCe(ref point.Stage2, point.Stage1, point.Stage4);
-			_8Jh(ref temp, point.Stage2);
-			_DCe(ref point.Stage2, point.Stage5, temp);
-			_9rE(ref other, temp);
-			_DCe(ref point.Stage5, point.Stage4, other);
-			_DCe(ref point.Stage4, point.Stage1, point.Stage5);
-			_c1E(ref point.Stage1, value, value);
-			_DCe(ref temp, point.Stage5, point.Stage1);
-			_RgA(ref point.Stage1, point.Stage3);
-			_Nwe(ref point.Stage1, 0x1);
-			_Pob(ref other, point.Stage1);
+			MultiplyElements(ref point.Stage1, baseValue, point.Stage5);
+			MultiplyElements(ref temp, point.Stage1, point.Stage2);
+			MultiplyElements(ref point.Stage4, temp, point.Stage2);
+			MultiplyElements(ref point.Stage5, point.Stage1, point.Stage4);
+			MultiplyElements(ref point.Stage4, point.Stage5, temp);
+			MultiplyElements(ref point.Stage2, point.Stage1, point.Stage4);
+			InverseSquareRoot(ref temp, point.Stage2);
+			MultiplyElements(ref point.Stage2, point.Stage5, temp);
+			SquareElement(ref other, temp);
+			MultiplyElements(ref point.Stage5, point.Stage4, other);
+			MultiplyElements(ref point.Stage4, point.Stage1, point.Stage5);
+			AddElements(ref point.Stage1, value, value);
+			MultiplyElements(ref temp, point.Stage5, point.Stage1);
+			CopyElement(ref point.Stage1, point.Stage3);
+			SubtractWord(ref point.Stage1, 0x1);
+			NegateElement(ref other, point.Stage1);
 
-			_DCe(ref point.Stage1, other, temp);
-			_DCe(ref temp, point.Stage5, point.Stage2);
-			_ZJh(ref point.Stage3, 0x1);
-			_DCe(ref point.Stage2, point.Stage3, temp);
+			MultiplyElements(ref point.Stage1, other, temp);
+			MultiplyElements(ref temp, point.Stage5, point.Stage2);
+			AddWord(ref point.Stage3, 0x1);
+			MultiplyElements(ref point.Stage2, point.Stage3, temp);
 			
-			_Nwe(ref point.Stage4, 0x1);
+			SubtractWord(ref point.Stage4, 0x1);
 
-			int result = _p6E(point.Stage4);
+			int result = IsZeroMask(point.Stage4);
 
-			_EAc(point.Stage3);
+			CarryLimbsInPlace(point.Stage3);
 
-			_RgA(ref point.Stage4, point.Stage1);
-			_RgA(ref point.Stage5, point.Stage2);
+			CopyElement(ref point.Stage4, point.Stage1);
+			CopyElement(ref point.Stage5, point.Stage2);
 
 			return result;
 		}
@@ -71,18 +71,18 @@ namespace PdfSigning2
 		}
 
 		/// <summary>
-		/// Each coordinate difference is checked by _p6E. Both results are combined with a bitwise
+		/// Each coordinate difference is checked by IsZeroMask. Both results are combined with a bitwise
 		/// AND, so both checks always run.
 		/// </summary>
 		public static  bool AreAffineEqual(BlockPair left,  BlockPair right)
 		{
 			UIntRecord difference = new UIntRecord();
 
-			_NMg(ref difference, left.Low, right.Low);
-			int lowEqual = _p6E(difference);
+			SubtractElements(ref difference, left.Low, right.Low);
+			int lowEqual = IsZeroMask(difference);
 
-			_NMg(ref difference, left.High, right.High);
-			int highEqual = _p6E(difference);
+			SubtractElements(ref difference, left.High, right.High);
+			int highEqual = IsZeroMask(difference);
 				
 			return (lowEqual & highEqual) != 0;
 		}
@@ -97,15 +97,15 @@ namespace PdfSigning2
 			UIntRecord crossRight = new UIntRecord();
 			UIntRecord crossLeft = new UIntRecord();
 			
-			_DCe(ref crossLeft, right.Block3, left.Block1);
-			_DCe(ref crossRight, left.Block3, right.Block1);
-			_NMg(ref difference, crossLeft, crossRight);
-			int firstEqual = _p6E(difference);
+			MultiplyElements(ref crossLeft, right.Block3, left.Block1);
+			MultiplyElements(ref crossRight, left.Block3, right.Block1);
+			SubtractElements(ref difference, crossLeft, crossRight);
+			int firstEqual = IsZeroMask(difference);
 
-			_DCe(ref crossLeft, right.Block3, left.Block2);
-			_DCe(ref crossRight, left.Block3, right.Block2);
-			_NMg(ref difference, crossLeft, crossRight);
-			int secondEqual = _p6E(difference);
+			MultiplyElements(ref crossLeft, right.Block3, left.Block2);
+			MultiplyElements(ref crossRight, left.Block3, right.Block2);
+			SubtractElements(ref difference, crossLeft, crossRight);
+			int secondEqual = IsZeroMask(difference);
 			
 			return (firstEqual & secondEqual) != 0;
 		}
@@ -118,15 +118,15 @@ namespace PdfSigning2
 			UIntRecord crossRight = new UIntRecord();
 			UIntRecord crossLeft = new UIntRecord();
 			
-			_DCe(ref crossLeft, right.Stage3, left.Stage1);
-			_DCe(ref crossRight, left.Stage3, right.Stage1);
-			_NMg(ref difference, crossLeft, crossRight);
-			int firstEqual = _p6E(difference);
+			MultiplyElements(ref crossLeft, right.Stage3, left.Stage1);
+			MultiplyElements(ref crossRight, left.Stage3, right.Stage1);
+			SubtractElements(ref difference, crossLeft, crossRight);
+			int firstEqual = IsZeroMask(difference);
 
-			_DCe(ref crossLeft, right.Stage3, left.Stage2);
-			_DCe(ref crossRight, left.Stage3, right.Stage2);
-			_NMg(ref difference, crossLeft, crossRight);
-			int secondEqual = _p6E(difference);
+			MultiplyElements(ref crossLeft, right.Stage3, left.Stage2);
+			MultiplyElements(ref crossRight, left.Stage3, right.Stage2);
+			SubtractElements(ref difference, crossLeft, crossRight);
+			int secondEqual = IsZeroMask(difference);
 			
 			return (firstEqual & secondEqual) != 0;
 		}
@@ -143,54 +143,54 @@ namespace PdfSigning2
 			
 			int sign;
 
-			_9rE(ref point.Low, value);
-			_9rE(ref input, point.Low);
-			_RgA(ref point.High, input);
-			_Nwe(ref point.High, 1);
+			SquareElement(ref point.Low, value);
+			SquareElement(ref input, point.Low);
+			CopyElement(ref point.High, input);
+			SubtractWord(ref point.High, 1);
 
-			_Pob(ref inverse, point.High);
+			NegateElement(ref inverse, point.High);
 
-			_9rE(ref copy, inverse);
-			_VSB(ref numerator, copy, 0x5b0a50e4);
-			_VSB(ref denominator, input, 0x16c1fb900);
-			_c1E(ref point.High, denominator, numerator);
-			_btB(ref point.High);
-			_VSB(ref denominator, copy, 0x16c26e0e8);
-			_NMg(ref numerator, point.High, denominator);
-			_VSB(ref factor, point.High, 0x13150);
-			_DCe(ref product, numerator, factor);
-			_DCe(ref denominator, product, inverse);
-			_DCe(ref inverse, product, factor);
-			_DCe(ref product, numerator, denominator);
-			_DCe(ref denominator, product, inverse);
-			_DCe(ref inverse, numerator, denominator);
-			_8Jh(ref factor, inverse);
-			_DCe(ref inverse, product, factor);
-			_9rE(ref product, factor);
-			_DCe(ref factor, denominator, product);
-			_DCe(ref denominator, numerator, factor);
-			_DCe(ref numerator, denominator, factor);
+			SquareElement(ref copy, inverse);
+			MultiplyByWord(ref numerator, copy, 0x5b0a50e4);
+			MultiplyByWord(ref denominator, input, 0x16c1fb900);
+			AddElements(ref point.High, denominator, numerator);
+			CarryLimbs(ref point.High);
+			MultiplyByWord(ref denominator, copy, 0x16c26e0e8);
+			SubtractElements(ref numerator, point.High, denominator);
+			MultiplyByWord(ref factor, point.High, 0x13150);
+			MultiplyElements(ref product, numerator, factor);
+			MultiplyElements(ref denominator, product, inverse);
+			MultiplyElements(ref inverse, product, factor);
+			MultiplyElements(ref product, numerator, denominator);
+			MultiplyElements(ref denominator, product, inverse);
+			MultiplyElements(ref inverse, numerator, denominator);
+			InverseSquareRoot(ref factor, inverse);
+			MultiplyElements(ref inverse, product, factor);
+			SquareElement(ref product, factor);
+			MultiplyElements(ref factor, denominator, product);
+			MultiplyElements(ref denominator, numerator, factor);
+			MultiplyElements(ref numerator, denominator, factor);
 			
-			_RgA(ref factor, point.Low);
-			_Nwe(ref factor, 0x1);
-			_ZJh(ref point.Low, 0x1);
-			_DCe(ref product, point.Low, denominator);
+			CopyElement(ref factor, point.Low);
+			SubtractWord(ref factor, 0x1);
+			AddWord(ref point.Low, 0x1);
+			MultiplyElements(ref product, point.Low, denominator);
 
-			_NMg(ref point.Low, factor, product);
-			_DCe(ref product, inverse, point.Low);
-			_VSB(ref inverse, product, 0x13150);
-			_Pob(ref point.Low, inverse);
+			SubtractElements(ref point.Low, factor, product);
+			MultiplyElements(ref product, inverse, point.Low);
+			MultiplyByWord(ref inverse, product, 0x13150);
+			NegateElement(ref point.Low, inverse);
 
-			_c1E(ref inverse, input, input);
-			_c1E(ref input, inverse, copy);
-			_Nwe(ref input, 0x2);
-			_DCe(ref copy, input, denominator);
-			_VSB(ref input, copy, 0xb6123f20);
-			_c1E(ref copy, input, point.High);
-			_DCe(ref point.High, numerator, copy);
+			AddElements(ref inverse, input, input);
+			AddElements(ref input, inverse, copy);
+			SubtractWord(ref input, 0x2);
+			MultiplyElements(ref copy, input, denominator);
+			MultiplyByWord(ref input, copy, 0xb6123f20);
+			AddElements(ref copy, input, point.High);
+			MultiplyElements(ref point.High, numerator, copy);
 
-			sign = -_p6E(denominator);
-			_ZJh(ref point.High, (uint)sign);
+			sign = -IsZeroMask(denominator);
+			AddWord(ref point.High, (uint)sign);
 		}
 
 
@@ -201,19 +201,19 @@ namespace PdfSigning2
 			UIntRecord x = new UIntRecord(); 
 			UIntRecord sum = new UIntRecord(); 
 			
-			_9rE(ref y, point.High);
-			_9rE(ref x, point.Low);
+			SquareElement(ref y, point.High);
+			SquareElement(ref x, point.Low);
 			
-			_c1E(ref sum, x, y);
-			_Nwe(ref sum, 0x1);
+			AddElements(ref sum, x, y);
+			SubtractWord(ref sum, 0x1);
 			
-			_VSB(ref temp, x, 39081);
-			_Pob(ref x, temp);
+			MultiplyByWord(ref temp, x, 39081);
+			NegateElement(ref x, temp);
 
-			_DCe(ref temp, y, x);
-			_NMg(ref y, sum, temp);
+			MultiplyElements(ref temp, y, x);
+			SubtractElements(ref y, sum, temp);
 
-			return _p6E(y);
+			return IsZeroMask(y);
 		}
 
 		public static int CheckProjectiveFlags(BlockGroup point)
@@ -223,35 +223,35 @@ namespace PdfSigning2
 			UIntRecord scaled = new UIntRecord(); 
 			UIntRecord stage = new UIntRecord(); 
 
-			_DCe(ref product, point.Stage4, point.Stage5);
-			_DCe(ref scaled, point.Stage3, product);
-			_ZJh(ref scaled, 0x0);
+			MultiplyElements(ref product, point.Stage4, point.Stage5);
+			MultiplyElements(ref scaled, point.Stage3, product);
+			AddWord(ref scaled, 0x0);
 
-			_DCe(ref sum, point.Stage1, point.Stage2);
-			_Pob(ref product, sum);
-			_c1E(ref sum, product, scaled);
+			MultiplyElements(ref sum, point.Stage1, point.Stage2);
+			NegateElement(ref product, sum);
+			AddElements(ref sum, product, scaled);
 
-			int firstCheck = _p6E(sum);
+			int firstCheck = IsZeroMask(sum);
 
-			_9rE(ref scaled, point.Stage2);
-			_Pob(ref product, scaled);
-			_ZJh(ref product, 0x0);
-			_9rE(ref sum, point.Stage1);
-			_c1E(ref scaled, sum, product);
+			SquareElement(ref scaled, point.Stage2);
+			NegateElement(ref product, scaled);
+			AddWord(ref product, 0x0);
+			SquareElement(ref sum, point.Stage1);
+			AddElements(ref scaled, sum, product);
 
-			_9rE(ref stage, point.Stage5);
-			_9rE(ref sum, point.Stage4);
-			_DCe(ref product, sum, stage);
-			_VSB(ref sum, product, 39081);
-			_Pob(ref stage, sum);
-			_c1E(ref sum, stage, scaled);
+			SquareElement(ref stage, point.Stage5);
+			SquareElement(ref sum, point.Stage4);
+			MultiplyElements(ref product, sum, stage);
+			MultiplyByWord(ref sum, product, 39081);
+			NegateElement(ref stage, sum);
+			AddElements(ref sum, stage, scaled);
 
-			_Pob(ref stage, product);
-			_c1E(ref scaled, stage, sum);
+			NegateElement(ref stage, product);
+			AddElements(ref scaled, stage, sum);
 
-			_9rE(ref product, point.Stage3);
-			_c1E(ref sum, product, scaled);
-			int secondCheck = _p6E(sum);
+			SquareElement(ref product, point.Stage3);
+			AddElements(ref sum, product, scaled);
+			int secondCheck = IsZeroMask(sum);
 
 			return firstCheck & secondCheck;
 		}
@@ -263,45 +263,45 @@ namespace PdfSigning2
 			UIntRecord scaled = new UIntRecord(); 
 			UIntRecord stage = new UIntRecord(); 
 
-			_9rE(ref scaled, point.Block2);
-			_Pob(ref product, scaled);
-			_ZJh(ref product, 0x0);
+			SquareElement(ref scaled, point.Block2);
+			NegateElement(ref product, scaled);
+			AddWord(ref product, 0x0);
 
-			_9rE(ref sum, point.Block3);
-			_c1E(ref scaled, sum, product);
+			SquareElement(ref sum, point.Block3);
+			AddElements(ref scaled, sum, product);
 
-			_9rE(ref stage, point.Block5);
-			_9rE(ref sum, point.Block4);
+			SquareElement(ref stage, point.Block5);
+			SquareElement(ref sum, point.Block4);
 			
-			_DCe(ref product, sum, stage);
-			_VSB(ref stage, product, 39081);
-			_Pob(ref sum, stage);
-			_c1E(ref product, sum, scaled);
+			MultiplyElements(ref product, sum, stage);
+			MultiplyByWord(ref stage, product, 39081);
+			NegateElement(ref sum, stage);
+			AddElements(ref product, sum, scaled);
 
-			_9rE(ref sum, point.Block1);
-			_Pob(ref scaled, sum);
+			SquareElement(ref sum, point.Block1);
+			NegateElement(ref scaled, sum);
 
-			_c1E(ref sum, scaled, product);
+			AddElements(ref sum, scaled, product);
 
-			int firstCheck = _p6E(sum);
+			int firstCheck = IsZeroMask(sum);
 
-			_DCe(ref product, point.Block4, point.Block5);
-			_DCe(ref scaled, point.Block3, product);
-			_ZJh(ref scaled, 0x0);
-			_DCe(ref sum, point.Block1, point.Block2);
-			_Pob(ref product, sum);
+			MultiplyElements(ref product, point.Block4, point.Block5);
+			MultiplyElements(ref scaled, point.Block3, product);
+			AddWord(ref scaled, 0x0);
+			MultiplyElements(ref sum, point.Block1, point.Block2);
+			NegateElement(ref product, sum);
 
-			_c1E(ref sum, product, scaled);
+			AddElements(ref sum, product, scaled);
 
-			int secondCheck = _p6E(sum);
+			int secondCheck = IsZeroMask(sum);
 
 			return firstCheck & secondCheck;
 		}
 
 		public static void ResetToNeutralPoint(BlockPair point)
 		{
-			_RgA(ref point.Low, _8ch);
-			_RgA(ref point.High, _yvG);
+			CopyElement(ref point.Low, _8ch);
+			CopyElement(ref point.High, _yvG);
                
 			// Throws when the curve-equation check returns zero for the point that was just
 			// loaded.
@@ -313,8 +313,8 @@ namespace PdfSigning2
 
 		public static void SetSpecialPointChecked(BlockPair point)
 		{
-			_RgA(ref point.Low, _34e);
-			_IlG(point.High, 0x13);
+			CopyElement(ref point.Low, _34e);
+			SetWord(point.High, 0x13);
                
 			if (EvaluateCurveEquation(point) == 0)
 			{
@@ -829,8 +829,8 @@ namespace PdfSigning2
 
 		public static void ApplyDigitSign(BlockTrio entry,  int sign)
 		{
-			_LDE(ref entry.XPart, ref entry.YPart, -sign);
-			_lKe(ref entry.ZPart, (uint)sign);
+			ConditionalSwap(ref entry.XPart, ref entry.YPart, -sign);
+			ConditionalNegate(ref entry.ZPart, (uint)sign);
 		}
 
 		public static void ApplyEntrySign(TrioWithBlock entry,  int sign)

@@ -220,7 +220,7 @@ namespace PdfSigning2
 
 					CurveMath._Eje(ref converted, accumulator);
 					CurveMath._J9g(ref table[index], converted.Trio);
-					CurveMath._RgA(ref pivots[index], converted.Pivot);
+					CurveMath.CopyElement(ref pivots[index], converted.Pivot);
 
 					if(j >= (1 << (height - 1)) - 1)
 						break;
@@ -255,25 +255,25 @@ namespace PdfSigning2
 			}
 
 			// All pivots are handled by one batched call, not one call per entry.
-			CurveMath._fYf(ref inverses, pivots, width << height - 1);
+			CurveMath.BatchInvert(ref inverses, pivots, width << height - 1);
 
 			for(i = 0; i <= (width << height - 1) - 1; ++i)
 			{
-				CurveMath._DCe(ref scratch, table[i].XPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].XPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].XPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].XPart, scratch);
 
-				CurveMath._DCe(ref scratch, table[i].YPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].YPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].YPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].YPart, scratch);
 
-				CurveMath._DCe(ref scratch, table[i].ZPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].ZPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].ZPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].ZPart, scratch);
 			}
 
 			// The build throws if this check on the first inverse is nonzero.
-			if(CurveMath._p6E(inverses[0]) != 0)
+			if(CurveMath.IsZeroMask(inverses[0]) != 0)
 				throw new CryptographicException("Should not happen.");
 			return table;
 		}
@@ -370,7 +370,7 @@ namespace PdfSigning2
 			CurveMath._RTF(ref point, seedGroup);
 
 			CurveMath._Eje(ref converted, point);
-			CurveMath._RgA(ref pivots[0], converted.Pivot);
+			CurveMath.CopyElement(ref pivots[0], converted.Pivot);
 			CurveMath._J9g(ref table[0], converted.Trio);
 
 			if(bits > 0)
@@ -382,7 +382,7 @@ namespace PdfSigning2
 				CurveMath._vbD(ref point, converted);
 				CurveMath._Eje(ref converted, point);
 
-				CurveMath._RgA(ref pivots[1], converted.Pivot);
+				CurveMath.CopyElement(ref pivots[1], converted.Pivot);
 				CurveMath._J9g(ref table[1], converted.Trio);
 
 				// With 5 bits, this fills indices 2 through 31. Each one is the previous point
@@ -392,28 +392,28 @@ namespace PdfSigning2
 					CurveMath._vbD(ref point, doubled);
 
 					CurveMath._Eje(ref converted, point);
-					CurveMath._RgA(ref pivots[i], converted.Pivot);
+					CurveMath.CopyElement(ref pivots[i], converted.Pivot);
 					CurveMath._J9g(ref table[i], converted.Trio);
 				}
 			}
 
-			CurveMath._fYf(ref inverses, pivots, 1 << bits);
+			CurveMath.BatchInvert(ref inverses, pivots, 1 << bits);
 
 
 			// Every index, 0 to (1 << bits) - 1, is rewritten here, which is 0 to 31 for 5 bits.
 			for(i = 0; i <= (1 << bits) - 1; ++i)
 			{
-				CurveMath._DCe(ref scratch, table[i].XPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].XPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].XPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].XPart, scratch);
 
-				CurveMath._DCe(ref scratch, table[i].YPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].YPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].YPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].YPart, scratch);
 
-				CurveMath._DCe(ref scratch, table[i].ZPart, inverses[i]);
-				CurveMath._MqF(ref scratch);
-				CurveMath._RgA(ref table[i].ZPart, scratch);
+				CurveMath.MultiplyElements(ref scratch, table[i].ZPart, inverses[i]);
+				CurveMath.Canonicalize(ref scratch);
+				CurveMath.CopyElement(ref table[i].ZPart, scratch);
 			}
 
 			return table;
