@@ -344,7 +344,7 @@ namespace PdfSigning2
 
         #region Ed448 points (BlockFive, BlockPair)
 
-        internal static void _xmD(ref BlockFive dst, BlockFive src)
+        internal static void CopyBlockFive(ref BlockFive dst, BlockFive src)
         {
             if (dst == null)
                 dst = new BlockFive();
@@ -358,7 +358,7 @@ namespace PdfSigning2
         /// <summary>
         /// The neutral point (0, 1).
         /// </summary>
-        internal static void _9ic(BlockFive p)
+        internal static void SetBlockFiveNeutral(BlockFive p)
         {
             SetWord(p.Block1, 0);
             SetWord(p.Block2, 1);
@@ -370,7 +370,7 @@ namespace PdfSigning2
         /// <summary>
         /// From affine (x, y).
         /// </summary>
-        internal static void _77C(ref BlockFive dst, BlockPair src)
+        internal static void BlockFiveFromAffine(ref BlockFive dst, BlockPair src)
         {
             if (dst == null)
                 dst = new BlockFive();
@@ -384,7 +384,7 @@ namespace PdfSigning2
         /// <summary>
         /// p = 2p on Ed448 (a = 1).
         /// </summary>
-        internal static void _9Uc(BlockFive p)
+        internal static void DoubleBlockFive(BlockFive p)
         {
             UIntRecord a = null, b = null, c = null, e = null, f = null, g = null, h = null, s = null;
             SquareElement(ref a, p.Block1);
@@ -408,7 +408,7 @@ namespace PdfSigning2
         /// <summary>
         /// p = p + q on Ed448 (a = 1, d = -39081), complete.
         /// </summary>
-        internal static void _7d(ref BlockFive p, BlockFive q)
+        internal static void AddBlockFive(ref BlockFive p, BlockFive q)
         {
             UIntRecord a = null, b = null, c = null, d = null, e = null, f = null, g = null, h = null, t1 = null, t2 = null, s1 = null, s2 = null;
             MultiplyElements(ref a, p.Block1, q.Block1);
@@ -438,7 +438,7 @@ namespace PdfSigning2
         /// The 4-isogeny to the twist: (x, y) goes to (2xy / (y^2 - x^2), (y^2 + x^2) / (2 - y^2 -
         /// x^2)), a group homomorphism whose kernel is the 4-torsion.
         /// </summary>
-        internal static void _xbC(ref BlockGroup dst, BlockFive src)
+        internal static void MapToTwist(ref BlockGroup dst, BlockFive src)
         {
             if (dst == null)
                 dst = new BlockGroup();
@@ -461,7 +461,7 @@ namespace PdfSigning2
 
         internal static void ToBlockGroup(ref BlockGroup dst, BlockFive src)
         {
-            _xbC(ref dst, src);
+            MapToTwist(ref dst, src);
         }
 
         /// <summary>
@@ -508,7 +508,7 @@ namespace PdfSigning2
             UIntRecord xr = null, yr = null;
             FromInteger(ref xr, x);
             FromInteger(ref yr, y);
-            _77C(ref p, new BlockPair { Low = xr, High = yr });
+            BlockFiveFromAffine(ref p, new BlockPair { Low = xr, High = yr });
             return true;
         }
 
@@ -516,7 +516,7 @@ namespace PdfSigning2
 
         #region Twist points (BlockGroup, BlockTrio, TrioWithBlock)
 
-        internal static void _RTF(ref BlockGroup dst, BlockGroup src)
+        internal static void CopyGroup(ref BlockGroup dst, BlockGroup src)
         {
             if (dst == null)
                 dst = new BlockGroup();
@@ -530,7 +530,7 @@ namespace PdfSigning2
         /// <summary>
         /// The neutral point.
         /// </summary>
-        internal static void _oUb(BlockGroup p)
+        internal static void SetGroupNeutral(BlockGroup p)
         {
             SetWord(p.Stage1, 0);
             SetWord(p.Stage2, 1);
@@ -542,7 +542,7 @@ namespace PdfSigning2
         /// <summary>
         /// p = 2p on the twist (a = -1).
         /// </summary>
-        internal static void _gyd(BlockGroup p)
+        internal static void DoubleGroup(BlockGroup p)
         {
             UIntRecord a = null, b = null, c = null, d = null, e = null, f = null, g = null, h = null, s = null;
             SquareElement(ref a, p.Stage1);
@@ -595,16 +595,16 @@ namespace PdfSigning2
             CopyElement(ref p.Stage5, h);
         }
 
-        internal static void _vbD(ref BlockGroup p, TrioWithBlock q) => AddNiels(p, q.Trio.XPart, q.Trio.YPart, q.Trio.ZPart, q.Pivot, false);
-        internal static void _zWC(ref BlockGroup p, TrioWithBlock q) => AddNiels(p, q.Trio.XPart, q.Trio.YPart, q.Trio.ZPart, q.Pivot, true);
-        internal static void _MAD(ref BlockGroup p, BlockTrio q) => AddNiels(p, q.XPart, q.YPart, q.ZPart, null, false);
-        internal static void _LGd(ref BlockGroup p, BlockTrio q) => AddNiels(p, q.XPart, q.YPart, q.ZPart, null, true);
-        internal static void AddTrio(ref BlockGroup p, TrioWithBlock q) => _vbD(ref p, q);
+        internal static void AddProjectiveNiels(ref BlockGroup p, TrioWithBlock q) => AddNiels(p, q.Trio.XPart, q.Trio.YPart, q.Trio.ZPart, q.Pivot, false);
+        internal static void SubtractProjectiveNiels(ref BlockGroup p, TrioWithBlock q) => AddNiels(p, q.Trio.XPart, q.Trio.YPart, q.Trio.ZPart, q.Pivot, true);
+        internal static void AddAffineNiels(ref BlockGroup p, BlockTrio q) => AddNiels(p, q.XPart, q.YPart, q.ZPart, null, false);
+        internal static void SubtractAffineNiels(ref BlockGroup p, BlockTrio q) => AddNiels(p, q.XPart, q.YPart, q.ZPart, null, true);
+        internal static void AddTrio(ref BlockGroup p, TrioWithBlock q) => AddProjectiveNiels(ref p, q);
 
         /// <summary>
         /// To the projective (y - x, y + x, 2d'xy, 2z) form.
         /// </summary>
-        internal static void _Eje(ref TrioWithBlock dst, BlockGroup src)
+        internal static void ToProjectiveNiels(ref TrioWithBlock dst, BlockGroup src)
         {
             if (dst == null)
                 dst = new TrioWithBlock();
@@ -619,13 +619,13 @@ namespace PdfSigning2
 
         internal static void ToTrio(ref TrioWithBlock dst, BlockGroup src)
         {
-            _Eje(ref dst, src);
+            ToProjectiveNiels(ref dst, src);
         }
 
         /// <summary>
         /// From the projective form: X = (b - a) z, Y = (b + a) z, Z = z^2, T = b - a, U = b + a.
         /// </summary>
-        internal static void _pFC(ref BlockGroup dst, TrioWithBlock src)
+        internal static void GroupFromProjectiveNiels(ref BlockGroup dst, TrioWithBlock src)
         {
             if (dst == null)
                 dst = new BlockGroup();
@@ -642,7 +642,7 @@ namespace PdfSigning2
         /// <summary>
         /// From the affine form ((y - x) / 2, (y + x) / 2, d'xy): X = T = x, Y = U = y, Z = 1.
         /// </summary>
-        internal static void _SGE(ref BlockGroup dst, BlockTrio src)
+        internal static void GroupFromAffineNiels(ref BlockGroup dst, BlockTrio src)
         {
             if (dst == null)
                 dst = new BlockGroup();
@@ -656,7 +656,7 @@ namespace PdfSigning2
             CopyElement(ref dst.Stage5, sum);
         }
 
-        internal static void _J9g(ref BlockTrio dst, BlockTrio src)
+        internal static void CopyTrio(ref BlockTrio dst, BlockTrio src)
         {
             if (dst == null)
                 dst = new BlockTrio();
@@ -665,18 +665,18 @@ namespace PdfSigning2
             CopyElement(ref dst.ZPart, src.ZPart);
         }
 
-        internal static void _pqf(ref TrioWithBlock dst, TrioWithBlock src)
+        internal static void CopyTrioWithBlock(ref TrioWithBlock dst, TrioWithBlock src)
         {
             if (dst == null)
                 dst = new TrioWithBlock();
-            _J9g(ref dst.Trio, src.Trio);
+            CopyTrio(ref dst.Trio, src.Trio);
             CopyElement(ref dst.Pivot, src.Pivot);
         }
 
         /// <summary>
         /// The neutral point in the affine form (1/2, 1/2, 0).
         /// </summary>
-        internal static void _MG(BlockTrio p)
+        internal static void SetAffineNielsNeutral(BlockTrio p)
         {
             UIntRecord half = p.XPart;
             FromInteger(ref half, (P448 + 1) / 2);
@@ -687,7 +687,7 @@ namespace PdfSigning2
         /// <summary>
         /// The neutral point in the projective form (1, 1, 0, 2).
         /// </summary>
-        internal static void _m5e(TrioWithBlock p)
+        internal static void SetProjectiveNielsNeutral(TrioWithBlock p)
         {
             SetWord(p.Trio.XPart, 1);
             SetWord(p.Trio.YPart, 1);

@@ -842,11 +842,11 @@ namespace PdfSigning2
 		{
 			if (index < count)
 			{
-				_pqf(ref target, table[index]);
+				CopyTrioWithBlock(ref target, table[index]);
 			}
 			else
 			{
-				_m5e(target);
+				SetProjectiveNielsNeutral(target);
 			}
 		}
 
@@ -854,11 +854,11 @@ namespace PdfSigning2
 		{	
 			if (index < count)
 			{
-				_J9g(ref target, table[offset + index]);
+				CopyTrio(ref target, table[offset + index]);
 			}
 			else
 			{
-				_MG(target);
+				SetAffineNielsNeutral(target);
 			}
 		}
 
@@ -879,8 +879,8 @@ namespace PdfSigning2
 				throw new CryptographicException(_hqf);
 			}
 
-			_xmD(ref addend, point);
-			_9ic(point);
+			CopyBlockFive(ref addend, point);
+			SetBlockFiveNeutral(point);
                               
 			for (int wordIndex = 0; wordIndex <= (scalar.Length - 1); wordIndex++)
 			{
@@ -890,9 +890,9 @@ namespace PdfSigning2
 				{
 					if ((word & 1) != 0)
 					{
-						_7d(ref point,addend);
+						AddBlockFive(ref point,addend);
 					}
-					_9Uc(addend);
+					DoubleBlockFive(addend);
 
 					word >>= 1;
 				}
@@ -913,7 +913,7 @@ namespace PdfSigning2
 			SharedTables.InitializeSeed();
 			SharedTables.EnsureBlockCache();
 			
-			_9ic(point);
+			SetBlockFiveNeutral(point);
 
 			int bitIndex = 0;
 			for (int wordIndex = 0; wordIndex <= (scalar.Length - 1); wordIndex++)
@@ -923,7 +923,7 @@ namespace PdfSigning2
 				{
 					if ((word & 1) != 0)
 					{
-                         _7d(ref point, SharedTables.BlockCache[bitIndex]);
+                         AddBlockFive(ref point, SharedTables.BlockCache[bitIndex]);
 					}
 					word >>= 1; bitIndex++;
 				}
@@ -990,8 +990,8 @@ namespace PdfSigning2
 
 			HalveModulo(ref halved, scalar, WordCount, modulus, WordCount);
 
-			_RTF(ref doubled,point);
-			_gyd(doubled);
+			CopyGroup(ref doubled,point);
+			DoubleGroup(doubled);
 			
 			table = new TrioWithBlock[16];
 			
@@ -1004,13 +1004,13 @@ namespace PdfSigning2
 
 			// Table slots 0 to 15 hold the point times 1, 3, 5 and so on up to 31. Each slot is
 			// built from the one before by adding twice the point.
-			_Eje(ref entry,doubled);
-			_Eje(ref table[0],point);
+			ToProjectiveNiels(ref entry,doubled);
+			ToProjectiveNiels(ref table[0],point);
 			
 			for (index = 1; index <= 15; index++)
 			{
-				_vbD(ref point,entry);
-				_Eje(ref table[index],point);
+				AddProjectiveNiels(ref point,entry);
+				ToProjectiveNiels(ref table[index],point);
 			}
 
 			// The top window starts at bit 445. Every later window steps down 5 bits, with five
@@ -1025,13 +1025,13 @@ namespace PdfSigning2
 
 			SelectWindowEntry(entry, table, 16, (digit & 0xF));
 			ApplyEntrySign(entry, sign);
-			_pFC(ref point, entry);
+			GroupFromProjectiveNiels(ref point, entry);
 			
 			for ((index) = (index - 5); (index) >= 0; (index) = (index) - 5)
 			{
 				for (step = 0; step <= 4; step++)
 				{
-					_gyd(point);
+					DoubleGroup(point);
 				}
 				
 				digit = (int)(halved[index / 32] >> index % 32);
@@ -1050,7 +1050,7 @@ namespace PdfSigning2
 				
 				SelectWindowEntry(entry, table, 16, (digit & 0xF));
 				ApplyEntrySign(entry, sign);
-				_vbD(ref point, entry);
+				AddProjectiveNiels(ref point, entry);
 			}
 		}
 
@@ -1142,7 +1142,7 @@ namespace PdfSigning2
 			{
 				if (layer > 0)
 				{
-					_gyd(point);
+					DoubleGroup(point);
 				}
 
 				for (column = 0; column <= (width - 1); column++)
@@ -1173,11 +1173,11 @@ namespace PdfSigning2
 					// The very first entry starts the sum; every later entry is added to it.
 					if (layer > 0 || column > 0)
 					{
-						_MAD(ref point,entry);
+						AddAffineNiels(ref point,entry);
 					}
 					else
 					{
-						_SGE(ref point,entry);
+						GroupFromAffineNiels(ref point,entry);
 					}
 				}
 			}
@@ -1267,22 +1267,22 @@ namespace PdfSigning2
 		{
 			TrioWithBlock doubled = new TrioWithBlock();
 
-			_Eje(ref table[0],point);
+			ToProjectiveNiels(ref table[0],point);
 			
 			if (windowBits == 0)
 			{
 				return;
 			}
 			
-			_gyd(point);
-			_Eje(ref doubled,point);
-			_vbD(ref point,table[0]);
-			_Eje(ref table[1],point);
+			DoubleGroup(point);
+			ToProjectiveNiels(ref doubled,point);
+			AddProjectiveNiels(ref point,table[0]);
+			ToProjectiveNiels(ref table[1],point);
 
 			for (int index = 2; index <= ((1 << windowBits) - 1); index++)
 			{
-				_vbD(ref point,doubled);
-				_Eje(ref table[index],point);
+				AddProjectiveNiels(ref point,doubled);
+				ToProjectiveNiels(ref table[index],point);
 			}
 		}
 
@@ -1322,27 +1322,27 @@ namespace PdfSigning2
 
 			if (position > secondDigits[0].Depth)
 			{
-				 _pFC(ref point,table[firstDigits[0].Fill >> 1]);
+				 GroupFromProjectiveNiels(ref point,table[firstDigits[0].Fill >> 1]);
 				 firstIndex++;
 			}
 			else if (position == secondDigits[0].Depth && position >= 0)
 			{
-				 _pFC(ref point,table[firstDigits[0].Fill >> 1]);
-				 _MAD(ref point,SmallTables.SmallTrioTable[secondDigits[0].Fill >> 1]);
+				 GroupFromProjectiveNiels(ref point,table[firstDigits[0].Fill >> 1]);
+				 AddAffineNiels(ref point,SmallTables.SmallTrioTable[secondDigits[0].Fill >> 1]);
 				 firstIndex++;
 				 secondIndex++;
 			}
 			else
 			{
 				position = secondDigits[0].Depth;
-				 _SGE(ref point,SmallTables.SmallTrioTable[secondDigits[0].Fill >> 1]);
+				 GroupFromAffineNiels(ref point,SmallTables.SmallTrioTable[secondDigits[0].Fill >> 1]);
 				 secondIndex++;
 			}
 
 			// A position below zero means both digit lists were empty, so the scalars were zero.
 			if (position < 0)
 			{
-				_oUb(point);
+				SetGroupNeutral(point);
 				return;
 			}
 
@@ -1350,7 +1350,7 @@ namespace PdfSigning2
 
 			while (position >= 0)
 			{
-				 _gyd(point);
+				 DoubleGroup(point);
 
 				// Odd digit d maps to table slot d >> 1, because slot k holds (2k + 1) times the
 				// point. Negative digits use the same slot through the subtracting variant.
@@ -1362,11 +1362,11 @@ namespace PdfSigning2
 					}
 					if (firstDigits[firstIndex].Fill > 0)
 					{
-						 _vbD(ref point,table[firstDigits[firstIndex].Fill >> 1]);
+						 AddProjectiveNiels(ref point,table[firstDigits[firstIndex].Fill >> 1]);
 					}
 					else
 					{
-						 _zWC(ref point, table[(-firstDigits[firstIndex].Fill) >> 1]);
+						 SubtractProjectiveNiels(ref point, table[(-firstDigits[firstIndex].Fill) >> 1]);
 					}
 					firstIndex++;
 				}
@@ -1379,11 +1379,11 @@ namespace PdfSigning2
 					}
 					if (secondDigits[secondIndex].Fill > 0)
 					{
-						 _MAD(ref point,SmallTables.SmallTrioTable[secondDigits[secondIndex].Fill >> 1]);
+						 AddAffineNiels(ref point,SmallTables.SmallTrioTable[secondDigits[secondIndex].Fill >> 1]);
 					}
 					else
 					{
-						 _LGd(ref point,SmallTables.SmallTrioTable[(-secondDigits[secondIndex].Fill >> 1)]);
+						 SubtractAffineNiels(ref point,SmallTables.SmallTrioTable[(-secondDigits[secondIndex].Fill >> 1)]);
 					}
 					secondIndex++;
 				}

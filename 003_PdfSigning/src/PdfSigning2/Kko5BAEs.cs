@@ -25,8 +25,8 @@ namespace PdfSigning2
 				if(seedInitialized)
 					return;
 				CurveMath.ResetToNeutralPoint(seedPair);
-				CurveMath._77C(ref seedBlock, seedPair);
-				CurveMath._xbC(ref seedGroup, seedBlock);
+				CurveMath.BlockFiveFromAffine(ref seedBlock, seedPair);
+				CurveMath.MapToTwist(ref seedGroup, seedBlock);
 				// The flag is set last, after all three steps, so no caller on the fast path sees
 				// it true while setup is unfinished.
 				seedInitialized = true;
@@ -71,18 +71,18 @@ namespace PdfSigning2
 				return BlockCache;
 			int i;
 			BlockFive current = new BlockFive();
-			CurveMath._xmD(ref current, seedBlock);
+			CurveMath.CopyBlockFive(ref current, seedBlock);
 			// There are 448 entries, matching Width * Height * Layers in the trio table.
 			BlockFive[] cache = new BlockFive[448];
 			for(i = 0; i < cache.Length; ++i)
 				cache[i] = new BlockFive();
-			CurveMath._xmD(ref cache[0], current);
-			// Entry i holds the seed block after _9Uc has been applied i times. Entry 0 is the
+			CurveMath.CopyBlockFive(ref cache[0], current);
+			// Entry i holds the seed block after DoubleBlockFive has been applied i times. Entry 0 is the
 			// seed unchanged.
 			for(i = 1; i <= cache.Length - 1; ++i)
 			{
-				CurveMath._9Uc(current);
-				CurveMath._xmD(ref cache[i], current);
+				CurveMath.DoubleBlockFive(current);
+				CurveMath.CopyBlockFive(ref cache[i], current);
 			}
 			return cache;
 		}
@@ -107,7 +107,7 @@ namespace PdfSigning2
 				InitializeParameters();
 			}
 
-			CurveMath._RTF(ref runner, seedGroup);
+			CurveMath.CopyGroup(ref runner, seedGroup);
 
 			TrioWithBlock[] steps = new TrioWithBlock[height - 1];
 			for(i = 0; i < steps.Length; ++i)
@@ -178,12 +178,12 @@ namespace PdfSigning2
 				{
 					if(j > 0)
 					{
-						CurveMath._Eje(ref converted, runner);
-						CurveMath._vbD(ref accumulator, converted);
+						CurveMath.ToProjectiveNiels(ref converted, runner);
+						CurveMath.AddProjectiveNiels(ref accumulator, converted);
 					}
 					else
 					{
-						CurveMath._RTF(ref accumulator, runner);
+						CurveMath.CopyGroup(ref accumulator, runner);
 					}
 
 					// The loop stops here on the very last column and row, so runner is not
@@ -191,14 +191,14 @@ namespace PdfSigning2
 					if(j == height - 1 && i == width - 1)
 						break;
 
-					CurveMath._gyd(runner);
+					CurveMath.DoubleGroup(runner);
 
 					if(j < height - 1)
-						CurveMath._Eje(ref steps[j], runner);
+						CurveMath.ToProjectiveNiels(ref steps[j], runner);
 
 					for(k = 0; k <= layers - 2; ++k)
 					{
-						CurveMath._gyd(runner);
+						CurveMath.DoubleGroup(runner);
 					}
 				}
 
@@ -218,8 +218,8 @@ namespace PdfSigning2
 					index = gray;
 					index = temp ^ index;
 
-					CurveMath._Eje(ref converted, accumulator);
-					CurveMath._J9g(ref table[index], converted.Trio);
+					CurveMath.ToProjectiveNiels(ref converted, accumulator);
+					CurveMath.CopyTrio(ref table[index], converted.Trio);
 					CurveMath.CopyElement(ref pivots[index], converted.Pivot);
 
 					if(j >= (1 << (height - 1)) - 1)
@@ -245,11 +245,11 @@ namespace PdfSigning2
 					// current code.
 					if((gray & (1 << index)) > 0)
 					{
-						CurveMath._vbD(ref accumulator, steps[index]);
+						CurveMath.AddProjectiveNiels(ref accumulator, steps[index]);
 					}
 					else
 					{
-						CurveMath._zWC(ref accumulator, steps[index]);
+						CurveMath.SubtractProjectiveNiels(ref accumulator, steps[index]);
 					}
 				}
 			}
@@ -332,8 +332,8 @@ namespace PdfSigning2
 				// This differs from SharedTables only in the starting point. The rest of the seed
 				// setup is the same.
 				CurveMath.SetSpecialPointChecked(seedPair);
-				CurveMath._77C(ref seedBlock, seedPair);
-				CurveMath._xbC(ref seedGroup, seedBlock);
+				CurveMath.BlockFiveFromAffine(ref seedBlock, seedPair);
+				CurveMath.MapToTwist(ref seedGroup, seedBlock);
 				seedInitialized = true;
 			}
 		}
@@ -367,33 +367,33 @@ namespace PdfSigning2
 			UIntRecord[] pivots = new UIntRecord[1 << bits];
 			UIntRecord[] inverses = new UIntRecord[1 << bits];
 
-			CurveMath._RTF(ref point, seedGroup);
+			CurveMath.CopyGroup(ref point, seedGroup);
 
-			CurveMath._Eje(ref converted, point);
+			CurveMath.ToProjectiveNiels(ref converted, point);
 			CurveMath.CopyElement(ref pivots[0], converted.Pivot);
-			CurveMath._J9g(ref table[0], converted.Trio);
+			CurveMath.CopyTrio(ref table[0], converted.Trio);
 
 			if(bits > 0)
 			{
-				CurveMath._gyd(point);
+				CurveMath.DoubleGroup(point);
 
-				CurveMath._Eje(ref doubled, point);
+				CurveMath.ToProjectiveNiels(ref doubled, point);
 
-				CurveMath._vbD(ref point, converted);
-				CurveMath._Eje(ref converted, point);
+				CurveMath.AddProjectiveNiels(ref point, converted);
+				CurveMath.ToProjectiveNiels(ref converted, point);
 
 				CurveMath.CopyElement(ref pivots[1], converted.Pivot);
-				CurveMath._J9g(ref table[1], converted.Trio);
+				CurveMath.CopyTrio(ref table[1], converted.Trio);
 
 				// With 5 bits, this fills indices 2 through 31. Each one is the previous point
 				// combined with the doubled entry, built once from point.
 				for(i = 2; i <= (1 << bits) - 1; ++i)
 				{
-					CurveMath._vbD(ref point, doubled);
+					CurveMath.AddProjectiveNiels(ref point, doubled);
 
-					CurveMath._Eje(ref converted, point);
+					CurveMath.ToProjectiveNiels(ref converted, point);
 					CurveMath.CopyElement(ref pivots[i], converted.Pivot);
-					CurveMath._J9g(ref table[i], converted.Trio);
+					CurveMath.CopyTrio(ref table[i], converted.Trio);
 				}
 			}
 
