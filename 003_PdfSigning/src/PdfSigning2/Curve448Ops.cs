@@ -19,8 +19,8 @@ namespace PdfSigning2
         /// </summary>
         internal const int WordCount = 14;
 
-        internal const string _7kc = "Internal error in the curve arithmetic.";
-        internal const string _hqf = "Invalid scalar length.";
+        internal const string CurveErrorMessage = "Internal error in the curve arithmetic.";
+        internal const string InvalidScalarLengthMessage = "Invalid scalar length.";
 
         private const uint LimbMask = 0xfffffff;
         private static readonly BigInteger P448 = (BigInteger.One << 448) - (BigInteger.One << 224) - 1;
@@ -29,25 +29,25 @@ namespace PdfSigning2
         /// <summary>
         /// The base point of RFC 8032 (x, y).
         /// </summary>
-        internal static readonly UIntRecord _8ch = Record(0x70cc05e, 0x26a82bc, 0x0938e26, 0x80e18b0, 0x511433b, 0xf72ab66, 0x412ae1a, 0xa3d3a46, 0xa6de324, 0x0f1767e, 0x4657047, 0x36da9e1, 0x5a622bf, 0xed221d1, 0x66bed0d, 0x4f1970c);
-        internal static readonly UIntRecord _yvG = Record(0x230fa14, 0x08795bf, 0x7c8ad98, 0x132c4ed, 0x9c4fdbd, 0x1ce67c3, 0x73ad3ff, 0x05a0c2d, 0x7789c1e, 0xa398408, 0xa73736c, 0xc7624be, 0x03756c9, 0x2488762, 0x16eb6bc, 0x693f467);
+        internal static readonly UIntRecord BasePointX = Record(0x70cc05e, 0x26a82bc, 0x0938e26, 0x80e18b0, 0x511433b, 0xf72ab66, 0x412ae1a, 0xa3d3a46, 0xa6de324, 0x0f1767e, 0x4657047, 0x36da9e1, 0x5a622bf, 0xed221d1, 0x66bed0d, 0x4f1970c);
+        internal static readonly UIntRecord BasePointY = Record(0x230fa14, 0x08795bf, 0x7c8ad98, 0x132c4ed, 0x9c4fdbd, 0x1ce67c3, 0x73ad3ff, 0x05a0c2d, 0x7789c1e, 0xa398408, 0xa73736c, 0xc7624be, 0x03756c9, 0x2488762, 0x16eb6bc, 0x693f467);
 
         /// <summary>
         /// The even x of the point with y = 19, the base of the older scheme (SmallTables).
         /// </summary>
-        internal static readonly UIntRecord _34e = Record(0x5126c60, 0x0f217bf, 0x0b45f38, 0x3e8ffcc, 0xb39c269, 0x0c6cd26, 0x9eb8155, 0x6313056, 0x3a62f8e, 0xa0f9a3c, 0x208ccdb, 0xc595d95, 0xb9f67ba, 0xe4b0500, 0x5d96d00, 0xd6815f1);
+        internal static readonly UIntRecord SpecialPointX = Record(0x5126c60, 0x0f217bf, 0x0b45f38, 0x3e8ffcc, 0xb39c269, 0x0c6cd26, 0x9eb8155, 0x6313056, 0x3a62f8e, 0xa0f9a3c, 0x208ccdb, 0xc595d95, 0xb9f67ba, 0xe4b0500, 0x5d96d00, 0xd6815f1);
 
         /// <summary>
         /// A square root of d - 1 = -39082.
         /// </summary>
-        internal static readonly UIntRecord _Gdh = Record(0x6749f46, 0xd2e2183, 0xb4f0179, 0x888db42, 0xbdeea38, 0x5a189aa, 0x6f14c06, 0x51e65ca, 0x24d9770, 0xa49f7b4, 0x8c5f656, 0xdcac462, 0x748734a, 0x49443b8, 0x0b25b7a, 0x12fec0c);
+        internal static readonly UIntRecord SqrtTwistD = Record(0x6749f46, 0xd2e2183, 0xb4f0179, 0x888db42, 0xbdeea38, 0x5a189aa, 0x6f14c06, 0x51e65ca, 0x24d9770, 0xa49f7b4, 0x8c5f656, 0xdcac462, 0x748734a, 0x49443b8, 0x0b25b7a, 0x12fec0c);
 
         /// <summary>
         /// 2^450 - 1 modulo the group order, the even representative first, then the odd one:
         /// HalveModulo adds the one that makes the sum even, so that the signed 5-bit windows of
         /// MultiplyWindowedScalar add up to the scalar.
         /// </summary>
-        internal static readonly uint[] _HrB = {
+        internal static readonly uint[] ScalarHalvingModulus = {
             0xf5d3f5c2, 0xebec9967, 0xb16c9a02, 0x0aa09b49, 0xc172cd8e, 0x7f6126ae, 0xb027e54d, 0x00000007, 0, 0, 0, 0, 0, 0x40000000,
             0x4a7bb0cf, 0xc873d6d5, 0x23a70aad, 0xe933d8d7, 0x129c96fd, 0xbb124b65, 0x335dc163, 0x00000008, 0, 0, 0, 0, 0, 0 };
 

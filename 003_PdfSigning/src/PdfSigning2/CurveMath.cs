@@ -67,7 +67,7 @@ namespace PdfSigning2
 
 		public static int EncodePointWithBase(ref BlockGroup point, UIntRecord value)
 		{
-			return EncodePoint(ref point, _Gdh, value);
+			return EncodePoint(ref point, SqrtTwistD, value);
 		}
 
 		/// <summary>
@@ -298,27 +298,27 @@ namespace PdfSigning2
 			return firstCheck & secondCheck;
 		}
 
-		public static void ResetToNeutralPoint(BlockPair point)
+		public static void SetBasePointChecked(BlockPair point)
 		{
-			CopyElement(ref point.Low, _8ch);
-			CopyElement(ref point.High, _yvG);
+			CopyElement(ref point.Low, BasePointX);
+			CopyElement(ref point.High, BasePointY);
                
 			// Throws when the curve-equation check returns zero for the point that was just
 			// loaded.
 			if (EvaluateCurveEquation(point) == 0)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 		}
 
 		public static void SetSpecialPointChecked(BlockPair point)
 		{
-			CopyElement(ref point.Low, _34e);
+			CopyElement(ref point.Low, SpecialPointX);
 			SetWord(point.High, 0x13);
                
 			if (EvaluateCurveEquation(point) == 0)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 		}
 		
@@ -404,7 +404,7 @@ namespace PdfSigning2
 
 			if (sourceLength > length)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			while (index < sourceLength)
@@ -449,15 +449,15 @@ namespace PdfSigning2
 			// shifted in.
 			if (overflow >= (uint)(1 << (int)parameters.TopBit))
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 			if (length < parameters.Degree)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 			if (parameters.Degree <= 0)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			while (position >= parameters.Degree)
@@ -483,7 +483,7 @@ namespace PdfSigning2
 
 					if (MultiplyAddWords(ref words, position - parameters.Degree, parameters.Degree, parameters.Coefficients, parameters.Length, high, 0) != 0)
 					{
-						throw new CryptographicException(_7kc);
+						throw new CryptographicException(CurveErrorMessage);
 					}
 				}
 				position--;
@@ -491,7 +491,7 @@ namespace PdfSigning2
 
 			if (position + 1 != parameters.Degree)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			int carry;
@@ -558,14 +558,14 @@ namespace PdfSigning2
 			{
 				if ((words[index]) != 0)
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 				index++;
 			}
 
 			if (borrow >> 32 != 0)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 		}
 
@@ -587,7 +587,7 @@ namespace PdfSigning2
 		{
 			if (resultLength < parameters.Degree)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			int index, size;
@@ -604,7 +604,7 @@ namespace PdfSigning2
 
 			if (size <= 0)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			if (size < resultLength && accumulate != 0)
@@ -630,7 +630,7 @@ namespace PdfSigning2
 				// end.
 				if (buffer[size - 1] != 0)
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 
 				position = size - 2; 
@@ -644,7 +644,7 @@ namespace PdfSigning2
 
 				if (overflow != 0)
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 
 				ReduceBelowModulus(ref buffer, size, overflow, parameters);
@@ -669,7 +669,7 @@ namespace PdfSigning2
 			{
 				if (buffer[index] != 0)
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 				index++;
 			}
@@ -788,7 +788,7 @@ namespace PdfSigning2
 			{
 				if (buffer[wordIndex] != 0)
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 				wordIndex++;
 			}
@@ -876,7 +876,7 @@ namespace PdfSigning2
 
 			if (scalar.Length != WordCount)
 			{
-				throw new CryptographicException(_hqf);
+				throw new CryptographicException(InvalidScalarLengthMessage);
 			}
 
 			CopyBlockFive(ref addend, point);
@@ -907,7 +907,7 @@ namespace PdfSigning2
 		{
 			if (scalar.Length != WordCount)
 			{
-				throw new CryptographicException(_hqf);
+				throw new CryptographicException(InvalidScalarLengthMessage);
 			}
 
 			SharedTables.InitializeSeed();
@@ -943,7 +943,7 @@ namespace PdfSigning2
 
 			if (modulusLength > length)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 			
 			int mask = -((int)(value[0]) & 1);
@@ -986,7 +986,7 @@ namespace PdfSigning2
 			uint[] halved = new uint[WordCount];
 			uint[] modulus = new uint[28];
 
-			Array.Copy(_HrB, 0, modulus, 0, 28);
+			Array.Copy(ScalarHalvingModulus, 0, modulus, 0, 28);
 
 			HalveModulo(ref halved, scalar, WordCount, modulus, WordCount);
 
@@ -1135,7 +1135,7 @@ namespace PdfSigning2
 
 			if (height < 1)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			for (layer = 0; layer <= (layers - 1); layer++)
@@ -1229,7 +1229,7 @@ namespace PdfSigning2
 					// allocates, so going past it throws.
 					if (count > (bitCount / (windowBits + 1) + 2))
 					{
-						throw new CryptographicException(_7kc);
+						throw new CryptographicException(CurveErrorMessage);
 					}
 				}
 			}
@@ -1251,7 +1251,7 @@ namespace PdfSigning2
 
 				if (count > (bitCount / (windowBits + 1) + 2))
 				{
-					throw new CryptographicException(_7kc);
+					throw new CryptographicException(CurveErrorMessage);
 				}
 			}
 			
@@ -1358,7 +1358,7 @@ namespace PdfSigning2
 				{
 					if (firstDigits[firstIndex].Fill == 0)
 					{
-						throw new CryptographicException(_7kc);
+						throw new CryptographicException(CurveErrorMessage);
 					}
 					if (firstDigits[firstIndex].Fill > 0)
 					{
@@ -1375,7 +1375,7 @@ namespace PdfSigning2
 				{
 					if (secondDigits[secondIndex].Fill == 0)
 					{
-						throw new CryptographicException(_7kc);
+						throw new CryptographicException(CurveErrorMessage);
 					}
 					if (secondDigits[secondIndex].Fill > 0)
 					{
@@ -1395,12 +1395,12 @@ namespace PdfSigning2
 			// leftover count throws.
 			if (firstIndex != firstCount)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 
 			if (secondIndex != secondCount)
 			{
-				throw new CryptographicException(_7kc);
+				throw new CryptographicException(CurveErrorMessage);
 			}
 		}
 

@@ -24,7 +24,7 @@ namespace PdfSigning2
 			{
 				if(seedInitialized)
 					return;
-				CurveMath.ResetToNeutralPoint(seedPair);
+				CurveMath.SetBasePointChecked(seedPair);
 				CurveMath.BlockFiveFromAffine(ref seedBlock, seedPair);
 				CurveMath.MapToTwist(ref seedGroup, seedBlock);
 				// The flag is set last, after all three steps, so no caller on the fast path sees
