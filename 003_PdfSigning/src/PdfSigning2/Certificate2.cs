@@ -1352,7 +1352,7 @@ namespace PdfSigning2 {
 							String curveName = EcKeyData.GetCurveName(point._bYD);
 							blob.WriteString("ecdsa-sha2-" + curveName);
 							blob.WriteString(curveName);
-							blob.WriteBlob(point._ZLf(false));
+							blob.WriteBlob(point.GetEncodedPoint(false));
 						}
 					}
 					else if (GetKeyAlgorithmId() == 4) {

@@ -767,7 +767,7 @@ namespace PdfSigning2
 			//
 			// Check that we have a key.
 			//
-			if (!key._15f() && !key._PoF())
+			if (!key._15f() && !key.HasPublicPart())
 			{
 				// An empty string is returned when the key holds neither part. Callers see no
 				// exception.
@@ -858,7 +858,7 @@ namespace PdfSigning2
 		/// </summary>
 		public static String ExportEdwardsKey(CurveNames key, bool publicOnly)
 		{
-			if (!key._NOA() && !key._TVb())
+			if (!key.HasPrivateValue() && !key.HasPublicValue())
 			{
 				return "";
 			}
@@ -1112,7 +1112,7 @@ namespace PdfSigning2
 				}
 
 				String curveOidString = ((Asn1ObjectIdentifierElement) curveOid).oidString;
-				return CurveNames._1Ed(CurveNames._HKb(curveOidString));
+				return CurveNames.GetKeyBitLength(CurveNames.GetCurveIdFromOid(curveOidString));
 			}
 
 			// Zero means the key type was not recognised. It is not a valid key size.

@@ -242,7 +242,7 @@ public const int ByteMask = 255;
    if (privateKey!=null) {
     domain=privateKey.GetElement();
     curveId=EcKeyData.GetCurveIdFromParams(domain);
-    keyData._clf=CurveNames._W9A(ToByteArray(privateKey.GetContextResult()),CurveNames._7mc(curveId));
+    keyData._clf=CurveNames._W9A(ToByteArray(privateKey.GetContextResult()),CurveNames.GetCoordinateLength(curveId));
    }
    if (publicKey!=null) {
     domain=publicKey.GetElement();
@@ -250,8 +250,8 @@ public const int ByteMask = 255;
      curveId=EcKeyData.GetCurveIdFromParams(domain);
     // Both public coordinates are sized with the same curve id, so the id must be known before
     // this point.
-    keyData._6wf=CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames._7mc(curveId));
-    keyData._UVf =CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames._7mc(curveId));
+    keyData._6wf=CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames.GetCoordinateLength(curveId));
+    keyData._UVf =CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames.GetCoordinateLength(curveId));
     }
    if (domain!=null) {
     // A domain that maps to no known curve leaves the id at -1, which is rejected here rather than
@@ -1076,9 +1076,9 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     BerCodec codec=new BerCodec();
     codec.BeginSequence();
     codec.WriteIntegerValue(1);
-    byte[] privateBytes=CurveNames._W9A(key._clf,CurveNames._7mc(key._EE()));
+    byte[] privateBytes=CurveNames._W9A(key._clf,CurveNames.GetCoordinateLength(key.GetCurrentCurveId()));
     codec.WriteBytesWithTag(privateBytes,4);
-    byte[] publicBytes=key._ZLf(false);
+    byte[] publicBytes=key.GetEncodedPoint(false);
     codec.BeginTaggedContent(161);
     codec.WriteUnsignedBytes(publicBytes,3);
     codec.EndExplicitSequence();

@@ -83,7 +83,7 @@ namespace PdfSigning2
             return -1;
         }
 
-        public static int _HKb(string oid) => GetCurveId(oid);
+        public static int GetCurveIdFromOid(string oid) => GetCurveId(oid);
 
         /// <summary>
         /// The curve id of a name (P-256, nistp256, secp256r1, Ed25519, brainpoolP256r1, BP-256
@@ -139,13 +139,13 @@ namespace PdfSigning2
             return info == null ? 0 : info.Bits;
         }
 
-        public static int _1Ed(int id) => GetKeySize(id);
+        public static int GetKeyBitLength(int id) => GetKeySize(id);
 
         /// <summary>
         /// The byte length of a coordinate (of the raw key for Edwards and Montgomery curves), 0
         /// for an unknown id.
         /// </summary>
-        public static int _7mc(int id)
+        public static int GetCoordinateLength(int id)
         {
             Info info = Find(id);
             return info == null ? 0 : info.Length;
@@ -187,7 +187,7 @@ namespace PdfSigning2
         public int CurveType { get { return Curve; } set { Curve = value; } }
         public int _bYD { get { return Curve; } set { Curve = value; } }
         public int GetCurve() => curve;
-        public int _EE() => curve;
+        public int GetCurrentCurveId() => curve;
 
         /// <summary>
         /// The curve OID; setting it selects the curve, and an unknown OID is kept as it is.
@@ -287,7 +287,7 @@ namespace PdfSigning2
 
         public bool HasPrivateKey() => privateValue != null && privateValue.Length > 0;
         public bool _e4e() => HasPrivateKey();
-        public bool _NOA() => HasPrivateKey();
+        public bool HasPrivateValue() => HasPrivateKey();
 
         public bool HasPublicKey()
         {
@@ -297,20 +297,20 @@ namespace PdfSigning2
         }
 
         public bool _gpd() => HasPublicKey();
-        public bool _PoF() => HasPublicKey();
-        public bool _TVb() => HasPublicKey();
+        public bool HasPublicPart() => HasPublicKey();
+        public bool HasPublicValue() => HasPublicKey();
 
-        public int GetFieldLength() => _7mc(curve);
-        public int GetFieldSize() => _7mc(curve);
-        public int _wHC() => _7mc(curve);
+        public int GetFieldLength() => GetCoordinateLength(curve);
+        public int GetFieldSize() => GetCoordinateLength(curve);
+        public int _wHC() => GetCoordinateLength(curve);
         public int GetKeySize() => GetKeySize(curve);
         public int GetKeySizeInBits() => GetKeySize(curve);
-        public int GetKeySizeInBytes() => _7mc(curve);
+        public int GetKeySizeInBytes() => GetCoordinateLength(curve);
 
         /// <summary>
         /// The length of the public key: the raw key, or an uncompressed point.
         /// </summary>
-        public int GetPublicKeyLength() => IsRawKey() ? _7mc(curve) : 1 + 2 * _7mc(curve);
+        public int GetPublicKeyLength() => IsRawKey() ? GetCoordinateLength(curve) : 1 + 2 * GetCoordinateLength(curve);
 
         /// <summary>
         /// The domain parameters of a Weierstrass curve, or null.
@@ -388,7 +388,7 @@ namespace PdfSigning2
         public byte[] GetPublicKey(bool compressed) => EncodePoint(compressed);
         public byte[] EncodePublicPoint(bool compressed) => EncodePoint(compressed);
         public byte[] EncodePublicKey(bool compressed) => EncodePoint(compressed);
-        public byte[] _ZLf(bool compressed) => EncodePoint(compressed);
+        public byte[] GetEncodedPoint(bool compressed) => EncodePoint(compressed);
 
         /// <summary>
         /// Takes the public key from an octet string (point or raw key, as EncodePoint writes it).
@@ -426,7 +426,7 @@ namespace PdfSigning2
                 throw new CryptographicException("Invalid peer key.");
             if (peer.IsRawKey())
             {
-                if (peer.rawPublic.Length != _7mc(curve))
+                if (peer.rawPublic.Length != GetCoordinateLength(curve))
                     throw new CryptographicException("Invalid peer key.");
                 return;
             }
@@ -510,7 +510,7 @@ namespace PdfSigning2
                 BinaryFieldOps.LadderMultiply(gx, gy, field, a, scalarValue, spec.FieldSize, ref resultX, ref resultY);
             else
                 BinaryFieldOps.ScalarMultiplyLadder(gx, gy, a, b, field, scalarValue, spec.FieldSize, ref resultX, ref resultY);
-            int length = _7mc(curve);
+            int length = GetCoordinateLength(curve);
             x = BinaryFieldOps.ToFixedLengthBytes(resultX, length);
             y = BinaryFieldOps.ToFixedLengthBytes(resultY, length);
         }
@@ -621,7 +621,7 @@ namespace PdfSigning2
         /// </summary>
         public static byte[] _YCB(byte[] signature, int curveId)
         {
-            int length = _7mc(curveId);
+            int length = GetCoordinateLength(curveId);
             int position = 0;
             if (signature == null || signature.Length < 8 || signature[0] != 0x30 || !ReadLength(signature, ref position, out int sequenceLength) || position + sequenceLength != signature.Length)
                 return signature;
