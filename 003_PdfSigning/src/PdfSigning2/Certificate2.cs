@@ -1263,11 +1263,11 @@ namespace PdfSigning2 {
 		}
 
 		public byte[] GetRsaModulus() {
-			return GetRsaKey().GetContainerResult()._ryf();
+			return GetRsaKey().GetContainerResult().ToUnsignedBytes();
 		}
 
 		public byte[] GetRsaExponent() {
-			return GetRsaKey().GetResourceHandle()._ryf();
+			return GetRsaKey().GetResourceHandle().ToUnsignedBytes();
 		}
 
 		public IntPtr GetNativeHandle() {
@@ -1327,18 +1327,18 @@ namespace PdfSigning2 {
 						}
 						if (rsaKey != null) {
 							blob.WriteString("ssh-rsa");
-							blob.WriteBlob(rsaKey.GetPartsResult()._ryf());           // the public exponent 
-							blob.WriteBlob(rsaKey.GetResourceHandle()._ryf());           // the modulus
+							blob.WriteBlob(rsaKey.GetPartsResult().ToUnsignedBytes());           // the public exponent 
+							blob.WriteBlob(rsaKey.GetResourceHandle().ToUnsignedBytes());           // the modulus
 						}
 					}
 					else if (GetKeyAlgorithmId() == 2) {
 						IPdfDocumentPart dsaKey = (IPdfDocumentPart) publicKey;
 						if (dsaKey != null) {
 							blob.WriteString("ssh-dss");
-							blob.WriteBlob(dsaKey.GetColorSpace().GetPrimaryProfile()._ryf()); //p
-							blob.WriteBlob(dsaKey.GetColorSpace().GetSecondaryProfile()._ryf()); //q
-							blob.WriteBlob(dsaKey.GetColorSpace().GetDeviceProfile()._ryf()); //g
-							blob.WriteBlob(dsaKey.GetPartResult()._ryf()); //y
+							blob.WriteBlob(dsaKey.GetColorSpace().GetPrimaryProfile().ToUnsignedBytes()); //p
+							blob.WriteBlob(dsaKey.GetColorSpace().GetSecondaryProfile().ToUnsignedBytes()); //q
+							blob.WriteBlob(dsaKey.GetColorSpace().GetDeviceProfile().ToUnsignedBytes()); //g
+							blob.WriteBlob(dsaKey.GetPartResult().ToUnsignedBytes()); //y
 						}
 					}
 					else if (GetKeyAlgorithmId() == 3) {

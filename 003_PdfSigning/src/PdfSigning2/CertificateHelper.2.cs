@@ -274,7 +274,7 @@ namespace PdfSigning2
 			version.intValue = 2;
 			X509Certificate3 certificate = new X509Certificate3();
 			certificate.Tbs.Version.Inner = version;
-			certificate.Tbs.Serial.content = new BigNumber(1, StringHelper._nQf(serialNumber))._ryf();
+			certificate.Tbs.Serial.content = new BigNumber(1, StringHelper._nQf(serialNumber)).ToUnsignedBytes();
 			if (issuer == null)
 			{
 				certificate.Tbs.Issuer.Entries = BuildDerFromBase64(subject);

@@ -1064,7 +1064,7 @@ namespace PdfSigning2
 			//  For RSA keys the value is the modulus; the key size is based on the size of the modulus
 			//  (similar to C# CryptoGraphic RSA key class).
 			//
-			int bitLength = new BigNumber(1, value)._JwF();
+			int bitLength = new BigNumber(1, value).SizeInBits();
 			const int bitsPerByte = 8;
 
 			// Worked values: 2047 bits becomes 2048, 1 becomes 8, 1025 becomes 1032, and 0 stays

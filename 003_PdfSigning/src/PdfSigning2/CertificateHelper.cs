@@ -381,7 +381,7 @@ public const int ByteMask = 255;
 
   private static byte[] ToByteArray(BigNumber value){
    if (value==null) return null;
-   return value._ryf();
+   return value.ToUnsignedBytes();
   }
 
   /// <summary>

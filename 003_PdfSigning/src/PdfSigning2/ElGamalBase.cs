@@ -67,12 +67,12 @@ namespace PdfSigning2 {
             BigNumber g = null;
             // The prime is parsed as a positive big-endian number, and a zero value is rejected
             // together with a missing generator or public value.
-            if(parameters.Prime == null || ((g = new BigNumber(1, parameters.Prime))._DIC() == 0)
+            if(parameters.Prime == null || ((g = new BigNumber(1, parameters.Prime)).LowInt32() == 0)
                 || parameters.Generator == null || parameters.PublicValue == null)
                 throw new CryptographicException("Specified ElGamal parameters are invalid.");
             // The key size follows the bit length of the imported prime, not the size chosen at
             // construction.
-            KeySizeValue = g._JwF();
+            KeySizeValue = g.SizeInBits();
             prime = g;
             generator = new BigNumber(1, parameters.Generator);
             if(parameters.PublicValue != null) publicValue = new BigNumber(1, parameters.PublicValue);
@@ -91,11 +91,11 @@ namespace PdfSigning2 {
             if(privateValue == null) throw new CryptographicException("Cannot decrypt without a private key.");
 
             // Byte length of the modulus, rounded up; a 1024-bit prime gives 128 bytes.
-            int keylen = (prime._JwF() + 7)/8;
+            int keylen = (prime.SizeInBits() + 7)/8;
             BigNumber c1 = new BigNumber(1, rgb[0]);
             BigNumber c2 = new BigNumber(1, rgb[1]);
             // Computes c1^(p-1-x) * c2 mod p, which is c2 / c1^x, recovering the padded message.
-            byte[] ret = c1._Lyg(prime._BYh(BigNumber._ZXf)._BYh(privateValue), prime)._ZbD(c2)._rgB(prime)._ryf();
+            byte[] ret = c1.PowMod(prime.Minus(BigNumber.OneNumber).Minus(privateValue), prime).Times(c2).Reduce(prime).ToUnsignedBytes();
             if(ret.Length > keylen) throw new CryptographicException("Invalid cipher text length.");
             // After conversion to bytes the leading zero of the padded block is gone, so the first
             // byte is the block type and must be at most 2.
@@ -116,7 +116,7 @@ namespace PdfSigning2 {
         public byte[][] EncryptPayload(byte[] rgb) {
             if(rgb == null) throw new ArgumentNullException("rgb");
             if(generator == null) throw new CryptographicException("ElGamal parameters not set.");
-            int keylen = (prime._JwF() + 7)/8;
+            int keylen = (prime.SizeInBits() + 7)/8;
             // Eleven bytes are reserved for the leading zero, the block type, at least eight
             // nonzero padding bytes and the zero separator; with a 128-byte modulus at most 117
             // message bytes fit.
@@ -135,13 +135,13 @@ namespace PdfSigning2 {
             // The ephemeral exponent k is drawn at random; if it reaches p-1 or more, one more
             // draw is made.
             BigNumber k = new BigNumber(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
-            if(k._J8B(prime._BYh(BigNumber._ZXf)) > 0)
+            if(k.CompareWith(prime.Minus(BigNumber.OneNumber)) > 0)
                 k = new BigNumber(1, CryptoHelpers.GenerateRandomBytes(KeySizeValue-1));
             // c1 = g^k mod p.
-            byte[][] ret = new byte[][]{ generator._Lyg(k, prime)._ryf(), null};
+            byte[][] ret = new byte[][]{ generator.PowMod(k, prime).ToUnsignedBytes(), null};
             // c2 = m * y^k mod p
-            BigNumber kres = publicValue._Lyg(k, prime);
-            ret[1] = m._ZbD(kres)._rgB(prime)._ryf();
+            BigNumber kres = publicValue.PowMod(k, prime);
+            ret[1] = m.Times(kres).Reduce(prime).ToUnsignedBytes();
             return ret;
         }
         /// <summary>
@@ -167,14 +167,14 @@ namespace PdfSigning2 {
             // very small order.
             do {
                 generator = new BigNumber(KeySizeValue/2, rng);
-                one = generator._Lyg(new BigNumber(2, rng), prime);
-                gmodp = generator._Lyg(t, prime);
-            } while(one._DIC() == 1 || gmodp._DIC() == 1);
+                one = generator.PowMod(new BigNumber(2, rng), prime);
+                gmodp = generator.PowMod(t, prime);
+            } while(one.LowInt32() == 1 || gmodp.LowInt32() == 1);
             // The private exponent is redrawn until it is below p-1.
             do {
                 privateValue = new BigNumber(KeySizeValue, rng);
-            } while(privateValue._J8B(prime._BYh(BigNumber._ZXf)) >= 0);
-            publicValue = generator._Lyg(privateValue, prime);
+            } while(privateValue.CompareWith(prime.Minus(BigNumber.OneNumber)) >= 0);
+            publicValue = generator.PowMod(privateValue, prime);
         }
         /// <summary>
         /// Maps the modulus size in bits to an exponent size in bits; for example, 2048 gives 225.

@@ -54,24 +54,24 @@ namespace PdfSigning2 {
 				if (!sieve[i]) { position = i; break; }
 			}
 			if (position == sieve.Length) {
-				current = current._gTA(step._ZbD(BigNumber._EPc(sieve.Length)));
-				if (current._J8B(limit) > 0) return null;
+				current = current.Sum(step.Times(BigNumber.FromInt64(sieve.Length)));
+				if (current.CompareWith(limit) > 0) return null;
 				position = 0; BuildSieve(); return NextCandidate();
 			}
 			position++;
-			return current._gTA(step._ZbD(BigNumber._EPc(position - 1)));
+			return current.Sum(step.Times(BigNumber.FromInt64(position - 1)));
 		}
 		private void BuildSieve() {
-			if (step.Equals(BigNumber._qzA)) {
+			if (step.Equals(BigNumber.ZeroNumber)) {
 				throw new CryptographicException("m_Step should not be ZERO.");
 			}
 			// Calculate the bit count, using only the lower 32 bits
-			int _bit_cnt = limit._BYh(current)._Shh(step)._gTA(BigNumber._ZXf)._DIC();
+			int _bit_cnt = limit.Minus(current).DividedBy(step).Sum(BigNumber.OneNumber).LowInt32();
 			_bit_cnt = (_bit_cnt < MaxSieveSize) ? _bit_cnt : MaxSieveSize;
 			sieve = new bool[_bit_cnt];
 			for (int i = 0; i < PrimeCount; i++) {
-				BigNumber k = step._o4d(BigNumber._EPc(primes[i]));
-				MarkMultiples(sieve, primes[i], current, step, k._DIC());
+				BigNumber k = step.ModInverseOrZero(BigNumber.FromInt64(primes[i]));
+				MarkMultiples(sieve, primes[i], current, step, k.LowInt32());
 			}
 		}
 		/// <summary>
@@ -80,10 +80,10 @@ namespace PdfSigning2 {
 		/// </summary>
 		private void MarkMultiples(bool[] sieveBits, int prime, BigNumber start, BigNumber increment, int inverse) {
 			if (inverse > 0) {
-				BigNumber modBN = start._rgB(BigNumber._EPc(prime));
-				int j = ((prime - modBN._DIC()) * inverse) % prime;
+				BigNumber modBN = start.Reduce(BigNumber.FromInt64(prime));
+				int j = ((prime - modBN.LowInt32()) * inverse) % prime;
 				// For a start of one word or less, prime itself is not marked at its own offset.
-				if ((start._JwF() + 31) / 32 <= 1 && start._gTA(increment._ZbD(BigNumber._EPc(j)))._DIC() == prime)
+				if ((start.SizeInBits() + 31) / 32 <= 1 && start.Sum(increment.Times(BigNumber.FromInt64(j))).LowInt32() == prime)
 					j += prime;
 				while (j < sieve.Length) {
 					sieveBits[j] = true;

@@ -247,14 +247,14 @@ if(key is RSA){
 					privateKey.version.intValue=0; //version
 					// The leading 1 gives a positive sign, so the big-endian bytes are read as
 					// unsigned integers.
-					privateKey.modulus.content=new BigNumber(1,rsaParameters.Modulus)._ryf();
-					privateKey.publicExponent.content=new BigNumber(1,rsaParameters.Exponent)._ryf();
-					privateKey.privateExponent.content=new BigNumber(1,rsaParameters.D)._ryf();
-					privateKey.prime1.content=new BigNumber(1,rsaParameters.P)._ryf();
-					privateKey.prime2.content=new BigNumber(1,rsaParameters.Q)._ryf();
-					privateKey.exponent1.content=new BigNumber(1,rsaParameters.DP)._ryf();
-					privateKey.exponent2.content=new BigNumber(1,rsaParameters.DQ)._ryf();
-					privateKey.coefficient.content=new BigNumber(1,rsaParameters.InverseQ)._ryf();
+					privateKey.modulus.content=new BigNumber(1,rsaParameters.Modulus).ToUnsignedBytes();
+					privateKey.publicExponent.content=new BigNumber(1,rsaParameters.Exponent).ToUnsignedBytes();
+					privateKey.privateExponent.content=new BigNumber(1,rsaParameters.D).ToUnsignedBytes();
+					privateKey.prime1.content=new BigNumber(1,rsaParameters.P).ToUnsignedBytes();
+					privateKey.prime2.content=new BigNumber(1,rsaParameters.Q).ToUnsignedBytes();
+					privateKey.exponent1.content=new BigNumber(1,rsaParameters.DP).ToUnsignedBytes();
+					privateKey.exponent2.content=new BigNumber(1,rsaParameters.DQ).ToUnsignedBytes();
+					privateKey.coefficient.content=new BigNumber(1,rsaParameters.InverseQ).ToUnsignedBytes();
 					privateKey.otherPrimeInfos.lengthKnown=false;
 					return StringHelper._b0F( StringHelper._Dff(new CertificateRequestInfo(){Version = {
 	intValue=0}, //version
@@ -269,11 +269,11 @@ if(key is RSA){
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(true);
 					DssParameters domain = new DssParameters();
-					domain.prime.content=new BigNumber(1,dsaParameters.P)._ryf();
-					domain.subPrime.content=new BigNumber(1,dsaParameters.Q)._ryf();
-					domain.generator.content=new BigNumber(1,dsaParameters.G)._ryf();
+					domain.prime.content=new BigNumber(1,dsaParameters.P).ToUnsignedBytes();
+					domain.subPrime.content=new BigNumber(1,dsaParameters.Q).ToUnsignedBytes();
+					domain.generator.content=new BigNumber(1,dsaParameters.G).ToUnsignedBytes();
 					ModulusInteger privateValue = new ModulusInteger();
-					privateValue.content=new BigNumber(1,dsaParameters.X)._ryf();
+					privateValue.content=new BigNumber(1,dsaParameters.X).ToUnsignedBytes();
 					CertificateRequestInfo keyInfo = new CertificateRequestInfo(){Version = {
 	intValue=0}, //version
 					PrivateKeyAlgorithm = {
@@ -662,7 +662,7 @@ if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 			version.intValue = 2; //v3
 			X509Certificate3 certificate = new X509Certificate3();
 			certificate.Tbs.Version.Inner = version;
-			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper._nQf(serialNumber))._ryf();
+			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper._nQf(serialNumber)).ToUnsignedBytes();
 			certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString=CertificateHelper.OidFromAlgorithmName(hashAlgorithm);
 			certificate.Tbs.Issuer.Entries=CertificateHelper.BuildDerFromBase64(selectedOptions.GetThumbprint());
 			// Filled in by FormatUtcTime with the time tag it chose, so each validity field is
@@ -763,7 +763,7 @@ if(!StringHelper._mZA(containerName)){
 		private static byte[] ToByteArray(BigNumber value){
 if(value == null)
 				return null;
-			return value._ryf();
+			return value.ToUnsignedBytes();
 		}
 		public Hashtable GetDocumentProperties(){
 			return new Hashtable();

@@ -680,7 +680,7 @@ namespace PdfSigning2
         internal static int BytesToInt(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int _qCg(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int ReadBigEndian(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
-        internal static long _OQh(byte[] buffer) { return GetNumber(buffer, 0, Math.Min(buffer.Length, 4)); }
+        internal static long ReadBigEndianWord(byte[] buffer) { return GetNumber(buffer, 0, Math.Min(buffer.Length, 4)); }
 
         internal static long ReadLittleEndian(byte[] buffer, int offset, int length)
         {

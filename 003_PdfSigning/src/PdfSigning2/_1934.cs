@@ -68,7 +68,7 @@ internal class BigNumber
         for (int i=0; i<wordCount; i++)
         {
             CryptoHelpers.FillRandomBytesFrom(generator, buffer);
-            number.Words[i] = (uint)StringHelper._OQh(buffer);
+            number.Words[i] = (uint)StringHelper.ReadBigEndianWord(buffer);
         }
         number.WordCount = wordCount;
         number.Positive = true;
@@ -87,21 +87,21 @@ internal class BigNumber
 
         return new BigNumber(new byte[1])
         {
-            _wKA = magnitude,
-            _vnC = number.Positive ? 1 : 0
+            Magnitude = magnitude,
+            SignValue = number.Positive ? 1 : 0
         };
     }
 
     public static void FromSignedMagnitude(BigNumber source, BigNumber target)
     {
-        int len = source._wKA.Length;
+        int len = source.Magnitude.Length;
         target.WordCount = len;
 
         for (int i = 0; i < len; i++)
-            target.Words[len - 1 - i] = (uint) source._wKA[i];
+            target.Words[len - 1 - i] = (uint) source.Magnitude[i];
 
         // Any non-negative sign value reads as positive.
-        target.Positive = source._vnC >= 0;
+        target.Positive = source.SignValue >= 0;
     }
 
 //***************************************************************************
@@ -1290,18 +1290,18 @@ internal class BigNumber
 
     // ---- Value operations ------------------------------------------------------------------
     // A number made by the constructors and operations below holds its value as a magnitude
-    // (_wKA, most significant word first) and a sign (_vnC: -1, 0 or 1); the word form above
+    // (Magnitude, most significant word first) and a sign (SignValue: -1, 0 or 1); the word form above
     // (Words, WordCount, Positive) is left unallocated. ToSignedMagnitude and FromSignedMagnitude
     // move a value between the two forms. The operations read either form.
 
-    public int[] _wKA;                  // magnitude, most significant word first
-    public int   _vnC;                  // sign: -1, 0 or 1
+    public int[] Magnitude;                  // magnitude, most significant word first
+    public int   SignValue;                  // sign: -1, 0 or 1
 
     public static readonly BigNumber Zero = FromValue(System.Numerics.BigInteger.Zero);
     public static readonly BigNumber One = FromValue(System.Numerics.BigInteger.One);
     public static readonly BigNumber Two = FromValue(2);
-    public static readonly BigNumber _qzA = Zero;      // zero
-    public static readonly BigNumber _ZXf = One;       // one
+    public static readonly BigNumber ZeroNumber = Zero;      // zero
+    public static readonly BigNumber OneNumber = One;       // one
 
     private static readonly int[] SmallPrimes = { 3, 5, 7, 11, 13, 17, 19, 23, 29, 31, 37, 41, 43, 47, 53, 59, 61, 67, 71, 73, 79, 83, 89, 97 };
 
@@ -1377,22 +1377,22 @@ internal class BigNumber
 
     private void SetValue(System.Numerics.BigInteger value)
     {
-        _vnC = value.Sign;
+        SignValue = value.Sign;
         byte[] bytes = System.Numerics.BigInteger.Abs(value).ToByteArray(true, true);
         if (value.IsZero)
         {
-            _wKA = new int[0];
+            Magnitude = new int[0];
             return;
         }
         int count = (bytes.Length + 3) / 4;
-        _wKA = new int[count];
+        Magnitude = new int[count];
         int pos = bytes.Length;
         for (int i = count - 1; i >= 0; i--)
         {
             uint word = 0;
             for (int shift = 0; shift < 32 && pos > 0; shift += 8)
                 word |= (uint)bytes[--pos] << shift;
-            _wKA[i] = (int)word;
+            Magnitude[i] = (int)word;
         }
     }
 
@@ -1412,11 +1412,11 @@ internal class BigNumber
         int count;
         bool negative;
         bool mostSignificantFirst;
-        if (_wKA != null)
+        if (Magnitude != null)
         {
             words = null;
-            count = _wKA.Length;
-            negative = _vnC < 0;
+            count = Magnitude.Length;
+            negative = SignValue < 0;
             mostSignificantFirst = true;
         }
         else
@@ -1429,7 +1429,7 @@ internal class BigNumber
         byte[] bytes = new byte[count * 4];
         for (int i = 0; i < count; i++)
         {
-            uint word = mostSignificantFirst ? (uint)_wKA[count - 1 - i] : words[i];
+            uint word = mostSignificantFirst ? (uint)Magnitude[count - 1 - i] : words[i];
             bytes[4 * i] = (byte)word;
             bytes[4 * i + 1] = (byte)(word >> 8);
             bytes[4 * i + 2] = (byte)(word >> 16);
@@ -1441,20 +1441,20 @@ internal class BigNumber
 
     public static BigNumber ValueOf(long value) => FromValue(value);
     public static BigNumber FromLong(long value) => FromValue(value);
-    public static BigNumber _EPc(long value) => FromValue(value);   // ValueOf
+    public static BigNumber FromInt64(long value) => FromValue(value);   // ValueOf
 
     public BigNumber Add(BigNumber other) => FromValue(Value() + other.Value());
-    public BigNumber _gTA(BigNumber other) => Add(other);
+    public BigNumber Sum(BigNumber other) => Add(other);
     public BigNumber Subtract(BigNumber other) => FromValue(Value() - other.Value());
-    public BigNumber _BYh(BigNumber other) => Subtract(other);
+    public BigNumber Minus(BigNumber other) => Subtract(other);
     public BigNumber Multiply(BigNumber other) => FromValue(Value() * other.Value());
-    public BigNumber _ZbD(BigNumber other) => Multiply(other);
+    public BigNumber Times(BigNumber other) => Multiply(other);
 
     /// <summary>
     /// Quotient truncated toward zero.
     /// </summary>
     public BigNumber Divide(BigNumber other) => FromValue(System.Numerics.BigInteger.Divide(Value(), other.Value()));
-    public BigNumber _Shh(BigNumber other) => Divide(other);
+    public BigNumber DividedBy(BigNumber other) => Divide(other);
 
     /// <summary>
     /// Remainder with the sign of this number.
@@ -1465,7 +1465,7 @@ internal class BigNumber
     /// The least non-negative residue; the modulus must be positive.
     /// </summary>
     public BigNumber Mod(BigNumber modulus) => FromValue(Residue(Value(), modulus.Value()));
-    public BigNumber _rgB(BigNumber modulus) => Mod(modulus);
+    public BigNumber Reduce(BigNumber modulus) => Mod(modulus);
 
     private static System.Numerics.BigInteger Residue(System.Numerics.BigInteger value, System.Numerics.BigInteger modulus)
     {
@@ -1497,7 +1497,7 @@ internal class BigNumber
         }
         return FromValue(System.Numerics.BigInteger.ModPow(b, e, m));
     }
-    public BigNumber _Lyg(BigNumber exponent, BigNumber modulus) => ModPow(exponent, modulus);
+    public BigNumber PowMod(BigNumber exponent, BigNumber modulus) => ModPow(exponent, modulus);
 
     /// <summary>
     /// The inverse modulo modulus; throws when none exists.
@@ -1507,7 +1507,7 @@ internal class BigNumber
     /// <summary>
     /// The inverse modulo modulus, or zero when none exists.
     /// </summary>
-    public BigNumber _o4d(BigNumber modulus)
+    public BigNumber ModInverseOrZero(BigNumber modulus)
     {
         System.Numerics.BigInteger m = modulus.Value();
         System.Numerics.BigInteger v = Residue(Value(), m);
@@ -1542,7 +1542,7 @@ internal class BigNumber
     public int Sign() => Signum();
 
     public int CompareTo(BigNumber other) => Value().CompareTo(other.Value());
-    public int _J8B(BigNumber other) => CompareTo(other);
+    public int CompareWith(BigNumber other) => CompareTo(other);
 
     /// <summary>
     /// Bits in the minimal two's complement form, sign bit excluded.
@@ -1552,7 +1552,7 @@ internal class BigNumber
         System.Numerics.BigInteger v = Value();
         return (int)(v.Sign < 0 ? (-v - 1).GetBitLength() : v.GetBitLength());
     }
-    public int _JwF() => BitLength();
+    public int SizeInBits() => BitLength();
 
     public bool TestBit(int bit) => !((Value() >> bit) & 1).IsZero;
 
@@ -1560,7 +1560,7 @@ internal class BigNumber
     /// The low 32 bits.
     /// </summary>
     public int IntValue() => (int)(uint)(Value() & uint.MaxValue);
-    public int _DIC() => IntValue();
+    public int LowInt32() => IntValue();
 
     public bool IsProbablePrime(int certainty) => certainty <= 0 || IsProbablePrime(System.Numerics.BigInteger.Abs(Value()), certainty);
 
@@ -1628,7 +1628,7 @@ internal class BigNumber
         return bytes;
     }
     public byte[] GetBytes() => ToByteArrayUnsigned();
-    public byte[] _ryf() => ToByteArrayUnsigned();
+    public byte[] ToUnsignedBytes() => ToByteArrayUnsigned();
 
     public override bool Equals(object obj) => obj is BigNumber other && Value().Equals(other.Value());
     public override int GetHashCode() => Value().GetHashCode();
