@@ -58,14 +58,14 @@ namespace PdfSigning2
         /// </summary>
         public override void SetKey(byte[] key)
         {
-            _kK(key, 0);
+            CheckWeakKey(key, 0);
             base.SetKey(key);
         }
 
         /// <summary>
         /// Throws when the 8 key bytes at offset are a weak or semi-weak DES key.
         /// </summary>
-        protected static void _kK(byte[] key, int offset)
+        protected static void CheckWeakKey(byte[] key, int offset)
         {
             ulong value = 0;
             for (int i = 0; i < 8; i++)
@@ -83,7 +83,7 @@ namespace PdfSigning2
 
             internal DesEncryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize)
             {
-                DesEngine._Rgh(key, 0, keySchedule);
+                DesEngine.BuildKeySchedule(key, 0, keySchedule);
                 reuseTransform = true;
                 multipleBlocks = true;
             }
@@ -100,7 +100,7 @@ namespace PdfSigning2
 
             internal DesDecryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize)
             {
-                DesEngine._Rgh(key, 0, keySchedule);
+                DesEngine.BuildKeySchedule(key, 0, keySchedule);
                 reuseTransform = true;
                 multipleBlocks = true;
             }

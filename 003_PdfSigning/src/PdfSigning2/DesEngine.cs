@@ -83,7 +83,7 @@ namespace PdfSigning2
         /// <summary>
         /// Builds the 16 round subkeys of the 8-byte key at offset into schedule (32 words).
         /// </summary>
-        internal static void _Rgh(byte[] key, int offset, uint[] schedule)
+        internal static void BuildKeySchedule(byte[] key, int offset, uint[] schedule)
         {
             ulong k = 0;
             for (int i = 0; i < 8; i++)
@@ -104,7 +104,7 @@ namespace PdfSigning2
         /// <summary>
         /// Encrypts the two-word block in place.
         /// </summary>
-        internal static void _cvg(uint[] block, uint[] schedule)
+        internal static void EncryptWords(uint[] block, uint[] schedule)
         {
             Crypt(block, schedule, false);
         }
@@ -112,7 +112,7 @@ namespace PdfSigning2
         /// <summary>
         /// Decrypts the two-word block in place.
         /// </summary>
-        internal static void _Pdf(uint[] block, uint[] schedule)
+        internal static void DecryptWords(uint[] block, uint[] schedule)
         {
             Crypt(block, schedule, true);
         }

@@ -25,10 +25,10 @@ namespace PdfSigning2 {
 			base.SetKey(key);
 			// Each 8-byte DES subkey is processed on its own, and the third only when it is
 			// present.
-			DesAlgorithmBase._kK(KeyValue, 0);
-			DesAlgorithmBase._kK(KeyValue, 8);
+			DesAlgorithmBase.CheckWeakKey(KeyValue, 0);
+			DesAlgorithmBase.CheckWeakKey(KeyValue, 8);
 			if (KeyValue.Length == 24)
-				DesAlgorithmBase._kK(KeyValue, 16);
+				DesAlgorithmBase.CheckWeakKey(KeyValue, 16);
 		}
 	}
 	/// <summary>
@@ -40,11 +40,11 @@ namespace PdfSigning2 {
 		private uint[] key2Schedule = new uint[32];
 		private uint[] key3Schedule = new uint[32];
 		internal TripleDesDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize) {
-			DesEngine._Rgh(key, 0, key1Schedule);
-			DesEngine._Rgh(key, 8, key2Schedule);
+			DesEngine.BuildKeySchedule(key, 0, key1Schedule);
+			DesEngine.BuildKeySchedule(key, 8, key2Schedule);
 			if (key.Length == 24) {
 				key3Schedule = new uint[32];
-				DesEngine._Rgh(key, 16, key3Schedule);
+				DesEngine.BuildKeySchedule(key, 16, key3Schedule);
 			}
 			else {
 				// With a 16-byte key, K3 reuses K1, which gives two-key triple DES.
@@ -68,11 +68,11 @@ namespace PdfSigning2 {
 		private uint[] key3Schedule = new uint[32];
 
 		internal TripleDesEncryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize) {
-			DesEngine._Rgh(key, 0, key1Schedule);
-			DesEngine._Rgh(key, 8, key2Schedule);
+			DesEngine.BuildKeySchedule(key, 0, key1Schedule);
+			DesEngine.BuildKeySchedule(key, 8, key2Schedule);
 			if (key.Length == 24) {
 				key3Schedule = new uint[32];
-				DesEngine._Rgh(key, 16, key3Schedule);
+				DesEngine.BuildKeySchedule(key, 16, key3Schedule);
 			}
 			else {
 				key3Schedule = key1Schedule;
@@ -93,7 +93,7 @@ namespace PdfSigning2 {
 	}
 	internal class TripleDesCore : TripleDesAlgorithm2 {
 		/// <summary>
-		/// Runs _cvg, _Pdf and _cvg with K1, K2 and K3; DecryptBlock runs the opposite operations
+		/// Runs EncryptWords, DecryptWords and EncryptWords with K1, K2 and K3; DecryptBlock runs the opposite operations
 		/// with the keys in reverse order. Bytes are packed little-endian into two words.
 		/// </summary>
 		internal static void EncryptBlock(byte[] block, uint[] key1, uint[] key2, uint[] key3) {
@@ -104,9 +104,9 @@ namespace PdfSigning2 {
 				ulBlock[j] = (uint)((block[n++] & 0xFF) | ((block[n++] << 8) & 0xFF00) | ((block[n++] << 16) & 0xFF0000) |
 					(uint)((block[n++] << 24) & 0xFF000000));
 
-			DesEngine._cvg(ulBlock, key1);
-			DesEngine._Pdf(ulBlock, key2);
-			DesEngine._cvg(ulBlock, key3);
+			DesEngine.EncryptWords(ulBlock, key1);
+			DesEngine.DecryptWords(ulBlock, key2);
+			DesEngine.EncryptWords(ulBlock, key3);
 
 			j = n = 0;
 			for (; j < 2; j++)
@@ -126,9 +126,9 @@ namespace PdfSigning2 {
 				ulBlock[j] = (uint)((block[n++] & 0xFF) | ((block[n++] << 8) & 0xFF00) | ((block[n++] << 16) & 0xFF0000) |
 					(uint)((block[n++] << 24) & 0xFF000000));
 
-			DesEngine._Pdf(ulBlock, key3);
-			DesEngine._cvg(ulBlock, key2);
-			DesEngine._Pdf(ulBlock, key1);
+			DesEngine.DecryptWords(ulBlock, key3);
+			DesEngine.EncryptWords(ulBlock, key2);
+			DesEngine.DecryptWords(ulBlock, key1);
 
 			j = n = 0;
 			for (; j < 2; j++)
