@@ -38,18 +38,18 @@ namespace PdfSigning2 {
 	/// </summary>
 	internal class TwofishDecryptor : EncryptionTransformBase {
 		/// <summary>
-		/// 40 subkey words and 1024 S-box words, both filled from the key by _H2c.
+		/// 40 subkey words and 1024 S-box words, both filled from the key by ExpandKey.
 		/// </summary>
 		private uint[] subKeys = new uint[32 + 8];
 		private uint[] sBoxes = new uint[1024];
 		internal TwofishDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 16, 16, cipherMode, padding, feedbackSize) {
-			TwofishEngine._H2c(key, subKeys, sBoxes);
+			TwofishEngine.ExpandKey(key, subKeys, sBoxes);
 			reuseTransform = true;
 			multipleBlocks = true;
 		}
 
 		protected override void EncryptBlock() {
-			TwofishEngine._5jG(workBlock, subKeys, sBoxes);
+			TwofishEngine.EncryptInPlace(workBlock, subKeys, sBoxes);
 		}
 	}
 	/// <summary>
@@ -60,7 +60,7 @@ namespace PdfSigning2 {
 		private uint[] subKeys = new uint[32 + 8];
 		private uint[] sBoxes = new uint[1024];
 		internal TwofishEncryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode, System.Security.Cryptography.PaddingMode padding, int feedbackSize) : base(iv, 16, 16, cipherMode, padding, feedbackSize) {
-			TwofishEngine._H2c(key, subKeys, sBoxes);
+			TwofishEngine.ExpandKey(key, subKeys, sBoxes);
 			reuseTransform = true;
 			multipleBlocks = true;
 		}
@@ -68,10 +68,10 @@ namespace PdfSigning2 {
 		protected override void DecryptBlock() {
 			// CFB and OFB decrypt by running the forward cipher.
 			if (mode == System.Security.Cryptography.CipherMode.CFB || mode == System.Security.Cryptography.CipherMode.OFB) {
-				TwofishEngine._5jG(workBlock, subKeys, sBoxes);
+				TwofishEngine.EncryptInPlace(workBlock, subKeys, sBoxes);
 			}
 			else {
-				TwofishEngine._Seb(workBlock, subKeys, sBoxes);
+				TwofishEngine.DecryptInPlace(workBlock, subKeys, sBoxes);
 			}
 		}
 	}

@@ -110,7 +110,7 @@ namespace PdfSigning2
         /// <summary>
         /// Builds the 40 subkeys and the 1024-word S-box tables from the key.
         /// </summary>
-        internal static void _H2c(byte[] key, uint[] subKeys, uint[] sBoxes)
+        internal static void ExpandKey(byte[] key, uint[] subKeys, uint[] sBoxes)
         {
             int length = key.Length <= 16 ? 16 : key.Length <= 24 ? 24 : 32;
             if (key.Length > 32)
@@ -158,7 +158,7 @@ namespace PdfSigning2
         /// <summary>
         /// Encrypts the 16-byte block in place.
         /// </summary>
-        internal static void _5jG(byte[] block, uint[] subKeys, uint[] sBoxes)
+        internal static void EncryptInPlace(byte[] block, uint[] subKeys, uint[] sBoxes)
         {
             uint r0 = ReadWord(block, 0) ^ subKeys[0], r1 = ReadWord(block, 4) ^ subKeys[1];
             uint r2 = ReadWord(block, 8) ^ subKeys[2], r3 = ReadWord(block, 12) ^ subKeys[3];
@@ -180,7 +180,7 @@ namespace PdfSigning2
         /// <summary>
         /// Decrypts the 16-byte block in place.
         /// </summary>
-        internal static void _Seb(byte[] block, uint[] subKeys, uint[] sBoxes)
+        internal static void DecryptInPlace(byte[] block, uint[] subKeys, uint[] sBoxes)
         {
             uint r2 = ReadWord(block, 0) ^ subKeys[4], r3 = ReadWord(block, 4) ^ subKeys[5];
             uint r0 = ReadWord(block, 8) ^ subKeys[6], r1 = ReadWord(block, 12) ^ subKeys[7];
