@@ -61,7 +61,7 @@ namespace PdfSigning2
             this.associatedData = associatedData ?? new byte[0];
             this.tag = tag;
             this.tagBits = tagBits;
-            chacha._2e();
+            chacha.Reset();
             poly.ResetState();
             dataLength = 0;
             phase = StateInitial;
@@ -117,10 +117,10 @@ namespace PdfSigning2
             if (phase != StateData)
             {
                 // The Poly1305 key is the first 32 bytes of the block at the initial counter.
-                chacha._2e();
-                chacha._xVG(key, nonce, initialCounter);
+                chacha.Reset();
+                chacha.Initialize(key, nonce, initialCounter);
                 byte[] polyKey = new byte[64];
-                chacha._tuF(polyKey);
+                chacha.XorKeyStream(polyKey);
                 poly.ResetState();
                 poly.SetKey(polyKey);
                 poly.Update(associatedData, 0, associatedData.Length);
@@ -133,13 +133,13 @@ namespace PdfSigning2
                 data = new byte[0];
             if (encrypt)
             {
-                chacha._tuF(data);
+                chacha.XorKeyStream(data);
                 poly.Update(data, 0, data.Length);
             }
             else
             {
                 poly.Update(data, 0, data.Length);
-                chacha._Ub(data);
+                chacha.Decrypt(data);
             }
             dataLength += data.Length;
             return data;

@@ -19,13 +19,13 @@ namespace PdfSigning2
 
         public WideBlockCore()
         {
-            _2e();
+            Reset();
         }
 
         /// <summary>
         /// Clears the key, nonce, counter and key stream.
         /// </summary>
-        public void _2e()
+        public void Reset()
         {
             Array.Clear(state, 0, 16);
             Array.Clear(keyStream, 0, 64);
@@ -35,7 +35,7 @@ namespace PdfSigning2
         /// <summary>
         /// Keys the stream: a 32-byte key, a 12 or 8-byte nonce and the first block counter.
         /// </summary>
-        public void _xVG(byte[] key, byte[] nonce, long counter)
+        public void Initialize(byte[] key, byte[] nonce, long counter)
         {
             if (key == null || key.Length != 32)
                 throw new CryptographicException("Invalid key size.");
@@ -66,7 +66,7 @@ namespace PdfSigning2
         /// <summary>
         /// XORs the next data.Length bytes of key stream into data.
         /// </summary>
-        public void _tuF(byte[] data)
+        public void XorKeyStream(byte[] data)
         {
             for (int i = 0; i < data.Length; i++)
             {
@@ -79,9 +79,9 @@ namespace PdfSigning2
         /// <summary>
         /// Decryption is the same XOR with the key stream.
         /// </summary>
-        public void _Ub(byte[] data)
+        public void Decrypt(byte[] data)
         {
-            _tuF(data);
+            XorKeyStream(data);
         }
 
         private void NextBlock()

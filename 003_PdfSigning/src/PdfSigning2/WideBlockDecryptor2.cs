@@ -12,7 +12,7 @@ namespace PdfSigning2
         internal WideBlockDecryptor2(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, long counter) :
             base(iv, 64, 64, cipherMode, paddingMode, 64)
 		{
-            core._xVG(key, iv, counter);
+            core.Initialize(key, iv, counter);
 			usesAead = true;
 			reuseTransform = true;
 			multipleBlocks = true;
@@ -20,7 +20,7 @@ namespace PdfSigning2
 
 		protected override void DecryptBlock()
 		{
-			core._Ub(workBlock);
+			core.Decrypt(workBlock);
 		}
 	}
 }

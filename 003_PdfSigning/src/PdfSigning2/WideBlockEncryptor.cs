@@ -13,7 +13,7 @@ namespace PdfSigning2
         internal WideBlockEncryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, long counter) :
             base(iv, 64, 64, cipherMode, paddingMode, 64)
 		{
-            core._xVG(key, iv, counter);
+            core.Initialize(key, iv, counter);
 			usesAead = true;
 			reuseTransform = true;
 			multipleBlocks = true;
@@ -25,13 +25,13 @@ namespace PdfSigning2
 		/// </summary>
 		public void Reinitialize(byte[] key, byte[] iv, long counter)
 		{
-			core._2e();
-			core._xVG(key, iv, counter);
+			core.Reset();
+			core.Initialize(key, iv, counter);
 		}
 
 		protected override void EncryptBlock()
 		{
-			core._tuF(workBlock);
+			core.XorKeyStream(workBlock);
 		}
 	}
 }
