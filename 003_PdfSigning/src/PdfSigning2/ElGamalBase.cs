@@ -64,16 +64,16 @@ namespace PdfSigning2 {
             return ExportElGamalParameters(includePrivateParameters);
         }
         public override void ImportElGamalParameters(ElGamalParameters parameters) {
-            BigNumber g = null;
+            BigNumber parsedPrime = null;
             // The prime is parsed as a positive big-endian number, and a zero value is rejected
             // together with a missing generator or public value.
-            if(parameters.Prime == null || ((g = new BigNumber(1, parameters.Prime)).LowInt32() == 0)
+            if(parameters.Prime == null || ((parsedPrime = new BigNumber(1, parameters.Prime)).LowInt32() == 0)
                 || parameters.Generator == null || parameters.PublicValue == null)
                 throw new CryptographicException("Specified ElGamal parameters are invalid.");
             // The key size follows the bit length of the imported prime, not the size chosen at
             // construction.
-            KeySizeValue = g.SizeInBits();
-            prime = g;
+            KeySizeValue = parsedPrime.SizeInBits();
+            prime = parsedPrime;
             generator = new BigNumber(1, parameters.Generator);
             if(parameters.PublicValue != null) publicValue = new BigNumber(1, parameters.PublicValue);
             if(parameters.PrivateValue != null) privateValue = new BigNumber(1, parameters.PrivateValue);

@@ -70,8 +70,8 @@ namespace PdfSigning2 {
 			_bit_cnt = (_bit_cnt < MaxSieveSize) ? _bit_cnt : MaxSieveSize;
 			sieve = new bool[_bit_cnt];
 			for (int i = 0; i < PrimeCount; i++) {
-				BigNumber k = step.ModInverseOrZero(BigNumber.FromInt64(primes[i]));
-				MarkMultiples(sieve, primes[i], current, step, k.LowInt32());
+				BigNumber stepInverse = step.ModInverseOrZero(BigNumber.FromInt64(primes[i]));
+				MarkMultiples(sieve, primes[i], current, step, stepInverse.LowInt32());
 			}
 		}
 		/// <summary>
