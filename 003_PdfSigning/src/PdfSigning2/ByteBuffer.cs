@@ -32,7 +32,7 @@ namespace PdfSigning2
         public byte[] GetBuffer() { return data; }
 
         public int GetLength() { return length; }
-        public int _GeC() { return length; }
+        public int ByteCount() { return length; }
 
         /// <summary>Cuts the content to newLength bytes, or pads it with zero bytes.</summary>
         public void SetLength(int newLength)
@@ -43,11 +43,11 @@ namespace PdfSigning2
             length = newLength;
         }
         public void Truncate(int newLength) { if (newLength < length) SetLength(newLength); }
-        public void _heE(int newLength) { Truncate(newLength); }
+        public void TruncateTo(int newLength) { Truncate(newLength); }
 
         public void Clear() { length = 0; }
         public void Reset() { length = 0; }
-        public void _9gE() { length = 0; }
+        public void ResetLength() { length = 0; }
 
         /// <summary>Ends a write: white space (space, tab, CR, LF, FF, NUL) at both ends is dropped.</summary>
         public void Flush() { Trim(); }
@@ -63,11 +63,11 @@ namespace PdfSigning2
             return result;
         }
         public byte[] GetBytes() { return ToArray(); }
-        public byte[] _jRf() { return ToArray(); }
+        public byte[] ToByteArray() { return ToArray(); }
 
         public string GetString() { return Encoding.Latin1.GetString(data, 0, length); }
         public string GetText() { return GetString(); }
-        public string _gDd() { return GetString(); }
+        public string ToText() { return GetString(); }
         public override string ToString() { return GetString(); }
 
         public char CharAt(int index) { return (char)ByteAt(index); }
@@ -93,9 +93,9 @@ namespace PdfSigning2
             if (other == null || other.Length != length) return false;
             return data.AsSpan(0, length).SequenceEqual(other);
         }
-        public bool _3P(byte[] other) { return ContentEquals(other); }
+        public bool EqualsBytes(byte[] other) { return ContentEquals(other); }
         public bool EqualsString(string text) { return text != null && ContentEquals(Encoding.Latin1.GetBytes(text)); }
-        public bool _AcH(string text) { return EqualsString(text); }
+        public bool EqualsText(string text) { return EqualsString(text); }
 
         public bool StartsWith(string text)
         {
@@ -124,9 +124,9 @@ namespace PdfSigning2
 
         public void Assign(byte[] bytes) { AssignRange(bytes, 0, bytes.Length); }
         public void SetBytes(byte[] bytes) { Assign(bytes); }
-        public void _ApH(byte[] bytes) { Assign(bytes); }
+        public void AssignBytes(byte[] bytes) { Assign(bytes); }
         public void AssignFirst(byte[] bytes, int count) { AssignRange(bytes, 0, count); }
-        public void _x9h(byte[] bytes, int count) { AssignRange(bytes, 0, count); }
+        public void AssignFirstBytes(byte[] bytes, int count) { AssignRange(bytes, 0, count); }
         public void SetRange(byte[] bytes, int offset, int count) { AssignRange(bytes, offset, count); }
 
         public void AssignRange(byte[] bytes, int offset, int count)
@@ -177,13 +177,13 @@ namespace PdfSigning2
         public void Append(byte[] bytes, int offset, int count) { AppendRange(bytes, offset, count); }
         public void Write(byte[] bytes, int offset, int count) { AppendRange(bytes, offset, count); }
         public void WriteRange(byte[] bytes, int offset, int count) { AppendRange(bytes, offset, count); }
-        public void _JqF(byte[] bytes, int offset, int count) { AppendRange(bytes, offset, count); }
+        public void PutRange(byte[] bytes, int offset, int count) { AppendRange(bytes, offset, count); }
         public void Append(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
         public void AppendBytes(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
         public void AppendBytes(byte[] bytes, int count) { AppendRange(bytes, 0, count); }
         public void Write(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
         public void WriteBytes(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
-        public void _Wyg(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
+        public void PutBytes(byte[] bytes) { AppendRange(bytes, 0, bytes.Length); }
 
         public void AppendByte(int b)
         {
@@ -192,10 +192,10 @@ namespace PdfSigning2
         }
         public void Append(byte b) { AppendByte(b); }
         public void WriteByte(int b) { AppendByte(b); }
-        public void _9ED(int b) { AppendByte(b); }
+        public void PutByte(int b) { AppendByte(b); }
         public void AppendChar(char c) { AppendByte(c); }
         public void WriteChar(char c) { AppendByte(c); }
-        public void _6VA(char c) { AppendByte(c); }
+        public void PutChar(char c) { AppendByte(c); }
 
         /// <summary>Appends count bytes of the given value.</summary>
         public void Fill(int count, int value)
@@ -208,7 +208,7 @@ namespace PdfSigning2
         public void AppendText(string text) { AppendString(text); }
         public void AppendAscii(string text) { AppendString(text); }
         public void WriteString(string text) { AppendString(text); }
-        public void _NSf(string text) { AppendString(text); }
+        public void PutString(string text) { AppendString(text); }
 
         /// <summary>Appends the first count chars of text and returns how many it appended.</summary>
         public int AppendString(string text, int count)

@@ -50,7 +50,7 @@ internal class EntryLookup {
       if (idx.Count>0) {
         // With several survivors the earliest record in the file wins.
         EntryRecord x3=(EntryRecord)entries._GUb((int)idx[0]);
-        serviceName._0ee(x3.Service._jRf(),x3.Service._GeC());
+        serviceName._0ee(x3.Service.ToByteArray(),x3.Service.ByteCount());
         realmName._1lB(x3.Principal);
         output._sYC();
         // Components are joined with '/', e.g. HTTP and host give "HTTP/host".

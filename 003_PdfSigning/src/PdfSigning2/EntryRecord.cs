@@ -34,7 +34,7 @@ internal class EntryRecord {
     Lifetime=buffer.ReadByte();
     ServiceType=buffer.ReadInt16();
     int len=buffer.ReadInt16();
-    Service._x9h(buffer.ReadBytes(len),len);
+    Service.AssignFirstBytes(buffer.ReadBytes(len),len);
     // A trailing 32-bit value is read only when at least 4 bytes of the record remain.
     if (TotalLength-buffer.GetPosition()+startPos>=4)
        Extra=buffer.ReadInt32();

@@ -44,8 +44,8 @@ internal class FontInfo{
 			}
 			if (toUnicode is PdfStream) {
 				ByteBuffer data = new ByteBuffer();
-				data._Wyg(((PdfStream)toUnicode).GetDecodedData());
-				string[] lines = StringHelper._zLG(data._gDd(), "\n");
+				data.PutBytes(((PdfStream)toUnicode).GetDecodedData());
+				string[] lines = StringHelper._zLG(data.ToText(), "\n");
 				bool inCharMap = false;
 				bool inRangeMap = false;
 				foreach (string line in lines) {

@@ -529,7 +529,7 @@ namespace PdfSigning2 {
                     if (onValue.Length > 0) {
                         if (kind != FormFieldKind.RadioButton) {
                             ByteBuffer buffer = new ByteBuffer();
-                            buffer._NSf(onValue);
+                            buffer.PutString(onValue);
                             GetWidgetDictionary().SetBuffer("T", buffer, true);
                         } else {
                             string oldName = "";
@@ -574,7 +574,7 @@ namespace PdfSigning2 {
                 if (force || TooltipDirty) {
                     if (tooltip.Length > 0) {
                         ByteBuffer buffer = new ByteBuffer();
-                        buffer._NSf(tooltip);
+                        buffer.PutString(tooltip);
                         GetWidgetDictionary().SetBuffer("TU", buffer, true);
                     } else {
                         GetWidgetDictionary().RemoveKey("TU");
@@ -871,15 +871,15 @@ namespace PdfSigning2 {
                                 optArray.Add(pair);
                                 ByteBuffer pairBuffer = new ByteBuffer();
                                 PdfHelper.WriteTextString(parts[1], pairBuffer);
-                                pair.AddRaw(pairBuffer._jRf(), 0);
+                                pair.AddRaw(pairBuffer.ToByteArray(), 0);
                                 pairBuffer = new ByteBuffer();
                                 PdfHelper.WriteTextString(parts[0], pairBuffer);
-                                pair.AddRaw(pairBuffer._jRf(), 0);
+                                pair.AddRaw(pairBuffer.ToByteArray(), 0);
                                 pair.SetFormatted(true);
                             } else {
                                 ByteBuffer itemBuffer = new ByteBuffer();
                                 PdfHelper.WriteTextString(line, itemBuffer);
-                                optArray.AddRaw(itemBuffer._jRf(), 0);
+                                optArray.AddRaw(itemBuffer.ToByteArray(), 0);
                             }
                         }
 
@@ -920,7 +920,7 @@ namespace PdfSigning2 {
                             }
 
                             ByteBuffer jsBuffer = new ByteBuffer();
-                            jsBuffer._NSf(javaScriptAction);
+                            jsBuffer.PutString(javaScriptAction);
                             action.SetBuffer("JS", jsBuffer, true);
                             action.SetAutoRebuild(true);
                         } else {
@@ -1829,13 +1829,13 @@ namespace PdfSigning2 {
         private string ReadTextEntry(PdfDictionary dict, string key) {
             ByteBuffer buffer = new ByteBuffer();
             dict.GetBytesInto(key, false, buffer);
-            return PdfHelper.ReadTextString(buffer._jRf());
+            return PdfHelper.ReadTextString(buffer.ToByteArray());
         }
 
         private string DecodeString(PdfString str) {
             ByteBuffer buffer = new ByteBuffer();
             str.WriteString(buffer);
-            return PdfHelper.ReadTextString(buffer._jRf());
+            return PdfHelper.ReadTextString(buffer.ToByteArray());
         }
 
         /// <summary>

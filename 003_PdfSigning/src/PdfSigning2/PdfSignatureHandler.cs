@@ -430,7 +430,7 @@ namespace PdfSigning2
 
         ByteBuffer contents = new ByteBuffer();
         a.GetBytesInto("Contents", true, contents);
-        SignatureEngine.Load(contents._jRf());
+        SignatureEngine.Load(contents.ToByteArray());
 
         // Both Adobe subfilters set SignatureMode to 1. Only the detached one allows SHA-256 when
         // the dictionary is written back.
@@ -856,7 +856,7 @@ namespace PdfSigning2
           if (requestedFormat == SignatureFormat.Pkcs7)
           {
             Document.UpdateDigest(a);
-            b._9gE();
+            b.ResetLength();
             return;
           }
 
@@ -949,7 +949,7 @@ namespace PdfSigning2
             signedData = generator.EncodeSignedData();
           }
 
-          b._ApH(signedData);
+          b.AssignBytes(signedData);
         }
         else
         {
@@ -1021,7 +1021,7 @@ namespace PdfSigning2
             }
           }
 
-          b._ApH(token);
+          b.AssignBytes(token);
         }
       }
       
@@ -1623,7 +1623,7 @@ namespace PdfSigning2
               {
                 ByteBuffer timeBuffer = new ByteBuffer();
                 vriEntry.GetBytesInto("TU", false, timeBuffer);
-                string timeText = PdfHelper.ReadTextString(timeBuffer._jRf());
+                string timeText = PdfHelper.ReadTextString(timeBuffer.ToByteArray());
                 if (timeText.Length > 0)
                 {
                   TimestampPolicy = PdfHelper.ParseDate(timeText);

@@ -212,24 +212,24 @@ namespace PdfSigning2 {
 				FillCryptParams(stringFilter, 2, stringFilterName);
 				FillCryptParams(streamFilter, 1, streamFilterName);
 				// An empty filter name returned by FillCryptParams falls back to StdCF.
-				if ((stringFilterName._GeC() == 0)) {
-					stringFilterName._NSf("StdCF");
+				if ((stringFilterName.ByteCount() == 0)) {
+					stringFilterName.PutString("StdCF");
 				}
-				if ((streamFilterName._GeC() == 0)) {
-					streamFilterName._NSf("StdCF");
+				if ((streamFilterName.ByteCount() == 0)) {
+					streamFilterName.PutString("StdCF");
 				}
 				value = dictionary.GetValue("StmF");
 				if ((value == null)) {
 					value = PdfName.Create(Document.Document);
 					dictionary.AddEntry("StmF", value);
 				}
-				((PdfName) value).SetName(streamFilterName._gDd());
+				((PdfName) value).SetName(streamFilterName.ToText());
 				value = dictionary.GetValue("StrF");
 				if ((value == null)) {
 					value = PdfName.Create(Document.Document);
 					dictionary.AddEntry("StrF", value);
 				}
-				((PdfName) value).SetName(stringFilterName._gDd());
+				((PdfName) value).SetName(stringFilterName.ToText());
 				PdfDictionary cryptFilters = dictionary.GetDictionary("CF", false);
 				if ((cryptFilters == null)) {
 					cryptFilters = PdfDictionary.Create(Document.Document);
@@ -238,11 +238,11 @@ namespace PdfSigning2 {
 				}
 				WriteCryptFilter(streamFilter, _streamCryptMethod);
 				WriteCryptFilter(stringFilter, _stringCryptMethod);
-				cryptFilters.AddEntry(streamFilterName._gDd(), streamFilter);
+				cryptFilters.AddEntry(streamFilterName.ToText(), streamFilter);
 				// A string filter with the same name as the stream filter is not added again; the
 				// stream entry written first is the one kept.
-				if (!(stringFilterName._AcH(streamFilterName._gDd()))) {
-					cryptFilters.AddEntry(stringFilterName._gDd(), stringFilter);
+				if (!(stringFilterName.EqualsText(streamFilterName.ToText()))) {
+					cryptFilters.AddEntry(stringFilterName.ToText(), stringFilter);
 				}
 			}
 			return;
@@ -721,15 +721,15 @@ namespace PdfSigning2 {
 				InitializeAes(stream, iv, true);
 				byte[] encrypted = RunAes(data, 0, data.Length, true);
 				ByteBuffer output = new ByteBuffer();
-				output._x9h(iv, 16);
-				output._Wyg(encrypted);
-				stream.SetData(output._jRf());
+				output.AssignFirstBytes(iv, 16);
+				output.PutBytes(encrypted);
+				stream.SetData(output.ToByteArray());
 			} else if (CryptMethod == 4) {
 				ByteBuffer output = new ByteBuffer();
 				PrepareCustomEncrypt(stream);
 				CustomEncryptBlock(data, 0, data.Length, output);
 				FinishCustomEncrypt(output);
-				stream.SetData(output._jRf());
+				stream.SetData(output.ToByteArray());
 			} else {
 				throw new EngineException(852, "Unsupported encryption algorithm: " + CryptMethod.ToString());
 			}
@@ -856,7 +856,7 @@ namespace PdfSigning2 {
 				PrepareCustomDecrypt(stream);
 				CustomDecryptBlock(data, 0, length, output);
 				FinishCustomDecrypt(output);
-				stream.SetData(output._jRf());
+				stream.SetData(output.ToByteArray());
 				stream.SetPendingData(data);
 			} else {
 				throw new EngineException(852, "Unsupported encryption algorithm: " + CryptMethod.ToString());
@@ -907,15 +907,15 @@ namespace PdfSigning2 {
 				InitializeAes(value, iv, true);
 				byte[] encrypted = RunAes(data, 0, length, true);
 				ByteBuffer output = new ByteBuffer();
-				output._x9h(iv, 16);
-				output._Wyg(encrypted);
-				value.SetValue(output._jRf());
+				output.AssignFirstBytes(iv, 16);
+				output.PutBytes(encrypted);
+				value.SetValue(output.ToByteArray());
 			} else if (CryptMethod == 4) {
 				ByteBuffer output = new ByteBuffer();
 				PrepareCustomEncrypt(value);
 				CustomEncryptBlock(data, 0, length, output);
 				FinishCustomEncrypt(output);
-				value.SetValue(output._jRf());
+				value.SetValue(output.ToByteArray());
 			} else {
 				throw new EngineException(852, "Unsupported encryption algorithm: " + CryptMethod.ToString());
 			}
@@ -965,7 +965,7 @@ namespace PdfSigning2 {
 				PrepareCustomDecrypt(value);
 				CustomDecryptBlock(data, 0, length, output);
 				FinishCustomDecrypt(output);
-				value.SetValue(output._jRf());
+				value.SetValue(output.ToByteArray());
 			} else {
 				throw new EngineException(852, "Unsupported encryption algorithm: " + CryptMethod.ToString());
 			}
@@ -984,7 +984,7 @@ namespace PdfSigning2 {
 			_rc4Cipher = new CryptoProvider();
 			// RC4 is a stream cipher, so the zero IV and the CBC mode are passed only to satisfy
 			// the provider signature.
-			_rc4Cipher.InitializeSymmetric("rc4", key._jRf(), iv, (!encrypt), CipherMode.CBC, PaddingMode.None);
+			_rc4Cipher.InitializeSymmetric("rc4", key.ToByteArray(), iv, (!encrypt), CipherMode.CBC, PaddingMode.None);
 			return;
 		}
 		
@@ -1005,7 +1005,7 @@ namespace PdfSigning2 {
 			// decrypt it is the prefix of the ciphertext.
 			ArrayUtil._gGG(ivSource, 0, iv, 0, 16);
 			_aesCipher = new CryptoProvider();
-			_aesCipher.InitializeSymmetric("aes", key._jRf(), iv, (!encrypt), CipherMode.CBC, PaddingMode.PKCS7);
+			_aesCipher.InitializeSymmetric("aes", key.ToByteArray(), iv, (!encrypt), CipherMode.CBC, PaddingMode.PKCS7);
 			return;
 		}
 		
@@ -1045,25 +1045,25 @@ namespace PdfSigning2 {
 					}
 				}
 				AppendKeyPrefix(key);
-				int keySize = key._GeC();
+				int keySize = key.ByteCount();
 				// Per-object key material: the first three bytes of the object number and two
 				// bytes of the generation, low byte first. Example: object 300, generation 0
 				// appends 2C 01 00 00 00.
-				key._9ED((byte)((uint)objectNumber & (uint)255));
-				key._9ED((byte)((uint)(objectNumber >> 8) & (uint)255));
-				key._9ED((byte)((uint)(objectNumber >> 16) & (uint)255));
-				key._9ED((byte)((uint)generation & (uint)255));
-				key._9ED((byte)((uint)(generation >> 8) & (uint)255));
+				key.PutByte((byte)((uint)objectNumber & (uint)255));
+				key.PutByte((byte)((uint)(objectNumber >> 8) & (uint)255));
+				key.PutByte((byte)((uint)(objectNumber >> 16) & (uint)255));
+				key.PutByte((byte)((uint)generation & (uint)255));
+				key.PutByte((byte)((uint)(generation >> 8) & (uint)255));
 				// Version 2 (AESV2 streams) appends four more salt bytes before hashing; RC4
 				// objects never get them, so the derived keys differ between the two ciphers.
 				if (version == 2) {
-					key._9ED(115);
-					key._9ED(65);
-					key._9ED(108);
-					key._9ED(84);
+					key.PutByte(115);
+					key.PutByte(65);
+					key.PutByte(108);
+					key.PutByte(84);
 				}
-				byte[] hash = PdfHelper.ComputeMd5(key._jRf());
-				key._ApH(hash);
+				byte[] hash = PdfHelper.ComputeMd5(key.ToByteArray());
+				key.AssignBytes(hash);
 				// The usable key length is the base key plus the five object bytes, capped at 16.
 				// Example: a 5-byte base key gives 10 bytes, and a 16-byte base key gives 21,
 				// which is capped to 16.
@@ -1073,7 +1073,7 @@ namespace PdfSigning2 {
 				}
 				// The buffer now holds the MD5 digest alone; truncating keeps its first keySize
 				// bytes as the object key.
-				key._heE(keySize);
+				key.TruncateTo(keySize);
 			}
 			return;
 		}
@@ -1082,7 +1082,7 @@ namespace PdfSigning2 {
 		{
 			PdfObject value = null;
 			PdfObject title = null;
-			output._9gE();
+			output.ResetLength();
 			CryptoProvider fieldsHash = new CryptoProvider();
 			string algorithmName = PdfHelper.HashAlgorithmName(digestCode);
 			fieldsHash.InitializeHash(algorithmName);
@@ -1100,17 +1100,17 @@ namespace PdfSigning2 {
 							for (int j = 0; j < fieldCount; j++) {
 								PdfObject field = fields.GetResolved(j, true);
 								if (PdfObject.IsType(field, 4)) {
-									fieldName._9gE();
+									fieldName.ResetLength();
 									title = ((PdfDictionary) field).GetValue("T");
 									if (PdfObject.IsType(title, 14)) {
-										fieldName._ApH(((PdfString) title).GetContent());
-										if (fieldName._GeC() == 0) {
+										fieldName.AssignBytes(((PdfString) title).GetContent());
+										if (fieldName.ByteCount() == 0) {
 											((PdfString) title).WriteString(fieldName);
 										}
 									}
 									// A field is hashed once for each listed name it matches, in
 									// the order of FieldNames.
-									if (fieldName._AcH(reference.FieldNames[i])) {
+									if (fieldName.EqualsText(reference.FieldNames[i])) {
 										HashFormField(signer.Document, fieldsHash, (PdfDictionary) field, visited, hashed);
 									}
 								}
@@ -1121,7 +1121,7 @@ namespace PdfSigning2 {
 						emptyHash.AppendHashData(PdfConstants.EmptyBytes, true);
 						byte[] emptyDigest = emptyHash.FinishHash();
 						fieldsHash.AppendHashDataRange(emptyDigest, 0, emptyDigest.Length, true);
-						output._ApH(fieldsHash.FinishHash());
+						output.AssignBytes(fieldsHash.FinishHash());
 					}
 				}
 			}
@@ -1289,18 +1289,18 @@ namespace PdfSigning2 {
 									case '\n':
 										continue;
 								}
-								buffer._6VA(ch);
+								buffer.PutChar(ch);
 							}
 						} else {
-							buffer._ApH(bytes);
+							buffer.AssignBytes(bytes);
 						}
 						// Empty strings, including ones that become empty after stripping, add
 						// nothing to the hash, not even the type tag.
-						if (buffer._GeC() > 0) {
-							PdfHelper.WriteInt32WithEndian(buffer._GeC(), false, intBytes, 0);
+						if (buffer.ByteCount() > 0) {
+							PdfHelper.WriteInt32WithEndian(buffer.ByteCount(), false, intBytes, 0);
 							hash.AppendHashDataRange(CharClassTable._8MC, 0, 1, false);
 							hash.AppendHashDataRange(intBytes, 0, 4, false);
-							hash.AppendHashDataRange(buffer._jRf(), 0, buffer._GeC(), false);
+							hash.AppendHashDataRange(buffer.ToByteArray(), 0, buffer.ByteCount(), false);
 						}
 					} else if (PdfObject.IsType(value, 4)) {
 						PdfDictionary dictionary = (PdfDictionary) value;
@@ -1624,7 +1624,7 @@ namespace PdfSigning2 {
 			HashEmbeddedFiles(signer, documentHash, visited, hashed);
 			documentHash.AppendHashDataRange(emptyDigest, 0, emptyDigest.Length, true);
 			byte[] result = documentHash.FinishHash();
-			output._ApH(result);
+			output.AssignBytes(result);
 			return;
 		}
 		
@@ -1912,19 +1912,19 @@ namespace PdfSigning2 {
 			ByteBuffer secondName = new ByteBuffer();
 			AppendFullFieldName(first, firstName);
 			AppendFullFieldName(second, secondName);
-			int result = PdfHelper.CompareBytes(firstName._jRf(), secondName._jRf());
+			int result = PdfHelper.CompareBytes(firstName.ToByteArray(), secondName.ToByteArray());
 			if (result == 0) {
 				first.GetBytesInto("NM", false, firstName);
 				second.GetBytesInto("NM", false, secondName);
 				// Annotations without NM sort after those that have one, whichever of the two is
 				// passed first.
-				if (firstName._GeC() == 0) {
+				if (firstName.ByteCount() == 0) {
 					return 1;
 				}
-				if (secondName._GeC() == 0) {
+				if (secondName.ByteCount() == 0) {
 					return -1;
 				}
-				return PdfHelper.CompareBytes(firstName._jRf(), secondName._jRf());
+				return PdfHelper.CompareBytes(firstName.ToByteArray(), secondName.ToByteArray());
 			}
 			return result;
 		}
@@ -1940,7 +1940,7 @@ namespace PdfSigning2 {
 				if (PdfObject.IsType(value, 14)) {
 					byte[] title = ((PdfString) value).DecodeString();
 					if (title.Length != 0) {
-						name._ApH(title);
+						name.AssignBytes(title);
 					}
 				}
 				value = current.ResolveValue("Parent", true);
@@ -1970,7 +1970,7 @@ namespace PdfSigning2 {
 					// This assumes WriteString replaces the buffer contents on each call.
 					current.Certificate.WriteString(currentName);
 					previous.Certificate.WriteString(previousName);
-					if (PdfHelper.CompareBytes(currentName._jRf(), previousName._jRf()) < 0) {
+					if (PdfHelper.CompareBytes(currentName.ToByteArray(), previousName.ToByteArray()) < 0) {
 						files.RemoveAt(j);
 						files.Insert(j - 1, current);
 						swapped = true;

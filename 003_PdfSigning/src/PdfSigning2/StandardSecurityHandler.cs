@@ -44,7 +44,7 @@ namespace PdfSigning2
 		public bool CheckUserPassword(string passwd)
 		{
 			ByteBuffer buffer = new ByteBuffer();
-			buffer._NSf(passwd);
+			buffer.PutString(passwd);
 			return this.AuthenticateUser(buffer);
 		}
 
@@ -56,18 +56,18 @@ namespace PdfSigning2
 		public bool CheckOwnerPassword(string passwd)
 		{
 			ByteBuffer buffer = new ByteBuffer();
-			buffer._NSf(passwd);
+			buffer.PutString(passwd);
 			return this.AuthenticateOwner(buffer);
 		}
 
 		public string GetOwnerPassword()
 		{
-			return this._ownerPassword._gDd();
+			return this._ownerPassword.ToText();
 		}
 
 		public string GetUserPassword()
 		{
-			return this._userPassword._gDd();
+			return this._userPassword.ToText();
 		}
 
 		/// <summary>
@@ -77,9 +77,9 @@ namespace PdfSigning2
 		/// </summary>
 		public bool ArePasswordsInvalid(string userPassword, string ownerPassword)
 		{
-			if (this._ownerValue._GeC() > 0 || this._userValue._GeC() > 0)
+			if (this._ownerValue.ByteCount() > 0 || this._userValue.ByteCount() > 0)
 			{
-				if (!this._userPassword._AcH(userPassword))
+				if (!this._userPassword.EqualsText(userPassword))
 				{
 					if (this.AuthenticateUser(this._userPassword))
 					{
@@ -90,7 +90,7 @@ namespace PdfSigning2
 						return true;
 					}
 				}
-				if (!this._ownerPassword._AcH(ownerPassword))
+				if (!this._ownerPassword.EqualsText(ownerPassword))
 				{
 					if (this.OwnerPasswordMatches())
 					{
@@ -118,21 +118,21 @@ namespace PdfSigning2
 		{
 			base.ClearExcludedObjects();
 			this.Revision = 3;
-			this._ownerValue._9gE();
-			this._userValue._9gE();
-			this._ownerEncryptedKey._9gE();
-			this._userEncryptedKey._9gE();
-			this._encryptionKey._9gE();
-			this._permsValue._9gE();
-			this._generatedOwnerValue._9gE();
-			this._generatedUserValue._9gE();
+			this._ownerValue.ResetLength();
+			this._userValue.ResetLength();
+			this._ownerEncryptedKey.ResetLength();
+			this._userEncryptedKey.ResetLength();
+			this._encryptionKey.ResetLength();
+			this._permsValue.ResetLength();
+			this._generatedOwnerValue.ResetLength();
+			this._generatedUserValue.ResetLength();
 			this._permissions = 0;
 			this._keyLength = 128;
 			this._version = 2;
 			this.PermissionFlags.ClearAll();
-			this._userPassword._9gE();
-			this._ownerPassword._9gE();
-			this._recoveredUserPassword._9gE();
+			this._userPassword.ResetLength();
+			this._ownerPassword.ResetLength();
+			this._recoveredUserPassword.ResetLength();
 			this.EncryptMetadata = true;
 		}
 
@@ -148,8 +148,8 @@ namespace PdfSigning2
 
 		public override void OnPasswordSet(string userPassword, string ownerPassword)
 		{
-			this._userPassword._NSf(userPassword);
-			this._ownerPassword._NSf(ownerPassword);
+			this._userPassword.PutString(userPassword);
+			this._ownerPassword.PutString(ownerPassword);
 		}
 
 		/// <summary>
@@ -219,10 +219,10 @@ namespace PdfSigning2
 			if (this.Revision != 5 && this.Revision != 6)
 			{
 				this.ComputeOwnerValue(this._ownerValue);
-				dictionary.SetBytes("O", this._ownerValue._jRf(), 0, false);
+				dictionary.SetBytes("O", this._ownerValue.ToByteArray(), 0, false);
 				this.PadPassword(this._userPassword, password);
 				this.ComputeUserValue(password, this._userValue);
-				dictionary.SetBytes("U", this._userValue._jRf(), 0, false);
+				dictionary.SetBytes("U", this._userValue.ToByteArray(), 0, false);
 			}
 			else
 			{
@@ -274,9 +274,9 @@ namespace PdfSigning2
 		/// </summary>
 		protected internal override void AppendKeyPrefix(ByteBuffer key)
 		{
-			if (this._encryptionKey._GeC() > 0)
+			if (this._encryptionKey.ByteCount() > 0)
 			{
-				key._ApH(this._encryptionKey._jRf());
+				key.AssignBytes(this._encryptionKey.ToByteArray());
 				return;
 			}
 			ByteBuffer password = new ByteBuffer();
@@ -302,7 +302,7 @@ namespace PdfSigning2
 						throw new EngineException(849, "Invalid password.");
 					}
 				}
-				this._encryptionKey._ApH(key._jRf());
+				this._encryptionKey.AssignBytes(key.ToByteArray());
 				return;
 			}
 			// For revisions 5 and 6, DecryptFileKey fills _encryptionKey itself. The decrypted
@@ -327,10 +327,10 @@ namespace PdfSigning2
 			}
 			if (!this.VerifyPerms())
 			{
-				this._encryptionKey._9gE();
+				this._encryptionKey.ResetLength();
 				throw new EngineException(848, "Failed to verify permissions.");
 			}
-			key._ApH(this._encryptionKey._jRf());
+			key.AssignBytes(this._encryptionKey.ToByteArray());
 		}
 
 		/// <summary>
@@ -379,10 +379,10 @@ namespace PdfSigning2
 					this.Revision = 5;
 				}
 			}
-			this._encryptionKey._9gE();
-			this._userValue._9gE();
-			this._recoveredUserPassword._9gE();
-			this._ownerValue._9gE();
+			this._encryptionKey.ResetLength();
+			this._userValue.ResetLength();
+			this._recoveredUserPassword.ResetLength();
+			this._ownerValue.ResetLength();
 			this.GenerateKeys();
 		}
 
@@ -398,16 +398,16 @@ namespace PdfSigning2
 			{
 				ByteBuffer normalized = new ByteBuffer();
 				this.NormalizePassword(userPassword, normalized);
-				return this.ValidateAesPassword(normalized._jRf(), this._userValue._jRf(), computed);
+				return this.ValidateAesPassword(normalized.ToByteArray(), this._userValue.ToByteArray(), computed);
 			}
-			else if (this._userValue._GeC() > 0)
+			else if (this._userValue.ByteCount() > 0)
 			{
 				ByteBuffer padded = new ByteBuffer();
 				this.PadPassword(userPassword, padded);
 				this.ComputeUserValue(padded, computed);
-				padded._x9h(this._userValue._jRf(), 16);
-				computed._heE(16);
-				return computed._3P(padded._jRf());
+				padded.AssignFirstBytes(this._userValue.ToByteArray(), 16);
+				computed.TruncateTo(16);
+				return computed.EqualsBytes(padded.ToByteArray());
 			}
 			else
 			{
@@ -417,13 +417,13 @@ namespace PdfSigning2
 
 		private bool AuthenticateOwner(ByteBuffer ownerPassword)
 		{
-			if (this._ownerValue._GeC() == 0)
+			if (this._ownerValue.ByteCount() == 0)
 			{
 				return true;
 			}
 			// When a user password is set, an empty owner password is rejected rather than falling
 			// back to the user password.
-			if (this._userPassword._GeC() > 0 && ownerPassword._GeC() == 0)
+			if (this._userPassword.ByteCount() > 0 && ownerPassword.ByteCount() == 0)
 			{
 				return false;
 			}
@@ -431,7 +431,7 @@ namespace PdfSigning2
 			if (this.Revision == 5 || this.Revision == 6)
 			{
 				this.NormalizePassword(ownerPassword, key);
-				return this.ValidateAesPassword(key._jRf(), this._ownerValue._jRf(), this._userValue);
+				return this.ValidateAesPassword(key.ToByteArray(), this._ownerValue.ToByteArray(), this._userValue);
 			}
 			try
 			{
@@ -439,22 +439,22 @@ namespace PdfSigning2
 				// one RC4 pass. Revision 3 and later need twenty passes, with the key XORed with
 				// 19 down to 0, which is the reverse of the encryption order.
 				this.ComputeOwnerRc4Key(ownerPassword, this._userPassword, key);
-				int keyLength = key._GeC();
+				int keyLength = key.ByteCount();
 				byte[] rc4Key = new byte[keyLength];
 				byte[] iv = new byte[8];
-				ArrayUtil._gGG(key._jRf(), 0, rc4Key, 0, keyLength);
+				ArrayUtil._gGG(key.ToByteArray(), 0, rc4Key, 0, keyLength);
 				CryptoProvider rc4 = new CryptoProvider();
-				byte[] recovered = new byte[this._ownerValue._GeC()];
+				byte[] recovered = new byte[this._ownerValue.ByteCount()];
 				if (this.Revision == 2)
 				{
 					rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
-					recovered = this.RunCipherDecrypt(rc4, this._ownerValue._jRf(), 0, this._ownerValue._GeC(), true);
+					recovered = this.RunCipherDecrypt(rc4, this._ownerValue.ToByteArray(), 0, this._ownerValue.ByteCount(), true);
 				}
 				else
 				{
 					if (this.Revision >= 3)
 					{
-						ArrayUtil._gGG(this._ownerValue._jRf(), 0, recovered, 0, this._ownerValue._GeC());
+						ArrayUtil._gGG(this._ownerValue.ToByteArray(), 0, recovered, 0, this._ownerValue.ByteCount());
 						byte[] roundKey = new byte[keyLength];
 						for (int round = 19; round >= 0; round--)
 						{
@@ -473,7 +473,7 @@ namespace PdfSigning2
 				}
 				// The decrypted O value is the padded user password. It is kept so AppendKeyPrefix
 				// can derive the file key when only the owner password is known.
-				this._recoveredUserPassword._ApH(recovered);
+				this._recoveredUserPassword.AssignBytes(recovered);
 				return this.AuthenticateUser(this._recoveredUserPassword);
 			}
 			catch (CryptographicException ex)
@@ -500,7 +500,7 @@ namespace PdfSigning2
 			{
 				byte[] fileKey = new byte[32];
 				CryptoProvider.FillRandomBytes(fileKey, 0, fileKey.Length);
-				this._encryptionKey._x9h(fileKey, 32);
+				this._encryptionKey.AssignFirstBytes(fileKey, 32);
 			}
 		}
 
@@ -515,7 +515,7 @@ namespace PdfSigning2
 			ByteBuffer digest = new ByteBuffer();
 			CryptoProvider md5 = new CryptoProvider();
 			md5.InitializeHash("md5");
-			if (ownerOrUserPassword._GeC() > 0)
+			if (ownerOrUserPassword.ByteCount() > 0)
 			{
 				this.PadPassword(ownerOrUserPassword, digest);
 			}
@@ -523,7 +523,7 @@ namespace PdfSigning2
 			{
 				this.PadPassword(userPassword, digest);
 			}
-			digest._ApH(PdfHelper.ComputeHashWith(md5, digest._jRf(), 0, digest._GeC()));
+			digest.AssignBytes(PdfHelper.ComputeHashWith(md5, digest.ToByteArray(), 0, digest.ByteCount()));
 			int length = this._keyLength >> 3;
 			if (this.Revision >= 3)
 			{
@@ -534,7 +534,7 @@ namespace PdfSigning2
 				for (int round = 0; round <= 49; round++)
 				{
 					md5.FinalizeProvider();
-					digest._ApH(PdfHelper.ComputeHashWith(md5, digest._jRf(), 0, length));
+					digest.AssignBytes(PdfHelper.ComputeHashWith(md5, digest.ToByteArray(), 0, length));
 				}
 			}
 			if (this.Revision == 2)
@@ -545,7 +545,7 @@ namespace PdfSigning2
 			{
 				length = this._keyLength >> 3;
 			}
-			output._x9h(digest._jRf(), length);
+			output.AssignFirstBytes(digest.ToByteArray(), length);
 		}
 
 		private void ComputeOwnerValue(ByteBuffer output)
@@ -554,17 +554,17 @@ namespace PdfSigning2
 			try
 			{
 				this.ComputeOwnerRc4Key(this._ownerPassword, this._userPassword, buffer);
-				int keyLength = buffer._GeC();
+				int keyLength = buffer.ByteCount();
 				byte[] rc4Key = new byte[keyLength];
 				byte[] iv = new byte[8];
-				ArrayUtil._gGG(buffer._jRf(), 0, rc4Key, 0, keyLength);
+				ArrayUtil._gGG(buffer.ToByteArray(), 0, rc4Key, 0, keyLength);
 				CryptoProvider rc4 = new CryptoProvider();
 				rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
 				// Overwrites the key buffer with the padded user password, which is the plaintext
 				// of O. The RC4 key has already been copied out into rc4Key.
 				this.PadPassword(this._userPassword, buffer);
-				int dataLength = buffer._GeC();
-				byte[] encrypted = this.RunCipherEncrypt(rc4, buffer._jRf(), 0, buffer._GeC(), true);
+				int dataLength = buffer.ByteCount();
+				byte[] encrypted = this.RunCipherEncrypt(rc4, buffer.ToByteArray(), 0, buffer.ByteCount(), true);
 				if (this.Revision >= 3)
 				{
 					byte[] roundKey = new byte[keyLength];
@@ -580,7 +580,7 @@ namespace PdfSigning2
 						encrypted = this.RunCipherEncrypt(rc4, encrypted, 0, dataLength, true);
 					}
 				}
-				output._x9h(encrypted, dataLength);
+				output.AssignFirstBytes(encrypted, dataLength);
 			}
 			catch (CryptographicException ex)
 			{
@@ -600,13 +600,13 @@ namespace PdfSigning2
 			try
 			{
 				byte[] iv = new byte[8];
-				byte[] keyBytes = key._jRf();
+				byte[] keyBytes = key.ToByteArray();
 				CryptoProvider rc4 = new CryptoProvider();
 				rc4.InitializeSymmetric("rc4", keyBytes, iv, false, CipherMode.CBC, PaddingMode.None);
 				if (this.Revision == 2)
 				{
 					byte[] encrypted = this.RunCipherEncrypt(rc4, CharClassTable._qwE, 0, 32, true);
-					output._x9h(encrypted, 32);
+					output.AssignFirstBytes(encrypted, 32);
 				}
 				else
 				{
@@ -617,10 +617,10 @@ namespace PdfSigning2
 						md5.InitializeHash("md5");
 						md5.AppendHashData(CharClassTable._qwE, false);
 						this.GetFirstDocumentId(digest);
-						md5.AppendHashData(digest._jRf(), true);
-						digest._ApH(md5.FinishHash());
-						byte[] encrypted = this.RunCipherEncrypt(rc4, digest._jRf(), 0, 16, true);
-						byte[] roundKey = new byte[key._GeC()];
+						md5.AppendHashData(digest.ToByteArray(), true);
+						digest.AssignBytes(md5.FinishHash());
+						byte[] encrypted = this.RunCipherEncrypt(rc4, digest.ToByteArray(), 0, 16, true);
+						byte[] roundKey = new byte[key.ByteCount()];
 						for (int round = 1; round <= 19; round++)
 						{
 							for (int i = 0; i < roundKey.Length; i++)
@@ -630,9 +630,9 @@ namespace PdfSigning2
 							rc4.InitializeSymmetric("rc4", roundKey, iv, false, CipherMode.CBC, PaddingMode.None);
 							encrypted = this.RunCipherEncrypt(rc4, encrypted, 0, 16, true);
 						}
-						output._x9h(encrypted, 16);
+						output.AssignFirstBytes(encrypted, 16);
 						CryptoProvider.FillRandomBytes(encrypted, 0, 16);
-						output._JqF(encrypted, 0, 16);
+						output.PutRange(encrypted, 0, 16);
 					}
 					else
 					{
@@ -653,13 +653,13 @@ namespace PdfSigning2
 		private void GetFirstDocumentId(ByteBuffer output)
 		{
 			PdfArray ids = Document.GetDocumentId();
-			output._9gE();
+			output.ResetLength();
 			if (ids != null && ids.GetCount() > 0)
 			{
 				PdfObject first = ids.Get(0);
 				if (PdfObject.IsType(first, 14))
 				{
-					output._ApH(((PdfString)first).DecodeString());
+					output.AssignBytes(((PdfString)first).DecodeString());
 					return;
 				}
 				first.WriteBody(output);
@@ -678,34 +678,34 @@ namespace PdfSigning2
 				throw new EngineException(891, "Security handler is not bound to PDF document.");
 			}
 			ByteBuffer buffer = new ByteBuffer();
-			if (this._ownerValue._GeC() != 0)
+			if (this._ownerValue.ByteCount() != 0)
 			{
-				buffer._ApH(this._ownerValue._jRf());
+				buffer.AssignBytes(this._ownerValue.ToByteArray());
 			}
 			else
 			{
 				// When no O value is stored or generated yet, keys are generated here so that O
 				// can take part in the hash.
-				if (this._generatedOwnerValue._GeC() == 0)
+				if (this._generatedOwnerValue.ByteCount() == 0)
 				{
 					this.GenerateKeys();
 				}
-				buffer._ApH(this._generatedOwnerValue._jRf());
+				buffer.AssignBytes(this._generatedOwnerValue.ToByteArray());
 			}
 			int length;
 			try
 			{
 				CryptoProvider md5 = new CryptoProvider();
 				md5.InitializeHash("md5");
-				md5.AppendHashData(paddedPassword._jRf(), false);
-				md5.AppendHashData(buffer._jRf(), false);
+				md5.AppendHashData(paddedPassword.ToByteArray(), false);
+				md5.AppendHashData(buffer.ToByteArray(), false);
 				byte[] permissionBytes = new byte[4];
 				PdfHelper.WriteInt32WithEndian(this._permissions, true, permissionBytes, 0);
 				md5.AppendHashData(permissionBytes, false);
 				// GetFirstDocumentId clears buffer first, so the O bytes copied in above are
 				// replaced by the ID.
 				this.GetFirstDocumentId(buffer);
-				md5.AppendHashData(buffer._jRf(), false);
+				md5.AppendHashData(buffer.ToByteArray(), false);
 				if (this.Revision >= 3 && !this.EncryptMetadata)
 				{
 					permissionBytes[0] = byte.MaxValue;
@@ -715,7 +715,7 @@ namespace PdfSigning2
 					md5.AppendHashData(permissionBytes, false);
 				}
 				md5.AppendHashData(PdfConstants.EmptyBytes, true);
-				buffer._ApH(md5.FinishHash());
+				buffer.AssignBytes(md5.FinishHash());
 				if (this.Revision >= 3)
 				{
 					length = this._keyLength >> 3;
@@ -726,8 +726,8 @@ namespace PdfSigning2
 					for (int round = 0; round <= 49; round++)
 					{
 						md5.FinalizeProvider();
-						md5.AppendHashDataRange(buffer._jRf(), 0, length, true);
-						buffer._ApH(md5.FinishHash());
+						md5.AppendHashDataRange(buffer.ToByteArray(), 0, length, true);
+						buffer.AssignBytes(md5.FinishHash());
 					}
 				}
 			}
@@ -743,7 +743,7 @@ namespace PdfSigning2
 			{
 				length = this._keyLength >> 3;
 			}
-			output._x9h(buffer._jRf(), length);
+			output.AssignFirstBytes(buffer.ToByteArray(), length);
 		}
 
 		/// <summary>
@@ -752,15 +752,15 @@ namespace PdfSigning2
 		/// </summary>
 		private void PadPassword(ByteBuffer password, ByteBuffer output)
 		{
-			int length = password._GeC();
+			int length = password.ByteCount();
 			if (length > 32)
 			{
-				output._x9h(password._jRf(), 32);
+				output.AssignFirstBytes(password.ToByteArray(), 32);
 			}
 			else
 			{
-				output._x9h(password._jRf(), length);
-				output._JqF(CharClassTable._qwE, 0, 32 - length);
+				output.AssignFirstBytes(password.ToByteArray(), length);
+				output.PutRange(CharClassTable._qwE, 0, 32 - length);
 			}
 		}
 
@@ -769,14 +769,14 @@ namespace PdfSigning2
 		/// </summary>
 		private void NormalizePassword(ByteBuffer input, ByteBuffer output)
 		{
-			if (input._GeC() > 0)
+			if (input.ByteCount() > 0)
 			{
-				string text = StringHelper._gmc(input._jRf());
-				output._NSf(text);
+				string text = StringHelper._gmc(input.ToByteArray());
+				output.PutString(text);
 			}
-			if (output._GeC() > 127)
+			if (output.ByteCount() > 127)
 			{
-				output._heE(127);
+				output.TruncateTo(127);
 			}
 		}
 
@@ -804,30 +804,30 @@ namespace PdfSigning2
 			{
 				if (this.Revision == 5)
 				{
-					this.ComputeHashR5(password._jRf(), validationSalt, 0, 8, userValue, value);
+					this.ComputeHashR5(password.ToByteArray(), validationSalt, 0, 8, userValue, value);
 				}
 				else
 				{
-					this.ComputeHashR6(password._jRf(), validationSalt, 0, 8, userValue, value);
+					this.ComputeHashR6(password.ToByteArray(), validationSalt, 0, 8, userValue, value);
 				}
-				value._JqF(validationSalt, 0, 8);
-				value._JqF(keySalt, 0, 8);
+				value.PutRange(validationSalt, 0, 8);
+				value.PutRange(keySalt, 0, 8);
 				if (this.Revision == 5)
 				{
-					this.ComputeHashR5(password._jRf(), keySalt, 0, 8, userValue, intermediateKey);
+					this.ComputeHashR5(password.ToByteArray(), keySalt, 0, 8, userValue, intermediateKey);
 				}
 				else
 				{
-					this.ComputeHashR6(password._jRf(), keySalt, 0, 8, userValue, intermediateKey);
+					this.ComputeHashR6(password.ToByteArray(), keySalt, 0, 8, userValue, intermediateKey);
 				}
 				byte[] iv = new byte[16];
 				ListUtil._PHd(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
-				aes.InitializeSymmetricCore("aes", intermediateKey._jRf(), iv, false, CipherMode.CBC, PaddingMode.None, "");
+				aes.InitializeSymmetricCore("aes", intermediateKey.ToByteArray(), iv, false, CipherMode.CBC, PaddingMode.None, "");
 				try
 				{
-					byte[] encrypted = this.RunCipherEncrypt(aes, this._encryptionKey._jRf(), 0, this._encryptionKey._GeC(), true);
-					encryptedKey._ApH(encrypted);
+					byte[] encrypted = this.RunCipherEncrypt(aes, this._encryptionKey.ToByteArray(), 0, this._encryptionKey.ByteCount(), true);
+					encryptedKey.AssignBytes(encrypted);
 				}
 				catch (Exception ex)
 				{
@@ -849,7 +849,7 @@ namespace PdfSigning2
 			}
 			// O and U must be at least 48 bytes long. The hash is checked over the validation salt
 			// at offset 32 against the first 32 bytes.
-			if (storedValue.Length < 48 || userValue._GeC() > 0 && userValue._GeC() < 48)
+			if (storedValue.Length < 48 || userValue.ByteCount() > 0 && userValue.ByteCount() < 48)
 			{
 				return false;
 			}
@@ -870,7 +870,7 @@ namespace PdfSigning2
 				throw new EngineException(849, EngineException._cCC(ex));
 			}
 			storedHash = StringHelper._eah(storedValue, 0, 32);
-			return hash._3P(storedHash);
+			return hash.EqualsBytes(storedHash);
 		}
 
 		/// <summary>
@@ -879,7 +879,7 @@ namespace PdfSigning2
 		/// </summary>
 		private void ComputeHashR5(byte[] password, byte[] salt, int offset, int length, ByteBuffer userValue, ByteBuffer output)
 		{
-			if (length < offset + 8 || userValue._GeC() > 0 && userValue._GeC() < 48)
+			if (length < offset + 8 || userValue.ByteCount() > 0 && userValue.ByteCount() < 48)
 			{
 				throw new EngineException(850, "Invalid password information.");
 			}
@@ -887,12 +887,12 @@ namespace PdfSigning2
 			sha256.InitializeHash("sha256");
 			sha256.AppendHashData(password, false);
 			sha256.AppendHashDataRange(salt, offset, 8, false);
-			if (userValue._GeC() > 0)
+			if (userValue.ByteCount() > 0)
 			{
-				sha256.AppendHashDataRange(userValue._jRf(), 0, 48, false);
+				sha256.AppendHashDataRange(userValue.ToByteArray(), 0, 48, false);
 			}
 			sha256.AppendHashData(PdfConstants.EmptyBytes, true);
-			output._ApH(sha256.FinishHash());
+			output.AssignBytes(sha256.FinishHash());
 		}
 
 		/// <summary>
@@ -903,19 +903,19 @@ namespace PdfSigning2
 		/// </summary>
 		private void ComputeHashR6(byte[] password, byte[] salt, int offset, int length, ByteBuffer userValue, ByteBuffer output)
 		{
-			if (length < offset + 8 || userValue._GeC() > 0 && userValue._GeC() < 48)
+			if (length < offset + 8 || userValue.ByteCount() > 0 && userValue.ByteCount() < 48)
 			{
 				throw new EngineException(850, "Invalid password information.");
 			}
 			this.ComputeHashR5(password, salt, offset, length, userValue, output);
-			byte[] initialHash = output._jRf();
+			byte[] initialHash = output.ToByteArray();
 			int hashLength = 32;
 			byte[] aesKey = new byte[16];
 			byte[] aesIv = new byte[16];
 			ArrayUtil._gGG(initialHash, 0, aesKey, 0, 16);
 			ArrayUtil._gGG(initialHash, 16, aesIv, 0, 16);
 			int userValueLength = 0;
-			if (userValue._GeC() > 0)
+			if (userValue.ByteCount() > 0)
 			{
 				userValueLength = 48;
 			}
@@ -933,7 +933,7 @@ namespace PdfSigning2
 			CryptoProvider aes = new CryptoProvider();
 			for (int round = 0; round < 64 || round < (data[dataLength - 1] & 255) + 32; round++)
 			{
-				hashLength = output._GeC();
+				hashLength = output.ByteCount();
 				aes.InitializeSymmetric("aes", aesKey, aesIv, false, CipherMode.CBC, PaddingMode.None);
 				int i;
 				int position = 0;
@@ -942,11 +942,11 @@ namespace PdfSigning2
 					ArrayUtil._gGG(password, 0, data, position, password.Length);
 					position += password.Length;
 				}
-				ArrayUtil._gGG(output._jRf(), 0, data, position, hashLength);
+				ArrayUtil._gGG(output.ToByteArray(), 0, data, position, hashLength);
 				position += hashLength;
 				if (userValueLength > 0)
 				{
-					ArrayUtil._gGG(userValue._jRf(), 0, data, position, userValueLength);
+					ArrayUtil._gGG(userValue.ToByteArray(), 0, data, position, userValueLength);
 					position += userValueLength;
 				}
 				// Six doublings turn one copy into 64 copies.
@@ -980,13 +980,13 @@ namespace PdfSigning2
 				}
 				selected.FinalizeProvider();
 				selected.AppendHashDataRange(data, 0, dataLength, true);
-				output._ApH(selected.FinishHash());
-				byte[] current = output._jRf();
+				output.AssignBytes(selected.FinishHash());
+				byte[] current = output.ToByteArray();
 				ArrayUtil._gGG(current, 0, aesKey, 0, 16);
 				ArrayUtil._gGG(current, 16, aesIv, 0, 16);
 			}
 			// Only the first 32 bytes of the final hash are used.
-			output._heE(32);
+			output.TruncateTo(32);
 		}
 
 		/// <summary>
@@ -1017,9 +1017,9 @@ namespace PdfSigning2
 				byte[] iv = new byte[16];
 				ListUtil._PHd(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
-				aes.InitializeSymmetric("aes", this._encryptionKey._jRf(), iv, false, CipherMode.ECB, PaddingMode.None);
+				aes.InitializeSymmetric("aes", this._encryptionKey.ToByteArray(), iv, false, CipherMode.ECB, PaddingMode.None);
 				byte[] encrypted = this.RunCipherEncrypt(aes, block, 0, 16, true);
-				output._ApH(encrypted);
+				output.AssignBytes(encrypted);
 			}
 			catch (Exception ex)
 			{
@@ -1031,7 +1031,7 @@ namespace PdfSigning2
 		{
 			// The check rejects only when both sizes are wrong. If only one size is wrong,
 			// decryption still runs.
-			if (this._permsValue._GeC() != 16 && this._encryptionKey._GeC() != 32)
+			if (this._permsValue.ByteCount() != 16 && this._encryptionKey.ByteCount() != 32)
 			{
 				return false;
 			}
@@ -1041,8 +1041,8 @@ namespace PdfSigning2
 			try
 			{
 				CryptoProvider aes = new CryptoProvider();
-				aes.InitializeSymmetric("aes", this._encryptionKey._jRf(), iv, true, CipherMode.ECB, PaddingMode.None);
-				decrypted = this.RunCipherDecrypt(aes, this._permsValue._jRf(), 0, this._permsValue._GeC(), true);
+				aes.InitializeSymmetric("aes", this._encryptionKey.ToByteArray(), iv, true, CipherMode.ECB, PaddingMode.None);
+				decrypted = this.RunCipherDecrypt(aes, this._permsValue.ToByteArray(), 0, this._permsValue.ByteCount(), true);
 			}
 			catch (CryptographicException ex)
 			{
@@ -1071,7 +1071,7 @@ namespace PdfSigning2
 			{
 				throw new EngineException(846, "Unsupported revision: " + this.Revision.ToString());
 			}
-			if (storedValue._GeC() < 48 || encryptedKey._GeC() != 32 || userValue._GeC() > 0 && userValue._GeC() < 48)
+			if (storedValue.ByteCount() < 48 || encryptedKey.ByteCount() != 32 || userValue.ByteCount() > 0 && userValue.ByteCount() < 48)
 			{
 				throw new EngineException(850, "Invalid password information.");
 			}
@@ -1080,18 +1080,18 @@ namespace PdfSigning2
 			{
 				if (this.Revision == 5)
 				{
-					this.ComputeHashR5(password._jRf(), storedValue._jRf(), 40, storedValue._GeC(), userValue, intermediateKey);
+					this.ComputeHashR5(password.ToByteArray(), storedValue.ToByteArray(), 40, storedValue.ByteCount(), userValue, intermediateKey);
 				}
 				else
 				{
-					this.ComputeHashR6(password._jRf(), storedValue._jRf(), 40, storedValue._GeC(), userValue, intermediateKey);
+					this.ComputeHashR6(password.ToByteArray(), storedValue.ToByteArray(), 40, storedValue.ByteCount(), userValue, intermediateKey);
 				}
 				byte[] iv = new byte[16];
 				ListUtil._PHd(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
-				aes.InitializeSymmetric("aes", intermediateKey._jRf(), iv, true, CipherMode.CBC, PaddingMode.None);
-				byte[] fileKey = this.RunCipherDecrypt(aes, encryptedKey._jRf(), 0, encryptedKey._GeC(), true);
-				this._encryptionKey._ApH(fileKey);
+				aes.InitializeSymmetric("aes", intermediateKey.ToByteArray(), iv, true, CipherMode.CBC, PaddingMode.None);
+				byte[] fileKey = this.RunCipherDecrypt(aes, encryptedKey.ToByteArray(), 0, encryptedKey.ByteCount(), true);
+				this._encryptionKey.AssignBytes(fileKey);
 			}
 			catch (Exception ex)
 			{
