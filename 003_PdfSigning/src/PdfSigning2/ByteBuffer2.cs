@@ -38,7 +38,7 @@ namespace PdfSigning2
 
         public void Clear() { length = 0; }
         public void Reset() { length = 0; }
-        public void _01() { length = 0; }
+        public void ResetLength() { length = 0; }
         public void _9XF() { length = 0; }
 
         /// <summary>Cuts the content to newLength bytes; a longer length leaves it as it is.</summary>
@@ -48,7 +48,7 @@ namespace PdfSigning2
 
         public void SetEncoding(Encoding value) { encoding = value ?? Encoding.Latin1; }
         public void SetEncoding(string charset) { encoding = StringHelper.GetEncoding(charset); }
-        public void _nIh(string charset) { SetEncoding(charset); }
+        public void UseCharset(string charset) { SetEncoding(charset); }
 
         // ------------------------------------------------------------ reading
 
@@ -59,7 +59,7 @@ namespace PdfSigning2
 
         /// <summary>The backing array; only its first GetLength() bytes are content.</summary>
         public byte[] GetBuffer() { return data; }
-        public byte[] _D0C() { return data; }
+        public byte[] GetBackingArray() { return data; }
 
         public int GetByte(int index) { return ByteAt(index); }
 
@@ -92,7 +92,7 @@ namespace PdfSigning2
         public string GetString() { return encoding.GetString(data, 0, length); }
         public string Decode() { return GetString(); }
         public string _4tb() { return GetString(); }
-        public string _xkG() { return GetString(); }
+        public string ToText() { return GetString(); }
         public override string ToString() { return GetString(); }
 
         public int IndexOf(byte[] pattern) { return IndexOf(data, pattern, 0, length); }

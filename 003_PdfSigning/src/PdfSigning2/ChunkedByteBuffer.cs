@@ -16,7 +16,7 @@ namespace PdfSigning2
 		public byte[] Read(int len)
 		{
 			int remain = len;
-			readBuffer._01();
+			readBuffer.ResetLength();
 			NodeList2.Node cur = chunks.GetHead();
 			while (remain > 0 && cur != null)
 			{
@@ -40,9 +40,9 @@ namespace PdfSigning2
 			// Only the bytes actually copied are subtracted, so length stays correct on a short
 			// read.
 			length -= readBuffer._TgE();
-			if (readBuffer._D0C().Length == len)
+			if (readBuffer.GetBackingArray().Length == len)
 			{
-				return readBuffer._D0C();
+				return readBuffer.GetBackingArray();
 			}
 			else
 			{

@@ -250,7 +250,7 @@ namespace PdfSigning2
 			}
 			byte[] bytes = StringHelper._KHG(joined);
 			ByteBuffer2 buffer = new ByteBuffer2();
-			buffer._nIh(charset);
+			buffer.UseCharset(charset);
 			int pos = 0;
 			while (pos < bytes.Length)
 			{
@@ -263,7 +263,7 @@ namespace PdfSigning2
 				}
 				buffer._qvE(ch);
 			}
-			return buffer._xkG();
+			return buffer.ToText();
 		}
 
 		public static bool ContainsName(ObjectList pairs, string name)
