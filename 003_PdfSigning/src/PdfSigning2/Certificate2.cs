@@ -502,7 +502,7 @@ namespace PdfSigning2 {
 					return (Certificate2[]) chain.ToArray(typeof(Certificate2));
 				}
 				catch (Exception ex) {
-					throw new EngineException(274, "Unable to retrieve certificate chain: " + EngineException._cCC(ex));
+					throw new EngineException(274, "Unable to retrieve certificate chain: " + EngineException.TextOf(ex));
 				}
 			}
 			return GetChainFromStore();
@@ -520,7 +520,7 @@ namespace PdfSigning2 {
 				return store.GetPageList(certData.GetCertificateName());
 			}
 			catch (Exception ex) {
-				throw new EngineException(274, "Unable to retrieve certificate chain: " + EngineException._cCC(ex));
+				throw new EngineException(274, "Unable to retrieve certificate chain: " + EngineException.TextOf(ex));
 			}
 		}
 

@@ -436,7 +436,7 @@ namespace PdfSigning2
 			}
 			catch (EngineException ex)
 			{
-				throw new EngineException(271, "Invalid CSR. " + EngineException._cCC(ex));
+				throw new EngineException(271, "Invalid CSR. " + EngineException.TextOf(ex));
 			}
 			KeyStore key = new KeyStore();
 			SetPublicKey(key, request.first.third);
@@ -449,7 +449,7 @@ namespace PdfSigning2
 			}
 			catch (Exception ex)
 			{
-				throw new EngineException(288, "Sign CSR failed. " + EngineException._cCC(ex));
+				throw new EngineException(288, "Sign CSR failed. " + EngineException.TextOf(ex));
 			}
 		}
 
@@ -746,7 +746,7 @@ namespace PdfSigning2
 			}
 			catch (EngineException ex)
 			{
-				throw new EngineException(271, ex._7PA());
+				throw new EngineException(271, ex.GetText());
 			}
 			catch (Exception)
 			{

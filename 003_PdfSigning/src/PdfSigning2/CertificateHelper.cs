@@ -973,7 +973,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      // The FIPS rejection code 9999 is rethrown as is; every other failure is wrapped as error
      // 271.
      if (ex is EngineException && ((EngineException)ex)._N4A()==9999) throw;
-     string message="Cannot open certificate store: Could not decrypt data ("+EngineException._cCC(ex)+").";
+     string message="Cannot open certificate store: Could not decrypt data ("+EngineException.TextOf(ex)+").";
      throw new EngineException(ex,271,message);
     }
    }
@@ -995,7 +995,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     provider.InitializeSymmetric("3des",key,iv,false,System.Security.Cryptography.CipherMode.CBC,System.Security.Cryptography.PaddingMode.PKCS7);
     data=provider.EncryptBlocks(data,0,data.Length,true);
    } catch (Exception ex) {
-    string message="Could not encrypt data ("+EngineException._cCC(ex)+").";
+    string message="Could not encrypt data ("+EngineException.TextOf(ex)+").";
     throw new EngineException(271,message);
    }
    return data;

@@ -1034,7 +1034,7 @@ namespace PdfSigning2
                 catch (Exception ex)
                 {
 
-                    throw new EngineException(202, "Invalid key: " + EngineException._cCC(ex));
+                    throw new EngineException(202, "Invalid key: " + EngineException.TextOf(ex));
                 }
 
                 if (!key.HasPrivateKeyMaterial())
@@ -2219,7 +2219,7 @@ namespace PdfSigning2
             catch (Exception ex)
             {
 
-                var message = "Cannot export certificate: " + EngineException._cCC(ex);
+                var message = "Cannot export certificate: " + EngineException.TextOf(ex);
 
                 throw new EngineException(288, message);
             }
@@ -2297,7 +2297,7 @@ namespace PdfSigning2
                 // Any failure inside the try, including the CNG import, is rethrown as error 202
                 // with the cause text. The two checks above sit outside the try and keep their own
                 // codes.
-                throw new EngineException(202, "Key creation failed: " + EngineException._cCC(ex));
+                throw new EngineException(202, "Key creation failed: " + EngineException.TextOf(ex));
             }
         }
 
@@ -2478,7 +2478,7 @@ namespace PdfSigning2
             catch (Exception ex)
             {
 
-                LogInfo("CSR signing via Windows API failed: " + EngineException._cCC(ex));
+                LogInfo("CSR signing via Windows API failed: " + EngineException.TextOf(ex));
             }
 
             try
@@ -2489,7 +2489,7 @@ namespace PdfSigning2
             catch (Exception ex)
             {
 
-                throw new EngineException(202, "CSR signing failed: " + EngineException._cCC(ex));
+                throw new EngineException(202, "CSR signing failed: " + EngineException.TextOf(ex));
             }
 
             return result;

@@ -63,7 +63,7 @@ namespace PdfSigning2
                 catch (EngineException ex)
                 {
                     // Parse failures are rethrown with code 828, and the inner exception is kept.
-                    throw new EngineException(ex, 828, "Invalid PKCS#7 data. " + EngineException._cCC(ex));
+                    throw new EngineException(ex, 828, "Invalid PKCS#7 data. " + EngineException.TextOf(ex));
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace PdfSigning2
             }
             catch (IOException ex)
             {
-                throw new EngineException(10220, "Unable to encrypt stream (" + EngineException._Fx(ex, true) + ").");
+                throw new EngineException(10220, "Unable to encrypt stream (" + EngineException.DescribeChain(ex, true) + ").");
             }
             return output._Yih();
         }
@@ -205,7 +205,7 @@ namespace PdfSigning2
             }
             catch (EngineException ex)
             {
-                throw new EngineException(10196, "Failed to parse CMS signature. " + EngineException._cCC(ex));
+                throw new EngineException(10196, "Failed to parse CMS signature. " + EngineException.TextOf(ex));
             }
             SignedData signedData = info.SignedDataValue;
             if (signedData == null)
@@ -247,8 +247,8 @@ namespace PdfSigning2
                 {
                     if (errorMessage.Length == 0)
                     {
-                        errorMessage = "Unable to verify signature: " + EngineException._cCC(ex);
-                        errorCode = EngineException._2RE(ex);
+                        errorMessage = "Unable to verify signature: " + EngineException.TextOf(ex);
+                        errorCode = EngineException.CodeOf(ex);
                     }
                     continue;
                 }
@@ -402,7 +402,7 @@ namespace PdfSigning2
             }
             catch (EngineException ex)
             {
-                throw new EngineException(10196, "Failed to verify CMS signature. " + EngineException._cCC(ex));
+                throw new EngineException(10196, "Failed to verify CMS signature. " + EngineException.TextOf(ex));
             }
             if (!verified)
             {
@@ -1250,7 +1250,7 @@ namespace PdfSigning2
             }
             catch (EngineException ex)
             {
-                string errorMessage = "Failed to parse revocation info: \"" + StringHelper._l1F(data) + "\" Error: " + EngineException._cCC(ex);
+                string errorMessage = "Failed to parse revocation info: \"" + StringHelper._l1F(data) + "\" Error: " + EngineException.TextOf(ex);
                 LogError(829, errorMessage);
             }
         }

@@ -422,7 +422,7 @@ namespace PdfSigning2
             }
             catch (EngineException de)
             {
-                string m = String.Format("The certificate could not be decoded: {0}.", de._7PA());
+                string m = String.Format("The certificate could not be decoded: {0}.", de.GetText());
                 throw new EngineException(280, m);
             }
         }

@@ -49,7 +49,7 @@ namespace PdfSigning2
         internal string GetDescription() { return Message; }
         internal string GetErrorMessage() { return Message; }
         internal string GetMessageText() { return Message; }
-        internal string _7PA() { return Message; }
+        internal string GetText() { return Message; }
 
         // ------------------------------------------------------------ any error
 
@@ -65,7 +65,7 @@ namespace PdfSigning2
             return GenericErrorCode;
         }
         internal static int GetCode(Exception e) { return GetErrorCode(e); }
-        internal static int _2RE(Exception e) { return GetErrorCode(e); }
+        internal static int CodeOf(Exception e) { return GetErrorCode(e); }
 
         /// <summary>The message of the error; an error with an empty message is named by its type.</summary>
         internal static string MessageOf(Exception e)
@@ -75,7 +75,7 @@ namespace PdfSigning2
             return string.IsNullOrEmpty(message) ? e.GetType().Name : message;
         }
         internal static string GetMessage(Exception e) { return MessageOf(e); }
-        internal static string _cCC(Exception e) { return MessageOf(e); }
+        internal static string TextOf(Exception e) { return MessageOf(e); }
         internal static string FormatMessage(Exception e) { return MessageOf(e); }
         internal static string GetErrorMessage(Exception e) { return MessageOf(e); }
         internal static string GetErrorText(Exception e) { return MessageOf(e); }
@@ -99,6 +99,6 @@ namespace PdfSigning2
             return text;
         }
         internal static string FormatMessage(Exception e, bool withCauses) { return Describe(e, withCauses); }
-        internal static string _Fx(Exception e, bool withCauses) { return Describe(e, withCauses); }
+        internal static string DescribeChain(Exception e, bool withCauses) { return Describe(e, withCauses); }
     }
 }

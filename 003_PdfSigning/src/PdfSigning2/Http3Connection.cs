@@ -219,7 +219,7 @@ namespace PdfSigning2 {
 				_bSf(streamId, new byte[0], 0, 0, true);
 			}
 			catch (Exception ex) {
-				String message = "Failed to send body: " + EngineException._cCC(ex);
+				String message = "Failed to send body: " + EngineException.TextOf(ex);
 				throw new EngineException(ex, 151, message);
 			}
 			finally {
@@ -552,7 +552,7 @@ namespace PdfSigning2 {
 				}
 			}
 			catch (Exception ex) {
-				Log(0x01, "Error: " + EngineException._cCC(ex), "Info");
+				Log(0x01, "Error: " + EngineException.TextOf(ex), "Info");
 				client.SetLastError(ex);
 			}
 		}

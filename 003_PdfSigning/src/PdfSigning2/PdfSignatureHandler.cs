@@ -747,7 +747,7 @@ namespace PdfSigning2
           }
           catch (EngineException error)
           {
-            string details = EngineException._cCC(error);
+            string details = EngineException.TextOf(error);
             details = details + "\nSignature:" + StringHelper._l1F(signature);
             details = details + "\nHash:" + StringHelper._l1F(a);
             ReportEvent(816, details);
@@ -970,7 +970,7 @@ namespace PdfSigning2
           }
           catch (EngineException error)
           {
-            throw new EngineException(862, "Cannot create timestamp. " + EngineException._cCC(error));
+            throw new EngineException(862, "Cannot create timestamp. " + EngineException.TextOf(error));
           }
           token = tsaClient.GetTimestampToken();
 
@@ -1012,7 +1012,7 @@ namespace PdfSigning2
               // unmodified token is still written.
               if (LenientTimestamps || LenientValidation)
               {
-                string message = "Ignore TSP revocation error: " + EngineException._cCC(revocationError);
+                string message = "Ignore TSP revocation error: " + EngineException.TextOf(revocationError);
                 ReportStatus(1, message, "");
               } else
               {
@@ -2084,7 +2084,7 @@ namespace PdfSigning2
         }
         catch (EngineException error)
         {
-          throw new EngineException(838, EngineException._cCC(error));
+          throw new EngineException(838, EngineException.TextOf(error));
         }
         
         return StringHelper._l1F(digest).ToUpper(CultureInfo.InvariantCulture);

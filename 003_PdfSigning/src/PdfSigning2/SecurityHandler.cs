@@ -67,7 +67,7 @@ namespace PdfSigning2 {
 					DecryptStream((PdfStream) value);
 				}
 			} catch (CryptographicException ex) {
-				string message = "Failed to decrypt object " + value.ToString() + ". " + EngineException._cCC(ex);
+				string message = "Failed to decrypt object " + value.ToString() + ". " + EngineException.TextOf(ex);
 				throw new EngineException(868, message);
 			}
 			return;
@@ -107,7 +107,7 @@ namespace PdfSigning2 {
 					}
 				}
 			} catch (CryptographicException ex) {
-				throw new EngineException(890, EngineException._cCC(ex));
+				throw new EngineException(890, EngineException.TextOf(ex));
 			} finally {
 				int count = _hashedObjects.Count;
 				for (int i = 0; i < count; i++) {
@@ -425,7 +425,7 @@ namespace PdfSigning2 {
 			try {
 				return cipher.EncryptBlocks(data, offset, count, final);
 			} catch (Exception ex) {
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 		
@@ -434,7 +434,7 @@ namespace PdfSigning2 {
 			try {
 				return cipher.DecryptBlocks(data, offset, count, final);
 			} catch (Exception ex) {
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 		

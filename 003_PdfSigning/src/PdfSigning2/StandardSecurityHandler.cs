@@ -478,7 +478,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 
@@ -584,7 +584,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 
@@ -642,7 +642,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 
@@ -733,7 +733,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 			if (this.Revision == 2)
 			{
@@ -831,12 +831,12 @@ namespace PdfSigning2
 				}
 				catch (Exception ex)
 				{
-					throw new EngineException(849, EngineException._cCC(ex));
+					throw new EngineException(849, EngineException.TextOf(ex));
 				}
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(849, EngineException._cCC(ex));
+				throw new EngineException(849, EngineException.TextOf(ex));
 			}
 		}
 
@@ -867,7 +867,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(849, EngineException._cCC(ex));
+				throw new EngineException(849, EngineException.TextOf(ex));
 			}
 			storedHash = StringHelper._eah(storedValue, 0, 32);
 			return hash.EqualsBytes(storedHash);
@@ -1023,7 +1023,7 @@ namespace PdfSigning2
 			}
 			catch (Exception ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 
@@ -1046,7 +1046,7 @@ namespace PdfSigning2
 			}
 			catch (CryptographicException ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 			if (this.MetadataStream != null && this.EncryptMetadata && decrypted[8] != 84 || !this.EncryptMetadata && decrypted[8] != 70)
 			{
@@ -1095,7 +1095,7 @@ namespace PdfSigning2
 			}
 			catch (Exception ex)
 			{
-				throw new EngineException(838, EngineException._cCC(ex));
+				throw new EngineException(838, EngineException.TextOf(ex));
 			}
 		}
 
