@@ -194,7 +194,7 @@ namespace PdfSigning2 {
 			foreach (String entry in StringHelper._FgB(config, "\n", true, false)) {
 				String line = entry;
 				if (line.EndsWith("\r", StringComparison.Ordinal)) {
-					line = StringHelper._GSg(line, 0, line.Length - 1);
+					line = StringHelper.SubstringBetween(line, 0, line.Length - 1);
 				}
 				SettingsReader setting = new SettingsReader(line);
 				if (setting._HvE("PersistPFXKey")) {
@@ -1380,10 +1380,10 @@ namespace PdfSigning2 {
 					int hashId;
 					// Names are compared through StringHelper. Any name other than SHA1 or SHA256
 					// takes the MD5 branch.
-					if (StringHelper._PK(hashAlgorithm, "SHA1")) {
+					if (StringHelper.EqualsOrdinal(hashAlgorithm, "SHA1")) {
 						hashId = 7;
 					}
-					else if (StringHelper._PK(hashAlgorithm, "SHA256")) {
+					else if (StringHelper.EqualsOrdinal(hashAlgorithm, "SHA256")) {
 						hashId = 15;
 					}
 					else {

@@ -821,7 +821,7 @@ namespace PdfSigning2
 					}
 					if (reader._Qtc(i) == '"')
 					{
-						string result = StringHelper._GSg(reader._syh(), 0, i + 1);
+						string result = StringHelper.SubstringBetween(reader._syh(), 0, i + 1);
 						reader._DpB(i + 1);
 						return result;
 					}
@@ -836,7 +836,7 @@ namespace PdfSigning2
 				}
 				else if (reader._Qtc(j) == ',' || reader._Qtc(j) == '=')
 				{
-					string result = StringHelper._GSg(reader._syh(), 0, j);
+					string result = StringHelper.SubstringBetween(reader._syh(), 0, j);
 					reader._DpB(j);
 					return result;
 				}
@@ -1008,65 +1008,65 @@ namespace PdfSigning2
 			}
 			string text = certificate.GetSignatureDigest().Trim();
 			bool flag = true;
-			if (StringHelper._PK(text, "sha1RSA"))
+			if (StringHelper.EqualsOrdinal(text, "sha1RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha1", "rsa");
 			}
-			else if (StringHelper._PK(text, "DATA_STRUCTURE"))
+			else if (StringHelper.EqualsOrdinal(text, "DATA_STRUCTURE"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha1", "dsa");
 			}
-			else if (StringHelper._PK(text, "dsa-with-sha256"))
+			else if (StringHelper.EqualsOrdinal(text, "dsa-with-sha256"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha256", "dsa");
 			}
-			else if (StringHelper._PK(text, "RSA_MD5"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_MD5"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "md5", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_MD5RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_MD5RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "md5", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_SHA1RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_SHA1RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha1", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_SHA256RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_SHA256RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha256", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_SHA384RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_SHA384RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha384", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_SHA512RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_SHA512RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha512", "rsa");
 			}
-			else if (StringHelper._PK(text, "RSA_SHA224RSA"))
+			else if (StringHelper.EqualsOrdinal(text, "RSA_SHA224RSA"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha224", "rsa");
 			}
-			else if (StringHelper._PK(text, "ECDSA_SHA1"))
+			else if (StringHelper.EqualsOrdinal(text, "ECDSA_SHA1"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha1", "ecdsa");
 			}
-			else if (StringHelper._PK(text, "ECDSA_SHA224"))
+			else if (StringHelper.EqualsOrdinal(text, "ECDSA_SHA224"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha224", "ecdsa");
 			}
-			else if (StringHelper._PK(text, "ECDSA_SHA256"))
+			else if (StringHelper.EqualsOrdinal(text, "ECDSA_SHA256"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha256", "ecdsa");
 			}
-			else if (StringHelper._PK(text, "ECDSA_SHA384"))
+			else if (StringHelper.EqualsOrdinal(text, "ECDSA_SHA384"))
 			{
 				flag = HasMatchingAlgorithmPair(allowed, "sha384", "ecdsa");
 			}
 			else
 			{
-				if (!StringHelper._PK(text, "ECDSA_SHA512"))
+				if (!StringHelper.EqualsOrdinal(text, "ECDSA_SHA512"))
 				{
 					error[0] = "Unrecognized server certificate signature algorithm (" + text + ").";
 					return 280u;

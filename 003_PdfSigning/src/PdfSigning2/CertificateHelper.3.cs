@@ -914,7 +914,7 @@ namespace PdfSigning2
 		{
 			GeneralNameSequence names = new GeneralNameSequence();
 
-			foreach (String entry in StringHelper._zLG(altNames, ","))
+			foreach (String entry in StringHelper.SplitUntrimmed(altNames, ","))
 			{
 				int colon = entry.IndexOf(':');
 				// Zero rejects an entry with an empty type before the colon. An entry without a
@@ -924,7 +924,7 @@ namespace PdfSigning2
 					throw new EngineException("Bad format in SubjectAltNames");
 				}
 
-				String type = StringHelper._GSg(entry, 0, colon).ToLower(CultureInfo.InvariantCulture);
+				String type = StringHelper.SubstringBetween(entry, 0, colon).ToLower(CultureInfo.InvariantCulture);
 				String value = StringHelper._zuE(entry, colon + 1);
 
 				int tag = 0;

@@ -894,7 +894,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
   /// Despite the name this decrypts; an algorithm of null or "none" returns the data untouched.
   /// </summary>
   public static byte[] EncryptPkcs8Key(byte[] data, string password, string algorithm, byte[] salt, bool zeroIv, string kdf, int iterations, byte[] explicitIv){
-   if (algorithm!=null && !StringHelper._PK(algorithm,"none")) {
+   if (algorithm!=null && !StringHelper.EqualsOrdinal(algorithm,"none")) {
     CryptoProvider provider=new CryptoProvider();
     byte[] key=null;
     byte[] emptyIv=null;
@@ -910,18 +910,18 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      // padding.
      if (algorithm.Equals("DES-EDE3-CBC")) padding=System.Security.Cryptography.PaddingMode.PKCS7;
     }
-    else if (StringHelper._PK(algorithm,"AES-128-CBC")) {
+    else if (StringHelper.EqualsOrdinal(algorithm,"AES-128-CBC")) {
      cipher="aes";
      keyLength=16;
      padding=System.Security.Cryptography.PaddingMode.PKCS7;
     }
-    else if (StringHelper._PK(algorithm,"AES-256-CBC")) {
+    else if (StringHelper.EqualsOrdinal(algorithm,"AES-256-CBC")) {
      cipher="aes";
      keyLength=32;
      padding=System.Security.Cryptography.PaddingMode.PKCS7;
     }
-    else if (StringHelper._PK(algorithm,"DES-CBC") || StringHelper._PK(algorithm,"RC2-CBC")) {
-     cipher=StringHelper._PK(algorithm,"DES-CBC")?"des":"rc2";
+    else if (StringHelper.EqualsOrdinal(algorithm,"DES-CBC") || StringHelper.EqualsOrdinal(algorithm,"RC2-CBC")) {
+     cipher=StringHelper.EqualsOrdinal(algorithm,"DES-CBC")?"des":"rc2";
      // Sixteen bytes are derived for DES and RC2 and then split: the first 8 become the key and
      // the next 8 the IV, overriding any salt or explicit IV.
      keyLength=16;
@@ -1105,7 +1105,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     else if (options!=null && options.GetContentType().Equals("IdEcPublicKey")) keyAlgorithm="ECDSA_P256";
     else if (options!=null && options.GetContentType().Equals("EdDSA")) keyAlgorithm="Ed25519";
    }
-   else if (StringHelper._PK(keyAlgorithm,"X957_DSA")) keyAlgorithm="DSA";
+   else if (StringHelper.EqualsOrdinal(keyAlgorithm,"X957_DSA")) keyAlgorithm="DSA";
    
    KeyStore store=CreateKeyFromAlgorithm(keyAlgorithm,keySize);
    return EncodePfx(CreateCertificate(store,subject,serial,validFrom,validTo,certificate,extensions,signatureAlgorithm),password,store,certificate,friendlyName,pfxAlgorithm);

@@ -343,7 +343,7 @@ namespace PdfSigning2
         {
 
             // "OpenSSHPublicKey" is reported as "OpenSSH"; any other value is returned as stored.
-            if (StringHelper._PK(_certificateOutputFormat, "OpenSSHPublicKey"))
+            if (StringHelper.EqualsOrdinal(_certificateOutputFormat, "OpenSSHPublicKey"))
             {
 
                 return "OpenSSH";
@@ -1293,7 +1293,7 @@ namespace PdfSigning2
 
                 // The value needs at least two ';'-separated parts. The first goes through _VAg
                 // and the second is passed as the store password. The result is "dllPath;slotId".
-                var parts = StringHelper._zLG(setting._iQF(), ";");
+                var parts = StringHelper.SplitUntrimmed(setting._iQF(), ";");
 
                 var store = new Certificate2(20, StringHelper._VAg(parts[0]), parts[1], "*");
 
@@ -1464,7 +1464,7 @@ namespace PdfSigning2
             var format = GetOutputFormat();
             var options = new Hashtable();
 
-            if (StringHelper._PK("JWK", format))
+            if (StringHelper.EqualsOrdinal("JWK", format))
             {
 
                 SystemUtilities.SetSynchronized(options, "CertAttrs", _certificate.GetStoreAttributes());
@@ -1481,7 +1481,7 @@ namespace PdfSigning2
 
                 // P7B writes the certificate's PKCS#7 chain. Every other format goes through
                 // ExportKey without the private key.
-                if (StringHelper._PK("P7B", format))
+                if (StringHelper.EqualsOrdinal("P7B", format))
                 {
 
                     _exportedContent = _certificate.GetPkcs7Chain();
@@ -2050,7 +2050,7 @@ namespace PdfSigning2
                 // By operator precedence this reads as PKCS1, or PEM with an RSA or DSA key. PKCS1
                 // is refused for any key type. PEM is refused only when the active key is RSA or
                 // DSA, so PEM with another key type passes.
-                if (StringHelper._PK(format, "PKCS1") || StringHelper._PK(format, "PEM") && (container.ActiveKey().IsRsa() || container.ActiveKey().IsDsa()))
+                if (StringHelper.EqualsOrdinal(format, "PKCS1") || StringHelper.EqualsOrdinal(format, "PEM") && (container.ActiveKey().IsRsa() || container.ActiveKey().IsDsa()))
                 {
 
                     throw new EngineException(288, "Cannot export certificate: PKCS1 format is not supported in FIPS compliant mode.");
@@ -2086,7 +2086,7 @@ namespace PdfSigning2
             if (container.HasPkcs12Entry() && exportPrivateKey)
             {
 
-                if (StringHelper._PK("PFX", format) || StringHelper._PK("PKCS12", format))
+                if (StringHelper.EqualsOrdinal("PFX", format) || StringHelper.EqualsOrdinal("PKCS12", format))
                 {
 
                     if (!recreated)
@@ -2104,7 +2104,7 @@ namespace PdfSigning2
 
                 Hashtable options = new Hashtable();
 
-                if (StringHelper._PK("JWK", format))
+                if (StringHelper.EqualsOrdinal("JWK", format))
                 {
 
                     if (_jwkExportX5c)
@@ -2171,7 +2171,7 @@ namespace PdfSigning2
                     SystemUtilities.SetSynchronized(options, "Comment", _certComment);
                 }
 
-                if (StringHelper._PK("PFX", format) || StringHelper._PK("PKCS12", format))
+                if (StringHelper.EqualsOrdinal("PFX", format) || StringHelper.EqualsOrdinal("PKCS12", format))
                 {
                     SystemUtilities.SetSynchronized(options, "FakeCertSubject", _certificate.GetSubjectDn());
                 }
@@ -2186,18 +2186,18 @@ namespace PdfSigning2
             {
 
                 // Only P7B, PFX and PKCS12 output is re-encoded; other formats stay as exported.
-                if (StringHelper._PK(format, "P7B") || StringHelper._PK(format, "PKCS12") || StringHelper._PK(format, "PFX"))
+                if (StringHelper.EqualsOrdinal(format, "P7B") || StringHelper.EqualsOrdinal(format, "PKCS12") || StringHelper.EqualsOrdinal(format, "PFX"))
                 {
 
                     LogInfo("Encoding the exported certificate data in Base64 format.");
                 }
 
-                if (StringHelper._PK(format, "P7B"))
+                if (StringHelper.EqualsOrdinal(format, "P7B"))
                 {
 
                     _exportedContent = StringHelper._Dff(_exportedContent, "PKCS7");
                 }
-                else if (StringHelper._PK(format, "PFX") || StringHelper._PK(format, "PKCS12"))
+                else if (StringHelper.EqualsOrdinal(format, "PFX") || StringHelper.EqualsOrdinal(format, "PKCS12"))
                 {
 
                     _exportedContent = StringHelper._YQF(_exportedContent);

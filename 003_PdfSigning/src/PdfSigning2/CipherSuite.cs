@@ -1169,7 +1169,7 @@ namespace PdfSigning2 {
 
         public bool MatchesAnyPattern(string[] a) {
             for (int i = 0; i < a.Length; i++) {
-                if (StringHelper._PK(a[i], name)) return true;
+                if (StringHelper.EqualsOrdinal(a[i], name)) return true;
             }
             return false;
         }
@@ -1315,7 +1315,7 @@ namespace PdfSigning2 {
                 if (suite == null) continue;
 
                 // skip DH since we don't support that
-                if (StringHelper._PK(suite.GetKeyExchangeName(), "DH")) continue;
+                if (StringHelper.EqualsOrdinal(suite.GetKeyExchangeName(), "DH")) continue;
 
                 // match weak & prefs
                 if (!allowWeak && suite.IsExport()) continue;
@@ -1368,7 +1368,7 @@ namespace PdfSigning2 {
         }
 
         public string ToString36()  {
-            return this.name + " (0x" + StringHelper._m4(this.suiteId, 2) + ")";
+            return this.name + " (0x" + StringHelper.ToPaddedHex(this.suiteId, 2) + ")";
         }
 
         public CipherSuite Clone()  {
@@ -1391,7 +1391,7 @@ namespace PdfSigning2 {
         private static bool IsSupportedSuiteName(string a) {
             for (int i = 0; i < supportedSuites.Count; i++) {
                 CipherSuite b = (CipherSuite)supportedSuites[i];
-                if (StringHelper._PK(a, b.GetName())) {
+                if (StringHelper.EqualsOrdinal(a, b.GetName())) {
                     return true;
                 }
             }

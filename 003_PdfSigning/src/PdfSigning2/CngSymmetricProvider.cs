@@ -34,9 +34,9 @@ internal class CngSymmetricProvider : SymmetricTransformBase {
         int s = 0;
         // p holds comma-separated name=value pairs; entries without exactly one '=' are skipped.
         if(p.Length > 0) {
-            string[] t = StringHelper._zLG(p, ",");
+            string[] t = StringHelper.SplitUntrimmed(p, ",");
             foreach(string u in t) {
-                string[] v = StringHelper._zLG(u, "=");
+                string[] v = StringHelper.SplitUntrimmed(u, "=");
                 if(v.Length == 2) {
                     TextBuilder w = new TextBuilder();
                     TextBuilder x = new TextBuilder();

@@ -33,7 +33,7 @@ internal class ContentOperator : ContentNode{
 	            token.Append(textOperand.Serialize()).Append(" ");
 	        }
 	    }
-	    if (StringHelper._PK(operatorName, "Tf")) {
+	    if (StringHelper.EqualsOrdinal(operatorName, "Tf")) {
 	    	token.Append(operatorName).Append(" ");
 	    } else {
 	    	token.Append(operatorName).Append("\r\n");

@@ -527,15 +527,15 @@ namespace PdfSigning2
 		public void OnDnsApiEntry(string name, int ttl, int type, int cls, string section, string response, string reason, ArrayList data)
 		{
 			int sectionNumber = 0x2; //Default: Additional
-			if (StringHelper._PK("additional", section))
+			if (StringHelper.EqualsOrdinal("additional", section))
 			{
 				sectionNumber = 0x2; //Additional
 			}
-			else if (StringHelper._PK("authority", section))
+			else if (StringHelper.EqualsOrdinal("authority", section))
 			{
 				sectionNumber = 0x1; //Authority
 			}
-			else if (StringHelper._PK("answer", section))
+			else if (StringHelper.EqualsOrdinal("answer", section))
 			{
 				sectionNumber = 0x0; //Answer
 			}

@@ -45,7 +45,7 @@ internal class FontInfo{
 			if (toUnicode is PdfStream) {
 				ByteBuffer data = new ByteBuffer();
 				data.PutBytes(((PdfStream)toUnicode).GetDecodedData());
-				string[] lines = StringHelper._zLG(data.ToText(), "\n");
+				string[] lines = StringHelper.SplitUntrimmed(data.ToText(), "\n");
 				bool inCharMap = false;
 				bool inRangeMap = false;
 				foreach (string line in lines) {
@@ -56,7 +56,7 @@ internal class FontInfo{
 					} else if (inCharMap) {
 						// A bfchar line such as "<0041> <0042>" becomes the tokens "0041" and
 						// "0042". A line that does not yield exactly two tokens is ignored.
-						string[] tokens = StringHelper._zLG(line.Trim().Replace(" ", "").Replace("><", " ").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
+						string[] tokens = StringHelper.SplitUntrimmed(line.Trim().Replace(" ", "").Replace("><", " ").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
 						if (tokens.Length == 2) {
 							unicodeMap[tokens[0]] = tokens[1];
 						}
@@ -65,7 +65,7 @@ internal class FontInfo{
 					} else if (line.Trim().Equals("endbfrange")) {
 						inRangeMap = false;
 					} else if (inRangeMap) {
-						string[] tokens = StringHelper._zLG(line.Trim().Replace(" ", "").Replace("><", " ").Replace(">[", " [").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
+						string[] tokens = StringHelper.SplitUntrimmed(line.Trim().Replace(" ", "").Replace("><", " ").Replace(">[", " [").Replace("<", "").Replace(">", "").ToUpper(CultureInfo.InvariantCulture), " ");
 						if (tokens.Length >= 3) {
 							string srcCodeLoText = tokens[0];
 							string srcCodeHiText = tokens[1];
@@ -77,7 +77,7 @@ internal class FontInfo{
 										// low code plus its offset. For example, <10> <12> [<41>
 										// <42> <43>] maps 10, 11 and 12.
 										int srcCode = PdfHelper.ParseIntWithBase(srcCodeLoText, 16) + (i - 2);
-										unicodeMap[StringHelper._m4(srcCode, srcCodeLoText.Length / 2, true)] = dstCodeText;
+										unicodeMap[StringHelper.ToPaddedHex(srcCode, srcCodeLoText.Length / 2, true)] = dstCodeText;
 									}
 								}
 							} else {
@@ -95,7 +95,7 @@ internal class FontInfo{
 								// upper limit cannot overflow. Destinations are the low value plus
 								// the offset, for example <20> <22> <0041> gives 22 → "0043".
 								for (long srcCode = srcCodeLo; srcCode <= srcCodeHi; srcCode++) {
-									unicodeMap[StringHelper._m4((int)srcCode, codeBytes, true)] = string.Format("{0:X}", System.Convert.ToInt64(dstCodeLo, 16) + (srcCode - srcCodeLo)).ToUpper(CultureInfo.InvariantCulture).PadLeft(dstCodeLo.Length, '0');
+									unicodeMap[StringHelper.ToPaddedHex((int)srcCode, codeBytes, true)] = string.Format("{0:X}", System.Convert.ToInt64(dstCodeLo, 16) + (srcCode - srcCodeLo)).ToUpper(CultureInfo.InvariantCulture).PadLeft(dstCodeLo.Length, '0');
 								}
 							}
 						}
@@ -137,7 +137,7 @@ internal class FontInfo{
 			return true;
 		}
 		for (int i = 0; i < text.Length; i++) {
-			string test = StringHelper._m4((int)text[i], 2, true);
+			string test = StringHelper.ToPaddedHex((int)text[i], 2, true);
 			bool found = false;
 			foreach (string target in unicodeMap.Values) {
 				found = target.Equals(test);

@@ -285,7 +285,7 @@ namespace PdfSigning2 {
                 // The kind is worked out from the inherited FT and Ff together. Button fields
                 // split on the push-button bit, then the radio bit, and otherwise become a check
                 // box. Choice fields split on the combo bit.
-                if (StringHelper._PK(fieldType, "Btn")) {
+                if (StringHelper.EqualsOrdinal(fieldType, "Btn")) {
                     if ((flags & PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_PUSHBUTTON)) == PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_PUSHBUTTON)) {
                         kind = FormFieldKind.PushButton;
                     } else if ((flags & PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_RADIO)) == PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_RADIO)) {
@@ -300,15 +300,15 @@ namespace PdfSigning2 {
                     } else {
                         kind = FormFieldKind.CheckBox;
                     }
-                } else if (StringHelper._PK(fieldType, "Tx")) {
+                } else if (StringHelper.EqualsOrdinal(fieldType, "Tx")) {
                     kind = FormFieldKind.Text;
-                } else if (StringHelper._PK(fieldType, "Ch")) {
+                } else if (StringHelper.EqualsOrdinal(fieldType, "Ch")) {
                     if ((flags & PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_COMBO)) == PdfHelper.EnumToFlagBit(FieldFlagBits.FIELD_COMBO)) {
                         kind = FormFieldKind.ComboBox;
                     } else {
                         kind = FormFieldKind.ListBox;
                     }
-                } else if (StringHelper._PK(fieldType, "Sig")) {
+                } else if (StringHelper.EqualsOrdinal(fieldType, "Sig")) {
                     kind = FormFieldKind.Signature;
                 } else if (ParentField != null && ParentField.kind == FormFieldKind.RadioGroup) {
                     kind = FormFieldKind.RadioButton;
@@ -384,7 +384,7 @@ namespace PdfSigning2 {
                         }
                     }
 
-                    if (StringHelper._PK(state, "Off")) {
+                    if (StringHelper.EqualsOrdinal(state, "Off")) {
                         currentValue = "false";
                     } else {
                         currentValue = "true";
@@ -398,10 +398,10 @@ namespace PdfSigning2 {
                     currentValue = "false";
                     string state = GetWidgetDictionary().GetStringValue("AS", "", false);
                     if (state.Length == 0) {
-                        if (ParentField != null && StringHelper._PK(ParentField.GetCurrentValue(), GetOnValue())) {
+                        if (ParentField != null && StringHelper.EqualsOrdinal(ParentField.GetCurrentValue(), GetOnValue())) {
                             currentValue = "true";
                         }
-                    } else if (!StringHelper._PK(state, "Off")) {
+                    } else if (!StringHelper.EqualsOrdinal(state, "Off")) {
                         currentValue = "true";
                     }
                 } else {
@@ -423,7 +423,7 @@ namespace PdfSigning2 {
                     valueObj = FormField.FindInheritedAttribute(GetWidgetDictionary(), "DV");
                     // Only a /DV name of exactly "Yes" counts as a default of true. Any other
                     // on-state name reads as "false".
-                    if (valueObj != null && PdfObject.IsType(valueObj, 9) && StringHelper._PK(((PdfName)valueObj).GetName(), "Yes")) {
+                    if (valueObj != null && PdfObject.IsType(valueObj, 9) && StringHelper.EqualsOrdinal(((PdfName)valueObj).GetName(), "Yes")) {
                         defaultValue = "true";
                     }
                 } else if (kind == FormFieldKind.RadioGroup) {
@@ -539,7 +539,7 @@ namespace PdfSigning2 {
                                 PdfDictionary down;
                                 if (normal != null) {
                                     for (int i = 0; i < normal.GetCount(); i++) {
-                                        if (!StringHelper._PK(normal.GetKeyAt(i), "Off")) {
+                                        if (!StringHelper.EqualsOrdinal(normal.GetKeyAt(i), "Off")) {
                                             oldName = normal.GetEntryAt(i).Key;
                                             normal.GetEntryAt(i).Key = onValue;
                                             break;
@@ -550,7 +550,7 @@ namespace PdfSigning2 {
                                 down = appearance.GetDictionary("D", false);
                                 if (down != null) {
                                     for (int i = 0; i < down.GetCount(); i++) {
-                                        if (!StringHelper._PK(down.GetKeyAt(i), "Off")) {
+                                        if (!StringHelper.EqualsOrdinal(down.GetKeyAt(i), "Off")) {
                                             down.GetEntryAt(i).Key = onValue;
                                             break;
                                         }
@@ -559,11 +559,11 @@ namespace PdfSigning2 {
                             }
 
                             if (oldName.Length > 0) {
-                                if (StringHelper._PK(GetWidgetDictionary().GetStringValue("AS", "", false), oldName)) {
+                                if (StringHelper.EqualsOrdinal(GetWidgetDictionary().GetStringValue("AS", "", false), oldName)) {
                                     GetWidgetDictionary().SetName("AS", onValue, true);
                                 }
 
-                                if (ParentField != null && StringHelper._PK(ParentField.GetCurrentValue(), oldName)) {
+                                if (ParentField != null && StringHelper.EqualsOrdinal(ParentField.GetCurrentValue(), oldName)) {
                                     ParentField.SetCurrentValue(onValue);
                                 }
                             }
@@ -740,7 +740,7 @@ namespace PdfSigning2 {
                             // checked box writes the widget's own on-state name from its
                             // appearance (see GetOnStateName), so that /AS matches an existing
                             // stream. Any other non-empty value writes Off.
-                            if (StringHelper._PK(currentValue, "Yes") || StringHelper._PK(currentValue, "true") || StringHelper._PK(currentValue, "On") || StringHelper._PK(currentValue, "1")) {
+                            if (StringHelper.EqualsOrdinal(currentValue, "Yes") || StringHelper.EqualsOrdinal(currentValue, "true") || StringHelper.EqualsOrdinal(currentValue, "On") || StringHelper.EqualsOrdinal(currentValue, "1")) {
                                 string onState = GetOnStateName(GetWidgetDictionary());
                                 GetWidgetDictionary().SetName("AS", onState, true);
                                 GetWidgetDictionary().SetName("V", onState, true);
@@ -772,7 +772,7 @@ namespace PdfSigning2 {
                                         }
                                     }
                                 }
-                            } else if (oldValue.Length > 0 && StringHelper._PK(GetWidgetDictionary().GetStringValue("AS", "", false), oldValue)) {
+                            } else if (oldValue.Length > 0 && StringHelper.EqualsOrdinal(GetWidgetDictionary().GetStringValue("AS", "", false), oldValue)) {
                                 GetWidgetDictionary().SetName("AS", currentValue, true);
                             }
                         } else if (kind == FormFieldKind.RadioButton) {
@@ -780,7 +780,7 @@ namespace PdfSigning2 {
                             // group's value equals its own state name, so the parent's value has
                             // to be set before the button is written.
                             if (ParentField != null) {
-                                if (StringHelper._PK(ParentField.GetCurrentValue(), GetOnValue())) {
+                                if (StringHelper.EqualsOrdinal(ParentField.GetCurrentValue(), GetOnValue())) {
                                     GetWidgetDictionary().SetName("AS", GetOnValue(), true);
                                 } else {
                                     GetWidgetDictionary().SetName("AS", "Off", true);
@@ -797,7 +797,7 @@ namespace PdfSigning2 {
                         }
                     } else if (kind == FormFieldKind.RadioButton) {
                         if (ParentField != null) {
-                            if (StringHelper._PK(ParentField.GetCurrentValue(), GetOnValue())) {
+                            if (StringHelper.EqualsOrdinal(ParentField.GetCurrentValue(), GetOnValue())) {
                                 GetWidgetDictionary().SetName("AS", GetOnValue(), true);
                             } else {
                                 GetWidgetDictionary().SetName("AS", "Off", true);
@@ -819,7 +819,7 @@ namespace PdfSigning2 {
                         if (kind == FormFieldKind.CheckBox) {
                             // Unlike the value, an on-default is always written as "Yes", whatever
                             // the widget's state names are. "On" is not accepted here.
-                            if (StringHelper._PK(defaultValue, "Yes") || StringHelper._PK(defaultValue, "true") || StringHelper._PK(defaultValue, "1")) {
+                            if (StringHelper.EqualsOrdinal(defaultValue, "Yes") || StringHelper.EqualsOrdinal(defaultValue, "true") || StringHelper.EqualsOrdinal(defaultValue, "1")) {
                                 GetWidgetDictionary().SetName("DV", "Yes", true);
                             } else {
                                 GetWidgetDictionary().SetName("DV", "Off", true);
@@ -864,8 +864,8 @@ namespace PdfSigning2 {
                         // [b a], which means the text after '=' is written first. Other lines
                         // become single strings.
                         optArray.Clear();
-                        foreach (string line in StringHelper._zLG(options, "\r\n")) {
-                            string[] parts = StringHelper._zLG(line, "=");
+                        foreach (string line in StringHelper.SplitUntrimmed(options, "\r\n")) {
+                            string[] parts = StringHelper.SplitUntrimmed(line, "=");
                             if (parts.Length == 2) {
                                 PdfArray pair = PdfArray.Create(GetWidgetDictionary().GetDocument());
                                 optArray.Add(pair);
@@ -999,7 +999,7 @@ namespace PdfSigning2 {
                                         // with the font name left in the previous raw item, such
                                         // as "/F1" followed by "12 Tf". A size that does not parse
                                         // moves on to the next child.
-                                        if (j > 0 && parent.GetChildren()[j] is ContentOperator && StringHelper._PK(((ContentOperator)parent.GetChildren()[j]).GetOperatorName(), "Tf") && parent.GetChildren()[j - 1] is RawContent && parent.GetChildren()[j - 1].Serialize().StartsWith("/", StringComparison.Ordinal)) {
+                                        if (j > 0 && parent.GetChildren()[j] is ContentOperator && StringHelper.EqualsOrdinal(((ContentOperator)parent.GetChildren()[j]).GetOperatorName(), "Tf") && parent.GetChildren()[j - 1] is RawContent && parent.GetChildren()[j - 1].Serialize().StartsWith("/", StringComparison.Ordinal)) {
                                             string fontName = StringHelper._zuE(parent.GetChildren()[j - 1].Serialize(), 1).Trim();
                                             ContentOperator op = (ContentOperator)parent.GetChildren()[j];
                                             if (op.GetOperands().Length == 1) {
@@ -1091,9 +1091,9 @@ namespace PdfSigning2 {
                                         ExportMode = previousMode;
                                         int selected = -1;
                                         string value = currentValue;
-                                        string[] items = StringHelper._zLG(names, "\r\n");
+                                        string[] items = StringHelper.SplitUntrimmed(names, "\r\n");
                                         for (int i = 0; i < items.Length; i++) {
-                                            if (StringHelper._PK(items[i], value)) {
+                                            if (StringHelper.EqualsOrdinal(items[i], value)) {
                                                 selected = i;
                                                 break;
                                             }
@@ -1284,10 +1284,10 @@ namespace PdfSigning2 {
                             int i;
                             int selected = -1;
                             string value = currentValue;
-                            string[] items = StringHelper._zLG(names, "\r\n");
+                            string[] items = StringHelper.SplitUntrimmed(names, "\r\n");
                             i = 0;
                             for (; i < items.Length; i++) {
-                                if (StringHelper._PK(items[i], value)) {
+                                if (StringHelper.EqualsOrdinal(items[i], value)) {
                                     selected = i;
                                     break;
                                 }
@@ -1716,9 +1716,9 @@ namespace PdfSigning2 {
         public string GetOptionsForExport() {
             if (options.Length > 0) {
                 string result = "";
-                string[] lines = StringHelper._zLG(options, "\r\n");
+                string[] lines = StringHelper.SplitUntrimmed(options, "\r\n");
                 for (int i = 0; i < lines.Length; i++) {
-                    string[] parts = StringHelper._zLG(lines[i], "=");
+                    string[] parts = StringHelper.SplitUntrimmed(lines[i], "=");
                     if (ExportMode == ExportMode.NamesAndValues) {
                         if (parts.Length == 2) {
                             result = result + parts[0] + ExportSeparator + parts[1];
@@ -1754,9 +1754,9 @@ namespace PdfSigning2 {
         public void SetOptions(string value) {
             if (kind == FormFieldKind.ListBox || kind == FormFieldKind.ComboBox) {
                 options = "";
-                string[] lines = StringHelper._zLG(value, "\r\n");
+                string[] lines = StringHelper.SplitUntrimmed(value, "\r\n");
                 for (int i = 0; i < lines.Length; i++) {
-                    string[] parts = StringHelper._zLG(lines[i], ExportSeparator);
+                    string[] parts = StringHelper.SplitUntrimmed(lines[i], ExportSeparator);
                     if (parts.Length == 2) {
                         options = options + parts[0] + "=" + parts[1];
                     } else {
@@ -1816,7 +1816,7 @@ namespace PdfSigning2 {
                 PdfDictionary normal = appearance.GetDictionary("N", false);
                 if (normal != null) {
                     for (int i = 0; i < normal.GetCount(); i++) {
-                        if (!StringHelper._PK(normal.GetKeyAt(i), "Off")) {
+                        if (!StringHelper.EqualsOrdinal(normal.GetKeyAt(i), "Off")) {
                             return normal.GetKeyAt(i);
                         }
                     }
@@ -1869,7 +1869,7 @@ namespace PdfSigning2 {
                 PdfDictionary down;
                 if (normal != null && normal.GetCount() == 2) {
                     for (int i = 0; i < normal.GetCount(); i++) {
-                        if (!StringHelper._PK(normal.GetKeyAt(i), "Off")) {
+                        if (!StringHelper.EqualsOrdinal(normal.GetKeyAt(i), "Off")) {
                             return normal.GetKeyAt(i);
                         }
                     }
@@ -1878,7 +1878,7 @@ namespace PdfSigning2 {
                 down = appearance.GetDictionary("D", false);
                 if (down != null && down.GetCount() == 2) {
                     for (int i = 0; i < down.GetCount(); i++) {
-                        if (!StringHelper._PK(down.GetKeyAt(i), "Off")) {
+                        if (!StringHelper.EqualsOrdinal(down.GetKeyAt(i), "Off")) {
                             return down.GetKeyAt(i);
                         }
                     }
@@ -1900,7 +1900,7 @@ namespace PdfSigning2 {
                     if (PdfObject.IsType(kid, 12)) {
                         PdfObject target = ((PdfReference)kid).GetResolvedValue();
                         if (PdfObject.IsType(target, 4)) {
-                            if (StringHelper._PK(((PdfDictionary)target).GetStringValue("Type", "Pages", false), "Pages")) {
+                            if (StringHelper.EqualsOrdinal(((PdfDictionary)target).GetStringValue("Type", "Pages", false), "Pages")) {
                                 CollectPages((PdfDictionary)target, pages);
                             } else {
                                 pages.Add((PdfReference)kid);
@@ -2013,7 +2013,7 @@ namespace PdfSigning2 {
                 PdfObject fontObj = fonts.ResolveObjectAt(i, true);
                 if (PdfObject.IsType(fontObj, 4)) {
                     PdfDictionary fontDict = (PdfDictionary)fontObj;
-                    if (StringHelper._PK(baseFont, fontDict.GetStringValue("BaseFont", "", false)) && PdfObject.IsType(fonts.ResolveObjectAt(i, false), 12)) {
+                    if (StringHelper.EqualsOrdinal(baseFont, fontDict.GetStringValue("BaseFont", "", false)) && PdfObject.IsType(fonts.ResolveObjectAt(i, false), 12)) {
                         PdfObject fontRef = fonts.ResolveObjectAt(i, false);
                         if (PdfObject.IsType(fontRef, 12)) {
                             AddFontIfMissing(fonts.GetKeyAt(i), ((PdfReference)fontRef).GetObjectNumber(), ((PdfReference)fontRef).GetGeneration(), processor);
@@ -2164,9 +2164,9 @@ namespace PdfSigning2 {
             if (style == null) {
                 string da = ReadTextEntry(GetWidgetDictionary(), "DA");
                 if (da.Length > 0) {
-                    string[] tokens = StringHelper._zLG(da, " ");
+                    string[] tokens = StringHelper.SplitUntrimmed(da, " ");
                     for (int i = 0; i < tokens.Length; i++) {
-                        if (StringHelper._PK(tokens[i], "Tf") && i > 1) {
+                        if (StringHelper.EqualsOrdinal(tokens[i], "Tf") && i > 1) {
                             if (style == null) {
                                 style = new TextStyle();
                             }
@@ -2177,7 +2177,7 @@ namespace PdfSigning2 {
                             } catch (Exception) {
                                 style = null;
                             }
-                        } else if (StringHelper._PK(tokens[i], "rg") && i > 2) {
+                        } else if (StringHelper.EqualsOrdinal(tokens[i], "rg") && i > 2) {
                             if (style == null) {
                                 style = new TextStyle();
                             }
@@ -2187,7 +2187,7 @@ namespace PdfSigning2 {
                             } catch (Exception) {
                                 style = null;
                             }
-                        } else if (StringHelper._PK(tokens[i], "k") && i > 3) {
+                        } else if (StringHelper.EqualsOrdinal(tokens[i], "k") && i > 3) {
                             if (style == null) {
                                 style = new TextStyle();
                             }
@@ -2240,7 +2240,7 @@ namespace PdfSigning2 {
                 }
 
                 if (PdfObject.IsType(subtype, 9)) {
-                    return StringHelper._PK(((PdfName)subtype).GetName(), "Widget");
+                    return StringHelper.EqualsOrdinal(((PdfName)subtype).GetName(), "Widget");
                 }
             }
 

@@ -20,13 +20,13 @@ namespace PdfSigning2 {
         private int bufferCount, blockSize = 64;
         public static HashAlgorithm CreateDefault() { return Create("HMACSHA1"); }
         public static HashAlgorithm Create(string algname) {
-            if(StringHelper._PK(algname, "HMACSHA1")) return new HmacSha1();
-            else if(StringHelper._PK(algname, "HMACMD5")) return new HmacMd5();
-            else if(StringHelper._PK(algname, "HMACSHA224")) return new HmacSha224();
-            else if(StringHelper._PK(algname, "HMACSHA256")) return new HmacSha256();
-            else if(StringHelper._PK(algname, "HMACSHA384")) return new HmacSha384();
-            else if(StringHelper._PK(algname, "HMACSHA512")) return new HmacSha512();
-            else if(StringHelper._PK(algname, "HMACRIPEMD160")) return new HmacRipemd160();
+            if(StringHelper.EqualsOrdinal(algname, "HMACSHA1")) return new HmacSha1();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACMD5")) return new HmacMd5();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACSHA224")) return new HmacSha224();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACSHA256")) return new HmacSha256();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACSHA384")) return new HmacSha384();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACSHA512")) return new HmacSha512();
+            else if(StringHelper.EqualsOrdinal(algname, "HMACRIPEMD160")) return new HmacRipemd160();
             else throw new CryptographicException("Keyed hash algorithm "+algname+" is not supported.");
         }
         protected HmacBase(string hashAlgName) : this(hashAlgName, null) {}
@@ -36,14 +36,14 @@ namespace PdfSigning2 {
             ApplyKey(key); // Key expansion
         }
         public void ConfigureBlockSize(string name) {
-            if(StringHelper._PK(name, "SHA1")) blockSize = 64;
-            else if(StringHelper._PK(name, "SHA224")) blockSize = 64;
-            else if(StringHelper._PK(name, "SHA256")) blockSize = 64;
-            else if(StringHelper._PK(name, "SHA384")) blockSize = 128;
-            else if(StringHelper._PK(name, "SHA512")) blockSize = 128;
-            else if(StringHelper._PK(name, "MD5")) blockSize = 64;
-            else if(StringHelper._PK(name, "RIPEMD160")) blockSize = 64;
-            else if(StringHelper._PK(name, "BLAKE2S")) blockSize = 64;
+            if(StringHelper.EqualsOrdinal(name, "SHA1")) blockSize = 64;
+            else if(StringHelper.EqualsOrdinal(name, "SHA224")) blockSize = 64;
+            else if(StringHelper.EqualsOrdinal(name, "SHA256")) blockSize = 64;
+            else if(StringHelper.EqualsOrdinal(name, "SHA384")) blockSize = 128;
+            else if(StringHelper.EqualsOrdinal(name, "SHA512")) blockSize = 128;
+            else if(StringHelper.EqualsOrdinal(name, "MD5")) blockSize = 64;
+            else if(StringHelper.EqualsOrdinal(name, "RIPEMD160")) blockSize = 64;
+            else if(StringHelper.EqualsOrdinal(name, "BLAKE2S")) blockSize = 64;
             else throw new CryptographicException("Keyed hash algorithm "+name+" is not supported.");
             innerPad = new byte[blockSize];
             outerPad = new byte[blockSize];

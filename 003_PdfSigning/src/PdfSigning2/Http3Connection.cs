@@ -154,12 +154,12 @@ namespace PdfSigning2 {
 			// 443 gives "host", while https on port 8443 gives "host:8443".
 			headers.Add(client._PbC() + ((client._EiA() == defaultPort) ? "" : (":" + client._EiA())));
 
-			foreach (String line in StringHelper._zLG(client._7ne(method, false), _coE)) {
+			foreach (String line in StringHelper.SplitUntrimmed(client._7ne(method, false), _coE)) {
 				int colon = line.IndexOf((":"), StringComparison.Ordinal);
 				if (colon >= 0) {
-					String name = StringHelper._GSg(line, 0, colon).Trim();
+					String name = StringHelper.SubstringBetween(line, 0, colon).Trim();
 					String value = StringHelper._zuE(line, colon + 1).Trim();
-					if (!StringHelper._PK(name, "Host") && !StringHelper._PK(name, "Connection")) {
+					if (!StringHelper.EqualsOrdinal(name, "Host") && !StringHelper.EqualsOrdinal(name, "Connection")) {
 						headers.Add(name);
 						headers.Add(value);
 					}
@@ -426,7 +426,7 @@ namespace PdfSigning2 {
 		private void ReadContentLength(ObjectList headers) {
 			contentLength = -1;
 			for (int i = 0; i < headers.Count; i += 0x02) {
-				if (StringHelper._PK((String)headers[i], "content-length")) {
+				if (StringHelper.EqualsOrdinal((String)headers[i], "content-length")) {
 					contentLength = StringHelper._J0e((String)headers[i + 1]);
 				}
 			}

@@ -17,9 +17,9 @@ internal class Krb5Config {
     List<string> defaults=GetSection(lines,"libdefaults");
     for (int i=0; i<defaults.Count; i++) {
       string[] pair=SplitKeyValue(defaults[i]);
-      if (StringHelper._PK(pair[0],"default_realm"))
+      if (StringHelper.EqualsOrdinal(pair[0],"default_realm"))
         DefaultRealm=pair[1];
-      else if (StringHelper._PK(pair[0],"dns_lookup_kdc"))
+      else if (StringHelper.EqualsOrdinal(pair[0],"dns_lookup_kdc"))
         DnsLookupKdc=pair[1].Equals("true");
     }
     List<string> realmLines=GetSection(lines,"realms");
@@ -33,17 +33,17 @@ internal class Krb5Config {
       }
       string[] kvp=SplitKeyValue(s);
       // A value of "{" opens a realm block named by the key.
-      if (StringHelper._PK(kvp[1],"{")) {
+      if (StringHelper.EqualsOrdinal(kvp[1],"{")) {
         realm=new RealmConfig();
         realm.Name=kvp[0];
         Realms.Add(realm);
-      } else if (StringHelper._PK(kvp[0],"default_domain")) {
+      } else if (StringHelper.EqualsOrdinal(kvp[0],"default_domain")) {
         // Keys outside any realm block leave realm null, so such lines throw.
         realm.DefaultDomain=kvp[1];
-      } else if (StringHelper._PK(kvp[0],"kdc")) {
+      } else if (StringHelper.EqualsOrdinal(kvp[0],"kdc")) {
         // Repeated kdc keys add servers in file order.
         realm.KdcServers.Add(kvp[1]);
-      } else if (StringHelper._PK(kvp[0],"admin_server")) {
+      } else if (StringHelper.EqualsOrdinal(kvp[0],"admin_server")) {
         realm.AdminServer=kvp[1];
       }
     }
@@ -64,7 +64,7 @@ internal class Krb5Config {
         continue;
       }
       string[] kvp3=SplitKeyValue(s2);
-      if (StringHelper._PK(kvp3[1],"{")) {
+      if (StringHelper.EqualsOrdinal(kvp3[1],"{")) {
         capath=new CapathEntry();
         capath.Name=kvp3[0];
         Capaths.Add(capath);
@@ -80,7 +80,7 @@ internal class Krb5Config {
   /// </summary>
   public List<string> GetKdcs(string realmName) {
     for (int i=0; i<Realms.Count; i++) {
-      if (StringHelper._PK(realmName,Realms[i].Name))
+      if (StringHelper.EqualsOrdinal(realmName,Realms[i].Name))
         return Realms[i].KdcServers;
     }
     return new List<string>();
@@ -90,7 +90,7 @@ internal class Krb5Config {
   /// </summary>
   public string GetAdminServer(string realmName) {
     for (int i=0; i<Realms.Count; i++) {
-      if (StringHelper._PK(realmName,Realms[i].Name))
+      if (StringHelper.EqualsOrdinal(realmName,Realms[i].Name))
         return Realms[i].AdminServer;
     }
     return "";
@@ -149,12 +149,12 @@ internal class Krb5Config {
     if (eq<0)
       throw new EngineException(202,"Invalid Krb5 config file: "+line);
     string[] pair=new string[2];
-    pair[0]=StringHelper._Qph(StringHelper._GSg(line,0,eq),blanks);
+    pair[0]=StringHelper._Qph(StringHelper.SubstringBetween(line,0,eq),blanks);
     pair[1]=StringHelper._Qph(StringHelper._zuE(line,eq+1),blanks);
     // Trailing comments after '#' or ';' are cut from the value, e.g. "kdc = a ; x" gives "a".
     for (int i=0; i<pair[1].Length; i++) {
       if (pair[1][i]=='#'||pair[1][i]==';') {
-        pair[1]=StringHelper._Qph(StringHelper._GSg(pair[1],0,i),blanks);
+        pair[1]=StringHelper._Qph(StringHelper.SubstringBetween(pair[1],0,i),blanks);
         break;
       }
     }

@@ -36,7 +36,7 @@ namespace PdfSigning2
 
 		public bool MatchesName(string name)
 		{
-			return StringHelper._PK(name, _name);
+			return StringHelper.EqualsOrdinal(name, _name);
 		}
 
 		public override string ToString()
@@ -199,7 +199,7 @@ namespace PdfSigning2
 			int num = name.IndexOf('*');
 			if (num > 0)
 			{
-				name = StringHelper._GSg(name, 0, num);
+				name = StringHelper.SubstringBetween(name, 0, num);
 			}
 			return name;
 		}
@@ -244,8 +244,8 @@ namespace PdfSigning2
 			int second = joined.IndexOf('\'', first + 1);
 			if (first > 0 && second > first)
 			{
-				charset = StringHelper._GSg(joined, 0, first);
-				StringHelper._GSg(joined, first + 1, second);
+				charset = StringHelper.SubstringBetween(joined, 0, first);
+				StringHelper.SubstringBetween(joined, first + 1, second);
 				joined = StringHelper._zuE(joined, second + 1);
 			}
 			byte[] bytes = StringHelper._KHG(joined);

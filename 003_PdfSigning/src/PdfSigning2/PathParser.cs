@@ -56,20 +56,20 @@ internal class PathParser {
           if (prev=='.') // ..
             result.Add("..");
           else if (i-start>0)
-            result.Add(StringHelper._GSg(path,start,i));
+            result.Add(StringHelper.SubstringBetween(path,start,i));
           start=i+1;
           break;
         case '[':
           if (i-start>0)
-           result.Add(StringHelper._GSg(path,start,i));
+           result.Add(StringHelper.SubstringBetween(path,start,i));
           // The token restarts at '[' so the bracket is kept for unquoted indexes.
           start=i;
           break;
         case ']':
           if (prev=='\'')
-           result.Add(StringHelper._GSg(path,start+2,i-1)); // avoid [' and ']
+           result.Add(StringHelper.SubstringBetween(path,start+2,i-1)); // avoid [' and ']
           else
-           result.Add(StringHelper._GSg(path,start,i+1));
+           result.Add(StringHelper.SubstringBetween(path,start,i+1));
           start=i+1;
           break;
         case '\'':

@@ -473,7 +473,7 @@ internal class RegexMatchCursor {
 		_hasMatch = MoveNextMatch();
 	}
   public string GetTextBeforeMatch() {
-	  return (StringHelper._GSg(_input, _previousEnd, _matchStart));
+	  return (StringHelper.SubstringBetween(_input, _previousEnd, _matchStart));
 	}
 	public void AppendMatchResult(TextBuilder builder, string replacement) {
 	  builder._ZP(_currentMatch.Result(replacement));

@@ -948,9 +948,9 @@ namespace PdfSigning2 {
 				byte[] decrypted = RunCipherDecrypt(_rc4Cipher, data, 0, length, true);
 				value.SetValue(decrypted);
 			} else if ((CryptMethod == 4 && _stringCryptMethod == 2) || (CryptMethod == 5 && _stringCryptMethod == 3)) {
-				// Data that fails the block-size check is still accepted when StringHelper._uWd
+				// Data that fails the block-size check is still accepted when StringHelper.IsEmptyData
 				// approves it.
-				if ((length < 16 || length % 16 != 0) && !(StringHelper._uWd(data))) {
+				if ((length < 16 || length % 16 != 0) && !(StringHelper.IsEmptyData(data))) {
 					throw new EngineException(870, "Invalid encrypted data.");
 				}
 				if (length > 16) {

@@ -31,7 +31,7 @@ namespace PdfSigning2
 
         internal static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         internal static bool Matches(string a, string b) { return EqualsIgnoreCase(a, b); }
-        internal static bool _PK(string a, string b) { return string.Equals(a, b, StringComparison.Ordinal); }
+        internal static bool EqualsOrdinal(string a, string b) { return string.Equals(a, b, StringComparison.Ordinal); }
         internal static bool AreEqual(string a, string b) { return string.Equals(a, b, StringComparison.Ordinal); }
         internal static bool AreEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
         internal static int Compare(string a, string b) { return string.CompareOrdinal(a, b); }
@@ -93,7 +93,7 @@ namespace PdfSigning2
         internal static string _zuE(string text, int start) { return text.Substring(start); }
         internal static string Slice(string text, int start, int end) { return text.Substring(start, end - start); }
         internal static string SubstringRange(string text, int start, int end) { return text.Substring(start, end - start); }
-        internal static string _GSg(string text, int start, int end) { return text.Substring(start, end - start); }
+        internal static string SubstringBetween(string text, int start, int end) { return text.Substring(start, end - start); }
 
         internal static string _9pH(string text) { return text.Trim(); }
         internal static string _noD(string text) { return text == null ? "" : text.Trim(); }
@@ -136,7 +136,7 @@ namespace PdfSigning2
         internal static string[] SplitTokens(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
         internal static string[] _FgB(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
         internal static string[] SplitSimple(string text, string separator) { return Split(text, separator, false, true); }
-        internal static string[] _zLG(string text, string separator) { return Split(text, separator, false, true); }
+        internal static string[] SplitUntrimmed(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] _UWA(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
 
         // ---------------------------------------------------------------- byte-array copies (offset, length)
@@ -312,7 +312,7 @@ namespace PdfSigning2
         internal static bool IsText(byte[] data) { return data != null && !IsBinary(data); }
         internal static bool IsPrintable(byte[] data) { return data != null && !IsBinary(data); }
         // Empty encrypted data needs no whole cipher block.
-        internal static bool _uWd(byte[] data) { return data == null || data.Length == 0; }
+        internal static bool IsEmptyData(byte[] data) { return data == null || data.Length == 0; }
 
         /// <summary>True when the data holds only base64 characters, padding and line breaks.</summary>
         internal static bool IsBase64(byte[] data)
@@ -390,12 +390,12 @@ namespace PdfSigning2
         internal static string ToHexPadded(uint value, int digits, bool upper) { return value.ToString((upper ? "X" : "x") + digits, CultureInfo.InvariantCulture); }
 
         /// <summary>The value as hex text of byteCount bytes (two digits per byte).</summary>
-        internal static string _m4(int value, int byteCount, bool upper)
+        internal static string ToPaddedHex(int value, int byteCount, bool upper)
         {
             string text = ((long)value & 0xFFFFFFFFL).ToString(upper ? "X" : "x", CultureInfo.InvariantCulture);
             return text.PadLeft(byteCount * 2, '0');
         }
-        internal static string _m4(int value, int byteCount) { return _m4(value, byteCount, true); }
+        internal static string ToPaddedHex(int value, int byteCount) { return ToPaddedHex(value, byteCount, true); }
 
         /// <summary>Decimal text padded with leading spaces to the given width.</summary>
         internal static string FormatInt(int value, int width) { return value.ToString(CultureInfo.InvariantCulture).PadLeft(width); }

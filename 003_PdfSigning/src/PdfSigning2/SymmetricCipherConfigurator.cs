@@ -38,8 +38,8 @@ namespace PdfSigning2 {
             // Options are comma-separated key=value pairs; entries without exactly one '=' are
             // ignored.
             if(symOptions.Length > 0) {
-                foreach(string so in StringHelper._zLG(symOptions, ",")) {
-                    string[] kv = StringHelper._zLG(so, "=");
+                foreach(string so in StringHelper.SplitUntrimmed(symOptions, ",")) {
+                    string[] kv = StringHelper.SplitUntrimmed(so, "=");
                     if(kv.Length == 2) {
                         TextBuilder key1 = new TextBuilder();
                         TextBuilder val = new TextBuilder();

@@ -70,7 +70,7 @@ internal class TextObject : ContentContainer{
 	internal void CollectColorOperators(List<NamedOperator> result) {
 		foreach (ContentNode node in children) {
 			if (node is NamedOperator) {
-				if (StringHelper._PK(((NamedOperator)node).GetOperatorName(), "rg") || StringHelper._PK(((NamedOperator)node).GetOperatorName(), "k")) {
+				if (StringHelper.EqualsOrdinal(((NamedOperator)node).GetOperatorName(), "rg") || StringHelper.EqualsOrdinal(((NamedOperator)node).GetOperatorName(), "k")) {
 					result.Add((NamedOperator)node);
 				}
 			} else if (node is ContentContainer2) {

@@ -84,9 +84,9 @@ internal class TextOperand : ContentNode{
 			} else if (c == '>' && ltMode) {
 				ltMode = false;
 				i++;
-			} else if (c == '\\' && i + 3 < decodedText.Length && IsInteger(StringHelper._GSg(decodedText, i + 1, i + 4))
+			} else if (c == '\\' && i + 3 < decodedText.Length && IsInteger(StringHelper.SubstringBetween(decodedText, i + 1, i + 4))
 					&& !(parenMode && fontInfo != null && fontInfo.unicodeMap != null && fontInfo.unicodeMap.Count > 0)) {
-				string ujc = StringHelper._m4(PdfHelper.ParseIntWithBase(StringHelper._GSg(decodedText, i + 1, i + 4), 8), dctl / 2, true);
+				string ujc = StringHelper.ToPaddedHex(PdfHelper.ParseIntWithBase(StringHelper.SubstringBetween(decodedText, i + 1, i + 4), 8), dctl / 2, true);
 				if (fontInfo != null) {
 					string uc = fontInfo.LookupUnicode(ujc);
 					if (uc != null) {
@@ -99,8 +99,8 @@ internal class TextOperand : ContentNode{
 				if (c == '\\' && i + 1 < decodedText.Length) {
 					i++;
 					c = decodedText[i];
-					if (i + 2 < decodedText.Length && IsInteger(StringHelper._GSg(decodedText, i, i + 3))) {
-						c = (char)PdfHelper.ParseIntWithBase(StringHelper._GSg(decodedText, i, i + 3), 8);
+					if (i + 2 < decodedText.Length && IsInteger(StringHelper.SubstringBetween(decodedText, i, i + 3))) {
+						c = (char)PdfHelper.ParseIntWithBase(StringHelper.SubstringBetween(decodedText, i, i + 3), 8);
 						i += 2;
 					} else switch (c) {
 					case 'n':
@@ -132,7 +132,7 @@ internal class TextOperand : ContentNode{
 						if (preo.Length == dctl / 2) {
 							StringBuilder ittem = new StringBuilder();
 							for (int j = 0; j < preo.Length; j++) {
-								ittem.Append(StringHelper._m4((int)preo[j], 1, true));
+								ittem.Append(StringHelper.ToPaddedHex((int)preo[j], 1, true));
 							};
 							string unicodeChar = fontInfo.LookupUnicode(ittem.ToString());
 							if (unicodeChar == null) {
@@ -183,7 +183,7 @@ internal class TextOperand : ContentNode{
 					encoded.Append('<');
 					ltMode = true;
 				}
-				string test = StringHelper._m4((int)c, 2, true);
+				string test = StringHelper.ToPaddedHex((int)c, 2, true);
 				string selected = null;
 				foreach (KeyValuePair<string, string> entry in fontInfo.unicodeMap) {
 					if (entry.Value.Equals(test)) {

@@ -217,7 +217,7 @@ namespace PdfSigning2
         public void SetAlpnProtocols(string protocols)
         {
             // The names are split on commas and written in the given order.
-            string[] array = StringHelper._zLG(protocols, ",");
+            string[] array = StringHelper.SplitUntrimmed(protocols, ",");
 
             PacketBuffer uiBuffer = new PacketBuffer();
             for (int i = 0; i < array.Length; i++)
@@ -369,7 +369,7 @@ namespace PdfSigning2
             if (s.Length != 0)
             {
                 // Strips the trailing comma added after the last name.
-                return StringHelper._GSg(s, 0, s.Length - 1);
+                return StringHelper.SubstringBetween(s, 0, s.Length - 1);
             }
             return "";
         }
