@@ -42,24 +42,24 @@ namespace PdfSigning2
         public static readonly byte[] HexDigits = Encoding.ASCII.GetBytes("0123456789ABCDEF");
 
         /// <summary>The 32-byte padding string that completes passwords (ISO 32000-1, 7.6.3.3).</summary>
-        public static readonly byte[] _qwE = {
+        public static readonly byte[] PasswordPadding = {
             0x28, 0xBF, 0x4E, 0x5E, 0x4E, 0x75, 0x8A, 0x41, 0x64, 0x00, 0x4E, 0x56, 0xFF, 0xFA, 0x01, 0x08,
             0x2E, 0x2E, 0x00, 0xB6, 0xD0, 0x68, 0x3E, 0x80, 0x2F, 0x0C, 0xA9, 0xFE, 0x64, 0x53, 0x69, 0x7A };
 
         // Type tags of the object digest: one byte before each value, and a four-byte marker
         // for an object met again on the current path. The values only need to differ.
-        public static readonly byte[] _qIB = { 0 };   // null, or a missing entry
-        public static readonly byte[] _WNB = { 1 };   // boolean
-        public static readonly byte[] _KpB = { 0 };   // false
-        public static readonly byte[] _XWB = { 1 };   // true
-        public static readonly byte[] _BPH = { 2 };   // integer
-        public static readonly byte[] _s4c = { 3 };   // real
-        public static readonly byte[] _8MC = { 4 };   // string
-        public static readonly byte[] _Fb = { 5 };    // name, and each dictionary key
-        public static readonly byte[] _eBE = { 6 };   // array
-        public static readonly byte[] _15b = { 7 };   // dictionary
-        public static readonly byte[] _d2h = { 8 };   // stream
-        public static readonly byte[] _XDc = { 0xFF, 0xFF, 0xFF, 0xFF };
+        public static readonly byte[] NullTag = { 0 };   // null, or a missing entry
+        public static readonly byte[] BooleanTag = { 1 };   // boolean
+        public static readonly byte[] FalseTag = { 0 };   // false
+        public static readonly byte[] TrueTag = { 1 };   // true
+        public static readonly byte[] IntegerTag = { 2 };   // integer
+        public static readonly byte[] RealTag = { 3 };   // real
+        public static readonly byte[] StringTag = { 4 };   // string
+        public static readonly byte[] NameTag = { 5 };    // name, and each dictionary key
+        public static readonly byte[] ArrayTag = { 6 };   // array
+        public static readonly byte[] DictionaryTag = { 7 };   // dictionary
+        public static readonly byte[] StreamTag = { 8 };   // stream
+        public static readonly byte[] RevisitMarker = { 0xFF, 0xFF, 0xFF, 0xFF };
 
         /// <summary>The signature value handed back when the signature is made elsewhere: none yet.</summary>
         public static readonly byte[] EmptyBytes = new byte[0];

@@ -1245,24 +1245,24 @@ namespace PdfSigning2 {
 			} else {
 				byte[] intBytes = new byte[4];
 				if (PdfObject.IsType(value, 10)) {
-					hash.AppendHashDataRange(CharClassTable._qIB, 0, 1, false);
+					hash.AppendHashDataRange(CharClassTable.NullTag, 0, 1, false);
 				} else if (PdfObject.IsType(value, 11)) {
 					if (((PdfReal) value).IsNumeric()) {
-						hash.AppendHashDataRange(CharClassTable._BPH, 0, 1, false);
+						hash.AppendHashDataRange(CharClassTable.IntegerTag, 0, 1, false);
 					} else {
-						hash.AppendHashDataRange(CharClassTable._s4c, 0, 1, false);
+						hash.AppendHashDataRange(CharClassTable.RealTag, 0, 1, false);
 					}
 					PdfHelper.WriteInt32WithEndian(((PdfReal) value).GetInt(), false, intBytes, 0);
 					hash.AppendHashDataRange(intBytes, 0, 4, false);
 				} else if (PdfObject.IsType(value, 2)) {
-					hash.AppendHashDataRange(CharClassTable._WNB, 0, 1, false);
+					hash.AppendHashDataRange(CharClassTable.BooleanTag, 0, 1, false);
 					if (((PdfBoolean) value).IsTrue()) {
-						hash.AppendHashDataRange(CharClassTable._XWB, 0, 1, false);
+						hash.AppendHashDataRange(CharClassTable.TrueTag, 0, 1, false);
 					} else {
-						hash.AppendHashDataRange(CharClassTable._KpB, 0, 1, false);
+						hash.AppendHashDataRange(CharClassTable.FalseTag, 0, 1, false);
 					}
 				} else if (PdfObject.IsType(value, 9)) {
-					hash.AppendHashDataRange(CharClassTable._Fb, 0, 1, false);
+					hash.AppendHashDataRange(CharClassTable.NameTag, 0, 1, false);
 					byte[] nameBytes = StringHelper._Tig(((PdfName) value).GetName());
 					PdfHelper.WriteInt32WithEndian(nameBytes.Length, false, intBytes, 0);
 					hash.AppendHashDataRange(intBytes, 0, 4, false);
@@ -1298,7 +1298,7 @@ namespace PdfSigning2 {
 						// nothing to the hash, not even the type tag.
 						if (buffer.ByteCount() > 0) {
 							PdfHelper.WriteInt32WithEndian(buffer.ByteCount(), false, intBytes, 0);
-							hash.AppendHashDataRange(CharClassTable._8MC, 0, 1, false);
+							hash.AppendHashDataRange(CharClassTable.StringTag, 0, 1, false);
 							hash.AppendHashDataRange(intBytes, 0, 4, false);
 							hash.AppendHashDataRange(buffer.ToByteArray(), 0, buffer.ByteCount(), false);
 						}
@@ -1306,11 +1306,11 @@ namespace PdfSigning2 {
 						PdfDictionary dictionary = (PdfDictionary) value;
 						CryptoProvider objectHash = new CryptoProvider();
 						objectHash.InitializeHash(PdfHelper.HashAlgorithmName(hash.GetAlgorithmId()));
-						objectHash.AppendHashDataRange(CharClassTable._15b, 0, 1, false);
+						objectHash.AppendHashDataRange(CharClassTable.DictionaryTag, 0, 1, false);
 						// An object already on the current path is hashed as a fixed 4-byte
 						// marker, which ends recursion on reference cycles.
 						if (visited.IndexOf(value) >= 0) {
-							objectHash.AppendHashDataRange(CharClassTable._XDc, 0, 4, false);
+							objectHash.AppendHashDataRange(CharClassTable.RevisitMarker, 0, 4, false);
 						} else {
 							visited.Add(value);
 							CryptoProvider entriesHash = new CryptoProvider();
@@ -1343,7 +1343,7 @@ namespace PdfSigning2 {
 							objectHash.AppendHashDataRange(intBytes, 0, 4, false);
 							index = 0;
 							while (index < count) {
-								entriesHash.AppendHashDataRange(CharClassTable._Fb, 0, 1, false);
+								entriesHash.AppendHashDataRange(CharClassTable.NameTag, 0, 1, false);
 								PdfKeyValue entry = entries[index];
 								int keyLength = entry.Key.Length;
 								PdfHelper.WriteInt32WithEndian(keyLength, false, intBytes, 0);
@@ -1369,9 +1369,9 @@ namespace PdfSigning2 {
 					} else if (PdfObject.IsType(value, 1)) {
 						CryptoProvider arrayHash = new CryptoProvider();
 						arrayHash.InitializeHash(PdfHelper.HashAlgorithmName(hash.GetAlgorithmId()));
-						arrayHash.AppendHashDataRange(CharClassTable._eBE, 0, 1, false);
+						arrayHash.AppendHashDataRange(CharClassTable.ArrayTag, 0, 1, false);
 						if (visited.IndexOf(value) >= 0) {
-							arrayHash.AppendHashDataRange(CharClassTable._XDc, 0, 4, false);
+							arrayHash.AppendHashDataRange(CharClassTable.RevisitMarker, 0, 4, false);
 						} else {
 							PdfArray array = (PdfArray) value;
 							count = array.GetCount();
@@ -1396,9 +1396,9 @@ namespace PdfSigning2 {
 						PdfStream stream = (PdfStream) value;
 						CryptoProvider streamHash = new CryptoProvider();
 						streamHash.InitializeHash(PdfHelper.HashAlgorithmName(hash.GetAlgorithmId()));
-						streamHash.AppendHashDataRange(CharClassTable._d2h, 0, 1, false);
+						streamHash.AppendHashDataRange(CharClassTable.StreamTag, 0, 1, false);
 						if (visited.IndexOf(value) >= 0) {
-							streamHash.AppendHashDataRange(CharClassTable._XDc, 0, 4, false);
+							streamHash.AppendHashDataRange(CharClassTable.RevisitMarker, 0, 4, false);
 						} else {
 							visited.Add(value);
 							CryptoProvider entriesHash = new CryptoProvider();
@@ -1470,7 +1470,7 @@ namespace PdfSigning2 {
 				}
 			}
 			if (!(found) && writeNullIfMissing) {
-				hash.AppendHashDataRange(CharClassTable._qIB, 0, 1, false);
+				hash.AppendHashDataRange(CharClassTable.NullTag, 0, 1, false);
 			}
 			return found;
 		}
@@ -1479,7 +1479,7 @@ namespace PdfSigning2 {
 		{
 			PdfObject value = dictionary.GetValue(key);
 			if (value != null) {
-				hash.AppendHashDataRange(CharClassTable._Fb, 0, 1, false);
+				hash.AppendHashDataRange(CharClassTable.NameTag, 0, 1, false);
 				byte[] bytes = new byte[4];
 				PdfHelper.WriteInt32WithEndian(key.Length, false, bytes, 0);
 				hash.AppendHashDataRange(bytes, 0, bytes.Length, false);

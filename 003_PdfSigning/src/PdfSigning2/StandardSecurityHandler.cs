@@ -605,7 +605,7 @@ namespace PdfSigning2
 				rc4.InitializeSymmetric("rc4", keyBytes, iv, false, CipherMode.CBC, PaddingMode.None);
 				if (this.Revision == 2)
 				{
-					byte[] encrypted = this.RunCipherEncrypt(rc4, CharClassTable._qwE, 0, 32, true);
+					byte[] encrypted = this.RunCipherEncrypt(rc4, CharClassTable.PasswordPadding, 0, 32, true);
 					output.AssignFirstBytes(encrypted, 32);
 				}
 				else
@@ -615,7 +615,7 @@ namespace PdfSigning2
 						ByteBuffer digest = new ByteBuffer();
 						CryptoProvider md5 = new CryptoProvider();
 						md5.InitializeHash("md5");
-						md5.AppendHashData(CharClassTable._qwE, false);
+						md5.AppendHashData(CharClassTable.PasswordPadding, false);
 						this.GetFirstDocumentId(digest);
 						md5.AppendHashData(digest.ToByteArray(), true);
 						digest.AssignBytes(md5.FinishHash());
@@ -760,7 +760,7 @@ namespace PdfSigning2
 			else
 			{
 				output.AssignFirstBytes(password.ToByteArray(), length);
-				output.PutRange(CharClassTable._qwE, 0, 32 - length);
+				output.PutRange(CharClassTable.PasswordPadding, 0, 32 - length);
 			}
 		}
 
