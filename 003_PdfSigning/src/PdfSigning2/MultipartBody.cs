@@ -1313,7 +1313,7 @@ namespace PdfSigning2
 		{
 			try 
 			{
-				if(!input._tfH())
+				if(!input.IsSeekable())
 				{
 					throw new EngineException(ErrorSeekDisabled,"InputStream must have seeking enabled.");
 				}

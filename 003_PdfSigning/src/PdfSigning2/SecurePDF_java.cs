@@ -285,7 +285,7 @@ internal class SystemUtilities {
 	/// </summary>
 	public static long GetRemainingLength(StreamAdapter stream) {
 	  try {
-		  Stream inner = stream._CzF;
+		  Stream inner = stream.baseStream;
 			return (inner.Length - inner.Position);
 		}
 		catch (IOException) {

@@ -16,7 +16,7 @@ namespace App.CertificateStorage {
     /// Overloads funnel into the (path, append, share) constructor; those without an append flag
     /// truncate.
     /// </summary>
-    internal FileHandleStream(TempFile file) : this( file._ISD(), false) {
+    internal FileHandleStream(TempFile file) : this( file.GetFilePath(), false) {
     }
     
     internal FileHandleStream(TempFile file, bool append) : this( file._UnG(), append) {
@@ -38,7 +38,7 @@ namespace App.CertificateStorage {
     /// </summary>
     internal FileHandleStream(string path, bool append, FileShare share) {
       try {
-        _CzF = TempFile._3Hd( path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, share);
+        baseStream = TempFile.OpenStream( path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, share);
       } catch (Exception ex) {
         // Any failure to open, whatever its type, is rethrown as IOException with the original
         // kept as InnerException.

@@ -9,20 +9,20 @@ namespace App.CertificateStorage
     /// The engine's byte stream, read and written in the style of java.io streams: Read returns
     /// -1 at the end, Skip/Seek move relative to the current position and return how far they
     /// moved, Available tells how many bytes can still be read. An instance either passes
-    /// everything to the .NET stream in _CzF, or is a subclass that overrides the reading or
+    /// everything to the .NET stream in baseStream, or is a subclass that overrides the reading or
     /// writing members. The static members convert between this type and System.IO.Stream under
     /// the names their callers use.
     /// </summary>
     internal class StreamAdapter
     {
         /// <summary>The .NET stream underneath, when there is one.</summary>
-        protected internal Stream _CzF;
+        protected internal Stream baseStream;
 
         protected internal StreamAdapter() { }
 
-        protected internal StreamAdapter(Stream stream) { _CzF = stream; }
+        protected internal StreamAdapter(Stream stream) { baseStream = stream; }
 
-        public Stream BaseStream { get { return _CzF; } }
+        public Stream BaseStream { get { return baseStream; } }
 
         // ------------------------------------------------------------ conversions
 
@@ -30,7 +30,7 @@ namespace App.CertificateStorage
         public static Stream ToStream(StreamAdapter adapter)
         {
             if (adapter == null) return null;
-            if (adapter._CzF != null && !Overrides(adapter.GetType())) return adapter._CzF;
+            if (adapter.baseStream != null && !Overrides(adapter.GetType())) return adapter.baseStream;
             return new AdapterStream(adapter);
         }
         public static Stream GetStream(StreamAdapter adapter) { return ToStream(adapter); }
@@ -71,7 +71,7 @@ namespace App.CertificateStorage
         /// <summary>The next byte, or -1 at the end.</summary>
         public virtual int ReadByte()
         {
-            if (_CzF != null) return _CzF.ReadByte();
+            if (baseStream != null) return baseStream.ReadByte();
             if (!Declares(GetType(), "Read", new[] { typeof(byte[]), typeof(int), typeof(int) })) throw new IOException("The stream does not support reading.");
             byte[] one = new byte[1];
             return Read(one, 0, 1) == 1 ? one[0] : -1;
@@ -83,8 +83,8 @@ namespace App.CertificateStorage
         public virtual int Read(byte[] buffer, int offset, int count)
         {
             if (count == 0) return 0;
-            if (_CzF != null) {
-                int n = _CzF.Read(buffer, offset, count);
+            if (baseStream != null) {
+                int n = baseStream.Read(buffer, offset, count);
                 return n > 0 ? n : -1;
             }
             int c = ReadByte();
@@ -100,7 +100,7 @@ namespace App.CertificateStorage
         /// <summary>Bytes that can still be read without blocking, as far as known.</summary>
         public virtual int Available()
         {
-            if (_CzF != null && _CzF.CanSeek) return (int)Math.Min(int.MaxValue, Math.Max(0, _CzF.Length - _CzF.Position));
+            if (baseStream != null && baseStream.CanSeek) return (int)Math.Min(int.MaxValue, Math.Max(0, baseStream.Length - baseStream.Position));
             return 0;
         }
         public long _MA() { return Available(); }
@@ -111,10 +111,10 @@ namespace App.CertificateStorage
         /// </summary>
         public virtual long Seek(long offset)
         {
-            if (_CzF != null && _CzF.CanSeek) {
-                long from = _CzF.Position;
-                long to = Math.Max(0, Math.Min(_CzF.Length, from + offset));
-                _CzF.Position = to;
+            if (baseStream != null && baseStream.CanSeek) {
+                long from = baseStream.Position;
+                long to = Math.Max(0, Math.Min(baseStream.Length, from + offset));
+                baseStream.Position = to;
                 return to - from;
             }
             if (offset < 0) throw new IOException("The stream does not support seeking.");
@@ -129,7 +129,7 @@ namespace App.CertificateStorage
         }
         public long Skip(long offset) { return Seek(offset); }
 
-        public bool _tfH() { return _CzF != null && _CzF.CanSeek; }
+        public bool IsSeekable() { return baseStream != null && baseStream.CanSeek; }
 
         public long GetLength() { return RequireSeekable().Length; }
         public long GetPosition() { return RequireSeekable().Position; }
@@ -138,16 +138,16 @@ namespace App.CertificateStorage
 
         private Stream RequireSeekable()
         {
-            if (_CzF == null || !_CzF.CanSeek) throw new IOException("The stream does not support seeking.");
-            return _CzF;
+            if (baseStream == null || !baseStream.CanSeek) throw new IOException("The stream does not support seeking.");
+            return baseStream;
         }
 
         // ------------------------------------------------------------ writing
 
         public virtual void WriteByte(int value)
         {
-            if (_CzF != null) {
-                _CzF.WriteByte((byte)value);
+            if (baseStream != null) {
+                baseStream.WriteByte((byte)value);
                 return;
             }
             if (!Declares(GetType(), "Write", new[] { typeof(byte[]), typeof(int), typeof(int) })) throw new IOException("The stream does not support writing.");
@@ -158,8 +158,8 @@ namespace App.CertificateStorage
 
         public virtual void Write(byte[] buffer, int offset, int count)
         {
-            if (_CzF != null) {
-                _CzF.Write(buffer, offset, count);
+            if (baseStream != null) {
+                baseStream.Write(buffer, offset, count);
                 return;
             }
             for (int i = 0; i < count; i++) WriteByte(buffer[offset + i]);
@@ -171,14 +171,14 @@ namespace App.CertificateStorage
 
         public virtual void Flush()
         {
-            if (_CzF != null) _CzF.Flush();
+            if (baseStream != null) baseStream.Flush();
         }
 
         public virtual void Close()
         {
-            if (_CzF != null) {
-                _CzF.Dispose();
-                _CzF = null;
+            if (baseStream != null) {
+                baseStream.Dispose();
+                baseStream = null;
             }
         }
         public void _fsE() { Close(); }
@@ -191,7 +191,7 @@ namespace App.CertificateStorage
             internal AdapterStream(StreamAdapter adapter) { Adapter = adapter; }
 
             public override bool CanRead { get { return true; } }
-            public override bool CanSeek { get { return Adapter._tfH(); } }
+            public override bool CanSeek { get { return Adapter.IsSeekable(); } }
             public override bool CanWrite { get { return true; } }
             public override long Length { get { return Adapter.GetLength(); } }
             public override long Position { get { return Adapter.GetPosition(); } set { Adapter.SetPosition(value); } }

@@ -19,7 +19,7 @@ namespace App.CertificateStorage
         // ------------------------------------------------------------ opening files
 
         public static Stream Open(string path, FileMode mode, FileAccess access, FileShare share) { return new FileStream(path, mode, access, share); }
-        public static Stream _3Hd(string path, FileMode mode, FileAccess access, FileShare share) { return Open(path, mode, access, share); }
+        public static Stream OpenStream(string path, FileMode mode, FileAccess access, FileShare share) { return Open(path, mode, access, share); }
 
         /// <summary>Creates a new empty file named prefix + random + suffix in the directory (the system temp directory when null or empty).</summary>
         public static TempFile CreateTemp(string prefix, string suffix, TempFile directory)
@@ -46,7 +46,7 @@ namespace App.CertificateStorage
         // ------------------------------------------------------------ names
 
         public string GetPath() { return path; }
-        public string _ISD() { return path; }
+        public string GetFilePath() { return path; }
         public string _UnG() { return Path.GetFullPath(path); }
         public string GetName() { return Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)); }
         public string _Gf() { return GetName(); }
