@@ -82,8 +82,8 @@ namespace PdfSigning2
 					{
 						throw new EngineException(9999, ex.Message);
 					}
-					ArrayUtil._gGG(derived, 0, derivedKey, 0, keyLength);
-					ArrayUtil._gGG(derived, keyLength, iv, 0, ivLength);
+					ArrayUtil.CopyElements(derived, 0, derivedKey, 0, keyLength);
+					ArrayUtil.CopyElements(derived, keyLength, iv, 0, ivLength);
 					PbeParameters pbes2 = BuildPbeParameters(keyAlgorithm, "1.2.840.113549.2.9", salt, 2000, iv);
 					AsnBuilder builder = new AsnBuilder();
 					pbes2.WriteTo(builder);
@@ -190,8 +190,8 @@ namespace PdfSigning2
 				{
 					throw new EngineException(9999, ex.Message);
 				}
-				ArrayUtil._gGG(derived, 0, derivedKey, 0, keyLength);
-				ArrayUtil._gGG(derived, keyLength, iv, 0, ivLength);
+				ArrayUtil.CopyElements(derived, 0, derivedKey, 0, keyLength);
+				ArrayUtil.CopyElements(derived, keyLength, iv, 0, ivLength);
 				PbeParameters pbes2 = BuildPbeParameters(certAlgorithm, "1.2.840.113549.2.9", salt, 2000, iv);
 				AsnBuilder builder = new AsnBuilder();
 				pbes2.WriteTo(builder);
@@ -368,7 +368,7 @@ namespace PdfSigning2
 				signature = SignatureHelper.SignDataWithKey(key, certificate.Tbs.GetEncoded(), hashName, false, true, 1);
 			}
 			byte[] bitString = new byte[signature.Length + 1];
-			ArrayUtil._gGG(signature, 0, bitString, 1, signature.Length);
+			ArrayUtil.CopyElements(signature, 0, bitString, 1, signature.Length);
 			certificate.Signature.content = bitString;
 			return certificate;
 		}
@@ -412,7 +412,7 @@ namespace PdfSigning2
 			}
 			signature = SignatureHelper.SignDataWithKey(key, request.first.GetEncoded(), hashName, false, true, 1);
 			byte[] bitString = new byte[signature.Length + 1];
-			ArrayUtil._gGG(signature, 0, bitString, 1, signature.Length);
+			ArrayUtil.CopyElements(signature, 0, bitString, 1, signature.Length);
 			request.third.content = bitString;
 			return request;
 		}
@@ -759,7 +759,7 @@ namespace PdfSigning2
 			if (value[0] >= 128)
 			{
 				byte[] array = new byte[value.Length + 1];
-				ArrayUtil._gGG(value, 0, array, 1, value.Length);
+				ArrayUtil.CopyElements(value, 0, array, 1, value.Length);
 				return array;
 			}
 			return value;

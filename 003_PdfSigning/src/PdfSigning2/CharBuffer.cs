@@ -16,7 +16,7 @@ internal class CharBuffer {
     if (capacity<0)
       capacity=int.MaxValue;
     char[] grown=new char[capacity];
-    App.CertificateStorage.ArrayUtil._gGG(chars,0,grown,0,length);
+    App.CertificateStorage.ArrayUtil.CopyElements(chars,0,grown,0,length);
     chars=grown;
   }
   public void Append(char value) {

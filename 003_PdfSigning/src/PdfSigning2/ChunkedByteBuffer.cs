@@ -54,7 +54,7 @@ namespace PdfSigning2
 		{
 			Chunk msg = new Chunk();
 			msg.data = new byte[len];
-			App.CertificateStorage.ArrayUtil._gGG(buf, offset, msg.data, 0, len);
+			App.CertificateStorage.ArrayUtil.CopyElements(buf, offset, msg.data, 0, len);
 			chunks.AddLast(msg);
 			length += len;
 		}

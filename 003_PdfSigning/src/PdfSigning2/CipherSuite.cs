@@ -1121,8 +1121,8 @@ namespace PdfSigning2 {
             }
             if (IsAead()) {
                 byte[] b = new byte[a.Length + authData.Length];
-                ArrayUtil._gGG(a, 0, b, 0, a.Length);
-                ArrayUtil._gGG(authData, 0, b, a.Length, authData.Length);
+                ArrayUtil.CopyElements(a, 0, b, 0, a.Length);
+                ArrayUtil.CopyElements(authData, 0, b, a.Length, authData.Length);
                 return cipher.DecryptFinal(b, 0, b.Length, true);
             }
             return cipher.DecryptBlocks(a, 0, a.Length, false);

@@ -14,7 +14,7 @@ internal class IntStack {
     if (count==capacity) {
       capacity*=2;
       int[] grown=new int[capacity];
-      App.CertificateStorage.ArrayUtil._gGG(items,0,grown,0,count);
+      App.CertificateStorage.ArrayUtil.CopyElements(items,0,grown,0,count);
       items=grown;
     }
   }

@@ -157,7 +157,7 @@ public void SendQuery(string name) {
       labelLength = dot - start;
     }
     packet[pos++] = (byte)labelLength;
-    ArrayUtil._gGG (nameBytes, start, packet, pos, labelLength);
+    ArrayUtil.CopyElements (nameBytes, start, packet, pos, labelLength);
     pos += labelLength;
     start = dot + 1;
   } while (dot != -1);

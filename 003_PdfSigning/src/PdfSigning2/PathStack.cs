@@ -16,13 +16,13 @@ internal class PathStack {
     if (count==capacity) {
       capacity*=2;
       string[] grownNames=new string[capacity];
-      App.CertificateStorage.ArrayUtil._gGG(names,0,grownNames,0,count);
+      App.CertificateStorage.ArrayUtil.CopyElements(names,0,grownNames,0,count);
       names=grownNames;
       int[] grownIndices=new int[capacity];
-      App.CertificateStorage.ArrayUtil._gGG(indices,0,grownIndices,0,count);
+      App.CertificateStorage.ArrayUtil.CopyElements(indices,0,grownIndices,0,count);
       indices=grownIndices;
       int[] grownCounters=new int[capacity];
-      App.CertificateStorage.ArrayUtil._gGG(counters,0,grownCounters,0,count);
+      App.CertificateStorage.ArrayUtil.CopyElements(counters,0,grownCounters,0,count);
       counters=grownCounters;
     }
     // The counter at this level is not cleared on push, so it counts how many entries have been

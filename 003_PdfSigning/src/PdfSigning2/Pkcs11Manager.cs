@@ -901,7 +901,7 @@ namespace PdfSigning2
 
 					// Copied out here because the Logout in finally calls ResetState, which clears
 					// certificates.
-					loaded._TMA(certificates);
+					loaded.AddAll(certificates);
 				}
 				catch (Exception ex)
 				{

@@ -441,7 +441,7 @@ namespace PdfSigning2 {
       
       // Carries the previous leftover bytes in front of new input so groups stay aligned across
       // calls.
-      ArrayUtil._gGG(_remainder, 0, input, 0, _remainder.Length);
+      ArrayUtil.CopyElements(_remainder, 0, input, 0, _remainder.Length);
       int inputbytesRead = _inner.Read(input, _remainder.Length, input.Length - _remainder.Length);
       // A negative inner read counts as zero, so only the leftover bytes are encoded.
       int inputBytesReadNet = (inputbytesRead < 0 ? 0 : inputbytesRead) + _remainder.Length;
@@ -452,7 +452,7 @@ namespace PdfSigning2 {
       int n = inputBytesReadNet / 3;
 
       _remainder = new byte[inputBytesReadNet % 3];
-      ArrayUtil._gGG(input, inputBytesReadNet - _remainder.Length, _remainder, 0, _remainder.Length);
+      ArrayUtil.CopyElements(input, inputBytesReadNet - _remainder.Length, _remainder, 0, _remainder.Length);
 
       for (int i = 0; i < n; i++) {
         int x = i * 3;
@@ -568,7 +568,7 @@ namespace PdfSigning2 {
           break;
 
         int chunkSize = System.Math.Min(count - read, _length - _position);
-        ArrayUtil._gGG(_buffer, _position, buffer, offset + read, chunkSize);
+        ArrayUtil.CopyElements(_buffer, _position, buffer, offset + read, chunkSize);
         read += chunkSize;
         _position += chunkSize;
       }
@@ -617,7 +617,7 @@ namespace PdfSigning2 {
           if (compressed.Length != 0) {
             _buffer = new byte[compressed.Length + 6];
             int j = WriteOctetStringHeader(_buffer, compressed.Length);
-            ArrayUtil._gGG(compressed, 0, _buffer, j, compressed.Length);
+            ArrayUtil.CopyElements(compressed, 0, _buffer, j, compressed.Length);
             _length = compressed.Length + j;
           }
           break;
@@ -639,7 +639,7 @@ namespace PdfSigning2 {
           if (chunk.Length != 0) {
             _buffer = new byte[chunk.Length + 6];
             int j = WriteOctetStringHeader(_buffer, chunk.Length);
-            ArrayUtil._gGG(chunk, 0, _buffer, j, chunk.Length);
+            ArrayUtil.CopyElements(chunk, 0, _buffer, j, chunk.Length);
             _length = chunk.Length + j;
           }
           break;

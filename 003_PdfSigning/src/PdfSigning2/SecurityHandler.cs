@@ -1003,7 +1003,7 @@ namespace PdfSigning2 {
 			byte[] iv = new byte[16];
 			// The IV is the first 16 bytes of ivSource. On encrypt that is the fresh random IV; on
 			// decrypt it is the prefix of the ciphertext.
-			ArrayUtil._gGG(ivSource, 0, iv, 0, 16);
+			ArrayUtil.CopyElements(ivSource, 0, iv, 0, 16);
 			_aesCipher = new CryptoProvider();
 			_aesCipher.InitializeSymmetric("aes", key.ToByteArray(), iv, (!encrypt), CipherMode.CBC, PaddingMode.PKCS7);
 			return;
@@ -1578,7 +1578,7 @@ namespace PdfSigning2 {
 		{
 			int size = hash.GetHashSize();
 			byte[] zeros = new byte[size];
-			ListUtil._PHd<byte>(zeros, 0);
+			ListUtil.FillAll<byte>(zeros, 0);
 			hash.AppendHashDataRange(zeros, 0, size, false);
 			return;
 		}

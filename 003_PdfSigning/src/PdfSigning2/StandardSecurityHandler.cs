@@ -442,7 +442,7 @@ namespace PdfSigning2
 				int keyLength = key.ByteCount();
 				byte[] rc4Key = new byte[keyLength];
 				byte[] iv = new byte[8];
-				ArrayUtil._gGG(key.ToByteArray(), 0, rc4Key, 0, keyLength);
+				ArrayUtil.CopyElements(key.ToByteArray(), 0, rc4Key, 0, keyLength);
 				CryptoProvider rc4 = new CryptoProvider();
 				byte[] recovered = new byte[this._ownerValue.ByteCount()];
 				if (this.Revision == 2)
@@ -454,7 +454,7 @@ namespace PdfSigning2
 				{
 					if (this.Revision >= 3)
 					{
-						ArrayUtil._gGG(this._ownerValue.ToByteArray(), 0, recovered, 0, this._ownerValue.ByteCount());
+						ArrayUtil.CopyElements(this._ownerValue.ToByteArray(), 0, recovered, 0, this._ownerValue.ByteCount());
 						byte[] roundKey = new byte[keyLength];
 						for (int round = 19; round >= 0; round--)
 						{
@@ -557,7 +557,7 @@ namespace PdfSigning2
 				int keyLength = buffer.ByteCount();
 				byte[] rc4Key = new byte[keyLength];
 				byte[] iv = new byte[8];
-				ArrayUtil._gGG(buffer.ToByteArray(), 0, rc4Key, 0, keyLength);
+				ArrayUtil.CopyElements(buffer.ToByteArray(), 0, rc4Key, 0, keyLength);
 				CryptoProvider rc4 = new CryptoProvider();
 				rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
 				// Overwrites the key buffer with the padded user password, which is the plaintext
@@ -821,7 +821,7 @@ namespace PdfSigning2
 					this.ComputeHashR6(password.ToByteArray(), keySalt, 0, 8, userValue, intermediateKey);
 				}
 				byte[] iv = new byte[16];
-				ListUtil._PHd(iv, 0);
+				ListUtil.FillAll(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
 				aes.InitializeSymmetricCore("aes", intermediateKey.ToByteArray(), iv, false, CipherMode.CBC, PaddingMode.None, "");
 				try
@@ -912,8 +912,8 @@ namespace PdfSigning2
 			int hashLength = 32;
 			byte[] aesKey = new byte[16];
 			byte[] aesIv = new byte[16];
-			ArrayUtil._gGG(initialHash, 0, aesKey, 0, 16);
-			ArrayUtil._gGG(initialHash, 16, aesIv, 0, 16);
+			ArrayUtil.CopyElements(initialHash, 0, aesKey, 0, 16);
+			ArrayUtil.CopyElements(initialHash, 16, aesIv, 0, 16);
 			int userValueLength = 0;
 			if (userValue.ByteCount() > 0)
 			{
@@ -939,24 +939,24 @@ namespace PdfSigning2
 				int position = 0;
 				if (password.Length != 0)
 				{
-					ArrayUtil._gGG(password, 0, data, position, password.Length);
+					ArrayUtil.CopyElements(password, 0, data, position, password.Length);
 					position += password.Length;
 				}
-				ArrayUtil._gGG(output.ToByteArray(), 0, data, position, hashLength);
+				ArrayUtil.CopyElements(output.ToByteArray(), 0, data, position, hashLength);
 				position += hashLength;
 				if (userValueLength > 0)
 				{
-					ArrayUtil._gGG(userValue.ToByteArray(), 0, data, position, userValueLength);
+					ArrayUtil.CopyElements(userValue.ToByteArray(), 0, data, position, userValueLength);
 					position += userValueLength;
 				}
 				// Six doublings turn one copy into 64 copies.
 				for (i = 0; i <= 5; i++)
 				{
-					ArrayUtil._gGG(data, 0, data, position, position);
+					ArrayUtil.CopyElements(data, 0, data, position, position);
 					position <<= 1;
 				}
 				dataLength = position;
-				ArrayUtil._gGG(this.RunCipherEncrypt(aes, data, 0, dataLength, true), 0, data, 0, dataLength);
+				ArrayUtil.CopyElements(this.RunCipherEncrypt(aes, data, 0, dataLength, true), 0, data, 0, dataLength);
 				position = 0;
 				for (i = 0; i < 16; i++)
 				{
@@ -982,8 +982,8 @@ namespace PdfSigning2
 				selected.AppendHashDataRange(data, 0, dataLength, true);
 				output.AssignBytes(selected.FinishHash());
 				byte[] current = output.ToByteArray();
-				ArrayUtil._gGG(current, 0, aesKey, 0, 16);
-				ArrayUtil._gGG(current, 16, aesIv, 0, 16);
+				ArrayUtil.CopyElements(current, 0, aesKey, 0, 16);
+				ArrayUtil.CopyElements(current, 16, aesIv, 0, 16);
 			}
 			// Only the first 32 bytes of the final hash are used.
 			output.TruncateTo(32);
@@ -1015,7 +1015,7 @@ namespace PdfSigning2
 			try
 			{
 				byte[] iv = new byte[16];
-				ListUtil._PHd(iv, 0);
+				ListUtil.FillAll(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
 				aes.InitializeSymmetric("aes", this._encryptionKey.ToByteArray(), iv, false, CipherMode.ECB, PaddingMode.None);
 				byte[] encrypted = this.RunCipherEncrypt(aes, block, 0, 16, true);
@@ -1036,7 +1036,7 @@ namespace PdfSigning2
 				return false;
 			}
 			byte[] iv = new byte[16];
-			ListUtil._PHd(iv, 0);
+			ListUtil.FillAll(iv, 0);
 			byte[] decrypted;
 			try
 			{
@@ -1087,7 +1087,7 @@ namespace PdfSigning2
 					this.ComputeHashR6(password.ToByteArray(), storedValue.ToByteArray(), 40, storedValue.ByteCount(), userValue, intermediateKey);
 				}
 				byte[] iv = new byte[16];
-				ListUtil._PHd(iv, 0);
+				ListUtil.FillAll(iv, 0);
 				CryptoProvider aes = new CryptoProvider();
 				aes.InitializeSymmetric("aes", intermediateKey.ToByteArray(), iv, true, CipherMode.CBC, PaddingMode.None);
 				byte[] fileKey = this.RunCipherDecrypt(aes, encryptedKey.ToByteArray(), 0, encryptedKey.ByteCount(), true);

@@ -720,7 +720,7 @@ if(privateKey is IAnnotationList){
 // One zero byte, the unused-bits count, is put in front of the signature.
 if(signature != null && signature.Length != 0){
 				byte[] padded = new byte[signature.Length + 1];
-				ArrayUtil._gGG(signature,0,padded,1,signature.Length);
+				ArrayUtil.CopyElements(signature,0,padded,1,signature.Length);
 				certificate.Signature.content = padded;
 }
 else

@@ -11,7 +11,7 @@ namespace App.CertificateStorage
         /// <summary>Copies count elements (source and target may overlap).</summary>
         public static void Copy(Array source, int sourceIndex, Array target, int targetIndex, int count) { Array.Copy(source, sourceIndex, target, targetIndex, count); }
         public static void ArrayCopy(Array source, int sourceIndex, Array target, int targetIndex, int count) { Array.Copy(source, sourceIndex, target, targetIndex, count); }
-        public static void _gGG(Array source, int sourceIndex, Array target, int targetIndex, int count) { Array.Copy(source, sourceIndex, target, targetIndex, count); }
+        public static void CopyElements(Array source, int sourceIndex, Array target, int targetIndex, int count) { Array.Copy(source, sourceIndex, target, targetIndex, count); }
 
         /// <summary>Milliseconds since 1970-01-01 UTC.</summary>
         public static long CurrentTimeMillis() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }

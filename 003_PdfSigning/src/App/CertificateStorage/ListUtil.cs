@@ -8,8 +8,8 @@ namespace App.CertificateStorage
     {
         public static void Fill<T>(T[] array, T value) { Array.Fill(array, value); }
         public static void Fill(byte[] array, int value) { Array.Fill(array, (byte)value); }
-        public static void _PHd<T>(T[] array, T value) { Array.Fill(array, value); }
-        public static void _PHd(byte[] array, int value) { Array.Fill(array, (byte)value); }
+        public static void FillAll<T>(T[] array, T value) { Array.Fill(array, value); }
+        public static void FillAll(byte[] array, int value) { Array.Fill(array, (byte)value); }
 
         /// <summary>The last element; an empty list throws ArgumentOutOfRangeException.</summary>
         public static object GetLast(ObjectList list) { return list[list.Count - 1]; }

@@ -60,7 +60,7 @@ namespace App.CertificateStorage
         {
             if (other != null) items.AddRange(other.items);
         }
-        public void _TMA(ObjectList other) { AddRange(other); }
+        public void AddAll(ObjectList other) { AddRange(other); }
 
         public void Insert(int index, object value) { items.Insert(index, value); }
         public void Insert(object value, int index) { items.Insert(index, value); }
