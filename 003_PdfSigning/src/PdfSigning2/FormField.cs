@@ -1113,7 +1113,7 @@ namespace PdfSigning2 {
                             if (changed) {
                                 TextBuilder builder = new TextBuilder();
                                 builder._YcH(content.Serialize().Trim());
-                                stream.SetData(builder._vNb());
+                                stream.SetData(builder.ToLatin1Bytes());
                                 // The edited data is written uncompressed, so the old /Filter must
                                 // go. The stream is compressed again only for incremental saves.
                                 if (stream.GetDictionary().GetValue("Filter") != null) {
@@ -1369,7 +1369,7 @@ namespace PdfSigning2 {
                         if (build) {
                             TextBuilder builder = new TextBuilder();
                             builder._YcH(content.Serialize().Trim());
-                            stream.SetData(builder._vNb());
+                            stream.SetData(builder.ToLatin1Bytes());
                             if (processor.IsIncremental) {
                                 PdfHelper.ApplyFlateFilter(stream, false);
                             }

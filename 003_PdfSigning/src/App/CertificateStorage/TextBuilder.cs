@@ -52,7 +52,7 @@ namespace App.CertificateStorage
 
         public byte[] ToBytes() { return Encoding.Latin1.GetBytes(text.ToString()); }
         public byte[] GetBytes() { return ToBytes(); }
-        public byte[] _vNb() { return ToBytes(); }
+        public byte[] ToLatin1Bytes() { return ToBytes(); }
 
         /// <summary>The leading integer of the text (after white space); 0 when there is none.</summary>
         public long ToInt64()
