@@ -414,7 +414,7 @@ namespace PdfSigning2
         public void SetPublicKey(byte[] data) => DecodePoint(data);
         public void DecodePublicPoint(byte[] data) => DecodePoint(data);
         public void DecodePublicKey(byte[] data) => DecodePoint(data);
-        public void _0pG(byte[] data) => DecodePoint(data);
+        public void SetPublicPoint(byte[] data) => DecodePoint(data);
 
         /// <summary>
         /// Checks that peer is a public key on this key's curve (for a prime-field curve, that

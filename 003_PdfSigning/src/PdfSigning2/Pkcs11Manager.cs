@@ -1691,7 +1691,7 @@ namespace PdfSigning2
                     codec = new BerCodec(encoded);
                     codec.ParseChildren();
 
-                    curve._0pG(codec.ReadContent());
+                    curve.SetPublicPoint(codec.ReadContent());
                     
                     // transform to PEM format
 					return CertificateHelper.ExportEcKey(curve, true);
