@@ -1536,7 +1536,7 @@ namespace PdfSigning2
                     throw new EngineException(_PJh, "Cannot open certificate file.");
                 }
 
-                throw new EngineException(_EGd, "Cannot read from certificate file.");
+                throw new EngineException(ReadErrorCode, "Cannot read from certificate file.");
             }
             finally
             {
@@ -2450,7 +2450,7 @@ namespace PdfSigning2
             catch (Exception ex)
             {
 
-                throw new EngineException(ex, _O0b, ex.Message);
+                throw new EngineException(ex, CsrErrorCode, ex.Message);
             }
         }
 

@@ -42,8 +42,8 @@ namespace PdfSigning2
         internal const int _85d = 9999;
         internal const int _PJh = 303;
         internal const int _xVD = 304;
-        internal const int _EGd = 305;
-        internal const int _O0b = 285;
+        internal const int ReadErrorCode = 305;
+        internal const int CsrErrorCode = 285;
 
         // ------------------------------------------------------------ byte sequences
 
