@@ -1270,7 +1270,7 @@ namespace PdfSigning2
                     return "";
                 }
 
-                _pkcs11._82b();
+                _pkcs11.RefreshSlots();
                 var slots = "";
 
                 var slotList = _pkcs11.GetSlotList();
@@ -2733,7 +2733,7 @@ namespace PdfSigning2
             if (_pkcs11 != null)
             {
 
-                _pkcs11._B8g();
+                _pkcs11.CloseLibrary();
             }
         }
 
@@ -2868,7 +2868,7 @@ namespace PdfSigning2
                 finally
                 {
 
-                    manager._B8g();
+                    manager.CloseLibrary();
                 }
 
                 return _output + "";

@@ -32,9 +32,9 @@ namespace PdfSigning2
 
 		// Loads the library at dllPath, binds the C_* entry points and calls C_Initialize. A
 		// library already loaded is released first.
-		internal void _BH()
+		internal void OpenLibrary()
 		{
-			_B8g();
+			CloseLibrary();
 			if (StringHelper._mZA(dllPath))
 				return;
 			libraryHandle = LoadNativeLibrary(dllPath);
@@ -77,7 +77,7 @@ namespace PdfSigning2
 
 		// Closes the session, finalizes and frees the library. Safe to call when nothing is
 		// loaded; errors from the token are ignored because this is the cleanup path.
-		internal void _B8g()
+		internal void CloseLibrary()
 		{
 			if (IsWatching())
 				SetWatching(false);
@@ -101,7 +101,7 @@ namespace PdfSigning2
 		}
 
 		// Refills slots from C_GetSlotList / C_GetSlotInfo / C_GetTokenInfo.
-		internal void _82b()
+		internal void RefreshSlots()
 		{
 			CheckDllPath();
 			slots.Clear();
@@ -166,7 +166,7 @@ namespace PdfSigning2
 
 		// Returns the handles of all objects matching the template (C_FindObjectsInit /
 		// C_FindObjects / C_FindObjectsFinal).
-		internal ulong[] _Cmg(Pkcs11Attribute[] template)
+		internal ulong[] FindObjects(Pkcs11Attribute[] template)
 		{
 			CheckDllPath();
 			if (!loggedIn)
@@ -205,8 +205,8 @@ namespace PdfSigning2
 
 		// Reads the given attribute types of an object. Two C_GetAttributeValue calls: the first
 		// gets the lengths, the second the values. An attribute the object lacks or keeps
-		// sensitive comes back with length 0 and a null value. Release the result with _FWb.
-		internal Pkcs11Attribute[] _oGf(ulong handle, int[] attributeTypes)
+		// sensitive comes back with length 0 and a null value. Release the result with FreeAttributes.
+		internal Pkcs11Attribute[] ReadAttributes(ulong handle, int[] attributeTypes)
 		{
 			Pkcs11Attribute[] template = new Pkcs11Attribute[attributeTypes.Length];
 			for (int i = 0; i < attributeTypes.Length; i++)
@@ -238,7 +238,7 @@ namespace PdfSigning2
 				int result = getAttributeFunction(sessionHandle, objectHandle, buffer, new IntPtr(template.Length));
 				if (result != AttributeSensitive && result != AttributeTypeInvalid)
 				{
-					_FWb(template);
+					FreeAttributes(template);
 					CheckResult(result, "C_GetAttributeValue");
 				}
 				Pkcs11Attribute[] filled = PointerToAttributes(buffer, template.Length);
@@ -255,8 +255,8 @@ namespace PdfSigning2
 			}
 		}
 
-		// Frees the unmanaged value buffers of a template built by CreateAttribute or _oGf.
-		internal void _FWb(Pkcs11Attribute[] attributes)
+		// Frees the unmanaged value buffers of a template built by CreateAttribute or ReadAttributes.
+		internal void FreeAttributes(Pkcs11Attribute[] attributes)
 		{
 			for (int i = 0; i < attributes.Length; i++)
 			{
@@ -270,7 +270,7 @@ namespace PdfSigning2
 
 		// Finds the first key object of the given class (CKA_CLASS value bytes) by id, then by
 		// subject, then by label; 0 (CK_INVALID_HANDLE) when none matches.
-		private ulong _iCC(byte[] objectClass, byte[] id, byte[] subject, byte[] label)
+		private ulong FindKeyObject(byte[] objectClass, byte[] id, byte[] subject, byte[] label)
 		{
 			int[] searchTypes = new int[] { IdAttribute, SubjectAttribute, StringAttributeType };
 			byte[][] searchValues = new byte[][] { id, subject, label };
@@ -285,14 +285,14 @@ namespace PdfSigning2
 					template[0] = CreateAttribute(ClassAttribute, objectClass);
 					template[1] = CreateAttribute(TokenAttribute, new byte[] { 1 });
 					template[2] = CreateAttribute(searchTypes[i], searchValues[i]);
-					ulong[] handles = _Cmg(template);
+					ulong[] handles = FindObjects(template);
 					if (handles.Length > 0)
 						return handles[0];
 				}
 				finally
 				{
 					if (template != null)
-						_FWb(template);
+						FreeAttributes(template);
 				}
 			}
 			return 0;
@@ -301,7 +301,7 @@ namespace PdfSigning2
 		// Completes the key entry with the library path and the current slot's slot and token
 		// fields, and returns it as PKCS#11 store data (see Pkcs11Store) for a Certificate2 of
 		// store type 20.
-		private string _f6D(Hashtable storeAttributes)
+		private string ExportStoreData(Hashtable storeAttributes)
 		{
 			SlotInfo slotInfo;
 			TokenInfo tokenInfo;
@@ -337,7 +337,7 @@ namespace PdfSigning2
 
 		// Opens the token a PKCS#11 certificate came from (library, slot, PIN), reads its objects
 		// and makes the entry with the certificate's key id the current key.
-		private void _Czb(Hashtable storeAttributes, string pin)
+		private void SelectCertificateKey(Hashtable storeAttributes, string pin)
 		{
 			SetDllPath((string)SystemUtilities.GetSynchronized(storeAttributes, Pkcs11Store.DllPathKey));
 			SetSlotId((int)SystemUtilities.GetSynchronized(storeAttributes, Pkcs11Store.SlotIdKey));

@@ -482,7 +482,7 @@ namespace PdfSigning2
 		public void SetDllPath(string path)
 		{
 			dllPath = path;
-			_BH();
+			OpenLibrary();
 		}
 		
 		public string GetDllPath()
@@ -646,7 +646,7 @@ namespace PdfSigning2
 
 			// The slot list is filled lazily the first time it is needed.
 			if (slots.Count == 0)
-				_82b();
+				RefreshSlots();
 
 			DeviceEntry slot = null;
 			for (int i = 0; i < slots.Count; i++)
@@ -747,7 +747,7 @@ namespace PdfSigning2
 				secretTemplate[1] = CreateAttribute(TokenAttribute, new byte[]{1}); // CKA_TOKEN
 
 				// Search key objects
-				ulong[] handles = _Cmg(secretTemplate);
+				ulong[] handles = FindObjects(secretTemplate);
 
 				// Get the relative attribute value
 				int[] attributeTypes = new int[]{ClassAttribute, KeyTypeAttribute, IdAttribute, StringAttributeType, ValueAttribute};
@@ -757,7 +757,7 @@ namespace PdfSigning2
 					Pkcs11Attribute[] attributes = null;
 					try
 					{
-						attributes = _oGf(handles[i], attributeTypes);
+						attributes = ReadAttributes(handles[i], attributeTypes);
 
 						// Must use Marshal.ReadInt32 to read
 						int keyType = Marshal.ReadInt32(attributes[1].AttributeValue);
@@ -777,14 +777,14 @@ namespace PdfSigning2
 					finally
 					{
 						if (attributes != null)
-							_FWb(attributes);   
+							FreeAttributes(attributes);   
 					}
 				}
 			}
 			finally
 			{
 				if (secretTemplate != null)
-					_FWb(secretTemplate);   
+					FreeAttributes(secretTemplate);   
 			}
 
 			// search all of the certificate objects
@@ -798,7 +798,7 @@ namespace PdfSigning2
 				certificateTemplate[1] = CreateAttribute(TokenAttribute, new byte[]{1}); // CKA_TOKEN
 
 				// Search certificate objects
-				ulong[] handles = _Cmg(certificateTemplate);
+				ulong[] handles = FindObjects(certificateTemplate);
 
 				// Get the relative attribute value
 				int[] attributeTypes = new int[]{ClassAttribute, CertificateTypeAttribute, IdAttribute, StringAttributeType, SubjectAttribute, ValueAttribute};
@@ -809,7 +809,7 @@ namespace PdfSigning2
 
 					try
 					{
-						attributes = _oGf(handles[i], attributeTypes);
+						attributes = ReadAttributes(handles[i], attributeTypes);
 
 						// Ignore the unsupported objects
 						if (attributes[2].AttributeLength <= 0 && attributes[3].AttributeLength <= 0 && attributes[4].AttributeLength <= 0)
@@ -843,7 +843,7 @@ namespace PdfSigning2
 						SystemUtilities.SetSynchronized(storeAttributes, "PKCS11_PRIVATE_KEY_HANDLE", privateKeyHandle);
 						SystemUtilities.SetSynchronized(storeAttributes, "PKCS11_PUBLIC_KEY_HANDLE", handles[i]);
 
-						Certificate2 certificate = new Certificate2(20, _f6D(storeAttributes), loginPin, "*");
+						Certificate2 certificate = new Certificate2(20, ExportStoreData(storeAttributes), loginPin, "*");
 						certificates.Add(certificate);
 
 						// Count-1 is the index of the entry just added, so notifications line up
@@ -853,14 +853,14 @@ namespace PdfSigning2
 					finally
 					{
 						if (attributes != null)
-							_FWb(attributes); 
+							FreeAttributes(attributes); 
 					}
 				}
 			}
 			finally
 			{
 				if (certificateTemplate != null)
-					_FWb(certificateTemplate);   
+					FreeAttributes(certificateTemplate);   
 			}
 		}
 
@@ -871,7 +871,7 @@ namespace PdfSigning2
 
 		public void LoadFromDllSlot(string path, string slot, string pin)
 		{
-			_B8g();
+			CloseLibrary();
 
 			Exception firstError = null;
 			bool anyLogin = false;
@@ -879,7 +879,7 @@ namespace PdfSigning2
 			ObjectList loaded = new ObjectList();
 
 			SetDllPath(path);
-			_82b();
+			RefreshSlots();
 
 			// An empty slot string means every slot. A non-numeric string makes int.Parse throw
 			// before any slot is tried.
@@ -941,7 +941,7 @@ namespace PdfSigning2
 			if (!certificate.IsSmartCardStore())
 				throw new EngineException(202, "Cannot load a non-PKCS#11 certificate");
 
-			_Czb(certificate.GetStoreAttributes(), certificate.GetStoreName());
+			SelectCertificateKey(certificate.GetStoreAttributes(), certificate.GetStoreName());
 		}
 
 		// This method is used to delete both public key and private key
@@ -1027,7 +1027,7 @@ namespace PdfSigning2
 		public override void SetInterrupt(bool interrupt)
 		{
 			if (interrupt)
-				_B8g();
+				CloseLibrary();
 
 			return; 
 		}
@@ -1434,7 +1434,7 @@ namespace PdfSigning2
 			{
 				attribute.AttributeLength = value.Length;
 				// Each value buffer is unmanaged memory. Every template built in the shown methods
-				// is passed to _FWb in a finally block.
+				// is passed to FreeAttributes in a finally block.
 				attribute.AttributeValue = Marshal.AllocHGlobal(value.Length);
 				Marshal.Copy(value, 0, attribute.AttributeValue, value.Length);
 			}
@@ -1518,7 +1518,7 @@ namespace PdfSigning2
 				template[2] = CreateAttribute(IdAttribute, id);              // CKA_ID
 
 				// Find the certificate object
-				ulong[] handles = _Cmg(template);
+				ulong[] handles = FindObjects(template);
 				if (handles.Length > 0) // Found
 				{
 					int[] attributeTypes = new int[]{ValueAttribute};
@@ -1526,7 +1526,7 @@ namespace PdfSigning2
 					try
 					{
 						// Get the certificate content (binary) using its handle
-						values = _oGf(handles[0], attributeTypes);
+						values = ReadAttributes(handles[0], attributeTypes);
 						byte[] content = new byte[values[0].AttributeLength];
 						Marshal.Copy(values[0].AttributeValue, content, 0, content.Length);
 				
@@ -1536,14 +1536,14 @@ namespace PdfSigning2
 					finally
 					{
 						if (values != null)
-							_FWb(values);
+							FreeAttributes(values);
 					}
 				}
 			}
 			finally
 			{
 				if (template != null)
-					_FWb(template);
+					FreeAttributes(template);
 			}				
 
 			return pem;
@@ -1572,14 +1572,14 @@ namespace PdfSigning2
 				template[2] = CreateAttribute(IdAttribute, id);              // CKA_ID
 
 				// Find the key object
-				ulong[] handles = _Cmg(template);
+				ulong[] handles = FindObjects(template);
 				// Only the first match is used. 0 (CK_INVALID_HANDLE) means nothing was found.
 				return (handles.Length > 0) ? handles[0] : 0; 
 			}
 			finally
 			{
 				if (template != null)
-					_FWb(template);
+					FreeAttributes(template);
 			}				
 		}
 
@@ -1587,7 +1587,7 @@ namespace PdfSigning2
 		private ulong FindKeyHandle(byte[] id, byte[] subject, byte[] label, bool privateKey)
 		{
 			byte[] objectClass = IntegerToBytes(privateKey ? SessionStateThree : SessionStateTwo); // CKA_CLASS
-			return _iCC(objectClass, id, subject, label);
+			return FindKeyObject(objectClass, id, subject, label);
 		}
 
 		private void FindKeyHandles(byte[] id, byte[] subject, byte[] label, ulong[] handles)
@@ -1614,7 +1614,7 @@ namespace PdfSigning2
 			    {
 					// Get the key type from CKA_KEY_TYPE
 					attributeTypes = new int[]{KeyTypeAttribute};
-					typeAttributes = _oGf(handle, attributeTypes);
+					typeAttributes = ReadAttributes(handle, attributeTypes);
 
 					// Must use Marshal to read
 			        keyType = Marshal.ReadInt32(typeAttributes[0].AttributeValue);
@@ -1622,7 +1622,7 @@ namespace PdfSigning2
 			    finally
 			    {
 				    if (typeAttributes != null)
-					    _FWb(typeAttributes);  
+					    FreeAttributes(typeAttributes);  
 			    }
 			}
             
@@ -1635,7 +1635,7 @@ namespace PdfSigning2
 			    {
 			        // Key type must be RSA, get the RSA public key parameter
 				    attributeTypes = new int[]{ModulusAttribute, PublicExponentAttribute}; // CKA_MODULUS, CKA_PUBLIC_EXPONENT
-				    rsaAttributes = _oGf(handle, attributeTypes);
+				    rsaAttributes = ReadAttributes(handle, attributeTypes);
 
 				    RSAParameters rsa = new RSAParameters();
 				    rsa.Modulus = new byte[rsaAttributes[0].AttributeLength];
@@ -1651,7 +1651,7 @@ namespace PdfSigning2
 			    finally
 			    {
 				    if (rsaAttributes != null)
-					    _FWb(rsaAttributes);  
+					    FreeAttributes(rsaAttributes);  
 			    }
 			}
 			else if (keyType == 3) // EC Public Key
@@ -1661,7 +1661,7 @@ namespace PdfSigning2
 				CurveNames curve = new CurveNames();
 			    try
 			    {
-				    ecAttributes = _oGf(handle, attributeTypes);
+				    ecAttributes = ReadAttributes(handle, attributeTypes);
 
                     // Index 0 holds the encoded EC parameters
 				    byte[] encoded = new byte[ecAttributes[0].AttributeLength];
@@ -1699,7 +1699,7 @@ namespace PdfSigning2
 			    finally
 			    {
 				    if (ecAttributes != null)
-					    _FWb(ecAttributes);  
+					    FreeAttributes(ecAttributes);  
 			    }
 			}
 			
@@ -1710,11 +1710,11 @@ namespace PdfSigning2
 		private Certificate2 GetCertificateFromHandle(ulong handle)
 		{
 			// Get the object class
-			Pkcs11Attribute[] attributes = _oGf(handle, new int[1]);
+			Pkcs11Attribute[] attributes = ReadAttributes(handle, new int[1]);
 			// CK_ULONG is 8 bytes where C long is 64-bit, so a length above 4 selects an 8-byte
 			// read. The int array holds a single zero, which is ClassAttribute (CKA_CLASS).
 			int objectClass = (attributes[0].AttributeLength > 4) ? (int)Marshal.ReadInt64(attributes[0].AttributeValue) : Marshal.ReadInt32(attributes[0].AttributeValue);
-			_FWb(attributes);
+			FreeAttributes(attributes);
 
 			Certificate2 certificate = new Certificate2();
 			Pkcs11Attribute[] keyAttributes = null;
@@ -1726,7 +1726,7 @@ namespace PdfSigning2
 				try
 				{
 					int[] attributeTypes = new int[]{KeyTypeAttribute, ValueAttribute};
-					keyAttributes = _oGf(handle, attributeTypes);
+					keyAttributes = ReadAttributes(handle, attributeTypes);
 					
 					if (keyAttributes[0].AttributeLength > 4)
 						Marshal.ReadInt64(keyAttributes[0].AttributeValue);
@@ -1739,7 +1739,7 @@ namespace PdfSigning2
 				finally
 				{
 					if (keyAttributes != null)
-						_FWb(keyAttributes);  
+						FreeAttributes(keyAttributes);  
 				}
 				return certificate;
 			}
@@ -1750,7 +1750,7 @@ namespace PdfSigning2
                 {
                     // Key type must be RSA, get the RSA public key parameter
                     int[] attributeTypes = new int[]{ModulusAttribute, PublicExponentAttribute}; // CKA_MODULUS, CKA_PUBLIC_EXPONENT
-                    keyAttributes = _oGf(handle, attributeTypes);
+                    keyAttributes = ReadAttributes(handle, attributeTypes);
                     
                     rsa.Modulus = new byte[keyAttributes[0].AttributeLength];
                     Marshal.Copy(keyAttributes[0].AttributeValue, rsa.Modulus, 0, rsa.Modulus.Length);
@@ -1762,7 +1762,7 @@ namespace PdfSigning2
                 finally
                 {
                     if (keyAttributes != null)
-                        _FWb(keyAttributes);  
+                        FreeAttributes(keyAttributes);  
                 }
                 
                 Hashtable storeAttributes = new Hashtable();
@@ -1775,7 +1775,7 @@ namespace PdfSigning2
                 SystemUtilities.SetSynchronized(storeAttributes, "PKCS11_PRIVATE_KEY_HANDLE", (objectClass == SessionStateThree) ? handle : FindKeyHandle(keyId, true));
                 SystemUtilities.SetSynchronized(storeAttributes, "PKCS11_PUBLIC_KEY_HANDLE", (objectClass == SessionStateTwo) ? handle : FindKeyHandle(keyId, false));
                 
-                return new Certificate2(20, _f6D(storeAttributes), loginPin, "*");
+                return new Certificate2(20, ExportStoreData(storeAttributes), loginPin, "*");
             }
 
 			// Any class other than secret, public or private key yields null.

@@ -228,7 +228,7 @@ namespace PdfSigning2 {
 				if (pkcs11.IsLoggedIn()) {
 					pkcs11.Logout();
 				}
-				pkcs11._B8g();
+				pkcs11.CloseLibrary();
 				pkcs11 = null;
 			}
 		}
