@@ -215,9 +215,9 @@ namespace PdfSigning2
 				int num2 = num + 1;
 				while (num2 < pairs.Count)
 				{
-					string b = ((NameValuePair)pairs[num]).GetName();
-					string b2 = ((NameValuePair)pairs[num2]).GetName();
-					if (string.Compare(b, b2, StringComparison.OrdinalIgnoreCase) > 0)
+					string name = ((NameValuePair)pairs[num]).GetName();
+					string otherName = ((NameValuePair)pairs[num2]).GetName();
+					if (string.Compare(name, otherName, StringComparison.OrdinalIgnoreCase) > 0)
 					{
 						object value = pairs[num];
 						pairs._Tmg(pairs[num2], num);
