@@ -45,9 +45,9 @@ internal class TextOperand : ContentNode{
 			if (fontInfo.unicodeMap != null && fontInfo.unicodeMap.Count > 0) {
 				System.Collections.IEnumerator tse = SystemUtilities.GetDictionaryKeyEnumerator(fontInfo.unicodeMap);
 				if (tse != null && tse.MoveNext()) {
-					object o = tse.Current;
-					if (o != null) {
-						dctl = o.ToString().Length;
+					object firstKey = tse.Current;
+					if (firstKey != null) {
+						dctl = firstKey.ToString().Length;
 					}
 				}
 			}
