@@ -197,22 +197,22 @@ namespace PdfSigning2 {
 					line = StringHelper.SubstringBetween(line, 0, line.Length - 1);
 				}
 				SettingsReader setting = new SettingsReader(line);
-				if (setting._HvE("PersistPFXKey")) {
+				if (setting.IsSetting("PersistPFXKey")) {
 					persistPfxKey = setting._vpg();
 				}
-				else if (setting._HvE("UseInternalSecurityAPI")) {
+				else if (setting.IsSetting("UseInternalSecurityAPI")) {
 					useInternalApi = setting._vpg();
 				}
-				else if (setting._HvE("DNFormat")) {
-					dnFormat = setting._TNd();
+				else if (setting.IsSetting("DNFormat")) {
+					dnFormat = setting.GetInteger();
 				}
-				else if (setting._HvE("InitMyCertStore")) {
+				else if (setting.IsSetting("InitMyCertStore")) {
 					initMyCertStore = setting._vpg();
 				}
-				else if (setting._HvE("Thumbprint")) {
-					thumbprint = setting._iQF();
+				else if (setting.IsSetting("Thumbprint")) {
+					thumbprint = setting.GetSettingValue();
 				}
-				else if (setting._HvE("LoadAnyPFXKey")) {
+				else if (setting.IsSetting("LoadAnyPFXKey")) {
 					loadAnyPfxKey = setting._vpg();
 				}
 				else {

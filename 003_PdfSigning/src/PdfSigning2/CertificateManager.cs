@@ -363,56 +363,56 @@ namespace PdfSigning2
         }
 
         /// <summary>
-        /// Every branch follows one pattern. When _EsH() is true, the current value is returned as
+        /// Every branch follows one pattern. When IsReadRequest() is true, the current value is returned as
         /// text; otherwise the new value is stored and an empty string is returned. Names not
         /// handled here fall through to the base class.
         /// </summary>
         protected internal override string ProcessOption(SettingsReader setting)
         {
 
-            if (setting._HvE("CertValidityTime"))
+            if (setting.IsSetting("CertValidityTime"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetValidityTime().ToString() + "";
                 }
 
-                SetValidityTime(setting._TNd());
+                SetValidityTime(setting.GetInteger());
                 return "";
             }
 
-            if (setting._HvE("CertValidityOffset"))
+            if (setting.IsSetting("CertValidityOffset"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _validityOffset.ToString() + "";
                 }
 
-                _validityOffset = setting._TNd();
+                _validityOffset = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("CertKeyLength"))
+            if (setting.IsSetting("CertKeyLength"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetKeyLength().ToString() + "";
                 }
 
-                SetKeyLength(setting._TNd());
+                SetKeyLength(setting.GetInteger());
                 return "";
             }
 
-            if (setting._HvE("CSP"))
+            if (setting.IsSetting("CSP"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetCspName();
@@ -422,10 +422,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("KSP"))
+            if (setting.IsSetting("KSP"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetKspName();
@@ -435,23 +435,23 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertKeyType"))
+            if (setting.IsSetting("CertKeyType"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetKeyType().ToString() + "";
                 }
 
-                SetKeyType(setting._TNd());
+                SetKeyType(setting.GetInteger());
                 return "";
             }
 
-            if (setting._HvE("CertFriendlyName"))
+            if (setting.IsSetting("CertFriendlyName"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     if (_certificate != null)
@@ -464,38 +464,38 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertificateOutputFormat"))
+            if (setting.IsSetting("CertificateOutputFormat"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _certificateOutputFormat;
                 }
 
-                _certificateOutputFormat = setting._iQF();
+                _certificateOutputFormat = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("ExportFormat"))
+            if (setting.IsSetting("ExportFormat"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _exportFormat;
                 }
 
-                _exportFormat = setting._iQF();
+                _exportFormat = setting.GetSettingValue();
                 // Choosing an export format turns private-key export back on.
                 _exportPrivateKey = true;
                 return "";
             }
 
-            if (setting._HvE("CertComment"))
+            if (setting.IsSetting("CertComment"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _certComment;
@@ -505,23 +505,23 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("ImportCertAction"))
+            if (setting.IsSetting("ImportCertAction"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _importCertAction.ToString() + "";
                 }
 
-                _importCertAction = setting._TNd();
+                _importCertAction = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("CertSignatureAlgorithm"))
+            if (setting.IsSetting("CertSignatureAlgorithm"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetSignatureAlgorithm();
@@ -531,10 +531,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertPublicKeyAlgorithm"))
+            if (setting.IsSetting("CertPublicKeyAlgorithm"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetPublicKeyAlgorithm();
@@ -544,10 +544,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("ReplaceKey"))
+            if (setting.IsSetting("ReplaceKey"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _replaceKey + "";
@@ -557,62 +557,62 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("KeyFormat"))
+            if (setting.IsSetting("KeyFormat"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return CertificateHelper.DefaultFlags + "";
                 }
 
-                CertificateHelper.DefaultFlags = setting._TNd();
+                CertificateHelper.DefaultFlags = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("RequestSubjectAltNames"))
+            if (setting.IsSetting("RequestSubjectAltNames"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _requestSubjectAltNames;
                 }
 
-                _requestSubjectAltNames = setting._iQF();
+                _requestSubjectAltNames = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("RequestUsageFlags"))
+            if (setting.IsSetting("RequestUsageFlags"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _requestUsageFlags + "";
                 }
 
-                _requestUsageFlags = setting._TNd();
+                _requestUsageFlags = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("RequestExtendedKeyUsage"))
+            if (setting.IsSetting("RequestExtendedKeyUsage"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _requestExtendedKeyUsage;
                 }
 
-                _requestExtendedKeyUsage = setting._iQF();
+                _requestExtendedKeyUsage = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("CertUsageFlags"))
+            if (setting.IsSetting("CertUsageFlags"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return CertificateHelper.ComputeChecksumByte(_certificate != null ? _certificate.GetExtensionValue("2.5.29.15") : GetCustomExtension("2.5.29.15")) + "";
@@ -629,7 +629,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetKeyUsageFlags(setting._TNd());
+                        _certificate.SetKeyUsageFlags(setting.GetInteger());
                     }
                     finally
                     {
@@ -644,10 +644,10 @@ namespace PdfSigning2
 
                     // Without a certificate the value goes to the custom extension list. 0 stores
                     // null, which removes keyUsage from that list.
-                    if (setting._TNd() != 0)
+                    if (setting.GetInteger() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting._TNd(), 2) }.GetEncoded();
+                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting.GetInteger(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -656,10 +656,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertUsage"))
+            if (setting.IsSetting("CertUsage"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return CertificateHelper.FormatPurposes(CertificateHelper.ComputeChecksumByte(_certificate != null ? _certificate.GetExtensionValue("2.5.29.15") : GetCustomExtension("2.5.29.15")));
@@ -687,10 +687,10 @@ namespace PdfSigning2
 
                     var value = (byte[])null;
 
-                    if (setting._TNd() != 0)
+                    if (setting.GetInteger() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting._TNd(), 2) }.GetEncoded();
+                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting.GetInteger(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -700,10 +700,10 @@ namespace PdfSigning2
             }
 
             // Both names address the same subjectAltName extension, 2.5.29.17.
-            if (setting._HvE("SubjectAltNames") || setting._HvE("CertSubjectAltNames"))
+            if (setting.IsSetting("SubjectAltNames") || setting.IsSetting("CertSubjectAltNames"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     var encoded = _certificate != null ? _certificate.GetExtensionValue("2.5.29.17") : GetCustomExtension("2.5.29.17");
@@ -751,10 +751,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertExtendedKeyUsage"))
+            if (setting.IsSetting("CertExtendedKeyUsage"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return CertificateHelper.FormatNameList(_certificate != null ? _certificate.GetExtensionValue("2.5.29.37") : GetCustomExtension("2.5.29.37"));
@@ -790,10 +790,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("BasicConstraints"))
+            if (setting.IsSetting("BasicConstraints"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     // basicConstraints is read from the certificate when one is set, otherwise
@@ -831,7 +831,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetExtensionValue("2.5.29.19", StringHelper._VAg(setting._iQF()));
+                        _certificate.SetExtensionValue("2.5.29.19", StringHelper._VAg(setting.GetSettingValue()));
                     }
                     finally
                     {
@@ -842,7 +842,7 @@ namespace PdfSigning2
                 else
                 {
 
-                    var value = StringHelper._VAg(setting._iQF());
+                    var value = StringHelper._VAg(setting.GetSettingValue());
 
                     SetCustomExtension("2.5.29.19", value);
                 }
@@ -850,28 +850,28 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertIsGenerated") && setting._EsH())
+            if (setting.IsSetting("CertIsGenerated") && setting.IsReadRequest())
             {
 
                 return (_certificate != null && _certificate.HasPrivateKey()) + "";
             }
 
-            if (setting._HvE("ExportedCert"))
+            if (setting.IsSetting("ExportedCert"))
             {
 
                 return StringHelper._pG(StringHelper._zVB(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
             }
 
-            if (setting._HvE("SavedCert") && setting._EsH())
+            if (setting.IsSetting("SavedCert") && setting.IsReadRequest())
             {
 
                 return StringHelper._pG(StringHelper._zVB(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
             }
 
-            if (setting._HvE("JWKAlgorithm"))
+            if (setting.IsSetting("JWKAlgorithm"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     if (_certificate != null)
@@ -891,14 +891,14 @@ namespace PdfSigning2
                     throw new EngineException(202, "Cert must be set before attempting to set this configuration setting.");
                 }
 
-                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_alg", setting._iQF());
+                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_alg", setting.GetSettingValue());
                 return "";
             }
 
-            if (setting._HvE("JWKKeyId"))
+            if (setting.IsSetting("JWKKeyId"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     if (_certificate != null)
@@ -916,14 +916,14 @@ namespace PdfSigning2
                     throw new EngineException(202, "Cert must be set before attempting to set this configuration setting.");
                 }
 
-                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_kid", setting._iQF());
+                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_kid", setting.GetSettingValue());
                 return "";
             }
 
-            if (setting._HvE("JWKKeyOps"))
+            if (setting.IsSetting("JWKKeyOps"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     if (_certificate != null)
@@ -941,14 +941,14 @@ namespace PdfSigning2
                     throw new EngineException(202, "Cert must be set before attempting to set this configuration setting.");
                 }
 
-                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_1_key_ops", setting._iQF());
+                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_1_key_ops", setting.GetSettingValue());
                 return "";
             }
 
-            if (setting._HvE("JWKUse"))
+            if (setting.IsSetting("JWKUse"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     if (_certificate != null)
@@ -966,14 +966,14 @@ namespace PdfSigning2
                     throw new EngineException(202, "Cert must be set before attempting to set this configuration setting.");
                 }
 
-                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_use", setting._iQF());
+                SystemUtilities.SetSynchronized(_certificate.GetStoreAttributes(), "JWK_2_use", setting.GetSettingValue());
                 return "";
             }
 
-            if (setting._HvE("JWKExportX5C"))
+            if (setting.IsSetting("JWKExportX5C"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _jwkExportX5c + "";
@@ -983,31 +983,31 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CACertFilePaths"))
+            if (setting.IsSetting("CACertFilePaths"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _caCertFilePaths;
                 }
 
-                _caCertFilePaths = setting._iQF();
+                _caCertFilePaths = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("ImportCertFormat") && setting._EsH())
+            if (setting.IsSetting("ImportCertFormat") && setting.IsReadRequest())
             {
 
                 return "";
             }
 
-            if (setting._HvE("CSRKey"))
+            if (setting.IsSetting("CSRKey"))
             {
 
                 KeyStore key;
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     // The CSRKey is returned as PKCS#8; with none set the result is empty.
@@ -1029,7 +1029,7 @@ namespace PdfSigning2
 
                     // A parse failure becomes error 202 with the cause. A key without private
                     // material is refused next.
-                    CertificateHelper.ParsePemKey(key, setting._iQF());
+                    CertificateHelper.ParsePemKey(key, setting.GetSettingValue());
                 }
                 catch (Exception ex)
                 {
@@ -1050,7 +1050,7 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CreatedKey"))
+            if (setting.IsSetting("CreatedKey"))
             {
 
                 // Both get and set return text: the active key as encrypted PKCS#8, then _coE,
@@ -1062,32 +1062,32 @@ namespace PdfSigning2
                     return "";
                 }
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), "") + _coE + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
                 }
 
-                return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), setting._iQF()) + _coE + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
+                return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), setting.GetSettingValue()) + _coE + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
             }
 
-            if (setting._HvE("LogLevel"))
+            if (setting.IsSetting("LogLevel"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _logLevel + "";
                 }
 
-                _logLevel = setting._TNd();
+                _logLevel = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("EncodeExportedCert"))
+            if (setting.IsSetting("EncodeExportedCert"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _encodeExportedCert + "";
@@ -1097,23 +1097,23 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("ImportCertStoreType"))
+            if (setting.IsSetting("ImportCertStoreType"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _importCertStoreType + "";
                 }
 
-                _importCertStoreType = setting._TNd();
+                _importCertStoreType = setting.GetInteger();
                 return "";
             }
 
-            if (setting._HvE("CertCustomExtensionCount"))
+            if (setting.IsSetting("CertCustomExtensionCount"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     var count = _customExtensions._3h();
@@ -1127,7 +1127,7 @@ namespace PdfSigning2
                 // settings, not after. A count of zero or less leaves the list empty.
                 _customExtensions.Clear();
 
-                for (int i = 0; i < setting._TNd(); i++)
+                for (int i = 0; i < setting.GetInteger(); i++)
                 {
 
                     _customExtensions.Add(new PayloadRecord());
@@ -1136,10 +1136,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertCustomExtensionCritical"))
+            if (setting.IsSetting("CertCustomExtensionCritical"))
             {
 
-                if (setting._0Re() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions._3h())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
@@ -1147,9 +1147,9 @@ namespace PdfSigning2
 
                 // Entries made by CertCustomExtensionCount start empty, and their OID, value and
                 // critical flag are filled in one index at a time.
-                var extension = (PayloadRecord)_customExtensions._GUb(setting._0Re());
+                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return extension.GetIsActive() + "";
@@ -1159,49 +1159,49 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("CertCustomExtensionOID"))
+            if (setting.IsSetting("CertCustomExtensionOID"))
             {
 
-                if (setting._0Re() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions._3h())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
                 }
 
-                var extension = (PayloadRecord)_customExtensions._GUb(setting._0Re());
+                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return extension.GetLabel();
                 }
 
-                extension.SetLabel(setting._iQF());
+                extension.SetLabel(setting.GetSettingValue());
                 return "";
             }
 
-            if (setting._HvE("CertCustomExtensionValue"))
+            if (setting.IsSetting("CertCustomExtensionValue"))
             {
 
-                if (setting._0Re() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions._3h())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
                 }
 
-                var extension = (PayloadRecord)_customExtensions._GUb(setting._0Re());
+                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return StringHelper._l1F(extension.GetPayload());
                 }
 
-                extension.SetPayload(StringHelper._VAg(setting._iQF()));
+                extension.SetPayload(StringHelper._VAg(setting.GetSettingValue()));
                 return "";
             }
 
-            if (setting._HvE("X509Algorithm") && setting._EsH())
+            if (setting.IsSetting("X509Algorithm") && setting.IsReadRequest())
             {
 
                 if (_certificate != null)
@@ -1213,7 +1213,7 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("X509SignatureAlgorithm") && setting._EsH())
+            if (setting.IsSetting("X509SignatureAlgorithm") && setting.IsReadRequest())
             {
 
                 if (_certificate != null)
@@ -1225,10 +1225,10 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (setting._HvE("SearchMachineStore"))
+            if (setting.IsSetting("SearchMachineStore"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _searchMachineStore + "";
@@ -1240,7 +1240,7 @@ namespace PdfSigning2
 
             // The PKCS#11 settings are recognised only when _pQD() is true; otherwise they fall
             // through to the base class.
-            if (_pQD() && setting._HvE("PKCS11DllPath"))
+            if (_pQD() && setting.IsSetting("PKCS11DllPath"))
             {
 
                 // The PKCS#11 manager is created on first use of PKCS11DllPath.
@@ -1250,17 +1250,17 @@ namespace PdfSigning2
                     _pkcs11 = new Pkcs11Manager(null, _5ph);
                 }
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _pkcs11.GetDllPath();
                 }
 
-                _pkcs11.SetDllPath(setting._iQF());
+                _pkcs11.SetDllPath(setting.GetSettingValue());
                 return "";
             }
 
-            if (_pQD() && setting._HvE("PKCS11ListSlots"))
+            if (_pQD() && setting.IsSetting("PKCS11ListSlots"))
             {
 
                 // PKCS11ListSlots returns an empty string until a DLL path has been set.
@@ -1288,12 +1288,12 @@ namespace PdfSigning2
                 return slots;
             }
 
-            if (_pQD() && setting._HvE("PKCS11ParseStore"))
+            if (_pQD() && setting.IsSetting("PKCS11ParseStore"))
             {
 
                 // The value needs at least two ';'-separated parts. The first goes through _VAg
                 // and the second is passed as the store password. The result is "dllPath;slotId".
-                var parts = StringHelper.SplitUntrimmed(setting._iQF(), ";");
+                var parts = StringHelper.SplitUntrimmed(setting.GetSettingValue(), ";");
 
                 var store = new Certificate2(20, StringHelper._VAg(parts[0]), parts[1], "*");
 
@@ -1304,20 +1304,20 @@ namespace PdfSigning2
                 return dllPath + ";" + slotId + "";
             }
 
-            if (_pQD() && setting._HvE("PKCS11SlotId"))
+            if (_pQD() && setting.IsSetting("PKCS11SlotId"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _pkcs11SlotId;
                 }
 
-                _pkcs11SlotId = setting._iQF();
+                _pkcs11SlotId = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("HasOCSP") && setting._EsH())
+            if (setting.IsSetting("HasOCSP") && setting.IsReadRequest())
             {
 
                 var hasOcsp = _certificate == null;
@@ -1333,7 +1333,7 @@ namespace PdfSigning2
                 return hasOcsp + "";
             }
 
-            if (setting._HvE("HasCRL") && setting._EsH())
+            if (setting.IsSetting("HasCRL") && setting.IsReadRequest())
             {
 
                 var hasCrl = _certificate == null;
@@ -1349,37 +1349,37 @@ namespace PdfSigning2
                 return hasCrl + "";
             }
 
-            if (setting._HvE("CheckOCSP"))
+            if (setting.IsSetting("CheckOCSP"))
             {
 
                 CheckOcsp();
                 return "";
             }
 
-            if (setting._HvE("CheckCRL"))
+            if (setting.IsSetting("CheckCRL"))
             {
 
                 CheckCrl();
                 return "";
             }
 
-            if (setting._HvE("CertValidateTimePoint"))
+            if (setting.IsSetting("CertValidateTimePoint"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _validateTimePoint;
                 }
 
-                _validateTimePoint = setting._iQF();
+                _validateTimePoint = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("PFXKeyEncryptionAlgorithm"))
+            if (setting.IsSetting("PFXKeyEncryptionAlgorithm"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _pfxKeyEncryptionAlgorithm;
@@ -1387,52 +1387,52 @@ namespace PdfSigning2
 
                 // PBES1 choices are refused only when _mGH is set. The value is stored as given
                 // and resolved to an OID each time it is used.
-                if (_mGH && IsPbes1Algorithm(setting._iQF()))
+                if (_mGH && IsPbes1Algorithm(setting.GetSettingValue()))
                 {
 
-                    throw new EngineException(_85d, "PBES1 Algorithm " + setting._iQF() + " is not supported in FIPS mode.");
+                    throw new EngineException(_85d, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
                 }
 
-                _pfxKeyEncryptionAlgorithm = setting._iQF();
+                _pfxKeyEncryptionAlgorithm = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("PFXCertEncryptionAlgorithm"))
+            if (setting.IsSetting("PFXCertEncryptionAlgorithm"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _pfxCertEncryptionAlgorithm;
                 }
 
-                if (_mGH && IsPbes1Algorithm(setting._iQF()))
+                if (_mGH && IsPbes1Algorithm(setting.GetSettingValue()))
                 {
 
-                    throw new EngineException(_85d, "PBES1 Algorithm " + setting._iQF() + " is not supported in FIPS mode.");
+                    throw new EngineException(_85d, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
                 }
 
-                _pfxCertEncryptionAlgorithm = setting._iQF();
+                _pfxCertEncryptionAlgorithm = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("TPMMigrationPassword"))
+            if (setting.IsSetting("TPMMigrationPassword"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return _tpmMigrationPassword;
                 }
 
-                _tpmMigrationPassword = setting._iQF();
+                _tpmMigrationPassword = setting.GetSettingValue();
                 return "";
             }
 
-            if (setting._HvE("MaskSensitiveData") || setting._HvE("MaskSensitive"))
+            if (setting.IsSetting("MaskSensitiveData") || setting.IsSetting("MaskSensitive"))
             {
 
-                if (setting._EsH())
+                if (setting.IsReadRequest())
                 {
 
                     return GetMaskSensitiveData() + "";

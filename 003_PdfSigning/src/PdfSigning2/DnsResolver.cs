@@ -1076,46 +1076,46 @@ namespace PdfSigning2
 
 		protected internal override string ProcessOption(SettingsReader a)
 		{
-			if (a._HvE("DNSProtocolLog")) 
+			if (a.IsSetting("DNSProtocolLog")) 
 			{
-				if (a._EsH()) 
+				if (a.IsReadRequest()) 
 				{
 					return protocolLog._q4D();
 				}
 				protocolLogEnabled = a._vpg();
 			} 
-			else if (a._HvE("ConnectionMode")) 
+			else if (a.IsSetting("ConnectionMode")) 
 			{
-				if (a._EsH()) 
+				if (a.IsReadRequest()) 
 				{
 					return connectionMode.ToString();
 				}
 				// Changing this mid-query affects the auto-mode TCP retry decision in ForwardData.
-				connectionMode = a._TNd();
+				connectionMode = a.GetInteger();
 			}
-			else if (a._HvE("DoHMethod")) 
+			else if (a.IsSetting("DoHMethod")) 
 			{
-				if (a._EsH()) 
+				if (a.IsReadRequest()) 
 				{
 					return dohMethod.ToString();
 				}
-				dohMethod = a._TNd();
+				dohMethod = a.GetInteger();
 			}
-			else if (a._HvE("ResponseTruncated") && a._EsH()) 
+			else if (a.IsSetting("ResponseTruncated") && a.IsReadRequest()) 
 			{
 				return responseTruncated.ToString();
 			}
-			else if (a._HvE("UseIDNs")) 
+			else if (a.IsSetting("UseIDNs")) 
 			{
-				if (a._EsH()) 
+				if (a.IsReadRequest()) 
 				{
 					return useIdns.ToString();
 				}
 				useIdns = a._vpg();
 			}
-			else if (a._HvE("UseDNSAPIDLL")) 
+			else if (a.IsSetting("UseDNSAPIDLL")) 
 			{
-				if (a._EsH()) 
+				if (a.IsReadRequest()) 
 				{
 					return useDnsApi.ToString();
 				}

@@ -1091,9 +1091,9 @@ namespace PdfSigning2
 
 		protected internal override string ProcessOption(SettingsReader setting)
 		{
-			if(setting._HvE("TempFilePath"))
+			if(setting.IsSetting("TempFilePath"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetTempFilePath();
 				}
 				else
@@ -1102,19 +1102,19 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("MaxParts"))
+			else if(setting.IsSetting("MaxParts"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetMaxParts().ToString();
 				}
 				else {
-					SetMaxParts(setting._TNd());
+					SetMaxParts(setting.GetInteger());
 					return "";
 				}
 			}
-			else if(setting._HvE("IncludeHeaders"))
+			else if(setting.IsSetting("IncludeHeaders"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return includeHeaders.ToString();
 				}
 				else {
@@ -1122,9 +1122,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("RequireVersionHeader"))
+			else if(setting.IsSetting("RequireVersionHeader"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return requireVersionHeader.ToString();
 				}
 				else {
@@ -1132,9 +1132,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("DontFoldHeaders"))
+			else if(setting.IsSetting("DontFoldHeaders"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetDontFoldHeaders().ToString();
 				}
 				else {
@@ -1142,9 +1142,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("FoldHeaders"))
+			else if(setting.IsSetting("FoldHeaders"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return (!GetDontFoldHeaders()).ToString();
 				}
 				else {
@@ -1152,9 +1152,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("DontQuoteBoundary"))
+			else if(setting.IsSetting("DontQuoteBoundary"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetDontQuoteBoundary().ToString();
 				}
 				else {
@@ -1162,9 +1162,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("AllowBlankLineBeforeHeaders"))
+			else if(setting.IsSetting("AllowBlankLineBeforeHeaders"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetAllowBlankLine().ToString();
 				}
 				else {
@@ -1172,9 +1172,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("IgnoreInvalidQPEncoding"))
+			else if(setting.IsSetting("IgnoreInvalidQPEncoding"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return ignoreInvalidQp.ToString();
 				}
 				else {
@@ -1182,9 +1182,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("AutoJapaneseCharset"))
+			else if(setting.IsSetting("AutoJapaneseCharset"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetAutoJapaneseCharset().ToString();
 				}
 				else {
@@ -1192,9 +1192,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("AllowMissingBoundary"))
+			else if(setting.IsSetting("AllowMissingBoundary"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetAllowMissingBoundary().ToString();
 				}
 				else {
@@ -1202,9 +1202,9 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("SanitizeFilename"))
+			else if(setting.IsSetting("SanitizeFilename"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return GetSanitizeFilename().ToString();
 				}
 				else {
@@ -1212,18 +1212,18 @@ namespace PdfSigning2
 					return "";
 				}
 			}
-			else if(setting._HvE("AlternateCharsetNames"))
+			else if(setting.IsSetting("AlternateCharsetNames"))
 			{
-				if(setting._EsH()) {
+				if(setting.IsReadRequest()) {
 					return alternateCharsetNames;
 				}
 				else
 				{
-					alternateCharsetNames=setting._iQF();
+					alternateCharsetNames=setting.GetSettingValue();
 					return "";
 				}
 			}
-			else if(setting._HvE("BodyOffset") && setting._EsH())
+			else if(setting.IsSetting("BodyOffset") && setting.IsReadRequest())
 			{
 				if(mainPart==null) {
 					return "";
@@ -1231,20 +1231,20 @@ namespace PdfSigning2
 				
 				return mainPart.contentOffset.ToString();
 			}
-			else if(setting._HvE("PartsOffset") && setting._EsH())
+			else if(setting.IsSetting("PartsOffset") && setting.IsReadRequest())
 			{
 				// GetPart throws on a bad index, so the null check below is reached only for null
 				// list entries.
-				MimePart part=GetPart(setting._0Re());
+				MimePart part=GetPart(setting.GetSubscriptIndex());
 				if(part==null) {
 					return "";
 				}
 				
 				return part.dataSize.ToString();
 			}
-			else if(setting._HvE("PartsLength") && setting._EsH())
+			else if(setting.IsSetting("PartsLength") && setting.IsReadRequest())
 			{
-				MimePart part=GetPart(setting._0Re());
+				MimePart part=GetPart(setting.GetSubscriptIndex());
 				if(part==null) {
 					return "";
 				}

@@ -602,26 +602,26 @@ namespace PdfSigning2
 		
 		protected internal override string ProcessOption(SettingsReader option)
 		{
-			if (option._HvE("AlgorithmParameter"))
+			if (option.IsSetting("AlgorithmParameter"))
 			{
-				if (option._EsH())
+				if (option.IsReadRequest())
 					return StringHelper._l1F(algorithmParameter);
 				else
-					algorithmParameter = StringHelper._VAg(option._iQF());
+					algorithmParameter = StringHelper._VAg(option.GetSettingValue());
 			}
-			else if (option._HvE("KeyId"))
+			else if (option.IsSetting("KeyId"))
 			{
-				if (option._EsH())
+				if (option.IsReadRequest())
 					return StringHelper._l1F(keyId);
 				else
-					keyId = StringHelper._VAg(option._iQF());
+					keyId = StringHelper._VAg(option.GetSettingValue());
 			}
-			else if (option._HvE("KeyLength"))
+			else if (option.IsSetting("KeyLength"))
 			{
-				if (option._EsH())
+				if (option.IsReadRequest())
 					return keyLength.ToString();
 				else
-					keyLength = option._TNd();
+					keyLength = option.GetInteger();
 			}
 			else
 			{

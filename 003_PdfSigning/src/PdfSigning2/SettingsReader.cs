@@ -55,7 +55,7 @@ namespace PdfSigning2
         public bool IsOption(string candidate) { return Is(candidate); }
         public bool IsKey(string candidate) { return Is(candidate); }
         public bool Matches(string candidate) { return Is(candidate); }
-        public bool _HvE(string candidate) { return Is(candidate); }
+        public bool IsSetting(string candidate) { return Is(candidate); }
 
         public string GetName() { return name; }
         public string _JCF() { return name; }
@@ -65,7 +65,7 @@ namespace PdfSigning2
         /// <summary>True when no value was given, i.e. the setting is being read.</summary>
         public bool IsQuery() { return isQuery; }
         public bool IsGet() { return isQuery; }
-        public bool _EsH() { return isQuery; }
+        public bool IsReadRequest() { return isQuery; }
 
         // ------------------------------------------------------------ subscript
 
@@ -78,7 +78,7 @@ namespace PdfSigning2
             int index;
             return int.TryParse(subscript, NumberStyles.Integer, CultureInfo.InvariantCulture, out index) ? index : -1;
         }
-        public int _0Re() { return GetIndex(); }
+        public int GetSubscriptIndex() { return GetIndex(); }
 
         // ------------------------------------------------------------ value
 
@@ -87,7 +87,7 @@ namespace PdfSigning2
         public string GetString() { return value; }
         public string GetStringValue() { return value; }
         public string GetText() { return value; }
-        public string _iQF() { return value; }
+        public string GetSettingValue() { return value; }
         public string _idf() { return value; }
 
         /// <summary>1/yes/true and 0/no/false, in any case; anything else is error 202.</summary>
@@ -117,7 +117,7 @@ namespace PdfSigning2
             }
         }
         public int GetIntValue() { return GetInt(); }
-        public int _TNd() { return GetInt(); }
+        public int GetInteger() { return GetInt(); }
 
         public long GetLong()
         {
