@@ -799,50 +799,50 @@ namespace PdfSigning2
 
 		private static string ReadDnToken(TextBuilder reader)
 		{
-			reader._g9e();
-			if (reader._hSe() == 0)
+			reader.TrimText();
+			if (reader.TextLength() == 0)
 			{
 				return null;
 			}
-			if (reader._Qtc(0) == '=' || reader._Qtc(0) == ',')
+			if (reader.GetChar(0) == '=' || reader.GetChar(0) == ',')
 			{
-				string result = reader._Qtc(0).ToString() ?? "";
-				reader._DpB(1);
+				string result = reader.GetChar(0).ToString() ?? "";
+				reader.RemoveLeading(1);
 				return result;
 			}
-			if (reader._Qtc(0) == '"')
+			if (reader.GetChar(0) == '"')
 			{
-				for (int i = 1; i < reader._hSe(); i++)
+				for (int i = 1; i < reader.TextLength(); i++)
 				{
-					if (reader._Qtc(i) == '\\')
+					if (reader.GetChar(i) == '\\')
 					{
 						i++;
 						continue;
 					}
-					if (reader._Qtc(i) == '"')
+					if (reader.GetChar(i) == '"')
 					{
 						string result = StringHelper.SubstringBetween(reader._syh(), 0, i + 1);
-						reader._DpB(i + 1);
+						reader.RemoveLeading(i + 1);
 						return result;
 					}
 				}
 				return null;
 			}
-			for (int j = 0; j < reader._hSe(); j++)
+			for (int j = 0; j < reader.TextLength(); j++)
 			{
-				if (reader._Qtc(j) == '\\')
+				if (reader.GetChar(j) == '\\')
 				{
 					j++;
 				}
-				else if (reader._Qtc(j) == ',' || reader._Qtc(j) == '=')
+				else if (reader.GetChar(j) == ',' || reader.GetChar(j) == '=')
 				{
 					string result = StringHelper.SubstringBetween(reader._syh(), 0, j);
-					reader._DpB(j);
+					reader.RemoveLeading(j);
 					return result;
 				}
 			}
 			string rest = reader._syh();
-			reader._sYC();
+			reader.ClearText();
 			return rest;
 		}
 
@@ -850,7 +850,7 @@ namespace PdfSigning2
 		{
 			TextBuilder reader = new TextBuilder();
 			reader._YcH(dn);
-			while (reader._hSe() > 0)
+			while (reader.TextLength() > 0)
 			{
 				string name = ReadDnToken(reader);
 				string text = ReadDnToken(reader);
@@ -864,7 +864,7 @@ namespace PdfSigning2
 					return text;
 				}
 				string separator = ReadDnToken(reader);
-				if (separator == null && reader._hSe() == 0)
+				if (separator == null && reader.TextLength() == 0)
 				{
 					break;
 				}
@@ -885,7 +885,7 @@ namespace PdfSigning2
 				ObjectList values = new ObjectList();
 				TextBuilder reader = new TextBuilder();
 				reader._YcH(dn);
-				while (reader._hSe() > 0)
+				while (reader.TextLength() > 0)
 				{
 					string name = ReadDnToken(reader);
 					string token = ReadDnToken(reader);
@@ -911,7 +911,7 @@ namespace PdfSigning2
 					names.Add(name.ToUpper(CultureInfo.InvariantCulture));
 					values.Add(token);
 					token = ReadDnToken(reader);
-					if (token == null && reader._hSe() == 0)
+					if (token == null && reader.TextLength() == 0)
 					{
 						break;
 					}

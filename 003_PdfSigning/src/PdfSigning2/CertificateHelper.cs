@@ -330,7 +330,7 @@ public const int ByteMask = 255;
    // Normalizing before writing fixes the byte form of each field; absent fields are skipped by
    // WriteXmlElement.
    CryptoHelpers.NormalizeRsaParameters(ref parameters);
-   builder._ZP("<RSAKeyValue>");
+   builder.AppendStr("<RSAKeyValue>");
    WriteXmlElement(builder,"Modulus",parameters.Modulus);
    WriteXmlElement(builder,"Exponent",parameters.Exponent);
    // Private elements are written only on request; a public-only key still yields a valid element
@@ -344,7 +344,7 @@ public const int ByteMask = 255;
     WriteXmlElement(builder,"D",parameters.D);
    }
 
-   builder._ZP("</RSAKeyValue>");
+   builder.AppendStr("</RSAKeyValue>");
 
    return builder._q4D();
   }
@@ -354,7 +354,7 @@ public const int ByteMask = 255;
 
    TextBuilder builder=new TextBuilder();
 
-   builder._ZP("<DSAKeyValue>");
+   builder.AppendStr("<DSAKeyValue>");
    WriteXmlElement(builder,"P",parameters.P);
    WriteXmlElement(builder,"Q",parameters.Q);
    WriteXmlElement(builder,"G",parameters.G);
@@ -363,7 +363,7 @@ public const int ByteMask = 255;
    if (includePrivate) {
     WriteXmlElement(builder,"X",parameters.X);
    }
-   builder._ZP("</DSAKeyValue>");
+   builder.AppendStr("</DSAKeyValue>");
 
    return builder._q4D();
   }
@@ -374,9 +374,9 @@ public const int ByteMask = 255;
   /// </summary>
   private static void WriteXmlElement(TextBuilder builder, string name, byte[] value){
    if (value==null || value.Length==0) return;
-   builder._ZP("<"+name+">");
-   builder._ZP(StringHelper._pG(StringHelper._bkD(value,false)));
-   builder._ZP("</"+name+">");
+   builder.AppendStr("<"+name+">");
+   builder.AppendStr(StringHelper._pG(StringHelper._bkD(value,false)));
+   builder.AppendStr("</"+name+">");
   }
 
   private static byte[] ToByteArray(BigNumber value){

@@ -1137,7 +1137,7 @@ namespace PdfSigning2
 		{
 			if (protocolLogEnabled)
 			{
-				protocolLog._ZP(a + _coE);
+				protocolLog.AppendStr(a + _coE);
 			}
 			LogTrace(a, "Info");
 		}

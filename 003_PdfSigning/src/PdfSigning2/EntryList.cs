@@ -185,10 +185,10 @@ internal class EntryList : CloneableBase   {
                     if (MUST_NOT_EXIST) {
                         stb = new TextBuilder();
                         stb._YcH("Object [");
-                        stb._1Xe( first);
-                        stb._eIC(' ');
-                        stb._1Xe( second);
-                        stb._M7c("] already exists");
+                        stb.AppendInteger( first);
+                        stb.AppendCharacter(' ');
+                        stb.AppendInteger( second);
+                        stb.AppendPart("] already exists");
                         throw new EngineException(805, stb._syh());
                         }
                     // A tolerated duplicate keeps its position but takes the new offset and goes

@@ -23,7 +23,7 @@ internal class EntryLookup {
   }
   public bool FindEntry(int krb5ReturnServerType, string authenticationType, int kerberosOptions) {
     // With no source path nothing was loaded, so no entry can match.
-    if (sourcePath._hSe()>0) {
+    if (sourcePath.TextLength()>0) {
       App.CertificateStorage.ObjectList idx=new App.CertificateStorage.ObjectList();
       for (int i=0;i<entries.Count;i++) {
         EntryRecord x=(EntryRecord)entries[i];
@@ -50,14 +50,14 @@ internal class EntryLookup {
       if (idx.Count>0) {
         // With several survivors the earliest record in the file wins.
         EntryRecord x3=(EntryRecord)entries._GUb((int)idx[0]);
-        serviceName._0ee(x3.Service.ToByteArray(),x3.Service.ByteCount());
-        realmName._1lB(x3.Principal);
-        output._sYC();
+        serviceName.SetFromBytes(x3.Service.ToByteArray(),x3.Service.ByteCount());
+        realmName.CopyFrom(x3.Principal);
+        output.ClearText();
         // Components are joined with '/', e.g. HTTP and host give "HTTP/host".
         for (int j2=0;j2<x3.ComponentCount;j2++) {
           if (j2!=0)
-            output._M7c("/");
-          output._M7c(x3.Arguments.GetString(j2));
+            output.AppendPart("/");
+          output.AppendPart(x3.Arguments.GetString(j2));
         }
         return true;
       }
@@ -68,10 +68,10 @@ internal class EntryLookup {
     protocolVersion=0;
     format=0;
     entries.Clear();
-    sourcePath._sYC();
-    serviceName._sYC();
-    realmName._sYC();
-    output._sYC();
+    sourcePath.ClearText();
+    serviceName.ClearText();
+    realmName.ClearText();
+    output.ClearText();
   }
 }
 }

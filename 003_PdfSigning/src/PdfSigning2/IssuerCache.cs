@@ -90,7 +90,7 @@ internal class IssuerCache   {
 
             // A response with no next-update time gets a null end, and IsValidResponder then
             // measures from thisUpdate using the tolerance.
-            if (nextUpdateText._hSe() > 0)
+            if (nextUpdateText.TextLength() > 0)
                 MHEx = PdfHelper.ParseAsn1Time( nextUpdateText._syh(), false);
             else
                 MHEx = null;

@@ -264,13 +264,13 @@ namespace PdfSigning2
 				// header on one line.
 				if(!dontFoldHeaders)
 				{
-					builder._ZP(_OLc._KCF(prefix,header.GetValue(),70));
+					builder.AppendStr(_OLc._KCF(prefix,header.GetValue(),70));
 				}
 				else
 				{
-					builder._ZP(_OLc._KCF(prefix,header.GetValue(),Int32.MaxValue));
+					builder.AppendStr(_OLc._KCF(prefix,header.GetValue(),Int32.MaxValue));
 				}
-				builder._ZP(_coE);
+				builder.AppendStr(_coE);
 			}
 
 			return builder._q4D();

@@ -412,9 +412,9 @@ namespace PdfSigning2
           return base.CheckRecipientSet(a, b, c);
         }
         
-        a._sYC();
-        b._sYC();
-        c._sYC();
+        a.ClearText();
+        b.ClearText();
+        c.ClearText();
         return false;
       }
       

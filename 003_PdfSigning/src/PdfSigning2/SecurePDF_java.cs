@@ -476,7 +476,7 @@ internal class RegexMatchCursor {
 	  return (StringHelper.SubstringBetween(_input, _previousEnd, _matchStart));
 	}
 	public void AppendMatchResult(TextBuilder builder, string replacement) {
-	  builder._ZP(_currentMatch.Result(replacement));
+	  builder.AppendStr(_currentMatch.Result(replacement));
 	}
 	public string GetMatchResult(string replacement) {
 		TextBuilder builder = new TextBuilder();
@@ -493,11 +493,11 @@ internal class RegexMatchCursor {
 	public void AppendAllReplacements(TextBuilder builder, string replacement) {
 	  Reset();
 		do {
-			builder._ZP(GetTextBeforeMatch());
+			builder.AppendStr(GetTextBeforeMatch());
 			AppendMatchResult(builder, replacement);
 		}
 		while (MoveNextMatch());
-		builder._ZP(GetTextAfterMatch());
+		builder.AppendStr(GetTextAfterMatch());
 		// The cursor is rewound afterwards, so the same cursor can be reused for another pass.
 		Reset();
 	}

@@ -24,12 +24,12 @@ namespace App.CertificateStorage
 
         public int Length() { return text.Length; }
         public int GetLength() { return text.Length; }
-        public int _hSe() { return text.Length; }
+        public int TextLength() { return text.Length; }
         public int _4Sb { get { return text.Length; } }
 
         public char this[int index] { get { return text[index]; } }
         public char CharAt(int index) { return text[index]; }
-        public char _Qtc(int index) { return text[index]; }
+        public char GetChar(int index) { return text[index]; }
         public void SetCharAt(int index, char c) { text[index] = c; }
 
         /// <summary>Cuts the text to length chars, or pads it with NUL chars.</summary>
@@ -37,7 +37,7 @@ namespace App.CertificateStorage
         public void _l6h(int length) { SetLength(length); }
 
         public void Clear() { text.Length = 0; }
-        public void _sYC() { text.Length = 0; }
+        public void ClearText() { text.Length = 0; }
 
         // ------------------------------------------------------------ reading the text
 
@@ -94,10 +94,10 @@ namespace App.CertificateStorage
         public void SetInt(int value) { Set(value.ToString(CultureInfo.InvariantCulture)); }
         public void SetDouble(double value) { Set(value.ToString(CultureInfo.InvariantCulture)); }
         public void SetFrom(TextBuilder other) { Set(other.GetText()); }
-        public void _1lB(TextBuilder other) { Set(other.GetText()); }
+        public void CopyFrom(TextBuilder other) { Set(other.GetText()); }
         public void SetBytes(byte[] data) { Set(Encoding.Latin1.GetString(data)); }
         public void _2Bh(byte[] data) { SetBytes(data); }
-        public void _0ee(byte[] data, int length) { Set(Encoding.Latin1.GetString(data, 0, length)); }
+        public void SetFromBytes(byte[] data, int length) { Set(Encoding.Latin1.GetString(data, 0, length)); }
         /// <summary>The first count chars of value.</summary>
         public void AssignLeft(string value, int count) { Set(value.Substring(0, Math.Min(count, value.Length))); }
         /// <summary>value up to (not including) end.</summary>
@@ -111,12 +111,12 @@ namespace App.CertificateStorage
         public void Crop(int start, int count) { Set(text.ToString(start, count)); }
         public void RemoveStart(int count) { text.Remove(0, count); }
         public void RemoveFirst(int count) { text.Remove(0, count); }
-        public void _DpB(int count) { text.Remove(0, count); }
+        public void RemoveLeading(int count) { text.Remove(0, count); }
         public void RemoveCharAt(int index) { text.Remove(index, 1); }
         public void Replace(string oldValue, string newValue) { text.Replace(oldValue, newValue); }
         public void ToLower() { Set(text.ToString().ToLowerInvariant()); }
         public void Trim() { Set(text.ToString().Trim()); }
-        public void _g9e() { Trim(); }
+        public void TrimText() { Trim(); }
 
         /// <summary>Puts the first count bytes of data, one char each, in front of the text.</summary>
         public void Prepend(byte[] data, int count) { text.Insert(0, Encoding.Latin1.GetString(data, 0, count)); }
@@ -127,15 +127,15 @@ namespace App.CertificateStorage
         public void AppendString(string value) { text.Append(value); }
         public void AppendText(string value) { text.Append(value); }
         public void AppendAscii(string value) { text.Append(value); }
-        public void _ZP(string value) { text.Append(value); }
-        public void _M7c(string value) { text.Append(value); }
+        public void AppendStr(string value) { text.Append(value); }
+        public void AppendPart(string value) { text.Append(value); }
         public void Append(char c) { text.Append(c); }
         public void AppendChar(char c) { text.Append(c); }
         public void _DJF(char c) { text.Append(c); }
-        public void _eIC(char c) { text.Append(c); }
+        public void AppendCharacter(char c) { text.Append(c); }
         public void AppendValue(object value) { text.Append(value); }
         public void AppendInt(int value) { text.Append(value.ToString(CultureInfo.InvariantCulture)); }
-        public void _1Xe(int value) { AppendInt(value); }
+        public void AppendInteger(int value) { AppendInt(value); }
         public void AppendNumber(long value) { text.Append(value.ToString(CultureInfo.InvariantCulture)); }
         public void AppendDouble(double value) { text.Append(value.ToString(CultureInfo.InvariantCulture)); }
 
