@@ -925,15 +925,15 @@ namespace PdfSigning2
 					string name = (string)names[i];
 					if (name.Equals("S"))
 					{
-						names._Tmg("ST", i);
+						names.SetItem("ST", i);
 					}
 					if (((string)names[i]).Equals("EMAIL") || ((string)names[i]).Equals("EMAILADDRESS"))
 					{
-						names._Tmg("E", i);
+						names.SetItem("E", i);
 					}
 					if (((string)names[i]).Equals("TITLE"))
 					{
-						names._Tmg("T", i);
+						names.SetItem("T", i);
 					}
 					string value = (string)values[i];
 					if (value.StartsWith("#", StringComparison.Ordinal))
@@ -941,7 +941,7 @@ namespace PdfSigning2
 						Asn1Element element = new Asn1Element();
 						element.SetCheckTag(false);
 						element.DecodeExact(StringHelper._VAg(StringHelper._zuE(value, 1)));
-						values._Tmg(DecodeStringValue(element), i);
+						values.SetItem(DecodeStringValue(element), i);
 					}
 				}
 				for (int i = 0; i < names.Count; i++)
@@ -955,10 +955,10 @@ namespace PdfSigning2
 						int order = string.Compare(previousName, currentName, StringComparison.Ordinal);
 						if (order > 0 || (order == 0 && string.Compare(previousValue, currentValue, StringComparison.Ordinal) > 0))
 						{
-							names._Tmg(currentName, j - 1);
-							values._Tmg(currentValue, j - 1);
-							names._Tmg(previousName, j);
-							values._Tmg(previousValue, j);
+							names.SetItem(currentName, j - 1);
+							values.SetItem(currentValue, j - 1);
+							names.SetItem(previousName, j);
+							values.SetItem(previousValue, j);
 						}
 					}
 				}

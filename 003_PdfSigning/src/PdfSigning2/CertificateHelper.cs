@@ -485,8 +485,8 @@ public const int ByteMask = 255;
         CertificateStore store=new CertificateStore();
         store.LoadFromBase64(path);
         ObjectList entries=store.GetAllCertificates();
-        for (int j=0; j<entries._3h(); j++) {
-         CertificateChoice choice= ((TrustedCertificateEntry)entries._GUb(j)).Certificate;
+        for (int j=0; j<entries.ItemCount(); j++) {
+         CertificateChoice choice= ((TrustedCertificateEntry)entries.ItemAt(j)).Certificate;
          cached.Add(new Certificate2(choice.GetEncodedForm()));
         }
         StoreLock.Put(path,cached);

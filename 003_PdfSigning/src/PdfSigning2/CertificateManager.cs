@@ -1116,7 +1116,7 @@ namespace PdfSigning2
                 if (setting.IsReadRequest())
                 {
 
-                    var count = _customExtensions._3h();
+                    var count = _customExtensions.ItemCount();
 
                     return count + "";
                 }
@@ -1139,7 +1139,7 @@ namespace PdfSigning2
             if (setting.IsSetting("CertCustomExtensionCritical"))
             {
 
-                if (setting.GetSubscriptIndex() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions.ItemCount())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
@@ -1147,7 +1147,7 @@ namespace PdfSigning2
 
                 // Entries made by CertCustomExtensionCount start empty, and their OID, value and
                 // critical flag are filled in one index at a time.
-                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
+                var extension = (PayloadRecord)_customExtensions.ItemAt(setting.GetSubscriptIndex());
 
                 if (setting.IsReadRequest())
                 {
@@ -1162,13 +1162,13 @@ namespace PdfSigning2
             if (setting.IsSetting("CertCustomExtensionOID"))
             {
 
-                if (setting.GetSubscriptIndex() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions.ItemCount())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
                 }
 
-                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
+                var extension = (PayloadRecord)_customExtensions.ItemAt(setting.GetSubscriptIndex());
 
                 if (setting.IsReadRequest())
                 {
@@ -1183,13 +1183,13 @@ namespace PdfSigning2
             if (setting.IsSetting("CertCustomExtensionValue"))
             {
 
-                if (setting.GetSubscriptIndex() > _customExtensions._3h())
+                if (setting.GetSubscriptIndex() > _customExtensions.ItemCount())
                 {
 
                     throw new EngineException(202, "Index out of Extensions boundary");
                 }
 
-                var extension = (PayloadRecord)_customExtensions._GUb(setting.GetSubscriptIndex());
+                var extension = (PayloadRecord)_customExtensions.ItemAt(setting.GetSubscriptIndex());
 
                 if (setting.IsReadRequest())
                 {
@@ -1597,7 +1597,7 @@ namespace PdfSigning2
                     // The issuer argument is null here, unlike IssueCertificate. Custom extensions
                     // win when any exist; otherwise the extensions loaded from the current
                     // certificate are used.
-                    var certData = CertificateHelper.ExportPrivateKey(subject, serialNumber, _storePassword, _validityOffset, _validityTime, null, _certificate == null ? null : _certificate.GetCertificateData(), _customExtensions._3h() > 0 ? _customExtensions : GetCertificateExtensions(), _keyLength, _signatureAlgorithm, _publicKeyAlgorithm, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
+                    var certData = CertificateHelper.ExportPrivateKey(subject, serialNumber, _storePassword, _validityOffset, _validityTime, null, _certificate == null ? null : _certificate.GetCertificateData(), _customExtensions.ItemCount() > 0 ? _customExtensions : GetCertificateExtensions(), _keyLength, _signatureAlgorithm, _publicKeyAlgorithm, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
 
                     if (_storeLocation == 1 || _storeLocation == 0)
                     {
@@ -1685,7 +1685,7 @@ namespace PdfSigning2
 
                 // _certificate must be set before this call. It is read by the log line above and
                 // passed here as the issuer.
-                var certData = CertificateHelper.ExportPrivateKey(subject, serialNumber, _storePassword, _validityOffset, _validityTime, _certificate, _certificate.GetCertificateData(), _customExtensions._3h() > 0 ? _customExtensions : GetCertificateExtensions(), _keyLength, _signatureAlgorithm, _publicKeyAlgorithm, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
+                var certData = CertificateHelper.ExportPrivateKey(subject, serialNumber, _storePassword, _validityOffset, _validityTime, _certificate, _certificate.GetCertificateData(), _customExtensions.ItemCount() > 0 ? _customExtensions : GetCertificateExtensions(), _keyLength, _signatureAlgorithm, _publicKeyAlgorithm, ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
 
                 string message = "Adding newly issued certificate into Windows " + (_storeLocation == 1 ? "machine" : "user") + " store.";
 
@@ -2313,7 +2313,7 @@ namespace PdfSigning2
                 // Starts from the extensions loaded from the current certificate. It then adds
                 // subjectAltName, keyUsage and extended key usage from the Request* settings, in
                 // that order.
-                for (int i = 0; i < _extensions._3h(); i++)
+                for (int i = 0; i < _extensions.ItemCount(); i++)
                 {
 
                     PayloadRecord extension = (PayloadRecord)(_extensions[i]);
@@ -2857,10 +2857,10 @@ namespace PdfSigning2
 
                     ObjectList certificates = manager.GetCertificateStore();
 
-                    for (int i = 0; i < certificates._3h(); i++)
+                    for (int i = 0; i < certificates.ItemCount(); i++)
                     {
 
-                        Certificate2 certificate = (Certificate2)(certificates._GUb(i));
+                        Certificate2 certificate = (Certificate2)(certificates.ItemAt(i));
 
                         WriteCertList(certificate.GetStoreNameBytes(), certificate.GetSubjectDn(), certificate.GetIssuerDn(), certificate.GetSerialNumber(), certificate.HasStoredKey());
                     }
@@ -3287,10 +3287,10 @@ namespace PdfSigning2
         private void SetCustomExtension(string oid, byte[] value)
         {
 
-            for (int i = 0; i < _customExtensions._3h(); i++)
+            for (int i = 0; i < _customExtensions.ItemCount(); i++)
             {
 
-                PayloadRecord extension = (PayloadRecord)(_customExtensions._p9(i));
+                PayloadRecord extension = (PayloadRecord)(_customExtensions.GetAt(i));
 
                 if (oid.Equals(extension.GetLabel()))
                 {
@@ -3300,13 +3300,13 @@ namespace PdfSigning2
                     if (value == null || value.Length == 0)
                     {
 
-                        _customExtensions._Xlh(i);
+                        _customExtensions.RemoveItemAt(i);
 
                         // Done
                         return;
                     }
 
-                    (((PayloadRecord)_customExtensions._GUb(i))).SetPayload(value);
+                    (((PayloadRecord)_customExtensions.ItemAt(i))).SetPayload(value);
 
                     // Done
                     return;
@@ -3320,10 +3320,10 @@ namespace PdfSigning2
         private byte[] GetCustomExtension(string oid)
         {
 
-            for (int i = 0; i < _customExtensions._3h(); i++)
+            for (int i = 0; i < _customExtensions.ItemCount(); i++)
             {
 
-                PayloadRecord extension = (PayloadRecord)(_customExtensions._GUb(i));
+                PayloadRecord extension = (PayloadRecord)(_customExtensions.ItemAt(i));
 
                 if (oid.Equals(extension.GetLabel()))
                 {

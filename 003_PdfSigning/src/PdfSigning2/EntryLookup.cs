@@ -34,13 +34,13 @@ internal class EntryLookup {
       // single match is never dropped.
       if (idx.Count>1&&!StringHelper._mZA(authenticationType)) {
         for (int j=idx.Count-1;j>=0&&idx.Count>1;j--) {
-          if (!((EntryRecord)entries._GUb((int)idx[j])).Principal._jBD(authenticationType))
+          if (!((EntryRecord)entries.ItemAt((int)idx[j])).Principal._jBD(authenticationType))
            idx.RemoveAt(j); // candidate not supporting this authenticationType can be removed
         }
       }
       if (idx.Count>1&&kerberosOptions>0) {
         for (int k=idx.Count-1;k>=0&&idx.Count>1;k--) {
-          EntryRecord x2=(EntryRecord)entries._GUb((int)idx[k]); // decreasing order
+          EntryRecord x2=(EntryRecord)entries.ItemAt((int)idx[k]); // decreasing order
           // The trailing value, when set, takes precedence over the byte read before it.
           int ki=x2.Extra>0 ? x2.Extra : x2.Lifetime;
           if (ki<=0||ki!=kerberosOptions)
@@ -49,7 +49,7 @@ internal class EntryLookup {
       }
       if (idx.Count>0) {
         // With several survivors the earliest record in the file wins.
-        EntryRecord x3=(EntryRecord)entries._GUb((int)idx[0]);
+        EntryRecord x3=(EntryRecord)entries.ItemAt((int)idx[0]);
         serviceName.SetFromBytes(x3.Service.ToByteArray(),x3.Service.ByteCount());
         realmName.CopyFrom(x3.Principal);
         output.ClearText();

@@ -220,8 +220,8 @@ namespace PdfSigning2
 					if (string.Compare(name, otherName, StringComparison.OrdinalIgnoreCase) > 0)
 					{
 						object value = pairs[num];
-						pairs._Tmg(pairs[num2], num);
-						pairs._Tmg(value, num2);
+						pairs.SetItem(pairs[num2], num);
+						pairs.SetItem(value, num2);
 					}
 					num2++;
 				}

@@ -346,7 +346,7 @@ namespace PdfSigning2
 			byte[] keyId = (byte[])SystemUtilities.GetSynchronized(storeAttributes, Pkcs11Store.KeyIdKey);
 			for (int i = 0; i < certificates.Count; i++)
 			{
-				byte[] candidate = (byte[])SystemUtilities.GetSynchronized(((Certificate2)certificates._GUb(i)).GetStoreAttributes(), Pkcs11Store.KeyIdKey);
+				byte[] candidate = (byte[])SystemUtilities.GetSynchronized(((Certificate2)certificates.ItemAt(i)).GetStoreAttributes(), Pkcs11Store.KeyIdKey);
 				if (candidate != null && keyId != null && StructuralComparisons.StructuralEqualityComparer.Equals(candidate, keyId))
 				{
 					keyIndex = i;

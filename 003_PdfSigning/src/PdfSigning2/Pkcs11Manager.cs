@@ -951,7 +951,7 @@ namespace PdfSigning2
 			if (index < 0 || index >= certificates.Count)
 				throw new EngineException(202, "Invalid key index");
 
-			Certificate2 certificate = (Certificate2)certificates._GUb(index);
+			Certificate2 certificate = (Certificate2)certificates.ItemAt(index);
 			ulong publicHandle = (ulong)SystemUtilities.GetSynchronized(certificate.GetStoreAttributes(), "PKCS11_PUBLIC_KEY_HANDLE");
 			// 0 is CK_INVALID_HANDLE, meaning no object was found at load time. The public object
 			// is destroyed before the private one.
@@ -968,7 +968,7 @@ namespace PdfSigning2
 			if (index < 0 || index >= certificates.Count)
 				throw new EngineException(202, "Invalid certificate index");
 
-			ulong publicHandle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates._GUb(index)).GetStoreAttributes(), "PKCS11_PUBLIC_KEY_HANDLE");
+			ulong publicHandle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates.ItemAt(index)).GetStoreAttributes(), "PKCS11_PUBLIC_KEY_HANDLE");
 			// Only the public-side object is destroyed here. The private key is left on the token.
 			if (publicHandle > 0)
 				DestroyObject((long)publicHandle);
@@ -1812,10 +1812,10 @@ namespace PdfSigning2
 		// Get PKCS#11 private key handle
 		private ulong GetPrivateKeyHandle(int index)
 		{
-			if (index >= certificates._3h())
+			if (index >= certificates.ItemCount())
 				throw new EngineException(202, "CurrentKey is out of the Certificate's boundary");
 
-			ulong handle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates._GUb(index)).GetStoreAttributes(), "PKCS11_PRIVATE_KEY_HANDLE");
+			ulong handle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates.ItemAt(index)).GetStoreAttributes(), "PKCS11_PRIVATE_KEY_HANDLE");
 			// 0 means no private key was matched when the entry was built.
 			if (handle==0)
 				throw new EngineException(202, "No private key is available for the current key");
@@ -1826,10 +1826,10 @@ namespace PdfSigning2
 		// Get PKCS#11 public key handle
 		private ulong GetPublicKeyHandle(int index)
 		{
-			if (index >= certificates._3h())
+			if (index >= certificates.ItemCount())
 				throw new EngineException(202, "CurrentKey is out of the Certificate's boundary");
 
-			ulong handle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates._GUb(index)).GetStoreAttributes(), "PKCS11_PUBLIC_KEY_HANDLE");
+			ulong handle = (ulong)SystemUtilities.GetSynchronized(((Certificate2)certificates.ItemAt(index)).GetStoreAttributes(), "PKCS11_PUBLIC_KEY_HANDLE");
 			if (handle == 0)
 				throw new EngineException(202, "No public key is available for the current key");
 
@@ -1840,10 +1840,10 @@ namespace PdfSigning2
 		private ulong GetAnyKeyHandle(int index)
 		{
 			// Unlike the two methods above, this also rejects negative indexes.
-			if (index <0 || index >= certificates._3h())
+			if (index <0 || index >= certificates.ItemCount())
 				throw new EngineException(202, "CurrentKey is out of the Certificate's boundary");
 
-			Certificate2 certificate = (Certificate2)certificates._GUb(index);
+			Certificate2 certificate = (Certificate2)certificates.ItemAt(index);
 
 			// The private handle is preferred. The public one is returned only when no private key
 			// was matched.

@@ -22,7 +22,7 @@ namespace App.CertificateStorage
         public int Count { get { return items.Count; } }
         public int GetCount() { return items.Count; }
         public int Size() { return items.Count; }
-        public int _3h() { return items.Count; }
+        public int ItemCount() { return items.Count; }
 
         /// <summary>Cuts the list to size elements, or pads it with nulls up to size.</summary>
         public void _21A(int size)
@@ -38,11 +38,11 @@ namespace App.CertificateStorage
         public object Get(int index) { return items[index]; }
         public object GetItem(int index) { return items[index]; }
         public object ElementAt(int index) { return items[index]; }
-        public object _GUb(int index) { return items[index]; }
-        public object _p9(int index) { return items[index]; }
+        public object ItemAt(int index) { return items[index]; }
+        public object GetAt(int index) { return items[index]; }
 
         public void SetAt(object value, int index) { items[index] = value; }
-        public void _Tmg(object value, int index) { items[index] = value; }
+        public void SetItem(object value, int index) { items[index] = value; }
 
         public int IndexOf(object value) { return items.IndexOf(value); }
         public int IndexOf(object value, int start) { return items.IndexOf(value, start); }
@@ -73,7 +73,7 @@ namespace App.CertificateStorage
         public void Remove(object value) { items.Remove(value); }
         public void RemoveAt(int index) { items.RemoveAt(index); }
         public void RemoveElementAt(int index) { items.RemoveAt(index); }
-        public void _Xlh(int index) { items.RemoveAt(index); }
+        public void RemoveItemAt(int index) { items.RemoveAt(index); }
         public void Clear() { items.Clear(); }
 
         // ------------------------------------------------------------ copies
