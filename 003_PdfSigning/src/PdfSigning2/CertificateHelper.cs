@@ -836,7 +836,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    } catch (IOException) {
     throw new EngineException(305,"Could not read file contents ("+fileName+").");
    } finally {
-    try {stream._fsE(); } catch (IOException) {}
+    try {stream.CloseStream(); } catch (IOException) {}
    }
 
    if (offset<buffer.Length) {

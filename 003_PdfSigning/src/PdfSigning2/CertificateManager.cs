@@ -1523,7 +1523,7 @@ namespace PdfSigning2
 
                 stream = new App.CertificateStorage.FileHandleStream(path);
 
-                stream._GNC(_exportedContent);
+                stream.WriteBuffer(_exportedContent);
             }
             catch (EngineException)
             {
@@ -1544,7 +1544,7 @@ namespace PdfSigning2
                 if (stream != null)
                 {
 
-                    stream._fsE();
+                    stream.CloseStream();
                 }
             }
         }
@@ -1617,8 +1617,8 @@ namespace PdfSigning2
 
                         var file = new App.CertificateStorage.FileHandleStream(StringHelper._gmc(_storeContent));
 
-                        file._GNC(certData);
-                        file._fsE();
+                        file.WriteBuffer(certData);
+                        file.CloseStream();
                     }
                     else if (_storeLocation == 3)
                     {
@@ -1642,8 +1642,8 @@ namespace PdfSigning2
 
                             var file = new App.CertificateStorage.FileHandleStream(StringHelper._gmc(_storeContent));
 
-                            file._GNC(StringHelper._KHG(pem));
-                            file._fsE();
+                            file.WriteBuffer(StringHelper._KHG(pem));
+                            file.CloseStream();
                         }
                         else
                         {

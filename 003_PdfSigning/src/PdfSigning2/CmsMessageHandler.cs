@@ -184,7 +184,7 @@ namespace PdfSigning2
                 // The stream is copied in 64 KiB chunks until a read returns 0. IOExceptions from
                 // the pipeline are turned into EngineException 10220.
                 byte[] buffer = new byte[65536];
-                while ((count = stream._JqA(buffer)) > 0)
+                while ((count = stream.ReadBuffer(buffer)) > 0)
                 {
                     output._tbD(buffer, 0, count);
                 }

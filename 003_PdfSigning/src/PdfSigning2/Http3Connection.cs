@@ -227,7 +227,7 @@ namespace PdfSigning2 {
 				// ignored, so it cannot hide the original error.
 				if (closeBody) {
 					try {
-						body._fsE();
+						body.CloseStream();
 					}
 					catch (IOException) {
 

@@ -95,7 +95,7 @@ namespace App.CertificateStorage
             return read;
         }
         public int _6CD(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
-        public int _JqA(byte[] buffer) { return Read(buffer); }
+        public int ReadBuffer(byte[] buffer) { return Read(buffer); }
 
         /// <summary>Bytes that can still be read without blocking, as far as known.</summary>
         public virtual int Available()
@@ -165,7 +165,7 @@ namespace App.CertificateStorage
             for (int i = 0; i < count; i++) WriteByte(buffer[offset + i]);
         }
         public void WriteAll(byte[] buffer) { Write(buffer, 0, buffer.Length); }
-        public void _GNC(byte[] buffer) { Write(buffer, 0, buffer.Length); }
+        public void WriteBuffer(byte[] buffer) { Write(buffer, 0, buffer.Length); }
         public void _tbD(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
         public void WriteString(string text) { Write(Encoding.Latin1.GetBytes(text ?? "")); }
 
@@ -181,7 +181,7 @@ namespace App.CertificateStorage
                 baseStream = null;
             }
         }
-        public void _fsE() { Close(); }
+        public void CloseStream() { Close(); }
 
         /// <summary>A System.IO.Stream that reads and writes through an adapter.</summary>
         private sealed class AdapterStream : Stream
