@@ -52,7 +52,7 @@ namespace PdfSigning2 {
 			}
 
 			if (Label != null) {
-				builder.WriteBitString(StringHelper._Tig(Label));
+				builder.WriteBitString(StringHelper.Latin1Bytes(Label));
 			}
 
 			builder.EndSequence();

@@ -152,15 +152,15 @@ namespace PdfSigning2 {
 		}
 
 		public Certificate2(int type, String storeData, String password, String subjectName)
-		: this(type, StringHelper._Tig(storeData), password, subjectName, new byte[0]) {
+		: this(type, StringHelper.Latin1Bytes(storeData), password, subjectName, new byte[0]) {
 		}
 
 		public Certificate2(int type, String storeData, String password, String subjectName, String config)
-		: this(type, StringHelper._Tig(storeData), password, subjectName, new byte[0], config) {
+		: this(type, StringHelper.Latin1Bytes(storeData), password, subjectName, new byte[0], config) {
 		}
 
 		public Certificate2(int type, String storeData, String password, byte[] encoded)
-		: this(type, StringHelper._Tig(storeData), password, "", encoded) {
+		: this(type, StringHelper.Latin1Bytes(storeData), password, "", encoded) {
 		}
 
 		public Certificate2(int type, byte[] storeData, String password, byte[] encoded)
@@ -179,7 +179,7 @@ namespace PdfSigning2 {
 		/// Text data is loaded as store type 8 with the wildcard subject.
 		/// </summary>
 		public Certificate2(String data)
-		: this(8, StringHelper._Tig(data), "", "*", new byte[0]) {
+		: this(8, StringHelper.Latin1Bytes(data), "", "*", new byte[0]) {
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		private void ApplyConfig(String config, bool reload) {
 			configText = config;
-			if (StringHelper._mZA(config)) {
+			if (StringHelper.IsNullOrEmptyText(config)) {
 				return;
 			}
 			foreach (String entry in StringHelper._FgB(config, "\n", true, false)) {
@@ -233,10 +233,10 @@ namespace PdfSigning2 {
 		/// </summary>
 		private void Load(int type, byte[] storeData, String password, String subjectName, byte[] encoded) {
 			storeType = type;
-			storeName = StringHelper._ZNA(storeData);
+			storeName = StringHelper.DuplicateBytes(storeData);
 			storePassword = password;
 			subject = subjectName;
-			encodedCertificate = StringHelper._ZNA(encoded);
+			encodedCertificate = StringHelper.DuplicateBytes(encoded);
 			// The alias starts as the password given at load time.
 			alias = password;
 			CreateStore();
@@ -248,7 +248,7 @@ namespace PdfSigning2 {
 				certData = store.LoadDocumentBytes(subjectName, encoded);
 			}
 			// For store types 0 and 1, a result with no content type counts as "not found".
-			if (!PdfConstants._pQD() && (type == 0 || type == 1) && StringHelper._mZA(certData.GetContentType())) {
+			if (!PdfConstants._pQD() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetContentType())) {
 				throw new EngineException(272, "Cannot find specified certificate.");
 			}
 			// For every file or data store type, a second PKCS#12-style container is loaded from
@@ -366,7 +366,7 @@ namespace PdfSigning2 {
 			if (isLoaded) {
 				throw new EngineException(290, "This field cannot be set if a certificate is already loaded.");
 			}
-			storeName = StringHelper._ZNA(storeData);
+			storeName = StringHelper.DuplicateBytes(storeData);
 		}
 
 		public void SetStoreNameSegment(byte[] storeData, int offset, int length) {
@@ -420,7 +420,7 @@ namespace PdfSigning2 {
 			if (store == null) {
 				throw new EngineException(271, "This field cannot be set if a certificate is not loaded yet.");
 			}
-			encodedCertificate = StringHelper._ZNA(encoded);
+			encodedCertificate = StringHelper.DuplicateBytes(encoded);
 			certData = store.LoadDocumentBytes(subject, encoded);
 			isLoaded = true;
 		}
@@ -558,7 +558,7 @@ namespace PdfSigning2 {
 					encodedCertificate = der;
 				}
 				else if (der.Length > 0) {
-					encodedCertificate = StringHelper._Dff(der, "CERTIFICATE");
+					encodedCertificate = StringHelper.ToPemBytes(der, "CERTIFICATE");
 				}
 			}
 			return encodedCertificate;
@@ -591,18 +591,18 @@ namespace PdfSigning2 {
 			// When the key is enabled or the subject is empty, the full XML key with chain is
 			// tried first and plain certificate XML is the fallback. Otherwise only the DER is
 			// embedded, in base64 lines of 72 characters.
-			if (certData.GetIsEnabled() || StringHelper._mZA(GetSubjectDn())) {
+			if (certData.GetIsEnabled() || StringHelper.IsNullOrEmptyText(GetSubjectDn())) {
 				if (includeKey) {
 					xml = GetXmlWithChain();
 				}
-				if (StringHelper._mZA(xml)) {
+				if (StringHelper.IsNullOrEmptyText(xml)) {
 					xml = GetXmlCertificate();
 				}
 			}
 			else {
 				// Construct a partial public key in XmlData form
 				xml = "<X509Data><X509Certificate>";
-				xml += StringHelper._b0F(StringHelper._Uoc(der, 0, der.Length, true, 72));
+				xml += StringHelper.ToLatin1Text(StringHelper._Uoc(der, 0, der.Length, true, 72));
 				xml += "</X509Certificate></X509Data>";
 			}
 
@@ -730,7 +730,7 @@ namespace PdfSigning2 {
 							return;
 						}
 					}
-					extensions.Add(new PayloadRecord(oid, StringHelper._ZNA(content), false));
+					extensions.Add(new PayloadRecord(oid, StringHelper.DuplicateBytes(content), false));
 				}
 			}
 			else {
@@ -783,7 +783,7 @@ namespace PdfSigning2 {
 						if (pointName.GetTag() == 160) {
 							BerCodec fullName = pointName;
 							for (int k = 0; k < fullName.GetChildCount(); k++) {
-								result.Add(StringHelper._b0F(fullName.GetChild(k).ReadBytesAt(0)));
+								result.Add(StringHelper.ToLatin1Text(fullName.GetChild(k).ReadBytesAt(0)));
 							}
 						}
 					}
@@ -917,7 +917,7 @@ namespace PdfSigning2 {
 			// The current time is formatted and re-parsed so that it has the same second precision
 			// as the validity dates.
 			DateTime moment = DateTimeValue.ParseDateTime(DateTimeValue.FormatNow("dd-MMM-yyyy HH:mm:ss"));
-			if (!StringHelper._mZA(date)) {
+			if (!StringHelper.IsNullOrEmptyText(date)) {
 				moment = DateTimeValue.ParseDateTime(date);
 			}
 			DateTime validFrom = DateTimeValue.ParseDateTime(GetValidFrom());
@@ -968,7 +968,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		public String GetNormalizedDn() {
 			String dn = certData.GetLabel();
-			if (StringHelper._mZA(dn) || !dn.Contains(",")) {
+			if (StringHelper.IsNullOrEmptyText(dn) || !dn.Contains(",")) {
 				return dn;
 			}
 			bool quoted = false;
@@ -1010,13 +1010,13 @@ namespace PdfSigning2 {
 			StringBuilder result = new StringBuilder();
 			for (int i = parts.Count - 1; i >= 0; i--) {
 				String attribute = parts[i].ToString().Trim();
-				if (!StringHelper._mZA(attribute)) {
+				if (!StringHelper.IsNullOrEmptyText(attribute)) {
 					// for convenience, handle RFC 1779 variations of the spec
 					if (attribute.StartsWith("S=", StringComparison.Ordinal)) {
-						attribute = "ST=" + StringHelper._zuE(attribute, 2);
+						attribute = "ST=" + StringHelper.RestFrom(attribute, 2);
 					}
 					else if (attribute.StartsWith("E=", StringComparison.Ordinal)) {
-						attribute = "emailAddress=" + StringHelper._zuE(attribute, 2);
+						attribute = "emailAddress=" + StringHelper.RestFrom(attribute, 2);
 					}
 					result.Append(attribute);
 					if (i > 0) {
@@ -1209,7 +1209,7 @@ namespace PdfSigning2 {
 				// empty BIT STRING.
 				if (flags > 0) {
 					Asn1BitStringElement bits = new Asn1BitStringElement();
-					bits.content = StringHelper._DJd(flags, 2);
+					bits.content = StringHelper.FlagsToNamedBits(flags, 2);
 					SetExtensionValue("2.5.29.15", bits.GetEncoded());
 				}
 				else {

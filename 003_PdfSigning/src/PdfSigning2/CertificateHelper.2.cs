@@ -94,7 +94,7 @@ namespace PdfSigning2
 				localKeyId = new PkcsAttribute();
 				localKeyId.Oid.oidString = "1.2.840.113549.1.9.21";
 				Asn1OctetStringElement keyIdValue = new Asn1OctetStringElement();
-				keyIdValue.content = StringHelper._nQf(16777216);
+				keyIdValue.content = StringHelper.Int32ToBytes(16777216);
 				localKeyId.Values.AddChild(keyIdValue);
 				PkcsAttribute friendlyName = new PkcsAttribute();
 				friendlyName.Oid.oidString = "1.2.840.113549.1.9.20";
@@ -274,7 +274,7 @@ namespace PdfSigning2
 			version.intValue = 2;
 			X509Certificate3 certificate = new X509Certificate3();
 			certificate.Tbs.Version.Inner = version;
-			certificate.Tbs.Serial.content = new BigNumber(1, StringHelper._nQf(serialNumber)).ToUnsignedBytes();
+			certificate.Tbs.Serial.content = new BigNumber(1, StringHelper.Int32ToBytes(serialNumber)).ToUnsignedBytes();
 			if (issuer == null)
 			{
 				certificate.Tbs.Issuer.Entries = BuildDerFromBase64(subject);
@@ -419,7 +419,7 @@ namespace PdfSigning2
 
 		public static string SignCertificateRequest(byte[] requestData, int serialNumber, int startOffsetDays, int validityDays, Certificate2 issuer, string hashAlgorithm)
 		{
-			string text = StringHelper._pG(requestData);
+			string text = StringHelper.BytesAsText(requestData);
 			byte[] der = GetPemContent(text, "NEW CERTIFICATE REQUEST");
 			if (der == null)
 			{
@@ -445,7 +445,7 @@ namespace PdfSigning2
 			try
 			{
 				byte[] encoded = CreateCertificate(key, subject, serialNumber, startOffsetDays, validityDays, issuer, extensions, hashAlgorithm).GetEncoded();
-				return StringHelper._pG(StringHelper._Dff(encoded, "CERTIFICATE"));
+				return StringHelper.BytesAsText(StringHelper.ToPemBytes(encoded, "CERTIFICATE"));
 			}
 			catch (Exception ex)
 			{
@@ -455,7 +455,7 @@ namespace PdfSigning2
 
 		public static bool VerifyCertificate(byte[] certificateData, byte[] issuerData)
 		{
-			string text = StringHelper._pG(certificateData);
+			string text = StringHelper.BytesAsText(certificateData);
 			if (text.Contains("BEGIN CERTIFICATE"))
 			{
 				certificateData = GetPemContent(text, "CERTIFICATE");
@@ -894,9 +894,9 @@ namespace PdfSigning2
 						return dn;
 					}
 					token = ReadDnToken(reader);
-					if (name.ToUpper(CultureInfo.InvariantCulture).StartsWith("OID.", StringComparison.Ordinal) && IsOidString(StringHelper._zuE(name, 4)))
+					if (name.ToUpper(CultureInfo.InvariantCulture).StartsWith("OID.", StringComparison.Ordinal) && IsOidString(StringHelper.RestFrom(name, 4)))
 					{
-						name = StringHelper._zuE(name, 4);
+						name = StringHelper.RestFrom(name, 4);
 					}
 					if (IsOidString(name) && Asn1Element.OidNames.ContainsKey(name))
 					{
@@ -940,7 +940,7 @@ namespace PdfSigning2
 					{
 						Asn1Element element = new Asn1Element();
 						element.SetCheckTag(false);
-						element.DecodeExact(StringHelper._VAg(StringHelper._zuE(value, 1)));
+						element.DecodeExact(StringHelper.HexDecode(StringHelper.RestFrom(value, 1)));
 						values.SetItem(DecodeStringValue(element), i);
 					}
 				}
@@ -1002,7 +1002,7 @@ namespace PdfSigning2
 
 		public static uint ValidateSignatureAlgorithm(string allowed, Certificate2 certificate, string[] error)
 		{
-			if (StringHelper._mZA(allowed))
+			if (StringHelper.IsNullOrEmptyText(allowed))
 			{
 				return TlsConstants.ValidationOk;
 			}

@@ -14,9 +14,9 @@ namespace PdfSigning2
 			//
 			// Verify the certificate host name.
 			//
-			if (StringHelper._mZA(serverName))
+			if (StringHelper.IsNullOrEmptyText(serverName))
 			{
-				// When StringHelper._mZA holds for the server name, no comparison is made and the
+				// When StringHelper.IsNullOrEmptyText holds for the server name, no comparison is made and the
 				// same value as a successful match is returned.
 				return TlsConstants.ValidationOk;
 			}
@@ -115,7 +115,7 @@ namespace PdfSigning2
 				{
 					// Offset 3 drops the "cn=" prefix. Because the component was lowercased, the
 					// certificate name is compared in lowercase.
-					return WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 3), true);
+					return WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper.RestFrom(component, 3), true);
 				}
 			}
 			return false;
@@ -130,7 +130,7 @@ namespace PdfSigning2
 		{
 			// Without alternative names or a host name there is nothing to compare, so this check
 			// fails. The common name result still stands on its own.
-			if (StringHelper._mZA(altNames) || StringHelper._mZA(hostName)) { return false; }
+			if (StringHelper.IsNullOrEmptyText(altNames) || StringHelper.IsNullOrEmptyText(hostName)) { return false; }
 
 			ObjectList components = ParseDnComponents(altNames);
 			for (int i = 0; i < components.Count; i++)
@@ -141,14 +141,14 @@ namespace PdfSigning2
 				{
 					// Offset 4 drops "dns:"; offset 3 below drops "ip:". Components with any other
 					// prefix are ignored.
-					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 4), true))
+					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper.RestFrom(component, 4), true))
 					{
 						return true;
 					}
 				}
 				else if (component.StartsWith("ip:", StringComparison.Ordinal))
 				{
-					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper._zuE(component, 3), true))
+					if (WildcardMatcher.MatchWildcardIgnoreCase(hostName, StringHelper.RestFrom(component, 3), true))
 					{
 						return true;
 					}
@@ -469,7 +469,7 @@ namespace PdfSigning2
 		public static String ExportRsaPem(System.Security.Cryptography.RSAParameters parms)
 		{
 			// This produces the PKCS#1 PEM text, labelled RSA PRIVATE KEY or RSA PUBLIC KEY.
-			return StringHelper._b0F(EncodeRsaKey(parms, true));
+			return StringHelper.ToLatin1Text(EncodeRsaKey(parms, true));
 		}
 
 
@@ -562,7 +562,7 @@ namespace PdfSigning2
 			if (pem)
 			{
 				// The PEM label follows the same private/public decision as the version field.
-				return StringHelper._Dff(encoder.EncodeToBytes(), "RSA " + (isPrivate ? "PRIVATE" : "PUBLIC") + " KEY");
+				return StringHelper.ToPemBytes(encoder.EncodeToBytes(), "RSA " + (isPrivate ? "PRIVATE" : "PUBLIC") + " KEY");
 			}
 			else
 			{
@@ -573,7 +573,7 @@ namespace PdfSigning2
 
 		public static String ExportDsaPem(System.Security.Cryptography.DSAParameters parms)
 		{
-			return StringHelper._b0F(EncodeDsaKey(parms, true));
+			return StringHelper.ToLatin1Text(EncodeDsaKey(parms, true));
 		}
 
 
@@ -636,7 +636,7 @@ namespace PdfSigning2
 
 			if (pem)
 			{
-				return StringHelper._Dff(encoder.EncodeToBytes(), "DSA " + (isPrivate ? "PRIVATE" : "PUBLIC") + " KEY");
+				return StringHelper.ToPemBytes(encoder.EncodeToBytes(), "DSA " + (isPrivate ? "PRIVATE" : "PUBLIC") + " KEY");
 			}
 			else
 			{
@@ -687,7 +687,7 @@ namespace PdfSigning2
 				keyInfo.WriteUnsignedBytes(keyBytes, 0x03);
 			}
 
-			return StringHelper._b0F(StringHelper._Dff(keyInfo.EncodeToBytes(), isPrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
+			return StringHelper.ToLatin1Text(StringHelper.ToPemBytes(keyInfo.EncodeToBytes(), isPrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
 		}
 
 
@@ -743,7 +743,7 @@ namespace PdfSigning2
 				keyInfo.WriteUnsignedBytes(publicKey.EncodeToBytes(), 0x03);
 			}
 
-			return StringHelper._b0F(StringHelper._Dff(keyInfo.EncodeToBytes(), isPrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
+			return StringHelper.ToLatin1Text(StringHelper.ToPemBytes(keyInfo.EncodeToBytes(), isPrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
 		}
 
 
@@ -843,7 +843,7 @@ namespace PdfSigning2
 
 			encoder.EndSequence();
 
-			return StringHelper._b0F(StringHelper._Dff(encoder.EncodeToBytes(), writePrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
+			return StringHelper.ToLatin1Text(StringHelper.ToPemBytes(encoder.EncodeToBytes(), writePrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
 		}
 
 
@@ -903,7 +903,7 @@ namespace PdfSigning2
 
 			encoder.EndSequence();
 
-			return StringHelper._b0F(StringHelper._Dff(encoder.EncodeToBytes(), writePrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
+			return StringHelper.ToLatin1Text(StringHelper.ToPemBytes(encoder.EncodeToBytes(), writePrivate ? "PRIVATE KEY" : "PUBLIC KEY"));
 		}
 
 
@@ -925,7 +925,7 @@ namespace PdfSigning2
 				}
 
 				String type = StringHelper.SubstringBetween(entry, 0, colon).ToLower(CultureInfo.InvariantCulture);
-				String value = StringHelper._zuE(entry, colon + 1);
+				String value = StringHelper.RestFrom(entry, colon + 1);
 
 				int tag = 0;
 				Asn1Element element = new GeneralName { nameValue = value };

@@ -104,7 +104,7 @@ public const int ByteMask = 255;
    return StringHelper._gmc(element.content);
   }
 
-  return StringHelper._b0F(element.content);}
+  return StringHelper.ToLatin1Text(element.content);}
 
  public static string   FormatUtcTime(DateTime time, int[] tag){
    // YYMMDDHHMMSSZ 
@@ -375,7 +375,7 @@ public const int ByteMask = 255;
   private static void WriteXmlElement(TextBuilder builder, string name, byte[] value){
    if (value==null || value.Length==0) return;
    builder.AppendStr("<"+name+">");
-   builder.AppendStr(StringHelper._pG(StringHelper._bkD(value,false)));
+   builder.AppendStr(StringHelper.BytesAsText(StringHelper._bkD(value,false)));
    builder.AppendStr("</"+name+">");
   }
 
@@ -469,7 +469,7 @@ public const int ByteMask = 255;
      FileInfo info=new FileInfo(path);
      // A symbolic link is followed one step so the cache key is the target path; different links
      // to one file share an entry.
-     if (StringHelper._mZA(info.LinkTarget)==false) path=Path.GetFullPath(Path.Combine(info.DirectoryName,info.LinkTarget));
+     if (StringHelper.IsNullOrEmptyText(info.LinkTarget)==false) path=Path.GetFullPath(Path.Combine(info.DirectoryName,info.LinkTarget));
 
      TempFile file=new TempFile(path);
      // Missing files are skipped silently.
@@ -775,7 +775,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     }
 
    }
-   else if (Environment.OSVersion.Platform==PlatformID.Unix && !StringHelper._mZA(caFiles)) {
+   else if (Environment.OSVersion.Platform==PlatformID.Unix && !StringHelper.IsNullOrEmptyText(caFiles)) {
     List<Certificate2> roots=LoadCertsFromFiles(caFiles);
     CheckCertAgainstList(chain[chain.Length-1].GetDerBytes(),roots,status);
    }
@@ -858,7 +858,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    hash=CryptoProvider.ComputeHash(algorithm,data);
    if (hash==null) return "";
    } catch (Exception) {}
-   return StringHelper._b0F(StringHelper._jBh(8,hash,0,hash.Length));
+   return StringHelper.ToLatin1Text(StringHelper._jBh(8,hash,0,hash.Length));
   }
 
 
@@ -871,7 +871,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    ObjectList second=new ObjectList();
    ObjectList third=new ObjectList();
 
-   string pem=StringHelper._pG(data);
+   string pem=StringHelper.BytesAsText(data);
    bool found=ParsePemData(pem,first,second,third);
 
    if (found) return (byte[])third[0];
@@ -880,7 +880,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
 
 
   public static byte[] EnsureSignBit(byte[] value){
-   if (StringHelper._zVB(value) == false) {
+   if (StringHelper.LooksBinary(value) == false) {
     value = StringHelper._WEH(1,value);
    }
 
@@ -941,7 +941,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      byte[] iv;
      // A KDF name containing "hmac" selects PBKDF2 over the full salt; anything else uses PBKDF1,
      // which takes at most the first 8 salt bytes, e.g. a 16-byte salt is cut to 8.
-     if (!StringHelper._mZA(kdf) && kdf.Contains("hmac")) {
+     if (!StringHelper.IsNullOrEmptyText(kdf) && kdf.Contains("hmac")) {
       key=CryptoProvider.DeriveKeyPbkdf2(kdf,StringHelper._Tbf(password),keySalt,iterations,key.Length);
      }
      else {
@@ -1006,7 +1006,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    // header, so a reader can derive the same key.
    byte[] salt=CryptoProvider.GenerateRandomBytes(8);
    byte[] encrypted=Encrypt3Des(data,password,salt,false);
-   string headers="Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC,"+StringHelper._pG(StringHelper._3Wd(8,salt,true))+"\r\n\r\n";
+   string headers="Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC,"+StringHelper.BytesAsText(StringHelper._3Wd(8,salt,true))+"\r\n\r\n";
    return StringHelper._oRh(encrypted,label,5,64,headers);
   }
 
@@ -1096,7 +1096,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
   public static byte[] ExportPrivateKey(string subject, int serial, string password, int validFrom, int validTo, Certificate2 certificate, Pkcs12Options options, ObjectList extensions, int keySize, string signatureAlgorithm, string keyAlgorithm, string friendlyName, string pfxAlgorithm){
    // With no key algorithm given, the type follows the certificate first, then the options,
    // defaulting to RSA; EC defaults to P-256 and EdDSA to Ed25519.
-   if (StringHelper._mZA(keyAlgorithm)) {
+   if (StringHelper.IsNullOrEmptyText(keyAlgorithm)) {
     keyAlgorithm="RSA"; // default
     if (certificate!=null && certificate.GetKeyAlgorithmName().Equals("X957_DSA")) keyAlgorithm="DSA";
     else if (certificate!=null && certificate.GetKeyAlgorithmName().Equals("IdEcPublicKey")) keyAlgorithm="ECDSA_P256";

@@ -128,7 +128,7 @@ namespace PdfSigning2
 
         private string ToHexString(byte[] data)
         {
-            return StringHelper._b0F(StringHelper._bxb(8, data));
+            return StringHelper.ToLatin1Text(StringHelper._bxb(8, data));
         }
 
         internal ObjectList GetCertificateExtensions()
@@ -647,7 +647,7 @@ namespace PdfSigning2
                     if (setting.GetInteger() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting.GetInteger(), 2) }.GetEncoded();
+                        value = new Asn1BitStringElement() { content = StringHelper.FlagsToNamedBits(setting.GetInteger(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -690,7 +690,7 @@ namespace PdfSigning2
                     if (setting.GetInteger() != 0)
                     {
 
-                        value = new Asn1BitStringElement() { content = StringHelper._DJd(setting.GetInteger(), 2) }.GetEncoded();
+                        value = new Asn1BitStringElement() { content = StringHelper.FlagsToNamedBits(setting.GetInteger(), 2) }.GetEncoded();
                     }
 
                     SetCustomExtension("2.5.29.15", value);
@@ -741,7 +741,7 @@ namespace PdfSigning2
 
                     // An empty value removes the custom subjectAltName entry instead of encoding
                     // an empty list.
-                    bool isEmpty = StringHelper._mZA(setting._idf());
+                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting._idf());
 
                     var value = isEmpty ? null : CertificateHelper.ParseSubjectAltNames(setting._idf()).GetEncoded();
 
@@ -780,7 +780,7 @@ namespace PdfSigning2
                 else
                 {
 
-                    bool isEmpty = StringHelper._mZA(setting._idf());
+                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting._idf());
 
                     var value = isEmpty ? null : CertificateHelper.ParseNameList(setting._idf());
 
@@ -805,7 +805,7 @@ namespace PdfSigning2
                     if (encoded != null)
                     {
 
-                        text = StringHelper._l1F(encoded);
+                        text = StringHelper.ToHexText(encoded);
 
                         if (text == null)
                         {
@@ -831,7 +831,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetExtensionValue("2.5.29.19", StringHelper._VAg(setting.GetSettingValue()));
+                        _certificate.SetExtensionValue("2.5.29.19", StringHelper.HexDecode(setting.GetSettingValue()));
                     }
                     finally
                     {
@@ -842,7 +842,7 @@ namespace PdfSigning2
                 else
                 {
 
-                    var value = StringHelper._VAg(setting.GetSettingValue());
+                    var value = StringHelper.HexDecode(setting.GetSettingValue());
 
                     SetCustomExtension("2.5.29.19", value);
                 }
@@ -859,13 +859,13 @@ namespace PdfSigning2
             if (setting.IsSetting("ExportedCert"))
             {
 
-                return StringHelper._pG(StringHelper._zVB(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
+                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
             }
 
             if (setting.IsSetting("SavedCert") && setting.IsReadRequest())
             {
 
-                return StringHelper._pG(StringHelper._zVB(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
+                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
             }
 
             if (setting.IsSetting("JWKAlgorithm"))
@@ -1194,10 +1194,10 @@ namespace PdfSigning2
                 if (setting.IsReadRequest())
                 {
 
-                    return StringHelper._l1F(extension.GetPayload());
+                    return StringHelper.ToHexText(extension.GetPayload());
                 }
 
-                extension.SetPayload(StringHelper._VAg(setting.GetSettingValue()));
+                extension.SetPayload(StringHelper.HexDecode(setting.GetSettingValue()));
                 return "";
             }
 
@@ -1291,11 +1291,11 @@ namespace PdfSigning2
             if (_pQD() && setting.IsSetting("PKCS11ParseStore"))
             {
 
-                // The value needs at least two ';'-separated parts. The first goes through _VAg
+                // The value needs at least two ';'-separated parts. The first goes through HexDecode
                 // and the second is passed as the store password. The result is "dllPath;slotId".
                 var parts = StringHelper.SplitUntrimmed(setting.GetSettingValue(), ";");
 
-                var store = new Certificate2(20, StringHelper._VAg(parts[0]), parts[1], "*");
+                var store = new Certificate2(20, StringHelper.HexDecode(parts[0]), parts[1], "*");
 
                 var dllPath = (string)SystemUtilities.GetSynchronized(store.GetStoreAttributes(), "PKCS11_DLL_PATH");
 
@@ -1510,7 +1510,7 @@ namespace PdfSigning2
 
             // With an empty path, the result is kept only in _exportedContent, where the
             // ExportedCert setting reads it.
-            if (StringHelper._mZA(path))
+            if (StringHelper.IsNullOrEmptyText(path))
             {
 
                 return;
@@ -1623,7 +1623,7 @@ namespace PdfSigning2
                     else if (_storeLocation == 3)
                     {
 
-                        _storeContent = StringHelper._ZNA(certData);
+                        _storeContent = StringHelper.DuplicateBytes(certData);
                     }
                     else
                     {
@@ -1635,7 +1635,7 @@ namespace PdfSigning2
                         // RSA and DSA private keys are written as PKCS1 and every other key type
                         // as PKCS8, both with an empty password.
                         var keyPart = CertificateHelper.ExportKey(container, container.ActiveKey().IsRsa() || container.ActiveKey().IsDsa() ? "PKCS1" : "PKCS8", true, "", new Hashtable(), ResolveAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveAlgorithmOid(_pfxCertEncryptionAlgorithm));
-                        var pem = StringHelper._pG(certPart) + StringHelper._pG(keyPart);
+                        var pem = StringHelper.BytesAsText(certPart) + StringHelper.BytesAsText(keyPart);
 
                         if (_storeLocation == 6)
                         {
@@ -1738,14 +1738,14 @@ namespace PdfSigning2
 
             // With MaskSensitiveData on, _JPe is logged in place of the password.
             LogInfo("Parsing the input certificate. (data: " + data + ", password: " + (GetMaskSensitiveData() ? _JPe : password) + ", subject: " + subject + ")");
-            LogContent(StringHelper._Tig(data), "Input certificate");
+            LogContent(StringHelper.Latin1Bytes(data), "Input certificate");
             var store = new CertificateStore();
 
             try
             {
                 // The trace is logged in finally, so it appears even when parsing or subject
                 // selection fails.
-                store.LoadBytes(StringHelper._Tig(data), true, password);
+                store.LoadBytes(StringHelper.Latin1Bytes(data), true, password);
                 store.SelectBySubject(subject);
             }
             finally
@@ -2131,7 +2131,7 @@ namespace PdfSigning2
                                     x5c += ", ";
                                 }
 
-                                var encoded = StringHelper._pG(StringHelper._bkD(chain[i].GetDerBytes(), false));
+                                var encoded = StringHelper.BytesAsText(StringHelper._bkD(chain[i].GetDerBytes(), false));
 
                                 x5c = x5c + "\"" + encoded + "\"";
                             }
@@ -2195,7 +2195,7 @@ namespace PdfSigning2
                 if (StringHelper.EqualsOrdinal(format, "P7B"))
                 {
 
-                    _exportedContent = StringHelper._Dff(_exportedContent, "PKCS7");
+                    _exportedContent = StringHelper.ToPemBytes(_exportedContent, "PKCS7");
                 }
                 else if (StringHelper.EqualsOrdinal(format, "PFX") || StringHelper.EqualsOrdinal(format, "PKCS12"))
                 {
@@ -2207,7 +2207,7 @@ namespace PdfSigning2
             try
             {
 
-                if (!StringHelper._mZA(path))
+                if (!StringHelper.IsNullOrEmptyText(path))
                 {
 
                     LogInfo("Writing exported certificate data to file: " + path + ".");
@@ -2252,7 +2252,7 @@ namespace PdfSigning2
             try
             {
 
-                string algorithm = StringHelper._mZA(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm;
+                string algorithm = StringHelper.IsNullOrEmptyText(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm;
 
                 // A CSP name containing "DSS" forces DSA whatever PublicKeyAlgorithm says. An
                 // empty PublicKeyAlgorithm means RSA.
@@ -2335,7 +2335,7 @@ namespace PdfSigning2
                     extensionSequence.WriteEncodedChild(encoded);
                 }
 
-                if (!StringHelper._mZA(_requestSubjectAltNames))
+                if (!StringHelper.IsNullOrEmptyText(_requestSubjectAltNames))
                 {
 
                     GeneralNameSequence altNames = CertificateHelper.ParseSubjectAltNames(_requestSubjectAltNames);
@@ -2361,7 +2361,7 @@ namespace PdfSigning2
                 {
 
                     Asn1BitStringElement usageBits = new Asn1BitStringElement();
-                    usageBits.content = StringHelper._DJd(_requestUsageFlags, 2);
+                    usageBits.content = StringHelper.FlagsToNamedBits(_requestUsageFlags, 2);
 
                     BerCodec encoded = new BerCodec();
                     encoded.SetSequenceTag();
@@ -2378,7 +2378,7 @@ namespace PdfSigning2
                     extensionSequence.WriteEncodedChild(encoded);
                 }
 
-                if (!StringHelper._mZA(_requestExtendedKeyUsage))
+                if (!StringHelper.IsNullOrEmptyText(_requestExtendedKeyUsage))
                 {
 
                     BerCodec encoded = new BerCodec();
@@ -2439,13 +2439,13 @@ namespace PdfSigning2
                     }
                     else
                     {
-                        string algorithm = StringHelper._mZA(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm;
+                        string algorithm = StringHelper.IsNullOrEmptyText(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm;
 
                         key = CertificateHelper.CreateKeyFromAlgorithm(_cspName.Contains("DSS") ? "DSA" : algorithm, _keyLength);
                     }
                 }
 
-                return StringHelper._pG(StringHelper._Dff(CertificateHelper.CreateCertificateRequest(key, subject, _signatureAlgorithm, attributes).GetEncoded(), "CERTIFICATE REQUEST"));
+                return StringHelper.BytesAsText(StringHelper.ToPemBytes(CertificateHelper.CreateCertificateRequest(key, subject, _signatureAlgorithm, attributes).GetEncoded(), "CERTIFICATE REQUEST"));
             }
             catch (Exception ex)
             {
@@ -2469,7 +2469,7 @@ namespace PdfSigning2
                 // failure of the second attempt is reported, as error 202.
                 result = store.ExtractDocumentText(csr, serialNumber, _validityOffset, _validityTime, _signatureAlgorithm);
 
-                if (!StringHelper._mZA(result))
+                if (!StringHelper.IsNullOrEmptyText(result))
                 {
 
                     return result;
@@ -3142,13 +3142,13 @@ namespace PdfSigning2
                 content = CertificateHelper.ReadFileBytes(StringHelper._gmc(content));
             }
 
-            if (StringHelper._zVB(content))
+            if (StringHelper.LooksBinary(content))
             {
 
                 content = StringHelper._bxb(1, content);
             }
 
-            Log(3, label + ": \n" + StringHelper._pG(content), "Certificate Store");
+            Log(3, label + ": \n" + StringHelper.BytesAsText(content), "Certificate Store");
         }
 
         public void LogInfo(string message)

@@ -907,7 +907,7 @@ namespace PdfSigning2
 			{
 				throw new EngineException(271, "Error opening certificate store.");
 			}
-			if (StringHelper._mZA(keyName))
+			if (StringHelper.IsNullOrEmptyText(keyName))
 			{
 				keyName = Guid.NewGuid().ToString();
 			}

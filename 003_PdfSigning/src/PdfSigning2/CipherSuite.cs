@@ -150,7 +150,7 @@ namespace PdfSigning2 {
 
         internal static string GetSuiteName(int a) {
             string b = (string)SystemUtilities.GetSynchronized(suiteNames, a);
-            if (StringHelper._mZA(b)) {
+            if (StringHelper.IsNullOrEmptyText(b)) {
                 b = "Unknown (" + a.ToString() + ")";
             }
             return b;

@@ -285,11 +285,11 @@ namespace PdfSigning2
                 throw new EngineException(10196, "CMS signature was not signed with RSA-PSS.");
             }
             string issuer = signer.Sid.IssuerAndSerial.Issuer.ToString();
-            string serial = StringHelper._l1F(signer.Sid.IssuerAndSerial.SerialNumber);
+            string serial = StringHelper.ToHexText(signer.Sid.IssuerAndSerial.SerialNumber);
             string subjectKeyId = "";
             if (signer.Sid.SubjectKeyIdentifier != null)
             {
-                subjectKeyId = StringHelper._l1F(signer.Sid.SubjectKeyIdentifier);
+                subjectKeyId = StringHelper.ToHexText(signer.Sid.SubjectKeyIdentifier);
             }
             Certificate2 certificate = FindSignerCertificate(info, index, certificates);
             if (logger != null)
@@ -332,11 +332,11 @@ namespace PdfSigning2
             byte[] signedDigest;
             if (signer.SignedAttributes != null)
             {
-                byte[] attributesBytes = StringHelper._ZNA(signer.SignedAttributesBytes);
+                byte[] attributesBytes = StringHelper.DuplicateBytes(signer.SignedAttributesBytes);
                 // Per the CMS rules, the signed attributes are stored under an implicit [0] tag
                 // but are hashed and signed as a SET OF, so the first tag byte is rewritten to
                 // 0x31 (49) before hashing. Without this the digest never matches a conforming
-                // signer. The copy from StringHelper._ZNA is what gets patched.
+                // signer. The copy from StringHelper.DuplicateBytes is what gets patched.
                 attributesBytes[0] = (byte)49;
                 signedBytes = attributesBytes;
                 signedDigest = CryptoProvider.ComputeHash(hashName, attributesBytes);
@@ -355,7 +355,7 @@ namespace PdfSigning2
                             throw new EngineException(10196, "Invalid message digest attribute.");
                         }
                         AsnParser attributeParser = new AsnParser(attribute.Values[0]);
-                        if (!StringHelper._WqG(attributeParser.ReadRawContent(), contentDigest))
+                        if (!StringHelper.BytesMatch(attributeParser.ReadRawContent(), contentDigest))
                         {
                             throw new EngineException(10196, "Message digest attribute does not match.");
                         }
@@ -493,7 +493,7 @@ namespace PdfSigning2
                 Certificate4 parsed = new Certificate4();
                 AsnParser certificateParser = new AsnParser(derBytes);
                 parsed.ReadFrom(certificateParser);
-                if (!StringHelper._WqG(parsed.TbsCertificate.SerialNumber, issuerSerial.Serial))
+                if (!StringHelper.BytesMatch(parsed.TbsCertificate.SerialNumber, issuerSerial.Serial))
                 {
                     return false;
                 }
@@ -514,7 +514,7 @@ namespace PdfSigning2
                 }
 
             }
-            return StringHelper._WqG(PdfHelper.ComputeHashByName(hashName, derBytes), expectedHash);
+            return StringHelper.BytesMatch(PdfHelper.ComputeHashByName(hashName, derBytes), expectedHash);
         }
         /// <summary>
         /// Adds a signing-certificate attribute built from the certificate's DER bytes. V2 (…2.47)
@@ -1019,7 +1019,7 @@ namespace PdfSigning2
                     {
                         CertificateChoice4 choice;
                         choice = signedData.OtherCertificates[i];
-                        if (((choice.CertificateValue != null) && StringHelper._WqG(choice.CertificateValue.TbsCertificate.SerialNumber, signer.Sid.IssuerAndSerial.SerialNumber)) && choice.CertificateValue.TbsCertificate.Issuer.Equals(signer.Sid.IssuerAndSerial.Issuer))
+                        if (((choice.CertificateValue != null) && StringHelper.BytesMatch(choice.CertificateValue.TbsCertificate.SerialNumber, signer.Sid.IssuerAndSerial.SerialNumber)) && choice.CertificateValue.TbsCertificate.Issuer.Equals(signer.Sid.IssuerAndSerial.Issuer))
                         {
                             return ToCertificate(choice.CertificateValue);
                         }
@@ -1027,7 +1027,7 @@ namespace PdfSigning2
                 }
                 if (candidates != null)
                 {
-                    string serial = StringHelper._l1F(signer.Sid.IssuerAndSerial.SerialNumber);
+                    string serial = StringHelper.ToHexText(signer.Sid.IssuerAndSerial.SerialNumber);
                     string issuer = signer.Sid.IssuerAndSerial.Issuer.ToString();
                     int count = candidates.Count;
                     for (int j = 0; j < count; j++)
@@ -1250,7 +1250,7 @@ namespace PdfSigning2
             }
             catch (EngineException ex)
             {
-                string errorMessage = "Failed to parse revocation info: \"" + StringHelper._l1F(data) + "\" Error: " + EngineException.TextOf(ex);
+                string errorMessage = "Failed to parse revocation info: \"" + StringHelper.ToHexText(data) + "\" Error: " + EngineException.TextOf(ex);
                 LogError(829, errorMessage);
             }
         }
@@ -1274,7 +1274,7 @@ namespace PdfSigning2
             string hashName = timestamp.GetPolicyId();
             byte[] imprint = timestamp.GetMessageImprint();
             byte[] digest = PdfHelper.ComputeHashByName(hashName, signature);
-            return StringHelper._WqG(imprint, digest);
+            return StringHelper.BytesMatch(imprint, digest);
         }
         /// <summary>
         /// The first signer's signature value is sent for timestamping, and the token is added as a

@@ -310,7 +310,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// then passed on to CNG as is.
     /// </summary>
     public string GetHashAlgorithmName(string a) {
-        if(StringHelper._mZA(a)) {
+        if(StringHelper.IsNullOrEmptyText(a)) {
             return "SHA1";
         }
 
@@ -494,7 +494,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// </summary>
     public void LoadKeyHandle(nint a, string b) {
         NCryptApi._ush(ref keyHandle);
-        if(a == IntPtr.Zero && !StringHelper._mZA(b)) {
+        if(a == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(b)) {
             nint provider = IntPtr.Zero;
             try {
                 CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));

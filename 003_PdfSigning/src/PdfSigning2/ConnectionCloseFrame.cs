@@ -60,7 +60,7 @@ namespace PdfSigning2
 			FrameType = frameType;
 			ErrorCode = errorCode;
 			TriggeringFrameType = triggeringFrameType;
-			ReasonPhrase = StringHelper._Tig(reason);
+			ReasonPhrase = StringHelper.Latin1Bytes(reason);
 		}
 
 		public override void Read(VarIntBuffer buffer)

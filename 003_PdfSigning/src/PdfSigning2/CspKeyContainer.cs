@@ -74,7 +74,7 @@ namespace PdfSigning2 {
 		// takes the string by reference and removes the ":type" suffix from the string
 		public static uint ParseProviderType( ref string s ) {
 			// An empty provider defaults to the full RSA provider type.
-			if (StringHelper._mZA(s)) {
+			if (StringHelper.IsNullOrEmptyText(s)) {
 				return ProviderTypeRsaFull;
 			}
 

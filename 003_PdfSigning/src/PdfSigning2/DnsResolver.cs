@@ -120,7 +120,7 @@ namespace PdfSigning2
 		public override void SetServer(string a)
 		{
 			if (_ohG()) _tE(false);
-			if (!(StringHelper._mZA(a)) && a.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("https://", StringComparison.Ordinal))
+			if (!(StringHelper.IsNullOrEmptyText(a)) && a.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("https://", StringComparison.Ordinal))
 			{
 				dohUrl = a;
 				return;
@@ -150,7 +150,7 @@ namespace PdfSigning2
 				string message = "Invalid record index (out of range).";
 				throw new EngineException(ErrorRecordIndex, message);
 			}
-			return StringHelper._b0F(((DnsRecord)currentRecords[a]).GetFieldByName(b));
+			return StringHelper.ToLatin1Text(((DnsRecord)currentRecords[a]).GetFieldByName(b));
 		}
 
 		public void SetConnectionMode(int a)
@@ -720,7 +720,7 @@ namespace PdfSigning2
 			if (transportMode == SourceAll && dohMethod == 2)
 			{
 				JsonWriter reader = new JsonWriter(this, _5ph);
-				reader.SetInputText(StringHelper._b0F(a));
+				reader.SetInputText(StringHelper.ToLatin1Text(a));
 				reader.SetCacheContentLocked(true);
 				reader.SetStringOptions(1);
 				reader.ReadInput();
@@ -800,7 +800,7 @@ namespace PdfSigning2
 				{
 					ProtocolLog("\tComment: " + reader.GetRecordText());
 				}
-				if (StringHelper._mZA(statusText))
+				if (StringHelper.IsNullOrEmptyText(statusText))
 					statusText = "OK";
 				// firingResult is held true during the callback so a query started from inside it
 				// waits.
@@ -954,7 +954,7 @@ namespace PdfSigning2
 						}
 					}
 				}
-				if (StringHelper._mZA(statusText))
+				if (StringHelper.IsNullOrEmptyText(statusText))
 					statusText = "OK";
 				firingResult = true;
 				FireResult(id, questionNameBuffer._4tb(), statusCode, statusText, ((tc != 0) ? true : false));

@@ -394,7 +394,7 @@ namespace PdfSigning2 {
     /// </summary>
     public void LoadKeyHandle(IntPtr handle, String name) {
       NCryptApi._ush(ref _keyHandle);
-      if (handle == IntPtr.Zero && !StringHelper._mZA(name)) {
+      if (handle == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(name)) {
         IntPtr provider = IntPtr.Zero;
         try {
           OpenProvider(ref provider);
@@ -485,7 +485,7 @@ namespace PdfSigning2 {
     /// over hashName; the output is one digest long.
     /// </summary>
     private byte[] _BDA(CurveNames otherKey, String hashName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
-      if (StringHelper._mZA(hashName)) {
+      if (StringHelper.IsNullOrEmptyText(hashName)) {
         hashName = "SHA256";
       }
       // KDF_HASH_ALGORITHM, KDF_ALGORITHMID, KDF_PARTYUINFO, KDF_PARTYVINFO, KDF_SUPPPUBINFO,

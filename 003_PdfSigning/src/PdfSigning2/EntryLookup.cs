@@ -32,7 +32,7 @@ internal class EntryLookup {
       }
       // Filters only narrow a list of more than one candidate and stop once one is left, so a
       // single match is never dropped.
-      if (idx.Count>1&&!StringHelper._mZA(authenticationType)) {
+      if (idx.Count>1&&!StringHelper.IsNullOrEmptyText(authenticationType)) {
         for (int j=idx.Count-1;j>=0&&idx.Count>1;j--) {
           if (!((EntryRecord)entries.ItemAt((int)idx[j])).Principal._jBD(authenticationType))
            idx.RemoveAt(j); // candidate not supporting this authenticationType can be removed

@@ -27,7 +27,7 @@ internal class EntryRecord {
     ComponentCount=buffer.ReadInt16();
     Principal._2Bh(buffer.ReadBytes(buffer.ReadInt16()));
     for (int i=0;i<ComponentCount;i++)
-      Arguments.AddText(StringHelper._b0F(buffer.ReadBytes(buffer.ReadInt16())));
+      Arguments.AddText(StringHelper.ToLatin1Text(buffer.ReadBytes(buffer.ReadInt16())));
     if (dummyPvno!=1)
       Version=buffer.ReadInt32();
     KeyVersion=buffer.ReadInt32();

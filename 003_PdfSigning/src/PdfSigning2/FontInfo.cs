@@ -28,7 +28,7 @@ internal class FontInfo{
 				int index = baseFontName.IndexOf('+');
 				// A subset prefix ending in '+' is dropped. A '+' in first place is kept.
 				if (index > 0) {
-					baseFontName = StringHelper._zuE(baseFontName, index + 1);
+					baseFontName = StringHelper.RestFrom(baseFontName, index + 1);
 				}
 			}
 			

@@ -956,7 +956,7 @@ namespace PdfSigning2 {
                                 stream.SetEndPadding(PdfConstants._Fv);
                             }
 
-                            string source = StringHelper._pG(stream.GetDecodedData());
+                            string source = StringHelper.BytesAsText(stream.GetDecodedData());
                             content = new ContentContainer2();
                             // processor.contentStreams is indexed by pageIndex, so this path needs
                             // the widget to sit on a known page. A page index of -1 fails here.
@@ -1000,7 +1000,7 @@ namespace PdfSigning2 {
                                         // as "/F1" followed by "12 Tf". A size that does not parse
                                         // moves on to the next child.
                                         if (j > 0 && parent.GetChildren()[j] is ContentOperator && StringHelper.EqualsOrdinal(((ContentOperator)parent.GetChildren()[j]).GetOperatorName(), "Tf") && parent.GetChildren()[j - 1] is RawContent && parent.GetChildren()[j - 1].Serialize().StartsWith("/", StringComparison.Ordinal)) {
-                                            string fontName = StringHelper._zuE(parent.GetChildren()[j - 1].Serialize(), 1).Trim();
+                                            string fontName = StringHelper.RestFrom(parent.GetChildren()[j - 1].Serialize(), 1).Trim();
                                             ContentOperator op = (ContentOperator)parent.GetChildren()[j];
                                             if (op.GetOperands().Length == 1) {
                                                 try {
@@ -2137,7 +2137,7 @@ namespace PdfSigning2 {
             if (appearance != null) {
                 PdfObject normal = appearance.ResolveValue("N", true);
                 if (PdfObject.IsType(normal, 13)) {
-                    string source = StringHelper._pG(((PdfStream)normal).GetDecodedData());
+                    string source = StringHelper.BytesAsText(((PdfStream)normal).GetDecodedData());
                     ContentContainer2 content = new ContentContainer2();
                     ContentStreamUtil.ParseContentStream(source, null, content, processor.contentStreams[GetPageIndex()], processor);
                     List<SetFontOperator> fontOps = new List<SetFontOperator>();
@@ -2172,7 +2172,7 @@ namespace PdfSigning2 {
                             }
 
                             try {
-                                style.SetFontName(StringHelper._zuE(tokens[i - 2], 1));
+                                style.SetFontName(StringHelper.RestFrom(tokens[i - 2], 1));
                                 style.SetFontSize(double.Parse(tokens[i - 1], CultureInfo.InvariantCulture));
                             } catch (Exception) {
                                 style = null;

@@ -158,7 +158,7 @@ namespace PdfSigning2 {
 				int colon = line.IndexOf((":"), StringComparison.Ordinal);
 				if (colon >= 0) {
 					String name = StringHelper.SubstringBetween(line, 0, colon).Trim();
-					String value = StringHelper._zuE(line, colon + 1).Trim();
+					String value = StringHelper.RestFrom(line, colon + 1).Trim();
 					if (!StringHelper.EqualsOrdinal(name, "Host") && !StringHelper.EqualsOrdinal(name, "Connection")) {
 						headers.Add(name);
 						headers.Add(value);
@@ -502,7 +502,7 @@ namespace PdfSigning2 {
 									break;
 								}
 							default: {
-									OnFatalError(202, "Unknown Server Initiated Unidirectional Stream: " + streamId + ", ignore the data: " + StringHelper._l1F(data));
+									OnFatalError(202, "Unknown Server Initiated Unidirectional Stream: " + streamId + ", ignore the data: " + StringHelper.ToHexText(data));
 									return;
 								}
 						}

@@ -33,7 +33,7 @@ namespace PdfSigning2 {
 		/// An empty payload skips DecodePayload, so the decoded fields keep their default values.
 		/// </summary>
 		public void Read(byte[] data) {
-			payload = StringHelper._ZNA(data);
+			payload = StringHelper.DuplicateBytes(data);
 			if (payload.Length > 0) {
 				DecodePayload();
 			}
@@ -49,7 +49,7 @@ namespace PdfSigning2 {
 				payload = PdfConstants.EmptyBytes;
 				return;
 			}
-			payload = StringHelper._ZNA(data);
+			payload = StringHelper.DuplicateBytes(data);
 		}
 		/// <summary>
 		/// Returns null and restores the position whenever the type, the length or the full payload
@@ -143,7 +143,7 @@ namespace PdfSigning2 {
 		}
 		public override String ToString() {
 			StringBuilder text = new StringBuilder();
-			text.Append("[Http3.Data] " + "Length(" + payload.Length + ")" + ", " + "Payload(" + StringHelper._l1F(payload) + ")");
+			text.Append("[Http3.Data] " + "Length(" + payload.Length + ")" + ", " + "Payload(" + StringHelper.ToHexText(payload) + ")");
 
 			return text.ToString();
 		}
@@ -161,7 +161,7 @@ namespace PdfSigning2 {
 		}
 		public override String ToString() {
 			StringBuilder text = new StringBuilder();
-			text.Append("[Http3.Headers] " + "Length(" + payload.Length + ")" + ", " + "EncodedFieldSection(" + StringHelper._l1F(payload) + ")");
+			text.Append("[Http3.Headers] " + "Length(" + payload.Length + ")" + ", " + "EncodedFieldSection(" + StringHelper.ToHexText(payload) + ")");
 			return text.ToString();
 		}
 	}
@@ -315,7 +315,7 @@ namespace PdfSigning2 {
 		}
 		public override String ToString() {
 			StringBuilder text = new StringBuilder();
-			text.Append("[Http3.PushPromiseFrame] " + "Length(" + payload.Length + ")" + ", " + "PushId(" + pushId + "), " + "EncodedFieldSection(" + StringHelper._l1F(fieldSection) + ")");
+			text.Append("[Http3.PushPromiseFrame] " + "Length(" + payload.Length + ")" + ", " + "PushId(" + pushId + "), " + "EncodedFieldSection(" + StringHelper.ToHexText(fieldSection) + ")");
 			return text.ToString();
 		}
 	}

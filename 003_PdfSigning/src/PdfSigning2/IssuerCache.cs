@@ -165,7 +165,7 @@ internal class IssuerCache   {
             // A 20-byte responder id is compared with the SHA-1 hash of the certificate's field;
             // any other length falls back to a name comparison.
             if (fingerprint != null && fingerprint.Length == 20) {
-                return StringHelper._WqG( PdfHelper.ComputeHashByName( "SHA1", cert.TbsCertificate.SubjectPublicKeyInfo.PublicKey), fingerprint);
+                return StringHelper.BytesMatch( PdfHelper.ComputeHashByName( "SHA1", cert.TbsCertificate.SubjectPublicKeyInfo.PublicKey), fingerprint);
                 }
             if (chain.ResponseBytes.BasicResponse.ResponseContent.ResponderName != null)
                 return chain.ResponseBytes.BasicResponse.ResponseContent.ResponderName.Equals( cert.TbsCertificate.Subject);

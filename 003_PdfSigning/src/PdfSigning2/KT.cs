@@ -194,7 +194,7 @@ namespace PdfSigning2
             aesHmacAlg.AppendHmacData(calcmac, true);
             // The MAC is checked before decryption, so altered tickets throw before any plaintext
             // is read.
-            if (!StringHelper._WqG(aesHmacAlg.FinishHmac(), mac))
+            if (!StringHelper.BytesMatch(aesHmacAlg.FinishHmac(), mac))
             {
                 throw new EngineException("Invalid ticket mac");
             }

@@ -10,7 +10,7 @@ internal class Krb5Config {
   public void Load(string path) {
     Reset();
     SourcePath=path;
-    if (StringHelper._mZA(path))
+    if (StringHelper.IsNullOrEmptyText(path))
       return;
     List<string> lines=ReadLines(path);
     // Only default_realm and dns_lookup_kdc are taken; other keys are ignored.
@@ -150,7 +150,7 @@ internal class Krb5Config {
       throw new EngineException(202,"Invalid Krb5 config file: "+line);
     string[] pair=new string[2];
     pair[0]=StringHelper._Qph(StringHelper.SubstringBetween(line,0,eq),blanks);
-    pair[1]=StringHelper._Qph(StringHelper._zuE(line,eq+1),blanks);
+    pair[1]=StringHelper._Qph(StringHelper.RestFrom(line,eq+1),blanks);
     // Trailing comments after '#' or ';' are cut from the value, e.g. "kdc = a ; x" gives "a".
     for (int i=0; i<pair[1].Length; i++) {
       if (pair[1][i]=='#'||pair[1][i]==';') {

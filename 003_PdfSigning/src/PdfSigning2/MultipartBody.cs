@@ -234,7 +234,7 @@ namespace PdfSigning2
 			// random number, before its headers are written.
 			if(part==mainPart && GetBoundary().Length==0)
 			{
-				SetBoundary(boundaryPrefix+StringHelper._pG(StringHelper._bxb(1,StringHelper._nQf(CryptoProvider.NextRandomInt()))));
+				SetBoundary(boundaryPrefix+StringHelper.BytesAsText(StringHelper._bxb(1,StringHelper.Int32ToBytes(CryptoProvider.NextRandomInt()))));
 			}
 			if(part==mainPart && (part.GetContentType().Equals("")))
 			{
@@ -317,7 +317,7 @@ namespace PdfSigning2
 				{
 					if(names[i].ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith(description.ToLower(System.Globalization.CultureInfo.InvariantCulture)+":",StringComparison.Ordinal))
 					{
-						part.SetCharset(StringHelper._zuE(names[i],description.Length+1));
+						part.SetCharset(StringHelper.RestFrom(names[i],description.Length+1));
 					}
 				}
 			}
@@ -409,13 +409,13 @@ namespace PdfSigning2
 							}
 							else
 							{
-								fileName=StringHelper._b0F(sourceBytes);
+								fileName=StringHelper.ToLatin1Text(sourceBytes);
 							}
 							source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
 						}
 						catch(System.IO.IOException)
 						{
-							throw new EngineException(_PJh, "Could not open file \""+StringHelper._b0F(mainPart.contentBytes)+"\".");
+							throw new EngineException(_PJh, "Could not open file \""+StringHelper.ToLatin1Text(mainPart.contentBytes)+"\".");
 						}
 						break;
 					case HeaderFoldQuoted:
@@ -804,7 +804,7 @@ namespace PdfSigning2
 						else
 						{
 							headerBytes=StringHelper._Tbf(GetFileName());
-							fileName=StringHelper._b0F(sourceBytes);
+							fileName=StringHelper.ToLatin1Text(sourceBytes);
 						}
 						source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
 						
@@ -854,7 +854,7 @@ namespace PdfSigning2
 
 						break;
 					case HeaderFoldMime:
-						output=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(StringHelper._b0F(mainPart.contentBytes)))));
+						output=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
 						WriteMultipartTo(output);
 
 						break;
@@ -930,7 +930,7 @@ namespace PdfSigning2
 				}
 				else 
 				{
-					if(!StringHelper._mZA(part.GetTextContent()))
+					if(!StringHelper.IsNullOrEmptyText(part.GetTextContent()))
 					{
 						try
 						{

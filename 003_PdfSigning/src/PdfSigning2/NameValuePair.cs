@@ -246,7 +246,7 @@ namespace PdfSigning2
 			{
 				charset = StringHelper.SubstringBetween(joined, 0, first);
 				StringHelper.SubstringBetween(joined, first + 1, second);
-				joined = StringHelper._zuE(joined, second + 1);
+				joined = StringHelper.RestFrom(joined, second + 1);
 			}
 			byte[] bytes = StringHelper._KHG(joined);
 			ByteBuffer2 buffer = new ByteBuffer2();

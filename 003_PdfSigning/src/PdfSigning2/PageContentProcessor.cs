@@ -225,7 +225,7 @@ internal class PageContentProcessor : AcroFormSigner{
 	                            int j = token.GetParent().GetChildren().IndexOf(token);
 	                            // An operator with no font name takes the new alias, so the
 	                            // restore after it selects the new font too.
-	                            if (StringHelper._mZA(token.GetTextOperand().GetFontSelector().GetFontName())) {
+	                            if (StringHelper.IsNullOrEmptyText(token.GetTextOperand().GetFontSelector().GetFontName())) {
 	                            	token.GetTextOperand().GetFontSelector().SetFontName(embedFont.Features);
 	                            }
 	                            SetFontOperator synthesizedFontName = new SetFontOperator(token.GetTextOperand().GetFontSelector().GetFontName(), token.GetTextOperand().GetFontSelector().GetFontSize(), "Tf");
@@ -255,7 +255,7 @@ internal class PageContentProcessor : AcroFormSigner{
        		// Only images with no source stream and no resource name yet are written. Each gets a
        		// fresh name, and a page gains a reference only when one of its top-level children
        		// invokes the image.
-       		if (image.GetStream() == null && StringHelper._mZA(image.Comment)) {
+       		if (image.GetStream() == null && StringHelper.IsNullOrEmptyText(image.Comment)) {
 				image.Comment = "Im" + PdfHelper.GenerateRandomId();
 				image.Write(this);
 				foreach (PageContentBuilder page in contentStreams) {

@@ -28,7 +28,7 @@ internal class PathParser {
   /// expressions; a leading '/' never does.
   /// </summary>
   public static bool IsPathExpression(String path) {
-    if (StringHelper._mZA(path))
+    if (StringHelper.IsNullOrEmptyText(path))
       return false;
     if (path[0]=='$')
       return true;
@@ -86,7 +86,7 @@ internal class PathParser {
     }
     // Whatever follows the last separator becomes the final token.
     if (start<length)
-     result.Add(StringHelper._zuE(path,start));
+     result.Add(StringHelper.RestFrom(path,start));
     return result;
   }
 }

@@ -696,7 +696,7 @@ namespace PdfSigning2
           
           // A document timestamp is valid only when it parsed without error and its message
           // imprint equals the digest byte for byte.
-          if (errorMessage.Length == 0 && StringHelper._WqG(a, imprint))
+          if (errorMessage.Length == 0 && StringHelper.BytesMatch(a, imprint))
           {
             ValidationOutcome = SignatureValidationStatus.casvValid;
           }
@@ -748,8 +748,8 @@ namespace PdfSigning2
           catch (EngineException error)
           {
             string details = EngineException.TextOf(error);
-            details = details + "\nSignature:" + StringHelper._l1F(signature);
-            details = details + "\nHash:" + StringHelper._l1F(a);
+            details = details + "\nSignature:" + StringHelper.ToHexText(signature);
+            details = details + "\nHash:" + StringHelper.ToHexText(a);
             ReportEvent(816, details);
             
             int errorCode = error._N4A();
@@ -1372,7 +1372,7 @@ namespace PdfSigning2
       /// </summary>
       private void AddPolicy(CmsMessageHandler a, string b, string c, string d)
       {
-        byte[] policyHash = StringHelper._VAg(d);
+        byte[] policyHash = StringHelper.HexDecode(d);
         a.AddSignature(b, "SHA256", policyHash, c, null);
       }
       
@@ -2087,7 +2087,7 @@ namespace PdfSigning2
           throw new EngineException(838, EngineException.TextOf(error));
         }
         
-        return StringHelper._l1F(digest).ToUpper(CultureInfo.InvariantCulture);
+        return StringHelper.ToHexText(digest).ToUpper(CultureInfo.InvariantCulture);
       }
 
       private void ClearTimestamps()

@@ -35,7 +35,7 @@ namespace PdfSigning2
 		internal void OpenLibrary()
 		{
 			CloseLibrary();
-			if (StringHelper._mZA(dllPath))
+			if (StringHelper.IsNullOrEmptyText(dllPath))
 				return;
 			libraryHandle = LoadNativeLibrary(dllPath);
 			initializeFunction = BindFunction<InitializeDelegate>("C_Initialize");
@@ -161,7 +161,7 @@ namespace PdfSigning2
 		// Cryptoki text fields are blank-padded and not NUL-terminated.
 		private static string TrimField(byte[] field)
 		{
-			return field == null ? "" : StringHelper._pG(field).TrimEnd(' ', '\0');
+			return field == null ? "" : StringHelper.BytesAsText(field).TrimEnd(' ', '\0');
 		}
 
 		// Returns the handles of all objects matching the template (C_FindObjectsInit /

@@ -605,16 +605,16 @@ namespace PdfSigning2
 			if (option.IsSetting("AlgorithmParameter"))
 			{
 				if (option.IsReadRequest())
-					return StringHelper._l1F(algorithmParameter);
+					return StringHelper.ToHexText(algorithmParameter);
 				else
-					algorithmParameter = StringHelper._VAg(option.GetSettingValue());
+					algorithmParameter = StringHelper.HexDecode(option.GetSettingValue());
 			}
 			else if (option.IsSetting("KeyId"))
 			{
 				if (option.IsReadRequest())
-					return StringHelper._l1F(keyId);
+					return StringHelper.ToHexText(keyId);
 				else
-					keyId = StringHelper._VAg(option.GetSettingValue());
+					keyId = StringHelper.HexDecode(option.GetSettingValue());
 			}
 			else if (option.IsSetting("KeyLength"))
 			{
@@ -772,7 +772,7 @@ namespace PdfSigning2
 						Marshal.Copy(attributes[4].AttributeValue, value, 0, value.Length);
 
 						// Index -1 marks a secret key, which gets no entry in certificates.
-						NotifyKeyImported(id, StringHelper._pG(label), value, KeyTypeSecret, keyType, -1);
+						NotifyKeyImported(id, StringHelper.BytesAsText(label), value, KeyTypeSecret, keyType, -1);
 					}
 					finally
 					{
@@ -823,13 +823,13 @@ namespace PdfSigning2
 						
 						byte[] labelBytes = new byte[attributes[3].AttributeLength];
 						Marshal.Copy(attributes[3].AttributeValue, labelBytes, 0, attributes[3].AttributeLength);
-						string label = StringHelper._pG(labelBytes);
+						string label = StringHelper.BytesAsText(labelBytes);
 						
 						byte[] subject = new byte[attributes[4].AttributeLength];
 						Marshal.Copy(attributes[4].AttributeValue, subject, 0, subject.Length);
 						byte[] value = new byte[attributes[5].AttributeLength];
 						Marshal.Copy(attributes[5].AttributeValue, value, 0, value.Length);
-						string pem = StringHelper._pG(StringHelper._Dff(value, "CERTIFICATE"));
+						string pem = StringHelper.BytesAsText(StringHelper.ToPemBytes(value, "CERTIFICATE"));
 						
 						// The private key is matched using the certificate's id, subject and
 						// label.
@@ -1116,7 +1116,7 @@ namespace PdfSigning2
 		private void CheckDllPath()
 		{
 			// Every token call checks this first, so no driver call is made before a path is set.
-			if (StringHelper._mZA(dllPath))
+			if (StringHelper.IsNullOrEmptyText(dllPath))
 				throw new EngineException(202, "Please set DllPath first.");
 		}
 				
@@ -1531,7 +1531,7 @@ namespace PdfSigning2
 						Marshal.Copy(values[0].AttributeValue, content, 0, content.Length);
 				
 						// Encode the binary to PEM format
-						return StringHelper._pG(StringHelper._Dff(content, "CERTIFICATE"));
+						return StringHelper.BytesAsText(StringHelper.ToPemBytes(content, "CERTIFICATE"));
 					}
 					finally
 					{
@@ -1791,7 +1791,7 @@ namespace PdfSigning2
 
 			// The key id might be cert name
 			string pem = GetCertificatePem(id);
-			if ( !StringHelper._mZA(pem) )
+			if ( !StringHelper.IsNullOrEmptyText(pem) )
 				return pem;
 
 			return GetPublicKeyPem(id);

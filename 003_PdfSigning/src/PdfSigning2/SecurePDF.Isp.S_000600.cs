@@ -600,7 +600,7 @@ namespace PdfSigning2 {
         // The header is the serialized ContentInfo up to its prefix length, so compressed octet
         // strings can follow it directly.
         case 0:
-          _buffer = StringHelper._ZNA(_header);
+          _buffer = StringHelper.DuplicateBytes(_header);
           _length = _buffer.Length;
           if (_text.Length > 0)
             _state = StateText;
@@ -644,7 +644,7 @@ namespace PdfSigning2 {
           }
           break;
         case StateTrailer:
-          _buffer = StringHelper._ZNA(_trailer);
+          _buffer = StringHelper.DuplicateBytes(_trailer);
           _length = _buffer.Length;
           _state = StateDone;
           break;

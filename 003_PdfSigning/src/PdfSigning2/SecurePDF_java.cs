@@ -484,7 +484,7 @@ internal class RegexMatchCursor {
 		return builder._q4D();
 	}
 	public string GetTextAfterMatch() {
-	  return (StringHelper._zuE(_input, _matchEnd));
+	  return (StringHelper.RestFrom(_input, _matchEnd));
 	}
 	/// <summary>
 	/// The do/while appends a replacement before testing, so at least one match must exist.

@@ -1263,7 +1263,7 @@ namespace PdfSigning2 {
 					}
 				} else if (PdfObject.IsType(value, 9)) {
 					hash.AppendHashDataRange(CharClassTable.NameTag, 0, 1, false);
-					byte[] nameBytes = StringHelper._Tig(((PdfName) value).GetName());
+					byte[] nameBytes = StringHelper.Latin1Bytes(((PdfName) value).GetName());
 					PdfHelper.WriteInt32WithEndian(nameBytes.Length, false, intBytes, 0);
 					hash.AppendHashDataRange(intBytes, 0, 4, false);
 					hash.AppendHashDataRange(nameBytes, 0, nameBytes.Length, false);
@@ -1483,7 +1483,7 @@ namespace PdfSigning2 {
 				byte[] bytes = new byte[4];
 				PdfHelper.WriteInt32WithEndian(key.Length, false, bytes, 0);
 				hash.AppendHashDataRange(bytes, 0, bytes.Length, false);
-				bytes = StringHelper._Tig(key);
+				bytes = StringHelper.Latin1Bytes(key);
 				hash.AppendHashDataRange(bytes, 0, bytes.Length, false);
 				if (PdfObject.IsType(value, 12)) {
 					value = ((PdfReference) value).GetResolvedValue();

@@ -72,7 +72,7 @@ if(store != null){
 			subjectName = subject;
 			// Kept for the later public-key lookups in ExtractDocumentText, which reuse this data
 			// together with subjectName.
-			publicKeyData =  StringHelper._ZNA(keyData);
+			publicKeyData =  StringHelper.DuplicateBytes(keyData);
 			String hashAlgorithm = null;
 			if(thumbprint != null && thumbprint.Length > 0){
 				// Lowercased because the comparisons below use lowercase hex text.
@@ -110,7 +110,7 @@ else if(subject.Length > 0 && subject.Equals(certificate.Subject)){ //get by dn
 else if(found == null && subject.Length > 0 && CertificateHelper.ContainsName(subject,certificate.Subject)){ //contains dn
 					 found = certificate;
 }
-else if( StringHelper._WqG(CertificateHelper.UnwrapEnvelope(keyData), certificate.RawData)){ //get by raw data
+else if( StringHelper.BytesMatch(CertificateHelper.UnwrapEnvelope(keyData), certificate.RawData)){ //get by raw data
 					 found = certificate;
 }
 			}
@@ -119,7 +119,7 @@ else if( StringHelper._WqG(CertificateHelper.UnwrapEnvelope(keyData), certificat
 			selectedOptions = new Pkcs12Options();
 if(found == null)
 				return selectedOptions;
-			selectedOptions.SetPayload( StringHelper._ZNA(found.RawData));
+			selectedOptions.SetPayload( StringHelper.DuplicateBytes(found.RawData));
 			selectedOptions.SetPassword( this.GetNotBeforeText(found));
 			selectedOptions.SetAlias( this.GetNotAfterText(found));
 			selectedOptions.SetAttributes( this.GetExtensions(found));
@@ -256,7 +256,7 @@ if(key is RSA){
 					privateKey.exponent2.content=new BigNumber(1,rsaParameters.DQ).ToUnsignedBytes();
 					privateKey.coefficient.content=new BigNumber(1,rsaParameters.InverseQ).ToUnsignedBytes();
 					privateKey.otherPrimeInfos.lengthKnown=false;
-					return StringHelper._b0F( StringHelper._Dff(new CertificateRequestInfo(){Version = {
+					return StringHelper.ToLatin1Text( StringHelper.ToPemBytes(new CertificateRequestInfo(){Version = {
 	intValue=0}, //version
 					PrivateKeyAlgorithm = {
 	AlgorithmOid = {
@@ -288,7 +288,7 @@ else if(key is DSA){
 					keyInfo.PrivateKeyAlgorithm.Parameters.SetConstructed(true);
 					keyInfo.PrivateKeyAlgorithm.Parameters = domain;
 					keyInfo.PrivateKeyData.content=privateValue.GetEncoded(); //privateKey wrapped into octet string
-					return StringHelper._b0F( StringHelper._Dff(keyInfo.GetEncoded(), "PRIVATE KEY"));
+					return StringHelper.ToLatin1Text( StringHelper.ToPemBytes(keyInfo.GetEncoded(), "PRIVATE KEY"));
 }//DSA pkey
 }
 			return "";
@@ -340,7 +340,7 @@ if(subject.Equals(certificate.Subject))
 					match = certificate;
 else if(match == null && CertificateHelper.ContainsName(subject, certificate.Subject))
 					match = certificate;
-else if(StringHelper._WqG(keyData, certificate.PublicKey.EncodedKeyValue.RawData))
+else if(StringHelper.BytesMatch(keyData, certificate.PublicKey.EncodedKeyValue.RawData))
 					match = certificate;
 			}
 if(match != null){
@@ -350,7 +350,7 @@ if(match.PublicKey.Oid.Value.Equals("1.2.840.113549.1.1.1")){ //rsaEN_3_1
 					// example, a 270-byte key gives a 271-byte BIT STRING body.
 					byte[] bitString = new byte[keyBytes.Length+1];
 					Array.Copy(keyBytes,0,bitString,1,keyBytes.Length);
-return StringHelper._b0F( StringHelper._Dff(new SubjectPublicKeyInfo2(){Algorithm = {
+return StringHelper.ToLatin1Text( StringHelper.ToPemBytes(new SubjectPublicKeyInfo2(){Algorithm = {
 	AlgorithmOid = {
 	oidString="1.2.840.113549.1.1.1"}}, //rsaEncryption
 					KeyBitString = {
@@ -374,7 +374,7 @@ else if(match.PublicKey.Oid.Value.Equals("1.2.840.10040.4.1")){ //dsa_4_1
 					// The DSA domain parameters are copied as-is from the certificate instead of
 					// being rebuilt, so the encoded key carries the same p, q and g.
 					dsaKeyInfo.Algorithm.Parameters = domainParameters;
-return StringHelper._b0F( StringHelper._Dff(dsaKeyInfo.GetEncoded(),"PUBLIC KEY"));
+return StringHelper.ToLatin1Text( StringHelper.ToPemBytes(dsaKeyInfo.GetEncoded(),"PUBLIC KEY"));
 }
 }
 			return "";
@@ -423,7 +423,7 @@ else if(algorithm.Equals("1.2.840.10040.4.1"))
 			int index;
             for (index = 0; index < store.Certificates.Count; index++)
             {
-                byte[] encoded = StringHelper._Dff(store.Certificates[index].RawData, "CERTIFICATE");
+                byte[] encoded = StringHelper.ToPemBytes(store.Certificates[index].RawData, "CERTIFICATE");
                 Certificate2 certificate = new Certificate2(encoded);
                 Boolean hasPrivateKey = store.Certificates[index].HasPrivateKey;
                 manager.WriteCertList(encoded, certificate.GetSubjectDn(), certificate.GetIssuerDn(), certificate.GetSerialNumber(), hasPrivateKey);
@@ -474,7 +474,7 @@ if(subject.Equals(certificate.Subject))
 					match = certificate;
 else if(match == null && CertificateHelper.ContainsName(subject, certificate.Subject))
 					match = certificate;
-else if( StringHelper._WqG(keyData, certificate.PublicKey.EncodedKeyValue.RawData))
+else if( StringHelper.BytesMatch(keyData, certificate.PublicKey.EncodedKeyValue.RawData))
 					match = certificate;
 			}
 if(match != null){
@@ -523,7 +523,7 @@ if(name.Equals(certificate.FriendlyName) || name.Equals(certificate.Subject))
 					match = certificate;
 			}
 if(match != null){
-				byte[] encoded = StringHelper._Dff(match.RawData, "CERTIFICATE");
+				byte[] encoded = StringHelper.ToPemBytes(match.RawData, "CERTIFICATE");
 				chain.Add(new Certificate2(encoded));
 				this.AddIssuerChain(match, chain);
 			}
@@ -551,7 +551,7 @@ else
 				while(candidates.MoveNext()){
 					X509Certificate2 candidate = (X509Certificate2)candidates.Current;
 if(issuer.Equals(candidate.Subject)){
-						byte[] encoded = StringHelper._Dff(candidate.RawData, "CERTIFICATE");
+						byte[] encoded = StringHelper.ToPemBytes(candidate.RawData, "CERTIFICATE");
 						// The store is closed before verifying. When verification fails the loop
 						// still goes on through the rest of the store, and Close is called again
 						// at the end.
@@ -578,7 +578,7 @@ else
 				while(candidates.MoveNext()){
 					X509Certificate2 candidate = (X509Certificate2)candidates.Current;
 if(issuer.Equals(candidate.Subject)){
-						byte[] encoded = StringHelper._Dff(candidate.RawData, "CERTIFICATE");
+						byte[] encoded = StringHelper.ToPemBytes(candidate.RawData, "CERTIFICATE");
 						machineStore.Close();
 if(CertificateHelper.VerifyCertificate(certificate.RawData, encoded)){
 							chain.Add(new Certificate2(encoded));
@@ -642,7 +642,7 @@ if(subjectName.Equals("*") || CertificateHelper.ContainsName(subjectName, certif
         }
 		public void ImportPfxData(byte[] data, String password, String name){
 			// The input may be base64 text; if so it is decoded to binary before loading.
-			String text = StringHelper._pG(data); //PEM handling
+			String text = StringHelper.BytesAsText(data); //PEM handling
 if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 				data = StringHelper._MqC(text);
 			X509Certificate2 certificate = new X509Certificate2(data, (password.Length>0)? password : null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable | ((store.Location == StoreLocation.CurrentUser)? X509KeyStorageFlags.UserKeySet : X509KeyStorageFlags.MachineKeySet));
@@ -654,7 +654,7 @@ if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 		/// subjectName come from it.
 		/// </summary>
 		public String ExtractDocumentText(byte[] request, int serialNumber, int startDays, int validityDays, String hashAlgorithm){
-			byte[] requestBytes = StringHelper._cQA(request, "NEW CERTIFICATE REQUEST");
+			byte[] requestBytes = StringHelper.FromPemBytes(request, "NEW CERTIFICATE REQUEST");
 			ExchangeBlock certificateRequest = new ExchangeBlock();
 			certificateRequest.DecodeExact(requestBytes);
 			Asn1IntegerElement version = new Asn1IntegerElement();
@@ -662,7 +662,7 @@ if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 			version.intValue = 2; //v3
 			X509Certificate3 certificate = new X509Certificate3();
 			certificate.Tbs.Version.Inner = version;
-			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper._nQf(serialNumber)).ToUnsignedBytes();
+			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper.Int32ToBytes(serialNumber)).ToUnsignedBytes();
 			certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString=CertificateHelper.OidFromAlgorithmName(hashAlgorithm);
 			certificate.Tbs.Issuer.Entries=CertificateHelper.BuildDerFromBase64(selectedOptions.GetThumbprint());
 			// Filled in by FormatUtcTime with the time tag it chose, so each validity field is
@@ -725,7 +725,7 @@ if(signature != null && signature.Length != 0){
 }
 else
 				certificate.Signature.content = signature;
-			return StringHelper._b0F( StringHelper._Dff(certificate.GetEncoded(), "CERTIFICATE"));
+			return StringHelper.ToLatin1Text( StringHelper.ToPemBytes(certificate.GetEncoded(), "CERTIFICATE"));
 		}
 		/// <summary>
 		/// Attaches an existing CSP key container to a certificate and stores the result. It throws
@@ -743,12 +743,12 @@ else
 			}
 			parameters.KeyNumber = keyNumber;
 			System.Security.Cryptography.RSACryptoServiceProvider containerKey = new System.Security.Cryptography.RSACryptoServiceProvider(parameters);
-			X509Certificate2 certificate = new X509Certificate2(StringHelper._cQA(certificateData, "CERTIFICATE"));
-if(!StringHelper._mZA(containerName)){
+			X509Certificate2 certificate = new X509Certificate2(StringHelper.FromPemBytes(certificateData, "CERTIFICATE"));
+if(!StringHelper.IsNullOrEmptyText(containerName)){
 				RSA certificateKey = GetPublicKeyAlgorithm(certificate) as RSA;
 				RSAParameters certificateParameters = certificateKey.ExportParameters(false);
 				RSAParameters containerParameters = containerKey.ExportParameters(false);
-				if(!StringHelper._WqG(certificateParameters.Modulus, containerParameters.Modulus) || !StringHelper._WqG(certificateParameters.Exponent, containerParameters.Exponent))
+				if(!StringHelper.BytesMatch(certificateParameters.Modulus, containerParameters.Modulus) || !StringHelper.BytesMatch(certificateParameters.Exponent, containerParameters.Exponent))
 				    throw new EngineException(282, "The public key doesn't match!"); //The public key doesn't match!
 }
 			certificate = CopyWithKey(certificate, containerKey);

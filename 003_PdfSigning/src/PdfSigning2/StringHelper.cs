@@ -43,7 +43,7 @@ namespace PdfSigning2
             if (a == null || b == null || a.Length != b.Length) return false;
             return a.AsSpan().SequenceEqual(b);
         }
-        internal static bool _WqG(byte[] a, byte[] b) { return BytesEqual(a, b); }
+        internal static bool BytesMatch(byte[] a, byte[] b) { return BytesEqual(a, b); }
         internal static bool ArrayEquals(byte[] a, byte[] b) { return BytesEqual(a, b); }
         internal static bool ArraysEqual(byte[] a, byte[] b) { return BytesEqual(a, b); }
         internal static bool EqualsBytes(byte[] a, byte[] b) { return BytesEqual(a, b); }
@@ -78,7 +78,7 @@ namespace PdfSigning2
         // ---------------------------------------------------------------- empty checks
 
         internal static bool IsNullOrEmpty(string text) { return string.IsNullOrEmpty(text); }
-        internal static bool _mZA(string text) { return string.IsNullOrEmpty(text); }
+        internal static bool IsNullOrEmptyText(string text) { return string.IsNullOrEmpty(text); }
         internal static bool IsEmpty(string text) { return string.IsNullOrEmpty(text); }
         internal static string NotNull(string text) { return text ?? ""; }
         internal static string Normalize(string text) { return text ?? ""; }
@@ -90,7 +90,7 @@ namespace PdfSigning2
         internal static string Substring(string text, int start, int end) { return text.Substring(start, end - start); }
         internal static string SubstringFrom(string text, int start) { return text.Substring(start); }
         internal static string SliceFrom(string text, int start) { return text.Substring(start); }
-        internal static string _zuE(string text, int start) { return text.Substring(start); }
+        internal static string RestFrom(string text, int start) { return text.Substring(start); }
         internal static string Slice(string text, int start, int end) { return text.Substring(start, end - start); }
         internal static string SubstringRange(string text, int start, int end) { return text.Substring(start, end - start); }
         internal static string SubstringBetween(string text, int start, int end) { return text.Substring(start, end - start); }
@@ -146,7 +146,7 @@ namespace PdfSigning2
         internal static byte[] Clone(byte[] data) { return CopyBytes(data); }
         internal static byte[] Copy(byte[] data) { return CopyBytes(data); }
         internal static byte[] CopyOf(byte[] data) { return CopyBytes(data); }
-        internal static byte[] _ZNA(byte[] data) { return CopyBytes(data); }
+        internal static byte[] DuplicateBytes(byte[] data) { return CopyBytes(data); }
         // Data the callers found to be binary is passed on as a copy.
         internal static byte[] ToBinary(byte[] data) { return CopyBytes(data); }
         // Gives a private copy of the certificate bytes; the caller only needs them to stay intact.
@@ -202,7 +202,7 @@ namespace PdfSigning2
         internal static byte[] DecodeBytes(string text) { return GetBytes(text); }
         internal static byte[] _Tbf(string text) { return GetBytes(text); }
         internal static byte[] _KHG(string text) { return GetBytes(text); }
-        internal static byte[] _Tig(string text) { return GetBytes(text); }
+        internal static byte[] Latin1Bytes(string text) { return GetBytes(text); }
         internal static byte[] GetTextBytes(string text) { return GetBytes(text); }
 
         internal static byte[] ToAsciiBytes(string text) { return Encoding.ASCII.GetBytes(text ?? ""); }
@@ -248,8 +248,8 @@ namespace PdfSigning2
         internal static string DecodeLatin1(byte[] data) { return BytesToString(data); }
         internal static string DecodeString(byte[] data) { return BytesToString(data); }
         internal static string DecodeText(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
-        internal static string _b0F(byte[] data) { return BytesToString(data); }
-        internal static string _pG(byte[] data) { return BytesToString(data); }
+        internal static string ToLatin1Text(byte[] data) { return BytesToString(data); }
+        internal static string BytesAsText(byte[] data) { return BytesToString(data); }
         internal static string _gmc(byte[] data) { return BytesToString(data); }
         internal static string _2fE(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
         internal static string _8ED(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
@@ -307,7 +307,7 @@ namespace PdfSigning2
             }
             return false;
         }
-        internal static bool _zVB(byte[] data) { return IsBinary(data); }
+        internal static bool LooksBinary(byte[] data) { return IsBinary(data); }
         internal static bool IsBinaryData(byte[] data) { return IsBinary(data); }
         internal static bool IsText(byte[] data) { return data != null && !IsBinary(data); }
         internal static bool IsPrintable(byte[] data) { return data != null && !IsBinary(data); }
@@ -379,7 +379,7 @@ namespace PdfSigning2
 
         internal static string ToHex(byte[] data) { return data == null ? "" : Convert.ToHexStringLower(data); }
         internal static string ToHex(byte[] data, int offset, int length) { return Convert.ToHexStringLower(data, offset, length); }
-        internal static string _l1F(byte[] data) { return ToHex(data); }
+        internal static string ToHexText(byte[] data) { return ToHex(data); }
         internal static string BytesToHex(byte[] data) { return ToHex(data); }
         internal static string ToHexString(byte[] data) { return ToHex(data); }
         internal static string ToHex(int value) { return value.ToString("x", CultureInfo.InvariantCulture); }
@@ -417,7 +417,7 @@ namespace PdfSigning2
             return result.ToArray();
         }
         internal static byte[] HexToBytes(string text) { return FromHex(text); }
-        internal static byte[] _VAg(string text) { return FromHex(text); }
+        internal static byte[] HexDecode(string text) { return FromHex(text); }
 
         internal static long ParseHex(string text) { return long.Parse(text.Trim(), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture); }
         // The callers pass hex text: nonce counts ("00000001") and color components ("ff").
@@ -560,7 +560,7 @@ namespace PdfSigning2
         internal static byte[] ToPem(byte[] data, string label) { return _oRh(data, label, 5, 64, null); }
         internal static byte[] EncodePem(byte[] data, string label) { return ToPem(data, label); }
         internal static byte[] PemEncode(byte[] data, string label) { return ToPem(data, label); }
-        internal static byte[] _Dff(byte[] data, string label) { return ToPem(data, label); }
+        internal static byte[] ToPemBytes(byte[] data, string label) { return ToPem(data, label); }
         internal static string ToPemString(byte[] data) { return BytesToString(ToPem(data, "CERTIFICATE")); }
 
         /// <summary>Puts BEGIN/END lines around base64 bytes that are already encoded.</summary>
@@ -587,7 +587,7 @@ namespace PdfSigning2
         }
         internal static byte[] PemDecode(byte[] data, string label) { return DecodePem(data, label); }
         internal static byte[] FromPem(byte[] data, string label) { return DecodePem(data, label); }
-        internal static byte[] _cQA(byte[] data, string label) { return DecodePem(data, label); }
+        internal static byte[] FromPemBytes(byte[] data, string label) { return DecodePem(data, label); }
 
         private static string SkipPemHeaders(string body)
         {
@@ -624,7 +624,7 @@ namespace PdfSigning2
         internal static byte[] IntToBytes(int value, int length) { return IntToBytes((long)value, length); }
         internal static byte[] LongToBytes(long value, int length) { return IntToBytes(value, length); }
         internal static byte[] _JDE(int value, int length) { return IntToBytes((long)value, length); }
-        internal static byte[] _nQf(int value) { return IntToBytes((long)value, 4); }
+        internal static byte[] Int32ToBytes(int value) { return IntToBytes((long)value, 4); }
         // The context length that follows the Ed25519ctx/Ed448 prefix is a single octet.
         internal static byte[] LengthPrefix(int length) { return new byte[] { (byte)length }; }
 
@@ -632,7 +632,7 @@ namespace PdfSigning2
         /// The flag bits as BIT STRING content: named bit n is bit (7 - n % 8) of byte n / 8, so
         /// the low bits of the value come first.
         /// </summary>
-        internal static byte[] _DJd(int flags, int length)
+        internal static byte[] FlagsToNamedBits(int flags, int length)
         {
             byte[] result = new byte[length];
             for (int bit = 0; bit < length * 8; bit++) {

@@ -61,7 +61,7 @@ internal class TextOperand : ContentNode{
 		StringBuilder decoded = new StringBuilder();
 		StringBuilder lttm = new StringBuilder();
 		StringBuilder preo = new StringBuilder();
-		if (!StringHelper._mZA(baseEncoding)) {
+		if (!StringHelper.IsNullOrEmptyText(baseEncoding)) {
 			byte[] bytes = ContentStreamUtil.StringToBytes(rawText);
 			decodedText = StringHelper._b7e(bytes, baseEncoding);
 		} else {

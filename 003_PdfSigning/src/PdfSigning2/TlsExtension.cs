@@ -306,7 +306,7 @@ namespace PdfSigning2
 
         public void SetServerName(string hostName)
         {
-            byte[] sniBytes = StringHelper._Tig(hostName);
+            byte[] sniBytes = StringHelper.Latin1Bytes(hostName);
             PacketBuffer uiBuffer = new PacketBuffer();
             // The outer length counts the name-type byte (1), the name length (2) and the name. A
             // 9-byte host gives 12.

@@ -150,13 +150,13 @@ namespace PdfSigning2
 
 		public void WriteString2(string text)
 		{
-			if (StringHelper._mZA(text))
+			if (StringHelper.IsNullOrEmptyText(text))
 			{
 				WriteVarInt(0L);
 				return;
 			}
 			WriteVarInt(text.Length);
-			WriteBytes(StringHelper._Tig(text));
+			WriteBytes(StringHelper.Latin1Bytes(text));
 		}
 
 		public void TrimTrailingZeros()
