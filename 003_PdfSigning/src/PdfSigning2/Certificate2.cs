@@ -59,7 +59,7 @@ namespace PdfSigning2 {
 		private String storePassword = "";
 		private String subject = "";
 		private int keyAlgorithmId = -1;
-		private bool useInternalApi = !PdfConstants._Hbd;
+		private bool useInternalApi = !PdfConstants.PlatformApiEnabled;
 		private bool persistPfxKey = true;
 		private String thumbprint = "";
 		private String configText = "";
@@ -248,7 +248,7 @@ namespace PdfSigning2 {
 				certData = store.LoadDocumentBytes(subjectName, encoded);
 			}
 			// For store types 0 and 1, a result with no content type counts as "not found".
-			if (!PdfConstants._pQD() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetContentType())) {
+			if (!PdfConstants.RunningOnWindows() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetContentType())) {
 				throw new EngineException(272, "Cannot find specified certificate.");
 			}
 			// For every file or data store type, a second PKCS#12-style container is loaded from
@@ -272,7 +272,7 @@ namespace PdfSigning2 {
 			if (storeType == 11 || storeType == 12) {
 				store = new Pkcs7Store();
 			}
-			else if (ShouldUseInternalApi() || !PdfConstants._pQD()) {
+			else if (ShouldUseInternalApi() || !PdfConstants.RunningOnWindows()) {
 				if (storeType == 0 || storeType == 1) {
 					store = new StoreManager();
 				}
@@ -291,7 +291,7 @@ namespace PdfSigning2 {
 				((CertificateStore2) store).SetExportable(persistPfxKey);
 				// For types 2 and 3, an extra Pkcs12Store is written with the same parameters
 				// before the system store is opened.
-				if (PdfConstants._mGH && (storeType == 3 || storeType == 2)) {
+				if (PdfConstants.FipsEnabled && (storeType == 3 || storeType == 2)) {
 					new Pkcs12Store(loadAnyPfxKey).WriteDocumentPage(storeType, storeName, storePassword);
 				}
 			}
@@ -1028,7 +1028,7 @@ namespace PdfSigning2 {
 		}
 
 		public String GetStoreAlias() {
-			if (!PdfConstants._pQD() || store == null) {
+			if (!PdfConstants.RunningOnWindows() || store == null) {
 				return "";
 			}
 			return store.GetDocumentValue(certData.GetCertificateName());
@@ -1281,7 +1281,7 @@ namespace PdfSigning2 {
 		/// Only on the system path. A store is created first if there is none.
 		/// </summary>
 		public void SetNativeHandle(IntPtr handle) {
-			if (PdfConstants._pQD()) {
+			if (PdfConstants.RunningOnWindows()) {
 				if (store == null) {
 					store = new CertificateStore2();
 				}
@@ -1480,11 +1480,11 @@ namespace PdfSigning2 {
 		}
 
 		/// <summary>
-		/// The internal API is also used whenever PdfConstants._Hbd is false, whatever the flag
+		/// The internal API is also used whenever PdfConstants.PlatformApiEnabled is false, whatever the flag
 		/// says.
 		/// </summary>
 		public bool ShouldUseInternalApi() {
-			return useInternalApi || !PdfConstants._Hbd;
+			return useInternalApi || !PdfConstants.PlatformApiEnabled;
 		}
 
 		/// <summary>

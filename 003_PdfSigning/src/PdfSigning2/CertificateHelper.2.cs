@@ -9,7 +9,7 @@ namespace PdfSigning2
 	{
 		public static byte[] EncodePfx(X509Certificate3 certificate, string password, KeyStore key, Certificate2 issuer, string keyAlgorithm, string certAlgorithm)
 		{
-			byte[] salt = new byte[(PdfConstants._mGH ? 16 : 8)];
+			byte[] salt = new byte[(PdfConstants.FipsEnabled ? 16 : 8)];
 			ContentInfo2 keyContentInfo = null;
 			PkcsAttribute localKeyId = null;
 			if (key != null)
@@ -209,7 +209,7 @@ namespace PdfSigning2
 			}
 			authSafe.AddChild(certContentInfo);
 			EncryptedContentInfo2 macData = new EncryptedContentInfo2();
-			if (PdfConstants._mGH)
+			if (PdfConstants.FipsEnabled)
 			{
 				macData.SetConstructed(false);
 			}

@@ -423,7 +423,7 @@ public const int ByteMask = 255;
    certs=new List<Certificate2>();
    // Stores are read only when this check is false; otherwise an empty list is cached and
    // returned.
-   if (PdfConstants._lzD()==false) {
+   if (PdfConstants.RunningOnMacOS()==false) {
 
     certs.AddRange(LoadCertsFromStore("CA",System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser));
     if (includeLocalMachine)
@@ -442,7 +442,7 @@ public const int ByteMask = 255;
    if (certs!=null) return certs;
 
    certs=new List<Certificate2>();
-   if (PdfConstants._lzD()==false) {
+   if (PdfConstants.RunningOnMacOS()==false) {
     certs.AddRange(LoadCertsFromStore("Root",System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser));
 
     if (includeLocalMachine)
@@ -747,7 +747,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    if (status==null) status=new int[1];
    status[0]=32;
 
-   if (PdfConstants._pQD()) {
+   if (PdfConstants.RunningOnWindows()) {
    // Pinned mode checks only the leaf chain[0] through the native call; otherwise the last element
    // is matched against the root store.
    if (pinned) {
@@ -945,7 +945,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
       key=CryptoProvider.DeriveKeyPbkdf2(kdf,StringHelper._Tbf(password),keySalt,iterations,key.Length);
      }
      else {
-      if (PdfConstants._mGH) throw new EngineException(9999,"PBKDF1 is not supported in FIPS mode");
+      if (PdfConstants.FipsEnabled) throw new EngineException(9999,"PBKDF1 is not supported in FIPS mode");
       if (salt!=null && salt.Length>8) keySalt=StringHelper._eah(salt,0,8);
       Pbkdf1Generator generator=new Pbkdf1Generator();
       if (kdf!=null) generator.SetAlgorithm(kdf);

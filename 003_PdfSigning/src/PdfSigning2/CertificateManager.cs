@@ -39,9 +39,9 @@ namespace PdfSigning2
 
         internal bool CanUseNativeApi()
         {
-            // Native use needs _pQD(), _Hbd and the internal API switched off. CreateCertificate
+            // Native use needs RunningOnWindows(), PlatformApiEnabled and the internal API switched off. CreateCertificate
             // can switch the internal API on for a single call.
-            return _pQD() && _Hbd && !UseInternalSecurityApi;
+            return RunningOnWindows() && PlatformApiEnabled && !UseInternalSecurityApi;
         }
 
         private void InitStoreEnumCallback()
@@ -49,7 +49,7 @@ namespace PdfSigning2
             // The delegate is kept in a field so it stays reachable while native store enumeration
             // may call it. A lambda passed inline could be collected while unmanaged code still
             // holds its pointer. It is created only when the constructor sees
-            // useInternalSecurityApi false and _pQD() true.
+            // useInternalSecurityApi false and RunningOnWindows() true.
             _storeEnumCallback = (storeName, flags, storeInfo, reserved, arg) => OnStoreEnumerated(storeName, flags, storeInfo, reserved, arg);
         }
 
@@ -117,7 +117,7 @@ namespace PdfSigning2
 
             UseInternalSecurityApi = useInternalSecurityApi;
 
-            if (!useInternalSecurityApi && _pQD())
+            if (!useInternalSecurityApi && RunningOnWindows())
             {
 
                 InitStoreEnumCallback();
@@ -1053,7 +1053,7 @@ namespace PdfSigning2
             if (setting.IsSetting("CreatedKey"))
             {
 
-                // Both get and set return text: the active key as encrypted PKCS#8, then _coE,
+                // Both get and set return text: the active key as encrypted PKCS#8, then CrLfText,
                 // then unencrypted PKCS#8. Get uses an empty password and set uses the given value
                 // as the password.
                 if (!_keys.HasAnyKey())
@@ -1065,10 +1065,10 @@ namespace PdfSigning2
                 if (setting.IsReadRequest())
                 {
 
-                    return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), "") + _coE + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
+                    return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), "") + CrLfText + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
                 }
 
-                return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), setting.GetSettingValue()) + _coE + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
+                return CertificateHelper.ExportEncryptedPkcs8(_keys.ActiveKey(), setting.GetSettingValue()) + CrLfText + CertificateHelper.ExportUnencryptedPkcs8(_keys.ActiveKey());
             }
 
             if (setting.IsSetting("LogLevel"))
@@ -1238,9 +1238,9 @@ namespace PdfSigning2
                 return "";
             }
 
-            // The PKCS#11 settings are recognised only when _pQD() is true; otherwise they fall
+            // The PKCS#11 settings are recognised only when RunningOnWindows() is true; otherwise they fall
             // through to the base class.
-            if (_pQD() && setting.IsSetting("PKCS11DllPath"))
+            if (RunningOnWindows() && setting.IsSetting("PKCS11DllPath"))
             {
 
                 // The PKCS#11 manager is created on first use of PKCS11DllPath.
@@ -1260,7 +1260,7 @@ namespace PdfSigning2
                 return "";
             }
 
-            if (_pQD() && setting.IsSetting("PKCS11ListSlots"))
+            if (RunningOnWindows() && setting.IsSetting("PKCS11ListSlots"))
             {
 
                 // PKCS11ListSlots returns an empty string until a DLL path has been set.
@@ -1281,14 +1281,14 @@ namespace PdfSigning2
                     var slot = slotList[i];
 
                     // Each slot gives one row: number, label, address, active flag, model,
-                    // manufacturer and serial number, separated by ';' and ended by _coE.
-                    slots = slots + slot.Number + ";" + slot.Label + ";" + slot.Address + ";" + slot.IsActive + ";" + slot.Model + ";" + slot.Manufacturer + ";" + slot.SerialNumber + _coE;
+                    // manufacturer and serial number, separated by ';' and ended by CrLfText.
+                    slots = slots + slot.Number + ";" + slot.Label + ";" + slot.Address + ";" + slot.IsActive + ";" + slot.Model + ";" + slot.Manufacturer + ";" + slot.SerialNumber + CrLfText;
                 }
 
                 return slots;
             }
 
-            if (_pQD() && setting.IsSetting("PKCS11ParseStore"))
+            if (RunningOnWindows() && setting.IsSetting("PKCS11ParseStore"))
             {
 
                 // The value needs at least two ';'-separated parts. The first goes through HexDecode
@@ -1304,7 +1304,7 @@ namespace PdfSigning2
                 return dllPath + ";" + slotId + "";
             }
 
-            if (_pQD() && setting.IsSetting("PKCS11SlotId"))
+            if (RunningOnWindows() && setting.IsSetting("PKCS11SlotId"))
             {
 
                 if (setting.IsReadRequest())
@@ -1385,12 +1385,12 @@ namespace PdfSigning2
                     return _pfxKeyEncryptionAlgorithm;
                 }
 
-                // PBES1 choices are refused only when _mGH is set. The value is stored as given
+                // PBES1 choices are refused only when FipsEnabled is set. The value is stored as given
                 // and resolved to an OID each time it is used.
-                if (_mGH && IsPbes1Algorithm(setting.GetSettingValue()))
+                if (FipsEnabled && IsPbes1Algorithm(setting.GetSettingValue()))
                 {
 
-                    throw new EngineException(_85d, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
+                    throw new EngineException(ErrorFipsUnsupported, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
                 }
 
                 _pfxKeyEncryptionAlgorithm = setting.GetSettingValue();
@@ -1406,10 +1406,10 @@ namespace PdfSigning2
                     return _pfxCertEncryptionAlgorithm;
                 }
 
-                if (_mGH && IsPbes1Algorithm(setting.GetSettingValue()))
+                if (FipsEnabled && IsPbes1Algorithm(setting.GetSettingValue()))
                 {
 
-                    throw new EngineException(_85d, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
+                    throw new EngineException(ErrorFipsUnsupported, "PBES1 Algorithm " + setting.GetSettingValue() + " is not supported in FIPS mode.");
                 }
 
                 _pfxCertEncryptionAlgorithm = setting.GetSettingValue();
@@ -1567,7 +1567,7 @@ namespace PdfSigning2
 
                     var message = "TPM functionality is not supported when UseInternalSecurityAPI=true";
 
-                    throw new EngineException(_hGh, message);
+                    throw new EngineException(ErrorNotAvailable, message);
                 }
             }
             else if (keyAlgorithm.Equals("ED25519") || keyAlgorithm.Equals("ED448") || keyAlgorithm.StartsWith("ECDSA_", StringComparison.Ordinal))
@@ -1655,7 +1655,7 @@ namespace PdfSigning2
                 else
                 {
 
-                    throw new EngineException(_hGh, "Functionality not available");
+                    throw new EngineException(ErrorNotAvailable, "Functionality not available");
                 }
 
                 LogInfo("Successfully created certificate, setting it to the Certificate property.");
@@ -1702,7 +1702,7 @@ namespace PdfSigning2
             else
             {
 
-                throw new EngineException(_hGh, "Functionality not available");
+                throw new EngineException(ErrorNotAvailable, "Functionality not available");
             }
 
             LogInfo("Issued the certificate successfully, setting it to the Certificate property.");
@@ -1733,11 +1733,11 @@ namespace PdfSigning2
 
                 var message = "TPM functionality is not supported when UseInternalSecurityAPI=true";
 
-                throw new EngineException(_hGh, message);
+                throw new EngineException(ErrorNotAvailable, message);
             }
 
-            // With MaskSensitiveData on, _JPe is logged in place of the password.
-            LogInfo("Parsing the input certificate. (data: " + data + ", password: " + (GetMaskSensitiveData() ? _JPe : password) + ", subject: " + subject + ")");
+            // With MaskSensitiveData on, PasswordMask is logged in place of the password.
+            LogInfo("Parsing the input certificate. (data: " + data + ", password: " + (GetMaskSensitiveData() ? PasswordMask : password) + ", subject: " + subject + ")");
             LogContent(StringHelper.Latin1Bytes(data), "Input certificate");
             var store = new CertificateStore();
 
@@ -2042,9 +2042,9 @@ namespace PdfSigning2
             bool exportPrivateKey = _exportPrivateKey;
             CertificateStore container = _certificate.GetPfxContainer();
 
-            // The check runs only when _mGH is set, a private key is exported and a password is
+            // The check runs only when FipsEnabled is set, a private key is exported and a password is
             // given. password.Length is read only when the first two are true.
-            if (_mGH & exportPrivateKey && password.Length > 0)
+            if (FipsEnabled & exportPrivateKey && password.Length > 0)
             {
 
                 // By operator precedence this reads as PKCS1, or PEM with an RSA or DSA key. PKCS1
@@ -2057,7 +2057,7 @@ namespace PdfSigning2
                 }
             }
 
-            LogInfo("Exporting certificate: \n\tExport Format: " + format + "\n\tExport Private Key: " + exportPrivateKey.ToString() + "\n\tPFXFile: " + path + "\n\tPassword: " + (GetMaskSensitiveData() ? _JPe : password) + "\n\tCurrent Certificate Type: " + CertificateHelper.GetFormatName(container.LastResultCode()));
+            LogInfo("Exporting certificate: \n\tExport Format: " + format + "\n\tExport Private Key: " + exportPrivateKey.ToString() + "\n\tPFXFile: " + path + "\n\tPassword: " + (GetMaskSensitiveData() ? PasswordMask : password) + "\n\tCurrent Certificate Type: " + CertificateHelper.GetFormatName(container.LastResultCode()));
             bool recreated = false;
 
             // This applies when a system-store certificate has a selected certificate, its
@@ -2065,7 +2065,7 @@ namespace PdfSigning2
             // rebuilt through CertificateStore2 before export. recreated is set even when the
             // store is not a CertificateStore2, which keeps the next block from using the store's
             // own PFX export.
-            if (PdfConstants._pQD() && container.SelectedCertificate() != null && (_certificate.GetStoreType() == 0 || _certificate.GetStoreType() == 1) && exportPrivateKey && !container.HasAnyKey() && _tpmMigrationPassword.Length > 0)
+            if (PdfConstants.RunningOnWindows() && container.SelectedCertificate() != null && (_certificate.GetStoreType() == 0 || _certificate.GetStoreType() == 1) && exportPrivateKey && !container.HasAnyKey() && _tpmMigrationPassword.Length > 0)
             {
                 IPdfDocumentHandle store = _certificate.GetStore();
 
@@ -2228,10 +2228,10 @@ namespace PdfSigning2
         internal void GenerateKey(string keyName)
         {
 
-            // When _pQD() is true and ReplaceKey is off, a name that already exists in the KSP is
+            // When RunningOnWindows() is true and ReplaceKey is off, a name that already exists in the KSP is
             // refused with 221. With ReplaceKey on, flag 128 is passed to the import below
             // instead.
-            if (_pQD() && CngKeyExists(keyName, _kspName) && !_replaceKey)
+            if (RunningOnWindows() && CngKeyExists(keyName, _kspName) && !_replaceKey)
             {
 
                 var message = "Could not generate key: A key with that name already exists.";
@@ -2244,7 +2244,7 @@ namespace PdfSigning2
 
                 var message = "TPM functionality is not supported when UseInternalSecurityAPI=true";
 
-                throw new EngineException(_hGh, message);
+                throw new EngineException(ErrorNotAvailable, message);
             }
 
             _keys.Reset();
@@ -2258,9 +2258,9 @@ namespace PdfSigning2
                 // empty PublicKeyAlgorithm means RSA.
                 KeyStore key = CertificateHelper.CreateKeyFromAlgorithm(_cspName.Contains("DSS") ? "DSA" : algorithm, _keyLength);
 
-                // EdDSA keys, and every key when _pQD() is false, are kept only in _keys and never
+                // EdDSA keys, and every key when RunningOnWindows() is false, are kept only in _keys and never
                 // imported into a CNG provider.
-                if (_pQD() && !key.IsEdDsa())
+                if (RunningOnWindows() && !key.IsEdDsa())
                 {
 
                     if (_kspName.Equals("Microsoft Platform Crypto Provider"))
@@ -2414,7 +2414,7 @@ namespace PdfSigning2
                 }
 
                 // Key precedence is: the CSRKey setting first, then an existing key named keyName
-                // in the software KSP (checked only when _pQD() is true), then a newly generated
+                // in the software KSP (checked only when RunningOnWindows() is true), then a newly generated
                 // key of the configured algorithm and length.
                 KeyStore key = _keys.FindKey("CSRKey");
 
@@ -2428,7 +2428,7 @@ namespace PdfSigning2
                 if (key == null)
                 {
 
-                    if (_pQD() && CngKeyExists(keyName, "Microsoft Software Key Storage Provider"))
+                    if (RunningOnWindows() && CngKeyExists(keyName, "Microsoft Software Key Storage Provider"))
                     {
 
                         key = new KeyStore();
@@ -2507,11 +2507,11 @@ namespace PdfSigning2
         internal void ImportSignedCsr(byte[] signedCsr, string keyName)
         {
 
-            // Only available when _pQD() is true; otherwise error _hGh names the platform.
-            if (!_pQD())
+            // Only available when RunningOnWindows() is true; otherwise error ErrorNotAvailable names the platform.
+            if (!RunningOnWindows())
             {
 
-                throw new EngineException(_hGh, "Functionality not available on " + PlatformInfo._bmC() + ".");
+                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo._bmC() + ".");
             }
 
             IPdfDocumentHandle store = OpenStore();
@@ -2611,7 +2611,7 @@ namespace PdfSigning2
 
             var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
 
-            throw new EngineException(_hGh, message);
+            throw new EngineException(ErrorNotAvailable, message);
         }
 
         // Writes one KeyList row for the container's key of the given spec (1 AT_KEYEXCHANGE,
@@ -2677,9 +2677,9 @@ namespace PdfSigning2
         // the CSP key container of that name (CRYPT_DELETEKEYSET).
         internal void DeleteKey(string keyName)
         {
-            if (!_pQD())
+            if (!RunningOnWindows())
             {
-                throw new EngineException(_hGh, "Functionality not available on " + PlatformInfo._bmC() + ".");
+                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo._bmC() + ".");
             }
             if (CngKeyExists(keyName, _kspName))
             {
@@ -2719,11 +2719,11 @@ namespace PdfSigning2
             _storeLocation = 0;
             _storeContent = StringHelper._Tbf("MY");
             _storePassword = "";
-            // When _pQD() is true and _mze() is false, PFX keys default to PBES1 3-key triple DES
+            // When RunningOnWindows() is true and _mze() is false, PFX keys default to PBES1 3-key triple DES
             // and certificates to PBES1 RC2-40, per the ResolveAlgorithmOid table. Otherwise both
             // default to AES-256-CBC.
-            _pfxKeyEncryptionAlgorithm = (_pQD() && !_mze()) ? "1.2.840.113549.1.12.1.3" : "2.16.840.1.101.3.4.1.42";
-            _pfxCertEncryptionAlgorithm = (_pQD() && !_mze()) ? "1.2.840.113549.1.12.1.6" : "2.16.840.1.101.3.4.1.42";
+            _pfxKeyEncryptionAlgorithm = (RunningOnWindows() && !_mze()) ? "1.2.840.113549.1.12.1.3" : "2.16.840.1.101.3.4.1.42";
+            _pfxCertEncryptionAlgorithm = (RunningOnWindows() && !_mze()) ? "1.2.840.113549.1.12.1.6" : "2.16.840.1.101.3.4.1.42";
             _subject = "";
 
             // The serial number defaults to the current tick count as a decimal string, such as
@@ -2740,12 +2740,12 @@ namespace PdfSigning2
         internal string ListCurrentUserStores()
         {
 
-            if (!_pQD())
+            if (!RunningOnWindows())
             {
 
                 var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
 
-                throw new EngineException(_hGh, message);
+                throw new EngineException(ErrorNotAvailable, message);
             }
 
             _output = new StringWriter();
@@ -2778,12 +2778,12 @@ namespace PdfSigning2
         internal string ListLocalMachineStores()
         {
 
-            if (!_pQD())
+            if (!RunningOnWindows())
             {
 
                 var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
 
-                throw new EngineException(_hGh, message);
+                throw new EngineException(ErrorNotAvailable, message);
             }
 
             _output = new StringWriter();
@@ -2895,7 +2895,7 @@ namespace PdfSigning2
         private IPdfDocumentHandle OpenStore()
         {
 
-            LogInfo("Opening certificate store: \nStore Type: " + CertificateHelper.GetFormatName(_storeLocation) + "\nPassword: " + (GetMaskSensitiveData() ? _JPe : _storePassword));
+            LogInfo("Opening certificate store: \nStore Type: " + CertificateHelper.GetFormatName(_storeLocation) + "\nPassword: " + (GetMaskSensitiveData() ? PasswordMask : _storePassword));
             LogContent(_storeContent, "Store content");
             IPdfDocumentHandle store = null;
 
@@ -2970,7 +2970,7 @@ namespace PdfSigning2
             // Outside the native API, any chain certificate that is not valid at
             // CertValidateTimePoint sets bit 0x01 before ValidateChain adds its own results. The
             // same status and info are then written for every certificate in the chain.
-            if (_pQD() && !CanUseNativeApi())
+            if (RunningOnWindows() && !CanUseNativeApi())
             {
 
                 for (int i = 0; i < chain.Length; i++)
@@ -2984,7 +2984,7 @@ namespace PdfSigning2
                 }
             }
 
-            CertificateHelper.ValidateChain(chain, _Hbd && !UseInternalSecurityApi, _searchMachineStore, _caCertFilePaths, trustStatus, trustInfo);
+            CertificateHelper.ValidateChain(chain, PlatformApiEnabled && !UseInternalSecurityApi, _searchMachineStore, _caCertFilePaths, trustStatus, trustInfo);
 
             foreach (Certificate2 certificate in chain)
             {
@@ -3167,8 +3167,8 @@ namespace PdfSigning2
                 return;
             }
 
-            // A message ending with _coE loses its last two characters before it is raised.
-            if (message.EndsWith(_coE, StringComparison.Ordinal))
+            // A message ending with CrLfText loses its last two characters before it is raised.
+            if (message.EndsWith(CrLfText, StringComparison.Ordinal))
             {
 
                 message = message.Substring(0, message.Length - 2);

@@ -10,7 +10,7 @@ namespace PdfSigning2 {
 internal class CngSymmetricProvider : SymmetricTransformBase {
 
     public override void InitializeCipher(string a, byte[] b, byte[] c, bool d, System.Security.Cryptography.CipherMode e, System.Security.Cryptography.PaddingMode o, string p) {
-        if(!PdfConstants._pQD()) {
+        if(!PdfConstants.RunningOnWindows()) {
             throw new System.Security.Cryptography.CryptographicException("CNG implementation is only applicable on Windows.");
         }
 

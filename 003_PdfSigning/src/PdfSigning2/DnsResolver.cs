@@ -845,7 +845,7 @@ namespace PdfSigning2
 				int answerCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
 				int authorityCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
 				int additionalCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-				ProtocolLog("\t\tquestions = " + questionCount.ToString() + ", answers = " + answerCount.ToString() + ", authority records = " + authorityCount.ToString() + ", additional = " + additionalCount.ToString() + _coE);
+				ProtocolLog("\t\tquestions = " + questionCount.ToString() + ", answers = " + answerCount.ToString() + ", authority records = " + authorityCount.ToString() + ", additional = " + additionalCount.ToString() + CrLfText);
 				// Names may use compression pointers into any earlier part of the message, so the
 				// whole packet is copied for ReadName to follow them.
 				responseBuffer._Ge(a, a.Length);
@@ -1119,10 +1119,10 @@ namespace PdfSigning2
 				{
 					return useDnsApi.ToString();
 				}
-				else if (!PdfConstants._pQD() && a._vpg()) 
+				else if (!PdfConstants.RunningOnWindows() && a._vpg()) 
 				{
 					string message = "UseDNSAPIDLL is not supported on this operating system.";
-					throw new EngineException(_hGh, message);
+					throw new EngineException(ErrorNotAvailable, message);
 				}
 				useDnsApi = a._vpg();
 			}
@@ -1137,7 +1137,7 @@ namespace PdfSigning2
 		{
 			if (protocolLogEnabled)
 			{
-				protocolLog.AppendStr(a + _coE);
+				protocolLog.AppendStr(a + CrLfText);
 			}
 			LogTrace(a, "Info");
 		}

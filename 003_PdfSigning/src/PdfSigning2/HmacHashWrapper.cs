@@ -15,7 +15,7 @@ namespace PdfSigning2 {
       if (name.Equals("hmacsha1")) {
         _algorithm = new HMACSHA1();
       }
-      if (PdfConstants._pQD()) {
+      if (PdfConstants.RunningOnWindows()) {
         bool isSupported = (Environment.OSVersion.Version.Major > 5) && (Environment.OSVersion.Platform != PlatformID.WinCE);
         if (isSupported) {
           if (name.Equals("hmacsha256")) {

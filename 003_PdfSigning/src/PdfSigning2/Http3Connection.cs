@@ -154,7 +154,7 @@ namespace PdfSigning2 {
 			// 443 gives "host", while https on port 8443 gives "host:8443".
 			headers.Add(client._PbC() + ((client._EiA() == defaultPort) ? "" : (":" + client._EiA())));
 
-			foreach (String line in StringHelper.SplitUntrimmed(client._7ne(method, false), _coE)) {
+			foreach (String line in StringHelper.SplitUntrimmed(client._7ne(method, false), CrLfText)) {
 				int colon = line.IndexOf((":"), StringComparison.Ordinal);
 				if (colon >= 0) {
 					String name = StringHelper.SubstringBetween(line, 0, colon).Trim();
@@ -285,7 +285,7 @@ namespace PdfSigning2 {
 				Http3Frame frame = (Http3Frame)frames[i];
 				frame.Write(buffer);
 				if (i > 0) {
-					log.Append(_coE);
+					log.Append(CrLfText);
 				}
 
 				log.Append("Sending (StreamId:" + streamId + ", StreamName:" + GetStreamName(streamId) + ")\r\n==> " + frame);

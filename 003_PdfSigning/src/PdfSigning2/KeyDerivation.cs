@@ -22,7 +22,7 @@ namespace PdfSigning2 {
 		/// outputs are XORed.
 		/// </summary>
 		public static byte[] ComputeTlsPrf(byte[] k, byte[] data, int length) {
-			if (PdfConstants._mGH) throw new CryptographicException("Not supported in FIPS compliance mode.");
+			if (PdfConstants.FipsEnabled) throw new CryptographicException("Not supported in FIPS compliance mode.");
 			int secretLength = k.Length;
 			// An odd length makes the halves share the middle byte, e.g. 5 bytes gives halves 0..2
 			// and 2..4.

@@ -270,7 +270,7 @@ namespace PdfSigning2
 				{
 					builder.AppendStr(_OLc._KCF(prefix,header.GetValue(),Int32.MaxValue));
 				}
-				builder.AppendStr(_coE);
+				builder.AppendStr(CrLfText);
 			}
 
 			return builder._q4D();

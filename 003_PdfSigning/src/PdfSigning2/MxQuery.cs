@@ -61,7 +61,7 @@ private void Initialize() {
 }
 
 private bool ReadServerFromRegistry(string keyPath) {
-  if (PdfConstants._pQD()) {
+  if (PdfConstants.RunningOnWindows()) {
     string servers = DnsHelper.ReadRegistryDnsServer (keyPath);
     if (servers.Length > 0) {
       // The registry value may list several servers split by spaces or commas; only the first is
@@ -76,7 +76,7 @@ private bool ReadServerFromRegistry(string keyPath) {
 }
 
 private bool UseSystemDnsServer() {
-  if (PdfConstants._pQD()) {
+  if (PdfConstants.RunningOnWindows()) {
     string server = DnsHelper.GetSystemDnsServer ();
     if (server != null) {
       SetServer (server);

@@ -36,10 +36,10 @@ namespace PdfSigning2
         internal const int NotImplementedError = 702;
         internal const int ErrorUnsupported = 702;
         internal const int ErrorUnsupportedOperation = 702;
-        internal const int _hGh = 702;
+        internal const int ErrorNotAvailable = 702;
         internal const int ErrorUnavailable = 9999;
         internal const int FipsNotSupportedError = 9999;
-        internal const int _85d = 9999;
+        internal const int ErrorFipsUnsupported = 9999;
         internal const int _PJh = 303;
         internal const int _xVD = 304;
         internal const int ReadErrorCode = 305;
@@ -71,10 +71,10 @@ namespace PdfSigning2
 
         /// <summary>Line end of the text protocols (HTTP, MIME, JSON output).</summary>
         internal const string LineEnding = "\r\n";
-        internal const string _coE = LineEnding;
+        internal const string CrLfText = LineEnding;
         internal static string LineSeparator = LineEnding;
         /// <summary>Shown in logs in place of a password.</summary>
-        internal const string _JPe = "******";
+        internal const string PasswordMask = "******";
 
         // ------------------------------------------------------------ process-wide settings
 
@@ -92,13 +92,13 @@ namespace PdfSigning2
         // UsePlatformSecurityApi under the names its readers use. UseInternalSecurityApi is
         // true while the platform API is in use, as SecureTcpClient sets and reads it.
         internal static bool UseInternalSecurityApi { get { return UsePlatformSecurityApi; } set { UsePlatformSecurityApi = value; } }
-        internal static bool _Hbd { get { return UsePlatformSecurityApi; } }
+        internal static bool PlatformApiEnabled { get { return UsePlatformSecurityApi; } }
         internal static bool ServerMode { get { return UsePlatformSecurityApi; } }
 
         // UseFipsCompliantApi under the names its readers use.
         internal static bool FipsMode { get { return UseFipsCompliantApi; } }
         internal static bool IsFipsMode { get { return UseFipsCompliantApi; } }
-        internal static bool _mGH { get { return UseFipsCompliantApi; } }
+        internal static bool FipsEnabled { get { return UseFipsCompliantApi; } }
         internal static bool UseAes { get { return UseFipsCompliantApi; } }
         internal static bool UseCng { get { return UseFipsCompliantApi; } }
         internal static bool ExtendedCipherNames { get { return UseFipsCompliantApi; } }
@@ -114,8 +114,8 @@ namespace PdfSigning2
 
         internal static bool IsWindows() { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows); }
         internal static bool IsMacOS() { return RuntimeInformation.IsOSPlatform(OSPlatform.OSX); }
-        internal static bool _pQD() { return IsWindows(); }
-        internal static bool _lzD() { return IsMacOS(); }
+        internal static bool RunningOnWindows() { return IsWindows(); }
+        internal static bool RunningOnMacOS() { return IsMacOS(); }
         // Windows-only facilities: the registry's daylight-saving switch and per-socket keep-alive values.
         internal static bool UseDaylightAdjustment() { return IsWindows(); }
         internal static bool SupportsKeepAliveValues() { return IsWindows(); }

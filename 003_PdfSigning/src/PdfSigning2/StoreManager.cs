@@ -504,7 +504,7 @@ return null;
 			return IntPtr.Zero;
 		}
 		public void ReleaseDocument(IntPtr handle){
-			throw new EngineException(_hGh, "Functionality not available");
+			throw new EngineException(ErrorNotAvailable, "Functionality not available");
 		}
 		public int GetPageCount(){
 			return -1;
@@ -538,8 +538,8 @@ if(subject.Equals(issuer))
 				return;
 			CertificateManager manager = new CertificateManager(null, new Object());
 			String[] userStores = null;
-if(PdfConstants._pQD())
-				userStores = StringHelper._FgB(manager.ListCurrentUserStores(), _coE, true, false);
+if(PdfConstants.RunningOnWindows())
+				userStores = StringHelper._FgB(manager.ListCurrentUserStores(), CrLfText, true, false);
 else
 				userStores = new string[] {"My", "AddressBook", "AuthRoot", "CertificateAuthority", "TrustedPeople", "TrustedPublisher", "Root", "Intermediate"};
 			// Current-user stores are searched before machine stores. The first candidate whose
@@ -567,8 +567,8 @@ if(CertificateHelper.VerifyCertificate(certificate.RawData, encoded)){
 			}
 			// Reached only when no current-user store held a verifying issuer.
 			String[] machineStores = null;
-if(PdfConstants._pQD())
-				machineStores = StringHelper._FgB(manager.ListLocalMachineStores(), _coE, true, false);
+if(PdfConstants.RunningOnWindows())
+				machineStores = StringHelper._FgB(manager.ListLocalMachineStores(), CrLfText, true, false);
 else
 				machineStores = new string[] {"Root"};
 			for(int i = 0; i < machineStores.Length; i++){

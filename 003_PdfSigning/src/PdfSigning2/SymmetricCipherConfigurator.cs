@@ -15,23 +15,23 @@ namespace PdfSigning2 {
             _35 = null;
             string name = algname.ToLower();
             if(name.Equals("aes")) {
-                // The CNG implementation is chosen only when PdfConstants._pQD() holds and the
+                // The CNG implementation is chosen only when PdfConstants.RunningOnWindows() holds and the
                 // request needs CFB with a feedback size other than 8, CFB8 with no padding, XTS,
                 // GCTR or zero padding; every other case uses the platform Aes.
-                if(PdfConstants._pQD() && ((CipherMode.CFB == mode && !symOptions.Contains("FeedbackSize=8")) ||
+                if(PdfConstants.RunningOnWindows() && ((CipherMode.CFB == mode && !symOptions.Contains("FeedbackSize=8")) ||
                         (CipherMode.CFB == mode && symOptions.Contains("FeedbackSize=8") && PaddingMode.None == padding) ||
                         (ModeXts == mode || ModeGctr == mode || PaddingMode.Zeros == padding)))
                     _35 = new CngAes();
                 else _35 = Aes.Create();
             } else if(name.Equals("3des") || name.Equals("tripledes")) {
-                if(PdfConstants._pQD() && ((CipherMode.CFB == mode && !symOptions.Contains("FeedbackSize=8")) ||
+                if(PdfConstants.RunningOnWindows() && ((CipherMode.CFB == mode && !symOptions.Contains("FeedbackSize=8")) ||
                         (CipherMode.CFB == mode && symOptions.Contains("FeedbackSize=8") && PaddingMode.None == padding)
                         || PaddingMode.Zeros == padding))
                     _35 = new TripleDesAlgorithm();
                 else _35 = TripleDES.Create();
             }
             else if(name.Equals("aes-gcm"))
-                 if(PdfConstants._pQD()) _35 = new CngAesGcm();
+                 if(PdfConstants.RunningOnWindows()) _35 = new CngAesGcm();
             if(_35 == null) throw new CryptographicException("Could not create symmetric algorithm: \""+algname+"\" not supported.");
             long tweak = 0;
             int dunitLen = 0;
