@@ -1156,9 +1156,9 @@ namespace PdfSigning2
 		{
 			try
 			{
-				// The named provider is used only when CryptoProviderFactory._uYG holds; otherwise
+				// The named provider is used only when CryptoProviderFactory.UseFipsProvider holds; otherwise
 				// the default lookup is used.
-				return CryptoProviderFactory._uYG() ? KeyFactory._KfG(oid, "BCFIPS") : KeyFactory._uiD(oid);
+				return CryptoProviderFactory.UseFipsProvider() ? KeyFactory._KfG(oid, "BCFIPS") : KeyFactory.ForAlgorithm(oid);
 			}
 			catch (System.Exception ex)
 			{

@@ -30,7 +30,7 @@ namespace PdfSigning2
         /// <summary>
         /// True when keys are to be built by the FIPS provider.
         /// </summary>
-        public static bool _uYG()
+        public static bool UseFipsProvider()
         {
             return IsFipsMode();
         }

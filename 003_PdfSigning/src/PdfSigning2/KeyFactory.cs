@@ -35,7 +35,7 @@ namespace PdfSigning2
             throw new Exception("Unsupported key factory algorithm: " + algorithm);
         }
 
-        public static KeyFactory _uiD(string algorithm) => GetInstance(algorithm);                     // GetInstance
+        public static KeyFactory ForAlgorithm(string algorithm) => GetInstance(algorithm);                     // GetInstance
         public static KeyFactory _KfG(string algorithm, string provider) => GetInstance(algorithm, provider);
 
         public abstract EcParameters GeneratePublic(AsymmetricKeyParameter keySpec);
@@ -44,7 +44,7 @@ namespace PdfSigning2
 
         public EcParameters CreatePublicKey(AsymmetricKeyParameter keySpec) => GeneratePublic(keySpec);
         public IPdfObject CreateKey(AsymmetricKeyParameter keySpec) => GeneratePrivate(keySpec);
-        public EcParameters _W7h(AsymmetricKeyParameter keySpec) => GeneratePublic(keySpec);          // public key
-        public IPdfObject _g5E(AsymmetricKeyParameter keySpec) => GeneratePrivate(keySpec);           // private key
+        public EcParameters BuildPublicKey(AsymmetricKeyParameter keySpec) => GeneratePublic(keySpec);          // public key
+        public IPdfObject BuildPrivateKey(AsymmetricKeyParameter keySpec) => GeneratePrivate(keySpec);           // private key
     }
 }

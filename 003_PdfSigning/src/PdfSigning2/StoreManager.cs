@@ -448,15 +448,15 @@ if(key is RSA){
 					AsymmetricKeyParameter keyParameter = new RsaKeyParameters2(new BigNumber(1,rsaParameters.Modulus), new BigNumber(1,rsaParameters.Exponent),
 					new BigNumber(1,rsaParameters.D), new BigNumber(1,rsaParameters.P), new BigNumber(1,rsaParameters.Q), 
 					new BigNumber(1,rsaParameters.DP), new BigNumber(1,rsaParameters.DQ), new BigNumber(1,rsaParameters.InverseQ));
-					var rsaFactory = KeyFactory._uiD("RSA");
-					return rsaFactory._g5E(keyParameter);	
+					var rsaFactory = KeyFactory.ForAlgorithm("RSA");
+					return rsaFactory.BuildPrivateKey(keyParameter);	
 }
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(true);
 					AsymmetricKeyParameter dsaKeyParameter = new DsaPrivateKeySpec(new BigNumber(1,dsaParameters.X),
 						new BigNumber(1,dsaParameters.P),new BigNumber(1,dsaParameters.Q),new BigNumber(1,dsaParameters.G));
-					var dsaFactory = KeyFactory._uiD("DSA");
-					return dsaFactory._g5E(dsaKeyParameter);		
+					var dsaFactory = KeyFactory.ForAlgorithm("DSA");
+					return dsaFactory.BuildPrivateKey(dsaKeyParameter);		
 }
 }
 			return null;
@@ -484,8 +484,8 @@ if(key is RSA){
 					BigNumber modulus = new BigNumber(1,rsaParameters.Modulus);
 					BigNumber exponent = new BigNumber(1,rsaParameters.Exponent);
 					AsymmetricKeyParameter keyParameter = new AsymmetricKeyPair(modulus, exponent);
-					var rsaFactory = KeyFactory._uiD("RSA");
-					return rsaFactory._W7h(keyParameter);
+					var rsaFactory = KeyFactory.ForAlgorithm("RSA");
+					return rsaFactory.BuildPublicKey(keyParameter);
 }
 else if(key is DSA){
 					DSAParameters dsaParameters = ((DSA)key).ExportParameters(false);
@@ -494,8 +494,8 @@ else if(key is DSA){
 					BigNumber q = new BigNumber(1,dsaParameters.Q);
 					BigNumber g = new BigNumber(1,dsaParameters.G);
 					AsymmetricKeyParameter dsaKeyParameter = new DsaPublicKeySpec(y, p, q, g);
-					var dsaFactory = KeyFactory._uiD("DSA");
-					return dsaFactory._W7h(dsaKeyParameter);
+					var dsaFactory = KeyFactory.ForAlgorithm("DSA");
+					return dsaFactory.BuildPublicKey(dsaKeyParameter);
 }
 }
 return null;
