@@ -1347,8 +1347,8 @@ namespace PdfSigning2 {
 							// OpenSSH notation for ECDSA algorithms, as defined in RFC 5656, sections 6 - 8
 							CurveNames point = new CurveNames();
 							point._bYD = EcKeyData.GetCurveIdFromParams(ecKey.GetElement());
-							point._6wf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineXCoord()), point._wHC()); // Qx
-							point._UVf = CurveNames._W9A(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineYCoord()), point._wHC()); // Qy
+							point._6wf = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineXCoord()), point.CoordinateLength()); // Qx
+							point._UVf = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineYCoord()), point.CoordinateLength()); // Qy
 							String curveName = EcKeyData.GetCurveName(point._bYD);
 							blob.WriteString("ecdsa-sha2-" + curveName);
 							blob.WriteString(curveName);
@@ -1361,7 +1361,7 @@ namespace PdfSigning2 {
 						if (edKey != null) {
 							CurveNames point = new CurveNames();
 							point._bYD = edKey.GetAlgorithmParams().GetAlgorithmId();
-							point._xwG = edKey.GetPublicKeyBytes();
+							point.PublicValue = edKey.GetPublicKeyBytes();
 							// Curve id 3 selects ssh-ed25519; any other id is written as
 							// ssh-ed448.
 							if (point._bYD == 3) {
@@ -1370,7 +1370,7 @@ namespace PdfSigning2 {
 							else {
 								blob.WriteString("ssh-ed448");
 							}
-							blob.WriteBlob(point._xwG);
+							blob.WriteBlob(point.PublicValue);
 						}
 					}
 				}

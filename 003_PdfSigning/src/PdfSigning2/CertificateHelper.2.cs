@@ -268,7 +268,7 @@ namespace PdfSigning2
 			}
 			else if (keyType == 4)
 			{
-				signatureOid = key.EdDsaKey._pZE();
+				signatureOid = key.EdDsaKey.GetOid();
 			}
 			VersionNumber version = new VersionNumber();
 			version.intValue = 2;
@@ -397,7 +397,7 @@ namespace PdfSigning2
 			}
 			else if (key.IsEdDsa())
 			{
-				request.second.AlgorithmOid.oidString = key.EdDsaKey._pZE();
+				request.second.AlgorithmOid.oidString = key.EdDsaKey.GetOid();
 				request.second.Parameters.SetConstructed(false);
 			}
 			byte[] signature = null;

@@ -774,12 +774,12 @@ namespace PdfSigning2
 				return "";
 			}
 
-			// A private export also needs _e4e to hold; otherwise the public form is written even
+			// A private export also needs HoldsPrivateKey to hold; otherwise the public form is written even
 			// when publicOnly is false.
-			bool writePrivate = !publicOnly && key._e4e();
+			bool writePrivate = !publicOnly && key.HoldsPrivateKey();
 
 			BerCodec encoder = new BerCodec();
-			int coordinateLength = key._wHC();
+			int coordinateLength = key.CoordinateLength();
 
 			encoder.BeginSequence();
 
@@ -793,7 +793,7 @@ namespace PdfSigning2
 			encoder.BeginSequence();
 			// This is id-ecPublicKey followed by the named curve OID as the algorithm parameters.
 			encoder.WriteOid("1.2.840.10045.2.1");
-			encoder.WriteOid(key._pZE());
+			encoder.WriteOid(key.GetOid());
 			encoder.EndSequence();
 
 			if (writePrivate)
@@ -817,8 +817,8 @@ namespace PdfSigning2
 					// The point is written in uncompressed form: a 0x04 prefix, then X and Y, each
 					// padded to coordinateLength. For a 32-byte coordinate that gives 65 bytes.
 					point._qvE(0x04);
-					point._4pc(CurveNames._W9A(key._6wf, coordinateLength));
-					point._4pc(CurveNames._W9A(key._UVf, coordinateLength));
+					point._4pc(CurveNames.LeftPad(key._6wf, coordinateLength));
+					point._4pc(CurveNames.LeftPad(key._UVf, coordinateLength));
 
 					// 0xa1 is the explicit context tag [1] for the optional publicKey field.
 					encoder.BeginTaggedContent(0xa0 | 0x01);
@@ -835,8 +835,8 @@ namespace PdfSigning2
 				ByteBuffer2 point = new ByteBuffer2();
 
 				point._qvE(0x04);
-				point._4pc(CurveNames._W9A(key._6wf, coordinateLength));
-				point._4pc(CurveNames._W9A(key._UVf, coordinateLength));
+				point._4pc(CurveNames.LeftPad(key._6wf, coordinateLength));
+				point._4pc(CurveNames.LeftPad(key._UVf, coordinateLength));
 
 				encoder.WriteUnsignedBytes(point._C5e(), 0x03);
 			}
@@ -865,8 +865,8 @@ namespace PdfSigning2
 
 			// A private key is written only when bytes exist and publicOnly is false. Otherwise
 			// the public key is exported.
-			bool writePrivate = !publicOnly && key._Ukb != null && key._Ukb.Length > 0;
-			bool hasPublicKey = key._xwG != null && key._xwG.Length > 0;
+			bool writePrivate = !publicOnly && key.PrivateValue != null && key.PrivateValue.Length > 0;
+			bool hasPublicKey = key.PublicValue != null && key.PublicValue.Length > 0;
 
 			BerCodec encoder = new BerCodec();
 			encoder.BeginSequence();
@@ -880,25 +880,25 @@ namespace PdfSigning2
 
 			encoder.BeginSequence();
 			// The algorithm identifier holds only the curve OID, with no parameters.
-			encoder.WriteOid(key._pZE());
+			encoder.WriteOid(key.GetOid());
 			encoder.EndSequence();
 
 			if (writePrivate)
 			{
 				encoder.BeginTaggedContent(0x04);
-				encoder.WriteBytes(key._Ukb, 0x04);
+				encoder.WriteBytes(key.PrivateValue, 0x04);
 				encoder.EndExplicitSequence();
 
 				if (hasPublicKey)
 				{
 					// 0x81 is the implicit context tag [1] for the optional public key, written
 					// after the private OCTET STRING.
-					encoder.WriteBytes(key._xwG, 0x80 | 0x01);
+					encoder.WriteBytes(key.PublicValue, 0x80 | 0x01);
 				}
 			}
 			else
 			{
-				encoder.WriteUnsignedBytes(key._xwG, 0x03);
+				encoder.WriteUnsignedBytes(key.PublicValue, 0x03);
 			}
 
 			encoder.EndSequence();

@@ -242,7 +242,7 @@ public const int ByteMask = 255;
    if (privateKey!=null) {
     domain=privateKey.GetElement();
     curveId=EcKeyData.GetCurveIdFromParams(domain);
-    keyData._clf=CurveNames._W9A(ToByteArray(privateKey.GetContextResult()),CurveNames.GetCoordinateLength(curveId));
+    keyData._clf=CurveNames.LeftPad(ToByteArray(privateKey.GetContextResult()),CurveNames.GetCoordinateLength(curveId));
    }
    if (publicKey!=null) {
     domain=publicKey.GetElement();
@@ -250,8 +250,8 @@ public const int ByteMask = 255;
      curveId=EcKeyData.GetCurveIdFromParams(domain);
     // Both public coordinates are sized with the same curve id, so the id must be known before
     // this point.
-    keyData._6wf=CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames.GetCoordinateLength(curveId));
-    keyData._UVf =CurveNames._W9A(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames.GetCoordinateLength(curveId));
+    keyData._6wf=CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames.GetCoordinateLength(curveId));
+    keyData._UVf =CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames.GetCoordinateLength(curveId));
     }
    if (domain!=null) {
     // A domain that maps to no known curve leaves the id at -1, which is rejected here rather than
@@ -286,13 +286,13 @@ public const int ByteMask = 255;
    if (privateKey!=null) {
     algorithm=(EdDsaAlgorithm)(privateKey.GetAlgorithmParams());
     curveId=algorithm.GetAlgorithmId();
-    keyData._Ukb=privateKey.GetPrivateKeyBytes();
+    keyData.PrivateValue=privateKey.GetPrivateKeyBytes();
    }
    if (publicKey!=null) {
     algorithm=(EdDsaAlgorithm)(publicKey.GetAlgorithmParams());
     // Keeps the private key's algorithm id when both halves are present.
     if (curveId==-1) curveId=algorithm.GetAlgorithmId();
-    keyData._xwG=publicKey.GetPublicKeyBytes();
+    keyData.PublicValue=publicKey.GetPublicKeyBytes();
    }
 
    if (curveId==-1) throw new EngineException(280, "Error decoding key: Unsupported EdDSA algorithm.");
@@ -1060,15 +1060,15 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    // version 1 and the public point under explicit tag 1 (161), with the curve OID as parameters.
    if (key._fBG()) {
     BerCodec codec=new BerCodec();
-    codec.WriteOctets(key._Ukb);
+    codec.WriteOctets(key.PrivateValue);
     info.PrivateKeyData.content=codec.EncodeToBytes();
-    info.PrivateKeyAlgorithm.AlgorithmOid.oidString=key._pZE();
+    info.PrivateKeyAlgorithm.AlgorithmOid.oidString=key.GetOid();
     info.PrivateKeyAlgorithm.Parameters.lengthKnown=false;
     info.attributes.lengthKnown=false;
     if (key._gpd()) {
      info.Version.intValue=1;
      BerCodec publicCodec=new BerCodec();
-     publicCodec.WriteBytesWithTag(key._xwG,129);
+     publicCodec.WriteBytesWithTag(key.PublicValue,129);
      info.rawAttributes=publicCodec.EncodeToBytes();
     }
    }
@@ -1076,7 +1076,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     BerCodec codec=new BerCodec();
     codec.BeginSequence();
     codec.WriteIntegerValue(1);
-    byte[] privateBytes=CurveNames._W9A(key._clf,CurveNames.GetCoordinateLength(key.GetCurrentCurveId()));
+    byte[] privateBytes=CurveNames.LeftPad(key._clf,CurveNames.GetCoordinateLength(key.GetCurrentCurveId()));
     codec.WriteBytesWithTag(privateBytes,4);
     byte[] publicBytes=key.GetEncodedPoint(false);
     codec.BeginTaggedContent(161);
@@ -1085,7 +1085,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     codec.EndSequence();
     info.PrivateKeyData.content=codec.EncodeToBytes();
     Asn1ObjectIdentifierElement curve=new Asn1ObjectIdentifierElement();
-    curve.oidString=key._pZE();
+    curve.oidString=key.GetOid();
     info.PrivateKeyAlgorithm.AlgorithmOid.oidString="1.2.840.10045.2.1";
     info.PrivateKeyAlgorithm.Parameters=curve;
     info.attributes.lengthKnown=true;

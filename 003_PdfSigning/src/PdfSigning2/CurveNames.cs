@@ -199,7 +199,7 @@ namespace PdfSigning2
         }
 
         public string GetCurveOid() => CurveOid;
-        public string _pZE() => CurveOid;
+        public string GetOid() => CurveOid;
 
         public void SetCurve(string curveOid)
         {
@@ -220,7 +220,7 @@ namespace PdfSigning2
         public byte[] PrivateKeyBytes { get { return privateValue; } set { privateValue = value; } }
         public byte[] privateKeyBytes { get { return privateValue; } set { privateValue = value; } }
         public byte[] _clf { get { return privateValue; } set { privateValue = value; } }
-        public byte[] _Ukb { get { return privateValue; } set { privateValue = value; } }
+        public byte[] PrivateValue { get { return privateValue; } set { privateValue = value; } }
         public byte[] GetPrivateKey() => privateValue;
         public byte[] GetPrivateKeyBytes() => privateValue;
 
@@ -240,7 +240,7 @@ namespace PdfSigning2
         /// The raw public key of an Edwards or Montgomery key.
         /// </summary>
         public byte[] RawPublicKey { get { return rawPublic; } set { rawPublic = value; } }
-        public byte[] _xwG { get { return rawPublic; } set { rawPublic = value; } }
+        public byte[] PublicValue { get { return rawPublic; } set { rawPublic = value; } }
 
         /// <summary>
         /// The public key: raw for an Edwards or Montgomery key, the uncompressed point for a
@@ -286,7 +286,7 @@ namespace PdfSigning2
         public bool _15f() => Kind == Weierstrass;
 
         public bool HasPrivateKey() => privateValue != null && privateValue.Length > 0;
-        public bool _e4e() => HasPrivateKey();
+        public bool HoldsPrivateKey() => HasPrivateKey();
         public bool HasPrivateValue() => HasPrivateKey();
 
         public bool HasPublicKey()
@@ -302,7 +302,7 @@ namespace PdfSigning2
 
         public int GetFieldLength() => GetCoordinateLength(curve);
         public int GetFieldSize() => GetCoordinateLength(curve);
-        public int _wHC() => GetCoordinateLength(curve);
+        public int CoordinateLength() => GetCoordinateLength(curve);
         public int GetKeySize() => GetKeySize(curve);
         public int GetKeySizeInBits() => GetKeySize(curve);
         public int GetKeySizeInBytes() => GetCoordinateLength(curve);
@@ -577,7 +577,7 @@ namespace PdfSigning2
         }
 
         public static byte[] PadToLength(byte[] data, int length) => PadLeft(data, length);
-        public static byte[] _W9A(byte[] data, int length) => PadLeft(data, length);
+        public static byte[] LeftPad(byte[] data, int length) => PadLeft(data, length);
 
         /// <summary>
         /// The OtherInfo of the SP 800-56A concatenation KDF: AlgorithmID || PartyUInfo ||

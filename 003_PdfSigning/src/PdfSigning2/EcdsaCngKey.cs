@@ -129,7 +129,7 @@ namespace PdfSigning2 {
       IntPtr provider = IntPtr.Zero;
       // The imported key stays in _keyHandle, but the provider is released straight after the
       // import.
-      ImportKeyBlob(_keyParams, keyParams._e4e(), false, ref _keyHandle, ref provider);
+      ImportKeyBlob(_keyParams, keyParams.HoldsPrivateKey(), false, ref _keyHandle, ref provider);
       NCryptApi._ush(ref provider);
     }
 
