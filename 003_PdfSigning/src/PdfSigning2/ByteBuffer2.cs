@@ -112,7 +112,7 @@ namespace PdfSigning2
         public void Write(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void Write(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
         public void WriteBytes(byte[] bytes) { Append(bytes, 0, bytes.Length); }
-        public void _4pc(byte[] bytes) { Append(bytes, 0, bytes.Length); }
+        public void AppendAll(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void _GND(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void _BMD(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
 
@@ -185,7 +185,7 @@ namespace PdfSigning2
 
         public static bool AreEqual(byte[] a, byte[] b) { return StringHelper.BytesEqual(a, b); }
         public static bool ArraysEqual(byte[] a, byte[] b) { return StringHelper.BytesEqual(a, b); }
-        public static bool _qtC(byte[] a, byte[] b) { return StringHelper.BytesEqual(a, b); }
+        public static bool SameBytes(byte[] a, byte[] b) { return StringHelper.BytesEqual(a, b); }
 
         /// <summary>True when count bytes of a from aOffset equal those of b from bOffset.</summary>
         public static bool RegionMatches(byte[] a, int aOffset, byte[] b, int bOffset, int count)
@@ -214,6 +214,6 @@ namespace PdfSigning2
         public static int IndexOf(byte[] bytes, byte[] pattern) { return IndexOf(bytes, pattern, 0, bytes.Length); }
         public static int Find(byte[] bytes, byte[] pattern) { return IndexOf(bytes, pattern); }
         public static int FindIndex(byte[] bytes, byte[] pattern) { return IndexOf(bytes, pattern); }
-        public static int _Pkg(byte[] bytes, byte[] pattern) { return IndexOf(bytes, pattern); }
+        public static int PositionOf(byte[] bytes, byte[] pattern) { return IndexOf(bytes, pattern); }
     }
 }

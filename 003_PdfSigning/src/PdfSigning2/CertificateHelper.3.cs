@@ -817,8 +817,8 @@ namespace PdfSigning2
 					// The point is written in uncompressed form: a 0x04 prefix, then X and Y, each
 					// padded to coordinateLength. For a 32-byte coordinate that gives 65 bytes.
 					point._qvE(0x04);
-					point._4pc(CurveNames.LeftPad(key._6wf, coordinateLength));
-					point._4pc(CurveNames.LeftPad(key._UVf, coordinateLength));
+					point.AppendAll(CurveNames.LeftPad(key._6wf, coordinateLength));
+					point.AppendAll(CurveNames.LeftPad(key._UVf, coordinateLength));
 
 					// 0xa1 is the explicit context tag [1] for the optional publicKey field.
 					encoder.BeginTaggedContent(0xa0 | 0x01);
@@ -835,8 +835,8 @@ namespace PdfSigning2
 				ByteBuffer2 point = new ByteBuffer2();
 
 				point._qvE(0x04);
-				point._4pc(CurveNames.LeftPad(key._6wf, coordinateLength));
-				point._4pc(CurveNames.LeftPad(key._UVf, coordinateLength));
+				point.AppendAll(CurveNames.LeftPad(key._6wf, coordinateLength));
+				point.AppendAll(CurveNames.LeftPad(key._UVf, coordinateLength));
 
 				encoder.WriteUnsignedBytes(point._C5e(), 0x03);
 			}

@@ -791,7 +791,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
   public static void CheckCertAgainstList(byte[] certBytes, List<Certificate2> trusted, int[] status){
    for (int i=0; i<trusted.Count; i++) {
     byte[] der=trusted[i].GetDerBytes();
-    if (ByteBuffer2._qtC(certBytes,der)) {
+    if (ByteBuffer2.SameBytes(certBytes,der)) {
      status[0]&=~32;
      return;
     }

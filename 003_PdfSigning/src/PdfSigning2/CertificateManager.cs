@@ -2695,7 +2695,7 @@ namespace PdfSigning2
 
             // The name ends at the first zero byte, so bytes left over from a longer earlier name
             // in the shared buffer are ignored.
-            int length = ByteBuffer2._Pkg(buffer, new byte[1]);
+            int length = ByteBuffer2.PositionOf(buffer, new byte[1]);
 
             return StringHelper._2fE(buffer, 0, length);
         }

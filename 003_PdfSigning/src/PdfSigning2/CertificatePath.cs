@@ -30,11 +30,11 @@ namespace PdfSigning2 {
 				if ((parser.PeekTag() & 0x20) == 0x20) {
 					parser.BeginElement(0xA0);
 					while (parser.HasMoreChildren()) {
-						PathValues._4pc(parser.ReadOctetString());
+						PathValues.AppendAll(parser.ReadOctetString());
 					}
 					parser.EndElement();
 				} else {
-					PathValues._4pc(parser.ReadOctetString());
+					PathValues.AppendAll(parser.ReadOctetString());
 				}
 			}
 

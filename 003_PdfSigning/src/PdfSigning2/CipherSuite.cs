@@ -1418,12 +1418,12 @@ namespace PdfSigning2 {
 
                 for (int u = 1; u <= p; u++) {
                     ByteBuffer2 v = new ByteBuffer2(t);
-                    v._4pc(c);
+                    v.AppendAll(c);
                     v._qvE((byte)(u & 0xff));
                     k.FinalizeProvider();
                     k.AppendHmacData(v._C5e(), true);
                     byte[] w = k.FinishHmac();
-                    s._4pc(w);
+                    s.AppendAll(w);
                     if (s._TgE() >= d) break;
                     t = w;
                 }

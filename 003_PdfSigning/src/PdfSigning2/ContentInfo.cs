@@ -30,7 +30,7 @@ namespace PdfSigning2 {
 
 					parser.BeginElement(0x24);
 					while (parser.HasMoreChildren()) {
-						pdf._4pc(parser.ReadRawContent());
+						pdf.AppendAll(parser.ReadRawContent());
 					}
 					parser.EndElement();
 

@@ -1309,7 +1309,7 @@ namespace PdfSigning2
 			ByteBuffer2 packet = new ByteBuffer2();
 			packet._qvE((byte)((a.Length >> 8) & 0xFF));
 			packet._qvE((byte)(a.Length & 0xFF));
-			packet._4pc(a);
+			packet.AppendAll(a);
 			SendBytes(
 				packet._C5e()
 			);
@@ -1488,7 +1488,7 @@ namespace PdfSigning2
 			{
 				buffer = (ByteBuffer2)(SystemUtilities.GetSynchronized(pending, key));
 			}
-			buffer._4pc(data);
+			buffer.AppendAll(data);
 			int messageLength = StringHelper._qCg(
 				buffer._C5e(),
 				0,

@@ -615,7 +615,7 @@ namespace PdfSigning2
 			{
 				ByteBuffer2 buffer=new ByteBuffer2();
 				buffer._GND(reader.ReadAllBytes());
-				buffer._4pc(PdfConstants._BXG);
+				buffer.AppendAll(PdfConstants._BXG);
 				headerBytes=buffer._C5e();
 			}
 
@@ -683,7 +683,7 @@ namespace PdfSigning2
 						partHeader=reader.ReadAllBytes();
 						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper._Tbf("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants._BXG)) {
 							ByteBuffer2 prefixed=new ByteBuffer2(PdfConstants._BXG);
-							prefixed._4pc(partHeader);
+							prefixed.AppendAll(partHeader);
 							partHeader=prefixed._C5e();
 						}
 					}
@@ -700,7 +700,7 @@ namespace PdfSigning2
 					{
 						ByteBuffer2 trimmed=new ByteBuffer2();
 						trimmed._BMD(partHeader,2,partHeader.Length-2);
-						trimmed._4pc(PdfConstants._BXG);
+						trimmed.AppendAll(PdfConstants._BXG);
 
 						// The line break that follows the delimiter is not part of the part, so
 						// the recorded start moves past its 2 bytes.

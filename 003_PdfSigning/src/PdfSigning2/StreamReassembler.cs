@@ -49,7 +49,7 @@ namespace PdfSigning2
 				else
 				{
 					ByteBuffer2 nd = new ByteBuffer2();
-					nd._4pc(data);
+					nd.AppendAll(data);
 					long next = trimPos + trimLen;
 					NodeList2.Node cur;
 					for (cur = segments.GetFirst(); cur != null; cur = cur.Next)
