@@ -2511,7 +2511,7 @@ namespace PdfSigning2
             if (!RunningOnWindows())
             {
 
-                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo._bmC() + ".");
+                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo.PlatformName() + ".");
             }
 
             IPdfDocumentHandle store = OpenStore();
@@ -2609,7 +2609,7 @@ namespace PdfSigning2
                 return _output + "";
             }
 
-            var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
+            var message = "Functionality not available on " + PlatformInfo.PlatformName() + ".";
 
             throw new EngineException(ErrorNotAvailable, message);
         }
@@ -2679,7 +2679,7 @@ namespace PdfSigning2
         {
             if (!RunningOnWindows())
             {
-                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo._bmC() + ".");
+                throw new EngineException(ErrorNotAvailable, "Functionality not available on " + PlatformInfo.PlatformName() + ".");
             }
             if (CngKeyExists(keyName, _kspName))
             {
@@ -2743,7 +2743,7 @@ namespace PdfSigning2
             if (!RunningOnWindows())
             {
 
-                var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
+                var message = "Functionality not available on " + PlatformInfo.PlatformName() + ".";
 
                 throw new EngineException(ErrorNotAvailable, message);
             }
@@ -2781,7 +2781,7 @@ namespace PdfSigning2
             if (!RunningOnWindows())
             {
 
-                var message = "Functionality not available on " + PlatformInfo._bmC() + ".";
+                var message = "Functionality not available on " + PlatformInfo.PlatformName() + ".";
 
                 throw new EngineException(ErrorNotAvailable, message);
             }

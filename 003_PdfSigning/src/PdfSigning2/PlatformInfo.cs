@@ -30,7 +30,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// The platform name, as GetPlatformName gives it.
     /// </summary>
-    internal static string _bmC() {
+    internal static string PlatformName() {
       return GetPlatformName();
     }
 
