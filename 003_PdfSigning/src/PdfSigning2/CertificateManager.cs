@@ -2594,8 +2594,8 @@ namespace PdfSigning2
                         // for it.
                         container.AcquireContextCore(_cspName, containerName, 0);
 
-                        _GGe(container, 1, containerName);
-                        _GGe(container, 2, containerName);
+                        WriteCspKeyList(container, 1, containerName);
+                        WriteCspKeyList(container, 2, containerName);
                     }
                     catch
                     {
@@ -2604,7 +2604,7 @@ namespace PdfSigning2
                     }
                 }
 
-                _M2c(_kspName);
+                WriteCngKeyList(_kspName);
 
                 return _output + "";
             }
@@ -2617,7 +2617,7 @@ namespace PdfSigning2
         // Writes one KeyList row for the container's key of the given spec (1 AT_KEYEXCHANGE,
         // 2 AT_SIGNATURE), with its ALG_ID (KP_ALGID) and bit length (KP_KEYLEN); nothing when the
         // container holds no key of that spec.
-        private void _GGe(CspKeyContainer container, int keySpec, string containerName)
+        private void WriteCspKeyList(CspKeyContainer container, int keySpec, string containerName)
         {
             if (!container.TryGetUserKey(keySpec))
             {
@@ -2642,7 +2642,7 @@ namespace PdfSigning2
         }
 
         // Writes one KeyList row per key of a CNG key storage provider.
-        private void _M2c(string providerName)
+        private void WriteCngKeyList(string providerName)
         {
             IntPtr provider = IntPtr.Zero;
             try
