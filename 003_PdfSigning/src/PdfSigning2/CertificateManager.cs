@@ -1950,21 +1950,21 @@ namespace PdfSigning2
                     else if (certStore.HasPkcs12Entry())
                     {
 
-                        store._5IC(certStore.GetSelectedRawBytes(), subject, password, _importCertAction);
+                        store.ImportFromPfx(certStore.GetSelectedRawBytes(), subject, password, _importCertAction);
                     }
 
                     // PFX
                     else if (certStore.HasCertPackEntry())
                     {
 
-                        store._lPd(certStore.StoredBytes(), subject, _importCertAction);
+                        store.ImportFromPkcs7(certStore.StoredBytes(), subject, _importCertAction);
                     }
 
                     // X509
                     else if (certStore.HasCertEntry())
                     {
 
-                        store._dlG(certStore.GetCertificateHash(), _importCertAction);
+                        store.ImportEncoded(certStore.GetCertificateHash(), _importCertAction);
                     }
 
                     // Unsupported

@@ -491,7 +491,7 @@ namespace PdfSigning2
 		}
 
 		// Imports the certificate matching subject, with its private key, from PKCS#12 data.
-		internal void _5IC(byte[] pkcs12, string subject, string password, int addDisposition)
+		internal void ImportFromPfx(byte[] pkcs12, string subject, string password, int addDisposition)
 		{
 			nint pfxStore;
 			try
@@ -506,7 +506,7 @@ namespace PdfSigning2
 		}
 
 		// Imports the certificate matching subject from a PKCS#7 certificate collection.
-		internal void _lPd(byte[] pkcs7, string subject, int addDisposition)
+		internal void ImportFromPkcs7(byte[] pkcs7, string subject, int addDisposition)
 		{
 			nint p7bStore;
 			try
@@ -521,7 +521,7 @@ namespace PdfSigning2
 		}
 
 		// Imports one DER-encoded certificate.
-		internal void _dlG(byte[] encoded, int addDisposition)
+		internal void ImportEncoded(byte[] encoded, int addDisposition)
 		{
 			nint context = IntPtr.Zero;
 			AddEncodedToStore(encoded, addDisposition, ref context);
