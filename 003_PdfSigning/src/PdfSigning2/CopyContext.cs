@@ -90,7 +90,7 @@ namespace PdfSigning2
 					output = Ascii(Convert.ToBase64String(input).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
 					break;
 				case FormatHex:
-					output = _lNF(input, true);
+					output = HexDigitBytes(input, true);
 					break;
 				case FormatQuotedPrintable:
 					output = EncodeQuotedPrintable(input);
@@ -155,14 +155,14 @@ namespace PdfSigning2
 		}
 
 		/// <summary>Hex digits of data as ASCII bytes, upper or lower case.</summary>
-		internal static byte[] _lNF(byte[] data, bool upperCase)
+		internal static byte[] HexDigitBytes(byte[] data, bool upperCase)
 		{
 			string hex = Convert.ToHexString(data);
 			return Ascii(upperCase ? hex : hex.ToLowerInvariant());
 		}
 
 		/// <summary>The byte written as two hex digits at data[offset] (as in a "%41" escape).</summary>
-		internal static byte _GKF(byte[] data, int offset)
+		internal static byte ReadHexByte(byte[] data, int offset)
 		{
 			if (offset + 1 >= data.Length)
 			{
@@ -193,7 +193,7 @@ namespace PdfSigning2
 			byte[] result = new byte[digitBytes.Length / 2];
 			for (int i = 0; i < result.Length; i++)
 			{
-				result[i] = _GKF(digitBytes, i * 2);
+				result[i] = ReadHexByte(digitBytes, i * 2);
 			}
 			return result;
 		}
@@ -277,7 +277,7 @@ namespace PdfSigning2
 				}
 				if (i + 2 < data.Length && IsHex(data[i + 1]) && IsHex(data[i + 2]))
 				{
-					result.WriteByte(_GKF(data, i + 1));
+					result.WriteByte(ReadHexByte(data, i + 1));
 					i += 2;
 					continue;
 				}

@@ -143,7 +143,7 @@ namespace PdfSigning2
 
         public static string EncodeKey(byte[] id)
         {
-            return StringHelper.BytesAsText(CopyContext._lNF(id, true));
+            return StringHelper.BytesAsText(CopyContext.HexDigitBytes(id, true));
         }
 
         public bool MatchesSessionId(byte[] id)

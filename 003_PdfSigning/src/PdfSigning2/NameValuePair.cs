@@ -258,7 +258,7 @@ namespace PdfSigning2
 				// 37 is '%'. The next two bytes are read as one escaped byte and skipped.
 				if (ch == 37)
 				{
-					ch = CopyContext._GKF(bytes, pos);
+					ch = CopyContext.ReadHexByte(bytes, pos);
 					pos += 2;
 				}
 				buffer._qvE(ch);
