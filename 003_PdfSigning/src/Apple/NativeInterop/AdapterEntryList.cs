@@ -17,11 +17,11 @@ namespace Apple.NativeInterop {
 
 			// Here the too-small signal is 122, unlike the adapter info call; the updated size is
 			// used once for a retry.
-			var result = NativeCalls._JcB(p, ref size);
+			var result = NativeCalls.QueryInterfaceInfo(p, ref size);
 
 			if (result == 122) {
 				ReAlloc(size);
-				result = NativeCalls._JcB(p, ref size);
+				result = NativeCalls.QueryInterfaceInfo(p, ref size);
 			}
 
 			if (result != 0)

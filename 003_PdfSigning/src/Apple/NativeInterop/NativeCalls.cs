@@ -34,7 +34,7 @@ namespace Apple.NativeInterop {
 		/// GetInterfaceInfo: the index and name of each adapter (IP_INTERFACE_INFO).
 		/// </summary>
 		[DllImport(IpHlpApiLibrary, EntryPoint = "GetInterfaceInfo")]
-		internal static extern int _JcB(IntPtr interfaceInfo, ref int outBufLen);
+		internal static extern int QueryInterfaceInfo(IntPtr interfaceInfo, ref int outBufLen);
 
 		/// <summary>
 		/// GetAdaptersInfo: the IPv4 adapter list (IP_ADAPTER_INFO chain).
