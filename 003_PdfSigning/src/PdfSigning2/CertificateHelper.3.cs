@@ -1101,7 +1101,7 @@ namespace PdfSigning2
 			{
 				Asn1Element curveOid;
 				// For a bit-string key the curve OID is read from the parameters when their length
-				// is known; otherwise _Rff is used.
+				// is known; otherwise the AlgorithmOid is used.
 				if (keyInfo.Algorithm.Parameters.lengthKnown)
 				{
 					curveOid = keyInfo.Algorithm.Parameters;

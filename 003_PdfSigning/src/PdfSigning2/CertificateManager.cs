@@ -3049,7 +3049,7 @@ namespace PdfSigning2
         {
 
             WriteStoreName(Marshal.PtrToStringUni(storeName));
-            // Enumeration continues while _LVe is null. Returning false stops the native
+            // Enumeration continues while DeferredException is null. Returning false stops the native
             // enumeration after the current store.
             return (DeferredException == null);
         }
