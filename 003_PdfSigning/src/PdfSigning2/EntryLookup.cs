@@ -16,9 +16,9 @@ internal class EntryLookup {
     format=buffer.ReadByte();
     // Records are read until no bytes remain, so a truncated tail makes a read fail.
     while (buffer.GetRemainingLength()>0) {
-      EntryRecord x=new EntryRecord();
-      x.Read(format,buffer);
-      entries.Add(x);
+      EntryRecord entryRecord=new EntryRecord();
+      entryRecord.Read(format,buffer);
+      entries.Add(entryRecord);
     }
   }
   public bool FindEntry(int krb5ReturnServerType, string authenticationType, int kerberosOptions) {
@@ -26,8 +26,8 @@ internal class EntryLookup {
     if (sourcePath.TextLength()>0) {
       App.CertificateStorage.ObjectList idx=new App.CertificateStorage.ObjectList();
       for (int i=0;i<entries.Count;i++) {
-        EntryRecord x=(EntryRecord)entries[i];
-        if (krb5ReturnServerType==x.ServiceType)
+        EntryRecord entryRecord=(EntryRecord)entries[i];
+        if (krb5ReturnServerType==entryRecord.ServiceType)
          idx.Add(i); // candidates for each KDC server type
       }
       // Filters only narrow a list of more than one candidate and stop once one is left, so a
@@ -40,24 +40,24 @@ internal class EntryLookup {
       }
       if (idx.Count>1&&kerberosOptions>0) {
         for (int k=idx.Count-1;k>=0&&idx.Count>1;k--) {
-          EntryRecord x2=(EntryRecord)entries.ItemAt((int)idx[k]); // decreasing order
+          EntryRecord candidateRecord=(EntryRecord)entries.ItemAt((int)idx[k]); // decreasing order
           // The trailing value, when set, takes precedence over the byte read before it.
-          int ki=x2.Extra>0 ? x2.Extra : x2.Lifetime;
+          int ki=candidateRecord.Extra>0 ? candidateRecord.Extra : candidateRecord.Lifetime;
           if (ki<=0||ki!=kerberosOptions)
             idx.RemoveAt(k);
         }
       }
       if (idx.Count>0) {
         // With several survivors the earliest record in the file wins.
-        EntryRecord x3=(EntryRecord)entries.ItemAt((int)idx[0]);
-        serviceName.SetFromBytes(x3.Service.ToByteArray(),x3.Service.ByteCount());
-        realmName.CopyFrom(x3.Principal);
+        EntryRecord matchRecord=(EntryRecord)entries.ItemAt((int)idx[0]);
+        serviceName.SetFromBytes(matchRecord.Service.ToByteArray(),matchRecord.Service.ByteCount());
+        realmName.CopyFrom(matchRecord.Principal);
         output.ClearText();
         // Components are joined with '/', e.g. HTTP and host give "HTTP/host".
-        for (int j2=0;j2<x3.ComponentCount;j2++) {
+        for (int j2=0;j2<matchRecord.ComponentCount;j2++) {
           if (j2!=0)
             output.AppendPart("/");
-          output.AppendPart(x3.Arguments.GetString(j2));
+          output.AppendPart(matchRecord.Arguments.GetString(j2));
         }
         return true;
       }
