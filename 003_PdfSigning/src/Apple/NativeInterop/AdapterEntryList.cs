@@ -39,8 +39,6 @@ namespace Apple.NativeInterop {
 				// this list keeps its memory.
 				var ptr = new IntPtr(classPointer + i * AdapterEntry.StructSize);
 				entries[i] = new AdapterEntry(false, ptr);
-
-				var tempInterfaceName= entries[i].Name;
 			}
 		}
 
