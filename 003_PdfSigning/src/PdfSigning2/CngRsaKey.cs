@@ -54,14 +54,14 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         string e = a ? "RSAFULLPRIVATEBLOB" : "RSAPUBLICBLOB";
 
         // See how large the blob is.
-        c = NCryptApi._Wng(keyHandle, IntPtr.Zero, e, IntPtr.Zero, null, 0, out d, 0);
+        c = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, e, IntPtr.Zero, null, 0, out d, 0);
         if(c != 0) {
             CheckStatus(c);
         }
 
         // Get the blob.
         byte[] f = new byte[d];
-        c = NCryptApi._Wng(keyHandle, IntPtr.Zero, e, IntPtr.Zero, f, f.Length, out d, 0);
+        c = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, e, IntPtr.Zero, f, f.Length, out d, 0);
         if(c != 0) {
             CheckStatus(c);
         }
@@ -158,23 +158,23 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
             j._47f = c;
             j._sGd = c.Length;
 
-            h = NCryptApi._hOE(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi._W5A);
+            h = NCryptApi.EncryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
                 CheckStatus(h);
             }
             f = new byte[g];
-            h = NCryptApi._hOE(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi._W5A);
+            h = NCryptApi.EncryptOaep(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
                 CheckStatus(h);
             }
         }
         else {
-            h = NCryptApi._grC(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi._CED);
+            h = NCryptApi.Encrypt(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi.PadPkcs1Flag);
             if(h != 0) {
                 CheckStatus(h);
             }
             f = new byte[g];
-            h = NCryptApi._grC(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi._CED);
+            h = NCryptApi.Encrypt(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi.PadPkcs1Flag);
             if(h != 0) {
                 CheckStatus(h);
             }
@@ -202,23 +202,23 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
             j._47f = c;
             j._sGd = c.Length;
 
-            h = NCryptApi._tIh(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi._W5A);
+            h = NCryptApi.DecryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
                 CheckStatus(h);
             }
             f = new byte[g];
-            h = NCryptApi._tIh(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi._W5A);
+            h = NCryptApi.DecryptOaep(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
                 CheckStatus(h);
             }
         }
         else {
-            h = NCryptApi._vtA(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi._CED);
+            h = NCryptApi.Decrypt(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi.PadPkcs1Flag);
             if(h != 0) {
                 CheckStatus(h);
             }
             f = new byte[g];
-            h = NCryptApi._vtA(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi._CED);
+            h = NCryptApi.Decrypt(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi.PadPkcs1Flag);
             if(h != 0) {
                 CheckStatus(h);
             }
@@ -249,12 +249,12 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
             }
             s._ENF = e;
             s._BFD = (o ? GetHashAlgorithmName(b) : null);
-            q = NCryptApi._One(keyHandle, ref s, a, a.Length, null, 0, out r, NCryptApi._uYB);
+            q = NCryptApi.SignHashPss(keyHandle, ref s, a, a.Length, null, 0, out r, NCryptApi.PadPssFlag);
             if(q != 0) {
                 CheckStatus(q);
             }
             p = new byte[r];
-            q = NCryptApi._One(keyHandle, ref s, a, a.Length, p, p.Length, out r, NCryptApi._uYB);
+            q = NCryptApi.SignHashPss(keyHandle, ref s, a, a.Length, p, p.Length, out r, NCryptApi.PadPssFlag);
             if(q != 0) {
                 CheckStatus(q);
             }
@@ -262,12 +262,12 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         else {
             BCryptNative._axA t = new BCryptNative._axA();
             t._00d = (o ? GetHashAlgorithmName(b) : null);
-            q = NCryptApi._GNh(keyHandle, ref t, a, a.Length, null, 0, out r, NCryptApi._CED);
+            q = NCryptApi.SignHashPkcs1(keyHandle, ref t, a, a.Length, null, 0, out r, NCryptApi.PadPkcs1Flag);
             if(q != 0) {
                 CheckStatus(q);
             }
             p = new byte[r];
-            q = NCryptApi._GNh(keyHandle, ref t, a, a.Length, p, p.Length, out r, NCryptApi._CED);
+            q = NCryptApi.SignHashPkcs1(keyHandle, ref t, a, a.Length, p, p.Length, out r, NCryptApi.PadPkcs1Flag);
             if(q != 0) {
                 CheckStatus(q);
             }
@@ -294,12 +294,12 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
             }
             r._ENF = o;
             r._BFD = (p ? GetHashAlgorithmName(c) : null);
-            q = NCryptApi._bpG(keyHandle, ref r, b, b.Length, a, a.Length, NCryptApi._uYB);
+            q = NCryptApi.VerifySignaturePss(keyHandle, ref r, b, b.Length, a, a.Length, NCryptApi.PadPssFlag);
         }
         else {
             BCryptNative._axA s = new BCryptNative._axA();
             s._00d = (p ? GetHashAlgorithmName(c) : null);
-            q = NCryptApi._VDD(keyHandle, ref s, b, b.Length, a, a.Length, NCryptApi._CED);
+            q = NCryptApi.VerifySignaturePkcs1(keyHandle, ref s, b, b.Length, a, a.Length, NCryptApi.PadPkcs1Flag);
         }
 
         return (q == 0);
@@ -366,8 +366,8 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
         // Set the key's export policy so the private parameters can be read back.
         uint b = 0;
-        byte[] c = BitConverter.GetBytes(NCryptApi._f5b);
-        b = NCryptApi._29D(keyHandle, "Export Policy", c, c.Length, 0x80000000u);
+        byte[] c = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
+        b = NCryptApi.SetProperty(keyHandle, "Export Policy", c, c.Length, 0x80000000u);
         if(b != 0) {
             CheckStatus(b);
         }
@@ -448,13 +448,13 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
         nint provider = IntPtr.Zero;
         try {
-            CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
-            NCryptApi._ush(ref keyHandle);
+            CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
+            NCryptApi.FreeObject(ref keyHandle);
             byte[] data = blob.ToArray();
-            CheckStatus(NCryptApi._Rp(provider, IntPtr.Zero, blobType, IntPtr.Zero, out keyHandle, data, data.Length, 0));
+            CheckStatus(NCryptApi.ImportKey(provider, IntPtr.Zero, blobType, IntPtr.Zero, out keyHandle, data, data.Length, 0));
         }
         finally {
-            NCryptApi._ush(ref provider);
+            NCryptApi.FreeObject(ref provider);
         }
         rsaParameters = a;
     }
@@ -465,17 +465,17 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     private void _wEF(int a) {
         nint provider = IntPtr.Zero;
         try {
-            CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
-            NCryptApi._ush(ref keyHandle);
+            CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
+            NCryptApi.FreeObject(ref keyHandle);
             CheckStatus(NCryptApi.CreatePersistedKey(provider, out keyHandle, algorithmName, null, 0, 0));
             byte[] length = BitConverter.GetBytes(a);
-            CheckStatus(NCryptApi._29D(keyHandle, "Length", length, length.Length, 0));
-            byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
-            CheckStatus(NCryptApi._29D(keyHandle, "Export Policy", policy, policy.Length, 0));
+            CheckStatus(NCryptApi.SetProperty(keyHandle, "Length", length, length.Length, 0));
+            byte[] policy = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
+            CheckStatus(NCryptApi.SetProperty(keyHandle, "Export Policy", policy, policy.Length, 0));
             CheckStatus(NCryptApi.FinalizeKey(keyHandle, 0));
         }
         finally {
-            NCryptApi._ush(ref provider);
+            NCryptApi.FreeObject(ref provider);
         }
     }
 
@@ -483,7 +483,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// Frees the key; the next export creates a new one.
     /// </summary>
     public void ClearRsaKey() {
-        NCryptApi._ush(ref keyHandle);
+        NCryptApi.FreeObject(ref keyHandle);
         rsaParameters = new RSAParameters();
     }
 
@@ -493,15 +493,15 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// into the parameters.
     /// </summary>
     public void LoadKeyHandle(nint a, string b) {
-        NCryptApi._ush(ref keyHandle);
+        NCryptApi.FreeObject(ref keyHandle);
         if(a == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(b)) {
             nint provider = IntPtr.Zero;
             try {
-                CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
+                CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
                 CheckStatus(NCryptApi.OpenKey(provider, out keyHandle, b, 0, 0));
             }
             finally {
-                NCryptApi._ush(ref provider);
+                NCryptApi.FreeObject(ref provider);
             }
         }
         else {

@@ -37,12 +37,12 @@ namespace PdfSigning2 {
       uint status = 0;
       int size = 0;
       String blobType = (includePrivate) ? BCryptNative._pTC : BCryptNative._24G;
-      status = NCryptApi._Wng(_keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, null, 0, out size, 0);
+      status = NCryptApi.ExportKey(_keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, null, 0, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
       byte[] blob = new byte[size];
-      status = NCryptApi._Wng(_keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, blob, blob.Length, out size, 0);
+      status = NCryptApi.ExportKey(_keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, blob, blob.Length, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
@@ -135,12 +135,12 @@ namespace PdfSigning2 {
       if (_keyHandle == IntPtr.Zero) {
         throw new EngineException("Specified DSA keys are invalid.");
       }
-      status = NCryptApi._w2h(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out size, 0);
+      status = NCryptApi.SignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, null, 0, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
       signature = new byte[size];
-      status = NCryptApi._w2h(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out size, 0);
+      status = NCryptApi.SignHash(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
@@ -151,7 +151,7 @@ namespace PdfSigning2 {
       if (_keyHandle == IntPtr.Zero) {
         throw new EngineException("Specified DSA keys are invalid.");
       }
-      return (NCryptApi._DrG(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
+      return (NCryptApi.VerifySignature(_keyHandle, IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
     }
 
     private void CheckStatus(uint status) {
@@ -234,13 +234,13 @@ namespace PdfSigning2 {
       }
       IntPtr provider = IntPtr.Zero;
       try {
-        CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
-        NCryptApi._ush(ref _keyHandle);
+        CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
+        NCryptApi.FreeObject(ref _keyHandle);
         byte[] data = blob.ToArray();
-        CheckStatus(NCryptApi._Rp(provider, IntPtr.Zero, isPrivate ? BCryptNative._pTC : BCryptNative._24G, IntPtr.Zero, out _keyHandle, data, data.Length, 0));
+        CheckStatus(NCryptApi.ImportKey(provider, IntPtr.Zero, isPrivate ? BCryptNative._pTC : BCryptNative._24G, IntPtr.Zero, out _keyHandle, data, data.Length, 0));
       }
       finally {
-        NCryptApi._ush(ref provider);
+        NCryptApi.FreeObject(ref provider);
       }
       _parameters = parameters;
     }
@@ -251,17 +251,17 @@ namespace PdfSigning2 {
     private void _NMD(int keySize) {
       IntPtr provider = IntPtr.Zero;
       try {
-        CheckStatus(NCryptApi._AlE(out provider, NCryptApi._d3A, 0));
-        NCryptApi._ush(ref _keyHandle);
+        CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
+        NCryptApi.FreeObject(ref _keyHandle);
         CheckStatus(NCryptApi.CreatePersistedKey(provider, out _keyHandle, _algorithmName, null, 0, 0));
         byte[] length = BitConverter.GetBytes(keySize);
-        CheckStatus(NCryptApi._29D(_keyHandle, "Length", length, length.Length, 0));
-        byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
-        CheckStatus(NCryptApi._29D(_keyHandle, "Export Policy", policy, policy.Length, 0));
+        CheckStatus(NCryptApi.SetProperty(_keyHandle, "Length", length, length.Length, 0));
+        byte[] policy = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
+        CheckStatus(NCryptApi.SetProperty(_keyHandle, "Export Policy", policy, policy.Length, 0));
         CheckStatus(NCryptApi.FinalizeKey(_keyHandle, 0));
       }
       finally {
-        NCryptApi._ush(ref provider);
+        NCryptApi.FreeObject(ref provider);
       }
     }
 
@@ -269,7 +269,7 @@ namespace PdfSigning2 {
     /// Frees the key; the next export creates a new one.
     /// </summary>
     public void ClearDsaKey() {
-      NCryptApi._ush(ref _keyHandle);
+      NCryptApi.FreeObject(ref _keyHandle);
       _parameters = new DSAParameters();
     }
 

@@ -130,7 +130,7 @@ namespace PdfSigning2 {
       // The imported key stays in _keyHandle, but the provider is released straight after the
       // import.
       ImportKeyBlob(_keyParams, keyParams.HoldsPrivateKey(), false, ref _keyHandle, ref provider);
-      NCryptApi._ush(ref provider);
+      NCryptApi.FreeObject(ref provider);
     }
 
     public byte[] SignHashNative(byte[] hash) {
@@ -197,12 +197,12 @@ namespace PdfSigning2 {
       }
       // This is the usual two-call pattern: the first call with a null buffer returns the required
       // size, the second fills the buffer.
-      status = NCryptApi._w2h(_keyHandle, System.IntPtr.Zero, hash, hash.Length, null, 0, out size, 0);
+      status = NCryptApi.SignHash(_keyHandle, System.IntPtr.Zero, hash, hash.Length, null, 0, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
       signature = new byte[size];
-      status = NCryptApi._w2h(_keyHandle, System.IntPtr.Zero, hash, hash.Length, signature, signature.Length, out size, 0);
+      status = NCryptApi.SignHash(_keyHandle, System.IntPtr.Zero, hash, hash.Length, signature, signature.Length, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
@@ -221,7 +221,7 @@ namespace PdfSigning2 {
       // The incoming signature is always converted for the current curve before CNG verifies it.
       // Any nonzero CNG status counts as a failed verification, not an exception.
       signature = CurveNames._YCB(signature, _keyParams._bYD);
-      return (NCryptApi._DrG(_keyHandle, System.IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
+      return (NCryptApi.VerifySignature(_keyHandle, System.IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
     }
 
     private IntPtr CreateSecretAgreement(CurveNames otherKey) {
@@ -234,7 +234,7 @@ namespace PdfSigning2 {
         // zero.
         ImportKeyBlob(_keyParams, true, true, ref privateKey, ref provider);
         ImportKeyBlob(otherKey, false, true, ref publicKey, ref provider);
-        uint status = NCryptApi._zDD(privateKey, publicKey, out secret, 0);
+        uint status = NCryptApi.SecretAgreement(privateKey, publicKey, out secret, 0);
         if (status != 0) {
           CheckStatus(status);
         }
@@ -243,9 +243,9 @@ namespace PdfSigning2 {
       finally {
         // The provider and both imported keys are released even when agreement fails. The returned
         // secret handle is not released here, so the caller owns it.
-        NCryptApi._ush(ref provider);
-        NCryptApi._ush(ref publicKey);
-        NCryptApi._ush(ref privateKey);
+        NCryptApi.FreeObject(ref provider);
+        NCryptApi.FreeObject(ref publicKey);
+        NCryptApi.FreeObject(ref privateKey);
       }
     }
 
@@ -254,12 +254,12 @@ namespace PdfSigning2 {
       int size = 0;
       String blobType = (includePrivate) ? "ECCPRIVATEBLOB" : "ECCPUBLICBLOB";
       // The size query and the fill must use the same blob type, or the buffer may not fit.
-      status = NCryptApi._Wng(keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, null, 0, out size, 0);
+      status = NCryptApi.ExportKey(keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, null, 0, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
       byte[] blob = new byte[size];
-      status = NCryptApi._Wng(keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, blob, blob.Length, out size, 0);
+      status = NCryptApi.ExportKey(keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, blob, blob.Length, out size, 0);
       if (status != 0) {
         CheckStatus(status);
       }
@@ -270,9 +270,9 @@ namespace PdfSigning2 {
       byte[] blob = CurveNames._uUe(keyParams, isPrivate, forAgreement);
       OpenProvider(ref provider);
       // Any handle already held is released first, so re-importing does not leak the previous key.
-      NCryptApi._ush(ref keyHandle);
+      NCryptApi.FreeObject(ref keyHandle);
       String blobType = !isPrivate ? "ECCPUBLICBLOB" : "ECCPRIVATEBLOB";
-      uint status = NCryptApi._Rp(provider, System.IntPtr.Zero, blobType, System.IntPtr.Zero, out keyHandle, blob, blob.Length, 0);
+      uint status = NCryptApi.ImportKey(provider, System.IntPtr.Zero, blobType, System.IntPtr.Zero, out keyHandle, blob, blob.Length, 0);
       if (status != 0) {
         CheckStatus(status);
       }
@@ -281,7 +281,7 @@ namespace PdfSigning2 {
     private void OpenProvider(ref IntPtr provider) {
       uint status = 0;
       if (provider.Equals(System.IntPtr.Zero)) {
-        status = NCryptApi._AlE(out provider, NCryptApi._d3A, 0);
+        status = NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0);
         if (status != 0) {
           CheckStatus(status);
         }
@@ -383,7 +383,7 @@ namespace PdfSigning2 {
     /// Frees the key and clears the parameters.
     /// </summary>
     public void ResetKeyState() {
-      NCryptApi._ush(ref _keyHandle);
+      NCryptApi.FreeObject(ref _keyHandle);
       _keyParams.Clear();
     }
 
@@ -393,7 +393,7 @@ namespace PdfSigning2 {
     /// the parameters.
     /// </summary>
     public void LoadKeyHandle(IntPtr handle, String name) {
-      NCryptApi._ush(ref _keyHandle);
+      NCryptApi.FreeObject(ref _keyHandle);
       if (handle == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(name)) {
         IntPtr provider = IntPtr.Zero;
         try {
@@ -401,7 +401,7 @@ namespace PdfSigning2 {
           CheckStatus(NCryptApi.OpenKey(provider, out _keyHandle, name, 0, 0));
         }
         finally {
-          NCryptApi._ush(ref provider);
+          NCryptApi.FreeObject(ref provider);
         }
       }
       else {
@@ -422,7 +422,7 @@ namespace PdfSigning2 {
       IntPtr provider = IntPtr.Zero;
       try {
         OpenProvider(ref provider);
-        NCryptApi._ush(ref _keyHandle);
+        NCryptApi.FreeObject(ref _keyHandle);
         String algorithm = GetAlgorithmName();
         CheckStatus(NCryptApi.CreatePersistedKey(provider, out _keyHandle, algorithm, null, 0, 0));
         if (algorithm == _algorithmEcdsa) {
@@ -431,14 +431,14 @@ namespace PdfSigning2 {
             throw new EngineException("Cannot create key with CNG.");
           }
           byte[] curveName = System.Text.Encoding.Unicode.GetBytes(curve + "\0");
-          CheckStatus(NCryptApi._29D(_keyHandle, _eccCurveNameProperty, curveName, curveName.Length, 0));
+          CheckStatus(NCryptApi.SetProperty(_keyHandle, _eccCurveNameProperty, curveName, curveName.Length, 0));
         }
-        byte[] policy = BitConverter.GetBytes(NCryptApi._f5b);
-        CheckStatus(NCryptApi._29D(_keyHandle, "Export Policy", policy, policy.Length, 0));
+        byte[] policy = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
+        CheckStatus(NCryptApi.SetProperty(_keyHandle, "Export Policy", policy, policy.Length, 0));
         CheckStatus(NCryptApi.FinalizeKey(_keyHandle, 0));
       }
       finally {
-        NCryptApi._ush(ref provider);
+        NCryptApi.FreeObject(ref provider);
       }
     }
 
@@ -514,7 +514,7 @@ namespace PdfSigning2 {
         return result;
       }
       finally {
-        NCryptApi._ush(ref secret);
+        NCryptApi.FreeObject(ref secret);
       }
     }
 

@@ -11,15 +11,15 @@ namespace PdfSigning2 {
     private const string NCryptLibrary = "ncrypt.dll";
 
     /// <summary>NCRYPT_PAD_PKCS1_FLAG.</summary>
-    internal const uint _CED = 2;
+    internal const uint PadPkcs1Flag = 2;
     /// <summary>NCRYPT_PAD_OAEP_FLAG.</summary>
-    internal const uint _W5A = 4;
+    internal const uint PadOaepFlag = 4;
     /// <summary>NCRYPT_PAD_PSS_FLAG.</summary>
-    internal const uint _uYB = 8;
+    internal const uint PadPssFlag = 8;
     /// <summary>Export policy: NCRYPT_ALLOW_EXPORT_FLAG | NCRYPT_ALLOW_PLAINTEXT_EXPORT_FLAG.</summary>
-    internal const int _f5b = 3;
+    internal const int AllowPlaintextExport = 3;
     /// <summary>MS_KEY_STORAGE_PROVIDER.</summary>
-    internal const string _d3A = "Microsoft Software Key Storage Provider";
+    internal const string SoftwareKeyStorageProvider = "Microsoft Software Key Storage Provider";
 
     /// <summary>
     /// BCRYPT_OAEP_PADDING_INFO as ncrypt.dll reads it.
@@ -33,23 +33,23 @@ namespace PdfSigning2 {
 
     /// <summary>NCryptExportKey.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptExportKey", CharSet = CharSet.Unicode)]
-    internal static extern uint _Wng(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameterList, byte[] output, int outputLength, out int resultLength, int flags);
+    internal static extern uint ExportKey(IntPtr key, IntPtr exportKey, string blobType, IntPtr parameterList, byte[] output, int outputLength, out int resultLength, int flags);
 
     /// <summary>NCryptImportKey.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptImportKey", CharSet = CharSet.Unicode)]
-    internal static extern uint _Rp(IntPtr provider, IntPtr importKey, string blobType, IntPtr parameterList, out IntPtr key, byte[] data, int dataLength, int flags);
+    internal static extern uint ImportKey(IntPtr provider, IntPtr importKey, string blobType, IntPtr parameterList, out IntPtr key, byte[] data, int dataLength, int flags);
 
     /// <summary>NCryptOpenStorageProvider.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptOpenStorageProvider", CharSet = CharSet.Unicode)]
-    internal static extern uint _AlE(out IntPtr provider, string providerName, int flags);
+    internal static extern uint OpenStorageProvider(out IntPtr provider, string providerName, int flags);
 
     /// <summary>NCryptSetProperty.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSetProperty", CharSet = CharSet.Unicode)]
-    internal static extern uint _29D(IntPtr handle, string property, byte[] data, int dataLength, uint flags);
+    internal static extern uint SetProperty(IntPtr handle, string property, byte[] data, int dataLength, uint flags);
 
     /// <summary>NCryptSecretAgreement: the shared secret of a private and a public key.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSecretAgreement")]
-    internal static extern uint _zDD(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
+    internal static extern uint SecretAgreement(IntPtr privateKey, IntPtr publicKey, out IntPtr secret, int flags);
 
     /// <summary>NCryptCreatePersistedKey: a new key of an algorithm; a null name makes it ephemeral.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptCreatePersistedKey", CharSet = CharSet.Unicode)]
@@ -124,7 +124,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// Frees a provider, key or secret handle and clears it; a zero handle is left alone.
     /// </summary>
-    internal static void _ush(ref IntPtr handle) {
+    internal static void FreeObject(ref IntPtr handle) {
       if (handle != IntPtr.Zero) {
         NCryptFreeObject(handle);
         handle = IntPtr.Zero;
@@ -137,23 +137,23 @@ namespace PdfSigning2 {
     [DllImport(NCryptLibrary, EntryPoint = "NCryptDecrypt")]
     private static extern uint NCryptDecrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags);
 
-    /// <summary>NCryptEncrypt without padding info (PKCS #1 v1.5 with _CED).</summary>
-    internal static uint _grC(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
+    /// <summary>NCryptEncrypt without padding info (PKCS #1 v1.5 with PadPkcs1Flag).</summary>
+    internal static uint Encrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
       return NCryptEncrypt(key, input, inputLength, paddingInfo, output, outputLength, out resultLength, flags);
     }
 
     /// <summary>NCryptDecrypt without padding info.</summary>
-    internal static uint _vtA(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
+    internal static uint Decrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] output, int outputLength, out int resultLength, uint flags) {
       return NCryptDecrypt(key, input, inputLength, paddingInfo, output, outputLength, out resultLength, flags);
     }
 
     /// <summary>NCryptEncrypt with OAEP padding.</summary>
-    internal static uint _hOE(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+    internal static uint EncryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
       return WithOaep(ref padding, (IntPtr info, out int length) => NCryptEncrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
     }
 
     /// <summary>NCryptDecrypt with OAEP padding.</summary>
-    internal static uint _tIh(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+    internal static uint DecryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
       return WithOaep(ref padding, (IntPtr info, out int length) => NCryptDecrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
     }
 
@@ -187,26 +187,26 @@ namespace PdfSigning2 {
 
     /// <summary>NCryptSignHash with PSS padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
-    internal static extern uint _One(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+    internal static extern uint SignHashPss(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
 
     /// <summary>NCryptSignHash with PKCS #1 v1.5 padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
-    internal static extern uint _GNh(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+    internal static extern uint SignHashPkcs1(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
 
     /// <summary>NCryptSignHash without padding info (DSA, ECDSA).</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
-    internal static extern uint _w2h(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+    internal static extern uint SignHash(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
 
     /// <summary>NCryptVerifySignature with PSS padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
-    internal static extern uint _bpG(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+    internal static extern uint VerifySignaturePss(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
 
     /// <summary>NCryptVerifySignature with PKCS #1 v1.5 padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
-    internal static extern uint _VDD(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+    internal static extern uint VerifySignaturePkcs1(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
 
     /// <summary>NCryptVerifySignature without padding info (DSA, ECDSA).</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
-    internal static extern uint _DrG(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+    internal static extern uint VerifySignature(IntPtr key, IntPtr paddingInfo, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
   }
 }
