@@ -47,77 +47,77 @@ namespace PdfSigning2 {
     internal static readonly byte[] _9z = KeyDataBlobMagic;
 
     // RSA blob types and the magic each blob starts with.
-    internal const string _5cD = "RSAFULLPRIVATEBLOB";
-    internal const string _yEf = "RSAPRIVATEBLOB";
-    internal const string _WPC = "RSAPUBLICBLOB";
-    internal static readonly byte[] _WPB = BitConverter.GetBytes(0x33415352);
-    internal static readonly byte[] _DhA = BitConverter.GetBytes(0x32415352);
-    internal static readonly byte[] _TTB = BitConverter.GetBytes(0x31415352);
-    internal static readonly byte[] RsaPrivateMagic = _DhA;
+    internal const string RsaFullPrivateBlob = "RSAFULLPRIVATEBLOB";
+    internal const string RsaPrivateBlob = "RSAPRIVATEBLOB";
+    internal const string RsaPublicBlob = "RSAPUBLICBLOB";
+    internal static readonly byte[] RsaFullPrivateBlobMagic = BitConverter.GetBytes(0x33415352);
+    internal static readonly byte[] RsaPrivateBlobMagic = BitConverter.GetBytes(0x32415352);
+    internal static readonly byte[] RsaPublicBlobMagic = BitConverter.GetBytes(0x31415352);
+    internal static readonly byte[] RsaPrivateMagic = RsaPrivateBlobMagic;
 
     // DSA blob types and magics (version 2 for keys over 1024 bits).
-    internal const string _24G = "DSAPUBLICBLOB";
-    internal const string _pTC = "DSAPRIVATEBLOB";
-    internal static readonly byte[] _4Fc = BitConverter.GetBytes(0x42505344);
-    internal static readonly byte[] _Ni = BitConverter.GetBytes(0x56505344);
-    internal static readonly byte[] _0WD = BitConverter.GetBytes(0x32425044);
-    internal static readonly byte[] _Er = BitConverter.GetBytes(0x32565044);
+    internal const string DsaPublicBlob = "DSAPUBLICBLOB";
+    internal const string DsaPrivateBlob = "DSAPRIVATEBLOB";
+    internal static readonly byte[] DsaPublicBlobMagic = BitConverter.GetBytes(0x42505344);
+    internal static readonly byte[] DsaPrivateBlobMagic = BitConverter.GetBytes(0x56505344);
+    internal static readonly byte[] DsaPublicBlobMagicV2 = BitConverter.GetBytes(0x32425044);
+    internal static readonly byte[] DsaPrivateBlobMagicV2 = BitConverter.GetBytes(0x32565044);
 
     /// <summary>
     /// BCRYPT_OAEP_PADDING_INFO: the hash algorithm and the label.
     /// </summary>
-    internal struct _rXe {
-      public string _USD;
-      public byte[] _47f;
-      public int _sGd;
+    internal struct OaepPadding {
+      public string HashAlgorithm;
+      public byte[] Label;
+      public int LabelLength;
     }
 
     /// <summary>
     /// BCRYPT_PSS_PADDING_INFO: the hash algorithm and the salt length.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct _Z2g {
+    internal struct PssPadding {
       [MarshalAs(UnmanagedType.LPWStr)]
-      public string _BFD;
-      public int _ENF;
+      public string HashName;
+      public int SaltLength;
     }
 
     /// <summary>
     /// BCRYPT_PKCS1_PADDING_INFO: the hash algorithm, or null to sign the data as given.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct _axA {
+    internal struct Pkcs1Padding {
       [MarshalAs(UnmanagedType.LPWStr)]
-      public string _00d;
+      public string DigestAlgorithm;
     }
 
     /// <summary>
     /// BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO with its buffers in native memory: nonce, associated
-    /// data, tag (_Awg, _r8b bytes) and the MAC context that chained calls carry. _F3G holds the
+    /// data, tag (pbTag, cbTag bytes) and the MAC context that chained calls carry. dwFlags holds the
     /// flags. Dispose frees the buffers; a default value holds none.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    internal struct _50f : IDisposable {
+    internal struct AuthenticatedCipherModeInfo : IDisposable {
       public int cbSize;
       public int dwInfoVersion;
       public IntPtr pbNonce;
       public int cbNonce;
       public IntPtr pbAuthData;
       public int cbAuthData;
-      public IntPtr _Awg;
-      public int _r8b;
+      public IntPtr pbTag;
+      public int cbTag;
       public IntPtr pbMacContext;
       public int cbMacContext;
       public int cbAAD;
       public long cbData;
-      public int _F3G;
+      public int dwFlags;
 
-      public _50f(byte[] nonce, byte[] authData, byte[] tag, int macContextLength) {
-        cbSize = Marshal.SizeOf(typeof(_50f));
+      public AuthenticatedCipherModeInfo(byte[] nonce, byte[] authData, byte[] tag, int macContextLength) {
+        cbSize = Marshal.SizeOf(typeof(AuthenticatedCipherModeInfo));
         dwInfoVersion = 1;
         pbNonce = Copy(nonce, out cbNonce);
         pbAuthData = Copy(authData, out cbAuthData);
-        _Awg = Copy(tag, out _r8b);
+        pbTag = Copy(tag, out cbTag);
         pbMacContext = Marshal.AllocHGlobal(Math.Max(1, macContextLength));
         for (int i = 0; i < macContextLength; i++) {
           Marshal.WriteByte(pbMacContext, i, 0);
@@ -125,23 +125,23 @@ namespace PdfSigning2 {
         cbMacContext = macContextLength;
         cbAAD = 0;
         cbData = 0;
-        _F3G = 0;
+        dwFlags = 0;
       }
 
       /// <summary>
       /// Replaces the tag, the expected one when decrypting.
       /// </summary>
       public void _Zeb(byte[] tag) {
-        Free(ref _Awg);
-        _Awg = Copy(tag, out _r8b);
+        Free(ref pbTag);
+        pbTag = Copy(tag, out cbTag);
       }
 
       public void Dispose() {
         Free(ref pbNonce);
         Free(ref pbAuthData);
-        Free(ref _Awg);
+        Free(ref pbTag);
         Free(ref pbMacContext);
-        cbNonce = cbAuthData = _r8b = cbMacContext = 0;
+        cbNonce = cbAuthData = cbTag = cbMacContext = 0;
       }
 
       private static IntPtr Copy(byte[] data, out int length) {
@@ -240,16 +240,16 @@ namespace PdfSigning2 {
     internal static extern int Decrypt(IntPtr key, byte[] input, int inputLength, IntPtr paddingInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int resultLength, int flags);
 
     [DllImport(BCryptLibrary, EntryPoint = "BCryptEncrypt")]
-    private static extern int EncryptAuthenticated(IntPtr key, byte[] input, int inputLength, ref _50f authInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int resultLength, int flags);
+    private static extern int EncryptAuthenticated(IntPtr key, byte[] input, int inputLength, ref AuthenticatedCipherModeInfo authInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int resultLength, int flags);
 
     [DllImport(BCryptLibrary, EntryPoint = "BCryptDecrypt")]
-    private static extern int DecryptAuthenticated(IntPtr key, byte[] input, int inputLength, ref _50f authInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int resultLength, int flags);
+    private static extern int DecryptAuthenticated(IntPtr key, byte[] input, int inputLength, ref AuthenticatedCipherModeInfo authInfo, byte[] iv, int ivLength, byte[] output, int outputLength, out int resultLength, int flags);
 
     /// <summary>
     /// Encrypts one piece in an authenticated mode; authInfo carries the tag and, with chained
     /// calls, the MAC state between pieces.
     /// </summary>
-    internal static byte[] _sNh(IntPtr key, byte[] input, byte[] iv, ref _50f authInfo) {
+    internal static byte[] _sNh(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
       byte[] output = new byte[input.Length];
       int written;
       int status = EncryptAuthenticated(key, input, input.Length, ref authInfo, iv, iv == null ? 0 : iv.Length, output, output.Length, out written, 0);
@@ -262,7 +262,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// Decrypts one piece in an authenticated mode; the last piece is checked against the tag.
     /// </summary>
-    internal static byte[] _vHh(IntPtr key, byte[] input, byte[] iv, ref _50f authInfo) {
+    internal static byte[] _vHh(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
       byte[] output = new byte[input.Length];
       int written;
       int status = DecryptAuthenticated(key, input, input.Length, ref authInfo, iv, iv == null ? 0 : iv.Length, output, output.Length, out written, 0);

@@ -150,7 +150,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 
     private class CngTransform : IIncrementalCryptoTransform {
         private CngAesBase owner;
-        private BCryptNative._50f authInfo;
+        private BCryptNative.AuthenticatedCipherModeInfo authInfo;
         private byte[] ivBuffer;
 		private bool isEncryptor;
         private bool finalCalled;
@@ -185,10 +185,10 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 				// The previous auth info is released before it is replaced, so reinitializing does
 				// not leak it.
 				authInfo.Dispose();
-				authInfo = new BCryptNative._50f(a, b, c, f);
+				authInfo = new BCryptNative.AuthenticatedCipherModeInfo(a, b, c, f);
 
                 if(owner.UsesAuthenticatedMode) {
-                    authInfo._F3G |= CngAesBase.FlagPersistState;
+                    authInfo.dwFlags |= CngAesBase.FlagPersistState;
                 }
             }
             catch {
@@ -199,8 +199,8 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 
         public byte[] FinishTransform() {
             // Copies the tag that CNG produced, as many bytes as the auth info reports.
-            byte[] o = new byte[authInfo._r8b];
-            Marshal.Copy(authInfo._Awg, o, 0, authInfo._r8b);
+            byte[] o = new byte[authInfo.cbTag];
+            Marshal.Copy(authInfo.pbTag, o, 0, authInfo.cbTag);
             return o;
         }
 
@@ -263,7 +263,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             }
 
             // Clear the flag for mode chaining after the very last block.
-            authInfo._F3G &= ~CngAesBase.FlagPersistState;
+            authInfo.dwFlags &= ~CngAesBase.FlagPersistState;
 
             return TransformData(inputBuffer, inputOffset, inputCount);
         }

@@ -74,14 +74,14 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         int h = 0;
         // The first four bytes are the magic, which tells which sections follow; if none matches,
         // g stays empty and only exponent and modulus are read.
-        if(ByteBuffer2._IUd(f, 0, BCryptNative._WPB, h, 4)) {
-            g = BCryptNative._5cD;
+        if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaFullPrivateBlobMagic, h, 4)) {
+            g = BCryptNative.RsaFullPrivateBlob;
         }
-        else if(ByteBuffer2._IUd(f, 0, BCryptNative._DhA, h, 4)) {
-            g = BCryptNative._yEf;
+        else if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaPrivateBlobMagic, h, 4)) {
+            g = BCryptNative.RsaPrivateBlob;
         }
-        else if(ByteBuffer2._IUd(f, 0, BCryptNative._TTB, h, 4)) {
-            g = BCryptNative._WPC;
+        else if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaPublicBlobMagic, h, 4)) {
+            g = BCryptNative.RsaPublicBlob;
         }
 
         h += 4; // blobtype
@@ -111,7 +111,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         Array.Copy(f, h, b.Modulus, 0, j);
         h += j;
 
-        if(g == BCryptNative._5cD || g == BCryptNative._yEf) {
+        if(g == BCryptNative.RsaFullPrivateBlob || g == BCryptNative.RsaPrivateBlob) {
             b.P = new byte[k];
             Array.Copy(f, h, b.P, 0, k);
             h += k;
@@ -121,7 +121,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
             // Only the full private blob carries DP, DQ and InverseQ (prime-sized) and D
             // (modulus-sized).
-            if(g == BCryptNative._5cD) {
+            if(g == BCryptNative.RsaFullPrivateBlob) {
                 b.DP = new byte[k];
                 Array.Copy(f, h, b.DP, 0, k);
                 h += k;
@@ -153,10 +153,10 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         }
 
         if(b) {
-            BCryptNative._rXe j = new BCryptNative._rXe();
-            j._USD = GetHashAlgorithmName(d);
-            j._47f = c;
-            j._sGd = c.Length;
+            BCryptNative.OaepPadding j = new BCryptNative.OaepPadding();
+            j.HashAlgorithm = GetHashAlgorithmName(d);
+            j.Label = c;
+            j.LabelLength = c.Length;
 
             h = NCryptApi.EncryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
@@ -197,10 +197,10 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         }
 
         if(b) {
-            BCryptNative._rXe j = new BCryptNative._rXe();
-            j._USD = GetHashAlgorithmName(d);
-            j._47f = c;
-            j._sGd = c.Length;
+            BCryptNative.OaepPadding j = new BCryptNative.OaepPadding();
+            j.HashAlgorithm = GetHashAlgorithmName(d);
+            j.Label = c;
+            j.LabelLength = c.Length;
 
             h = NCryptApi.DecryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
             if(h != 0) {
@@ -241,14 +241,14 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         }
 
         if(c) {
-            BCryptNative._Z2g s = new BCryptNative._Z2g();
+            BCryptNative.PssPadding s = new BCryptNative.PssPadding();
             // A salt length of -1 means the salt is as long as the input hash; for example, a
             // 32-byte hash gives a 32-byte salt.
             if(e == -1) {
                 e = a.Length;
             }
-            s._ENF = e;
-            s._BFD = (o ? GetHashAlgorithmName(b) : null);
+            s.SaltLength = e;
+            s.HashName = (o ? GetHashAlgorithmName(b) : null);
             q = NCryptApi.SignHashPss(keyHandle, ref s, a, a.Length, null, 0, out r, NCryptApi.PadPssFlag);
             if(q != 0) {
                 CheckStatus(q);
@@ -260,8 +260,8 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
             }
         }
         else {
-            BCryptNative._axA t = new BCryptNative._axA();
-            t._00d = (o ? GetHashAlgorithmName(b) : null);
+            BCryptNative.Pkcs1Padding t = new BCryptNative.Pkcs1Padding();
+            t.DigestAlgorithm = (o ? GetHashAlgorithmName(b) : null);
             q = NCryptApi.SignHashPkcs1(keyHandle, ref t, a, a.Length, null, 0, out r, NCryptApi.PadPkcs1Flag);
             if(q != 0) {
                 CheckStatus(q);
@@ -287,18 +287,18 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
         uint q = 0;
         if(d) {
-            BCryptNative._Z2g r = new BCryptNative._Z2g();
+            BCryptNative.PssPadding r = new BCryptNative.PssPadding();
             // As in signing, -1 makes the salt length equal the hash length.
             if(o == -1) {
                 o = b.Length;
             }
-            r._ENF = o;
-            r._BFD = (p ? GetHashAlgorithmName(c) : null);
+            r.SaltLength = o;
+            r.HashName = (p ? GetHashAlgorithmName(c) : null);
             q = NCryptApi.VerifySignaturePss(keyHandle, ref r, b, b.Length, a, a.Length, NCryptApi.PadPssFlag);
         }
         else {
-            BCryptNative._axA s = new BCryptNative._axA();
-            s._00d = (p ? GetHashAlgorithmName(c) : null);
+            BCryptNative.Pkcs1Padding s = new BCryptNative.Pkcs1Padding();
+            s.DigestAlgorithm = (p ? GetHashAlgorithmName(c) : null);
             q = NCryptApi.VerifySignaturePkcs1(keyHandle, ref s, b, b.Length, a, a.Length, NCryptApi.PadPkcs1Flag);
         }
 
@@ -422,12 +422,12 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         bool primes = a.P != null && a.P.Length > 0 && a.Q != null && a.Q.Length > 0;
         bool full = primes && a.D != null && a.D.Length > 0 && a.DP != null && a.DP.Length > 0 &&
           a.DQ != null && a.DQ.Length > 0 && a.InverseQ != null && a.InverseQ.Length > 0;
-        string blobType = full ? BCryptNative._5cD : (primes ? BCryptNative._yEf : BCryptNative._WPC);
+        string blobType = full ? BCryptNative.RsaFullPrivateBlob : (primes ? BCryptNative.RsaPrivateBlob : BCryptNative.RsaPublicBlob);
         int p = primes ? a.P.Length : 0;
         int q = primes ? a.Q.Length : 0;
 
         ByteBuffer2 blob = new ByteBuffer2();
-        blob.Append(full ? BCryptNative._WPB : (primes ? BCryptNative._DhA : BCryptNative._TTB));
+        blob.Append(full ? BCryptNative.RsaFullPrivateBlobMagic : (primes ? BCryptNative.RsaPrivateBlobMagic : BCryptNative.RsaPublicBlobMagic));
         blob.Append(BitConverter.GetBytes((int)new System.Numerics.BigInteger(a.Modulus, true, true).GetBitLength()));
         blob.Append(BitConverter.GetBytes(a.Exponent.Length));
         blob.Append(BitConverter.GetBytes(a.Modulus.Length));

@@ -36,7 +36,7 @@ namespace PdfSigning2 {
     private void ExportKeyBlob(bool includePrivate, ref DSAParameters parameters) {
       uint status = 0;
       int size = 0;
-      String blobType = (includePrivate) ? BCryptNative._pTC : BCryptNative._24G;
+      String blobType = (includePrivate) ? BCryptNative.DsaPrivateBlob : BCryptNative.DsaPublicBlob;
       status = NCryptApi.ExportKey(_keyHandle, System.IntPtr.Zero, blobType, System.IntPtr.Zero, null, 0, out size, 0);
       if (status != 0) {
         CheckStatus(status);
@@ -50,19 +50,19 @@ namespace PdfSigning2 {
       string keyType = "";
       int offset = 0;
       bool isVersion2 = false;
-      if (ByteBuffer2._IUd(blob, 0, BCryptNative._4Fc, offset, 4)) {
-        keyType = BCryptNative._24G;
+      if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPublicBlobMagic, offset, 4)) {
+        keyType = BCryptNative.DsaPublicBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative._Ni, offset, 4)) {
-        keyType = BCryptNative._pTC;
+      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPrivateBlobMagic, offset, 4)) {
+        keyType = BCryptNative.DsaPrivateBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative._0WD, offset, 4)) {
+      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPublicBlobMagicV2, offset, 4)) {
         isVersion2 = true;
-        keyType = BCryptNative._24G;
+        keyType = BCryptNative.DsaPublicBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative._Er, offset, 4)) {
+      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPrivateBlobMagicV2, offset, 4)) {
         isVersion2 = true;
-        keyType = BCryptNative._pTC;
+        keyType = BCryptNative.DsaPrivateBlob;
       }
       else {
         throw new EngineException("Specified DSA keys are invalid.");
@@ -88,7 +88,7 @@ namespace PdfSigning2 {
         parameters.Y = new byte[keyLength];
         Array.Copy(blob, offset, parameters.Y, 0, keyLength);
         offset += keyLength;
-        if (keyType == BCryptNative._pTC) {
+        if (keyType == BCryptNative.DsaPrivateBlob) {
           parameters.X = new byte[20];
           Array.Copy(blob, offset, parameters.X, 0, 20);
         }
@@ -117,7 +117,7 @@ namespace PdfSigning2 {
         parameters.Y = new byte[keyLength];
         Array.Copy(blob, offset, parameters.Y, 0, keyLength);
         offset += keyLength;
-        if (keyType == BCryptNative._pTC) {
+        if (keyType == BCryptNative.DsaPrivateBlob) {
           parameters.X = new byte[groupSize];
           Array.Copy(blob, offset, parameters.X, 0, groupSize);
         }
@@ -208,14 +208,14 @@ namespace PdfSigning2 {
       }
       ByteBuffer2 blob = new ByteBuffer2();
       if (!isVersion2) {
-        blob.Append(isPrivate ? BCryptNative._Ni : BCryptNative._4Fc);
+        blob.Append(isPrivate ? BCryptNative.DsaPrivateBlobMagic : BCryptNative.DsaPublicBlobMagic);
         blob.Append(BitConverter.GetBytes(keyLength));
         blob.Append(count);
         blob.Append(PadLeft(seed, 20));
         blob.Append(PadLeft(parameters.Q, 20));
       }
       else {
-        blob.Append(isPrivate ? BCryptNative._Er : BCryptNative._0WD);
+        blob.Append(isPrivate ? BCryptNative.DsaPrivateBlobMagicV2 : BCryptNative.DsaPublicBlobMagicV2);
         blob.Append(BitConverter.GetBytes(keyLength));
         // DSA_HASH_ALGORITHM_SHA1, _SHA256 or _SHA512 by the size of Q; DSA_FIPS186_3.
         blob.Append(BitConverter.GetBytes(groupSize <= 20 ? 0 : (groupSize <= 32 ? 1 : 2)));
@@ -237,7 +237,7 @@ namespace PdfSigning2 {
         CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
         NCryptApi.FreeObject(ref _keyHandle);
         byte[] data = blob.ToArray();
-        CheckStatus(NCryptApi.ImportKey(provider, IntPtr.Zero, isPrivate ? BCryptNative._pTC : BCryptNative._24G, IntPtr.Zero, out _keyHandle, data, data.Length, 0));
+        CheckStatus(NCryptApi.ImportKey(provider, IntPtr.Zero, isPrivate ? BCryptNative.DsaPrivateBlob : BCryptNative.DsaPublicBlob, IntPtr.Zero, out _keyHandle, data, data.Length, 0));
       }
       finally {
         NCryptApi.FreeObject(ref provider);

@@ -148,12 +148,12 @@ namespace PdfSigning2 {
     }
 
     /// <summary>NCryptEncrypt with OAEP padding.</summary>
-    internal static uint EncryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+    internal static uint EncryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative.OaepPadding padding, byte[] output, int outputLength, out int resultLength, uint flags) {
       return WithOaep(ref padding, (IntPtr info, out int length) => NCryptEncrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
     }
 
     /// <summary>NCryptDecrypt with OAEP padding.</summary>
-    internal static uint DecryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative._rXe padding, byte[] output, int outputLength, out int resultLength, uint flags) {
+    internal static uint DecryptOaep(IntPtr key, byte[] input, int inputLength, ref BCryptNative.OaepPadding padding, byte[] output, int outputLength, out int resultLength, uint flags) {
       return WithOaep(ref padding, (IntPtr info, out int length) => NCryptDecrypt(key, input, inputLength, info, output, outputLength, out length, flags), out resultLength);
     }
 
@@ -161,17 +161,17 @@ namespace PdfSigning2 {
 
     /// <summary>
     /// Runs call with the OAEP padding info laid out in native memory: the hash name as a wide
-    /// string and the first _sGd bytes of the label.
+    /// string and the first LabelLength bytes of the label.
     /// </summary>
-    private static uint WithOaep(ref BCryptNative._rXe padding, OaepCall call, out int resultLength) {
+    private static uint WithOaep(ref BCryptNative.OaepPadding padding, OaepCall call, out int resultLength) {
       OaepPaddingInfo info = new OaepPaddingInfo();
       IntPtr native = IntPtr.Zero;
       try {
-        info.pszAlgId = padding._USD == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(padding._USD);
-        int labelLength = padding._47f == null ? 0 : Math.Min(padding._sGd, padding._47f.Length);
+        info.pszAlgId = padding.HashAlgorithm == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(padding.HashAlgorithm);
+        int labelLength = padding.Label == null ? 0 : Math.Min(padding.LabelLength, padding.Label.Length);
         if (labelLength > 0) {
           info.pbLabel = Marshal.AllocHGlobal(labelLength);
-          Marshal.Copy(padding._47f, 0, info.pbLabel, labelLength);
+          Marshal.Copy(padding.Label, 0, info.pbLabel, labelLength);
         }
         info.cbLabel = labelLength;
         native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(OaepPaddingInfo)));
@@ -187,11 +187,11 @@ namespace PdfSigning2 {
 
     /// <summary>NCryptSignHash with PSS padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
-    internal static extern uint SignHashPss(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+    internal static extern uint SignHashPss(IntPtr key, ref BCryptNative.PssPadding padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
 
     /// <summary>NCryptSignHash with PKCS #1 v1.5 padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
-    internal static extern uint SignHashPkcs1(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
+    internal static extern uint SignHashPkcs1(IntPtr key, ref BCryptNative.Pkcs1Padding padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, out int resultLength, uint flags);
 
     /// <summary>NCryptSignHash without padding info (DSA, ECDSA).</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptSignHash")]
@@ -199,11 +199,11 @@ namespace PdfSigning2 {
 
     /// <summary>NCryptVerifySignature with PSS padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
-    internal static extern uint VerifySignaturePss(IntPtr key, ref BCryptNative._Z2g padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+    internal static extern uint VerifySignaturePss(IntPtr key, ref BCryptNative.PssPadding padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
 
     /// <summary>NCryptVerifySignature with PKCS #1 v1.5 padding.</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
-    internal static extern uint VerifySignaturePkcs1(IntPtr key, ref BCryptNative._axA padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
+    internal static extern uint VerifySignaturePkcs1(IntPtr key, ref BCryptNative.Pkcs1Padding padding, byte[] hash, int hashLength, byte[] signature, int signatureLength, uint flags);
 
     /// <summary>NCryptVerifySignature without padding info (DSA, ECDSA).</summary>
     [DllImport(NCryptLibrary, EntryPoint = "NCryptVerifySignature")]
