@@ -21,7 +21,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     }
 }
     public void SetRsaParameters(System.Security.Cryptography.RSAParameters a) {
-        _VDc(a);
+        ImportKeyParameters(a);
     }
 
     public RSAParameters GetRsaParameters() {
@@ -34,7 +34,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
     public RSAParameters ExportKeyParameters(int a, bool b) {
         if(keyHandle == IntPtr.Zero) {
-            _wEF(a);
+            GenerateKey(a);
         }
 
         // Refreshes the cached rsaParameters from the key handle, so the returned value reflects
@@ -74,31 +74,31 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         int h = 0;
         // The first four bytes are the magic, which tells which sections follow; if none matches,
         // g stays empty and only exponent and modulus are read.
-        if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaFullPrivateBlobMagic, h, 4)) {
+        if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaFullPrivateBlobMagic, h, 4)) {
             g = BCryptNative.RsaFullPrivateBlob;
         }
-        else if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaPrivateBlobMagic, h, 4)) {
+        else if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaPrivateBlobMagic, h, 4)) {
             g = BCryptNative.RsaPrivateBlob;
         }
-        else if(ByteBuffer2._IUd(f, 0, BCryptNative.RsaPublicBlobMagic, h, 4)) {
+        else if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaPublicBlobMagic, h, 4)) {
             g = BCryptNative.RsaPublicBlob;
         }
 
         h += 4; // blobtype
 
-        StringHelper._DpE(f, h, 4); // version is ignored for now.
+        StringHelper.ReadLittleEndian(f, h, 4); // version is ignored for now.
         h += 4;
 
         // Header layout after magic and bit length: exponent length, modulus length, then the
         // two prime lengths, which a public blob carries as well (as zero).
-        int i = (int)StringHelper._DpE(f, h, 4);
+        int i = (int)StringHelper.ReadLittleEndian(f, h, 4);
         h += 4;
-        int j = (int)StringHelper._DpE(f, h, 4);
+        int j = (int)StringHelper.ReadLittleEndian(f, h, 4);
         h += 4;
 
-        int k = (int)StringHelper._DpE(f, h, 4);
+        int k = (int)StringHelper.ReadLittleEndian(f, h, 4);
         h += 4;
-        int l = (int)StringHelper._DpE(f, h, 4);
+        int l = (int)StringHelper.ReadLittleEndian(f, h, 4);
         h += 4;
 
         // Fields follow the header back to back in this order, so each copy advances h by the
@@ -362,7 +362,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
         // The export policy must be set on the imported key before ExportKeyBlob(true) can read
         // its private parts.
-        _VDc(a);
+        ImportKeyParameters(a);
 
         // Set the key's export policy so the private parameters can be read back.
         uint b = 0;
@@ -415,7 +415,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// is there, the private blob with P and Q only (CNG then works out the CRT values), else the
     /// public blob. Any earlier key is freed first.
     /// </summary>
-    private void _VDc(System.Security.Cryptography.RSAParameters a) {
+    private void ImportKeyParameters(System.Security.Cryptography.RSAParameters a) {
         if(a.Exponent == null || a.Exponent.Length == 0 || a.Modulus == null || a.Modulus.Length == 0) {
             throw new EngineException("Specified RSA keys are invalid.");
         }
@@ -462,7 +462,7 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     /// <summary>
     /// Creates a new exportable key of a bits in place of any earlier one.
     /// </summary>
-    private void _wEF(int a) {
+    private void GenerateKey(int a) {
         nint provider = IntPtr.Zero;
         try {
             CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));

@@ -12,7 +12,7 @@ namespace PdfSigning2 {
     private static string _algorithmName = "DSA";
 
     public void SetDsaParameters(DSAParameters parameters) {
-      _hQD(parameters);
+      ImportParameters(parameters);
     }
 
     public DSAParameters GetDsaParameters() {
@@ -25,7 +25,7 @@ namespace PdfSigning2 {
 
     public DSAParameters ExportParameters(int keySize, bool includePrivate) {
       if (_keyHandle == IntPtr.Zero) {
-        _NMD(keySize);
+        GenerateKey(keySize);
       }
       ExportKeyBlob(includePrivate, ref _parameters);
       return _parameters;
@@ -50,17 +50,17 @@ namespace PdfSigning2 {
       string keyType = "";
       int offset = 0;
       bool isVersion2 = false;
-      if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPublicBlobMagic, offset, 4)) {
+      if (ByteBuffer2.RegionMatches(blob, 0, BCryptNative.DsaPublicBlobMagic, offset, 4)) {
         keyType = BCryptNative.DsaPublicBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPrivateBlobMagic, offset, 4)) {
+      else if (ByteBuffer2.RegionMatches(blob, 0, BCryptNative.DsaPrivateBlobMagic, offset, 4)) {
         keyType = BCryptNative.DsaPrivateBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPublicBlobMagicV2, offset, 4)) {
+      else if (ByteBuffer2.RegionMatches(blob, 0, BCryptNative.DsaPublicBlobMagicV2, offset, 4)) {
         isVersion2 = true;
         keyType = BCryptNative.DsaPublicBlob;
       }
-      else if (ByteBuffer2._IUd(blob, 0, BCryptNative.DsaPrivateBlobMagicV2, offset, 4)) {
+      else if (ByteBuffer2.RegionMatches(blob, 0, BCryptNative.DsaPrivateBlobMagicV2, offset, 4)) {
         isVersion2 = true;
         keyType = BCryptNative.DsaPrivateBlob;
       }
@@ -69,7 +69,7 @@ namespace PdfSigning2 {
       }
       offset += 4;
       if (!isVersion2) {
-        int keyLength = (int)StringHelper._DpE(blob, offset, 4);
+        int keyLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 4;
         parameters.Counter = (int)StringHelper._X8F(blob, offset, 4);
         offset += 4;
@@ -94,11 +94,11 @@ namespace PdfSigning2 {
         }
       }
       else {
-        int keyLength = (int)StringHelper._DpE(blob, offset, 4);
+        int keyLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 12;
-        int seedLength = (int)StringHelper._DpE(blob, offset, 4);
+        int seedLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 4;
-        int groupSize = (int)StringHelper._DpE(blob, offset, 4);
+        int groupSize = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 4;
         parameters.Counter = (int)StringHelper._X8F(blob, offset, 4);
         offset += 4;
@@ -180,7 +180,7 @@ namespace PdfSigning2 {
     /// a BCRYPT_DSA_KEY_BLOB_V2 (FIPS 186-3), private when X is given. Without a seed, Count is
     /// 0xFFFFFFFF and the seed all 0xFF bytes. Any earlier key is freed first.
     /// </summary>
-    private void _hQD(DSAParameters parameters) {
+    private void ImportParameters(DSAParameters parameters) {
       if (parameters.P == null || parameters.Q == null || parameters.G == null || parameters.Y == null) {
         throw new EngineException("Specified DSA keys are invalid.");
       }
@@ -248,7 +248,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// Creates a new exportable key of keySize bits in place of any earlier one.
     /// </summary>
-    private void _NMD(int keySize) {
+    private void GenerateKey(int keySize) {
       IntPtr provider = IntPtr.Zero;
       try {
         CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
