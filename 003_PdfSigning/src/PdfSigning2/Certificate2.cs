@@ -1346,10 +1346,10 @@ namespace PdfSigning2 {
 						if (ecKey != null) {
 							// OpenSSH notation for ECDSA algorithms, as defined in RFC 5656, sections 6 - 8
 							CurveNames point = new CurveNames();
-							point._bYD = EcKeyData.GetCurveIdFromParams(ecKey.GetElement());
-							point._6wf = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineXCoord()), point.CoordinateLength()); // Qx
-							point._UVf = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineYCoord()), point.CoordinateLength()); // Qy
-							String curveName = EcKeyData.GetCurveName(point._bYD);
+							point.Curve = EcKeyData.GetCurveIdFromParams(ecKey.GetElement());
+							point.X = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineXCoord()), point.CoordinateLength()); // Qx
+							point.Y = CurveNames.LeftPad(EcKeyData.GetBytesOrNull(ecKey.GetSignedData().GetAffineYCoord()), point.CoordinateLength()); // Qy
+							String curveName = EcKeyData.GetCurveName(point.Curve);
 							blob.WriteString("ecdsa-sha2-" + curveName);
 							blob.WriteString(curveName);
 							blob.WriteBlob(point.GetEncodedPoint(false));
@@ -1360,11 +1360,11 @@ namespace PdfSigning2 {
 						// https://tools.ietf.org/html/draft-ietf-curdle-pkix-10#section-4
 						if (edKey != null) {
 							CurveNames point = new CurveNames();
-							point._bYD = edKey.GetAlgorithmParams().GetAlgorithmId();
+							point.Curve = edKey.GetAlgorithmParams().GetAlgorithmId();
 							point.PublicValue = edKey.GetPublicKeyBytes();
 							// Curve id 3 selects ssh-ed25519; any other id is written as
 							// ssh-ed448.
-							if (point._bYD == 3) {
+							if (point.Curve == 3) {
 								blob.WriteString("ssh-ed25519");
 							}
 							else {

@@ -264,7 +264,7 @@ namespace PdfSigning2
 			}
 			else if (keyType == 3)
 			{
-				signatureOid = SignatureOidFromKeyType(key.EcdsaKey._bYD);
+				signatureOid = SignatureOidFromKeyType(key.EcdsaKey.Curve);
 			}
 			else if (keyType == 4)
 			{
@@ -392,7 +392,7 @@ namespace PdfSigning2
 			}
 			if (key.IsEcdsa())
 			{
-				request.second.AlgorithmOid.oidString = SignatureOidFromKeyType(key.EcdsaKey._bYD);
+				request.second.AlgorithmOid.oidString = SignatureOidFromKeyType(key.EcdsaKey.Curve);
 				request.second.Parameters.SetConstructed(false);
 			}
 			else if (key.IsEdDsa())

@@ -767,7 +767,7 @@ namespace PdfSigning2
 			//
 			// Check that we have a key.
 			//
-			if (!key._15f() && !key.HasPublicPart())
+			if (!key.IsWeierstrass() && !key.HasPublicPart())
 			{
 				// An empty string is returned when the key holds neither part. Callers see no
 				// exception.
@@ -810,15 +810,15 @@ namespace PdfSigning2
 				//
 				// Copy public key if it exist (some cases there's no public key).
 				//
-				if (key._gpd())
+				if (key.HasPublicKey())
 				{
 					ByteBuffer2 point = new ByteBuffer2();
 
 					// The point is written in uncompressed form: a 0x04 prefix, then X and Y, each
 					// padded to coordinateLength. For a 32-byte coordinate that gives 65 bytes.
 					point._qvE(0x04);
-					point.AppendAll(CurveNames.LeftPad(key._6wf, coordinateLength));
-					point.AppendAll(CurveNames.LeftPad(key._UVf, coordinateLength));
+					point.AppendAll(CurveNames.LeftPad(key.X, coordinateLength));
+					point.AppendAll(CurveNames.LeftPad(key.Y, coordinateLength));
 
 					// 0xa1 is the explicit context tag [1] for the optional publicKey field.
 					encoder.BeginTaggedContent(0xa0 | 0x01);
@@ -835,8 +835,8 @@ namespace PdfSigning2
 				ByteBuffer2 point = new ByteBuffer2();
 
 				point._qvE(0x04);
-				point.AppendAll(CurveNames.LeftPad(key._6wf, coordinateLength));
-				point.AppendAll(CurveNames.LeftPad(key._UVf, coordinateLength));
+				point.AppendAll(CurveNames.LeftPad(key.X, coordinateLength));
+				point.AppendAll(CurveNames.LeftPad(key.Y, coordinateLength));
 
 				encoder.WriteUnsignedBytes(point._C5e(), 0x03);
 			}

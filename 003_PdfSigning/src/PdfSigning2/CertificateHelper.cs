@@ -250,14 +250,14 @@ public const int ByteMask = 255;
      curveId=EcKeyData.GetCurveIdFromParams(domain);
     // Both public coordinates are sized with the same curve id, so the id must be known before
     // this point.
-    keyData._6wf=CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames.GetCoordinateLength(curveId));
-    keyData._UVf =CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames.GetCoordinateLength(curveId));
+    keyData.X=CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineXCoord()),CurveNames.GetCoordinateLength(curveId));
+    keyData.Y =CurveNames.LeftPad(ToByteArray(publicKey.GetSignedData().GetAffineYCoord()),CurveNames.GetCoordinateLength(curveId));
     }
    if (domain!=null) {
     // A domain that maps to no known curve leaves the id at -1, which is rejected here rather than
     // written out.
     if (curveId==-1) throw new EngineException(280, "Error decoding key: Unsupported EC algorithm.");
-    keyData._bYD=curveId;
+    keyData.Curve=curveId;
    }
    return keyData;
   }
@@ -296,7 +296,7 @@ public const int ByteMask = 255;
    }
 
    if (curveId==-1) throw new EngineException(280, "Error decoding key: Unsupported EdDSA algorithm.");
-   keyData._bYD=curveId;
+   keyData.Curve=curveId;
    return keyData;
   }
 
@@ -1058,14 +1058,14 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    // One branch writes a raw private key octet string and, when a public key exists, version 1
    // with the public key as tagged attribute 129; the other writes an ECPrivateKey sequence with
    // version 1 and the public point under explicit tag 1 (161), with the curve OID as parameters.
-   if (key._fBG()) {
+   if (key.IsRawKey()) {
     BerCodec codec=new BerCodec();
     codec.WriteOctets(key.PrivateValue);
     info.PrivateKeyData.content=codec.EncodeToBytes();
     info.PrivateKeyAlgorithm.AlgorithmOid.oidString=key.GetOid();
     info.PrivateKeyAlgorithm.Parameters.lengthKnown=false;
     info.attributes.lengthKnown=false;
-    if (key._gpd()) {
+    if (key.HasPublicKey()) {
      info.Version.intValue=1;
      BerCodec publicCodec=new BerCodec();
      publicCodec.WriteBytesWithTag(key.PublicValue,129);

@@ -1287,9 +1287,9 @@ namespace PdfSigning2 {
             // certificate algorithm
             int certCurve = -1;
             if (b != null && b.GetKeyAlgorithmId() == 3) {
-                certCurve = EccKeyState.MapNamedCurveToAlgorithm(((CurveNames)CertificateHelper.GetEcKeyObject(b))._bYD);
+                certCurve = EccKeyState.MapNamedCurveToAlgorithm(((CurveNames)CertificateHelper.GetEcKeyObject(b)).Curve);
             } else if (b != null && b.GetKeyAlgorithmId() == 4) {
-                certCurve = EccKeyState.MapNamedCurveToAlgorithm(((CurveNames)CertificateHelper.GetEdKeyObject(b))._bYD);
+                certCurve = EccKeyState.MapNamedCurveToAlgorithm(((CurveNames)CertificateHelper.GetEdKeyObject(b)).Curve);
             }
 
             // is an EC key in certs

@@ -283,7 +283,7 @@ namespace PdfSigning2
         /// <summary>
         /// True when the curve is a known Weierstrass curve, for which keys can be made.
         /// </summary>
-        public bool _15f() => Kind == Weierstrass;
+        public bool IsWeierstrass() => Kind == Weierstrass;
 
         public bool HasPrivateKey() => privateValue != null && privateValue.Length > 0;
         public bool HoldsPrivateKey() => HasPrivateKey();
@@ -619,7 +619,7 @@ namespace PdfSigning2
         /// A DER signature as raw r || s, each at the coordinate length of the curve; input that
         /// is not a DER SEQUENCE is returned as it is.
         /// </summary>
-        public static byte[] _YCB(byte[] signature, int curveId)
+        public static byte[] DerToRawSignature(byte[] signature, int curveId)
         {
             int length = GetCoordinateLength(curveId);
             int position = 0;

@@ -48,10 +48,10 @@ namespace PdfSigning2 {
 
     public CurveNames GetKeyHandleAt(int curve) {
       // This permanently changes the stored curve before exporting. It is not a read-only lookup.
-      if (_keyParams._bYD != curve) {
+      if (_keyParams.Curve != curve) {
         _keyParams = new CurveNames();
       }
-      _keyParams._bYD = curve;
+      _keyParams.Curve = curve;
       return BuildExportedKey(true);
     }
 
@@ -77,11 +77,11 @@ namespace PdfSigning2 {
     }
 
     public void SetCurve(int curve) {
-      _keyParams._bYD = curve;
+      _keyParams.Curve = curve;
     }
 
     public int GetCurve() {
-      return _keyParams._bYD;
+      return _keyParams.Curve;
     }
 
     public void SetIncludePrivate(bool includePrivate) {
@@ -97,11 +97,11 @@ namespace PdfSigning2 {
     }
 
     public CurveNames BuildExportedKey(bool includePrivate) {
-      // If _gpd reports false, a key is generated only when _15f allows it. Its full private blob
+      // If HasPublicKey reports false, a key is generated only when IsWeierstrass allows it. Its full private blob
       // is exported back into _keyParams; otherwise the call throws.
-      if (!_keyParams._gpd()) {
-        if (_keyParams._15f()) {
-          _Ysf();
+      if (!_keyParams.HasPublicKey()) {
+        if (_keyParams.IsWeierstrass()) {
+          GenerateKey();
           ExportKeyBlob(true, _keyHandle, ref _keyParams);
         }
         else {
@@ -111,7 +111,7 @@ namespace PdfSigning2 {
       // The caller gets a copy, with private parts only when includePrivate is set, so _keyParams
       // cannot be changed through the result.
       CurveNames result = new CurveNames();
-      result._FvG(_keyParams, includePrivate);
+      result.CopyFrom(_keyParams, includePrivate);
       return result;
     }
 
@@ -120,12 +120,12 @@ namespace PdfSigning2 {
     }
 
     public void ImportEccParameters(CurveNames keyParams) {
-      if (!keyParams._iCH(_includePrivate)) {
+      if (!keyParams.IsValid(_includePrivate)) {
         throw new CryptographicException("Specified ECC parameters are invalid.");
       }
       // The stored copy always keeps the private parts, whatever _includePrivate says.
       // _includePrivate only affects the validation above.
-      _keyParams._FvG(keyParams, true);
+      _keyParams.CopyFrom(keyParams, true);
       IntPtr provider = IntPtr.Zero;
       // The imported key stays in _keyHandle, but the provider is released straight after the
       // import.
@@ -136,20 +136,20 @@ namespace PdfSigning2 {
     public byte[] SignHashNative(byte[] hash) {
       // EdDSA keys are rejected before any argument checks, so a null hash on an EdDSA key gives
       // this exception rather than ArgumentNullException.
-      if (_keyParams._fBG()) {
+      if (_keyParams.IsRawKey()) {
         throw new EngineException("EdDSA is not available in CNG.");
       }
       if (hash == null) {
         throw new ArgumentNullException("rgbHash");
       }
-      if ((_keyParams._6wf == null) || (_keyParams._UVf == null)) {
+      if ((_keyParams.X == null) || (_keyParams.Y == null)) {
         throw new CryptographicException("Specified ECC parameters are invalid.");
       }
       return SignHashWithKey(hash);
     }
 
     public bool VerifyHashNative(byte[] hash, byte[] signature) {
-      if (_keyParams._fBG()) {
+      if (_keyParams.IsRawKey()) {
         throw new EngineException("EdDSA is not available in CNG.");
       }
       if (hash == null) {
@@ -158,7 +158,7 @@ namespace PdfSigning2 {
       if (signature == null) {
         throw new ArgumentNullException("rgbSignature");
       }
-      if ((_keyParams._6wf == null) || (_keyParams._UVf == null)) {
+      if ((_keyParams.X == null) || (_keyParams.Y == null)) {
         throw new CryptographicException("Specified ECC parameters are invalid.");
       }
       return VerifyHashWithKey(hash, signature);
@@ -166,7 +166,7 @@ namespace PdfSigning2 {
 
     public byte[] DeriveKeyMaterial(CurveNames otherKey, int kdf, byte[] hmacKey, byte[] prepend, byte[] append) {
       // X25519 and X448 are rejected here, before any KDF name is chosen.
-      if ((_keyParams._7jD()) || _keyParams._Y5()) {
+      if ((_keyParams.IsX25519()) || _keyParams.IsX448()) {
         throw new CryptographicException("X25519/X448 is not supported by CNG.");
       }
       String kdfName = HashKdfName;
@@ -181,11 +181,11 @@ namespace PdfSigning2 {
       else if (kdf == 99) {
         kdfName = TruncateKdfName;
       }
-      return _nph(otherKey, kdfName, kdf, hmacKey, prepend, append);
+      return DeriveWithKdf(otherKey, kdfName, kdf, hmacKey, prepend, append);
     }
 
     public byte[] AgreeSharedSecret(CurveNames otherKey, String kdfName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
-      return _BDA(otherKey, kdfName, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
+      return DeriveWithConcatKdf(otherKey, kdfName, algorithmId, partyUInfo, partyVInfo, suppPubInfo, suppPrivInfo);
     }
 
     private byte[] SignHashWithKey(byte[] hash) {
@@ -207,9 +207,9 @@ namespace PdfSigning2 {
         CheckStatus(status);
       }
       // _keySize starts at HashSha1 (0). Only when it is set to HashSha256 (1) is the raw CNG
-      // signature passed through _fqe before it is returned.
+      // signature passed through ConvertSignature before it is returned.
       if (_keySize == HashSha256) {
-        signature = CurveNames._fqe(signature);
+        signature = CurveNames.ConvertSignature(signature);
       }
       return signature;
     }
@@ -220,7 +220,7 @@ namespace PdfSigning2 {
       }
       // The incoming signature is always converted for the current curve before CNG verifies it.
       // Any nonzero CNG status counts as a failed verification, not an exception.
-      signature = CurveNames._YCB(signature, _keyParams._bYD);
+      signature = CurveNames.DerToRawSignature(signature, _keyParams.Curve);
       return (NCryptApi.VerifySignature(_keyHandle, System.IntPtr.Zero, hash, hash.Length, signature, signature.Length, 0) == 0);
     }
 
@@ -263,11 +263,11 @@ namespace PdfSigning2 {
       if (status != 0) {
         CheckStatus(status);
       }
-      keyParams._3tA(blob);
+      keyParams.ImportBlob(blob);
     }
 
     private void ImportKeyBlob(CurveNames keyParams, bool isPrivate, bool forAgreement, ref IntPtr keyHandle, ref IntPtr provider) {
-      byte[] blob = CurveNames._uUe(keyParams, isPrivate, forAgreement);
+      byte[] blob = CurveNames.ExportBlob(keyParams, isPrivate, forAgreement);
       OpenProvider(ref provider);
       // Any handle already held is released first, so re-importing does not leak the previous key.
       NCryptApi.FreeObject(ref keyHandle);
@@ -315,13 +315,13 @@ namespace PdfSigning2 {
     private String GetAlgorithmName() {
       // Curve indices share the numbering of the hash constants: 0 gives P256, 1 gives P384 and 2
       // gives P521. Any other index falls back to the generic ECDSA algorithm name.
-      if (_keyParams._bYD == HashSha1) {
+      if (_keyParams.Curve == HashSha1) {
         return _algorithmEcdsaP256;
       }
-      else if (_keyParams._bYD == HashSha256) {
+      else if (_keyParams.Curve == HashSha256) {
         return _algorithmEcdsaP384;
       }
-      else if (_keyParams._bYD == HashSha384) {
+      else if (_keyParams.Curve == HashSha384) {
         return _algorithmEcdsaP521;
       }
       else {
@@ -332,16 +332,16 @@ namespace PdfSigning2 {
     private String GetCurveName() {
       // Curves 7, 8, 9 (HmacSha384) and 10 (HmacSha512) map to the secP...k1 curves in ascending
       // size. Every other index returns an empty string.
-      if (_keyParams._bYD == 7) {
+      if (_keyParams.Curve == 7) {
         return _curveSecP160k1;
       }
-      else if (_keyParams._bYD == 8) {
+      else if (_keyParams.Curve == 8) {
         return _curveSecP192k1;
       }
-      else if (_keyParams._bYD == HmacSha384) {
+      else if (_keyParams.Curve == HmacSha384) {
         return _curveSecP224k1;
       }
-      else if (_keyParams._bYD == HmacSha512) {
+      else if (_keyParams.Curve == HmacSha512) {
         return _curveSecP256k1;
       }
       return "";
@@ -418,7 +418,7 @@ namespace PdfSigning2 {
     /// and P-521 by their algorithm names, the secp...k1 curves through the generic ECDSA
     /// algorithm and its curve name property.
     /// </summary>
-    private void _Ysf() {
+    private void GenerateKey() {
       IntPtr provider = IntPtr.Zero;
       try {
         OpenProvider(ref provider);
@@ -448,7 +448,7 @@ namespace PdfSigning2 {
     /// is none), TLS_PRF with prepend as the label and append as the 64-byte seed (48 bytes out),
     /// or TRUNCATE, the raw secret.
     /// </summary>
-    private byte[] _nph(CurveNames otherKey, String kdfName, int kdf, byte[] prepend, byte[] append, byte[] hmacKey) {
+    private byte[] DeriveWithKdf(CurveNames otherKey, String kdfName, int kdf, byte[] prepend, byte[] append, byte[] hmacKey) {
       int[] types;
       byte[][] values;
       int flags = 0;
@@ -484,7 +484,7 @@ namespace PdfSigning2 {
     /// Agrees a secret with otherKey and derives from it with the SP 800-56A concatenation KDF
     /// over hashName; the output is one digest long.
     /// </summary>
-    private byte[] _BDA(CurveNames otherKey, String hashName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
+    private byte[] DeriveWithConcatKdf(CurveNames otherKey, String hashName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
       if (StringHelper.IsNullOrEmptyText(hashName)) {
         hashName = "SHA256";
       }

@@ -1676,7 +1676,7 @@ namespace PdfSigning2
                             CertificateHelper.ParseEcPrivateKey(
                                 codec.ReadContent());
 
-                        curve._bYD = EcKeyData.GetCurveIdFromParams(domain);
+                        curve.Curve = EcKeyData.GetCurveIdFromParams(domain);
                     }
                     else
                     {
