@@ -50,12 +50,12 @@ namespace PdfSigning2 {
 
 		// releases both handles if they are there
 		internal void ReleaseHandles() {
-			_b0A();	// release providerHandle if necessary
-			_HcH();	// release keyHandle if neccessary
+			ReleaseProviderHandle();	// release providerHandle if necessary
+			ReleaseKeyHandle();	// release keyHandle if neccessary
 		}
 
 		// releases the provider handle if there is one
-		private void _b0A() {
+		private void ReleaseProviderHandle() {
 			if (providerHandle != IntPtr.Zero) {
 				WinSSL.CryptReleaseContext.Invoke( providerHandle, 0 );
 				providerHandle = IntPtr.Zero;
@@ -63,7 +63,7 @@ namespace PdfSigning2 {
 		}
 
 		// releases the key handle if there is one
-		private void _HcH() {
+		private void ReleaseKeyHandle() {
 			if (keyHandle != IntPtr.Zero) {
 				WinSSL.CryptDestroyKey( keyHandle );
 				keyHandle = IntPtr.Zero;
@@ -163,7 +163,7 @@ namespace PdfSigning2 {
         // returns the key pointer to the users key, returns false if the key doesnt exist
         internal bool TryGetUserKey( int keySpec ) {
 			// releases the current key handle
-			_HcH();
+			ReleaseKeyHandle();
 
 			return WinSSL.CryptGetUserKey.Invoke( providerHandle, keySpec, ref keyHandle );
 		}
