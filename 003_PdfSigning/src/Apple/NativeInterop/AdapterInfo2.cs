@@ -31,10 +31,10 @@ namespace Apple.NativeInterop {
 			int size = StructSize;
 			// The first call uses the default size; return code 111 means the buffer was too
 			// small, and size then holds the needed length for one retry.
-			int retval = NativeCalls._xdC(p, ref size);
+			int retval = NativeCalls.GetNetworkParams(p, ref size);
 			if (retval == 111) {
 				ReAlloc(size);
-				retval = NativeCalls._xdC(p, ref size);
+				retval = NativeCalls.GetNetworkParams(p, ref size);
 			}
 			// Any nonzero result, including a second 111 after the retry, is raised as an
 			// exception.

@@ -22,7 +22,7 @@ internal partial class CertEncodingHelper {
 		char* pPublicKeyInfoHunk = (char*)Marshal.AllocHGlobal(2 * capacity);
         {
 			CERT_PUBLIC_KEY_INFO* pPublicKeyInfoP = (CERT_PUBLIC_KEY_INFO*)pPublicKeyInfoHunk;
-			if (!CryptApi._zcD(certContext, hashTemp, 65537, pPublicKeyInfoP, ref capacity)) {
+			if (!CryptApi.CryptExportPublicKeyInfo(certContext, hashTemp, 65537, pPublicKeyInfoP, ref capacity)) {
 				// The error code is read but not included in the message.
 				QosNativeMethods.GetLastErrorCode();
 				Marshal.FreeHGlobal((IntPtr)pPublicKeyInfoHunk);
@@ -46,7 +46,7 @@ internal partial class CertEncodingHelper {
 	/// </summary>
 	internal static unsafe void EncodeCertificate(IntPtr hCryptProv, int dwMsgAndCertEncodingType, CERT_INFO certInfo, CRYPT_ALGORITHM_IDENTIFIER signatureAlgorithm, byte[] pvEncoded, ref int pcbEncoded) {
 		fixed (byte* pvEncodedP = pvEncoded)  {
-			if (!CryptApi._iN(hCryptProv, dwMsgAndCertEncodingType, 1, 2, &certInfo, &signatureAlgorithm, IntPtr.Zero, pvEncodedP, ref pcbEncoded)) {
+			if (!CryptApi.SignAndEncodeCertificate(hCryptProv, dwMsgAndCertEncodingType, 1, 2, &certInfo, &signatureAlgorithm, IntPtr.Zero, pvEncodedP, ref pcbEncoded)) {
 				throw new NSSystemException("The certificate could not be encoded.");
 			}
 		}
@@ -169,7 +169,7 @@ internal partial class CertEncodingHelper {
 			fixed (byte* oid = signatureOid, output = encoded) {
 				CRYPT_ALGORITHM_IDENTIFIER algorithm = new CRYPT_ALGORITHM_IDENTIFIER();
 				algorithm.pszObjId = oid;
-				if (!CryptApi._iN(provider, keySpec, X509Encoding, 4, (void*)info, &algorithm, IntPtr.Zero, output, ref encodedLength)) {
+				if (!CryptApi.SignAndEncodeCertificate(provider, keySpec, X509Encoding, 4, (void*)info, &algorithm, IntPtr.Zero, output, ref encodedLength)) {
 					throw new NSSystemException("The certificate request could not be encoded: " + QosNativeMethods.GetLastErrorMessage());
 				}
 			}

@@ -17,7 +17,7 @@ internal class CertStoreHelper {
 	/// </summary>
 	internal unsafe static void AddCertificateToStore(IntPtr msgAndCertEncodingType, IntPtr certContext, int addDisposition) {
 		CERT_CONTEXT* context = (CERT_CONTEXT*)certContext;
-		if (!CryptApi._vSE(msgAndCertEncodingType, context, addDisposition, null)) {
+		if (!CryptApi.CertAddCertificateContextToStore(msgAndCertEncodingType, context, addDisposition, null)) {
 			// The last error is read right after the failed call, before any other native call can
 			// overwrite it.
 			throw new NSSystemException("Can't add certificate to store: " + QosNativeMethods.FormatErrorMessage(QosNativeMethods.GetLastErrorCode()));
@@ -206,17 +206,17 @@ internal class CertStoreHelper {
 		//enumerate certs
 		CERT_CONTEXT* certContext=null;
 		int enc = 65537;
-		while ((IntPtr) (certContext = CryptApi._GSf(certStore, enc, 0, 0, (System.IntPtr) 0, null)) != IntPtr.Zero)
+		while ((IntPtr) (certContext = CryptApi.FindCertificateInStore(certStore, enc, 0, 0, (System.IntPtr) 0, null)) != IntPtr.Zero)
 		{
 			// This is the buffer size in bytes passed to the property query.
 			int structLengthProvider = 512;
 			IntPtr hProv = IntPtr.Zero;
-			if (CryptApi._AQc(certContext, 2, &keyProvider, ref structLengthProvider))
+			if (CryptApi.GetCertificateContextProperty(certContext, 2, &keyProvider, ref structLengthProvider))
 			{
 				WinSSL.CryptAcquireContext.Invoke(ref hProv, new string(keyProvider.Name), new string(keyProvider.Path), keyProvider.Attributes, keyProvider.Reserved0 | unchecked((uint)0x10));
 			}
 			// Runs for every certificate, whether or not it had provider info.
-			CryptApi._ufe(certContext);
+			CryptApi.CertDeleteCertificateFromStore(certContext);
 		}
 	}
 
@@ -237,10 +237,10 @@ internal class CertStoreHelper {
 		for (int i = 0; intPtr == IntPtr.Zero && i < array.Length; i++)
 		{
 			// https://docs.microsoft.com/en-us/windows/win32/api/wincrypt/nf-wincrypt-certopenstore
-			intPtr = CryptApi._fpH(&inBlob, storeName, array[i]);
+			intPtr = CryptApi.PFXImportCertStore(&inBlob, storeName, array[i]);
 			// An empty store name that fails is retried as null before the next flag is tried.
 			if (storeName != null && storeName.Length == 0 && intPtr == IntPtr.Zero) {
-				intPtr = CryptApi._fpH(&inBlob, null, array[i]);
+				intPtr = CryptApi.PFXImportCertStore(&inBlob, null, array[i]);
 			}
 		}
 		if (intPtr == IntPtr.Zero)
@@ -1155,9 +1155,9 @@ internal class CertStoreHelper {
 			CRYPT_BLOB blob = new CRYPT_BLOB();
 			blob.cbData = data.Length;
 			blob.pbData = (IntPtr)pointer;
-			store = CryptApi._fpH(&blob, password, flags);
+			store = CryptApi.PFXImportCertStore(&blob, password, flags);
 			if (store == IntPtr.Zero && password != null && password.Length == 0) {
-				store = CryptApi._fpH(&blob, null, flags);
+				store = CryptApi.PFXImportCertStore(&blob, null, flags);
 			}
 		}
 		if (store == IntPtr.Zero) {

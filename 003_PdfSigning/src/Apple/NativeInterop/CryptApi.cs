@@ -17,7 +17,7 @@ namespace Apple.NativeInterop {
 		/// CERT_PUBLIC_KEY_INFO followed by the data it points to.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "CryptExportPublicKeyInfo", SetLastError = true)]
-		internal static extern bool _zcD(IntPtr provider, int keySpec, int certEncodingType, CERT_PUBLIC_KEY_INFO* info, ref int infoLength);
+		internal static extern bool CryptExportPublicKeyInfo(IntPtr provider, int keySpec, int certEncodingType, CERT_PUBLIC_KEY_INFO* info, ref int infoLength);
 
 		[DllImport(Crypt32Library, EntryPoint = "CryptSignAndEncodeCertificate", SetLastError = true)]
 		private static extern bool CryptSignAndEncodeCertificate(IntPtr provider, int keySpec, int certEncodingType, IntPtr structType, void* structInfo, CRYPT_ALGORITHM_IDENTIFIER* signatureAlgorithm, IntPtr hashAuxInfo, byte* encoded, ref int encodedLength);
@@ -27,7 +27,7 @@ namespace Apple.NativeInterop {
 		/// X509_CERT_TO_BE_SIGNED, 4 for X509_CERT_REQUEST_TO_BE_SIGNED), which the library takes in
 		/// place of a name pointer.
 		/// </summary>
-		internal static bool _iN(IntPtr provider, int keySpec, int certEncodingType, int structType, void* structInfo, CRYPT_ALGORITHM_IDENTIFIER* signatureAlgorithm, IntPtr hashAuxInfo, byte* encoded, ref int encodedLength) {
+		internal static bool SignAndEncodeCertificate(IntPtr provider, int keySpec, int certEncodingType, int structType, void* structInfo, CRYPT_ALGORITHM_IDENTIFIER* signatureAlgorithm, IntPtr hashAuxInfo, byte* encoded, ref int encodedLength) {
 			return CryptSignAndEncodeCertificate(provider, keySpec, certEncodingType, new IntPtr(structType), structInfo, signatureAlgorithm, hashAuxInfo, encoded, ref encodedLength);
 		}
 
@@ -36,33 +36,33 @@ namespace Apple.NativeInterop {
 		/// wanted.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "CertAddCertificateContextToStore", SetLastError = true)]
-		internal static extern bool _vSE(IntPtr certStore, CERT_CONTEXT* certContext, int addDisposition, CERT_CONTEXT** storeContext);
+		internal static extern bool CertAddCertificateContextToStore(IntPtr certStore, CERT_CONTEXT* certContext, int addDisposition, CERT_CONTEXT** storeContext);
 
 		/// <summary>
 		/// CertFindCertificateInStore: the next certificate after previous (null to start) that
 		/// matches findType; the previous context is freed by the call.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "CertFindCertificateInStore", SetLastError = true)]
-		internal static extern CERT_CONTEXT* _GSf(IntPtr certStore, int certEncodingType, int findFlags, int findType, IntPtr findPara, CERT_CONTEXT* previous);
+		internal static extern CERT_CONTEXT* FindCertificateInStore(IntPtr certStore, int certEncodingType, int findFlags, int findType, IntPtr findPara, CERT_CONTEXT* previous);
 
 		/// <summary>
 		/// CertGetCertificateContextProperty with a caller-provided buffer.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "CertGetCertificateContextProperty", SetLastError = true)]
-		internal static extern bool _AQc(CERT_CONTEXT* certContext, int propId, void* data, ref int dataLength);
+		internal static extern bool GetCertificateContextProperty(CERT_CONTEXT* certContext, int propId, void* data, ref int dataLength);
 
 		/// <summary>
 		/// CertDeleteCertificateFromStore; the context is freed whatever the result.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "CertDeleteCertificateFromStore", SetLastError = true)]
-		internal static extern bool _ufe(CERT_CONTEXT* certContext);
+		internal static extern bool CertDeleteCertificateFromStore(CERT_CONTEXT* certContext);
 
 		/// <summary>
 		/// PFXImportCertStore: opens the PKCS #12 blob as a temporary store, importing its keys with
 		/// the given flags.
 		/// </summary>
 		[DllImport(Crypt32Library, EntryPoint = "PFXImportCertStore", CharSet = CharSet.Unicode, SetLastError = true)]
-		internal static extern IntPtr _fpH(CRYPT_BLOB* pfx, string password, uint flags);
+		internal static extern IntPtr PFXImportCertStore(CRYPT_BLOB* pfx, string password, uint flags);
 
 		[DllImport(Crypt32Library, EntryPoint = "CertNameToStrW", CharSet = CharSet.Unicode, SetLastError = true)]
 		internal static extern int CertNameToStr(int certEncodingType, IntPtr name, int strType, char[] text, int textLength);

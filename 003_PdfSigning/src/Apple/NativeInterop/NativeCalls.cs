@@ -22,13 +22,13 @@ namespace Apple.NativeInterop {
 		/// GetPerAdapterInfo: the DNS servers of the adapter with the given interface index.
 		/// </summary>
 		[DllImport(IpHlpApiLibrary, EntryPoint = "GetPerAdapterInfo")]
-		internal static extern int _yQg(int ifIndex, IntPtr perAdapterInfo, ref int outBufLen);
+		internal static extern int GetPerAdapterInfo(int ifIndex, IntPtr perAdapterInfo, ref int outBufLen);
 
 		/// <summary>
 		/// GetNetworkParams: host name, domain, DNS servers and node type (FIXED_INFO).
 		/// </summary>
 		[DllImport(IpHlpApiLibrary, EntryPoint = "GetNetworkParams")]
-		internal static extern int _xdC(IntPtr fixedInfo, ref int outBufLen);
+		internal static extern int GetNetworkParams(IntPtr fixedInfo, ref int outBufLen);
 
 		/// <summary>
 		/// GetInterfaceInfo: the index and name of each adapter (IP_INTERFACE_INFO).
@@ -40,13 +40,13 @@ namespace Apple.NativeInterop {
 		/// GetAdaptersInfo: the IPv4 adapter list (IP_ADAPTER_INFO chain).
 		/// </summary>
 		[DllImport(IpHlpApiLibrary, EntryPoint = "GetAdaptersInfo")]
-		internal static extern int _FW(IntPtr adapterInfo, ref int outBufLen);
+		internal static extern int GetAdaptersInfo(IntPtr adapterInfo, ref int outBufLen);
 
 		/// <summary>
 		/// GetAdaptersAddresses: the IPv4 and IPv6 adapter list (IP_ADAPTER_ADDRESSES chain).
 		/// </summary>
 		[DllImport(IpHlpApiLibrary, EntryPoint = "GetAdaptersAddresses")]
-		internal static extern uint _8v(uint family, uint flags, IntPtr reserved, IntPtr adapterAddresses, ref uint sizePointer);
+		internal static extern uint GetAdaptersAddresses(uint family, uint flags, IntPtr reserved, IntPtr adapterAddresses, ref uint sizePointer);
 
 		[DllImport(IpHlpApiLibrary, EntryPoint = "IpReleaseAddress")]
 		private static extern int IpReleaseAddress(ref AdapterIndexMap adapterInfo);

@@ -520,11 +520,11 @@ namespace Apple.NativeInterop
     {
       int size = TotalSize;
       int result;
-      result = (NativeCalls._yQg(query, p, ref size));
+      result = (NativeCalls.GetPerAdapterInfo(query, p, ref size));
       if (result == 111)
       {
         ReAlloc(size);
-        result = (NativeCalls._yQg(query, p, ref size));
+        result = (NativeCalls.GetPerAdapterInfo(query, p, ref size));
       }
 
       if (result != 0)
@@ -595,11 +595,11 @@ namespace Apple.NativeInterop
     {
       int size = RecordSize;
       // Same grow-once-and-retry pattern on status 111 as ResultBuffer.
-      int result = NativeCalls._FW(p, ref size);
+      int result = NativeCalls.GetAdaptersInfo(p, ref size);
       if (result == 111)
       {
         ReAlloc(size);
-        result = NativeCalls._FW(p, ref size);
+        result = NativeCalls.GetAdaptersInfo(p, ref size);
       }
 
       if (result != 0)
@@ -757,11 +757,11 @@ namespace Apple.NativeInterop
       uint size = (uint)RecordSize;
       // Same grow-once-and-retry pattern on status 111; the size is passed as unsigned and cast
       // back for ReAlloc.
-      int result = (int)(NativeCalls._8v(0u, 208u, IntPtr.Zero, p, ref size));
+      int result = (int)(NativeCalls.GetAdaptersAddresses(0u, 208u, IntPtr.Zero, p, ref size));
       if (result == 111)
       {
         ReAlloc((int)size);
-        result = (int)(NativeCalls._8v(0u, 208u, IntPtr.Zero, p, ref size));
+        result = (int)(NativeCalls.GetAdaptersAddresses(0u, 208u, IntPtr.Zero, p, ref size));
       }
 
       if (result != 0)
