@@ -18,11 +18,11 @@ internal partial class CertEncodingHelper {
 	/// native call writes the structure plus the data it points to. Only the structure is copied
 	/// out, so its pointers refer into that buffer.
 	/// </summary>
-	internal unsafe static void ExportPublicKeyInfo(int capacity, IntPtr certContext, int hashTemp, ref CERT_PUBLIC_KEY_INFO pPublicKeyInfo) {
+	internal unsafe static void ExportPublicKeyInfo(int capacity, IntPtr provider, int keySpec, ref CERT_PUBLIC_KEY_INFO pPublicKeyInfo) {
 		char* pPublicKeyInfoHunk = (char*)Marshal.AllocHGlobal(2 * capacity);
         {
 			CERT_PUBLIC_KEY_INFO* pPublicKeyInfoP = (CERT_PUBLIC_KEY_INFO*)pPublicKeyInfoHunk;
-			if (!CryptApi.CryptExportPublicKeyInfo(certContext, hashTemp, 65537, pPublicKeyInfoP, ref capacity)) {
+			if (!CryptApi.CryptExportPublicKeyInfo(provider, keySpec, 65537, pPublicKeyInfoP, ref capacity)) {
 				// The error code is read but not included in the message.
 				QosNativeMethods.GetLastErrorCode();
 				Marshal.FreeHGlobal((IntPtr)pPublicKeyInfoHunk);

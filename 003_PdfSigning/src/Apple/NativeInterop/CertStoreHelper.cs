@@ -15,9 +15,9 @@ internal class CertStoreHelper {
 	/// certContext must point to a CERT_CONTEXT. addDisposition is passed to the native add call
 	/// unchanged.
 	/// </summary>
-	internal unsafe static void AddCertificateToStore(IntPtr msgAndCertEncodingType, IntPtr certContext, int addDisposition) {
+	internal unsafe static void AddCertificateToStore(IntPtr certStore, IntPtr certContext, int addDisposition) {
 		CERT_CONTEXT* context = (CERT_CONTEXT*)certContext;
-		if (!CryptApi.CertAddCertificateContextToStore(msgAndCertEncodingType, context, addDisposition, null)) {
+		if (!CryptApi.CertAddCertificateContextToStore(certStore, context, addDisposition, null)) {
 			// The last error is read right after the failed call, before any other native call can
 			// overwrite it.
 			throw new NSSystemException("Can't add certificate to store: " + QosNativeMethods.FormatErrorMessage(QosNativeMethods.GetLastErrorCode()));
