@@ -20,321 +20,321 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
       return null;
     }
 }
-    public void SetRsaParameters(System.Security.Cryptography.RSAParameters a) {
-        ImportKeyParameters(a);
+    public void SetRsaParameters(System.Security.Cryptography.RSAParameters parameters) {
+        ImportKeyParameters(parameters);
     }
 
     public RSAParameters GetRsaParameters() {
         return rsaParameters;
     }
 
-    public RSAParameters ExportRsaParameters(int a) {
-        return ExportKeyParameters(a, true);
+    public RSAParameters ExportRsaParameters(int keySize) {
+        return ExportKeyParameters(keySize, true);
     }
 
-    public RSAParameters ExportKeyParameters(int a, bool b) {
+    public RSAParameters ExportKeyParameters(int keySize, bool includePrivate) {
         if(keyHandle == IntPtr.Zero) {
-            GenerateKey(a);
+            GenerateKey(keySize);
         }
 
         // Refreshes the cached rsaParameters from the key handle, so the returned value reflects
-        // the key after any lazy creation above; b selects the full private blob.
-        ExportKeyBlob(b, ref rsaParameters);
+        // the key after any lazy creation above; includePrivate selects the full private blob.
+        ExportKeyBlob(includePrivate, ref rsaParameters);
 
         return rsaParameters;
     }
 
     /// <summary>
     /// Reads the key as a CNG blob with the usual two-call pattern (size query, then fill), then
-    /// parses it field by field; b is replaced, not merged.
+    /// parses it field by field; parameters is replaced, not merged.
     /// </summary>
-    private void ExportKeyBlob(bool a, ref System.Security.Cryptography.RSAParameters b) {
-        uint c = 0;
-        int d = 0;
-        string e = a ? "RSAFULLPRIVATEBLOB" : "RSAPUBLICBLOB";
+    private void ExportKeyBlob(bool includePrivate, ref System.Security.Cryptography.RSAParameters parameters) {
+        uint status = 0;
+        int size = 0;
+        string blobType = includePrivate ? "RSAFULLPRIVATEBLOB" : "RSAPUBLICBLOB";
 
         // See how large the blob is.
-        c = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, e, IntPtr.Zero, null, 0, out d, 0);
-        if(c != 0) {
-            CheckStatus(c);
+        status = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out size, 0);
+        if(status != 0) {
+            CheckStatus(status);
         }
 
         // Get the blob.
-        byte[] f = new byte[d];
-        c = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, e, IntPtr.Zero, f, f.Length, out d, 0);
-        if(c != 0) {
-            CheckStatus(c);
+        byte[] blob = new byte[size];
+        status = NCryptApi.ExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, blob, blob.Length, out size, 0);
+        if(status != 0) {
+            CheckStatus(status);
         }
 
         // Done. Now make the blob into a RSAParameters.
 
-        b = new RSAParameters();
+        parameters = new RSAParameters();
 
-        string g = "";
-        int h = 0;
+        string keyType = "";
+        int offset = 0;
         // The first four bytes are the magic, which tells which sections follow; if none matches,
-        // g stays empty and only exponent and modulus are read.
-        if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaFullPrivateBlobMagic, h, 4)) {
-            g = BCryptNative.RsaFullPrivateBlob;
+        // keyType stays empty and only exponent and modulus are read.
+        if(ByteBuffer2.RegionMatches(blob, 0, BCryptNative.RsaFullPrivateBlobMagic, offset, 4)) {
+            keyType = BCryptNative.RsaFullPrivateBlob;
         }
-        else if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaPrivateBlobMagic, h, 4)) {
-            g = BCryptNative.RsaPrivateBlob;
+        else if(ByteBuffer2.RegionMatches(blob, 0, BCryptNative.RsaPrivateBlobMagic, offset, 4)) {
+            keyType = BCryptNative.RsaPrivateBlob;
         }
-        else if(ByteBuffer2.RegionMatches(f, 0, BCryptNative.RsaPublicBlobMagic, h, 4)) {
-            g = BCryptNative.RsaPublicBlob;
+        else if(ByteBuffer2.RegionMatches(blob, 0, BCryptNative.RsaPublicBlobMagic, offset, 4)) {
+            keyType = BCryptNative.RsaPublicBlob;
         }
 
-        h += 4; // blobtype
+        offset += 4; // blobtype
 
-        StringHelper.ReadLittleEndian(f, h, 4); // version is ignored for now.
-        h += 4;
+        StringHelper.ReadLittleEndian(blob, offset, 4); // version is ignored for now.
+        offset += 4;
 
         // Header layout after magic and bit length: exponent length, modulus length, then the
         // two prime lengths, which a public blob carries as well (as zero).
-        int i = (int)StringHelper.ReadLittleEndian(f, h, 4);
-        h += 4;
-        int j = (int)StringHelper.ReadLittleEndian(f, h, 4);
-        h += 4;
+        int exponentLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
+        offset += 4;
+        int modulusLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
+        offset += 4;
 
-        int k = (int)StringHelper.ReadLittleEndian(f, h, 4);
-        h += 4;
-        int l = (int)StringHelper.ReadLittleEndian(f, h, 4);
-        h += 4;
+        int pLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
+        offset += 4;
+        int qLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
+        offset += 4;
 
-        // Fields follow the header back to back in this order, so each copy advances h by the
+        // Fields follow the header back to back in this order, so each copy advances offset by the
         // length just read.
-        b.Exponent = new byte[i];
-        Array.Copy(f, h, b.Exponent, 0, i);
-        h += i;
+        parameters.Exponent = new byte[exponentLength];
+        Array.Copy(blob, offset, parameters.Exponent, 0, exponentLength);
+        offset += exponentLength;
 
-        b.Modulus = new byte[j];
-        Array.Copy(f, h, b.Modulus, 0, j);
-        h += j;
+        parameters.Modulus = new byte[modulusLength];
+        Array.Copy(blob, offset, parameters.Modulus, 0, modulusLength);
+        offset += modulusLength;
 
-        if(g == BCryptNative.RsaFullPrivateBlob || g == BCryptNative.RsaPrivateBlob) {
-            b.P = new byte[k];
-            Array.Copy(f, h, b.P, 0, k);
-            h += k;
-            b.Q = new byte[l];
-            Array.Copy(f, h, b.Q, 0, l);
-            h += l;
+        if(keyType == BCryptNative.RsaFullPrivateBlob || keyType == BCryptNative.RsaPrivateBlob) {
+            parameters.P = new byte[pLength];
+            Array.Copy(blob, offset, parameters.P, 0, pLength);
+            offset += pLength;
+            parameters.Q = new byte[qLength];
+            Array.Copy(blob, offset, parameters.Q, 0, qLength);
+            offset += qLength;
 
             // Only the full private blob carries DP, DQ and InverseQ (prime-sized) and D
             // (modulus-sized).
-            if(g == BCryptNative.RsaFullPrivateBlob) {
-                b.DP = new byte[k];
-                Array.Copy(f, h, b.DP, 0, k);
-                h += k;
-                b.DQ = new byte[l];
-                Array.Copy(f, h, b.DQ, 0, l);
-                h += l;
+            if(keyType == BCryptNative.RsaFullPrivateBlob) {
+                parameters.DP = new byte[pLength];
+                Array.Copy(blob, offset, parameters.DP, 0, pLength);
+                offset += pLength;
+                parameters.DQ = new byte[qLength];
+                Array.Copy(blob, offset, parameters.DQ, 0, qLength);
+                offset += qLength;
 
-                b.InverseQ = new byte[k];
-                Array.Copy(f, h, b.InverseQ, 0, k);
-                h += k;
+                parameters.InverseQ = new byte[pLength];
+                Array.Copy(blob, offset, parameters.InverseQ, 0, pLength);
+                offset += pLength;
 
-                b.D = new byte[j];
-                Array.Copy(f, h, b.D, 0, j);
+                parameters.D = new byte[modulusLength];
+                Array.Copy(blob, offset, parameters.D, 0, modulusLength);
             }
         }
     }
 
     /// <summary>
-    /// b selects OAEP, with c as the label and d as the hash name; otherwise PKCS#1 v1.5 is used.
+    /// useOaep selects OAEP, with label and hashAlgorithm; otherwise PKCS#1 v1.5 is used.
     /// Both paths ask for the output size first, then encrypt into a buffer of exactly that size.
     /// </summary>
-    public byte[] EncryptRsaData(byte[] a, bool b, byte[] c, string d, string e) {
-        byte[] f = null;
-        int g = 0;
-        uint h = 0;
+    public byte[] EncryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm) {
+        byte[] result = null;
+        int size = 0;
+        uint status = 0;
 
         if(keyHandle == IntPtr.Zero) {
             throw new EngineException("Specified RSA keys are invalid.");
         }
 
-        if(b) {
-            BCryptNative.OaepPadding j = new BCryptNative.OaepPadding();
-            j.HashAlgorithm = GetHashAlgorithmName(d);
-            j.Label = c;
-            j.LabelLength = c.Length;
+        if(useOaep) {
+            BCryptNative.OaepPadding padding = new BCryptNative.OaepPadding();
+            padding.HashAlgorithm = GetHashAlgorithmName(hashAlgorithm);
+            padding.Label = label;
+            padding.LabelLength = label.Length;
 
-            h = NCryptApi.EncryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
-            if(h != 0) {
-                CheckStatus(h);
+            status = NCryptApi.EncryptOaep(keyHandle, data, data.Length, ref padding, null, 0, out size, NCryptApi.PadOaepFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            f = new byte[g];
-            h = NCryptApi.EncryptOaep(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi.PadOaepFlag);
-            if(h != 0) {
-                CheckStatus(h);
+            result = new byte[size];
+            status = NCryptApi.EncryptOaep(keyHandle, data, data.Length, ref padding, result, result.Length, out size, NCryptApi.PadOaepFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
         else {
-            h = NCryptApi.Encrypt(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi.PadPkcs1Flag);
-            if(h != 0) {
-                CheckStatus(h);
+            status = NCryptApi.Encrypt(keyHandle, data, data.Length, IntPtr.Zero, null, 0, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            f = new byte[g];
-            h = NCryptApi.Encrypt(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi.PadPkcs1Flag);
-            if(h != 0) {
-                CheckStatus(h);
+            result = new byte[size];
+            status = NCryptApi.Encrypt(keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
 
-        return f;
+        return result;
     }
 
     /// <summary>
-    /// Mirrors EncryptRsaData: OAEP when b is set, otherwise PKCS#1 v1.5, each through a size query
+    /// Mirrors EncryptRsaData: OAEP when useOaep is set, otherwise PKCS#1 v1.5, each through a size query
     /// followed by the real call.
     /// </summary>
-    public byte[] DecryptRsaData(byte[] a, bool b, byte[] c, string d, string e) {
-        byte[] f = null;
-        int g = 0;
-        uint h = 0;
+    public byte[] DecryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm) {
+        byte[] result = null;
+        int size = 0;
+        uint status = 0;
 
         if(keyHandle == IntPtr.Zero) {
             throw new EngineException("Specified RSA keys are invalid.");
         }
 
-        if(b) {
-            BCryptNative.OaepPadding j = new BCryptNative.OaepPadding();
-            j.HashAlgorithm = GetHashAlgorithmName(d);
-            j.Label = c;
-            j.LabelLength = c.Length;
+        if(useOaep) {
+            BCryptNative.OaepPadding padding = new BCryptNative.OaepPadding();
+            padding.HashAlgorithm = GetHashAlgorithmName(hashAlgorithm);
+            padding.Label = label;
+            padding.LabelLength = label.Length;
 
-            h = NCryptApi.DecryptOaep(keyHandle, a, a.Length, ref j, null, 0, out g, NCryptApi.PadOaepFlag);
-            if(h != 0) {
-                CheckStatus(h);
+            status = NCryptApi.DecryptOaep(keyHandle, data, data.Length, ref padding, null, 0, out size, NCryptApi.PadOaepFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            f = new byte[g];
-            h = NCryptApi.DecryptOaep(keyHandle, a, a.Length, ref j, f, f.Length, out g, NCryptApi.PadOaepFlag);
-            if(h != 0) {
-                CheckStatus(h);
+            result = new byte[size];
+            status = NCryptApi.DecryptOaep(keyHandle, data, data.Length, ref padding, result, result.Length, out size, NCryptApi.PadOaepFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
         else {
-            h = NCryptApi.Decrypt(keyHandle, a, a.Length, IntPtr.Zero, null, 0, out g, NCryptApi.PadPkcs1Flag);
-            if(h != 0) {
-                CheckStatus(h);
+            status = NCryptApi.Decrypt(keyHandle, data, data.Length, IntPtr.Zero, null, 0, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            f = new byte[g];
-            h = NCryptApi.Decrypt(keyHandle, a, a.Length, IntPtr.Zero, f, f.Length, out g, NCryptApi.PadPkcs1Flag);
-            if(h != 0) {
-                CheckStatus(h);
+            result = new byte[size];
+            status = NCryptApi.Decrypt(keyHandle, data, data.Length, IntPtr.Zero, result, result.Length, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
 
-        return f;
+        return result;
     }
 
     /// <summary>
-    /// c selects PSS, otherwise PKCS#1 v1.5. With o false no hash name is passed, so a is signed as
+    /// usePss selects PSS, otherwise PKCS#1 v1.5. With includeHashName false no hash name is passed, so hash is signed as
     /// given.
     /// </summary>
-    public byte[] SignRsaData(byte[] a, string b, bool c, string d, int e, bool o) {
-        byte[] p = null;
-        uint q = 0;
-        int r = 0;
+    public byte[] SignRsaData(byte[] hash, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool includeHashName) {
+        byte[] signature = null;
+        uint status = 0;
+        int size = 0;
 
         if(keyHandle == IntPtr.Zero) {
             throw new EngineException("Specified RSA keys are invalid.");
         }
 
-        if(c) {
-            BCryptNative.PssPadding s = new BCryptNative.PssPadding();
+        if(usePss) {
+            BCryptNative.PssPadding pssPadding = new BCryptNative.PssPadding();
             // A salt length of -1 means the salt is as long as the input hash; for example, a
             // 32-byte hash gives a 32-byte salt.
-            if(e == -1) {
-                e = a.Length;
+            if(saltLength == -1) {
+                saltLength = hash.Length;
             }
-            s.SaltLength = e;
-            s.HashName = (o ? GetHashAlgorithmName(b) : null);
-            q = NCryptApi.SignHashPss(keyHandle, ref s, a, a.Length, null, 0, out r, NCryptApi.PadPssFlag);
-            if(q != 0) {
-                CheckStatus(q);
+            pssPadding.SaltLength = saltLength;
+            pssPadding.HashName = (includeHashName ? GetHashAlgorithmName(hashAlgorithm) : null);
+            status = NCryptApi.SignHashPss(keyHandle, ref pssPadding, hash, hash.Length, null, 0, out size, NCryptApi.PadPssFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            p = new byte[r];
-            q = NCryptApi.SignHashPss(keyHandle, ref s, a, a.Length, p, p.Length, out r, NCryptApi.PadPssFlag);
-            if(q != 0) {
-                CheckStatus(q);
+            signature = new byte[size];
+            status = NCryptApi.SignHashPss(keyHandle, ref pssPadding, hash, hash.Length, signature, signature.Length, out size, NCryptApi.PadPssFlag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
         else {
-            BCryptNative.Pkcs1Padding t = new BCryptNative.Pkcs1Padding();
-            t.DigestAlgorithm = (o ? GetHashAlgorithmName(b) : null);
-            q = NCryptApi.SignHashPkcs1(keyHandle, ref t, a, a.Length, null, 0, out r, NCryptApi.PadPkcs1Flag);
-            if(q != 0) {
-                CheckStatus(q);
+            BCryptNative.Pkcs1Padding pkcs1Padding = new BCryptNative.Pkcs1Padding();
+            pkcs1Padding.DigestAlgorithm = (includeHashName ? GetHashAlgorithmName(hashAlgorithm) : null);
+            status = NCryptApi.SignHashPkcs1(keyHandle, ref pkcs1Padding, hash, hash.Length, null, 0, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
-            p = new byte[r];
-            q = NCryptApi.SignHashPkcs1(keyHandle, ref t, a, a.Length, p, p.Length, out r, NCryptApi.PadPkcs1Flag);
-            if(q != 0) {
-                CheckStatus(q);
+            signature = new byte[size];
+            status = NCryptApi.SignHashPkcs1(keyHandle, ref pkcs1Padding, hash, hash.Length, signature, signature.Length, out size, NCryptApi.PadPkcs1Flag);
+            if(status != 0) {
+                CheckStatus(status);
             }
         }
 
-        return p;
+        return signature;
     }
 
     /// <summary>
     /// Any nonzero status, including a plain signature mismatch, yields false here rather than an
-    /// exception. a is the signature and b the hash.
+    /// exception.
     /// </summary>
-    public bool VerifyRsaData(byte[] a, byte[] b, string c, bool d, string e, int o, bool p) {
+    public bool VerifyRsaData(byte[] signature, byte[] hash, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool includeHashName) {
         if(keyHandle == IntPtr.Zero) {
             throw new EngineException("Specified ECC keys are invalid.");
         }
 
-        uint q = 0;
-        if(d) {
-            BCryptNative.PssPadding r = new BCryptNative.PssPadding();
+        uint status = 0;
+        if(usePss) {
+            BCryptNative.PssPadding pssPadding = new BCryptNative.PssPadding();
             // As in signing, -1 makes the salt length equal the hash length.
-            if(o == -1) {
-                o = b.Length;
+            if(saltLength == -1) {
+                saltLength = hash.Length;
             }
-            r.SaltLength = o;
-            r.HashName = (p ? GetHashAlgorithmName(c) : null);
-            q = NCryptApi.VerifySignaturePss(keyHandle, ref r, b, b.Length, a, a.Length, NCryptApi.PadPssFlag);
+            pssPadding.SaltLength = saltLength;
+            pssPadding.HashName = (includeHashName ? GetHashAlgorithmName(hashAlgorithm) : null);
+            status = NCryptApi.VerifySignaturePss(keyHandle, ref pssPadding, hash, hash.Length, signature, signature.Length, NCryptApi.PadPssFlag);
         }
         else {
-            BCryptNative.Pkcs1Padding s = new BCryptNative.Pkcs1Padding();
-            s.DigestAlgorithm = (p ? GetHashAlgorithmName(c) : null);
-            q = NCryptApi.VerifySignaturePkcs1(keyHandle, ref s, b, b.Length, a, a.Length, NCryptApi.PadPkcs1Flag);
+            BCryptNative.Pkcs1Padding pkcs1Padding = new BCryptNative.Pkcs1Padding();
+            pkcs1Padding.DigestAlgorithm = (includeHashName ? GetHashAlgorithmName(hashAlgorithm) : null);
+            status = NCryptApi.VerifySignaturePkcs1(keyHandle, ref pkcs1Padding, hash, hash.Length, signature, signature.Length, NCryptApi.PadPkcs1Flag);
         }
 
-        return (q == 0);
+        return (status == 0);
     }
 
     /// <summary>
     /// An empty or null name falls back to SHA1; unknown names return an empty string, which is
     /// then passed on to CNG as is.
     /// </summary>
-    public string GetHashAlgorithmName(string a) {
-        if(StringHelper.IsNullOrEmptyText(a)) {
+    public string GetHashAlgorithmName(string name) {
+        if(StringHelper.IsNullOrEmptyText(name)) {
             return "SHA1";
         }
 
         // Matching ignores case, so "sha256" maps to "SHA256".
-        a = a.ToUpper();
-        if(a.Equals("SHA1")) {
+        name = name.ToUpper();
+        if(name.Equals("SHA1")) {
             return "SHA1";
         }
-        else if(a.Equals("SHA256")) {
+        else if(name.Equals("SHA256")) {
             return "SHA256";
         }
-        else if(a.Equals("SHA384")) {
+        else if(name.Equals("SHA384")) {
             return "SHA384";
         }
-        else if(a.Equals("SHA512")) {
+        else if(name.Equals("SHA512")) {
             return "SHA512";
         }
-        else if(a.Equals("MD2")) {
+        else if(name.Equals("MD2")) {
             return "MD2";
         }
-        else if(a.Equals("MD4")) {
+        else if(name.Equals("MD4")) {
             return "MD4";
         }
-        else if(a.Equals("MD5")) {
+        else if(name.Equals("MD5")) {
             return "MD5";
         }
 
@@ -343,107 +343,107 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
 
     /// <summary>
     /// Fills in missing CRT and private fields by importing the primes and exporting the full
-    /// private blob back into a.
+    /// private blob back into parameters.
     /// </summary>
-    public void RestoreKeyParameters(ref System.Security.Cryptography.RSAParameters a) {
+    public void RestoreKeyParameters(ref System.Security.Cryptography.RSAParameters parameters) {
         // Without the public key and both primes there is nothing to restore.
-        if(a.Exponent == null || a.Exponent.Length == 0 ||
-          a.Modulus == null || a.Modulus.Length == 0 ||
-          a.P == null || a.P.Length == 0 ||
-          a.Q == null || a.Q.Length == 0) {
+        if(parameters.Exponent == null || parameters.Exponent.Length == 0 ||
+          parameters.Modulus == null || parameters.Modulus.Length == 0 ||
+          parameters.P == null || parameters.P.Length == 0 ||
+          parameters.Q == null || parameters.Q.Length == 0) {
             return;
         }
 
         // If we already have the private key, no need to proceed further.
-        if(a.D != null && a.D.Length != 0 && a.DP != null && a.DP.Length != 0 &&
-          a.DQ != null && a.DQ.Length != 0 && a.InverseQ != null && a.InverseQ.Length != 0) {
+        if(parameters.D != null && parameters.D.Length != 0 && parameters.DP != null && parameters.DP.Length != 0 &&
+          parameters.DQ != null && parameters.DQ.Length != 0 && parameters.InverseQ != null && parameters.InverseQ.Length != 0) {
             return;
         }
 
         // The export policy must be set on the imported key before ExportKeyBlob(true) can read
         // its private parts.
-        ImportKeyParameters(a);
+        ImportKeyParameters(parameters);
 
         // Set the key's export policy so the private parameters can be read back.
-        uint b = 0;
-        byte[] c = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
-        b = NCryptApi.SetProperty(keyHandle, "Export Policy", c, c.Length, 0x80000000u);
-        if(b != 0) {
-            CheckStatus(b);
+        uint status = 0;
+        byte[] policy = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
+        status = NCryptApi.SetProperty(keyHandle, "Export Policy", policy, policy.Length, 0x80000000u);
+        if(status != 0) {
+            CheckStatus(status);
         }
 
-        ExportKeyBlob(true, ref a);
+        ExportKeyBlob(true, ref parameters);
     }
 
     /// <summary>
     /// Maps common NCrypt status codes to readable messages; any other nonzero code is reported in
     /// hex.
     /// </summary>
-    private void CheckStatus(uint a) {
-        if(a == 0) {
+    private void CheckStatus(uint status) {
+        if(status == 0) {
             return;
         }
 
-        if(a == 0x80090026u) {
+        if(status == 0x80090026u) {
             throw new EngineException("Inner Error: The supplied handle is invalid.");
         }
 
-        if(a == 0x80090028u) {
+        if(status == 0x80090028u) {
             throw new EngineException("Inner Error: The buffer supplied to a function was too small.");
         }
 
-        if(a == 0x80090029u) {
+        if(status == 0x80090029u) {
             throw new EngineException("Inner Error: The requested operation is not supported.");
         }
 
-        if(a == 0x80090027u) {
+        if(status == 0x80090027u) {
             throw new EngineException("Inner Error: The parameter is incorrect.");
         }
 
-        if(a == 0x8010006Eu) {
+        if(status == 0x8010006Eu) {
             throw new EngineException("Inner Error: The action was canceled by the user.");
         }
 
-        throw new EngineException("Inner Error: 0x" + Convert.ToString((long)a, 16));
+        throw new EngineException("Inner Error: 0x" + Convert.ToString((long)status, 16));
     }
 
     public CngRsaKey() {
     }
 
     /// <summary>
-    /// Imports a as the key (a BCRYPT_RSAKEY_BLOB): the full private blob when every private part
+    /// Imports parameters as the key (a BCRYPT_RSAKEY_BLOB): the full private blob when every private part
     /// is there, the private blob with P and Q only (CNG then works out the CRT values), else the
     /// public blob. Any earlier key is freed first.
     /// </summary>
-    private void ImportKeyParameters(System.Security.Cryptography.RSAParameters a) {
-        if(a.Exponent == null || a.Exponent.Length == 0 || a.Modulus == null || a.Modulus.Length == 0) {
+    private void ImportKeyParameters(System.Security.Cryptography.RSAParameters parameters) {
+        if(parameters.Exponent == null || parameters.Exponent.Length == 0 || parameters.Modulus == null || parameters.Modulus.Length == 0) {
             throw new EngineException("Specified RSA keys are invalid.");
         }
-        bool primes = a.P != null && a.P.Length > 0 && a.Q != null && a.Q.Length > 0;
-        bool full = primes && a.D != null && a.D.Length > 0 && a.DP != null && a.DP.Length > 0 &&
-          a.DQ != null && a.DQ.Length > 0 && a.InverseQ != null && a.InverseQ.Length > 0;
+        bool primes = parameters.P != null && parameters.P.Length > 0 && parameters.Q != null && parameters.Q.Length > 0;
+        bool full = primes && parameters.D != null && parameters.D.Length > 0 && parameters.DP != null && parameters.DP.Length > 0 &&
+          parameters.DQ != null && parameters.DQ.Length > 0 && parameters.InverseQ != null && parameters.InverseQ.Length > 0;
         string blobType = full ? BCryptNative.RsaFullPrivateBlob : (primes ? BCryptNative.RsaPrivateBlob : BCryptNative.RsaPublicBlob);
-        int p = primes ? a.P.Length : 0;
-        int q = primes ? a.Q.Length : 0;
+        int pLength = primes ? parameters.P.Length : 0;
+        int qLength = primes ? parameters.Q.Length : 0;
 
         ByteBuffer2 blob = new ByteBuffer2();
         blob.Append(full ? BCryptNative.RsaFullPrivateBlobMagic : (primes ? BCryptNative.RsaPrivateBlobMagic : BCryptNative.RsaPublicBlobMagic));
-        blob.Append(BitConverter.GetBytes((int)new System.Numerics.BigInteger(a.Modulus, true, true).GetBitLength()));
-        blob.Append(BitConverter.GetBytes(a.Exponent.Length));
-        blob.Append(BitConverter.GetBytes(a.Modulus.Length));
-        blob.Append(BitConverter.GetBytes(p));
-        blob.Append(BitConverter.GetBytes(q));
-        blob.Append(a.Exponent);
-        blob.Append(a.Modulus);
+        blob.Append(BitConverter.GetBytes((int)new System.Numerics.BigInteger(parameters.Modulus, true, true).GetBitLength()));
+        blob.Append(BitConverter.GetBytes(parameters.Exponent.Length));
+        blob.Append(BitConverter.GetBytes(parameters.Modulus.Length));
+        blob.Append(BitConverter.GetBytes(pLength));
+        blob.Append(BitConverter.GetBytes(qLength));
+        blob.Append(parameters.Exponent);
+        blob.Append(parameters.Modulus);
         if(primes) {
-            blob.Append(a.P);
-            blob.Append(a.Q);
+            blob.Append(parameters.P);
+            blob.Append(parameters.Q);
         }
         if(full) {
-            blob.Append(PadLeft(a.DP, p));
-            blob.Append(PadLeft(a.DQ, q));
-            blob.Append(PadLeft(a.InverseQ, p));
-            blob.Append(PadLeft(a.D, a.Modulus.Length));
+            blob.Append(PadLeft(parameters.DP, pLength));
+            blob.Append(PadLeft(parameters.DQ, qLength));
+            blob.Append(PadLeft(parameters.InverseQ, pLength));
+            blob.Append(PadLeft(parameters.D, parameters.Modulus.Length));
         }
 
         nint provider = IntPtr.Zero;
@@ -456,19 +456,19 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
         finally {
             NCryptApi.FreeObject(ref provider);
         }
-        rsaParameters = a;
+        rsaParameters = parameters;
     }
 
     /// <summary>
-    /// Creates a new exportable key of a bits in place of any earlier one.
+    /// Creates a new exportable key of keySize bits in place of any earlier one.
     /// </summary>
-    private void GenerateKey(int a) {
+    private void GenerateKey(int keySize) {
         nint provider = IntPtr.Zero;
         try {
             CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
             NCryptApi.FreeObject(ref keyHandle);
             CheckStatus(NCryptApi.CreatePersistedKey(provider, out keyHandle, algorithmName, null, 0, 0));
-            byte[] length = BitConverter.GetBytes(a);
+            byte[] length = BitConverter.GetBytes(keySize);
             CheckStatus(NCryptApi.SetProperty(keyHandle, "Length", length, length.Length, 0));
             byte[] policy = BitConverter.GetBytes(NCryptApi.AllowPlaintextExport);
             CheckStatus(NCryptApi.SetProperty(keyHandle, "Export Policy", policy, policy.Length, 0));
@@ -488,24 +488,24 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     }
 
     /// <summary>
-    /// Takes over the CNG key handle a (it is freed with this key), or with a zero handle opens the
-    /// key that the software key storage provider keeps under the name b. The public part is read
+    /// Takes over the CNG key handle (it is freed with this key), or with a zero handle opens the
+    /// key that the software key storage provider keeps under name. The public part is read
     /// into the parameters.
     /// </summary>
-    public void LoadKeyHandle(nint a, string b) {
+    public void LoadKeyHandle(nint handle, string name) {
         NCryptApi.FreeObject(ref keyHandle);
-        if(a == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(b)) {
+        if(handle == IntPtr.Zero && !StringHelper.IsNullOrEmptyText(name)) {
             nint provider = IntPtr.Zero;
             try {
                 CheckStatus(NCryptApi.OpenStorageProvider(out provider, NCryptApi.SoftwareKeyStorageProvider, 0));
-                CheckStatus(NCryptApi.OpenKey(provider, out keyHandle, b, 0, 0));
+                CheckStatus(NCryptApi.OpenKey(provider, out keyHandle, name, 0, 0));
             }
             finally {
                 NCryptApi.FreeObject(ref provider);
             }
         }
         else {
-            keyHandle = a;
+            keyHandle = handle;
         }
         if(keyHandle == IntPtr.Zero) {
             throw new EngineException("Specified RSA keys are invalid.");
@@ -514,21 +514,21 @@ internal partial class CngRsaKey : System.Security.Cryptography.AsymmetricAlgori
     }
 
     /// <summary>
-    /// a left-padded with zeros to length bytes (CNG blobs hold each value at its full size).
+    /// value left-padded with zeros to length bytes (CNG blobs hold each value at its full size).
     /// </summary>
-    private static byte[] PadLeft(byte[] a, int length) {
-        if(a.Length >= length) {
-            return a;
+    private static byte[] PadLeft(byte[] value, int length) {
+        if(value.Length >= length) {
+            return value;
         }
-        byte[] b = new byte[length];
-        Array.Copy(a, 0, b, length - a.Length, a.Length);
-        return b;
+        byte[] padded = new byte[length];
+        Array.Copy(value, 0, padded, length - value.Length, value.Length);
+        return padded;
     }
 
-	public override void FromXmlString(string a) {
+	public override void FromXmlString(string xmlString) {
 	}
 
-	public override string ToXmlString(bool a) {
+	public override string ToXmlString(bool includePrivateParameters) {
 		return "";
 	}
 }
