@@ -164,7 +164,7 @@ namespace PdfSigning2 {
       return VerifyHashWithKey(hash, signature);
     }
 
-    public byte[] DeriveKeyMaterial(CurveNames otherKey, int kdf, byte[] hmacKey, byte[] prepend, byte[] append) {
+    public byte[] DeriveKeyMaterial(CurveNames otherKey, int kdf, byte[] prepend, byte[] append, byte[] hmacKey) {
       // X25519 and X448 are rejected here, before any KDF name is chosen.
       if ((_keyParams.IsX25519()) || _keyParams.IsX448()) {
         throw new CryptographicException("X25519/X448 is not supported by CNG.");
@@ -181,7 +181,7 @@ namespace PdfSigning2 {
       else if (kdf == 99) {
         kdfName = TruncateKdfName;
       }
-      return DeriveWithKdf(otherKey, kdfName, kdf, hmacKey, prepend, append);
+      return DeriveWithKdf(otherKey, kdfName, kdf, prepend, append, hmacKey);
     }
 
     public byte[] AgreeSharedSecret(CurveNames otherKey, String kdfName, byte[] algorithmId, byte[] partyUInfo, byte[] partyVInfo, byte[] suppPubInfo, byte[] suppPrivInfo) {
