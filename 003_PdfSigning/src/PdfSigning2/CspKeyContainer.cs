@@ -72,37 +72,37 @@ namespace PdfSigning2 {
 
 		// returns the provider type from the provider string
 		// takes the string by reference and removes the ":type" suffix from the string
-		public static uint ParseProviderType( ref string s ) {
+		public static uint ParseProviderType( ref string provider ) {
 			// An empty provider defaults to the full RSA provider type.
-			if (StringHelper.IsNullOrEmptyText(s)) {
+			if (StringHelper.IsNullOrEmptyText(provider)) {
 				return ProviderTypeRsaFull;
 			}
 
 			// get the provider number from the end of the string
-			int x = s.IndexOf(':');
-			// x > 0 ignores a colon at position 0, so a string starting with ":" is never treated
+			int colon = provider.IndexOf(':');
+			// colon > 0 ignores a colon at position 0, so a string starting with ":" is never treated
 			// as carrying a type.
-			if (x>0) {
+			if (colon>0) {
 				try {
-					uint number = uint.Parse(s.Substring(x+1));
-					s = s.Substring(0,x);
+					uint number = uint.Parse(provider.Substring(colon+1));
+					provider = provider.Substring(0,colon);
 					return number;
 				} catch (Exception ) {
 				}
 			}
 
 			// just search the string
-			if (string.Compare(s, "Microsoft Base DSS and Diffie-Hellman Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft Base DSS and Diffie-Hellman Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeDssDh;
-			if (string.Compare(s, "Microsoft Base DSS Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft Base DSS Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeDss;
-			if (string.Compare(s, "Microsoft DH SChannel Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft DH SChannel Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeDhSchannel;
-			if (string.Compare(s, "Microsoft Enhanced DSS and Diffie-Hellman Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft Enhanced DSS and Diffie-Hellman Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeDssDh;
-			if (string.Compare(s, "Microsoft Enhanced RSA and AES Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft Enhanced RSA and AES Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeAes;
-			if (string.Compare(s, "Microsoft RSA SChannel Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
+			if (string.Compare(provider, "Microsoft RSA SChannel Cryptographic Provider", StringComparison.CurrentCultureIgnoreCase) == 0)
 				return ProviderTypeRsaSchannel;
 
 			// if we cannot parse it, we should assume it is the basic RSA provider
@@ -128,7 +128,7 @@ namespace PdfSigning2 {
 				provider = null;
 
 			// get the provider type and parse it from the string
-			string s;
+			string message;
 			uint provider_type = ParseProviderType( ref provider );
 
 			// get the provider for this csp_type
@@ -140,13 +140,13 @@ namespace PdfSigning2 {
 					// other failure is reported immediately.
 					if (NSSystem.GetLastError() == -2146893802) {
 						if (!WinSSL.CryptAcquireContext.Invoke( ref providerHandle, container, provider, provider_type, 8u | flags )) {
-							s = string.Format("Could not create new keyset: {0}", NSSystem.FormatLastError() );
-							throw new EngineException (221, s);
+							message = string.Format("Could not create new keyset: {0}", NSSystem.FormatLastError() );
+							throw new EngineException (221, message);
 						}
 					}
 					else {
-						s = string.Format("Could not acquire CSP: {0}", NSSystem.FormatLastError() );
-						throw new EngineException (221, s);
+						message = string.Format("Could not acquire CSP: {0}", NSSystem.FormatLastError() );
+						throw new EngineException (221, message);
 					}
 				}
 			}
