@@ -1247,7 +1247,7 @@ namespace PdfSigning2
                 if (_pkcs11 == null)
                 {
 
-                    _pkcs11 = new Pkcs11Manager(null, _5ph);
+                    _pkcs11 = new Pkcs11Manager(null, SyncRoot);
                 }
 
                 if (setting.IsReadRequest())
@@ -1533,7 +1533,7 @@ namespace PdfSigning2
                 if (stream == null)
                 {
 
-                    throw new EngineException(_PJh, "Cannot open certificate file.");
+                    throw new EngineException(ErrorCannotOpenFile, "Cannot open certificate file.");
                 }
 
                 throw new EngineException(ReadErrorCode, "Cannot read from certificate file.");

@@ -5,7 +5,7 @@ namespace PdfSigning2
     /// <summary>
     /// Base for DES: a 64-bit key (parity bits included) and a 64-bit block; CBC with no padding by
     /// default. Weak and semi-weak keys are refused; creating a transform is refused while weak
-    /// algorithms are not allowed (PdfConstants._5Le).
+    /// algorithms are not allowed (PdfConstants.AllowWeakAlgorithms).
     /// </summary>
     internal class DesAlgorithmBase : ExtendedSymmetricAlgorithm
     {
@@ -31,14 +31,14 @@ namespace PdfSigning2
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            if (!PdfConstants._5Le)
+            if (!PdfConstants.AllowWeakAlgorithms)
                 throw new CryptographicException("DES is deprecated.");
             return new DesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            if (!PdfConstants._5Le)
+            if (!PdfConstants.AllowWeakAlgorithms)
                 throw new CryptographicException("DES is deprecated.");
             return new DesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }

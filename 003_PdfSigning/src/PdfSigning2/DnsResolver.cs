@@ -90,7 +90,7 @@ namespace PdfSigning2
 			dohUrl = "";
 			dohMethod = DohDefault;
 			useIdns = false;
-			tcpConnection = new TcpConnection2(_5ph, this);
+			tcpConnection = new TcpConnection2(SyncRoot, this);
 			for (int i = 0; i < records.Length; i++)
 			{
 				records[i] = new App.CertificateStorage.ObjectList();
@@ -215,12 +215,12 @@ namespace PdfSigning2
 					}
 				case SourceAll:
 					{
-						transport = new DnsQueryChannel(sink, _5ph, this);
+						transport = new DnsQueryChannel(sink, SyncRoot, this);
 						break;
 					}
 				default:
 					{
-						transport = new TcpTransport(sink, _5ph, this);
+						transport = new TcpTransport(sink, SyncRoot, this);
 						((TcpTransport)(transport)).SetTimeout(GetTimeout());
 						break;
 					}
@@ -379,7 +379,7 @@ namespace PdfSigning2
 
 		private void SendQuery(string a)
 		{
-			lock (_5ph)
+			lock (SyncRoot)
 			{
 				// A query cannot start while a result callback is running, because ClearResults
 				// would empty the records the host is reading.
@@ -719,7 +719,7 @@ namespace PdfSigning2
 			// (GET). Every other reply is parsed as wire format.
 			if (transportMode == SourceAll && dohMethod == 2)
 			{
-				JsonWriter reader = new JsonWriter(this, _5ph);
+				JsonWriter reader = new JsonWriter(this, SyncRoot);
 				reader.SetInputText(StringHelper.ToLatin1Text(a));
 				reader.SetCacheContentLocked(true);
 				reader.SetStringOptions(1);
@@ -991,7 +991,7 @@ namespace PdfSigning2
 				}
 				// This wakes the SendQuery loop that waits while statusText is empty or a result
 				// is being fired.
-				SystemUtilities.NotifyAllWaiters(_5ph);
+				SystemUtilities.NotifyAllWaiters(SyncRoot);
 			}
 		}
 

@@ -953,7 +953,7 @@ namespace PdfSigning2 {
                             // The stream's end padding is set only for PDF/A level 2 here. A newly
                             // built stream below gets the padding for any PDF/A level.
                             if (EnforcePdfA && PdfALevel == 2) {
-                                stream.SetEndPadding(PdfConstants._Fv);
+                                stream.SetEndPadding(PdfConstants.LineFeed);
                             }
 
                             string source = StringHelper.BytesAsText(stream.GetDecodedData());
@@ -1139,7 +1139,7 @@ namespace PdfSigning2 {
                     if (stream == null) {
                         stream = PdfStream.Create(processor.Document);
                         if (EnforcePdfA) {
-                            stream.SetEndPadding(PdfConstants._Fv);
+                            stream.SetEndPadding(PdfConstants.LineFeed);
                         }
 
                         PdfDictionary streamDict = PdfDictionary.Create(processor.Document);

@@ -264,11 +264,11 @@ namespace PdfSigning2
 				// header on one line.
 				if(!dontFoldHeaders)
 				{
-					builder.AppendStr(_OLc._KCF(prefix,header.GetValue(),70));
+					builder.AppendStr(Encodings._KCF(prefix,header.GetValue(),70));
 				}
 				else
 				{
-					builder.AppendStr(_OLc._KCF(prefix,header.GetValue(),Int32.MaxValue));
+					builder.AppendStr(Encodings._KCF(prefix,header.GetValue(),Int32.MaxValue));
 				}
 				builder.AppendStr(CrLfText);
 			}
@@ -283,13 +283,13 @@ namespace PdfSigning2
 		/// </summary>
 		private void ParseHeaders(MimePart part)
 		{
-			string headerText=_OLc._uyC(headerBytes);
+			string headerText=Encodings._uyC(headerBytes);
 			ObjectList headers=new ObjectList();
 			HeaderList.ParseInto(headers,headerText);
 			for(int i=0;i<headers.Count;i++)
 			{
 				TextPair header=(TextPair) headers[i];
-				header.SetValue(_OLc._Hhc(header.GetValue()));
+				header.SetValue(Encodings._Hhc(header.GetValue()));
 			}
 			int partIndex;
 			if(part==mainPart)
@@ -403,9 +403,9 @@ namespace PdfSigning2
 						try
 						{
 							string fileName;
-							if(_OLc._gXe().Length>0)
+							if(Encodings._gXe().Length>0)
 							{
-								fileName=StringHelper._b7e(sourceBytes,_OLc._gXe());
+								fileName=StringHelper._b7e(sourceBytes,Encodings._gXe());
 							}
 							else
 							{
@@ -415,7 +415,7 @@ namespace PdfSigning2
 						}
 						catch(System.IO.IOException)
 						{
-							throw new EngineException(_PJh, "Could not open file \""+StringHelper.ToLatin1Text(mainPart.contentBytes)+"\".");
+							throw new EngineException(ErrorCannotOpenFile, "Could not open file \""+StringHelper.ToLatin1Text(mainPart.contentBytes)+"\".");
 						}
 						break;
 					case HeaderFoldQuoted:
@@ -489,7 +489,7 @@ namespace PdfSigning2
 				}
 				catch(System.IO.IOException)
 				{
-					throw new EngineException(_xVD, "Could not write to file.");
+					throw new EngineException(WriteErrorCode, "Could not write to file.");
 				}
 
 				if(toTempFile)
@@ -607,7 +607,7 @@ namespace PdfSigning2
 		/// </summary>
 		internal void ParseStream(StreamAdapter input, long length)
 		{
-			BoundaryStream reader=new BoundaryStream(new ProgressStream(input,length,0,100,this,_5ph),PdfConstants.HeaderTerminator);
+			BoundaryStream reader=new BoundaryStream(new ProgressStream(input,length,0,100,this,SyncRoot),PdfConstants.HeaderTerminator);
 
 			// If no header text was supplied, the headers are read from the stream itself and a
 			// line break is appended so the header parser sees a terminated block.
@@ -615,7 +615,7 @@ namespace PdfSigning2
 			{
 				ByteBuffer2 buffer=new ByteBuffer2();
 				buffer._GND(reader.ReadAllBytes());
-				buffer.AppendAll(PdfConstants._BXG);
+				buffer.AppendAll(PdfConstants.CrLf);
 				headerBytes=buffer._C5e();
 			}
 
@@ -655,7 +655,7 @@ namespace PdfSigning2
 				reader.SetStrictBoundary(true);
 				
 				reader.ChangeBoundary(StringHelper._Tbf("--"+GetBoundary()));
-				reader.ReadString(_OLc);
+				reader.ReadString(Encodings);
 
 				// Subtracts the delimiter length, "--" plus the boundary, which gives the length
 				// of the preamble before the first delimiter.
@@ -681,8 +681,8 @@ namespace PdfSigning2
 					if(partHeader.Length==0 && GetAllowBlankLine()) 
 					{
 						partHeader=reader.ReadAllBytes();
-						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper._Tbf("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants._BXG)) {
-							ByteBuffer2 prefixed=new ByteBuffer2(PdfConstants._BXG);
+						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper._Tbf("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants.CrLf)) {
+							ByteBuffer2 prefixed=new ByteBuffer2(PdfConstants.CrLf);
 							prefixed.AppendAll(partHeader);
 							partHeader=prefixed._C5e();
 						}
@@ -696,11 +696,11 @@ namespace PdfSigning2
 					}
 
 					MimePart part=CreateNewPart();
-					if(ByteBuffer2._f6G(partHeader,PdfConstants._BXG))
+					if(ByteBuffer2._f6G(partHeader,PdfConstants.CrLf))
 					{
 						ByteBuffer2 trimmed=new ByteBuffer2();
 						trimmed._BMD(partHeader,2,partHeader.Length-2);
-						trimmed.AppendAll(PdfConstants._BXG);
+						trimmed.AppendAll(PdfConstants.CrLf);
 
 						// The line break that follows the delimiter is not part of the part, so
 						// the recorded start moves past its 2 bytes.
@@ -774,7 +774,7 @@ namespace PdfSigning2
 		/// </summary>
 		private void RunAction(int action)
 		{
-			lock(_5ph)
+			lock(SyncRoot)
 			{
 				if(busyAction!=0)
 				{
@@ -796,10 +796,10 @@ namespace PdfSigning2
 						sourceBytes=mainPart.contentBytes;
 
 						string fileName;
-						if(_OLc._gXe().Length>0)
+						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),_OLc._gXe());
-							fileName=StringHelper._b7e(sourceBytes, _OLc._gXe());
+							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
+							fileName=StringHelper._b7e(sourceBytes, Encodings._gXe());
 						}
 						else
 						{
@@ -819,9 +819,9 @@ namespace PdfSigning2
 					case HeaderFoldQuoted:
 
 						sourceBytes=mainPart.contentBytes;
-						if(_OLc._gXe().Length>0)
+						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),_OLc._gXe());
+							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
 						}
 						else
 						{
@@ -837,9 +837,9 @@ namespace PdfSigning2
 						break;
 					case HeaderFoldRaw:
 						sourceBytes=mainPart.contentBytes;
-						if(_OLc._gXe().Length>0)
+						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),_OLc._gXe());
+							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
 						}
 						else
 						{
@@ -878,7 +878,7 @@ namespace PdfSigning2
 			}
 			catch(System.IO.IOException)
 			{
-				throw new EngineException(_PJh, "Could not open file.");
+				throw new EngineException(ErrorCannotOpenFile, "Could not open file.");
 			}
 			finally
 			{
@@ -951,7 +951,7 @@ namespace PdfSigning2
 				// totalLength starts at 1, so this division cannot be by zero. For example, parts
 				// of 300 and 699 bytes give a total of 1000 and shares of 29% and 69%.
 				int share=(int) (((long) length*100)/totalLength);
-				copyContext.Input=new ProgressStream(source,length,progressDone,progressDone+share,this,_5ph);
+				copyContext.Input=new ProgressStream(source,length,progressDone,progressDone+share,this,SyncRoot);
 				copyContext.Output=output;
 				progressDone+=share;
 				
@@ -980,7 +980,7 @@ namespace PdfSigning2
 				}
 				catch(System.IO.IOException)
 				{
-					throw new EngineException(_xVD, "Could not write to file.");
+					throw new EngineException(WriteErrorCode, "Could not write to file.");
 				}
 			}
 			finally
@@ -1017,7 +1017,7 @@ namespace PdfSigning2
 			}
 			catch(Exception ex)
 			{
-				throw new EngineException(ex, _xVD, "Could not write to file.");
+				throw new EngineException(ex, WriteErrorCode, "Could not write to file.");
 			}
 		}
 
@@ -1041,7 +1041,7 @@ namespace PdfSigning2
 				// SetWriteLeadingCrlf.
 				if(writeLeadingCrlf)
 				{
-					WriteBytes(output,PdfConstants._BXG); 
+					WriteBytes(output,PdfConstants.CrLf); 
 				}
 				byte[] delimiter=StringHelper._KHG("--"+GetBoundary());
 				WriteBytes(output,delimiter);
@@ -1057,11 +1057,11 @@ namespace PdfSigning2
 				{
 					MimePart part=GetPart(i);
 
-					WriteBytes(output,PdfConstants._BXG); 
+					WriteBytes(output,PdfConstants.CrLf); 
 					WriteBytes(output,StringHelper._KHG(BuildHeaders(part)));
-					WriteBytes(output,PdfConstants._BXG); 
+					WriteBytes(output,PdfConstants.CrLf); 
 					WritePart(output,i);
-					WriteBytes(output,PdfConstants._BXG); 
+					WriteBytes(output,PdfConstants.CrLf); 
 					WriteBytes(output,delimiter); 
 				}
 

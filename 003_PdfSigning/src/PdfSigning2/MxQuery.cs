@@ -97,7 +97,7 @@ This method is used to query the DNS server for the mail exchangers
 /// </summary>
 /// <param name="name">This is the name to look up</param>
 public void SendQuery(string name) {
-  lock(_5ph) {
+  lock(SyncRoot) {
     // An empty or null name acts as a cancel: it clears state and calls _tE(false), and any
     // EngineException from that is ignored.
     if (name == null || name.Length == 0) {
@@ -182,7 +182,7 @@ public void SendQuery(string name) {
       _tE(true);
     }
     SendData(packet);
-    lock(_5ph) {
+    lock(SyncRoot) {
       while (_ohG() && activeRequestId != 0) {
         // Milliseconds left come from the start time plus the timeout in milliseconds; a value of zero or less
         // ends the wait with error 201.
@@ -196,7 +196,7 @@ public void SendQuery(string name) {
   } finally {
     // Cleared in finally so a timeout or send failure never leaves the component reporting busy
     // for the next SendQuery.
-    lock(_5ph) {
+    lock(SyncRoot) {
       activeRequestId = 0;
     }
   }
@@ -245,14 +245,14 @@ public string GetMailServer() {
 
 /// <summary>Request Id for a query.</summary>
 public int GetRequestId() {
-  lock(_5ph) {
+  lock(SyncRoot) {
     return nextRequestId;
   }
 }
 
 /// <summary>Request Id for a query.</summary>
 public void SetRequestId (int requestId) {
-  lock(_5ph) {
+  lock(SyncRoot) {
     if (requestId < 1 || requestId > 0x7fff) {
       throw new EngineException(202, "RequestId out of range.");
     }
@@ -462,7 +462,7 @@ public virtual void RaiseResult (int requestId, string name, string exchange, in
   // answers with other ids.
   if (requestId == activeRequestId) {
     activeRequestId = 0;
-    SystemUtilities.NotifyAllWaiters(_5ph);
+    SystemUtilities.NotifyAllWaiters(SyncRoot);
   }
 
   if (listener != null) {

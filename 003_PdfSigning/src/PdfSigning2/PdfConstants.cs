@@ -48,7 +48,7 @@ namespace PdfSigning2
         // ------------------------------------------------------------ byte sequences
 
         internal static readonly byte[] EmptyBytes = new byte[0];
-        internal static readonly byte[] _Hub = { 13 };
+        internal static readonly byte[] CarriageReturn = { 13 };
         internal static readonly byte[] LineFeed = { 10 };
         internal static readonly byte[] _Fv = { 10 };
         internal static readonly byte[] CrLf = { 13, 10 };

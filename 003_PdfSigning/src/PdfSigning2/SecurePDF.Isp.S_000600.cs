@@ -465,8 +465,8 @@ namespace PdfSigning2 {
         _lineLength += 4;
         // Inserts a line break after every 76 output characters, i.e. 19 groups.
         if (_lineLength == 76) {
-          _output[_length++] = PdfConstants._Hub[0];
-          _output[_length++] = PdfConstants._Fv[0];
+          _output[_length++] = PdfConstants.CarriageReturn[0];
+          _output[_length++] = PdfConstants.LineFeed[0];
           _lineLength = 0;
         }
       }
@@ -488,8 +488,8 @@ namespace PdfSigning2 {
         _remainder = new byte[0];
         _lineLength += 4;
         if (_lineLength == 76) {
-          _output[_length++] = PdfConstants._Hub[0];
-          _output[_length++] = PdfConstants._Fv[0];
+          _output[_length++] = PdfConstants.CarriageReturn[0];
+          _output[_length++] = PdfConstants.LineFeed[0];
           _lineLength = 0;
         }
       }

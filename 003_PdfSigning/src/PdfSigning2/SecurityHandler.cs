@@ -697,7 +697,7 @@ namespace PdfSigning2 {
 				PdfHelper.ApplyFlateFilter(stream, false);
 				data = stream.ExtractData();
 			}
-			stream.SetEndPadding(PdfConstants._BXG);
+			stream.SetEndPadding(PdfConstants.CrLf);
 			// Excluded objects keep their end padding but are written unencrypted.
 			if (_excludedObjects.IndexOf(stream) >= 0) {
 				return;
@@ -816,7 +816,7 @@ namespace PdfSigning2 {
 			}
 			byte[] data = stream.ExtractData();
 			int length = data.Length;
-			stream.SetEndPadding(PdfConstants._BXG);
+			stream.SetEndPadding(PdfConstants.CrLf);
 			if ((CryptMethod == 1) || (CryptMethod == 2) || (CryptMethod == 4 && _streamCryptMethod == 1)) {
 				// The ciphertext is kept as pending data before it is replaced with the plaintext.
 				stream.SetPendingData(data);

@@ -5,7 +5,7 @@ namespace PdfSigning2
 
     /// <summary>
     /// Streaming SHA-1 with a 64-byte block buffer and a 64-bit bit count split into two words.
-    /// Both updating and finishing throw while PdfConstants._5Le is false.
+    /// Both updating and finishing throw while PdfConstants.AllowWeakAlgorithms is false.
     /// </summary>
     internal class Sha1Hash : HashAlgorithm
     {
@@ -73,7 +73,7 @@ namespace PdfSigning2
         /// </summary>
         protected override byte[] HashFinal()
         {
-            if (!PdfConstants._5Le)
+            if (!PdfConstants.AllowWeakAlgorithms)
             {
                 throw new EngineException(0x2be, "SHA1 is deprecated.");
             }
@@ -102,7 +102,7 @@ namespace PdfSigning2
 
         protected override void HashCore(byte[] rgb, int ib, int cb)
         {
-            if (!PdfConstants._5Le)
+            if (!PdfConstants.AllowWeakAlgorithms)
             {
                 throw new EngineException(0x2be, "SHA1 is deprecated.");
             }

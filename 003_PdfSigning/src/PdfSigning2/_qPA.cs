@@ -543,7 +543,7 @@ namespace PdfSigning2
 						if (padding == PaddingMode.ISO10126)
 						{
                             // ISO10126 is refused unless the library-wide flag allows it.
-                            if (!PdfConstants._5Le)
+                            if (!PdfConstants.AllowWeakAlgorithms)
                             {
                                 throw new EngineException(702, "ISO10126 is deprecated.");
                             }
