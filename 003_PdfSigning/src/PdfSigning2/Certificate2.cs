@@ -53,7 +53,7 @@ namespace PdfSigning2 {
 		}
 
 		private byte[] encodedCertificate = new byte[0];
-		private byte[] storeName = StringHelper._Tbf("MY");
+		private byte[] storeName = StringHelper.GetBytes("MY");
 		private String alias = "";
 		private String loadedSubject = "";
 		private String storePassword = "";
@@ -191,7 +191,7 @@ namespace PdfSigning2 {
 			if (StringHelper.IsNullOrEmptyText(config)) {
 				return;
 			}
-			foreach (String entry in StringHelper._FgB(config, "\n", true, false)) {
+			foreach (String entry in StringHelper.Split(config, "\n", true, false)) {
 				String line = entry;
 				if (line.EndsWith("\r", StringComparison.Ordinal)) {
 					line = StringHelper.SubstringBetween(line, 0, line.Length - 1);
@@ -606,7 +606,7 @@ namespace PdfSigning2 {
 				xml += "</X509Certificate></X509Data>";
 			}
 
-			return StringHelper._Tbf(xml);
+			return StringHelper.GetBytes(xml);
 		}
 
 		/// <summary>
@@ -624,7 +624,7 @@ namespace PdfSigning2 {
 			KeyStore key = new KeyStore();
 			CertificateHelper.ParsePemKey(key, pem);
 			key.Attributes = GetStoreAttributes();         // set provider-specific params
-			return StringHelper._KHG(CertificateHelper.ExportJwk(key, fromStore));
+			return StringHelper.GetBytes(CertificateHelper.ExportJwk(key, fromStore));
 		}
 
 		public byte[] GetPkcs7Signed() {
@@ -1199,7 +1199,7 @@ namespace PdfSigning2 {
 			}
 			Asn1BitStringElement bits = new Asn1BitStringElement();
 			bits.DecodeExact(value);
-			return StringHelper._qCg(bits.content, 0, bits.content.Length) & 255;
+			return StringHelper.ReadBigEndian(bits.content, 0, bits.content.Length) & 255;
 		}
 
 		public void SetKeyUsageFlags(int flags) {
@@ -1314,7 +1314,7 @@ namespace PdfSigning2 {
 				// Without a key handle, the stored text is re-parsed as a new certificate to
 				// obtain one.
 				if (publicKey == null && GetStoredCertificate().Length > 0) {
-					Certificate2 alu = new Certificate2(StringHelper._KHG(GetStoredCertificate()));
+					Certificate2 alu = new Certificate2(StringHelper.GetBytes(GetStoredCertificate()));
 					publicKey = alu.GetPrivateKeyHandle();
 				}
 
@@ -1322,7 +1322,7 @@ namespace PdfSigning2 {
 					if (GetKeyAlgorithmId() == 1) {
 						ISignatureParts rsaKey = (ISignatureParts) publicKey;
 						if (rsaKey == null && GetStoredCertificate().Length > 0) {
-							Certificate2 alt = new Certificate2(StringHelper._KHG(GetStoredCertificate()));
+							Certificate2 alt = new Certificate2(StringHelper.GetBytes(GetStoredCertificate()));
 							rsaKey = (ISignatureParts) alt.GetPrivateKeyHandle();
 						}
 						if (rsaKey != null) {

@@ -76,7 +76,7 @@ namespace PdfSigning2
 					byte[] derived;
 					try
 					{
-						derived = CryptoProvider.DeriveKeyPbkdf2("hmacsha256", StringHelper._Tbf(password), salt, 2000, keyLength + ivLength);
+						derived = CryptoProvider.DeriveKeyPbkdf2("hmacsha256", StringHelper.GetBytes(password), salt, 2000, keyLength + ivLength);
 					}
 					catch (Exception ex)
 					{
@@ -105,7 +105,7 @@ namespace PdfSigning2
 				}
 				Asn1Element nameValue = new Asn1Element();
 				nameValue.SetTag(30);
-				nameValue.content = StringHelper._K6c(name, "UTF-16BE");
+				nameValue.content = StringHelper.EncodeString(name, "UTF-16BE");
 				friendlyName.Values.AddChild(nameValue);
 				SafeContents keyBagEntry = new SafeContents();
 				keyBagEntry.bagId.oidString = "1.2.840.113549.1.12.10.1.2";
@@ -184,7 +184,7 @@ namespace PdfSigning2
 				byte[] derived;
 				try
 				{
-					derived = CryptoProvider.DeriveKeyPbkdf2("hmacsha256", StringHelper._Tbf(password), salt, 2000, keyLength + ivLength);
+					derived = CryptoProvider.DeriveKeyPbkdf2("hmacsha256", StringHelper.GetBytes(password), salt, 2000, keyLength + ivLength);
 				}
 				catch (Exception ex)
 				{

@@ -53,7 +53,7 @@ namespace PdfSigning2
 		{
 			// A hash and a signature may be satisfied by different pairs. For example,
 			// "sha256-dsa,md5-rsa" matches sha256 with rsa.
-			String[] pairs = StringHelper._FgB(pairList, ",", true, true);
+			String[] pairs = StringHelper.Split(pairList, ",", true, true);
 			bool hashMatched = false;
 			bool signatureMatched = false;
 
@@ -61,7 +61,7 @@ namespace PdfSigning2
 			{
 				// Entries that do not split into exactly two parts on "-" are skipped without
 				// error.
-				String[] parts = StringHelper._FgB(pairs[i], "-", true, true);
+				String[] parts = StringHelper.Split(pairs[i], "-", true, true);
 				if (parts.Length == 2)
 				{
 					// Only the list side is lowercased. The hashAlgorithm and signatureAlgorithm

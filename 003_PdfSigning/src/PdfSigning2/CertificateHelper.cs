@@ -97,7 +97,7 @@ public const int ByteMask = 255;
 
  private static string DecodeStringValue(Asn1Element element){
   if (element.expectedTag==30) {
-   return StringHelper._b7e(element.content,"UTF-16BE");
+   return StringHelper.DecodeString(element.content,"UTF-16BE");
   }
   else
   if (element.expectedTag==Code12) {
@@ -462,7 +462,7 @@ public const int ByteMask = 255;
   public static List<Certificate2> LoadCertsFromFiles(string paths){
    lock (StoreLock) {
     List<Certificate2> result=new List<Certificate2>();
-    string[] files=StringHelper._FgB(paths,";",true,false);
+    string[] files=StringHelper.Split(paths,";",true,false);
     StoreLock.PruneExcept(files);
     for (int i = 0; i < files.Length; i++) {
      string path = files[i];
@@ -942,7 +942,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      // A KDF name containing "hmac" selects PBKDF2 over the full salt; anything else uses PBKDF1,
      // which takes at most the first 8 salt bytes, e.g. a 16-byte salt is cut to 8.
      if (!StringHelper.IsNullOrEmptyText(kdf) && kdf.Contains("hmac")) {
-      key=CryptoProvider.DeriveKeyPbkdf2(kdf,StringHelper._Tbf(password),keySalt,iterations,key.Length);
+      key=CryptoProvider.DeriveKeyPbkdf2(kdf,StringHelper.GetBytes(password),keySalt,iterations,key.Length);
      }
      else {
       if (PdfConstants.FipsEnabled) throw new EngineException(9999,"PBKDF1 is not supported in FIPS mode");

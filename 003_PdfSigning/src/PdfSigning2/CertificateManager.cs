@@ -82,7 +82,7 @@ namespace PdfSigning2
         /// <summary>
         /// For the system store locations 0 and 1, this names the store that is opened.
         /// </summary>
-        private byte[] _storeContent = StringHelper._Tbf("MY");
+        private byte[] _storeContent = StringHelper.GetBytes("MY");
         private byte[] _exportedContent = PdfConstants.EmptyBytes;
         private string _pfxKeyEncryptionAlgorithm = "2.16.840.1.101.3.4.1.42";
         private string _pfxCertEncryptionAlgorithm = "2.16.840.1.101.3.4.1.42";
@@ -1642,13 +1642,13 @@ namespace PdfSigning2
 
                             var file = new App.CertificateStorage.FileHandleStream(StringHelper._gmc(_storeContent));
 
-                            file.WriteBuffer(StringHelper._KHG(pem));
+                            file.WriteBuffer(StringHelper.GetBytes(pem));
                             file.CloseStream();
                         }
                         else
                         {
 
-                            _storeContent = StringHelper._KHG(pem);
+                            _storeContent = StringHelper.GetBytes(pem);
                         }
                     }
                 }
@@ -2519,7 +2519,7 @@ namespace PdfSigning2
             // PEM PKCS#7 input is reduced to its leaf certificate before import; other input is
             // passed to the store as given. 12 is the PKCS#7 location that OpenStore also hands to
             // Pkcs7Store.
-            if (ByteBuffer2._f6G(signedCsr, StringHelper._KHG("-----BEGIN PKCS7-----")))
+            if (ByteBuffer2._f6G(signedCsr, StringHelper.GetBytes("-----BEGIN PKCS7-----")))
             {
 
                 LogInfo("Decoding signed CSR from PKCS#7 format.");
@@ -2717,7 +2717,7 @@ namespace PdfSigning2
             SetCertificate(null);
 
             _storeLocation = 0;
-            _storeContent = StringHelper._Tbf("MY");
+            _storeContent = StringHelper.GetBytes("MY");
             _storePassword = "";
             // When RunningOnWindows() is true and _mze() is false, PFX keys default to PBES1 3-key triple DES
             // and certificates to PBES1 RC2-40, per the ResolveAlgorithmOid table. Otherwise both
@@ -2835,7 +2835,7 @@ namespace PdfSigning2
         private string NormalizeList(string value)
         {
 
-            return StringHelper._J0C(StringHelper._FgB(value, ",", true, false), ",");
+            return StringHelper._J0C(StringHelper.Split(value, ",", true, false), ",");
         }
 
         internal string ListStoreCertificates()

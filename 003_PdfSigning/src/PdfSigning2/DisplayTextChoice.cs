@@ -34,7 +34,7 @@ namespace PdfSigning2 {
 			} else {
 				// This branch is reached only for a TextTag set by hand, including the default of
 				// -1.
-				builder.WriteTlv(TextTag, StringHelper._KHG(Text));
+				builder.WriteTlv(TextTag, StringHelper.GetBytes(Text));
 			}
 		}
 	} // DisplayTextChoice

@@ -472,10 +472,10 @@ namespace PdfSigning2
 					sendBuffer._qvE((byte)(0x0)); //ARCount
 					LogTrace("Request: id = " + nextRequestId.ToString() + ", recursive = " + recursionDesired.ToString() + ", domain: " + a, "Info");
 					i = 0;
-					nameBytes = StringHelper._Tbf(queryName);
+					nameBytes = StringHelper.GetBytes(queryName);
 					if (useIdns && !(StringHelper._Wsf(queryName)))
 					{
-						nameBytes = StringHelper._Tbf(StringHelper._ZjF(queryName));
+						nameBytes = StringHelper.GetBytes(StringHelper._ZjF(queryName));
 					}
 					// Each dot-separated label is written as a length byte followed by its bytes;
 					// "a.bc" becomes 1 'a' 2 'b' 'c' 0. A label longer than 255 bytes wraps the
@@ -589,7 +589,7 @@ namespace PdfSigning2
 				// Each IPv6 group is zero-padded to four nibbles and written in reverse nibble
 				// order. An empty group in the middle expands to the missing 8 - nonEmptyCount
 				// groups, so "::1" handling depends on where the empty parts fall.
-				string[] groups = StringHelper._FgB(a, ":", true, true);
+				string[] groups = StringHelper.Split(a, ":", true, true);
 				try
 				{
 					int nonEmptyCount = 0;
@@ -686,10 +686,10 @@ namespace PdfSigning2
 			for (int index = 0; index < nodes.CountChildren(); index++)
 			{
 				NavigableNode node = nodes.GetChildAt(index);
-				int ttl = (int)(StringHelper._J0e(node.FindChild("TTL").GetValue()));
-				int type = (int)(StringHelper._J0e(node.FindChild("type").GetValue()));
+				int ttl = (int)(StringHelper.ParseLong(node.FindChild("TTL").GetValue()));
+				int type = (int)(StringHelper.ParseLong(node.FindChild("type").GetValue()));
 				DnsRecord record = new DnsRecord(
-					StringHelper._Qph(node.FindChild("name").GetValue(), new char[] { '.' }),
+					StringHelper.TrimChars(node.FindChild("name").GetValue(), new char[] { '.' }),
 					type,
 					ttl,
 					node.FindChild("data").GetValue()
@@ -761,7 +761,7 @@ namespace PdfSigning2
 				string questionName = "";
 				if (questionKind == 0)
 				{
-					questionName = StringHelper._Qph(questions.FindChild("name").GetValue(), new char[] { '.' });
+					questionName = StringHelper.TrimChars(questions.FindChild("name").GetValue(), new char[] { '.' });
 					line += "\t\t" + questionName + ", type = " + questions.FindChild("type").GetValue();
 					ProtocolLog(line);
 					line = "";
@@ -776,7 +776,7 @@ namespace PdfSigning2
 							line = "";
 						}
 						NavigableNode question = questions.GetChildAt(index);
-						questionName = StringHelper._Qph(question.FindChild("name").GetValue(), new char[] { '.' });
+						questionName = StringHelper.TrimChars(question.FindChild("name").GetValue(), new char[] { '.' });
 						line += "\t\t" + questionName + ", type = " + question.FindChild("type").GetValue();
 						ProtocolLog(line);
 						line = "";
@@ -1489,7 +1489,7 @@ namespace PdfSigning2
 				buffer = (ByteBuffer2)(SystemUtilities.GetSynchronized(pending, key));
 			}
 			buffer.AppendAll(data);
-			int messageLength = StringHelper._qCg(
+			int messageLength = StringHelper.ReadBigEndian(
 				buffer._C5e(),
 				0,
 				2

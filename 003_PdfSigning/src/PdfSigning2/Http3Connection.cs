@@ -427,7 +427,7 @@ namespace PdfSigning2 {
 			contentLength = -1;
 			for (int i = 0; i < headers.Count; i += 0x02) {
 				if (StringHelper.EqualsOrdinal((String)headers[i], "content-length")) {
-					contentLength = StringHelper._J0e((String)headers[i + 1]);
+					contentLength = StringHelper.ParseLong((String)headers[i + 1]);
 				}
 			}
 		}

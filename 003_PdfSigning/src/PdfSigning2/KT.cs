@@ -23,7 +23,7 @@ namespace PdfSigning2
             isTls13 = tls13;
             // The age add is a fresh random 32-bit value for each ticket, replaced by Parse on
             // receipt.
-            ticketAgeAdd = StringHelper._qCg(CryptoProvider.GenerateRandomBytes(4), 0, 4);
+            ticketAgeAdd = StringHelper.ReadBigEndian(CryptoProvider.GenerateRandomBytes(4), 0, 4);
         }
 
         public void SetMaxEarlyDataSize(int size)
@@ -162,7 +162,7 @@ namespace PdfSigning2
             PacketBuffer uiBuffer = new PacketBuffer();
             // Layout: label, 16-byte IV, 2-byte length, ciphertext, 32-byte HMAC-SHA256 over all
             // bytes before it.
-            uiBuffer.WriteBytes(StringHelper._KHG(SessionStateProtector.TicketKeyLabel));
+            uiBuffer.WriteBytes(StringHelper.GetBytes(SessionStateProtector.TicketKeyLabel));
             uiBuffer.WriteBytes(serverIv);
             uiBuffer.WriteUInt16(encryptedTicket.Length);
             uiBuffer.WriteBytes(encryptedTicket);

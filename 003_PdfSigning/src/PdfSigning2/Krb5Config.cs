@@ -111,7 +111,7 @@ internal class Krb5Config {
       throw new EngineException(e);
     }
     // CRLF and lone CR are both turned into LF before splitting.
-    string[] rawLines=StringHelper._FgB(StringHelper._gmc(data).Replace("\r\n","\n").Replace("\r","\n"),"\n",true,false);
+    string[] rawLines=StringHelper.Split(StringHelper._gmc(data).Replace("\r\n","\n").Replace("\r","\n"),"\n",true,false);
     List<string> result=new List<string>();
     for (int i=0; i<rawLines.Length; i++) {
       string s=rawLines[i].Trim();
@@ -149,12 +149,12 @@ internal class Krb5Config {
     if (eq<0)
       throw new EngineException(202,"Invalid Krb5 config file: "+line);
     string[] pair=new string[2];
-    pair[0]=StringHelper._Qph(StringHelper.SubstringBetween(line,0,eq),blanks);
-    pair[1]=StringHelper._Qph(StringHelper.RestFrom(line,eq+1),blanks);
+    pair[0]=StringHelper.TrimChars(StringHelper.SubstringBetween(line,0,eq),blanks);
+    pair[1]=StringHelper.TrimChars(StringHelper.RestFrom(line,eq+1),blanks);
     // Trailing comments after '#' or ';' are cut from the value, e.g. "kdc = a ; x" gives "a".
     for (int i=0; i<pair[1].Length; i++) {
       if (pair[1][i]=='#'||pair[1][i]==';') {
-        pair[1]=StringHelper._Qph(StringHelper.SubstringBetween(pair[1],0,i),blanks);
+        pair[1]=StringHelper.TrimChars(StringHelper.SubstringBetween(pair[1],0,i),blanks);
         break;
       }
     }

@@ -303,7 +303,7 @@ namespace PdfSigning2
 			for(int i=0;i<headers.Count;i++)
 			{
 				TextPair header=(TextPair) headers[i];
-				OnHeaderParsed(partIndex,header.GetName(),StringHelper._Tbf(header.GetValue()));
+				OnHeaderParsed(partIndex,header.GetName(),StringHelper.GetBytes(header.GetValue()));
 			}
 			part.ApplyHeaders(headers,true,(part==mainPart));
 			string description=part.GetDescription();
@@ -405,7 +405,7 @@ namespace PdfSigning2
 							string fileName;
 							if(Encodings._gXe().Length>0)
 							{
-								fileName=StringHelper._b7e(sourceBytes,Encodings._gXe());
+								fileName=StringHelper.DecodeString(sourceBytes,Encodings._gXe());
 							}
 							else
 							{
@@ -654,7 +654,7 @@ namespace PdfSigning2
 			{
 				reader.SetStrictBoundary(true);
 				
-				reader.ChangeBoundary(StringHelper._Tbf("--"+GetBoundary()));
+				reader.ChangeBoundary(StringHelper.GetBytes("--"+GetBoundary()));
 				reader.ReadString(Encodings);
 
 				// Subtracts the delimiter length, "--" plus the boundary, which gives the length
@@ -681,7 +681,7 @@ namespace PdfSigning2
 					if(partHeader.Length==0 && GetAllowBlankLine()) 
 					{
 						partHeader=reader.ReadAllBytes();
-						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper._Tbf("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants.CrLf)) {
+						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper.GetBytes("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants.CrLf)) {
 							ByteBuffer2 prefixed=new ByteBuffer2(PdfConstants.CrLf);
 							prefixed.AppendAll(partHeader);
 							partHeader=prefixed._C5e();
@@ -690,7 +690,7 @@ namespace PdfSigning2
 
 					// A header block starting with "--" is the closing delimiter, so parsing
 					// stops.
-					if(ByteBuffer2._f6G(partHeader,StringHelper._Tbf("--")))
+					if(ByteBuffer2._f6G(partHeader,StringHelper.GetBytes("--")))
 					{
 						break;
 					}
@@ -719,7 +719,7 @@ namespace PdfSigning2
 					part.contentOffset=reader.GetPosition();
 					
 					reader.SetStrictBoundary(true);
-					reader.ChangeBoundary(StringHelper._KHG(delimiter));
+					reader.ChangeBoundary(StringHelper.GetBytes(delimiter));
 					
 					// A missing closing delimiter is an error unless AllowMissingBoundary is on.
 					// In that case the part runs to the end of the input and parsing stops.
@@ -798,12 +798,12 @@ namespace PdfSigning2
 						string fileName;
 						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
-							fileName=StringHelper._b7e(sourceBytes, Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
+							fileName=StringHelper.DecodeString(sourceBytes, Encodings._gXe());
 						}
 						else
 						{
-							headerBytes=StringHelper._Tbf(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetFileName());
 							fileName=StringHelper.ToLatin1Text(sourceBytes);
 						}
 						source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
@@ -821,11 +821,11 @@ namespace PdfSigning2
 						sourceBytes=mainPart.contentBytes;
 						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
 						}
 						else
 						{
-							headerBytes=StringHelper._Tbf(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetFileName());
 						}
 						source=new ByteArrayStream(mainPart.contentBytes);
 						
@@ -839,11 +839,11 @@ namespace PdfSigning2
 						sourceBytes=mainPart.contentBytes;
 						if(Encodings._gXe().Length>0)
 						{
-							headerBytes=StringHelper._K6c(GetFileName(),Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
 						}
 						else
 						{
-							headerBytes=StringHelper._Tbf(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetFileName());
 						}
 						source=inputStream; 
 
@@ -1032,7 +1032,7 @@ namespace PdfSigning2
 
 			if(includeHeaders)
 			{
-				WriteBytes(output,StringHelper._KHG(mainHeaders));
+				WriteBytes(output,StringHelper.GetBytes(mainHeaders));
 			}
 
 			if(parts.Count>0)
@@ -1043,7 +1043,7 @@ namespace PdfSigning2
 				{
 					WriteBytes(output,PdfConstants.CrLf); 
 				}
-				byte[] delimiter=StringHelper._KHG("--"+GetBoundary());
+				byte[] delimiter=StringHelper.GetBytes("--"+GetBoundary());
 				WriteBytes(output,delimiter);
 
 				progressDone=0;
@@ -1058,14 +1058,14 @@ namespace PdfSigning2
 					MimePart part=GetPart(i);
 
 					WriteBytes(output,PdfConstants.CrLf); 
-					WriteBytes(output,StringHelper._KHG(BuildHeaders(part)));
+					WriteBytes(output,StringHelper.GetBytes(BuildHeaders(part)));
 					WriteBytes(output,PdfConstants.CrLf); 
 					WritePart(output,i);
 					WriteBytes(output,PdfConstants.CrLf); 
 					WriteBytes(output,delimiter); 
 				}
 
-				WriteBytes(output,StringHelper._KHG("--\r\n"));
+				WriteBytes(output,StringHelper.GetBytes("--\r\n"));
 			}
 		}
 

@@ -125,7 +125,7 @@ public void SendQuery(string name) {
   }
 
   //Now establish the message
-  byte[] nameBytes = StringHelper._Tbf(name);
+  byte[] nameBytes = StringHelper.GetBytes(name);
 
   // Only the part after the last '@' is looked up; with no '@' LastIndexOf returns -1 and start
   // becomes 0, so the whole name is used.
@@ -288,7 +288,7 @@ private int ReadName(byte[] data, int offset, TextBuilder builder) {
       if (resumeOffset == 0) {     // make sure we go past this on return.
         resumeOffset = offset + 2;
       }
-      offset = StringHelper._qCg(data, offset, 2) & 0x3FFF;
+      offset = StringHelper.ReadBigEndian(data, offset, 2) & 0x3FFF;
     } else {
       // A label longer than the remaining bytes ends the name at the packet end rather than
       // reading past it.
@@ -349,7 +349,7 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
     return;
   }
 
-  int requestId = StringHelper._qCg(data, 0, 2);
+  int requestId = StringHelper.ReadBigEndian(data, 0, 2);
   int responseCode = data[3] & 0x0F;
   int pos = 12;  // Skip the header.
   bool flag = false;
@@ -377,10 +377,10 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
   // Case 0 is placed after default but switch order does not matter; it is the only case that
   // returns early, so error codes fall through to the report below the switch.
   case 0: // No Errors
-    int questionCount = StringHelper._qCg(data, 4, 2);
-    int answerCount = StringHelper._qCg(data, 6, 2);
-    int authorityCount = StringHelper._qCg(data, 8, 2);
-    int additionalCount = StringHelper._qCg(data, 10, 2);
+    int questionCount = StringHelper.ReadBigEndian(data, 4, 2);
+    int answerCount = StringHelper.ReadBigEndian(data, 6, 2);
+    int authorityCount = StringHelper.ReadBigEndian(data, 8, 2);
+    int additionalCount = StringHelper.ReadBigEndian(data, 10, 2);
 
     if (answerCount == 0) {
       statusText = "No mail servers were found.";
@@ -405,13 +405,13 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
         if (pos + 10 > data.Length) {
           break;
         }
-        int type = StringHelper._qCg(data, pos, 2);
+        int type = StringHelper.ReadBigEndian(data, pos, 2);
         pos += 2;
-        int recordClass = StringHelper._qCg(data, pos, 2);
+        int recordClass = StringHelper.ReadBigEndian(data, pos, 2);
         pos += 2;
-        int ttl = StringHelper._qCg(data, pos, 4);
+        int ttl = StringHelper.ReadBigEndian(data, pos, 4);
         pos += 4;
-        int dataLength = StringHelper._qCg(data, pos, 2);
+        int dataLength = StringHelper.ReadBigEndian(data, pos, 2);
         pos += 2;
         if (pos + dataLength > data.Length) {
           break;
@@ -420,7 +420,7 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
         // Only IN-class MX records count; other answers such as CNAMEs are skipped by their data
         // length.
         if (type == 15 && recordClass == 1 && dataLength >= 2) { // we got an MX (mail exchanger) answer
-          int preference = StringHelper._qCg(data, pos, 2);
+          int preference = StringHelper.ReadBigEndian(data, pos, 2);
           recordName = new TextBuilder();
           ReadName(data, pos + 2, recordName);
           // Strictly lower wins, so among equal preferences the first one keeps the place; 65535

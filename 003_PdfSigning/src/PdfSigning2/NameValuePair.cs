@@ -248,7 +248,7 @@ namespace PdfSigning2
 				StringHelper.SubstringBetween(joined, first + 1, second);
 				joined = StringHelper.RestFrom(joined, second + 1);
 			}
-			byte[] bytes = StringHelper._KHG(joined);
+			byte[] bytes = StringHelper.GetBytes(joined);
 			ByteBuffer2 buffer = new ByteBuffer2();
 			buffer.UseCharset(charset);
 			int pos = 0;

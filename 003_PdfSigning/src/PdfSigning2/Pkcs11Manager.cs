@@ -848,7 +848,7 @@ namespace PdfSigning2
 
 						// Count-1 is the index of the entry just added, so notifications line up
 						// with certificates.
-						NotifyKeyImported(id, label, StringHelper._KHG(pem), KeyTypePublic, certificateType, certificates.Count-1);
+						NotifyKeyImported(id, label, StringHelper.GetBytes(pem), KeyTypePublic, certificateType, certificates.Count-1);
 					}
 					finally
 					{

@@ -611,7 +611,7 @@ namespace PdfSigning2 {
           _state = StateData;
           // The text is compressed before any input data so it comes first in the compressed
           // stream.
-          byte[] compressed = _compressor.Compress(StringHelper._Tbf(_text));
+          byte[] compressed = _compressor.Compress(StringHelper.GetBytes(_text));
           // An empty compressor result leaves _length at zero, so no empty octet string is
           // emitted.
           if (compressed.Length != 0) {

@@ -1348,7 +1348,7 @@ namespace PdfSigning2 {
 								int keyLength = entry.Key.Length;
 								PdfHelper.WriteInt32WithEndian(keyLength, false, intBytes, 0);
 								entriesHash.AppendHashDataRange(intBytes, 0, 4, false);
-								byte[] keyBytes = StringHelper._KHG(entry.Key);
+								byte[] keyBytes = StringHelper.GetBytes(entry.Key);
 								entriesHash.AppendHashDataRange(keyBytes, 0, keyBytes.Length, false);
 								HashObject(entriesHash, entry.GetValue(), visited, hashed, false);
 								index++;

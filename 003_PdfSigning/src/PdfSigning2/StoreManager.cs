@@ -539,7 +539,7 @@ if(subject.Equals(issuer))
 			CertificateManager manager = new CertificateManager(null, new Object());
 			String[] userStores = null;
 if(PdfConstants.RunningOnWindows())
-				userStores = StringHelper._FgB(manager.ListCurrentUserStores(), CrLfText, true, false);
+				userStores = StringHelper.Split(manager.ListCurrentUserStores(), CrLfText, true, false);
 else
 				userStores = new string[] {"My", "AddressBook", "AuthRoot", "CertificateAuthority", "TrustedPeople", "TrustedPublisher", "Root", "Intermediate"};
 			// Current-user stores are searched before machine stores. The first candidate whose
@@ -568,7 +568,7 @@ if(CertificateHelper.VerifyCertificate(certificate.RawData, encoded)){
 			// Reached only when no current-user store held a verifying issuer.
 			String[] machineStores = null;
 if(PdfConstants.RunningOnWindows())
-				machineStores = StringHelper._FgB(manager.ListLocalMachineStores(), CrLfText, true, false);
+				machineStores = StringHelper.Split(manager.ListLocalMachineStores(), CrLfText, true, false);
 else
 				machineStores = new string[] {"Root"};
 			for(int i = 0; i < machineStores.Length; i++){

@@ -98,7 +98,7 @@ namespace PdfSigning2
         internal static string _9pH(string text) { return text.Trim(); }
         internal static string _noD(string text) { return text == null ? "" : text.Trim(); }
         internal static string _Aed(string text) { return text == null ? "" : text.Trim(); }
-        internal static string _Qph(string text, char[] chars) { return text.Trim(chars); }
+        internal static string TrimChars(string text, char[] chars) { return text.Trim(chars); }
         internal static string TrimEnd(string text, char[] chars) { return text.TrimEnd(chars); }
 
         internal static string RemoveChars(string text, char[] chars)

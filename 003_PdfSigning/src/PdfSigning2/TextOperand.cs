@@ -63,7 +63,7 @@ internal class TextOperand : ContentNode{
 		StringBuilder preo = new StringBuilder();
 		if (!StringHelper.IsNullOrEmptyText(baseEncoding)) {
 			byte[] bytes = ContentStreamUtil.StringToBytes(rawText);
-			decodedText = StringHelper._b7e(bytes, baseEncoding);
+			decodedText = StringHelper.DecodeString(bytes, baseEncoding);
 		} else {
 			decodedText = rawText;
 		}

@@ -226,10 +226,10 @@ namespace PdfSigning2
                 // length must fit in one byte.
                 if (array[i].Length <= 255)
                 {
-                    // The length byte counts characters, while the bytes come from _KHG; they
+                    // The length byte counts characters, while the bytes come from GetBytes; they
                     // agree only when each character encodes to one byte.
                     uiBuffer.AppendByte((byte)(array[i].Length & 0xff));
-                    uiBuffer.WriteBytes(StringHelper._KHG(array[i]));
+                    uiBuffer.WriteBytes(StringHelper.GetBytes(array[i]));
                 }
             }
 
@@ -321,12 +321,12 @@ namespace PdfSigning2
 
         public void SetSignatureAlgorithms(string algorithms)
         {
-            string[] names = StringHelper._FgB(algorithms, ",", true, false);
+            string[] names = StringHelper.Split(algorithms, ",", true, false);
             PacketBuffer uiBuffer = new PacketBuffer();
             for (int n = 0; n < names.Length; n++)
             {
                 // Each name is mapped to its two-byte code by TlsConstants.GetSignatureSchemeId. The name handling
-                // comes from the _FgB options.
+                // comes from the Split options.
                 uiBuffer.WriteUInt16(TlsConstants.GetSignatureSchemeId(names[n]));
             }
             extensionType = SignatureAlgorithms;
