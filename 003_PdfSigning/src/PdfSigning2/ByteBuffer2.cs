@@ -144,7 +144,7 @@ namespace PdfSigning2
         }
         public void Assign(string text) { length = 0; AppendString(text); }
         /// <summary>Replaces the content with the first count bytes.</summary>
-        public void _Ge(byte[] bytes, int count) { length = 0; Append(bytes, 0, count); }
+        public void SetContent(byte[] bytes, int count) { length = 0; Append(bytes, 0, count); }
 
         public void Insert(byte[] bytes, int position)
         {

@@ -816,13 +816,13 @@ namespace PdfSigning2
 
 					// The point is written in uncompressed form: a 0x04 prefix, then X and Y, each
 					// padded to coordinateLength. For a 32-byte coordinate that gives 65 bytes.
-					point._qvE(0x04);
+					point.AppendByte(0x04);
 					point.AppendAll(CurveNames.LeftPad(key.X, coordinateLength));
 					point.AppendAll(CurveNames.LeftPad(key.Y, coordinateLength));
 
 					// 0xa1 is the explicit context tag [1] for the optional publicKey field.
 					encoder.BeginTaggedContent(0xa0 | 0x01);
-					encoder.WriteUnsignedBytes(point._C5e(), 0x03);
+					encoder.WriteUnsignedBytes(point.ToArray(), 0x03);
 
 					encoder.EndExplicitSequence();
 				}
@@ -834,11 +834,11 @@ namespace PdfSigning2
 			{
 				ByteBuffer2 point = new ByteBuffer2();
 
-				point._qvE(0x04);
+				point.AppendByte(0x04);
 				point.AppendAll(CurveNames.LeftPad(key.X, coordinateLength));
 				point.AppendAll(CurveNames.LeftPad(key.Y, coordinateLength));
 
-				encoder.WriteUnsignedBytes(point._C5e(), 0x03);
+				encoder.WriteUnsignedBytes(point.ToArray(), 0x03);
 			}
 
 			encoder.EndSequence();

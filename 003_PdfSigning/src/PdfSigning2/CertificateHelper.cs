@@ -346,7 +346,7 @@ public const int ByteMask = 255;
 
    builder.AppendStr("</RSAKeyValue>");
 
-   return builder._q4D();
+   return builder.GetText();
   }
 
   public static string DsaToXml(System.Security.Cryptography.DSAParameters parameters, bool includePrivate){
@@ -365,7 +365,7 @@ public const int ByteMask = 255;
    }
    builder.AppendStr("</DSAKeyValue>");
 
-   return builder._q4D();
+   return builder.GetText();
   }
 
 

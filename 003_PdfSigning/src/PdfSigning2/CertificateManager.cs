@@ -2519,7 +2519,7 @@ namespace PdfSigning2
             // PEM PKCS#7 input is reduced to its leaf certificate before import; other input is
             // passed to the store as given. 12 is the PKCS#7 location that OpenStore also hands to
             // Pkcs7Store.
-            if (ByteBuffer2._f6G(signedCsr, StringHelper.GetBytes("-----BEGIN PKCS7-----")))
+            if (ByteBuffer2.StartsWith(signedCsr, StringHelper.GetBytes("-----BEGIN PKCS7-----")))
             {
 
                 LogInfo("Decoding signed CSR from PKCS#7 format.");

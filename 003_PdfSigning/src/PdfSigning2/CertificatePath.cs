@@ -50,10 +50,10 @@ namespace PdfSigning2 {
 				// The write form comes from UseTaggedForm, not from how the data was read. The
 				// values are always written as a single concatenated octet string.
 				if (UseTaggedForm) {
-					builder.WriteTlv(0x80, PathValues._C5e());
+					builder.WriteTlv(0x80, PathValues.ToArray());
 				} else {
 					builder.BeginElement(0xA0);
-					builder.WriteOctetString(PathValues._C5e());
+					builder.WriteOctetString(PathValues.ToArray());
 					builder.EndElement();
 				}
 			}

@@ -22,7 +22,7 @@ namespace PdfSigning2
 			{
 				Chunk buf = (Chunk) cur.Value;
 				int chunk = System.Math.Min(buf.data.Length - buf.readPos, remain);
-				readBuffer._MOb(buf.data, buf.readPos, buf.readPos + chunk);
+				readBuffer.AppendRange(buf.data, buf.readPos, buf.readPos + chunk);
 				buf.readPos += chunk;
 				remain -= chunk;
 				// A partly read chunk stays at the head with its readPos kept, so the next read
@@ -39,14 +39,14 @@ namespace PdfSigning2
 			}
 			// Only the bytes actually copied are subtracted, so length stays correct on a short
 			// read.
-			length -= readBuffer._TgE();
+			length -= readBuffer.GetLength();
 			if (readBuffer.GetBackingArray().Length == len)
 			{
 				return readBuffer.GetBackingArray();
 			}
 			else
 			{
-				return readBuffer._C5e();
+				return readBuffer.ToArray();
 			}
 		}
 

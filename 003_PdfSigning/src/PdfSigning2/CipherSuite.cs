@@ -1419,12 +1419,12 @@ namespace PdfSigning2 {
                 for (int u = 1; u <= p; u++) {
                     ByteBuffer2 v = new ByteBuffer2(t);
                     v.AppendAll(c);
-                    v._qvE((byte)(u & 0xff));
+                    v.AppendByte((byte)(u & 0xff));
                     k.FinalizeProvider();
-                    k.AppendHmacData(v._C5e(), true);
+                    k.AppendHmacData(v.ToArray(), true);
                     byte[] w = k.FinishHmac();
                     s.AppendAll(w);
-                    if (s._TgE() >= d) break;
+                    if (s.GetLength() >= d) break;
                     t = w;
                 }
                 return s._8WE(0, d);

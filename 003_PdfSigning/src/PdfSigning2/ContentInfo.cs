@@ -34,7 +34,7 @@ namespace PdfSigning2 {
 					}
 					parser.EndElement();
 
-					RawData = pdf._C5e();
+					RawData = pdf.ToArray();
 				} else {
 					RawData = parser.ReadRawContent();
 				}

@@ -114,7 +114,7 @@ namespace PdfSigning2
 			for (int i = 0; i < records.Length; i++)
 				records[i].Clear();
 			if (protocolLogEnabled)
-				protocolLog._l6h(0);
+				protocolLog.SetLength(0);
 		}
 
 		public override void SetServer(string a)
@@ -456,20 +456,20 @@ namespace PdfSigning2
 						nextRequestId = 0;
 					}
 					sendBuffer = new ByteBuffer2();
-					sendBuffer._qvE((byte)((nextRequestId & 0xFF00) >> 8));
-					sendBuffer._qvE((byte)(nextRequestId & 0xFF));
+					sendBuffer.AppendByte((byte)((nextRequestId & 0xFF00) >> 8));
+					sendBuffer.AppendByte((byte)(nextRequestId & 0xFF));
 					// The third header byte is 0x01 when recursion is wanted (the RD bit),
 					// otherwise 0. The opcode is 0 and the fourth byte is 0.
-					sendBuffer._qvE((byte)((recursionDesired) ? 1 : 0));
-					sendBuffer._qvE(0);
-					sendBuffer._qvE((byte)(0x0)); //QDCount
-					sendBuffer._qvE((byte)(0x1)); //QDCount
-					sendBuffer._qvE((byte)(0x0)); //ANCount
-					sendBuffer._qvE((byte)(0x0)); //ANCount
-					sendBuffer._qvE((byte)(0x0)); //NSCount
-					sendBuffer._qvE((byte)(0x0)); //NSCount
-					sendBuffer._qvE((byte)(0x0)); //ARCount
-					sendBuffer._qvE((byte)(0x0)); //ARCount
+					sendBuffer.AppendByte((byte)((recursionDesired) ? 1 : 0));
+					sendBuffer.AppendByte(0);
+					sendBuffer.AppendByte((byte)(0x0)); //QDCount
+					sendBuffer.AppendByte((byte)(0x1)); //QDCount
+					sendBuffer.AppendByte((byte)(0x0)); //ANCount
+					sendBuffer.AppendByte((byte)(0x0)); //ANCount
+					sendBuffer.AppendByte((byte)(0x0)); //NSCount
+					sendBuffer.AppendByte((byte)(0x0)); //NSCount
+					sendBuffer.AppendByte((byte)(0x0)); //ARCount
+					sendBuffer.AppendByte((byte)(0x0)); //ARCount
 					LogTrace("Request: id = " + nextRequestId.ToString() + ", recursive = " + recursionDesired.ToString() + ", domain: " + a, "Info");
 					i = 0;
 					nameBytes = StringHelper.GetBytes(queryName);
@@ -487,27 +487,27 @@ namespace PdfSigning2
 						{
 							i++;
 						}
-						sendBuffer._qvE((byte)(i - k));
-						sendBuffer._MOb(nameBytes, k, i);
+						sendBuffer.AppendByte((byte)(i - k));
+						sendBuffer.AppendRange(nameBytes, k, i);
 						if (i < nameBytes.Length)
 						{
 							i++;
 						}
 					}
-					sendBuffer._qvE(0);
-					sendBuffer._qvE(0x0); //QTYPE
+					sendBuffer.AppendByte(0);
+					sendBuffer.AppendByte(0x0); //QTYPE
 					// Only the low byte of the type is written, so type values above 255 cannot be
 					// expressed here.
-					sendBuffer._qvE((byte)type); //QTYPE (QueryType)
-					sendBuffer._qvE(0x0); //QCLASS
-					sendBuffer._qvE(0x1); //QCLASS
+					sendBuffer.AppendByte((byte)type); //QTYPE (QueryType)
+					sendBuffer.AppendByte(0x0); //QCLASS
+					sendBuffer.AppendByte(0x1); //QCLASS
 					nextRequestId++;
 					// The id stays in 0..32767.
 					nextRequestId &= 0x7FFF;
 					StartTransportTimer();
 					tcpConnection.ResetTimeoutStart();
 					SendPacket(
-						sendBuffer._C5e()
+						sendBuffer.ToArray()
 					);
 					// The wait happens only with a positive timeout; otherwise the call returns at
 					// once and the result arrives through FireResult.
@@ -576,7 +576,7 @@ namespace PdfSigning2
 			{
 				for (int i = 0; i < 4; i++)
 				{
-					result = StringHelper._9pH(splitter._0ib()) + "." + result;
+					result = StringHelper._9pH(splitter.NextToken()) + "." + result;
 				}
 				result = result + "in-addr.arpa";
 			}
@@ -848,7 +848,7 @@ namespace PdfSigning2
 				ProtocolLog("\t\tquestions = " + questionCount.ToString() + ", answers = " + answerCount.ToString() + ", authority records = " + authorityCount.ToString() + ", additional = " + additionalCount.ToString() + CrLfText);
 				// Names may use compression pointers into any earlier part of the message, so the
 				// whole packet is copied for ReadName to follow them.
-				responseBuffer._Ge(a, a.Length);
+				responseBuffer.SetContent(a, a.Length);
 				for (int i = 0; i < questionCount; i++)
 				{
 					offset = ReadName(responseBuffer, offset, questionNameBuffer);
@@ -863,7 +863,7 @@ namespace PdfSigning2
 						ProtocolLog("\tQUESTIONS:");
 					}
 
-					ProtocolLog("\t\t" + questionNameBuffer._4tb() + ", type = " + TypeName(questionType) + ", class = " + ClassName(questionClass));
+					ProtocolLog("\t\t" + questionNameBuffer.GetString() + ", type = " + TypeName(questionType) + ", class = " + ClassName(questionClass));
 				}
 				if (statusCode != 0)
 				{
@@ -923,7 +923,7 @@ namespace PdfSigning2
 							a,
 							offset,
 							dataLength,
-							recordName._4tb(),
+							recordName.GetString(),
 							ttl,
 							recordType
 						)
@@ -957,7 +957,7 @@ namespace PdfSigning2
 				if (StringHelper.IsNullOrEmptyText(statusText))
 					statusText = "OK";
 				firingResult = true;
-				FireResult(id, questionNameBuffer._4tb(), statusCode, statusText, ((tc != 0) ? true : false));
+				FireResult(id, questionNameBuffer.GetString(), statusCode, statusText, ((tc != 0) ? true : false));
 			}
 			finally
 			{
@@ -1000,15 +1000,15 @@ namespace PdfSigning2
 		/// </summary>
 		private int ReadName(ByteBuffer2 a, int position, ByteBuffer2 target)
 		{
-			target._9XF();
+			target.Clear();
 			return ReadNameLabels(a, position, target);
 		}
 
 		private int ReadNameLabels(ByteBuffer2 a, int position, ByteBuffer2 target)
 		{
-			byte[] data = a._C5e();
+			byte[] data = a.ToArray();
 			// Reading is bounded by the smaller of the buffer length and the backing array length.
-			int length = Math.Min(a._TgE(), data.Length);
+			int length = Math.Min(a.GetLength(), data.Length);
 			int next = -1;
 			int jumps = 0;
 			while (true)
@@ -1017,7 +1017,7 @@ namespace PdfSigning2
 				{
 					// Once a pointer has been followed, the caller resumes right after the
 					// two-byte pointer, not at the point where the jump ended.
-					return (next >= 0) ? next : a._TgE();
+					return (next >= 0) ? next : a.GetLength();
 				}
 				if (data[position] == 0)
 				{
@@ -1039,13 +1039,13 @@ namespace PdfSigning2
 					position = (ByteRange * (data[position] & 0x3F) + (data[position + 1] & 0xFF));
 					continue;
 				}
-				if (target._TgE() > 0)
+				if (target.GetLength() > 0)
 				{
-					target._qvE((byte)'.');
+					target.AppendByte((byte)'.');
 				}
 				int end = position + 1 + (data[position] & 0xFF);
 				// A label that runs past the end is cut at the end of the data.
-				target._MOb(data, position + 1, Math.Min(end, length));
+				target.AppendRange(data, position + 1, Math.Min(end, length));
 				position = end;
 			}
 		}
@@ -1080,7 +1080,7 @@ namespace PdfSigning2
 			{
 				if (a.IsReadRequest()) 
 				{
-					return protocolLog._q4D();
+					return protocolLog.GetText();
 				}
 				protocolLogEnabled = a._vpg();
 			} 
@@ -1307,11 +1307,11 @@ namespace PdfSigning2
 			remaining = 0;
 			headerBytes = 0;
 			ByteBuffer2 packet = new ByteBuffer2();
-			packet._qvE((byte)((a.Length >> 8) & 0xFF));
-			packet._qvE((byte)(a.Length & 0xFF));
+			packet.AppendByte((byte)((a.Length >> 8) & 0xFF));
+			packet.AppendByte((byte)(a.Length & 0xFF));
 			packet.AppendAll(a);
 			SendBytes(
-				packet._C5e()
+				packet.ToArray()
 			);
 		}
 
@@ -1490,22 +1490,22 @@ namespace PdfSigning2
 			}
 			buffer.AppendAll(data);
 			int messageLength = StringHelper.ReadBigEndian(
-				buffer._C5e(),
+				buffer.ToArray(),
 				0,
 				2
 			);
 			// A reply is forwarded once the buffer holds the announced length plus the 2-byte
 			// prefix.
-			if (buffer._TgE() >= messageLength + 2)
+			if (buffer.GetLength() >= messageLength + 2)
 			{
 				resolver.ForwardData(
-					buffer._Z8f(2),
+					buffer.GetFrom(2),
 					host,
 					port
 				);
 				// The forwarded message and its prefix are removed, keeping any bytes of a
 				// following message.
-				buffer._Bv(0, messageLength + 2);
+				buffer.Remove(0, messageLength + 2);
 				try
 				{
 					ChangeConnection(false, false);

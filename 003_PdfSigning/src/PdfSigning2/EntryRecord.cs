@@ -25,7 +25,7 @@ internal class EntryRecord {
     // Position after the length word, used to find how much of the record is left.
     int startPos=buffer.GetPosition();
     ComponentCount=buffer.ReadInt16();
-    Principal._2Bh(buffer.ReadBytes(buffer.ReadInt16()));
+    Principal.SetBytes(buffer.ReadBytes(buffer.ReadInt16()));
     for (int i=0;i<ComponentCount;i++)
       Arguments.AddText(StringHelper.ToLatin1Text(buffer.ReadBytes(buffer.ReadInt16())));
     if (dummyPvno!=1)

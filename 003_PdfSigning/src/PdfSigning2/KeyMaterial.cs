@@ -11,7 +11,7 @@ internal class KeyMaterial {
   public KeyMaterial() {}
   public KeyMaterial(int type,byte[] ticketPackage) {
     Type=type;
-    Parts._2Bh(ticketPackage);
+    Parts.SetBytes(ticketPackage);
   }
 }
 }

@@ -273,7 +273,7 @@ namespace PdfSigning2
 				builder.AppendStr(CrLfText);
 			}
 
-			return builder._q4D();
+			return builder.GetText();
 		}
 
 		/// <summary>
@@ -614,9 +614,9 @@ namespace PdfSigning2
 			if(headerBytes.Length==0)
 			{
 				ByteBuffer2 buffer=new ByteBuffer2();
-				buffer._GND(reader.ReadAllBytes());
+				buffer.AppendBytes(reader.ReadAllBytes());
 				buffer.AppendAll(PdfConstants.CrLf);
-				headerBytes=buffer._C5e();
+				headerBytes=buffer.ToArray();
 			}
 
 			ParseHeaders(mainPart);
@@ -681,32 +681,32 @@ namespace PdfSigning2
 					if(partHeader.Length==0 && GetAllowBlankLine()) 
 					{
 						partHeader=reader.ReadAllBytes();
-						if(partHeader.Length != 0 && !ByteBuffer2._f6G(partHeader,StringHelper.GetBytes("--")) && !ByteBuffer2._f6G(partHeader,PdfConstants.CrLf)) {
+						if(partHeader.Length != 0 && !ByteBuffer2.StartsWith(partHeader,StringHelper.GetBytes("--")) && !ByteBuffer2.StartsWith(partHeader,PdfConstants.CrLf)) {
 							ByteBuffer2 prefixed=new ByteBuffer2(PdfConstants.CrLf);
 							prefixed.AppendAll(partHeader);
-							partHeader=prefixed._C5e();
+							partHeader=prefixed.ToArray();
 						}
 					}
 
 					// A header block starting with "--" is the closing delimiter, so parsing
 					// stops.
-					if(ByteBuffer2._f6G(partHeader,StringHelper.GetBytes("--")))
+					if(ByteBuffer2.StartsWith(partHeader,StringHelper.GetBytes("--")))
 					{
 						break;
 					}
 
 					MimePart part=CreateNewPart();
-					if(ByteBuffer2._f6G(partHeader,PdfConstants.CrLf))
+					if(ByteBuffer2.StartsWith(partHeader,PdfConstants.CrLf))
 					{
 						ByteBuffer2 trimmed=new ByteBuffer2();
-						trimmed._BMD(partHeader,2,partHeader.Length-2);
+						trimmed.Append(partHeader,2,partHeader.Length-2);
 						trimmed.AppendAll(PdfConstants.CrLf);
 
 						// The line break that follows the delimiter is not part of the part, so
 						// the recorded start moves past its 2 bytes.
 						partStart+=2;
 
-						headerBytes=trimmed._C5e();
+						headerBytes=trimmed.ToArray();
 					}
 					else
 					{

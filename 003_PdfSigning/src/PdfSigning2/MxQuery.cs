@@ -295,8 +295,8 @@ private int ReadName(byte[] data, int offset, TextBuilder builder) {
       if (offset + 1 + data[offset] > data.Length) {
         return data.Length;
       }
-      if (builder._4Sb > 0) {
-        builder._DJF('.');
+      if (builder.GetLength() > 0) {
+        builder.AppendChar('.');
       }
       builder.AppendStr(StringHelper._8ED(data, offset + 1, data[offset]));
       offset += data[offset] + 1;
@@ -385,7 +385,7 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
     if (answerCount == 0) {
       statusText = "No mail servers were found.";
       // The code 100 marks an empty but error-free answer to the listener.
-      RaiseResult (requestId, name._q4D (), "", 0, 0, 100, statusText, flag);
+      RaiseResult (requestId, name.GetText (), "", 0, 0, 100, statusText, flag);
       return;
     } else {
       int i;
@@ -427,21 +427,21 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
           // is the starting value, so a record with exactly that preference is never kept.
           if (preference < bestPreference) {
             bestPreference = preference;
-            bestServer = recordName._q4D();
+            bestServer = recordName.GetText();
           }
-          records.Add(Tuple.Create(recordName._q4D (), preference, ttl));
+          records.Add(Tuple.Create(recordName.GetText (), preference, ttl));
         }
         pos += dataLength;
       }
       mailServer = bestServer;
       if (records.Count == 0) {
         statusText = "No mail servers were found.";
-        RaiseResult (requestId, name._q4D (), "", 0, 0, 100, statusText, flag);
+        RaiseResult (requestId, name.GetText (), "", 0, 0, 100, statusText, flag);
         return;
       }
       statusText = "OK";
       foreach (Tuple<string, int, int> record in records) {
-        RaiseResult (requestId, name._q4D (), record.Item1, record.Item2, record.Item3, responseCode, "OK", flag);
+        RaiseResult (requestId, name.GetText (), record.Item1, record.Item2, record.Item3, responseCode, "OK", flag);
       }
     }
     
@@ -449,7 +449,7 @@ public override void ForwardData (byte[] data, string sourceAddress, int sourceP
   }
   
   ReadName(data, pos, name);
-  RaiseResult (requestId, name._q4D (), "", 0, 0, responseCode, statusText, flag);
+  RaiseResult (requestId, name.GetText (), "", 0, 0, responseCode, statusText, flag);
 }
 
 

@@ -261,7 +261,7 @@ namespace PdfSigning2
 					ch = CopyContext.ReadHexByte(bytes, pos);
 					pos += 2;
 				}
-				buffer._qvE(ch);
+				buffer.AppendByte(ch);
 			}
 			return buffer.ToText();
 		}

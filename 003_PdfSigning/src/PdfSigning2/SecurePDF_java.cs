@@ -481,7 +481,7 @@ internal class RegexMatchCursor {
 	public string GetMatchResult(string replacement) {
 		TextBuilder builder = new TextBuilder();
 		AppendMatchResult(builder, replacement);
-		return builder._q4D();
+		return builder.GetText();
 	}
 	public string GetTextAfterMatch() {
 	  return (StringHelper.RestFrom(_input, _matchEnd));
@@ -504,7 +504,7 @@ internal class RegexMatchCursor {
 	public string ReplaceAll(string replacement) {
 	  TextBuilder builder = new TextBuilder();
 		AppendAllReplacements(builder, replacement);
-		return builder._q4D();
+		return builder.GetText();
 	}
 }
 }

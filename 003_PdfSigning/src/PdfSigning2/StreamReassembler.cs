@@ -64,7 +64,7 @@ namespace PdfSigning2
 						if (next >= seg.offset && next < seg.GetEnd())
 						{
 							int o = (int)(next - seg.offset);
-							nd._MOb(seg.payload, o, seg.payload.Length);
+							nd.AppendRange(seg.payload, o, seg.payload.Length);
 							next = seg.GetEnd();
 						}
 					}
@@ -78,7 +78,7 @@ namespace PdfSigning2
 						segments.Clear();
 					}
 					nextOffset = next;
-					assembled = nd._C5e();
+					assembled = nd.ToArray();
 					return Appended;
 				}
 			}
