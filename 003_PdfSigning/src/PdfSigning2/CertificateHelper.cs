@@ -830,7 +830,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    int read=0;
    int offset=0;
    try {
-   while ((read=stream._6CD(buffer,offset,buffer.Length-offset))>0 && offset<buffer.Length) {
+   while ((read=stream.Read(buffer,offset,buffer.Length-offset))>0 && offset<buffer.Length) {
     offset=offset+read;
    }
    } catch (IOException) {

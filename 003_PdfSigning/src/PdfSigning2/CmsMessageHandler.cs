@@ -162,7 +162,7 @@ namespace PdfSigning2
             {
                 throw new EngineException(10192, "Unable to decrypt message.");
             }
-            return output._Yih();
+            return output.ToArray();
         }
         public byte[] Encrypt(byte[] data, string cipherAlgorithm, bool useOaep, string hashAlgorithm, string recipientLabel, string extraHeaders)
         {
@@ -186,14 +186,14 @@ namespace PdfSigning2
                 byte[] buffer = new byte[65536];
                 while ((count = stream.ReadBuffer(buffer)) > 0)
                 {
-                    output._tbD(buffer, 0, count);
+                    output.Write(buffer, 0, count);
                 }
             }
             catch (IOException ex)
             {
                 throw new EngineException(10220, "Unable to encrypt stream (" + EngineException.DescribeChain(ex, true) + ").");
             }
-            return output._Yih();
+            return output.ToArray();
         }
         public void VerifyCmsSignature(byte[] content, byte[] signature, bool contentIsDigest, bool requirePss, bool reserved)
         {

@@ -206,7 +206,7 @@ namespace PdfSigning2 {
 				byte[] buffer = null;
 				buffer = new byte[5242880];
 
-				while ((count = body._6CD(buffer, 0, buffer.Length)) > 0) {
+				while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
 					if (client.GetLogLevel() >= 0x03) {
 						client.OnLog(3, StringHelper._gmc(StringHelper._Xxf(8, buffer, 0, count, true)), "RequestBody");
 					}

@@ -31,7 +31,7 @@ namespace PdfSigning2
         {
             sessionId = id;
             masterSecret = secret;
-            creationTime = ArrayUtil._UO();
+            creationTime = ArrayUtil.CurrentTimeMillis();
         }
 
         public void Assign(byte[] id, byte[] secret, byte[] ticketNonce, long lifetime, string host)
@@ -43,7 +43,7 @@ namespace PdfSigning2
         {
             sessionId = id;
             masterSecret = secret;
-            creationTime = ArrayUtil._UO();
+            creationTime = ArrayUtil.CurrentTimeMillis();
             serverName = host;
             ticketLifetime = lifetime;
             initialTicketAge = ticketAge;
@@ -81,7 +81,7 @@ namespace PdfSigning2
         public long GetTicketAge()
         {
             // The elapsed local time plus the age the ticket already had when assigned.
-            return ArrayUtil._UO() - creationTime + initialTicketAge;
+            return ArrayUtil.CurrentTimeMillis() - creationTime + initialTicketAge;
         }
 
         public int GetFlags()
@@ -118,14 +118,14 @@ namespace PdfSigning2
             {
                 // if the session was paired with a ticket, then use the ticket
                 // session expiration time
-                return ArrayUtil._UO() < creationTime + ticketLifetime * 1000;
+                return ArrayUtil.CurrentTimeMillis() < creationTime + ticketLifetime * 1000;
             }
             else if (sessionId == null || sessionId.Length == 0)
             {
                 return false;
             }
 
-            return ArrayUtil._UO() < creationTime + MaxSessionLifetimeMs;
+            return ArrayUtil.CurrentTimeMillis() < creationTime + MaxSessionLifetimeMs;
         }
 
         // test if this session has been created more recently than oldSession

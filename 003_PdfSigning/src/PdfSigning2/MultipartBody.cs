@@ -411,7 +411,7 @@ namespace PdfSigning2
 							{
 								fileName=StringHelper.ToLatin1Text(sourceBytes);
 							}
-							source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
+							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
 						}
 						catch(System.IO.IOException)
 						{
@@ -425,7 +425,7 @@ namespace PdfSigning2
 						source=inputStream;
 						try
 						{
-							startPosition=(int)inputStream._MA();
+							startPosition=(int)inputStream.Available();
 						}
 						catch(System.IO.IOException) {}
 						closeSource=false;
@@ -441,8 +441,8 @@ namespace PdfSigning2
 				{
 					try
 					{
-						tempFile=TempFile._W0C(tempFilePath);
-						copyContext.Output=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(tempFile))));
+						tempFile=TempFile.CreateInDirectory(tempFilePath);
+						copyContext.Output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(tempFile))));
 					}
 					catch(System.IO.IOException)
 					{
@@ -482,7 +482,7 @@ namespace PdfSigning2
 							byte[] buffer=new byte[65536];
 							while((count=copyContext.Input.Read(buffer))>0) 
 							{
-								copyContext.Output._tbD(buffer,0,count);
+								copyContext.Output.Write(buffer,0,count);
 							}
 							break;
 					}
@@ -498,7 +498,7 @@ namespace PdfSigning2
 				}
 				else
 				{
-					part.contentBytes=((MemoryBuffer) copyContext.Output)._Yih();
+					part.contentBytes=((MemoryBuffer) copyContext.Output).ToArray();
 				}
 			}
 			finally
@@ -526,7 +526,7 @@ namespace PdfSigning2
 				{
 					try
 					{
-						inputStream.Seek(inputStream._MA()-startPosition);
+						inputStream.Seek(inputStream.Available()-startPosition);
 					}
 					catch(System.IO.IOException) {}
 				}
@@ -597,7 +597,7 @@ namespace PdfSigning2
 			if((index<0) && (index>=maxParts)) {
 				throw new EngineException(ErrorInvalidPartIndex,"Invalid PartIdx index.");
 			}
-			parts._21A(index);
+			parts.SetSize(index);
 		}
 
 		/// <summary>
@@ -806,7 +806,7 @@ namespace PdfSigning2
 							headerBytes=StringHelper.GetBytes(GetFileName());
 							fileName=StringHelper.ToLatin1Text(sourceBytes);
 						}
-						source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
+						source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
 						
 						// ClearParts must come after the header bytes and source are taken from
 						// the old main part, because it discards that part.
@@ -850,11 +850,11 @@ namespace PdfSigning2
 						ClearParts();
 						
 						mainPart.contentBytes=sourceBytes;
-						ParseStream(source,source._MA());
+						ParseStream(source,source.Available());
 
 						break;
 					case HeaderFoldMime:
-						output=StreamAdapter._H6G(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
+						output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
 						WriteMultipartTo(output);
 
 						break;
@@ -862,7 +862,7 @@ namespace PdfSigning2
 						output=new MemoryBuffer();
 						WriteMultipartTo(output);
 
-						mainPart.contentBytes=((MemoryBuffer) output)._Yih();
+						mainPart.contentBytes=((MemoryBuffer) output).ToArray();
 
 						break;
 					case HeaderFoldLimit:
@@ -934,7 +934,7 @@ namespace PdfSigning2
 					{
 						try
 						{
-							source=StreamAdapter._H6G(new StreamWrapper(StreamAdapter._6vc(new FileSource(part.GetTextContent()))));
+							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(part.GetTextContent()))));
 						}
 						catch(System.IO.IOException)
 						{
@@ -973,7 +973,7 @@ namespace PdfSigning2
 							byte[] buffer=new byte[20000];
 							while((count=copyContext.Input.Read(buffer))>0) 
 							{
-								copyContext.Output._tbD(buffer,0,count);
+								copyContext.Output.Write(buffer,0,count);
 							}
 							break;
 					}
@@ -1013,7 +1013,7 @@ namespace PdfSigning2
 		{
 			try
 			{
-				output._tbD(data,offset,length);
+				output.Write(data,offset,length);
 			}
 			catch(Exception ex)
 			{
@@ -1269,10 +1269,10 @@ namespace PdfSigning2
 		public void SetMaxParts(int value) {
 			maxParts=value;
 
-			// Lowering the limit below the current count calls parts._21A with the new limit. A
+			// Lowering the limit below the current count calls parts.SetSize with the new limit. A
 			// value of -1 lifts the limit and leaves the list as it is.
 			if(parts.Count>value && value!=-1) {
-				parts._21A(value);
+				parts.SetSize(value);
 			}
 		}
 

@@ -176,7 +176,7 @@ public void SendQuery(string name) {
   }
 
   try {
-    long startTime = ArrayUtil._UO();
+    long startTime = ArrayUtil.CurrentTimeMillis();
 
     if (!_ohG()) {
       _tE(true);
@@ -186,7 +186,7 @@ public void SendQuery(string name) {
       while (_ohG() && activeRequestId != 0) {
         // Milliseconds left come from the start time plus the timeout in milliseconds; a value of zero or less
         // ends the wait with error 201.
-        int remaining = (int)(startTime + TimeoutCount * MillisecondsPerUnit - ArrayUtil._UO());
+        int remaining = (int)(startTime + TimeoutCount * MillisecondsPerUnit - ArrayUtil.CurrentTimeMillis());
         if (remaining <= 0) {
           throw new EngineException (201, "Timeout.");
         }

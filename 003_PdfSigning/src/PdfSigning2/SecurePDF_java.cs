@@ -280,7 +280,7 @@ internal class SystemUtilities {
 	}
 
 	/// <summary>
-	/// Length minus Position is tried first. If that throws IOException, _MA is used, and if both
+	/// Length minus Position is tried first. If that throws IOException, Available is used, and if both
 	/// throw the result is 0.
 	/// </summary>
 	public static long GetRemainingLength(StreamAdapter stream) {
@@ -292,7 +292,7 @@ internal class SystemUtilities {
 		}
 
 		try {
-			return (stream._MA());
+			return (stream.Available());
 		}
 		catch (IOException) {
 		}

@@ -68,7 +68,7 @@ namespace PdfSigning2 {
             signedData.SignerInfos.Add(signerInfo);
             // Operates on the signer info from signedData.SignerInfos as returned by this helper,
             // not on the local instance directly.
-            SignerInfo current = App.CertificateStorage.ListUtil._uEf<SignerInfo>(signedData.SignerInfos);
+            SignerInfo current = App.CertificateStorage.ListUtil.GetLastItem<SignerInfo>(signedData.SignerInfos);
             BuildSignerInfo(digest, current);
         }
 

@@ -14,6 +14,6 @@ namespace App.CertificateStorage
         /// <summary>The last element; an empty list throws ArgumentOutOfRangeException.</summary>
         public static object GetLast(ObjectList list) { return list[list.Count - 1]; }
         public static object Last(ObjectList list) { return list[list.Count - 1]; }
-        public static T _uEf<T>(IList<T> list) { return list[list.Count - 1]; }
+        public static T GetLastItem<T>(IList<T> list) { return list[list.Count - 1]; }
     }
 }

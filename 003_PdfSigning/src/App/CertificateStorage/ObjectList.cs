@@ -25,7 +25,7 @@ namespace App.CertificateStorage
         public int ItemCount() { return items.Count; }
 
         /// <summary>Cuts the list to size elements, or pads it with nulls up to size.</summary>
-        public void _21A(int size)
+        public void SetSize(int size)
         {
             if (size < 0) throw new ArgumentOutOfRangeException("size");
             if (size < items.Count) items.RemoveRange(size, items.Count - size);

@@ -38,7 +38,7 @@ namespace App.CertificateStorage
         }
 
         /// <summary>A new temporary file in the given directory (the system temp directory when empty).</summary>
-        public static TempFile _W0C(string directory)
+        public static TempFile CreateInDirectory(string directory)
         {
             return CreateTemp("tmp", ".tmp", string.IsNullOrEmpty(directory) ? null : new TempFile(directory));
         }
