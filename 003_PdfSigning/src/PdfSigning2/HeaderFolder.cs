@@ -21,7 +21,7 @@ namespace PdfSigning2
         {
             HeaderFolder folder = new HeaderFolder();
             folder.SetCharset(charsetName);
-            return folder._KCF(prefix, value, maxLength);
+            return folder.FoldHeader(prefix, value, maxLength);
         }
 
         // ------------------------------------------------------------ the charset setting
@@ -41,7 +41,7 @@ namespace PdfSigning2
         public byte[] GetBytes(string text) { return GetDefault().GetBytes(text ?? ""); }
 
         /// <summary>Header bytes as text: decoded with the charset set, else one char per byte.</summary>
-        public string _uyC(byte[] data)
+        public string DecodeHeader(byte[] data)
         {
             if (data == null) return "";
             return charset.Length > 0 ? GetDefault().GetString(data) : Encoding.Latin1.GetString(data);
@@ -54,7 +54,7 @@ namespace PdfSigning2
         /// width where the text allows. A value with chars outside printable ASCII is written as
         /// base64 encoded words in the charset in effect.
         /// </summary>
-        public string _KCF(string prefix, string value, int width)
+        public string FoldHeader(string prefix, string value, int width)
         {
             value = value ?? "";
             bool plain = true;
@@ -148,7 +148,7 @@ namespace PdfSigning2
             }
             return bytes.ToArray();
         }
-        public string _Hhc(string value) { return DecodeWords(value); }
+        public string DecodeHeaderValue(string value) { return DecodeWords(value); }
 
         /// <summary>Text of the bytes in the charset in effect.</summary>
         public string Decode(byte[] data) { return data == null ? "" : GetDefault().GetString(data); }

@@ -264,11 +264,11 @@ namespace PdfSigning2
 				// header on one line.
 				if(!dontFoldHeaders)
 				{
-					builder.AppendStr(Encodings._KCF(prefix,header.GetValue(),70));
+					builder.AppendStr(Encodings.FoldHeader(prefix,header.GetValue(),70));
 				}
 				else
 				{
-					builder.AppendStr(Encodings._KCF(prefix,header.GetValue(),Int32.MaxValue));
+					builder.AppendStr(Encodings.FoldHeader(prefix,header.GetValue(),Int32.MaxValue));
 				}
 				builder.AppendStr(CrLfText);
 			}
@@ -283,13 +283,13 @@ namespace PdfSigning2
 		/// </summary>
 		private void ParseHeaders(MimePart part)
 		{
-			string headerText=Encodings._uyC(headerBytes);
+			string headerText=Encodings.DecodeHeader(headerBytes);
 			ObjectList headers=new ObjectList();
 			HeaderList.ParseInto(headers,headerText);
 			for(int i=0;i<headers.Count;i++)
 			{
 				TextPair header=(TextPair) headers[i];
-				header.SetValue(Encodings._Hhc(header.GetValue()));
+				header.SetValue(Encodings.DecodeHeaderValue(header.GetValue()));
 			}
 			int partIndex;
 			if(part==mainPart)
@@ -403,9 +403,9 @@ namespace PdfSigning2
 						try
 						{
 							string fileName;
-							if(Encodings._gXe().Length>0)
+							if(Encodings.GetCharset().Length>0)
 							{
-								fileName=StringHelper.DecodeString(sourceBytes,Encodings._gXe());
+								fileName=StringHelper.DecodeString(sourceBytes,Encodings.GetCharset());
 							}
 							else
 							{
@@ -796,10 +796,10 @@ namespace PdfSigning2
 						sourceBytes=mainPart.contentBytes;
 
 						string fileName;
-						if(Encodings._gXe().Length>0)
+						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
-							fileName=StringHelper.DecodeString(sourceBytes, Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
+							fileName=StringHelper.DecodeString(sourceBytes, Encodings.GetCharset());
 						}
 						else
 						{
@@ -819,9 +819,9 @@ namespace PdfSigning2
 					case HeaderFoldQuoted:
 
 						sourceBytes=mainPart.contentBytes;
-						if(Encodings._gXe().Length>0)
+						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
 						}
 						else
 						{
@@ -837,9 +837,9 @@ namespace PdfSigning2
 						break;
 					case HeaderFoldRaw:
 						sourceBytes=mainPart.contentBytes;
-						if(Encodings._gXe().Length>0)
+						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings._gXe());
+							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
 						}
 						else
 						{
