@@ -145,19 +145,19 @@ namespace PdfSigning2
 		}
 
 		// Sets the application protocol offered in the handshake (ALPN), such as "h3".
-		public void _FWg(string protocol)
+		public void SetApplicationProtocol(string protocol)
 		{
 			alpn = protocol ?? "";
 		}
 
 		// Sets the QUIC log level: 0 none, 1 info, 2 verbose, 3 debug.
-		public void _W3d(int level)
+		public void SetLogLevel(int level)
 		{
 			logLevel = level;
 		}
 
 		// Sets how many bidirectional streams the peer may open.
-		public void _EeF(int limit)
+		public void SetPeerBidiStreamLimit(int limit)
 		{
 			localBidiLimit = limit;
 			if (streams != null)
@@ -621,7 +621,7 @@ namespace PdfSigning2
 
 		// Closes the connection with a CONNECTION_CLOSE (no error), after waiting up to
 		// MaxCloseDelay seconds for data in flight to be acknowledged.
-		public void _nmD()
+		public void CloseConnection()
 		{
 			lock (SyncRoot)
 			{
@@ -1014,13 +1014,13 @@ namespace PdfSigning2
 		// ------------------------------------------------------------ streams
 
 		// Opens a unidirectional stream of ours and returns its id.
-		public long _liB()
+		public long OpenUniStream()
 		{
 			return OpenStream(false);
 		}
 
 		// Opens a bidirectional stream and returns its id.
-		public long _lDc()
+		public long OpenBidiStream()
 		{
 			return OpenStream(true);
 		}
@@ -1040,14 +1040,14 @@ namespace PdfSigning2
 		}
 
 		// The stream with that id, or null once it is closed.
-		public QuicStream _QBH(long streamId)
+		public QuicStream FindStream(long streamId)
 		{
 			return streams == null ? null : streams.GetStream(streamId);
 		}
 
 		// Writes data to the stream (with fin, the last of it), waiting while the windows are
 		// full, within the timeout.
-		public void _bSf(long streamId, byte[] data, int offset, int length, bool fin)
+		public void WriteStream(long streamId, byte[] data, int offset, int length, bool fin)
 		{
 			lock (SyncRoot)
 			{
@@ -1089,11 +1089,11 @@ namespace PdfSigning2
 
 		// Closes the stream with the error code: its unsent data is dropped and RESET_STREAM and
 		// STOP_SENDING tell the server, as far as the stream's direction needs them.
-		public void _BtA(long streamId, long errorCode)
+		public void AbortStream(long streamId, long errorCode)
 		{
 			lock (SyncRoot)
 			{
-				QuicStream stream = _QBH(streamId);
+				QuicStream stream = FindStream(streamId);
 				if (stream == null || !connected)
 				{
 					return;

@@ -53,7 +53,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		private long contentLength = -1;
 		/// <summary>
-		/// Passed to _EeF on every Reset, so it is in force again after each reconnect.
+		/// Passed to SetPeerBidiStreamLimit on every Reset, so it is in force again after each reconnect.
 		/// </summary>
 		private long streamLimit = 1;
 
@@ -94,7 +94,7 @@ namespace PdfSigning2 {
 
 			_wlb(client.GetRemoteHost(), client.GetRemotePort());
 
-			ourControlStreamId = _liB();
+			ourControlStreamId = OpenUniStream();
 
 			ObjectList frames = new ObjectList();
 
@@ -116,15 +116,15 @@ namespace PdfSigning2 {
 			SendFrames(ourControlStreamId, frames, 0, false);
 
 			// Set up our Encoder/Decoder streams
-			ourEncoderStreamId = _liB();
+			ourEncoderStreamId = OpenUniStream();
 			// The single leading byte 0x02 marks this stream as our QPACK encoder stream; later
 			// encoder instructions from SendHeaders are appended after it.
-			_bSf(ourEncoderStreamId, new byte[] { 0x02 }, 0, 1, false);
+			WriteStream(ourEncoderStreamId, new byte[] { 0x02 }, 0, 1, false);
 
-			ourDecoderStreamId = _liB();
+			ourDecoderStreamId = OpenUniStream();
 			// The leading byte 0x03 marks our QPACK decoder stream; the header handlers write
 			// their acknowledgements here.
-			_bSf(ourDecoderStreamId, new byte[] { 0x03 }, 0, 1, false);
+			WriteStream(ourDecoderStreamId, new byte[] { 0x03 }, 0, 1, false);
 
 			Log(0x03, "Open Our Encoder Stream(id=" + ourEncoderStreamId + ")", "Info");
 			Log(0x03, "Open Our Decoder Stream(id=" + ourDecoderStreamId + ")", "Info");
@@ -134,7 +134,7 @@ namespace PdfSigning2 {
 			qpack.SetTableLimits(true, qpackMaxTableCapacity, qpackMaxBlockedStreams);
 		}
 		public void Disconnect() {
-			_nmD();
+			CloseConnection();
 		}
 		/// <summary>
 		/// Builds a flat list of alternating names and values, with the pseudo-headers first. Host
@@ -169,7 +169,7 @@ namespace PdfSigning2 {
 			return headers;
 		}
 		public long OpenRequestStream() {
-			long streamId = _lDc();
+			long streamId = OpenBidiStream();
 			SystemUtilities.SetSynchronized(requestStreams, streamId, streamId);
 			return streamId;
 		}
@@ -182,7 +182,7 @@ namespace PdfSigning2 {
 			PacketBuffer encoderData = new PacketBuffer();
 			qpack.EncodeHeaders(headers, encoderData, fieldSection);
 			if (encoderData.GetDataLength() > 0) {
-				_bSf(ourEncoderStreamId, encoderData.ToArray(), 0, encoderData.GetDataLength(), false);
+				WriteStream(ourEncoderStreamId, encoderData.ToArray(), 0, encoderData.GetDataLength(), false);
 			}
 
 			HeadersFrame frame = new HeadersFrame();
@@ -192,7 +192,7 @@ namespace PdfSigning2 {
 
 			VarIntBuffer buffer = new VarIntBuffer();
 			frame.Write(buffer);
-			_bSf(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
+			WriteStream(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
 		}
 		/// <summary>
 		/// Reads the body in chunks of 5 MiB (5242880 bytes). Each chunk goes out as a DATA frame
@@ -216,7 +216,7 @@ namespace PdfSigning2 {
 					frame.SetData((count == buffer.Length) ? buffer : StringHelper._eah(buffer, 0, count));
 					SendFrame(streamId, frame, -1, false);
 				}
-				_bSf(streamId, new byte[0], 0, 0, true);
+				WriteStream(streamId, new byte[0], 0, 0, true);
 			}
 			catch (Exception ex) {
 				String message = "Failed to send body: " + EngineException.TextOf(ex);
@@ -237,12 +237,12 @@ namespace PdfSigning2 {
 			}
 		}
 		public void CloseRequestStream(long streamId) {
-			_BtA(streamId, H3NoError);
+			AbortStream(streamId, H3NoError);
 			requestStreams.Remove(streamId);
 		}
 		public void Configure() {
 			Config("KeepAlive=true");
-			_FWg("h3");
+			SetApplicationProtocol("h3");
 
 			Config("MaxCloseDelay=0");
 			Reset();
@@ -256,8 +256,8 @@ namespace PdfSigning2 {
 		/// </summary>
 		private void Reset() {
 			qpack = new QpackCodec(this);
-			_W3d(verboseLogging ? client.GetLogLevel() : 0);
-			_EeF((int)streamLimit);
+			SetLogLevel(verboseLogging ? client.GetLogLevel() : 0);
+			SetPeerBidiStreamLimit((int)streamLimit);
 
 			ourControlStreamId = -1;
 			peerControlStreamId = -1;
@@ -291,7 +291,7 @@ namespace PdfSigning2 {
 				log.Append("Sending (StreamId:" + streamId + ", StreamName:" + GetStreamName(streamId) + ")\r\n==> " + frame);
 			}
 
-			_bSf(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
+			WriteStream(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
 			Log(0x03, log.ToString(), "Info");
 		}
 		private void SendFrame(long streamId, Http3Frame frame, int streamType, bool fin) {
@@ -301,7 +301,7 @@ namespace PdfSigning2 {
 			}
 
 			frame.Write(buffer);
-			_bSf(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
+			WriteStream(streamId, buffer.ToArray(), 0, buffer.GetDataLength(), fin);
 
 			Log(0x03, "Sending (StreamId:" + streamId + ", StreamName:" + GetStreamName(streamId) + ")", "Info");
 			Log(0x03, "==> " + frame, "Frame");
@@ -331,7 +331,7 @@ namespace PdfSigning2 {
 						if (decoderData.GetDataLength() > 0) {
 							// Our decoder-stream acknowledgements for this header block are
 							// written before the headers are passed up.
-							_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+							WriteStream(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 						}
 
 						// Putting :status first lets the client see the status before any other
@@ -372,7 +372,7 @@ namespace PdfSigning2 {
 						PushPromiseFrame pushPromise = (PushPromiseFrame)frame;
 						qpack.DecodeFieldSection(pushPromise.GetFieldSection(), pushPromiseHeaders, streamId, decoderData);
 						if (decoderData.GetDataLength() > 0) {
-							_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+							WriteStream(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 						}
 
 						break;
@@ -438,7 +438,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		private bool IsResponseComplete(long streamId) {
 			// If the stream is gone, treat the response as complete
-			QuicStream stream = _QBH(streamId);
+			QuicStream stream = FindStream(streamId);
 			if (stream is null) {
 				return true;
 			}
@@ -473,7 +473,7 @@ namespace PdfSigning2 {
 			try {
 				VarIntBuffer buffer = (VarIntBuffer)SystemUtilities.GetSynchronized(streamBuffers, streamId);
 				if (buffer == null) { // New Stream
-					if (_QBH(streamId).GetStreamType() == ServerUniStream) {
+					if (FindStream(streamId).GetStreamType() == ServerUniStream) {
 						switch (data[0]) {
 							case 0x00: { // Peer Control
 									Log(0x03, "Peer Control Stream opened(id=" + streamId + ")", "Info");
@@ -526,7 +526,7 @@ namespace PdfSigning2 {
 					VarIntBuffer decoderData = new VarIntBuffer();
 					qpack.ProcessEncoderInstructions(buffer, decoderData);
 					if (decoderData.GetDataLength() > 0) {
-						_bSf(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
+						WriteStream(ourDecoderStreamId, decoderData.ToArray(), 0, decoderData.GetDataLength(), false);
 					}
 				}
 				else if (streamId == peerDecoderStreamId) {
