@@ -119,7 +119,7 @@ namespace PdfSigning2
 
 		public override void SetServer(string a)
 		{
-			if (_ohG()) _tE(false);
+			if (IsActive()) SetActive(false);
 			if (!(StringHelper.IsNullOrEmptyText(a)) && a.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("https://", StringComparison.Ordinal))
 			{
 				dohUrl = a;
@@ -278,7 +278,7 @@ namespace PdfSigning2
 			{
 				return transport.IsChecked();
 			}
-			return _ohG();
+			return IsActive();
 		}
 
 		private void SetTransportActive(bool a)
@@ -289,7 +289,7 @@ namespace PdfSigning2
 			}
 			else
 			{
-				_tE(a);
+				SetActive(a);
 			}
 		}
 
@@ -343,7 +343,7 @@ namespace PdfSigning2
 
 		private void Connect()
 		{
-			LogInfo("Connect to DNS Server: " + _fkh() + ":" + _NzB().ToString(), "Info");
+			LogInfo("Connect to DNS Server: " + _fkh() + ":" + GetRemotePort().ToString(), "Info");
 			tcpConnection.SetLastError(null);
 			if (useTcp)
 			{
@@ -352,7 +352,7 @@ namespace PdfSigning2
 				{
 					tcpConnection.SetTimeout(GetTimeout());
 					tcpConnection.SetRemoteHost(_fkh());
-					tcpConnection.SetRemotePort(_NzB());
+					tcpConnection.SetRemotePort(GetRemotePort());
 					tcpConnection.ChangeConnection(true, true);
 				}
 				else
@@ -1431,7 +1431,7 @@ namespace PdfSigning2
 			}
 			int length = a.Length;
 			string server = resolver._fkh();
-			int port = resolver._NzB();
+			int port = resolver.GetRemotePort();
 			// The query is prefixed with its 2-byte length, so the sent length grows by 2.
 			a = StringHelper._8SB(
 				StringHelper._JDE(length, 2),

@@ -14,7 +14,7 @@ namespace PdfSigning2
 	/// Events go to the owner when it is an ISignatureSink, whose members stand for, in order:
 	/// Connected, ConnectionStatus, Disconnected, EndTransfer, Error, Header, Log, Redirect,
 	/// SetCookie, Status, StartTransfer and Transfer. The HTTP/2 and HTTP/3 sessions hand their
-	/// response data in through Notify and _NIC.
+	/// response data in through Notify and OnHttp3Response.
 	/// </summary>
 	internal class DnsTransport : SecureTcpClient
 	{
@@ -321,7 +321,7 @@ namespace PdfSigning2
 				WaitForTimeout();
 			}
 
-			byte[] head = StringHelper.GetBytes(_7ne(method, true));
+			byte[] head = StringHelper.GetBytes(FormatRequestHeaders(method, true));
 			OnLog(3, Encoding.ASCII.GetString(head), "RequestHeaders");
 			SendBytes(head);
 			if (data != null && data.Length > 0)
@@ -370,13 +370,13 @@ namespace PdfSigning2
 		private const int ProxySslTunnel = 3;
 
 		// The host of the request URL.
-		public string _PbC()
+		public string GetRequestHost()
 		{
 			return requestUri != null ? requestUri.Host : HostOf(url);
 		}
 
 		// The port of the request URL (the scheme's default when it names none).
-		public int _EiA()
+		public int GetRequestPort()
 		{
 			if (requestUri != null)
 			{
@@ -394,7 +394,7 @@ namespace PdfSigning2
 
 		// The request header block for the method, each line ending in CRLF; with requestLine
 		// it starts with the request line and ends with the empty line that closes the block.
-		public string _7ne(string method, bool requestLine)
+		public string FormatRequestHeaders(string method, bool requestLine)
 		{
 			Uri uri = requestUri;
 			if (uri == null && !Uri.TryCreate(url, UriKind.Absolute, out uri))
@@ -460,7 +460,7 @@ namespace PdfSigning2
 		}
 
 		// Bytes of the response body received so far.
-		public long _Ofd()
+		public long GetReceivedBodyLength()
 		{
 			return body.Length();
 		}
@@ -629,7 +629,7 @@ namespace PdfSigning2
 				else if (key.Equals("path", StringComparison.OrdinalIgnoreCase)) path = text;
 				else if (key.Equals("secure", StringComparison.OrdinalIgnoreCase)) secure = true;
 			}
-			events.SetCertificateDetails(cookieName, cookieValue, expires, domain.Length > 0 ? domain : _PbC(), path.Length > 0 ? path : "/", secure);
+			events.SetCertificateDetails(cookieName, cookieValue, expires, domain.Length > 0 ? domain : GetRequestHost(), path.Length > 0 ? path : "/", secure);
 		}
 
 		/// <summary>After the headers: 1xx answers are skipped, then the body length is chosen.</summary>
@@ -680,7 +680,7 @@ namespace PdfSigning2
 
 		// A response event of the HTTP/3 session: 0 one header (a name and a value), 1 the headers
 		// are complete, 2 body data, 3 the response is complete.
-		public void _NIC(int code, object value)
+		public void OnHttp3Response(int code, object value)
 		{
 			lock (SyncRoot)
 			{

@@ -152,9 +152,9 @@ namespace PdfSigning2 {
 			int defaultPort = (scheme.ToLower(CultureInfo.InvariantCulture).Equals("https")) ? 443 : 80;
 			// The port is left out when it equals the scheme's default. For example, https on port
 			// 443 gives "host", while https on port 8443 gives "host:8443".
-			headers.Add(client._PbC() + ((client._EiA() == defaultPort) ? "" : (":" + client._EiA())));
+			headers.Add(client.GetRequestHost() + ((client.GetRequestPort() == defaultPort) ? "" : (":" + client.GetRequestPort())));
 
-			foreach (String line in StringHelper.SplitUntrimmed(client._7ne(method, false), CrLfText)) {
+			foreach (String line in StringHelper.SplitUntrimmed(client.FormatRequestHeaders(method, false), CrLfText)) {
 				int colon = line.IndexOf((":"), StringComparison.Ordinal);
 				if (colon >= 0) {
 					String name = StringHelper.SubstringBetween(line, 0, colon).Trim();
@@ -315,10 +315,10 @@ namespace PdfSigning2 {
 			switch ((int)frame.GetFrameType()) {
 				case Http3Frame.DataType: {
 						DataFrame data = (DataFrame)frame;
-						client._NIC(2, data.GetData());
+						client.OnHttp3Response(2, data.GetData());
 
 						if (IsResponseComplete(streamId)) {
-							client._NIC(3, "");
+							client.OnHttp3Response(3, "");
 						}
 
 						break;
@@ -342,14 +342,14 @@ namespace PdfSigning2 {
 							header.Clear();
 							header.Add(headers[i]);
 							header.Add(headers[i + 1]);
-							client._NIC(0, header);
+							client.OnHttp3Response(0, header);
 						}
 
 						ReadContentLength(headers);
 
-						client._NIC(1, "");
+						client.OnHttp3Response(1, "");
 						if (IsResponseComplete(streamId)) {
-							client._NIC(3, "");
+							client.OnHttp3Response(3, "");
 						}
 
 						break;
@@ -454,7 +454,7 @@ namespace PdfSigning2 {
 			}
 
 			// If content-length is specified, make sure all body data received 
-			if ((contentLength > 0) && (client._Ofd() >= contentLength)) {
+			if ((contentLength > 0) && (client.GetReceivedBodyLength() >= contentLength)) {
 				return true;
 			}
 

@@ -98,14 +98,14 @@ This method is used to query the DNS server for the mail exchangers
 /// <param name="name">This is the name to look up</param>
 public void SendQuery(string name) {
   lock(SyncRoot) {
-    // An empty or null name acts as a cancel: it clears state and calls _tE(false), and any
+    // An empty or null name acts as a cancel: it clears state and calls SetActive(false), and any
     // EngineException from that is ignored.
     if (name == null || name.Length == 0) {
       mailServer = "";
       statusText = "";
       activeRequestId = 0;
       try {
-        _tE(false);
+        SetActive(false);
       } catch (EngineException) { return; }
       return;
     }
@@ -178,12 +178,12 @@ public void SendQuery(string name) {
   try {
     long startTime = ArrayUtil.CurrentTimeMillis();
 
-    if (!_ohG()) {
-      _tE(true);
+    if (!IsActive()) {
+      SetActive(true);
     }
     SendData(packet);
     lock(SyncRoot) {
-      while (_ohG() && activeRequestId != 0) {
+      while (IsActive() && activeRequestId != 0) {
         // Milliseconds left come from the start time plus the timeout in milliseconds; a value of zero or less
         // ends the wait with error 201.
         int remaining = (int)(startTime + TimeoutCount * MillisecondsPerUnit - ArrayUtil.CurrentTimeMillis());
@@ -208,7 +208,7 @@ internal override void Cancel() {
 
 /// <summary>Port of the DNS server used for queries.</summary>
 public int GetPort() {
-  return _NzB();
+  return GetRemotePort();
 }
 
 /// <summary>Set the port of the DNS server used for queries.</summary>

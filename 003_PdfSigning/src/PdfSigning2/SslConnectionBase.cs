@@ -61,7 +61,7 @@ namespace PdfSigning2
 		/// <summary>Closes the socket and restores the default addresses and modes.</summary>
 		public virtual void Reset()
 		{
-			_tE(false);
+			SetActive(false);
 			remoteHost = "";
 			remotePort = 0;
 			localHost = "";
@@ -82,13 +82,13 @@ namespace PdfSigning2
 		}
 
 		// Whether the socket is open.
-		public bool _ohG()
+		public bool IsActive()
 		{
 			return active;
 		}
 
 		// Opens (true) or closes (false) the socket.
-		public void _tE(bool value)
+		public void SetActive(bool value)
 		{
 			// The receive thread ends by itself once its socket is closed.
 			lock (SyncRoot)
@@ -313,7 +313,7 @@ namespace PdfSigning2
 		}
 
 		// The remote port.
-		public int _NzB()
+		public int GetRemotePort()
 		{
 			return remotePort;
 		}
