@@ -218,7 +218,7 @@ namespace PdfSigning2 {
 				else {
 					// An unknown name aborts the rest of the config, and settings on earlier lines
 					// stay applied.
-					throw new EngineException(202, "Unknown config property name \"" + setting._JCF() + "\".");
+					throw new EngineException(202, "Unknown config property name \"" + setting.GetName() + "\".");
 				}
 			}
 			// A reload reuses the stored type, name, password, subject and encoding, so the new

@@ -1158,7 +1158,7 @@ namespace PdfSigning2
 			{
 				// The named provider is used only when CryptoProviderFactory.UseFipsProvider holds; otherwise
 				// the default lookup is used.
-				return CryptoProviderFactory.UseFipsProvider() ? KeyFactory._KfG(oid, "BCFIPS") : KeyFactory.ForAlgorithm(oid);
+				return CryptoProviderFactory.UseFipsProvider() ? KeyFactory.GetInstance(oid, "BCFIPS") : KeyFactory.ForAlgorithm(oid);
 			}
 			catch (System.Exception ex)
 			{

@@ -972,7 +972,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     } catch (Exception ex) {
      // The FIPS rejection code 9999 is rethrown as is; every other failure is wrapped as error
      // 271.
-     if (ex is EngineException && ((EngineException)ex)._N4A()==9999) throw;
+     if (ex is EngineException && ((EngineException)ex).GetCode()==9999) throw;
      string message="Cannot open certificate store: Could not decrypt data ("+EngineException.TextOf(ex)+").";
      throw new EngineException(ex,271,message);
     }

@@ -1497,7 +1497,7 @@ namespace PdfSigning2
 
                 // Export error 292 is reported as an unsupported CertificateOutputFormat, with
                 // error 202. Other engine errors pass through unchanged.
-                if (ex._N4A() == 292)
+                if (ex.GetCode() == 292)
                 {
 
                     var message = string.Format("CertificateOutputFormat \"{0}\" not supported.", _certificateOutputFormat);

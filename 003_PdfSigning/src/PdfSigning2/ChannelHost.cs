@@ -104,7 +104,7 @@ namespace PdfSigning2
 
 		// Name of a pre-authentication data type (RFC 4120 7.5.2, RFC 6113, RFC 4556), followed
 		// by a space.
-		internal static string _QWb(int type)
+		internal static string PreAuthTypeName(int type)
 		{
 			switch (type)
 			{

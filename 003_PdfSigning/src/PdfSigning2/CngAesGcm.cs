@@ -8,7 +8,7 @@ internal class CngAesGcm : CngAesBase {
         byte[] a = Encoding.Unicode.GetBytes(BCryptNative._VyE);
         // Sets the chaining-mode property on the algorithm handle to the mode that CngAesBase uses
         // as its default.
-        BCryptNative._EJf(algorithmHandle, BCryptNative._m, a);
+        BCryptNative.SetProperty(algorithmHandle, BCryptNative._m, a);
     }
 
     public override void GenerateIV() {

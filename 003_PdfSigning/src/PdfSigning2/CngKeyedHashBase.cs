@@ -21,7 +21,7 @@ namespace PdfSigning2 {
 
     protected override void HashCore(byte[] data, int offset, int count) {
       if (_hashHandle == IntPtr.Zero) {
-        _NGG(_algorithm, Key);
+        CreateKeyedHash(_algorithm, Key);
       }
       byte[] buffer;
       if ((offset == 0) && (data.Length == count)) {
@@ -47,7 +47,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// Creates the HMAC object of the algorithm ("SHA256", ...) keyed with key.
     /// </summary>
-    private void _NGG(string algorithm, byte[] key) {
+    private void CreateKeyedHash(string algorithm, byte[] key) {
       IntPtr provider = _lock._pvh(algorithm);
       int status = BCryptNative.CreateHash(provider, out _hashHandle, IntPtr.Zero, 0, key, key.Length, 0);
       if (status != 0) {

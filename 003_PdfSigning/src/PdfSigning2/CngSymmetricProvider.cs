@@ -75,7 +75,7 @@ internal class CngSymmetricProvider : SymmetricTransformBase {
             _35.Padding = o;
         }
 
-        _9jA = d;
+        decrypting = d;
         if(d) {
             _crc = _35.CreateDecryptor();
         }

@@ -752,7 +752,7 @@ namespace PdfSigning2
             details = details + "\nHash:" + StringHelper.ToHexText(a);
             ReportEvent(816, details);
             
-            int errorCode = error._N4A();
+            int errorCode = error.GetCode();
             
             // Engine error 10196 maps to a corrupted signature and 10201 to a missing signer. Any
             // other code is reported as a general failure.

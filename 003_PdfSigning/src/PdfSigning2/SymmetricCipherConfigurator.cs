@@ -63,7 +63,7 @@ namespace PdfSigning2 {
             // Zero values of mode and padding keep the algorithm's defaults.
             if(mode > 0) _35.Mode = mode;
             if(padding > 0) _35.Padding = padding;
-            _9jA = fDecrypt;
+            decrypting = fDecrypt;
             if(fDecrypt) _crc = _35.CreateDecryptor();
             else _crc = _35.CreateEncryptor();
             if(_crc is CngCryptoTransform) {

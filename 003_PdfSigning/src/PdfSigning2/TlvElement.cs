@@ -24,7 +24,7 @@ internal class TlvElement {
   /// Adds "[Empty]" when the value is null or has no bytes.
   /// </summary>
   public override string ToString() {
-    string text=ChannelHost._QWb(Tag);
+    string text=ChannelHost.PreAuthTypeName(Tag);
     if (Value==null||Value.Length==0)
       text+="[Empty]";
     return text;
