@@ -55,11 +55,11 @@ namespace PdfSigning2
 		private bool useDnsApi;
 		private bool useIdns;
 
-		public DnsResolver(object a, object b)
-			: base(a, b)
+		public DnsResolver(object owner, object context)
+			: base(owner, context)
 		{
-			if (a is IFormFieldSink)
-				sink = (IFormFieldSink)a;
+			if (owner is IFormFieldSink)
+				sink = (IFormFieldSink)owner;
 			Initialize();
 		}
 
@@ -117,15 +117,15 @@ namespace PdfSigning2
 				protocolLog.SetLength(0);
 		}
 
-		public override void SetServer(string a)
+		public override void SetServer(string server)
 		{
 			if (IsActive()) SetActive(false);
-			if (!(StringHelper.IsNullOrEmptyText(a)) && a.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("https://", StringComparison.Ordinal))
+			if (!(StringHelper.IsNullOrEmptyText(server)) && server.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("https://", StringComparison.Ordinal))
 			{
-				dohUrl = a;
+				dohUrl = server;
 				return;
 			}
-			base.SetServer(a);
+			base.SetServer(server);
 		}
 
 		public App.CertificateStorage.ObjectList GetCurrentRecords()
@@ -142,25 +142,25 @@ namespace PdfSigning2
 			return records[recordSource];
 		}
 
-		public string GetRecordField(int a, string b)
+		public string GetRecordField(int index, string fieldName)
 		{
 			App.CertificateStorage.ObjectList currentRecords = GetCurrentRecords();
-			if (a < ErrorNone || a >= currentRecords.Count)
+			if (index < ErrorNone || index >= currentRecords.Count)
 			{
 				string message = "Invalid record index (out of range).";
 				throw new EngineException(ErrorRecordIndex, message);
 			}
-			return StringHelper.ToLatin1Text(((DnsRecord)currentRecords[a]).GetFieldByName(b));
+			return StringHelper.ToLatin1Text(((DnsRecord)currentRecords[index]).GetFieldByName(fieldName));
 		}
 
-		public void SetConnectionMode(int a)
+		public void SetConnectionMode(int value)
 		{
-			connectionMode = a;
+			connectionMode = value;
 		}
 
-		public void SetQueryType(int a)
+		public void SetQueryType(int value)
 		{
-			queryType = a;
+			queryType = value;
 		}
 
 		public int GetQueryType()
@@ -173,9 +173,9 @@ namespace PdfSigning2
 			return queryName;
 		}
 
-		public void SetRecursionDesired(bool a)
+		public void SetRecursionDesired(bool value)
 		{
-			recursionDesired = a;
+			recursionDesired = value;
 		}
 
 		public bool IsRecursionDesired()
@@ -198,15 +198,15 @@ namespace PdfSigning2
 			return queryClass;
 		}
 
-		public void SetQueryClass(int a)
+		public void SetQueryClass(int value)
 		{
-			queryClass = a;
+			queryClass = value;
 		}
 
-		public void SetTransportMode(int a)
+		public void SetTransportMode(int value)
 		{
-			transportMode = a;
-			switch (a)
+			transportMode = value;
+			switch (value)
 			{
 				case SourceAnswers:
 					{
@@ -247,14 +247,14 @@ namespace PdfSigning2
 			return recordSource;
 		}
 
-		public void SetRecordSource(int a)
+		public void SetRecordSource(int value)
 		{
-			if (a < LogNone || a > SourceAll)
+			if (value < LogNone || value > SourceAll)
 			{
 				string message = "Invalid record source.";
 				throw new EngineException(ErrorRecordSource, message);
 			}
-			recordSource = a;
+			recordSource = value;
 		}
 
 		public override void Interrupt()
@@ -266,10 +266,10 @@ namespace PdfSigning2
 			}
 		}
 
-		internal override void WaitMilliseconds(int a)
+		internal override void WaitMilliseconds(int milliseconds)
 		{
-			base.WaitMilliseconds(a);
-			tcpConnection.WaitMilliseconds(a);
+			base.WaitMilliseconds(milliseconds);
+			tcpConnection.WaitMilliseconds(milliseconds);
 		}
 
 		private bool IsTransportActive()
@@ -281,27 +281,27 @@ namespace PdfSigning2
 			return IsActive();
 		}
 
-		private void SetTransportActive(bool a)
+		private void SetTransportActive(bool active)
 		{
 			if (transport != null)
 			{
-				transport.SetChecked(a);
+				transport.SetChecked(active);
 			}
 			else
 			{
-				SetActive(a);
+				SetActive(active);
 			}
 		}
 
-		private void SendOnTransport(byte[] a)
+		private void SendOnTransport(byte[] data)
 		{
 			if (transport != null)
 			{
-				transport.SetCheckData(a);
+				transport.SetCheckData(data);
 			}
 			else
 			{
-				SendData(a);
+				SendData(data);
 			}
 		}
 
@@ -377,7 +377,7 @@ namespace PdfSigning2
 			tcpConnection.ChangeConnection(false, true);
 		}
 
-		private void SendQuery(string a)
+		private void SendQuery(string name)
 		{
 			lock (SyncRoot)
 			{
@@ -388,7 +388,7 @@ namespace PdfSigning2
 					WaitOnTransport();
 				}
 				ClearResults();
-				queryName = StringHelper._noD(a);
+				queryName = StringHelper._noD(name);
 				int type, i, k;
 				ByteBuffer2 sendBuffer;
 				byte[] nameBytes;
@@ -404,7 +404,7 @@ namespace PdfSigning2
 					try
 					{
 						DnsHelper.QueryDnsRecords(
-							a,
+							name,
 							queryType,
 							new nsoftware.Sys.Internal.Public.CDNSAPIDLL.DNSEntryCallback(
 								OnDnsApiEntry
@@ -470,7 +470,7 @@ namespace PdfSigning2
 					sendBuffer.AppendByte((byte)(0x0)); //NSCount
 					sendBuffer.AppendByte((byte)(0x0)); //ARCount
 					sendBuffer.AppendByte((byte)(0x0)); //ARCount
-					LogTrace("Request: id = " + nextRequestId.ToString() + ", recursive = " + recursionDesired.ToString() + ", domain: " + a, "Info");
+					LogTrace("Request: id = " + nextRequestId.ToString() + ", recursive = " + recursionDesired.ToString() + ", domain: " + name, "Info");
 					i = 0;
 					nameBytes = StringHelper.GetBytes(queryName);
 					if (useIdns && !(StringHelper._Wsf(queryName)))
@@ -546,31 +546,31 @@ namespace PdfSigning2
 			);
 		}
 
-		private void SendPacket(byte[] a)
+		private void SendPacket(byte[] packet)
 		{
 			if (useTcp)
 			{
-				tcpConnection.SendMessage(a);
+				tcpConnection.SendMessage(packet);
 			}
 			else
 			{
-				SendOnTransport(a);
+				SendOnTransport(packet);
 			}
 		}
 
-		public void Resolve(string a)
+		public void Resolve(string name)
 		{
 			useTcp = false;
 			if (connectionMode == ModeTcp)
 			{
 				useTcp = true;
 			}
-			SendQuery(a);
+			SendQuery(name);
 		}
 
-		private string ToReverseLookupName(string a)
+		private string ToReverseLookupName(string address)
 		{
-			App.CertificateStorage.PathSplitter splitter = new App.CertificateStorage.PathSplitter(a, ".");
+			App.CertificateStorage.PathSplitter splitter = new App.CertificateStorage.PathSplitter(address, ".");
 			string result = "";
 			try
 			{
@@ -589,7 +589,7 @@ namespace PdfSigning2
 				// Each IPv6 group is zero-padded to four nibbles and written in reverse nibble
 				// order. An empty group in the middle expands to the missing 8 - nonEmptyCount
 				// groups, so "::1" handling depends on where the empty parts fall.
-				string[] groups = StringHelper.Split(a, ":", true, true);
+				string[] groups = StringHelper.Split(address, ":", true, true);
 				try
 				{
 					int nonEmptyCount = 0;
@@ -635,7 +635,7 @@ namespace PdfSigning2
 			}
 			if (result.Length == 0)
 			{
-				throw new EngineException(ErrorAddressParse, "Could not parse address <" + a + ">.");
+				throw new EngineException(ErrorAddressParse, "Could not parse address <" + address + ">.");
 			}
 			return result;
 		}
@@ -645,7 +645,7 @@ namespace PdfSigning2
 			return null;
 		}
 
-		public void SetProxySettings(Certificate2 a)
+		public void SetProxySettings(Certificate2 value)
 		{
 		}
 
@@ -654,7 +654,7 @@ namespace PdfSigning2
 			return null;
 		}
 
-		public void SetFirewallSettings(Certificate2 a)
+		public void SetFirewallSettings(Certificate2 value)
 		{
 		}
 
@@ -713,14 +713,14 @@ namespace PdfSigning2
 			}
 		}
 
-		public override void ForwardData(byte[] a, string host, int port)
+		public override void ForwardData(byte[] data, string host, int port)
 		{
 			// A JSON reply is expected only when the transport mode is 3 (DoH) and the method is 2
 			// (GET). Every other reply is parsed as wire format.
 			if (transportMode == SourceAll && dohMethod == 2)
 			{
 				JsonWriter reader = new JsonWriter(this, SyncRoot);
-				reader.SetInputText(StringHelper.ToLatin1Text(a));
+				reader.SetInputText(StringHelper.ToLatin1Text(data));
 				reader.SetCacheContentLocked(true);
 				reader.SetStringOptions(1);
 				reader.ReadInput();
@@ -815,7 +815,7 @@ namespace PdfSigning2
 				int offset = LogNone;
 				// Anything shorter than the 12-byte DNS header is dropped without firing a result,
 				// so a waiting SendQuery keeps waiting until the finally block notifies waiters.
-				if (a.Length < 0xC)
+				if (data.Length < 0xC)
 				{
 					return;
 				}
@@ -823,8 +823,8 @@ namespace PdfSigning2
 				ProtocolLog("\tHEADER:");
 				// Header fields are big-endian 16-bit values; bytes 0x12 and 0x34 give id 0x12 *
 				// 256 + 0x34 = 4660.
-				int id = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-				int flags = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
+				int id = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+				int flags = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
 				// Bit 0x200 of the flags word is TC; in auto connection mode it switches the next
 				// send to TCP.
 				int tc = (flags & 0x200) >> 9; // truncation
@@ -841,23 +841,23 @@ namespace PdfSigning2
 				}
 				ProtocolLog("\t\topcode = " + OpcodeName((flags & 0x7800) >> 11) + ", id = " + id.ToString() + ", rcode = " + ResponseCodeName(statusCode));
 				ProtocolLog("\t\theader flags: " + HeaderFlagsText(flags));
-				int questionCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-				int answerCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-				int authorityCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-				int additionalCount = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
+				int questionCount = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+				int answerCount = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+				int authorityCount = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+				int additionalCount = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
 				ProtocolLog("\t\tquestions = " + questionCount.ToString() + ", answers = " + answerCount.ToString() + ", authority records = " + authorityCount.ToString() + ", additional = " + additionalCount.ToString() + CrLfText);
 				// Names may use compression pointers into any earlier part of the message, so the
 				// whole packet is copied for ReadName to follow them.
-				responseBuffer.SetContent(a, a.Length);
+				responseBuffer.SetContent(data, data.Length);
 				for (int i = 0; i < questionCount; i++)
 				{
 					offset = ReadName(responseBuffer, offset, questionNameBuffer);
-					if (offset + 4 > a.Length)
+					if (offset + 4 > data.Length)
 					{
 						break;
 					}
-					int questionType = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-					int questionClass = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
+					int questionType = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+					int questionClass = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
 					if (i == 0)
 					{
 						ProtocolLog("\tQUESTIONS:");
@@ -889,18 +889,18 @@ namespace PdfSigning2
 					offset = ReadName(responseBuffer, offset, recordName);
 					// Type, class, TTL and data length take 10 bytes after the name; a reply cut
 					// short stops parsing and keeps the records read so far.
-					if (offset + 10 > a.Length)
+					if (offset + 10 > data.Length)
 					{
 						break;
 					}
-					int recordType = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-					int recordClassHigh = a[offset++];
-					int recordClassLow = a[offset++];
+					int recordType = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+					int recordClassHigh = data[offset++];
+					int recordClassLow = data[offset++];
 					// The TTL is four big-endian bytes; a first byte of 0x80 or more overflows int
 					// and gives a negative TTL.
-					int ttl = ((a[offset++] & 0xFF) * ByteRange * ByteRange * ByteRange + (a[offset++] & 0xFF) * ByteRange * ByteRange + (a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-					int dataLength = ((a[offset++] & 0xFF) * ByteRange + (a[offset++] & 0xFF));
-					if (offset + dataLength > a.Length)
+					int ttl = ((data[offset++] & 0xFF) * ByteRange * ByteRange * ByteRange + (data[offset++] & 0xFF) * ByteRange * ByteRange + (data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+					int dataLength = ((data[offset++] & 0xFF) * ByteRange + (data[offset++] & 0xFF));
+					if (offset + dataLength > data.Length)
 					{
 						break;
 					}
@@ -920,7 +920,7 @@ namespace PdfSigning2
 					}
 					records[section].Add(
 						new DnsRecord(
-							a,
+							data,
 							offset,
 							dataLength,
 							recordName.GetString(),
@@ -998,17 +998,17 @@ namespace PdfSigning2
 		/// <summary>
 		/// The target is cleared first, so the returned name holds only this read.
 		/// </summary>
-		private int ReadName(ByteBuffer2 a, int position, ByteBuffer2 target)
+		private int ReadName(ByteBuffer2 source, int position, ByteBuffer2 target)
 		{
 			target.Clear();
-			return ReadNameLabels(a, position, target);
+			return ReadNameLabels(source, position, target);
 		}
 
-		private int ReadNameLabels(ByteBuffer2 a, int position, ByteBuffer2 target)
+		private int ReadNameLabels(ByteBuffer2 source, int position, ByteBuffer2 target)
 		{
-			byte[] data = a.ToArray();
+			byte[] data = source.ToArray();
 			// Reading is bounded by the smaller of the buffer length and the backing array length.
-			int length = Math.Min(a.GetLength(), data.Length);
+			int length = Math.Min(source.GetLength(), data.Length);
 			int next = -1;
 			int jumps = 0;
 			while (true)
@@ -1017,7 +1017,7 @@ namespace PdfSigning2
 				{
 					// Once a pointer has been followed, the caller resumes right after the
 					// two-byte pointer, not at the point where the jump ended.
-					return (next >= 0) ? next : a.GetLength();
+					return (next >= 0) ? next : source.GetLength();
 				}
 				if (data[position] == 0)
 				{
@@ -1074,72 +1074,72 @@ namespace PdfSigning2
 			}
 		}
 
-		protected internal override string ProcessOption(SettingsReader a)
+		protected internal override string ProcessOption(SettingsReader setting)
 		{
-			if (a.IsSetting("DNSProtocolLog")) 
+			if (setting.IsSetting("DNSProtocolLog")) 
 			{
-				if (a.IsReadRequest()) 
+				if (setting.IsReadRequest()) 
 				{
 					return protocolLog.GetText();
 				}
-				protocolLogEnabled = a._vpg();
+				protocolLogEnabled = setting._vpg();
 			} 
-			else if (a.IsSetting("ConnectionMode")) 
+			else if (setting.IsSetting("ConnectionMode")) 
 			{
-				if (a.IsReadRequest()) 
+				if (setting.IsReadRequest()) 
 				{
 					return connectionMode.ToString();
 				}
 				// Changing this mid-query affects the auto-mode TCP retry decision in ForwardData.
-				connectionMode = a.GetInteger();
+				connectionMode = setting.GetInteger();
 			}
-			else if (a.IsSetting("DoHMethod")) 
+			else if (setting.IsSetting("DoHMethod")) 
 			{
-				if (a.IsReadRequest()) 
+				if (setting.IsReadRequest()) 
 				{
 					return dohMethod.ToString();
 				}
-				dohMethod = a.GetInteger();
+				dohMethod = setting.GetInteger();
 			}
-			else if (a.IsSetting("ResponseTruncated") && a.IsReadRequest()) 
+			else if (setting.IsSetting("ResponseTruncated") && setting.IsReadRequest()) 
 			{
 				return responseTruncated.ToString();
 			}
-			else if (a.IsSetting("UseIDNs")) 
+			else if (setting.IsSetting("UseIDNs")) 
 			{
-				if (a.IsReadRequest()) 
+				if (setting.IsReadRequest()) 
 				{
 					return useIdns.ToString();
 				}
-				useIdns = a._vpg();
+				useIdns = setting._vpg();
 			}
-			else if (a.IsSetting("UseDNSAPIDLL")) 
+			else if (setting.IsSetting("UseDNSAPIDLL")) 
 			{
-				if (a.IsReadRequest()) 
+				if (setting.IsReadRequest()) 
 				{
 					return useDnsApi.ToString();
 				}
-				else if (!PdfConstants.RunningOnWindows() && a._vpg()) 
+				else if (!PdfConstants.RunningOnWindows() && setting._vpg()) 
 				{
 					string message = "UseDNSAPIDLL is not supported on this operating system.";
 					throw new EngineException(ErrorNotAvailable, message);
 				}
-				useDnsApi = a._vpg();
+				useDnsApi = setting._vpg();
 			}
 			else 
 			{
-				return base.ProcessOption(a);
+				return base.ProcessOption(setting);
 			}
 			return "";
 		}
 
-		private void ProtocolLog(string a)
+		private void ProtocolLog(string message)
 		{
 			if (protocolLogEnabled)
 			{
-				protocolLog.AppendStr(a + CrLfText);
+				protocolLog.AppendStr(message + CrLfText);
 			}
-			LogTrace(a, "Info");
+			LogTrace(message, "Info");
 		}
 
 		public void LogMessage(int level, string message, string logType)
@@ -1301,15 +1301,15 @@ namespace PdfSigning2
 		/// TCP DNS messages carry a 2-byte big-endian length prefix; a 300-byte query is sent as
 		/// 0x01 0x2C followed by the query.
 		/// </summary>
-		public void SendMessage(byte[] a)
+		public void SendMessage(byte[] message)
 		{
 			// Receive framing state is reset per message, so only one reply is tracked at a time.
 			remaining = 0;
 			headerBytes = 0;
 			ByteBuffer2 packet = new ByteBuffer2();
-			packet.AppendByte((byte)((a.Length >> 8) & 0xFF));
-			packet.AppendByte((byte)(a.Length & 0xFF));
-			packet.AppendAll(a);
+			packet.AppendByte((byte)((message.Length >> 8) & 0xFF));
+			packet.AppendByte((byte)(message.Length & 0xFF));
+			packet.AppendAll(message);
 			SendBytes(
 				packet.ToArray()
 			);
@@ -1423,19 +1423,19 @@ namespace PdfSigning2
 			pending = new System.Collections.Hashtable();
 		}
 
-		public void SetCheckData(byte[] a)
+		public void SetCheckData(byte[] data)
 		{
-			if ((a == null || a.Length == 0))
+			if ((data == null || data.Length == 0))
 			{
 				return;
 			}
-			int length = a.Length;
+			int length = data.Length;
 			string server = resolver._fkh();
 			int port = resolver.GetRemotePort();
 			// The query is prefixed with its 2-byte length, so the sent length grows by 2.
-			a = StringHelper._8SB(
+			data = StringHelper._8SB(
 				StringHelper._JDE(length, 2),
-				a
+				data
 			);
 			length += 2;
 			WaitMilliseconds(0);
@@ -1459,7 +1459,7 @@ namespace PdfSigning2
 				SetRemotePort(port);
 				ChangeConnection(true);
 			}
-			SendRange(a, 0, length);
+			SendRange(data, 0, length);
 		}
 
 		private void ChangeConnection(bool connect)
