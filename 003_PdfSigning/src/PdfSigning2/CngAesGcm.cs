@@ -5,10 +5,10 @@ namespace PdfSigning2 {
 internal class CngAesGcm : CngAesBase {
 
     public CngAesGcm() {
-        byte[] a = Encoding.Unicode.GetBytes(BCryptNative._VyE);
+        byte[] chainingMode = Encoding.Unicode.GetBytes(BCryptNative._VyE);
         // Sets the chaining-mode property on the algorithm handle to the mode that CngAesBase uses
         // as its default.
-        BCryptNative.SetProperty(algorithmHandle, BCryptNative._m, a);
+        BCryptNative.SetProperty(algorithmHandle, BCryptNative._m, chainingMode);
     }
 
     public override void GenerateIV() {
