@@ -201,19 +201,19 @@ namespace PdfSigning2
         {
             lock (syncRoot)
             {
-                string s = CachedSession.EncodeKey(sessionId);
-                CachedSession r = (CachedSession)SystemUtilities.GetSynchronized(sessions, s);
-                if (r != null)
+                string key = CachedSession.EncodeKey(sessionId);
+                CachedSession session = (CachedSession)SystemUtilities.GetSynchronized(sessions, key);
+                if (session != null)
                 {
                     // remove the session if it's expired
-                    if (!r.IsValid())
+                    if (!session.IsValid())
                     {
                         // Expired entries are removed on lookup, so they are never returned.
-                        SystemUtilities.SetSynchronized(sessions, s, null);
-                        r = null;
+                        SystemUtilities.SetSynchronized(sessions, key, null);
+                        session = null;
                     }
                 }
-                return r;
+                return session;
             }
         }
 

@@ -25,13 +25,13 @@ internal class Krb5Config {
     List<string> realmLines=GetSection(lines,"realms");
     RealmConfig realm=null;
     for (int i=0; i<realmLines.Count; i++) {
-      string s=realmLines[i];
+      string line=realmLines[i];
       // A closing brace ends the current realm block.
-      if (s.Equals("}")) {
+      if (line.Equals("}")) {
         realm=null;
         continue;
       }
-      string[] kvp=SplitKeyValue(s);
+      string[] kvp=SplitKeyValue(line);
       // A value of "{" opens a realm block named by the key.
       if (StringHelper.EqualsOrdinal(kvp[1],"{")) {
         realm=new RealmConfig();
@@ -114,10 +114,10 @@ internal class Krb5Config {
     string[] rawLines=StringHelper.Split(StringHelper._gmc(data).Replace("\r\n","\n").Replace("\r","\n"),"\n",true,false);
     List<string> result=new List<string>();
     for (int i=0; i<rawLines.Length; i++) {
-      string s=rawLines[i].Trim();
+      string line=rawLines[i].Trim();
       // Lines are trimmed, and blank lines and lines starting with ';' or '#' are dropped.
-      if (!s.StartsWith(";", StringComparison.Ordinal)&&!s.StartsWith("#", StringComparison.Ordinal)&&s.Length!=0)
-        result.Add(s);
+      if (!line.StartsWith(";", StringComparison.Ordinal)&&!line.StartsWith("#", StringComparison.Ordinal)&&line.Length!=0)
+        result.Add(line);
     }
     return result;
   }

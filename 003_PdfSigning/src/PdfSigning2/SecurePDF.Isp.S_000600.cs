@@ -449,18 +449,18 @@ namespace PdfSigning2 {
       _length = _position = 0;
 
       // For example, 10 net bytes give 3 full groups (12 characters) and a remainder of 1 byte.
-      int n = inputBytesReadNet / 3;
+      int groupCount = inputBytesReadNet / 3;
 
       _remainder = new byte[inputBytesReadNet % 3];
       ArrayUtil.CopyElements(input, inputBytesReadNet - _remainder.Length, _remainder, 0, _remainder.Length);
 
-      for (int i = 0; i < n; i++) {
-        int x = i * 3;
+      for (int i = 0; i < groupCount; i++) {
+        int offset = i * 3;
         // Each 3-byte group maps to four 6-bit indices into the alphabet.
-        _output[_length++] = (byte)_alphabet[(input[(x)] >> 2) & 0x3F];
-        _output[_length++] = (byte)_alphabet[((input[x] << 4) & 0x30) | ((input[x + 1] >> 4) & 0x0F)];
-        _output[_length++] = (byte)_alphabet[((input[x + 1] << 2) & 0x3C) | ((input[x + 2] >> 6) & 0x03)];
-        _output[_length++] = (byte)_alphabet[input[x + 2] & 0x3F];
+        _output[_length++] = (byte)_alphabet[(input[(offset)] >> 2) & 0x3F];
+        _output[_length++] = (byte)_alphabet[((input[offset] << 4) & 0x30) | ((input[offset + 1] >> 4) & 0x0F)];
+        _output[_length++] = (byte)_alphabet[((input[offset + 1] << 2) & 0x3C) | ((input[offset + 2] >> 6) & 0x03)];
+        _output[_length++] = (byte)_alphabet[input[offset + 2] & 0x3F];
 
         _lineLength += 4;
         // Inserts a line break after every 76 output characters, i.e. 19 groups.
