@@ -187,24 +187,24 @@ namespace PdfSigning2
         {
             if (extensionType == Alpn)
             {
-                string s = "";
+                string protocols = "";
                 PacketBuffer uiBuffer = new PacketBuffer(data);
-                // n is the total byte length of the protocol list; each entry uses one length byte
+                // remaining is the total byte length of the protocol list; each entry uses one length byte
                 // plus its name bytes.
-                int n = uiBuffer.ReadUInt16();
-                while (n > 0)
+                int remaining = uiBuffer.ReadUInt16();
+                while (remaining > 0)
                 {
-                    int m = (int)uiBuffer.ReadByte();
-                    if (s.Length > 0)
+                    int length = (int)uiBuffer.ReadByte();
+                    if (protocols.Length > 0)
                     {
-                        s += ",";
+                        protocols += ",";
                     }
-                    s += StringHelper._gmc(uiBuffer.ReadBytes(m));
-                    // For "h2" with a total of 3, n drops by 2 + 1 and the loop ends. Totals that
+                    protocols += StringHelper._gmc(uiBuffer.ReadBytes(length));
+                    // For "h2" with a total of 3, remaining drops by 2 + 1 and the loop ends. Totals that
                     // do not match the entries keep the loop reading past the list.
-                    n -= m + 1;
+                    remaining -= length + 1;
                 }
-                return s;
+                return protocols;
             }
             return "";
         }
@@ -344,8 +344,8 @@ namespace PdfSigning2
             PacketBuffer uiBuffer = new PacketBuffer(data);
             // The leading length is in bytes, so it is halved to get the count of two-byte
             // identifiers.
-            int n = uiBuffer.ReadInt16() / 2;
-            for (int i = 0; i < n; i++)
+            int count = uiBuffer.ReadInt16() / 2;
+            for (int i = 0; i < count; i++)
             {
                 alElements.Add((int)uiBuffer.ReadInt16());
             }
@@ -358,18 +358,18 @@ namespace PdfSigning2
         /// <returns>a comma separated list of signature algorithm names</returns>
         public string GetSignatureAlgorithmNames()
         {
-            string s = "";
+            string names = "";
             PacketBuffer uiBuffer = new PacketBuffer(data);
-            int n = uiBuffer.ReadInt16() / 2;
-            for (int i = 0; i < n; i++)
+            int count = uiBuffer.ReadInt16() / 2;
+            for (int i = 0; i < count; i++)
             {
-                s += TlsConstants.GetSignatureSchemeName(uiBuffer.ReadInt16()) + ",";
+                names += TlsConstants.GetSignatureSchemeName(uiBuffer.ReadInt16()) + ",";
             }
 
-            if (s.Length != 0)
+            if (names.Length != 0)
             {
                 // Strips the trailing comma added after the last name.
-                return StringHelper.SubstringBetween(s, 0, s.Length - 1);
+                return StringHelper.SubstringBetween(names, 0, names.Length - 1);
             }
             return "";
         }
