@@ -13,9 +13,9 @@ namespace PdfSigning2 {
     // Algorithm names.
     internal const string RsaAlgorithm = "RSA";
     internal const string EcdsaAlgorithm = "ECDSA";
-    internal const string _fLg = "SHA1";
-    internal const string _POA = "SHA256";
-    internal const string _faD = "SHA384";
+    internal const string Sha1Algorithm = "SHA1";
+    internal const string Sha256Algorithm = "SHA256";
+    internal const string Sha384Algorithm = "SHA384";
     internal const string _oad = "SHA512";
 
     // Chaining modes (BCRYPT_CHAIN_MODE_*).
@@ -23,20 +23,20 @@ namespace PdfSigning2 {
     internal const string ChainModeCbc = "ChainingModeCBC";
     internal const string ChainModeCfb = "ChainingModeCFB";
     /// <summary>GCM.</summary>
-    internal const string _VyE = "ChainingModeGCM";
+    internal const string ChainModeGcm = "ChainingModeGCM";
     /// <summary>No chaining (not an authenticated mode).</summary>
-    internal const string _2wD = "ChainingModeN/A";
+    internal const string ChainModeNa = "ChainingModeN/A";
 
     // Property names.
     internal const string ChainingModeProperty = "ChainingMode";
     internal const string _m = ChainingModeProperty;
     internal const string ObjectLengthProperty = "ObjectLength";
-    internal const string _coG = ObjectLengthProperty;
+    internal const string ObjectLengthName = ObjectLengthProperty;
     internal const string MessageBlockLengthProperty = "MessageBlockLength";
     /// <summary>The digest length of a hash object (BCRYPT_HASH_LENGTH).</summary>
-    internal const string _kTf = "HashDigestLength";
+    internal const string HashLengthProperty = "HashDigestLength";
     /// <summary>The allowed tag lengths: minimum, maximum and increment (BCRYPT_AUTH_TAG_LENGTH).</summary>
-    internal const string _Qqe = "AuthTagLength";
+    internal const string AuthTagLengthProperty = "AuthTagLength";
 
     // Key blobs: a symmetric key is the magic, version 1, the key length, then the key.
     internal const string KeyDataBlob = "KeyDataBlob";
@@ -44,7 +44,7 @@ namespace PdfSigning2 {
     internal const string _kpg = KeyDataBlob;
     internal static readonly byte[] KeyDataBlobMagic = BitConverter.GetBytes(0x4d42444b);
     internal static readonly byte[] KeyDataBlobHeader = KeyDataBlobMagic;
-    internal static readonly byte[] _9z = KeyDataBlobMagic;
+    internal static readonly byte[] KeyDataMagic = KeyDataBlobMagic;
 
     // RSA blob types and the magic each blob starts with.
     internal const string RsaFullPrivateBlob = "RSAFULLPRIVATEBLOB";
@@ -131,7 +131,7 @@ namespace PdfSigning2 {
       /// <summary>
       /// Replaces the tag, the expected one when decrypting.
       /// </summary>
-      public void _Zeb(byte[] tag) {
+      public void SetTag(byte[] tag) {
         Free(ref pbTag);
         pbTag = Copy(tag, out cbTag);
       }
@@ -165,7 +165,7 @@ namespace PdfSigning2 {
     [DllImport(BCryptLibrary, EntryPoint = "BCryptOpenAlgorithmProvider", CharSet = CharSet.Unicode)]
     internal static extern int OpenAlgorithmProvider(out IntPtr algorithm, string algorithmId, string implementation, int flags);
 
-    internal static int _78F(out IntPtr algorithm, string algorithmId, string implementation, int flags) {
+    internal static int OpenAlgorithm(out IntPtr algorithm, string algorithmId, string implementation, int flags) {
       return OpenAlgorithmProvider(out algorithm, algorithmId, implementation, flags);
     }
 
@@ -192,7 +192,7 @@ namespace PdfSigning2 {
       return value;
     }
 
-    internal static byte[] _xFh(IntPtr handle, string property) {
+    internal static byte[] GetPropertyBytes(IntPtr handle, string property) {
       return GetProperty(handle, property);
     }
 
@@ -226,7 +226,7 @@ namespace PdfSigning2 {
     [DllImport(BCryptLibrary, EntryPoint = "BCryptImportKey", CharSet = CharSet.Unicode)]
     internal static extern uint ImportKey(IntPtr algorithm, IntPtr importKey, string blobType, out IntPtr key, IntPtr keyObject, int keyObjectLength, byte[] input, int inputLength, uint flags);
 
-    internal static uint _M3f(IntPtr algorithm, IntPtr importKey, string blobType, out IntPtr key, IntPtr keyObject, int keyObjectLength, byte[] input, int inputLength, uint flags) {
+    internal static uint ImportKeyBlob(IntPtr algorithm, IntPtr importKey, string blobType, out IntPtr key, IntPtr keyObject, int keyObjectLength, byte[] input, int inputLength, uint flags) {
       return ImportKey(algorithm, importKey, blobType, out key, keyObject, keyObjectLength, input, inputLength, flags);
     }
 
@@ -249,7 +249,7 @@ namespace PdfSigning2 {
     /// Encrypts one piece in an authenticated mode; authInfo carries the tag and, with chained
     /// calls, the MAC state between pieces.
     /// </summary>
-    internal static byte[] _sNh(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
+    internal static byte[] EncryptAuthenticatedPiece(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
       byte[] output = new byte[input.Length];
       int written;
       int status = EncryptAuthenticated(key, input, input.Length, ref authInfo, iv, iv == null ? 0 : iv.Length, output, output.Length, out written, 0);
@@ -262,7 +262,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// Decrypts one piece in an authenticated mode; the last piece is checked against the tag.
     /// </summary>
-    internal static byte[] _vHh(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
+    internal static byte[] DecryptAuthenticatedPiece(IntPtr key, byte[] input, byte[] iv, ref AuthenticatedCipherModeInfo authInfo) {
       byte[] output = new byte[input.Length];
       int written;
       int status = DecryptAuthenticated(key, input, input.Length, ref authInfo, iv, iv == null ? 0 : iv.Length, output, output.Length, out written, 0);
@@ -278,17 +278,17 @@ namespace PdfSigning2 {
 
     /// <summary>BCryptHashData.</summary>
     [DllImport(BCryptLibrary, EntryPoint = "BCryptHashData")]
-    internal static extern int _YZB(IntPtr hash, byte[] input, int inputLength, int flags);
+    internal static extern int HashData(IntPtr hash, byte[] input, int inputLength, int flags);
 
     /// <summary>BCryptFinishHash.</summary>
     [DllImport(BCryptLibrary, EntryPoint = "BCryptFinishHash")]
-    internal static extern int _BEb(IntPtr hash, byte[] output, int outputLength, int flags);
+    internal static extern int CompleteHash(IntPtr hash, byte[] output, int outputLength, int flags);
 
     /// <summary>
     /// BCryptDeriveKeyPBKDF2 with an HMAC algorithm handle as the pseudo-random function.
     /// </summary>
     [DllImport(BCryptLibrary, EntryPoint = "BCryptDeriveKeyPBKDF2")]
-    internal static extern int _MbF(IntPtr prf, byte[] password, int passwordLength, byte[] salt, int saltLength, long iterations, byte[] derivedKey, int derivedKeyLength, int flags);
+    internal static extern int DeriveKeyPbkdf2(IntPtr prf, byte[] password, int passwordLength, byte[] salt, int saltLength, long iterations, byte[] derivedKey, int derivedKeyLength, int flags);
 
     /// <summary>BCryptCreateHash: a hash object, keyed with secret when the provider is an HMAC one.</summary>
     [DllImport(BCryptLibrary, EntryPoint = "BCryptCreateHash")]

@@ -18,7 +18,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     protected nint algorithmHandle = IntPtr.Zero;
     private nint keyHandle = IntPtr.Zero;
     private nint keyObject = IntPtr.Zero;
-    private string chainingMode = BCryptNative._VyE;
+    private string chainingMode = BCryptNative.ChainModeGcm;
     public static string ProviderName = "Microsoft Primitive Provider";
 
     public CngAesBase() {
@@ -38,17 +38,17 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         catch(CryptographicException) {
         }
 
-        if(BCryptNative._78F(out algorithmHandle, "AES", ProviderName, 0) != 0) {
+        if(BCryptNative.OpenAlgorithm(out algorithmHandle, "AES", ProviderName, 0) != 0) {
             throw new EngineException(1003, "Cannot open AES algorithm provider.");
         }
     }
 
     /// <summary>
-    /// True for every chaining mode except _2wD.
+    /// True for every chaining mode except ChainModeNa.
     /// </summary>
     public bool UsesAuthenticatedMode {
     get {
-      return chainingMode != BCryptNative._2wD;
+      return chainingMode != BCryptNative.ChainModeNa;
     }
 }
 
@@ -125,24 +125,24 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     /// reports.
     /// </summary>
     private void ImportKey() {
-        int a = BitConverter.ToInt32(BCryptNative._xFh(algorithmHandle, BCryptNative._coG), 0);
+        int a = BitConverter.ToInt32(BCryptNative.GetPropertyBytes(algorithmHandle, BCryptNative.ObjectLengthName), 0);
         _Lre();
         keyObject = Marshal.AllocHGlobal(a);
 
         int b = 4; // sizeof(uint)
         int c = 4;
         // Key data blob: magic, version (4 bytes), key length (4 bytes), then the raw key bytes.
-        byte[] d = new byte[BCryptNative._9z.Length + b + c + Key.Length];
+        byte[] d = new byte[BCryptNative.KeyDataMagic.Length + b + c + Key.Length];
         int e = 0;
-        SystemUtilities.CopyBytes(BCryptNative._9z, 0, d, e, BCryptNative._9z.Length);
-        e += BCryptNative._9z.Length;
+        SystemUtilities.CopyBytes(BCryptNative.KeyDataMagic, 0, d, e, BCryptNative.KeyDataMagic.Length);
+        e += BCryptNative.KeyDataMagic.Length;
         d[e] = 1; // KEY_DATA_BLOB_VERSION1
         e += b;
         SystemUtilities.CopyBytes(BitConverter.GetBytes(Key.Length), 0, d, e, c);
         e += c;
         SystemUtilities.CopyBytes(Key, 0, d, e, Key.Length);
 
-        uint f = BCryptNative._M3f(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, a, d, d.Length, 0);
+        uint f = BCryptNative.ImportKeyBlob(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, a, d, d.Length, 0);
         if(f != 0) {
             throw new EngineException(1004, string.Format("Cannot import key, status code:{0}", f));
         }
@@ -172,7 +172,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         private void InitializeAuthInfo(byte[] a, byte[] b, byte[] c, int d) {
             // The IV buffer passed to CNG must be as large as the algorithm's block length.
             try {
-                byte[] e = BCryptNative._xFh(owner.algorithmHandle, BCryptNative._Qqe);
+                byte[] e = BCryptNative.GetPropertyBytes(owner.algorithmHandle, BCryptNative.AuthTagLengthProperty);
                 // Bytes 4 to 7 of the returned block-length property are read as the length.
                 int f = BitConverter.ToInt32(
                     new byte[] { e[4], e[5], e[6], e[7] }, 0);
@@ -205,7 +205,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         }
 
         public void SetTransformKey(byte[] a) {
-            authInfo._Zeb(a);
+            authInfo.SetTag(a);
         }
 
         public bool CanReuseTransform {
@@ -253,7 +253,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             }
             finalCalled = true;
 
-            if(!isEncryptor && owner.chainingMode == BCryptNative._VyE) {
+            if(!isEncryptor && owner.chainingMode == BCryptNative.ChainModeGcm) {
                 string o = "Failed to decrypt: invalid cipher/tag.";
                 // The expected tag length is compared with the length held in auth info before
                 // decrypting.
@@ -282,10 +282,10 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
                 }
 
                 if(isEncryptor) {
-                    return BCryptNative._sNh(owner.keyHandle, o, ivBuffer, ref authInfo);
+                    return BCryptNative.EncryptAuthenticatedPiece(owner.keyHandle, o, ivBuffer, ref authInfo);
                 }
                 else {
-                    return BCryptNative._vHh(owner.keyHandle, o, ivBuffer, ref authInfo);
+                    return BCryptNative.DecryptAuthenticatedPiece(owner.keyHandle, o, ivBuffer, ref authInfo);
                 }
             }
 			finally

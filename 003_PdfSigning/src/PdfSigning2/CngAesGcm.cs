@@ -5,7 +5,7 @@ namespace PdfSigning2 {
 internal class CngAesGcm : CngAesBase {
 
     public CngAesGcm() {
-        byte[] chainingMode = Encoding.Unicode.GetBytes(BCryptNative._VyE);
+        byte[] chainingMode = Encoding.Unicode.GetBytes(BCryptNative.ChainModeGcm);
         // Sets the chaining-mode property on the algorithm handle to the mode that CngAesBase uses
         // as its default.
         BCryptNative.SetProperty(algorithmHandle, BCryptNative._m, chainingMode);

@@ -12,13 +12,13 @@ namespace PdfSigning2 {
     public static byte[] DeriveBytesPbkdf2(int iterations, String hashName, byte[] password, byte[] salt, int length) {
       String algorithm;
       if ("HMACSHA1" == hashName) {
-        algorithm = BCryptNative._fLg;
+        algorithm = BCryptNative.Sha1Algorithm;
       }
       else if ("HMACSHA384" == hashName) {
-        algorithm = BCryptNative._faD;
+        algorithm = BCryptNative.Sha384Algorithm;
       }
       else if ("HMACSHA256" == hashName) {
-        algorithm = BCryptNative._POA;
+        algorithm = BCryptNative.Sha256Algorithm;
       }
       else if ("HMACSHA512" == hashName) {
         algorithm = BCryptNative._oad;
@@ -27,7 +27,7 @@ namespace PdfSigning2 {
         throw new CryptographicException("Unsupported PBKDF2 hash algorithm in FIPS compliant mode: " + hashName);
       }
       byte[] derived = new byte[length];
-      int status = BCryptNative._MbF(_lock._pvh(algorithm), password, password.Length, salt, salt.Length, iterations, derived, length, 0);
+      int status = BCryptNative.DeriveKeyPbkdf2(_lock._pvh(algorithm), password, password.Length, salt, salt.Length, iterations, derived, length, 0);
       if (status != 0) {
         throw new EngineException(1005, "Derive Key Error: " + status.ToString());
       }

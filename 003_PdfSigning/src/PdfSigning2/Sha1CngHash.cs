@@ -27,16 +27,16 @@ namespace PdfSigning2 {
         buffer = new byte[count];
         Array.Copy(data, offset, buffer, 0, count);
       }
-      int status = BCryptNative._YZB(_hashHandle, buffer, count, 0);
+      int status = BCryptNative.HashData(_hashHandle, buffer, count, 0);
       if (status != 0) {
         throw new EngineException(1005, "Cannot hash data. Error: " + status.ToString());
       }
     }
 
     private byte[] FinishHash() {
-      int length = (int) BitConverter.ToInt32(BCryptNative._xFh(_hashHandle, BCryptNative._kTf), 0);
+      int length = (int) BitConverter.ToInt32(BCryptNative.GetPropertyBytes(_hashHandle, BCryptNative.HashLengthProperty), 0);
       byte[] hash = new byte[length];
-      int status = BCryptNative._BEb(_hashHandle, hash, length, 0);
+      int status = BCryptNative.CompleteHash(_hashHandle, hash, length, 0);
       if (status != 0) {
         throw new EngineException(1005, "Cannot finish hash. Error: " + status.ToString());
       }
