@@ -13,7 +13,7 @@ namespace PdfSigning2
 			LegalBlockSizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
 			LegalKeySizesValue = new KeySizes[] { new KeySizes(256, 256, 0) };
 			// Allowed tag sizes in bits, stepping by 64 from 128.
-			_COc = new KeySizes[]
+			LegalTagSizes = new KeySizes[]
 				{
 					new KeySizes(128, 128, 64)
 				};
@@ -26,7 +26,7 @@ namespace PdfSigning2
             // afterwards.
             legacyMode = false;
 
-			_WkA(128);
+			SetTagSizeInBits(128);
 		}
 
 		protected override bool IsValidTagSize(int tagSize)
@@ -74,7 +74,7 @@ namespace PdfSigning2
         {
             // The encryptor receives the configured tag size. The decryptor instead gets the
             // expected tag and a fixed value of 16.
-            return new AeadEncryptor(key, nonce, associatedData, _02E(), initialCounter, legacyMode);
+            return new AeadEncryptor(key, nonce, associatedData, GetTagSizeInBits(), initialCounter, legacyMode);
         }
 
 	    public override IIncrementalCryptoTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)

@@ -17,7 +17,7 @@ namespace PdfSigning2
         /// <summary>
         /// The legal tag sizes (LegalTagSizesValue under the name some callers use).
         /// </summary>
-        protected KeySizes[] _COc
+        protected KeySizes[] LegalTagSizes
         {
             get { return LegalTagSizesValue; }
             set { LegalTagSizesValue = value; }
@@ -64,8 +64,8 @@ namespace PdfSigning2
             return tagSize;
         }
 
-        public void _WkA(int bits) => SetTagSize(bits);     // SetTagSize
-        public int _02E() => GetTagSize();                  // GetTagSize
+        public void SetTagSizeInBits(int bits) => SetTagSize(bits);
+        public int GetTagSizeInBits() => GetTagSize();
 
         /// <summary>
         /// The nonce is the IV; any length is kept, since AEAD nonces need not be one block.
@@ -90,9 +90,9 @@ namespace PdfSigning2
 
         public void SetNonce(byte[] nonce) => SetIV(nonce);
 
-        public void _Omf(byte[] value) { associatedData = value == null ? new byte[0] : (byte[])value.Clone(); }   // set associated data
-        public byte[] _1AB() => (byte[])associatedData.Clone();                                                  // associated data
-        public void _Z5D(byte[] value) { tag = value == null ? new byte[0] : (byte[])value.Clone(); }            // set expected tag
-        public byte[] _wDc() => (byte[])tag.Clone();                                                             // expected tag
+        public void SetAssociatedData(byte[] value) { associatedData = value == null ? new byte[0] : (byte[])value.Clone(); }
+        public byte[] GetAssociatedData() => (byte[])associatedData.Clone();
+        public void SetExpectedTag(byte[] value) { tag = value == null ? new byte[0] : (byte[])value.Clone(); }
+        public byte[] GetExpectedTag() => (byte[])tag.Clone();
     }
 }

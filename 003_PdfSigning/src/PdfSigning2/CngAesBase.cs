@@ -22,18 +22,18 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     public static string ProviderName = "Microsoft Primitive Provider";
 
     public CngAesBase() {
-        // AES uses 128-bit blocks and 128/192/256-bit keys. _COc is set to 96 to 128 bits in 8-bit
+        // AES uses 128-bit blocks and 128/192/256-bit keys. LegalTagSizes is set to 96 to 128 bits in 8-bit
         // steps.
         LegalBlockSizesValue = new KeySizes[] { new KeySizes(128, 128, 0) };
         LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 64) };
-        _COc = new KeySizes[] { new KeySizes(96, 128, 8) };
+        LegalTagSizes = new KeySizes[] { new KeySizes(96, 128, 8) };
         BlockSizeValue = 128;
         KeySizeValue = 128;
         FeedbackSizeValue = 128;
 
         // Failure of this default setup is ignored so that construction still succeeds.
         try {
-            _WkA(128);
+            SetTagSizeInBits(128);
         }
         catch(CryptographicException) {
         }
@@ -60,7 +60,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             SetIV(b);
         }
         if(c != null) {
-            _Omf(c);
+            SetAssociatedData(c);
         }
 
         return new CngEncryptor(this);
@@ -74,10 +74,10 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             SetIV(b);
         }
         if(c != null) {
-            _Omf(c);
+            SetAssociatedData(c);
         }
         if(d != null) {
-            _Z5D(d);
+            SetExpectedTag(d);
         }
 
         return new CngDecryptor(this);
@@ -100,7 +100,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     /// <summary>
     /// Destroys the key and frees its key object; the algorithm provider is kept.
     /// </summary>
-    private void _Lre() {
+    private void ReleaseKey() {
         BCryptNative.DestroyKey(ref keyHandle);
         if(keyObject != IntPtr.Zero) {
             Marshal.FreeHGlobal(keyObject);
@@ -113,7 +113,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     /// </summary>
     protected override void Dispose(bool disposing) {
         if(!disposed) {
-            _Lre();
+            ReleaseKey();
             BCryptNative.CloseAlgorithmProvider(ref algorithmHandle);
             disposed = true;
         }
@@ -126,7 +126,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     /// </summary>
     private void ImportKey() {
         int a = BitConverter.ToInt32(BCryptNative.GetPropertyBytes(algorithmHandle, BCryptNative.ObjectLengthName), 0);
-        _Lre();
+        ReleaseKey();
         keyObject = Marshal.AllocHGlobal(a);
 
         int b = 4; // sizeof(uint)
@@ -159,10 +159,10 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             owner = a;
             isEncryptor = b;
             if(b) {
-                InitializeAuthInfo(a.IV, a._1AB(), PdfConstants.EmptyBytes, a._02E());
+                InitializeAuthInfo(a.IV, a.GetAssociatedData(), PdfConstants.EmptyBytes, a.GetTagSizeInBits());
             }
             else {
-                InitializeAuthInfo(a.IV, a._1AB(), a._wDc(), a._02E());
+                InitializeAuthInfo(a.IV, a.GetAssociatedData(), a.GetExpectedTag(), a.GetTagSizeInBits());
             }
         }
 
@@ -257,7 +257,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
                 string o = "Failed to decrypt: invalid cipher/tag.";
                 // The expected tag length is compared with the length held in auth info before
                 // decrypting.
-                if(owner._02E()/8 != FinishTransform().Length) {
+                if(owner.GetTagSizeInBits()/8 != FinishTransform().Length) {
                     throw new EngineException(2001, o);
                 }
             }
@@ -316,7 +316,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         public void Reinitialize(byte[] a, byte[] b, byte[] c, int d) {
             finalCalled = false;
             InitializeAuthInfo(a, b, c, d);
-            owner._WkA(d);
+            owner.SetTagSizeInBits(d);
         }
     }
 
