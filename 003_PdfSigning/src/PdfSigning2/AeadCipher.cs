@@ -97,19 +97,19 @@ namespace PdfSigning2
 
                 // The final true argument selects encryption; no tag is passed, because the engine
                 // produces one.
-                engine._iEb(key, nonce, associatedData, null, tagSize, counter, true);
-                engine._dCE(legacy);
+                engine.Initialize(key, nonce, associatedData, null, tagSize, counter, true);
+                engine.SetLegacy(legacy);
             }
 
             public override void ProcessAad(byte[] aad, byte[] buffer, int length)
             {
-                engine._WNH(aad, buffer, null, length);
+                engine.Reinitialize(aad, buffer, null, length);
             }
 
             protected override void EncryptBlock()
             {
                 // The engine returns a new array, and it may differ in length from the input.
-                workBlock = engine._oZB(workBlock);
+                workBlock = engine.EncryptChunk(workBlock);
             }
 
             // ICryptoTransform methods.
@@ -118,14 +118,14 @@ namespace PdfSigning2
             {
                 // This goes straight to the engine, skipping the base class's bounds check and
                 // padding.
-                return engine._hUf(input, inputOffset, count);
+                return engine.ProcessFinal(input, inputOffset, count);
             }
 
             // IIncrementalCryptoTransform methods.
 
             public byte[] FinishTransform()
             {
-                return engine._ZWf();
+                return engine.GetAuthTag();
             }
 
             /// <summary>
@@ -152,32 +152,32 @@ namespace PdfSigning2
 
                 // The final false argument selects decryption; the expected tag is checked by the
                 // engine.
-                engine._iEb(key, nonce, associatedData, tag, 16, counter, false);
-                engine._dCE(legacy);
+                engine.Initialize(key, nonce, associatedData, tag, 16, counter, false);
+                engine.SetLegacy(legacy);
             }
 
             public override void ProcessAad(byte[] aad, byte[] buffer, byte[] tag, int length)
             {
-                engine._WNH(aad, buffer, tag, length);
+                engine.Reinitialize(aad, buffer, tag, length);
             }
 
             protected override void DecryptBlock()
             {
-                workBlock = engine._IiD(workBlock);
+                workBlock = engine.DecryptChunk(workBlock);
             }
 
             // ICryptoTransform methods.
 
             public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int count)
             {
-                return engine._hUf(input, inputOffset, count);
+                return engine.ProcessFinal(input, inputOffset, count);
             }
 
             // IIncrementalCryptoTransform methods.
 
             public byte[] FinishTransform()
             {
-                return engine._ZWf();
+                return engine.GetAuthTag();
             }
 
             /// <summary>
@@ -186,7 +186,7 @@ namespace PdfSigning2
             /// </summary>
             public void SetTransformKey(byte[] value)
             {
-                engine._kFh(value);
+                engine.SetAuthTag(value);
             }
 
         }

@@ -30,7 +30,7 @@ namespace PdfSigning2
         /// Sets up a message: key, nonce, associated data, expected tag (decrypting), tag size in
         /// bits, the initial block counter and the direction.
         /// </summary>
-        public void _iEb(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits, long counter, bool encrypting)
+        public void Initialize(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagBits, long counter, bool encrypting)
         {
             this.key = key;
             this.nonce = nonce;
@@ -46,7 +46,7 @@ namespace PdfSigning2
         /// <summary>
         /// Legacy mode: no zero padding after the associated data or the text and no length block.
         /// </summary>
-        public void _dCE(bool value)
+        public void SetLegacy(bool value)
         {
             legacy = value;
         }
@@ -55,7 +55,7 @@ namespace PdfSigning2
         /// Starts the next message under the same key with a new nonce, associated data, tag and
         /// tag size.
         /// </summary>
-        public void _WNH(byte[] nonce, byte[] associatedData, byte[] tag, int tagBits)
+        public void Reinitialize(byte[] nonce, byte[] associatedData, byte[] tag, int tagBits)
         {
             this.nonce = nonce;
             this.associatedData = associatedData ?? new byte[0];
@@ -67,14 +67,14 @@ namespace PdfSigning2
             phase = StateInitial;
         }
 
-        public byte[] _oZB(byte[] data) => Process(data, true);      // encrypt
-        public byte[] _IiD(byte[] data) => Process(data, false);     // decrypt
+        public byte[] EncryptChunk(byte[] data) => Process(data, true);
+        public byte[] DecryptChunk(byte[] data) => Process(data, false);
 
         /// <summary>
         /// Processes the last count bytes of data from offset, then makes the tag (encrypting) or
         /// checks it against the expected one (decrypting).
         /// </summary>
-        public byte[] _hUf(byte[] data, int offset, int count)
+        public byte[] ProcessFinal(byte[] data, int offset, int count)
         {
             if (offset + count > data.Length)
                 throw new Exception("Offset and length combination goes beyond bounds of array.");
@@ -109,8 +109,8 @@ namespace PdfSigning2
             return result;
         }
 
-        public byte[] _ZWf() => tag;                         // the tag
-        public void _kFh(byte[] value) { tag = value; }      // sets the expected tag
+        public byte[] GetAuthTag() => tag;
+        public void SetAuthTag(byte[] value) { tag = value; }      // sets the expected tag
 
         private byte[] Process(byte[] data, bool encrypt)
         {
