@@ -849,7 +849,7 @@ namespace PdfSigning2
 		public static string GetDnValue(string dn, string attribute)
 		{
 			TextBuilder reader = new TextBuilder();
-			reader._YcH(dn);
+			reader.AssignText(dn);
 			while (reader.TextLength() > 0)
 			{
 				string name = ReadDnToken(reader);
@@ -884,7 +884,7 @@ namespace PdfSigning2
 				ObjectList names = new ObjectList();
 				ObjectList values = new ObjectList();
 				TextBuilder reader = new TextBuilder();
-				reader._YcH(dn);
+				reader.AssignText(dn);
 				while (reader.TextLength() > 0)
 				{
 					string name = ReadDnToken(reader);

@@ -14,17 +14,17 @@ internal class CngSymmetricProvider : SymmetricTransformBase {
             throw new System.Security.Cryptography.CryptographicException("CNG implementation is only applicable on Windows.");
         }
 
-        _35 = null;
+        Algorithm = null;
         // Names are compared in lower case, so "AES-GCM" and "TripleDES" are accepted.
         string q = a.ToLower();
         if(q.Equals("aes")) {
-            _35 = new CngAes();
+            Algorithm = new CngAes();
         }
         else if(q.Equals("aes-gcm")) {
-            _35 = new CngAesGcm();
+            Algorithm = new CngAesGcm();
         }
         else if(q.Equals("3des") || q.Equals("tripledes")) {
-            _35 = new TripleDesAlgorithm();
+            Algorithm = new TripleDesAlgorithm();
         }
         else {
             throw new System.Security.Cryptography.CryptographicException("Could not create symmetric algorithm: \"" + a + "\" not supported.");
@@ -40,47 +40,47 @@ internal class CngSymmetricProvider : SymmetricTransformBase {
                 if(v.Length == 2) {
                     TextBuilder w = new TextBuilder();
                     TextBuilder x = new TextBuilder();
-                    w._YcH(v[0]);
-                    x._YcH(v[1]);
+                    w.AssignText(v[0]);
+                    x.AssignText(v[1]);
 
-                    if(w._jBD("AESXTSInitialTweak")) {
-                        r = x._Nmf();
+                    if(w.EqualsIgnoringCase("AESXTSInitialTweak")) {
+                        r = x.LongValue();
                     }
-                    else if(w._jBD("AESXTSDataUnitLength")) {
-                        s = x._09C();
+                    else if(w.EqualsIgnoringCase("AESXTSDataUnitLength")) {
+                        s = x.IntValue();
                     }
-                    else if(w._jBD("BlockSize")) {
-                        _35.BlockSize = x._09C();
+                    else if(w.EqualsIgnoringCase("BlockSize")) {
+                        Algorithm.BlockSize = x.IntValue();
                     }
-                    else if(w._jBD("FeedbackSize")) {
-                        _35.FeedbackSize = x._09C();
+                    else if(w.EqualsIgnoringCase("FeedbackSize")) {
+                        Algorithm.FeedbackSize = x.IntValue();
                     }
                 }
             }
         }
 
-        ((ExtendedSymmetricAlgorithm)_35).SetKey(b);
+        ((ExtendedSymmetricAlgorithm)Algorithm).SetKey(b);
 
         // An empty IV leaves the algorithm's current IV in place, so c must be non-null but may be
         // empty.
         if(c.Length != 0) {
-            ((ExtendedSymmetricAlgorithm)_35).SetIV(c);
+            ((ExtendedSymmetricAlgorithm)Algorithm).SetIV(c);
         }
 
         // A zero mode or padding keeps the algorithm's default.
         if(e > 0) {
-            _35.Mode = e;
+            Algorithm.Mode = e;
         }
         if(o > 0) {
-            _35.Padding = o;
+            Algorithm.Padding = o;
         }
 
         decrypting = d;
         if(d) {
-            _crc = _35.CreateDecryptor();
+            _crc = Algorithm.CreateDecryptor();
         }
         else {
-            _crc = _35.CreateEncryptor();
+            _crc = Algorithm.CreateEncryptor();
         }
 
         // The XTS tweak and data unit length apply only to the AES transform; other ciphers ignore

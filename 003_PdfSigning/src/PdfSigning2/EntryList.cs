@@ -184,7 +184,7 @@ internal class EntryList : CloneableBase   {
                     // a duplicate still throws.
                     if (MUST_NOT_EXIST) {
                         stb = new TextBuilder();
-                        stb._YcH("Object [");
+                        stb.AssignText("Object [");
                         stb.AppendInteger( first);
                         stb.AppendCharacter(' ');
                         stb.AppendInteger( second);

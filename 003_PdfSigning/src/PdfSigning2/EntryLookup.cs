@@ -34,7 +34,7 @@ internal class EntryLookup {
       // single match is never dropped.
       if (idx.Count>1&&!StringHelper.IsNullOrEmptyText(authenticationType)) {
         for (int j=idx.Count-1;j>=0&&idx.Count>1;j--) {
-          if (!((EntryRecord)entries.ItemAt((int)idx[j])).Principal._jBD(authenticationType))
+          if (!((EntryRecord)entries.ItemAt((int)idx[j])).Principal.EqualsIgnoringCase(authenticationType))
            idx.RemoveAt(j); // candidate not supporting this authenticationType can be removed
         }
       }

@@ -1112,7 +1112,7 @@ namespace PdfSigning2 {
 
                             if (changed) {
                                 TextBuilder builder = new TextBuilder();
-                                builder._YcH(content.Serialize().Trim());
+                                builder.AssignText(content.Serialize().Trim());
                                 stream.SetData(builder.ToLatin1Bytes());
                                 // The edited data is written uncompressed, so the old /Filter must
                                 // go. The stream is compressed again only for incremental saves.
@@ -1368,7 +1368,7 @@ namespace PdfSigning2 {
 
                         if (build) {
                             TextBuilder builder = new TextBuilder();
-                            builder._YcH(content.Serialize().Trim());
+                            builder.AssignText(content.Serialize().Trim());
                             stream.SetData(builder.ToLatin1Bytes());
                             if (processor.IsIncremental) {
                                 PdfHelper.ApplyFlateFilter(stream, false);

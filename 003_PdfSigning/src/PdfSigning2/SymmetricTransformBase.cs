@@ -19,7 +19,7 @@ namespace PdfSigning2
         private byte[] associatedData = new byte[0];
         private int tagLength = 16;
 
-        protected SymmetricAlgorithm _35 { get { return algorithm; } set { algorithm = value; } }       // algorithm
+        protected SymmetricAlgorithm Algorithm { get { return algorithm; } set { algorithm = value; } }
         protected ICryptoTransform _crc { get { return transform; } set { transform = value; } }        // transform
         protected bool _9jA { get { return decrypting; } set { decrypting = value; } }                  // decrypting
 

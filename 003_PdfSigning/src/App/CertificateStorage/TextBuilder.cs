@@ -68,8 +68,8 @@ namespace App.CertificateStorage
         }
         public int ToInt() { return (int)ToInt64(); }
         public int ToInt32() { return (int)ToInt64(); }
-        public int _09C() { return (int)ToInt64(); }
-        public long _Nmf() { return ToInt64(); }
+        public int IntValue() { return (int)ToInt64(); }
+        public long LongValue() { return ToInt64(); }
 
         // ------------------------------------------------------------ comparing and searching
 
@@ -77,7 +77,7 @@ namespace App.CertificateStorage
         public bool IsEqual(string value) { return EqualsText(value); }
         public bool EqualsIgnoreCase(string value) { return string.Equals(text.ToString(), value, StringComparison.OrdinalIgnoreCase); }
         public bool Matches(string value) { return EqualsIgnoreCase(value); }
-        public bool _jBD(string value) { return EqualsIgnoreCase(value); }
+        public bool EqualsIgnoringCase(string value) { return EqualsIgnoreCase(value); }
         public bool StartsWith(string value) { return text.ToString().StartsWith(value, StringComparison.Ordinal); }
         public bool EndsWith(string value) { return text.ToString().EndsWith(value, StringComparison.Ordinal); }
         public bool Contains(string value) { return text.ToString().IndexOf(value, StringComparison.Ordinal) >= 0; }
@@ -90,7 +90,7 @@ namespace App.CertificateStorage
         public void SetText(string value) { Set(value); }
         public void SetString(string value) { Set(value); }
         public void Assign(string value) { Set(value); }
-        public void _YcH(string value) { Set(value); }
+        public void AssignText(string value) { Set(value); }
         public void SetInt(int value) { Set(value.ToString(CultureInfo.InvariantCulture)); }
         public void SetDouble(double value) { Set(value.ToString(CultureInfo.InvariantCulture)); }
         public void SetFrom(TextBuilder other) { Set(other.GetText()); }
