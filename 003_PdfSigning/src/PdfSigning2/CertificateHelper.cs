@@ -473,7 +473,7 @@ public const int ByteMask = 255;
 
      TempFile file=new TempFile(path);
      // Missing files are skipped silently.
-     if (file._gYE()) {
+     if (file.ExistsOnDisk()) {
 
       List<Certificate2> cached=StoreLock.Get(path);
       if (cached!=null) {

@@ -294,7 +294,7 @@ namespace PdfSigning2
             Certificate2 certificate = FindSignerCertificate(info, index, certificates);
             if (logger != null)
             {
-                byte[] certificateBytes = PlatformInfo._IIG;
+                byte[] certificateBytes = PlatformInfo.EmptyByteArray;
                 if (certificate != null)
                 {
                     certificateBytes = certificate.GetEncodedCertificate();

@@ -10,7 +10,7 @@ internal class Credential : CloneableBase {
   public App.CertificateStorage.ObjectList Addresses=new App.CertificateStorage.ObjectList();
   public long StartTime,EndTime,RenewTill,AuthTime;
   public App.CertificateStorage.ObjectList AuthData=new App.CertificateStorage.ObjectList();
-  public byte[] Ticket=PlatformInfo._IIG,Authenticator=PlatformInfo._IIG;
+  public byte[] Ticket=PlatformInfo.EmptyByteArray,Authenticator=PlatformInfo.EmptyByteArray;
   public bool IsForwarded;
   public int Flags;
   /// <summary>

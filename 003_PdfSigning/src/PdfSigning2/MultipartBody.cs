@@ -411,7 +411,7 @@ namespace PdfSigning2
 							{
 								fileName=StringHelper.ToLatin1Text(sourceBytes);
 							}
-							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
+							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(fileName))));
 						}
 						catch(System.IO.IOException)
 						{
@@ -442,7 +442,7 @@ namespace PdfSigning2
 					try
 					{
 						tempFile=TempFile.CreateInDirectory(tempFilePath);
-						copyContext.Output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(tempFile))));
+						copyContext.Output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter.ToSystemStream(new FileHandleStream(tempFile))));
 					}
 					catch(System.IO.IOException)
 					{
@@ -494,7 +494,7 @@ namespace PdfSigning2
 
 				if(toTempFile)
 				{
-					part.SetText(tempFile._UnG());
+					part.SetText(tempFile.GetAbsolutePath());
 				}
 				else
 				{
@@ -806,7 +806,7 @@ namespace PdfSigning2
 							headerBytes=StringHelper.GetBytes(GetFileName());
 							fileName=StringHelper.ToLatin1Text(sourceBytes);
 						}
-						source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(fileName))));
+						source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(fileName))));
 						
 						// ClearParts must come after the header bytes and source are taken from
 						// the old main part, because it discards that part.
@@ -854,7 +854,7 @@ namespace PdfSigning2
 
 						break;
 					case HeaderFoldMime:
-						output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter._6vc(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
+						output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter.ToSystemStream(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
 						WriteMultipartTo(output);
 
 						break;
@@ -934,7 +934,7 @@ namespace PdfSigning2
 					{
 						try
 						{
-							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter._6vc(new FileSource(part.GetTextContent()))));
+							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(part.GetTextContent()))));
 						}
 						catch(System.IO.IOException)
 						{

@@ -12,7 +12,7 @@ namespace PdfSigning2 {
     /// <summary>
     /// The shared empty byte array, under the name some callers use.
     /// </summary>
-    internal static readonly byte[] _IIG = EmptyBytes;
+    internal static readonly byte[] EmptyByteArray = EmptyBytes;
 
     /// <summary>
     /// ".NET (Windows)", ".NET (macOS)" or ".NET (Linux/Unix)".

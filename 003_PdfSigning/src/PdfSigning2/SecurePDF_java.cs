@@ -187,20 +187,20 @@ internal class SystemUtilities {
 		return (((System.Net.IPEndPoint)socket.LocalEndPoint).Address.ToString());
 	}
 	public static bool MoveFileOrDirectory(TempFile source, TempFile destination) {
-		return MovePath(source._UnG(), destination._UnG());
+		return MovePath(source.GetAbsolutePath(), destination.GetAbsolutePath());
 	}
 	public static bool MovePath(string sourcePath, string destinationPath) {
 		TempFile destination = new TempFile(destinationPath);
 		TempFile source = new TempFile(sourcePath);
 		// A source directory is moved inside destinationPath, keeping its own name.
-		if (source._r9c()) {
-			Directory.Move(sourcePath, Path.Combine(destinationPath, source._Gf()));		   
+		if (source.IsFolder()) {
+			Directory.Move(sourcePath, Path.Combine(destinationPath, source.GetEntryName()));		   
 		}
-		else if (destination._r9c()) {
-			return (source._KUe(new TempFile(Path.Combine(destinationPath, source._Gf()))));
+		else if (destination.IsFolder()) {
+			return (source.RenameTo(new TempFile(Path.Combine(destinationPath, source.GetEntryName()))));
 		}
 		else {
-			return (source._KUe(destination));
+			return (source.RenameTo(destination));
 		}
 		return true;
 	}
@@ -224,9 +224,9 @@ internal class SystemUtilities {
 			combined += "/";
 		}
 		combined += relativePath;
-		// Every '/' becomes TempFile._XeE, with each backslash pair in that separator doubled
+		// Every '/' becomes TempFile.Separator, with each backslash pair in that separator doubled
 		// first.
-		return (combined.Replace("/", (TempFile._XeE).Replace("\\\\", "\\\\\\\\")));
+		return (combined.Replace("/", (TempFile.Separator).Replace("\\\\", "\\\\\\\\")));
 	}
 
 	public static string GetRemoteAddress(System.Net.Sockets.Socket socket) {
@@ -248,7 +248,7 @@ internal class SystemUtilities {
 
 	public static bool PathExists(string path) {
 	  try {
-      return (new TempFile(path)._gYE());
+      return (new TempFile(path).ExistsOnDisk());
 		}
 		catch (System.Exception) {
 			return false;
@@ -256,26 +256,26 @@ internal class SystemUtilities {
 	}
 
 	public static TextReader CreateTextReader(StreamAdapter stream) {
-		return (new StreamReader(StreamAdapter._6vc(stream)));
+		return (new StreamReader(StreamAdapter.ToSystemStream(stream)));
 	}
 	public static TextReader CreateTextReaderWithEncoding(StreamAdapter stream, string encoding) {
 		try {
-			return (new StreamReader(StreamAdapter._6vc(stream), System.Text.Encoding.GetEncoding(encoding)));
+			return (new StreamReader(StreamAdapter.ToSystemStream(stream), System.Text.Encoding.GetEncoding(encoding)));
 		}
 		catch {
-			return (new StreamReader(StreamAdapter._6vc(stream)));
+			return (new StreamReader(StreamAdapter.ToSystemStream(stream)));
 		}
 	}
 
 	public static TextWriter CreateTextWriter(StreamAdapter stream) {
-		return (new StreamWriter(StreamAdapter._6vc(stream)));
+		return (new StreamWriter(StreamAdapter.ToSystemStream(stream)));
 	}
 	public static TextWriter CreateTextWriterWithEncoding(StreamAdapter stream, string encoding) {
 		try {
-			return (new StreamWriter(StreamAdapter._6vc(stream), System.Text.Encoding.GetEncoding(encoding)));
+			return (new StreamWriter(StreamAdapter.ToSystemStream(stream), System.Text.Encoding.GetEncoding(encoding)));
 		}
 		catch {
-			return (new StreamWriter(StreamAdapter._6vc(stream)));
+			return (new StreamWriter(StreamAdapter.ToSystemStream(stream)));
 		}
 	}
 
@@ -308,7 +308,7 @@ internal class SystemUtilities {
 		if (path.IndexOf('\0') >= 0) {
 			return (false);
 		}
-		return (new TempFile(path)._gYE());
+		return (new TempFile(path).ExistsOnDisk());
 	}
 }
 }
@@ -324,14 +324,14 @@ internal class WrappedEncoding : System.Text.Encoding {
 	internal WrappedEncoding(System.Text.Encoding encoding) : this (encoding, false) {
 	}
 	/// <summary>
-	/// Unless emitPreamble was set, the preamble comes from PlatformInfo._IIG instead of the inner
+	/// Unless emitPreamble was set, the preamble comes from PlatformInfo.EmptyByteArray instead of the inner
 	/// encoding. Writers built on this wrapper then emit no byte-order mark of the inner encoding.
 	/// </summary>
 	public override byte[] GetPreamble() {
 	  if (_emitPreamble) {
 			return (_inner.GetPreamble());
 		}
-		return (PlatformInfo._IIG);
+		return (PlatformInfo.EmptyByteArray);
 	}
 
 	public override int GetByteCount(char[] chars, int index, int count) {

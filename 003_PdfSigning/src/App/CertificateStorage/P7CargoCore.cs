@@ -19,7 +19,7 @@ namespace App.CertificateStorage {
     internal FileHandleStream(TempFile file) : this( file.GetFilePath(), false) {
     }
     
-    internal FileHandleStream(TempFile file, bool append) : this( file._UnG(), append) {
+    internal FileHandleStream(TempFile file, bool append) : this( file.GetAbsolutePath(), append) {
     }
     
     internal FileHandleStream(string path) : this( path, false) {

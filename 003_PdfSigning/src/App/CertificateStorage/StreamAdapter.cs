@@ -37,7 +37,7 @@ namespace App.CertificateStorage
         public static Stream AsStream(StreamAdapter adapter) { return ToStream(adapter); }
         public static Stream Open(StreamAdapter adapter) { return ToStream(adapter); }
         public static Stream FromSource(StreamAdapter adapter) { return ToStream(adapter); }
-        public static Stream _6vc(StreamAdapter adapter) { return ToStream(adapter); }
+        public static Stream ToSystemStream(StreamAdapter adapter) { return ToStream(adapter); }
 
         /// <summary>An adapter over a .NET stream; a stream made by ToStream gives its adapter back.</summary>
         public static StreamAdapter FromStream(Stream stream)

@@ -10,7 +10,7 @@ namespace App.CertificateStorage
     internal class TempFile
     {
         /// <summary>The platform's directory separator, as text.</summary>
-        public static readonly string _XeE = Path.DirectorySeparatorChar.ToString();
+        public static readonly string Separator = Path.DirectorySeparatorChar.ToString();
 
         private readonly string path;
 
@@ -47,9 +47,9 @@ namespace App.CertificateStorage
 
         public string GetPath() { return path; }
         public string GetFilePath() { return path; }
-        public string _UnG() { return Path.GetFullPath(path); }
+        public string GetAbsolutePath() { return Path.GetFullPath(path); }
         public string GetName() { return Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)); }
-        public string _Gf() { return GetName(); }
+        public string GetEntryName() { return GetName(); }
         public override string ToString() { return path; }
 
         /// <summary>True when the path is well formed for this platform.</summary>
@@ -68,10 +68,10 @@ namespace App.CertificateStorage
         // ------------------------------------------------------------ state
 
         public bool Exists() { return File.Exists(path) || Directory.Exists(path); }
-        public bool _gYE() { return Exists(); }
+        public bool ExistsOnDisk() { return Exists(); }
         public bool IsFile() { return File.Exists(path); }
         public bool IsDirectory() { return Directory.Exists(path); }
-        public bool _r9c() { return IsDirectory(); }
+        public bool IsFolder() { return IsDirectory(); }
 
         /// <summary>Size of the file in bytes; 0 when it is not a file.</summary>
         public long Length { get { return IsFile() ? new FileInfo(path).Length : 0; } }
@@ -106,7 +106,7 @@ namespace App.CertificateStorage
         }
 
         /// <summary>Moves the file or directory to the destination path; false when that fails.</summary>
-        public bool _KUe(TempFile destination)
+        public bool RenameTo(TempFile destination)
         {
             try {
                 if (IsDirectory()) Directory.Move(path, destination.path);
