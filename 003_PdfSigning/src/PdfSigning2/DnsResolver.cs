@@ -1453,8 +1453,8 @@ namespace PdfSigning2
 			}
 			else
 			{
-				SetLocalHost(resolver._J1B());
-				SetLocalPort(resolver._Wld());
+				SetLocalHost(resolver.GetLocalHost());
+				SetLocalPort(resolver.GetLocalPort());
 				SetRemoteHost(server);
 				SetRemotePort(port);
 				ChangeConnection(true);

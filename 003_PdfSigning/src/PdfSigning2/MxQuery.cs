@@ -214,7 +214,7 @@ public int GetPort() {
 /// <summary>Set the port of the DNS server used for queries.</summary>
 /// <param name="port">This is the port number of the DNS server.</param>
 public void SetPort(int port) {
-  _lEe(port);
+  SetRemotePort(port);
 }
 
 /// <summary>Address of DNS server used for queries.</summary>

@@ -319,7 +319,7 @@ namespace PdfSigning2
 		}
 
 		// Sets the remote port.
-		public void _lEe(int port)
+		public void SetRemotePort(int port)
 		{
 			if (port < 0 || port > 65535)
 			{
@@ -330,13 +330,13 @@ namespace PdfSigning2
 		}
 
 		// The local host the socket binds to ("" for any).
-		public string _J1B()
+		public string GetLocalHost()
 		{
 			return localHost;
 		}
 
 		// The local port the socket binds to (0 for any).
-		public int _Wld()
+		public int GetLocalPort()
 		{
 			return localPort;
 		}
