@@ -79,7 +79,7 @@ namespace PdfSigning2
         }
         public byte[] SubArray(int start, int end) { return GetRange(start, end); }
         public byte[] Slice(int start, int end) { return GetRange(start, end); }
-        public byte[] _8WE(int start, int end) { return GetRange(start, end); }
+        public byte[] CopyRange(int start, int end) { return GetRange(start, end); }
 
         /// <summary>The bytes from start to the end.</summary>
         public byte[] GetFrom(int start) { return GetRange(start, length); }

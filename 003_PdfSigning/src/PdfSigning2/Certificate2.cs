@@ -602,7 +602,7 @@ namespace PdfSigning2 {
 			else {
 				// Construct a partial public key in XmlData form
 				xml = "<X509Data><X509Certificate>";
-				xml += StringHelper.ToLatin1Text(StringHelper._Uoc(der, 0, der.Length, true, 72));
+				xml += StringHelper.ToLatin1Text(StringHelper.EncodeBase64Lines(der, 0, der.Length, true, 72));
 				xml += "</X509Certificate></X509Data>";
 			}
 
@@ -1472,7 +1472,7 @@ namespace PdfSigning2 {
 					return data;
 				}
 			}
-			return StringHelper._zOA(data);
+			return StringHelper.DecodeArmoredBase64(data);
 		}
 
 		public void SetUseInternalApi(bool value) {

@@ -375,7 +375,7 @@ public const int ByteMask = 255;
   private static void WriteXmlElement(TextBuilder builder, string name, byte[] value){
    if (value==null || value.Length==0) return;
    builder.AppendStr("<"+name+">");
-   builder.AppendStr(StringHelper.BytesAsText(StringHelper._bkD(value,false)));
+   builder.AppendStr(StringHelper.BytesAsText(StringHelper.EncodeBase64All(value,false)));
    builder.AppendStr("</"+name+">");
   }
 
@@ -858,7 +858,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    hash=CryptoProvider.ComputeHash(algorithm,data);
    if (hash==null) return "";
    } catch (Exception) {}
-   return StringHelper.ToLatin1Text(StringHelper._jBh(8,hash,0,hash.Length));
+   return StringHelper.ToLatin1Text(StringHelper.EncodeRange(8,hash,0,hash.Length));
   }
 
 
@@ -881,7 +881,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
 
   public static byte[] EnsureSignBit(byte[] value){
    if (StringHelper.LooksBinary(value) == false) {
-    value = StringHelper._WEH(1,value);
+    value = StringHelper.DecodeByCode(1,value);
    }
 
    return value;}
@@ -1006,8 +1006,8 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    // header, so a reader can derive the same key.
    byte[] salt=CryptoProvider.GenerateRandomBytes(8);
    byte[] encrypted=Encrypt3Des(data,password,salt,false);
-   string headers="Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC,"+StringHelper.BytesAsText(StringHelper._3Wd(8,salt,true))+"\r\n\r\n";
-   return StringHelper._oRh(encrypted,label,5,64,headers);
+   string headers="Proc-Type: 4,ENCRYPTED\r\nDEK-Info: DES-EDE3-CBC,"+StringHelper.BytesAsText(StringHelper.EncodeCased(8,salt,true))+"\r\n\r\n";
+   return StringHelper.EncodeArmored(encrypted,label,5,64,headers);
   }
 
   /// <summary>

@@ -281,7 +281,7 @@ namespace PdfSigning2
             }
 
             // null becomes an empty string before conversion.
-            _serialNumber = StringHelper._Uyb(8, value);
+            _serialNumber = StringHelper.EncodeText(8, value);
         }
 
         internal void SetSignatureAlgorithm(string value)
@@ -2131,7 +2131,7 @@ namespace PdfSigning2
                                     x5c += ", ";
                                 }
 
-                                var encoded = StringHelper.BytesAsText(StringHelper._bkD(chain[i].GetDerBytes(), false));
+                                var encoded = StringHelper.BytesAsText(StringHelper.EncodeBase64All(chain[i].GetDerBytes(), false));
 
                                 x5c = x5c + "\"" + encoded + "\"";
                             }
@@ -2200,7 +2200,7 @@ namespace PdfSigning2
                 else if (StringHelper.EqualsOrdinal(format, "PFX") || StringHelper.EqualsOrdinal(format, "PKCS12"))
                 {
 
-                    _exportedContent = StringHelper._YQF(_exportedContent);
+                    _exportedContent = StringHelper.EncodeBase64Bytes(_exportedContent);
                 }
             }
 
@@ -2697,7 +2697,7 @@ namespace PdfSigning2
             // in the shared buffer are ignored.
             int length = ByteBuffer2.PositionOf(buffer, new byte[1]);
 
-            return StringHelper._2fE(buffer, 0, length);
+            return StringHelper.ToLatin1String(buffer, 0, length);
         }
 
         internal void Reset()
@@ -2826,7 +2826,7 @@ namespace PdfSigning2
             foreach (string subKeyName in storesKey.GetSubKeyNames())
             {
 
-                string storeName = StringHelper._Aed(subKeyName);
+                string storeName = StringHelper.SafeTrim(subKeyName);
 
                 WriteStoreName(storeName);
             }
@@ -2835,7 +2835,7 @@ namespace PdfSigning2
         private string NormalizeList(string value)
         {
 
-            return StringHelper._J0C(StringHelper.Split(value, ",", true, false), ",");
+            return StringHelper.JoinParts(StringHelper.Split(value, ",", true, false), ",");
         }
 
         internal string ListStoreCertificates()

@@ -594,7 +594,7 @@ namespace PdfSigning2 {
             StringBuilder b = new StringBuilder();
             ObjectList c = GetAllowedSuiteNames();
             if (a.IndexOf("*", StringComparison.Ordinal) == -1) {
-                string[] d = StringHelper._UWA(a, ";", true);
+                string[] d = StringHelper.SplitKeepEmpty(a, ";", true);
                 for (int i = 0; i < d.Length; i++) {
                     if (c.Contains(d[i])) {
                         if (b.Length > 0) b.Append(";");
@@ -1212,7 +1212,7 @@ namespace PdfSigning2 {
 
             // filter based on prefkey
             if (a.IndexOf("*", StringComparison.Ordinal) == -1) {
-                string[] h = StringHelper._UWA(a, ";", true);
+                string[] h = StringHelper.SplitKeepEmpty(a, ";", true);
 
                 // build the list and remove unsupported suites (but still in order)
                 f = new ObjectList();
@@ -1279,7 +1279,7 @@ namespace PdfSigning2 {
         // Find and make a server suite, from specified list and/or cipher suites in preferences, matched to cipher and keyexchange. 
         public static CipherSuite SelectSuite(int[] a, Certificate2 b, ObjectList ecGroups, string prefs, bool requireCertificate, bool allowWeak, bool allowTls13, int maxVersion)  {
             bool anySuite = (prefs.IndexOf("*", StringComparison.Ordinal) >= 0);
-            var patterns = StringHelper._UWA(prefs, ";", true);
+            var patterns = StringHelper.SplitKeepEmpty(prefs, ";", true);
 
             // start collecting potential suites here
             ObjectList candidates = new ObjectList();
@@ -1427,7 +1427,7 @@ namespace PdfSigning2 {
                     if (s.GetLength() >= d) break;
                     t = w;
                 }
-                return s._8WE(0, d);
+                return s.CopyRange(0, d);
             } catch (System.Exception ex) {
                 throw new EngineException(ex);
             }

@@ -388,7 +388,7 @@ namespace PdfSigning2
 					WaitOnTransport();
 				}
 				ClearResults();
-				queryName = StringHelper._noD(name);
+				queryName = StringHelper.TrimOrEmpty(name);
 				int type, i, k;
 				ByteBuffer2 sendBuffer;
 				byte[] nameBytes;
@@ -473,9 +473,9 @@ namespace PdfSigning2
 					LogTrace("Request: id = " + nextRequestId.ToString() + ", recursive = " + recursionDesired.ToString() + ", domain: " + name, "Info");
 					i = 0;
 					nameBytes = StringHelper.GetBytes(queryName);
-					if (useIdns && !(StringHelper._Wsf(queryName)))
+					if (useIdns && !(StringHelper.IsAsciiName(queryName)))
 					{
-						nameBytes = StringHelper.GetBytes(StringHelper._ZjF(queryName));
+						nameBytes = StringHelper.GetBytes(StringHelper.IdnToAscii(queryName));
 					}
 					// Each dot-separated label is written as a length byte followed by its bytes;
 					// "a.bc" becomes 1 'a' 2 'b' 'c' 0. A label longer than 255 bytes wraps the
@@ -576,7 +576,7 @@ namespace PdfSigning2
 			{
 				for (int i = 0; i < 4; i++)
 				{
-					result = StringHelper._9pH(splitter.NextToken()) + "." + result;
+					result = StringHelper.TrimText(splitter.NextToken()) + "." + result;
 				}
 				result = result + "in-addr.arpa";
 			}
@@ -1433,8 +1433,8 @@ namespace PdfSigning2
 			string server = resolver._fkh();
 			int port = resolver.GetRemotePort();
 			// The query is prefixed with its 2-byte length, so the sent length grows by 2.
-			data = StringHelper._8SB(
-				StringHelper._JDE(length, 2),
+			data = StringHelper.ConcatBytes(
+				StringHelper.ToBigEndianBytes(length, 2),
 				data
 			);
 			length += 2;

@@ -71,7 +71,7 @@ namespace PdfSigning2 {
       if (!isVersion2) {
         int keyLength = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 4;
-        parameters.Counter = (int)StringHelper._X8F(blob, offset, 4);
+        parameters.Counter = (int)StringHelper.GetBigEndianNumber(blob, offset, 4);
         offset += 4;
         parameters.Seed = new byte[20];
         Array.Copy(blob, offset, parameters.Seed, 0, 20);
@@ -100,7 +100,7 @@ namespace PdfSigning2 {
         offset += 4;
         int groupSize = (int)StringHelper.ReadLittleEndian(blob, offset, 4);
         offset += 4;
-        parameters.Counter = (int)StringHelper._X8F(blob, offset, 4);
+        parameters.Counter = (int)StringHelper.GetBigEndianNumber(blob, offset, 4);
         offset += 4;
         parameters.Seed = new byte[seedLength];
         Array.Copy(blob, offset, parameters.Seed, 0, seedLength);

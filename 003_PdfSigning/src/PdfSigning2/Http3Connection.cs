@@ -208,7 +208,7 @@ namespace PdfSigning2 {
 
 				while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
 					if (client.GetLogLevel() >= 0x03) {
-						client.OnLog(3, StringHelper._gmc(StringHelper._Xxf(8, buffer, 0, count, true)), "RequestBody");
+						client.OnLog(3, StringHelper._gmc(StringHelper.EncodeRangeCased(8, buffer, 0, count, true)), "RequestBody");
 					}
 					DataFrame frame = new DataFrame();
 					// A full buffer is sent as it is; a partial read is copied down to exactly

@@ -125,7 +125,7 @@ namespace PdfSigning2
         {
             protocolVersion = 0x0304; // TLS 1.3
 
-            createdTime = (int)StringHelper._bVE();
+            createdTime = (int)StringHelper.UnixTimeNow();
             flags = 0;
         }
 

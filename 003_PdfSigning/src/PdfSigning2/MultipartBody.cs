@@ -312,7 +312,7 @@ namespace PdfSigning2
 			// applied. If several entries match, the last one wins.
 			if(alternateCharsetNames.Length>0 && description.Length>0 && alternateCharsetNames.ToLower(System.Globalization.CultureInfo.InvariantCulture).Contains(description.ToLower(System.Globalization.CultureInfo.InvariantCulture)+":"))
 			{
-				string[] names=StringHelper._UWA(alternateCharsetNames,";",true);
+				string[] names=StringHelper.SplitKeepEmpty(alternateCharsetNames,";",true);
 				for(int i=0;i<names.Length;i++)
 				{
 					if(names[i].ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith(description.ToLower(System.Globalization.CultureInfo.InvariantCulture)+":",StringComparison.Ordinal))
@@ -1283,7 +1283,7 @@ namespace PdfSigning2
 
 		/// <summary>The path used for temporary files.</summary>
 		public void SetTempFilePath(string path) {
-			tempFilePath=StringHelper._noD(path);
+			tempFilePath=StringHelper.TrimOrEmpty(path);
 		}
 
 		/// <summary>The path used for temporary files.</summary>

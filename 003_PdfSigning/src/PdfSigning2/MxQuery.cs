@@ -298,7 +298,7 @@ private int ReadName(byte[] data, int offset, TextBuilder builder) {
       if (builder.GetLength() > 0) {
         builder.AppendChar('.');
       }
-      builder.AppendStr(StringHelper._8ED(data, offset + 1, data[offset]));
+      builder.AppendStr(StringHelper.GetLatin1String(data, offset + 1, data[offset]));
       offset += data[offset] + 1;
     }
     if (offset >= data.Length) {

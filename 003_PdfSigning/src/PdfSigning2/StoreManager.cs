@@ -644,7 +644,7 @@ if(subjectName.Equals("*") || CertificateHelper.ContainsName(subjectName, certif
 			// The input may be base64 text; if so it is decoded to binary before loading.
 			String text = StringHelper.BytesAsText(data); //PEM handling
 if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
-				data = StringHelper._MqC(text);
+				data = StringHelper.DecodeBase64Text(text);
 			X509Certificate2 certificate = new X509Certificate2(data, (password.Length>0)? password : null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable | ((store.Location == StoreLocation.CurrentUser)? X509KeyStorageFlags.UserKeySet : X509KeyStorageFlags.MachineKeySet));
 			this.AddToStore(certificate);
 		}

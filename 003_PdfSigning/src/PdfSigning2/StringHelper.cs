@@ -95,9 +95,9 @@ namespace PdfSigning2
         internal static string SubstringRange(string text, int start, int end) { return text.Substring(start, end - start); }
         internal static string SubstringBetween(string text, int start, int end) { return text.Substring(start, end - start); }
 
-        internal static string _9pH(string text) { return text.Trim(); }
-        internal static string _noD(string text) { return text == null ? "" : text.Trim(); }
-        internal static string _Aed(string text) { return text == null ? "" : text.Trim(); }
+        internal static string TrimText(string text) { return text.Trim(); }
+        internal static string TrimOrEmpty(string text) { return text == null ? "" : text.Trim(); }
+        internal static string SafeTrim(string text) { return text == null ? "" : text.Trim(); }
         internal static string TrimChars(string text, char[] chars) { return text.Trim(chars); }
         internal static string TrimEnd(string text, char[] chars) { return text.TrimEnd(chars); }
 
@@ -111,7 +111,7 @@ namespace PdfSigning2
             return sb.ToString();
         }
 
-        internal static string _J0C(string[] parts, string separator) { return string.Join(separator, parts); }
+        internal static string JoinParts(string[] parts, string separator) { return string.Join(separator, parts); }
 
         // ---------------------------------------------------------------- splitting
 
@@ -137,7 +137,7 @@ namespace PdfSigning2
         internal static string[] _FgB(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
         internal static string[] SplitSimple(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] SplitUntrimmed(string text, string separator) { return Split(text, separator, false, true); }
-        internal static string[] _UWA(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
+        internal static string[] SplitKeepEmpty(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
 
         // ---------------------------------------------------------------- byte-array copies (offset, length)
 
@@ -174,7 +174,7 @@ namespace PdfSigning2
             Buffer.BlockCopy(b, 0, result, a.Length, b.Length);
             return result;
         }
-        internal static byte[] _8SB(byte[] a, byte[] b) { return Concat(a, b); }
+        internal static byte[] ConcatBytes(byte[] a, byte[] b) { return Concat(a, b); }
 
         // ---------------------------------------------------------------- lists
 
@@ -251,8 +251,8 @@ namespace PdfSigning2
         internal static string ToLatin1Text(byte[] data) { return BytesToString(data); }
         internal static string BytesAsText(byte[] data) { return BytesToString(data); }
         internal static string _gmc(byte[] data) { return BytesToString(data); }
-        internal static string _2fE(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
-        internal static string _8ED(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
+        internal static string ToLatin1String(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
+        internal static string GetLatin1String(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
 
         internal static string ToAsciiString(byte[] data) { return data == null ? "" : Encoding.ASCII.GetString(data); }
         internal static string AsciiToString(byte[] data) { return ToAsciiString(data); }
@@ -362,10 +362,10 @@ namespace PdfSigning2
         }
 
         /// <summary>True when the name is plain ASCII, so that it needs no IDN conversion.</summary>
-        internal static bool _Wsf(string text) { return IsSingleByte(text); }
+        internal static bool IsAsciiName(string text) { return IsSingleByte(text); }
 
         /// <summary>IDN name to its ASCII (punycode) form.</summary>
-        internal static string _ZjF(string text) { return new IdnMapping().GetAscii(text); }
+        internal static string IdnToAscii(string text) { return new IdnMapping().GetAscii(text); }
 
         // ---------------------------------------------------------------- hex
 
@@ -436,15 +436,15 @@ namespace PdfSigning2
         internal static byte[] ToBase64(byte[] data, int offset, int length) { return EncodeBase64(data, offset, length, true); }
         internal static byte[] ToBase64Bytes(byte[] data) { return Latin1.GetBytes(ToBase64(data)); }
         internal static byte[] EncodeBase64(byte[] data) { return ToBase64Bytes(data); }
-        internal static byte[] _YQF(byte[] data) { return ToBase64Bytes(data); }
-        internal static byte[] _bkD(byte[] data, bool wrap) { return EncodeBase64(data, 0, data.Length, wrap); }
+        internal static byte[] EncodeBase64Bytes(byte[] data) { return ToBase64Bytes(data); }
+        internal static byte[] EncodeBase64All(byte[] data, bool wrap) { return EncodeBase64(data, 0, data.Length, wrap); }
         internal static string EncodeToText(byte[] data) { return ToBase64(data); }
 
         /// <summary>Base64 of the range as bytes; with wrap set, a CRLF follows every 76 characters.</summary>
-        internal static byte[] EncodeBase64(byte[] data, int offset, int length, bool wrap) { return _Uoc(data, offset, length, wrap, 76); }
+        internal static byte[] EncodeBase64(byte[] data, int offset, int length, bool wrap) { return EncodeBase64Lines(data, offset, length, wrap, 76); }
 
         /// <summary>Base64 of the range as bytes, with a CRLF after every lineLength characters when wrap is set.</summary>
-        internal static byte[] _Uoc(byte[] data, int offset, int length, bool wrap, int lineLength)
+        internal static byte[] EncodeBase64Lines(byte[] data, int offset, int length, bool wrap, int lineLength)
         {
             string text = Convert.ToBase64String(data, offset, length);
             if (wrap && lineLength > 0) text = WrapLines(text, lineLength, "\r\n");
@@ -485,8 +485,8 @@ namespace PdfSigning2
         internal static byte[] Base64Decode(byte[] data) { return DecodeBase64(data); }
         internal static byte[] Decode(string text) { return FromBase64(text); }
         internal static byte[] DecodeBinary(string text) { return FromBase64(text); }
-        internal static byte[] _MqC(string text) { return FromBase64(text); }
-        internal static byte[] _zOA(byte[] data) { return DecodeBase64(StripPemArmor(BytesToString(data))); }
+        internal static byte[] DecodeBase64Text(string text) { return FromBase64(text); }
+        internal static byte[] DecodeArmoredBase64(byte[] data) { return DecodeBase64(StripPemArmor(BytesToString(data))); }
 
         internal static string Base64UrlEncode(byte[] data) { return ToBase64(data).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
         internal static string EncodeBase64Url(byte[] data) { return Base64UrlEncode(data); }
@@ -517,10 +517,10 @@ namespace PdfSigning2
         internal static byte[] Transform(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] _bxb(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] EncodeBase64(int code, byte[] data) { return Encode(code, data); }
-        internal static byte[] _3Wd(int code, byte[] data, bool upper) { return Encode(code, data, 0, data.Length, upper); }
-        internal static byte[] _jBh(int code, byte[] data, int offset, int length) { return Encode(code, data, offset, length, false); }
-        internal static byte[] _Xxf(int code, byte[] data, int offset, int length, bool upper) { return Encode(code, data, offset, length, upper); }
-        internal static string _Uyb(int code, string text) { return Encode(code, text); }
+        internal static byte[] EncodeCased(int code, byte[] data, bool upper) { return Encode(code, data, 0, data.Length, upper); }
+        internal static byte[] EncodeRange(int code, byte[] data, int offset, int length) { return Encode(code, data, offset, length, false); }
+        internal static byte[] EncodeRangeCased(int code, byte[] data, int offset, int length, bool upper) { return Encode(code, data, offset, length, upper); }
+        internal static string EncodeText(int code, string text) { return Encode(code, text); }
 
         /// <summary>Reverses the encodings of Encode: 1 base64, 8 hex.</summary>
         internal static byte[] Decode(int code, byte[] data)
@@ -532,7 +532,7 @@ namespace PdfSigning2
             throw new EngineException(202, "Unsupported decoding format: " + code + ".");
         }
         internal static byte[] DecodeData(int code, byte[] data) { return Decode(code, data); }
-        internal static byte[] _WEH(int code, byte[] data) { return Decode(code, data); }
+        internal static byte[] DecodeByCode(int code, byte[] data) { return Decode(code, data); }
 
         // ---------------------------------------------------------------- PEM
 
@@ -541,7 +541,7 @@ namespace PdfSigning2
         /// END line. dashes is the length of the dash runs (5 for PEM, 4 for SSH2 files, whose
         /// markers have a space inside the dashes and whose header is a quoted Comment).
         /// </summary>
-        internal static byte[] _oRh(byte[] data, string label, int dashes, int lineLength, string headers)
+        internal static byte[] EncodeArmored(byte[] data, string label, int dashes, int lineLength, string headers)
         {
             string d = new string('-', dashes);
             string sp = dashes == 4 ? " " : "";
@@ -556,8 +556,8 @@ namespace PdfSigning2
             sb.Append(d).Append(sp).Append("END ").Append(label).Append(sp).Append(d).Append("\r\n");
             return Latin1.GetBytes(sb.ToString());
         }
-        internal static byte[] EncodeSsh2Pem(byte[] data, string label, int dashes, int lineLength, string headers) { return _oRh(data, label, dashes, lineLength, headers); }
-        internal static byte[] ToPem(byte[] data, string label) { return _oRh(data, label, 5, 64, null); }
+        internal static byte[] EncodeSsh2Pem(byte[] data, string label, int dashes, int lineLength, string headers) { return EncodeArmored(data, label, dashes, lineLength, headers); }
+        internal static byte[] ToPem(byte[] data, string label) { return EncodeArmored(data, label, 5, 64, null); }
         internal static byte[] EncodePem(byte[] data, string label) { return ToPem(data, label); }
         internal static byte[] PemEncode(byte[] data, string label) { return ToPem(data, label); }
         internal static byte[] ToPemBytes(byte[] data, string label) { return ToPem(data, label); }
@@ -623,7 +623,7 @@ namespace PdfSigning2
         internal static byte[] IntToBytes(int value) { return IntToBytes(value, 4); }
         internal static byte[] IntToBytes(int value, int length) { return IntToBytes((long)value, length); }
         internal static byte[] LongToBytes(long value, int length) { return IntToBytes(value, length); }
-        internal static byte[] _JDE(int value, int length) { return IntToBytes((long)value, length); }
+        internal static byte[] ToBigEndianBytes(int value, int length) { return IntToBytes((long)value, length); }
         internal static byte[] Int32ToBytes(int value) { return IntToBytes((long)value, 4); }
         // The context length that follows the Ed25519ctx/Ed448 prefix is a single octet.
         internal static byte[] LengthPrefix(int length) { return new byte[] { (byte)length }; }
@@ -688,9 +688,9 @@ namespace PdfSigning2
             for (int i = length - 1; i >= 0; i--) value = (value << 8) | buffer[offset + i];
             return value;
         }
-        // CNG key blobs store their fields little-endian, except the big-endian DSA Count (_X8F).
+        // CNG key blobs store their fields little-endian, except the big-endian DSA Count (GetBigEndianNumber).
         internal static long _DpE(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
-        internal static long _X8F(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
+        internal static long GetBigEndianNumber(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
 
         internal static int ReadInt32(byte[] buffer, int offset, int length, bool littleEndian) { return (int)(littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length)); }
         internal static long ReadUInt32(byte[] buffer, int offset, int length, bool littleEndian) { return littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length); }
@@ -735,7 +735,7 @@ namespace PdfSigning2
         // ---------------------------------------------------------------- time and names
 
         internal static long CurrentUnixTime() { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
-        internal static long _bVE() { return CurrentUnixTime(); }
+        internal static long UnixTimeNow() { return CurrentUnixTime(); }
 
         internal static string NewId() { return Guid.NewGuid().ToString("N"); }
 
