@@ -52,32 +52,32 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     }
 }
 
-    public override IIncrementalCryptoTransform CreateEncryptor(byte[] a, byte[] b, byte[] c) {
-        if(a != null) {
-            SetKey(a);
+    public override IIncrementalCryptoTransform CreateEncryptor(byte[] key, byte[] iv, byte[] associatedData) {
+        if(key != null) {
+            SetKey(key);
         }
-        if(b != null) {
-            SetIV(b);
+        if(iv != null) {
+            SetIV(iv);
         }
-        if(c != null) {
-            SetAssociatedData(c);
+        if(associatedData != null) {
+            SetAssociatedData(associatedData);
         }
 
         return new CngEncryptor(this);
     }
 
-    public override IIncrementalCryptoTransform CreateDecryptor(byte[] a, byte[] b, byte[] c, byte[] d) {
-        if(a != null) {
-            SetKey(a);
+    public override IIncrementalCryptoTransform CreateDecryptor(byte[] key, byte[] iv, byte[] associatedData, byte[] tag) {
+        if(key != null) {
+            SetKey(key);
         }
-        if(b != null) {
-            SetIV(b);
+        if(iv != null) {
+            SetIV(iv);
         }
-        if(c != null) {
-            SetAssociatedData(c);
+        if(associatedData != null) {
+            SetAssociatedData(associatedData);
         }
-        if(d != null) {
-            SetExpectedTag(d);
+        if(tag != null) {
+            SetExpectedTag(tag);
         }
 
         return new CngDecryptor(this);
@@ -87,8 +87,8 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         SetKey(CryptoHelpers.GenerateRandomBytes(KeySizeValue / 8));
     }
 
-    public override void SetKey(byte[] a) {
-        base.SetKey(a);
+    public override void SetKey(byte[] key) {
+        base.SetKey(key);
         ImportKey();
     }
 
@@ -125,26 +125,26 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
     /// reports.
     /// </summary>
     private void ImportKey() {
-        int a = BitConverter.ToInt32(BCryptNative.GetPropertyBytes(algorithmHandle, BCryptNative.ObjectLengthName), 0);
+        int objectLength = BitConverter.ToInt32(BCryptNative.GetPropertyBytes(algorithmHandle, BCryptNative.ObjectLengthName), 0);
         ReleaseKey();
-        keyObject = Marshal.AllocHGlobal(a);
+        keyObject = Marshal.AllocHGlobal(objectLength);
 
-        int b = 4; // sizeof(uint)
-        int c = 4;
+        int versionLength = 4; // sizeof(uint)
+        int keyLengthSize = 4;
         // Key data blob: magic, version (4 bytes), key length (4 bytes), then the raw key bytes.
-        byte[] d = new byte[BCryptNative.KeyDataMagic.Length + b + c + Key.Length];
-        int e = 0;
-        SystemUtilities.CopyBytes(BCryptNative.KeyDataMagic, 0, d, e, BCryptNative.KeyDataMagic.Length);
-        e += BCryptNative.KeyDataMagic.Length;
-        d[e] = 1; // KEY_DATA_BLOB_VERSION1
-        e += b;
-        SystemUtilities.CopyBytes(BitConverter.GetBytes(Key.Length), 0, d, e, c);
-        e += c;
-        SystemUtilities.CopyBytes(Key, 0, d, e, Key.Length);
+        byte[] blob = new byte[BCryptNative.KeyDataMagic.Length + versionLength + keyLengthSize + Key.Length];
+        int offset = 0;
+        SystemUtilities.CopyBytes(BCryptNative.KeyDataMagic, 0, blob, offset, BCryptNative.KeyDataMagic.Length);
+        offset += BCryptNative.KeyDataMagic.Length;
+        blob[offset] = 1; // KEY_DATA_BLOB_VERSION1
+        offset += versionLength;
+        SystemUtilities.CopyBytes(BitConverter.GetBytes(Key.Length), 0, blob, offset, keyLengthSize);
+        offset += keyLengthSize;
+        SystemUtilities.CopyBytes(Key, 0, blob, offset, Key.Length);
 
-        uint f = BCryptNative.ImportKeyBlob(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, a, d, d.Length, 0);
-        if(f != 0) {
-            throw new EngineException(1004, string.Format("Cannot import key, status code:{0}", f));
+        uint status = BCryptNative.ImportKeyBlob(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, objectLength, blob, blob.Length, 0);
+        if(status != 0) {
+            throw new EngineException(1004, string.Format("Cannot import key, status code:{0}", status));
         }
     }
 
@@ -155,37 +155,37 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 		private bool isEncryptor;
         private bool finalCalled;
 
-        public CngTransform(CngAesBase a, bool b) {
-            owner = a;
-            isEncryptor = b;
-            if(b) {
-                InitializeAuthInfo(a.IV, a.GetAssociatedData(), PdfConstants.EmptyBytes, a.GetTagSizeInBits());
+        public CngTransform(CngAesBase cipher, bool encrypt) {
+            owner = cipher;
+            isEncryptor = encrypt;
+            if(encrypt) {
+                InitializeAuthInfo(cipher.IV, cipher.GetAssociatedData(), PdfConstants.EmptyBytes, cipher.GetTagSizeInBits());
             }
             else {
-                InitializeAuthInfo(a.IV, a.GetAssociatedData(), a.GetExpectedTag(), a.GetTagSizeInBits());
+                InitializeAuthInfo(cipher.IV, cipher.GetAssociatedData(), cipher.GetExpectedTag(), cipher.GetTagSizeInBits());
             }
         }
 
         /// <summary>
-        /// d is in bits; when no tag is given, a zero-filled buffer of d/8 bytes is used.
+        /// tagBits is in bits; when no tag is given, a zero-filled buffer of tagBits/8 bytes is used.
         /// </summary>
-        private void InitializeAuthInfo(byte[] a, byte[] b, byte[] c, int d) {
+        private void InitializeAuthInfo(byte[] nonce, byte[] authData, byte[] tag, int tagBits) {
             // The IV buffer passed to CNG must be as large as the algorithm's block length.
             try {
-                byte[] e = BCryptNative.GetPropertyBytes(owner.algorithmHandle, BCryptNative.AuthTagLengthProperty);
+                byte[] tagLengths = BCryptNative.GetPropertyBytes(owner.algorithmHandle, BCryptNative.AuthTagLengthProperty);
                 // Bytes 4 to 7 of the returned block-length property are read as the length.
-                int f = BitConverter.ToInt32(
-                    new byte[] { e[4], e[5], e[6], e[7] }, 0);
-                ivBuffer = new byte[f];
+                int length = BitConverter.ToInt32(
+                    new byte[] { tagLengths[4], tagLengths[5], tagLengths[6], tagLengths[7] }, 0);
+                ivBuffer = new byte[length];
 
-                if(c == null || c.Length == 0) {
-					c = new byte[d/8];
+                if(tag == null || tag.Length == 0) {
+					tag = new byte[tagBits/8];
                 }
 
 				// The previous auth info is released before it is replaced, so reinitializing does
 				// not leak it.
 				authInfo.Dispose();
-				authInfo = new BCryptNative.AuthenticatedCipherModeInfo(a, b, c, f);
+				authInfo = new BCryptNative.AuthenticatedCipherModeInfo(nonce, authData, tag, length);
 
                 if(owner.UsesAuthenticatedMode) {
                     authInfo.dwFlags |= CngAesBase.FlagPersistState;
@@ -199,13 +199,13 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 
         public byte[] FinishTransform() {
             // Copies the tag that CNG produced, as many bytes as the auth info reports.
-            byte[] o = new byte[authInfo.cbTag];
-            Marshal.Copy(authInfo.pbTag, o, 0, authInfo.cbTag);
-            return o;
+            byte[] tag = new byte[authInfo.cbTag];
+            Marshal.Copy(authInfo.pbTag, tag, 0, authInfo.cbTag);
+            return tag;
         }
 
-        public void SetTransformKey(byte[] a) {
-            authInfo.SetTag(a);
+        public void SetTransformKey(byte[] tag) {
+            authInfo.SetTag(tag);
         }
 
         public bool CanReuseTransform {
@@ -237,9 +237,9 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         /// </summary>
         public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset) {
             if(owner.UsesAuthenticatedMode) {
-                byte[] o = TransformData(inputBuffer, inputOffset, inputCount);
-                Array.Copy(o, 0, outputBuffer, outputOffset, o.Length);
-                return o.Length;
+                byte[] output = TransformData(inputBuffer, inputOffset, inputCount);
+                Array.Copy(output, 0, outputBuffer, outputOffset, output.Length);
+                return output.Length;
             }
 
             return 0;
@@ -254,11 +254,11 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             finalCalled = true;
 
             if(!isEncryptor && owner.chainingMode == BCryptNative.ChainModeGcm) {
-                string o = "Failed to decrypt: invalid cipher/tag.";
+                string message = "Failed to decrypt: invalid cipher/tag.";
                 // The expected tag length is compared with the length held in auth info before
                 // decrypting.
                 if(owner.GetTagSizeInBits()/8 != FinishTransform().Length) {
-                    throw new EngineException(2001, o);
+                    throw new EngineException(2001, message);
                 }
             }
 
@@ -268,31 +268,31 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             return TransformData(inputBuffer, inputOffset, inputCount);
         }
 
-        private byte[] TransformData(byte[] a, int b, int c) {
-            byte[] o = null;
+        private byte[] TransformData(byte[] input, int offset, int count) {
+            byte[] data = null;
             try {
                 // Copies a subrange into a temporary buffer, which is cleared afterwards; the
                 // caller's own array is never cleared.
-                if(b > 0 || c != a.Length) {
-                    o = new byte[c];
-                    Array.Copy(a, b, o, 0, o.Length);
+                if(offset > 0 || count != input.Length) {
+                    data = new byte[count];
+                    Array.Copy(input, offset, data, 0, data.Length);
                 }
                 else {
-                    o = a;
+                    data = input;
                 }
 
                 if(isEncryptor) {
-                    return BCryptNative.EncryptAuthenticatedPiece(owner.keyHandle, o, ivBuffer, ref authInfo);
+                    return BCryptNative.EncryptAuthenticatedPiece(owner.keyHandle, data, ivBuffer, ref authInfo);
                 }
                 else {
-                    return BCryptNative.DecryptAuthenticatedPiece(owner.keyHandle, o, ivBuffer, ref authInfo);
+                    return BCryptNative.DecryptAuthenticatedPiece(owner.keyHandle, data, ivBuffer, ref authInfo);
                 }
             }
 			finally
 			{
-				if (o != a)
+				if (data != input)
 				{
-					Array.Clear(o, 0, o.Length);
+					Array.Clear(data, 0, data.Length);
 				}
 			}
 		}
@@ -306,17 +306,17 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
             GC.SuppressFinalize(this);
         }
 
-        private void Dispose(bool a) {
+        private void Dispose(bool disposing) {
             authInfo.Dispose();
         }
 
         /// <summary>
-        /// Puts back the IV, nonce and tag for a new message; the owner's size is set to match d.
+        /// Puts back the IV, nonce and tag for a new message; the owner's size is set to match tagBits.
         /// </summary>
-        public void Reinitialize(byte[] a, byte[] b, byte[] c, int d) {
+        public void Reinitialize(byte[] nonce, byte[] authData, byte[] tag, int tagBits) {
             finalCalled = false;
-            InitializeAuthInfo(a, b, c, d);
-            owner.SetTagSizeInBits(d);
+            InitializeAuthInfo(nonce, authData, tag, tagBits);
+            owner.SetTagSizeInBits(tagBits);
         }
     }
 
@@ -326,56 +326,56 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
 		/// CBC with no padding is given only to the base class; the actual chaining comes from the
 		/// CNG transform.
 		/// </summary>
-		public CngEncryptor(CngAesBase a) : base(a.IV, a.BlockSize/8, a.BlockSize/8, CipherMode.CBC, PaddingMode.None, a.FeedbackSize) {
-			transform = new CngAesBase.CngTransform(a, true);
+		public CngEncryptor(CngAesBase cipher) : base(cipher.IV, cipher.BlockSize/8, cipher.BlockSize/8, CipherMode.CBC, PaddingMode.None, cipher.FeedbackSize) {
+			transform = new CngAesBase.CngTransform(cipher, true);
 			usesAead = true;
         }
 
-        public override void ProcessAad(byte[] a, byte[] b, int c) {
-            transform.Reinitialize(a, b, PdfConstants.EmptyBytes, c);
+        public override void ProcessAad(byte[] aad, byte[] buffer, int length) {
+            transform.Reinitialize(aad, buffer, PdfConstants.EmptyBytes, length);
         }
 
         protected override void EncryptBlock() {
             transform.TransformBlock(workBlock, 0, workBlock.Length, workBlock, 0);
         }
 
-        public override byte[] TransformFinalBlock(byte[] a, int b, int c) {
-            return transform.TransformFinalBlock(a, b, c);
+        public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int count) {
+            return transform.TransformFinalBlock(input, inputOffset, count);
         }
 
         public byte[] FinishTransform() {
             return transform.FinishTransform();
         }
 
-        public void SetTransformKey(byte[] a) {
+        public void SetTransformKey(byte[] tag) {
         }
     }
 
     internal class CngDecryptor : DecryptionTransformBase, IIncrementalCryptoTransform {
 		private CngAesBase.CngTransform transform;
-		public CngDecryptor(CngAesBase a) : base(a.IV, a.BlockSize/8, a.BlockSize/8, CipherMode.CBC, PaddingMode.None, a.FeedbackSize) {
-			transform = new CngAesBase.CngTransform(a, false);
+		public CngDecryptor(CngAesBase cipher) : base(cipher.IV, cipher.BlockSize/8, cipher.BlockSize/8, CipherMode.CBC, PaddingMode.None, cipher.FeedbackSize) {
+			transform = new CngAesBase.CngTransform(cipher, false);
 			usesAead = true;
         }
 
-        public override void ProcessAad(byte[] a, byte[] b, byte[] c, int d) {
-            transform.Reinitialize(a, b, c, d);
+        public override void ProcessAad(byte[] aad, byte[] buffer, byte[] tag, int length) {
+            transform.Reinitialize(aad, buffer, tag, length);
         }
 
         protected override void DecryptBlock() {
             transform.TransformBlock(workBlock, 0, workBlock.Length, workBlock, 0);
         }
 
-        public override byte[] TransformFinalBlock(byte[] a, int b, int c) {
-            return transform.TransformFinalBlock(a, b, c);
+        public override byte[] TransformFinalBlock(byte[] input, int inputOffset, int count) {
+            return transform.TransformFinalBlock(input, inputOffset, count);
         }
 
         public byte[] FinishTransform() {
             throw new NotSupportedException();
         }
 
-        public void SetTransformKey(byte[] a) {
-            transform.SetTransformKey(a);
+        public void SetTransformKey(byte[] tag) {
+            transform.SetTransformKey(tag);
         }
     }
 }
