@@ -1434,26 +1434,26 @@ namespace PdfSigning2 {
         }
 
 
-        public static byte[] BuildHandshakeBlock(byte[] a, int b, byte[] c, byte[] d) {
+        public static byte[] BuildHkdfLabel(byte[] label, int length, byte[] context, byte[] prefix) {
             PacketBuffer bb = new PacketBuffer();
-            bb.WriteUInt16(b);
+            bb.WriteUInt16(length);
 
-            bb.WriteByte(d.Length + a.Length);
-            bb.WriteBytes(d);
-            bb.WriteBytes(a);
+            bb.WriteByte(prefix.Length + label.Length);
+            bb.WriteBytes(prefix);
+            bb.WriteBytes(label);
 
-            bb.WriteByte(c.Length);
-            bb.WriteBytes(c);
+            bb.WriteByte(context.Length);
+            bb.WriteBytes(context);
             return bb.ToArray();
         }
 
-        public static byte[] ComputeRecordMac(int a, byte[] b, byte[] c, byte[] d, int e, byte[] @as) {
-            byte[] f = BuildHandshakeBlock(c, e, d, @as);
-            return PHash(a, b, f, e);
+        public static byte[] HkdfExpandLabel(int hashId, byte[] secret, byte[] label, byte[] context, int length, byte[] prefix) {
+            byte[] hkdfLabel = BuildHkdfLabel(label, length, context, prefix);
+            return PHash(hashId, secret, hkdfLabel, length);
         }
 
-        public static byte[] ComputeRecordMacDefault(int a, byte[] b, byte[] c, byte[] d, byte[] e) {
-            return ComputeRecordMac(a, b, c, d, CryptoProvider.GetHmacSizeByName(GetHmacName(a)), e);
+        public static byte[] DeriveSecret(int hashId, byte[] secret, byte[] label, byte[] context, byte[] prefix) {
+            return HkdfExpandLabel(hashId, secret, label, context, CryptoProvider.GetHmacSizeByName(GetHmacName(hashId)), prefix);
         }
 
         public static bool IsEcdhSuiteId(int a) {

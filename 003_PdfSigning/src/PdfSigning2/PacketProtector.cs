@@ -111,7 +111,7 @@ namespace PdfSigning2
 
 		public static byte[] DeriveKeyMaterial(int macId, byte[] secret, string label, int length)
 		{
-			return CipherSuite.ComputeRecordMac(macId, secret, StringHelper.GetBytes(label), PdfConstants.EmptyBytes, length, TlsConstants.LabelPrefix);
+			return CipherSuite.HkdfExpandLabel(macId, secret, StringHelper.GetBytes(label), PdfConstants.EmptyBytes, length, TlsConstants.LabelPrefix);
 		}
 
 		public static CipherSuite CreateAes128Suite()

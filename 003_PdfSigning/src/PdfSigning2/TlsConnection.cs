@@ -1935,31 +1935,31 @@ namespace PdfSigning2
             byte[] array2 = currentParams.HashHandshake(array);
             TraceBytes("h4", array2);
             CipherSuite suite = currentParams.GetFinishedCipher(a);
-            clientApplicationSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ClientApplicationLabel, array2, TlsConstants.LabelPrefix);
+            clientApplicationSecret = CipherSuite.DeriveSecret(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ClientApplicationLabel, array2, TlsConstants.LabelPrefix);
             if (keyLogFile.Length > 0)
             {
                 WriteKeyLog("CLIENT_TRAFFIC_SECRET_0", currentParams.ClientRandom, clientApplicationSecret);
             }
             TraceBytes("context.Tls13_ClientTrafficSecret", clientApplicationSecret);
-            serverApplicationSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ServerApplicationLabel, array2, TlsConstants.LabelPrefix);
+            serverApplicationSecret = CipherSuite.DeriveSecret(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ServerApplicationLabel, array2, TlsConstants.LabelPrefix);
             if (keyLogFile.Length > 0)
             {
                 WriteKeyLog("SERVER_TRAFFIC_SECRET_0", currentParams.ClientRandom, serverApplicationSecret);
             }
             TraceBytes("context.Tls13_ServerTrafficSecret", serverApplicationSecret);
-            currentParams.ExporterSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ExporterLabel, array2, TlsConstants.LabelPrefix);
+            currentParams.ExporterSecret = CipherSuite.DeriveSecret(suite.GetMacId(), currentParams.MasterSecret, TlsConstants.ExporterLabel, array2, TlsConstants.LabelPrefix);
             if (keyLogFile.Length > 0)
             {
                 WriteKeyLog("EXPORTER_SECRET", currentParams.ClientRandom, currentParams.ExporterSecret);
             }
             TraceBytes("context.Tls13_ExportSecret", currentParams.ExporterSecret);
-            currentParams.ClientTrafficKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), clientApplicationSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
+            currentParams.ClientTrafficKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), clientApplicationSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
             TraceBytes("context.Tls13_ClientTrafficKey", currentParams.ClientTrafficKey);
-            currentParams.ClientTrafficIv = CipherSuite.ComputeRecordMac(suite.GetMacId(), clientApplicationSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
+            currentParams.ClientTrafficIv = CipherSuite.HkdfExpandLabel(suite.GetMacId(), clientApplicationSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
             TraceBytes("context.Tls13_ClientTrafficIV", currentParams.ClientTrafficIv);
-            currentParams.ServerTrafficKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), serverApplicationSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
+            currentParams.ServerTrafficKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), serverApplicationSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
             TraceBytes("context.Tls13_ServerTrafficKey", currentParams.ServerTrafficKey);
-            currentParams.ServerTrafficIv = CipherSuite.ComputeRecordMac(suite.GetMacId(), serverApplicationSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
+            currentParams.ServerTrafficIv = CipherSuite.HkdfExpandLabel(suite.GetMacId(), serverApplicationSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
             TraceBytes("context.Tls13_ServerTrafficIV", currentParams.ServerTrafficIv);
         }
 
@@ -2749,7 +2749,7 @@ namespace PdfSigning2
             byte[] array2 = new byte[suite.GetMacDigestSize()];
             if (resumed)
             {
-                pendingParams.PreSharedKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), resumptionSecret, StringHelper.GetBytes("resumption"), resumptionNonce, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
+                pendingParams.PreSharedKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), resumptionSecret, StringHelper.GetBytes("resumption"), resumptionNonce, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
             }
             else if (pendingParams.PreSharedKey == null)
             {
@@ -2764,21 +2764,21 @@ namespace PdfSigning2
             TraceBytes("Tls13_EarlySecret", array3);
             if (earlyDataAccepted)
             {
-                byte[] array4 = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), array3, TlsConstants.ClientEarlyLabel, CryptoProvider.ComputeHash(suite.GetMacName(), receivedClientHello.extraData), TlsConstants.LabelPrefix);
+                byte[] array4 = CipherSuite.DeriveSecret(suite.GetMacId(), array3, TlsConstants.ClientEarlyLabel, CryptoProvider.ComputeHash(suite.GetMacName(), receivedClientHello.extraData), TlsConstants.LabelPrefix);
                 if (keyLogFile.Length > 0)
                 {
                     WriteKeyLog("CLIENT_EARLY_TRAFFIC_SECRET", pendingParams.ClientRandom, array4);
                 }
                 TraceBytes("Tls13_ClientEarlyTrafficSecret", array4);
-                pendingParams.ClientEarlyKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), array4, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
+                pendingParams.ClientEarlyKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), array4, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
                 TraceBytes("Tls13_ClientEarlyTrafficKey", pendingParams.ClientEarlyKey);
-                pendingParams.ClientEarlyIv = CipherSuite.ComputeRecordMac(suite.GetMacId(), array4, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
+                pendingParams.ClientEarlyIv = CipherSuite.HkdfExpandLabel(suite.GetMacId(), array4, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
                 TraceBytes("Tls13_ClientEarlyTrafficIV", pendingParams.ClientEarlyIv);
             }
             byte[] array5 = CryptoProvider.ComputeHash(suite.GetMacName(), PdfConstants.EmptyBytes);
             TraceBytes("h0", array5);
             byte[] array6 = array3;
-            array6 = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), array3, TlsConstants.DerivedLabel, array5, TlsConstants.LabelPrefix);
+            array6 = CipherSuite.DeriveSecret(suite.GetMacId(), array3, TlsConstants.DerivedLabel, array5, TlsConstants.LabelPrefix);
             TraceBytes("preHandshakeSecret", array6);
             byte[] array7 = CipherSuite.HmacOf(suite.GetMacId(), array6, array);
             TraceBytes("Tls13_HandshakeSecret", array7);
@@ -2788,36 +2788,36 @@ namespace PdfSigning2
             }
             byte[] array8 = pendingParams.HashHandshake(handshakeMessages.ToArray());
             TraceBytes("h2", array8);
-            clientHandshakeSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), array7, TlsConstants.ClientHandshakeLabel, array8, TlsConstants.LabelPrefix);
+            clientHandshakeSecret = CipherSuite.DeriveSecret(suite.GetMacId(), array7, TlsConstants.ClientHandshakeLabel, array8, TlsConstants.LabelPrefix);
             if (keyLogFile.Length > 0)
             {
                 WriteKeyLog("CLIENT_HANDSHAKE_TRAFFIC_SECRET", pendingParams.ClientRandom, clientHandshakeSecret);
             }
             TraceBytes("Tls13_ClientHandshakeTrafficSecret", clientHandshakeSecret);
-            serverHandshakeSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), array7, TlsConstants.ServerHandshakeLabel, array8, TlsConstants.LabelPrefix);
+            serverHandshakeSecret = CipherSuite.DeriveSecret(suite.GetMacId(), array7, TlsConstants.ServerHandshakeLabel, array8, TlsConstants.LabelPrefix);
             if (keyLogFile.Length > 0)
             {
                 WriteKeyLog("SERVER_HANDSHAKE_TRAFFIC_SECRET", pendingParams.ClientRandom, serverHandshakeSecret);
             }
             TraceBytes("Tls13_ServerHandshakeTrafficSecret", serverHandshakeSecret);
-            byte[] array9 = CipherSuite.ComputeRecordMac(suite.GetMacId(), clientHandshakeSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
+            byte[] array9 = CipherSuite.HkdfExpandLabel(suite.GetMacId(), clientHandshakeSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
             TraceBytes("Tls13_ClientHandshakeKey", array9);
-            byte[] clientIv = CipherSuite.ComputeRecordMac(suite.GetMacId(), clientHandshakeSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
+            byte[] clientIv = CipherSuite.HkdfExpandLabel(suite.GetMacId(), clientHandshakeSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
             TraceBytes("Tls13_ClientHandshakeIV", clientIv);
             pendingParams.ClientHandshakeKey = array9;
             pendingParams.ClientHandshakeIv = clientIv;
-            byte[] array10 = CipherSuite.ComputeRecordMac(suite.GetMacId(), serverHandshakeSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
+            byte[] array10 = CipherSuite.HkdfExpandLabel(suite.GetMacId(), serverHandshakeSecret, StringHelper.GetBytes("key"), PdfConstants.EmptyBytes, suite.GetKeyLength(), TlsConstants.LabelPrefix);
             TraceBytes("Tls13_ServerHandshakeKey", array10);
-            byte[] serverIv = CipherSuite.ComputeRecordMac(suite.GetMacId(), serverHandshakeSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
+            byte[] serverIv = CipherSuite.HkdfExpandLabel(suite.GetMacId(), serverHandshakeSecret, StringHelper.GetBytes("iv"), PdfConstants.EmptyBytes, suite.GetIvLength(), TlsConstants.LabelPrefix);
             TraceBytes("Tls13_ServerHandshakeIV", serverIv);
-            byte[] derivedSecret = CipherSuite.ComputeRecordMacDefault(suite.GetMacId(), array7, TlsConstants.DerivedLabel, array5, TlsConstants.LabelPrefix);
+            byte[] derivedSecret = CipherSuite.DeriveSecret(suite.GetMacId(), array7, TlsConstants.DerivedLabel, array5, TlsConstants.LabelPrefix);
             pendingParams.MasterSecret = CipherSuite.HmacOf(suite.GetMacId(), derivedSecret, array2);
             TraceBytes("MasterSecret", pendingParams.MasterSecret);
             pendingParams.SetClientKeys(array9, clientIv);
             pendingParams.SetServerKeys(array10, serverIv);
-            byte[] clientFinishedKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), clientHandshakeSecret, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
+            byte[] clientFinishedKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), clientHandshakeSecret, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
             TraceBytes("client_finished_key", clientFinishedKey);
-            byte[] serverFinishedKey = CipherSuite.ComputeRecordMac(suite.GetMacId(), serverHandshakeSecret, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
+            byte[] serverFinishedKey = CipherSuite.HkdfExpandLabel(suite.GetMacId(), serverHandshakeSecret, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, suite.GetMacDigestSize(), TlsConstants.LabelPrefix);
             TraceBytes("server_finished_key", serverFinishedKey);
             pendingParams.ClientFinishedKey = clientFinishedKey;
             pendingParams.SetMacKeys(clientFinishedKey, serverFinishedKey);
@@ -3770,7 +3770,7 @@ namespace PdfSigning2
                 try
                 {
                     byte[] seed = currentParams.HashHandshake(handshakeMessages.ToArray());
-                    currentParams.ResumptionMasterSecret = CipherSuite.ComputeRecordMacDefault(currentParams.ReadState.cipher.GetMacId(), currentParams.MasterSecret, TlsConstants.ResMasterLabel, seed, TlsConstants.LabelPrefix);
+                    currentParams.ResumptionMasterSecret = CipherSuite.DeriveSecret(currentParams.ReadState.cipher.GetMacId(), currentParams.MasterSecret, TlsConstants.ResMasterLabel, seed, TlsConstants.LabelPrefix);
                 }
                 catch (Exception ex)
                 {
@@ -5403,11 +5403,11 @@ namespace PdfSigning2
             TraceBytes("CalcPSKBinder ResumptionSecret", c);
             TraceBytes("CalcPSKBinder Nonce", d);
             PacketBuffer truncated = new PacketBuffer(a, 0, a.Length - (3 + b.GetMacDigestSize()));
-            byte[] array = CipherSuite.ComputeRecordMac(b.GetMacId(), c, TlsConstants.ResumptionLabel, d, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
+            byte[] array = CipherSuite.HkdfExpandLabel(b.GetMacId(), c, TlsConstants.ResumptionLabel, d, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
             byte[] array2 = CipherSuite.HmacOf(b.GetMacId(), new byte[b.GetMacDigestSize()], array);
-            byte[] binderKey = CipherSuite.ComputeRecordMacDefault(b.GetMacId(), array2, TlsConstants.ResumptionBinderLabel, CryptoProvider.ComputeHash(b.GetMacName(), PdfConstants.EmptyBytes), TlsConstants.LabelPrefix);
+            byte[] binderKey = CipherSuite.DeriveSecret(b.GetMacId(), array2, TlsConstants.ResumptionBinderLabel, CryptoProvider.ComputeHash(b.GetMacName(), PdfConstants.EmptyBytes), TlsConstants.LabelPrefix);
             byte[] transcriptHash = CryptoProvider.ComputeHash(b.GetMacName(), truncated.ToArray());
-            byte[] finishedKey = CipherSuite.ComputeRecordMac(b.GetMacId(), binderKey, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
+            byte[] finishedKey = CipherSuite.HkdfExpandLabel(b.GetMacId(), binderKey, TlsConstants.FinishedLabel, PdfConstants.EmptyBytes, b.GetMacDigestSize(), TlsConstants.LabelPrefix);
             CryptoProvider hmac = new CryptoProvider();
             hmac.InitializeHmac(CipherSuite.GetHmacName(b.GetMacId()), finishedKey);
             hmac.AppendHmacData(transcriptHash, true);
