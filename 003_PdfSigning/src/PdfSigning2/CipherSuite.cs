@@ -590,24 +590,24 @@ namespace PdfSigning2 {
             return names;
         }
 
-        public static string FilterSuiteNames(string a) {
-            StringBuilder b = new StringBuilder();
-            ObjectList c = GetAllowedSuiteNames();
-            if (a.IndexOf("*", StringComparison.Ordinal) == -1) {
-                string[] d = StringHelper.SplitKeepEmpty(a, ";", true);
-                for (int i = 0; i < d.Length; i++) {
-                    if (c.Contains(d[i])) {
-                        if (b.Length > 0) b.Append(";");
-                        b.Append(d[i]);
+        public static string FilterSuiteNames(string requested) {
+            StringBuilder result = new StringBuilder();
+            ObjectList allowed = GetAllowedSuiteNames();
+            if (requested.IndexOf("*", StringComparison.Ordinal) == -1) {
+                string[] names = StringHelper.SplitKeepEmpty(requested, ";", true);
+                for (int i = 0; i < names.Length; i++) {
+                    if (allowed.Contains(names[i])) {
+                        if (result.Length > 0) result.Append(";");
+                        result.Append(names[i]);
                     }
                 }
             } else {
-                for (int i = 0; i < c.Count; i++) {
-                    if (i > 0) b.Append(";");
-                    b.Append(c[i]);
+                for (int i = 0; i < allowed.Count; i++) {
+                    if (i > 0) result.Append(";");
+                    result.Append(allowed[i]);
                 }
             }
-            return b.ToString();
+            return result.ToString();
         }
 
         static CipherSuite() {
@@ -987,22 +987,22 @@ namespace PdfSigning2 {
             }
         }
 
-        public void SetRandoms(byte[] a, byte[] b) {
-            clientRandom = a;
-            serverRandom = b;
+        public void SetRandoms(byte[] client, byte[] server) {
+            clientRandom = client;
+            serverRandom = server;
         }
 
         public byte[] GetClientRandom() {
             return clientRandom;
         }
-        public void SetMacSecret(byte[] a) {
-            hmac.InitializeHmac(GetHmacName(macId), a);
-            macSecret = a;
+        public void SetMacSecret(byte[] secret) {
+            hmac.InitializeHmac(GetHmacName(macId), secret);
+            macSecret = secret;
         }
 
         // Use this for key expansion in TLSV1_3
-        public void SetMasterSecret(byte[] a) {
-            masterSecret = a;
+        public void SetMasterSecret(byte[] secret) {
+            masterSecret = secret;
         }
         public byte[] GetMasterSecret() {
             return masterSecret;
@@ -1065,8 +1065,8 @@ namespace PdfSigning2 {
             return macId;
         }
 
-        public static string GetHmacName(int a) {
-            switch (a) {
+        public static string GetHmacName(int hashId) {
+            switch (hashId) {
                 case KexRsa:
                     return "HMACMD5";
                 case KexRsaExport:
@@ -1080,9 +1080,9 @@ namespace PdfSigning2 {
             }
         }
 
-        public byte[] ComputeHmac(byte[] a) {
+        public byte[] ComputeHmac(byte[] data) {
             hmac.FinalizeProvider();
-            hmac.AppendHmacData(a, true);
+            hmac.AppendHmacData(data, true);
             return hmac.FinishHmac();
         }
 
@@ -1105,14 +1105,14 @@ namespace PdfSigning2 {
         }
 
         // this thing applies a cipher -- 
-        public byte[] Decrypt(byte[] a) {
+        public byte[] Decrypt(byte[] data) {
             if (cipher.IsUninitialized()) {
                 cipher.InitializeSymmetric(cipherName, clientRandom, serverRandom, false, CipherMode.CBC, PaddingMode.None);
             }
             if (IsAead()) {
-                return cipher.EncryptFinal(a, 0, a.Length, true);
+                return cipher.EncryptFinal(data, 0, data.Length, true);
             }
-            return cipher.EncryptBlocks(a, 0, a.Length, false);
+            return cipher.EncryptBlocks(data, 0, data.Length, false);
         }
 
         public byte[] Encrypt(byte[] a) {
@@ -1174,10 +1174,10 @@ namespace PdfSigning2 {
             return false;
         }
 
-        public int GetRecordIvSize(int a) {
-            if (a == 0x0303
-                        || SecurityParameters.IsTls13Version((short)(a & 0xFFFF))
-                        || (a & 0xFFFF) == 0xFEFD
+        public int GetRecordIvSize(int version) {
+            if (version == 0x0303
+                        || SecurityParameters.IsTls13Version((short)(version & 0xFFFF))
+                        || (version & 0xFFFF) == 0xFEFD
                 ) {
                 return recordIvSize;
             }
@@ -1398,8 +1398,8 @@ namespace PdfSigning2 {
             return false;
         }
 
-        public static byte[] HmacOf(int a, byte[] b, byte[] c) {
-            return CryptoProvider.ComputeHmac(GetHmacName(a), b, c);
+        public static byte[] HmacOf(int hashId, byte[] key, byte[] data) {
+            return CryptoProvider.ComputeHmac(GetHmacName(hashId), key, data);
         }
 
 
@@ -1456,16 +1456,16 @@ namespace PdfSigning2 {
             return HkdfExpandLabel(hashId, secret, label, context, CryptoProvider.GetHmacSizeByName(GetHmacName(hashId)), prefix);
         }
 
-        public static bool IsEcdhSuiteId(int a) {
+        public static bool IsEcdhSuiteId(int id) {
             return (
-    (a >= 0xC001 && a <= 0xC019)
- || (a >= 0xC023 && a <= 0xC032)
+    (id >= 0xC001 && id <= 0xC019)
+ || (id >= 0xC023 && id <= 0xC032)
             );
         }
 
-        public static bool ContainsEcdhSuite(int[] a) {
-            for (int i = 0; i < a.Length; i++)
-                if (IsEcdhSuiteId(a[i])) return true;
+        public static bool ContainsEcdhSuite(int[] ids) {
+            for (int i = 0; i < ids.Length; i++)
+                if (IsEcdhSuiteId(ids[i])) return true;
             return false;
         }
     }
