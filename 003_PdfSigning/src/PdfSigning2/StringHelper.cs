@@ -543,17 +543,17 @@ namespace PdfSigning2
         /// </summary>
         internal static byte[] EncodeArmored(byte[] data, string label, int dashes, int lineLength, string headers)
         {
-            string d = new string('-', dashes);
-            string sp = dashes == 4 ? " " : "";
+            string dashRun = new string('-', dashes);
+            string space = dashes == 4 ? " " : "";
             StringBuilder sb = new StringBuilder();
-            sb.Append(d).Append(sp).Append("BEGIN ").Append(label).Append(sp).Append(d).Append("\r\n");
+            sb.Append(dashRun).Append(space).Append("BEGIN ").Append(label).Append(space).Append(dashRun).Append("\r\n");
             if (!string.IsNullOrEmpty(headers)) {
                 if (dashes == 4 && headers.IndexOf(':') < 0) sb.Append("Comment: \"").Append(headers).Append("\"\r\n");
                 else sb.Append(headers);
             }
             string body = Convert.ToBase64String(data ?? new byte[0]);
             if (body.Length > 0) sb.Append(WrapLines(body, lineLength > 0 ? lineLength : 64, "\r\n")).Append("\r\n");
-            sb.Append(d).Append(sp).Append("END ").Append(label).Append(sp).Append(d).Append("\r\n");
+            sb.Append(dashRun).Append(space).Append("END ").Append(label).Append(space).Append(dashRun).Append("\r\n");
             return Latin1.GetBytes(sb.ToString());
         }
         internal static byte[] EncodeSsh2Pem(byte[] data, string label, int dashes, int lineLength, string headers) { return EncodeArmored(data, label, dashes, lineLength, headers); }
@@ -604,9 +604,9 @@ namespace PdfSigning2
         {
             StringBuilder sb = new StringBuilder(text.Length);
             foreach (string line in text.Split('\n')) {
-                string l = line.Trim();
-                if (l.StartsWith("-----", StringComparison.Ordinal) || l.IndexOf(':') >= 0) continue;
-                sb.Append(l);
+                string trimmed = line.Trim();
+                if (trimmed.StartsWith("-----", StringComparison.Ordinal) || trimmed.IndexOf(':') >= 0) continue;
+                sb.Append(trimmed);
             }
             return sb.ToString();
         }
