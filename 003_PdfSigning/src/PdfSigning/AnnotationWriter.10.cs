@@ -15,7 +15,7 @@ namespace PdfSigning
 				   int version = await Source.GetIntAsync("V", 0, false);
    encryptionAlgorithm = version;
    string filter= await Source.GetTextOrAsync("Filter", "", false);
-   userPassword = filter;
+   FilterName = filter;
    keyBits = await Source.GetIntAsync("Length", 40, false);
    List<PdfObject> roots = new List<PdfObject>();
    List<PdfObject> collected= new List<PdfObject>();
@@ -23,7 +23,7 @@ namespace PdfSigning
    await MergeObjectListsAsync(roots, collected);
    for (int h = 0; h < collected.Count; h++)
   {
- decryptedObjects.Add(collected[h]);
+ excludedObjects.Add(collected[h]);
   }
    collected = null;
 
@@ -40,13 +40,13 @@ namespace PdfSigning
   if (filterEntry == null)
   {
  RoutePath filterName = RoutePath.Create(Context.Document);
-  if (userPassword.Length == 0)
+  if (FilterName.Length == 0)
   {
    filterName.SetPath(GetStreamFilterName());
   }
   else
   {
-   filterName.SetPath(userPassword);
+   filterName.SetPath(FilterName);
   }
  await Dictionary.AddEntryAsync("Filter", filterName);
   }
@@ -102,13 +102,13 @@ namespace PdfSigning
 
 		 private async Task ApplyFilterAsync(ConfigNode Dictionary)
 		 {
-			if (userPassword.Length == 0)
+			if (FilterName.Length == 0)
 			{
  await Dictionary.SetTextAsync("Filter", GetStreamFilterName(), true);
 			}
 			else
 			{
- await Dictionary.SetTextAsync("Filter", userPassword, true);
+ await Dictionary.SetTextAsync("Filter", FilterName, true);
 			}
 		 }
 

@@ -399,9 +399,9 @@ namespace PdfSigning
                             state = 1;
                             break;
                         default:
-                            // A reference already in decryptedObjects counts as a match at once,
+                            // A reference already in excludedObjects counts as a match at once,
                             // and no lookups are made.
-                            if (owner.decryptedObjects.Contains(this.Reference))
+                            if (owner.excludedObjects.Contains(this.Reference))
                             {
                                 result = true;
                                 finished = true;

@@ -110,7 +110,7 @@ namespace PdfSigning
                 return;
 
             //Avoid infinite loop
-            if (decryptedObjects.IndexOf(source) >= 0)
+            if (excludedObjects.IndexOf(source) >= 0)
                 return;
 
             byte[] data = await source.ExtractStreamContentAsync();

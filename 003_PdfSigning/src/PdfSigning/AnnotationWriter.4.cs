@@ -467,9 +467,9 @@ internal partial class AnnotationWriter : DocumentBase
                             // The prefix bytes are set before the check for objects already
                             // handled, so even a skipped stream gets them.
                             Document.SetPrefixBytes(SecurityProviderBase.CrLfBytes);
-                            // A stream already listed in decryptedObjects is not encrypted a
+                            // A stream already listed in excludedObjects is not encrypted a
                             // second time.
-                            if (owner.decryptedObjects.IndexOf(Document) >= 0)
+                            if (owner.excludedObjects.IndexOf(Document) >= 0)
                             {
                                 finished = true;
                                 break;

@@ -28,7 +28,7 @@ namespace PdfSigning
 
 		public Certificate2 Resolver;
 
-		private List<PdfObject> decryptedObjects = new List<PdfObject>();
+		private List<PdfObject> excludedObjects = new List<PdfObject>();
 
 		private List<PdfObject> processedObjects = new List<PdfObject>();
 
@@ -38,7 +38,7 @@ namespace PdfSigning
 
 		private int stringFilterMethod = 4;
 
-		protected internal string userPassword = "";
+		protected internal string FilterName = "";
 
 		public bool encryptMetadata = true;
 
@@ -66,7 +66,7 @@ namespace PdfSigning
 
 		public virtual void ClearDecryptedCache()
 		{
-			decryptedObjects.Clear();
+			excludedObjects.Clear();
 		}
 
 		/// <summary>
@@ -97,9 +97,9 @@ namespace PdfSigning
 			}
 		}
 
-		public void SetUserPassword(string password)
+		public void SetFilterName(string name)
 		{
-			userPassword = password;
+			FilterName = name;
 		}
 
 		public void OnDictionaryRead(ConfigNode dictionary, int mode)
@@ -369,9 +369,9 @@ namespace PdfSigning
 			{
 				return;
 			}
-			// An object already in decryptedObjects is skipped, which prevents decrypting it
+			// An object already in excludedObjects is skipped, which prevents decrypting it
 			// twice.
-			if (decryptedObjects.IndexOf(stream) >= 0)
+			if (excludedObjects.IndexOf(stream) >= 0)
 			{
 				return;
 			}
@@ -448,7 +448,7 @@ namespace PdfSigning
 
 		private bool IsCrossReferenceObject(PdfString value)
 		{
-			if (decryptedObjects.Contains(value))
+			if (excludedObjects.Contains(value))
 			{
 				return true;
 			}

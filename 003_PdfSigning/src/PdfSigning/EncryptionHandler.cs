@@ -242,10 +242,10 @@ namespace PdfSigning {
             await dictionary.SetIntAsync("V", version, false);
             await dictionary.SetIntAsync("Length", keyLength, false);
 
-            if (userPassword.Length == 0) {
+            if (FilterName.Length == 0) {
                 await dictionary.SetTextAsync("Filter", "nsoftware.SecurePDF.Encrypt", false);
             } else {
-                await dictionary.SetTextAsync("Filter", userPassword, false);
+                await dictionary.SetTextAsync("Filter", FilterName, false);
             }
 
             if (subFilterCode == 4) {

@@ -845,9 +845,9 @@ namespace PdfSigning {
             _4oG(reference, document.GetAnnotationCount(), signer.Tracker);
         }
 
-        private void ApplyReason(AnnotationWriter writer) {
+        private void ApplyFilterName(AnnotationWriter writer) {
             if (description.Length > 0) {
-                writer.SetUserPassword(description);
+                writer.SetFilterName(description);
             }
         }
 

@@ -62,7 +62,7 @@ namespace PdfSigning {
                 SignatureField.ErrorCode = this.retryCount;
                 SignatureField.IsSigned = this.maxRetries == 2;
                 SignatureField.PageIndex = this.priority;
-                this.ApplyReason(handler);
+                this.ApplyFilterName(handler);
                 await SignatureField.FinalizeSignatureAsync();
                 return;
             }
