@@ -102,11 +102,11 @@ internal partial class ClientHandshake : IStreamBuffer
         TlsBuffer c = new TlsBuffer();
         c.WriteUInt16(0);
         c.WriteUInt8(1); // ClientHello
-        pendingContext.CipherSuite = GetMaxSupportedVersion();
-        c.WriteVersion(pendingContext.CipherSuite);
+        pendingContext.ClientVersion = GetMaxSupportedVersion();
+        c.WriteVersion(pendingContext.ClientVersion);
         RaiseStatus(DescribeEnabledVersions());
 
-        int[] suites = CipherSuite.GetSupportedIds(hostnameFilter, pendingContext.CipherSuite, secureRenegotiation, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
+        int[] suites = CipherSuite.GetSupportedIds(hostnameFilter, pendingContext.ClientVersion, allowWeakCiphers, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
 
         var legacy_session = pendingContext.SessionId;
         // A null session id is sent as an empty one, which gives a zero session-id length.
@@ -158,12 +158,12 @@ internal partial class ClientHandshake : IStreamBuffer
             pendingContext = CreateClientContext();
         }
 
-        pendingContext.CipherSuite = GetMaxSupportedVersion();
+        pendingContext.ClientVersion = GetMaxSupportedVersion();
 
         // ProtocolVersion is left alone when server keys are in use or during renegotiation.
-        if (!useServerKeys && !pendingContext.IsRenegotiating) pendingContext.ProtocolVersion = pendingContext.CipherSuite;
+        if (!useServerKeys && !pendingContext.IsRenegotiating) pendingContext.ProtocolVersion = pendingContext.ClientVersion;
 
-        cipherSuites = CipherSuite.GetSupportedIds(hostnameFilter, 772, secureRenegotiation, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
+        cipherSuites = CipherSuite.GetSupportedIds(hostnameFilter, 772, allowWeakCiphers, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
         RaiseStatus(DescribeEnabledVersions());
         RaiseStatus(DescribeCipherSuites(cipherSuites));
         incomingFragments.Clear();
@@ -174,7 +174,7 @@ internal partial class ClientHandshake : IStreamBuffer
         if (HasResumableSession() && cryptoProvider.GetCertificate().Length != 0 && cryptoProvider.HasTicket())
             PrepareResumptionBinders();
 
-        var m = BuildClientHello();
+        var m = BuildClientHello13();
         if (debugEnabled)
             WriteHexDump("ClientHello", m.ToArray());
 
@@ -189,13 +189,13 @@ internal partial class ClientHandshake : IStreamBuffer
         handshakeMessages = new TlsBuffer();
 
         pendingContext = CreateClientContext();
-        pendingContext.CipherSuite = GetMaxSupportedVersion();
-        pendingContext.ProtocolVersion = pendingContext.CipherSuite;
-        cipherSuites = CipherSuite.GetSupportedIds(hostnameFilter, pendingContext.CipherSuite, secureRenegotiation, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
+        pendingContext.ClientVersion = GetMaxSupportedVersion();
+        pendingContext.ProtocolVersion = pendingContext.ClientVersion;
+        cipherSuites = CipherSuite.GetSupportedIds(hostnameFilter, pendingContext.ClientVersion, allowWeakCiphers, protocolOptions, SecurityProviderBase.UseFipsCompliantApi);
         RaiseStatus(DescribeEnabledVersions());
         RaiseStatus(DescribeCipherSuites(cipherSuites));
 
-        var m = BuildServerHello();
+        var m = BuildClientHello();
         if (debugEnabled)
             WriteHexDump("ClientHello", m.ToArray());
 

@@ -28,9 +28,9 @@ internal async Task SendClientKeyExchangeAsync()
 {byte[] PreMasterSecret;
 PreMasterSecret = CryptoEngine.GenerateRandomBytes(MasterSecretLength);
 // The first two bytes of the random secret are overwritten with the version offered in the
-// ClientHello (held in CipherSuite), high byte first; for example, 0x0303 gives 0x03 then 0x03.
-PreMasterSecret[0] = (byte)(pendingContext.CipherSuite >> 8);
-PreMasterSecret[1] = (byte)(pendingContext.CipherSuite & 0xFF);
+// ClientHello (held in ClientVersion), high byte first; for example, 0x0303 gives 0x03 then 0x03.
+PreMasterSecret[0] = (byte)(pendingContext.ClientVersion >> 8);
+PreMasterSecret[1] = (byte)(pendingContext.ClientVersion & 0xFF);
 TlsBuffer message;
 message = CreateMessageHeader(16);
 byte[] encryptedSecret;

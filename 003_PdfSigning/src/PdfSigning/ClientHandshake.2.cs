@@ -609,8 +609,8 @@ namespace PdfSigning {
 			}
 			// The version bytes are taken from the high and low byte of the CipherSuite field,
 			// which holds the negotiated version here. For example, 0x0303 gives 3 and 3.
-			short majorVersion = (byte)(pendingContext.CipherSuite >> 8);
-			short minorVersion = (byte)(pendingContext.CipherSuite & 255);
+			short majorVersion = (byte)(pendingContext.ClientVersion >> 8);
+			short minorVersion = (byte)(pendingContext.ClientVersion & 255);
 			if (preMaster == null || preMaster[0] != majorVersion || preMaster[1] != minorVersion) {
 				preMaster = CryptoEngine.GenerateRandomBytes(MasterSecretLength);
 				RaiseStatus("Failed to decrypt Client RSA pre-master-secret, generating new random one");
@@ -732,9 +732,9 @@ namespace PdfSigning {
 		/// suite list, and one null compression method. An empty session id is written as a single
 		/// zero length byte.
 		/// </summary>
-		private TlsBuffer BuildServerHello() {
+		private TlsBuffer BuildClientHello() {
 			TlsBuffer message = CreateMessageHeader(1);
-			message.WriteVersion(pendingContext.CipherSuite);
+			message.WriteVersion(pendingContext.ClientVersion);
 			message.WriteBytes(pendingContext.ClientRandom);
 			if (pendingContext.SessionId != null) {
 				message.WriteByte(pendingContext.SessionId.Length);
@@ -761,10 +761,10 @@ namespace PdfSigning {
 		/// Builds the TLS 1.3 ClientHello. Version 772 is always offered first, and older versions
 		/// follow in descending order according to the version masks.
 		/// </summary>
-		private TlsBuffer BuildClientHello() {
+		private TlsBuffer BuildClientHello13() {
 			TlsBuffer message = CreateMessageHeader(1);
 			ClientHello hello = new ClientHello();
-			hello.Version = pendingContext.CipherSuite;
+			hello.Version = pendingContext.ClientVersion;
 			hello.Random = pendingContext.ClientRandom;
 			hello.SessionId = pendingContext.SessionId;
 			hello.CipherSuites = cipherSuites;
@@ -846,7 +846,7 @@ namespace PdfSigning {
 			}
 			// Extension 45 (psk_key_exchange_modes) with mode 1 requests PSK together with DHE.
 			hello.Extensions.Add(new TlsExtension(45, new byte[1] { 1 }, 1));
-			if (IsIpAddress(targetHost)) {
+			if (IsHostName(targetHost)) {
 				TlsExtension serverNameExtension = new TlsExtension();
 				serverNameExtension.SetServerName(targetHost);
 				hello.Extensions.Add(serverNameExtension);

@@ -15,7 +15,7 @@ namespace PdfSigning {
     internal partial class ClientHandshake : IStreamBuffer {
         private TlsBuffer BuildExtensions() {
             TlsBuffer extensions = new TlsBuffer();
-            if (IsIpAddress(targetHost)) {
+            if (IsHostName(targetHost)) {
                 byte[] hostBytes = StringUtil.ToAsciiBytes(targetHost);
                 extensions.WriteUInt16(0);
                 // The extension length is 2 (list length) + 1 (name type) + 2 (name length) +
@@ -722,7 +722,7 @@ namespace PdfSigning {
                 obfuscatedTicketAge = cryptoProvider.GetTicketAge();
                 // The hello is built twice. The first pass, with the placeholder binder, is
                 // hashed; the real binder then replaces the placeholder in emptyBytes.
-                TlsBuffer hello = BuildClientHello();
+                TlsBuffer hello = BuildClientHello13();
                 WriteRecordHeader(hello);
                 // Binder inputs come from the stored session: its master secret is the resumption
                 // secret and its ticket is the nonce.
@@ -836,7 +836,7 @@ namespace PdfSigning {
             stream.Write(line, 0, line.Length);
             stream.Close();
         }
-        internal static bool IsIpAddress(string host) {
+        internal static bool IsHostName(string host) {
             if (host == null || host.Length == 0) {
                 return false;
             }

@@ -43,7 +43,7 @@ namespace PdfSigning
 						for (int j = 0; j < groupNames.Length; j++) { if (SecurityProviderBase.UseFipsCompliantApi && !SupportedGroupNames.Contains(groupNames[j])) continue; if (TlsConstants.GetGroupId(groupNames[j]) == groupId) { requestedGroups.Add(groupId); break; } }
 					}
 				}
-				cipherSuite = CipherSuite.SelectSuite(clientHello.CipherSuites, clientOptions, requestedGroups, hostnameFilter, isClientSide, secureRenegotiation, true, negotiatedVersion);
+				cipherSuite = CipherSuite.SelectSuite(clientHello.CipherSuites, clientOptions, requestedGroups, hostnameFilter, isClientSide, allowWeakCiphers, true, negotiatedVersion);
 				// 772 is 0x0304, the TLS 1.3 wire value. A suite whose minimum version is lower
 				// sends the flow down the older key-exchange path.
 				if (cipherSuite != null && cipherSuite.GetMinProtocolVersion() != 772) useServerKeys = false;
@@ -73,7 +73,7 @@ namespace PdfSigning
 			// An existing context is reused only while it is renegotiating; otherwise each
 			// greeting starts from a fresh one.
 			if (pendingContext == null || pendingContext.IsRenegotiating == false) pendingContext = CreateClientContext();
-			pendingContext.CipherSuite = (short)clientHello.Version;
+			pendingContext.ClientVersion = (short)clientHello.Version;
 			pendingContext.ProtocolVersion = negotiatedVersion;
 			pendingContext.ClientRandom = clientHello.Random;
 			byte[] sessionId = clientHello.SessionId;

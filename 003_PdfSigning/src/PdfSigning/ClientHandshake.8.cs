@@ -279,7 +279,7 @@ namespace PdfSigning
             }
             // Suite selection runs after the possible certificate change, because the chosen suite
             // depends on the certificate's key.
-            CipherSuite suite = CipherSuite.SelectSuite(suites, this.clientOptions, groups, this.hostnameFilter, this.isClientSide, this.secureRenegotiation, false, version);
+            CipherSuite suite = CipherSuite.SelectSuite(suites, this.clientOptions, groups, this.hostnameFilter, this.isClientSide, this.allowWeakCiphers, false, version);
             if (suite == null)
             {
                 await this.SendAlertAsync(2, 40);

@@ -30,11 +30,11 @@ namespace PdfSigning
 			keyParams._MWg(reader._fQf(reader._FCH()));
 			keyParams._sb(reader._fQf(reader._FCH()));
 			keyParams._5wb(reader._fQf(reader._FCH()));
-			// Unless weak keys are allowed (secureRenegotiation holds the allow-weak-DH-keys
+			// Unless weak keys are allowed (allowWeakCiphers holds the allow-weak-DH-keys
 			// setting), a prime shorter than 1024 bits (for example 128 bytes * 8 = 1024 passes,
 			// 127 bytes = 1016 fails) is fatal: alert level 2 is sent before the exception, so the
 			// peer learns why the handshake ends.
-			bool flag = !this.secureRenegotiation && keyParams._mNc().Length * 8 < 1024;
+			bool flag = !this.allowWeakCiphers && keyParams._mNc().Length * 8 < 1024;
 			if (flag)
 			{
 				await this.SendAlertAsync(2, 47);
@@ -403,7 +403,7 @@ namespace PdfSigning
 				array[i] = reader._2YG();
 			}
 			this.RaiseStatus(ClientHandshake.DescribeCipherSuites(array));
-			CipherSuite cipherSuite = CipherSuite.SelectSuite(array, this.clientOptions, null, this.hostnameFilter, this.isClientSide, this.secureRenegotiation, false, num2);
+			CipherSuite cipherSuite = CipherSuite.SelectSuite(array, this.clientOptions, null, this.hostnameFilter, this.isClientSide, this.allowWeakCiphers, false, num2);
 			bool flag2 = cipherSuite == null;
 			if (flag2)
 			{

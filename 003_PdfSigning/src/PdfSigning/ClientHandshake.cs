@@ -115,7 +115,7 @@ namespace PdfSigning
 
         private bool established;
 
-        private bool secureRenegotiation;
+        private bool allowWeakCiphers;
 
         private bool sendClientCertificate;
 
@@ -445,14 +445,14 @@ namespace PdfSigning
             return certificateIssuer;
         }
 
-        public bool IsSecureRenegotiation()
+        public bool GetAllowWeakCiphers()
         {
-            return secureRenegotiation;
+            return allowWeakCiphers;
         }
 
-        public void SetSecureRenegotiation(bool value)
+        public void SetAllowWeakCiphers(bool value)
         {
-            secureRenegotiation = value;
+            allowWeakCiphers = value;
         }
 
         public int GetMinimumKeyBits()

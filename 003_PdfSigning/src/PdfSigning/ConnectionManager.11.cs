@@ -122,7 +122,7 @@ namespace PdfSigning {
                 ((ClientHandshake)securityStream).SetLegacyGroups(tlsPreferredGroups);
                 ((ClientHandshake)securityStream).SetCertificateFile(alpnSetting);
                 ((ClientHandshake)securityStream).SetSessionTicket(sessionTicket);
-                ((ClientHandshake)securityStream).SetSecureRenegotiation(secureRenegotiation);
+                ((ClientHandshake)securityStream).SetAllowWeakCiphers(allowWeakDhKeys);
                 ((ClientHandshake)securityStream).SetMinimumKeyBits(maxBufferSize);
                 ((ClientHandshake)securityStream).SetHostNameOverride(caBundlePaths);
                 ((ClientHandshake)securityStream).SetResumeSession(resumeSession);

@@ -12,7 +12,7 @@ namespace PdfSigning
 		public bool ExtendedMasterSecretUsed;
 		public int[] SupportedGroups;
 		public short ProtocolVersion;
-		public short CipherSuite;
+		public short ClientVersion;
 		public byte[] SessionId;
 		public byte[] ServerRandom;
 		public byte[] ClientRandom;
@@ -277,7 +277,7 @@ namespace PdfSigning
 		public void CopyFrom(TlsContext other)
 		{
 			ClientRandom = other.ClientRandom;
-			CipherSuite = other.CipherSuite;
+			ClientVersion = other.ClientVersion;
 			ExtendedMasterSecretUsed = other.ExtendedMasterSecretUsed;
 			SupportedGroups = other.SupportedGroups;
 			ServerRandom = other.ServerRandom;

@@ -4034,7 +4034,7 @@ namespace PdfSigning2
                 hello.Extensions.Add(cookieExtension);
             }
             hello.Extensions.Add(new TlsExtension(45, new byte[] { 1 }, 1));
-            if (IsIpAddress(hostName))
+            if (IsHostName(hostName))
             {
                 TlsExtension serverNameExtension = new TlsExtension();
                 serverNameExtension.SetServerName(hostName);
@@ -4096,7 +4096,7 @@ namespace PdfSigning2
         private PacketBuffer BuildClientHelloExtensions()
         {
             PacketBuffer extensions = new PacketBuffer();
-            if (IsIpAddress(hostName))
+            if (IsHostName(hostName))
             {
                 byte[] array = StringHelper.ToAsciiBytes(hostName);
                 extensions.WriteUInt16(0);
@@ -5495,7 +5495,7 @@ namespace PdfSigning2
             fileStream.Close();
         }
 
-        internal static bool IsIpAddress(string a)
+        internal static bool IsHostName(string a)
         {
             if (a == null || a.Length == 0)
             {
