@@ -47,7 +47,7 @@ namespace PdfSigning
 				LargestReceivedTime = Clock.Now2();
 			}
 			bool isNew = ReceivedRanges.AddPacketNumber(packetNumber);
-			bool needsAck = packet.ContainsAckFrame();
+			bool needsAck = packet.HasAckElicitingFrame();
 			if (isNew & needsAck)
 			{
 				AckPending = true;

@@ -72,7 +72,7 @@ namespace PdfSigning
 			return -1;
 		}
 
-		public bool ContainsAckFrame()
+		public bool HasAckElicitingFrame()
 		{
 			for (int a = 0; Frames != null && a < Frames.Count; ++a)
 			{

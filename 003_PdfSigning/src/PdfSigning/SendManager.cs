@@ -32,7 +32,7 @@ namespace PdfSigning
 		{
 			// Packets that fail the ack-frame check, or that have a negative level, are not
 			// tracked at all.
-			if (!packet.ContainsAckFrame() || packet.GetEncryptionLevel() < 0)
+			if (!packet.HasAckElicitingFrame() || packet.GetEncryptionLevel() < 0)
 			{
 				return;
 			}

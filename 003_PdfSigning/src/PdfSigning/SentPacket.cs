@@ -26,7 +26,7 @@ namespace PdfSigning
 			// The field takes the encoded length, and IsInFlight takes the ack-frame check.
 			EncryptionLevel = packet.GetEncodedLength();
 			IsAckEliciting = packet.IsAckEliciting();
-			IsInFlight = packet.ContainsAckFrame();
+			IsInFlight = packet.HasAckElicitingFrame();
 		}
 
 		public bool IsCryptoPacket()
