@@ -91,7 +91,7 @@ internal class CachedSession
 		return EncodeSessionId(_sessionId);
 	}
 
-	public bool IsExpired()
+	public bool IsValid()
 	{
 		if (_certificate.Length != 0)
 		{

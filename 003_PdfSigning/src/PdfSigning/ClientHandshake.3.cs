@@ -434,7 +434,7 @@ namespace PdfSigning {
             }
             // A stored session is reused only when resumption is enabled and the provider matches
             // the target host.
-            if (cryptoProvider != null && cryptoProvider.IsExpired() && resumeSessionEnabled && cryptoProvider.MatchesHost(targetHost)) {
+            if (cryptoProvider != null && cryptoProvider.IsValid() && resumeSessionEnabled && cryptoProvider.MatchesHost(targetHost)) {
                 context.SessionId = cryptoProvider.GetSessionId();
                 context.ServerRandom = cryptoProvider.GetMasterSecret();
                 RaiseStatus("Resuming previous SSL session.");
@@ -708,7 +708,7 @@ namespace PdfSigning {
             return machine.Builder.Task;
         }
         private bool HasResumableSession() {
-            return resumeSessionEnabled && cryptoProvider != null && cryptoProvider.IsExpired();
+            return resumeSessionEnabled && cryptoProvider != null && cryptoProvider.IsValid();
         }
         private void PrepareResumptionBinders() {
             try {

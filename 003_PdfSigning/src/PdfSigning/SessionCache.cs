@@ -38,7 +38,7 @@ internal class SessionCache
 		{
 			string key = CachedSession.EncodeSessionId(sessionId);
 			CachedSession session = (CachedSession)CoreUtilities.SyncGet(_sessions, key);
-			if (session != null && !session.IsExpired())
+			if (session != null && !session.IsValid())
 			{
 				CoreUtilities.SyncSet(_sessions, key, null);
 				session = null;
@@ -58,7 +58,7 @@ internal class SessionCache
 			CachedSession session = (CachedSession)CoreUtilities.SyncGet(_sessions, key);
 			if (session != null)
 			{
-				if (!session.IsExpired())
+				if (!session.IsValid())
 				{
 					stale.Add(key);
 				}
