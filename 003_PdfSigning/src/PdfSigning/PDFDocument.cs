@@ -1229,7 +1229,7 @@ internal partial class PdfDocument : DocumentBase {
                 // Entries flagged in use are resolved through an object stream, not by file
                 // offset. During recovery they yield null, so nothing is resolved from a table
                 // that is still being rebuilt.
-                if (entry.IsInUse ()) {
+                if (entry.IsInObjectStream ()) {
                     if (IsRecovering) {
                         return null;
                     } else {
@@ -1306,7 +1306,7 @@ internal partial class PdfDocument : DocumentBase {
             }
             PdfObject value = null;
             XrefEntry xrefEntry = Xref.GetEntry (xrefIndex);
-            if (xrefEntry.IsInUse ()) {
+            if (xrefEntry.IsInObjectStream ()) {
                 if (IsRecovering) {
                     return null;
                 } else {

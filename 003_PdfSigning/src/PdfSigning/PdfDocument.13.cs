@@ -367,7 +367,7 @@ namespace PdfSigning {
 						this.EntryCount = this.Owner.Xref.GetCount();
 						for (int i = 0; i < this.EntryCount; i++) {
 							XrefEntry xrefEntry = this.Owner.Xref.GetEntry(i);
-							if (!xrefEntry.IsInUse()) {
+							if (!xrefEntry.IsInObjectStream()) {
 								this.Entries.Add(xrefEntry);
 							}
 						}

@@ -36,7 +36,7 @@ namespace PdfSigning {
                 await PdfUtil.WriteIntegerObjectAsync(Table, Current.GetObjectNumber());
                 await PdfUtil.WriteIntegerObjectAsync(Table, 1);
                 int value;
-                if (Current.IsInUse()) {
+                if (Current.IsInObjectStream()) {
                     value = Current.GetLink();
                     // Type 2 row: a 4-byte big-endian link plus a 1-byte tag. For example, link 7
                     // with tag 3 gives 02 00 00 00 07 03.

@@ -63,7 +63,7 @@ namespace PdfSigning
 			count=Xref.GetCount();
 			for(int i=0;i<count;i++){
 				XrefEntry entry=Xref.GetEntry(i);
-				if(!entry.IsInUse()){
+				if(!entry.IsInObjectStream()){
 					if(entry.GetOffset()<=0){
 						continue;
 					}
@@ -79,7 +79,7 @@ namespace PdfSigning
 			FixDuplicateObjects(reader);
 			for(int j=0;j<count;j++){
 				XrefEntry usedEntry=Xref.GetEntry(j);
-				if(usedEntry.IsInUse()){
+				if(usedEntry.IsInObjectStream()){
 					Tile usedTile=Tile.CreateTile(this);
 					usedTile.SetPosition(usedEntry.GetObjectNumber(),usedEntry.GetGeneration());
 					usedTile.PrepareWrite();
@@ -113,7 +113,7 @@ namespace PdfSigning
 			long offset,savedPosition,objectNumber,generation,lastOffset,lastObjectNumber,lastGeneration;
 			for(int i=0;i<count;i++){
 				XrefEntry entry=Xref.GetEntry(i);
-				if(!entry.IsInUse()){
+				if(!entry.IsInObjectStream()){
 					candidates.Add(entry);
 				}
 			}
@@ -588,7 +588,7 @@ namespace PdfSigning
 								// Type 2 entries are compressed objects: the offset field holds
 								// the containing stream number and the generation field the index
 								// within it.
-								Xref.AddInUseEntry(objectNumber,0,(int)offset,generation,false,false);
+								Xref.AddObjectStreamEntry(objectNumber,0,(int)offset,generation,false,false);
 								IsValidated=true;
 							}
 							objectNumber++;

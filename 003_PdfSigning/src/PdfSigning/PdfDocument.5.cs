@@ -20,7 +20,7 @@ namespace PdfSigning
           return null;
         }
         XrefEntry entry = Xref.GetEntry(index);
-        if (entry.IsInUse())
+        if (entry.IsInObjectStream())
         {
           // While recovering, objects stored inside streams are not resolved, so this returns null
           // instead of re-entering stream loading.

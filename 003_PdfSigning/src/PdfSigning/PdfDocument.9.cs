@@ -180,7 +180,7 @@ namespace PdfSigning {
 		    {
 		        XrefEntry entry = Xref.GetEntry(index);
 		
-		        if (!entry.IsInUse())
+		        if (!entry.IsInObjectStream())
 		        {
 		            if (entry.GetOffset() <= 0L)
 		                continue;
@@ -204,7 +204,7 @@ namespace PdfSigning {
 		    {
 		        XrefEntry entry = Xref.GetEntry(index);
 		
-		        if (entry.IsInUse())
+		        if (entry.IsInObjectStream())
 		        {
 		            Tile streamWriter = Tile.CreateTile(this);
 		

@@ -86,7 +86,7 @@ namespace PdfSigning
           XrefEntry entry = Document.GetXrefEntry(contentStream.GetRow(), contentStream.GetColumn());
           // Only references whose xref entry is in use are walked. Everything reachable from them
           // leaves found.
-          if (entry != null && entry.IsInUse())
+          if (entry != null && entry.IsInObjectStream())
             await ProcessObjectsAsync(found, stream.GetLength());
         }
         // Clears the current object that the walk above may have left set.

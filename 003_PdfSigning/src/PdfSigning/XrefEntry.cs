@@ -2,12 +2,12 @@ namespace PdfSigning
 {
     /// <summary>
     /// One cross-reference row: object number and generation identify it. Entry type 0 means free
-    /// and 1 means in use, and only 1 makes IsInUse true.
+    /// and 1 means stored in an object stream, and only 1 makes IsInObjectStream true.
     /// </summary>
     internal class XrefEntry : DocumentBase
     {
         public const int FreeType = 0;
-        public const int InUseType = 1;
+        public const int ObjectStreamType = 1;
         private int objectNumber;
         private int generation;
         private long offset;
@@ -25,7 +25,7 @@ namespace PdfSigning
             tag = 0;
         }
 
-        public bool IsInUse()
+        public bool IsInObjectStream()
         {
             return entryType == 1;
         }

@@ -181,10 +181,10 @@ namespace PdfSigning
         }
 
         /// <summary>
-        /// Adds or replaces an entry with offset 0, then marks it in use and stores link and tag.
+        /// Adds or replaces an entry with offset 0, marks it as in an object stream, stores link and tag.
         /// When InsertSorted returns -1, the existing entry keeps its old link and tag.
         /// </summary>
-        public void AddInUseEntry(int objectNumber, int generation, int link, int tag, bool failIfExists, bool replaceExisting)
+        public void AddObjectStreamEntry(int objectNumber, int generation, int link, int tag, bool failIfExists, bool replaceExisting)
         {
             var index = InsertSorted(objectNumber, generation, 0L, failIfExists, replaceExisting);
             if (index >= 0)

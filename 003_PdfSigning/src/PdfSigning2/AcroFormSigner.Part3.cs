@@ -260,7 +260,7 @@ namespace PdfSigning2
                         if (target != null)
                         {
                             ListEntry entry = Document.FindXRefEntry(reference.GetObjectNumber(), reference.GetGeneration());
-                            if (entry != null && entry.IsResolved())
+                            if (entry != null && entry.IsInObjectStream())
                             {
                                 // Objects whose cross-reference entry is already resolved are
                                 // removed together with their whole subtree so they are not

@@ -53,7 +53,7 @@ internal class ListEntry : CloneableBase   {
     /// Determines whether this instance is resolved.
     /// </summary>
     /// <returns>true if this instance is resolved; otherwise, false.</returns>
-    public bool IsResolved(   ) {
+    public bool IsInObjectStream(   ) {
         // Only StateResolved counts as resolved; every other value, including StatePending, does
         // not.
         return (1 == state);

@@ -1632,7 +1632,7 @@ namespace PdfSigning2
                 ListEntry entry = XRefTable.GetEntry(index);
                 // Entries found in an object stream are loaded from that stream, or not at all
                 // when object streams are blocked.
-                if (entry.IsResolved())
+                if (entry.IsInObjectStream())
                 {
                     // part of a compressed object stream
                     if (ObjStreamsBlocked)
@@ -1979,7 +1979,7 @@ namespace PdfSigning2
             for (int i = 0; i < count; i++)
             {
                 ListEntry entry = XRefTable.GetEntry(i);
-                if (!entry.IsResolved())
+                if (!entry.IsInObjectStream())
                 {
                     // Free or missing entries (offset 0 or less) get no reference.
                     if (entry.GetOffset() <= 0)
@@ -1999,7 +1999,7 @@ namespace PdfSigning2
             for (int i = 0; i < count; i++)
             {
                 ListEntry entry = XRefTable.GetEntry(i);
-                if (entry.IsResolved())
+                if (entry.IsInObjectStream())
                 {
                     PdfReference reference = PdfReference.Create(this);
                     reference.SetReference(entry.GetFirst(), entry.GetSecond());
@@ -2024,7 +2024,7 @@ namespace PdfSigning2
             for (int i = 0; i < count; i++)
             {
                 ListEntry entry = XRefTable.GetEntry(i);
-                if (!entry.IsResolved())
+                if (!entry.IsInObjectStream())
                 {
                     entries.Add(entry);
                 }
@@ -2619,7 +2619,7 @@ namespace PdfSigning2
 
                 PdfHelper.WriteIntegerObject(indexArray, entry.GetFirst());
                 PdfHelper.WriteIntegerObject(indexArray, 1);
-                if (entry.IsResolved())
+                if (entry.IsInObjectStream())
                 {
                     value = entry.GetPriority();
                     row[0] = 2;
