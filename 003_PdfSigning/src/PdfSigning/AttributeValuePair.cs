@@ -86,11 +86,11 @@ namespace PdfSigning
             }
             else if (_tag == 4)
             {
-                writer.WriteIA5String(text);
+                writer.WriteOctetStringValue(text);
             }
             else if (_tag == 22)
             {
-                writer.WriteVisibleString(text);
+                writer.WriteIA5String(text);
             }
             else if (_tag == 20)
             {

@@ -389,7 +389,7 @@ if (policy.Extensions == null) { policy.Extensions = new System.Collections.Gene
 if (policyUri != null && policyUri.Length > 0) {
 PdfSigning.Extension3 uriQualifier = new PdfSigning.Extension3();
 uriQualifier.Oid = "1.2.840.113549.1.9.16.5.1";
-writer.WriteVisibleString(policyUri);
+writer.WriteIA5String(policyUri);
 uriQualifier.Value = writer.ToArray();
 policy.Extensions.Add(uriQualifier);
 }

@@ -1243,7 +1243,7 @@ namespace PdfSigning
             WriteElement(4, value);
         }
 
-        public void WriteIA5String(String value)
+        public void WriteOctetStringValue(String value)
         {
             // Writes tag 4, the octet string tag, rather than tag 22. Readers therefore see an
             // octet string.
@@ -1255,7 +1255,7 @@ namespace PdfSigning
             WriteElement(12, StringUtil._G8c(value));
         }
 
-        public void WriteVisibleString(String value)
+        public void WriteIA5String(String value)
         {
             WriteElement(22, StringUtil._kOH(value));
         }
@@ -1265,7 +1265,7 @@ namespace PdfSigning
             WriteElement(20, StringUtil._kOH(value));
         }
 
-        public void WriteGeneralString(String value)
+        public void WriteVisibleString(String value)
         {
             WriteElement(26, StringUtil._kOH(value));
         }
