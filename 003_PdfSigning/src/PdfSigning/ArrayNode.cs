@@ -98,7 +98,7 @@ namespace PdfSigning
       }
       for (int i = 0; i < GetProperties().GetCount(); i = i + 1)
       {
-        await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetValue(i)), GetProperties().GetOptions(i));
+        await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetPrefixAt(i)), GetProperties().GetValueAt(i));
       }
       switch (arrayType)
       {

@@ -468,7 +468,7 @@ namespace PdfSigning {
 			for (int i = 0; i < array.GetChildren().GetCount(); i++) {
 				for (int j = 0; j < array.GetChildren().GetNode(i).GetProperties().GetCount(); j++) {
 					if ((StringUtil._H5A(array.GetChildren().GetNode(i).GetProperties().GetName(j), "xml:lang")) &&
-						        (StringUtil._H5A(array.GetChildren().GetNode(i).GetProperties().GetOptions(j), language))) {
+						        (StringUtil._H5A(array.GetChildren().GetNode(i).GetProperties().GetValueAt(j), language))) {
 
 						return array.GetChildren().GetNode(i);
 					}

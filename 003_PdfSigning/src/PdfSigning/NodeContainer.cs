@@ -51,12 +51,12 @@ namespace PdfSigning
     /// Returns the prefix, not a value; WriteAsync passes it to GetUriByPrefix when writing
     /// attributes.
     /// </summary>
-    public string GetValue(int a)
+    public string GetPrefixAt(int a)
     {
       return nodes[a].GetPrefix();
     }
 
-    public string GetNamespace(int a)
+    public string GetLocalNameAt(int a)
     {
       return nodes[a].GetLocalName();
     }
@@ -69,7 +69,7 @@ namespace PdfSigning
     /// <summary>
     /// Only text nodes carry a value here; any other node yields an empty string.
     /// </summary>
-    public string GetOptions(int a)
+    public string GetValueAt(int a)
     {
       if (nodes[a] is XmpCdataNode)
       {

@@ -45,7 +45,7 @@ namespace PdfSigning
             }
             for (int i = 0; i < GetProperties().GetCount(); i++)
             {
-                await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetValue(i)), GetProperties().GetOptions(i));
+                await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetPrefixAt(i)), GetProperties().GetValueAt(i));
             }
             // The test uses the local name, not the qualified name, so any prefix with local name
             // "CDATA" takes this path.

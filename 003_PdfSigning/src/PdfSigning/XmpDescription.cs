@@ -42,7 +42,7 @@ namespace PdfSigning {
         public async Task WriteAsync(TextXmlWriter writer, NamespaceMap namespaces) {
             await writer.WriteStartElementAsync("rdf:Description", namespaces.GetUriByPrefix("rdf"));
             for (int i = 0; i < properties.GetCount(); i++) {
-                await writer.WriteAttributeStringAsync(properties.GetName(i), namespaces.GetUriByPrefix(properties.GetValue(i)), properties.GetOptions(i));
+                await writer.WriteAttributeStringAsync(properties.GetName(i), namespaces.GetUriByPrefix(properties.GetPrefixAt(i)), properties.GetValueAt(i));
             }
 
             for (int i = 0; i < qualifiers.GetCount(); i++) {

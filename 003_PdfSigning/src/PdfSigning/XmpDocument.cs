@@ -165,7 +165,7 @@ namespace PdfSigning {
             if (iNode >= 0) {
                 await xMLWriter.WriteStartElementAsync("x:xmpmeta", namespaces.GetEntry(iNode).GetUri());
                 for (int i = 0; i < propertyList.GetCount(); i++) {
-                    await xMLWriter.WriteAttributeStringAsync(propertyList.GetName(i), namespaces.GetUriByPrefix(propertyList.GetValue(i)), propertyList.GetOptions(i));
+                    await xMLWriter.WriteAttributeStringAsync(propertyList.GetName(i), namespaces.GetUriByPrefix(propertyList.GetPrefixAt(i)), propertyList.GetValueAt(i));
                 }
             }
 
@@ -177,7 +177,7 @@ namespace PdfSigning {
             }
 
             for (int i = 0; i < rdfPropertyList.GetCount(); i++) {
-                await xMLWriter.WriteAttributeStringAsync(rdfPropertyList.GetName(i), namespaces.GetUriByPrefix(rdfPropertyList.GetValue(i)), rdfPropertyList.GetOptions(i));
+                await xMLWriter.WriteAttributeStringAsync(rdfPropertyList.GetName(i), namespaces.GetUriByPrefix(rdfPropertyList.GetPrefixAt(i)), rdfPropertyList.GetValueAt(i));
             }
 
             for (int i = 0; i < descriptions.Count; i++)

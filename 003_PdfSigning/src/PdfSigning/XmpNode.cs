@@ -97,7 +97,7 @@ namespace PdfSigning
             {
                 // The property value is passed as the prefix looked up in the namespace map, and
                 // the options argument as the attribute text.
-                await writer.WriteAttributeStringAsync(_properties.GetName(i), namespaces.GetUriByPrefix(_properties.GetValue(i)), _properties.GetOptions(i));
+                await writer.WriteAttributeStringAsync(_properties.GetName(i), namespaces.GetUriByPrefix(_properties.GetPrefixAt(i)), _properties.GetValueAt(i));
             }
             await writer.WriteEndElementAsync();
         }

@@ -110,7 +110,7 @@ namespace PdfSigning
             // element.
             for (int i = 0; i < GetProperties().GetCount(); i++)
             {
-                await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetValue(i)), GetProperties().GetOptions(i));
+                await writer.WriteAttributeStringAsync(GetProperties().GetName(i), namespaces.GetUriByPrefix(GetProperties().GetPrefixAt(i)), GetProperties().GetValueAt(i));
             }
             for (int i = 0; i < _nodes.GetCount(); i++)
             {
