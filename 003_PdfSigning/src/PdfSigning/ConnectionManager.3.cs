@@ -616,8 +616,8 @@ namespace PdfSigning {
 			public AsyncTaskMethodBuilder Builder;
 			public ConnectionManager Owner;
 			public byte[] Buffer;
-			public int Offset;
 			public int Flags;
+			public int ChunkSize;
 			private TaskAwaiter awaiter;
 
 			void IAsyncStateMachine.MoveNext() {
@@ -625,10 +625,10 @@ namespace PdfSigning {
 				try {
 					TaskAwaiter transferAwaiter;
 					if (State != 0) {
-						// Unlike the other writers, Offset and Flags are passed in the last two
-						// positions and the whole buffer is sent from 0. Keep this argument order
+						// Unlike the other writers, the chunk size comes from ChunkSize rather than
+						// 65536, and the whole buffer is sent from 0. Keep this argument order
 						// in line with what TransferAsync expects.
-						transferAwaiter = owner.TransferAsync(Buffer, 0, Buffer.Length, Offset, Flags).GetAwaiter();
+						transferAwaiter = owner.TransferAsync(Buffer, 0, Buffer.Length, Flags, ChunkSize).GetAwaiter();
 						if (!transferAwaiter.IsCompleted) {
 							State = 0;
 							awaiter = transferAwaiter;
