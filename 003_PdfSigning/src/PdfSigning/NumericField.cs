@@ -45,7 +45,7 @@ namespace PdfSigning
 
             while (i < l )
             {
-                if ( !PdfUtil.IsWhitespaceChar(data[i]))
+                if ( !PdfUtil.IsDigitChar(data[i]))
                 {
                     break;
                 }

@@ -185,10 +185,10 @@ namespace PdfSigning {
 								break;
 
 							default:
-								if (PdfUtil.IsDelimiterChar(data[i])) {
+								if (PdfUtil.IsOctalChar(data[i])) {
 									int count = 3, v = 0;
 
-									for (; i < l && PdfUtil.IsWhitespaceChar(data[i]) && count > 0; i++, count--) {
+									for (; i < l && PdfUtil.IsDigitChar(data[i]) && count > 0; i++, count--) {
 										v <<= 3;
 										v += (data[i] & 0xFF) - '0';
 									}

@@ -1700,11 +1700,11 @@ namespace PdfSigning
         {
             return (code == 1022);
         }
-        public static bool IsWhitespaceChar(byte value)
+        public static bool IsDigitChar(byte value)
         {
             return ((Oids.CharFlags[(int)(value) & 255] & 32) > 0);
         }
-        public static bool IsDelimiterChar(byte value)
+        public static bool IsOctalChar(byte value)
         {
             return ((Oids.CharFlags[((value & 255))] & 16) > 0);
         }

@@ -1644,12 +1644,12 @@ namespace PdfSigning2
             return (code == 1022);
         }
 
-        public static bool IsDelimiterByte(byte value)
+        public static bool IsDigitByte(byte value)
         {
             return ((CharClassTable.Flags[(value & 0xFF)] & 32) > 0);
         }
 
-        public static bool IsWhitespaceByte(byte value)
+        public static bool IsOctalByte(byte value)
         {
             return ((CharClassTable.Flags[value & 0xFF] & 16) > 0);
         }

@@ -317,7 +317,7 @@ internal class PdfReal : PdfObject {
 			}
 		}
 		int d = 0;
-		while (b < c && PdfHelper.IsDelimiterByte(RawBytes[b])) {
+		while (b < c && PdfHelper.IsDigitByte(RawBytes[b])) {
 			d++;
 			b++;
 		}
@@ -470,11 +470,11 @@ internal class PdfString : PdfObject {
 						}
 						break;
 					default:
-						if (PdfHelper.IsWhitespaceByte(RawBytes[b])) {
+						if (PdfHelper.IsOctalByte(RawBytes[b])) {
 							int e = 3;
 							int f = 0;
 							// Reads up to three octal digits, for example "\101" gives 65.
-							for (; b < c && (PdfHelper.IsDelimiterByte(RawBytes[b]) && e > 0); b++, e--) {
+							for (; b < c && (PdfHelper.IsDigitByte(RawBytes[b]) && e > 0); b++, e--) {
 								f = (f << 3) + (RawBytes[b] & 255) - 48;
 							}
 							d.WriteChar((char)f);
