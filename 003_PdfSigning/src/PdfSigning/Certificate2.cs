@@ -1451,7 +1451,7 @@ namespace PdfSigning
             return this.certificate.GetSubjectInfo();
         }
 
-        public string GetIssuerInfo()
+        public string GetThumbprintSha256()
         {
             return this.certificate.GetIssuerInfo();
         }

@@ -592,7 +592,7 @@ namespace PdfSigning
 			string[] c = StringUtil.Tokenize(b, ",", true, false);
 			for (int d = a.Count - 1; d >= 0; d--) {
 				for (int e = 0; e < c.Length; e++) {
-					if (StringUtil.EqualsIgnoreCase(c[e], a[d].GetIssuerInfo())) {
+					if (StringUtil.EqualsIgnoreCase(c[e], a[d].GetThumbprintSha256())) {
 						a.RemoveAt(d);
 						break;
 					}

@@ -1781,7 +1781,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		{
 			for(int i = 0; i < excludedSerials.Length; i++)
 			{
-				if(StringUtil._H5A(excludedSerials[i], certificate.GetIssuerInfo()))
+				if(StringUtil._H5A(excludedSerials[i], certificate.GetThumbprintSha256()))
 				{
 					return true;
 				}

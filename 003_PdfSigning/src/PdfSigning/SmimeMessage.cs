@@ -1927,7 +1927,7 @@ namespace PdfSigning
 					{
 						builder.Append(NewLine);
 					}
-					builder.Append(certificate.GetIssuerInfo());
+					builder.Append(certificate.GetThumbprintSha256());
 				}
 			}
 			return builder.GetText();

@@ -1170,7 +1170,7 @@ namespace PdfSigning2 {
 			return certData.GetSignature();
 		}
 
-		public String GetFriendlyName() {
+		public String GetThumbprintSha256() {
 			return certData.GetLocation();
 		}
 

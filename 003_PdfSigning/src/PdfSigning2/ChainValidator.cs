@@ -453,7 +453,7 @@ namespace PdfSigning2
             {
                 for (int e = 0; e < c.Length; e++)
                 {
-                    if (StringHelper.EqualsIgnoreCase(c[e], a[d].GetFriendlyName()))
+                    if (StringHelper.EqualsIgnoreCase(c[e], a[d].GetThumbprintSha256()))
                     {
                         a.RemoveAt(d);
                         break;

@@ -382,7 +382,7 @@ namespace PdfSigning2
 		}
 		public string GetSignatureDataDigest()
 		{
-			return decryptionCertificate.GetFriendlyName();
+			return decryptionCertificate.GetThumbprintSha256();
 		}
 		public string GetSignatureDataAlgorithm()
 		{

@@ -1435,7 +1435,7 @@ namespace PdfSigning2
                 {
                     if (subjects.Length() > 0)
                         subjects.Append(LineEnding);
-                    subjects.Append(certificate.GetFriendlyName());
+                    subjects.Append(certificate.GetThumbprintSha256());
                 }
             }
             return subjects.GetText();

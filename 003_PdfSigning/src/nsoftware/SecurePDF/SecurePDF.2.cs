@@ -1079,7 +1079,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string ThumbprintSHA256 {
     get {
       try {
-        return this.obj.GetFriendlyName();
+        return this.obj.GetThumbprintSha256();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);

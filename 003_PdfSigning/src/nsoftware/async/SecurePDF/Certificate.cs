@@ -507,7 +507,7 @@ namespace nsoftware.@async.SecurePDF {
         public string ThumbprintSHA256 {
             get {
                 try {
-                    return (string) obj.GetIssuerInfo();
+                    return (string) obj.GetThumbprintSha256();
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
