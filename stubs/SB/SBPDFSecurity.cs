@@ -64,7 +64,7 @@ public partial class TElPDFPasswordSecurityHandler : TElPDFSecurityHandler
 
     public string UserPassword { get; set; }
 
-    /// <summary>Algorithm id (see PLAN.md: 28677 / 28678 / 28679 = AES-128 / AES-192 / AES-256).</summary>
+    /// <summary>Algorithm id (28677 / 28678 / 28679 = AES-128 / AES-192 / AES-256).</summary>
     public int StreamEncryptionAlgorithm { get; set; } = AlgorithmAes128;
 
     public int StringEncryptionAlgorithm { get; set; } = AlgorithmAes128;

@@ -1,5 +1,5 @@
 // Stand-in for the SBUtils namespace that 001 imports: the hash algorithm ids the callers pass
-// (28934 = SHA-512, see PLAN.md), mapped to digests and OIDs.
+// (28934 = SHA-512), mapped to digests and OIDs.
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;

@@ -1,4 +1,4 @@
-// One test per job of the library (jobs 1 to 5 and 8; 6, 7 and 9 are in SecurePdfTests), each
+// One test per job of the library (the secure components are tested in SecurePdfTests), each
 // checking the result the job exists for.
 using System.Formats.Asn1;
 using System.Security.Cryptography;
@@ -28,7 +28,7 @@ public class JobTests(HsmServerFixture hsm)
 
     private const string Sha512Oid = "2.16.840.1.101.3.4.2.3";
 
-    // Job 1: both AddHsmCore overloads, AddPdfEncrypter and AddSecurePdfEncrypter.
+    // Both AddHsmCore overloads, AddPdfEncrypter and AddSecurePdfEncrypter.
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -53,7 +53,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.Equal(expected.RawData, (await provider.GetRequiredService<IHsmService>().GetCertificateAsync(2, "signer02")).RawData);
     }
 
-    // Job 2: certificate, hash signing, customer lookup and appearance through IHsmService.
+    // Certificate, hash signing, customer lookup and appearance through IHsmService.
     [Fact]
     public async Task Hsm_service_finds_the_customer_certificate_signs_a_hash_and_reads_an_appearance()
     {
@@ -83,7 +83,7 @@ public class JobTests(HsmServerFixture hsm)
         "customer, files, password"
     };
 
-    // Job 3: every IPdfDocumentSigner.SignAsync overload gives a PDF signature that verifies with
+    // Every IPdfDocumentSigner.SignAsync overload gives a PDF signature that verifies with
     // the HSM key of the certificate (SHA-512), and encrypts with its user password and the owner
     // password set.
     [Theory]
@@ -144,7 +144,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.True(Pdfs.Qpdf(signed, "owner-pw").GetProperty("encrypt").GetProperty("ownerpasswordmatched").GetBoolean());
     }
 
-    // Job 3 with a timestamp server: a timestamp over the signature value, and the CA's CRL
+    // Signing with a timestamp server: a timestamp over the signature value, and the CA's CRL
     // (fetched from the certificate's distribution point) as revocation data.
     [Fact]
     public async Task Pdf_signer_with_a_timestamp_server_adds_a_timestamp_and_revocation_data()
@@ -172,7 +172,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.True(ca.GetRSAPublicKey()!.VerifyData(tbs, crlSignature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
     }
 
-    // Job 4: IPdfEncrypter (each Encrypt overload) encrypts with the registered algorithm so that
+    // IPdfEncrypter (each Encrypt overload) encrypts with the registered algorithm so that
     // only the user or owner password opens the file; without an owner password the user password
     // is both.
     [Theory]
@@ -210,7 +210,7 @@ public class JobTests(HsmServerFixture hsm)
             Assert.True(Pdfs.Qpdf(encrypted, ownerPassword).GetProperty("encrypt").GetProperty("ownerpasswordmatched").GetBoolean());
     }
 
-    // Job 5: an enveloped XAdES-BES signature that verifies with the HSM certificate; with a
+    // An enveloped XAdES-BES signature that verifies with the HSM certificate; with a
     // timestamp server, XAdES-T with a timestamp over the SignatureValue.
     [Theory]
     [InlineData(false)]
@@ -255,7 +255,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.True(token!.VerifySignatureForData(((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray(), out _));
     }
 
-    // Job 8: ToSsb and Put turn iText objects into SB objects of the owner file.
+    // ToSsb and Put turn iText objects into SB objects of the owner file.
     [Fact]
     public void ToSsb_and_Put_convert_names_strings_and_numbers()
     {
@@ -273,7 +273,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.Equal("T", ((TElPDFString)stream.Dict.GetItemByName("Title")).Str);
     }
 
-    // Job 8: the pdfaid part and conformance of a level; NONE writes nothing.
+    // The pdfaid part and conformance of a level; NONE writes nothing.
     [Theory]
     [InlineData(PdfAConformanceLevel.PDF_A_2U, "2", "U")]
     [InlineData(PdfAConformanceLevel.NONE, null, null)]
@@ -285,7 +285,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.Equal(conformance, xmp.GetProperty(XMPConst.NS_PDFA_ID, XMPConst.CONFORMANCE)?.GetValue());
     }
 
-    // Job 8: a line feed after the data, outside the stated Length; an empty stream stays empty.
+    // A line feed after the data, outside the stated Length; an empty stream stays empty.
     [Fact]
     public void AppendLineFeed_ends_the_data_with_a_line_feed_outside_its_length()
     {
@@ -301,7 +301,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.Null(empty.Dict.GetItemByName("Length"));
     }
 
-    // Job 8: DisableAutoProperties leaves the widget layout to the caller.
+    // DisableAutoProperties leaves the widget layout to the caller.
     [Fact]
     public void DisableAutoProperties_turns_off_automatic_text_layout_and_background()
     {
@@ -316,7 +316,7 @@ public class JobTests(HsmServerFixture hsm)
         Assert.Equal(TSBPDFWidgetBackgroundStyle.pbsNoBackground, widget.BackgroundStyle);
     }
 
-    // Job 8: AddTrueTypeFont, as the signer uses it, embeds a subset of the TrueType font as an
+    // AddTrueTypeFont, as the signer uses it, embeds a subset of the TrueType font as an
     // Identity-H composite font whose CID map reaches a glyph for every character of the text.
     [Fact]
     public async Task AddTrueTypeFont_embeds_a_composite_font_covering_the_text()

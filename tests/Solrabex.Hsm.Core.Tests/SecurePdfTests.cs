@@ -1,4 +1,4 @@
-// Jobs 6, 7 and 9: the secure signer and encrypter, and the PDF engine's sync components. No
+// The secure signer and encrypter, and the PDF engine's sync components. No
 // licence is installed, so each ends at the engine's licence check, which stays in force.
 using System.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +13,7 @@ public class SecurePdfTests(HsmServerFixture hsm)
 {
     internal const string LicenceMessage = "A valid license must be installed before using this product.";
 
-    // Job 6: the secure signer takes its settings, looks up the customer, and its SignAsync ends in
+    // The secure signer takes its settings, looks up the customer, and its SignAsync ends in
     // the InvalidOperationException that wraps the licence refusal, before the HSM key is used.
     [Fact]
     public async Task Secure_signer_ends_at_the_licence_check()
@@ -35,7 +35,7 @@ public class SecurePdfTests(HsmServerFixture hsm)
 
 public class SecurePdfComponentTests
 {
-    // Job 7: the secure encrypter, as registered, ends in the engine's licence refusal.
+    // The secure encrypter, as registered, ends in the engine's licence refusal.
     [Fact]
     public void Secure_encrypter_ends_at_the_licence_check()
     {
@@ -48,7 +48,7 @@ public class SecurePdfComponentTests
 
     public static TheoryData<string> Components => new() { "PDFEncrypt", "PDFDecrypt", "PDFEdit", "PDFForm", "PDFVerify", "PDFSign", "CertMgr" };
 
-    // Job 9: each sync component constructs, keeps a property, answers Config("LicenseInfo")
+    // Each sync component constructs, keeps a property, answers Config("LicenseInfo")
     // without a licence, and stops at the licence check in its methods.
     [Theory]
     [MemberData(nameof(Components))]

@@ -314,7 +314,7 @@ namespace PdfSigning2
             }
         }
 
-        // ------------------------------------------------------------ security provider (issue 11)
+        // ------------------------------------------------------------ security provider
 
         /// <summary>
         /// Reasons this instance uses the internal security implementation instead of the platform
