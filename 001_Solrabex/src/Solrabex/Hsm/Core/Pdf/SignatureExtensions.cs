@@ -201,14 +201,13 @@ end
             var bFRangeDefs = new Dictionary<string, string>();
             var glyphsUsed = new List<int>();
 
-            foreach (var unicodeGlyph in cmap.Select(it => it.Key))
+            foreach (var unicode in cmap.Select(it => it.Key))
             {
-                var glyphObj = trueTypeFont.GetGlyph(unicodeGlyph);
+                var glyphObj = trueTypeFont.GetGlyph(unicode);
 
                 if (glyphObj == null)
                     continue;
 
-                var unicode = unicodeGlyph;
                 var gid = 0;
                 var width = 0;
                 // The backslash always maps to glyph 1 with width 0 and is always put in the

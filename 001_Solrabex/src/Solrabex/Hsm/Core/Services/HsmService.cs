@@ -72,10 +72,9 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
         });
 
         var contentString = await response.Content.ReadAsStringAsync();
-        var base64String = contentString;
         // The body is read as a base64 string; a body that is not valid base64 throws
         // FormatException and nothing is cached.
-        certBytes = Convert.FromBase64String(base64String);
+        certBytes = Convert.FromBase64String(contentString);
 
         // Both expirations use CacheDuration, so the sliding window never extends an entry beyond
         // the absolute limit.
@@ -137,10 +136,8 @@ internal class HsmService(IHttpClientFactory httpClientFactory, IOptions<HsmSett
         });
 
         var contentString = await response.Content.ReadAsStringAsync();
-        var base64String = contentString;
-        var result = Convert.FromBase64String(base64String);
 
-        return result;
+        return Convert.FromBase64String(contentString);
     }
 
     protected static StringContent CreateJsonStringContent<T>(T payload)

@@ -184,8 +184,7 @@ internal class PdfDocumentSigner : BaseDocumentSigner, IPdfDocumentSigner
             CultureInfo culture = null;
             if (!string.IsNullOrWhiteSpace(cultureName))
             {
-                string pattern = cultureName;
-                cultureName = pattern.Substring(1, pattern.Length - 2);
+                cultureName = cultureName.Substring(1, cultureName.Length - 2);
                 // A null culture makes ToString use the current culture.
                 culture = CultureInfo.GetCultureInfo(cultureName);
             }
@@ -512,9 +511,8 @@ internal class PdfDocumentSigner : BaseDocumentSigner, IPdfDocumentSigner
               
         // The HSM signs a DigestInfo built from the raw hash, not the bare hash.
         byte[] digest = CreateDigestInfo(hash);
-        byte[] signedHash = await hsmService.SignHash(digest, cert.PartitionNo, cert.CertificateLabel, 1);
 
-        return signedHash;
+        return await hsmService.SignHash(digest, cert.PartitionNo, cert.CertificateLabel, 1);
     }
 
     public void SetExternalSigner(IPdfExternalSigner signer)
