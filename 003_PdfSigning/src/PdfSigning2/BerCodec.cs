@@ -235,7 +235,7 @@ namespace PdfSigning2
 			{
 				// Running out of bytes while reading the header means there is no further element,
 				// not an error.
-				if (ex.GetCode() == 447)
+				if (ex.GetCode() == ErrorNoMoreData)
 				{
 					result = false;
 				}
@@ -272,7 +272,7 @@ namespace PdfSigning2
 			this.ReadHeader();
 			if (this.Position + this.ContentLength > this.Data.Length)
 			{
-				throw new EngineException(447, "No more data.");
+				throw new EngineException(ErrorNoMoreData, "No more data.");
 			}
 			byte[] array = new byte[this.ContentLength];
 			ArrayUtil.Copy(this.Data, this.Position, array, 0, this.ContentLength);
@@ -411,7 +411,7 @@ namespace PdfSigning2
 				{
 					if (this.ReadByte() != 0)
 					{
-						throw new EngineException(446, "Error decoding.");
+						throw new EngineException(ErrorDecoding, "Error decoding.");
 					}
 				}
 				count = 4;
@@ -435,7 +435,7 @@ namespace PdfSigning2
 			// masked to the unsigned 32-bit range.
 			if (this.ContentLength > 5 || (this.ContentLength == 5 && first != 0))
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			int value = ((first & 128) != 0) ? -1 : 0;
 			for (int i = 0; i < this.ContentLength; i++)
@@ -470,7 +470,7 @@ namespace PdfSigning2
 			// 64-bit value needs.
 			if (this.ContentLength > 9 || (this.ContentLength == 9 && first != 0))
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			long value = ((first & 128) != 0) ? -1L : 0L;
 			for (int i = 0; i < this.ContentLength; i++)
@@ -532,7 +532,7 @@ namespace PdfSigning2
 		{
 			if (!this.IsAtEnd())
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			if (this.IsInnerIndefinite)
 			{
@@ -551,7 +551,7 @@ namespace PdfSigning2
 			{
 				if (this.Position + this.ContentLength > this.Data.Length)
 				{
-					throw new EngineException(447, "No more data.");
+					throw new EngineException(ErrorNoMoreData, "No more data.");
 				}
 				byte[] array = new byte[this.ContentLength];
 				ArrayUtil.Copy(this.Data, this.Position, array, 0, this.ContentLength);
@@ -562,7 +562,7 @@ namespace PdfSigning2
 			// joining their contents.
 			if ((this.Tag | 32) == 0)
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			// Steps back over the two header bytes so the sub-reader reparses this header. This
 			// assumes a one-byte tag and the single 0x80 length byte.
@@ -582,7 +582,7 @@ namespace PdfSigning2
 			byte[] array = this.ReadBytesAt(index);
 			if (array.Length != 4)
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			return (array[0] & 255).ToString() + "." + (array[1] & 255).ToString() + "." + (array[2] & 255).ToString() + "." + (array[3] & 255).ToString();
 		}
@@ -594,7 +594,7 @@ namespace PdfSigning2
 			// the unused bits are left in the last byte.
 			if (this.ContentLength == 0 || content[0] > 7)
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			if (content.Length == 1)
 			{
@@ -642,7 +642,7 @@ namespace PdfSigning2
 					// 7-bit shift would overflow 32 bits.
 					if ((value & 4261412864L) != 0L)
 					{
-						throw new EngineException(446, "Error decoding: subidentifier too long.");
+						throw new EngineException(ErrorDecoding, "Error decoding: subidentifier too long.");
 					}
 					value = (value << 7) + (octet & -129);
 					remaining--;
@@ -650,7 +650,7 @@ namespace PdfSigning2
 				while ((octet & 128) != 0);
 				if (count == 255)
 				{
-					throw new EngineException(446, "Error decoding: MaxObjID value (" + ByteMask.ToString() + ") has been reached.");
+					throw new EngineException(ErrorDecoding, "Error decoding: MaxObjID value (" + ByteMask.ToString() + ") has been reached.");
 				}
 				array[count++] = value;
 			}
@@ -673,7 +673,7 @@ namespace PdfSigning2
 			this.ReadHeader();
 			if (this.ContentLength != 0)
 			{
-				throw new EngineException(446, "Error decoding: malformed NULL.");
+				throw new EngineException(ErrorDecoding, "Error decoding: malformed NULL.");
 			}
 		}
 
@@ -706,7 +706,7 @@ namespace PdfSigning2
 			// Multi-byte tag numbers (low five bits all set) are rejected.
 			if ((this.Tag & 31) == 31)
 			{
-				throw new EngineException(305, "Unsupported version.");
+				throw new EngineException(ErrorUnsupportedVersion, "Unsupported version.");
 			}
 			this.ReadLength();
 		}
@@ -733,7 +733,7 @@ namespace PdfSigning2
 				// sign bit is rejected below.
 				if (num > 4)
 				{
-					throw new EngineException(446, "Error decoding.");
+					throw new EngineException(ErrorDecoding, "Error decoding.");
 				}
 				this.ContentLength = 0;
 				for (int i = 0; i < num; i++)
@@ -748,7 +748,7 @@ namespace PdfSigning2
 			}
 			if (this.ContentLength < 0)
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 		}
 
@@ -758,7 +758,7 @@ namespace PdfSigning2
 			{
 				return this.Data[this.Position] & 255;
 			}
-			throw new EngineException(447, "No more data.");
+			throw new EngineException(ErrorNoMoreData, "No more data.");
 		}
 
 		internal int GetPosition()
@@ -772,7 +772,7 @@ namespace PdfSigning2
 			{
 				return this.Data[this.Position++] & 255;
 			}
-			throw new EngineException(447, "No more data.");
+			throw new EngineException(ErrorNoMoreData, "No more data.");
 		}
 
 		/// <summary>
@@ -1090,7 +1090,7 @@ namespace PdfSigning2
 		{
 			if (data == null)
 			{
-				throw new EngineException(445, "Error encoding.");
+				throw new EngineException(ErrorEncoding, "Error encoding.");
 			}
 			try
 			{
@@ -1112,7 +1112,7 @@ namespace PdfSigning2
 		{
 			if (data == null)
 			{
-				throw new EngineException(445, "Error encoding.");
+				throw new EngineException(ErrorEncoding, "Error encoding.");
 			}
 			// Adds a 0x00 pad when the first byte's top bit is set. A single-byte input is never
 			// padded.
@@ -1136,7 +1136,7 @@ namespace PdfSigning2
 		{
 			if (data == null || data.Length == 0)
 			{
-				throw new EngineException(445, "Error encoding.");
+				throw new EngineException(ErrorEncoding, "Error encoding.");
 			}
 			byte[] array = new byte[data.Length + 1];
 			array[0] = 0;
@@ -1152,7 +1152,7 @@ namespace PdfSigning2
 			}
 			catch (IpAddressFormatException)
 			{
-				throw new EngineException(445, "Error encoding: IPAddress not known.");
+				throw new EngineException(ErrorEncoding, "Error encoding: IPAddress not known.");
 			}
 		}
 
@@ -1485,11 +1485,11 @@ namespace PdfSigning2
 			int[] elementEnd = new int[1];
 			if (!this.ParseElement(this.Position, this.Limit, tag, contentStart, contentEnd, elementStart, elementEnd))
 			{
-				throw new EngineException(446, "No more data.");
+				throw new EngineException(ErrorDecoding, "No more data.");
 			}
 			if (elementEnd[0] != this.Limit)
 			{
-				throw new EngineException(446, "Too much data.");
+				throw new EngineException(ErrorDecoding, "Too much data.");
 			}
 			this.Tag = tag[0];
 			if ((this.Tag & 32) == 32)
@@ -1501,7 +1501,7 @@ namespace PdfSigning2
 				{
 					if (!this.ParseElement(i, end, tag, contentStart, contentEnd, elementStart, elementEnd))
 					{
-						throw new EngineException(446, "No more data.");
+						throw new EngineException(ErrorDecoding, "No more data.");
 					}
 					BerCodec child = new BerCodec(StringHelper.CopyBytes(this.Data, elementStart[0], elementEnd[0] - elementStart[0]));
 					child.Tag = tag[0];
@@ -1578,7 +1578,7 @@ namespace PdfSigning2
 				lengthByte = (byte)(lengthByte & -129);
 				if (lengthByte > 4)
 				{
-					throw new EngineException(446, "Error decoding.");
+					throw new EngineException(ErrorDecoding, "Error decoding.");
 				}
 				if (lengthByte == 0)
 				{
@@ -1598,7 +1598,7 @@ namespace PdfSigning2
 			}
 			if (length < 0)
 			{
-				throw new EngineException(446, "Error decoding.");
+				throw new EngineException(ErrorDecoding, "Error decoding.");
 			}
 			contentStart[0] = i;
 			if (indefinite)
@@ -1789,7 +1789,7 @@ namespace PdfSigning2
 		{
 			if (this.lengthOffsets.Count <= 0)
 			{
-				throw new EngineException(445, "Asn encoding error.");
+				throw new EngineException(ErrorEncoding, "Asn encoding error.");
 			}
 			int result = (int)ListUtil.GetLast(this.lengthOffsets);
 			this.lengthOffsets.RemoveAt(this.lengthOffsets.Count - 1);
