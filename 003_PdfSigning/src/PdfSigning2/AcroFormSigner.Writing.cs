@@ -201,7 +201,7 @@ namespace PdfSigning2
                 // zero when startIndex equals count, but then the loop body never runs.
                 if (!IsActive((index * 45) / (count - startIndex)))
                 {
-                    throw new EngineException(301, "Operation was interrupted by user.");
+                    throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                 }
             }
             if (extraObjects != null)
@@ -296,7 +296,7 @@ namespace PdfSigning2
                     // ExpandObjectList's 45 to 84.
                     if (!IsActive(84 + ((16 * index) / count)))
                     {
-                        throw new EngineException(301, "Operation was interrupted by user.");
+                        throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                     }
                 }
             }
@@ -367,7 +367,7 @@ namespace PdfSigning2
                 lastProgress = progress;
                 if (!IsActive(45 + ((progress * 39) / 100)))
                 {
-                    throw new EngineException(301, "Operation was interrupted by user.");
+                    throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                 }
             }
         }

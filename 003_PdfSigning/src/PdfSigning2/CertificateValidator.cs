@@ -484,10 +484,10 @@ namespace PdfSigning2 {
                 ReportError(830, o.GetText());
                 // An interruption is reported as 4 with general failure and rethrown. Other engine
                 // errors end with 3 and no exception.
-                if (EngineException.GetErrorCode(ex) == 301) {
+                if (EngineException.GetErrorCode(ex) == PdfConstants.InterruptedErrorCode) {
                     d[0] = 4;
                     e[0] = 64;
-                    throw new EngineException(301, "Interrupted.");
+                    throw new EngineException(PdfConstants.InterruptedErrorCode, "Interrupted.");
                 }
                 d[0] = 3;
                 e[0] = 64;
@@ -833,7 +833,7 @@ namespace PdfSigning2 {
                 } catch (EngineException ex) {
                     // Code 301 signals an interruption and is rethrown, so the whole validation
                     // stops instead of the endpoint just counting as failed.
-                    if (ex.GetCode() == 301) {
+                    if (ex.GetCode() == PdfConstants.InterruptedErrorCode) {
                         throw ex;
                     }
                     errorCode = ex.GetCode();
@@ -990,7 +990,7 @@ namespace PdfSigning2 {
                 try {
                     issuerData = FetchRevocationData(a, b, SourceIssuerCertificate, issuerUrl, null, null);
                 } catch (EngineException ex) {
-                    if (ex.GetCode() == 301) {
+                    if (ex.GetCode() == PdfConstants.InterruptedErrorCode) {
                         throw ex;
                     }
                     errorCode = ex.GetCode();
@@ -1061,7 +1061,7 @@ namespace PdfSigning2 {
             try {
                 responseData = FetchRevocationData(a, b, SourceOcsp, ocspUrl, headers, requestData);
             } catch (EngineException ex) {
-                if (ex.GetCode() == 301) {
+                if (ex.GetCode() == PdfConstants.InterruptedErrorCode) {
                     throw ex;
                 }
                 errorCode = ex.GetCode();

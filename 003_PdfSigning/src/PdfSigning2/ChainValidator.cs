@@ -742,7 +742,7 @@ namespace PdfSigning2
                     {
                         throw e1;
                     }
-                    if (e1.GetCode() == 301)
+                    if (e1.GetCode() == PdfConstants.InterruptedErrorCode)
                     {
                         throw e1;
                     }
@@ -851,7 +851,7 @@ namespace PdfSigning2
                                 {
                                     throw x;
                                 }
-                                if (x.GetCode() == 301)
+                                if (x.GetCode() == PdfConstants.InterruptedErrorCode)
                                 {
                                     throw x;
                                 }
@@ -870,7 +870,7 @@ namespace PdfSigning2
                                 {
                                     throw x;
                                 }
-                                if (x.GetCode() == 301)
+                                if (x.GetCode() == PdfConstants.InterruptedErrorCode)
                                 {
                                     throw x;
                                 }
@@ -899,7 +899,7 @@ namespace PdfSigning2
                                 {
                                     throw x;
                                 }
-                                if (x.GetCode() == 301)
+                                if (x.GetCode() == PdfConstants.InterruptedErrorCode)
                                 {
                                     throw x;
                                 }
@@ -918,7 +918,7 @@ namespace PdfSigning2
                                 {
                                     throw x;
                                 }
-                                if (x.GetCode() == 301)
+                                if (x.GetCode() == PdfConstants.InterruptedErrorCode)
                                 {
                                     throw x;
                                 }

@@ -89,7 +89,7 @@ namespace PdfSigning2 {
 			// The interrupt flag is checked before each attempt, so Interrupt stops further
 			// retries.
 			if (_interrupted) {
-				throw new EngineException(301, "Interrupted.");
+				throw new EngineException(PdfConstants.InterruptedErrorCode, "Interrupted.");
 			}
 			try {
 				if (e) {
@@ -101,7 +101,7 @@ namespace PdfSigning2 {
 				i = "";
 			} catch (EngineException k) {
 				// Error 301 means an interrupt. It is rethrown at once and never retried.
-				if (EngineException.GetCode(k) == 301) {
+				if (EngineException.GetCode(k) == PdfConstants.InterruptedErrorCode) {
 					throw k;
 				}
 				h = EngineException.GetCode(k);

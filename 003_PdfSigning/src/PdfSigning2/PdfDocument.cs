@@ -217,7 +217,7 @@ namespace PdfSigning2
             // throw as written.
             if (!ReportProgress(0))
             {
-                throw new EngineException(301, "Operation was interrupted by user.");
+                throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
             }
             ByteBuffer buffer = new ByteBuffer();
             long position = 0;
@@ -292,7 +292,7 @@ namespace PdfSigning2
                     // An empty XRefEntries skips the loop, so the division is never by zero.
                     if (!ReportProgress((index * 100) / XRefEntries.Count))
                     {
-                        throw new EngineException(301, "Operation was interrupted by user.");
+                        throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                     }
                 }
 
@@ -460,7 +460,7 @@ namespace PdfSigning2
 
                             if (!ReportProgress(index * 100 / ObjectTable.GetCount()))
                             {
-                                throw new EngineException(301, "Operation was interrupted by user.");
+                                throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                             }
                         }
                     }
@@ -1972,7 +1972,7 @@ namespace PdfSigning2
             }
             if (!ReportProgress(0))
             {
-                throw new EngineException(301, "Operation was interrupted by user.");
+                throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
             }
 
             int count = XRefTable.GetCount();
@@ -1991,7 +1991,7 @@ namespace PdfSigning2
                 }
                 if (!ReportProgress(i * 50 / XRefTable.GetCount()))
                 {
-                    throw new EngineException(301, "Operation was interrupted by user.");
+                    throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                 }
             }
 
@@ -2008,7 +2008,7 @@ namespace PdfSigning2
                 }
                 if (!ReportProgress(50 + i * 50 / XRefTable.GetCount()))
                 {
-                    throw new EngineException(301, "Operation was interrupted by user.");
+                    throw new EngineException(PdfConstants.InterruptedErrorCode, "Operation was interrupted by user.");
                 }
             }
             ReportProgress(100);
