@@ -400,7 +400,7 @@ namespace PdfSigning2
       }
       catch (System.IO.IOException)
       {
-        throw new EngineException(305, "Could not read file.");
+        throw new EngineException(PdfConstants.ErrorCannotReadFile, "Could not read file.");
       }
       // Returns true only when the loop ended on the -2 boundary signal, not on end of data.
       return (l == -2);

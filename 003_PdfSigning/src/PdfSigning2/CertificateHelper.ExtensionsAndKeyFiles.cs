@@ -331,7 +331,7 @@ namespace PdfSigning2
 			}
 			catch (Exception)
 			{
-				throw new EngineException(305, "Could not read file (" + _file.GetName() + ").");
+				throw new EngineException(PdfConstants.ErrorCannotReadFile, "Could not read file (" + _file.GetName() + ").");
 			}
 			finally
 			{
@@ -363,7 +363,7 @@ namespace PdfSigning2
 				}
 				catch (Exception _readError)
 				{
-					throw new EngineException(303, "Failed to open CSR file. (Error: " + EngineException.GetMessage(_readError) + ")");
+					throw new EngineException(PdfConstants.ErrorCannotOpenFile, "Failed to open CSR file. (Error: " + EngineException.GetMessage(_readError) + ")");
 				}
 			}
 

@@ -818,7 +818,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     stream=new FileSource(fileName);
    } catch (IOException) {
     string message="Could not open file ("+fileName+").";
-    throw new EngineException(303,message);
+    throw new EngineException(PdfConstants.ErrorCannotOpenFile,message);
    }
 
    TempFile file=new TempFile(fileName);
@@ -834,14 +834,14 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     offset=offset+read;
    }
    } catch (IOException) {
-    throw new EngineException(305,"Could not read file contents ("+fileName+").");
+    throw new EngineException(PdfConstants.ErrorCannotReadFile,"Could not read file contents ("+fileName+").");
    } finally {
     try {stream.CloseStream(); } catch (IOException) {}
    }
 
    if (offset<buffer.Length) {
     string message="Could not read file contents: Reached unexpected EOF ("+fileName+").";
-    throw new EngineException(305,message);
+    throw new EngineException(PdfConstants.ErrorCannotReadFile,message);
    }
 
    return buffer;}

@@ -1103,7 +1103,7 @@ namespace PdfSigning2
       }
       catch (System.IO.IOException e)
       {
-        throw new EngineException(304, "Cannot write to file: " + EngineException.GetMessage(e));
+        throw new EngineException(PdfConstants.WriteErrorCode, "Cannot write to file: " + EngineException.GetMessage(e));
       }
     }
 

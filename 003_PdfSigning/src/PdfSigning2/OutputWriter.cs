@@ -112,7 +112,7 @@ namespace PdfSigning2
 				}
 				catch (Exception ex)
 				{
-					throw new EngineException(304, ex.Message);
+					throw new EngineException(PdfConstants.WriteFileErrorCode, ex.Message);
 				}
 			}
 			else

@@ -468,7 +468,7 @@ namespace PdfSigning2
             }
             catch (System.Exception) 
             {
-                throw new EngineException(305, "Could not read file.");
+                throw new EngineException(PdfConstants.ErrorCannotReadFile, "Could not read file.");
             }
 
             return result.ToArray();
