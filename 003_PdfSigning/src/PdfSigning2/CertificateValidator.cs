@@ -1697,7 +1697,7 @@ namespace PdfSigning2 {
             if (c == SourceIssuerCertificate) {
                 return DownloadIssuerCertificate(a, d, e);
             }
-            throw new EngineException(702, "Not supported.");
+            throw new EngineException(PdfConstants.ErrorNotSupported, "Not supported.");
         }
 
         public void SetSignatureName(int a, string b) {

@@ -545,7 +545,7 @@ namespace PdfSigning2
                             // ISO10126 is refused unless the library-wide flag allows it.
                             if (!PdfConstants.AllowWeakAlgorithms)
                             {
-                                throw new EngineException(702, "ISO10126 is deprecated.");
+                                throw new EngineException(PdfConstants.ErrorNotSupported, "ISO10126 is deprecated.");
                             }
 							randomBytes = CryptoHelpers.GenerateRandomBytes(inputBlockSize);
 						}

@@ -94,7 +94,7 @@ namespace PdfSigning2{
       return parser.GetPosition();
     }
     public override void EncodeTo(BerCodec codec) {
-      throw new EngineException(702, "CompressedDataContent.append() is not supported.");
+      throw new EngineException(PdfConstants.ErrorNotSupported, "CompressedDataContent.append() is not supported.");
     }
     private void WriteChunk(byte[] chunk) {
       if (this.Output != null) {

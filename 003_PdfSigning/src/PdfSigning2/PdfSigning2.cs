@@ -607,7 +607,7 @@ namespace PdfSigning2
 		{
 			if (indefinite)
 			{
-				throw new EngineException(702, "Not implemented.");
+				throw new EngineException(PdfConstants.ErrorNotImplemented, "Not implemented.");
 			}
 			if (headerParsed && offset + contentLength <= data.Length)
 			{
