@@ -844,7 +844,7 @@ namespace PdfSigning2
         if (CryptoProvider.IsFipsMode())
         {
           throw new EngineException(
-            9999, "OpenSSH formatted keys are not supported in FIPS " +
+            PdfConstants.FipsNotSupportedError, "OpenSSH formatted keys are not supported in FIPS " +
             "compliance mode.");
         }
 

@@ -80,7 +80,7 @@ namespace PdfSigning2
                 // read, so these errors take priority over malformed Argon2 headers.
                 if (CryptoProvider.IsFipsMode())
                 {
-                    throw new EngineException(9999, CertificateHelper.Argon2UnavailableMessage);
+                    throw new EngineException(PdfConstants.ErrorUnavailable, CertificateHelper.Argon2UnavailableMessage);
                 }
 
                 if (CryptoProvider.IsPlatformMode())

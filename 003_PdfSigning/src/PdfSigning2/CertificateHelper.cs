@@ -945,7 +945,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
       key=CryptoProvider.DeriveKeyPbkdf2(kdf,StringHelper.GetBytes(password),keySalt,iterations,key.Length);
      }
      else {
-      if (PdfConstants.FipsEnabled) throw new EngineException(9999,"PBKDF1 is not supported in FIPS mode");
+      if (PdfConstants.FipsEnabled) throw new EngineException(PdfConstants.FipsNotSupportedError,"PBKDF1 is not supported in FIPS mode");
       if (salt!=null && salt.Length>8) keySalt=StringHelper._eah(salt,0,8);
       Pbkdf1Generator generator=new Pbkdf1Generator();
       if (kdf!=null) generator.SetAlgorithm(kdf);
@@ -972,7 +972,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     } catch (Exception ex) {
      // The FIPS rejection code 9999 is rethrown as is; every other failure is wrapped as error
      // 271.
-     if (ex is EngineException && ((EngineException)ex).GetCode()==9999) throw;
+     if (ex is EngineException && ((EngineException)ex).GetCode()==PdfConstants.FipsNotSupportedError) throw;
      string message="Cannot open certificate store: Could not decrypt data ("+EngineException.TextOf(ex)+").";
      throw new EngineException(ex,271,message);
     }

@@ -622,7 +622,7 @@ internal class Pkcs12Container
 			return CertificateHelper.EncryptPkcs8Key( data, password, scheme, salt, false, prf, iterations, iv );
 		}
 		else {
-			if( PdfConstants.FipsMode ) throw new EngineException( 9999, "PBES1 algorithm " + algorithmOid + " is not supported in FIPS mode." );
+			if( PdfConstants.FipsMode ) throw new EngineException( PdfConstants.FipsNotSupportedError, "PBES1 algorithm " + algorithmOid + " is not supported in FIPS mode." );
 
 			int keyBits = 0;
 			if( algorithmOid.Equals( "1.2.840.113549.1.12.1.1" ) ) {
@@ -662,12 +662,12 @@ internal class Pkcs12Container
 			} catch( Exception ex2 ) {
 				// FIPS errors are passed on unchanged; every other failure except bad data and
 				// platform FIPS errors is reported as a wrong password.
-				if( ex2 is EngineException && ((EngineException)ex2).GetCode() == 9999 ) throw (EngineException)ex2;
+				if( ex2 is EngineException && ((EngineException)ex2).GetCode() == PdfConstants.FipsNotSupportedError ) throw (EngineException)ex2;
 				if( ex2 is CryptographicException && ex2.Message.Equals( "Bad Data.\r\n" ) ) {
 					throw new EngineException( 500, "Private key could not be parsed." );
 				}
 				if( ex2.InnerException != null && ex2.InnerException.Message.Contains( "This implementation is not part of the Windows Platform FIPS validated cryptographic algorithms." ) ) {
-					throw new EngineException( 9999, "Platform error: " + ex2.InnerException.Message );
+					throw new EngineException( PdfConstants.FipsNotSupportedError, "Platform error: " + ex2.InnerException.Message );
 				}
 				throw new EngineException( ex2, 271, "Cannot open certificate store: The specified password is not correct." );
 			}

@@ -54,7 +54,7 @@ namespace PdfSigning2
     private byte[] DeriveMaterial(int iterations, byte[] diversifier, int length)
     {
       if (PdfConstants.FipsMode)
-        throw new EngineException(9999, "PKCS12KDF is not supported in FIPS mode.");
+        throw new EngineException(PdfConstants.FipsNotSupportedError, "PKCS12KDF is not supported in FIPS mode.");
       int hashSize = CryptoProvider.GetHashSizeByName(this.hashName);
       byte[] saltBlock = (byte[]) null;
       if (this.salt == null || this.salt.Length == 0)
