@@ -79,7 +79,7 @@ namespace PdfSigning2
 				// 222 and nothing is written to codec.
 				if (!(children[i] is Asn1Element))
 				{
-					throw new EngineException(222, "Type validation error in SetOfAttributeValues.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in SetOfAttributeValues.");
 				}
 				((Asn1Element)children[i]).EncodeTo(inner);
 			}
@@ -188,7 +188,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is Attribute2))
 				{
-					throw new EngineException(222, "Type validation error in SetOfAttributeValues.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in SetOfAttributeValues.");
 				}
 				((Attribute2)children[i]).EncodeTo(inner);
 			}
@@ -230,7 +230,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is AttributeTypeAndValue2))
 				{
-					throw new EngineException(222, "Type validation error in RDNSequence.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in RDNSequence.");
 				}
 				((AttributeTypeAndValue2)children[i]).EncodeTo(inner);
 			}
@@ -263,7 +263,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is RelativeDistinguishedName))
 				{
-					throw new EngineException(222, "Type validation error in RDNSequence.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in RDNSequence.");
 				}
 				((RelativeDistinguishedName)children[i]).EncodeTo(inner);
 			}
@@ -296,7 +296,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is AlgorithmIdentifier2))
 				{
-					throw new EngineException(222, "Type validation error in RDNSequence.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in RDNSequence.");
 				}
 				((AlgorithmIdentifier2)children[i]).EncodeTo(inner);
 			}
@@ -474,7 +474,7 @@ namespace PdfSigning2
 				KeySizeCode.intValue = 58;
 				break;
 			default:
-				throw new EngineException(223, "Unsupported key size for RC2.");
+				throw new EngineException(UnsupportedKeySizeCode, "Unsupported key size for RC2.");
 			}
 		}
 
@@ -492,7 +492,7 @@ namespace PdfSigning2
 			case 160:
 				return 40;
 			default:
-				throw new EngineException(223, "Unsupported key size for RC2.");
+				throw new EngineException(UnsupportedKeySizeCode, "Unsupported key size for RC2.");
 			}
 		}
 
@@ -928,7 +928,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is EncryptedContentInfo))
 				{
-					throw new EngineException(222, "Type validation error in RDNSequence.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in RDNSequence.");
 				}
 				((EncryptedContentInfo)children[i]).EncodeTo(inner);
 			}

@@ -23,7 +23,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is Attribute2))
 				{
-					throw new EngineException(222, "Type validation error in PrivateKeyAttributes.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in PrivateKeyAttributes.");
 				}
 				((Attribute2)children[i]).EncodeTo(encoder);
 			}

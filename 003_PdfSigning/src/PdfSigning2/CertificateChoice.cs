@@ -61,7 +61,7 @@ namespace PdfSigning2{
           this.choiceSelected = true;
         }
         else {
-          throw new EngineException(222, "Unrecognized ASN type found in ExtendedCertificateOrCertificate.");
+          throw new EngineException(TypeMismatchErrorCode, "Unrecognized ASN type found in ExtendedCertificateOrCertificate.");
         }
       }
       if (this.Extended != null) {

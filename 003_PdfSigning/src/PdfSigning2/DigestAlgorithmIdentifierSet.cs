@@ -12,7 +12,7 @@ namespace PdfSigning2{
       BerCodec inner = new BerCodec();
       for (int index = 0; index < this.children.Count; index++) {
         if (!(this.children[index] is DigestAlgorithmIdentifier)) {
-          throw new EngineException(222, "Type validation error in DigestAlgorithmIdentifiers.");
+          throw new EngineException(TypeMismatchErrorCode, "Type validation error in DigestAlgorithmIdentifiers.");
         }
         ((DigestAlgorithmIdentifier)this.children[index]).EncodeTo(inner);
       }

@@ -23,7 +23,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is Asn1ObjectIdentifierElement))
 				{
-					throw new EngineException(222, "Type validation error in ExtKeyUsage.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in ExtKeyUsage.");
 				}
 				((Asn1ObjectIdentifierElement)children[i]).EncodeTo(encoder);
 			}

@@ -13,7 +13,7 @@ namespace PdfSigning2{
         // The check accepts any Asn1Element, but the cast that follows needs a CertificateChoice,
         // so other element types raise an invalid cast.
         if (!(this.children[index] is Asn1Element)) {
-          throw new EngineException(222, "Type validation error in ExtendedCertificatesAndCertificates.");
+          throw new EngineException(TypeMismatchErrorCode, "Type validation error in ExtendedCertificatesAndCertificates.");
         }
         ((CertificateChoice)this.children[index]).EncodeTo(inner);
       }

@@ -23,7 +23,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is Extension2))
 				{
-					throw new EngineException(222, "Type validation error in Extensions.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in Extensions.");
 				}
 				((Extension2)children[i]).EncodeTo(encoder);
 			}

@@ -23,7 +23,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is GeneralName))
 				{
-					throw new EngineException(222, "Type validation error in Extensions.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in Extensions.");
 				}
 				((GeneralName)children[i]).EncodeTo(encoder);
 			}

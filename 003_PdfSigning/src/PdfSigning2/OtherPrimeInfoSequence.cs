@@ -23,7 +23,7 @@ namespace PdfSigning2
 			{
 				if (!(children[i] is OtherPrimeInfo))
 				{
-					throw new EngineException(222, "Type validation error in OtherPrimeInfos.");
+					throw new EngineException(TypeMismatchErrorCode, "Type validation error in OtherPrimeInfos.");
 				}
 				((OtherPrimeInfo)children[i]).EncodeTo(encoder);
 			}

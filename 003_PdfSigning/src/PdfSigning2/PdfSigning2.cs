@@ -728,7 +728,7 @@ namespace PdfSigning2
 		{
 			if ((tag & -33) != (expectedTag & -33))
 			{
-				throw new EngineException(222, "ASN type mismatch. Expected: " + expectedTag.ToString() + " Found: " + tag.ToString());
+				throw new EngineException(TypeMismatchErrorCode, "ASN type mismatch. Expected: " + expectedTag.ToString() + " Found: " + tag.ToString());
 			}
 		}
 

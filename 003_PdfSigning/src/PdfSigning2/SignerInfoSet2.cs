@@ -11,7 +11,7 @@ namespace PdfSigning2{
       BerCodec inner = new BerCodec();
       for (int index = 0; index < this.children.Count; index++) {
         if (!(this.children[index] is SignerInfo3)) {
-          throw new EngineException(222, "Type validation error in SignerInfos.");
+          throw new EngineException(TypeMismatchErrorCode, "Type validation error in SignerInfos.");
         }
         ((SignerInfo3)this.children[index]).EncodeTo(inner);
       }

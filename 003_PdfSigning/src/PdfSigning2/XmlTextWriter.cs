@@ -1158,7 +1158,7 @@ internal class ContentInfoSequence : Asn1ConstructedElement {
     {
       for (int i = 0; i < children.Count; i++) {
         if (!(children[i] is ContentInfo2)) {
-          throw new EngineException(222,"Type validation error in ContentInfos.");
+          throw new EngineException(TypeMismatchErrorCode,"Type validation error in ContentInfos.");
         }
 
         ((ContentInfo2)children[i]).EncodeTo(encoder);
@@ -1184,7 +1184,7 @@ internal class SafeContentsSequence : Asn1ConstructedElement {
     {
       for (int i = 0; i < children.Count; i++) {
         if (!(children[i] is SafeContents)) {
-          throw new EngineException(222,"Type validation error in SafeContents.");
+          throw new EngineException(TypeMismatchErrorCode,"Type validation error in SafeContents.");
         }
 
         ((SafeContents)children[i]).EncodeTo(encoder);
@@ -1300,7 +1300,7 @@ internal class AttributeSet2 : Asn1ConstructedElement {
     {
       for (int i = 0; i < children.Count; i++) {
         if (!(children[i] is PkcsAttribute)) {
-          throw new EngineException(222,"Type validation error in PKCS12AttrSet.");
+          throw new EngineException(TypeMismatchErrorCode,"Type validation error in PKCS12AttrSet.");
         }
 
         ((PkcsAttribute)children[i]).EncodeTo(encoder);
