@@ -351,74 +351,74 @@ internal class TlsConstants {
 	}
 	internal static int GetSignatureSchemeId(string a) {
 		if (StringHelper.AreEqual(a, "rsa_pkcs1_sha256")) {
-			return 0x401;
+			return SigRsaPkcs1Sha256Id;
 		}
 		if (StringHelper.AreEqual(a, "rsa_pkcs1_sha384")) {
-			return 0x501;
+			return SigRsaPkcs1Sha384Id;
 		}
 		if (StringHelper.AreEqual(a, "rsa_pkcs1_sha512")) {
-			return 0x601;
+			return SigRsaPkcs1Sha512Id;
 		}
 		if (StringHelper.AreEqual(a, "ecdsa_secp256r1_sha256")) {
-			return 0x403;
+			return SigEcdsaSecp256r1Sha256Id;
 		}
 		if (StringHelper.AreEqual(a, "ecdsa_secp384r1_sha384")) {
-			return 0x503;
+			return SigEcdsaSecp384r1Sha384Id;
 		}
 		if (StringHelper.AreEqual(a, "ecdsa_secp521r1_sha512")) {
-			return 0x603;
+			return SigEcdsaSecp521r1Sha512Id;
 		}
 		if (StringHelper.AreEqual(a, "rsa_pss_sha256")) {
-			return 0x804;
+			return SigRsaPssSha256Id;
 		}
 		if (StringHelper.AreEqual(a, "rsa_pss_sha384")) {
-			return 0x805;
+			return SigRsaPssSha384Id;
 		}
 		if (StringHelper.AreEqual(a, "rsa_pss_sha512")) {
-			return 0x806;
+			return SigRsaPssSha512Id;
 		}
 		if (StringHelper.AreEqual(a, "ed25519")) {
-			return 0x807;
+			return SigEd25519Id;
 		}
 		if (StringHelper.AreEqual(a, "ed448")) {
-			return 0x808;
+			return SigEd448Id;
 		}
 
 		throw new EngineException("Not supported signature scheme:" + a);
 	}
 
 	internal static String GetSignatureSchemeName(int a) {
-		if (a == 0x401) {
+		if (a == SigRsaPkcs1Sha256Id) {
 			return "rsa_pkcs1_sha256";
 		}
-		if (a == 0x501) {
+		if (a == SigRsaPkcs1Sha384Id) {
 			return "rsa_pkcs1_sha384";
 		}
-		if (a == 0x601) {
+		if (a == SigRsaPkcs1Sha512Id) {
 			return "rsa_pkcs1_sha512";
 		}
-		if (a == 0x403) {
+		if (a == SigEcdsaSecp256r1Sha256Id) {
 			return "ecdsa_secp256r1_sha256";
 		}
-		if (a == 0x503) {
+		if (a == SigEcdsaSecp384r1Sha384Id) {
 			return "ecdsa_secp384r1_sha384";
 		}
-		if (a == 0x603) {
+		if (a == SigEcdsaSecp521r1Sha512Id) {
 			return "ecdsa_secp521r1_sha512";
 		}
-		if (a == 0x804) {
+		if (a == SigRsaPssSha256Id) {
 			return "rsa_pss_sha256";
 		}
-		if (a == 0x805) {
+		if (a == SigRsaPssSha384Id) {
 			return "rsa_pss_sha384";
 		}
-		if (a == 0x806) {
+		if (a == SigRsaPssSha512Id) {
 			return "rsa_pss_sha512";
 		}
-		if (a == 0x807) {
+		if (a == SigEd25519Id) {
 			return "ed25519";
 		}
-		if (a == 0x808) {
+		if (a == SigEd448Id) {
 			return "ed448";
 		}
 		return a.ToString();
@@ -427,38 +427,38 @@ internal class TlsConstants {
 	internal static string GetSchemeHashName(int a) {
 		string b = "";
 		switch (a) {
-			case 0x0401:
+			case SigRsaPkcs1Sha256Id:
 				b = "SHA256";
 				break;
-			case 0x0501:
+			case SigRsaPkcs1Sha384Id:
 				b = "SHA384";
 				break;
-			case 0x0601:
+			case SigRsaPkcs1Sha512Id:
 				b = "SHA512";
 				break;
-			case 0x0403:
+			case SigEcdsaSecp256r1Sha256Id:
 				b = "SHA256";
 				break;
-			case 0x0503:
+			case SigEcdsaSecp384r1Sha384Id:
 				b = "SHA384";
 				break;
-			case 0x0603:
+			case SigEcdsaSecp521r1Sha512Id:
 				b = "SHA512";
 				break;
-			case 0x0804:
+			case SigRsaPssSha256Id:
 			case 0x0809:
 				b = "SHA256";
 				break;
-			case 0x0805:
+			case SigRsaPssSha384Id:
 			case 0x080a:
 				b = "SHA384";
 				break;
-			case 0x0806:
+			case SigRsaPssSha512Id:
 			case 0x080b:
 				b = "SHA512";
 				break;
-			case 0x0807:
-			case 0x0808:
+			case SigEd25519Id:
+			case SigEd448Id:
 				b = "";
 				break;
 			case 0x0201:
@@ -475,19 +475,19 @@ internal class TlsConstants {
 	}
 	internal static int GetGroupId(string a) {
 		if (StringHelper.AreEqual(a, "ffdhe_2048")) {
-			return 0x100;
+			return GroupFfdhe2048Id;
 		}
 		if (StringHelper.AreEqual(a, "ffdhe_3072")) {
-			return 0x101;
+			return GroupFfdhe3072Id;
 		}
 		if (StringHelper.AreEqual(a, "ffdhe_4096")) {
-			return 0x102;
+			return GroupFfdhe4096Id;
 		}
 		if (StringHelper.AreEqual(a, "ffdhe_6144")) {
-			return 0x103;
+			return GroupFfdhe6144Id;
 		}
 		if (StringHelper.AreEqual(a, "ffdhe_8192")) {
-			return 0x104;
+			return GroupFfdhe8192Id;
 		}
 		if (StringHelper.AreEqual(a, "ecdhe_secp256r1")) {
 			return 23;
@@ -508,19 +508,19 @@ internal class TlsConstants {
 		throw new EngineException("Not supported group:" + a);
 	}
 	internal static string GetGroupName(int a) {
-		if (a == 0x0100) {
+		if (a == GroupFfdhe2048Id) {
 			return "ffdhe_2048";
 		}
-		if (a == 0x0101) {
+		if (a == GroupFfdhe3072Id) {
 			return "ffdhe_3072";
 		}
-		if (a == 0x0102) {
+		if (a == GroupFfdhe4096Id) {
 			return "ffdhe_4096";
 		}
-		if (a == 0x0103) {
+		if (a == GroupFfdhe6144Id) {
 			return "ffdhe_6144";
 		}
-		if (a == 0x0104) {
+		if (a == GroupFfdhe8192Id) {
 			return "ffdhe_8192";
 		}
 		if (a == 23) {
@@ -542,19 +542,19 @@ internal class TlsConstants {
 		return "Unknown group name for id: " + a.ToString();
 	}
 	internal static int GetGroupKeySize(int a) {
-		if (a == 0x100) {
+		if (a == GroupFfdhe2048Id) {
 			return 2048;
 		}
-		if (a == 0x101) {
+		if (a == GroupFfdhe3072Id) {
 			return 3072;
 		}
-		if (a == 0x102) {
+		if (a == GroupFfdhe4096Id) {
 			return 4096;
 		}
-		if (a == 0x103) {
+		if (a == GroupFfdhe6144Id) {
 			return 6144;
 		}
-		if (a == 0x104) {
+		if (a == GroupFfdhe8192Id) {
 			return 8192;
 		}
 		if (a == 23) {
