@@ -29,7 +29,7 @@ namespace PdfSigning2
         {
             // The checksum value is S2 in the high 16 bits and S1 in the low 16 bits; for empty
             // input it is 1.
-            return (long)((((long)this.S2) << 16) + this.S1);
+            return (((long)this.S2) << 16) + this.S1;
         }
 
         /// <summary>

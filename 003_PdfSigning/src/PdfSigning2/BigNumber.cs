@@ -161,7 +161,7 @@ internal class BigNumber
     /// </summary>
     public static int GetBit(BigNumber number, int position)
     {
-        return (int)((uint)number.Words[(position - 1) >> 5] >> ((position - 1) & 31)) & 1;
+        return (int)(number.Words[(position - 1) >> 5] >> ((position - 1) & 31)) & 1;
     }
 
     public static void SetBit(BigNumber number, int bit, bool value)

@@ -14,7 +14,7 @@ namespace PdfSigning2{
     internal ByteBuffer2 encoding;
     public CertificateChoice() 
       : base() {
-      this.encoding = new ByteBuffer2((int)0);
+      this.encoding = new ByteBuffer2(0);
     }
     public override void EncodeTo(BerCodec codec) {
       // An attribute certificate cannot be encoded, so only the other two choices are accepted

@@ -90,7 +90,7 @@ namespace PdfSigning2
             }
 
             // length of all the certificates
-            uiBuffer.WriteInt24((int)(certBuf.GetDataLength()));
+            uiBuffer.WriteInt24(certBuf.GetDataLength());
 
             // dump the certificates
             if (certBuf.GetDataLength() > 0)

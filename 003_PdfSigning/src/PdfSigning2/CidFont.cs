@@ -22,7 +22,7 @@ namespace PdfSigning2
 
 		#region Constructors
 
-		public CidFont() : base((int)FontKind.CidFont)
+		public CidFont() : base(FontKind.CidFont)
 		{
 			// 880 and -1000 are treated as the default pair; DW2 is written only when either value
 			// differs from them.

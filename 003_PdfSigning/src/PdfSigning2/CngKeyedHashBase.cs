@@ -61,7 +61,7 @@ namespace PdfSigning2 {
     }
 
     protected override byte[] HashFinal() {
-      int length = (int) BitConverter.ToInt32(BCryptNative.GetPropertyBytes(_hashHandle, BCryptNative.HashLengthProperty), 0);
+      int length = BitConverter.ToInt32(BCryptNative.GetPropertyBytes(_hashHandle, BCryptNative.HashLengthProperty), 0);
       byte[] hash = new byte[length];
       int status = BCryptNative.CompleteHash(_hashHandle, hash, length, 0);
       if (status != 0) {

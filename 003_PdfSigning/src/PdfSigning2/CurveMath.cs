@@ -375,7 +375,7 @@ namespace PdfSigning2
 
 			while (index < subtrahendLength)
 			{
-				borrow += (long)source[index] - (long)((subtrahend[index] & mask));
+				borrow += (long)source[index] - (subtrahend[index] & mask);
 				result[(offset + index)] = (uint)borrow;
 				borrow >>= 32;
 				
@@ -737,7 +737,7 @@ namespace PdfSigning2
 
 			// Since sum is only 0 or 1 here, shifting its negation right 64 bits gives 0 or -1.
 			// The complement of that yields the mask without a branch.
-			return ~(uint)((long)(-(long)sum) >> 32 >> 32);
+			return ~(uint)((-(long)sum) >> 32 >> 32);
 		}
 
 		public static uint ParseBytesWithDefault(ref uint[] words,   byte[] bytes)

@@ -101,8 +101,8 @@ namespace PdfSigning2
             {
                 int nLength;
                 TlsExtension ex = new TlsExtension();
-                ex.extensionType = (int)buffer.ReadUInt16(); // ext type
-                nLength = (int)buffer.ReadUInt16();
+                ex.extensionType = buffer.ReadUInt16(); // ext type
+                nLength = buffer.ReadUInt16();
                 ex.data = buffer.ReadBytes(nLength);
                 Items.Add(ex);
                 // A total that does not match the entries keeps the loop reading past the block.

@@ -139,7 +139,7 @@ namespace PdfSigning2
 						throw new EngineException(446, "Error decoding.");
 					}
 					// Each byte becomes a decimal part, e.g. C0 A8 00 01 gives 192.168.0.1.
-					nameValue = ((int)(element.content[0] & 255) + "." + ((int)(element.content[1] & 255) + "." + ((int)(element.content[2] & 255) + "." + (int)(element.content[3] & 255))));
+					nameValue = ((element.content[0] & 255) + "." + ((element.content[1] & 255) + "." + ((element.content[2] & 255) + "." + (element.content[3] & 255))));
 				}
 				else
 				{

@@ -162,8 +162,8 @@ namespace PdfSigning2
 			byte b2 = 0;
 			for (int i = 0; i < 16; i++)
 			{
-				b2 = (byte)((int)(tweak[i] >> 7) & 1);
-				tweak[i] = (byte)(((int)(tweak[i] << 1) + b) & 0xFF);
+				b2 = (byte)((tweak[i] >> 7) & 1);
+				tweak[i] = (byte)(((tweak[i] << 1) + b) & 0xFF);
 				b = b2;
 			}
 			if (b2 != 0)

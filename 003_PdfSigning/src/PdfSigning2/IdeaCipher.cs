@@ -149,9 +149,9 @@ namespace PdfSigning2 {
             x1 = Multiply(x1, subkeys[j++]);
             WriteUInt16(x1, data, 0);
             x3 += subkeys[j++];
-            WriteUInt16((ushort)x3, data, 2);
+            WriteUInt16(x3, data, 2);
             x2 += subkeys[j++];
-            WriteUInt16((ushort)x2, data, 4);
+            WriteUInt16(x2, data, 4);
             x4 = Multiply(x4, subkeys[j]);
             WriteUInt16(x4, data, 6);
         }

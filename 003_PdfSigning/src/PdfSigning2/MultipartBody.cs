@@ -425,7 +425,7 @@ namespace PdfSigning2
 						source=inputStream;
 						try
 						{
-							startPosition=(int)inputStream.Available();
+							startPosition=inputStream.Available();
 						}
 						catch(System.IO.IOException) {}
 						closeSource=false;

@@ -150,7 +150,7 @@ public void SendQuery(string name) {
   int labelLength;
   int dot;
   do {
-    dot = name.IndexOf((char)('.'), start);
+    dot = name.IndexOf('.', start);
     if (dot == -1) {
       labelLength = name.Length - start;
     } else {

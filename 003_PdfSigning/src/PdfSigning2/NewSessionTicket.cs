@@ -58,8 +58,8 @@ namespace PdfSigning2
             // move.
             if (isTls13)
             {
-                ticketLifetime = (int)uiBuffer.ReadInt32();
-                ticketAgeAdd = (int)uiBuffer.ReadInt32();
+                ticketLifetime = uiBuffer.ReadInt32();
+                ticketAgeAdd = uiBuffer.ReadInt32();
                 nLength = uiBuffer.ReadByte();
                 if (nLength > 0)
                 {
@@ -146,8 +146,8 @@ namespace PdfSigning2
             byte[] serverIv = CryptoProvider.GenerateRandomBytes(16);
 
             PacketBuffer uiBufferTicket = new PacketBuffer();
-            uiBufferTicket.WriteUInt16((int)protocolVersion); // version
-            uiBufferTicket.WriteUInt16((int)cipherSuite);
+            uiBufferTicket.WriteUInt16(protocolVersion); // version
+            uiBufferTicket.WriteUInt16(cipherSuite);
             // masterSecret must be set; the default constructor leaves it null.
             uiBufferTicket.WriteUInt16(masterSecret.Length);
             uiBufferTicket.WriteBytes(masterSecret);
@@ -157,7 +157,7 @@ namespace PdfSigning2
             CryptoProvider aesAlg = new CryptoProvider();
             aesAlg.InitializeSymmetric("AES", serverAesKey, serverIv, false, TicketCipherMode, PaddingMode.None);
             // PaddingMode.None leaves all block handling to this mode.
-            byte[] encryptedTicket = aesAlg.DecryptBlocks(uiBufferTicket.ToArray(), 0, (int)uiBufferTicket.GetDataLength(), true);
+            byte[] encryptedTicket = aesAlg.DecryptBlocks(uiBufferTicket.ToArray(), 0, uiBufferTicket.GetDataLength(), true);
 
             PacketBuffer uiBuffer = new PacketBuffer();
             // Layout: label, 16-byte IV, 2-byte length, ciphertext, 32-byte HMAC-SHA256 over all
@@ -209,8 +209,8 @@ namespace PdfSigning2
             cipherSuite = uiBuffer.ReadInt16();
             masterSecret = uiBuffer.ReadBytes(uiBuffer.ReadInt16());
 
-            createdTime = (int)uiBuffer.ReadInt32();
-            flags = (int)uiBuffer.ReadInt32();
+            createdTime = uiBuffer.ReadInt32();
+            flags = uiBuffer.ReadInt32();
         }
     }
 }

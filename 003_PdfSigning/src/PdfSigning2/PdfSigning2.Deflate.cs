@@ -255,7 +255,7 @@ namespace PdfSigning2
 			int hash = (first << 6 ^ second << 3 ^ third) & 16383;
 			short previous = hashHead[hash];
 			hashHead[hash] = (short)index;
-			hashPrev[index] = (short)previous;
+			hashPrev[index] = previous;
 		}
 
 		/// <summary>

@@ -205,10 +205,10 @@ namespace PdfSigning2 {
 			g[2] &= mask;
 			g[3] &= mask;
 			mask = ~mask;
-			state._h[0] = (uint) (state._h[0]&mask | g[0]);
-			state._h[1] = (uint) (state._h[1]&mask | g[1]);
-			state._h[2] = (uint) (state._h[2]&mask | g[2]);
-			state._h[3] = (uint) (state._h[3]&mask | g[3]);
+			state._h[0] = state._h[0]&mask | g[0];
+			state._h[1] = state._h[1]&mask | g[1];
+			state._h[2] = state._h[2]&mask | g[2];
+			state._h[3] = state._h[3]&mask | g[3];
 			
 			/* h += s */
 			state._h[0] = (uint) (carry = (state._h[0]&0xffffffffUL) + (state._pad[0]&0xffffffffUL));
@@ -287,9 +287,9 @@ namespace PdfSigning2 {
 			
 			// s = r + r/4 equals 5r/4; it folds the 2^130 wraparound (2^130 is 5 mod p) into the
 			// product.
-			s1 = (uint)(state._r[1] + (state._r[1] >> 2));
-			s2 = (uint)(state._r[2] + (state._r[2] >> 2));
-			s3 = (uint)(state._r[3] + (state._r[3] >> 2));
+			s1 = state._r[1] + (state._r[1] >> 2);
+			s2 = state._r[2] + (state._r[2] >> 2);
+			s3 = state._r[3] + (state._r[3] >> 2);
 			
 			for (; length >= BlockSize; length -= BlockSize) {
 				uint word;

@@ -68,8 +68,8 @@ namespace PdfSigning2
                     {
                         // Upper- and lower-case hex digits are accepted. For example, "=3D" gives
                         // (3 << 4) | 13 = 61.
-                        byte value = (byte)((int)(hexPair[0] - ((hexPair[0] > 96) ? 87 : ((hexPair[0] > 64) ? 55 : 48))) << 4 & 0xF0);
-                        value |= (byte)((int)(hexPair[1] - ((hexPair[1] > 96) ? 87 : ((hexPair[1] > 64) ? 55 : 48))) & 15);
+                        byte value = (byte)((hexPair[0] - ((hexPair[0] > 96) ? 87 : ((hexPair[0] > 64) ? 55 : 48))) << 4 & 0xF0);
+                        value |= (byte)((hexPair[1] - ((hexPair[1] > 96) ? 87 : ((hexPair[1] > 64) ? 55 : 48))) & 15);
                         single[0] = (byte)(value & 0xFF);
                         output.Write(single, 0, 1);
                     }

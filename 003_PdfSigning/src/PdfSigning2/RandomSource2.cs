@@ -26,7 +26,7 @@ namespace PdfSigning2
             this.FillRandom(bytes);
             // Example: bytes 0x12 0x34 0x56 0x78 with bound 10 give 0x02345678 % 10 = 37008760 %
             // 10 = 0.
-            return (int)((((bytes[0] << 24) | (bytes[1] << 16) | (bytes[2] << 8) | bytes[3]) & 0x0fffffff) % bound);
+            return (((bytes[0] << 24) | (bytes[1] << 16) | (bytes[2] << 8) | bytes[3]) & 0x0fffffff) % bound;
         }
     }
 }

@@ -690,7 +690,7 @@ namespace PdfSigning2
 		/// </summary>
 		private static uint ReadWord(byte[] bytes, int offset)
 		{
-			return (uint)((uint)bytes[offset + 3] << 24 & 4278190080U | (uint)((uint)bytes[offset + 2] << 16 & 16711680U) | (uint)((uint)bytes[offset + 1] << 8 & 65280U) | (uint)(bytes[offset] & byte.MaxValue));
+			return (uint)bytes[offset + 3] << 24 & 4278190080U | ((uint)bytes[offset + 2] << 16 & 16711680U) | ((uint)bytes[offset + 1] << 8 & 65280U) | (uint)(bytes[offset] & byte.MaxValue);
 		}
 
 		/// <summary>

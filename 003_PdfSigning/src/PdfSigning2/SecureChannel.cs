@@ -1019,7 +1019,7 @@ namespace PdfSigning2
       {
         text += "SSL2.0 ";
       }
-      if ((long) (protocols & 3221225472) != 0L)
+      if ((protocols & 3221225472) != 0L)
       {
         text += "UNI ";
       }

@@ -2030,7 +2030,7 @@ namespace PdfSigning2
             int[] array3 = new int[num2];
             for (int i = 0; i < num2; i++)
             {
-                array3[i] = (int)(a.ReadInt16() & 65535);
+                array3[i] = a.ReadInt16() & 65535;
             }
             FireStatus(DescribeCipherSuites(array3));
             byte[] array4 = a.ReadBytes(a.ReadByte());
@@ -2851,7 +2851,7 @@ namespace PdfSigning2
             pendingParams.Version = num;
             byte[] array = a.ReadBytes(a.ReadByte());
             b -= array.Length + 1;
-            int num2 = (int)(a.ReadInt16() & 65535);
+            int num2 = a.ReadInt16() & 65535;
             byte b2 = a.ReadByte();
             b -= 3;
             pendingParams.SessionId = array;
@@ -3373,7 +3373,7 @@ namespace PdfSigning2
             {
                 UnexpectedMessage("CertificateRequest");
             }
-            int i = (int)(a.ReadByte() & 65535);
+            int i = a.ReadByte() & 65535;
             int[] array = new int[i];
             for (int i2 = 0; i2 < i; i2++)
             {
@@ -3681,7 +3681,7 @@ namespace PdfSigning2
         private void ProcessClientEcdhKeyExchange(PacketBuffer a)
         {
             FireStatus("ClientKeyExchange with client's Elliptic Curve Diffie-Hellman public key received");
-            int num = (int)(a.ReadByte() & 255);
+            int num = a.ReadByte() & 255;
             byte[] array = a.ReadBytes(num);
             if (array.Length != 0)
             {

@@ -471,7 +471,7 @@ namespace PdfSigning2
         public int GetMaxEarlyDataSize()
         {
             PacketBuffer uiBuffer = new PacketBuffer(data);
-            return (int)uiBuffer.ReadInt32();
+            return uiBuffer.ReadInt32();
         }
 
         private void SetLengthPrefixed(byte[] value, int prefixSize)

@@ -17,7 +17,7 @@ namespace PdfSigning2
 
 		#region Constructors
 
-		public Type0Font() : base((int)FontKind.Type0)
+		public Type0Font() : base(FontKind.Type0)
 		{
 			Subtype = "Type0";
 		}

@@ -23,7 +23,7 @@ namespace PdfSigning2
 
 		#region Constructors
 
-		public Type1Font() : base((int)FontKind.Type1)
+		public Type1Font() : base(FontKind.Type1)
 		{
 			Subtype = "Type1";
 			BaseFontName = "Helvetica";

@@ -143,7 +143,7 @@ namespace PdfSigning2 {
             // A magic number
             uint delta = 0x9e3779b9;
 
-            uint sum_d = (uint) unchecked(delta * (uint) rounds);
+            uint sum_d = unchecked(delta * (uint) rounds);
 
             // Convert the input data to an array of 32-bit words
             uint[] data_bytes = new uint[length];

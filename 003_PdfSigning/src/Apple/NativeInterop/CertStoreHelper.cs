@@ -192,7 +192,7 @@ internal class CertStoreHelper {
 	internal unsafe static byte[] GetPublicKeyBytes(CERT_PUBLIC_KEY_INFO value) {
 		byte[] databytes = new byte[value.PublicKey.cbData];
 		fixed (byte* buff = databytes) {
-			KernelNativeMethods.MoveMemory(buff, (byte*)value.PublicKey.pbData, databytes.Length);
+			KernelNativeMethods.MoveMemory(buff, value.PublicKey.pbData, databytes.Length);
 		}
 		return databytes;
 	}

@@ -240,7 +240,7 @@ namespace Apple.NativeInterop {
 		internal static string GetLastErrorMessage() {
 			// With FormatMessageAllocateBuffer set, the system allocates the text and the length
 			// argument of 0 acts as a minimum size, not a limit.
-			int flags = (int)(FormatMessageAllocateBuffer | FormatMessageIgnoreInserts | FormatMessageFromSystem);
+			int flags = FormatMessageAllocateBuffer | FormatMessageIgnoreInserts | FormatMessageFromSystem;
 			string buf = "";
 			// The return value is ignored, so a failed lookup returns the empty string that buf
 			// started as.
