@@ -22,7 +22,7 @@ namespace PdfSigning2{
             PdfDictionary catalog = GetCatalog();
             // Passing false here only looks up an existing entry. A missing AcroForm is then
             // created below with a default appearance string.
-            AcroForm = (PdfDictionary)catalog.GetDictionary("AcroForm", false);
+            AcroForm = catalog.GetDictionary("AcroForm", false);
             if (AcroForm == null){
                 AcroForm = PdfDictionary.Create(catalog.GetDocument());
                 AcroForm.SetStringBytes("DA", "/Helv 10 Tf 0 g", false);
@@ -32,7 +32,7 @@ namespace PdfSigning2{
                 catalog.AddEntry("AcroForm", AcroForm);
                 catalog.SetAutoRebuild(true);
             }
-            PdfArray fields = (PdfArray)AcroForm.GetArray("Fields", false);
+            PdfArray fields = AcroForm.GetArray("Fields", false);
             // An existing AcroForm may have no Fields array, so one is added even when the form
             // itself was found.
             if (fields == null){

@@ -39,7 +39,7 @@ namespace PdfSigning2
                 {
                     for (int i = 0; i < pageCount; i++)
                     {
-                        AnnotationRef pageRef = (AnnotationRef) Pages[i];
+                        AnnotationRef pageRef = Pages[i];
                         pageList.Add(pageRef.Dictionary);
                     }
                 }
@@ -49,12 +49,12 @@ namespace PdfSigning2
                 }
                 for (int i = 0; i < pageList.Count; i++)
                 {
-                    PdfDictionary page = (PdfDictionary) pageList[i];
+                    PdfDictionary page = pageList[i];
                     IList<PdfDictionary> annotations = new List<PdfDictionary>();
                     SecurityHandler.CollectAnnotations(page, annotations);
                     for (int j = 0; j < annotations.Count; j++)
                     {
-                        PdfDictionary annotation = (PdfDictionary) annotations[j];
+                        PdfDictionary annotation = annotations[j];
                         PdfObject value = annotation.GetValue("Kids");
                         if (value != null)
                         {
@@ -66,7 +66,7 @@ namespace PdfSigning2
                         {
                             value = annotation.GetValue("FT");
                             // Only terminal fields whose FT is the name Sig are collected.
-                            if (PdfObject.IsType((PdfObject) value, 9) && StringHelper.AreEqual(((PdfName) value).GetName(), "Sig"))
+                            if (PdfObject.IsType(value, 9) && StringHelper.AreEqual(((PdfName) value).GetName(), "Sig"))
                             {
                                 fields.Add(annotation);
                             }
@@ -432,7 +432,7 @@ namespace PdfSigning2
             SecurityHandler handler = null;
             for (int i = 0; i < signatures.Count; i++)
             {
-                PdfSignature signature = (PdfSignature) signatures[i];
+                PdfSignature signature = signatures[i];
                 if (!signature.IsSealed && !signature.IsEncrypted)
                 {
                     handler = signature.GetSecurityHandler();
@@ -615,7 +615,7 @@ namespace PdfSigning2
                 int i = 0;
                 for (; i < fieldCount; i++)
                 {
-                    CertificateDetails field = (CertificateDetails) signatureFields[i];
+                    CertificateDetails field = signatureFields[i];
                     if (field.Dictionary != null && PdfObject.IsType(field.Dictionary.Parent, 8))
                     {
                         PdfIndirectObject owner = (PdfIndirectObject) field.Dictionary.Parent;
@@ -643,7 +643,7 @@ namespace PdfSigning2
                 int i = 0;
                 for (; i < signatureCount; i++)
                 {
-                    PdfSignature signature = (PdfSignature) signatures[i];
+                    PdfSignature signature = signatures[i];
                     if (signature.SignatureDictionary != null)
                     {
                         PdfDictionary dictionary = signature.SignatureDictionary;
@@ -696,7 +696,7 @@ namespace PdfSigning2
             long offset = 0L;
             for (int i = 0; i < signatures.Count; i++)
             {
-                PdfSignature signature = (PdfSignature) signatures[i];
+                PdfSignature signature = signatures[i];
                 if (!signature.IsSealed && !signature.IsEncrypted)
                 {
                     if (signature.GetSecurityHandler() == null)

@@ -818,7 +818,7 @@ namespace PdfSigning2
             //       we check if this method is being used recursively, and defer incoming calls
             //       to the core loop in case.
 
-            if (inProcess || (Host.CurrentThread != null && Thread.CurrentThread != (Thread)Host.CurrentThread))
+            if (inProcess || (Host.CurrentThread != null && Thread.CurrentThread != Host.CurrentThread))
             {
                 SystemUtilities.NotifyAllWaiters(SyncRoot);
                 return;

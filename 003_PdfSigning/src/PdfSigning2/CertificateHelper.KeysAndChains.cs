@@ -1025,10 +1025,10 @@ namespace PdfSigning2
 			// after that certificate is dropped, and the result is true.
 			for (int i = parents.Count - 1; i >= 0; i--) 
 			{
-				Certificate2 pi = (Certificate2)parents[i];
+				Certificate2 pi = parents[i];
 				for (int j = 0; j < additionalCerts.Count; j++) 
 				{
-					Certificate2 cj = (Certificate2)additionalCerts[j];
+					Certificate2 cj = additionalCerts[j];
 					if (SameName(pi.GetSubjectDn(), cj.GetSubjectDn()) && SameName(pi.GetIssuerDn(), cj.GetIssuerDn()) && pi.GetPrivateKeyName().Equals(cj.GetPrivateKeyName())) 
 					{
 						for (int k = parents.Count - 1; k > i; k--) 

@@ -284,12 +284,12 @@ public const int ByteMask = 255;
    EdDsaAlgorithm algorithm=null;
    int curveId=-1;
    if (privateKey!=null) {
-    algorithm=(EdDsaAlgorithm)(privateKey.GetAlgorithmParams());
+    algorithm=privateKey.GetAlgorithmParams();
     curveId=algorithm.GetAlgorithmId();
     keyData.PrivateValue=privateKey.GetPrivateKeyBytes();
    }
    if (publicKey!=null) {
-    algorithm=(EdDsaAlgorithm)(publicKey.GetAlgorithmParams());
+    algorithm=publicKey.GetAlgorithmParams();
     // Keeps the private key's algorithm id when both halves are present.
     if (curveId==-1) curveId=algorithm.GetAlgorithmId();
     keyData.PublicValue=publicKey.GetPublicKeyBytes();

@@ -45,8 +45,8 @@ namespace PdfSigning2 {
 
         private static ObjectList defaultSuiteNames;
         private static ObjectList GetAllowedSuiteNames() {
-            if (CryptoProvider.AllowsAesCfbInFips()) return (ObjectList)legacySuiteNames;
-            return (ObjectList)defaultSuiteNames;
+            if (CryptoProvider.AllowsAesCfbInFips()) return legacySuiteNames;
+            return defaultSuiteNames;
         }
 
         private static ObjectList legacySuiteNames;

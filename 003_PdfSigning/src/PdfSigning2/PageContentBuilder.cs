@@ -148,8 +148,8 @@ namespace PdfSigning2
 			RectangleOperator current = null;
 			
 			for (int i = 0; i < rectangles.Count; i++) {
-                current = (RectangleOperator) rectangles[i];
-                RectangleOperator next = i < rectangles.Count - 1 ? (RectangleOperator) rectangles[i + 1] : null;
+                current = rectangles[i];
+                RectangleOperator next = i < rectangles.Count - 1 ? rectangles[i + 1] : null;
                 
                 if (collector == null) {
                     // A group starts only when the next rectangle is either to the right on the
@@ -367,7 +367,7 @@ namespace PdfSigning2
             if (index < 0) {
                 return null;
             }
-            return (FontInfo) fonts[index];
+            return fonts[index];
         }
 
         public FontInfo GetOrAddFont(string baseFontName) {
@@ -375,7 +375,7 @@ namespace PdfSigning2
             if (font == null) {
                 // Registers an unnamed font. Its name stays empty, so FindFont cannot find it by
                 // resource name.
-                font = (FontInfo) AddFont("", null);
+                font = AddFont("", null);
                 font.SetBaseFontName(baseFontName);
             }
             return font;
@@ -463,7 +463,7 @@ namespace PdfSigning2
             index = xObjects.IndexOf(image);
             if(index >=0) {
                 if (xObjectDictionary != null && image.GetStream() != null) {
-                    xObjectDictionary.RemoveKey((String) xObjectNames[index]);
+                    xObjectDictionary.RemoveKey(xObjectNames[index]);
                     xObjectDictionary.SetAutoRebuild(true);
                     if (xObjectDictionary.GetCount() == 0) {
                         GetResources().RemoveValue(xObjectDictionary);

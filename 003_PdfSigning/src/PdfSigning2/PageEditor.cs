@@ -141,7 +141,7 @@ namespace PdfSigning2
 			{
 				throw new EngineException(815, "Invalid parameter: Page.");
 			}
-			AnnotationRef page = (AnnotationRef)document.Pages[pageIndex];
+			AnnotationRef page = document.Pages[pageIndex];
 			if (CompareText("Contents", name) == 0)
 			{
 				result.SetString(ContentStreamUtil.BytesToString(ContentStreamUtil.GetPageContent(page.Dictionary)));
@@ -163,7 +163,7 @@ namespace PdfSigning2
 			}
 			else if (CompareText("BleedLowerLeftX", name) == 0 || CompareText("BleedLowerLeftY", name) == 0 || CompareText("BleedUpperRightX", name) == 0 || CompareText("BleedUpperRightY", name) == 0)
 			{
-				PdfArray box = (PdfArray)page.Dictionary.GetArray("BleedBox", false);
+				PdfArray box = page.Dictionary.GetArray("BleedBox", false);
 				// The result stays empty when the box is missing, does not have four entries, or
 				// the chosen entry is not a number.
 				if (box != null && box.GetCount() == 4)
@@ -194,7 +194,7 @@ namespace PdfSigning2
 			}
 			else if (CompareText("TrimLowerLeftX", name) == 0 || CompareText("TrimLowerLeftY", name) == 0 || CompareText("TrimUpperRightX", name) == 0 || CompareText("TrimUpperRightY", name) == 0)
 			{
-				PdfArray box = (PdfArray)page.Dictionary.GetArray("TrimBox", false);
+				PdfArray box = page.Dictionary.GetArray("TrimBox", false);
 				if (box != null && box.GetCount() == 4)
 				{
 					PdfObject value = null;
@@ -222,7 +222,7 @@ namespace PdfSigning2
 			}
 			else if (CompareText("ArtLowerLeftX", name) == 0 || CompareText("ArtLowerLeftY", name) == 0 || CompareText("ArtUpperRightX", name) == 0 || CompareText("ArtUpperRightY", name) == 0)
 			{
-				PdfArray box = (PdfArray)page.Dictionary.GetArray("ArtBox", false);
+				PdfArray box = page.Dictionary.GetArray("ArtBox", false);
 				if (box != null && box.GetCount() == 4)
 				{
 					PdfObject value = null;
@@ -588,7 +588,7 @@ namespace PdfSigning2
 			PdfDictionary resources = PdfDictionary.Create(document.Document);
 			resources.SetAutoRebuild(true);
 			newPage.AddEntry("Resources", resources);
-			PdfArray mediaBox = (PdfArray)sibling.GetArray("MediaBox", false);
+			PdfArray mediaBox = sibling.GetArray("MediaBox", false);
 			if (mediaBox != null)
 			{
 				PdfObject left = mediaBox.Get(0);

@@ -1288,7 +1288,7 @@ namespace PdfSigning2
       }
       string[] d = new string[b.Count + 1];
       for (int e = 0; e < b.Count; e++)
-        d[e] = (String)b[e];
+        d[e] = b[e];
       d[b.Count] = a;
       return d;
     }

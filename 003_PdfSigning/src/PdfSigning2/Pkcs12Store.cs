@@ -107,7 +107,7 @@ namespace PdfSigning2
 			}
 			for (int i = 0; i < sequence.Items.Count; i++)
 			{
-				ContentInfo info = (ContentInfo) sequence.Items[i];
+				ContentInfo info = sequence.Items[i];
 				if (info.RawData != null)
 				{
 					LoadSafeContents(info.RawData);

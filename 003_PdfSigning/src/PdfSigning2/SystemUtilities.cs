@@ -96,7 +96,7 @@ internal class SystemUtilities {
 				result = new string[addresses.Length];
 			}
 			for (int h = 0; h < addresses.Length; h++) {
-				result[h] = ((System.Net.IPAddress)addresses[h]).ToString();
+				result[h] = addresses[h].ToString();
 			}
 		}
 		catch (System.Exception) {

@@ -666,7 +666,7 @@ namespace PdfSigning2
             }
             else
             {
-                error = new EngineException((Exception)a);
+                error = new EngineException(a);
             }
             if (hashEngine != null)
             {
