@@ -50,8 +50,7 @@ namespace nsoftware.SecurePDF {
 				// including a NullReferenceException after Dispose, passes through unchanged.
 				try
 				{
-					string result = obj.GetSignerName();
-					return result;
+					return obj.GetSignerName();
 				}
 				catch (EngineException ex)
 				{
@@ -67,8 +66,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					int result = obj.GetRevisionIndex();
-					return result;
+					return obj.GetRevisionIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -84,8 +82,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					ChainValidationResults result = (ChainValidationResults)obj.GetSignatureIndex();
-					return result;
+					return (ChainValidationResults)obj.GetSignatureIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -101,8 +98,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetSigningTime();
-					return result;
+					return obj.GetSigningTime();
 				}
 				catch (EngineException ex)
 				{
@@ -118,8 +114,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					int result = obj.GetTimestampLength();
-					return result;
+					return obj.GetTimestampLength();
 				}
 				catch (EngineException ex)
 				{
@@ -135,8 +130,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetIssuerName();
-					return result;
+					return obj.GetIssuerName();
 				}
 				catch (EngineException ex)
 				{
@@ -152,8 +146,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					PDFSignatureProfiles result = (PDFSignatureProfiles)obj.GetChainStatus();
-					return result;
+					return (PDFSignatureProfiles)obj.GetChainStatus();
 				}
 				catch (EngineException ex)
 				{
@@ -169,8 +162,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetPolicyId();
-					return result;
+					return obj.GetPolicyId();
 				}
 				catch (EngineException ex)
 				{
@@ -186,8 +178,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					PDFSignatureTypes result = (PDFSignatureTypes)obj.GetKind();
-					return result;
+					return (PDFSignatureTypes)obj.GetKind();
 				}
 				catch (EngineException ex)
 				{
@@ -203,8 +194,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					int result = obj.GetUpdateIndex();
-					return result;
+					return obj.GetUpdateIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -220,8 +210,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					int result = obj.GetRevisionCount();
-					return result;
+					return obj.GetRevisionCount();
 				}
 				catch (EngineException ex)
 				{
@@ -237,8 +226,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					bool result = obj.IsExpired();
-					return result;
+					return obj.IsExpired();
 				}
 				catch (EngineException ex)
 				{
@@ -254,8 +242,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetContactText();
-					return result;
+					return obj.GetContactText();
 				}
 				catch (EngineException ex)
 				{
@@ -271,8 +258,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					SignatureValidationResults result = (SignatureValidationResults)obj.GetPageIndex();
-					return result;
+					return (SignatureValidationResults)obj.GetPageIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -288,8 +274,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetIssuerCN();
-					return result;
+					return obj.GetIssuerCN();
 				}
 				catch (EngineException ex)
 				{
@@ -305,8 +290,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetValidFromText();
-					return result;
+					return obj.GetValidFromText();
 				}
 				catch (EngineException ex)
 				{
@@ -322,8 +306,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetValidToText();
-					return result;
+					return obj.GetValidToText();
 				}
 				catch (EngineException ex)
 				{
@@ -339,8 +322,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetByteRangeText();
-					return result;
+					return obj.GetByteRangeText();
 				}
 				catch (EngineException ex)
 				{
@@ -356,8 +338,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetSubjectCN();
-					return result;
+					return obj.GetSubjectCN();
 				}
 				catch (EngineException ex)
 				{

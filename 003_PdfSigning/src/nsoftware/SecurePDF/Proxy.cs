@@ -56,8 +56,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					ProxyAuthSchemes result = (ProxyAuthSchemes)obj.GetAuthType();
-					return result;
+					return (ProxyAuthSchemes)obj.GetAuthType();
 				}
 				catch (EngineException ex)
 				{
@@ -86,8 +85,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					bool result = obj.GetPreAuthenticate();
-					return result;
+					return obj.GetPreAuthenticate();
 				}
 				catch (EngineException ex)
 				{
@@ -114,8 +112,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetPassword();
-					return result;
+					return obj.GetPassword();
 				}
 				catch (EngineException ex)
 				{
@@ -143,8 +140,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					int result = obj.GetPort();
-					return result;
+					return obj.GetPort();
 				}
 				catch (EngineException ex)
 				{
@@ -173,8 +169,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetHost();
-					return result;
+					return obj.GetHost();
 				}
 				catch (EngineException ex)
 				{
@@ -201,8 +196,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					ProxySSLTypes result = (ProxySSLTypes)obj.GetProxyKind();
-					return result;
+					return (ProxySSLTypes)obj.GetProxyKind();
 				}
 				catch (EngineException ex)
 				{
@@ -229,8 +223,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					string result = obj.GetUserName();
-					return result;
+					return obj.GetUserName();
 				}
 				catch (EngineException ex)
 				{
