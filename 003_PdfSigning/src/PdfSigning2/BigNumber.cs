@@ -1624,8 +1624,7 @@ internal class BigNumber
     /// </summary>
     public byte[] ToByteArrayUnsigned()
     {
-        byte[] bytes = System.Numerics.BigInteger.Abs(Value()).ToByteArray(true, true);
-        return bytes;
+        return System.Numerics.BigInteger.Abs(Value()).ToByteArray(true, true);
     }
     public byte[] GetBytes() => ToByteArrayUnsigned();
     public byte[] ToUnsignedBytes() => ToByteArrayUnsigned();

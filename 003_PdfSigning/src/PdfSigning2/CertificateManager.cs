@@ -711,9 +711,7 @@ namespace PdfSigning2
                     if (encoded != null)
                     {
 
-                        var names = CertificateHelper.FormatSubjectAltNames(encoded);
-
-                        return names;
+                        return CertificateHelper.FormatSubjectAltNames(encoded);
                     }
 
                     return "";

@@ -583,8 +583,7 @@ namespace PdfSigning2
 			{
 				try
 				{
-					SigningOptions result = this.VerifySignerInfo(info, i, documentLogger, md5Digest, sha1Digest, sha256Digest, sha384Digest, sha512Digest, sha224Digest);
-					return result;
+					return this.VerifySignerInfo(info, i, documentLogger, md5Digest, sha1Digest, sha256Digest, sha384Digest, sha512Digest, sha224Digest);
 				}
 				catch (EncryptionException ex2)
 				{

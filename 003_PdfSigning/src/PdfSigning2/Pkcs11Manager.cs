@@ -1090,9 +1090,7 @@ namespace PdfSigning2
 		// Load PKCS#11 dynamic library and return its handle
 		private IntPtr LoadNativeLibrary(string path)
 		{
-			IntPtr handle = NativeLibrary.Load(path);
-
-			return handle;
+			return NativeLibrary.Load(path);
 		}
 
 		// Get PKCS#11 function pointer

@@ -992,8 +992,7 @@ namespace PdfSigning2 {
     }
 
     public override long GetWindowUpdate() {
-      long update = base.GetWindowUpdate();
-      return update;
+      return base.GetWindowUpdate();
     }
 
     /// <summary>

@@ -5232,8 +5232,7 @@ namespace PdfSigning2
 
         private byte[] GenerateSessionId()
         {
-            byte[] result = CryptoProvider.GenerateRandomBytes(SessionIdLength);
-            return result;
+            return CryptoProvider.GenerateRandomBytes(SessionIdLength);
         }
 
         private void ClearBytes(byte[] a)
