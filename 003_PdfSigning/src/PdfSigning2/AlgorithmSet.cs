@@ -31,7 +31,7 @@ namespace PdfSigning2 {
 				}
 
 				if (parser.HasMoreChildren()) {
-					Label = StringHelper._gmc(parser.ReadBitString());
+					Label = StringHelper.Latin1Text(parser.ReadBitString());
 				}
 			}
 

@@ -373,7 +373,7 @@ namespace PdfSigning2 {
 			if (isLoaded) {
 				throw new EngineException(290, "This field cannot be set if a certificate is already loaded.");
 			}
-			storeName = StringHelper._eah(storeData, offset, length);
+			storeName = StringHelper.SliceBytes(storeData, offset, length);
 		}
 
 		public void SetStoreName(String password) {
@@ -429,7 +429,7 @@ namespace PdfSigning2 {
 			if (isLoaded) {
 				throw new EngineException(290, "This field cannot be set if a certificate is already loaded.");
 			}
-			encodedCertificate = StringHelper._eah(data, offset, length);
+			encodedCertificate = StringHelper.SliceBytes(data, offset, length);
 			certData = store.LoadDocumentBytes(subject, encodedCertificate);
 			isLoaded = true;
 		}
@@ -1392,7 +1392,7 @@ namespace PdfSigning2 {
 					// The digest is turned into hex text, and every two characters become one byte
 					// pair. Example: an MD5 digest of 16 bytes gives 32 hex characters and 47
 					// characters with the colons.
-					byte[] hex = StringHelper._bxb(8, StringHelper._bxb(hashId, keyBlob));
+					byte[] hex = StringHelper.EncodeAs(8, StringHelper.EncodeAs(hashId, keyBlob));
 					int index = 0;
 					while (index < hex.Length) {
 						fingerprint += ((char) hex[index++]).ToString();

@@ -469,7 +469,7 @@ namespace PdfSigning2
 		{
 			AlgorithmIdentifier algorithm = new AlgorithmIdentifier();
 			algorithm.Algorithm = certificate.SignatureAlgorithm.AlgorithmOid.oidString;
-			byte[] signature = StringHelper._eah(certificate.Signature.content, 1, certificate.Signature.content.Length - 1);
+			byte[] signature = StringHelper.SliceBytes(certificate.Signature.content, 1, certificate.Signature.content.Length - 1);
 			return VerifySignatureData(issuer, signature, certificate.Tbs.GetEncoded(), algorithm);
 		}
 

@@ -101,7 +101,7 @@ public const int ByteMask = 255;
   }
   else
   if (element.expectedTag==Code12) {
-   return StringHelper._gmc(element.content);
+   return StringHelper.Latin1Text(element.content);
   }
 
   return StringHelper.ToLatin1Text(element.content);}
@@ -946,7 +946,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      }
      else {
       if (PdfConstants.FipsEnabled) throw new EngineException(PdfConstants.FipsNotSupportedError,"PBKDF1 is not supported in FIPS mode");
-      if (salt!=null && salt.Length>8) keySalt=StringHelper._eah(salt,0,8);
+      if (salt!=null && salt.Length>8) keySalt=StringHelper.SliceBytes(salt,0,8);
       Pbkdf1Generator generator=new Pbkdf1Generator();
       if (kdf!=null) generator.SetAlgorithm(kdf);
       generator.SetPassword(password);
@@ -959,8 +959,8 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
      iv=zeroIv?emptyIv:salt;
      if (explicitIv!=null && explicitIv.Length!=0) iv=explicitIv;
      if (splitKey) {
-      iv=StringHelper._eah(key,8,8);
-      key=StringHelper._eah(key,0,8);
+      iv=StringHelper.SliceBytes(key,8,8);
+      key=StringHelper.SliceBytes(key,0,8);
      }
 
      // The cipher setup and decryption run under a shared lock, so concurrent calls are
@@ -986,7 +986,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     byte[] key=new byte[24];
     Pbkdf1Generator generator=new Pbkdf1Generator();
     generator.SetPassword(password);
-    if (salt!=null && salt.Length>8) generator.SetSalt(StringHelper._eah(salt,0,8));
+    if (salt!=null && salt.Length>8) generator.SetSalt(StringHelper.SliceBytes(salt,0,8));
     else generator.SetSalt(salt);
     // Key derivation here passes 0 iterations and a salt cut to 8 bytes, matching the PBKDF1 path
     // used to decrypt the same format.

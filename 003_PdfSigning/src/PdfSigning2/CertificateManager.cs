@@ -128,7 +128,7 @@ namespace PdfSigning2
 
         private string ToHexString(byte[] data)
         {
-            return StringHelper.ToLatin1Text(StringHelper._bxb(8, data));
+            return StringHelper.ToLatin1Text(StringHelper.EncodeAs(8, data));
         }
 
         internal ObjectList GetCertificateExtensions()
@@ -177,7 +177,7 @@ namespace PdfSigning2
 
         internal void SetStoreContentRange(byte[] value, int offset, int length)
         {
-            _storeContent = StringHelper._eah(value, offset, length);
+            _storeContent = StringHelper.SliceBytes(value, offset, length);
         }
 
         internal byte[] GetStoreContent()
@@ -857,13 +857,13 @@ namespace PdfSigning2
             if (setting.IsSetting("ExportedCert"))
             {
 
-                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
+                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper.EncodeAs(8, _exportedContent) : _exportedContent);
             }
 
             if (setting.IsSetting("SavedCert") && setting.IsReadRequest())
             {
 
-                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper._bxb(8, _exportedContent) : _exportedContent);
+                return StringHelper.BytesAsText(StringHelper.LooksBinary(_exportedContent) ? StringHelper.EncodeAs(8, _exportedContent) : _exportedContent);
             }
 
             if (setting.IsSetting("JWKAlgorithm"))
@@ -1613,7 +1613,7 @@ namespace PdfSigning2
                     else if (_storeLocation == 2)
                     {
 
-                        var file = new App.CertificateStorage.FileHandleStream(StringHelper._gmc(_storeContent));
+                        var file = new App.CertificateStorage.FileHandleStream(StringHelper.Latin1Text(_storeContent));
 
                         file.WriteBuffer(certData);
                         file.CloseStream();
@@ -1638,7 +1638,7 @@ namespace PdfSigning2
                         if (_storeLocation == 6)
                         {
 
-                            var file = new App.CertificateStorage.FileHandleStream(StringHelper._gmc(_storeContent));
+                            var file = new App.CertificateStorage.FileHandleStream(StringHelper.Latin1Text(_storeContent));
 
                             file.WriteBuffer(StringHelper.GetBytes(pem));
                             file.CloseStream();
@@ -2851,7 +2851,7 @@ namespace PdfSigning2
                 try
                 {
 
-                    manager.LoadFromDllSlot(StringHelper._gmc(_storeContent), _pkcs11SlotId, _storePassword);
+                    manager.LoadFromDllSlot(StringHelper.Latin1Text(_storeContent), _pkcs11SlotId, _storePassword);
 
                     ObjectList certificates = manager.GetCertificateStore();
 
@@ -3134,16 +3134,16 @@ namespace PdfSigning2
 
             // When the content is the path of an existing file, the file's bytes are logged
             // instead of the path.
-            if (File.Exists(StringHelper._gmc(content)))
+            if (File.Exists(StringHelper.Latin1Text(content)))
             {
 
-                content = CertificateHelper.ReadFileBytes(StringHelper._gmc(content));
+                content = CertificateHelper.ReadFileBytes(StringHelper.Latin1Text(content));
             }
 
             if (StringHelper.LooksBinary(content))
             {
 
-                content = StringHelper._bxb(1, content);
+                content = StringHelper.EncodeAs(1, content);
             }
 
             Log(3, label + ": \n" + StringHelper.BytesAsText(content), "Certificate Store");

@@ -100,7 +100,7 @@ namespace PdfSigning2
 		{
 			if (ReasonPhrase != null && ReasonPhrase.Length != 0)
 			{
-				return StringHelper._gmc(ReasonPhrase);
+				return StringHelper.Latin1Text(ReasonPhrase);
 			}
 			if (FrameType != 28)
 			{
@@ -190,7 +190,7 @@ namespace PdfSigning2
 			}
 			if (ReasonPhrase != null && ReasonPhrase.Length != 0)
 			{
-				text = text + ", Reason: " + StringHelper._gmc(ReasonPhrase);
+				text = text + ", Reason: " + StringHelper.Latin1Text(ReasonPhrase);
 			}
 			else
 			{

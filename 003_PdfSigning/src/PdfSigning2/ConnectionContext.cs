@@ -743,7 +743,7 @@ namespace PdfSigning2
 						while (readable)
 						{
 							int length = s.Receive(buffer);
-							ProcessDatagram(StringHelper._eah(buffer, 0, length));
+							ProcessDatagram(StringHelper.SliceBytes(buffer, 0, length));
 							if (socket != s)
 							{
 								return;

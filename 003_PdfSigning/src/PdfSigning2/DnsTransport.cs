@@ -129,7 +129,7 @@ namespace PdfSigning2
 
 		public void SetPostData(byte[] data, int offset, int length)
 		{
-			postData = StringHelper._eah(data, offset, length);
+			postData = StringHelper.SliceBytes(data, offset, length);
 		}
 
 		public void SetContentType(string value)

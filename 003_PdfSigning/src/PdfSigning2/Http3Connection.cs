@@ -208,12 +208,12 @@ namespace PdfSigning2 {
 
 				while ((count = body.Read(buffer, 0, buffer.Length)) > 0) {
 					if (client.GetLogLevel() >= 0x03) {
-						client.OnLog(3, StringHelper._gmc(StringHelper.EncodeRangeCased(8, buffer, 0, count, true)), "RequestBody");
+						client.OnLog(3, StringHelper.Latin1Text(StringHelper.EncodeRangeCased(8, buffer, 0, count, true)), "RequestBody");
 					}
 					DataFrame frame = new DataFrame();
 					// A full buffer is sent as it is; a partial read is copied down to exactly
 					// count bytes.
-					frame.SetData((count == buffer.Length) ? buffer : StringHelper._eah(buffer, 0, count));
+					frame.SetData((count == buffer.Length) ? buffer : StringHelper.SliceBytes(buffer, 0, count));
 					SendFrame(streamId, frame, -1, false);
 				}
 				WriteStream(streamId, new byte[0], 0, 0, true);
@@ -481,7 +481,7 @@ namespace PdfSigning2 {
 									break;
 								}
 							case 0x01: { // Peer Push
-									VarIntBuffer pushHeader = new VarIntBuffer(StringHelper._eah(data, 1, data.Length - 1));
+									VarIntBuffer pushHeader = new VarIntBuffer(StringHelper.SliceBytes(data, 1, data.Length - 1));
 									long pushId = pushHeader.ReadVarInt();
 									SystemUtilities.SetSynchronized(pushStreams, streamId, pushId);
 									Log(0x03, "Peer Push Stream opened(id=" + streamId + ", push id=" + pushId + ")", "Info");

@@ -111,7 +111,7 @@ internal class Krb5Config {
       throw new EngineException(e);
     }
     // CRLF and lone CR are both turned into LF before splitting.
-    string[] rawLines=StringHelper.Split(StringHelper._gmc(data).Replace("\r\n","\n").Replace("\r","\n"),"\n",true,false);
+    string[] rawLines=StringHelper.Split(StringHelper.Latin1Text(data).Replace("\r\n","\n").Replace("\r","\n"),"\n",true,false);
     List<string> result=new List<string>();
     for (int i=0; i<rawLines.Length; i++) {
       string line=rawLines[i].Trim();

@@ -234,7 +234,7 @@ namespace PdfSigning2
 			// random number, before its headers are written.
 			if(part==mainPart && GetBoundary().Length==0)
 			{
-				SetBoundary(boundaryPrefix+StringHelper.BytesAsText(StringHelper._bxb(1,StringHelper.Int32ToBytes(CryptoProvider.NextRandomInt()))));
+				SetBoundary(boundaryPrefix+StringHelper.BytesAsText(StringHelper.EncodeAs(1,StringHelper.Int32ToBytes(CryptoProvider.NextRandomInt()))));
 			}
 			if(part==mainPart && (part.GetContentType().Equals("")))
 			{
@@ -548,7 +548,7 @@ namespace PdfSigning2
 			MimePart part=GetPart(index);
 			// The span is cut from the main part's contentBytes, using this part's offset and
 			// length. The offsets are narrowed to int.
-			return StringHelper._eah(mainPart.contentBytes,(int) part.contentOffset,(int) part.encodedLength);
+			return StringHelper.SliceBytes(mainPart.contentBytes,(int) part.contentOffset,(int) part.encodedLength);
 		}
 
 		public byte[] GetPartRawBytes(int index) {
@@ -1401,7 +1401,7 @@ namespace PdfSigning2
 		}
 
 		public void SetBodyBytesRange(byte[] data, int offset, int length) {
-		    	SetBodyBytes(StringHelper._eah(data,offset,length));
+		    	SetBodyBytes(StringHelper.SliceBytes(data,offset,length));
 		}
 
 		public void SetBodyBytes(byte[] data) {
@@ -1410,11 +1410,11 @@ namespace PdfSigning2
 		}
 
 		public void SetPartBytesRange(int index, byte[] data, int offset, int length) {
-			SetPartRawBytes(index,StringHelper._eah(data,offset,length));
+			SetPartRawBytes(index,StringHelper.SliceBytes(data,offset,length));
 		}
 
 		public void SetPartBytesAll(int index, byte[] data) {
-			SetPartRawBytes(index,StringHelper._eah(data,0,data.Length));
+			SetPartRawBytes(index,StringHelper.SliceBytes(data,0,data.Length));
 		}
 
 		public void SetHeaders(ObjectList headers) {

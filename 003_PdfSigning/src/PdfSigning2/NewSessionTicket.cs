@@ -140,8 +140,8 @@ namespace PdfSigning2
         public byte[] Protect()
         {
             // The first 16 key bytes are used for encryption and the last 16 for the MAC.
-            byte[] serverAesKey = StringHelper._eah(SessionStateProtector.ticketKey, 0, 16);
-            byte[] serverHmacKey = StringHelper._eah(SessionStateProtector.ticketKey, 16, 16);
+            byte[] serverAesKey = StringHelper.SliceBytes(SessionStateProtector.ticketKey, 0, 16);
+            byte[] serverHmacKey = StringHelper.SliceBytes(SessionStateProtector.ticketKey, 16, 16);
             // A fresh IV for each ticket is stored in the clear inside the ticket for Unprotect.
             byte[] serverIv = CryptoProvider.GenerateRandomBytes(16);
 
@@ -177,8 +177,8 @@ namespace PdfSigning2
 
         public void Unprotect(byte[] protectedTicket)
         {
-            byte[] serverAesKey = StringHelper._eah(SessionStateProtector.ticketKey, 0, 16);
-            byte[] serverHmacKey = StringHelper._eah(SessionStateProtector.ticketKey, 16, 16);
+            byte[] serverAesKey = StringHelper.SliceBytes(SessionStateProtector.ticketKey, 0, 16);
+            byte[] serverHmacKey = StringHelper.SliceBytes(SessionStateProtector.ticketKey, 16, 16);
 
             PacketBuffer uiBuffer = new PacketBuffer(protectedTicket, 0, protectedTicket.Length);
             // Unprotect expects the label to take exactly 16 bytes.
@@ -188,7 +188,7 @@ namespace PdfSigning2
             byte[] mac = uiBuffer.ReadBytes(32);
 
             // 34 = 16 label + 16 IV + 2 length bytes; the MAC covers everything before it.
-            byte[] calcmac = StringHelper._eah(protectedTicket, 0, 34 + encryptedTicket.Length);
+            byte[] calcmac = StringHelper.SliceBytes(protectedTicket, 0, 34 + encryptedTicket.Length);
             CryptoProvider aesHmacAlg = new CryptoProvider();
             aesHmacAlg.InitializeHmac("HMACSHA256", serverHmacKey);
             aesHmacAlg.AppendHmacData(calcmac, true);

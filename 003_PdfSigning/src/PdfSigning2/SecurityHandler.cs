@@ -710,7 +710,7 @@ namespace PdfSigning2 {
 				// Output is cut back to the input length so the stored stream never grows by more
 				// than the plaintext size.
 				if (encrypted.Length > data.Length) {
-					encrypted = StringHelper._eah(encrypted, 0, data.Length);
+					encrypted = StringHelper.SliceBytes(encrypted, 0, data.Length);
 				}
 				stream.SetData(encrypted);
 			} else if ((CryptMethod == 4 && _streamCryptMethod == 2) || (CryptMethod == 5 && _streamCryptMethod == 3)) {
@@ -823,7 +823,7 @@ namespace PdfSigning2 {
 				InitializeRc4(stream, false);
 				byte[] decrypted = RunCipherDecrypt(_rc4Cipher, data, 0, length, true);
 				if (decrypted.Length > length) {
-					decrypted = StringHelper._eah(decrypted, 0, length);
+					decrypted = StringHelper.SliceBytes(decrypted, 0, length);
 				}
 				stream.SetData(decrypted);
 			} else if ((CryptMethod == 4 && _streamCryptMethod == 2) || (CryptMethod == 5 && _streamCryptMethod == 3)) {

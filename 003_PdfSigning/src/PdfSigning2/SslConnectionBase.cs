@@ -248,7 +248,7 @@ namespace PdfSigning2
 			EndPoint source = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
 			int length = socket.ReceiveFrom(buffer, ref source);
 			lastSource = source;
-			bandwidthState = StringHelper._eah(buffer, 0, length);
+			bandwidthState = StringHelper.SliceBytes(buffer, 0, length);
 		}
 
 		/// <summary>Sends one datagram to the remote host and port.</summary>

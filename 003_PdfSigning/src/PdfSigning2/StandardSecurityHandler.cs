@@ -771,7 +771,7 @@ namespace PdfSigning2
 		{
 			if (input.ByteCount() > 0)
 			{
-				string text = StringHelper._gmc(input.ToByteArray());
+				string text = StringHelper.Latin1Text(input.ToByteArray());
 				output.PutString(text);
 			}
 			if (output.ByteCount() > 127)
@@ -869,7 +869,7 @@ namespace PdfSigning2
 			{
 				throw new EngineException(849, EngineException.TextOf(ex));
 			}
-			storedHash = StringHelper._eah(storedValue, 0, 32);
+			storedHash = StringHelper.SliceBytes(storedValue, 0, 32);
 			return hash.EqualsBytes(storedHash);
 		}
 

@@ -41,7 +41,7 @@ if(disposing){
 			// Only 0 maps to the current user; every other value, including negative ones, selects
 			// the local machine store.
 			storeLocation = (location == 0)? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
-			storeName =  StringHelper._gmc(name);
+			storeName =  StringHelper.Latin1Text(name);
 			store = new X509Store(storeName,storeLocation);
 			// Opened read-only here; methods that add or remove certificates open a separate
 			// read-write handle on the same name and location.

@@ -35,7 +35,7 @@ namespace PdfSigning2
 				// nextOffset 25 skip 15 bytes and leave 15 from 25.
 				int skip = (int)(nextOffset - trimPos);
 				trimLen -= skip;
-				data = StringHelper._eah(data, skip, (int)trimLen);
+				data = StringHelper.SliceBytes(data, skip, (int)trimLen);
 				trimPos = nextOffset;
 			}
 			if (trimPos == nextOffset)

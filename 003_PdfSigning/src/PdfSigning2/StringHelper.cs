@@ -134,7 +134,7 @@ namespace PdfSigning2
         internal static string[] Split(string text, string separator) { return Split(text, separator, true, true); }
         internal static string[] Split(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
         internal static string[] SplitTokens(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
-        internal static string[] _FgB(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
+        internal static string[] SplitText(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
         internal static string[] SplitSimple(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] SplitUntrimmed(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] SplitKeepEmpty(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
@@ -159,7 +159,7 @@ namespace PdfSigning2
             return result;
         }
         internal static byte[] SubArray(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
-        internal static byte[] _eah(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
+        internal static byte[] SliceBytes(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
         internal static byte[] CopyRange(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
         internal static byte[] CopyOfRange(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
         internal static byte[] Range(byte[] data, int offset, int length) { return CopyBytes(data, offset, length); }
@@ -200,8 +200,8 @@ namespace PdfSigning2
         internal static byte[] StringToBytes(string text) { return GetBytes(text); }
         internal static byte[] ToByteArray(string text) { return GetBytes(text); }
         internal static byte[] DecodeBytes(string text) { return GetBytes(text); }
-        internal static byte[] _Tbf(string text) { return GetBytes(text); }
-        internal static byte[] _KHG(string text) { return GetBytes(text); }
+        internal static byte[] Latin1ToBytes(string text) { return GetBytes(text); }
+        internal static byte[] EncodeLatin1(string text) { return GetBytes(text); }
         internal static byte[] Latin1Bytes(string text) { return GetBytes(text); }
         internal static byte[] GetTextBytes(string text) { return GetBytes(text); }
 
@@ -218,7 +218,7 @@ namespace PdfSigning2
         /// <summary>Encodes text with the named charset; an empty or unknown name falls back to UTF-8.</summary>
         internal static byte[] Encode(string text, string charset) { return GetEncoding(charset).GetBytes(text ?? ""); }
         internal static byte[] EncodeString(string text, string charset) { return Encode(text, charset); }
-        internal static byte[] _K6c(string text, string charset) { return Encode(text, charset); }
+        internal static byte[] EncodeWithCharset(string text, string charset) { return Encode(text, charset); }
 
         static StringHelper()
         {
@@ -250,7 +250,7 @@ namespace PdfSigning2
         internal static string DecodeText(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
         internal static string ToLatin1Text(byte[] data) { return BytesToString(data); }
         internal static string BytesAsText(byte[] data) { return BytesToString(data); }
-        internal static string _gmc(byte[] data) { return BytesToString(data); }
+        internal static string Latin1Text(byte[] data) { return BytesToString(data); }
         internal static string ToLatin1String(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
         internal static string GetLatin1String(byte[] data, int offset, int length) { return BytesToString(data, offset, length); }
 
@@ -272,7 +272,7 @@ namespace PdfSigning2
 
         internal static string DecodeBytes(byte[] data, string charset) { return data == null ? "" : GetEncoding(charset).GetString(data); }
         internal static string DecodeString(byte[] data, string charset) { return DecodeBytes(data, charset); }
-        internal static string _b7e(byte[] data, string charset) { return DecodeBytes(data, charset); }
+        internal static string DecodeWithCharset(byte[] data, string charset) { return DecodeBytes(data, charset); }
         internal static string Decode(byte[] data, int offset, int length, string charset) { return GetEncoding(charset).GetString(data, offset, length); }
 
         internal static string GetPrintableString(byte[] data)
@@ -515,7 +515,7 @@ namespace PdfSigning2
         }
         internal static string Encode(int code, string text) { return BytesToString(Encode(code, GetBytes(text))); }
         internal static byte[] Transform(int code, byte[] data) { return Encode(code, data); }
-        internal static byte[] _bxb(int code, byte[] data) { return Encode(code, data); }
+        internal static byte[] EncodeAs(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] EncodeBase64(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] EncodeCased(int code, byte[] data, bool upper) { return Encode(code, data, 0, data.Length, upper); }
         internal static byte[] EncodeRange(int code, byte[] data, int offset, int length) { return Encode(code, data, offset, length, false); }
@@ -678,7 +678,7 @@ namespace PdfSigning2
         internal static long ReadInt(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
         internal static int ReadNumber(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int BytesToInt(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
-        internal static int _qCg(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
+        internal static int BigEndianToInt(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int ReadBigEndian(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static long ReadBigEndianWord(byte[] buffer) { return GetNumber(buffer, 0, Math.Min(buffer.Length, 4)); }
 
@@ -689,7 +689,7 @@ namespace PdfSigning2
             return value;
         }
         // CNG key blobs store their fields little-endian, except the big-endian DSA Count (GetBigEndianNumber).
-        internal static long _DpE(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
+        internal static long GetLittleEndianNumber(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
         internal static long GetBigEndianNumber(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
 
         internal static int ReadInt32(byte[] buffer, int offset, int length, bool littleEndian) { return (int)(littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length)); }
@@ -730,7 +730,7 @@ namespace PdfSigning2
             long value;
             return long.TryParse(text.Substring(0, digits), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value) ? value : 0;
         }
-        internal static long _J0e(string text) { return ParseLong(text); }
+        internal static long ParseInt64(string text) { return ParseLong(text); }
 
         // ---------------------------------------------------------------- time and names
 

@@ -199,7 +199,7 @@ namespace PdfSigning2
                     {
                         protocols += ",";
                     }
-                    protocols += StringHelper._gmc(uiBuffer.ReadBytes(length));
+                    protocols += StringHelper.Latin1Text(uiBuffer.ReadBytes(length));
                     // For "h2" with a total of 3, remaining drops by 2 + 1 and the loop ends. Totals that
                     // do not match the entries keep the loop reading past the list.
                     remaining -= length + 1;

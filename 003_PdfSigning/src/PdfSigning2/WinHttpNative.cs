@@ -537,8 +537,8 @@ namespace PdfSigning2 {
         ExplicitContent = { Inner = identifier },
         ContentTypeHeader = { oidString = "1.2.840.113549.1.9.16.1.9" }
       }.Serialize();
-      _header = StringHelper._eah(encoded.Content, 0, encoded.PrefixLength);
-      _trailer = StringHelper._eah(encoded.Content, encoded.PrefixLength, encoded.Content.Length - encoded.PrefixLength);
+      _header = StringHelper.SliceBytes(encoded.Content, 0, encoded.PrefixLength);
+      _trailer = StringHelper.SliceBytes(encoded.Content, encoded.PrefixLength, encoded.Content.Length - encoded.PrefixLength);
       _compressor = new ZlibCompressor();
     }
 
