@@ -198,22 +198,22 @@ namespace PdfSigning2 {
 				}
 				SettingsReader setting = new SettingsReader(line);
 				if (setting.IsSetting("PersistPFXKey")) {
-					persistPfxKey = setting._vpg();
+					persistPfxKey = setting.GetBoolean();
 				}
 				else if (setting.IsSetting("UseInternalSecurityAPI")) {
-					useInternalApi = setting._vpg();
+					useInternalApi = setting.GetBoolean();
 				}
 				else if (setting.IsSetting("DNFormat")) {
 					dnFormat = setting.GetInteger();
 				}
 				else if (setting.IsSetting("InitMyCertStore")) {
-					initMyCertStore = setting._vpg();
+					initMyCertStore = setting.GetBoolean();
 				}
 				else if (setting.IsSetting("Thumbprint")) {
 					thumbprint = setting.GetSettingValue();
 				}
 				else if (setting.IsSetting("LoadAnyPFXKey")) {
-					loadAnyPfxKey = setting._vpg();
+					loadAnyPfxKey = setting.GetBoolean();
 				}
 				else {
 					// An unknown name aborts the rest of the config, and settings on earlier lines

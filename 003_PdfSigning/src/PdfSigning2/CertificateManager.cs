@@ -418,7 +418,7 @@ namespace PdfSigning2
                     return GetCspName();
                 }
 
-                SetCspName(setting._idf());
+                SetCspName(setting.GetValueText());
                 return "";
             }
 
@@ -431,7 +431,7 @@ namespace PdfSigning2
                     return GetKspName();
                 }
 
-                SetKspName(setting._idf());
+                SetKspName(setting.GetValueText());
                 return "";
             }
 
@@ -501,7 +501,7 @@ namespace PdfSigning2
                     return _certComment;
                 }
 
-                _certComment = setting._idf();
+                _certComment = setting.GetValueText();
                 return "";
             }
 
@@ -527,7 +527,7 @@ namespace PdfSigning2
                     return GetSignatureAlgorithm();
                 }
 
-                SetSignatureAlgorithm(setting._idf());
+                SetSignatureAlgorithm(setting.GetValueText());
                 return "";
             }
 
@@ -540,7 +540,7 @@ namespace PdfSigning2
                     return GetPublicKeyAlgorithm();
                 }
 
-                SetPublicKeyAlgorithm(setting._idf());
+                SetPublicKeyAlgorithm(setting.GetValueText());
                 return "";
             }
 
@@ -553,7 +553,7 @@ namespace PdfSigning2
                     return _replaceKey + "";
                 }
 
-                _replaceKey = setting._vpg();
+                _replaceKey = setting.GetBoolean();
                 return "";
             }
 
@@ -674,7 +674,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetKeyUsageText(setting._idf());
+                        _certificate.SetKeyUsageText(setting.GetValueText());
                     }
                     finally
                     {
@@ -726,7 +726,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetSubjectAltNames(setting._idf());
+                        _certificate.SetSubjectAltNames(setting.GetValueText());
                     }
                     finally
                     {
@@ -739,9 +739,9 @@ namespace PdfSigning2
 
                     // An empty value removes the custom subjectAltName entry instead of encoding
                     // an empty list.
-                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting._idf());
+                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting.GetValueText());
 
-                    var value = isEmpty ? null : CertificateHelper.ParseSubjectAltNames(setting._idf()).GetEncoded();
+                    var value = isEmpty ? null : CertificateHelper.ParseSubjectAltNames(setting.GetValueText()).GetEncoded();
 
                     SetCustomExtension("2.5.29.17", value);
                 }
@@ -767,7 +767,7 @@ namespace PdfSigning2
                     {
 
                         _certificate.SetCanEdit(true);
-                        _certificate.SetExtendedKeyUsage(setting._idf());
+                        _certificate.SetExtendedKeyUsage(setting.GetValueText());
                     }
                     finally
                     {
@@ -778,9 +778,9 @@ namespace PdfSigning2
                 else
                 {
 
-                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting._idf());
+                    bool isEmpty = StringHelper.IsNullOrEmptyText(setting.GetValueText());
 
-                    var value = isEmpty ? null : CertificateHelper.ParseNameList(setting._idf());
+                    var value = isEmpty ? null : CertificateHelper.ParseNameList(setting.GetValueText());
 
                     SetCustomExtension("2.5.29.37", value);
                 }
@@ -977,7 +977,7 @@ namespace PdfSigning2
                     return _jwkExportX5c + "";
                 }
 
-                _jwkExportX5c = setting._vpg();
+                _jwkExportX5c = setting.GetBoolean();
                 return "";
             }
 
@@ -1091,7 +1091,7 @@ namespace PdfSigning2
                     return _encodeExportedCert + "";
                 }
 
-                _encodeExportedCert = setting._vpg();
+                _encodeExportedCert = setting.GetBoolean();
                 return "";
             }
 
@@ -1153,7 +1153,7 @@ namespace PdfSigning2
                     return extension.GetIsActive() + "";
                 }
 
-                extension.SetIsActive(setting._vpg());
+                extension.SetIsActive(setting.GetBoolean());
                 return "";
             }
 
@@ -1232,7 +1232,7 @@ namespace PdfSigning2
                     return _searchMachineStore + "";
                 }
 
-                _searchMachineStore = setting._vpg();
+                _searchMachineStore = setting.GetBoolean();
                 return "";
             }
 
@@ -1436,7 +1436,7 @@ namespace PdfSigning2
                     return GetMaskSensitiveData() + "";
                 }
 
-                SetMaskSensitiveData(setting._vpg());
+                SetMaskSensitiveData(setting.GetBoolean());
                 return "";
             }
 

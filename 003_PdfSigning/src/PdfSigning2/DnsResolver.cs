@@ -1082,7 +1082,7 @@ namespace PdfSigning2
 				{
 					return protocolLog.GetText();
 				}
-				protocolLogEnabled = setting._vpg();
+				protocolLogEnabled = setting.GetBoolean();
 			} 
 			else if (setting.IsSetting("ConnectionMode")) 
 			{
@@ -1111,7 +1111,7 @@ namespace PdfSigning2
 				{
 					return useIdns.ToString();
 				}
-				useIdns = setting._vpg();
+				useIdns = setting.GetBoolean();
 			}
 			else if (setting.IsSetting("UseDNSAPIDLL")) 
 			{
@@ -1119,12 +1119,12 @@ namespace PdfSigning2
 				{
 					return useDnsApi.ToString();
 				}
-				else if (!PdfConstants.RunningOnWindows() && setting._vpg()) 
+				else if (!PdfConstants.RunningOnWindows() && setting.GetBoolean()) 
 				{
 					string message = "UseDNSAPIDLL is not supported on this operating system.";
 					throw new EngineException(ErrorNotAvailable, message);
 				}
-				useDnsApi = setting._vpg();
+				useDnsApi = setting.GetBoolean();
 			}
 			else 
 			{

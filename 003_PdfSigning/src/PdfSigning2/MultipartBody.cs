@@ -1098,7 +1098,7 @@ namespace PdfSigning2
 				}
 				else
 				{
-					SetTempFilePath(setting._idf());
+					SetTempFilePath(setting.GetValueText());
 					return "";
 				}
 			}
@@ -1118,7 +1118,7 @@ namespace PdfSigning2
 					return includeHeaders.ToString();
 				}
 				else {
-					includeHeaders=setting._vpg();
+					includeHeaders=setting.GetBoolean();
 					return "";
 				}
 			}
@@ -1128,7 +1128,7 @@ namespace PdfSigning2
 					return requireVersionHeader.ToString();
 				}
 				else {
-					requireVersionHeader=setting._vpg();
+					requireVersionHeader=setting.GetBoolean();
 					return "";
 				}
 			}
@@ -1138,7 +1138,7 @@ namespace PdfSigning2
 					return GetDontFoldHeaders().ToString();
 				}
 				else {
-					SetDontFoldHeaders(setting._vpg());
+					SetDontFoldHeaders(setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1148,7 +1148,7 @@ namespace PdfSigning2
 					return (!GetDontFoldHeaders()).ToString();
 				}
 				else {
-					SetDontFoldHeaders(!setting._vpg());
+					SetDontFoldHeaders(!setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1158,7 +1158,7 @@ namespace PdfSigning2
 					return GetDontQuoteBoundary().ToString();
 				}
 				else {
-					SetDontQuoteBoundary(setting._vpg());
+					SetDontQuoteBoundary(setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1168,7 +1168,7 @@ namespace PdfSigning2
 					return GetAllowBlankLine().ToString();
 				}
 				else {
-					SetAllowBlankLine(setting._vpg());
+					SetAllowBlankLine(setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1178,7 +1178,7 @@ namespace PdfSigning2
 					return ignoreInvalidQp.ToString();
 				}
 				else {
-					ignoreInvalidQp=setting._vpg();
+					ignoreInvalidQp=setting.GetBoolean();
 					return "";
 				}
 			}
@@ -1188,7 +1188,7 @@ namespace PdfSigning2
 					return GetAutoJapaneseCharset().ToString();
 				}
 				else {
-					SetAutoJapaneseCharset(setting._vpg());
+					SetAutoJapaneseCharset(setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1198,7 +1198,7 @@ namespace PdfSigning2
 					return GetAllowMissingBoundary().ToString();
 				}
 				else {
-					SetAllowMissingBoundary(setting._vpg());
+					SetAllowMissingBoundary(setting.GetBoolean());
 					return "";
 				}
 			}
@@ -1208,7 +1208,7 @@ namespace PdfSigning2
 					return GetSanitizeFilename().ToString();
 				}
 				else {
-					SetSanitizeFilename(setting._vpg());
+					SetSanitizeFilename(setting.GetBoolean());
 					return "";
 				}
 			}

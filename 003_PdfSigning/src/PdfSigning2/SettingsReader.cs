@@ -58,7 +58,7 @@ namespace PdfSigning2
         public bool IsSetting(string candidate) { return Is(candidate); }
 
         public string GetName() { return name; }
-        public string _JCF() { return name; }
+        public string GetSettingName() { return name; }
 
         // ------------------------------------------------------------ read or write
 
@@ -88,7 +88,7 @@ namespace PdfSigning2
         public string GetStringValue() { return value; }
         public string GetText() { return value; }
         public string GetSettingValue() { return value; }
-        public string _idf() { return value; }
+        public string GetValueText() { return value; }
 
         /// <summary>1/yes/true and 0/no/false, in any case; anything else is error 202.</summary>
         public bool GetBool()
@@ -99,7 +99,7 @@ namespace PdfSigning2
             throw new EngineException(202, "Error parsing boolean value \"" + name + "\": [" + value + "]");
         }
         public bool GetBoolValue() { return GetBool(); }
-        public bool _vpg() { return GetBool(); }
+        public bool GetBoolean() { return GetBool(); }
 
         /// <summary>Boolean words count as 1 and 0; a "0x" prefix reads hex; failures are error 202.</summary>
         public int GetInt()
