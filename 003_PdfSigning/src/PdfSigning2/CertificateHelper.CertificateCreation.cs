@@ -821,7 +821,7 @@ namespace PdfSigning2
 					}
 					if (reader.GetChar(i) == '"')
 					{
-						string result = StringHelper.SubstringBetween(reader._syh(), 0, i + 1);
+						string result = StringHelper.SubstringBetween(reader.AsString(), 0, i + 1);
 						reader.RemoveLeading(i + 1);
 						return result;
 					}
@@ -836,12 +836,12 @@ namespace PdfSigning2
 				}
 				else if (reader.GetChar(j) == ',' || reader.GetChar(j) == '=')
 				{
-					string result = StringHelper.SubstringBetween(reader._syh(), 0, j);
+					string result = StringHelper.SubstringBetween(reader.AsString(), 0, j);
 					reader.RemoveLeading(j);
 					return result;
 				}
 			}
-			string rest = reader._syh();
+			string rest = reader.AsString();
 			reader.ClearText();
 			return rest;
 		}

@@ -824,7 +824,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
    TempFile file=new TempFile(fileName);
    // The buffer size is taken from the file length up front; a file shorter than that on read ends
    // in the EOF error below.
-   byte[] buffer=new byte[(int)(file._jvh)];
+   byte[] buffer=new byte[(int)(file.FileSize)];
 
 
    int read=0;

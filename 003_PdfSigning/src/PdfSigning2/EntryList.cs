@@ -189,7 +189,7 @@ internal class EntryList : CloneableBase   {
                         stb.AppendCharacter(' ');
                         stb.AppendInteger( second);
                         stb.AppendPart("] already exists");
-                        throw new EngineException(805, stb._syh());
+                        throw new EngineException(805, stb.AsString());
                         }
                     // A tolerated duplicate keeps its position but takes the new offset and goes
                     // back to pending, so any earlier resolved state is dropped.

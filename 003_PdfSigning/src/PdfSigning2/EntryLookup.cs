@@ -10,7 +10,7 @@ internal class EntryLookup {
   public TextBuilder realmName=new TextBuilder();
   public TextBuilder output=new TextBuilder();
   public void Load() {
-    PacketBuffer buffer=new PacketBuffer(CertificateHelper.ReadFileBytes(sourcePath._syh()));
+    PacketBuffer buffer=new PacketBuffer(CertificateHelper.ReadFileBytes(sourcePath.AsString()));
     // File starts with two bytes; the second is the record format passed to each record.
     protocolVersion=buffer.ReadByte();
     format=buffer.ReadByte();

@@ -1171,7 +1171,7 @@ namespace PdfSigning2 {
                             if (textShaper != null) {
                                 TextBuilder glyphs = new TextBuilder();
                                 textShaper.WriteGlyphString(currentValue, glyphs);
-                                operand.SetRawText(glyphs._syh());
+                                operand.SetRawText(glyphs.AsString());
                             } else {
                                 operand.SetDecodedText(currentValue);
                             }
@@ -1231,7 +1231,7 @@ namespace PdfSigning2 {
                             if (textShaper != null) {
                                 TextBuilder glyphs = new TextBuilder();
                                 textShaper.WriteGlyphString(buttonCaption, glyphs);
-                                operand.SetRawText(glyphs._syh());
+                                operand.SetRawText(glyphs.AsString());
                             } else {
                                 operand.SetDecodedText(buttonCaption);
                             }
@@ -1355,7 +1355,7 @@ namespace PdfSigning2 {
                                 if (textShaper != null) {
                                     TextBuilder glyphs = new TextBuilder();
                                     textShaper.WriteGlyphString(items[i], glyphs);
-                                    operand.SetRawText(glyphs._syh());
+                                    operand.SetRawText(glyphs.AsString());
                                 } else {
                                     operand.SetDecodedText(items[i]);
                                 }

@@ -419,8 +419,8 @@ namespace PdfSigning2 {
 				headers.RemoveAt(index + 1);
 				headers.RemoveAt(index);
 
-				headers._di(":status", 0);
-				headers._di(status, 1);
+				headers.InsertItemAt(":status", 0);
+				headers.InsertItemAt(status, 1);
 			}
 		}
 		private void ReadContentLength(ObjectList headers) {

@@ -86,12 +86,12 @@ internal class IssuerCache   {
                 continue;
             DateTimeValue MHS ;
             DateTimeValue MHEx ;
-            MHS = PdfHelper.ParseAsn1Time( thisUpdateText._syh(), false);
+            MHS = PdfHelper.ParseAsn1Time( thisUpdateText.AsString(), false);
 
             // A response with no next-update time gets a null end, and IsValidResponder then
             // measures from thisUpdate using the tolerance.
             if (nextUpdateText.TextLength() > 0)
-                MHEx = PdfHelper.ParseAsn1Time( nextUpdateText._syh(), false);
+                MHEx = PdfHelper.ParseAsn1Time( nextUpdateText.AsString(), false);
             else
                 MHEx = null;
             Certificate4 embeddedCert = IssuerCache.FindEmbeddedResponder( chain);

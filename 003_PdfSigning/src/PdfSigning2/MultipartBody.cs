@@ -251,7 +251,7 @@ namespace PdfSigning2
 			{
 				ObjectList mainHeaders=part.GetHeaders();
 				if(!HeaderList.ContainsName(mainHeaders,"MIME-Version")) {
-					mainHeaders._di(new TextPair("MIME-Version","1.0"),0);
+					mainHeaders.InsertItemAt(new TextPair("MIME-Version","1.0"),0);
 				}
 			}
 
@@ -813,7 +813,7 @@ namespace PdfSigning2
 						ClearParts();
 
 						mainPart.contentBytes=sourceBytes;
-						ParseStream(source, new TempFile(fileName)._jvh);
+						ParseStream(source, new TempFile(fileName).FileSize);
 						
 						break;
 					case HeaderFoldQuoted:

@@ -217,7 +217,7 @@ internal class PageContentProcessor : AcroFormSigner{
 	                        if (token.GetTextOperand().GetFontInfo() != null && token.GetTextOperand().GetFontInfo().GetBaseFontName().Equals(embedFonts[i])) {
 	                            TextBuilder encoded = new TextBuilder();
                                 embedFont.WriteGlyphString(token.GetTextOperand().GetDecodedText(), encoded);
-                                token.GetTextOperand().SetRawText(encoded._syh());
+                                token.GetTextOperand().SetRawText(encoded.AsString());
 	                            // The new font is selected just before the operator, and the old
 	                            // selection is restored just after it. The second insert goes at
 	                            // j, which shifts the operator to j+1, so the restore still lands

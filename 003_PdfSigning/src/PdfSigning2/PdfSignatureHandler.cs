@@ -1230,11 +1230,11 @@ namespace PdfSigning2
         {
           if (LenientValidation)
           {
-            string message = "Ignore certificate chain validation error: " + errors._syh();
+            string message = "Ignore certificate chain validation error: " + errors.AsString();
             ReportStatus(1, message, "");
           } else
           {
-            throw new EngineException(845, errors._syh());
+            throw new EngineException(845, errors.AsString());
           }
         }
 

@@ -66,7 +66,7 @@ namespace App.CertificateStorage
         public void Insert(object value, int index) { items.Insert(index, value); }
         public void InsertAt(object value, int index) { items.Insert(index, value); }
         public void InsertElementAt(object value, int index) { items.Insert(index, value); }
-        public void _di(object value, int index) { items.Insert(index, value); }
+        public void InsertItemAt(object value, int index) { items.Insert(index, value); }
 
         // ------------------------------------------------------------ removing
 

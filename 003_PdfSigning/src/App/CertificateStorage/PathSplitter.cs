@@ -37,6 +37,6 @@ namespace App.CertificateStorage
             while (position < text.Length && delimiters.IndexOf(text[position]) < 0) position++;
             return text.Substring(start, position - start);
         }
-        public string _0ib() { return NextToken(); }
+        public string GetNextToken() { return NextToken(); }
     }
 }

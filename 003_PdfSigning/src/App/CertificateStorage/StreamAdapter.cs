@@ -47,7 +47,7 @@ namespace App.CertificateStorage
             return view != null ? view.Adapter : new StreamAdapter(stream);
         }
         public static StreamAdapter Wrap(Stream stream) { return FromStream(stream); }
-        public static StreamAdapter _H6G(Stream stream) { return FromStream(stream); }
+        public static StreamAdapter Adapt(Stream stream) { return FromStream(stream); }
 
         private static readonly ConcurrentDictionary<Type, bool> overriding = new ConcurrentDictionary<Type, bool>();
 
@@ -94,7 +94,7 @@ namespace App.CertificateStorage
             while (read < count && (c = ReadByte()) != -1) buffer[offset + read++] = (byte)c;
             return read;
         }
-        public int _6CD(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
+        public int ReadInto(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
         public int ReadBuffer(byte[] buffer) { return Read(buffer); }
 
         /// <summary>Bytes that can still be read without blocking, as far as known.</summary>
@@ -103,7 +103,7 @@ namespace App.CertificateStorage
             if (baseStream != null && baseStream.CanSeek) return (int)Math.Min(int.MaxValue, Math.Max(0, baseStream.Length - baseStream.Position));
             return 0;
         }
-        public long _MA() { return Available(); }
+        public long AvailableBytes() { return Available(); }
 
         /// <summary>
         /// Moves by offset bytes from the current position (backwards when negative, which needs
@@ -166,7 +166,7 @@ namespace App.CertificateStorage
         }
         public void WriteAll(byte[] buffer) { Write(buffer, 0, buffer.Length); }
         public void WriteBuffer(byte[] buffer) { Write(buffer, 0, buffer.Length); }
-        public void _tbD(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
+        public void WriteRange(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
         public void WriteString(string text) { Write(Encoding.Latin1.GetBytes(text ?? "")); }
 
         public virtual void Flush()

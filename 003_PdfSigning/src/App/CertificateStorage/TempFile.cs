@@ -75,7 +75,7 @@ namespace App.CertificateStorage
 
         /// <summary>Size of the file in bytes; 0 when it is not a file.</summary>
         public long Length { get { return IsFile() ? new FileInfo(path).Length : 0; } }
-        public long _jvh { get { return Length; } }
+        public long FileSize { get { return Length; } }
 
         /// <summary>Last write time in milliseconds since 1970 (UTC); 0 when the path does not exist.</summary>
         public long LastModified()

@@ -25,7 +25,7 @@ namespace App.CertificateStorage
         public int Length() { return text.Length; }
         public int GetLength() { return text.Length; }
         public int TextLength() { return text.Length; }
-        public int _4Sb { get { return text.Length; } }
+        public int CharCount { get { return text.Length; } }
 
         public char this[int index] { get { return text[index]; } }
         public char CharAt(int index) { return text[index]; }
@@ -34,7 +34,7 @@ namespace App.CertificateStorage
 
         /// <summary>Cuts the text to length chars, or pads it with NUL chars.</summary>
         public void SetLength(int length) { text.Length = Math.Max(0, length); }
-        public void _l6h(int length) { SetLength(length); }
+        public void ChangeLength(int length) { SetLength(length); }
 
         public void Clear() { text.Length = 0; }
         public void ClearText() { text.Length = 0; }
@@ -46,8 +46,8 @@ namespace App.CertificateStorage
         public string GetString() { return text.ToString(); }
         public string ToText() { return text.ToString(); }
         public string Build() { return text.ToString(); }
-        public string _syh() { return text.ToString(); }
-        public string _q4D() { return text.ToString(); }
+        public string AsString() { return text.ToString(); }
+        public string GetContent() { return text.ToString(); }
         public string Substring(int start) { return text.ToString(start, text.Length - start); }
 
         public byte[] ToBytes() { return Encoding.Latin1.GetBytes(text.ToString()); }
@@ -96,7 +96,7 @@ namespace App.CertificateStorage
         public void SetFrom(TextBuilder other) { Set(other.GetText()); }
         public void CopyFrom(TextBuilder other) { Set(other.GetText()); }
         public void SetBytes(byte[] data) { Set(Encoding.Latin1.GetString(data)); }
-        public void _2Bh(byte[] data) { SetBytes(data); }
+        public void AssignBytes(byte[] data) { SetBytes(data); }
         public void SetFromBytes(byte[] data, int length) { Set(Encoding.Latin1.GetString(data, 0, length)); }
         /// <summary>The first count chars of value.</summary>
         public void AssignLeft(string value, int count) { Set(value.Substring(0, Math.Min(count, value.Length))); }
@@ -131,7 +131,7 @@ namespace App.CertificateStorage
         public void AppendPart(string value) { text.Append(value); }
         public void Append(char c) { text.Append(c); }
         public void AppendChar(char c) { text.Append(c); }
-        public void _DJF(char c) { text.Append(c); }
+        public void AddChar(char c) { text.Append(c); }
         public void AppendCharacter(char c) { text.Append(c); }
         public void AppendValue(object value) { text.Append(value); }
         public void AppendInt(int value) { text.Append(value.ToString(CultureInfo.InvariantCulture)); }

@@ -5,7 +5,7 @@ namespace App.CertificateStorage
     {
         public static string Decode(byte[] data, string charsetName) { return data == null ? "" : PdfSigning2.StringHelper.GetEncoding(charsetName).GetString(data); }
         public static string BytesToString(byte[] data, string charsetName) { return Decode(data, charsetName); }
-        public static string _jzh(byte[] data, string charsetName) { return Decode(data, charsetName); }
+        public static string DecodeText(byte[] data, string charsetName) { return Decode(data, charsetName); }
         public static byte[] Encode(string text, string charsetName) { return PdfSigning2.StringHelper.GetEncoding(charsetName).GetBytes(text ?? ""); }
     }
 }

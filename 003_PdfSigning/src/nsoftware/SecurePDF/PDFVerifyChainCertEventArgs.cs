@@ -18,7 +18,7 @@ namespace nsoftware.SecurePDF {
 		/// </summary>
 		public string CertEncoded {
 			get {
-				return TextCodec._jzh(CertEncodedB, Charset);
+				return TextCodec.DecodeText(CertEncodedB, Charset);
 			}
 		}
 
@@ -162,7 +162,7 @@ namespace nsoftware.SecurePDF {
 		/// </summary>
 		public string CertEncoded {
 			get {
-				return TextCodec._jzh(CertEncodedB, Charset);
+				return TextCodec.DecodeText(CertEncodedB, Charset);
 			}
 		}
 
