@@ -34,12 +34,12 @@ namespace PdfSigning2
         public int GetLength() { return length; }
         public int Length() { return length; }
         public int Size() { return length; }
-        public int _TgE() { return length; }
+        public int ContentLength() { return length; }
 
         public void Clear() { length = 0; }
         public void Reset() { length = 0; }
         public void ResetLength() { length = 0; }
-        public void _9XF() { length = 0; }
+        public void MakeEmpty() { length = 0; }
 
         /// <summary>Cuts the content to newLength bytes; a longer length leaves it as it is.</summary>
         public void Truncate(int newLength) { if (newLength >= 0 && newLength < length) length = newLength; }
@@ -54,7 +54,7 @@ namespace PdfSigning2
 
         public byte[] ToArray() { return GetRange(0, length); }
         public byte[] GetBytes() { return ToArray(); }
-        public byte[] _C5e() { return ToArray(); }
+        public byte[] ToBytes() { return ToArray(); }
         public byte[] GetOctets() { return ToArray(); }
 
         /// <summary>The backing array; only its first GetLength() bytes are content.</summary>
@@ -87,11 +87,11 @@ namespace PdfSigning2
         public byte[] TailFrom(int start) { return GetFrom(start); }
         public byte[] ToArrayFrom(int start) { return GetFrom(start); }
         public byte[] GetTail(int start) { return GetFrom(start); }
-        public byte[] _Z8f(int start) { return GetFrom(start); }
+        public byte[] BytesFrom(int start) { return GetFrom(start); }
 
         public string GetString() { return encoding.GetString(data, 0, length); }
         public string Decode() { return GetString(); }
-        public string _4tb() { return GetString(); }
+        public string AsText() { return GetString(); }
         public string ToText() { return GetString(); }
         public override string ToString() { return GetString(); }
 
@@ -113,12 +113,12 @@ namespace PdfSigning2
         public void Write(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
         public void WriteBytes(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void AppendAll(byte[] bytes) { Append(bytes, 0, bytes.Length); }
-        public void _GND(byte[] bytes) { Append(bytes, 0, bytes.Length); }
-        public void _BMD(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
+        public void AddBytes(byte[] bytes) { Append(bytes, 0, bytes.Length); }
+        public void AppendSegment(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
 
         /// <summary>Appends the bytes from start up to (not including) end.</summary>
         public void AppendRange(byte[] bytes, int start, int end) { Append(bytes, start, end - start); }
-        public void _MOb(byte[] bytes, int start, int end) { Append(bytes, start, end - start); }
+        public void AppendBetween(byte[] bytes, int start, int end) { Append(bytes, start, end - start); }
 
         public ByteBuffer2 Append(byte b)
         {
@@ -130,7 +130,7 @@ namespace PdfSigning2
         public void WriteByte(int b) { Append((byte)b); }
         /// <summary>Writes the low byte of the value.</summary>
         public void WriteInt(int b) { Append((byte)b); }
-        public void _qvE(int b) { Append((byte)b); }
+        public void PutByte(int b) { Append((byte)b); }
 
         public void AppendString(string text) { Append(encoding.GetBytes(text ?? "")); }
         public void WriteString(string text) { AppendString(text); }
@@ -162,7 +162,7 @@ namespace PdfSigning2
             length -= count;
             return this;
         }
-        public void _Bv(int start, int count) { Remove(start, count); }
+        public void RemoveRange(int start, int count) { Remove(start, count); }
 
         /// <summary>Replaces every occurrence of oldBytes with newBytes.</summary>
         public void Replace(byte[] oldBytes, byte[] newBytes)
@@ -193,10 +193,10 @@ namespace PdfSigning2
             if (aOffset < 0 || bOffset < 0 || aOffset + count > a.Length || bOffset + count > b.Length) return false;
             return a.AsSpan(aOffset, count).SequenceEqual(b.AsSpan(bOffset, count));
         }
-        public static bool _IUd(byte[] a, int aOffset, byte[] b, int bOffset, int count) { return RegionMatches(a, aOffset, b, bOffset, count); }
+        public static bool RangesEqual(byte[] a, int aOffset, byte[] b, int bOffset, int count) { return RegionMatches(a, aOffset, b, bOffset, count); }
 
         public static bool StartsWith(byte[] bytes, byte[] prefix) { return RegionMatches(bytes, 0, prefix, 0, prefix.Length); }
-        public static bool _f6G(byte[] bytes, byte[] prefix) { return StartsWith(bytes, prefix); }
+        public static bool HasPrefix(byte[] bytes, byte[] prefix) { return StartsWith(bytes, prefix); }
 
         /// <summary>True when part is a prefix of whole (part may be the whole).</summary>
         public static bool IsPrefixOf(byte[] whole, byte[] part) { return part.Length <= whole.Length && RegionMatches(whole, 0, part, 0, part.Length); }
