@@ -805,7 +805,7 @@ namespace PdfSigning2
 				encoder.WriteIntegerValue(1);
 
 				// Add private key
-				encoder.WriteBytes(key._clf, 0x04);
+				encoder.WriteBytes(key.PrivateBytes, 0x04);
 
 				//
 				// Copy public key if it exist (some cases there's no public key).

@@ -242,7 +242,7 @@ public const int ByteMask = 255;
    if (privateKey!=null) {
     domain=privateKey.GetElement();
     curveId=EcKeyData.GetCurveIdFromParams(domain);
-    keyData._clf=CurveNames.LeftPad(ToByteArray(privateKey.GetContextResult()),CurveNames.GetCoordinateLength(curveId));
+    keyData.PrivateBytes=CurveNames.LeftPad(ToByteArray(privateKey.GetContextResult()),CurveNames.GetCoordinateLength(curveId));
    }
    if (publicKey!=null) {
     domain=publicKey.GetElement();
@@ -1076,7 +1076,7 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     BerCodec codec=new BerCodec();
     codec.BeginSequence();
     codec.WriteIntegerValue(1);
-    byte[] privateBytes=CurveNames.LeftPad(key._clf,CurveNames.GetCoordinateLength(key.GetCurrentCurveId()));
+    byte[] privateBytes=CurveNames.LeftPad(key.PrivateBytes,CurveNames.GetCoordinateLength(key.GetCurrentCurveId()));
     codec.WriteBytesWithTag(privateBytes,4);
     byte[] publicBytes=key.GetEncodedPoint(false);
     codec.BeginTaggedContent(161);

@@ -185,7 +185,7 @@ namespace PdfSigning2
 
         public int CurveId { get { return Curve; } set { Curve = value; } }
         public int CurveType { get { return Curve; } set { Curve = value; } }
-        public int _bYD { get { return Curve; } set { Curve = value; } }
+        public int CurveNumber { get { return Curve; } set { Curve = value; } }
         public int GetCurve() => curve;
         public int GetCurrentCurveId() => curve;
 
@@ -210,7 +210,7 @@ namespace PdfSigning2
         public void SetAlgorithmOid(string curveOid) => SetCurve(curveOid);
         public void SetCurveByOid(string curveOid) => SetCurve(curveOid);
         public void SetCurveOid(string curveOid) => SetCurve(curveOid);
-        public void _wce(string curveOid) => SetCurve(curveOid);
+        public void SetNamedCurve(string curveOid) => SetCurve(curveOid);
 
         /// <summary>
         /// The private value (ECDSA scalar, EdDSA seed, X25519 or X448 scalar).
@@ -219,7 +219,7 @@ namespace PdfSigning2
         public byte[] PrivateKey { get { return privateValue; } set { privateValue = value; } }
         public byte[] PrivateKeyBytes { get { return privateValue; } set { privateValue = value; } }
         public byte[] privateKeyBytes { get { return privateValue; } set { privateValue = value; } }
-        public byte[] _clf { get { return privateValue; } set { privateValue = value; } }
+        public byte[] PrivateBytes { get { return privateValue; } set { privateValue = value; } }
         public byte[] PrivateValue { get { return privateValue; } set { privateValue = value; } }
         public byte[] GetPrivateKey() => privateValue;
         public byte[] GetPrivateKeyBytes() => privateValue;
@@ -233,8 +233,8 @@ namespace PdfSigning2
         public byte[] PublicY { get { return y; } set { y = value; } }
         public byte[] PointX { get { return x; } set { x = value; } }
         public byte[] PointY { get { return y; } set { y = value; } }
-        public byte[] _6wf { get { return x; } set { x = value; } }
-        public byte[] _UVf { get { return y; } set { y = value; } }
+        public byte[] CoordinateX { get { return x; } set { x = value; } }
+        public byte[] CoordinateY { get { return y; } set { y = value; } }
 
         /// <summary>
         /// The raw public key of an Edwards or Montgomery key.
@@ -267,8 +267,8 @@ namespace PdfSigning2
         public bool IsEd448() => curve == 4;
         public bool IsX25519() => curve == 5;
         public bool IsX448() => curve == 6;
-        public bool _7jD() => IsX25519();
-        public bool _Y5() => IsX448();
+        public bool IsX25519Curve() => IsX25519();
+        public bool IsX448Curve() => IsX448();
         public bool IsEdDsa() => Kind == Edwards;
         public bool IsEdwardsCurve() => IsEdDsa();
         public bool IsCurve25519Based() => curve == 3 || curve == 5;
@@ -278,7 +278,7 @@ namespace PdfSigning2
         /// True for an Edwards or Montgomery key, whose keys are raw byte strings (RFC 8410).
         /// </summary>
         public bool IsRawKey() => Kind == Edwards || Kind == Montgomery;
-        public bool _fBG() => IsRawKey();
+        public bool IsEdwardsOrMontgomery() => IsRawKey();
 
         /// <summary>
         /// True when the curve is a known Weierstrass curve, for which keys can be made.
@@ -296,7 +296,7 @@ namespace PdfSigning2
             return x != null && x.Length > 0 && y != null && y.Length > 0;
         }
 
-        public bool _gpd() => HasPublicKey();
+        public bool HoldsPublicKey() => HasPublicKey();
         public bool HasPublicPart() => HasPublicKey();
         public bool HasPublicValue() => HasPublicKey();
 
@@ -338,7 +338,7 @@ namespace PdfSigning2
             return !HasPublicKey() || (StripZeros(x).Length <= info.Length && StripZeros(y).Length <= info.Length);
         }
 
-        public bool _iCH(bool includePrivate) => IsValid(includePrivate);
+        public bool IsValidKey(bool includePrivate) => IsValid(includePrivate);
 
         public void CopyFrom(CurveNames source, bool includePrivate)
         {
@@ -350,7 +350,7 @@ namespace PdfSigning2
             privateValue = includePrivate ? Clone(source.privateValue) : null;
         }
 
-        public void _FvG(CurveNames source, bool includePrivate) => CopyFrom(source, includePrivate);
+        public void CopyKeyFrom(CurveNames source, bool includePrivate) => CopyFrom(source, includePrivate);
 
         /// <summary>
         /// Wipes and drops the key material; the curve stays.
@@ -613,7 +613,7 @@ namespace PdfSigning2
             return CryptoHelpers.EncodeDerSignature(r, s);
         }
 
-        public static byte[] _fqe(byte[] signature) => ConvertSignature(signature);
+        public static byte[] RawSignatureToDer(byte[] signature) => ConvertSignature(signature);
 
         /// <summary>
         /// A DER signature as raw r || s, each at the coordinate length of the curve; input that
@@ -708,7 +708,7 @@ namespace PdfSigning2
             return blob;
         }
 
-        public static byte[] _uUe(CurveNames key, bool isPrivate, bool forAgreement) => ExportBlob(key, isPrivate, forAgreement);
+        public static byte[] ExportKeyBlob(CurveNames key, bool isPrivate, bool forAgreement) => ExportBlob(key, isPrivate, forAgreement);
 
         /// <summary>
         /// Reads a BCRYPT_ECCKEY_BLOB; the P-256, P-384 and P-521 magics also set the curve, a
@@ -755,7 +755,7 @@ namespace PdfSigning2
             }
         }
 
-        public void _3tA(byte[] blob) => ImportBlob(blob);
+        public void ImportKeyBlob(byte[] blob) => ImportBlob(blob);
 
         private static void WriteUInt32(byte[] data, int offset, uint value)
         {

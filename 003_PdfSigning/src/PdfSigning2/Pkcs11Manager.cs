@@ -1678,7 +1678,7 @@ namespace PdfSigning2
                     }
                     else
                     {
-                        curve._wce(codec.ReadOid());   
+                        curve.SetNamedCurve(codec.ReadOid());   
                     }
 
                     // Index 1 holds the encoded EC point
