@@ -43,7 +43,7 @@ namespace PdfSigning2
 
         internal int GetCode() { return code; }
         internal int GetErrorCode() { return code; }
-        internal int _N4A() { return code; }
+        internal int GetErrorNumber() { return code; }
 
         internal string GetMessage() { return Message; }
         internal string GetDescription() { return Message; }

@@ -40,8 +40,8 @@ namespace PdfSigning2
         internal const int ErrorUnavailable = 9999;
         internal const int FipsNotSupportedError = 9999;
         internal const int ErrorFipsUnsupported = 9999;
-        internal const int _PJh = 303;
-        internal const int _xVD = 304;
+        internal const int OpenErrorCode = 303;
+        internal const int WriteFailedCode = 304;
         internal const int ReadErrorCode = 305;
         internal const int CsrErrorCode = 285;
 
@@ -50,7 +50,7 @@ namespace PdfSigning2
         internal static readonly byte[] EmptyBytes = new byte[0];
         internal static readonly byte[] CarriageReturn = { 13 };
         internal static readonly byte[] LineFeed = { 10 };
-        internal static readonly byte[] _Fv = { 10 };
+        internal static readonly byte[] LineFeedBytes = { 10 };
         internal static readonly byte[] CrLf = { 13, 10 };
         internal static readonly byte[] Crlf = { 13, 10 };
         internal static readonly byte[] CrlfBytes = { 13, 10 };
@@ -59,7 +59,7 @@ namespace PdfSigning2
         internal static readonly byte[] Newline = { 13, 10 };
         internal static readonly byte[] SeparatorBytes = { 13, 10 };
         internal static readonly byte[] LineTerminator = { 13, 10 };
-        internal static readonly byte[] _BXG = { 13, 10 };
+        internal static readonly byte[] CrLfSequence = { 13, 10 };
         internal static readonly byte[] ArrayPrefixBytes = { 13, 10 };
         /// <summary>The blank line that ends a header block.</summary>
         internal static readonly byte[] HeaderTerminator = { 13, 10, 13, 10 };
@@ -103,7 +103,7 @@ namespace PdfSigning2
         internal static bool UseCng { get { return UseFipsCompliantApi; } }
         internal static bool ExtendedCipherNames { get { return UseFipsCompliantApi; } }
 
-        internal static bool _5Le { get { return AllowWeakAlgorithms; } }
+        internal static bool AllowWeakCiphers { get { return AllowWeakAlgorithms; } }
         internal static bool AllowRc4 { get { return AllowWeakAlgorithms; } }
         internal static bool AllowDes { get { return AllowWeakAlgorithms; } }
         internal static bool AllowShortKeys { get { return AllowWeakKeyLengths; } }
@@ -125,10 +125,10 @@ namespace PdfSigning2
 
         protected internal object SyncRoot;
         /// <summary>The synchronization root under the name some subclasses use.</summary>
-        protected internal object _5ph { get { return SyncRoot; } }
+        protected internal object SyncLock { get { return SyncRoot; } }
         /// <summary>The charset setting of this instance.</summary>
         protected internal readonly HeaderFolder Encodings = new HeaderFolder();
-        protected internal HeaderFolder _OLc { get { return Encodings; } }
+        protected internal HeaderFolder CharsetSettings { get { return Encodings; } }
         protected internal EngineException PendingException;
         protected internal EngineException DeferredException;
         protected internal bool IsDisposed;
