@@ -16,7 +16,7 @@ namespace PdfSigning2 {
     internal const string Sha1Algorithm = "SHA1";
     internal const string Sha256Algorithm = "SHA256";
     internal const string Sha384Algorithm = "SHA384";
-    internal const string _oad = "SHA512";
+    internal const string Sha512Algorithm = "SHA512";
 
     // Chaining modes (BCRYPT_CHAIN_MODE_*).
     internal const string ChainModeEcb = "ChainingModeECB";
@@ -29,7 +29,7 @@ namespace PdfSigning2 {
 
     // Property names.
     internal const string ChainingModeProperty = "ChainingMode";
-    internal const string _m = ChainingModeProperty;
+    internal const string ChainingModeName = ChainingModeProperty;
     internal const string ObjectLengthProperty = "ObjectLength";
     internal const string ObjectLengthName = ObjectLengthProperty;
     internal const string MessageBlockLengthProperty = "MessageBlockLength";
@@ -41,7 +41,7 @@ namespace PdfSigning2 {
     // Key blobs: a symmetric key is the magic, version 1, the key length, then the key.
     internal const string KeyDataBlob = "KeyDataBlob";
     internal const string KeyDataBlobType = KeyDataBlob;
-    internal const string _kpg = KeyDataBlob;
+    internal const string KeyDataBlobName = KeyDataBlob;
     internal static readonly byte[] KeyDataBlobMagic = BitConverter.GetBytes(0x4d42444b);
     internal static readonly byte[] KeyDataBlobHeader = KeyDataBlobMagic;
     internal static readonly byte[] KeyDataMagic = KeyDataBlobMagic;
@@ -215,7 +215,7 @@ namespace PdfSigning2 {
       return SetProperty(handle, property, value, flags);
     }
 
-    internal static int _EJf(IntPtr handle, string property, byte[] value) {
+    internal static int SetPropertyValue(IntPtr handle, string property, byte[] value) {
       return SetProperty(handle, property, value, 0);
     }
 

@@ -142,7 +142,7 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         offset += keyLengthSize;
         SystemUtilities.CopyBytes(Key, 0, blob, offset, Key.Length);
 
-        uint status = BCryptNative.ImportKeyBlob(algorithmHandle, IntPtr.Zero, BCryptNative._kpg, out keyHandle, keyObject, objectLength, blob, blob.Length, 0);
+        uint status = BCryptNative.ImportKeyBlob(algorithmHandle, IntPtr.Zero, BCryptNative.KeyDataBlobName, out keyHandle, keyObject, objectLength, blob, blob.Length, 0);
         if(status != 0) {
             throw new EngineException(1004, string.Format("Cannot import key, status code:{0}", status));
         }

@@ -8,7 +8,7 @@ internal class CngAesGcm : CngAesBase {
         byte[] chainingMode = Encoding.Unicode.GetBytes(BCryptNative.ChainModeGcm);
         // Sets the chaining-mode property on the algorithm handle to the mode that CngAesBase uses
         // as its default.
-        BCryptNative.SetProperty(algorithmHandle, BCryptNative._m, chainingMode);
+        BCryptNative.SetProperty(algorithmHandle, BCryptNative.ChainingModeName, chainingMode);
     }
 
     public override void GenerateIV() {

@@ -48,7 +48,7 @@ namespace PdfSigning2 {
     /// Creates the HMAC object of the algorithm ("SHA256", ...) keyed with key.
     /// </summary>
     private void CreateKeyedHash(string algorithm, byte[] key) {
-      IntPtr provider = _lock._pvh(algorithm);
+      IntPtr provider = _lock.GetProvider(algorithm);
       int status = BCryptNative.CreateHash(provider, out _hashHandle, IntPtr.Zero, 0, key, key.Length, 0);
       if (status != 0) {
         throw new EngineException(1005, "Cannot create hash. Error: " + status.ToString());

@@ -77,20 +77,20 @@ internal class CngSymmetricProvider : SymmetricTransformBase {
 
         decrypting = d;
         if(d) {
-            _crc = Algorithm.CreateDecryptor();
+            Transform = Algorithm.CreateDecryptor();
         }
         else {
-            _crc = Algorithm.CreateEncryptor();
+            Transform = Algorithm.CreateEncryptor();
         }
 
         // The XTS tweak and data unit length apply only to the AES transform; other ciphers ignore
         // them.
-        if(_crc is CngCryptoTransform) {
+        if(Transform is CngCryptoTransform) {
             if(r > 0) {
-                ((CngCryptoTransform)_crc).SetInitialTweak(r);
+                ((CngCryptoTransform)Transform).SetInitialTweak(r);
             }
             if(s > 0) {
-                ((CngCryptoTransform)_crc).SetDataUnitLength(s);
+                ((CngCryptoTransform)Transform).SetDataUnitLength(s);
             }
         }
     }

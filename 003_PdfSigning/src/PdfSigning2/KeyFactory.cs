@@ -36,7 +36,7 @@ namespace PdfSigning2
         }
 
         public static KeyFactory ForAlgorithm(string algorithm) => GetInstance(algorithm);                     // GetInstance
-        public static KeyFactory _KfG(string algorithm, string provider) => GetInstance(algorithm, provider);
+        public static KeyFactory ForProvider(string algorithm, string provider) => GetInstance(algorithm, provider);
 
         public abstract EcParameters GeneratePublic(AsymmetricKeyParameter keySpec);
 

@@ -28,7 +28,7 @@ namespace PdfSigning2 {
     /// The provider handle (HMAC unless other flags were given) for a hash algorithm name such as
     /// "SHA256".
     /// </summary>
-    internal IntPtr _pvh(string algorithm) {
+    internal IntPtr GetProvider(string algorithm) {
       lock (handles) {
         IntPtr handle;
         if (handles.TryGetValue(algorithm, out handle)) {

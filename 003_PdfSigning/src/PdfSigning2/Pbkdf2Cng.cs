@@ -21,13 +21,13 @@ namespace PdfSigning2 {
         algorithm = BCryptNative.Sha256Algorithm;
       }
       else if ("HMACSHA512" == hashName) {
-        algorithm = BCryptNative._oad;
+        algorithm = BCryptNative.Sha512Algorithm;
       }
       else {
         throw new CryptographicException("Unsupported PBKDF2 hash algorithm in FIPS compliant mode: " + hashName);
       }
       byte[] derived = new byte[length];
-      int status = BCryptNative.DeriveKeyPbkdf2(_lock._pvh(algorithm), password, password.Length, salt, salt.Length, iterations, derived, length, 0);
+      int status = BCryptNative.DeriveKeyPbkdf2(_lock.GetProvider(algorithm), password, password.Length, salt, salt.Length, iterations, derived, length, 0);
       if (status != 0) {
         throw new EngineException(1005, "Derive Key Error: " + status.ToString());
       }

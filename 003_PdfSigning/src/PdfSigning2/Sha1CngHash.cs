@@ -60,7 +60,7 @@ namespace PdfSigning2 {
     public void SetBufferName(string name) {
       _algorithm = name;
       BCryptNative.DestroyHash(ref _hashHandle);
-      IntPtr provider = _lock._pvh(name.ToUpperInvariant().Replace("-", ""));
+      IntPtr provider = _lock.GetProvider(name.ToUpperInvariant().Replace("-", ""));
       int status = BCryptNative.CreateHash(provider, out _hashHandle, IntPtr.Zero, 0, null, 0, 0);
       if (status != 0) {
         throw new EngineException(1005, "Cannot create hash. Error: " + status.ToString());

@@ -64,15 +64,15 @@ namespace PdfSigning2 {
             if(mode > 0) Algorithm.Mode = mode;
             if(padding > 0) Algorithm.Padding = padding;
             decrypting = fDecrypt;
-            if(fDecrypt) _crc = Algorithm.CreateDecryptor();
-            else _crc = Algorithm.CreateEncryptor();
-            if(_crc is CngCryptoTransform) {
+            if(fDecrypt) Transform = Algorithm.CreateDecryptor();
+            else Transform = Algorithm.CreateEncryptor();
+            if(Transform is CngCryptoTransform) {
                 // The XTS tweak and data-unit length can only be applied to the CNG transform, and
                 // only after it has been created.
                 if(tweak > 0)
-                    ((CngCryptoTransform)_crc).SetInitialTweak(tweak);
+                    ((CngCryptoTransform)Transform).SetInitialTweak(tweak);
                 if(dunitLen > 0)
-                    ((CngCryptoTransform)_crc).SetDataUnitLength(dunitLen);
+                    ((CngCryptoTransform)Transform).SetDataUnitLength(dunitLen);
             }
         }
     }

@@ -20,8 +20,8 @@ namespace PdfSigning2
         private int tagLength = 16;
 
         protected SymmetricAlgorithm Algorithm { get { return algorithm; } set { algorithm = value; } }
-        protected ICryptoTransform _crc { get { return transform; } set { transform = value; } }        // transform
-        protected bool _9jA { get { return decrypting; } set { decrypting = value; } }                  // decrypting
+        protected ICryptoTransform Transform { get { return transform; } set { transform = value; } }        // transform
+        protected bool Decrypting { get { return decrypting; } set { decrypting = value; } }                  // decrypting
 
         public abstract void InitializeCipher(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string options);
 
