@@ -498,7 +498,7 @@ namespace PdfSigning2
 
 		// Connects to host:port and completes the handshake, within the connection timeout (or
 		// the timeout) in seconds.
-		public void _wlb(string host, int port)
+		public void ConnectTo(string host, int port)
 		{
 			lock (SyncRoot)
 			{

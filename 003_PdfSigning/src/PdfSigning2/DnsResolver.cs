@@ -343,7 +343,7 @@ namespace PdfSigning2
 
 		private void Connect()
 		{
-			LogInfo("Connect to DNS Server: " + _fkh() + ":" + GetRemotePort().ToString(), "Info");
+			LogInfo("Connect to DNS Server: " + GetPeerHost() + ":" + GetRemotePort().ToString(), "Info");
 			tcpConnection.SetLastError(null);
 			if (useTcp)
 			{
@@ -351,7 +351,7 @@ namespace PdfSigning2
 				if (!(tcpConnection.IsConnected()))
 				{
 					tcpConnection.SetTimeout(GetTimeout());
-					tcpConnection.SetRemoteHost(_fkh());
+					tcpConnection.SetRemoteHost(GetPeerHost());
 					tcpConnection.SetRemotePort(GetRemotePort());
 					tcpConnection.ChangeConnection(true, true);
 				}
@@ -1430,7 +1430,7 @@ namespace PdfSigning2
 				return;
 			}
 			int length = data.Length;
-			string server = resolver._fkh();
+			string server = resolver.GetPeerHost();
 			int port = resolver.GetRemotePort();
 			// The query is prefixed with its 2-byte length, so the sent length grows by 2.
 			data = StringHelper.ConcatBytes(

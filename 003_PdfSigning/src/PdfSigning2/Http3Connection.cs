@@ -92,7 +92,7 @@ namespace PdfSigning2 {
 			Config("ConnectionTimeout=" + client.GetConnectionTimeout());
 			TimeoutCount = client.GetTimeout();
 
-			_wlb(client.GetRemoteHost(), client.GetRemotePort());
+			ConnectTo(client.GetRemoteHost(), client.GetRemotePort());
 
 			ourControlStreamId = OpenUniStream();
 

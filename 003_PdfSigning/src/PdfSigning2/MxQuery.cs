@@ -219,13 +219,13 @@ public void SetPort(int port) {
 
 /// <summary>Address of DNS server used for queries.</summary>
 public string GetServer() {
-  return _fkh();
+  return GetPeerHost();
 }
 
 /// <summary>Address of DNS server used for queries.</summary>
 /// <param name="server">This is the host of the DNS server</param>
 public virtual void SetServer (string server) {
-  _kgd(server);
+  SetPeerHost(server);
 }
 
 /// <summary>Text of the query being made.  This is available in case you want to log errors, et cetera.</summary>

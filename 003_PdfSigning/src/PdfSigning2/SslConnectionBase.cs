@@ -300,13 +300,13 @@ namespace PdfSigning2
 		}
 
 		// The remote host.
-		public string _fkh()
+		public string GetPeerHost()
 		{
 			return remoteHost;
 		}
 
 		// Sets the remote host; a connected socket must be closed first.
-		public void _kgd(string host)
+		public void SetPeerHost(string host)
 		{
 			CheckInactive();
 			remoteHost = host ?? "";
