@@ -2666,7 +2666,7 @@ namespace PdfSigning2
 
         // True where Windows can read AES-256 protected PFX files (Windows 10 1709, build 16299,
         // and later); older systems get the legacy PBES1 defaults.
-        private static bool _mze()
+        private static bool SupportsAes256Pfx()
         {
             return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(10, 0, 16299);
         }
@@ -2717,11 +2717,11 @@ namespace PdfSigning2
             _storeLocation = 0;
             _storeContent = StringHelper.GetBytes("MY");
             _storePassword = "";
-            // When RunningOnWindows() is true and _mze() is false, PFX keys default to PBES1 3-key triple DES
+            // When RunningOnWindows() is true and SupportsAes256Pfx() is false, PFX keys default to PBES1 3-key triple DES
             // and certificates to PBES1 RC2-40, per the ResolveAlgorithmOid table. Otherwise both
             // default to AES-256-CBC.
-            _pfxKeyEncryptionAlgorithm = (RunningOnWindows() && !_mze()) ? "1.2.840.113549.1.12.1.3" : "2.16.840.1.101.3.4.1.42";
-            _pfxCertEncryptionAlgorithm = (RunningOnWindows() && !_mze()) ? "1.2.840.113549.1.12.1.6" : "2.16.840.1.101.3.4.1.42";
+            _pfxKeyEncryptionAlgorithm = (RunningOnWindows() && !SupportsAes256Pfx()) ? "1.2.840.113549.1.12.1.3" : "2.16.840.1.101.3.4.1.42";
+            _pfxCertEncryptionAlgorithm = (RunningOnWindows() && !SupportsAes256Pfx()) ? "1.2.840.113549.1.12.1.6" : "2.16.840.1.101.3.4.1.42";
             _subject = "";
 
             // The serial number defaults to the current tick count as a decimal string, such as

@@ -378,9 +378,9 @@ namespace PdfSigning2
 				// strictly in order, starting from zero.
 				num = CertLib.GetNextExtension(certificate, num);
 				string extensionOid = CertLib.GetExtensionOid(num);
-				byte[] byOb = CertLib.GetExtensionValue(num);
+				byte[] extensionValue = CertLib.GetExtensionValue(num);
 				bool extensionCritical = CertLib.GetExtensionCritical(num);
-				list.Add(new PayloadRecord(extensionOid, byOb, extensionCritical));
+				list.Add(new PayloadRecord(extensionOid, extensionValue, extensionCritical));
 			}
 			return list;
 		}

@@ -50,10 +50,10 @@ namespace PdfSigning2
         {
             for (int i = 0; i < Items.Count; i++)
             {
-                TlsExtension exL = (TlsExtension)Items[i];
-                if (exL.extensionType == type)
+                TlsExtension candidate = (TlsExtension)Items[i];
+                if (candidate.extensionType == type)
                 {
-                    return exL;
+                    return candidate;
                 }
             }
             return null;

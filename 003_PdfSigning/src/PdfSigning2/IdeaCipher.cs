@@ -36,8 +36,8 @@ namespace PdfSigning2 {
         /// </summary>
         private ushort[] keySchedule = new ushort[52];
 
-        internal IdeaEncryptor(byte[] key, byte[] iv, CipherMode _mode, PaddingMode _padding, int _fbs) :
-        base(iv, 8, 8, _mode, _padding, _fbs) {
+        internal IdeaEncryptor(byte[] key, byte[] iv, CipherMode _mode, PaddingMode _padding, int feedback) :
+        base(iv, 8, 8, _mode, _padding, feedback) {
             IdeaTransform.ExpandKey(key, keySchedule);
             reuseTransform = true;
             multipleBlocks = true;
@@ -53,8 +53,8 @@ namespace PdfSigning2 {
     internal class IdeaDecryptor : DecryptionTransformBase {
         private ushort[] keySchedule = new ushort[52];
 
-        internal IdeaDecryptor(byte[] key, byte[] iv, CipherMode _mode, PaddingMode _padding, int _fbs) :
-        base(iv, 8, 8, _mode, _padding, _fbs) {
+        internal IdeaDecryptor(byte[] key, byte[] iv, CipherMode _mode, PaddingMode _padding, int feedback) :
+        base(iv, 8, 8, _mode, _padding, feedback) {
             // CFB and OFB run the cipher forward even when decrypting, so they use the encryption
             // schedule; other modes use the inverted one.
             if(mode == CipherMode.CFB || mode == CipherMode.OFB)

@@ -45,8 +45,8 @@ namespace PdfSigning2 {
 		/// SHA-1, then hashes data and that digest in MD5.
 		/// </summary>
 		public static byte[] DerivePkcs12Key(byte[] data, byte[] seed, int length) {
-			CryptoProvider byDR = new CryptoProvider();
-			byDR.InitializeHash("MD5");
+			CryptoProvider md5 = new CryptoProvider();
+			md5.InitializeHash("MD5");
 			CryptoProvider bySha = new CryptoProvider();
 			bySha.InitializeHash("SHA1");
 			byte index = 0x41;
@@ -67,10 +67,10 @@ namespace PdfSigning2 {
 				bySha.AppendHashData(seed, true);
 				byte[] shaOut = bySha.FinishHash();
 				// Create the MD5 digest
-				byDR.FinalizeProvider();
-				byDR.AppendHashData(data, false);
-				byDR.AppendHashData(shaOut, true);
-				byte[] md5Out = byDR.FinishHash();
+				md5.FinalizeProvider();
+				md5.AppendHashData(data, false);
+				md5.AppendHashData(shaOut, true);
+				byte[] md5Out = md5.FinishHash();
 				// This copies a whole 16-byte digest, so length must be a multiple of 16 or the
 				// copy overruns key.
 				Array.Copy(md5Out, 0, key, offset, md5Out.Length);

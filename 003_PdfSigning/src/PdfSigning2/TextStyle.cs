@@ -83,10 +83,10 @@ namespace PdfSigning2 {
          return (rgbColor); 
       }
 
-      public void SetRgbColor(double aM1, double aM2, double aM3) {
-         rgbColor[0] = aM1;
-         rgbColor[1] = aM2;
-         rgbColor[2] = aM3;
+      public void SetRgbColor(double redValue, double greenValue, double blueValue) {
+         rgbColor[0] = redValue;
+         rgbColor[1] = greenValue;
+         rgbColor[2] = blueValue;
       }
 
       /// <summary>
@@ -117,12 +117,12 @@ namespace PdfSigning2 {
          return (cmykColor);
       }
 
-      public void SetCmykColor(double aM1, double aM2, double aM3, double aM4) {  // convert CMYK to RGB
+      public void SetCmykColor(double cyan, double magenta, double yellow, double blackLevel) {  // convert CMYK to RGB
          // Channels are taken as fractions from 0 to 1. For example, C=0, M=0.5, Y=1, K=0.2 gives
          // RGB (0.8, 0.4, 0).
-         rgbColor[0] = (1 - aM1) * (1 - aM4);
-         rgbColor[1] = (1 - aM2) * (1 - aM4);
-         rgbColor[2] = (1 - aM3) * (1 - aM4);
+         rgbColor[0] = (1 - cyan) * (1 - blackLevel);
+         rgbColor[1] = (1 - magenta) * (1 - blackLevel);
+         rgbColor[2] = (1 - yellow) * (1 - blackLevel);
       }
 
       public double GetPaddingX() {
@@ -133,9 +133,9 @@ namespace PdfSigning2 {
          return (paddingY);
       }
 
-      public void SetPadding(double aM1, double aM2) {
-         paddingX = aM1;
-         paddingY = aM2;
+      public void SetPadding(double horizontal, double vertical) {
+         paddingX = horizontal;
+         paddingY = vertical;
       }
    }
 }

@@ -55,17 +55,17 @@ namespace Apple.NativeInterop {
 		[DllImport (CoreDllLibrary, EntryPoint="FileTimeToLocalFileTime")]
 		private extern unsafe static bool FileTimeToLocalFileTimeCe (MYFILETIME *pFILETIME, MYFILETIME *pRet);
 		[DllImport (Kernel32Library, EntryPoint="FileTimeToSystemTime")]
-		private extern unsafe static bool FileTimeToSystemTimeNt (MYFILETIME *pFILETIME, SYSTEMTIME *pST);
+		private extern unsafe static bool FileTimeToSystemTimeNt (MYFILETIME *pFILETIME, SYSTEMTIME *pSystemTime);
 		[DllImport (CoreDllLibrary, EntryPoint="FileTimeToSystemTime")]
-		private extern unsafe static bool FileTimeToSystemTimeCe (MYFILETIME *pFILETIME, SYSTEMTIME *pST);
+		private extern unsafe static bool FileTimeToSystemTimeCe (MYFILETIME *pFILETIME, SYSTEMTIME *pSystemTime);
 		[DllImport (Kernel32Library, EntryPoint="GetSystemTime")]
-		private extern static bool GetSystemTimeNt(ref SYSTEMTIME pST);
+		private extern static bool GetSystemTimeNt(ref SYSTEMTIME pSystemTime);
 		[DllImport (CoreDllLibrary, EntryPoint="GetSystemTime")]
-		private extern static bool GetSystemTimeCe(ref SYSTEMTIME pST);
+		private extern static bool GetSystemTimeCe(ref SYSTEMTIME pSystemTime);
 		[DllImport (Kernel32Library, EntryPoint="SystemTimeToFileTime")]
-		private extern static bool SystemTimeToFileTimeNt (ref SYSTEMTIME pST, ref MYFILETIME pFileTime);
+		private extern static bool SystemTimeToFileTimeNt (ref SYSTEMTIME pSystemTime, ref MYFILETIME pFileTime);
 		[DllImport (CoreDllLibrary, EntryPoint="SystemTimeToFileTime")]
-		private extern static bool SystemTimeToFileTimeCe (ref SYSTEMTIME pST, ref MYFILETIME pFileTime);
+		private extern static bool SystemTimeToFileTimeCe (ref SYSTEMTIME pSystemTime, ref MYFILETIME pFileTime);
 		[DllImport (Kernel32Library, EntryPoint="GetLastError")]
 		private extern static int GetLastErrorNt ();
 		[DllImport (CoreDllLibrary, EntryPoint="GetLastError")]
