@@ -267,34 +267,34 @@ namespace PdfSigning2
 			}
 		}
 
-		private static Pkcs12Options CreateCertificateInfo(IntPtr hCal)
+		private static Pkcs12Options CreateCertificateInfo(IntPtr certificateHandle)
 		{
 			Pkcs12Options info = new Pkcs12Options();
 			// A zero handle gives an empty options object instead of an exception, so callers
 			// cannot tell "not found" from a missing field by exceptions alone.
-			if (hCal == IntPtr.Zero)
+			if (certificateHandle == IntPtr.Zero)
 			{
 				return info;
 			}
 
-			byte[] derEncoded = CertLib.GetDEREncoded(hCal);
+			byte[] derEncoded = CertLib.GetDEREncoded(certificateHandle);
 			info.SetPayload(derEncoded);
-			info.SetPassword(CertLib.GetEffectiveDate(hCal));
-			info.SetAlias(CertLib.GetExpirationDate(hCal));
-			info.SetAttributes(ReadExtensions(hCal));
-			info.SetKeyId(CertLib.GetIssuer(hCal));
-			info.SetLabel(CertificateHelper.BytesToBase64(CertLib.GetIssuerAsn(hCal), true));
-			info.SetContentType(CertLib.GetPublicKeyAlgorithm(hCal));
-			info.SetIterationCount(CertLib.GetPublicKeyLength(hCal));
-			info.SetIssuer(CertLib.GetSerialNumber(hCal));
-			info.SetSubject(CertLib.GetSignatureAlgorithm(hCal));
-			info.SetThumbprint(CertLib.GetSubject(hCal));
-			info.SetFriendlyName(CertificateHelper.BytesToBase64(CertLib.GetSubjectAsn(hCal), true));
+			info.SetPassword(CertLib.GetEffectiveDate(certificateHandle));
+			info.SetAlias(CertLib.GetExpirationDate(certificateHandle));
+			info.SetAttributes(ReadExtensions(certificateHandle));
+			info.SetKeyId(CertLib.GetIssuer(certificateHandle));
+			info.SetLabel(CertificateHelper.BytesToBase64(CertLib.GetIssuerAsn(certificateHandle), true));
+			info.SetContentType(CertLib.GetPublicKeyAlgorithm(certificateHandle));
+			info.SetIterationCount(CertLib.GetPublicKeyLength(certificateHandle));
+			info.SetIssuer(CertLib.GetSerialNumber(certificateHandle));
+			info.SetSubject(CertLib.GetSignatureAlgorithm(certificateHandle));
+			info.SetThumbprint(CertLib.GetSubject(certificateHandle));
+			info.SetFriendlyName(CertificateHelper.BytesToBase64(CertLib.GetSubjectAsn(certificateHandle), true));
 			info.SetHash(CertificateHelper.DecryptToText("MD5", derEncoded));
 			info.SetSignature(CertificateHelper.DecryptToText("SHA1", derEncoded));
 			info.SetLocation(CertificateHelper.DecryptToText("SHA256", derEncoded));
-			info.SetDescription(CertLib.GetVersion(hCal));
-			info.SetContainer(CertLib.GetFriendlyName(hCal));
+			info.SetDescription(CertLib.GetVersion(certificateHandle));
+			info.SetContainer(CertLib.GetFriendlyName(certificateHandle));
 			return info;
 		}
 

@@ -87,10 +87,10 @@ internal class EntryList : CloneableBase   {
     /// <summary>
     /// Gets the entry by idx.
     /// </summary>
-    /// <param name="anIdx">The index.</param>
+    /// <param name="entryIndex">The index.</param>
     /// <returns>The entry.</returns>
-    public ListEntry GetEntry( int anIdx) {
-        return entries[anIdx];
+    public ListEntry GetEntry( int entryIndex) {
+        return entries[entryIndex];
         }
     /// <summary>
     /// Gets the  count.

@@ -89,9 +89,9 @@ internal class ListEntry : CloneableBase   {
     /// <summary>
     /// Sets the priority.
     /// </summary>
-    /// <param name="anInj">The priority.</param>
-    public void SetPriority( int anInj) {
-        priority = anInj;
+    /// <param name="newPriority">The priority.</param>
+    public void SetPriority( int newPriority) {
+        priority = newPriority;
         }
     /// <summary>
     /// Gets the depth.

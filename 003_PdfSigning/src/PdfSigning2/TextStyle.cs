@@ -47,8 +47,8 @@ namespace PdfSigning2 {
          return (fontName); 
       }
 
-      public void SetFontName(string aS) {
-         fontName = aS;
+      public void SetFontName(string newName) {
+         fontName = newName;
       }
       
       public String FormatFontSize() {
@@ -59,16 +59,16 @@ namespace PdfSigning2 {
          return (fontSize);
       }
 
-      public void SetFontSize(double aM) {
-         fontSize = aM;
+      public void SetFontSize(double newSize) {
+         fontSize = newSize;
       }
       
       public String GetLabel() {
          return (label);
       }
 
-      public void SetLabel(string aS) {
-         label = aS;
+      public void SetLabel(string newLabel) {
+         label = newLabel;
       }
 
       public String FormatRgbColor() {
