@@ -20,14 +20,14 @@ while (IsHandshakeIncomplete() && !shutdownPending)
 await ReadServerHelloAsync().ConfigureAwait(false);
 }
 
-await SendEncryptedRecordAsync(23, activeContext._RsA, Buffer, Offset, chunkSize).ConfigureAwait(false);
+await SendEncryptedRecordAsync(23, activeContext.ProtocolVersion, Buffer, Offset, chunkSize).ConfigureAwait(false);
 
 if (ContentType == 2 && handshakeListener != null)
 {
 byte[] chunk = StringUtil._gIh(Buffer, Offset, chunkSize);
-handshakeListener._BzC(chunk);
+handshakeListener.UpdateHash(chunk);
 }
-else if (ContentType == 3 && handshakeListener != null) handshakeListener._BzC(null);
+else if (ContentType == 3 && handshakeListener != null) handshakeListener.UpdateHash(null);
 
 Offset += chunkSize;
 remaining -= chunkSize;
@@ -73,11 +73,11 @@ if (handshakeState != PrintableMinimum) await LogAndFailAsync("EndOfEarlyData").
 
 // Once early data ends, the state moves to 8 only after the check above against PrintableMinimum.
 handshakeState = 8;
-activeContext._Dgd._loC(activeContext._Dgd._AWb._c4F());
-activeContext._JFA(activeContext._3NG, activeContext._p1B);
-activeContext._Dgd._YCd(activeContext._p1B);
-activeContext._Dgd._wDf(activeContext._W8d);
-activeContext._Dgd._GQA();
+activeContext.PrimaryHashContext.SetCipherSuite(activeContext.PrimaryHashContext.Transform.GetId());
+activeContext.UpdateSecondaryHash(activeContext.ClientHandshakeKey, activeContext.ClientHandshakeIv);
+activeContext.PrimaryHashContext.UpdateData(activeContext.ClientHandshakeIv);
+activeContext.PrimaryHashContext.UpdateMac(activeContext.ClientFinishedKey);
+activeContext.PrimaryHashContext.Activate();
 }
 
 private async Task AppendReceivedDataAsync(TlsBuffer Source, int Length)
@@ -114,7 +114,7 @@ private async Task<int> ReadBytesAsync(byte[] Data, int Offset, int Count)
 {
 if (handshakeListener != null)
 {
-return await handshakeListener._krA(Data, Offset, Count).ConfigureAwait(false);
+return await handshakeListener.ComputeHashSliceAsync(Data, Offset, Count).ConfigureAwait(false);
 }
 else return Count;
 }

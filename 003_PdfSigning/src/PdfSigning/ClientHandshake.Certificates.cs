@@ -118,7 +118,7 @@ namespace PdfSigning
             message._EMc(description);
             // The pending context's version is preferred while a new handshake is under way. When
             // it is null, the active context supplies the version.
-            short version = (pendingContext != null) ? pendingContext._RsA : activeContext._RsA;
+            short version = (pendingContext != null) ? pendingContext.ProtocolVersion : activeContext.ProtocolVersion;
             await SendHandshakeMessageAsync(21, version, message);
         }
 
@@ -130,13 +130,13 @@ namespace PdfSigning
             CertificateMessage certificateMessage = new CertificateMessage(true);
             // A null context is sent as an empty byte array, so the message always carries a
             // context field.
-            certificateMessage.CertificateContext = (pendingContext._SxE == null) ? SecurityProviderBase.EmptyBytes : pendingContext._SxE;
+            certificateMessage.CertificateContext = (pendingContext.CertificateRequestContext == null) ? SecurityProviderBase.EmptyBytes : pendingContext.CertificateRequestContext;
 
             if (clientOptions == null)
             {
                 // Without local credentials, an empty certificate list is still sent. The status
                 // is raised only when both context flags are set.
-                if (pendingContext._a9f && pendingContext._RBf) RaiseStatus("Client certificate is not specified.");
+                if (pendingContext.IsClient && pendingContext.CertificateRequested) RaiseStatus("Client certificate is not specified.");
             }
             else
             {
@@ -154,7 +154,7 @@ namespace PdfSigning
                         store.LoadFromText(sniHostName);
                         ObjectList storedCertificates = store.GetAllCertificates();
                         for (int i = 0; i < storedCertificates.Count; i++)
-                            extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i])._gKb()));
+                            extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i]).GetEncoded()));
                     }
 
                     chain = clientOptions.BuildChain(extraCertificates);
@@ -232,7 +232,7 @@ namespace PdfSigning
                         {
                             ObjectList storedCertificates = store.GetAllCertificates();
                             for (int i = 0; i < storedCertificates.Count; i++)
-                                extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i])._gKb()));
+                                extraCertificates.Add(new Certificate2(((CertificateParser)storedCertificates[i]).GetEncoded()));
                         }
                     }
 
@@ -297,7 +297,7 @@ namespace PdfSigning
                 // A zero list length produces an empty Certificate message, which is sent when
                 // there are no local credentials.
                 message._UHF(0);
-                if (pendingContext._a9f && pendingContext._RBf) RaiseStatus("Client certificate is not specified.");
+                if (pendingContext.IsClient && pendingContext.CertificateRequested) RaiseStatus("Client certificate is not specified.");
             }
 
             await ProcessRecordAsync(message);
@@ -312,11 +312,11 @@ namespace PdfSigning
             TlsBuffer message = CreateMessageHeader(13);
 
             CertificateRequest request = new CertificateRequest();
-            request.RequestContext = (pendingContext._SxE != null) ? pendingContext._SxE : SecurityProviderBase.EmptyBytes;
+            request.RequestContext = (pendingContext.CertificateRequestContext != null) ? pendingContext.CertificateRequestContext : SecurityProviderBase.EmptyBytes;
 
             TlsExtension extension = new TlsExtension();
             extension.SetSignatureAlgorithmNames(keyExchangeModes);
-            request.Extensions._Xfc(extension);
+            request.Extensions.AddExtension(extension);
 
             message._Lhc(request.Serialize());
 
@@ -334,7 +334,7 @@ namespace PdfSigning
             message._EMc(2);
 
             // The signature_algorithms list is written only when this context check passes.
-            if (pendingContext._6fB())
+            if (pendingContext.IsTls12())
             {
                 /* Add signature_algorithms */
                 byte[] signatureAlgorithms = ParseSignatureAlgorithms("sha256-rsa,sha1-dsa");
@@ -393,19 +393,19 @@ namespace PdfSigning
 
                 // The signed input is derived from the transcript hash by the pending context, not
                 // from the raw hash.
-                toVerify = pendingContext._48c(handshakeHash, true);
+                toVerify = pendingContext.ComputeCertificateVerify(handshakeHash, true);
                 WriteHexDump("Calc certificate verify, toVerify:", toVerify);
 
-                string hashName = TlsConstants.GetSignatureHashName(pendingContext._r5A);
+                string hashName = TlsConstants.GetSignatureHashName(pendingContext.LocalSignatureScheme);
                 // The same scheme value chooses both the hash name and whether PSS padding is
                 // used. It is also the value written into the message.
-                bool usePss = pendingContext._wBb(pendingContext._r5A);
-                byte[] signature = pendingContext._PWF(toVerify, hashName, usePss);
+                bool usePss = pendingContext.IsRsaPssForTls13(pendingContext.LocalSignatureScheme);
+                byte[] signature = pendingContext.SignRsa(toVerify, hashName, usePss);
                 WriteHexDump("Calc certificate verify, signature:", signature);
 
                 /* Construct actual message */
                 PskIdentity verify = new PskIdentity(true);
-                verify.ObfuscatedTicketAge = pendingContext._r5A;
+                verify.ObfuscatedTicketAge = pendingContext.LocalSignatureScheme;
                 verify.Identity = signature;
 
                 message._Lhc(verify.Serialize());
@@ -425,34 +425,34 @@ namespace PdfSigning
             /* Calculate the signature */
             string hashAlgorithm = "SHA1";
 
-            // Only kind 1 keys switch away from SHA1, according to the _ClC value. For example, 0
+            // Only kind 1 keys switch away from SHA1, according to the HashAlgorithmIndex value. For example, 0
             // selects MD5SHA1 and 2 selects SHA384. Any other key keeps SHA1.
             if (pendingContext._Mfg.GetKeyAlgorithmKind() == 1)
             {
-                if (pendingContext._ClC == 0)
+                if (pendingContext.HashAlgorithmIndex == 0)
                 {
                     hashAlgorithm = "MD5SHA1";
                 }
-                if (pendingContext._ClC == 1)
+                if (pendingContext.HashAlgorithmIndex == 1)
                     hashAlgorithm = "SHA256";
-                if (pendingContext._ClC == 2)
+                if (pendingContext.HashAlgorithmIndex == 2)
                     hashAlgorithm = "SHA384";
             }
 
             // In this older path the transcript hash is signed directly, without PSS.
-            byte[] signature = pendingContext._PWF(handshakeHash, hashAlgorithm, false);
+            byte[] signature = pendingContext.SignRsa(handshakeHash, hashAlgorithm, false);
             WriteHexDump("Calc certificate verify, signature:", signature);
 
             /* Construct actual message */
-            if(pendingContext._6fB())
+            if(pendingContext.IsTls12())
                {
                   bool isRsa = (pendingContext._Mfg.GetKeyAlgorithmKind()==1);
 					string hashName="sha1";
-					// The advertised hash must match the one used to sign above. When _ClC is 0,
+					// The advertised hash must match the one used to sign above. When HashAlgorithmIndex is 0,
 					// the signing hash is MD5SHA1 but the name written here is sha1.
-					if(isRsa && pendingContext._ClC == 1)
+					if(isRsa && pendingContext.HashAlgorithmIndex == 1)
 						hashName="sha256";
-					if (isRsa && pendingContext._ClC == 2)
+					if (isRsa && pendingContext.HashAlgorithmIndex == 2)
 						hashName = "sha384";
                  message._Lhc(ParseSignatureAlgorithms(hashName+ (isRsa ? "-rsa" : "-dsa")));
                  proxyPassword =  FormatKeyLogLabel(pendingContext._Mfg,hashName,false);

@@ -33,10 +33,10 @@ namespace PdfSigning
 				// appears in configuredGroups, and in FIPS mode only when it is in
 				// SupportedGroupNames. Client order is preserved, so the client's preference
 				// decides the group.
-				if (clientHello.Extensions._HXe(10))
+				if (clientHello.Extensions.HasExtension(10))
 				{
-					ObjectList groupIds = clientHello.Extensions._7lb(10)._wMb();
-					string[] groupNames = StringUtil._2Kb(configuredGroups, ",", true, false);
+					ObjectList groupIds = clientHello.Extensions.FindExtension(10).GetSupportedGroups();
+					string[] groupNames = StringUtil.Split(configuredGroups, ",", true, false);
 					for (int i = 0; i < groupIds.Count; i++)
 					{
 						int groupId = (int)groupIds[i];
@@ -87,11 +87,11 @@ namespace PdfSigning
 				await SendAlertAsync(2, 40);
 				throw new PdfException(AlertCodeLevel, "Could not agree on a compression method");
 			}
-			if (clientHello.Extensions._HXe(13)) signatureSchemes = clientHello.Extensions._7lb(13)._HpD();
-			if (clientHello.Extensions._HXe(51)) keyShares = clientHello.Extensions._7lb(51)._wNh();
-			if (clientHello.Extensions._HXe(41))
+			if (clientHello.Extensions.HasExtension(13)) signatureSchemes = clientHello.Extensions.FindExtension(13).GetSignatureAlgorithms();
+			if (clientHello.Extensions.HasExtension(51)) keyShares = clientHello.Extensions.FindExtension(51).GetKeyShareEntries();
+			if (clientHello.Extensions.HasExtension(41))
 			{
-				byte[] pskExtension = clientHello.Extensions._7lb(41)._av;
+				byte[] pskExtension = clientHello.Extensions.FindExtension(41)._av;
 				// Binder data is taken relative to the same offset as the greeting, so it lines up
 				// with the PSK extension parsed from this message.
 				byte[] binderData = input._H5b(5, offset + 4);
@@ -105,9 +105,9 @@ namespace PdfSigning
 				isEstablished = lastRecordSequence >= 0;
 				// Early data needs an accepted identity, extension 42 from the client and a stored
 				// session value above zero.
-				earlyDataEnabled = isEstablished && clientHello.Extensions._HXe(42) && sessionParameters._tgG > 0;
+				earlyDataEnabled = isEstablished && clientHello.Extensions.HasExtension(42) && sessionParameters._tgG > 0;
 			}
-			if (clientHello.Extensions._HXe(23) && extensionFlags._06)
+			if (clientHello.Extensions.HasExtension(23) && extensionFlags.IsStrict)
 			{
 				extendedMasterRequested = true;
 			}
@@ -234,7 +234,7 @@ namespace PdfSigning
 				if (requestedGroups.Count > 0 && pendingContext.IsRenegotiating == false)
 				{
 					pendingContext.SessionId = sessionId;
-					pendingContext.PrimaryHashContext._DdD(cipherSuite);
+					pendingContext.PrimaryHashContext.SetAlgorithmFrom(cipherSuite);
 					pendingContext.SetHashAlgorithmIndex();
 					byte[] verifyHash = pendingContext.ComputeVerifyHash(handshakeMessages._WBD());
 					handshakeMessages._stf();
@@ -251,21 +251,21 @@ namespace PdfSigning
 			// ECDHE groups get a curve key; all other groups take the finite-field setup.
 			if (IsEcdheGroupId(selectedGroup))
 			{
-				keyShare = ClientCertificateSet._qye();
+				keyShare = ClientCertificateSet.CreateEcdh();
 				((EccKeyExchange)(object)keyShare).SetNamedCurve(selectedGroup, true);
 				((EccKeyExchange)(object)keyShare).LoadCurveKey();
 			}
 			else
 			{
-				keyShare = ClientCertificateSet._uMh();
-				keyShare._UXh(false, selectedGroup, true);
+				keyShare = ClientCertificateSet.CreateFfdhe();
+				keyShare.Initialize(false, selectedGroup, true);
 			}
 			pendingContext.Session = keyShare;
 			WriteHexDump("selectedKeyShare", selectedKeyShare);
 			pendingContext.Session.SetPeerValue(selectedKeyShare);
 			pendingContext.SessionId = sessionId;
-			pendingContext.PrimaryHashContext._DdD(cipherSuite);
-			pendingContext.SecondaryHashContext._DdD(cipherSuite);
+			pendingContext.PrimaryHashContext.SetAlgorithmFrom(cipherSuite);
+			pendingContext.SecondaryHashContext.SetAlgorithmFrom(cipherSuite);
 			pendingContext.SetHashAlgorithmIndex();
 			await ProcessSessionTicketAsync(resumedSession);
 		}

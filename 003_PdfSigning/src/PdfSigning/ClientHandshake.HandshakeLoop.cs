@@ -8,9 +8,9 @@ partial class ClientHandshake : IStreamBuffer {
 
     async public System.Threading.Tasks.Task ProcessHandshakeMessageAsync() {
 
-        switch (pendingContext._Dgd._AWb._ybB()) {
+        switch (pendingContext.PrimaryHashContext.Transform.GetKeyExchange()) {
             case 2:
-                if (pendingContext._xch())
+                if (pendingContext.IsRsaKeyLarge())
                     await ValidateServerCertificateAsync();
                 break;
             case 5:
@@ -57,7 +57,7 @@ partial class ClientHandshake : IStreamBuffer {
             await ComputeFinishedAsync(pendingContext);
 
             if (!isEstablished) {
-                if (isClientSide && !pendingContext._Dgd._AWb._QGA())
+                if (isClientSide && !pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange())
                     await HandleCertificateRequestAsync();
 
                 await ReceiveServerHelloAsync();
@@ -68,12 +68,12 @@ partial class ClientHandshake : IStreamBuffer {
             DeriveTrafficSecrets(true);
 
             if (earlyDataEnabled) {
-                pendingContext._JFA(pendingContext._Rf, pendingContext._dkh);
-                pendingContext._Dgd._YCd(pendingContext._dkh);
+                pendingContext.UpdateSecondaryHash(pendingContext.ClientEarlyKey, pendingContext.ClientEarlyIv);
+                pendingContext.PrimaryHashContext.UpdateData(pendingContext.ClientEarlyIv);
                 handshakeState = PrintableMinimum;
             }
             else {
-                handshakeState = (isClientSide && !pendingContext._Dgd._AWb._QGA()) ? 3 : 8;
+                handshakeState = (isClientSide && !pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange()) ? 3 : 8;
             }
             return;
         }
@@ -96,12 +96,12 @@ partial class ClientHandshake : IStreamBuffer {
 
         InitializeReceiveBuffer();
         try {
-            if (clientOptions != null && !pendingContext._Dgd._AWb._QGA())
+            if (clientOptions != null && !pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange())
                 await SendClientHelloAsync();
 
             await ReceiveCertificateAsync();
 
-            if (isClientSide && !pendingContext._Dgd._AWb._QGA())
+            if (isClientSide && !pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange())
                 await SendClientFinishedAsync();
 
             await ReceiveServerFinishedAsync();
@@ -126,12 +126,12 @@ partial class ClientHandshake : IStreamBuffer {
             pemChain += StringUtil._QnC(StringUtil._Ufd((byte[])certificates[i], "CERTIFICATE")) + "\r\n";
         }
 
-        int checkFlags = extensionFlags._2pc();
+        int checkFlags = extensionFlags.GetFlags();
         result = await CertificateBuilder.RunValidationAsync(
           connection,
           pemChain,
           alpnList,
-          extensionFlags._OnA,
+          extensionFlags.KeyHash,
           hostNameOverride,
           connectionFlags,
           errorMessages,
@@ -140,7 +140,7 @@ partial class ClientHandshake : IStreamBuffer {
           allowResumption,
           "");
 
-        if (result == ((uint)TlsConstants.ErrorCodeNone) && isClientRole && pendingContext._6fB()) {
+        if (result == ((uint)TlsConstants.ErrorCodeNone) && isClientRole && pendingContext.IsTls12()) {
             result = CertificateBuilder.ValidateSignatureAlgorithm(signatureAlgorithmList, connection, errorDescriptions);
         }
 
@@ -174,7 +174,7 @@ partial class ClientHandshake : IStreamBuffer {
         if (result != ((uint)TlsConstants.ErrorCodeNone)) {
             string errorText =
               "Error verifying " + role + " certificate: " +
-              StringUtil._JRF((long)result, 4, true) +
+              StringUtil.ToHexPadded((long)result, 4, true) +
               " " + errorDescriptions[0];
             RaiseStatus(errorText);
             RaiseAlert(AlertCodeHandshake, errorText);
@@ -206,11 +206,11 @@ partial class ClientHandshake : IStreamBuffer {
         // The signature is checked over the concatenation of the two context values followed by
         // the signed parameters, in that order.
         byte[] signedData = TlsConstants.ConcatBytesThree(
-          pendingContext._o4C,
+          pendingContext.ClientRandom,
           pendingContext._DU,
           signature);
         byte[] keyBytes = key._fQf(key._FCH());
-        if (!pendingContext._CUE(
+        if (!pendingContext.VerifyRsaSignature(
           signedData,
           keyBytes,
           data,

@@ -25,16 +25,16 @@ namespace PdfSigning
 
 		protected internal virtual async Task OnServerDhKeyExchangeAsync(TlsBuffer reader)
 		{
-			ClientCertificateSet keyParams = ClientCertificateSet._T0F();
+			ClientCertificateSet keyParams = ClientCertificateSet.CreateDh();
 			int start = reader._glA();
-			keyParams._MWg(reader._fQf(reader._FCH()));
+			keyParams.SetPrime(reader._fQf(reader._FCH()));
 			keyParams._sb(reader._fQf(reader._FCH()));
 			keyParams._5wb(reader._fQf(reader._FCH()));
 			// Unless weak keys are allowed (allowWeakCiphers holds the allow-weak-DH-keys
 			// setting), a prime shorter than 1024 bits (for example 128 bytes * 8 = 1024 passes,
 			// 127 bytes = 1016 fails) is fatal: alert level 2 is sent before the exception, so the
 			// peer learns why the handshake ends.
-			bool flag = !this.allowWeakCiphers && keyParams._mNc().Length * 8 < 1024;
+			bool flag = !this.allowWeakCiphers && keyParams.GetPrime().Length * 8 < 1024;
 			if (flag)
 			{
 				await this.SendAlertAsync(2, 47);
@@ -45,28 +45,28 @@ namespace PdfSigning
 			// before this line would widen the signed bytes.
 			int num = reader._glA() - start;
 			byte[] signedParams = reader._H5b(start, num);
-			bool flag2 = this.pendingContext._Dgd._AWb.IsAnonymousKeyExchange();
+			bool flag2 = this.pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange();
 			if (!flag2)
 			{
 				bool usePss = false;
 				// Without a signature-scheme field, RSA suites hash with the MD5+SHA1
 				// concatenation and other suites with SHA1; the branches below override this only
 				// when the scheme field is present.
-				string hashName = (this.pendingContext._Dgd._AWb.HasRsaSignature() ? "MD5SHA1" : "SHA1");
-				bool flag3 = this.pendingContext._6fB();
+				string hashName = (this.pendingContext.PrimaryHashContext.Transform.HasRsaSignature() ? "MD5SHA1" : "SHA1");
+				bool flag3 = this.pendingContext.IsTls12();
 				if (flag3)
 				{
 					// The scheme is read here, after the signed span was captured, so the two-byte
 					// scheme is not part of the signed data.
 					int scheme = reader._FCH();
-					bool flag4 = this.pendingContext._Dgd._AWb.HasRsaSignature();
+					bool flag4 = this.pendingContext.PrimaryHashContext.Transform.HasRsaSignature();
 					if (flag4)
 					{
 						hashName = "SHA256";
 						// For RSA suites the default becomes SHA256, or SHA384 when the value
 						// checked here is 2; a recognised scheme value below still takes
 						// precedence.
-						bool flag5 = this.pendingContext._ClC == 2;
+						bool flag5 = this.pendingContext.HashAlgorithmIndex == 2;
 						if (flag5)
 						{
 							hashName = "SHA384";
@@ -127,7 +127,7 @@ namespace PdfSigning
 											// An unknown scheme is reported but not rejected; the
 											// hash chosen above is kept and verification proceeds
 											// with it.
-											this.RaiseStatus("onServerDHKeyExchange: Unknown hash algorithm value 0x" + StringUtil._fW(scheme));
+											this.RaiseStatus("onServerDHKeyExchange: Unknown hash algorithm value 0x" + StringUtil.ToHex(scheme));
 										}
 									}
 								}
@@ -140,12 +140,12 @@ namespace PdfSigning
 			}
 			// The parameters are stored only after the signature step, so a failing verification
 			// leaves the pending context without them.
-			this.pendingContext._Hr = keyParams;
+			this.pendingContext.Session = keyParams;
 		}
 
 		protected internal virtual async Task OnServerEcdhKeyExchangeAsync(TlsBuffer reader)
 		{
-			ClientCertificateSet ecParams = ClientCertificateSet._qye();
+			ClientCertificateSet ecParams = ClientCertificateSet.CreateEcdh();
 			int start = reader._glA();
 			byte b = reader._c5C();
 			bool b2 = b == 3;
@@ -170,12 +170,12 @@ namespace PdfSigning
 			}
 			int num = reader._glA() - start;
 			byte[] signedParams = reader._H5b(start, num);
-			bool flag = this.pendingContext._Dgd._AWb.IsAnonymousKeyExchange();
+			bool flag = this.pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange();
 			if (!flag)
 			{
 				bool usePss = false;
-				string hashName = (this.pendingContext._Dgd._AWb.HasRsaSignature() ? "MD5SHA1" : "SHA1");
-				bool flag2 = this.pendingContext._6fB();
+				string hashName = (this.pendingContext.PrimaryHashContext.Transform.HasRsaSignature() ? "MD5SHA1" : "SHA1");
+				bool flag2 = this.pendingContext.IsTls12();
 				if (flag2)
 				{
 					int num2 = (int)reader._c5C();
@@ -248,7 +248,7 @@ namespace PdfSigning
 													}
 													else
 													{
-														this.RaiseStatus("onServerECDHKeyExchange: Unknown hash algorithm value 0x" + StringUtil._fW(num3));
+														this.RaiseStatus("onServerECDHKeyExchange: Unknown hash algorithm value 0x" + StringUtil.ToHex(num3));
 													}
 												}
 											}
@@ -262,7 +262,7 @@ namespace PdfSigning
 				await this.WriteHandshakeMessageAsync(signedParams, reader, hashName, usePss);
 				this.proxyUser = this.FormatKeyLogLabel(this.pendingContext._zfh, hashName, usePss);
 			}
-			this.pendingContext._Hr = ecParams;
+			this.pendingContext.Session = ecParams;
 		}
 
 		protected virtual async Task OnCertificateRequestLegacyAsync(TlsBuffer reader)
@@ -284,7 +284,7 @@ namespace PdfSigning
 			int num2 = reader._FCH();
 			// The authority list is read only to advance past it.
 			reader._fQf(num2);
-			this.pendingContext._RBf = true;
+			this.pendingContext.CertificateRequested = true;
 		}
 
 		protected virtual async Task OnCertificateRequestAsync(TlsBuffer reader)
@@ -300,11 +300,11 @@ namespace PdfSigning
 			{
 				reader._glA()
 			});
-			this.pendingContext._SxE = request.RequestContext;
+			this.pendingContext.CertificateRequestContext = request.RequestContext;
 			bool flag2 = false;
-			for (int i = 0; i < request.Extensions._5KF(); i++)
+			for (int i = 0; i < request.Extensions.GetCount(); i++)
 			{
-				TlsExtension extension = request.Extensions._Dmf(i);
+				TlsExtension extension = request.Extensions.GetExtensionAt(i);
 				bool flag3 = extension.Type == 13 || extension.Type == 50;
 				if (flag3)
 				{
@@ -354,7 +354,7 @@ namespace PdfSigning
 							this.LogDebug("Selected Tls13_OurSignatureScheme(EXT_SIG_ALG_CERT):" + TlsConstants.GetSignatureSchemeName(num));
 						}
 						flag2 = true;
-						this.pendingContext._r5A = num;
+						this.pendingContext.LocalSignatureScheme = num;
 					}
 					else
 					{
@@ -366,7 +366,7 @@ namespace PdfSigning
 							{
 								this.LogDebug("Selected Tls13_OurSignatureScheme(EXT_SIG_ALG):" + TlsConstants.GetSignatureSchemeName(num));
 							}
-							this.pendingContext._r5A = num;
+							this.pendingContext.LocalSignatureScheme = num;
 						}
 					}
 				}
@@ -376,7 +376,7 @@ namespace PdfSigning
 				}
 			}
 			this.handshakeState = 3;
-			this.pendingContext._RBf = true;
+			this.pendingContext.CertificateRequested = true;
 		}
 
 		protected internal virtual async Task OnSsl2ClientHelloAsync(TlsBuffer reader)
@@ -389,9 +389,9 @@ namespace PdfSigning
 				throw new PdfException(AlertCodeLevel, "SSL2 not supported");
 			}
 			this.pendingContext = this.CreateClientContext();
-			this.pendingContext._HuC = num;
+			this.pendingContext.ClientVersion = num;
 			short num2 = await this.SelectVersionAsync(num);
-			this.pendingContext._RsA = num2;
+			this.pendingContext.ProtocolVersion = num2;
 			// Each SSL2 cipher spec is three bytes, so the byte length is divided by 3 to get the
 			// count.
 			int num6 = reader._FCH() / 3;
@@ -441,14 +441,14 @@ namespace PdfSigning
 					array3 = array5;
 				}
 			}
-			this.pendingContext._2VG = array2;
-			this.pendingContext._o4C = array3;
-			this.pendingContext._Dgd._DdD(cipherSuite);
-			this.pendingContext._P2b._DdD(cipherSuite);
+			this.pendingContext.SessionId = array2;
+			this.pendingContext.ClientRandom = array3;
+			this.pendingContext.PrimaryHashContext.SetAlgorithmFrom(cipherSuite);
+			this.pendingContext.SecondaryHashContext.SetAlgorithmFrom(cipherSuite);
 			// Both directions start with sequence number zero for the new connection state.
-			this.pendingContext._Dgd._Rib(0);
-			this.pendingContext._P2b._Rib(0);
-			this.pendingContext._iue();
+			this.pendingContext.PrimaryHashContext.SetKeyVersion(0);
+			this.pendingContext.SecondaryHashContext.SetKeyVersion(0);
+			this.pendingContext.SetHashAlgorithmIndex();
 			await this.ProcessSessionTicketAsync(null);
 		}
 	}

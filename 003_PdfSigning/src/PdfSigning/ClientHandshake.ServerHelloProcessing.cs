@@ -41,7 +41,7 @@ namespace PdfSigning
 
       // The key-exchange kind of the negotiated suite picks the parser. Kinds 1, 13 and 14 must
       // not receive a ServerKeyExchange.
-      switch (this.pendingContext.PrimaryHashContext._AWb.GetKeyExchange())
+      switch (this.pendingContext.PrimaryHashContext.Transform.GetKeyExchange())
       {
         case 2:
           await this.ReadPreSharedKeyAsync(Message);
@@ -102,31 +102,31 @@ namespace PdfSigning
       this.useServerKeys = TlsContext.IsTls13Version(num);
       if (!this.useServerKeys)
       {
-        byte[] _qub = null;
+        byte[] downgradeMarker = null;
         // Version 771 selects the 1.2 marker. Any other pre-1.3 version gets the 1.1 marker, so
-        // _qub is always set here.
+        // downgradeMarker is always set here.
         string text = "";
         if (num == 771)
         {
-          _qub = TlsConstants.DowngradeTls12Marker;
+          downgradeMarker = TlsConstants.DowngradeTls12Marker;
           text = "tls 1.2 downgrade attack detected.";
         }
         else
         {
-          _qub = TlsConstants.DowngradeTls11Marker;
+          downgradeMarker = TlsConstants.DowngradeTls11Marker;
           text = "tls 1.1 downgrade attack detected.";
         }
 
-        if (_qub != null)
+        if (downgradeMarker != null)
         {
           // The downgrade marker is compared against the trailing bytes of the server random,
           // scanning from the end. The loop stops at the first mismatch, so num3 falls below zero
           // only when every marker byte matched.
-          var num2 = this.pendingContext.MasterSecret.Length - _qub.Length;
+          var num2 = this.pendingContext.MasterSecret.Length - downgradeMarker.Length;
           int num3;
-          for (num3 = _qub.Length - 1; num3 >= 0; num3--)
+          for (num3 = downgradeMarker.Length - 1; num3 >= 0; num3--)
           {
-            if (_qub[num3] != this.pendingContext.MasterSecret[num2 + num3])
+            if (downgradeMarker[num3] != this.pendingContext.MasterSecret[num2 + num3])
             {
               break;
             }
@@ -188,11 +188,11 @@ namespace PdfSigning
         }
 
         this.RaiseStatus("Selected cipher suite: " + CipherSuite.GetSuiteName(cipherSuite));
-        this.pendingContext.PrimaryHashContext._loC(cipherSuite);
-        this.pendingContext.SecondaryHashContext._loC(cipherSuite);
+        this.pendingContext.PrimaryHashContext.SetCipherSuite(cipherSuite);
+        this.pendingContext.SecondaryHashContext.SetCipherSuite(cipherSuite);
         var value2 = hello.CompressionMethod;
-        this.pendingContext.PrimaryHashContext._Rib(value2);
-        this.pendingContext.SecondaryHashContext._Rib(value2);
+        this.pendingContext.PrimaryHashContext.SetKeyVersion(value2);
+        this.pendingContext.SecondaryHashContext.SetKeyVersion(value2);
         this.isEstablished = false;
         if (hello.HasExtension(44))
         {
@@ -221,7 +221,7 @@ namespace PdfSigning
           {
             bool flag2 = false;
             var pendingLength = hello.GetKeyShareGroup();
-            var array = StringUtil._2Kb(SupportedGroupNamesAll, ",", true, false);
+            var array = StringUtil.Split(SupportedGroupNamesAll, ",", true, false);
             for (var j = 0; j < array.Length; j++)
             {
               if (pendingLength != TlsConstants.GetGroupId(array[j]))
@@ -277,7 +277,7 @@ namespace PdfSigning
         if (!hasExtensions)
         {
           this.WriteHexDump("group_key", groupKey);
-          this.pendingContext.Session._5wb(groupKey);
+          this.pendingContext.Session.SetPeerValue(groupKey);
           this.DeriveHandshakeSecrets();
         }
 
@@ -350,10 +350,10 @@ namespace PdfSigning
       var value = Message._c5C();
       remainingLength -= 3;
       this.pendingContext.SessionId = array;
-      this.pendingContext.PrimaryHashContext._loC(num2);
-      this.pendingContext.PrimaryHashContext._Rib(value);
-      this.pendingContext.SecondaryHashContext._loC(num2);
-      this.pendingContext.SecondaryHashContext._Rib(value);
+      this.pendingContext.PrimaryHashContext.SetCipherSuite(num2);
+      this.pendingContext.PrimaryHashContext.SetKeyVersion(value);
+      this.pendingContext.SecondaryHashContext.SetCipherSuite(num2);
+      this.pendingContext.SecondaryHashContext.SetKeyVersion(value);
       this.pendingContext.SetHashAlgorithmIndex();
       if (remainingLength > 0)
       {
@@ -362,14 +362,14 @@ namespace PdfSigning
       }
 
       this.RaiseStatus(ClientHandshake.DescribeSelectedVersion(this.pendingContext.ProtocolVersion));
-      this.RaiseStatus("Selected " + this.pendingContext.PrimaryHashContext._AWb + " cipher suite");
+      this.RaiseStatus("Selected " + this.pendingContext.PrimaryHashContext.Transform + " cipher suite");
       this.handshakeState = 1;
       this.isEstablished = false;
       // A non-empty session id that the provider recognises resumes the cached session. It skips
       // straight to state 8 and derives keys without a key exchange.
       if (this.cryptoProvider != null && array.Length != 0)
       {
-        var num4 = this.cryptoProvider._qzg(array);
+        var num4 = this.cryptoProvider.MatchesSessionId(array);
         if (num4)
         {
           this.handshakeState = 8;

@@ -62,67 +62,67 @@ namespace PdfSigning {
                 int handshakeType = plain[5];
                 switch (handshakeType) {
                 case 0x01:
-                    description._GxD("Handshake Protocol: Client Hello");
+                    description.Append("Handshake Protocol: Client Hello");
                     break;
                 case 0x02:
-                    description._GxD("Handshake Protocol: Server Hello");
+                    description.Append("Handshake Protocol: Server Hello");
                     break;
                 case 0x0b:
-                    description._GxD("Handshake Protocol: Certificate");
+                    description.Append("Handshake Protocol: Certificate");
                     break;
                 case 0x0c:
-                    description._GxD("Handshake Protocol: Server Key Exchange");
+                    description.Append("Handshake Protocol: Server Key Exchange");
                     break;
                 case 0x0d:
-                    description._GxD("Handshake Protocol: Certificate Request");
+                    description.Append("Handshake Protocol: Certificate Request");
                     break;
                 case 0x0f:
-                    description._GxD("Handshake Protocol: Certificate Verify");
+                    description.Append("Handshake Protocol: Certificate Verify");
                     break;
                 case 0x0e:
-                    description._GxD("Handshake Protocol: Server Hello Done");
+                    description.Append("Handshake Protocol: Server Hello Done");
                     break;
                 case 0x10:
-                    description._GxD("Handshake Protocol: Client Key Exchange");
+                    description.Append("Handshake Protocol: Client Key Exchange");
                     break;
                 case 0x14:
-                    description._GxD("Handshake Protocol: Finished");
+                    description.Append("Handshake Protocol: Finished");
                     break;
                 case 0x0:
-                    description._GxD("Handshake Protocol: Hello Request");
+                    description.Append("Handshake Protocol: Hello Request");
                     break;
                 case 0x04:
-                    description._GxD("Handshake Protocol: New Session Ticket");
+                    description.Append("Handshake Protocol: New Session Ticket");
                     break;
                 case 0x08:
-                    description._GxD("Handshake Protocol: Encrypted Extensions");
+                    description.Append("Handshake Protocol: Encrypted Extensions");
                     break;
                 case 0x05:
-                    description._GxD("Handshake Protocol: End of Early Data");
+                    description.Append("Handshake Protocol: End of Early Data");
                     break;
                 default:
-                    description._SjA("Handshake Protocol: Unknown (%d)", new object[] { handshakeType });
+                    description.AppendFormat("Handshake Protocol: Unknown (%d)", new object[] { handshakeType });
                     break;
                 }
             } else if (contentType == ChangeCipherSpecContentType) {
-                description._GxD("ChangeCipherSpecProtocol: ChangeCipherSpec");
+                description.Append("ChangeCipherSpecProtocol: ChangeCipherSpec");
             } else if (contentType == 0x15) {
-                description._GxD("Alert");
+                description.Append("Alert");
             } else if (contentType == 0x17) {
-                description._GxD("Application Data Protocol: Application Data");
+                description.Append("Application Data Protocol: Application Data");
             } else {
-                description._SjA("Unknown SSL Content Type (%d)", new object[] { contentType });
+                description.AppendFormat("Unknown SSL Content Type (%d)", new object[] { contentType });
             }
             // The size shown is the on-the-wire length when an encrypted copy was given, and the
             // plaintext length otherwise.
-            output._SjA("[TLS] %s %s (%d bytes)\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", description._8Qc(), raw.Length != 0 ? raw.Length : plain.Length });
+            output.AppendFormat("[TLS] %s %s (%d bytes)\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", description._8Qc(), raw.Length != 0 ? raw.Length : plain.Length });
             // When a ciphertext copy exists, both forms are dumped: first the raw bytes, then the
             // decrypted bytes under a separator.
             if (encrypted != null) {
-                output._igd(raw);
+                output.AppendHexDump(raw);
                 output._VPc("\r\n-----Decrypted (%d bytes)-----\r\n", new object[] { plain.Length });
             }
-            output._igd(plain);
+            output.AppendHexDump(plain);
             RaiseStatus(output._8Qc());
         }
         public static bool IsEcdheGroupId(int group) {
@@ -142,9 +142,9 @@ namespace PdfSigning {
             }
             // Each entry must have the form hash-signature, for example "sha256-rsa". Both halves
             // are compared lower-case, and either half may be "all".
-            string[] items = StringUtil._2Kb(value, ",", true, false);
+            string[] items = StringUtil.Split(value, ",", true, false);
             for (int i = 0; i < items.Length; i++) {
-                string[] parts = StringUtil._2Kb(items[i], "-", true, false);
+                string[] parts = StringUtil.Split(items[i], "-", true, false);
                 if (parts.Length == 2) {
                     string hash = parts[0].Trim().ToLower(System.Globalization.CultureInfo.InvariantCulture);
                     string signature = parts[1].Trim().ToLower(System.Globalization.CultureInfo.InvariantCulture);
@@ -169,7 +169,7 @@ namespace PdfSigning {
             if (value.Length == 0) {
                 return "";
             }
-            string[] items = StringUtil._2Kb(value, ",", true, false);
+            string[] items = StringUtil.Split(value, ",", true, false);
             for (int i = 0; i < items.Length; i++) {
                 // Entries are checked by substring search in SignatureSchemesTls13Default. Any
                 // fragment of that text passes, and the comparison is case-sensitive.
@@ -187,7 +187,7 @@ namespace PdfSigning {
             if (value.Length == 0) {
                 return "";
             }
-            string[] items = StringUtil._2Kb(value, ",", true, false);
+            string[] items = StringUtil.Split(value, ",", true, false);
             // allGroups widens the accepted names from the TLS 1.2 ECDHE curve list to the full
             // group list. Membership is again a substring test.
             string allowed = allGroups ? SupportedGroupNamesAll : EcdheCurvesTls12;
@@ -310,7 +310,7 @@ namespace PdfSigning {
                     // State 0x14 means the handshake is done, and the listener is told so only
                     // after a record was processed without error.
                     if (handshakeState == 0x14 && handshakeListener != null) {
-                        handshakeListener._EQC(true);
+                        handshakeListener.SetHashEnabled(true);
                     }
 
                 }
@@ -328,7 +328,7 @@ namespace PdfSigning {
             // Once the handshake is done, data bypasses this class and goes straight to the
             // listener.
             if (handshakeState == 0x14 && handshakeListener != null) {
-                await handshakeListener._zbb(buffer, offset, length, count, length);
+                await handshakeListener.ProcessHashRangeAsync(buffer, offset, length, count, length);
                 return;
             }
 
@@ -372,7 +372,7 @@ namespace PdfSigning {
             if (activeContext != null) {
                 // Records are decrypted only when the read context is active. When useServerKeys
                 // is set, only application data (0x17) is decrypted.
-                if (activeContext._l9g() && !(useServerKeys && contentType != 0x17)) {
+                if (activeContext.HasPrimaryHashBuilt() && !(useServerKeys && contentType != 0x17)) {
                     // The ciphertext is copied before decryption so the trace can show both forms.
                     if (resumeSession) recordCopy._Lhc(input._fWE());
                     record = await ReceiveMessageAsync(record);
@@ -380,9 +380,9 @@ namespace PdfSigning {
             }
 
             if (activeContext != null)
-                recordVersion = activeContext._RsA;
+                recordVersion = activeContext.ProtocolVersion;
             else if (pendingContext!=null)
-                recordVersion = pendingContext._RsA;
+                recordVersion = pendingContext.ProtocolVersion;
             else {
                 recordVersion = GetMaxSupportedVersion();
             }
