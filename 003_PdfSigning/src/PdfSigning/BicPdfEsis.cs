@@ -337,8 +337,8 @@ namespace PdfSigning {
           if (parts.Length == 2) {
             var name = new TextBuilder ();
             var value = new TextBuilder ();
-            name._GxD (parts[0]);
-            value._GxD (parts[1]);
+            name.Append (parts[0]);
+            value.Append (parts[1]);
             if (name._7OG ("AESXTSInitialTweak")) {
               initialTweak = value._qbg ();
             } else if (name._7OG ("AESXTSDataUnitLength")) {

@@ -425,7 +425,7 @@ internal partial class CertificateBuilder  {
 				"    Signature Algorithm: {5}\n" +
 				FormatHexGrouped(request._xSF.Content, "         ", ":", false, BrainpoolP384CurveId, "\n");
 			details[0] = details[0].Replace("{0}", result.GetFriendlyName());
-			details[0] = details[0].Replace("{1}", StringUtil._fW(request._tHE._5Cb._Ax));
+			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request._tHE._5Cb._Ax));
 			details[0] = details[0].Replace("{2}", result.GetSubjectIdentifier());
 			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request._tHE._ZrH.algorithmIdentifier._44D.ObjectId + ")");
 			details[0] = details[0].Replace("{4}", result.GetVersion().ToString());
@@ -477,7 +477,7 @@ internal partial class CertificateBuilder  {
 				builder.Append(indent + "Exponent: ");
 				BigNumber exponent = new BigNumber(1, ((RsaPublicKeyInfo)keyData).exponent.Content);
 				builder.Append(exponent._ZVE() + " (0x");
-				builder.Append(StringUtil._fW(exponent._ZVE()));
+				builder.Append(StringUtil.ToHex(exponent._ZVE()));
 				builder.Append(")\n");
 			} catch (System.Exception) {
 				// Unlike ImportPublicKey, a decoding failure here does not throw. It leaves

@@ -501,7 +501,7 @@ namespace PdfSigning
 							if (!buffer._GtD("\\") && IsBase64Text(line[0]))
 							{
 								headerTable = ParseHeaders(buffer._8Qc());
-								buffer._GxD(line[0]);
+								buffer.Append(line[0]);
 								state = 4;
 							}
 							else
@@ -1124,7 +1124,7 @@ namespace PdfSigning
 						{
 							StoreEntry entry = new StoreEntry();
 							entry.Certificate = (CertificateParser)certificates[i];
-							entry.Data = StringUtil._Ufd(entry.Certificate._gKb(), "CERTIFICATE");
+							entry.Data = StringUtil._Ufd(entry.Certificate.GetEncoded(), "CERTIFICATE");
 							store.AddEntry(entry);
 						}
 						for (int i = 0; i < keys.Count; i++)
@@ -1230,7 +1230,7 @@ namespace PdfSigning
 							if (text.Contains("\n") || text.Contains("\r"))
 							{
 								text = text.Replace("\r\n", "\n").Replace("\r", "\n");
-								lines = StringUtil._2Kb(text, "\n", true, false);
+								lines = StringUtil.Split(text, "\n", true, false);
 							}
 						}
 						for (int i = 0; i < lines.Length; i++)
@@ -1247,7 +1247,7 @@ namespace PdfSigning
 							entry.Data = StringUtil._kOH(ExportPkcs8(sshKey));
 							// The second space-separated field is the base64 key body kept as the
 							// public key PEM body.
-							string[] fields = StringUtil._2Kb(text, " ", true, false);
+							string[] fields = StringUtil.Split(text, " ", true, false);
 							if (fields.Length >= 2)
 							{
 								entry.Key.SetPublicKeyPemBody(StringUtil._kOH(fields[1]));

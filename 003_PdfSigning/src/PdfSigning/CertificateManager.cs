@@ -1258,7 +1258,7 @@ namespace PdfSigning
 					// takes the TPM path.
 					if (d.Equals("Microsoft Platform Crypto Provider"))
 					{
-						p.CreatePlatformCertificate(a.GetActiveKey(), a.GetCurrentCertificate()._gKb(), _importCertAction, e);
+						p.CreatePlatformCertificate(a.GetActiveKey(), a.GetCurrentCertificate().GetEncoded(), _importCertAction, e);
 					}
 					else if (a.HasCertificate())
 					{
@@ -1946,7 +1946,7 @@ namespace PdfSigning
 		}
 		private String NormalizeCommaList(String a)
 		{
-			return StringUtil._z7b(StringUtil._2Kb(a, ",", true, false), ",");
+			return StringUtil._z7b(StringUtil.Split(a, ",", true, false), ",");
 		}
 		internal async Task<String> SignCsrAsync(byte[] a, int b)
 		{

@@ -772,7 +772,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						events.SetFieldArrays(item.GetPemData(), item.GetSubjectIdentifier(), item.GetIssuerIdentifier(), momentText, itemResult, itemDetails);
 					}
 				}
-				errors._GxD("No chain validation is attempted at all.");
+				errors.Append("No chain validation is attempted at all.");
 				DebugLog(1, errors._8Qc());
 				result[0] = 0;
 				details[0] = 0;
@@ -1720,7 +1720,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private Certificate2 ToCertificate(CertificateParser parser)
 	{
-		return new Certificate2(parser._gKb());
+		return new Certificate2(parser.GetEncoded());
 	}
 
 	private bool UsesLocalTrust()
@@ -2276,7 +2276,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(text._SuB() == 0)
 		{
-			text._GxD("NIL");
+			text.Append("NIL");
 		}
 
 		output._rye('[');

@@ -1310,7 +1310,7 @@ namespace PdfSigning
 
 		public string ToString17()
 		{
-			return string.Concat(name, " (0x", StringUtil._JRF(id, 2, false), ")");
+			return string.Concat(name, " (0x", StringUtil.ToHexPadded(id, 2, false), ")");
 		}
 
 		public CipherSuite Clone()

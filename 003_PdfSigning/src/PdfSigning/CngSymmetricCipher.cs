@@ -47,8 +47,8 @@ namespace PdfSigning
                     {
                         TextBuilder name = new TextBuilder();
                         TextBuilder value = new TextBuilder();
-                        name._GxD(array2[0]);
-                        value._GxD(array2[1]);
+                        name.Append(array2[0]);
+                        value.Append(array2[1]);
                         if (name._7OG("AESXTSInitialTweak"))
                         {
                             tweak = value._qbg();

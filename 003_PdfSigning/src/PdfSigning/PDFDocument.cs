@@ -102,7 +102,7 @@ internal partial class PdfDocument : DocumentBase {
                 TextBuilder text = new TextBuilder();
                 // A trailing dot leaves the minor part at 0, so "1." gives 100.
                 if (dot < VersionString.Length-1) { // make sure '.' is not the last character
-                    text._GxD (StringUtil._kdg (VersionString, dot + 1));
+                    text.Append (StringUtil._kdg (VersionString, dot + 1));
                     result = text._6Ad ();
                 }
                 if (result < 10) {
@@ -1260,7 +1260,7 @@ internal partial class PdfDocument : DocumentBase {
                 // mismatch throws code 1012, and the catch below can turn that into a rebuild.
                 if ((foundNumber != objectNumber) || (foundGeneration != generation)) {
                     TextBuilder message = new TextBuilder();
-                    message._GxD ("Possible error in Xref table: indirect expected ");
+                    message.Append ("Possible error in Xref table: indirect expected ");
                     message._sdc (objectNumber);
                     message._rye (':');
                     message._sdc (generation);
@@ -1336,7 +1336,7 @@ internal partial class PdfDocument : DocumentBase {
             int objRevision = ((NumericField) value).AsInt ();  // second digits (revision of object)
             if ((objIndex != objectNumber) || (objRevision != generation)) {
                 TextBuilder tmp = new TextBuilder();
-                tmp._GxD ("Possible error in Xref table: indirect expected ");
+                tmp.Append ("Possible error in Xref table: indirect expected ");
                 tmp._sdc (objectNumber);
                 tmp._rye (':');
                 tmp._sdc (generation);

@@ -234,7 +234,7 @@ namespace PdfSigning {
         // numbers; any other count of parts is rejected.
         if (valueReader._2Bf(' ') > 0)
         {
-          string[] parts = StringUtil._2Kb(valueReader._8Qc(), " ", true, false);
+          string[] parts = StringUtil.Split(valueReader._8Qc(), " ", true, false);
           if (parts.Length == 2)
           {
             item.Width = PdfUtil.ParseDoubleOrDefault(parts[0], 0d);

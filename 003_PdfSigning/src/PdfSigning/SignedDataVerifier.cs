@@ -1505,7 +1505,7 @@ namespace PdfSigning
         if (logger != null && logger.GetPosition() >= 2 && logger.IsComplete())
         {
           TextBuilder builder = new TextBuilder();
-          builder._SjA("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()), certificate.GetSignatureAlgorithmName() });
+          builder.AppendFormat("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()), certificate.GetSignatureAlgorithmName() });
           builder._VPc("SignerInfo issuer: %s, serialNumber: %s", new object[] { CertificateBuilder.NormalizeDistinguishedName(issuer), serialNumber });
           SignedDataVerifier.Log(logger, 2, "VERIFY", builder._8Qc());
         }
