@@ -917,7 +917,7 @@ internal partial class CertificateBuilder  {
 					// The AES key is SHA-1(counter 0 || password) followed by SHA-1(counter 1 ||
 					// password), and the two hashes are cut to fill the 32-byte key.
 					byte[] keyPart1 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());
-					keyInput._stf();
+					keyInput.Clear();
 					keyInput._3mg(1);
 					keyInput._Lhc(StringUtil._qTc(password));
 					byte[] keyPart2 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());

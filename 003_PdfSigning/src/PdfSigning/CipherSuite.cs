@@ -1394,7 +1394,7 @@ namespace PdfSigning
 		public static byte[] EncodeKdfInfo(byte[] label, int p_hash, byte[] extra, byte[] o_finished)
 		{
 			TlsBuffer buffer = new TlsBuffer();
-			buffer._XAc(p_hash);
+			buffer.WriteUInt16(p_hash);
 			buffer._EMc(o_finished.Length + label.Length);
 			buffer._Lhc(o_finished);
 			buffer._Lhc(label);

@@ -85,8 +85,8 @@ private async Task AppendReceivedDataAsync(TlsBuffer Source, int Length)
 if (handshakeListener != null)
 {
 int readCount = 0;
-var sourceOffset = Source._glA();
-var sourceBytes = Source._WBD();
+var sourceOffset = Source.GetPosition();
+var sourceBytes = Source.GetRawData();
 
 if (pendingAppData != null)
 {
@@ -98,7 +98,7 @@ if (readCount < pendingAppData.Length)
 var combined = new TlsBuffer(pendingAppData.Length - readCount + Length);
 combined._ZOF(pendingAppData, readCount, pendingAppData.Length - readCount);
 combined._ZOF(sourceBytes, sourceOffset, Length);
-pendingAppData = combined._WBD();
+pendingAppData = combined.GetRawData();
 return;
 }
 }
@@ -123,8 +123,8 @@ private async Task ReadHandshakeMessagesAsync(TlsBuffer Reader, int Remaining)
 {
 while (Remaining > 0)
 {
-int messageStart = Reader._glA();
-int length = Reader._C8c(messageStart + 1);
+int messageStart = Reader.GetPosition();
+int length = Reader.GetInt24(messageStart + 1);
 // Each handshake message carries a 4-byte header ahead of its body; the length is read starting
 // one byte past the message start. A 20-byte body gives 24 bytes.
 int bodyLength = length + 4;
@@ -136,7 +136,7 @@ Remaining -= bodyLength;
 }
 else if (bodyLength < Remaining)
 {
-var message = new TlsBuffer(Reader._fQf(bodyLength));
+var message = new TlsBuffer(Reader.ReadBytes(bodyLength));
 await HandleMessageAsync(message).ConfigureAwait(false);
 pendingBytes = null;
 Remaining -= bodyLength;
@@ -145,7 +145,7 @@ else
 {
 // The message runs past the bytes received, so the tail from its start is kept in pendingBytes and
 // the loop ends until more data arrives.
-pendingBytes = Reader._o7D(messageStart);
+pendingBytes = Reader.GetBytesFrom(messageStart);
 Remaining = 0;
 }
 }

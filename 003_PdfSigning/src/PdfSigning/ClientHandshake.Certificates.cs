@@ -27,12 +27,12 @@ namespace PdfSigning
 
         private async Task<int> ParseExtensionsAsync(TlsBuffer reader)
         {
-            int extensionsLength = reader._FCH();
+            int extensionsLength = reader.ReadInt16();
             int bytesRead = 0;
 
             while (bytesRead < extensionsLength) {
-                int extensionType = reader._FCH() & 0x0000FFFF;   /* Extension type */
-                int extensionLength = reader._FCH();              /* Extension length */
+                int extensionType = reader.ReadInt16() & 0x0000FFFF;   /* Extension type */
+                int extensionLength = reader.ReadInt16();              /* Extension length */
                 // The count advances by the declared length before the body is read. The loop
                 // therefore ends on the declared total even when a case below consumes a different
                 // number of bytes.
@@ -41,10 +41,10 @@ namespace PdfSigning
                 switch (extensionType)
                 {
                 case 0:                                /* Server Name Indication */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     break;
                 case 1:                               /* Maximum Fragment Size */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: EXT_MAX_FRAGMENT_LENGTH");
                     break;
                 case 10:                           /* Supported Groups */
@@ -55,7 +55,7 @@ namespace PdfSigning
                     break;
                 case 16: /* Server ALPN support */
                     {
-                        reader._FCH(); /* Overall length - ignore since we'll just read until there's no more to read in this extension */
+                        reader.ReadInt16(); /* Overall length - ignore since we'll just read until there's no more to read in this extension */
                         // The overall list length was read just above, so the count starts at 2.
                         // Each name then adds its length plus one length byte.
                         int nameBytesRead = 2; /* Number of bytes read from the overall message - recall that 2 bytes is for the ext length, last of which we've already read */
@@ -67,34 +67,34 @@ namespace PdfSigning
                             // Names are joined with commas, and empty names are skipped. For
                             // example, "h2" followed by "http/1.1" gives "h2,http/1.1".
                             if (nameLength > 0 && certificateIssuer.Length > 0) certificateIssuer += ",";
-                            if (nameLength > 0) certificateIssuer += StringUtil._QnC(reader._fQf(nameLength));
+                            if (nameLength > 0) certificateIssuer += StringUtil._QnC(reader.ReadBytes(nameLength));
                             nameBytesRead += nameLength + 1; /* Length of name plus 1-byte length indicator */
                         }
                     }
                     break;
                 case 19:                                /* Client supported Certificate Types */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: EXT_CLIENT_CERTIFICATE_TYPE");
                     break;
                 case 14:                                /* SRTP support */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: EXT_USE_SRTP");
                     break;
                 case 15:                                  /* Heartbeat support */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: EXT_HEARTBEAT");
                     break;
                 case 42:                               /* Early Data Indication */
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: EXT_EARLY_DATA");
                     break;
                 case 57:
                     // This extension's bytes are kept whole rather than skipped, so later steps
                     // can use them.
-                    extraExtensionData = reader._fQf(extensionLength);
+                    extraExtensionData = reader.ReadBytes(extensionLength);
                     break;
                 default:
-                    reader._ZNH(extensionLength);
+                    reader.Skip(extensionLength);
                     await SendAlertMessageAsync(47, "Unsupported extension: " + extensionType);
                     break;
                 }
@@ -282,21 +282,21 @@ namespace PdfSigning
                         {
                             // Each certificate gets its own length prefix. The whole list gets an
                             // outer length prefix written below.
-                            certificates._UHF(encoded.Length);
+                            certificates.WriteInt24(encoded.Length);
                             certificates._Lhc(encoded);
                         }
                     }
                 }
 
-                message._UHF(certificates._DnD());
-                message._ZOF(certificates._WBD(), 0, certificates._DnD());
+                message.WriteInt24(certificates._DnD());
+                message._ZOF(certificates.GetRawData(), 0, certificates._DnD());
                 proxyPassword = clientOptions.GetPublicKeyHash();
             }
             else
             {
                 // A zero list length produces an empty Certificate message, which is sent when
                 // there are no local credentials.
-                message._UHF(0);
+                message.WriteInt24(0);
                 if (pendingContext.IsClient && pendingContext.CertificateRequested) RaiseStatus("Client certificate is not specified.");
             }
 
@@ -338,7 +338,7 @@ namespace PdfSigning
             {
                 /* Add signature_algorithms */
                 byte[] signatureAlgorithms = ParseSignatureAlgorithms("sha256-rsa,sha1-dsa");
-                message._XAc(signatureAlgorithms.Length);
+                message.WriteUInt16(signatureAlgorithms.Length);
                 message._Lhc(signatureAlgorithms);
             }
 
@@ -346,8 +346,8 @@ namespace PdfSigning
 
             // The position is saved so that the placeholder written next can be patched with the
             // real authorities length after the loop.
-            int lengthPosition = message._glA();
-            message._XAc(0); /* We'll fix this up later */
+            int lengthPosition = message.GetPosition();
+            message.WriteUInt16(0); /* We'll fix this up later */
             {
                 int authoritiesLength = 0;
                 for (int i = 0; i < authorities.Count; i++)
@@ -355,18 +355,18 @@ namespace PdfSigning
                     byte[] encodedName = DistinguishedName.Encode(authorities[i].GetSubjectIdentifier());
                     // The check covers the name plus its 2-byte prefix against the record limit.
                     // When it fails, the list is cut short and the names already written are kept.
-                    if (message._glA() + encodedName.Length + 2 > MaxRecordSize)
+                    if (message.GetPosition() + encodedName.Length + 2 > MaxRecordSize)
                     {
                         RaiseStatus("CA certificates list exceeds 16K. The list will be truncated.");
                         break;
                     }
-                    message._XAc(encodedName.Length);
+                    message.WriteUInt16(encodedName.Length);
                     message._Lhc(encodedName);
                     // The running total includes each 2-byte prefix. For example, names of 60 and
                     // 80 bytes give 144.
                     authoritiesLength += encodedName.Length + 2;
                 }
-                message._wef(lengthPosition, authoritiesLength);
+                message.SetInt16(lengthPosition, authoritiesLength);
             }
 
             await ProcessRecordAsync(message);
@@ -457,7 +457,7 @@ namespace PdfSigning
                  message._Lhc(ParseSignatureAlgorithms(hashName+ (isRsa ? "-rsa" : "-dsa")));
                  proxyPassword =  FormatKeyLogLabel(pendingContext._Mfg,hashName,false);
                }
-            message._XAc(signature.Length);
+            message.WriteUInt16(signature.Length);
             message._Lhc(signature);
            await ProcessRecordAsync(message);
                }

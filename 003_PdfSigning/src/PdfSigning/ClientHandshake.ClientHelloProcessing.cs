@@ -24,8 +24,8 @@ namespace PdfSigning
 			keyExchange = clientHello;
 			// Keeps the handshake body after its 4-byte header, so the length passed is the record
 			// length minus 4.
-			clientHello.ExtraData = StringUtil._gIh(input._fWE(), input._glA() - 4, offset + 4);
-			clientHello.Parse(input._WBD(), new int[] { input._glA() });
+			clientHello.ExtraData = StringUtil._gIh(input._fWE(), input.GetPosition() - 4, offset + 4);
+			clientHello.Parse(input.GetRawData(), new int[] { input.GetPosition() });
 			short negotiatedVersion = await ResolveServerVersionAsync(clientHello, false);
 			if (TlsContext.IsTls13Version(negotiatedVersion))
 			{
@@ -94,7 +94,7 @@ namespace PdfSigning
 				byte[] pskExtension = clientHello.Extensions.FindExtension(41)._av;
 				// Binder data is taken relative to the same offset as the greeting, so it lines up
 				// with the PSK extension parsed from this message.
-				byte[] binderData = input._H5b(5, offset + 4);
+				byte[] binderData = input.GetBytes(5, offset + 4);
 				// The array is an out slot. It stays -1 when no identity is accepted, and
 				// isEstablished is then false.
 				int[] selectedIdentity = new int[] { -1 };
@@ -236,8 +236,8 @@ namespace PdfSigning
 					pendingContext.SessionId = sessionId;
 					pendingContext.PrimaryHashContext.SetAlgorithmFrom(cipherSuite);
 					pendingContext.SetHashAlgorithmIndex();
-					byte[] verifyHash = pendingContext.ComputeVerifyHash(handshakeMessages._WBD());
-					handshakeMessages._stf();
+					byte[] verifyHash = pendingContext.ComputeVerifyHash(handshakeMessages.GetRawData());
+					handshakeMessages.Clear();
 					handshakeMessages._EMc(0xfe);
 					handshakeMessages._Lhc(new byte[2]);
 					handshakeMessages._EMc(verifyHash.Length);

@@ -209,7 +209,7 @@ partial class ClientHandshake : IStreamBuffer {
           pendingContext.ClientRandom,
           pendingContext._DU,
           signature);
-        byte[] keyBytes = key._fQf(key._FCH());
+        byte[] keyBytes = key.ReadBytes(key.ReadInt16());
         if (!pendingContext.VerifyRsaSignature(
           signedData,
           keyBytes,

@@ -26,10 +26,10 @@ namespace PdfSigning
 		protected internal virtual async Task OnServerDhKeyExchangeAsync(TlsBuffer reader)
 		{
 			ClientCertificateSet keyParams = ClientCertificateSet.CreateDh();
-			int start = reader._glA();
-			keyParams.SetPrime(reader._fQf(reader._FCH()));
-			keyParams._sb(reader._fQf(reader._FCH()));
-			keyParams._5wb(reader._fQf(reader._FCH()));
+			int start = reader.GetPosition();
+			keyParams.SetPrime(reader.ReadBytes(reader.ReadInt16()));
+			keyParams._sb(reader.ReadBytes(reader.ReadInt16()));
+			keyParams._5wb(reader.ReadBytes(reader.ReadInt16()));
 			// Unless weak keys are allowed (allowWeakCiphers holds the allow-weak-DH-keys
 			// setting), a prime shorter than 1024 bits (for example 128 bytes * 8 = 1024 passes,
 			// 127 bytes = 1016 fails) is fatal: alert level 2 is sent before the exception, so the
@@ -43,8 +43,8 @@ namespace PdfSigning
 			// The signed span runs from the recorded start position to the current read position,
 			// so it covers exactly the three length-prefixed values just read; any read added
 			// before this line would widen the signed bytes.
-			int num = reader._glA() - start;
-			byte[] signedParams = reader._H5b(start, num);
+			int num = reader.GetPosition() - start;
+			byte[] signedParams = reader.GetBytes(start, num);
 			bool flag2 = this.pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange();
 			if (!flag2)
 			{
@@ -58,7 +58,7 @@ namespace PdfSigning
 				{
 					// The scheme is read here, after the signed span was captured, so the two-byte
 					// scheme is not part of the signed data.
-					int scheme = reader._FCH();
+					int scheme = reader.ReadInt16();
 					bool flag4 = this.pendingContext.PrimaryHashContext.Transform.HasRsaSignature();
 					if (flag4)
 					{
@@ -146,18 +146,18 @@ namespace PdfSigning
 		protected internal virtual async Task OnServerEcdhKeyExchangeAsync(TlsBuffer reader)
 		{
 			ClientCertificateSet ecParams = ClientCertificateSet.CreateEcdh();
-			int start = reader._glA();
+			int start = reader.GetPosition();
 			byte b = reader._c5C();
 			bool b2 = b == 3;
 			if (b2)
 			{
 				// The mask keeps the group as an unsigned 16-bit value, since the reader may
 				// return a sign-extended short.
-				int group = reader._FCH() & 65535;
+				int group = reader.ReadInt16() & 65535;
 				this.RaiseStatus("Selected Group: " + TlsConstants.GetGroupName(group));
 				// The point length is a single byte, masked to 0..255 for the same sign-extension
 				// reason.
-				byte[] point = reader._fQf(reader._c5C() & 255);
+				byte[] point = reader.ReadBytes(reader._c5C() & 255);
 				EccKeyExchange eccKeyExchange = (EccKeyExchange)(object)ecParams;
 				eccKeyExchange.SetNamedCurve(group, false);
 				eccKeyExchange.SetPeerValue(point);
@@ -168,8 +168,8 @@ namespace PdfSigning
 				// handshake.
 				throw new PdfException("Unsupported curve type: " + b.ToString());
 			}
-			int num = reader._glA() - start;
-			byte[] signedParams = reader._H5b(start, num);
+			int num = reader.GetPosition() - start;
+			byte[] signedParams = reader.GetBytes(start, num);
 			bool flag = this.pendingContext.PrimaryHashContext.Transform.IsAnonymousKeyExchange();
 			if (!flag)
 			{
@@ -281,9 +281,9 @@ namespace PdfSigning
 			{
 				array[i] = reader._c5C();
 			}
-			int num2 = reader._FCH();
+			int num2 = reader.ReadInt16();
 			// The authority list is read only to advance past it.
-			reader._fQf(num2);
+			reader.ReadBytes(num2);
 			this.pendingContext.CertificateRequested = true;
 		}
 
@@ -298,7 +298,7 @@ namespace PdfSigning
 			CertificateRequest request = new CertificateRequest();
 			request.Parse(reader._fWE(), new int[]
 			{
-				reader._glA()
+				reader.GetPosition()
 			});
 			this.pendingContext.CertificateRequestContext = request.RequestContext;
 			bool flag2 = false;
@@ -382,7 +382,7 @@ namespace PdfSigning
 		protected internal virtual async Task OnSsl2ClientHelloAsync(TlsBuffer reader)
 		{
 			this.RaiseStatus("ClientHello (SSL2) message received");
-			short num = reader._FCH();
+			short num = reader.ReadInt16();
 			bool flag = num < Ssl30Version;
 			if (flag)
 			{
@@ -394,9 +394,9 @@ namespace PdfSigning
 			this.pendingContext.ProtocolVersion = num2;
 			// Each SSL2 cipher spec is three bytes, so the byte length is divided by 3 to get the
 			// count.
-			int num6 = reader._FCH() / 3;
-			int num4 = reader._FCH();
-			int num21 = reader._FCH();
+			int num6 = reader.ReadInt16() / 3;
+			int num4 = reader.ReadInt16();
+			int num21 = reader.ReadInt16();
 			int[] array = new int[num6];
 			for (int i = 0; i < num6; i++)
 			{
@@ -412,9 +412,9 @@ namespace PdfSigning
 			}
 			this.RaiseStatus(ClientHandshake.DescribeSelectedVersion(num2));
 			this.RaiseStatus("Selected Cipher Suite: " + cipherSuite);
-			byte[] array2 = reader._fQf(num4);
+			byte[] array2 = reader.ReadBytes(num4);
 			array2 = this.CreateRandomBytes();
-			byte[] array3 = reader._fQf(num21);
+			byte[] array3 = reader.ReadBytes(num21);
 			// Challenges shorter than 16 bytes are rejected before any padding is done.
 			bool flag3 = num21 < 16;
 			if (flag3)

@@ -84,7 +84,7 @@ namespace PdfSigning
         var ob = hello;
         int[] value = new int[]
         {
-          Message._glA()};
+          Message.GetPosition()};
         ob.Parse(Message._fWE(), value);
       }
 
@@ -287,15 +287,15 @@ namespace PdfSigning
           // is left unchanged, so another ServerHello is still expected.
           this.pendingContext.SessionId = null;
           this.pendingContext.SetHashAlgorithmIndex();
-          var array2 = this.handshakeMessages._WBD();
+          var array2 = this.handshakeMessages.GetRawData();
           // Length of the retry message being replaced: the buffer's declared length plus 4 header
           // bytes plus 1, subtracted from everything buffered so far, gives the end of the
           // messages before it. Only that prefix is hashed.
           var num6 = array2.Length - (Message._DnD() - 4 - 1);
           // The transcript before the retry request is collapsed into a single hash, which then
           // stands in for those messages.
-          var array3 = this.pendingContext.ComputeVerifyHash(this.handshakeMessages._H5b(0, num6));
-          this.handshakeMessages._stf();
+          var array3 = this.pendingContext.ComputeVerifyHash(this.handshakeMessages.GetBytes(0, num6));
+          this.handshakeMessages.Clear();
           // The transcript is rebuilt as a synthetic message of type 254 with a two-byte zero
           // field, then the hash length, the hash, and finally the untouched retry-request bytes.
           this.handshakeMessages._EMc(254);
@@ -315,11 +315,11 @@ namespace PdfSigning
       var rsaParameters = default(RSAParameters);
       // Positions before and after the modulus and exponent bound the signed parameter bytes
       // passed to the signature check.
-      var num = Message._glA();
-      rsaParameters.Modulus = Message._fQf(Message._FCH());
-      rsaParameters.Exponent = Message._fQf(Message._FCH());
-      var num2 = Message._glA();
-      await this.WriteHandshakeMessageAsync(Message._H5b(num, num2 - num), Message, "MD5SHA1", false);
+      var num = Message.GetPosition();
+      rsaParameters.Modulus = Message.ReadBytes(Message.ReadInt16());
+      rsaParameters.Exponent = Message.ReadBytes(Message.ReadInt16());
+      var num2 = Message.GetPosition();
+      await this.WriteHandshakeMessageAsync(Message.GetBytes(num, num2 - num), Message, "MD5SHA1", false);
       this.pendingContext.SetRsaParameters(rsaParameters);
       this.proxyUser = this.FormatKeyLogLabel(this.pendingContext.LocalKey, "MD5SHA1", false);
     }
@@ -330,7 +330,7 @@ namespace PdfSigning
         await this.LogAndFailAsync("ServerHello");
       }
 
-      var num = Message._FCH();
+      var num = Message.ReadInt16();
       if (!this.IsAcceptableVersion(num))
       {
         throw new PdfException(NoCertificateError, "Error during handshake: The client and server cannot communicate, because they do not possess a common algorithm.");
@@ -340,13 +340,13 @@ namespace PdfSigning
       // size, the session id plus its 1-byte length, and 3 for the suite and compression. Anything
       // left over is extensions.
       remainingLength -= 2;
-      this.pendingContext.MasterSecret = Message._fQf(PrintableMinimum);
+      this.pendingContext.MasterSecret = Message.ReadBytes(PrintableMinimum);
       this.WriteHexDump("ServerRandom", this.pendingContext.MasterSecret);
       remainingLength -= PrintableMinimum;
       this.pendingContext.ProtocolVersion = num;
-      var array = Message._fQf(Message._c5C());
+      var array = Message.ReadBytes(Message._c5C());
       remainingLength -= array.Length + 1;
-      var num2 = Message._FCH() & 0xFFFF;
+      var num2 = Message.ReadInt16() & 0xFFFF;
       var value = Message._c5C();
       remainingLength -= 3;
       this.pendingContext.SessionId = array;
@@ -357,7 +357,7 @@ namespace PdfSigning
       this.pendingContext.SetHashAlgorithmIndex();
       if (remainingLength > 0)
       {
-        var num3 = Message._FCH();
+        var num3 = Message.ReadInt16();
         this.ParseExtensions(Message, num3);
       }
 

@@ -364,7 +364,7 @@ namespace PdfSigning {
             
             // In this state the record is passed through raw, with no parsing or decryption.
             if (handshakeState == ChangeCipherSpecContentType) {
-                await ReadBytesAsync(record._WBD(), 0, record._DnD());
+                await ReadBytesAsync(record.GetRawData(), 0, record._DnD());
                 return;
             }
             contentType = record._bjD(0);
@@ -394,7 +394,7 @@ namespace PdfSigning {
                 // header). The result is handled as a handshake message whose length is the whole
                 // joined buffer.
                 if (pendingBytes != null) {
-                    byte[] data = TlsConstants.ConcatBytes(pendingBytes, record._o7D(5));
+                    byte[] data = TlsConstants.ConcatBytes(pendingBytes, record.GetBytesFrom(5));
                     record = new TlsBuffer(data);
                     contentType = 0x16;  // Handshake Protocol
                     length = data.Length;
@@ -402,7 +402,7 @@ namespace PdfSigning {
                 } else {
                     // This reads the content type, skips the version and reads the body length, in
                     // header order.
-                    contentType = record._c5C(); record._FCH(); length = record._FCH();
+                    contentType = record._c5C(); record.ReadInt16(); length = record.ReadInt16();
                 }
                 
                 if (resumeSession) TraceRecord(record, recordCopy._DnD()>0 ? recordCopy : null, false);

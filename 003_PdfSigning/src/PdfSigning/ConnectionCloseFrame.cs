@@ -46,7 +46,7 @@ namespace PdfSigning
                 TriggeringFrameType = (int)buffer.ReadVarInt();
             }
             long length = buffer.ReadVarInt();
-            ReasonPhrase = buffer._fQf((int)length);
+            ReasonPhrase = buffer.ReadBytes((int)length);
         }
 
         public override void Write(PacketBuffer buffer)

@@ -18,7 +18,7 @@ namespace PdfSigning
         {
             Offset = buffer.ReadVarInt();
             long length = buffer.ReadVarInt();
-            Data = buffer._fQf((int)length);
+            Data = buffer.ReadBytes((int)length);
         }
 
         public override void Write(PacketBuffer buffer)

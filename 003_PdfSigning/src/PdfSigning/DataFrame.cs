@@ -64,7 +64,7 @@ if (GetPadLength() >= GetPayloadLength()){ throw new PdfException(1,"PROTOCOL_ER
 }
 
 
-data = msgbuffer._fQf(dataLength);
+data = msgbuffer.ReadBytes(dataLength);
 }
 
 }

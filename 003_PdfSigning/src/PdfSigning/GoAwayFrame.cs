@@ -47,9 +47,9 @@ base.Deserialize(frame);/* Fill out the generic frame as specified from the back
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
 
-lastStreamId = msgbuffer._cPA();
-errorCode = msgbuffer._cPA();
-if (msgbuffer._nmg() > 0){
+lastStreamId = msgbuffer.ReadInt32();
+errorCode = msgbuffer.ReadInt32();
+if (msgbuffer.GetRemainingLength() > 0){
 debugData = msgbuffer._iQg();
 }
 }

@@ -127,7 +127,7 @@ padLength = msgbuffer._c5C()&0xFF;
 if (padLength >= GetPayloadLength()){ throw new PdfException(1,"PROTOCOL_ERROR: Received HeadersFrame has padLength greater than dataLength");}
 }
 if (HasPriority()){
-streamDependency = msgbuffer._cPA();
+streamDependency = msgbuffer.ReadInt32();
 weight = msgbuffer._c5C()&0xFF;
 }
 
@@ -292,13 +292,13 @@ return msgbuffer._fWE();
 
 
 private static string DecodeString(TlsBuffer buffer){
-bool isHuffman = (((buffer._bjD((int)buffer._glA())) & 0x80) == 0x80);
+bool isHuffman = (((buffer._bjD((int)buffer.GetPosition())) & 0x80) == 0x80);
 int length = DecodeInteger(buffer,7);
 if (isHuffman){ //HUFFMAN DECODING
-return Huffman.Decode(buffer._fQf(length));
+return Huffman.Decode(buffer.ReadBytes(length));
 
 }else{ //NORMAL ASCII CODE (NO NEED FOR UNICODE)
-return StringUtil._HTd(buffer._fQf(length));
+return StringUtil._HTd(buffer.ReadBytes(length));
 
 }
 }
@@ -317,13 +317,13 @@ Utilities.ByteArrayList msghead = new Utilities.ByteArrayList();
 
 
 TlsBuffer msgbuffer = new TlsBuffer(data);
-while ((msgbuffer._glA()+offset) < length){
+while ((msgbuffer.GetPosition()+offset) < length){
 
 int index = 0;
 string name = "";
 string value = "";
 
-int firstOctet = msgbuffer._bjD((int)msgbuffer._glA());
+int firstOctet = msgbuffer._bjD((int)msgbuffer.GetPosition());
 
 
 

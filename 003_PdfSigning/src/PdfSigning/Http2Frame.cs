@@ -185,7 +185,7 @@ payload = value;
 
 public virtual byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
-msgbuffer._UHF(0);
+msgbuffer.WriteInt24(0);
 msgbuffer._8BA((byte)(frameType));
 msgbuffer._8BA((byte)(flags));
 msgbuffer._3mg(streamId);
@@ -208,10 +208,10 @@ payloadLength = msgbuffer._2YG();
 
 frameType = msgbuffer._c5C()&0xFF;
 flags = msgbuffer._c5C()&0xFF;
-streamId = msgbuffer._cPA();
+streamId = msgbuffer.ReadInt32();
 
 
-payload = msgbuffer._fQf(payloadLength);
+payload = msgbuffer.ReadBytes(payloadLength);
 }
 
 }

@@ -465,8 +465,8 @@ internal class Http3Session : ConnectionHost {
 						long k = h.ReadVarInt();
 						CoreUtilities.SyncSet(_pushStreams, a, k);
 						LogMessage(3, "Peer Push Stream opened(id=" + a + ", push id=" + k + ")", "Info");
-						c += h._glA();
-						d -= h._glA();
+						c += h.GetPosition();
+						d -= h.GetPosition();
 					} else if (f == 2) {
 						LogMessage(3, "Peer Encoder Stream opened(id=" + a + ")", "Info");
 						_peerEncoderStreamId = a;
@@ -512,7 +512,7 @@ internal class Http3Session : ConnectionHost {
 			} else if (a == _peerControlStreamId || _pushStreams.ContainsKey(a) || _requestStreams.ContainsKey(a)) {
 				// Frames are read until the buffer is empty or ReadFrame returns null; a null
 				// result leaves the partial frame buffered for the next chunk.
-				while (e._nmg() > 0) {
+				while (e.GetRemainingLength() > 0) {
 					Http3Frame j = Http3Frame.ReadFrame(e);
 					if (j == null) {
 						break;

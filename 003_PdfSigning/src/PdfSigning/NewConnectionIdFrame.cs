@@ -12,8 +12,8 @@ namespace PdfSigning
             SequenceNumber = buffer.ReadVarInt();
             RetirePriorTo = buffer.ReadVarInt();
             int length = buffer._c5C() & 255;
-            ConnectionId = buffer._fQf(length);
-            StatelessResetToken = buffer._fQf(16);
+            ConnectionId = buffer.ReadBytes(length);
+            StatelessResetToken = buffer.ReadBytes(16);
         }
 
         public override void Write(PacketBuffer buffer)

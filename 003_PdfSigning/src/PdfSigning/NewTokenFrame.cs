@@ -16,7 +16,7 @@ namespace PdfSigning
         public override void Read(PacketBuffer buffer)
         {
             int length = (int)buffer.ReadVarInt();
-            Token = buffer._fQf(length);
+            Token = buffer.ReadBytes(length);
         }
 
         public override void Write(PacketBuffer buffer)

@@ -23,7 +23,7 @@ namespace PdfSigning
 
         public override void Read(PacketBuffer buffer)
         {
-            int start = buffer._glA();
+            int start = buffer.GetPosition();
             int position = start;
             while (position < buffer._DnD() && buffer._bjD(position) == 0)
             {

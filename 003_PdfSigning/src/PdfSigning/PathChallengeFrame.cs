@@ -15,7 +15,7 @@ namespace PdfSigning
 
         public override void Read(PacketBuffer buffer)
         {
-            ChallengeData = buffer._fQf(8);
+            ChallengeData = buffer.ReadBytes(8);
         }
 
         public override void Write(PacketBuffer buffer)

@@ -15,7 +15,7 @@ namespace PdfSigning
 
         public override void Read(PacketBuffer buffer)
         {
-            ResponseData = buffer._fQf(8);
+            ResponseData = buffer.ReadBytes(8);
         }
 
         public override void Write(PacketBuffer buffer)

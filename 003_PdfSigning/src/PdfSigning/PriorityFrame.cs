@@ -46,7 +46,7 @@ base.Deserialize(frame);/* Fill out the generic frame as specified from the back
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-streamDependency = msgbuffer._cPA();
+streamDependency = msgbuffer.ReadInt32();
 weight = msgbuffer._c5C()&0xFF;
 }
 

@@ -89,9 +89,9 @@ dataLength = dataLength - 1 - padLength; //exclude pad length field and padding.
 if (dataLength < 4){ throw new PdfException(1,"PROTOCOL_ERROR: Received PushPromiseFrame has padLength greater than dataLength");}
 
 
-promisedStreamId = msgbuffer._cPA();
+promisedStreamId = msgbuffer.ReadInt32();
 
-headerBlock = msgbuffer._fQf(dataLength - 4);
+headerBlock = msgbuffer.ReadBytes(dataLength - 4);
 
 
 

@@ -32,7 +32,7 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-errorCode = msgbuffer._cPA(); /* Error Code */
+errorCode = msgbuffer.ReadInt32(); /* Error Code */
 }
 
 }

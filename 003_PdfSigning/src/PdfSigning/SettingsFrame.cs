@@ -54,32 +54,32 @@ TlsBuffer msgbuffer = new TlsBuffer();
 
 
 if (headerTableSize != -1){
-msgbuffer._XAc(HeaderTableSizeId); /* Identifier */
+msgbuffer.WriteUInt16(HeaderTableSizeId); /* Identifier */
 msgbuffer._3mg(headerTableSize); /* Value */
 }
 
 if (enablePush != -1){
-msgbuffer._XAc(EnablePushId); /* Identifier */
+msgbuffer.WriteUInt16(EnablePushId); /* Identifier */
 msgbuffer._3mg(enablePush); /* Value */
 }
 
 if (maxConcurrentStreams != -1){
-msgbuffer._XAc(MaxConcurrentStreamsId); /* Identifier */
+msgbuffer.WriteUInt16(MaxConcurrentStreamsId); /* Identifier */
 msgbuffer._3mg(maxConcurrentStreams); /* Value */
 }
 
 if (initialWindowSize != -1){
-msgbuffer._XAc(InitialWindowSizeId); /* Identifier */
+msgbuffer.WriteUInt16(InitialWindowSizeId); /* Identifier */
 msgbuffer._3mg(initialWindowSize); /* Value */
 }
 
 if (maxFrameSize != -1){
-msgbuffer._XAc(MaxFrameSizeId); /* Identifier */
+msgbuffer.WriteUInt16(MaxFrameSizeId); /* Identifier */
 msgbuffer._3mg(maxFrameSize); /* Value */
 }
 
 if(maxHeaderListSize != -1){
-msgbuffer._XAc(MaxHeaderListSizeId); /* Identifier */
+msgbuffer.WriteUInt16(MaxHeaderListSizeId); /* Identifier */
 msgbuffer._3mg(maxHeaderListSize); /* Value */
 }
 
@@ -99,29 +99,29 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-while(msgbuffer._nmg() > 0){
-int identifier = msgbuffer._FCH();
+while(msgbuffer.GetRemainingLength() > 0){
+int identifier = msgbuffer.ReadInt16();
 switch(identifier){
 case HeaderTableSizeId:
-headerTableSize = msgbuffer._cPA();
+headerTableSize = msgbuffer.ReadInt32();
 break;
 case EnablePushId:
-enablePush = msgbuffer._cPA();
+enablePush = msgbuffer.ReadInt32();
 break;
 case MaxConcurrentStreamsId:
-maxConcurrentStreams = msgbuffer._cPA();
+maxConcurrentStreams = msgbuffer.ReadInt32();
 break;
 case InitialWindowSizeId:
-initialWindowSize = msgbuffer._cPA();
+initialWindowSize = msgbuffer.ReadInt32();
 break;
 case MaxFrameSizeId:
-maxFrameSize = msgbuffer._cPA();
+maxFrameSize = msgbuffer.ReadInt32();
 break;
 case MaxHeaderListSizeId:
-maxHeaderListSize = msgbuffer._cPA();
+maxHeaderListSize = msgbuffer.ReadInt32();
 break;
 default:
-msgbuffer._cPA();
+msgbuffer.ReadInt32();
 break;
 }
 }

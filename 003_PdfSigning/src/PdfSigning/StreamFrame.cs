@@ -69,7 +69,7 @@ namespace PdfSigning
             Length = (HasLength() ? ((int)buffer.ReadVarInt()) : -1);
             if (Length >= 0)
             {
-                Data = buffer._fQf(Length);
+                Data = buffer.ReadBytes(Length);
                 return;
             }
             Data = buffer._iQg();

@@ -33,7 +33,7 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-windowSizeIncrement = msgbuffer._cPA(); 
+windowSizeIncrement = msgbuffer.ReadInt32(); 
 }
 
 }
