@@ -151,7 +151,7 @@ namespace PdfSigning {
         internal async Task InsertPageAsync(Annotation source, int position) {
             PageRewriter newPage = new PageRewriter(GetHandler());
 
-            await newPage.RewriteContentAsync(source._g4h, GetHandler()._cUd);
+            await newPage.RewriteContentAsync(source.Dictionary, GetHandler().forceSpacing);
             // A position that is out of range, negative included, appends the page at the end.
             if (position < 0 || position >= GetHandler()._FDH.Count)
                 GetHandler()._FDH.Add(newPage);

@@ -30,7 +30,7 @@ namespace PdfSigning
 			if (container is ISignatureEvents) eventSink = (ISignatureEvents)container;
 			contentMode = SerializeMode.Default;
 			ResetState();
-			handler.GetRegistry()._nXB(this);
+			handler.GetRegistry().SetOwner(this);
 		}
 
 		public System.Collections.Generic.List<CommentScanner> GetItems() { return items; }

@@ -89,7 +89,7 @@ namespace PdfSigning
         /// </summary>
         private async Task AddFormFieldAsync(Tile document)
         {
-            ConfigNode catalog = await this._WP._GBg();
+            ConfigNode catalog = await this.context._GBg();
             ConfigNode formDict = await catalog.GetNodeAsync("AcroForm", false);
             if (formDict == null)
             {
@@ -179,7 +179,7 @@ namespace PdfSigning
         private async Task AddPageAsync(Annotation template, int insertIndex)
         {
             PageRewriter page = new PageRewriter(this.model);
-            await page.RewriteContentAsync(template._g4h, this.model._cUd);
+            await page.RewriteContentAsync(template.Dictionary, this.model.forceSpacing);
             // A negative or out-of-range index appends the page at the end instead of inserting
             // it.
             if (insertIndex < 0 || insertIndex >= this.model._FDH.Count)
@@ -194,17 +194,17 @@ namespace PdfSigning
 
         private async Task ProcessItemsAsync()
         {
-            for (int itemIndex = this.model._FLb.Count - 1; itemIndex >= 0; itemIndex--)
+            for (int itemIndex = this.model.ImageResources.Count - 1; itemIndex >= 0; itemIndex--)
             {
-                ImageXObject currentItem = this.model._FLb[itemIndex];
+                ImageXObject currentItem = this.model.ImageResources[itemIndex];
                 int i;
-                for (i = 0; i < this.model._rID()._bCH() && (object)this.model._rID()._A8(i).GetInner() != (object)currentItem; i++)
+                for (i = 0; i < this.model.GetRegistry().GetChildCount() && (object)this.model.GetRegistry().GetChild(i).GetInner() != (object)currentItem; i++)
                 {
                 }
 
                 // An image still referenced by some field's inner object is kept. Only
                 // unreferenced images are removed from every page and have their stream freed.
-                if (i != this.model._rID()._bCH())
+                if (i != this.model.GetRegistry().GetChildCount())
                 {
                     continue;
                 }
@@ -219,16 +219,16 @@ namespace PdfSigning
                 stream?.MarkFree();
             }
 
-            for (int j = 0; j < this.model._rID()._bCH(); j++)
+            for (int j = 0; j < this.model.GetRegistry().GetChildCount(); j++)
             {
-                FormFieldData field = this.model._rID()._A8(j);
+                FormFieldData field = this.model.GetRegistry().GetChild(j);
                 // Only fields without an inner object get an appearance drawn here.
                 if (field.GetInner() != null)
                 {
                     continue;
                 }
 
-                this.Cursor._nLE(field.Bounds);
+                this.Cursor.ApplyState(field.Bounds);
                 PageRewriter page = this.model._FDH[this.Cursor._jeF()];
                 // The q/Q pair saves and restores the graphics state, so this field's transform
                 // does not leak into later content on the page.
@@ -245,11 +245,11 @@ namespace PdfSigning
                 // those assignments must come first.
                 this.ComputeBounds(image.Width, image.Height);
                 page.AddTransformValues(this.bounds);
-                page.AddRawContent("")._3Ke(image);
+                page.AddRawContent("").SetXObject(image);
                 page.AddToken("Q");
             }
 
-            await this.model._aod(this._kVb, this._0YA, this._0KD);
+            await this.model.EmbedFontsAsync(this.enforcePdfA, this.pdfAPolicy, this.pdfALevel);
         }
     }
 }

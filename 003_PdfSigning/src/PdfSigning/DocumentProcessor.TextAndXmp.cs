@@ -49,7 +49,7 @@ namespace PdfSigning
                         {
                             // Only filtered streams are decoded, so streams that are already plain
                             // are not rewritten.
-                            if (await stream.GetDictionary()._G6e("Filter") != null)
+                            if (await stream.GetDictionary().FindValueAsync("Filter") != null)
                             {
                                 byte[] decoded = await stream.GetDecodedBytesAsync();
 
@@ -57,7 +57,7 @@ namespace PdfSigning
                                 // The Filter entry is removed only after the decoded bytes are
                                 // stored; removing it first would leave a stream whose dictionary
                                 // no longer matches its data.
-                                await stream.GetDictionary()._Nth("Filter");
+                                await stream.GetDictionary().RemoveAsync("Filter");
 
                                 // A stream held inside a type 8 container marks that container as
                                 // in use so the change is carried along with it.
@@ -72,7 +72,7 @@ namespace PdfSigning
                         {
                             // Streams that already carry any filter are left alone, so no stream
                             // is flate-encoded twice.
-                            if (await stream.GetDictionary()._G6e("Filter") == null)
+                            if (await stream.GetDictionary().FindValueAsync("Filter") == null)
                             {
                                 await PdfUtil.ApplyFlateFilterAsync(stream, false);
 
@@ -134,17 +134,17 @@ namespace PdfSigning
 
                         // Seq items are joined with ";" and non-text items are skipped. For
                         // example, text items "A" and "B" become "A;B".
-                        for (int i = 0; i < array.GetChildren()._pYc(); i++)
+                        for (int i = 0; i < array.GetChildren().GetCount(); i++)
                         {
-                            if (array.GetChildren()._0vA(i) is XmpCdataNode)
+                            if (array.GetChildren().GetNode(i) is XmpCdataNode)
                             {
                                 if (result.Length > 0)
                                 {
-                                    result = result + ";" + array.GetChildren()._74C(i);
+                                    result = result + ";" + array.GetChildren().GetValueAt(i);
                                 }
                                 else
                                 {
-                                    result = result + array.GetChildren()._74C(i);
+                                    result = result + array.GetChildren().GetValueAt(i);
                                 }
                             }
 

@@ -14,7 +14,7 @@ namespace PdfSigning {
 			Attach(model);
 			if (host is IReplaceEvents) {documentHandler = (IReplaceEvents)host;}
 			ResetState();
-			model.GetRegistry()._nXB(this);
+			model.GetRegistry().SetOwner(this);
 		}
 
 		#region Constants and Enums
@@ -159,20 +159,20 @@ namespace PdfSigning {
 				for (int imageIndex = model.ImageResources.Count - 1; imageIndex >= 0; imageIndex--) {
 					ImageXObject image = model.ImageResources[imageIndex];
 					int itemIndex = 0;
-					for (; itemIndex < model.GetRegistry()._bCH(); itemIndex++) {
-						if (model.GetRegistry()._A8(itemIndex)._gfE() == image) {
+					for (; itemIndex < model.GetRegistry().GetChildCount(); itemIndex++) {
+						if (model.GetRegistry().GetChild(itemIndex).GetInner() == image) {
 							break;
 						}
 					}
-					if (itemIndex == this.model.GetRegistry()._bCH()) {
+					if (itemIndex == this.model.GetRegistry().GetChildCount()) {
 						isExtended = true;
 						break;
 					}
 				}
 			}
 			if (!isExtended) {
-				for (int itemIndex = 0; itemIndex < model.GetRegistry()._bCH(); itemIndex++) {
-					if (model.GetRegistry()._A8(itemIndex)._gfE() == null) {
+				for (int itemIndex = 0; itemIndex < model.GetRegistry().GetChildCount(); itemIndex++) {
+					if (model.GetRegistry().GetChild(itemIndex).GetInner() == null) {
 						isExtended = true;
 						break;
 					}
@@ -366,9 +366,9 @@ namespace PdfSigning {
 				string namespaceUri = StringUtil._5LD(parts[0],0,hashIndex+1);
 				string localName = StringUtil._kdg(parts[0],hashIndex+1);
 
-                string prefix = document.GetNamespaceMap()._gSe(namespaceUri);
+                string prefix = document.GetNamespaceMap().GetPrefixByUri(namespaceUri);
 				if ((prefix.Length == 0)) {
-					prefix = document.GetKnownNamespaces()._gSe(namespaceUri);
+					prefix = document.GetKnownNamespaces().GetPrefixByUri(namespaceUri);
 					if ((prefix.Length == 0)) {
 						// An unknown URI gets the first free "nsN" prefix, starting at ns1, but
 						// only when creating. A lookup-only call returns null.
@@ -377,7 +377,7 @@ namespace PdfSigning {
 							do {
 								counter++;
 								prefix = "ns" + PdfUtil.IntToText(counter);
-							} while (document.GetNamespaceMap()._RrF(prefix) > -1);
+							} while (document.GetNamespaceMap().IndexOfPrefix(prefix) > -1);
 							document.GetNamespaceMap()._Nuf(prefix, namespaceUri);
 							return CreateNode(prefix, localName, parts[1], document, parent, kind);
 						} else {
@@ -479,10 +479,10 @@ namespace PdfSigning {
 
 		private XmpNode CreateNode(string prefix, string localName, string index, XmpDocument document, XmpNode parent, ObjectKind kind) {
 			//create new prefix if needed
-			if ((prefix.Length > 0) && document.GetNamespaceMap()._RrF(prefix) == -1) {
-				int knownIndex = document.GetKnownNamespaces()._RrF(prefix);
+			if ((prefix.Length > 0) && document.GetNamespaceMap().IndexOfPrefix(prefix) == -1) {
+				int knownIndex = document.GetKnownNamespaces().IndexOfPrefix(prefix);
 				if (knownIndex > -1) {
-					document.GetNamespaceMap()._Nuf(prefix, document.GetKnownNamespaces()._YfH(knownIndex)._ald());
+					document.GetNamespaceMap()._Nuf(prefix, document.GetKnownNamespaces().GetEntry(knownIndex).GetUri());
 				} else {
 					// A prefix in neither the document map nor the known namespaces cannot be
 					// resolved, so creation stops here.
@@ -497,7 +497,7 @@ namespace PdfSigning {
 				if (document.GetDescriptions().Count == 0) {
 					XmpDescription description = new XmpDescription();
 					document.GetDescriptions().Add(description);
-					document.GetNamespaceMap()._Nuf("rdf", document.GetKnownNamespaces()._VIc("rdf"));
+					document.GetNamespaceMap()._Nuf("rdf", document.GetKnownNamespaces().GetUriByPrefix("rdf"));
 				}
 				children = document.GetDescriptions()[0].GetQualifierList();
 			} else {
