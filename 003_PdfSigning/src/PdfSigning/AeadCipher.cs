@@ -33,8 +33,8 @@ namespace PdfSigning
             buffer = new byte[BlockLength];
             // The round count from the data key is also used to encrypt the tweak. This holds
             // because both halves have the same length.
-            rounds = AesCipher._toA(key, 0, halfLength, encryptKeys, decryptKeys);
-            AesCipher._toA(key, halfLength, halfLength, tweakKeys, tweakDecryptKeys);
+            rounds = AesCipher.ExpandKey(key, 0, halfLength, encryptKeys, decryptKeys);
+            AesCipher.ExpandKey(key, halfLength, halfLength, tweakKeys, tweakDecryptKeys);
         }
 
         internal AeadCipher(byte[] key, bool encrypt) : this(key)

@@ -120,7 +120,7 @@ namespace PdfSigning
 
             // Releases any key from an earlier Initialize before new key memory is allocated.
             ReleaseHandles();
-            keyObjectLength = BitConverter.ToInt32(BCryptNative2._UXA(_algorithmHandle, BCryptNative2._C1E), 0);
+            keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2._C1E), 0);
 
             // The key object buffer is unmanaged memory owned by this instance. Its size is asked
             // from the provider for this algorithm handle.
@@ -183,7 +183,7 @@ namespace PdfSigning
                 // ECB is used because the XTS chaining is done in managed code.
                 BCryptNative2._hWA(_algorithmHandle, BCryptNative2._PYf, System.Text.Encoding.Unicode.GetBytes(BCryptNative2._baE));
 
-                int keyObjectLength = BitConverter.ToInt32(BCryptNative2._UXA(_algorithmHandle, BCryptNative2._C1E), 0);
+                int keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2._C1E), 0);
 
                 _keyObject = System.Runtime.InteropServices.Marshal.AllocHGlobal(keyObjectLength);
                 ByteBuffer dataKeyBlob = new ByteBuffer();

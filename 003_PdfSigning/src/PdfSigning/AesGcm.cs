@@ -32,7 +32,7 @@ namespace PdfSigning
             tagAtEnd = false;
 
             // Called with 128, matching the only tag size allowed above.
-            _WOD(128);
+            SetTagSizeInBits(128);
         }
         /// <summary>
         /// Nonces of 64 or 96 bits are accepted; GenerateIV always produces 96.
@@ -82,8 +82,8 @@ namespace PdfSigning
 
         public override IDisposableTransform CreateEncryptor(byte[] key, byte[] iv, byte[] associatedData)
         {
-            // The tag size comes from _fFf(), while the decryptor below always passes 16.
-            return new GcmEncryptor(key, iv, associatedData, _fFf(), lengthLimit, tagAtEnd);
+            // The tag size comes from GetTagSizeInBits(), while the decryptor below always passes 16.
+            return new GcmEncryptor(key, iv, associatedData, GetTagSizeInBits(), lengthLimit, tagAtEnd);
         }
 
         public override IDisposableTransform CreateDecryptor(byte[] key, byte[] iv, byte[] associatedData, byte[] tag)

@@ -16,14 +16,14 @@ namespace PdfSigning
             base.LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 64) };
             _ti = new KeySizes[] { new KeySizes(8, 128, 8) };
             base.KeySizeValue = 256; base.BlockSizeValue = 128; base.FeedbackSizeValue = 128;
-            _WOD(128);
+            SetTagSizeInBits(128);
         }
 
         public override IDisposableTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
-        { return new CcmEncryptor(key, nonce, associatedData, _fFf(), base.FeedbackSizeValue); }
+        { return new CcmEncryptor(key, nonce, associatedData, GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         public override IDisposableTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
-        { return new CcmDecryptor(key, nonce, associatedData, tag, _fFf(), base.FeedbackSizeValue); }
+        { return new CcmDecryptor(key, nonce, associatedData, tag, GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         public override void GenerateKey()
         { this.SetKey(CryptoHelper2.GenerateRandomBytes(base.KeySizeValue / 8)); }

@@ -24,11 +24,11 @@ namespace PdfSigning
                 this.encrypting = encrypting;
                 if (encrypting)
                 {
-                    Setup(owner.IV, owner._1aE(), SecurityProviderBase.EmptyBytes, owner._fFf());
+                    Setup(owner.IV, owner.GetAssociatedData(), SecurityProviderBase.EmptyBytes, owner.GetTagSizeInBits());
                 }
                 else
                 {
-                    Setup(owner.IV, owner._1aE(), owner._XcD(), owner._fFf());
+                    Setup(owner.IV, owner.GetAssociatedData(), owner.GetExpectedTag(), owner.GetTagSizeInBits());
                 }
             }
 
@@ -40,7 +40,7 @@ namespace PdfSigning
             {
                 try
                 {
-                    byte[] array = BCryptNative2._UXA(owner.algorithmHandle, BCryptNative2._zyd);
+                    byte[] array = BCryptNative2.GetPropertyBytes(owner.algorithmHandle, BCryptNative2.AuthTagLengthProperty);
                     int cbInput = BitConverter.ToInt32(new byte[4] { array[4], array[5], array[6], array[7] }, 0);
                     workBuffer = new byte[cbInput];
                     // With no tag given, an empty tag of tagBits/8 bytes is allocated, for example
@@ -58,7 +58,7 @@ namespace PdfSigning
                     {
                         // The chaining flag keeps native state open across calls. It is cleared
                         // before the final call so the tag is computed or checked there.
-                        authInfo._5VG |= CngBlockCipher.KeyFlagAuthenticated;
+                        authInfo.dwFlags |= CngBlockCipher.KeyFlagAuthenticated;
                     }
                 }
                 catch
@@ -70,14 +70,14 @@ namespace PdfSigning
 
             public byte[] GetFinal()
             {
-                byte[] array = new byte[authInfo._jEH];
-                Marshal.Copy(authInfo._Gmd, array, 0, authInfo._jEH);
+                byte[] array = new byte[authInfo.cbTag];
+                Marshal.Copy(authInfo.pbTag, array, 0, authInfo.cbTag);
                 return array;
             }
 
             public void SetFinal(byte[] tag)
             {
-                authInfo._b7E(tag);
+                authInfo.SetTag(tag);
             }
 
             public bool CanReuseTransform
@@ -131,15 +131,15 @@ namespace PdfSigning
                     return SecurityProviderBase.EmptyBytes;
                 }
                 finalized = true;
-                if (!encrypting && owner.chainingMode == BCryptNative2._APE)
+                if (!encrypting && owner.chainingMode == BCryptNative2.ChainModeGcm)
                 {
                     string message = "Failed to decrypt: invalid cipher/tag.";
-                    if (owner._fFf() / 8 != GetFinal().Length)
+                    if (owner.GetTagSizeInBits() / 8 != GetFinal().Length)
                     {
                         throw new PdfException(2001, message);
                     }
                 }
-                authInfo._5VG &= ~CngBlockCipher.KeyFlagAuthenticated;
+                authInfo.dwFlags &= ~CngBlockCipher.KeyFlagAuthenticated;
                 return Process(inputBuffer, inputOffset, inputCount);
             }
 
@@ -161,9 +161,9 @@ namespace PdfSigning
                     }
                     if (encrypting)
                     {
-                        return BCryptNative2._JgA(owner.keyHandle, array, workBuffer, ref authInfo);
+                        return BCryptNative2.EncryptAuthenticatedPiece(owner.keyHandle, array, workBuffer, ref authInfo);
                     }
-                    return BCryptNative2._9ZC(owner.keyHandle, array, workBuffer, ref authInfo);
+                    return BCryptNative2.DecryptAuthenticatedPiece(owner.keyHandle, array, workBuffer, ref authInfo);
                 }
                 finally
                 {
@@ -194,7 +194,7 @@ namespace PdfSigning
             {
                 finalized = false;
                 Setup(iv, aad, tag, tagBits);
-                owner._WOD(tagBits);
+                owner.SetTagSizeInBits(tagBits);
             }
         }
 
@@ -212,7 +212,7 @@ namespace PdfSigning
 
         private IntPtr keyObject = IntPtr.Zero;
 
-        private string chainingMode = BCryptNative2._APE;
+        private string chainingMode = BCryptNative2.ChainModeGcm;
 
         internal class CngDecryptor : EncryptionTransform, IDisposableTransform, ICryptoTransform, IDisposable
         {
@@ -314,7 +314,7 @@ namespace PdfSigning
             // continues.
             try
             {
-                _WOD(128);
+                SetTagSizeInBits(128);
             }
             catch (CryptographicException)
             {
@@ -325,7 +325,7 @@ namespace PdfSigning
             }
         }
 
-        public bool IsAuthenticatedMode => chainingMode != BCryptNative2._pDF;
+        public bool IsAuthenticatedMode => chainingMode != BCryptNative2.ChainModeNa;
 
         public override IDisposableTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV, byte[] rgbAAD)
         {
@@ -339,7 +339,7 @@ namespace PdfSigning
             }
             if (rgbAAD != null)
             {
-                _JyA(rgbAAD);
+                SetAssociatedData(rgbAAD);
             }
             return new CngDecryptor(this);
         }
@@ -356,11 +356,11 @@ namespace PdfSigning
             }
             if (rgbAAD != null)
             {
-                _JyA(rgbAAD);
+                SetAssociatedData(rgbAAD);
             }
             if (rgbTag != null)
             {
-                _I7d(rgbTag);
+                SetExpectedTag(rgbTag);
             }
             return new CngEncryptor(this);
         }
@@ -385,8 +385,8 @@ namespace PdfSigning
         {
             // The native key object buffer is sized from the provider's object-length property.
             // The previous key is released before the new buffer is allocated.
-            int objectLength = BitConverter.ToInt32(BCryptNative2._UXA(algorithmHandle, BCryptNative2._C1E), 0);
-            _gOF();
+            int objectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(algorithmHandle, BCryptNative2._C1E), 0);
+            ReleaseKey();
             keyObject = Marshal.AllocHGlobal(objectLength);
             int offset = 4;
             int offset2 = 4;

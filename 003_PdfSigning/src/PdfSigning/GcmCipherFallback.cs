@@ -16,7 +16,7 @@ namespace PdfSigning
             base.LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 8) };
             _ti = new KeySizes[] { new KeySizes(96, 128, 8) };
             base.KeySizeValue = 256; base.BlockSizeValue = 128; base.FeedbackSizeValue = 128;
-            _WOD(96);
+            SetTagSizeInBits(96);
         }
 
         public override void GenerateKey()
@@ -26,10 +26,10 @@ namespace PdfSigning
         { this.SetIV(CryptoHelper2.GenerateRandomBytes(12)); }
 
         public override IDisposableTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
-        { return new StreamEncryptor(key, nonce, associatedData, base._fFf(), base.FeedbackSizeValue); }
+        { return new StreamEncryptor(key, nonce, associatedData, base.GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         public override IDisposableTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
-        { return new IGcmCipherV2(key, nonce, associatedData, tag, base._fFf(), base.FeedbackSizeValue); }
+        { return new IGcmCipherV2(key, nonce, associatedData, tag, base.GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         internal class StreamEncryptor : EncryptionTransform, IDisposableTransform
         {
@@ -48,7 +48,7 @@ namespace PdfSigning
                 this.nonce = nonce;
                 this.associatedData = associatedData;
                 this.tagSize = tagSize;
-                state.BlockIndex = AesCipher._toA(key, 0, key.Length, state.RoundKeys, new uint[64]);
+                state.BlockIndex = AesCipher.ExpandKey(key, 0, key.Length, state.RoundKeys, new uint[64]);
             }
 
             /// <summary>
@@ -59,7 +59,7 @@ namespace PdfSigning
             { this.nonce = nonce; this.associatedData = associatedData; this.tagSize = tagSize; }
 
             protected override void EncryptBlock()
-            { _BbH = EncryptBlocks(_BbH); }
+            { workingBlock = EncryptBlocks(workingBlock); }
 
             protected byte[] EncryptBlocks(byte[] input)
             {
@@ -67,9 +67,9 @@ namespace PdfSigning
                 // constructor, so UpdateAad can still replace them. The Rounds check keeps this
                 // setup from running again on later blocks.
                 if (state.Rounds != 2)
-                { AesGcmCipher._4YA(state); AesGcmCipher._e7c(state, nonce); AesGcmCipher._doF(state, associatedData); }
+                { AesGcmCipher.Reset(state); AesGcmCipher.ProcessIV(state, nonce); AesGcmCipher.ProcessAad(state, associatedData); }
                 byte[] result = new byte[input.Length];
-                AesGcmCipher._8mf(state, input, result, true); return result;
+                AesGcmCipher.Crypt(state, input, result, true); return result;
             }
 
             protected byte[] EncryptFinal(byte[] input, int offset, int count)
@@ -84,7 +84,7 @@ namespace PdfSigning
                 // since it covers all processed ciphertext.
                 byte[] tag = new byte[tagSize / 8];
                 // The tag is kept in PaddingBytes, and GetFinal returns it from there.
-                AesGcmCipher._xqf(state, tag); state.PaddingBytes = tag;
+                AesGcmCipher.GetTag(state, tag); state.PaddingBytes = tag;
                 return result;
             }
 
@@ -110,21 +110,21 @@ namespace PdfSigning
                 base._wif = true; base._cmc = true; base._MDB = true;
                 state.RoundKeys = new uint[64];
                 this.nonce = nonce; this.associatedData = associatedData; this.tag = tag; this.tagSize = tagSize;
-                state.BlockIndex = AesCipher._toA(key, 0, key.Length, state.RoundKeys, new uint[64]);
+                state.BlockIndex = AesCipher.ExpandKey(key, 0, key.Length, state.RoundKeys, new uint[64]);
             }
 
             public override void UpdateAad(byte[] nonce, byte[] associatedData, byte[] tag, int tagSize)
             { this.nonce = nonce; this.associatedData = associatedData; this.tag = tag; this.tagSize = tagSize; }
 
             protected override void DecryptBlock()
-            { _BbH = DecryptBlocks(_BbH); }
+            { workingBlock = DecryptBlocks(workingBlock); }
 
             protected byte[] DecryptBlocks(byte[] input)
             {
                 if (state.Rounds != 2)
-                { AesGcmCipher._4YA(state); AesGcmCipher._e7c(state, nonce); AesGcmCipher._doF(state, associatedData); }
+                { AesGcmCipher.Reset(state); AesGcmCipher.ProcessIV(state, nonce); AesGcmCipher.ProcessAad(state, associatedData); }
                 byte[] result = new byte[input.Length];
-                AesGcmCipher._8mf(state, result, input, false); return result;
+                AesGcmCipher.Crypt(state, result, input, false); return result;
             }
 
             protected byte[] DecryptFinal(byte[] input, int offset, int count)
@@ -146,7 +146,7 @@ namespace PdfSigning
                 result = DecryptBlocks(data);
                 //check tag integrity
                 byte[] computedTag = new byte[tag.Length];
-                AesGcmCipher._xqf(state, computedTag);
+                AesGcmCipher.GetTag(state, computedTag);
                 // Every byte is compared, so the time taken does not show where they differ.
                 int diff = 0;
                 for (int f = 0; f < tag.Length; f++)

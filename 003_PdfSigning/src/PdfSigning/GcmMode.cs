@@ -17,14 +17,14 @@ namespace PdfSigning
             base.LegalKeySizesValue = new KeySizes[] { new KeySizes(128, 256, 64) };
             _ti = new KeySizes[] { new KeySizes(8, 128, 8) };
             base.KeySizeValue = 256; base.BlockSizeValue = 128; base.FeedbackSizeValue = 128;
-            _WOD(96);
+            SetTagSizeInBits(96);
         }
 
         public override IDisposableTransform CreateEncryptor(byte[] key, byte[] nonce, byte[] associatedData)
-        { return new GcmEncryptor(key, nonce, associatedData, _fFf(), base.FeedbackSizeValue); }
+        { return new GcmEncryptor(key, nonce, associatedData, GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         public override IDisposableTransform CreateDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag)
-        { return new GcmDecryptor(key, nonce, associatedData, tag, _fFf(), base.FeedbackSizeValue); }
+        { return new GcmDecryptor(key, nonce, associatedData, tag, GetTagSizeInBits(), base.FeedbackSizeValue); }
 
         public override void GenerateKey()
         { this.SetKey(CryptoHelper2.GenerateRandomBytes(base.KeySizeValue / 8)); }

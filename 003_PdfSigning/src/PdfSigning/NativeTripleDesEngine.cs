@@ -103,7 +103,7 @@ namespace PdfSigning
 
 			//allocate unmanaged memory for key blob
 			//Setup the key
-			int keyLen = BitConverter.ToInt32(BCryptNative2._UXA(providerHandle, BCryptNative2._C1E), 0);
+			int keyLen = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(providerHandle, BCryptNative2._C1E), 0);
 			keyObject = Marshal.AllocHGlobal(keyLen);
 
             byte[] bStruct = new byte[BCryptNative2._Eqb.Length + 4 + 4 + key.Length];
