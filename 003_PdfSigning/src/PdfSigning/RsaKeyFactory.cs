@@ -69,8 +69,8 @@ namespace PdfSigning {
             /// Creates a new RSA public key from the given key specification.
             /// </summary>
             internal RsaPublicKeyImpl(RsaKeyParameters keySpec) {
-                modulus = keySpec._A0b();
-                publicExponent = keySpec._5Wb();
+                modulus = keySpec.GetModulus();
+                publicExponent = keySpec.GetPublicExponent();
             }
 
             /// <summary>
@@ -158,7 +158,7 @@ namespace PdfSigning {
             /// </summary>
             internal RsaPrivateKeyImpl(RsaKeyPairParams keySpec) {
                 modulus = keySpec._DPc();
-                privateExponent = keySpec._vHc();
+                privateExponent = keySpec.GetPrivateExponent();
             }
 
             /// <summary>
@@ -217,13 +217,13 @@ namespace PdfSigning {
             /// </summary>
             internal RsaPrivateCrtKeyImpl(RsaPrivateCrtKeySpec keySpec) {
                 modulus = keySpec._DPc();
-                privateExponent = keySpec._vHc();
+                privateExponent = keySpec.GetPrivateExponent();
                 publicExponent = keySpec._Y0b();
-                primeP = keySpec._1YB();
-                primeQ = keySpec._3Kc();
-                primeExponentP = keySpec._Uzd();
-                primeExponentQ = keySpec._SBA();
-                crtCoefficient = keySpec._lpG();
+                primeP = keySpec.GetPrimeP();
+                primeQ = keySpec.GetPrimeQ();
+                primeExponentP = keySpec.GetPrimeExponentP();
+                primeExponentQ = keySpec.GetPrimeExponentQ();
+                crtCoefficient = keySpec.GetCrtCoefficient();
             }
 
             public BigNumber GetFirstNode() {
