@@ -770,7 +770,7 @@ namespace PdfSigning
                             // When a chunk is larger than the space left, its unread tail is put
                             // back at the front. This keeps the byte order intact for the next
                             // read.
-                            this.chunks._DnE(StringUtil._gIh(ts, needLen, (ts.Length - needLen)), 0);
+                            this.chunks.SetAt(StringUtil._gIh(ts, needLen, (ts.Length - needLen)), 0);
                         }
                     }
                     else

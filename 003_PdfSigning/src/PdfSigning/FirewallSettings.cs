@@ -130,7 +130,7 @@ namespace PdfSigning {
 
             stun._EfD(1);
             stun._1mB(0xffff);
-            stun._6xf(StringUtil._qTc(_user + ":" + _password));
+            stun.SetInput(StringUtil._qTc(_user + ":" + _password));
 
             // A PdfException from this step is swallowed and the result is still read and stored.
             try {

@@ -166,8 +166,8 @@ namespace PdfSigning {
 
                     if (string.Compare(iKey, jKey, System.StringComparison.Ordinal) > 0) {
                         object tmp = list[i];
-                        list._DnE(list[j], i);
-                        list._DnE(tmp, j);
+                        list.SetAt(list[j], i);
+                        list.SetAt(tmp, j);
                     }
                 }
             }

@@ -131,7 +131,7 @@ namespace PdfSigning
             // therefore leaves a null primary in slot 0.
             while (this.certificates.Count < 2)
                 this.certificates.Add((object)null);
-            this.certificates._DnE(_certificate, 1);
+            this.certificates.SetAt(_certificate, 1);
         }
 
         public void SetPrimaryCertificate(Certificate2 _certificate)
@@ -139,11 +139,11 @@ namespace PdfSigning
             if (_certificate == null)
                 return;
             // On an empty list, Add creates slot 0; otherwise the value is written at index 0
-            // through _DnE.
+            // through SetAt.
             if (this.certificates.Count == 0)
                 this.certificates.Add((object)_certificate);
             else
-                this.certificates._DnE(_certificate, 0);
+                this.certificates.SetAt(_certificate, 0);
         }
 
         public void SetCertificates(ObjectList _list)
@@ -452,9 +452,9 @@ namespace PdfSigning
                     // digestStream having been swapped to the compressed part when compression
                     // comes first.
                     _output = (ByteStream)new DetachedSignStream((ByteStream)this.digestStream, _boundary, this.includeSignerCertificate, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, _hashId, this.certificates, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId);
-                    ((DetachedSignStream)_output)._XYG(this.contentTypeOid);
-                    ((DetachedSignStream)_output)._yA(this.embedSignedContent != 0);
-                    ((DetachedSignStream)_output)._Qvd(this.signatureDescription);
+                    ((DetachedSignStream)_output).SetContentType(this.contentTypeOid);
+                    ((DetachedSignStream)_output).SetSignWholeMessage(this.embedSignedContent != 0);
+                    ((DetachedSignStream)_output).SetSmimeCapabilities(this.signatureDescription);
                     this.mimeHeaders = "MIME-Version: 1.0\r\n";
                     // micalg takes the same name GetHashName gives, for example "sha-256" for hash
                     // id 4.
@@ -521,7 +521,7 @@ namespace PdfSigning
             int _hashId = GetHashId(this.digestName);
             // Hashes the data first and signs that digest. The description and attribute sets are
             // left empty here, unlike ProcessBytes.
-            return DetachedSignStream._AEB(CryptoEngine.ComputeHash(SmimeEncoder.GetHashName(_hashId), _data), this.certificates, _hashId, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId, this.contentTypeOid, this.logger, "", null, null);
+            return DetachedSignStream.BuildSignedData(CryptoEngine.ComputeHash(SmimeEncoder.GetHashName(_hashId), _data), this.certificates, _hashId, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId, this.contentTypeOid, this.logger, "", null, null);
         }
 
         /// <summary>
@@ -537,7 +537,7 @@ namespace PdfSigning
                 byte[] _toSign = _data;
                 if (!_isHash)
                     _toSign = CryptoEngine.ComputeHash(SmimeEncoder.GetHashName(_hashId), _data);
-                return DetachedSignStream._AEB(_toSign, this.certificates, _hashId, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId, this.contentTypeOid, this.logger, this.signatureDescription, _signedAttributes, _unsignedAttributes);
+                return DetachedSignStream.BuildSignedData(_toSign, this.certificates, _hashId, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId, this.contentTypeOid, this.logger, this.signatureDescription, _signedAttributes, _unsignedAttributes);
             }
             byte[] _hash = CryptoEngine.ComputeHash(SmimeEncoder.GetHashName(_hashId), _data);
             return CmsSigningStream.Sign(_data, _hash, this.useStrongCipher, this.enableCipherAuth, this.includeSignedAttributes, _hashId, this.certificates, this.useRandomIv, this.preserveHeaders, this.digestAlgorithmId, this.contentTypeOid, true, _signedAttributes, _unsignedAttributes, this.logger);
@@ -592,7 +592,7 @@ namespace PdfSigning
             // encoders. Any PdfException from the extra writes is ignored, and the boundary is
             // still built from whatever the writer returns.
             DigestWriter writer = new DigestWriter((string)null, new object());
-            writer._6xf(StringUtil._H3g(this.GetHashCode()));
+            writer.SetInput(StringUtil.IntToBytes(this.GetHashCode()));
             try
             {
                 writer._EfD(1);

@@ -70,7 +70,7 @@ namespace PdfSigning {
 		}
 
 		public int InsertAt(int index, string value) {
-			items._DnE(value, index);
+			items.SetAt(value, index);
 			return 0;
 		}
 
@@ -79,7 +79,7 @@ namespace PdfSigning {
 		}
 
 		public int InsertInt(int index, int value) {
-			items._DnE(value.ToString(), index);
+			items.SetAt(value.ToString(), index);
 			return 0;
 		}
 
