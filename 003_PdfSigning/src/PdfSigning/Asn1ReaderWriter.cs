@@ -765,7 +765,7 @@ namespace PdfSigning
                 }
                 tmp = neg;
             }
-            return StringUtil._R4D(tmp);
+            return StringUtil.ToInt64(tmp);
         }
 
         public Boolean ReadBoolean()
@@ -1041,7 +1041,7 @@ namespace PdfSigning
         private void InsertBytes(byte[] data, int offset)
         {
 
-            _buffer._obh(data, offset);
+            _buffer.Insert(data, offset);
             // Counted toward the open elements as well. EndElement pops the closed element first,
             // so its inserted length is counted by its parents only.
             AddConsumed(data.Length);

@@ -332,8 +332,8 @@ namespace PdfSigning {
       // Options are comma-separated name=value pairs; entries without exactly one '=' and names
       // not listed here are ignored.
       if (config.Length > 0) {
-        foreach (string setting in StringUtil._n6c (config, ",")) {
-          string[] parts = StringUtil._n6c (setting, "=");
+        foreach (string setting in StringUtil.Split (config, ",")) {
+          string[] parts = StringUtil.Split (setting, "=");
           if (parts.Length == 2) {
             var name = new TextBuilder ();
             var value = new TextBuilder ();

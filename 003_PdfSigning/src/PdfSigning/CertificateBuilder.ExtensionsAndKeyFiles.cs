@@ -236,7 +236,7 @@ internal partial class CertificateBuilder  {
 	/// </summary>
 	public static byte[] ParseNameList(string list) {
 		ExtendedKeyUsageSet usages = new ExtendedKeyUsageSet();
-		string[] names = StringUtil._n6c(list, ",");
+		string[] names = StringUtil.Split(list, ",");
 		foreach (string name in names) {
 			string trimmed = name.Trim();
 			Asn1ObjectIdentifier oid = new Asn1ObjectIdentifier();
@@ -265,7 +265,7 @@ internal partial class CertificateBuilder  {
 	public static int PurposeNamesToFlags(string names)
 	{
 		int flags = 0;
-		string[] parts = StringUtil._n6c(names, ",");
+		string[] parts = StringUtil.Split(names, ",");
 		foreach (string part in parts) {
 			string name = part.Trim();
 			for (int index = 0; index < KeyUsageNames.Length; index++) {

@@ -1048,11 +1048,11 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 				if(index == 0 && !StringUtil._4WA(requiredExtendedKeyUsages))
 				{
-					string[] required = StringUtil._n6c(requiredExtendedKeyUsages, ",");
+					string[] required = StringUtil.Split(requiredExtendedKeyUsages, ",");
 
 					// Check that the end-entity certificate contains all of the required extended key usages.
 					//
-					string[] present = StringUtil._n6c(current.GetExtendedKeyUsage(), ",");
+					string[] present = StringUtil.Split(current.GetExtendedKeyUsage(), ",");
 
 					for(k = 0; k < required.Length; k++)
 					{

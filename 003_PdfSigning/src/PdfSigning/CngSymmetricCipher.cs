@@ -39,10 +39,10 @@ namespace PdfSigning
             // FeedbackSize are in place when the transform is created.
             if (options.Length > 0)
             {
-                string[] array = StringUtil._n6c(options, ",");
+                string[] array = StringUtil.Split(options, ",");
                 foreach (string aString in array)
                 {
-                    string[] array2 = StringUtil._n6c(aString, "=");
+                    string[] array2 = StringUtil.Split(aString, "=");
                     if (array2.Length == 2)
                     {
                         TextBuilder name = new TextBuilder();

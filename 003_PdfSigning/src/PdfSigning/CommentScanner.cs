@@ -519,10 +519,10 @@ namespace PdfSigning
             string srcStrBuilder = "";
             if (_options.Length > 0)
             {
-                string[] oLines = StringUtil._n6c(_options, "\r\n");
+                string[] oLines = StringUtil.Split(_options, "\r\n");
                 for (int i = 0; i < oLines.Length; i++)
                 {
-                    string[] oSplitLines = StringUtil._n6c(oLines[i], "=");
+                    string[] oSplitLines = StringUtil.Split(oLines[i], "=");
                     if (ExportMode == ChoiceExportMode.NamesAndValues)
                     {
                         if (oSplitLines.Length == 2)
@@ -578,12 +578,12 @@ namespace PdfSigning
             }
 
             _options = "";
-            string[] oLines = StringUtil._n6c(options, "\r\n");
+            string[] oLines = StringUtil.Split(options, "\r\n");
             for (int i = 0; i < oLines.Length; i++)
             {
                 // A line that splits on PairSeparator into two parts, such as name|value, is
                 // stored as name=value; any other line is kept unchanged.
-                string[] oSplitLines = StringUtil._n6c(oLines[i], PairSeparator);
+                string[] oSplitLines = StringUtil.Split(oLines[i], PairSeparator);
                 if (oSplitLines.Length == 2)
                 {
                     _options = _options + oSplitLines[0] + "=" + oSplitLines[1];

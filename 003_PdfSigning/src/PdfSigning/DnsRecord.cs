@@ -292,7 +292,7 @@ namespace PdfSigning {
                 if (_fieldBuffer._PBD() == 0) {
                     // Text form: the data is split on spaces and the token at fieldNum is taken,
                     // so field positions must match the order in _recordTypes.
-                    string[] tokenArray = StringUtil._n6c(_textData, " ");
+                    string[] tokenArray = StringUtil.Split(_textData, " ");
 
                     string dname =
                       fieldNum >= 0 ? tokenArray[fieldNum] : tokenArray[tokenArray.Length - 1];

@@ -96,7 +96,7 @@ namespace PdfSigning {
 		private bool IsResourceKind(string kind) {
 			// Semicolons and commas both work as separators in the kinds list.
 			string normalized = resourceKinds.Replace(";", ",");
-			string[] kinds = StringUtil._n6c(normalized, ",");
+			string[] kinds = StringUtil.Split(normalized, ",");
 			foreach (string candidate in kinds) {
 				if (StringUtil._H5A(candidate, kind)) {
 					return true;

@@ -137,7 +137,7 @@ internal class Http3Session : ConnectionHost {
 		int d = a.ToLower(CultureInfo.InvariantCulture).Equals("https") ? 443 : 80;
 		h.Add(_connection.GetPath2() + (_connection.GetPort() != d ? ":" + _connection.GetPort() : ""));
 
-		foreach (string f in StringUtil._n6c(await _connection.ReadStringLimitAsync(b, false), "\r\n")) {
+		foreach (string f in StringUtil.Split(await _connection.ReadStringLimitAsync(b, false), "\r\n")) {
 			int j = f.IndexOf(":", StringComparison.Ordinal);
 			if (j >= 0) {
 				string k = StringUtil._5LD(f, 0, j).Trim();

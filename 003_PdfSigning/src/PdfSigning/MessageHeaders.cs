@@ -162,7 +162,7 @@ namespace PdfSigning {
 				// An empty key, as from a line ": more", adds its value to the last entry instead
 				// of making a new one.
 				if (key.Length==0 && list.Count > 0) //Create a continuation entry
-					((NameWithText) ArrayHelper._2Td(list)).AppendValue(value);
+					((NameWithText) ArrayHelper.Last(list)).AppendValue(value);
 				else		//Create a new entry
 					list.Add(new NameWithText(key,value));
             }

@@ -264,23 +264,23 @@ namespace PdfSigning {
 			double PW = context.Annotations[PI].Width;
 			double PH = context.Annotations[PI].Height;
 			if(TextElementX != null) {
-				string _Txt = TextElementX.Trim();
-				if("{width}".Equals(_Txt)) {
+				string textValue = TextElementX.Trim();
+				if("{width}".Equals(textValue)) {
 					tX = PW;
-				} else if("{centerX}".Equals(_Txt)) {
+				} else if("{centerX}".Equals(textValue)) {
 					tX = PW / 2;
 				} else {
-					tX = EvaluateExpression(tX, _Txt);
+					tX = EvaluateExpression(tX, textValue);
 				}
 			}
 			if(TextElementY != null) {
-				string _Txt = TextElementY.Trim();
-				if("{height}".Equals(_Txt)) {
+				string textValue = TextElementY.Trim();
+				if("{height}".Equals(textValue)) {
 					tY = PH;
-				} else if("{centerY}".Equals(_Txt)) {
+				} else if("{centerY}".Equals(textValue)) {
 					tY = PH / 2;
 				} else {
-					tY = EvaluateExpression(tY, _Txt);
+					tY = EvaluateExpression(tY, textValue);
 				}
 			}
 			Cursor.SetWidth(tX);
@@ -346,24 +346,24 @@ namespace PdfSigning {
 		private string ExpandVariables(string Input) {
 			// Lower-casing first makes the placeholders match in any letter case, but it also
 			// lower-cases the rest of the input before evaluation.
-			String _Txt = Input.ToLower(CultureInfo.InvariantCulture).Replace("%x%", Cursor.GetWidthText());
-			_Txt = _Txt.ToLower(CultureInfo.InvariantCulture).Replace("{x}", Cursor.GetWidthText());
-			_Txt = _Txt.Replace("%y%", Cursor.GetHeightText());
-			_Txt = _Txt.Replace("{y}", Cursor.GetHeightText());
+			String textValue = Input.ToLower(CultureInfo.InvariantCulture).Replace("%x%", Cursor.GetWidthText());
+			textValue = textValue.ToLower(CultureInfo.InvariantCulture).Replace("{x}", Cursor.GetWidthText());
+			textValue = textValue.Replace("%y%", Cursor.GetHeightText());
+			textValue = textValue.Replace("{y}", Cursor.GetHeightText());
 			// With no valid current page, the width and height placeholders expand to 0 so the
 			// arithmetic still produces a number.
 			if(Cursor.GetIndex() > -1 && Cursor.GetIndex() < ((ICollection<Annotation>) context.Annotations).Count) {
-				_Txt = _Txt.Replace("%width%", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Width));
-				_Txt = _Txt.Replace("{width}", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Width));
-				_Txt = _Txt.Replace("%height%", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Height));
-				_Txt = _Txt.Replace("{height}", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Height));
+				textValue = textValue.Replace("%width%", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Width));
+				textValue = textValue.Replace("{width}", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Width));
+				textValue = textValue.Replace("%height%", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Height));
+				textValue = textValue.Replace("{height}", PdfUtil.DoubleToText(context.Annotations[Cursor.GetIndex()].Height));
 			} else {
-				_Txt = _Txt.Replace("%width%", PdfUtil.IntToText(0));
-				_Txt = _Txt.Replace("{width}", PdfUtil.IntToText(0));
-				_Txt = _Txt.Replace("%height%", PdfUtil.IntToText(0));
-				_Txt = _Txt.Replace("{height}", PdfUtil.IntToText(0));
+				textValue = textValue.Replace("%width%", PdfUtil.IntToText(0));
+				textValue = textValue.Replace("{width}", PdfUtil.IntToText(0));
+				textValue = textValue.Replace("%height%", PdfUtil.IntToText(0));
+				textValue = textValue.Replace("{height}", PdfUtil.IntToText(0));
 			}
-			return _Txt;
+			return textValue;
 		}
 
 		public async Task AdjustPageAsync(int PageIndex) {
