@@ -17,7 +17,7 @@ namespace PdfSigning
             long largest = buffer.ReadVarInt();
             AckDelay = (int)buffer.ReadVarInt();
             long rangeCountValue = buffer.ReadVarInt();
-            if (rangeCountValue < 0L || rangeCountValue > (long)(buffer.GetRemainingLength() / 2))
+            if (rangeCountValue < 0L || rangeCountValue > (long)(buffer.GetRemaining() / 2))
             {
                 throw new PdfException(-1, "Invalid ACK range count: " + rangeCountValue.ToString());
             }

@@ -165,7 +165,7 @@ namespace PdfSigning
         {
             Utilities.ByteArrayList frames = new Utilities.ByteArrayList();
             PacketBuffer buffer = new PacketBuffer(data);
-            while (buffer.GetRemainingLength() > 0)
+            while (buffer.GetRemaining() > 0)
             {
                 int type = (int)buffer._c5C();
                 Frame frame = Create(type);

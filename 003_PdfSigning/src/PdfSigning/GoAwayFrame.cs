@@ -49,7 +49,7 @@ TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
 lastStreamId = msgbuffer.ReadInt32();
 errorCode = msgbuffer.ReadInt32();
-if (msgbuffer.GetRemainingLength() > 0){
+if (msgbuffer.GetRemaining() > 0){
 debugData = msgbuffer._iQg();
 }
 }

@@ -512,7 +512,7 @@ internal class Http3Session : ConnectionHost {
 			} else if (a == _peerControlStreamId || _pushStreams.ContainsKey(a) || _requestStreams.ContainsKey(a)) {
 				// Frames are read until the buffer is empty or ReadFrame returns null; a null
 				// result leaves the partial frame buffered for the next chunk.
-				while (e.GetRemainingLength() > 0) {
+				while (e.GetRemaining() > 0) {
 					Http3Frame j = Http3Frame.ReadFrame(e);
 					if (j == null) {
 						break;

@@ -99,7 +99,7 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-while(msgbuffer.GetRemainingLength() > 0){
+while(msgbuffer.GetRemaining() > 0){
 int identifier = msgbuffer.ReadInt16();
 switch(identifier){
 case HeaderTableSizeId:
