@@ -18,89 +18,89 @@ namespace PdfSigning
         // Functions to set and get properties.
         public override async Task<string> GetTunnelInfoAsync(_Cig Store)
         {
-            // Each branch matches one option name. When Store._r6B() is true it returns the
+            // Each branch matches one option name. When Store.IsBareKey() is true it returns the
             // current value. Otherwise it stores the value carried by Store and returns an empty
             // string. Branches that handle only one of the two directions fall through to the
             // empty-string return at the end.
-            if(Store._ajC("UsePlatformHTTPClient"))
+            if(Store.HasName("UsePlatformHTTPClient"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The flag is returned as text. A write stores it through SetSecure2.
                     return IsSecure2().ToString();
                 }
                 else
                 {
-                    SetSecure2(Store._D2b());
+                    SetSecure2(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("HttpVersion"))
+            else if(Store.HasName("HttpVersion"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetVersion();
                 }
                 else
                 {
-                    SetVersion(Store._awg());
+                    SetVersion(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("HTTPMethodOverride"))
+            else if(Store.HasName("HTTPMethodOverride"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isHttp11.ToString();
                 }
                 else
                 {
-                    isHttp11 = Store._D2b();
+                    isHttp11 = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("UseChunkedEncoding"))
+            else if(Store.HasName("UseChunkedEncoding"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return IsKeepAliveEnabled().ToString();
                 }
                 else
                 {
-                    SetKeepAliveEnabled(Store._D2b());
+                    SetKeepAliveEnabled(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("IgnoreInvalidChunkHeaders"))
+            else if(Store.HasName("IgnoreInvalidChunkHeaders"))
             {
             }
-            else if(Store._ajC("AllowHTTPCompression"))
+            else if(Store.HasName("AllowHTTPCompression"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return IsDecompressionEnabled().ToString();
                 }
                 else
                 {
-                    SetDecompression(Store._D2b());
+                    SetDecompression(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("UserAgent"))
+            else if(Store.HasName("UserAgent"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetAccept();
                 }
                 else
                 {
-                    SetAccept(Store._awg());
+                    SetAccept(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("Authorization"))
+            else if(Store.HasName("Authorization"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The authorization write is started before the header is read. It is handed
                     // to AsyncResultHelper.Post rather than awaited, so this method does not wait
@@ -110,13 +110,13 @@ namespace PdfSigning
                 }
                 else
                 {
-                    SetAuthorizationHeader(Store._awg());
+                    SetAuthorizationHeader(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("AuthorizationString"))
+            else if(Store.HasName("AuthorizationString"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Same ordering as for Authorization: the write task is started first, then
                     // the stored authorization string is returned.
@@ -125,33 +125,33 @@ namespace PdfSigning
                 }
                 else
                 {
-                    SetAuthorization(Store._awg());
+                    SetAuthorization(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("TransferredDataLimit") || Store._ajC("MaxTransferredData"))
+            else if(Store.HasName("TransferredDataLimit") || Store.HasName("MaxTransferredData"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return contentLength.ToString();
                 }
                 else
                 {
-                    contentLength = Store._YUd();
+                    contentLength = Store.GetLongValue();
                     return "";
                 }
             }
-            else if(Store._ajC("TransferredData"))
+            else if(Store.HasName("TransferredData"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. The body bytes are converted to text with StringUtil._flC.
                     return StringUtil._flC(GetBodyBytes());
                 }
             }
-            else if(Store._ajC("ResetTransferredData"))
+            else if(Store.HasName("ResetTransferredData"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The buffer is cleared as a side effect of reading this option. A write does
                     // nothing and returns an empty string.
@@ -159,25 +159,25 @@ namespace PdfSigning
                     return "";
                 }
             }
-            else if(Store._ajC("TransferredHeaders"))
+            else if(Store.HasName("TransferredHeaders"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. A write falls through to the empty-string return.
                     return GetBodyText();
                 }
             }
-            else if(Store._ajC("StatusLine"))
+            else if(Store.HasName("StatusLine"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. StatusCode parses this same value.
                     return GetUrl();
                 }
             }
-            else if(Store._ajC("StatusCode"))
+            else if(Store.HasName("StatusCode"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     string statusLine = GetUrl();
                     // An empty status line yields an empty string rather than going to
@@ -191,9 +191,9 @@ namespace PdfSigning
                     return ParseStatusCode(statusLine);
                 }
             }
-            else if(Store._ajC("TransferredRequest"))
+            else if(Store.HasName("TransferredRequest"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // A null cookie header is reported as an empty string.
                     return GetCookieHeader() ?? "";
@@ -202,13 +202,13 @@ namespace PdfSigning
                 {
                     // The cookie setting becomes the result of comparing the value with "On". Any
                     // value that does not match turns cookies off.
-                    EnableCookies(StringUtil._H5A(Store._OWE(), "On"));
+                    EnableCookies(StringUtil._H5A(Store.GetRawValue(), "On"));
                     return "";
                 }
             }
-            else if(Store._ajC("SentHeaders"))
+            else if(Store.HasName("SentHeaders"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // With no buffered data this returns an empty string. Otherwise the buffered
                     // text has the proxyBypass value applied by InjectProxyHeaders. Changing
@@ -216,264 +216,264 @@ namespace PdfSigning
                     return (bodyBuffer == null) ? "" : InjectProxyHeaders(StringUtil._flC(bodyBuffer), proxyBypass);
                 }
             }
-            else if(Store._ajC("SecureHeaderFields"))
+            else if(Store.HasName("SecureHeaderFields"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // This is the same field that SentHeaders passes to InjectProxyHeaders.
                     return proxyBypass;
                 }
                 else
                 {
-                    proxyBypass = Store._OWE();
+                    proxyBypass = Store.GetRawValue();
                     return "";
                 }
             }
-            else if(Store._ajC("ReturnedContentType"))
+            else if(Store.HasName("ReturnedContentType"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. A write falls through to the empty-string return.
                     return GetContentType2();
                 }
             }
-            else if(Store._ajC("KeepAlive"))
+            else if(Store.HasName("KeepAlive"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return IsBlocking().ToString() ?? "";
                 }
                 else
                 {
-                    SetBlocking(Store._D2b());
+                    SetBlocking(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyAuthScheme"))
+            else if(Store.HasName("ProxyAuthScheme"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The scheme is stored in proxySettings and read back as text.
                     return proxySettings._gGe().ToString();
                 }
                 else
                 {
-                    proxySettings._hrh(Store._32E());
+                    proxySettings._hrh(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyAuthorization"))
+            else if(Store.HasName("ProxyAuthorization"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxySettings._HiA();
                 }
                 else
                 {
-                    proxySettings._wbD(Store._awg());
+                    proxySettings._wbD(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyPassword"))
+            else if(Store.HasName("ProxyPassword"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxySettings._vXc();
                 }
                 else
                 {
-                    proxySettings._4lb(Store._awg());
+                    proxySettings._4lb(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyUser"))
+            else if(Store.HasName("ProxyUser"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxySettings._P8B();
                 }
                 else
                 {
-                    proxySettings._7z(Store._awg());
+                    proxySettings._7z(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyServer"))
+            else if(Store.HasName("ProxyServer"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxySettings._FYf();
                 }
                 else
                 {
-                    proxySettings._HXC(Store._awg());
+                    proxySettings._HXC(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyPort"))
+            else if(Store.HasName("ProxyPort"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The port is kept in proxySettings as a number and returned as text.
                     return proxySettings._bkh().ToString();
                 }
                 else
                 {
-                    proxySettings._j3G(Store._32E());
+                    proxySettings._j3G(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxySSL"))
+            else if(Store.HasName("ProxySSL"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Stored in proxySettings, as with the other proxy options.
                     return proxySettings._3Rd().ToString();
                 }
                 else
                 {
-                    proxySettings._SeA(Store._32E());
+                    proxySettings._SeA(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyKerberosSPN"))
+            else if(Store.HasName("ProxyKerberosSPN"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxySettings._SKG();
                 }
                 else
                 {
-                    proxySettings._1Ib(Store._awg());
+                    proxySettings._1Ib(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("IfModifiedSince"))
+            else if(Store.HasName("IfModifiedSince"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetContentType();
                 }
                 else
                 {
-                    SetContentType(Store._OWE());
+                    SetContentType(Store.GetRawValue());
                     return "";
                 }
             }
-            else if(Store._ajC("LocalFile"))
+            else if(Store.HasName("LocalFile"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetTargetPath();
                 }
                 else
                 {
-                    SetTargetPath(Store._OWE());
+                    SetTargetPath(Store.GetRawValue());
                     return "";
                 }
             }
-            else if(Store._ajC("MaxHTTPCookies"))
+            else if(Store.HasName("MaxHTTPCookies"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read and written as a number through cachedPort.
                     return cachedPort.ToString();
                 }
                 else
                 {
-                    cachedPort = Store._32E();
+                    cachedPort = Store.GetIntValue();
                     return "";
                 }
             }
-            else if(Store._ajC("MaxHeaders"))
+            else if(Store.HasName("MaxHeaders"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read and written as a number through cachedStatus.
                     return cachedStatus.ToString();
                 }
                 else
                 {
-                    cachedStatus = Store._32E();
+                    cachedStatus = Store.GetIntValue();
                     return "";
                 }
             }
-            else if(Store._ajC("AcceptEncoding"))
+            else if(Store.HasName("AcceptEncoding"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // A null value is reported as an empty string.
                     return acceptEncoding ?? "";
                 }
                 else
                 {
-                    acceptEncoding = Store._awg();
+                    acceptEncoding = Store.GetValue();
                     return "";
                 }
             }
-            else if(Store._ajC("EncodeURL"))
+            else if(Store.HasName("EncodeURL"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return IsAuthenticated().ToString() ?? "";
                 }
                 else
                 {
-                    SetAuthenticated(Store._D2b());
+                    SetAuthenticated(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("EncodeQueryString"))
+            else if(Store.HasName("EncodeQueryString"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return keepPending.ToString();
                 }
                 else
                 {
-                    keepPending = Store._D2b();
+                    keepPending = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("EncodeRedirectLocation"))
+            else if(Store.HasName("EncodeRedirectLocation"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return useCompression.ToString();
                 }
                 else
                 {
-                    useCompression = Store._D2b();
+                    useCompression = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("GetOn302Redirect"))
+            else if(Store.HasName("GetOn302Redirect"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isTimedOut.ToString();
                 }
                 else
                 {
-                    isTimedOut = Store._D2b();
+                    isTimedOut = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("AbsoluteURI"))
+            else if(Store.HasName("AbsoluteURI"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isDisposed.ToString() ?? "";
                 }
                 else
                 {
-                    isDisposed = Store._D2b();
+                    isDisposed = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("AuthenticateAfterHeader"))
+            else if(Store.HasName("AuthenticateAfterHeader"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // AuthenticateAfterHeader and PreAuthenticate share followRedirects with
                     // opposite sense. Reading one always gives the negation of the other, and
@@ -484,13 +484,13 @@ namespace PdfSigning
                 {
                     // Stored inverted, so writing true here reads back as false through
                     // PreAuthenticate.
-                    followRedirects = !Store._D2b();
+                    followRedirects = !Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("PreAuthenticate"))
+            else if(Store.HasName("PreAuthenticate"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return followRedirects.ToString();
                 }
@@ -498,101 +498,101 @@ namespace PdfSigning
                 {
                     // Also changes what AuthenticateAfterHeader reports, because that option reads
                     // the same field negated.
-                    followRedirects = Store._D2b();
+                    followRedirects = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("Append"))
+            else if(Store.HasName("Append"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return useCookies.ToString();
                 }
                 else
                 {
-                    useCookies = Store._D2b();
+                    useCookies = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("PostDataAfterNegotiate"))
+            else if(Store.HasName("PostDataAfterNegotiate"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return preauthenticate.ToString();
                 }
                 else
                 {
-                    preauthenticate = Store._D2b();
+                    preauthenticate = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("DontClearCookiesOnUrlChange"))
+            else if(Store.HasName("DontClearCookiesOnUrlChange"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return cookiesDisabled.ToString();
                 }
                 else
                 {
-                    cookiesDisabled = Store._D2b();
+                    cookiesDisabled = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("FollowRedirects"))
+            else if(Store.HasName("FollowRedirects"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetRetryCount2().ToString();
                 }
                 else
                 {
-                    SetRetryCount2(Store._32E());
+                    SetRetryCount2(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("MaxRedirectAttempts"))
+            else if(Store.HasName("MaxRedirectAttempts"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return maxRedirects.ToString();
                 }
                 else
                 {
                     // The value is stored as given. This handler applies no range check.
-                    maxRedirects = Store._32E();
+                    maxRedirects = Store.GetIntValue();
                     return "";
                 }
             }
-            else if(Store._ajC("HttpCookies"))
+            else if(Store.HasName("HttpCookies"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // A null value is reported as an empty string.
                     return (cookieDomain) ?? "";
                 }
                 else
                 {
-                    cookieDomain = Store._awg();
+                    cookieDomain = Store.GetValue();
                     return "";
                 }
             }
-            else if(Store._ajC("BytesTransferred"))
+            else if(Store.HasName("BytesTransferred"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. A write falls through to the empty-string return.
                     return bytesReceived.ToString() ?? "";
                 }
             }
-            else if(Store._ajC("ChunkSize"))
+            else if(Store.HasName("ChunkSize"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return bufferSize.ToString();
                 }
                 else
                 {
-                    bufferSize = Store._32E();
+                    bufferSize = Store.GetIntValue();
                     // The new size is pushed to connectionMonitor straight away, so the field and
                     // the monitor stay equal. Updating only the field would leave the monitor on
                     // the old size.
@@ -600,21 +600,21 @@ namespace PdfSigning
                     return "";
                 }
             }
-            else if(Store._ajC("AllowIdenticalRedirectURL"))
+            else if(Store.HasName("AllowIdenticalRedirectURL"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isProxyConfigured.ToString();
                 }
                 else
                 {
-                    isProxyConfigured = Store._D2b();
+                    isProxyConfigured = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("ProxyAuthenticateAfterHeader"))
+            else if(Store.HasName("ProxyAuthenticateAfterHeader"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Returned negated so that the option and isConnecting always hold opposite
                     // values.
@@ -624,16 +624,16 @@ namespace PdfSigning
                 {
                     // Stored inverted, so a round trip through this option returns what was
                     // written.
-                    isConnecting = !Store._D2b();
+                    isConnecting = !Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("SpnegoSecurityData"))
+            else if(Store.HasName("SpnegoSecurityData"))
             {
                 // Only a write whose value compares as "kerberos" reads the response text. Every
                 // read, and every write with any other value, returns the next header line
                 // instead.
-                if(!Store._r6B() && StringUtil._H5A(Store._awg(), "kerberos"))
+                if(!Store.IsBareKey() && StringUtil._H5A(Store.GetValue(), "kerberos"))
                 {
                     return await ReadResponseTextAsync();
                 }
@@ -642,215 +642,215 @@ namespace PdfSigning
                     return await ReadHeaderLineAsync();
                 }
             }
-            else if(Store._ajC("OtherHeaders"))
+            else if(Store.HasName("OtherHeaders"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // A null path is reported as an empty string.
                     return GetPath() ?? "";
                 }
                 else
                 {
-                    SetPath2(Store._awg());
+                    SetPath2(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosToken"))
+            else if(Store.HasName("KerberosToken"))
             {
-                if(!Store._r6B())
+                if(!Store.IsBareKey())
                 {
                     // Write-only. The state is set to 2 before the header is built, so the header
                     // is stored with that state already in place. The value from Store is prefixed
                     // with "Negotiate " to form the Authorization header. A read falls through and
                     // returns an empty string.
                     SetState(2);
-                    SetAuthorizationHeader("Negotiate " + Store._OWE());
+                    SetAuthorizationHeader("Negotiate " + Store.GetRawValue());
                     return "";
                 }
             }
-            else if(Store._ajC("NegotiatedHTTPVersion"))
+            else if(Store.HasName("NegotiatedHTTPVersion"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Read-only. Returns hostHeader as it is, which may be null.
                     return hostHeader;
                 }
             }
-            else if(Store._ajC("LogLevel"))
+            else if(Store.HasName("LogLevel"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return GetLogLevel().ToString();
                 }
                 else
                 {
                     // The level is stored as given, with no range check here.
-                    SetLogLevel(Store._32E());
+                    SetLogLevel(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("AllowNTLMFallback"))
+            else if(Store.HasName("AllowNTLMFallback"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isSslEnabled.ToString();
                 }
                 else
                 {
-                    isSslEnabled = Store._D2b();
+                    isSslEnabled = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("AllowHTTPFallback"))
+            else if(Store.HasName("AllowHTTPFallback"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isDefaultAuth.ToString();
                 }
                 else
                 {
-                    isDefaultAuth = Store._D2b();
+                    isDefaultAuth = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("HTTP2HeadersWithoutIndexing"))
+            else if(Store.HasName("HTTP2HeadersWithoutIndexing"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Returned as connectionMonitor gives it, with no conversion.
                     return connectionMonitor._EHg();
                 }
                 else
                 {
-                    connectionMonitor._cte(Store._awg());
+                    connectionMonitor._cte(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("UseInternalKerberos"))
+            else if(Store.HasName("UseInternalKerberos"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isPipelined.ToString();
                 }
                 else
                 {
-                    isPipelined = Store._D2b();
+                    isPipelined = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosKeytabFile"))
+            else if(Store.HasName("KerberosKeytabFile"))
             {
                 // Forwarded whole to kerberosConfig, which handles both directions for this name.
                 return await kerberosConfig._Nme(Store);
             }
-            else if(Store._ajC("KerberosEncryptionTypes"))
+            else if(Store.HasName("KerberosEncryptionTypes"))
             {
                 // Same forwarding as KerberosKeytabFile. kerberosConfig decides the direction
                 // itself.
                 return await kerberosConfig._Nme(Store);
             }
-            else if(Store._ajC("KerberosUseTCP"))
+            else if(Store.HasName("KerberosUseTCP"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._8ge().ToString();
                 }
                 else
                 {
-                    kerberosConfig._Kwf(Store._D2b());
+                    kerberosConfig._Kwf(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosCredentialsCacheFile"))
+            else if(Store.HasName("KerberosCredentialsCacheFile"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._ZeG();
                 }
                 else
                 {
-                    kerberosConfig._3Kg(Store._awg());
+                    kerberosConfig._3Kg(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosTGSKDCHost"))
+            else if(Store.HasName("KerberosTGSKDCHost"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._wJG();
                 }
                 else
                 {
-                    kerberosConfig._tKF(Store._awg());
+                    kerberosConfig._tKF(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosTGSKDCPort"))
+            else if(Store.HasName("KerberosTGSKDCPort"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._nrB().ToString();
                 }
                 else
                 {
                     // The port is passed to kerberosConfig without validation here.
-                    kerberosConfig._h8A(Store._32E());
+                    kerberosConfig._h8A(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosTGSRealm") || Store._ajC("KerberosServiceRealm"))
+            else if(Store.HasName("KerberosTGSRealm") || Store.HasName("KerberosServiceRealm"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._NvE();
                 }
                 else
                 {
-                    kerberosConfig._p8(Store._awg());
+                    kerberosConfig._p8(Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosKDCPort"))
+            else if(Store.HasName("KerberosKDCPort"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._tpC().ToString();
                 }
                 else
                 {
                     // The port is passed to kerberosConfig without validation here.
-                    kerberosConfig._Mxg(Store._32E());
+                    kerberosConfig._Mxg(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosAutoRefreshToken"))
+            else if(Store.HasName("KerberosAutoRefreshToken"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._0nb().ToString() ?? "";
                 }
                 else
                 {
-                    kerberosConfig._snh(Store._D2b());
+                    kerberosConfig._snh(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosMaxAuthRetryCount"))
+            else if(Store.HasName("KerberosMaxAuthRetryCount"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return kerberosConfig._VcH().ToString() ?? "";
                 }
                 else
                 {
                     // The count is stored through kerberosConfig as given.
-                    kerberosConfig._kvc(Store._32E());
+                    kerberosConfig._kvc(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosGSSChecksum"))
+            else if(Store.HasName("KerberosGSSChecksum"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Reads the setting through the same name-keyed call that the write branch
                     // uses with "GSSChecksum=".
@@ -858,13 +858,13 @@ namespace PdfSigning
                 }
                 else
                 {
-                    await kerberosConfig._Ash("GSSChecksum=" + Store._awg());
+                    await kerberosConfig._Ash("GSSChecksum=" + Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosIncludePAC"))
+            else if(Store.HasName("KerberosIncludePAC"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return await kerberosConfig._Ash("IncludePAC");
                 }
@@ -878,38 +878,38 @@ namespace PdfSigning
                     // Kerberos extras go through _Ash as a single string. A bare name reads the
                     // value, and "name=value" writes it. The name before '=' must match the one
                     // used by the read branch above.
-                    await kerberosConfig._Ash("IncludePAC=" + Store._D2b());
+                    await kerberosConfig._Ash("IncludePAC=" + Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosIntermediateTGSCount"))
+            else if(Store.HasName("KerberosIntermediateTGSCount"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return await kerberosConfig._Ash("IntermediateTGSCount");
                 }
                 else
                 {
                     // The integer is turned into text so it can travel in the "name=value" form.
-                    await kerberosConfig._Ash("IntermediateTGSCount=" + Store._32E().ToString());
+                    await kerberosConfig._Ash("IntermediateTGSCount=" + Store.GetIntValue().ToString());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosIntermediateTGSKDCHosts"))
+            else if(Store.HasName("KerberosIntermediateTGSKDCHosts"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return await kerberosConfig._Ash("IntermediateTGSKDCHosts");
                 }
                 else
                 {
-                    await kerberosConfig._Ash("IntermediateTGSKDCHosts=" + Store._awg());
+                    await kerberosConfig._Ash("IntermediateTGSKDCHosts=" + Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosIntermediateTGSKDCPorts"))
+            else if(Store.HasName("KerberosIntermediateTGSKDCPorts"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return await kerberosConfig._Ash("IntermediateTGSKDCPorts");
                 }
@@ -917,184 +917,184 @@ namespace PdfSigning
                 {
                     // Port list is written as text, using the same form as the host list option
                     // above.
-                    await kerberosConfig._Ash("IntermediateTGSKDCPorts=" + Store._awg());
+                    await kerberosConfig._Ash("IntermediateTGSKDCPorts=" + Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("KerberosIntermediateTGSRealms"))
+            else if(Store.HasName("KerberosIntermediateTGSRealms"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return await kerberosConfig._Ash("IntermediateTGSRealms");
                 }
                 else
                 {
-                    await kerberosConfig._Ash("IntermediateTGSRealms=" + Store._awg());
+                    await kerberosConfig._Ash("IntermediateTGSRealms=" + Store.GetValue());
                     return "";
                 }
             }
-            else if(Store._ajC("RetryErrorCodes"))
+            else if(Store.HasName("RetryErrorCodes"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return logPath;
                 }
                 else
                 {
-                    // The value from Store._OWE is stored unchanged in logPath.
-                    logPath = Store._OWE();
+                    // The value from Store.GetRawValue is stored unchanged in logPath.
+                    logPath = Store.GetRawValue();
                     return "";
                 }
             }
-            else if(Store._ajC("UseIDNs"))
+            else if(Store.HasName("UseIDNs"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isAuthenticated.ToString();
                 }
                 else
                 {
-                    isAuthenticated = Store._D2b();
+                    isAuthenticated = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("PreserveConnection"))
+            else if(Store.HasName("PreserveConnection"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isSecure.ToString();
                 }
                 else
                 {
-                    isSecure = Store._D2b();
+                    isSecure = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("FireTransferForProxyAuthErrors"))
+            else if(Store.HasName("FireTransferForProxyAuthErrors"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isHeadersSent.ToString();
                 }
                 else
                 {
-                    isHeadersSent = Store._D2b();
+                    isHeadersSent = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("AlwaysFireStartTransfer"))
+            else if(Store.HasName("AlwaysFireStartTransfer"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return isProxied.ToString();
                 }
                 else
                 {
-                    isProxied = Store._D2b();
+                    isProxied = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("UsePlatformDeflate"))
+            else if(Store.HasName("UsePlatformDeflate"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // The value lives in parserState, not in a field of this class.
                     return parserState._zcG().ToString();
                 }
                 else
                 {
-                    parserState._tyh(Store._D2b());
+                    parserState._tyh(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("CompressHTTPRequest"))
+            else if(Store.HasName("CompressHTTPRequest"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return parserState._uyE().ToString();
                 }
                 else
                 {
-                    parserState._9iH(Store._D2b());
+                    parserState._9iH(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if(Store._ajC("CalculateAuthorization"))
+            else if(Store.HasName("CalculateAuthorization"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return autoReset.ToString();
                 }
                 else
                 {
-                    autoReset = Store._D2b();
+                    autoReset = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("InBufferSize"))
+            else if(Store.HasName("InBufferSize"))
             {
-                if(!Store._r6B())
+                if(!Store.IsBareKey())
                 {
                     // The new size is applied locally first. Then, for both reads and writes, the
                     // request also goes to SendRequestCoreAsync, so the underlying connection sees
                     // this option too.
-                    bodyBuffer2._mpe(Store._32E());
+                    bodyBuffer2._mpe(Store.GetIntValue());
                 }
 
                 // Whatever SendRequestCoreAsync returns is the result for both directions.
                 return await SendRequestCoreAsync(Store);
             }
-            else if(Store._ajC("HTTP2LocalWindowSize"))
+            else if(Store.HasName("HTTP2LocalWindowSize"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Window size is held by connectionMonitor, so reads and writes both go there.
                     return connectionMonitor._liC().ToString();
                 }
                 else
                 {
-                    connectionMonitor._0EB(Store._32E());
+                    connectionMonitor._0EB(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("ReuseDigest"))
+            else if(Store.HasName("ReuseDigest"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return useAuthorization.ToString();
                 }
                 else
                 {
-                    useAuthorization = Store._D2b();
+                    useAuthorization = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if(Store._ajC("HTTP2KeepaliveInterval"))
+            else if(Store.HasName("HTTP2KeepaliveInterval"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     // Interval is held by connectionMonitor, not by this class.
                     return connectionMonitor._QKB().ToString();
                 }
                 else
                 {
-                    connectionMonitor._4rG(Store._32E());
+                    connectionMonitor._4rG(Store.GetIntValue());
                     return "";
                 }
             }
-            else if(Store._ajC("FallBackToHttpProxy"))
+            else if(Store.HasName("FallBackToHttpProxy"))
             {
-                if(Store._r6B())
+                if(Store.IsBareKey())
                 {
                     return proxyEnabled.ToString();
                 }
                 else
                 {
-                    proxyEnabled = Store._D2b();
+                    proxyEnabled = Store.GetBoolValue();
                     return "";
                 }
             }
-            else if (Store._ajC("Http3EnableQUICLogs"))
+            else if (Store.HasName("Http3EnableQUICLogs"))
             {
                 // Checked before either direction, so both reads and writes throw code 702 until
                 // an HTTP/3 session exists.
@@ -1103,18 +1103,18 @@ namespace PdfSigning
                     throw new PdfException(702, "Please set HTTPVersion to 3 before using the feature.");
                 }
 
-                if (Store._r6B())
+                if (Store.IsBareKey())
                 {
                     // Only reached once the HTTP/3 session exists.
                     return http3Session._zZC().ToString();
                 }
                 else
                 {
-                    http3Session._zOF(Store._D2b());
+                    http3Session._zOF(Store.GetBoolValue());
                     return "";
                 }
             }
-            else if (Store._ajC("Http3QuicVersion"))
+            else if (Store.HasName("Http3QuicVersion"))
             {
                 // Same guard as for Http3EnableQUICLogs. Both reads and writes need the HTTP/3
                 // session.
@@ -1123,7 +1123,7 @@ namespace PdfSigning
                     throw new PdfException(702, "Please set HTTPVersion to 3 before using the feature.");
                 }
 
-                if (Store._r6B())
+                if (Store.IsBareKey())
                 {
                     // Only the one stored constant reads as "2". Every other stored value,
                     // including the initial one, reads as "1".
@@ -1133,36 +1133,36 @@ namespace PdfSigning
                 {
                     // Only 1 and 2 are accepted. Anything else throws code 202 and leaves the
                     // session unchanged.
-                    if (Store._32E() != 1 && Store._32E() != 2)
+                    if (Store.GetIntValue() != 1 && Store.GetIntValue() != 2)
                     {
                         throw new PdfException(202, "Invalid QUIC Version");
                     }
                     // Maps 1 to 1 and 2 to the constant that the read branch turns back into "2".
                     // A round trip therefore returns the number that was written.
-                    http3Session._Pfh(Store._32E() == 1 ? 1 : 1798521807);
+                    http3Session._Pfh(Store.GetIntValue() == 1 ? 1 : 1798521807);
                 }
             }
-            else if (Store._ajC("UseProxyAutoConfigURL"))
+            else if (Store.HasName("UseProxyAutoConfigURL"))
             {
-                if (Store._r6B())
+                if (Store.IsBareKey())
                 {
                     // The flag is turned into text for the read.
                     return useProxyScript.ToString();
                 }
                 else
                 {
-                    useProxyScript = Store._D2b();
+                    useProxyScript = Store.GetBoolValue();
                     return "";
                 }
             }
             else if (httpVersion.Equals(Http30Version) && (
-                Store._ajC("SSLNegotiatedVersion") ||
-                Store._ajC("SSLNegotiatedCipher") ||
-                Store._ajC("SSLNegotiatedCipherEncAlg") ||
-                Store._ajC("SSLNegotiatedCipherSuite") ||
-                Store._ajC("SSLNegotiatedKeySize") ||
-                Store._ajC("SSLNegotiatedKeyExchange") ||
-                Store._ajC("SSLNegotiatedKeyExchangeSize")))
+                Store.HasName("SSLNegotiatedVersion") ||
+                Store.HasName("SSLNegotiatedCipher") ||
+                Store.HasName("SSLNegotiatedCipherEncAlg") ||
+                Store.HasName("SSLNegotiatedCipherSuite") ||
+                Store.HasName("SSLNegotiatedKeySize") ||
+                Store.HasName("SSLNegotiatedKeyExchange") ||
+                Store.HasName("SSLNegotiatedKeyExchangeSize")))
             {
                 // The whole Store is forwarded, so the session decides both the direction and the
                 // value.
