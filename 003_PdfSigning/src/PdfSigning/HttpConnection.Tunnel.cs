@@ -254,11 +254,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // The scheme is stored in proxySettings and read back as text.
-                    return proxySettings._gGe().ToString();
+                    return proxySettings.GetCurrentScheme().ToString();
                 }
                 else
                 {
-                    proxySettings._hrh(Store.GetIntValue());
+                    proxySettings.SetCurrentScheme(Store.GetIntValue());
                     return "";
                 }
             }
@@ -270,7 +270,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    proxySettings._wbD(Store.GetValue());
+                    proxySettings.SetProprietaryAuthorization(Store.GetValue());
                     return "";
                 }
             }
@@ -278,7 +278,7 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return proxySettings._vXc();
+                    return proxySettings.GetPassword();
                 }
                 else
                 {
@@ -290,7 +290,7 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return proxySettings._P8B();
+                    return proxySettings.GetUserName();
                 }
                 else
                 {
@@ -302,11 +302,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return proxySettings._FYf();
+                    return proxySettings.GetHost();
                 }
                 else
                 {
-                    proxySettings._HXC(Store.GetValue());
+                    proxySettings.SetHost(Store.GetValue());
                     return "";
                 }
             }
@@ -315,11 +315,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // The port is kept in proxySettings as a number and returned as text.
-                    return proxySettings._bkh().ToString();
+                    return proxySettings.GetPort().ToString();
                 }
                 else
                 {
-                    proxySettings._j3G(Store.GetIntValue());
+                    proxySettings.SetPort(Store.GetIntValue());
                     return "";
                 }
             }
@@ -328,11 +328,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // Stored in proxySettings, as with the other proxy options.
-                    return proxySettings._3Rd().ToString();
+                    return proxySettings.GetDefaultScheme().ToString();
                 }
                 else
                 {
-                    proxySettings._SeA(Store.GetIntValue());
+                    proxySettings.SetDefaultScheme(Store.GetIntValue());
                     return "";
                 }
             }
@@ -340,11 +340,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return proxySettings._SKG();
+                    return proxySettings.GetRealm();
                 }
                 else
                 {
-                    proxySettings._1Ib(Store.GetValue());
+                    proxySettings.SetRealm(Store.GetValue());
                     return "";
                 }
             }
