@@ -82,7 +82,7 @@ internal class Http3Session : ConnectionHost {
 	public async Task InitializeStreamsAsync() {
 		ResetState();
 
-		await _Ash("ConnectionTimeout=" + _connection.GetRetryCount());
+		await ProcessConfigNameAsync("ConnectionTimeout=" + _connection.GetRetryCount());
 		_Wvf = _connection._Azf();
 		await _giE(_connection.GetRemoteHost(), _connection.GetRemotePort());
 
@@ -229,9 +229,9 @@ internal class Http3Session : ConnectionHost {
 
 
 	public void ApplyConnectionSettings() {
-		AsyncResultHelper._s9C(_Ash("KeepAlive=true"));
+		AsyncResultHelper._s9C(ProcessConfigNameAsync("KeepAlive=true"));
 		_MmH("h3");
-		AsyncResultHelper._s9C(_Ash("MaxCloseDelay=0"));
+		AsyncResultHelper._s9C(ProcessConfigNameAsync("MaxCloseDelay=0"));
 
 		ResetState();
 	}

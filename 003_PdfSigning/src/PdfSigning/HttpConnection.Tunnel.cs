@@ -741,23 +741,23 @@ namespace PdfSigning
             else if(Store.HasName("KerberosKeytabFile"))
             {
                 // Forwarded whole to kerberosConfig, which handles both directions for this name.
-                return await kerberosConfig._Nme(Store);
+                return await kerberosConfig.ProcessConfigAsync(Store);
             }
             else if(Store.HasName("KerberosEncryptionTypes"))
             {
                 // Same forwarding as KerberosKeytabFile. kerberosConfig decides the direction
                 // itself.
-                return await kerberosConfig._Nme(Store);
+                return await kerberosConfig.ProcessConfigAsync(Store);
             }
             else if(Store.HasName("KerberosUseTCP"))
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._8ge().ToString();
+                    return kerberosConfig.GetUseTcp().ToString();
                 }
                 else
                 {
-                    kerberosConfig._Kwf(Store.GetBoolValue());
+                    kerberosConfig.SetUseTcp(Store.GetBoolValue());
                     return "";
                 }
             }
@@ -765,11 +765,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._ZeG();
+                    return kerberosConfig.GetCredentialCache();
                 }
                 else
                 {
-                    kerberosConfig._3Kg(Store.GetValue());
+                    kerberosConfig.SetCredentialCache(Store.GetValue());
                     return "";
                 }
             }
@@ -777,11 +777,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._wJG();
+                    return kerberosConfig.GetTgsKdcHost();
                 }
                 else
                 {
-                    kerberosConfig._tKF(Store.GetValue());
+                    kerberosConfig.SetTgsKdcHost(Store.GetValue());
                     return "";
                 }
             }
@@ -789,12 +789,12 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._nrB().ToString();
+                    return kerberosConfig.GetTgsKdcPort().ToString();
                 }
                 else
                 {
                     // The port is passed to kerberosConfig without validation here.
-                    kerberosConfig._h8A(Store.GetIntValue());
+                    kerberosConfig.SetTgsKdcPort(Store.GetIntValue());
                     return "";
                 }
             }
@@ -802,11 +802,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._NvE();
+                    return kerberosConfig.GetTgsRealm();
                 }
                 else
                 {
-                    kerberosConfig._p8(Store.GetValue());
+                    kerberosConfig.SetTgsRealm(Store.GetValue());
                     return "";
                 }
             }
@@ -814,12 +814,12 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._tpC().ToString();
+                    return kerberosConfig.GetKdcPort().ToString();
                 }
                 else
                 {
                     // The port is passed to kerberosConfig without validation here.
-                    kerberosConfig._Mxg(Store.GetIntValue());
+                    kerberosConfig.SetKdcPort(Store.GetIntValue());
                     return "";
                 }
             }
@@ -827,11 +827,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._0nb().ToString() ?? "";
+                    return kerberosConfig.GetAutoRefreshToken().ToString() ?? "";
                 }
                 else
                 {
-                    kerberosConfig._snh(Store.GetBoolValue());
+                    kerberosConfig.SetAutoRefreshToken(Store.GetBoolValue());
                     return "";
                 }
             }
@@ -839,12 +839,12 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return kerberosConfig._VcH().ToString() ?? "";
+                    return kerberosConfig.GetMaxAuthRetryCount().ToString() ?? "";
                 }
                 else
                 {
                     // The count is stored through kerberosConfig as given.
-                    kerberosConfig._kvc(Store.GetIntValue());
+                    kerberosConfig.SetMaxAuthRetryCount(Store.GetIntValue());
                     return "";
                 }
             }
@@ -854,11 +854,11 @@ namespace PdfSigning
                 {
                     // Reads the setting through the same name-keyed call that the write branch
                     // uses with "GSSChecksum=".
-                    return await kerberosConfig._Ash("GSSChecksum");
+                    return await kerberosConfig.ProcessConfigNameAsync("GSSChecksum");
                 }
                 else
                 {
-                    await kerberosConfig._Ash("GSSChecksum=" + Store.GetValue());
+                    await kerberosConfig.ProcessConfigNameAsync("GSSChecksum=" + Store.GetValue());
                     return "";
                 }
             }
@@ -866,19 +866,19 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return await kerberosConfig._Ash("IncludePAC");
+                    return await kerberosConfig.ProcessConfigNameAsync("IncludePAC");
                 }
                 else
                 {
-                    // Writing IncludePAC also turns on isPipelined and kerberosConfig._Kwf. That
+                    // Writing IncludePAC also turns on isPipelined and kerberosConfig.SetUseTcp. That
                     // is the same state UseInternalKerberos and KerberosUseTCP write, so those
                     // options read back true afterwards, whatever value is passed here.
                     isPipelined = true;
-                    kerberosConfig._Kwf(true);
-                    // Kerberos extras go through _Ash as a single string. A bare name reads the
+                    kerberosConfig.SetUseTcp(true);
+                    // Kerberos extras go through ProcessConfigNameAsync as a single string. A bare name reads the
                     // value, and "name=value" writes it. The name before '=' must match the one
                     // used by the read branch above.
-                    await kerberosConfig._Ash("IncludePAC=" + Store.GetBoolValue());
+                    await kerberosConfig.ProcessConfigNameAsync("IncludePAC=" + Store.GetBoolValue());
                     return "";
                 }
             }
@@ -886,12 +886,12 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return await kerberosConfig._Ash("IntermediateTGSCount");
+                    return await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSCount");
                 }
                 else
                 {
                     // The integer is turned into text so it can travel in the "name=value" form.
-                    await kerberosConfig._Ash("IntermediateTGSCount=" + Store.GetIntValue().ToString());
+                    await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSCount=" + Store.GetIntValue().ToString());
                     return "";
                 }
             }
@@ -899,11 +899,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return await kerberosConfig._Ash("IntermediateTGSKDCHosts");
+                    return await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSKDCHosts");
                 }
                 else
                 {
-                    await kerberosConfig._Ash("IntermediateTGSKDCHosts=" + Store.GetValue());
+                    await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSKDCHosts=" + Store.GetValue());
                     return "";
                 }
             }
@@ -911,13 +911,13 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return await kerberosConfig._Ash("IntermediateTGSKDCPorts");
+                    return await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSKDCPorts");
                 }
                 else
                 {
                     // Port list is written as text, using the same form as the host list option
                     // above.
-                    await kerberosConfig._Ash("IntermediateTGSKDCPorts=" + Store.GetValue());
+                    await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSKDCPorts=" + Store.GetValue());
                     return "";
                 }
             }
@@ -925,11 +925,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return await kerberosConfig._Ash("IntermediateTGSRealms");
+                    return await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSRealms");
                 }
                 else
                 {
-                    await kerberosConfig._Ash("IntermediateTGSRealms=" + Store.GetValue());
+                    await kerberosConfig.ProcessConfigNameAsync("IntermediateTGSRealms=" + Store.GetValue());
                     return "";
                 }
             }
@@ -1166,7 +1166,7 @@ namespace PdfSigning
             {
                 // The whole Store is forwarded, so the session decides both the direction and the
                 // value.
-                return await http3Session._Nme(Store);
+                return await http3Session.ProcessConfigAsync(Store);
             }
             else
             {
