@@ -872,11 +872,11 @@ internal partial class CertificateBuilder  {
 			// Rounds the private blob length up to the next multiple of BrainpoolP384CurveId,
 			// because CBC here uses no padding. The filler bytes are the leading bytes of a SHA-1
 			// hash of the blob itself.
-			int padding = (privateBlob._DnD() + BrainpoolP384CurveId - 1) / BrainpoolP384CurveId * BrainpoolP384CurveId - privateBlob._DnD();
+			int padding = (privateBlob.GetDataLength() + BrainpoolP384CurveId - 1) / BrainpoolP384CurveId * BrainpoolP384CurveId - privateBlob.GetDataLength();
 			if (padding > 0) {
 				try {
 					byte[] hash = CryptoEngine.ComputeHash("SHA1", privateBlob._fWE());
-					privateBlob._ZOF(hash, 0, padding);
+					privateBlob.WriteRange(hash, 0, padding);
 				} catch (System.Exception ex) {
 					throw new PdfException(283, PdfException._3xf(ex));
 				}
@@ -898,7 +898,7 @@ internal partial class CertificateBuilder  {
 			macData._Uuf(privateBlob._fWE());
 			CryptoEngine hmac = new CryptoEngine();
 			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey._UDD()));
-			hmac.UpdateHmacRange(macData._fWE(), 0, macData._DnD(), true);
+			hmac.UpdateHmacRange(macData._fWE(), 0, macData.GetDataLength(), true);
 			mac = StringUtil._GhE(hmac.FinishHmac());
 		} catch (System.Exception ex) {
 			throw new PdfException(283, PdfException._3xf(ex));
@@ -942,7 +942,7 @@ internal partial class CertificateBuilder  {
 
 		DigestWriter publicEncoder = new DigestWriter(null, new object());
 		privateEncoder = new DigestWriter(null, new object());
-		publicEncoder._CBH(publicBlob._fWE(), 0, publicBlob._DnD());
+		publicEncoder._CBH(publicBlob._fWE(), 0, publicBlob.GetDataLength());
 		publicEncoder._EfD(1);
 		// Both blobs are base64-encoded at 64 characters per line. The trailing CRLF is removed
 		// because the header text supplies its own line breaks.
@@ -965,7 +965,7 @@ internal partial class CertificateBuilder  {
 		return StringUtil._kOH(
 		"PuTTY-User-Key-File-2: " + keyType + "\r\nEncryption: " + encryption + "\r\nComment: " +
 		keyComment + "\r\nPublic-Lines: " +
-		((publicBlob._DnD() + 47) / 48).ToString() + "\r\n" +
+		((publicBlob.GetDataLength() + 47) / 48).ToString() + "\r\n" +
 		publicLines + "\r\nPrivate-Lines: " + ((privateData._SuB() + 47) / 48).ToString() + "\r\n" +
 		privateLines + "\r\nPrivate-MAC: " + mac + "\r\n");
 	}

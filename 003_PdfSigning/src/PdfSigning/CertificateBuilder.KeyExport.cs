@@ -413,7 +413,7 @@ internal partial class CertificateBuilder {
 
         // The leading zero placeholder is overwritten with the final blob length once all fields
         // are written.
-        keyBlob._Kag(0, keyBlob._DnD());
+        keyBlob._Kag(0, keyBlob.GetDataLength());
 
         TlsBuffer container = new TlsBuffer();
 
@@ -447,7 +447,7 @@ internal partial class CertificateBuilder {
         container._Uuf(keyData);
 
         // The second header word, written as 0 above, is replaced with the total container length.
-        container._Kag(4, container._DnD());
+        container._Kag(4, container.GetDataLength());
 
         return StringUtil._QnC(StringUtil._awC(container._fWE(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
     }
@@ -742,7 +742,7 @@ internal partial class CertificateBuilder {
             // private section is a whole number of AES blocks. For example, a length of 100 gives
             // 100 % 16 = 4, so 12 bytes 01..0C are added. A length that is already aligned gets a
             // full 16 bytes.
-            int paddingLength = blockSize - privateKey._DnD() % blockSize;
+            int paddingLength = blockSize - privateKey.GetDataLength() % blockSize;
 
             byte[] padding = new byte[paddingLength];
             for (int i = 0; i < paddingLength; i++) {

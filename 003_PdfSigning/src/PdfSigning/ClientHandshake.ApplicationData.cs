@@ -36,8 +36,8 @@ remaining -= chunkSize;
 
 private async Task ProcessAlertAsync(TlsBuffer Reader)
 {
-var level = Reader._c5C();
-var description = Reader._c5C();
+var level = Reader.ReadByte();
+var description = Reader.ReadByte();
 var alertName = TlsConstants.GetAlertName(description);
 if (description == 0)
 {
@@ -96,8 +96,8 @@ readCount += await ReadBytesAsync(pendingAppData, 0, pendingAppData.Length).Conf
 if (readCount < pendingAppData.Length)
 {
 var combined = new TlsBuffer(pendingAppData.Length - readCount + Length);
-combined._ZOF(pendingAppData, readCount, pendingAppData.Length - readCount);
-combined._ZOF(sourceBytes, sourceOffset, Length);
+combined.WriteRange(pendingAppData, readCount, pendingAppData.Length - readCount);
+combined.WriteRange(sourceBytes, sourceOffset, Length);
 pendingAppData = combined.GetRawData();
 return;
 }

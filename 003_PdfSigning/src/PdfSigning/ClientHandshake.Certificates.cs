@@ -13,13 +13,13 @@ namespace PdfSigning
 
             while (hasMoreFragments) {
                 TlsBuffer record = ExtractRecord(fragments, fragmentOffset);
-                if (record == null || record._DnD() == 0)
+                if (record == null || record.GetDataLength() == 0)
                 {
                     hasMoreFragments = false;
                 }
                 else
                 {
-                    fragmentOffset += record._DnD();
+                    fragmentOffset += record.GetDataLength();
                     await SendFinishedAsync(record);
                 }
             }
@@ -63,7 +63,7 @@ namespace PdfSigning
                         // over into this one.
                         certificateIssuer = "";
                         while (nameBytesRead < extensionLength) {
-                            int nameLength = reader._c5C() & 0xff; /* Length of next protocol name */
+                            int nameLength = reader.ReadByte() & 0xff; /* Length of next protocol name */
                             // Names are joined with commas, and empty names are skipped. For
                             // example, "h2" followed by "http/1.1" gives "h2,http/1.1".
                             if (nameLength > 0 && certificateIssuer.Length > 0) certificateIssuer += ",";
@@ -288,8 +288,8 @@ namespace PdfSigning
                     }
                 }
 
-                message.WriteInt24(certificates._DnD());
-                message._ZOF(certificates.GetRawData(), 0, certificates._DnD());
+                message.WriteInt24(certificates.GetDataLength());
+                message.WriteRange(certificates.GetRawData(), 0, certificates.GetDataLength());
                 proxyPassword = clientOptions.GetPublicKeyHash();
             }
             else

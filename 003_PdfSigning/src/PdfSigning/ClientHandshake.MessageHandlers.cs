@@ -147,7 +147,7 @@ namespace PdfSigning
 		{
 			ClientCertificateSet ecParams = ClientCertificateSet.CreateEcdh();
 			int start = reader.GetPosition();
-			byte b = reader._c5C();
+			byte b = reader.ReadByte();
 			bool b2 = b == 3;
 			if (b2)
 			{
@@ -157,7 +157,7 @@ namespace PdfSigning
 				this.RaiseStatus("Selected Group: " + TlsConstants.GetGroupName(group));
 				// The point length is a single byte, masked to 0..255 for the same sign-extension
 				// reason.
-				byte[] point = reader.ReadBytes(reader._c5C() & 255);
+				byte[] point = reader.ReadBytes(reader.ReadByte() & 255);
 				EccKeyExchange eccKeyExchange = (EccKeyExchange)(object)ecParams;
 				eccKeyExchange.SetNamedCurve(group, false);
 				eccKeyExchange.SetPeerValue(point);
@@ -178,10 +178,10 @@ namespace PdfSigning
 				bool flag2 = this.pendingContext.IsTls12();
 				if (flag2)
 				{
-					int num2 = (int)reader._c5C();
+					int num2 = (int)reader.ReadByte();
 					// The first byte alone selects the legacy hash for values 1 to 6; the combined
 					// 16-bit value is consulted only for the 0x08xx PSS schemes.
-					int num3 = num2 << 8 | (int)reader._c5C();
+					int num3 = num2 << 8 | (int)reader.ReadByte();
 					bool flag3 = num2 == 1;
 					if (flag3)
 					{
@@ -275,11 +275,11 @@ namespace PdfSigning
 			}
 			// The certificate type count is one byte, so at most 255 types are read; the types
 			// themselves are not kept.
-			int num = reader._c5C() & 65535;
+			int num = reader.ReadByte() & 65535;
 			int[] array = new int[num];
 			for (int i = 0; i < num; i++)
 			{
-				array[i] = reader._c5C();
+				array[i] = reader.ReadByte();
 			}
 			int num2 = reader.ReadInt16();
 			// The authority list is read only to advance past it.

@@ -291,7 +291,7 @@ namespace PdfSigning
           // Length of the retry message being replaced: the buffer's declared length plus 4 header
           // bytes plus 1, subtracted from everything buffered so far, gives the end of the
           // messages before it. Only that prefix is hashed.
-          var num6 = array2.Length - (Message._DnD() - 4 - 1);
+          var num6 = array2.Length - (Message.GetDataLength() - 4 - 1);
           // The transcript before the retry request is collapsed into a single hash, which then
           // stands in for those messages.
           var array3 = this.pendingContext.ComputeVerifyHash(this.handshakeMessages.GetBytes(0, num6));
@@ -302,7 +302,7 @@ namespace PdfSigning
           this.handshakeMessages._Lhc(new byte[2]);
           this.handshakeMessages._EMc(array3.Length);
           this.handshakeMessages._Lhc(array3);
-          this.handshakeMessages._ZOF(array2, num6, array2.Length - num6);
+          this.handshakeMessages.WriteRange(array2, num6, array2.Length - num6);
           await this.SendSessionTicketAsync();
         }
         else
@@ -344,10 +344,10 @@ namespace PdfSigning
       this.WriteHexDump("ServerRandom", this.pendingContext.MasterSecret);
       remainingLength -= PrintableMinimum;
       this.pendingContext.ProtocolVersion = num;
-      var array = Message.ReadBytes(Message._c5C());
+      var array = Message.ReadBytes(Message.ReadByte());
       remainingLength -= array.Length + 1;
       var num2 = Message.ReadInt16() & 0xFFFF;
-      var value = Message._c5C();
+      var value = Message.ReadByte();
       remainingLength -= 3;
       this.pendingContext.SessionId = array;
       this.pendingContext.PrimaryHashContext.SetCipherSuite(num2);

@@ -290,7 +290,7 @@ namespace PdfSigning {
                     int leftover = leftoverBytes != null ? leftoverBytes.Length : 0;
                     record = new TlsBuffer(leftover+count);
                     if (leftover>0) record._Lhc(leftoverBytes);
-                    record._ZOF(data, offset, count);
+                    record.WriteRange(data, offset, count);
                 }
 
                 try {
@@ -364,10 +364,10 @@ namespace PdfSigning {
             
             // In this state the record is passed through raw, with no parsing or decryption.
             if (handshakeState == ChangeCipherSpecContentType) {
-                await ReadBytesAsync(record.GetRawData(), 0, record._DnD());
+                await ReadBytesAsync(record.GetRawData(), 0, record.GetDataLength());
                 return;
             }
-            contentType = record._bjD(0);
+            contentType = record.GetByte(0);
             
             if (activeContext != null) {
                 // Records are decrypted only when the read context is active. When useServerKeys
@@ -402,10 +402,10 @@ namespace PdfSigning {
                 } else {
                     // This reads the content type, skips the version and reads the body length, in
                     // header order.
-                    contentType = record._c5C(); record.ReadInt16(); length = record.ReadInt16();
+                    contentType = record.ReadByte(); record.ReadInt16(); length = record.ReadInt16();
                 }
                 
-                if (resumeSession) TraceRecord(record, recordCopy._DnD()>0 ? recordCopy : null, false);
+                if (resumeSession) TraceRecord(record, recordCopy.GetDataLength()>0 ? recordCopy : null, false);
                 
                 switch (contentType) {
                 case 0x16: await ProcessEncryptedRecordAsync(record, length); break;    // Handshake Protocol

@@ -34,7 +34,7 @@ TlsBuffer msgbuffer = new TlsBuffer();
 
 
 if (padLength > 0){
-msgbuffer._8BA((byte)(padLength)); //write pad length.
+msgbuffer.AppendByte((byte)(padLength)); //write pad length.
 SetFlags(GetFlags()|0x8);
 }
 
@@ -57,7 +57,7 @@ int dataLength = GetPayloadLength();
 
 
 if (((GetFlags()& 0x8) == 0x8)){
-padLength = msgbuffer._c5C()&0xFF;
+padLength = msgbuffer.ReadByte()&0xFF;
 dataLength = dataLength - 1 - padLength; //substract pad length from actual data length.
 
 if (GetPadLength() >= GetPayloadLength()){ throw new PdfException(1,"PROTOCOL_ERROR: Receive Data Frame with PadLength " + GetPadLength() + " more than dataLen " + dataLength + ".");}

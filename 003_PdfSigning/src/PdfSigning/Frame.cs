@@ -72,7 +72,7 @@ namespace PdfSigning
         {
             PacketBuffer buffer = new PacketBuffer();
             Write(buffer);
-            return buffer._DnD();
+            return buffer.GetDataLength();
         }
 
         public static Frame Create(int type)
@@ -167,7 +167,7 @@ namespace PdfSigning
             PacketBuffer buffer = new PacketBuffer(data);
             while (buffer.GetRemaining() > 0)
             {
-                int type = (int)buffer._c5C();
+                int type = (int)buffer.ReadByte();
                 Frame frame = Create(type);
                 frame.Read(buffer);
                 frames.Add(frame);

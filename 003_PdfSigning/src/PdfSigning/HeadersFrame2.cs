@@ -123,12 +123,12 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 if (((GetFlags() & 0x8) == 0x8)){
-padLength = msgbuffer._c5C()&0xFF;
+padLength = msgbuffer.ReadByte()&0xFF;
 if (padLength >= GetPayloadLength()){ throw new PdfException(1,"PROTOCOL_ERROR: Received HeadersFrame has padLength greater than dataLength");}
 }
 if (HasPriority()){
 streamDependency = msgbuffer.ReadInt32();
-weight = msgbuffer._c5C()&0xFF;
+weight = msgbuffer.ReadByte()&0xFF;
 }
 
 byte[] headerBlock = msgbuffer._iQg();
@@ -175,14 +175,14 @@ return bytes._2l();
 
 public static int DecodeInteger(TlsBuffer buffer,int prefixBits){
 int maxCanEncode = (1 << prefixBits) - 1; /* 2^prefixBits -1 */
-int number = ((buffer._c5C()&0xFF)) & maxCanEncode;
+int number = ((buffer.ReadByte()&0xFF)) & maxCanEncode;
 
 if (number < maxCanEncode){ return number; }
 else{ //overflow
 int m=0;
 int octet;
 do{
-octet = (buffer._c5C()&0xFF);
+octet = (buffer.ReadByte()&0xFF);
 long increment = ((long)(octet & 127)) << m;
 if (m > 28 || number + increment > int.MaxValue){ throw new PdfException(1,"COMPRESSION_ERROR: HPACK integer exceeds the supported range."); }
 number = (int)(number + increment);
@@ -237,8 +237,8 @@ staticindex[0] |= HpackIncrementalIndexFlag;
 }
 msgbuffer._Lhc(staticindex);
 }else{
-if (isConnectionSpecific){ msgbuffer._8BA(0); //literal without indexing, new name.
-}else{ msgbuffer._8BA(HpackIncrementalIndexFlag); }
+if (isConnectionSpecific){ msgbuffer.AppendByte(0); //literal without indexing, new name.
+}else{ msgbuffer.AppendByte(HpackIncrementalIndexFlag); }
 
 if (useHuffman){
 byte[] nameencoded = Huffman.Encode(name);
@@ -247,7 +247,7 @@ int nameLength = nameencoded.Length;
 byte[] nameLengthPrefix = EncodeInteger(nameLength,7);
 nameLengthPrefix[0] |= 0x80;
 msgbuffer._Lhc(nameLengthPrefix);
-msgbuffer._ZOF(nameencoded,0,nameLength);
+msgbuffer.WriteRange(nameencoded,0,nameLength);
 
 }else{ //plain string
 
@@ -265,7 +265,7 @@ int valueLength = valueEncoded.Length;
 byte[] valueLengthPrefix = EncodeInteger(valueLength,7);
 valueLengthPrefix[0] |= 0x80;
 msgbuffer._Lhc(valueLengthPrefix);
-msgbuffer._ZOF(valueEncoded,0,valueLength);
+msgbuffer.WriteRange(valueEncoded,0,valueLength);
 
 }else{
 byte[] valueLengthPrefix = EncodeInteger(value.Length,7);
@@ -292,7 +292,7 @@ return msgbuffer._fWE();
 
 
 private static string DecodeString(TlsBuffer buffer){
-bool isHuffman = (((buffer._bjD((int)buffer.GetPosition())) & 0x80) == 0x80);
+bool isHuffman = (((buffer.GetByte((int)buffer.GetPosition())) & 0x80) == 0x80);
 int length = DecodeInteger(buffer,7);
 if (isHuffman){ //HUFFMAN DECODING
 return Huffman.Decode(buffer.ReadBytes(length));
@@ -323,7 +323,7 @@ int index = 0;
 string name = "";
 string value = "";
 
-int firstOctet = msgbuffer._bjD((int)msgbuffer.GetPosition());
+int firstOctet = msgbuffer.GetByte((int)msgbuffer.GetPosition());
 
 
 
@@ -336,7 +336,7 @@ if (firstOctet != 0x40){
 index = DecodeInteger(msgbuffer,6);
 name = table.GetEntry(index).GetName(); /* Name */
 }else{ //name string length = 0
-msgbuffer._c5C();
+msgbuffer.ReadByte();
 name = DecodeString(msgbuffer);
 }
 value = DecodeString(msgbuffer);
@@ -347,7 +347,7 @@ if (firstOctet != 0x10){
 index = DecodeInteger(msgbuffer,4);
 name = table.GetEntry(index).GetName(); /* Name */
 }else{ //name string length = 0
-msgbuffer._c5C();
+msgbuffer.ReadByte();
 name = DecodeString(msgbuffer);
 }
 value = DecodeString(msgbuffer);
@@ -357,7 +357,7 @@ if (firstOctet != 0x0){
 index = DecodeInteger(msgbuffer,4);
 name = table.GetEntry(index).GetName(); /* Name */
 }else{ //name string length = 0
-msgbuffer._c5C();
+msgbuffer.ReadByte();
 name = DecodeString(msgbuffer);
 }
 value = DecodeString(msgbuffer);

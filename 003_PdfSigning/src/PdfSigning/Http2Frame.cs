@@ -186,11 +186,11 @@ payload = value;
 public virtual byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
 msgbuffer.WriteInt24(0);
-msgbuffer._8BA((byte)(frameType));
-msgbuffer._8BA((byte)(flags));
+msgbuffer.AppendByte((byte)(frameType));
+msgbuffer.AppendByte((byte)(flags));
 msgbuffer._3mg(streamId);
 if (payload != null) { msgbuffer._Lhc(payload); }
-msgbuffer._Fdg(0,(payload == null) ? 0 : payload.Length);
+msgbuffer.SetInt24(0,(payload == null) ? 0 : payload.Length);
 return msgbuffer._fWE();
 }
 
@@ -206,8 +206,8 @@ payloadLength = msgbuffer._2YG();
 
 
 
-frameType = msgbuffer._c5C()&0xFF;
-flags = msgbuffer._c5C()&0xFF;
+frameType = msgbuffer.ReadByte()&0xFF;
+flags = msgbuffer.ReadByte()&0xFF;
 streamId = msgbuffer.ReadInt32();
 
 

@@ -170,8 +170,8 @@ internal class Http3Session : ConnectionHost {
 		// Encoding can also produce encoder-stream instructions; they are sent before the HEADERS
 		// frame that depends on them.
 		_qpack.EncodeFieldSection(b, g, f);
-		if (g._DnD() > 0) {
-			await _UB(_ourEncoderStreamId, g._fWE(), 0, g._DnD());
+		if (g.GetDataLength() > 0) {
+			await _UB(_ourEncoderStreamId, g._fWE(), 0, g.GetDataLength());
 		}
 
 		HeadersFrame e = new HeadersFrame();
@@ -179,7 +179,7 @@ internal class Http3Session : ConnectionHost {
 		LogMessage(3, "==> stream id: " + a + ", frame: " + e, "Frame");
 		PacketBuffer d = new PacketBuffer();
 		e.WriteTo(d);
-		await _LTh(a, d._fWE(), 0, d._DnD(), c);
+		await _LTh(a, d._fWE(), 0, d.GetDataLength(), c);
 	}
 
 	public async Task SendBodyAsync(long a, ByteStream b, bool c) {
@@ -333,7 +333,7 @@ internal class Http3Session : ConnectionHost {
 			return true;
 		} else {
 			PacketBuffer c = (PacketBuffer)CoreUtilities.SyncGet(_streamBuffers, a);
-			if (c != null && c._DnD() > 0) {
+			if (c != null && c.GetDataLength() > 0) {
 				return false;
 			} else if (b.HasReceivedFin()) {
 				return true;
@@ -371,7 +371,7 @@ internal class Http3Session : ConnectionHost {
 			sb.Append("Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")\r\n==> " + g);
 		}
 		
-		await _LTh(a, e._fWE(), 0, e._DnD(), d);
+		await _LTh(a, e._fWE(), 0, e.GetDataLength(), d);
 		LogMessage(3, sb.ToString(), "Info");
 	}
 
@@ -382,7 +382,7 @@ internal class Http3Session : ConnectionHost {
 		}
 
 		b.WriteTo(e);
-		await _LTh(a, e._fWE(), 0, e._DnD(), d);
+		await _LTh(a, e._fWE(), 0, e.GetDataLength(), d);
 		LogMessage(3, "Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")", "Info");
 		LogMessage(3, "==> " + b, "Frame");
 	}
@@ -405,8 +405,8 @@ internal class Http3Session : ConnectionHost {
 				// Decoder-stream instructions produced while decoding must be sent on our decoder
 				// stream so the peer can release or advance its dynamic table.
 				_qpack.DecodeFieldSection(((HeadersFrame)b).GetData(), c, a, d);
-				if (d._DnD() > 0) {
-					await _fXD(_ourDecoderStreamId, d._fWE(), 0, d._DnD(), false);
+				if (d.GetDataLength() > 0) {
+					await _fXD(_ourDecoderStreamId, d._fWE(), 0, d.GetDataLength(), false);
 				}
 
 				// Each header is dispatched as its own name/value pair, with ":status" first,
@@ -437,8 +437,8 @@ internal class Http3Session : ConnectionHost {
 				_pushHeaders.Clear();
 				PacketBuffer j = new PacketBuffer();
 				_qpack.DecodeFieldSection(((PushPromiseFrame2)b).GetEncodedFieldSection(), _pushHeaders, a, j);
-				if (j._DnD() > 0) {
-					await _fXD(_ourDecoderStreamId, j._fWE(), 0, j._DnD(), false);
+				if (j.GetDataLength() > 0) {
+					await _fXD(_ourDecoderStreamId, j._fWE(), 0, j.GetDataLength(), false);
 				}
 				break;
 		}
@@ -490,20 +490,20 @@ internal class Http3Session : ConnectionHost {
 			// Bytes left unread from an earlier chunk stay in the buffer, and the new data is
 			// appended after them, so a frame split across chunks can be parsed once it is
 			// complete.
-			e._EgB(e._DnD());
+			e._EgB(e.GetDataLength());
 
-			e._ZOF(b, c, d);
+			e.WriteRange(b, c, d);
 
-			if (e._DnD() == 0) {
+			if (e.GetDataLength() == 0) {
 				return;
 			}
 
-			e._52();
+			e.ResetPosition();
 			if (a == _peerEncoderStreamId) {
 				PacketBuffer i = new PacketBuffer();
 				_qpack.ProcessEncoderInstructions(e, i);
-				if (i._DnD() > 0) {
-					await _fXD(_ourDecoderStreamId, i._fWE(), 0, i._DnD(), false);
+				if (i.GetDataLength() > 0) {
+					await _fXD(_ourDecoderStreamId, i._fWE(), 0, i.GetDataLength(), false);
 				}
 
 			} else if (a == _peerDecoderStreamId) {

@@ -11,7 +11,7 @@ namespace PdfSigning
         {
             SequenceNumber = buffer.ReadVarInt();
             RetirePriorTo = buffer.ReadVarInt();
-            int length = buffer._c5C() & 255;
+            int length = buffer.ReadByte() & 255;
             ConnectionId = buffer.ReadBytes(length);
             StatelessResetToken = buffer.ReadBytes(16);
         }

@@ -39,7 +39,7 @@ namespace PdfSigning
         {
             if (value >= 0 && value <= 63)
             {
-                _8BA((byte)value);
+                AppendByte((byte)value);
                 return;
             }
             if (value >= 0 && value <= 16383)
@@ -100,7 +100,7 @@ namespace PdfSigning
 
         public long ReadVarIntEncoded(int[] encodedLength)
         {
-            long value = (long)(_c5C() & 255);
+            long value = (long)(ReadByte() & 255);
             int length = 1 << (((int)value & 192) >> 6);
             value &= 63L;
             if (encodedLength != null && encodedLength.Length != 0)
@@ -113,7 +113,7 @@ namespace PdfSigning
             }
             if (length == 2)
             {
-                return value << 8 | (long)(_c5C() & 255);
+                return value << 8 | (long)(ReadByte() & 255);
             }
             if (length == 4)
             {

@@ -25,7 +25,7 @@ namespace PdfSigning
         {
             int start = buffer.GetPosition();
             int position = start;
-            while (position < buffer._DnD() && buffer._bjD(position) == 0)
+            while (position < buffer.GetDataLength() && buffer.GetByte(position) == 0)
             {
                 position++;
             }

@@ -25,7 +25,7 @@ public override byte[] Serialize(){/* Return DATA needed write to the backing St
 TlsBuffer msgbuffer = new TlsBuffer();
 
 msgbuffer._3mg(streamDependency); /* Resource Dependency */
-msgbuffer._8BA((byte)(weight)); /* weight */
+msgbuffer.AppendByte((byte)(weight)); /* weight */
 
 
 SetFrameType(0x2);
@@ -47,7 +47,7 @@ base.Deserialize(frame);/* Fill out the generic frame as specified from the back
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
 streamDependency = msgbuffer.ReadInt32();
-weight = msgbuffer._c5C()&0xFF;
+weight = msgbuffer.ReadByte()&0xFF;
 }
 
 }

@@ -83,7 +83,7 @@ TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 int dataLength = GetPayloadLength();
 
 if (((GetFlags() & 0x8) == 0x8)){
-padLength = msgbuffer._c5C()&0xFF;
+padLength = msgbuffer.ReadByte()&0xFF;
 dataLength = dataLength - 1 - padLength; //exclude pad length field and padding.
 }
 if (dataLength < 4){ throw new PdfException(1,"PROTOCOL_ERROR: Received PushPromiseFrame has padLength greater than dataLength");}
