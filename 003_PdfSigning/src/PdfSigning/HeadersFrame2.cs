@@ -98,7 +98,7 @@ if (HasPriority()){
 msgbuffer._3mg(streamDependency);
 msgbuffer._EMc(weight);
 }
-msgbuffer._Lhc(EncodeHeaders(useHuffman,session._7aB,session._xuh()._DZ(),session._xuh()._EHg()));
+msgbuffer._Lhc(EncodeHeaders(useHuffman,session.requestHeaders,session.GetSession().GetEncodeTable(),session.GetSession().GetConnectionOptions()));
 
 
 if (padLength > 0){ msgbuffer._Lhc(new byte[padLength]); } //write trailing padding.
@@ -312,7 +312,7 @@ return StringUtil._HTd(buffer.ReadBytes(length));
 
 public static Utilities.ByteArrayList DecodeHeaders(byte[] data,int offset,int length,Http2Session session){/* return an ordered list */
 
-HeaderTable table = session._xuh()._5AH();
+HeaderTable table = session.GetSession().GetDecodeTable();
 Utilities.ByteArrayList msghead = new Utilities.ByteArrayList();
 
 
@@ -341,7 +341,7 @@ name = DecodeString(msgbuffer);
 }
 value = DecodeString(msgbuffer);
 table.AddEntry(name,value);
-table.EvictTo(session._xuh()._dTf()); /* Set the default table size, no update ,one way update */
+table.EvictTo(session.GetSession().GetHeaderTableSize()); /* Set the default table size, no update ,one way update */
 }else if ((firstOctet & 0x30) == 0x10){ //literal header field never indexed
 if (firstOctet != 0x10){
 index = DecodeInteger(msgbuffer,4);
@@ -364,9 +364,9 @@ value = DecodeString(msgbuffer);
 //no update to index table
 }else if ((firstOctet & 0x20) == 0x20){
 int tableSize = DecodeInteger(msgbuffer,5);
-session._xuh()._voF(tableSize);
+session.GetSession().SetHeaderTableSize(tableSize);
 table.EvictTo(tableSize); //not actual setting, still only one.
-session._xuh()._fqc("HTTP/2 Headers frame received. SETTINGS_HEADER_TABLE_SIZE : " + tableSize  + ".","Info");
+session.GetSession().LogMessage("HTTP/2 Headers frame received. SETTINGS_HEADER_TABLE_SIZE : " + tableSize  + ".","Info");
 continue;
 }
 

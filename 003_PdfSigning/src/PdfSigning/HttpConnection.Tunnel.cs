@@ -596,7 +596,7 @@ namespace PdfSigning
                     // The new size is pushed to connectionMonitor straight away, so the field and
                     // the monitor stay equal. Updating only the field would leave the monitor on
                     // the old size.
-                    connectionMonitor._9hb(bufferSize);
+                    connectionMonitor.SetBufferSize(bufferSize);
                     return "";
                 }
             }
@@ -718,11 +718,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // Returned as connectionMonitor gives it, with no conversion.
-                    return connectionMonitor._EHg();
+                    return connectionMonitor.GetConnectionOptions();
                 }
                 else
                 {
-                    connectionMonitor._cte(Store.GetValue());
+                    connectionMonitor.SetConnectionOptions(Store.GetValue());
                     return "";
                 }
             }
@@ -1049,11 +1049,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // Window size is held by connectionMonitor, so reads and writes both go there.
-                    return connectionMonitor._liC().ToString();
+                    return connectionMonitor.GetInitialWindowSize().ToString();
                 }
                 else
                 {
-                    connectionMonitor._0EB(Store.GetIntValue());
+                    connectionMonitor.SetInitialWindowSize(Store.GetIntValue());
                     return "";
                 }
             }
@@ -1074,11 +1074,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // Interval is held by connectionMonitor, not by this class.
-                    return connectionMonitor._QKB().ToString();
+                    return connectionMonitor.GetKeepaliveInterval().ToString();
                 }
                 else
                 {
-                    connectionMonitor._4rG(Store.GetIntValue());
+                    connectionMonitor.SetKeepaliveInterval(Store.GetIntValue());
                     return "";
                 }
             }
