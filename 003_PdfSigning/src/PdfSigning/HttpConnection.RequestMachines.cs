@@ -299,10 +299,10 @@ namespace PdfSigning {
                                 // decoded length when a transfer decoder is active, while num
                                 // keeps the raw count for bytesReceived.
                                 chunkLength = by.Length;
-                                if (connection.parserState._KcB() != null) {
-                                    connection.parserState._ePf(by, 0, by.Length);
+                                if (connection.parserState.GetEncoding() != null) {
+                                    connection.parserState.TryDecodeChunk(by, 0, by.Length);
                                     by = connection.parserState._Frg();
-                                    chunkLength = connection.parserState._5Uf();
+                                    chunkLength = connection.parserState.GetOutputLength();
                                     if (!connection.enabled && by.Length != chunkLength) {
                                         by = connection.parserState._iIC();
                                     }
@@ -315,7 +315,7 @@ namespace PdfSigning {
                                 // and otherwise raw bytes. For example, a 100-byte chunk that
                                 // decodes to 80 bytes adds 100 to bytesReceived and 80 to
                                 // totalBytes.
-                                connection.totalBytes = connection.totalBytes + ((connection.parserState._KcB() != null && chunkLength > 0) ? chunkLength : num);
+                                connection.totalBytes = connection.totalBytes + ((connection.parserState.GetEncoding() != null && chunkLength > 0) ? chunkLength : num);
                                 if (connection.connectionState == 1) {
                                     int count = chunkLength;
                                     // The in-memory copy is capped at the remaining declared
@@ -325,7 +325,7 @@ namespace PdfSigning {
                                         count = System.Math.Min(count, (int)(connection.contentLength - connection.bodyBuffer2._PBD()));
                                     }
                                     if (count > 0) {
-                                        connection.bodyBuffer2._yUb(by, 0, count);
+                                        connection.bodyBuffer2.Write(by, 0, count);
                                     }
                                     if (connection.enabled) {
                                         connection.responseCode = chunkLength;

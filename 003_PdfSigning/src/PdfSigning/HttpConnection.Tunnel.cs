@@ -999,11 +999,11 @@ namespace PdfSigning
                 if(Store.IsBareKey())
                 {
                     // The value lives in parserState, not in a field of this class.
-                    return parserState._zcG().ToString();
+                    return parserState.GetDecompressing().ToString();
                 }
                 else
                 {
-                    parserState._tyh(Store.GetBoolValue());
+                    parserState.SetDecompressing(Store.GetBoolValue());
                     return "";
                 }
             }
@@ -1011,11 +1011,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return parserState._uyE().ToString();
+                    return parserState.IsGzipEnabled().ToString();
                 }
                 else
                 {
-                    parserState._9iH(Store.GetBoolValue());
+                    parserState.SetGzipEnabled(Store.GetBoolValue());
                     return "";
                 }
             }
