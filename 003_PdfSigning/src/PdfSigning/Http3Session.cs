@@ -48,7 +48,7 @@ internal class Http3Session : ConnectionHost {
 	private Hashtable _requestStreams = new Hashtable();
 
 
-	public Http3Session(HttpConnection a) : base(null, a._rHc()) {
+	public Http3Session(HttpConnection a) : base(null, a.GetSyncRoot()) {
 		_connection = a;
 
 		ApplyConnectionSettings();
@@ -83,10 +83,10 @@ internal class Http3Session : ConnectionHost {
 		ResetState();
 
 		await ProcessConfigNameAsync("ConnectionTimeout=" + _connection.GetRetryCount());
-		_Wvf = _connection._Azf();
-		await _giE(_connection.GetRemoteHost(), _connection.GetRemotePort());
+		TimeoutCount = _connection._Azf();
+		await ConnectAsync(_connection.GetRemoteHost(), _connection.GetRemotePort());
 
-		_ourControlStreamId = _P4A();
+		_ourControlStreamId = OpenUniStream();
 		ObjectList h = new ObjectList();
 		SettingsFrame2 s = new SettingsFrame2();
 		s.SetQpackMaxTableCapacity(_qpackMaxTableCapacity);
@@ -103,11 +103,11 @@ internal class Http3Session : ConnectionHost {
 		// the frames.
 		await SendFramesAsync(_ourControlStreamId, h, ControlStreamType, false);
 
-		_ourEncoderStreamId = _P4A();
+		_ourEncoderStreamId = OpenUniStream();
 		// The encoder and decoder streams are opened by writing only their one-byte stream type.
 		await _UB(_ourEncoderStreamId, new byte[] { EncoderStreamType }, 0, 1);
 
-		_ourDecoderStreamId = _P4A();
+		_ourDecoderStreamId = OpenUniStream();
 		await _UB(_ourDecoderStreamId, new byte[] { DecoderStreamType }, 0, 1);
 
 		LogMessage(3, "Open Our Encoder Stream(id=" + _ourEncoderStreamId + ")", "Info");
@@ -119,7 +119,7 @@ internal class Http3Session : ConnectionHost {
 	}
 
 	public async Task ShutdownAsync() {
-		await _CzA();
+		await CloseConnectionAsync();
 	}
 
 	public async Task<ObjectList> BuildRequestHeadersAsync(string a, string b, string c) {
@@ -157,7 +157,7 @@ internal class Http3Session : ConnectionHost {
 	}
 
 	public long RegisterRequestStream() {
-		long a = _Wah();
+		long a = OpenBidiStream();
 		CoreUtilities.SyncSet(_requestStreams, a, a);
 
 		return a;
@@ -179,7 +179,7 @@ internal class Http3Session : ConnectionHost {
 		LogMessage(3, "==> stream id: " + a + ", frame: " + e, "Frame");
 		PacketBuffer d = new PacketBuffer();
 		e.WriteTo(d);
-		await _LTh(a, d._fWE(), 0, d.GetDataLength(), c);
+		await WriteStreamAsync(a, d._fWE(), 0, d.GetDataLength(), c);
 	}
 
 	public async Task SendBodyAsync(long a, ByteStream b, bool c) {
@@ -194,7 +194,7 @@ internal class Http3Session : ConnectionHost {
 			// flag. Once a read returns zero, the flag is sent on its own, so every body ends it.
 			while ((d = (await b._GvG(buffer, 0, buffer.Length))) > 0) {
 				if (_connection.GetLogLevel() >= 3) {
-					_connection.LogWarning(StringUtil._HTd(StringUtil._zLH(8, buffer, 0, d, true)), "RequestBody");
+					_connection.LogWarning(StringUtil._HTd(StringUtil.EncodeRangeCased(8, buffer, 0, d, true)), "RequestBody");
 				}
 
 				DataFrame2 f = new DataFrame2();
@@ -203,7 +203,7 @@ internal class Http3Session : ConnectionHost {
 				f.SetData(d == buffer.Length ? buffer : StringUtil._gIh(buffer, 0, d));
 				await SendFrameAsync(a, f, -1, false);
 			}
-			await _LTh(a, new byte[0], 0, 0, true);
+			await WriteStreamAsync(a, new byte[0], 0, 0, true);
 			buffer = null;
 		} catch (Exception ex) {
 			string i = "Failed to send body: " + PdfException._3xf(ex);
@@ -222,7 +222,7 @@ internal class Http3Session : ConnectionHost {
 
 	public async Task CloseRequestStreamAsync(long a) {
 		// Closes the stream with code 0x100, the same value as H3NoError.
-		await _5Vf(a, ((long)0x100));
+		await AbortStreamAsync(a, ((long)0x100));
 		_requestStreams.Remove(a);
 	}
 
@@ -230,7 +230,7 @@ internal class Http3Session : ConnectionHost {
 
 	public void ApplyConnectionSettings() {
 		AsyncResultHelper._s9C(ProcessConfigNameAsync("KeepAlive=true"));
-		_MmH("h3");
+		SetApplicationProtocol("h3");
 		AsyncResultHelper._s9C(ProcessConfigNameAsync("MaxCloseDelay=0"));
 
 		ResetState();
@@ -302,8 +302,8 @@ internal class Http3Session : ConnectionHost {
 			string c = (string)a[b + 1];
 			a.RemoveAt(b + 1);
 			a.RemoveAt(b);
-			a._Uj(":status", 0);
-			a._Uj(c, 1);
+			a.InsertAt(":status", 0);
+			a.InsertAt(c, 1);
 		}
 	}
 
@@ -328,7 +328,7 @@ internal class Http3Session : ConnectionHost {
 	/// as complete, so the caller never waits on it.
 	/// </summary>
 	private bool IsResponseComplete(long a) {
-		QuicStream b = _kiE(a);
+		QuicStream b = FindStream(a);
 		if (b == null) {
 			return true;
 		} else {
@@ -371,7 +371,7 @@ internal class Http3Session : ConnectionHost {
 			sb.Append("Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")\r\n==> " + g);
 		}
 		
-		await _LTh(a, e._fWE(), 0, e.GetDataLength(), d);
+		await WriteStreamAsync(a, e._fWE(), 0, e.GetDataLength(), d);
 		LogMessage(3, sb.ToString(), "Info");
 	}
 
@@ -382,7 +382,7 @@ internal class Http3Session : ConnectionHost {
 		}
 
 		b.WriteTo(e);
-		await _LTh(a, e._fWE(), 0, e.GetDataLength(), d);
+		await WriteStreamAsync(a, e._fWE(), 0, e.GetDataLength(), d);
 		LogMessage(3, "Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")", "Info");
 		LogMessage(3, "==> " + b, "Frame");
 	}
@@ -452,7 +452,7 @@ internal class Http3Session : ConnectionHost {
 				// The first byte of a new peer-initiated unidirectional stream is its stream type;
 				// it is read only when no buffer exists yet, so later chunks of the same stream
 				// are never re-typed.
-				if (_kiE(a).GetStreamType() == 3) {
+				if (FindStream(a).GetStreamType() == 3) {
 					byte f = b[0];
 					if (f == 0) {
 						LogMessage(3, "Peer Control Stream opened(id=" + a + ")", "Info");
@@ -528,7 +528,7 @@ internal class Http3Session : ConnectionHost {
 
 		} catch (Exception ex) {
 			LogMessage(1, "Error: " + PdfException._3xf(ex), "Info");
-			_connection._q7b(ex);
+			_connection.SetLastError(ex);
 		}
 	}
 
@@ -568,7 +568,7 @@ internal class Http3Session : ConnectionHost {
 		// Zero and the no-error code only pass on a status; any other positive code is also raised
 		// to the connection as an exception.
 		if (a > 0 && a != H3NoError) {
-			_connection._q7b(new PdfException(a, b));
+			_connection.SetLastError(new PdfException(a, b));
 		}
 		await _connection.ProcessStatusAsync(a, b);
 	}

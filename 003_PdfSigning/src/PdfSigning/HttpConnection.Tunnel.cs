@@ -1106,11 +1106,11 @@ namespace PdfSigning
                 if (Store.IsBareKey())
                 {
                     // Only reached once the HTTP/3 session exists.
-                    return http3Session._zZC().ToString();
+                    return http3Session.GetVerboseLogging().ToString();
                 }
                 else
                 {
-                    http3Session._zOF(Store.GetBoolValue());
+                    http3Session.SetVerboseLogging(Store.GetBoolValue());
                     return "";
                 }
             }

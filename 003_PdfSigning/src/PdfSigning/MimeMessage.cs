@@ -1242,7 +1242,7 @@ namespace PdfSigning
 				if (!(MessageHeaders.ContainsHeader(topHeaders, "MIME-Version"))) {
 					// Inserted at index 0 so MIME-Version is always the first top-level header,
 					// and only when it is not already there.
-					topHeaders._Uj(new NameWithText("MIME-Version", "1.0"), 0);
+					topHeaders.InsertAt(new NameWithText("MIME-Version", "1.0"), 0);
 				}
 			}
 
