@@ -23,7 +23,7 @@ namespace PdfSigning {
 		public byte[] ReadBytes(int count) {
 			int oc = count;
 
-			buffer._7kE();
+			buffer.ResetLength();
 
 			DoubleLinkedList.ListNode en = chunks.GetHead();
 			while (oc > 0 && en != null) {

@@ -522,14 +522,14 @@ namespace PdfSigning {
 				internal string BuildNtlmMessage(string user, string password, string domain, string scheme, string challenge) {
 						if (certificate == null) {
 								certificate = new NtlmSession(false, ntlmUseSsp, isWindows6Plus);
-								certificate._cDA(IsAllowHandshake());
+								certificate.SetUseNtlmV2(IsAllowHandshake());
 								certificate._XsE(GetClientCertificate());
 						}
 
 						try {
 								certificate._wwf(useLoginPrompt);
 								byte[] challengeBytes = StringUtil._3IA(StringUtil._kOH(challenge));
-								byte[] message = certificate._wre(user, password, hostName, domain, scheme, challengeBytes, GetChannelBinding());
+								byte[] message = certificate.CreateToken(user, password, hostName, domain, scheme, challengeBytes, GetChannelBinding());
 								// A null message from the session is reported as an empty string,
 								// not an error.
 								if (message == null) {
@@ -563,7 +563,7 @@ namespace PdfSigning {
 
 						try {
 								byte[] challengeBytes = StringUtil._3IA(StringUtil._kOH(challenge));
-								return StringUtil._QnC(StringUtil._IkH(certificate._3oG(challengeBytes, offset, flags)));
+								return StringUtil._QnC(StringUtil._IkH(certificate.UnwrapMessage(challengeBytes, offset, flags)));
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException._3xf(ex));
 						}

@@ -207,7 +207,7 @@ namespace PdfSigning
             int totalOut = 0;
             // The output buffer is reset on each call, so GetOutput reflects only the most recent
             // chunk.
-            this.output._7kE();
+            this.output.ResetLength();
             if (this.decompressing)
             {
                 this.inflater.WriteInput(data, offset, count);

@@ -224,9 +224,9 @@ namespace PdfSigning {
 			// The nonce and opaque come from 20 random bytes each and are stored, so a later
 			// ParseAuthorizationHeader can compare them with what the client returns.
 			byte[] nonceBytes = CryptoEngine.GenerateRandomBytes(20);
-			nonce = StringUtil._zEc(nonceBytes);
+			nonce = StringUtil.BytesToBase64(nonceBytes);
 			byte[] opaqueBytes = CryptoEngine.GenerateRandomBytes(20);
-			opaque = StringUtil._zEc(opaqueBytes);
+			opaque = StringUtil.BytesToBase64(opaqueBytes);
 			TextBuilder challenge = new TextBuilder();
 			challenge._R5("Digest ");
 			challenge._VPc("realm=\"%s\",", realmName);

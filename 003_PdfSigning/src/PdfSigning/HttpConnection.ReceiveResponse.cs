@@ -96,7 +96,7 @@ internal partial class HttpConnection : TransferSession
             throw new PdfException(ErrorCookieInvalid, "HTTP protocol error. Cannot parse response code in \"" + this._paG + "\".");
           }
           this.rawRequest = this._paG;
-          this.sendBuffer._7kE();
+          this.sendBuffer.ResetLength();
           this.headers.Clear();
           this.statusCode = 1;
           await this.FlushAsync(true);

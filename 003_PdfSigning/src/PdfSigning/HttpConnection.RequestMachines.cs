@@ -24,20 +24,20 @@ namespace PdfSigning {
                         // fields because the same context must answer the server's challenge in
                         // the second round.
                         ntlmContext = new NtlmSession(false, false, false);
-                        ntlmContext._cDA(connection.IsAllowHandshake());
+                        ntlmContext.SetUseNtlmV2(connection.IsAllowHandshake());
                         ntlmContext._jcd(true);
                         envelope = new XmlStreamParser(null, connection.SyncRoot);
                         envelope.SetBuildDom(true);
                         // An empty challenge array here yields the negotiate message. The same
                         // call with the server's bytes later yields the authenticate message.
-                        string negotiateToken = StringUtil._zEc(ntlmContext._wre("NTLM", connection.contentEncoding, "", connection.password, "", SecurityProviderBase.EmptyBytes, null));
-                        string messageId = StringUtil._kbC();
+                        string negotiateToken = StringUtil.BytesToBase64(ntlmContext.CreateToken("NTLM", connection.contentEncoding, "", connection.password, "", SecurityProviderBase.EmptyBytes, null));
+                        string messageId = StringUtil.NewGuid();
                         // contextId is kept in a field because the follow-up
                         // RequestSecurityTokenResponse must carry the same Context value
                         // ("uuid-<id>-1") as this request, so the server can pair the two rounds.
-                        contextId = StringUtil._kbC();
+                        contextId = StringUtil.NewGuid();
                         string requestXml = string.Concat(new string[]{"<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://www.w3.org/2005/08/addressing\">  <s:Header>    <a:Action s:mustUnderstand=\"1\">http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue</a:Action>    <a:MessageID>urn:uuid:", messageId, "</a:MessageID>    <a:ReplyTo>      <a:Address>http://www.w3.org/2005/08/addressing/anonymous</a:Address>    </a:ReplyTo>    <a:To s:mustUnderstand=\"1\">", connection.GetRequestUrl(), "</a:To>  </s:Header>  <s:Body>    <t:RequestSecurityToken Context=\"uuid-", contextId, "-1\" xmlns:t=\"http://schemas.xmlsoap.org/ws/2005/02/trust\">      <t:TokenType>http://schemas.xmlsoap.org/ws/2005/02/sc/sct</t:TokenType>      <t:RequestType>http://schemas.xmlsoap.org/ws/2005/02/trust/Issue</t:RequestType>      <t:KeySize>256</t:KeySize>      <t:BinaryExchange ValueType=\"http://schemas.xmlsoap.org/ws/2005/02/trust/spnego\" EncodingType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary\">", negotiateToken, "</t:BinaryExchange>    </t:RequestSecurityToken>  </s:Body></s:Envelope>"});
-                        connection.SetRequestBody(connection.CharsetState._iUd(requestXml));
+                        connection.SetRequestBody(connection.CharsetState.GetBytes(requestXml));
                         // The response must be fully read before GetBodyBytes is called in state
                         // 0, since the body is taken from the connection's buffer.
                         currentAwaiter = connection.ReadResponseAsync(2).GetAwaiter();
@@ -53,7 +53,7 @@ namespace PdfSigning {
                     }
                     if (currentState == 0) {
                         currentAwaiter.GetResult();
-                        string challengeXml = connection.CharsetState._Nr(connection.GetBodyBytes());
+                        string challengeXml = connection.CharsetState.GetString(connection.GetBodyBytes());
                         currentAwaiter = envelope.WriteTextAsync(challengeXml).GetAwaiter();
                         if (!currentAwaiter.IsCompleted) {
                             state = 1;
@@ -69,14 +69,14 @@ namespace PdfSigning {
                         // RequestSecurityTokenResponse. Its text is the server challenge that
                         // feeds the second NTLM call.
                         envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponse/BinaryExchange");
-                        byte[] challenge = StringUtil._IZd(envelope._c9g());
-                        string authenticateToken = StringUtil._zEc(ntlmContext._wre("NTLM", connection.contentEncoding, "", connection.password, "", challenge, null));
-                        string responseId = StringUtil._kbC();
+                        byte[] challenge = StringUtil._IZd(envelope.GetNodeText());
+                        string authenticateToken = StringUtil.BytesToBase64(ntlmContext.CreateToken("NTLM", connection.contentEncoding, "", connection.password, "", challenge, null));
+                        string responseId = StringUtil.NewGuid();
                         string responseXml = string.Concat(new string[]{"<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://www.w3.org/2005/08/addressing\">  <s:Header>    <a:Action s:mustUnderstand=\"1\">http://schemas.xmlsoap.org/ws/2005/02/trust/RSTR/Issue</a:Action>    <a:MessageID>urn:uuid:", responseId, "</a:MessageID>    <a:ReplyTo>      <a:Address>http://www.w3.org/2005/08/addressing/anonymous</a:Address>    </a:ReplyTo>    <a:To s:mustUnderstand=\"1\">", connection.GetRequestUrl(), "</a:To>  </s:Header>  <s:Body>    <t:RequestSecurityTokenResponse Context=\"uuid-", contextId, "-1\" xmlns:t=\"http://schemas.xmlsoap.org/ws/2005/02/trust\"  xmlns:u=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">      <t:BinaryExchange ValueType=\"http://schemas.xmlsoap.org/ws/2005/02/trust/spnego\" EncodingType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary\">", authenticateToken, "</t:BinaryExchange>    </t:RequestSecurityTokenResponse>  </s:Body></s:Envelope>"});
                         // This replaces the request body on the same connection before the second
                         // POST. Reusing the connection matters because NTLM authenticates the
                         // connection, not the message.
-                        connection.SetRequestBody(connection.CharsetState._iUd(responseXml));
+                        connection.SetRequestBody(connection.CharsetState.GetBytes(responseXml));
                         currentAwaiter = connection.ReadResponseAsync(2).GetAwaiter();
                         if (!currentAwaiter.IsCompleted) {
                             state = 2;
@@ -88,7 +88,7 @@ namespace PdfSigning {
                     }
                     if (currentState == 2) {
                         currentAwaiter.GetResult();
-                        string tokenXml = connection.CharsetState._Nr(connection.GetBodyBytes());
+                        string tokenXml = connection.CharsetState.GetString(connection.GetBodyBytes());
                         // The parser still holds the first reply's DOM. It is cleared here so the
                         // XPath lookups below run only against the final reply.
                         envelope._1T();
@@ -105,20 +105,20 @@ namespace PdfSigning {
                     // comparing the URL scheme against the HTTPS scheme.
                     bool[] nonce = new bool[]{StringUtil._H5A(connection.urlScheme, connection.httpsScheme)};
                     envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponseCollection/RequestSecurityTokenResponse/RequestedProofToken/EncryptedKey/CipherData/CipherValue");
-                    byte[] conSecret = StringUtil._IZd(envelope._c9g());
+                    byte[] conSecret = StringUtil._IZd(envelope.GetNodeText());
                     // The decoded CipherValue is the encrypted proof key. Only the NTLM context
                     // that completed the handshake can be used to process it, which is why
                     // ntlmContext lives until here.
-                    string spnego = StringUtil._zEc(ntlmContext._3oG(conSecret, 0, nonce));
+                    string spnego = StringUtil.BytesToBase64(ntlmContext.UnwrapMessage(conSecret, 0, nonce));
                     envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponseCollection/RequestSecurityTokenResponse/RequestedSecurityToken/SecurityContextToken");
                     // The first attribute of SecurityContextToken is appended. This relies on the
                     // server emitting that attribute first; a reply with no attributes throws and
                     // faults the task.
                     string wsc = string.Concat(spnego, ";", ((NamespaceAttribute)envelope.GetAttributes()[0]).GetAttributeValue());
                     envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponseCollection/RequestSecurityTokenResponse/RequestedSecurityToken/SecurityContextToken/Identifier");
-                    string c_i = string.Concat(wsc, ";", envelope._c9g());
+                    string c_i = string.Concat(wsc, ";", envelope.GetNodeText());
                     envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponseCollection/RequestSecurityTokenResponse/Lifetime/Expires");
-                    string c_e = string.Concat(c_i, ";", envelope._c9g());
+                    string c_e = string.Concat(c_i, ";", envelope.GetNodeText());
                     // The response element's first attribute is the last field of the token
                     // string. The field order must match whatever consumer splits this string on
                     // ';'.
@@ -170,7 +170,7 @@ namespace PdfSigning {
                         connection.contentType = "";
                         connection.proxyUser = "";
                         connection.statusCode = 0;
-                        connection.sendBuffer._7kE();
+                        connection.sendBuffer.ResetLength();
                         connection.ResetBuffer();
                         taskAwaiter = connection.WriteAuthorizationAsync(true).GetAwaiter();
                         if (!taskAwaiter.IsCompleted) {
@@ -238,7 +238,7 @@ namespace PdfSigning {
                             string user = (string)((Utilities.ByteArrayList)input)[0];
                             string pass = (string)((Utilities.ByteArrayList)input)[1];
                             byte[] credentials = StringUtil._G8c(string.Concat(user, ":", pass));
-                            connection.sendBuffer._LYb(credentials)._wiG(SecurityProviderBase.CrLfBytes);
+                            connection.sendBuffer.Append(credentials)._wiG(SecurityProviderBase.CrLfBytes);
                             if (connection.logLevel >= 3) {
                                 // At high log levels only a placeholder is logged, so the
                                 // credentials never reach the log.

@@ -1265,7 +1265,7 @@ namespace PdfSigning
 
 		private void ApplyPendingHeaders(MimePart part)
 		{
-			string s = CharsetState._Nr(_pendingHeaders);
+			string s = CharsetState.GetString(_pendingHeaders);
 			ObjectList headers = new ObjectList();
 			MessageHeaders.ParseInto(headers, s);
 
