@@ -203,7 +203,7 @@ namespace PdfSigning
 					// The element count goes into the outer digest before the elements' own
 					// digest, so arrays with different counts differ even when their content
 					// hashes match.
-					int ItemCount = ArrayObject._fRD();
+					int ItemCount = ArrayObject.Count2();
 					PdfUtil.WriteInt32Ordered(ItemCount, false, LengthBuffer, 0);
 					ObjectBuffer.UpdateHashRange(LengthBuffer, 0, 4, false);
 					VisitingObjects.Add(CurrentObject);

@@ -695,7 +695,7 @@ internal partial class AnnotationWriter : DocumentBase
                             break;
                         }
                         case NextKidStep:
-                            if (index < kids._fRD())
+                            if (index < kids.Count2())
                             {
                                 if (AwaitLookup(kids._ymF(index, true).GetAwaiter(), 1))
                                 {

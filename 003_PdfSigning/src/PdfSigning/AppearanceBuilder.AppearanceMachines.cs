@@ -468,7 +468,7 @@ namespace PdfSigning
 							case ScanNext:
 								// The count is read again on every pass, so the bound stays
 								// correct after a removal.
-								if (this.index >= this.annots._fRD())
+								if (this.index >= this.annots.Count2())
 								{
 									phase = Finish;
 									break;

@@ -18,7 +18,7 @@ namespace PdfSigning {
             if (kids != null) {
                 // Kids are numbered from 1; each call returns the next number to use, so numbering
                 // runs on across kids.
-                for (int flags = 1, index = 0; index < kids._fRD(); index++) {
+                for (int flags = 1, index = 0; index < kids.Count2(); index++) {
                     PdfObject kid = await kids._ymF(index, false);
                     // Every kid must be of object type 12; any other kid stops the reset with
                     // error 1202.
@@ -54,7 +54,7 @@ namespace PdfSigning {
             items.Clear();
             int count = 1;
             PdfArray fields = GetHandler()._Eyc == null ? null : await GetHandler()._Eyc.GetQuadAsync("Fields", false);
-            for (int i = 0; fields != null && i < fields._fRD(); i++) {
+            for (int i = 0; fields != null && i < fields.Count2(); i++) {
                 PdfObject field = await fields._ymF(i, false);
                 if (PdfObject.IsType(field, 12))
                     count = await InsertItemAsync((Tile)field, null, count);
@@ -64,7 +64,7 @@ namespace PdfSigning {
             for (int i = 0; i < GetHandler()._FDH.Count; i++){
                 PdfArray annots = await GetHandler()._FDH[i].GetPageDict().GetQuadAsync("Annots", false);
                     if (annots != null) {
-                        for (int j = 0; j < annots._fRD(); j++) {
+                        for (int j = 0; j < annots.Count2(); j++) {
                             PdfObject annot = await annots._ymF(j, false);
                             if (PdfObject.IsType(annot, 12)) {
                                 PdfObject target = await ((Tile)annot).GetTerminalAsync();

@@ -114,7 +114,7 @@ namespace PdfSigning
                         // The group dictionary was listed in the page's Annots as the widget. It
                         // is swapped out for the new kid reference, so the page lists the widget
                         // and not the field.
-                        for (int j = 0; j < xaAnnots._fRD(); j++)
+                        for (int j = 0; j < xaAnnots.Count2(); j++)
                         {
                             PdfObject xaAnnot = await xaAnnots._ymF(j, true);
 

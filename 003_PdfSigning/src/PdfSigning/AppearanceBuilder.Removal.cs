@@ -57,7 +57,7 @@ namespace PdfSigning
 
 					if (children != null)
 					{
-						for (int index = 0; index < children._fRD(); index = index + 1)
+						for (int index = 0; index < children.Count2(); index = index + 1)
 						{
 							// The entry is compared after resolving, so an indirect reference
 							// matches the field's own dictionary.
@@ -95,7 +95,7 @@ namespace PdfSigning
 
 					if (children != null)
 					{
-						for (int index = 0; index < children._fRD(); index = index + 1)
+						for (int index = 0; index < children.Count2(); index = index + 1)
 						{
 							object current = (ConfigNode) (await children._ymF(index, true));
 							if (current == await field.GetDictionaryAsync())

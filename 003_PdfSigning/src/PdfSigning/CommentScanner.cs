@@ -158,7 +158,7 @@ namespace PdfSigning
                 return;
             }
 
-            for (int i = 0; i < oKids._fRD(); i++)
+            for (int i = 0; i < oKids.Count2(); i++)
             {
                 PdfObject oRef = await oKids._ymF(i, false);
                 if (PdfObject.IsType(oRef, 12))

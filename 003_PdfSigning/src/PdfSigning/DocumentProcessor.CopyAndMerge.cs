@@ -133,7 +133,7 @@ namespace PdfSigning
         /// </summary>
         private async Task MergeAsync(string key, PdfArray sourceArray, PdfArray targetArray, bool isRequired, bool needsFlush)
         {
-            for (int itemIndex = 0; itemIndex < sourceArray._fRD(); itemIndex++)
+            for (int itemIndex = 0; itemIndex < sourceArray.Count2(); itemIndex++)
             {
                 PdfObject item = sourceArray._kEE(itemIndex);
                 if (item is Tile)

@@ -116,7 +116,7 @@ namespace PdfSigning
                 if (fieldName.Length > 0)
                 {
                     List<string> existingNames = new List<string>();
-                    for (int nameIndex = 0; nameIndex < fieldList._fRD(); nameIndex++)
+                    for (int nameIndex = 0; nameIndex < fieldList.Count2(); nameIndex++)
                     {
                         PdfObject entry = await fieldList._ymF(nameIndex, true);
                         // Entries that do not resolve to a dictionary contribute no name to the

@@ -29,7 +29,7 @@ namespace PdfSigning
 
                 // The object count is read again on every pass, so the loop bound follows the
                 // table as it stands at that moment.
-                for (int i = 0; i < context._G9g._31f._fRD(); i++)
+                for (int i = 0; i < context._G9g._31f.Count2(); i++)
                 {
                     obj = await context._G9g._31f._ymF(i, true);
 

@@ -122,12 +122,12 @@ namespace PdfSigning {
 						copy.Depth = staticMappings[index].Depth;
 						dynamicMappings.Add(copy);
 					}
-					return context.Document.ObjectStore._GHD(staticMappings[index].Column, staticMappings[index].Depth);
+					return context.Document.ObjectStore.GetReference(staticMappings[index].Column, staticMappings[index].Depth);
 				}
 			}
 			for (index = 0; index < dynamicMappings.Count; index++) {
 				if (dynamicMappings[index].Label.Equals(label) && dynamicMappings[index].Index == tile.GetRow() && dynamicMappings[index].Line == tile.GetColumn()) {
-					return context.Document.ObjectStore._GHD(dynamicMappings[index].Column, dynamicMappings[index].Depth);
+					return context.Document.ObjectStore.GetReference(dynamicMappings[index].Column, dynamicMappings[index].Depth);
 				}
 			}
 			return null;

@@ -124,7 +124,7 @@ namespace PdfSigning
 			}
 			// Finds the object already registered under this number and generation, so that every
 			// reference to one object can share a single resolved link.
-			Tile see = source.ObjectStore._GHD(_row, _column);
+			Tile see = source.ObjectStore.GetReference(_row, _column);
 			if (see != null && see.IsLinked)
 			{
 				_link = see.ResolveLink();
@@ -183,7 +183,7 @@ namespace PdfSigning
 			{
 				return _link;
 			}
-			Tile see = source.ObjectStore._GHD(_row, _column);
+			Tile see = source.ObjectStore.GetReference(_row, _column);
 			if (see != null && see.IsLinked)
 			{
 				_link = await see.ResolveLinkAsync();
@@ -345,9 +345,9 @@ namespace PdfSigning
 		public override void PrepareWrite()
 		{
 			ByteBuffer2 obj = new ByteBuffer2();
-			obj._s4f(_row);
+			obj.AppendInt(_row);
 			obj._DqD(' ');
-			obj._s4f(_column);
+			obj.AppendInt(_column);
 			obj._DqD(' ');
 			obj._DqD('R');
 			SetData(obj._2l());
@@ -356,9 +356,9 @@ namespace PdfSigning
 		public override async Task PrepareAsync()
 		{
 			ByteBuffer2 obj = new ByteBuffer2();
-			obj._s4f(_row);
+			obj.AppendInt(_row);
 			obj._DqD(' ');
-			obj._s4f(_column);
+			obj.AppendInt(_column);
 			obj._DqD(' ');
 			obj._DqD('R');
 			await base.SetDataAsync(obj._2l());

@@ -460,7 +460,7 @@ internal partial class PdfDocument : DocumentBase {
                 PdfUtil.FinishBuffer (token);
                 // Text glued in front of "endobj" is handled by rewinding so that the reader sits
                 // just after the keyword, and the token is truncated to six bytes.
-                if (token._6qh () > 6 && token._6WE ("endobj"))
+                if (token._6qh () > 6 && token.StartsWith ("endobj"))
                 {
                     reader.SetPosition (reader.GetPosition () - token._6qh () + 5L);
                     reader.Advance ();
@@ -806,7 +806,7 @@ internal partial class PdfDocument : DocumentBase {
                     CopyDelimitedRun (reader, true, false, token);
                 }
                 PdfUtil.FinishBuffer (token);
-                if (token._6qh () > 6 && token._6WE ("endobj"))
+                if (token._6qh () > 6 && token.StartsWith ("endobj"))
                 {
                     reader.SetPosition (reader.GetPosition () - token._6qh () + 5L);
                     reader.Advance ();
@@ -1523,7 +1523,7 @@ internal partial class PdfDocument : DocumentBase {
         XrefRebuilt = true;
         // Any objects already registered refer to old offsets, so they are cleared and the
         // document is repaired against the new table.
-        if (ObjectStore._fRD () > 0) {
+        if (ObjectStore.Count2 () > 0) {
             ObjectStore.Clear ();
             RepairDocument (reader);
         }

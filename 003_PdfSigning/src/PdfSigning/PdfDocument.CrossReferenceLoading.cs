@@ -76,7 +76,7 @@ namespace PdfSigning
 					count = matchIndex;
 					count = SkipWhitespace(buffer, count);
 					count -= matchIndex;
-					lineBuffer._yKh(buffer, matchIndex, count);
+					lineBuffer.SetRange(buffer, matchIndex, count);
 					PdfUtil.FinishBuffer(lineBuffer);
 					if (lineBuffer._fpD("%%EOF"))
 					{
@@ -104,17 +104,17 @@ namespace PdfSigning
 			count = matchIndex;
 			count = SkipWhitespace(buffer, count);
 			count -= matchIndex;
-			lineBuffer._yKh(buffer, matchIndex, count);
-			lineBuffer._4V();
+			lineBuffer.SetRange(buffer, matchIndex, count);
+			lineBuffer.Trim();
 			matchIndex = PdfUtil.ReadIntOrDefault(lineBuffer, -1);
 			// When the line does not parse as a number, the value after the first space is tried
 			// instead, for the case where the keyword and the offset share one line.
 			if (matchIndex < 0)
 			{
-				bufferLength = lineBuffer._FNC(' ');
+				bufferLength = lineBuffer.LastIndexOf(' ');
 				if (bufferLength >= 0)
 				{
-					lineBuffer._oY(bufferLength);
+					lineBuffer.RemoveFirst(bufferLength);
 					matchIndex = PdfUtil.ReadIntOrDefault(lineBuffer, -1);
 				}
 			}
@@ -169,7 +169,7 @@ namespace PdfSigning
 						lengthHolder[0] = bufferLength;
 						matchIndex = FindPreviousEolOrSpace(buffer, lengthHolder);
 						bufferLength = lengthHolder[0];
-						lineBuffer._yKh(buffer, 0, matchIndex + 1);
+						lineBuffer.SetRange(buffer, 0, matchIndex + 1);
 						PdfUtil.FinishBuffer(lineBuffer);
 						if (!lineBuffer._fpD("xref"))
 						{
@@ -177,14 +177,14 @@ namespace PdfSigning
 						}
 						else
 						{
-							int lastReadPosition = Xref._UCd();
+							int lastReadPosition = Xref.GetCount();
 							while (true)
 							{
 								matchIndex = bufferLength;
 								lengthHolder[0] = bufferLength;
 								count = FindPreviousEol(buffer, lengthHolder);
 								bufferLength = lengthHolder[0];
-								lineBuffer._yKh(buffer, matchIndex, count - matchIndex + 1);
+								lineBuffer.SetRange(buffer, matchIndex, count - matchIndex + 1);
 								PdfUtil.FinishBuffer(lineBuffer);
 								// Blank lines are skipped before the subsection header or the
 								// trailer keyword.
@@ -194,18 +194,18 @@ namespace PdfSigning
 								}
 								ByteBuffer2 entryBuffer = new ByteBuffer2();
 								entryBuffer._9sb(lineBuffer._2l());
-								if (entryBuffer._iMg("trailer") >= 0)
+								if (entryBuffer.IndexOf("trailer") >= 0)
 								{
 									break;
 								}
-								int spaceIndex = entryBuffer._quE(' ');
+								int spaceIndex = entryBuffer.IndexOfChar(' ');
 								if (spaceIndex < 0)
 								{
 									ResetXref();
 									aborted = true;
 									break;
 								}
-								entryBuffer._rMf(0, spaceIndex);
+								entryBuffer.Crop(0, spaceIndex);
 								int entryOffset = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
 								if (entryOffset < 0)
 								{
@@ -214,7 +214,7 @@ namespace PdfSigning
 									break;
 								}
 								entryBuffer._9sb(lineBuffer._2l());
-								entryBuffer._oY(spaceIndex + 1);
+								entryBuffer.RemoveFirst(spaceIndex + 1);
 								int entryCount = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
 								if (entryCount <= 0)
 								{
@@ -250,7 +250,7 @@ namespace PdfSigning
 								// Entries beyond the earlier table size while there is no Prev
 								// link mean the table grew without a chain, so the file is flagged
 								// for repair.
-								if (Xref._UCd() > lastReadPosition && prevOffset == -1)
+								if (Xref.GetCount() > lastReadPosition && prevOffset == -1)
 								{
 									needsRepair = true;
 								}
@@ -261,7 +261,7 @@ namespace PdfSigning
 									lengthHolder[0] = bufferLength;
 									count = FindPreviousEol(buffer, lengthHolder);
 									bufferLength = lengthHolder[0];
-									lineBuffer._yKh(buffer, matchIndex, count - matchIndex + 1);
+									lineBuffer.SetRange(buffer, matchIndex, count - matchIndex + 1);
 									if (lineBuffer._6qh() == 0)
 									{
 										needsRepair = false;
@@ -298,10 +298,10 @@ namespace PdfSigning
 										continue;
 									}
 									entryBuffer._39E(entry, 10);
-									entryBuffer._4V();
+									entryBuffer.Trim();
 									int objectOffset = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
-									entryBuffer._yKh(entry, 11, 5);
-									entryBuffer._4V();
+									entryBuffer.SetRange(entry, 11, 5);
+									entryBuffer.Trim();
 									int generation = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
 									if (generation < 0 || objectOffset < 0)
 									{
@@ -317,7 +317,7 @@ namespace PdfSigning
 									{
 										offset = objectOffset;
 									}
-									Xref._eOd(index, generation, offset, false, false);
+									Xref.InsertSorted(index, generation, offset, false, false);
 									index++;
 								}
 								if (aborted)
@@ -358,7 +358,7 @@ namespace PdfSigning
 				aborted = true;
 			}
 			// A rebuild happens when parsing failed or produced no entries.
-			if (aborted || Xref._UCd() == 0)
+			if (aborted || Xref.GetCount() == 0)
 			{
 				await RebuildXrefAllAsync(scanner);
 			}
@@ -404,13 +404,13 @@ namespace PdfSigning
 				return;
 			}
 			((SearchQuery)headerObject).AppendQuery(headerBuffer);
-			headerBuffer._Z8c();
-			if (!headerBuffer._qqg("PDF-"))
+			headerBuffer.TrimText();
+			if (!headerBuffer.StartsWith("PDF-"))
 			{
 				Modified = true;
 				return;
 			}
-			headerBuffer._9Fd(4);
+			headerBuffer.RemoveStart(4);
 			VersionString = headerBuffer._8Qc();
 			if (VersionString.Length == 0)
 			{

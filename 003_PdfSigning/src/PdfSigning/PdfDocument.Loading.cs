@@ -9,7 +9,7 @@ namespace PdfSigning {
     /// </summary>
     private async Task<bool> LoadDocumentAsync(LineReader stream, long position) {
       bool hasStartXref = false;
-      if (Xref._UCd() > 0) {
+      if (Xref.GetCount() > 0) {
         ResetXref();
       }
       int index = IndirectObjects.Count;
@@ -31,7 +31,7 @@ namespace PdfSigning {
           // any xref entries gathered so far are cleared.
           if (offset < 1024 && !isRepaired) {
             isRepaired = true;
-            if (Xref._UCd() > 0) {
+            if (Xref.GetCount() > 0) {
               ResetXref();
             }
             offset = await FindPdfHeaderAsync(stream, position);
@@ -50,7 +50,7 @@ namespace PdfSigning {
           if (StringUtil._flC(buffer).Equals("startxref") && (PdfObject.IsType(previousToken, 8) || PdfObject.IsType(previousToken, 3))) {
             // Drops the last xref entry added, then reads the indirect stream found three tokens
             // back.
-            Xref._CZE(Xref._UCd() - 1);
+            Xref.RemoveEntry(Xref.GetCount() - 1);
             StartXrefFound = true;
             currentToken = await ReadIndirectStreamAtAsync(stream, (int)oldestOffset);
             LastObject = currentToken;
@@ -67,7 +67,7 @@ namespace PdfSigning {
         // Two integers followed by an object keyword form a header; the entry points at the first
         // integer's offset.
         if (PdfObject.IsType(olderToken, 11) && PdfObject.IsType(previousToken, 11) && PdfObject.IsType(currentToken, 8)) {
-          Xref._eOd(((NumericField)olderToken).AsInt(), ((NumericField)previousToken).AsInt(), olderOffset, false, true);
+          Xref.InsertSorted(((NumericField)olderToken).AsInt(), ((NumericField)previousToken).AsInt(), olderOffset, false, true);
         }
         olderToken = previousToken;
         previousToken = currentToken;
@@ -84,7 +84,7 @@ namespace PdfSigning {
         try {
           currentToken = await ParseObjectAsync(stream);
           if (PdfObject.IsType(olderToken, 11) && PdfObject.IsType(previousToken, 11) && PdfObject.IsType(currentToken, 8)) {
-            Xref._eOd(((NumericField)olderToken).AsInt(), ((NumericField)previousToken).AsInt(), olderOffset, false, true);
+            Xref.InsertSorted(((NumericField)olderToken).AsInt(), ((NumericField)previousToken).AsInt(), olderOffset, false, true);
           }
         } catch (PdfException) {
           break;
@@ -110,8 +110,8 @@ namespace PdfSigning {
       }
       Modified = true;
       XrefRebuilt = true;
-      if (ObjectStore._fRD() > 0) {
-        await ObjectStore._NXE();
+      if (ObjectStore.Count2() > 0) {
+        await ObjectStore.ClearAsync();
         await RepairDocumentAsync(stream);
       }
       return true;

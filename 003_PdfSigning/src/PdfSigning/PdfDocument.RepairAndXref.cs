@@ -272,7 +272,7 @@ namespace PdfSigning
 					int tokenLength=lineStart;
 					tokenLength=SkipWhitespace(buffer,tokenLength);
 					tokenLength-=lineStart;
-					line._yKh(buffer,lineStart,tokenLength);
+					line.SetRange(buffer,lineStart,tokenLength);
 					PdfUtil.FinishBuffer(line);
 					// Truncated markers such as "%%EO" or "%%" also count, so damaged file ends
 					// are still found; the result is the offset just past the marker and trailing
@@ -408,7 +408,7 @@ namespace PdfSigning
 				if(filter.Length==0){
 					// When Filter is an array, only its first element is used.
 					item=dictionary.FindValue("Filter");
-					if(PdfObject.IsType(item,1)&&((PdfArray)item)._fRD()>0){
+					if(PdfObject.IsType(item,1)&&((PdfArray)item).Count2()>0){
 						item=((PdfArray)item)._kEE(0);
 					}
 					if(PdfObject.IsType(item,9)){
@@ -465,8 +465,8 @@ namespace PdfSigning
 						}
 						else if(PdfUtil.IndexOfBytes(DecryptionKey,encoded)<0){
 							TextBuilder combined=new TextBuilder();
-							combined._mOC(item.GetEncodedData(),item.GetEncodedLength());
-							combined._YPB(DecryptionKey);
+							combined.AppendBytes(item.GetEncodedData(),item.GetEncodedLength());
+							combined.Append(DecryptionKey);
 							item.SetEncodedData(combined._UDD());
 						}
 						PdfStream4 entry=PdfStream4.CreateStream(this);
@@ -545,18 +545,18 @@ namespace PdfSigning
 				}
 				else {
 					// Index holds start/count pairs, so an odd length is invalid.
-					if(index._fRD()%2==1){
+					if(index.Count2()%2==1){
 						throw new PdfException(817,"Invalid index in cross-reference stream.");
 					}
 					i=0;
-					for(;i<index._fRD();i++){
+					for(;i<index.Count2();i++){
 						if(!PdfObject.IsType(index._kEE(i),11)){
 							throw new PdfException(817,"Invalid value in cross-reference stream.");
 						}
 					}
 				}
 				PdfArray widths=dictionary.GetQuad("W",true);
-				if(widths._fRD()!=3){
+				if(widths.Count2()!=3){
 					throw new PdfException(817,"Invalid W entry in a cross-reference stream.");
 				}
 				PdfObject typeField=widths._kEE(0);
@@ -567,7 +567,7 @@ namespace PdfSigning
 					int offsetWidth=((NumericField)offsetField).AsInt();
 					int generationWidth=((NumericField)generationField).AsInt();
 					int[] cursor=new int[1];
-					int rangeCount=index._fRD()>>1;
+					int rangeCount=index.Count2()>>1;
 					i=0;
 					for(;i<rangeCount;i++){
 						int objectNumber=((NumericField)index._kEE(i<<1)).AsInt();
@@ -702,13 +702,13 @@ namespace PdfSigning
 			int firstNumber=0;
 			ByteBuffer2 rows=new ByteBuffer2();
 			// Object 0 is always the head of the free list with generation 65535.
-			rows._38F("0000000000 65535 f\r\n");
+			rows.AppendString("0000000000 65535 f\r\n");
 			int rowCount=1;
 			PaddingWriter writer=new PaddingWriter();
 			for(;i<entries.Count;i++){
 				XrefEntry entry=entries[i];
 				while(nextNumber<entry.GetObjectNumber()){
-					rows._38F("0000000000 65535 f\r\n");
+					rows.AppendString("0000000000 65535 f\r\n");
 					nextNumber++;
 					rowCount++;
 				}
@@ -716,10 +716,10 @@ namespace PdfSigning
 				nextNumber++;
 				rowCount++;
 			}
-			output._s4f(firstNumber);
+			output.AppendInt(firstNumber);
 			output._DqD(' ');
-			output._s4f(rowCount);
-			output._38F("\r\n");
+			output.AppendInt(rowCount);
+			output.AppendString("\r\n");
 			output._xKd(rows._2l());
 		}
 		/// <summary>
@@ -730,14 +730,14 @@ namespace PdfSigning
 		{
 			writer._kfd();
 			writer.PadLeftNumber(offset,10,'0');
-			output._38F(writer._17D());
+			output.AppendString(writer._17D());
 			output._DqD(' ');
 			writer._kfd();
 			writer.PadLeftNumber(generation,5,'0');
-			output._38F(writer._17D());
+			output.AppendString(writer._17D());
 			output._DqD(' ');
 			output._DqD(kind);
-			output._38F("\r\n");
+			output.AppendString("\r\n");
 		}
 		private void WriteXrefSubsection(ByteBuffer2 output,System.Collections.Generic.IList<XrefEntry> entries,int start,int end)
 		{
@@ -751,12 +751,12 @@ namespace PdfSigning
 				firstNumber=0;
 				rowCount++;
 			}
-			output._s4f(firstNumber);
+			output.AppendInt(firstNumber);
 			output._DqD(' ');
-			output._s4f(rowCount);
+			output.AppendInt(rowCount);
 			output._xKd(SecurityProviderBase.CrLfBytes);
 			if(firstNumber==0){
-				output._38F("0000000000 65535 f\r\n");
+				output.AppendString("0000000000 65535 f\r\n");
 			}
 			for(int i=start;i<=end;i++){
 				entry=entries[i];
@@ -1013,8 +1013,8 @@ namespace PdfSigning
 				// If the captured text swallowed a ">>" followed by "endobj", the string is
 				// assumed unbalanced and parsing is retried from the start.
 				if(depth==0){
-					int dictionaryEnd=text._iMg(">>");
-					if(dictionaryEnd<0||text._gPf("endobj",dictionaryEnd)<0){
+					int dictionaryEnd=text.IndexOf(">>");
+					if(dictionaryEnd<0||text.IndexOfFrom("endobj",dictionaryEnd)<0){
 						break;
 					}
 				}

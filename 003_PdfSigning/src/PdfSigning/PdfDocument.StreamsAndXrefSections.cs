@@ -17,7 +17,7 @@ namespace PdfSigning
 
 			if (isXrefTable)
 			{
-				output._38F("xref");
+				output.AppendString("xref");
 
 				CopyLineRemainder(reader, true, false, output);
 
@@ -65,7 +65,7 @@ namespace PdfSigning
 			}
 			else
 			{
-				output._38F("trailer");
+				output.AppendString("trailer");
 			}
 			CopyLineRemainder(reader, true, false, output);
 			// Stepping back one byte makes the byte just consumed current again, so the parser
@@ -106,7 +106,7 @@ namespace PdfSigning
 			// can be written with a fixed CRLF ending whatever line break the input used.
 			if (EndsWithEofMarker(token))
 			{
-				output._38F("%%EOF");
+				output.AppendString("%%EOF");
 				output._xKd(SecurityProviderBase.CrLfBytes);
 			}
 			else
@@ -114,11 +114,11 @@ namespace PdfSigning
 				// A token longer than five bytes that starts with the end-of-file marker has other
 				// bytes glued after it. Seeking to just past the marker leaves those bytes for the
 				// caller, and the marker is still written with CRLF.
-				if (((token._6qh() > 5) && token._6WE("%%EOF")))
+				if (((token._6qh() > 5) && token.StartsWith("%%EOF")))
 				{
 					reader.SetPosition(eofPosition + 5L);
 
-					output._38F("%%EOF");
+					output.AppendString("%%EOF");
 					output._xKd(SecurityProviderBase.CrLfBytes);
 				}
 				else
@@ -146,7 +146,7 @@ namespace PdfSigning
 
 			if (isXrefTable)
 			{
-				output._38F("xref");
+				output.AppendString("xref");
 
 				CopyLineRemainder(reader, true, false, output);
 
@@ -188,7 +188,7 @@ namespace PdfSigning
 			}
 			else
 			{
-				output._38F("trailer");
+				output.AppendString("trailer");
 			}
 			CopyLineRemainder(reader, true, false, output);
 			reader.SetPosition(reader.GetPosition() - 1L);
@@ -219,16 +219,16 @@ namespace PdfSigning
 			CopyWhitespaceRun(reader, true, false, token);
 			if (EndsWithEofMarker(token))
 			{
-				output._38F("%%EOF");
+				output.AppendString("%%EOF");
 				output._xKd(SecurityProviderBase.CrLfBytes);
 			}
 			else
 			{
-				if (((token._6qh() > 5) && token._6WE("%%EOF")))
+				if (((token._6qh() > 5) && token.StartsWith("%%EOF")))
 				{
 					reader.SetPosition(eofPosition + 5L);
 
-					output._38F("%%EOF");
+					output.AppendString("%%EOF");
 					output._xKd(SecurityProviderBase.CrLfBytes);
 				}
 				else
@@ -307,7 +307,7 @@ namespace PdfSigning
 
 			ByteBuffer2 header = new ByteBuffer2();
 			ByteBuffer2 endToken = new ByteBuffer2();
-			header._38F("stream");
+			header.AppendString("stream");
 
 			header._xKd(lineBreak._2l());
 			stream.SetData(header._2l());
@@ -501,7 +501,7 @@ namespace PdfSigning
 
 			ByteBuffer2 header = new ByteBuffer2();
 			ByteBuffer2 endToken = new ByteBuffer2();
-			header._38F("stream");
+			header.AppendString("stream");
 
 			header._xKd(lineBreak._2l());
 			stream.SetData(header._2l());
@@ -891,7 +891,7 @@ namespace PdfSigning
 			await tile.InitializeAsync(entry.ObjectNumber, entry.GenerationNumber);
 			tile.SetLink(entry);
 			await tile.PrepareAsync();
-			await ObjectStore._dof(tile);
+			await ObjectStore.AddAsync(tile);
 		}
 
 		private async Task DecryptObjectAsync(PdfStream2 stream)
@@ -902,7 +902,7 @@ namespace PdfSigning
 			{
 				throw new PdfException(891, "Cannot decrypt PDF: Crypto handler is null.");
 			}
-			await CryptoHandler._qFb(stream);
+			await CryptoHandler.SaveToAsync(stream);
 		}
 
 		private async Task LoadXRefStreamAsync()
@@ -916,16 +916,16 @@ namespace PdfSigning
 				// First the xref entry whose offset equals the XRefStm value is found. Then the
 				// object store entry with the same object and generation numbers is resolved. Only
 				// the first match is used.
-				for (int entryIndex = 0; entryIndex <= (Xref._UCd() - 1); entryIndex++)
+				for (int entryIndex = 0; entryIndex <= (Xref.GetCount() - 1); entryIndex++)
 				{
-					if (Xref._ePd(entryIndex).GetOffset() != offset)
+					if (Xref.GetEntry(entryIndex).GetOffset() != offset)
 					{
 						continue;
 					}
-					for (int tileIndex = 0; tileIndex <= (ObjectStore._fRD() - 1); tileIndex++)
+					for (int tileIndex = 0; tileIndex <= (ObjectStore.Count2() - 1); tileIndex++)
 					{
 						Tile tile = (Tile)ObjectStore._kEE(tileIndex);
-						XrefEntry entry = Xref._ePd(entryIndex);
+						XrefEntry entry = Xref.GetEntry(entryIndex);
 						if (tile.GetRow() != entry.GetObjectNumber() || tile.GetColumn() != entry.GetGeneration())
 						{
 							continue;
@@ -994,7 +994,7 @@ namespace PdfSigning
 			{
 				resolved = target;
 			}
-			for (int index = 0; index < ObjectStore._fRD(); index++)
+			for (int index = 0; index < ObjectStore.Count2(); index++)
 			{
 				PdfStream4 linked = await ((Tile)ObjectStore._kEE(index)).ResolveLinkAsync();
 				if (linked != null)

@@ -51,7 +51,7 @@ namespace PdfSigning
         else
         {
           array = (PdfArray)resolved;
-          count = array._fRD();
+          count = array.Count2();
         }
         // Children are visited from last to first, so removing the current entry by index or value
         // leaves the indices still to be visited unchanged.

@@ -23,7 +23,7 @@ namespace PdfSigning
         {
           PdfArray kidArray = (PdfArray)current;
           int insertAt = nodeIndex + 1;
-          for (int kidIndex = 0; kidIndex < kidArray._fRD(); kidIndex++)
+          for (int kidIndex = 0; kidIndex < kidArray.Count2(); kidIndex++)
           {
             PdfObject kid = await kidArray._ymF(kidIndex, true);
             // The Contains check skips a node already in the list, so a tree whose Kids refer back
@@ -64,7 +64,7 @@ namespace PdfSigning
               {
                 // Names holds key/value pairs, so its length is halved. An odd trailing element is
                 // ignored; with 5 elements, pairs 0-1 and 2-3 are read.
-                for (int nameIndex = 0; nameIndex < (nameArray._fRD() >> 1); nameIndex++)
+                for (int nameIndex = 0; nameIndex < (nameArray.Count2() >> 1); nameIndex++)
                 {
                   PdfObject name = nameArray._kEE((nameIndex << 1));
                   PdfObject entry = nameArray._kEE((nameIndex << 1) + 1);

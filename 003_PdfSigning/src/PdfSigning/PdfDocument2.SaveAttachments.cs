@@ -66,7 +66,7 @@ namespace PdfSigning {
                     // The array alternates key and value, so it holds Count >> 1 pairs. Pair i has
                     // its key at 2*i and its value at 2*i+1. For example, 6 elements give 3 pairs,
                     // and pair 1 has its value at index 3.
-                    for (itemIndex = 0; itemIndex < requestContext.Elements._fRD() >> 1; itemIndex++) {
+                    for (itemIndex = 0; itemIndex < requestContext.Elements.Count2() >> 1; itemIndex++) {
                         currentResult = requestContext.Elements._kEE((itemIndex << 1) + 1); // get Value
                         // Type 12 is a reference, so it is resolved before being compared with the
                         // dictionary. If it cannot be resolved, target is null and the pair does
@@ -440,7 +440,7 @@ namespace PdfSigning {
                     // entry removed by matching the reference numbers. It is then reinserted under
                     // Notes as its name.
                     if (requestContext.IsDirty && requestContext.Dictionary != null && requestContext.Caption.Length == 0) {
-                        count = currentSnapshot._fRD();
+                        count = currentSnapshot.Count2();
                         for (total = 0; total < count; total++) {
                             if (!PdfObject.IsType(currentSnapshot._kEE(total), 14) || total + 1 >= count) {
                                 continue;
@@ -484,7 +484,7 @@ namespace PdfSigning {
                         // Limits are widened only when they hold exactly two strings. The new name
                         // replaces the lower bound if it sorts before it, and the upper bound if
                         // it sorts after it.
-                        if (limits != null && limits._fRD() == 2) {
+                        if (limits != null && limits.Count2() == 2) {
                             lower = limits._kEE(0);
                             currentResult = limits._kEE(1);
                             if (PdfObject.IsType(lower, 14) && PdfObject.IsType(currentResult, 14)) {

@@ -201,7 +201,7 @@ namespace PdfSigning {
 					PdfSigner currentField = unsignedFields[fieldIndex];
 					if (hasUnsignedFields) {
 						PdfArray documentRoot = GetDocumentRoot();
-						int pageNumber = documentRoot._fRD();
+						int pageNumber = documentRoot.Count2();
 						if (hasChanges || needsDecrypt) {
 							PdfObject rootObject = await Document._Ot.ResolveValueAsync("Root", true);
 							if (rootObject != null) {

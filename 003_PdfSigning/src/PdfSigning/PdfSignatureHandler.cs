@@ -1255,7 +1255,7 @@ namespace PdfSigning
             PdfArray items = await entry.GetQuadAsync("Cert", false);
             if (items != null)
             {
-                for (int i = 0; i < items._fRD(); i++)
+                for (int i = 0; i < items.Count2(); i++)
                 {
                     PdfObject item = await items._ymF(i, true);
                     if (PdfObject.IsType(item, 13))
@@ -1274,7 +1274,7 @@ namespace PdfSigning
             items = await entry.GetQuadAsync("OCSP", false);
             if (items != null)
             {
-                for (int i = 0; i < items._fRD(); i++)
+                for (int i = 0; i < items.Count2(); i++)
                 {
                     PdfObject item = await items._ymF(i, true);
                     if (PdfObject.IsType(item, 13))
@@ -1289,7 +1289,7 @@ namespace PdfSigning
             items = await entry.GetQuadAsync("CRL", false);
             if (items != null)
             {
-                for (int i = 0; i < items._fRD(); i++)
+                for (int i = 0; i < items.Count2(); i++)
                 {
                     PdfObject item = await items._ymF(i, true);
                     if (PdfObject.IsType(item, 13))

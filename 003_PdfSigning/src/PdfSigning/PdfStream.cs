@@ -61,7 +61,7 @@ namespace PdfSigning {
                 else if(PdfObject.IsType(filterObject, 1)){
                     // An empty filter array leaves filterName empty, so the raw content is copied
                     // unchanged.
-                    int count = ((PdfArray)filterObject)._fRD();
+                    int count = ((PdfArray)filterObject).Count2();
                     if(count == 1){
                         PdfObject firstFilter = ((PdfArray)filterObject)._kEE(0);
                         if(PdfObject.IsType(firstFilter, 9))

@@ -107,11 +107,11 @@ namespace PdfSigning {
 					int ch = (int)a[i];
 
 					switch (ch) {
-						case '\n': c._38F("\\n"); continue;
-						case '\r': c._38F("\\r"); continue;
-						case '\t': c._38F("\\t"); continue;
-						case '\b': c._38F("\\b"); continue;
-						case '\f': c._38F("\\f"); continue;
+						case '\n': c.AppendString("\\n"); continue;
+						case '\r': c.AppendString("\\r"); continue;
+						case '\t': c.AppendString("\\t"); continue;
+						case '\b': c.AppendString("\\b"); continue;
+						case '\f': c.AppendString("\\f"); continue;
 						// Parentheses and backslash are always escaped, so nesting never has to
 						// balance when this is read back.
 						case '(': case ')': case '\\': c._DqD('\\'); c._U5C(a[i]); continue;

@@ -796,7 +796,7 @@ namespace PdfSigning
         {
             PdfArray ids = Context._ZxG();
             target._kfd();
-            if (ids != null && ids._fRD() > 0)
+            if (ids != null && ids.Count2() > 0)
             {
                 PdfObject first = ids._kEE(0);
                 if (PdfObject.IsType(first, 14))
@@ -815,7 +815,7 @@ namespace PdfSigning
         {
             PdfArray ids = await Context._5Rg();
             target._kfd();
-            if (ids != null && ids._fRD() > 0)
+            if (ids != null && ids.Count2() > 0)
             {
                 PdfObject first = ids._kEE(0);
                 if (PdfObject.IsType(first, 14))
