@@ -173,7 +173,7 @@ internal partial class AnnotationWriter : DocumentBase
                             // The 16 IV bytes go into the buffer before the encrypted block. The
                             // same IV was passed to EncryptObjectWithKeyAsync in step 0.
                             buffer._39E(cryptIv, 16);
-                            buffer._xKd(encrypted);
+                            buffer.WriteBytes(encrypted);
                             if (AwaitPending(Stream.WriteEncodedAsync(buffer._2l()).GetAwaiter(), 4))
                             {
                                 return;
@@ -541,7 +541,7 @@ internal partial class AnnotationWriter : DocumentBase
                             byte[] encrypted = owner.ProcessAesBlock(streamData, 0, streamData.Length, true);
                             ByteBuffer2 buffer = new ByteBuffer2();
                             buffer._39E(cryptIv, 16);
-                            buffer._xKd(encrypted);
+                            buffer.WriteBytes(encrypted);
                             if (AwaitShared(Document.SetStreamDataAsync(buffer._2l()).GetAwaiter(), 14))
                             {
                                 return;

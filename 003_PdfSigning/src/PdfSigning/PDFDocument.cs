@@ -294,7 +294,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyDelimitedRun (reader, true, false, buffer);
             RoutePath name = RoutePath.Create (this);
             name.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             name.SetEncodedData (buffer._2l ());
             result = name;
@@ -320,7 +320,7 @@ internal partial class PdfDocument : DocumentBase {
             }
             SearchQuery comment = SearchQuery.Create (this);
             comment.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             comment.SetEncodedData (buffer._2l ());
             result = comment;
@@ -331,7 +331,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyDelimitedRun (reader, true, false, buffer);
             number.SetData (buffer._2l ());
             // Meaningless for other than 'numbers'
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             number.SetEncodedData (buffer._2l ());
             result = number;
@@ -341,7 +341,7 @@ internal partial class PdfDocument : DocumentBase {
             PdfString str = PdfString.Read (this);
             ReadLiteralString (reader, this, buffer);
             str.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             str.SetEncodedData (buffer._2l ());
             result = str;
@@ -363,7 +363,7 @@ internal partial class PdfDocument : DocumentBase {
                 CopyNumericRun (reader, true, true, buffer);
                 buffer._U5C ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();
-                token._kfd ();
+                token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
                 PdfString hexString = PdfString.Read (this);
                 hexString.SetData (buffer._2l ());
@@ -423,7 +423,7 @@ internal partial class PdfDocument : DocumentBase {
                 // Type 3 items between "obj" and the value are skipped, so the value is the first
                 // object of any other type.
                 while (PdfObject.IsType (value, 3)) { 
-                    buffer._kfd ();
+                    buffer.ResetLength ();
                     CopyLineRemainder (reader, true, false, buffer);
                     reader.SkipBytes (1);
                     value = ParseObject (reader);
@@ -438,7 +438,7 @@ internal partial class PdfDocument : DocumentBase {
                 }
                 // The buffer contains the whole stuff including stream if one exists
                 long endPos = reader.GetPosition ();
-                token._kfd ();
+                token.ResetLength ();
                 CopyDelimitedRun (reader, true, false, token);
                 PdfUtil.FinishBuffer (token);
                 // A "stream" keyword is only legal after a dictionary value. The dictionary is
@@ -454,7 +454,7 @@ internal partial class PdfDocument : DocumentBase {
                     }
 
                     endPos = reader.GetPosition ();
-                    token._kfd ();
+                    token.ResetLength ();
                     CopyDelimitedRun (reader, true, false, token);
                 }
                 PdfUtil.FinishBuffer (token);
@@ -479,7 +479,7 @@ internal partial class PdfDocument : DocumentBase {
                         try {
                             next = ParseObject (reader);
                             while (PdfObject.IsType (next, 3)) {
-                                buffer._kfd ();
+                                buffer.ResetLength ();
                                 CopyLineRemainder (reader, true, false, buffer);
                                 reader.SkipBytes (1);
                                 next = ParseObject (reader);
@@ -511,7 +511,7 @@ internal partial class PdfDocument : DocumentBase {
                                 // of which its structure could break something.
                                 reader.Advance ();
                                 CopyLineRemainder (reader, true, false, token);
-                                token._kfd ();
+                                token.ResetLength ();
                                 CopyDelimitedRun (reader, true, false, token); // We have probably 'endobj' here
                                 if (token._fpD ("endobj")) {
                                     repaired = true;
@@ -529,7 +529,7 @@ internal partial class PdfDocument : DocumentBase {
                         }
                     }
                 }
-                token._kfd ();
+                token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
 
                 PdfStream4 indirect = PdfStream4.CreateStream (this);
@@ -543,7 +543,7 @@ internal partial class PdfDocument : DocumentBase {
             // References
             else if (token._fpD ("R")) {
                 Tile reference = Tile.CreateTile (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 reference.SetEncodedData (buffer._2l ());
                 reference.SetData (token._2l ());
@@ -552,7 +552,7 @@ internal partial class PdfDocument : DocumentBase {
             // Nulls
             else if (token._fpD ("null")) {
                 PdfNull nullObject = PdfNull.Read (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 nullObject.SetEncodedData (buffer._2l ());
                 nullObject.SetData (token._2l ());
@@ -560,7 +560,7 @@ internal partial class PdfDocument : DocumentBase {
             }
             else if ((token._fpD ("true")) || (token._fpD ("false"))) {
                 PdfBoolean boolean = PdfBoolean.Read (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 boolean.SetEncodedData (buffer._2l ());
                 boolean.SetData (token._2l ());
@@ -652,7 +652,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyDelimitedRun (reader, true, false, buffer);
             RoutePath name = RoutePath.Create (this);
             name.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             name.SetEncodedData (buffer._2l ());
             result = name;
@@ -678,7 +678,7 @@ internal partial class PdfDocument : DocumentBase {
             }
             SearchQuery comment = SearchQuery.Create (this);
             comment.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             comment.SetEncodedData (buffer._2l ());
             result = comment;
@@ -689,7 +689,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyDelimitedRun (reader, true, false, buffer);
             number.SetData (buffer._2l ());
             // Meaningless for other than 'numbers'
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             number.SetEncodedData (buffer._2l ());
             result = number;
@@ -699,7 +699,7 @@ internal partial class PdfDocument : DocumentBase {
             PdfString str = PdfString.Read (this);
             ReadLiteralString (reader, this, buffer);
             str.SetData (buffer._2l ());
-            buffer._kfd ();
+            buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
             str.SetEncodedData (buffer._2l ());
             result = str;
@@ -721,7 +721,7 @@ internal partial class PdfDocument : DocumentBase {
                 CopyNumericRun (reader, true, true, buffer);
                 buffer._U5C ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();
-                token._kfd ();
+                token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
                 PdfString hexString = PdfString.Read (this);
                 hexString.SetData (buffer._2l ());
@@ -775,7 +775,7 @@ internal partial class PdfDocument : DocumentBase {
                 PdfObject value = await ParseObjectAsync (reader);
                 reader.AdvanceAndCheckEof ();
                 while (PdfObject.IsType (value, 3)) { 
-                    buffer._kfd ();
+                    buffer.ResetLength ();
                     CopyLineRemainder (reader, true, false, buffer);
                     reader.SkipBytes (1);
                     value = await ParseObjectAsync (reader);
@@ -788,7 +788,7 @@ internal partial class PdfDocument : DocumentBase {
                 }
                 // The buffer contains the whole stuff including stream if one exists
                 long endPos = reader.GetPosition ();
-                token._kfd ();
+                token.ResetLength ();
                 CopyDelimitedRun (reader, true, false, token);
                 PdfUtil.FinishBuffer (token);
                 if (token._fpD ("stream")) {
@@ -802,7 +802,7 @@ internal partial class PdfDocument : DocumentBase {
                     }
 
                     endPos = reader.GetPosition ();
-                    token._kfd ();
+                    token.ResetLength ();
                     CopyDelimitedRun (reader, true, false, token);
                 }
                 PdfUtil.FinishBuffer (token);
@@ -825,7 +825,7 @@ internal partial class PdfDocument : DocumentBase {
                         try {
                             next = await ParseObjectAsync (reader);
                             while (PdfObject.IsType (next, 3)) {
-                                buffer._kfd ();
+                                buffer.ResetLength ();
                                 CopyLineRemainder (reader, true, false, buffer);
                                 reader.SkipBytes (1);
                                 next = await ParseObjectAsync (reader);
@@ -857,7 +857,7 @@ internal partial class PdfDocument : DocumentBase {
                                 // of which its structure could break something.
                                 reader.Advance ();
                                 CopyLineRemainder (reader, true, false, token);
-                                token._kfd ();
+                                token.ResetLength ();
                                 CopyDelimitedRun (reader, true, false, token); // We have probably 'endobj' here
                                 if (token._fpD ("endobj")) {
                                     repaired = true;
@@ -873,7 +873,7 @@ internal partial class PdfDocument : DocumentBase {
                         }
                     }
                 }
-                token._kfd ();
+                token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
 
                 PdfStream4 indirect = PdfStream4.CreateStream (this);
@@ -885,7 +885,7 @@ internal partial class PdfDocument : DocumentBase {
             // References
             else if (token._fpD ("R")) {
                 Tile reference = Tile.CreateTile (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 reference.SetEncodedData (buffer._2l ());
                 reference.SetData (token._2l ());
@@ -894,7 +894,7 @@ internal partial class PdfDocument : DocumentBase {
             // Nulls
             else if (token._fpD ("null")) {
                 PdfNull nullObject = PdfNull.Read (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 nullObject.SetEncodedData (buffer._2l ());
                 nullObject.SetData (token._2l ());
@@ -902,7 +902,7 @@ internal partial class PdfDocument : DocumentBase {
             }
             else if ((token._fpD ("true")) || (token._fpD ("false"))) {
                 PdfBoolean boolean = PdfBoolean.Read (this);
-                buffer._kfd ();
+                buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
                 boolean.SetEncodedData (buffer._2l ());
                 boolean.SetData (token._2l ());

@@ -720,7 +720,7 @@ namespace PdfSigning
 			output._DqD(' ');
 			output.AppendInt(rowCount);
 			output.AppendString("\r\n");
-			output._xKd(rows._2l());
+			output.WriteBytes(rows._2l());
 		}
 		/// <summary>
 		/// Each row is 10-digit offset, 5-digit generation and a kind letter, ending in CRLF,
@@ -728,11 +728,11 @@ namespace PdfSigning
 		/// </summary>
 		private void WriteXrefEntry(ByteBuffer2 output,int offset,int generation,char kind,PaddingWriter writer)
 		{
-			writer._kfd();
+			writer.ResetLength();
 			writer.PadLeftNumber(offset,10,'0');
 			output.AppendString(writer._17D());
 			output._DqD(' ');
-			writer._kfd();
+			writer.ResetLength();
 			writer.PadLeftNumber(generation,5,'0');
 			output.AppendString(writer._17D());
 			output._DqD(' ');
@@ -754,7 +754,7 @@ namespace PdfSigning
 			output.AppendInt(firstNumber);
 			output._DqD(' ');
 			output.AppendInt(rowCount);
-			output._xKd(SecurityProviderBase.CrLfBytes);
+			output.WriteBytes(SecurityProviderBase.CrLfBytes);
 			if(firstNumber==0){
 				output.AppendString("0000000000 65535 f\r\n");
 			}
@@ -1020,7 +1020,7 @@ namespace PdfSigning
 				}
 				reader.SetPosition(lineStart-1);
 				reader.Advance();
-				text._kfd();
+				text.ResetLength();
 				depth=0;
 				retrying=true;
 			}

@@ -23,7 +23,7 @@ namespace PdfSigning
 
 				while (true)
 				{
-					token._kfd();
+					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
 					// The loop ends at the first token that is not an integer. That token is kept
 					// and must be the trailer keyword, which is checked after the loop.
@@ -31,13 +31,13 @@ namespace PdfSigning
 					{
 						break;
 					}
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 
 					CopyLineRemainder(reader, true, false, output);
 
-					token._kfd();
+					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 					CopyLineRemainder(reader, true, false, output);
 					int count = PdfUtil.ReadIntOrDefault(token, -1);
 
@@ -61,7 +61,7 @@ namespace PdfSigning
 				{
 					throw new PdfException(1008, "Invalid reference table.");
 				}
-				output._xKd(token._2l());
+				output.WriteBytes(token._2l());
 			}
 			else
 			{
@@ -88,26 +88,26 @@ namespace PdfSigning
 			{
 				CopyRegularCharacters(reader, false, false, token);
 
-				token._kfd();
+				token.ResetLength();
 				CopyDelimitedRun(reader, true, false, token);
 				PdfUtil.FinishBuffer(token);
 			} while ((!reader.IsEndOfFile()) && !token._fpD("startxref"));
 
-			output._xKd(token._2l());
+			output.WriteBytes(token._2l());
 			CopyLineRemainder(reader, true, false, output);
 			CopyWhitespaceRun(reader, true, false, output);
 			CopyLineRemainder(reader, true, false, output);
 			// Remembered so the glued-marker case below can seek back to exactly five bytes past
 			// this point.
 			long eofPosition = reader.GetPosition();
-			token._kfd();
+			token.ResetLength();
 			CopyWhitespaceRun(reader, true, false, token);
 			// The text after startxref's offset is captured separately so the end-of-file marker
 			// can be written with a fixed CRLF ending whatever line break the input used.
 			if (EndsWithEofMarker(token))
 			{
 				output.AppendString("%%EOF");
-				output._xKd(SecurityProviderBase.CrLfBytes);
+				output.WriteBytes(SecurityProviderBase.CrLfBytes);
 			}
 			else
 			{
@@ -119,11 +119,11 @@ namespace PdfSigning
 					reader.SetPosition(eofPosition + 5L);
 
 					output.AppendString("%%EOF");
-					output._xKd(SecurityProviderBase.CrLfBytes);
+					output.WriteBytes(SecurityProviderBase.CrLfBytes);
 				}
 				else
 				{
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 					CopyLineRemainder(reader, true, false, output);
 				}
 			}
@@ -152,19 +152,19 @@ namespace PdfSigning
 
 				while (true)
 				{
-					token._kfd();
+					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
 					if (PdfUtil.ReadIntOrDefault(token, -1) == -1)
 					{
 						break;
 					}
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 
 					CopyLineRemainder(reader, true, false, output);
 
-					token._kfd();
+					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 					CopyLineRemainder(reader, true, false, output);
 					int count = PdfUtil.ReadIntOrDefault(token, -1);
 
@@ -184,7 +184,7 @@ namespace PdfSigning
 				{
 					throw new PdfException(1008, "Invalid reference table.");
 				}
-				output._xKd(token._2l());
+				output.WriteBytes(token._2l());
 			}
 			else
 			{
@@ -205,22 +205,22 @@ namespace PdfSigning
 			{
 				CopyRegularCharacters(reader, false, false, token);
 
-				token._kfd();
+				token.ResetLength();
 				CopyDelimitedRun(reader, true, false, token);
 				PdfUtil.FinishBuffer(token);
 			} while ((!reader.IsEndOfFile()) && !token._fpD("startxref"));
 
-			output._xKd(token._2l());
+			output.WriteBytes(token._2l());
 			CopyLineRemainder(reader, true, false, output);
 			CopyWhitespaceRun(reader, true, false, output);
 			CopyLineRemainder(reader, true, false, output);
 			long eofPosition = reader.GetPosition();
-			token._kfd();
+			token.ResetLength();
 			CopyWhitespaceRun(reader, true, false, token);
 			if (EndsWithEofMarker(token))
 			{
 				output.AppendString("%%EOF");
-				output._xKd(SecurityProviderBase.CrLfBytes);
+				output.WriteBytes(SecurityProviderBase.CrLfBytes);
 			}
 			else
 			{
@@ -229,11 +229,11 @@ namespace PdfSigning
 					reader.SetPosition(eofPosition + 5L);
 
 					output.AppendString("%%EOF");
-					output._xKd(SecurityProviderBase.CrLfBytes);
+					output.WriteBytes(SecurityProviderBase.CrLfBytes);
 				}
 				else
 				{
-					output._xKd(token._2l());
+					output.WriteBytes(token._2l());
 					CopyLineRemainder(reader, true, false, output);
 				}
 			}
@@ -309,7 +309,7 @@ namespace PdfSigning
 			ByteBuffer2 endToken = new ByteBuffer2();
 			header.AppendString("stream");
 
-			header._xKd(lineBreak._2l());
+			header.WriteBytes(lineBreak._2l());
 			stream.SetData(header._2l());
 			stream.SetPlainFlag(false);
 			if (lengthUnknown)
@@ -330,10 +330,10 @@ namespace PdfSigning
 			{
 				reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
 
-				header._kfd();
+				header.ResetLength();
 				reader.Advance();
 				stream.SetStreamData(lineBreak._2l());
-				lineBreak._kfd();
+				lineBreak.ResetLength();
 				CopyLineRemainder(reader, true, false, lineBreak);
 				// With no line break before the keyword, the document's own newline is used, so
 				// the stored prefix is never empty.
@@ -342,14 +342,14 @@ namespace PdfSigning
 					lineBreak._9sb(newLine);
 				}
 				stream.SetPrefixBytes(lineBreak._2l());
-				header._xKd(lineBreak._2l());
-				endToken._kfd();
+				header.WriteBytes(lineBreak._2l());
+				endToken.ResetLength();
 				CopyDelimitedRun(reader, true, false, endToken);
 				PdfUtil.FinishBuffer(endToken);
 			}
 			else
 			{
-				header._kfd();
+				header.ResetLength();
 				lengthUnknown = true;
 				stream.SetRawLength(0L);
 			}
@@ -396,9 +396,9 @@ namespace PdfSigning
 				{
 					stream.SetRawLength(streamLength);
 					reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
-					header._kfd();
-					endToken._kfd();
-					lineBreak._kfd();
+					header.ResetLength();
+					endToken.ResetLength();
+					lineBreak.ResetLength();
 					reader.Advance();
 					CopyLineRemainder(reader, true, false, lineBreak);
 					if (lineBreak._6qh() == 0)
@@ -406,7 +406,7 @@ namespace PdfSigning
 						lineBreak._9sb(newLine);
 					}
 					stream.SetPrefixBytes(lineBreak._2l());
-					header._xKd(lineBreak._2l());
+					header.WriteBytes(lineBreak._2l());
 					CopyDelimitedRun(reader, true, false, endToken);
 					PdfUtil.FinishBuffer(endToken);
 					// The recomputed end must really be followed by endstream, or the data is
@@ -419,17 +419,17 @@ namespace PdfSigning
 				else
 				{
 					reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
-					header._kfd();
+					header.ResetLength();
 					reader.Advance();
 					stream.SetStreamData(newLine);
 					stream.SetPrefixBytes(newLine);
-					header._xKd(newLine);
+					header.WriteBytes(newLine);
 					endToken._btf("endstream");
 				}
 			}
-			header._xKd(endToken._2l());
+			header.WriteBytes(endToken._2l());
 			stream.SetSuffixBytes(header._2l());
-			lineBreak._kfd();
+			lineBreak.ResetLength();
 			CopyLineRemainder(reader, true, false, lineBreak);
 
 			stream.SetEncodedData(lineBreak._2l());
@@ -503,7 +503,7 @@ namespace PdfSigning
 			ByteBuffer2 endToken = new ByteBuffer2();
 			header.AppendString("stream");
 
-			header._xKd(lineBreak._2l());
+			header.WriteBytes(lineBreak._2l());
 			stream.SetData(header._2l());
 			stream.SetPlainFlag(false);
 			if (lengthUnknown)
@@ -520,24 +520,24 @@ namespace PdfSigning
 			{
 				reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
 
-				header._kfd();
+				header.ResetLength();
 				reader.Advance();
 				stream.SetStreamData(lineBreak._2l());
-				lineBreak._kfd();
+				lineBreak.ResetLength();
 				CopyLineRemainder(reader, true, false, lineBreak);
 				if (lineBreak._6qh() == 0)
 				{
 					lineBreak._9sb(newLine);
 				}
 				stream.SetPrefixBytes(lineBreak._2l());
-				header._xKd(lineBreak._2l());
-				endToken._kfd();
+				header.WriteBytes(lineBreak._2l());
+				endToken.ResetLength();
 				CopyDelimitedRun(reader, true, false, endToken);
 				PdfUtil.FinishBuffer(endToken);
 			}
 			else
 			{
-				header._kfd();
+				header.ResetLength();
 				lengthUnknown = true;
 				stream.SetRawLength(0L);
 			}
@@ -575,9 +575,9 @@ namespace PdfSigning
 				{
 					stream.SetRawLength(streamLength);
 					reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
-					header._kfd();
-					endToken._kfd();
-					lineBreak._kfd();
+					header.ResetLength();
+					endToken.ResetLength();
+					lineBreak.ResetLength();
 					reader.Advance();
 					CopyLineRemainder(reader, true, false, lineBreak);
 					if (lineBreak._6qh() == 0)
@@ -585,7 +585,7 @@ namespace PdfSigning
 						lineBreak._9sb(newLine);
 					}
 					stream.SetPrefixBytes(lineBreak._2l());
-					header._xKd(lineBreak._2l());
+					header.WriteBytes(lineBreak._2l());
 					CopyDelimitedRun(reader, true, false, endToken);
 					PdfUtil.FinishBuffer(endToken);
 					if (!endToken._fpD("endstream"))
@@ -596,17 +596,17 @@ namespace PdfSigning
 				else
 				{
 					reader.SetPosition(stream.GetRawOffset() + stream.GetRawLength());
-					header._kfd();
+					header.ResetLength();
 					reader.Advance();
 					stream.SetStreamData(newLine);
 					stream.SetPrefixBytes(newLine);
-					header._xKd(newLine);
+					header.WriteBytes(newLine);
 					endToken._btf("endstream");
 				}
 			}
-			header._xKd(endToken._2l());
+			header.WriteBytes(endToken._2l());
 			stream.SetSuffixBytes(header._2l());
-			lineBreak._kfd();
+			lineBreak.ResetLength();
 			CopyLineRemainder(reader, true, false, lineBreak);
 
 			stream.SetEncodedData(lineBreak._2l());
@@ -786,7 +786,7 @@ namespace PdfSigning
 						}
 						CopyLineRemainder(reader, false, false, token);
 
-						token._kfd();
+						token.ResetLength();
 						CopyDelimitedRun(reader, true, false, token);
 
 						// A keyword inside binary data is accepted only if endobj follows it.
@@ -870,7 +870,7 @@ namespace PdfSigning
 						}
 						CopyLineRemainder(reader, false, false, token);
 
-						token._kfd();
+						token.ResetLength();
 						CopyDelimitedRun(reader, true, false, token);
 
 						if (token._fpD("endobj"))

@@ -150,7 +150,7 @@ namespace PdfSigning {
                     await currentItem.SetEnabledAsync(true);
                     requestContext.RawStream = options;
                     options.SetPrefixBytes(Document._DLB);
-                    inputBuffer._kfd();
+                    inputBuffer.ResetLength();
                     await requestContext.LoadAsync(inputBuffer);
                     await options.SetStreamDataAsync(inputBuffer._2l());
                 } else {

@@ -711,7 +711,7 @@ namespace PdfSigning
             if (this.signatureFormat == PadScheme.pkcs7)
             {
                 this.Context._OoA(a);
-                b._kfd();
+                b.ResetLength();
                 return;
             }
             CmsSignedMessage cms = new CmsSignedMessage();

@@ -98,7 +98,7 @@ namespace PdfSigning {
             LineReader reader = null;
             // The buffer is prepared before any source is read, and each branch leaves the loaded
             // content in it for the caller.
-            buffer._kfd();
+            buffer.ResetLength();
             if(_cipher != null) {
                 reader = LineReader.FromStream(_cipher);
                 try{

@@ -135,21 +135,21 @@ namespace PdfSigning
         {
             base.ClearDecryptedCache();
             Revision = 3;
-            ownerKey._kfd();
-            userKey._kfd();
-            ownerEncryptionKey._kfd();
-            userEncryptionKey._kfd();
-            fileKey._kfd();
-            permsValue._kfd();
-            generatedOwnerKey._kfd();
-            generatedUserKey._kfd();
+            ownerKey.ResetLength();
+            userKey.ResetLength();
+            ownerEncryptionKey.ResetLength();
+            userEncryptionKey.ResetLength();
+            fileKey.ResetLength();
+            permsValue.ResetLength();
+            generatedOwnerKey.ResetLength();
+            generatedUserKey.ResetLength();
             permissions = 0;
             keyLength = 128;
             version = 2;
             KeyGenerator.ClearAll();
-            userPassword._kfd();
-            ownerPassword._kfd();
-            recoveredUserPassword._kfd();
+            userPassword.ResetLength();
+            ownerPassword.ResetLength();
+            recoveredUserPassword.ResetLength();
             encryptMetadata = true;
         }
 
@@ -333,7 +333,7 @@ namespace PdfSigning
                 // disagrees with P or EncryptMetadata rejects the document.
                 if (!VerifyPerms())
                 {
-                    fileKey._kfd();
+                    fileKey.ResetLength();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
                 key._9sb(fileKey._2l());
@@ -389,7 +389,7 @@ namespace PdfSigning
                 }
                 if (!VerifyPerms())
                 {
-                    fileKey._kfd();
+                    fileKey.ResetLength();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
                 key._9sb(fileKey._2l());
@@ -795,7 +795,7 @@ namespace PdfSigning
         private void GetDocumentId(ByteBuffer2 target)
         {
             PdfArray ids = Context._ZxG();
-            target._kfd();
+            target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {
                 PdfObject first = ids._kEE(0);
@@ -814,7 +814,7 @@ namespace PdfSigning
         private async Task GetDocumentIdAsync(ByteBuffer2 target)
         {
             PdfArray ids = await Context._5Rg();
-            target._kfd();
+            target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {
                 PdfObject first = ids._kEE(0);
@@ -1389,10 +1389,10 @@ namespace PdfSigning
             }
             // The old keys and recovered password must be dropped before generation, since
             // ComputeFileKey falls back to generated values only when the O entry is empty.
-            fileKey._kfd();
-            userKey._kfd();
-            recoveredUserPassword._kfd();
-            ownerKey._kfd();
+            fileKey.ResetLength();
+            userKey.ResetLength();
+            recoveredUserPassword.ResetLength();
+            ownerKey.ResetLength();
             await GenerateKeysAsync();
         }
 
