@@ -51,7 +51,7 @@ namespace PdfSigning
 
             internal CcmEncryptor(byte[] key, byte[] nonce, byte[] associatedData, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true; base._MDB = true;
+                base.singleShot = true; base.bufferData = true; base.deferTransform = true;
                 this.state.Nonce = nonce; this.state.Key = key; this.state.AssociatedData = associatedData; this.state.TagSize = tagSize / 8;
             }
 
@@ -87,7 +87,7 @@ namespace PdfSigning
 
             internal CcmDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true; base._MDB = true;
+                base.singleShot = true; base.bufferData = true; base.deferTransform = true;
                 this.state.Nonce = nonce; this.state.Key = key; this.state.AssociatedData = associatedData; this.state.TagSize = tagSize / 8;
                 // The expected tag must hold TagSize bytes, or ProcessCcm throws.
                 this.state.Tag = tag;

@@ -42,8 +42,8 @@ namespace PdfSigning
 
             internal StreamEncryptor(byte[] key, byte[] nonce, byte[] associatedData, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true;
-                base._MDB = true;
+                base.singleShot = true; base.bufferData = true;
+                base.deferTransform = true;
                 state.RoundKeys = new uint[64];
                 this.nonce = nonce;
                 this.associatedData = associatedData;
@@ -107,7 +107,7 @@ namespace PdfSigning
 
             internal IGcmCipherV2(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true; base._MDB = true;
+                base.singleShot = true; base.bufferData = true; base.deferTransform = true;
                 state.RoundKeys = new uint[64];
                 this.nonce = nonce; this.associatedData = associatedData; this.tag = tag; this.tagSize = tagSize;
                 state.BlockIndex = AesCipher.ExpandKey(key, 0, key.Length, state.RoundKeys, new uint[64]);

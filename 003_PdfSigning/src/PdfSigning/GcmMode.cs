@@ -56,24 +56,24 @@ namespace PdfSigning
 
             internal GcmEncryptor(byte[] key, byte[] nonce, byte[] associatedData, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true;
-                base._MDB = true;
+                base.singleShot = true; base.bufferData = true;
+                base.deferTransform = true;
                 this.key = key;
                 // Setup runs in the constructor, so ProcessSingleBlock can write output straight
                 // away.
-                AesOcbCipher._Cie(state, true, key, nonce, associatedData, tagSize);
+                AesOcbCipher.Initialize(state, true, key, nonce, associatedData, tagSize);
             }
 
             /// <summary>
             /// Re-runs setup on the same state object with the key stored at construction.
             /// </summary>
             public override void UpdateAad(byte[] nonce, byte[] associatedData, int tagSize)
-            { AesOcbCipher._Cie(state, true, key, nonce, associatedData, tagSize); }
+            { AesOcbCipher.Initialize(state, true, key, nonce, associatedData, tagSize); }
 
             protected override void EncryptBlock() { }
 
             protected override void ProcessSingleBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
-            { AesOcbCipher._qmb(state, inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset); }
+            { AesOcbCipher.ProcessBlock(state, inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset); }
 
             public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
             {
@@ -82,7 +82,7 @@ namespace PdfSigning
 
                 Array.Copy(inputBuffer, inputOffset, result, 0, inputCount);
                 // Transforms the final bytes in place in result and fills state.Tag.
-                AesOcbCipher._bgb(state, result, state.Tag);
+                AesOcbCipher.ProcessFinal(state, result, state.Tag);
                 return result;
             }
 
@@ -101,22 +101,22 @@ namespace PdfSigning
 
             internal GcmDecryptor(byte[] key, byte[] nonce, byte[] associatedData, byte[] tag, int tagSize, int feedbackSize) : base(nonce, 16, 16, CipherMode.CBC, PaddingMode.None, feedbackSize)
             {
-                base._wif = true; base._cmc = true;
-                base._MDB = true;
+                base.singleShot = true; base.bufferData = true;
+                base.deferTransform = true;
                 this.key = key;
                 // The expected tag is stored before setup. It stays in place for the check in
                 // TransformFinalBlock.
                 state.Tag = tag;
-                AesOcbCipher._Cie(state, false, key, nonce, associatedData, tagSize);
+                AesOcbCipher.Initialize(state, false, key, nonce, associatedData, tagSize);
             }
 
             public override void UpdateAad(byte[] nonce, byte[] associatedData, byte[] tag, int tagSize)
-            { state.Tag = tag; AesOcbCipher._Cie(state, false, key, nonce, associatedData, tagSize); }
+            { state.Tag = tag; AesOcbCipher.Initialize(state, false, key, nonce, associatedData, tagSize); }
 
             protected override void DecryptBlock() { }
 
             protected override void ProcessSingleBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
-            { AesOcbCipher._qmb(state, inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset); }
+            { AesOcbCipher.ProcessBlock(state, inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset); }
 
             public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
             {
@@ -133,7 +133,7 @@ namespace PdfSigning
                 Array.Copy(inputBuffer, inputOffset, data, 0, inputCount);
                 // Decrypts in place into data before comparing. data is returned only after all
                 // tag bytes match.
-                AesOcbCipher._bgb(state, data, computedTag);
+                AesOcbCipher.ProcessFinal(state, data, computedTag);
                 int diff = 0;
                 for (int f = 0; f < state.NonceLength; f++)
                 { diff |= computedTag[f] ^ state.Tag[f]; }
