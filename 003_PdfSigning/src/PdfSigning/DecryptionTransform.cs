@@ -249,19 +249,19 @@ namespace PdfSigning
                 return this.ProcessCts(buff, offset, count);
             }
 
-            bool _pad2 = true;
+            bool checkLength = true;
             if (this.mode == CipherMode.OFB)
-                _pad2 = false;
+                checkLength = false;
             else if ((this.mode == CipherMode.CFB)
                 && (this.padding == PaddingMode.None))
-                _pad2 = false;
+                checkLength = false;
             else if ((this.mode == CtrMode)
                && (this.padding == PaddingMode.None))
-                _pad2 = false;
+                checkLength = false;
 
             // Padded modes need whole blocks of ciphertext, and CFB and CTR do too when padding is
             // set.
-            if (_pad2 && count % this.inputBlockSize != 0)
+            if (checkLength && count % this.inputBlockSize != 0)
             {
                 throw new Exception("Length must be a multiple of InputBlockSize.");
             }

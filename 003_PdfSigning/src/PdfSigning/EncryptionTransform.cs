@@ -258,12 +258,12 @@ namespace PdfSigning
                 }
                 if (this.padding != PaddingMode.None)
                 {
-                    // _pad2 is never zero, because a whole-block length still gets a full block of
+                    // padLength is never zero, because a whole-block length still gets a full block of
                     // padding. With 16-byte blocks, 32 bytes become 48.
-                    int _pad2 = this.inputBlockSize - pad;
-                    if (_pad2 > 0)
+                    int padLength = this.inputBlockSize - pad;
+                    if (padLength > 0)
                     {
-                        byte[] temp = new byte[count + _pad2];
+                        byte[] temp = new byte[count + padLength];
                         Array.Copy(buff, offset, temp, 0, count);
                         byte padValue = 0;
                         switch (this.padding)
@@ -271,7 +271,7 @@ namespace PdfSigning
                             case PaddingMode.PKCS7:
                             case PaddingMode.ANSIX923:
                             case PaddingMode.ISO10126:
-                                padValue = (byte)_pad2;
+                                padValue = (byte)padLength;
                                 break;
                             case PaddingMode.Zeros:
                                 padValue = 0;
@@ -288,12 +288,12 @@ namespace PdfSigning
                             }
                             rndPadding = CryptoHelper2.GenerateRandomBytes(this.inputBlockSize);
                         }
-                        for (int i = count; i < count + _pad2; i++)
+                        for (int i = count; i < count + padLength; i++)
                         {
                             byte v = padValue;
                             // Only the last byte carries the count; ANSI X9.23 zero-fills and ISO
                             // 10126 random-fills the bytes before it.
-                            if (i < ((count + _pad2) - 1))
+                            if (i < ((count + padLength) - 1))
                             {
                                 if (this.padding == PaddingMode.ANSIX923)
                                     v = 0;
@@ -304,7 +304,7 @@ namespace PdfSigning
                         }
                         buff = temp;
                         offset = 0;
-                        count += _pad2;
+                        count += padLength;
                     }
                 }
             }
