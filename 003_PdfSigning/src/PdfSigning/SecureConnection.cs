@@ -32,21 +32,21 @@ internal class SecureConnection : SessionBase
 	protected override async Task ShutdownAsync()
 	{
 		await base.ShutdownAsync();
-		// The helper runs only when at least one of _UPf or _yDE is nonzero; otherwise there is
+		// The helper runs only when at least one of uploadLimit or downloadLimit is nonzero; otherwise there is
 		// nothing to release.
-		if ((_UPf != 0) || (_yDE != 0))
+		if ((uploadLimit != 0) || (downloadLimit != 0))
 		{
-			SessionHelper._7tc(null, _6qB, ref _9gA, _UPf, ref _1tB, _yDE);
+			SessionHelper.ThrottleTransfer(null, bandwidthState, ref uploadCounter, uploadLimit, ref downloadCounter, downloadLimit);
 		}
 	}
 
 	protected override void ReleaseSession()
 	{
-		if ((_UPf != 0) || (_yDE != 0))
+		if ((uploadLimit != 0) || (downloadLimit != 0))
 		{
 			// Same release as on shutdown but with the first two arguments swapped, and it runs
 			// before base.ReleaseSession rather than after the base call.
-			SessionHelper._7tc(_6qB, null, ref _9gA, _UPf, ref _1tB, _yDE);
+			SessionHelper.ThrottleTransfer(bandwidthState, null, ref uploadCounter, uploadLimit, ref downloadCounter, downloadLimit);
 		}
 		base.ReleaseSession();
 	}
@@ -59,10 +59,10 @@ internal class SecureConnection : SessionBase
 			// a value sets it and returns an empty string.
 			if (request.IsBareKey())
 			{
-				bool flag = _AGg();
+				bool flag = GetUseConnection();
 				return flag.ToString();
 			}
-			_EDF(request.GetBoolValue());
+			SetUseConnection(request.GetBoolValue());
 		}
 		else
 		{
@@ -70,10 +70,10 @@ internal class SecureConnection : SessionBase
 			{
 				if (request.IsBareKey())
 				{
-					bool accepting = _mWG();
+					bool accepting = GetAcceptData();
 					return accepting.ToString();
 				}
-				await _qvf(request.GetBoolValue());
+				await SetAcceptDataAsync(request.GetBoolValue());
 			}
 			else
 			{
@@ -92,8 +92,8 @@ internal class SecureConnection : SessionBase
 
 	public override async Task SendDataAsync(byte[] data, string context, int mode)
 	{
-		// Data is forwarded only while _jmc is null; NotifyClosed uses the same condition.
-		if ((_bufferOps is IBufferOps) && (_jmc == null))
+		// Data is forwarded only while redirectTarget is null; NotifyClosed uses the same condition.
+		if ((_bufferOps is IBufferOps) && (redirectTarget == null))
 		{
 			_bufferOps.AppendBuffer(data, context, mode);
 		}
@@ -109,7 +109,7 @@ internal class SecureConnection : SessionBase
 
 	public override void NotifyClosed()
 	{
-		if ((_bufferOps is IBufferOps) && (_jmc == null))
+		if ((_bufferOps is IBufferOps) && (redirectTarget == null))
 		{
 			_bufferOps.ClearBuffer();
 		}
