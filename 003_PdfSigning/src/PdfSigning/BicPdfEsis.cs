@@ -340,7 +340,7 @@ namespace PdfSigning {
             name.Append (parts[0]);
             value.Append (parts[1]);
             if (name._7OG ("AESXTSInitialTweak")) {
-              initialTweak = value._qbg ();
+              initialTweak = value.LongValue ();
             } else if (name._7OG ("AESXTSDataUnitLength")) {
               dataUnitLength = value._6Ad ();
             } else if (name._7OG ("BlockSize")) {

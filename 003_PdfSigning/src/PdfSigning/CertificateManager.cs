@@ -785,7 +785,7 @@ namespace PdfSigning
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
-					criticalExt = (X509Extension)_customExtensions._Jic(a.GetSubscriptAsInt());
+					criticalExt = (X509Extension)_customExtensions.ItemAt(a.GetSubscriptAsInt());
 					if (a.IsBareKey())
 					{
 						flag = criticalExt.IsCritical();
@@ -799,7 +799,7 @@ namespace PdfSigning
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
-					oidExt = (X509Extension)_customExtensions._Jic(a.GetSubscriptAsInt());
+					oidExt = (X509Extension)_customExtensions.ItemAt(a.GetSubscriptAsInt());
 					if (a.IsBareKey())
 					{
 						return oidExt.GetOid();
@@ -812,7 +812,7 @@ namespace PdfSigning
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
-					valueExt = (X509Extension)_customExtensions._Jic(a.GetSubscriptAsInt());
+					valueExt = (X509Extension)_customExtensions.ItemAt(a.GetSubscriptAsInt());
 					if (a.IsBareKey())
 					{
 						return StringUtil._GhE(valueExt.GetValue());
@@ -1800,7 +1800,7 @@ namespace PdfSigning
 					App.Core.ObjectList certificates = token.GetCertificates();
 					for (int i = 0; i < certificates._GSF(); i++)
 					{
-						Certificate2 cert = (Certificate2)certificates._Jic(i);
+						Certificate2 cert = (Certificate2)certificates.ItemAt(i);
 						ReportCertList(cert.GetStoreNameBytes(), cert.GetSubjectIdentifier(), cert.GetIssuerIdentifier(),
  cert.GetSignatureAlgorithmName(), cert.HasPrivateKey());
 					}
@@ -2208,7 +2208,7 @@ namespace PdfSigning
 						_customExtensions._pRF(c);
 						return;
 					}
-					((X509Extension)_customExtensions._Jic(c)).SetValue(b);
+					((X509Extension)_customExtensions.ItemAt(c)).SetValue(b);
 					return;
 				}
 			}
@@ -2220,7 +2220,7 @@ namespace PdfSigning
 		{
 			for (int b = 0; b < _customExtensions._GSF(); b++)
 			{
-				X509Extension c = (X509Extension)_customExtensions._Jic(b);
+				X509Extension c = (X509Extension)_customExtensions.ItemAt(b);
 				if (a.Equals(c.GetOid()))
 				{
 					return c.GetValue();

@@ -51,7 +51,7 @@ namespace PdfSigning
                         value.Append(array2[1]);
                         if (name._7OG("AESXTSInitialTweak"))
                         {
-                            tweak = value._qbg();
+                            tweak = value.LongValue();
                         }
                         else if (name._7OG("AESXTSDataUnitLength"))
                         {

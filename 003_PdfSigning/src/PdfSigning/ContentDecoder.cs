@@ -629,7 +629,7 @@ namespace PdfSigning
         public override int ReadByte()
         {
             if (chunks._GSF()<=0) return -1;
-            return ((byte[])chunks._Jic(0))[0];
+            return ((byte[])chunks.ItemAt(0))[0];
         }
 
         public long GetLength()
@@ -670,7 +670,7 @@ namespace PdfSigning
                 {
                     if (chunks._GSF() > 0)
                     {
-                        byte[] ts = (byte[])chunks._Jic(0);
+                        byte[] ts = (byte[])chunks.ItemAt(0);
                         chunks._pRF(0);
                         pendingBytes -= ts.Length;
                         // Chunks are sent in the order they were written, each removed and
@@ -753,7 +753,7 @@ namespace PdfSigning
                 {
                     if (this.chunks._GSF() > 0)
                     {
-                        byte[] ts = (byte[])this.chunks._Jic(0);
+                        byte[] ts = (byte[])this.chunks.ItemAt(0);
                         int needLen = (count - i);
                         if (ts.Length <= needLen)
                         {

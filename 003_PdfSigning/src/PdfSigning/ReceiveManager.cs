@@ -19,7 +19,7 @@ namespace PdfSigning
                 return;
             }
             _ackManagers[packet.GetEncryptionLevel()].OnPacketReceived(packet);
-            Connection._DwC()._i8F(packet.GetEncryptionLevel(), false, _ackManagers[packet.GetEncryptionLevel()].LargestReceived);
+            Connection.GetCryptoState().UpdateAckState(packet.GetEncryptionLevel(), false, _ackManagers[packet.GetEncryptionLevel()].LargestReceived);
         }
 
         public AckFrame BuildAck(int level, bool force)
@@ -59,7 +59,7 @@ namespace PdfSigning
 
         public void LogMessage(string message)
         {
-            Connection._KTG("[Receive Manager] " + message);
+            Connection.Log("[Receive Manager] " + message);
         }
 
         private AckManager[] _ackManagers = new AckManager[3];

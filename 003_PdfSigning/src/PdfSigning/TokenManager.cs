@@ -987,7 +987,7 @@ namespace PdfSigning
                     ReadCertificateObjects();
                     // This runs only when the read succeeded. A failure leaves this slot's
                     // certificates out but does not stop the loop.
-                    allCertificates._NRA(certificates);
+                    allCertificates.AddAll(certificates);
                 }
                 catch (Exception ex)
                 {
@@ -1044,7 +1044,7 @@ namespace PdfSigning
             {
                 throw new PdfException(202, "Invalid key index");
             }
-            Certificate2 certificate = (Certificate2)certificates._Jic(index);
+            Certificate2 certificate = (Certificate2)certificates.ItemAt(index);
             ulong publicKeyHandle = (ulong)CoreUtilities.SyncGet(certificate.GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
             // A handle of 0 means no object was found, and it is skipped. The public handle is
             // destroyed first, so if that fails the private key remains.
@@ -1068,7 +1068,7 @@ namespace PdfSigning
                 throw new PdfException(202, "Invalid certificate index");
             }
             // See DeleteKeys. The handle stored here is the certificate object's handle.
-            ulong publicKeyHandle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates._Jic(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
+            ulong publicKeyHandle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates.ItemAt(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
             if (publicKeyHandle > 0)
             {
                 DestroyObject((long)publicKeyHandle);
@@ -1953,7 +1953,7 @@ namespace PdfSigning
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }
 
-            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates._Jic(index)).GetStoreProperties(), "PKCS11_PRIVATE_KEY_HANDLE");
+            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates.ItemAt(index)).GetStoreProperties(), "PKCS11_PRIVATE_KEY_HANDLE");
             // A stored handle of 0 means no private key was matched when the certificate was read.
             if (handle == 0)
             {
@@ -1970,7 +1970,7 @@ namespace PdfSigning
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }
 
-            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates._Jic(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
+            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates.ItemAt(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
             if (handle == 0)
             {
                 throw new PdfException(202, "No public key is available for the current key");
@@ -1988,12 +1988,12 @@ namespace PdfSigning
             {
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }
-            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates._Jic(index)).GetStoreProperties(), "PKCS11_PRIVATE_KEY_HANDLE");
+            ulong handle = (ulong)CoreUtilities.SyncGet(((Certificate2)certificates.ItemAt(index)).GetStoreProperties(), "PKCS11_PRIVATE_KEY_HANDLE");
             if (handle > 0)
             {
                 return handle;
             }
-            return (ulong)CoreUtilities.SyncGet(((Certificate2)certificates._Jic(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
+            return (ulong)CoreUtilities.SyncGet(((Certificate2)certificates.ItemAt(index)).GetStoreProperties(), "PKCS11_PUBLIC_KEY_HANDLE");
         }
         #endregion
     }
