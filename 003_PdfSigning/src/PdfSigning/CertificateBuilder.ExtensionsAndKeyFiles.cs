@@ -810,24 +810,24 @@ internal partial class CertificateBuilder  {
 			if (keyComment.Length == 0) {
 				keyComment = "rsa-key-" + time.FormatUtc("yyyyMMdd");
 			}
-			publicBlob._XFe(RsaAlgorithmName);
-			publicBlob._Uuf(entry.RsaParameters.Exponent);
-			publicBlob._Uuf(entry.RsaParameters.Modulus);
-			privateBlob._Uuf(entry.RsaParameters.D);
-			privateBlob._Uuf(entry.RsaParameters.P);
-			privateBlob._Uuf(entry.RsaParameters.Q);
-			privateBlob._Uuf(entry.RsaParameters.InverseQ);
+			publicBlob.WriteString(RsaAlgorithmName);
+			publicBlob.WriteBlob(entry.RsaParameters.Exponent);
+			publicBlob.WriteBlob(entry.RsaParameters.Modulus);
+			privateBlob.WriteBlob(entry.RsaParameters.D);
+			privateBlob.WriteBlob(entry.RsaParameters.P);
+			privateBlob.WriteBlob(entry.RsaParameters.Q);
+			privateBlob.WriteBlob(entry.RsaParameters.InverseQ);
 		} else if (algorithm == 2) {
 			keyType = DssAlgorithmName;
 			if (keyComment.Length == 0) {
 				keyComment = "dsa-key-" + time.FormatUtc("yyyyMMdd");
 			}
-			publicBlob._XFe(DssAlgorithmName);
-			publicBlob._Uuf(entry.DsaParameters.P);
-			publicBlob._Uuf(entry.DsaParameters.Q);
-			publicBlob._Uuf(entry.DsaParameters.G);
-			publicBlob._Uuf(entry.DsaParameters.Y);
-			privateBlob._Uuf(entry.DsaParameters.X);
+			publicBlob.WriteString(DssAlgorithmName);
+			publicBlob.WriteBlob(entry.DsaParameters.P);
+			publicBlob.WriteBlob(entry.DsaParameters.Q);
+			publicBlob.WriteBlob(entry.DsaParameters.G);
+			publicBlob.WriteBlob(entry.DsaParameters.Y);
+			privateBlob.WriteBlob(entry.DsaParameters.X);
 		} else if (algorithm == 3) {
 			if (keyComment.Length == 0) {
 				keyComment = "ecdsa-key-" + time.FormatUtc("yyyyMMdd");
@@ -836,22 +836,22 @@ internal partial class CertificateBuilder  {
 			// Only curve ids 0, 1 and 2 map to an SSH curve name. Any other id throws.
 			if (curve == 0) {
 				keyType = EcdsaP256KeyType;
-				publicBlob._XFe(EcdsaP256KeyType);
-				publicBlob._XFe("nistp256");
+				publicBlob.WriteString(EcdsaP256KeyType);
+				publicBlob.WriteString("nistp256");
 			} else if (curve == 1) {
 				keyType = EcdsaP384KeyType;
-				publicBlob._XFe(EcdsaP384KeyType);
-				publicBlob._XFe("nistp384");
+				publicBlob.WriteString(EcdsaP384KeyType);
+				publicBlob.WriteString("nistp384");
 			} else if (curve == 2) {
 				keyType = EcdsaP521KeyType;
-				publicBlob._XFe(EcdsaP521KeyType);
-				publicBlob._XFe("nistp521");
+				publicBlob.WriteString(EcdsaP521KeyType);
+				publicBlob.WriteString("nistp521");
 			} else {
 				throw new PdfException(283, "Unsupported algorithm.");
 			}
 			byte[] point = entry.EcParameters._bcG(false);
-			publicBlob._Uuf(point);
-			privateBlob._jLe(entry.EcParameters._bbg, 0, entry.EcParameters._bbg.Length);
+			publicBlob.WriteBlob(point);
+			privateBlob.WriteBigIntegerBytes(entry.EcParameters._bbg, 0, entry.EcParameters._bbg.Length);
 		} else if (algorithm == 4) {
 			byte[] publicKey = entry.EdParameters._nlg;
 			string edKeyType = entry.EdParameters._6 == 3 ? Ed25519KeyType : Ed448KeyType;
@@ -859,11 +859,11 @@ internal partial class CertificateBuilder  {
 			if (keyComment.Length == 0) {
 				keyComment = (entry.EdParameters._6 == 3 ? "ed25519-key-" : "ed448-key-") + time.FormatUtc("yyyyMMdd");
 			}
-			publicBlob._XFe(edKeyType);
-			publicBlob._Uuf(publicKey);
+			publicBlob.WriteString(edKeyType);
+			publicBlob.WriteBlob(publicKey);
 			byte[] privateKey = entry.EdParameters._2Db;
-			privateBlob._3mg(privateKey.Length);
-			privateBlob._Lhc(privateKey);
+			privateBlob.WriteInt32(privateKey.Length);
+			privateBlob.WriteBytes(privateKey);
 		} else {
 			throw new PdfException("Unsupported key algorithm.");
 		}
@@ -875,7 +875,7 @@ internal partial class CertificateBuilder  {
 			int padding = (privateBlob.GetDataLength() + BrainpoolP384CurveId - 1) / BrainpoolP384CurveId * BrainpoolP384CurveId - privateBlob.GetDataLength();
 			if (padding > 0) {
 				try {
-					byte[] hash = CryptoEngine.ComputeHash("SHA1", privateBlob._fWE());
+					byte[] hash = CryptoEngine.ComputeHash("SHA1", privateBlob.ToByteArray());
 					privateBlob.WriteRange(hash, 0, padding);
 				} catch (System.Exception ex) {
 					throw new PdfException(283, PdfException._3xf(ex));
@@ -891,14 +891,14 @@ internal partial class CertificateBuilder  {
 				macKey._R5(password);
 			}
 			TlsBuffer macData = new TlsBuffer();
-			macData._XFe(keyType);
-			macData._XFe(encryption);
-			macData._XFe(keyComment);
-			macData._Uuf(publicBlob._fWE());
-			macData._Uuf(privateBlob._fWE());
+			macData.WriteString(keyType);
+			macData.WriteString(encryption);
+			macData.WriteString(keyComment);
+			macData.WriteBlob(publicBlob.ToByteArray());
+			macData.WriteBlob(privateBlob.ToByteArray());
 			CryptoEngine hmac = new CryptoEngine();
 			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey._UDD()));
-			hmac.UpdateHmacRange(macData._fWE(), 0, macData.GetDataLength(), true);
+			hmac.UpdateHmacRange(macData.ToByteArray(), 0, macData.GetDataLength(), true);
 			mac = StringUtil._GhE(hmac.FinishHmac());
 		} catch (System.Exception ex) {
 			throw new PdfException(283, PdfException._3xf(ex));
@@ -908,19 +908,19 @@ internal partial class CertificateBuilder  {
 			try {
 				byte[] key = new byte[32];
 				byte[] iv = new byte[BrainpoolP384CurveId];
-				byte[] data = privateBlob._fWE();
+				byte[] data = privateBlob.ToByteArray();
 				if (StringUtil._H5A(encryption, "aes256-cbc")) {
 					CryptoEngine cipher = new CryptoEngine();
 					TlsBuffer keyInput = new TlsBuffer();
-					keyInput._3mg(0);
-					keyInput._Lhc(StringUtil._qTc(password));
+					keyInput.WriteInt32(0);
+					keyInput.WriteBytes(StringUtil._qTc(password));
 					// The AES key is SHA-1(counter 0 || password) followed by SHA-1(counter 1 ||
 					// password), and the two hashes are cut to fill the 32-byte key.
-					byte[] keyPart1 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());
+					byte[] keyPart1 = CryptoEngine.ComputeHash("SHA1", keyInput.ToByteArray());
 					keyInput.Clear();
-					keyInput._3mg(1);
-					keyInput._Lhc(StringUtil._qTc(password));
-					byte[] keyPart2 = CryptoEngine.ComputeHash("SHA1", keyInput._fWE());
+					keyInput.WriteInt32(1);
+					keyInput.WriteBytes(StringUtil._qTc(password));
+					byte[] keyPart2 = CryptoEngine.ComputeHash("SHA1", keyInput.ToByteArray());
 					System.Array.Copy(keyPart1, 0, key, 0, CurveBrainpoolP224t1);
 					System.Array.Copy(keyPart2, 0, key, CurveBrainpoolP224t1, CurveBrainpoolP192r1);
 					// The IV is all zeros, so the same password always yields the same key and IV.
@@ -937,12 +937,12 @@ internal partial class CertificateBuilder  {
 				throw new PdfException(271, "Failed to encode PPK private key: " + PdfException._3xf(ex));
 			}
 		} else {
-			privateData._ioe(privateBlob._fWE());
+			privateData._ioe(privateBlob.ToByteArray());
 		}
 
 		DigestWriter publicEncoder = new DigestWriter(null, new object());
 		privateEncoder = new DigestWriter(null, new object());
-		publicEncoder._CBH(publicBlob._fWE(), 0, publicBlob.GetDataLength());
+		publicEncoder._CBH(publicBlob.ToByteArray(), 0, publicBlob.GetDataLength());
 		publicEncoder._EfD(1);
 		// Both blobs are base64-encoded at 64 characters per line. The trailing CRLF is removed
 		// because the header text supplies its own line breaks.

@@ -269,34 +269,34 @@ internal partial class CertificateBuilder {
 
         TlsBuffer keyBlob = new TlsBuffer();
         if (entry.KeyType == KeyTypeRsa) {
-            keyBlob._XFe(RsaAlgorithmName);
+            keyBlob.WriteString(RsaAlgorithmName);
             // ssh-rsa blobs carry the exponent before the modulus, after the type string.
-            keyBlob._Uuf(entry.RsaParameters.Exponent);
-            keyBlob._Uuf(entry.RsaParameters.Modulus);
+            keyBlob.WriteBlob(entry.RsaParameters.Exponent);
+            keyBlob.WriteBlob(entry.RsaParameters.Modulus);
         }
         else if (entry.KeyType == KeyTypeDsa) {
-            keyBlob._XFe(DssAlgorithmName);
-            keyBlob._Uuf(entry.DsaParameters.P);
-            keyBlob._Uuf(entry.DsaParameters.Q);
-            keyBlob._Uuf(entry.DsaParameters.G);
-            keyBlob._Uuf(entry.DsaParameters.Y);
+            keyBlob.WriteString(DssAlgorithmName);
+            keyBlob.WriteBlob(entry.DsaParameters.P);
+            keyBlob.WriteBlob(entry.DsaParameters.Q);
+            keyBlob.WriteBlob(entry.DsaParameters.G);
+            keyBlob.WriteBlob(entry.DsaParameters.Y);
         }
         else if (entry.KeyType == KeyTypeEc) {
             if (entry.EcParameters._CrE() == CurveNistP256) {
-                keyBlob._XFe(EcdsaP256KeyType);
+                keyBlob.WriteString(EcdsaP256KeyType);
             }
             else if (entry.EcParameters._CrE() == CurveNistP384) {
-                keyBlob._XFe(EcdsaP384KeyType);
+                keyBlob.WriteString(EcdsaP384KeyType);
             }
             else if (entry.EcParameters._CrE() == CurveNistP521) {
-                keyBlob._XFe(EcdsaP521KeyType);
+                keyBlob.WriteString(EcdsaP521KeyType);
             }
             else {
                 throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm");
             }
 
             // ECDSA blobs carry the key type, then the curve name, then the encoded public point.
-            keyBlob._XFe(EcKeyData.GetCurveName(entry.EcParameters._CrE()));
+            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters._CrE()));
 
             // A fresh point is built from the stored coordinates so that only public values reach
             // the encoder.
@@ -305,18 +305,18 @@ internal partial class CertificateBuilder {
             point._4C = EccCurveParams._6Xb(entry.EcParameters._4C, point._etG());
             point._3Id = EccCurveParams._6Xb(entry.EcParameters._3Id, point._etG());
 
-            keyBlob._Uuf(point._bcG(false));
+            keyBlob.WriteBlob(point._bcG(false));
         } else if (entry.KeyType == KeyTypeEdDsa) {
             if (entry.EdParameters._CrE() == EdAlgorithmEd25519) {
-                keyBlob._XFe(Ed25519KeyType);
+                keyBlob.WriteString(Ed25519KeyType);
             }
             else if (entry.EdParameters._CrE() == EdAlgorithmEd448) {
-                keyBlob._XFe(Ed448KeyType);
+                keyBlob.WriteString(Ed448KeyType);
             }
             else {
                 throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Invalid EdDSA algorithm.");
             }
-            keyBlob._Uuf(entry.EdParameters._nlg);
+            keyBlob.WriteBlob(entry.EdParameters._nlg);
         }
         else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm");
@@ -325,7 +325,7 @@ internal partial class CertificateBuilder {
         if (asPem) {
             // The PEM form is the SSH2 armour with the comment placed in the header area and lines
             // wrapped at lineWidth.
-            return StringUtil._QnC(StringUtil._awC(keyBlob._fWE(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
+            return StringUtil._QnC(StringUtil._awC(keyBlob.ToByteArray(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
         } else {
             string line = "";
             if (entry.KeyType == KeyTypeRsa) {
@@ -354,7 +354,7 @@ internal partial class CertificateBuilder {
             }
             // Line breaks from the base64 encoder are removed because the one-line form must stay
             // on a single line.
-            line += StringUtil._flC(StringUtil._IkH(keyBlob._fWE())).Replace("\r\n", "");
+            line += StringUtil._flC(StringUtil._IkH(keyBlob.ToByteArray())).Replace("\r\n", "");
 
             if (comment.Length > 0) {
                 line += " " + comment;
@@ -370,50 +370,50 @@ internal partial class CertificateBuilder {
         }
 
         TlsBuffer keyBlob = new TlsBuffer();
-        keyBlob._3mg(0);
+        keyBlob.WriteInt32(0);
         if (entry.KeyType == KeyTypeRsa) {
             // Each integer is stored as its bit length (8 × byte count) followed by the raw bytes.
             // The RSA order is e, d, n, InverseQ, q, p.
-            keyBlob._3mg(8 * entry.RsaParameters.Exponent.Length);
-            keyBlob._Lhc(entry.RsaParameters.Exponent);
-            keyBlob._3mg(8 * entry.RsaParameters.D.Length);
-            keyBlob._Lhc(entry.RsaParameters.D);
-            keyBlob._3mg(8 * entry.RsaParameters.Modulus.Length);
-            keyBlob._Lhc(entry.RsaParameters.Modulus);
-            keyBlob._3mg(8 * entry.RsaParameters.InverseQ.Length);
-            keyBlob._Lhc(entry.RsaParameters.InverseQ);
-            keyBlob._3mg(8 * entry.RsaParameters.Q.Length);
-            keyBlob._Lhc(entry.RsaParameters.Q);
-            keyBlob._3mg(8 * entry.RsaParameters.P.Length);
-            keyBlob._Lhc(entry.RsaParameters.P);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.Exponent.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.Exponent);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.D.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.D);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.Modulus.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.Modulus);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.InverseQ.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.InverseQ);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.Q.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.Q);
+            keyBlob.WriteInt32(8 * entry.RsaParameters.P.Length);
+            keyBlob.WriteBytes(entry.RsaParameters.P);
         } else if (entry.KeyType == KeyTypeDsa) {
             // For DSA an extra zero word precedes the integers. EC writes 1 there instead,
             // followed by the curve name.
-            keyBlob._3mg(0);
+            keyBlob.WriteInt32(0);
 
-            keyBlob._3mg(8 * entry.DsaParameters.P.Length);
-            keyBlob._Lhc(entry.DsaParameters.P);
-            keyBlob._3mg(8 * entry.DsaParameters.G.Length);
-            keyBlob._Lhc(entry.DsaParameters.G);
-            keyBlob._3mg(8 * entry.DsaParameters.Q.Length);
-            keyBlob._Lhc(entry.DsaParameters.Q);
-            keyBlob._3mg(8 * entry.DsaParameters.Y.Length);
-            keyBlob._Lhc(entry.DsaParameters.Y);
-            keyBlob._3mg(8 * entry.DsaParameters.X.Length);
-            keyBlob._Lhc(entry.DsaParameters.X);
+            keyBlob.WriteInt32(8 * entry.DsaParameters.P.Length);
+            keyBlob.WriteBytes(entry.DsaParameters.P);
+            keyBlob.WriteInt32(8 * entry.DsaParameters.G.Length);
+            keyBlob.WriteBytes(entry.DsaParameters.G);
+            keyBlob.WriteInt32(8 * entry.DsaParameters.Q.Length);
+            keyBlob.WriteBytes(entry.DsaParameters.Q);
+            keyBlob.WriteInt32(8 * entry.DsaParameters.Y.Length);
+            keyBlob.WriteBytes(entry.DsaParameters.Y);
+            keyBlob.WriteInt32(8 * entry.DsaParameters.X.Length);
+            keyBlob.WriteBytes(entry.DsaParameters.X);
         } else if (entry.KeyType == KeyTypeEc) {
-            keyBlob._3mg(1);
+            keyBlob.WriteInt32(1);
 
-            keyBlob._XFe(EcKeyData.GetCurveName(entry.EcParameters._6));
-            keyBlob._3mg(8 * entry.EcParameters._bbg.Length);
-            keyBlob._Lhc(entry.EcParameters._bbg);
+            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters._6));
+            keyBlob.WriteInt32(8 * entry.EcParameters._bbg.Length);
+            keyBlob.WriteBytes(entry.EcParameters._bbg);
         } else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm");
         }
 
         // The leading zero placeholder is overwritten with the final blob length once all fields
         // are written.
-        keyBlob._Kag(0, keyBlob.GetDataLength());
+        keyBlob.SetInt32(0, keyBlob.GetDataLength());
 
         TlsBuffer container = new TlsBuffer();
 
@@ -434,22 +434,22 @@ internal partial class CertificateBuilder {
         // marked "none".
         string cipherName = password.Length > 0 ? "3des-cbc" : "none";
 
-        container._3mg(0x3F6FF9EB);
-        container._3mg(0);
+        container.WriteInt32(0x3F6FF9EB);
+        container.WriteInt32(0);
 
-        container._XFe(keyFormat);
-        container._XFe(cipherName);
+        container.WriteString(keyFormat);
+        container.WriteString(cipherName);
 
-        byte[] keyData = keyBlob._fWE();
+        byte[] keyData = keyBlob.ToByteArray();
         if (password.Length > 0) {
             keyData = Encrypt3DesData(keyData, password, null, true);
         }
-        container._Uuf(keyData);
+        container.WriteBlob(keyData);
 
         // The second header word, written as 0 above, is replaced with the total container length.
-        container._Kag(4, container.GetDataLength());
+        container.SetInt32(4, container.GetDataLength());
 
-        return StringUtil._QnC(StringUtil._awC(container._fWE(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
+        return StringUtil._QnC(StringUtil._awC(container.ToByteArray(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
     }
 
     public static string ExportOpenSshPrivateKey(KeyStoreEntry entry, string password, string comment) {
@@ -606,9 +606,9 @@ internal partial class CertificateBuilder {
         int blockSize = 0x10;
 
         TlsBuffer output = new TlsBuffer();
-        output._BoH(OpenSshKeyMagic);
-        output._XFe(cipherName);
-        output._XFe(kdfName);
+        output.WriteCString(OpenSshKeyMagic);
+        output.WriteString(cipherName);
+        output.WriteString(kdfName);
 
         try {
             if (StringUtil._H5A(kdfName, "bcrypt")) {
@@ -616,17 +616,17 @@ internal partial class CertificateBuilder {
                 DeriveBcryptKey(password, kdfName, salt, rounds, key, iv);
 
                 TlsBuffer kdfOptions = new TlsBuffer();
-                kdfOptions._Uuf(salt);
-                kdfOptions._3mg(rounds);
+                kdfOptions.WriteBlob(salt);
+                kdfOptions.WriteInt32(rounds);
 
-                output._Uuf(kdfOptions._fWE());
+                output.WriteBlob(kdfOptions.ToByteArray());
             }
             else if (StringUtil._H5A(kdfName, "none")) {
-                output._XFe("");
+                output.WriteString("");
             }
 
             // This is the number of keys in the container. Only one key pair is ever written.
-            output._3mg(1);
+            output.WriteInt32(1);
 
             int checkValue = CryptoEngine.NextRandomInt();
 
@@ -635,45 +635,45 @@ internal partial class CertificateBuilder {
 
             // The same random value is written twice. A reader that decrypts with a wrong password
             // will find the two copies differ.
-            privateKey._3mg(checkValue);
-            privateKey._3mg(checkValue);
+            privateKey.WriteInt32(checkValue);
+            privateKey.WriteInt32(checkValue);
 
             // The public blob is written to output before the private section is finished, so the
             // public key stays readable without the password.
             if (entry.IsRsa()) {
                 RSAParameters rsaParameters = entry.ExportRsaPrivateParameters();
 
-                publicKey._XFe(RsaAlgorithmName);
-                publicKey._Uuf(rsaParameters.Exponent);
-                publicKey._Uuf(rsaParameters.Modulus);
-                output._Uuf(publicKey._fWE());
+                publicKey.WriteString(RsaAlgorithmName);
+                publicKey.WriteBlob(rsaParameters.Exponent);
+                publicKey.WriteBlob(rsaParameters.Modulus);
+                output.WriteBlob(publicKey.ToByteArray());
 
-                privateKey._XFe(RsaAlgorithmName);
+                privateKey.WriteString(RsaAlgorithmName);
                 // The private RSA section uses the order n, e, d, iqmp, p, q, which differs from
                 // the public blob's e, n.
-                privateKey._Uuf(rsaParameters.Modulus);
-                privateKey._Uuf(rsaParameters.Exponent);
-                privateKey._Uuf(rsaParameters.D);
-                privateKey._Uuf(rsaParameters.InverseQ);
-                privateKey._Uuf(rsaParameters.P);
-                privateKey._Uuf(rsaParameters.Q);
+                privateKey.WriteBlob(rsaParameters.Modulus);
+                privateKey.WriteBlob(rsaParameters.Exponent);
+                privateKey.WriteBlob(rsaParameters.D);
+                privateKey.WriteBlob(rsaParameters.InverseQ);
+                privateKey.WriteBlob(rsaParameters.P);
+                privateKey.WriteBlob(rsaParameters.Q);
             }
             else if (entry.IsDsa()) {
-                publicKey._XFe(DssAlgorithmName);
+                publicKey.WriteString(DssAlgorithmName);
                 DSAParameters dsaParameters = entry.ExportDsaPrivateParameters();
 
-                publicKey._Uuf(dsaParameters.P);
-                publicKey._Uuf(dsaParameters.Q);
-                publicKey._Uuf(dsaParameters.G);
-                publicKey._Uuf(dsaParameters.Y);
-                output._Uuf(publicKey._fWE());
+                publicKey.WriteBlob(dsaParameters.P);
+                publicKey.WriteBlob(dsaParameters.Q);
+                publicKey.WriteBlob(dsaParameters.G);
+                publicKey.WriteBlob(dsaParameters.Y);
+                output.WriteBlob(publicKey.ToByteArray());
 
-                privateKey._XFe(DssAlgorithmName);
-                privateKey._Uuf(dsaParameters.P);
-                privateKey._Uuf(dsaParameters.Q);
-                privateKey._Uuf(dsaParameters.G);
-                privateKey._Uuf(dsaParameters.Y);
-                privateKey._Uuf(dsaParameters.X);
+                privateKey.WriteString(DssAlgorithmName);
+                privateKey.WriteBlob(dsaParameters.P);
+                privateKey.WriteBlob(dsaParameters.Q);
+                privateKey.WriteBlob(dsaParameters.G);
+                privateKey.WriteBlob(dsaParameters.Y);
+                privateKey.WriteBlob(dsaParameters.X);
             } else if (entry.IsEc()) {
                 EccCurveParams ecKey = entry.ExportEcPrivateParameters();
 
@@ -681,16 +681,16 @@ internal partial class CertificateBuilder {
                 string curveName;
 
                 if (curve == CurveNistP256) {
-                    publicKey._XFe(EcdsaP256KeyType);
-                    privateKey._XFe(EcdsaP256KeyType);
+                    publicKey.WriteString(EcdsaP256KeyType);
+                    privateKey.WriteString(EcdsaP256KeyType);
                     curveName = "nistp256";
                 } else if (curve == CurveNistP384) {
-                    publicKey._XFe(EcdsaP384KeyType);
-                    privateKey._XFe(EcdsaP384KeyType);
+                    publicKey.WriteString(EcdsaP384KeyType);
+                    privateKey.WriteString(EcdsaP384KeyType);
                     curveName = "nistp384";
                 } else if (curve == CurveNistP521) {
-                    publicKey._XFe(EcdsaP521KeyType);
-                    privateKey._XFe(EcdsaP521KeyType);
+                    publicKey.WriteString(EcdsaP521KeyType);
+                    privateKey.WriteString(EcdsaP521KeyType);
                     curveName = "nistp521";
                 } else {
                     throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
@@ -698,14 +698,14 @@ internal partial class CertificateBuilder {
 
                 byte[] publicPoint = ecKey._bcG(false);
 
-                publicKey._XFe(curveName);
-                publicKey._Uuf(publicPoint);
-                output._Uuf(publicKey._fWE());
+                publicKey.WriteString(curveName);
+                publicKey.WriteBlob(publicPoint);
+                output.WriteBlob(publicKey.ToByteArray());
 
-                privateKey._XFe(curveName);
+                privateKey.WriteString(curveName);
                 // EC private sections repeat the public point before the private scalar.
-                privateKey._Uuf(publicPoint);
-                privateKey._Uuf(ecKey._bbg);
+                privateKey.WriteBlob(publicPoint);
+                privateKey.WriteBlob(ecKey._bbg);
             } else if (entry.IsEdDsa()) {
                 EccCurveParams edKey = entry.ExportEdPrivateParameters();
 
@@ -713,15 +713,15 @@ internal partial class CertificateBuilder {
                 // Any algorithm other than Ed25519 is written with the Ed448 type name.
                 string keyTypeName = (edKey._6 == EdAlgorithmEd25519) ? Ed25519KeyType : Ed448KeyType;
 
-                publicKey._XFe(keyTypeName);
-                publicKey._Uuf(publicBytes);
-                output._Uuf(publicKey._fWE());
+                publicKey.WriteString(keyTypeName);
+                publicKey.WriteBlob(publicBytes);
+                output.WriteBlob(publicKey.ToByteArray());
 
                 byte[] privateBytes = edKey._2Db;
 
                 TlsBuffer edPrivate = new TlsBuffer();
-                edPrivate._XFe(keyTypeName);
-                edPrivate._Uuf(publicBytes);
+                edPrivate.WriteString(keyTypeName);
+                edPrivate.WriteBlob(publicBytes);
 
                 // The private field is the private bytes followed by the public bytes. For Ed25519
                 // that is 32 + 32 = 64 bytes.
@@ -729,15 +729,15 @@ internal partial class CertificateBuilder {
                 Array.Copy(privateBytes, 0, combined, 0, privateBytes.Length);
                 Array.Copy(publicBytes, 0, combined, privateBytes.Length, publicBytes.Length);
 
-                edPrivate._Uuf(combined);
+                edPrivate.WriteBlob(combined);
                 // This is appended raw, not length-prefixed, so the key type, public bytes and
                 // combined field sit directly in the private section like the other key types.
-                privateKey._Lhc(edPrivate._fWE());
+                privateKey.WriteBytes(edPrivate.ToByteArray());
             } else {
                 throw new PdfException("Unsupported key algorithm.");
             }
 
-            privateKey._XFe(comment);
+            privateKey.WriteString(comment);
             // Padding always adds between 1 and blockSize bytes, with values 1,2,3,… so that the
             // private section is a whole number of AES blocks. For example, a length of 100 gives
             // 100 % 16 = 4, so 12 bytes 01..0C are added. A length that is already aligned gets a
@@ -749,8 +749,8 @@ internal partial class CertificateBuilder {
                 padding[i] = (byte) (i + 1);
             }
 
-            privateKey._Lhc(padding);
-            byte[] privateData = privateKey._fWE();
+            privateKey.WriteBytes(padding);
+            byte[] privateData = privateKey.ToByteArray();
 
             if (StringUtil._H5A(cipherName, "aes256-cbc")) {
                 CryptoEngine cipher = new CryptoEngine();
@@ -765,13 +765,13 @@ internal partial class CertificateBuilder {
                 }
             }
 
-            output._Uuf(privateData);
+            output.WriteBlob(privateData);
         }
         catch (CryptographicException cryptoError) {
             throw new PdfException(ErrorKeyExportFailed, "Failed to encode OpenSSH private key: " + PdfException._3xf(cryptoError));
         }
 
-        return (output._fWE());
+        return (output.ToByteArray());
     }
 
     /// <summary>

@@ -1396,11 +1396,11 @@ namespace PdfSigning
 			TlsBuffer buffer = new TlsBuffer();
 			buffer.WriteUInt16(p_hash);
 			buffer._EMc(o_finished.Length + label.Length);
-			buffer._Lhc(o_finished);
-			buffer._Lhc(label);
+			buffer.WriteBytes(o_finished);
+			buffer.WriteBytes(label);
 			buffer._EMc(extra.Length);
-			buffer._Lhc(extra);
-			return buffer._fWE();
+			buffer.WriteBytes(extra);
+			return buffer.ToByteArray();
 		}
 
 		public static byte[] DeriveKey(int d_hash, byte[] master_hash, byte[] c_finished, byte[] o_finished, int p_hash, byte[] o_payload)

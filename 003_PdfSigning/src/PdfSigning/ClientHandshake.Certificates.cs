@@ -205,7 +205,7 @@ namespace PdfSigning
 
             // The message is passed to ProcessRecordAsync only after the whole certificate list
             // has been serialized into it.
-            message._Lhc(certificateMessage.Serialize());
+            message.WriteBytes(certificateMessage.Serialize());
             await ProcessRecordAsync(message);
 
             if (clientOptions != null)
@@ -283,7 +283,7 @@ namespace PdfSigning
                             // Each certificate gets its own length prefix. The whole list gets an
                             // outer length prefix written below.
                             certificates.WriteInt24(encoded.Length);
-                            certificates._Lhc(encoded);
+                            certificates.WriteBytes(encoded);
                         }
                     }
                 }
@@ -318,7 +318,7 @@ namespace PdfSigning
             extension.SetSignatureAlgorithmNames(keyExchangeModes);
             request.Extensions.AddExtension(extension);
 
-            message._Lhc(request.Serialize());
+            message.WriteBytes(request.Serialize());
 
             await ProcessRecordAsync(message);
 
@@ -339,7 +339,7 @@ namespace PdfSigning
                 /* Add signature_algorithms */
                 byte[] signatureAlgorithms = ParseSignatureAlgorithms("sha256-rsa,sha1-dsa");
                 message.WriteUInt16(signatureAlgorithms.Length);
-                message._Lhc(signatureAlgorithms);
+                message.WriteBytes(signatureAlgorithms);
             }
 
             List<Certificate2> authorities = CertificateBuilder.LoadPlatformCertificates("/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem", true);
@@ -361,7 +361,7 @@ namespace PdfSigning
                         break;
                     }
                     message.WriteUInt16(encodedName.Length);
-                    message._Lhc(encodedName);
+                    message.WriteBytes(encodedName);
                     // The running total includes each 2-byte prefix. For example, names of 60 and
                     // 80 bytes give 144.
                     authoritiesLength += encodedName.Length + 2;
@@ -408,7 +408,7 @@ namespace PdfSigning
                 verify.ObfuscatedTicketAge = pendingContext.LocalSignatureScheme;
                 verify.Identity = signature;
 
-                message._Lhc(verify.Serialize());
+                message.WriteBytes(verify.Serialize());
                 await ProcessRecordAsync(message);
             }
         }
@@ -454,11 +454,11 @@ namespace PdfSigning
 						hashName="sha256";
 					if (isRsa && pendingContext.HashAlgorithmIndex == 2)
 						hashName = "sha384";
-                 message._Lhc(ParseSignatureAlgorithms(hashName+ (isRsa ? "-rsa" : "-dsa")));
+                 message.WriteBytes(ParseSignatureAlgorithms(hashName+ (isRsa ? "-rsa" : "-dsa")));
                  proxyPassword =  FormatKeyLogLabel(pendingContext._Mfg,hashName,false);
                }
             message.WriteUInt16(signature.Length);
-            message._Lhc(signature);
+            message.WriteBytes(signature);
            await ProcessRecordAsync(message);
                }
         }

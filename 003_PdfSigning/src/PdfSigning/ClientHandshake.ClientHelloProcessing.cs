@@ -24,7 +24,7 @@ namespace PdfSigning
 			keyExchange = clientHello;
 			// Keeps the handshake body after its 4-byte header, so the length passed is the record
 			// length minus 4.
-			clientHello.ExtraData = StringUtil._gIh(input._fWE(), input.GetPosition() - 4, offset + 4);
+			clientHello.ExtraData = StringUtil._gIh(input.ToByteArray(), input.GetPosition() - 4, offset + 4);
 			clientHello.Parse(input.GetRawData(), new int[] { input.GetPosition() });
 			short negotiatedVersion = await ResolveServerVersionAsync(clientHello, false);
 			if (TlsContext.IsTls13Version(negotiatedVersion))
@@ -239,9 +239,9 @@ namespace PdfSigning
 					byte[] verifyHash = pendingContext.ComputeVerifyHash(handshakeMessages.GetRawData());
 					handshakeMessages.Clear();
 					handshakeMessages._EMc(0xfe);
-					handshakeMessages._Lhc(new byte[2]);
+					handshakeMessages.WriteBytes(new byte[2]);
 					handshakeMessages._EMc(verifyHash.Length);
-					handshakeMessages._Lhc(verifyHash);
+					handshakeMessages.WriteBytes(verifyHash);
 					await SendHandshakeMessageAsync(pendingContext, cipherSuite.GetId(), (int)requestedGroups[0]);
 				}
 				else await SendAlertMessageAsync(50, "Invalid key share for DHE group.");

@@ -296,7 +296,7 @@ namespace PdfSigning
 				await this.LogAndFailAsync("CertificateRequest");
 			}
 			CertificateRequest request = new CertificateRequest();
-			request.Parse(reader._fWE(), new int[]
+			request.Parse(reader.ToByteArray(), new int[]
 			{
 				reader.GetPosition()
 			});

@@ -85,7 +85,7 @@ namespace PdfSigning
         int[] value = new int[]
         {
           Message.GetPosition()};
-        ob.Parse(Message._fWE(), value);
+        ob.Parse(Message.ToByteArray(), value);
       }
 
       var num = hello.GetNegotiatedVersion();
@@ -299,9 +299,9 @@ namespace PdfSigning
           // The transcript is rebuilt as a synthetic message of type 254 with a two-byte zero
           // field, then the hash length, the hash, and finally the untouched retry-request bytes.
           this.handshakeMessages._EMc(254);
-          this.handshakeMessages._Lhc(new byte[2]);
+          this.handshakeMessages.WriteBytes(new byte[2]);
           this.handshakeMessages._EMc(array3.Length);
-          this.handshakeMessages._Lhc(array3);
+          this.handshakeMessages.WriteBytes(array3);
           this.handshakeMessages.WriteRange(array2, num6, array2.Length - num6);
           await this.SendSessionTicketAsync();
         }

@@ -51,8 +51,8 @@ namespace PdfSigning {
             if (!resumeSession) {
                 return;
             }
-            byte[] plain = record._fWE();
-            byte[] raw = encrypted != null ? encrypted._fWE() : SecurityProviderBase.EmptyBytes;
+            byte[] plain = record.ToByteArray();
+            byte[] raw = encrypted != null ? encrypted.ToByteArray() : SecurityProviderBase.EmptyBytes;
             TextBuilder output = new TextBuilder();
             TextBuilder description = new TextBuilder();
             // The record bytes start with a 5-byte header. Byte 0 is the content type, so for a
@@ -289,7 +289,7 @@ namespace PdfSigning {
                 lock (stateLock) {
                     int leftover = leftoverBytes != null ? leftoverBytes.Length : 0;
                     record = new TlsBuffer(leftover+count);
-                    if (leftover>0) record._Lhc(leftoverBytes);
+                    if (leftover>0) record.WriteBytes(leftoverBytes);
                     record.WriteRange(data, offset, count);
                 }
 
@@ -374,7 +374,7 @@ namespace PdfSigning {
                 // is set, only application data (0x17) is decrypted.
                 if (activeContext.HasPrimaryHashBuilt() && !(useServerKeys && contentType != 0x17)) {
                     // The ciphertext is copied before decryption so the trace can show both forms.
-                    if (resumeSession) recordCopy._Lhc(input._fWE());
+                    if (resumeSession) recordCopy.WriteBytes(input.ToByteArray());
                     record = await ReceiveMessageAsync(record);
                 }
             }

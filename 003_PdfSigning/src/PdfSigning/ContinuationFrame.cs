@@ -33,11 +33,11 @@ public override byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
 
 
-msgbuffer._Lhc(headerBlockFragment); //write HPACK encoded Hearders.
+msgbuffer.WriteBytes(headerBlockFragment); //write HPACK encoded Hearders.
 
 
 SetFrameType(0x9);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

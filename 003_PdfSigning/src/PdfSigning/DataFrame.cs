@@ -38,12 +38,12 @@ msgbuffer.AppendByte((byte)(padLength)); //write pad length.
 SetFlags(GetFlags()|0x8);
 }
 
-msgbuffer._Lhc(data); //write data
-if (padLength > 0){ msgbuffer._Lhc(new byte[padLength]); }
+msgbuffer.WriteBytes(data); //write data
+if (padLength > 0){ msgbuffer.WriteBytes(new byte[padLength]); }
 
 
 SetFrameType(0x0);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

@@ -27,12 +27,12 @@ public override byte[] Serialize(){/* Return DATA needed write to the backing St
 TlsBuffer msgbuffer = new TlsBuffer();
 
 
-msgbuffer._3mg(lastStreamId);
-msgbuffer._3mg(errorCode);
-if (debugData != null){ msgbuffer._Lhc(debugData); }
+msgbuffer.WriteInt32(lastStreamId);
+msgbuffer.WriteInt32(errorCode);
+if (debugData != null){ msgbuffer.WriteBytes(debugData); }
 
 SetFrameType(0x7);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

@@ -95,17 +95,17 @@ msgbuffer._EMc(padLength); //write pad length.
 SetFlags(GetFlags()|0x8);
 }
 if (HasPriority()){
-msgbuffer._3mg(streamDependency);
+msgbuffer.WriteInt32(streamDependency);
 msgbuffer._EMc(weight);
 }
-msgbuffer._Lhc(EncodeHeaders(useHuffman,session.requestHeaders,session.GetSession().GetEncodeTable(),session.GetSession().GetConnectionOptions()));
+msgbuffer.WriteBytes(EncodeHeaders(useHuffman,session.requestHeaders,session.GetSession().GetEncodeTable(),session.GetSession().GetConnectionOptions()));
 
 
-if (padLength > 0){ msgbuffer._Lhc(new byte[padLength]); } //write trailing padding.
+if (padLength > 0){ msgbuffer.WriteBytes(new byte[padLength]); } //write trailing padding.
 
 
 SetFrameType(0x1);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 
@@ -223,7 +223,7 @@ int index = table.FindEntry(new HeaderField(name,value));
 if (index != -1){
 byte[] nameindex = EncodeInteger(index,7);
 nameindex[0] |= 0x80; //indexed header field
-msgbuffer._Lhc(nameindex);
+msgbuffer.WriteBytes(nameindex);
 } else{
 index = table.FindName(name);
 if (index != -1){
@@ -235,7 +235,7 @@ staticindex[0] &= HpackLiteralPrefixMask; //will start with 0000 anyway.
 staticindex = EncodeInteger(index,6);
 staticindex[0] |= HpackIncrementalIndexFlag;
 }
-msgbuffer._Lhc(staticindex);
+msgbuffer.WriteBytes(staticindex);
 }else{
 if (isConnectionSpecific){ msgbuffer.AppendByte(0); //literal without indexing, new name.
 }else{ msgbuffer.AppendByte(HpackIncrementalIndexFlag); }
@@ -246,14 +246,14 @@ byte[] nameencoded = Huffman.Encode(name);
 int nameLength = nameencoded.Length;
 byte[] nameLengthPrefix = EncodeInteger(nameLength,7);
 nameLengthPrefix[0] |= 0x80;
-msgbuffer._Lhc(nameLengthPrefix);
+msgbuffer.WriteBytes(nameLengthPrefix);
 msgbuffer.WriteRange(nameencoded,0,nameLength);
 
 }else{ //plain string
 
 byte[] nameLengthPrefix = EncodeInteger(name.Length,7);
-msgbuffer._Lhc(nameLengthPrefix);
-msgbuffer._Lhc(StringUtil._G8c(name));
+msgbuffer.WriteBytes(nameLengthPrefix);
+msgbuffer.WriteBytes(StringUtil._G8c(name));
 }
 }
 
@@ -264,13 +264,13 @@ int valueLength = valueEncoded.Length;
 
 byte[] valueLengthPrefix = EncodeInteger(valueLength,7);
 valueLengthPrefix[0] |= 0x80;
-msgbuffer._Lhc(valueLengthPrefix);
+msgbuffer.WriteBytes(valueLengthPrefix);
 msgbuffer.WriteRange(valueEncoded,0,valueLength);
 
 }else{
 byte[] valueLengthPrefix = EncodeInteger(value.Length,7);
-msgbuffer._Lhc(valueLengthPrefix);
-msgbuffer._Lhc(StringUtil._G8c(value));
+msgbuffer.WriteBytes(valueLengthPrefix);
+msgbuffer.WriteBytes(StringUtil._G8c(value));
 
 }
 
@@ -281,7 +281,7 @@ table.EvictTo(4096); //default table size
 }
 }
 
-return msgbuffer._fWE();
+return msgbuffer.ToByteArray();
 }
 
 

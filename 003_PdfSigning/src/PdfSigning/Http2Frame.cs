@@ -188,10 +188,10 @@ TlsBuffer msgbuffer = new TlsBuffer();
 msgbuffer.WriteInt24(0);
 msgbuffer.AppendByte((byte)(frameType));
 msgbuffer.AppendByte((byte)(flags));
-msgbuffer._3mg(streamId);
-if (payload != null) { msgbuffer._Lhc(payload); }
+msgbuffer.WriteInt32(streamId);
+if (payload != null) { msgbuffer.WriteBytes(payload); }
 msgbuffer.SetInt24(0,(payload == null) ? 0 : payload.Length);
-return msgbuffer._fWE();
+return msgbuffer.ToByteArray();
 }
 
 

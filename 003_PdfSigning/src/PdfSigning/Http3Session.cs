@@ -171,15 +171,15 @@ internal class Http3Session : ConnectionHost {
 		// frame that depends on them.
 		_qpack.EncodeFieldSection(b, g, f);
 		if (g.GetDataLength() > 0) {
-			await _UB(_ourEncoderStreamId, g._fWE(), 0, g.GetDataLength());
+			await _UB(_ourEncoderStreamId, g.ToByteArray(), 0, g.GetDataLength());
 		}
 
 		HeadersFrame e = new HeadersFrame();
-		e.SetData(f._fWE());
+		e.SetData(f.ToByteArray());
 		LogMessage(3, "==> stream id: " + a + ", frame: " + e, "Frame");
 		PacketBuffer d = new PacketBuffer();
 		e.WriteTo(d);
-		await WriteStreamAsync(a, d._fWE(), 0, d.GetDataLength(), c);
+		await WriteStreamAsync(a, d.ToByteArray(), 0, d.GetDataLength(), c);
 	}
 
 	public async Task SendBodyAsync(long a, ByteStream b, bool c) {
@@ -371,7 +371,7 @@ internal class Http3Session : ConnectionHost {
 			sb.Append("Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")\r\n==> " + g);
 		}
 		
-		await WriteStreamAsync(a, e._fWE(), 0, e.GetDataLength(), d);
+		await WriteStreamAsync(a, e.ToByteArray(), 0, e.GetDataLength(), d);
 		LogMessage(3, sb.ToString(), "Info");
 	}
 
@@ -382,7 +382,7 @@ internal class Http3Session : ConnectionHost {
 		}
 
 		b.WriteTo(e);
-		await WriteStreamAsync(a, e._fWE(), 0, e.GetDataLength(), d);
+		await WriteStreamAsync(a, e.ToByteArray(), 0, e.GetDataLength(), d);
 		LogMessage(3, "Sending (StreamId:" + a + ", StreamName:" + GetStreamName(a) + ")", "Info");
 		LogMessage(3, "==> " + b, "Frame");
 	}
@@ -406,7 +406,7 @@ internal class Http3Session : ConnectionHost {
 				// stream so the peer can release or advance its dynamic table.
 				_qpack.DecodeFieldSection(((HeadersFrame)b).GetData(), c, a, d);
 				if (d.GetDataLength() > 0) {
-					await _fXD(_ourDecoderStreamId, d._fWE(), 0, d.GetDataLength(), false);
+					await _fXD(_ourDecoderStreamId, d.ToByteArray(), 0, d.GetDataLength(), false);
 				}
 
 				// Each header is dispatched as its own name/value pair, with ":status" first,
@@ -438,7 +438,7 @@ internal class Http3Session : ConnectionHost {
 				PacketBuffer j = new PacketBuffer();
 				_qpack.DecodeFieldSection(((PushPromiseFrame2)b).GetEncodedFieldSection(), _pushHeaders, a, j);
 				if (j.GetDataLength() > 0) {
-					await _fXD(_ourDecoderStreamId, j._fWE(), 0, j.GetDataLength(), false);
+					await _fXD(_ourDecoderStreamId, j.ToByteArray(), 0, j.GetDataLength(), false);
 				}
 				break;
 		}
@@ -503,7 +503,7 @@ internal class Http3Session : ConnectionHost {
 				PacketBuffer i = new PacketBuffer();
 				_qpack.ProcessEncoderInstructions(e, i);
 				if (i.GetDataLength() > 0) {
-					await _fXD(_ourDecoderStreamId, i._fWE(), 0, i.GetDataLength(), false);
+					await _fXD(_ourDecoderStreamId, i.ToByteArray(), 0, i.GetDataLength(), false);
 				}
 
 			} else if (a == _peerDecoderStreamId) {

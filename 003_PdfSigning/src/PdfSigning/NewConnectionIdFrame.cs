@@ -22,8 +22,8 @@ namespace PdfSigning
             buffer.WriteVarInt(SequenceNumber);
             buffer.WriteVarInt(RetirePriorTo);
             buffer._EMc(ConnectionId.Length);
-            buffer._Lhc(ConnectionId);
-            buffer._Lhc(StatelessResetToken);
+            buffer.WriteBytes(ConnectionId);
+            buffer.WriteBytes(StatelessResetToken);
         }
 
         public override string ToString()

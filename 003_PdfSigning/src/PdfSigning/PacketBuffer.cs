@@ -156,7 +156,7 @@ namespace PdfSigning
             {
                 return;
             }
-            _Lhc(data);
+            WriteBytes(data);
         }
 
         public void WriteString(string text)
@@ -168,7 +168,7 @@ namespace PdfSigning
             }
             WriteVarInt((long)text.Length);
             byte[] bytes = StringUtil._G8c(text);
-            _Lhc(bytes);
+            WriteBytes(bytes);
         }
 
         public void TrimUnusedBytes()

@@ -40,7 +40,7 @@ namespace PdfSigning
             {
                 padding[i] = 0;
             }
-            buffer._Lhc(padding);
+            buffer.WriteBytes(padding);
         }
 
         public override string ToString()

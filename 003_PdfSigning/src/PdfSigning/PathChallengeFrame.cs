@@ -21,7 +21,7 @@ namespace PdfSigning
         public override void Write(PacketBuffer buffer)
         {
             buffer._EMc(26);
-            buffer._Lhc(ChallengeData);
+            buffer.WriteBytes(ChallengeData);
         }
 
         public override string ToString()

@@ -21,7 +21,7 @@ namespace PdfSigning
         public override void Write(PacketBuffer buffer)
         {
             buffer._EMc(27);
-            buffer._Lhc(ResponseData);
+            buffer.WriteBytes(ResponseData);
         }
 
         public override string ToString()

@@ -25,10 +25,10 @@ public void SetAck(){ SetFlags(GetFlags()|0x1); }
 public override byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
 
-msgbuffer._Lhc(opaqueData);
+msgbuffer.WriteBytes(opaqueData);
 
 SetFrameType(0x6);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

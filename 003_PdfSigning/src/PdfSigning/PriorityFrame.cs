@@ -24,12 +24,12 @@ public override byte[] Serialize(){/* Return DATA needed write to the backing St
 
 TlsBuffer msgbuffer = new TlsBuffer();
 
-msgbuffer._3mg(streamDependency); /* Resource Dependency */
+msgbuffer.WriteInt32(streamDependency); /* Resource Dependency */
 msgbuffer.AppendByte((byte)(weight)); /* weight */
 
 
 SetFrameType(0x2);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

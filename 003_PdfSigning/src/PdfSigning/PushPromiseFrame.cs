@@ -59,15 +59,15 @@ SetFlags(GetFlags()|0x8);
 }
 
 
-msgbuffer._3mg(promisedStreamId); //write stream identifier which being promised.
-msgbuffer._Lhc(headerBlock); //write HPACK encoded Hearders.
+msgbuffer.WriteInt32(promisedStreamId); //write stream identifier which being promised.
+msgbuffer.WriteBytes(headerBlock); //write HPACK encoded Hearders.
 
 
-if (padLength > 0){ msgbuffer._Lhc(new byte[padLength]); } //write trailing padding.
+if (padLength > 0){ msgbuffer.WriteBytes(new byte[padLength]); } //write trailing padding.
 
 
 SetFrameType(0x5);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

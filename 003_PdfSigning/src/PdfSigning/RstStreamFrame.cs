@@ -17,10 +17,10 @@ public int GetErrorCode(){ return errorCode; }
 public override byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
 
-msgbuffer._3mg(errorCode); //write error code to the buffer.
+msgbuffer.WriteInt32(errorCode); //write error code to the buffer.
 
 SetFrameType(0x3);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

@@ -55,37 +55,37 @@ TlsBuffer msgbuffer = new TlsBuffer();
 
 if (headerTableSize != -1){
 msgbuffer.WriteUInt16(HeaderTableSizeId); /* Identifier */
-msgbuffer._3mg(headerTableSize); /* Value */
+msgbuffer.WriteInt32(headerTableSize); /* Value */
 }
 
 if (enablePush != -1){
 msgbuffer.WriteUInt16(EnablePushId); /* Identifier */
-msgbuffer._3mg(enablePush); /* Value */
+msgbuffer.WriteInt32(enablePush); /* Value */
 }
 
 if (maxConcurrentStreams != -1){
 msgbuffer.WriteUInt16(MaxConcurrentStreamsId); /* Identifier */
-msgbuffer._3mg(maxConcurrentStreams); /* Value */
+msgbuffer.WriteInt32(maxConcurrentStreams); /* Value */
 }
 
 if (initialWindowSize != -1){
 msgbuffer.WriteUInt16(InitialWindowSizeId); /* Identifier */
-msgbuffer._3mg(initialWindowSize); /* Value */
+msgbuffer.WriteInt32(initialWindowSize); /* Value */
 }
 
 if (maxFrameSize != -1){
 msgbuffer.WriteUInt16(MaxFrameSizeId); /* Identifier */
-msgbuffer._3mg(maxFrameSize); /* Value */
+msgbuffer.WriteInt32(maxFrameSize); /* Value */
 }
 
 if(maxHeaderListSize != -1){
 msgbuffer.WriteUInt16(MaxHeaderListSizeId); /* Identifier */
-msgbuffer._3mg(maxHeaderListSize); /* Value */
+msgbuffer.WriteInt32(maxHeaderListSize); /* Value */
 }
 
 
 SetFrameType(0x4);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 

@@ -87,7 +87,7 @@ namespace PdfSigning
             {
                 buffer.WriteVarInt((long)Length);
             }
-            buffer._Lhc(Data);
+            buffer.WriteBytes(Data);
         }
 
         public override string ToString()

@@ -18,10 +18,10 @@ public int GetWindowSizeIncrement(){ return windowSizeIncrement; }
 public override byte[] Serialize(){
 TlsBuffer msgbuffer = new TlsBuffer();
 
-msgbuffer._3mg(windowSizeIncrement);
+msgbuffer.WriteInt32(windowSizeIncrement);
 
 SetFrameType(0x8);
-SetPayload(msgbuffer._fWE());
+SetPayload(msgbuffer.ToByteArray());
 return base.Serialize();
 }
 
