@@ -54,7 +54,7 @@ internal partial class CertificateBuilder  {
 					element = keyInfo.algorithmIdentifier._44D;
 					oid = ((Asn1ObjectIdentifier)element).ObjectId;
 				}
-				int curveId = EccCurveParams._WWh(oid);
+				int curveId = EccCurveParams.GetCurveId(oid);
 				// These four OIDs (Ed25519, Ed448, X25519, X448) keep the raw key bytes as they
 				// are. Every other OID is treated as a Weierstrass curve point and split into X
 				// and Y.
@@ -69,7 +69,7 @@ internal partial class CertificateBuilder  {
 					EccCurveParams curve = new EccCurveParams();
 					curve._FMe(oid);
 					curve._lid(point);
-					result = new EcPublicKey(new BigNumber(1, curve._4C), new BigNumber(1, curve._3Id), domain, oid);
+					result = new EcPublicKey(new BigNumber(1, curve.PointX), new BigNumber(1, curve.PointY), domain, oid);
 				}
 			} catch (System.Exception) {
 				string message = "Could not validate key data.";
@@ -739,29 +739,29 @@ internal partial class CertificateBuilder  {
 			result = rsaKey;
 		} else if (entry.KeyType == 3) {
 			EcKeyData ecKey = new EcKeyData();
-			ecKey.CurveId = entry.EcParameters._6;
+			ecKey.CurveId = entry.EcParameters.Curve;
 			// When only the private value is present, the public point is derived first so that
 			// PublicX and PublicY can be set.
-			if (entry.EcParameters._rug() && !entry.EcParameters._Cb()) {
-				entry.EcParameters._I();
+			if (entry.EcParameters.HasPrivateKey() && !entry.EcParameters.HasPublicKey()) {
+				entry.EcParameters.ComputePublicKey();
 			}
-			if (entry.EcParameters._Cb()) {
-				ecKey.PublicX = new BigNumber(1, entry.EcParameters._4C);
-				ecKey.PublicY = new BigNumber(1, entry.EcParameters._3Id);
+			if (entry.EcParameters.HasPublicKey()) {
+				ecKey.PublicX = new BigNumber(1, entry.EcParameters.PointX);
+				ecKey.PublicY = new BigNumber(1, entry.EcParameters.PointY);
 			}
-			if (entry.EcParameters._rug()) {
-				ecKey.PrivateValue = new BigNumber(1, entry.EcParameters._bbg);
+			if (entry.EcParameters.HasPrivateKey()) {
+				ecKey.PrivateValue = new BigNumber(1, entry.EcParameters.PrivateScalar);
 			}
 			ecKey.ImportEcKey(provider);
 			result = ecKey;
 		} else if (entry.KeyType == 4) {
 			// A missing "comment" property becomes an empty string.
 			string comment = (string)CoreUtilities.SyncGet(entry.Properties, "comment");
-			if (entry.EdParameters._rug() && !entry.EdParameters._Cb()) {
-				entry.EdParameters._I();
+			if (entry.EdParameters.HasPrivateKey() && !entry.EdParameters.HasPublicKey()) {
+				entry.EdParameters.ComputePublicKey();
 			}
-			result = new EdDsaKeyData(entry.EdParameters._6,
-			entry.EdParameters._nlg, entry.EdParameters._2Db, comment == null ? "" : comment, provider);
+			result = new EdDsaKeyData(entry.EdParameters.Curve,
+			entry.EdParameters.PublicKey, entry.EdParameters.PrivateKey, comment == null ? "" : comment, provider);
 		} else if (entry.KeyType == 2) {
 			DsaKeyData dsaKey = new DsaKeyData();
 			if (entry.DsaParameters.P != null && entry.DsaParameters.P.Length != 0) {
@@ -832,7 +832,7 @@ internal partial class CertificateBuilder  {
 			if (keyComment.Length == 0) {
 				keyComment = "ecdsa-key-" + time.FormatUtc("yyyyMMdd");
 			}
-			int curve = entry.EcParameters._6;
+			int curve = entry.EcParameters.Curve;
 			// Only curve ids 0, 1 and 2 map to an SSH curve name. Any other id throws.
 			if (curve == 0) {
 				keyType = EcdsaP256KeyType;
@@ -849,19 +849,19 @@ internal partial class CertificateBuilder  {
 			} else {
 				throw new PdfException(283, "Unsupported algorithm.");
 			}
-			byte[] point = entry.EcParameters._bcG(false);
+			byte[] point = entry.EcParameters.EncodePoint(false);
 			publicBlob.WriteBlob(point);
-			privateBlob.WriteBigIntegerBytes(entry.EcParameters._bbg, 0, entry.EcParameters._bbg.Length);
+			privateBlob.WriteBigIntegerBytes(entry.EcParameters.PrivateScalar, 0, entry.EcParameters.PrivateScalar.Length);
 		} else if (algorithm == 4) {
-			byte[] publicKey = entry.EdParameters._nlg;
-			string edKeyType = entry.EdParameters._6 == 3 ? Ed25519KeyType : Ed448KeyType;
+			byte[] publicKey = entry.EdParameters.PublicKey;
+			string edKeyType = entry.EdParameters.Curve == 3 ? Ed25519KeyType : Ed448KeyType;
 			keyType = edKeyType;
 			if (keyComment.Length == 0) {
-				keyComment = (entry.EdParameters._6 == 3 ? "ed25519-key-" : "ed448-key-") + time.FormatUtc("yyyyMMdd");
+				keyComment = (entry.EdParameters.Curve == 3 ? "ed25519-key-" : "ed448-key-") + time.FormatUtc("yyyyMMdd");
 			}
 			publicBlob.WriteString(edKeyType);
 			publicBlob.WriteBlob(publicKey);
-			byte[] privateKey = entry.EdParameters._2Db;
+			byte[] privateKey = entry.EdParameters.PrivateKey;
 			privateBlob.WriteInt32(privateKey.Length);
 			privateBlob.WriteBytes(privateKey);
 		} else {

@@ -52,53 +52,53 @@ internal partial class CertificateBuilder {
         } else if (entry.KeyType == KeyTypeEc) {
             json._R5("\"kty\":\"EC\"");
 
-            if (entry.EcParameters._6 == CurveNistP256) {
+            if (entry.EcParameters.Curve == CurveNistP256) {
                 json._R5(",\"crv\":\"P-256\"");
-            } else if (entry.EcParameters._6 == CurveNistP384) {
+            } else if (entry.EcParameters.Curve == CurveNistP384) {
                 json._R5(",\"crv\":\"P-384\"");
-            } else if (entry.EcParameters._6 == CurveNistP521) {
+            } else if (entry.EcParameters.Curve == CurveNistP521) {
                 json._R5(",\"crv\":\"P-521\"");
-            } else if (entry.EcParameters._6 == Secp256k1CurveId) {
+            } else if (entry.EcParameters.Curve == Secp256k1CurveId) {
                 json._R5(",\"crv\":\"secp256k1\"");
-            } else if (entry.EcParameters._6 == BrainpoolP256CurveId) {
+            } else if (entry.EcParameters.Curve == BrainpoolP256CurveId) {
                 json._R5(",\"crv\":\"BP-256\"");
-            } else if (entry.EcParameters._6 == BrainpoolP384CurveId) {
+            } else if (entry.EcParameters.Curve == BrainpoolP384CurveId) {
                 json._R5(",\"crv\":\"BP-384\"");
-            } else if (entry.EcParameters._6 == BrainpoolP512CurveId) {
+            } else if (entry.EcParameters.Curve == BrainpoolP512CurveId) {
                 json._R5(",\"crv\":\"BP-512\"");
             } else {
                 throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
             }
 
-            byte[] x = EccCurveParams._6Xb(entry.EcParameters._4C, entry.EcParameters._etG());
-            byte[] y = EccCurveParams._6Xb(entry.EcParameters._3Id, entry.EcParameters._etG());
+            byte[] x = EccCurveParams.PadLeft(entry.EcParameters.PointX, entry.EcParameters.GetFieldLength());
+            byte[] y = EccCurveParams.PadLeft(entry.EcParameters.PointY, entry.EcParameters.GetFieldLength());
 
             json._R5(",\"x\":\"" + StringUtil._zpG(x) + "\"");
             json._R5(",\"y\":\"" + StringUtil._zpG(y) + "\"");
 
-            byte[] privateValue = EccCurveParams._6Xb(entry.EcParameters._bbg, entry.EcParameters._etG());
+            byte[] privateValue = EccCurveParams.PadLeft(entry.EcParameters.PrivateScalar, entry.EcParameters.GetFieldLength());
             if (includePrivate) {
                 json._R5(",\"d\":\"" + StringUtil._zpG(privateValue) + "\"");
             }
         } else if (entry.KeyType == KeyTypeEdDsa) {
             json._R5("\"kty\":\"OKP\"");
 
-            if (entry.EdParameters._6 == EdAlgorithmEd25519) {
+            if (entry.EdParameters.Curve == EdAlgorithmEd25519) {
                 json._R5(",\"crv\":\"Ed25519\"");
-            } else if (entry.EdParameters._6 == EdAlgorithmEd448) {
+            } else if (entry.EdParameters.Curve == EdAlgorithmEd448) {
                 json._R5(",\"crv\":\"Ed448\"");
-            } else if (entry.EdParameters._6 == EdAlgorithmX25519) {
+            } else if (entry.EdParameters.Curve == EdAlgorithmX25519) {
                 json._R5(",\"crv\":\"X25519\"");
-            } else if (entry.EdParameters._6 == EdAlgorithmX448) {
+            } else if (entry.EdParameters.Curve == EdAlgorithmX448) {
                 json._R5(",\"crv\":\"X448\"");
             } else {
                 throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
             }
 
-            json._R5(",\"x\":\"" + StringUtil._zpG(entry.EdParameters._nlg) + "\"");
+            json._R5(",\"x\":\"" + StringUtil._zpG(entry.EdParameters.PublicKey) + "\"");
 
             if (includePrivate) {
-                json._R5(",\"d\":\"" + StringUtil._zpG(entry.EdParameters._2Db) + "\"");
+                json._R5(",\"d\":\"" + StringUtil._zpG(entry.EdParameters.PrivateKey) + "\"");
             }
         } else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm.");
@@ -282,13 +282,13 @@ internal partial class CertificateBuilder {
             keyBlob.WriteBlob(entry.DsaParameters.Y);
         }
         else if (entry.KeyType == KeyTypeEc) {
-            if (entry.EcParameters._CrE() == CurveNistP256) {
+            if (entry.EcParameters.GetCurve() == CurveNistP256) {
                 keyBlob.WriteString(EcdsaP256KeyType);
             }
-            else if (entry.EcParameters._CrE() == CurveNistP384) {
+            else if (entry.EcParameters.GetCurve() == CurveNistP384) {
                 keyBlob.WriteString(EcdsaP384KeyType);
             }
-            else if (entry.EcParameters._CrE() == CurveNistP521) {
+            else if (entry.EcParameters.GetCurve() == CurveNistP521) {
                 keyBlob.WriteString(EcdsaP521KeyType);
             }
             else {
@@ -296,27 +296,27 @@ internal partial class CertificateBuilder {
             }
 
             // ECDSA blobs carry the key type, then the curve name, then the encoded public point.
-            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters._CrE()));
+            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters.GetCurve()));
 
             // A fresh point is built from the stored coordinates so that only public values reach
             // the encoder.
             EccCurveParams point = new EccCurveParams();
-            point._6 = entry.EcParameters._CrE();
-            point._4C = EccCurveParams._6Xb(entry.EcParameters._4C, point._etG());
-            point._3Id = EccCurveParams._6Xb(entry.EcParameters._3Id, point._etG());
+            point.Curve = entry.EcParameters.GetCurve();
+            point.PointX = EccCurveParams.PadLeft(entry.EcParameters.PointX, point.GetFieldLength());
+            point.PointY = EccCurveParams.PadLeft(entry.EcParameters.PointY, point.GetFieldLength());
 
-            keyBlob.WriteBlob(point._bcG(false));
+            keyBlob.WriteBlob(point.EncodePoint(false));
         } else if (entry.KeyType == KeyTypeEdDsa) {
-            if (entry.EdParameters._CrE() == EdAlgorithmEd25519) {
+            if (entry.EdParameters.GetCurve() == EdAlgorithmEd25519) {
                 keyBlob.WriteString(Ed25519KeyType);
             }
-            else if (entry.EdParameters._CrE() == EdAlgorithmEd448) {
+            else if (entry.EdParameters.GetCurve() == EdAlgorithmEd448) {
                 keyBlob.WriteString(Ed448KeyType);
             }
             else {
                 throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Invalid EdDSA algorithm.");
             }
-            keyBlob.WriteBlob(entry.EdParameters._nlg);
+            keyBlob.WriteBlob(entry.EdParameters.PublicKey);
         }
         else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm");
@@ -335,20 +335,20 @@ internal partial class CertificateBuilder {
                 line = "ssh-dss ";
             }
             else if (entry.KeyType == KeyTypeEc) {
-                if (entry.EcParameters._CrE() == CurveNistP256) {
+                if (entry.EcParameters.GetCurve() == CurveNistP256) {
                     line = "ecdsa-sha2-nistp256 ";
                 }
-                else if (entry.EcParameters._CrE() == CurveNistP384) {
+                else if (entry.EcParameters.GetCurve() == CurveNistP384) {
                     line = "ecdsa-sha2-nistp384 ";
                 }
-                else if (entry.EcParameters._CrE() == CurveNistP521) {
+                else if (entry.EcParameters.GetCurve() == CurveNistP521) {
                     line = "ecdsa-sha2-nistp521 ";
                 }
             } else if (entry.KeyType == KeyTypeEdDsa) {
-                if (entry.EdParameters._CrE() == EdAlgorithmEd25519) {
+                if (entry.EdParameters.GetCurve() == EdAlgorithmEd25519) {
                     line = "ssh-ed25519 ";
                 }
-                else if (entry.EdParameters._CrE() == EdAlgorithmEd448) {
+                else if (entry.EdParameters.GetCurve() == EdAlgorithmEd448) {
                     line = "ssh-ed448 ";
                 }
             }
@@ -404,9 +404,9 @@ internal partial class CertificateBuilder {
         } else if (entry.KeyType == KeyTypeEc) {
             keyBlob.WriteInt32(1);
 
-            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters._6));
-            keyBlob.WriteInt32(8 * entry.EcParameters._bbg.Length);
-            keyBlob.WriteBytes(entry.EcParameters._bbg);
+            keyBlob.WriteString(EcKeyData.GetCurveName(entry.EcParameters.Curve));
+            keyBlob.WriteInt32(8 * entry.EcParameters.PrivateScalar.Length);
+            keyBlob.WriteBytes(entry.EcParameters.PrivateScalar);
         } else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm");
         }
@@ -491,7 +491,7 @@ internal partial class CertificateBuilder {
             return blob._SxF();
         } else if (entry.IsEc()) {
             // EC entries are delegated to the curve parameters' own blob writer.
-            return EccCurveParams._OYC(entry.ExportEcPrivateParameters(), true, false);
+            return EccCurveParams.ExportBlob(entry.ExportEcPrivateParameters(), true, false);
         }
         throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Cannot export the key: The public key algorithm is not supported.");
     }
@@ -563,7 +563,7 @@ internal partial class CertificateBuilder {
         // to the EC parameters object.
         if (magic.StartsWith("EC", StringComparison.Ordinal)) {
             entry.KeyType = KeyTypeEc;
-            entry.EcParameters._wjc(blob);
+            entry.EcParameters.ImportBlob(blob);
             return entry;
         }
         throw new CryptographicException("Unsupported public key algorithm.");
@@ -677,7 +677,7 @@ internal partial class CertificateBuilder {
             } else if (entry.IsEc()) {
                 EccCurveParams ecKey = entry.ExportEcPrivateParameters();
 
-                int curve = ecKey._6;
+                int curve = ecKey.Curve;
                 string curveName;
 
                 if (curve == CurveNistP256) {
@@ -696,7 +696,7 @@ internal partial class CertificateBuilder {
                     throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
                 }
 
-                byte[] publicPoint = ecKey._bcG(false);
+                byte[] publicPoint = ecKey.EncodePoint(false);
 
                 publicKey.WriteString(curveName);
                 publicKey.WriteBlob(publicPoint);
@@ -705,19 +705,19 @@ internal partial class CertificateBuilder {
                 privateKey.WriteString(curveName);
                 // EC private sections repeat the public point before the private scalar.
                 privateKey.WriteBlob(publicPoint);
-                privateKey.WriteBlob(ecKey._bbg);
+                privateKey.WriteBlob(ecKey.PrivateScalar);
             } else if (entry.IsEdDsa()) {
                 EccCurveParams edKey = entry.ExportEdPrivateParameters();
 
-                byte[] publicBytes = edKey._nlg;
+                byte[] publicBytes = edKey.PublicKey;
                 // Any algorithm other than Ed25519 is written with the Ed448 type name.
-                string keyTypeName = (edKey._6 == EdAlgorithmEd25519) ? Ed25519KeyType : Ed448KeyType;
+                string keyTypeName = (edKey.Curve == EdAlgorithmEd25519) ? Ed25519KeyType : Ed448KeyType;
 
                 publicKey.WriteString(keyTypeName);
                 publicKey.WriteBlob(publicBytes);
                 output.WriteBlob(publicKey.ToByteArray());
 
-                byte[] privateBytes = edKey._2Db;
+                byte[] privateBytes = edKey.PrivateKey;
 
                 TlsBuffer edPrivate = new TlsBuffer();
                 edPrivate.WriteString(keyTypeName);
@@ -947,28 +947,28 @@ internal partial class CertificateBuilder {
             // The key type comes from the key object itself. For EC, coordinates and the private
             // value are passed through the same curve-size conversion as on export.
             entry.KeyType = ecKey._6yA();
-            entry.EcParameters._6 = ecKey.CurveId;
+            entry.EcParameters.Curve = ecKey.CurveId;
             if (ecKey.PublicX != null) {
-                entry.EcParameters._4C = EccCurveParams._6Xb(ecKey.PublicX._F5c(), entry.EcParameters._etG());
+                entry.EcParameters.PointX = EccCurveParams.PadLeft(ecKey.PublicX._F5c(), entry.EcParameters.GetFieldLength());
             }
             if (ecKey.PublicY != null) {
-                entry.EcParameters._3Id = EccCurveParams._6Xb(ecKey.PublicY._F5c(), entry.EcParameters._etG());
+                entry.EcParameters.PointY = EccCurveParams.PadLeft(ecKey.PublicY._F5c(), entry.EcParameters.GetFieldLength());
             }
             if (ecKey.PrivateValue != null) {
-                entry.EcParameters._bbg = EccCurveParams._6Xb(ecKey.PrivateValue._F5c(), entry.EcParameters._etG());
+                entry.EcParameters.PrivateScalar = EccCurveParams.PadLeft(ecKey.PrivateValue._F5c(), entry.EcParameters.GetFieldLength());
             }
         }
         else if (key._6yA() == KeyTypeEdDsa) {
             EdDsaKeyData edKey = (EdDsaKeyData) key;
             entry.KeyType = edKey._6yA();
-            entry.EdParameters._6 = edKey.AlgorithmId;
+            entry.EdParameters.Curve = edKey.AlgorithmId;
 
             if (edKey._jOc() != null) {
-                entry.EdParameters._nlg = edKey.PublicKeyBytes;
+                entry.EdParameters.PublicKey = edKey.PublicKeyBytes;
             }
 
             if (edKey._Jtc() != null) {
-                entry.EdParameters._2Db = edKey.PrivateKeyBytes;
+                entry.EdParameters.PrivateKey = edKey.PrivateKeyBytes;
             }
         }
     }

@@ -1217,11 +1217,11 @@ namespace PdfSigning
 			int num = -1;
 			if (certs != null && certs.GetKeyAlgorithmKind() == 3)
 			{
-				num = EccKeyExchange.ToEccCurveId(((EccCurveParams)CertificateBuilder.ExportEcParameters(certs))._6);
+				num = EccKeyExchange.ToEccCurveId(((EccCurveParams)CertificateBuilder.ExportEcParameters(certs)).Curve);
 			}
 			else if (certs != null && certs.GetKeyAlgorithmKind() == 4)
 			{
-				num = EccKeyExchange.ToEccCurveId(((EccCurveParams)CertificateBuilder.ExportEdParameters(certs))._6);
+				num = EccKeyExchange.ToEccCurveId(((EccCurveParams)CertificateBuilder.ExportEdParameters(certs)).Curve);
 			}
 			bool flag2 = false;
 			bool flag3 = false;

@@ -525,10 +525,10 @@ namespace PdfSigning
 					EccCurveParams curve = new EccCurveParams();
 					curve._FMe(keyInfo.Body._44D._KoE);
 					DerStream keyStream = new DerStream(edKey);
-					curve._2Db = keyStream.ReadBytes();
-					curve._I();
+					curve.PrivateKey = keyStream.ReadBytes();
+					curve.ComputePublicKey();
 					DerStream publicKeyStream = new DerStream();
-					publicKeyStream.WriteTaggedBytes(curve._nlg, 129);
+					publicKeyStream.WriteTaggedBytes(curve.PublicKey, 129);
 					keyInfo.Signature = publicKeyStream.GetEncodedBytes();
 				}
 				result.Signature = keyInfo.Signature;

@@ -1814,7 +1814,7 @@ namespace PdfSigning
                     if (stream.GetTag() == 48)
                     {
                         EcDomainParameters domainParameters = CertificateBuilder.ParseEcPrivateKey(stream.ReadBytes());
-                        curve._6 = EcKeyData.GetCurveIdFromParameters(domainParameters);
+                        curve.Curve = EcKeyData.GetCurveIdFromParameters(domainParameters);
                     }
                     else
                     {
