@@ -811,7 +811,7 @@ namespace PdfSigning
                     {
                         tweak = new byte[AesBlockSize];
                         byte[] tweakInput = new byte[AesBlockSize];
-                        byte[] unitBytes = StringUtil._Z7g(dataUnit++, 8);
+                        byte[] unitBytes = StringUtil.IntToBytes(dataUnit++, 8);
                         Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
                         status = BCryptNative2._S1B(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
                         if (status != 0)
@@ -944,7 +944,7 @@ namespace PdfSigning
                     {
                         tweak = new byte[AesBlockSize];
                         byte[] tweakInput = new byte[AesBlockSize];
-                        byte[] unitBytes = StringUtil._Z7g(dataUnit++, 8);
+                        byte[] unitBytes = StringUtil.IntToBytes(dataUnit++, 8);
                         Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
                         status = BCryptNative2._S1B(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
                         if (status != 0)

@@ -164,12 +164,12 @@ namespace PdfSigning
 					{
 						// Each key is hashed as a name tag, a four-byte length and the key bytes;
 						// the length is taken from the key string while the hashed bytes come from
-						// the _kOH conversion.
+						// the ToBytes conversion.
 						ContentBuffer.UpdateHashRange(Oids._tbh, 0, 1, false);
 						LabeledValue entry = Entries[ItemIndex];
 						PdfUtil.WriteInt32Ordered(entry.prefix.Length, false, LengthBuffer, 0);
 						ContentBuffer.UpdateHashRange(LengthBuffer, 0, 4, false);
-						byte[] keyBytes = StringUtil._kOH(entry.prefix);
+						byte[] keyBytes = StringUtil.ToBytes(entry.prefix);
 						ContentBuffer.UpdateHashRange(keyBytes, 0, keyBytes.Length, false);
 						// Nested values are hashed into the content digest, which is then finished
 						// and folded into the object digest as one value.

@@ -1247,7 +1247,7 @@ namespace PdfSigning
         {
             // Writes tag 4, the octet string tag, rather than tag 22. Readers therefore see an
             // octet string.
-            WriteElement(4, StringUtil._kOH(value));
+            WriteElement(4, StringUtil.ToBytes(value));
         }
 
         public void WriteUtf8String(String value)
@@ -1257,17 +1257,17 @@ namespace PdfSigning
 
         public void WriteIA5String(String value)
         {
-            WriteElement(22, StringUtil._kOH(value));
+            WriteElement(22, StringUtil.ToBytes(value));
         }
 
         public void WriteTeletexString(String value)
         {
-            WriteElement(20, StringUtil._kOH(value));
+            WriteElement(20, StringUtil.ToBytes(value));
         }
 
         public void WriteVisibleString(String value)
         {
-            WriteElement(26, StringUtil._kOH(value));
+            WriteElement(26, StringUtil.ToBytes(value));
         }
 
         public void WriteBmpString(String value)
@@ -1288,7 +1288,7 @@ namespace PdfSigning
             {
                 throw new PdfException(445, "CAsnBuilder: invalid printable string '" + value + "'");
             }
-            WriteElement(19, StringUtil._kOH(value));
+            WriteElement(19, StringUtil.ToBytes(value));
         }
 
         public void WriteTime(String value)
@@ -1308,12 +1308,12 @@ namespace PdfSigning
 
         public void WriteUtcTime(String value)
         {
-            WriteElement(23, StringUtil._kOH(value));
+            WriteElement(23, StringUtil.ToBytes(value));
         }
 
         public void WriteGeneralizedTime(String value)
         {
-            WriteElement(24, StringUtil._kOH(value));
+            WriteElement(24, StringUtil.ToBytes(value));
         }
 
         public void WriteAsn1Time(Asn1Time value)

@@ -300,7 +300,7 @@ internal partial class CertificateBuilder  {
 			if (text.Length > 0) {
 				text += ", ";
 			}
-			text = text + "Other Purposes: " + StringUtil._0LA(flags, 4);
+			text = text + "Other Purposes: " + StringUtil.ToHex(flags, 4);
 		}
 		return text;
 	}
@@ -367,7 +367,7 @@ internal partial class CertificateBuilder  {
 			der = GetPemPayload(csr, "CERTIFICATE REQUEST");
 		}
 		if (der == null) {
-			der = StringUtil._kOH(csr);
+			der = StringUtil.ToBytes(csr);
 		}
 		request = new CertificateRequest();
 		try {
@@ -406,7 +406,7 @@ internal partial class CertificateBuilder  {
 		} catch (System.Exception ex) {
 			throw new PdfException(0, "Failed to verify CSR signature. (Error: " + PdfException._3xf(ex) + ")");
 		}
-		result = new Certificate2(StringUtil._kOH(PublicKeyToPem(request._tHE._ZrH)));
+		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request._tHE._ZrH)));
 		result.GetCertificate()._K8A(true);
 		result.GetCertificate()._92G(request._tHE._5Cb._Ax + "");
 		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request._Hxc._44D.ObjectId));
@@ -620,7 +620,7 @@ internal partial class CertificateBuilder  {
 			if (StringUtil._4WA(password)) {
 				return RsaToPem(parameters);
 			}
-			return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(RsaToPem(parameters)), "RSA PRIVATE KEY"),
+			return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(parameters)), "RSA PRIVATE KEY"),
 			"RSA PRIVATE KEY", password));
 		} else if (entry.KeyType == 2) {
 			DsaKeyData dsaKey = (DsaKeyData)BuildKeyRecord(entry, "");
@@ -634,7 +634,7 @@ internal partial class CertificateBuilder  {
 			if (StringUtil._4WA(password)) {
 				return DsaToPem(parameters);
 			}
-			return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(DsaToPem(parameters)), "DSA PRIVATE KEY"),
+			return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(parameters)), "DSA PRIVATE KEY"),
 			"DSA PRIVATE KEY", password));
 		}
 		// Key types other than RSA and DSA produce an empty string, not an error.
@@ -645,7 +645,7 @@ internal partial class CertificateBuilder  {
 	{
 		// The input must carry an unencrypted "PRIVATE KEY" block. With a password, the output is
 		// relabelled "ENCRYPTED PRIVATE KEY".
-		byte[] keyData = StringUtil._6wE(StringUtil._kOH(pem), "PRIVATE KEY");
+		byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
 		if (StringUtil._4WA(password)) {
 			return StringUtil._QnC(StringUtil._Ufd(keyData, "PRIVATE KEY"));
 		}
@@ -663,7 +663,7 @@ internal partial class CertificateBuilder  {
 		if (entry.IsDsa()) {
 			CryptoHelper2.NormalizeDsaParameters(ref entry.DsaParameters);
 		}
-		byte[] der = StringUtil._6wE(StringUtil._kOH(ExportPkcs8Unencrypted(entry)), "PUBLIC KEY");
+		byte[] der = StringUtil.DecodePem(StringUtil.ToBytes(ExportPkcs8Unencrypted(entry)), "PUBLIC KEY");
 		result.DecodeComplete(der);
 		return result;
 	}
@@ -962,7 +962,7 @@ internal partial class CertificateBuilder  {
 		}
 		// The line counts assume 48 bytes per 64-character base64 line, rounded up. For example,
 		// 279 bytes give (279 + 47) / 48 = 6 lines.
-		return StringUtil._kOH(
+		return StringUtil.ToBytes(
 		"PuTTY-User-Key-File-2: " + keyType + "\r\nEncryption: " + encryption + "\r\nComment: " +
 		keyComment + "\r\nPublic-Lines: " +
 		((publicBlob.GetDataLength() + 47) / 48).ToString() + "\r\n" +

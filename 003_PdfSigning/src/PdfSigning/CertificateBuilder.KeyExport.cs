@@ -34,20 +34,20 @@ internal partial class CertificateBuilder {
             json._R5("\"kty\":\"RSA\"");
             // JWK integers are unsigned base64url big-endian with no sign byte, which is why any
             // leading zero is stripped first.
-            json._R5(",\"n\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.Modulus)) + "\"");
-            json._R5(",\"e\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.Exponent)) + "\"");
+            json._R5(",\"n\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Modulus)) + "\"");
+            json._R5(",\"e\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Exponent)) + "\"");
 
             if (includePrivate) {
                 // Loading the private parameters replaces entry.RsaParameters. After an export
                 // with includePrivate, the entry holds the full private set.
                 entry.RsaParameters = entry.ExportRsaPrivateParameters();
 
-                json._R5(",\"d\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.D)) + "\"");
-                json._R5(",\"p\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.P)) + "\"");
-                json._R5(",\"q\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.Q)) + "\"");
-                json._R5(",\"dp\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.DP)) + "\"");
-                json._R5(",\"dq\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.DQ)) + "\"");
-                json._R5(",\"qi\":\"" + StringUtil._zpG(StripLeadingZero(entry.RsaParameters.InverseQ)) + "\"");
+                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.D)) + "\"");
+                json._R5(",\"p\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.P)) + "\"");
+                json._R5(",\"q\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Q)) + "\"");
+                json._R5(",\"dp\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DP)) + "\"");
+                json._R5(",\"dq\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DQ)) + "\"");
+                json._R5(",\"qi\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.InverseQ)) + "\"");
             }
         } else if (entry.KeyType == KeyTypeEc) {
             json._R5("\"kty\":\"EC\"");
@@ -73,12 +73,12 @@ internal partial class CertificateBuilder {
             byte[] x = EccCurveParams.PadLeft(entry.EcParameters.PointX, entry.EcParameters.GetFieldLength());
             byte[] y = EccCurveParams.PadLeft(entry.EcParameters.PointY, entry.EcParameters.GetFieldLength());
 
-            json._R5(",\"x\":\"" + StringUtil._zpG(x) + "\"");
-            json._R5(",\"y\":\"" + StringUtil._zpG(y) + "\"");
+            json._R5(",\"x\":\"" + StringUtil.Base64UrlEncode(x) + "\"");
+            json._R5(",\"y\":\"" + StringUtil.Base64UrlEncode(y) + "\"");
 
             byte[] privateValue = EccCurveParams.PadLeft(entry.EcParameters.PrivateScalar, entry.EcParameters.GetFieldLength());
             if (includePrivate) {
-                json._R5(",\"d\":\"" + StringUtil._zpG(privateValue) + "\"");
+                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(privateValue) + "\"");
             }
         } else if (entry.KeyType == KeyTypeEdDsa) {
             json._R5("\"kty\":\"OKP\"");
@@ -95,10 +95,10 @@ internal partial class CertificateBuilder {
                 throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
             }
 
-            json._R5(",\"x\":\"" + StringUtil._zpG(entry.EdParameters.PublicKey) + "\"");
+            json._R5(",\"x\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PublicKey) + "\"");
 
             if (includePrivate) {
-                json._R5(",\"d\":\"" + StringUtil._zpG(entry.EdParameters.PrivateKey) + "\"");
+                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PrivateKey) + "\"");
             }
         } else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm.");
@@ -207,7 +207,7 @@ internal partial class CertificateBuilder {
             return pem;
         }
 
-        byte[] keyData = StringUtil._6wE(StringUtil._kOH(pem), "PRIVATE KEY");
+        byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
         return StringUtil._QnC(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
     }
 
@@ -243,7 +243,7 @@ internal partial class CertificateBuilder {
 
             // The DER is taken back out of the PEM armour so that the encrypted PEM can be built
             // around the same key bytes.
-            return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(RsaToPem(rsaParameters)), "RSA PRIVATE KEY"), "RSA PRIVATE KEY", password));
+            return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(rsaParameters)), "RSA PRIVATE KEY"), "RSA PRIVATE KEY", password));
         }
 
         if (entry.KeyType == KeyTypeDsa) {
@@ -252,7 +252,7 @@ internal partial class CertificateBuilder {
                 return DsaToPem(dsaParameters);
             }
 
-            return StringUtil._QnC(WrapPemEncrypted(StringUtil._6wE(StringUtil._kOH(DsaToPem(dsaParameters)), "DSA PRIVATE KEY"), "DSA PRIVATE KEY", password));
+            return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(dsaParameters)), "DSA PRIVATE KEY"), "DSA PRIVATE KEY", password));
         }
 
         throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Cannot export to PKCS#1.");
@@ -325,7 +325,7 @@ internal partial class CertificateBuilder {
         if (asPem) {
             // The PEM form is the SSH2 armour with the comment placed in the header area and lines
             // wrapped at lineWidth.
-            return StringUtil._QnC(StringUtil._awC(keyBlob.ToByteArray(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
+            return StringUtil._QnC(StringUtil.EncodeSsh2Pem(keyBlob.ToByteArray(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
         } else {
             string line = "";
             if (entry.KeyType == KeyTypeRsa) {
@@ -354,7 +354,7 @@ internal partial class CertificateBuilder {
             }
             // Line breaks from the base64 encoder are removed because the one-line form must stay
             // on a single line.
-            line += StringUtil._flC(StringUtil._IkH(keyBlob.ToByteArray())).Replace("\r\n", "");
+            line += StringUtil._flC(StringUtil.Base64Encode(keyBlob.ToByteArray())).Replace("\r\n", "");
 
             if (comment.Length > 0) {
                 line += " " + comment;
@@ -449,7 +449,7 @@ internal partial class CertificateBuilder {
         // The second header word, written as 0 above, is replaced with the total container length.
         container.SetInt32(4, container.GetDataLength());
 
-        return StringUtil._QnC(StringUtil._awC(container.ToByteArray(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
+        return StringUtil._QnC(StringUtil.EncodeSsh2Pem(container.ToByteArray(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
     }
 
     public static string ExportOpenSshPrivateKey(KeyStoreEntry entry, string password, string comment) {
@@ -478,11 +478,11 @@ internal partial class CertificateBuilder {
             int bitLength = rsaParameters.Modulus.Length << 3;
 
             blob._wiG(BCryptNative2._oDb);
-            blob._wiG(StringUtil._Z7g(bitLength, 4));
-            blob._wiG(StringUtil._Z7g(rsaParameters.Exponent.Length, 4));
-            blob._wiG(StringUtil._Z7g(rsaParameters.Modulus.Length, 4));
-            blob._wiG(StringUtil._Z7g(rsaParameters.P.Length, 4));
-            blob._wiG(StringUtil._Z7g(rsaParameters.Q.Length, 4));
+            blob._wiG(StringUtil.IntToBytes(bitLength, 4));
+            blob._wiG(StringUtil.IntToBytes(rsaParameters.Exponent.Length, 4));
+            blob._wiG(StringUtil.IntToBytes(rsaParameters.Modulus.Length, 4));
+            blob._wiG(StringUtil.IntToBytes(rsaParameters.P.Length, 4));
+            blob._wiG(StringUtil.IntToBytes(rsaParameters.Q.Length, 4));
             blob._wiG(rsaParameters.Exponent);
             blob._wiG(rsaParameters.Modulus);
             blob._wiG(rsaParameters.P);

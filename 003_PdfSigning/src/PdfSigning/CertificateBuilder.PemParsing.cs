@@ -618,7 +618,7 @@ namespace PdfSigning
 			}
 			// Short printable input that is not a PEM block and looks like a path is read as a
 			// file name, and the file contents replace the data.
-			if (checkForFile && data.Length < 1024 && StringUtil._ybg(data))
+			if (checkForFile && data.Length < 1024 && StringUtil.IsPrintable(data))
 			{
 				string path = StringUtil._HTd(data);
 				if (path.StartsWith("-----BEGIN ", StringComparison.OrdinalIgnoreCase) == false && CoreUtilities.IsWellFormedPath(path))
@@ -636,7 +636,7 @@ namespace PdfSigning
 				}
 			}
 			string text = StringUtil._QnC(data);
-			bool isText = StringUtil._KmB(data);
+			bool isText = StringUtil.IsText(data);
 			ObjectList certificates = new ObjectList();
 			ObjectList keys = new ObjectList();
 			ObjectList tags = new ObjectList();
@@ -700,7 +700,7 @@ namespace PdfSigning
 								}
 								StoreEntry entry = new StoreEntry();
 								entry.Key = key;
-								entry.Data = StringUtil._kOH(ExportPkcs8(key));
+								entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 								store.AddEntry(entry);
 							}
 							else
@@ -714,8 +714,8 @@ namespace PdfSigning
 									}
 									StoreEntry entry = new StoreEntry();
 									entry.Key = key;
-									entry.Data = StringUtil._kOH(ExportPkcs8(key));
-									entry.Key.SetPublicKeyPemBody(StringUtil._IkH(body));
+									entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
+									entry.Key.SetPublicKeyPemBody(StringUtil.Base64Encode(body));
 									store.AddEntry(entry);
 								}
 								else
@@ -729,7 +729,7 @@ namespace PdfSigning
 										}
 										StoreEntry entry = new StoreEntry();
 										entry.Key = key;
-										entry.Data = StringUtil._kOH(ExportPkcs8(key));
+										entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 										store.AddEntry(entry);
 									}
 									else
@@ -745,7 +745,7 @@ namespace PdfSigning
 												}
 												StoreEntry entry = new StoreEntry();
 												entry.Key = key;
-												entry.Data = StringUtil._kOH(ExportPkcs8(key));
+												entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 												store.AddEntry(entry);
 												privateKey = key;
 												// continue skips the public-key checks below, which
@@ -773,8 +773,8 @@ namespace PdfSigning
 											}
 											StoreEntry entry = new StoreEntry();
 											entry.Key = key;
-											entry.Data = StringUtil._kOH(ExportPkcs8(key));
-											entry.Key.SetPublicKeyPemBody(StringUtil._IkH(body));
+											entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
+											entry.Key.SetPublicKeyPemBody(StringUtil.Base64Encode(body));
 											store.AddEntry(entry);
 										}
 										else
@@ -802,7 +802,7 @@ namespace PdfSigning
 													}
 													StoreEntry entry = new StoreEntry();
 													entry.Key = key;
-													entry.Data = StringUtil._kOH(ExportPkcs8(key));
+													entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 													store.AddEntry(entry);
 													privateKey = key;
 													continue;
@@ -828,7 +828,7 @@ namespace PdfSigning
 													}
 													StoreEntry entry = new StoreEntry();
 													entry.Key = key;
-													entry.Data = StringUtil._kOH(ExportPkcs8(key));
+													entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 													store.AddEntry(entry);
 													privateKey = key;
 													continue;
@@ -854,7 +854,7 @@ namespace PdfSigning
 													}
 													StoreEntry entry = new StoreEntry();
 													entry.Key = key;
-													entry.Data = StringUtil._kOH(ExportPkcs8(key));
+													entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
 													store.AddEntry(entry);
 													privateKey = key;
 													continue;
@@ -877,8 +877,8 @@ namespace PdfSigning
 												}
 												StoreEntry entry = new StoreEntry();
 												entry.Key = key;
-												entry.Data = StringUtil._kOH(ExportPkcs8(key));
-												entry.Key.SetPublicKeyPemBody(StringUtil._IkH(body));
+												entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
+												entry.Key.SetPublicKeyPemBody(StringUtil.Base64Encode(body));
 												store.AddEntry(entry);
 											}
 											else
@@ -892,8 +892,8 @@ namespace PdfSigning
 													}
 													StoreEntry entry = new StoreEntry();
 													entry.Key = key;
-													entry.Data = StringUtil._kOH(ExportPkcs8(key));
-													entry.Key.SetPublicKeyPemBody(StringUtil._IkH(body));
+													entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
+													entry.Key.SetPublicKeyPemBody(StringUtil.Base64Encode(body));
 													store.AddEntry(entry);
 												}
 												else
@@ -907,8 +907,8 @@ namespace PdfSigning
 														}
 														StoreEntry entry = new StoreEntry();
 														entry.Key = key;
-														entry.Data = StringUtil._kOH(ExportPkcs8(key));
-														entry.Key.SetPublicKeyPemBody(StringUtil._IkH(body));
+														entry.Data = StringUtil.ToBytes(ExportPkcs8(key));
+														entry.Key.SetPublicKeyPemBody(StringUtil.Base64Encode(body));
 														store.AddEntry(entry);
 													}
 													else
@@ -1131,7 +1131,7 @@ namespace PdfSigning
 						{
 							StoreEntry entry = new StoreEntry();
 							entry.Key = (KeyStoreEntry)keys[i];
-							entry.Data = StringUtil._kOH(ExportPkcs8(entry.Key));
+							entry.Data = StringUtil.ToBytes(ExportPkcs8(entry.Key));
 							store.AddEntry(entry);
 						}
 						if (log != null)
@@ -1160,7 +1160,7 @@ namespace PdfSigning
 						}
 						StoreEntry entry = new StoreEntry();
 						entry.Key = ppkKey;
-						entry.Data = StringUtil._kOH(ExportPkcs8(ppkKey));
+						entry.Data = StringUtil.ToBytes(ExportPkcs8(ppkKey));
 						store.AddEntry(entry);
 						if (log != null)
 						{
@@ -1202,7 +1202,7 @@ namespace PdfSigning
 						}
 						StoreEntry entry = new StoreEntry();
 						entry.Key = jwkKey;
-						entry.Data = StringUtil._kOH(ExportPkcs8(jwkKey));
+						entry.Data = StringUtil.ToBytes(ExportPkcs8(jwkKey));
 						store.AddEntry(entry);
 						if (log != null)
 						{
@@ -1244,13 +1244,13 @@ namespace PdfSigning
 							}
 							StoreEntry entry = new StoreEntry();
 							entry.Key = sshKey;
-							entry.Data = StringUtil._kOH(ExportPkcs8(sshKey));
+							entry.Data = StringUtil.ToBytes(ExportPkcs8(sshKey));
 							// The second space-separated field is the base64 key body kept as the
 							// public key PEM body.
 							string[] fields = StringUtil.Split(text, " ", true, false);
 							if (fields.Length >= 2)
 							{
-								entry.Key.SetPublicKeyPemBody(StringUtil._kOH(fields[1]));
+								entry.Key.SetPublicKeyPemBody(StringUtil.ToBytes(fields[1]));
 							}
 							store.AddEntry(entry);
 							if (log != null)
@@ -1283,7 +1283,7 @@ namespace PdfSigning
 						}
 						StoreEntry entry = new StoreEntry();
 						entry.Key = blobKey;
-						entry.Data = StringUtil._kOH(ExportPkcs8(blobKey));
+						entry.Data = StringUtil.ToBytes(ExportPkcs8(blobKey));
 						store.AddEntry(entry);
 						if (log != null)
 						{

@@ -1066,12 +1066,12 @@ namespace PdfSigning
 						if (_storeType == 6)
 						{
 							App.Core.CertFileWriter s = new App.Core.CertFileWriter(StringUtil._HTd(_store));
-							s._7NE(StringUtil._kOH(ek));
+							s._7NE(StringUtil.ToBytes(ek));
 							s._GiF();
 						}
 						else
 						{
-							_store = StringUtil._kOH(ek);
+							_store = StringUtil.ToBytes(ek);
 						}
 					}
 				}
@@ -1397,7 +1397,7 @@ namespace PdfSigning
 			IPdfDocument store = OpenStore();
 			// PKCS#7-wrapped responses are reduced to the leaf certificate before being written to
 			// the store.
-			if (ByteBuffer._c9C(a, StringUtil._kOH("-----BEGIN PKCS7-----")))
+			if (ByteBuffer._c9C(a, StringUtil.ToBytes("-----BEGIN PKCS7-----")))
 			{
 				LogInfo("Decoding signed CSR from PKCS#7 format.");
 				Pkcs7Importer importer = new Pkcs7Importer();
@@ -1537,7 +1537,7 @@ namespace PdfSigning
 				}
 				else if (StringUtil._H5A(format, "PFX") || StringUtil._H5A(format, "PKCS12"))
 				{
-					_exportedData = StringUtil._IkH(_exportedData);
+					_exportedData = StringUtil.Base64Encode(_exportedData);
 				}
 			}
 			try

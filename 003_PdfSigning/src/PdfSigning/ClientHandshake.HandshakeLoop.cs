@@ -184,10 +184,10 @@ partial class ClientHandshake : IStreamBuffer {
         // receives the result and description and makes the final decision.
         bool accepted = false;
         if (isClientRole) {
-            accepted = ValidateServerCertificate(StringUtil._kOH(pemChain), connection, result, errorDescriptions[0]);
+            accepted = ValidateServerCertificate(StringUtil.ToBytes(pemChain), connection, result, errorDescriptions[0]);
         }
         else {
-            accepted = ValidateClientCertificate(StringUtil._kOH(pemChain), connection, result, errorDescriptions[0]);
+            accepted = ValidateClientCertificate(StringUtil.ToBytes(pemChain), connection, result, errorDescriptions[0]);
         }
 
         // On rejection the alert (level 2, code 46) is sent before the exception, so the peer is

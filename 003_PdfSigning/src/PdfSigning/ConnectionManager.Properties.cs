@@ -528,7 +528,7 @@ namespace PdfSigning {
 
 						try {
 								certificate._wwf(useLoginPrompt);
-								byte[] challengeBytes = StringUtil._3IA(StringUtil._kOH(challenge));
+								byte[] challengeBytes = StringUtil._3IA(StringUtil.ToBytes(challenge));
 								byte[] message = certificate.CreateToken(user, password, hostName, domain, scheme, challengeBytes, GetChannelBinding());
 								// A null message from the session is reported as an empty string,
 								// not an error.
@@ -538,7 +538,7 @@ namespace PdfSigning {
 
 								// Line breaks are stripped so the encoded message fits on a single
 								// header line.
-								return StringUtil._QnC(StringUtil._IkH(message)).Replace(NewLine, "");
+								return StringUtil._QnC(StringUtil.Base64Encode(message)).Replace(NewLine, "");
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException._3xf(ex));
 						}
@@ -562,8 +562,8 @@ namespace PdfSigning {
 						}
 
 						try {
-								byte[] challengeBytes = StringUtil._3IA(StringUtil._kOH(challenge));
-								return StringUtil._QnC(StringUtil._IkH(certificate.UnwrapMessage(challengeBytes, offset, flags)));
+								byte[] challengeBytes = StringUtil._3IA(StringUtil.ToBytes(challenge));
+								return StringUtil._QnC(StringUtil.Base64Encode(certificate.UnwrapMessage(challengeBytes, offset, flags)));
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException._3xf(ex));
 						}
@@ -575,7 +575,7 @@ namespace PdfSigning {
 						}
 
 						try {
-								return StringUtil._QnC(StringUtil._IkH(certificate._iyG(token, offset, final))).Replace(NewLine, "");
+								return StringUtil._QnC(StringUtil.Base64Encode(certificate._iyG(token, offset, final))).Replace(NewLine, "");
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException._3xf(ex));
 						}

@@ -675,7 +675,7 @@ namespace PdfSigning
                         pendingBytes -= ts.Length;
                         // Chunks are sent in the order they were written, each removed and
                         // subtracted from the pending count under the lock.
-                        byte[] lenb = StringUtil._kOH(StringUtil.ToHex(ts.Length) + "\r\n");
+                        byte[] lenb = StringUtil.ToBytes(StringUtil.ToHex(ts.Length) + "\r\n");
                         output._hHC(lenb, 0, lenb.Length, 1);
                         output._hHC(ts, 0, ts.Length, 2);
                         output._hHC(SecurityProviderBase.CrLfBytes, 0, 2, 1);

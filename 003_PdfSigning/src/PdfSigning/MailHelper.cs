@@ -17,7 +17,7 @@ namespace PdfSigning
         {
             long utcminus = App.Core.Clock.Now2() + a.GetHashCode() + (new Object()).GetHashCode();
 
-            byte[] b64 = StringUtil._kOH(a.GetHashCode().ToString() + utcminus.ToString());
+            byte[] b64 = StringUtil.ToBytes(a.GetHashCode().ToString() + utcminus.ToString());
 
             return StringUtil._QnC(StringUtil._1Xf(8, StringUtil._1Xf(b, b64)));
         }

@@ -1055,7 +1055,7 @@ namespace PdfSigning
 					reader.SetRequireTerminator(true);
 					// From here on the delimiter must appear in full, because it marks where this
 					// part's body ends.
-					reader.ChangeBoundary(StringUtil._kOH(boundary2));
+					reader.ChangeBoundary(StringUtil.ToBytes(boundary2));
 
 					if (!(reader.ReachedBoundary())) {
 
@@ -1178,7 +1178,7 @@ namespace PdfSigning
 					lastPart.LineOffset = step;
 					lastPart.BodyOffset = reader.GetPosition();
 					reader.SetRequireTerminator(true);
-					await reader.ChangeBoundaryAsync(StringUtil._kOH(boundary2));
+					await reader.ChangeBoundaryAsync(StringUtil.ToBytes(boundary2));
 
 					if (!(await reader.ReachedBoundaryAsync())) {
 
@@ -1467,7 +1467,7 @@ namespace PdfSigning
 		{
 			string hds = BuildHeaders(_message);
 			if (_includeHeaders) {
-				WriteBytes(outFile, StringUtil._kOH(hds));
+				WriteBytes(outFile, StringUtil.ToBytes(hds));
 			}
 
 			// With no parts nothing after the headers is written, not even a closing delimiter.
@@ -1475,7 +1475,7 @@ namespace PdfSigning
 				if (_useCrLf) {
 					WriteBytes(outFile, SecurityProviderBase.CrLfBytes);
 				}
-				byte[] boundaryLine = StringUtil._kOH("--" + GetBoundary());
+				byte[] boundaryLine = StringUtil.ToBytes("--" + GetBoundary());
 
 				WriteBytes(outFile, boundaryLine);
 
@@ -1497,7 +1497,7 @@ namespace PdfSigning
 					// delimiter turns it into the closing delimiter.
 					WriteBytes(outFile, SecurityProviderBase.CrLfBytes);
 
-					WriteBytes(outFile, StringUtil._kOH(BuildHeaders(part)));
+					WriteBytes(outFile, StringUtil.ToBytes(BuildHeaders(part)));
 
 					WriteBytes(outFile, SecurityProviderBase.CrLfBytes);
 
@@ -1508,7 +1508,7 @@ namespace PdfSigning
 					WriteBytes(outFile, boundaryLine);
 				}
 
-				WriteBytes(outFile, StringUtil._kOH("--\r\n"));
+				WriteBytes(outFile, StringUtil.ToBytes("--\r\n"));
 			}
 		}
 
@@ -1516,14 +1516,14 @@ namespace PdfSigning
 		{
 			string hds = BuildHeaders(_message);
 			if (_includeHeaders) {
-				await WriteBytesAsync(output, StringUtil._kOH(hds));
+				await WriteBytesAsync(output, StringUtil.ToBytes(hds));
 			}
 
 			if (_parts.Count > 0) {
 				if (_useCrLf) {
 					await WriteBytesAsync(output, SecurityProviderBase.CrLfBytes);
 				}
-				byte[] boundaryLine = StringUtil._kOH("--" + GetBoundary());
+				byte[] boundaryLine = StringUtil.ToBytes("--" + GetBoundary());
 				await WriteBytesAsync(output, boundaryLine);
 
 				_progress = 0;
@@ -1535,14 +1535,14 @@ namespace PdfSigning
 				for (int i = 0; i < _parts.Count; i++) {
 					MimePart part = GetPart(i);
 					await WriteBytesAsync(output, SecurityProviderBase.CrLfBytes);
-					await WriteBytesAsync(output, StringUtil._kOH(BuildHeaders(part)));
+					await WriteBytesAsync(output, StringUtil.ToBytes(BuildHeaders(part)));
 					await WriteBytesAsync(output, SecurityProviderBase.CrLfBytes);
 					await WritePartAtAsync(output, i);
 					await WriteBytesAsync(output, SecurityProviderBase.CrLfBytes);
 					await WriteBytesAsync(output, boundaryLine);
 				}
 
-				await WriteBytesAsync(output, StringUtil._kOH("--\r\n"));
+				await WriteBytesAsync(output, StringUtil.ToBytes("--\r\n"));
 			}
 		}
 

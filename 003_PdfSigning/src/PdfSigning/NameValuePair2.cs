@@ -194,7 +194,7 @@ namespace PdfSigning {
                 key = StringUtil._kdg(key, i2 + 1);
             }
 
-            byte[] b = StringUtil._kOH(key);
+            byte[] b = StringUtil.ToBytes(key);
             ByteBuffer x = new ByteBuffer();
             x._n7D(coding);
 

@@ -1547,7 +1547,7 @@ internal partial class PdfDocument : DocumentBase {
         }
         long blockStart = 0L;
         byte[] block = new byte[blockSize];
-        byte[] header = StringUtil._kOH ("%PDF");
+        byte[] header = StringUtil.ToBytes ("%PDF");
         // Each block after the first starts 4 bytes before the end of the one before it, so "%PDF"
         // split across a border is still found. With 1024-byte blocks, the second block starts at
         // 1020 and the third at 2040.

@@ -927,7 +927,7 @@ namespace PdfSigning
                         certificates.Add(certificate);
                         // The index passed on is the position the certificate was just given in
                         // the certificates list.
-                        OnKeyData(id, name, StringUtil._kOH(pem), PublicKeyType, certificateType, certificates.Count - 1);
+                        OnKeyData(id, name, StringUtil.ToBytes(pem), PublicKeyType, certificateType, certificates.Count - 1);
                     }
                     finally
                     {

@@ -938,7 +938,7 @@ namespace PdfSigning
             /// </summary>
             public string FormatBytes(byte[] requestData, int serialNumber, int startDays, int validDays, string hashAlgorithm)
             {
-	            byte[] decoded = StringUtil._6wE(requestData, "NEW CERTIFICATE REQUEST");
+	            byte[] decoded = StringUtil.DecodePem(requestData, "NEW CERTIFICATE REQUEST");
 	            global::CertificateRequest request = new global::CertificateRequest();
 	            request.DecodeComplete(decoded);
 	            Asn1Integer version = new Asn1Integer();
@@ -1050,7 +1050,7 @@ namespace PdfSigning
                                 {KeyNumber = keyNumber});
                 System.Security.Cryptography.X509Certificates.X509Certificate2 x509Certificate =
                     new System.Security.Cryptography.X509Certificates.X509Certificate2(
-                        StringUtil._6wE(certificateData, "CERTIFICATE"));
+                        StringUtil.DecodePem(certificateData, "CERTIFICATE"));
                 if (!StringUtil._4WA(containerName))
                 {
                     // This cast assumes the certificate's public key is backed by an RSA CSP. Any
