@@ -114,7 +114,7 @@ namespace PdfSigning {
       var second = new BigNumber(1, data[1]);
       // Recovers the padded message as c2 * c1^(p-1-x) mod p; raising c1 to p-1-x stands in for
       // the inverse of c1^x, so no separate modular inverse is needed.
-      byte[] plain = first._M2C(_prime._oYG(BigNumber._emg)._oYG(_privateKey), _prime)._lXE(second)._FKC(_prime)._F5c();
+      byte[] plain = first._M2C(_prime._oYG(BigNumber._emg)._oYG(_privateKey), _prime)._lXE(second)._FKC(_prime).ToByteArrayUnsigned();
       // The recovered integer is exported without leading zero bytes, so it can be shorter than
       // the modulus but never longer for a valid ciphertext.
       if (plain.Length > length) {
@@ -180,9 +180,9 @@ namespace PdfSigning {
       var result = new byte[2][];
       // First component is g^k mod p; the second masks the message with y^k mod p, so decryption
       // needs both parts in this order.
-      result[0] = _generator._M2C(ephemeral, _prime)._F5c();
+      result[0] = _generator._M2C(ephemeral, _prime).ToByteArrayUnsigned();
       var shared = _publicKey._M2C(ephemeral, _prime);
-      result[1] = message._lXE(shared)._FKC(_prime)._F5c();
+      result[1] = message._lXE(shared)._FKC(_prime).ToByteArrayUnsigned();
       return result;
     }
     public void ClearKeys() {

@@ -329,7 +329,7 @@ internal partial class CertificateBuilder  {
 			// exception.
 			stream._GiF();
 		} catch (System.Exception) {
-			throw new PdfException(305, "Could not read file (" + file._iJc() + ").");
+			throw new PdfException(305, "Could not read file (" + file.GetName() + ").");
 		} finally {
 			if (stream != null) {
 				try {
@@ -357,7 +357,7 @@ internal partial class CertificateBuilder  {
 			try {
 				csr = StringUtil._QnC(ReadFileBytes(csr));
 			} catch (System.Exception ex) {
-				throw new PdfException(303, "Failed to open CSR file. (Error: " + PdfException._3xf(ex) + ")");
+				throw new PdfException(303, "Failed to open CSR file. (Error: " + PdfException.GetMessage(ex) + ")");
 			}
 		}
 		// Tries the "NEW CERTIFICATE REQUEST" PEM label first, then "CERTIFICATE REQUEST". If
@@ -373,7 +373,7 @@ internal partial class CertificateBuilder  {
 		try {
 			request.DecodeComplete(der);
 		} catch (System.Exception ex) {
-			throw new PdfException(0, "Failed to parse CSR ASN.1 data. (Error: " + PdfException._3xf(ex) + ")");
+			throw new PdfException(0, "Failed to parse CSR ASN.1 data. (Error: " + PdfException.GetMessage(ex) + ")");
 		}
 		try {
 			DerStream reader = new DerStream(der);
@@ -404,10 +404,10 @@ internal partial class CertificateBuilder  {
 				}
 			}
 		} catch (System.Exception ex) {
-			throw new PdfException(0, "Failed to verify CSR signature. (Error: " + PdfException._3xf(ex) + ")");
+			throw new PdfException(0, "Failed to verify CSR signature. (Error: " + PdfException.GetMessage(ex) + ")");
 		}
 		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request._tHE._ZrH)));
-		result.GetCertificate()._K8A(true);
+		result.GetCertificate().SetIsEnabled(true);
 		result.GetCertificate()._92G(request._tHE._5Cb._Ax + "");
 		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request._Hxc._44D.ObjectId));
 		result.GetCertificate()._Wrg(EncodeBuffer(request._tHE._uhc._tqB));
@@ -607,14 +607,14 @@ internal partial class CertificateBuilder  {
 			RsaKeyData rsaKey = (RsaKeyData)BuildKeyRecord(entry, "");
 			System.Security.Cryptography.RSAParameters parameters;
 			parameters = new System.Security.Cryptography.RSAParameters();
-			parameters.Exponent = rsaKey.PublicExponent == null ? null : rsaKey.PublicExponent._F5c();
-			parameters.Modulus = rsaKey.Modulus == null ? null : rsaKey.Modulus._F5c();
-			parameters.D = rsaKey.PrivateExponent == null ? null : rsaKey.PrivateExponent._F5c();
-			parameters.DP = rsaKey.ExponentP == null ? null : rsaKey.ExponentP._F5c();
-			parameters.DQ = rsaKey.ExponentQ == null ? null : rsaKey.ExponentQ._F5c();
-			parameters.P = rsaKey.PrimeP == null ? null : rsaKey.PrimeP._F5c();
-			parameters.Q = rsaKey.PrimeQ == null ? null : rsaKey.PrimeQ._F5c();
-			parameters.InverseQ = rsaKey.Coefficient == null ? null : rsaKey.Coefficient._F5c();
+			parameters.Exponent = rsaKey.PublicExponent == null ? null : rsaKey.PublicExponent.ToByteArrayUnsigned();
+			parameters.Modulus = rsaKey.Modulus == null ? null : rsaKey.Modulus.ToByteArrayUnsigned();
+			parameters.D = rsaKey.PrivateExponent == null ? null : rsaKey.PrivateExponent.ToByteArrayUnsigned();
+			parameters.DP = rsaKey.ExponentP == null ? null : rsaKey.ExponentP.ToByteArrayUnsigned();
+			parameters.DQ = rsaKey.ExponentQ == null ? null : rsaKey.ExponentQ.ToByteArrayUnsigned();
+			parameters.P = rsaKey.PrimeP == null ? null : rsaKey.PrimeP.ToByteArrayUnsigned();
+			parameters.Q = rsaKey.PrimeQ == null ? null : rsaKey.PrimeQ.ToByteArrayUnsigned();
+			parameters.InverseQ = rsaKey.Coefficient == null ? null : rsaKey.Coefficient.ToByteArrayUnsigned();
 			// With an empty password the traditional PEM is returned unencrypted. Otherwise it is
 			// wrapped in an encrypted PEM block under the same label.
 			if (StringUtil._4WA(password)) {
@@ -626,11 +626,11 @@ internal partial class CertificateBuilder  {
 			DsaKeyData dsaKey = (DsaKeyData)BuildKeyRecord(entry, "");
 			System.Security.Cryptography.DSAParameters parameters;
 			parameters = new System.Security.Cryptography.DSAParameters();
-			parameters.P = dsaKey.PrimeP == null ? null : dsaKey.PrimeP._F5c();
-			parameters.Q = dsaKey.PrimeQ == null ? null : dsaKey.PrimeQ._F5c();
-			parameters.G = dsaKey.Generator == null ? null : dsaKey.Generator._F5c();
-			parameters.X = dsaKey.PrivateValue == null ? null : dsaKey.PrivateValue._F5c();
-			parameters.Y = dsaKey.PublicValue == null ? null : dsaKey.PublicValue._F5c();
+			parameters.P = dsaKey.PrimeP == null ? null : dsaKey.PrimeP.ToByteArrayUnsigned();
+			parameters.Q = dsaKey.PrimeQ == null ? null : dsaKey.PrimeQ.ToByteArrayUnsigned();
+			parameters.G = dsaKey.Generator == null ? null : dsaKey.Generator.ToByteArrayUnsigned();
+			parameters.X = dsaKey.PrivateValue == null ? null : dsaKey.PrivateValue.ToByteArrayUnsigned();
+			parameters.Y = dsaKey.PublicValue == null ? null : dsaKey.PublicValue.ToByteArrayUnsigned();
 			if (StringUtil._4WA(password)) {
 				return DsaToPem(parameters);
 			}
@@ -878,7 +878,7 @@ internal partial class CertificateBuilder  {
 					byte[] hash = CryptoEngine.ComputeHash("SHA1", privateBlob.ToByteArray());
 					privateBlob.WriteRange(hash, 0, padding);
 				} catch (System.Exception ex) {
-					throw new PdfException(283, PdfException._3xf(ex));
+					throw new PdfException(283, PdfException.GetMessage(ex));
 				}
 			}
 		}
@@ -901,7 +901,7 @@ internal partial class CertificateBuilder  {
 			hmac.UpdateHmacRange(macData.ToByteArray(), 0, macData.GetDataLength(), true);
 			mac = StringUtil._GhE(hmac.FinishHmac());
 		} catch (System.Exception ex) {
-			throw new PdfException(283, PdfException._3xf(ex));
+			throw new PdfException(283, PdfException.GetMessage(ex));
 		}
 		privateData = new TextBuilder();
 		if (password.Length > 0) {
@@ -928,35 +928,35 @@ internal partial class CertificateBuilder  {
 					cipher.InitializeSymmetric("aes", key, iv, false, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None);
 					try {
 						data = cipher.EncryptBlocks(data, 0, data.Length, true);
-						privateData._ioe(data);
+						privateData.AppendBytes(data);
 					} catch (System.Exception ex) {
-						throw new PdfException(283, PdfException._3xf(ex));
+						throw new PdfException(283, PdfException.GetMessage(ex));
 					}
 				}
 			} catch (System.Security.Cryptography.CryptographicException ex) {
-				throw new PdfException(271, "Failed to encode PPK private key: " + PdfException._3xf(ex));
+				throw new PdfException(271, "Failed to encode PPK private key: " + PdfException.GetMessage(ex));
 			}
 		} else {
-			privateData._ioe(privateBlob.ToByteArray());
+			privateData.AppendBytes(privateBlob.ToByteArray());
 		}
 
 		DigestWriter publicEncoder = new DigestWriter(null, new object());
 		privateEncoder = new DigestWriter(null, new object());
-		publicEncoder._CBH(publicBlob.ToByteArray(), 0, publicBlob.GetDataLength());
-		publicEncoder._EfD(1);
+		publicEncoder.SetInput(publicBlob.ToByteArray(), 0, publicBlob.GetDataLength());
+		publicEncoder.SetFormat(1);
 		// Both blobs are base64-encoded at 64 characters per line. The trailing CRLF is removed
 		// because the header text supplies its own line breaks.
-		publicEncoder._1mB(64);
-		publicEncoder._Vmd(2);
-		privateEncoder._CBH(privateData._UDD(), 0, privateData._SuB());
-		privateEncoder._EfD(1);
-		privateEncoder._1mB(64);
-		privateEncoder._Vmd(2);
-		publicLines = StringUtil._flC(publicEncoder._fre());
+		publicEncoder.SetLineLength(64);
+		publicEncoder.SetLineBreak(2);
+		privateEncoder.SetInput(privateData._UDD(), 0, privateData._SuB());
+		privateEncoder.SetFormat(1);
+		privateEncoder.SetLineLength(64);
+		privateEncoder.SetLineBreak(2);
+		publicLines = StringUtil._flC(publicEncoder.Encode());
 		if (publicLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
 			publicLines = StringUtil._5LD(publicLines, 0, publicLines.Length - 2);
 		}
-		privateLines = StringUtil._flC(privateEncoder._fre());
+		privateLines = StringUtil._flC(privateEncoder.Encode());
 		if (privateLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
 			privateLines = StringUtil._5LD(privateLines, 0, privateLines.Length - 2);
 		}

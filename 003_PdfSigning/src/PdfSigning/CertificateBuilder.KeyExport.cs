@@ -503,7 +503,7 @@ internal partial class CertificateBuilder {
         if (keyType == KeyTypeRsa) {
             return BCryptNative2._Q1E;
         } else if (keyType == KeyTypeEc) {
-            return BCryptNative2._ziE;
+            return BCryptNative2.EcdsaAlgorithm;
         }
         throw new CryptographicException("Unsupported public key algorithm.");
     }
@@ -761,14 +761,14 @@ internal partial class CertificateBuilder {
                     privateData = cipher.EncryptBlocks(privateData, 0, privateData.Length, true);
                 }
                 catch (Exception encryptError) {
-                    throw new PdfException(ErrorUnsupportedAlgorithm, PdfException._3xf(encryptError));
+                    throw new PdfException(ErrorUnsupportedAlgorithm, PdfException.GetMessage(encryptError));
                 }
             }
 
             output.WriteBlob(privateData);
         }
         catch (CryptographicException cryptoError) {
-            throw new PdfException(ErrorKeyExportFailed, "Failed to encode OpenSSH private key: " + PdfException._3xf(cryptoError));
+            throw new PdfException(ErrorKeyExportFailed, "Failed to encode OpenSSH private key: " + PdfException.GetMessage(cryptoError));
         }
 
         return (output.ToByteArray());
@@ -824,7 +824,7 @@ internal partial class CertificateBuilder {
                 countedSalt[salt.Length + 3] = (byte) (counter & ByteMask);
 
                 byte[] saltHash = sha.HashData(countedSalt);
-                BlowfishCipher._mnb(passwordHash, saltHash, block);
+                BlowfishCipher.BcryptHash(passwordHash, saltHash, block);
                 Array.Copy(block, 0, roundBlock, 0, roundBlock.Length);
 
                 // Round 1 is taken care of above. Every later round hashes the previous round's
@@ -832,7 +832,7 @@ internal partial class CertificateBuilder {
                 // rounds.
                 for (int round = 1; round < rounds; round++) {
                     saltHash = sha.HashData(roundBlock);
-                    BlowfishCipher._mnb(passwordHash, saltHash, roundBlock);
+                    BlowfishCipher.BcryptHash(passwordHash, saltHash, roundBlock);
 
                     for (int i = 0; i < block.Length; i++) {
                         block[i] ^= roundBlock[i];
@@ -892,78 +892,78 @@ internal partial class CertificateBuilder {
     public static void LoadKeyFromParts(KeyStoreEntry entry, AsymmetricKeyBase key) {
         entry.Reset();
 
-        if (key._6yA() == KeyTypeRsa) {
+        if (key.GetKeyType() == KeyTypeRsa) {
             RsaKeyData rsaKey = (RsaKeyData) key;
 
             entry.KeyType = KeyTypeRsa;
             if (rsaKey.PublicExponent != null) {
-                entry.RsaParameters.Exponent = rsaKey.PublicExponent._F5c();
+                entry.RsaParameters.Exponent = rsaKey.PublicExponent.ToByteArrayUnsigned();
             }
             if (rsaKey.Modulus != null) {
-                entry.RsaParameters.Modulus = rsaKey.Modulus._F5c();
+                entry.RsaParameters.Modulus = rsaKey.Modulus.ToByteArrayUnsigned();
             }
             if (rsaKey.PrimeP != null) {
-                entry.RsaParameters.P = rsaKey.PrimeP._F5c();
+                entry.RsaParameters.P = rsaKey.PrimeP.ToByteArrayUnsigned();
             }
             if (rsaKey.PrimeQ != null) {
-                entry.RsaParameters.Q = rsaKey.PrimeQ._F5c();
+                entry.RsaParameters.Q = rsaKey.PrimeQ.ToByteArrayUnsigned();
             }
             if (rsaKey.ExponentP != null) {
-                entry.RsaParameters.DP = rsaKey.ExponentP._F5c();
+                entry.RsaParameters.DP = rsaKey.ExponentP.ToByteArrayUnsigned();
             }
             if (rsaKey.ExponentQ != null) {
-                entry.RsaParameters.DQ = rsaKey.ExponentQ._F5c();
+                entry.RsaParameters.DQ = rsaKey.ExponentQ.ToByteArrayUnsigned();
             }
             if (rsaKey.Coefficient != null) {
-                entry.RsaParameters.InverseQ = rsaKey.Coefficient._F5c();
+                entry.RsaParameters.InverseQ = rsaKey.Coefficient.ToByteArrayUnsigned();
             }
             if (rsaKey.PrivateExponent != null) {
-                entry.RsaParameters.D = rsaKey.PrivateExponent._F5c();
+                entry.RsaParameters.D = rsaKey.PrivateExponent.ToByteArrayUnsigned();
             }
         }
-        else if (key._6yA() == KeyTypeDsa) {
+        else if (key.GetKeyType() == KeyTypeDsa) {
             DsaKeyData dsaKey = (DsaKeyData) key;
 
             entry.KeyType = KeyTypeDsa;
             if (dsaKey.PrimeP != null) {
-                entry.DsaParameters.P = dsaKey.PrimeP._F5c();
+                entry.DsaParameters.P = dsaKey.PrimeP.ToByteArrayUnsigned();
             }
             if (dsaKey.PrimeQ != null) {
-                entry.DsaParameters.Q = dsaKey.PrimeQ._F5c();
+                entry.DsaParameters.Q = dsaKey.PrimeQ.ToByteArrayUnsigned();
             }
             if (dsaKey.Generator != null) {
-                entry.DsaParameters.G = dsaKey.Generator._F5c();
+                entry.DsaParameters.G = dsaKey.Generator.ToByteArrayUnsigned();
             }
             if (dsaKey.PublicValue != null) {
-                entry.DsaParameters.Y = dsaKey.PublicValue._F5c();
+                entry.DsaParameters.Y = dsaKey.PublicValue.ToByteArrayUnsigned();
             }
             if (dsaKey.PrivateValue != null) {
-                entry.DsaParameters.X = dsaKey.PrivateValue._F5c();
+                entry.DsaParameters.X = dsaKey.PrivateValue.ToByteArrayUnsigned();
             }
         }
-        else if (key._6yA() == KeyTypeEc) {
+        else if (key.GetKeyType() == KeyTypeEc) {
             EcKeyData ecKey = (EcKeyData) key;
 
             // The key type comes from the key object itself. For EC, coordinates and the private
             // value are passed through the same curve-size conversion as on export.
-            entry.KeyType = ecKey._6yA();
+            entry.KeyType = ecKey.GetKeyType();
             entry.EcParameters.Curve = ecKey.CurveId;
             if (ecKey.PublicX != null) {
-                entry.EcParameters.PointX = EccCurveParams.PadLeft(ecKey.PublicX._F5c(), entry.EcParameters.GetFieldLength());
+                entry.EcParameters.PointX = EccCurveParams.PadLeft(ecKey.PublicX.ToByteArrayUnsigned(), entry.EcParameters.GetFieldLength());
             }
             if (ecKey.PublicY != null) {
-                entry.EcParameters.PointY = EccCurveParams.PadLeft(ecKey.PublicY._F5c(), entry.EcParameters.GetFieldLength());
+                entry.EcParameters.PointY = EccCurveParams.PadLeft(ecKey.PublicY.ToByteArrayUnsigned(), entry.EcParameters.GetFieldLength());
             }
             if (ecKey.PrivateValue != null) {
-                entry.EcParameters.PrivateScalar = EccCurveParams.PadLeft(ecKey.PrivateValue._F5c(), entry.EcParameters.GetFieldLength());
+                entry.EcParameters.PrivateScalar = EccCurveParams.PadLeft(ecKey.PrivateValue.ToByteArrayUnsigned(), entry.EcParameters.GetFieldLength());
             }
         }
-        else if (key._6yA() == KeyTypeEdDsa) {
+        else if (key.GetKeyType() == KeyTypeEdDsa) {
             EdDsaKeyData edKey = (EdDsaKeyData) key;
-            entry.KeyType = edKey._6yA();
+            entry.KeyType = edKey.GetKeyType();
             entry.EdParameters.Curve = edKey.AlgorithmId;
 
-            if (edKey._jOc() != null) {
+            if (edKey.GetPublicKey() != null) {
                 entry.EdParameters.PublicKey = edKey.PublicKeyBytes;
             }
 

@@ -664,7 +664,7 @@ namespace PdfSigning
 					if (tag.Equals("PKCS7"))
 					{
 						CertList certList = new CertList();
-						certList._xrG(body);
+						certList.LoadCertificates(body);
 						if (format != null)
 						{
 							format[0] = (fromMemory ? CurveBrainpoolP192r1 : CurveBrainpoolP160r1);
@@ -757,7 +757,7 @@ namespace PdfSigning
 												lastError = ex;
 												if (log != null)
 												{
-													log._R5("Parse " + tag + " failed: " + PdfException._3xf(ex) + ".\r\n");
+													log._R5("Parse " + tag + " failed: " + PdfException.GetMessage(ex) + ".\r\n");
 												}
 											}
 										}
@@ -812,7 +812,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse RSA PRIVATE KEY failed: " + PdfException._3xf(ex) + ".\r\n");
+														log._R5("Parse RSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -838,7 +838,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse DSA PRIVATE KEY failed: " + PdfException._3xf(ex) + ".\r\n");
+														log._R5("Parse DSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -864,7 +864,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse EC PRIVATE KEY failed: " + PdfException._3xf(ex) + ".\r\n");
+														log._R5("Parse EC PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -916,7 +916,7 @@ namespace PdfSigning
 														if (tag.Equals("SECURITY KEY"))
 														{
 															PemEntry pemEntry = new PemEntry();
-															pemEntry._4Eb(text, password);
+															pemEntry.ParseCertificateStore(text, password);
 															if (format != null)
 															{
 																format[0] = CurveBrainpoolP224t1;
@@ -1005,7 +1005,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing ASN.1 input data as X509 certificate failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing ASN.1 input data as X509 certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 					if (!parsed)
@@ -1013,7 +1013,7 @@ namespace PdfSigning
 						try
 						{
 							PfxData pfxData = new PfxData();
-							pfxData._1pB(data, password);
+							pfxData.ParseContainer(data, password);
 							if (format != null)
 							{
 								format[0] = (fromMemory ? 3 : 2);
@@ -1032,7 +1032,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as PFX certificate failed: " + PdfException._3xf(ex) + "\r\n");
+								log._R5("Parsing ASN.1 input data as PFX certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 							if (ex is PdfException && ((PdfException)ex)._pgd() == 9999)
 							{
@@ -1059,7 +1059,7 @@ namespace PdfSigning
 						try
 						{
 							CertList certList = new CertList();
-							certList._xrG(data);
+							certList.LoadCertificates(data);
 							if (format != null)
 							{
 								format[0] = (fromMemory ? CurveBrainpoolP192r1 : CurveBrainpoolP160r1);
@@ -1078,7 +1078,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as P7B certificate failed: " + PdfException._3xf(ex) + "\r\n");
+								log._R5("Parsing ASN.1 input data as P7B certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 						}
 					}
@@ -1087,7 +1087,7 @@ namespace PdfSigning
 						try
 						{
 							BcfksData bcfksData = new BcfksData();
-							bcfksData._JfF(data, password);
+							bcfksData.LoadStore(data, password);
 							if (format != null)
 							{
 								format[0] = (fromMemory ? BcfksText : BcfksBinary);
@@ -1106,7 +1106,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as BCFKS certificate failed: " + PdfException._3xf(ex) + "\r\n");
+								log._R5("Parsing ASN.1 input data as BCFKS certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 						}
 					}
@@ -1144,7 +1144,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as XML failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing input data as XML failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1172,11 +1172,11 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as PPK failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing input data as PPK failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 						// A wrong PPK password stops the load with the PPK format reported instead
 						// of trying the remaining formats.
-						if (PdfException._3xf(ex).Equals(KeyPasswordError))
+						if (PdfException.GetMessage(ex).Equals(KeyPasswordError))
 						{
 							if (format != null)
 							{
@@ -1214,7 +1214,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as JWK failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing input data as JWK failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1267,7 +1267,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as OpenSSH public key failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing input data as OpenSSH public key failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1295,7 +1295,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as SSH public key without header failed: " + PdfException._3xf(ex) + "\r\n");
+							log._R5("Parsing input data as SSH public key without header failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}

@@ -704,7 +704,7 @@ namespace PdfSigning
 					}
 					catch (Exception ex)
 					{
-						throw new PdfException(202, "Invalid key: " + PdfException._3xf(ex));
+						throw new PdfException(202, "Invalid key: " + PdfException.GetMessage(ex));
 					}
 					// Keys with no private part are rejected because CreateCsrAsync must sign the
 					// request with this key.
@@ -1178,7 +1178,7 @@ namespace PdfSigning
 			catch (Exception ex)
 			{
 				// Every failure, including native import errors, is rewrapped as error 202.
-				throw new PdfException(202, "Key creation failed: " + PdfException._3xf(ex));
+				throw new PdfException(202, "Key creation failed: " + PdfException.GetMessage(ex));
 			}
 		}
 		internal async Task DeleteCertificateAsync()
@@ -1560,7 +1560,7 @@ namespace PdfSigning
 			}
 			catch (Exception c)
 			{
-				String ce = "Cannot export certificate: " + PdfException._3xf(c);
+				String ce = "Cannot export certificate: " + PdfException.GetMessage(c);
 				throw new PdfException(288, ce);
 			}
 		}
@@ -1967,7 +1967,7 @@ namespace PdfSigning
 			}
 			catch (Exception ex)
 			{
-				LogInfo("CSR signing via Windows API failed: " + PdfException._3xf(ex));
+				LogInfo("CSR signing via Windows API failed: " + PdfException.GetMessage(ex));
 			}
 			try
 			{
@@ -1975,7 +1975,7 @@ namespace PdfSigning
 			}
 			catch (Exception ex)
 			{
-				throw new PdfException(202, "CSR signing failed: " + PdfException._3xf(ex));
+				throw new PdfException(202, "CSR signing failed: " + PdfException.GetMessage(ex));
 			}
 			return result;
 		}

@@ -801,7 +801,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			errors._R5(". Error code: ");
 			errors._sdc(ex._pgd());
 			errors._R5(", Error: ");
-			errors._R5(PdfException._3xf(ex));
+			errors._R5(PdfException.GetMessage(ex));
 			ReportError(830, errors._8Qc());
 			if(PdfException._gHg(ex) == 301)
 			{
@@ -1291,7 +1291,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					throw;
 				}
 				errorCode = ex._pgd();
-				errorText = PdfException._3xf(ex);
+				errorText = PdfException.GetMessage(ex);
 			}
 
 			if(errorText.Length > 0 || response == null || response.Length == 0)
@@ -1391,7 +1391,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					logBuffer._R5("Failed to process the CRL endpoint: \"");
 					logBuffer._R5(url);
 					logBuffer._R5("\". Error: ");
-					logBuffer._R5(PdfException._3xf(ex));
+					logBuffer._R5(PdfException.GetMessage(ex));
 					errors._R5(logBuffer._8Qc());
 					errors._rye('\n');
 					FlushLog(2);
@@ -1493,7 +1493,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					throw;
 				}
 				errorCode = ex._pgd();
-				errorText = PdfException._3xf(ex);
+				errorText = PdfException.GetMessage(ex);
 			}
 
 			if(errorText.Length > 0 || issuerData == null || issuerData.Length == 0)
@@ -1583,7 +1583,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				throw;
 			}
 			errorCode = ex._pgd();
-			errorText = PdfException._3xf(ex);
+			errorText = PdfException.GetMessage(ex);
 		}
 
 		if(errorText.Length > 0 || response == null || response.Length == 0)
@@ -1660,7 +1660,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		{
 			details[0] |= 16;
 			logBuffer._R5("Failed to check OCSP. Error: ");
-			logBuffer._R5(PdfException._3xf(ex));
+			logBuffer._R5(PdfException.GetMessage(ex));
 			errors._R5(logBuffer._8Qc());
 			FlushLog(2);
 		}

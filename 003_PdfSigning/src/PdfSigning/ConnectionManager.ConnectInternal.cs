@@ -98,7 +98,7 @@ namespace PdfSigning {
                         }
                     }
                 } catch (System.IO.IOException ex) {
-                    throw new PdfException(305, "Cannot read from stream: " + PdfException._3xf(ex));
+                    throw new PdfException(305, "Cannot read from stream: " + PdfException.GetMessage(ex));
                 }
             } finally {
                 if (closeStreamOnExit && stream != null) {

@@ -540,7 +540,7 @@ namespace PdfSigning {
 								// header line.
 								return StringUtil._QnC(StringUtil.Base64Encode(message)).Replace(NewLine, "");
 						} catch (Exception ex) {
-								throw new PdfException(0, PdfException._3xf(ex));
+								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
 				}
 
@@ -565,7 +565,7 @@ namespace PdfSigning {
 								byte[] challengeBytes = StringUtil._3IA(StringUtil.ToBytes(challenge));
 								return StringUtil._QnC(StringUtil.Base64Encode(certificate.UnwrapMessage(challengeBytes, offset, flags)));
 						} catch (Exception ex) {
-								throw new PdfException(0, PdfException._3xf(ex));
+								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
 				}
 
@@ -577,7 +577,7 @@ namespace PdfSigning {
 						try {
 								return StringUtil._QnC(StringUtil.Base64Encode(certificate._iyG(token, offset, final))).Replace(NewLine, "");
 						} catch (Exception ex) {
-								throw new PdfException(0, PdfException._3xf(ex));
+								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
 				}
 

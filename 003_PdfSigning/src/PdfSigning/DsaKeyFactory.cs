@@ -125,11 +125,11 @@ namespace PdfSigning {
             /// </summary>
             public byte[] GetBytes() {
                 DerStream paramStream = new DerStream();
-                paramStream.WriteBytesCore(parameters.GetAscent()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetAscent().ToByteArrayUnsigned(), 2);
                 //p
-                paramStream.WriteBytesCore(parameters.GetDescent()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetDescent().ToByteArrayUnsigned(), 2);
                 //q
-                paramStream.WriteBytesCore(parameters.GetWidth()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetWidth().ToByteArrayUnsigned(), 2);
                 //g
                 byte[] x = paramStream.GetEncodedBytes();
 
@@ -142,7 +142,7 @@ namespace PdfSigning {
 
                 // y is encoded as a DER INTEGER, and that encoding becomes the BIT STRING content.
                 DerStream y = new DerStream();
-                y.WriteBytesCore(publicValue._F5c(), 2);
+                y.WriteBytesCore(publicValue.ToByteArrayUnsigned(), 2);
                 byte[] a2 = y.GetEncodedBytes();
 
                 // The buffer is one byte longer than the encoding, leaving room for the BIT STRING
@@ -219,11 +219,11 @@ namespace PdfSigning {
 
             public byte[] GetBytes() {
                 DerStream paramStream = new DerStream();
-                paramStream.WriteBytesCore(parameters.GetAscent()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetAscent().ToByteArrayUnsigned(), 2);
                 //p
-                paramStream.WriteBytesCore(parameters.GetDescent()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetDescent().ToByteArrayUnsigned(), 2);
                 //q
-                paramStream.WriteBytesCore(parameters.GetWidth()._F5c(), 2);
+                paramStream.WriteBytesCore(parameters.GetWidth().ToByteArrayUnsigned(), 2);
                 //g
                 byte[] x = paramStream.GetEncodedBytes();
 
@@ -233,7 +233,7 @@ namespace PdfSigning {
                 byte[] a1 = b.GetEncodedBytes();
 
                 DerStream y = new DerStream();
-                y.WriteBytesCore(privateValue._F5c(), 2);
+                y.WriteBytesCore(privateValue.ToByteArrayUnsigned(), 2);
                 //x
                 byte[] a2 = y.GetEncodedBytes();
 

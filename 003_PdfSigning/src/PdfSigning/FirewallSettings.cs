@@ -128,17 +128,17 @@ namespace PdfSigning {
 
             DigestWriter stun = new DigestWriter(null, new object());
 
-            stun._EfD(1);
-            stun._1mB(0xffff);
+            stun.SetFormat(1);
+            stun.SetLineLength(0xffff);
             stun.SetInput(StringUtil._qTc(_user + ":" + _password));
 
             // A PdfException from this step is swallowed and the result is still read and stored.
             try {
-                stun._Vmd(2);
+                stun.SetLineBreak(2);
             } catch (PdfException) {
             }
 
-            _authorization = StringUtil._QnC(stun._fre());
+            _authorization = StringUtil._QnC(stun.Encode());
         }
 
         public bool GetAllowDirectConnection() { return _allowDirectConnection; }

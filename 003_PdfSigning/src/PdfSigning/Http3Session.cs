@@ -206,7 +206,7 @@ internal class Http3Session : ConnectionHost {
 			await WriteStreamAsync(a, new byte[0], 0, 0, true);
 			buffer = null;
 		} catch (Exception ex) {
-			string i = "Failed to send body: " + PdfException._3xf(ex);
+			string i = "Failed to send body: " + PdfException.GetMessage(ex);
 			throw new PdfException(ex, 0x97, i);
 		} finally {
 			// The source stream is closed only when the caller asks for it, and close errors are
@@ -527,7 +527,7 @@ internal class Http3Session : ConnectionHost {
 			e = null;
 
 		} catch (Exception ex) {
-			LogMessage(1, "Error: " + PdfException._3xf(ex), "Info");
+			LogMessage(1, "Error: " + PdfException.GetMessage(ex), "Info");
 			_connection.SetLastError(ex);
 		}
 	}

@@ -601,7 +601,7 @@ namespace PdfSigning
 			}
 			catch(System.Exception ex){
 				string message="Invalid cross-reference stream: ";
-				message+=PdfException._3xf(ex);
+				message+=PdfException.GetMessage(ex);
 				throw new PdfException(ex,817,message);
 			}
 			return marker;

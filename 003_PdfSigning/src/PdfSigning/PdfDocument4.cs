@@ -169,7 +169,7 @@ namespace PdfSigning {
             try {
                 TrustedListCache.ImportCache(data);
             } catch (PdfException ex) {
-                throw new PdfException(834, "Cannot parse Trusted List data. " + PdfException._3xf(ex));
+                throw new PdfException(834, "Cannot parse Trusted List data. " + PdfException.GetMessage(ex));
             }
         }
 
@@ -743,7 +743,7 @@ namespace PdfSigning {
                 try {
                     AddOcspResponse(response);
                 } catch (PdfException ex) {
-                    OnError(837, "Ignoring bad OCSP responses: " + StringUtil._GhE(response.RawEncoding) + ". " + PdfException._3xf(ex));
+                    OnError(837, "Ignoring bad OCSP responses: " + StringUtil._GhE(response.RawEncoding) + ". " + PdfException.GetMessage(ex));
                 }
             }
         }

@@ -580,7 +580,7 @@ namespace PdfSigning
             }
             catch (PdfException ex)
             {
-                string message = PdfException._3xf(ex);
+                string message = PdfException.GetMessage(ex);
                 // The failure message carries the hex signature and hash so the notified text is
                 // enough to diagnose a mismatch.
                 message = message + "\nSignature:" + StringUtil._GhE(signature);
@@ -656,7 +656,7 @@ namespace PdfSigning
                 }
                 catch (PdfException ex)
                 {
-                    throw new PdfException(862, "Cannot create timestamp. " + PdfException._3xf(ex));
+                    throw new PdfException(862, "Cannot create timestamp. " + PdfException.GetMessage(ex));
                 }
                 byte[] token = this.timestampClient.GetTimeStampToken();
                 // Only when both embedding options are on is the token decoded, its signer chain
@@ -696,7 +696,7 @@ namespace PdfSigning
                         // only if either ContinueOnTspError or IgnoreChainErrors is set.
                         if (this.ContinueOnTspError || this.IgnoreChainErrors)
                         {
-                            string message = "Ignore TSP revocation error: " + PdfException._3xf(ex);
+                            string message = "Ignore TSP revocation error: " + PdfException.GetMessage(ex);
                             this.NotifyMessage(1, message, "");
                         }
                         else
@@ -1693,7 +1693,7 @@ namespace PdfSigning
             }
             catch (PdfException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
             // Uppercased with the invariant culture so the key does not depend on the current
             // locale.

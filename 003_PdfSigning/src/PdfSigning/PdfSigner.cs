@@ -134,7 +134,7 @@ namespace PdfSigning {
                     handler.OnBufferWritten(buffer);
                 }
                 catch (System.Security.Cryptography.CryptographicException ex) {
-                    throw new PdfException(838, PdfException._3xf(ex));
+                    throw new PdfException(838, PdfException.GetMessage(ex));
                 }
                 finally {
                     reader.SetPosition(position);

@@ -761,7 +761,7 @@ namespace PdfSigning
 			}
 			catch (Exception ex)
 			{
-				throw new PdfException(291, PdfException._3xf(ex));
+				throw new PdfException(291, PdfException.GetMessage(ex));
 			}
 		}
 	}

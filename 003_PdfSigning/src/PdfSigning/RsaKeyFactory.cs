@@ -99,8 +99,8 @@ namespace PdfSigning {
                 DerStream keyStream = new DerStream();
                 // Tag 2 is DER INTEGER; the modulus must come before the exponent, as RSAPublicKey
                 // requires.
-                keyStream.WriteBytesCore(modulus._F5c(), 2);
-                keyStream.WriteBytesCore(publicExponent._F5c(), 2);
+                keyStream.WriteBytesCore(modulus.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(publicExponent.ToByteArrayUnsigned(), 2);
                 keyStream.SetSequenceTag();
                 byte[] y = keyStream.GetEncodedBytes();
                 // A BIT STRING's first content byte counts unused trailing bits, so a leading 0 is
@@ -276,14 +276,14 @@ namespace PdfSigning {
                 // The RSAPrivateKey fields follow: version 0, then n, e, d, p, q, dP, dQ and qInv,
                 // in the order the standard fixes.
                 keyStream.WriteInteger(0); //version
-                keyStream.WriteBytesCore(modulus._F5c(), 2);
-                keyStream.WriteBytesCore(publicExponent._F5c(), 2);
-                keyStream.WriteBytesCore(privateExponent._F5c(), 2);
-                keyStream.WriteBytesCore(primeP._F5c(), 2);
-                keyStream.WriteBytesCore(primeQ._F5c(), 2);
-                keyStream.WriteBytesCore(primeExponentP._F5c(), 2);
-                keyStream.WriteBytesCore(primeExponentQ._F5c(), 2);
-                keyStream.WriteBytesCore(crtCoefficient._F5c(), 2);
+                keyStream.WriteBytesCore(modulus.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(publicExponent.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(privateExponent.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(primeP.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(primeQ.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(primeExponentP.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(primeExponentQ.ToByteArrayUnsigned(), 2);
+                keyStream.WriteBytesCore(crtCoefficient.ToByteArrayUnsigned(), 2);
                 keyStream.SetSequenceTag();
                 byte[] y = keyStream.GetEncodedBytes();
 

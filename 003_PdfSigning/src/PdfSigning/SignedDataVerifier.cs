@@ -416,7 +416,7 @@ namespace PdfSigning
         }
         if (ex is PdfException && ((PdfException)ex)._pgd() == 304)
         {
-          throw new SmimeCryptoException(ex, 304, PdfException._3xf(ex));
+          throw new SmimeCryptoException(ex, 304, PdfException.GetMessage(ex));
         }
         throw new SmimeCryptoException(ex, 10196, "Signature is not a correct PKCS7 signature.");
       }
@@ -589,7 +589,7 @@ namespace PdfSigning
         }
         if (ex is PdfException && ((PdfException)ex)._pgd() == 304)
         {
-          throw new SmimeCryptoException(ex, 304, PdfException._3xf(ex));
+          throw new SmimeCryptoException(ex, 304, PdfException.GetMessage(ex));
         }
         throw new SmimeCryptoException(ex, 10196, "Signature is not a correct PKCS7 signature.");
       }
@@ -641,7 +641,7 @@ namespace PdfSigning
           PdfException x = (PdfException)ex;
           throw new SmimeCryptoException(x, x._pgd(), x._rgg());
         }
-        throw new SmimeCryptoException(ex, 10196, PdfException._3xf(ex));
+        throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
     }
 
@@ -690,7 +690,7 @@ namespace PdfSigning
           PdfException x = (PdfException)ex;
           throw new SmimeCryptoException(x, x._pgd(), x._rgg());
         }
-        throw new SmimeCryptoException(ex, 10196, PdfException._3xf(ex));
+        throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
     }
     public SigningOptions Verify(byte[] content, byte[] signature, bool isHash)
@@ -720,7 +720,7 @@ namespace PdfSigning
           PdfException x = (PdfException)ex;
           throw new SmimeCryptoException(x, x._pgd(), x._rgg());
         }
-        throw new SmimeCryptoException(ex, 10196, PdfException._3xf(ex));
+        throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
     }
 
@@ -755,7 +755,7 @@ namespace PdfSigning
           PdfException x = (PdfException)ex;
           throw new SmimeCryptoException(x, x._pgd(), x._rgg());
         }
-        throw new SmimeCryptoException(ex, 10196, PdfException._3xf(ex));
+        throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
       return result;
     }
@@ -1237,7 +1237,7 @@ namespace PdfSigning
           PdfException x = (PdfException)ex2;
           throw new SmimeCryptoException(x, x._pgd(), x._rgg());
         }
-        throw new SmimeCryptoException(ex2, 10196, PdfException._3xf(ex2));
+        throw new SmimeCryptoException(ex2, 10196, PdfException.GetMessage(ex2));
       }
     }
 
@@ -1465,7 +1465,7 @@ namespace PdfSigning
                 PdfException x = (PdfException)ex2;
                 throw new SmimeCryptoException(x, x._pgd(), x._rgg());
             }
-            throw new SmimeCryptoException(ex2, 10196, PdfException._3xf(ex2));
+            throw new SmimeCryptoException(ex2, 10196, PdfException.GetMessage(ex2));
         }
     }
 

@@ -595,13 +595,13 @@ namespace PdfSigning
             writer.SetInput(StringUtil.IntToBytes(this.GetHashCode()));
             try
             {
-                writer._EfD(1);
-                writer._Vmd(2);
+                writer.SetFormat(1);
+                writer.SetLineBreak(2);
             }
             catch (PdfException)
             {
             }
-            return "boundary" + StringUtil._QnC(writer._fre());
+            return "boundary" + StringUtil._QnC(writer.Encode());
         }
 
         private static void Log(IFileWriter _logger, int _level, string _message)

@@ -500,7 +500,7 @@ namespace PdfSigning
                 }
                 catch (CryptographicException ex)
                 {
-                    throw new PdfException(838, PdfException._3xf(ex));
+                    throw new PdfException(838, PdfException.GetMessage(ex));
                 }
             }
             PreparePassword(password, key);
@@ -557,7 +557,7 @@ namespace PdfSigning
                 }
                 catch (CryptographicException ex)
                 {
-                    throw new PdfException(838, PdfException._3xf(ex));
+                    throw new PdfException(838, PdfException.GetMessage(ex));
                 }
             }
             PreparePassword(password, key);
@@ -679,7 +679,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
         }
 
@@ -734,7 +734,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
         }
 
@@ -783,7 +783,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
         }
 
@@ -896,7 +896,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
             length = ((Revision != 2) ? (keyLength >> 3) : 5);
             result._39E(buffer._2l(), length);
@@ -960,7 +960,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
             length = ((Revision != 2) ? (keyLength >> 3) : 5);
             result._39E(buffer._2l(), length);
@@ -1053,12 +1053,12 @@ namespace PdfSigning
                 }
                 catch (Exception ex2)
                 {
-                    throw new PdfException(849, PdfException._3xf(ex2));
+                    throw new PdfException(849, PdfException.GetMessage(ex2));
                 }
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(849, PdfException._3xf(ex));
+                throw new PdfException(849, PdfException.GetMessage(ex));
             }
         }
 
@@ -1089,7 +1089,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(849, PdfException._3xf(ex));
+                throw new PdfException(849, PdfException.GetMessage(ex));
             }
             // Only the leading 32 hash bytes of the stored value are compared; the salts are
             // excluded.
@@ -1251,7 +1251,7 @@ namespace PdfSigning
             }
             catch (Exception ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
         }
 
@@ -1275,7 +1275,7 @@ namespace PdfSigning
             }
             catch (CryptographicException ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
             // Byte 8 must match EncryptMetadata, 'T' (84) or 'F' (70). The 'T' case is checked
             // only when a metadata stream exists.
@@ -1337,7 +1337,7 @@ namespace PdfSigning
             }
             catch (Exception ex)
             {
-                throw new PdfException(838, PdfException._3xf(ex));
+                throw new PdfException(838, PdfException.GetMessage(ex));
             }
         }
 

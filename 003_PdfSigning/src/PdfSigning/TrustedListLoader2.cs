@@ -262,7 +262,7 @@ namespace PdfSigning
                     }
                     catch (Exception ex)
                     {
-                        string message = "Failed to process TSLLocation " + url + " due to error: " + PdfException._3xf(ex);
+                        string message = "Failed to process TSLLocation " + url + " due to error: " + PdfException.GetMessage(ex);
                         ReportWarning(message);
                     }
                 }

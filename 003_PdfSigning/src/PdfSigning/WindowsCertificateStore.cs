@@ -339,14 +339,14 @@ namespace PdfSigning
                         // The version field of the inner RSA private key structure is 0, meaning a
                         // two-prime key.
                         privateKey._spd.Value = 0;
-                        privateKey._yUf.Content = new BigNumber(1, rsaParameters.Modulus)._F5c();
-                        privateKey._Kme.Content = new BigNumber(1, rsaParameters.Exponent)._F5c();
-                        privateKey._38e.Content = new BigNumber(1, rsaParameters.D)._F5c();
-                        privateKey._0Vf.Content = new BigNumber(1, rsaParameters.P)._F5c();
-                        privateKey._7qc.Content = new BigNumber(1, rsaParameters.Q)._F5c();
-                        privateKey._pEh.Content = new BigNumber(1, rsaParameters.DP)._F5c();
-                        privateKey._qSc.Content = new BigNumber(1, rsaParameters.DQ)._F5c();
-                        privateKey._NDF.Content = new BigNumber(1, rsaParameters.InverseQ)._F5c();
+                        privateKey._yUf.Content = new BigNumber(1, rsaParameters.Modulus).ToByteArrayUnsigned();
+                        privateKey._Kme.Content = new BigNumber(1, rsaParameters.Exponent).ToByteArrayUnsigned();
+                        privateKey._38e.Content = new BigNumber(1, rsaParameters.D).ToByteArrayUnsigned();
+                        privateKey._0Vf.Content = new BigNumber(1, rsaParameters.P).ToByteArrayUnsigned();
+                        privateKey._7qc.Content = new BigNumber(1, rsaParameters.Q).ToByteArrayUnsigned();
+                        privateKey._pEh.Content = new BigNumber(1, rsaParameters.DP).ToByteArrayUnsigned();
+                        privateKey._qSc.Content = new BigNumber(1, rsaParameters.DQ).ToByteArrayUnsigned();
+                        privateKey._NDF.Content = new BigNumber(1, rsaParameters.InverseQ).ToByteArrayUnsigned();
                         privateKey._7wF.IsEncoded = false;
                         SignatureBlock block = new SignatureBlock();
                         // The outer structure is a PKCS#8 PrivateKeyInfo with version 0. The
@@ -364,11 +364,11 @@ namespace PdfSigning
                         System.Security.Cryptography.DSAParameters
                             dsaParameters = ((DSA) key).ExportParameters(true);
                         DerReaderHelper domainParameters = new DerReaderHelper();
-                        domainParameters._y5B.Content = new BigNumber(1, dsaParameters.P)._F5c();
-                        domainParameters._FMg.Content = new BigNumber(1, dsaParameters.Q)._F5c();
-                        domainParameters._N8E.Content = new BigNumber(1, dsaParameters.G)._F5c();
+                        domainParameters._y5B.Content = new BigNumber(1, dsaParameters.P).ToByteArrayUnsigned();
+                        domainParameters._FMg.Content = new BigNumber(1, dsaParameters.Q).ToByteArrayUnsigned();
+                        domainParameters._N8E.Content = new BigNumber(1, dsaParameters.G).ToByteArrayUnsigned();
                         DsaPrivateKeyAsn privateValue = new DsaPrivateKeyAsn();
-                        privateValue.Content = new BigNumber(1, dsaParameters.X)._F5c();
+                        privateValue.Content = new BigNumber(1, dsaParameters.X).ToByteArrayUnsigned();
                         SignatureBlock block2 = new SignatureBlock();
                         block2.Algorithm.Value = 0;
                         // For DSA the domain parameters P, Q and G go in the algorithm parameters,
@@ -946,7 +946,7 @@ namespace PdfSigning
 	            version.Value = 2;
 	            EncryptedContentInfo certificate = new EncryptedContentInfo();
 	            certificate.signedBundle._32c._JyF = version;
-	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil._n5f(serialNumber))._F5c();
+	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil._n5f(serialNumber)).ToByteArrayUnsigned();
 	            certificate.signedBundle._ssB._44D._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
 	            certificate.signedBundle._rhH._tqB = CertificateBuilder.ToSshBuffer(certificateInfo._b0E());
 	            int[] array = new int[1];
@@ -1086,7 +1086,7 @@ namespace PdfSigning
                 {
                     return null;
                 }
-                return number._F5c();
+                return number.ToByteArrayUnsigned();
             }
 
             public System.Collections.Hashtable GetTable()
