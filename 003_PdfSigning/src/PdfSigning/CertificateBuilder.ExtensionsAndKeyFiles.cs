@@ -31,9 +31,9 @@ internal partial class CertificateBuilder  {
 				// the key bits. Only the public value Y is taken from keyData.
 				parameters.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
 				BigNumber publicValue = new BigNumber(1, ((Asn1RawInteger)keyData).Content);
-				BigNumber primeP = new BigNumber(1, parameters._y5B.Content);
-				BigNumber primeQ = new BigNumber(1, parameters._FMg.Content);
-				BigNumber generator = new BigNumber(1, parameters._N8E.Content);
+				BigNumber primeP = new BigNumber(1, parameters.DomainPrime.Content);
+				BigNumber primeQ = new BigNumber(1, parameters.DomainSubPrime.Content);
+				BigNumber generator = new BigNumber(1, parameters.DomainGenerator.Content);
 				KeyParameters dsaKey = new DsaPublicKeySpec(publicValue, primeP, primeQ, generator);
 				result = GetHashAlgorithmInstance("DSA")._0BH(dsaKey);
 			} catch (System.Exception) {
@@ -100,7 +100,7 @@ internal partial class CertificateBuilder  {
 		for (int index = 0; index < attributes.ChildCount(); index++) {
 			PrivateKeyAttribute attribute = (PrivateKeyAttribute)attributes.GetChild(index);
 			if (attribute._y9E.ObjectId.Equals("1.2.840.113549.1.9.14")) {
-				DerStream reader = new DerStream(attribute._Ytg.GetChild(0).Content);
+				DerStream reader = new DerStream(attribute.Values.GetChild(0).Content);
 				int position = 0;
 				DerStream entry = null;
 				// There is no explicit count. Entries are read by increasing index until
@@ -152,7 +152,7 @@ internal partial class CertificateBuilder  {
 			string oid = attribute._y9E.ObjectId;
 			if (!oid.Equals("1.2.840.113549.1.9.14")) {
 				text = text + indent + oid + ":\n";
-				text += FormatHexGrouped(attribute._Ytg.GetChild(0).Content, indent + "    ", ":", false, BrainpoolP384CurveId, "\n");
+				text += FormatHexGrouped(attribute.Values.GetChild(0).Content, indent + "    ", ":", false, BrainpoolP384CurveId, "\n");
 			}
 		}
 		return text;
@@ -386,50 +386,50 @@ internal partial class CertificateBuilder  {
 			CryptoEngine verifier = new CryptoEngine();
 			// Only RSA and DSA produce parameters here. Any other key type makes
 			// GetPublicKeyParameters throw, and that is reported below as a signature failure.
-			object publicKey = GetPublicKeyParameters(request._tHE._ZrH);
+			object publicKey = GetPublicKeyParameters(request.RequestInfo.SubjectKeyInfo);
 			// The hash is chosen from the signature algorithm OID. An OID missing from
 			// HashAlgorithmFromOid also ends up as a verify failure.
-			string hashAlgorithm = HashAlgorithmFromOid(request._Hxc._44D.ObjectId);
+			string hashAlgorithm = HashAlgorithmFromOid(request.SignatureAlgorithm._44D.ObjectId);
 			byte[] hash = CryptoEngine.ComputeHash(hashAlgorithm, signedData);
 			if (publicKey is System.Security.Cryptography.RSAParameters) {
 				verifier.ImportRsaParameters((System.Security.Cryptography.RSAParameters)publicKey);
 				// A leading zero byte is trimmed from the signature before it is verified.
-				if (!verifier.VerifyHash(CryptoHelper2.TrimLeadingZero(request._xSF.Content), hash, hashAlgorithm)) {
+				if (!verifier.VerifyHash(CryptoHelper2.TrimLeadingZero(request.SignatureValue.Content), hash, hashAlgorithm)) {
 					throw new System.Exception("Verify Failed.");
 				}
 			} else if (publicKey is System.Security.Cryptography.DSAParameters) {
 				verifier.ImportDsaParameters((System.Security.Cryptography.DSAParameters)publicKey);
-				if (!verifier.VerifyDsa(CryptoHelper2.TrimLeadingZero(request._xSF.Content), hash, hashAlgorithm)) {
+				if (!verifier.VerifyDsa(CryptoHelper2.TrimLeadingZero(request.SignatureValue.Content), hash, hashAlgorithm)) {
 					throw new System.Exception("Verify Failed.");
 				}
 			}
 		} catch (System.Exception ex) {
 			throw new PdfException(0, "Failed to verify CSR signature. (Error: " + PdfException.GetMessage(ex) + ")");
 		}
-		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request._tHE._ZrH)));
+		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request.RequestInfo.SubjectKeyInfo)));
 		result.GetCertificate().SetIsEnabled(true);
-		result.GetCertificate()._92G(request._tHE._5Cb._Ax + "");
-		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request._Hxc._44D.ObjectId));
-		result.GetCertificate()._Wrg(EncodeBuffer(request._tHE._uhc._tqB));
-		result.GetCertificate()._92d(EncodeBufferWrapped(request._tHE._uhc._tqB, true));
-		extensions = BuildExtensionList(GetCertificateAttributes(request._tHE._KlD));
+		result.GetCertificate()._92G(request.RequestInfo.RequestVersion._Ax + "");
+		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request.SignatureAlgorithm._44D.ObjectId));
+		result.GetCertificate()._Wrg(EncodeBuffer(request.RequestInfo.RequestSubject.NameEntries));
+		result.GetCertificate()._92d(EncodeBufferWrapped(request.RequestInfo.RequestSubject.NameEntries, true));
+		extensions = BuildExtensionList(GetCertificateAttributes(request.RequestInfo.RequestAttributes));
 		result.GetCertificate()._OsB(extensions);
 		// The template is built first and the placeholders are replaced afterwards. Any literal
 		// "{n}" inside the appended dump text would be replaced as well.
 		if (details != null && details.Length != 0) {
 			details[0] = "Certificate Request:\n    Data:\n        Version: {0} (0x{1})\n        Subject: {2}\n        Subject Public Key Info:\n            Public Key Algorithm: {3}\n                Public-Key: ({4} bit)\n" +
-				FormatKeyDetails(request._tHE._ZrH, "                ", BrainpoolP384CurveId, "\n") +
+				FormatKeyDetails(request.RequestInfo.SubjectKeyInfo, "                ", BrainpoolP384CurveId, "\n") +
 				"        Attributes:\n" +
 				FormatExtensions("        ", extensions) +
-				FormatAttributes("        ", request._tHE._KlD) +
+				FormatAttributes("        ", request.RequestInfo.RequestAttributes) +
 				"    Signature Algorithm: {5}\n" +
-				FormatHexGrouped(request._xSF.Content, "         ", ":", false, BrainpoolP384CurveId, "\n");
+				FormatHexGrouped(request.SignatureValue.Content, "         ", ":", false, BrainpoolP384CurveId, "\n");
 			details[0] = details[0].Replace("{0}", result.GetFriendlyName());
-			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request._tHE._5Cb._Ax));
+			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request.RequestInfo.RequestVersion._Ax));
 			details[0] = details[0].Replace("{2}", result.GetSubjectIdentifier());
-			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request._tHE._ZrH.algorithmIdentifier._44D.ObjectId + ")");
+			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request.RequestInfo.SubjectKeyInfo.algorithmIdentifier._44D.ObjectId + ")");
 			details[0] = details[0].Replace("{4}", result.GetVersion().ToString());
-			details[0] = details[0].Replace("{5}", result.GetPublicKeyHash() + " (" + request._Hxc._44D.ObjectId + ")");
+			details[0] = details[0].Replace("{5}", result.GetPublicKeyHash() + " (" + request.SignatureAlgorithm._44D.ObjectId + ")");
 		}
 		return result;
 	}
@@ -491,11 +491,11 @@ internal partial class CertificateBuilder  {
 				builder.Append(indent + "pub:\n");
 				builder.Append(FormatHexGrouped(((Asn1RawInteger)keyData).Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 				builder.Append(indent + "P:\n");
-				builder.Append(FormatHexGrouped(parameters._y5B.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(FormatHexGrouped(parameters.DomainPrime.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 				builder.Append(indent + "Q:\n");
-				builder.Append(FormatHexGrouped(parameters._FMg.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(FormatHexGrouped(parameters.DomainSubPrime.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 				builder.Append(indent + "G:\n");
-				builder.Append(FormatHexGrouped(parameters._N8E.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
+				builder.Append(FormatHexGrouped(parameters.DomainGenerator.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 			} catch (System.Exception) {
 				builder.Append(indent + "Error.");
 			}
@@ -524,7 +524,7 @@ internal partial class CertificateBuilder  {
 			try {
 				DerReaderHelper domain = new DerReaderHelper();
 				domain.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
-				parameters = new System.Security.Cryptography.DSAParameters { Y = ((Asn1RawInteger)keyData).Content, P = domain._y5B.Content, Q = domain._FMg.Content, G = domain._N8E.Content };
+				parameters = new System.Security.Cryptography.DSAParameters { Y = ((Asn1RawInteger)keyData).Content, P = domain.DomainPrime.Content, Q = domain.DomainSubPrime.Content, G = domain.DomainGenerator.Content };
 			} catch (System.Exception) {
 				throw new PdfException(0, "Failed to parse DSA public key.");
 			}
@@ -589,10 +589,10 @@ internal partial class CertificateBuilder  {
 		System.Array.Copy(derived, 0, key, 0, key.Length);
 		System.Array.Copy(derived, key.Length, iv, 0, iv.Length);
 		EncryptedContent content = new EncryptedContent();
-		content.Algorithm._7iF = "1.2.840.113549.1.5.13";
+		content.Algorithm.AlgorithmOid = "1.2.840.113549.1.5.13";
 		// The PBES2 parameters record the cipher, salt, iteration count and IV so that a reader
 		// can derive the same key again.
-		content.Algorithm._fnC = CreatePbkdf2Scheme(cipherOid, "1.2.840.113549.2.7", salt, iterations, iv);
+		content.Algorithm.ParsedParameters = CreatePbkdf2Scheme(cipherOid, "1.2.840.113549.2.7", salt, iterations, iv);
 		content.Data = EncryptPrivateKeyBag(keyData, cipherOid, key, iv);
 		writer = new Asn1Writer();
 		content.WriteEncrypted(writer);

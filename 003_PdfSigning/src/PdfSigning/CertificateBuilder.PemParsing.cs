@@ -176,7 +176,7 @@ namespace PdfSigning
 			{
 				if (entries[i] != null)
 				{
-					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption._t6D._KPE._tqB);
+					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption._t6D._KPE.NameEntries);
 					if (subject == null || (subject.Length == 0) || subject.Equals("*"))
 					{
 						return i;

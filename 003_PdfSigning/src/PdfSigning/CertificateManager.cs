@@ -1639,7 +1639,7 @@ namespace PdfSigning
 					// PKCS#9 extensionRequest attribute, which holds the requested extensions
 					// inside the CSR.
 					attribute._y9E._KoE = "1.2.840.113549.1.9.14";
-					attribute._Ytg.AddChild(content);
+					attribute.Values.AddChild(content);
 					attributes.Add(attribute);
 				}
 				// Key precedence is the CSRKey setting first, then an existing CNG key named b,

@@ -1706,7 +1706,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(parser._zeB != null && parser._zeB._iug != null)
 		{
-			return CertificateBuilder.EncodeBuffer(parser._zeB._iug._t6D._KPE._tqB);
+			return CertificateBuilder.EncodeBuffer(parser._zeB._iug._t6D._KPE.NameEntries);
 		}
 		else
 		{

@@ -123,7 +123,7 @@ namespace PdfSigning
 			bags.DecodeComplete(data);
 			for (int i = 0; i < bags._WFG(); i++)
 			{
-				SafeBag bag = (SafeBag)bags._2Sf(i);
+				SafeBag bag = (SafeBag)bags.GetChild(i);
 				if (bag._IeC._JyF is SafeBagAttribute)
 				{
 					SafeBagAttribute certBag = (SafeBagAttribute)bag._IeC._JyF;
@@ -174,7 +174,7 @@ namespace PdfSigning
 				global::Attribute attribute = (global::Attribute)attributes[i];
 				if (attribute._y9E._KoE.Equals(oid))
 				{
-					Asn1Element2 value = attribute._Ytg._2Sf(0);
+					Asn1Element2 value = attribute.Values.GetChild(0);
 					byte[] content = value.Content;
 					if (oid.Equals("1.2.840.113549.1.9.21") && value.ExpectedTag == 4)
 					{
@@ -647,9 +647,9 @@ namespace PdfSigning
 						DsaPrivateKeyAsn dsaKey = new DsaPrivateKeyAsn();
 						dsaKey.DecodeComplete(keyInfo.Footer.Content);
 						BigNumber x = new BigNumber(1, dsaKey.Content);
-						BigNumber p = new BigNumber(1, dsaParams._y5B.Content);
-						BigNumber q = new BigNumber(1, dsaParams._FMg.Content);
-						BigNumber g = new BigNumber(1, dsaParams._N8E.Content);
+						BigNumber p = new BigNumber(1, dsaParams.DomainPrime.Content);
+						BigNumber q = new BigNumber(1, dsaParams.DomainSubPrime.Content);
+						BigNumber g = new BigNumber(1, dsaParams.DomainGenerator.Content);
 						KeyParameters dsaParameters = new DsaPrivateKeySpec(x, p, q, g);
 						return CertificateBuilder.GetHashAlgorithmInstance("DSA")._npD(dsaParameters);
 					}

@@ -875,8 +875,8 @@ namespace PdfSigning
       byte[] rawData = SecurityProviderBase.EmptyBytes;
       for (int i = 0; i < signedData.SignerInfos._WFG(); i++)
       {
-        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos._2Sf(i);
-        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh._tqB);
+        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(i);
+        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
         string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content);
         byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
         PdfException[] error = new PdfException[1];
@@ -905,7 +905,7 @@ namespace PdfSigning
       SignedDataVerifier.Log(logger, 2, category, "Certificate count: " + signedData.CertificateSetTag._WFG().ToString());
       for (int i = 0; i < signedData.CertificateSetTag._WFG(); i++)
       {
-        CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag._2Sf(i);
+        CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag.GetChild(i);
         SignedDataVerifier.Log(logger, 2, category, "-----BEGIN Certificate " + i.ToString() + "-----");
         if (choice.SequenceOption != null)
         {
@@ -934,9 +934,9 @@ namespace PdfSigning
       }
       CertificateCollection info = certificate.signedBundle;
       SignedDataVerifier.Log(logger, 2, category, "Version          : " + ((VersionInteger)info.certificateSet._JyF).Value.ToString());
-      SignedDataVerifier.Log(logger, 2, category, "Issuer           : " + CertificateBuilder.NormalizeDistinguishedName(CertificateBuilder.EncodeBuffer(info.signedAttrs._tqB)));
+      SignedDataVerifier.Log(logger, 2, category, "Issuer           : " + CertificateBuilder.NormalizeDistinguishedName(CertificateBuilder.EncodeBuffer(info.signedAttrs.NameEntries)));
       SignedDataVerifier.Log(logger, 2, category, "SerialNumber     : " + StringUtil._GhE(info.digestAlgorithms.Content));
-      SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs._tqB));
+      SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs.NameEntries));
       SignedDataVerifier.Log(logger, 2, category, "ValidityFrom     : " + info._lng._MRA.GetExpandedTime());
       SignedDataVerifier.Log(logger, 2, category, "ValidityTo       : " + info._lng._2j.GetExpandedTime());
       SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo._pDC.algorithmId._KoE + CertificateBuilder.GetOidName(info.publicKeyInfo._pDC.algorithmId._KoE));
@@ -965,7 +965,7 @@ namespace PdfSigning
       SignedDataVerifier.Log(logger, 2, category, "SignerInfo count : " + signedData.SignerInfos._WFG().ToString());
       for (int i = 0; i < signedData.SignerInfos._WFG(); i++)
       {
-        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos._2Sf(i);
+        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(i);
         SignedDataVerifier.Log(logger, 2, category, "-----BEGIN SignerInfo " + i.ToString() + "-----");
         SignedDataVerifier.Log(logger, 2, category, "CMSVersion   : " + signerInfo.Version.Value.ToString());
         if (signerInfo.SubjectKeyIdentifier.Content.Length != 0)
@@ -974,7 +974,7 @@ namespace PdfSigning
         }
         else
         {
-          SignedDataVerifier.Log(logger, 2, category, "Issuer       : " + CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh._tqB));
+          SignedDataVerifier.Log(logger, 2, category, "Issuer       : " + CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries));
           SignedDataVerifier.Log(logger, 2, category, "SerialNumber : " + StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content));
         }
         SignedDataVerifier.Log(logger, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.algorithmId._KoE + " (" + AlgorithmNameNormalizer._prF(signerInfo.DigestAlgorithm.algorithmId._KoE) + ")");
@@ -982,8 +982,8 @@ namespace PdfSigning
         {
           for (int j = 0; j < signerInfo.SignedAttributesTag._WFG(); j++)
           {
-            PrivateKeyAttribute attribute = (PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(j);
-            Asn1Element2 value = attribute._Ytg._2Sf(0);
+            PrivateKeyAttribute attribute = (PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(j);
+            Asn1Element2 value = attribute.Values.GetChild(0);
             if (attribute._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
             {
               Asn1OctetString digest = new Asn1OctetString();
@@ -1019,8 +1019,8 @@ namespace PdfSigning
       {
         SigningOptions options = new SigningOptions();
         SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
-        DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms._2Sf(0);
-        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos._2Sf(signerIndex);
+        DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
+        SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
         if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))
         {
           throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
@@ -1042,7 +1042,7 @@ namespace PdfSigning
         }
         string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
         byte[] signature = signerInfo.Signature.Content;
-        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh._tqB);
+        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
         byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
         PdfException[] error = new PdfException[1];
         SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Attempting to find a matching certificate in SignerCerts. SignerCerts count: " + this._signerCerts.Count.ToString());
@@ -1162,14 +1162,14 @@ namespace PdfSigning
           bool digestFound = false;
           for (int m = 0; m < signerInfo.SignedAttributesTag._WFG(); m++)
           {
-            if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
+            if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
             {
-              AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+              AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (digestValues._WFG() != 1)
               {
                 throw new SmimeCryptoException(10196, "Could not find Message Digest in authenticatedAttributes.");
               }
-              Asn1Element2 digestValue = digestValues._2Sf(0);
+              Asn1Element2 digestValue = digestValues.GetChild(0);
               Asn1OctetString digest = new Asn1OctetString();
               digest.DecodeComplete(digestValue.GetEncodedBytes());
               if (!SignedDataVerifier.ByteArrayEquals(digest.Content, computedHash))
@@ -1178,21 +1178,21 @@ namespace PdfSigning
               }
               digestFound = true;
             }
-            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
+            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
             {
-              AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+              AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (capabilityValues._WFG() >= 1)
               {
-                Asn1Element2 capabilityValue = capabilityValues._2Sf(0);
+                Asn1Element2 capabilityValue = capabilityValues.GetChild(0);
                 options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
               }
             }
-            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
+            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
             {
-              AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+              AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (timeValues._WFG() >= 1)
               {
-                Asn1Element2 timeValue = timeValues._2Sf(0);
+                Asn1Element2 timeValue = timeValues.GetChild(0);
                 Asn1Time2 time = new Asn1Time2();
                 time.DecodeComplete(timeValue.GetEncodedBytes());
                 try
@@ -1247,8 +1247,8 @@ namespace PdfSigning
         {
             SigningOptions options = new SigningOptions();
             SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
-            DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms._2Sf(0);
-            SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos._2Sf(signerIndex);
+            DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
+            SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
             if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))
             {
                 throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
@@ -1270,7 +1270,7 @@ namespace PdfSigning
             }
             string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
             byte[] signature = signerInfo.Signature.Content;
-            string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh._tqB);
+            string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
             byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
             PdfException[] error = new PdfException[1];
             SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Attempting to find a matching certificate in SignerCerts. SignerCerts count: " + this._signerCerts.Count.ToString());
@@ -1390,14 +1390,14 @@ namespace PdfSigning
                 bool digestFound = false;
                 for (int m = 0; m < signerInfo.SignedAttributesTag._WFG(); m++)
                 {
-                    if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
+                    if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
                     {
-                        AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+                        AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (digestValues._WFG() != 1)
                         {
                             throw new SmimeCryptoException(10196, "Could not find Message Digest in authenticatedAttributes.");
                         }
-                        Asn1Element2 digestValue = digestValues._2Sf(0);
+                        Asn1Element2 digestValue = digestValues.GetChild(0);
                         Asn1OctetString digest = new Asn1OctetString();
                         digest.DecodeComplete(digestValue.GetEncodedBytes());
                         if (!SignedDataVerifier.ByteArrayEquals(digest.Content, computedHash))
@@ -1406,21 +1406,21 @@ namespace PdfSigning
                         }
                         digestFound = true;
                     }
-                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
+                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
                     {
-                        AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+                        AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (capabilityValues._WFG() >= 1)
                         {
-                            Asn1Element2 capabilityValue = capabilityValues._2Sf(0);
+                            Asn1Element2 capabilityValue = capabilityValues.GetChild(0);
                             options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
                         }
                     }
-                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
+                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
                     {
-                        AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag._2Sf(m))._Ytg;
+                        AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (timeValues._WFG() >= 1)
                         {
-                            Asn1Element2 timeValue = timeValues._2Sf(0);
+                            Asn1Element2 timeValue = timeValues.GetChild(0);
                             Asn1Time2 time = new Asn1Time2();
                             time.DecodeComplete(timeValue.GetEncodedBytes());
                             try
@@ -1474,7 +1474,7 @@ namespace PdfSigning
       App.Core.ObjectList certificates = new App.Core.ObjectList();
       for (int i = 0; i < signedData.CertificateSetTag._WFG(); i++)
       {
-        CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag._2Sf(i);
+        CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag.GetChild(i);
         if (choice.SequenceOption != null)
         {
           certificates.Add(new Certificate2(choice.SequenceOption.GetEncodedBytes()));

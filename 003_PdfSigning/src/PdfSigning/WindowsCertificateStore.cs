@@ -364,9 +364,9 @@ namespace PdfSigning
                         System.Security.Cryptography.DSAParameters
                             dsaParameters = ((DSA) key).ExportParameters(true);
                         DerReaderHelper domainParameters = new DerReaderHelper();
-                        domainParameters._y5B.Content = new BigNumber(1, dsaParameters.P).ToByteArrayUnsigned();
-                        domainParameters._FMg.Content = new BigNumber(1, dsaParameters.Q).ToByteArrayUnsigned();
-                        domainParameters._N8E.Content = new BigNumber(1, dsaParameters.G).ToByteArrayUnsigned();
+                        domainParameters.DomainPrime.Content = new BigNumber(1, dsaParameters.P).ToByteArrayUnsigned();
+                        domainParameters.DomainSubPrime.Content = new BigNumber(1, dsaParameters.Q).ToByteArrayUnsigned();
+                        domainParameters.DomainGenerator.Content = new BigNumber(1, dsaParameters.G).ToByteArrayUnsigned();
                         DsaPrivateKeyAsn privateValue = new DsaPrivateKeyAsn();
                         privateValue.Content = new BigNumber(1, dsaParameters.X).ToByteArrayUnsigned();
                         SignatureBlock block2 = new SignatureBlock();
@@ -948,7 +948,7 @@ namespace PdfSigning
 	            certificate.signedBundle._32c._JyF = version;
 	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil._n5f(serialNumber)).ToByteArrayUnsigned();
 	            certificate.signedBundle._ssB._44D._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
-	            certificate.signedBundle._rhH._tqB = CertificateBuilder.ToSshBuffer(certificateInfo._b0E());
+	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo._b0E());
 	            int[] array = new int[1];
 	            Asn1Time2 notBefore = certificate.signedBundle._lng._MRA;
 	            System.DateTime utcNow = System.DateTime.UtcNow;
@@ -962,13 +962,13 @@ namespace PdfSigning
 	            utcNow = utcNow.AddDays(startDays);
 	            notAfter.TimeText = CertificateBuilder.FormatAsn1Time(utcNow.AddDays(validDays), array);
 	            certificate.signedBundle._lng._2j.ExpectedTag = array[0];
-	            certificate.signedBundle._KPE = request._tHE._uhc;
+	            certificate.signedBundle._KPE = request.RequestInfo.RequestSubject;
 	            // The subject public key algorithm is always set to RSA, whatever the request
 	            // holds.
 	            certificate.signedBundle._oJF.algorithmIdentifier._44D._KoE = "1.2.840.113549.1.1.1";
-	            certificate.signedBundle._oJF.publicKeyBits = request._tHE._ZrH.publicKeyBits;
+	            certificate.signedBundle._oJF.publicKeyBits = request.RequestInfo.SubjectKeyInfo.publicKeyBits;
 	            certificate.signerAlgorithm._44D._KoE = certificate.signedBundle._ssB._44D._KoE;
-	            Asn1Sequence attributes = request._tHE._KlD;
+	            Asn1Sequence attributes = request.RequestInfo.RequestAttributes;
 	            // Request attributes become certificate extensions only when at least one is
 	            // present.
 	            if (attributes != null && attributes.ChildCount() > 0)
