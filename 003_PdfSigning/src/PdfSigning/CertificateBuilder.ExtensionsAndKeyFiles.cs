@@ -899,7 +899,7 @@ internal partial class CertificateBuilder  {
 			CryptoEngine hmac = new CryptoEngine();
 			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey._UDD()));
 			hmac.UpdateHmacRange(macData.ToByteArray(), 0, macData.GetDataLength(), true);
-			mac = StringUtil._GhE(hmac.FinishHmac());
+			mac = StringUtil.BytesToHex(hmac.FinishHmac());
 		} catch (System.Exception ex) {
 			throw new PdfException(283, PdfException.GetMessage(ex));
 		}

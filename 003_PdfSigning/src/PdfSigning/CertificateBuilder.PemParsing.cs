@@ -945,7 +945,7 @@ namespace PdfSigning
 				}
 				// Error code 9999 is rethrown at once even if other blocks loaded, while other key
 				// errors are only thrown when the store ends up empty.
-				if (lastError != null && lastError._pgd() == 9999)
+				if (lastError != null && lastError.GetCode() == 9999)
 				{
 					throw lastError;
 				}
@@ -1034,7 +1034,7 @@ namespace PdfSigning
 							{
 								log._R5("Parsing ASN.1 input data as PFX certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
-							if (ex is PdfException && ((PdfException)ex)._pgd() == 9999)
+							if (ex is PdfException && ((PdfException)ex).GetCode() == 9999)
 							{
 								throw ex;
 							}
@@ -1043,7 +1043,7 @@ namespace PdfSigning
 								// Error code 500 from the PFX parser ends the load with the PFX
 								// format reported and no entry added, so later parsers are not
 								// tried.
-								if (ex is PdfException && ((PdfException)ex)._pgd() == 500)
+								if (ex is PdfException && ((PdfException)ex).GetCode() == 500)
 								{
 									if (format != null)
 									{

@@ -583,7 +583,7 @@ namespace PdfSigning
 				{
 					constraints = (_certificate != null) ? _certificate.GetExtensionValue("2.5.29.19") : GetCustomExtension("2.5.29.19");
 					if (constraints != null)
-						return StringUtil._GhE(constraints) ?? "";
+						return StringUtil.BytesToHex(constraints) ?? "";
 					return "";
 				}
 				if (_certificate != null)
@@ -815,7 +815,7 @@ namespace PdfSigning
 					valueExt = (X509Extension)_customExtensions.ItemAt(a.GetSubscriptAsInt());
 					if (a.IsBareKey())
 					{
-						return StringUtil._GhE(valueExt.GetValue());
+						return StringUtil.BytesToHex(valueExt.GetValue());
 					}
 					valueExt.SetValue(StringUtil._Yee(a.GetRawValue()));
 				}
@@ -1714,7 +1714,7 @@ namespace PdfSigning
 			{
 				// Error 292 from the exporter means the format is unknown, and it is reported
 				// against the configured name, not the "OpenSSH" alias.
-				if (ex._pgd() == 292)
+				if (ex.GetCode() == 292)
 				{
 					String message = string.Format("CertificateOutputFormat \"{0}\" not supported.", _certificateOutputFormat);
 					throw new PdfException(202, message);

@@ -799,7 +799,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			errors._R5("Failed to verify certificate chain for certificate ");
 			AppendFailedCertificate(errors, certificate);
 			errors._R5(". Error code: ");
-			errors._sdc(ex._pgd());
+			errors._sdc(ex.GetCode());
 			errors._R5(", Error: ");
 			errors._R5(PdfException.GetMessage(ex));
 			ReportError(830, errors._8Qc());
@@ -1286,11 +1286,11 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			}
 			catch(PdfException ex)
 			{
-				if(ex._pgd() == 301)
+				if(ex.GetCode() == 301)
 				{
 					throw;
 				}
-				errorCode = ex._pgd();
+				errorCode = ex.GetCode();
 				errorText = PdfException.GetMessage(ex);
 			}
 
@@ -1488,11 +1488,11 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			}
 			catch(PdfException ex)
 			{
-				if(ex._pgd() == 301)
+				if(ex.GetCode() == 301)
 				{
 					throw;
 				}
-				errorCode = ex._pgd();
+				errorCode = ex.GetCode();
 				errorText = PdfException.GetMessage(ex);
 			}
 
@@ -1578,11 +1578,11 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		}
 		catch(PdfException ex)
 		{
-			if(ex._pgd() == 301)
+			if(ex.GetCode() == 301)
 			{
 				throw;
 			}
-			errorCode = ex._pgd();
+			errorCode = ex.GetCode();
 			errorText = PdfException.GetMessage(ex);
 		}
 

@@ -1383,7 +1383,7 @@ namespace PdfSigning
 					}
 					array = array2;
 				}
-				return output._cje(0, req_length);
+				return output.GetRange(0, req_length);
 			}
 			catch (Exception ex)
 			{

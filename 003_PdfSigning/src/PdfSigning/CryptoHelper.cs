@@ -391,7 +391,7 @@ namespace PdfSigning {
 
                 return rawkey;
             } catch (PdfException exc) {
-                string message = String.Format("The certificate could not be decoded: {0}.", exc._rgg());
+                string message = String.Format("The certificate could not be decoded: {0}.", exc.GetErrorMessage());
                 throw new PdfException(280, message);
             }
         }

@@ -163,7 +163,7 @@ namespace PdfSigning {
 			await client.SendDataAsync(buffer._IHf(2), host, port);
 			// Drops the delivered record and its two-byte prefix, keeping any bytes of a following
 			// record.
-			buffer._kVA(0, length + 2);
+			buffer.Remove(0, length + 2);
 			try {
 				await CloseCoreAsync(false, false);
 			} catch (PdfException) {

@@ -477,7 +477,7 @@ internal class Http3Session : ConnectionHost {
 						// Data on an unknown stream type is reported and dropped without creating
 						// a buffer, so the next chunk on that stream is again treated as its
 						// first.
-						ReportError(202, "Unknown Server Initiated Unidirectional Stream: " + a + ", ignore the data: " + StringUtil._GhE(b));
+						ReportError(202, "Unknown Server Initiated Unidirectional Stream: " + a + ", ignore the data: " + StringUtil.BytesToHex(b));
 						return;
 					}
 					c += 1;

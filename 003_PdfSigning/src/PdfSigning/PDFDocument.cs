@@ -1284,7 +1284,7 @@ internal partial class PdfDocument : DocumentBase {
                 return indirect;
             }
         } catch (PdfException error) {
-            int code = error._pgd ();
+            int code = error.GetCode ();
             // A rebuild is attempted only once, and only for codes that PdfUtil treats as
             // repairable. After it, the same lookup runs again against the new table.
             if (!XrefRebuilt) {
@@ -1356,7 +1356,7 @@ internal partial class PdfDocument : DocumentBase {
             reader.SetPosition (originalPos);           // set the position back as it was in the beginning
             return indirect;
         } catch (PdfException error) {
-            int code = error._pgd ();
+            int code = error.GetCode ();
             if (!XrefRebuilt) {
                 // There was no attempt to repair an invalid file
                 if (PdfUtil.IsInExtendedRange (code) || PdfUtil.IsSpecialCode (code)) {

@@ -671,7 +671,7 @@ namespace PdfSigning {
                 try {
                     AddCrlResponse(crl);
                 } catch (PdfException) {
-                    OnError(829, "Ignoring bad CRL responses: " + StringUtil._GhE(crl.RawEncoding));
+                    OnError(829, "Ignoring bad CRL responses: " + StringUtil.BytesToHex(crl.RawEncoding));
                 }
             }
 
@@ -681,7 +681,7 @@ namespace PdfSigning {
                 try {
                     AddOcspResponse(response);
                 } catch (PdfException) {
-                    OnError(829, "Ignoring bad OCSP responses: " + StringUtil._GhE(response.RawEncoding));
+                    OnError(829, "Ignoring bad OCSP responses: " + StringUtil.BytesToHex(response.RawEncoding));
                 }
             }
         }
@@ -743,7 +743,7 @@ namespace PdfSigning {
                 try {
                     AddOcspResponse(response);
                 } catch (PdfException ex) {
-                    OnError(837, "Ignoring bad OCSP responses: " + StringUtil._GhE(response.RawEncoding) + ". " + PdfException.GetMessage(ex));
+                    OnError(837, "Ignoring bad OCSP responses: " + StringUtil.BytesToHex(response.RawEncoding) + ". " + PdfException.GetMessage(ex));
                 }
             }
         }

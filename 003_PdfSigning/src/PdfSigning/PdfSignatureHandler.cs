@@ -583,10 +583,10 @@ namespace PdfSigning
                 string message = PdfException.GetMessage(ex);
                 // The failure message carries the hex signature and hash so the notified text is
                 // enough to diagnose a mismatch.
-                message = message + "\nSignature:" + StringUtil._GhE(signature);
-                message = message + "\nHash:" + StringUtil._GhE(a);
+                message = message + "\nSignature:" + StringUtil.BytesToHex(signature);
+                message = message + "\nHash:" + StringUtil.BytesToHex(a);
                 this.NotifyCode(816, message);
-                int code = ex._pgd();
+                int code = ex.GetCode();
                 // Code 10196 maps to a corrupted signature and code 10201 to a missing signer. Any
                 // other code is a general failure.
                 if (code == 10196)
@@ -1697,7 +1697,7 @@ namespace PdfSigning
             }
             // Uppercased with the invariant culture so the key does not depend on the current
             // locale.
-            return StringUtil._GhE(sha1Value).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+            return StringUtil.BytesToHex(sha1Value).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
         }
         private void ClearSignatureTimestamps()
         {

@@ -72,7 +72,7 @@ namespace PdfSigning
 				// Errors tagged ErrorUnknown, such as the FIPS refusal, are passed through
 				// unchanged; any other parse error becomes one message covering both a bad format
 				// and a wrong password.
-				if (ex._pgd() == ErrorUnknown)
+				if (ex.GetCode() == ErrorUnknown)
 				{
 					throw ex;
 				}
@@ -121,7 +121,7 @@ namespace PdfSigning
 		{
 			SafeBagList bags = new SafeBagList();
 			bags.DecodeComplete(data);
-			for (int i = 0; i < bags._WFG(); i++)
+			for (int i = 0; i < bags.ChildCount(); i++)
 			{
 				SafeBag bag = (SafeBag)bags.GetChild(i);
 				if (bag._IeC._JyF is SafeBagAttribute)
@@ -407,7 +407,7 @@ namespace PdfSigning
 			{
 				// The ErrorUnknown tag is kept so that WriteSection can pass the error through;
 				// every other failure is reported as a wrong password.
-				if (ex is PdfException && ((PdfException)ex)._pgd() == ErrorUnknown)
+				if (ex is PdfException && ((PdfException)ex).GetCode() == ErrorUnknown)
 				{
 					throw (PdfException)ex;
 				}

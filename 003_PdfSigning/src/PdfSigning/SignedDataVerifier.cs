@@ -266,18 +266,18 @@ namespace PdfSigning
             case 0:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
                 break;
               }
-              this._buffer._kVA(0, index + this._boundary.Length + 2);
+              this._buffer.Remove(0, index + this._boundary.Length + 2);
               this._state = 1;
               goto case 1;
             case 1:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(SecurityProviderBase.DoubleCrLfBytes);
+              index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
                 if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), false))
@@ -289,8 +289,8 @@ namespace PdfSigning
               }
               if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), true) && ByteBuffer._74h(this._buffer._SxF(), this._boundary) >= index)
               {
-                chunk = this._buffer._cje(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
-                this._buffer._kVA(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
+                chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
+                this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this.UpdateDigests(chunk);
                 this._output.Append(chunk, 0, chunk.Length, false);
               }
@@ -299,33 +299,33 @@ namespace PdfSigning
             case 2:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
                 if (this._buffer._PBD() <= this._boundary.Length + 2)
                 {
                   break;
                 }
-                chunk = this._buffer._cje(0, this._buffer._PBD() - (this._boundary.Length + 2));
+                chunk = this._buffer.GetRange(0, this._buffer._PBD() - (this._boundary.Length + 2));
                 int length = chunk.Length;
                 if (this._normalizeLineEndings)
                 {
                   chunk = SignedDataVerifier.NormalizeLineEndings(chunk);
                 }
                 this.UpdateDigests(chunk);
-                this._buffer._kVA(0, length);
+                this._buffer.Remove(0, length);
                 this._output.Append(chunk, 0, chunk.Length, false);
                 break;
               }
               if (index > 1)
               {
-                chunk = this._buffer._cje(0, index - 2);
+                chunk = this._buffer.GetRange(0, index - 2);
                 if (this._normalizeLineEndings)
                 {
                   chunk = SignedDataVerifier.NormalizeLineEndings(chunk);
                 }
                 this.UpdateDigests(chunk);
-                this._buffer._kVA(0, index + this._boundary.Length + 2);
+                this._buffer.Remove(0, index + this._boundary.Length + 2);
                 this._output.Append(chunk, 0, chunk.Length, true);
               }
               this._state = 3;
@@ -333,21 +333,21 @@ namespace PdfSigning
             case 3:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(SecurityProviderBase.DoubleCrLfBytes);
+              index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
                 break;
               }
-              this._buffer._kVA(0, index + 4);
+              this._buffer.Remove(0, index + 4);
               this._state = 4;
               goto case 4;
             case 4:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index >= 0)
               {
-                this._signatureData = this._buffer._cje(0, index);
+                this._signatureData = this._buffer.GetRange(0, index);
                 this._state = 5;
               }
               break;
@@ -410,11 +410,11 @@ namespace PdfSigning
         {
           throw (MimeParseException)ex;
         }
-        if (ex is PdfException && ((PdfException)ex)._pgd() == 447)
+        if (ex is PdfException && ((PdfException)ex).GetCode() == 447)
         {
           throw new SmimeCryptoException(ex, 447, "Missing data.");
         }
-        if (ex is PdfException && ((PdfException)ex)._pgd() == 304)
+        if (ex is PdfException && ((PdfException)ex).GetCode() == 304)
         {
           throw new SmimeCryptoException(ex, 304, PdfException.GetMessage(ex));
         }
@@ -439,18 +439,18 @@ namespace PdfSigning
             case 0:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
                 break;
               }
-              this._buffer._kVA(0, index + this._boundary.Length + 2);
+              this._buffer.Remove(0, index + this._boundary.Length + 2);
               this._state = 1;
               goto case 1;
             case 1:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(SecurityProviderBase.DoubleCrLfBytes);
+              index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
                 if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), false))
@@ -462,8 +462,8 @@ namespace PdfSigning
               }
               if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), true) && ByteBuffer._74h(this._buffer._SxF(), this._boundary) >= index)
               {
-                chunk = this._buffer._cje(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
-                this._buffer._kVA(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
+                chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
+                this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this.UpdateDigests(chunk);
                 await this._output.AppendAsync(chunk, 0, chunk.Length, false);
               }
@@ -472,33 +472,33 @@ namespace PdfSigning
             case 2:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
                 if (this._buffer._PBD() <= this._boundary.Length + 2)
                 {
                   break;
                 }
-                chunk = this._buffer._cje(0, this._buffer._PBD() - (this._boundary.Length + 2));
+                chunk = this._buffer.GetRange(0, this._buffer._PBD() - (this._boundary.Length + 2));
                 int length = chunk.Length;
                 if (this._normalizeLineEndings)
                 {
                   chunk = SignedDataVerifier.NormalizeLineEndings(chunk);
                 }
                 this.UpdateDigests(chunk);
-                this._buffer._kVA(0, length);
+                this._buffer.Remove(0, length);
                 await this._output.AppendAsync(chunk, 0, chunk.Length, false);
                 break;
               }
               if (index > 1)
               {
-                chunk = this._buffer._cje(0, index - 2);
+                chunk = this._buffer.GetRange(0, index - 2);
                 if (this._normalizeLineEndings)
                 {
                   chunk = SignedDataVerifier.NormalizeLineEndings(chunk);
                 }
                 this.UpdateDigests(chunk);
-                this._buffer._kVA(0, index + this._boundary.Length + 2);
+                this._buffer.Remove(0, index + this._boundary.Length + 2);
                 await this._output.AppendAsync(chunk, 0, chunk.Length, true);
               }
               this._state = 3;
@@ -506,21 +506,21 @@ namespace PdfSigning
             case 3:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(SecurityProviderBase.DoubleCrLfBytes);
+              index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
                 break;
               }
-              this._buffer._kVA(0, index + 4);
+              this._buffer.Remove(0, index + 4);
               this._state = 4;
               goto case 4;
             case 4:
               this._buffer._VQA(data, offset, end);
               offset = end;
-              index = this._buffer._2uc(this._boundary);
+              index = this._buffer.IndexOfBytes(this._boundary);
               if (index >= 0)
               {
-                this._signatureData = this._buffer._cje(0, index);
+                this._signatureData = this._buffer.GetRange(0, index);
                 this._state = 5;
               }
               break;
@@ -583,11 +583,11 @@ namespace PdfSigning
         {
           throw (MimeParseException)ex;
         }
-        if (ex is PdfException && ((PdfException)ex)._pgd() == 447)
+        if (ex is PdfException && ((PdfException)ex).GetCode() == 447)
         {
           throw new SmimeCryptoException(ex, 447, "Missing data.");
         }
-        if (ex is PdfException && ((PdfException)ex)._pgd() == 304)
+        if (ex is PdfException && ((PdfException)ex).GetCode() == 304)
         {
           throw new SmimeCryptoException(ex, 304, PdfException.GetMessage(ex));
         }
@@ -612,7 +612,7 @@ namespace PdfSigning
         }
         if (this._boundary.Length != 0)
         {
-          SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Detach message signature:  (" + this._signatureData.Length.ToString() + ") " + StringUtil._GhE(this._signatureData));
+          SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Detach message signature:  (" + this._signatureData.Length.ToString() + ") " + StringUtil.BytesToHex(this._signatureData));
           this._signatureData = SignedDataVerifier.DecodeSignature(this._signatureData);
           this._decoder.DecodeComplete(this._signatureData);
         }
@@ -639,7 +639,7 @@ namespace PdfSigning
         if (ex is PdfException)
         {
           PdfException x = (PdfException)ex;
-          throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+          throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
         }
         throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
@@ -661,7 +661,7 @@ namespace PdfSigning
         }
         if (this._boundary.Length != 0)
         {
-          SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Detach message signature:  (" + this._signatureData.Length.ToString() + ") " + StringUtil._GhE(this._signatureData));
+          SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Detach message signature:  (" + this._signatureData.Length.ToString() + ") " + StringUtil.BytesToHex(this._signatureData));
           this._signatureData = SignedDataVerifier.DecodeSignature(this._signatureData);
           this._decoder.DecodeComplete(this._signatureData);
         }
@@ -688,7 +688,7 @@ namespace PdfSigning
         if (ex is PdfException)
         {
           PdfException x = (PdfException)ex;
-          throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+          throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
         }
         throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
@@ -718,7 +718,7 @@ namespace PdfSigning
         if (ex is PdfException)
         {
           PdfException x = (PdfException)ex;
-          throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+          throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
         }
         throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
@@ -753,7 +753,7 @@ namespace PdfSigning
         if (ex is PdfException)
         {
           PdfException x = (PdfException)ex;
-          throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+          throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
         }
         throw new SmimeCryptoException(ex, 10196, PdfException.GetMessage(ex));
       }
@@ -772,11 +772,11 @@ namespace PdfSigning
       }
       SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
       this._messageCerts = this.ExtractCertificates(signedData);
-      if (signedData.SignerInfos._WFG() <= 0)
+      if (signedData.SignerInfos.ChildCount() <= 0)
       {
         throw new SmimeCryptoException(10196, "Message was signed by multiple signers, or none.");
       }
-      if (signedData.DigestAlgorithms._WFG() != 1)
+      if (signedData.DigestAlgorithms.ChildCount() != 1)
       {
         throw new SmimeCryptoException(10196, "Signed message contained multiple message digests, or else none.");
       }
@@ -793,12 +793,12 @@ namespace PdfSigning
       catch (Exception)
       {
       }
-      if (signedData.SignerInfos._WFG() == 1)
+      if (signedData.SignerInfos.ChildCount() == 1)
       {
         return this.VerifySignerInfo(decoder, 0, events, md5Hash, sha1Hash, sha256Hash, sha384Hash, sha512Hash, sha224Hash);
       }
       SmimeCryptoException firstError = null;
-      for (int index = 0; index < signedData.SignerInfos._WFG(); index++)
+      for (int index = 0; index < signedData.SignerInfos.ChildCount(); index++)
       {
         try
         {
@@ -827,11 +827,11 @@ namespace PdfSigning
       }
       SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
       this._messageCerts = this.ExtractCertificates(signedData);
-      if (signedData.SignerInfos._WFG() <= 0)
+      if (signedData.SignerInfos.ChildCount() <= 0)
       {
         throw new SmimeCryptoException(10196, "Message was signed by multiple signers, or none.");
       }
-      if (signedData.DigestAlgorithms._WFG() != 1)
+      if (signedData.DigestAlgorithms.ChildCount() != 1)
       {
         throw new SmimeCryptoException(10196, "Signed message contained multiple message digests, or else none.");
       }
@@ -848,12 +848,12 @@ namespace PdfSigning
       catch (Exception)
       {
       }
-      if (signedData.SignerInfos._WFG() == 1)
+      if (signedData.SignerInfos.ChildCount() == 1)
       {
         return await this.VerifySignerInfoAsync(decoder, 0, events, md5Hash, sha1Hash, sha256Hash, sha384Hash, sha512Hash, sha224Hash);
       }
       SmimeCryptoException firstError = null;
-      for (int index = 0; index < signedData.SignerInfos._WFG(); index++)
+      for (int index = 0; index < signedData.SignerInfos.ChildCount(); index++)
       {
         try
         {
@@ -873,11 +873,11 @@ namespace PdfSigning
     private void ReportSignerCertificates(SignedDataContent2 signedData)
     {
       byte[] rawData = SecurityProviderBase.EmptyBytes;
-      for (int i = 0; i < signedData.SignerInfos._WFG(); i++)
+      for (int i = 0; i < signedData.SignerInfos.ChildCount(); i++)
       {
         SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(i);
-        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
-        string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content);
+        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial.IssuerName.NameEntries);
+        string serialNumber = StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content);
         byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
         PdfException[] error = new PdfException[1];
         Certificate2 certificate = FindCertificate(issuer, serialNumber, subjectKeyId, this._messageCerts, false, this._logger, error);
@@ -891,7 +891,7 @@ namespace PdfSigning
         }
         if (this._events != null)
         {
-          this._events.SetBinary(issuer, serialNumber, StringUtil._GhE(subjectKeyId), rawData);
+          this._events.SetBinary(issuer, serialNumber, StringUtil.BytesToHex(subjectKeyId), rawData);
         }
       }
     }
@@ -902,8 +902,8 @@ namespace PdfSigning
       {
         return;
       }
-      SignedDataVerifier.Log(logger, 2, category, "Certificate count: " + signedData.CertificateSetTag._WFG().ToString());
-      for (int i = 0; i < signedData.CertificateSetTag._WFG(); i++)
+      SignedDataVerifier.Log(logger, 2, category, "Certificate count: " + signedData.CertificateSetTag.ChildCount().ToString());
+      for (int i = 0; i < signedData.CertificateSetTag.ChildCount(); i++)
       {
         CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag.GetChild(i);
         SignedDataVerifier.Log(logger, 2, category, "-----BEGIN Certificate " + i.ToString() + "-----");
@@ -916,11 +916,11 @@ namespace PdfSigning
         {
           SignedDataVerifier.Log(logger, 2, category, "CertInfoType ExtendedCertificate");
           CertificateInfo extended = choice.CertificateInfoOption;
-          SignedDataVerifier.Log(logger, 2, category, "CMSVersion      : " + extended.Version._VpC.Value.ToString());
-          SignedDataVerifier.LogCertificate(logger, category, extended.Version._dDE);
-          SignedDataVerifier.Log(logger, 2, category, "UnauthAttributes: " + StringUtil._GhE(extended.Version._r0e.Content));
+          SignedDataVerifier.Log(logger, 2, category, "CMSVersion      : " + extended.Version.CmsVersion.Value.ToString());
+          SignedDataVerifier.LogCertificate(logger, category, extended.Version.InnerCertificate);
+          SignedDataVerifier.Log(logger, 2, category, "UnauthAttributes: " + StringUtil.BytesToHex(extended.Version.Attributes.Content));
           SignedDataVerifier.Log(logger, 2, category, "SignatureAlg    : " + extended.Serial.algorithmId._KoE + " (" + CertificateBuilder.GetSignatureAlgorithmName(extended.Serial.algorithmId._KoE) + ")");
-          SignedDataVerifier.Log(logger, 2, category, "SignatureVal    : (" + extended.Name.Content.Length.ToString() + " bytes) " + StringUtil._GhE(extended.Name.Content));
+          SignedDataVerifier.Log(logger, 2, category, "SignatureVal    : (" + extended.Name.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(extended.Name.Content));
         }
         SignedDataVerifier.Log(logger, 2, category, "-----END Certificate " + i.ToString() + "-----");
       }
@@ -935,25 +935,25 @@ namespace PdfSigning
       CertificateCollection info = certificate.signedBundle;
       SignedDataVerifier.Log(logger, 2, category, "Version          : " + ((VersionInteger)info.certificateSet._JyF).Value.ToString());
       SignedDataVerifier.Log(logger, 2, category, "Issuer           : " + CertificateBuilder.NormalizeDistinguishedName(CertificateBuilder.EncodeBuffer(info.signedAttrs.NameEntries)));
-      SignedDataVerifier.Log(logger, 2, category, "SerialNumber     : " + StringUtil._GhE(info.digestAlgorithms.Content));
+      SignedDataVerifier.Log(logger, 2, category, "SerialNumber     : " + StringUtil.BytesToHex(info.digestAlgorithms.Content));
       SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs.NameEntries));
       SignedDataVerifier.Log(logger, 2, category, "ValidityFrom     : " + info._lng._MRA.GetExpandedTime());
       SignedDataVerifier.Log(logger, 2, category, "ValidityTo       : " + info._lng._2j.GetExpandedTime());
-      SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo._pDC.algorithmId._KoE + CertificateBuilder.GetOidName(info.publicKeyInfo._pDC.algorithmId._KoE));
+      SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo.keyAlgorithm.algorithmId._KoE + CertificateBuilder.GetOidName(info.publicKeyInfo.keyAlgorithm.algorithmId._KoE));
       if (info.optionalCrls.GetEncoded())
       {
-        SignedDataVerifier.Log(logger, 2, category, "IssuerUniqueID   : " + StringUtil._GhE(info.optionalCrls.Content));
+        SignedDataVerifier.Log(logger, 2, category, "IssuerUniqueID   : " + StringUtil.BytesToHex(info.optionalCrls.Content));
       }
       if (info.optionalOcsp.GetEncoded())
       {
-        SignedDataVerifier.Log(logger, 2, category, "SubjectUniqueID  : " + StringUtil._GhE(info.optionalOcsp.Content));
+        SignedDataVerifier.Log(logger, 2, category, "SubjectUniqueID  : " + StringUtil.BytesToHex(info.optionalOcsp.Content));
       }
       if (info.optionalExtras.GetEncoded())
       {
-        SignedDataVerifier.Log(logger, 2, category, "Extensions       : " + StringUtil._GhE(info.optionalExtras.Content));
+        SignedDataVerifier.Log(logger, 2, category, "Extensions       : " + StringUtil.BytesToHex(info.optionalExtras.Content));
       }
       SignedDataVerifier.Log(logger, 2, category, "SignatureAlg     : " + certificate.signerAlgorithm.algorithmId._KoE + " (" + CertificateBuilder.GetSignatureAlgorithmName(certificate.signerAlgorithm.algorithmId._KoE) + ")");
-      SignedDataVerifier.Log(logger, 2, category, "SignatureVal     : (" + certificate.publicKey.Content.Length.ToString() + " bytes) " + StringUtil._GhE(certificate.publicKey.Content));
+      SignedDataVerifier.Log(logger, 2, category, "SignatureVal     : (" + certificate.publicKey.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(certificate.publicKey.Content));
     }
 
     public static void LogSignerInfos(IFileWriter logger, string category, SignedDataContent2 signedData)
@@ -962,25 +962,25 @@ namespace PdfSigning
       {
         return;
       }
-      SignedDataVerifier.Log(logger, 2, category, "SignerInfo count : " + signedData.SignerInfos._WFG().ToString());
-      for (int i = 0; i < signedData.SignerInfos._WFG(); i++)
+      SignedDataVerifier.Log(logger, 2, category, "SignerInfo count : " + signedData.SignerInfos.ChildCount().ToString());
+      for (int i = 0; i < signedData.SignerInfos.ChildCount(); i++)
       {
         SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(i);
         SignedDataVerifier.Log(logger, 2, category, "-----BEGIN SignerInfo " + i.ToString() + "-----");
         SignedDataVerifier.Log(logger, 2, category, "CMSVersion   : " + signerInfo.Version.Value.ToString());
         if (signerInfo.SubjectKeyIdentifier.Content.Length != 0)
         {
-          SignedDataVerifier.Log(logger, 2, category, "SubjectKeyIdentifier : " + StringUtil._GhE(signerInfo.SubjectKeyIdentifier.Content));
+          SignedDataVerifier.Log(logger, 2, category, "SubjectKeyIdentifier : " + StringUtil.BytesToHex(signerInfo.SubjectKeyIdentifier.Content));
         }
         else
         {
-          SignedDataVerifier.Log(logger, 2, category, "Issuer       : " + CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries));
-          SignedDataVerifier.Log(logger, 2, category, "SerialNumber : " + StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content));
+          SignedDataVerifier.Log(logger, 2, category, "Issuer       : " + CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial.IssuerName.NameEntries));
+          SignedDataVerifier.Log(logger, 2, category, "SerialNumber : " + StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content));
         }
-        SignedDataVerifier.Log(logger, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.algorithmId._KoE + " (" + AlgorithmNameNormalizer._prF(signerInfo.DigestAlgorithm.algorithmId._KoE) + ")");
+        SignedDataVerifier.Log(logger, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.algorithmId._KoE + " (" + AlgorithmNameNormalizer.HashNameFromOid(signerInfo.DigestAlgorithm.algorithmId._KoE) + ")");
         if (signerInfo.SignedAttributesTag.GetEncoded())
         {
-          for (int j = 0; j < signerInfo.SignedAttributesTag._WFG(); j++)
+          for (int j = 0; j < signerInfo.SignedAttributesTag.ChildCount(); j++)
           {
             PrivateKeyAttribute attribute = (PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(j);
             Asn1Element2 value = attribute.Values.GetChild(0);
@@ -988,11 +988,11 @@ namespace PdfSigning
             {
               Asn1OctetString digest = new Asn1OctetString();
               digest.DecodeComplete(value.GetEncodedBytes());
-              SignedDataVerifier.Log(logger, 2, category, "Signed digest: " + StringUtil._GhE(digest.Content));
+              SignedDataVerifier.Log(logger, 2, category, "Signed digest: " + StringUtil.BytesToHex(digest.Content));
             }
             else
             {
-              SignedDataVerifier.Log(logger, 2, category, "SignedAttr " + j.ToString() + " : (" + attribute._y9E._KoE + ") " + StringUtil._GhE(value.GetEncodedBytes()));
+              SignedDataVerifier.Log(logger, 2, category, "SignedAttr " + j.ToString() + " : (" + attribute._y9E._KoE + ") " + StringUtil.BytesToHex(value.GetEncodedBytes()));
             }
           }
         }
@@ -1001,13 +1001,13 @@ namespace PdfSigning
         {
           PssParameters pss = (PssParameters)signerInfo.SignatureAlgorithm.parameters;
           SignedDataVerifier.Log(logger, 2, category, "PSS sigAlgorithm:     " + pss.hashAlgorithm.algorithmId._KoE);
-          SignedDataVerifier.Log(logger, 2, category, "PSS maskGenAlgorithm: " + pss.maskGenAlgorithm._zob.algorithmId._KoE);
+          SignedDataVerifier.Log(logger, 2, category, "PSS maskGenAlgorithm: " + pss.maskGenAlgorithm.maskHashAlgorithm.algorithmId._KoE);
           SignedDataVerifier.Log(logger, 2, category, "PSS saltLength:       " + pss.saltLength.Value.ToString());
         }
-        SignedDataVerifier.Log(logger, 2, category, "SignatureVal : (" + signerInfo.Signature.Content.Length.ToString() + " bytes) " + StringUtil._GhE(signerInfo.Signature.Content));
+        SignedDataVerifier.Log(logger, 2, category, "SignatureVal : (" + signerInfo.Signature.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(signerInfo.Signature.Content));
         if (signerInfo.UnsignedAttributesTag.GetEncoded())
         {
-          SignedDataVerifier.Log(logger, 2, category, "UnsignedAttrs:  (" + signerInfo.UnsignedAttributesTag.Content.Length.ToString() + " bytes) " + StringUtil._GhE(signerInfo.UnsignedAttributesTag.Content));
+          SignedDataVerifier.Log(logger, 2, category, "UnsignedAttrs:  (" + signerInfo.UnsignedAttributesTag.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(signerInfo.UnsignedAttributesTag.Content));
         }
         SignedDataVerifier.Log(logger, 2, category, "-----END SignerInfo " + i.ToString() + "-----");
       }
@@ -1025,7 +1025,7 @@ namespace PdfSigning
         {
           throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
         }
-        options.reason = AlgorithmNameNormalizer._QeF(signerInfo.SignatureAlgorithm.algorithmId._KoE);
+        options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId._KoE);
         bool isPss = signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.10");
         int saltLength = -1;
         if (isPss)
@@ -1040,9 +1040,9 @@ namespace PdfSigning
         {
           throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId._KoE);
         }
-        string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+        string serialNumber = StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
         byte[] signature = signerInfo.Signature.Content;
-        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
+        string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial.IssuerName.NameEntries);
         byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
         PdfException[] error = new PdfException[1];
         SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Attempting to find a matching certificate in SignerCerts. SignerCerts count: " + this._signerCerts.Count.ToString());
@@ -1055,7 +1055,7 @@ namespace PdfSigning
         if (events != null)
         {
           byte[] encoded = StringUtil._fo((certificate != null) ? certificate.GetEncodedData() : SecurityProviderBase.EmptyBytes);
-          events.SetBinary(issuer, serialNumber, StringUtil._GhE(subjectKeyId).ToUpper(System.Globalization.CultureInfo.InvariantCulture), encoded);
+          events.SetBinary(issuer, serialNumber, StringUtil.BytesToHex(subjectKeyId).ToUpper(System.Globalization.CultureInfo.InvariantCulture), encoded);
         }
         if (certificate == null)
         {
@@ -1079,7 +1079,7 @@ namespace PdfSigning
           throw new SmimeCryptoException(10201, "Could not find a certificate matching the signature. The expected certificate's serial number is: " + serialNumber + ".");
         }
         SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched Issuer      : " + CertificateBuilder.NormalizeDistinguishedName(issuer));
-        SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched SerialNumber: " + StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content));
+        SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched SerialNumber: " + StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content));
         bool collect = false;
         for (int k = 0; k < this._messageCerts.Count; k++)
         {
@@ -1112,7 +1112,7 @@ namespace PdfSigning
             throw new PdfException(280, errors[0]);
           }
         }
-        string hashName = AlgorithmNameNormalizer._VOF(digestAlgorithm.algorithmId._KoE);
+        string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId._KoE);
         if (hashName.Equals("md5"))
         {
           options.subject = "md5";
@@ -1148,7 +1148,7 @@ namespace PdfSigning
           options.data = sha224Hash;
         }
         byte[] computedHash = StringUtil._ecb(options.data);
-        SignedDataVerifier.Log(this._logger, 2, "VERIFY", "Computed hash: " + StringUtil._GhE(computedHash));
+        SignedDataVerifier.Log(this._logger, 2, "VERIFY", "Computed hash: " + StringUtil.BytesToHex(computedHash));
         byte[] signedHash = null;
         if (!signerInfo.SignedAttributesTag.IsEncoded)
         {
@@ -1160,12 +1160,12 @@ namespace PdfSigning
           attributes[0] = 49;
           signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId._KoE);
           bool digestFound = false;
-          for (int m = 0; m < signerInfo.SignedAttributesTag._WFG(); m++)
+          for (int m = 0; m < signerInfo.SignedAttributesTag.ChildCount(); m++)
           {
             if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
             {
               AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-              if (digestValues._WFG() != 1)
+              if (digestValues.ChildCount() != 1)
               {
                 throw new SmimeCryptoException(10196, "Could not find Message Digest in authenticatedAttributes.");
               }
@@ -1181,7 +1181,7 @@ namespace PdfSigning
             else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
             {
               AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-              if (capabilityValues._WFG() >= 1)
+              if (capabilityValues.ChildCount() >= 1)
               {
                 Asn1Element2 capabilityValue = capabilityValues.GetChild(0);
                 options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
@@ -1190,7 +1190,7 @@ namespace PdfSigning
             else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
             {
               AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-              if (timeValues._WFG() >= 1)
+              if (timeValues.ChildCount() >= 1)
               {
                 Asn1Element2 timeValue = timeValues.GetChild(0);
                 Asn1Time2 time = new Asn1Time2();
@@ -1203,9 +1203,9 @@ namespace PdfSigning
                 {
                   if (events != null)
                   {
-                    events.SetStatus(10192, ex._rgg());
+                    events.SetStatus(10192, ex.GetErrorMessage());
                   }
-                  SignedDataVerifier.Log(this._logger, 1, "VERIFY", ex._rgg());
+                  SignedDataVerifier.Log(this._logger, 1, "VERIFY", ex.GetErrorMessage());
                 }
               }
             }
@@ -1235,7 +1235,7 @@ namespace PdfSigning
         if (ex2 is PdfException)
         {
           PdfException x = (PdfException)ex2;
-          throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+          throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
         }
         throw new SmimeCryptoException(ex2, 10196, PdfException.GetMessage(ex2));
       }
@@ -1253,7 +1253,7 @@ namespace PdfSigning
             {
                 throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
             }
-            options.reason = AlgorithmNameNormalizer._QeF(signerInfo.SignatureAlgorithm.algorithmId._KoE);
+            options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId._KoE);
             bool isPss = signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.10");
             int saltLength = -1;
             if (isPss)
@@ -1268,9 +1268,9 @@ namespace PdfSigning
             {
                 throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId._KoE);
             }
-            string serialNumber = StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+            string serialNumber = StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
             byte[] signature = signerInfo.Signature.Content;
-            string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial._nQh.NameEntries);
+            string issuer = CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial.IssuerName.NameEntries);
             byte[] subjectKeyId = signerInfo.SubjectKeyIdentifier.Content;
             PdfException[] error = new PdfException[1];
             SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Attempting to find a matching certificate in SignerCerts. SignerCerts count: " + this._signerCerts.Count.ToString());
@@ -1283,7 +1283,7 @@ namespace PdfSigning
             if (events != null)
             {
                 byte[] encoded = StringUtil._fo((certificate != null) ? certificate.GetEncodedData() : SecurityProviderBase.EmptyBytes);
-                events.SetBinary(issuer, serialNumber, StringUtil._GhE(subjectKeyId).ToUpper(System.Globalization.CultureInfo.InvariantCulture), encoded);
+                events.SetBinary(issuer, serialNumber, StringUtil.BytesToHex(subjectKeyId).ToUpper(System.Globalization.CultureInfo.InvariantCulture), encoded);
             }
             if (certificate == null)
             {
@@ -1307,7 +1307,7 @@ namespace PdfSigning
                 throw new SmimeCryptoException(10201, "Could not find a certificate matching the signature. The expected certificate's serial number is: " + serialNumber + ".");
             }
             SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched Issuer      : " + CertificateBuilder.NormalizeDistinguishedName(issuer));
-            SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched SerialNumber: " + StringUtil._GhE(signerInfo.IssuerAndSerial._F1.Content));
+            SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Matched SerialNumber: " + StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content));
             bool collect = false;
             for (int k = 0; k < this._messageCerts.Count; k++)
             {
@@ -1340,7 +1340,7 @@ namespace PdfSigning
                     throw new PdfException(280, errors[0]);
                 }
             }
-            string hashName = AlgorithmNameNormalizer._VOF(digestAlgorithm.algorithmId._KoE);
+            string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId._KoE);
             if (hashName.Equals("md5"))
             {
                 options.subject = "md5";
@@ -1376,7 +1376,7 @@ namespace PdfSigning
                 options.data = sha224Hash;
             }
             byte[] computedHash = StringUtil._ecb(options.data);
-            SignedDataVerifier.Log(this._logger, 2, "VERIFY", "Computed hash: " + StringUtil._GhE(computedHash));
+            SignedDataVerifier.Log(this._logger, 2, "VERIFY", "Computed hash: " + StringUtil.BytesToHex(computedHash));
             byte[] signedHash = null;
             if (!signerInfo.SignedAttributesTag.IsEncoded)
             {
@@ -1388,12 +1388,12 @@ namespace PdfSigning
                 attributes[0] = 49;
                 signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId._KoE);
                 bool digestFound = false;
-                for (int m = 0; m < signerInfo.SignedAttributesTag._WFG(); m++)
+                for (int m = 0; m < signerInfo.SignedAttributesTag.ChildCount(); m++)
                 {
                     if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
                     {
                         AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-                        if (digestValues._WFG() != 1)
+                        if (digestValues.ChildCount() != 1)
                         {
                             throw new SmimeCryptoException(10196, "Could not find Message Digest in authenticatedAttributes.");
                         }
@@ -1409,7 +1409,7 @@ namespace PdfSigning
                     else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
                     {
                         AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-                        if (capabilityValues._WFG() >= 1)
+                        if (capabilityValues.ChildCount() >= 1)
                         {
                             Asn1Element2 capabilityValue = capabilityValues.GetChild(0);
                             options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
@@ -1418,7 +1418,7 @@ namespace PdfSigning
                     else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
                     {
                         AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
-                        if (timeValues._WFG() >= 1)
+                        if (timeValues.ChildCount() >= 1)
                         {
                             Asn1Element2 timeValue = timeValues.GetChild(0);
                             Asn1Time2 time = new Asn1Time2();
@@ -1431,9 +1431,9 @@ namespace PdfSigning
                             {
                                 if (events != null)
                                 {
-                                    events.SetStatus(10192, ex._rgg());
+                                    events.SetStatus(10192, ex.GetErrorMessage());
                                 }
-                                SignedDataVerifier.Log(this._logger, 1, "VERIFY", ex._rgg());
+                                SignedDataVerifier.Log(this._logger, 1, "VERIFY", ex.GetErrorMessage());
                             }
                         }
                     }
@@ -1463,7 +1463,7 @@ namespace PdfSigning
             if (ex2 is PdfException)
             {
                 PdfException x = (PdfException)ex2;
-                throw new SmimeCryptoException(x, x._pgd(), x._rgg());
+                throw new SmimeCryptoException(x, x.GetCode(), x.GetErrorMessage());
             }
             throw new SmimeCryptoException(ex2, 10196, PdfException.GetMessage(ex2));
         }
@@ -1472,7 +1472,7 @@ namespace PdfSigning
     private App.Core.ObjectList ExtractCertificates(SignedDataContent2 signedData)
     {
       App.Core.ObjectList certificates = new App.Core.ObjectList();
-      for (int i = 0; i < signedData.CertificateSetTag._WFG(); i++)
+      for (int i = 0; i < signedData.CertificateSetTag.ChildCount(); i++)
       {
         CertificateChoice3 choice = (CertificateChoice3)signedData.CertificateSetTag.GetChild(i);
         if (choice.SequenceOption != null)
@@ -1481,7 +1481,7 @@ namespace PdfSigning
         }
         else if (choice.CertificateInfoOption != null)
         {
-          certificates.Add(new Certificate2(choice.CertificateInfoOption.Version._dDE.GetEncodedBytes()));
+          certificates.Add(new Certificate2(choice.CertificateInfoOption.Version.InnerCertificate.GetEncodedBytes()));
         }
         else if (this._events != null)
         {
@@ -1604,7 +1604,7 @@ namespace PdfSigning
             this.UpdateDigests(combined, 0, combined.Length);
             if (this._logger != null && this._logger.GetPosition() >= 3)
             {
-                SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Encapsulated content : " + StringUtil._GhE(combined));
+                SignedDataVerifier.Log(this._logger, 3, "VERIFY", "Encapsulated content : " + StringUtil.BytesToHex(combined));
             }
             await this._output.AppendAsync(combined, 0, combined.Length, false);
             this._pendingCount = 0;
@@ -1674,7 +1674,7 @@ namespace PdfSigning
 
     private static byte[] HashAttributes(byte[] data, string algorithmOid)
     {
-      return CryptoEngine.ComputeHash(AlgorithmNameNormalizer._prF(algorithmOid), data);
+      return CryptoEngine.ComputeHash(AlgorithmNameNormalizer.HashNameFromOid(algorithmOid), data);
     }
 
     private static byte[] DecodeSignature(byte[] data)
@@ -1760,8 +1760,8 @@ namespace PdfSigning
       }
       ByteBuffer buffer = new ByteBuffer();
       buffer._TLg(data);
-      buffer._1wG(SecurityProviderBase.LineFeedBytes, SecurityProviderBase.CrLfBytes);
-      buffer._1wG(new byte[] { 13, 13, 10 }, SecurityProviderBase.CrLfBytes);
+      buffer.Replace(SecurityProviderBase.LineFeedBytes, SecurityProviderBase.CrLfBytes);
+      buffer.Replace(new byte[] { 13, 13, 10 }, SecurityProviderBase.CrLfBytes);
       return buffer._SxF();
     }
 

@@ -597,7 +597,7 @@ namespace PdfSigning
             {
                 if (config.IsBareKey())
                 {
-                    return StringUtil._GhE(algorithmParameter);
+                    return StringUtil.BytesToHex(algorithmParameter);
                 }
                 else
                 {
@@ -610,7 +610,7 @@ namespace PdfSigning
             {
                 if (config.IsBareKey())
                 {
-                    return StringUtil._GhE(keyId);
+                    return StringUtil.BytesToHex(keyId);
                 }
                 else
                 {

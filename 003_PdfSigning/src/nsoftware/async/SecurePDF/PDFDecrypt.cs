@@ -387,8 +387,8 @@ namespace nsoftware.@async.SecurePDF{
 		private void ReportEventError(PdfException ce) {
 			if (OnError != null) {
 				PDFDecryptErrorEventArgs e = new PDFDecryptErrorEventArgs();
-				e._ErrorCode = ce._pgd();
-				e._Description = ce._rgg();
+				e._ErrorCode = ce.GetCode();
+				e._Description = ce.GetErrorMessage();
 				OnError(this, e);
 				}
 			}

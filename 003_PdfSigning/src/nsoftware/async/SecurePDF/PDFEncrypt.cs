@@ -923,8 +923,8 @@ namespace nsoftware.async.SecurePDF
  		private void ReportEventError(PdfSigning.PdfException ce) {
  			if (OnError != null) {
 				PDFEncryptErrorEventArgs e = new PDFEncryptErrorEventArgs();
-				e._ErrorCode = ce._pgd();
-				e._Description = ce._rgg();
+				e._ErrorCode = ce.GetCode();
+				e._Description = ce.GetErrorMessage();
 				OnError(this, e);
 			}
 		}

@@ -47,9 +47,9 @@ namespace nsoftware.@async.SecurePDF
 
 		public SecurePDFException(int code, String msg, String ctl) : this(msg, null, ctl) { this.code = code; }
 
-		internal SecurePDFException(PdfException e) : this(e._rgg(), e, "") {}
+		internal SecurePDFException(PdfException e) : this(e.GetErrorMessage(), e, "") {}
 
-		internal SecurePDFException(PdfException e, String ctl) : this(e._rgg(), e, ctl) {}
+		internal SecurePDFException(PdfException e, String ctl) : this(e.GetErrorMessage(), e, ctl) {}
 
 		public SecurePDFException(String msg, Exception e) : this(msg, e, "") {}
 
@@ -59,7 +59,7 @@ namespace nsoftware.@async.SecurePDF
 		/// </summary>
 		public SecurePDFException(String msg, Exception e, String ctl) : base(msg, GetOriginalException(e)) {
 			if (e != null && e is PdfException) 
-				code = ((PdfException)e)._pgd();
+				code = ((PdfException)e).GetCode();
 			this.Source = ctl;
 		}
 
