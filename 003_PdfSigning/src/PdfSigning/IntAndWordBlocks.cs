@@ -161,7 +161,7 @@ namespace PdfSigning {
     }
 
     /// <summary>
-    /// Parameters for _Ovg and _HKf. Rounds and TailBits also pick which recoded word gets the
+    /// Parameters for ReduceBelowModulus and SubtractMaskedWords. Rounds and TailBits also pick which recoded word gets the
     /// extra high bit.
     /// </summary>
     internal class KeyParams {
@@ -234,9 +234,9 @@ namespace PdfSigning {
             if (!_initialized) {
                 lock (_initLock) {
                     if (!_initialized) {
-                        WordOps._SoB(_seedPair);
-                        WordOps._tcF(ref _seedQuint, _seedPair);
-                        WordOps._xJh(ref _seedSet, _seedQuint);
+                        WordOps.SetBasePointChecked(_seedPair);
+                        WordOps.BlockFiveFromAffine(ref _seedQuint, _seedPair);
+                        WordOps.MapToTwist(ref _seedSet, _seedQuint);
                         _initialized = true;
                     }
                 }
@@ -273,7 +273,7 @@ namespace PdfSigning {
         
         /// <summary>
         /// Returns the existing table if one is already present. Otherwise entry 0 is the seed
-        /// quint, and each later entry is the previous one after one more _q6E call, for 448
+        /// quint, and each later entry is the previous one after one more DoubleBlockFive call, for 448
         /// entries in all.
         /// </summary>
         public static WordQuint[] BuildWordTable() {
@@ -282,17 +282,17 @@ namespace PdfSigning {
             }
             int i;
             WordQuint current = new WordQuint();
-            WordOps._IWE(ref current, _seedQuint);
+            WordOps.CopyBlockFive(ref current, _seedQuint);
             WordQuint[] table = new WordQuint[448];
             i = 0;
             for (; i < table.Length; i++) {
                 table[i] = new WordQuint();
             }
-            WordOps._IWE(ref table[0], current);
+            WordOps.CopyBlockFive(ref table[0], current);
             i = 1;
             for (; i <= table.Length - 1; i++) {
-                WordOps._q6E(current);
-                WordOps._IWE(ref table[i], current);
+                WordOps.DoubleBlockFive(current);
+                WordOps.CopyBlockFive(ref table[i], current);
             }
             return table;
         }
@@ -315,7 +315,7 @@ namespace PdfSigning {
             if (ActiveParams == null) {
                 InitActiveParams();
             }
-            WordOps._e4B(ref point, _seedSet);
+            WordOps.CopyGroup(ref point, _seedSet);
             WordTripleHolder[] steps = new WordTripleHolder[teeth - 1];
             i = 0;
             for (; i < steps.Length; i++) {
@@ -351,19 +351,19 @@ namespace PdfSigning {
             // This adds 1 << (bits % 32) to the top word in 64-bit arithmetic, then truncates.
             // With 448 bits the shift is 0, so 0xFFFFFFFF + 1 wraps the top word to 0.
             scalar[wordCount - 1] = (uint)((scalar[wordCount - 1] & 4294967295ul) + ((uint)(1 << rows * teeth * spacing % 32) & 4294967295ul));
-            WordOps._Ovg(ref scalar, wordCount, 0u, ActiveParams);
+            WordOps.ReduceBelowModulus(ref scalar, wordCount, 0u, ActiveParams);
             // Exactly one of the two offsets is 0 and the other is 14, chosen by the low bit of
             // scalar[0]. The 28-word recoded buffer always receives the copied scalar in one half
-            // and the _HKf output in the other.
+            // and the SubtractMaskedWords output in the other.
             firstOffset = 14 * ((int)scalar[0] & 1);
             secondOffset = 14 * (~(int)scalar[0] & 1);
             i = 0;
             for (; i <= 13; i++) {
                 recoded[firstOffset + i] = scalar[i];
             }
-            WordOps._HKf(ref recoded, secondOffset, scalar, 14, ActiveParams.KeyWords, ActiveParams.KeyWordCount, -1);
+            WordOps.SubtractMaskedWords(ref recoded, secondOffset, scalar, 14, ActiveParams.KeyWords, ActiveParams.KeyWordCount, -1);
             if (ActiveParams.TailBits > 0u) {
-                // This is the last word of the _HKf half: offset + 13 with the active parameters.
+                // This is the last word of the SubtractMaskedWords half: offset + 13 with the active parameters.
                 // It gets 1 << 30 added, and the cast back to uint keeps only the low 32 bits.
                 i = secondOffset + ActiveParams.Rounds - 1;
                 recoded[i] = (uint)((long)(recoded[i] & 4294967295ul) + (1 << (int)ActiveParams.TailBits & 4294967295L));
@@ -376,26 +376,26 @@ namespace PdfSigning {
                 j = 0;
                 for (; j <= teeth - 1; j++) {
                     if (j > 0) {
-                        WordOps._ZW(ref temp, point);
-                        WordOps._nlF(ref sum, temp);
+                        WordOps.ToProjectiveNiels(ref temp, point);
+                        WordOps.AddProjectiveNiels(ref sum, temp);
                     }
                     else {
-                        WordOps._e4B(ref sum, point);
+                        WordOps.CopyGroup(ref sum, point);
                     }
                     // The last tooth of the last row needs no further point updates. Breaking here
-                    // skips the _vDh calls that would follow, and steps is already complete from
+                    // skips the DoubleGroup calls that would follow, and steps is already complete from
                     // the earlier rows.
                     if (j == teeth - 1 && i == rows - 1) {
                         break;
                     }
-                    WordOps._vDh(point);
+                    WordOps.DoubleGroup(point);
                     if (j < teeth - 1) {
-                        WordOps._ZW(ref steps[j], point);
+                        WordOps.ToProjectiveNiels(ref steps[j], point);
                     }
                     k = 0;
-                    // Together with the _vDh call above, point gets spacing _vDh calls per tooth.
+                    // Together with the DoubleGroup call above, point gets spacing DoubleGroup calls per tooth.
                     for (; k <= spacing - 2; k++) {
-                        WordOps._vDh(point);
+                        WordOps.DoubleGroup(point);
                     }
                 }
                 j = 0;
@@ -407,9 +407,9 @@ namespace PdfSigning {
                     // gray, so the eight entries of a row land in that row's own slots, in
                     // reversed Gray order.
                     index = (i + 1 << teeth - 1) - 1 ^ gray;
-                    WordOps._ZW(ref temp, sum);
-                    WordOps._SWh(ref result[index], temp.TripleWords);
-                    WordOps._Jpf(ref denominators[index], temp.Words);
+                    WordOps.ToProjectiveNiels(ref temp, sum);
+                    WordOps.CopyTrio(ref result[index], temp.TripleWords);
+                    WordOps.CopyElement(ref denominators[index], temp.Words);
                     // The break comes after storing, so all 1 << (teeth - 1) entries of the row
                     // are written before leaving.
                     if (j >= (1 << teeth - 1) - 1) {
@@ -427,33 +427,33 @@ namespace PdfSigning {
                     // Whether bit k is set in the current Gray code picks between the two update
                     // calls for steps[k].
                     if ((gray & 1 << k) > 0) {
-                        WordOps._nlF(ref sum, steps[k]);
+                        WordOps.AddProjectiveNiels(ref sum, steps[k]);
                     }
                     else {
-                        WordOps._HJE(ref sum, steps[k]);
+                        WordOps.SubtractProjectiveNiels(ref sum, steps[k]);
                     }
                     j++;
                 }
             }
-            // All 64 denominators go to one batched _0I call rather than being handled entry by
+            // All 64 denominators go to one batched BatchInvert call rather than being handled entry by
             // entry. The loop below then applies each entry's own result to all three of its word
             // blocks.
-            WordOps._0I(ref inverses, denominators, rows << teeth - 1);
+            WordOps.BatchInvert(ref inverses, denominators, rows << teeth - 1);
             i = 0;
             for (; i <= (rows << teeth - 1) - 1; i++) {
-                WordOps._Cnb(ref scratch, result[i].FirstWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].FirstWords, scratch);
-                WordOps._Cnb(ref scratch, result[i].SecondWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].SecondWords, scratch);
-                WordOps._Cnb(ref scratch, result[i].ThirdWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].ThirdWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].FirstWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].FirstWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].SecondWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].SecondWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].ThirdWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].ThirdWords, scratch);
             }
-            // A nonzero result from _rDe on the first inverse aborts the build with an exception
+            // A nonzero result from IsZeroMask on the first inverse aborts the build with an exception
             // instead of returning the table.
-            if (WordOps._rDe(inverses[0]) != 0) {
+            if (WordOps.IsZeroMask(inverses[0]) != 0) {
                 throw new CryptographicException("Should not happen.");
             }
             return result;
@@ -495,16 +495,16 @@ namespace PdfSigning {
         }
         
         /// <summary>
-        /// Same seeding order as LookupTables, but it starts from _HHB instead of _SoB, so the two
+        /// Same seeding order as LookupTables, but it starts from SetSpecialPointChecked instead of SetBasePointChecked, so the two
         /// classes hold separate seed points.
         /// </summary>
         public static void EnsureSeedLoaded() {
             if (!_seeded) {
                 lock (_seedLock) {
                     if (!_seeded) {
-                        WordOps._HHB(_seedPair);
-                        WordOps._tcF(ref _seedQuint, _seedPair);
-                        WordOps._xJh(ref _seedSet, _seedQuint);
+                        WordOps.SetSpecialPointChecked(_seedPair);
+                        WordOps.BlockFiveFromAffine(ref _seedQuint, _seedPair);
+                        WordOps.MapToTwist(ref _seedSet, _seedQuint);
                         _seeded = true;
                     }
                 }
@@ -526,7 +526,7 @@ namespace PdfSigning {
         }
         
         /// <summary>
-        /// Entry 0 comes from the seed point. With bits above 0, step is taken after one _vDh, and
+        /// Entry 0 comes from the seed point. With bits above 0, step is taken after one DoubleGroup, and
         /// entry 1 and later entries each add one more update from step. With bits 0 only entry 0
         /// is filled.
         /// </summary>
@@ -543,41 +543,41 @@ namespace PdfSigning {
             }
             WordBlock[] denominators = new WordBlock[1 << bits];
             WordBlock[] inverses = new WordBlock[1 << bits];
-            WordOps._e4B(ref point, _seedSet);
-            WordOps._ZW(ref temp, point);
-            WordOps._Jpf(ref denominators[0], temp.Words);
-            WordOps._SWh(ref result[0], temp.TripleWords);
+            WordOps.CopyGroup(ref point, _seedSet);
+            WordOps.ToProjectiveNiels(ref temp, point);
+            WordOps.CopyElement(ref denominators[0], temp.Words);
+            WordOps.CopyTrio(ref result[0], temp.TripleWords);
             if (bits > 0) {
-                WordOps._vDh(point);
-                WordOps._ZW(ref step, point);
-                WordOps._nlF(ref point, temp);
-                WordOps._ZW(ref temp, point);
-                WordOps._Jpf(ref denominators[1], temp.Words);
-                WordOps._SWh(ref result[1], temp.TripleWords);
+                WordOps.DoubleGroup(point);
+                WordOps.ToProjectiveNiels(ref step, point);
+                WordOps.AddProjectiveNiels(ref point, temp);
+                WordOps.ToProjectiveNiels(ref temp, point);
+                WordOps.CopyElement(ref denominators[1], temp.Words);
+                WordOps.CopyTrio(ref result[1], temp.TripleWords);
                 i = 2;
                 // The bound is (1 << bits) - 1, so every entry of the table is filled. That is 31
                 // for bits 5.
                 for (; i <= (1 << bits) - 1; i++) {
-                    WordOps._nlF(ref point, step);
-                    WordOps._ZW(ref temp, point);
-                    WordOps._Jpf(ref denominators[i], temp.Words);
-                    WordOps._SWh(ref result[i], temp.TripleWords);
+                    WordOps.AddProjectiveNiels(ref point, step);
+                    WordOps.ToProjectiveNiels(ref temp, point);
+                    WordOps.CopyElement(ref denominators[i], temp.Words);
+                    WordOps.CopyTrio(ref result[i], temp.TripleWords);
                 }
             }
             // One batched call handles all 1 << bits denominators, and each inverse is then
             // applied to all three word blocks of its entry.
-            WordOps._0I(ref inverses, denominators, 1 << bits);
+            WordOps.BatchInvert(ref inverses, denominators, 1 << bits);
             i = 0;
             for (; i <= (1 << bits) - 1; i++) {
-                WordOps._Cnb(ref scratch, result[i].FirstWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].FirstWords, scratch);
-                WordOps._Cnb(ref scratch, result[i].SecondWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].SecondWords, scratch);
-                WordOps._Cnb(ref scratch, result[i].ThirdWords, inverses[i]);
-                WordOps._jaC(ref scratch);
-                WordOps._Jpf(ref result[i].ThirdWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].FirstWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].FirstWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].SecondWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].SecondWords, scratch);
+                WordOps.MultiplyElements(ref scratch, result[i].ThirdWords, inverses[i]);
+                WordOps.Canonicalize(ref scratch);
+                WordOps.CopyElement(ref result[i].ThirdWords, scratch);
             }
             return result;
         }
