@@ -87,7 +87,7 @@ namespace PdfSigning
         private void ComputeTweak()
         {
             sectorBlock = 0;
-            StringUtil._H8F(sectorNumber, tweak, 0, BlockLength);
+            StringUtil.WriteInt64(sectorNumber, tweak, 0, BlockLength);
             AesCipher._PND(tweak, tweakKeys, rounds);
         }
 

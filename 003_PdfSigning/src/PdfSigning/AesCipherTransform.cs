@@ -64,7 +64,7 @@ namespace PdfSigning
                 CoreUtilities.CopyBytes(iv, 0, _iv, 0, iv.Length);
             }
 
-            status = BCryptNative2._eeC(out _algorithmHandle, "AES", null, 0);
+            status = BCryptNative2.OpenAlgorithmProvider(out _algorithmHandle, "AES", null, 0);
             if (status != 0)
                 throw new PdfException(1003, "Cannot open AES algorithm provider.");
 
@@ -75,7 +75,7 @@ namespace PdfSigning
             }
             else if (mode == System.Security.Cryptography.CipherMode.ECB)
             {
-                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2._baE);
+                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
             }
             else if (mode == System.Security.Cryptography.CipherMode.CFB)
             {
@@ -85,12 +85,12 @@ namespace PdfSigning
             {
                 // Counter mode opens the provider in ECB mode because the counter and XOR are
                 // handled in ProcessCtr.
-                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2._baE);
+                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
             }
             else
                 throw new PdfException(1001, "Invalid cipher mode.");
 
-            BCryptNative2._hWA(_algorithmHandle, BCryptNative2._PYf, chainingMode);
+            BCryptNative2.SetProperty(_algorithmHandle, BCryptNative2.ChainingModeProperty, chainingMode);
 
             int keyObjectLength;
             byte[] keyBlob;
@@ -104,7 +104,7 @@ namespace PdfSigning
 
                 byte[] blockLengthBytes = BitConverter.GetBytes(_blockSize);
 
-                status = BCryptNative2._hHF(_algorithmHandle, BCryptNative2._VzB, blockLengthBytes, 0);
+                status = BCryptNative2._hHF(_algorithmHandle, BCryptNative2.MessageBlockLengthProperty, blockLengthBytes, 0);
                 // A not-supported status is tolerated except at 128 bits. In that case the call
                 // continues without raising an error.
                 if (status == StatusNotSupported)
@@ -120,7 +120,7 @@ namespace PdfSigning
 
             // Releases any key from an earlier Initialize before new key memory is allocated.
             ReleaseHandles();
-            keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2._C1E), 0);
+            keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2.ObjectLengthProperty), 0);
 
             // The key object buffer is unmanaged memory owned by this instance. Its size is asked
             // from the provider for this algorithm handle.
@@ -128,15 +128,15 @@ namespace PdfSigning
             // Key blob layout: header bytes, a 4-byte version with 1 in its low byte, a 4-byte key
             // length, then the key. For example, a 32-byte key gives a blob 40 bytes longer than
             // the header.
-            keyBlob = new byte[BCryptNative2._Eqb.Length + 4 + 4 + key.Length];
+            keyBlob = new byte[BCryptNative2.KeyDataBlobMagic.Length + 4 + 4 + key.Length];
             offset = 0;
-            CoreUtilities.CopyBytes(BCryptNative2._Eqb, 0, keyBlob, offset, BCryptNative2._Eqb.Length);
-            offset += BCryptNative2._Eqb.Length;
+            CoreUtilities.CopyBytes(BCryptNative2.KeyDataBlobMagic, 0, keyBlob, offset, BCryptNative2.KeyDataBlobMagic.Length);
+            offset += BCryptNative2.KeyDataBlobMagic.Length;
             keyBlob[offset] = 1; offset += 4;
             CoreUtilities.CopyBytes(BitConverter.GetBytes(key.Length), 0, keyBlob, offset, 4); offset += 4;
             CoreUtilities.CopyBytes(key, 0, keyBlob, offset, key.Length);
 
-            status = (int)BCryptNative2._eBg(_algorithmHandle, nint.Zero, BCryptNative2._1RH, out _keyHandle, _keyObject, keyObjectLength, keyBlob, keyBlob.Length, 0);
+            status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _keyHandle, _keyObject, keyObjectLength, keyBlob, keyBlob.Length, 0);
             if (status != 0)
                 throw new PdfException(1004, "Cannot import key. Error code: " + status);
 
@@ -157,15 +157,15 @@ namespace PdfSigning
             // every instance.
             if (_useCngXts)
             {
-                if (BCryptNative2._eeC(out _algorithmHandle, "XTS-AES", null, 0) != 0)
+                if (BCryptNative2.OpenAlgorithmProvider(out _algorithmHandle, "XTS-AES", null, 0) != 0)
                     throw new PdfException(1003, "Cannot open XTS-AES algorithm provider.");
 
-                if (BCryptNative2._Tpc(_algorithmHandle, out _keyHandle, null, 0, key, key.Length, 0) != 0)
+                if (BCryptNative2.GenerateSymmetricKey(_algorithmHandle, out _keyHandle, null, 0, key, key.Length, 0) != 0)
                     throw new PdfException(1004, "Failed to generate symmetric key.");
 
                 byte[] blockLengthBytes = BitConverter.GetBytes(messageBlockLength);
 
-                if (BCryptNative2._C3F(_keyHandle, BCryptNative2._VzB, blockLengthBytes, blockLengthBytes.Length, 0) != 0)
+                if (BCryptNative2.SetKeyProperty(_keyHandle, BCryptNative2.MessageBlockLengthProperty, blockLengthBytes, blockLengthBytes.Length, 0) != 0)
                     throw new PdfException(1005, "Failed to set MessageBlockLength property.");
             }
             else
@@ -173,38 +173,38 @@ namespace PdfSigning
                 // Without the provider's XTS support, the key is split in half. The first half
                 // encrypts the data and the second half encrypts tweaks. For example, a 64-byte
                 // key gives two 32-byte AES keys.
-                byte[] dataKey = StringUtil._gIh(key, 0, key.Length / 2);
-                byte[] tweakKey = StringUtil._gIh(key, key.Length / 2, key.Length / 2);
-                int status = BCryptNative2._eeC(out _algorithmHandle, "AES", null, 0);
+                byte[] dataKey = StringUtil.CopyRange(key, 0, key.Length / 2);
+                byte[] tweakKey = StringUtil.CopyRange(key, key.Length / 2, key.Length / 2);
+                int status = BCryptNative2.OpenAlgorithmProvider(out _algorithmHandle, "AES", null, 0);
 
                 if (status != 0)
                     throw new PdfException(1003, "Cannot open AES algorithm provider.");
 
                 // ECB is used because the XTS chaining is done in managed code.
-                BCryptNative2._hWA(_algorithmHandle, BCryptNative2._PYf, System.Text.Encoding.Unicode.GetBytes(BCryptNative2._baE));
+                BCryptNative2.SetProperty(_algorithmHandle, BCryptNative2.ChainingModeProperty, System.Text.Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb));
 
-                int keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2._C1E), 0);
+                int keyObjectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(_algorithmHandle, BCryptNative2.ObjectLengthProperty), 0);
 
                 _keyObject = System.Runtime.InteropServices.Marshal.AllocHGlobal(keyObjectLength);
                 ByteBuffer dataKeyBlob = new ByteBuffer();
-                dataKeyBlob._wiG(BCryptNative2._Eqb);
+                dataKeyBlob._wiG(BCryptNative2.KeyDataBlobMagic);
                 dataKeyBlob._wiG(new byte[] { 1, 0, 0, 0 });
                 dataKeyBlob._VQA(BitConverter.GetBytes(dataKey.Length), 0, 4);
                 dataKeyBlob._VQA(dataKey, 0, dataKey.Length);
 
-                status = (int)BCryptNative2._eBg(_algorithmHandle, nint.Zero, BCryptNative2._1RH, out _keyHandle, _keyObject, keyObjectLength, dataKeyBlob._SxF(), dataKeyBlob._PBD(), 0);
+                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _keyHandle, _keyObject, keyObjectLength, dataKeyBlob._SxF(), dataKeyBlob._PBD(), 0);
 
                 if (status != 0)
                     throw new PdfException(1004, "Cannot import key. Error code: " + status);
 
                 _tweakKeyObject = System.Runtime.InteropServices.Marshal.AllocHGlobal(keyObjectLength);
                 ByteBuffer tweakKeyBlob = new ByteBuffer();
-                tweakKeyBlob._wiG(BCryptNative2._Eqb);
+                tweakKeyBlob._wiG(BCryptNative2.KeyDataBlobMagic);
                 tweakKeyBlob._wiG(new byte[] { 1, 0, 0, 0 });
                 tweakKeyBlob._VQA(BitConverter.GetBytes(tweakKey.Length), 0, 4);
                 tweakKeyBlob._VQA(tweakKey, 0, tweakKey.Length);
 
-                status = (int)BCryptNative2._eBg(_algorithmHandle, nint.Zero, BCryptNative2._1RH, out _tweakKeyHandle, _tweakKeyObject, keyObjectLength, tweakKeyBlob._SxF(), tweakKeyBlob._PBD(), 0);
+                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _tweakKeyHandle, _tweakKeyObject, keyObjectLength, tweakKeyBlob._SxF(), tweakKeyBlob._PBD(), 0);
 
                 if (status != 0)
                     throw new PdfException(1004, "Cannot import key. Error code: " + status);
@@ -290,7 +290,7 @@ namespace PdfSigning
                         outputChunk = new byte[chunkLength];
                     }
 
-                    status = BCryptNative2._S1B(_keyHandle, inputChunk, chunkLength, nint.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, inputChunk, chunkLength, nint.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
 
@@ -313,7 +313,7 @@ namespace PdfSigning
                     written = ProcessCtr(inputChunk, 0, inputChunk.Length, inputChunk, 0);
                 else
                 {
-                    status = BCryptNative2._S1B(_keyHandle, inputChunk, inputChunk.Length, nint.Zero, _iv, _ivLength, inputChunk, inputChunk.Length, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, inputChunk, inputChunk.Length, nint.Zero, _iv, _ivLength, inputChunk, inputChunk.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                 }
@@ -368,7 +368,7 @@ namespace PdfSigning
                     {
                         outputChunk = new byte[chunkLength];
                     }
-                    status = BCryptNative2._9kB(_keyHandle, inputChunk, chunkLength, nint.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
+                    status = BCryptNative2.BCryptDecrypt(_keyHandle, inputChunk, chunkLength, nint.Zero, _iv, _ivLength, outputChunk, outputChunk.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Decrypt Error: " + status);
 
@@ -404,7 +404,7 @@ namespace PdfSigning
                 {
                     int written = 0;
                     Array.Copy(_iv, 0, _counterBlock, 0, AesBlockSize);
-                    int status = BCryptNative2._S1B(_keyHandle, _counterBlock, AesBlockSize, nint.Zero, null, 0, _counterBlock, AesBlockSize, out written, 0);
+                    int status = BCryptNative2.BCryptEncrypt(_keyHandle, _counterBlock, AesBlockSize, nint.Zero, null, 0, _counterBlock, AesBlockSize, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "ProcessCTR Error: " + status);
                 }
@@ -497,7 +497,7 @@ namespace PdfSigning
             if (_useCngXts)
             {
                 byte[] blockLengthBytes = BitConverter.GetBytes(messageBlockLength);
-                if (BCryptNative2._C3F(_keyHandle, BCryptNative2._VzB, blockLengthBytes, blockLengthBytes.Length, 0) != 0)
+                if (BCryptNative2.SetKeyProperty(_keyHandle, BCryptNative2.MessageBlockLengthProperty, blockLengthBytes, blockLengthBytes.Length, 0) != 0)
                     throw new PdfException(1005, "Failed to set MessageBlockLength property.");
             }
         }
@@ -532,9 +532,9 @@ namespace PdfSigning
             {
                 byte[] tweakBytes = BitConverter.GetBytes(dataUnitNumber);
                 if (encrypt)
-                    result = BCryptNative2._S1B(_keyHandle, source, count, nint.Zero, tweakBytes, tweakBytes.Length, target, count, out written, 0);
+                    result = BCryptNative2.BCryptEncrypt(_keyHandle, source, count, nint.Zero, tweakBytes, tweakBytes.Length, target, count, out written, 0);
                 else
-                    result = BCryptNative2._9kB(_keyHandle, source, count, nint.Zero, tweakBytes, tweakBytes.Length, target, count, out written, 0);
+                    result = BCryptNative2.BCryptDecrypt(_keyHandle, source, count, nint.Zero, tweakBytes, tweakBytes.Length, target, count, out written, 0);
 
                 if (result != 0)
                     throw new PdfException(1005, "Encrypt Error: " + result);
@@ -584,8 +584,8 @@ namespace PdfSigning
                     // The data unit number fills the first 8 bytes of the tweak block and the
                     // remaining 8 stay zero. The block is then encrypted with the separate tweak
                     // key.
-                    StringUtil._H8F(dataUnit++, tweak, 0, 8);
-                    status = BCryptNative2._S1B(_tweakKeyHandle, tweak, tweak.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
+                    StringUtil.WriteInt64(dataUnit++, tweak, 0, 8);
+                    status = BCryptNative2.BCryptEncrypt(_tweakKeyHandle, tweak, tweak.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                 }
@@ -634,11 +634,11 @@ namespace PdfSigning
             // applied outside the cipher.
             if (encrypt)
             {
-                status = BCryptNative2._S1B(_keyHandle, target, fullBlocks * AesBlockSize, nint.Zero, null, 0, target, fullBlocks * AesBlockSize, out written, 0);
+                status = BCryptNative2.BCryptEncrypt(_keyHandle, target, fullBlocks * AesBlockSize, nint.Zero, null, 0, target, fullBlocks * AesBlockSize, out written, 0);
             }
             else
             {
-                status = BCryptNative2._9kB(_keyHandle, target, fullBlocks * AesBlockSize, nint.Zero, null, 0, target, fullBlocks * AesBlockSize, out written, 0);
+                status = BCryptNative2.BCryptDecrypt(_keyHandle, target, fullBlocks * AesBlockSize, nint.Zero, null, 0, target, fullBlocks * AesBlockSize, out written, 0);
             }
 
             if (status != 0)
@@ -698,11 +698,11 @@ namespace PdfSigning
 
                 if (encrypt)
                 {
-                    status = BCryptNative2._S1B(_keyHandle, block, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, block, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                 }
                 else
                 {
-                    status = BCryptNative2._9kB(_keyHandle, block, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptDecrypt(_keyHandle, block, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                 }
 
                 if (status != 0)
@@ -745,11 +745,11 @@ namespace PdfSigning
 
                 if (encrypt)
                 {
-                    status = BCryptNative2._S1B(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, stolenBlock, AesBlockSize, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, stolenBlock, AesBlockSize, out written, 0);
                 }
                 else
                 {
-                    status = BCryptNative2._9kB(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, stolenBlock, AesBlockSize, out written, 0);
+                    status = BCryptNative2.BCryptDecrypt(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, stolenBlock, AesBlockSize, out written, 0);
                 }
 
                 if (status != 0)
@@ -784,7 +784,7 @@ namespace PdfSigning
             if (_useCngXts)
             {
                 byte[] tweakBytes = BitConverter.GetBytes(sectorNumber);
-                int status = BCryptNative2._S1B(_keyHandle, sector, sector.Length, nint.Zero, tweakBytes, tweakBytes.Length, sector, sector.Length, out written, 0);
+                int status = BCryptNative2.BCryptEncrypt(_keyHandle, sector, sector.Length, nint.Zero, tweakBytes, tweakBytes.Length, sector, sector.Length, out written, 0);
                 if (status != 0)
                     throw new PdfException(1005, "Encrypt Error: " + status);
             }
@@ -813,7 +813,7 @@ namespace PdfSigning
                         byte[] tweakInput = new byte[AesBlockSize];
                         byte[] unitBytes = StringUtil.IntToBytes(dataUnit++, 8);
                         Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
-                        status = BCryptNative2._S1B(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
+                        status = BCryptNative2.BCryptEncrypt(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
                         if (status != 0)
                             throw new PdfException(1005, "Encrypt Error: " + status);
                     }
@@ -841,11 +841,11 @@ namespace PdfSigning
                     sector[14 + offset] ^= tweaks[14 + offset];
                     sector[15 + offset] ^= tweaks[15 + offset];
                 }
-                fullData = StringUtil._gIh(sector, 0, fullBlocks * AesBlockSize);
+                fullData = StringUtil.CopyRange(sector, 0, fullBlocks * AesBlockSize);
 
                 // The output buffer is the whole sector, so the processed full blocks land in
                 // place at offset 0.
-                status = BCryptNative2._S1B(_keyHandle, fullData, fullData.Length, nint.Zero, null, 0, sector, sector.Length, out written, 0);
+                status = BCryptNative2.BCryptEncrypt(_keyHandle, fullData, fullData.Length, nint.Zero, null, 0, sector, sector.Length, out written, 0);
                 if (status != 0)
                     throw new PdfException(1005, "Encrypt Error: " + status);
 
@@ -877,7 +877,7 @@ namespace PdfSigning
                     {
                         sector[j + fullBlocks * AesBlockSize] ^= tweak[j];
                     }
-                    status = BCryptNative2._S1B(_keyHandle, StringUtil._gIh(sector, fullBlocks * AesBlockSize, AesBlockSize), AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, StringUtil.CopyRange(sector, fullBlocks * AesBlockSize, AesBlockSize), AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                     for (int j = 0; j < AesBlockSize; j++)
@@ -902,7 +902,7 @@ namespace PdfSigning
                     {
                         stolenBlock[j] ^= tweak[j];
                     }
-                    status = BCryptNative2._S1B(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptEncrypt(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                     for (int j = 0; j < AesBlockSize; j++)
@@ -920,7 +920,7 @@ namespace PdfSigning
             if (_useCngXts)
             {
                 byte[] tweakBytes = BitConverter.GetBytes(sectorNumber);
-                int status = BCryptNative2._9kB(_keyHandle, sector, sector.Length, nint.Zero, tweakBytes, tweakBytes.Length, sector, sector.Length, out written, 0);
+                int status = BCryptNative2.BCryptDecrypt(_keyHandle, sector, sector.Length, nint.Zero, tweakBytes, tweakBytes.Length, sector, sector.Length, out written, 0);
                 if (status != 0)
                     throw new PdfException(1005, "Decrypt Error: " + status);
             }
@@ -946,7 +946,7 @@ namespace PdfSigning
                         byte[] tweakInput = new byte[AesBlockSize];
                         byte[] unitBytes = StringUtil.IntToBytes(dataUnit++, 8);
                         Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
-                        status = BCryptNative2._S1B(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
+                        status = BCryptNative2.BCryptEncrypt(_tweakKeyHandle, tweakInput, tweakInput.Length, nint.Zero, null, 0, tweak, tweak.Length, out written, 0);
                         if (status != 0)
                             throw new PdfException(1005, "Encrypt Error: " + status);
                     }
@@ -976,9 +976,9 @@ namespace PdfSigning
                     sector[15 + offset] ^= tweaks[15 + offset];
                 }
 
-                fullData = StringUtil._gIh(sector, 0, fullBlocks * AesBlockSize);
+                fullData = StringUtil.CopyRange(sector, 0, fullBlocks * AesBlockSize);
 
-                status = BCryptNative2._9kB(_keyHandle, fullData, fullData.Length, nint.Zero, null, 0, sector, sector.Length, out written, 0);
+                status = BCryptNative2.BCryptDecrypt(_keyHandle, fullData, fullData.Length, nint.Zero, null, 0, sector, sector.Length, out written, 0);
                 if (status != 0)
                     throw new PdfException(1005, "Encrypt Error: " + status);
                 for (int i = 0; i < fullBlocks; i++)
@@ -1015,7 +1015,7 @@ namespace PdfSigning
                     {
                         sector[j + fullBlocks * AesBlockSize] ^= nextTweak[j];
                     }
-                    status = BCryptNative2._9kB(_keyHandle, StringUtil._gIh(sector, fullBlocks * AesBlockSize, AesBlockSize), AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptDecrypt(_keyHandle, StringUtil.CopyRange(sector, fullBlocks * AesBlockSize, AesBlockSize), AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                     for (int j = 0; j < AesBlockSize; j++)
@@ -1036,7 +1036,7 @@ namespace PdfSigning
                     {
                         stolenBlock[j] ^= tweak[j];
                     }
-                    status = BCryptNative2._9kB(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
+                    status = BCryptNative2.BCryptDecrypt(_keyHandle, stolenBlock, AesBlockSize, nint.Zero, null, 0, block, block.Length, out written, 0);
                     if (status != 0)
                         throw new PdfException(1005, "Encrypt Error: " + status);
                     for (int j = 0; j < AesBlockSize; j++)

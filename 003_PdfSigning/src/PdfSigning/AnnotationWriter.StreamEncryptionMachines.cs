@@ -520,7 +520,7 @@ internal partial class AnnotationWriter : DocumentBase
                             // is stored as its first 100 bytes.
                             if (encrypted.Length > streamData.Length)
                             {
-                                encrypted = StringUtil._gIh(encrypted, 0, streamData.Length);
+                                encrypted = StringUtil.CopyRange(encrypted, 0, streamData.Length);
                             }
                             if (AwaitShared(Document.SetStreamDataAsync(encrypted).GetAwaiter(), 12))
                             {

@@ -62,7 +62,7 @@ namespace PdfSigning
         {
 
             EnsureAvailable(offset + count);
-            return StringUtil._gIh(_data, _position + offset, count);
+            return StringUtil.CopyRange(_data, _position + offset, count);
         }
 
         private byte[] PeekAtMost(int offset, int count)
@@ -236,7 +236,7 @@ namespace PdfSigning
             // Every byte read passes through here. That keeps the consumed counts of open elements
             // and any active raw capture in step with the position.
             EnsureAvailable(count);
-            byte[] retVal = StringUtil._gIh(_data, _position, count);
+            byte[] retVal = StringUtil.CopyRange(_data, _position, count);
             _position += count;
 
             AddConsumed(count);
@@ -1082,7 +1082,7 @@ namespace PdfSigning
             }
             retVal[offset] = (byte)(0x80 | (8 - offset));
 
-            return StringUtil._gIh(retVal, offset, (9 - offset));
+            return StringUtil.CopyRange(retVal, offset, (9 - offset));
         }
 
         public void Reset()
@@ -1432,7 +1432,7 @@ namespace PdfSigning
                     }
                     z++;
                 }
-                return StringUtil._gIh(tmp, z, 8 - z);
+                return StringUtil.CopyRange(tmp, z, 8 - z);
             }
             if (value < 128)
             {
@@ -1454,7 +1454,7 @@ namespace PdfSigning
                 tmp[offset] = 0x0;
                 offset--;
             }
-            return StringUtil._gIh(tmp, offset + 1, 8 - offset);
+            return StringUtil.CopyRange(tmp, offset + 1, 8 - offset);
         }
     }
 

@@ -382,7 +382,7 @@ internal partial class CertificateBuilder  {
 			// The signed bytes are the prefix of requestInfo up to the position reached after
 			// seeking to element 1. Changing the seek index changes the bytes being verified.
 			reader.SeekToIndex(1);
-			byte[] signedData = StringUtil._gIh(requestInfo, 0, reader.GetPosition());
+			byte[] signedData = StringUtil.CopyRange(requestInfo, 0, reader.GetPosition());
 			CryptoEngine verifier = new CryptoEngine();
 			// Only RSA and DSA produce parameters here. Any other key type makes
 			// GetPublicKeyParameters throw, and that is reported below as a signature failure.

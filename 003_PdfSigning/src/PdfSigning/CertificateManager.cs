@@ -129,7 +129,7 @@ namespace PdfSigning
 		}
 		internal void SetCertificateDataRange(byte[] a, int b, int c)
 		{
-			_store = StringUtil._gIh(a, b, c);
+			_store = StringUtil.CopyRange(a, b, c);
 		}
 		internal byte[] GetCertificateData()
 		{

@@ -24,7 +24,7 @@ await SendEncryptedRecordAsync(23, activeContext.ProtocolVersion, Buffer, Offset
 
 if (ContentType == 2 && handshakeListener != null)
 {
-byte[] chunk = StringUtil._gIh(Buffer, Offset, chunkSize);
+byte[] chunk = StringUtil.CopyRange(Buffer, Offset, chunkSize);
 handshakeListener.UpdateHash(chunk);
 }
 else if (ContentType == 3 && handshakeListener != null) handshakeListener.UpdateHash(null);
@@ -105,7 +105,7 @@ return;
 
 readCount = await ReadBytesAsync(sourceBytes, sourceOffset, Length).ConfigureAwait(false);
 // Bytes the consumer did not accept are kept in pendingAppData; a full read clears it.
-if (readCount < Length) pendingAppData = StringUtil._gIh(sourceBytes, sourceOffset + readCount, Length - readCount);
+if (readCount < Length) pendingAppData = StringUtil.CopyRange(sourceBytes, sourceOffset + readCount, Length - readCount);
 else pendingAppData = null;
 }
 }

@@ -24,7 +24,7 @@ namespace PdfSigning
 			keyExchange = clientHello;
 			// Keeps the handshake body after its 4-byte header, so the length passed is the record
 			// length minus 4.
-			clientHello.ExtraData = StringUtil._gIh(input.ToByteArray(), input.GetPosition() - 4, offset + 4);
+			clientHello.ExtraData = StringUtil.CopyRange(input.ToByteArray(), input.GetPosition() - 4, offset + 4);
 			clientHello.Parse(input.GetRawData(), new int[] { input.GetPosition() });
 			short negotiatedVersion = await ResolveServerVersionAsync(clientHello, false);
 			if (TlsContext.IsTls13Version(negotiatedVersion))

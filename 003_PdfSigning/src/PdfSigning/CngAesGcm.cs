@@ -9,7 +9,7 @@ namespace PdfSigning
             // The chaining-mode property takes a UTF-16 string, so the mode name is encoded as
             // Unicode bytes.
             byte[] bytes = System.Text.Encoding.Unicode.GetBytes(BCryptNative2.ChainModeGcm);
-            BCryptNative2._hWA(algorithmHandle, BCryptNative2._PYf, bytes);
+            BCryptNative2.SetProperty(algorithmHandle, BCryptNative2.ChainingModeProperty, bytes);
         }
 
         public override void GenerateIv()

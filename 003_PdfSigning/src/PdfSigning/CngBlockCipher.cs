@@ -319,7 +319,7 @@ namespace PdfSigning
             catch (CryptographicException)
             {
             }
-            if (BCryptNative2._eeC(out algorithmHandle, "AES", ProviderName, 0) != 0)
+            if (BCryptNative2.OpenAlgorithmProvider(out algorithmHandle, "AES", ProviderName, 0) != 0)
             {
                 throw new PdfException(1003, "Cannot open AES algorithm provider.");
             }
@@ -385,23 +385,23 @@ namespace PdfSigning
         {
             // The native key object buffer is sized from the provider's object-length property.
             // The previous key is released before the new buffer is allocated.
-            int objectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(algorithmHandle, BCryptNative2._C1E), 0);
+            int objectLength = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(algorithmHandle, BCryptNative2.ObjectLengthProperty), 0);
             ReleaseKey();
             keyObject = Marshal.AllocHGlobal(objectLength);
             int offset = 4;
             int offset2 = 4;
             // The key blob is a header, a 4-byte version field holding 1, a 4-byte key length, and
             // then the raw key. For example, a 32-byte key gives a blob of header + 40 bytes.
-            byte[] array = new byte[BCryptNative2._Eqb.Length + offset + offset2 + Key.Length];
+            byte[] array = new byte[BCryptNative2.KeyDataBlobMagic.Length + offset + offset2 + Key.Length];
             int dstOffset = 0;
-            CoreUtilities.CopyBytes(BCryptNative2._Eqb, 0, array, dstOffset, BCryptNative2._Eqb.Length);
-            dstOffset += BCryptNative2._Eqb.Length;
+            CoreUtilities.CopyBytes(BCryptNative2.KeyDataBlobMagic, 0, array, dstOffset, BCryptNative2.KeyDataBlobMagic.Length);
+            dstOffset += BCryptNative2.KeyDataBlobMagic.Length;
             array[dstOffset] = 1;
             dstOffset += offset;
             CoreUtilities.CopyBytes(BitConverter.GetBytes(Key.Length), 0, array, dstOffset, offset2);
             dstOffset += offset2;
             CoreUtilities.CopyBytes(Key, 0, array, dstOffset, Key.Length);
-            uint status = BCryptNative2._eBg(algorithmHandle, IntPtr.Zero, BCryptNative2._1RH, out keyHandle, keyObject, objectLength, array, array.Length, 0u);
+            uint status = BCryptNative2.BCryptImportKey(algorithmHandle, IntPtr.Zero, BCryptNative2.KeyDataBlob, out keyHandle, keyObject, objectLength, array, array.Length, 0u);
             if (status != 0)
             {
                 throw new PdfException(1004, $"Cannot import key, status code:{status}");

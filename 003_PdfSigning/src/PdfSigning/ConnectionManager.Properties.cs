@@ -306,7 +306,7 @@ namespace PdfSigning {
 				}
 
 				public void SetSessionBytes(byte[] data, int offset, int count) {
-						SetSessionToken(StringUtil._gIh(data, offset, count));
+						SetSessionToken(StringUtil.CopyRange(data, offset, count));
 				}
 
 				public byte[] GetSessionToken() {

@@ -172,7 +172,7 @@ namespace PdfSigning
                 }
                 // Whatever follows the header in the accumulated buffer becomes the first deflate
                 // input, so body bytes that arrived with the header are not lost.
-                data = StringUtil._gIh(lineBuffer, i, (lineBuffer.Length - i));
+                data = StringUtil.CopyRange(lineBuffer, i, (lineBuffer.Length - i));
                 count = data.Length;
                 offset = 0;
                 // Clearing the zlib buffer as well keeps the block below from treating the gzip
@@ -641,7 +641,7 @@ namespace PdfSigning
         {
             lock (syncRoot)
             {
-                chunks.Add(StringUtil._gIh(buffer, offset, count));
+                chunks.Add(StringUtil.CopyRange(buffer, offset, count));
                 pendingBytes += count;
             }
             // The sender thread is started on the first write only.
@@ -717,7 +717,7 @@ namespace PdfSigning
         {
             lock (syncRoot)
             {
-                chunks.Add(StringUtil._gIh(buffer, offset, count));
+                chunks.Add(StringUtil.CopyRange(buffer, offset, count));
                 bufferedBytes += count;
 
                 // The writer waits while more than 8 MiB is buffered. Because the lock is held,
@@ -770,7 +770,7 @@ namespace PdfSigning
                             // When a chunk is larger than the space left, its unread tail is put
                             // back at the front. This keeps the byte order intact for the next
                             // read.
-                            this.chunks.SetAt(StringUtil._gIh(ts, needLen, (ts.Length - needLen)), 0);
+                            this.chunks.SetAt(StringUtil.CopyRange(ts, needLen, (ts.Length - needLen)), 0);
                         }
                     }
                     else

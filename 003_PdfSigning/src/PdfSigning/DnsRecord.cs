@@ -462,17 +462,17 @@ namespace PdfSigning {
                         _fieldBuffer._hQH();
                         // A character string is one length byte followed by that many bytes, and
                         // only the first string is read.
-                        _fieldBuffer._wiG(StringUtil._gIh(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                        _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                         offset += _buffer[offset] + 1;
                         break;
                     case TypeHINFO:
                         _fieldBuffer._hQH();
-                        _fieldBuffer._wiG(StringUtil._gIh(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                        _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                         offset += (_buffer[offset] & 0xFF) + 1;
 
                         if (fieldNum != 0) {
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._gIh(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                            _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                             offset += (_buffer[offset] & 0xFF) + 1;
                         }
                         break;
@@ -661,7 +661,7 @@ namespace PdfSigning {
 
         private static int ReadCharString(byte[] buffer, int offset, ByteBuffer d) {
             d._hQH();
-            d._wiG(StringUtil._gIh(buffer, offset + 1, buffer[offset] & 0xFF));
+            d._wiG(StringUtil.CopyRange(buffer, offset + 1, buffer[offset] & 0xFF));
             return offset + (buffer[offset] & 0xFF) + 1;
         }
 

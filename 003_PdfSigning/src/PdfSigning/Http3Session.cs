@@ -200,7 +200,7 @@ internal class Http3Session : ConnectionHost {
 				DataFrame2 f = new DataFrame2();
 				// A full block reuses the buffer itself, while a partial block is copied to its
 				// exact length.
-				f.SetData(d == buffer.Length ? buffer : StringUtil._gIh(buffer, 0, d));
+				f.SetData(d == buffer.Length ? buffer : StringUtil.CopyRange(buffer, 0, d));
 				await SendFrameAsync(a, f, -1, false);
 			}
 			await WriteStreamAsync(a, new byte[0], 0, 0, true);
@@ -461,7 +461,7 @@ internal class Http3Session : ConnectionHost {
 						// A push stream carries a variable-length push id after the type byte; the
 						// offset and count are advanced past it here and past the type byte below,
 						// so only frame bytes reach the buffer.
-						PacketBuffer h = new PacketBuffer(StringUtil._gIh(b, 1, b.Length - 1));
+						PacketBuffer h = new PacketBuffer(StringUtil.CopyRange(b, 1, b.Length - 1));
 						long k = h.ReadVarInt();
 						CoreUtilities.SyncSet(_pushStreams, a, k);
 						LogMessage(3, "Peer Push Stream opened(id=" + a + ", push id=" + k + ")", "Info");

@@ -502,7 +502,7 @@ namespace PdfSigning
 		}
 		public void SetRawBytesRange(byte[] data, int offset, int length)
 		{
-			SetRawBytes(StringUtil._gIh(data, offset, length));
+			SetRawBytes(StringUtil.CopyRange(data, offset, length));
 		}
 		public void SetRawBytes(byte[] data)
 		{
@@ -511,11 +511,11 @@ namespace PdfSigning
 
 		public void SetPartRawBytesRange(int index, byte[] data, int offset, int length)
 		{
-			SetPartRawBytes(index, StringUtil._gIh(data, offset, length));
+			SetPartRawBytes(index, StringUtil.CopyRange(data, offset, length));
 		}
 		public void SetPartBytes(int index, byte[] data)
 		{
-			SetPartRawBytes(index, StringUtil._gIh(data, 0, data.Length));
+			SetPartRawBytes(index, StringUtil.CopyRange(data, 0, data.Length));
 		}
 
 		public ObjectList GetHeaders()
@@ -867,7 +867,7 @@ namespace PdfSigning
 		public byte[] GetPartRawSlice(int index)
 		{
 			MimePart part = GetPart(index);
-			return StringUtil._gIh(_message.Content, (int)part.BodyOffset, (int)part.ContentLength);
+			return StringUtil.CopyRange(_message.Content, (int)part.BodyOffset, (int)part.ContentLength);
 		}
 
 		public byte[] GetPartRawBytes(int index)

@@ -61,7 +61,7 @@ namespace PdfSigning
 
 
 			//Open the 3DES provider
-			retVal = BCryptNative2._eeC(out providerHandle, "3DES", null, 0);
+			retVal = BCryptNative2.OpenAlgorithmProvider(out providerHandle, "3DES", null, 0);
 
 			if (retVal != 0) {
 				//Failed to open 3DES algorithm provider
@@ -73,20 +73,20 @@ namespace PdfSigning
 			if (mode == CipherMode.CBC) {
 				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._V1B);
 			} else if (mode == CipherMode.ECB) {
-				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._baE);
+				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
 			} else if (mode == CipherMode.CFB) {
 				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._TMf);
 			} else if (mode == (CipherMode)6) {
-				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._baE);
+				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
             } else {
 				throw new PdfException(1001, "Invalid cipher mode.");
 			}
-			BCryptNative2._hWA(providerHandle, BCryptNative2._PYf, modeBytes);			
+			BCryptNative2.SetProperty(providerHandle, BCryptNative2.ChainingModeProperty, modeBytes);			
 
 			if (mode == CipherMode.CFB) {
 				feedbackSize = feedbackBits / 8;
 				byte[] feedbackBytes = BitConverter.GetBytes(feedbackSize);
-				retVal = BCryptNative2._hHF(providerHandle, BCryptNative2._VzB, feedbackBytes, 0);
+				retVal = BCryptNative2._hHF(providerHandle, BCryptNative2.MessageBlockLengthProperty, feedbackBytes, 0);
 				if (retVal == StatusNotSupported) {
 					if (feedbackSize == DefaultFeedbackSize)
 						throw new PdfException(1001, "CFB 128 cipher mode is not supported.");
@@ -103,14 +103,14 @@ namespace PdfSigning
 
 			//allocate unmanaged memory for key blob
 			//Setup the key
-			int keyLen = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(providerHandle, BCryptNative2._C1E), 0);
+			int keyLen = BitConverter.ToInt32(BCryptNative2.GetPropertyBytes(providerHandle, BCryptNative2.ObjectLengthProperty), 0);
 			keyObject = Marshal.AllocHGlobal(keyLen);
 
-            byte[] bStruct = new byte[BCryptNative2._Eqb.Length + 4 + 4 + key.Length];
+            byte[] bStruct = new byte[BCryptNative2.KeyDataBlobMagic.Length + 4 + 4 + key.Length];
             int offset = 0;
 
-            CoreUtilities.CopyBytes(BCryptNative2._Eqb, 0, bStruct, offset, BCryptNative2._Eqb.Length);
-            offset += BCryptNative2._Eqb.Length;
+            CoreUtilities.CopyBytes(BCryptNative2.KeyDataBlobMagic, 0, bStruct, offset, BCryptNative2.KeyDataBlobMagic.Length);
+            offset += BCryptNative2.KeyDataBlobMagic.Length;
 
             bStruct[offset] = 0x01;  // Version of the key blob
             offset += 4;  // Version is 4-bytes.
@@ -121,7 +121,7 @@ namespace PdfSigning
             CoreUtilities.CopyBytes(key, 0, bStruct, offset, key.Length);
 
 			//import the key into the provider
-			retVal = (int)BCryptNative2._eBg(providerHandle, IntPtr.Zero, BCryptNative2._1RH, out keyHandle, keyObject, keyLen, bStruct, bStruct.Length, 
+			retVal = (int)BCryptNative2.BCryptImportKey(providerHandle, IntPtr.Zero, BCryptNative2.KeyDataBlob, out keyHandle, keyObject, keyLen, bStruct, bStruct.Length, 
 				0u);
 
 			if (retVal != 0) {
@@ -195,7 +195,7 @@ namespace PdfSigning
 					tempOutput = new byte[dataleft];
 				}
 
-				retVal = BCryptNative2._S1B(keyHandle, tempInput, dataleft, IntPtr.Zero, ivBuffer, ivLength, tempOutput, tempOutput.Length, out bytesProcessed, 0);
+				retVal = BCryptNative2.BCryptEncrypt(keyHandle, tempInput, dataleft, IntPtr.Zero, ivBuffer, ivLength, tempOutput, tempOutput.Length, out bytesProcessed, 0);
 
 				if (retVal != 0) {
 					throw new PdfException(1005, "Encrypt Error: " + retVal.ToString());
@@ -217,7 +217,7 @@ namespace PdfSigning
 
 				CngSymmetricCipher.ApplyPadding(tempInput, remainder, DefaultFeedbackSize - remainder, paddingMode);
 
-				retVal = BCryptNative2._S1B(keyHandle, tempInput, tempInput.Length, IntPtr.Zero, ivBuffer, ivLength, tempInput, tempInput.Length, out bytesProcessed, 0);
+				retVal = BCryptNative2.BCryptEncrypt(keyHandle, tempInput, tempInput.Length, IntPtr.Zero, ivBuffer, ivLength, tempInput, tempInput.Length, out bytesProcessed, 0);
 
 				if (retVal != 0) {
 					throw new PdfException(1005, "Encrypt Error: " + retVal.ToString());
@@ -264,7 +264,7 @@ namespace PdfSigning
 					tempOutput = new byte[dataleft];
 				}
 
-				retVal = BCryptNative2._9kB(keyHandle, tempInput, dataleft, IntPtr.Zero, ivBuffer, ivLength, tempOutput, tempOutput.Length, out byteswritten, 0);
+				retVal = BCryptNative2.BCryptDecrypt(keyHandle, tempInput, dataleft, IntPtr.Zero, ivBuffer, ivLength, tempOutput, tempOutput.Length, out byteswritten, 0);
 
 				if (retVal != 0) {
 					throw new PdfException(1005, "Decrypt Error: " + retVal.ToString());

@@ -12,7 +12,7 @@ namespace PdfSigning {
 
 		public PdfStream3(PdfDocument a, int b) : base(a, b) {
 			if ((a != null) && (a.DecryptionKey.Length != 0)) {
-				StreamData = StringUtil._gIh(a.DecryptionKey, 0, a.DecryptionKey.Length);
+				StreamData = StringUtil.CopyRange(a.DecryptionKey, 0, a.DecryptionKey.Length);
 			}
 		}
 

@@ -67,7 +67,7 @@ namespace PdfSigning {
 		}
 
 		public void SetEncodedBytes(byte[] a, int b)	{
-			EncodedBytes = StringUtil._gIh(a, 0, b);
+			EncodedBytes = StringUtil.CopyRange(a, 0, b);
 		}
 
 		public byte[] GetEncodedBytes()	{

@@ -52,7 +52,7 @@ namespace PdfSigning {
 				int sOff = (int)(expectedOffset - pos);
 				count -= sOff;
 
-				buffer = StringUtil._gIh(buffer, sOff, (int)count);
+				buffer = StringUtil.CopyRange(buffer, sOff, (int)count);
 				pos = expectedOffset;
 			}
 

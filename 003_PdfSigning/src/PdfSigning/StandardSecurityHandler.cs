@@ -1093,7 +1093,7 @@ namespace PdfSigning
             }
             // Only the leading 32 hash bytes of the stored value are compared; the salts are
             // excluded.
-            byte[] expected = StringUtil._gIh(storedValue, 0, 32);
+            byte[] expected = StringUtil.CopyRange(storedValue, 0, 32);
             return computed._T4c(expected);
         }
 
