@@ -416,7 +416,7 @@ namespace PdfSigning
             }
             int start;
             start = _rawStarts[_rawStarts.Length - 1];
-            byte[] retVal = _rawBuffer._IHf(start);
+            byte[] retVal = _rawBuffer.GetFrom(start);
 
             int[] temp = new int[_rawStarts.Length - 1];
             for (int i = 0; i < (_rawStarts.Length - 1); i++)

@@ -194,7 +194,7 @@ namespace PdfSigning
                     zlibh2 == 1 || zlibh2 == 94 || zlibh2 == 156 || 
                     zlibh2 == 218))
                 {
-                    data = this.zlibHeader._IHf(2);
+                    data = this.zlibHeader.GetFrom(2);
                 } 
                 else 
                 {

@@ -99,7 +99,7 @@ namespace PdfSigning {
 			if (IsOpen() & enable) {
 				throw new PdfException(104, "Control is already Active.");
 			}
-			SetFlowLimit(client._Azf());
+			SetFlowLimit(client.GetTimeout());
 			active = enable;
 			// Each activation starts with empty per-host reply buffers.
 			records = new Hashtable();
@@ -110,11 +110,11 @@ namespace PdfSigning {
 				return;
 			}
 			int length = data.Length;
-			string host = client._mNh();
-			int port = client._8XC();
+			string host = client.GetServerName();
+			int port = client.GetServerPort();
 			// Prefix the data with its two-byte length.
-			byte[] prefix = StringUtil._Hth(length, 2);
-			data = StringUtil._iAD(prefix, data);
+			byte[] prefix = StringUtil.ToBigEndianBytes(length, 2);
+			data = StringUtil.ConcatBytes(prefix, data);
 			length += 2;
 			await ConnectAsync(0);
 			if (IsConnected()) {
@@ -127,8 +127,8 @@ namespace PdfSigning {
 					await SetActiveAsync(true);
 				}
 			} else {
-				SetLocalHost(client._3bH());
-				SetLocalPort(client._vGf());
+				SetLocalHost(client.GetLocalHost());
+				SetLocalPort(client.GetLocalPort());
 				SetRemoteHost(host);
 				SetRemotePort(port);
 				await SetActiveAsync(true);
@@ -140,7 +140,7 @@ namespace PdfSigning {
 			// client's configured limit.
 			SetFlowLimit(60);
 			await ShutdownAsync(enable);
-			SetFlowLimit(client._Azf());
+			SetFlowLimit(client.GetTimeout());
 		}
 		private async Task SendCachedRecordAsync(byte[] data, string host, int port) {
 			string key = host + ":" + port.ToString();
@@ -160,7 +160,7 @@ namespace PdfSigning {
 			}
 			// Replies are buffered per "host:port" key, so interleaved chunks from different peers
 			// never mix.
-			await client.SendDataAsync(buffer._IHf(2), host, port);
+			await client.SendDataAsync(buffer.GetFrom(2), host, port);
 			// Drops the delivered record and its two-byte prefix, keeping any bytes of a following
 			// record.
 			buffer.Remove(0, length + 2);

@@ -83,7 +83,7 @@ internal class Http3Session : ConnectionHost {
 		ResetState();
 
 		await ProcessConfigNameAsync("ConnectionTimeout=" + _connection.GetRetryCount());
-		TimeoutCount = _connection._Azf();
+		TimeoutCount = _connection.GetTimeout();
 		await ConnectAsync(_connection.GetRemoteHost(), _connection.GetRemotePort());
 
 		_ourControlStreamId = OpenUniStream();
