@@ -81,7 +81,7 @@ namespace PdfSigning
 
             if (b)
             {
-                if (int.Parse(StringUtil._5LD(a, 0, 2)) > 50)
+                if (int.Parse(StringUtil.SubstringRange(a, 0, 2)) > 50)
                     a = "19" + a;
                 else
                     a = "20" + a;
@@ -124,7 +124,7 @@ namespace PdfSigning
                     if (a.EndsWith("Z", StringComparison.Ordinal))
                     {
                         utc = "Z";
-                        a = StringUtil._5LD(a, 0, a.Length - 1);
+                        a = StringUtil.SubstringRange(a, 0, a.Length - 1);
                         len -= 1;
                     }
 
@@ -304,7 +304,7 @@ namespace PdfSigning
             int closeParen = a.IndexOf(')');
             if ((openParen > -1) && (closeParen > openParen))
             {
-                a = StringUtil._5LD(a, 0, openParen) + StringUtil._kdg(a, closeParen + 1);
+                a = StringUtil.SubstringRange(a, 0, openParen) + StringUtil._kdg(a, closeParen + 1);
             }
             System.DateTime dt = ParseDate(a);
             dt = dt.ToLocalTime();
@@ -385,7 +385,7 @@ namespace PdfSigning
         {
             string s = b;
             if (a.EndsWith("zzz", StringComparison.Ordinal))
-                a = StringUtil._5LD(a, 0, a.Length - 3) + "-XXxx";
+                a = StringUtil.SubstringRange(a, 0, a.Length - 3) + "-XXxx";
 
             string tz = "";
             bool useZulu = false;
@@ -446,7 +446,7 @@ namespace PdfSigning
             string a = p0;
 
             if (a.EndsWith("zzz", StringComparison.Ordinal))
-                a = StringUtil._5LD(a, 0, a.Length - 3) + "-XXxx";
+                a = StringUtil.SubstringRange(a, 0, a.Length - 3) + "-XXxx";
 
             try
             {
@@ -454,7 +454,7 @@ namespace PdfSigning
                 string tz = "";
                 if (a.EndsWith("-XXxx", StringComparison.Ordinal))
                 {
-                    a = StringUtil._5LD(a, 0, a.Length - 5);
+                    a = StringUtil.SubstringRange(a, 0, a.Length - 5);
                     // Uses the base offset only, so a date inside DST still prints the zone's
                     // standard offset.
                     int tzMilliseconds = (int)GetTimeZone().BaseUtcOffset.TotalMilliseconds;

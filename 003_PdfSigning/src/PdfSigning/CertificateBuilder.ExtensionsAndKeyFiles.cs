@@ -954,11 +954,11 @@ internal partial class CertificateBuilder  {
 		privateEncoder.SetLineBreak(2);
 		publicLines = StringUtil._flC(publicEncoder.Encode());
 		if (publicLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
-			publicLines = StringUtil._5LD(publicLines, 0, publicLines.Length - 2);
+			publicLines = StringUtil.SubstringRange(publicLines, 0, publicLines.Length - 2);
 		}
 		privateLines = StringUtil._flC(privateEncoder.Encode());
 		if (privateLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
-			privateLines = StringUtil._5LD(privateLines, 0, privateLines.Length - 2);
+			privateLines = StringUtil.SubstringRange(privateLines, 0, privateLines.Length - 2);
 		}
 		// The line counts assume 48 bytes per 64-character base64 line, rounded up. For example,
 		// 279 bytes give (279 + 47) / 48 = 6 lines.

@@ -218,7 +218,7 @@ namespace PdfSigning
 			{
 				end++;
 			}
-			line[0] = StringUtil._5LD(text, start, end);
+			line[0] = StringUtil.SubstringRange(text, start, end);
 			if (end + 1 < text.Length && text[end] == '\r' && text[end + 1] == '\n')
 			{
 				return end + 2;
@@ -368,19 +368,19 @@ namespace PdfSigning
 				return "";
 			}
 			pos += 4;
-			string label = StringUtil._5LD(text, 0, pos).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "").Trim();
+			string label = StringUtil.SubstringRange(text, 0, pos).Replace('-', ' ').Replace('\t', ' ').Replace("BEGIN", "").Trim();
 			// Allows a fifth dash on the BEGIN marker, as in "-----BEGIN X-----".
 			if (pos < text.Length && text[pos] == '-')
 			{
 				pos++;
 			}
-			builder._yRG(StringUtil._5LD(text, 0, pos))._yRG("\r\n");
+			builder._yRG(StringUtil.SubstringRange(text, 0, pos))._yRG("\r\n");
 			int end = text.IndexOf("----", pos, StringComparison.OrdinalIgnoreCase);
 			if (end < 0)
 			{
 				return "";
 			}
-			builder._yRG(StringUtil._5LD(text, pos, end))._yRG("\r\n");
+			builder._yRG(StringUtil.SubstringRange(text, pos, end))._yRG("\r\n");
 			string endLine = StringUtil._kdg(text, end);
 			if (!endLine.EndsWith("----", StringComparison.OrdinalIgnoreCase))
 			{
@@ -452,7 +452,7 @@ namespace PdfSigning
 						{
 							if (beginLine.EndsWith(dashes, StringComparison.OrdinalIgnoreCase))
 							{
-								beginLine = StringUtil._5LD(beginLine, dashes.Length, beginLine.Length - dashes.Length).Trim();
+								beginLine = StringUtil.SubstringRange(beginLine, dashes.Length, beginLine.Length - dashes.Length).Trim();
 								if (beginLine.StartsWith("BEGIN ", StringComparison.OrdinalIgnoreCase))
 								{
 									label = StringUtil._kdg(beginLine, "BEGIN ".Length).Trim();
@@ -532,7 +532,7 @@ namespace PdfSigning
 						string endLine = line[0];
 						if(endLine.StartsWith(dashes, StringComparison.OrdinalIgnoreCase) && endLine.EndsWith(dashes, StringComparison.OrdinalIgnoreCase))
 						{
-							endLine = StringUtil._5LD(endLine, dashes.Length, endLine.Length - dashes.Length).Trim();
+							endLine = StringUtil.SubstringRange(endLine, dashes.Length, endLine.Length - dashes.Length).Trim();
 							if(endLine.Equals("END " + label))
 							{
 								tags.Add(label);

@@ -230,10 +230,10 @@ namespace PdfSigning {
 								int equalsIndex = entry.IndexOf("=", StringComparison.Ordinal);
 								int colonIndex = entry.IndexOf(":", StringComparison.Ordinal);
 								if (equalsIndex > -1 && colonIndex > -1 && entry.StartsWith("socks=", StringComparison.Ordinal)) {
-										socksHost = StringUtil._5LD(entry, equalsIndex + 1, colonIndex);
+										socksHost = StringUtil.SubstringRange(entry, equalsIndex + 1, colonIndex);
 										socksPort = int.Parse(StringUtil._kdg(entry, colonIndex + 1).Trim());
 								} else if (equalsIndex > -1 && colonIndex > -1 && entry.StartsWith("https=", StringComparison.Ordinal)) {
-										httpsHost = StringUtil._5LD(entry, equalsIndex + 1, colonIndex);
+										httpsHost = StringUtil.SubstringRange(entry, equalsIndex + 1, colonIndex);
 										httpsPort = int.Parse(StringUtil._kdg(entry, colonIndex + 1).Trim());
 								}
 						}

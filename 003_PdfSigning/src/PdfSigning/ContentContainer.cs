@@ -23,7 +23,7 @@ internal class ContentContainer: ContentContainer2
 			if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				builder.Append(((Operation)element).GetText()._90B());
+				builder.Append(((Operation)element).GetText().GetDecodedText());
 			}
 			else if (element is TextBlock)
 			{
@@ -45,7 +45,7 @@ internal class ContentContainer: ContentContainer2
 			if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				builder.Append(((Operation)element).GetText()._90B());
+				builder.Append(((Operation)element).GetText().GetDecodedText());
 			}
 			else if (element is TextBlock)
 			{
@@ -68,10 +68,10 @@ internal class ContentContainer: ContentContainer2
 		if (GetPage() == null)
 			return true;
 
-		if (GetPage()._rEd()._SpH is IFieldOptions)
+		if (GetPage().GetDocument().Context is IFieldOptions)
 		{
-			IFieldOptions options = (IFieldOptions)GetPage()._rEd()._SpH;
-			int pageIndex = GetPage()._rEd()._FDH.IndexOf(GetPage());
+			IFieldOptions options = (IFieldOptions)GetPage().GetDocument().Context;
+			int pageIndex = GetPage().GetDocument()._FDH.IndexOf(GetPage());
 			// Single-element arrays act as out parameters for the callback.
 			bool[] cancel = new bool[1];
 			options.SetFieldOptions(pageIndex, offset, searchText, replacement, cancel);
@@ -122,7 +122,7 @@ internal class ContentContainer: ContentContainer2
 								// chunkStart moves forward by the previous chunk's length, so it
 								// is the offset of this operation's text in allText.
 								chunkStart += chunkText.Length;
-								chunkText = operation.GetText()._90B();
+								chunkText = operation.GetText().GetDecodedText();
 								// A chunk lying wholly inside a match that began in an earlier
 								// chunk is deleted. The index is not advanced, because the next
 								// child has shifted into this slot.
@@ -135,7 +135,7 @@ internal class ContentContainer: ContentContainer2
 								if ((matchIndex < chunkStart && matchIndex + searchText.Length < (chunkStart + chunkText.Length))
 									|| (chunkStart + chunkText.Length > matchIndex))
 								{
-									string newText = operation.GetText()._90B();
+									string newText = operation.GetText().GetDecodedText();
 									// The match began in an earlier chunk and ends here, so only
 									// the part after it is kept. For example, with chunkStart 10,
 									// a match at 8 of length 5 drops the first 3 characters.
@@ -153,11 +153,11 @@ internal class ContentContainer: ContentContainer2
 											// replacement becomes the new tail.
 											if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
 											{
-												newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
 											}
 											else
 											{
-												newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + replacement[0];
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0];
 											}
 										}
 										count++;
@@ -180,11 +180,11 @@ internal class ContentContainer: ContentContainer2
 												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
 												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
 												}
 												else
 												{
-													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0];
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0];
 												}
 											}
 											count++;
@@ -197,18 +197,18 @@ internal class ContentContainer: ContentContainer2
 											matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
 										}
 									}
-									PdfFont font = operation.GetText()._67();
+									PdfFont font = operation.GetText().GetFontInfo();
 									if (font != null)
 									{
 										// If the current font cannot encode the new text, the text
-										// is moved to a font that _Kee returns for the same base
+										// is moved to a font that GetOrAddFont returns for the same base
 										// font name.
 										if (!font.CanEncode(newText))
 										{
-											operation.GetText()._9Gg(operation.GetText().GetPage()._Kee(font.GetBaseFont()));
+											operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddFont(font.GetBaseFont()));
 										}
 									}
-									operation.GetText()._gOg(newText);
+									operation.GetText().SetDecodedText(newText);
 									operation.SetDirty(true);
 									// No further matches exist in allText, so the walk stops at
 									// once. Nested containers are not searched after this point.
@@ -229,7 +229,7 @@ internal class ContentContainer: ContentContainer2
 			{
 				// Text shown directly in this container counts in allText, so offset moves past
 				// it; matches that start inside it are not replaced here.
-				offset += ((Operation)element).GetText()._90B().Length;
+				offset += ((Operation)element).GetText().GetDecodedText().Length;
 				if (matchIndex < offset)
 				{
 					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
@@ -293,7 +293,7 @@ internal class ContentContainer: ContentContainer2
 							if ("TJ".Equals(operation.GetOperator()) || "Tj".Equals(operation.GetOperator()))
 							{
 								chunkStart += chunkText.Length;
-								chunkText = operation.GetText()._90B();
+								chunkText = operation.GetText().GetDecodedText();
 								if (matchIndex < chunkStart && matchIndex + searchText.Length >= (chunkStart + chunkText.Length))
 								{
 									block.GetChildren().RemoveAt(childIndex);
@@ -303,7 +303,7 @@ internal class ContentContainer: ContentContainer2
 								if ((matchIndex < chunkStart && matchIndex + searchText.Length < (chunkStart + chunkText.Length))
 									|| (chunkStart + chunkText.Length > matchIndex))
 								{
-									string newText = operation.GetText()._90B();
+									string newText = operation.GetText().GetDecodedText();
 									if (matchIndex < chunkStart && matchIndex + searchText.Length < (chunkStart + chunkText.Length))
 									{
 										newText = StringUtil._kdg(newText, matchIndex + searchText.Length - chunkStart);
@@ -315,11 +315,11 @@ internal class ContentContainer: ContentContainer2
 										{
 											if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
 											{
-												newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
 											}
 											else
 											{
-												newText = StringUtil._5LD(newText, 0, matchIndex - chunkStart) + replacement[0];
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0];
 											}
 										}
 										count++;
@@ -335,11 +335,11 @@ internal class ContentContainer: ContentContainer2
 												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
 												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
 												}
 												else
 												{
-													newText = StringUtil._5LD(newText, 0, cut) + nextReplacement[0];
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0];
 												}
 											}
 											count++;
@@ -352,15 +352,15 @@ internal class ContentContainer: ContentContainer2
 											matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
 										}
 									}
-									PdfFont font = operation.GetText()._67();
+									PdfFont font = operation.GetText().GetFontInfo();
 									if (font != null)
 									{
 										if (!font.CanEncode(newText))
 										{
-											operation.GetText()._9Gg(operation.GetText().GetPage()._Kee(font.GetBaseFont()));
+											operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddFont(font.GetBaseFont()));
 										}
 									}
-									operation.GetText()._gOg(newText);
+									operation.GetText().SetDecodedText(newText);
 									operation.SetDirty(true);
 									if (matchIndex == -1)
 									{
@@ -379,7 +379,7 @@ internal class ContentContainer: ContentContainer2
 			{
 				// Text shown directly in this container counts in allText, so offset moves past
 				// it; matches that start inside it are not replaced here.
-				offset += ((Operation)element).GetText()._90B().Length;
+				offset += ((Operation)element).GetText().GetDecodedText().Length;
 				if (matchIndex < offset)
 				{
 					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);

@@ -260,7 +260,7 @@ namespace PdfSigning {
 				if (eq < 0) {
 					break;
 				}
-				string key = StringUtil._5LD(header, 0, eq).Trim().ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+				string key = StringUtil.SubstringRange(header, 0, eq).Trim().ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 				string value = "";
 				header = StringUtil._kdg(header, eq + 1).Trim();
 				if (header.Length == 0) {
@@ -271,7 +271,7 @@ namespace PdfSigning {
 					if (endQuote < 0) {
 						break;
 					}
-					value = StringUtil._5LD(header, 1, endQuote).Trim();
+					value = StringUtil.SubstringRange(header, 1, endQuote).Trim();
 					header = StringUtil._kdg(header, endQuote + 1).Trim();
 					if (header.StartsWith(",", StringComparison.Ordinal)) {
 						header = StringUtil._kdg(header, 1).Trim();
@@ -282,7 +282,7 @@ namespace PdfSigning {
 						value = header.Trim();
 						header = "";
 					} else {
-						value = StringUtil._5LD(header, 0, comma).Trim();
+						value = StringUtil.SubstringRange(header, 0, comma).Trim();
 						header = StringUtil._kdg(header, comma + 1).Trim();
 					}
 				}
@@ -398,7 +398,7 @@ namespace PdfSigning {
 					end--;
 				}
 			}
-			string value = StringUtil._5LD(header, start, end);
+			string value = StringUtil.SubstringRange(header, start, end);
 			return value;
 		}
 		// hashes the text and returns it as hex

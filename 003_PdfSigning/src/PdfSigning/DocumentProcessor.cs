@@ -312,7 +312,7 @@ namespace PdfSigning {
             int separatorIndex = path.IndexOf("::", StringComparison.Ordinal);
             while (separatorIndex > -1)
             {
-                segments.Add(StringUtil._5LD(path, 0, separatorIndex));
+                segments.Add(StringUtil.SubstringRange(path, 0, separatorIndex));
                 path = StringUtil._kdg(path, separatorIndex + 2);
                 separatorIndex = path.IndexOf("::", StringComparison.Ordinal);
             }
@@ -363,7 +363,7 @@ namespace PdfSigning {
 			if (hashIndex > -1 || slashIndex > -1) {
 
                 if (hashIndex < slashIndex) hashIndex = slashIndex;
-				string namespaceUri = StringUtil._5LD(parts[0],0,hashIndex+1);
+				string namespaceUri = StringUtil.SubstringRange(parts[0],0,hashIndex+1);
 				string localName = StringUtil._kdg(parts[0],hashIndex+1);
 
                 string prefix = document.GetNamespaceMap().GetPrefixByUri(namespaceUri);
@@ -418,7 +418,7 @@ namespace PdfSigning {
 				string namePart = qualifiedName;
 			    int colonIndex = qualifiedName.IndexOf(":", StringComparison.Ordinal);
 				if (colonIndex > 0) {
-					prefixPart = StringUtil._5LD(qualifiedName, 0, colonIndex);
+					prefixPart = StringUtil.SubstringRange(qualifiedName, 0, colonIndex);
 					namePart = StringUtil._kdg(qualifiedName, colonIndex + 1);
 				}
 				return CreateNode(prefixPart, namePart, parts[1], document, parent, kind);
@@ -575,11 +575,11 @@ namespace PdfSigning {
 			String[] parts = new String[2] { "", "" };
 			int bracketIndex = segment.IndexOf("[", StringComparison.Ordinal);
 			if (bracketIndex > -1) {
-				parts[0] = StringUtil._5LD(segment, 0, bracketIndex).Trim();
+				parts[0] = StringUtil.SubstringRange(segment, 0, bracketIndex).Trim();
 				parts[1] = StringUtil._kdg(segment, bracketIndex + 1).Trim();
 				// A missing closing bracket is allowed; the text after "[" is still used.
 				if (parts[1].EndsWith("]", StringComparison.Ordinal)) {
-					parts[1] = StringUtil._5LD(parts[1], 0, parts[1].Length - 1).Trim();
+					parts[1] = StringUtil.SubstringRange(parts[1], 0, parts[1].Length - 1).Trim();
 				}
 			} else {
 				// no bracket, return entire string

@@ -1693,7 +1693,7 @@ namespace PdfSigning
             int pos = result.Length - byteCount;
             for (int i = 0; i < hex.Length; i += 2)
             {
-                result[pos++] = (byte)StringUtil._WSF(StringUtil._5LD(hex, i, i + 2));
+                result[pos++] = (byte)StringUtil._WSF(StringUtil.SubstringRange(hex, i, i + 2));
             }
             return result;
         }

@@ -140,7 +140,7 @@ internal class Http3Session : ConnectionHost {
 		foreach (string f in StringUtil.Split(await _connection.ReadStringLimitAsync(b, false), "\r\n")) {
 			int j = f.IndexOf(":", StringComparison.Ordinal);
 			if (j >= 0) {
-				string k = StringUtil._5LD(f, 0, j).Trim();
+				string k = StringUtil.SubstringRange(f, 0, j).Trim();
 				string l = StringUtil._kdg(f, j + 1).Trim();
 				// Host and Connection are dropped because :authority replaces Host, and
 				// connection-specific headers cannot be sent in HTTP/3.

@@ -421,7 +421,7 @@ namespace PdfSigning {
 						int close = text.IndexOf("]", i, StringComparison.Ordinal);
 						if (close > i) {
 							// Text after the first closing bracket is dropped from the name.
-							indexHolder[0] = StringUtil._5LD(text, i + 1, close);
+							indexHolder[0] = StringUtil.SubstringRange(text, i + 1, close);
 							break;
 						}
 					}
@@ -434,8 +434,8 @@ namespace PdfSigning {
 				int open = text.IndexOf("[", StringComparison.Ordinal);
 				int close = text.IndexOf("]", open, StringComparison.Ordinal);
 				if (close > open) {
-					indexHolder[0] = StringUtil._5LD(text, open + 1, close);
-					return StringUtil._5LD(text, 0, open);
+					indexHolder[0] = StringUtil.SubstringRange(text, open + 1, close);
+					return StringUtil.SubstringRange(text, 0, open);
 				}
 				return text;
 			}

@@ -37,7 +37,7 @@ namespace PdfSigning
                     int q = b.IndexOf(">", p, StringComparison.Ordinal);
                     if (q > p)
                     {
-                        b = StringUtil._5LD(b, p, q);
+                        b = StringUtil.SubstringRange(b, p, q);
                     }
                     else
                     {

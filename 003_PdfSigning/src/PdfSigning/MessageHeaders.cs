@@ -61,7 +61,7 @@ namespace PdfSigning {
             int i = line.IndexOf(':');
             if (i == -1)
                 i = line.Length;
-            return StringUtil._5LD(line, 0, i);
+            return StringUtil.SubstringRange(line, 0, i);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace PdfSigning {
                         line += StringUtil._kdg(source, start);
 						break;
                     }
-                    line += StringUtil._5LD(source, pos, lineEnd);
+                    line += StringUtil.SubstringRange(source, pos, lineEnd);
                     pos = lineEnd + 2; 
 					if (pos == source.Length || !IsTransparent(source[pos]))
 						break;
@@ -153,7 +153,7 @@ namespace PdfSigning {
 				        error[0] = "Invalid header line '" + line + "'.";
                     continue;
 	            }
-		        string key = StringUtil._5LD(line, 0, h++).Trim();
+		        string key = StringUtil.SubstringRange(line, 0, h++).Trim();
 	            // Leading spaces and tabs after the colon are skipped. Trim then also removes any
 	            // other surrounding whitespace.
 	            for (; h < line.Length && IsTransparent(line[h]); h++) {
@@ -229,7 +229,7 @@ namespace PdfSigning {
                     result += StringUtil._kdg(source, i);
                     i = source.Length;
                 } else {
-                    result += StringUtil._5LD(source, i, k);
+                    result += StringUtil.SubstringRange(source, i, k);
                     i = k + 2;
                     // A CRLF at the very end of source is dropped, because i equals the length
                     // there.

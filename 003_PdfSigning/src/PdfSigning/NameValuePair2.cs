@@ -149,7 +149,7 @@ namespace PdfSigning {
         private static string GetBaseName(string key) {
             int i = key.IndexOf('*');
             if (i > 0)
-                key = StringUtil._5LD(key, 0, i);
+                key = StringUtil.SubstringRange(key, 0, i);
 
             return key;
         }
@@ -189,8 +189,8 @@ namespace PdfSigning {
 
             // A quote at position 0 means no charset, and the text is then used as it is.
             if (i1 > 0 && i2 > i1) {
-                coding = StringUtil._5LD(key, 0, i1);
-                StringUtil._5LD(key, i1 + 1, i2);
+                coding = StringUtil.SubstringRange(key, 0, i1);
+                StringUtil.SubstringRange(key, i1 + 1, i2);
                 key = StringUtil._kdg(key, i2 + 1);
             }
 

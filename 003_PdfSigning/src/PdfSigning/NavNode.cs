@@ -225,14 +225,14 @@ String by="";
 // Splits a step such as "item[2]" into name "item" and filter "2".
 if((p=o.IndexOf("[",StringComparison.Ordinal))>-1){
 ax=o.IndexOf("]",p,StringComparison.Ordinal);
-by=StringUtil._5LD(o,p+1,ax).Trim();
-o=StringUtil._5LD(o,0,p).Trim();
+by=StringUtil.SubstringRange(o,p+1,ax).Trim();
+o=StringUtil.SubstringRange(o,0,p).Trim();
 }
 if(c){
 // A prefixed name is rewritten to URI plus local name, adding a slash when missing, so "p:x" with
 // URI "urn:a" becomes "urn:a/x"; an unknown prefix ends the selection with null.
 if((p=o.IndexOf( ":",StringComparison.Ordinal))!=-1){
-String cd=LookupNamespaceUri(StringUtil._5LD(o,0,p).Trim());
+String cd=LookupNamespaceUri(StringUtil.SubstringRange(o,0,p).Trim());
 if(cd.Length==0)return null;
 if(!cd.EndsWith("/", StringComparison.Ordinal))cd+="/";
 o=cd+StringUtil._kdg(o,p+1).Trim();
@@ -275,7 +275,7 @@ e=e.nextSibling;
 String @do="";
 String ep="";
 if((p=by.IndexOf("=",1, StringComparison.Ordinal))>1){
-@do=StringUtil._5LD(by,1,p).Trim();
+@do=StringUtil.SubstringRange(by,1,p).Trim();
 p++;
 ax=by.Length-1;
 // Strips repeated quote characters from both ends of the value, so @id="a" and @id='a' both
@@ -288,7 +288,7 @@ while(p<ax && by[p]==@if)p++;
 if(@if=='\"'|| @if=='\''){
 while(ax>=p && by[ax]==@if)ax--;
 }
-ep=StringUtil._5LD( by, p,ax+1).Trim();
+ep=StringUtil.SubstringRange( by, p,ax+1).Trim();
 }
 else {
 // With no "=" the wanted value is empty, so only attributes whose value is empty match.
@@ -348,7 +348,7 @@ String c="";
 // "p:name" requires the attribute prefix to equal p as well as local name and value.
 int d=a.IndexOf( ":", StringComparison.Ordinal);
 if(d>=0){
-c=StringUtil._5LD(a,0,d);
+c=StringUtil.SubstringRange(a,0,d);
 a= StringUtil._kdg(a, d+ 1);
 }
 for(int e=0;e<Attributes.Count;e++){

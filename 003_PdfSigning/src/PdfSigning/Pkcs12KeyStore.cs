@@ -183,7 +183,7 @@ namespace PdfSigning
 					if (oid.Equals("1.2.840.113549.1.9.20") && value.ExpectedTag == 30)
 					{
 						string name = StringUtil._Lk(content, "UTF-16BE");
-						for (; name.Length > 0 && name[name.Length - 1] == 0; name = StringUtil._5LD(name, 0, name.Length - 1))
+						for (; name.Length > 0 && name[name.Length - 1] == 0; name = StringUtil.SubstringRange(name, 0, name.Length - 1))
 						{
 						}
 						return name;

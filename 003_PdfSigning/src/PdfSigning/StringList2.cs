@@ -44,7 +44,7 @@ namespace PdfSigning {
 				length = text.Length;
 			}
 
-			items.Add(StringUtil._5LD(text, 0, length));
+			items.Add(StringUtil.SubstringRange(text, 0, length));
 			return 0;
 		}
 

@@ -244,10 +244,10 @@ namespace PdfSigning {
             // but left out of the result, so "a,,b" gives "a", "", "b".
             if (!skipDelimiters) {
                 position++;
-                return StringUtil._5LD(text, i, position - 1);
+                return StringUtil.SubstringRange(text, i, position - 1);
             }
 
-            return StringUtil._5LD(text, i, position);
+            return StringUtil.SubstringRange(text, i, position);
         }
 
         /// <summary>
