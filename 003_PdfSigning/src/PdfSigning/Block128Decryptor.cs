@@ -11,7 +11,7 @@ namespace PdfSigning {
 
 		internal Block128Decryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
-			Block128Core._rBH(key, roundKeys, keyTables);
+			Block128Core.ExpandKey(key, roundKeys, keyTables);
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
 		}
@@ -19,7 +19,7 @@ namespace PdfSigning {
 		protected override void DecryptBlock()
 		{
 	        if (mode == CipherMode.CFB || mode == CipherMode.OFB) {
-	            Block128Core._pvc(workingBlock, roundKeys, keyTables);
+	            Block128Core.EncryptInPlace(workingBlock, roundKeys, keyTables);
 	        } else {
 	            Block128Core._hc(workingBlock, roundKeys, keyTables);
 	        }

@@ -10,14 +10,14 @@ namespace PdfSigning {
 
 		internal Block128Encryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
 		{
-			Block128Core._rBH(key, roundKeys, keyTables);
+			Block128Core.ExpandKey(key, roundKeys, keyTables);
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
 		}
 
 		protected override void EncryptBlock()
         {
-            Block128Core._pvc(workingBlock, roundKeys, keyTables);
+            Block128Core.EncryptInPlace(workingBlock, roundKeys, keyTables);
         }
     }
 }

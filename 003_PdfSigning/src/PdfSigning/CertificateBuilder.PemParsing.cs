@@ -40,7 +40,7 @@ namespace PdfSigning
 						NavNode certificateNode = node.FindFirstChild("X509Certificate");
 						if (certificateNode != null)
 						{
-							certificates.Add(new CertificateParser(StringUtil._IZd(certificateNode.GetTextBuffer())));
+							certificates.Add(new CertificateParser(StringUtil.FromBase64(certificateNode.GetTextBuffer())));
 						}
 					}
 					else
@@ -54,37 +54,37 @@ namespace PdfSigning
 								NavNode child = node.GetChildAt(i);
 								if (child.MatchesName("Modulus"))
 								{
-									rsaKey.RsaParameters.Modulus = StringUtil._IZd(child.GetTextBuffer());
+									rsaKey.RsaParameters.Modulus = StringUtil.FromBase64(child.GetTextBuffer());
 								}
 								else
 								{
 									if (child.MatchesName("Exponent"))
 									{
-										rsaKey.RsaParameters.Exponent = StringUtil._IZd(child.GetTextBuffer());
+										rsaKey.RsaParameters.Exponent = StringUtil.FromBase64(child.GetTextBuffer());
 									}
 									else
 									{
 										if (child.MatchesName("D"))
 										{
-											rsaKey.RsaParameters.D = StringUtil._IZd(child.GetTextBuffer());
+											rsaKey.RsaParameters.D = StringUtil.FromBase64(child.GetTextBuffer());
 										}
 										else
 										{
 											if (child.MatchesName("P"))
 											{
-												rsaKey.RsaParameters.P = StringUtil._IZd(child.GetTextBuffer());
+												rsaKey.RsaParameters.P = StringUtil.FromBase64(child.GetTextBuffer());
 											}
 											else
 											{
 												if (child.MatchesName("Q"))
 												{
-													rsaKey.RsaParameters.Q = StringUtil._IZd(child.GetTextBuffer());
+													rsaKey.RsaParameters.Q = StringUtil.FromBase64(child.GetTextBuffer());
 												}
 												else
 												{
 													if (child.MatchesName("InverseQ"))
 													{
-														rsaKey.RsaParameters.InverseQ = StringUtil._IZd(child.GetTextBuffer());
+														rsaKey.RsaParameters.InverseQ = StringUtil.FromBase64(child.GetTextBuffer());
 													}
 												}
 											}
@@ -105,31 +105,31 @@ namespace PdfSigning
 									NavNode child = node.GetChildAt(i);
 									if (child.MatchesName("P"))
 									{
-										dsaKey.DsaParameters.P = StringUtil._IZd(child.GetTextBuffer());
+										dsaKey.DsaParameters.P = StringUtil.FromBase64(child.GetTextBuffer());
 									}
 									else
 									{
 										if (child.MatchesName("Q"))
 										{
-											dsaKey.DsaParameters.Q = StringUtil._IZd(child.GetTextBuffer());
+											dsaKey.DsaParameters.Q = StringUtil.FromBase64(child.GetTextBuffer());
 										}
 										else
 										{
 											if (child.MatchesName("G"))
 											{
-												dsaKey.DsaParameters.G = StringUtil._IZd(child.GetTextBuffer());
+												dsaKey.DsaParameters.G = StringUtil.FromBase64(child.GetTextBuffer());
 											}
 											else
 											{
 												if (child.MatchesName("Y"))
 												{
-													dsaKey.DsaParameters.Y = StringUtil._IZd(child.GetTextBuffer());
+													dsaKey.DsaParameters.Y = StringUtil.FromBase64(child.GetTextBuffer());
 												}
 												else
 												{
 													if (child.MatchesName("X"))
 													{
-														dsaKey.DsaParameters.X = StringUtil._IZd(child.GetTextBuffer());
+														dsaKey.DsaParameters.X = StringUtil.FromBase64(child.GetTextBuffer());
 													}
 												}
 											}
@@ -524,7 +524,7 @@ namespace PdfSigning
 						}
 						// The first non-base64 line ends the body, and that line is kept in
 						// line[0] as the END line for state 5.
-						body = StringUtil._IZd(buffer.ToString());
+						body = StringUtil.FromBase64(buffer.ToString());
 						state = 5;
 						break;
 
@@ -979,7 +979,7 @@ namespace PdfSigning
 				// parsers as binary DER.
 				if (isText && IsBase64Input(text))
 				{
-					data = StringUtil._IZd(text);
+					data = StringUtil.FromBase64(text);
 				}
 				bool parsed = false;
 				if (DerStream.IsValidEncoding(data, true))

@@ -51,8 +51,8 @@ namespace PdfSigning {
 			length -= buffer._PBD();
 			// When the buffer holds exactly count bytes its array is returned directly instead of
 			// a copy.
-			if (buffer._bG().Length == count) {
-				return buffer._bG();
+			if (buffer.GetBuffer().Length == count) {
+				return buffer.GetBuffer();
 			}
 
 			return buffer._SxF();

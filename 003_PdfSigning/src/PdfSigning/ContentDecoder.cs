@@ -235,7 +235,7 @@ namespace PdfSigning
 
         public byte[] GetOutput()
         {
-            return this.output._bG();
+            return this.output.GetBuffer();
         }
 
         public int GetOutputLength()

@@ -119,7 +119,7 @@ namespace PdfSigning {
                 if (((PrimeField)field).GetPrime()._NQD(coefficient) != 1) {
                     throw new System.ArgumentException(name + " is too large");
                 }
-                if (coefficient._HRE() < 0) {
+                if (coefficient.Signum() < 0) {
                     throw new System.ArgumentException(name + " is negative");
                 }
             }

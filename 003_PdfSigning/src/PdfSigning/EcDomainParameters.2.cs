@@ -43,9 +43,9 @@ namespace PdfSigning {
             if (n == null) {
                 throw (new NullReferenceException("N is null"));
             }
-            // A _HRE result of 1 is taken to mean the value is positive; zero and negative values
+            // A Signum result of 1 is taken to mean the value is positive; zero and negative values
             // are rejected.
-            if (n._HRE() != 1) {
+            if (n.Signum() != 1) {
                 throw (new System.ArgumentException("N is not positive"));
             }
             if (h <= 0) {

@@ -69,7 +69,7 @@ namespace PdfSigning {
                         // RequestSecurityTokenResponse. Its text is the server challenge that
                         // feeds the second NTLM call.
                         envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponse/BinaryExchange");
-                        byte[] challenge = StringUtil._IZd(envelope.GetNodeText());
+                        byte[] challenge = StringUtil.FromBase64(envelope.GetNodeText());
                         string authenticateToken = StringUtil.BytesToBase64(ntlmContext.CreateToken("NTLM", connection.contentEncoding, "", connection.password, "", challenge, null));
                         string responseId = StringUtil.NewGuid();
                         string responseXml = string.Concat(new string[]{"<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://www.w3.org/2005/08/addressing\">  <s:Header>    <a:Action s:mustUnderstand=\"1\">http://schemas.xmlsoap.org/ws/2005/02/trust/RSTR/Issue</a:Action>    <a:MessageID>urn:uuid:", responseId, "</a:MessageID>    <a:ReplyTo>      <a:Address>http://www.w3.org/2005/08/addressing/anonymous</a:Address>    </a:ReplyTo>    <a:To s:mustUnderstand=\"1\">", connection.GetRequestUrl(), "</a:To>  </s:Header>  <s:Body>    <t:RequestSecurityTokenResponse Context=\"uuid-", contextId, "-1\" xmlns:t=\"http://schemas.xmlsoap.org/ws/2005/02/trust\"  xmlns:u=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">      <t:BinaryExchange ValueType=\"http://schemas.xmlsoap.org/ws/2005/02/trust/spnego\" EncodingType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary\">", authenticateToken, "</t:BinaryExchange>    </t:RequestSecurityTokenResponse>  </s:Body></s:Envelope>"});
@@ -105,7 +105,7 @@ namespace PdfSigning {
                     // comparing the URL scheme against the HTTPS scheme.
                     bool[] nonce = new bool[]{StringUtil._H5A(connection.urlScheme, connection.httpsScheme)};
                     envelope.ValidateXPath("/Envelope/Body/RequestSecurityTokenResponseCollection/RequestSecurityTokenResponse/RequestedProofToken/EncryptedKey/CipherData/CipherValue");
-                    byte[] conSecret = StringUtil._IZd(envelope.GetNodeText());
+                    byte[] conSecret = StringUtil.FromBase64(envelope.GetNodeText());
                     // The decoded CipherValue is the encrypted proof key. Only the NTLM context
                     // that completed the handshake can be used to process it, which is why
                     // ntlmContext lives until here.

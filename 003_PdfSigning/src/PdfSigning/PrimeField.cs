@@ -16,7 +16,7 @@ namespace PdfSigning {
             if (p == null) {
                 throw new System.NullReferenceException("P is null");
             }
-            if (p._HRE() != 1) {
+            if (p.Signum() != 1) {
                 throw new System.ArgumentException("P is not positive");
             }
             prime = p;

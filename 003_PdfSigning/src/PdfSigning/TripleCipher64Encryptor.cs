@@ -12,13 +12,13 @@ namespace PdfSigning {
 
 		internal TripleCipher64Encryptor(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, mode, padding, feedbackSize)
 		{
-			DesCipher._xgd(key, 0, key1Schedule);
-			DesCipher._xgd(key, 8, key2Schedule);
+			DesCipher.BuildKeySchedule(key, 0, key1Schedule);
+			DesCipher.BuildKeySchedule(key, 8, key2Schedule);
 
 			if (key.Length == 24)
 			{
 				key3Schedule = new uint[32];
-				DesCipher._xgd(key, 16, key3Schedule);
+				DesCipher.BuildKeySchedule(key, 16, key3Schedule);
 			}
 			else
 			{

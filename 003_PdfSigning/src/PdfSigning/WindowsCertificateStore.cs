@@ -892,7 +892,7 @@ namespace PdfSigning
 	            string text = StringUtil._QnC(data);
 	            if (CertificateBuilder.IsBase64Input(text))
 	            {
-		            data = StringUtil._IZd(text);
+		            data = StringUtil.FromBase64(text);
 	            }
 	            System.Security.Cryptography.X509Certificates.X509Certificate2 x509Certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(data, pfxPassword.Length == 0 ? null : pfxPassword, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet | ((store.Location == System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser) ? System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.UserKeySet : System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet));
 	            AddToStore(x509Certificate);
