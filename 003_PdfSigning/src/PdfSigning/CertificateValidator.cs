@@ -2129,7 +2129,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private bool CrlMatches(OcspSingleRequest crl, SignedCertificate info, Asn1Time moment)
 	{
-		if(crl.CertId._hRF.Equals(info.TbsCertificate._lbA) && moment != null && crl.CertId._WHE != null)
+		if(crl.CertId._hRF.Equals(info.TbsCertificate.Issuer) && moment != null && crl.CertId._WHE != null)
 		{
 			if(PdfUtil.CompareDates(crl.CertId._WHE, moment) >= 0)
 			{

@@ -89,7 +89,7 @@ namespace PdfSigning
         /// </summary>
         private async Task AddFormFieldAsync(Tile document)
         {
-            ConfigNode catalog = await this.context._GBg();
+            ConfigNode catalog = await this.context.GetCatalogAsync();
             ConfigNode formDict = await catalog.GetNodeAsync("AcroForm", false);
             if (formDict == null)
             {

@@ -177,7 +177,7 @@ namespace PdfSigning
         {
             this.Reader = this.Context._G9g;
             a[0] = false;
-            await this.Context._8nb();
+            await this.Context.WriteObjectTableAsync();
             await this.LoadDssAsync();
             if (this.EmbedValidationInfo)
             {
@@ -248,12 +248,12 @@ namespace PdfSigning
             Asn1Reader reader = new Asn1Reader(this.Resolver.GetEncodedData());
             certificate.Read(reader);
             Asn1Writer writer = new Asn1Writer();
-            certificate.TbsCertificate._lbA._pZB(writer);
+            certificate.TbsCertificate.Issuer.WriteSequence(writer);
             // The issuer name is DER-encoded here to measure it. The 24 covers its wrapping, and
             // the same issuerSize is added again further down.
             int issuerSize = writer.ToArray().Length + 24;
             size += issuerSize;
-            size += certificate.TbsCertificate._TtC.Length + 16;
+            size += certificate.TbsCertificate.SerialNumber.Length + 16;
             if (this.Resolver.GetKeyAlgorithmKind() == 1)
             {
                 // For key kind 1 the signature is the key size in bytes plus one. A 2048-bit key
@@ -405,7 +405,7 @@ namespace PdfSigning
             // Level zero writes no Extensions entry at all.
             if (this.ExtensionLevel == ExtensionLevelZero)
                 return;
-            ConfigNode root = await this.Context._GBg();
+            ConfigNode root = await this.Context.GetCatalogAsync();
             ConfigNode extensions = await root.GetNodeAsync("Extensions", false);
             if (extensions == null)
             {
@@ -480,7 +480,7 @@ namespace PdfSigning
             await a.SetTextAsync("SubFilter", subFilter, false);
             if (this.ExtensionLevel == ExtensionLevelZero)
                 return;
-            ConfigNode root = await this.Context._GBg();
+            ConfigNode root = await this.Context.GetCatalogAsync();
             ConfigNode extensions = await root.GetNodeAsync("Extensions", false);
             if (extensions == null)
             {
@@ -521,7 +521,7 @@ namespace PdfSigning
         public RevocationInfo GetDocumentCertificates()
         {
             if (this.Context != null)
-                return this.Context._CVC;
+                return this.Context.DocumentValidationInfo;
             return null;
         }
         public override async System.Threading.Tasks.Task ProcessBytesAsync(byte[] a, ByteBuffer2 b)
@@ -710,7 +710,7 @@ namespace PdfSigning
             }
             if (this.signatureFormat == PadScheme.pkcs7)
             {
-                this.Context._OoA(a);
+                this.Context.UpdateDigest(a);
                 b.ResetLength();
                 return;
             }
@@ -1236,7 +1236,7 @@ namespace PdfSigning
                 this.ValidationInfo.Clear();
             }
             byte[] data = SecurityProviderBase.EmptyBytes;
-            ConfigNode root = await this.Context._GBg();
+            ConfigNode root = await this.Context.GetCatalogAsync();
             ConfigNode dss = await root.GetNodeAsync("DSS", false);
             if (dss == null)
                 return;
@@ -1407,7 +1407,7 @@ namespace PdfSigning
             {
                 return false;
             }
-            ConfigNode root = await this.Context._GBg();
+            ConfigNode root = await this.Context.GetCatalogAsync();
             bool dssCreated = false;
             ConfigNode dss = await root.GetNodeAsync("DSS", false);
             if (dss == null)
