@@ -96,7 +96,7 @@ namespace PdfSigning
 						{
 							// Non-whitespace bytes are appended one per char, so the hashed length
 							// is the count left after stripping, not the source length.
-							buffer._DqD(ch);
+							buffer.WriteChar(ch);
 						}
 					}
 				}

@@ -149,7 +149,7 @@ namespace PdfSigning
         hasExtensions = false;
         // A server random equal to the fixed retry value marks this hello as a HELLO_RETRY_REQUEST
         // rather than a real ServerHello.
-        if (StringUtil._VaC(this.pendingContext.MasterSecret, TlsConstants.HelloRetryRequestRandom))
+        if (StringUtil.BytesMatch(this.pendingContext.MasterSecret, TlsConstants.HelloRetryRequestRandom))
         {
           // IsRenegotiating records that a retry was already seen, so a second retry draws an
           // alert.

@@ -592,336 +592,336 @@ namespace PdfSigning
         /// </summary>
         public static int LookupOid(byte[] oid)
         {
-            if (StringUtil._VaC(oid, C2pnb163v1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb163v1Oid))
             {
                 return C2pnb163v1;
             }
-            if (StringUtil._VaC(oid, C2pnb163v2Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb163v2Oid))
             {
                 return C2pnb163v2;
             }
-            if (StringUtil._VaC(oid, C2pnb163v3Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb163v3Oid))
             {
                 return C2pnb163v3;
             }
-            if (StringUtil._VaC(oid, C2pnb176w1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb176w1Oid))
             {
                 return C2pnb176w1;
             }
-            if (StringUtil._VaC(oid, C2tnb191v1Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb191v1Oid))
             {
                 return C2tnb191v1;
             }
-            if (StringUtil._VaC(oid, C2tnb191v2Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb191v2Oid))
             {
                 return C2tnb191v2;
             }
-            if (StringUtil._VaC(oid, C2tnb191v3Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb191v3Oid))
             {
                 return C2tnb191v3;
             }
-            if (StringUtil._VaC(oid, C2onb191v4Oid))
+            if (StringUtil.BytesMatch(oid, C2onb191v4Oid))
             {
                 return C2onb191v4;
             }
-            if (StringUtil._VaC(oid, C2onb191v5Oid))
+            if (StringUtil.BytesMatch(oid, C2onb191v5Oid))
             {
                 return C2onb191v5;
             }
-            if (StringUtil._VaC(oid, C2pnb208w1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb208w1Oid))
             {
                 return C2pnb208w1;
             }
-            if (StringUtil._VaC(oid, C2tnb239v1Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb239v1Oid))
             {
                 return C2tnb239v1;
             }
-            if (StringUtil._VaC(oid, C2tnb239v2Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb239v2Oid))
             {
                 return C2tnb239v2;
             }
-            if (StringUtil._VaC(oid, C2tnb239v3Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb239v3Oid))
             {
                 return C2tnb239v3;
             }
-            if (StringUtil._VaC(oid, C2onb239v4Oid))
+            if (StringUtil.BytesMatch(oid, C2onb239v4Oid))
             {
                 return C2onb239v4;
             }
-            if (StringUtil._VaC(oid, C2onb239v5Oid))
+            if (StringUtil.BytesMatch(oid, C2onb239v5Oid))
             {
                 return C2onb239v5;
             }
-            if (StringUtil._VaC(oid, C2pnb272w1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb272w1Oid))
             {
                 return C2pnb272w1;
             }
-            if (StringUtil._VaC(oid, C2pnb304w1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb304w1Oid))
             {
                 return C2pnb304w1;
             }
-            if (StringUtil._VaC(oid, C2tnb359v1Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb359v1Oid))
             {
                 return C2tnb359v1;
             }
-            if (StringUtil._VaC(oid, C2pnb368w1Oid))
+            if (StringUtil.BytesMatch(oid, C2pnb368w1Oid))
             {
                 return C2pnb368w1;
             }
-            if (StringUtil._VaC(oid, C2tnb431r1Oid))
+            if (StringUtil.BytesMatch(oid, C2tnb431r1Oid))
             {
                 return C2tnb431r1;
             }
             // Prime192v1Oid holds the same bytes as Secp192r1Oid, and Prime256v1Oid the same as
             // Secp256r1Oid. Their ids are equal too, so whichever test matches first, the result
             // is the same.
-            if (StringUtil._VaC(oid, Prime192v1Oid))
+            if (StringUtil.BytesMatch(oid, Prime192v1Oid))
             {
                 return Prime192v1;
             }
-            if (StringUtil._VaC(oid, Prime192v2Oid))
+            if (StringUtil.BytesMatch(oid, Prime192v2Oid))
             {
                 return Prime192v2;
             }
-            if (StringUtil._VaC(oid, Prime192v3Oid))
+            if (StringUtil.BytesMatch(oid, Prime192v3Oid))
             {
                 return Prime192v3;
             }
-            if (StringUtil._VaC(oid, Prime239v1Oid))
+            if (StringUtil.BytesMatch(oid, Prime239v1Oid))
             {
                 return Prime239v1;
             }
-            if (StringUtil._VaC(oid, Prime239v2Oid))
+            if (StringUtil.BytesMatch(oid, Prime239v2Oid))
             {
                 return Prime239v2;
             }
-            if (StringUtil._VaC(oid, Prime239v3Oid))
+            if (StringUtil.BytesMatch(oid, Prime239v3Oid))
             {
                 return Prime239v3;
             }
-            if (StringUtil._VaC(oid, Prime256v1Oid))
+            if (StringUtil.BytesMatch(oid, Prime256v1Oid))
             {
                 return Prime256v1;
             }
-            if (StringUtil._VaC(oid, Secp112r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp112r1Oid))
             {
                 return Secp112r1;
             }
-            if (StringUtil._VaC(oid, Secp112r2Oid))
+            if (StringUtil.BytesMatch(oid, Secp112r2Oid))
             {
                 return Secp112r2;
             }
-            if (StringUtil._VaC(oid, Secp128r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp128r1Oid))
             {
                 return Secp128r1;
             }
-            if (StringUtil._VaC(oid, Secp128r2Oid))
+            if (StringUtil.BytesMatch(oid, Secp128r2Oid))
             {
                 return Secp128r2;
             }
-            if (StringUtil._VaC(oid, Secp160k1Oid))
+            if (StringUtil.BytesMatch(oid, Secp160k1Oid))
             {
                 return Secp160k1;
             }
-            if (StringUtil._VaC(oid, Secp160r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp160r1Oid))
             {
                 return Secp160r1;
             }
-            if (StringUtil._VaC(oid, Secp160r2Oid))
+            if (StringUtil.BytesMatch(oid, Secp160r2Oid))
             {
                 return Secp160r2;
             }
-            if (StringUtil._VaC(oid, Secp192r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp192r1Oid))
             {
                 return Secp192r1;
             }
-            if (StringUtil._VaC(oid, Secp192k1Oid))
+            if (StringUtil.BytesMatch(oid, Secp192k1Oid))
             {
                 return Secp192k1;
             }
-            if (StringUtil._VaC(oid, Secp224k1Oid))
+            if (StringUtil.BytesMatch(oid, Secp224k1Oid))
             {
                 return Secp224k1;
             }
-            if (StringUtil._VaC(oid, Secp224r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp224r1Oid))
             {
                 return Secp224r1;
             }
-            if (StringUtil._VaC(oid, Secp256r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp256r1Oid))
             {
                 return Secp256r1;
             }
-            if (StringUtil._VaC(oid, Secp256k1Oid))
+            if (StringUtil.BytesMatch(oid, Secp256k1Oid))
             {
                 return Secp256k1;
             }
             // There is no Secp384r1 or Secp521r1 id; the NIST names carry those curves as ids 1
             // and 2.
-            if (StringUtil._VaC(oid, Secp384r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp384r1Oid))
             {
                 return NistP384;
             }
-            if (StringUtil._VaC(oid, Secp521r1Oid))
+            if (StringUtil.BytesMatch(oid, Secp521r1Oid))
             {
                 return NistP521;
             }
-            if (StringUtil._VaC(oid, Sect113r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect113r1Oid))
             {
                 return Sect113r1;
             }
-            if (StringUtil._VaC(oid, Sect113r2Oid))
+            if (StringUtil.BytesMatch(oid, Sect113r2Oid))
             {
                 return Sect113r2;
             }
-            if (StringUtil._VaC(oid, Sect131r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect131r1Oid))
             {
                 return Sect131r1;
             }
-            if (StringUtil._VaC(oid, Sect131r2Oid))
+            if (StringUtil.BytesMatch(oid, Sect131r2Oid))
             {
                 return Sect131r2;
             }
-            if (StringUtil._VaC(oid, Sect163k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect163k1Oid))
             {
                 return Sect163k1;
             }
-            if (StringUtil._VaC(oid, Sect163r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect163r1Oid))
             {
                 return Sect163r1;
             }
-            if (StringUtil._VaC(oid, Sect163r2Oid))
+            if (StringUtil.BytesMatch(oid, Sect163r2Oid))
             {
                 return Sect163r2;
             }
-            if (StringUtil._VaC(oid, Sect193r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect193r1Oid))
             {
                 return Sect193r1;
             }
-            if (StringUtil._VaC(oid, Sect193r2Oid))
+            if (StringUtil.BytesMatch(oid, Sect193r2Oid))
             {
                 return Sect193r2;
             }
-            if (StringUtil._VaC(oid, Sect233k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect233k1Oid))
             {
                 return Sect233k1;
             }
-            if (StringUtil._VaC(oid, Sect233r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect233r1Oid))
             {
                 return Sect233r1;
             }
-            if (StringUtil._VaC(oid, Sect239k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect239k1Oid))
             {
                 return Sect239k1;
             }
-            if (StringUtil._VaC(oid, Sect283k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect283k1Oid))
             {
                 return Sect283k1;
             }
-            if (StringUtil._VaC(oid, Sect283r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect283r1Oid))
             {
                 return Sect283r1;
             }
-            if (StringUtil._VaC(oid, Sect409k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect409k1Oid))
             {
                 return Sect409k1;
             }
-            if (StringUtil._VaC(oid, Sect409r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect409r1Oid))
             {
                 return Sect409r1;
             }
-            if (StringUtil._VaC(oid, Sect571k1Oid))
+            if (StringUtil.BytesMatch(oid, Sect571k1Oid))
             {
                 return Sect571k1;
             }
-            if (StringUtil._VaC(oid, Sect571r1Oid))
+            if (StringUtil.BytesMatch(oid, Sect571r1Oid))
             {
                 return Sect571r1;
             }
-            if (StringUtil._VaC(oid, GostTestOid))
+            if (StringUtil.BytesMatch(oid, GostTestOid))
             {
                 return GostTest;
             }
-            if (StringUtil._VaC(oid, CryptoProAOid))
+            if (StringUtil.BytesMatch(oid, CryptoProAOid))
             {
                 return CryptoProA;
             }
-            if (StringUtil._VaC(oid, CryptoProBOid))
+            if (StringUtil.BytesMatch(oid, CryptoProBOid))
             {
                 return CryptoProB;
             }
-            if (StringUtil._VaC(oid, CryptoProCOid))
+            if (StringUtil.BytesMatch(oid, CryptoProCOid))
             {
                 return CryptoProC;
             }
-            if (StringUtil._VaC(oid, CryptoProXchAOid))
+            if (StringUtil.BytesMatch(oid, CryptoProXchAOid))
             {
                 return CryptoProXchA;
             }
-            if (StringUtil._VaC(oid, CryptoProXchBOid))
+            if (StringUtil.BytesMatch(oid, CryptoProXchBOid))
             {
                 return CryptoProXchB;
             }
-            if (StringUtil._VaC(oid, BrainpoolP160r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP160r1Oid))
             {
                 return BrainpoolP160r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP160t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP160t1Oid))
             {
                 return BrainpoolP160t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP192r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP192r1Oid))
             {
                 return BrainpoolP192r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP192t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP192t1Oid))
             {
                 return BrainpoolP192t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP224r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP224r1Oid))
             {
                 return BrainpoolP224r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP224t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP224t1Oid))
             {
                 return BrainpoolP224t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP256r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP256r1Oid))
             {
                 return BrainpoolP256r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP256t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP256t1Oid))
             {
                 return BrainpoolP256t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP320r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP320r1Oid))
             {
                 return BrainpoolP320r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP320t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP320t1Oid))
             {
                 return BrainpoolP320t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP384r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP384r1Oid))
             {
                 return BrainpoolP384r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP384t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP384t1Oid))
             {
                 return BrainpoolP384t1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP512r1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP512r1Oid))
             {
                 return BrainpoolP512r1;
             }
-            if (StringUtil._VaC(oid, BrainpoolP512t1Oid))
+            if (StringUtil.BytesMatch(oid, BrainpoolP512t1Oid))
             {
                 return BrainpoolP512t1;
             }
-            if (StringUtil._VaC(oid, Curve25519Oid))
+            if (StringUtil.BytesMatch(oid, Curve25519Oid))
             {
                 return Curve25519;
             }
-            if (StringUtil._VaC(oid, Curve448Oid))
+            if (StringUtil.BytesMatch(oid, Curve448Oid))
             {
                 return Curve448;
             }
@@ -1693,7 +1693,7 @@ namespace PdfSigning
             int pos = result.Length - byteCount;
             for (int i = 0; i < hex.Length; i += 2)
             {
-                result[pos++] = (byte)StringUtil._WSF(StringUtil.SubstringRange(hex, i, i + 2));
+                result[pos++] = (byte)StringUtil.ParseHex(StringUtil.SubstringRange(hex, i, i + 2));
             }
             return result;
         }
@@ -1755,7 +1755,7 @@ namespace PdfSigning
             // Leading zeros are stripped first, so padded and unpadded forms of one number match:
             // 00 05 equals 05. Parameters parsed with or without field-width padding can therefore
             // still match the registry.
-            return ByteBuffer._Erg(StripLeadingZeros(first), StripLeadingZeros(second));
+            return ByteBuffer.ArraysEqual(StripLeadingZeros(first), StripLeadingZeros(second));
         }
 
         /// <summary>

@@ -346,10 +346,10 @@ namespace PdfSigning
 		{
 			ByteBuffer2 obj = new ByteBuffer2();
 			obj.AppendInt(_row);
-			obj._DqD(' ');
+			obj.WriteChar(' ');
 			obj.AppendInt(_column);
-			obj._DqD(' ');
-			obj._DqD('R');
+			obj.WriteChar(' ');
+			obj.WriteChar('R');
 			SetData(obj._2l());
 		}
 
@@ -357,10 +357,10 @@ namespace PdfSigning
 		{
 			ByteBuffer2 obj = new ByteBuffer2();
 			obj.AppendInt(_row);
-			obj._DqD(' ');
+			obj.WriteChar(' ');
 			obj.AppendInt(_column);
-			obj._DqD(' ');
-			obj._DqD('R');
+			obj.WriteChar(' ');
+			obj.WriteChar('R');
 			await base.SetDataAsync(obj._2l());
 		}
 	}

@@ -196,19 +196,19 @@ namespace PdfSigning {
 
             byte[] b = StringUtil.ToBytes(key);
             ByteBuffer x = new ByteBuffer();
-            x._n7D(coding);
+            x.UseCharset(coding);
 
             for (int i = 0; i < b.Length;) {
                 byte b1 = b[i++];
 
                 if (b1 == '%') {
-                    b1 = DigestWriter._m2b(b, i);
+                    b1 = DigestWriter.ReadHexByte(b, i);
                     i += 2;
                 }
 
                 x._x7F(b1);
             }
-            return x._KKh();
+            return x.ToText();
         }
 
         public static bool ContainsName(App.Core.ObjectList list, string key) {

@@ -359,7 +359,7 @@ internal partial class PdfDocument : DocumentBase {
                 ParseDictionaryBody (this, reader, token._2l (), dictionary);
                 result = dictionary;
             } else {
-                buffer._DqD ('<');
+                buffer.WriteChar ('<');
                 CopyNumericRun (reader, true, true, buffer);
                 buffer._U5C ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();
@@ -717,7 +717,7 @@ internal partial class PdfDocument : DocumentBase {
                 ParseDictionaryBody (this, reader, token._2l (), dictionary);
                 result = dictionary;
             } else {
-                buffer._DqD ('<');
+                buffer.WriteChar ('<');
                 CopyNumericRun (reader, true, true, buffer);
                 buffer._U5C ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();

@@ -18,7 +18,7 @@ namespace PdfSigning {
             _Seh(text, length);
 
             for (; length < width; length++) {
-                _DqD(padChar);
+                WriteChar(padChar);
             }
 
             return 0;
@@ -42,7 +42,7 @@ namespace PdfSigning {
 
             // Pad characters are written first, so "7" with width 3 and '0' gives "007".
             while (width > length) {
-                _DqD(padChar);
+                WriteChar(padChar);
                 width--;
             }
             

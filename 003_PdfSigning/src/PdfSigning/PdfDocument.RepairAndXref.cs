@@ -717,7 +717,7 @@ namespace PdfSigning
 				rowCount++;
 			}
 			output.AppendInt(firstNumber);
-			output._DqD(' ');
+			output.WriteChar(' ');
 			output.AppendInt(rowCount);
 			output.AppendString("\r\n");
 			output.WriteBytes(rows._2l());
@@ -731,12 +731,12 @@ namespace PdfSigning
 			writer.ResetLength();
 			writer.PadLeftNumber(offset,10,'0');
 			output.AppendString(writer._17D());
-			output._DqD(' ');
+			output.WriteChar(' ');
 			writer.ResetLength();
 			writer.PadLeftNumber(generation,5,'0');
 			output.AppendString(writer._17D());
-			output._DqD(' ');
-			output._DqD(kind);
+			output.WriteChar(' ');
+			output.WriteChar(kind);
 			output.AppendString("\r\n");
 		}
 		private void WriteXrefSubsection(ByteBuffer2 output,System.Collections.Generic.IList<XrefEntry> entries,int start,int end)
@@ -752,7 +752,7 @@ namespace PdfSigning
 				rowCount++;
 			}
 			output.AppendInt(firstNumber);
-			output._DqD(' ');
+			output.WriteChar(' ');
 			output.AppendInt(rowCount);
 			output.WriteBytes(SecurityProviderBase.CrLfBytes);
 			if(firstNumber==0){
@@ -998,13 +998,13 @@ namespace PdfSigning
 							if(!parseFailed){
 								closed=true;
 								for(;depth>0;depth--){
-									text._DqD(')');
+									text.WriteChar(')');
 								}
 								break;
 							}
 						}
 					}
-					text._DqD((char)(reader.CurrentByte&0xff));
+					text.WriteChar((char)(reader.CurrentByte&0xff));
 					reader.Advance();
 				}
 				if(retrying){

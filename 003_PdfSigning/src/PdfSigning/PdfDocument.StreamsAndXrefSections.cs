@@ -262,7 +262,7 @@ namespace PdfSigning
 			byte[] newLine = document.GetNewLineBytes();
 			if (reader.CurrentByte == 13)
 			{
-				lineBreak._DqD((char)reader.CurrentByte);
+				lineBreak.WriteChar((char)reader.CurrentByte);
 				reader.Advance();
 			}
 
@@ -270,7 +270,7 @@ namespace PdfSigning
 
 			if (reader.CurrentByte == 10)
 			{
-				lineBreak._DqD((char)reader.CurrentByte);
+				lineBreak.WriteChar((char)reader.CurrentByte);
 				reader.Advance();
 			}
 
@@ -460,7 +460,7 @@ namespace PdfSigning
 			byte[] newLine = document.GetNewLineBytes();
 			if (reader.CurrentByte == 13)
 			{
-				lineBreak._DqD((char)reader.CurrentByte);
+				lineBreak.WriteChar((char)reader.CurrentByte);
 				reader.Advance();
 			}
 
@@ -468,7 +468,7 @@ namespace PdfSigning
 
 			if (reader.CurrentByte == 10)
 			{
-				lineBreak._DqD((char)reader.CurrentByte);
+				lineBreak.WriteChar((char)reader.CurrentByte);
 				reader.Advance();
 			}
 

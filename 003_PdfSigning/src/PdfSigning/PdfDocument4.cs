@@ -694,7 +694,7 @@ namespace PdfSigning {
             int count = signers.Count;
             for (int i = 0; i < count; i++) {
                 SignatureDataSource existing = signers[i];
-                if (existing.GetSourceKind() == 1 && StringUtil._VaC(existing.GetContent(), response.RawEncoding)) {
+                if (existing.GetSourceKind() == 1 && StringUtil.BytesMatch(existing.GetContent(), response.RawEncoding)) {
                     return;
                 }
             }
@@ -711,7 +711,7 @@ namespace PdfSigning {
             int count = signers.Count;
             for (int i = 0; i < count; i++) {
                 SignatureDataSource existing = signers[i];
-                if (existing.GetSourceKind() == 0 && StringUtil._VaC(existing.GetContent(), crl.RawEncoding)) {
+                if (existing.GetSourceKind() == 0 && StringUtil.BytesMatch(existing.GetContent(), crl.RawEncoding)) {
                     return;
                 }
             }

@@ -541,7 +541,7 @@ namespace PdfSigning
                 string error = this.ParsedTimestamp.GetErrorMessage();
                 // A document timestamp is valid only when the token parsed without error and its
                 // hash matches the given document hash exactly.
-                if (error.Length == 0 && StringUtil._VaC(a, hash))
+                if (error.Length == 0 && StringUtil.BytesMatch(a, hash))
                 {
                     this.ValidationResult = SignatureValidity.casvValid;
                     return true;

@@ -94,15 +94,15 @@ namespace PdfSigning {
 			ByteBuffer2 c = new ByteBuffer2();
 
 			if (b == 1)	{ // hex string
-				c._DqD('<');
+				c.WriteChar('<');
 				for (int i = 0; i < a.Length; i++) {
-					c._U5C(Oids._mYE[(a[i] & 0xFF) >> 4]);
-					c._U5C(Oids._mYE[a[i] & 0x0F]);
+					c._U5C(Oids.HexDigits[(a[i] & 0xFF) >> 4]);
+					c._U5C(Oids.HexDigits[a[i] & 0x0F]);
 				}
-				c._DqD('>');
+				c.WriteChar('>');
 			}
 			else	{ // literal string
-				c._DqD('(');
+				c.WriteChar('(');
 				for (int i = 0; i < a.Length; i++) {
 					int ch = (int)a[i];
 
@@ -114,7 +114,7 @@ namespace PdfSigning {
 						case '\f': c.AppendString("\\f"); continue;
 						// Parentheses and backslash are always escaped, so nesting never has to
 						// balance when this is read back.
-						case '(': case ')': case '\\': c._DqD('\\'); c._U5C(a[i]); continue;
+						case '(': case ')': case '\\': c.WriteChar('\\'); c._U5C(a[i]); continue;
 					}
 
 					if (b == 2) { // escape non-printable chars as octal
@@ -122,7 +122,7 @@ namespace PdfSigning {
 							c._U5C(a[i]);
 						}
 						else {
-							c._DqD('\\');
+							c.WriteChar('\\');
 							PdfUtil.WriteOctalByte(a[i], c);
 						}
 					}
@@ -130,7 +130,7 @@ namespace PdfSigning {
 						c._U5C(a[i]);
 					}
 				}
-				c._DqD(')');
+				c.WriteChar(')');
 			}
 			return c._2l();
 		}
@@ -170,11 +170,11 @@ namespace PdfSigning {
 						if (i >= l) return SecurityProviderBase.EmptyBytes;
 
 						switch (data[i]) {
-							case 'n': b._DqD('\n'); break;
-							case 'r': b._DqD('\r'); break;
-							case 't': b._DqD('\t'); break;
-							case 'b': b._DqD('\b'); break;
-							case 'f': b._DqD('\f'); break;
+							case 'n': b.WriteChar('\n'); break;
+							case 'r': b.WriteChar('\r'); break;
+							case 't': b.WriteChar('\t'); break;
+							case 'b': b.WriteChar('\b'); break;
+							case 'f': b.WriteChar('\f'); break;
 
 							// A backslash before a line end continues the line, so nothing is
 							// emitted; a CR LF pair counts as one line end.
@@ -193,7 +193,7 @@ namespace PdfSigning {
 										v += (data[i] & 0xFF) - '0';
 									}
 
-									b._DqD((char)v);
+									b.WriteChar((char)v);
 									// Step back one, because the outer loop increments i again.
 									i--;
 								}
@@ -205,7 +205,7 @@ namespace PdfSigning {
 					}
 					else if (data[i] == '\n' || data[i] == '\r') {
 						// An unescaped CR, LF or CR LF inside the string reads as a single LF.
-						b._DqD('\n');
+						b.WriteChar('\n');
 						if (i + 1 < l && data[i] == '\r' && data[i + 1] == '\n') {
 							i++;
 						}
@@ -234,7 +234,7 @@ namespace PdfSigning {
 					}
 					else {
 						b2 = (b2 << 4) + ((data[i] & 15) + (data[i] >> 6) + ((data[i] >> 6) << 3));
-						b._DqD((char)b2);
+						b.WriteChar((char)b2);
 						b1++;
 					}
 				}
@@ -244,7 +244,7 @@ namespace PdfSigning {
 				// An odd digit count pads the last digit with a zero, so <A> gives 0xA0.
 				if (b1 != 1) { // This means it wasn't an even # in the hex string before the termination
 					b2 <<= 4;
-					b._DqD((char)b2);
+					b.WriteChar((char)b2);
 				}
 
 				// Format is set to hex only here; a literal string leaves the format unchanged.

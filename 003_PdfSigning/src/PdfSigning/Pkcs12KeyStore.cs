@@ -215,7 +215,7 @@ namespace PdfSigning
 						found = entry;
 					}
 				}
-				if (StringUtil._VaC(rawCertificate, GetRawBytes(entry.Certificate)))
+				if (StringUtil.BytesMatch(rawCertificate, GetRawBytes(entry.Certificate)))
 				{
 					found = entry;
 				}
@@ -727,7 +727,7 @@ namespace PdfSigning
 						found = entry;
 					}
 				}
-				if (StringUtil._VaC(rawCertificate, GetRawBytes(entry.Certificate)))
+				if (StringUtil.BytesMatch(rawCertificate, GetRawBytes(entry.Certificate)))
 				{
 					found = entry;
 				}

@@ -151,7 +151,7 @@ namespace PdfSigning
 			            {
 				            found = candidate;
 			            }
-			            else if (StringUtil._VaC(CertificateBuilder.StripPrivateKeyWrapper(data), candidate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert)))
+			            else if (StringUtil.BytesMatch(CertificateBuilder.StripPrivateKeyWrapper(data), candidate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert)))
 			            {
 				            found = candidate;
 			            }
@@ -452,7 +452,7 @@ namespace PdfSigning
                     {
                         found = candidate;
                     }
-                    else if (StringUtil._VaC(publicKey, candidate.PublicKey.EncodedKeyValue.RawData))
+                    else if (StringUtil.BytesMatch(publicKey, candidate.PublicKey.EncodedKeyValue.RawData))
                     {
                         found = candidate;
                     }
@@ -635,7 +635,7 @@ namespace PdfSigning
                     {
                         found = candidate;
                     }
-                    else if (StringUtil._VaC(publicKey, candidate.PublicKey.EncodedKeyValue.RawData))
+                    else if (StringUtil.BytesMatch(publicKey, candidate.PublicKey.EncodedKeyValue.RawData))
                     {
                         found = candidate;
                     }
@@ -1058,7 +1058,7 @@ namespace PdfSigning
                     byte[] arr2 = (GetPublicKeyAlgorithm(x509Certificate) as System.Security.Cryptography.RSACryptoServiceProvider)
                         .ExportCspBlob(false);
                     byte[] arr3 = rsacryptoServiceProvider.ExportCspBlob(false);
-                    if (!StringUtil._VaC(arr2, arr3))
+                    if (!StringUtil.BytesMatch(arr2, arr3))
                     {
                         throw new PdfException(282, "The public key doesn't match!");
                     }
