@@ -15,8 +15,8 @@ namespace PdfSigning {
 
         private async Task SendSocksAuthAsync() {
             byte[] request;
-            var user = proxy._Tlh();
-            var password = proxy._Mrb();
+            var user = proxy.GetFirewallUser();
+            var password = proxy.GetFirewallPassword();
 
             byte[] userBytes = StringUtil._qTc(user);
             byte[] passwordBytes = StringUtil._qTc(password);
@@ -42,7 +42,7 @@ namespace PdfSigning {
             // "CONNECT host:443 HTTP/1.0".
             string host = CoreUtilities.IsIPv6Text(remoteHost) ? "[" + remoteHost + "]" : remoteHost;
             request = "CONNECT " + host + ":" + Convert.ToString(remotePort) + " HTTP/1.0\r\n";
-            var credentials = proxy._NWE();
+            var credentials = proxy.GetFirewallAuthorization();
             // The Basic authorization header is added only when credentials are non-empty.
             if (credentials.Length > 0) {
                 request += "Proxy-Authorization: Basic " + credentials + "\r\n";
@@ -64,7 +64,7 @@ namespace PdfSigning {
                 try {
                     // Streaming needs a blocking connection or a nonzero timeout to wait on;
                     // otherwise it fails with error 702.
-                    if (!connection._BSB() && GetTimeoutMs() == 0) {
+                    if (!connection.GetBlocking() && GetTimeoutMs() == 0) {
                         throw new PdfException(702, "This operation cannot be performed in a non-blocking manner.");
                     }
 
@@ -113,7 +113,7 @@ namespace PdfSigning {
         public async Task ApplyBlockingModeAsync(bool value) {
             encryptionActive = value;
             if (connectionState == 2) {
-                await connection._hJf(value);
+                await connection.SetEnabledAsync(value);
             }
         }
 
@@ -121,12 +121,12 @@ namespace PdfSigning {
 
             // A connect attempt is timed when either the general timeout or the connect-specific
             // timeout is positive.
-            var useTimeout = (timeoutMs > 0 || (connect && _0mg > 0));
+            var useTimeout = (timeoutMs > 0 || (connect && connectionTimeout > 0));
 
             var resetTimeout = (useTimeout && timeoutDeadlineTicks == 0);
             if (connect) {
                 if (connectionState == 1) {
-                    throw new PdfException(_H1g, "Already connecting. If you want to reconnect, close the current connection first.");
+                    throw new PdfException(ErrorAlreadyConnecting, "Already connecting. If you want to reconnect, close the current connection first.");
                 }
                 if (connectionState == 2) {
                     throw new PdfException(PortPop3, "Already connected. If you want to reconnect, close the current connection first.");
@@ -158,10 +158,10 @@ namespace PdfSigning {
             var restoreTimeout = false;
 
             if (connect && useTimeout) {
-                if (_0mg > 0) {
+                if (connectionTimeout > 0) {
                     // The connect-specific timeout temporarily replaces the general one and is
                     // restored in the finally block.
-                    timeoutMs = _0mg;
+                    timeoutMs = connectionTimeout;
                     restoreTimeout = true;
                 }
                 if (timeoutMs > 0) {
@@ -180,8 +180,8 @@ namespace PdfSigning {
                     var needsProxySetup =
                           !IsConnected()
                           && proxy != null
-                          && proxy._pGG()
-                          && !proxy._01h();
+                          && proxy.GetAutoDetect()
+                          && !proxy.GetPassiveMode();
 
                     if (needsProxySetup) {
                         if (!ProxyCredential.IsBypassedByRegistry(remoteHost, remotePort, null))
@@ -190,7 +190,7 @@ namespace PdfSigning {
                         }
                         else
                         {
-                            proxy._xGg(0);
+                            proxy.SetFirewallType(0);
                         }
                     }
 
@@ -199,34 +199,34 @@ namespace PdfSigning {
                     // is stored on the proxy before the target address is chosen.
                     var bypassed = ProxyCredential.IsBypassedByList(GetEncoding(), remoteHost, remotePort, null);
                     if (proxy != null) {
-                        proxy._HcE(!bypassed);
+                        proxy.SetAllowDirectConnection(!bypassed);
                     }
                     
                     
                     // With a proxy the socket connects to the proxy address and port, not to the
                     // remote host.
                     if (HasProxyConfigured()) {
-                        await connection._K1D(proxy._1Fb());
-                        connection._R4B(proxy._bEf());
+                        await connection.SetRemoteHostAsync(proxy.GetFirewallHost());
+                        connection.SetRemotePort(proxy.GetFirewallPort());
                     } else {
-                        await connection._K1D(remoteHost);
-                        connection._R4B(remotePort);
+                        await connection.SetRemoteHostAsync(remoteHost);
+                        connection.SetRemotePort(remotePort);
                     }
                     
 
-                    _m2f = "";
+                    negotiatedProtocols = "";
                     // State 1 means connecting; it becomes 2 once connected. State 3 marks a close
                     // in progress and 0 means closed.
                     connectionState = 1;
                     bytesSent = 0;
                     sentHeaders._hQH();
                     SetError(null);
-                    await connection._hJf(true);
+                    await connection.SetEnabledAsync(true);
                 } else {
                     // Closing an already closed link only releases the socket and returns without
                     // waiting.
                     if (connectionState == 0) {
-                        await connection._KNG(false, false);
+                        await connection.ChangeConnectionAsync(false, false);
                         return;
                     } 
                     connectionState = 3;
@@ -236,7 +236,7 @@ namespace PdfSigning {
                 bytesReceived = useTimeout ? 1 : 2;
                 var savedState = connectionState;
                 try {
-                    await connection._KNG(connect, useTimeout);
+                    await connection.ChangeConnectionAsync(connect, useTimeout);
                 } catch (PdfException ex) {
                     // A failed connect, or a failure outside an ongoing close, leaves the state
                     // closed before rethrowing.
@@ -248,7 +248,7 @@ namespace PdfSigning {
                 if (bytesReceived == 1) {
                     // Wait until the state moves away from the value it had when the operation
                     // began, or while the second flag keeps the wait going.
-                    while (savedState == connectionState || _Nsh) {
+                    while (savedState == connectionState || sslNegotiating) {
                         PdfException pending = null;
                         try {
                             await WaitTimeoutAsync();
@@ -261,7 +261,7 @@ namespace PdfSigning {
                             // connected before the wait failed.
                             var wasConnected = (connectionState == 2);
                             connectionState = 0;
-                            await connection._KNG(false, false);
+                            await connection.ChangeConnectionAsync(false, false);
                             if (wasConnected) {
                                 await OnErrorAsync(error);
                             }
@@ -301,7 +301,7 @@ namespace PdfSigning {
 
             // Sending requires state 2; connecting or closing links are rejected.
             if (connectionState != 2) {
-                throw new PdfException(_2oH, "Action impossible while not connected.");
+                throw new PdfException(ErrorNotConnected, "Action impossible while not connected.");
             }
 
             var resetTimeout = timeoutMs > 0 && timeoutDeadlineTicks == 0;
@@ -309,7 +309,7 @@ namespace PdfSigning {
                 ResetTransferState();
             }
             try {
-                await connection._F5E(buffer, offset, count);
+                await connection.SendRangeAsync(buffer, offset, count);
             } finally {
                 if (resetTimeout) {
                     timeoutDeadlineTicks = 0;

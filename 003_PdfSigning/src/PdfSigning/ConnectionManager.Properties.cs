@@ -69,7 +69,7 @@ namespace PdfSigning {
 						lock (SyncRoot) {
 								if (connectionState == 0 || connectionState == 3) {
 										localHost = host;
-										connection._M8A(StringUtil._OqA(host));
+										connection.SetSocketLocalHost(StringUtil.Normalize(host));
 										return;
 								}
 
@@ -85,14 +85,14 @@ namespace PdfSigning {
 								if (connectionState == 2 && localHost.Length > 0)
 										return localHost;
 
-								return connection._YcD();
+								return connection.GetSocketLocalHost();
 						}
 				}
 
 				public virtual void SetLocalPort(int port) {
 						lock (SyncRoot) {
 								if (connectionState == 0 || connectionState == 3) {
-										connection._vFe(port);
+										connection.SetSocketLocalPort(port);
 										return;
 								}
 
@@ -108,14 +108,14 @@ namespace PdfSigning {
 								if (connectionState == 2 && localPort != 0)
 										return localPort;
 
-								return connection._H0E();
+								return connection.GetSocketLocalPort();
 						}
 				}
 
 				public virtual void SetRemoteHost(string host) {
 						lock (SyncRoot) {
 								if (connectionState == 0 || connectionState == 3) {
-										remoteHost = StringUtil._OqA(host);
+										remoteHost = StringUtil.Normalize(host);
 										return;
 								}
 
@@ -135,7 +135,7 @@ namespace PdfSigning {
 				public string GetLocalAddress() {
 						try {
 								if (connection != null) {
-										return connection._j8C();
+										return connection.GetRemoteAddress();
 								}
 						} catch (Exception) {
 						}
@@ -222,8 +222,8 @@ namespace PdfSigning {
 						httpsHost = "";
 						socksPort = -1;
 						httpsPort = -1;
-						while (tokenizer._N6E()) {
-								string entry = tokenizer._ocE();
+						while (tokenizer.HasMoreTokens()) {
+								string entry = tokenizer.NextToken();
 								// The first ':' ends the host, so "https=proxy:8080" gives host
 								// "proxy" and port 8080. A non-numeric port makes int.Parse throw
 								// out of this method.
@@ -300,7 +300,7 @@ namespace PdfSigning {
 								// A new token is pushed to a live connection right away. Otherwise
 								// it is applied on the next connect via RestoreSessionState.
 								if (connectionState == 2) {
-										connection._XRg(sessionToken);
+										connection.SetDelimiter(sessionToken);
 								}
 						}
 				}
@@ -320,7 +320,7 @@ namespace PdfSigning {
 				public void WriteRawData(byte[] data) {
 						// Null or empty data is ignored and nothing is written.
 						if (data != null && data.Length != 0) {
-								connection._PYB(data);
+								connection.SendAll(data);
 						}
 				}
 
@@ -341,7 +341,7 @@ namespace PdfSigning {
 										return 0;
 								}
 
-								return connection._Q4f();
+								return connection.GetOutgoingType();
 						}
 				}
 
@@ -352,7 +352,7 @@ namespace PdfSigning {
 				public void SetTimeout2(int seconds) {
 						lock (SyncRoot) {
 								timeoutSeconds = seconds;
-								connection._Dxh(seconds);
+								connection.SetReadChunkSize(seconds);
 						}
 				}
 
@@ -365,120 +365,120 @@ namespace PdfSigning {
 				}
 
 				public bool IsPassiveMode() {
-						return connection._HmF();
+						return connection.IsSecuredFlag();
 				}
 
 				public void SetPassiveMode(bool value) {
 						lock (SyncRoot) {
-								connection._e9f(value);
+								connection.SetSecured(value);
 						}
 				}
 
 				public void SetFirewallMode(bool value) {
 						lock (SyncRoot) {
-								connection._pQg(value);
+								connection.SetLingerEnabled(value);
 						}
 				}
 
 				public bool GetKeepAliveEnabled() {
-						return connection._z5d();
+						return connection.GetLingerEnabled();
 				}
 
 				public void SetKeepAliveInterval2(int value) {
 						lock (SyncRoot) {
-								connection._H1D(value);
+								connection.SetSocketLingerTime(value);
 						}
 				}
 
 				public int GetKeepAliveInterval2() {
-						return connection._AyB();
+						return connection.GetSocketLingerTime();
 				}
 
 				public void SetNoDelay2(bool value) {
 						lock (SyncRoot) {
-								connection._CJA(value);
+								connection.SetOutOfBandInline(value);
 						}
 				}
 
 				public bool GetNoDelay() {
-						return connection._uwG();
+						return connection.GetOutOfBandInline();
 				}
 
 				public void SetReuseAddress(bool value) {
 						lock (SyncRoot) {
-								connection._8ag(value);
+								connection.SetNoDelay(value);
 						}
 				}
 
 				public bool GetReuseAddress() {
-						return connection._VgH();
+						return connection.GetSocketNoDelay();
 				}
 
 				public virtual void SetBlocking(bool value) {
 						lock (SyncRoot) {
-								connection._WDd(value);
+								connection.SetKeepAlive2(value);
 						}
 				}
 
 				public virtual bool IsBlocking() {
-						return connection._shG();
+						return connection.GetKeepAlive();
 				}
 
 				public void SetReceiveTimeout(int value) {
 						lock (SyncRoot) {
-								connection._Ux(value);
+								connection.SetKeepAliveTime(value);
 						}
 				}
 
 				public int GetReceiveTimeout() {
-						return connection._SBd();
+						return connection.GetKeepAliveTime();
 				}
 
 				public virtual void SetSendTimeout(int value) {
 						lock (SyncRoot) {
-								connection._ekH(value);
+								connection.SetKeepAliveInterval(value);
 						}
 				}
 
 				public virtual int GetSendTimeout() {
-						return connection._rtD();
+						return connection.GetKeepAliveInterval();
 				}
 
 				public virtual void SetLingerTime(int value) {
 						lock (SyncRoot) {
-								connection._ZJE(value);
+								connection.SetReceiveBufferHint(value);
 						}
 				}
 
 				public int GetLingerTime() {
-						return connection._bOG();
+						return connection.GetReceiveBufferHint();
 				}
 
 				public virtual void SetTtl(int value) {
 						lock (SyncRoot) {
-								connection._t6C(value);
+								connection.SetSendBufferHint(value);
 						}
 				}
 
 				public int GetTtl() {
-						return connection._Jr();
+						return connection.GetSendBufferHint();
 				}
 
 				internal void SetByteOffset(long value) {
 						lock (SyncRoot) {
-								connection._fCb(value);
+								connection.SetReadRateLimit(value);
 						}
 				}
 
 				internal long GetByteOffset() {
-						return connection._wgb();
+						return connection.GetReadRateLimit();
 				}
 
 				public override void SetTimeoutMs(int value) {
 						base.SetTimeoutMs(value);
 						// The connection gets only whether a positive timeout is in force, not its
 						// value.
-						connection._2ld((value > 0));
+						connection.SetSocketBlocking((value > 0));
 				}
 
 				public bool HasProxyConfigured() {
@@ -508,8 +508,8 @@ namespace PdfSigning {
 				}
 
 				private object GetChannelBinding() {
-						if (connection._edb() != null) {
-								return connection._edb()._BnD();
+						if (connection.GetFilter() != null) {
+								return connection.GetFilter().GetStreamState();
 						}
 
 						return null;
@@ -523,12 +523,12 @@ namespace PdfSigning {
 						if (certificate == null) {
 								certificate = new NtlmSession(false, ntlmUseSsp, isWindows6Plus);
 								certificate.SetUseNtlmV2(IsAllowHandshake());
-								certificate._XsE(GetClientCertificate());
+								certificate.SetServerCertificate(GetClientCertificate());
 						}
 
 						try {
-								certificate._wwf(useLoginPrompt);
-								byte[] challengeBytes = StringUtil._3IA(StringUtil.ToBytes(challenge));
+								certificate.SetNoLmResponse(useLoginPrompt);
+								byte[] challengeBytes = StringUtil.Base64Decode(StringUtil.ToBytes(challenge));
 								byte[] message = certificate.CreateToken(user, password, hostName, domain, scheme, challengeBytes, GetChannelBinding());
 								// A null message from the session is reported as an empty string,
 								// not an error.
@@ -546,7 +546,7 @@ namespace PdfSigning {
 
 				internal byte[] GetNtlmSessionKey() {
 						if (certificate != null) {
-								return certificate._Orh();
+								return certificate.GetSessionKey();
 						}
 
 						return SecurityProviderBase.EmptyBytes;
@@ -562,7 +562,7 @@ namespace PdfSigning {
 						}
 
 						try {
-								byte[] challengeBytes = StringUtil._3IA(StringUtil.ToBytes(challenge));
+								byte[] challengeBytes = StringUtil.Base64Decode(StringUtil.ToBytes(challenge));
 								return StringUtil._QnC(StringUtil.Base64Encode(certificate.UnwrapMessage(challengeBytes, offset, flags)));
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException.GetMessage(ex));
@@ -575,7 +575,7 @@ namespace PdfSigning {
 						}
 
 						try {
-								return StringUtil._QnC(StringUtil.Base64Encode(certificate._iyG(token, offset, final))).Replace(NewLine, "");
+								return StringUtil._QnC(StringUtil.Base64Encode(certificate.WrapMessage(token, offset, final))).Replace(NewLine, "");
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
@@ -604,7 +604,7 @@ namespace PdfSigning {
 						byte[] address = new byte[5];
 						address[0] = 1;
 						int index = 1;
-						while (tokenizer._N6E()) {
+						while (tokenizer.HasMoreTokens()) {
 								try {
 										// A fifth part, or any part that int.Parse rejects, sets
 										// index to 6. This switches the host to the name form.
@@ -613,7 +613,7 @@ namespace PdfSigning {
 												break;
 										}
 
-										address[index++] = (byte)int.Parse(tokenizer._ocE().Trim());
+										address[index++] = (byte)int.Parse(tokenizer.NextToken().Trim());
 								} catch (FormatException) {
 										index = 6;
 								}
@@ -651,13 +651,13 @@ namespace PdfSigning {
 										remaining = (byte)(firstByte + 2);
 										break;
 								case 4:
-										text = StringUtil._8ZE(firstByte) + ":";
+										text = StringUtil.ToHexByte(firstByte) + ":";
 										remaining = 17;
 										break;
 								default:
 										// Any other address type is a malformed reply and aborts
 										// with the stored firewall data in the message.
-										throw new PdfException(FirewallError, "Firewall error. " + StringUtil._8Dc(firewallData) + ".");
+										throw new PdfException(FirewallError, "Firewall error. " + StringUtil.DumpBytes(firewallData) + ".");
 						}
 
 						if (logFirewallAddress) {
@@ -667,7 +667,7 @@ namespace PdfSigning {
 						// The reply header of four bytes counts as already consumed before the
 						// next read of remaining bytes.
 						bytesSent = 4;
-						connection._Dxh(remaining);
+						connection.SetReadChunkSize(remaining);
 				}
 
 				/// <summary>
@@ -675,9 +675,9 @@ namespace PdfSigning {
 				/// a new connection object.
 				/// </summary>
 				private void RestoreSessionState() {
-						connection._XRg(sessionToken);
-						connection._Dxh(timeoutSeconds);
-						connection._MNg(keepAlive);
+						connection.SetDelimiter(sessionToken);
+						connection.SetReadChunkSize(timeoutSeconds);
+						connection.SetEventDriven(keepAlive);
 				}
 
 				protected internal virtual void OnStateChanged(object state) {

@@ -171,7 +171,7 @@ namespace PdfSigning {
 			// start off at *this.
 
 			JsonElement result = null;
-			string name = tokens._ocE();
+			string name = tokens.NextToken();
 
 			if (name.Equals(".")) {
 				result = this;
@@ -295,7 +295,7 @@ namespace PdfSigning {
 				result = this;
 			}
 			// Only the first step uses matchSelf; deeper steps always search children.
-			if (tokens._N6E() && result != null) {
+			if (tokens.HasMoreTokens() && result != null) {
 				return result.FindByTokens(tokens, false, offsetByOne);
 			}
 			return result;

@@ -442,7 +442,7 @@ namespace PdfSigning
 
 		public void SetTempFilePath(string value)
 		{
-			_tempFilePath = StringUtil._OqA(value);
+			_tempFilePath = StringUtil.Normalize(value);
 		}
 		public string GetTempFilePath()
 		{

@@ -1691,7 +1691,7 @@ namespace PdfSigning
           return StringUtil._ecb(data);
         }
       }
-      return StringUtil._3IA(data);
+      return StringUtil.Base64Decode(data);
     }
 
     private void UpdateDigests(byte[] data)

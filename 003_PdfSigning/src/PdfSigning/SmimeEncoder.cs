@@ -210,7 +210,7 @@ namespace PdfSigning
         {
             // Input is upper-cased with the invariant culture before matching, so "aescbc256" and
             // "AESCBC256" give the same result.
-            this.algorithm = StringUtil._OqA(_value.ToUpper(CultureInfo.InvariantCulture));
+            this.algorithm = StringUtil.Normalize(_value.ToUpper(CultureInfo.InvariantCulture));
             // A bare RC2 OID takes the 128-bit RC2 branch.
             if (this.algorithm.Equals("RC2CBC40"))
                 this.keyLength = 40;
