@@ -477,7 +477,7 @@ internal partial class CertificateBuilder {
             // example, 256 bytes gives 2048.
             int bitLength = rsaParameters.Modulus.Length << 3;
 
-            blob._wiG(BCryptNative2._oDb);
+            blob._wiG(BCryptNative2.RsaPrivateBlobMagic);
             blob._wiG(StringUtil.IntToBytes(bitLength, 4));
             blob._wiG(StringUtil.IntToBytes(rsaParameters.Exponent.Length, 4));
             blob._wiG(StringUtil.IntToBytes(rsaParameters.Modulus.Length, 4));
@@ -521,16 +521,16 @@ internal partial class CertificateBuilder {
             int offset = 4;
             // This field is the bit length. It is read past and ignored, and sizes come from the
             // per-field lengths.
-            StringUtil._5EH(blob, offset, 4);
+            StringUtil.ReadLittleEndian(blob, offset, 4);
             offset += 4;
-            int exponentLength = (int) StringUtil._5EH(blob, offset, 4);
+            int exponentLength = (int) StringUtil.ReadLittleEndian(blob, offset, 4);
             offset += 4;
-            int modulusLength = (int) StringUtil._5EH(blob, offset, 4);
+            int modulusLength = (int) StringUtil.ReadLittleEndian(blob, offset, 4);
             offset += 4;
 
-            int primePLength = (int) StringUtil._5EH(blob, offset, 4);
+            int primePLength = (int) StringUtil.ReadLittleEndian(blob, offset, 4);
             offset += 4;
-            int primeQLength = (int) StringUtil._5EH(blob, offset, 4);
+            int primeQLength = (int) StringUtil.ReadLittleEndian(blob, offset, 4);
             offset += 4;
 
             // Every field's length comes from the blob itself, so it is range-checked before

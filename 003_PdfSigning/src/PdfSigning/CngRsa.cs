@@ -14,7 +14,7 @@ namespace PdfSigning
 
         public void SetRsaParameters(RSAParameters parameters)
         {
-            _6EB(parameters);
+            ImportKeyParameters(parameters);
         }
 
         public RSAParameters GetRsaParameters()
@@ -36,7 +36,7 @@ namespace PdfSigning
         {
             if (keyHandle == IntPtr.Zero)
             {
-                _aPc(keySize);
+                GenerateKey(keySize);
             }
             ReadKeyBlob(includePrivate, ref rsaParameters);
             return rsaParameters;
@@ -49,13 +49,13 @@ namespace PdfSigning
             string blobType = includePrivate ? "RSAFULLPRIVATEBLOB" : "RSAPUBLICBLOB";
             // Two-call pattern: the first call passes a null buffer only to learn the blob size in
             // blobLength, and the second call fills a buffer of exactly that size.
-            status = NCryptNative._DvG(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobLength, 0);
+            status = NCryptNative.ExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, null, 0, out blobLength, 0);
             if (status != 0)
             {
                 CheckStatus(status);
             }
             byte[] array = new byte[blobLength];
-            status = NCryptNative._DvG(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, array, array.Length, out blobLength, 0);
+            status = NCryptNative.ExportKey(keyHandle, IntPtr.Zero, blobType, IntPtr.Zero, array, array.Length, out blobLength, 0);
             if (status != 0)
             {
                 CheckStatus(status);
@@ -67,36 +67,36 @@ namespace PdfSigning
             int offset = 0;
             // The first four bytes are a magic value naming the blob kind. If none of the three
             // known values matches, text stays empty and only Exponent and Modulus are read.
-            if (ByteBuffer._iye(array, 0, BCryptNative2._Mpf, offset, 4))
+            if (ByteBuffer.RegionMatches(array, 0, BCryptNative2.RsaFullPrivateBlobMagic, offset, 4))
             {
-                text = BCryptNative2._gpD;
+                text = BCryptNative2.RsaFullPrivateBlob;
             }
-            else if (ByteBuffer._iye(array, 0, BCryptNative2._oDb, offset, 4))
+            else if (ByteBuffer.RegionMatches(array, 0, BCryptNative2.RsaPrivateBlobMagic, offset, 4))
             {
                 text = BCryptNative2._Q1E;
             }
-            else if (ByteBuffer._iye(array, 0, BCryptNative2._pjc, offset, 4))
+            else if (ByteBuffer.RegionMatches(array, 0, BCryptNative2.RsaPublicBlobMagic, offset, 4))
             {
-                text = BCryptNative2._IsC;
+                text = BCryptNative2.RsaPublicBlob;
             }
             offset += 4;
             // This 4-byte field is read and skipped. The header is four 4-byte fields, then two
             // more prime lengths that only private blobs use.
-            StringUtil._5EH(array, offset, 4);
+            StringUtil.ReadLittleEndian(array, offset, 4);
             offset += 4;
-            int exponentLength = (int)StringUtil._5EH(array, offset, 4);
+            int exponentLength = (int)StringUtil.ReadLittleEndian(array, offset, 4);
             offset += 4;
-            int modulusLength = (int)StringUtil._5EH(array, offset, 4);
+            int modulusLength = (int)StringUtil.ReadLittleEndian(array, offset, 4);
             offset += 4;
             int prime1Length = 0;
             int prime2Length = 0;
             // Every blob kind carries the prime-length fields, but only the two private blob kinds
             // use them. For other kinds the 8 bytes are skipped.
-            if (text == BCryptNative2._gpD || text == BCryptNative2._Q1E)
+            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2._Q1E)
             {
-                prime1Length = (int)StringUtil._5EH(array, offset, 4);
+                prime1Length = (int)StringUtil.ReadLittleEndian(array, offset, 4);
                 offset += 4;
-                prime2Length = (int)StringUtil._5EH(array, offset, 4);
+                prime2Length = (int)StringUtil.ReadLittleEndian(array, offset, 4);
                 offset += 4;
             }
             else
@@ -111,7 +111,7 @@ namespace PdfSigning
             parameters.Modulus = new byte[modulusLength];
             Array.Copy(array, offset, parameters.Modulus, 0, modulusLength);
             offset += modulusLength;
-            if (text == BCryptNative2._gpD || text == BCryptNative2._Q1E)
+            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2._Q1E)
             {
                 parameters.P = new byte[prime1Length];
                 Array.Copy(array, offset, parameters.P, 0, prime1Length);
@@ -122,7 +122,7 @@ namespace PdfSigning
                 // Only the full private blob carries the CRT values and D. DP, DQ and InverseQ are
                 // sized by P's and Q's lengths, and D by the modulus length. For example, a
                 // 2048-bit key has a 256-byte D and 128-byte primes.
-                if (text == BCryptNative2._gpD)
+                if (text == BCryptNative2.RsaFullPrivateBlob)
                 {
                     parameters.DP = new byte[prime1Length];
                     Array.Copy(array, offset, parameters.DP, 0, prime1Length);
@@ -156,16 +156,16 @@ namespace PdfSigning
             {
                 BCryptNative2.OaepPaddingInfo paddingInfo = default(BCryptNative2.OaepPaddingInfo);
                 paddingInfo._tx = NormalizeHashName(hashAlgorithm);
-                paddingInfo._ojf = label;
+                paddingInfo.Label = label;
                 // The padding info needs the label length set separately from the label bytes.
-                paddingInfo._7wg = label.Length;
-                status = NCryptNative._8nF(keyHandle, input, input.Length, ref paddingInfo, null, 0, out resultLength, NCryptNative._EmE);
+                paddingInfo.LabelLength = label.Length;
+                status = NCryptNative.EncryptOaep(keyHandle, input, input.Length, ref paddingInfo, null, 0, out resultLength, NCryptNative.PadOaepFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._8nF(keyHandle, input, input.Length, ref paddingInfo, array, array.Length, out resultLength, NCryptNative._EmE);
+                status = NCryptNative.EncryptOaep(keyHandle, input, input.Length, ref paddingInfo, array, array.Length, out resultLength, NCryptNative.PadOaepFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -173,13 +173,13 @@ namespace PdfSigning
             }
             else
             {
-                status = NCryptNative._kxf(keyHandle, input, input.Length, IntPtr.Zero, null, 0, out resultLength, NCryptNative._28D);
+                status = NCryptNative.Encrypt(keyHandle, input, input.Length, IntPtr.Zero, null, 0, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._kxf(keyHandle, input, input.Length, IntPtr.Zero, array, array.Length, out resultLength, NCryptNative._28D);
+                status = NCryptNative.Encrypt(keyHandle, input, input.Length, IntPtr.Zero, array, array.Length, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -205,15 +205,15 @@ namespace PdfSigning
             {
                 BCryptNative2.OaepPaddingInfo paddingInfo = default(BCryptNative2.OaepPaddingInfo);
                 paddingInfo._tx = NormalizeHashName(hashAlgorithm);
-                paddingInfo._ojf = label;
-                paddingInfo._7wg = label.Length;
-                status = NCryptNative._7CH(keyHandle, input, input.Length, ref paddingInfo, null, 0, out resultLength, NCryptNative._EmE);
+                paddingInfo.Label = label;
+                paddingInfo.LabelLength = label.Length;
+                status = NCryptNative.DecryptOaep(keyHandle, input, input.Length, ref paddingInfo, null, 0, out resultLength, NCryptNative.PadOaepFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._7CH(keyHandle, input, input.Length, ref paddingInfo, array, array.Length, out resultLength, NCryptNative._EmE);
+                status = NCryptNative.DecryptOaep(keyHandle, input, input.Length, ref paddingInfo, array, array.Length, out resultLength, NCryptNative.PadOaepFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -221,13 +221,13 @@ namespace PdfSigning
             }
             else
             {
-                status = NCryptNative._Yae(keyHandle, input, input.Length, IntPtr.Zero, null, 0, out resultLength, NCryptNative._28D);
+                status = NCryptNative.Decrypt(keyHandle, input, input.Length, IntPtr.Zero, null, 0, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._Yae(keyHandle, input, input.Length, IntPtr.Zero, array, array.Length, out resultLength, NCryptNative._28D);
+                status = NCryptNative.Decrypt(keyHandle, input, input.Length, IntPtr.Zero, array, array.Length, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -258,15 +258,15 @@ namespace PdfSigning
                 {
                     saltLength = hash.Length;
                 }
-                pssInfo._REc = saltLength;
-                pssInfo._Ix = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
-                status = NCryptNative._7wD(keyHandle, ref pssInfo, hash, hash.Length, null, 0, out resultLength, NCryptNative._R6f);
+                pssInfo.SaltLength = saltLength;
+                pssInfo.HashName = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
+                status = NCryptNative.SignHashPss(keyHandle, ref pssInfo, hash, hash.Length, null, 0, out resultLength, NCryptNative.PadPssFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._7wD(keyHandle, ref pssInfo, hash, hash.Length, array, array.Length, out resultLength, NCryptNative._R6f);
+                status = NCryptNative.SignHashPss(keyHandle, ref pssInfo, hash, hash.Length, array, array.Length, out resultLength, NCryptNative.PadPssFlag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -275,14 +275,14 @@ namespace PdfSigning
             else
             {
                 BCryptNative2.HashPaddingInfo hashInfo = default(BCryptNative2.HashPaddingInfo);
-                hashInfo._Ozf = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
-                status = NCryptNative._tld(keyHandle, ref hashInfo, hash, hash.Length, null, 0, out resultLength, NCryptNative._28D);
+                hashInfo.DigestAlgorithm = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
+                status = NCryptNative._tld(keyHandle, ref hashInfo, hash, hash.Length, null, 0, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
                 }
                 array = new byte[resultLength];
-                status = NCryptNative._tld(keyHandle, ref hashInfo, hash, hash.Length, array, array.Length, out resultLength, NCryptNative._28D);
+                status = NCryptNative._tld(keyHandle, ref hashInfo, hash, hash.Length, array, array.Length, out resultLength, NCryptNative.PadPkcs1Flag);
                 if (status != 0)
                 {
                     CheckStatus(status);
@@ -309,15 +309,15 @@ namespace PdfSigning
                 {
                     saltLength = hash.Length;
                 }
-                pssInfo._REc = saltLength;
-                pssInfo._Ix = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
-                status = NCryptNative._S3d(keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, NCryptNative._R6f);
+                pssInfo.SaltLength = saltLength;
+                pssInfo.HashName = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
+                status = NCryptNative.VerifySignaturePss(keyHandle, ref pssInfo, hash, hash.Length, signature, signature.Length, NCryptNative.PadPssFlag);
             }
             else
             {
                 BCryptNative2.HashPaddingInfo hashInfo = default(BCryptNative2.HashPaddingInfo);
-                hashInfo._Ozf = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
-                status = NCryptNative._j8g(keyHandle, ref hashInfo, hash, hash.Length, signature, signature.Length, NCryptNative._28D);
+                hashInfo.DigestAlgorithm = (useHashAlgorithm ? NormalizeHashName(hashAlgorithm) : null);
+                status = NCryptNative.VerifySignaturePkcs1(keyHandle, ref hashInfo, hash, hash.Length, signature, signature.Length, NCryptNative.PadPkcs1Flag);
             }
             return status == 0;
         }
@@ -379,12 +379,12 @@ namespace PdfSigning
             {
                 return;
             }
-            _6EB(parameters);
+            ImportKeyParameters(parameters);
             uint dwFlags = 0u;
             // The export policy property must be set on the key before a private blob can be read
             // back at the end of this method.
-            byte[] bytes = BitConverter.GetBytes(NCryptNative._rZC);
-            dwFlags = NCryptNative._FQG(keyHandle, "Export Policy", bytes, bytes.Length, 0x80000000u);
+            byte[] bytes = BitConverter.GetBytes(NCryptNative.AllowPlaintextExport);
+            dwFlags = NCryptNative.SetProperty(keyHandle, "Export Policy", bytes, bytes.Length, 0x80000000u);
             if (dwFlags != 0)
             {
                 CheckStatus(dwFlags);
