@@ -188,7 +188,7 @@ namespace PdfSigning
             { // 1-4
                 tmp = PeekAt(offset, 2 + lenLen);
 
-                len = StringUtil._0tG(tmp, 2, lenLen);
+                len = StringUtil.BytesToInt(tmp, 2, lenLen);
                 // Also rejects lengths whose header plus body would overflow Int32 when added
                 // together.
                 if (len < 0 || len > Int32.MaxValue - (2 + lenLen))

@@ -255,7 +255,7 @@ internal partial class CertificateBuilder  {
 		bits.DecodeComplete(data);
 		// Masked with ByteMask, so only the low bits of the helper's result survive. Null or empty
 		// input returns 0 without decoding.
-		return StringUtil._0tG(bits.Content, 0, bits.Content.Length) & ByteMask;
+		return StringUtil.BytesToInt(bits.Content, 0, bits.Content.Length) & ByteMask;
 	}
 
 	/// <summary>
@@ -408,7 +408,7 @@ internal partial class CertificateBuilder  {
 		}
 		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request.RequestInfo.SubjectKeyInfo)));
 		result.GetCertificate().SetIsEnabled(true);
-		result.GetCertificate()._92G(request.RequestInfo.RequestVersion._Ax + "");
+		result.GetCertificate()._92G(request.RequestInfo.RequestVersion.Value + "");
 		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request.SignatureAlgorithm._44D.ObjectId));
 		result.GetCertificate()._Wrg(EncodeBuffer(request.RequestInfo.RequestSubject.NameEntries));
 		result.GetCertificate()._92d(EncodeBufferWrapped(request.RequestInfo.RequestSubject.NameEntries, true));
@@ -425,7 +425,7 @@ internal partial class CertificateBuilder  {
 				"    Signature Algorithm: {5}\n" +
 				FormatHexGrouped(request.SignatureValue.Content, "         ", ":", false, BrainpoolP384CurveId, "\n");
 			details[0] = details[0].Replace("{0}", result.GetFriendlyName());
-			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request.RequestInfo.RequestVersion._Ax));
+			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request.RequestInfo.RequestVersion.Value));
 			details[0] = details[0].Replace("{2}", result.GetSubjectIdentifier());
 			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request.RequestInfo.SubjectKeyInfo.algorithmIdentifier._44D.ObjectId + ")");
 			details[0] = details[0].Replace("{4}", result.GetVersion().ToString());

@@ -967,7 +967,7 @@ internal partial class CertificateBuilder {
                 entry.EdParameters.PublicKey = edKey.PublicKeyBytes;
             }
 
-            if (edKey._Jtc() != null) {
+            if (edKey.GetPrivateKey() != null) {
                 entry.EdParameters.PrivateKey = edKey.PrivateKeyBytes;
             }
         }

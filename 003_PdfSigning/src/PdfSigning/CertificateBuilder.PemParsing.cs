@@ -788,7 +788,7 @@ namespace PdfSigning
 											{
 												string[] dekInfo = StringUtil._xqD((string)CoreUtilities.SyncGet(headerTable, "DEK-Info"), ",", true);
 												cipher = dekInfo[0];
-												iv = StringUtil._r9D(8, StringUtil._qTc(dekInfo[1]));
+												iv = StringUtil.DecodeData(8, StringUtil._qTc(dekInfo[1]));
 											}
 											if (tag.Equals("RSA PRIVATE KEY"))
 											{

@@ -154,7 +154,7 @@ namespace PdfSigning {
 			buffer._wiG(data);
 			// The first two buffered bytes give the record length. The buffer must hold that many
 			// bytes plus the two-byte prefix before anything is passed on.
-			int length = StringUtil._0tG(buffer._SxF(), 0, 2);
+			int length = StringUtil.BytesToInt(buffer._SxF(), 0, 2);
 			if (buffer._PBD() < length + 2) {
 				return;
 			}

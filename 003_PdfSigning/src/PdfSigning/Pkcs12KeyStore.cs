@@ -61,7 +61,7 @@ namespace PdfSigning
 			// form.
 			if (!StringUtil._rTD(data))
 			{
-				data = StringUtil._r9D(1, data);
+				data = StringUtil.DecodeData(1, data);
 			}
 			try
 			{
@@ -87,9 +87,9 @@ namespace PdfSigning
 			ContentInfoSequence contents = new ContentInfoSequence();
 			// Only an indefinite-length octet payload is read. Any other shape leaves the content
 			// list empty, so the store opens with no entries.
-			if (pfx._vTf._sNe._JyF is IndefiniteOctetStream)
+			if (pfx.contentInfo.ExplicitContent.Inner is IndefiniteOctetStream)
 			{
-				Asn1Reader reader = new Asn1Reader(((IndefiniteOctetStream)pfx._vTf._sNe._JyF).Content);
+				Asn1Reader reader = new Asn1Reader(((IndefiniteOctetStream)pfx.contentInfo.ExplicitContent.Inner).Content);
 				contents.ReadContentInfos(reader);
 			}
 			for (int i = 0; i < contents.Items.Count; i++)
@@ -106,7 +106,7 @@ namespace PdfSigning
 					if (info.DigestedDataValue != null)
 					{
 						VersionedContentInfo encrypted = info.DigestedDataValue;
-						byte[] decrypted = DecryptData(encrypted.Content._AYA._SxF(), encrypted.Content._oCF);
+						byte[] decrypted = DecryptData(encrypted.Content.Values._SxF(), encrypted.Content._oCF);
 						ParseSafeContents(decrypted);
 					}
 				}
@@ -124,38 +124,38 @@ namespace PdfSigning
 			for (int i = 0; i < bags.ChildCount(); i++)
 			{
 				SafeBag bag = (SafeBag)bags.GetChild(i);
-				if (bag._IeC._JyF is SafeBagAttribute)
+				if (bag.bagValue.Inner is SafeBagAttribute)
 				{
-					SafeBagAttribute certBag = (SafeBagAttribute)bag._IeC._JyF;
-					if (certBag._HGe._KoE.Equals("1.2.840.113549.1.9.22.1"))
+					SafeBagAttribute certBag = (SafeBagAttribute)bag.bagValue.Inner;
+					if (certBag.certBagId._KoE.Equals("1.2.840.113549.1.9.22.1"))
 					{
 						CertificateChoice3 certificate = new CertificateChoice3();
-						certificate.DecodeComplete(((CertificateBag)certBag._wPf._JyF).Content);
+						certificate.DecodeComplete(((CertificateBag)certBag.certValue.Inner).Content);
 						CertificateEntry entry = new CertificateEntry();
-						entry.SubjectName = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.21");
-						entry.FriendlyName = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.20");
+						entry.SubjectName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
+						entry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
 						entry.Certificate = certificate;
 						Certificates.Add(entry);
 					}
 				}
 				else
 				{
-					if (bag._IeC._JyF is global::EncryptedContent)
+					if (bag.bagValue.Inner is global::EncryptedContent)
 					{
 						KeyEntry keyEntry = new KeyEntry();
-						keyEntry.LocalKeyId = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.21");
-						keyEntry.FriendlyName = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.20");
-						keyEntry.certificate = (global::EncryptedContent)bag._IeC._JyF;
+						keyEntry.LocalKeyId = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
+						keyEntry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
+						keyEntry.certificate = (global::EncryptedContent)bag.bagValue.Inner;
 						keyEntries.Add(keyEntry);
 					}
 					else
 					{
-						if (bag._IeC._JyF is _kwD)
+						if (bag.bagValue.Inner is KeyBag)
 						{
 							KeyEntry shroudedEntry = new KeyEntry();
-							shroudedEntry.LocalKeyId = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.21");
-							shroudedEntry.FriendlyName = FindBagAttribute(bag._J5A._E3g, "1.2.840.113549.1.9.20");
-							shroudedEntry.shroudedKey = (_kwD)bag._IeC._JyF;
+							shroudedEntry.LocalKeyId = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
+							shroudedEntry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
+							shroudedEntry.shroudedKey = (KeyBag)bag.bagValue.Inner;
 							keyEntries.Add(shroudedEntry);
 						}
 					}
@@ -178,7 +178,7 @@ namespace PdfSigning
 					byte[] content = value.Content;
 					if (oid.Equals("1.2.840.113549.1.9.21") && value.ExpectedTag == 4)
 					{
-						return StringUtil._0tG(content, 0, content.Length).ToString() ?? "";
+						return StringUtil.BytesToInt(content, 0, content.Length).ToString() ?? "";
 					}
 					if (oid.Equals("1.2.840.113549.1.9.20") && value.ExpectedTag == 30)
 					{
@@ -284,7 +284,7 @@ namespace PdfSigning
 				Pbkdf2AlgorithmIdentifier pbes2 = (Pbkdf2AlgorithmIdentifier)algorithm.ParsedParameters;
 				byte[] salt = pbes2.Parameters._L3G;
 				int iterations = pbes2.Parameters._3BB;
-				string prf = pbes2.Parameters._jHe.AlgorithmOid;
+				string prf = pbes2.Parameters.PrfAlgorithm.AlgorithmOid;
 				string cipher = pbes2.Trailer.AlgorithmOid;
 				DerStream ivStream = new DerStream(pbes2.Trailer.Parameters);
 				byte[] iv = ivStream.ReadBytes();
@@ -486,7 +486,7 @@ namespace PdfSigning
 			{
 				byte[] rsaKey = StringUtil._ecb(keyInfo.Footer.Content);
 				keyInfo = new SignatureBlock();
-				keyInfo.Algorithm._Ax = 0;
+				keyInfo.Algorithm.Value = 0;
 				keyInfo.Body._44D._KoE = keyAlgorithmOid;
 				keyInfo.Footer.Content = rsaKey;
 				return StringUtil._ecb(keyInfo.GetEncodedBytes());
@@ -496,7 +496,7 @@ namespace PdfSigning
 				byte[] dsaKey = StringUtil._ecb(keyInfo.Footer.Content);
 				return StringUtil._ecb(new SignatureBlock
 				{
-					Algorithm = { _Ax = 0 },
+					Algorithm = { Value = 0 },
 					Body = keyInfo.Body,
 					Footer = { Content = dsaKey }
 				}.GetEncodedBytes());
@@ -506,7 +506,7 @@ namespace PdfSigning
 				byte[] ecKey = StringUtil._ecb(keyInfo.Footer.Content);
 				return StringUtil._ecb(new SignatureBlock
 				{
-					Algorithm = { _Ax = 0 },
+					Algorithm = { Value = 0 },
 					Body = keyInfo.Body,
 					Footer = { Content = ecKey }
 				}.GetEncodedBytes());
@@ -516,7 +516,7 @@ namespace PdfSigning
 				byte[] edKey = StringUtil._ecb(keyInfo.Footer.Content);
 				SignatureBlock result = new SignatureBlock
 				{
-					Algorithm = { _Ax = 1 },
+					Algorithm = { Value = 1 },
 					Body = keyInfo.Body,
 					Footer = { Content = edKey }
 				};
@@ -659,7 +659,7 @@ namespace PdfSigning
 						{
 							KeyStoreEntry ecRecord = new KeyStoreEntry();
 							CertificateBuilder.ImportKeyBytes(ecRecord, 3, keyBytes);
-							return CertificateBuilder.BuildKeyRecord(ecRecord, SubjectFilter)._Jtc();
+							return CertificateBuilder.BuildKeyRecord(ecRecord, SubjectFilter).GetPrivateKey();
 						}
 						else
 						{
@@ -667,7 +667,7 @@ namespace PdfSigning
 							{
 								KeyStoreEntry edRecord = new KeyStoreEntry();
 								CertificateBuilder.ImportKeyBytes(edRecord, 4, keyBytes);
-								return CertificateBuilder.BuildKeyRecord(edRecord, SubjectFilter)._Jtc();
+								return CertificateBuilder.BuildKeyRecord(edRecord, SubjectFilter).GetPrivateKey();
 							}
 							else
 							{
@@ -675,7 +675,7 @@ namespace PdfSigning
 								{
 									KeyStoreEntry xRecord = new KeyStoreEntry();
 									CertificateBuilder.ImportKeyBytes(xRecord, 4, keyBytes);
-									return CertificateBuilder.BuildKeyRecord(xRecord, SubjectFilter)._Jtc();
+									return CertificateBuilder.BuildKeyRecord(xRecord, SubjectFilter).GetPrivateKey();
 								}
 								else
 								{
@@ -772,7 +772,7 @@ namespace PdfSigning
 	internal class KeyEntry
 	{
 		internal global::EncryptedContent certificate;
-		internal _kwD shroudedKey;
+		internal KeyBag shroudedKey;
 		internal string LocalKeyId = "";
 		internal string FriendlyName = "";
 	}

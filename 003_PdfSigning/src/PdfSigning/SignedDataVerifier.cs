@@ -766,11 +766,11 @@ namespace PdfSigning
       {
         throw new SmimeCryptoException(447, "No more data.");
       }
-      if (!(decoder.contentTag._JyF is SignedDataContent2))
+      if (!(decoder.contentTag.Inner is SignedDataContent2))
       {
         throw new SmimeCryptoException(10196, "Signature is not a correct PKCS7 signature.");
       }
-      SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
+      SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
       this._messageCerts = this.ExtractCertificates(signedData);
       if (signedData.SignerInfos.ChildCount() <= 0)
       {
@@ -821,11 +821,11 @@ namespace PdfSigning
       {
         throw new SmimeCryptoException(447, "No more data.");
       }
-      if (!(decoder.contentTag._JyF is SignedDataContent2))
+      if (!(decoder.contentTag.Inner is SignedDataContent2))
       {
         throw new SmimeCryptoException(10196, "Signature is not a correct PKCS7 signature.");
       }
-      SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
+      SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
       this._messageCerts = this.ExtractCertificates(signedData);
       if (signedData.SignerInfos.ChildCount() <= 0)
       {
@@ -933,7 +933,7 @@ namespace PdfSigning
         return;
       }
       CertificateCollection info = certificate.signedBundle;
-      SignedDataVerifier.Log(logger, 2, category, "Version          : " + ((VersionInteger)info.certificateSet._JyF).Value.ToString());
+      SignedDataVerifier.Log(logger, 2, category, "Version          : " + ((VersionInteger)info.certificateSet.Inner).Value.ToString());
       SignedDataVerifier.Log(logger, 2, category, "Issuer           : " + CertificateBuilder.NormalizeDistinguishedName(CertificateBuilder.EncodeBuffer(info.signedAttrs.NameEntries)));
       SignedDataVerifier.Log(logger, 2, category, "SerialNumber     : " + StringUtil.BytesToHex(info.digestAlgorithms.Content));
       SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs.NameEntries));
@@ -1018,7 +1018,7 @@ namespace PdfSigning
       try
       {
         SigningOptions options = new SigningOptions();
-        SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
+        SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
         DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
         SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
         if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))
@@ -1246,7 +1246,7 @@ namespace PdfSigning
         try
         {
             SigningOptions options = new SigningOptions();
-            SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag._JyF;
+            SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
             DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
             SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
             if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))

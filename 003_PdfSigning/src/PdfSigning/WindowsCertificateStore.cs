@@ -945,7 +945,7 @@ namespace PdfSigning
 	            // Version value 2 encodes an X.509 v3 certificate.
 	            version.Value = 2;
 	            EncryptedContentInfo certificate = new EncryptedContentInfo();
-	            certificate.signedBundle._32c._JyF = version;
+	            certificate.signedBundle._32c.Inner = version;
 	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil._n5f(serialNumber)).ToByteArrayUnsigned();
 	            certificate.signedBundle._ssB._44D._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
 	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo._b0E());
