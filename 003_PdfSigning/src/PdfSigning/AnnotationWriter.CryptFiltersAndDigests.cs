@@ -71,25 +71,25 @@ namespace PdfSigning
 					}
 				}
 				await FinalizeBufferAsync(writer);
-				int num3 = (int)writer._6qh();
+				int num3 = (int)writer.ByteCount();
 				// Appends the low three bytes of the object number, then the low two bytes of the
 				// generation number, low byte first. Callers rely on exactly five bytes here.
-				writer._U5C((byte)(num & 0xFFu));
-				writer._U5C((byte)((num >> 8) & 0xFFu));
-				writer._U5C((byte)((num >> 16) & 0xFFu));
-				writer._U5C((byte)(num2 & 0xFFu));
-				writer._U5C((byte)((num2 >> 8) & 0xFFu));
+				writer.AppendByte((byte)(num & 0xFFu));
+				writer.AppendByte((byte)((num >> 8) & 0xFFu));
+				writer.AppendByte((byte)((num >> 16) & 0xFFu));
+				writer.AppendByte((byte)(num2 & 0xFFu));
+				writer.AppendByte((byte)((num2 >> 8) & 0xFFu));
 				// Version 2 matches the AESV2 code from GetCryptFilterMethodAsync, and only that
 				// version appends the four fixed bytes.
 				if (version == 2)
 				{
-					writer._U5C(115);
-					writer._U5C(65);
-					writer._U5C(108);
-					writer._U5C(84);
+					writer.AppendByte(115);
+					writer.AppendByte(65);
+					writer.AppendByte(108);
+					writer.AppendByte(84);
 				}
-				byte[] array = PdfUtil.ComputeMd5(writer._2l());
-				writer._9sb(array);
+				byte[] array = PdfUtil.ComputeMd5(writer.ToByteArray());
+				writer.Assign(array);
 				// The key length is the base length plus the five object bytes, capped at 16. For
 				// example, a 5-byte base gives 10, and a 13-byte base gives 16.
 				num3 += 5;
@@ -97,7 +97,7 @@ namespace PdfSigning
 				{
 					num3 = 16;
 				}
-				writer._kYc(num3);
+				writer.Truncate(num3);
 				return;
 			}
 			// With algorithm 5 no per-object key is mixed in, and only object types 13 and 14 are
@@ -150,7 +150,7 @@ namespace PdfSigning
 					byte[] array = ((PdfString)title).DecodeValue();
 					if (array.Length != 0)
 					{
-						writer._9sb(array);
+						writer.Assign(array);
 					}
 				}
 				PdfObject parentObject = await current.ResolveValueAsync("Parent", true);

@@ -102,16 +102,16 @@ namespace PdfSigning
 				}
 				else
 				{
-					buffer._9sb(value);
+					buffer.Assign(value);
 				}
 				// A string that ends up empty adds no bytes at all, not even its tag, so an empty
 				// string and an absent one hash the same.
-				if (buffer._6qh() > 0)
+				if (buffer.ByteCount() > 0)
 				{
-					PdfUtil.WriteInt32Ordered(buffer._6qh(), false, LengthBuffer, 0);
+					PdfUtil.WriteInt32Ordered(buffer.ByteCount(), false, LengthBuffer, 0);
 					Output.UpdateHashRange(Oids._UVh, 0, 1, false);
 					Output.UpdateHashRange(LengthBuffer, 0, 4, false);
-					Output.UpdateHashRange(buffer._2l(), 0, buffer._6qh(), false);
+					Output.UpdateHashRange(buffer.ToByteArray(), 0, buffer.ByteCount(), false);
 				}
 			}
 			else if (PdfObject.IsType(CurrentObject, 4))

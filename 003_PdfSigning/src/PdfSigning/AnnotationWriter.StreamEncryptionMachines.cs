@@ -134,7 +134,7 @@ internal partial class AnnotationWriter : DocumentBase
                                 owner.ThrowUnsupportedObject(Stream);
                                 owner.TryDecryptBuffer(plainData, 0, dataLength, buffer);
                                 owner.TryFinalizeBuffer(buffer);
-                                if (AwaitPending(Stream.WriteEncodedAsync(buffer._2l()).GetAwaiter(), 5))
+                                if (AwaitPending(Stream.WriteEncodedAsync(buffer.ToByteArray()).GetAwaiter(), 5))
                                 {
                                     return;
                                 }
@@ -172,9 +172,9 @@ internal partial class AnnotationWriter : DocumentBase
                             ByteBuffer2 buffer = new ByteBuffer2();
                             // The 16 IV bytes go into the buffer before the encrypted block. The
                             // same IV was passed to EncryptObjectWithKeyAsync in step 0.
-                            buffer._39E(cryptIv, 16);
+                            buffer.AssignFirstBytes(cryptIv, 16);
                             buffer.WriteBytes(encrypted);
-                            if (AwaitPending(Stream.WriteEncodedAsync(buffer._2l()).GetAwaiter(), 4))
+                            if (AwaitPending(Stream.WriteEncodedAsync(buffer.ToByteArray()).GetAwaiter(), 4))
                             {
                                 return;
                             }
@@ -500,7 +500,7 @@ internal partial class AnnotationWriter : DocumentBase
                                 owner.ThrowUnsupportedObject(Document);
                                 owner.TryDecryptBuffer(streamData, 0, streamData.Length, buffer);
                                 owner.TryFinalizeBuffer(buffer);
-                                if (AwaitShared(Document.SetStreamDataAsync(buffer._2l()).GetAwaiter(), 15))
+                                if (AwaitShared(Document.SetStreamDataAsync(buffer.ToByteArray()).GetAwaiter(), 15))
                                 {
                                     return;
                                 }
@@ -540,9 +540,9 @@ internal partial class AnnotationWriter : DocumentBase
                             // stream and written together with the AES output.
                             byte[] encrypted = owner.ProcessAesBlock(streamData, 0, streamData.Length, true);
                             ByteBuffer2 buffer = new ByteBuffer2();
-                            buffer._39E(cryptIv, 16);
+                            buffer.AssignFirstBytes(cryptIv, 16);
                             buffer.WriteBytes(encrypted);
-                            if (AwaitShared(Document.SetStreamDataAsync(buffer._2l()).GetAwaiter(), 14))
+                            if (AwaitShared(Document.SetStreamDataAsync(buffer.ToByteArray()).GetAwaiter(), 14))
                             {
                                 return;
                             }

@@ -924,7 +924,7 @@ internal partial class CertificateBuilder  {
 					System.Array.Copy(keyPart1, 0, key, 0, CurveBrainpoolP224t1);
 					System.Array.Copy(keyPart2, 0, key, CurveBrainpoolP224t1, CurveBrainpoolP192r1);
 					// The IV is all zeros, so the same password always yields the same key and IV.
-					App.Core.ArrayHelper._X3h<byte>(iv, 0);
+					App.Core.ArrayHelper.Fill<byte>(iv, 0);
 					cipher.InitializeSymmetric("aes", key, iv, false, System.Security.Cryptography.CipherMode.CBC, System.Security.Cryptography.PaddingMode.None);
 					try {
 						data = cipher.EncryptBlocks(data, 0, data.Length, true);

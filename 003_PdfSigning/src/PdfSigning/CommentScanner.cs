@@ -652,7 +652,7 @@ namespace PdfSigning
         {
             ByteBuffer2 oResult = new ByteBuffer2();
             source.AppendDecodedTo(oResult);
-            return PdfUtil.DecodeTextString(oResult._2l());
+            return PdfUtil.DecodeTextString(oResult.ToByteArray());
         }
 
         /// <summary>

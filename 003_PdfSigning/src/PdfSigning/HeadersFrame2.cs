@@ -150,19 +150,19 @@ ByteBuffer2 bytes = new ByteBuffer2();
 int maxCanEncode = (1 << prefixBits) - 1; /* 2^prefixBits -1 */
 
 if (value < maxCanEncode){
-bytes._U5C((byte)(value & 0xff));//no overflow, no mask needed
+bytes.AppendByte((byte)(value & 0xff));//no overflow, no mask needed
 }else{ //overflow
-bytes._U5C((byte)(maxCanEncode & 0xff));
+bytes.AppendByte((byte)(maxCanEncode & 0xff));
 value -= maxCanEncode;
 
 for(; value >= 128; value/=128){
-bytes._U5C((byte)(value % 128 + 128 & 0xff));
+bytes.AppendByte((byte)(value % 128 + 128 & 0xff));
 }
 
-bytes._U5C((byte)(value & 0xff));
+bytes.AppendByte((byte)(value & 0xff));
 }
 
-return bytes._2l();
+return bytes.ToByteArray();
 }
 
 

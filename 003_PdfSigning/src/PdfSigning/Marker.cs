@@ -350,7 +350,7 @@ namespace PdfSigning
 			obj.AppendInt(_column);
 			obj.WriteChar(' ');
 			obj.WriteChar('R');
-			SetData(obj._2l());
+			SetData(obj.ToByteArray());
 		}
 
 		public override async Task PrepareAsync()
@@ -361,7 +361,7 @@ namespace PdfSigning
 			obj.AppendInt(_column);
 			obj.WriteChar(' ');
 			obj.WriteChar('R');
-			await base.SetDataAsync(obj._2l());
+			await base.SetDataAsync(obj.ToByteArray());
 		}
 	}
 }

@@ -95,7 +95,7 @@ internal partial class PdfDocument : DocumentBase {
             // after the dot reads as 4, "1.4" gives 40 + 100 = 140; "2" with no dot gives 200.
             int dot = VersionString.IndexOf (".", StringComparison.Ordinal);
             if (dot < 0) {
-                result = StringUtil._lcb (VersionString)*100;
+                result = StringUtil.ParseInt (VersionString)*100;
             }
             else {
                 // 0.1 should give return value of 10
@@ -158,7 +158,7 @@ internal partial class PdfDocument : DocumentBase {
     }
 
     public async Task<ConfigNode> GetEncryptDictionaryAsync () {
-        PdfObject encrypt = (PdfObject)(await Trailer._4nd ("Encrypt", true));
+        PdfObject encrypt = (PdfObject)(await Trailer.ResolveValueAsync ("Encrypt", true));
         if (encrypt != null) {
             if (PdfObject.IsType (encrypt, 4)) {
                 return (ConfigNode)encrypt;
@@ -289,61 +289,61 @@ internal partial class PdfDocument : DocumentBase {
         int ch = reader.CurrentByte;
         // Names
         if (ch == 47) {
-            buffer._U5C ((byte)ch);
+            buffer.AppendByte ((byte)ch);
             reader.ReadNextOrThrow ();
             CopyDelimitedRun (reader, true, false, buffer);
             RoutePath name = RoutePath.Create (this);
-            name.SetData (buffer._2l ());
+            name.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            name.SetEncodedData (buffer._2l ());
+            name.SetEncodedData (buffer.ToByteArray ());
             result = name;
         }
         // Comments
         else if (ch == 37) {
-            buffer._U5C ((byte)ch);
+            buffer.AppendByte ((byte)ch);
             reader.ReadNextOrThrow ();
             CopyWhitespaceRun (reader, true, false, buffer);
             // leave termination EOL in the buffer
             // Terminate the string
             int eol = reader.CurrentByte;
-            buffer._U5C ((byte)eol);
+            buffer.AppendByte ((byte)eol);
             if (!reader.IsEndOfFile ()) {
                 reader.Advance ();
                 ch = reader.CurrentByte;
                 if ((eol == 13) && (!reader.IsEndOfFile ()) && (ch == 10)) {
-                    buffer._U5C ((byte)ch);
+                    buffer.AppendByte ((byte)ch);
                     if (!reader.IsEndOfFile ()) {
                         reader.Advance ();
                     }
                 }
             }
             SearchQuery comment = SearchQuery.Create (this);
-            comment.SetData (buffer._2l ());
+            comment.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            comment.SetEncodedData (buffer._2l ());
+            comment.SetEncodedData (buffer.ToByteArray ());
             result = comment;
         }
         // Numbers
         else if ((ch >= 48 && ch <= 57) || (ch == 46) || (ch == 43) || (ch == 45)) {
             NumericField number = NumericField.Create (this);
             CopyDelimitedRun (reader, true, false, buffer);
-            number.SetData (buffer._2l ());
+            number.SetData (buffer.ToByteArray ());
             // Meaningless for other than 'numbers'
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            number.SetEncodedData (buffer._2l ());
+            number.SetEncodedData (buffer.ToByteArray ());
             result = number;
         }
         // Strings
         else if (ch == 40) {
             PdfString str = PdfString.Read (this);
             ReadLiteralString (reader, this, buffer);
-            str.SetData (buffer._2l ());
+            str.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            str.SetEncodedData (buffer._2l ());
+            str.SetEncodedData (buffer.ToByteArray ());
             result = str;
         }
         // Hex strings and dictionaries
@@ -356,18 +356,18 @@ internal partial class PdfDocument : DocumentBase {
                 CopyLineRemainder (reader, true, false, token);
                 reader.SkipBytes (1);
                 ConfigNode dictionary = ConfigNode._FDe (this);
-                ParseDictionaryBody (this, reader, token._2l (), dictionary);
+                ParseDictionaryBody (this, reader, token.ToByteArray (), dictionary);
                 result = dictionary;
             } else {
                 buffer.WriteChar ('<');
                 CopyNumericRun (reader, true, true, buffer);
-                buffer._U5C ((byte)reader.CurrentByte);
+                buffer.AppendByte ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();
                 token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
                 PdfString hexString = PdfString.Read (this);
-                hexString.SetData (buffer._2l ());
-                hexString.SetEncodedData (token._2l ());
+                hexString.SetData (buffer.ToByteArray ());
+                hexString.SetEncodedData (token.ToByteArray ());
                 result = hexString;
             }
         }
@@ -377,7 +377,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyLineRemainder (reader, true, false, token);
             reader.SkipBytes (1);
             PdfArray array = PdfArray._rjb (this);
-            ParseIndirectBody (this, reader, token._2l (), array);
+            ParseIndirectBody (this, reader, token.ToByteArray (), array);
             result = array;
         }
         // Right square bracket is sometimes wrongly placed after a number - very bad
@@ -407,13 +407,13 @@ internal partial class PdfDocument : DocumentBase {
             // "n g obj": the whitespace that follows is kept in buffer as the object body prefix.
             // If that whitespace does not begin with an EOL, the bytes of DecryptionKey (also
             // returned by GetNewLineBytes) are inserted, and the document is marked modified.
-            if (token._fpD ("obj"))
+            if (token.EqualsString ("obj"))
             {
                 CopyLineRemainder (reader, true, false, buffer);
                 // The characters of the previous whitespace sequence, with the exception of the first EOL,
                 // need to be included in the buffer but are not included if the buffer is empty.
-                if ((buffer._6qh () == 0) || ((buffer._6qh () > 0) && (buffer._I6F (0) != '\n') && (buffer._I6F (0) != '\r'))) {
-                    buffer._9sb (DecryptionKey);
+                if ((buffer.ByteCount () == 0) || ((buffer.ByteCount () > 0) && (buffer.CharAt (0) != '\n') && (buffer.CharAt (0) != '\r'))) {
+                    buffer.Assign (DecryptionKey);
                     Modified = true; // We could take a look at actual size of EOLs
                             // but we do not care - there must be no more than 2
                 }
@@ -443,7 +443,7 @@ internal partial class PdfDocument : DocumentBase {
                 PdfUtil.FinishBuffer (token);
                 // A "stream" keyword is only legal after a dictionary value. The dictionary is
                 // then replaced by a stream object that owns it.
-                if (token._fpD ("stream")) {
+                if (token.EqualsString ("stream")) {
                     // Dictionary type must be dictionary
                     if (PdfObject.IsType (value, 4)) {
                         PdfStream2 stream = PdfStream2.CreateFor (this);
@@ -460,16 +460,16 @@ internal partial class PdfDocument : DocumentBase {
                 PdfUtil.FinishBuffer (token);
                 // Text glued in front of "endobj" is handled by rewinding so that the reader sits
                 // just after the keyword, and the token is truncated to six bytes.
-                if (token._6qh () > 6 && token.StartsWith ("endobj"))
+                if (token.ByteCount () > 6 && token.StartsWith ("endobj"))
                 {
-                    reader.SetPosition (reader.GetPosition () - token._6qh () + 5L);
+                    reader.SetPosition (reader.GetPosition () - token.ByteCount () + 5L);
                     reader.Advance ();
-                    token._kYc (6);
+                    token.Truncate (6);
                 }
-                if (!token._fpD ("endobj"))
+                if (!token.EqualsString ("endobj"))
                 {
                     //must be endobj
-                    if (token._fpD ("enbobj")) {
+                    if (token.EqualsString ("enbobj")) {
                         Modified = true;
                     } else {
                         // The end of the object is corrupted (typically missing "endobj").
@@ -486,7 +486,7 @@ internal partial class PdfDocument : DocumentBase {
                                 reader.AdvanceAndCheckEof ();
                             }
                         } catch (Exception) {
-                            if (token._fpD ("startxref")) {
+                            if (token.EqualsString ("startxref")) {
                                 repaired = true;
                             }
                             next = null;
@@ -513,7 +513,7 @@ internal partial class PdfDocument : DocumentBase {
                                 CopyLineRemainder (reader, true, false, token);
                                 token.ResetLength ();
                                 CopyDelimitedRun (reader, true, false, token); // We have probably 'endobj' here
-                                if (token._fpD ("endobj")) {
+                                if (token.EqualsString ("endobj")) {
                                     repaired = true;
                                     // endPos points one byte past the reader position, to line up
                                     // with the SetPosition below, which subtracts one.
@@ -535,50 +535,50 @@ internal partial class PdfDocument : DocumentBase {
                 PdfStream4 indirect = PdfStream4.CreateStream (this);
                 // The indirect object keeps three parts: the trailing separator, the body prefix
                 // and the value. Keeping them lets the object be written back unchanged.
-                indirect.SetEncodedData (token._2l ()); // object separator
-                indirect.SetStreamData (buffer._2l ()); // object body
+                indirect.SetEncodedData (token.ToByteArray ()); // object separator
+                indirect.SetStreamData (buffer.ToByteArray ()); // object body
                 indirect.AttachLength (value); // object itself
                 result = indirect;
             }
             // References
-            else if (token._fpD ("R")) {
+            else if (token.EqualsString ("R")) {
                 Tile reference = Tile.CreateTile (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                reference.SetEncodedData (buffer._2l ());
-                reference.SetData (token._2l ());
+                reference.SetEncodedData (buffer.ToByteArray ());
+                reference.SetData (token.ToByteArray ());
                 result = reference;
             }
             // Nulls
-            else if (token._fpD ("null")) {
+            else if (token.EqualsString ("null")) {
                 PdfNull nullObject = PdfNull.Read (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                nullObject.SetEncodedData (buffer._2l ());
-                nullObject.SetData (token._2l ());
+                nullObject.SetEncodedData (buffer.ToByteArray ());
+                nullObject.SetData (token.ToByteArray ());
                 result = nullObject;
             }
-            else if ((token._fpD ("true")) || (token._fpD ("false"))) {
+            else if ((token.EqualsString ("true")) || (token.EqualsString ("false"))) {
                 PdfBoolean boolean = PdfBoolean.Read (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                boolean.SetEncodedData (buffer._2l ());
-                boolean.SetData (token._2l ());
+                boolean.SetEncodedData (buffer.ToByteArray ());
+                boolean.SetData (token.ToByteArray ());
                 result = boolean;
             }
             // Cross refs
-            else if (token._fpD ("xref")) {
+            else if (token.EqualsString ("xref")) {
                 Marker xref = Marker.Create (this);
                 WriteCrossReferenceSection (this, reader, true, xref);
                 result = xref;
             }
             // PDF's trailer
-            else if (token._fpD ("trailer")) {
+            else if (token.EqualsString ("trailer")) {
                 Marker trailer = Marker.Create (this);
                 WriteCrossReferenceSection (this, reader, false, trailer);
                 result = trailer;
             }
-            else if (token._fpD ("endobj")) {
+            else if (token.EqualsString ("endobj")) {
                 result = PdfInfoObject.CreateInfo (this);
             }
             else {
@@ -647,61 +647,61 @@ internal partial class PdfDocument : DocumentBase {
         int ch = reader.CurrentByte;
         // Names
         if (ch == 47) {
-            buffer._U5C ((byte)ch);
+            buffer.AppendByte ((byte)ch);
             reader.ReadNextOrThrow ();
             CopyDelimitedRun (reader, true, false, buffer);
             RoutePath name = RoutePath.Create (this);
-            name.SetData (buffer._2l ());
+            name.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            name.SetEncodedData (buffer._2l ());
+            name.SetEncodedData (buffer.ToByteArray ());
             result = name;
         }
         // Comments
         else if (ch == 37) {
-            buffer._U5C ((byte)ch);
+            buffer.AppendByte ((byte)ch);
             reader.ReadNextOrThrow ();
             CopyWhitespaceRun (reader, true, false, buffer);
             // leave termination EOL in the buffer
             // Terminate the string
             int eol = reader.CurrentByte;
-            buffer._U5C ((byte)eol);
+            buffer.AppendByte ((byte)eol);
             if (!reader.IsEndOfFile ()) {
                 reader.Advance ();
                 ch = reader.CurrentByte;
                 if ((eol == 13) && (!reader.IsEndOfFile ()) && (ch == 10)) {
-                    buffer._U5C ((byte)ch);
+                    buffer.AppendByte ((byte)ch);
                     if (!reader.IsEndOfFile ()) {
                         reader.Advance ();
                     }
                 }
             }
             SearchQuery comment = SearchQuery.Create (this);
-            comment.SetData (buffer._2l ());
+            comment.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            comment.SetEncodedData (buffer._2l ());
+            comment.SetEncodedData (buffer.ToByteArray ());
             result = comment;
         }
         // Numbers
         else if ((ch >= 48 && ch <= 57) || (ch == 46) || (ch == 43) || (ch == 45)) {
             NumericField number = NumericField.Create (this);
             CopyDelimitedRun (reader, true, false, buffer);
-            number.SetData (buffer._2l ());
+            number.SetData (buffer.ToByteArray ());
             // Meaningless for other than 'numbers'
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            number.SetEncodedData (buffer._2l ());
+            number.SetEncodedData (buffer.ToByteArray ());
             result = number;
         }
         // Strings
         else if (ch == 40) {
             PdfString str = PdfString.Read (this);
             ReadLiteralString (reader, this, buffer);
-            str.SetData (buffer._2l ());
+            str.SetData (buffer.ToByteArray ());
             buffer.ResetLength ();
             CopyLineRemainder (reader, true, false, buffer);
-            str.SetEncodedData (buffer._2l ());
+            str.SetEncodedData (buffer.ToByteArray ());
             result = str;
         }
         // Hex strings and dictionaries
@@ -714,18 +714,18 @@ internal partial class PdfDocument : DocumentBase {
                 CopyLineRemainder (reader, true, false, token);
                 reader.SkipBytes (1);
                 ConfigNode dictionary = ConfigNode._FDe (this);
-                ParseDictionaryBody (this, reader, token._2l (), dictionary);
+                ParseDictionaryBody (this, reader, token.ToByteArray (), dictionary);
                 result = dictionary;
             } else {
                 buffer.WriteChar ('<');
                 CopyNumericRun (reader, true, true, buffer);
-                buffer._U5C ((byte)reader.CurrentByte);
+                buffer.AppendByte ((byte)reader.CurrentByte);
                 reader.ReadNextOrThrow ();
                 token.ResetLength ();
                 CopyLineRemainder (reader, true, false, token);
                 PdfString hexString = PdfString.Read (this);
-                hexString.SetData (buffer._2l ());
-                hexString.SetEncodedData (token._2l ());
+                hexString.SetData (buffer.ToByteArray ());
+                hexString.SetEncodedData (token.ToByteArray ());
                 result = hexString;
             }
         }
@@ -735,7 +735,7 @@ internal partial class PdfDocument : DocumentBase {
             CopyLineRemainder (reader, true, false, token);
             reader.SkipBytes (1);
             PdfArray array = PdfArray._rjb (this);
-            ParseIndirectBody (this, reader, token._2l (), array);
+            ParseIndirectBody (this, reader, token.ToByteArray (), array);
             result = array;
         }
         // Right square bracket is sometimes wrongly placed after a number - very bad
@@ -761,13 +761,13 @@ internal partial class PdfDocument : DocumentBase {
         else {
             CopyDelimitedRun (reader, true, false, token);
             PdfUtil.FinishBuffer (token);
-            if (token._fpD ("obj"))
+            if (token.EqualsString ("obj"))
             {
                 CopyLineRemainder (reader, true, false, buffer);
                 // The characters of the previous whitespace sequence, with the exception of the first EOL,
                 // need to be included in the buffer but are not included if the buffer is empty.
-                if ((buffer._6qh () == 0) || ((buffer._6qh () > 0) && (buffer._I6F (0) != '\n') && (buffer._I6F (0) != '\r'))) {
-                    buffer._9sb (DecryptionKey);
+                if ((buffer.ByteCount () == 0) || ((buffer.ByteCount () > 0) && (buffer.CharAt (0) != '\n') && (buffer.CharAt (0) != '\r'))) {
+                    buffer.Assign (DecryptionKey);
                     Modified = true; // We could take a look at actual size of EOLs
                             // but we do not care - there must be no more than 2
                 }
@@ -791,7 +791,7 @@ internal partial class PdfDocument : DocumentBase {
                 token.ResetLength ();
                 CopyDelimitedRun (reader, true, false, token);
                 PdfUtil.FinishBuffer (token);
-                if (token._fpD ("stream")) {
+                if (token.EqualsString ("stream")) {
                     // Dictionary type must be dictionary
                     if (PdfObject.IsType (value, 4)) {
                         PdfStream2 stream = PdfStream2.CreateFor (this);
@@ -806,16 +806,16 @@ internal partial class PdfDocument : DocumentBase {
                     CopyDelimitedRun (reader, true, false, token);
                 }
                 PdfUtil.FinishBuffer (token);
-                if (token._6qh () > 6 && token.StartsWith ("endobj"))
+                if (token.ByteCount () > 6 && token.StartsWith ("endobj"))
                 {
-                    reader.SetPosition (reader.GetPosition () - token._6qh () + 5L);
+                    reader.SetPosition (reader.GetPosition () - token.ByteCount () + 5L);
                     reader.Advance ();
-                    token._kYc (6);
+                    token.Truncate (6);
                 }
-                if (!token._fpD ("endobj"))
+                if (!token.EqualsString ("endobj"))
                 {
                     //must be endobj
-                    if (token._fpD ("enbobj")) {
+                    if (token.EqualsString ("enbobj")) {
                         Modified = true;
                     } else {
                         // The end of the object is corrupted (typically missing "endobj").
@@ -832,7 +832,7 @@ internal partial class PdfDocument : DocumentBase {
                                 reader.AdvanceAndCheckEof ();
                             }
                         } catch (Exception) {
-                            if (token._fpD ("startxref")) {
+                            if (token.EqualsString ("startxref")) {
                                 repaired = true;
                             }
                             next = null;
@@ -859,7 +859,7 @@ internal partial class PdfDocument : DocumentBase {
                                 CopyLineRemainder (reader, true, false, token);
                                 token.ResetLength ();
                                 CopyDelimitedRun (reader, true, false, token); // We have probably 'endobj' here
-                                if (token._fpD ("endobj")) {
+                                if (token.EqualsString ("endobj")) {
                                     repaired = true;
                                     endPos = reader.GetPosition () + 1L;
                                 }
@@ -877,50 +877,50 @@ internal partial class PdfDocument : DocumentBase {
                 CopyLineRemainder (reader, true, false, token);
 
                 PdfStream4 indirect = PdfStream4.CreateStream (this);
-                indirect.SetEncodedData (token._2l ()); // object separator
-                indirect.SetStreamData (buffer._2l ()); // object body
+                indirect.SetEncodedData (token.ToByteArray ()); // object separator
+                indirect.SetStreamData (buffer.ToByteArray ()); // object body
                 indirect.AttachLength (value); // object itself
                 result = indirect;
             }
             // References
-            else if (token._fpD ("R")) {
+            else if (token.EqualsString ("R")) {
                 Tile reference = Tile.CreateTile (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                reference.SetEncodedData (buffer._2l ());
-                reference.SetData (token._2l ());
+                reference.SetEncodedData (buffer.ToByteArray ());
+                reference.SetData (token.ToByteArray ());
                 result = reference;
             }
             // Nulls
-            else if (token._fpD ("null")) {
+            else if (token.EqualsString ("null")) {
                 PdfNull nullObject = PdfNull.Read (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                nullObject.SetEncodedData (buffer._2l ());
-                nullObject.SetData (token._2l ());
+                nullObject.SetEncodedData (buffer.ToByteArray ());
+                nullObject.SetData (token.ToByteArray ());
                 result = nullObject;
             }
-            else if ((token._fpD ("true")) || (token._fpD ("false"))) {
+            else if ((token.EqualsString ("true")) || (token.EqualsString ("false"))) {
                 PdfBoolean boolean = PdfBoolean.Read (this);
                 buffer.ResetLength ();
                 CopyLineRemainder (reader, true, false, buffer);
-                boolean.SetEncodedData (buffer._2l ());
-                boolean.SetData (token._2l ());
+                boolean.SetEncodedData (buffer.ToByteArray ());
+                boolean.SetData (token.ToByteArray ());
                 result = boolean;
             }
             // Cross refs
-            else if (token._fpD ("xref")) {
+            else if (token.EqualsString ("xref")) {
                 Marker xref = Marker.Create (this);
                 WriteCrossReferenceSection (this, reader, true, xref);
                 result = xref;
             }
             // PDF's trailer
-            else if (token._fpD ("trailer")) {
+            else if (token.EqualsString ("trailer")) {
                 Marker trailer = Marker.Create (this);
                 WriteCrossReferenceSection (this, reader, false, trailer);
                 result = trailer;
             }
-            else if (token._fpD ("endobj")) {
+            else if (token.EqualsString ("endobj")) {
                 result = PdfInfoObject.CreateInfo (this);
             }
             else {

@@ -78,7 +78,7 @@ namespace PdfSigning
 					count -= matchIndex;
 					lineBuffer.SetRange(buffer, matchIndex, count);
 					PdfUtil.FinishBuffer(lineBuffer);
-					if (lineBuffer._fpD("%%EOF"))
+					if (lineBuffer.EqualsString("%%EOF"))
 					{
 						break;
 					}
@@ -147,7 +147,7 @@ namespace PdfSigning
 					bufferLength = 0;
 					ByteBuffer2 trailerBuffer = new ByteBuffer2();
 					await currentObject.WriteContentAsync(trailerBuffer);
-					buffer = trailerBuffer._2l();
+					buffer = trailerBuffer.ToByteArray();
 					if (Trailer == null)
 					{
 						Trailer = ((Marker)currentObject).GetHolder();
@@ -171,7 +171,7 @@ namespace PdfSigning
 						bufferLength = lengthHolder[0];
 						lineBuffer.SetRange(buffer, 0, matchIndex + 1);
 						PdfUtil.FinishBuffer(lineBuffer);
-						if (!lineBuffer._fpD("xref"))
+						if (!lineBuffer.EqualsString("xref"))
 						{
 							aborted = true;
 						}
@@ -188,12 +188,12 @@ namespace PdfSigning
 								PdfUtil.FinishBuffer(lineBuffer);
 								// Blank lines are skipped before the subsection header or the
 								// trailer keyword.
-								if (lineBuffer._6qh() == 0)
+								if (lineBuffer.ByteCount() == 0)
 								{
 									continue;
 								}
 								ByteBuffer2 entryBuffer = new ByteBuffer2();
-								entryBuffer._9sb(lineBuffer._2l());
+								entryBuffer.Assign(lineBuffer.ToByteArray());
 								if (entryBuffer.IndexOf("trailer") >= 0)
 								{
 									break;
@@ -213,7 +213,7 @@ namespace PdfSigning
 									aborted = true;
 									break;
 								}
-								entryBuffer._9sb(lineBuffer._2l());
+								entryBuffer.Assign(lineBuffer.ToByteArray());
 								entryBuffer.RemoveFirst(spaceIndex + 1);
 								int entryCount = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
 								if (entryCount <= 0)
@@ -262,7 +262,7 @@ namespace PdfSigning
 									count = FindPreviousEol(buffer, lengthHolder);
 									bufferLength = lengthHolder[0];
 									lineBuffer.SetRange(buffer, matchIndex, count - matchIndex + 1);
-									if (lineBuffer._6qh() == 0)
+									if (lineBuffer.ByteCount() == 0)
 									{
 										needsRepair = false;
 										continue;
@@ -270,10 +270,10 @@ namespace PdfSigning
 									// A standard entry is 18 bytes plus a two-byte line ending.
 									// Other lengths are accepted only if trimming gives 18, and
 									// they flag repair.
-									if (lineBuffer._6qh() != 18)
+									if (lineBuffer.ByteCount() != 18)
 									{
 										PdfUtil.FinishBuffer(lineBuffer);
-										if (lineBuffer._6qh() != 18)
+										if (lineBuffer.ByteCount() != 18)
 										{
 											throw new PdfException(817, "Bad cross-reference entry.");
 										}
@@ -284,7 +284,7 @@ namespace PdfSigning
 										needsRepair = true;
 									}
 									bool isFree = false;
-									byte[] entry = lineBuffer._2l();
+									byte[] entry = lineBuffer.ToByteArray();
 									// Byte 17 is the type letter. 'f' (102) marks a free entry and
 									// gets offset 0, 'n' (110) marks an in-use entry, and any
 									// other byte skips the object number.
@@ -297,7 +297,7 @@ namespace PdfSigning
 										index++;
 										continue;
 									}
-									entryBuffer._39E(entry, 10);
+									entryBuffer.AssignFirstBytes(entry, 10);
 									entryBuffer.Trim();
 									int objectOffset = PdfUtil.ReadIntOrDefault(entryBuffer, -1);
 									entryBuffer.SetRange(entry, 11, 5);
@@ -380,7 +380,7 @@ namespace PdfSigning
 				writer.ClearEncodedData();
 				ByteBuffer2 buffer = new ByteBuffer2();
 				await CopyDelimitedRunAsync(source, true, false, buffer);
-				writer.SetEncodedData(buffer._2l());
+				writer.SetEncodedData(buffer.ToByteArray());
 			}
 			await writer.SetEnabledAsync(true);
 		}

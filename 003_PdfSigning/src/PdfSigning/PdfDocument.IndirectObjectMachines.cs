@@ -112,7 +112,7 @@ namespace PdfSigning
 
                   if (step == 2)
                   {
-                     writer.SetEncodedData(accumulator._2l());
+                     writer.SetEncodedData(accumulator.ToByteArray());
                      // Released once handed over so the state machine does not keep the buffer
                      // alive.
                      accumulator = null;

@@ -277,7 +277,7 @@ namespace PdfSigning
 					// Truncated markers such as "%%EO" or "%%" also count, so damaged file ends
 					// are still found; the result is the offset just past the marker and trailing
 					// whitespace.
-					if(line._fpD("%%EOF")||EndsWithEofMarker(line)){
+					if(line.EqualsString("%%EOF")||EndsWithEofMarker(line)){
 						result=blockStart+lineStart+tokenLength;
 						break;
 					}
@@ -720,7 +720,7 @@ namespace PdfSigning
 			output.WriteChar(' ');
 			output.AppendInt(rowCount);
 			output.AppendString("\r\n");
-			output.WriteBytes(rows._2l());
+			output.WriteBytes(rows.ToByteArray());
 		}
 		/// <summary>
 		/// Each row is 10-digit offset, 5-digit generation and a kind letter, ending in CRLF,
@@ -777,7 +777,7 @@ namespace PdfSigning
 		}
 		public static bool EndsWithEofMarker(ByteBuffer2 line)
 		{
-			return line._fpD("%%EOFEO")||line._fpD("%%EO")||line._fpD("%%");
+			return line.EqualsString("%%EOFEO")||line.EqualsString("%%EO")||line.EqualsString("%%");
 		}
 		private void CopyNumericRun(LineReader reader,bool keepChars,bool checkExtra,ByteBuffer2 output)
 		{
@@ -791,7 +791,7 @@ namespace PdfSigning
 						accepted=PdfUtil.IsRegularChar(reader.CurrentByte);
 					}
 					if(accepted){
-						output._U5C((byte)(reader.CurrentByte&0xff));
+						output.AppendByte((byte)(reader.CurrentByte&0xff));
 					}
 				}
 				reader.Advance();
@@ -821,7 +821,7 @@ namespace PdfSigning
 						accepted=PdfUtil.IsRegularChar(reader.CurrentByte);
 					}
 					if(accepted){
-						output._U5C((byte)(reader.CurrentByte&0xff));
+						output.AppendByte((byte)(reader.CurrentByte&0xff));
 					}
 				}
 				reader.Advance();
@@ -915,7 +915,7 @@ namespace PdfSigning
 						accepted=PdfUtil.IsRegularChar(reader.CurrentByte);
 					}
 					if(accepted){
-						output._U5C((byte)(reader.CurrentByte&0xff));
+						output.AppendByte((byte)(reader.CurrentByte&0xff));
 					}
 				}
 				reader.Advance();
@@ -1028,7 +1028,7 @@ namespace PdfSigning
 			if(!closed||!notEscaped||depth>0){
 				throw new PdfException(1004,"Illegal string.");
 			}
-			output._9sb(text._2l());
+			output.Assign(text.ToByteArray());
 		}
 		private System.Threading.Tasks.Task ReadLiteralStringAsync(LineReader reader,PdfDocument parser,ByteBuffer2 output)
 		{
@@ -1053,7 +1053,7 @@ namespace PdfSigning
 			if(!reader.IsEndOfFile()){
 				ByteBuffer2 rest=new ByteBuffer2();
 				CopyLineRemainder(reader,true,false,rest);
-				target.SetEncodedData(rest._2l());
+				target.SetEncodedData(rest.ToByteArray());
 			}
 			target._zWd(true);
 		}
@@ -1079,7 +1079,7 @@ namespace PdfSigning
 				target.ClearEncodedData();
 				ByteBuffer2 rest=new ByteBuffer2();
 				CopyLineRemainder(reader,true,false,rest);
-				target.SetEncodedData(rest._2l());
+				target.SetEncodedData(rest.ToByteArray());
 			}
 			target.SetEnabled(true);
 		}

@@ -31,13 +31,13 @@ namespace PdfSigning
 					{
 						break;
 					}
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 
 					CopyLineRemainder(reader, true, false, output);
 
 					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 					CopyLineRemainder(reader, true, false, output);
 					int count = PdfUtil.ReadIntOrDefault(token, -1);
 
@@ -57,11 +57,11 @@ namespace PdfSigning
 				}
 
 				PdfUtil.FinishBuffer(token);
-				if (!token._fpD("trailer"))
+				if (!token.EqualsString("trailer"))
 				{
 					throw new PdfException(1008, "Invalid reference table.");
 				}
-				output.WriteBytes(token._2l());
+				output.WriteBytes(token.ToByteArray());
 			}
 			else
 			{
@@ -91,9 +91,9 @@ namespace PdfSigning
 				token.ResetLength();
 				CopyDelimitedRun(reader, true, false, token);
 				PdfUtil.FinishBuffer(token);
-			} while ((!reader.IsEndOfFile()) && !token._fpD("startxref"));
+			} while ((!reader.IsEndOfFile()) && !token.EqualsString("startxref"));
 
-			output.WriteBytes(token._2l());
+			output.WriteBytes(token.ToByteArray());
 			CopyLineRemainder(reader, true, false, output);
 			CopyWhitespaceRun(reader, true, false, output);
 			CopyLineRemainder(reader, true, false, output);
@@ -114,7 +114,7 @@ namespace PdfSigning
 				// A token longer than five bytes that starts with the end-of-file marker has other
 				// bytes glued after it. Seeking to just past the marker leaves those bytes for the
 				// caller, and the marker is still written with CRLF.
-				if (((token._6qh() > 5) && token.StartsWith("%%EOF")))
+				if (((token.ByteCount() > 5) && token.StartsWith("%%EOF")))
 				{
 					reader.SetPosition(eofPosition + 5L);
 
@@ -123,14 +123,14 @@ namespace PdfSigning
 				}
 				else
 				{
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 					CopyLineRemainder(reader, true, false, output);
 				}
 			}
 			// The marker receives both the parsed trailer and the raw bytes copied from the xref
 			// keyword through the end-of-file marker.
 			marker.SetHolder((ConfigNode)trailer);
-			marker.SetData(output._2l());
+			marker.SetData(output.ToByteArray());
 		}
 
 		/// <summary>
@@ -158,13 +158,13 @@ namespace PdfSigning
 					{
 						break;
 					}
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 
 					CopyLineRemainder(reader, true, false, output);
 
 					token.ResetLength();
 					CopyDelimitedRun(reader, true, false, token);
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 					CopyLineRemainder(reader, true, false, output);
 					int count = PdfUtil.ReadIntOrDefault(token, -1);
 
@@ -180,11 +180,11 @@ namespace PdfSigning
 				}
 
 				PdfUtil.FinishBuffer(token);
-				if (!token._fpD("trailer"))
+				if (!token.EqualsString("trailer"))
 				{
 					throw new PdfException(1008, "Invalid reference table.");
 				}
-				output.WriteBytes(token._2l());
+				output.WriteBytes(token.ToByteArray());
 			}
 			else
 			{
@@ -208,9 +208,9 @@ namespace PdfSigning
 				token.ResetLength();
 				CopyDelimitedRun(reader, true, false, token);
 				PdfUtil.FinishBuffer(token);
-			} while ((!reader.IsEndOfFile()) && !token._fpD("startxref"));
+			} while ((!reader.IsEndOfFile()) && !token.EqualsString("startxref"));
 
-			output.WriteBytes(token._2l());
+			output.WriteBytes(token.ToByteArray());
 			CopyLineRemainder(reader, true, false, output);
 			CopyWhitespaceRun(reader, true, false, output);
 			CopyLineRemainder(reader, true, false, output);
@@ -224,7 +224,7 @@ namespace PdfSigning
 			}
 			else
 			{
-				if (((token._6qh() > 5) && token.StartsWith("%%EOF")))
+				if (((token.ByteCount() > 5) && token.StartsWith("%%EOF")))
 				{
 					reader.SetPosition(eofPosition + 5L);
 
@@ -233,12 +233,12 @@ namespace PdfSigning
 				}
 				else
 				{
-					output.WriteBytes(token._2l());
+					output.WriteBytes(token.ToByteArray());
 					CopyLineRemainder(reader, true, false, output);
 				}
 			}
 			marker.SetHolder((ConfigNode)trailer);
-			marker.SetData(output._2l());
+			marker.SetData(output.ToByteArray());
 		}
 
 		/// <summary>
@@ -309,8 +309,8 @@ namespace PdfSigning
 			ByteBuffer2 endToken = new ByteBuffer2();
 			header.AppendString("stream");
 
-			header.WriteBytes(lineBreak._2l());
-			stream.SetData(header._2l());
+			header.WriteBytes(lineBreak.ToByteArray());
+			stream.SetData(header.ToByteArray());
 			stream.SetPlainFlag(false);
 			if (lengthUnknown)
 			{
@@ -332,17 +332,17 @@ namespace PdfSigning
 
 				header.ResetLength();
 				reader.Advance();
-				stream.SetStreamData(lineBreak._2l());
+				stream.SetStreamData(lineBreak.ToByteArray());
 				lineBreak.ResetLength();
 				CopyLineRemainder(reader, true, false, lineBreak);
 				// With no line break before the keyword, the document's own newline is used, so
 				// the stored prefix is never empty.
-				if (lineBreak._6qh() == 0)
+				if (lineBreak.ByteCount() == 0)
 				{
-					lineBreak._9sb(newLine);
+					lineBreak.Assign(newLine);
 				}
-				stream.SetPrefixBytes(lineBreak._2l());
-				header.WriteBytes(lineBreak._2l());
+				stream.SetPrefixBytes(lineBreak.ToByteArray());
+				header.WriteBytes(lineBreak.ToByteArray());
 				endToken.ResetLength();
 				CopyDelimitedRun(reader, true, false, endToken);
 				PdfUtil.FinishBuffer(endToken);
@@ -358,11 +358,11 @@ namespace PdfSigning
 			// stays below it. Otherwise the search spans about a thousand bytes on either side: a
 			// Length of 5000 searches offsets 4000 to 6000. After that it falls back to everything
 			// up to ten bytes before the end of the file.
-			if (!endToken._fpD("endstream"))
+			if (!endToken.EqualsString("endstream"))
 			{
 				long streamLength = -1L;
 
-				if (endToken._fpD("endobj"))
+				if (endToken.EqualsString("endobj"))
 				{
 					if (!lengthUnknown)
 					{
@@ -401,17 +401,17 @@ namespace PdfSigning
 					lineBreak.ResetLength();
 					reader.Advance();
 					CopyLineRemainder(reader, true, false, lineBreak);
-					if (lineBreak._6qh() == 0)
+					if (lineBreak.ByteCount() == 0)
 					{
-						lineBreak._9sb(newLine);
+						lineBreak.Assign(newLine);
 					}
-					stream.SetPrefixBytes(lineBreak._2l());
-					header.WriteBytes(lineBreak._2l());
+					stream.SetPrefixBytes(lineBreak.ToByteArray());
+					header.WriteBytes(lineBreak.ToByteArray());
 					CopyDelimitedRun(reader, true, false, endToken);
 					PdfUtil.FinishBuffer(endToken);
 					// The recomputed end must really be followed by endstream, or the data is
 					// rejected.
-					if (!endToken._fpD("endstream"))
+					if (!endToken.EqualsString("endstream"))
 					{
 						throw new PdfException(1009, "Invalid stream data.");
 					}
@@ -424,15 +424,15 @@ namespace PdfSigning
 					stream.SetStreamData(newLine);
 					stream.SetPrefixBytes(newLine);
 					header.WriteBytes(newLine);
-					endToken._btf("endstream");
+					endToken.AssignString("endstream");
 				}
 			}
-			header.WriteBytes(endToken._2l());
-			stream.SetSuffixBytes(header._2l());
+			header.WriteBytes(endToken.ToByteArray());
+			stream.SetSuffixBytes(header.ToByteArray());
 			lineBreak.ResetLength();
 			CopyLineRemainder(reader, true, false, lineBreak);
 
-			stream.SetEncodedData(lineBreak._2l());
+			stream.SetEncodedData(lineBreak.ToByteArray());
 			stream.SetDictionary(dictionary);
 
 			// The dictionary is linked back to its stream so lookups from the dictionary can reach
@@ -503,8 +503,8 @@ namespace PdfSigning
 			ByteBuffer2 endToken = new ByteBuffer2();
 			header.AppendString("stream");
 
-			header.WriteBytes(lineBreak._2l());
-			stream.SetData(header._2l());
+			header.WriteBytes(lineBreak.ToByteArray());
+			stream.SetData(header.ToByteArray());
 			stream.SetPlainFlag(false);
 			if (lengthUnknown)
 			{
@@ -522,15 +522,15 @@ namespace PdfSigning
 
 				header.ResetLength();
 				reader.Advance();
-				stream.SetStreamData(lineBreak._2l());
+				stream.SetStreamData(lineBreak.ToByteArray());
 				lineBreak.ResetLength();
 				CopyLineRemainder(reader, true, false, lineBreak);
-				if (lineBreak._6qh() == 0)
+				if (lineBreak.ByteCount() == 0)
 				{
-					lineBreak._9sb(newLine);
+					lineBreak.Assign(newLine);
 				}
-				stream.SetPrefixBytes(lineBreak._2l());
-				header.WriteBytes(lineBreak._2l());
+				stream.SetPrefixBytes(lineBreak.ToByteArray());
+				header.WriteBytes(lineBreak.ToByteArray());
 				endToken.ResetLength();
 				CopyDelimitedRun(reader, true, false, endToken);
 				PdfUtil.FinishBuffer(endToken);
@@ -541,11 +541,11 @@ namespace PdfSigning
 				lengthUnknown = true;
 				stream.SetRawLength(0L);
 			}
-			if (!endToken._fpD("endstream"))
+			if (!endToken.EqualsString("endstream"))
 			{
 				long streamLength = -1L;
 
-				if (endToken._fpD("endobj"))
+				if (endToken.EqualsString("endobj"))
 				{
 					if (!lengthUnknown)
 					{
@@ -580,15 +580,15 @@ namespace PdfSigning
 					lineBreak.ResetLength();
 					reader.Advance();
 					CopyLineRemainder(reader, true, false, lineBreak);
-					if (lineBreak._6qh() == 0)
+					if (lineBreak.ByteCount() == 0)
 					{
-						lineBreak._9sb(newLine);
+						lineBreak.Assign(newLine);
 					}
-					stream.SetPrefixBytes(lineBreak._2l());
-					header.WriteBytes(lineBreak._2l());
+					stream.SetPrefixBytes(lineBreak.ToByteArray());
+					header.WriteBytes(lineBreak.ToByteArray());
 					CopyDelimitedRun(reader, true, false, endToken);
 					PdfUtil.FinishBuffer(endToken);
-					if (!endToken._fpD("endstream"))
+					if (!endToken.EqualsString("endstream"))
 					{
 						throw new PdfException(1009, "Invalid stream data.");
 					}
@@ -601,15 +601,15 @@ namespace PdfSigning
 					stream.SetStreamData(newLine);
 					stream.SetPrefixBytes(newLine);
 					header.WriteBytes(newLine);
-					endToken._btf("endstream");
+					endToken.AssignString("endstream");
 				}
 			}
-			header.WriteBytes(endToken._2l());
-			stream.SetSuffixBytes(header._2l());
+			header.WriteBytes(endToken.ToByteArray());
+			stream.SetSuffixBytes(header.ToByteArray());
 			lineBreak.ResetLength();
 			CopyLineRemainder(reader, true, false, lineBreak);
 
-			stream.SetEncodedData(lineBreak._2l());
+			stream.SetEncodedData(lineBreak.ToByteArray());
 			stream.SetDictionary(dictionary);
 
 			dictionary.parent = stream;
@@ -791,7 +791,7 @@ namespace PdfSigning
 
 						// A keyword inside binary data is accepted only if endobj follows it.
 						// Otherwise matching restarts and the search goes on.
-						if (token._fpD("endobj"))
+						if (token.EqualsString("endobj"))
 						{
 							return streamLength;
 						}
@@ -873,7 +873,7 @@ namespace PdfSigning
 						token.ResetLength();
 						CopyDelimitedRun(reader, true, false, token);
 
-						if (token._fpD("endobj"))
+						if (token.EqualsString("endobj"))
 						{
 							return streamLength;
 						}

@@ -86,7 +86,7 @@ namespace PdfSigning
                         // nameList is one buffer reused for every string read, so each value must
                         // be decoded right after its WriteToAsync call and before the next one.
                         await entrySpec.WriteToAsync("UF", false, nameList);
-                        string content = PdfUtil.DecodeTextString(nameList._2l());
+                        string content = PdfUtil.DecodeTextString(nameList.ToByteArray());
                         PdfObject plainFile = null;
                         // The EF "UF" stream is looked up only when the spec has a non-empty UF
                         // name. Otherwise, or when that lookup finds nothing, it falls back to
@@ -112,10 +112,10 @@ namespace PdfSigning
                               attachment.Caption = PdfUtil.DecodeTextString(nameBytes);
                             }
                             await entrySpec.WriteToAsync("F", false, nameList);
-                            attachment.Notes = PdfUtil.DecodeTextString(nameList._2l());
+                            attachment.Notes = PdfUtil.DecodeTextString(nameList.ToByteArray());
                             attachment.Comments = content;
                             await entrySpec.WriteToAsync("Desc", false, nameList);
-                            attachment.Source = PdfUtil.DecodeTextString(nameList._2l());
+                            attachment.Source = PdfUtil.DecodeTextString(nameList.ToByteArray());
                             attachment.RawStream = (PdfStream2)plainFile;
                             attachment.Dictionary = entrySpec;
                             string relationship = await entrySpec.GetTextOrAsync("AFRelationship", "", false);
@@ -131,13 +131,13 @@ namespace PdfSigning
                               // is no Params dictionary.
                               attachment.DecodedLength = await paramsSpec.GetIntAsync("Size", -1, false);
                               await paramsSpec.WriteToAsync("CreationDate", false, nameList);
-                              string date = PdfUtil.DecodeTextString(nameList._2l());
+                              string date = PdfUtil.DecodeTextString(nameList.ToByteArray());
                               attachment.ResourceRef = PdfUtil.ParsePdfDate(date);
                               await paramsSpec.WriteToAsync("ModDate", false, nameList);
-                              date = PdfUtil.DecodeTextString(nameList._2l());
+                              date = PdfUtil.DecodeTextString(nameList.ToByteArray());
                               attachment.ParentRef = PdfUtil.ParsePdfDate(date);
                               await paramsSpec.WriteToAsync("CheckSum", false, nameList);
-                              attachment.DecodedBytes = StringUtil._ecb(nameList._2l());
+                              attachment.DecodedBytes = StringUtil._ecb(nameList.ToByteArray());
                             }
                             else
                             {

@@ -152,7 +152,7 @@ namespace PdfSigning {
                     options.SetPrefixBytes(Document._DLB);
                     inputBuffer.ResetLength();
                     await requestContext.LoadAsync(inputBuffer);
-                    await options.SetStreamDataAsync(inputBuffer._2l());
+                    await options.SetStreamDataAsync(inputBuffer.ToByteArray());
                 } else {
                     hasFailed = true;
                     options = requestContext.RawStream;
@@ -176,8 +176,8 @@ namespace PdfSigning {
                 isReady = (Version & 2) != 0;
                 PdfUtil.WriteDate(requestContext.ResourceRef, isReady, inputBuffer);
                 // CreationDate is written only when the source date produced bytes.
-                if (inputBuffer._6qh() > 0) {
-                    await nextItem.SetBytesAsync("CreationDate", inputBuffer._2l(), 0, true);
+                if (inputBuffer.ByteCount() > 0) {
+                    await nextItem.SetBytesAsync("CreationDate", inputBuffer.ToByteArray(), 0, true);
                 }
                 // With no modification time set, the last-write time of the file on disk is used.
                 // If that lookup throws, or there is no path, the time is created by
@@ -194,7 +194,7 @@ namespace PdfSigning {
                     }
                 }
                 PdfUtil.WriteDate(requestContext.ParentRef, isReady, inputBuffer);
-                await nextItem.SetBytesAsync("ModDate", inputBuffer._2l(), 0, true);
+                await nextItem.SetBytesAsync("ModDate", inputBuffer.ToByteArray(), 0, true);
                 // The checksum is computed from the decoded bytes, so it does not depend on the
                 // filter applied later.
                 await nextItem.SetBytesAsync("CheckSum", requestContext.DecodedBytes, 1, true);
@@ -241,7 +241,7 @@ namespace PdfSigning {
                 // either name exists.
                 path = requestContext.Notes;
                 if (path.Length > 0) {
-                    inputBuffer._btf(path);
+                    inputBuffer.AssignString(path);
                     await selectedItem.SetFromWriterAsync("F", inputBuffer, true);
                 }
                 name = requestContext.Comments;
@@ -268,7 +268,7 @@ namespace PdfSigning {
                 }
 
                 PdfUtil.WriteTextString(requestContext.Source, inputBuffer);
-                await selectedItem.SetBytesAsync("Desc", inputBuffer._2l(), 0, true);
+                await selectedItem.SetBytesAsync("Desc", inputBuffer.ToByteArray(), 0, true);
                 await selectedItem.SetTextAsync("Type", "Filespec", true);
 
                 firstItem = null;

@@ -55,7 +55,7 @@ namespace PdfSigning {
 					throw new PdfException(816, "Cannot update remote signature. Invalid signature length.");
 				}
 				byte[] padded = new byte[placeholder.Length];
-				Collections3.ArrayHelper._X3h(padded, (byte)0);
+				Collections3.ArrayHelper.Fill(padded, (byte)0);
 				System.Array.Copy(signatureBytes, 0, padded, 0, signatureBytes.Length);
 				// The padded bytes are encoded again before writing at the Contents offset, so the
 				// written value keeps the slot's length.

@@ -17,7 +17,7 @@ namespace PdfSigning
         public async Task ReadFontMetricsAsync(CidFontWriter2 descriptor, string fileName, CidFontWriter writer)
         {
             byte[] cidToGid = new byte[131072];
-            ArrayHelper._X3h<byte>(cidToGid, 0);
+            ArrayHelper.Fill<byte>(cidToGid, 0);
 
             descriptor.Flags = 32; // PDF_FONT_NONSYMBOLIC
 

@@ -317,7 +317,7 @@ namespace PdfSigning
             this.CertificateChain.Clear();
             ByteBuffer2 contents = new ByteBuffer2();
             await a.WriteToAsync("Contents", true, contents);
-            this.CmsBuilder.DecodeContent(contents._2l());
+            this.CmsBuilder.DecodeContent(contents.ToByteArray());
             if (this.SubFilterName.Equals("adbe.pkcs7.detached") || this.SubFilterName.Equals("adbe.pkcs7.sha1"))
             {
                 // Strict hashing is on for adbe.pkcs7.detached and off for adbe.pkcs7.sha1.
@@ -705,7 +705,7 @@ namespace PdfSigning
                         }
                     }
                 }
-                b._9sb(token);
+                b.Assign(token);
                 return;
             }
             if (this.signatureFormat == PadScheme.pkcs7)
@@ -789,7 +789,7 @@ namespace PdfSigning
                 }
                 signature = cms.Encode();
             }
-            b._9sb(signature);
+            b.Assign(signature);
         }
         /// <summary>
         /// Rebuilds collectedValidationData from the chains of the given certificate, every
@@ -1312,7 +1312,7 @@ namespace PdfSigning
             {
                 ByteBuffer2 buffer = new ByteBuffer2();
                 await entry.WriteToAsync("TU", false, buffer);
-                string text = PdfUtil.DecodeTextString(buffer._2l());
+                string text = PdfUtil.DecodeTextString(buffer.ToByteArray());
                 if (text.Length > 0)
                     this.TimestampPolicy = PdfUtil.ParsePdfDate(text);
             }

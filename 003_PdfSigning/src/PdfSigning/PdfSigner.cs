@@ -139,7 +139,7 @@ namespace PdfSigning {
                 finally {
                     reader.SetPosition(position);
                 }
-                valid = await handler.VerifyKeyAsync(buffer._2l());
+                valid = await handler.VerifyKeyAsync(buffer.ToByteArray());
                 if (SignatureMode == 1 && valid) {
                     if (references.Count == 0) {
                         throw new PdfException(854, "Invalid signature reference.");
@@ -163,12 +163,12 @@ namespace PdfSigning {
                             else {
                                 throw new PdfException(851, "Unsupported hash algorithm.");
                             }
-                            if (reference.DigestBuffer._6qh() != digestLength) {
+                            if (reference.DigestBuffer.ByteCount() != digestLength) {
                                 throw new PdfException(853, "Invalid digest.");
                             }
                             // Once a reference fails, valid stays false, but the loop keeps going
                             // so every reference is still transformed and length-checked.
-                            valid = valid && buffer._T4c(reference.DigestBuffer._2l());
+                            valid = valid && buffer.EqualsBytes(reference.DigestBuffer.ToByteArray());
                         }
                     }
                 }
@@ -245,10 +245,10 @@ namespace PdfSigning {
             var space = Contents.DecodeValue();
             // The encoded signature must fit in the space reserved by the contents string. The
             // file is never resized, so a larger value is rejected rather than truncated.
-            if (buffer._6qh() > space.Length) {
+            if (buffer.ByteCount() > space.Length) {
                 throw new PdfException(866, "Not enough space for signature.");
             }
-            SignedBytes = buffer._2l();
+            SignedBytes = buffer.ToByteArray();
             // Marks the document signed; CheckCanUpdate then refuses any later update or finalize
             // on it.
             Document.Signed = true;

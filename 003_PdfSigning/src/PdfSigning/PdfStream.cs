@@ -105,7 +105,7 @@ namespace PdfSigning {
                     await PdfUtil.CopyStreamAsync(reader, buffer);
                     // Bytes read from the cipher are also kept in _rawBytes, so they stay
                     // available after _cipher is cleared.
-                    _rawBytes = buffer._2l();
+                    _rawBytes = buffer.ToByteArray();
                     ComputeDigest(_rawBytes);
                 }finally{
                     reader.Flush();
@@ -118,14 +118,14 @@ namespace PdfSigning {
                     reader = LineReader.FromFile(_filePath, "r");
                     try{
                         await PdfUtil.CopyStreamAsync(reader, buffer);
-                        ComputeDigest(buffer._2l());
+                        ComputeDigest(buffer.ToByteArray());
                     }finally{
                         reader.Flush();
                     }
                     reader = null;
                 } else {
                     ComputeDigest(_rawBytes);
-                    buffer._9sb(_rawBytes); 
+                    buffer.Assign(_rawBytes); 
                 }
             }
         }

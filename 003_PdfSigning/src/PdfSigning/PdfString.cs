@@ -96,8 +96,8 @@ namespace PdfSigning {
 			if (b == 1)	{ // hex string
 				c.WriteChar('<');
 				for (int i = 0; i < a.Length; i++) {
-					c._U5C(Oids.HexDigits[(a[i] & 0xFF) >> 4]);
-					c._U5C(Oids.HexDigits[a[i] & 0x0F]);
+					c.AppendByte(Oids.HexDigits[(a[i] & 0xFF) >> 4]);
+					c.AppendByte(Oids.HexDigits[a[i] & 0x0F]);
 				}
 				c.WriteChar('>');
 			}
@@ -114,12 +114,12 @@ namespace PdfSigning {
 						case '\f': c.AppendString("\\f"); continue;
 						// Parentheses and backslash are always escaped, so nesting never has to
 						// balance when this is read back.
-						case '(': case ')': case '\\': c.WriteChar('\\'); c._U5C(a[i]); continue;
+						case '(': case ')': case '\\': c.WriteChar('\\'); c.AppendByte(a[i]); continue;
 					}
 
 					if (b == 2) { // escape non-printable chars as octal
 						if (a[i] >= 32 && a[i] <= 126) {
-							c._U5C(a[i]);
+							c.AppendByte(a[i]);
 						}
 						else {
 							c.WriteChar('\\');
@@ -127,12 +127,12 @@ namespace PdfSigning {
 						}
 					}
 					else {
-						c._U5C(a[i]);
+						c.AppendByte(a[i]);
 					}
 				}
 				c.WriteChar(')');
 			}
-			return c._2l();
+			return c.ToByteArray();
 		}
 
 
@@ -159,11 +159,11 @@ namespace PdfSigning {
 						}
 
 						r--;
-						b._U5C(data[i]);
+						b.AppendByte(data[i]);
 					}
 					else if (data[i] == '(') {
 						r++;
-						b._U5C(data[i]);
+						b.AppendByte(data[i]);
 					}
 					else if (data[i] == '\\') {
 						i++;
@@ -198,7 +198,7 @@ namespace PdfSigning {
 									i--;
 								}
 								else {
-									b._U5C(data[i]);
+									b.AppendByte(data[i]);
 								}
 								break;
 						}
@@ -211,7 +211,7 @@ namespace PdfSigning {
 						}
 					}
 					else {
-						b._U5C(data[i]);
+						b.AppendByte(data[i]);
 					}
 				}
 
@@ -253,13 +253,13 @@ namespace PdfSigning {
 			}
 			else return SecurityProviderBase.EmptyBytes;
 
-			return b._2l();
+			return b.ToByteArray();
 		}
 
 		public void AppendDecodedTo(ByteBuffer2 a)	{
 			byte[] b = DecodeValue();
 
-			a._9sb(b);
+			a.Assign(b);
 		}
 
 		public async Task WriteTextAsync(string a)	{

@@ -45,14 +45,14 @@ namespace PdfSigning
         public bool ValidateUserPassword(string password)
         {
             ByteBuffer2 buffer = new ByteBuffer2();
-            buffer._btf(password);
+            buffer.AssignString(password);
             return CheckUserPassword(buffer);
         }
 
         public async Task<bool> ValidateUserPasswordAsync(string password)
         {
             ByteBuffer2 buffer = new ByteBuffer2();
-            buffer._btf(password);
+            buffer.AssignString(password);
             return await CheckUserPasswordAsync(buffer);
         }
 
@@ -69,14 +69,14 @@ namespace PdfSigning
         public bool ValidateOwnerPassword(string password)
         {
             ByteBuffer2 buffer = new ByteBuffer2();
-            buffer._btf(password);
+            buffer.AssignString(password);
             return CheckOwnerPassword(buffer);
         }
 
         public async Task<bool> ValidateOwnerPasswordAsync(string password)
         {
             ByteBuffer2 buffer = new ByteBuffer2();
-            buffer._btf(password);
+            buffer.AssignString(password);
             return await CheckOwnerPasswordAsync(buffer);
         }
 
@@ -97,9 +97,9 @@ namespace PdfSigning
         /// </summary>
         public async Task<bool> ValidatePasswordsAsync(string newUserPassword, string newOwnerPassword)
         {
-            if (ownerKey._6qh() > 0 || userKey._6qh() > 0)
+            if (ownerKey.ByteCount() > 0 || userKey.ByteCount() > 0)
             {
-                if (!userPassword._fpD(newUserPassword))
+                if (!userPassword.EqualsString(newUserPassword))
                 {
                     if (await CheckUserPasswordAsync(userPassword))
                     {
@@ -110,7 +110,7 @@ namespace PdfSigning
                         return true;
                     }
                 }
-                if (ownerPassword._fpD(newOwnerPassword))
+                if (ownerPassword.EqualsString(newOwnerPassword))
                 {
                     return false;
                 }
@@ -165,8 +165,8 @@ namespace PdfSigning
 
         public override void OnPasswordSet(string user, string owner)
         {
-            userPassword._btf(user);
-            ownerPassword._btf(owner);
+            userPassword.AssignString(user);
+            ownerPassword.AssignString(owner);
         }
 
         /// <summary>
@@ -233,10 +233,10 @@ namespace PdfSigning
             if (Revision != 5 && Revision != 6)
             {
                 ComputeOwnerValue(ownerKey);
-                await dictionary.SetBytesAsync("O", ownerKey._2l(), 0, false);
+                await dictionary.SetBytesAsync("O", ownerKey.ToByteArray(), 0, false);
                 PadPassword(userPassword, password);
                 await ComputeUserValueAsync(password, userKey);
-                await dictionary.SetBytesAsync("U", userKey._2l(), 0, false);
+                await dictionary.SetBytesAsync("U", userKey.ToByteArray(), 0, false);
             }
             else
             {
@@ -288,9 +288,9 @@ namespace PdfSigning
         /// </summary>
         protected internal override void InitKeyBuffer(ByteBuffer2 key)
         {
-            if (fileKey._6qh() > 0)
+            if (fileKey.ByteCount() > 0)
             {
-                key._9sb(fileKey._2l());
+                key.Assign(fileKey.ToByteArray());
                 return;
             }
             ByteBuffer2 password = new ByteBuffer2();
@@ -310,7 +310,7 @@ namespace PdfSigning
                     PadPassword(recoveredUserPassword, password);
                     ComputeFileKey(password, key);
                 }
-                fileKey._9sb(key._2l());
+                fileKey.Assign(key.ToByteArray());
             }
             else
             {
@@ -336,7 +336,7 @@ namespace PdfSigning
                     fileKey.ResetLength();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
-                key._9sb(fileKey._2l());
+                key.Assign(fileKey.ToByteArray());
             }
         }
 
@@ -346,9 +346,9 @@ namespace PdfSigning
         /// </summary>
         protected internal override async Task FinalizeBufferAsync(ByteBuffer2 key)
         {
-            if (fileKey._6qh() > 0)
+            if (fileKey.ByteCount() > 0)
             {
-                key._9sb(fileKey._2l());
+                key.Assign(fileKey.ToByteArray());
                 return;
             }
             ByteBuffer2 password = new ByteBuffer2();
@@ -368,7 +368,7 @@ namespace PdfSigning
                     PadPassword(recoveredUserPassword, password);
                     await ComputeFileKeyAsync(password, key);
                 }
-                fileKey._9sb(key._2l());
+                fileKey.Assign(key.ToByteArray());
             }
             else
             {
@@ -392,7 +392,7 @@ namespace PdfSigning
                     fileKey.ResetLength();
                     throw new PdfException(848, "Failed to verify permissions.");
                 }
-                key._9sb(fileKey._2l());
+                key.Assign(fileKey.ToByteArray());
             }
         }
 
@@ -403,19 +403,19 @@ namespace PdfSigning
             {
                 ByteBuffer2 prepared = new ByteBuffer2();
                 PreparePassword(password, prepared);
-                return VerifyPasswordHash(prepared._2l(), userKey._2l(), computed);
+                return VerifyPasswordHash(prepared.ToByteArray(), userKey.ToByteArray(), computed);
             }
             // Revision 3 and above stores a 16-byte hash followed by 16 arbitrary bytes, so only
             // the first 16 bytes are compared. Revision 2 values match on all 32 bytes because the
             // truncation is the same on both sides.
-            if (userKey._6qh() > 0)
+            if (userKey.ByteCount() > 0)
             {
                 ByteBuffer2 padded = new ByteBuffer2();
                 PadPassword(password, padded);
                 ComputeUserValue(padded, computed);
-                padded._39E(userKey._2l(), 16);
-                computed._kYc(16);
-                return computed._T4c(padded._2l());
+                padded.AssignFirstBytes(userKey.ToByteArray(), 16);
+                computed.Truncate(16);
+                return computed.EqualsBytes(padded.ToByteArray());
             }
             // Without a U entry any password is accepted.
             return true;
@@ -428,16 +428,16 @@ namespace PdfSigning
             {
                 ByteBuffer2 prepared = new ByteBuffer2();
                 PreparePassword(password, prepared);
-                return VerifyPasswordHash(prepared._2l(), userKey._2l(), computed);
+                return VerifyPasswordHash(prepared.ToByteArray(), userKey.ToByteArray(), computed);
             }
-            if (userKey._6qh() > 0)
+            if (userKey.ByteCount() > 0)
             {
                 ByteBuffer2 padded = new ByteBuffer2();
                 PadPassword(password, padded);
                 await ComputeUserValueAsync(padded, computed);
-                padded._39E(userKey._2l(), 16);
-                computed._kYc(16);
-                return computed._T4c(padded._2l());
+                padded.AssignFirstBytes(userKey.ToByteArray(), 16);
+                computed.Truncate(16);
+                return computed.EqualsBytes(padded.ToByteArray());
             }
             return true;
         }
@@ -445,13 +445,13 @@ namespace PdfSigning
         private bool CheckOwnerPassword(ByteBuffer2 password)
         {
             // Without an O entry there is nothing to check, so any owner password is accepted.
-            if (ownerKey._6qh() == 0)
+            if (ownerKey.ByteCount() == 0)
             {
                 return true;
             }
             // With a user password set, an empty owner password is rejected without further
             // checks.
-            if (userPassword._6qh() > 0 && password._6qh() == 0)
+            if (userPassword.ByteCount() > 0 && password.ByteCount() == 0)
             {
                 return false;
             }
@@ -461,16 +461,16 @@ namespace PdfSigning
                 try
                 {
                     ComputeOwnerRc4Key(password, userPassword, key);
-                    int keySize = key._6qh();
+                    int keySize = key.ByteCount();
                     byte[] rc4Key = new byte[keySize];
                     byte[] iv = new byte[8];
-                    Array.Copy(key._2l(), 0, rc4Key, 0, keySize);
+                    Array.Copy(key.ToByteArray(), 0, rc4Key, 0, keySize);
                     CryptoEngine rc4 = new CryptoEngine();
-                    byte[] decrypted = new byte[ownerKey._6qh()];
+                    byte[] decrypted = new byte[ownerKey.ByteCount()];
                     if (Revision == 2)
                     {
                         rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
-                        decrypted = DecryptBlock(rc4, ownerKey._2l(), 0, ownerKey._6qh(), true);
+                        decrypted = DecryptBlock(rc4, ownerKey.ToByteArray(), 0, ownerKey.ByteCount(), true);
                     }
                     else
                     {
@@ -478,7 +478,7 @@ namespace PdfSigning
                         {
                             return false;
                         }
-                        Array.Copy(ownerKey._2l(), 0, decrypted, 0, ownerKey._6qh());
+                        Array.Copy(ownerKey.ToByteArray(), 0, decrypted, 0, ownerKey.ByteCount());
                         byte[] roundKey = new byte[keySize];
                         // Decryption undoes the 19 passes in reverse, from 19 down to 1, and then
                         // the base key (XOR with 0). The order must mirror ComputeOwnerValue.
@@ -495,7 +495,7 @@ namespace PdfSigning
                     // Decrypting O yields the padded user password. Owner validity is then decided
                     // by checking it as a user password, and InitKeyBuffer reuses it to derive the
                     // file key.
-                    recoveredUserPassword._9sb(decrypted);
+                    recoveredUserPassword.Assign(decrypted);
                     return CheckUserPassword(recoveredUserPassword);
                 }
                 catch (CryptographicException ex)
@@ -504,16 +504,16 @@ namespace PdfSigning
                 }
             }
             PreparePassword(password, key);
-            return VerifyPasswordHash(key._2l(), ownerKey._2l(), userKey);
+            return VerifyPasswordHash(key.ToByteArray(), ownerKey.ToByteArray(), userKey);
         }
 
         private async Task<bool> CheckOwnerPasswordAsync(ByteBuffer2 password)
         {
-            if (ownerKey._6qh() == 0)
+            if (ownerKey.ByteCount() == 0)
             {
                 return true;
             }
-            if (userPassword._6qh() > 0 && password._6qh() == 0)
+            if (userPassword.ByteCount() > 0 && password.ByteCount() == 0)
             {
                 return false;
             }
@@ -523,16 +523,16 @@ namespace PdfSigning
                 try
                 {
                     ComputeOwnerRc4Key(password, userPassword, key);
-                    int keySize = key._6qh();
+                    int keySize = key.ByteCount();
                     byte[] rc4Key = new byte[keySize];
                     byte[] iv = new byte[8];
-                    Array.Copy(key._2l(), 0, rc4Key, 0, keySize);
+                    Array.Copy(key.ToByteArray(), 0, rc4Key, 0, keySize);
                     CryptoEngine rc4 = new CryptoEngine();
-                    byte[] decrypted = new byte[ownerKey._6qh()];
+                    byte[] decrypted = new byte[ownerKey.ByteCount()];
                     if (Revision == 2)
                     {
                         rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
-                        decrypted = DecryptBlock(rc4, ownerKey._2l(), 0, ownerKey._6qh(), true);
+                        decrypted = DecryptBlock(rc4, ownerKey.ToByteArray(), 0, ownerKey.ByteCount(), true);
                     }
                     else
                     {
@@ -540,7 +540,7 @@ namespace PdfSigning
                         {
                             return false;
                         }
-                        Array.Copy(ownerKey._2l(), 0, decrypted, 0, ownerKey._6qh());
+                        Array.Copy(ownerKey.ToByteArray(), 0, decrypted, 0, ownerKey.ByteCount());
                         byte[] roundKey = new byte[keySize];
                         for (int round = 19; round >= 0; round--)
                         {
@@ -552,7 +552,7 @@ namespace PdfSigning
                             decrypted = DecryptBlock(rc4, decrypted, 0, decrypted.Length, true);
                         }
                     }
-                    recoveredUserPassword._9sb(decrypted);
+                    recoveredUserPassword.Assign(decrypted);
                     return await CheckUserPasswordAsync(recoveredUserPassword);
                 }
                 catch (CryptographicException ex)
@@ -561,7 +561,7 @@ namespace PdfSigning
                 }
             }
             PreparePassword(password, key);
-            return VerifyPasswordHash(key._2l(), ownerKey._2l(), userKey);
+            return VerifyPasswordHash(key.ToByteArray(), ownerKey.ToByteArray(), userKey);
         }
 
         /// <summary>
@@ -576,7 +576,7 @@ namespace PdfSigning
             {
                 byte[] randomKey = new byte[32];
                 CryptoEngine.FillRandom(randomKey, 0, randomKey.Length);
-                fileKey._39E(randomKey, 32);
+                fileKey.AssignFirstBytes(randomKey, 32);
                 return;
             }
             ByteBuffer2 padded = new ByteBuffer2();
@@ -592,7 +592,7 @@ namespace PdfSigning
             {
                 byte[] randomKey = new byte[32];
                 CryptoEngine.FillRandom(randomKey, 0, randomKey.Length);
-                fileKey._39E(randomKey, 32);
+                fileKey.AssignFirstBytes(randomKey, 32);
                 return;
             }
             ByteBuffer2 padded = new ByteBuffer2();
@@ -612,7 +612,7 @@ namespace PdfSigning
             ByteBuffer2 hash = new ByteBuffer2();
             CryptoEngine md5 = new CryptoEngine();
             md5.InitializeHash("md5");
-            if (owner._6qh() > 0)
+            if (owner.ByteCount() > 0)
             {
                 PadPassword(owner, hash);
             }
@@ -620,7 +620,7 @@ namespace PdfSigning
             {
                 PadPassword(user, hash);
             }
-            hash._9sb(PdfUtil.ComputeHashRange(md5, hash._2l(), 0, hash._6qh()));
+            hash.Assign(PdfUtil.ComputeHashRange(md5, hash.ToByteArray(), 0, hash.ByteCount()));
             int length = keyLength >> 3;
             if (Revision >= 3)
             {
@@ -633,13 +633,13 @@ namespace PdfSigning
                 for (int i = 0; i <= 49; i++)
                 {
                     md5.ResetImpl();
-                    hash._9sb(PdfUtil.ComputeHashRange(md5, hash._2l(), 0, length));
+                    hash.Assign(PdfUtil.ComputeHashRange(md5, hash.ToByteArray(), 0, length));
                 }
             }
             // For revision 3 and above with keyLength above 128, this asks for more bytes than the
             // 16-byte digest holds.
             length = ((Revision != 2) ? (keyLength >> 3) : 5);
-            result._39E(hash._2l(), length);
+            result.AssignFirstBytes(hash.ToByteArray(), length);
         }
 
         /// <summary>
@@ -653,15 +653,15 @@ namespace PdfSigning
             try
             {
                 ComputeOwnerRc4Key(ownerPassword, userPassword, buffer);
-                int keySize = buffer._6qh();
+                int keySize = buffer.ByteCount();
                 byte[] rc4Key = new byte[keySize];
                 byte[] iv = new byte[8];
-                Array.Copy(buffer._2l(), 0, rc4Key, 0, keySize);
+                Array.Copy(buffer.ToByteArray(), 0, rc4Key, 0, keySize);
                 CryptoEngine rc4 = new CryptoEngine();
                 rc4.InitializeSymmetric("rc4", rc4Key, iv, true, CipherMode.CBC, PaddingMode.None);
                 PadPassword(userPassword, buffer);
-                int dataLength = buffer._6qh();
-                byte[] encrypted = EncryptBlock(rc4, buffer._2l(), 0, buffer._6qh(), true);
+                int dataLength = buffer.ByteCount();
+                byte[] encrypted = EncryptBlock(rc4, buffer.ToByteArray(), 0, buffer.ByteCount(), true);
                 if (Revision >= 3)
                 {
                     byte[] roundKey = new byte[keySize];
@@ -675,7 +675,7 @@ namespace PdfSigning
                         encrypted = EncryptBlock(rc4, encrypted, 0, dataLength, true);
                     }
                 }
-                result._39E(encrypted, dataLength);
+                result.AssignFirstBytes(encrypted, dataLength);
             }
             catch (CryptographicException ex)
             {
@@ -695,13 +695,13 @@ namespace PdfSigning
             try
             {
                 byte[] iv = new byte[8];
-                byte[] keyBytes = key._2l();
+                byte[] keyBytes = key.ToByteArray();
                 CryptoEngine rc4 = new CryptoEngine();
                 rc4.InitializeSymmetric("rc4", keyBytes, iv, false, CipherMode.CBC, PaddingMode.None);
                 if (Revision == 2)
                 {
-                    byte[] value = EncryptBlock(rc4, Oids._Tsb, 0, 32, true);
-                    result._39E(value, 32);
+                    byte[] value = EncryptBlock(rc4, Oids.PasswordPadding, 0, 32, true);
+                    result.AssignFirstBytes(value, 32);
                     return;
                 }
                 if (Revision < 3)
@@ -711,12 +711,12 @@ namespace PdfSigning
                 ByteBuffer2 digest = new ByteBuffer2();
                 CryptoEngine md5 = new CryptoEngine();
                 md5.InitializeHash("md5");
-                md5.UpdateHash(Oids._Tsb, false);
+                md5.UpdateHash(Oids.PasswordPadding, false);
                 GetDocumentId(digest);
-                md5.UpdateHash(digest._2l(), true);
-                digest._9sb(md5.FinishHash());
-                byte[] encrypted = EncryptBlock(rc4, digest._2l(), 0, 16, true);
-                byte[] roundKey = new byte[key._6qh()];
+                md5.UpdateHash(digest.ToByteArray(), true);
+                digest.Assign(md5.FinishHash());
+                byte[] encrypted = EncryptBlock(rc4, digest.ToByteArray(), 0, 16, true);
+                byte[] roundKey = new byte[key.ByteCount()];
                 for (int round = 1; round <= 19; round++)
                 {
                     for (int i = 0; i < roundKey.Length; i++)
@@ -726,11 +726,11 @@ namespace PdfSigning
                     rc4.InitializeSymmetric("rc4", roundKey, iv, false, CipherMode.CBC, PaddingMode.None);
                     encrypted = EncryptBlock(rc4, encrypted, 0, 16, true);
                 }
-                result._39E(encrypted, 16);
+                result.AssignFirstBytes(encrypted, 16);
                 // The 16 bytes appended after the hash are random, which is why checks compare
                 // only the first 16 bytes.
                 CryptoEngine.FillRandom(encrypted, 0, 16);
-                result._aAh(encrypted, 0, 16);
+                result.PutRange(encrypted, 0, 16);
             }
             catch (CryptographicException ex)
             {
@@ -745,13 +745,13 @@ namespace PdfSigning
             try
             {
                 byte[] iv = new byte[8];
-                byte[] keyBytes = key._2l();
+                byte[] keyBytes = key.ToByteArray();
                 CryptoEngine rc4 = new CryptoEngine();
                 rc4.InitializeSymmetric("rc4", keyBytes, iv, false, CipherMode.CBC, PaddingMode.None);
                 if (Revision == 2)
                 {
-                    byte[] padValue = EncryptBlock(rc4, Oids._Tsb, 0, 32, true);
-                    result._39E(padValue, 32);
+                    byte[] padValue = EncryptBlock(rc4, Oids.PasswordPadding, 0, 32, true);
+                    result.AssignFirstBytes(padValue, 32);
                     return;
                 }
                 if (Revision >= 3)
@@ -759,12 +759,12 @@ namespace PdfSigning
                     ByteBuffer2 digest = new ByteBuffer2();
                     CryptoEngine md5 = new CryptoEngine();
                     md5.InitializeHash("md5");
-                    md5.UpdateHash(Oids._Tsb, false);
+                    md5.UpdateHash(Oids.PasswordPadding, false);
                     await GetDocumentIdAsync(digest);
-                    md5.UpdateHash(digest._2l(), true);
-                    digest._9sb(md5.FinishHash());
-                    byte[] value = EncryptBlock(rc4, digest._2l(), 0, 16, true);
-                    byte[] roundKey = new byte[key._6qh()];
+                    md5.UpdateHash(digest.ToByteArray(), true);
+                    digest.Assign(md5.FinishHash());
+                    byte[] value = EncryptBlock(rc4, digest.ToByteArray(), 0, 16, true);
+                    byte[] roundKey = new byte[key.ByteCount()];
                     for (int i = 1; i <= 19; i++)
                     {
                         for (int j = 0; j < roundKey.Length; j++)
@@ -774,9 +774,9 @@ namespace PdfSigning
                         rc4.InitializeSymmetric("rc4", roundKey, iv, false, CipherMode.CBC, PaddingMode.None);
                         value = EncryptBlock(rc4, value, 0, 16, true);
                     }
-                    result._39E(value, 16);
+                    result.AssignFirstBytes(value, 16);
                     CryptoEngine.FillRandom(value, 0, 16);
-                    result._aAh(value, 0, 16);
+                    result.PutRange(value, 0, 16);
                     return;
                 }
                 throw new PdfException(846, "Unsupported revision: " + Revision.ToString());
@@ -802,7 +802,7 @@ namespace PdfSigning
                 if (PdfObject.IsType(first, 14))
                 {
                     PdfString text = (PdfString)first;
-                    target._9sb(text.DecodeValue());
+                    target.Assign(text.DecodeValue());
                 }
                 else
                 {
@@ -821,7 +821,7 @@ namespace PdfSigning
                 if (PdfObject.IsType(first, 14))
                 {
                     PdfString text = (PdfString)first;
-                    target._9sb(text.DecodeValue());
+                    target.Assign(text.DecodeValue());
                 }
                 else
                 {
@@ -843,32 +843,32 @@ namespace PdfSigning
                 throw new PdfException(891, "Security handler is not bound to PDF document.");
             }
             ByteBuffer2 buffer = new ByteBuffer2();
-            if (ownerKey._6qh() != 0)
+            if (ownerKey.ByteCount() != 0)
             {
-                buffer._9sb(ownerKey._2l());
+                buffer.Assign(ownerKey.ToByteArray());
             }
             else
             {
                 // When writing a document that has no O entry, the generated owner value is
                 // created on demand so the key matches what will be written.
-                if (generatedOwnerKey._6qh() == 0)
+                if (generatedOwnerKey.ByteCount() == 0)
                 {
                     GenerateKeys();
                 }
-                buffer._9sb(generatedOwnerKey._2l());
+                buffer.Assign(generatedOwnerKey.ToByteArray());
             }
             int length;
             try
             {
                 CryptoEngine md5 = new CryptoEngine();
                 md5.InitializeHash("md5");
-                md5.UpdateHash(paddedPassword._2l(), false);
-                md5.UpdateHash(buffer._2l(), false);
+                md5.UpdateHash(paddedPassword.ToByteArray(), false);
+                md5.UpdateHash(buffer.ToByteArray(), false);
                 byte[] flags = new byte[4];
                 PdfUtil.WriteInt32Ordered(permissions, true, flags, 0);
                 md5.UpdateHash(flags, false);
                 GetDocumentId(buffer);
-                md5.UpdateHash(buffer._2l(), false);
+                md5.UpdateHash(buffer.ToByteArray(), false);
                 if (Revision >= 3 && !encryptMetadata)
                 {
                     flags[0] = byte.MaxValue;
@@ -878,7 +878,7 @@ namespace PdfSigning
                     md5.UpdateHash(flags, false);
                 }
                 md5.UpdateHash(SecurityProviderBase.EmptyBytes, true);
-                buffer._9sb(md5.FinishHash());
+                buffer.Assign(md5.FinishHash());
                 if (Revision >= 3)
                 {
                     length = keyLength >> 3;
@@ -889,8 +889,8 @@ namespace PdfSigning
                     for (int i = 0; i <= 49; i++)
                     {
                         md5.ResetImpl();
-                        md5.UpdateHashRange(buffer._2l(), 0, length, true);
-                        buffer._9sb(md5.FinishHash());
+                        md5.UpdateHashRange(buffer.ToByteArray(), 0, length, true);
+                        buffer.Assign(md5.FinishHash());
                     }
                 }
             }
@@ -899,7 +899,7 @@ namespace PdfSigning
                 throw new PdfException(838, PdfException.GetMessage(ex));
             }
             length = ((Revision != 2) ? (keyLength >> 3) : 5);
-            result._39E(buffer._2l(), length);
+            result.AssignFirstBytes(buffer.ToByteArray(), length);
         }
 
         private async Task ComputeFileKeyAsync(ByteBuffer2 paddedPassword, ByteBuffer2 result)
@@ -909,30 +909,30 @@ namespace PdfSigning
                 throw new PdfException(891, "Security handler is not bound to PDF document.");
             }
             ByteBuffer2 buffer = new ByteBuffer2();
-            if (ownerKey._6qh() != 0)
+            if (ownerKey.ByteCount() != 0)
             {
-                buffer._9sb(ownerKey._2l());
+                buffer.Assign(ownerKey.ToByteArray());
             }
             else
             {
-                if (generatedOwnerKey._6qh() == 0)
+                if (generatedOwnerKey.ByteCount() == 0)
                 {
                     await GenerateKeysAsync();
                 }
-                buffer._9sb(generatedOwnerKey._2l());
+                buffer.Assign(generatedOwnerKey.ToByteArray());
             }
             int length;
             try
             {
                 CryptoEngine md5 = new CryptoEngine();
                 md5.InitializeHash("md5");
-                md5.UpdateHash(paddedPassword._2l(), false);
-                md5.UpdateHash(buffer._2l(), false);
+                md5.UpdateHash(paddedPassword.ToByteArray(), false);
+                md5.UpdateHash(buffer.ToByteArray(), false);
                 byte[] flags = new byte[4];
                 PdfUtil.WriteInt32Ordered(permissions, true, flags, 0);
                 md5.UpdateHash(flags, false);
                 await GetDocumentIdAsync(buffer);
-                md5.UpdateHash(buffer._2l(), false);
+                md5.UpdateHash(buffer.ToByteArray(), false);
                 if (Revision >= 3 && !encryptMetadata)
                 {
                     flags[0] = byte.MaxValue;
@@ -942,7 +942,7 @@ namespace PdfSigning
                     md5.UpdateHash(flags, false);
                 }
                 md5.UpdateHash(SecurityProviderBase.EmptyBytes, true);
-                buffer._9sb(md5.FinishHash());
+                buffer.Assign(md5.FinishHash());
                 if (Revision >= 3)
                 {
                     length = keyLength >> 3;
@@ -953,8 +953,8 @@ namespace PdfSigning
                     for (int i = 0; i <= 49; i++)
                     {
                         md5.ResetImpl();
-                        md5.UpdateHashRange(buffer._2l(), 0, length, true);
-                        buffer._9sb(md5.FinishHash());
+                        md5.UpdateHashRange(buffer.ToByteArray(), 0, length, true);
+                        buffer.Assign(md5.FinishHash());
                     }
                 }
             }
@@ -963,7 +963,7 @@ namespace PdfSigning
                 throw new PdfException(838, PdfException.GetMessage(ex));
             }
             length = ((Revision != 2) ? (keyLength >> 3) : 5);
-            result._39E(buffer._2l(), length);
+            result.AssignFirstBytes(buffer.ToByteArray(), length);
         }
 
         /// <summary>
@@ -972,14 +972,14 @@ namespace PdfSigning
         /// </summary>
         private void PadPassword(ByteBuffer2 password, ByteBuffer2 result)
         {
-            int length = password._6qh();
+            int length = password.ByteCount();
             if (length > 32)
             {
-                result._39E(password._2l(), 32);
+                result.AssignFirstBytes(password.ToByteArray(), 32);
                 return;
             }
-            result._39E(password._2l(), length);
-            result._aAh(Oids._Tsb, 0, 32 - length);
+            result.AssignFirstBytes(password.ToByteArray(), length);
+            result.PutRange(Oids.PasswordPadding, 0, 32 - length);
         }
 
         /// <summary>
@@ -988,14 +988,14 @@ namespace PdfSigning
         /// </summary>
         private void PreparePassword(ByteBuffer2 password, ByteBuffer2 result)
         {
-            if (password._6qh() > 0)
+            if (password.ByteCount() > 0)
             {
-                string str = StringUtil._HTd(password._2l());
-                result._btf(str);
+                string str = StringUtil._HTd(password.ToByteArray());
+                result.AssignString(str);
             }
-            if (result._6qh() > 127)
+            if (result.ByteCount() > 127)
             {
-                result._kYc(127);
+                result.Truncate(127);
             }
         }
 
@@ -1024,32 +1024,32 @@ namespace PdfSigning
             {
                 if (Revision == 5)
                 {
-                    ComputeHashR5(password._2l(), validationSalt, 0, 8, userValue, hashValue);
+                    ComputeHashR5(password.ToByteArray(), validationSalt, 0, 8, userValue, hashValue);
                 }
                 else
                 {
-                    ComputeHashR6(password._2l(), validationSalt, 0, 8, userValue, hashValue);
+                    ComputeHashR6(password.ToByteArray(), validationSalt, 0, 8, userValue, hashValue);
                 }
                 // The salts are appended in this order, validation salt then key salt, and readers
                 // rely on the offsets 32 and 40.
-                hashValue._aAh(validationSalt, 0, 8);
-                hashValue._aAh(keySalt, 0, 8);
+                hashValue.PutRange(validationSalt, 0, 8);
+                hashValue.PutRange(keySalt, 0, 8);
                 if (Revision == 5)
                 {
-                    ComputeHashR5(password._2l(), keySalt, 0, 8, userValue, intermediateKey);
+                    ComputeHashR5(password.ToByteArray(), keySalt, 0, 8, userValue, intermediateKey);
                 }
                 else
                 {
-                    ComputeHashR6(password._2l(), keySalt, 0, 8, userValue, intermediateKey);
+                    ComputeHashR6(password.ToByteArray(), keySalt, 0, 8, userValue, intermediateKey);
                 }
                 byte[] iv = new byte[16];
-                ArrayHelper._X3h(iv, 0);
+                ArrayHelper.Fill(iv, 0);
                 CryptoEngine aes = new CryptoEngine();
-                aes.InitializeSymmetricInternal("aes", intermediateKey._2l(), iv, false, CipherMode.CBC, PaddingMode.None, "");
+                aes.InitializeSymmetricInternal("aes", intermediateKey.ToByteArray(), iv, false, CipherMode.CBC, PaddingMode.None, "");
                 try
                 {
-                    byte[] value = EncryptBlock(aes, fileKey._2l(), 0, fileKey._6qh(), true);
-                    encryptedKey._9sb(value);
+                    byte[] value = EncryptBlock(aes, fileKey.ToByteArray(), 0, fileKey.ByteCount(), true);
+                    encryptedKey.Assign(value);
                 }
                 catch (Exception ex2)
                 {
@@ -1071,7 +1071,7 @@ namespace PdfSigning
             }
             // A stored value shorter than 48 bytes (32 hash, 8 validation salt, 8 key salt) cannot
             // be checked, so it is treated as a mismatch rather than an error.
-            if (storedValue.Length < 48 || (userValue._6qh() > 0 && userValue._6qh() < 48))
+            if (storedValue.Length < 48 || (userValue.ByteCount() > 0 && userValue.ByteCount() < 48))
             {
                 return false;
             }
@@ -1094,7 +1094,7 @@ namespace PdfSigning
             // Only the leading 32 hash bytes of the stored value are compared; the salts are
             // excluded.
             byte[] expected = StringUtil.CopyRange(storedValue, 0, 32);
-            return computed._T4c(expected);
+            return computed.EqualsBytes(expected);
         }
 
         /// <summary>
@@ -1104,7 +1104,7 @@ namespace PdfSigning
         /// </summary>
         private void ComputeHashR5(byte[] password, byte[] salt, int offset, int end, ByteBuffer2 userValue, ByteBuffer2 result)
         {
-            if (end < offset + 8 || (userValue._6qh() > 0 && userValue._6qh() < 48))
+            if (end < offset + 8 || (userValue.ByteCount() > 0 && userValue.ByteCount() < 48))
             {
                 throw new PdfException(850, "Invalid password information.");
             }
@@ -1112,31 +1112,31 @@ namespace PdfSigning
             sha256.InitializeHash("sha256");
             sha256.UpdateHash(password, false);
             sha256.UpdateHashRange(salt, offset, 8, false);
-            if (userValue._6qh() > 0)
+            if (userValue.ByteCount() > 0)
             {
-                sha256.UpdateHashRange(userValue._2l(), 0, 48, false);
+                sha256.UpdateHashRange(userValue.ToByteArray(), 0, 48, false);
             }
             sha256.UpdateHash(SecurityProviderBase.EmptyBytes, true);
-            result._9sb(sha256.FinishHash());
+            result.Assign(sha256.FinishHash());
         }
 
         private void ComputeHashR6(byte[] password, byte[] salt, int offset, int end, ByteBuffer2 userValue, ByteBuffer2 result)
         {
-            if (end < offset + 8 || (userValue._6qh() > 0 && userValue._6qh() < 48))
+            if (end < offset + 8 || (userValue.ByteCount() > 0 && userValue.ByteCount() < 48))
             {
                 throw new PdfException(850, "Invalid password information.");
             }
             // The round loop is seeded with the plain SHA-256 hash. Its first 16 bytes become the
             // AES key and its last 16 bytes become the IV.
             ComputeHashR5(password, salt, offset, end, userValue, result);
-            byte[] initialHash = result._2l();
+            byte[] initialHash = result.ToByteArray();
             int hashLength = 32;
             byte[] key = new byte[16];
             byte[] iv = new byte[16];
             Array.Copy(initialHash, 0, key, 0, 16);
             Array.Copy(initialHash, 16, iv, 0, 16);
             int userLength = 0;
-            if (userValue._6qh() > 0)
+            if (userValue.ByteCount() > 0)
             {
                 userLength = 48;
             }
@@ -1158,7 +1158,7 @@ namespace PdfSigning
             // and the buffer is still all zero, so only the 64-round floor applies.
             for (int i = 0; i < 64 || i < (buffer[dataLength - 1] & 0xFF) + 32; i++)
             {
-                hashLength = result._6qh();
+                hashLength = result.ByteCount();
                 aes.InitializeSymmetric("aes", key, iv, false, CipherMode.CBC, PaddingMode.None);
                 int position = 0;
                 if (password.Length != 0)
@@ -1166,11 +1166,11 @@ namespace PdfSigning
                     Array.Copy(password, 0, buffer, position, password.Length);
                     position += password.Length;
                 }
-                Array.Copy(result._2l(), 0, buffer, position, hashLength);
+                Array.Copy(result.ToByteArray(), 0, buffer, position, hashLength);
                 position += hashLength;
                 if (userLength > 0)
                 {
-                    Array.Copy(userValue._2l(), 0, buffer, position, userLength);
+                    Array.Copy(userValue.ToByteArray(), 0, buffer, position, userLength);
                     position += userLength;
                 }
                 // Doubling the filled prefix six times repeats the password, hash and user value
@@ -1207,14 +1207,14 @@ namespace PdfSigning
                 }
                 selected.ResetImpl();
                 selected.UpdateHashRange(buffer, 0, dataLength, true);
-                result._9sb(selected.FinishHash());
-                byte[] hash = result._2l();
+                result.Assign(selected.FinishHash());
+                byte[] hash = result.ToByteArray();
                 Array.Copy(hash, 0, key, 0, 16);
                 Array.Copy(hash, 16, iv, 0, 16);
             }
             // Only the first 32 bytes of the final digest are kept, whichever SHA variant produced
             // it.
-            result._kYc(32);
+            result.Truncate(32);
         }
 
         /// <summary>
@@ -1243,11 +1243,11 @@ namespace PdfSigning
             try
             {
                 byte[] iv = new byte[16];
-                ArrayHelper._X3h(iv, 0);
+                ArrayHelper.Fill(iv, 0);
                 CryptoEngine aes = new CryptoEngine();
-                aes.InitializeSymmetric("aes", fileKey._2l(), iv, false, CipherMode.ECB, PaddingMode.None);
+                aes.InitializeSymmetric("aes", fileKey.ToByteArray(), iv, false, CipherMode.ECB, PaddingMode.None);
                 byte[] value = EncryptBlock(aes, block, 0, 16, true);
-                target._9sb(value);
+                target.Assign(value);
             }
             catch (Exception ex)
             {
@@ -1259,19 +1259,19 @@ namespace PdfSigning
         {
             // Perms must be one 16-byte block and the file key must be 32 bytes before decryption
             // is attempted; anything else fails verification.
-            if (permsValue._6qh() != 16 || fileKey._6qh() != 32)
+            if (permsValue.ByteCount() != 16 || fileKey.ByteCount() != 32)
             {
                 return false;
             }
             byte[] iv = new byte[16];
-            ArrayHelper._X3h(iv, 0);
+            ArrayHelper.Fill(iv, 0);
             byte[] block;
             byte[] expected;
             try
             {
                 CryptoEngine aes = new CryptoEngine();
-                aes.InitializeSymmetric("aes", fileKey._2l(), iv, true, CipherMode.ECB, PaddingMode.None);
-                block = DecryptBlock(aes, permsValue._2l(), 0, permsValue._6qh(), true);
+                aes.InitializeSymmetric("aes", fileKey.ToByteArray(), iv, true, CipherMode.ECB, PaddingMode.None);
+                block = DecryptBlock(aes, permsValue.ToByteArray(), 0, permsValue.ByteCount(), true);
             }
             catch (CryptographicException ex)
             {
@@ -1311,7 +1311,7 @@ namespace PdfSigning
             }
             // The encrypted file key must be exactly 32 bytes, two AES blocks, because the
             // decryption uses no padding.
-            if (storedValue._6qh() < 48 || encryptedKey._6qh() != 32 || (userValue._6qh() > 0 && userValue._6qh() < 48))
+            if (storedValue.ByteCount() < 48 || encryptedKey.ByteCount() != 32 || (userValue.ByteCount() > 0 && userValue.ByteCount() < 48))
             {
                 throw new PdfException(850, "Invalid password information.");
             }
@@ -1322,18 +1322,18 @@ namespace PdfSigning
                 {
                     // Offset 40 selects the key salt, which follows the 32-byte hash and the
                     // 8-byte validation salt.
-                    ComputeHashR5(password._2l(), storedValue._2l(), 40, storedValue._6qh(), userValue, intermediateKey);
+                    ComputeHashR5(password.ToByteArray(), storedValue.ToByteArray(), 40, storedValue.ByteCount(), userValue, intermediateKey);
                 }
                 else
                 {
-                    ComputeHashR6(password._2l(), storedValue._2l(), 40, storedValue._6qh(), userValue, intermediateKey);
+                    ComputeHashR6(password.ToByteArray(), storedValue.ToByteArray(), 40, storedValue.ByteCount(), userValue, intermediateKey);
                 }
                 byte[] iv = new byte[16];
-                ArrayHelper._X3h(iv, 0);
+                ArrayHelper.Fill(iv, 0);
                 CryptoEngine aes = new CryptoEngine();
-                aes.InitializeSymmetric("aes", intermediateKey._2l(), iv, true, CipherMode.CBC, PaddingMode.None);
-                byte[] value = DecryptBlock(aes, encryptedKey._2l(), 0, encryptedKey._6qh(), true);
-                fileKey._9sb(value);
+                aes.InitializeSymmetric("aes", intermediateKey.ToByteArray(), iv, true, CipherMode.CBC, PaddingMode.None);
+                byte[] value = DecryptBlock(aes, encryptedKey.ToByteArray(), 0, encryptedKey.ByteCount(), true);
+                fileKey.Assign(value);
             }
             catch (Exception ex)
             {
