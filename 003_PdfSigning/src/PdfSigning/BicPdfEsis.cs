@@ -70,7 +70,7 @@ namespace PdfSigning {
         throw new CryptographicException("Specified ElGamal parameters are invalid.");
       }
       // The key size follows the imported prime's bit length rather than the previously set size.
-      KeySizeValue = prime._ysg();
+      KeySizeValue = prime.BitLength();
       _prime = prime;
       _generator = new BigNumber(1, parameters.Generator);
       if (parameters.PublicKey != null) {
@@ -109,12 +109,12 @@ namespace PdfSigning {
         throw new CryptographicException("Cannot decrypt without a private key.");
       }
       // Byte length of the modulus, rounded up; for a 1024-bit prime this is (1024+7)/8 = 128.
-      int length = (_prime._ysg() + 7) / (1<<3);
+      int length = (_prime.BitLength() + 7) / (1<<3);
       var first = new BigNumber(1, data[0]);
       var second = new BigNumber(1, data[1]);
       // Recovers the padded message as c2 * c1^(p-1-x) mod p; raising c1 to p-1-x stands in for
       // the inverse of c1^x, so no separate modular inverse is needed.
-      byte[] plain = first._M2C(_prime._oYG(BigNumber._emg)._oYG(_privateKey), _prime)._lXE(second)._FKC(_prime).ToByteArrayUnsigned();
+      byte[] plain = first.ModPow(_prime.Subtract(BigNumber.OneNumber).Subtract(_privateKey), _prime).Times(second).Mod(_prime).ToByteArrayUnsigned();
       // The recovered integer is exported without leading zero bytes, so it can be shorter than
       // the modulus but never longer for a valid ciphertext.
       if (plain.Length > length) {
@@ -151,7 +151,7 @@ namespace PdfSigning {
       if (_generator == null) {
         throw new CryptographicException("ElGamal parameters not set.");
       }
-      var length = (_prime._ysg() + 7) / (1<<3);
+      var length = (_prime.BitLength() + 7) / (1<<3);
       // Room is needed for the leading zero byte, the type byte, at least eight nonzero padding
       // bytes and the zero delimiter; a 128-byte modulus allows at most 128 - 11 = 117 data bytes.
       if (data.Length > length - 8 - 3) {
@@ -174,15 +174,15 @@ namespace PdfSigning {
       // ciphertexts.
       var ephemeral = new BigNumber(1, CryptoHelper2.GenerateRandomBytes(KeySizeValue - 1));
       // A value above p-1 is redrawn once; the second draw is not range-checked.
-      if (ephemeral._NQD(_prime._oYG(BigNumber._emg)) > 0) {
+      if (ephemeral.CompareTo(_prime.Subtract(BigNumber.OneNumber)) > 0) {
         ephemeral = new BigNumber(1, CryptoHelper2.GenerateRandomBytes(KeySizeValue - 1));
       }
       var result = new byte[2][];
       // First component is g^k mod p; the second masks the message with y^k mod p, so decryption
       // needs both parts in this order.
-      result[0] = _generator._M2C(ephemeral, _prime).ToByteArrayUnsigned();
-      var shared = _publicKey._M2C(ephemeral, _prime);
-      result[1] = message._lXE(shared)._FKC(_prime).ToByteArrayUnsigned();
+      result[0] = _generator.ModPow(ephemeral, _prime).ToByteArrayUnsigned();
+      var shared = _publicKey.ModPow(ephemeral, _prime);
+      result[1] = message.Times(shared).Mod(_prime).ToByteArrayUnsigned();
       return result;
     }
     public void ClearKeys() {
@@ -204,12 +204,12 @@ namespace PdfSigning {
       _prime = new BigNumber(KeySizeValue, 100, random);
       // A generator candidate is drawn repeatedly until neither of the two modular powers tested
       // here equals one.
-      for (_generator = new BigNumber(KeySizeValue / (1<<1), random); _generator._M2C(new BigNumber(2, random), _prime)._ZVE() == 1 || _generator._M2C(subgroup, _prime)._ZVE() == 1; _generator = new BigNumber(KeySizeValue / (1<<1), random)) {}
+      for (_generator = new BigNumber(KeySizeValue / (1<<1), random); _generator.ModPow(new BigNumber(2, random), _prime)._ZVE() == 1 || _generator.ModPow(subgroup, _prime)._ZVE() == 1; _generator = new BigNumber(KeySizeValue / (1<<1), random)) {}
       do {
         _privateKey = new BigNumber(KeySizeValue, random);
       }
-      while (_privateKey._NQD (_prime._oYG (BigNumber._emg)) >= 0);
-      _publicKey = _generator._M2C(_privateKey, _prime);
+      while (_privateKey.CompareTo (_prime.Subtract (BigNumber.OneNumber)) >= 0);
+      _publicKey = _generator.ModPow(_privateKey, _prime);
     }
     /// <summary>
     /// Maps a modulus size to an exponent bit count by size steps; for example 1024 gives 165 and
@@ -287,7 +287,7 @@ namespace PdfSigning {
   }
   class SymmetricCipherProvider : SymmetricCipherProvider2 {
     public override void Initialize(string algorithm, byte[] key, byte[] iv, bool decrypt, System.Security.Cryptography.CipherMode mode, System.Security.Cryptography.PaddingMode padding, string config) {
-      _Qrf = null;
+      symmetricAlgorithm = null;
       string algorithmName = algorithm.ToLower();
       if (algorithmName.Equals ("aes")) {
         if (SecurityProviderBase.IsWindows()) {
@@ -298,33 +298,33 @@ namespace PdfSigning {
             (System.Security.Cryptography.CipherMode.CFB==mode && config.Contains("FeedbackSize=8") && System.Security.Cryptography.PaddingMode.None==padding) ||
               ((System.Security.Cryptography.CipherMode)6==mode || (System.Security.Cryptography.CipherMode)7==mode ||
                 System.Security.Cryptography.PaddingMode.Zeros==padding)) {
-            _Qrf = new CngAes();
+            symmetricAlgorithm = new CngAes();
           } else {
-            _Qrf = System.Security.Cryptography.Aes.Create();
+            symmetricAlgorithm = System.Security.Cryptography.Aes.Create();
           }
         } else {
-          _Qrf = System.Security.Cryptography.Aes.Create();
+          symmetricAlgorithm = System.Security.Cryptography.Aes.Create();
         }
       } else if (algorithmName.Equals ("3des") || algorithmName.Equals ("tripledes")) {
         if (SecurityProviderBase.IsWindows()) {
           if ((System.Security.Cryptography.CipherMode.CFB==mode && !config.Contains("FeedbackSize=8")) ||
             (System.Security.Cryptography.CipherMode.CFB==mode && config.Contains("FeedbackSize=8") && System.Security.Cryptography.PaddingMode.None==padding) ||
             System.Security.Cryptography.PaddingMode.Zeros==padding) {
-            _Qrf = new TripleDesAlgorithm();
+            symmetricAlgorithm = new TripleDesAlgorithm();
           } else {
-            _Qrf = System.Security.Cryptography.TripleDES.Create();
+            symmetricAlgorithm = System.Security.Cryptography.TripleDES.Create();
           }
         } else {
-          _Qrf = System.Security.Cryptography.TripleDES.Create();
+          symmetricAlgorithm = System.Security.Cryptography.TripleDES.Create();
         }
       } else if (algorithmName.Equals ("aes-gcm")) {
         // AES-GCM is created only on Windows; elsewhere no algorithm is set and the check below
         // throws.
         if (SecurityProviderBase.IsWindows()) {
-          _Qrf = new CngAesGcm();
+          symmetricAlgorithm = new CngAesGcm();
         }
       }
-      if (_Qrf == null) {
+      if (symmetricAlgorithm == null) {
         throw new CryptographicException("Could not create symmetric algorithm: \"" + algorithm + "\" not supported.");
       }
       long initialTweak = 0;
@@ -346,47 +346,47 @@ namespace PdfSigning {
             } else if (name._7OG ("BlockSize")) {
               // Block and feedback sizes are applied before the key and IV, since the accepted IV
               // length depends on the block size.
-              _Qrf.BlockSize = value._6Ad ();
+              symmetricAlgorithm.BlockSize = value._6Ad ();
             } else if (name._7OG ("FeedbackSize")) {
-              _Qrf.FeedbackSize = value._6Ad ();
+              symmetricAlgorithm.FeedbackSize = value._6Ad ();
             }
           }
         }
       }
 
-      if (_Qrf is ExtendedSymmetricAlgorithm) {
-        ((ExtendedSymmetricAlgorithm)_Qrf).SetKey(key);
+      if (symmetricAlgorithm is ExtendedSymmetricAlgorithm) {
+        ((ExtendedSymmetricAlgorithm)symmetricAlgorithm).SetKey(key);
         // An empty IV leaves the algorithm's own IV in place.
         if (iv.Length != 0) {
-          ((ExtendedSymmetricAlgorithm)_Qrf).SetIV(iv);
+          ((ExtendedSymmetricAlgorithm)symmetricAlgorithm).SetIV(iv);
         }
       } else {
-        _Qrf.Key = key;
+        symmetricAlgorithm.Key = key;
         if (iv.Length != 0) {
-          _Qrf.IV = iv;
+          symmetricAlgorithm.IV = iv;
         }
       }
 
       // Zero values for mode or padding keep the algorithm defaults.
       if (mode > 0)
-        _Qrf.Mode = mode;
+        symmetricAlgorithm.Mode = mode;
       if (padding > 0)
-        _Qrf.Padding = padding;
+        symmetricAlgorithm.Padding = padding;
             
       _mFd = decrypt;
       if (decrypt) {
-        _d6 = _Qrf.CreateDecryptor();
+        cryptoTransform = symmetricAlgorithm.CreateDecryptor();
       } else {
-        _d6 = _Qrf.CreateEncryptor();
+        cryptoTransform = symmetricAlgorithm.CreateEncryptor();
       }
 
       // The XTS tweak and data-unit length reach only CNG transforms, and only when positive;
       // other transforms ignore them.
-      if (_d6 is CngTransform) {
+      if (cryptoTransform is CngTransform) {
         if (initialTweak > 0)
-          ((CngTransform)_d6).SetTweak (initialTweak);
+          ((CngTransform)cryptoTransform).SetTweak (initialTweak);
         if (dataUnitLength > 0)
-          ((CngTransform)_d6).SetDataUnitLength (dataUnitLength);
+          ((CngTransform)cryptoTransform).SetDataUnitLength (dataUnitLength);
       }
 
     }

@@ -15,19 +15,19 @@ namespace PdfSigning
             {
                 throw new CryptographicException("CNG implementation is only applicable on Windows.");
             }
-            _Qrf = null;
+            symmetricAlgorithm = null;
             string text = algorithm.ToLower();
             if (text.Equals("aes"))
             {
-                _Qrf = new CngAes();
+                symmetricAlgorithm = new CngAes();
             }
             else if (text.Equals("aes-gcm"))
             {
-                _Qrf = new CngAesGcm();
+                symmetricAlgorithm = new CngAesGcm();
             }
             else if (text.Equals("3des") || text.Equals("tripledes"))
             {
-                _Qrf = new TripleDesAlgorithm();
+                symmetricAlgorithm = new TripleDesAlgorithm();
             }
             else
             {
@@ -59,43 +59,43 @@ namespace PdfSigning
                         }
                         else if (name._7OG("BlockSize"))
                         {
-                            _Qrf.BlockSize = value._6Ad();
+                            symmetricAlgorithm.BlockSize = value._6Ad();
                         }
                         else if (name._7OG("FeedbackSize"))
                         {
-                            _Qrf.FeedbackSize = value._6Ad();
+                            symmetricAlgorithm.FeedbackSize = value._6Ad();
                         }
                     }
                 }
             }
-            ((ExtendedSymmetricAlgorithm)_Qrf).SetKey(key);
+            ((ExtendedSymmetricAlgorithm)symmetricAlgorithm).SetKey(key);
             // An empty IV leaves the algorithm's current IV unchanged.
             if (iv.Length != 0)
             {
-                ((ExtendedSymmetricAlgorithm)_Qrf).SetIV(iv);
+                ((ExtendedSymmetricAlgorithm)symmetricAlgorithm).SetIV(iv);
             }
             // A zero mode or padding value keeps the algorithm's default, for example CBC with no
             // padding for CngAes.
             if ((int)mode > 0)
             {
-                _Qrf.Mode = mode;
+                symmetricAlgorithm.Mode = mode;
             }
             if ((int)padding > 0)
             {
-                _Qrf.Padding = padding;
+                symmetricAlgorithm.Padding = padding;
             }
             _mFd = decrypt;
             if (decrypt)
             {
-                _d6 = _Qrf.CreateDecryptor();
+                cryptoTransform = symmetricAlgorithm.CreateDecryptor();
             }
             else
             {
-                _d6 = _Qrf.CreateEncryptor();
+                cryptoTransform = symmetricAlgorithm.CreateEncryptor();
             }
             // Tweak and data-unit length only apply to CngTransform. Other transforms return here
             // with those options unused.
-            if (!(_d6 is CngTransform transform))
+            if (!(cryptoTransform is CngTransform transform))
             {
                 return;
             }

@@ -116,7 +116,7 @@ namespace PdfSigning {
             // Over GF(p), each coefficient must satisfy 0 <= c < p; the comparison must return 1,
             // meaning p is greater.
             if (field is PrimeField) {
-                if (((PrimeField)field).GetPrime()._NQD(coefficient) != 1) {
+                if (((PrimeField)field).GetPrime().CompareTo(coefficient) != 1) {
                     throw new System.ArgumentException(name + " is too large");
                 }
                 if (coefficient.Signum() < 0) {

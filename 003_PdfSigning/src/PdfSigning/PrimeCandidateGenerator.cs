@@ -91,8 +91,8 @@ namespace PdfSigning {
 			{
 				// When the window is exhausted, current advances by a full window of steps. Null
 				// is returned once current passes limit.
-				current = current._LxG(step._lXE(BigNumber._44C(sieveTable.Length)));
-				if (current._NQD(limit) > 0)
+				current = current._LxG(step.Times(BigNumber._44C(sieveTable.Length)));
+				if (current.CompareTo(limit) > 0)
 				{
 					return null;
 				}
@@ -108,7 +108,7 @@ namespace PdfSigning {
 				sieveIndex++;
 				// Returns the candidate for the index just found; sieveIndex already points past
 				// it.
-				return current._LxG(step._lXE(BigNumber._44C(sieveIndex - 1)));
+				return current._LxG(step.Times(BigNumber._44C(sieveIndex - 1)));
 			}
 		}
 
@@ -120,7 +120,7 @@ namespace PdfSigning {
 			}
 
 			// The window size is (limit - current)/step + 1 steps, capped at MaxSieveSize.
-			int size = limit._oYG(current)._cFH(step)._LxG(BigNumber._emg)._ZVE();
+			int size = limit.Subtract(current)._cFH(step)._LxG(BigNumber.OneNumber)._ZVE();
 			size = size < MaxSieveSize ? size : MaxSieveSize;
 			sieveTable = new bool[size];
 			BigNumber inverse;
@@ -139,14 +139,14 @@ namespace PdfSigning {
 		{
 			if (stepInverse > 0)
 			{
-				BigNumber remainder = start._FKC(BigNumber._44C(p));
+				BigNumber remainder = start.Mod(BigNumber._44C(p));
 				// The first index k for which start + k*step ≡ 0 (mod p), obtained from -start
 				// multiplied by the inverse of step.
 				int index = (p - remainder._ZVE()) * stepInverse % p;
 
 				// For a start of at most one 32-bit word, the candidate equal to p itself is prime
 				// and is left unmarked by moving to the next multiple.
-				if ((((start._ysg() + 31) / 32) <= 1) && start._LxG(increment._lXE(BigNumber._44C(index)))._ZVE() == p)
+				if ((((start.BitLength() + 31) / 32) <= 1) && start._LxG(increment.Times(BigNumber._44C(index)))._ZVE() == p)
 				{
 					index += p;
 				}

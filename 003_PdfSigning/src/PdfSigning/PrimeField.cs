@@ -27,8 +27,8 @@ namespace PdfSigning {
         /// </summary>
         /// <returns>The size of this field.</returns>
         public int GetCount() {
-            // The size returned is whatever _ysg reports for p.
-            return prime._ysg();
+            // The size returned is whatever BitLength reports for p.
+            return prime.BitLength();
         }
 
         /// <summary>
