@@ -40,7 +40,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(2);
+            buffer.WriteByte(2);
             buffer.WriteVarInt(AckRanges[1]);
             buffer.WriteVarInt((long)AckDelay);
             buffer.WriteVarInt((long)(AckRanges.Length / 2 - 1));

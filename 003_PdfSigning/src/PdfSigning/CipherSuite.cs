@@ -1395,10 +1395,10 @@ namespace PdfSigning
 		{
 			TlsBuffer buffer = new TlsBuffer();
 			buffer.WriteUInt16(p_hash);
-			buffer._EMc(o_finished.Length + label.Length);
+			buffer.WriteByte(o_finished.Length + label.Length);
 			buffer.WriteBytes(o_finished);
 			buffer.WriteBytes(label);
-			buffer._EMc(extra.Length);
+			buffer.WriteByte(extra.Length);
 			buffer.WriteBytes(extra);
 			return buffer.ToByteArray();
 		}

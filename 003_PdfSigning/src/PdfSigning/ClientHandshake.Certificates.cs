@@ -114,8 +114,8 @@ namespace PdfSigning
         private async Task SendAlertAsync(int level, int description)
         {
             TlsBuffer message = new TlsBuffer(2);
-            message._EMc(level);
-            message._EMc(description);
+            message.WriteByte(level);
+            message.WriteByte(description);
             // The pending context's version is preferred while a new handshake is under way. When
             // it is null, the active context supplies the version.
             short version = (pendingContext != null) ? pendingContext.ProtocolVersion : activeContext.ProtocolVersion;
@@ -329,9 +329,9 @@ namespace PdfSigning
         {
             TlsBuffer message = CreateMessageHeader(13);
             // This count must match the number of type bytes written after it.
-            message._EMc(2); /* certificate_types length */
-            message._EMc(1);
-            message._EMc(2);
+            message.WriteByte(2); /* certificate_types length */
+            message.WriteByte(1);
+            message.WriteByte(2);
 
             // The signature_algorithms list is written only when this context check passes.
             if (pendingContext.IsTls12())

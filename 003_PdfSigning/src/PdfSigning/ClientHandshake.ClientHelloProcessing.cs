@@ -238,9 +238,9 @@ namespace PdfSigning
 					pendingContext.SetHashAlgorithmIndex();
 					byte[] verifyHash = pendingContext.ComputeVerifyHash(handshakeMessages.GetRawData());
 					handshakeMessages.Clear();
-					handshakeMessages._EMc(0xfe);
+					handshakeMessages.WriteByte(0xfe);
 					handshakeMessages.WriteBytes(new byte[2]);
-					handshakeMessages._EMc(verifyHash.Length);
+					handshakeMessages.WriteByte(verifyHash.Length);
 					handshakeMessages.WriteBytes(verifyHash);
 					await SendHandshakeMessageAsync(pendingContext, cipherSuite.GetId(), (int)requestedGroups[0]);
 				}

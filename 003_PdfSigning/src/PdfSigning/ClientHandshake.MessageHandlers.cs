@@ -400,7 +400,7 @@ namespace PdfSigning
 			int[] array = new int[num6];
 			for (int i = 0; i < num6; i++)
 			{
-				array[i] = reader._2YG();
+				array[i] = reader.ReadInt24();
 			}
 			this.RaiseStatus(ClientHandshake.DescribeCipherSuites(array));
 			CipherSuite cipherSuite = CipherSuite.SelectSuite(array, this.clientOptions, null, this.hostnameFilter, this.isClientSide, this.allowWeakCiphers, false, num2);

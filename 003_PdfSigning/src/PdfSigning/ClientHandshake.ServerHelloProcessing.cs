@@ -298,9 +298,9 @@ namespace PdfSigning
           this.handshakeMessages.Clear();
           // The transcript is rebuilt as a synthetic message of type 254 with a two-byte zero
           // field, then the hash length, the hash, and finally the untouched retry-request bytes.
-          this.handshakeMessages._EMc(254);
+          this.handshakeMessages.WriteByte(254);
           this.handshakeMessages.WriteBytes(new byte[2]);
-          this.handshakeMessages._EMc(array3.Length);
+          this.handshakeMessages.WriteByte(array3.Length);
           this.handshakeMessages.WriteBytes(array3);
           this.handshakeMessages.WriteRange(array2, num6, array2.Length - num6);
           await this.SendSessionTicketAsync();

@@ -53,12 +53,12 @@ namespace PdfSigning
         {
             if (TriggeringFrameType == 0)
             {
-                buffer._EMc(29);
+                buffer.WriteByte(29);
                 buffer.WriteVarInt(ErrorCode);
                 buffer.WriteLengthPrefixedBytes(ReasonPhrase);
                 return;
             }
-            buffer._EMc(28);
+            buffer.WriteByte(28);
             buffer.WriteVarInt(ErrorCode);
             buffer.WriteVarInt((long)TriggeringFrameType);
             buffer.WriteLengthPrefixedBytes(ReasonPhrase);

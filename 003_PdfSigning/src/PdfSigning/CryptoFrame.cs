@@ -23,7 +23,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(6);
+            buffer.WriteByte(6);
             buffer.WriteVarInt(Offset);
             buffer.WriteLengthPrefixedBytes(Data);
         }

@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(20);
+            buffer.WriteByte(20);
             buffer.WriteVarInt(MaximumData);
         }
 

@@ -9,7 +9,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(30);
+            buffer.WriteByte(30);
         }
 
         public override string ToString()

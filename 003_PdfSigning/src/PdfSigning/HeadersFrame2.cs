@@ -91,12 +91,12 @@ TlsBuffer msgbuffer = new TlsBuffer();
 
 
 if (padLength > 0){
-msgbuffer._EMc(padLength); //write pad length.
+msgbuffer.WriteByte(padLength); //write pad length.
 SetFlags(GetFlags()|0x8);
 }
 if (HasPriority()){
 msgbuffer.WriteInt32(streamDependency);
-msgbuffer._EMc(weight);
+msgbuffer.WriteByte(weight);
 }
 msgbuffer.WriteBytes(EncodeHeaders(useHuffman,session.requestHeaders,session.GetSession().GetEncodeTable(),session.GetSession().GetConnectionOptions()));
 

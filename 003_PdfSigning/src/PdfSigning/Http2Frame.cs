@@ -202,7 +202,7 @@ TlsBuffer msgbuffer = new TlsBuffer(data);
 
 
 
-payloadLength = msgbuffer._2YG();
+payloadLength = msgbuffer.ReadInt24();
 
 
 

@@ -358,7 +358,7 @@ internal class Http3Session : ConnectionHost {
 		StringBuilder sb = new StringBuilder();
 		PacketBuffer e = new PacketBuffer();
 		if (c >= 0) {
-			e._EMc(c);
+			e.WriteByte(c);
 		}
 
 		for (int f = 0; f < b.Count; f++) {
@@ -378,7 +378,7 @@ internal class Http3Session : ConnectionHost {
 	private async Task SendFrameAsync(long a, Http3Frame b, int c, bool d) {
 		PacketBuffer e = new PacketBuffer();
 		if (c >= 0) {
-			e._EMc(c);
+			e.WriteByte(c);
 		}
 
 		b.WriteTo(e);

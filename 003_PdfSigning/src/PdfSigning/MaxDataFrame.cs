@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(16);
+            buffer.WriteByte(16);
             buffer.WriteVarInt(MaximumData);
         }
 

@@ -22,7 +22,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(17);
+            buffer.WriteByte(17);
             buffer.WriteVarInt(StreamId);
             buffer.WriteVarInt(MaximumStreamData);
         }

@@ -18,10 +18,10 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(24);
+            buffer.WriteByte(24);
             buffer.WriteVarInt(SequenceNumber);
             buffer.WriteVarInt(RetirePriorTo);
-            buffer._EMc(ConnectionId.Length);
+            buffer.WriteByte(ConnectionId.Length);
             buffer.WriteBytes(ConnectionId);
             buffer.WriteBytes(StatelessResetToken);
         }

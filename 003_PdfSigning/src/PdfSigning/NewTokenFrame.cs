@@ -21,7 +21,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(7);
+            buffer.WriteByte(7);
             buffer.WriteLengthPrefixedBytes(Token);
         }
 

@@ -44,28 +44,28 @@ namespace PdfSigning
             }
             if (value >= 0 && value <= 16383)
             {
-                _EMc((int)((int)value >> 8 | 64));
-                _EMc((int)((int)value & 255));
+                WriteByte((int)((int)value >> 8 | 64));
+                WriteByte((int)((int)value & 255));
                 return;
             }
             if (value >= 0 && value <= 1073741823)
             {
-                _EMc((int)((int)(value >> 24 & 255L) | 128));
-                _EMc((int)(value >> 16 & 255L));
-                _EMc((int)(value >> 8 & 255L));
-                _EMc((int)(value & 255L));
+                WriteByte((int)((int)(value >> 24 & 255L) | 128));
+                WriteByte((int)(value >> 16 & 255L));
+                WriteByte((int)(value >> 8 & 255L));
+                WriteByte((int)(value & 255L));
                 return;
             }
             if (value >= 0 && value <= 4611686018427387903L)
             {
-                _EMc((int)((int)(value >> 56 & 255L) | 192));
-                _EMc((int)(value >> 48 & 255L));
-                _EMc((int)(value >> 40 & 255L));
-                _EMc((int)(value >> 32 & 255L));
-                _EMc((int)(value >> 24 & 255L));
-                _EMc((int)(value >> 16 & 255L));
-                _EMc((int)(value >> 8 & 255L));
-                _EMc((int)(value & 255L));
+                WriteByte((int)((int)(value >> 56 & 255L) | 192));
+                WriteByte((int)(value >> 48 & 255L));
+                WriteByte((int)(value >> 40 & 255L));
+                WriteByte((int)(value >> 32 & 255L));
+                WriteByte((int)(value >> 24 & 255L));
+                WriteByte((int)(value >> 16 & 255L));
+                WriteByte((int)(value >> 8 & 255L));
+                WriteByte((int)(value & 255L));
                 return;
             }
             throw new PdfException(-1, "Failed to write variable length integer.");
@@ -117,11 +117,11 @@ namespace PdfSigning
             }
             if (length == 4)
             {
-                return value << 24 | _2YG();
+                return value << 24 | ReadInt24();
             }
             if (length == 8)
             {
-                return value << 56 | _Noh(7);
+                return value << 56 | ReadSized(7);
             }
             throw new PdfException(-1, "Failed to decode variable length integer.");
         }
@@ -173,25 +173,25 @@ namespace PdfSigning
 
         public void TrimUnusedBytes()
         {
-            int index = this._sJh - 1;
+            int index = this.DataLength - 1;
             while (index >= 0)
             {
-                if (this._Ooh[index] != 0)
+                if (this.Data[index] != 0)
                 {
                     break;
                 }
                 index--;
             }
-            if (index >= 0 && index < this._sJh - 1)
+            if (index >= 0 && index < this.DataLength - 1)
             {
-                this._sJh = index + 1;
+                this.DataLength = index + 1;
             }
         }
 
         public override void Reset()
         {
-            _VED = 0;
-            _sJh = 0;
+            Position = 0;
+            DataLength = 0;
         }
     }
 }

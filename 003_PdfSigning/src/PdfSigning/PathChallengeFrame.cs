@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(26);
+            buffer.WriteByte(26);
             buffer.WriteBytes(ChallengeData);
         }
 

@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(27);
+            buffer.WriteByte(27);
             buffer.WriteBytes(ResponseData);
         }
 

@@ -9,7 +9,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(1);
+            buffer.WriteByte(1);
         }
 
         public override string ToString()

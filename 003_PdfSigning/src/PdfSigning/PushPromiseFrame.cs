@@ -54,7 +54,7 @@ TlsBuffer msgbuffer = new TlsBuffer();
 
 
 if (padLength > 0){
-msgbuffer._EMc(padLength); //write pad length.
+msgbuffer.WriteByte(padLength); //write pad length.
 SetFlags(GetFlags()|0x8);
 }
 

@@ -24,7 +24,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(4);
+            buffer.WriteByte(4);
             buffer.WriteVarInt(StreamId);
             buffer.WriteVarInt(AppErrorCode);
             buffer.WriteVarInt(FinalSize);

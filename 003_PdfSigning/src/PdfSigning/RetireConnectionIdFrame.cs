@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(25);
+            buffer.WriteByte(25);
             buffer.WriteVarInt(SequenceNumber);
         }
 

@@ -22,7 +22,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(5);
+            buffer.WriteByte(5);
             buffer.WriteVarInt(StreamId);
             buffer.WriteVarInt(AppErrorCode);
         }

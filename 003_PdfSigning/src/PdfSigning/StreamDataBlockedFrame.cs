@@ -22,7 +22,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(21);
+            buffer.WriteByte(21);
             buffer.WriteVarInt(StreamId);
             buffer.WriteVarInt(MaximumStreamData);
         }

@@ -77,7 +77,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(FrameType);
+            buffer.WriteByte(FrameType);
             buffer.WriteVarInt(StreamId);
             if (Offset >= 0L)
             {

@@ -20,7 +20,7 @@ namespace PdfSigning
 
         public override void Write(PacketBuffer buffer)
         {
-            buffer._EMc(FrameType);
+            buffer.WriteByte(FrameType);
             buffer.WriteVarInt(MaximumStreams);
         }
 
