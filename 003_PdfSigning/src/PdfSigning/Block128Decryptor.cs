@@ -21,7 +21,7 @@ namespace PdfSigning {
 	        if (mode == CipherMode.CFB || mode == CipherMode.OFB) {
 	            Block128Core.EncryptInPlace(workingBlock, roundKeys, keyTables);
 	        } else {
-	            Block128Core._hc(workingBlock, roundKeys, keyTables);
+	            Block128Core.DecryptInPlace(workingBlock, roundKeys, keyTables);
 	        }
 		}
     }

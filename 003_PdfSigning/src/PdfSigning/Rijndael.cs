@@ -41,17 +41,17 @@ namespace PdfSigning {
 		private int[] keySchedule;
 
 		internal Cipher64Decryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize) {
-			keySchedule = Rc2Cipher._Daf(key);
+			keySchedule = Rc2Cipher.ExpandKey(key);
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
 		}
 
 		protected override void DecryptBlock() {
 			if (mode == CipherMode.CFB || mode == CipherMode.OFB) {
-				Rc2Cipher._y5h(workingBlock, keySchedule);
+				Rc2Cipher.EncryptInPlace(workingBlock, keySchedule);
 			}
 			else {
-				Rc2Cipher._ET(workingBlock, keySchedule);
+				Rc2Cipher.DecryptInPlace(workingBlock, keySchedule);
 			}
 		}
 	}
@@ -62,13 +62,13 @@ namespace PdfSigning {
 		private int[] keySchedule;
 
 		internal Cipher64Encryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode padding, int feedbackSize) : base(iv, 8, 8, cipherMode, padding, feedbackSize) {
-			keySchedule = Rc2Cipher._Daf(key);
+			keySchedule = Rc2Cipher.ExpandKey(key);
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
     	}
 
 		protected override void EncryptBlock() {
-			Rc2Cipher._y5h(workingBlock, keySchedule);
+			Rc2Cipher.EncryptInPlace(workingBlock, keySchedule);
 		}
 	}
 
@@ -276,10 +276,10 @@ namespace PdfSigning {
 			blockSize = blockBytes;
 
 			if (mode == CipherMode.CFB || mode == CipherMode.OFB) {
-				rounds = RijndaelCipher._lLf(key, blockBytes, roundKeys, new uint[120]);
+				rounds = RijndaelCipher.ExpandRoundKeys(key, blockBytes, roundKeys, new uint[120]);
 			}
 			else {
-				rounds = RijndaelCipher._lLf(key, blockBytes, new uint[120], roundKeys);
+				rounds = RijndaelCipher.ExpandRoundKeys(key, blockBytes, new uint[120], roundKeys);
 			}
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
@@ -287,10 +287,10 @@ namespace PdfSigning {
 
 		protected override void DecryptBlock() {
 			if (mode == CipherMode.CFB || mode == CipherMode.OFB) {
-				RijndaelCipher._r6G(workingBlock, roundKeys, rounds, blockSize);
+				RijndaelCipher.EncryptWithRoundKeys(workingBlock, roundKeys, rounds, blockSize);
 			}
 			else {
-				RijndaelCipher._fAE(workingBlock, roundKeys, rounds, blockSize);
+				RijndaelCipher.DecryptWithRoundKeys(workingBlock, roundKeys, rounds, blockSize);
 			}
 		}
 	}
@@ -304,13 +304,13 @@ namespace PdfSigning {
 
 		internal RoundKeyEncryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode padding, int blockBytes, int feedbackSize) : base(iv, blockBytes, blockBytes, cipherMode, padding, feedbackSize) {
 			blockSize = blockBytes;
-			rounds = RijndaelCipher._lLf(key, blockBytes, roundKeys, new uint[120]);
+			rounds = RijndaelCipher.ExpandRoundKeys(key, blockBytes, roundKeys, new uint[120]);
 			canReuseTransform = true;
 			canTransformMultipleBlocks = true;
     	}
 
 		protected override void EncryptBlock() {
-			RijndaelCipher._r6G(workingBlock, roundKeys, rounds, blockSize);
+			RijndaelCipher.EncryptWithRoundKeys(workingBlock, roundKeys, rounds, blockSize);
 		}
 	}
 }

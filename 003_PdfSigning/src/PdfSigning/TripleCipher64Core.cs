@@ -13,9 +13,9 @@ namespace PdfSigning {
 
 			// Forward direction: stage 1 with key1, the opposite stage with key2, then stage 1
 			// again with key3.
-			DesCipher._UNh(rd, key1);
-			DesCipher._w5C(rd, key2);
-			DesCipher._UNh(rd, key3);
+			DesCipher.EncryptWords(rd, key1);
+			DesCipher.DecryptWords(rd, key2);
+			DesCipher.EncryptWords(rd, key3);
 			p = 0;
 
 			for (i = 0; i < 2; i++)
@@ -39,9 +39,9 @@ namespace PdfSigning {
 
 			// Inverse of EncryptBlock: the stages run in reverse order with each one inverted,
 			// key3 first.
-			DesCipher._w5C(wd, key3);
-			DesCipher._UNh(wd, key2);
-			DesCipher._w5C(wd, key1);
+			DesCipher.DecryptWords(wd, key3);
+			DesCipher.EncryptWords(wd, key2);
+			DesCipher.DecryptWords(wd, key1);
 			p = 0;
 
 			for (i = 0; i < 2; i++)
