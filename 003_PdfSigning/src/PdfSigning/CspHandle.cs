@@ -57,8 +57,8 @@ namespace PdfSigning
 		/// handle from an earlier context is left open.
 		/// </summary>
 		internal void ReleaseHandles() {
-			_4oF();
-			_6zG();
+			ReleaseProviderHandle();
+			ReleaseKeyHandle();
 		}
 
 		/**
@@ -163,7 +163,7 @@ namespace PdfSigning
 		internal bool TryGetUserKey(int keytype) {
 			// The previous key handle is released first, so the handle is not leaked when it is
 			// replaced.
-			_6zG();
+			ReleaseKeyHandle();
 			return WinSSL.CryptGetUserKey(providerHandle, keytype, ref keyHandle);
 		}
 
