@@ -1330,7 +1330,7 @@ namespace PdfSigning
 
         public void WriteOidWithTag(int tag, String oid)
         {
-            String[] parts = StringUtil._xqD(oid, ".", true);
+            String[] parts = StringUtil.Split(oid, ".", true);
             long[] identify = new long[parts.Length];
 
             for (int i = 0; i < parts.Length; i++)

@@ -786,7 +786,7 @@ namespace PdfSigning
 											// unencrypted key.
 											if (headerTable != null && CoreUtilities.SyncGet(headerTable, "DEK-Info") != null)
 											{
-												string[] dekInfo = StringUtil._xqD((string)CoreUtilities.SyncGet(headerTable, "DEK-Info"), ",", true);
+												string[] dekInfo = StringUtil.Split((string)CoreUtilities.SyncGet(headerTable, "DEK-Info"), ",", true);
 												cipher = dekInfo[0];
 												iv = StringUtil.DecodeData(8, StringUtil._qTc(dekInfo[1]));
 											}

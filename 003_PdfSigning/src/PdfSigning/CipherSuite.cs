@@ -680,7 +680,7 @@ namespace PdfSigning
 			ObjectList collection = GetAllowedSuiteNames();
 			if (names.IndexOf("*", StringComparison.Ordinal) == -1)
 			{
-				string[] array = StringUtil._xqD(names, ";", true);
+				string[] array = StringUtil.Split(names, ";", true);
 				foreach (string text in array)
 				{
 					if (collection.Contains(text))
@@ -1144,7 +1144,7 @@ namespace PdfSigning
 			int[] array;
 			if (cipherString.IndexOf("*", StringComparison.Ordinal) == -1)
 			{
-				string[] array2 = StringUtil._xqD(cipherString, ";", true);
+				string[] array2 = StringUtil.Split(cipherString, ";", true);
 				collection = new ObjectList();
 				string[] array3 = array2;
 				foreach (string suiteName in array3)
@@ -1212,7 +1212,7 @@ namespace PdfSigning
 		public static CipherSuite SelectSuite(int[] cs, Certificate2 certs, ObjectList group_ids, string cipherstring, bool hasEc, bool export_ok, bool tls13_ok, int ver)
 		{
 			bool flag = cipherstring.IndexOf("*", StringComparison.Ordinal) >= 0;
-			string[] array = StringUtil._xqD(cipherstring, ";", true);
+			string[] array = StringUtil.Split(cipherstring, ";", true);
 			ObjectList collection = new ObjectList();
 			int num = -1;
 			if (certs != null && certs.GetKeyAlgorithmKind() == 3)

@@ -129,7 +129,7 @@ namespace PdfSigning {
 				// Only the first offered option that is exactly "auth" or "auth-int" is kept; if
 				// none matches, qop becomes empty and the plain form without nc and cnonce is
 				// used.
-				string[] options = StringUtil._xqD(qop, ",", true);
+				string[] options = StringUtil.Split(qop, ",", true);
 				qop = "";
 				for (var i = 0; i < options.Length; i++) {
 					if (options[i].Equals("auth") || options[i].Equals("auth-int")) {

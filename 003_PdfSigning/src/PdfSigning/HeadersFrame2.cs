@@ -201,7 +201,7 @@ return number;
 
 
 public static byte[] EncodeHeaders(bool useHuffman,Utilities.ByteArrayList headers,HeaderTable table,string extraHeaderNames){ /* Whether Huffman  */
-string[] extraNames = (extraHeaderNames.Length > 0) ? StringUtil._xqD(extraHeaderNames,",",true) : new string[0];
+string[] extraNames = (extraHeaderNames.Length > 0) ? StringUtil.Split(extraHeaderNames,",",true) : new string[0];
 TlsBuffer msgbuffer = new TlsBuffer();
 
 for (int i=0; i<headers.Count; i++){

@@ -1289,7 +1289,7 @@ namespace PdfSigning
 			// _alternateCharsetNames is a ";"-separated list of "charset:alternate" entries,
 			// compared without regard to case. The text after the colon is passed to the part.
 			if (_alternateCharsetNames.Length > 0 && charset.Length > 0 && _alternateCharsetNames.ToLower(CultureInfo.InvariantCulture).Contains(charset.ToLower(CultureInfo.InvariantCulture) + ":")) {
-				string[] f = StringUtil._xqD(_alternateCharsetNames, ";", true);
+				string[] f = StringUtil.Split(_alternateCharsetNames, ";", true);
 				for (int i = 0; i < f.Length; i++) {
 					if (f[i].ToLower(CultureInfo.InvariantCulture).StartsWith(charset.ToLower(CultureInfo.InvariantCulture) + ":", StringComparison.Ordinal)) {
 						part._9Af(StringUtil._kdg(f[i], charset.Length + 1));

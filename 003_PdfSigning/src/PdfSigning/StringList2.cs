@@ -60,7 +60,7 @@ namespace PdfSigning {
 		}
 
 		public int AddFormat(string format, params object[] args) {
-			Add(TextBuilder._AUb(format, args));
+			Add(TextBuilder.Format(format, args));
 			return 0;
 		}
 

@@ -40,14 +40,14 @@ namespace PdfSigning
 
 		protected internal override void OnStart()
 		{
-			Sink._KAe(ZlibHeader, 0, 2);
+			Sink.WriteBuffer(ZlibHeader, 0, 2);
 		}
 
 		protected internal override void OnEnd()
 		{
 			byte[] checksum = _checksum.ToArray();
 			// Must run after all data is written, since the checksum value is read only here.
-			Sink._KAe(checksum, 0, checksum.Length);
+			Sink.WriteBuffer(checksum, 0, checksum.Length);
 		}
 	}
 }
