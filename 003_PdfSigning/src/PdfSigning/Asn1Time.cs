@@ -285,7 +285,7 @@ namespace PdfSigning
             {
                 // Removes the colon from a numeric offset in the output, so "+05:30" becomes
                 // "+0530".
-                return PatternMatcher._Yug(a.ToString(b, GetFormatInfo()), "([+-]\\d\\d):(\\d\\d)", "$1$2");
+                return PatternMatcher.ReplacePattern(a.ToString(b, GetFormatInfo()), "([+-]\\d\\d):(\\d\\d)", "$1$2");
             }
             catch (Exception e)
             {

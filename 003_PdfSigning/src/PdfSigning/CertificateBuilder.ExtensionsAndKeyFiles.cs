@@ -86,7 +86,7 @@ internal partial class CertificateBuilder  {
 	/// </summary>
 	public static string PublicKeyToPem(SubjectPublicKeyInfo keyInfo)
 	{
-		return StringUtil._flC(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+		return StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
 	}
 
 	/// <summary>
@@ -321,19 +321,19 @@ internal partial class CertificateBuilder  {
 		App.Core.ByteBuffer stream = null;
 		try {
 			stream = new App.Core.ByteBuffer(file);
-			while ((read = stream._IQd(chunk)) > 0) {
+			while ((read = stream.Read(chunk)) > 0) {
 				buffer._VQA(chunk, 0, read);
 			}
 			// The stream is closed here on success, and again in finally on every path. Any error
 			// from that second close is swallowed so it cannot hide the result or the original
 			// exception.
-			stream._GiF();
+			stream.Close();
 		} catch (System.Exception) {
 			throw new PdfException(305, "Could not read file (" + file.GetName() + ").");
 		} finally {
 			if (stream != null) {
 				try {
-					stream._GiF();
+					stream.Close();
 				} catch (System.Exception) {
 				}
 			}
@@ -582,7 +582,7 @@ internal partial class CertificateBuilder  {
 		try {
 			// A single PBKDF2 output supplies both secrets: the first keyLength bytes become the
 			// key and the next ivLength bytes become the IV.
-			derived = CryptoEngine.DerivePbkdf2(prf, StringUtil._qTc(password), salt, iterations, key.Length + iv.Length);
+			derived = CryptoEngine.DerivePbkdf2(prf, StringUtil.ToBytes(password), salt, iterations, key.Length + iv.Length);
 		} catch (System.Exception ex) {
 			throw new PdfException(9999, ex.Message);
 		}
@@ -670,7 +670,7 @@ internal partial class CertificateBuilder  {
 
 	public static void StorePublicKey(KeyStoreEntry entry, SubjectPublicKeyInfo keyInfo)
 	{
-		string pem = StringUtil._flC(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+		string pem = StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
 		LoadPemKey(entry, pem);
 	}
 
@@ -913,13 +913,13 @@ internal partial class CertificateBuilder  {
 					CryptoEngine cipher = new CryptoEngine();
 					TlsBuffer keyInput = new TlsBuffer();
 					keyInput.WriteInt32(0);
-					keyInput.WriteBytes(StringUtil._qTc(password));
+					keyInput.WriteBytes(StringUtil.ToBytes(password));
 					// The AES key is SHA-1(counter 0 || password) followed by SHA-1(counter 1 ||
 					// password), and the two hashes are cut to fill the 32-byte key.
 					byte[] keyPart1 = CryptoEngine.ComputeHash("SHA1", keyInput.ToByteArray());
 					keyInput.Clear();
 					keyInput.WriteInt32(1);
-					keyInput.WriteBytes(StringUtil._qTc(password));
+					keyInput.WriteBytes(StringUtil.ToBytes(password));
 					byte[] keyPart2 = CryptoEngine.ComputeHash("SHA1", keyInput.ToByteArray());
 					System.Array.Copy(keyPart1, 0, key, 0, CurveBrainpoolP224t1);
 					System.Array.Copy(keyPart2, 0, key, CurveBrainpoolP224t1, CurveBrainpoolP192r1);
@@ -952,11 +952,11 @@ internal partial class CertificateBuilder  {
 		privateEncoder.SetFormat(1);
 		privateEncoder.SetLineLength(64);
 		privateEncoder.SetLineBreak(2);
-		publicLines = StringUtil._flC(publicEncoder.Encode());
+		publicLines = StringUtil.ToLatin1Text(publicEncoder.Encode());
 		if (publicLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
 			publicLines = StringUtil.SubstringRange(publicLines, 0, publicLines.Length - 2);
 		}
-		privateLines = StringUtil._flC(privateEncoder.Encode());
+		privateLines = StringUtil.ToLatin1Text(privateEncoder.Encode());
 		if (privateLines.EndsWith("\r\n", System.StringComparison.Ordinal)) {
 			privateLines = StringUtil.SubstringRange(privateLines, 0, privateLines.Length - 2);
 		}

@@ -354,7 +354,7 @@ internal partial class CertificateBuilder {
             }
             // Line breaks from the base64 encoder are removed because the one-line form must stay
             // on a single line.
-            line += StringUtil._flC(StringUtil.Base64Encode(keyBlob.ToByteArray())).Replace("\r\n", "");
+            line += StringUtil.ToLatin1Text(StringUtil.Base64Encode(keyBlob.ToByteArray())).Replace("\r\n", "");
 
             if (comment.Length > 0) {
                 line += " " + comment;
@@ -805,7 +805,7 @@ internal partial class CertificateBuilder {
 
             // The password is hashed with SHA-512 once. Only the salt side is rehashed on each
             // pass and round.
-            byte[] passwordBytes = StringUtil._qTc(password);
+            byte[] passwordBytes = StringUtil.ToBytes(password);
             byte[] passwordHash = sha.HashData(passwordBytes);
 
             byte[] countedSalt = new byte[salt.Length + 4];

@@ -788,7 +788,7 @@ namespace PdfSigning
 											{
 												string[] dekInfo = StringUtil.Split((string)CoreUtilities.SyncGet(headerTable, "DEK-Info"), ",", true);
 												cipher = dekInfo[0];
-												iv = StringUtil.DecodeData(8, StringUtil._qTc(dekInfo[1]));
+												iv = StringUtil.DecodeData(8, StringUtil.ToBytes(dekInfo[1]));
 											}
 											if (tag.Equals("RSA PRIVATE KEY"))
 											{

@@ -57,7 +57,7 @@ namespace PdfSigning
 		private String _password = "";
 		private String _csp = "Microsoft Base Cryptographic Provider v1.0";
 		private String _ksp = "Microsoft Software Key Storage Provider";
-		private byte[] _store = StringUtil._qTc("MY");
+		private byte[] _store = StringUtil.ToBytes("MY");
 		private byte[] _exportedData = SecurityProviderBase.EmptyBytes;
 		private String _pfxKeyEncryptionAlgorithm = "2.16.840.1.101.3.4.1.42";
 		private String _pfxCertEncryptionAlgorithm = "2.16.840.1.101.3.4.1.42";
@@ -91,7 +91,7 @@ namespace PdfSigning
 		}
 		private String EncodeToString(byte[] a)
 		{
-			return StringUtil._flC(StringUtil._1Xf(8, a));
+			return StringUtil.ToLatin1Text(StringUtil._1Xf(8, a));
 		}
 		internal App.Core.ObjectList GetCertExtensions()
 		{
@@ -1040,7 +1040,7 @@ namespace PdfSigning
 					{
 						App.Core.CertFileWriter p = new App.Core.CertFileWriter(StringUtil._HTd(_store));
 						p._7NE(o);
-						p._GiF();
+						p.Close();
 					}
 					else if (_storeType == 3)
 					{
@@ -1067,7 +1067,7 @@ namespace PdfSigning
 						{
 							App.Core.CertFileWriter s = new App.Core.CertFileWriter(StringUtil._HTd(_store));
 							s._7NE(StringUtil.ToBytes(ek));
-							s._GiF();
+							s.Close();
 						}
 						else
 						{
@@ -1397,7 +1397,7 @@ namespace PdfSigning
 			IPdfDocument store = OpenStore();
 			// PKCS#7-wrapped responses are reduced to the leaf certificate before being written to
 			// the store.
-			if (ByteBuffer._c9C(a, StringUtil.ToBytes("-----BEGIN PKCS7-----")))
+			if (ByteBuffer.StartsWithBytes(a, StringUtil.ToBytes("-----BEGIN PKCS7-----")))
 			{
 				LogInfo("Decoding signed CSR from PKCS#7 format.");
 				Pkcs7Importer importer = new Pkcs7Importer();
@@ -1733,7 +1733,7 @@ namespace PdfSigning
 				try
 				{
 					writer = new App.Core.CertFileWriter(a);
-					await writer._UrG(_exportedData, 0, _exportedData.Length);
+					await writer.WriteRangeAsync(_exportedData, 0, _exportedData.Length);
 				}
 				catch (PdfException)
 				{
@@ -1753,7 +1753,7 @@ namespace PdfSigning
 			{
 				if (writer != null)
 				{
-					writer._GiF();
+					writer.Close();
 				}
 			}
 		}
@@ -2001,7 +2001,7 @@ namespace PdfSigning
 			// certificate.
 			SetCurrentCertificate(null);
 			_storeType = 0;
-			_store = StringUtil._qTc("MY");
+			_store = StringUtil.ToBytes("MY");
 			_password = "";
 			// Non-Windows and modern Windows default to PBES2 AES-256-CBC; older Windows gets the
 			// legacy PBES1 RC2-40 OID.

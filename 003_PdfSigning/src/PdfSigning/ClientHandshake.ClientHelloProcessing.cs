@@ -141,7 +141,7 @@ namespace PdfSigning
 					_sigalg_str += _sn;
 				}
 			}
-			string _receivedSNI = StringUtil._flC(clientOptions.GetStoreNameBytes());
+			string _receivedSNI = StringUtil.ToLatin1Text(clientOptions.GetStoreNameBytes());
 			int[] storeTypes = new int[] { clientOptions.GetStoreType() };
 			string[] _signature_algorithms = new string[] { _receivedSNI };
 			string[] _negotiated_sni = new string[] { clientOptions.GetStoreName() };

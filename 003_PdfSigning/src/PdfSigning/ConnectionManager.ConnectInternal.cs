@@ -18,8 +18,8 @@ namespace PdfSigning {
             var user = proxy.GetFirewallUser();
             var password = proxy.GetFirewallPassword();
 
-            byte[] userBytes = StringUtil._qTc(user);
-            byte[] passwordBytes = StringUtil._qTc(password);
+            byte[] userBytes = StringUtil.ToBytes(user);
+            byte[] passwordBytes = StringUtil.ToBytes(password);
 
             // Username/password sub-negotiation: version byte, user length, user, password length,
             // password. For user "ab" and password "xyz" the buffer is 3 + 2 + 3 = 8 bytes.
@@ -49,7 +49,7 @@ namespace PdfSigning {
             }
             request += BuildUserAgentHeader();
 
-            await ProcessChallengeAsync(StringUtil._qTc(request.ToString()));
+            await ProcessChallengeAsync(StringUtil.ToBytes(request.ToString()));
 
             if (requestBytes.Length > 0) {
                 await ProcessChallengeAsync(requestBytes);
@@ -103,7 +103,7 @@ namespace PdfSigning {
             } finally {
                 if (closeStreamOnExit && stream != null) {
                     try {
-                        stream._GiF();
+                        stream.Close();
                     } catch (System.IO.IOException) { }
                 }
             }

@@ -592,7 +592,7 @@ namespace PdfSigning {
 
 						bool[] flags = new bool[1];
 						DecodeNtlmChallenge(challenge, 0, flags);
-						byte[] dataBytes = StringUtil._qTc(data);
+						byte[] dataBytes = StringUtil.ToBytes(data);
 						byte[] token = new byte[4 + dataBytes.Length];
 						token[0] = 1;
 						Array.Copy(dataBytes, 0, token, 4, dataBytes.Length);
@@ -626,7 +626,7 @@ namespace PdfSigning {
 								address = new byte[length + 2];
 								address[0] = 3;
 								address[1] = length;
-								Array.Copy(StringUtil._qTc(host), 0, address, 2, length);
+								Array.Copy(StringUtil.ToBytes(host), 0, address, 2, length);
 						}
 
 						return address;

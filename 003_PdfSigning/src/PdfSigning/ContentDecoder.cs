@@ -290,11 +290,11 @@ namespace PdfSigning
             System.IO.Stream stream = null;
             if (this.encoding != null && this.encoding.Equals("deflate", StringComparison.OrdinalIgnoreCase))
             {
-                stream = new System.IO.Compression.DeflateStream(ByteStream._f5E(ms), System.IO.Compression.CompressionMode.Compress);
+                stream = new System.IO.Compression.DeflateStream(ByteStream.ToSystemStream(ms), System.IO.Compression.CompressionMode.Compress);
             }
             else
             {
-                stream = new System.IO.Compression.GZipStream(ByteStream._f5E(ms), System.IO.Compression.CompressionMode.Compress);
+                stream = new System.IO.Compression.GZipStream(ByteStream.ToSystemStream(ms), System.IO.Compression.CompressionMode.Compress);
             }
     
             if (prefix != null && prefix.Length != 0)
@@ -332,11 +332,11 @@ namespace PdfSigning
             System.IO.Stream stream = null;
             if (this.encoding != null && this.encoding.Equals("deflate", StringComparison.OrdinalIgnoreCase))
             {
-                stream = new System.IO.Compression.DeflateStream(ByteStream._f5E(ms), System.IO.Compression.CompressionMode.Compress);
+                stream = new System.IO.Compression.DeflateStream(ByteStream.ToSystemStream(ms), System.IO.Compression.CompressionMode.Compress);
             }
             else
             {
-                stream = new System.IO.Compression.GZipStream(ByteStream._f5E(ms), System.IO.Compression.CompressionMode.Compress);
+                stream = new System.IO.Compression.GZipStream(ByteStream.ToSystemStream(ms), System.IO.Compression.CompressionMode.Compress);
             }
 
             if (prefix != null && prefix.Length != 0)
@@ -385,11 +385,11 @@ namespace PdfSigning
             {
                 if (encoding != null && StringUtil._H5A(encoding, "deflate"))
                 {
-                    this.compressor = new System.IO.Compression.DeflateStream(ByteStream._f5E(this.compressed), System.IO.Compression.CompressionMode.Compress);
+                    this.compressor = new System.IO.Compression.DeflateStream(ByteStream.ToSystemStream(this.compressed), System.IO.Compression.CompressionMode.Compress);
                 }
                 else
                 {
-                    this.compressor = new System.IO.Compression.GZipStream(ByteStream._f5E(this.compressed), System.IO.Compression.CompressionMode.Compress);
+                    this.compressor = new System.IO.Compression.GZipStream(ByteStream.ToSystemStream(this.compressed), System.IO.Compression.CompressionMode.Compress);
                 }
                 if (prefix != null && prefix.Length != 0)
                 {

@@ -171,13 +171,13 @@ namespace PdfSigning {
 			// auth-int also binds the request body, so SetRequest must be called with the body
 			// before the response is computed.
 			if (StringUtil._H5A(qop, "auth-int")) {
-				ha2Input = ha2Input + ":" + Hash(hashAlgorithm, StringUtil._flC(body));
+				ha2Input = ha2Input + ":" + Hash(hashAlgorithm, StringUtil.ToLatin1Text(body));
 			}
 			// With qop the digest input is nonce:nc:cnonce:qop:HA2, otherwise nonce:HA2; the final
 			// hash is taken over HA1 joined to it by a colon.
 			string response = nonce + ":";
 			if (qop.Length > 0) {
-				string nc = StringUtil._flC(StringUtil._1Xf(8, StringUtil._71C(nonceCount, 4)));
+				string nc = StringUtil.ToLatin1Text(StringUtil._1Xf(8, StringUtil._71C(nonceCount, 4)));
 				response = response + nc + ":" + clientNonce + ":" + qop + ":";
 			}
 			response += Hash(hashAlgorithm, ha2Input);
@@ -203,7 +203,7 @@ namespace PdfSigning {
 			// The counter is incremented here, before ComputeResponse runs, so the response is
 			// hashed with the same nc value that is sent; the first header carries nc=1.
 			byte[] nc = StringUtil._1Xf(8, StringUtil._71C(++nonceCount, 4));
-			header._yRG(", nc=" + StringUtil._flC(nc));
+			header._yRG(", nc=" + StringUtil.ToLatin1Text(nc));
 			var clientNonce = cnonce;
 			if (clientNonce.StartsWith("*", StringComparison.Ordinal)) {
 				clientNonce = StringUtil._kdg(clientNonce, 1);
@@ -403,12 +403,12 @@ namespace PdfSigning {
 		}
 		// hashes the text and returns it as hex
 		static string Hash(int hashAlgorithm, string text) {
-			byte[] data = StringUtil._qTc(text);
+			byte[] data = StringUtil.ToBytes(text);
 			// The text is hashed and then converted again with code 8 before being turned into a
 			// string.
 			data = StringUtil._1Xf(hashAlgorithm, data);
 			data = StringUtil._1Xf(8, data);
-			string hex = StringUtil._flC(data);
+			string hex = StringUtil.ToLatin1Text(data);
 			return hex;
 		}
 		// hashes both parts joined by a colon

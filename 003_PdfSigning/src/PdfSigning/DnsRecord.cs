@@ -151,7 +151,7 @@ namespace PdfSigning {
             if (_buffer != null)
                 return _buffer;       // if in-depth
             else
-                return StringUtil._qTc(_textData);    // if not in-depth
+                return StringUtil.ToBytes(_textData);    // if not in-depth
         }
 
         public string GetName() {
@@ -309,10 +309,10 @@ namespace PdfSigning {
 
                 switch (_type) {
                     case TypeA:
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
                         break;
                     case TypeNS:
                     case TypeMD:
@@ -328,8 +328,8 @@ namespace PdfSigning {
                         offset = ReadName(_buffer, offset, _fieldBuffer);
                         break;
                     case TypeAAAA:
-                        byte[] colon = StringUtil._qTc(":");
-                        byte[] doubleColon = StringUtil._qTc("::");
+                        byte[] colon = StringUtil.ToBytes(":");
+                        byte[] doubleColon = StringUtil.ToBytes("::");
                         // AAAA data is eight 16-bit groups; the longest run of all-zero groups is
                         // found so it can be written as "::".
                         int recordStart = offset;
@@ -379,19 +379,19 @@ namespace PdfSigning {
                             if (bestlen == 6 ||
                               (bestlen == 5 && _buffer[recordStart + TypeNULL] == 0xFF && _buffer[recordStart + TypeNULL + 1] == 0xFF)
                             ) {
-                                _fieldBuffer._TLg(doubleColon);
+                                _fieldBuffer.AppendBytes(doubleColon);
                                 if (bestlen == 5)
-                                    _fieldBuffer._TLg(StringUtil._qTc("ffff:"));
+                                    _fieldBuffer.AppendBytes(StringUtil.ToBytes("ffff:"));
 
                                 // TypePTR (12) and TypeNULL (10) are used here only as byte
                                 // offsets into the 16-byte address, not as record types.
-                                _fieldBuffer._wiG(StringUtil._qTc((_buffer[recordStart + TypePTR] & 0xFF).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR] & 0xFF).ToString()));
                                 _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil._qTc((_buffer[recordStart + TypePTR + 1] & 0xFF).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 1] & 0xFF).ToString()));
                                 _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil._qTc((_buffer[recordStart + TypePTR + 2] & 0xFF).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 2] & 0xFF).ToString()));
                                 _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil._qTc((_buffer[recordStart + TypePTR + 3] & 0xFF).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 3] & 0xFF).ToString()));
                                 break;
                             }
 
@@ -429,27 +429,27 @@ namespace PdfSigning {
 
                             if (fieldNum != 1) {
                                 _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
                                 offset += 4;
 
                                 if (fieldNum != 2) {
                                     _fieldBuffer._hQH();
-                                    _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                    _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
                                     offset += 4;
 
                                     if (fieldNum != 3) {
                                         _fieldBuffer._hQH();
-                                        _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
                                         offset += 4;
 
                                         if (fieldNum != 4) {
                                             _fieldBuffer._hQH();
-                                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
                                             offset += 4;
 
                                             if (fieldNum != 5) {
                                                 _fieldBuffer._hQH();
-                                                _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
                                                 offset += 4;
                                             }
                                         }
@@ -489,21 +489,21 @@ namespace PdfSigning {
                     case TypeAFSDB:
                     case TypeRT:
                         // MX, AFSDB and RT start with a 2-byte number followed by a name.
-                        _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0)
                             offset = ReadName(_buffer, offset, _fieldBuffer);
                         break;
                     case TypeWKS:
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
+                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
 
                         if (fieldNum != 0) {
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc((_buffer[offset++] & 0xFF).ToString()));
+                            _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
 
                             if (fieldNum != 1) {
                                 _fieldBuffer._hQH();
@@ -519,7 +519,7 @@ namespace PdfSigning {
                                             if (_fieldBuffer._PBD() > 0)
                                                 _fieldBuffer._x7F((byte)' ');
 
-                                            _fieldBuffer._wiG(StringUtil._qTc(bitcount.ToString()));
+                                            _fieldBuffer._wiG(StringUtil.ToBytes(bitcount.ToString()));
                                         }
                             }
                         }
@@ -527,17 +527,17 @@ namespace PdfSigning {
                     // SRV holds three 2-byte numbers (priority, weight, port) and then the target
                     // name.
                     case TypeSRV:
-                        _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
                                 _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                                 offset += 2;
 
                                 if (fieldNum != 2)
@@ -548,12 +548,12 @@ namespace PdfSigning {
                     // NAPTR holds two 2-byte numbers followed by three character strings and a
                     // name.
                     case TypeNAPTR:
-                        _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
@@ -575,17 +575,17 @@ namespace PdfSigning {
                     // CERT holds a 2-byte type, a 2-byte key tag, a 1-byte algorithm, then the
                     // certificate, whose length is the data length minus those 5 bytes.
                     case TypeCERT:
-                        _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
                                 _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil._qTc(StringUtil._LuG(_buffer, offset, 1).ToString()));
+                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 1).ToString()));
                                 offset += 1;
 
                                 if (fieldNum != 2) {
@@ -601,13 +601,13 @@ namespace PdfSigning {
                         int prefix = (int)StringUtil._LuG(_buffer, offset, 1);
 
                         _fieldBuffer._hQH();
-                        _fieldBuffer._wiG(StringUtil._qTc(prefix.ToString()));
+                        _fieldBuffer._wiG(StringUtil.ToBytes(prefix.ToString()));
 
                         if (fieldNum != 0) {
                             offset++;
                             int suffixLen = (128 - prefix + 7) / 8;
                             _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil._qTc(StringUtil._Yqg(_buffer, offset, suffixLen) ?? ""));
+                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._Yqg(_buffer, offset, suffixLen) ?? ""));
 
                             if (fieldNum != 1)
                                 ReadName(_buffer, offset + suffixLen, _fieldBuffer);
@@ -634,15 +634,15 @@ namespace PdfSigning {
             byte[] rawField = GetFieldBytes(_fieldIndex);
 
             if (_type != TypeCERT)
-                return StringUtil._flC(rawField);
+                return StringUtil.ToLatin1Text(rawField);
 
             // 
             // For a CERT record with field index 3, the beginning 8 bytes are skipped
             // 
             if (_fieldIndex == 3)
-                return StringUtil._flC(StringUtil._1Xf(8, rawField));
+                return StringUtil.ToLatin1Text(StringUtil._1Xf(8, rawField));
 
-            return StringUtil._flC(rawField);
+            return StringUtil.ToLatin1Text(rawField);
         }
 
         static void ThrowInvalidFieldIndex() {

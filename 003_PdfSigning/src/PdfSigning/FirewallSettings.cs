@@ -130,7 +130,7 @@ namespace PdfSigning {
 
             stun.SetFormat(1);
             stun.SetLineLength(0xffff);
-            stun.SetInput(StringUtil._qTc(_user + ":" + _password));
+            stun.SetInput(StringUtil.ToBytes(_user + ":" + _password));
 
             // A PdfException from this step is swallowed and the result is still read and stored.
             try {

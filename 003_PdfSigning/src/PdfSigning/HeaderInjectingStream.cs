@@ -78,7 +78,7 @@ namespace PdfSigning
             // b" becomes "A: b\r\n\r\n", and "A: b\r\n" gets a single extra "\r\n".
             if (!text.EndsWith("\r\n\r\n", StringComparison.Ordinal))
                 text = !text.EndsWith("\r\n", StringComparison.Ordinal) ? text + "\r\n\r\n" : text + "\r\n";
-            byte[] bytes = StringUtil._qTc(text);
+            byte[] bytes = StringUtil.ToBytes(text);
             this.logger.WriteSlice(this.partSuffix, bytes, 0, bytes.Length);
         }
 

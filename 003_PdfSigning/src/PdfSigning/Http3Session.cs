@@ -213,7 +213,7 @@ internal class Http3Session : ConnectionHost {
 			// ignored so the finish log still runs.
 			if (c) {
 				try {
-					b._GiF();
+					b.Close();
 				} catch (IOException) { }
 			}
 			_connection.LogDebug2("Finished sending body", "Info");

@@ -86,7 +86,7 @@ internal partial class HttpConnection : TransferSession
             this.statusCode = 2;
             this.connectionState = 1;
             this.SetSecure(false);
-            await this.SendDataAsync(StringUtil._UMC(this.rawRequest + "\r\n", this.GetTextEncoding()), false);
+            await this.SendDataAsync(StringUtil.EncodeString(this.rawRequest + "\r\n", this.GetTextEncoding()), false);
             this.SetSessionToken(SecurityProviderBase.EmptyBytes);
             await this.FlushAsync(true);
             // The loop runs until the status code leaves 2 or the connection drops, so the

@@ -145,8 +145,8 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    // Read-only. The body bytes are converted to text with StringUtil._flC.
-                    return StringUtil._flC(GetBodyBytes());
+                    // Read-only. The body bytes are converted to text with StringUtil.ToLatin1Text.
+                    return StringUtil.ToLatin1Text(GetBodyBytes());
                 }
             }
             else if(Store.HasName("ResetTransferredData"))
@@ -213,7 +213,7 @@ namespace PdfSigning
                     // With no buffered data this returns an empty string. Otherwise the buffered
                     // text has the proxyBypass value applied by InjectProxyHeaders. Changing
                     // SecureHeaderFields therefore changes what this option returns.
-                    return (bodyBuffer == null) ? "" : InjectProxyHeaders(StringUtil._flC(bodyBuffer), proxyBypass);
+                    return (bodyBuffer == null) ? "" : InjectProxyHeaders(StringUtil.ToLatin1Text(bodyBuffer), proxyBypass);
                 }
             }
             else if(Store.HasName("SecureHeaderFields"))

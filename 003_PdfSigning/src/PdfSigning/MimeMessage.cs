@@ -308,7 +308,7 @@ namespace PdfSigning
 			_maxParts = value;
 			// Lowering the limit below the current count cuts the collection down right away; -1
 			// removes the limit and keeps every part.
-			if (_parts.Count > value && value != -1) { _parts._6lc(value); }
+			if (_parts.Count > value && value != -1) { _parts.SetSize(value); }
 		}
 		public int GetMaxParts()
 		{
@@ -375,7 +375,7 @@ namespace PdfSigning
 			try {
 				// Seeking is required because parsing rewinds the stream and later reads parts at
 				// their offsets.
-				if (!stream._RK()) {
+				if (!stream.IsSeekable()) {
 					throw new PdfException(ErrorInputStreamNotSeekable, "InputStream must have seeking enabled.");
 				}
 			} catch (IOException e) {
@@ -388,7 +388,7 @@ namespace PdfSigning
 		public void LoadStream(ByteStream stream)
 		{
 			try {
-				if (!stream._RK()) {
+				if (!stream.IsSeekable()) {
 					throw new PdfException(ErrorInputStreamNotSeekable, "InputStream must have seeking enabled.");
 				}
 			} catch (IOException e) {
@@ -655,14 +655,14 @@ namespace PdfSigning
 					case SourceFile:
 						try {
 							string s;
-							if (CharsetState._WsD().Length > 0) {
-								s = StringUtil._Lk(_rawInput, CharsetState._WsD());
+							if (CharsetState.GetCharset().Length > 0) {
+								s = StringUtil.DecodeString(_rawInput, CharsetState.GetCharset());
 							} else {
-								s = StringUtil._flC(_rawInput);
+								s = StringUtil.ToLatin1Text(_rawInput);
 							}
-							source = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(s))));
+							source = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(s))));
 						} catch (IOException) {
-							throw new PdfException(ErrorInvalidPadding, "Could not open file \"" + StringUtil._flC(_message.Content) + "\".");
+							throw new PdfException(ErrorInvalidPadding, "Could not open file \"" + StringUtil.ToLatin1Text(_message.Content) + "\".");
 						}
 						break;
 					case SourceBytes:
@@ -673,7 +673,7 @@ namespace PdfSigning
 						try {
 							// The caller's stream position is saved so it can be restored after
 							// the window has been read.
-							startPosition = _inputStream!._dGd();
+							startPosition = _inputStream!.Available();
 						} catch (IOException) { }
 						readToEnd = false;
 						break;
@@ -681,34 +681,34 @@ namespace PdfSigning
 
 				// The content is read from the original input as a window of ContentLength bytes
 				// starting at the part's BodyOffset.
-				_codec._xTd = new LimitedStream(source, part.BodyOffset, part.ContentLength, readToEnd);
+				_codec.Input = new LimitedStream(source, part.BodyOffset, part.ContentLength, readToEnd);
 				FileInfoWrapper? outFile = null;
 
 				if (toFile) {
 					try {
-						outFile = FileInfoWrapper._DYf(_tempFilePath);
-						_codec._FQB = ByteStream._LbH(new BufferedByteSink(ByteStream._f5E(new CertFileWriter(outFile))));
+						outFile = FileInfoWrapper.CreateInDirectory(_tempFilePath);
+						_codec.Output = ByteStream.FromStream(new BufferedByteSink(ByteStream.ToSystemStream(new CertFileWriter(outFile))));
 					} catch (IOException) {
 						throw new PdfException(ErrorOutOfMemory, "Could not create temporary file.");
 					}
 				} else {
-					_codec._FQB = new ByteBuffer2();
+					_codec.Output = new ByteBuffer2();
 				}
 
 				try {
 					switch (part.GetTransferEncoding()) {
 						case EncodingQuotedPrintable:
-							_codec._ieH(_ignoreInvalidQp);
+							_codec.DecodeQuotedPrintable(_ignoreInvalidQp);
 							break;
 						case EncodingBase64:
-							_codec._zeh();
+							_codec.DecodeBase64();
 							break;
 						case EncodingUuencode:
 							// For uuencode, a part with no content is skipped and gives an empty
 							// result.
 							if (part.ContentLength > 0) {
-								_codec._2rC();
-								_codec._JPD();
+								_codec.SetUuencodeFormat();
+								_codec.DecodeStream();
 							}
 							break;
 						default:
@@ -716,8 +716,8 @@ namespace PdfSigning
 							// Other encodings (7bit, 8bit, binary) are copied without change, 64
 							// KiB at a time.
 							byte[] buffer = new byte[65536];
-							while (((count = _codec._xTd._IQd(buffer)) > 0)) {
-								_codec._FQB._rf(buffer, 0, count);
+							while (((count = _codec.Input.Read(buffer)) > 0)) {
+								_codec.Output._rf(buffer, 0, count);
 							}
 							break;
 					}
@@ -726,31 +726,31 @@ namespace PdfSigning
 				}
 
 				if (toFile) {
-					part.SetSourceFile(outFile!._VWD());
+					part.SetSourceFile(outFile!.GetAbsolutePath());
 				} else {
-					part.Content = ((ByteBuffer2)_codec._FQB!)._DIE();
+					part.Content = ((ByteBuffer2)_codec.Output!)._DIE();
 				}
 			} finally {
 				// A caller-supplied stream is not closed; it is only moved back to where it was.
-				if ((_codec._xTd != null) && (ActionParseStream != _lastAction)) {
+				if ((_codec.Input != null) && (ActionParseStream != _lastAction)) {
 					try {
-						_codec._xTd._GiF();
+						_codec.Input.Close();
 					} catch (IOException) { }
 				}
-				if (_codec._FQB != null) {
+				if (_codec.Output != null) {
 					try {
-						_codec._FQB._GiF();
+						_codec.Output.Close();
 					} catch (IOException) { }
 				}
 				if ((ActionParseStream == _lastAction) && (_inputStream != null)) {
 					try {
 						// This seeks by a relative offset back to startPosition.
-						_inputStream._8BB(_inputStream._dGd() - startPosition);
+						_inputStream.Seek(_inputStream.Available() - startPosition);
 					} catch (IOException) { }
 				}
 
-				_codec._xTd = null;
-				_codec._FQB = null;
+				_codec.Input = null;
+				_codec.Output = null;
 			}
 		}
 		public async Task WritePartAsync(MimePart part, bool toFile)
@@ -765,59 +765,59 @@ namespace PdfSigning
 				if (_lastAction == SourceFile) {
 					try {
 						string s;
-						if (CharsetState._WsD().Length > 0) {
-							s = StringUtil._Lk(_rawInput, CharsetState._WsD());
+						if (CharsetState.GetCharset().Length > 0) {
+							s = StringUtil.DecodeString(_rawInput, CharsetState.GetCharset());
 						} else {
-							s = StringUtil._flC(_rawInput);
+							s = StringUtil.ToLatin1Text(_rawInput);
 						}
-						source = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(s))));
+						source = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(s))));
 					} catch (IOException) {
-						throw new PdfException(303, "Could not open file \"" + StringUtil._flC(_message.Content) + "\".");
+						throw new PdfException(303, "Could not open file \"" + StringUtil.ToLatin1Text(_message.Content) + "\".");
 					}
 				} else if (_lastAction == SourceBytes) {
 					source = new ByteArrayContent(_rawInput);
 				} else if (_lastAction == ActionParseStream) {
 					source = _inputStream!;
 					try {
-						startPos = _inputStream!._dGd();
+						startPos = _inputStream!.Available();
 					} catch (IOException) { }
 					readToEnd = false;
 				} else {
 					source = null!;
 				}
 
-				_codec._xTd = new LimitedStream(source, part.BodyOffset, part.ContentLength, readToEnd);
+				_codec.Input = new LimitedStream(source, part.BodyOffset, part.ContentLength, readToEnd);
 
 				if (toFile) {
 					try {
-						outFile = FileInfoWrapper._DYf(_tempFilePath);
-						_codec._FQB = ByteStream._LbH(new BufferedByteSink(ByteStream._f5E(new CertFileWriter(outFile))));
+						outFile = FileInfoWrapper.CreateInDirectory(_tempFilePath);
+						_codec.Output = ByteStream.FromStream(new BufferedByteSink(ByteStream.ToSystemStream(new CertFileWriter(outFile))));
 					} catch (IOException) {
 						throw new PdfException(306, "Could not create temporary file.");
 					}
 				} else {
-					_codec._FQB = new ByteBuffer2();
+					_codec.Output = new ByteBuffer2();
 				}
 
 				try {
 					switch (part.GetTransferEncoding()) {
 						case EncodingQuotedPrintable:
-							await _codec._8Wc(_ignoreInvalidQp);
+							await _codec.DecodeQuotedPrintableAsync(_ignoreInvalidQp);
 							break;
 						case EncodingBase64:
-							await _codec._uWC();
+							await _codec.DecodeBase64Async();
 							break;
 						case EncodingUuencode:
 							if (part.ContentLength > 0) {
-								await _codec._nEd();
-								await _codec._Dje();
+								await _codec.SetUuencodeFormatAsync();
+								await _codec.DecodeStreamAsync();
 							}
 							break;
 						default:
 							int count;
 							byte[] buffer = new byte[65536];
-							while (((count = await _codec._xTd._SHH(buffer)) > 0)) {
-								await _codec._FQB._UrG(buffer, 0, count);
+							while (((count = await _codec.Input.ReadAsync(buffer)) > 0)) {
+								await _codec.Output.WriteRangeAsync(buffer, 0, count);
 							}
 							break;
 					}
@@ -826,28 +826,28 @@ namespace PdfSigning
 				}
 
 				if (toFile) {
-					part.SetSourceFile(outFile!._VWD());
+					part.SetSourceFile(outFile!.GetAbsolutePath());
 				} else {
-					part.Content = ((ByteBuffer2)_codec._FQB!)._DIE();
+					part.Content = ((ByteBuffer2)_codec.Output!)._DIE();
 				}
 			} finally {
-				if ((_codec._xTd != null) && (ActionParseStream != _lastAction)) {
+				if ((_codec.Input != null) && (ActionParseStream != _lastAction)) {
 					try {
-						_codec._xTd._GiF();
+						_codec.Input.Close();
 					} catch (IOException) { }
 				}
-				if (_codec._FQB != null) {
+				if (_codec.Output != null) {
 					try {
-						_codec._FQB._GiF();
+						_codec.Output.Close();
 					} catch (IOException) { }
 				}
 				if ((ActionParseStream == _lastAction) && (_inputStream != null)) {
 					try {
-						_inputStream._8BB(_inputStream._dGd() - startPos);
+						_inputStream.Seek(_inputStream.Available() - startPos);
 					} catch (IOException) { }
 				}
-				_codec._xTd = null;
-				_codec._FQB = null;
+				_codec.Input = null;
+				_codec.Output = null;
 			}
 		}
 
@@ -925,7 +925,7 @@ namespace PdfSigning
 			if (index < 0 || index >= _parts.Count) {
 				throw new PdfException(ErrorInvalidPartIndex, "Invalid PartIdx index.");
 			}
-			_parts._6lc(index);
+			_parts.SetSize(index);
 		}
 
 		/// <summary>
@@ -937,13 +937,13 @@ namespace PdfSigning
 		{
 			// The reader starts by splitting on a blank line (CRLF CRLF), so the first read
 			// returns the top-level header block.
-			BoundaryStream reader = new BoundaryStream(new _ZGf(input, size, 0, 100, this, SyncRoot), SecurityProviderBase.DoubleCrLfBytes);
+			BoundaryStream reader = new BoundaryStream(new ProgressStream(input, size, 0, 100, this, SyncRoot), SecurityProviderBase.DoubleCrLfBytes);
 
 			// Headers set beforehand through SetOriginalName are used in place of the ones in the
 			// input; only when none are pending are they read from the stream.
 			if (_pendingHeaders.Length == 0) {
 				ByteBuffer headerBuffer = new ByteBuffer();
-				headerBuffer._TLg(reader.ReadAllBytes());
+				headerBuffer.AppendBytes(reader.ReadAllBytes());
 				// A trailing CRLF is appended so the last header line is terminated before it is
 				// parsed.
 				headerBuffer._wiG(SecurityProviderBase.CrLfBytes);
@@ -960,7 +960,7 @@ namespace PdfSigning
 					if (header.MatchesLabel("MIME-Version")) {
 						version = header.GetValue();
 						// remove any comment
-						version = PatternMatcher._Yug(version, "(\\([^\\)]*\\))", "").Trim();
+						version = PatternMatcher.ReplacePattern(version, "(\\([^\\)]*\\))", "").Trim();
 						break;
 					}
 				}
@@ -985,7 +985,7 @@ namespace PdfSigning
 
 				// The opening delimiter is "--" plus the boundary; everything up to it is the
 				// preamble, and it is counted in the message's own ContentLength.
-				reader.ChangeBoundary(StringUtil._qTc(boundary1));
+				reader.ChangeBoundary(StringUtil.ToBytes(boundary1));
 				reader.ReadToString(CharsetState);
 				// The delimiter length (boundary plus the two dashes) is subtracted so
 				// ContentLength ends where the delimiter starts. For example, with BodyOffset 100,
@@ -1014,7 +1014,7 @@ namespace PdfSigning
 
 						begs = reader.ReadAllBytes();
 
-						if (((begs.Length != 0) && (!ByteBuffer._c9C(begs, StringUtil._qTc("--"))) && (!ByteBuffer._c9C(begs, SecurityProviderBase.CrLfBytes)))) {
+						if (((begs.Length != 0) && (!ByteBuffer.StartsWithBytes(begs, StringUtil.ToBytes("--"))) && (!ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)))) {
 							// Try to fix a CRLF that did not make it before the boundary
 
 							ByteBuffer temp = new ByteBuffer(SecurityProviderBase.CrLfBytes);
@@ -1025,7 +1025,7 @@ namespace PdfSigning
 
 					// A block that starts with "--" follows the closing delimiter
 					// ("--boundary--"), so there are no more parts.
-					if (ByteBuffer._c9C(begs, StringUtil._qTc("--"))) {
+					if (ByteBuffer.StartsWithBytes(begs, StringUtil.ToBytes("--"))) {
 						break;
 					}
 					MimePart lastPart = CreatePart();
@@ -1033,9 +1033,9 @@ namespace PdfSigning
 					// The block normally starts with the CRLF that ends the delimiter line. It is
 					// stripped and step moves past it, so LineOffset points at the first header
 					// byte.
-					if (ByteBuffer._c9C(begs, SecurityProviderBase.CrLfBytes)) {
+					if (ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)) {
 						ByteBuffer temp = new ByteBuffer();
-						temp._UPC(begs, 2, begs.Length - 2);
+						temp.Append(begs, 2, begs.Length - 2);
 						temp._wiG(SecurityProviderBase.CrLfBytes);
 						step = step + 2;
 						_pendingHeaders = temp._SxF();
@@ -1083,7 +1083,7 @@ namespace PdfSigning
 			// stream is left where the parse began.
 			if (_currentAction == ActionParseStream) {
 				try {
-					input._8BB(-reader.GetTotalRead());
+					input.Seek(-reader.GetTotalRead());
 				} catch (IOException e) {
 					throw new PdfException(e);
 				}
@@ -1095,11 +1095,11 @@ namespace PdfSigning
 		/// <param name="size">Size of the input stream.</param>
 		internal async Task ParseMessageAsync(ByteStream input, long size)
 		{
-			BoundaryStream reader = new BoundaryStream(new _ZGf(input, size, 0, 100, this, SyncRoot), SecurityProviderBase.DoubleCrLfBytes);
+			BoundaryStream reader = new BoundaryStream(new ProgressStream(input, size, 0, 100, this, SyncRoot), SecurityProviderBase.DoubleCrLfBytes);
 
 			if (_pendingHeaders.Length == 0) {
 				ByteBuffer headerBuffer = new ByteBuffer();
-				headerBuffer._TLg(await reader.ReadAllBytesAsync());
+				headerBuffer.AppendBytes(await reader.ReadAllBytesAsync());
 				headerBuffer._wiG(SecurityProviderBase.CrLfBytes);
 				_pendingHeaders = headerBuffer._SxF();
 			}
@@ -1114,7 +1114,7 @@ namespace PdfSigning
 					if (header.MatchesLabel("MIME-Version")) {
 						version = header.GetValue();
 						// remove any comment
-						version = PatternMatcher._Yug(version, "(\\([^\\)]*\\))", "").Trim();
+						version = PatternMatcher.ReplacePattern(version, "(\\([^\\)]*\\))", "").Trim();
 						break;
 					}
 				}
@@ -1131,7 +1131,7 @@ namespace PdfSigning
 				_parts.Add(_message);
 			} else {
 				reader.SetRequireTerminator(true);
-				await reader.ChangeBoundaryAsync(StringUtil._qTc("--" + GetBoundary()));
+				await reader.ChangeBoundaryAsync(StringUtil.ToBytes("--" + GetBoundary()));
 				await reader.ReadToStringAsync(CharsetState);
 				_message.ContentLength = reader.GetPosition() - _message.BodyOffset - GetBoundary().Length - 2;
 
@@ -1149,7 +1149,7 @@ namespace PdfSigning
 
 						begs = await reader.ReadAllBytesAsync();
 
-						if (((begs.Length != 0) && (!ByteBuffer._c9C(begs, StringUtil._qTc("--"))) && (!ByteBuffer._c9C(begs, SecurityProviderBase.CrLfBytes)))) {
+						if (((begs.Length != 0) && (!ByteBuffer.StartsWithBytes(begs, StringUtil.ToBytes("--"))) && (!ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)))) {
 							// Try to fix a CRLF that did not make it before the boundary
 
 							ByteBuffer temp = new ByteBuffer(SecurityProviderBase.CrLfBytes);
@@ -1158,14 +1158,14 @@ namespace PdfSigning
 						}
 					}
 
-					if (ByteBuffer._c9C(begs, StringUtil._qTc("--"))) {
+					if (ByteBuffer.StartsWithBytes(begs, StringUtil.ToBytes("--"))) {
 						break;
 					}
 					MimePart lastPart = CreatePart();
 
-					if (ByteBuffer._c9C(begs, SecurityProviderBase.CrLfBytes)) {
+					if (ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)) {
 						ByteBuffer temp = new ByteBuffer();
-						temp._UPC(begs, 2, begs.Length - 2);
+						temp.Append(begs, 2, begs.Length - 2);
 						temp._wiG(SecurityProviderBase.CrLfBytes);
 						step = step + 2;
 						_pendingHeaders = temp._SxF();
@@ -1202,7 +1202,7 @@ namespace PdfSigning
 
 			if (_currentAction == ActionParseStream) {
 				try {
-					input._8BB(-reader.GetTotalRead());
+					input.Seek(-reader.GetTotalRead());
 				} catch (IOException e) {
 					throw new PdfException(e);
 				}
@@ -1253,9 +1253,9 @@ namespace PdfSigning
 				if (!(_dontFoldHeaders)) {
 					// Header values are folded at 70 columns unless folding is turned off;
 					// int.MaxValue keeps each header on one line.
-					builder._yRG(CharsetState._58C(label, header.GetValue(), 70));
+					builder._yRG(CharsetState.FoldHeader(label, header.GetValue(), 70));
 				} else {
-					builder._yRG(CharsetState._58C(label, header.GetValue(), int.MaxValue));
+					builder._yRG(CharsetState.FoldHeader(label, header.GetValue(), int.MaxValue));
 				}
 				builder._yRG(NewLine);
 			}
@@ -1271,7 +1271,7 @@ namespace PdfSigning
 
 			for (int i = 0; i < headers.Count; i++) {
 				NameWithText header = (NameWithText)headers[i];
-				header.SetValue(CharsetState._vkc(header.GetValue()));
+				header.SetValue(CharsetState.DecodeHeaderValue(header.GetValue()));
 			}
 			// Parts are added only after their headers are applied, so Count is the index this
 			// part will take; the top-level message reports -1.
@@ -1279,7 +1279,7 @@ namespace PdfSigning
 			if (ReferenceEquals(part, _message)) { index = -1; }
 			for (int i = 0; i < headers.Count; i++) {
 				NameWithText header = (NameWithText)(headers[i]);
-				OnHeaderWritten(index, header.GetLabel(), StringUtil._qTc(header.GetValue()));
+				OnHeaderWritten(index, header.GetLabel(), StringUtil.ToBytes(header.GetValue()));
 			}
 
 			part.ApplyHeaders(headers, true, ReferenceEquals(part, _message));
@@ -1292,7 +1292,7 @@ namespace PdfSigning
 				string[] f = StringUtil.Split(_alternateCharsetNames, ";", true);
 				for (int i = 0; i < f.Length; i++) {
 					if (f[i].ToLower(CultureInfo.InvariantCulture).StartsWith(charset.ToLower(CultureInfo.InvariantCulture) + ":", StringComparison.Ordinal)) {
-						part._9Af(StringUtil._kdg(f[i], charset.Length + 1));
+						part.SetCharset(StringUtil._kdg(f[i], charset.Length + 1));
 					}
 				}
 			}
@@ -1321,7 +1321,7 @@ namespace PdfSigning
 					if (!StringUtil._4WA(part.GetSourceFile())) {
 
 						try {
-							inputStream = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(part.GetSourceFile()))));
+							inputStream = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(part.GetSourceFile()))));
 						} catch (IOException) {
 							throw new PdfException(4, "Could not open file \"" + part.GetSourceFile() + "\" for read.");
 						}
@@ -1337,23 +1337,23 @@ namespace PdfSigning
 				int percent = (int)((length * 100) / _totalLength);
 				// The wrapped stream reports progress between the running total and that total
 				// plus this part's share.
-				_codec._xTd = new _ZGf(inputStream!, length, _progress, (_progress + percent), this, SyncRoot);
-				_codec._FQB = output;
+				_codec.Input = new ProgressStream(inputStream!, length, _progress, (_progress + percent), this, SyncRoot);
+				_codec.Output = output;
 				_progress = _progress + percent;
 
 				try {
 					switch (part.GetTransferEncoding()) {
 						case EncodingQuotedPrintable:
-							_codec._SGC();
+							_codec.EncodeQuotedPrintable();
 							break;
 						case EncodingBase64:
-							_codec._48f();
+							_codec.EncodeBase64();
 							break;
 						default:
 							int count;
 							byte[] buffer = new byte[20000];
-							while (((count = _codec._xTd._IQd(buffer)) > 0)) {
-								_codec._FQB._rf(buffer, 0, count);
+							while (((count = _codec.Input.Read(buffer)) > 0)) {
+								_codec.Output._rf(buffer, 0, count);
 							}
 							break;
 					}
@@ -1361,13 +1361,13 @@ namespace PdfSigning
 					throw new PdfException(ErrorAuthenticationFailed, "Could not write to file.");
 				}
 			} finally {
-				if (_codec._xTd != null) {
+				if (_codec.Input != null) {
 					try {
-						_codec._xTd._GiF();
+						_codec.Input.Close();
 					} catch (IOException) { }
 				}
-				_codec._xTd = null;
-				_codec._FQB = null;
+				_codec.Input = null;
+				_codec.Output = null;
 			}
 		}
 
@@ -1384,7 +1384,7 @@ namespace PdfSigning
 					if (!StringUtil._4WA(part.GetSourceFile())) {
 
 						try {
-							inputStream = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(part.GetSourceFile()))));
+							inputStream = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(part.GetSourceFile()))));
 						} catch (IOException) {
 							throw new PdfException(4, "Could not open file \"" + part.GetSourceFile() + "\" for read.");
 						}
@@ -1396,23 +1396,23 @@ namespace PdfSigning
 
 				int length = part.GetContentLength();
 				int percent = (int)((length * 100) / _totalLength);
-				_codec._xTd = new _ZGf(inputStream, length, _progress, (_progress + percent), this, SyncRoot);
-				_codec._FQB = output;
+				_codec.Input = new ProgressStream(inputStream, length, _progress, (_progress + percent), this, SyncRoot);
+				_codec.Output = output;
 				_progress = _progress + percent;
 
 				try {
 					switch (part.GetTransferEncoding()) {
 						case EncodingQuotedPrintable:
-							await _codec._YDG();
+							await _codec.EncodeQuotedPrintableAsync();
 							break;
 						case EncodingBase64:
-							await _codec._rFE();
+							await _codec.EncodeBase64Async();
 							break;
 						default:
 							int count;
 							byte[] buffer = new byte[20000];
-							while (((count = await _codec._xTd._SHH(buffer)) > 0)) {
-								await _codec._FQB._UrG(buffer, 0, count);
+							while (((count = await _codec.Input.ReadAsync(buffer)) > 0)) {
+								await _codec.Output.WriteRangeAsync(buffer, 0, count);
 							}
 							break;
 					}
@@ -1420,13 +1420,13 @@ namespace PdfSigning
 					throw new PdfException(304, "Could not write to file.");
 				}
 			} finally {
-				if (_codec._xTd != null) {
+				if (_codec.Input != null) {
 					try {
-						_codec._xTd._GiF();
+						_codec.Input.Close();
 					} catch (IOException) { }
 				}
-				_codec._xTd = null;
-				_codec._FQB = null;
+				_codec.Input = null;
+				_codec.Output = null;
 			}
 		}
 
@@ -1457,7 +1457,7 @@ namespace PdfSigning
 		private static async Task WriteChunkAsync(ByteStream output, byte[] data, int offset, int length)
 		{
 			try {
-				await output._UrG(data, offset, length);
+				await output.WriteRangeAsync(data, offset, length);
 			} catch (Exception ex) {
 				throw new PdfException(ex, 304, "Could not write to file.");
 			}
@@ -1588,28 +1588,28 @@ namespace PdfSigning
 						string fName = GetOriginalName();
 						string file2;
 
-						if (CharsetState._WsD().Length > 0) {
+						if (CharsetState.GetCharset().Length > 0) {
 							// Headers held by the message are re-encoded and become the pending
 							// headers, so they take the place of the headers in the input.
-							_pendingHeaders = StringUtil._UMC(fName, CharsetState._WsD());
-							file2 = StringUtil._Lk(_rawInput, CharsetState._WsD());
-							inpFile = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(file2))));
+							_pendingHeaders = StringUtil.EncodeString(fName, CharsetState.GetCharset());
+							file2 = StringUtil.DecodeString(_rawInput, CharsetState.GetCharset());
+							inpFile = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(file2))));
 						} else {
-							_pendingHeaders = StringUtil._qTc(fName);
-							file2 = StringUtil._flC(_rawInput);
-							inpFile = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(file2))));
+							_pendingHeaders = StringUtil.ToBytes(fName);
+							file2 = StringUtil.ToLatin1Text(_rawInput);
+							inpFile = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(file2))));
 						}
 						ClearParts();
 						_message.Content = _rawInput;
-						ParseMessage(inpFile, new FileInfoWrapper(file2)._ZCd);
+						ParseMessage(inpFile, new FileInfoWrapper(file2).FileLength);
 						break;
 					case SourceBytes:
 						_rawInput = _message.Content;
 
-						if (CharsetState._WsD().Length > 0) {
-							_pendingHeaders = StringUtil._UMC(GetOriginalName(), CharsetState._WsD());
+						if (CharsetState.GetCharset().Length > 0) {
+							_pendingHeaders = StringUtil.EncodeString(GetOriginalName(), CharsetState.GetCharset());
 						} else {
-							_pendingHeaders = StringUtil._qTc(GetOriginalName());
+							_pendingHeaders = StringUtil.ToBytes(GetOriginalName());
 						}
 
 						inpFile = new ByteArrayContent(_message.Content);
@@ -1620,10 +1620,10 @@ namespace PdfSigning
 					case ActionParseStream:
 						_rawInput = _message.Content;
 
-						if (CharsetState._WsD().Length > 0) {
-							_pendingHeaders = StringUtil._UMC(GetOriginalName(), CharsetState._WsD());
+						if (CharsetState.GetCharset().Length > 0) {
+							_pendingHeaders = StringUtil.EncodeString(GetOriginalName(), CharsetState.GetCharset());
 						} else {
-							_pendingHeaders = StringUtil._qTc(GetOriginalName());
+							_pendingHeaders = StringUtil.ToBytes(GetOriginalName());
 						}
 
 						inpFile = _inputStream!;
@@ -1631,10 +1631,10 @@ namespace PdfSigning
 						_message.Content = _rawInput;
 
 						// The stream's current position is passed as the size.
-						ParseMessage(inpFile, inpFile._dGd());
+						ParseMessage(inpFile, inpFile.Available());
 						break;
 					case ActionWriteFile:
-						outFile = ByteStream._LbH(new BufferedByteSink(ByteStream._f5E(new CertFileWriter(StringUtil._flC(_message.Content)))));
+						outFile = ByteStream.FromStream(new BufferedByteSink(ByteStream.ToSystemStream(new CertFileWriter(StringUtil.ToLatin1Text(_message.Content)))));
 						WriteBody(outFile);
 						break;
 					case ActionWriteBytes:
@@ -1659,14 +1659,14 @@ namespace PdfSigning
 				// it.
 				if (inpFile != null && (ActionParseStream != action)) {
 					try {
-						inpFile._GiF();
+						inpFile.Close();
 					} catch (IOException) { }
 				}
 				if (outFile != null) {
 					try {
 						// Every output that was opened is closed here, including a stream set
 						// through SetStream.
-						outFile._GiF();
+						outFile.Close();
 					} catch (IOException) { }
 				}
 				inpFile = null;
@@ -1700,25 +1700,25 @@ namespace PdfSigning
 						string fName = GetOriginalName();
 						string file2;
 
-						if (CharsetState._WsD().Length > 0) {
-							_pendingHeaders = StringUtil._UMC(fName, CharsetState._WsD());
-							file2 = StringUtil._Lk(_rawInput, CharsetState._WsD());
-							inpFile = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(file2))));
+						if (CharsetState.GetCharset().Length > 0) {
+							_pendingHeaders = StringUtil.EncodeString(fName, CharsetState.GetCharset());
+							file2 = StringUtil.DecodeString(_rawInput, CharsetState.GetCharset());
+							inpFile = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(file2))));
 						} else {
-							_pendingHeaders = StringUtil._qTc(fName);
-							file2 = StringUtil._flC(_rawInput);
-							inpFile = ByteStream._LbH(new ContentWrapper(ByteStream._f5E(new App.Core.ByteBuffer(file2))));
+							_pendingHeaders = StringUtil.ToBytes(fName);
+							file2 = StringUtil.ToLatin1Text(_rawInput);
+							inpFile = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(file2))));
 						}
 						ClearParts();
 						_message.Content = _rawInput;
-						await ParseMessageAsync(inpFile, new FileInfoWrapper(file2)._ZCd);
+						await ParseMessageAsync(inpFile, new FileInfoWrapper(file2).FileLength);
 						break;
 					case SourceBytes:
 						_rawInput = _message.Content;
-						if (CharsetState._WsD().Length > 0) {
-							_pendingHeaders = StringUtil._UMC(GetOriginalName(), CharsetState._WsD());
+						if (CharsetState.GetCharset().Length > 0) {
+							_pendingHeaders = StringUtil.EncodeString(GetOriginalName(), CharsetState.GetCharset());
 						} else {
-							_pendingHeaders = StringUtil._qTc(GetOriginalName());
+							_pendingHeaders = StringUtil.ToBytes(GetOriginalName());
 						}
 						inpFile = new ByteArrayContent(_message.Content);
 						ClearParts();
@@ -1727,18 +1727,18 @@ namespace PdfSigning
 						break;
 					case ActionParseStream:
 						_rawInput = _message.Content;
-						if (CharsetState._WsD().Length > 0) {
-							_pendingHeaders = StringUtil._UMC(GetOriginalName(), CharsetState._WsD());
+						if (CharsetState.GetCharset().Length > 0) {
+							_pendingHeaders = StringUtil.EncodeString(GetOriginalName(), CharsetState.GetCharset());
 						} else {
-							_pendingHeaders = StringUtil._qTc(GetOriginalName());
+							_pendingHeaders = StringUtil.ToBytes(GetOriginalName());
 						}
 						inpFile = _inputStream!;
 						ClearParts();
 						_message.Content = _rawInput;
-						await ParseMessageAsync(inpFile, inpFile._dGd());
+						await ParseMessageAsync(inpFile, inpFile.Available());
 						break;
 					case ActionWriteFile:
-						outFile = ByteStream._LbH(new BufferedByteSink(ByteStream._f5E(new CertFileWriter(StringUtil._flC(_message.Content)))));
+						outFile = ByteStream.FromStream(new BufferedByteSink(ByteStream.ToSystemStream(new CertFileWriter(StringUtil.ToLatin1Text(_message.Content)))));
 						await WriteBodyAsync(outFile);
 						break;
 					case ActionWriteBytes:
@@ -1759,12 +1759,12 @@ namespace PdfSigning
 			} finally {
 				if (inpFile != null && (ActionParseStream != action)) {
 					try {
-						inpFile._GiF();
+						inpFile.Close();
 					} catch (IOException) { }
 				}
 				if (outFile != null) {
 					try {
-						outFile._GiF();
+						outFile.Close();
 					} catch (IOException) { }
 				}
 				inpFile = null;

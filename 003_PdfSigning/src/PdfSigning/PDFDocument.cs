@@ -1439,7 +1439,7 @@ internal partial class PdfDocument : DocumentBase {
                 // A bare "startxref" right after an object or a type 3 item marks the end of the
                 // body. The last xref entry is dropped, and the object that began at objStart is
                 // read again.
-                if ((StringUtil._flC (bytes).Equals ("startxref")) && (PdfObject.IsType (previous, 8) || PdfObject.IsType (previous, 3))) {
+                if ((StringUtil.ToLatin1Text (bytes).Equals ("startxref")) && (PdfObject.IsType (previous, 8) || PdfObject.IsType (previous, 3))) {
                     Xref.RemoveEntry (Xref.GetCount () - 1);
                     StartXrefFound = true;
 

@@ -47,7 +47,7 @@ namespace PdfSigning {
           byte[] buffer = new byte[count];
           stream.SetPosition(offset);
           await PdfUtil.ReadExactlyAsync(stream, count, buffer);
-          if (StringUtil._flC(buffer).Equals("startxref") && (PdfObject.IsType(previousToken, 8) || PdfObject.IsType(previousToken, 3))) {
+          if (StringUtil.ToLatin1Text(buffer).Equals("startxref") && (PdfObject.IsType(previousToken, 8) || PdfObject.IsType(previousToken, 3))) {
             // Drops the last xref entry added, then reads the indirect stream found three tokens
             // back.
             Xref.RemoveEntry(Xref.GetCount() - 1);

@@ -161,7 +161,7 @@ namespace PdfSigning {
                 try{
                     // Releasing the cipher stream is best effort; a failure here must not stop the
                     // remaining fields from being cleared.
-                    _cipher._GiF(); 
+                    _cipher.Close(); 
                 }catch(Exception){}
                 _cipher = null;
             }
@@ -198,7 +198,7 @@ namespace PdfSigning {
             RawStream = null;
             if(_cipher != null) {
                 try{
-                    _cipher._GiF(); 
+                    _cipher.Close(); 
                 }catch(Exception){}
                 _cipher = null;
             }

@@ -263,7 +263,7 @@ namespace PdfSigning {
 		}
 
 		public async Task WriteTextAsync(string a)	{
-			byte[] b = StringUtil._qTc(a);
+			byte[] b = StringUtil.ToBytes(a);
 
 			await this.WriteEncodedAsync(b);
 		}

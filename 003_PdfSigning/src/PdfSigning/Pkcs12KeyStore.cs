@@ -182,7 +182,7 @@ namespace PdfSigning
 					}
 					if (oid.Equals("1.2.840.113549.1.9.20") && value.ExpectedTag == 30)
 					{
-						string name = StringUtil._Lk(content, "UTF-16BE");
+						string name = StringUtil.DecodeString(content, "UTF-16BE");
 						for (; name.Length > 0 && name[name.Length - 1] == 0; name = StringUtil.SubstringRange(name, 0, name.Length - 1))
 						{
 						}
@@ -455,7 +455,7 @@ namespace PdfSigning
 				byte[] keyInfo = ExportPrivateKeyInfo(entry.certificate.GetEncodedBytes());
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
-					return StringUtil._flC(StringUtil._Ufd(keyInfo, "PRIVATE KEY"));
+					return StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo, "PRIVATE KEY"));
 				}
 				else
 				{
@@ -752,7 +752,7 @@ namespace PdfSigning
 				{
 					CertFileWriter writer = new CertFileWriter(StringUtil._HTd(RawData));
 					writer._7NE(storeBytes);
-					writer._GiF();
+					writer.Close();
 				}
 				else
 				{

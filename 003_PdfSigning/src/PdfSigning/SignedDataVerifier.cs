@@ -111,7 +111,7 @@ namespace PdfSigning
         this.ParseContentType(headers, micAlg, boundary);
         if (boundary[0] != null && boundary[0].Length > 0)
         {
-          this._boundary = StringUtil._qTc("--" + boundary[0]);
+          this._boundary = StringUtil.ToBytes("--" + boundary[0]);
           SignedDataVerifier.Log(this._logger, 1, "VERIFY", "Input message boundary: " + boundary[0]);
         }
         if (ignoreMicAlg)
@@ -620,7 +620,7 @@ namespace PdfSigning
         {
           int read = 0;
           byte[] buffer = new byte[65536];
-          while ((read = this._detachedSource._IQd(buffer)) > 0)
+          while ((read = this._detachedSource.Read(buffer)) > 0)
           {
             this.UpdateDigests(buffer, 0, read);
             this._output.Append(buffer, 0, read, false);
@@ -669,7 +669,7 @@ namespace PdfSigning
         {
           int read = 0;
           byte[] buffer = new byte[65536];
-          while ((read = await this._detachedSource._SHH(buffer)) > 0)
+          while ((read = await this._detachedSource.ReadAsync(buffer)) > 0)
           {
             this.UpdateDigests(buffer, 0, read);
             await this._output.AppendAsync(buffer, 0, read, false);
@@ -1759,7 +1759,7 @@ namespace PdfSigning
         return data;
       }
       ByteBuffer buffer = new ByteBuffer();
-      buffer._TLg(data);
+      buffer.AppendBytes(data);
       buffer.Replace(SecurityProviderBase.LineFeedBytes, SecurityProviderBase.CrLfBytes);
       buffer.Replace(new byte[] { 13, 13, 10 }, SecurityProviderBase.CrLfBytes);
       return buffer._SxF();

@@ -65,7 +65,7 @@ namespace PdfSigning {
 		}
 
 		public int RemoveItem(int index) {
-			items._6lc(index);
+			items.SetSize(index);
 			return 0;
 		}
 

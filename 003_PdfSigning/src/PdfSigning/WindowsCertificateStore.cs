@@ -357,7 +357,7 @@ namespace PdfSigning
                         block.Footer.Content = privateKey.GetEncodedBytes();
                         block.OptionalTag.IsEncoded = false;
                         byte[] encoded = block.GetEncodedBytes();
-                        return StringUtil._flC(StringUtil._Ufd(encoded, "PRIVATE KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil._Ufd(encoded, "PRIVATE KEY"));
                     }
                     if (key is DSA)
                     {
@@ -379,7 +379,7 @@ namespace PdfSigning
                         block2.Footer.Content = privateValue.GetEncodedBytes();
                         block2.OptionalTag.IsEncoded = false;
                         byte[] encoded = block2.GetEncodedBytes();
-                        return StringUtil._flC(StringUtil._Ufd(encoded, "PRIVATE KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil._Ufd(encoded, "PRIVATE KEY"));
                     }
                 }
                 return "";
@@ -470,7 +470,7 @@ namespace PdfSigning
                         keyInfo.algorithmIdentifier._44D._KoE = "1.2.840.113549.1.1.1";
                         keyInfo.publicKeyBits.Content = array2;
                         byte[] array3 = keyInfo.GetEncodedBytes();
-                        return StringUtil._flC(StringUtil._Ufd(array3, "PUBLIC KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil._Ufd(array3, "PUBLIC KEY"));
                     }
                     if (found.PublicKey.Oid.Value.Equals("1.2.840.10040.4.1"))
                     {
@@ -488,7 +488,7 @@ namespace PdfSigning
                         keyInfo2.algorithmIdentifier._9MF = parameters;
                         keyInfo2.publicKeyBits.Content = array5;
                         byte[] array6 = keyInfo2.GetEncodedBytes();
-                        return StringUtil._flC(StringUtil._Ufd(array6, "PUBLIC KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil._Ufd(array6, "PUBLIC KEY"));
                     }
                 }
                 return "";
@@ -1024,7 +1024,7 @@ namespace PdfSigning
 	            {
 		            certificate.publicKey.Content = array2;
 	            }
-	            return StringUtil._flC(StringUtil._Ufd(certificate.GetEncodedBytes(), "CERTIFICATE"));
+	            return StringUtil.ToLatin1Text(StringUtil._Ufd(certificate.GetEncodedBytes(), "CERTIFICATE"));
             }
 
             /// <summary>

@@ -906,7 +906,7 @@ namespace nsoftware.@async.SecurePDF{
 				obj.SetCancellationToken(cancellationToken);
 				 // The caller's stream is wrapped before it is handed to the relay.
 				 // SetOutputStream does the same for the output stream.
-				 await obj.ApplyKeyAsync(ByteStream._LbH(inputStream)); 
+				 await obj.ApplyKeyAsync(ByteStream.FromStream(inputStream)); 
 				 return; 
 			}
 			catch(PdfException e) {
@@ -948,7 +948,7 @@ namespace nsoftware.@async.SecurePDF{
 		}
 			try {
 				obj.SetCancellationToken(cancellationToken);
-				 await obj.LoadKeyAsync(ByteStream._LbH(outputStream)); 
+				 await obj.LoadKeyAsync(ByteStream.FromStream(outputStream)); 
 				 return; 
 			}
 			catch(PdfException e) {

@@ -677,7 +677,7 @@ namespace nsoftware.async.SecurePDF
 				obj.SetCancellationToken(cancellationToken);
 				// The stream is wrapped before use. The same wrapper call is used for output
 				// streams.
-				await obj.ApplyKeyAsync(App.Core.ByteStream._LbH(inputStream));
+				await obj.ApplyKeyAsync(App.Core.ByteStream.FromStream(inputStream));
 			}
             catch(PdfSigning.PdfException e)
             {
@@ -704,7 +704,7 @@ namespace nsoftware.async.SecurePDF
             try
             {
 				obj.SetCancellationToken(cancellationToken);
-				await obj.LoadKeyAsync(App.Core.ByteStream._LbH(outputStream));
+				await obj.LoadKeyAsync(App.Core.ByteStream.FromStream(outputStream));
 			}
             catch(PdfSigning.PdfException e)
             {
