@@ -896,7 +896,7 @@ namespace PdfSigning
         public String ReadAsciiString()
         {
 
-            return StringUtil._QnC(this.ReadContent());
+            return StringUtil.BytesAsText(this.ReadContent());
         }
 
 
@@ -967,13 +967,13 @@ namespace PdfSigning
         public String ReadUtcTimeString()
         {
 
-            return StringUtil._QnC(this.ReadContent());
+            return StringUtil.BytesAsText(this.ReadContent());
         }
 
         public String ReadGeneralizedTimeString()
         {
 
-            return StringUtil._QnC(this.ReadContent());
+            return StringUtil.BytesAsText(this.ReadContent());
 
         }
 

@@ -355,7 +355,7 @@ internal partial class CertificateBuilder  {
 		// this works on text.
 		if (CoreUtilities.IsWellFormedPath(csr)) {
 			try {
-				csr = StringUtil._QnC(ReadFileBytes(csr));
+				csr = StringUtil.BytesAsText(ReadFileBytes(csr));
 			} catch (System.Exception ex) {
 				throw new PdfException(303, "Failed to open CSR file. (Error: " + PdfException.GetMessage(ex) + ")");
 			}
@@ -617,10 +617,10 @@ internal partial class CertificateBuilder  {
 			parameters.InverseQ = rsaKey.Coefficient == null ? null : rsaKey.Coefficient.ToByteArrayUnsigned();
 			// With an empty password the traditional PEM is returned unencrypted. Otherwise it is
 			// wrapped in an encrypted PEM block under the same label.
-			if (StringUtil._4WA(password)) {
+			if (StringUtil.IsNullOrEmptyText(password)) {
 				return RsaToPem(parameters);
 			}
-			return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(parameters)), "RSA PRIVATE KEY"),
+			return StringUtil.BytesAsText(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(parameters)), "RSA PRIVATE KEY"),
 			"RSA PRIVATE KEY", password));
 		} else if (entry.KeyType == 2) {
 			DsaKeyData dsaKey = (DsaKeyData)BuildKeyRecord(entry, "");
@@ -631,10 +631,10 @@ internal partial class CertificateBuilder  {
 			parameters.G = dsaKey.Generator == null ? null : dsaKey.Generator.ToByteArrayUnsigned();
 			parameters.X = dsaKey.PrivateValue == null ? null : dsaKey.PrivateValue.ToByteArrayUnsigned();
 			parameters.Y = dsaKey.PublicValue == null ? null : dsaKey.PublicValue.ToByteArrayUnsigned();
-			if (StringUtil._4WA(password)) {
+			if (StringUtil.IsNullOrEmptyText(password)) {
 				return DsaToPem(parameters);
 			}
-			return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(parameters)), "DSA PRIVATE KEY"),
+			return StringUtil.BytesAsText(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(parameters)), "DSA PRIVATE KEY"),
 			"DSA PRIVATE KEY", password));
 		}
 		// Key types other than RSA and DSA produce an empty string, not an error.
@@ -646,10 +646,10 @@ internal partial class CertificateBuilder  {
 		// The input must carry an unencrypted "PRIVATE KEY" block. With a password, the output is
 		// relabelled "ENCRYPTED PRIVATE KEY".
 		byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
-		if (StringUtil._4WA(password)) {
-			return StringUtil._QnC(StringUtil._Ufd(keyData, "PRIVATE KEY"));
+		if (StringUtil.IsNullOrEmptyText(password)) {
+			return StringUtil.BytesAsText(StringUtil._Ufd(keyData, "PRIVATE KEY"));
 		}
-		return StringUtil._QnC(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
+		return StringUtil.BytesAsText(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
 	}
 
 	public static SubjectPublicKeyInfo ExtractPublicKey(KeyStoreEntry entry)

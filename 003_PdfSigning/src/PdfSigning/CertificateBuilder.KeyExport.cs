@@ -203,12 +203,12 @@ internal partial class CertificateBuilder {
 
         // An empty password returns the plain PEM. Otherwise the DER inside the PRIVATE KEY armour
         // is wrapped as an encrypted PKCS#8 structure.
-        if (StringUtil._4WA(password)) {
+        if (StringUtil.IsNullOrEmptyText(password)) {
             return pem;
         }
 
         byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
-        return StringUtil._QnC(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
+        return StringUtil.BytesAsText(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
     }
 
     /// <summary>
@@ -237,22 +237,22 @@ internal partial class CertificateBuilder {
     public static string ExportPkcs1Encrypted(KeyStoreEntry entry, string password) {
         if (entry.KeyType == KeyTypeRsa) {
             RSAParameters rsaParameters = entry.ExportRsaPrivateParameters();
-            if (StringUtil._4WA(password)) {
+            if (StringUtil.IsNullOrEmptyText(password)) {
                 return RsaToPem(rsaParameters);
             }
 
             // The DER is taken back out of the PEM armour so that the encrypted PEM can be built
             // around the same key bytes.
-            return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(rsaParameters)), "RSA PRIVATE KEY"), "RSA PRIVATE KEY", password));
+            return StringUtil.BytesAsText(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(RsaToPem(rsaParameters)), "RSA PRIVATE KEY"), "RSA PRIVATE KEY", password));
         }
 
         if (entry.KeyType == KeyTypeDsa) {
             DSAParameters dsaParameters = entry.ExportDsaPrivateParameters();
-            if (StringUtil._4WA(password)) {
+            if (StringUtil.IsNullOrEmptyText(password)) {
                 return DsaToPem(dsaParameters);
             }
 
-            return StringUtil._QnC(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(dsaParameters)), "DSA PRIVATE KEY"), "DSA PRIVATE KEY", password));
+            return StringUtil.BytesAsText(WrapPemEncrypted(StringUtil.DecodePem(StringUtil.ToBytes(DsaToPem(dsaParameters)), "DSA PRIVATE KEY"), "DSA PRIVATE KEY", password));
         }
 
         throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Cannot export to PKCS#1.");
@@ -325,7 +325,7 @@ internal partial class CertificateBuilder {
         if (asPem) {
             // The PEM form is the SSH2 armour with the comment placed in the header area and lines
             // wrapped at lineWidth.
-            return StringUtil._QnC(StringUtil.EncodeSsh2Pem(keyBlob.ToByteArray(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
+            return StringUtil.BytesAsText(StringUtil.EncodeSsh2Pem(keyBlob.ToByteArray(), "SSH2 PUBLIC KEY", 4, lineWidth, comment));
         } else {
             string line = "";
             if (entry.KeyType == KeyTypeRsa) {
@@ -449,11 +449,11 @@ internal partial class CertificateBuilder {
         // The second header word, written as 0 above, is replaced with the total container length.
         container.SetInt32(4, container.GetDataLength());
 
-        return StringUtil._QnC(StringUtil.EncodeSsh2Pem(container.ToByteArray(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
+        return StringUtil.BytesAsText(StringUtil.EncodeSsh2Pem(container.ToByteArray(), "SSH2 ENCRYPTED PRIVATE KEY", 4, lineWidth, comment));
     }
 
     public static string ExportOpenSshPrivateKey(KeyStoreEntry entry, string password, string comment) {
-        return StringUtil._QnC(StringUtil._Ufd(BuildOpenSshPrivateKeyBlob(entry, password, comment, "aes256-cbc", BrainpoolP384CurveId), "OPENSSH PRIVATE KEY"));
+        return StringUtil.BytesAsText(StringUtil._Ufd(BuildOpenSshPrivateKeyBlob(entry, password, comment, "aes256-cbc", BrainpoolP384CurveId), "OPENSSH PRIVATE KEY"));
     }
 
     /// <summary>
@@ -510,7 +510,7 @@ internal partial class CertificateBuilder {
 
     public static KeyStoreEntry ImportPublicKey(byte[] blob) {
         KeyStoreEntry entry = new KeyStoreEntry();
-        string magic = StringUtil._HNB(blob, 0, 4);
+        string magic = StringUtil.ToLatin1String(blob, 0, 4);
 
         if (magic.StartsWith("RSA", StringComparison.Ordinal)) {
             entry.KeyType = KeyTypeRsa;
@@ -588,11 +588,11 @@ internal partial class CertificateBuilder {
 
         // An empty password forces both the cipher and the KDF to "none" whatever cipherName was
         // passed. Otherwise only aes256-cbc is accepted, and an empty name defaults to it.
-        if (StringUtil._4WA(password)) {
+        if (StringUtil.IsNullOrEmptyText(password)) {
             cipherName = "none";
             kdfName = "none";
         }
-        else if (StringUtil._4WA(cipherName)) {
+        else if (StringUtil.IsNullOrEmptyText(cipherName)) {
             cipherName = "aes256-cbc";
         }
         else {

@@ -635,7 +635,7 @@ namespace PdfSigning
 					fromMemory = false;
 				}
 			}
-			string text = StringUtil._QnC(data);
+			string text = StringUtil.BytesAsText(data);
 			bool isText = StringUtil.IsText(data);
 			ObjectList certificates = new ObjectList();
 			ObjectList keys = new ObjectList();
@@ -766,7 +766,7 @@ namespace PdfSigning
 										// unknown-tag log path only for other tags.
 										if (tag.Equals("PUBLIC KEY"))
 										{
-											LoadPemPublicKey(key, StringUtil._QnC(StringUtil._Ufd(body, "PUBLIC KEY")));
+											LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "PUBLIC KEY")));
 											if (format != null)
 											{
 												format[0] = (fromMemory ? 7 : 6);
@@ -870,7 +870,7 @@ namespace PdfSigning
 											}
 											if (tag.Equals("RSA PUBLIC KEY"))
 											{
-												LoadPemPublicKey(key, StringUtil._QnC(StringUtil._Ufd(body, "RSA PUBLIC KEY")));
+												LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "RSA PUBLIC KEY")));
 												if (format != null)
 												{
 													format[0] = (fromMemory ? 7 : 6);
@@ -885,7 +885,7 @@ namespace PdfSigning
 											{
 												if (tag.Equals("DSA PUBLIC KEY"))
 												{
-													LoadPemPublicKey(key, StringUtil._QnC(StringUtil._Ufd(body, "DSA PUBLIC KEY")));
+													LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "DSA PUBLIC KEY")));
 													if (format != null)
 													{
 														format[0] = (fromMemory ? 7 : 6);
@@ -900,7 +900,7 @@ namespace PdfSigning
 												{
 													if (tag.Equals("EC PUBLIC KEY"))
 													{
-														LoadPemPublicKey(key, StringUtil._QnC(StringUtil._Ufd(body, "EC PUBLIC KEY")));
+														LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "EC PUBLIC KEY")));
 														if (format != null)
 														{
 															format[0] = (fromMemory ? 7 : 6);

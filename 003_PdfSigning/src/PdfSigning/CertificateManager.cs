@@ -207,7 +207,7 @@ namespace PdfSigning
 			{
 				a = "";
 			}
-			_serialNumber = StringUtil._6Uf(8, a);
+			_serialNumber = StringUtil.EncodeText(8, a);
 		}
 		internal void SetSignatureAlgorithm(String a)
 		{
@@ -482,7 +482,7 @@ namespace PdfSigning
 					flagBits = null;
 					if (a.GetIntValue() != 0)
 					{
-						flagBits = new Asn1BitString { Content = StringUtil._71C(a.GetIntValue(), 2) }.GetEncodedBytes();
+						flagBits = new Asn1BitString { Content = StringUtil.FlagsToNamedBits(a.GetIntValue(), 2) }.GetEncodedBytes();
 					}
 					SetCustomExtension("2.5.29.15", flagBits);
 				}
@@ -515,7 +515,7 @@ namespace PdfSigning
 					// list.
 					if (a.GetIntValue() != 0)
 					{
-						usageBits = new Asn1BitString { Content = StringUtil._71C(a.GetIntValue(), 2) }.GetEncodedBytes();
+						usageBits = new Asn1BitString { Content = StringUtil.FlagsToNamedBits(a.GetIntValue(), 2) }.GetEncodedBytes();
 					}
 					SetCustomExtension("2.5.29.15", usageBits);
 				}
@@ -548,7 +548,7 @@ namespace PdfSigning
 				{
 					// An empty value removes the extension; any other value is parsed and stored
 					// already encoded.
-					altNamesValue = StringUtil._4WA(a.GetValue()) ? null : CertificateBuilder.ParseSubjectAltNames(a.GetValue()).GetEncodedBytes();
+					altNamesValue = StringUtil.IsNullOrEmptyText(a.GetValue()) ? null : CertificateBuilder.ParseSubjectAltNames(a.GetValue()).GetEncodedBytes();
 					SetCustomExtension("2.5.29.17", altNamesValue);
 				}
 			}
@@ -573,7 +573,7 @@ namespace PdfSigning
 				}
 				else
 				{
-					ekuValue = StringUtil._4WA(a.GetValue()) ? null : CertificateBuilder.ParseNameList(a.GetValue());
+					ekuValue = StringUtil.IsNullOrEmptyText(a.GetValue()) ? null : CertificateBuilder.ParseNameList(a.GetValue());
 					SetCustomExtension("2.5.29.37", ekuValue);
 				}
 			}
@@ -592,7 +592,7 @@ namespace PdfSigning
 					try
 					{
 						_certificate.SetNewCertificate(true);
-						_certificate.SetExtensionValue("2.5.29.19", StringUtil._Yee(a.GetRawValue()));
+						_certificate.SetExtensionValue("2.5.29.19", StringUtil.HexDecode(a.GetRawValue()));
 					}
 					finally
 					{
@@ -601,7 +601,7 @@ namespace PdfSigning
 				}
 				else
 				{
-					constraintsValue = StringUtil._Yee(a.GetRawValue());
+					constraintsValue = StringUtil.HexDecode(a.GetRawValue());
 					SetCustomExtension("2.5.29.19", constraintsValue);
 				}
 			}
@@ -612,11 +612,11 @@ namespace PdfSigning
 			}
 			else if (a.HasName("ExportedCert"))
 			{
-				return StringUtil._QnC(StringUtil._rTD(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
+				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
 			}
 			else if (a.HasName("SavedCert") && a.IsBareKey())
 			{
-				return StringUtil._QnC(StringUtil._rTD(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
+				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
 			}
 			else if (a.HasName("JWKAlgorithm"))
 			{
@@ -764,7 +764,7 @@ namespace PdfSigning
 			{
 				if (a.IsBareKey())
 				{
-					value = _customExtensions._GSF();
+					value = _customExtensions.ItemCount();
 					return value.ToString() ?? "";
 				}
 				// Resizing discards every existing custom extension and refills the list with
@@ -781,7 +781,7 @@ namespace PdfSigning
 				{
 					// The check uses ">" rather than ">=", so an index equal to the count passes
 					// here and then depends on how the list handles it.
-					if (a.GetSubscriptAsInt() > _customExtensions._GSF())
+					if (a.GetSubscriptAsInt() > _customExtensions.ItemCount())
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
@@ -795,7 +795,7 @@ namespace PdfSigning
 				}
 				else if (a.HasName("CertCustomExtensionOID"))
 				{
-					if (a.GetSubscriptAsInt() > _customExtensions._GSF())
+					if (a.GetSubscriptAsInt() > _customExtensions.ItemCount())
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
@@ -808,7 +808,7 @@ namespace PdfSigning
 				}
 				else if (a.HasName("CertCustomExtensionValue"))
 				{
-					if (a.GetSubscriptAsInt() > _customExtensions._GSF())
+					if (a.GetSubscriptAsInt() > _customExtensions.ItemCount())
 					{
 						throw new PdfException(202, "Index out of Extensions boundary");
 					}
@@ -817,7 +817,7 @@ namespace PdfSigning
 					{
 						return StringUtil.BytesToHex(valueExt.GetValue());
 					}
-					valueExt.SetValue(StringUtil._Yee(a.GetRawValue()));
+					valueExt.SetValue(StringUtil.HexDecode(a.GetRawValue()));
 				}
 				else if (a.HasName("X509Algorithm") && a.IsBareKey())
 				{
@@ -863,7 +863,7 @@ namespace PdfSigning
 					{
 						return "";
 					}
-					_tokenManager._u6B();
+					_tokenManager.RefreshSlots();
 					slotList = "";
 					slots = _tokenManager.GetSlots();
 					for (slotIndex = 0; slotIndex < slots.Count; slotIndex++)
@@ -878,7 +878,7 @@ namespace PdfSigning
 					storeParts = StringUtil._n6c(a.GetRawValue(), ";");
 					// The value is expected as "hex;password". A value without a semicolon fails
 					// on storeParts[1].
-					Certificate2 parsed = new Certificate2(20, StringUtil._Yee(storeParts[0]), storeParts[1], "*");
+					Certificate2 parsed = new Certificate2(20, StringUtil.HexDecode(storeParts[0]), storeParts[1], "*");
 					dllPath = (String)CoreUtilities.SyncGet(parsed.GetStoreProperties(), "PKCS11_DLL_PATH");
 					slotId = (int)CoreUtilities.SyncGet(parsed.GetStoreProperties(), "PKCS11_SLOT_ID");
 					return dllPath + ";" + slotId.ToString();
@@ -1025,7 +1025,7 @@ namespace PdfSigning
 					// When custom extensions exist they replace the current certificate's
 					// extensions entirely; the two lists are never merged.
 					byte[] o = CertificateBuilder.CreateKeyBytes(a, b,
- _password, _validityOffset, _validityTime, null, ((_certificate == null) ? null : _certificate.GetCertificate()), ((_customExtensions._GSF() > 0) ? _customExtensions : GetCertExtensions()),
+ _password, _validityOffset, _validityTime, null, ((_certificate == null) ? null : _certificate.GetCertificate()), ((_customExtensions.ItemCount() > 0) ? _customExtensions : GetCertExtensions()),
  _keyLength, _signatureAlgorithm, _publicKeyAlgorithm,
  ResolveEncryptionAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveEncryptionAlgorithmOid(_pfxCertEncryptionAlgorithm));
 					if (_storeType == 1 ||
@@ -1039,7 +1039,7 @@ namespace PdfSigning
 					else if (_storeType == 2)
 					{
 						App.Core.CertFileWriter p = new App.Core.CertFileWriter(StringUtil._HTd(_store));
-						p._7NE(o);
+						p.WriteBuffer(o);
 						p.Close();
 					}
 					else if (_storeType == 3)
@@ -1062,11 +1062,11 @@ namespace PdfSigning
  x.GetActiveKey().IsRsa() || x.GetActiveKey().IsDsa() ? "PKCS1" : "PKCS8",
  true, "", new Hashtable(),
  ResolveEncryptionAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveEncryptionAlgorithmOid(_pfxCertEncryptionAlgorithm));
-						String ek = StringUtil._QnC(q) + StringUtil._QnC(r);
+						String ek = StringUtil.BytesAsText(q) + StringUtil.BytesAsText(r);
 						if (_storeType == 6)
 						{
 							App.Core.CertFileWriter s = new App.Core.CertFileWriter(StringUtil._HTd(_store));
-							s._7NE(StringUtil.ToBytes(ek));
+							s.WriteBuffer(StringUtil.ToBytes(ek));
 							s.Close();
 						}
 						else
@@ -1108,7 +1108,7 @@ namespace PdfSigning
 			{
 				LogInfo("Issuing certificate and setting it to the Certificate property.");
 				byte[] c = CertificateBuilder.CreateKeyBytes(a, b,
- _password, _validityOffset, _validityTime, _certificate, _certificate.GetCertificate(), ((_customExtensions._GSF() > 0) ? _customExtensions : GetCertExtensions()),
+ _password, _validityOffset, _validityTime, _certificate, _certificate.GetCertificate(), ((_customExtensions.ItemCount() > 0) ? _customExtensions : GetCertExtensions()),
  _keyLength, _signatureAlgorithm, _publicKeyAlgorithm,
  ResolveEncryptionAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveEncryptionAlgorithmOid(_pfxCertEncryptionAlgorithm));
 				LogInfo("Adding newly issued certificate into Windows " + ((_storeType == 1) ? "machine" : "user") + " store.");
@@ -1141,7 +1141,7 @@ namespace PdfSigning
 			_keyStore.Reset();
 			try
 			{
-				String b = (StringUtil._4WA(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm);
+				String b = (StringUtil.IsNullOrEmptyText(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm);
 				// A CSP name containing "DSS" forces DSA whatever PublicKeyAlgorithm says. An
 				// empty algorithm defaults to RSA.
 				KeyStoreEntry c = CertificateBuilder.CreateKeyByAlgorithm(_csp.Contains("DSS") ? "DSA" : b,
@@ -1262,15 +1262,15 @@ namespace PdfSigning
 					}
 					else if (a.HasCertificate())
 					{
-						p._uDD(a.GetRawData(), c, b, _importCertAction);
+						p.ImportFromPfx(a.GetRawData(), c, b, _importCertAction);
 					}
 					else if (a.HasCertList())
 					{
-						p._ZIB(a.GetStoredData(), c, _importCertAction);
+						p.ImportFromPkcs7(a.GetStoredData(), c, _importCertAction);
 					}
 					else if (a.HasCertRecord())
 					{
-						p._TmF(a.GetCertificateData(), _importCertAction);
+						p.ImportEncoded(a.GetCertificateData(), _importCertAction);
 					}
 					else
 					{
@@ -1481,7 +1481,7 @@ namespace PdfSigning
 								{
 									k += ", ";
 								}
-								String c9 = StringUtil._QnC(StringUtil._FBc(ps[y].GetEncodedData(), false));
+								String c9 = StringUtil.BytesAsText(StringUtil.EncodeBase64All(ps[y].GetEncodedData(), false));
 								k += "\"" + c9 + "\"";
 							}
 							k += "]";
@@ -1542,7 +1542,7 @@ namespace PdfSigning
 			}
 			try
 			{
-				if (!StringUtil._4WA(a))
+				if (!StringUtil.IsNullOrEmptyText(a))
 				{
 					LogInfo("Writing exported certificate data to file: " + a + ".");
 					// FileMode.Create truncates any existing file. A failure while writing is
@@ -1573,7 +1573,7 @@ namespace PdfSigning
 				// Each extension is encoded as SEQUENCE { OID, OCTET STRING value }. The outer
 				// SEQUENCE is created only when the first entry appears, so a request with no
 				// extensions carries no extension attribute.
-				for (int i = 0; i < _certExtensions._GSF(); i++)
+				for (int i = 0; i < _certExtensions.ItemCount(); i++)
 				{
 					X509Extension ext = (X509Extension)_certExtensions[i];
 					DerStream entry = new DerStream();
@@ -1587,7 +1587,7 @@ namespace PdfSigning
 					}
 					extensions.WriteSubEncoding(entry);
 				}
-				if (!StringUtil._4WA(_requestSubjectAltNames))
+				if (!StringUtil.IsNullOrEmptyText(_requestSubjectAltNames))
 				{
 					GeneralNameSet names = CertificateBuilder.ParseSubjectAltNames(_requestSubjectAltNames);
 					DerStream entry = new DerStream();
@@ -1606,7 +1606,7 @@ namespace PdfSigning
 				if (_requestUsageFlags > 0)
 				{
 					Asn1BitString bits = new Asn1BitString();
-					bits.Content = StringUtil._71C(_requestUsageFlags, 2);
+					bits.Content = StringUtil.FlagsToNamedBits(_requestUsageFlags, 2);
 					DerStream entry = new DerStream();
 					entry.SetSequenceTag();
 					entry.WriteOid("2.5.29.15");
@@ -1618,7 +1618,7 @@ namespace PdfSigning
 					}
 					extensions.WriteSubEncoding(entry);
 				}
-				if (!StringUtil._4WA(_requestExtendedKeyUsage))
+				if (!StringUtil.IsNullOrEmptyText(_requestExtendedKeyUsage))
 				{
 					DerStream entry = new DerStream();
 					entry.SetSequenceTag();
@@ -1660,11 +1660,11 @@ namespace PdfSigning
 					}
 					else
 					{
-						String algorithm = (StringUtil._4WA(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm);
+						String algorithm = (StringUtil.IsNullOrEmptyText(_publicKeyAlgorithm) ? "RSA" : _publicKeyAlgorithm);
 						key = CertificateBuilder.CreateKeyByAlgorithm(_csp.Contains("DSS") ? "DSA" : algorithm, _keyLength);
 					}
 				}
-				return StringUtil._QnC(StringUtil._Ufd(CertificateBuilder.CreateCertificateRequest(key,
+				return StringUtil.BytesAsText(StringUtil._Ufd(CertificateBuilder.CreateCertificateRequest(key,
  a, _signatureAlgorithm, attributes).
  GetEncodedBytes(),
  "CERTIFICATE REQUEST"));
@@ -1725,7 +1725,7 @@ namespace PdfSigning
 				}
 			}
 			// With no path, the export stays in _exportedData only.
-			if (StringUtil._4WA(a))
+			if (StringUtil.IsNullOrEmptyText(a))
 				return;
 			App.Core.CertFileWriter writer = null;
 			try
@@ -1760,7 +1760,7 @@ namespace PdfSigning
 		private string ReadNullTerminatedString(byte[] a)
 		{
 			int b = ByteBuffer._74h(a, new byte[1]);
-			return StringUtil._HNB(a, 0, b);
+			return StringUtil.ToLatin1String(a, 0, b);
 		}
 		internal async Task<String> EnumerateMachineStoresAsync()
 		{
@@ -1798,7 +1798,7 @@ namespace PdfSigning
 				{
 					token.LoadCertificatesWithPin(StringUtil._HTd(_store), _pkcs11SlotId, _password);
 					App.Core.ObjectList certificates = token.GetCertificates();
-					for (int i = 0; i < certificates._GSF(); i++)
+					for (int i = 0; i < certificates.ItemCount(); i++)
 					{
 						Certificate2 cert = (Certificate2)certificates.ItemAt(i);
 						ReportCertList(cert.GetStoreNameBytes(), cert.GetSubjectIdentifier(), cert.GetIssuerIdentifier(),
@@ -1807,7 +1807,7 @@ namespace PdfSigning
 				}
 				finally
 				{
-					token._w0C();
+					token.CloseLibrary();
 				}
 				return _output.ToString();
 			}
@@ -1848,15 +1848,15 @@ namespace PdfSigning
 					try
 					{
 						handle.AcquireContextCore(_csp, container, 0);
-						_DmC(handle, 1, container);
-						_DmC(handle, 2, container);
+						ReportCspKeyList(handle, 1, container);
+						ReportCspKeyList(handle, 2, container);
 					}
 					catch
 					{
 						ReportKeyList(container, 0, "", 0);
 					}
 				}
-				_BaC(_ksp);
+				ReportCngKeyList(_ksp);
 				return _output.ToString();
 			}
 			else
@@ -1940,13 +1940,13 @@ namespace PdfSigning
 			}
 			foreach (String name in key.GetSubKeyNames())
 			{
-				String storeName = StringUtil._F7g(name);
+				String storeName = StringUtil.SafeTrim(name);
 				ReportStoreList(storeName);
 			}
 		}
 		private String NormalizeCommaList(String a)
 		{
-			return StringUtil._z7b(StringUtil.Split(a, ",", true, false), ",");
+			return StringUtil.JoinParts(StringUtil.Split(a, ",", true, false), ",");
 		}
 		internal async Task<String> SignCsrAsync(byte[] a, int b)
 		{
@@ -1960,7 +1960,7 @@ namespace PdfSigning
 				// back to the managed signer, and only the managed signer's failure reaches the
 				// caller.
 				result = store.FormatBytes(a, b, _validityOffset, _validityTime, _signatureAlgorithm);
-				if (!StringUtil._4WA(result))
+				if (!StringUtil.IsNullOrEmptyText(result))
 				{
 					return result;
 				}
@@ -2022,7 +2022,7 @@ namespace PdfSigning
 			SetSerialNumber(System.DateTime.Now.Ticks.ToString() ?? "");
 			if (_tokenManager != null)
 			{
-				_tokenManager._w0C();
+				_tokenManager.CloseLibrary();
 			}
 		}
 		private byte[] ExportToPfx(String a)
@@ -2110,11 +2110,11 @@ namespace PdfSigning
 			{
 				a = CertificateBuilder.ReadFileBytes(StringUtil._HTd(a));
 			}
-			if (StringUtil._rTD(a))
+			if (StringUtil.LooksBinary(a))
 			{
 				a = StringUtil._1Xf(1, a);
 			}
-			LogMessage(3, b + ": \n" + StringUtil._QnC(a), "Certificate Store");
+			LogMessage(3, b + ": \n" + StringUtil.BytesAsText(a), "Certificate Store");
 		}
 		public void LogInfo(String a)
 		{
@@ -2196,9 +2196,9 @@ namespace PdfSigning
 		}
 		private void SetCustomExtension(String a, byte[] b)
 		{
-			for (int c = 0; c < _customExtensions._GSF(); c++)
+			for (int c = 0; c < _customExtensions.ItemCount(); c++)
 			{
-				X509Extension d = (X509Extension)_customExtensions._1Cd(c);
+				X509Extension d = (X509Extension)_customExtensions.GetAt(c);
 				if (a.Equals(d.GetOid()))
 				{
 					// Null or empty values delete the matching extension. If no extension matches,
@@ -2218,7 +2218,7 @@ namespace PdfSigning
 		}
 		private byte[] GetCustomExtension(String a)
 		{
-			for (int b = 0; b < _customExtensions._GSF(); b++)
+			for (int b = 0; b < _customExtensions.ItemCount(); b++)
 			{
 				X509Extension c = (X509Extension)_customExtensions.ItemAt(b);
 				if (a.Equals(c.GetOid()))

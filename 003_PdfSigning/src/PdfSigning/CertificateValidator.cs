@@ -1046,7 +1046,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					}
 				}
 
-				if(index == 0 && !StringUtil._4WA(requiredExtendedKeyUsages))
+				if(index == 0 && !StringUtil.IsNullOrEmptyText(requiredExtendedKeyUsages))
 				{
 					string[] required = StringUtil.Split(requiredExtendedKeyUsages, ",");
 
@@ -1230,7 +1230,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		}
 		else
 		{
-			if(!StringUtil._4WA(certificate.GetOcspUrl()))
+			if(!StringUtil.IsNullOrEmptyText(certificate.GetOcspUrl()))
 			{
 				await CheckOcspAsync(certificate, issuer, moment, false, ocspDetails, errors);
 				if(ocspDetails[0] == 0)
@@ -1350,7 +1350,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					{
 						serial = "0" + serial;
 					}
-					byte[] serialBytes = StringUtil._Yee(serial);
+					byte[] serialBytes = StringUtil.HexDecode(serial);
 					int entryCount = 0;
 					if(crl.CertId._CRh != null)
 					{
@@ -1362,7 +1362,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						if(CertificateBuilder.BytesEqualAsIntegers(entry.Version, serialBytes))
 						{
 							string revocationDate = entry.Label;
-							if(!StringUtil._4WA(moment))
+							if(!StringUtil.IsNullOrEmptyText(moment))
 							{
 								Asn1Time at = PdfUtil.ParsePdfDate(moment);
 								if(PdfUtil.ParseAsn1Time(revocationDate, true).CompareWith(at) > 0)
@@ -1559,7 +1559,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		OcspRequestor requestor = new OcspRequestor();
 		requestor.SetResponderCertificate(issuer.GetEncodedData());
 		requestor.AddRequestedCertificate(certificate.GetEncodedData());
-		if(!StringUtil._4WA(ocspHashAlgorithm))
+		if(!StringUtil.IsNullOrEmptyText(ocspHashAlgorithm))
 		{
 			requestor.SetHashAlgorithmName(ocspHashAlgorithm);
 		}
@@ -1622,7 +1622,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				if(single.StatusKind == 1)
 				{
 					string revocationTime = GetRevocationTime(single);
-					if(!StringUtil._4WA(moment))
+					if(!StringUtil.IsNullOrEmptyText(moment))
 					{
 						DateTime at = Asn1Time.ParseDate(moment);
 						string[] formats = new string[] { "yyyyMMddHHmmss" };

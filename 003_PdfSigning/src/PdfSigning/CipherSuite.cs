@@ -262,7 +262,7 @@ namespace PdfSigning
 		internal static string GetSuiteName(int suiteId)
 		{
 			string text = (string)CoreUtilities.SyncGet(suiteNames, suiteId);
-			if (StringUtil._4WA(text))
+			if (StringUtil.IsNullOrEmptyText(text))
 			{
 				text = "Unknown (" + suiteId + ")";
 			}

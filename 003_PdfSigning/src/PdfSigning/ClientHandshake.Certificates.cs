@@ -67,7 +67,7 @@ namespace PdfSigning
                             // Names are joined with commas, and empty names are skipped. For
                             // example, "h2" followed by "http/1.1" gives "h2,http/1.1".
                             if (nameLength > 0 && certificateIssuer.Length > 0) certificateIssuer += ",";
-                            if (nameLength > 0) certificateIssuer += StringUtil._QnC(reader.ReadBytes(nameLength));
+                            if (nameLength > 0) certificateIssuer += StringUtil.BytesAsText(reader.ReadBytes(nameLength));
                             nameBytesRead += nameLength + 1; /* Length of name plus 1-byte length indicator */
                         }
                     }
@@ -148,7 +148,7 @@ namespace PdfSigning
                     // Certificates from the text store keyed by the host name are added to chain
                     // building. They are also added to the trusted set if the chain needs
                     // completing.
-                    if (!StringUtil._4WA(sniHostName))
+                    if (!StringUtil.IsNullOrEmptyText(sniHostName))
                     {
                         CertificateStore store = new CertificateStore();
                         store.LoadFromText(sniHostName);
@@ -225,7 +225,7 @@ namespace PdfSigning
                 {
                     ObjectList extraCertificates = new ObjectList();
 
-                    if (!StringUtil._4WA(sniHostName))
+                    if (!StringUtil.IsNullOrEmptyText(sniHostName))
                     {
                         CertificateStore store = new CertificateStore();
                         store.LoadFromText(sniHostName);

@@ -123,7 +123,7 @@ partial class ClientHandshake : IStreamBuffer {
         // list yields an empty chain string.
         string pemChain = "";
         for (int i = 0; i < certificates.Count; i++) {
-            pemChain += StringUtil._QnC(StringUtil._Ufd((byte[])certificates[i], "CERTIFICATE")) + "\r\n";
+            pemChain += StringUtil.BytesAsText(StringUtil._Ufd((byte[])certificates[i], "CERTIFICATE")) + "\r\n";
         }
 
         int checkFlags = extensionFlags.GetFlags();
@@ -154,7 +154,7 @@ partial class ClientHandshake : IStreamBuffer {
             RaiseStatus("OCSP/CRL check OK.");
         }
 
-        if (!StringUtil._4WA(errorMessages[0])) {
+        if (!StringUtil.IsNullOrEmptyText(errorMessages[0])) {
             RaiseAlert(AlertCodeHandshake, errorMessages[0]);
         }
 

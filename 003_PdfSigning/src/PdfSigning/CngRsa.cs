@@ -328,7 +328,7 @@ namespace PdfSigning
         /// </summary>
         public string NormalizeHashName(string hashAlgorithm)
         {
-            if (StringUtil._4WA(hashAlgorithm))
+            if (StringUtil.IsNullOrEmptyText(hashAlgorithm))
             {
                 return "SHA1";
             }

@@ -489,7 +489,7 @@ namespace PdfSigning {
 
 				private string BuildUserAgentHeader() {
 						string text = proxy.GetProxyScript();
-						if (!StringUtil._4WA(text)) {
+						if (!StringUtil.IsNullOrEmptyText(text)) {
 								return "User-Agent: " + text + NewLine;
 						}
 
@@ -538,7 +538,7 @@ namespace PdfSigning {
 
 								// Line breaks are stripped so the encoded message fits on a single
 								// header line.
-								return StringUtil._QnC(StringUtil.Base64Encode(message)).Replace(NewLine, "");
+								return StringUtil.BytesAsText(StringUtil.Base64Encode(message)).Replace(NewLine, "");
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
@@ -563,7 +563,7 @@ namespace PdfSigning {
 
 						try {
 								byte[] challengeBytes = StringUtil.Base64Decode(StringUtil.ToBytes(challenge));
-								return StringUtil._QnC(StringUtil.Base64Encode(certificate.UnwrapMessage(challengeBytes, offset, flags)));
+								return StringUtil.BytesAsText(StringUtil.Base64Encode(certificate.UnwrapMessage(challengeBytes, offset, flags)));
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException.GetMessage(ex));
 						}
@@ -575,7 +575,7 @@ namespace PdfSigning {
 						}
 
 						try {
-								return StringUtil._QnC(StringUtil.Base64Encode(certificate.WrapMessage(token, offset, final))).Replace(NewLine, "");
+								return StringUtil.BytesAsText(StringUtil.Base64Encode(certificate.WrapMessage(token, offset, final))).Replace(NewLine, "");
 						} catch (Exception ex) {
 								throw new PdfException(0, PdfException.GetMessage(ex));
 						}

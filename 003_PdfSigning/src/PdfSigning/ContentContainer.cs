@@ -87,7 +87,7 @@ internal class ContentContainer: ContentContainer2
 	/// </summary>
 	public virtual int ReplaceText(string searchText, string replacementText)
 	{
-		if (StringUtil._4WA(searchText))
+		if (StringUtil.IsNullOrEmptyText(searchText))
 			return 0;
 
 		// Match positions are indexes into this flattened text, so the walk below must visit text
@@ -265,7 +265,7 @@ internal class ContentContainer: ContentContainer2
 	/// </summary>
 	public virtual async Task<int> ReplaceTextAsync(string searchText, string replacementText)
 	{
-		if (StringUtil._4WA(searchText))
+		if (StringUtil.IsNullOrEmptyText(searchText))
 			return 0;
 
 		string allText = await ExtractTextAsync();

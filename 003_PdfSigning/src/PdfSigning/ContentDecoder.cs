@@ -628,7 +628,7 @@ namespace PdfSigning
 
         public override int ReadByte()
         {
-            if (chunks._GSF()<=0) return -1;
+            if (chunks.ItemCount()<=0) return -1;
             return ((byte[])chunks.ItemAt(0))[0];
         }
 
@@ -668,7 +668,7 @@ namespace PdfSigning
             {
                 lock (this.syncRoot)
                 {
-                    if (chunks._GSF() > 0)
+                    if (chunks.ItemCount() > 0)
                     {
                         byte[] ts = (byte[])chunks.ItemAt(0);
                         chunks._pRF(0);
@@ -751,7 +751,7 @@ namespace PdfSigning
             {
                 while (!closed && i < count)
                 {
-                    if (this.chunks._GSF() > 0)
+                    if (this.chunks.ItemCount() > 0)
                     {
                         byte[] ts = (byte[])this.chunks.ItemAt(0);
                         int needLen = (count - i);

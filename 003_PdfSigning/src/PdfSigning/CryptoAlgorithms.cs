@@ -231,7 +231,7 @@ namespace PdfSigning
 				{
 					token.LogoutToken();
 				}
-				token._w0C();
+				token.CloseLibrary();
 				token = null;
 			}
 		}

@@ -67,7 +67,7 @@ namespace PdfSigning
 	     */
 		public static uint ParseProviderType(ref string provname) {
 			// An empty name falls back to the full RSA provider type.
-			if (StringUtil._4WA(provname))
+			if (StringUtil.IsNullOrEmptyText(provname))
                 return ProviderKind1; // specify default RSA provider type
 
 			int t;

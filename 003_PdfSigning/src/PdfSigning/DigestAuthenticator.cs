@@ -177,7 +177,7 @@ namespace PdfSigning {
 			// hash is taken over HA1 joined to it by a colon.
 			string response = nonce + ":";
 			if (qop.Length > 0) {
-				string nc = StringUtil.ToLatin1Text(StringUtil._1Xf(8, StringUtil._71C(nonceCount, 4)));
+				string nc = StringUtil.ToLatin1Text(StringUtil._1Xf(8, StringUtil.FlagsToNamedBits(nonceCount, 4)));
 				response = response + nc + ":" + clientNonce + ":" + qop + ":";
 			}
 			response += Hash(hashAlgorithm, ha2Input);
@@ -202,7 +202,7 @@ namespace PdfSigning {
 			header._yRG(", nonce=\"" + nonce + "\"");
 			// The counter is incremented here, before ComputeResponse runs, so the response is
 			// hashed with the same nc value that is sent; the first header carries nc=1.
-			byte[] nc = StringUtil._1Xf(8, StringUtil._71C(++nonceCount, 4));
+			byte[] nc = StringUtil._1Xf(8, StringUtil.FlagsToNamedBits(++nonceCount, 4));
 			header._yRG(", nc=" + StringUtil.ToLatin1Text(nc));
 			var clientNonce = cnonce;
 			if (clientNonce.StartsWith("*", StringComparison.Ordinal)) {
@@ -337,7 +337,7 @@ namespace PdfSigning {
 			}
 			// A missing nc counts as zero; otherwise the stored count is replaced by the client's
 			// value so the recomputed response uses the same nc.
-			nonceCount = StringUtil._4WA(authNc) ? 0 : (int)StringUtil._gCA(authNc);
+			nonceCount = StringUtil.IsNullOrEmptyText(authNc) ? 0 : (int)StringUtil._gCA(authNc);
 			qop = authQop;
 			cnonce = authCnonce;
 			if (authAlgorithm.Length == 0) {

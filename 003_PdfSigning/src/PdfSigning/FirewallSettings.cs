@@ -138,7 +138,7 @@ namespace PdfSigning {
             } catch (PdfException) {
             }
 
-            _authorization = StringUtil._QnC(stun.Encode());
+            _authorization = StringUtil.BytesAsText(stun.Encode());
         }
 
         public bool GetAllowDirectConnection() { return _allowDirectConnection; }

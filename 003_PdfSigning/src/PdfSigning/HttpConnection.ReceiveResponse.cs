@@ -119,7 +119,7 @@ internal partial class HttpConnection : TransferSession
         }
         this.LogDebug2("Transfer Complete", InfoCategory);
         this.LogInfo("Response: " + this.rawRequest + ", " + this.bytesReceived.ToString() + " Bytes Transferred");
-        if (Error != null && StringUtil._4WA(this.rawRequest))
+        if (Error != null && StringUtil.IsNullOrEmptyText(this.rawRequest))
           throw new PdfException(Error);
         this.ValidateResponseStatus();
       }

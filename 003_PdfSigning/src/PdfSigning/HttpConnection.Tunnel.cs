@@ -182,7 +182,7 @@ namespace PdfSigning
                     string statusLine = GetUrl();
                     // An empty status line yields an empty string rather than going to
                     // ParseStatusCode.
-                    if(StringUtil._4WA(statusLine))
+                    if(StringUtil.IsNullOrEmptyText(statusLine))
                     {
                         return "";
                     }

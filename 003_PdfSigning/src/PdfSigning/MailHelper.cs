@@ -11,7 +11,7 @@ namespace PdfSigning
 
         /// <summary>
         /// Hashes the clock value and hash codes into bytes, applies _1Xf with length b and then
-        /// with 8, and encodes the result with _QnC.
+        /// with 8, and encodes the result with BytesAsText.
         /// </summary>
         public static string GenerateIdWithLength(SecurityProviderBase a, int b)
         {
@@ -19,7 +19,7 @@ namespace PdfSigning
 
             byte[] b64 = StringUtil.ToBytes(a.GetHashCode().ToString() + utcminus.ToString());
 
-            return StringUtil._QnC(StringUtil._1Xf(8, StringUtil._1Xf(b, b64)));
+            return StringUtil.BytesAsText(StringUtil._1Xf(8, StringUtil._1Xf(b, b64)));
         }
 
         /// <summary>

@@ -1224,7 +1224,7 @@ namespace PdfSigning
 			// A top-level boundary is generated on first write, from the prefix and a random
 			// number; a boundary that is already set is kept.
 			if (ReferenceEquals(part, _message) && GetBoundary().Length == 0) {
-				SetBoundary(_boundaryPrefix + StringUtil._QnC(StringUtil._1Xf(1, StringUtil._n5f(CryptoEngine.NextRandomInt()))));
+				SetBoundary(_boundaryPrefix + StringUtil.BytesAsText(StringUtil._1Xf(1, StringUtil._n5f(CryptoEngine.NextRandomInt()))));
 			}
 
 			if (ReferenceEquals(part, _message) && part.GetContentType().Equals("")) {
@@ -1318,7 +1318,7 @@ namespace PdfSigning
 					inputStream = part.GetContentStream();
 
 				} else {
-					if (!StringUtil._4WA(part.GetSourceFile())) {
+					if (!StringUtil.IsNullOrEmptyText(part.GetSourceFile())) {
 
 						try {
 							inputStream = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(part.GetSourceFile()))));
@@ -1381,7 +1381,7 @@ namespace PdfSigning
 					inputStream = part.GetContentStream()!;
 
 				} else {
-					if (!StringUtil._4WA(part.GetSourceFile())) {
+					if (!StringUtil.IsNullOrEmptyText(part.GetSourceFile())) {
 
 						try {
 							inputStream = ByteStream.FromStream(new ContentWrapper(ByteStream.ToSystemStream(new App.Core.ByteBuffer(part.GetSourceFile()))));

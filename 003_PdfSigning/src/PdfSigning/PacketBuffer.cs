@@ -161,7 +161,7 @@ namespace PdfSigning
 
         public void WriteString(string text)
         {
-            if (StringUtil._4WA(text))
+            if (StringUtil.IsNullOrEmptyText(text))
             {
                 WriteVarInt(0L);
                 return;

@@ -290,7 +290,7 @@ namespace PdfSigning {
 			// again.
 			for (int i = 0; i < _fontKeys.Count; i++) {
 				String fontKey = _fontKeys[i];
-				if (!StringUtil._4WA(fontKey)) {
+				if (!StringUtil.IsNullOrEmptyText(fontKey)) {
 					ConfigNode fonts = await GetFontsAsync();
 					PdfObject existing = await fonts.FindValueAsync(fontKey);
 					if (existing != null) {
@@ -306,7 +306,7 @@ namespace PdfSigning {
 			// Same index pairing between _xObjectKeys and _xObjects as for fonts.
 			for (int i = 0; i < _xObjectKeys.Count; i++) {
 				String xObjectKey = _xObjectKeys[i];
-				if (!StringUtil._4WA(xObjectKey)) {
+				if (!StringUtil.IsNullOrEmptyText(xObjectKey)) {
 					ConfigNode xObjects = await GetXObjectsAsync();
 					PdfObject existing = await xObjects.FindValueAsync(xObjectKey);
 					if (existing != null) {

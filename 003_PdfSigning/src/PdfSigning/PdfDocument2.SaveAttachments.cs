@@ -159,7 +159,7 @@ namespace PdfSigning {
                 }
                 currentItem = options.GetDictionary();
                 // An empty content type falls back to application/octet-stream.
-                await currentItem.SetTextAsync("Subtype", StringUtil._4WA(requestContext.Target) ? "application/octet-stream" : requestContext.Target, true);
+                await currentItem.SetTextAsync("Subtype", StringUtil.IsNullOrEmptyText(requestContext.Target) ? "application/octet-stream" : requestContext.Target, true);
                 // Params is reused when it already exists as a dictionary (type 4). Otherwise a
                 // new one is built and attached further down.
                 value = await currentItem.ResolveValueAsync("Params", true);

@@ -752,7 +752,7 @@ namespace PdfSigning {
         /// An empty server clears the timestamp client; a server rejected by _2eD throws 815.
         /// </summary>
         private void SetTimestampAuthority(PdfSignatureHandler handler, string server) {
-            if (StringUtil._4WA(server)) {
+            if (StringUtil.IsNullOrEmptyText(server)) {
                 handler.SetTimestampClient(null);
                 return;
             }

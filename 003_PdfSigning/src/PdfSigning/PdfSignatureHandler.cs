@@ -1108,7 +1108,7 @@ namespace PdfSigning
         /// </summary>
         private void AddPolicy(CmsSignedMessage a, string oid, string uri, string hashHex)
         {
-            byte[] hash = StringUtil._Yee(hashHex);
+            byte[] hash = StringUtil.HexDecode(hashHex);
             a.AddSignaturePolicy(oid, "SHA256", hash, uri, null);
         }
         /// <summary>

@@ -59,7 +59,7 @@ namespace PdfSigning
 			}
 			// Input that fails this check is converted before parsing, so callers may pass either
 			// form.
-			if (!StringUtil._rTD(data))
+			if (!StringUtil.LooksBinary(data))
 			{
 				data = StringUtil.DecodeData(1, data);
 			}
@@ -751,7 +751,7 @@ namespace PdfSigning
 				if (ProviderType == 2)
 				{
 					CertFileWriter writer = new CertFileWriter(StringUtil._HTd(RawData));
-					writer._7NE(storeBytes);
+					writer.WriteBuffer(storeBytes);
 					writer.Close();
 				}
 				else

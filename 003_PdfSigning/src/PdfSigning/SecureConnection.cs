@@ -80,7 +80,7 @@ internal class SecureConnection : SessionBase
 				// A bare DataToSend key is not handled here and falls through to the base class.
 				if (request.HasName("DataToSend") && !request.IsBareKey())
 				{
-					byte[] data = StringUtil._Yee(request.GetValue());
+					byte[] data = StringUtil.HexDecode(request.GetValue());
 					await _Vee(data);
 					return string.Empty;
 				}

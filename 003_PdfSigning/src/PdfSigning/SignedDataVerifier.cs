@@ -1100,10 +1100,10 @@ namespace PdfSigning
           string chain = "";
           for (int l = 0; l < this._verifiedCerts.Count; l++)
           {
-            chain = chain + StringUtil._QnC(((Certificate2)this._verifiedCerts[l]).GetPemData()) + "\r\n";
+            chain = chain + StringUtil.BytesAsText(((Certificate2)this._verifiedCerts[l]).GetPemData()) + "\r\n";
           }
           uint status = CertificateBuilder.ValidateChain(certificate, chain, "", "", 0, warnings, errors);
-          if (events != null && !StringUtil._4WA(warnings[0]))
+          if (events != null && !StringUtil.IsNullOrEmptyText(warnings[0]))
           {
             events.SetStatus(280, warnings[0]);
           }
@@ -1328,10 +1328,10 @@ namespace PdfSigning
                 string chain = "";
                 for (int l = 0; l < this._verifiedCerts.Count; l++)
                 {
-                    chain = chain + StringUtil._QnC(((Certificate2)this._verifiedCerts[l]).GetPemData()) + "\r\n";
+                    chain = chain + StringUtil.BytesAsText(((Certificate2)this._verifiedCerts[l]).GetPemData()) + "\r\n";
                 }
                 uint status = await CertificateBuilder.ValidateChainAsync(certificate, chain, "", "", 0, warnings, errors);
-                if (events != null && !StringUtil._4WA(warnings[0]))
+                if (events != null && !StringUtil.IsNullOrEmptyText(warnings[0]))
                 {
                     events.SetStatus(280, warnings[0]);
                 }
@@ -1511,7 +1511,7 @@ namespace PdfSigning
         }
         string certSerial = certificate.GetSignatureAlgorithmName();
         certSerial = ((certSerial.Length % 2 == 1) ? ("0" + certSerial) : certSerial);
-        if (certificate != null && ((CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()).Equals(issuer) && CertificateBuilder.BytesEqualAsIntegers(StringUtil._Yee(serialNumber), StringUtil._Yee(certSerial))) || (subjectKeyId != null && subjectKeyId.Length != 0 && SignedDataVerifier.ByteArrayEquals(certificate.GetSubjectKeyIdentifier(), subjectKeyId))))
+        if (certificate != null && ((CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()).Equals(issuer) && CertificateBuilder.BytesEqualAsIntegers(StringUtil.HexDecode(serialNumber), StringUtil.HexDecode(certSerial))) || (subjectKeyId != null && subjectKeyId.Length != 0 && SignedDataVerifier.ByteArrayEquals(certificate.GetSubjectKeyIdentifier(), subjectKeyId))))
         {
           result = certificate;
           break;

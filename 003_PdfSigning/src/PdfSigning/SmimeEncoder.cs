@@ -201,7 +201,7 @@ namespace PdfSigning
             string name = AlgorithmOid.OidToName(this.algorithm);
             // Block ciphers get their mode and key size appended. For example, an AES name with
             // keyLength 192 becomes the name followed by "CBC192".
-            if (!StringUtil._4WA(name) && (StringUtil._H5A(name, "AES") || StringUtil._H5A(name, "RC2")))
+            if (!StringUtil.IsNullOrEmptyText(name) && (StringUtil._H5A(name, "AES") || StringUtil._H5A(name, "RC2")))
                 name = name + "CBC" + this.keyLength.ToString();
             return name;
         }
@@ -391,7 +391,7 @@ namespace PdfSigning
         /// </summary>
         public ByteStream CreateEncodingStream(ByteStream _input, bool _encrypt, bool _compress, bool _sign, string _headers, bool _base64, int _hashId)
         {
-            if (!StringUtil._4WA(_headers))
+            if (!StringUtil.IsNullOrEmptyText(_headers))
                 Log(this.logger, LogVerbose, "Input headers: " + _headers);
             bool useBase64 = _base64;
             this.encrypting = _encrypt;
@@ -601,7 +601,7 @@ namespace PdfSigning
             catch (PdfException)
             {
             }
-            return "boundary" + StringUtil._QnC(writer.Encode());
+            return "boundary" + StringUtil.BytesAsText(writer.Encode());
         }
 
         private static void Log(IFileWriter _logger, int _level, string _message)

@@ -62,11 +62,11 @@ namespace PdfSigning {
         }
 
         public void SetTextWithByteDelims(string value, int offset, byte[] delimBytes) {
-            Initialize(value, StringUtil._QnC(delimBytes));
+            Initialize(value, StringUtil.BytesAsText(delimBytes));
         }
 
         public void SetTextWithDelimBytes(string value, byte[] delimBytes) {
-            Initialize(value, StringUtil._QnC(delimBytes));
+            Initialize(value, StringUtil.BytesAsText(delimBytes));
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace PdfSigning {
         }
 
         public string NextTokenWithByteDelims(byte[] delimBytes) {
-            return NextTokenWith(StringUtil._QnC(delimBytes));
+            return NextTokenWith(StringUtil.BytesAsText(delimBytes));
         }
 
         private void UpdateMaxDelimiter() {

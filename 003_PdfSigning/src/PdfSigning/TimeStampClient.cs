@@ -125,7 +125,7 @@ namespace PdfSigning
 				}
 				request.Options._q6c = CryptoEngine.ComputeHash(hashAlgorithm, data);
 			}
-			if (StringUtil._4WA(policyOid) == false)
+			if (StringUtil.IsNullOrEmptyText(policyOid) == false)
 			{
 				request.Label = policyOid;
 			}
@@ -181,7 +181,7 @@ namespace PdfSigning
 
 		public void ProcessBase64Response(string encoded)
 		{
-			ParseResponse(StringUtil._Yee(encoded));
+			ParseResponse(StringUtil.HexDecode(encoded));
 		}
 	}
 }

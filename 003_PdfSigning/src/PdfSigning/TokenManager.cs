@@ -601,7 +601,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    algorithmParameter = StringUtil._Yee(config.GetRawValue());
+                    algorithmParameter = StringUtil.HexDecode(config.GetRawValue());
                     return "";
                 }
             }
@@ -614,7 +614,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    keyId = StringUtil._Yee(config.GetRawValue());
+                    keyId = StringUtil.HexDecode(config.GetRawValue());
                     return "";
                 }
             }
@@ -856,7 +856,7 @@ namespace PdfSigning
                         Marshal.Copy(values[4].Buffer, value, 0, value.Length);
                         // Secret keys are reported with index -1 because they are never added to
                         // the certificates list.
-                        OnKeyData(id, StringUtil._QnC(label), value, SecretKeyType, keyType, -1);
+                        OnKeyData(id, StringUtil.BytesAsText(label), value, SecretKeyType, keyType, -1);
                     }
                     finally
                     {
@@ -902,12 +902,12 @@ namespace PdfSigning
                         Marshal.Copy(values[2].Buffer, id, 0, values[2].Length);
                         byte[] label = new byte[values[3].Length];
                         Marshal.Copy(values[3].Buffer, label, 0, values[3].Length);
-                        string name = StringUtil._QnC(label);
+                        string name = StringUtil.BytesAsText(label);
                         byte[] subject = new byte[values[4].Length];
                         Marshal.Copy(values[4].Buffer, subject, 0, subject.Length);
                         byte[] value = new byte[values[5].Length];
                         Marshal.Copy(values[5].Buffer, value, 0, value.Length);
-                        string pem = StringUtil._QnC(StringUtil._Ufd(value, "CERTIFICATE"));
+                        string pem = StringUtil.BytesAsText(StringUtil._Ufd(value, "CERTIFICATE"));
                         // The private key is matched to the certificate by id, subject and label.
                         // The stored handle is 0 when no key matches, and later callers treat 0 as
                         // "no key".
@@ -1175,7 +1175,7 @@ namespace PdfSigning
         /// Checks that the library path has been set.
         /// </summary>
         private void CheckDllPath() {
-            if (StringUtil._4WA(dllPath))
+            if (StringUtil.IsNullOrEmptyText(dllPath))
             {
                 throw new PdfException(202, "Please set DllPath first.");
             }
@@ -1662,7 +1662,7 @@ namespace PdfSigning
                         values = GetAttributeValues(handles[0], attributeTypes);
                         byte[] value = new byte[values[0].Length];
                         Marshal.Copy(values[0].Buffer, value, 0, value.Length);
-                        return StringUtil._QnC(StringUtil._Ufd(value, "CERTIFICATE"));
+                        return StringUtil.BytesAsText(StringUtil._Ufd(value, "CERTIFICATE"));
                     }
                     finally
                     {
@@ -1925,7 +1925,7 @@ namespace PdfSigning
             string result = FindCertificatePem(id);
             // A certificate's public key is preferred. A bare public key object is used only when
             // no certificate has this id.
-            if (!StringUtil._4WA(result))
+            if (!StringUtil.IsNullOrEmptyText(result))
             {
                 return result;
             }
@@ -1948,7 +1948,7 @@ namespace PdfSigning
 
 
         private ulong GetPrivateKeyHandle(int index) {
-            if (index >= certificates._GSF())
+            if (index >= certificates.ItemCount())
             {
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }
@@ -1965,7 +1965,7 @@ namespace PdfSigning
 
 
         private ulong GetPublicKeyHandle(int index) {
-            if (index >= certificates._GSF())
+            if (index >= certificates.ItemCount())
             {
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }
@@ -1984,7 +1984,7 @@ namespace PdfSigning
         /// may also be 0.
         /// </summary>
         private ulong GetAnyKeyHandle(int index) {
-            if (index < 0 || index >= certificates._GSF())
+            if (index < 0 || index >= certificates.ItemCount())
             {
                 throw new PdfException(202, "CurrentKey is out of the Certificate's boundary");
             }

@@ -889,7 +889,7 @@ namespace PdfSigning
             /// </summary>
             public void ImportPfx(byte[] data, string pfxPassword, string unused)
             {
-	            string text = StringUtil._QnC(data);
+	            string text = StringUtil.BytesAsText(data);
 	            if (CertificateBuilder.IsBase64Input(text))
 	            {
 		            data = StringUtil.FromBase64(text);
@@ -1051,7 +1051,7 @@ namespace PdfSigning
                 System.Security.Cryptography.X509Certificates.X509Certificate2 x509Certificate =
                     new System.Security.Cryptography.X509Certificates.X509Certificate2(
                         StringUtil.DecodePem(certificateData, "CERTIFICATE"));
-                if (!StringUtil._4WA(containerName))
+                if (!StringUtil.IsNullOrEmptyText(containerName))
                 {
                     // This cast assumes the certificate's public key is backed by an RSA CSP. Any
                     // other key type fails here.
