@@ -187,24 +187,24 @@ namespace PdfSigning
 
                 _keyObject = System.Runtime.InteropServices.Marshal.AllocHGlobal(keyObjectLength);
                 ByteBuffer dataKeyBlob = new ByteBuffer();
-                dataKeyBlob._wiG(BCryptNative2.KeyDataBlobMagic);
-                dataKeyBlob._wiG(new byte[] { 1, 0, 0, 0 });
+                dataKeyBlob.AppendAll(BCryptNative2.KeyDataBlobMagic);
+                dataKeyBlob.AppendAll(new byte[] { 1, 0, 0, 0 });
                 dataKeyBlob._VQA(BitConverter.GetBytes(dataKey.Length), 0, 4);
                 dataKeyBlob._VQA(dataKey, 0, dataKey.Length);
 
-                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _keyHandle, _keyObject, keyObjectLength, dataKeyBlob._SxF(), dataKeyBlob._PBD(), 0);
+                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _keyHandle, _keyObject, keyObjectLength, dataKeyBlob.ToByteArray(), dataKeyBlob.Size(), 0);
 
                 if (status != 0)
                     throw new PdfException(1004, "Cannot import key. Error code: " + status);
 
                 _tweakKeyObject = System.Runtime.InteropServices.Marshal.AllocHGlobal(keyObjectLength);
                 ByteBuffer tweakKeyBlob = new ByteBuffer();
-                tweakKeyBlob._wiG(BCryptNative2.KeyDataBlobMagic);
-                tweakKeyBlob._wiG(new byte[] { 1, 0, 0, 0 });
+                tweakKeyBlob.AppendAll(BCryptNative2.KeyDataBlobMagic);
+                tweakKeyBlob.AppendAll(new byte[] { 1, 0, 0, 0 });
                 tweakKeyBlob._VQA(BitConverter.GetBytes(tweakKey.Length), 0, 4);
                 tweakKeyBlob._VQA(tweakKey, 0, tweakKey.Length);
 
-                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _tweakKeyHandle, _tweakKeyObject, keyObjectLength, tweakKeyBlob._SxF(), tweakKeyBlob._PBD(), 0);
+                status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _tweakKeyHandle, _tweakKeyObject, keyObjectLength, tweakKeyBlob.ToByteArray(), tweakKeyBlob.Size(), 0);
 
                 if (status != 0)
                     throw new PdfException(1004, "Cannot import key. Error code: " + status);

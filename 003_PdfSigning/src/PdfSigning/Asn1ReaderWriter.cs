@@ -242,7 +242,7 @@ namespace PdfSigning
             AddConsumed(count);
             if (_rawBuffer != null)
             {
-                _rawBuffer._wiG(retVal);
+                _rawBuffer.AppendAll(retVal);
             }
 
             return retVal;
@@ -399,7 +399,7 @@ namespace PdfSigning
                 {
                     temp[i] = _rawStarts[i];
                 }
-                temp[_rawStarts.Length] = _rawBuffer._PBD();
+                temp[_rawStarts.Length] = _rawBuffer.Size();
                 _rawStarts = temp;
             }
         }
@@ -1027,14 +1027,14 @@ namespace PdfSigning
         private void WriteByte(int value)
         {
 
-            _buffer._x7F((byte)(value & 0xFF));
+            _buffer.AppendByte((byte)(value & 0xFF));
             AddConsumed(1);
         }
 
         private void WriteBytes(byte[] data)
         {
 
-            _buffer._wiG(data);
+            _buffer.AppendAll(data);
             AddConsumed(data.Length);
         }
 
@@ -1087,7 +1087,7 @@ namespace PdfSigning
 
         public void Reset()
         {
-            _buffer._hQH();
+            _buffer.ResetLength();
             _current = null;
         }
 
@@ -1102,7 +1102,7 @@ namespace PdfSigning
             it.Tag = tag;
             // Remembers where the content starts, just after the tag byte. The length is inserted
             // there when the element is closed.
-            it.BufferOffset = _buffer._PBD();
+            it.BufferOffset = _buffer.Size();
         }
 
         public void BeginIndefinite(int tag)
@@ -1348,7 +1348,7 @@ namespace PdfSigning
             ByteBuffer tmp = new ByteBuffer();
             // The first two arcs share one byte, for example 1.2 becomes 42. An OID with fewer
             // than two parts throws an index error here.
-            tmp._x7F((byte)(identify[0] * 40 + identify[1] & 0xFF));
+            tmp.AppendByte((byte)(identify[0] * 40 + identify[1] & 0xFF));
 
 
             for (int i = 2; i < identify.Length; i++)
@@ -1365,20 +1365,20 @@ namespace PdfSigning
                     for (; base1 >= 128; base1 /= 128)
                     {
                         long b0 = b1 / base1;
-                        tmp._x7F((byte)(b0 | 0x80));
+                        tmp.AppendByte((byte)(b0 | 0x80));
 
                         b1 -= b0 * base1;
                     }
                 }
-                tmp._x7F((byte)(b1 & 0xFF));
+                tmp.AppendByte((byte)(b1 & 0xFF));
             }
-            byte[] oidValue = tmp._SxF();
+            byte[] oidValue = tmp.ToByteArray();
             this.WriteElement(tag, oidValue);
         }
 
         public byte[] ToArray()
         {
-            return _buffer._SxF();
+            return _buffer.ToByteArray();
         }
 
 

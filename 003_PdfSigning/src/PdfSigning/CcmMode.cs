@@ -76,8 +76,8 @@ namespace PdfSigning
                 // The tag must be allocated with exactly TagSize bytes, or ProcessCcm rejects it.
                 this.state.Tag = new byte[this.state.TagSize];
                 // Encrypts the collected bytes in place and writes the tag into state.Tag.
-                AesCcmCipher.ProcessCcm(this.state, this.data.GetBuffer(), 0, this.data._PBD(), true);
-                return this.data._SxF();
+                AesCcmCipher.ProcessCcm(this.state, this.data.GetBuffer(), 0, this.data.Size(), true);
+                return this.data.ToByteArray();
             }
         }
         internal class CcmDecryptor : DecryptionTransform, IDisposableTransform
@@ -108,8 +108,8 @@ namespace PdfSigning
             { 
                 this.data._VQA(inputBuffer, inputOffset, inputCount); 
                 // Throws CryptographicException when the recomputed MAC differs from the tag.
-                AesCcmCipher.ProcessCcm(this.state, this.data.GetBuffer(), 0, this.data._PBD(), false);
-                return this.data._SxF();
+                AesCcmCipher.ProcessCcm(this.state, this.data.GetBuffer(), 0, this.data.Size(), false);
+                return this.data.ToByteArray();
             }
         }
     }

@@ -338,7 +338,7 @@ internal partial class CertificateBuilder  {
 				}
 			}
 		}
-		return buffer._SxF();
+		return buffer.ToByteArray();
 	}
 
 	/// <summary>

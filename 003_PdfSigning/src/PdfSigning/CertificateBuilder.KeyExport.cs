@@ -477,18 +477,18 @@ internal partial class CertificateBuilder {
             // example, 256 bytes gives 2048.
             int bitLength = rsaParameters.Modulus.Length << 3;
 
-            blob._wiG(BCryptNative2.RsaPrivateBlobMagic);
-            blob._wiG(StringUtil.IntToBytes(bitLength, 4));
-            blob._wiG(StringUtil.IntToBytes(rsaParameters.Exponent.Length, 4));
-            blob._wiG(StringUtil.IntToBytes(rsaParameters.Modulus.Length, 4));
-            blob._wiG(StringUtil.IntToBytes(rsaParameters.P.Length, 4));
-            blob._wiG(StringUtil.IntToBytes(rsaParameters.Q.Length, 4));
-            blob._wiG(rsaParameters.Exponent);
-            blob._wiG(rsaParameters.Modulus);
-            blob._wiG(rsaParameters.P);
-            blob._wiG(rsaParameters.Q);
+            blob.AppendAll(BCryptNative2.RsaPrivateBlobMagic);
+            blob.AppendAll(StringUtil.IntToBytes(bitLength, 4));
+            blob.AppendAll(StringUtil.IntToBytes(rsaParameters.Exponent.Length, 4));
+            blob.AppendAll(StringUtil.IntToBytes(rsaParameters.Modulus.Length, 4));
+            blob.AppendAll(StringUtil.IntToBytes(rsaParameters.P.Length, 4));
+            blob.AppendAll(StringUtil.IntToBytes(rsaParameters.Q.Length, 4));
+            blob.AppendAll(rsaParameters.Exponent);
+            blob.AppendAll(rsaParameters.Modulus);
+            blob.AppendAll(rsaParameters.P);
+            blob.AppendAll(rsaParameters.Q);
 
-            return blob._SxF();
+            return blob.ToByteArray();
         } else if (entry.IsEc()) {
             // EC entries are delegated to the curve parameters' own blob writer.
             return EccCurveParams.ExportBlob(entry.ExportEcPrivateParameters(), true, false);

@@ -48,14 +48,14 @@ namespace PdfSigning {
 				chunks.Remove(en2);
 			}
 
-			length -= buffer._PBD();
+			length -= buffer.Size();
 			// When the buffer holds exactly count bytes its array is returned directly instead of
 			// a copy.
 			if (buffer.GetBuffer().Length == count) {
 				return buffer.GetBuffer();
 			}
 
-			return buffer._SxF();
+			return buffer.ToByteArray();
 		}
 
 		/// <summary>

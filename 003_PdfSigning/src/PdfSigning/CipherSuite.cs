@@ -1371,13 +1371,13 @@ namespace PdfSigning
 				for (int i = 1; i <= num; i++)
 				{
 					ByteBuffer block = new ByteBuffer(array);
-					block._wiG(raw_label);
-					block._x7F((byte)(i & 0xFF));
+					block.AppendAll(raw_label);
+					block.AppendByte((byte)(i & 0xFF));
 					engine.ResetImpl();
-					engine.UpdateHmac(block._SxF(), true);
+					engine.UpdateHmac(block.ToByteArray(), true);
 					byte[] array2 = engine.FinishHmac();
-					output._wiG(array2);
-					if (output._PBD() >= req_length)
+					output.AppendAll(array2);
+					if (output.Size() >= req_length)
 					{
 						break;
 					}

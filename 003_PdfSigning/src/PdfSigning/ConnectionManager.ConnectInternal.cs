@@ -219,7 +219,7 @@ namespace PdfSigning {
                     // in progress and 0 means closed.
                     connectionState = 1;
                     bytesSent = 0;
-                    sentHeaders._hQH();
+                    sentHeaders.ResetLength();
                     SetError(null);
                     await connection.SetEnabledAsync(true);
                 } else {

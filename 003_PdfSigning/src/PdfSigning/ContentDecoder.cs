@@ -17,7 +17,7 @@ namespace PdfSigning
             this.inflater = null;
 
             this.gzipHeader = null;
-            if (this.output != null) this.output._hQH();
+            if (this.output != null) this.output.ResetLength();
             this.encoding = null;
             this.decodedStream = null;
             this.zlibHeader = null;
@@ -64,7 +64,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    this.output._hQH();
+                    this.output.ResetLength();
                 }
                 if (this.decompressing)
                 {
@@ -93,7 +93,7 @@ namespace PdfSigning
                 // arrives.
                 this.gzipHeader._VQA(data, offset, count);
                 int i = 0;
-                byte[] lineBuffer = this.gzipHeader._SxF();
+                byte[] lineBuffer = this.gzipHeader.ToByteArray();
                 if (i + 3 > lineBuffer.Length) return false;
                 // These are the gzip magic bytes 0x1F 0x8B followed by compression method 8
                 // (deflate). Anything else is rejected at once rather than waiting for more data.
@@ -184,7 +184,7 @@ namespace PdfSigning
             {
                 this.zlibHeader._VQA(data, offset, count);
                 // Two bytes are needed before the zlib check can be made.
-                if (this.zlibHeader._PBD() < 2) return false;
+                if (this.zlibHeader.Size() < 2) return false;
                 int zlibh1 = (this.zlibHeader._6Qd(0) & 255);
                 int zlibh2 = (this.zlibHeader._6Qd(1) & 255);
                 // 120 is the zlib CMF byte for deflate with a 32 KiB window, and the listed values
@@ -198,7 +198,7 @@ namespace PdfSigning
                 } 
                 else 
                 {
-                    data = this.zlibHeader._SxF();
+                    data = this.zlibHeader.ToByteArray();
                 }
                 count = data.Length;
                 offset = 0;
@@ -240,12 +240,12 @@ namespace PdfSigning
 
         public int GetOutputLength()
         {
-            return this.output._PBD();
+            return this.output.Size();
         }
 
         public byte[] GetOutputBuffer()
         {
-            return this.output._SxF();
+            return this.output.ToByteArray();
         }
 
         Deflater deflater;

@@ -187,7 +187,7 @@ namespace PdfSigning {
 
             if (_fieldIndex != fieldNum) {
                 _fieldIndex = fieldNum;
-                _fieldBuffer._hQH();       // dump contents of buffer
+                _fieldBuffer.ResetLength();       // dump contents of buffer
             }
         }
 
@@ -232,31 +232,31 @@ namespace PdfSigning {
         public byte[] GetValueFromList(int fieldNum) {
             // The cache check means a value already in _fieldBuffer is returned regardless of
             // fieldNum; only WKS and SRV bypass the cache and build a fresh buffer each call.
-            if (_fieldBuffer._PBD() == 0) {
+            if (_fieldBuffer.Size() == 0) {
                 ByteBuffer strb = new ByteBuffer();
                 switch (_type) {
                     case TypeWKS:
                         // For WKS and SRV, field 0 is stored as a string and later fields as a
                         // byte or int, so the list must hold those exact types or the casts throw.
                         if (fieldNum == 0)
-                            strb._FMd((string)_fieldList[fieldNum]);
+                            strb.WriteString((string)_fieldList[fieldNum]);
                         else
-                            strb._x7F((byte)_fieldList[fieldNum]);
+                            strb.AppendByte((byte)_fieldList[fieldNum]);
 
-                        return strb._SxF();
+                        return strb.ToByteArray();
                     case TypeSRV:
                         if (fieldNum == 0)
-                            strb._FMd((string)_fieldList[fieldNum]);
+                            strb.WriteString((string)_fieldList[fieldNum]);
                         else
-                            strb._l5F((int)_fieldList[fieldNum]);
+                            strb.WriteInt((int)_fieldList[fieldNum]);
 
-                        return strb._SxF();
+                        return strb.ToByteArray();
                     default:
-                        _fieldBuffer._FMd(_fieldList[fieldNum].ToString());
+                        _fieldBuffer.WriteString(_fieldList[fieldNum].ToString());
                         break;
                 }
             }
-            return _fieldBuffer._SxF();
+            return _fieldBuffer.ToByteArray();
         }
 
         /// <summary>
@@ -269,15 +269,15 @@ namespace PdfSigning {
           };
 
             if ((buffer[offset] & 0xF0) != 0)
-                b._l5F(digits[(buffer[offset] >> 4) & 0xF]);
+                b.WriteInt(digits[(buffer[offset] >> 4) & 0xF]);
 
             if ((buffer[offset] & 0xF0) != 0 || (buffer[offset] & 0xF) != 0)
-                b._l5F(digits[(buffer[offset]) & 0xF]);
+                b.WriteInt(digits[(buffer[offset]) & 0xF]);
 
             if ((buffer[offset] & 0xFF) != 0 || (buffer[offset + 1] & 0xF0) != 0)
-                b._l5F(digits[(buffer[offset + 1] >> 4) & 0xF]);
+                b.WriteInt(digits[(buffer[offset + 1] >> 4) & 0xF]);
 
-            b._l5F(digits[(buffer[offset + 1]) & 0xF]);
+            b.WriteInt(digits[(buffer[offset + 1]) & 0xF]);
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace PdfSigning {
                 return GetValueFromList(fieldNum);
 
             if (_buffer == null) {
-                if (_fieldBuffer._PBD() == 0) {
+                if (_fieldBuffer.Size() == 0) {
                     // Text form: the data is split on spaces and the token at fieldNum is taken,
                     // so field positions must match the order in _recordTypes.
                     string[] tokenArray = StringUtil.Split(_textData, " ");
@@ -297,22 +297,22 @@ namespace PdfSigning {
                     string dname =
                       fieldNum >= 0 ? tokenArray[fieldNum] : tokenArray[tokenArray.Length - 1];
 
-                    _fieldBuffer._I4D(StringUtil._cVE(dname, new char[] { '.' }));
+                    _fieldBuffer.AppendString(StringUtil.TrimEnd(dname, new char[] { '.' }));
                 }
-                return _fieldBuffer._SxF();
+                return _fieldBuffer.ToByteArray();
             }
 
             // In-depth form: fields are read in sequence from _offset, and each later field is
             // found only by reading past the earlier ones.
-            if (_fieldBuffer._PBD() == 0) {
+            if (_fieldBuffer.Size() == 0) {
                 int offset = _offset;
 
                 switch (_type) {
                     case TypeA:
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
                         break;
                     case TypeNS:
                     case TypeMD:
@@ -385,13 +385,13 @@ namespace PdfSigning {
 
                                 // TypePTR (12) and TypeNULL (10) are used here only as byte
                                 // offsets into the 16-byte address, not as record types.
-                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR] & 0xFF).ToString()));
-                                _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 1] & 0xFF).ToString()));
-                                _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 2] & 0xFF).ToString()));
-                                _fieldBuffer._x7F((byte)('.'));
-                                _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 3] & 0xFF).ToString()));
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[recordStart + TypePTR] & 0xFF).ToString()));
+                                _fieldBuffer.AppendByte((byte)('.'));
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 1] & 0xFF).ToString()));
+                                _fieldBuffer.AppendByte((byte)('.'));
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 2] & 0xFF).ToString()));
+                                _fieldBuffer.AppendByte((byte)('.'));
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[recordStart + TypePTR + 3] & 0xFF).ToString()));
                                 break;
                             }
 
@@ -401,18 +401,18 @@ namespace PdfSigning {
                         for (int i = 0; i < 8; i++) {
                             // put in up to two colons
                             if (i == best) {
-                                _fieldBuffer._wiG(colon);
+                                _fieldBuffer.AppendAll(colon);
                                 // Skips the compressed groups; if the run reaches the end a second
                                 // colon closes the address, e.g. 1::.
                                 i += bestlen;
                                 if (i == 8) {
-                                    _fieldBuffer._wiG(colon);
+                                    _fieldBuffer.AppendAll(colon);
                                     break;
                                 }
                             }
 
                             if (i != 0)
-                                _fieldBuffer._wiG(colon);
+                                _fieldBuffer.AppendAll(colon);
 
                             AppendHexWord(_fieldBuffer, _buffer, recordStart + i * 2);
                         }
@@ -428,28 +428,28 @@ namespace PdfSigning {
                             offset = ReadName(_buffer, offset, _fieldBuffer);
 
                             if (fieldNum != 1) {
-                                _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                _fieldBuffer.ResetLength();
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 4).ToString()));
                                 offset += 4;
 
                                 if (fieldNum != 2) {
-                                    _fieldBuffer._hQH();
-                                    _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                    _fieldBuffer.ResetLength();
+                                    _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 4).ToString()));
                                     offset += 4;
 
                                     if (fieldNum != 3) {
-                                        _fieldBuffer._hQH();
-                                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                        _fieldBuffer.ResetLength();
+                                        _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 4).ToString()));
                                         offset += 4;
 
                                         if (fieldNum != 4) {
-                                            _fieldBuffer._hQH();
-                                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                            _fieldBuffer.ResetLength();
+                                            _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 4).ToString()));
                                             offset += 4;
 
                                             if (fieldNum != 5) {
-                                                _fieldBuffer._hQH();
-                                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 4).ToString()));
+                                                _fieldBuffer.ResetLength();
+                                                _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 4).ToString()));
                                                 offset += 4;
                                             }
                                         }
@@ -459,20 +459,20 @@ namespace PdfSigning {
                         }
                         break;
                     case TypeTXT:
-                        _fieldBuffer._hQH();
+                        _fieldBuffer.ResetLength();
                         // A character string is one length byte followed by that many bytes, and
                         // only the first string is read.
-                        _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                        _fieldBuffer.AppendAll(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                         offset += _buffer[offset] + 1;
                         break;
                     case TypeHINFO:
-                        _fieldBuffer._hQH();
-                        _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                        _fieldBuffer.ResetLength();
+                        _fieldBuffer.AppendAll(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                         offset += (_buffer[offset] & 0xFF) + 1;
 
                         if (fieldNum != 0) {
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.CopyRange(_buffer, offset + 1, _buffer[offset] & 0xFF));
                             offset += (_buffer[offset] & 0xFF) + 1;
                         }
                         break;
@@ -489,24 +489,24 @@ namespace PdfSigning {
                     case TypeAFSDB:
                     case TypeRT:
                         // MX, AFSDB and RT start with a 2-byte number followed by a name.
-                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0)
                             offset = ReadName(_buffer, offset, _fieldBuffer);
                         break;
                     case TypeWKS:
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()))._x7F((byte)'.');
-                        _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString())).AppendByte((byte)'.');
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
 
                         if (fieldNum != 0) {
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.ToBytes((_buffer[offset++] & 0xFF).ToString()));
 
                             if (fieldNum != 1) {
-                                _fieldBuffer._hQH();
+                                _fieldBuffer.ResetLength();
                                 byte bit = 0x80;
 
                                 // The WKS service map runs to the end of the record's data. Each
@@ -516,10 +516,10 @@ namespace PdfSigning {
                                 for (int bitcount = 0; offset < _buffer.Length && offset < _offset + _dataLength; offset++)
                                     for (int i = 0; i < 8; i++, bitcount++)
                                         if ((_buffer[offset] & (bit >> i)) != 0) {
-                                            if (_fieldBuffer._PBD() > 0)
-                                                _fieldBuffer._x7F((byte)' ');
+                                            if (_fieldBuffer.Size() > 0)
+                                                _fieldBuffer.AppendByte((byte)' ');
 
-                                            _fieldBuffer._wiG(StringUtil.ToBytes(bitcount.ToString()));
+                                            _fieldBuffer.AppendAll(StringUtil.ToBytes(bitcount.ToString()));
                                         }
                             }
                         }
@@ -527,17 +527,17 @@ namespace PdfSigning {
                     // SRV holds three 2-byte numbers (priority, weight, port) and then the target
                     // name.
                     case TypeSRV:
-                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
-                                _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                                _fieldBuffer.ResetLength();
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                                 offset += 2;
 
                                 if (fieldNum != 2)
@@ -548,12 +548,12 @@ namespace PdfSigning {
                     // NAPTR holds two 2-byte numbers followed by three character strings and a
                     // name.
                     case TypeNAPTR:
-                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
@@ -575,21 +575,21 @@ namespace PdfSigning {
                     // CERT holds a 2-byte type, a 2-byte key tag, a 1-byte algorithm, then the
                     // certificate, whose length is the data length minus those 5 bytes.
                     case TypeCERT:
-                        _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                         offset += 2;
 
                         if (fieldNum != 0) {
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 2).ToString()));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 2).ToString()));
                             offset += 2;
 
                             if (fieldNum != 1) {
-                                _fieldBuffer._hQH();
-                                _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._LuG(_buffer, offset, 1).ToString()));
+                                _fieldBuffer.ResetLength();
+                                _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.ReadNumber(_buffer, offset, 1).ToString()));
                                 offset += 1;
 
                                 if (fieldNum != 2) {
-                                    _fieldBuffer._hQH();
+                                    _fieldBuffer.ResetLength();
                                     _fieldBuffer._VQA(_buffer, offset, offset + _dataLength - 5);
                                 }
                             }
@@ -598,16 +598,16 @@ namespace PdfSigning {
                     // A6 starts with a 1-byte prefix length; the suffix holds the remaining 128
                     // minus prefix bits, padded to whole bytes.
                     case TypeA6:
-                        int prefix = (int)StringUtil._LuG(_buffer, offset, 1);
+                        int prefix = (int)StringUtil.ReadNumber(_buffer, offset, 1);
 
-                        _fieldBuffer._hQH();
-                        _fieldBuffer._wiG(StringUtil.ToBytes(prefix.ToString()));
+                        _fieldBuffer.ResetLength();
+                        _fieldBuffer.AppendAll(StringUtil.ToBytes(prefix.ToString()));
 
                         if (fieldNum != 0) {
                             offset++;
                             int suffixLen = (128 - prefix + 7) / 8;
-                            _fieldBuffer._hQH();
-                            _fieldBuffer._wiG(StringUtil.ToBytes(StringUtil._Yqg(_buffer, offset, suffixLen) ?? ""));
+                            _fieldBuffer.ResetLength();
+                            _fieldBuffer.AppendAll(StringUtil.ToBytes(StringUtil.FormatBytes(_buffer, offset, suffixLen) ?? ""));
 
                             if (fieldNum != 1)
                                 ReadName(_buffer, offset + suffixLen, _fieldBuffer);
@@ -622,7 +622,7 @@ namespace PdfSigning {
 
             }
 
-            return _fieldBuffer._SxF();
+            return _fieldBuffer.ToByteArray();
 
         }// GetFieldBytes
 
@@ -655,18 +655,18 @@ namespace PdfSigning {
         /// read the next field.
         /// </summary>
         private static int ReadName(byte[] buffer, int offset, ByteBuffer d) {
-            d._hQH();
+            d.ResetLength();
             return ReadLabels(buffer, offset, d, true);
         }
 
         private static int ReadCharString(byte[] buffer, int offset, ByteBuffer d) {
-            d._hQH();
-            d._wiG(StringUtil.CopyRange(buffer, offset + 1, buffer[offset] & 0xFF));
+            d.ResetLength();
+            d.AppendAll(StringUtil.CopyRange(buffer, offset + 1, buffer[offset] & 0xFF));
             return offset + (buffer[offset] & 0xFF) + 1;
         }
 
         private static int ReadNameWithOption(byte[] buffer, int offset, ByteBuffer d, bool followPointers) {
-            d._hQH();
+            d.ResetLength();
             return ReadLabels(buffer, offset, d, followPointers);
         }
 
@@ -711,8 +711,8 @@ namespace PdfSigning {
                     continue;
                 }
 
-                if (d._PBD() > 0)
-                    d._x7F((byte)('.'));
+                if (d.Size() > 0)
+                    d.AppendByte((byte)('.'));
 
                 d._VQA(buffer, offset + 1, offset + 1 + buffer[offset]);
                 int next = offset + 1 + buffer[offset];

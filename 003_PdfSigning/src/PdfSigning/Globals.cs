@@ -20,10 +20,10 @@ namespace PdfSigning {
 			ByteBuffer buffer = new ByteBuffer();
 			// Two-byte big-endian length prefix, so payloads longer than 65535 bytes wrap. For 300
 			// bytes the prefix is 0x01, 0x2C.
-			buffer._x7F((byte)(payload.Length >> 8 & 255));
-			buffer._x7F((byte)(payload.Length & 255));
-			buffer._wiG(payload);
-			await SendBytesAsync2(buffer._SxF());
+			buffer.AppendByte((byte)(payload.Length >> 8 & 255));
+			buffer.AppendByte((byte)(payload.Length & 255));
+			buffer.AppendAll(payload);
+			await SendBytesAsync2(buffer.ToByteArray());
 		}
 		public override Task OnStatusAsync(int statusCode, string description) {
 			return Task.CompletedTask;
@@ -151,11 +151,11 @@ namespace PdfSigning {
 			} else {
 				buffer = (ByteBuffer)CoreUtilities.SyncGet(records, key);
 			}
-			buffer._wiG(data);
+			buffer.AppendAll(data);
 			// The first two buffered bytes give the record length. The buffer must hold that many
 			// bytes plus the two-byte prefix before anything is passed on.
-			int length = StringUtil.BytesToInt(buffer._SxF(), 0, 2);
-			if (buffer._PBD() < length + 2) {
+			int length = StringUtil.BytesToInt(buffer.ToByteArray(), 0, 2);
+			if (buffer.Size() < length + 2) {
 				return;
 			}
 			// Replies are buffered per "host:port" key, so interleaved chunks from different peers

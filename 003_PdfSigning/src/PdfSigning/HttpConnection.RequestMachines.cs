@@ -238,7 +238,7 @@ namespace PdfSigning {
                             string user = (string)((Utilities.ByteArrayList)input)[0];
                             string pass = (string)((Utilities.ByteArrayList)input)[1];
                             byte[] credentials = StringUtil._G8c(string.Concat(user, ":", pass));
-                            connection.sendBuffer.Append(credentials)._wiG(SecurityProviderBase.CrLfBytes);
+                            connection.sendBuffer.Append(credentials).AppendAll(SecurityProviderBase.CrLfBytes);
                             if (connection.logLevel >= 3) {
                                 // At high log levels only a placeholder is logged, so the
                                 // credentials never reach the log.
@@ -322,7 +322,7 @@ namespace PdfSigning {
                                     // length. For example, with contentLength 1000 and 950 bytes
                                     // buffered, a 100-byte chunk stores only 50.
                                     if (connection.contentLength > 0L) {
-                                        count = System.Math.Min(count, (int)(connection.contentLength - connection.bodyBuffer2._PBD()));
+                                        count = System.Math.Min(count, (int)(connection.contentLength - connection.bodyBuffer2.Size()));
                                     }
                                     if (count > 0) {
                                         connection.bodyBuffer2.Write(by, 0, count);

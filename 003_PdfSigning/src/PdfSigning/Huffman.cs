@@ -48,7 +48,7 @@ namespace PdfSigning
 						// flush a full byte
 						if (bitIndex == 8) 
 						{
-							buffer._x7F(current);
+							buffer.AppendByte(current);
 							current = 0;
 							bitIndex = 0;
 						}
@@ -66,10 +66,10 @@ namespace PdfSigning
 					current |= (byte)(1 << (7-i));				
 				}
 				// append byte
-				buffer._x7F(current);
+				buffer.AppendByte(current);
 
 			}
-			return buffer._SxF();			 		
+			return buffer.ToByteArray();			 		
 		}		
 		/// <summary>
 		/// Reads each byte from the most significant bit down and rebuilds the bit sequence after
@@ -86,15 +86,15 @@ namespace PdfSigning
 				{
 	              if( (data[d] & (1 << 7-e)) > 0) 
 				  {
-	                    bits._l5F((byte)1);
+	                    bits.WriteInt((byte)1);
 	                } 
 				  else 
 				  {
-	                    bits._l5F((byte)0);
+	                    bits.WriteInt((byte)0);
 	                }
 	
 	                // see if we have a valid character yet
-	                if(tree.TryDecode(bits._SxF(), result)){
+	                if(tree.TryDecode(bits.ToByteArray(), result)){
 	                  // Starts a new bit sequence after each decoded symbol; sequences that lead
 	                  // nowhere are kept and grow longer.
 	                  bits = new ByteBuffer();

@@ -946,8 +946,8 @@ namespace PdfSigning
 				headerBuffer.AppendBytes(reader.ReadAllBytes());
 				// A trailing CRLF is appended so the last header line is terminated before it is
 				// parsed.
-				headerBuffer._wiG(SecurityProviderBase.CrLfBytes);
-				_pendingHeaders = headerBuffer._SxF();
+				headerBuffer.AppendAll(SecurityProviderBase.CrLfBytes);
+				_pendingHeaders = headerBuffer.ToByteArray();
 			}
 
 			ApplyPendingHeaders(_message);
@@ -1018,8 +1018,8 @@ namespace PdfSigning
 							// Try to fix a CRLF that did not make it before the boundary
 
 							ByteBuffer temp = new ByteBuffer(SecurityProviderBase.CrLfBytes);
-							temp._wiG(begs);
-							begs = temp._SxF();
+							temp.AppendAll(begs);
+							begs = temp.ToByteArray();
 						}
 					}
 
@@ -1036,9 +1036,9 @@ namespace PdfSigning
 					if (ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)) {
 						ByteBuffer temp = new ByteBuffer();
 						temp.Append(begs, 2, begs.Length - 2);
-						temp._wiG(SecurityProviderBase.CrLfBytes);
+						temp.AppendAll(SecurityProviderBase.CrLfBytes);
 						step = step + 2;
-						_pendingHeaders = temp._SxF();
+						_pendingHeaders = temp.ToByteArray();
 					} else {
 						// Without a leading CRLF the block is treated as having no headers. The
 						// empty value also makes the next ParseMessage read the headers from its
@@ -1100,8 +1100,8 @@ namespace PdfSigning
 			if (_pendingHeaders.Length == 0) {
 				ByteBuffer headerBuffer = new ByteBuffer();
 				headerBuffer.AppendBytes(await reader.ReadAllBytesAsync());
-				headerBuffer._wiG(SecurityProviderBase.CrLfBytes);
-				_pendingHeaders = headerBuffer._SxF();
+				headerBuffer.AppendAll(SecurityProviderBase.CrLfBytes);
+				_pendingHeaders = headerBuffer.ToByteArray();
 			}
 
 			ApplyPendingHeaders(_message);
@@ -1153,8 +1153,8 @@ namespace PdfSigning
 							// Try to fix a CRLF that did not make it before the boundary
 
 							ByteBuffer temp = new ByteBuffer(SecurityProviderBase.CrLfBytes);
-							temp._wiG(begs);
-							begs = temp._SxF();
+							temp.AppendAll(begs);
+							begs = temp.ToByteArray();
 						}
 					}
 
@@ -1166,9 +1166,9 @@ namespace PdfSigning
 					if (ByteBuffer.StartsWithBytes(begs, SecurityProviderBase.CrLfBytes)) {
 						ByteBuffer temp = new ByteBuffer();
 						temp.Append(begs, 2, begs.Length - 2);
-						temp._wiG(SecurityProviderBase.CrLfBytes);
+						temp.AppendAll(SecurityProviderBase.CrLfBytes);
 						step = step + 2;
-						_pendingHeaders = temp._SxF();
+						_pendingHeaders = temp.ToByteArray();
 					} else {
 						_pendingHeaders = SecurityProviderBase.EmptyBytes;
 					}

@@ -206,7 +206,7 @@ namespace PdfSigning {
                     i += 2;
                 }
 
-                x._x7F(b1);
+                x.AppendByte(b1);
             }
             return x.ToText();
         }

@@ -106,7 +106,7 @@ namespace PdfSigning
 					if (info.DigestedDataValue != null)
 					{
 						VersionedContentInfo encrypted = info.DigestedDataValue;
-						byte[] decrypted = DecryptData(encrypted.Content.Values._SxF(), encrypted.Content._oCF);
+						byte[] decrypted = DecryptData(encrypted.Content.Values.ToByteArray(), encrypted.Content._oCF);
 						ParseSafeContents(decrypted);
 					}
 				}

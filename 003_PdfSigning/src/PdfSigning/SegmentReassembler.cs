@@ -68,7 +68,7 @@ namespace PdfSigning {
 
 				ByteBuffer buf = new ByteBuffer();
 
-				buf._wiG(buffer);
+				buf.AppendAll(buffer);
 
 				long flOff = pos + count;
 
@@ -102,7 +102,7 @@ namespace PdfSigning {
 				}
 
 				expectedOffset = flOff;
-				readyData = buf._SxF();
+				readyData = buf.ToByteArray();
 				return 0;
 			}
 			// this segment contains data that starts sometime after our current write

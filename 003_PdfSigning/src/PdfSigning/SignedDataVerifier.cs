@@ -280,14 +280,14 @@ namespace PdfSigning
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
-                if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), false))
+                if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), false))
                 {
                   break;
                 }
                 this._state = 2;
                 break;
               }
-              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), true) && ByteBuffer._74h(this._buffer._SxF(), this._boundary) >= index)
+              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer._74h(this._buffer.ToByteArray(), this._boundary) >= index)
               {
                 chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
@@ -302,11 +302,11 @@ namespace PdfSigning
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
-                if (this._buffer._PBD() <= this._boundary.Length + 2)
+                if (this._buffer.Size() <= this._boundary.Length + 2)
                 {
                   break;
                 }
-                chunk = this._buffer.GetRange(0, this._buffer._PBD() - (this._boundary.Length + 2));
+                chunk = this._buffer.GetRange(0, this._buffer.Size() - (this._boundary.Length + 2));
                 int length = chunk.Length;
                 if (this._normalizeLineEndings)
                 {
@@ -453,14 +453,14 @@ namespace PdfSigning
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
               {
-                if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), false))
+                if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), false))
                 {
                   break;
                 }
                 this._state = 2;
                 break;
               }
-              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer._SxF(), true) && ByteBuffer._74h(this._buffer._SxF(), this._boundary) >= index)
+              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer._74h(this._buffer.ToByteArray(), this._boundary) >= index)
               {
                 chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
@@ -475,11 +475,11 @@ namespace PdfSigning
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
               {
-                if (this._buffer._PBD() <= this._boundary.Length + 2)
+                if (this._buffer.Size() <= this._boundary.Length + 2)
                 {
                   break;
                 }
-                chunk = this._buffer.GetRange(0, this._buffer._PBD() - (this._boundary.Length + 2));
+                chunk = this._buffer.GetRange(0, this._buffer.Size() - (this._boundary.Length + 2));
                 int length = chunk.Length;
                 if (this._normalizeLineEndings)
                 {
@@ -1762,7 +1762,7 @@ namespace PdfSigning
       buffer.AppendBytes(data);
       buffer.Replace(SecurityProviderBase.LineFeedBytes, SecurityProviderBase.CrLfBytes);
       buffer.Replace(new byte[] { 13, 13, 10 }, SecurityProviderBase.CrLfBytes);
-      return buffer._SxF();
+      return buffer.ToByteArray();
     }
 
     private static void Log(IFileWriter logger, int level, string category, string message)

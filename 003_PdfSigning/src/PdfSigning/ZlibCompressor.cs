@@ -108,7 +108,7 @@ namespace PdfSigning
 				count -= bytes;
 			}
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		public async Task<byte[]> CompressRangeAsync(byte[] data, int offset, int count)
@@ -143,7 +143,7 @@ namespace PdfSigning
 				count -= bytes;
 			}
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		/// <summary>
@@ -161,7 +161,7 @@ namespace PdfSigning
 				WriteHeader(output);
 			}
 
-			output._wiG(Flush());
+			output.AppendAll(Flush());
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
 			_compressor._LE();
@@ -174,7 +174,7 @@ namespace PdfSigning
 
 			WriteChecksum(output);
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		public virtual async Task<byte[]> FinishAsync()
@@ -187,7 +187,7 @@ namespace PdfSigning
 				WriteHeader(output);
 			}
 
-			output._wiG(await FlushAsync().ConfigureAwait(false));
+			output.AppendAll(await FlushAsync().ConfigureAwait(false));
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
 			_compressor._LE();
@@ -199,7 +199,7 @@ namespace PdfSigning
 
 			WriteChecksum(output);
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		public virtual byte[] Flush()
@@ -223,7 +223,7 @@ namespace PdfSigning
 			// Write the deflated output to the stream
 			output._VQA(_buffer, 0, size);
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		public virtual async Task<byte[]> FlushAsync()
@@ -246,7 +246,7 @@ namespace PdfSigning
 			// Write the deflated output to the stream
 			output._VQA(_buffer, 0, size);
 
-			return output._SxF();
+			return output.ToByteArray();
 		}
 
 		void WriteHeader(ByteBuffer output)
