@@ -91,14 +91,14 @@ namespace PdfSigning
 				// and 500.
 				int bytes = count < 1000 ? count : 1000;
 
-				_compressor._k8D(data, offset, bytes);
+				_compressor.SetInput(data, offset, bytes);
 
 				// Read the deflated output
-				while (!_compressor._sZ())
+				while (!_compressor.IsDrained())
 				{
 					// A read of zero while input is still pending means the deflater made no
 					// progress, so the loop stops instead of spinning.
-					if (ReadOutput(output) <= 0 && !_compressor._sZ())
+					if (ReadOutput(output) <= 0 && !_compressor.IsDrained())
 					{
 						throw new IOException("Failed to deflate input.");
 					}
@@ -128,12 +128,12 @@ namespace PdfSigning
 			{
 				int bytes = count < 1000 ? count : 1000;
 
-				_compressor._k8D(data, offset, bytes);
+				_compressor.SetInput(data, offset, bytes);
 
 				// Read the deflated output
-				while (!_compressor._sZ())
+				while (!_compressor.IsDrained())
 				{
-					if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor._sZ())
+					if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor.IsDrained())
 					{
 						throw new IOException("Failed to deflate input.");
 					}
@@ -164,10 +164,10 @@ namespace PdfSigning
 			output.AppendAll(Flush());
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
-			_compressor._LE();
+			_compressor.SetFixedBlock();
 
 			// Drains every remaining byte before the checksum, which must come last.
-			while (!_compressor._FZA())
+			while (!_compressor.IsDynamicAndEmpty())
 			{
 				ReadOutput(output);
 			}
@@ -190,9 +190,9 @@ namespace PdfSigning
 			output.AppendAll(await FlushAsync().ConfigureAwait(false));
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
-			_compressor._LE();
+			_compressor.SetFixedBlock();
 
-			while (!_compressor._FZA())
+			while (!_compressor.IsDynamicAndEmpty())
 			{
 				await ReadOutputAsync(output).ConfigureAwait(false);
 			}
@@ -207,18 +207,18 @@ namespace PdfSigning
 			ByteBuffer output = new ByteBuffer();
 
 			// Read the deflated output, if any
-			_compressor._Mye();
+			_compressor.SetReservedBlock();
 
-			while (!_compressor._Msf())
+			while (!_compressor.IsStoredAndEmpty())
 			{
-				if (ReadOutput(output) <= 0 && !_compressor._Msf())
+				if (ReadOutput(output) <= 0 && !_compressor.IsStoredAndEmpty())
 				{
 					throw new PdfException(199, "Unable to deflate all input.");
 				}
 			}
 
 			// Picks up any bytes still held after the drain loop.
-			int size = _compressor._j2g(_buffer, 0, _buffer.Length);
+			int size = _compressor.SyncFlush(_buffer, 0, _buffer.Length);
 
 			// Write the deflated output to the stream
 			output._VQA(_buffer, 0, size);
@@ -231,17 +231,17 @@ namespace PdfSigning
 			ByteBuffer output = new ByteBuffer();
 
 			// Read the deflated output, if any
-			_compressor._Mye();
+			_compressor.SetReservedBlock();
 
-			while (!_compressor._Msf())
+			while (!_compressor.IsStoredAndEmpty())
 			{
-				if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor._Msf())
+				if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor.IsStoredAndEmpty())
 				{
 					throw new PdfException(199, "Unable to deflate all input.");
 				}
 			}
 
-			int size = _compressor._j2g(_buffer, 0, _buffer.Length);
+			int size = _compressor.SyncFlush(_buffer, 0, _buffer.Length);
 
 			// Write the deflated output to the stream
 			output._VQA(_buffer, 0, size);
