@@ -429,7 +429,7 @@ internal partial class AnnotationWriter : DocumentBase
                         case MarkCryptStep:
                             // This step runs for all three /Filter shapes, and the Crypt name is
                             // then added at the end of the array.
-                            if (AwaitShared(filterDict._OZg(true).GetAwaiter(), 7))
+                            if (AwaitShared(filterDict.FlushAsync(true).GetAwaiter(), 7))
                             {
                                 return;
                             }

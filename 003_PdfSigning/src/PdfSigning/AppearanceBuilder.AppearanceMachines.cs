@@ -112,14 +112,14 @@ namespace PdfSigning
 						this.FontRef = PdfArray._rjb(owner.Target._G9g);
 						// Filter array holding FlateDecode, since the stream data written in step
 						// 11 is already compressed.
-						return this.FontRef._J3h("FlateDecode");
+						return this.FontRef.AddValueAsync("FlateDecode");
 					case 1:
-						return this.FontRef._OZg(true);
+						return this.FontRef.FlushAsync(true);
 					case 2:
 						this.FormRef = PdfArray._rjb(owner.Target._G9g);
-						return this.FormRef._J3h("PDF");
+						return this.FormRef.AddValueAsync("PDF");
 					case 3:
-						return this.FormRef._OZg(true);
+						return this.FormRef.FlushAsync(true);
 					case 4:
 						this.AppearanceDict = ConfigNode._FDe(owner.Target._G9g);
 						// Resources hold only a ProcSet of PDF: the content draws paths and uses
@@ -260,14 +260,14 @@ namespace PdfSigning
 						}
 						this.resourcesDict = ConfigNode._FDe(owner.Target._G9g);
 						this.filterStream = PdfArray._rjb(owner.Target._G9g);
-						return this.filterStream._J3h("FlateDecode");
+						return this.filterStream.AddValueAsync("FlateDecode");
 					case 1:
-						return this.filterStream._OZg(true);
+						return this.filterStream.FlushAsync(true);
 					case 2:
 						this.pdfStream = PdfArray._rjb(owner.Target._G9g);
-						return this.pdfStream._J3h("PDF");
+						return this.pdfStream.AddValueAsync("PDF");
 					case 3:
-						return this.pdfStream._OZg(true);
+						return this.pdfStream.FlushAsync(true);
 					case 4:
 						this.procSetDict = ConfigNode._FDe(owner.Target._G9g);
 						return this.procSetDict.AddEntryAsync("ProcSet", this.pdfStream);
@@ -525,7 +525,7 @@ namespace PdfSigning
 								taskAwaiter.GetResult();
 								// After the removal the array is marked changed so the shortened
 								// list gets written out.
-								taskAwaiter = this.annots._OZg(true).GetAwaiter();
+								taskAwaiter = this.annots.FlushAsync(true).GetAwaiter();
 								if (!taskAwaiter.IsCompleted)
 								{
 									this.State = 7;

@@ -88,7 +88,7 @@ namespace PdfSigning {
                                 // widgets still become fields.
                                 if (!found && fields != null) { // We need to deal with a widget.
                                     await fields.AddAsync(annot);
-                                    await fields._OZg(true);
+                                    await fields.FlushAsync(true);
                                     count = await InsertItemAsync((Tile)annot, null, count);
                                 }
                             }

@@ -101,7 +101,7 @@ namespace PdfSigning
                     }
 
                     await kidsArray.AddAsync(kidRef);
-                    await kidsArray._OZg(true);
+                    await kidsArray.FlushAsync(true);
                     
                     int iPage = xaRadioGroup.GetPageIndex();
 
@@ -126,7 +126,7 @@ namespace PdfSigning
                         }
 
                         await xaAnnots.AddAsync(kidRef);
-                        await xaAnnots._OZg(true);
+                        await xaAnnots.FlushAsync(true);
                     }
                 }
             }

@@ -163,7 +163,7 @@ namespace PdfSigning
                     await targetArray.AddAsync(applied);
                 }
             }
-            await targetArray._OZg(true);
+            await targetArray.FlushAsync(true);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace PdfSigning
 
             // The field is appended whether or not it resolved to a dictionary or was renamed.
             await fieldList.AddAsync(document);
-            await fieldList._OZg(true);
+            await fieldList.FlushAsync(true);
             await formDict.SetEnabledAsync(true);
         }
 

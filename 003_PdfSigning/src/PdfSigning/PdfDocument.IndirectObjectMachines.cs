@@ -20,7 +20,7 @@ namespace PdfSigning
       /// <summary>
       /// Resumable body of the indirect-object parse: sets the stream data, parses the objects,
       /// advances the scanner, copies any trailing delimited run as encoded data, then finishes via
-      /// _OZg(true). The step value doubles as the resume point stored in state.
+      /// FlushAsync(true). The step value doubles as the resume point stored in state.
       /// </summary>
       [StructLayout(LayoutKind.Auto)]
       private struct ParseIndirectBodyState : IAsyncStateMachine
@@ -121,7 +121,7 @@ namespace PdfSigning
                   // Every path reaches step 3 exactly once; completing it breaks the loop and sets
                   // the result.
                   step = 3;
-                  taskAwaiter = writer._OZg(true).GetAwaiter();
+                  taskAwaiter = writer.FlushAsync(true).GetAwaiter();
                }
             }
             catch (Exception exception)

@@ -36,23 +36,23 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 // Identity matrix [1 0 0 1 0 0]: the /N form draws in the field's own space
                 // without scaling or moving.
                 PdfArray imageStream = PdfArray._rjb(FormWriter.Document);
-                await imageStream._R1F(1);
-                await imageStream._R1F(0);
-                await imageStream._R1F(0);
-                await imageStream._R1F(1);
-                await imageStream._R1F(0);
-                await imageStream._R1F(0);
-                await imageStream._OZg(true);
+                await imageStream.AddDoubleAsync(1);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(1);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.FlushAsync(true);
                 await fontDict.AddEntryAsync("Matrix", imageStream);
                 await fontDict.SetTextAsync("Type", "XObject", false);
                 // BBox [0 0 width height] covers the whole field rectangle, with the origin at the
                 // lower-left corner.
                 PdfArray contentStream = PdfArray._rjb(FormWriter.Document);
-                await contentStream._R1F(0);
-                await contentStream._R1F(0);
-                await contentStream._R1F(boundsWidth);
-                await contentStream._R1F(boundsHeight);
-                await contentStream._OZg(true);
+                await contentStream.AddDoubleAsync(0);
+                await contentStream.AddDoubleAsync(0);
+                await contentStream.AddDoubleAsync(boundsWidth);
+                await contentStream.AddDoubleAsync(boundsHeight);
+                await contentStream.FlushAsync(true);
                 await fontDict.AddEntryAsync("BBox", contentStream);
                 await fontDict.SetIntAsync("FormType", 1, false);
                 ConfigNode annotDict = ConfigNode._FDe(FormWriter.Document);
@@ -63,8 +63,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await colorDict.SetEnabledAsync(true);
                 await annotDict.AddEntryAsync("XObject", colorDict);
                 PdfArray patternStream = PdfArray._rjb(FormWriter.Document);
-                await patternStream._J3h("PDF");
-                await patternStream._OZg(true);
+                await patternStream.AddValueAsync("PDF");
+                await patternStream.FlushAsync(true);
                 await annotDict.AddEntryAsync("ProcSet", patternStream);
                 await annotDict.SetEnabledAsync(true);
                 await fontDict.AddEntryAsync("Resources", annotDict);
@@ -76,21 +76,21 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 ConfigNode shadingDict = extContext.GetDictionary();
                 await shadingDict.SetTextAsync("Subtype", "Form", false);
                 imageStream = PdfArray._rjb(FormWriter.Document);
-                await imageStream._R1F(1);
-                await imageStream._R1F(0);
-                await imageStream._R1F(0);
-                await imageStream._R1F(1);
-                await imageStream._R1F(0);
-                await imageStream._R1F(0);
-                await imageStream._OZg(true);
+                await imageStream.AddDoubleAsync(1);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(1);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.AddDoubleAsync(0);
+                await imageStream.FlushAsync(true);
                 await shadingDict.AddEntryAsync("Matrix", imageStream);
                 await shadingDict.SetTextAsync("Type", "XObject", false);
                 contentStream = PdfArray._rjb(FormWriter.Document);
-                await contentStream._R1F(0);
-                await contentStream._R1F(0);
-                await contentStream._R1F(boundsWidth);
-                await contentStream._R1F(boundsHeight);
-                await contentStream._OZg(true);
+                await contentStream.AddDoubleAsync(0);
+                await contentStream.AddDoubleAsync(0);
+                await contentStream.AddDoubleAsync(boundsWidth);
+                await contentStream.AddDoubleAsync(boundsHeight);
+                await contentStream.FlushAsync(true);
                 await shadingDict.AddEntryAsync("BBox", contentStream);
                 // Unlike the /N form, this FormType entry passes true as its last argument.
                 await shadingDict.SetIntAsync("FormType", 1, true);
@@ -123,8 +123,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await colorDict.SetEnabledAsync(true);
                 await annotDict.AddEntryAsync("XObject", colorDict);
                 patternStream = PdfArray._rjb(FormWriter.Document);
-                await patternStream._J3h("PDF");
-                await patternStream._OZg(true);
+                await patternStream.AddValueAsync("PDF");
+                await patternStream.FlushAsync(true);
                 await annotDict.AddEntryAsync("ProcSet", patternStream);
                 await annotDict.SetEnabledAsync(true);
                 await shadingDict.AddEntryAsync("Resources", annotDict);
@@ -156,70 +156,70 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 // space is then width by height wide again. Any value other than 90, 180 or 270
                 // uses the identity matrix.
                 if (rotation == 90) {
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(-1);
-                    await imageStream._R1F(1);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(boundsHeight);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(-1);
+                    await imageStream.AddDoubleAsync(1);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(boundsHeight);
                 }
                 else if (rotation == 180) {
-                    await imageStream._R1F(-1);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(-1);
-                    await imageStream._R1F(boundsWidth);
-                    await imageStream._R1F(boundsHeight);
+                    await imageStream.AddDoubleAsync(-1);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(-1);
+                    await imageStream.AddDoubleAsync(boundsWidth);
+                    await imageStream.AddDoubleAsync(boundsHeight);
                 }
                 else if (rotation == 270) {
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(1);
-                    await imageStream._R1F(-1);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(boundsWidth);
-                    await imageStream._R1F(0);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(1);
+                    await imageStream.AddDoubleAsync(-1);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(boundsWidth);
+                    await imageStream.AddDoubleAsync(0);
                 }
                 else {
-                    await imageStream._R1F(1);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(1);
-                    await imageStream._R1F(0);
-                    await imageStream._R1F(0);
+                    await imageStream.AddDoubleAsync(1);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(1);
+                    await imageStream.AddDoubleAsync(0);
+                    await imageStream.AddDoubleAsync(0);
                 }
-                await imageStream._OZg(true);
+                await imageStream.FlushAsync(true);
                 await extGStateDict.AddEntryAsync("Matrix", imageStream);
                 await extGStateDict.SetTextAsync("Type", "XObject", false);
                 contentStream = PdfArray._rjb(FormWriter.Document);
                 // With this flag the BBox is moved in by 1 unit on each side. Example: a 200 x 50
                 // field gives [1 1 199 49].
                 if (Writer.Tracker._sjh) {
-                    await contentStream._R1F(1);
-                    await contentStream._R1F(1);
+                    await contentStream.AddDoubleAsync(1);
+                    await contentStream.AddDoubleAsync(1);
                     // For 90 and 270 degrees the form draws in unrotated space, so width and
                     // height are swapped in the BBox.
                     if (rotation % 180 == 90) {
-                        await contentStream._R1F(boundsHeight - 1);
-                        await contentStream._R1F(boundsWidth - 1);
+                        await contentStream.AddDoubleAsync(boundsHeight - 1);
+                        await contentStream.AddDoubleAsync(boundsWidth - 1);
                     }
                     else {
-                        await contentStream._R1F(boundsWidth - 1);
-                        await contentStream._R1F(boundsHeight - 1);
+                        await contentStream.AddDoubleAsync(boundsWidth - 1);
+                        await contentStream.AddDoubleAsync(boundsHeight - 1);
                     }
                 }
                 else {
-                    await contentStream._R1F(0);
-                    await contentStream._R1F(0);
+                    await contentStream.AddDoubleAsync(0);
+                    await contentStream.AddDoubleAsync(0);
                     if (rotation % 180 == 90) {
-                        await contentStream._R1F(boundsHeight);
-                        await contentStream._R1F(boundsWidth);
+                        await contentStream.AddDoubleAsync(boundsHeight);
+                        await contentStream.AddDoubleAsync(boundsWidth);
                     }
                     else {
-                        await contentStream._R1F(boundsWidth);
-                        await contentStream._R1F(boundsHeight);
+                        await contentStream.AddDoubleAsync(boundsWidth);
+                        await contentStream.AddDoubleAsync(boundsHeight);
                     }
                 }
-                await contentStream._OZg(true);
+                await contentStream.FlushAsync(true);
                 await extGStateDict.AddEntryAsync("BBox", contentStream);
                 await extGStateDict.SetIntAsync("FormType", 1, true);
                 annotDict = ConfigNode._FDe(FormWriter.Document);
@@ -499,9 +499,9 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     await annotDict.AddEntryAsync("Font", nextDict);
                 }
                 patternStream = PdfArray._rjb(FormWriter.Document);
-                await patternStream._J3h("PDF");
-                await patternStream._J3h("Text");
-                await patternStream._OZg(true);
+                await patternStream.AddValueAsync("PDF");
+                await patternStream.AddValueAsync("Text");
+                await patternStream.FlushAsync(true);
                 await annotDict.AddEntryAsync("ProcSet", patternStream);
                 // SBBgImg is the resource name for the custom background image. Other images are
                 // listed only when they have a resource name.

@@ -146,7 +146,7 @@ namespace PdfSigning
           }
           else
           {
-            await array._OZg(true);
+            await array.FlushAsync(true);
           }
         }
       }

@@ -103,7 +103,7 @@ namespace PdfSigning {
                         value = requestContext.Elements._kEE(itemIndex << 1);
                         await requestContext.Elements.RemoveAsync(value);
                         await requestContext.Elements.RemoveAsync(currentResult);
-                        await requestContext.Elements._OZg(true);
+                        await requestContext.Elements.FlushAsync(true);
                         // Walks up to the nearest enclosing type-8 object so that the container
                         // holding the edited Names array gets written out again.
                         for (value = requestContext.Elements.parent;
@@ -327,7 +327,7 @@ namespace PdfSigning {
                         snapshot = (PdfArray)value;
                     } else {
                         snapshot = PdfArray._rjb(Document);
-                        await snapshot._OZg(true);
+                        await snapshot.FlushAsync(true);
                         await previousItem.AddEntryAsync("AF", snapshot);
                     }
                     // A reference to this file spec is appended without a duplicate check, so each
@@ -432,7 +432,7 @@ namespace PdfSigning {
                     currentSnapshot = await rootItem.GetQuadAsync("Names", false);
                     if (currentSnapshot == null) {
                         currentSnapshot = PdfArray._rjb(Document);
-                        await currentSnapshot._OZg(true);
+                        await currentSnapshot.FlushAsync(true);
                         await rootItem.SetValueAsync("Names", currentSnapshot);
                     }
 

@@ -1459,7 +1459,7 @@ namespace PdfSigning
                     if (vriCerts == null)
                     {
                         vriCerts = PdfArray._rjb(this.Reader);
-                        await vriCerts._OZg(true);
+                        await vriCerts.FlushAsync(true);
                         await entry.AddEntryAsync("Cert", vriCerts);
                         vriCertsCreated = true;
                         if (PdfObject.IsType(entry.GetParent(), 8))
@@ -1479,7 +1479,7 @@ namespace PdfSigning
                     if (vriCrls == null)
                     {
                         vriCrls = PdfArray._rjb(this.Reader);
-                        await vriCrls._OZg(true);
+                        await vriCrls.FlushAsync(true);
                         await entry.AddEntryAsync("CRL", vriCrls);
                         vriCrlsCreated = true;
                         if (PdfObject.IsType(entry.GetParent(), 8))
@@ -1499,7 +1499,7 @@ namespace PdfSigning
                     if (vriOcsps == null)
                     {
                         vriOcsps = PdfArray._rjb(this.Reader);
-                        await vriOcsps._OZg(true);
+                        await vriOcsps.FlushAsync(true);
                         await entry.AddEntryAsync("OCSP", vriOcsps);
                         vriOcspsCreated = true;
                         if (PdfObject.IsType(entry.GetParent(), 8))
@@ -1524,7 +1524,7 @@ namespace PdfSigning
                 if (certs == null)
                 {
                     certs = PdfArray._rjb(this.Reader);
-                    await certs._OZg(true);
+                    await certs.FlushAsync(true);
                     await dss.AddEntryAsync("Certs", certs);
                     dssChanged = true;
                     listCreated = true;
@@ -1566,7 +1566,7 @@ namespace PdfSigning
                 if (ocsps == null)
                 {
                     ocsps = PdfArray._rjb(this.Reader);
-                    await ocsps._OZg(true);
+                    await ocsps.FlushAsync(true);
                     await dss.AddEntryAsync("OCSPs", ocsps);
                     dssChanged = true;
                     listCreated = true;
@@ -1612,7 +1612,7 @@ namespace PdfSigning
                 if (crls == null)
                 {
                     crls = PdfArray._rjb(this.Reader);
-                    await crls._OZg(true);
+                    await crls.FlushAsync(true);
                     await dss.AddEntryAsync("CRLs", crls);
                     dssChanged = true;
                     itemsAdded = true;
