@@ -71,7 +71,7 @@ namespace PdfSigning
             byte[] chainingMode;
             if (mode == System.Security.Cryptography.CipherMode.CBC)
             {
-                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2._V1B);
+                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeCbc);
             }
             else if (mode == System.Security.Cryptography.CipherMode.ECB)
             {
@@ -79,7 +79,7 @@ namespace PdfSigning
             }
             else if (mode == System.Security.Cryptography.CipherMode.CFB)
             {
-                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2._TMf);
+                chainingMode = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeCfb);
             }
             else if (mode == CtrMode)
             {
@@ -104,7 +104,7 @@ namespace PdfSigning
 
                 byte[] blockLengthBytes = BitConverter.GetBytes(_blockSize);
 
-                status = BCryptNative2._hHF(_algorithmHandle, BCryptNative2.MessageBlockLengthProperty, blockLengthBytes, 0);
+                status = BCryptNative2.SetProperty(_algorithmHandle, BCryptNative2.MessageBlockLengthProperty, blockLengthBytes, 0);
                 // A not-supported status is tolerated except at 128 bits. In that case the call
                 // continues without raising an error.
                 if (status == StatusNotSupported)

@@ -16,7 +16,7 @@ namespace PdfSigning
 		/// </summary>
 		~NativeTripleDesEngine() {
 			//free resources
-			_hwg(false);
+			ReleaseResources(false);
 		}
 		#endregion
 
@@ -71,11 +71,11 @@ namespace PdfSigning
 			//set the chaining mode of the provider
 			byte[] modeBytes;
 			if (mode == CipherMode.CBC) {
-				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._V1B);
+				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeCbc);
 			} else if (mode == CipherMode.ECB) {
 				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
 			} else if (mode == CipherMode.CFB) {
-				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2._TMf);
+				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeCfb);
 			} else if (mode == (CipherMode)6) {
 				modeBytes = Encoding.Unicode.GetBytes(BCryptNative2.ChainModeEcb);
             } else {
@@ -86,7 +86,7 @@ namespace PdfSigning
 			if (mode == CipherMode.CFB) {
 				feedbackSize = feedbackBits / 8;
 				byte[] feedbackBytes = BitConverter.GetBytes(feedbackSize);
-				retVal = BCryptNative2._hHF(providerHandle, BCryptNative2.MessageBlockLengthProperty, feedbackBytes, 0);
+				retVal = BCryptNative2.SetProperty(providerHandle, BCryptNative2.MessageBlockLengthProperty, feedbackBytes, 0);
 				if (retVal == StatusNotSupported) {
 					if (feedbackSize == DefaultFeedbackSize)
 						throw new PdfException(1001, "CFB 128 cipher mode is not supported.");
@@ -99,7 +99,7 @@ namespace PdfSigning
 			else
 				feedbackSize = DefaultFeedbackSize;
 
-			_q2D();
+			ReleaseKey();
 
 			//allocate unmanaged memory for key blob
 			//Setup the key
@@ -290,7 +290,7 @@ namespace PdfSigning
 		/// Dispose the object.
 		/// </summary>
 		public void ReleaseNativeHandles() {
-			_hwg(true);
+			ReleaseResources(true);
 			GC.SuppressFinalize(this);
 		}
 		#endregion
