@@ -92,7 +92,7 @@ namespace PdfSigning
 			{
 				return SecurityProviderBase.EmptyBytes;
 			}
-			return response.Content._4EH;
+			return response.Content.TrailingBytes;
 		}
 		public virtual void Reset()
 		{
@@ -112,10 +112,10 @@ namespace PdfSigning
 		private byte[] BuildRequest()
 		{
 			TaggedRecord request = new TaggedRecord();
-			request.Options._DTC.AlgorithmOid = AlgorithmNameNormalizer._nhf(hashAlgorithm);
+			request.Options.Algorithm.AlgorithmOid = AlgorithmNameNormalizer.HashOidFromName(hashAlgorithm);
 			if (precomputedHash != null && precomputedHash.Length != 0)
 			{
-				request.Options._q6c = precomputedHash;
+				request.Options.Parameters = precomputedHash;
 			}
 			else
 			{
@@ -123,7 +123,7 @@ namespace PdfSigning
 				{
 					throw new PdfException(202, "Input data can not be empty.");
 				}
-				request.Options._q6c = CryptoEngine.ComputeHash(hashAlgorithm, data);
+				request.Options.Parameters = CryptoEngine.ComputeHash(hashAlgorithm, data);
 			}
 			if (StringUtil.IsNullOrEmptyText(policyOid) == false)
 			{
@@ -148,20 +148,20 @@ namespace PdfSigning
 			response = new EncapsulatedInfo();
 			Asn1Reader reader = new Asn1Reader(responseBytes);
 			response.ReadEncapsulated(reader);
-			int status = response.Header._Beh;
+			int status = response.Header.Tag;
 			if (status == 2 || response.Content == null)
 			{
 				string message = "Time-Stamp token is not available. Status code: " + status.ToString() + ".";
-				if (response.Header._HCc != null)
+				if (response.Header.Strings != null)
 				{
 					message += " Status message: ";
-					for (int count = response.Header._HCc.Count, i = 0; i < count; i++)
+					for (int count = response.Header.Strings.Count, i = 0; i < count; i++)
 					{
 						if (i > 0)
 						{
 							message += ", ";
 						}
-						message += response.Header._HCc[i];
+						message += response.Header.Strings[i];
 					}
 				}
 				throw new PdfException(message);
