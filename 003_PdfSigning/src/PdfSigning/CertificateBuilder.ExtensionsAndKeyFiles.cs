@@ -19,7 +19,7 @@ internal partial class CertificateBuilder  {
 				AsymmetricKeyFactory factory = GetHashAlgorithmInstance("RSA");
 				BigNumber modulus = new BigNumber(1, ((RsaPublicKeyInfo)keyData).modulus.Content);
 				BigNumber exponent = new BigNumber(1, ((RsaPublicKeyInfo)keyData).exponent.Content);
-				result = factory._0BH(new RsaKeyParameters(modulus, exponent));
+				result = factory.CreatePublicKey(new RsaKeyParameters(modulus, exponent));
 			} catch (System.Exception) {
 				string message = "Could not validate key data.";
 				throw new PdfException(280, message);
@@ -35,7 +35,7 @@ internal partial class CertificateBuilder  {
 				BigNumber primeQ = new BigNumber(1, parameters.DomainSubPrime.Content);
 				BigNumber generator = new BigNumber(1, parameters.DomainGenerator.Content);
 				KeyParameters dsaKey = new DsaPublicKeySpec(publicValue, primeP, primeQ, generator);
-				result = GetHashAlgorithmInstance("DSA")._0BH(dsaKey);
+				result = GetHashAlgorithmInstance("DSA").CreatePublicKey(dsaKey);
 			} catch (System.Exception) {
 				string message = "Could not validate key data.";
 				throw new PdfException(280, message);
@@ -51,7 +51,7 @@ internal partial class CertificateBuilder  {
 					oid = ((Asn1ObjectIdentifier)element).ObjectId;
 				}
 				if (!element.IsEncoded) {
-					element = keyInfo.algorithmIdentifier._44D;
+					element = keyInfo.algorithmIdentifier.algorithmId;
 					oid = ((Asn1ObjectIdentifier)element).ObjectId;
 				}
 				int curveId = EccCurveParams.GetCurveId(oid);
@@ -86,7 +86,7 @@ internal partial class CertificateBuilder  {
 	/// </summary>
 	public static string PublicKeyToPem(SubjectPublicKeyInfo keyInfo)
 	{
-		return StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+		return StringUtil.ToLatin1Text(StringUtil.ToPem(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
 	}
 
 	/// <summary>
@@ -389,7 +389,7 @@ internal partial class CertificateBuilder  {
 			object publicKey = GetPublicKeyParameters(request.RequestInfo.SubjectKeyInfo);
 			// The hash is chosen from the signature algorithm OID. An OID missing from
 			// HashAlgorithmFromOid also ends up as a verify failure.
-			string hashAlgorithm = HashAlgorithmFromOid(request.SignatureAlgorithm._44D.ObjectId);
+			string hashAlgorithm = HashAlgorithmFromOid(request.SignatureAlgorithm.algorithmId.ObjectId);
 			byte[] hash = CryptoEngine.ComputeHash(hashAlgorithm, signedData);
 			if (publicKey is System.Security.Cryptography.RSAParameters) {
 				verifier.ImportRsaParameters((System.Security.Cryptography.RSAParameters)publicKey);
@@ -408,12 +408,12 @@ internal partial class CertificateBuilder  {
 		}
 		result = new Certificate2(StringUtil.ToBytes(PublicKeyToPem(request.RequestInfo.SubjectKeyInfo)));
 		result.GetCertificate().SetIsEnabled(true);
-		result.GetCertificate()._92G(request.RequestInfo.RequestVersion.Value + "");
-		result.GetCertificate()._Ulg(GetSignatureAlgorithmName(request.SignatureAlgorithm._44D.ObjectId));
-		result.GetCertificate()._Wrg(EncodeBuffer(request.RequestInfo.RequestSubject.NameEntries));
-		result.GetCertificate()._92d(EncodeBufferWrapped(request.RequestInfo.RequestSubject.NameEntries, true));
+		result.GetCertificate().SetVersion(request.RequestInfo.RequestVersion.Value + "");
+		result.GetCertificate().SetSignatureAlgorithm(GetSignatureAlgorithmName(request.SignatureAlgorithm.algorithmId.ObjectId));
+		result.GetCertificate().SetSubject(EncodeBuffer(request.RequestInfo.RequestSubject.NameEntries));
+		result.GetCertificate().SetSubjectAsn(EncodeBufferWrapped(request.RequestInfo.RequestSubject.NameEntries, true));
 		extensions = BuildExtensionList(GetCertificateAttributes(request.RequestInfo.RequestAttributes));
-		result.GetCertificate()._OsB(extensions);
+		result.GetCertificate().SetExtensions(extensions);
 		// The template is built first and the placeholders are replaced afterwards. Any literal
 		// "{n}" inside the appended dump text would be replaced as well.
 		if (details != null && details.Length != 0) {
@@ -427,9 +427,9 @@ internal partial class CertificateBuilder  {
 			details[0] = details[0].Replace("{0}", result.GetFriendlyName());
 			details[0] = details[0].Replace("{1}", StringUtil.ToHex(request.RequestInfo.RequestVersion.Value));
 			details[0] = details[0].Replace("{2}", result.GetSubjectIdentifier());
-			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request.RequestInfo.SubjectKeyInfo.algorithmIdentifier._44D.ObjectId + ")");
+			details[0] = details[0].Replace("{3}", result.GetKeyAlgorithmName() + " (" + request.RequestInfo.SubjectKeyInfo.algorithmIdentifier.algorithmId.ObjectId + ")");
 			details[0] = details[0].Replace("{4}", result.GetVersion().ToString());
-			details[0] = details[0].Replace("{5}", result.GetPublicKeyHash() + " (" + request.SignatureAlgorithm._44D.ObjectId + ")");
+			details[0] = details[0].Replace("{5}", result.GetPublicKeyHash() + " (" + request.SignatureAlgorithm.algorithmId.ObjectId + ")");
 		}
 		return result;
 	}
@@ -647,9 +647,9 @@ internal partial class CertificateBuilder  {
 		// relabelled "ENCRYPTED PRIVATE KEY".
 		byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
 		if (StringUtil.IsNullOrEmptyText(password)) {
-			return StringUtil.BytesAsText(StringUtil._Ufd(keyData, "PRIVATE KEY"));
+			return StringUtil.BytesAsText(StringUtil.ToPem(keyData, "PRIVATE KEY"));
 		}
-		return StringUtil.BytesAsText(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
+		return StringUtil.BytesAsText(StringUtil.ToPem(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
 	}
 
 	public static SubjectPublicKeyInfo ExtractPublicKey(KeyStoreEntry entry)
@@ -670,7 +670,7 @@ internal partial class CertificateBuilder  {
 
 	public static void StorePublicKey(KeyStoreEntry entry, SubjectPublicKeyInfo keyInfo)
 	{
-		string pem = StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
+		string pem = StringUtil.ToLatin1Text(StringUtil.ToPem(keyInfo.GetEncodedBytes(), "PUBLIC KEY"));
 		LoadPemKey(entry, pem);
 	}
 

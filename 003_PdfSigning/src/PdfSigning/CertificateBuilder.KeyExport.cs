@@ -208,7 +208,7 @@ internal partial class CertificateBuilder {
         }
 
         byte[] keyData = StringUtil.DecodePem(StringUtil.ToBytes(pem), "PRIVATE KEY");
-        return StringUtil.BytesAsText(StringUtil._Ufd(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
+        return StringUtil.BytesAsText(StringUtil.ToPem(EncryptPkcs8Key(password, keyData), "ENCRYPTED PRIVATE KEY"));
     }
 
     /// <summary>
@@ -453,7 +453,7 @@ internal partial class CertificateBuilder {
     }
 
     public static string ExportOpenSshPrivateKey(KeyStoreEntry entry, string password, string comment) {
-        return StringUtil.BytesAsText(StringUtil._Ufd(BuildOpenSshPrivateKeyBlob(entry, password, comment, "aes256-cbc", BrainpoolP384CurveId), "OPENSSH PRIVATE KEY"));
+        return StringUtil.BytesAsText(StringUtil.ToPem(BuildOpenSshPrivateKeyBlob(entry, password, comment, "aes256-cbc", BrainpoolP384CurveId), "OPENSSH PRIVATE KEY"));
     }
 
     /// <summary>

@@ -176,7 +176,7 @@ namespace PdfSigning
 			{
 				if (entries[i] != null)
 				{
-					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption._t6D._KPE.NameEntries);
+					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption._t6D.Subject.NameEntries);
 					if (subject == null || (subject.Length == 0) || subject.Equals("*"))
 					{
 						return i;
@@ -685,7 +685,7 @@ namespace PdfSigning
 							}
 							StoreEntry entry = new StoreEntry();
 							entry.Certificate = parsed;
-							entry.Data = StringUtil._Ufd(body, "CERTIFICATE");
+							entry.Data = StringUtil.ToPem(body, "CERTIFICATE");
 							store.AddEntry(entry);
 							certificate = parsed;
 						}
@@ -766,7 +766,7 @@ namespace PdfSigning
 										// unknown-tag log path only for other tags.
 										if (tag.Equals("PUBLIC KEY"))
 										{
-											LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "PUBLIC KEY")));
+											LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil.ToPem(body, "PUBLIC KEY")));
 											if (format != null)
 											{
 												format[0] = (fromMemory ? 7 : 6);
@@ -870,7 +870,7 @@ namespace PdfSigning
 											}
 											if (tag.Equals("RSA PUBLIC KEY"))
 											{
-												LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "RSA PUBLIC KEY")));
+												LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil.ToPem(body, "RSA PUBLIC KEY")));
 												if (format != null)
 												{
 													format[0] = (fromMemory ? 7 : 6);
@@ -885,7 +885,7 @@ namespace PdfSigning
 											{
 												if (tag.Equals("DSA PUBLIC KEY"))
 												{
-													LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "DSA PUBLIC KEY")));
+													LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil.ToPem(body, "DSA PUBLIC KEY")));
 													if (format != null)
 													{
 														format[0] = (fromMemory ? 7 : 6);
@@ -900,7 +900,7 @@ namespace PdfSigning
 												{
 													if (tag.Equals("EC PUBLIC KEY"))
 													{
-														LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil._Ufd(body, "EC PUBLIC KEY")));
+														LoadPemPublicKey(key, StringUtil.BytesAsText(StringUtil.ToPem(body, "EC PUBLIC KEY")));
 														if (format != null)
 														{
 															format[0] = (fromMemory ? 7 : 6);
@@ -993,7 +993,7 @@ namespace PdfSigning
 						}
 						StoreEntry entry = new StoreEntry();
 						entry.Certificate = parsedCertificate;
-						entry.Data = StringUtil._Ufd(data, "CERTIFICATE");
+						entry.Data = StringUtil.ToPem(data, "CERTIFICATE");
 						store.AddEntry(entry);
 						if (log != null)
 						{
@@ -1124,7 +1124,7 @@ namespace PdfSigning
 						{
 							StoreEntry entry = new StoreEntry();
 							entry.Certificate = (CertificateParser)certificates[i];
-							entry.Data = StringUtil._Ufd(entry.Certificate.GetEncoded(), "CERTIFICATE");
+							entry.Data = StringUtil.ToPem(entry.Certificate.GetEncoded(), "CERTIFICATE");
 							store.AddEntry(entry);
 						}
 						for (int i = 0; i < keys.Count; i++)

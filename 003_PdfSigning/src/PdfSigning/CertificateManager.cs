@@ -1533,7 +1533,7 @@ namespace PdfSigning
 				}
 				if (StringUtil._H5A(format, "P7B"))
 				{
-					_exportedData = StringUtil._Ufd(_exportedData, "PKCS7");
+					_exportedData = StringUtil.ToPem(_exportedData, "PKCS7");
 				}
 				else if (StringUtil._H5A(format, "PFX") || StringUtil._H5A(format, "PKCS12"))
 				{
@@ -1664,7 +1664,7 @@ namespace PdfSigning
 						key = CertificateBuilder.CreateKeyByAlgorithm(_csp.Contains("DSS") ? "DSA" : algorithm, _keyLength);
 					}
 				}
-				return StringUtil.BytesAsText(StringUtil._Ufd(CertificateBuilder.CreateCertificateRequest(key,
+				return StringUtil.BytesAsText(StringUtil.ToPem(CertificateBuilder.CreateCertificateRequest(key,
  a, _signatureAlgorithm, attributes).
  GetEncodedBytes(),
  "CERTIFICATE REQUEST"));

@@ -123,7 +123,7 @@ partial class ClientHandshake : IStreamBuffer {
         // list yields an empty chain string.
         string pemChain = "";
         for (int i = 0; i < certificates.Count; i++) {
-            pemChain += StringUtil.BytesAsText(StringUtil._Ufd((byte[])certificates[i], "CERTIFICATE")) + "\r\n";
+            pemChain += StringUtil.BytesAsText(StringUtil.ToPem((byte[])certificates[i], "CERTIFICATE")) + "\r\n";
         }
 
         int checkFlags = extensionFlags.GetFlags();

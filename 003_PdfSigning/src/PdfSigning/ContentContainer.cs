@@ -28,7 +28,7 @@ internal class ContentContainer: ContentContainer2
 			else if (element is TextBlock)
 			{
 				// Blocks on the asynchronous text fetch so this method stays synchronous.
-				builder.Append(AsyncResultHelper._s9C(((TextBlock)element).GetTextAsync()));
+				builder.Append(AsyncResultHelper.WaitResult(((TextBlock)element).GetTextAsync()));
 			}
 			else if (element is ContentContainer)
 			{
@@ -104,7 +104,7 @@ internal class ContentContainer: ContentContainer2
 			if (element is TextBlock)
 			{
 				TextBlock block = (TextBlock)element;
-				string blockText = AsyncResultHelper._s9C(block.GetTextAsync());
+				string blockText = AsyncResultHelper.WaitResult(block.GetTextAsync());
 				// Skips blocks that end before the current match. For example, with offset 10, a
 				// block of 5 characters and a match at 20, 15 is not past 20, so the block is
 				// skipped.

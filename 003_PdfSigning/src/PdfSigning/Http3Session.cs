@@ -229,9 +229,9 @@ internal class Http3Session : ConnectionHost {
 
 
 	public void ApplyConnectionSettings() {
-		AsyncResultHelper._s9C(ProcessConfigNameAsync("KeepAlive=true"));
+		AsyncResultHelper.WaitResult(ProcessConfigNameAsync("KeepAlive=true"));
 		SetApplicationProtocol("h3");
-		AsyncResultHelper._s9C(ProcessConfigNameAsync("MaxCloseDelay=0"));
+		AsyncResultHelper.WaitResult(ProcessConfigNameAsync("MaxCloseDelay=0"));
 
 		ResetState();
 	}

@@ -1224,7 +1224,7 @@ namespace PdfSigning
 			// A top-level boundary is generated on first write, from the prefix and a random
 			// number; a boundary that is already set is kept.
 			if (ReferenceEquals(part, _message) && GetBoundary().Length == 0) {
-				SetBoundary(_boundaryPrefix + StringUtil.BytesAsText(StringUtil._1Xf(1, StringUtil._n5f(CryptoEngine.NextRandomInt()))));
+				SetBoundary(_boundaryPrefix + StringUtil.BytesAsText(StringUtil._1Xf(1, StringUtil.IntToBytes(CryptoEngine.NextRandomInt()))));
 			}
 
 			if (ReferenceEquals(part, _message) && part.GetContentType().Equals("")) {

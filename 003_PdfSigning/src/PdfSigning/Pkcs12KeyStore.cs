@@ -455,7 +455,7 @@ namespace PdfSigning
 				byte[] keyInfo = ExportPrivateKeyInfo(entry.certificate.GetEncodedBytes());
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
-					return StringUtil.ToLatin1Text(StringUtil._Ufd(keyInfo, "PRIVATE KEY"));
+					return StringUtil.ToLatin1Text(StringUtil.ToPem(keyInfo, "PRIVATE KEY"));
 				}
 				else
 				{
@@ -481,13 +481,13 @@ namespace PdfSigning
 			}
 			SignatureBlock keyInfo = new SignatureBlock();
 			keyInfo.DecodeComplete(decrypted);
-			keyAlgorithmOid = keyInfo.Body._44D._KoE;
+			keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 			{
 				byte[] rsaKey = StringUtil._ecb(keyInfo.Footer.Content);
 				keyInfo = new SignatureBlock();
 				keyInfo.Algorithm.Value = 0;
-				keyInfo.Body._44D._KoE = keyAlgorithmOid;
+				keyInfo.Body.algorithmId._KoE = keyAlgorithmOid;
 				keyInfo.Footer.Content = rsaKey;
 				return StringUtil._ecb(keyInfo.GetEncodedBytes());
 			}
@@ -523,7 +523,7 @@ namespace PdfSigning
 				if (keyInfo.Signature == null || keyInfo.Signature.Length == 0)
 				{
 					EccCurveParams curve = new EccCurveParams();
-					curve._FMe(keyInfo.Body._44D._KoE);
+					curve._FMe(keyInfo.Body.algorithmId._KoE);
 					DerStream keyStream = new DerStream(edKey);
 					curve.PrivateKey = keyStream.ReadBytes();
 					curve.ComputePublicKey();
@@ -570,7 +570,7 @@ namespace PdfSigning
 				byte[] decrypted = DecryptEncryptedContent(encrypted.GetEncodedBytes());
 				SignatureBlock keyInfo = new SignatureBlock();
 				keyInfo.DecodeComplete(decrypted);
-				keyAlgorithmOid = keyInfo.Body._44D._KoE;
+				keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					return 1;
@@ -622,7 +622,7 @@ namespace PdfSigning
 					keyInfo = new SignatureBlock();
 					keyInfo.DecodeComplete(keyBytes);
 				}
-				keyAlgorithmOid = keyInfo.Body._44D._KoE;
+				keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					PrivateKeyInfoBuilder rsaKey = new PrivateKeyInfoBuilder();
@@ -636,7 +636,7 @@ namespace PdfSigning
 					BigNumber exponent2 = new BigNumber(1, rsaKey._qSc.Content);
 					BigNumber coefficient = new BigNumber(1, rsaKey._NDF.Content);
 					KeyParameters rsaParameters = new RsaPrivateCrtKeySpec(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
-					return CertificateBuilder.GetHashAlgorithmInstance("RSA")._npD(rsaParameters);
+					return CertificateBuilder.GetHashAlgorithmInstance("RSA").CreateKey(rsaParameters);
 				}
 				else
 				{
@@ -651,7 +651,7 @@ namespace PdfSigning
 						BigNumber q = new BigNumber(1, dsaParams.DomainSubPrime.Content);
 						BigNumber g = new BigNumber(1, dsaParams.DomainGenerator.Content);
 						KeyParameters dsaParameters = new DsaPrivateKeySpec(x, p, q, g);
-						return CertificateBuilder.GetHashAlgorithmInstance("DSA")._npD(dsaParameters);
+						return CertificateBuilder.GetHashAlgorithmInstance("DSA").CreateKey(dsaParameters);
 					}
 					else
 					{
@@ -697,7 +697,7 @@ namespace PdfSigning
 			{
 				CertificateChoice3 certificate = ((CertificateEntry)Certificates[i]).Certificate;
 				manager.ReportCertList(
-					StringUtil._Ufd(GetRawBytes(certificate), "CERTIFICATE"),
+					StringUtil.ToPem(GetRawBytes(certificate), "CERTIFICATE"),
 					CertificateStoreBase.GetSubjectName(certificate),
 					GetIssuerName(certificate),
 					GetSerialNumber(certificate),

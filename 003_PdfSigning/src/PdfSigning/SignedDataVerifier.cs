@@ -937,8 +937,8 @@ namespace PdfSigning
       SignedDataVerifier.Log(logger, 2, category, "Issuer           : " + CertificateBuilder.NormalizeDistinguishedName(CertificateBuilder.EncodeBuffer(info.signedAttrs.NameEntries)));
       SignedDataVerifier.Log(logger, 2, category, "SerialNumber     : " + StringUtil.BytesToHex(info.digestAlgorithms.Content));
       SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs.NameEntries));
-      SignedDataVerifier.Log(logger, 2, category, "ValidityFrom     : " + info._lng._MRA.GetExpandedTime());
-      SignedDataVerifier.Log(logger, 2, category, "ValidityTo       : " + info._lng._2j.GetExpandedTime());
+      SignedDataVerifier.Log(logger, 2, category, "ValidityFrom     : " + info.Validity.NotBefore.GetExpandedTime());
+      SignedDataVerifier.Log(logger, 2, category, "ValidityTo       : " + info.Validity.NotAfter.GetExpandedTime());
       SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo.keyAlgorithm.algorithmId._KoE + CertificateBuilder.GetOidName(info.publicKeyInfo.keyAlgorithm.algorithmId._KoE));
       if (info.optionalCrls.GetEncoded())
       {

@@ -907,7 +907,7 @@ namespace PdfSigning
                         Marshal.Copy(values[4].Buffer, subject, 0, subject.Length);
                         byte[] value = new byte[values[5].Length];
                         Marshal.Copy(values[5].Buffer, value, 0, value.Length);
-                        string pem = StringUtil.BytesAsText(StringUtil._Ufd(value, "CERTIFICATE"));
+                        string pem = StringUtil.BytesAsText(StringUtil.ToPem(value, "CERTIFICATE"));
                         // The private key is matched to the certificate by id, subject and label.
                         // The stored handle is 0 when no key matches, and later callers treat 0 as
                         // "no key".
@@ -1662,7 +1662,7 @@ namespace PdfSigning
                         values = GetAttributeValues(handles[0], attributeTypes);
                         byte[] value = new byte[values[0].Length];
                         Marshal.Copy(values[0].Buffer, value, 0, value.Length);
-                        return StringUtil.BytesAsText(StringUtil._Ufd(value, "CERTIFICATE"));
+                        return StringUtil.BytesAsText(StringUtil.ToPem(value, "CERTIFICATE"));
                     }
                     finally
                     {

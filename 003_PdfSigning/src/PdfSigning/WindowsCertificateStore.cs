@@ -164,29 +164,29 @@ namespace PdfSigning
 		            {
 			            return certificateInfo;
 		            }
-		            certificateInfo._PbF(StringUtil._ecb(found.RawData));
-		            certificateInfo._7Uc(GetValidFrom(found));
-		            certificateInfo._eAC(GetValidTo(found));
-		            certificateInfo._OsB(GetExtensions(found));
-		            certificateInfo._hVE(ReverseDistinguishedName(found.Issuer));
-		            certificateInfo._mVG(CertificateBuilder.EncodeBytes(found.IssuerName.RawData, true));
-		            certificateInfo._75D(GetDisplayName(found));
-		            certificateInfo._AHg(GetKeyAlgorithmName(found));
-		            certificateInfo._G1F(GetPathLengthConstraint(found));
-		            certificateInfo._1E(found.SerialNumber);
-		            certificateInfo._Ulg(GetSignatureAlgorithm(found));
-		            certificateInfo._Wrg(ReverseDistinguishedName(found.Subject));
-		            certificateInfo._92d(CertificateBuilder.EncodeBytes(found.SubjectName.RawData, true));
-		            certificateInfo._lAd(CertificateBuilder.ComputeHexHash("MD5", found.RawData));
+		            certificateInfo.SetRawData(StringUtil._ecb(found.RawData));
+		            certificateInfo.SetEffectiveDate(GetValidFrom(found));
+		            certificateInfo.SetExpirationDate(GetValidTo(found));
+		            certificateInfo.SetExtensions(GetExtensions(found));
+		            certificateInfo.SetIssuer(ReverseDistinguishedName(found.Issuer));
+		            certificateInfo.SetIssuerAsn(CertificateBuilder.EncodeBytes(found.IssuerName.RawData, true));
+		            certificateInfo.SetCertificateName(GetDisplayName(found));
+		            certificateInfo.SetPublicKeyAlgorithm(GetKeyAlgorithmName(found));
+		            certificateInfo.SetPublicKeyLength(GetPathLengthConstraint(found));
+		            certificateInfo.SetSerialNumber(found.SerialNumber);
+		            certificateInfo.SetSignatureAlgorithm(GetSignatureAlgorithm(found));
+		            certificateInfo.SetSubject(ReverseDistinguishedName(found.Subject));
+		            certificateInfo.SetSubjectAsn(CertificateBuilder.EncodeBytes(found.SubjectName.RawData, true));
+		            certificateInfo.SetThumbprintMD5(CertificateBuilder.ComputeHexHash("MD5", found.RawData));
 		            certificateInfo._fb(CertificateBuilder.ComputeHexHash("SHA1", found.RawData));
-		            certificateInfo._S8h(CertificateBuilder.ComputeHexHash("SHA256", found.RawData));
-		            certificateInfo._92G(GetVersionString(found));
-		            certificateInfo._XyC(found.FriendlyName);
+		            certificateInfo.SetThumbprintSHA256(CertificateBuilder.ComputeHexHash("SHA256", found.RawData));
+		            certificateInfo.SetVersion(GetVersionString(found));
+		            certificateInfo.SetFriendlyName(found.FriendlyName);
 		            // If no subject was passed in, the cached subjectName is filled from the found
 		            // certificate. FormatBytes, GetBytes and later lookups then use that value.
 		            if (string.IsNullOrEmpty(subjectName))
 		            {
-			            subjectName = certificateInfo._b0E();
+			            subjectName = certificateInfo.GetSubject();
 		            }
 		            return certificateInfo;
             }
@@ -347,17 +347,17 @@ namespace PdfSigning
                         privateKey._pEh.Content = new BigNumber(1, rsaParameters.DP).ToByteArrayUnsigned();
                         privateKey._qSc.Content = new BigNumber(1, rsaParameters.DQ).ToByteArrayUnsigned();
                         privateKey._NDF.Content = new BigNumber(1, rsaParameters.InverseQ).ToByteArrayUnsigned();
-                        privateKey._7wF.IsEncoded = false;
+                        privateKey.otherPrimeInfos.IsEncoded = false;
                         SignatureBlock block = new SignatureBlock();
                         // The outer structure is a PKCS#8 PrivateKeyInfo with version 0. The
                         // algorithm OID is rsaEncryption, and the footer holds the encoded RSA
                         // private key.
                         block.Algorithm.Value = 0;
-                        block.Body._44D._KoE = "1.2.840.113549.1.1.1";
+                        block.Body.algorithmId._KoE = "1.2.840.113549.1.1.1";
                         block.Footer.Content = privateKey.GetEncodedBytes();
                         block.OptionalTag.IsEncoded = false;
                         byte[] encoded = block.GetEncodedBytes();
-                        return StringUtil.ToLatin1Text(StringUtil._Ufd(encoded, "PRIVATE KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil.ToPem(encoded, "PRIVATE KEY"));
                     }
                     if (key is DSA)
                     {
@@ -373,13 +373,13 @@ namespace PdfSigning
                         block2.Algorithm.Value = 0;
                         // For DSA the domain parameters P, Q and G go in the algorithm parameters,
                         // and only X goes in the key octets.
-                        block2.Body._44D._KoE = "1.2.840.10040.4.1";
+                        block2.Body.algorithmId._KoE = "1.2.840.10040.4.1";
                         block2.Body._9MF.SetEncoded(true);
                         block2.Body._9MF = domainParameters;
                         block2.Footer.Content = privateValue.GetEncodedBytes();
                         block2.OptionalTag.IsEncoded = false;
                         byte[] encoded = block2.GetEncodedBytes();
-                        return StringUtil.ToLatin1Text(StringUtil._Ufd(encoded, "PRIVATE KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil.ToPem(encoded, "PRIVATE KEY"));
                     }
                 }
                 return "";
@@ -467,10 +467,10 @@ namespace PdfSigning
                         byte[] array2 = new byte[array.Length + 1];
                         System.Array.Copy(array, 0, array2, 1, array.Length);
                         SubjectPublicKeyInfo keyInfo = new SubjectPublicKeyInfo();
-                        keyInfo.algorithmIdentifier._44D._KoE = "1.2.840.113549.1.1.1";
+                        keyInfo.algorithmIdentifier.algorithmId._KoE = "1.2.840.113549.1.1.1";
                         keyInfo.publicKeyBits.Content = array2;
                         byte[] array3 = keyInfo.GetEncodedBytes();
-                        return StringUtil.ToLatin1Text(StringUtil._Ufd(array3, "PUBLIC KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil.ToPem(array3, "PUBLIC KEY"));
                     }
                     if (found.PublicKey.Oid.Value.Equals("1.2.840.10040.4.1"))
                     {
@@ -482,13 +482,13 @@ namespace PdfSigning
                         byte[] array5 = new byte[array4.Length + 1];
                         System.Array.Copy(array4, 0, array5, 1, array4.Length);
                         SubjectPublicKeyInfo keyInfo2 = new SubjectPublicKeyInfo();
-                        keyInfo2.algorithmIdentifier._44D._KoE = "1.2.840.10040.4.1";
+                        keyInfo2.algorithmIdentifier.algorithmId._KoE = "1.2.840.10040.4.1";
                         keyInfo2.algorithmIdentifier._9MF.IsEncoded = true;
                         keyInfo2.algorithmIdentifier._9MF.ExpectedTag = 48;
                         keyInfo2.algorithmIdentifier._9MF = parameters;
                         keyInfo2.publicKeyBits.Content = array5;
                         byte[] array6 = keyInfo2.GetEncodedBytes();
-                        return StringUtil.ToLatin1Text(StringUtil._Ufd(array6, "PUBLIC KEY"));
+                        return StringUtil.ToLatin1Text(StringUtil.ToPem(array6, "PUBLIC KEY"));
                     }
                 }
                 return "";
@@ -521,7 +521,7 @@ namespace PdfSigning
 	            try
 	            {
 		            CertificateParser parser = new CertificateParser(certificate.RawData);
-		            return parser._t9E._4AA();
+		            return parser._t9E.GetKeySize();
 	            }
 	            catch (System.Exception)
 	            {
@@ -560,7 +560,7 @@ namespace PdfSigning
             {
                 for (int i = 0; i < store.Certificates.Count; i++)
                 {
-                    byte[] array = StringUtil._Ufd(store.Certificates[i].RawData, "CERTIFICATE");
+                    byte[] array = StringUtil.ToPem(store.Certificates[i].RawData, "CERTIFICATE");
                     Certificate2 certificate = new Certificate2(array);
                     manager.ReportCertList(array, certificate.GetSubjectIdentifier(), certificate.GetIssuerIdentifier(), certificate.GetSignatureAlgorithmName(), store.Certificates[i].HasPrivateKey);
                 }
@@ -599,7 +599,7 @@ namespace PdfSigning
                         BigNumber dq = new BigNumber(1, parameters.DQ);
                         BigNumber inverseQ = new BigNumber(1, parameters.InverseQ);
                         KeyParameters keyParameters = new RsaPrivateCrtKeySpec(modulus, exponent, privateExponent, p, q, dp, dq, inverseQ);
-                        return AsymmetricKeyFactory._gTB("RSA")._npD(keyParameters);
+                        return AsymmetricKeyFactory.GetInstance("RSA").CreateKey(keyParameters);
                     }
                     if (key is DSA)
                     {
@@ -610,7 +610,7 @@ namespace PdfSigning
                         BigNumber dsaQ = new BigNumber(1, dsaParameters.Q);
                         BigNumber g = new BigNumber(1, dsaParameters.G);
                         KeyParameters keyParameters2 = new DsaPrivateKeySpec(x, dsaP, dsaQ, g);
-                        return AsymmetricKeyFactory._gTB("DSA")._npD(keyParameters2);
+                        return AsymmetricKeyFactory.GetInstance("DSA").CreateKey(keyParameters2);
                     }
                 }
                 return null;
@@ -651,7 +651,7 @@ namespace PdfSigning
                         BigNumber modulus = new BigNumber(1, rsaParameters.Modulus);
                         BigNumber exponent = new BigNumber(1, rsaParameters.Exponent);
                         KeyParameters keyParameters = new RsaKeyParameters(modulus, exponent);
-                        return AsymmetricKeyFactory._gTB("RSA")._0BH(keyParameters);
+                        return AsymmetricKeyFactory.GetInstance("RSA").CreatePublicKey(keyParameters);
                     }
                     if (key is DSA)
                     {
@@ -661,7 +661,7 @@ namespace PdfSigning
                         BigNumber q = new BigNumber(1, dsaParameters.Q);
                         BigNumber g = new BigNumber(1, dsaParameters.G);
                         KeyParameters keyParameters2 = new DsaPublicKeySpec(y, p, q, g);
-                        return AsymmetricKeyFactory._gTB("DSA")._0BH(keyParameters2);
+                        return AsymmetricKeyFactory.GetInstance("DSA").CreatePublicKey(keyParameters2);
                     }
                 }
                 return null;
@@ -708,7 +708,7 @@ namespace PdfSigning
                 }
                 if (found != null)
                 {
-                    byte[] encoded = StringUtil._Ufd(found.RawData, "CERTIFICATE");
+                    byte[] encoded = StringUtil.ToPem(found.RawData, "CERTIFICATE");
                     chain.Add(new Certificate2(encoded));
                     AddIssuerChain(found, chain);
                 }
@@ -735,7 +735,7 @@ namespace PdfSigning
 	            // list of well-known store names is used.
 	            if (IsWindows())
 	            {
-		            array = StringUtil._2Kb(AsyncResultHelper._s9C<string>(manager.EnumerateStoresAsync()), NewLine, true, false);
+		            array = StringUtil._2Kb(AsyncResultHelper.WaitResult<string>(manager.EnumerateStoresAsync()), NewLine, true, false);
 	            }
 	            else
 	            {
@@ -764,7 +764,7 @@ namespace PdfSigning
 			            // search continues.
 			            if (issuer.Equals(candidate.Subject))
 			            {
-				            byte[] encoded = StringUtil._Ufd(candidate.RawData, "CERTIFICATE");
+				            byte[] encoded = StringUtil.ToPem(candidate.RawData, "CERTIFICATE");
 				            // The store is closed before the signature check and before any
 				            // return. If the check fails, the loop keeps enumerating the
 				            // certificate collection it already fetched, and the store is closed
@@ -783,7 +783,7 @@ namespace PdfSigning
 	            string[] array2;
 	            if (IsWindows())
 	            {
-		            array2 = StringUtil._2Kb(AsyncResultHelper._s9C<string>(manager.EnumerateMachineStoresAsync()), NewLine, true, false);
+		            array2 = StringUtil._2Kb(AsyncResultHelper.WaitResult<string>(manager.EnumerateMachineStoresAsync()), NewLine, true, false);
 	            }
 	            else
 	            {
@@ -802,7 +802,7 @@ namespace PdfSigning
 		            {
 			            if (issuer.Equals(candidate.Subject))
 			            {
-				            byte[] encoded = StringUtil._Ufd(candidate.RawData, "CERTIFICATE");
+				            byte[] encoded = StringUtil.ToPem(candidate.RawData, "CERTIFICATE");
 				            machineStore.Close();
 				            if (CertificateBuilder.VerifyPemCertificateSignature(certificate.RawData, encoded))
 				            {
@@ -945,10 +945,10 @@ namespace PdfSigning
 	            // Version value 2 encodes an X.509 v3 certificate.
 	            version.Value = 2;
 	            EncryptedContentInfo certificate = new EncryptedContentInfo();
-	            certificate.signedBundle._32c.Inner = version;
-	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil._n5f(serialNumber)).ToByteArrayUnsigned();
-	            certificate.signedBundle._ssB._44D._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
-	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo._b0E());
+	            certificate.signedBundle.VersionTag.Inner = version;
+	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil.IntToBytes(serialNumber)).ToByteArrayUnsigned();
+	            certificate.signedBundle._ssB.algorithmId._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
+	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo.GetSubject());
 	            int[] array = new int[1];
 	            Asn1Time2 notBefore = certificate.signedBundle._lng._MRA;
 	            System.DateTime utcNow = System.DateTime.UtcNow;
@@ -965,9 +965,9 @@ namespace PdfSigning
 	            certificate.signedBundle._KPE = request.RequestInfo.RequestSubject;
 	            // The subject public key algorithm is always set to RSA, whatever the request
 	            // holds.
-	            certificate.signedBundle._oJF.algorithmIdentifier._44D._KoE = "1.2.840.113549.1.1.1";
+	            certificate.signedBundle._oJF.algorithmIdentifier.algorithmId._KoE = "1.2.840.113549.1.1.1";
 	            certificate.signedBundle._oJF.publicKeyBits = request.RequestInfo.SubjectKeyInfo.publicKeyBits;
-	            certificate.signerAlgorithm._44D._KoE = certificate.signedBundle._ssB._44D._KoE;
+	            certificate.signerAlgorithm.algorithmId._KoE = certificate.signedBundle._ssB.algorithmId._KoE;
 	            Asn1Sequence attributes = request.RequestInfo.RequestAttributes;
 	            // Request attributes become certificate extensions only when at least one is
 	            // present.
@@ -977,7 +977,7 @@ namespace PdfSigning
 		            ExtensionSet extensions = CertificateBuilder.GetCertificateAttributes(attributes);
 		            certificate.signedBundle._BmG.Content = extensions.GetEncodedBytes();
 	            }
-	            IDocumentNode privateNode = (IDocumentNode)GetLeaf(certificateInfo._tGB());
+	            IDocumentNode privateNode = (IDocumentNode)GetLeaf(certificateInfo.GetCertificateName());
 	            ISignatureNode publicNode = (ISignatureNode)GetDatum(subjectName, certificateData);
 	            // Returns null only when neither a private key nor a public key can be resolved
 	            // for the cached issuer.
@@ -994,7 +994,7 @@ namespace PdfSigning
 		            rsaparameters.Modulus = ToBytes(publicNode.GetRoot());
 		            rsaparameters.Exponent = ToBytes(publicNode.GetSignatureNode());
 	            }
-	            if (Exists(certificateInfo._tGB()))
+	            if (Exists(certificateInfo.GetCertificateName()))
 	            {
 		            rsaparameters.Modulus = ToBytes(privateNode.GetRoot());
 		            rsaparameters.D = ToBytes(privateNode.GetNode());
@@ -1024,7 +1024,7 @@ namespace PdfSigning
 	            {
 		            certificate.publicKey.Content = array2;
 	            }
-	            return StringUtil.ToLatin1Text(StringUtil._Ufd(certificate.GetEncodedBytes(), "CERTIFICATE"));
+	            return StringUtil.ToLatin1Text(StringUtil.ToPem(certificate.GetEncodedBytes(), "CERTIFICATE"));
             }
 
             /// <summary>
