@@ -342,13 +342,13 @@ namespace PdfSigning {
             if (name._7OG ("AESXTSInitialTweak")) {
               initialTweak = value.LongValue ();
             } else if (name._7OG ("AESXTSDataUnitLength")) {
-              dataUnitLength = value._6Ad ();
+              dataUnitLength = value.ToInt ();
             } else if (name._7OG ("BlockSize")) {
               // Block and feedback sizes are applied before the key and IV, since the accepted IV
               // length depends on the block size.
-              symmetricAlgorithm.BlockSize = value._6Ad ();
+              symmetricAlgorithm.BlockSize = value.ToInt ();
             } else if (name._7OG ("FeedbackSize")) {
-              symmetricAlgorithm.FeedbackSize = value._6Ad ();
+              symmetricAlgorithm.FeedbackSize = value.ToInt ();
             }
           }
         }

@@ -888,7 +888,7 @@ internal partial class CertificateBuilder  {
 			// there is one.
 			macKey._GxD("putty-private-key-file-mac-key");
 			if (password.Length > 0) {
-				macKey._R5(password);
+				macKey.AppendText(password);
 			}
 			TlsBuffer macData = new TlsBuffer();
 			macData.WriteString(keyType);
@@ -948,7 +948,7 @@ internal partial class CertificateBuilder  {
 		// because the header text supplies its own line breaks.
 		publicEncoder.SetLineLength(64);
 		publicEncoder.SetLineBreak(2);
-		privateEncoder.SetInput(privateData._UDD(), 0, privateData._SuB());
+		privateEncoder.SetInput(privateData._UDD(), 0, privateData.TextLength());
 		privateEncoder.SetFormat(1);
 		privateEncoder.SetLineLength(64);
 		privateEncoder.SetLineBreak(2);
@@ -966,7 +966,7 @@ internal partial class CertificateBuilder  {
 		"PuTTY-User-Key-File-2: " + keyType + "\r\nEncryption: " + encryption + "\r\nComment: " +
 		keyComment + "\r\nPublic-Lines: " +
 		((publicBlob.GetDataLength() + 47) / 48).ToString() + "\r\n" +
-		publicLines + "\r\nPrivate-Lines: " + ((privateData._SuB() + 47) / 48).ToString() + "\r\n" +
+		publicLines + "\r\nPrivate-Lines: " + ((privateData.TextLength() + 47) / 48).ToString() + "\r\n" +
 		privateLines + "\r\nPrivate-MAC: " + mac + "\r\n");
 	}
 }

@@ -28,44 +28,44 @@ internal partial class CertificateBuilder {
     public static string ExportJwk(KeyStoreEntry entry, bool includePrivate) {
         TextBuilder json = new TextBuilder();
 
-        json._R5("{");
+        json.AppendText("{");
 
         if (entry.KeyType == KeyTypeRsa) {
-            json._R5("\"kty\":\"RSA\"");
+            json.AppendText("\"kty\":\"RSA\"");
             // JWK integers are unsigned base64url big-endian with no sign byte, which is why any
             // leading zero is stripped first.
-            json._R5(",\"n\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Modulus)) + "\"");
-            json._R5(",\"e\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Exponent)) + "\"");
+            json.AppendText(",\"n\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Modulus)) + "\"");
+            json.AppendText(",\"e\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Exponent)) + "\"");
 
             if (includePrivate) {
                 // Loading the private parameters replaces entry.RsaParameters. After an export
                 // with includePrivate, the entry holds the full private set.
                 entry.RsaParameters = entry.ExportRsaPrivateParameters();
 
-                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.D)) + "\"");
-                json._R5(",\"p\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.P)) + "\"");
-                json._R5(",\"q\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Q)) + "\"");
-                json._R5(",\"dp\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DP)) + "\"");
-                json._R5(",\"dq\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DQ)) + "\"");
-                json._R5(",\"qi\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.InverseQ)) + "\"");
+                json.AppendText(",\"d\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.D)) + "\"");
+                json.AppendText(",\"p\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.P)) + "\"");
+                json.AppendText(",\"q\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.Q)) + "\"");
+                json.AppendText(",\"dp\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DP)) + "\"");
+                json.AppendText(",\"dq\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.DQ)) + "\"");
+                json.AppendText(",\"qi\":\"" + StringUtil.Base64UrlEncode(StripLeadingZero(entry.RsaParameters.InverseQ)) + "\"");
             }
         } else if (entry.KeyType == KeyTypeEc) {
-            json._R5("\"kty\":\"EC\"");
+            json.AppendText("\"kty\":\"EC\"");
 
             if (entry.EcParameters.Curve == CurveNistP256) {
-                json._R5(",\"crv\":\"P-256\"");
+                json.AppendText(",\"crv\":\"P-256\"");
             } else if (entry.EcParameters.Curve == CurveNistP384) {
-                json._R5(",\"crv\":\"P-384\"");
+                json.AppendText(",\"crv\":\"P-384\"");
             } else if (entry.EcParameters.Curve == CurveNistP521) {
-                json._R5(",\"crv\":\"P-521\"");
+                json.AppendText(",\"crv\":\"P-521\"");
             } else if (entry.EcParameters.Curve == Secp256k1CurveId) {
-                json._R5(",\"crv\":\"secp256k1\"");
+                json.AppendText(",\"crv\":\"secp256k1\"");
             } else if (entry.EcParameters.Curve == BrainpoolP256CurveId) {
-                json._R5(",\"crv\":\"BP-256\"");
+                json.AppendText(",\"crv\":\"BP-256\"");
             } else if (entry.EcParameters.Curve == BrainpoolP384CurveId) {
-                json._R5(",\"crv\":\"BP-384\"");
+                json.AppendText(",\"crv\":\"BP-384\"");
             } else if (entry.EcParameters.Curve == BrainpoolP512CurveId) {
-                json._R5(",\"crv\":\"BP-512\"");
+                json.AppendText(",\"crv\":\"BP-512\"");
             } else {
                 throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
             }
@@ -73,32 +73,32 @@ internal partial class CertificateBuilder {
             byte[] x = EccCurveParams.PadLeft(entry.EcParameters.PointX, entry.EcParameters.GetFieldLength());
             byte[] y = EccCurveParams.PadLeft(entry.EcParameters.PointY, entry.EcParameters.GetFieldLength());
 
-            json._R5(",\"x\":\"" + StringUtil.Base64UrlEncode(x) + "\"");
-            json._R5(",\"y\":\"" + StringUtil.Base64UrlEncode(y) + "\"");
+            json.AppendText(",\"x\":\"" + StringUtil.Base64UrlEncode(x) + "\"");
+            json.AppendText(",\"y\":\"" + StringUtil.Base64UrlEncode(y) + "\"");
 
             byte[] privateValue = EccCurveParams.PadLeft(entry.EcParameters.PrivateScalar, entry.EcParameters.GetFieldLength());
             if (includePrivate) {
-                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(privateValue) + "\"");
+                json.AppendText(",\"d\":\"" + StringUtil.Base64UrlEncode(privateValue) + "\"");
             }
         } else if (entry.KeyType == KeyTypeEdDsa) {
-            json._R5("\"kty\":\"OKP\"");
+            json.AppendText("\"kty\":\"OKP\"");
 
             if (entry.EdParameters.Curve == EdAlgorithmEd25519) {
-                json._R5(",\"crv\":\"Ed25519\"");
+                json.AppendText(",\"crv\":\"Ed25519\"");
             } else if (entry.EdParameters.Curve == EdAlgorithmEd448) {
-                json._R5(",\"crv\":\"Ed448\"");
+                json.AppendText(",\"crv\":\"Ed448\"");
             } else if (entry.EdParameters.Curve == EdAlgorithmX25519) {
-                json._R5(",\"crv\":\"X25519\"");
+                json.AppendText(",\"crv\":\"X25519\"");
             } else if (entry.EdParameters.Curve == EdAlgorithmX448) {
-                json._R5(",\"crv\":\"X448\"");
+                json.AppendText(",\"crv\":\"X448\"");
             } else {
                 throw new PdfException(ErrorUnsupportedAlgorithm, "Unsupported algorithm.");
             }
 
-            json._R5(",\"x\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PublicKey) + "\"");
+            json.AppendText(",\"x\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PublicKey) + "\"");
 
             if (includePrivate) {
-                json._R5(",\"d\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PrivateKey) + "\"");
+                json.AppendText(",\"d\":\"" + StringUtil.Base64UrlEncode(entry.EdParameters.PrivateKey) + "\"");
             }
         } else {
             throw new PdfException(ErrorUnsupportedKeyAlgorithm, "Unsupported key algorithm.");
@@ -150,9 +150,9 @@ internal partial class CertificateBuilder {
             }
         }
 
-        json._R5("}");
+        json.AppendText("}");
 
-        return json._8Qc();
+        return json.GetText();
     }
 
     /// <summary>

@@ -489,8 +489,8 @@ namespace PdfSigning
 						{
 							// A blank line ends the headers; the buffer is cleared so it can
 							// collect the base64 body next.
-							headerTable = ParseHeaders(buffer._8Qc());
-							buffer._VfA();
+							headerTable = ParseHeaders(buffer.GetText());
+							buffer.ClearText();
 							state = 4;
 						}
 						else
@@ -500,17 +500,17 @@ namespace PdfSigning
 							// rather than the start of the body.
 							if (!buffer._GtD("\\") && IsBase64Text(line[0]))
 							{
-								headerTable = ParseHeaders(buffer._8Qc());
+								headerTable = ParseHeaders(buffer.GetText());
 								buffer.Append(line[0]);
 								state = 4;
 							}
 							else
 							{
-								if (buffer._SuB() > 0)
+								if (buffer.TextLength() > 0)
 								{
-									buffer._R5("\r\n");
+									buffer.AppendText("\r\n");
 								}
-								buffer._R5(line[0]);
+								buffer.AppendText(line[0]);
 							}
 						}
 						break;
@@ -519,7 +519,7 @@ namespace PdfSigning
 						line[0] = line[0].Trim();
 						if (IsBase64Text(line[0]))
 						{
-							buffer._R5(line[0]);
+							buffer.AppendText(line[0]);
 							break;
 						}
 						// The first non-base64 line ends the body, and that line is kept in
@@ -625,7 +625,7 @@ namespace PdfSigning
 				{
 					if (log != null)
 					{
-						log._R5("Input data is in file format.\r\n");
+						log.AppendText("Input data is in file format.\r\n");
 					}
 					data = ReadFileBytes(path);
 					if (loadedFromFile != null)
@@ -646,7 +646,7 @@ namespace PdfSigning
 			{
 				if (log != null)
 				{
-					log._R5("Parsed PEM input data successfully.\r\n");
+					log.AppendText("Parsed PEM input data successfully.\r\n");
 				}
 				PdfException lastError = null;
 				CertificateParser certificate = null;
@@ -659,7 +659,7 @@ namespace PdfSigning
 					byte[] body = (byte[])bodies[i];
 					if (log != null)
 					{
-						log._R5("current tag: " + tag + "\r\n");
+						log.AppendText("current tag: " + tag + "\r\n");
 					}
 					if (tag.Equals("PKCS7"))
 					{
@@ -757,7 +757,7 @@ namespace PdfSigning
 												lastError = ex;
 												if (log != null)
 												{
-													log._R5("Parse " + tag + " failed: " + PdfException.GetMessage(ex) + ".\r\n");
+													log.AppendText("Parse " + tag + " failed: " + PdfException.GetMessage(ex) + ".\r\n");
 												}
 											}
 										}
@@ -812,7 +812,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse RSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
+														log.AppendText("Parse RSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -838,7 +838,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse DSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
+														log.AppendText("Parse DSA PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -864,7 +864,7 @@ namespace PdfSigning
 													lastError = ex;
 													if (log != null)
 													{
-														log._R5("Parse EC PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
+														log.AppendText("Parse EC PRIVATE KEY failed: " + PdfException.GetMessage(ex) + ".\r\n");
 													}
 												}
 											}
@@ -930,7 +930,7 @@ namespace PdfSigning
 														{
 															if (log != null)
 															{
-																log._R5("Unknown PEM tag (" + tag + ") was ignored.\r\n");
+																log.AppendText("Unknown PEM tag (" + tag + ") was ignored.\r\n");
 															}
 														}
 													}
@@ -997,7 +997,7 @@ namespace PdfSigning
 						store.AddEntry(entry);
 						if (log != null)
 						{
-							log._R5("Successfully parsed ASN.1 input data as X509 certificate.\r\n");
+							log.AppendText("Successfully parsed ASN.1 input data as X509 certificate.\r\n");
 						}
 						parsed = true;
 					}
@@ -1005,7 +1005,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing ASN.1 input data as X509 certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing ASN.1 input data as X509 certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 					if (!parsed)
@@ -1024,7 +1024,7 @@ namespace PdfSigning
 							store.AddEntry(entry);
 							if (log != null)
 							{
-								log._R5("Successfully parsed ASN.1 input data as PFX certificate.\r\n");
+								log.AppendText("Successfully parsed ASN.1 input data as PFX certificate.\r\n");
 							}
 							parsed = true;
 						}
@@ -1032,7 +1032,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as PFX certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
+								log.AppendText("Parsing ASN.1 input data as PFX certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 							if (ex is PdfException && ((PdfException)ex).GetCode() == 9999)
 							{
@@ -1070,7 +1070,7 @@ namespace PdfSigning
 							store.AddEntry(entry);
 							if (log != null)
 							{
-								log._R5("Successfully parsed ASN.1 input data as P7B certificate.\r\n");
+								log.AppendText("Successfully parsed ASN.1 input data as P7B certificate.\r\n");
 							}
 							parsed = true;
 						}
@@ -1078,7 +1078,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as P7B certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
+								log.AppendText("Parsing ASN.1 input data as P7B certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 						}
 					}
@@ -1098,7 +1098,7 @@ namespace PdfSigning
 							store.AddEntry(entry);
 							if (log != null)
 							{
-								log._R5("Successfully parsed ASN.1 input data as PFX certificate.\r\n");
+								log.AppendText("Successfully parsed ASN.1 input data as PFX certificate.\r\n");
 							}
 							parsed = true;
 						}
@@ -1106,7 +1106,7 @@ namespace PdfSigning
 						{
 							if (log != null)
 							{
-								log._R5("Parsing ASN.1 input data as BCFKS certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
+								log.AppendText("Parsing ASN.1 input data as BCFKS certificate failed: " + PdfException.GetMessage(ex) + "\r\n");
 							}
 						}
 					}
@@ -1136,7 +1136,7 @@ namespace PdfSigning
 						}
 						if (log != null)
 						{
-							log._R5("Successfully parsed ASCII input data as XML.\r\n");
+							log.AppendText("Successfully parsed ASCII input data as XML.\r\n");
 						}
 						parsed = true;
 					}
@@ -1144,7 +1144,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as XML failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing input data as XML failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1164,7 +1164,7 @@ namespace PdfSigning
 						store.AddEntry(entry);
 						if (log != null)
 						{
-							log._R5("Successfully parsed ASCII input data as PPK.\r\n");
+							log.AppendText("Successfully parsed ASCII input data as PPK.\r\n");
 						}
 						parsed = true;
 					}
@@ -1172,7 +1172,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as PPK failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing input data as PPK failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 						// A wrong PPK password stops the load with the PPK format reported instead
 						// of trying the remaining formats.
@@ -1184,7 +1184,7 @@ namespace PdfSigning
 							}
 							if (log != null)
 							{
-								log._R5("Parsing PPK failed: " + KeyPasswordError + "\r\n");
+								log.AppendText("Parsing PPK failed: " + KeyPasswordError + "\r\n");
 							}
 							return;
 						}
@@ -1206,7 +1206,7 @@ namespace PdfSigning
 						store.AddEntry(entry);
 						if (log != null)
 						{
-							log._R5("Successfully parsed ASCII input data as JWK.\r\n");
+							log.AppendText("Successfully parsed ASCII input data as JWK.\r\n");
 						}
 						parsed = true;
 					}
@@ -1214,7 +1214,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as JWK failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing input data as JWK failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1255,7 +1255,7 @@ namespace PdfSigning
 							store.AddEntry(entry);
 							if (log != null)
 							{
-								log._R5("Successfully parsed ASCII input data as OpenSSH public key.\r\n");
+								log.AppendText("Successfully parsed ASCII input data as OpenSSH public key.\r\n");
 							}
 						}
 						// parsed is only set after every line succeeds; a failure on a later line
@@ -1267,7 +1267,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as OpenSSH public key failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing input data as OpenSSH public key failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1287,7 +1287,7 @@ namespace PdfSigning
 						store.AddEntry(entry);
 						if (log != null)
 						{
-							log._R5("Successfully parsed ASCII input data as SSH public key without header.\r\n");
+							log.AppendText("Successfully parsed ASCII input data as SSH public key without header.\r\n");
 						}
 						parsed = true;
 					}
@@ -1295,7 +1295,7 @@ namespace PdfSigning
 					{
 						if (log != null)
 						{
-							log._R5("Parsing input data as SSH public key without header failed: " + PdfException.GetMessage(ex) + "\r\n");
+							log.AppendText("Parsing input data as SSH public key without header failed: " + PdfException.GetMessage(ex) + "\r\n");
 						}
 					}
 				}
@@ -1303,7 +1303,7 @@ namespace PdfSigning
 				{
 					if (log != null)
 					{
-						log._R5("All attempts to parse the input data failed.\n");
+						log.AppendText("All attempts to parse the input data failed.\n");
 					}
 				}
 			}

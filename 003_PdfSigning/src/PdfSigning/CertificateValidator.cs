@@ -155,7 +155,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		((ICollection<Certificate2>)builtChain).Clear();
 		((ICollection<OcspSingleRequest>)usedCrls).Clear();
 		((ICollection<OcspResponse>)usedOcspResponses).Clear();
-		logBuffer._VfA();
+		logBuffer.ClearText();
 		cacheAgeLimit = 0;
 		validationTime = null;
 		currentCertificate = null;
@@ -670,10 +670,10 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		validationTime = moment;
 		string momentText = GetValidationMoment();
 
-		logBuffer._R5("Starting validation of certificate ");
+		logBuffer.AppendText("Starting validation of certificate ");
 		AppendCertificate(certificate, logBuffer);
-		logBuffer._R5(" with validation moment ");
-		logBuffer._R5(momentText);
+		logBuffer.AppendText(" with validation moment ");
+		logBuffer.AppendText(momentText);
 		FlushLog(1);
 
 		if(IsDebugEnabled())
@@ -711,7 +711,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				}
 			}
 
-			logBuffer._R5("Getting trusted certificates from EU Trusted List for country [");
+			logBuffer.AppendText("Getting trusted certificates from EU Trusted List for country [");
 
 			int countryCount = countries.Count;
 			string[] countryCodes = new string[countryCount];
@@ -722,12 +722,12 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				countryCodes[p] = code;
 				if(p > 0)
 				{
-					logBuffer._R5(", ");
+					logBuffer.AppendText(", ");
 				}
-				logBuffer._R5(code);
+				logBuffer.AppendText(code);
 			}
 
-			logBuffer._R5("].");
+			logBuffer.AppendText("].");
 			FlushLog(2);
 
 			string listData = await trustedListLoader.LoadTrustedListsAsync(countryCodes);
@@ -773,7 +773,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					}
 				}
 				errors.Append("No chain validation is attempted at all.");
-				DebugLog(1, errors._8Qc());
+				DebugLog(1, errors.GetText());
 				result[0] = 0;
 				details[0] = 0;
 				return;
@@ -795,14 +795,14 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		}
 		catch(PdfException ex)
 		{
-			errors._VfA();
-			errors._R5("Failed to verify certificate chain for certificate ");
+			errors.ClearText();
+			errors.AppendText("Failed to verify certificate chain for certificate ");
 			AppendFailedCertificate(errors, certificate);
-			errors._R5(". Error code: ");
-			errors._sdc(ex.GetCode());
-			errors._R5(", Error: ");
-			errors._R5(PdfException.GetMessage(ex));
-			ReportError(830, errors._8Qc());
+			errors.AppendText(". Error code: ");
+			errors.AppendInt(ex.GetCode());
+			errors.AppendText(", Error: ");
+			errors.AppendText(PdfException.GetMessage(ex));
+			ReportError(830, errors.GetText());
 			if(PdfException._gHg(ex) == 301)
 			{
 				result[0] = 4;
@@ -823,29 +823,29 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		}
 
 		result[0] = GetChainResult(results, validated);
-		logBuffer._R5("Finished validation of certificate ");
+		logBuffer.AppendText("Finished validation of certificate ");
 		AppendCertificate(certificate, logBuffer);
-		logBuffer._R5(". Result: ");
-		logBuffer._R5(CertificateValidator.ToResultText(result[0]));
-		logBuffer._R5(". Details: ");
+		logBuffer.AppendText(". Result: ");
+		logBuffer.AppendText(CertificateValidator.ToResultText(result[0]));
+		logBuffer.AppendText(". Details: ");
 		CertificateValidator.DescribeDetails(details[0], logBuffer);
 		FlushLog(1);
 
 		if(result[0] != 1)
 		{
-			errors._VfA();
-			errors._R5("Failed to verify certificate chain for certificate ");
+			errors.ClearText();
+			errors.AppendText("Failed to verify certificate chain for certificate ");
 			AppendFailedCertificate(errors, certificate);
-			errors._R5(". Result: ");
-			errors._R5(CertificateValidator.ToResultText(result[0]));
-			errors._R5(". Details: ");
+			errors.AppendText(". Result: ");
+			errors.AppendText(CertificateValidator.ToResultText(result[0]));
+			errors.AppendText(". Details: ");
 			CertificateValidator.DescribeDetails(details[0], errors);
-			if(innerErrors._SuB() > 0)
+			if(innerErrors.TextLength() > 0)
 			{
-				errors._R5(". Inner error: ");
-				errors._R5(innerErrors._8Qc());
+				errors.AppendText(". Inner error: ");
+				errors.AppendText(innerErrors.GetText());
 			}
-			ReportError(830, errors._8Qc());
+			ReportError(830, errors.GetText());
 		}
 	}
 
@@ -885,13 +885,13 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		{
 			Certificate2 current = chain[index];
 
-			logBuffer._R5("Starting validation of certificate ");
+			logBuffer.AppendText("Starting validation of certificate ");
 			AppendCertificate(current, logBuffer);
-			logBuffer._R5(" (");
-			logBuffer._sdc(index + 1);
-			logBuffer._R5(" of ");
-			logBuffer._sdc(count);
-			logBuffer._R5(")");
+			logBuffer.AppendText(" (");
+			logBuffer.AppendInt(index + 1);
+			logBuffer.AppendText(" of ");
+			logBuffer.AppendInt(count);
+			logBuffer.AppendText(")");
 			FlushLog(2);
 
 			bool skip = false;
@@ -1059,8 +1059,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						if(!StringUtil._4Mf(present, required[k]))
 						{
 							details[index] |= 8;
-							logBuffer._R5("This certificate does not contain the required key usage ");
-							logBuffer._R5(required[k]);
+							logBuffer.AppendText("This certificate does not contain the required key usage ");
+							logBuffer.AppendText(required[k]);
 							FlushLog(2);
 						}
 					}
@@ -1115,15 +1115,15 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			{
 				if(IsDebugEnabled())
 				{
-					logBuffer._R5("Chain validation result was modified by the user. From ValidationResult: ");
-					logBuffer._R5(CertificateValidator.ToResultText(previousResult));
-					logBuffer._R5(", ValidationDetails: ");
+					logBuffer.AppendText("Chain validation result was modified by the user. From ValidationResult: ");
+					logBuffer.AppendText(CertificateValidator.ToResultText(previousResult));
+					logBuffer.AppendText(", ValidationDetails: ");
 					CertificateValidator.DescribeDetails(previousDetails, logBuffer);
-					logBuffer._R5(" to ValidationResult: ");
-					logBuffer._R5(CertificateValidator.ToResultText(itemResult[0]));
-					logBuffer._R5(", ValidationDetails: ");
+					logBuffer.AppendText(" to ValidationResult: ");
+					logBuffer.AppendText(CertificateValidator.ToResultText(itemResult[0]));
+					logBuffer.AppendText(", ValidationDetails: ");
 					CertificateValidator.DescribeDetails(itemDetails[0], logBuffer);
-					logBuffer._R5("");
+					logBuffer.AppendText("");
 					FlushLog(2);
 				}
 			}
@@ -1131,11 +1131,11 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			results[index] = itemResult[0];
 			details[index] = itemDetails[0];
 
-			logBuffer._R5("Finished checking certificate ");
+			logBuffer.AppendText("Finished checking certificate ");
 			AppendCertificate(current, logBuffer);
-			logBuffer._R5(" with ValidationResult: ");
-			logBuffer._R5(CertificateValidator.ToResultText(itemResult[0]));
-			logBuffer._R5(", ValidationDetails: ");
+			logBuffer.AppendText(" with ValidationResult: ");
+			logBuffer.AppendText(CertificateValidator.ToResultText(itemResult[0]));
+			logBuffer.AppendText(", ValidationDetails: ");
 			CertificateValidator.DescribeDetails(itemDetails[0], logBuffer);
 			FlushLog(2);
 
@@ -1274,8 +1274,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		for(int i = 0; i < count; i++)
 		{
 			string url = urls[i];
-			logBuffer._R5("Starting CRL check from endpoint ");
-			logBuffer._R5(url);
+			logBuffer.AppendText("Starting CRL check from endpoint ");
+			logBuffer.AppendText(url);
 			FlushLog(2);
 
 			int errorCode = 0;
@@ -1296,17 +1296,17 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 			if(errorText.Length > 0 || response == null || response.Length == 0)
 			{
-				logBuffer._R5("Failed to get a valid response from the CRL endpoint: ");
-				logBuffer._R5(url);
+				logBuffer.AppendText("Failed to get a valid response from the CRL endpoint: ");
+				logBuffer.AppendText(url);
 				if(errorText.Length > 0)
 				{
-					logBuffer._R5(" Error: ");
-					logBuffer._sdc(errorCode);
-					logBuffer._R5(", ");
-					logBuffer._R5(errorText);
+					logBuffer.AppendText(" Error: ");
+					logBuffer.AppendInt(errorCode);
+					logBuffer.AppendText(", ");
+					logBuffer.AppendText(errorText);
 				}
-				errors._R5(logBuffer._8Qc());
-				errors._rye('\n');
+				errors.AppendText(logBuffer.GetText());
+				errors.AppendChar('\n');
 				FlushLog(2);
 				endpointDetails[i] |= 16;
 				endpointDetails[i] |= 256;
@@ -1326,20 +1326,20 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					}
 					if(crlSigner == null)
 					{
-						logBuffer._R5("Cannot check the CRL signature because the issuer certificate is not available for endpoint: ");
-						logBuffer._R5(url);
-						errors._R5(logBuffer._8Qc());
-						errors._rye('\n');
+						logBuffer.AppendText("Cannot check the CRL signature because the issuer certificate is not available for endpoint: ");
+						logBuffer.AppendText(url);
+						errors.AppendText(logBuffer.GetText());
+						errors.AppendChar('\n');
 						FlushLog(2);
 						endpointDetails[i] |= 16;
 						continue;
 					}
 					else if(!VerifySignature(crlSigner, crl.TrailingBytes, crl.RawHeader, crl.Algorithm))
 					{
-						logBuffer._R5("Invalid signature over the CRL from endpoint: ");
-						logBuffer._R5(url);
-						errors._R5(logBuffer._8Qc());
-						errors._rye('\n');
+						logBuffer.AppendText("Invalid signature over the CRL from endpoint: ");
+						logBuffer.AppendText(url);
+						errors.AppendText(logBuffer.GetText());
+						errors.AppendChar('\n');
 						FlushLog(2);
 						endpointDetails[i] |= 16;
 						continue;
@@ -1367,19 +1367,19 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 								Asn1Time at = PdfUtil.ParsePdfDate(moment);
 								if(PdfUtil.ParseAsn1Time(revocationDate, true).CompareWith(at) > 0)
 								{
-									logBuffer._R5("\nThe CRL shows the certificate was revoked at ");
-									logBuffer._R5(revocationDate);
-									logBuffer._R5(" but it is not revoked at the specific time point ");
-									logBuffer._R5(moment);
-									logBuffer._R5(".");
+									logBuffer.AppendText("\nThe CRL shows the certificate was revoked at ");
+									logBuffer.AppendText(revocationDate);
+									logBuffer.AppendText(" but it is not revoked at the specific time point ");
+									logBuffer.AppendText(moment);
+									logBuffer.AppendText(".");
 									FlushLog(2);
 									break;
 								}
 							}
-							logBuffer._R5("\nThe certificate was revoked. The revocation date is: ");
-							logBuffer._R5(revocationDate);
-							errors._R5(logBuffer._8Qc());
-							errors._rye('\n');
+							logBuffer.AppendText("\nThe certificate was revoked. The revocation date is: ");
+							logBuffer.AppendText(revocationDate);
+							errors.AppendText(logBuffer.GetText());
+							errors.AppendChar('\n');
 							FlushLog(2);
 							endpointDetails[i] |= 1;
 							break;
@@ -1388,12 +1388,12 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				}
 				catch(Exception ex)
 				{
-					logBuffer._R5("Failed to process the CRL endpoint: \"");
-					logBuffer._R5(url);
-					logBuffer._R5("\". Error: ");
-					logBuffer._R5(PdfException.GetMessage(ex));
-					errors._R5(logBuffer._8Qc());
-					errors._rye('\n');
+					logBuffer.AppendText("Failed to process the CRL endpoint: \"");
+					logBuffer.AppendText(url);
+					logBuffer.AppendText("\". Error: ");
+					logBuffer.AppendText(PdfException.GetMessage(ex));
+					errors.AppendText(logBuffer.GetText());
+					errors.AppendChar('\n');
 					FlushLog(2);
 					endpointDetails[i] |= 64;
 				}
@@ -1438,8 +1438,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			}
 		}
 
-		logBuffer._R5("Finished CRL check with result: ");
-		logBuffer._sdc(details[0]);
+		logBuffer.AppendText("Finished CRL check with result: ");
+		logBuffer.AppendInt(details[0]);
 		FlushLog(2);
 	}
 
@@ -1498,18 +1498,18 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 			if(errorText.Length > 0 || issuerData == null || issuerData.Length == 0)
 			{
-				logBuffer._R5("\nFailed to get issuer response from the URL \"");
-				logBuffer._R5(issuerUrl);
-				logBuffer._R5("\".");
+				logBuffer.AppendText("\nFailed to get issuer response from the URL \"");
+				logBuffer.AppendText(issuerUrl);
+				logBuffer.AppendText("\".");
 				if(errorText.Length > 0)
 				{
-					logBuffer._R5(" Error: ");
-					logBuffer._sdc(errorCode);
-					logBuffer._R5(", ");
-					logBuffer._R5(errorText);
+					logBuffer.AppendText(" Error: ");
+					logBuffer.AppendInt(errorCode);
+					logBuffer.AppendText(", ");
+					logBuffer.AppendText(errorText);
 				}
-				errors._R5(logBuffer._8Qc());
-				errors._rye('\n');
+				errors.AppendText(logBuffer.GetText());
+				errors.AppendChar('\n');
 				FlushLog(2);
 				details[0] |= 16;
 				details[0] |= 256;
@@ -1526,8 +1526,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			{
 				string message = "\nFailed to decode issuer certificate.";
 				DebugLog(2, message);
-				errors._R5(message);
-				errors._rye('\n');
+				errors.AppendText(message);
+				errors.AppendChar('\n');
 				details[0] |= 16;
 				return;
 			}
@@ -1547,10 +1547,10 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(issuer == null)
 		{
-			logBuffer._R5("Failed to find issuer certificate ");
+			logBuffer.AppendText("Failed to find issuer certificate ");
 			AppendCertificate(certificate, logBuffer);
-			errors._R5(logBuffer._8Qc());
-			errors._rye('\n');
+			errors.AppendText(logBuffer.GetText());
+			errors.AppendChar('\n');
 			FlushLog(2);
 			details[0] |= 16;
 			return;
@@ -1588,18 +1588,18 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(errorText.Length > 0 || response == null || response.Length == 0)
 		{
-			logBuffer._R5("Failed to get a valid response from the OCSP endpoint \"");
-			logBuffer._R5(url);
-			logBuffer._R5("\".");
+			logBuffer.AppendText("Failed to get a valid response from the OCSP endpoint \"");
+			logBuffer.AppendText(url);
+			logBuffer.AppendText("\".");
 			if(errorText.Length > 0)
 			{
-				logBuffer._R5(" Error: ");
-				logBuffer._sdc(errorCode);
-				logBuffer._R5(", ");
-				logBuffer._R5(errorText);
+				logBuffer.AppendText(" Error: ");
+				logBuffer.AppendInt(errorCode);
+				logBuffer.AppendText(", ");
+				logBuffer.AppendText(errorText);
 			}
-			errors._R5(logBuffer._8Qc());
-			errors._rye('\n');
+			errors.AppendText(logBuffer.GetText());
+			errors.AppendChar('\n');
 			FlushLog(2);
 			details[0] |= 16;
 			details[0] |= 256;
@@ -1628,22 +1628,22 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						string[] formats = new string[] { "yyyyMMddHHmmss" };
 						if(Asn1Time.ParseDateStrict(revocationTime, formats, true).CompareTo(at) > 0)
 						{
-							logBuffer._R5("The OCSP response shows the certificate was revoked at ");
-							logBuffer._R5(revocationTime);
-							logBuffer._R5(" but it is not revoked at the specific time point ");
-							logBuffer._R5(moment);
-							logBuffer._R5(".");
+							logBuffer.AppendText("The OCSP response shows the certificate was revoked at ");
+							logBuffer.AppendText(revocationTime);
+							logBuffer.AppendText(" but it is not revoked at the specific time point ");
+							logBuffer.AppendText(moment);
+							logBuffer.AppendText(".");
 							FlushLog(2);
 							return;
 						}
 					}
 
 					details[0] |= 1;
-					logBuffer._R5("The certificate was revoked. The revocation date is: ");
-					logBuffer._R5(revocationTime);
-					logBuffer._R5(". Reason: ");
-					logBuffer._sdc(GetRevocationReason(single));
-					errors._R5(logBuffer._8Qc());
+					logBuffer.AppendText("The certificate was revoked. The revocation date is: ");
+					logBuffer.AppendText(revocationTime);
+					logBuffer.AppendText(". Reason: ");
+					logBuffer.AppendInt(GetRevocationReason(single));
+					errors.AppendText(logBuffer.GetText());
 					FlushLog(2);
 					return;
 				}
@@ -1659,9 +1659,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 		catch(Exception ex)
 		{
 			details[0] |= 16;
-			logBuffer._R5("Failed to check OCSP. Error: ");
-			logBuffer._R5(PdfException.GetMessage(ex));
-			errors._R5(logBuffer._8Qc());
+			logBuffer.AppendText("Failed to check OCSP. Error: ");
+			logBuffer.AppendText(PdfException.GetMessage(ex));
+			errors.AppendText(logBuffer.GetText());
 			FlushLog(2);
 		}
 	}
@@ -1934,10 +1934,10 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private void FlushLog(int level)
 	{
-		if(logBuffer._SuB() > 0)
+		if(logBuffer.TextLength() > 0)
 		{
-			DebugLog(level, logBuffer._8Qc());
-			logBuffer._VfA();
+			DebugLog(level, logBuffer.GetText());
+			logBuffer.ClearText();
 		}
 	}
 
@@ -1949,7 +1949,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(IsDebugEnabled())
 		{
-			logBuffer._R5("Finished building certificate chain. The chain: \n");
+			logBuffer.AppendText("Finished building certificate chain. The chain: \n");
 
 			for(int count = ((ICollection<Certificate2>)chain).Count, i = 0; i < count; i++)
 			{
@@ -1957,12 +1957,12 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 				if(i > 0)
 				{
-					logBuffer._rye('\n');
+					logBuffer.AppendChar('\n');
 				}
 
 				for(int indent = 0; indent <= i; indent++)
 				{
-					logBuffer._rye('\t');
+					logBuffer.AppendChar('\t');
 				}
 
 				AppendCertificate(item, logBuffer);
@@ -1978,7 +1978,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private void LogValidationDetails(IList<Certificate2> chain, int[] results, int[] details)
 	{
-		logBuffer._R5("Certificate chain validation details: \n");
+		logBuffer.AppendText("Certificate chain validation details: \n");
 
 		for(int count = ((ICollection<Certificate2>)chain).Count, i = 0; i < count; i++)
 		{
@@ -1986,17 +1986,17 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 			if(i > 0)
 			{
-				logBuffer._rye('\n');
+				logBuffer.AppendChar('\n');
 			}
 
-			logBuffer._rye('\t');
+			logBuffer.AppendChar('\t');
 			AppendCertificate(item, logBuffer);
 
-			logBuffer._R5(": ");
-			logBuffer._R5(CertificateValidator.ToResultText(results[i]));
+			logBuffer.AppendText(": ");
+			logBuffer.AppendText(CertificateValidator.ToResultText(results[i]));
 			if(details[i] != 0)
 			{
-				logBuffer._R5(", ValidationDetails: ");
+				logBuffer.AppendText(", ValidationDetails: ");
 				DescribeDetails(details[i], logBuffer);
 			}
 		}
@@ -2012,111 +2012,111 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(validationPolicy == 0)
 		{
-			logBuffer._R5("No chain validation will be attempted at all because of the chosen validation policy (vpNone).");
+			logBuffer.AppendText("No chain validation will be attempted at all because of the chosen validation policy (vpNone).");
 		}
 		else
 		{
-			logBuffer._R5("The chosen validation policy ");
+			logBuffer.AppendText("The chosen validation policy ");
 
 			if(validationPolicy == 1)
 			{
-				logBuffer._R5("(vpFull) requires revocation and trust checks to succeed for all chains.");
+				logBuffer.AppendText("(vpFull) requires revocation and trust checks to succeed for all chains.");
 			}
 			else if(validationPolicy == 2)
 			{
-				logBuffer._R5("(vpFullNoTrust) requires revocation checks to succeed, but trust checks will not occur.");
+				logBuffer.AppendText("(vpFullNoTrust) requires revocation checks to succeed, but trust checks will not occur.");
 			}
 			else if(validationPolicy == 3)
 			{
-				logBuffer._R5("(vpFullNoRevocation) requires trust checks to succeed, but revocation checks will not occur.");
+				logBuffer.AppendText("(vpFullNoRevocation) requires trust checks to succeed, but revocation checks will not occur.");
 			}
 			else if(validationPolicy == 4)
 			{
-				logBuffer._R5("(vpBestEffort) will try to get whatever we can.");
+				logBuffer.AppendText("(vpBestEffort) will try to get whatever we can.");
 			}
 
 			if(validationPolicy != 3)
 			{
-				logBuffer._R5("\nThe chosen revocation check kind ");
+				logBuffer.AppendText("\nThe chosen revocation check kind ");
 
 				switch(revocationCheckKind)
 				{
 					case 0:
-						logBuffer._R5("(rcAllCRL) requires all CRL checks to succeed.");
+						logBuffer.AppendText("(rcAllCRL) requires all CRL checks to succeed.");
 
 						break;
 					case 1:
-						logBuffer._R5("(rcAllOCSP) requires all OCSP checks to succeed.");
+						logBuffer.AppendText("(rcAllOCSP) requires all OCSP checks to succeed.");
 
 						break;
 					case 2:
-						logBuffer._R5("(rcAllCRLAndOCSP) requires all CRL and OCSP checks to succeed.");
+						logBuffer.AppendText("(rcAllCRLAndOCSP) requires all CRL and OCSP checks to succeed.");
 
 						break;
 					case 3:
-						logBuffer._R5("(rcAnyCRL) requires at least one CRL check to succeed.");
+						logBuffer.AppendText("(rcAnyCRL) requires at least one CRL check to succeed.");
 
 						break;
 					case 4:
-						logBuffer._R5("(rcAnyOCSP) requires at least one OCSP check to succeed.");
+						logBuffer.AppendText("(rcAnyOCSP) requires at least one OCSP check to succeed.");
 
 						break;
 					case 5:
-						logBuffer._R5("(rcAnyCRLOrOCSP) requires at least one OCSP or CRL check to succeed. CRL endpoints are checked first.");
+						logBuffer.AppendText("(rcAnyCRLOrOCSP) requires at least one OCSP or CRL check to succeed. CRL endpoints are checked first.");
 
 						break;
 					case 6:
-						logBuffer._R5("(rcAnyOCSPOrCRL) requires at least one OCSP or CRL check to succeed. OCSP endpoints are checked first.");
+						logBuffer.AppendText("(rcAnyOCSPOrCRL) requires at least one OCSP or CRL check to succeed. OCSP endpoints are checked first.");
 
 						break;
 					default:
-						logBuffer._R5(" is UNKNOWN.");
+						logBuffer.AppendText(" is UNKNOWN.");
 
 						break;
 				}
 
 				if(ocspHashAlgorithm.Length > 0)
 				{
-					logBuffer._R5("\nThe ");
-					logBuffer._R5(ocspHashAlgorithm);
-					logBuffer._R5(" hash algorithm will be used in OCSP requests.");
+					logBuffer.AppendText("\nThe ");
+					logBuffer.AppendText(ocspHashAlgorithm);
+					logBuffer.AppendText(" hash algorithm will be used in OCSP requests.");
 				}
 			}
 
 			if(validationPolicy != 2)
 			{
-				logBuffer._R5("\nThe available trust sources ");
+				logBuffer.AppendText("\nThe available trust sources ");
 
 				if(trustSources == 1)
 				{
-					logBuffer._R5("(tsLocal) include the TrustedCerts property and local system stores.");
+					logBuffer.AppendText("(tsLocal) include the TrustedCerts property and local system stores.");
 				}
 				else if(trustSources == 2)
 				{
-					logBuffer._R5("(tsTrustedLists) include Trusted Lists.");
+					logBuffer.AppendText("(tsTrustedLists) include Trusted Lists.");
 				}
 				else if(trustSources == 3)
 				{
-					logBuffer._R5("(tsLocalAndTrustedLists) include the TrustedCerts property, local system stores, and Trusted Lists.");
+					logBuffer.AppendText("(tsLocalAndTrustedLists) include the TrustedCerts property, local system stores, and Trusted Lists.");
 				}
 				else if(trustSources == 0)
 				{
-					logBuffer._R5("(tsManual) include the TrustedCerts property only.");
+					logBuffer.AppendText("(tsManual) include the TrustedCerts property only.");
 				}
 				else
 				{
-					logBuffer._R5(" are UNKNOWN.");
+					logBuffer.AppendText(" are UNKNOWN.");
 				}
 
 				if(implicitlyTrustSelfSigned)
 				{
-					logBuffer._R5("\nAll self-signed certificates will be implicitly trusted.");
+					logBuffer.AppendText("\nAll self-signed certificates will be implicitly trusted.");
 				}
 			}
 
 			if(fullChainValidation)
 			{
-				logBuffer._R5("\nFull chain validation for explicitly trusted intermediary or end-entity certificates is enabled.");
+				logBuffer.AppendText("\nFull chain validation for explicitly trusted intermediary or end-entity certificates is enabled.");
 			}
 		}
 
@@ -2171,12 +2171,12 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private void AppendCertificate(Certificate2 certificate, TextBuilder output)
 	{
-		output._rye('[');
-		output._R5("Subject: ");
-		output._R5(certificate.GetSubjectIdentifier());
-		output._R5("\tIssuer: ");
-		output._R5(certificate.GetIssuerIdentifier());
-		output._rye(']');
+		output.AppendChar('[');
+		output.AppendText("Subject: ");
+		output.AppendText(certificate.GetSubjectIdentifier());
+		output.AppendText("\tIssuer: ");
+		output.AppendText(certificate.GetIssuerIdentifier());
+		output.AppendChar(']');
 	}
 
 	// ReportError
@@ -2235,53 +2235,53 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(details == 0)
 		{
-			output._R5("valid");
+			output.AppendText("valid");
 			return;
 		}
 
 		TextBuilder text = new TextBuilder();
 		if((details & 1) != 0)
 		{
-			text._R5("revoked, ");
+			text.AppendText("revoked, ");
 		}
 		if((details & 2) != 0)
 		{
-			text._R5("expired or not yet valid, ");
+			text.AppendText("expired or not yet valid, ");
 		}
 		if((details & 4) != 0)
 		{
-			text._R5("unknown CA, ");
+			text.AppendText("unknown CA, ");
 		}
 		if((details & 8) != 0)
 		{
-			text._R5("policy violated, ");
+			text.AppendText("policy violated, ");
 		}
 		if((details & 16) != 0)
 		{
-			text._R5("revocation check failure, ");
+			text.AppendText("revocation check failure, ");
 		}
 		if((details & 32) != 0)
 		{
-			text._R5("blocked, ");
+			text.AppendText("blocked, ");
 		}
 		if((details & 64) != 0)
 		{
-			text._R5("general failure, ");
+			text.AppendText("general failure, ");
 		}
 
-		if(text._SuB() > 2)
+		if(text.TextLength() > 2)
 		{
-			text._NdC(text._SuB() - 2);
+			text.SetLength(text.TextLength() - 2);
 		}
 
-		if(text._SuB() == 0)
+		if(text.TextLength() == 0)
 		{
 			text.Append("NIL");
 		}
 
-		output._rye('[');
-		output._R5(text._8Qc());
-		output._rye(']');
+		output.AppendChar('[');
+		output.AppendText(text.GetText());
+		output.AppendChar(']');
 	}
 
 	private async Task<byte[]> FetchCrlAsync(Certificate2 certificate, Certificate2 issuer, string url, List<string> headers)
@@ -2308,7 +2308,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 				if(IsDebugEnabled())
 				{
-					logBuffer._R5("Found embedded CRL for the certificate ");
+					logBuffer.AppendText("Found embedded CRL for the certificate ");
 					AppendCertificate(certificate, logBuffer);
 					FlushLog(2);
 				}
@@ -2324,9 +2324,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						ocspIndex = found;
 						if(IsDebugEnabled())
 						{
-							logBuffer._R5("Found embedded OCSP response for the certificate ");
+							logBuffer.AppendText("Found embedded OCSP response for the certificate ");
 							AppendCertificate(certificate, logBuffer);
-							logBuffer._R5(". Skipping CRL and using OCSP.");
+							logBuffer.AppendText(". Skipping CRL and using OCSP.");
 							FlushLog(2);
 						}
 						return SecurityProviderBase.EmptyBytes;
@@ -2344,8 +2344,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			crl = CrlCache2._Jpg(url);
 			if(crl != null)
 			{
-				logBuffer._R5("Found cached CRL ");
-				logBuffer._R5(url);
+				logBuffer.AppendText("Found cached CRL ");
+				logBuffer.AppendText(url);
 				FlushLog(2);
 			}
 		}
@@ -2354,12 +2354,12 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(crl == null)
 		{
-			logBuffer._R5("Could not find cached CRL ");
-			logBuffer._R5(url);
-			logBuffer._R5(" for the certificate ");
+			logBuffer.AppendText("Could not find cached CRL ");
+			logBuffer.AppendText(url);
+			logBuffer.AppendText(" for the certificate ");
 			AppendCertificate(certificate, logBuffer);
-			logBuffer._R5(". Downloading CRL from ");
-			logBuffer._R5(url);
+			logBuffer.AppendText(". Downloading CRL from ");
+			logBuffer.AppendText(url);
 			FlushLog(2);
 
 			byte[] data = await httpRequester.SendRequestAsync(url, headers, null);
@@ -2400,7 +2400,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				ocspIndex = index;
 				response = ocspResponses[index];
 
-				logBuffer._R5("Found embedded OCSP response for the certificate ");
+				logBuffer.AppendText("Found embedded OCSP response for the certificate ");
 				AppendCertificate(certificate, logBuffer);
 				FlushLog(2);
 			}
@@ -2413,9 +2413,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					if(found >= 0)
 					{
 						crlIndex = found;
-						logBuffer._R5("Found embedded CRL for the certificate ");
+						logBuffer.AppendText("Found embedded CRL for the certificate ");
 						AppendCertificate(certificate, logBuffer);
-						logBuffer._R5(". Skipping OCSP and using CRL.");
+						logBuffer.AppendText(". Skipping OCSP and using CRL.");
 						FlushLog(2);
 						return SecurityProviderBase.EmptyBytes;
 					}
@@ -2432,7 +2432,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			response = CertificateCache.FindMatch(url, certificate, issuer, certificateInfos, validationTime, cachedOnly, cacheAgeLimit);
 			if(response != null)
 			{
-				logBuffer._R5("Found cached OCSP response for the certificate ");
+				logBuffer.AppendText("Found cached OCSP response for the certificate ");
 				AppendCertificate(certificate, logBuffer);
 				FlushLog(2);
 			}
@@ -2440,10 +2440,10 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(response == null)
 		{
-			logBuffer._R5("Could not find cached OCSP response for the certificate ");
+			logBuffer.AppendText("Could not find cached OCSP response for the certificate ");
 			AppendCertificate(certificate, logBuffer);
-			logBuffer._R5(". Querying from ");
-			logBuffer._R5(url);
+			logBuffer.AppendText(". Querying from ");
+			logBuffer.AppendText(url);
 			FlushLog(2);
 
 			byte[] data = await httpRequester.SendRequestAsync(url, headers, request);
@@ -2457,9 +2457,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 				}
 				else
 				{
-					logBuffer._R5("OCSP response received with status code ");
-					logBuffer._sdc(response.Status);
-					logBuffer._R5(". This OCSP response will be ignored.");
+					logBuffer.AppendText("OCSP response received with status code ");
+					logBuffer.AppendInt(response.Status);
+					logBuffer.AppendText(". This OCSP response will be ignored.");
 					FlushLog(2);
 				}
 			}
@@ -2480,8 +2480,8 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private async Task<byte[]> DownloadOcspSignerAsync(Certificate2 certificate, string url, List<string> headers)
 	{
-		logBuffer._R5("OCSP response is signed with a dedicated certificate. Downloading from ");
-		logBuffer._R5(url);
+		logBuffer.AppendText("OCSP response is signed with a dedicated certificate. Downloading from ");
+		logBuffer.AppendText(url);
 		FlushLog(2);
 
 		return await httpRequester.SendRequestAsync(url, headers, null);

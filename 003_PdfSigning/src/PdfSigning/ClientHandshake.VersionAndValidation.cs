@@ -115,7 +115,7 @@ namespace PdfSigning {
             }
             // The size shown is the on-the-wire length when an encrypted copy was given, and the
             // plaintext length otherwise.
-            output.AppendFormat("[TLS] %s %s (%d bytes)\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", description._8Qc(), raw.Length != 0 ? raw.Length : plain.Length });
+            output.AppendFormat("[TLS] %s %s (%d bytes)\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", description.GetText(), raw.Length != 0 ? raw.Length : plain.Length });
             // When a ciphertext copy exists, both forms are dumped: first the raw bytes, then the
             // decrypted bytes under a separator.
             if (encrypted != null) {
@@ -123,7 +123,7 @@ namespace PdfSigning {
                 output._VPc("\r\n-----Decrypted (%d bytes)-----\r\n", new object[] { plain.Length });
             }
             output.AppendHexDump(plain);
-            RaiseStatus(output._8Qc());
+            RaiseStatus(output.GetText());
         }
         public static bool IsEcdheGroupId(int group) {
             // Only these literal group ids and ReadStateWaiting count as ECDHE groups. Every other

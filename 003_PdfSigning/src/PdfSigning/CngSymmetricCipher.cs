@@ -55,15 +55,15 @@ namespace PdfSigning
                         }
                         else if (name._7OG("AESXTSDataUnitLength"))
                         {
-                            dataUnitLength = value._6Ad();
+                            dataUnitLength = value.ToInt();
                         }
                         else if (name._7OG("BlockSize"))
                         {
-                            symmetricAlgorithm.BlockSize = value._6Ad();
+                            symmetricAlgorithm.BlockSize = value.ToInt();
                         }
                         else if (name._7OG("FeedbackSize"))
                         {
-                            symmetricAlgorithm.FeedbackSize = value._6Ad();
+                            symmetricAlgorithm.FeedbackSize = value.ToInt();
                         }
                     }
                 }

@@ -228,13 +228,13 @@ namespace PdfSigning {
 			byte[] opaqueBytes = CryptoEngine.GenerateRandomBytes(20);
 			opaque = StringUtil.BytesToBase64(opaqueBytes);
 			TextBuilder challenge = new TextBuilder();
-			challenge._R5("Digest ");
+			challenge.AppendText("Digest ");
 			challenge._VPc("realm=\"%s\",", realmName);
-			challenge._R5("qop=\"auth, auth-int\",");
+			challenge.AppendText("qop=\"auth, auth-int\",");
 			challenge._VPc("algorithm=%s,", algorithm);
 			challenge._VPc("nonce=\"%s\",", nonce);
 			challenge._VPc("opaque=\"%s\"", opaque);
-			return challenge._8Qc();
+			return challenge.GetText();
 		}
 		// parses an authorization header and returns its response value
 		public string ParseAuthorizationHeader(string header) {

@@ -103,13 +103,13 @@ internal partial class PdfDocument : DocumentBase {
                 // A trailing dot leaves the minor part at 0, so "1." gives 100.
                 if (dot < VersionString.Length-1) { // make sure '.' is not the last character
                     text.Append (StringUtil._kdg (VersionString, dot + 1));
-                    result = text._6Ad ();
+                    result = text.ToInt ();
                 }
                 if (result < 10) {
                     result = result * 10;
                 }
-                text._jlH (VersionString, dot);
-                result = result + (text._6Ad () * 100);
+                text.SetSubstring (VersionString, dot);
+                result = result + (text.ToInt () * 100);
             }
         }
         return result;
@@ -1261,14 +1261,14 @@ internal partial class PdfDocument : DocumentBase {
                 if ((foundNumber != objectNumber) || (foundGeneration != generation)) {
                     TextBuilder message = new TextBuilder();
                     message.Append ("Possible error in Xref table: indirect expected ");
-                    message._sdc (objectNumber);
-                    message._rye (':');
-                    message._sdc (generation);
-                    message._R5 (", got ");
-                    message._sdc (foundNumber);
-                    message._rye (':');
-                    message._sdc (foundGeneration);
-                    throw new PdfException (1012, message._8Qc ());
+                    message.AppendInt (objectNumber);
+                    message.AppendChar (':');
+                    message.AppendInt (generation);
+                    message.AppendText (", got ");
+                    message.AppendInt (foundNumber);
+                    message.AppendChar (':');
+                    message.AppendInt (foundGeneration);
+                    throw new PdfException (1012, message.GetText ());
                 }
                 value = ParseObject (reader);
                 // After "n g", the next parse must be the type 8 object that the "obj" branch
@@ -1337,14 +1337,14 @@ internal partial class PdfDocument : DocumentBase {
             if ((objIndex != objectNumber) || (objRevision != generation)) {
                 TextBuilder tmp = new TextBuilder();
                 tmp.Append ("Possible error in Xref table: indirect expected ");
-                tmp._sdc (objectNumber);
-                tmp._rye (':');
-                tmp._sdc (generation);
-                tmp._R5 (", got ");
-                tmp._sdc (objIndex);
-                tmp._rye (':');
-                tmp._sdc (objRevision);
-                throw new PdfException (1012, tmp._8Qc ());
+                tmp.AppendInt (objectNumber);
+                tmp.AppendChar (':');
+                tmp.AppendInt (generation);
+                tmp.AppendText (", got ");
+                tmp.AppendInt (objIndex);
+                tmp.AppendChar (':');
+                tmp.AppendInt (objRevision);
+                throw new PdfException (1012, tmp.GetText ());
             }
             value = await ParseObjectAsync (reader);
             if (!PdfObject.IsType (value, 8)) {

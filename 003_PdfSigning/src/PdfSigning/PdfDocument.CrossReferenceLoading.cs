@@ -411,7 +411,7 @@ namespace PdfSigning
 				return;
 			}
 			headerBuffer.RemoveStart(4);
-			VersionString = headerBuffer._8Qc();
+			VersionString = headerBuffer.GetText();
 			if (VersionString.Length == 0)
 			{
 				Modified = true;
@@ -427,16 +427,16 @@ namespace PdfSigning
 			}
 			if (PdfObject.IsType(headerObject, 3))
 			{
-				headerBuffer._VfA();
+				headerBuffer.ClearText();
 				((SearchQuery)headerObject).AppendQuery(headerBuffer);
 				// The marker line should carry at least four characters. A shorter one flags
 				// repair but is still checked byte by byte.
-				if (headerBuffer._SuB() < 4)
+				if (headerBuffer.TextLength() < 4)
 				{
 					Modified = true;
 				}
-				string text = headerBuffer._8Qc();
-				for (int i = 0; i < headerBuffer._SuB(); i++)
+				string text = headerBuffer.GetText();
+				for (int i = 0; i < headerBuffer.TextLength(); i++)
 				{
 					// The binary marker line should hold only bytes of 128 or more. Any ASCII
 					// character other than a line break flags the header for repair.

@@ -133,16 +133,16 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     // An empty tracker string falls back to a quarter-size matrix, so the status
                     // layers are drawn at 25% in the lower-left corner of the field.
                     string scale = Writer.Tracker._FWF.Length > 0 ? Writer.Tracker._FWF : "0.25 0 0 0.25 0 0";
-                    sizeValue._R5(scale);
-                    sizeValue._R5(" cm /n1 Do Q\r\n");
-                    sizeValue._R5("q 1 0 0 1 0 0 cm /n2 Do Q\r\n");
-                    sizeValue._R5("q ");
-                    sizeValue._R5(scale);
-                    sizeValue._R5(" cm /n3 Do Q\r\n\r\n");
+                    sizeValue.AppendText(scale);
+                    sizeValue.AppendText(" cm /n1 Do Q\r\n");
+                    sizeValue.AppendText("q 1 0 0 1 0 0 cm /n2 Do Q\r\n");
+                    sizeValue.AppendText("q ");
+                    sizeValue.AppendText(scale);
+                    sizeValue.AppendText(" cm /n3 Do Q\r\n\r\n");
                     await extContext.SetStreamDataAsync(sizeValue._UDD());
                 } else {
                     sizeValue._GxD("q 1 0 0 1 0 0 cm /n0 Do Q\r\n");
-                    sizeValue._R5("q 1 0 0 1 0 0 cm /n2 Do Q\r\n\r\n");
+                    sizeValue.AppendText("q 1 0 0 1 0 0 cm /n2 Do Q\r\n\r\n");
                     await extContext.SetStreamDataAsync(sizeValue._UDD());
                 }
                 // /n0 gets only a DSBlank comment and draws nothing.
@@ -393,21 +393,21 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     // for glyph shaping. Otherwise the codes are collected for the single-byte
                     // encoding.
                     if (Writer.Tracker._ohD != null) {
-                        Writer.Tracker._ohD.Append(xValue._8Qc());
-                        Writer.Tracker._ohD.Append(yValue._8Qc());
-                        Writer.Tracker._ohD.Append(widthValue._8Qc());
-                        Writer.Tracker._ohD.Append(scaleValue._8Qc());
-                        Writer.Tracker._ohD.Append(heightValue._8Qc());
+                        Writer.Tracker._ohD.Append(xValue.GetText());
+                        Writer.Tracker._ohD.Append(yValue.GetText());
+                        Writer.Tracker._ohD.Append(widthValue.GetText());
+                        Writer.Tracker._ohD.Append(scaleValue.GetText());
+                        Writer.Tracker._ohD.Append(heightValue.GetText());
                         for (int resourceIndex = 0; resourceIndex < resourceNames.Count; resourceIndex++) {
                             Writer.Tracker._ohD.Append(resourceNames[resourceIndex]);
                         }
                     }
                     else {
-                        FormWriter.CollectUniqueCodes(xValue._8Qc(), offsets, pageIndices, pageCount);
-                        FormWriter.CollectUniqueCodes(yValue._8Qc(), offsets, pageIndices, pageCount);
-                        FormWriter.CollectUniqueCodes(widthValue._8Qc(), offsets, pageIndices, pageCount);
-                        FormWriter.CollectUniqueCodes(scaleValue._8Qc(), offsets, pageIndices, pageCount);
-                        FormWriter.CollectUniqueCodes(heightValue._8Qc(), offsets, pageIndices, pageCount);
+                        FormWriter.CollectUniqueCodes(xValue.GetText(), offsets, pageIndices, pageCount);
+                        FormWriter.CollectUniqueCodes(yValue.GetText(), offsets, pageIndices, pageCount);
+                        FormWriter.CollectUniqueCodes(widthValue.GetText(), offsets, pageIndices, pageCount);
+                        FormWriter.CollectUniqueCodes(scaleValue.GetText(), offsets, pageIndices, pageCount);
+                        FormWriter.CollectUniqueCodes(heightValue.GetText(), offsets, pageIndices, pageCount);
                         for (int resourceIndex = 0; resourceIndex < resourceNames.Count; resourceIndex++) {
                             FormWriter.CollectUniqueCodes(resourceNames[resourceIndex], offsets, pageIndices, pageCount);
                         }
@@ -431,19 +431,19 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                         encodingMap.SetBaseEncoding("WinAnsiEncoding");
                         TextBuilder glyphName = new TextBuilder();
                         for (int loopIndex = 0; loopIndex < offsets[0]; loopIndex++) {
-                            glyphName._VfA();
+                            glyphName.ClearText();
                             // The glyph name is chosen in three steps: the tracker's own map
                             // first, then the standard character name, then "Uni" followed by the
                             // 4 code bytes.
                             if (Writer.Tracker._Mjc != null) Writer.Tracker._Mjc._w0A(pageIndices[loopIndex], glyphName);
-                            if (glyphName._SuB() == 0) glyphName._GxD(FormWriter.GetCharacterName(pageIndices[loopIndex]));
-                            if (glyphName._SuB() == 0) {
+                            if (glyphName.TextLength() == 0) glyphName._GxD(FormWriter.GetCharacterName(pageIndices[loopIndex]));
+                            if (glyphName.TextLength() == 0) {
                                 glyphName._GxD("Uni");
                                 byte[] codeBytes = new byte[4];
                                 PdfUtil.WriteInt32Ordered(pageIndices[loopIndex], false, codeBytes, 0);
                                 glyphName._xEH(codeBytes, 0, 4);
                             }
-                            encodingMap.SetSymbol(128 + loopIndex, glyphName._8Qc());
+                            encodingMap.SetSymbol(128 + loopIndex, glyphName.GetText());
                         }
                         // Only kind-3 fonts that have no encoding yet get the shared map and their
                         // widths set, so a font that already has an encoding keeps it.
@@ -522,8 +522,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 }
                 // A non-empty preset stream in _Ptd replaces the generated drawing for /n2.
                 if (Writer.Tracker._Ptd.Length == 0) {
-                    sizeValue._VfA();
-                    FormWriter.DrawFieldAppearance(Writer, boundsWidth, boundsHeight, rotation, offsets[0], pageIndices, widthValue._8Qc(), scaleValue._8Qc(), xValue._8Qc(), yValue._8Qc(), heightValue._8Qc(), resourceNames, Writer.Tracker._sjh, sizeValue);
+                    sizeValue.ClearText();
+                    FormWriter.DrawFieldAppearance(Writer, boundsWidth, boundsHeight, rotation, offsets[0], pageIndices, widthValue.GetText(), scaleValue.GetText(), xValue.GetText(), yValue.GetText(), heightValue.GetText(), resourceNames, Writer.Tracker._sjh, sizeValue);
                     await maskContext.SetStreamDataAsync(sizeValue._UDD());
                 }
                 else

@@ -207,7 +207,7 @@ namespace PdfSigning
       }
       encodedData = null;
       signatureData = null;
-      bufferWriter._VfA();
+      bufferWriter.ClearText();
       FontDirectories.Clear();
       fontCache.Clear();
       DefaultFont = "Arial";

@@ -35,52 +35,52 @@ namespace PdfSigning
                     int pos;
                     while (await reader.ReadLineAsync(line))
                     {
-                        line._yyF();
+                        line.Trim();
 
-                        if (line._SuB() == 0)
+                        if (line.TextLength() == 0)
                             continue;
 
-                        pos = line._2Bf(' ');
+                        pos = line.IndexOf(' ');
                         if (pos <= 0)
                             continue;
 
-                        token._jlH(line._8Qc(), pos);
-                        line._cgD(pos + 1);
+                        token.SetSubstring(line.GetText(), pos);
+                        line.RemoveStart(pos + 1);
 
-                        if (token._TJb("U"))
+                        if (token.EqualsIgnoreCase("U"))
                         {
-                            pos = line._O3b(" ; WX ");
+                            pos = line.IndexOfText(" ; WX ");
                             if (pos <= 0)
                                 continue;
 
-                            token._jlH(line._8Qc(), pos);
-                            line._cgD(pos + 6);
-                            int unicode = token._6Ad(); // Unicode
+                            token.SetSubstring(line.GetText(), pos);
+                            line.RemoveStart(pos + 6);
+                            int unicode = token.ToInt(); // Unicode
 
-                            pos = line._O3b(" ; N ");
+                            pos = line.IndexOfText(" ; N ");
                             if (pos <= 0)
                                 continue;
 
-                            token._jlH(line._8Qc(), pos);
-                            line._cgD(pos + 5);
-                            int width = token._6Ad();
+                            token.SetSubstring(line.GetText(), pos);
+                            line.RemoveStart(pos + 5);
+                            int width = token.ToInt();
 
-                            pos = line._O3b(" ; G ");
+                            pos = line.IndexOfText(" ; G ");
                             if (pos <= 0)
                                 continue;
 
-                            token._jlH(line._8Qc(), pos);
-                            bool isNotdef = token._TJb(".notdef");
+                            token.SetSubstring(line.GetText(), pos);
+                            bool isNotdef = token.EqualsIgnoreCase(".notdef");
 
                             if (unicode >= 0)
                             {
-                                line._cgD(pos + 5);
-                                pos = line._2Bf(' ');
+                                line.RemoveStart(pos + 5);
+                                pos = line.IndexOf(' ');
                                 if (pos <= 0)
                                     continue;
 
-                                token._jlH(line._8Qc(), pos);
-                                int glyphId = token._6Ad(); // Ordinal
+                                token.SetSubstring(line.GetText(), pos);
+                                int glyphId = token.ToInt(); // Ordinal
 
                                 if (unicode < 65535 && glyphId > 0)
                                 {
@@ -95,17 +95,17 @@ namespace PdfSigning
                             if (descriptor.MissingWidth == 0 && isNotdef)
                                 descriptor.MissingWidth = width;
                         }
-                        else if (token._TJb("FontName"))
+                        else if (token.EqualsIgnoreCase("FontName"))
                         {
-                            descriptor.FontName = line._8Qc();
+                            descriptor.FontName = line.GetText();
                         }
-                        else if (token._TJb("Weight"))
+                        else if (token.EqualsIgnoreCase("Weight"))
                         {
                             if (descriptor.StemV != 0)
                                 continue;
 
-                            line._jDE();
-                            if (line._TJb("bold") || line._TJb("black"))
+                            line.ToLower();
+                            if (line.EqualsIgnoreCase("bold") || line.EqualsIgnoreCase("black"))
                             {
                                 descriptor.StemV = 120;
                             }
@@ -114,72 +114,72 @@ namespace PdfSigning
                                 descriptor.StemV = 70;
                             }
                         }
-                        else if (token._TJb("ItalicAngle"))
+                        else if (token.EqualsIgnoreCase("ItalicAngle"))
                         {
-                            descriptor.ItalicAngle = PdfUtil.ParseDoubleOrDefault(line._8Qc(), 0);
+                            descriptor.ItalicAngle = PdfUtil.ParseDoubleOrDefault(line.GetText(), 0);
                             if (descriptor.ItalicAngle == 0)
                                 continue;
 
                             descriptor.Flags |= 64; // PDF_FONT_ITALIC
                         }
-                        else if (token._TJb("Ascender"))
+                        else if (token.EqualsIgnoreCase("Ascender"))
                         {
-                            descriptor.Ascent = line._6Ad();
+                            descriptor.Ascent = line.ToInt();
                             // "CapHeight" takes precedence.
                             if (descriptor.CapHeight != 0)
                                 continue;
 
                             descriptor.CapHeight = descriptor.Ascent;
                         }
-                        else if (token._TJb("Descender"))
+                        else if (token.EqualsIgnoreCase("Descender"))
                         {
-                            descriptor.Descent = line._6Ad();
+                            descriptor.Descent = line.ToInt();
                         }
-                        else if (token._TJb("IsFixedPitch"))
+                        else if (token.EqualsIgnoreCase("IsFixedPitch"))
                         {
-                            if (!(line._TJb("true")))
+                            if (!(line.EqualsIgnoreCase("true")))
                                 continue;
 
                             descriptor.Flags |= 1;
                         }
-                        else if (token._TJb("FontBBox"))
+                        else if (token.EqualsIgnoreCase("FontBBox"))
                         {
-                            pos = line._2Bf(' ');
+                            pos = line.IndexOf(' ');
                             if (pos <= 0)
                                 continue;
 
-                            token._iXf(line);
-                            token._Tgh(0, pos);
-                            line._cgD(pos + 1);
-                            descriptor.BBoxLeft = token._6Ad();
+                            token.SetFrom(line);
+                            token.SetRange(0, pos);
+                            line.RemoveStart(pos + 1);
+                            descriptor.BBoxLeft = token.ToInt();
 
-                            pos = line._2Bf(' ');
+                            pos = line.IndexOf(' ');
                             if (pos <= 0)
                                 continue;
 
-                            token._iXf(line);
-                            token._Tgh(0, pos);
-                            line._cgD(pos + 1);
-                            descriptor.BBoxBottom = token._6Ad();
+                            token.SetFrom(line);
+                            token.SetRange(0, pos);
+                            line.RemoveStart(pos + 1);
+                            descriptor.BBoxBottom = token.ToInt();
 
-                            pos = line._2Bf(' ');
+                            pos = line.IndexOf(' ');
                             if (pos <= 0)
                                 continue;
 
-                            token._iXf(line);
-                            token._Tgh(0, pos);
-                            line._cgD(pos + 1);
-                            descriptor.BBoxRight = token._6Ad();
+                            token.SetFrom(line);
+                            token.SetRange(0, pos);
+                            line.RemoveStart(pos + 1);
+                            descriptor.BBoxRight = token.ToInt();
 
-                            descriptor.BBoxTop = line._6Ad();
+                            descriptor.BBoxTop = line.ToInt();
                         }
-                        else if (token._TJb("CapHeight"))
+                        else if (token.EqualsIgnoreCase("CapHeight"))
                         {
-                            descriptor.CapHeight = line._6Ad();
+                            descriptor.CapHeight = line.ToInt();
                         }
-                        else if (token._TJb("StdVW"))
+                        else if (token.EqualsIgnoreCase("StdVW"))
                         {
-                            descriptor.StemV = line._6Ad();
+                            descriptor.StemV = line.ToInt();
                         }
 
                         continue;
@@ -213,29 +213,29 @@ namespace PdfSigning
 
                     while (await reader.ReadLineAsync(line))
                     {
-                        line._yyF();
-                        if (line._SuB() <= 0)
+                        line.Trim();
+                        if (line.TextLength() <= 0)
                             continue;
 
-                        int pos = line._2Bf(' ');
+                        int pos = line.IndexOf(' ');
                         if (pos <= 0)
                             continue;
 
-                        token._jlH(line._8Qc(), pos);
-                        line._cgD(pos + 1);
-                        int code = token._6Ad();
+                        token.SetSubstring(line.GetText(), pos);
+                        line.RemoveStart(pos + 1);
+                        int code = token.ToInt();
 
-                        pos = line._2Bf(' ');
+                        pos = line.IndexOf(' ');
                         if (pos <= 0)
                         {
-                            pos = line._6Ad();
+                            pos = line.ToInt();
                             writer.WidthTable._MLG(code, (int)pos);
                         }
                         else
                         {
-                            token._jlH(line._8Qc(), pos);
-                            line._cgD(pos + 1);
-                            int width = token._6Ad();
+                            token.SetSubstring(line.GetText(), pos);
+                            line.RemoveStart(pos + 1);
+                            int width = token.ToInt();
                             writer.WidthTable._MLG(code, width);
                         }
                     } // while (reader.ReadLineAsync(line))
@@ -297,7 +297,7 @@ namespace PdfSigning
             hash = "";
             label = "";
 
-            header._VfA();
+            header.ClearText();
             serial = "";
             issuer = "";
             fallbackName = "";

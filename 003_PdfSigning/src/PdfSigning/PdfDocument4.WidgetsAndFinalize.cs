@@ -33,33 +33,33 @@ namespace PdfSigning {
             throw new PdfException(815, "Invalid WidgetText.");
           }
           // The '\r' before this '\n' was appended to the value, so the last character is removed.
-          if (valueBuffer._SuB() > 0)
+          if (valueBuffer.TextLength() > 0)
           {
-            valueBuffer._NdC(valueBuffer._SuB() - 1);
+            valueBuffer.SetLength(valueBuffer.TextLength() - 1);
           }
-          nameBuffer._yyF();
-          // A line whose name is empty after _yyF is skipped without error.
-          if (nameBuffer._SuB() > 0)
+          nameBuffer.Trim();
+          // A line whose name is empty after Trim is skipped without error.
+          if (nameBuffer.TextLength() > 0)
           {
             await ApplyWidgetTextPropertyAsync(currentItem, nameBuffer, valueBuffer);
           }
-          nameBuffer._VfA();
-          valueBuffer._VfA();
+          nameBuffer.ClearText();
+          valueBuffer.ClearText();
           inValue = false;
         }
         else if (inValue)
         {
-          valueBuffer._rye(currentChar);
+          valueBuffer.AppendChar(currentChar);
         }
         else
         {
-          nameBuffer._rye(currentChar);
+          nameBuffer.AppendChar(currentChar);
         }
         previousChar = currentChar;
       }
       // Handles a final line with no trailing CRLF; its value keeps no '\r' to remove.
-      nameBuffer._yyF();
-      if (nameBuffer._SuB() > 0)
+      nameBuffer.Trim();
+      if (nameBuffer.TextLength() > 0)
       {
         await ApplyWidgetTextPropertyAsync(currentItem, nameBuffer, valueBuffer);
       }
@@ -216,25 +216,25 @@ namespace PdfSigning {
       // Keys are checked in this order, and any unmatched key throws error 815.
       if (keyBuffer._7OG("Text"))
       {
-        item.Name = valueReader._8Qc();
+        item.Name = valueReader.GetText();
       }
       else if (keyBuffer._7OG("X"))
       {
         // X and Y are stored in Ascent and Descent, and unparseable numbers become 0.
-        item.Ascent = PdfUtil.ParseDoubleOrDefault(valueReader._8Qc(), 0d);
+        item.Ascent = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
       else if (keyBuffer._7OG("Y"))
       {
-        item.Descent = PdfUtil.ParseDoubleOrDefault(valueReader._8Qc(), 0d);
+        item.Descent = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
       else if (keyBuffer._7OG("FontSize"))
       {
-        valueReader._yyF();
+        valueReader.Trim();
         // "FontSize" may be one number, used for both width and height, or two space-separated
         // numbers; any other count of parts is rejected.
-        if (valueReader._2Bf(' ') > 0)
+        if (valueReader.IndexOf(' ') > 0)
         {
-          string[] parts = StringUtil.Split(valueReader._8Qc(), " ", true, false);
+          string[] parts = StringUtil.Split(valueReader.GetText(), " ", true, false);
           if (parts.Length == 2)
           {
             item.Width = PdfUtil.ParseDoubleOrDefault(parts[0], 0d);
@@ -247,27 +247,27 @@ namespace PdfSigning {
         }
         else
         {
-          item.Width = PdfUtil.ParseDoubleOrDefault(valueReader._8Qc(), 0d);
+          item.Width = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
           item.Height = item.Width;
         }
       }
       else if (keyBuffer._7OG("FontSizeX"))
       {
-        item.Width = PdfUtil.ParseDoubleOrDefault(valueReader._8Qc(), 0d);
+        item.Width = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
       else if (keyBuffer._7OG("FontSizeY"))
       {
-        item.Height = PdfUtil.ParseDoubleOrDefault(valueReader._8Qc(), 0d);
+        item.Height = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
       else if (keyBuffer._7OG("FontName"))
       {
-        valueReader._yyF();
-        item.FontFormat = PdfDocument2.ParseFontName(valueReader._8Qc());
+        valueReader.Trim();
+        item.FontFormat = PdfDocument2.ParseFontName(valueReader.GetText());
         // Names that ParseFontName does not know are passed to _NH and the result is stored in
         // Document.
         if (item.FontFormat == FontEncoding.ezUnknownFont)
         {
-          item.Document = await _NH(valueReader._8Qc());
+          item.Document = await _NH(valueReader.GetText());
         }
       }
       else

@@ -54,7 +54,7 @@ namespace PdfSigning {
             hash = "";
 
             label = "";
-            header._VfA();
+            header.ClearText();
             serial = "";
             issuer = "";
             fallbackName = "";
@@ -179,15 +179,15 @@ namespace PdfSigning {
         }
 
         /// <summary>
-        /// header is reset with _VfA before the serial bytes are fed in, so output from an earlier
+        /// header is reset with ClearText before the serial bytes are fed in, so output from an earlier
         /// call never leaks into this result.
         /// </summary>
         public string GetEntryDetails(int entryIndex) {
             _nbd(entryIndex);
             TimestampInfo info = recipients[entryIndex];
-            header._VfA();
-            header._vgG(info.GetSerialBytes());
-            return header._8Qc();
+            header.ClearText();
+            header.AppendBytes(info.GetSerialBytes());
+            return header.GetText();
         }
 
         /// <summary>
@@ -198,9 +198,9 @@ namespace PdfSigning {
             if (entryIndex >= 0) {
                 _MZc(entryIndex);
                 SignatureDetails details = chainLinks[entryIndex];
-                header._VfA();
-                header._vgG(details.GetRawCertificate());
-                return header._8Qc();
+                header.ClearText();
+                header.AppendBytes(details.GetRawCertificate());
+                return header.GetText();
             }
 
             return "";

@@ -300,9 +300,9 @@ namespace PdfSigning
             {
                 return base.TryMatchState(a, b, c);
             }
-            a._VfA();
-            b._VfA();
-            c._VfA();
+            a.ClearText();
+            b.ClearText();
+            c.ClearText();
             return false;
         }
         /// <summary>
@@ -889,12 +889,12 @@ namespace PdfSigning
             {
                 if (this.IgnoreChainErrors)
                 {
-                    string msg = "Ignore certificate chain validation error: " + error._8Qc();
+                    string msg = "Ignore certificate chain validation error: " + error.GetText();
                     this.NotifyMessage(1, msg, "");
                 }
                 else
                 {
-                    throw new PdfException(845, error._8Qc());
+                    throw new PdfException(845, error.GetText());
                 }
             }
             // A null target means the handler's own collected validation data.

@@ -1507,7 +1507,7 @@ namespace PdfSigning
           TextBuilder builder = new TextBuilder();
           builder.AppendFormat("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()), certificate.GetSignatureAlgorithmName() });
           builder._VPc("SignerInfo issuer: %s, serialNumber: %s", new object[] { CertificateBuilder.NormalizeDistinguishedName(issuer), serialNumber });
-          SignedDataVerifier.Log(logger, 2, "VERIFY", builder._8Qc());
+          SignedDataVerifier.Log(logger, 2, "VERIFY", builder.GetText());
         }
         string certSerial = certificate.GetSignatureAlgorithmName();
         certSerial = ((certSerial.Length % 2 == 1) ? ("0" + certSerial) : certSerial);

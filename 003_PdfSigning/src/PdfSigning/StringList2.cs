@@ -75,7 +75,7 @@ namespace PdfSigning {
 		}
 
 		public int InsertFrom(int index, TextBuilder builder) {
-			return InsertAt(index, builder._8Qc());
+			return InsertAt(index, builder.GetText());
 		}
 
 		public int InsertInt(int index, int value) {
