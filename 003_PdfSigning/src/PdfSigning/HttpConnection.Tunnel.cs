@@ -282,7 +282,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    proxySettings._4lb(Store.GetValue());
+                    proxySettings.SetPassword(Store.GetValue());
                     return "";
                 }
             }
@@ -294,7 +294,7 @@ namespace PdfSigning
                 }
                 else
                 {
-                    proxySettings._7z(Store.GetValue());
+                    proxySettings.SetUserName(Store.GetValue());
                     return "";
                 }
             }

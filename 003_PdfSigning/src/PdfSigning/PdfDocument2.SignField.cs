@@ -167,8 +167,8 @@ namespace PdfSigning {
 				}
 				// A second full save runs with _SHd set to 1 and Prev removed, except when the
 				// document has no changes and was never opened, or when it needs decrypting, and
-				// in either case _cCA is set and the first field is not dirty.
-				if (Document._SHd == 0 && !(((hasChanges == false && Opened == false) || needsDecrypt) && (!Document._cCA || firstSigned))) {
+				// in either case UsesXRefStreams is set and the first field is not dirty.
+				if (Document._SHd == 0 && !(((hasChanges == false && Opened == false) || needsDecrypt) && (!Document.UsesXRefStreams || firstSigned))) {
 					if (needsDecrypt) {
 						Document._ds(null);
 					}

@@ -87,7 +87,7 @@ namespace PdfSigning
                                     cidToGid[unicode * 2] = (byte)((glyphId >> 8) & 0xFF);
                                     cidToGid[unicode * 2 + 1] = (byte)(glyphId & 0xFF);
 
-                                    writer.WidthTable._MLG(unicode, width);
+                                    writer.WidthTable.AddGlyph(unicode, width);
                                 } // if (unicode < 65535 && glyphId > 0)
                             } // if (unicode >= 0)
 
@@ -229,14 +229,14 @@ namespace PdfSigning
                         if (pos <= 0)
                         {
                             pos = line.ToInt();
-                            writer.WidthTable._MLG(code, (int)pos);
+                            writer.WidthTable.AddGlyph(code, (int)pos);
                         }
                         else
                         {
                             token.SetSubstring(line.GetText(), pos);
                             line.RemoveStart(pos + 1);
                             int width = token.ToInt();
-                            writer.WidthTable._MLG(code, width);
+                            writer.WidthTable.AddGlyph(code, width);
                         }
                     } // while (reader.ReadLineAsync(line))
                 }
@@ -254,9 +254,9 @@ namespace PdfSigning
         /// <summary>Reinitializes the object.</summary>
         public async Task ResetAsync()
         {
-            await context._JlE();
+            await context.ResetStateAsync();
 
-            channelOptions._U2g();
+            channelOptions.ResetToDefaults();
 
             keyBytes = SecurityProviderBase.EmptyBytes;
             nonceBytes = SecurityProviderBase.EmptyBytes;
@@ -313,9 +313,9 @@ namespace PdfSigning
             host = "";
 
             subject = "%EUTL%";
-            statistics._7z("");
-            statistics._4lb("");
-            statistics._BIE = "";
+            statistics.SetUserName("");
+            statistics.SetPassword("");
+            statistics.AuthorizationHeader = "";
             protocolOptions = new FirewallSettings();
 
             rounds = 3;
@@ -407,13 +407,13 @@ namespace PdfSigning
 
         public async Task DecryptAsync(bool force = false)
         {
-            if (!(context._bJc() || context._QYd()))
+            if (!(context.IsEncryptedDocument() || context.IsDecryptedDocument()))
                 throw new PdfException(860, "The document is not encrypted.");
 
             await SignDocumentAsync(true);
 
-            if (context._57F())
-                _eId(-1, 0);
+            if (context.HasSignatures())
+                RemoveSignatureFieldsCore(-1, 0);
 
             await ReadTrustedListAsync();
             isBound = false;
@@ -425,11 +425,11 @@ namespace PdfSigning
 
         public async Task ExportStreamAsync(int streamIndex, string filePath)
         {
-            int count = context._2le.Count;
+            int count = context.EmbeddedFiles.Count;
             if (streamIndex >= count || streamIndex < 0)
                 throw new PdfException(815, "Index out of bounds.");
 
-            PdfStream stream = context._2le[streamIndex];
+            PdfStream stream = context.EmbeddedFiles[streamIndex];
             SignatureOptions options = extensions[streamIndex];
             StreamAdapter adapter = null;
 
@@ -476,16 +476,16 @@ namespace PdfSigning
         {
             try
             {
-                _rgh();
-                int count = context._BWF();
+                OpenOutput();
+                int count = context.GetSignatureCount();
                 if (streamIndex < 0 || streamIndex >= count)
                     throw new PdfException(815, "Index out of bounds.");
 
-                await context._heg(streamIndex)._YZA(cipherMode);
+                await context.GetSignature(streamIndex).SignWithAsync(cipherMode);
             }
             finally
             {
-                await _v1A();
+                await CloseOutputAsync();
             }
         }
 

@@ -78,18 +78,18 @@ namespace PdfSigning {
     {
       if (rank == 1)
       {
-        context.Document._cCA = true;
+        context.Document.UsesXRefStreams = true;
       }
       else if (rank == 2)
       {
-        context.Document._cCA = false;
+        context.Document.UsesXRefStreams = false;
       }
       else
       {
-        bool enabled = await context.Document._e6e();
+        bool enabled = await context.Document.IsXRefStreamModeAsync();
         if (enabled)
         {
-          context.Document._cCA = true;
+          context.Document.UsesXRefStreams = true;
         }
       }
     }
@@ -126,17 +126,17 @@ namespace PdfSigning {
         if (passwordValid)
         {
           results[0] = false;
-          _W2F(passwordValid, results);
+          ApplyFlags(passwordValid, results);
         }
         else
         {
-          // Each pass calls _W2F with results[0] set to true; if results[0] is still true and
-          // neither password validates, error 849 is thrown, so the loop repeats only while _W2F
+          // Each pass calls ApplyFlags with results[0] set to true; if results[0] is still true and
+          // neither password validates, error 849 is thrown, so the loop repeats only while ApplyFlags
           // clears that flag.
           do
           {
             results[0] = true;
-            _W2F(passwordValid, results);
+            ApplyFlags(passwordValid, results);
             if (await validator.ValidateUserPasswordAsync(path))
             {
               passwordValid = true;
@@ -168,7 +168,7 @@ namespace PdfSigning {
           {
             // On the changed path, preparation and saving come before the signer or validation
             // steps, and WriteAsync runs after them.
-            _rgh();
+            OpenOutput();
             await PrepareAsync();
             await SaveDocumentAsync();
             if (isBound)
@@ -206,8 +206,8 @@ namespace PdfSigning {
       finally
       {
         // The cleanup in finally runs even if validation, saving or writing throws.
-        _hZf();
-        await _v1A();
+        CloseInput();
+        await CloseOutputAsync();
       }
     }
 
@@ -281,12 +281,12 @@ namespace PdfSigning {
       if (isAborted && cipherMode != null)
       {
         // nonceBytes is taken from the cipher only when there is no iv and no targetKey, and
-        // before _BlF releases the cipher.
+        // before FlushAsync releases the cipher.
         if (iv.Length == 0 && targetKey == null)
         {
-          nonceBytes = cipherMode._Ppg();
+          nonceBytes = cipherMode.ToArray();
         }
-        await cipherMode._BlF();
+        await cipherMode.FlushAsync();
         cipherMode = null;
       }
     }

@@ -69,9 +69,9 @@ namespace PdfSigning {
             host = "";
             subject = "%EUTL%";
 
-            statistics._7z("");
-            statistics._4lb("");
-            statistics._BIE = "";
+            statistics.SetUserName("");
+            statistics.SetPassword("");
+            statistics.AuthorizationHeader = "";
             protocolOptions = new FirewallSettings();
 
             rounds = 3;
@@ -174,7 +174,7 @@ namespace PdfSigning {
         }
 
         public string GetEntryName(int entryIndex) {
-            _nbd(entryIndex);
+            ValidateRecipientIndex(entryIndex);
             return recipients[entryIndex].GetSerialNumber();
         }
 
@@ -183,7 +183,7 @@ namespace PdfSigning {
         /// call never leaks into this result.
         /// </summary>
         public string GetEntryDetails(int entryIndex) {
-            _nbd(entryIndex);
+            ValidateRecipientIndex(entryIndex);
             TimestampInfo info = recipients[entryIndex];
             header.ClearText();
             header.AppendBytes(info.GetSerialBytes());
@@ -191,12 +191,12 @@ namespace PdfSigning {
         }
 
         /// <summary>
-        /// A negative index means no chain entry and gives an empty string; _MZc runs on every
+        /// A negative index means no chain entry and gives an empty string; ValidateLinkIndex runs on every
         /// non-negative index before the chainLinks lookup.
         /// </summary>
         public string GetRevocationData(int entryIndex) {
             if (entryIndex >= 0) {
-                _MZc(entryIndex);
+                ValidateLinkIndex(entryIndex);
                 SignatureDetails details = chainLinks[entryIndex];
                 header.ClearText();
                 header.AppendBytes(details.GetRawCertificate());
@@ -211,7 +211,7 @@ namespace PdfSigning {
         /// </summary>
         public string GetRevocationSource(int entryIndex) {
             if (entryIndex >= 0) {
-                _MZc(entryIndex);
+                ValidateLinkIndex(entryIndex);
                 return chainLinks[entryIndex].GetCertificateSubject();
             }
 
@@ -224,7 +224,7 @@ namespace PdfSigning {
         /// </summary>
         public string GetSignatureField(int entryIndex) {
             if (entryIndex >= 0) {
-                _MZc(entryIndex);
+                ValidateLinkIndex(entryIndex);
                 return chainLinks[entryIndex].GetLocation();
             }
 
@@ -243,7 +243,7 @@ namespace PdfSigning {
 
         public string GetLocation(int entryIndex) {
             if (entryIndex >= 0) {
-                _MZc(entryIndex);
+                ValidateLinkIndex(entryIndex);
                 return chainLinks[entryIndex].GetSigner();
             }
 
@@ -427,7 +427,7 @@ namespace PdfSigning {
         /// <summary>
         /// Attachments is cleared first so recipients from an earlier call never carry over; with
         /// nextBuffer set, it becomes the single attachment and _db builds the writer, otherwise
-        /// _0xh does.
+        /// CreateStandardHandler does.
         /// </summary>
         private AnnotationWriter CreateSigner() {
             AnnotationWriter writer = null;
@@ -438,7 +438,7 @@ namespace PdfSigning {
             ((ICollection<Certificate2>)context.Attachments).Clear();
 
             if (noBuffer) {
-                writer = _0xh();
+                writer = CreateStandardHandler();
             } else {
                 ((ICollection<Certificate2>)context.Attachments).Add(nextBuffer);
                 writer = _db();
@@ -749,7 +749,7 @@ namespace PdfSigning {
         }
 
         /// <summary>
-        /// An empty server clears the timestamp client; a server rejected by _2eD throws 815.
+        /// An empty server clears the timestamp client; a server rejected by IsRemotePath throws 815.
         /// </summary>
         private void SetTimestampAuthority(PdfSignatureHandler handler, string server) {
             if (StringUtil.IsNullOrEmptyText(server)) {
@@ -757,7 +757,7 @@ namespace PdfSigning {
                 return;
             }
 
-            if (_2eD(server)) {
+            if (IsRemotePath(server)) {
                 RequestTransport transport = new RequestTransport(watcher);
                 ConfigureTimestamp(transport, server, GetFallbackName());
                 handler.SetTimestampClient(transport);
@@ -842,7 +842,7 @@ namespace PdfSigning {
             signer.Tracker.OffsetX = PdfUtil.ParseDoubleOrDefault(pepper, 0d);
             signer.Tracker.OffsetY = PdfUtil.ParseDoubleOrDefault(secret, 0d);
 
-            _4oG(reference, document.GetAnnotationCount(), signer.Tracker);
+            ParsePageList(reference, document.GetAnnotationCount(), signer.Tracker);
         }
 
         private void ApplyFilterName(AnnotationWriter writer) {
