@@ -176,7 +176,7 @@ namespace PdfSigning
 			{
 				if (entries[i] != null)
 				{
-					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption._t6D.Subject.NameEntries);
+					string name = EncodeBuffer(((CertificateChoice3)entries[i]).SequenceOption.signedBundle.Subject.NameEntries);
 					if (subject == null || (subject.Length == 0) || subject.Equals("*"))
 					{
 						return i;
@@ -1439,7 +1439,7 @@ namespace PdfSigning
 		public static void AppendParsedItems(string text, IList<Certificate2> target)
 		{
 			List<Certificate2> items = SplitPemCertificates(text);
-			StringUtil._N4b<Certificate2>(target, items);
+			StringUtil.CopyList<Certificate2>(target, items);
 		}
 	}
 }

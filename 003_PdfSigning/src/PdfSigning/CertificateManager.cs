@@ -1445,7 +1445,7 @@ namespace PdfSigning
 				IPdfDocument s = _certificate.GetStore();
 				if (s is WindowsCertificate)
 				{
-					store = ((WindowsCertificate)s).SignWithPlatformKey(store.GetCurrentCertificate()._zeB._iug, b, CertificateBuilder.GetPublicKeyOid(_certificate.GetKeyAlgorithmKind()), _tpmMigrationPassword,
+					store = ((WindowsCertificate)s).SignWithPlatformKey(store.GetCurrentCertificate()._zeB.SequenceOption, b, CertificateBuilder.GetPublicKeyOid(_certificate.GetKeyAlgorithmKind()), _tpmMigrationPassword,
  ResolveEncryptionAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveEncryptionAlgorithmOid(_pfxCertEncryptionAlgorithm));
 				}
 				// Set even when the store is not a WindowsCertificate. The PFX shortcut below is

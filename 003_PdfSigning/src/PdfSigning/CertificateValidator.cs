@@ -245,7 +245,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	public void BlockCertificates(IList<Certificate2> list)
 	{
-		StringUtil._N4b<Certificate2>(blockedCertificates, list);
+		StringUtil.CopyList<Certificate2>(blockedCertificates, list);
 	}
 
 	// AddCertificate
@@ -755,7 +755,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			List<Certificate2> chain = new List<Certificate2>();
 			BuildChain(certificate, extraCertificates, chain);
 
-			StringUtil._N4b<Certificate2>(chainCertificates, chain);
+			StringUtil.CopyList<Certificate2>(chainCertificates, chain);
 
 			if(noValidation)
 			{
@@ -803,7 +803,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			errors.AppendText(", Error: ");
 			errors.AppendText(PdfException.GetMessage(ex));
 			ReportError(830, errors.GetText());
-			if(PdfException._gHg(ex) == 301)
+			if(PdfException.GetErrorCode(ex) == 301)
 			{
 				result[0] = 4;
 				details[0] = 64;
@@ -1056,7 +1056,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 					for(k = 0; k < required.Length; k++)
 					{
-						if(!StringUtil._4Mf(present, required[k]))
+						if(!StringUtil.ContainsItem(present, required[k]))
 						{
 							details[index] |= 8;
 							logBuffer.AppendText("This certificate does not contain the required key usage ");
@@ -1352,13 +1352,13 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 					}
 					byte[] serialBytes = StringUtil.HexDecode(serial);
 					int entryCount = 0;
-					if(crl.CertId._CRh != null)
+					if(crl.CertId.Items != null)
 					{
-						entryCount = crl.CertId._CRh.Count;
+						entryCount = crl.CertId.Items.Count;
 					}
 					for(int j = 0; j < entryCount; j++)
 					{
-						CertificateRequestInfo entry = crl.CertId._CRh[j];
+						CertificateRequestInfo entry = crl.CertId.Items[j];
 						if(CertificateBuilder.BytesEqualAsIntegers(entry.Version, serialBytes))
 						{
 							string revocationDate = entry.Label;
@@ -1674,7 +1674,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(response.RevokedInfo != null)
 		{
-			return response.RevokedInfo._1pD;
+			return response.RevokedInfo.RevocationTime;
 		}
 		else
 		{
@@ -1704,9 +1704,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private string GetSubjectDistinguishedName(CertificateParser parser)
 	{
-		if(parser._zeB != null && parser._zeB._iug != null)
+		if(parser._zeB != null && parser._zeB.SequenceOption != null)
 		{
-			return CertificateBuilder.EncodeBuffer(parser._zeB._iug._t6D._KPE.NameEntries);
+			return CertificateBuilder.EncodeBuffer(parser._zeB.SequenceOption.signedBundle._KPE.NameEntries);
 		}
 		else
 		{
@@ -1822,7 +1822,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			OcspSingleRequest candidate = crls[i];
 			if(CrlMatches(candidate, info, moment))
 			{
-				if(best == null || (best != null && PdfUtil.CompareDates(candidate.CertId._vIc, best.CertId._vIc) > 0))
+				if(best == null || (best != null && PdfUtil.CompareDates(candidate.CertId.IssuerKeyHash, best.CertId.IssuerKeyHash) > 0))
 				{
 					best = candidate;
 					found = i;
@@ -2129,9 +2129,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private bool CrlMatches(OcspSingleRequest crl, SignedCertificate info, Asn1Time moment)
 	{
-		if(crl.CertId._hRF.Equals(info.TbsCertificate.Issuer) && moment != null && crl.CertId._WHE != null)
+		if(crl.CertId.IssuerNameHash.Equals(info.TbsCertificate.Issuer) && moment != null && crl.CertId.OptionalTime != null)
 		{
-			if(PdfUtil.CompareDates(crl.CertId._WHE, moment) >= 0)
+			if(PdfUtil.CompareDates(crl.CertId.OptionalTime, moment) >= 0)
 			{
 				return true;
 			}
@@ -2341,7 +2341,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(crl == null && useCache)
 		{
-			crl = CrlCache2._Jpg(url);
+			crl = CrlCache2.Find(url);
 			if(crl != null)
 			{
 				logBuffer.AppendText("Found cached CRL ");
@@ -2370,7 +2370,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			crl = downloaded;
 			if(useCache)
 			{
-				CrlCache2._3IF(url, crl);
+				CrlCache2.Store(url, crl);
 			}
 		}
 
