@@ -37,37 +37,37 @@ namespace PdfSigning
 			byte[] LengthBuffer = new byte[4];
 			if (PdfObject.IsType(CurrentObject, 10))
 			{
-				Output.UpdateHashRange(Oids._EVG, 0, 1, false);
+				Output.UpdateHashRange(Oids.NullTag, 0, 1, false);
 			}
 			else if (PdfObject.IsType(CurrentObject, 11))
 			{
 				NumericField number = (NumericField)CurrentObject;
 				if (number.IsValidNumber())
 				{
-					Output.UpdateHashRange(Oids._AUD, 0, 1, false);
+					Output.UpdateHashRange(Oids.IntegerTag, 0, 1, false);
 				}
 				else
 				{
-					Output.UpdateHashRange(Oids._MIA, 0, 1, false);
+					Output.UpdateHashRange(Oids.RealTag, 0, 1, false);
 				}
 				PdfUtil.WriteInt32Ordered(number.AsInt(), false, LengthBuffer, 0);
 				Output.UpdateHashRange(LengthBuffer, 0, 4, false);
 			}
 			else if (PdfObject.IsType(CurrentObject, 2))
 			{
-				Output.UpdateHashRange(Oids._zaA, 0, 1, false);
+				Output.UpdateHashRange(Oids.BooleanTag, 0, 1, false);
 				if (((PdfBoolean)CurrentObject).IsTrue())
 				{
-					Output.UpdateHashRange(Oids._TTG, 0, 1, false);
+					Output.UpdateHashRange(Oids.TrueTag, 0, 1, false);
 				}
 				else
 				{
-					Output.UpdateHashRange(Oids._REG, 0, 1, false);
+					Output.UpdateHashRange(Oids.FalseTag, 0, 1, false);
 				}
 			}
 			else if (PdfObject.IsType(CurrentObject, 9))
 			{
-				Output.UpdateHashRange(Oids._tbh, 0, 1, false);
+				Output.UpdateHashRange(Oids.NameTag, 0, 1, false);
 				byte[] nameBytes = StringUtil._G8c(((RoutePath)CurrentObject).Path());
 				PdfUtil.WriteInt32Ordered(nameBytes.Length, false, LengthBuffer, 0);
 				Output.UpdateHashRange(LengthBuffer, 0, 4, false);
@@ -109,7 +109,7 @@ namespace PdfSigning
 				if (buffer.ByteCount() > 0)
 				{
 					PdfUtil.WriteInt32Ordered(buffer.ByteCount(), false, LengthBuffer, 0);
-					Output.UpdateHashRange(Oids._UVh, 0, 1, false);
+					Output.UpdateHashRange(Oids.StringTag, 0, 1, false);
 					Output.UpdateHashRange(LengthBuffer, 0, 4, false);
 					Output.UpdateHashRange(buffer.ToByteArray(), 0, buffer.ByteCount(), false);
 				}
@@ -119,13 +119,13 @@ namespace PdfSigning
 				ConfigNode dictionary = (ConfigNode)CurrentObject;
 				CryptoEngine ObjectBuffer = new CryptoEngine();
 				ObjectBuffer.InitializeHash(PdfUtil.DigestAlgorithmName(Output.GetAlgorithmId()));
-				ObjectBuffer.UpdateHashRange(Oids._CYd, 0, 1, false);
+				ObjectBuffer.UpdateHashRange(Oids.DictionaryTag, 0, 1, false);
 				// An object already on the visiting list is part of the current path, so a fixed
 				// four-byte marker takes its place and the recursion stops instead of looping
 				// forever.
 				if (VisitingObjects.IndexOf(CurrentObject) >= 0)
 				{
-					ObjectBuffer.UpdateHashRange(Oids._aVC, 0, 4, false);
+					ObjectBuffer.UpdateHashRange(Oids.RevisitMarker, 0, 4, false);
 				}
 				else
 				{
@@ -165,7 +165,7 @@ namespace PdfSigning
 						// Each key is hashed as a name tag, a four-byte length and the key bytes;
 						// the length is taken from the key string while the hashed bytes come from
 						// the ToBytes conversion.
-						ContentBuffer.UpdateHashRange(Oids._tbh, 0, 1, false);
+						ContentBuffer.UpdateHashRange(Oids.NameTag, 0, 1, false);
 						LabeledValue entry = Entries[ItemIndex];
 						PdfUtil.WriteInt32Ordered(entry.prefix.Length, false, LengthBuffer, 0);
 						ContentBuffer.UpdateHashRange(LengthBuffer, 0, 4, false);
@@ -192,10 +192,10 @@ namespace PdfSigning
 			{
 				CryptoEngine ObjectBuffer = new CryptoEngine();
 				ObjectBuffer.InitializeHash(PdfUtil.DigestAlgorithmName(Output.GetAlgorithmId()));
-				ObjectBuffer.UpdateHashRange(Oids._tWf, 0, 1, false);
+				ObjectBuffer.UpdateHashRange(Oids.ArrayTag, 0, 1, false);
 				if (VisitingObjects.IndexOf(CurrentObject) >= 0)
 				{
-					ObjectBuffer.UpdateHashRange(Oids._aVC, 0, 4, false);
+					ObjectBuffer.UpdateHashRange(Oids.RevisitMarker, 0, 4, false);
 				}
 				else
 				{
@@ -227,10 +227,10 @@ namespace PdfSigning
 				PdfStream2 StreamObject = (PdfStream2)CurrentObject;
 				CryptoEngine ObjectBuffer = new CryptoEngine();
 				ObjectBuffer.InitializeHash(PdfUtil.DigestAlgorithmName(Output.GetAlgorithmId()));
-				ObjectBuffer.UpdateHashRange(Oids._WUE, 0, 1, false);
+				ObjectBuffer.UpdateHashRange(Oids.StreamTag, 0, 1, false);
 				if (VisitingObjects.IndexOf(CurrentObject) >= 0)
 				{
-					ObjectBuffer.UpdateHashRange(Oids._aVC, 0, 4, false);
+					ObjectBuffer.UpdateHashRange(Oids.RevisitMarker, 0, 4, false);
 				}
 				else
 				{

@@ -342,7 +342,7 @@ internal partial class AnnotationWriter : DocumentBase
                                 }
                                 step = 2;
                             }
-                            else if (owner.Context._Z2C)
+                            else if (owner.Context.IsIncremental)
                             {
                                 if (AwaitShared(PdfUtil.ApplyFlateFilterAsync(Document, false).GetAwaiter(), 9))
                                 {
