@@ -2205,7 +2205,7 @@ namespace PdfSigning
 					// one is still added with that value, so an empty entry can be created.
 					if (b == null || b.Length == 0)
 					{
-						_customExtensions._pRF(c);
+						_customExtensions.RemoveElementAt(c);
 						return;
 					}
 					((X509Extension)_customExtensions.ItemAt(c)).SetValue(b);

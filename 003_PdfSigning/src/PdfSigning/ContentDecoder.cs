@@ -185,8 +185,8 @@ namespace PdfSigning
                 this.zlibHeader._VQA(data, offset, count);
                 // Two bytes are needed before the zlib check can be made.
                 if (this.zlibHeader.Size() < 2) return false;
-                int zlibh1 = (this.zlibHeader._6Qd(0) & 255);
-                int zlibh2 = (this.zlibHeader._6Qd(1) & 255);
+                int zlibh1 = (this.zlibHeader.ByteAt(0) & 255);
+                int zlibh2 = (this.zlibHeader.ByteAt(1) & 255);
                 // 120 is the zlib CMF byte for deflate with a 32 KiB window, and the listed values
                 // are its valid FLG partners. When they match, the two header bytes are stripped.
                 // Otherwise the buffered data is passed on as raw deflate.
@@ -222,13 +222,13 @@ namespace PdfSigning
             } 
             else 
             {
-                this.deflater._pvg(data, offset, count);
+                this.deflater.PrepareInput(data, offset, count);
                 do 
                 {
-                    totalOut = this.deflater._JtE(this.chunkBuffer, 0, this.chunkBuffer.Length);
+                    totalOut = this.deflater.ReadDeflated(this.chunkBuffer, 0, this.chunkBuffer.Length);
                     this.output._VQA(this.chunkBuffer, 0, totalOut);
                 }
-                while (this.deflater._tX() > 0);
+                while (this.deflater.GetPendingLength() > 0);
             }
             return true;
         }
@@ -313,7 +313,7 @@ namespace PdfSigning
             // Closing the compressor writes the final block and, for gzip, the trailer. The memory
             // bytes are only complete after this call.
             stream.Close();
-            this.decodedStream = new ByteArrayContent(ms._DIE());
+            this.decodedStream = new ByteArrayContent(ms.ToArray());
             return this.decodedStream;
         }
 
@@ -353,7 +353,7 @@ namespace PdfSigning
                 }
             }
             stream.Close();
-            this.decodedStream = new ByteArrayContent(ms._DIE());
+            this.decodedStream = new ByteArrayContent(ms.ToArray());
             return this.decodedStream;
         }
 
@@ -488,11 +488,11 @@ namespace PdfSigning
                     // it, small inputs could stay inside the compressor and a read would return
                     // nothing.
                     this.compressor.Flush();
-                    if (this.compressed._bnf() > 0)
+                    if (this.compressed.Size() > 0)
                     {
-                        this.pending = this.compressed._DIE();
+                        this.pending = this.compressed.ToArray();
                         this.pendingLength = this.pending.Length;
-                        this.compressed._IYG();
+                        this.compressed.Reset();
                     }
                     if (this.BufferedCount() > 0) break;
                 }
@@ -507,7 +507,7 @@ namespace PdfSigning
                         // the compressor is set to null, so later refills return at once.
                         this.compressor.Close();
                         this.compressor = null;
-                        byte[] remaining = this.compressed._DIE();
+                        byte[] remaining = this.compressed.ToArray();
                         if (remaining.Length > 0)
                         {
                             this.pending = remaining;
@@ -531,11 +531,11 @@ namespace PdfSigning
                 {
                     await this.compressor.WriteAsync(buf, 0, total);
                     await this.compressor.FlushAsync();
-                    if (this.compressed._bnf() > 0)
+                    if (this.compressed.Size() > 0)
                     {
-                        this.pending = this.compressed._DIE();
+                        this.pending = this.compressed.ToArray();
                         this.pendingLength = this.pending.Length;
-                        this.compressed._IYG();
+                        this.compressed.Reset();
                     }
                     if (this.BufferedCount() > 0) break;
                 }
@@ -546,7 +546,7 @@ namespace PdfSigning
                         await this.compressor.FlushAsync();
                         this.compressor.Close();
                         this.compressor = null;
-                        byte[] remaining = this.compressed._DIE();
+                        byte[] remaining = this.compressed.ToArray();
                         if (remaining.Length > 0)
                         {
                             this.pending = remaining;
@@ -671,14 +671,14 @@ namespace PdfSigning
                     if (chunks.ItemCount() > 0)
                     {
                         byte[] ts = (byte[])chunks.ItemAt(0);
-                        chunks._pRF(0);
+                        chunks.RemoveElementAt(0);
                         pendingBytes -= ts.Length;
                         // Chunks are sent in the order they were written, each removed and
                         // subtracted from the pending count under the lock.
                         byte[] lenb = StringUtil.ToBytes(StringUtil.ToHex(ts.Length) + "\r\n");
-                        output._hHC(lenb, 0, lenb.Length, 1);
-                        output._hHC(ts, 0, ts.Length, 2);
-                        output._hHC(SecurityProviderBase.CrLfBytes, 0, 2, 1);
+                        output.SendWithMode(lenb, 0, lenb.Length, 1);
+                        output.SendWithMode(ts, 0, ts.Length, 2);
+                        output.SendWithMode(SecurityProviderBase.CrLfBytes, 0, 2, 1);
                     } 
                     else 
                     {
@@ -757,14 +757,14 @@ namespace PdfSigning
                         int needLen = (count - i);
                         if (ts.Length <= needLen)
                         {
-                            this.chunks._pRF(0);
-                            Clock._nKC(ts, 0, buffer, offset, ts.Length);
+                            this.chunks.RemoveElementAt(0);
+                            Clock.ArrayCopy(ts, 0, buffer, offset, ts.Length);
                             i += ts.Length;
                             offset += ts.Length;
                         }
                         else 
                         {
-                            Clock._nKC(ts, 0, buffer, offset, needLen);
+                            Clock.ArrayCopy(ts, 0, buffer, offset, needLen);
                             i += needLen;
                             offset += needLen;
                             // When a chunk is larger than the space left, its unread tail is put
@@ -776,7 +776,7 @@ namespace PdfSigning
                     else
                     {
                         CoreUtilities.DelayAsync(this.syncRoot, 20);
-                        this.source._94F();
+                        this.source.ProcessNow();
                     }
                 }
                 // Only the bytes actually delivered are removed from the buffered total.
@@ -802,7 +802,7 @@ namespace PdfSigning
                 {
                     if (bufferedBytes < MaxBufferedBytes) 
                     {
-                        this.source._94F();
+                        this.source.ProcessNow();
                     }
                     CoreUtilities.DelayAsync(syncRoot, 20);
                 }

@@ -728,7 +728,7 @@ namespace PdfSigning
 				if (toFile) {
 					part.SetSourceFile(outFile!.GetAbsolutePath());
 				} else {
-					part.Content = ((ByteBuffer2)_codec.Output!)._DIE();
+					part.Content = ((ByteBuffer2)_codec.Output!).ToArray();
 				}
 			} finally {
 				// A caller-supplied stream is not closed; it is only moved back to where it was.
@@ -828,7 +828,7 @@ namespace PdfSigning
 				if (toFile) {
 					part.SetSourceFile(outFile!.GetAbsolutePath());
 				} else {
-					part.Content = ((ByteBuffer2)_codec.Output!)._DIE();
+					part.Content = ((ByteBuffer2)_codec.Output!).ToArray();
 				}
 			} finally {
 				if ((_codec.Input != null) && (ActionParseStream != _lastAction)) {
@@ -1642,7 +1642,7 @@ namespace PdfSigning
 						WriteBody(outFile);
 						// ActionWriteBytes leaves the serialized message in the message Content,
 						// in place of the raw input.
-						_message.Content = ((ByteBuffer2)outFile)._DIE();
+						_message.Content = ((ByteBuffer2)outFile).ToArray();
 						break;
 					case TargetStream:
 						outFile = _outputStream!;
@@ -1744,7 +1744,7 @@ namespace PdfSigning
 					case ActionWriteBytes:
 						outFile = new ByteBuffer2();
 						await WriteBodyAsync(outFile);
-						_message.Content = ((ByteBuffer2)outFile)._DIE();
+						_message.Content = ((ByteBuffer2)outFile).ToArray();
 						break;
 					case TargetStream:
 						outFile = _outputStream!;

@@ -1017,7 +1017,7 @@ namespace PdfSigning
 	            if (array2 != null && array2.Length != 0)
 	            {
 		            byte[] array3 = new byte[array2.Length + 1];
-		            Clock._nKC(array2, 0, array3, 1, array2.Length);
+		            Clock.ArrayCopy(array2, 0, array3, 1, array2.Length);
 		            certificate.publicKey.Content = array3;
 	            }
 	            else
