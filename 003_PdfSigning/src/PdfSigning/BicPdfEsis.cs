@@ -66,7 +66,7 @@ namespace PdfSigning {
       BigNumber prime = null;
       // The prime must be present and nonzero, and the generator and public key must be given; a
       // missing private key still allows encryption.
-      if (parameters.Prime == null || (prime = new BigNumber(1, parameters.Prime))._ZVE() == 0 || parameters.Generator == null || parameters.PublicKey == null) {
+      if (parameters.Prime == null || (prime = new BigNumber(1, parameters.Prime)).LowInt32() == 0 || parameters.Generator == null || parameters.PublicKey == null) {
         throw new CryptographicException("Specified ElGamal parameters are invalid.");
       }
       // The key size follows the imported prime's bit length rather than the previously set size.
@@ -204,7 +204,7 @@ namespace PdfSigning {
       _prime = new BigNumber(KeySizeValue, 100, random);
       // A generator candidate is drawn repeatedly until neither of the two modular powers tested
       // here equals one.
-      for (_generator = new BigNumber(KeySizeValue / (1<<1), random); _generator.ModPow(new BigNumber(2, random), _prime)._ZVE() == 1 || _generator.ModPow(subgroup, _prime)._ZVE() == 1; _generator = new BigNumber(KeySizeValue / (1<<1), random)) {}
+      for (_generator = new BigNumber(KeySizeValue / (1<<1), random); _generator.ModPow(new BigNumber(2, random), _prime).LowInt32() == 1 || _generator.ModPow(subgroup, _prime).LowInt32() == 1; _generator = new BigNumber(KeySizeValue / (1<<1), random)) {}
       do {
         _privateKey = new BigNumber(KeySizeValue, random);
       }

@@ -476,8 +476,8 @@ internal partial class CertificateBuilder  {
 				builder.Append(FormatHexGrouped(((RsaPublicKeyInfo)keyData).modulus.Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 				builder.Append(indent + "Exponent: ");
 				BigNumber exponent = new BigNumber(1, ((RsaPublicKeyInfo)keyData).exponent.Content);
-				builder.Append(exponent._ZVE() + " (0x");
-				builder.Append(StringUtil.ToHex(exponent._ZVE()));
+				builder.Append(exponent.LowInt32() + " (0x");
+				builder.Append(StringUtil.ToHex(exponent.LowInt32()));
 				builder.Append(")\n");
 			} catch (System.Exception) {
 				// Unlike ImportPublicKey, a decoding failure here does not throw. It leaves

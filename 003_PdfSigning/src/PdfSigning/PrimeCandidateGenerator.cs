@@ -91,7 +91,7 @@ namespace PdfSigning {
 			{
 				// When the window is exhausted, current advances by a full window of steps. Null
 				// is returned once current passes limit.
-				current = current._LxG(step.Times(BigNumber._44C(sieveTable.Length)));
+				current = current.Sum(step.Times(BigNumber.FromInt64(sieveTable.Length)));
 				if (current.CompareTo(limit) > 0)
 				{
 					return null;
@@ -108,19 +108,19 @@ namespace PdfSigning {
 				sieveIndex++;
 				// Returns the candidate for the index just found; sieveIndex already points past
 				// it.
-				return current._LxG(step.Times(BigNumber._44C(sieveIndex - 1)));
+				return current.Sum(step.Times(BigNumber.FromInt64(sieveIndex - 1)));
 			}
 		}
 
 		private void BuildSieve()
 		{
-			if (step.Equals(BigNumber._S5E))
+			if (step.Equals(BigNumber.ZeroNumber))
 			{
 				throw new CryptographicException("m_Step should not be ZERO.");
 			}
 
 			// The window size is (limit - current)/step + 1 steps, capped at MaxSieveSize.
-			int size = limit.Subtract(current)._cFH(step)._LxG(BigNumber.OneNumber)._ZVE();
+			int size = limit.Subtract(current).DividedBy(step).Sum(BigNumber.OneNumber).LowInt32();
 			size = size < MaxSieveSize ? size : MaxSieveSize;
 			sieveTable = new bool[size];
 			BigNumber inverse;
@@ -129,8 +129,8 @@ namespace PdfSigning {
 			{
 				// The per-prime inverse of step is passed on. SieveWithPrime skips a prime when
 				// the inverse is not positive.
-				inverse = step._NMH(BigNumber._44C(smallPrimes[i]));
-				SieveWithPrime(sieveTable, smallPrimes[i], current, step, inverse._ZVE());
+				inverse = step.ModInverseOrZero(BigNumber.FromInt64(smallPrimes[i]));
+				SieveWithPrime(sieveTable, smallPrimes[i], current, step, inverse.LowInt32());
 			}
 
 		}
@@ -139,14 +139,14 @@ namespace PdfSigning {
 		{
 			if (stepInverse > 0)
 			{
-				BigNumber remainder = start.Mod(BigNumber._44C(p));
+				BigNumber remainder = start.Mod(BigNumber.FromInt64(p));
 				// The first index k for which start + k*step ≡ 0 (mod p), obtained from -start
 				// multiplied by the inverse of step.
-				int index = (p - remainder._ZVE()) * stepInverse % p;
+				int index = (p - remainder.LowInt32()) * stepInverse % p;
 
 				// For a start of at most one 32-bit word, the candidate equal to p itself is prime
 				// and is left unmarked by moving to the next multiple.
-				if ((((start.BitLength() + 31) / 32) <= 1) && start._LxG(increment.Times(BigNumber._44C(index)))._ZVE() == p)
+				if ((((start.BitLength() + 31) / 32) <= 1) && start.Sum(increment.Times(BigNumber.FromInt64(index))).LowInt32() == p)
 				{
 					index += p;
 				}
