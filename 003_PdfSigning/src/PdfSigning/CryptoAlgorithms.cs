@@ -8,11 +8,11 @@ namespace PdfSigning
 	{
 		public static byte[] SignData(Certificate2 certificate, byte[] data, string hashAlgorithm)
 		{
-			return _hRE(certificate, data, hashAlgorithm, false, true, 0, true);
+			return SignWithCertificate(certificate, data, hashAlgorithm, false, true, 0, true);
 		}
 		public static byte[] SignDataWithOptions(Certificate2 certificate, byte[] data, string hashAlgorithm, bool usePss, bool useDigestInfo, int signatureFormat)
 		{
-			return _hRE(certificate, data, hashAlgorithm, usePss, useDigestInfo, signatureFormat, true);
+			return SignWithCertificate(certificate, data, hashAlgorithm, usePss, useDigestInfo, signatureFormat, true);
 		}
 		public static byte[] SignDataWithKey(KeyStoreEntry key, byte[] data, string hashAlgorithm, bool usePss, bool useDigestInfo, int signatureFormat)
 		{
@@ -20,11 +20,11 @@ namespace PdfSigning
 		}
 		public static byte[] SignHash(Certificate2 certificate, byte[] data, string hashAlgorithm)
 		{
-			return _hRE(certificate, data, hashAlgorithm, false, true, 0, false);
+			return SignWithCertificate(certificate, data, hashAlgorithm, false, true, 0, false);
 		}
 		public static byte[] SignHashWithOptions(Certificate2 certificate, byte[] data, string hashAlgorithm, bool usePss, bool useDigestInfo, int signatureFormat)
 		{
-			return _hRE(certificate, data, hashAlgorithm, usePss, useDigestInfo, signatureFormat, false);
+			return SignWithCertificate(certificate, data, hashAlgorithm, usePss, useDigestInfo, signatureFormat, false);
 		}
 		public static byte[] SignHashWithKey(KeyStoreEntry key, byte[] data, string hashAlgorithm, bool usePss, bool useDigestInfo, int signatureFormat)
 		{
@@ -267,7 +267,7 @@ namespace PdfSigning
 		{
 			try
 			{
-				return VerifyWithKey(certificate.ExportMessage()._jtc(), signature, data, hashAlgorithm, usePss, signatureFormat, useDigestInfo, hashData);
+				return VerifyWithKey(certificate.ExportMessage().ActiveKey(), signature, data, hashAlgorithm, usePss, signatureFormat, useDigestInfo, hashData);
 			}
 			catch (System.Exception)
 			{
@@ -333,7 +333,7 @@ namespace PdfSigning
 		/// </summary>
 		public static byte[] EncryptWithPublicKey(Certificate2 certificate, byte[] data)
 		{
-			KeyStoreEntry key = certificate.ExportMessage()._jtc();
+			KeyStoreEntry key = certificate.ExportMessage().ActiveKey();
 			if (!key.IsRsa())
 			{
 				throw new PdfException("Public Key Encryption only supported with RSA certificates");
@@ -610,7 +610,7 @@ namespace PdfSigning
 			{
 				if (hashAlgorithm is Md5Hash)
 				{
-					copy.hashAlgorithm = (HashAlgorithm)((Md5Hash)hashAlgorithm)._U6e();
+					copy.hashAlgorithm = (HashAlgorithm)((Md5Hash)hashAlgorithm).CloneState();
 				}
 				else if (hashAlgorithm is Sha1Algorithm)
 				{
