@@ -88,7 +88,7 @@ namespace PdfSigning
         {
             sectorBlock = 0;
             StringUtil.WriteInt64(sectorNumber, tweak, 0, BlockLength);
-            AesCipher._PND(tweak, tweakKeys, rounds);
+            AesCipher.EncryptBlock(tweak, tweakKeys, rounds);
         }
 
         /// <summary>
@@ -115,9 +115,9 @@ namespace PdfSigning
         private void ProcessBuffer()
         {
             if (encrypting)
-            { AesCipher._PND(buffer, encryptKeys, rounds); }
+            { AesCipher.EncryptBlock(buffer, encryptKeys, rounds); }
             else
-            { AesCipher._YsB(buffer, decryptKeys, rounds); }
+            { AesCipher.DecryptBlock(buffer, decryptKeys, rounds); }
         }
 
         private void Transform(byte[] input, int inputOffset, int count, byte[] output, int outputOffset, bool final)

@@ -1828,18 +1828,18 @@ namespace PdfSigning
 		/// </summary>
 		public static bool CheckCurvePoint(BigNumber2 xa, BigNumber2 xb, BigNumber2 x, BigNumber2 npoint, BigNumber2 n, int e)
 		{
-			BigNumber2 _1P = new BigNumber2();
+			BigNumber2 rightSide = new BigNumber2();
 			BigNumber2 np = new BigNumber2();
 			BigNumber2 np2 = new BigNumber2();
 			BigNumber2 xx = new BigNumber2();
-			MultiplyMod(xa, n, np, np2, e, ref _1P);
-			MultiplyModCore(_1P, xa, n, np, np2, e, ref xx);
-			MultiplyModCore(xa, x, n, np, np2, e, ref _1P);
-			AddModulo(_1P, xx, n, ref _1P);
-			AddModulo(_1P, npoint, n, ref _1P);
+			MultiplyMod(xa, n, np, np2, e, ref rightSide);
+			MultiplyModCore(rightSide, xa, n, np, np2, e, ref xx);
+			MultiplyModCore(xa, x, n, np, np2, e, ref rightSide);
+			AddModulo(rightSide, xx, n, ref rightSide);
+			AddModulo(rightSide, npoint, n, ref rightSide);
 			MultiplyMod(xb, n, np, np2, e, ref xx);
 
-			return CompareMagnitude(_1P, xx, n) == 0;
+			return CompareMagnitude(rightSide, xx, n) == 0;
 		}
 
 		public static void CopyElement(ref BigNumber2 r, BigNumber2 b)

@@ -29,7 +29,7 @@ namespace PdfSigning
             {
                 position++;
             }
-            buffer._EgB(position);
+            buffer.SetPosition(position);
             PaddingLength = position - start;
         }
 
