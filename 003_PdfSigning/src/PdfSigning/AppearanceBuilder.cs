@@ -112,7 +112,7 @@ namespace PdfSigning
 				Format = ChoiceExportMode.NamesAndValues;
 				// The separator is everything after the first comma, so "NamesAndValues,;" gives
 				// ";". An empty remainder falls back to "|" below.
-				separator = StringUtil._kdg(s, s.IndexOf(",", StringComparison.Ordinal) + 1);
+				separator = StringUtil.SubstringFrom(s, s.IndexOf(",", StringComparison.Ordinal) + 1);
 				if (separator.Length == 0) separator = "|";
 			} else {
 				Format = ChoiceExportMode.Default;

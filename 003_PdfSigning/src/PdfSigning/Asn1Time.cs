@@ -175,7 +175,7 @@ namespace PdfSigning
         public string ToGeneralizedString(bool b)
         {
             if (b)
-                return StringUtil._kdg(ToUtc().Format("yyyyMMddHHmmssZ"), 2);
+                return StringUtil.SubstringFrom(ToUtc().Format("yyyyMMddHHmmssZ"), 2);
             else
                 return ToUtc().Format("yyyyMMddHHmmssZ");
         }
@@ -304,7 +304,7 @@ namespace PdfSigning
             int closeParen = a.IndexOf(')');
             if ((openParen > -1) && (closeParen > openParen))
             {
-                a = StringUtil.SubstringRange(a, 0, openParen) + StringUtil._kdg(a, closeParen + 1);
+                a = StringUtil.SubstringRange(a, 0, openParen) + StringUtil.SubstringFrom(a, closeParen + 1);
             }
             System.DateTime dt = ParseDate(a);
             dt = dt.ToLocalTime();

@@ -114,7 +114,7 @@ internal partial class CertificateBuilder {
                 // member name. The name itself starts after the sixth character.
                 if (name.StartsWith("JWK_", StringComparison.Ordinal)) {
                     int valueType = (int) StringUtil._gCA(StringUtil.SubstringRange(name, 4, 5));
-                    name = StringUtil._kdg(name, 6);
+                    name = StringUtil.SubstringFrom(name, 6);
 
                     // Members already emitted from the key material are skipped so that no name
                     // appears twice in the output object.
@@ -140,11 +140,11 @@ internal partial class CertificateBuilder {
                     }
 
                     if (valueType == JwkPropertyNull) {
-                        json._VPc(",\"%s\":null", name);
+                        json.AppendFormat(",\"%s\":null", name);
                     } else if (valueType == JwkPropertyString) {
-                        json._VPc(",\"%s\":\"%s\"", name, CoreUtilities.SyncGet(entry.Properties, keys.Current));
+                        json.AppendFormat(",\"%s\":\"%s\"", name, CoreUtilities.SyncGet(entry.Properties, keys.Current));
                     } else {
-                        json._VPc(",\"%s\":%s", name, CoreUtilities.SyncGet(entry.Properties, keys.Current));
+                        json.AppendFormat(",\"%s\":%s", name, CoreUtilities.SyncGet(entry.Properties, keys.Current));
                     }
                 }
             }

@@ -381,7 +381,7 @@ namespace PdfSigning
 				return "";
 			}
 			builder._yRG(StringUtil.SubstringRange(text, pos, end))._yRG("\r\n");
-			string endLine = StringUtil._kdg(text, end);
+			string endLine = StringUtil.SubstringFrom(text, end);
 			if (!endLine.EndsWith("----", StringComparison.OrdinalIgnoreCase))
 			{
 				return "";
@@ -455,7 +455,7 @@ namespace PdfSigning
 								beginLine = StringUtil.SubstringRange(beginLine, dashes.Length, beginLine.Length - dashes.Length).Trim();
 								if (beginLine.StartsWith("BEGIN ", StringComparison.OrdinalIgnoreCase))
 								{
-									label = StringUtil._kdg(beginLine, "BEGIN ".Length).Trim();
+									label = StringUtil.SubstringFrom(beginLine, "BEGIN ".Length).Trim();
 									state = 2;
 									break;
 								}

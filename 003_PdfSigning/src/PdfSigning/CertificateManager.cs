@@ -91,7 +91,7 @@ namespace PdfSigning
 		}
 		private String EncodeToString(byte[] a)
 		{
-			return StringUtil.ToLatin1Text(StringUtil._1Xf(8, a));
+			return StringUtil.ToLatin1Text(StringUtil.Encode(8, a));
 		}
 		internal App.Core.ObjectList GetCertExtensions()
 		{
@@ -612,11 +612,11 @@ namespace PdfSigning
 			}
 			else if (a.HasName("ExportedCert"))
 			{
-				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
+				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil.Encode(8, _exportedData) : _exportedData);
 			}
 			else if (a.HasName("SavedCert") && a.IsBareKey())
 			{
-				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil._1Xf(8, _exportedData) : _exportedData);
+				return StringUtil.BytesAsText(StringUtil.LooksBinary(_exportedData) ? StringUtil.Encode(8, _exportedData) : _exportedData);
 			}
 			else if (a.HasName("JWKAlgorithm"))
 			{
@@ -2112,7 +2112,7 @@ namespace PdfSigning
 			}
 			if (StringUtil.LooksBinary(a))
 			{
-				a = StringUtil._1Xf(1, a);
+				a = StringUtil.Encode(1, a);
 			}
 			LogMessage(3, b + ": \n" + StringUtil.BytesAsText(a), "Certificate Store");
 		}

@@ -120,7 +120,7 @@ namespace PdfSigning {
             // decrypted bytes under a separator.
             if (encrypted != null) {
                 output.AppendHexDump(raw);
-                output._VPc("\r\n-----Decrypted (%d bytes)-----\r\n", new object[] { plain.Length });
+                output.AppendFormat("\r\n-----Decrypted (%d bytes)-----\r\n", new object[] { plain.Length });
             }
             output.AppendHexDump(plain);
             RaiseStatus(output.GetText());

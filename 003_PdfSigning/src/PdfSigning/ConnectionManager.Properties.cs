@@ -231,10 +231,10 @@ namespace PdfSigning {
 								int colonIndex = entry.IndexOf(":", StringComparison.Ordinal);
 								if (equalsIndex > -1 && colonIndex > -1 && entry.StartsWith("socks=", StringComparison.Ordinal)) {
 										socksHost = StringUtil.SubstringRange(entry, equalsIndex + 1, colonIndex);
-										socksPort = int.Parse(StringUtil._kdg(entry, colonIndex + 1).Trim());
+										socksPort = int.Parse(StringUtil.SubstringFrom(entry, colonIndex + 1).Trim());
 								} else if (equalsIndex > -1 && colonIndex > -1 && entry.StartsWith("https=", StringComparison.Ordinal)) {
 										httpsHost = StringUtil.SubstringRange(entry, equalsIndex + 1, colonIndex);
-										httpsPort = int.Parse(StringUtil._kdg(entry, colonIndex + 1).Trim());
+										httpsPort = int.Parse(StringUtil.SubstringFrom(entry, colonIndex + 1).Trim());
 								}
 						}
 

@@ -141,7 +141,7 @@ internal class ContentContainer: ContentContainer2
 									// a match at 8 of length 5 drops the first 3 characters.
 									if (matchIndex < chunkStart && matchIndex + searchText.Length < (chunkStart + chunkText.Length))
 									{
-										newText = StringUtil._kdg(newText, matchIndex + searchText.Length - chunkStart);
+										newText = StringUtil.SubstringFrom(newText, matchIndex + searchText.Length - chunkStart);
 									}
 									else
 									{
@@ -153,7 +153,7 @@ internal class ContentContainer: ContentContainer2
 											// replacement becomes the new tail.
 											if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
 											{
-												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil.SubstringFrom(newText, matchIndex - chunkStart + searchText.Length);
 											}
 											else
 											{
@@ -180,7 +180,7 @@ internal class ContentContainer: ContentContainer2
 												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
 												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil.SubstringFrom(newText, cut + searchText.Length);
 												}
 												else
 												{
@@ -306,7 +306,7 @@ internal class ContentContainer: ContentContainer2
 									string newText = operation.GetText().GetDecodedText();
 									if (matchIndex < chunkStart && matchIndex + searchText.Length < (chunkStart + chunkText.Length))
 									{
-										newText = StringUtil._kdg(newText, matchIndex + searchText.Length - chunkStart);
+										newText = StringUtil.SubstringFrom(newText, matchIndex + searchText.Length - chunkStart);
 									}
 									else
 									{
@@ -315,7 +315,7 @@ internal class ContentContainer: ContentContainer2
 										{
 											if ((matchIndex - chunkStart + searchText.Length) < newText.Length)
 											{
-												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil._kdg(newText, matchIndex - chunkStart + searchText.Length);
+												newText = StringUtil.SubstringRange(newText, 0, matchIndex - chunkStart) + replacement[0] + StringUtil.SubstringFrom(newText, matchIndex - chunkStart + searchText.Length);
 											}
 											else
 											{
@@ -335,7 +335,7 @@ internal class ContentContainer: ContentContainer2
 												int cut = matchIndex - chunkStart + newText.Length - chunkText.Length;
 												if ((cut + searchText.Length) < newText.Length)
 												{
-													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil._kdg(newText, cut + searchText.Length);
+													newText = StringUtil.SubstringRange(newText, 0, cut) + nextReplacement[0] + StringUtil.SubstringFrom(newText, cut + searchText.Length);
 												}
 												else
 												{

@@ -153,7 +153,7 @@ namespace PdfSigning {
 			int hashAlgorithm = -1;
 			var clientNonce = cnonce;
 			if (clientNonce.StartsWith("*", StringComparison.Ordinal)) {
-				clientNonce = StringUtil._kdg(clientNonce, 1);
+				clientNonce = StringUtil.SubstringFrom(clientNonce, 1);
 			}
 			string ha1Input = "";
 			// Only algorithms beginning with "MD5" choose a hash; any other name leaves the hash
@@ -177,7 +177,7 @@ namespace PdfSigning {
 			// hash is taken over HA1 joined to it by a colon.
 			string response = nonce + ":";
 			if (qop.Length > 0) {
-				string nc = StringUtil.ToLatin1Text(StringUtil._1Xf(8, StringUtil.FlagsToNamedBits(nonceCount, 4)));
+				string nc = StringUtil.ToLatin1Text(StringUtil.Encode(8, StringUtil.FlagsToNamedBits(nonceCount, 4)));
 				response = response + nc + ":" + clientNonce + ":" + qop + ":";
 			}
 			response += Hash(hashAlgorithm, ha2Input);
@@ -202,11 +202,11 @@ namespace PdfSigning {
 			header._yRG(", nonce=\"" + nonce + "\"");
 			// The counter is incremented here, before ComputeResponse runs, so the response is
 			// hashed with the same nc value that is sent; the first header carries nc=1.
-			byte[] nc = StringUtil._1Xf(8, StringUtil.FlagsToNamedBits(++nonceCount, 4));
+			byte[] nc = StringUtil.Encode(8, StringUtil.FlagsToNamedBits(++nonceCount, 4));
 			header._yRG(", nc=" + StringUtil.ToLatin1Text(nc));
 			var clientNonce = cnonce;
 			if (clientNonce.StartsWith("*", StringComparison.Ordinal)) {
-				clientNonce = StringUtil._kdg(clientNonce, 1);
+				clientNonce = StringUtil.SubstringFrom(clientNonce, 1);
 			}
 			header._yRG(", cnonce=\"" + clientNonce + "\"");
 			header._yRG(", response=\"" + ComputeResponse() + "\"");
@@ -229,11 +229,11 @@ namespace PdfSigning {
 			opaque = StringUtil.BytesToBase64(opaqueBytes);
 			TextBuilder challenge = new TextBuilder();
 			challenge.AppendText("Digest ");
-			challenge._VPc("realm=\"%s\",", realmName);
+			challenge.AppendFormat("realm=\"%s\",", realmName);
 			challenge.AppendText("qop=\"auth, auth-int\",");
-			challenge._VPc("algorithm=%s,", algorithm);
-			challenge._VPc("nonce=\"%s\",", nonce);
-			challenge._VPc("opaque=\"%s\"", opaque);
+			challenge.AppendFormat("algorithm=%s,", algorithm);
+			challenge.AppendFormat("nonce=\"%s\",", nonce);
+			challenge.AppendFormat("opaque=\"%s\"", opaque);
 			return challenge.GetText();
 		}
 		// parses an authorization header and returns its response value
@@ -254,7 +254,7 @@ namespace PdfSigning {
 				// This loop does not check for the end of the string, so a header made only of
 				// blanks runs past its end.
 				while (header[0] == ' ' || header[0] == '\t') {
-					header = StringUtil._kdg(header, 1);
+					header = StringUtil.SubstringFrom(header, 1);
 				}
 				int eq = header.IndexOf("=", StringComparison.Ordinal);
 				if (eq < 0) {
@@ -262,7 +262,7 @@ namespace PdfSigning {
 				}
 				string key = StringUtil.SubstringRange(header, 0, eq).Trim().ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 				string value = "";
-				header = StringUtil._kdg(header, eq + 1).Trim();
+				header = StringUtil.SubstringFrom(header, eq + 1).Trim();
 				if (header.Length == 0) {
 					break;
 				}
@@ -272,9 +272,9 @@ namespace PdfSigning {
 						break;
 					}
 					value = StringUtil.SubstringRange(header, 1, endQuote).Trim();
-					header = StringUtil._kdg(header, endQuote + 1).Trim();
+					header = StringUtil.SubstringFrom(header, endQuote + 1).Trim();
 					if (header.StartsWith(",", StringComparison.Ordinal)) {
-						header = StringUtil._kdg(header, 1).Trim();
+						header = StringUtil.SubstringFrom(header, 1).Trim();
 					}
 				} else {
 					int comma = header.IndexOf(",", StringComparison.Ordinal);
@@ -283,7 +283,7 @@ namespace PdfSigning {
 						header = "";
 					} else {
 						value = StringUtil.SubstringRange(header, 0, comma).Trim();
-						header = StringUtil._kdg(header, comma + 1).Trim();
+						header = StringUtil.SubstringFrom(header, comma + 1).Trim();
 					}
 				}
 				if (key.Equals("USERNAME")) {
@@ -406,8 +406,8 @@ namespace PdfSigning {
 			byte[] data = StringUtil.ToBytes(text);
 			// The text is hashed and then converted again with code 8 before being turned into a
 			// string.
-			data = StringUtil._1Xf(hashAlgorithm, data);
-			data = StringUtil._1Xf(8, data);
+			data = StringUtil.Encode(hashAlgorithm, data);
+			data = StringUtil.Encode(8, data);
 			string hex = StringUtil.ToLatin1Text(data);
 			return hex;
 		}

@@ -640,7 +640,7 @@ namespace PdfSigning {
             // For a CERT record with field index 3, the beginning 8 bytes are skipped
             // 
             if (_fieldIndex == 3)
-                return StringUtil.ToLatin1Text(StringUtil._1Xf(8, rawField));
+                return StringUtil.ToLatin1Text(StringUtil.Encode(8, rawField));
 
             return StringUtil.ToLatin1Text(rawField);
         }

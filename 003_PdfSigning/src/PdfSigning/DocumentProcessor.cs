@@ -313,7 +313,7 @@ namespace PdfSigning {
             while (separatorIndex > -1)
             {
                 segments.Add(StringUtil.SubstringRange(path, 0, separatorIndex));
-                path = StringUtil._kdg(path, separatorIndex + 2);
+                path = StringUtil.SubstringFrom(path, separatorIndex + 2);
                 separatorIndex = path.IndexOf("::", StringComparison.Ordinal);
             }
             string[] result = new string[segments.Count + 1];
@@ -364,7 +364,7 @@ namespace PdfSigning {
 
                 if (hashIndex < slashIndex) hashIndex = slashIndex;
 				string namespaceUri = StringUtil.SubstringRange(parts[0],0,hashIndex+1);
-				string localName = StringUtil._kdg(parts[0],hashIndex+1);
+				string localName = StringUtil.SubstringFrom(parts[0],hashIndex+1);
 
                 string prefix = document.GetNamespaceMap().GetPrefixByUri(namespaceUri);
 				if ((prefix.Length == 0)) {
@@ -419,7 +419,7 @@ namespace PdfSigning {
 			    int colonIndex = qualifiedName.IndexOf(":", StringComparison.Ordinal);
 				if (colonIndex > 0) {
 					prefixPart = StringUtil.SubstringRange(qualifiedName, 0, colonIndex);
-					namePart = StringUtil._kdg(qualifiedName, colonIndex + 1);
+					namePart = StringUtil.SubstringFrom(qualifiedName, colonIndex + 1);
 				}
 				return CreateNode(prefixPart, namePart, parts[1], document, parent, kind);
 			}
@@ -576,7 +576,7 @@ namespace PdfSigning {
 			int bracketIndex = segment.IndexOf("[", StringComparison.Ordinal);
 			if (bracketIndex > -1) {
 				parts[0] = StringUtil.SubstringRange(segment, 0, bracketIndex).Trim();
-				parts[1] = StringUtil._kdg(segment, bracketIndex + 1).Trim();
+				parts[1] = StringUtil.SubstringFrom(segment, bracketIndex + 1).Trim();
 				// A missing closing bracket is allowed; the text after "[" is still used.
 				if (parts[1].EndsWith("]", StringComparison.Ordinal)) {
 					parts[1] = StringUtil.SubstringRange(parts[1], 0, parts[1].Length - 1).Trim();

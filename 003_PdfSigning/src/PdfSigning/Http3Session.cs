@@ -141,7 +141,7 @@ internal class Http3Session : ConnectionHost {
 			int j = f.IndexOf(":", StringComparison.Ordinal);
 			if (j >= 0) {
 				string k = StringUtil.SubstringRange(f, 0, j).Trim();
-				string l = StringUtil._kdg(f, j + 1).Trim();
+				string l = StringUtil.SubstringFrom(f, j + 1).Trim();
 				// Host and Connection are dropped because :authority replaces Host, and
 				// connection-specific headers cannot be sent in HTTP/3.
 				if (StringUtil._H5A(k, "Host")
@@ -490,7 +490,7 @@ internal class Http3Session : ConnectionHost {
 			// Bytes left unread from an earlier chunk stay in the buffer, and the new data is
 			// appended after them, so a frame split across chunks can be parsed once it is
 			// complete.
-			e._EgB(e.GetDataLength());
+			e.SetPosition(e.GetDataLength());
 
 			e.WriteRange(b, c, d);
 

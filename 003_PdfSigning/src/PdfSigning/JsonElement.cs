@@ -245,7 +245,7 @@ namespace PdfSigning {
 												// "last()-2" steps back two matches from the last
 												// child that matches the name.
 												if ((position = indexText.IndexOf('-')) > -1) {
-													string numberText = StringUtil._kdg(indexText, position + 1).Trim();
+													string numberText = StringUtil.SubstringFrom(indexText, position + 1).Trim();
 													if (IsNumeric(numberText)) {
 														back = ParseNumber(numberText);
 													} else {
@@ -347,7 +347,7 @@ namespace PdfSigning {
 							back = 0;
 							int lastIndex;
 							if ((position = indexText.IndexOf("-", StringComparison.Ordinal)) > -1) {
-								string numberText = StringUtil._kdg(indexText, position + 1).Trim();
+								string numberText = StringUtil.SubstringFrom(indexText, position + 1).Trim();
 								if (IsNumeric(numberText)) {
 									back = ParseNumber(numberText);
 								} else {

@@ -10,7 +10,7 @@ namespace PdfSigning
         }
 
         /// <summary>
-        /// Hashes the clock value and hash codes into bytes, applies _1Xf with length b and then
+        /// Hashes the clock value and hash codes into bytes, applies Encode with length b and then
         /// with 8, and encodes the result with BytesAsText.
         /// </summary>
         public static string GenerateIdWithLength(SecurityProviderBase a, int b)
@@ -19,7 +19,7 @@ namespace PdfSigning
 
             byte[] b64 = StringUtil.ToBytes(a.GetHashCode().ToString() + utcminus.ToString());
 
-            return StringUtil.BytesAsText(StringUtil._1Xf(8, StringUtil._1Xf(b, b64)));
+            return StringUtil.BytesAsText(StringUtil.Encode(8, StringUtil.Encode(b, b64)));
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace PdfSigning
                     }
                     else
                     {
-                        b = StringUtil._kdg(b, p);
+                        b = StringUtil.SubstringFrom(b, p);
                     }
                 }
             }
@@ -50,7 +50,7 @@ namespace PdfSigning
                 int i = b.IndexOf("@", StringComparison.Ordinal);
                 if (i > 0)
                 {
-                    b = StringUtil._kdg(b, i);
+                    b = StringUtil.SubstringFrom(b, i);
                 }
                 else
                 {

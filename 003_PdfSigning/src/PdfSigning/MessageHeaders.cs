@@ -70,7 +70,7 @@ namespace PdfSigning {
         /// </summary>
         internal static string GetHeaderValue(string line) {
             if (line==null || line.Length==0 || IsTransparent(line[0]))
-                return StringUtil._kdg(line, 0);
+                return StringUtil.SubstringFrom(line, 0);
             
 			// If there is a colon-space sequence (": "), we use that 
 			//to detect the header.
@@ -78,13 +78,13 @@ namespace PdfSigning {
             // This is a bit of a bogus heuristic, but it handles both cases.
             int i = line.IndexOf(": ", StringComparison.Ordinal);
             if (i != -1) {
-                return StringUtil._kdg(line, i + 2);
+                return StringUtil.SubstringFrom(line, i + 2);
             }
             i = line.IndexOf(':');
             if (i == -1) {
                 return "";
             }
-            return StringUtil._kdg(line, i + 1);
+            return StringUtil.SubstringFrom(line, i + 1);
         }
 
 		/// <summary>
@@ -122,7 +122,7 @@ namespace PdfSigning {
                     if (lineEnd == -1) {
                         int start = pos;
                         pos = source.Length;
-                        line += StringUtil._kdg(source, start);
+                        line += StringUtil.SubstringFrom(source, start);
 						break;
                     }
                     line += StringUtil.SubstringRange(source, pos, lineEnd);
@@ -158,7 +158,7 @@ namespace PdfSigning {
 	            // other surrounding whitespace.
 	            for (; h < line.Length && IsTransparent(line[h]); h++) {
 		        }
-			    string value = StringUtil._kdg(line, h).Trim();
+			    string value = StringUtil.SubstringFrom(line, h).Trim();
 				// An empty key, as from a line ": more", adds its value to the last entry instead
 				// of making a new one.
 				if (key.Length==0 && list.Count > 0) //Create a continuation entry
@@ -226,7 +226,7 @@ namespace PdfSigning {
             while (i < source.Length) {
                 int k = source.IndexOf("\r\n", i, StringComparison.Ordinal);
                 if (k < 0) {
-                    result += StringUtil._kdg(source, i);
+                    result += StringUtil.SubstringFrom(source, i);
                     i = source.Length;
                 } else {
                     result += StringUtil.SubstringRange(source, i, k);

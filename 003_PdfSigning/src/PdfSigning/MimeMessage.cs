@@ -1224,7 +1224,7 @@ namespace PdfSigning
 			// A top-level boundary is generated on first write, from the prefix and a random
 			// number; a boundary that is already set is kept.
 			if (ReferenceEquals(part, _message) && GetBoundary().Length == 0) {
-				SetBoundary(_boundaryPrefix + StringUtil.BytesAsText(StringUtil._1Xf(1, StringUtil.IntToBytes(CryptoEngine.NextRandomInt()))));
+				SetBoundary(_boundaryPrefix + StringUtil.BytesAsText(StringUtil.Encode(1, StringUtil.IntToBytes(CryptoEngine.NextRandomInt()))));
 			}
 
 			if (ReferenceEquals(part, _message) && part.GetContentType().Equals("")) {
@@ -1292,7 +1292,7 @@ namespace PdfSigning
 				string[] f = StringUtil.Split(_alternateCharsetNames, ";", true);
 				for (int i = 0; i < f.Length; i++) {
 					if (f[i].ToLower(CultureInfo.InvariantCulture).StartsWith(charset.ToLower(CultureInfo.InvariantCulture) + ":", StringComparison.Ordinal)) {
-						part.SetCharset(StringUtil._kdg(f[i], charset.Length + 1));
+						part.SetCharset(StringUtil.SubstringFrom(f[i], charset.Length + 1));
 					}
 				}
 			}

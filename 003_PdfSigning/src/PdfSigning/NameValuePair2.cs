@@ -191,7 +191,7 @@ namespace PdfSigning {
             if (i1 > 0 && i2 > i1) {
                 coding = StringUtil.SubstringRange(key, 0, i1);
                 StringUtil.SubstringRange(key, i1 + 1, i2);
-                key = StringUtil._kdg(key, i2 + 1);
+                key = StringUtil.SubstringFrom(key, i2 + 1);
             }
 
             byte[] b = StringUtil.ToBytes(key);

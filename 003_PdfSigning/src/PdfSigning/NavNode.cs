@@ -235,7 +235,7 @@ if((p=o.IndexOf( ":",StringComparison.Ordinal))!=-1){
 String cd=LookupNamespaceUri(StringUtil.SubstringRange(o,0,p).Trim());
 if(cd.Length==0)return null;
 if(!cd.EndsWith("/", StringComparison.Ordinal))cd+="/";
-o=cd+StringUtil._kdg(o,p+1).Trim();
+o=cd+StringUtil.SubstringFrom(o,p+1).Trim();
 }
 }
 if(b && o.Length>0 && !MatchesName( o))return null;
@@ -292,7 +292,7 @@ ep=StringUtil.SubstringRange( by, p,ax+1).Trim();
 }
 else {
 // With no "=" the wanted value is empty, so only attributes whose value is empty match.
-@do=StringUtil._kdg(by,1).Trim();
+@do=StringUtil.SubstringFrom(by,1).Trim();
 }
 if(!b){
 e=firstChild;
@@ -306,7 +306,7 @@ else if(by.StartsWith("last()", StringComparison.Ordinal)){
 ax=0;
 // "last()-1" picks the second-to-last matching child, counting back from lastChild.
 if((p=by.IndexOf("-", StringComparison.Ordinal))>-1){
-String @in= StringUtil._kdg(by,p+1).Trim();
+String @in= StringUtil.SubstringFrom(by,p+1).Trim();
 if(IsNumeric(@in))ax=ParseNumber(@in);
 else return null;
 }
@@ -349,7 +349,7 @@ String c="";
 int d=a.IndexOf( ":", StringComparison.Ordinal);
 if(d>=0){
 c=StringUtil.SubstringRange(a,0,d);
-a= StringUtil._kdg(a, d+ 1);
+a= StringUtil.SubstringFrom(a, d+ 1);
 }
 for(int e=0;e<Attributes.Count;e++){
 NamespaceAttribute o=(NamespaceAttribute)Attributes[e];

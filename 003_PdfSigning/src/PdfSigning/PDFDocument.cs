@@ -102,7 +102,7 @@ internal partial class PdfDocument : DocumentBase {
                 TextBuilder text = new TextBuilder();
                 // A trailing dot leaves the minor part at 0, so "1." gives 100.
                 if (dot < VersionString.Length-1) { // make sure '.' is not the last character
-                    text.Append (StringUtil._kdg (VersionString, dot + 1));
+                    text.Append (StringUtil.SubstringFrom (VersionString, dot + 1));
                     result = text.ToInt ();
                 }
                 if (result < 10) {

@@ -1506,7 +1506,7 @@ namespace PdfSigning
         {
           TextBuilder builder = new TextBuilder();
           builder.AppendFormat("SignerCert issuer: %s, serialNumber: %s\r\n", new object[] { CertificateBuilder.NormalizeDistinguishedName(certificate.GetIssuerIdentifier()), certificate.GetSignatureAlgorithmName() });
-          builder._VPc("SignerInfo issuer: %s, serialNumber: %s", new object[] { CertificateBuilder.NormalizeDistinguishedName(issuer), serialNumber });
+          builder.AppendFormat("SignerInfo issuer: %s, serialNumber: %s", new object[] { CertificateBuilder.NormalizeDistinguishedName(issuer), serialNumber });
           SignedDataVerifier.Log(logger, 2, "VERIFY", builder.GetText());
         }
         string certSerial = certificate.GetSignatureAlgorithmName();
@@ -1625,7 +1625,7 @@ namespace PdfSigning
           int separator = text.IndexOf(';');
           if (separator > 0)
           {
-            App.Core.ObjectList parameters = NameValuePair2.ParseSemicolonList(StringUtil._kdg(text, separator + 1).Trim());
+            App.Core.ObjectList parameters = NameValuePair2.ParseSemicolonList(StringUtil.SubstringFrom(text, separator + 1).Trim());
             if (micAlg[0].Length <= 0)
             {
               micAlg[0] = NameValuePair2.FindValue(parameters, "micalg");
