@@ -173,24 +173,24 @@ namespace PdfSigning2
     /// </summary>
     protected internal bool IsContentReady = true;
     /// <summary>
-    /// The end offset when the file being pointed to will not all fit
-    /// in memory.  -1 indicates that this is not set.
+    /// The offset where the content, after the headers, starts in the source the part was
+    /// parsed from.  -1 indicates that this is not set.
     /// </summary>
     public long contentOffset = -1;
     /// <summary>
-    /// The total length of the attachment
+    /// The length of the content, as encoded, in the source the part was parsed from
     /// </summary>
     public long encodedLength = -1;
     /// <summary>
-    /// The starting offset when reading from a file or input stream that will
-    /// not all fit in memory.  -1 indicates that this is not set.
+    /// The offset where the part, headers included, starts in the file or input stream it
+    /// was parsed from.  -1 indicates that this is not set.
     /// </summary>
-    public long dataSize = -1;
+    public long partOffset = -1;
     /// <summary>
-    /// The end position when reading from a file or input stream that will not
-    /// all fit in memory.  -1 indicates that this is not set.
+    /// The length of the part, headers included, in the file or input stream it was
+    /// parsed from.  -1 indicates that this is not set.
     /// </summary>
-    public long offset = -1;
+    public long partLength = -1;
     //
     // ******************************************************************************
     // Constructors

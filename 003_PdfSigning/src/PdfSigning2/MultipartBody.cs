@@ -10,20 +10,20 @@ namespace PdfSigning2
 	/// </summary>
 	internal class MultipartBody : RecordingSession
 	{
-		protected internal const int HeaderFoldNone=0;
-		protected internal const int HeaderFoldBasic=1;
-		protected internal const int HeaderFoldQuoted=2;
-		protected internal const int HeaderFoldMime=3;
-		protected internal const int HeaderFoldAscii=4;
-		protected internal const int HeaderFoldUtf=5;
-		protected internal const int HeaderFoldRaw=6;
-		protected internal const int HeaderFoldLimit=7;
+		protected internal const int SourceNone=0;
+		protected internal const int SourceFile=1;
+		protected internal const int SourceBytes=2;
+		protected internal const int TargetFile=3;
+		protected internal const int TargetBytes=4;
+		protected internal const int SourceReset=5;
+		protected internal const int SourceStream=6;
+		protected internal const int TargetStream=7;
 
-		public const int ActionPartsWrite=3;
+		public const int ActionWriteFile=3;
     
-		public const int ActionPartsWriteFile=4;
+		public const int ActionWriteBytes=4;
     
-		public const int ActionLoad=5;
+		public const int ActionReset=5;
     
 		public const int ActionLoadSeekable=6;
     
@@ -64,7 +64,7 @@ namespace PdfSigning2
 
 		/// <summary>
 		/// Each action code is stored in busyAction and lastAction. RunAction and ReadPart switch
-		/// on the HeaderFold values.
+		/// on the Source and Target values.
 		/// </summary>
 		private const int MessageHeader=76;
 		private const int CmsContentType=1;
@@ -200,15 +200,15 @@ namespace PdfSigning2
 			return GetPartFileNameValue(index);
 		}
 
-		public void SetPartBytes(int index, StreamAdapter output) {
+		public void WritePartTo(int index, StreamAdapter output) {
 			GetPart(index).WriteTo(output);
 		}
 
-		public string GetFileName() {
+		public string GetMainHeadersText() {
 			return mainPart.GetHeadersText();
 		}
 
-		public void SetFileName(string value) {
+		public void SetMainHeadersText(string value) {
 			mainPart.SetHeadersFromText(value);
 		}
 
@@ -336,11 +336,11 @@ namespace PdfSigning2
 			return (MimePart) parts[index];
 		}
 
-		public string GetPartContentType(int index) {
+		public string GetPartContentId(int index) {
 			return GetPart(index).GetContentId();
 		}
     
-		public void SetPartContentType(int index, string value) {
+		public void SetPartContentId(int index, string value) {
 			GetPart(index).SetContentId(value);
 		}
     
@@ -352,35 +352,35 @@ namespace PdfSigning2
 			GetPart(index).SetContentType(value);
 		}
     
-		public string GetPartEncoding(int index) {
+		public string GetPartContentTypeParams(int index) {
 			return GetPart(index).FormatContentTypeParameters();
 		}
 
-		public void SetPartEncoding(int index, string value) {
+		public void SetPartContentTypeParams(int index, string value) {
 			GetPart(index).SetContentTypeParameters(value);
 		}
 		
-		public string GetPartCharset(int index) {
+		public string GetPartContentDisposition(int index) {
 			return GetPart(index).GetContentDisposition();
 		}
 
-		public void SetPartCharset(int index, string value) {
+		public void SetPartContentDisposition(int index, string value) {
 			GetPart(index).SetContentDisposition(value);
 		}
 
-		public string GetPartName(int index) {
+		public string GetPartDispositionParams(int index) {
 			return GetPart(index).FormatDispositionParameters();
 		}
 
-		public void SetPartName(int index, string value) {
+		public void SetPartDispositionParams(int index, string value) {
 			GetPart(index).SetDispositionParameters(value);
 		}
 
-		public int GetPartLength(int index) {
+		public int GetPartTransferEncoding(int index) {
 			return GetPart(index).GetTransferEncodingIndex();
 		}
 
-		public void SetPartLength(int index, int value) {
+		public void SetPartTransferEncoding(int index, int value) {
 			GetPart(index).SetTransferEncodingIndex(value);
 		}
 
@@ -399,7 +399,7 @@ namespace PdfSigning2
 
 				switch(lastAction)
 				{
-					case HeaderFoldBasic:
+					case SourceFile:
 						try
 						{
 							string fileName;
@@ -418,10 +418,10 @@ namespace PdfSigning2
 							throw new EngineException(ErrorCannotOpenFile, "Could not open file \""+StringHelper.ToLatin1Text(mainPart.contentBytes)+"\".");
 						}
 						break;
-					case HeaderFoldQuoted:
+					case SourceBytes:
 						source=new ByteArrayStream(sourceBytes);
 						break;
-					case HeaderFoldRaw:
+					case SourceStream:
 						source=inputStream;
 						try
 						{
@@ -461,16 +461,16 @@ namespace PdfSigning2
 					// in 64 KB chunks.
 					switch(part.GetTransferEncodingIndex())
 					{
-						case 1:
+						case MimePart.QuotedPrintable:
 							copyContext.SetFormat(CopyContext.FormatQuotedPrintable);
 							copyContext.SetIgnoreInvalidQuotedPrintable(ignoreInvalidQp);
 							copyContext.DecodeStream();
 							break;
-						case 2:
+						case MimePart.Base64:
 							copyContext.SetFormat(CopyContext.FormatBase64);
 							copyContext.DecodeStream();
 							break;
-						case 5:
+						case MimePart.UUEncode:
 							if(part.encodedLength>0)
 							{
 								copyContext.SetFormat(CopyContext.FormatUUEncode);
@@ -504,7 +504,7 @@ namespace PdfSigning2
 			finally
 			{
 				// A caller's seekable stream is never closed here, because the caller owns it.
-				if(copyContext.Input!=null && HeaderFoldRaw!=lastAction)
+				if(copyContext.Input!=null && SourceStream!=lastAction)
 				{
 					try
 					{
@@ -522,7 +522,7 @@ namespace PdfSigning2
 				}
 				// Moves the caller's stream by its current position minus the position saved at
 				// the start.
-				if(HeaderFoldRaw==lastAction && inputStream!=null)
+				if(SourceStream==lastAction && inputStream!=null)
 				{
 					try
 					{
@@ -559,27 +559,27 @@ namespace PdfSigning2
 			GetPart(index).SetContentBytes(value);
 		}
 
-		public string GetPartTextValue(int index) {
+		public string GetPartOriginalFileName(int index) {
 			return GetPart(index).GetFileName();
 		}
 
-		public void SetPartTextValue(int index, string value) {
+		public void SetPartOriginalFileName(int index, string value) {
 			GetPart(index).SetFileName(value);
 		}
 
-		public string GetPartDisposition(int index) {
+		public string GetPartName(int index) {
 			return GetPart(index).GetName();
 		}
 
-		public void SetPartDisposition(int index, string value) {
+		public void SetPartName(int index, string value) {
 			GetPart(index).SetName(value);
 		}
 
-		public string GetPartPath(int index) {
+		public string GetPartHeadersText(int index) {
 			return GetPart(index).GetHeadersText();
 		}
 
-		public void SetPartPath(int index, string value) {
+		public void SetPartHeadersText(int index, string value) {
 			GetPart(index).SetHeadersFromText(value);
 		}
 
@@ -641,13 +641,13 @@ namespace PdfSigning2
 			}
 
 			mainPart.contentOffset=reader.GetPosition();
-			mainPart.dataSize=reader.GetPosition();
+			mainPart.partOffset=reader.GetPosition();
 
 			if(GetBoundary().Length==0)
 			{
 				// Without a boundary, the whole remaining body becomes a single part.
 				mainPart.encodedLength=length-mainPart.contentOffset;
-				mainPart.offset=length-mainPart.dataSize;
+				mainPart.partLength=length-mainPart.partOffset;
 				parts.Add(mainPart);
 			}
 			else
@@ -715,7 +715,7 @@ namespace PdfSigning2
 
 					ParseHeaders(part);
 					
-					part.dataSize=partStart;
+					part.partOffset=partStart;
 					part.contentOffset=reader.GetPosition();
 					
 					reader.SetStrictBoundary(true);
@@ -727,7 +727,7 @@ namespace PdfSigning2
 					{
 						if(GetAllowMissingBoundary()) {
 							part.encodedLength=reader.GetPosition()-part.contentOffset;
-							part.offset=reader.GetPosition()-part.dataSize;
+							part.partLength=reader.GetPosition()-part.partOffset;
 							AddPart(part);
 							break;
 						}
@@ -737,7 +737,7 @@ namespace PdfSigning2
 					}
 
 					part.encodedLength=reader.GetPosition()-part.contentOffset-delimiterLength;
-					part.offset=reader.GetPosition()-part.dataSize-delimiterLength;
+					part.partLength=reader.GetPosition()-part.partOffset-delimiterLength;
 
 					AddPart(part);
 				}
@@ -745,7 +745,7 @@ namespace PdfSigning2
 
 			// For a seekable stream load (busyAction 6), the stream is moved back by the number of
 			// bytes read.
-			if(busyAction==6)
+			if(busyAction==SourceStream)
 			{
 				try
 				{
@@ -790,7 +790,7 @@ namespace PdfSigning2
 			{
 				switch(action)
 				{
-					case HeaderFoldBasic:
+					case SourceFile:
 						// In the file branch, mainPart.contentBytes holds the file name. It is
 						// saved first because ClearParts replaces mainPart.
 						sourceBytes=mainPart.contentBytes;
@@ -798,12 +798,12 @@ namespace PdfSigning2
 						string fileName;
 						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
+							headerBytes=StringHelper.EncodeString(GetMainHeadersText(),Encodings.GetCharset());
 							fileName=StringHelper.DecodeString(sourceBytes, Encodings.GetCharset());
 						}
 						else
 						{
-							headerBytes=StringHelper.GetBytes(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetMainHeadersText());
 							fileName=StringHelper.ToLatin1Text(sourceBytes);
 						}
 						source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(fileName))));
@@ -816,16 +816,16 @@ namespace PdfSigning2
 						ParseStream(source, new TempFile(fileName).FileSize);
 						
 						break;
-					case HeaderFoldQuoted:
+					case SourceBytes:
 
 						sourceBytes=mainPart.contentBytes;
 						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
+							headerBytes=StringHelper.EncodeString(GetMainHeadersText(),Encodings.GetCharset());
 						}
 						else
 						{
-							headerBytes=StringHelper.GetBytes(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetMainHeadersText());
 						}
 						source=new ByteArrayStream(mainPart.contentBytes);
 						
@@ -835,15 +835,15 @@ namespace PdfSigning2
 						ParseStream(source,sourceBytes.Length);
 
 						break;
-					case HeaderFoldRaw:
+					case SourceStream:
 						sourceBytes=mainPart.contentBytes;
 						if(Encodings.GetCharset().Length>0)
 						{
-							headerBytes=StringHelper.EncodeString(GetFileName(),Encodings.GetCharset());
+							headerBytes=StringHelper.EncodeString(GetMainHeadersText(),Encodings.GetCharset());
 						}
 						else
 						{
-							headerBytes=StringHelper.GetBytes(GetFileName());
+							headerBytes=StringHelper.GetBytes(GetMainHeadersText());
 						}
 						source=inputStream; 
 
@@ -853,24 +853,24 @@ namespace PdfSigning2
 						ParseStream(source,source.Available());
 
 						break;
-					case HeaderFoldMime:
+					case TargetFile:
 						output=StreamAdapter.FromStream(new FileWriteStream(StreamAdapter.ToSystemStream(new FileHandleStream(StringHelper.ToLatin1Text(mainPart.contentBytes)))));
 						WriteMultipartTo(output);
 
 						break;
-					case HeaderFoldAscii:
+					case TargetBytes:
 						output=new MemoryBuffer();
 						WriteMultipartTo(output);
 
 						mainPart.contentBytes=((MemoryBuffer) output).ToArray();
 
 						break;
-					case HeaderFoldLimit:
+					case TargetStream:
 						output=outputStream;
 						WriteMultipartTo(output);
 
 						break;
-					case HeaderFoldUtf:
+					case SourceReset:
 						ClearParts();
 
 						break;
@@ -884,7 +884,7 @@ namespace PdfSigning2
 			{
 				// The caller's seekable stream is left open. Sources this method opened itself are
 				// closed.
-				if(source!=null && HeaderFoldRaw!=action)
+				if(source!=null && SourceStream!=action)
 				{
 					try
 					{
@@ -959,11 +959,11 @@ namespace PdfSigning2
 				{
 					switch(part.GetTransferEncodingIndex())
 					{
-						case 1:
+						case MimePart.QuotedPrintable:
 							copyContext.SetFormat(CopyContext.FormatQuotedPrintable);
 							copyContext.EncodeStream();
 							break;
-						case 2:
+						case MimePart.Base64:
 							copyContext.SetFormat(CopyContext.FormatBase64);
 							copyContext.SetLineLength(76);
 							copyContext.EncodeStream();
@@ -1240,7 +1240,7 @@ namespace PdfSigning2
 					return "";
 				}
 				
-				return part.dataSize.ToString();
+				return part.partOffset.ToString();
 			}
 			else if(setting.IsSetting("PartsLength") && setting.IsReadRequest())
 			{
@@ -1249,7 +1249,7 @@ namespace PdfSigning2
 					return "";
 				}
 				
-				return part.offset.ToString();
+				return part.partLength.ToString();
 			}
 			else
 			{
@@ -1299,14 +1299,14 @@ namespace PdfSigning2
 			return busyAction;
 		}
 
-		public void WriteParts()
+		public void LoadFromFile()
 		{
-			StartAction(HeaderFoldBasic);
+			StartAction(SourceFile);
 		}
 
-		public void WritePartsToFile()
+		public void LoadFromBytes()
 		{
-			StartAction(HeaderFoldQuoted);
+			StartAction(SourceBytes);
 		}
 
 		public void LoadSeekable(StreamAdapter input)
@@ -1323,29 +1323,29 @@ namespace PdfSigning2
 				throw new EngineException(ex,ErrorSeekDisabled,"InputStream must have seeking enabled.");
 			}
 			inputStream=input;
-			StartAction(HeaderFoldRaw);
-		}
-
-		public void WriteMultipart()
-		{
-			StartAction(HeaderFoldMime);
+			StartAction(SourceStream);
 		}
 
 		public void WriteMultipartToFile()
 		{
-			StartAction(HeaderFoldAscii);
+			StartAction(TargetFile);
 		}
 
-		public void SetOutputStream(StreamAdapter output)
+		public void WriteMultipartToBytes()
+		{
+			StartAction(TargetBytes);
+		}
+
+		public void WriteMultipartToStream(StreamAdapter output)
 		{
 			outputStream=output;
     
-			StartAction(HeaderFoldLimit);
+			StartAction(TargetStream);
 		}
 
-		public void ClearFromStream()
+		public void ResetBody()
 		{
-			StartAction(HeaderFoldUtf);
+			StartAction(SourceReset);
 		}
 
 		public string GetBoundary() {
@@ -1370,11 +1370,11 @@ namespace PdfSigning2
 			mainPart.SetContentType(value);
 		}
 
-		public string GetTransferEncoding() {
+		public string GetContentTypeParams() {
 			return mainPart.FormatContentTypeParameters();
 		}
 
-		public void SetTransferEncoding(string value) {
+		public void SetContentTypeParams(string value) {
 			if(value.Equals(mainPart.FormatContentTypeParameters()))
 			{
 				return;
@@ -1385,7 +1385,7 @@ namespace PdfSigning2
 		public byte[] GetBodyBytes() {
 			// Only the file and byte-array loads keep just offsets, so only those need ReadPart to
 			// decode the body. Any failure there returns an empty array.
-			if(lastAction!=HeaderFoldBasic && lastAction!=HeaderFoldQuoted) {
+			if(lastAction!=SourceFile && lastAction!=SourceBytes) {
 				return mainPart.contentBytes;
 			}
 			

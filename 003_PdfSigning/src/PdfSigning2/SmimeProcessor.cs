@@ -99,7 +99,7 @@ namespace PdfSigning2
         {
             this.CheckDigitalId();
             MultipartBody body = this.processor.ContentWriter;
-            body.StartAction(5);
+            body.StartAction(MultipartBody.ActionReset);
             body.SetBoundary("");
             body.GetPartList().Clear();
             body.GetPartList().Add(new MimePart());
@@ -166,7 +166,7 @@ namespace PdfSigning2
                 body.GetPart(1).SetContentDisposition("attachment; filename=\"smime.p7s\"");
                 // Action 4 renders the body so the exact bytes of the first part, as they sit
                 // between the boundaries, can be signed.
-                body.StartAction(4);
+                body.StartAction(MultipartBody.ActionWriteBytes);
                 ByteBuffer2 buffer = new ByteBuffer2();
                 buffer.SetBytes(body.GetBodyBytes());
                 byte[] boundary = StringHelper.GetBytes(body.GetBoundary());
@@ -220,10 +220,10 @@ namespace PdfSigning2
                 buffer.Append(StringHelper.GetBytes("\r\n--" + body.GetBoundary() + "--\r\n"));
                 if (this.processor.OutputAsText)
                 {
-                    string headerText = body.GetFileName();
+                    string headerText = body.GetMainHeadersText();
                     output.WriteString(headerText);
                     // Makes sure the header block ends with exactly one blank line before the
-                    // body, whatever line ending GetFileName returned.
+                    // body, whatever line ending GetMainHeadersText returned.
                     if (!headerText.EndsWith("\r\n\r\n", StringComparison.Ordinal))
                     {
                         if (headerText.EndsWith("\r\n", StringComparison.Ordinal))
@@ -238,7 +238,7 @@ namespace PdfSigning2
                 }
                 else
                 {
-                    this.processor.ParseResultHeaders(body.GetFileName());
+                    this.processor.ParseResultHeaders(body.GetMainHeadersText());
                 }
                 output.Write(buffer.ToArray());
                 return;
