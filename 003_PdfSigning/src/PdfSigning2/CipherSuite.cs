@@ -13,10 +13,10 @@ namespace PdfSigning2 {
         internal const int Tls13Aes128GcmSha256Id = 0x1301;      // TLS_AES_128_GCM_SHA256                          TLS1.3
         internal const int Tls13Aes256GcmSha384Id = 0x1302;      // TLS_AES_256_GCM_SHA384                          TLS1.3
         internal const int Tls13ChaCha20Sha256Id = 0x1303;      // TLS_CHACHA20_POLY1305_SHA256                    TLS1.3
-        internal const int Tls13Aes256GcmSha384Alias = 0x1304;      // TLS_AES_128_CCM_SHA256                          TLS1.3
-        internal const int Tls13Aes128GcmSha256Alias = 0x1305;      // TLS_AES_128_CCM_8_SHA256                        TLS1.3
-        internal const int RsaAes128CbcSha2 = 0x2F;        // TLS_RSA_WITH_AES_128_CBC_SHA                    TLS1.0
-        internal const int RsaAes256CbcSha2 = 0x35;        // TLS_RSA_WITH_AES_256_CBC_SHA                    TLS1.0
+        internal const int Tls13Aes128CcmSha256Id = 0x1304;      // TLS_AES_128_CCM_SHA256                          TLS1.3
+        internal const int Tls13Aes128Ccm8Sha256Id = 0x1305;      // TLS_AES_128_CCM_8_SHA256                        TLS1.3
+        internal const int RsaAes128CbcShaId = 0x2F;        // TLS_RSA_WITH_AES_128_CBC_SHA                    TLS1.0
+        internal const int RsaAes256CbcShaId = 0x35;        // TLS_RSA_WITH_AES_256_CBC_SHA                    TLS1.0
 
         /*
        This table lists cipher suite values that are reserved for Private Use [RFC5226].
@@ -285,13 +285,13 @@ namespace PdfSigning2 {
             SystemUtilities.SetSynchronized(names, 0x002C, "TLS_PSK_WITH_NULL_SHA (0x002c)");
             SystemUtilities.SetSynchronized(names, 0x002D, "TLS_DHE_PSK_WITH_NULL_SHA (0x002d)");
             SystemUtilities.SetSynchronized(names, 0x002E, "TLS_RSA_PSK_WITH_NULL_SHA (0x002e)");
-            SystemUtilities.SetSynchronized(names, RsaAes128CbcSha2, "TLS_RSA_WITH_AES_128_CBC_SHA (0x002f)");
+            SystemUtilities.SetSynchronized(names, RsaAes128CbcShaId, "TLS_RSA_WITH_AES_128_CBC_SHA (0x002f)");
             SystemUtilities.SetSynchronized(names, 0x0030, "TLS_DH_DSS_WITH_AES_128_CBC_SHA (0x0030)");
             SystemUtilities.SetSynchronized(names, 0x0031, "TLS_DH_RSA_WITH_AES_128_CBC_SHA (0x0031)");
             SystemUtilities.SetSynchronized(names, 0x0032, "TLS_DHE_DSS_WITH_AES_128_CBC_SHA (0x0032)");
             SystemUtilities.SetSynchronized(names, 0x0033, "TLS_DHE_RSA_WITH_AES_128_CBC_SHA (0x0033)");
             SystemUtilities.SetSynchronized(names, 0x0034, "TLS_DH_anon_WITH_AES_128_CBC_SHA (0x0034)");
-            SystemUtilities.SetSynchronized(names, RsaAes256CbcSha2, "TLS_RSA_WITH_AES_256_CBC_SHA (0x0035)");
+            SystemUtilities.SetSynchronized(names, RsaAes256CbcShaId, "TLS_RSA_WITH_AES_256_CBC_SHA (0x0035)");
             SystemUtilities.SetSynchronized(names, 0x0036, "TLS_DH_DSS_WITH_AES_256_CBC_SHA (0x0036)");
             SystemUtilities.SetSynchronized(names, 0x0037, "TLS_DH_RSA_WITH_AES_256_CBC_SHA (0x0037)");
             SystemUtilities.SetSynchronized(names, 0x0038, "TLS_DHE_DSS_WITH_AES_256_CBC_SHA (0x0038)");
@@ -585,8 +585,8 @@ namespace PdfSigning2 {
             SystemUtilities.SetSynchronized(names, Tls13Aes128GcmSha256Id, "TLS_AES_128_GCM_SHA256 (0x1301)");
             SystemUtilities.SetSynchronized(names, Tls13Aes256GcmSha384Id, "TLS_AES_256_GCM_SHA384 (0x1302)");
             SystemUtilities.SetSynchronized(names, Tls13ChaCha20Sha256Id, "TLS_CHACHA20_POLY1305_SHA256 (0x1303)");
-            SystemUtilities.SetSynchronized(names, Tls13Aes256GcmSha384Alias, "TLS_AES_256_GCM_SHA384 (0x1304)");
-            SystemUtilities.SetSynchronized(names, Tls13Aes128GcmSha256Alias, "TLS_AES_128_GCM_SHA256 (0x1305)");
+            SystemUtilities.SetSynchronized(names, Tls13Aes128CcmSha256Id, "TLS_AES_256_GCM_SHA384 (0x1304)");
+            SystemUtilities.SetSynchronized(names, Tls13Aes128Ccm8Sha256Id, "TLS_AES_128_GCM_SHA256 (0x1305)");
             return names;
         }
 
@@ -675,11 +675,11 @@ namespace PdfSigning2 {
             // RSA and non-ephemeral DH
             RsaAes256CbcSha256 = new CipherSuite("TLS_RSA_WITH_AES_256_CBC_SHA256", 0x3D, KexRsa, 3, "AES", 256, 1, 12, 0x0303);
             DhAnonAes256CbcSha256 = new CipherSuite("TLS_DH_ANON_WITH_AES_256_CBC_SHA256", 0x6D, KexDhAnon, 3, "AES", 256, 1, 12, 0x0303);
-            RsaAes256CbcSha = new CipherSuite("TLS_RSA_WITH_AES_256_CBC_SHA", RsaAes256CbcSha2, KexRsa, 2, "AES", 256, 1, 12);
+            RsaAes256CbcSha = new CipherSuite("TLS_RSA_WITH_AES_256_CBC_SHA", RsaAes256CbcShaId, KexRsa, 2, "AES", 256, 1, 12);
             DhAnonAes256CbcSha = new CipherSuite("TLS_DH_ANON_WITH_AES_256_CBC_SHA", 0x3A, KexDhAnon, 2, "AES", 256, 1, 12);
             RsaAes128CbcSha256 = new CipherSuite("TLS_RSA_WITH_AES_128_CBC_SHA256", 0x3C, KexRsa, 3, "AES", 128, 1, 12, 0x0303);
             DhAnonAes128CbcSha256 = new CipherSuite("TLS_DH_ANON_WITH_AES_128_CBC_SHA256", 0x6C, KexDhAnon, 3, "AES", 128, 1, 12, 0x0303);
-            RsaAes128CbcSha = new CipherSuite("TLS_RSA_WITH_AES_128_CBC_SHA", RsaAes128CbcSha2, KexRsa, 2, "AES", 128, 1, 12);
+            RsaAes128CbcSha = new CipherSuite("TLS_RSA_WITH_AES_128_CBC_SHA", RsaAes128CbcShaId, KexRsa, 2, "AES", 128, 1, 12);
             DhAnonAes128CbcSha = new CipherSuite("TLS_DH_ANON_WITH_AES_128_CBC_SHA", 0x34, KexDhAnon, 2, "AES", 128, 1, 12);
             Rsa3DesCbcSha = new CipherSuite("TLS_RSA_WITH_3DES_EDE_CBC_SHA", 0x0A, KexRsa, 2, "3DES", 192, 1, 12);
             DhAnon3DesCbcSha = new CipherSuite("TLS_DH_ANON_WITH_3DES_EDE_CBC_SHA", 0x1B, KexDhAnon, 2, "3DES", 192, 1, 12);
@@ -929,7 +929,7 @@ namespace PdfSigning2 {
         }
         public int GetExportKeyLength() {
             if (IsExport()) {
-                if (!cipherName.Equals("DES")) return FlagSha512;
+                if (!cipherName.Equals("DES")) return 16;
                 return 8;
             }
             return GetKeyLength();
@@ -1010,7 +1010,7 @@ namespace PdfSigning2 {
 
         public int GetAeadTagLength() {
             if (!IsAead()) return 0;
-            return FlagSha512;
+            return 16;
         }
 
         public byte[] GetMacSecret() {
@@ -1028,14 +1028,14 @@ namespace PdfSigning2 {
         }
 
         public byte[] GetPad1() {
-            if (macId == KexRsa) {
+            if (macId == 1) {
                 return Pad1Md5;
             }
             return Pad1Sha;
         }
 
         public byte[] GetPad2() {
-            if (macId == KexRsa) {
+            if (macId == 1) {
                 return Pad2Md5;
             }
             return Pad2Sha;
@@ -1043,15 +1043,15 @@ namespace PdfSigning2 {
 
         public string GetMacName() {
             switch (macId) {
-                case KexRsa:
+                case 1:
                     return "MD5";
-                case KexRsaExport:
+                case 2:
                     return "SHA1";
-                case KexDh:
+                case 3:
                     return "SHA256";
-                case KexDhRsa:
+                case 4:
                     return "SHA384";
-                case KexDheDss:
+                case 5:
                     return "SHA512";
                 default:
                     return null;
@@ -1067,13 +1067,13 @@ namespace PdfSigning2 {
 
         public static string GetHmacName(int hashId) {
             switch (hashId) {
-                case KexRsa:
+                case 1:
                     return "HMACMD5";
-                case KexRsaExport:
+                case 2:
                     return "HMACSHA1";
-                case KexDh:
+                case 3:
                     return "HMACSHA256";
-                case KexDhRsa:
+                case 4:
                     return "HMACSHA384";
                 default:
                     return "";
@@ -1095,13 +1095,13 @@ namespace PdfSigning2 {
                     cipher.InitializeSymmetric(cipherName, clientRandom, serverRandom, true, CipherMode.CBC, PaddingMode.None);
                 }
                 authData = c;
-                cipher.SetIv(a, FlagSha512, b);
+                cipher.SetIv(a, 16, b);
                 return;
             }
             if (cipher.IsUninitialized()) {
                 cipher.InitializeSymmetric(cipherName, clientRandom, serverRandom, false, CipherMode.CBC, PaddingMode.None);
             }
-            cipher.SetIv(a, FlagSha512, b);
+            cipher.SetIv(a, 16, b);
         }
 
         // this thing applies a cipher -- 
@@ -1403,7 +1403,7 @@ namespace PdfSigning2 {
         }
 
 
-        // TLS 1.2 only
+        // HKDF-Expand (RFC 5869); HkdfExpandLabel uses it for the TLS 1.3 key schedule
         public static byte[] PHash(int a, byte[] b, byte[] c, int d) {
             try {
                 CryptoProvider k = new CryptoProvider();
