@@ -195,9 +195,9 @@ internal class TlsConstants {
 	public const int SigRsaPssSha256Id = 0x804;
 	public const int SigRsaPssSha384Id = 0x805;
 	public const int SigRsaPssSha512Id = 0x806;
-	public const int SigRsaPssRsaeSha256Id = 0x809;
-	public const int SigRsaPssRsaeSha384Id = 0x80a;
-	public const int SigRsaPssRsaeSha512Id = 0x80b;
+	public const int SigRsaPssPssSha256Id = 0x809;
+	public const int SigRsaPssPssSha384Id = 0x80a;
+	public const int SigRsaPssPssSha512Id = 0x80b;
 	public const string SigRsaPssSha256 = "rsa_pss_sha256";
 	public const string SigRsaPssSha384 = "rsa_pss_sha384";
 	public const string SigRsaPssSha512 = "rsa_pss_sha512";
@@ -446,15 +446,15 @@ internal class TlsConstants {
 				b = "SHA512";
 				break;
 			case SigRsaPssSha256Id:
-			case 0x0809:
+			case SigRsaPssPssSha256Id:
 				b = "SHA256";
 				break;
 			case SigRsaPssSha384Id:
-			case 0x080a:
+			case SigRsaPssPssSha384Id:
 				b = "SHA384";
 				break;
 			case SigRsaPssSha512Id:
-			case 0x080b:
+			case SigRsaPssPssSha512Id:
 				b = "SHA512";
 				break;
 			case SigEd25519Id:
