@@ -13,7 +13,7 @@ namespace PdfSigning2
         public const int ErrorTimeout = 10193;
         public const int ErrorAborted = 10194;
         public const int ErrorAccessDenied = 10195;
-        public const int ErrorUnsupported = 10196;
+        public const int ErrorSignatureInvalid = 10196;
         public const int ErrorInvalidState = 10197;
         public const int ErrorInvalidKey = 10198;
         public const int ErrorCertNotFound = 10199;
@@ -23,7 +23,7 @@ namespace PdfSigning2
         public const int ErrorStoreRead = 10202;
         public const int ErrorStoreWrite = 10203;
         public const int ErrorStoreClose = 10204;
-        public const int ErrorSignFailed = 10220;
+        public const int ErrorCryptoFailed = 10220;
         public const int ErrorVerifyFailed = 10221;
         public const int ErrorDigitalIdMissing = 10222;
         public const int ErrorKeyMissing = 10223;
