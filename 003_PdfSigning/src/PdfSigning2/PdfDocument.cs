@@ -235,7 +235,7 @@ namespace PdfSigning2
                 // If the original file's last byte is not a line break, the position is advanced
                 // by one so later offsets account for an extra byte. The new section must not run
                 // into the original's final line.
-                if (PdfHelper.LacksCharFlagEight(Source.ReadByte()))
+                if (PdfHelper.IsNotLineBreak(Source.ReadByte()))
                 {
                     a.Write(new byte[] { 10 }, 0, 1);
                     position += 1;
@@ -2178,13 +2178,13 @@ namespace PdfSigning2
 
         private int FindLineEnd(byte[] a, int b)
         {
-            for (; (b < a.Length) && (PdfHelper.LacksCharFlagEight(a[b])); b++) { }
+            for (; (b < a.Length) && (PdfHelper.IsNotLineBreak(a[b])); b++) { }
             return b;
         }
 
         private int SkipLineBreaks(byte[] a, int b)
         {
-            for (; (b < a.Length) && !(PdfHelper.LacksCharFlagEight(a[b])); b++) { }
+            for (; (b < a.Length) && !(PdfHelper.IsNotLineBreak(a[b])); b++) { }
             return b;
         }
 
@@ -2950,7 +2950,7 @@ namespace PdfSigning2
                 {
                     if (c)
                     {
-                        accept = PdfHelper.IsRegularChar(a.CurrentByte);
+                        accept = PdfHelper.IsHexDigitCode(a.CurrentByte);
                     }
                     if (accept)
                     {
@@ -2965,7 +2965,7 @@ namespace PdfSigning2
         {
             while (!a.IsEof())
             {
-                bool accept = PdfHelper.LacksCharFlagEight(a.CurrentByte);
+                bool accept = PdfHelper.IsNotLineBreak(a.CurrentByte);
                 if (!accept)
                 {
                     break;
@@ -2974,7 +2974,7 @@ namespace PdfSigning2
                 {
                     if (c)
                     {
-                        accept = PdfHelper.IsRegularChar(a.CurrentByte);
+                        accept = PdfHelper.IsHexDigitCode(a.CurrentByte);
                     }
                     if (accept)
                     {
@@ -3007,15 +3007,15 @@ namespace PdfSigning2
                 bool accept = false;
                 if (d & c)
                 {
-                    accept = PdfHelper.HasCharFlagsLow(a.CurrentByte);
+                    accept = PdfHelper.IsWhiteOrDelimiter(a.CurrentByte);
                 }
                 else if (c)
                 {
-                    accept = PdfHelper.HasCharFlagOne(a.CurrentByte);
+                    accept = PdfHelper.IsWhiteSpaceCode(a.CurrentByte);
                 }
                 else if (!d && !c)
                 {
-                    accept = PdfHelper.LacksCharFlagsLow(a.CurrentByte);
+                    accept = PdfHelper.IsRegularCharCode(a.CurrentByte);
                 }
                 if (!accept)
                 {
@@ -3025,7 +3025,7 @@ namespace PdfSigning2
                 {
                     if (e)
                     {
-                        accept = PdfHelper.IsRegularChar(a.CurrentByte);
+                        accept = PdfHelper.IsHexDigitCode(a.CurrentByte);
                     }
                     if (accept)
                     {

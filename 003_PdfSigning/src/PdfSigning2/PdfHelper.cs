@@ -1654,7 +1654,7 @@ namespace PdfSigning2
             return ((CharClassTable.Flags[value & 0xFF] & 16) > 0);
         }
 
-        public static bool IsRegularChar(int code)
+        public static bool IsHexDigitCode(int code)
         {
             return ((CharClassTable.Flags[code & 0xFF] & 64) > 0);
         }
@@ -1764,20 +1764,20 @@ namespace PdfSigning2
             output.AppendChar((char)((value & 7) + 48));
         }
 
-        public static bool HasCharFlagOne(int code)
+        public static bool IsWhiteSpaceCode(int code)
         {
             return ((CharClassTable.Flags[(code & 0xFF)] & 1) > 0);
         }
-        public static bool HasCharFlagsLow(int code)
+        public static bool IsWhiteOrDelimiter(int code)
         {
             return ((CharClassTable.Flags[code & 0xFF] & 3) > 0);
         }
-        public static bool LacksCharFlagsLow(int code)
+        public static bool IsRegularCharCode(int code)
         {
             return ((CharClassTable.Flags[code & 0xFF] & 3) == 0);
         }
 
-        public static bool LacksCharFlagEight(int code)
+        public static bool IsNotLineBreak(int code)
         {
             return ((CharClassTable.Flags[code & 0xFF] & 8) == 0);
         }
@@ -1786,9 +1786,9 @@ namespace PdfSigning2
             return (code != '>');
         }
 
-        public static bool IsRegularCodePoint(int code)
+        public static bool IsHexDigitCodePoint(int code)
         {
-            return IsRegularChar(code);
+            return IsHexDigitCode(code);
         }
 
         public static int ParseIntWithBase(string text, int numberBase)

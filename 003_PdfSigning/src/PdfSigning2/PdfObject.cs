@@ -304,7 +304,7 @@ internal class PdfReal : PdfObject {
 		int c = RawBytes.Length;
 		for (; b < c; b++) {
 			byte k = RawBytes[b];
-			if (!PdfHelper.HasCharFlagOne(k)) {
+			if (!PdfHelper.IsWhiteSpaceCode(k)) {
 				if (k != '+' && k != '-') {
 					break;
 				} else {
@@ -321,7 +321,7 @@ internal class PdfReal : PdfObject {
 			d++;
 			b++;
 		}
-		for (; b < c && PdfHelper.HasCharFlagOne(RawBytes[b]); b++) {}
+		for (; b < c && PdfHelper.IsWhiteSpaceCode(RawBytes[b]); b++) {}
 		if (b < c || d <= 0 || d > 20) {
 			return false;
 		}
@@ -508,7 +508,7 @@ internal class PdfString : PdfObject {
 			}
 			int g = 1;
 			int o = 0;
-			for (; b < c && PdfHelper.IsRegularChar(RawBytes[b]); b++) {
+			for (; b < c && PdfHelper.IsHexDigitCode(RawBytes[b]); b++) {
 				if (g == 1) {
 					byte k = RawBytes[b];
 					// Converts an ASCII hex digit to its value. For 'A' (0x41), 1 + 1 + 8 = 10.
