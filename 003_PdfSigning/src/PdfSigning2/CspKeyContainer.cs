@@ -135,7 +135,7 @@ namespace PdfSigning2 {
 			if (!WinSSL.CryptAcquireContext.Invoke( ref providerHandle, container, provider, provider_type, flags )) {
 
 				// unless the keyset is being deleted, create a new keyset when it does not exist
-				if ((flags & ProviderTypeEcEcdsaFull) == 0) {
+				if ((flags & 0x10) == 0) {
 					// Only a missing keyset triggers a retry with the new-keyset flag (8); every
 					// other failure is reported immediately.
 					if (NSSystem.GetLastError() == -2146893802) {

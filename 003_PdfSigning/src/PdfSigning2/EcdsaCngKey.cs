@@ -31,7 +31,7 @@ namespace PdfSigning2 {
     private static String _algorithmEcdsaP521 = "ECDSA_P521";
     private static String _algorithmEcdsa = "ECDSA";
     private bool _includePrivate = false;
-    private int _keySize = HashSha1;
+    private int _keySize = 0;
     private IntPtr _keyHandle = IntPtr.Zero;
     private CurveNames _keyParams = new CurveNames();
 
@@ -206,9 +206,9 @@ namespace PdfSigning2 {
       if (status != 0) {
         CheckStatus(status);
       }
-      // _keySize starts at HashSha1 (0). Only when it is set to HashSha256 (1) is the raw CNG
+      // _keySize starts at 0. Only when it is set to 1 is the raw CNG
       // signature passed through ConvertSignature before it is returned.
-      if (_keySize == HashSha256) {
+      if (_keySize == 1) {
         signature = CurveNames.ConvertSignature(signature);
       }
       return signature;
@@ -313,15 +313,15 @@ namespace PdfSigning2 {
     }
 
     private String GetAlgorithmName() {
-      // Curve indices share the numbering of the hash constants: 0 gives P256, 1 gives P384 and 2
+      // Curve ids as in CurveNames: 0 gives P256, 1 gives P384 and 2
       // gives P521. Any other index falls back to the generic ECDSA algorithm name.
-      if (_keyParams.Curve == HashSha1) {
+      if (_keyParams.Curve == 0) {
         return _algorithmEcdsaP256;
       }
-      else if (_keyParams.Curve == HashSha256) {
+      else if (_keyParams.Curve == 1) {
         return _algorithmEcdsaP384;
       }
-      else if (_keyParams.Curve == HashSha384) {
+      else if (_keyParams.Curve == 2) {
         return _algorithmEcdsaP521;
       }
       else {
@@ -330,7 +330,7 @@ namespace PdfSigning2 {
     }
 
     private String GetCurveName() {
-      // Curves 7, 8, 9 (HmacSha384) and 10 (HmacSha512) map to the secP...k1 curves in ascending
+      // Curves 7, 8, 9 and 10 map to the secP...k1 curves in ascending
       // size. Every other index returns an empty string.
       if (_keyParams.Curve == 7) {
         return _curveSecP160k1;
@@ -338,10 +338,10 @@ namespace PdfSigning2 {
       else if (_keyParams.Curve == 8) {
         return _curveSecP192k1;
       }
-      else if (_keyParams.Curve == HmacSha384) {
+      else if (_keyParams.Curve == 9) {
         return _curveSecP224k1;
       }
-      else if (_keyParams.Curve == HmacSha512) {
+      else if (_keyParams.Curve == 10) {
         return _curveSecP256k1;
       }
       return "";
