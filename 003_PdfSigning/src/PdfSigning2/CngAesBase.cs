@@ -170,10 +170,10 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         /// tagBits is in bits; when no tag is given, a zero-filled buffer of tagBits/8 bytes is used.
         /// </summary>
         private void InitializeAuthInfo(byte[] nonce, byte[] authData, byte[] tag, int tagBits) {
-            // The IV buffer passed to CNG must be as large as the algorithm's block length.
+            // The IV buffer and the MAC context are sized by the largest auth tag length CNG reports.
             try {
                 byte[] tagLengths = BCryptNative.GetPropertyBytes(owner.algorithmHandle, BCryptNative.AuthTagLengthProperty);
-                // Bytes 4 to 7 of the returned block-length property are read as the length.
+                // Bytes 4 to 7 of the auth-tag-length property (its maximum) are read as the length.
                 int length = BitConverter.ToInt32(
                     new byte[] { tagLengths[4], tagLengths[5], tagLengths[6], tagLengths[7] }, 0);
                 ivBuffer = new byte[length];
@@ -311,7 +311,8 @@ internal abstract partial class CngAesBase : AuthenticatedCipher {
         }
 
         /// <summary>
-        /// Puts back the IV, nonce and tag for a new message; the owner's size is set to match tagBits.
+        /// Rebuilds the auth info from a new nonce, associated data and tag for a new message, and sets
+        /// the owner's tag size to tagBits.
         /// </summary>
         public void Reinitialize(byte[] nonce, byte[] authData, byte[] tag, int tagBits) {
             finalCalled = false;
