@@ -1730,7 +1730,7 @@ namespace PdfSigning2
 			if(index >= 0)
 			{
 				CheckSignatureIndex(index);
-				return signatures[index].GetIssuerDn();
+				return signatures[index].GetFilter();
 			}
 			return policyIdentifier;
 		}
@@ -1739,7 +1739,7 @@ namespace PdfSigning2
 			if(index >= 0)
 			{
 				CheckSignatureIndex(index);
-				return signatures[index].GetHashAlgorithm();
+				return signatures[index].GetSignerContactInfo();
 			}
 			return GetContactInfo();
 		}
@@ -1755,7 +1755,7 @@ namespace PdfSigning2
 			if(index >= 0)
 			{
 				CheckSignatureIndex(index);
-				return signatures[index].GetCertificateSerial();
+				return signatures[index].GetFieldName();
 			}
 			return certificateSubject;
 		}
@@ -2424,14 +2424,14 @@ namespace PdfSigning2
 				info.LoadFromSummary(signature);
 				CollectSignatureInfo(info, handler, index);
 				signatures.Add(info);
-				// When a document timestamp (kind 2) follows a signature whose chain status is 3,
-				// that earlier signature is raised to status 4.
-				if(index > 0 && info.GetKind() == 2)
+				// When a document timestamp (kind 2) follows a signature whose profile is 3,
+				// that earlier signature is raised to profile 4.
+				if(index > 0 && info.GetSignatureType() == 2)
 				{
 					SignatureInfo previous = signatures[index - 1];
-					if(previous.GetChainStatus() == 3)
+					if(previous.GetSignatureProfile() == 3)
 					{
-						previous.SetChainStatus(4);
+						previous.SetSignatureProfile(4);
 					}
 				}
 			}
@@ -2464,7 +2464,7 @@ namespace PdfSigning2
 				PdfHelper.AddResourceIfAbsent(certificates, signer);
 				// The index of the signer in the shared certificate list is stored on the
 				// signature; entries are never duplicated.
-				info.SetUpdateIndex(PdfHelper.IndexOfResource(certificates, signer));
+				info.SetSignerCertIndex(PdfHelper.IndexOfResource(certificates, signer));
 			}
 			AddCertificates(handler.Certificates);
 			CmsMessageHandler engine = null;
@@ -2488,9 +2488,9 @@ namespace PdfSigning2
 				AddRevocationData(signatureHandler.ChainValidationInfo);
 			}
 			AddCmsRevocationData(engine);
-			// "Expired" is set here whenever the signature carries any timestamp, whether from the
+			// "Timestamped" is set here whenever the signature carries any timestamp, whether from the
 			// CMS tokens or from the handler's own timestamp.
-			info.SetExpired(false);
+			info.SetTimestamped(false);
 			if(engine != null)
 			{
 				List<byte[]> tokens = new List<byte[]>();
@@ -2498,7 +2498,7 @@ namespace PdfSigning2
 				int tokenCount = tokens.Count;
 				if(tokenCount > 0)
 				{
-					info.SetExpired(true);
+					info.SetTimestamped(true);
 					for(int i = 0; i < tokenCount; i++)
 					{
 						TimeStampResponse response = new TimeStampResponse();
@@ -2515,7 +2515,7 @@ namespace PdfSigning2
 			{
 				TimeStampResponse timestamp = signatureHandler.SignatureTimestamp;
 				AddTimestamp(timestamp.GetPolicyId(), timestamp.GetSigningTime(), timestamp.GetSignerName(), timestamp.GetSignatureBytes(), timestamp.GetCertificate(), timestamp.GetCertificates(), info, timestamp.GetResponseBytes(), signatureIndex);
-				info.SetExpired(true);
+				info.SetTimestamped(true);
 			}
 		}
 		private void AddTimestamp(string policyId, DateTimeValue time, string tsaName, byte[] serial, Certificate2 tsaCertificate, IList<Certificate2> chain, SignatureInfo info, byte[] token, int signatureIndex)
@@ -2533,7 +2533,7 @@ namespace PdfSigning2
 				// The TSA certificate's index is stored on both the timestamp and the signature;
 				// when a signature has several timestamps, the last one wins.
 				timestamp.SetLastRevision(certificateIndex);
-				info.SetRevisionCount(certificateIndex);
+				info.SetTimestampCertIndex(certificateIndex);
 				timestamp.SetTsaName(tsaCertificate.GetSubjectDn());
 			}
 			AddCertificates(chain);
@@ -3067,9 +3067,9 @@ namespace PdfSigning2
 		{
 			PdfSignature signature = document.GetSignature(index);
 			SignatureInfo info = signatures[index];
-			// Status codes stored through SetPageIndex: 0 not checked, 1 valid, 2 invalid, 3
+			// Status codes stored through SetValidationStatus: 0 not checked, 1 valid, 2 invalid, 3
 			// signer not found, 4 error.
-			info.SetPageIndex(0);
+			info.SetValidationStatus(0);
 			DateTimeValue validationDate = null;
 			bool[] verify = new bool[] { true };
 			bool[] checkChain = new bool[] { true };
@@ -3088,28 +3088,28 @@ namespace PdfSigning2
 						AddValidationInfo(handler);
 						if(valid && rangeValid)
 						{
-							info.SetPageIndex(1);
+							info.SetValidationStatus(1);
 						}
 						else if(handler.ValidationOutcome == SignatureValidationStatus.casvSignerNotFound)
 						{
-							info.SetPageIndex(3);
+							info.SetValidationStatus(3);
 						}
 						else if(handler.ValidationOutcome == SignatureValidationStatus.casvSignatureCorrupted)
 						{
-							info.SetPageIndex(2);
+							info.SetValidationStatus(2);
 						}
 						else
 						{
-							info.SetPageIndex(2);
+							info.SetValidationStatus(2);
 						}
 					}
 					catch(EngineException)
 					{
-						info.SetPageIndex(4);
+						info.SetValidationStatus(4);
 					}
-					if(handler.CurrentProfile == TimestampArchiveType.pastDocumentTimestamp && info.GetPageIndex() == 1)
+					if(handler.CurrentProfile == TimestampArchiveType.pastDocumentTimestamp && info.GetValidationStatus() == 1)
 					{
-						info.SetContactText(PdfHelper.FormatDate(handler.DocumentTimestamp.GetSigningTime()));
+						info.SetValidatedSigningTime(PdfHelper.FormatDate(handler.DocumentTimestamp.GetSigningTime()));
 					}
 					int tokenIndex = 0;
 					List<byte[]> tokens = new List<byte[]>();
@@ -3245,7 +3245,7 @@ namespace PdfSigning2
 					}
 					if(!PdfHelper.IsNullDate(validationDate))
 					{
-						info.SetContactText(PdfHelper.FormatDate(validationDate));
+						info.SetValidatedSigningTime(PdfHelper.FormatDate(validationDate));
 					}
 					if(checkChain[0])
 					{
@@ -3284,13 +3284,13 @@ namespace PdfSigning2
 						TextBuilder log = new TextBuilder();
 						certificateValidator.ValidateCertificate(handler.Options, null, validationDate, result, detail, log);
 						chainResult = detail[0];
-						info.SetSignatureIndex(result[0]);
-						info.SetRevisionIndex(chainResult);
+						info.SetChainResult(result[0]);
+						info.SetChainDetails(chainResult);
 					}
-					OnSignatureResult(index, info.GetPageIndex(), info.GetSignatureIndex(), chainResult);
+					OnSignatureResult(index, info.GetValidationStatus(), info.GetChainResult(), chainResult);
 					return;
 				}
-				info.SetPageIndex(0);
+				info.SetValidationStatus(0);
 				return;
 			}
 			if(SecurityHandler.IsSameHandler(signature.GetSecurityHandler(), 2))
@@ -3307,16 +3307,16 @@ namespace PdfSigning2
 						AddCertificates(publicKey.Certificates);
 						if(valid && rangeValid)
 						{
-							info.SetPageIndex(1);
+							info.SetValidationStatus(1);
 						}
 						else
 						{
-							info.SetPageIndex(2);
+							info.SetValidationStatus(2);
 						}
 					}
 					catch(EngineException)
 					{
-						info.SetPageIndex(4);
+						info.SetValidationStatus(4);
 					}
 					// Public-key signatures have no timestamps, so the date comes only from the
 					// configured time, then the signing time, then now.
@@ -3341,13 +3341,13 @@ namespace PdfSigning2
 						TextBuilder log = new TextBuilder();
 						certificateValidator.ValidateCertificate(publicKey.Options, null, validationDate, result, detail, log);
 						chainResult = detail[0];
-						info.SetSignatureIndex(result[0]);
-						info.SetRevisionIndex(chainResult);
+						info.SetChainResult(result[0]);
+						info.SetChainDetails(chainResult);
 					}
-					OnSignatureResult(index, info.GetPageIndex(), info.GetSignatureIndex(), chainResult);
+					OnSignatureResult(index, info.GetValidationStatus(), info.GetChainResult(), chainResult);
 					return;
 				}
-				info.SetPageIndex(0);
+				info.SetValidationStatus(0);
 			}
 		}
 		private void PrepareValidator(PdfSignatureHandler handler)
@@ -4840,7 +4840,7 @@ namespace PdfSigning2
 			}
 			if(CompareText("Pages", name) == 0)
 			{
-				output.Set(SignatureInfo.FormatByteRange(widget));
+				output.Set(SignatureInfo.FormatWidgetPages(widget));
 				return;
 			}
 			if(CompareText("CompressWidgetData", name) == 0)

@@ -27,34 +27,34 @@ namespace PdfSigning2{
         public const int TypeSecond = 2;
         public const int TypeThird = 3;
         public const int TypeFourth = 4;
-        private int signatureIndex;
-        private int revisionIndex;
-        private int pageIndex;
-        private int timestampKind;
-        private int chainStatus;
-        private int updateIndex;
-        private int revisionCount;
-        private int timestampLength;
-        private bool expired;
+        private int chainResult;
+        private int chainDetails;
+        private int validationStatus;
+        private int signatureType;
+        private int signatureProfile;
+        private int signerCertIndex;
+        private int timestampCertIndex;
+        private int signedLength;
+        private bool timestamped;
         private bool detached;
-        private String issuerName = "";
-        private String contactText = "";
-        private String byteRangeText = "";
+        private String hashAlgorithmName = "";
+        private String validatedSigningTime = "";
+        private String widgetPages = "";
         private String signerName = "";
         private String signingTime = "";
-        private String policyId = "";
-        private String hashAlgorithm = "";
-        private String certificateSerial = "";
-        private String issuerDn = "";
+        private String reason = "";
+        private String contactInfo = "";
+        private String fieldName = "";
+        private String filterName = "";
         /// <summary>
         /// Starts as the shared empty array rather than null, so callers can read its length
         /// without a null check.
         /// </summary>
         private byte[] timestampToken = PdfConstants.EmptyBytes;
-        private String issuerCN = "";
-        private String subjectCN = "";
-        private String validFromText = "";
-        private String validToText = "";
+        private String widgetHeight = "";
+        private String widgetWidth = "";
+        private String widgetOffsetX = "";
+        private String widgetOffsetY = "";
 
         public SignatureInfo(){
             Reset();
@@ -68,136 +68,136 @@ namespace PdfSigning2{
             return signingTime;
         }
 
-        public String GetIssuerName(){
-            return issuerName;
+        public String GetHashAlgorithmName(){
+            return hashAlgorithmName;
         }
 
-        public String GetPolicyId(){
-            return policyId;
+        public String GetReason(){
+            return reason;
         }
 
-        public String GetHashAlgorithm(){
-            return hashAlgorithm;
+        public String GetSignerContactInfo(){
+            return contactInfo;
         }
 
-        public String GetCertificateSerial(){
-            return certificateSerial;
+        public String GetFieldName(){
+            return fieldName;
         }
 
-        public String GetIssuerDn(){
-            return issuerDn;
+        public String GetFilter(){
+            return filterName;
         }
 
         public byte[] GetTimestampToken(){
             return timestampToken;
         }
 
-        public String GetContactText(){
-            return contactText;
+        public String GetValidatedSigningTime(){
+            return validatedSigningTime;
         }
 
-        public void SetContactText(String value){
-            contactText = value;
+        public void SetValidatedSigningTime(String value){
+            validatedSigningTime = value;
         }
 
-        public String GetByteRangeText(){
-            return byteRangeText;
+        public String GetWidgetPages(){
+            return widgetPages;
         }
 
-        public void SetSignatureIndex(int value){
-            signatureIndex = value;
+        public void SetChainResult(int value){
+            chainResult = value;
         }
 
-        public int GetSignatureIndex(){
-            return signatureIndex;
+        public int GetChainResult(){
+            return chainResult;
         }
 
-        public int GetRevisionIndex(){
-            return revisionIndex;
+        public int GetChainDetails(){
+            return chainDetails;
         }
 
-        public void SetRevisionIndex(int value){
-            revisionIndex = value;
+        public void SetChainDetails(int value){
+            chainDetails = value;
         }
 
-        public int GetPageIndex(){
-            return pageIndex;
+        public int GetValidationStatus(){
+            return validationStatus;
         }
 
-        public void SetPageIndex(int value){
-            pageIndex = value;
+        public void SetValidationStatus(int value){
+            validationStatus = value;
         }
 
         public int GetTimestampKind(){
-            return timestampKind;
+            return signatureType;
         }
 
         public void SetTimestampKind(int value){
-            timestampKind = value;
+            signatureType = value;
         }
 
         /// <summary>
-        /// GetKind and SetKind use the same field as GetTimestampKind and SetTimestampKind.
+        /// GetSignatureType and SetSignatureType use the same field as GetTimestampKind and SetTimestampKind.
         /// Changing one pair changes the other.
         /// </summary>
-        public int GetKind(){
-            return timestampKind;
+        public int GetSignatureType(){
+            return signatureType;
         }
 
-        public void SetKind(int value){
-            timestampKind = value;
+        public void SetSignatureType(int value){
+            signatureType = value;
         }
 
-        public int GetChainStatus(){
-            return chainStatus;
+        public int GetSignatureProfile(){
+            return signatureProfile;
         }
 
-        public void SetChainStatus(int value){
-            chainStatus = value;
+        public void SetSignatureProfile(int value){
+            signatureProfile = value;
         }
 
-        public int GetUpdateIndex(){
-            return updateIndex;
+        public int GetSignerCertIndex(){
+            return signerCertIndex;
         }
 
-        public void SetUpdateIndex(int value){
-            updateIndex = value;
+        public void SetSignerCertIndex(int value){
+            signerCertIndex = value;
         }
 
-        public int GetRevisionCount(){
-            return revisionCount;
+        public int GetTimestampCertIndex(){
+            return timestampCertIndex;
         }
 
-        public void SetRevisionCount(int value){
-            revisionCount = value;
+        public void SetTimestampCertIndex(int value){
+            timestampCertIndex = value;
         }
 
-        public int GetTimestampLength(){
-            return timestampLength;
+        public int GetSignedLength(){
+            return signedLength;
         }
 
-        public bool IsExpired(){
-            return expired;
+        public bool IsTimestamped(){
+            return timestamped;
         }
 
-        public void SetExpired(bool value){
-            expired = value;
+        public void SetTimestamped(bool value){
+            timestamped = value;
         }
 
-        public String GetIssuerCN(){
-            return issuerCN;
+        public String GetWidgetHeight(){
+            return widgetHeight;
         }
 
-        public String GetSubjectCN(){
-            return subjectCN;
+        public String GetWidgetWidth(){
+            return widgetWidth;
         }
 
-        public String GetValidFromText(){
-            return validFromText;
+        public String GetWidgetOffsetX(){
+            return widgetOffsetX;
         }
 
-        public String GetValidToText(){
-            return validToText;
+        public String GetWidgetOffsetY(){
+            return widgetOffsetY;
         }
 
         public bool IsDetached(){
@@ -206,16 +206,16 @@ namespace PdfSigning2{
 
         /// <summary>
         /// The fields are filled from signature members whose names differ from the field names.
-        /// For example, policyId takes ContactInfo and certificateSerial takes CertificateSubject.
+        /// For example, reason takes ContactInfo and fieldName takes CertificateSubject.
         /// </summary>
         public void LoadFromSummary(PdfSignature signature){
             PublicKeySecurityHandler handler = null;
             signerName = signature.SignerName;
             signingTime = PdfHelper.FormatDate(signature.Policy);
-            policyId = signature.ContactInfo;
-            hashAlgorithm = signature.Location;
-            certificateSerial = signature.CertificateSubject;
-            issuerDn = signature.GetFilterName();
+            reason = signature.ContactInfo;
+            contactInfo = signature.Location;
+            fieldName = signature.CertificateSubject;
+            filterName = signature.GetFilterName();
             // The token is taken only when a handler exists and HasNoKeyLength is true. In every
             // other case handler stays null.
             if (signature.GetSecurityHandler() != null && signature.GetSecurityHandler().HasNoKeyLength()){
@@ -228,47 +228,47 @@ namespace PdfSigning2{
             // failing the whole load. A length above int.MaxValue is truncated by the cast.
             try{
                 long length = signature.ComputeSignedLength();
-                timestampLength = (int)length;
+                signedLength = (int)length;
             } catch (Exception){
-                timestampLength = 0;
+                signedLength = 0;
             }
             SignatureAppearance appearance = signature.PageState;
-            // The appearance padding and position values are stored as formatted text in the CN
-            // and validity fields.
-            issuerCN = PdfHelper.FormatDoubleValue(appearance.VerticalPadding);
-            subjectCN = PdfHelper.FormatDoubleValue(appearance.HorizontalPadding);
-            validFromText = PdfHelper.FormatDoubleValue(appearance.Left);
-            validToText = PdfHelper.FormatDoubleValue(appearance.Top);
-            byteRangeText = FormatByteRange(appearance);
-            timestampKind = 0;
+            // The appearance padding and position values are stored as formatted text in the widget
+            // size and offset fields.
+            widgetHeight = PdfHelper.FormatDoubleValue(appearance.VerticalPadding);
+            widgetWidth = PdfHelper.FormatDoubleValue(appearance.HorizontalPadding);
+            widgetOffsetX = PdfHelper.FormatDoubleValue(appearance.Left);
+            widgetOffsetY = PdfHelper.FormatDoubleValue(appearance.Top);
+            widgetPages = FormatWidgetPages(appearance);
+            signatureType = 0;
             // An encrypted signature is given kind 3 before any handler check is made.
             if (signature.IsEncrypted){
-                timestampKind = 3;
+                signatureType = 3;
             } else if (SecurityHandler.IsSameHandler(handler, 6)){
                 PdfSignatureHandler signatureHandler = (PdfSignatureHandler)handler;
                 if (signatureHandler.CurrentProfile == TimestampArchiveType.pastBasic){
-                    timestampKind = 0;
+                    signatureType = 0;
                 } else if (signatureHandler.CurrentProfile == TimestampArchiveType.pastEnhanced){
-                    timestampKind = 1;
-                    // chainStatus goes up in steps: 1 for the enhanced profile, 2 when
+                    signatureType = 1;
+                    // signatureProfile goes up in steps: 1 for the enhanced profile, 2 when
                     // certificates are present, and 3 when there is also a non-empty object table.
-                    chainStatus = 1;
+                    signatureProfile = 1;
                     System.Collections.Generic.IList<OcspCertId> certificates = new System.Collections.Generic.List<OcspCertId>();
                     signatureHandler.SignatureEngine.GetCertificates(certificates);
                     if (certificates != null && certificates.Count > 0){
-                        chainStatus = 2;
+                        signatureProfile = 2;
                         if (signatureHandler.Document != null && signatureHandler.Document.ObjectTable != null && !signatureHandler.Document.ObjectTable.IsEmpty()){
-                            chainStatus = 3;
+                            signatureProfile = 3;
                         }
                     }
                 } else if (signatureHandler.CurrentProfile == TimestampArchiveType.pastDocumentTimestamp){
-                    timestampKind = 2;
+                    signatureType = 2;
                 }
             } else{
-                timestampKind = 0;
+                signatureType = 0;
             }
             // With a null handler the name is left empty.
-            issuerName = handler != null ? PdfHelper.HashAlgorithmName(handler.HashId) : "";
+            hashAlgorithmName = handler != null ? PdfHelper.HashAlgorithmName(handler.HashId) : "";
         }
 
         /// <summary>
@@ -276,14 +276,14 @@ namespace PdfSigning2{
         /// not listed here keep their earlier values.
         /// </summary>
         public void LoadFromReport(CertificateDetails details){
-            timestampKind = 3;
+            signatureType = 3;
             detached = details.IsPrimary;
-            issuerCN = PdfHelper.FormatDoubleValue(details.RectLeft);
-            subjectCN = PdfHelper.FormatDoubleValue(details.RectBottom);
-            validFromText = PdfHelper.FormatDoubleValue(details.RectRight);
-            validToText = PdfHelper.FormatDoubleValue(details.RectTop);
-            byteRangeText = details.KeyUsage.ToString();
-            expired = false;
+            widgetHeight = PdfHelper.FormatDoubleValue(details.RectLeft);
+            widgetWidth = PdfHelper.FormatDoubleValue(details.RectBottom);
+            widgetOffsetX = PdfHelper.FormatDoubleValue(details.RectRight);
+            widgetOffsetY = PdfHelper.FormatDoubleValue(details.RectTop);
+            widgetPages = details.KeyUsage.ToString();
+            timestamped = false;
         }
 
         /// <summary>
@@ -291,37 +291,37 @@ namespace PdfSigning2{
         /// text defaults are "70" and "0".
         /// </summary>
         public void Reset(){
-            issuerName = "";
+            hashAlgorithmName = "";
             signerName = "";
             signingTime = "";
-            policyId = "";
-            hashAlgorithm = "";
-            certificateSerial = "";
-            issuerDn = "";
-            contactText = "";
+            reason = "";
+            contactInfo = "";
+            fieldName = "";
+            filterName = "";
+            validatedSigningTime = "";
             timestampToken = PdfConstants.EmptyBytes;
-            byteRangeText = "";
-            signatureIndex = 0;
-            revisionIndex = 0;
-            pageIndex = 0;
-            timestampKind = 0;
-            chainStatus = 0;
-            updateIndex = -1;
-            revisionCount = -1;
-            expired = false;
+            widgetPages = "";
+            chainResult = 0;
+            chainDetails = 0;
+            validationStatus = 0;
+            signatureType = 0;
+            signatureProfile = 0;
+            signerCertIndex = -1;
+            timestampCertIndex = -1;
+            timestamped = false;
             detached = false;
-            subjectCN = "70";
-            issuerCN = "70";
-            validFromText = "0";
-            validToText = "0";
-            timestampLength = 0;
+            widgetWidth = "70";
+            widgetHeight = "70";
+            widgetOffsetX = "0";
+            widgetOffsetY = "0";
+            signedLength = 0;
         }
 
         /// <summary>
         /// Joins the appearance's page indexes with commas. For example, pages 0, 2 and 5 give
         /// "0,2,5", and an empty list gives "".
         /// </summary>
-        public static String FormatByteRange(SignatureAppearance appearance){
+        public static String FormatWidgetPages(SignatureAppearance appearance){
             String result = "";
             for (int count = appearance.PageIndexes.Count, i = 0; i < count; i++){
                 if (i > 0){

@@ -66,7 +66,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetRevisionIndex();
+					return obj.GetChainDetails();
 				}
 				catch (EngineException ex)
 				{
@@ -82,7 +82,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return (ChainValidationResults)obj.GetSignatureIndex();
+					return (ChainValidationResults)obj.GetChainResult();
 				}
 				catch (EngineException ex)
 				{
@@ -114,7 +114,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetTimestampLength();
+					return obj.GetSignedLength();
 				}
 				catch (EngineException ex)
 				{
@@ -130,7 +130,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetIssuerName();
+					return obj.GetHashAlgorithmName();
 				}
 				catch (EngineException ex)
 				{
@@ -146,7 +146,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return (PDFSignatureProfiles)obj.GetChainStatus();
+					return (PDFSignatureProfiles)obj.GetSignatureProfile();
 				}
 				catch (EngineException ex)
 				{
@@ -162,7 +162,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetPolicyId();
+					return obj.GetReason();
 				}
 				catch (EngineException ex)
 				{
@@ -178,7 +178,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return (PDFSignatureTypes)obj.GetKind();
+					return (PDFSignatureTypes)obj.GetSignatureType();
 				}
 				catch (EngineException ex)
 				{
@@ -194,7 +194,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetUpdateIndex();
+					return obj.GetSignerCertIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -210,7 +210,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetRevisionCount();
+					return obj.GetTimestampCertIndex();
 				}
 				catch (EngineException ex)
 				{
@@ -226,7 +226,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.IsExpired();
+					return obj.IsTimestamped();
 				}
 				catch (EngineException ex)
 				{
@@ -242,7 +242,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetContactText();
+					return obj.GetValidatedSigningTime();
 				}
 				catch (EngineException ex)
 				{
@@ -258,7 +258,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return (SignatureValidationResults)obj.GetPageIndex();
+					return (SignatureValidationResults)obj.GetValidationStatus();
 				}
 				catch (EngineException ex)
 				{
@@ -274,7 +274,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetIssuerCN();
+					return obj.GetWidgetHeight();
 				}
 				catch (EngineException ex)
 				{
@@ -290,7 +290,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetValidFromText();
+					return obj.GetWidgetOffsetX();
 				}
 				catch (EngineException ex)
 				{
@@ -306,7 +306,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetValidToText();
+					return obj.GetWidgetOffsetY();
 				}
 				catch (EngineException ex)
 				{
@@ -322,7 +322,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetByteRangeText();
+					return obj.GetWidgetPages();
 				}
 				catch (EngineException ex)
 				{
@@ -338,7 +338,7 @@ namespace nsoftware.SecurePDF {
 			{
 				try
 				{
-					return obj.GetSubjectCN();
+					return obj.GetWidgetWidth();
 				}
 				catch (EngineException ex)
 				{
