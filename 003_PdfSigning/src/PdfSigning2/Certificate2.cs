@@ -348,7 +348,7 @@ namespace PdfSigning2 {
 		}
 
 		public String GetKeyAlgorithmLabel() {
-			return GetPrivateKeyName();
+			return GetSha1Thumbprint();
 		}
 
 		/// <summary>
@@ -1162,15 +1162,15 @@ namespace PdfSigning2 {
 			return certData.GetSubject();
 		}
 
-		public String GetProviderName() {
+		public String GetMd5Thumbprint() {
 			return certData.GetHash();
 		}
 
-		public String GetPrivateKeyName() {
+		public String GetSha1Thumbprint() {
 			return certData.GetSignature();
 		}
 
-		public String GetThumbprintSha256() {
+		public String GetSha256Thumbprint() {
 			return certData.GetLocation();
 		}
 
@@ -1289,15 +1289,15 @@ namespace PdfSigning2 {
 			}
 		}
 
-		public String GetMd5Thumbprint() {
+		public String GetMd5Fingerprint() {
 			return GetSshFingerprint("MD5");
 		}
 
-		public String GetSha1Thumbprint() {
+		public String GetSha1Fingerprint() {
 			return GetSshFingerprint("SHA1");
 		}
 
-		public String GetSha256Thumbprint() {
+		public String GetSha256Fingerprint() {
 			return GetSshFingerprint("SHA256");
 		}
 

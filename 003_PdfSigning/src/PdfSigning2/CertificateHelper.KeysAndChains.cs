@@ -1021,7 +1021,7 @@ namespace PdfSigning2
 			}
 
 			// When no parent is found, the list is searched from its end for a certificate
-			// matching one in additionalCerts by subject, issuer and GetPrivateKeyName. Everything
+			// matching one in additionalCerts by subject, issuer and GetSha1Thumbprint. Everything
 			// after that certificate is dropped, and the result is true.
 			for (int i = parents.Count - 1; i >= 0; i--) 
 			{
@@ -1029,7 +1029,7 @@ namespace PdfSigning2
 				for (int j = 0; j < additionalCerts.Count; j++) 
 				{
 					Certificate2 cj = additionalCerts[j];
-					if (SameName(pi.GetSubjectDn(), cj.GetSubjectDn()) && SameName(pi.GetIssuerDn(), cj.GetIssuerDn()) && pi.GetPrivateKeyName().Equals(cj.GetPrivateKeyName())) 
+					if (SameName(pi.GetSubjectDn(), cj.GetSubjectDn()) && SameName(pi.GetIssuerDn(), cj.GetIssuerDn()) && pi.GetSha1Thumbprint().Equals(cj.GetSha1Thumbprint())) 
 					{
 						for (int k = parents.Count - 1; k > i; k--) 
 						{
@@ -1045,7 +1045,7 @@ namespace PdfSigning2
 
 		public static bool IsSameCertificate(Certificate2 cert1, Certificate2 cert2)
 		{
-			return cert1.GetPrivateKeyName().Equals(cert2.GetPrivateKeyName()) && SameName(cert1.GetSubjectDn(), cert2.GetSubjectDn()) && SameName(cert1.GetIssuerDn(), cert2.GetIssuerDn());
+			return cert1.GetSha1Thumbprint().Equals(cert2.GetSha1Thumbprint()) && SameName(cert1.GetSubjectDn(), cert2.GetSubjectDn()) && SameName(cert1.GetIssuerDn(), cert2.GetIssuerDn());
 		}
 
 		/// <summary>

@@ -1212,7 +1212,7 @@ namespace PdfSigning2 {
         private bool IsExcluded(Certificate2 a) {
             if (HasExcludedHashes()) {
                 for (int i = 0; i < (excludedCertificateHashes.Length); i++) {
-                    if (StringHelper.EqualsIgnoreCase(excludedCertificateHashes[i], a.GetThumbprintSha256())) {
+                    if (StringHelper.EqualsIgnoreCase(excludedCertificateHashes[i], a.GetSha256Thumbprint())) {
                         return true;
                     }
                 }

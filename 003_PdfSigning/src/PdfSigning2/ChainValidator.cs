@@ -453,7 +453,7 @@ namespace PdfSigning2
             {
                 for (int e = 0; e < c.Length; e++)
                 {
-                    if (StringHelper.EqualsIgnoreCase(c[e], a[d].GetThumbprintSha256()))
+                    if (StringHelper.EqualsIgnoreCase(c[e], a[d].GetSha256Thumbprint()))
                     {
                         a.RemoveAt(d);
                         break;

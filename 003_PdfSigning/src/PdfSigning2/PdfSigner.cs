@@ -372,17 +372,17 @@ namespace PdfSigning2
 		{
 			return decryptionCertificate.GetSignatureDigest();
 		}
-		public string GetSignatureDataIssuer()
+		public string GetDecryptionCertificateMd5Thumbprint()
 		{
-			return decryptionCertificate.GetProviderName();
+			return decryptionCertificate.GetMd5Thumbprint();
 		}
-		public string GetSignatureDataSerial()
+		public string GetDecryptionCertificateSha1Thumbprint()
 		{
-			return decryptionCertificate.GetPrivateKeyName();
+			return decryptionCertificate.GetSha1Thumbprint();
 		}
-		public string GetSignatureDataDigest()
+		public string GetDecryptionCertificateSha256Thumbprint()
 		{
-			return decryptionCertificate.GetThumbprintSha256();
+			return decryptionCertificate.GetSha256Thumbprint();
 		}
 		public string GetSignatureDataAlgorithm()
 		{
@@ -404,17 +404,17 @@ namespace PdfSigning2
 		{
 			return decryptionCertificate.GetSubjectKeyHash();
 		}
-		public string GetSignatureDataReason()
+		public string GetDecryptionCertificateMd5Fingerprint()
 		{
-			return decryptionCertificate.GetMd5Thumbprint();
+			return decryptionCertificate.GetMd5Fingerprint();
 		}
-		public string GetSignatureDataLocation()
+		public string GetDecryptionCertificateSha1Fingerprint()
 		{
-			return decryptionCertificate.GetSha1Thumbprint();
+			return decryptionCertificate.GetSha1Fingerprint();
 		}
-		public string GetSignatureDataContact()
+		public string GetDecryptionCertificateSha256Fingerprint()
 		{
-			return decryptionCertificate.GetSha256Thumbprint();
+			return decryptionCertificate.GetSha256Fingerprint();
 		}
 		public bool GetEmbedCertificates()
 		{

@@ -1435,7 +1435,7 @@ namespace PdfSigning2
                 {
                     if (subjects.Length() > 0)
                         subjects.Append(LineEnding);
-                    subjects.Append(certificate.GetThumbprintSha256());
+                    subjects.Append(certificate.GetSha256Thumbprint());
                 }
             }
             return subjects.GetText();

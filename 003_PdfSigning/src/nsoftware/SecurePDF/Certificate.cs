@@ -744,7 +744,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string Fingerprint {
     get {
       try {
-        return this.obj.GetMd5Thumbprint();
+        return this.obj.GetMd5Fingerprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -759,7 +759,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string FingerprintSHA1 {
     get {
       try {
-        return this.obj.GetSha1Thumbprint();
+        return this.obj.GetSha1Fingerprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -774,7 +774,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string FingerprintSHA256 {
     get {
       try {
-        return this.obj.GetSha256Thumbprint();
+        return this.obj.GetSha256Fingerprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -1049,7 +1049,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string ThumbprintMD5 {
     get {
       try {
-        return this.obj.GetProviderName();
+        return this.obj.GetMd5Thumbprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -1064,7 +1064,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string ThumbprintSHA1 {
     get {
       try {
-        return this.obj.GetPrivateKeyName();
+        return this.obj.GetSha1Thumbprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -1079,7 +1079,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string ThumbprintSHA256 {
     get {
       try {
-        return this.obj.GetThumbprintSha256();
+        return this.obj.GetSha256Thumbprint();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
