@@ -1600,17 +1600,17 @@ namespace PdfSigning
             }
         }
 
-        public string GetMd5Thumbprint()
+        public string GetMd5Fingerprint()
         {
             return this.ComputeFingerprint("MD5");
         }
 
-        public string GetSha1Thumbprint()
+        public string GetSha1Fingerprint()
         {
             return this.ComputeFingerprint("SHA1");
         }
 
-        public string GetSha256Thumbprint()
+        public string GetSha256Fingerprint()
         {
             return this.ComputeFingerprint("SHA256");
         }
@@ -1708,7 +1708,7 @@ namespace PdfSigning
                 {
                     byte[] keyBlob = buffer.ToArray();
                     // The algorithm name is compared without regard to case. Any name other than
-                    // SHA1 or SHA256 takes the last branch, and GetMd5Thumbprint depends on that
+                    // SHA1 or SHA256 takes the last branch, and GetMd5Fingerprint depends on that
                     // by passing "MD5".
                     int hashAlgorithm;
                     if (StringUtil.EqualsIgnoreCase(algorithm, "SHA1"))

@@ -177,7 +177,7 @@ namespace nsoftware.@async.SecurePDF {
         public string Fingerprint {
             get {
                 try {
-                    return (string) obj.GetMd5Thumbprint();
+                    return (string) obj.GetMd5Fingerprint();
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
@@ -192,7 +192,7 @@ namespace nsoftware.@async.SecurePDF {
         public string FingerprintSHA1 {
             get {
                 try {
-                    return (string) obj.GetSha1Thumbprint();
+                    return (string) obj.GetSha1Fingerprint();
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
@@ -207,7 +207,7 @@ namespace nsoftware.@async.SecurePDF {
         public string FingerprintSHA256 {
             get {
                 try {
-                    return (string) obj.GetSha256Thumbprint();
+                    return (string) obj.GetSha256Fingerprint();
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
