@@ -172,7 +172,7 @@ namespace PdfSigning
 		            certificateInfo.SetIssuerAsn(CertificateBuilder.EncodeBytes(found.IssuerName.RawData, true));
 		            certificateInfo.SetCertificateName(GetDisplayName(found));
 		            certificateInfo.SetPublicKeyAlgorithm(GetKeyAlgorithmName(found));
-		            certificateInfo.SetPublicKeyLength(GetPathLengthConstraint(found));
+		            certificateInfo.SetPublicKeyLength(GetPublicKeyLength(found));
 		            certificateInfo.SetSerialNumber(found.SerialNumber);
 		            certificateInfo.SetSignatureAlgorithm(GetSignatureAlgorithm(found));
 		            certificateInfo.SetSubject(ReverseDistinguishedName(found.Subject));
@@ -513,10 +513,10 @@ namespace PdfSigning
             }
 
             /// <summary>
-            /// Any parse failure is treated as a constraint of 0. A result of 0 therefore cannot
+            /// Any parse failure is treated as a key length of 0. A result of 0 therefore cannot
             /// tell "none" apart from "unreadable".
             /// </summary>
-            protected internal int GetPathLengthConstraint(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+            protected internal int GetPublicKeyLength(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
             {
 	            try
 	            {

@@ -127,7 +127,7 @@ if(found == null)
 			selectedOptions.SetLabel( CertificateHelper.BytesToBase64(found.IssuerName.RawData, true));
 			selectedOptions.SetCertificateName( this.GetDisplayName(found));
 			selectedOptions.SetContentType( this.GetKeyAlgorithmName(found));
-			selectedOptions.SetIterationCount( this.GetPathLength(found));
+			selectedOptions.SetIterationCount( this.GetPublicKeyLength(found));
 			selectedOptions.SetIssuer(found.SerialNumber);
 			selectedOptions.SetSubject( this.GetSignatureAlgorithmName(found));
 			// The thumbprint slot holds the subject name in reversed order; ExtractDocumentText
@@ -390,7 +390,7 @@ else if(algorithm.Equals("1.2.840.10040.4.1"))
 		/// <summary>
 		/// Returns 0 whenever the raw certificate cannot be parsed.
 		/// </summary>
-		protected internal int GetPathLength(X509Certificate2 certificate){
+		protected internal int GetPublicKeyLength(X509Certificate2 certificate){
 			try{
 				TrustedCertificateEntry entry = new TrustedCertificateEntry(certificate.RawData);
 				return entry.X509Certificate.GetKeySizeInBits();
