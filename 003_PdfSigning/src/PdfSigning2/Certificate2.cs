@@ -248,7 +248,7 @@ namespace PdfSigning2 {
 				certData = store.LoadDocumentBytes(subjectName, encoded);
 			}
 			// For store types 0 and 1, a result with no content type counts as "not found".
-			if (!PdfConstants.RunningOnWindows() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetContentType())) {
+			if (!PdfConstants.RunningOnWindows() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetPublicKeyAlgorithm())) {
 				throw new EngineException(272, "Cannot find specified certificate.");
 			}
 			// For every file or data store type, a second PKCS#12-style container is loaded from
@@ -744,7 +744,7 @@ namespace PdfSigning2 {
 		/// </summary>
 		public App.CertificateStorage.ObjectList LoadExtensions() {
 			if (extensions == null && certData != null) {
-				extensions = certData.GetAttributes();
+				extensions = certData.GetExtensions();
 			}
 			return extensions;
 		}
@@ -894,19 +894,19 @@ namespace PdfSigning2 {
 		public String GetIssuerName() {
 			if (certData == null)
 				return "";
-			return certData.GetContainer();
+			return certData.GetFriendlyName();
 		}
 
 		public String GetValidFrom() {
 			if (certData == null)
 				return "";
-			return certData.GetPassword();
+			return certData.GetEffectiveDate();
 		}
 
 		public String GetValidTo() {
 			if (certData == null)
 				return "";
-			return certData.GetAlias();
+			return certData.GetExpirationDate();
 		}
 
 		public int GetValidityStatus() {
@@ -940,9 +940,9 @@ namespace PdfSigning2 {
 		public String GetSubjectDn() {
 			if (certData != null) {
 				if (dnFormat == 1) {
-					return certData.GetFriendlyName();
+					return certData.GetSubjectAsn();
 				}
-				return certData.GetThumbprint();
+				return certData.GetSubject();
 			}
 			return subject;
 		}
@@ -954,9 +954,9 @@ namespace PdfSigning2 {
 		public String GetIssuerDn() {
 			if (certData != null) {
 				if (dnFormat == 1) {
-					return certData.GetLabel();
+					return certData.GetIssuerAsn();
 				}
-				return certData.GetKeyId();
+				return certData.GetIssuer();
 			}
 			return "";
 		}
@@ -967,7 +967,7 @@ namespace PdfSigning2 {
 		/// rewritten as ST= and emailAddress=.
 		/// </summary>
 		public String GetNormalizedDn() {
-			String dn = certData.GetLabel();
+			String dn = certData.GetIssuerAsn();
 			if (StringHelper.IsNullOrEmptyText(dn) || !dn.Contains(",")) {
 				return dn;
 			}
@@ -1128,13 +1128,13 @@ namespace PdfSigning2 {
 			if (certData == null) {
 				return "";
 			}
-			return certData.GetContentType();
+			return certData.GetPublicKeyAlgorithm();
 		}
 
 		public void SetKeyContainer(String value) {
 			if (canEdit) {
 				if (certData != null) {
-					certData.SetContentType(value);
+					certData.SetPublicKeyAlgorithm(value);
 				}
 			}
 			else {
@@ -1145,33 +1145,33 @@ namespace PdfSigning2 {
 		public int GetVersion() {
 			if (certData == null)
 				return 0;
-			return certData.GetIterationCount();
+			return certData.GetPublicKeyLength();
 		}
 
 		public String GetSerialNumber() {
 			if (certData == null) {
 				return "";
 			}
-			return certData.GetIssuer();
+			return certData.GetSerialNumber();
 		}
 
 		public String GetSignatureDigest() {
 			if (certData == null) {
 				return "";
 			}
-			return certData.GetSubject();
+			return certData.GetSignatureAlgorithm();
 		}
 
 		public String GetMd5Thumbprint() {
-			return certData.GetHash();
+			return certData.GetMd5Thumbprint();
 		}
 
 		public String GetSha1Thumbprint() {
-			return certData.GetSignature();
+			return certData.GetSha1Thumbprint();
 		}
 
 		public String GetSha256Thumbprint() {
-			return certData.GetLocation();
+			return certData.GetSha256Thumbprint();
 		}
 
 		public String GetKeyUsageText() {
@@ -1236,7 +1236,7 @@ namespace PdfSigning2 {
 		public String GetSubjectKeyHash() {
 			if (certData == null)
 				return "";
-			return certData.GetDescription();
+			return certData.GetCertificateVersion();
 		}
 
 		public IPdfObject GetPrivateKey() {

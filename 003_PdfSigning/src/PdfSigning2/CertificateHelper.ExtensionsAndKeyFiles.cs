@@ -419,11 +419,11 @@ namespace PdfSigning2
 			Certificate2 _req = new Certificate2(StringHelper.ToBytes(ToPemPublicKey(_reqInfo.first.third)));
 			_req.GetCertificateData().SetIsEnabled(true);
 			_req.GetCertificateData().SetVersion(_reqInfo.first.first.intValue.ToString());
-			_req.GetCertificateData().SetSubject(GetSignatureAlgorithmName(_reqInfo.second.AlgorithmOid.oidString));
-			_req.GetCertificateData().SetThumbprint(ToBase64(_reqInfo.first.second.Entries));
-			_req.GetCertificateData().SetFriendlyName(ToBase64Wrapped(_reqInfo.first.second.Entries, true));
+			_req.GetCertificateData().SetSignatureAlgorithm(GetSignatureAlgorithmName(_reqInfo.second.AlgorithmOid.oidString));
+			_req.GetCertificateData().SetSubject(ToBase64(_reqInfo.first.second.Entries));
+			_req.GetCertificateData().SetSubjectAsn(ToBase64Wrapped(_reqInfo.first.second.Entries, true));
 			ObjectList _csrattrs = BuildExtensionList(ReadExtensionRequests(_reqInfo.first.fourth));
-			_req.GetCertificateData().SetAttributes(_csrattrs);
+			_req.GetCertificateData().SetExtensions(_csrattrs);
 			if (_details != null && _details.Length != 0)
 			{
 				string _text = "Certificate Request:\n" +

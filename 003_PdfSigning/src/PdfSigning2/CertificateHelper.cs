@@ -1101,9 +1101,9 @@ public static void LoadCertificateList(string text, IList<Certificate2> certific
     if (certificate!=null && certificate.GetKeyAlgorithmName().Equals("X957_DSA")) keyAlgorithm="DSA";
     else if (certificate!=null && certificate.GetKeyAlgorithmName().Equals("IdEcPublicKey")) keyAlgorithm="ECDSA_P256";
     else if (certificate!=null && certificate.GetKeyAlgorithmName().Equals("EdDSA")) keyAlgorithm="Ed25519";
-    else if (options!=null && options.GetContentType().Equals("X957_DSA")) keyAlgorithm="DSA";
-    else if (options!=null && options.GetContentType().Equals("IdEcPublicKey")) keyAlgorithm="ECDSA_P256";
-    else if (options!=null && options.GetContentType().Equals("EdDSA")) keyAlgorithm="Ed25519";
+    else if (options!=null && options.GetPublicKeyAlgorithm().Equals("X957_DSA")) keyAlgorithm="DSA";
+    else if (options!=null && options.GetPublicKeyAlgorithm().Equals("IdEcPublicKey")) keyAlgorithm="ECDSA_P256";
+    else if (options!=null && options.GetPublicKeyAlgorithm().Equals("EdDSA")) keyAlgorithm="Ed25519";
    }
    else if (StringHelper.EqualsOrdinal(keyAlgorithm,"X957_DSA")) keyAlgorithm="DSA";
    

@@ -279,22 +279,22 @@ namespace PdfSigning2
 
 			byte[] derEncoded = CertLib.GetDEREncoded(certificateHandle);
 			info.SetPayload(derEncoded);
-			info.SetPassword(CertLib.GetEffectiveDate(certificateHandle));
-			info.SetAlias(CertLib.GetExpirationDate(certificateHandle));
-			info.SetAttributes(ReadExtensions(certificateHandle));
-			info.SetKeyId(CertLib.GetIssuer(certificateHandle));
-			info.SetLabel(CertificateHelper.BytesToBase64(CertLib.GetIssuerAsn(certificateHandle), true));
-			info.SetContentType(CertLib.GetPublicKeyAlgorithm(certificateHandle));
-			info.SetIterationCount(CertLib.GetPublicKeyLength(certificateHandle));
-			info.SetIssuer(CertLib.GetSerialNumber(certificateHandle));
-			info.SetSubject(CertLib.GetSignatureAlgorithm(certificateHandle));
-			info.SetThumbprint(CertLib.GetSubject(certificateHandle));
-			info.SetFriendlyName(CertificateHelper.BytesToBase64(CertLib.GetSubjectAsn(certificateHandle), true));
-			info.SetHash(CertificateHelper.DecryptToText("MD5", derEncoded));
-			info.SetSignature(CertificateHelper.DecryptToText("SHA1", derEncoded));
-			info.SetLocation(CertificateHelper.DecryptToText("SHA256", derEncoded));
-			info.SetDescription(CertLib.GetVersion(certificateHandle));
-			info.SetContainer(CertLib.GetFriendlyName(certificateHandle));
+			info.SetEffectiveDate(CertLib.GetEffectiveDate(certificateHandle));
+			info.SetExpirationDate(CertLib.GetExpirationDate(certificateHandle));
+			info.SetExtensions(ReadExtensions(certificateHandle));
+			info.SetIssuer(CertLib.GetIssuer(certificateHandle));
+			info.SetIssuerAsn(CertificateHelper.BytesToBase64(CertLib.GetIssuerAsn(certificateHandle), true));
+			info.SetPublicKeyAlgorithm(CertLib.GetPublicKeyAlgorithm(certificateHandle));
+			info.SetPublicKeyLength(CertLib.GetPublicKeyLength(certificateHandle));
+			info.SetSerialNumber(CertLib.GetSerialNumber(certificateHandle));
+			info.SetSignatureAlgorithm(CertLib.GetSignatureAlgorithm(certificateHandle));
+			info.SetSubject(CertLib.GetSubject(certificateHandle));
+			info.SetSubjectAsn(CertificateHelper.BytesToBase64(CertLib.GetSubjectAsn(certificateHandle), true));
+			info.SetMd5Thumbprint(CertificateHelper.DecryptToText("MD5", derEncoded));
+			info.SetSha1Thumbprint(CertificateHelper.DecryptToText("SHA1", derEncoded));
+			info.SetSha256Thumbprint(CertificateHelper.DecryptToText("SHA256", derEncoded));
+			info.SetCertificateVersion(CertLib.GetVersion(certificateHandle));
+			info.SetFriendlyName(CertLib.GetFriendlyName(certificateHandle));
 			return info;
 		}
 

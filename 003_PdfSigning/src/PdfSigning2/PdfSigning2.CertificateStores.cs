@@ -193,23 +193,23 @@ namespace PdfSigning2
 				this.SelectedId = GetSubjectName(selected.Certificate);
 				byte[] raw = GetRawData(selected.Certificate);
 				options.SetPayload(raw);
-				options.SetPassword(GetValidFrom(selected.Certificate));
-				options.SetAlias(GetValidTo(selected.Certificate));
-				options.SetAttributes(this.GetSubjectAltNames(selected.Certificate));
-				options.SetKeyId(GetIssuerName(selected.Certificate));
-				options.SetLabel(this.GetIssuerNameEncoded(selected.Certificate));
+				options.SetEffectiveDate(GetValidFrom(selected.Certificate));
+				options.SetExpirationDate(GetValidTo(selected.Certificate));
+				options.SetExtensions(this.GetSubjectAltNames(selected.Certificate));
+				options.SetIssuer(GetIssuerName(selected.Certificate));
+				options.SetIssuerAsn(this.GetIssuerNameEncoded(selected.Certificate));
 				options.SetCertificateName(selected.SubjectName);
-				options.SetContentType(this.GetKeyAlgorithm(selected.Certificate));
-				options.SetIterationCount(this.GetKeySize(selected.Certificate));
-				options.SetIssuer(GetSerialNumber(selected.Certificate));
-				options.SetSubject(GetSignatureAlgorithm(selected.Certificate));
-				options.SetThumbprint(SelectedId);
-				options.SetFriendlyName(CertificateStoreBase.GetSubjectNameEncoded(selected.Certificate));
-				options.SetHash(CertificateHelper.DecryptToText("MD5", raw));
-				options.SetSignature(CertificateHelper.DecryptToText("SHA1", raw));
-				options.SetLocation(CertificateHelper.DecryptToText("SHA256", raw));
-				options.SetDescription(GetVersion(selected.Certificate));
-				options.SetContainer(selected.FriendlyName);
+				options.SetPublicKeyAlgorithm(this.GetKeyAlgorithm(selected.Certificate));
+				options.SetPublicKeyLength(this.GetKeySize(selected.Certificate));
+				options.SetSerialNumber(GetSerialNumber(selected.Certificate));
+				options.SetSignatureAlgorithm(GetSignatureAlgorithm(selected.Certificate));
+				options.SetSubject(SelectedId);
+				options.SetSubjectAsn(CertificateStoreBase.GetSubjectNameEncoded(selected.Certificate));
+				options.SetMd5Thumbprint(CertificateHelper.DecryptToText("MD5", raw));
+				options.SetSha1Thumbprint(CertificateHelper.DecryptToText("SHA1", raw));
+				options.SetSha256Thumbprint(CertificateHelper.DecryptToText("SHA256", raw));
+				options.SetCertificateVersion(GetVersion(selected.Certificate));
+				options.SetFriendlyName(selected.FriendlyName);
 			}
 			else
 			{
@@ -551,38 +551,38 @@ namespace PdfSigning2
 				options.SetPayload(this.PublicKeyBlob);
 				if (this.PrimaryKey.GetKeyType() == 1)
 				{
-					options.SetContentType("RSA_RSA");
+					options.SetPublicKeyAlgorithm("RSA_RSA");
 				}
 				else if (this.PrimaryKey.GetKeyType() == 2)
 				{
-					options.SetContentType("X957_DSA");
+					options.SetPublicKeyAlgorithm("X957_DSA");
 				}
 				else if (this.PrimaryKey.GetKeyType() == 3)
 				{
-					options.SetContentType("IdEcPublicKey");
+					options.SetPublicKeyAlgorithm("IdEcPublicKey");
 				}
 				else if (this.PrimaryKey.GetKeyType() == 4)
 				{
-					options.SetContentType("EdDSA");
+					options.SetPublicKeyAlgorithm("EdDSA");
 				}
 
 				byte[] keyData = CertificateHelper.EnsureSignBit(this.PublicKeyBlob);
-				options.SetHash(CertificateHelper.DecryptToText("MD5", keyData));
-				options.SetSignature(CertificateHelper.DecryptToText("SHA1", keyData));
-				options.SetLocation(CertificateHelper.DecryptToText("SHA256", keyData));
+				options.SetMd5Thumbprint(CertificateHelper.DecryptToText("MD5", keyData));
+				options.SetSha1Thumbprint(CertificateHelper.DecryptToText("SHA1", keyData));
+				options.SetSha256Thumbprint(CertificateHelper.DecryptToText("SHA256", keyData));
 				if (this.PrimaryKey != null)
 				{
-					options.SetIterationCount(this.PrimaryKey.GetKeySize());
+					options.SetPublicKeyLength(this.PrimaryKey.GetKeySize());
 				}
 
 				if (SystemUtilities.ContainsSynchronized(this.Attributes, "JWK-NotBefore"))
 				{
-					options.SetPassword((string)SystemUtilities.GetSynchronized(this.Attributes, "JWK-NotBefore"));
+					options.SetEffectiveDate((string)SystemUtilities.GetSynchronized(this.Attributes, "JWK-NotBefore"));
 				}
 
 				if (SystemUtilities.ContainsSynchronized(this.Attributes, "JWK-NotAfter"))
 				{
-					options.SetAlias((string)SystemUtilities.GetSynchronized(this.Attributes, "JWK-NotAfter"));
+					options.SetExpirationDate((string)SystemUtilities.GetSynchronized(this.Attributes, "JWK-NotAfter"));
 				}
 			}
 			else
@@ -599,23 +599,23 @@ namespace PdfSigning2
 
 					byte[] raw = this.GetRawData(selected.Certificate);
 					options.SetPayload(raw);
-					options.SetPassword(GetValidFrom(selected.Certificate));
-					options.SetAlias(GetValidTo(selected.Certificate));
-					options.SetAttributes(this.GetSubjectAltNames(selected.Certificate));
-					options.SetKeyId(this.GetIssuerName(selected.Certificate));
-					options.SetLabel(this.GetIssuerNameEncoded(selected.Certificate));
+					options.SetEffectiveDate(GetValidFrom(selected.Certificate));
+					options.SetExpirationDate(GetValidTo(selected.Certificate));
+					options.SetExtensions(this.GetSubjectAltNames(selected.Certificate));
+					options.SetIssuer(this.GetIssuerName(selected.Certificate));
+					options.SetIssuerAsn(this.GetIssuerNameEncoded(selected.Certificate));
 					options.SetCertificateName(selected.SubjectName);
-					options.SetContentType(this.GetKeyAlgorithm(selected.Certificate));
-					options.SetIterationCount(this.GetKeySize(selected.Certificate));
-					options.SetIssuer(GetSerialNumber(selected.Certificate));
-					options.SetSubject(GetSignatureAlgorithm(selected.Certificate));
-					options.SetThumbprint(this.SelectedId);
-					options.SetFriendlyName(GetSubjectNameEncoded(selected.Certificate));
-					options.SetHash(CertificateHelper.DecryptToText("MD5", raw));
-					options.SetSignature(CertificateHelper.DecryptToText("SHA1", raw));
-					options.SetLocation(CertificateHelper.DecryptToText("SHA256", raw));
-					options.SetDescription(this.GetVersion(selected.Certificate));
-					options.SetContainer(selected.FriendlyName);
+					options.SetPublicKeyAlgorithm(this.GetKeyAlgorithm(selected.Certificate));
+					options.SetPublicKeyLength(this.GetKeySize(selected.Certificate));
+					options.SetSerialNumber(GetSerialNumber(selected.Certificate));
+					options.SetSignatureAlgorithm(GetSignatureAlgorithm(selected.Certificate));
+					options.SetSubject(this.SelectedId);
+					options.SetSubjectAsn(GetSubjectNameEncoded(selected.Certificate));
+					options.SetMd5Thumbprint(CertificateHelper.DecryptToText("MD5", raw));
+					options.SetSha1Thumbprint(CertificateHelper.DecryptToText("SHA1", raw));
+					options.SetSha256Thumbprint(CertificateHelper.DecryptToText("SHA256", raw));
+					options.SetCertificateVersion(this.GetVersion(selected.Certificate));
+					options.SetFriendlyName(selected.FriendlyName);
 					options.SetIsEnabled(selected.IsGenerated);
                 }
                 else

@@ -120,29 +120,29 @@ else if( StringHelper.BytesMatch(CertificateHelper.UnwrapEnvelope(keyData), cert
 if(found == null)
 				return selectedOptions;
 			selectedOptions.SetPayload( StringHelper.DuplicateBytes(found.RawData));
-			selectedOptions.SetPassword( this.GetNotBeforeText(found));
-			selectedOptions.SetAlias( this.GetNotAfterText(found));
-			selectedOptions.SetAttributes( this.GetExtensions(found));
-			selectedOptions.SetKeyId( this.ReverseDistinguishedName(found.Issuer));
-			selectedOptions.SetLabel( CertificateHelper.BytesToBase64(found.IssuerName.RawData, true));
+			selectedOptions.SetEffectiveDate( this.GetNotBeforeText(found));
+			selectedOptions.SetExpirationDate( this.GetNotAfterText(found));
+			selectedOptions.SetExtensions( this.GetExtensions(found));
+			selectedOptions.SetIssuer( this.ReverseDistinguishedName(found.Issuer));
+			selectedOptions.SetIssuerAsn( CertificateHelper.BytesToBase64(found.IssuerName.RawData, true));
 			selectedOptions.SetCertificateName( this.GetDisplayName(found));
-			selectedOptions.SetContentType( this.GetKeyAlgorithmName(found));
-			selectedOptions.SetIterationCount( this.GetPublicKeyLength(found));
-			selectedOptions.SetIssuer(found.SerialNumber);
-			selectedOptions.SetSubject( this.GetSignatureAlgorithmName(found));
-			// The thumbprint slot holds the subject name in reversed order; ExtractDocumentText
+			selectedOptions.SetPublicKeyAlgorithm( this.GetKeyAlgorithmName(found));
+			selectedOptions.SetPublicKeyLength( this.GetPublicKeyLength(found));
+			selectedOptions.SetSerialNumber(found.SerialNumber);
+			selectedOptions.SetSignatureAlgorithm( this.GetSignatureAlgorithmName(found));
+			// The subject slot holds the subject name in reversed order; ExtractDocumentText
 			// reads it back as the new certificate's issuer.
-			selectedOptions.SetThumbprint( this.ReverseDistinguishedName(found.Subject));
-			selectedOptions.SetFriendlyName( CertificateHelper.BytesToBase64(found.SubjectName.RawData, true));
-			selectedOptions.SetHash( CertificateHelper.DecryptToText("MD5",found.RawData));
-			selectedOptions.SetSignature( CertificateHelper.DecryptToText("SHA1",found.RawData));
-			selectedOptions.SetLocation( CertificateHelper.DecryptToText("SHA256",found.RawData));
-			selectedOptions.SetDescription( this.GetVersionName(found));
-			selectedOptions.SetContainer(found.FriendlyName);
+			selectedOptions.SetSubject( this.ReverseDistinguishedName(found.Subject));
+			selectedOptions.SetSubjectAsn( CertificateHelper.BytesToBase64(found.SubjectName.RawData, true));
+			selectedOptions.SetMd5Thumbprint( CertificateHelper.DecryptToText("MD5",found.RawData));
+			selectedOptions.SetSha1Thumbprint( CertificateHelper.DecryptToText("SHA1",found.RawData));
+			selectedOptions.SetSha256Thumbprint( CertificateHelper.DecryptToText("SHA256",found.RawData));
+			selectedOptions.SetCertificateVersion( this.GetVersionName(found));
+			selectedOptions.SetFriendlyName(found.FriendlyName);
 			// With no subject given, the reversed subject of the found certificate is stored so
 			// the later key lookups in ExtractDocumentText have a name to search by.
 			if( string.IsNullOrEmpty(subjectName))
-			    subjectName = selectedOptions.GetThumbprint();
+			    subjectName = selectedOptions.GetSubject();
 			return selectedOptions;
 		}
 		/// <summary>
@@ -664,7 +664,7 @@ if(StringHelper.IsBase64(StringHelper.ToBytes(text)))
 			certificate.Tbs.Version.Inner = version;
 			certificate.Tbs.Serial.content=new BigNumber(1,StringHelper.Int32ToBytes(serialNumber)).ToUnsignedBytes();
 			certificate.Tbs.SignatureAlgorithm.AlgorithmOid.oidString=CertificateHelper.OidFromAlgorithmName(hashAlgorithm);
-			certificate.Tbs.Issuer.Entries=CertificateHelper.BuildDerFromBase64(selectedOptions.GetThumbprint());
+			certificate.Tbs.Issuer.Entries=CertificateHelper.BuildDerFromBase64(selectedOptions.GetSubject());
 			// Filled in by FormatUtcTime with the time tag it chose, so each validity field is
 			// encoded with a matching tag.
 			int[] timeTag = new int[]{0};

@@ -888,17 +888,17 @@ internal class Pkcs12Options {
   public void SetVersion(string value) {
     version = value;
   }
-  public string GetFriendlyName() {
-    return friendlyName;
+  public string GetSubjectAsn() {
+    return subjectAsn;
   }
-  public void SetFriendlyName(string value) {
-    friendlyName = value;
+  public void SetSubjectAsn(string value) {
+    subjectAsn = value;
   }
-  public string GetLabel() {
-    return label;
+  public string GetIssuerAsn() {
+    return issuerAsn;
   }
-  public void SetLabel(string value) {
-    label = value;
+  public void SetIssuerAsn(string value) {
+    issuerAsn = value;
   }
   public byte[] GetPayload() {
     return payload;
@@ -906,47 +906,23 @@ internal class Pkcs12Options {
   public void SetPayload(byte[] value) {
     payload = StringHelper.CopyBytes(value);
   }
-  public string GetPassword() {
-    return password;
+  public string GetEffectiveDate() {
+    return effectiveDate;
   }
-  public void SetPassword(string value) {
-    password = value;
+  public void SetEffectiveDate(string value) {
+    effectiveDate = value;
   }
-  public string GetAlias() {
-    return alias;
+  public string GetExpirationDate() {
+    return expirationDate;
   }
-  public void SetAlias(string value) {
-    alias = value;
+  public void SetExpirationDate(string value) {
+    expirationDate = value;
   }
-  public App.CertificateStorage.ObjectList GetAttributes() {
-    return attributes;
+  public App.CertificateStorage.ObjectList GetExtensions() {
+    return extensions;
   }
-  public void SetAttributes(App.CertificateStorage.ObjectList value) {
-    attributes = value;
-  }
-  public string GetKeyId() {
-    return keyId;
-  }
-  public void SetKeyId(string value) {
-    keyId = value;
-  }
-  public string GetCertificateName() {
-    return certificateName;
-  }
-  public void SetCertificateName(string value) {
-    certificateName = value;
-  }
-  public string GetContentType() {
-    return contentType;
-  }
-  public void SetContentType(string value) {
-    contentType = value;
-  }
-  public int GetIterationCount() {
-    return iterationCount;
-  }
-  public void SetIterationCount(int value) {
-    iterationCount = value;
+  public void SetExtensions(App.CertificateStorage.ObjectList value) {
+    extensions = value;
   }
   public string GetIssuer() {
     return issuer;
@@ -954,47 +930,71 @@ internal class Pkcs12Options {
   public void SetIssuer(string value) {
     issuer = value;
   }
+  public string GetCertificateName() {
+    return certificateName;
+  }
+  public void SetCertificateName(string value) {
+    certificateName = value;
+  }
+  public string GetPublicKeyAlgorithm() {
+    return publicKeyAlgorithm;
+  }
+  public void SetPublicKeyAlgorithm(string value) {
+    publicKeyAlgorithm = value;
+  }
+  public int GetPublicKeyLength() {
+    return publicKeyLength;
+  }
+  public void SetPublicKeyLength(int value) {
+    publicKeyLength = value;
+  }
+  public string GetSerialNumber() {
+    return serialNumber;
+  }
+  public void SetSerialNumber(string value) {
+    serialNumber = value;
+  }
+  public string GetSignatureAlgorithm() {
+    return signatureAlgorithm;
+  }
+  public void SetSignatureAlgorithm(string value) {
+    signatureAlgorithm = value;
+  }
   public string GetSubject() {
     return subject;
   }
   public void SetSubject(string value) {
     subject = value;
   }
-  public string GetThumbprint() {
-    return thumbprint;
+  public string GetMd5Thumbprint() {
+    return md5Thumbprint;
   }
-  public void SetThumbprint(string value) {
-    thumbprint = value;
+  public void SetMd5Thumbprint(string value) {
+    md5Thumbprint = value;
   }
-  public string GetHash() {
-    return hash;
+  public string GetSha1Thumbprint() {
+    return sha1Thumbprint;
   }
-  public void SetHash(string value) {
-    hash = value;
+  public void SetSha1Thumbprint(string value) {
+    sha1Thumbprint = value;
   }
-  public string GetSignature() {
-    return signature;
+  public string GetSha256Thumbprint() {
+    return sha256Thumbprint;
   }
-  public void SetSignature(string value) {
-    signature = value;
+  public void SetSha256Thumbprint(string value) {
+    sha256Thumbprint = value;
   }
-  public string GetLocation() {
-    return location;
+  public string GetFriendlyName() {
+    return friendlyName;
   }
-  public void SetLocation(string value) {
-    location = value;
+  public void SetFriendlyName(string value) {
+    friendlyName = value;
   }
-  public string GetContainer() {
-    return container;
+  public string GetCertificateVersion() {
+    return certificateVersion;
   }
-  public void SetContainer(string value) {
-    container = value;
-  }
-  public string GetDescription() {
-    return description;
-  }
-  public void SetDescription(string value) {
-    description = value;
+  public void SetCertificateVersion(string value) {
+    certificateVersion = value;
   }
   public bool GetIsEnabled() {
     return isEnabled;
@@ -1002,25 +1002,25 @@ internal class Pkcs12Options {
   public void SetIsEnabled(bool value) {
     isEnabled = value;
   }
-  private int iterationCount;
+  private int publicKeyLength;
   private bool isEnabled;
   private byte[] payload = PdfConstants.EmptyBytes;
-  private string password = "";
-  private string alias = "";
-  private string keyId = "";
-  private string certificateName = "";
-  private string contentType = "";
+  private string effectiveDate = "";
+  private string expirationDate = "";
   private string issuer = "";
+  private string certificateName = "";
+  private string publicKeyAlgorithm = "";
+  private string serialNumber = "";
+  private string signatureAlgorithm = "";
   private string subject = "";
-  private string thumbprint = "";
-  private string hash = "";
-  private string signature = "";
-  private string location = "";
-  private string description = "";
-  private string container = "";
+  private string md5Thumbprint = "";
+  private string sha1Thumbprint = "";
+  private string sha256Thumbprint = "";
+  private string certificateVersion = "";
   private string friendlyName = "";
-  private string label = "";
-  private App.CertificateStorage.ObjectList attributes = new App.CertificateStorage.ObjectList();
+  private string subjectAsn = "";
+  private string issuerAsn = "";
+  private App.CertificateStorage.ObjectList extensions = new App.CertificateStorage.ObjectList();
 }
 /// <summary>
 /// PFX SEQUENCE (tag 48) of a version, a content info and an optional trailing part. The trailing
