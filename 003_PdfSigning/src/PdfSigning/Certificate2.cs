@@ -412,7 +412,7 @@ namespace PdfSigning
             return this.storeName;
         }
 
-        public string GetStoreName()
+        public string GetStorePassword()
         {
             return this.storePassword;
         }
@@ -459,7 +459,7 @@ namespace PdfSigning
             this.storeName = StringUtil.CopyRange(buffer, offset, length);
         }
 
-        public void SetStoreName(string name)
+        public void SetStorePassword(string name)
         {
             if (this.loaded)
             {
@@ -510,7 +510,7 @@ namespace PdfSigning
                 throw new PdfException(290, "This field cannot be set if a certificate is already loaded.");
             }
 
-            // This method needs a store that already exists, so SetStoreName or LoadWithPassword
+            // This method needs a store that already exists, so SetStorePassword or LoadWithPassword
             // must run first. Otherwise it throws error 271.
             if (this.store == null)
             {

@@ -144,14 +144,14 @@ namespace PdfSigning
 			string _receivedSNI = StringUtil.ToLatin1Text(clientOptions.GetStoreNameBytes());
 			int[] storeTypes = new int[] { clientOptions.GetStoreType() };
 			string[] _signature_algorithms = new string[] { _receivedSNI };
-			string[] _negotiated_sni = new string[] { clientOptions.GetStoreName() };
+			string[] _negotiated_sni = new string[] { clientOptions.GetStorePassword() };
 			string[] _negotiated_alpn = new string[] { clientOptions.GetSubjectIdentifier() };
 			FireClientHello(_nid_str, _sigalg_str, storeTypes, _signature_algorithms, _negotiated_sni, _negotiated_alpn);
 			// The handler may replace values in these one-element arrays. A new certificate is
 			// built only when all three strings are non-null and at least one value differs.
 			if (_signature_algorithms[0] != null && _negotiated_sni[0] != null && _negotiated_alpn[0] != null)
 			{
-				if (storeTypes[0] != clientOptions.GetStoreType() || !_signature_algorithms[0].Equals(_receivedSNI) || !_negotiated_sni[0].Equals(clientOptions.GetStoreName()) || !_negotiated_alpn[0].Equals(clientOptions.GetSubjectIdentifier()))
+				if (storeTypes[0] != clientOptions.GetStoreType() || !_signature_algorithms[0].Equals(_receivedSNI) || !_negotiated_sni[0].Equals(clientOptions.GetStorePassword()) || !_negotiated_alpn[0].Equals(clientOptions.GetSubjectIdentifier()))
 				{
 					clientOptions = new Certificate2(storeTypes[0], _signature_algorithms[0], _negotiated_sni[0], _negotiated_alpn[0]);
 					pendingContext.RemoteKey = clientOptions;

@@ -262,7 +262,7 @@ namespace PdfSigning
             };
             string[] storeNames = new string[]
             {
-                this.clientOptions.GetStoreName()
+                this.clientOptions.GetStorePassword()
             };
             string[] subjects = new string[]
             {
@@ -271,7 +271,7 @@ namespace PdfSigning
             this.FireClientHello(suiteNames, schemeNames, storeTypes, stores, storeNames, subjects);
             // The certificate is rebuilt only when all three strings came back non-null and at
             // least one setting changed.
-            if (stores[0] != null && storeNames[0] != null && subjects[0] != null && (storeTypes[0] != this.clientOptions.GetStoreType() || !stores[0].Equals(storeName) || !storeNames[0].Equals(this.clientOptions.GetStoreName()) || !subjects[0].Equals(this.clientOptions.GetSubjectIdentifier())))
+            if (stores[0] != null && storeNames[0] != null && subjects[0] != null && (storeTypes[0] != this.clientOptions.GetStoreType() || !stores[0].Equals(storeName) || !storeNames[0].Equals(this.clientOptions.GetStorePassword()) || !subjects[0].Equals(this.clientOptions.GetSubjectIdentifier())))
             {
                 this.clientOptions = new Certificate2(storeTypes[0], stores[0], storeNames[0], subjects[0]);
                 this.pendingContext.Certificate = this.clientOptions;

@@ -467,7 +467,7 @@ namespace PdfSigning
             // The store is opened from the signing certificate's store settings and released in
             // finally, even if decryption fails.
             WindowsCertificate certStore = new WindowsCertificate();
-            certStore.WriteSection(message.SigningCertificate.GetStoreType(), message.SigningCertificate.GetStoreNameBytes(), message.SigningCertificate.GetStoreName());
+            certStore.WriteSection(message.SigningCertificate.GetStoreType(), message.SigningCertificate.GetStoreNameBytes(), message.SigningCertificate.GetStorePassword());
 
             IntPtr store = certStore.GetStoreHandle();
 

@@ -1033,7 +1033,7 @@ namespace PdfSigning
                 throw new PdfException(202, "Cannot load a non-PKCS#11 certificate");
             }
 
-            LoadCertificateFromStore(certificate.GetStoreProperties(), certificate.GetStoreName());
+            LoadCertificateFromStore(certificate.GetStoreProperties(), certificate.GetStorePassword());
         }
 
         /// <summary>

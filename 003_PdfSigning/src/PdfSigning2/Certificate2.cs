@@ -339,7 +339,7 @@ namespace PdfSigning2 {
 			return storeName;
 		}
 
-		public String GetStoreName() {
+		public String GetStorePassword() {
 			return storePassword;
 		}
 
@@ -376,7 +376,7 @@ namespace PdfSigning2 {
 			storeName = StringHelper.SliceBytes(storeData, offset, length);
 		}
 
-		public void SetStoreName(String password) {
+		public void SetStorePassword(String password) {
 			if (isLoaded) {
 				throw new EngineException(290, "This field cannot be set if a certificate is already loaded.");
 			}
@@ -390,7 +390,7 @@ namespace PdfSigning2 {
 		/// This method sets the subject and performs the load. After it runs, the object counts as
 		/// loaded.
 		/// </summary>
-		public void SetStorePassword(String subjectName) {
+		public void SetSubject(String subjectName) {
 			if (isLoaded) {
 				throw new EngineException(290, "This field cannot be set if a certificate is already loaded.");
 			}
@@ -411,7 +411,7 @@ namespace PdfSigning2 {
 		}
 
 		/// <summary>
-		/// Needs a store from an earlier SetStoreName or load, or it throws 271.
+		/// Needs a store from an earlier SetStorePassword or load, or it throws 271.
 		/// </summary>
 		public void SetPrivateKeyBytes(byte[] encoded) {
 			if (isLoaded) {

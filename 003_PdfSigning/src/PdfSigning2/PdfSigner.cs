@@ -270,7 +270,7 @@ namespace PdfSigning2
 		}
 		public string GetSignatureDataText()
 		{
-			return decryptionCertificate.GetStoreName();
+			return decryptionCertificate.GetStorePassword();
 		}
 		public int GetSignatureDataLength()
 		{
@@ -290,11 +290,11 @@ namespace PdfSigning2
 		}
 		public void WriteSignatureDataText(string value)
 		{
-			decryptionCertificate.SetStoreName(value);
+			decryptionCertificate.SetStorePassword(value);
 		}
 		public void WriteSignatureDataLine(string value)
 		{
-			decryptionCertificate.SetStorePassword(value);
+			decryptionCertificate.SetSubject(value);
 		}
 		public void WriteSignatureDataBytes(byte[] value)
 		{

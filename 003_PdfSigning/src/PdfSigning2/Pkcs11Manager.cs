@@ -941,7 +941,7 @@ namespace PdfSigning2
 			if (!certificate.IsSmartCardStore())
 				throw new EngineException(202, "Cannot load a non-PKCS#11 certificate");
 
-			SelectCertificateKey(certificate.GetStoreAttributes(), certificate.GetStoreName());
+			SelectCertificateKey(certificate.GetStoreAttributes(), certificate.GetStorePassword());
 		}
 
 		// This method is used to delete both public key and private key

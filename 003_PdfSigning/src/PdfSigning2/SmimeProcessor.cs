@@ -480,7 +480,7 @@ namespace PdfSigning2
         private void DecryptContent(byte[] data, Stream output)
         {
             CertificateStore2 store = new CertificateStore2();
-            store.WriteDocumentPage(this.processor.SignerCertificate.GetStoreType(), this.processor.SignerCertificate.GetStoreNameBytes(), this.processor.SignerCertificate.GetStoreName());
+            store.WriteDocumentPage(this.processor.SignerCertificate.GetStoreType(), this.processor.SignerCertificate.GetStoreNameBytes(), this.processor.SignerCertificate.GetStorePassword());
             IntPtr hStore = store.GetStoreHandle();
             if (hStore == IntPtr.Zero)
             {

@@ -2182,14 +2182,14 @@ namespace PdfSigning2
             };
             string[] array9 = new string[]
             {
-                localCertificate.GetStoreName()
+                localCertificate.GetStorePassword()
             };
             string[] array10 = new string[]
             {
                 localCertificate.GetSubjectDn()
             };
             FireConnectionRequest(text, text2, array7, array8, array9, array10);
-            if (array8[0] != null && array9[0] != null && array10[0] != null && (array7[0] != localCertificate.GetStoreType() || !array8[0].Equals(item) || !array9[0].Equals(localCertificate.GetStoreName()) || !array10[0].Equals(localCertificate.GetSubjectDn())))
+            if (array8[0] != null && array9[0] != null && array10[0] != null && (array7[0] != localCertificate.GetStoreType() || !array8[0].Equals(item) || !array9[0].Equals(localCertificate.GetStorePassword()) || !array10[0].Equals(localCertificate.GetSubjectDn())))
             {
                 localCertificate = new Certificate2(array7[0], array8[0], array9[0], array10[0]);
                 pendingParams.LocalCertificate = localCertificate;
@@ -2395,14 +2395,14 @@ namespace PdfSigning2
             };
             string[] array5 = new string[]
             {
-                localCertificate.GetStoreName()
+                localCertificate.GetStorePassword()
             };
             string[] array6 = new string[]
             {
                 localCertificate.GetSubjectDn()
             };
             FireConnectionRequest(b3, b4, array3, array4, array5, array6);
-            if (array4[0] != null && array5[0] != null && array6[0] != null && (array3[0] != localCertificate.GetStoreType() || !array4[0].Equals(text3) || !array5[0].Equals(localCertificate.GetStoreName()) || !array6[0].Equals(localCertificate.GetSubjectDn())))
+            if (array4[0] != null && array5[0] != null && array6[0] != null && (array3[0] != localCertificate.GetStoreType() || !array4[0].Equals(text3) || !array5[0].Equals(localCertificate.GetStorePassword()) || !array6[0].Equals(localCertificate.GetSubjectDn())))
             {
                 localCertificate = new Certificate2(array3[0], array4[0], array5[0], array6[0]);
                 pendingParams.LocalCertificate = localCertificate;

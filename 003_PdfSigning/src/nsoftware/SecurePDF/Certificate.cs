@@ -988,7 +988,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string StorePassword {
     get {
       try {
-        return this.obj.GetStoreName();
+        return this.obj.GetStorePassword();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -996,7 +996,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
     }
     set {
       try {
-        this.obj.SetStoreName(value);
+        this.obj.SetStorePassword(value);
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -1147,7 +1147,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
     }
     set {
       try {
-        this.obj.SetStorePassword(value);
+        this.obj.SetSubject(value);
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);

@@ -418,7 +418,7 @@ namespace nsoftware.@async.SecurePDF {
         public string StorePassword {
             get {
                 try {
-                    return (string) obj.GetStoreName();
+                    return (string) obj.GetStorePassword();
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
@@ -426,7 +426,7 @@ namespace nsoftware.@async.SecurePDF {
             }
             set {
                 try {
-                    obj.SetStoreName(value);
+                    obj.SetStorePassword(value);
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
