@@ -356,9 +356,9 @@ namespace PdfSigning2
 			throw new EngineException(202, "The certificate's key was not found on the token.");
 		}
 
-		// Signs wrappedKeyBytes with the current key's private key, using profileCode as the
+		// Signs dataToSign with the current key's private key, using profileCode as the
 		// mechanism and algorithmParameter as its parameter; the signature lands in
-		// publicKeyBytes.
+		// signatureBytes.
 		public void Sign()
 		{
 			CheckDllPath();
@@ -372,13 +372,13 @@ namespace PdfSigning2
 				Marshal.StructureToPtr(mechanism, mechanismPointer, false);
 				CheckResult(signInitFunction(sessionHandle, mechanismPointer, new IntPtr((long)key)), "C_SignInit");
 				IntPtr signatureLength = IntPtr.Zero;
-				CheckResult(signFunction(sessionHandle, wrappedKeyBytes, new IntPtr(wrappedKeyBytes.Length), IntPtr.Zero, ref signatureLength), "C_Sign");
+				CheckResult(signFunction(sessionHandle, dataToSign, new IntPtr(dataToSign.Length), IntPtr.Zero, ref signatureLength), "C_Sign");
 				IntPtr signature = Marshal.AllocHGlobal(Math.Max(1, (int)signatureLength));
 				try
 				{
-					CheckResult(signFunction(sessionHandle, wrappedKeyBytes, new IntPtr(wrappedKeyBytes.Length), signature, ref signatureLength), "C_Sign");
-					publicKeyBytes = new byte[(int)signatureLength];
-					Marshal.Copy(signature, publicKeyBytes, 0, publicKeyBytes.Length);
+					CheckResult(signFunction(sessionHandle, dataToSign, new IntPtr(dataToSign.Length), signature, ref signatureLength), "C_Sign");
+					signatureBytes = new byte[(int)signatureLength];
+					Marshal.Copy(signature, signatureBytes, 0, signatureBytes.Length);
 				}
 				finally
 				{

@@ -504,19 +504,19 @@ namespace PdfSigning2
 			return (int)currentSlot;
 		}
 		
-		public void SetWrappedKeyBytes(byte[] value)
+		public void SetDataToSign(byte[] value)
 		{
-			wrappedKeyBytes = value;
+			dataToSign = value;
 		}
 		
-		public byte[] GetWrappedKeyBytes()
+		public byte[] GetDataToSign()
 		{
-			return wrappedKeyBytes;
+			return dataToSign;
 		}
 		
-		public byte[] GetPublicKeyBytes()
+		public byte[] GetSignatureBytes()
 		{
-			return publicKeyBytes;
+			return signatureBytes;
 		}
 		
 		public int GetKeyIndex()
@@ -1414,8 +1414,8 @@ namespace PdfSigning2
 			keyLength = -1;
 			algorithmParameter = PdfConstants.EmptyBytes;
 
-			wrappedKeyBytes = PdfConstants.EmptyBytes;
-			publicKeyBytes = PdfConstants.EmptyBytes;
+			dataToSign = PdfConstants.EmptyBytes;
+			signatureBytes = PdfConstants.EmptyBytes;
 
 			// Clear the certificates
 			certificates.Clear();
@@ -1892,8 +1892,8 @@ namespace PdfSigning2
 		private byte[] keyId = PdfConstants.EmptyBytes;
 		private int keyLength = -1;
 		private byte[] algorithmParameter = PdfConstants.EmptyBytes;
-		private byte[] wrappedKeyBytes = PdfConstants.EmptyBytes;
-		private byte[] publicKeyBytes = PdfConstants.EmptyBytes;
+		private byte[] dataToSign = PdfConstants.EmptyBytes;
+		private byte[] signatureBytes = PdfConstants.EmptyBytes;
 		private int keyIndex = -1;
 		private ObjectList certificates = new ObjectList();
 		private List<DeviceEntry> slots = new List<DeviceEntry>();

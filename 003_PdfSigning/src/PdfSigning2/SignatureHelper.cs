@@ -134,7 +134,7 @@ namespace PdfSigning2 {
 				pkcs11.ImportCertificate(cert);
 				if (cert.GetKeyAlgorithmId() == 1) { // RSA
 					// The bytes to sign are handed to the token before the mechanism is chosen.
-					pkcs11.SetWrappedKeyBytes(toBeSigned);
+					pkcs11.SetDataToSign(toBeSigned);
 					if (useOAEP) {
 						// Each supported hash sets a mechanism value, an MGF value and a profile
 						// code; any other name throws before the token signs.
@@ -205,21 +205,21 @@ namespace PdfSigning2 {
 					}
 					pkcs11.Sign();
 					// The signature is read back through this accessor after Sign().
-					return pkcs11.GetPublicKeyBytes();
+					return pkcs11.GetSignatureBytes();
 				} else if (cert.GetKeyAlgorithmId() == 3) { // EC
 										
 					// CKM_ECDSA requires manual hashing
 					byte[] hashedDataEC = CryptoProvider.ComputeHash(hashAlgorithm, toBeSigned);
 					// For EC the data is hashed here and only the hash is given to the token.
 					pkcs11.SetProfileCode(4161);
-					pkcs11.SetWrappedKeyBytes(hashedDataEC);
+					pkcs11.SetDataToSign(hashedDataEC);
 					pkcs11.Sign();
 					// version 1 converts the token's EC signature before returning it; any other
 					// value returns it unchanged.
 					if (version == 1) {
-						return CurveNames.ConvertSignature(pkcs11.GetPublicKeyBytes());
+						return CurveNames.ConvertSignature(pkcs11.GetSignatureBytes());
 					}
-					return pkcs11.GetPublicKeyBytes();
+					return pkcs11.GetSignatureBytes();
 				} else {
 					throw new EngineException("Signing Error: Cannot sign with this key algorithm: " + (cert).GetKeyAlgorithmName() + " in PKCS#11.");
 				}
