@@ -891,7 +891,7 @@ namespace PdfSigning2 {
 			}
 		}
 
-		public String GetIssuerName() {
+		public String GetCertFriendlyName() {
 			if (certData == null)
 				return "";
 			return certData.GetFriendlyName();
@@ -1142,7 +1142,7 @@ namespace PdfSigning2 {
 			}
 		}
 
-		public int GetVersion() {
+		public int GetKeySizeInBits() {
 			if (certData == null)
 				return 0;
 			return certData.GetPublicKeyLength();
@@ -1155,7 +1155,7 @@ namespace PdfSigning2 {
 			return certData.GetSerialNumber();
 		}
 
-		public String GetSignatureDigest() {
+		public String GetSigningAlgorithm() {
 			if (certData == null) {
 				return "";
 			}
@@ -1233,7 +1233,7 @@ namespace PdfSigning2 {
 			}
 		}
 
-		public String GetSubjectKeyHash() {
+		public String GetVersionText() {
 			if (certData == null)
 				return "";
 			return certData.GetCertificateVersion();

@@ -1006,7 +1006,7 @@ namespace PdfSigning2
 			{
 				return TlsConstants.ValidationOk;
 			}
-			string text = certificate.GetSignatureDigest().Trim();
+			string text = certificate.GetSigningAlgorithm().Trim();
 			bool flag = true;
 			if (StringHelper.EqualsOrdinal(text, "sha1RSA"))
 			{

@@ -446,8 +446,8 @@ namespace PdfSigning2
 					.Replace("{1}", StringHelper.ToHexString(_reqInfo.first.first.intValue))
 					.Replace("{2}", _req.GetSubjectDn())
 					.Replace("{3}", _req.GetKeyAlgorithmName() + " (" + _reqInfo.first.third.Algorithm.AlgorithmOid.oidString + ")")
-					.Replace("{4}", _req.GetVersion().ToString())
-					.Replace("{5}", _req.GetSignatureDigest() + " (" + _reqInfo.second.AlgorithmOid.oidString + ")");
+					.Replace("{4}", _req.GetKeySizeInBits().ToString())
+					.Replace("{5}", _req.GetSigningAlgorithm() + " (" + _reqInfo.second.AlgorithmOid.oidString + ")");
 			}
 			return _req;
 		}

@@ -457,7 +457,7 @@ namespace PdfSigning2
                     if (_certificate != null)
                     {
 
-                        return _certificate.GetIssuerName();
+                        return _certificate.GetCertFriendlyName();
                     }
                 }
 

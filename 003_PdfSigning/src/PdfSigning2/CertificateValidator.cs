@@ -1221,7 +1221,7 @@ namespace PdfSigning2 {
         }
 
         private int GetCertificateVersion(Certificate2 a) {
-            string version = a.GetSubjectKeyHash();
+            string version = a.GetVersionText();
             if ("V1".Equals(version)) {
                 return 1;
             }

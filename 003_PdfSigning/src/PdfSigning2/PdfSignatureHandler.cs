@@ -363,7 +363,7 @@ namespace PdfSigning2
         // 3072 bytes.
         if (Options.GetKeyAlgorithmId() == 1)
         {
-          int keySize = Options.GetVersion() / 8 + 1;
+          int keySize = Options.GetKeySizeInBits() / 8 + 1;
           size += keySize + FlagEnableLtv;
           size += 24;
         }

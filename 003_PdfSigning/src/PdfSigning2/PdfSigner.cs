@@ -362,7 +362,7 @@ namespace PdfSigning2
 		}
 		public int GetSignatureDataCount()
 		{
-			return decryptionCertificate.GetVersion();
+			return decryptionCertificate.GetKeySizeInBits();
 		}
 		public string GetSignatureDataKey()
 		{
@@ -370,7 +370,7 @@ namespace PdfSigning2
 		}
 		public string GetSignatureDataSubject()
 		{
-			return decryptionCertificate.GetSignatureDigest();
+			return decryptionCertificate.GetSigningAlgorithm();
 		}
 		public string GetDecryptionCertificateMd5Thumbprint()
 		{
@@ -402,7 +402,7 @@ namespace PdfSigning2
 		}
 		public string GetSignatureDataPolicy()
 		{
-			return decryptionCertificate.GetSubjectKeyHash();
+			return decryptionCertificate.GetVersionText();
 		}
 		public string GetDecryptionCertificateMd5Fingerprint()
 		{

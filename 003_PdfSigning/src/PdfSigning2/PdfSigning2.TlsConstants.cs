@@ -647,7 +647,7 @@ internal class SecurityParameters {
 			return 512;
 		}
 		try {
-			return IsClient ? PeerCertificate.GetVersion() : LocalCertificate.GetVersion();
+			return IsClient ? PeerCertificate.GetKeySizeInBits() : LocalCertificate.GetKeySizeInBits();
 		}
 		catch (Exception) {
 			return 0;
@@ -771,7 +771,7 @@ internal class SecurityParameters {
 		PrfHashType = a.PrfHashType;
 	}
 	public bool IsExportRsa() {
-		return ReadState.cipher.IsExport() && (LocalCertificate == null || LocalCertificate.GetVersion() > 512);
+		return ReadState.cipher.IsExport() && (LocalCertificate == null || LocalCertificate.GetKeySizeInBits() > 512);
 	}
 	public static System.Security.Cryptography.RSAParameters GenerateRsaKey() {
 		return CryptoProvider.GenerateRsaParameters(512);

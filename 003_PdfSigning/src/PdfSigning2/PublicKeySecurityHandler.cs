@@ -559,7 +559,7 @@ namespace PdfSigning2
         }
 
         /// <summary>
-        /// Returns the byte length of a DER SEQUENCE that wraps a zero buffer of (GetVersion
+        /// Returns the byte length of a DER SEQUENCE that wraps a zero buffer of (GetKeySizeInBits
         /// &gt;&gt; 3) + 1 bytes. For example, 2048 gives 257 bytes, which become 4 + 257 = 261.
         /// </summary>
         public override int GetPermissions()
@@ -570,7 +570,7 @@ namespace PdfSigning2
             }
             if (this.SignatureMode == 0)
             {
-                byte[] buffer = new byte[(this.Options.GetVersion() >> 3) + 1];
+                byte[] buffer = new byte[(this.Options.GetKeySizeInBits() >> 3) + 1];
                 AsnBuilder builder = new AsnBuilder();
                 builder.BeginSequence();
                 builder.WriteRaw(buffer);
@@ -588,7 +588,7 @@ namespace PdfSigning2
             }
             string text = this.Options.GetSubjectDn();
             int num = this.Options.GetKeyAlgorithmId();
-            int num2 = this.Options.GetVersion();
+            int num2 = this.Options.GetKeySizeInBits();
             // Sizes just under or over 1024 are reported as 1024.
             if (num2 > 1020 && num2 < 1030)
             {
@@ -964,7 +964,7 @@ namespace PdfSigning2
                 {
                     throw new EngineException(0x348, "DecryptionCert is required.");
                 }
-                if (this.Options.GetVersion() > 0 && !this.Options.HasStoredKey())
+                if (this.Options.GetKeySizeInBits() > 0 && !this.Options.HasStoredKey())
                 {
                     throw new EngineException(0x348, "DecryptionCert must have a private key.");
                 }

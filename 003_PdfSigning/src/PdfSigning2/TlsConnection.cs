@@ -3149,7 +3149,7 @@ namespace PdfSigning2
             {
                 state = 4;
             }
-            remoteSignatureScheme = pendingParams.PeerCertificate.GetSignatureDigest();
+            remoteSignatureScheme = pendingParams.PeerCertificate.GetSigningAlgorithm();
         }
 
         private void ProcessCertificate13(PacketBuffer a, int b)
@@ -3183,7 +3183,7 @@ namespace PdfSigning2
                 pendingParams.KeyExchange = keyExchange;
             }
             state = 4;
-            remoteSignatureScheme = pendingParams.PeerCertificate.GetSignatureDigest();
+            remoteSignatureScheme = pendingParams.PeerCertificate.GetSigningAlgorithm();
         }
 
         private void ProcessCertificateVerify(PacketBuffer a, int b)
@@ -4481,7 +4481,7 @@ namespace PdfSigning2
                 }
                 message.WriteInt24(chain.GetDataLength());
                 message.WriteRange(chain.GetRawData(), 0, chain.GetDataLength());
-                localSignatureScheme = localCertificate.GetSignatureDigest();
+                localSignatureScheme = localCertificate.GetSigningAlgorithm();
             }
             SendHandshake(message);
             if (localCertificate != null)
@@ -4562,7 +4562,7 @@ namespace PdfSigning2
                         certificateMessage.Certificates.Add(array[m].GetDerBytes());
                     }
                 }
-                localSignatureScheme = localCertificate.GetSignatureDigest();
+                localSignatureScheme = localCertificate.GetSigningAlgorithm();
             }
             message.WriteBytes(certificateMessage.Serialize());
             SendHandshake(message);

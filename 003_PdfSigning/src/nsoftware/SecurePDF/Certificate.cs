@@ -879,7 +879,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public int PublicKeyLength {
     get {
       try {
-        return this.obj.GetVersion();
+        return this.obj.GetKeySizeInBits();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -909,7 +909,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string SignatureAlgorithm {
     get {
       try {
-        return this.obj.GetSignatureDigest();
+        return this.obj.GetSigningAlgorithm();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
@@ -1124,7 +1124,7 @@ public class Certificate : ICloneable, IDisposable, IDescribable {
   public string Version {
     get {
       try {
-        return this.obj.GetSubjectKeyHash();
+        return this.obj.GetVersionText();
       }
       catch (EngineException ex) {
         throw new SecurePDFException(ex);
