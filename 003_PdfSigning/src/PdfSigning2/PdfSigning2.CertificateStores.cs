@@ -195,7 +195,7 @@ namespace PdfSigning2
 				options.SetPayload(raw);
 				options.SetEffectiveDate(GetValidFrom(selected.Certificate));
 				options.SetExpirationDate(GetValidTo(selected.Certificate));
-				options.SetExtensions(this.GetSubjectAltNames(selected.Certificate));
+				options.SetExtensions(this.GetExtensions(selected.Certificate));
 				options.SetIssuer(GetIssuerName(selected.Certificate));
 				options.SetIssuerAsn(this.GetIssuerNameEncoded(selected.Certificate));
 				options.SetCertificateName(selected.SubjectName);
@@ -601,7 +601,7 @@ namespace PdfSigning2
 					options.SetPayload(raw);
 					options.SetEffectiveDate(GetValidFrom(selected.Certificate));
 					options.SetExpirationDate(GetValidTo(selected.Certificate));
-					options.SetExtensions(this.GetSubjectAltNames(selected.Certificate));
+					options.SetExtensions(this.GetExtensions(selected.Certificate));
 					options.SetIssuer(this.GetIssuerName(selected.Certificate));
 					options.SetIssuerAsn(this.GetIssuerNameEncoded(selected.Certificate));
 					options.SetCertificateName(selected.SubjectName);
@@ -648,7 +648,7 @@ namespace PdfSigning2
 			return DateTimeValue.FormatDateTime(CertificateHelper.ToLocalTime(CertificateHelper.ParseTimeValue(certificate.Certificate.Tbs.ValidityPeriod.NotAfter.expectedTag, certificate.Certificate.Tbs.ValidityPeriod.NotAfter.timeString)), "dd-MMM-yyyy HH:mm:ss");
 		}
 
-		protected internal App.CertificateStorage.ObjectList GetSubjectAltNames(CertificateChoice certificate)
+		protected internal App.CertificateStorage.ObjectList GetExtensions(CertificateChoice certificate)
 		{
 			if (certificate.Certificate.Tbs.Extensions.lengthKnown)
 			{
