@@ -1010,13 +1010,13 @@ namespace PdfSigning2 {
       signature.SignerName=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
       signatureDict.GetBytesInto("M",false,buffer);
       string signingTime=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
-      signature.Policy=PdfSigning2.PdfHelper.ParseDate(signingTime);
+      signature.SigningTime=PdfSigning2.PdfHelper.ParseDate(signingTime);
       signatureDict.GetBytesInto("Location",false,buffer);
-      signature.Reason=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
-      signatureDict.GetBytesInto("Reason",false,buffer);
-      signature.ContactInfo=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
-      signatureDict.GetBytesInto("ContactInfo",false,buffer);
       signature.Location=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
+      signatureDict.GetBytesInto("Reason",false,buffer);
+      signature.Reason=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
+      signatureDict.GetBytesInto("ContactInfo",false,buffer);
+      signature.ContactInfo=PdfSigning2.PdfHelper.ReadTextString(buffer.ToArray());
       signatureDict.GetBytesInto(CustomPropertyKey,false,buffer);
       signature.DocumentDigest=StringHelper.CopyBytes(buffer.ToArray());
       signatureDict.GetInteger("R",0,false);

@@ -808,8 +808,8 @@ namespace PdfSigning2 {
 				if(PdfHelper.IsEmptyString(sigInfo.PageState.SignatureReason)==false) {
 					dateValue=sigInfo.PageState.SignatureReason;
 				}
-				else if(PdfHelper.IsNullDate(sigInfo.Policy)==false) {
-					dateValue=PdfHelper.FormatDate(sigInfo.Policy);
+				else if(PdfHelper.IsNullDate(sigInfo.SigningTime)==false) {
+					dateValue=PdfHelper.FormatDate(sigInfo.SigningTime);
 				}
 				else {
 					dateValue=PdfHelper.GetCurrentDateString();
@@ -839,8 +839,8 @@ namespace PdfSigning2 {
 		}
 
 		private void WriteSignatureDictionary(PdfSignature sigInfo,PdfDictionary sigDict) {
-			if(PdfHelper.IsNullDate(sigInfo.Policy)) {
-				sigInfo.Policy=DateTimeValue.CreateNow();
+			if(PdfHelper.IsNullDate(sigInfo.SigningTime)) {
+				sigInfo.SigningTime=DateTimeValue.CreateNow();
 			}
 			SecurityHandler	handler=sigInfo.GetSecurityHandler();
 			handler.OnFinalizeDictionary(sigDict);
@@ -892,20 +892,20 @@ namespace PdfSigning2 {
 			}
 			buffer.Clear();
 			bool	dateFlag=(Flags & 2)!=0;
-			PdfHelper.WriteDateValue(sigInfo.Policy,dateFlag,buffer);
+			PdfHelper.WriteDateValue(sigInfo.SigningTime,dateFlag,buffer);
 			sigDict.SetBytes("M",buffer.ToArray(),encoding,false);
-			// Each text entry is written from the property shown in its call, for example Reason
+			// Each text entry is written from the property shown in its call, for example Location
 			// goes to /Location.
+			if(sigInfo.Location.Length>0) {
+				PdfHelper.WriteTextString(sigInfo.Location,buffer);
+				sigDict.SetBytes("Location",buffer.ToArray(),encoding,false);
+			}
 			if(sigInfo.Reason.Length>0) {
 				PdfHelper.WriteTextString(sigInfo.Reason,buffer);
-				sigDict.SetBytes("Location",buffer.ToArray(),encoding,false);
+				sigDict.SetBytes("Reason",buffer.ToArray(),encoding,false);
 			}
 			if(sigInfo.ContactInfo.Length>0) {
 				PdfHelper.WriteTextString(sigInfo.ContactInfo,buffer);
-				sigDict.SetBytes("Reason",buffer.ToArray(),encoding,false);
-			}
-			if(sigInfo.Location.Length>0) {
-				PdfHelper.WriteTextString(sigInfo.Location,buffer);
 				sigDict.SetBytes("ContactInfo",buffer.ToArray(),encoding,false);
 			}
 

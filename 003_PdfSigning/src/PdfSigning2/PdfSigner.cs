@@ -2817,9 +2817,9 @@ namespace PdfSigning2
 			{
 				time = DateTimeValue.CreateNow();
 			}
-			signature.Policy = time;
-			signature.ContactInfo = contactInfo;
-			signature.Location = location;
+			signature.SigningTime = time;
+			signature.Reason = contactInfo;
+			signature.ContactInfo = location;
 			signature.CertificateSubject = certificateSubject;
 			signature.IsTimestamped = invisible;
 			signature.PageState = new SignatureAppearance();
@@ -3531,7 +3531,7 @@ namespace PdfSigning2
 			{
 				CertifyOpened();
 			}
-			signature.Policy = DateTimeValue.CreateNow();
+			signature.SigningTime = DateTimeValue.CreateNow();
 		}
 		private void LockSignatures(int index, int option)
 		{

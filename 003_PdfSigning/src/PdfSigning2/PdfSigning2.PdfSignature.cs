@@ -36,12 +36,12 @@ namespace PdfSigning2
 
     private SecurityHandler _securityHandler;
 
-    public DateTimeValue Policy;
+    public DateTimeValue SigningTime;
 
     public string SignerName = "";
+    public string ContactInfo = "";
     public string Location = "";
     public string Reason = "";
-    public string ContactInfo = "";
     public string TimeStampUrl = "";
     public string CertificateSubject = "";
 
@@ -98,9 +98,9 @@ namespace PdfSigning2
       PageState.PageIndexes.Add(0);
       ValidationState.ResetAll();
       SignerName = "";
+      ContactInfo = "";
       Location = "";
       Reason = "";
-      ContactInfo = "";
       TimeStampUrl = "";
       CertificateSubject = "";
       Warnings.Clear();
@@ -108,7 +108,7 @@ namespace PdfSigning2
       DocumentDigest = PdfConstants.EmptyBytes;
       _rangeOffsets.Clear();
       _rangeLengths.Clear();
-      Policy = null;
+      SigningTime = null;
       _references.Clear();
     }
 

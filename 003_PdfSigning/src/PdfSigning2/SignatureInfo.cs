@@ -206,14 +206,14 @@ namespace PdfSigning2{
 
         /// <summary>
         /// The fields are filled from signature members whose names differ from the field names.
-        /// For example, reason takes ContactInfo and fieldName takes CertificateSubject.
+        /// For example, fieldName takes CertificateSubject.
         /// </summary>
         public void LoadFromSummary(PdfSignature signature){
             PublicKeySecurityHandler handler = null;
             signerName = signature.SignerName;
-            signingTime = PdfHelper.FormatDate(signature.Policy);
-            reason = signature.ContactInfo;
-            contactInfo = signature.Location;
+            signingTime = PdfHelper.FormatDate(signature.SigningTime);
+            reason = signature.Reason;
+            contactInfo = signature.ContactInfo;
             fieldName = signature.CertificateSubject;
             filterName = signature.GetFilterName();
             // The token is taken only when a handler exists and HasNoKeyLength is true. In every
