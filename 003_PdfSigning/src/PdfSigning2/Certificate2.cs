@@ -947,7 +947,7 @@ namespace PdfSigning2 {
 			return subject;
 		}
 
-		public String GetLoadPassword() {
+		public String GetLoadedSubject() {
 			return loadedSubject;
 		}
 

@@ -1055,7 +1055,7 @@ namespace PdfSigning2
 				for (int j = 0; j < candidates.Count; j++)
 				{
 					Certificate2 storeCertificate = (Certificate2)candidates[j];
-					if (storeCertificate != null && storeCertificate.GetLoadPassword().Equals("*"))
+					if (storeCertificate != null && storeCertificate.GetLoadedSubject().Equals("*"))
 					{
 						try
 						{
