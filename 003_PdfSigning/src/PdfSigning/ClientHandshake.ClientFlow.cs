@@ -315,7 +315,7 @@ namespace PdfSigning {
             return machine.Builder.Task;
         }
         private byte[] ComputeVerifyData(TlsContext context, byte[] label, bool selectServer) {
-            byte[] secret = context.ServerRandom;
+            byte[] secret = context.MasterSecret;
             byte[] messages = GetHandshakeHash();
             WriteHexDump("masterSecret", secret);
             WriteHexDump("data for hsMessages", messages);
@@ -382,12 +382,12 @@ namespace PdfSigning {
         private void SetPreMasterSecret(byte[] preMasterSecret) {
             WriteHexDump("pre-master-secret", preMasterSecret);
             // TLS 1.0 and later use the PRF-based derivation; older versions use the legacy seed.
-            pendingContext.ServerRandom = pendingContext.IsTls10OrLater() ? ComputeMasterSecret(preMasterSecret) : ComputeLegacyMasterSecret(preMasterSecret);
+            pendingContext.MasterSecret = pendingContext.IsTls10OrLater() ? ComputeMasterSecret(preMasterSecret) : ComputeLegacyMasterSecret(preMasterSecret);
             // An empty path disables key logging.
             if (keyLogFile.Length > 0) {
-                WriteKeyLogEntry("CLIENT_RANDOM", pendingContext.ClientRandom, pendingContext.ServerRandom);
+                WriteKeyLogEntry("CLIENT_RANDOM", pendingContext.ClientRandom, pendingContext.MasterSecret);
             }
-            WriteHexDump("master-secret", pendingContext.ServerRandom);
+            WriteHexDump("master-secret", pendingContext.MasterSecret);
             RaiseStatus("Master Secret Key generated");
         }
         private byte[] ComputeMasterSecret(byte[] preMasterSecret) {
@@ -407,16 +407,16 @@ namespace PdfSigning {
             byte[] label = TlsConstants.MasterSecretLabel;
             byte[] clientRandom = pendingContext.ClientRandom;
             WriteHexDump("client-random", clientRandom);
-            byte[] serverRandom = pendingContext.MasterSecret;
+            byte[] serverRandom = pendingContext.ServerRandom;
             WriteHexDump("server-random", serverRandom);
-            // Seed order is label, client random, then the value read from MasterSecret.
+            // Seed order is label, client random, then the value read from ServerRandom.
             byte[] randomSeed = TlsConstants.ConcatBytesThree(label, clientRandom, serverRandom);
             return pendingContext.ComputePrf(preMasterSecret, randomSeed, MasterSecretLength);
         }
         private byte[] ComputeLegacyMasterSecret(byte[] preMasterSecret) {
             byte[] clientRandom = pendingContext.ClientRandom;
             WriteHexDump("client-random", clientRandom);
-            byte[] serverRandom = pendingContext.MasterSecret;
+            byte[] serverRandom = pendingContext.ServerRandom;
             WriteHexDump("server-random", serverRandom);
             byte[] seed = TlsConstants.ConcatBytes(clientRandom, serverRandom);
             return pendingContext.ComputePrf(preMasterSecret, seed, MasterSecretLength);
@@ -426,17 +426,17 @@ namespace PdfSigning {
             context.IsClient = isClientRole;
             // 769 is the starting record version until negotiation changes it.
             context.ProtocolVersion = 769;
-            context.RemoteKey = clientOptions;
+            context.LocalCertificate = clientOptions;
             if (activeContext != null) {
                 context.SessionId = activeContext.SessionId;
-                context.LocalKey = activeContext.LocalKey;
-                context.ServerRandom = activeContext.ServerRandom;
+                context.PeerCertificate = activeContext.PeerCertificate;
+                context.MasterSecret = activeContext.MasterSecret;
             }
             // A stored session is reused only when resumption is enabled and the provider matches
             // the target host.
             if (cryptoProvider != null && cryptoProvider.IsValid() && resumeSessionEnabled && cryptoProvider.MatchesHost(targetHost)) {
                 context.SessionId = cryptoProvider.GetSessionId();
-                context.ServerRandom = cryptoProvider.GetMasterSecret();
+                context.MasterSecret = cryptoProvider.GetMasterSecret();
                 RaiseStatus("Resuming previous SSL session.");
             }
             TlsBuffer random = new TlsBuffer();
@@ -447,15 +447,15 @@ namespace PdfSigning {
             if (isClientRole) {
                 context.ClientRandom = random.ToArray();
             } else {
-                context.MasterSecret = random.ToArray();
+                context.ServerRandom = random.ToArray();
             }
             return context;
         }
         private void DeriveKeyBlock(TlsContext context) {
-            byte[] masterSecret = context.ServerRandom;
+            byte[] masterSecret = context.MasterSecret;
             CipherSuite suite = context.PrimaryHashContext.Transform;
             byte[] label = context.IsSsl30() ? SecurityProviderBase.EmptyBytes : TlsConstants.KeyExpansionLabel;
-            byte[] seed = TlsConstants.ConcatBytes(context.MasterSecret, context.ClientRandom);
+            byte[] seed = TlsConstants.ConcatBytes(context.ServerRandom, context.ClientRandom);
             byte[] keyBlock, clientKey, serverKey, clientIv, serverIv;
             if (suite.IsAead()) {
                 // AEAD suites need only two write keys plus two 4-byte implicit IVs. With a
@@ -486,9 +486,9 @@ namespace PdfSigning {
             byte[] clientWriteKey = keyReader.ReadBytes(suite.GetKeySize());
             byte[] serverWriteKey = keyReader.ReadBytes(suite.GetKeySize());
             if (suite.IsExport()) {
-                // Export suites reorder the seed: ClientRandom before MasterSecret, the reverse of
+                // Export suites reorder the seed: ClientRandom before ServerRandom, the reverse of
                 // the key-expansion seed above.
-                seed = TlsConstants.ConcatBytes(context.ClientRandom, context.MasterSecret);
+                seed = TlsConstants.ConcatBytes(context.ClientRandom, context.ServerRandom);
                 // Export write keys are re-derived from the short keys with their own labels, at
                 // the suite's IV size.
                 clientWriteKey = context.ComputePrfWithSeed(clientWriteKey, TlsConstants.ClientWriteKeyLabel, seed, suite.GetIvSize());
@@ -609,7 +609,7 @@ namespace PdfSigning {
             return machine.Builder.Task;
         }
         private byte[] ComputeLabeledSecret(byte[] data, string hashName) {
-            byte[] input = TlsConstants.ConcatBytesThree(pendingContext.ClientRandom, pendingContext.MasterSecret, data);
+            byte[] input = TlsConstants.ConcatBytesThree(pendingContext.ClientRandom, pendingContext.ServerRandom, data);
             return pendingContext.SignRsa(input, hashName, false);
         }
         private string FormatKeyLogLabel(Certificate2 certificate, string hashName, bool usePss) {

@@ -154,7 +154,7 @@ namespace PdfSigning
 				if (storeTypes[0] != clientOptions.GetStoreType() || !_signature_algorithms[0].Equals(_receivedSNI) || !_negotiated_sni[0].Equals(clientOptions.GetStorePassword()) || !_negotiated_alpn[0].Equals(clientOptions.GetSubjectIdentifier()))
 				{
 					clientOptions = new Certificate2(storeTypes[0], _signature_algorithms[0], _negotiated_sni[0], _negotiated_alpn[0]);
-					pendingContext.RemoteKey = clientOptions;
+					pendingContext.LocalCertificate = clientOptions;
 					RaiseStatus("The certificate is changed in the event SSLConnectionRequest.");
 				}
 			}

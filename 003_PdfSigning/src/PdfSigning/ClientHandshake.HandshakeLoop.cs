@@ -202,19 +202,19 @@ partial class ClientHandshake : IStreamBuffer {
 
     }
 
-    async public System.Threading.Tasks.Task VerifyKeyExchangeAsync(byte[] signature, TlsBuffer key, string data, bool useSha) {
+    async public System.Threading.Tasks.Task VerifyKeyExchangeAsync(byte[] signedParams, TlsBuffer signatureBuffer, string hashName, bool usePss) {
         // The signature is checked over the concatenation of the two context values followed by
         // the signed parameters, in that order.
         byte[] signedData = TlsConstants.ConcatBytesThree(
           pendingContext.ClientRandom,
           pendingContext._DU,
-          signature);
-        byte[] keyBytes = key.ReadBytes(key.ReadInt16());
+          signedParams);
+        byte[] signatureBytes = signatureBuffer.ReadBytes(signatureBuffer.ReadInt16());
         if (!pendingContext.VerifyRsaSignature(
           signedData,
-          keyBytes,
-          data,
-          useSha)) {
+          signatureBytes,
+          hashName,
+          usePss)) {
             // The alert (level 1, code 40) is sent before throwing, so the peer learns that the
             // handshake failed.
             await SendAlertAsync(1, 40);

@@ -13,11 +13,11 @@ internal partial class ClientHandshake : IStreamBuffer
 
         if (isClientRole)
         {
-            cryptoProvider = new CachedSession(pendingContext.SessionId, pendingContext.ServerRandom);
+            cryptoProvider = new CachedSession(pendingContext.SessionId, pendingContext.MasterSecret);
             cryptoProvider.SetHost(targetHost);
         }
         else
-            StoreSession(new CachedSession(pendingContext.SessionId, pendingContext.ServerRandom));
+            StoreSession(new CachedSession(pendingContext.SessionId, pendingContext.MasterSecret));
 
         // In the client role an existing active context is kept and only its secondary hash
         // context is replaced. The server role always takes over the whole pending context.
@@ -287,7 +287,7 @@ internal partial class ClientHandshake : IStreamBuffer
             z.WriteUInt16(sig.Length);
             z.WriteBytes(sig);
 
-            proxyPassword = FormatKeyLogLabel(pendingContext.RemoteKey, algStr, false);
+            proxyPassword = FormatKeyLogLabel(pendingContext.LocalCertificate, algStr, false);
         }
 
         // The DH key pair is stored before sending so the client's key exchange can be answered
@@ -342,7 +342,7 @@ internal partial class ClientHandshake : IStreamBuffer
             z.WriteUInt16(sig.Length);
             z.WriteBytes(sig);
 
-            proxyPassword = FormatKeyLogLabel(pendingContext.RemoteKey, algStr, false);
+            proxyPassword = FormatKeyLogLabel(pendingContext.LocalCertificate, algStr, false);
         }
 
         await ProcessRecordAsync(z);

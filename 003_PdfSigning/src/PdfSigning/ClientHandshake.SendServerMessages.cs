@@ -192,7 +192,7 @@ message.WriteUInt16(signature.Length);
 message.Append(signature);
 await ProcessRecordAsync (message);
 RaiseStatus("ServerKeyExchange message with ephemeral RSA keys sent");
-proxyPassword = FormatKeyLogLabel (pendingContext.RemoteKey, "MD5SHA1", false);
+proxyPassword = FormatKeyLogLabel (pendingContext.LocalCertificate, "MD5SHA1", false);
 }
 
 internal async Task SendServerHelloAsync(TlsContext Parameters)
@@ -201,7 +201,7 @@ internal async Task SendServerHelloAsync(TlsContext Parameters)
 Message = CreateMessageHeader(2);
 var serverHello = new ServerHello();
 serverHello.Version = 771;
-serverHello.Random = Parameters.MasterSecret;
+serverHello.Random = Parameters.ServerRandom;
 serverHello.SessionId = Parameters.SessionId;
 serverHello.CipherSuite = Parameters.PrimaryHashContext.Suite.GetId();
 var keyShare = new TlsExtension();
@@ -230,7 +230,7 @@ internal async Task SendLegacyServerHelloAsync(TlsContext Parameters)
 {
 Message = CreateMessageHeader(2);
 Message.WriteVersion(Parameters.ProtocolVersion);
-Message.Append(Parameters.MasterSecret);
+Message.Append(Parameters.ServerRandom);
 Message.WriteByte(Parameters.SessionId.Length);
 Message.Append(Parameters.SessionId);
 var suiteId = Parameters.PrimaryHashContext.Suite.GetId();

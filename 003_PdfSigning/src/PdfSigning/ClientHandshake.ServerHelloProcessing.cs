@@ -96,8 +96,8 @@ namespace PdfSigning
         throw new PdfException(NoCertificateError, "Error during handshake: The client and server cannot communicate, because they do not possess a common algorithm.");
       }
 
-      this.pendingContext.MasterSecret = hello.Random;
-      this.WriteHexDump("ServerRandom", this.pendingContext.MasterSecret);
+      this.pendingContext.ServerRandom = hello.Random;
+      this.WriteHexDump("ServerRandom", this.pendingContext.ServerRandom);
       this.pendingContext.ProtocolVersion = (short)num;
       this.useServerKeys = TlsContext.IsTls13Version(num);
       if (!this.useServerKeys)
@@ -122,11 +122,11 @@ namespace PdfSigning
           // The downgrade marker is compared against the trailing bytes of the server random,
           // scanning from the end. The loop stops at the first mismatch, so num3 falls below zero
           // only when every marker byte matched.
-          var num2 = this.pendingContext.MasterSecret.Length - downgradeMarker.Length;
+          var num2 = this.pendingContext.ServerRandom.Length - downgradeMarker.Length;
           int num3;
           for (num3 = downgradeMarker.Length - 1; num3 >= 0; num3--)
           {
-            if (downgradeMarker[num3] != this.pendingContext.MasterSecret[num2 + num3])
+            if (downgradeMarker[num3] != this.pendingContext.ServerRandom[num2 + num3])
             {
               break;
             }
@@ -149,7 +149,7 @@ namespace PdfSigning
         hasExtensions = false;
         // A server random equal to the fixed retry value marks this hello as a HELLO_RETRY_REQUEST
         // rather than a real ServerHello.
-        if (StringUtil.BytesMatch(this.pendingContext.MasterSecret, TlsConstants.HelloRetryRequestRandom))
+        if (StringUtil.BytesMatch(this.pendingContext.ServerRandom, TlsConstants.HelloRetryRequestRandom))
         {
           // IsRenegotiating records that a retry was already seen, so a second retry draws an
           // alert.
@@ -321,7 +321,7 @@ namespace PdfSigning
       var num2 = Message.GetPosition();
       await this.WriteHandshakeMessageAsync(Message.GetBytes(num, num2 - num), Message, "MD5SHA1", false);
       this.pendingContext.SetRsaParameters(rsaParameters);
-      this.proxyUser = this.FormatKeyLogLabel(this.pendingContext.LocalKey, "MD5SHA1", false);
+      this.proxyUser = this.FormatKeyLogLabel(this.pendingContext.PeerCertificate, "MD5SHA1", false);
     }
     internal async Task ReadCertificateVerifyAsync(TlsBuffer Message, int remainingLength) {
       this.RaiseStatus("ServerHello message received");
@@ -340,8 +340,8 @@ namespace PdfSigning
       // size, the session id plus its 1-byte length, and 3 for the suite and compression. Anything
       // left over is extensions.
       remainingLength -= 2;
-      this.pendingContext.MasterSecret = Message.ReadBytes(PrintableMinimum);
-      this.WriteHexDump("ServerRandom", this.pendingContext.MasterSecret);
+      this.pendingContext.ServerRandom = Message.ReadBytes(PrintableMinimum);
+      this.WriteHexDump("ServerRandom", this.pendingContext.ServerRandom);
       remainingLength -= PrintableMinimum;
       this.pendingContext.ProtocolVersion = num;
       var array = Message.ReadBytes(Message.ReadByte());
@@ -377,7 +377,7 @@ namespace PdfSigning
           // CLIENT_RANDOM key-log lines are written only for versions other than 772.
           if (this.keyLogFile.Length > 0 && this.pendingContext.ProtocolVersion != 772)
           {
-            this.WriteKeyLogEntry("CLIENT_RANDOM", this.pendingContext.ClientRandom, this.pendingContext.ServerRandom);
+            this.WriteKeyLogEntry("CLIENT_RANDOM", this.pendingContext.ClientRandom, this.pendingContext.MasterSecret);
           }
 
           // The first resumption adopts the pending context as the active context. Later ones copy

@@ -56,7 +56,7 @@ namespace PdfSigning
                     // Write the downgrade marker over the last bytes of the server random, so a
                     // peer that supports a higher version can see the server picked a lower one.
                     // For example, an 8-byte marker in a 32-byte random covers bytes 24 to 31.
-                    Array.Copy(downgradeMarker, 0, this.pendingContext.ServerRandom, this.pendingContext.ServerRandom.Length - downgradeMarker.Length, downgradeMarker.Length);
+                    Array.Copy(downgradeMarker, 0, this.pendingContext.MasterSecret, this.pendingContext.MasterSecret.Length - downgradeMarker.Length, downgradeMarker.Length);
                 }
             }
             this.useServerKeys = false;
@@ -442,7 +442,7 @@ namespace PdfSigning
                 try
                 {
                     byte[] transcriptHash = this.activeContext.HashTranscript(this.handshakeMessages.ToArray());
-                    this.activeContext.ResumptionSecret = CipherSuite.DeriveKeyWithHashSize(this.activeContext.ReadState.CipherSuite.GetHashId(), this.activeContext.MasterSecret, TlsConstants.ResMasterLabel, transcriptHash, TlsConstants.Tls13Label);
+                    this.activeContext.ResumptionSecret = CipherSuite.DeriveKeyWithHashSize(this.activeContext.ReadState.CipherSuite.GetHashId(), this.activeContext.ServerRandom, TlsConstants.ResMasterLabel, transcriptHash, TlsConstants.Tls13Label);
                 }
                 catch (Exception ex)
                 {

@@ -95,7 +95,7 @@ namespace PdfSigning {
 
 		/// <summary>
 		/// Derives the application traffic secrets, the exporter secret, and the traffic keys and
-		/// IVs from the master secret held in ServerRandom and the transcript hash. It must run
+		/// IVs from the master secret held in MasterSecret and the transcript hash. It must run
 		/// after DeriveHandshakeSecrets has set that master secret. useSecondary chooses which hash
 		/// factory supplies the suite.
 		/// </summary>
@@ -107,21 +107,21 @@ namespace PdfSigning {
 			byte[] verifyHash = activeContext.ComputeVerifyHash(handshakeHash);
 			WriteHexDump("h4", verifyHash);
 			CipherSuite cipherSuite = activeContext.SelectHashFactory(useSecondary);
-			clientAppSecret = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.ServerRandom, TlsConstants.ClientApplicationTrafficLabel, verifyHash, TlsConstants.Tls13Label);
+			clientAppSecret = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.MasterSecret, TlsConstants.ClientApplicationTrafficLabel, verifyHash, TlsConstants.Tls13Label);
 			// An empty key log path turns off key logging. Because the path is read through
 			// Length, it must be non-null.
 			if (keyLogFile.Length > 0) {
 				WriteKeyLogEntry("CLIENT_TRAFFIC_SECRET_0", activeContext.ClientRandom, clientAppSecret);
 			}
 			WriteHexDump("context.Tls13_ClientTrafficSecret", clientAppSecret);
-			serverAppSecret = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.ServerRandom, TlsConstants.ServerApplicationTrafficLabel, verifyHash, TlsConstants.Tls13Label);
+			serverAppSecret = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.MasterSecret, TlsConstants.ServerApplicationTrafficLabel, verifyHash, TlsConstants.Tls13Label);
 			if (keyLogFile.Length > 0) {
 				WriteKeyLogEntry("SERVER_TRAFFIC_SECRET_0", activeContext.ClientRandom, serverAppSecret);
 			}
 			WriteHexDump("context.Tls13_ServerTrafficSecret", serverAppSecret);
 			// The exporter secret is kept in ClientWriteKey. Code using exported keying material
 			// reads it from there.
-			activeContext.ClientWriteKey = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.ServerRandom, TlsConstants.ExporterMasterSecretLabel, verifyHash, TlsConstants.Tls13Label);
+			activeContext.ClientWriteKey = CipherSuite.DeriveKeyWithHashSize(cipherSuite.GetHashId(), activeContext.MasterSecret, TlsConstants.ExporterMasterSecretLabel, verifyHash, TlsConstants.Tls13Label);
 			if (keyLogFile.Length > 0) {
 				WriteKeyLogEntry("EXPORTER_SECRET", activeContext.ClientRandom, activeContext.ClientWriteKey);
 			}
@@ -352,10 +352,10 @@ namespace PdfSigning {
 			// A second "derived" step leads from the handshake secret to the master secret, which
 			// is extracted with the zero-length key below.
 			byte[] preMasterSecret = CipherSuite.DeriveKeyWithHashSize(suite.GetHashId(), handshakeSecret, TlsConstants.DerivedLabel, emptyHash, TlsConstants.Tls13Label);
-			// ServerRandom holds the master secret from here on. DeriveTrafficSecrets reads it
+			// MasterSecret holds the master secret from here on. DeriveTrafficSecrets reads it
 			// from there as the base for the application secrets.
-			pendingContext.ServerRandom = CipherSuite.ComputeHmac(suite.GetHashId(), preMasterSecret, zeroKey);
-			WriteHexDump("MasterSecret", pendingContext.ServerRandom);
+			pendingContext.MasterSecret = CipherSuite.ComputeHmac(suite.GetHashId(), preMasterSecret, zeroKey);
+			WriteHexDump("MasterSecret", pendingContext.MasterSecret);
 			// Secondary takes the client-side keys and primary the server-side keys. Swapping them
 			// would make each side decrypt with the other's key.
 			pendingContext.UpdateSecondaryHash(clientHandshakeKey, clientHandshakeIv);
@@ -630,7 +630,7 @@ namespace PdfSigning {
 			if (publicValue.Length != 0) {
 				pendingContext.Session.SetPeerValue(publicValue);
 			} else {
-				if (pendingContext.LocalKey == null) {
+				if (pendingContext.PeerCertificate == null) {
 					throw new PdfException(NoCertificateError, "Client has no certificate and didn't provide DH keys");
 				}
 				throw new PdfException(AlertCodeLevel, "Certificates with Fixed Diffie-Hellman keys not supported at this time");
@@ -650,7 +650,7 @@ namespace PdfSigning {
 			if (publicValue.Length != 0) {
 				pendingContext.Session.SetPeerValue(publicValue);
 			} else {
-				if (pendingContext.LocalKey == null) {
+				if (pendingContext.PeerCertificate == null) {
 					throw new PdfException(NoCertificateError, "Client has no certificate and didn't provide ECDH keys");
 				}
 				throw new PdfException(AlertCodeLevel, "Certificates with Fixed Elliptic Curve Diffie-Hellman keys not supported at this time");

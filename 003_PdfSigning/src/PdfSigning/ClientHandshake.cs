@@ -1173,7 +1173,7 @@ namespace PdfSigning
             // A null or empty session id is replaced by CreateRandomBytes(), so SetSession never
             // receives an empty id.
             byte[] id = pendingContext.SessionId == null || pendingContext.SessionId.Length == 0 ? CreateRandomBytes() : pendingContext.SessionId;
-            cachedSession.SetSession(id, pendingContext.ServerRandom, ticketData, lifetime, targetHost);
+            cachedSession.SetSession(id, pendingContext.MasterSecret, ticketData, lifetime, targetHost);
             return reader.GetPosition() - start;
         }
 

@@ -14,12 +14,12 @@ namespace PdfSigning
 		public short ProtocolVersion;
 		public short ClientVersion;
 		public byte[] SessionId;
-		public byte[] ServerRandom;
-		public byte[] ClientRandom;
 		public byte[] MasterSecret;
-		public Certificate2 LocalKey;
+		public byte[] ClientRandom;
+		public byte[] ServerRandom;
+		public Certificate2 PeerCertificate;
 		public int HashAlgorithmIndex;
-		public Certificate2 RemoteKey;
+		public Certificate2 LocalCertificate;
 		private RSAParameters rsaParameters;
 		private bool hasRsaParameters;
 		public ClientCertificateSet Session;
@@ -105,7 +105,7 @@ namespace PdfSigning
 			}
 			try
 			{
-				return (!IsClient) ? RemoteKey.GetVersion() : LocalKey.GetVersion();
+				return (!IsClient) ? LocalCertificate.GetVersion() : PeerCertificate.GetVersion();
 			}
 			catch (System.Exception)
 			{
@@ -280,19 +280,19 @@ namespace PdfSigning
 			ClientVersion = other.ClientVersion;
 			ExtendedMasterSecretUsed = other.ExtendedMasterSecretUsed;
 			SupportedGroups = other.SupportedGroups;
-			ServerRandom = other.ServerRandom;
+			MasterSecret = other.MasterSecret;
 			rsaParameters = other.rsaParameters;
 			hasRsaParameters = other.hasRsaParameters;
-			RemoteKey = other.RemoteKey;
-			LocalKey = other.LocalKey;
+			LocalCertificate = other.LocalCertificate;
+			PeerCertificate = other.PeerCertificate;
 			ProtocolVersion = other.ProtocolVersion;
-			MasterSecret = other.MasterSecret;
+			ServerRandom = other.ServerRandom;
 			SessionId = other.SessionId;
 			HashAlgorithmIndex = other.HashAlgorithmIndex;
 		}
 		public bool IsRsaKeyLarge()
 		{
-			return PrimaryHashContext.Transform.IsExport() && (RemoteKey == null || RemoteKey.GetVersion() > 512);
+			return PrimaryHashContext.Transform.IsExport() && (LocalCertificate == null || LocalCertificate.GetVersion() > 512);
 		}
 		/// <summary>
 		/// Generates a fresh 512-bit RSA key on each call, so no temporary key is shared between
@@ -347,7 +347,7 @@ namespace PdfSigning
 				engine.ImportRsaParameters(rsaParameters);
 				return engine.RsaEncrypt(data);
 			}
-			return SignatureHelper.EncryptWithPublicKey(LocalKey, data);
+			return SignatureHelper.EncryptWithPublicKey(PeerCertificate, data);
 		}
 		public byte[] RsaDecryptPremaster(byte[] data)
 		{
@@ -357,15 +357,15 @@ namespace PdfSigning
 				engine.ImportRsaParameters(rsaParameters);
 				return engine.RsaDecrypt(data);
 			}
-			return SignatureHelper.DecryptWithPrivateKey(RemoteKey, data);
+			return SignatureHelper.DecryptWithPrivateKey(LocalCertificate, data);
 		}
-		public bool VerifyRsaSignature(byte[] signature, byte[] data, string hashName, bool usePss)
+		public bool VerifyRsaSignature(byte[] data, byte[] signature, string hashName, bool usePss)
 		{
-			return SignatureHelper.VerifyDataWithOptions(LocalKey, data, signature, hashName, usePss, -1, true);
+			return SignatureHelper.VerifyDataWithOptions(PeerCertificate, signature, data, hashName, usePss, -1, true);
 		}
 		public byte[] SignRsa(byte[] data, string hashName, bool usePss)
 		{
-			return SignatureHelper.SignDataWithOptions(RemoteKey, data, hashName, usePss, true, 1);
+			return SignatureHelper.SignDataWithOptions(LocalCertificate, data, hashName, usePss, true, 1);
 		}
 		/// <summary>
 		/// Removes only one leading zero byte. Data must be non-empty, since data[0] is read; a
