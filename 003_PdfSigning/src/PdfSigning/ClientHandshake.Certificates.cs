@@ -61,13 +61,13 @@ namespace PdfSigning
                         int nameBytesRead = 2; /* Number of bytes read from the overall message - recall that 2 bytes is for the ext length, last of which we've already read */
                         // The field is reset so that names from an earlier handshake do not carry
                         // over into this one.
-                        certificateIssuer = "";
+                        negotiatedProtocols = "";
                         while (nameBytesRead < extensionLength) {
                             int nameLength = reader.ReadByte() & 0xff; /* Length of next protocol name */
                             // Names are joined with commas, and empty names are skipped. For
                             // example, "h2" followed by "http/1.1" gives "h2,http/1.1".
-                            if (nameLength > 0 && certificateIssuer.Length > 0) certificateIssuer += ",";
-                            if (nameLength > 0) certificateIssuer += StringUtil.BytesAsText(reader.ReadBytes(nameLength));
+                            if (nameLength > 0 && negotiatedProtocols.Length > 0) negotiatedProtocols += ",";
+                            if (nameLength > 0) negotiatedProtocols += StringUtil.BytesAsText(reader.ReadBytes(nameLength));
                             nameBytesRead += nameLength + 1; /* Length of name plus 1-byte length indicator */
                         }
                     }

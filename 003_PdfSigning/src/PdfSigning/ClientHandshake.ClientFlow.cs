@@ -808,10 +808,10 @@ namespace PdfSigning {
                         context.PrimaryHashContext.SetCipherSuite(ticket.CipherSuite);
                         context.SetHashAlgorithmIndex();
                         CipherSuite suite = context.PrimaryHashContext.Transform;
-                        // Here the binder is recomputed with the ticket's client identity as the
+                        // Here the binder is recomputed with the ticket's resumption secret as the
                         // secret and an empty nonce, so it differs from the client-side call
                         // above.
-                        if (StringUtil.BytesEqual(ComputePskBinder(clientHello, suite, ticket.ClientIdentity, new byte[0]), (byte[])binders[i])) {
+                        if (StringUtil.BytesEqual(ComputePskBinder(clientHello, suite, ticket.ResumptionMasterSecret, new byte[0]), (byte[])binders[i])) {
                             selected[0] = i;
                             return ticket;
                         }

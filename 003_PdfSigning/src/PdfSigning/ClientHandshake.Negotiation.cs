@@ -20,7 +20,7 @@ namespace PdfSigning
                 // Per-session state is cleared before negotiating so that nothing from an earlier
                 // session carries into this one.
                 activeContext = pendingContext = null;
-                certificateIssuer = "";
+                negotiatedProtocols = "";
                 extendedMasterRequested = shutdownPending = false;
                 proxyUser = proxyPassword = "";
 

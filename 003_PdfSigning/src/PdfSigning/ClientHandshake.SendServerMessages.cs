@@ -108,8 +108,8 @@ SessionTicketState ticketState;
 ticketState = new SessionTicketState(
 	772,
 	activeContext.PrimaryHashContext.Suite.GetId(),
-	activeContext.ServerWriteMac);
-	ticketState.Lifetime = extensionFlags.MaxEarlyData;
+	activeContext.ResumptionMasterSecret);
+	ticketState.Flags = extensionFlags.MaxEarlyData;
 ticket.Ticket = ticketState.EncryptTicket();
 // The early-data size goes into the ticket only when it is positive. A zero leaves the field out.
 if(extensionFlags.MaxEarlyData > 0)

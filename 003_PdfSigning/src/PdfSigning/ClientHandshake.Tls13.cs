@@ -54,7 +54,7 @@ namespace PdfSigning {
 
 		private string alpnProtocols;
 
-		private string certificateIssuer;
+		private string negotiatedProtocols;
 
 		private string keyLogFile;
 
@@ -406,7 +406,7 @@ namespace PdfSigning {
 
 		/// <summary>
 		/// Walks the hello extensions within length bytes, taking 4 header bytes plus the body for
-		/// each. ALPN (16) names are joined with commas into certificateIssuer. Extended master
+		/// each. ALPN (16) names are joined with commas into negotiatedProtocols. Extended master
 		/// secret (23) is recorded only in strict mode. Other extensions are skipped by their
 		/// length.
 		/// </summary>
@@ -419,10 +419,10 @@ namespace PdfSigning {
 					int count = message.ReadUInt16();
 					while (count > 0) {
 						int nameLength = message.ReadByte();
-						if (certificateIssuer.Length > 0) {
-							certificateIssuer += ",";
+						if (negotiatedProtocols.Length > 0) {
+							negotiatedProtocols += ",";
 						}
-						certificateIssuer += StringUtil.FromBytes(message.ReadBytes(nameLength));
+						negotiatedProtocols += StringUtil.FromBytes(message.ReadBytes(nameLength));
 						// Each ALPN entry takes its length byte plus its name. For "h2" that is 3
 						// bytes.
 						count -= nameLength + 1;

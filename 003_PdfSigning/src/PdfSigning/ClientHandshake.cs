@@ -161,7 +161,7 @@ namespace PdfSigning
 
         private string certificateFile = "";
 
-        private string certificateIssuer = "";
+        private string negotiatedProtocols = "";
 
         private int minimumKeyBits = 2048;
 
@@ -440,9 +440,9 @@ namespace PdfSigning
             certificateFile = value;
         }
 
-        public string GetCertificateIssuer()
+        public string GetNegotiatedProtocols()
         {
-            return certificateIssuer;
+            return negotiatedProtocols;
         }
 
         public bool GetAllowWeakCiphers()
@@ -1162,7 +1162,7 @@ namespace PdfSigning
                 NewSessionTicket ticket = new NewSessionTicket(true);
                 int[] position = new int[] { reader.GetPosition() };
                 ticket.Parse(reader.GetData(), position);
-                cachedSession.SetSessionDetails(readContext.SessionId, readContext.ServerWriteMac, ticket.Ticket, ticket.TicketLifetime, ticket.TicketAgeAdd, ticket.TicketNonce, targetHost, readContext.PrimaryHashContext.CipherSuite.GetId());
+                cachedSession.SetSessionDetails(readContext.SessionId, readContext.ResumptionMasterSecret, ticket.Ticket, ticket.TicketLifetime, ticket.TicketAgeAdd, ticket.TicketNonce, targetHost, readContext.PrimaryHashContext.CipherSuite.GetId());
                 // The count comes from position[0], which Parse advances from the reader's
                 // starting position. This branch calls no read method on reader, so the return
                 // value is the only place the length is reported.

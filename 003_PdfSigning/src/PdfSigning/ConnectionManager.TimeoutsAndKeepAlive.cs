@@ -204,7 +204,7 @@ namespace PdfSigning {
                 }
                 else
                 {
-                    negotiatedProtocol = (securityStream as ClientHandshake).GetCertificateIssuer();
+                    negotiatedProtocol = (securityStream as ClientHandshake).GetNegotiatedProtocols();
                 }
 
             }

@@ -13,22 +13,22 @@ internal class SessionTicketState
 
 	public int Version;
 	public int CipherSuite;
-	public byte[] ClientIdentity;
+	public byte[] ResumptionMasterSecret;
 	public int CreatedTime;
-	public int Lifetime;
+	public int Flags;
 
 	public SessionTicketState()
 	{
 		Version = 772; // tls13
 		CreatedTime = (int)(StringUtil.GetCurrentTime());
-		Lifetime = 0;
+		Flags = 0;
 	}
 
-	public SessionTicketState(int version, int cipherSuite, byte[] clientIdentity) : this()
+	public SessionTicketState(int version, int cipherSuite, byte[] resumptionMasterSecret) : this()
 	{
 		Version = version;
 		CipherSuite = cipherSuite;
-		ClientIdentity = clientIdentity;
+		ResumptionMasterSecret = resumptionMasterSecret;
 	}
 
 	public byte[] EncryptTicket()
@@ -40,10 +40,10 @@ internal class SessionTicketState
 		TlsBuffer plain = new TlsBuffer(); // unencrypted token
 		plain.WriteUInt16(Version);
 		plain.WriteUInt16(CipherSuite);
-		plain.WriteUInt16(ClientIdentity.Length);
-		plain.WriteBytes(ClientIdentity);
+		plain.WriteUInt16(ResumptionMasterSecret.Length);
+		plain.WriteBytes(ResumptionMasterSecret);
 		plain.WriteInt32(CreatedTime);
-		plain.WriteInt32(Lifetime);
+		plain.WriteInt32(Flags);
 
 		CryptoEngine cipher = new CryptoEngine();
 		cipher.InitializeSymmetric("AES", aesKey, iv, false, TicketCipherMode, PaddingMode.None);
@@ -88,9 +88,9 @@ internal class SessionTicketState
 		reader = new TlsBuffer(cipher.DecryptBlocks(encrypted, 0, encrypted.Length, true));
 		Version = reader.ReadShort();
 		CipherSuite = reader.ReadShort();
-		ClientIdentity = reader.ReadBytes(reader.ReadShort());
+		ResumptionMasterSecret = reader.ReadBytes(reader.ReadShort());
 		CreatedTime = reader.ReadInt32();
-		Lifetime = reader.ReadInt32();
+		Flags = reader.ReadInt32();
 	}
 }
 

@@ -24,7 +24,7 @@ namespace PdfSigning
 		private bool hasRsaParameters;
 		public ClientCertificateSet Session;
 		public byte[] ClientWriteMac;
-		public byte[] ServerWriteMac;
+		public byte[] ResumptionMasterSecret;
 		public byte[] ClientWriteKey;
 		public byte[] ServerWriteKey;
 		public byte[] ClientWriteIv;
