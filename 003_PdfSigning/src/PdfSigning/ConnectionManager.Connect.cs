@@ -55,39 +55,39 @@ public async System.Threading.Tasks.Task<string> ReadStringAsync(ConfigLine requ
     }
     else if (request.HasName("SingleLineMode")) {
       if (request.IsBareKey()) {
-        return IsSecure().ToString();
+        return GetSingleLineMode().ToString();
       }
-      SetSecure(request.GetBoolValue());
+      SetSingleLineMode(request.GetBoolValue());
     }
     else if (request.HasName("TcpNoDelay")) {
       if (request.IsBareKey()) {
-        return GetReuseAddress().ToString();
+        return GetTcpNoDelay().ToString();
       }
-      SetReuseAddress(request.GetBoolValue());
+      SetTcpNoDelay(request.GetBoolValue());
     }
     else if (request.HasName("InBufferSize")) {
       if (request.IsBareKey()) {
-        return GetLingerTime().ToString();
+        return GetInBufferSize().ToString();
       }
-      SetLingerTime(request.GetIntValue());
+      SetInBufferSize(request.GetIntValue());
     }
     else if (request.HasName("OutBufferSize")) {
       if (request.IsBareKey()) {
-        return GetTtl().ToString();
+        return GetOutBufferSize().ToString();
       }
-      SetTtl(request.GetIntValue());
+      SetOutBufferSize(request.GetIntValue());
     }
     else if (request.HasName("MaxLineLength")) {
       if (request.IsBareKey()) {
-        return GetTimeout2().ToString();
+        return GetMaxLineLength().ToString();
       }
-      SetTimeout2(request.GetIntValue());
+      SetMaxLineLength(request.GetIntValue());
     }
     else if (request.HasName("UseHTTPPolicyFileMethod")) {
       if (request.IsBareKey()) {
-        return IsPassiveMode().ToString();
+        return GetUseHttpPolicyFileMethod().ToString();
       }
-      SetPassiveMode(request.GetBoolValue());
+      SetUseHttpPolicyFileMethod(request.GetBoolValue());
     }
     else if(request.HasName("hf13FireConnectionStatusFromMainThread") || 
             request.HasName("SynchronizeConnectionStatusEvent")) {
@@ -130,9 +130,9 @@ public async System.Threading.Tasks.Task<string> ReadStringAsync(ConfigLine requ
     }
     else if (request.HasName("MaxTransferRate")) {
       if (request.IsBareKey()) {
-        return GetByteOffset().ToString();
+        return GetMaxTransferRate().ToString();
       }
-      SetByteOffset(request.GetLongValue());
+      SetMaxTransferRate(request.GetLongValue());
     }
     else if (request.HasName("RaiseProxyReadErrors")) {
       if (request.IsBareKey()) {
@@ -450,41 +450,41 @@ public async System.Threading.Tasks.Task<string> ReadStringAsync(ConfigLine requ
     {
       if (request.IsBareKey())
       {
-        return IsBlocking().ToString();
+        return GetTcpKeepAlive().ToString();
       }
-      SetBlocking(request.GetBoolValue());
+      SetTcpKeepAlive(request.GetBoolValue());
     }
     else if (request.HasName("KeepAliveTime"))
     {
       if (request.IsBareKey())
       {
-        return GetReceiveTimeout().ToString();
+        return GetTcpKeepAliveTime().ToString();
       }
-      SetReceiveTimeout(request.GetIntValue());
+      SetTcpKeepAliveTime(request.GetIntValue());
     }
     else if (request.HasName("KeepAliveInterval"))
     {
       if (request.IsBareKey())
       {
-        return GetSendTimeout().ToString();
+        return GetTcpKeepAliveInterval().ToString();
       }
-      SetSendTimeout(request.GetIntValue());
+      SetTcpKeepAliveInterval(request.GetIntValue());
     }
     else if (request.HasName("LingerTime"))
     {
       if (request.IsBareKey())
       {
-        return GetKeepAliveInterval2().ToString();
+        return GetLingerTime().ToString();
       }
-      SetKeepAliveInterval2(request.GetIntValue());
+      SetLingerTime(request.GetIntValue());
     }
     else if (request.HasName("Linger"))
     {
       if (request.IsBareKey())
       {
-        return GetKeepAliveEnabled().ToString();
+        return GetLinger().ToString();
       }
-      SetFirewallMode(request.GetBoolValue());
+      SetLinger(request.GetBoolValue());
     }
     else if (request.HasName("NoLMResponseNTLMv1"))
     {
@@ -650,7 +650,7 @@ public async System.Threading.Tasks.Task<string> ReadStringAsync(ConfigLine requ
       tlsOptions.CheckOcsp = request.GetIntValue();
     }
     else if(request.HasName("RemoteHostIP") && request.IsBareKey()) {
-      return GetLocalAddress();
+      return GetRemoteHostIP();
     }
     else if(request.IsBareKey() && HasNegotiatedInfo(request)) {
       Hashtable info = GetSocketInfo();

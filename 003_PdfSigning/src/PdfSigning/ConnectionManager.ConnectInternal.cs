@@ -76,7 +76,7 @@ namespace PdfSigning {
                         ResetTransferState();
                     }
                     try {
-                        var bufferSize = (GetTtl() == 0) ? 65536 : GetTtl();
+                        var bufferSize = (GetOutBufferSize() == 0) ? 65536 : GetOutBufferSize();
                         byte[] buffer = new byte[bufferSize];
                         int bytesRead;
                         // Send each chunk as soon as it is read so memory stays bounded by the

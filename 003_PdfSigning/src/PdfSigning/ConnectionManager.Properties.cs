@@ -132,7 +132,7 @@ namespace PdfSigning {
 				/// Any failure, or a missing connection, gives an empty string instead of an
 				/// exception.
 				/// </summary>
-				public string GetLocalAddress() {
+				public string GetRemoteHostIP() {
 						try {
 								if (connection != null) {
 										return connection.GetRemoteAddress();
@@ -294,23 +294,23 @@ namespace PdfSigning {
 						return encryptionActive;
 				}
 
-				public void SetSessionToken(byte[] token) {
+				public void SetEolDelimiter(byte[] delimiter) {
 						lock (SyncRoot) {
-								sessionToken = StringUtil._ecb(token);
-								// A new token is pushed to a live connection right away. Otherwise
+								eolDelimiter = StringUtil._ecb(delimiter);
+								// A new delimiter is pushed to a live connection right away. Otherwise
 								// it is applied on the next connect via RestoreSessionState.
 								if (connectionState == 2) {
-										connection.SetDelimiter(sessionToken);
+										connection.SetDelimiter(eolDelimiter);
 								}
 						}
 				}
 
-				public void SetSessionBytes(byte[] data, int offset, int count) {
-						SetSessionToken(StringUtil.CopyRange(data, offset, count));
+				public void SetEolDelimiterRange(byte[] data, int offset, int count) {
+						SetEolDelimiter(StringUtil.CopyRange(data, offset, count));
 				}
 
-				public byte[] GetSessionToken() {
-						return sessionToken;
+				public byte[] GetEolDelimiter() {
+						return eolDelimiter;
 				}
 
 				public virtual void SetServerInfo(Utilities.HttpRequestData info) {
@@ -349,128 +349,128 @@ namespace PdfSigning {
 						return connected;
 				}
 
-				public void SetTimeout2(int seconds) {
+				public void SetMaxLineLength(int value) {
 						lock (SyncRoot) {
-								timeoutSeconds = seconds;
-								connection.SetReadChunkSize(seconds);
+								maxLineLength = value;
+								connection.SetReadChunkSize(value);
 						}
 				}
 
-				public int GetTimeout2() {
-						return timeoutSeconds;
+				public int GetMaxLineLength() {
+						return maxLineLength;
 				}
 
 				public int GetSendCount() {
 						return sendCount;
 				}
 
-				public bool IsPassiveMode() {
+				public bool GetUseHttpPolicyFileMethod() {
 						return connection.IsSecuredFlag();
 				}
 
-				public void SetPassiveMode(bool value) {
+				public void SetUseHttpPolicyFileMethod(bool value) {
 						lock (SyncRoot) {
 								connection.SetSecured(value);
 						}
 				}
 
-				public void SetFirewallMode(bool value) {
+				public void SetLinger(bool value) {
 						lock (SyncRoot) {
 								connection.SetLingerEnabled(value);
 						}
 				}
 
-				public bool GetKeepAliveEnabled() {
+				public bool GetLinger() {
 						return connection.GetLingerEnabled();
 				}
 
-				public void SetKeepAliveInterval2(int value) {
+				public void SetLingerTime(int value) {
 						lock (SyncRoot) {
 								connection.SetSocketLingerTime(value);
 						}
 				}
 
-				public int GetKeepAliveInterval2() {
+				public int GetLingerTime() {
 						return connection.GetSocketLingerTime();
 				}
 
-				public void SetNoDelay2(bool value) {
+				public void SetTcpOutOfBandInline(bool value) {
 						lock (SyncRoot) {
 								connection.SetOutOfBandInline(value);
 						}
 				}
 
-				public bool GetNoDelay() {
+				public bool GetTcpOutOfBandInline() {
 						return connection.GetOutOfBandInline();
 				}
 
-				public void SetReuseAddress(bool value) {
+				public void SetTcpNoDelay(bool value) {
 						lock (SyncRoot) {
 								connection.SetNoDelay(value);
 						}
 				}
 
-				public bool GetReuseAddress() {
+				public bool GetTcpNoDelay() {
 						return connection.GetSocketNoDelay();
 				}
 
-				public virtual void SetBlocking(bool value) {
+				public virtual void SetTcpKeepAlive(bool value) {
 						lock (SyncRoot) {
 								connection.SetKeepAlive2(value);
 						}
 				}
 
-				public virtual bool IsBlocking() {
+				public virtual bool GetTcpKeepAlive() {
 						return connection.GetKeepAlive();
 				}
 
-				public void SetReceiveTimeout(int value) {
+				public void SetTcpKeepAliveTime(int value) {
 						lock (SyncRoot) {
 								connection.SetKeepAliveTime(value);
 						}
 				}
 
-				public int GetReceiveTimeout() {
+				public int GetTcpKeepAliveTime() {
 						return connection.GetKeepAliveTime();
 				}
 
-				public virtual void SetSendTimeout(int value) {
+				public virtual void SetTcpKeepAliveInterval(int value) {
 						lock (SyncRoot) {
 								connection.SetKeepAliveInterval(value);
 						}
 				}
 
-				public virtual int GetSendTimeout() {
+				public virtual int GetTcpKeepAliveInterval() {
 						return connection.GetKeepAliveInterval();
 				}
 
-				public virtual void SetLingerTime(int value) {
+				public virtual void SetInBufferSize(int value) {
 						lock (SyncRoot) {
 								connection.SetReceiveBufferHint(value);
 						}
 				}
 
-				public int GetLingerTime() {
+				public int GetInBufferSize() {
 						return connection.GetReceiveBufferHint();
 				}
 
-				public virtual void SetTtl(int value) {
+				public virtual void SetOutBufferSize(int value) {
 						lock (SyncRoot) {
 								connection.SetSendBufferHint(value);
 						}
 				}
 
-				public int GetTtl() {
+				public int GetOutBufferSize() {
 						return connection.GetSendBufferHint();
 				}
 
-				internal void SetByteOffset(long value) {
+				internal void SetMaxTransferRate(long value) {
 						lock (SyncRoot) {
 								connection.SetReadRateLimit(value);
 						}
 				}
 
-				internal long GetByteOffset() {
+				internal long GetMaxTransferRate() {
 						return connection.GetReadRateLimit();
 				}
 
@@ -671,13 +671,13 @@ namespace PdfSigning {
 				}
 
 				/// <summary>
-				/// Reapplies the token, timeout and keep-alive kept on this object, so they survive
+				/// Reapplies the delimiter, line length and single-line mode kept on this object, so they survive
 				/// a new connection object.
 				/// </summary>
 				private void RestoreSessionState() {
-						connection.SetDelimiter(sessionToken);
-						connection.SetReadChunkSize(timeoutSeconds);
-						connection.SetEventDriven(keepAlive);
+						connection.SetDelimiter(eolDelimiter);
+						connection.SetReadChunkSize(maxLineLength);
+						connection.SetEventDriven(singleLineMode);
 				}
 
 				protected internal virtual void OnStateChanged(object state) {

@@ -9,17 +9,17 @@ namespace PdfSigning {
     {
         #region Async Methods
 
-        private async Task ApplySessionAsync(byte[] buffer, int offset, bool flushAfter)
+        private async Task SetLineModeAsync(byte[] delimiter, int maxLength, bool singleLine)
         {
             // The flag is read before the first flush, so the final flush uses the state from
-            // before the new token, timeout and secure setting were applied.
+            // before the new delimiter, line length and line mode were applied.
             var hasPending = GetEncryptionFlag();
 
             await FlushAsync(false);
 
-            SetSessionToken(buffer);
-            SetTimeout2(offset);
-            SetSecure(flushAfter);
+            SetEolDelimiter(delimiter);
+            SetMaxLineLength(maxLength);
+            SetSingleLineMode(singleLine);
 
             await FlushAsync(hasPending);
         }

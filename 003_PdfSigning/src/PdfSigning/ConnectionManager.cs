@@ -93,7 +93,7 @@ private const int Flag2 = 2;
         private const string HttpVersion = "HTTP/1.0";
         private const int DefaultTimeout = 90;
         private int connectionState, bytesSent, bytesReceived;
-        private bool keepAlive;
+        private bool singleLineMode;
         private int remotePort;
         protected internal int localPort;
         protected internal bool connected;
@@ -160,8 +160,8 @@ private const int Flag2 = 2;
         }
 
         private bool encryptionActive = true;
-        private byte[] sessionToken = SecurityProviderBase.EmptyBytes;
-        private int timeoutSeconds = 2048;
+        private byte[] eolDelimiter = SecurityProviderBase.EmptyBytes;
+        private int maxLineLength = 2048;
         private string remoteHost = "";
         protected internal string localHost = "";
         private string firewallAddress = "";
@@ -254,9 +254,9 @@ private const int Flag2 = 2;
             connectionState = 0;
             bytesSent = bytesReceived = 0;
             encryptionActive = true;
-            sessionToken = SecurityProviderBase.EmptyBytes;
-            timeoutSeconds = 2048;
-            keepAlive = false;
+            eolDelimiter = SecurityProviderBase.EmptyBytes;
+            maxLineLength = 2048;
+            singleLineMode = false;
             remotePort = 0;
             remoteHost = "";
             localPort = 0;
@@ -654,20 +654,20 @@ private const int Flag2 = 2;
         {
             active = a;
         }
-        public bool IsSecure()
+        public bool GetSingleLineMode()
         {
-            return keepAlive;
+            return singleLineMode;
         }
         /// <summary>
-        /// This flag is stored in the field named keepAlive, and IsSecure reads that same field.
+        /// This flag is stored in the field named singleLineMode, and GetSingleLineMode reads that same field.
         /// Turning it on while caching is enabled posts a flush without waiting for it. The new
         /// value reaches the live connection only when connectionState is 2; in any other state it
         /// is only stored.
         /// </summary>
-        public void SetSecure(bool a)
+        public void SetSingleLineMode(bool a)
         {
-            keepAlive = a;
-            if (keepAlive && cacheEnabled)
+            singleLineMode = a;
+            if (singleLineMode && cacheEnabled)
             {
                 App.Core.AsyncResultHelper.Post(FlushAsync(false));
             }

@@ -179,7 +179,7 @@ namespace PdfSigning {
 		}
 		public override void FireSSLStatus(string message) {
 			if (operations != null) {
-				operations.ImportForm(GetLocalAddress(), GetRemotePort(), message);
+				operations.ImportForm(GetRemoteHostIP(), GetRemotePort(), message);
 			}
 		}
 		public override void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {

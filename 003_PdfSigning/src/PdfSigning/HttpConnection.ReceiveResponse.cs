@@ -85,9 +85,9 @@ internal partial class HttpConnection : TransferSession
           {
             this.statusCode = 2;
             this.connectionState = 1;
-            this.SetSecure(false);
+            this.SetSingleLineMode(false);
             await this.SendDataAsync(StringUtil.EncodeString(this.rawRequest + "\r\n", this.GetTextEncoding()), false);
-            this.SetSessionToken(SecurityProviderBase.EmptyBytes);
+            this.SetEolDelimiter(SecurityProviderBase.EmptyBytes);
             await this.FlushAsync(true);
             // The loop runs until the status code leaves 2 or the connection drops, so the
             // rejected status line is flushed before the protocol error is thrown.

@@ -263,11 +263,11 @@ namespace PdfSigning {
 
         private async Task ReconnectAsync(bool isEnabled, long byteCount) {
             // The encryption flag is read before the first flush so the final flush uses the state
-            // from before SetSecure changed it.
+            // from before SetSingleLineMode changed it.
             bool needsRetry = GetEncryptionFlag();
             await (FlushAsync(false));
-            SetSecure(isEnabled);
-            SetSessionToken(isEnabled ? SecurityProviderBase.CrLfBytes : SecurityProviderBase.EmptyBytes);
+            SetSingleLineMode(isEnabled);
+            SetEolDelimiter(isEnabled ? SecurityProviderBase.CrLfBytes : SecurityProviderBase.EmptyBytes);
             // The byte count is cast to int, so values above int.MaxValue do not fit.
             connection.SetContentLength((int)byteCount);
             await (FlushAsync(needsRetry));

@@ -241,11 +241,11 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return IsBlocking().ToString() ?? "";
+                    return GetTcpKeepAlive().ToString() ?? "";
                 }
                 else
                 {
-                    SetBlocking(Store.GetBoolValue());
+                    SetTcpKeepAlive(Store.GetBoolValue());
                     return "";
                 }
             }

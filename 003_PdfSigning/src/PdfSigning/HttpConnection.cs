@@ -349,7 +349,7 @@ namespace PdfSigning {
 			useCache = false;
 			maxRedirects = 20;
 			bufferSize = FlagCompactFormat;
-			SetTimeout2(FlagCompactFormat);
+			SetMaxLineLength(FlagCompactFormat);
 			httpScheme = "HTTP";
 			httpsScheme = "HTTPS";
 			followed = false;
@@ -393,14 +393,14 @@ namespace PdfSigning {
 			base.Dispose3(disposing);
 		}
 
-		public override void SetBlocking(bool value) {
+		public override void SetTcpKeepAlive(bool value) {
 			// Keep-alive can only change while disconnected; otherwise this throws
 			// ErrorConnectedState.
 			if (IsConnected()) throw new PdfException(ErrorConnectedState, "KeepAlive cannot be set while connected.");
 			keepAlive = value;
 		}
 
-		public override bool IsBlocking() {
+		public override bool GetTcpKeepAlive() {
 			return keepAlive;
 		}
 

@@ -375,9 +375,9 @@ namespace PdfSigning {
         private async Task CopySourceAsync(ByteStream source, int mode, ByteStream target) {
             byte[] data;
 
-            // The buffer size comes from GetTtl. A value of 0 falls back to 64 KiB, which is 65536
+            // The buffer size comes from GetOutBufferSize. A value of 0 falls back to 64 KiB, which is 65536
             // bytes.
-            int n = GetTtl();
+            int n = GetOutBufferSize();
             if (n == 0) 
                 n = 65536;
 
@@ -409,7 +409,7 @@ namespace PdfSigning {
             // Without a session token nothing can match, so no header is ever found.
             int index = -1;
             int nr = 0;
-            byte[] token = GetSessionToken();
+            byte[] token = GetEolDelimiter();
             if (token.Length != 0) {
                 index = Inbox.IndexOf(token);
                 nr = token.Length;
@@ -480,7 +480,7 @@ namespace PdfSigning {
                 // A copy of the session token is appended after a final chunk, so HasHeader is
                 // certain to find a terminator.
                 if (final) 
-                    Inbox.AppendBytes(StringUtil.CloneBytes(GetSessionToken()));
+                    Inbox.AppendBytes(StringUtil.CloneBytes(GetEolDelimiter()));
                 
                 // Nothing is flushed until a complete reply has been buffered.
                 if (!HasHeader())
