@@ -143,7 +143,7 @@ namespace PdfSigning
         /// Both branches use the same two-call sizing pattern. When useOaep is set, label must not
         /// be null because its Length is read.
         /// </summary>
-        public byte[] SignRsa(byte[] input, bool useOaep, byte[] label, string hashAlgorithm, string options)
+        public byte[] EncryptRsaData(byte[] input, bool useOaep, byte[] label, string hashAlgorithm, string options)
         {
             byte[] array = null;
             int resultLength = 0;
@@ -189,10 +189,10 @@ namespace PdfSigning
         }
 
         /// <summary>
-        /// This mirrors SignRsa but calls a different pair of native entry points. The same
+        /// This mirrors EncryptRsaData but calls a different pair of native entry points. The same
         /// non-null label rule applies when useOaep is set.
         /// </summary>
-        public byte[] SignRsaPss(byte[] input, bool useOaep, byte[] label, string hashAlgorithm, string options)
+        public byte[] DecryptRsaData(byte[] input, bool useOaep, byte[] label, string hashAlgorithm, string options)
         {
             byte[] array = null;
             int resultLength = 0;
@@ -240,7 +240,7 @@ namespace PdfSigning
         /// Produces a PSS- or PKCS#1-padded result over an already computed hash. When
         /// useHashAlgorithm is false, no hash name is passed to the native call.
         /// </summary>
-        public byte[] EncryptRsa(byte[] hash, string hashAlgorithm, bool usePss, string options, int saltLength, bool useHashAlgorithm)
+        public byte[] SignRsaData(byte[] hash, string hashAlgorithm, bool usePss, string options, int saltLength, bool useHashAlgorithm)
         {
             byte[] array = null;
             uint status = 0u;

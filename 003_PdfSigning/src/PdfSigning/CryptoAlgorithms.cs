@@ -1161,11 +1161,11 @@ namespace PdfSigning
 		{
 			rsa.ClearKeys();
 		}
-		public byte[] SignRsa(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm)
+		public byte[] EncryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm)
 		{
 			return rsa.EncryptCore(data, useOaep, label, hashAlgorithm, mgfHashAlgorithm);
 		}
-		public byte[] SignRsaPss(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm)
+		public byte[] DecryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm)
 		{
 			return rsa.DecryptCore(data, useOaep, label, hashAlgorithm, mgfHashAlgorithm);
 		}
@@ -1173,7 +1173,7 @@ namespace PdfSigning
 		/// useDigestInfo picks signing that wraps the hash in an algorithm identifier; otherwise
 		/// the raw hash bytes are signed as given.
 		/// </summary>
-		public byte[] EncryptRsa(byte[] data, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool useDigestInfo)
+		public byte[] SignRsaData(byte[] data, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool useDigestInfo)
 		{
 			if (useDigestInfo)
 			{

@@ -254,7 +254,7 @@ namespace PdfSigning {
                     }
                 }
             }
-            return AsRsa().SignRsa(a, b, c, d, e);
+            return AsRsa().EncryptRsaData(a, b, c, d, e);
         }
         public byte[] RsaDecrypt(byte[] a) { return RsaDecryptWithPadding(a, false, null, null, null); }
         public byte[] RsaDecryptWithPadding(byte[] a, bool b, byte[] c, string d, string e) {
@@ -273,7 +273,7 @@ namespace PdfSigning {
                 // length before it is handed on.
                 if (a.Length != GetRsaKeySize() / 8) { a = ResizeBytes(GetRsaKeySize() / 8, a); }
             }
-            return AsRsa().SignRsaPss(a, b, c, d, e);
+            return AsRsa().DecryptRsaData(a, b, c, d, e);
         }
         public byte[] RsaPrimitiveEncrypt(byte[] a) {
             if (IsFipsMode()) { throw new CryptographicException("RSA Primitive Encrypt is not supported in FIPS mode"); }
@@ -337,7 +337,7 @@ namespace PdfSigning {
                     }
                 }
             }
-            return AsRsa().EncryptRsa(a, b, c, d, e, o);
+            return AsRsa().SignRsaData(a, b, c, d, e, o);
         }
         public bool VerifyHash(byte[] a, byte[] b, string c) { return VerifyHashInternal(a, b, c, false, c, -1, true); }
         public bool VerifyHashInternal(byte[] a, byte[] b, string c, bool d, string e, int o, bool p) {

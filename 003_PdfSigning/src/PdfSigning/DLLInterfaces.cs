@@ -185,9 +185,9 @@ namespace PdfSigning {
     void ResetRsa();
     RSAParameters GetRsaParameters();
     RSAParameters GetRsaParametersFor(int keySize);
-    byte[] SignRsa(byte[] hash, bool flag, byte[] salt, string hashAlgorithm, string options);
-    byte[] SignRsaPss(byte[] hash, bool flag, byte[] salt, string hashAlgorithm, string options);
-    byte[] EncryptRsa(byte[] data, string algorithm, bool oaep, string hashAlgorithm, int saltLength, bool flag);
+    byte[] EncryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm);
+    byte[] DecryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string mgfHashAlgorithm);
+    byte[] SignRsaData(byte[] hash, string hashAlgorithm, bool usePss, string mgfHashAlgorithm, int saltLength, bool useDigestInfo);
     bool VerifyRsa(byte[] hash, byte[] signature, string hashAlgorithm, bool pss, string mgfAlgorithm, int saltLength, bool flag);
   } // end interface IRsaKeyOps
 

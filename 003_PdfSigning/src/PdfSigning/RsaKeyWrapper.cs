@@ -42,17 +42,17 @@ public class RsaKeyWrapper : IRsaKeyOps
 		rsaProvider = new RSACryptoServiceProvider(keySize);
 	}
 
-	public byte[] SignRsa(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string maskHashAlgorithm)
+	public byte[] EncryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string maskHashAlgorithm)
 	{
 		return rsaProvider.Encrypt(data, useOaep);
 	}
 
-	public byte[] SignRsaPss(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string maskHashAlgorithm)
+	public byte[] DecryptRsaData(byte[] data, bool useOaep, byte[] label, string hashAlgorithm, string maskHashAlgorithm)
 	{
 		return rsaProvider.Decrypt(data, useOaep);
 	}
 
-	public byte[] EncryptRsa(byte[] hash, string hashOid, bool usePss, string pssHashAlgorithm, int saltLength, bool reserved)
+	public byte[] SignRsaData(byte[] hash, string hashOid, bool usePss, string pssHashAlgorithm, int saltLength, bool reserved)
 	{
 		return rsaProvider.SignHash(hash, hashOid);
 	}
