@@ -145,18 +145,18 @@ namespace PdfSigning
 						KeyEntry keyEntry = new KeyEntry();
 						keyEntry.LocalKeyId = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
 						keyEntry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-						keyEntry.certificate = (global::EncryptedContent)bag.bagValue.Inner;
+						keyEntry.shroudedKey = (global::EncryptedContent)bag.bagValue.Inner;
 						keyEntries.Add(keyEntry);
 					}
 					else
 					{
 						if (bag.bagValue.Inner is KeyBag)
 						{
-							KeyEntry shroudedEntry = new KeyEntry();
-							shroudedEntry.LocalKeyId = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
-							shroudedEntry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-							shroudedEntry.shroudedKey = (KeyBag)bag.bagValue.Inner;
-							keyEntries.Add(shroudedEntry);
+							KeyEntry keyBagEntry = new KeyEntry();
+							keyBagEntry.LocalKeyId = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
+							keyBagEntry.FriendlyName = FindBagAttribute(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
+							keyBagEntry.keyBag = (KeyBag)bag.bagValue.Inner;
+							keyEntries.Add(keyBagEntry);
 						}
 					}
 				}
@@ -452,7 +452,7 @@ namespace PdfSigning
 			}
 			try
 			{
-				byte[] keyInfo = ExportPrivateKeyInfo(entry.certificate.GetEncodedBytes());
+				byte[] keyInfo = ExportPrivateKeyInfo(entry.shroudedKey.GetEncodedBytes());
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
 					return StringUtil.ToLatin1Text(StringUtil.ToPem(keyInfo, "PRIVATE KEY"));
@@ -566,7 +566,7 @@ namespace PdfSigning
 		{
 			if (keyEntries.Count > 0)
 			{
-				global::EncryptedContent encrypted = ((KeyEntry)keyEntries[0]).certificate;
+				global::EncryptedContent encrypted = ((KeyEntry)keyEntries[0]).shroudedKey;
 				byte[] decrypted = DecryptEncryptedContent(encrypted.GetEncodedBytes());
 				SignatureBlock keyInfo = new SignatureBlock();
 				keyInfo.DecodeComplete(decrypted);
@@ -606,15 +606,15 @@ namespace PdfSigning
 			{
 				byte[] keyBytes = null;
 				SignatureBlock keyInfo = null;
-				if (entry.certificate != null)
+				if (entry.shroudedKey != null)
 				{
-					keyBytes = DecryptEncryptedContent(entry.certificate.GetEncodedBytes());
+					keyBytes = DecryptEncryptedContent(entry.shroudedKey.GetEncodedBytes());
 				}
 				else
 				{
-					if (entry.shroudedKey != null)
+					if (entry.keyBag != null)
 					{
-						keyInfo = entry.shroudedKey;
+						keyInfo = entry.keyBag;
 					}
 				}
 				if (keyInfo == null)
@@ -771,8 +771,8 @@ namespace PdfSigning
 	/// </summary>
 	internal class KeyEntry
 	{
-		internal global::EncryptedContent certificate;
-		internal KeyBag shroudedKey;
+		internal global::EncryptedContent shroudedKey;
+		internal KeyBag keyBag;
 		internal string LocalKeyId = "";
 		internal string FriendlyName = "";
 	}
