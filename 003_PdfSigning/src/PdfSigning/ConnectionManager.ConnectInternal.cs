@@ -181,7 +181,7 @@ namespace PdfSigning {
                           !IsConnected()
                           && proxy != null
                           && proxy.GetAutoDetect()
-                          && !proxy.GetPassiveMode();
+                          && !proxy.IsProxyEnabled();
 
                     if (needsProxySetup) {
                         if (!ProxyCredential.IsBypassedByRegistry(remoteHost, remotePort, null))
@@ -199,7 +199,7 @@ namespace PdfSigning {
                     // is stored on the proxy before the target address is chosen.
                     var bypassed = ProxyCredential.IsBypassedByList(GetEncoding(), remoteHost, remotePort, null);
                     if (proxy != null) {
-                        proxy.SetAllowDirectConnection(!bypassed);
+                        proxy.SetProxyInUse(!bypassed);
                     }
                     
                     

@@ -26,10 +26,10 @@ namespace PdfSigning {
         private string _password = "";
         private string _user = "";
         private bool _autoDetect;
-        private bool _passiveMode;
+        private bool _proxyEnabled;
         private string _bypassList = "";
-        private string _proxyScript = "";
-        private bool _allowDirectConnection = true;
+        private string _tag = "";
+        private bool _proxyInUse = true;
 
         public FirewallSettings() { }
         public FirewallSettings(string host, string password, int port, int type, string user) {
@@ -47,9 +47,9 @@ namespace PdfSigning {
         public string GetFirewallUser() { return _user; }
         public bool IsConnected() { return _connected; }
         public bool GetAutoDetect() { return _autoDetect; }
-        public bool GetPassiveMode() { return _passiveMode; }
+        public bool IsProxyEnabled() { return _proxyEnabled; }
         public string GetBypassList() { return _bypassList; }
-        public string GetProxyScript() { return _proxyScript; }
+        public string GetTag() { return _tag; }
 
         public void SetFirewallAuthorization(string authorization) {
             if (_connected)
@@ -111,9 +111,9 @@ namespace PdfSigning {
         /// <summary>
         /// These three setters do not check the connected state, unlike the others.
         /// </summary>
-        public void SetPassiveMode(bool passiveMode) { _passiveMode = passiveMode; }
+        public void SetProxyEnabled(bool proxyEnabled) { _proxyEnabled = proxyEnabled; }
         public void SetBypassList(string bypassList) { _bypassList = (bypassList != null ? bypassList : ""); }
-        public void SetProxyScript(string proxyScript) { _proxyScript = (proxyScript != null ? proxyScript : ""); }
+        public void SetTag(string tag) { _tag = (tag != null ? tag : ""); }
 
         /// <summary>
         /// Derives the authorization value from "user:password" and recomputes it every time the
@@ -141,8 +141,8 @@ namespace PdfSigning {
             _authorization = StringUtil.BytesAsText(stun.Encode());
         }
 
-        public bool GetAllowDirectConnection() { return _allowDirectConnection; }
-        public void SetAllowDirectConnection(bool show) { _allowDirectConnection = show; }
+        public bool GetProxyInUse() { return _proxyInUse; }
+        public void SetProxyInUse(bool proxyInUse) { _proxyInUse = proxyInUse; }
 
         public void SetConnected(bool b) {
             _connected = b;
@@ -158,12 +158,12 @@ namespace PdfSigning {
 
             FirewallSettings rhs = (FirewallSettings)obj;
             return _authorization.Equals(rhs._authorization) && _host.Equals(rhs._host) && _password.Equals(rhs._password) &&
-              _user.Equals(rhs._user) && _bypassList.Equals(rhs._bypassList) && _proxyScript.Equals(rhs._proxyScript) &&
-              _autoDetect == rhs._autoDetect && _port == rhs._port && _type == rhs._type && _allowDirectConnection == rhs._allowDirectConnection;
+              _user.Equals(rhs._user) && _bypassList.Equals(rhs._bypassList) && _tag.Equals(rhs._tag) &&
+              _autoDetect == rhs._autoDetect && _port == rhs._port && _type == rhs._type && _proxyInUse == rhs._proxyInUse;
         }
 
         public override int GetHashCode() {
-            return _authorization.GetHashCode() ^ _host.GetHashCode() ^ _password.GetHashCode() ^ _user.GetHashCode() ^ _bypassList.GetHashCode() ^ _proxyScript.GetHashCode() ^ _autoDetect.GetHashCode() ^ _port.GetHashCode() ^ _type.GetHashCode() ^ _allowDirectConnection.GetHashCode();
+            return _authorization.GetHashCode() ^ _host.GetHashCode() ^ _password.GetHashCode() ^ _user.GetHashCode() ^ _bypassList.GetHashCode() ^ _tag.GetHashCode() ^ _autoDetect.GetHashCode() ^ _port.GetHashCode() ^ _type.GetHashCode() ^ _proxyInUse.GetHashCode();
         }
     }
 }

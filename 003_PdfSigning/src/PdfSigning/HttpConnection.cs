@@ -774,7 +774,7 @@ namespace PdfSigning {
 						proxy.SetFirewallHost(entries[0].Substring(0, colon));
 						proxy.SetFirewallType(3);
 					}
-					proxy.SetPassiveMode(true);
+					proxy.SetProxyEnabled(true);
 				}
 			}
 
@@ -792,11 +792,11 @@ namespace PdfSigning {
 				}
 			}
 
-			// The bypass-list result turns off the direct-connection flag and proxy
+			// The bypass-list result turns off the proxy-in-use flag and proxy
 			// pre-authentication for matching servers. It also gates every proxy branch below.
 			bool bypassed = ProxyCredential.IsBypassedByList(GetEncoding(), urlServer, urlPort, urlScheme);
 			if (proxy != null) {
-				proxy.SetAllowDirectConnection(!bypassed);
+				proxy.SetProxyInUse(!bypassed);
 			}
 			if (proxySettings != null) {
 				proxySettings.SetPreAuthenticate(!bypassed);
@@ -814,7 +814,7 @@ namespace PdfSigning {
 				SetRemotePort(urlPort);
 			}
 			if (!StringUtil.IsEmpty(agentName)) {
-				proxy.SetProxyScript(agentName);
+				proxy.SetTag(agentName);
 			}
 			if (StringUtil.EqualsIgnoreCase(urlScheme, httpScheme)) {
 				SetMode(3);
