@@ -482,13 +482,13 @@ namespace PdfSigning {
 				}
 
 				public bool HasProxyConfigured() {
-						// True only when a proxy exists, has a nonzero type and allows a direct
-						// connection.
-						return proxy != null && proxy.GetFirewallType() != 0 && proxy.GetAllowDirectConnection();
+						// True only when a proxy exists, has a nonzero type and is in use for this
+						// host.
+						return proxy != null && proxy.GetFirewallType() != 0 && proxy.GetProxyInUse();
 				}
 
 				private string BuildUserAgentHeader() {
-						string text = proxy.GetProxyScript();
+						string text = proxy.GetTag();
 						if (!StringUtil.IsNullOrEmptyText(text)) {
 								return "User-Agent: " + text + NewLine;
 						}
