@@ -1440,9 +1440,9 @@ namespace PdfSigning
 				////////////////////////////////////////
 				public int Version = -1;
 				public AlgorithmIdentifier HashAlgorithm = new AlgorithmIdentifier();
-				public OrderedName IssuerNameHash = new OrderedName();
-				public Asn1Time IssuerKeyHash = new Asn1Time();
-				public Asn1Time OptionalTime;
+				public OrderedName IssuerName = new OrderedName();
+				public Asn1Time ThisUpdateTime = new Asn1Time();
+				public Asn1Time NextUpdateTime;
 				public List<CertificateRequestInfo> Items;
 				public List<Extension2> Extensions;
 				////////////////////////////////////////
@@ -1455,14 +1455,14 @@ namespace PdfSigning
 								Version = a.DecodeInt32();
 						}
 						HashAlgorithm.ReadFrom(a);
-						IssuerNameHash.ReadSequence(a);
-						IssuerKeyHash = a.ReadTime();
+						IssuerName.ReadSequence(a);
+						ThisUpdateTime = a.ReadTime();
 						if (a.HasMoreChildren()) {
 								b = a.PeekTagByte();
 								// The optional time is recognised by its tag: 23 UTCTime or 24
 								// GeneralizedTime.
 								if (b == 23 || b == 24) {
-										OptionalTime = a.ReadTime();
+										NextUpdateTime = a.ReadTime();
 								}
 								if (a.HasMoreChildren()) {
 										b = a.PeekTagByte();
@@ -1499,11 +1499,11 @@ namespace PdfSigning
 								a.WriteInteger(Version);
 						}
 						HashAlgorithm.WriteTo(a);
-						IssuerNameHash.WriteSequence(a);
-						a.WriteAsn1Time(IssuerKeyHash);
-						// optional time
-						if (OptionalTime != null) {
-								a.WriteAsn1Time(OptionalTime);
+						IssuerName.WriteSequence(a);
+						a.WriteAsn1Time(ThisUpdateTime);
+						// optional next update time
+						if (NextUpdateTime != null) {
+								a.WriteAsn1Time(NextUpdateTime);
 						}
 						// optional items
 						if (Items != null) {

@@ -1822,7 +1822,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 			OcspSingleRequest candidate = crls[i];
 			if(CrlMatches(candidate, info, moment))
 			{
-				if(best == null || (best != null && PdfUtil.CompareDates(candidate.CertId.IssuerKeyHash, best.CertId.IssuerKeyHash) > 0))
+				if(best == null || (best != null && PdfUtil.CompareDates(candidate.CertId.ThisUpdateTime, best.CertId.ThisUpdateTime) > 0))
 				{
 					best = candidate;
 					found = i;
@@ -2129,9 +2129,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private bool CrlMatches(OcspSingleRequest crl, SignedCertificate info, Asn1Time moment)
 	{
-		if(crl.CertId.IssuerNameHash.Equals(info.TbsCertificate.Issuer) && moment != null && crl.CertId.OptionalTime != null)
+		if(crl.CertId.IssuerName.Equals(info.TbsCertificate.Issuer) && moment != null && crl.CertId.NextUpdateTime != null)
 		{
-			if(PdfUtil.CompareDates(crl.CertId.OptionalTime, moment) >= 0)
+			if(PdfUtil.CompareDates(crl.CertId.NextUpdateTime, moment) >= 0)
 			{
 				return true;
 			}
