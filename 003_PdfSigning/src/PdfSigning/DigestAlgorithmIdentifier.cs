@@ -1,19 +1,19 @@
 namespace PdfSigning
 {
     /// <summary>
-    /// An algorithm followed by parameters as an OCTET STRING. The parameters are read as raw
+    /// An algorithm followed by a digest as an OCTET STRING. The digest is read as raw
     /// content.
     /// </summary>
     class DigestAlgorithmIdentifier
     {
         public AlgorithmIdentifier Algorithm = new AlgorithmIdentifier();
-        public byte[] Parameters = SecurityProviderBase.EmptyBytes;
+        public byte[] Digest = SecurityProviderBase.EmptyBytes;
 
         public void Decode(Asn1Reader reader)
         {
             reader.BeginSequence();
             Algorithm.ReadFrom(reader);
-            Parameters = reader.ReadContent();
+            Digest = reader.ReadContent();
             reader.EndSequence();
         }
 
@@ -21,7 +21,7 @@ namespace PdfSigning
         {
             writer.BeginSequence();
             Algorithm.WriteTo(writer);
-            writer.WriteOctetString(Parameters);
+            writer.WriteOctetString(Digest);
             writer.EndSequence();
         }
     }

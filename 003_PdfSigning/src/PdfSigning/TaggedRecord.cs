@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 namespace PdfSigning
 {
     /// <summary>
-    /// A version and options, followed by optional fields identified by their universal tag.
+    /// A version and message imprint, followed by optional fields identified by their universal tag.
     /// </summary>
     class TaggedRecord
     {
@@ -16,7 +16,7 @@ namespace PdfSigning
             a.BeginSequence();
 
             Version = a.DecodeInt32();
-            Options.Decode(a);
+            MessageImprint.Decode(a);
 
             // Elements may come in any order; unknown ones are read and dropped, so they are lost
             // on write.
@@ -25,18 +25,18 @@ namespace PdfSigning
                 switch (a.PeekTagByte())
                 {
                     case 6:
-                        Label = a.ReadOid();
+                        PolicyId = a.ReadOid();
                         break;
                     case 2:
-                        Length = a.ReadInt64();
+                        Nonce = a.ReadInt64();
                         break;
                     case 1:
-                        Flag = a.ReadBoolean();
+                        CertReq = a.ReadBoolean();
                         break;
 
                     case 0xA0:
-                        Items = new List<Extension2>();
-                        Extension2.ReadListTagged(a, 0xA0, Items);
+                        Extensions = new List<Extension2>();
+                        Extension2.ReadListTagged(a, 0xA0, Extensions);
                         break;
 
                     default:
@@ -54,30 +54,30 @@ namespace PdfSigning
             a.BeginSequence();
 
             a.WriteInteger(Version);
-            Options.Encode(a);
+            MessageImprint.Encode(a);
 
-            // Defaults are left out on write: an empty label, a zero length, a false flag and null
-            // items are not emitted.
-            if (Label != null && Label.Length > 0)
+            // Defaults are left out on write: an empty policy, a zero nonce, a false certReq and null
+            // extensions are not emitted.
+            if (PolicyId != null && PolicyId.Length > 0)
             {
-                a.WriteOid(Label);
+                a.WriteOid(PolicyId);
             }
 
 
-            // A length of 0 that was present in the input is therefore dropped on re-encoding.
-            if (Length != 0)
+            // A nonce of 0 that was present in the input is therefore dropped on re-encoding.
+            if (Nonce != 0)
             {
-                a.WriteInteger64(Length);
+                a.WriteInteger64(Nonce);
             }
 
-            if (Flag)
+            if (CertReq)
             {
-                a.WriteBoolean(Flag);
+                a.WriteBoolean(CertReq);
             }
 
-            if (Items != null)
+            if (Extensions != null)
             {
-                Extension2.WriteListTagged(Items, 0xA0, a);
+                Extension2.WriteListTagged(Extensions, 0xA0, a);
             }
 
             a.EndSequence();
@@ -85,10 +85,10 @@ namespace PdfSigning
 
 
         public int Version = 1;
-        public DigestAlgorithmIdentifier Options = new DigestAlgorithmIdentifier();
-        public string Label;
-        public long Length;
-        public bool Flag;
-        public List<Extension2> Items;
+        public DigestAlgorithmIdentifier MessageImprint = new DigestAlgorithmIdentifier();
+        public string PolicyId;
+        public long Nonce;
+        public bool CertReq;
+        public List<Extension2> Extensions;
     }
 }

@@ -112,10 +112,10 @@ namespace PdfSigning
 		private byte[] BuildRequest()
 		{
 			TaggedRecord request = new TaggedRecord();
-			request.Options.Algorithm.AlgorithmOid = AlgorithmNameNormalizer.HashOidFromName(hashAlgorithm);
+			request.MessageImprint.Algorithm.AlgorithmOid = AlgorithmNameNormalizer.HashOidFromName(hashAlgorithm);
 			if (precomputedHash != null && precomputedHash.Length != 0)
 			{
-				request.Options.Parameters = precomputedHash;
+				request.MessageImprint.Digest = precomputedHash;
 			}
 			else
 			{
@@ -123,17 +123,17 @@ namespace PdfSigning
 				{
 					throw new PdfException(202, "Input data can not be empty.");
 				}
-				request.Options.Parameters = CryptoEngine.ComputeHash(hashAlgorithm, data);
+				request.MessageImprint.Digest = CryptoEngine.ComputeHash(hashAlgorithm, data);
 			}
 			if (StringUtil.IsNullOrEmptyText(policyOid) == false)
 			{
-				request.Label = policyOid;
+				request.PolicyId = policyOid;
 			}
 			if (nonce != 0L)
 			{
-				request.Length = nonce;
+				request.Nonce = nonce;
 			}
-			request.Flag = certificateRequested;
+			request.CertReq = certificateRequested;
 			Asn1Writer writer = new Asn1Writer();
 			request.WriteTaggedRecord(writer);
 			return writer.ToArray();
