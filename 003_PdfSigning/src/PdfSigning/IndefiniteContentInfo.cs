@@ -12,16 +12,16 @@ namespace PdfSigning
             a.BeginRawData();
             base.ReadContentInfo(a);
 
-            TrailingBytes = a.EndRawData();
+            RawBytes = a.EndRawData();
         }
 
         public override void WriteContentInfo(Asn1Writer a)
         {
             // When captured bytes exist they replace the fields completely, so edits made after
             // reading are not written.
-            if (TrailingBytes.Length > 0)
+            if (RawBytes.Length > 0)
             {
-                a.WriteRaw(TrailingBytes);
+                a.WriteRaw(RawBytes);
                 return;
             }
 
@@ -29,6 +29,6 @@ namespace PdfSigning
         }
 
 
-        public byte[] TrailingBytes = new byte[0];
+        public byte[] RawBytes = new byte[0];
     }
 }

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace PdfSigning
 {
     /// <summary>
-    /// An integer tag, then an optional sequence of UTF-8 strings, then an optional bit string.
+    /// A status code, then an optional sequence of UTF-8 status strings, then optional failure-info bits.
     /// </summary>
     class StringSequence
     {
@@ -12,9 +12,9 @@ namespace PdfSigning
         {
             a.BeginSequence();
 
-            // Tag is -1 until read; the writer always emits it, so -1 itself gets encoded if
+            // StatusCode is -1 until read; the writer always emits it, so -1 itself gets encoded if
             // nothing was read.
-            Tag = a.DecodeInt32();
+            StatusCode = a.DecodeInt32();
 
             if (a.HasMoreChildren())
             {
@@ -36,7 +36,7 @@ namespace PdfSigning
                 {
                     // The bit string is turned into text through StringUtil and turned back the
                     // same way on write.
-                    TextValue = StringUtil.FromBitString(a.ReadBitString());
+                    FailInfo = StringUtil.FromBitString(a.ReadBitString());
                 }
             }
 
@@ -48,7 +48,7 @@ namespace PdfSigning
         {
             a.BeginSequence();
 
-            a.WriteInteger(Tag);
+            a.WriteInteger(StatusCode);
 
             if (Strings != null)
             {
@@ -61,9 +61,9 @@ namespace PdfSigning
                 a.EndSequence();
             }
 
-            if (TextValue != null)
+            if (FailInfo != null)
             {
-                a.WriteBitString(StringUtil.ToBitString(TextValue));
+                a.WriteBitString(StringUtil.ToBitString(FailInfo));
             }
 
             a.EndSequence();
@@ -71,8 +71,8 @@ namespace PdfSigning
 
 
         public List<string> Strings;
-        public string TextValue;
-        public int Tag = -1;
+        public string FailInfo;
+        public int StatusCode = -1;
     }
 
 

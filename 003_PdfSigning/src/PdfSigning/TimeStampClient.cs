@@ -92,7 +92,7 @@ namespace PdfSigning
 			{
 				return SecurityProviderBase.EmptyBytes;
 			}
-			return response.Content.TrailingBytes;
+			return response.Content.RawBytes;
 		}
 		public virtual void Reset()
 		{
@@ -148,7 +148,7 @@ namespace PdfSigning
 			response = new EncapsulatedInfo();
 			Asn1Reader reader = new Asn1Reader(responseBytes);
 			response.ReadEncapsulated(reader);
-			int status = response.Header.Tag;
+			int status = response.Header.StatusCode;
 			if (status == 2 || response.Content == null)
 			{
 				string message = "Time-Stamp token is not available. Status code: " + status.ToString() + ".";
