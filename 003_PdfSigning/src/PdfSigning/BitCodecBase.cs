@@ -4,10 +4,10 @@ namespace PdfSigning
 
 	internal abstract class BitCodecBase
 	{
-		internal new const int StoredBlock = 0;
-		internal new const int FixedBlock = 1;
-		internal new const int DynamicBlock = 2;
-		internal new const int ReservedBlock = 3;
+		internal new const int StateStart = 0;
+		internal new const int StateFinishing = 1;
+		internal new const int StateFinished = 2;
+		internal new const int StateFlushing = 3;
 		internal new const int MaxStoredLength = (1 << 16) - 1;
 		internal new const int EndOfBlockCode = 256 + 1;
 		public const int DefaultChunkSize = 1000;
@@ -19,7 +19,7 @@ namespace PdfSigning
 		internal int inputEnd;
 		internal long totalBytesRead;
 		internal BitBuffer bitBuffer;
-		internal int blockType;
+		internal int state;
 		internal static short SentinelValue = -1;
 
 		public abstract int Read(byte[] buffer, int offset, int count);
@@ -27,7 +27,7 @@ namespace PdfSigning
 
         public virtual void Reset()
 		{
-			blockType = 0;
+			state = 0;
 			totalBytesRead = 0;
 			bitBuffer.Reset();
 			headerState = 1;
@@ -44,14 +44,14 @@ namespace PdfSigning
 			return ((inputPosition == inputEnd) && bitBuffer.IsEmpty());
 		}
 
-		public bool IsDynamicAndEmpty()
+		public bool IsFinalized()
 		{
-			return (blockType == DynamicBlock) && bitBuffer.IsEmpty();
+			return (state == StateFinished) && bitBuffer.IsEmpty();
 		}
 
-		public bool IsStoredAndEmpty()
+		public bool IsStart()
 		{
-			return (blockType == StoredBlock) && bitBuffer.IsEmpty();
+			return (state == StateStart) && bitBuffer.IsEmpty();
 		}
 
 		public int ReadOutput(byte[] output, int offset, int count)
@@ -91,14 +91,14 @@ namespace PdfSigning
 			inputEnd = offset + count;
 		}
 
-		public void SetFixedBlock()
+		public void RequestFinish()
 		{
-			blockType = FixedBlock;
+			state = StateFinishing;
 		}
 
-		public void SetReservedBlock()
+		public void RequestFlush()
 		{
-			blockType = ReservedBlock;
+			state = StateFlushing;
 		}
 
 		/// <summary>

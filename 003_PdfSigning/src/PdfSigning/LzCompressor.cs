@@ -91,7 +91,7 @@ namespace PdfSigning {
 			chainLengths[5] = DefaultChunkSize;
 			Encoder = new HuffmanEncoder();
 			bitBuffer = new BitBuffer();
-			blockType = 0;
+			state = 0;
 			totalBytesRead = 0L;
 			codeLengths = new byte[MaxStoredLength];
 			headerState = 0;
@@ -269,28 +269,28 @@ namespace PdfSigning {
 			}
 			if (inputPosition < inputEnd) { FillWindow(); }
 			// A full block is emitted only when enough lookahead is buffered; otherwise the code
-			// waits for more input unless blockType asks for a flush or finish.
+			// waits for more input unless state asks for a flush or finish.
 			if ((headerState + EndOfBlockCode) <= blockState && CompressBlock(true)) {
 				Encoder.WriteBlock(bitBuffer, false);
 				Encoder.Reset();
 				return ReadOutput(a, b, c);
 			}
-			if (blockType == 1 || blockType == 3) {
+			if (state == 1 || state == 3) {
 				CompressBlock(false);
 				if (headerState != blockState) {
 					Encoder.WriteBlock(bitBuffer, false);
 					Encoder.Reset();
 					return ReadOutput(a, b, c);
 				}
-				// The block is marked final only when blockType is 1; blockType then becomes 2 so
+				// The block is marked final only when state is 1; state then becomes 2 so
 				// later reads only drain buffered output.
-				Encoder.WriteBlock(bitBuffer, blockType == 1);
+				Encoder.WriteBlock(bitBuffer, state == 1);
 				Encoder.Reset();
-				if (blockType == 1) { bitBuffer.Flush(); }
-				blockType = ((blockType == 1) ? 2 : 0);
+				if (state == 1) { bitBuffer.Flush(); }
+				state = ((state == 1) ? 2 : 0);
 				return ReadOutput(a, b, c);
 			}
-			if (blockType == 2) {
+			if (state == 2) {
 				return ReadOutput(a, b, c);
 			}
 			return 0;
@@ -306,20 +306,20 @@ namespace PdfSigning {
 				Encoder.Reset();
 				return ReadOutput(a, b, c);
 			}
-			if (blockType == 1 || blockType == 3) {
+			if (state == 1 || state == 3) {
 				CompressBlock(false);
 				if (headerState != blockState) {
 					Encoder.WriteBlock(bitBuffer, false);
 					Encoder.Reset();
 					return ReadOutput(a, b, c);
 				}
-				Encoder.WriteBlock(bitBuffer, blockType == 1);
+				Encoder.WriteBlock(bitBuffer, state == 1);
 				Encoder.Reset();
-				if (blockType == 1) { bitBuffer.Flush(); }
-				blockType = ((blockType == 1) ? 2 : 0);
+				if (state == 1) { bitBuffer.Flush(); }
+				state = ((state == 1) ? 2 : 0);
 				return ReadOutput(a, b, c);
 			}
-			if (blockType == 2) {
+			if (state == 2) {
 				return ReadOutput(a, b, c);
 			}
 			return 0;

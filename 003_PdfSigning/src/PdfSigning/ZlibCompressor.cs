@@ -164,10 +164,10 @@ namespace PdfSigning
 			output.AppendAll(Flush());
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
-			_compressor.SetFixedBlock();
+			_compressor.RequestFinish();
 
 			// Drains every remaining byte before the checksum, which must come last.
-			while (!_compressor.IsDynamicAndEmpty())
+			while (!_compressor.IsFinalized())
 			{
 				ReadOutput(output);
 			}
@@ -190,9 +190,9 @@ namespace PdfSigning
 			output.AppendAll(await FlushAsync().ConfigureAwait(false));
 
 			// Reinitialize so that any further writes will behave as if this is the first data.
-			_compressor.SetFixedBlock();
+			_compressor.RequestFinish();
 
-			while (!_compressor.IsDynamicAndEmpty())
+			while (!_compressor.IsFinalized())
 			{
 				await ReadOutputAsync(output).ConfigureAwait(false);
 			}
@@ -207,11 +207,11 @@ namespace PdfSigning
 			ByteBuffer output = new ByteBuffer();
 
 			// Read the deflated output, if any
-			_compressor.SetReservedBlock();
+			_compressor.RequestFlush();
 
-			while (!_compressor.IsStoredAndEmpty())
+			while (!_compressor.IsStart())
 			{
-				if (ReadOutput(output) <= 0 && !_compressor.IsStoredAndEmpty())
+				if (ReadOutput(output) <= 0 && !_compressor.IsStart())
 				{
 					throw new PdfException(199, "Unable to deflate all input.");
 				}
@@ -231,11 +231,11 @@ namespace PdfSigning
 			ByteBuffer output = new ByteBuffer();
 
 			// Read the deflated output, if any
-			_compressor.SetReservedBlock();
+			_compressor.RequestFlush();
 
-			while (!_compressor.IsStoredAndEmpty())
+			while (!_compressor.IsStart())
 			{
-				if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor.IsStoredAndEmpty())
+				if (await ReadOutputAsync(output).ConfigureAwait(false) <= 0 && !_compressor.IsStart())
 				{
 					throw new PdfException(199, "Unable to deflate all input.");
 				}
