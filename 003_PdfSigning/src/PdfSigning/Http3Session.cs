@@ -24,7 +24,7 @@ internal class Http3Session : ConnectionHost {
 	private HttpConnection _connection;
 	private QpackCodec _qpack;
 
-	private bool _pushEnabled = false;
+	private bool _verboseLogging = false;
 
 	private long _ourControlStreamId = -1;
 	private long _peerControlStreamId = -1;
@@ -62,12 +62,12 @@ internal class Http3Session : ConnectionHost {
 		_maxHeaderListSize = a;
 	}
 
-	public bool IsPushEnabled() {
-		return _pushEnabled;
+	public bool GetVerboseLogging() {
+		return _verboseLogging;
 	}
 
-	public void SetPushEnabled(bool a) {
-		_pushEnabled = a;
+	public void SetVerboseLogging(bool a) {
+		_verboseLogging = a;
 	}
 
 	public async Task StartAsync(bool a) {
@@ -248,7 +248,7 @@ internal class Http3Session : ConnectionHost {
 	private void ResetState() {
 		_qpack = new QpackCodec(this);
 
-		_dh(_pushEnabled ? _connection.GetLogLevel() : 0);
+		_dh(_verboseLogging ? _connection.GetLogLevel() : 0);
 
 		_Pfh((int)_qlogLevel);
 
