@@ -175,10 +175,10 @@ namespace PdfSigning
                         bgOffsetY = 0.0;
                         // A zero image size would make the division meaningless, so in that case
                         // the image is drawn unscaled.
-                        if (signer.Tracker.Fonts.ImageWidth > 0 && signer.Tracker.Fonts.ImageHeight > 0)
+                        if (signer.Tracker.Graphics.ImageWidth > 0 && signer.Tracker.Graphics.ImageHeight > 0)
                         {
-                            bgScaleX = 1.0 * boxWidth / signer.Tracker.Fonts.ImageWidth;
-                            bgScaleY = 1.0 * boxHeight / signer.Tracker.Fonts.ImageHeight;
+                            bgScaleX = 1.0 * boxWidth / signer.Tracker.Graphics.ImageWidth;
+                            bgScaleY = 1.0 * boxHeight / signer.Tracker.Graphics.ImageHeight;
                         }
                         else
                         {
@@ -200,8 +200,8 @@ namespace PdfSigning
                             bgOffsetX = signer.Tracker.Width;
                             bgOffsetY = signer.Tracker.Height;
                         }
-                        bgScaleX = signer.Tracker.SignerFontSize / signer.Tracker.Fonts.ImageWidth;
-                        bgScaleY = signer.Tracker.PublicKeyFontSize / signer.Tracker.Fonts.ImageHeight;
+                        bgScaleX = signer.Tracker.SignerFontSize / signer.Tracker.Graphics.ImageWidth;
+                        bgScaleY = signer.Tracker.PublicKeyFontSize / signer.Tracker.Graphics.ImageHeight;
                     }
                 }
                 else
@@ -342,7 +342,7 @@ namespace PdfSigning
                     {
                         // The background image XObject is drawn at its own pixel size. The outer
                         // cm scaling above maps that size onto the box.
-                        output.AppendFormat("q %d 0 0 %d 0 0 cm /SBBgImg Do Q\r\n", signer.Tracker.Fonts.ImageWidth, signer.Tracker.Fonts.ImageHeight);
+                        output.AppendFormat("q %d 0 0 %d 0 0 cm /SBBgImg Do Q\r\n", signer.Tracker.Graphics.ImageWidth, signer.Tracker.Graphics.ImageHeight);
                     }
                 }
                 else
@@ -559,7 +559,7 @@ namespace PdfSigning
                 }
                 encoded = PdfString.EncodeBytes(buffer.ToArray(), 0);
             }
-            else if (!appearance.HasCertificates)
+            else if (!appearance.HasTextFonts)
             {
                 encoded = PdfString.EncodeBytes(StringUtil.GetBytes(text), 0);
             }

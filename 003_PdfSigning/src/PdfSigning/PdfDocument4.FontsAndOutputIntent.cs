@@ -175,13 +175,13 @@ namespace PdfSigning
 		private static async Task EmbedFontAsync(SignatureAppearance stack, string fontPath, string fontName)
 		{
 			Type0Font type0Font = new Type0Font();
-			stack.AddCertificate(type0Font);
+			stack.AddFont(type0Font);
 			// Each object is read back as the last entry after being added, and that entry is the
 			// one configured below, not the local that was passed in.
-			Type0Font cmapDictionary = (Type0Font)stack.GetCertificate(stack.GetCertificateCount() - 1);
+			Type0Font cmapDictionary = (Type0Font)stack.GetFont(stack.GetFontCount() - 1);
 			CidFontWriter cidFont = new CidFontWriter();
-			stack.AddCertificate(cidFont);
-			CidFontWriter fontFile = (CidFontWriter)stack.GetCertificate(stack.GetCertificateCount() - 1);
+			stack.AddFont(cidFont);
+			CidFontWriter fontFile = (CidFontWriter)stack.GetFont(stack.GetFontCount() - 1);
 			CidSystemInfo systemInfo = new CidSystemInfo();
 			stack.AddAnnotation(systemInfo);
 			CidSystemInfo cidInfo = (CidSystemInfo)stack.GetAnnotation(stack.GetAnnotationCount() - 1);

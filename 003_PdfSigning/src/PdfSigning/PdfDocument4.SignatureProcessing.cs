@@ -559,7 +559,7 @@ namespace PdfSigning {
                 return;
             }
             if (CompareIgnoreCase("InvertMask", propertyName) == 0) {
-                PdfImage mask = appearance.Fonts.Mask;
+                PdfImage mask = appearance.Graphics.Mask;
                 if (mask != null) {
                     result.Set(mask.GetImageType() == ImageType.pitMaskInverted ? "True" : "False");
                     return;

@@ -1,6 +1,6 @@
 namespace PdfSigning {
   /// <summary>
-  /// Visible-signature settings plus the certificates, annotations, image resources, content
+  /// Visible-signature settings plus the fonts, annotations, image resources, content
   /// streams and target page indices used to draw it. ResetToDefaults mirrors the field
   /// initializers, so a default must be changed in both places.
   /// </summary>
@@ -67,7 +67,7 @@ namespace PdfSigning {
 
     public double PublicKeyFontSize = 66d;
 
-    public PdfImage Fonts = new PdfImage();
+    public PdfImage Graphics = new PdfImage();
 
     public BitmapPosition ContentAlignment = BitmapPosition.pbpCenter;
 
@@ -81,7 +81,7 @@ namespace PdfSigning {
 
     public bool ShowBorder = false;
 
-    public bool HasCertificates = false;
+    public bool HasTextFonts = false;
 
     public bool HasImage = false;
 
@@ -99,7 +99,7 @@ namespace PdfSigning {
 
     public byte[] ImageBytes = SecurityProviderBase.EmptyBytes;
 
-    public System.Collections.Generic.List<FontDictionary> Certificates = new System.Collections.Generic.List<FontDictionary>();
+    public System.Collections.Generic.List<FontDictionary> Fonts = new System.Collections.Generic.List<FontDictionary>();
 
     public System.Collections.Generic.List<TransformBase> Annotations = new System.Collections.Generic.List<TransformBase>();
 
@@ -161,9 +161,9 @@ namespace PdfSigning {
       BackgroundScaling = BackgroundStyle.pbsDefault;
       SignerFontSize = 66d;
       PublicKeyFontSize = 66d;
-      // Fonts is reset in place, not replaced, so anything holding the same instance sees the
+      // Graphics is reset in place, not replaced, so anything holding the same instance sees the
       // reset too.
-      Fonts.Reset();
+      Graphics.Reset();
       ContentAlignment = BitmapPosition.pbpCenter;
       Width = 0d;
       Height = 0d;
@@ -174,11 +174,11 @@ namespace PdfSigning {
       ImageBytes = SecurityProviderBase.EmptyBytes;
       ShowLogo = false;
       ShowBorder = false;
-      ClearCertificates();
+      ClearFonts();
       ClearAnnotations();
       ClearImageResources();
       Pages.Clear();
-      HasCertificates = false;
+      HasTextFonts = false;
       ContentStreams.Clear();
       HasImage = false;
       HasText = false;
@@ -232,7 +232,7 @@ namespace PdfSigning {
       Rotation = source.Rotation;
       ShowLogo = source.ShowLogo;
       ShowBorder = source.ShowBorder;
-      HasCertificates = source.HasCertificates;
+      HasTextFonts = source.HasTextFonts;
       HasImage = source.HasImage;
       HasText = source.HasText;
       ShowPageNumber = source.ShowPageNumber;
@@ -256,8 +256,8 @@ namespace PdfSigning {
       ContentAlignment = source.ContentAlignment;
       FieldType = source.FieldType;
       Reason = source.Reason;
-      Certificates.Clear();
-      StringUtil.AddAll<FontDictionary>(Certificates, source.Certificates);
+      Fonts.Clear();
+      StringUtil.AddAll<FontDictionary>(Fonts, source.Fonts);
       Annotations.Clear();
       StringUtil.AddAll<TransformBase>(Annotations, source.Annotations);
       ImageResources.Clear();
@@ -265,30 +265,30 @@ namespace PdfSigning {
       // ContentStreams is a new list holding the source's entries, so AddImage on one appearance
       // leaves the other unchanged.
       ContentStreams = new System.Collections.Generic.List<TextFontInfo>(source.ContentStreams);
-      // Fonts is copied into this object's own instance rather than shared.
-      source.Fonts.CopyTo(Fonts);
+      // Graphics is copied into this object's own instance rather than shared.
+      source.Graphics.CopyTo(Graphics);
       Signer = source.Signer;
       Timestamp = source.Timestamp;
     }
 
     /// <summary>
-    /// Only a certificate whose GetKind returns 1 marks the appearance as having certificates and
+    /// Only a font whose GetKind returns 1 marks the appearance as having text fonts and
     /// turns off AllowAnySigner; other kinds are stored without changing either flag.
     /// </summary>
-    public void AddCertificate(FontDictionary certificate) {
-      Certificates.Add(certificate);
-      if (certificate.GetKind() == 1) {
-        HasCertificates = true;
+    public void AddFont(FontDictionary font) {
+      Fonts.Add(font);
+      if (font.GetKind() == 1) {
+        HasTextFonts = true;
         AllowAnySigner = false;
       }
     }
 
-    public int GetCertificateCount() {
-      return Certificates.Count;
+    public int GetFontCount() {
+      return Fonts.Count;
     }
 
-    public FontDictionary GetCertificate(int index) {
-      return Certificates[index];
+    public FontDictionary GetFont(int index) {
+      return Fonts[index];
     }
 
     public void AddAnnotation(TransformBase annotation) {
@@ -331,8 +331,8 @@ namespace PdfSigning {
       ContentStreams.Add(content);
     }
 
-    public void ClearCertificates() {
-      Certificates.Clear();
+    public void ClearFonts() {
+      Fonts.Clear();
     }
 
     public void ClearAnnotations() {
