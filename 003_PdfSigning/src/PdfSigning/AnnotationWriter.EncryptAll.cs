@@ -211,7 +211,7 @@ namespace PdfSigning
 					ContentBuffer.InitializeHash(PdfUtil.DigestAlgorithmName(Output.GetAlgorithmId()));
 					for (int ItemIndex = 0; ItemIndex < ItemCount; ItemIndex++)
 					{
-						await EncryptAllAsync(ContentBuffer, ArrayObject._kEE(ItemIndex), VisitingObjects, WrittenObjects, false);
+						await EncryptAllAsync(ContentBuffer, ArrayObject.GetItem(ItemIndex), VisitingObjects, WrittenObjects, false);
 					}
 					ContentBuffer.UpdateHashRange(SecurityProviderBase.EmptyBytes, 0, 0, true);
 					byte[] contentHash = ContentBuffer.FinishHash();

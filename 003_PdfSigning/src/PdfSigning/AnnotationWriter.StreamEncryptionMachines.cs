@@ -380,7 +380,7 @@ internal partial class AnnotationWriter : DocumentBase
                             // /Filter.
                             if (filter == null)
                             {
-                                filterDict = PdfArray._rjb(owner.Context._G9g);
+                                filterDict = PdfArray.Create(owner.Context._G9g);
                                 if (AwaitShared(rootNode.AddEntryAsync("Filter", filterDict).GetAwaiter(), 4))
                                 {
                                     return;
@@ -389,7 +389,7 @@ internal partial class AnnotationWriter : DocumentBase
                             }
                             else if (PdfObject.IsType(filter, 9))
                             {
-                                filterDict = PdfArray._rjb(owner.Context._G9g);
+                                filterDict = PdfArray.Create(owner.Context._G9g);
                                 rootNode.RemoveValue(filter);
                                 if (AwaitShared(filterDict.AddAsync(filter).GetAwaiter(), 5))
                                 {
@@ -697,7 +697,7 @@ internal partial class AnnotationWriter : DocumentBase
                         case NextKidStep:
                             if (index < kids.Count2())
                             {
-                                if (AwaitLookup(kids._ymF(index, true).GetAwaiter(), 1))
+                                if (AwaitLookup(kids.GetItemAsync(index, true).GetAwaiter(), 1))
                                 {
                                     return;
                                 }

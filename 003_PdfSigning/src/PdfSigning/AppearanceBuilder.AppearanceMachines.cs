@@ -108,20 +108,20 @@ namespace PdfSigning
 						{
 							this.ContentWriter.SetPrefixBytes(SecurityProviderBase.LineFeedBytes);
 						}
-						this.CheckDict = ConfigNode._FDe(owner.Target._G9g);
-						this.FontRef = PdfArray._rjb(owner.Target._G9g);
+						this.CheckDict = ConfigNode.Create(owner.Target._G9g);
+						this.FontRef = PdfArray.Create(owner.Target._G9g);
 						// Filter array holding FlateDecode, since the stream data written in step
 						// 11 is already compressed.
 						return this.FontRef.AddValueAsync("FlateDecode");
 					case 1:
 						return this.FontRef.FlushAsync(true);
 					case 2:
-						this.FormRef = PdfArray._rjb(owner.Target._G9g);
+						this.FormRef = PdfArray.Create(owner.Target._G9g);
 						return this.FormRef.AddValueAsync("PDF");
 					case 3:
 						return this.FormRef.FlushAsync(true);
 					case 4:
-						this.AppearanceDict = ConfigNode._FDe(owner.Target._G9g);
+						this.AppearanceDict = ConfigNode.Create(owner.Target._G9g);
 						// Resources hold only a ProcSet of PDF: the content draws paths and uses
 						// no fonts or images.
 						return this.AppearanceDict.AddEntryAsync("ProcSet", this.FormRef);
@@ -258,18 +258,18 @@ namespace PdfSigning
 						{
 							this.contentWriter.SetPrefixBytes(SecurityProviderBase.LineFeedBytes);
 						}
-						this.resourcesDict = ConfigNode._FDe(owner.Target._G9g);
-						this.filterStream = PdfArray._rjb(owner.Target._G9g);
+						this.resourcesDict = ConfigNode.Create(owner.Target._G9g);
+						this.filterStream = PdfArray.Create(owner.Target._G9g);
 						return this.filterStream.AddValueAsync("FlateDecode");
 					case 1:
 						return this.filterStream.FlushAsync(true);
 					case 2:
-						this.pdfStream = PdfArray._rjb(owner.Target._G9g);
+						this.pdfStream = PdfArray.Create(owner.Target._G9g);
 						return this.pdfStream.AddValueAsync("PDF");
 					case 3:
 						return this.pdfStream.FlushAsync(true);
 					case 4:
-						this.procSetDict = ConfigNode._FDe(owner.Target._G9g);
+						this.procSetDict = ConfigNode.Create(owner.Target._G9g);
 						return this.procSetDict.AddEntryAsync("ProcSet", this.pdfStream);
 					case 5:
 						return this.procSetDict.SetEnabledAsync(true);
@@ -473,7 +473,7 @@ namespace PdfSigning
 									phase = Finish;
 									break;
 								}
-								objectAwaiter = this.annots._ymF(this.index, true).GetAwaiter();
+								objectAwaiter = this.annots.GetItemAsync(this.index, true).GetAwaiter();
 								if (!objectAwaiter.IsCompleted)
 								{
 									this.State = 4;
@@ -510,7 +510,7 @@ namespace PdfSigning
 									break;
 								}
 								this.lastItem = null;
-								taskAwaiter = this.annots._R2d(this.index).GetAwaiter();
+								taskAwaiter = this.annots.RemoveAtAsync(this.index).GetAwaiter();
 								if (!taskAwaiter.IsCompleted)
 								{
 									this.State = 6;

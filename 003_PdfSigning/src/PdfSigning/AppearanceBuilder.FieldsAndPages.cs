@@ -19,7 +19,7 @@ namespace PdfSigning {
                 // Kids are numbered from 1; each call returns the next number to use, so numbering
                 // runs on across kids.
                 for (int flags = 1, index = 0; index < kids.Count2(); index++) {
-                    PdfObject kid = await kids._ymF(index, false);
+                    PdfObject kid = await kids.GetItemAsync(index, false);
                     // Every kid must be of object type 12; any other kid stops the reset with
                     // error 1202.
                     if (PdfObject.IsType(kid, 12)) {
@@ -55,7 +55,7 @@ namespace PdfSigning {
             int count = 1;
             PdfArray fields = GetHandler()._Eyc == null ? null : await GetHandler()._Eyc.GetQuadAsync("Fields", false);
             for (int i = 0; fields != null && i < fields.Count2(); i++) {
-                PdfObject field = await fields._ymF(i, false);
+                PdfObject field = await fields.GetItemAsync(i, false);
                 if (PdfObject.IsType(field, 12))
                     count = await InsertItemAsync((Tile)field, null, count);
                 else
@@ -65,7 +65,7 @@ namespace PdfSigning {
                 PdfArray annots = await GetHandler()._FDH[i].GetPageDict().GetQuadAsync("Annots", false);
                     if (annots != null) {
                         for (int j = 0; j < annots.Count2(); j++) {
-                            PdfObject annot = await annots._ymF(j, false);
+                            PdfObject annot = await annots.GetItemAsync(j, false);
                             if (PdfObject.IsType(annot, 12)) {
                                 PdfObject target = await ((Tile)annot).GetTerminalAsync();
                                 bool found = false;

@@ -49,7 +49,7 @@ namespace PdfSigning
                         await xaRadioGroup.WriteAppearanceAsync(GetHandler(), false);
                     }
 
-                    ConfigNode xaKidDict = ConfigNode._FDe(context._G9g);
+                    ConfigNode xaKidDict = ConfigNode.Create(context._G9g);
 
                     await xaKidDict.SetTextAsync("Type", "Annot", true);
                     await xaKidDict.SetTextAsync("Subtype", "Widget", true);
@@ -96,7 +96,7 @@ namespace PdfSigning
                     if (kidsArray == null)
                     {
                         ConfigNode xaKids = await xaRadioGroup.GetDictionaryAsync();
-                        kidsArray = PdfArray._rjb(xaKids.GetSource());
+                        kidsArray = PdfArray.Create(xaKids.GetSource());
                         await (await xaRadioGroup.GetDictionaryAsync()).AddEntryAsync("Kids", kidsArray);
                     }
 
@@ -116,11 +116,11 @@ namespace PdfSigning
                         // and not the field.
                         for (int j = 0; j < xaAnnots.Count2(); j++)
                         {
-                            PdfObject xaAnnot = await xaAnnots._ymF(j, true);
+                            PdfObject xaAnnot = await xaAnnots.GetItemAsync(j, true);
 
                             if ((object)xaAnnot == (await xaRadioGroup.GetDictionaryAsync()))
                             {
-                                await xaAnnots._R2d(j);
+                                await xaAnnots.RemoveAtAsync(j);
                                 break;
                             }
                         }

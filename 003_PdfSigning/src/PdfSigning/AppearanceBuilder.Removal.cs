@@ -51,7 +51,7 @@ namespace PdfSigning
 					{
 						// A missing Kids array is created empty and attached, so the search below
 						// simply finds nothing.
-						children = PdfArray._rjb((await field.Parent.GetDictionaryAsync()).GetSource());
+						children = PdfArray.Create((await field.Parent.GetDictionaryAsync()).GetSource());
 						await (await field.Parent.GetDictionaryAsync()).AddEntryAsync("Kids", children);
 					}
 
@@ -61,10 +61,10 @@ namespace PdfSigning
 						{
 							// The entry is compared after resolving, so an indirect reference
 							// matches the field's own dictionary.
-							object current = (ConfigNode) (await children._ymF(index, true));
+							object current = (ConfigNode) (await children.GetItemAsync(index, true));
 							if (current == await field.GetDictionaryAsync())
 							{
-								PdfObject entry = await children._ymF(index, false);
+								PdfObject entry = await children.GetItemAsync(index, false);
 								// When the raw entry is a type 12 reference, its linked object is
 								// marked free before the slot is removed.
 								if (PdfObject.IsType(entry, 12))
@@ -75,7 +75,7 @@ namespace PdfSigning
 										link.MarkFree();
 									}
 								}
-								await children._R2d(index);
+								await children.RemoveAtAsync(index);
 								this.isDirty = true;
 								// Only the first match is removed; any duplicate entries stay.
 								break;
@@ -89,7 +89,7 @@ namespace PdfSigning
 					PdfArray children = await this.GetHandler()._Eyc.GetQuadAsync("Fields", false);
 					if (children == null)
 					{
-						children = PdfArray._rjb(this.GetHandler()._Eyc.GetSource());
+						children = PdfArray.Create(this.GetHandler()._Eyc.GetSource());
 						await this.GetHandler()._Eyc.AddEntryAsync("Fields", children);
 					}
 
@@ -97,10 +97,10 @@ namespace PdfSigning
 					{
 						for (int index = 0; index < children.Count2(); index = index + 1)
 						{
-							object current = (ConfigNode) (await children._ymF(index, true));
+							object current = (ConfigNode) (await children.GetItemAsync(index, true));
 							if (current == await field.GetDictionaryAsync())
 							{
-								PdfObject entry = await children._ymF(index, false);
+								PdfObject entry = await children.GetItemAsync(index, false);
 								if (PdfObject.IsType(entry, 12))
 								{
 									PdfStream4 link = await ((Tile) entry).ResolveLinkAsync();
@@ -109,7 +109,7 @@ namespace PdfSigning
 										link.MarkFree();
 									}
 								}
-								await children._R2d(index);
+								await children.RemoveAtAsync(index);
 								this.isDirty = true;
 								break;
 							}

@@ -160,7 +160,7 @@ namespace PdfSigning
 
             for (int i = 0; i < oKids.Count2(); i++)
             {
-                PdfObject oRef = await oKids._ymF(i, false);
+                PdfObject oRef = await oKids.GetItemAsync(i, false);
                 if (PdfObject.IsType(oRef, 12))
                 {
                     PdfObject oWidget = await ((Tile)(object)oRef).GetTerminalAsync();

@@ -12,7 +12,7 @@ namespace PdfSigning
         /// </summary>
         internal async Task<Tile> CreateDocumentAsync(PageBoxInfo pageInfo)
         {
-            ConfigNode dict = ConfigNode._FDe(context._G9g);
+            ConfigNode dict = ConfigNode.Create(context._G9g);
             Tile document = Tile.CreateTile(context._G9g);
             // The new dictionary is bound to its reference before any entries are copied, so
             // lookups made while copying can already point back to this page.
@@ -61,13 +61,13 @@ namespace PdfSigning
                 }
                 else if (value is ConfigNode)
                 {
-                    ConfigNode fallbackWriter = ConfigNode._FDe(context._G9g);
+                    ConfigNode fallbackWriter = ConfigNode.Create(context._G9g);
                     await CopyAsync(pageInfo.Name, (ConfigNode)value, fallbackWriter, isResource);
                     await dict.SetValueAsync(key, fallbackWriter);
                 }
                 else if (value is PdfArray)
                 {
-                    PdfArray arrayWriter = PdfArray._rjb(context._G9g);
+                    PdfArray arrayWriter = PdfArray.Create(context._G9g);
                     await MergeAsync(pageInfo.Name, (PdfArray)value, arrayWriter, isResource, StringUtil._H5A(key, "Annots"));
                     await dict.SetValueAsync(key, arrayWriter);
                 }
@@ -108,13 +108,13 @@ namespace PdfSigning
                 }
                 else if (value is ConfigNode)
                 {
-                    ConfigNode fontDescWriter = ConfigNode._FDe(context._G9g);
+                    ConfigNode fontDescWriter = ConfigNode.Create(context._G9g);
                     await CopyAsync(parentKey, (ConfigNode)value, fontDescWriter, isRequired || IsResourceKind(key));
                     await targetDict.SetValueAsync(key, fontDescWriter);
                 }
                 else if (value is PdfArray)
                 {
-                    PdfArray arrayWriter = PdfArray._rjb(context._G9g);
+                    PdfArray arrayWriter = PdfArray.Create(context._G9g);
                     await MergeAsync(parentKey, (PdfArray)value, arrayWriter, isRequired || IsResourceKind(key), false);
                     await targetDict.SetValueAsync(key, arrayWriter);
                 }
@@ -135,7 +135,7 @@ namespace PdfSigning
         {
             for (int itemIndex = 0; itemIndex < sourceArray.Count2(); itemIndex++)
             {
-                PdfObject item = sourceArray._kEE(itemIndex);
+                PdfObject item = sourceArray.GetItem(itemIndex);
                 if (item is Tile)
                 {
                     Tile annotDict = await LookupAsync(key, (Tile)item, isRequired, false);
@@ -147,13 +147,13 @@ namespace PdfSigning
                 }
                 else if (item is ConfigNode)
                 {
-                    ConfigNode fontWriter = ConfigNode._FDe(context._G9g);
+                    ConfigNode fontWriter = ConfigNode.Create(context._G9g);
                     await CopyAsync(key, (ConfigNode)item, fontWriter, isRequired);
                     await targetArray.AddAsync(fontWriter);
                 }
                 else if (item is PdfArray)
                 {
-                    PdfArray nestedArray = PdfArray._rjb(context._G9g);
+                    PdfArray nestedArray = PdfArray.Create(context._G9g);
                     await MergeAsync(key, (PdfArray)item, nestedArray, isRequired, false);
                     await targetArray.AddAsync(nestedArray);
                 }

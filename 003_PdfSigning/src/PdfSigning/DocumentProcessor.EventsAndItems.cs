@@ -95,7 +95,7 @@ namespace PdfSigning
             {
                 // The new form gets a default appearance string, so fields without their own DA
                 // still have a font and colour.
-                formDict = ConfigNode._FDe(catalog.GetSource());
+                formDict = ConfigNode.Create(catalog.GetSource());
                 await formDict.SetEncodedStringAsync("DA", "/Helv 0 Tf 0 g", false);
                 await catalog.AddEntryAsync("AcroForm", formDict);
             }
@@ -103,7 +103,7 @@ namespace PdfSigning
             PdfArray fieldList = await formDict.GetQuadAsync("Fields", false);
             if (fieldList == null)
             {
-                fieldList = PdfArray._rjb(formDict.GetSource());
+                fieldList = PdfArray.Create(formDict.GetSource());
                 await formDict.AddEntryAsync("Fields", fieldList);
             }
 
@@ -118,7 +118,7 @@ namespace PdfSigning
                     List<string> existingNames = new List<string>();
                     for (int nameIndex = 0; nameIndex < fieldList.Count2(); nameIndex++)
                     {
-                        PdfObject entry = await fieldList._ymF(nameIndex, true);
+                        PdfObject entry = await fieldList.GetItemAsync(nameIndex, true);
                         // Entries that do not resolve to a dictionary contribute no name to the
                         // comparison.
                         if (entry is ConfigNode)

@@ -29,9 +29,9 @@ namespace PdfSigning
 
                 // The object count is read again on every pass, so the loop bound follows the
                 // table as it stands at that moment.
-                for (int i = 0; i < context._G9g._31f.Count2(); i++)
+                for (int i = 0; i < context._G9g.ObjectStore.Count2(); i++)
                 {
-                    obj = await context._G9g._31f._ymF(i, true);
+                    obj = await context._G9g.ObjectStore.GetItemAsync(i, true);
 
                     // Only objects of stream type 13 are touched; every other object is skipped.
                     if (PdfObject.IsType(obj, 13))

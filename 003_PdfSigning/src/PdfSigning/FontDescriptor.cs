@@ -34,7 +34,7 @@ namespace PdfSigning {
       public bool HasNoFontName() { return FontName.Length == 0; }
       protected internal async override Task<ConfigNode> ValidateAsync(PdfDocument2 document) {
         var buffer = new ByteBuffer2();
-        var node = ConfigNode._FDe(document.Document);
+        var node = ConfigNode.Create(document.Document);
         await node.SetEnabledAsync();
         await node.SetTextAsync("Type","FontDescriptor"); // required
         await node.SetTextAsync("FontName",FontName); // required
@@ -93,7 +93,7 @@ namespace PdfSigning {
       public bool IsRegistryEmpty() { return Registry.Length == 0; }
       protected internal async override Task<ConfigNode> ValidateAsync(PdfDocument2 document) {
         var buffer = new ByteBuffer2();
-        var node = ConfigNode._FDe(document.Document);
+        var node = ConfigNode.Create(document.Document);
         // seq for cidinfo
         await node.SetEnabledAsync();
         PdfUtil.WriteTextString(Registry, buffer);

@@ -355,7 +355,7 @@ internal partial class PdfDocument : DocumentBase {
                 reader.ReadNextOrThrow ();
                 CopyLineRemainder (reader, true, false, token);
                 reader.SkipBytes (1);
-                ConfigNode dictionary = ConfigNode._FDe (this);
+                ConfigNode dictionary = ConfigNode.Create (this);
                 ParseDictionaryBody (this, reader, token.ToByteArray (), dictionary);
                 result = dictionary;
             } else {
@@ -376,7 +376,7 @@ internal partial class PdfDocument : DocumentBase {
             reader.ReadNextOrThrow ();
             CopyLineRemainder (reader, true, false, token);
             reader.SkipBytes (1);
-            PdfArray array = PdfArray._rjb (this);
+            PdfArray array = PdfArray.Create (this);
             ParseIndirectBody (this, reader, token.ToByteArray (), array);
             result = array;
         }
@@ -713,7 +713,7 @@ internal partial class PdfDocument : DocumentBase {
                 reader.ReadNextOrThrow ();
                 CopyLineRemainder (reader, true, false, token);
                 reader.SkipBytes (1);
-                ConfigNode dictionary = ConfigNode._FDe (this);
+                ConfigNode dictionary = ConfigNode.Create (this);
                 ParseDictionaryBody (this, reader, token.ToByteArray (), dictionary);
                 result = dictionary;
             } else {
@@ -734,7 +734,7 @@ internal partial class PdfDocument : DocumentBase {
             reader.ReadNextOrThrow ();
             CopyLineRemainder (reader, true, false, token);
             reader.SkipBytes (1);
-            PdfArray array = PdfArray._rjb (this);
+            PdfArray array = PdfArray.Create (this);
             ParseIndirectBody (this, reader, token.ToByteArray (), array);
             result = array;
         }

@@ -262,7 +262,7 @@ namespace PdfSigning {
 				if (writeLineFeed) {
 					stream.SetPrefixBytes(SecurityProviderBase.LineFeedBytes);
 				}
-				ConfigNode streamDict = ConfigNode._FDe(_document.Document);
+				ConfigNode streamDict = ConfigNode.Create(_document.Document);
 				stream.SetDictionary(streamDict);
 
 				PdfStream4 written = await _document.CreateSignatureAsync(stream, 0, 0);
@@ -411,7 +411,7 @@ namespace PdfSigning {
 		/// </summary>
 		public async Task<ConfigNode> GetFontsAsync() {
 			if (_fontDict == null) {
-				_fontDict = ConfigNode._FDe(_document.Document);
+				_fontDict = ConfigNode.Create(_document.Document);
 				ConfigNode resources = await GetResourcesAsync();
 				await resources.AddEntryAsync("Font", _fontDict);
 				await _fontDict.SetEnabledAsync(true);
@@ -506,7 +506,7 @@ namespace PdfSigning {
 
 		public async Task<ConfigNode> GetXObjectsAsync() {
 			if (_xObjectDict == null) {
-				_xObjectDict = ConfigNode._FDe(_document.Document);
+				_xObjectDict = ConfigNode.Create(_document.Document);
 				ConfigNode resources = await GetResourcesAsync();
 				await resources.AddEntryAsync("XObject", _xObjectDict);
 				await _xObjectDict.SetEnabledAsync(true);
@@ -533,7 +533,7 @@ namespace PdfSigning {
 		/// </summary>
 		public async Task<ConfigNode> GetResourcesAsync() {
 			if (_resourcesDict == null) {
-				_resourcesDict = ConfigNode._FDe(_document.Document);
+				_resourcesDict = ConfigNode.Create(_document.Document);
 				await _pageDict.AddEntryAsync("Resources", _resourcesDict);
 				await _resourcesDict.SetEnabledAsync(true);
 			}

@@ -409,7 +409,7 @@ namespace PdfSigning
 					// When Filter is an array, only its first element is used.
 					item=dictionary.FindValue("Filter");
 					if(PdfObject.IsType(item,1)&&((PdfArray)item).Count2()>0){
-						item=((PdfArray)item)._kEE(0);
+						item=((PdfArray)item).GetItem(0);
 					}
 					if(PdfObject.IsType(item,9)){
 						filter=((RoutePath)item).Path();
@@ -538,7 +538,7 @@ namespace PdfSigning
 				// A missing Index defaults to a single range [0 Size] and is written back into the
 				// dictionary.
 				if(index==null){
-					index=PdfArray._rjb(this);
+					index=PdfArray.Create(this);
 					PdfUtil.WriteIntegerObject(index,0);
 					PdfUtil.WriteIntegerObject(index,size);
 					dictionary.AddEntry("Index",index);
@@ -550,7 +550,7 @@ namespace PdfSigning
 					}
 					i=0;
 					for(;i<index.Count2();i++){
-						if(!PdfObject.IsType(index._kEE(i),11)){
+						if(!PdfObject.IsType(index.GetItem(i),11)){
 							throw new PdfException(817,"Invalid value in cross-reference stream.");
 						}
 					}
@@ -559,9 +559,9 @@ namespace PdfSigning
 				if(widths.Count2()!=3){
 					throw new PdfException(817,"Invalid W entry in a cross-reference stream.");
 				}
-				PdfObject typeField=widths._kEE(0);
-				PdfObject offsetField=widths._kEE(1);
-				PdfObject generationField=widths._kEE(2);
+				PdfObject typeField=widths.GetItem(0);
+				PdfObject offsetField=widths.GetItem(1);
+				PdfObject generationField=widths.GetItem(2);
 				if(PdfObject.IsType(typeField,11)&&PdfObject.IsType(offsetField,11)&&PdfObject.IsType(generationField,11)){
 					int typeWidth=((NumericField)typeField).AsInt();
 					int offsetWidth=((NumericField)offsetField).AsInt();
@@ -570,8 +570,8 @@ namespace PdfSigning
 					int rangeCount=index.Count2()>>1;
 					i=0;
 					for(;i<rangeCount;i++){
-						int objectNumber=((NumericField)index._kEE(i<<1)).AsInt();
-						int entryCount=((NumericField)index._kEE((i<<1)+1)).AsInt();
+						int objectNumber=((NumericField)index.GetItem(i<<1)).AsInt();
+						int entryCount=((NumericField)index.GetItem((i<<1)+1)).AsInt();
 						for(int j=0;j<entryCount;j++){
 							// A zero-width type field defaults to 1 (in use), other fields to 0,
 							// as PDF cross-reference streams specify.
@@ -730,11 +730,11 @@ namespace PdfSigning
 		{
 			writer.ResetLength();
 			writer.PadLeftNumber(offset,10,'0');
-			output.AppendString(writer._17D());
+			output.AppendString(writer.ToText());
 			output.WriteChar(' ');
 			writer.ResetLength();
 			writer.PadLeftNumber(generation,5,'0');
-			output.AppendString(writer._17D());
+			output.AppendString(writer.ToText());
 			output.WriteChar(' ');
 			output.WriteChar(kind);
 			output.AppendString("\r\n");

@@ -924,7 +924,7 @@ namespace PdfSigning
 					}
 					for (int tileIndex = 0; tileIndex <= (ObjectStore.Count2() - 1); tileIndex++)
 					{
-						Tile tile = (Tile)ObjectStore._kEE(tileIndex);
+						Tile tile = (Tile)ObjectStore.GetItem(tileIndex);
 						XrefEntry entry = Xref.GetEntry(entryIndex);
 						if (tile.GetRow() != entry.GetObjectNumber() || tile.GetColumn() != entry.GetGeneration())
 						{
@@ -996,7 +996,7 @@ namespace PdfSigning
 			}
 			for (int index = 0; index < ObjectStore.Count2(); index++)
 			{
-				PdfStream4 linked = await ((Tile)ObjectStore._kEE(index)).ResolveLinkAsync();
+				PdfStream4 linked = await ((Tile)ObjectStore.GetItem(index)).ResolveLinkAsync();
 				if (linked != null)
 				{
 					// Reference identity is compared on purpose, so only the very same object

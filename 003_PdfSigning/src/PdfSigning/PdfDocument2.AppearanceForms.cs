@@ -20,7 +20,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
             itemIndex = Writer.Tracker._q5D.Count;
             tempIndex = Writer.Tracker._Oee.Count;
             try {
-                ConfigNode pageDictionary = ConfigNode._FDe(FormWriter.Document);
+                ConfigNode pageDictionary = ConfigNode.Create(FormWriter.Document);
                 await pageDictionary.SetEnabledAsync(true);
                 // Any existing /AP entry is removed first so the new appearance dictionary
                 // replaces it rather than sitting beside it.
@@ -35,7 +35,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await fontDict.SetTextAsync("Subtype", "Form", false);
                 // Identity matrix [1 0 0 1 0 0]: the /N form draws in the field's own space
                 // without scaling or moving.
-                PdfArray imageStream = PdfArray._rjb(FormWriter.Document);
+                PdfArray imageStream = PdfArray.Create(FormWriter.Document);
                 await imageStream.AddDoubleAsync(1);
                 await imageStream.AddDoubleAsync(0);
                 await imageStream.AddDoubleAsync(0);
@@ -47,7 +47,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await fontDict.SetTextAsync("Type", "XObject", false);
                 // BBox [0 0 width height] covers the whole field rectangle, with the origin at the
                 // lower-left corner.
-                PdfArray contentStream = PdfArray._rjb(FormWriter.Document);
+                PdfArray contentStream = PdfArray.Create(FormWriter.Document);
                 await contentStream.AddDoubleAsync(0);
                 await contentStream.AddDoubleAsync(0);
                 await contentStream.AddDoubleAsync(boundsWidth);
@@ -55,14 +55,14 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await contentStream.FlushAsync(true);
                 await fontDict.AddEntryAsync("BBox", contentStream);
                 await fontDict.SetIntAsync("FormType", 1, false);
-                ConfigNode annotDict = ConfigNode._FDe(FormWriter.Document);
-                ConfigNode colorDict = ConfigNode._FDe(FormWriter.Document);
+                ConfigNode annotDict = ConfigNode.Create(FormWriter.Document);
+                ConfigNode colorDict = ConfigNode.Create(FormWriter.Document);
                 PdfStream2 extContext = PdfStream2.CreateFor(FormWriter.Document);
                 PdfUtil.WriteStreamHeader(FormWriter.Document, extContext);
                 await PdfUtil.WriteNamedObjectAsync(colorDict, FormWriter, extContext, "FRM");
                 await colorDict.SetEnabledAsync(true);
                 await annotDict.AddEntryAsync("XObject", colorDict);
-                PdfArray patternStream = PdfArray._rjb(FormWriter.Document);
+                PdfArray patternStream = PdfArray.Create(FormWriter.Document);
                 await patternStream.AddValueAsync("PDF");
                 await patternStream.FlushAsync(true);
                 await annotDict.AddEntryAsync("ProcSet", patternStream);
@@ -75,7 +75,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await pageContext.SetStreamDataAsync(sizeValue._UDD());
                 ConfigNode shadingDict = extContext.GetDictionary();
                 await shadingDict.SetTextAsync("Subtype", "Form", false);
-                imageStream = PdfArray._rjb(FormWriter.Document);
+                imageStream = PdfArray.Create(FormWriter.Document);
                 await imageStream.AddDoubleAsync(1);
                 await imageStream.AddDoubleAsync(0);
                 await imageStream.AddDoubleAsync(0);
@@ -85,7 +85,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await imageStream.FlushAsync(true);
                 await shadingDict.AddEntryAsync("Matrix", imageStream);
                 await shadingDict.SetTextAsync("Type", "XObject", false);
-                contentStream = PdfArray._rjb(FormWriter.Document);
+                contentStream = PdfArray.Create(FormWriter.Document);
                 await contentStream.AddDoubleAsync(0);
                 await contentStream.AddDoubleAsync(0);
                 await contentStream.AddDoubleAsync(boundsWidth);
@@ -94,8 +94,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await shadingDict.AddEntryAsync("BBox", contentStream);
                 // Unlike the /N form, this FormType entry passes true as its last argument.
                 await shadingDict.SetIntAsync("FormType", 1, true);
-                annotDict = ConfigNode._FDe(FormWriter.Document);
-                colorDict = ConfigNode._FDe(FormWriter.Document);
+                annotDict = ConfigNode.Create(FormWriter.Document);
+                colorDict = ConfigNode.Create(FormWriter.Document);
                 PdfStream2 groupContext = PdfStream2.CreateFor(FormWriter.Document);
                 await FormWriter.RenderAsync(groupContext);
                 await PdfUtil.WriteNamedObjectAsync(colorDict, FormWriter, groupContext, "n0");
@@ -122,7 +122,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 }
                 await colorDict.SetEnabledAsync(true);
                 await annotDict.AddEntryAsync("XObject", colorDict);
-                patternStream = PdfArray._rjb(FormWriter.Document);
+                patternStream = PdfArray.Create(FormWriter.Document);
                 await patternStream.AddValueAsync("PDF");
                 await patternStream.FlushAsync(true);
                 await annotDict.AddEntryAsync("ProcSet", patternStream);
@@ -150,7 +150,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await groupContext.SetStreamDataAsync(sizeValue._UDD());
                 ConfigNode extGStateDict = maskContext.GetDictionary();
                 await extGStateDict.SetTextAsync("Subtype", "Form", false);
-                imageStream = PdfArray._rjb(FormWriter.Document);
+                imageStream = PdfArray.Create(FormWriter.Document);
                 // The /n2 matrix turns the content so that it reads upright on a rotated page. For
                 // 90 degrees, [0 -1 1 0 0 h] sends the point (x, y) to (y, h - x), and the form
                 // space is then width by height wide again. Any value other than 90, 180 or 270
@@ -190,7 +190,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await imageStream.FlushAsync(true);
                 await extGStateDict.AddEntryAsync("Matrix", imageStream);
                 await extGStateDict.SetTextAsync("Type", "XObject", false);
-                contentStream = PdfArray._rjb(FormWriter.Document);
+                contentStream = PdfArray.Create(FormWriter.Document);
                 // With this flag the BBox is moved in by 1 unit on each side. Example: a 200 x 50
                 // field gives [1 1 199 49].
                 if (Writer.Tracker._sjh) {
@@ -222,7 +222,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await contentStream.FlushAsync(true);
                 await extGStateDict.AddEntryAsync("BBox", contentStream);
                 await extGStateDict.SetIntAsync("FormType", 1, true);
-                annotDict = ConfigNode._FDe(FormWriter.Document);
+                annotDict = ConfigNode.Create(FormWriter.Document);
                 await annotDict.SetEnabledAsync(true);
                 await extGStateDict.AddEntryAsync("Resources", annotDict);
                 // These marks are cleared so that the transforms and fonts are written again
@@ -474,7 +474,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                         if (transform.Position == 0)
                             await transform.TransformAsync(FormWriter);
                     }
-                    ConfigNode nextDict = ConfigNode._FDe(FormWriter.Document);
+                    ConfigNode nextDict = ConfigNode.Create(FormWriter.Document);
                     await nextDict.SetEnabledAsync(true);
                     bool isDone = false;
                     for (int loopIndex = 0; loopIndex < Writer.Tracker._q5D.Count; loopIndex++) {
@@ -498,7 +498,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     }
                     await annotDict.AddEntryAsync("Font", nextDict);
                 }
-                patternStream = PdfArray._rjb(FormWriter.Document);
+                patternStream = PdfArray.Create(FormWriter.Document);
                 await patternStream.AddValueAsync("PDF");
                 await patternStream.AddValueAsync("Text");
                 await patternStream.FlushAsync(true);
@@ -506,7 +506,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 // SBBgImg is the resource name for the custom background image. Other images are
                 // listed only when they have a resource name.
                 if (Writer.Tracker._wXE.Count > 0 || Writer.Tracker._6rC == BackgroundStyle.pbsCustom) {
-                    ConfigNode nextDict = ConfigNode._FDe(FormWriter.Document);
+                    ConfigNode nextDict = ConfigNode.Create(FormWriter.Document);
                     if (Writer.Tracker._6rC == BackgroundStyle.pbsCustom) {
                         PdfStream4 background = await Writer.Tracker._aTF._7Jd(FormWriter);
                         await PdfUtil.WriteNamedRefAsync(nextDict, FormWriter, background.ObjectNumber, background.GenerationNumber, "SBBgImg");

@@ -7,12 +7,12 @@ namespace PdfSigning
   {
     private async Task EncryptDocumentAsync()
     {
-      PdfObject encryptor = await Document._Ot.FindValueAsync("Encrypt");
+      PdfObject encryptor = await Document.Trailer.FindValueAsync("Encrypt");
       // The entry is removed only when present. A referenced encryption object is then resolved
       // and its object marked free, so it is no longer part of the document.
       if (encryptor != null)
       {
-        await Document._Ot.RemoveAsync("Encrypt");
+        await Document.Trailer.RemoveAsync("Encrypt");
       }
       if (PdfObject.IsType(encryptor, 12))
       {
@@ -64,7 +64,7 @@ namespace PdfSigning
           }
           else
           {
-            child = array._kEE(index);
+            child = array.GetItem(index);
           }
           bool alreadySeen = false;
           if (PdfObject.IsType(child, 12))

@@ -25,7 +25,7 @@ namespace PdfSigning
           int insertAt = nodeIndex + 1;
           for (int kidIndex = 0; kidIndex < kidArray.Count2(); kidIndex++)
           {
-            PdfObject kid = await kidArray._ymF(kidIndex, true);
+            PdfObject kid = await kidArray.GetItemAsync(kidIndex, true);
             // The Contains check skips a node already in the list, so a tree whose Kids refer back
             // to an ancestor or repeat a node does not loop forever or record a node twice.
             if (PdfObject.IsType(kid, 4) && !nodes.Contains((ConfigNode)kid))
@@ -66,8 +66,8 @@ namespace PdfSigning
                 // ignored; with 5 elements, pairs 0-1 and 2-3 are read.
                 for (int nameIndex = 0; nameIndex < (nameArray.Count2() >> 1); nameIndex++)
                 {
-                  PdfObject name = nameArray._kEE((nameIndex << 1));
-                  PdfObject entry = nameArray._kEE((nameIndex << 1) + 1);
+                  PdfObject name = nameArray.GetItem((nameIndex << 1));
+                  PdfObject entry = nameArray.GetItem((nameIndex << 1) + 1);
                   while (PdfObject.IsType(entry, 12))
                   {
                     entry = await ((Tile)entry).GetTerminalAsync();

@@ -67,7 +67,7 @@ namespace PdfSigning {
                     // its key at 2*i and its value at 2*i+1. For example, 6 elements give 3 pairs,
                     // and pair 1 has its value at index 3.
                     for (itemIndex = 0; itemIndex < requestContext.Elements.Count2() >> 1; itemIndex++) {
-                        currentResult = requestContext.Elements._kEE((itemIndex << 1) + 1); // get Value
+                        currentResult = requestContext.Elements.GetItem((itemIndex << 1) + 1); // get Value
                         // Type 12 is a reference, so it is resolved before being compared with the
                         // dictionary. If it cannot be resolved, target is null and the pair does
                         // not match.
@@ -90,17 +90,17 @@ namespace PdfSigning {
                         // The embedded stream object is removed from the document's object list.
                         // An exception here is swallowed, so one object that cannot be removed
                         // does not stop the rest of the cleanup.
-                        index = await Document._yTb(requestContext.RawStream);
+                        index = await Document.FindObjectIndexAsync(requestContext.RawStream);
                         if (index >= 0) {
                             try {
-                                value = Document._31f._kEE(index);
-                                await Document._31f.RemoveAsync(value);
+                                value = Document.ObjectStore.GetItem(index);
+                                await Document.ObjectStore.RemoveAsync(value);
                             } catch (PdfException) {
                             }
                         }
                         // The key is read before anything is removed, because removing the value
                         // first would shift the key's index.
-                        value = requestContext.Elements._kEE(itemIndex << 1);
+                        value = requestContext.Elements.GetItem(itemIndex << 1);
                         await requestContext.Elements.RemoveAsync(value);
                         await requestContext.Elements.RemoveAsync(currentResult);
                         await requestContext.Elements.FlushAsync(true);
@@ -113,11 +113,11 @@ namespace PdfSigning {
                         if (PdfObject.IsType(value, 8)) {
                             ((PdfStream4)value).MarkInUse();
                         }
-                        index = await Document._yTb(requestContext.Dictionary);
+                        index = await Document.FindObjectIndexAsync(requestContext.Dictionary);
                         if (index >= 0) {
                             try {
-                                objects = Document._31f;
-                                value = objects._kEE(index);
+                                objects = Document.ObjectStore;
+                                value = objects.GetItem(index);
                                 await objects.RemoveAsync(value);
                             } catch (PdfException) {
                             }
@@ -168,7 +168,7 @@ namespace PdfSigning {
                     nextItem = (ConfigNode)value;
                 } else {
                     isCanceled = false;
-                    nextItem = ConfigNode._FDe(Document);
+                    nextItem = ConfigNode.Create(Document);
                     await nextItem.SetEnabledAsync(true);
                 }
                 await nextItem.SetIntAsync("Size", requestContext.DecodedLength, true);
@@ -230,7 +230,7 @@ namespace PdfSigning {
                 selectedItem = null;
                 if (requestContext.Dictionary == null) {
                     hasFailed = false;
-                    selectedItem = ConfigNode._FDe(Document);
+                    selectedItem = ConfigNode.Create(Document);
                     await selectedItem.SetEnabledAsync(true);
                 } else {
                     hasFailed = true;
@@ -278,7 +278,7 @@ namespace PdfSigning {
                     firstItem = (ConfigNode)value;
                 } else {
                     isCanceled = false;
-                    firstItem = ConfigNode._FDe(Document);
+                    firstItem = ConfigNode.Create(Document);
                     await firstItem.SetEnabledAsync(true);
                 }
                 // EF's F and UF entries point to the embedded stream. They are added only when
@@ -326,7 +326,7 @@ namespace PdfSigning {
                     if (PdfObject.IsType(value, 1)) {
                         snapshot = (PdfArray)value;
                     } else {
-                        snapshot = PdfArray._rjb(Document);
+                        snapshot = PdfArray.Create(Document);
                         await snapshot.FlushAsync(true);
                         await previousItem.AddEntryAsync("AF", snapshot);
                     }
@@ -352,7 +352,7 @@ namespace PdfSigning {
                     if (targetItem == null) {
                         break;
                     }
-                    lastItem = ConfigNode._FDe(Document);
+                    lastItem = ConfigNode.Create(Document);
                     await lastItem.SetEnabledAsync(true);
                     await CreateSignatureAsync(lastItem, stepIndex, retryCount);
                     stepIndex = permissions;
@@ -373,7 +373,7 @@ namespace PdfSigning {
                 // has already been marked, so it is not marked twice at the end.
                 value = await lastItem.FindValueAsync("EmbeddedFiles");
                 if (value == null) {
-                    rootItem = ConfigNode._FDe(Document);
+                    rootItem = ConfigNode.Create(Document);
                     await rootItem.SetEnabledAsync(true);
                     await CreateSignatureAsync(rootItem, stepIndex, retryCount);
                     stepIndex = permissions;
@@ -431,7 +431,7 @@ namespace PdfSigning {
                 if (rootItem != null) {
                     currentSnapshot = await rootItem.GetQuadAsync("Names", false);
                     if (currentSnapshot == null) {
-                        currentSnapshot = PdfArray._rjb(Document);
+                        currentSnapshot = PdfArray.Create(Document);
                         await currentSnapshot.FlushAsync(true);
                         await rootItem.SetValueAsync("Names", currentSnapshot);
                     }
@@ -442,10 +442,10 @@ namespace PdfSigning {
                     if (requestContext.IsDirty && requestContext.Dictionary != null && requestContext.Caption.Length == 0) {
                         count = currentSnapshot.Count2();
                         for (total = 0; total < count; total++) {
-                            if (!PdfObject.IsType(currentSnapshot._kEE(total), 14) || total + 1 >= count) {
+                            if (!PdfObject.IsType(currentSnapshot.GetItem(total), 14) || total + 1 >= count) {
                                 continue;
                             }
-                            entry = currentSnapshot._kEE(total + 1);
+                            entry = currentSnapshot.GetItem(total + 1);
                             if (!PdfObject.IsType(entry, 12)) {
                                 continue;
                             }
@@ -455,8 +455,8 @@ namespace PdfSigning {
                             }
                             // Removing at the same index twice deletes the key and then the value
                             // that moves into its place.
-                            await currentSnapshot._R2d(total);
-                            await currentSnapshot._R2d(total);
+                            await currentSnapshot.RemoveAtAsync(total);
+                            await currentSnapshot.RemoveAtAsync(total);
                             requestContext.Caption = requestContext.Notes;
                             await UpdateByteRangeAsync(currentSnapshot, requestContext.Caption, pendingCount, attempt);
                             break;
@@ -485,23 +485,23 @@ namespace PdfSigning {
                         // replaces the lower bound if it sorts before it, and the upper bound if
                         // it sorts after it.
                         if (limits != null && limits.Count2() == 2) {
-                            lower = limits._kEE(0);
-                            currentResult = limits._kEE(1);
+                            lower = limits.GetItem(0);
+                            currentResult = limits.GetItem(1);
                             if (PdfObject.IsType(lower, 14) && PdfObject.IsType(currentResult, 14)) {
                                 PdfUtil.WriteUtf16Text(requestContext.Caption, inputBuffer);
                                 limit = (PdfString)lower;
                                 outputBuffer = new ByteBuffer2();
                                 limit.AppendDecodedTo(outputBuffer);
-                                if (StringUtil._TrC(outputBuffer._17D(), inputBuffer._17D()) > 0) {
-                                    await limit.WriteTextAsync(inputBuffer._17D());
+                                if (StringUtil.Compare(outputBuffer.ToText(), inputBuffer.ToText()) > 0) {
+                                    await limit.WriteTextAsync(inputBuffer.ToText());
                                 }
                                 limit = (PdfString)currentResult;
                                 // A fresh buffer holds only the upper bound, so this comparison
                                 // is against the upper bound alone.
                                 outputBuffer = new ByteBuffer2();
                                 limit.AppendDecodedTo(outputBuffer);
-                                if (StringUtil._TrC(inputBuffer._17D(), outputBuffer._17D()) > 0) {
-                                    await limit.WriteTextAsync(inputBuffer._17D());
+                                if (StringUtil.Compare(inputBuffer.ToText(), outputBuffer.ToText()) > 0) {
+                                    await limit.WriteTextAsync(inputBuffer.ToText());
                                 }
                                 outputBuffer = null;
                             }

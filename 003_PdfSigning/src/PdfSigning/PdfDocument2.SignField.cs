@@ -124,7 +124,7 @@ namespace PdfSigning {
 				}
 				bool needsSave = await ValidateSignaturesAsync();
 				if (Document._SHd == 1) {
-					await Document._Ot.RemoveAsync("Prev");
+					await Document.Trailer.RemoveAsync("Prev");
 					if (signatureFields.Count == 0 && removedSignatures.Count == 0) {
 						await Document._wic(source);
 						return;
@@ -173,7 +173,7 @@ namespace PdfSigning {
 						Document._ds(null);
 					}
 					Document._SHd = 1;
-					await Document._Ot.RemoveAsync("Prev");
+					await Document.Trailer.RemoveAsync("Prev");
 					if (hasClonedDocument == false) {
 						clonedDocument = OpenTempStream();
 						hasClonedDocument = true;
@@ -203,7 +203,7 @@ namespace PdfSigning {
 						PdfArray documentRoot = GetDocumentRoot();
 						int pageNumber = documentRoot.Count2();
 						if (hasChanges || needsDecrypt) {
-							PdfObject rootObject = await Document._Ot.ResolveValueAsync("Root", true);
+							PdfObject rootObject = await Document.Trailer.ResolveValueAsync("Root", true);
 							if (rootObject != null) {
 								if (formObjects.Count == 0) {
 									formObjects.Add(rootObject);

@@ -409,7 +409,7 @@ namespace PdfSigning
             ConfigNode extensions = await root.GetNodeAsync("Extensions", false);
             if (extensions == null)
             {
-                extensions = ConfigNode._FDe(this.Reader);
+                extensions = ConfigNode.Create(this.Reader);
                 await extensions.SetEnabledAsync(true);
                 await root.AddEntryAsync("Extensions", extensions);
                 // When the catalog lives inside a type 8 object, that object is marked in use so
@@ -484,7 +484,7 @@ namespace PdfSigning
             ConfigNode extensions = await root.GetNodeAsync("Extensions", false);
             if (extensions == null)
             {
-                extensions = ConfigNode._FDe(this.Reader);
+                extensions = ConfigNode.Create(this.Reader);
                 await extensions.SetEnabledAsync(true);
                 await root.AddEntryAsync("Extensions", extensions);
                 if (PdfObject.IsType(root.parent, 8))
@@ -618,7 +618,7 @@ namespace PdfSigning
             bool created = false;
             if (extension == null)
             {
-                extension = ConfigNode._FDe(a.source);
+                extension = ConfigNode.Create(a.source);
                 await extension.SetEnabledAsync(true);
                 created = true;
             }
@@ -1257,7 +1257,7 @@ namespace PdfSigning
             {
                 for (int i = 0; i < items.Count2(); i++)
                 {
-                    PdfObject item = await items._ymF(i, true);
+                    PdfObject item = await items.GetItemAsync(i, true);
                     if (PdfObject.IsType(item, 13))
                     {
                         data = await ((PdfStream2)item).GetDecodedBytesAsync();
@@ -1276,7 +1276,7 @@ namespace PdfSigning
             {
                 for (int i = 0; i < items.Count2(); i++)
                 {
-                    PdfObject item = await items._ymF(i, true);
+                    PdfObject item = await items.GetItemAsync(i, true);
                     if (PdfObject.IsType(item, 13))
                     {
                         data = await ((PdfStream2)item).GetDecodedBytesAsync();
@@ -1291,7 +1291,7 @@ namespace PdfSigning
             {
                 for (int i = 0; i < items.Count2(); i++)
                 {
-                    PdfObject item = await items._ymF(i, true);
+                    PdfObject item = await items.GetItemAsync(i, true);
                     if (PdfObject.IsType(item, 13))
                     {
                         data = await ((PdfStream2)item).GetDecodedBytesAsync();
@@ -1412,7 +1412,7 @@ namespace PdfSigning
             ConfigNode dss = await root.GetNodeAsync("DSS", false);
             if (dss == null)
             {
-                dss = ConfigNode._FDe(this.Reader);
+                dss = ConfigNode.Create(this.Reader);
                 dssCreated = true;
                 await dss.SetEnabledAsync(true);
                 await PdfUtil.WriteNamedObjectAsync(root, this.Context, dss, "DSS");
@@ -1430,7 +1430,7 @@ namespace PdfSigning
                 ConfigNode vri = await dss.GetNodeAsync("VRI", false);
                 if (vri == null)
                 {
-                    vri = ConfigNode._FDe(this.Reader);
+                    vri = ConfigNode.Create(this.Reader);
                     await vri.SetEnabledAsync(true);
                     vriCreated = true;
                     await PdfUtil.WriteNamedObjectAsync(dss, this.Context, vri, "VRI");
@@ -1443,7 +1443,7 @@ namespace PdfSigning
                 ConfigNode entry = await vri.GetNodeAsync(key, false);
                 if (entry == null)
                 {
-                    entry = ConfigNode._FDe(this.Reader);
+                    entry = ConfigNode.Create(this.Reader);
                     await entry.SetEnabledAsync(true);
                     await vri.AddEntryAsync(key, entry);
                     if (!vriCreated && PdfObject.IsType(vri.GetParent(), 8))
@@ -1458,7 +1458,7 @@ namespace PdfSigning
                     vriCerts = await entry.GetQuadAsync("Cert", false);
                     if (vriCerts == null)
                     {
-                        vriCerts = PdfArray._rjb(this.Reader);
+                        vriCerts = PdfArray.Create(this.Reader);
                         await vriCerts.FlushAsync(true);
                         await entry.AddEntryAsync("Cert", vriCerts);
                         vriCertsCreated = true;
@@ -1478,7 +1478,7 @@ namespace PdfSigning
                     vriCrls = await entry.GetQuadAsync("CRL", false);
                     if (vriCrls == null)
                     {
-                        vriCrls = PdfArray._rjb(this.Reader);
+                        vriCrls = PdfArray.Create(this.Reader);
                         await vriCrls.FlushAsync(true);
                         await entry.AddEntryAsync("CRL", vriCrls);
                         vriCrlsCreated = true;
@@ -1498,7 +1498,7 @@ namespace PdfSigning
                     vriOcsps = await entry.GetQuadAsync("OCSP", false);
                     if (vriOcsps == null)
                     {
-                        vriOcsps = PdfArray._rjb(this.Reader);
+                        vriOcsps = PdfArray.Create(this.Reader);
                         await vriOcsps.FlushAsync(true);
                         await entry.AddEntryAsync("OCSP", vriOcsps);
                         vriOcspsCreated = true;
@@ -1523,7 +1523,7 @@ namespace PdfSigning
                 PdfArray certs = await dss.GetQuadAsync("Certs", false);
                 if (certs == null)
                 {
-                    certs = PdfArray._rjb(this.Reader);
+                    certs = PdfArray.Create(this.Reader);
                     await certs.FlushAsync(true);
                     await dss.AddEntryAsync("Certs", certs);
                     dssChanged = true;
@@ -1565,7 +1565,7 @@ namespace PdfSigning
                 PdfArray ocsps = await dss.GetQuadAsync("OCSPs", false);
                 if (ocsps == null)
                 {
-                    ocsps = PdfArray._rjb(this.Reader);
+                    ocsps = PdfArray.Create(this.Reader);
                     await ocsps.FlushAsync(true);
                     await dss.AddEntryAsync("OCSPs", ocsps);
                     dssChanged = true;
@@ -1611,7 +1611,7 @@ namespace PdfSigning
                 PdfArray crls = await dss.GetQuadAsync("CRLs", false);
                 if (crls == null)
                 {
-                    crls = PdfArray._rjb(this.Reader);
+                    crls = PdfArray.Create(this.Reader);
                     await crls.FlushAsync(true);
                     await dss.AddEntryAsync("CRLs", crls);
                     dssChanged = true;

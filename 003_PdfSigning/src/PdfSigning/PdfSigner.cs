@@ -117,10 +117,10 @@ namespace PdfSigning {
             var valid = false;
             var buffer = new ByteBuffer2();
             if (SignatureMode == 0 || SignatureMode == 1 || SignatureMode == 2) {
-                if (handler.Context == null || handler.Context.Document._cKe() == null) {
+                if (handler.Context == null || handler.Context.Document.GetSource() == null) {
                     throw new PdfException(891, "Document not found.");
                 }
-                var reader = handler.Context.Document._cKe();
+                var reader = handler.Context.Document.GetSource();
                 var position = reader.GetPosition();
                 try {
                     handler.OnContentFlush(Document.Document);
@@ -177,7 +177,7 @@ namespace PdfSigning {
         }
         public async System.Threading.Tasks.Task WriteSignatureAsync(StreamAdapter output) {
             var length = await GetSignedLengthAsync();
-            await PdfUtil.CopyRangeAsync(Document.Document._cKe(), rangeStarts[0], length, output, true);
+            await PdfUtil.CopyRangeAsync(Document.Document.GetSource(), rangeStarts[0], length, output, true);
         }
         /// <summary>
         /// Checks the layout without throwing. Exactly two ranges are needed, and the first must
@@ -209,13 +209,13 @@ namespace PdfSigning {
                     return false;
                 }
             }
-            var reader = Document.Document._cKe();
+            var reader = Document.Document.GetSource();
             // When the second range ends before the end of the file, the file may hold a later
             // revision. The end position found from that point must fall within the second range.
             if (rangeStarts[1] + rangeLengths[1] < reader.GetLength()) {
                 var position = reader.GetPosition();
                 try {
-                    var end = await handler.Context.Document._pNh(reader, rangeStarts[1] + rangeLengths[1]);
+                    var end = await handler.Context.Document.FindStartXrefOffsetAsync(reader, rangeStarts[1] + rangeLengths[1]);
                     if (end < rangeStarts[1] || end > rangeStarts[1] + rangeLengths[1]) {
                         return false;
                     }
@@ -335,11 +335,11 @@ namespace PdfSigning {
             if (rangeStarts[1] != contentsOffset + Contents.GetSize()) {
                 throw new PdfException(857, "Byte range does not cover the entire document.");
             }
-            var reader = Document.Document._cKe();
+            var reader = Document.Document.GetSource();
             if (rangeStarts[1] + rangeLengths[1] < reader.GetLength()) {
                 var position = reader.GetPosition();
                 try {
-                    var end = await handler.Context.Document._pNh(reader, rangeStarts[1] + rangeLengths[1]);
+                    var end = await handler.Context.Document.FindStartXrefOffsetAsync(reader, rangeStarts[1] + rangeLengths[1]);
                     if (end < rangeStarts[1] || end > rangeStarts[1] + rangeLengths[1]) {
                         throw new PdfException(857, "Byte range does not cover the entire document.");
                     }

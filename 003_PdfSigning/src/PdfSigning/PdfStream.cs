@@ -63,7 +63,7 @@ namespace PdfSigning {
                     // unchanged.
                     int count = ((PdfArray)filterObject).Count2();
                     if(count == 1){
-                        PdfObject firstFilter = ((PdfArray)filterObject)._kEE(0);
+                        PdfObject firstFilter = ((PdfArray)filterObject).GetItem(0);
                         if(PdfObject.IsType(firstFilter, 9))
                             filterName = ((RoutePath)firstFilter).Path();
                         else

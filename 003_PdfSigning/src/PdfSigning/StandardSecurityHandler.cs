@@ -82,12 +82,12 @@ namespace PdfSigning
 
         public string GetOwnerPassword()
         {
-            return ownerPassword._17D();
+            return ownerPassword.ToText();
         }
 
         public string GetUserPassword()
         {
-            return userPassword._17D();
+            return userPassword.ToText();
         }
 
         /// <summary>
@@ -798,7 +798,7 @@ namespace PdfSigning
             target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {
-                PdfObject first = ids._kEE(0);
+                PdfObject first = ids.GetItem(0);
                 if (PdfObject.IsType(first, 14))
                 {
                     PdfString text = (PdfString)first;
@@ -817,7 +817,7 @@ namespace PdfSigning
             target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {
-                PdfObject first = ids._kEE(0);
+                PdfObject first = ids.GetItem(0);
                 if (PdfObject.IsType(first, 14))
                 {
                     PdfString text = (PdfString)first;
