@@ -886,7 +886,7 @@ internal partial class CertificateBuilder  {
 			TextBuilder macKey = new TextBuilder();
 			// The MAC key is the SHA-1 hash of this fixed string, with the password appended when
 			// there is one.
-			macKey._GxD("putty-private-key-file-mac-key");
+			macKey.SetText("putty-private-key-file-mac-key");
 			if (password.Length > 0) {
 				macKey.AppendText(password);
 			}
@@ -897,7 +897,7 @@ internal partial class CertificateBuilder  {
 			macData.WriteBlob(publicBlob.ToByteArray());
 			macData.WriteBlob(privateBlob.ToByteArray());
 			CryptoEngine hmac = new CryptoEngine();
-			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey._UDD()));
+			hmac.InitializeHmac("HMACSHA1", CryptoEngine.ComputeHash("SHA1", macKey.ToBytes()));
 			hmac.UpdateHmacRange(macData.ToByteArray(), 0, macData.GetDataLength(), true);
 			mac = StringUtil.BytesToHex(hmac.FinishHmac());
 		} catch (System.Exception ex) {
@@ -948,7 +948,7 @@ internal partial class CertificateBuilder  {
 		// because the header text supplies its own line breaks.
 		publicEncoder.SetLineLength(64);
 		publicEncoder.SetLineBreak(2);
-		privateEncoder.SetInput(privateData._UDD(), 0, privateData.TextLength());
+		privateEncoder.SetInput(privateData.ToBytes(), 0, privateData.TextLength());
 		privateEncoder.SetFormat(1);
 		privateEncoder.SetLineLength(64);
 		privateEncoder.SetLineBreak(2);

@@ -273,8 +273,8 @@ namespace PdfSigning {
 
 			// Write the page content into the stream
 			TextBuilder builder = new TextBuilder();
-			builder._GxD(Render());
-			await stream.SetStreamDataAsync(builder._UDD());
+			builder.SetText(Render());
+			await stream.SetStreamDataAsync(builder.ToBytes());
 
 			// Drop an existing filter from the stream
 			PdfObject filter = await stream.GetDictionary().FindValueAsync("Filter");

@@ -467,7 +467,7 @@ namespace PdfSigning
 							TextBuilder combined=new TextBuilder();
 							combined.AppendBytes(item.GetEncodedData(),item.GetEncodedLength());
 							combined.Append(DecryptionKey);
-							item.SetEncodedData(combined._UDD());
+							item.SetEncodedData(combined.ToBytes());
 						}
 						PdfStream4 entry=PdfStream4.CreateStream(this);
 						entry.SetIdentity(numbers[i],0);

@@ -71,8 +71,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 TextBuilder sizeValue = new TextBuilder();
                 // The outer form only places /FRM through the identity matrix; all the visible
                 // content sits in the nested forms.
-                sizeValue._GxD("q 1 0 0 1 0 0 cm /FRM Do Q\r\n");
-                await pageContext.SetStreamDataAsync(sizeValue._UDD());
+                sizeValue.SetText("q 1 0 0 1 0 0 cm /FRM Do Q\r\n");
+                await pageContext.SetStreamDataAsync(sizeValue.ToBytes());
                 ConfigNode shadingDict = extContext.GetDictionary();
                 await shadingDict.SetTextAsync("Subtype", "Form", false);
                 imageStream = PdfArray.Create(FormWriter.Document);
@@ -106,9 +106,9 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     await FormWriter.RenderAsync(nextContext);
                     await PdfUtil.WriteNamedObjectAsync(colorDict, FormWriter, nextContext, "n1");
                     // The same TextBuilder is reset and reused for every stream, so each stream
-                    // gets its text from the _GxD call just before it.
-                    sizeValue._GxD("% DSBlank\r\n\r\n");
-                    await nextContext.SetStreamDataAsync(sizeValue._UDD());
+                    // gets its text from the SetText call just before it.
+                    sizeValue.SetText("% DSBlank\r\n\r\n");
+                    await nextContext.SetStreamDataAsync(sizeValue.ToBytes());
                 }
                 PdfStream2 maskContext = PdfStream2.CreateFor(FormWriter.Document);
                 PdfUtil.WriteStreamHeader(FormWriter.Document, maskContext);
@@ -117,8 +117,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     PdfStream2 nextContext = PdfStream2.CreateFor(FormWriter.Document);
                     await FormWriter.RenderAsync(nextContext);
                     await PdfUtil.WriteNamedObjectAsync(colorDict, FormWriter, nextContext, "n3");
-                    sizeValue._GxD("% DSUnknown\r\n\r\n");
-                    await nextContext.SetStreamDataAsync(sizeValue._UDD());
+                    sizeValue.SetText("% DSUnknown\r\n\r\n");
+                    await nextContext.SetStreamDataAsync(sizeValue.ToBytes());
                 }
                 await colorDict.SetEnabledAsync(true);
                 await annotDict.AddEntryAsync("XObject", colorDict);
@@ -129,7 +129,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 await annotDict.SetEnabledAsync(true);
                 await shadingDict.AddEntryAsync("Resources", annotDict);
                 if (Writer.Tracker._2Lf) {
-                    sizeValue._GxD("q 1 0 0 1 0 0 cm /n0 Do Q\r\nq ");
+                    sizeValue.SetText("q 1 0 0 1 0 0 cm /n0 Do Q\r\nq ");
                     // An empty tracker string falls back to a quarter-size matrix, so the status
                     // layers are drawn at 25% in the lower-left corner of the field.
                     string scale = Writer.Tracker._FWF.Length > 0 ? Writer.Tracker._FWF : "0.25 0 0 0.25 0 0";
@@ -139,15 +139,15 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     sizeValue.AppendText("q ");
                     sizeValue.AppendText(scale);
                     sizeValue.AppendText(" cm /n3 Do Q\r\n\r\n");
-                    await extContext.SetStreamDataAsync(sizeValue._UDD());
+                    await extContext.SetStreamDataAsync(sizeValue.ToBytes());
                 } else {
-                    sizeValue._GxD("q 1 0 0 1 0 0 cm /n0 Do Q\r\n");
+                    sizeValue.SetText("q 1 0 0 1 0 0 cm /n0 Do Q\r\n");
                     sizeValue.AppendText("q 1 0 0 1 0 0 cm /n2 Do Q\r\n\r\n");
-                    await extContext.SetStreamDataAsync(sizeValue._UDD());
+                    await extContext.SetStreamDataAsync(sizeValue.ToBytes());
                 }
                 // /n0 gets only a DSBlank comment and draws nothing.
-                sizeValue._GxD("% DSBlank\r\n\r\n");
-                await groupContext.SetStreamDataAsync(sizeValue._UDD());
+                sizeValue.SetText("% DSBlank\r\n\r\n");
+                await groupContext.SetStreamDataAsync(sizeValue.ToBytes());
                 ConfigNode extGStateDict = maskContext.GetDictionary();
                 await extGStateDict.SetTextAsync("Subtype", "Form", false);
                 imageStream = PdfArray.Create(FormWriter.Document);
@@ -436,12 +436,12 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                             // first, then the standard character name, then "Uni" followed by the
                             // 4 code bytes.
                             if (Writer.Tracker._Mjc != null) Writer.Tracker._Mjc._w0A(pageIndices[loopIndex], glyphName);
-                            if (glyphName.TextLength() == 0) glyphName._GxD(FormWriter.GetCharacterName(pageIndices[loopIndex]));
+                            if (glyphName.TextLength() == 0) glyphName.SetText(FormWriter.GetCharacterName(pageIndices[loopIndex]));
                             if (glyphName.TextLength() == 0) {
-                                glyphName._GxD("Uni");
+                                glyphName.SetText("Uni");
                                 byte[] codeBytes = new byte[4];
                                 PdfUtil.WriteInt32Ordered(pageIndices[loopIndex], false, codeBytes, 0);
-                                glyphName._xEH(codeBytes, 0, 4);
+                                glyphName.AppendBytes(codeBytes, 0, 4);
                             }
                             encodingMap.SetSymbol(128 + loopIndex, glyphName.GetText());
                         }
@@ -481,9 +481,9 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                         FontDictionary writeOptions = Writer.Tracker._q5D[loopIndex];
                         if (writeOptions.ObjectNumber == 0)
                             await writeOptions.LoadAsync(FormWriter);
-                        // Writing a kind-1 font calls _wiB on the document with 130 and "1.3".
+                        // Writing a kind-1 font calls UpgradeVersion on the document with 130 and "1.3".
                         if (writeOptions.GetKind() == 1)
-                            FormWriter.Document._wiB(130, "1.3");
+                            FormWriter.Document.UpgradeVersion(130, "1.3");
                         if (writeOptions.FontFileName.Length > 0) {
                             await PdfUtil.WriteNamedRefAsync(nextDict, FormWriter, writeOptions.ObjectNumber, writeOptions.GenerationNumber, writeOptions.FontFileName);
                             isDone = true;
@@ -514,8 +514,8 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                     for (int loopIndex = 0; loopIndex < Writer.Tracker._wXE.Count; loopIndex++) {
                         PdfStream4 resultSet = Writer.Tracker._wXE[loopIndex];
                         await resultSet._7Jd(FormWriter);
-                        if (resultSet._hQF.Length > 0)
-                            await PdfUtil.WriteNamedRefAsync(nextDict, FormWriter, resultSet._8Ah, resultSet._CH, resultSet._hQF);
+                        if (resultSet.Label.Length > 0)
+                            await PdfUtil.WriteNamedRefAsync(nextDict, FormWriter, resultSet.ObjectNumber, resultSet.GenerationNumber, resultSet.Label);
                     }
                     await nextDict.SetEnabledAsync(true);
                     await annotDict.AddEntryAsync("XObject", nextDict);
@@ -524,7 +524,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                 if (Writer.Tracker._Ptd.Length == 0) {
                     sizeValue.ClearText();
                     FormWriter.DrawFieldAppearance(Writer, boundsWidth, boundsHeight, rotation, offsets[0], pageIndices, widthValue.GetText(), scaleValue.GetText(), xValue.GetText(), yValue.GetText(), heightValue.GetText(), resourceNames, Writer.Tracker._sjh, sizeValue);
-                    await maskContext.SetStreamDataAsync(sizeValue._UDD());
+                    await maskContext.SetStreamDataAsync(sizeValue.ToBytes());
                 }
                 else
                     await maskContext.SetStreamDataAsync(Writer.Tracker._Ptd);
