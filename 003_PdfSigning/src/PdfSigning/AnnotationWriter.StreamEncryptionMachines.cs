@@ -380,7 +380,7 @@ internal partial class AnnotationWriter : DocumentBase
                             // /Filter.
                             if (filter == null)
                             {
-                                filterDict = PdfArray.Create(owner.Context._G9g);
+                                filterDict = PdfArray.Create(owner.Context.Document);
                                 if (AwaitShared(rootNode.AddEntryAsync("Filter", filterDict).GetAwaiter(), 4))
                                 {
                                     return;
@@ -389,7 +389,7 @@ internal partial class AnnotationWriter : DocumentBase
                             }
                             else if (PdfObject.IsType(filter, 9))
                             {
-                                filterDict = PdfArray.Create(owner.Context._G9g);
+                                filterDict = PdfArray.Create(owner.Context.Document);
                                 rootNode.RemoveValue(filter);
                                 if (AwaitShared(filterDict.AddAsync(filter).GetAwaiter(), 5))
                                 {
@@ -438,7 +438,7 @@ internal partial class AnnotationWriter : DocumentBase
                         case 7:
                         {
                             TakeShared();
-                            RoutePath cryptName = RoutePath.Create(owner.Context._G9g);
+                            RoutePath cryptName = RoutePath.Create(owner.Context.Document);
                             cryptName.SetPath("Crypt");
                             if (AwaitShared(filterDict.AddAsync(cryptName).GetAwaiter(), 8))
                             {

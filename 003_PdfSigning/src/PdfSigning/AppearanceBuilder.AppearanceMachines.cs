@@ -102,26 +102,26 @@ namespace PdfSigning
 					case 0:
 						// The stream, its dictionary and both arrays are created against the same
 						// document, so all references resolve in one object table.
-						this.ContentWriter = PdfStream2.CreateFor(owner.Target._G9g);
+						this.ContentWriter = PdfStream2.CreateFor(owner.Target.Document);
 						// In incremental mode the stream data is prefixed with a line feed.
 						if (owner.Incremental)
 						{
 							this.ContentWriter.SetPrefixBytes(SecurityProviderBase.LineFeedBytes);
 						}
-						this.CheckDict = ConfigNode.Create(owner.Target._G9g);
-						this.FontRef = PdfArray.Create(owner.Target._G9g);
+						this.CheckDict = ConfigNode.Create(owner.Target.Document);
+						this.FontRef = PdfArray.Create(owner.Target.Document);
 						// Filter array holding FlateDecode, since the stream data written in step
 						// 11 is already compressed.
 						return this.FontRef.AddValueAsync("FlateDecode");
 					case 1:
 						return this.FontRef.FlushAsync(true);
 					case 2:
-						this.FormRef = PdfArray.Create(owner.Target._G9g);
+						this.FormRef = PdfArray.Create(owner.Target.Document);
 						return this.FormRef.AddValueAsync("PDF");
 					case 3:
 						return this.FormRef.FlushAsync(true);
 					case 4:
-						this.AppearanceDict = ConfigNode.Create(owner.Target._G9g);
+						this.AppearanceDict = ConfigNode.Create(owner.Target.Document);
 						// Resources hold only a ProcSet of PDF: the content draws paths and uses
 						// no fonts or images.
 						return this.AppearanceDict.AddEntryAsync("ProcSet", this.FormRef);
@@ -153,7 +153,7 @@ namespace PdfSigning
 						// The record is assigned before resolving, so a resumed call that sees a
 						// non-null record still runs this step to completion through the resume
 						// path.
-						owner.selectedRecord = Tile.CreateTile(owner.Target._G9g);
+						owner.selectedRecord = Tile.CreateTile(owner.Target.Document);
 						return PdfUtil.ResolveObjectAsync(owner.Target, this.ContentWriter, owner.selectedRecord);
 				}
 			}
@@ -253,23 +253,23 @@ namespace PdfSigning
 				switch (step)
 				{
 					case 0:
-						this.contentWriter = PdfStream2.CreateFor(owner.Target._G9g);
+						this.contentWriter = PdfStream2.CreateFor(owner.Target.Document);
 						if (owner.Incremental)
 						{
 							this.contentWriter.SetPrefixBytes(SecurityProviderBase.LineFeedBytes);
 						}
-						this.resourcesDict = ConfigNode.Create(owner.Target._G9g);
-						this.filterStream = PdfArray.Create(owner.Target._G9g);
+						this.resourcesDict = ConfigNode.Create(owner.Target.Document);
+						this.filterStream = PdfArray.Create(owner.Target.Document);
 						return this.filterStream.AddValueAsync("FlateDecode");
 					case 1:
 						return this.filterStream.FlushAsync(true);
 					case 2:
-						this.pdfStream = PdfArray.Create(owner.Target._G9g);
+						this.pdfStream = PdfArray.Create(owner.Target.Document);
 						return this.pdfStream.AddValueAsync("PDF");
 					case 3:
 						return this.pdfStream.FlushAsync(true);
 					case 4:
-						this.procSetDict = ConfigNode.Create(owner.Target._G9g);
+						this.procSetDict = ConfigNode.Create(owner.Target.Document);
 						return this.procSetDict.AddEntryAsync("ProcSet", this.pdfStream);
 					case 5:
 						return this.procSetDict.SetEnabledAsync(true);
@@ -292,7 +292,7 @@ namespace PdfSigning
 						byte[] bytes = StringUtil.HexDecode("48899C524B0E42210CBC4A2F30848FC0E304AE8D4720D1950BE3C2EBCB7BBEF615485C18161D984E992138BAD3931CD9B61C4513522CAD245B16AA0F3EB024D09B9242E222FC0E2AA167D0CB20822A9815987A2053076A50AAA137BAB41CEF86CFBF729DCCC2B976E84D5A72E422FC0EB65C9A412F8308AA605660EA814C1DA841A986BE5A2E6BA2F55B2E6BB2CD8E0BFAED14361C6103BB76213A2EC207155633E8650887AFEBE62B475FFE3006E58C315F8DE93284E3D53A6A508EEE7EFF70D79EDA7F2D3034C597C845F81DD4359566D0CB64BB76720B73530F64EA400D4A3574FDE11F0106003841BA06");
 						return this.contentWriter.SetStreamDataAsync(bytes);
 					default:
-						owner.pendingRecord = Tile.CreateTile(owner.Target._G9g);
+						owner.pendingRecord = Tile.CreateTile(owner.Target.Document);
 						return PdfUtil.ResolveObjectAsync(owner.Target, this.contentWriter, owner.pendingRecord);
 				}
 			}

@@ -202,15 +202,15 @@ namespace PdfSigning
 			}
 			// The text is drawn on the field's own page first, then again on each page listed in
 			// Indices, with the same x, y and font everywhere.
-			GetHandler()._FDH[field.GetPageIndex()]._xxc(text, PdfUtil.DoubleToText(x), PdfUtil.DoubleToText(y), font, isEnforced);
+			GetHandler().Pages2[field.GetPageIndex()].WriteTextRun(text, PdfUtil.DoubleToText(x), PdfUtil.DoubleToText(y), font, isEnforced);
 			for (int i = 0; i < field.Indices.Count; i++) {
 				int pageIndex = field.Indices[i];
-				GetHandler()._FDH[pageIndex]._xxc(text, PdfUtil.DoubleToText(x), PdfUtil.DoubleToText(y), font, isEnforced);
+				GetHandler().Pages2[pageIndex].WriteTextRun(text, PdfUtil.DoubleToText(x), PdfUtil.DoubleToText(y), font, isEnforced);
 			}
 			// Only checked against the field's own page after all pages are drawn; pages reached
 			// through Indices are not checked here.
-			if (isEnforced && !GetHandler()._FDH[field.GetPageIndex()]._IBb()) {
-				await _XGG("GTS_PDFA1", context);
+			if (isEnforced && !GetHandler().Pages2[field.GetPageIndex()].HasCmykColorSpace()) {
+				await AddOutputIntentAsync("GTS_PDFA1", context);
 			}
         }
 

@@ -61,8 +61,8 @@ namespace PdfSigning {
                 else
                     throw new PdfException(1202, "Invalid field type.");
             }
-            for (int i = 0; i < GetHandler()._FDH.Count; i++){
-                PdfArray annots = await GetHandler()._FDH[i].GetPageDict().GetQuadAsync("Annots", false);
+            for (int i = 0; i < GetHandler().Pages2.Count; i++){
+                PdfArray annots = await GetHandler().Pages2[i].GetPageDict().GetQuadAsync("Annots", false);
                     if (annots != null) {
                         for (int j = 0; j < annots.Count2(); j++) {
                             PdfObject annot = await annots.GetItemAsync(j, false);
@@ -112,7 +112,7 @@ namespace PdfSigning {
                         if (PdfObject.IsType(item, 13)) {
                             PdfStream2 stream = (PdfStream2)item;
                             // An empty name means this page has no entry for the stream yet.
-                            string existingName = GetHandler()._FDH[pageIndex].FindAnnotationName(stream);
+                            string existingName = GetHandler().Pages2[pageIndex].FindAnnotationName(stream);
 
                             // The stream is already on the page under another name, so only the Do
                             // operators are renamed to that name.
@@ -122,14 +122,14 @@ namespace PdfSigning {
                                         "/" + xobjects.GetNameAt(index)
                                             + " Do", "/" + existingName + " Do");
                             }
-                            else if (GetHandler()._FDH[pageIndex].FindAnnotation(xobjects.GetNameAt(index)) != null) {
+                            else if (GetHandler().Pages2[pageIndex].FindAnnotation(xobjects.GetNameAt(index)) != null) {
                                 string newName = null;
                                 // The name is taken by a different object; a random suffix is
                                 // retried until the name is free on this page.
                                 do {
                                     newName = xobjects.GetNameAt(index) + PdfUtil.RandomIdText();
-                                } while (GetHandler()._FDH[pageIndex].FindAnnotation(newName) != null);
-                                GetHandler()._FDH[pageIndex].AddAnnotation(newName, stream);
+                                } while (GetHandler().Pages2[pageIndex].FindAnnotation(newName) != null);
+                                GetHandler().Pages2[pageIndex].AddAnnotation(newName, stream);
                                 result = result.Replace(
                                         "/" + xobjects.GetNameAt(index)
                                             + " Do", "/" + newName + " Do");
@@ -137,7 +137,7 @@ namespace PdfSigning {
                             else{
                                 // The name is free, so the stream is registered as is and the
                                 // content stays unchanged.
-                                GetHandler()._FDH[pageIndex].AddAnnotation(xobjects.GetNameAt(index), stream);
+                                GetHandler().Pages2[pageIndex].AddAnnotation(xobjects.GetNameAt(index), stream);
                             }
                         }
 
@@ -153,10 +153,10 @@ namespace PdfSigning {
 
             await newPage.RewriteContentAsync(source.Dictionary, GetHandler().forceSpacing);
             // A position that is out of range, negative included, appends the page at the end.
-            if (position < 0 || position >= GetHandler()._FDH.Count)
-                GetHandler()._FDH.Add(newPage);
+            if (position < 0 || position >= GetHandler().Pages2.Count)
+                GetHandler().Pages2.Add(newPage);
             else
-                GetHandler()._FDH.Insert(position, newPage);
+                GetHandler().Pages2.Insert(position, newPage);
         }
     }
 }

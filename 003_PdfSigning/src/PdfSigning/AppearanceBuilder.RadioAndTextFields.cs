@@ -4,9 +4,9 @@ namespace PdfSigning
     {
         public async global::System.Threading.Tasks.Task<int> AddRadioButtonAsync(string groupName, bool isChecked, string value)
         {
-            int pageIndex = Cursor._jeF();
-            string left = Cursor._7GD();
-            string top = Cursor._BA();
+            int pageIndex = Cursor.GetPageIndex();
+            string left = Cursor.GetLeft();
+            string top = Cursor.GetTop();
             string width = PdfUtil.DoubleToText(CommentScanner.GetDefaultWidth(FormFieldType.RadioButton, Content));
             string height = PdfUtil.DoubleToText(CommentScanner.GetDefaultHeight(FormFieldType.RadioButton, Content));
 
@@ -49,7 +49,7 @@ namespace PdfSigning
                         await xaRadioGroup.WriteAppearanceAsync(GetHandler(), false);
                     }
 
-                    ConfigNode xaKidDict = ConfigNode.Create(context._G9g);
+                    ConfigNode xaKidDict = ConfigNode.Create(context.Document);
 
                     await xaKidDict.SetTextAsync("Type", "Annot", true);
                     await xaKidDict.SetTextAsync("Subtype", "Widget", true);
@@ -85,7 +85,7 @@ namespace PdfSigning
                     }
                     await xaKidDict.SetEnabledAsync(true);
 
-                    Tile kidRef = Tile.CreateTile(context._G9g);
+                    Tile kidRef = Tile.CreateTile(context.Document);
                     await PdfUtil.ResolveObjectAsync(context, xaKidDict, kidRef);
                     await xaKid.SetParentAsync(kidRef);
 
@@ -107,9 +107,9 @@ namespace PdfSigning
 
                     // The Annots array is only touched when the group's page index names an
                     // existing page.
-                    if (iPage >= 0 && iPage < GetHandler()._FDH.Count)
+                    if (iPage >= 0 && iPage < GetHandler().Pages2.Count)
                     {
-                        PdfArray xaAnnots = await GetHandler()._FDH[iPage]._vZf().GetQuadAsync("Annots", false);
+                        PdfArray xaAnnots = await GetHandler().Pages2[iPage].GetPageDict().GetQuadAsync("Annots", false);
 
                         // The group dictionary was listed in the page's Annots as the widget. It
                         // is swapped out for the new kid reference, so the page lists the widget
@@ -149,7 +149,7 @@ namespace PdfSigning
             // RightPadding. For example, width "20" from x=100 with padding 5 gives 125.
             if (!KeepPositionOnInsert)
             {
-                Cursor._B3f(Cursor._Ijc() + PdfUtil.ParseDoubleOrDefault(width, 0) + RightPadding);
+                Cursor.SetX(Cursor.GetX() + PdfUtil.ParseDoubleOrDefault(width, 0) + RightPadding);
             }
             // The returned index is the last item, which is the button just added by AddItemAsync.
             return items.Count - 1;
@@ -157,9 +157,9 @@ namespace PdfSigning
 
         public async global::System.Threading.Tasks.Task<int> AddTextFieldAsync(string fieldName, string originalName, bool isPassword)
         {
-            int pageIndex = Cursor._jeF();
-            string left = Cursor._7GD();
-            string top = Cursor._BA();
+            int pageIndex = Cursor.GetPageIndex();
+            string left = Cursor.GetLeft();
+            string top = Cursor.GetTop();
             string width = PdfUtil.DoubleToText(CommentScanner.GetDefaultWidth(FormFieldType.Text, Content));
             string height = PdfUtil.DoubleToText(CommentScanner.GetDefaultHeight(FormFieldType.Text, Content));
             CommentScanner textField = CreateItem(FormFieldType.Text, fieldName, "", pageIndex);
@@ -177,7 +177,7 @@ namespace PdfSigning
             await AddItemAsync(textField);
             if (!KeepPositionOnInsert)
             {
-                Cursor._B3f(Cursor._Ijc() + PdfUtil.ParseDoubleOrDefault(width, 0) + RightPadding);
+                Cursor.SetX(Cursor.GetX() + PdfUtil.ParseDoubleOrDefault(width, 0) + RightPadding);
             }
             return items.Count - 1;
         }

@@ -71,7 +71,7 @@ internal class ContentContainer: ContentContainer2
 		if (GetPage().GetDocument().Context is IFieldOptions)
 		{
 			IFieldOptions options = (IFieldOptions)GetPage().GetDocument().Context;
-			int pageIndex = GetPage().GetDocument()._FDH.IndexOf(GetPage());
+			int pageIndex = GetPage().GetDocument().Pages2.IndexOf(GetPage());
 			// Single-element arrays act as out parameters for the callback.
 			bool[] cancel = new bool[1];
 			options.SetFieldOptions(pageIndex, offset, searchText, replacement, cancel);

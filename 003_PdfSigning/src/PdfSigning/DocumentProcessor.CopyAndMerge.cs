@@ -12,8 +12,8 @@ namespace PdfSigning
         /// </summary>
         internal async Task<Tile> CreateDocumentAsync(PageBoxInfo pageInfo)
         {
-            ConfigNode dict = ConfigNode.Create(context._G9g);
-            Tile document = Tile.CreateTile(context._G9g);
+            ConfigNode dict = ConfigNode.Create(context.Document);
+            Tile document = Tile.CreateTile(context.Document);
             // The new dictionary is bound to its reference before any entries are copied, so
             // lookups made while copying can already point back to this page.
             await PdfUtil.ResolveObjectAsync(context, dict, document);
@@ -61,19 +61,19 @@ namespace PdfSigning
                 }
                 else if (value is ConfigNode)
                 {
-                    ConfigNode fallbackWriter = ConfigNode.Create(context._G9g);
+                    ConfigNode fallbackWriter = ConfigNode.Create(context.Document);
                     await CopyAsync(pageInfo.Name, (ConfigNode)value, fallbackWriter, isResource);
                     await dict.SetValueAsync(key, fallbackWriter);
                 }
                 else if (value is PdfArray)
                 {
-                    PdfArray arrayWriter = PdfArray.Create(context._G9g);
+                    PdfArray arrayWriter = PdfArray.Create(context.Document);
                     await MergeAsync(pageInfo.Name, (PdfArray)value, arrayWriter, isResource, StringUtil._H5A(key, "Annots"));
                     await dict.SetValueAsync(key, arrayWriter);
                 }
                 else
                 {
-                    PdfObject applied = await ApplyAsync(context._G9g, value);
+                    PdfObject applied = await ApplyAsync(context.Document, value);
                     await dict.SetValueAsync(key, applied);
                 }
             }
@@ -108,19 +108,19 @@ namespace PdfSigning
                 }
                 else if (value is ConfigNode)
                 {
-                    ConfigNode fontDescWriter = ConfigNode.Create(context._G9g);
+                    ConfigNode fontDescWriter = ConfigNode.Create(context.Document);
                     await CopyAsync(parentKey, (ConfigNode)value, fontDescWriter, isRequired || IsResourceKind(key));
                     await targetDict.SetValueAsync(key, fontDescWriter);
                 }
                 else if (value is PdfArray)
                 {
-                    PdfArray arrayWriter = PdfArray.Create(context._G9g);
+                    PdfArray arrayWriter = PdfArray.Create(context.Document);
                     await MergeAsync(parentKey, (PdfArray)value, arrayWriter, isRequired || IsResourceKind(key), false);
                     await targetDict.SetValueAsync(key, arrayWriter);
                 }
                 else
                 {
-                    PdfObject applied = await ApplyAsync(context._G9g, value);
+                    PdfObject applied = await ApplyAsync(context.Document, value);
                     await targetDict.SetValueAsync(key, applied);
                 }
             }
@@ -147,19 +147,19 @@ namespace PdfSigning
                 }
                 else if (item is ConfigNode)
                 {
-                    ConfigNode fontWriter = ConfigNode.Create(context._G9g);
+                    ConfigNode fontWriter = ConfigNode.Create(context.Document);
                     await CopyAsync(key, (ConfigNode)item, fontWriter, isRequired);
                     await targetArray.AddAsync(fontWriter);
                 }
                 else if (item is PdfArray)
                 {
-                    PdfArray nestedArray = PdfArray.Create(context._G9g);
+                    PdfArray nestedArray = PdfArray.Create(context.Document);
                     await MergeAsync(key, (PdfArray)item, nestedArray, isRequired, false);
                     await targetArray.AddAsync(nestedArray);
                 }
                 else
                 {
-                    PdfObject applied = await ApplyAsync(context._G9g, item);
+                    PdfObject applied = await ApplyAsync(context.Document, item);
                     await targetArray.AddAsync(applied);
                 }
             }

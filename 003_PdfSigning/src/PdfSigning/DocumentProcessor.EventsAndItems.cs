@@ -182,13 +182,13 @@ namespace PdfSigning
             await page.RewriteContentAsync(template.Dictionary, this.model.forceSpacing);
             // A negative or out-of-range index appends the page at the end instead of inserting
             // it.
-            if (insertIndex < 0 || insertIndex >= this.model._FDH.Count)
+            if (insertIndex < 0 || insertIndex >= this.model.Pages2.Count)
             {
-                this.model._FDH.Add(page);
+                this.model.Pages2.Add(page);
             }
             else
             {
-                this.model._FDH.Insert(insertIndex, page);
+                this.model.Pages2.Insert(insertIndex, page);
             }
         }
 
@@ -209,7 +209,7 @@ namespace PdfSigning
                     continue;
                 }
 
-                foreach (PageRewriter item in this.model._FDH)
+                foreach (PageRewriter item in this.model.Pages2)
                 {
                     await item.RemoveXObjectAsync(currentItem);
                 }
@@ -229,7 +229,7 @@ namespace PdfSigning
                 }
 
                 this.Cursor.ApplyState(field.Bounds);
-                PageRewriter page = this.model._FDH[this.Cursor._jeF()];
+                PageRewriter page = this.model.Pages2[this.Cursor.GetPageIndex()];
                 // The q/Q pair saves and restores the graphics state, so this field's transform
                 // does not leak into later content on the page.
                 page.AddToken("q");

@@ -29,9 +29,9 @@ namespace PdfSigning
 
                 // The object count is read again on every pass, so the loop bound follows the
                 // table as it stands at that moment.
-                for (int i = 0; i < context._G9g.ObjectStore.Count2(); i++)
+                for (int i = 0; i < context.Document.ObjectStore.Count2(); i++)
                 {
-                    obj = await context._G9g.ObjectStore.GetItemAsync(i, true);
+                    obj = await context.Document.ObjectStore.GetItemAsync(i, true);
 
                     // Only objects of stream type 13 are touched; every other object is skipped.
                     if (PdfObject.IsType(obj, 13))
@@ -177,7 +177,7 @@ namespace PdfSigning
         {
             StringBuilder text = new StringBuilder();
 
-            foreach (PageRewriter page in model._FDH)
+            foreach (PageRewriter page in model.Pages2)
             {
                 text.Append(await page.ExtractTextAsync());
             }
@@ -193,7 +193,7 @@ namespace PdfSigning
         public async Task<string> GetPageTextAsync(int index)
         {
             // The index is used as given with no bounds check.
-            return await model._FDH[index].ExtractTextAsync();
+            return await model.Pages2[index].ExtractTextAsync();
         }
 
 

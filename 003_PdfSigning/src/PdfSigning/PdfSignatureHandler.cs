@@ -175,7 +175,7 @@ namespace PdfSigning
         /// </summary>
         public override async System.Threading.Tasks.Task ProcessFlagsAsync(bool[] a)
         {
-            this.Reader = this.Context._G9g;
+            this.Reader = this.Context.Document;
             a[0] = false;
             await this.Context.WriteObjectTableAsync();
             await this.LoadDssAsync();
