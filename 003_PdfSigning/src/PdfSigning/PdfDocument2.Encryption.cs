@@ -199,10 +199,10 @@ namespace PdfSigning
       Options._TBg();
       cache._Kp();
       // Clears the underlying document only after every collection and flag above has been reset.
-      Document._uGC(true);
+      Document.Reset(true);
       if (currentSignature != null)
       {
-        currentSignature._MRh();
+        currentSignature.ClearDecryptedCache();
         currentSignature = null;
       }
       encodedData = null;

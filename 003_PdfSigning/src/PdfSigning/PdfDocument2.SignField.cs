@@ -34,7 +34,7 @@ namespace PdfSigning {
 				if (handler.GetSignatureFormat() == PadScheme.pkcs1) {
 					byte[] contents = handler.GetContents();
 					signer.DecodeContent(contents);
-					signer.GetPrimarySignerInfo()._XEe = signatureData;
+					signer.GetPrimarySignerInfo().Signature = signatureData;
 				}
 				else {
 					signer.DecodeContent(signatureData);
@@ -46,7 +46,7 @@ namespace PdfSigning {
 				long byteOffset = currentField.Contents.offset;
 				// The document is copied to the output first, and the signature is then written
 				// over its reserved bytes, so the other bytes of the file stay as they were.
-				await PdfUtil.CopyFromOffsetAsync(Document._lLc, 0, source);
+				await PdfUtil.CopyFromOffsetAsync(Document.Source, 0, source);
 				byte[] placeholder = currentField.Contents.DecodeValue();
 				// The slot's size is fixed by the bytes already written around it, so a longer
 				// signature cannot be placed there; a shorter one is padded with zeros to the
@@ -64,7 +64,7 @@ namespace PdfSigning {
 			}
 			else {
 				if ((Version & 0x00000004) != 0) {
-					Document._KtH = true;
+					Document.IsHybridXRef = true;
 				}
 				if (Signed) {
 					WriteSignatureContents(source);
@@ -76,10 +76,10 @@ namespace PdfSigning {
 				StreamAdapter clonedDocument = null;
 				bool anySigned = false;
 				int fieldIndex;
-				// With no signature fields and no removed signatures, _SHd is set to 1 and the
+				// With no signature fields and no removed signatures, WriteMode is set to 1 and the
 				// trailer's Prev entry is removed below.
 				if (signatureFields.Count <= 0 && removedSignatures.Count <= 0) {
-					Document._SHd = 1;
+					Document.WriteMode = 1;
 				}
 				else {
 					PdfSigner firstField = null;
@@ -96,10 +96,10 @@ namespace PdfSigning {
 						fieldIndex++;
 					}
 					if (anySigned) {
-						Document._SHd = 0;
+						Document.WriteMode = 0;
 					}
 					else {
-						Document._SHd = 1;
+						Document.WriteMode = 1;
 					}
 					fieldIndex = 0;
 					while (fieldIndex < signatureFields.Count) {
@@ -119,14 +119,14 @@ namespace PdfSigning {
 						await CommitAsync2();
 					}
 					if (!hasChanges && signatureFields.Count > 0) {
-						Document._SHd = 0;
+						Document.WriteMode = 0;
 					}
 				}
 				bool needsSave = await ValidateSignaturesAsync();
-				if (Document._SHd == 1) {
+				if (Document.WriteMode == 1) {
 					await Document.Trailer.RemoveAsync("Prev");
 					if (signatureFields.Count == 0 && removedSignatures.Count == 0) {
-						await Document._wic(source);
+						await Document.SaveToAsync(source);
 						return;
 					}
 				}
@@ -153,32 +153,32 @@ namespace PdfSigning {
 					await ExportFieldsAsync(true, false, 0, false, null, false);
 					await ExportFieldsAsync(false, true, revision, true, null, false);
 				}
-				if (Document._SHd == 0 && (needsSave || Modified)) {
+				if (Document.WriteMode == 0 && (needsSave || Modified)) {
 					if (hasClonedDocument == false) {
 						clonedDocument = OpenTempStream();
 						hasClonedDocument = true;
 					}
-					await Document._wic(clonedDocument);
+					await Document.SaveToAsync(clonedDocument);
 					await WriteStreamAsync(clonedDocument, needsDecrypt);
 				}
 				bool firstSigned = false;
 				if (signatureFields.Count > 0) {
 					firstSigned = signatureFields[0].IsDirty;
 				}
-				// A second full save runs with _SHd set to 1 and Prev removed, except when the
+				// A second full save runs with WriteMode set to 1 and Prev removed, except when the
 				// document has no changes and was never opened, or when it needs decrypting, and
 				// in either case UsesXRefStreams is set and the first field is not dirty.
-				if (Document._SHd == 0 && !(((hasChanges == false && Opened == false) || needsDecrypt) && (!Document.UsesXRefStreams || firstSigned))) {
+				if (Document.WriteMode == 0 && !(((hasChanges == false && Opened == false) || needsDecrypt) && (!Document.UsesXRefStreams || firstSigned))) {
 					if (needsDecrypt) {
 						Document._ds(null);
 					}
-					Document._SHd = 1;
+					Document.WriteMode = 1;
 					await Document.Trailer.RemoveAsync("Prev");
 					if (hasClonedDocument == false) {
 						clonedDocument = OpenTempStream();
 						hasClonedDocument = true;
 					}
-					await Document._wic(clonedDocument);
+					await Document.SaveToAsync(clonedDocument);
 					await WriteStreamAsync(clonedDocument, needsDecrypt);
 				}
 				await CheckReadyAsync();
@@ -249,7 +249,7 @@ namespace PdfSigning {
 					else {
 						targetDocument = source;
 					}
-					await Document._wic(targetDocument);
+					await Document.SaveToAsync(targetDocument);
 					finished = true;
 					if (hasUnsignedFields) {
 						await ReadStreamAsync(targetDocument, anySigned);
@@ -269,7 +269,7 @@ namespace PdfSigning {
 					await clonedDocument.FlushAsync();
 				}
 				else if (!finished) {
-					await Document._wic(source);
+					await Document.SaveToAsync(source);
 				}
 			}
 		}
