@@ -339,15 +339,15 @@ namespace PdfSigning {
             var value = new TextBuilder ();
             name.Append (parts[0]);
             value.Append (parts[1]);
-            if (name._7OG ("AESXTSInitialTweak")) {
+            if (name.EqualsText ("AESXTSInitialTweak")) {
               initialTweak = value.LongValue ();
-            } else if (name._7OG ("AESXTSDataUnitLength")) {
+            } else if (name.EqualsText ("AESXTSDataUnitLength")) {
               dataUnitLength = value.ToInt ();
-            } else if (name._7OG ("BlockSize")) {
+            } else if (name.EqualsText ("BlockSize")) {
               // Block and feedback sizes are applied before the key and IV, since the accepted IV
               // length depends on the block size.
               symmetricAlgorithm.BlockSize = value.ToInt ();
-            } else if (name._7OG ("FeedbackSize")) {
+            } else if (name.EqualsText ("FeedbackSize")) {
               symmetricAlgorithm.FeedbackSize = value.ToInt ();
             }
           }

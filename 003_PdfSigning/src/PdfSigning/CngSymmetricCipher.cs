@@ -49,19 +49,19 @@ namespace PdfSigning
                         TextBuilder value = new TextBuilder();
                         name.Append(array2[0]);
                         value.Append(array2[1]);
-                        if (name._7OG("AESXTSInitialTweak"))
+                        if (name.EqualsText("AESXTSInitialTweak"))
                         {
                             tweak = value.LongValue();
                         }
-                        else if (name._7OG("AESXTSDataUnitLength"))
+                        else if (name.EqualsText("AESXTSDataUnitLength"))
                         {
                             dataUnitLength = value.ToInt();
                         }
-                        else if (name._7OG("BlockSize"))
+                        else if (name.EqualsText("BlockSize"))
                         {
                             symmetricAlgorithm.BlockSize = value.ToInt();
                         }
-                        else if (name._7OG("FeedbackSize"))
+                        else if (name.EqualsText("FeedbackSize"))
                         {
                             symmetricAlgorithm.FeedbackSize = value.ToInt();
                         }

@@ -305,7 +305,7 @@ namespace PdfSigning
             alias = "";
             source = "";
             path = "";
-            tracker._4wD();
+            tracker.ResetState();
             region = "";
             url = "";
 

@@ -196,9 +196,9 @@ namespace PdfSigning {
               }
             }
             await context.WriteAsync(cipherMode, isEnforced, sequenceNumber);
-            _VIC();
+            OnAfterSave();
           }
-          _7cF();
+          FinishSignatures();
           await context.RefreshAsync();
           ClearItems();
         }
@@ -214,20 +214,20 @@ namespace PdfSigning {
     private async Task ApplyWidgetTextPropertyAsync(TextFontInfo item, TextBuilder keyBuffer, TextBuilder valueReader)
     {
       // Keys are checked in this order, and any unmatched key throws error 815.
-      if (keyBuffer._7OG("Text"))
+      if (keyBuffer.EqualsText("Text"))
       {
         item.Name = valueReader.GetText();
       }
-      else if (keyBuffer._7OG("X"))
+      else if (keyBuffer.EqualsText("X"))
       {
         // X and Y are stored in Ascent and Descent, and unparseable numbers become 0.
         item.Ascent = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
-      else if (keyBuffer._7OG("Y"))
+      else if (keyBuffer.EqualsText("Y"))
       {
         item.Descent = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
-      else if (keyBuffer._7OG("FontSize"))
+      else if (keyBuffer.EqualsText("FontSize"))
       {
         valueReader.Trim();
         // "FontSize" may be one number, used for both width and height, or two space-separated
@@ -251,15 +251,15 @@ namespace PdfSigning {
           item.Height = item.Width;
         }
       }
-      else if (keyBuffer._7OG("FontSizeX"))
+      else if (keyBuffer.EqualsText("FontSizeX"))
       {
         item.Width = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
-      else if (keyBuffer._7OG("FontSizeY"))
+      else if (keyBuffer.EqualsText("FontSizeY"))
       {
         item.Height = PdfUtil.ParseDoubleOrDefault(valueReader.GetText(), 0d);
       }
-      else if (keyBuffer._7OG("FontName"))
+      else if (keyBuffer.EqualsText("FontName"))
       {
         valueReader.Trim();
         item.FontFormat = PdfDocument2.ParseFontName(valueReader.GetText());

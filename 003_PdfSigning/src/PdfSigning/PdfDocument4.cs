@@ -62,7 +62,7 @@ namespace PdfSigning {
             alias = "";
             source = "";
             path = "";
-            tracker._4wD();
+            tracker.ResetState();
             region = "";
             url = "";
             blockCount = 0;
