@@ -50,7 +50,7 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-headerBlockFragment = msgbuffer._iQg();
+headerBlockFragment = msgbuffer.ReadRemaining();
 
 headers = HeadersFrame2.DecodeHeaders(headerBlockFragment,0,GetPayloadLength(),session);
 }

@@ -50,7 +50,7 @@ TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 lastStreamId = msgbuffer.ReadInt32();
 errorCode = msgbuffer.ReadInt32();
 if (msgbuffer.GetRemaining() > 0){
-debugData = msgbuffer._iQg();
+debugData = msgbuffer.ReadRemaining();
 }
 }
 

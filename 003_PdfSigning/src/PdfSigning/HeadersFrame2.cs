@@ -131,7 +131,7 @@ streamDependency = msgbuffer.ReadInt32();
 weight = msgbuffer.ReadByte()&0xFF;
 }
 
-byte[] headerBlock = msgbuffer._iQg();
+byte[] headerBlock = msgbuffer.ReadRemaining();
 if (padLength > headerBlock.Length){ throw new PdfException(1,"PROTOCOL_ERROR: Received HeadersFrame has padLength greater than dataLength");}
 
 

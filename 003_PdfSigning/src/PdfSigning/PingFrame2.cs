@@ -41,7 +41,7 @@ base.Deserialize(frame);
 
 TlsBuffer msgbuffer = new TlsBuffer(GetPayload());
 
-opaqueData = msgbuffer._iQg();
+opaqueData = msgbuffer.ReadRemaining();
 }
 
 }

@@ -72,7 +72,7 @@ namespace PdfSigning
                 Data = buffer.ReadBytes(Length);
                 return;
             }
-            Data = buffer._iQg();
+            Data = buffer.ReadRemaining();
         }
 
         public override void Write(PacketBuffer buffer)
