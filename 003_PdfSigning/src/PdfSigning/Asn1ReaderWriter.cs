@@ -736,7 +736,7 @@ namespace PdfSigning
                 }
                 tmp = neg;
             }
-            return StringUtil._pPC(tmp);
+            return StringUtil.ToInt32(tmp);
         }
 
         public long ReadInt64()

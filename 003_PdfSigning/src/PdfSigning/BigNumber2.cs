@@ -66,7 +66,7 @@ namespace PdfSigning
             for (int c = 0; c < b; c++)
             {
                 CryptoHelper2.FillRandomBytesFrom(d, e);
-                a.Words[c] = (uint)StringUtil._pPC(e);
+                a.Words[c] = (uint)StringUtil.ToInt32(e);
             }
             a.Length = b;
             a.Positive = true;
@@ -94,20 +94,20 @@ namespace PdfSigning
 
             return new BigNumber(new byte[] { 0 })
             {
-                _cID = c,
-                _vBC = a.Positive ? 1 : 0
+                Magnitude = c,
+                SignValue = a.Positive ? 1 : 0
             };
         }
 
         public static void FromParts(BigNumber a, BigNumber2 b)
         {
-            int c = a._cID.Length;
+            int c = a.Magnitude.Length;
             b.Length = c;
             for (int d = 0; d < c; d++)
             {
-                b.Words[c - 1 - d] = (uint)a._cID[d];
+                b.Words[c - 1 - d] = (uint)a.Magnitude[d];
             }
-            b.Positive = a._vBC >= 0;
+            b.Positive = a.SignValue >= 0;
         }
 
         public static void FromBytes(byte[] a, BigNumber2 b)
