@@ -39,7 +39,7 @@ return base.Equals( a);
 public override int GetHashCode(){
 return base.GetHashCode();
 }
-public override String _AyD(){
+public override String ToString(){
 TextBuilder b=new TextBuilder();
 b._yRG("xmlns");
 // A prefix of "xmlns" writes the default form xmlns="uri"; any other prefix writes

@@ -15,7 +15,7 @@ namespace PdfSigning {
                 length = width;
             }
 
-            _Seh(text, length);
+            AppendString(text, length);
 
             for (; length < width; length++) {
                 WriteChar(padChar);
@@ -46,7 +46,7 @@ namespace PdfSigning {
                 width--;
             }
             
-            return _Seh(text, length);
+            return AppendString(text, length);
         }
         
         public int TextLength(string text) {
