@@ -1055,7 +1055,7 @@ namespace PdfSigning
 				CopyLineRemainder(reader,true,false,rest);
 				target.SetEncodedData(rest.ToByteArray());
 			}
-			target._zWd(true);
+			target.SetAutoWrite(true);
 		}
 		private System.Threading.Tasks.Task ParseIndirectBodyAsync(PdfDocument parser,LineReader reader,byte[] data,PdfArray target)
 		{

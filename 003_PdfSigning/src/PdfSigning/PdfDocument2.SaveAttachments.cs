@@ -149,7 +149,7 @@ namespace PdfSigning {
                     currentItem = options.GetDictionary();
                     await currentItem.SetEnabledAsync(true);
                     requestContext.RawStream = options;
-                    options.SetPrefixBytes(Document._DLB);
+                    options.SetPrefixBytes(Document.LineEnding);
                     inputBuffer.ResetLength();
                     await requestContext.LoadAsync(inputBuffer);
                     await options.SetStreamDataAsync(inputBuffer.ToByteArray());
@@ -185,7 +185,7 @@ namespace PdfSigning {
                 if (requestContext.ParentRef == null) {
                     if (requestContext.GetFilePath().Length > 0) {
                         try {
-                            requestContext.ParentRef = new Asn1Time(new DateTime(DateFormatter._zhE(new FileInfoWrapper(requestContext.GetFilePath())._UbH())));
+                            requestContext.ParentRef = new Asn1Time(new DateTime(DateFormatter.ToTicks(new FileInfoWrapper(requestContext.GetFilePath()).GetLastWriteTime())));
                         } catch (Exception) {
                             requestContext.ParentRef = Asn1Time.Create();
                         }
