@@ -53,7 +53,7 @@ namespace PdfSigning {
             // fields and then page widgets.
             items.Clear();
             int count = 1;
-            PdfArray fields = GetHandler()._Eyc == null ? null : await GetHandler()._Eyc.GetQuadAsync("Fields", false);
+            PdfArray fields = GetHandler().AcroForm == null ? null : await GetHandler().AcroForm.GetQuadAsync("Fields", false);
             for (int i = 0; fields != null && i < fields.Count2(); i++) {
                 PdfObject field = await fields.GetItemAsync(i, false);
                 if (PdfObject.IsType(field, 12))

@@ -23,9 +23,9 @@ namespace PdfSigning
 		// Removes the specified terminal field from the Kids array of its parent or from the Fields array of the form.
 		internal async Task RemoveFieldAsync(CommentScanner field)
 		{
-			// Does nothing unless both a target and the handler's _Eyc dictionary exist, so a
+			// Does nothing unless both a target and the handler's AcroForm dictionary exist, so a
 			// field without a form is left in place.
-			if ((Target != null)  &&  (this.GetHandler()._Eyc != null))
+			if ((Target != null)  &&  (this.GetHandler().AcroForm != null))
 			{
 				if (!field.IsPrintable())
 				{
@@ -86,11 +86,11 @@ namespace PdfSigning
 				else
 				{
 					// A field without a parent is looked up in the form's Fields array instead.
-					PdfArray children = await this.GetHandler()._Eyc.GetQuadAsync("Fields", false);
+					PdfArray children = await this.GetHandler().AcroForm.GetQuadAsync("Fields", false);
 					if (children == null)
 					{
-						children = PdfArray.Create(this.GetHandler()._Eyc.GetSource());
-						await this.GetHandler()._Eyc.AddEntryAsync("Fields", children);
+						children = PdfArray.Create(this.GetHandler().AcroForm.GetSource());
+						await this.GetHandler().AcroForm.AddEntryAsync("Fields", children);
 					}
 
 					if (children != null)
