@@ -435,7 +435,7 @@ internal partial class PdfDocument2 : DocumentBase, IPdfSaver {
                             // The glyph name is chosen in three steps: the tracker's own map
                             // first, then the standard character name, then "Uni" followed by the
                             // 4 code bytes.
-                            if (Writer.Tracker._Mjc != null) Writer.Tracker._Mjc._w0A(pageIndices[loopIndex], glyphName);
+                            if (Writer.Tracker._Mjc != null) Writer.Tracker._Mjc.AppendName(pageIndices[loopIndex], glyphName);
                             if (glyphName.TextLength() == 0) glyphName.SetText(FormWriter.GetCharacterName(pageIndices[loopIndex]));
                             if (glyphName.TextLength() == 0) {
                                 glyphName.SetText("Uni");
