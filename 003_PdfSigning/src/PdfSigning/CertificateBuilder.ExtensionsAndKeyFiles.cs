@@ -29,7 +29,7 @@ internal partial class CertificateBuilder  {
 				DerReaderHelper parameters = new DerReaderHelper();
 				// The DSA domain values p, q and g come from the algorithm parameters, not from
 				// the key bits. Only the public value Y is taken from keyData.
-				parameters.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				parameters.DecodeComplete(keyInfo.algorithmIdentifier.parameters.GetEncodedBytes());
 				BigNumber publicValue = new BigNumber(1, ((Asn1RawInteger)keyData).Content);
 				BigNumber primeP = new BigNumber(1, parameters.DomainPrime.Content);
 				BigNumber primeQ = new BigNumber(1, parameters.DomainSubPrime.Content);
@@ -46,7 +46,7 @@ internal partial class CertificateBuilder  {
 				// it is read from the algorithm OID itself, which is where the EdDSA and
 				// X25519/X448 OIDs are placed.
 				string oid = "";
-				Asn1Element2 element = keyInfo.algorithmIdentifier._9MF;
+				Asn1Element2 element = keyInfo.algorithmIdentifier.parameters;
 				if (element.IsEncoded) {
 					oid = ((Asn1ObjectIdentifier)element).ObjectId;
 				}
@@ -99,7 +99,7 @@ internal partial class CertificateBuilder  {
 		ExtensionSet result = new ExtensionSet();
 		for (int index = 0; index < attributes.ChildCount(); index++) {
 			PrivateKeyAttribute attribute = (PrivateKeyAttribute)attributes.GetChild(index);
-			if (attribute._y9E.ObjectId.Equals("1.2.840.113549.1.9.14")) {
+			if (attribute.Type.ObjectId.Equals("1.2.840.113549.1.9.14")) {
 				DerStream reader = new DerStream(attribute.Values.GetChild(0).Content);
 				int position = 0;
 				DerStream entry = null;
@@ -149,7 +149,7 @@ internal partial class CertificateBuilder  {
 		string text = "";
 		for (int index = 0; index < attributes.ChildCount(); index++) {
 			PrivateKeyAttribute attribute = (PrivateKeyAttribute)attributes.GetChild(index);
-			string oid = attribute._y9E.ObjectId;
+			string oid = attribute.Type.ObjectId;
 			if (!oid.Equals("1.2.840.113549.1.9.14")) {
 				text = text + indent + oid + ":\n";
 				text += FormatHexGrouped(attribute.Values.GetChild(0).Content, indent + "    ", ":", false, BrainpoolP384CurveId, "\n");
@@ -487,7 +487,7 @@ internal partial class CertificateBuilder  {
 		} else if ((object)keyData is Asn1RawInteger) {
 			try {
 				DerReaderHelper parameters = new DerReaderHelper();
-				parameters.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				parameters.DecodeComplete(keyInfo.algorithmIdentifier.parameters.GetEncodedBytes());
 				builder.Append(indent + "pub:\n");
 				builder.Append(FormatHexGrouped(((Asn1RawInteger)keyData).Content, indent + "    ", ":", false, bytesPerLine, lineEnd));
 				builder.Append(indent + "P:\n");
@@ -523,7 +523,7 @@ internal partial class CertificateBuilder  {
 		} else if ((object)keyData is Asn1RawInteger) {
 			try {
 				DerReaderHelper domain = new DerReaderHelper();
-				domain.DecodeComplete(keyInfo.algorithmIdentifier._9MF.GetEncodedBytes());
+				domain.DecodeComplete(keyInfo.algorithmIdentifier.parameters.GetEncodedBytes());
 				parameters = new System.Security.Cryptography.DSAParameters { Y = ((Asn1RawInteger)keyData).Content, P = domain.DomainPrime.Content, Q = domain.DomainSubPrime.Content, G = domain.DomainGenerator.Content };
 			} catch (System.Exception) {
 				throw new PdfException(0, "Failed to parse DSA public key.");

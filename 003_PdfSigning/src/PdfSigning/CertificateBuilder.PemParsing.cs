@@ -954,7 +954,7 @@ namespace PdfSigning
 				// entry.
 				if (tags.Count == 2 && certificate != null && privateKey != null)
 				{
-					byte[] pfx = ExportPfx(certificate._zeB.SequenceOption, password, privateKey, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
+					byte[] pfx = ExportPfx(certificate.Certificate.SequenceOption, password, privateKey, null, "2.16.840.1.101.3.4.1.42", "2.16.840.1.101.3.4.1.42");
 					LoadKeyData(store, pfx, password);
 					if (format != null)
 					{

@@ -1445,7 +1445,7 @@ namespace PdfSigning
 				IPdfDocument s = _certificate.GetStore();
 				if (s is WindowsCertificate)
 				{
-					store = ((WindowsCertificate)s).SignWithPlatformKey(store.GetCurrentCertificate()._zeB.SequenceOption, b, CertificateBuilder.GetPublicKeyOid(_certificate.GetKeyAlgorithmKind()), _tpmMigrationPassword,
+					store = ((WindowsCertificate)s).SignWithPlatformKey(store.GetCurrentCertificate().Certificate.SequenceOption, b, CertificateBuilder.GetPublicKeyOid(_certificate.GetKeyAlgorithmKind()), _tpmMigrationPassword,
  ResolveEncryptionAlgorithmOid(_pfxKeyEncryptionAlgorithm), ResolveEncryptionAlgorithmOid(_pfxCertEncryptionAlgorithm));
 				}
 				// Set even when the store is not a WindowsCertificate. The PFX shortcut below is
@@ -1638,7 +1638,7 @@ namespace PdfSigning
 					content.DecodeComplete(extensions.GetEncodedBytes());
 					// PKCS#9 extensionRequest attribute, which holds the requested extensions
 					// inside the CSR.
-					attribute._y9E._KoE = "1.2.840.113549.1.9.14";
+					attribute.Type.ObjectId = "1.2.840.113549.1.9.14";
 					attribute.Values.AddChild(content);
 					attributes.Add(attribute);
 				}

@@ -1690,7 +1690,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(response.RevokedInfo != null)
 		{
-			return response.RevokedInfo._fdA;
+			return response.RevokedInfo.Reason;
 		}
 		else
 		{
@@ -1704,9 +1704,9 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	//
 	private string GetSubjectDistinguishedName(CertificateParser parser)
 	{
-		if(parser._zeB != null && parser._zeB.SequenceOption != null)
+		if(parser.Certificate != null && parser.Certificate.SequenceOption != null)
 		{
-			return CertificateBuilder.EncodeBuffer(parser._zeB.SequenceOption.signedBundle._KPE.NameEntries);
+			return CertificateBuilder.EncodeBuffer(parser.Certificate.SequenceOption.signedBundle._KPE.NameEntries);
 		}
 		else
 		{

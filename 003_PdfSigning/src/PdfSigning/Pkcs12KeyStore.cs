@@ -106,7 +106,7 @@ namespace PdfSigning
 					if (info.DigestedDataValue != null)
 					{
 						VersionedContentInfo encrypted = info.DigestedDataValue;
-						byte[] decrypted = DecryptData(encrypted.Content.Values.ToByteArray(), encrypted.Content._oCF);
+						byte[] decrypted = DecryptData(encrypted.Content.Values.ToByteArray(), encrypted.Content.Parameters);
 						ParseSafeContents(decrypted);
 					}
 				}
@@ -127,7 +127,7 @@ namespace PdfSigning
 				if (bag.bagValue.Inner is SafeBagAttribute)
 				{
 					SafeBagAttribute certBag = (SafeBagAttribute)bag.bagValue.Inner;
-					if (certBag.certBagId._KoE.Equals("1.2.840.113549.1.9.22.1"))
+					if (certBag.certBagId.ObjectId.Equals("1.2.840.113549.1.9.22.1"))
 					{
 						CertificateChoice3 certificate = new CertificateChoice3();
 						certificate.DecodeComplete(((CertificateBag)certBag.certValue.Inner).Content);
@@ -172,7 +172,7 @@ namespace PdfSigning
 			for (int i = 0; i < attributes.Count; i++)
 			{
 				global::Attribute attribute = (global::Attribute)attributes[i];
-				if (attribute._y9E._KoE.Equals(oid))
+				if (attribute.Type.ObjectId.Equals(oid))
 				{
 					Asn1Element2 value = attribute.Values.GetChild(0);
 					byte[] content = value.Content;
@@ -282,8 +282,8 @@ namespace PdfSigning
 			if (oid.Equals("1.2.840.113549.1.5.13"))
 			{
 				Pbkdf2AlgorithmIdentifier pbes2 = (Pbkdf2AlgorithmIdentifier)algorithm.ParsedParameters;
-				byte[] salt = pbes2.Parameters._L3G;
-				int iterations = pbes2.Parameters._3BB;
+				byte[] salt = pbes2.Parameters.Salt;
+				int iterations = pbes2.Parameters.IterationCount;
 				string prf = pbes2.Parameters.PrfAlgorithm.AlgorithmOid;
 				string cipher = pbes2.Trailer.AlgorithmOid;
 				DerStream ivStream = new DerStream(pbes2.Trailer.Parameters);
@@ -481,13 +481,13 @@ namespace PdfSigning
 			}
 			SignatureBlock keyInfo = new SignatureBlock();
 			keyInfo.DecodeComplete(decrypted);
-			keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
+			keyAlgorithmOid = keyInfo.Body.algorithmId.ObjectId;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 			{
 				byte[] rsaKey = StringUtil._ecb(keyInfo.Footer.Content);
 				keyInfo = new SignatureBlock();
 				keyInfo.Algorithm.Value = 0;
-				keyInfo.Body.algorithmId._KoE = keyAlgorithmOid;
+				keyInfo.Body.algorithmId.ObjectId = keyAlgorithmOid;
 				keyInfo.Footer.Content = rsaKey;
 				return StringUtil._ecb(keyInfo.GetEncodedBytes());
 			}
@@ -523,7 +523,7 @@ namespace PdfSigning
 				if (keyInfo.Signature == null || keyInfo.Signature.Length == 0)
 				{
 					EccCurveParams curve = new EccCurveParams();
-					curve._FMe(keyInfo.Body.algorithmId._KoE);
+					curve._FMe(keyInfo.Body.algorithmId.ObjectId);
 					DerStream keyStream = new DerStream(edKey);
 					curve.PrivateKey = keyStream.ReadBytes();
 					curve.ComputePublicKey();
@@ -570,7 +570,7 @@ namespace PdfSigning
 				byte[] decrypted = DecryptEncryptedContent(encrypted.GetEncodedBytes());
 				SignatureBlock keyInfo = new SignatureBlock();
 				keyInfo.DecodeComplete(decrypted);
-				keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
+				keyAlgorithmOid = keyInfo.Body.algorithmId.ObjectId;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					return 1;
@@ -622,7 +622,7 @@ namespace PdfSigning
 					keyInfo = new SignatureBlock();
 					keyInfo.DecodeComplete(keyBytes);
 				}
-				keyAlgorithmOid = keyInfo.Body.algorithmId._KoE;
+				keyAlgorithmOid = keyInfo.Body.algorithmId.ObjectId;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					PrivateKeyInfoBuilder rsaKey = new PrivateKeyInfoBuilder();
@@ -643,7 +643,7 @@ namespace PdfSigning
 					if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 					{
 						DerReaderHelper dsaParams = new DerReaderHelper();
-						dsaParams.DecodeComplete(keyInfo.Body._9MF.GetEncodedBytes());
+						dsaParams.DecodeComplete(keyInfo.Body.parameters.GetEncodedBytes());
 						DsaPrivateKeyAsn dsaKey = new DsaPrivateKeyAsn();
 						dsaKey.DecodeComplete(keyInfo.Footer.Content);
 						BigNumber x = new BigNumber(1, dsaKey.Content);

@@ -919,7 +919,7 @@ namespace PdfSigning
           SignedDataVerifier.Log(logger, 2, category, "CMSVersion      : " + extended.Version.CmsVersion.Value.ToString());
           SignedDataVerifier.LogCertificate(logger, category, extended.Version.InnerCertificate);
           SignedDataVerifier.Log(logger, 2, category, "UnauthAttributes: " + StringUtil.BytesToHex(extended.Version.Attributes.Content));
-          SignedDataVerifier.Log(logger, 2, category, "SignatureAlg    : " + extended.Serial.algorithmId._KoE + " (" + CertificateBuilder.GetSignatureAlgorithmName(extended.Serial.algorithmId._KoE) + ")");
+          SignedDataVerifier.Log(logger, 2, category, "SignatureAlg    : " + extended.Serial.algorithmId.ObjectId + " (" + CertificateBuilder.GetSignatureAlgorithmName(extended.Serial.algorithmId.ObjectId) + ")");
           SignedDataVerifier.Log(logger, 2, category, "SignatureVal    : (" + extended.Name.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(extended.Name.Content));
         }
         SignedDataVerifier.Log(logger, 2, category, "-----END Certificate " + i.ToString() + "-----");
@@ -939,7 +939,7 @@ namespace PdfSigning
       SignedDataVerifier.Log(logger, 2, category, "Subject          : " + CertificateBuilder.EncodeBuffer(info.unsignedAttrs.NameEntries));
       SignedDataVerifier.Log(logger, 2, category, "ValidityFrom     : " + info.Validity.NotBefore.GetExpandedTime());
       SignedDataVerifier.Log(logger, 2, category, "ValidityTo       : " + info.Validity.NotAfter.GetExpandedTime());
-      SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo.keyAlgorithm.algorithmId._KoE + CertificateBuilder.GetOidName(info.publicKeyInfo.keyAlgorithm.algorithmId._KoE));
+      SignedDataVerifier.Log(logger, 2, category, "PublicKeyAlg     : " + info.publicKeyInfo.keyAlgorithm.algorithmId.ObjectId + CertificateBuilder.GetOidName(info.publicKeyInfo.keyAlgorithm.algorithmId.ObjectId));
       if (info.optionalCrls.GetEncoded())
       {
         SignedDataVerifier.Log(logger, 2, category, "IssuerUniqueID   : " + StringUtil.BytesToHex(info.optionalCrls.Content));
@@ -952,7 +952,7 @@ namespace PdfSigning
       {
         SignedDataVerifier.Log(logger, 2, category, "Extensions       : " + StringUtil.BytesToHex(info.optionalExtras.Content));
       }
-      SignedDataVerifier.Log(logger, 2, category, "SignatureAlg     : " + certificate.signerAlgorithm.algorithmId._KoE + " (" + CertificateBuilder.GetSignatureAlgorithmName(certificate.signerAlgorithm.algorithmId._KoE) + ")");
+      SignedDataVerifier.Log(logger, 2, category, "SignatureAlg     : " + certificate.signerAlgorithm.algorithmId.ObjectId + " (" + CertificateBuilder.GetSignatureAlgorithmName(certificate.signerAlgorithm.algorithmId.ObjectId) + ")");
       SignedDataVerifier.Log(logger, 2, category, "SignatureVal     : (" + certificate.publicKey.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(certificate.publicKey.Content));
     }
 
@@ -977,14 +977,14 @@ namespace PdfSigning
           SignedDataVerifier.Log(logger, 2, category, "Issuer       : " + CertificateBuilder.EncodeBuffer(signerInfo.IssuerAndSerial.IssuerName.NameEntries));
           SignedDataVerifier.Log(logger, 2, category, "SerialNumber : " + StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content));
         }
-        SignedDataVerifier.Log(logger, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.algorithmId._KoE + " (" + AlgorithmNameNormalizer.HashNameFromOid(signerInfo.DigestAlgorithm.algorithmId._KoE) + ")");
+        SignedDataVerifier.Log(logger, 2, category, "DigestAlg    : " + signerInfo.DigestAlgorithm.algorithmId.ObjectId + " (" + AlgorithmNameNormalizer.HashNameFromOid(signerInfo.DigestAlgorithm.algorithmId.ObjectId) + ")");
         if (signerInfo.SignedAttributesTag.GetEncoded())
         {
           for (int j = 0; j < signerInfo.SignedAttributesTag.ChildCount(); j++)
           {
             PrivateKeyAttribute attribute = (PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(j);
             Asn1Element2 value = attribute.Values.GetChild(0);
-            if (attribute._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
+            if (attribute.Type.ObjectId.Equals("1.2.840.113549.1.9.4"))
             {
               Asn1OctetString digest = new Asn1OctetString();
               digest.DecodeComplete(value.GetEncodedBytes());
@@ -992,16 +992,16 @@ namespace PdfSigning
             }
             else
             {
-              SignedDataVerifier.Log(logger, 2, category, "SignedAttr " + j.ToString() + " : (" + attribute._y9E._KoE + ") " + StringUtil.BytesToHex(value.GetEncodedBytes()));
+              SignedDataVerifier.Log(logger, 2, category, "SignedAttr " + j.ToString() + " : (" + attribute.Type.ObjectId + ") " + StringUtil.BytesToHex(value.GetEncodedBytes()));
             }
           }
         }
-        SignedDataVerifier.Log(logger, 2, category, "SignatureAlg : " + signerInfo.SignatureAlgorithm.algorithmId._KoE + " (" + CertificateBuilder.GetSignatureAlgorithmName(signerInfo.SignatureAlgorithm.algorithmId._KoE) + ") ");
-        if (signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.10"))
+        SignedDataVerifier.Log(logger, 2, category, "SignatureAlg : " + signerInfo.SignatureAlgorithm.algorithmId.ObjectId + " (" + CertificateBuilder.GetSignatureAlgorithmName(signerInfo.SignatureAlgorithm.algorithmId.ObjectId) + ") ");
+        if (signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.10"))
         {
           PssParameters pss = (PssParameters)signerInfo.SignatureAlgorithm.parameters;
-          SignedDataVerifier.Log(logger, 2, category, "PSS sigAlgorithm:     " + pss.hashAlgorithm.algorithmId._KoE);
-          SignedDataVerifier.Log(logger, 2, category, "PSS maskGenAlgorithm: " + pss.maskGenAlgorithm.maskHashAlgorithm.algorithmId._KoE);
+          SignedDataVerifier.Log(logger, 2, category, "PSS sigAlgorithm:     " + pss.hashAlgorithm.algorithmId.ObjectId);
+          SignedDataVerifier.Log(logger, 2, category, "PSS maskGenAlgorithm: " + pss.maskGenAlgorithm.maskHashAlgorithm.algorithmId.ObjectId);
           SignedDataVerifier.Log(logger, 2, category, "PSS saltLength:       " + pss.saltLength.Value.ToString());
         }
         SignedDataVerifier.Log(logger, 2, category, "SignatureVal : (" + signerInfo.Signature.Content.Length.ToString() + " bytes) " + StringUtil.BytesToHex(signerInfo.Signature.Content));
@@ -1021,12 +1021,12 @@ namespace PdfSigning
         SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
         DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
         SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
-        if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))
+        if (!signerInfo.DigestAlgorithm.algorithmId.ObjectId.Equals(digestAlgorithm.algorithmId.ObjectId))
         {
           throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
         }
-        options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId._KoE);
-        bool isPss = signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.10");
+        options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId.ObjectId);
+        bool isPss = signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.10");
         int saltLength = -1;
         if (isPss)
         {
@@ -1036,9 +1036,9 @@ namespace PdfSigning
         {
           throw new PdfException(10192, "S/MIME message was not signed with RSASSA-PSS.");
         }
-        if (!signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.4") && !isPss)
+        if (!signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.4") && !isPss)
         {
-          throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId._KoE);
+          throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId.ObjectId);
         }
         string serialNumber = StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
         byte[] signature = signerInfo.Signature.Content;
@@ -1112,7 +1112,7 @@ namespace PdfSigning
             throw new PdfException(280, errors[0]);
           }
         }
-        string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId._KoE);
+        string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId.ObjectId);
         if (hashName.Equals("md5"))
         {
           options.subject = "md5";
@@ -1142,7 +1142,7 @@ namespace PdfSigning
         {
           if (!hashName.Equals("sha224"))
           {
-            throw new SmimeCryptoException(10196, "Unsupported hash algorithm: " + digestAlgorithm.algorithmId._KoE);
+            throw new SmimeCryptoException(10196, "Unsupported hash algorithm: " + digestAlgorithm.algorithmId.ObjectId);
           }
           options.subject = "sha-224";
           options.data = sha224Hash;
@@ -1158,11 +1158,11 @@ namespace PdfSigning
         {
           byte[] attributes = signerInfo.SignedAttributesTag.GetEncodedBytes();
           attributes[0] = 49;
-          signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId._KoE);
+          signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId.ObjectId);
           bool digestFound = false;
           for (int m = 0; m < signerInfo.SignedAttributesTag.ChildCount(); m++)
           {
-            if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
+            if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.4"))
             {
               AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (digestValues.ChildCount() != 1)
@@ -1178,7 +1178,7 @@ namespace PdfSigning
               }
               digestFound = true;
             }
-            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
+            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.15"))
             {
               AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (capabilityValues.ChildCount() >= 1)
@@ -1187,7 +1187,7 @@ namespace PdfSigning
                 options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
               }
             }
-            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
+            else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.5"))
             {
               AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
               if (timeValues.ChildCount() >= 1)
@@ -1249,12 +1249,12 @@ namespace PdfSigning
             SignedDataContent2 signedData = (SignedDataContent2)decoder.contentTag.Inner;
             DigestAlgorithmEntry digestAlgorithm = (DigestAlgorithmEntry)signedData.DigestAlgorithms.GetChild(0);
             SignerInfo2 signerInfo = (SignerInfo2)signedData.SignerInfos.GetChild(signerIndex);
-            if (!signerInfo.DigestAlgorithm.algorithmId._KoE.Equals(digestAlgorithm.algorithmId._KoE))
+            if (!signerInfo.DigestAlgorithm.algorithmId.ObjectId.Equals(digestAlgorithm.algorithmId.ObjectId))
             {
                 throw new SmimeCryptoException(10220, "Mismatch in message digest algorithm information.");
             }
-            options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId._KoE);
-            bool isPss = signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.10");
+            options.reason = AlgorithmNameNormalizer.SignaturePaddingName(signerInfo.SignatureAlgorithm.algorithmId.ObjectId);
+            bool isPss = signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.10");
             int saltLength = -1;
             if (isPss)
             {
@@ -1264,9 +1264,9 @@ namespace PdfSigning
             {
                 throw new PdfException(10192, "S/MIME message was not signed with RSASSA-PSS.");
             }
-            if (!signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.algorithmId._KoE.Equals("1.2.840.10045.4.3.4") && !isPss)
+            if (!signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.4") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.5") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.11") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.12") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.13") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.113549.1.1.14") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.2.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.1") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.2") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.3") && !signerInfo.SignatureAlgorithm.algorithmId.ObjectId.Equals("1.2.840.10045.4.3.4") && !isPss)
             {
-                throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId._KoE);
+                throw new SmimeCryptoException(10220, "Message digest was encrypted with unknown algorithm: " + signerInfo.SignatureAlgorithm.algorithmId.ObjectId);
             }
             string serialNumber = StringUtil.BytesToHex(signerInfo.IssuerAndSerial.CertificateSerial.Content).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
             byte[] signature = signerInfo.Signature.Content;
@@ -1340,7 +1340,7 @@ namespace PdfSigning
                     throw new PdfException(280, errors[0]);
                 }
             }
-            string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId._KoE);
+            string hashName = AlgorithmNameNormalizer.HashNameFromOidSafe(digestAlgorithm.algorithmId.ObjectId);
             if (hashName.Equals("md5"))
             {
                 options.subject = "md5";
@@ -1370,7 +1370,7 @@ namespace PdfSigning
             {
                 if (!hashName.Equals("sha224"))
                 {
-                    throw new SmimeCryptoException(10196, "Unsupported hash algorithm: " + digestAlgorithm.algorithmId._KoE);
+                    throw new SmimeCryptoException(10196, "Unsupported hash algorithm: " + digestAlgorithm.algorithmId.ObjectId);
                 }
                 options.subject = "sha-224";
                 options.data = sha224Hash;
@@ -1386,11 +1386,11 @@ namespace PdfSigning
             {
                 byte[] attributes = signerInfo.SignedAttributesTag.GetEncodedBytes();
                 attributes[0] = 49;
-                signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId._KoE);
+                signedHash = SignedDataVerifier.HashAttributes(attributes, digestAlgorithm.algorithmId.ObjectId);
                 bool digestFound = false;
                 for (int m = 0; m < signerInfo.SignedAttributesTag.ChildCount(); m++)
                 {
-                    if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.4"))
+                    if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.4"))
                     {
                         AttributeSet digestValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (digestValues.ChildCount() != 1)
@@ -1406,7 +1406,7 @@ namespace PdfSigning
                         }
                         digestFound = true;
                     }
-                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.15"))
+                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.15"))
                     {
                         AttributeSet capabilityValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (capabilityValues.ChildCount() >= 1)
@@ -1415,7 +1415,7 @@ namespace PdfSigning
                             options.issuer = SignedDataVerifier.ParseCapabilities(capabilityValue.Content);
                         }
                     }
-                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m))._y9E._KoE.Equals("1.2.840.113549.1.9.5"))
+                    else if (((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Type.ObjectId.Equals("1.2.840.113549.1.9.5"))
                     {
                         AttributeSet timeValues = ((PrivateKeyAttribute)signerInfo.SignedAttributesTag.GetChild(m)).Values;
                         if (timeValues.ChildCount() >= 1)

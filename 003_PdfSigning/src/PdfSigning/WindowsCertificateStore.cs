@@ -353,7 +353,7 @@ namespace PdfSigning
                         // algorithm OID is rsaEncryption, and the footer holds the encoded RSA
                         // private key.
                         block.Algorithm.Value = 0;
-                        block.Body.algorithmId._KoE = "1.2.840.113549.1.1.1";
+                        block.Body.algorithmId.ObjectId = "1.2.840.113549.1.1.1";
                         block.Footer.Content = privateKey.GetEncodedBytes();
                         block.OptionalTag.IsEncoded = false;
                         byte[] encoded = block.GetEncodedBytes();
@@ -373,9 +373,9 @@ namespace PdfSigning
                         block2.Algorithm.Value = 0;
                         // For DSA the domain parameters P, Q and G go in the algorithm parameters,
                         // and only X goes in the key octets.
-                        block2.Body.algorithmId._KoE = "1.2.840.10040.4.1";
-                        block2.Body._9MF.SetEncoded(true);
-                        block2.Body._9MF = domainParameters;
+                        block2.Body.algorithmId.ObjectId = "1.2.840.10040.4.1";
+                        block2.Body.parameters.SetEncoded(true);
+                        block2.Body.parameters = domainParameters;
                         block2.Footer.Content = privateValue.GetEncodedBytes();
                         block2.OptionalTag.IsEncoded = false;
                         byte[] encoded = block2.GetEncodedBytes();
@@ -467,7 +467,7 @@ namespace PdfSigning
                         byte[] array2 = new byte[array.Length + 1];
                         System.Array.Copy(array, 0, array2, 1, array.Length);
                         SubjectPublicKeyInfo keyInfo = new SubjectPublicKeyInfo();
-                        keyInfo.algorithmIdentifier.algorithmId._KoE = "1.2.840.113549.1.1.1";
+                        keyInfo.algorithmIdentifier.algorithmId.ObjectId = "1.2.840.113549.1.1.1";
                         keyInfo.publicKeyBits.Content = array2;
                         byte[] array3 = keyInfo.GetEncodedBytes();
                         return StringUtil.ToLatin1Text(StringUtil.ToPem(array3, "PUBLIC KEY"));
@@ -482,10 +482,10 @@ namespace PdfSigning
                         byte[] array5 = new byte[array4.Length + 1];
                         System.Array.Copy(array4, 0, array5, 1, array4.Length);
                         SubjectPublicKeyInfo keyInfo2 = new SubjectPublicKeyInfo();
-                        keyInfo2.algorithmIdentifier.algorithmId._KoE = "1.2.840.10040.4.1";
-                        keyInfo2.algorithmIdentifier._9MF.IsEncoded = true;
-                        keyInfo2.algorithmIdentifier._9MF.ExpectedTag = 48;
-                        keyInfo2.algorithmIdentifier._9MF = parameters;
+                        keyInfo2.algorithmIdentifier.algorithmId.ObjectId = "1.2.840.10040.4.1";
+                        keyInfo2.algorithmIdentifier.parameters.IsEncoded = true;
+                        keyInfo2.algorithmIdentifier.parameters.ExpectedTag = 48;
+                        keyInfo2.algorithmIdentifier.parameters = parameters;
                         keyInfo2.publicKeyBits.Content = array5;
                         byte[] array6 = keyInfo2.GetEncodedBytes();
                         return StringUtil.ToLatin1Text(StringUtil.ToPem(array6, "PUBLIC KEY"));
@@ -947,7 +947,7 @@ namespace PdfSigning
 	            EncryptedContentInfo certificate = new EncryptedContentInfo();
 	            certificate.signedBundle.VersionTag.Inner = version;
 	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil.IntToBytes(serialNumber)).ToByteArrayUnsigned();
-	            certificate.signedBundle._ssB.algorithmId._KoE = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
+	            certificate.signedBundle._ssB.algorithmId.ObjectId = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
 	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo.GetSubject());
 	            int[] array = new int[1];
 	            Asn1Time2 notBefore = certificate.signedBundle._lng._MRA;
@@ -965,9 +965,9 @@ namespace PdfSigning
 	            certificate.signedBundle._KPE = request.RequestInfo.RequestSubject;
 	            // The subject public key algorithm is always set to RSA, whatever the request
 	            // holds.
-	            certificate.signedBundle._oJF.algorithmIdentifier.algorithmId._KoE = "1.2.840.113549.1.1.1";
+	            certificate.signedBundle._oJF.algorithmIdentifier.algorithmId.ObjectId = "1.2.840.113549.1.1.1";
 	            certificate.signedBundle._oJF.publicKeyBits = request.RequestInfo.SubjectKeyInfo.publicKeyBits;
-	            certificate.signerAlgorithm.algorithmId._KoE = certificate.signedBundle._ssB.algorithmId._KoE;
+	            certificate.signerAlgorithm.algorithmId.ObjectId = certificate.signedBundle._ssB.algorithmId.ObjectId;
 	            Asn1Sequence attributes = request.RequestInfo.RequestAttributes;
 	            // Request attributes become certificate extensions only when at least one is
 	            // present.
