@@ -1706,7 +1706,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	{
 		if(parser.Certificate != null && parser.Certificate.SequenceOption != null)
 		{
-			return CertificateBuilder.EncodeBuffer(parser.Certificate.SequenceOption.signedBundle._KPE.NameEntries);
+			return CertificateBuilder.EncodeBuffer(parser.Certificate.SequenceOption.signedBundle.Subject.NameEntries);
 		}
 		else
 		{

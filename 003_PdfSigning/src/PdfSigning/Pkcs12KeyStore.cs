@@ -627,14 +627,14 @@ namespace PdfSigning
 				{
 					PrivateKeyInfoBuilder rsaKey = new PrivateKeyInfoBuilder();
 					rsaKey.DecodeComplete(keyInfo.Footer.Content);
-					BigNumber modulus = new BigNumber(1, rsaKey._yUf.Content);
-					BigNumber publicExponent = new BigNumber(1, rsaKey._Kme.Content);
-					BigNumber privateExponent = new BigNumber(1, rsaKey._38e.Content);
-					BigNumber prime1 = new BigNumber(1, rsaKey._0Vf.Content);
-					BigNumber prime2 = new BigNumber(1, rsaKey._7qc.Content);
-					BigNumber exponent1 = new BigNumber(1, rsaKey._pEh.Content);
-					BigNumber exponent2 = new BigNumber(1, rsaKey._qSc.Content);
-					BigNumber coefficient = new BigNumber(1, rsaKey._NDF.Content);
+					BigNumber modulus = new BigNumber(1, rsaKey.modulus.Content);
+					BigNumber publicExponent = new BigNumber(1, rsaKey.publicExponent.Content);
+					BigNumber privateExponent = new BigNumber(1, rsaKey.privateExponent.Content);
+					BigNumber prime1 = new BigNumber(1, rsaKey.prime1.Content);
+					BigNumber prime2 = new BigNumber(1, rsaKey.prime2.Content);
+					BigNumber exponent1 = new BigNumber(1, rsaKey.exponent1.Content);
+					BigNumber exponent2 = new BigNumber(1, rsaKey.exponent2.Content);
+					BigNumber coefficient = new BigNumber(1, rsaKey.coefficient.Content);
 					KeyParameters rsaParameters = new RsaPrivateCrtKeySpec(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
 					return CertificateBuilder.GetHashAlgorithmInstance("RSA").CreateKey(rsaParameters);
 				}

@@ -338,15 +338,15 @@ namespace PdfSigning
                         PrivateKeyInfoBuilder privateKey = new PrivateKeyInfoBuilder();
                         // The version field of the inner RSA private key structure is 0, meaning a
                         // two-prime key.
-                        privateKey._spd.Value = 0;
-                        privateKey._yUf.Content = new BigNumber(1, rsaParameters.Modulus).ToByteArrayUnsigned();
-                        privateKey._Kme.Content = new BigNumber(1, rsaParameters.Exponent).ToByteArrayUnsigned();
-                        privateKey._38e.Content = new BigNumber(1, rsaParameters.D).ToByteArrayUnsigned();
-                        privateKey._0Vf.Content = new BigNumber(1, rsaParameters.P).ToByteArrayUnsigned();
-                        privateKey._7qc.Content = new BigNumber(1, rsaParameters.Q).ToByteArrayUnsigned();
-                        privateKey._pEh.Content = new BigNumber(1, rsaParameters.DP).ToByteArrayUnsigned();
-                        privateKey._qSc.Content = new BigNumber(1, rsaParameters.DQ).ToByteArrayUnsigned();
-                        privateKey._NDF.Content = new BigNumber(1, rsaParameters.InverseQ).ToByteArrayUnsigned();
+                        privateKey.version.Value = 0;
+                        privateKey.modulus.Content = new BigNumber(1, rsaParameters.Modulus).ToByteArrayUnsigned();
+                        privateKey.publicExponent.Content = new BigNumber(1, rsaParameters.Exponent).ToByteArrayUnsigned();
+                        privateKey.privateExponent.Content = new BigNumber(1, rsaParameters.D).ToByteArrayUnsigned();
+                        privateKey.prime1.Content = new BigNumber(1, rsaParameters.P).ToByteArrayUnsigned();
+                        privateKey.prime2.Content = new BigNumber(1, rsaParameters.Q).ToByteArrayUnsigned();
+                        privateKey.exponent1.Content = new BigNumber(1, rsaParameters.DP).ToByteArrayUnsigned();
+                        privateKey.exponent2.Content = new BigNumber(1, rsaParameters.DQ).ToByteArrayUnsigned();
+                        privateKey.coefficient.Content = new BigNumber(1, rsaParameters.InverseQ).ToByteArrayUnsigned();
                         privateKey.otherPrimeInfos.IsEncoded = false;
                         SignatureBlock block = new SignatureBlock();
                         // The outer structure is a PKCS#8 PrivateKeyInfo with version 0. The
@@ -946,36 +946,36 @@ namespace PdfSigning
 	            version.Value = 2;
 	            EncryptedContentInfo certificate = new EncryptedContentInfo();
 	            certificate.signedBundle.VersionTag.Inner = version;
-	            certificate.signedBundle._yUg.Content = new BigNumber(1, StringUtil.IntToBytes(serialNumber)).ToByteArrayUnsigned();
-	            certificate.signedBundle._ssB.algorithmId.ObjectId = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
-	            certificate.signedBundle._rhH.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo.GetSubject());
+	            certificate.signedBundle.SerialNumber.Content = new BigNumber(1, StringUtil.IntToBytes(serialNumber)).ToByteArrayUnsigned();
+	            certificate.signedBundle.SignatureAlgorithm.algorithmId.ObjectId = CertificateBuilder.GetSignatureOidFromName(hashAlgorithm);
+	            certificate.signedBundle.Issuer.NameEntries = CertificateBuilder.ToSshBuffer(certificateInfo.GetSubject());
 	            int[] array = new int[1];
-	            Asn1Time2 notBefore = certificate.signedBundle._lng._MRA;
+	            Asn1Time2 notBefore = certificate.signedBundle.Validity.NotBefore;
 	            System.DateTime utcNow = System.DateTime.UtcNow;
 	            // Validity starts startDays from now in UTC and ends startDays plus validDays from
 	            // now. For example startDays 0 and validDays 365 gives a one-year certificate.
 	            // FormatAsn1Time writes back through array which time tag to use.
 	            notBefore.TimeText = CertificateBuilder.FormatAsn1Time(utcNow.AddDays(startDays), array);
-	            certificate.signedBundle._lng._MRA.ExpectedTag = array[0];
-	            Asn1Time2 notAfter = certificate.signedBundle._lng._2j;
+	            certificate.signedBundle.Validity.NotBefore.ExpectedTag = array[0];
+	            Asn1Time2 notAfter = certificate.signedBundle.Validity.NotAfter;
 	            utcNow = System.DateTime.UtcNow;
 	            utcNow = utcNow.AddDays(startDays);
 	            notAfter.TimeText = CertificateBuilder.FormatAsn1Time(utcNow.AddDays(validDays), array);
-	            certificate.signedBundle._lng._2j.ExpectedTag = array[0];
-	            certificate.signedBundle._KPE = request.RequestInfo.RequestSubject;
+	            certificate.signedBundle.Validity.NotAfter.ExpectedTag = array[0];
+	            certificate.signedBundle.Subject = request.RequestInfo.RequestSubject;
 	            // The subject public key algorithm is always set to RSA, whatever the request
 	            // holds.
-	            certificate.signedBundle._oJF.algorithmIdentifier.algorithmId.ObjectId = "1.2.840.113549.1.1.1";
-	            certificate.signedBundle._oJF.publicKeyBits = request.RequestInfo.SubjectKeyInfo.publicKeyBits;
-	            certificate.signerAlgorithm.algorithmId.ObjectId = certificate.signedBundle._ssB.algorithmId.ObjectId;
+	            certificate.signedBundle.PublicKeyInfo.algorithmIdentifier.algorithmId.ObjectId = "1.2.840.113549.1.1.1";
+	            certificate.signedBundle.PublicKeyInfo.publicKeyBits = request.RequestInfo.SubjectKeyInfo.publicKeyBits;
+	            certificate.signerAlgorithm.algorithmId.ObjectId = certificate.signedBundle.SignatureAlgorithm.algorithmId.ObjectId;
 	            Asn1Sequence attributes = request.RequestInfo.RequestAttributes;
 	            // Request attributes become certificate extensions only when at least one is
 	            // present.
 	            if (attributes != null && attributes.ChildCount() > 0)
 	            {
-		            certificate.signedBundle._BmG.IsEncoded = true;
+		            certificate.signedBundle.Extensions.IsEncoded = true;
 		            ExtensionSet extensions = CertificateBuilder.GetCertificateAttributes(attributes);
-		            certificate.signedBundle._BmG.Content = extensions.GetEncodedBytes();
+		            certificate.signedBundle.Extensions.Content = extensions.GetEncodedBytes();
 	            }
 	            IDocumentNode privateNode = (IDocumentNode)GetLeaf(certificateInfo.GetCertificateName());
 	            ISignatureNode publicNode = (ISignatureNode)GetDatum(subjectName, certificateData);
