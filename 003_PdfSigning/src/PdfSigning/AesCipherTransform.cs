@@ -189,8 +189,8 @@ namespace PdfSigning
                 ByteBuffer dataKeyBlob = new ByteBuffer();
                 dataKeyBlob.AppendAll(BCryptNative2.KeyDataBlobMagic);
                 dataKeyBlob.AppendAll(new byte[] { 1, 0, 0, 0 });
-                dataKeyBlob._VQA(BitConverter.GetBytes(dataKey.Length), 0, 4);
-                dataKeyBlob._VQA(dataKey, 0, dataKey.Length);
+                dataKeyBlob.AppendRange(BitConverter.GetBytes(dataKey.Length), 0, 4);
+                dataKeyBlob.AppendRange(dataKey, 0, dataKey.Length);
 
                 status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _keyHandle, _keyObject, keyObjectLength, dataKeyBlob.ToByteArray(), dataKeyBlob.Size(), 0);
 
@@ -201,8 +201,8 @@ namespace PdfSigning
                 ByteBuffer tweakKeyBlob = new ByteBuffer();
                 tweakKeyBlob.AppendAll(BCryptNative2.KeyDataBlobMagic);
                 tweakKeyBlob.AppendAll(new byte[] { 1, 0, 0, 0 });
-                tweakKeyBlob._VQA(BitConverter.GetBytes(tweakKey.Length), 0, 4);
-                tweakKeyBlob._VQA(tweakKey, 0, tweakKey.Length);
+                tweakKeyBlob.AppendRange(BitConverter.GetBytes(tweakKey.Length), 0, 4);
+                tweakKeyBlob.AppendRange(tweakKey, 0, tweakKey.Length);
 
                 status = (int)BCryptNative2.BCryptImportKey(_algorithmHandle, nint.Zero, BCryptNative2.KeyDataBlob, out _tweakKeyHandle, _tweakKeyObject, keyObjectLength, tweakKeyBlob.ToByteArray(), tweakKeyBlob.Size(), 0);
 

@@ -908,7 +908,7 @@ namespace PdfSigning
 
         public String ReadUtf8String()
         {
-            return StringUtil._HTd(this.ReadContent());
+            return StringUtil.Latin1Text(this.ReadContent());
         }
 
         public String ReadBmpString()
@@ -1337,7 +1337,7 @@ namespace PdfSigning
             {
                 try
                 {
-                    identify[i] = StringUtil._gCA(parts[i]);
+                    identify[i] = StringUtil.ParseLong(parts[i]);
                 }
                 catch (Exception)
                 {

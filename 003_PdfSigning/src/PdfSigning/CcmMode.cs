@@ -68,11 +68,11 @@ namespace PdfSigning
             /// TransformFinalBlock.
             /// </summary>
             protected override void ProcessSingleBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
-            { this.data._VQA(inputBuffer, inputOffset, inputCount); }
+            { this.data.AppendRange(inputBuffer, inputOffset, inputCount); }
 
             public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
             {
-                this.data._VQA(inputBuffer, inputOffset, inputCount);
+                this.data.AppendRange(inputBuffer, inputOffset, inputCount);
                 // The tag must be allocated with exactly TagSize bytes, or ProcessCcm rejects it.
                 this.state.Tag = new byte[this.state.TagSize];
                 // Encrypts the collected bytes in place and writes the tag into state.Tag.
@@ -102,11 +102,11 @@ namespace PdfSigning
             { this.state.Tag = tag; }
 
             protected override void ProcessSingleBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
-            { this.data._VQA(inputBuffer, inputOffset, inputCount); }
+            { this.data.AppendRange(inputBuffer, inputOffset, inputCount); }
 
             public override byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
             { 
-                this.data._VQA(inputBuffer, inputOffset, inputCount); 
+                this.data.AppendRange(inputBuffer, inputOffset, inputCount); 
                 // Throws CryptographicException when the recomputed MAC differs from the tag.
                 AesCcmCipher.ProcessCcm(this.state, this.data.GetBuffer(), 0, this.data.Size(), false);
                 return this.data.ToByteArray();

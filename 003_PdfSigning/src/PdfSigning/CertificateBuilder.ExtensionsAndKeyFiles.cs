@@ -322,7 +322,7 @@ internal partial class CertificateBuilder  {
 		try {
 			stream = new App.Core.ByteBuffer(file);
 			while ((read = stream.Read(chunk)) > 0) {
-				buffer._VQA(chunk, 0, read);
+				buffer.AppendRange(chunk, 0, read);
 			}
 			// The stream is closed here on success, and again in finally on every path. Any error
 			// from that second close is swallowed so it cannot hide the result or the original

@@ -113,7 +113,7 @@ internal partial class CertificateBuilder {
                 // Stored JWK members are kept under a "JWK_" prefix, with a type code before the
                 // member name. The name itself starts after the sixth character.
                 if (name.StartsWith("JWK_", StringComparison.Ordinal)) {
-                    int valueType = (int) StringUtil._gCA(StringUtil.SubstringRange(name, 4, 5));
+                    int valueType = (int) StringUtil.ParseLong(StringUtil.SubstringRange(name, 4, 5));
                     name = StringUtil.SubstringFrom(name, 6);
 
                     // Members already emitted from the key material are skipped so that no name

@@ -374,13 +374,13 @@ namespace PdfSigning
 			{
 				pos++;
 			}
-			builder._yRG(StringUtil.SubstringRange(text, 0, pos))._yRG("\r\n");
+			builder.Append(StringUtil.SubstringRange(text, 0, pos)).Append("\r\n");
 			int end = text.IndexOf("----", pos, StringComparison.OrdinalIgnoreCase);
 			if (end < 0)
 			{
 				return "";
 			}
-			builder._yRG(StringUtil.SubstringRange(text, pos, end))._yRG("\r\n");
+			builder.Append(StringUtil.SubstringRange(text, pos, end)).Append("\r\n");
 			string endLine = StringUtil.SubstringFrom(text, end);
 			if (!endLine.EndsWith("----", StringComparison.OrdinalIgnoreCase))
 			{
@@ -393,8 +393,8 @@ namespace PdfSigning
 			{
 				return "";
 			}
-			builder._yRG(endLine);
-			return builder._ZkF();
+			builder.Append(endLine);
+			return builder.GetText();
 		}
 
 		public static bool ParsePemBlocks(string text, ObjectList tags, ObjectList headers, ObjectList bodies)
@@ -498,7 +498,7 @@ namespace PdfSigning
 							// A header line ending in a backslash continues onto the next line, so
 							// a base64-looking line after it is still treated as header text
 							// rather than the start of the body.
-							if (!buffer._GtD("\\") && IsBase64Text(line[0]))
+							if (!buffer.EndsWith("\\") && IsBase64Text(line[0]))
 							{
 								headerTable = ParseHeaders(buffer.GetText());
 								buffer.Append(line[0]);
@@ -620,7 +620,7 @@ namespace PdfSigning
 			// file name, and the file contents replace the data.
 			if (checkForFile && data.Length < 1024 && StringUtil.IsPrintable(data))
 			{
-				string path = StringUtil._HTd(data);
+				string path = StringUtil.Latin1Text(data);
 				if (path.StartsWith("-----BEGIN ", StringComparison.OrdinalIgnoreCase) == false && CoreUtilities.IsWellFormedPath(path))
 				{
 					if (log != null)

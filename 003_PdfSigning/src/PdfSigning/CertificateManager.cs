@@ -875,7 +875,7 @@ namespace PdfSigning
 				}
 				else if (SecurityProviderBase.IsWindows() && a.HasName("PKCS11ParseStore"))
 				{
-					storeParts = StringUtil._n6c(a.GetRawValue(), ";");
+					storeParts = StringUtil.Split(a.GetRawValue(), ";");
 					// The value is expected as "hex;password". A value without a semicolon fails
 					// on storeParts[1].
 					Certificate2 parsed = new Certificate2(20, StringUtil.HexDecode(storeParts[0]), storeParts[1], "*");
@@ -1038,7 +1038,7 @@ namespace PdfSigning
 					}
 					else if (_storeType == 2)
 					{
-						App.Core.CertFileWriter p = new App.Core.CertFileWriter(StringUtil._HTd(_store));
+						App.Core.CertFileWriter p = new App.Core.CertFileWriter(StringUtil.Latin1Text(_store));
 						p.WriteBuffer(o);
 						p.Close();
 					}
@@ -1065,7 +1065,7 @@ namespace PdfSigning
 						String ek = StringUtil.BytesAsText(q) + StringUtil.BytesAsText(r);
 						if (_storeType == 6)
 						{
-							App.Core.CertFileWriter s = new App.Core.CertFileWriter(StringUtil._HTd(_store));
+							App.Core.CertFileWriter s = new App.Core.CertFileWriter(StringUtil.Latin1Text(_store));
 							s.WriteBuffer(StringUtil.ToBytes(ek));
 							s.Close();
 						}
@@ -1759,7 +1759,7 @@ namespace PdfSigning
 		}
 		private string ReadNullTerminatedString(byte[] a)
 		{
-			int b = ByteBuffer._74h(a, new byte[1]);
+			int b = ByteBuffer.IndexOf(a, new byte[1]);
 			return StringUtil.ToLatin1String(a, 0, b);
 		}
 		internal async Task<String> EnumerateMachineStoresAsync()
@@ -1796,7 +1796,7 @@ namespace PdfSigning
 				TokenManager token = new TokenManager(null, new object());
 				try
 				{
-					token.LoadCertificatesWithPin(StringUtil._HTd(_store), _pkcs11SlotId, _password);
+					token.LoadCertificatesWithPin(StringUtil.Latin1Text(_store), _pkcs11SlotId, _password);
 					App.Core.ObjectList certificates = token.GetCertificates();
 					for (int i = 0; i < certificates.ItemCount(); i++)
 					{
@@ -2106,9 +2106,9 @@ namespace PdfSigning
 			}
 			// When the value names an existing file, that file's contents are logged instead of
 			// the path.
-			if (System.IO.File.Exists(StringUtil._HTd(a)))
+			if (System.IO.File.Exists(StringUtil.Latin1Text(a)))
 			{
-				a = CertificateBuilder.ReadFileBytes(StringUtil._HTd(a));
+				a = CertificateBuilder.ReadFileBytes(StringUtil.Latin1Text(a));
 			}
 			if (StringUtil.LooksBinary(a))
 			{

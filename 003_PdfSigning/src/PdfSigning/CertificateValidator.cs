@@ -2607,7 +2607,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 	public async Task<string> ReadStringAsync(string url)
 	{
 		byte[] data = await httpRequester.SendRequestAsync(url, null, null);
-		return StringUtil._HTd(data);
+		return StringUtil.Latin1Text(data);
 	}
 
 	// NotifyString

@@ -30,7 +30,7 @@ namespace PdfSigning {
 				Chunk p = (Chunk)en.Value;
 				int c = System.Math.Min(p.Data.Length - p.Offset, oc);
 
-				buffer._VQA(p.Data, p.Offset, p.Offset + c);
+				buffer.AppendRange(p.Data, p.Offset, p.Offset + c);
 
 				p.Offset += c;
 				oc -= c;

@@ -73,7 +73,7 @@ namespace PdfSigning
         {
             if (ReasonPhrase != null && ReasonPhrase.Length != 0)
             {
-                return StringUtil._HTd(ReasonPhrase);
+                return StringUtil.Latin1Text(ReasonPhrase);
             }
             if (FrameType != 28)
             {
@@ -169,7 +169,7 @@ namespace PdfSigning
             }
             if (ReasonPhrase != null && ReasonPhrase.Length != 0)
             {
-                text = text + ", Reason: " + StringUtil._HTd(ReasonPhrase);
+                text = text + ", Reason: " + StringUtil.Latin1Text(ReasonPhrase);
             }
             else
             {

@@ -91,7 +91,7 @@ namespace PdfSigning
                 // Each chunk is appended, and parsing restarts from index 0 on every call. Because
                 // of this, a header split across chunks is parsed again in full once more data
                 // arrives.
-                this.gzipHeader._VQA(data, offset, count);
+                this.gzipHeader.AppendRange(data, offset, count);
                 int i = 0;
                 byte[] lineBuffer = this.gzipHeader.ToByteArray();
                 if (i + 3 > lineBuffer.Length) return false;
@@ -182,7 +182,7 @@ namespace PdfSigning
             }
             if (this.zlibHeader != null)
             {
-                this.zlibHeader._VQA(data, offset, count);
+                this.zlibHeader.AppendRange(data, offset, count);
                 // Two bytes are needed before the zlib check can be made.
                 if (this.zlibHeader.Size() < 2) return false;
                 int zlibh1 = (this.zlibHeader.ByteAt(0) & 255);
@@ -216,7 +216,7 @@ namespace PdfSigning
                 do 
                 {
                     totalOut = this.inflater.ReadOutput(this.chunkBuffer, 0, this.chunkBuffer.Length);
-                    this.output._VQA(this.chunkBuffer, 0, totalOut);
+                    this.output.AppendRange(this.chunkBuffer, 0, totalOut);
                 } 
                 while (this.inflater.GetOutputLength() > 0);
             } 
@@ -226,7 +226,7 @@ namespace PdfSigning
                 do 
                 {
                     totalOut = this.deflater.ReadDeflated(this.chunkBuffer, 0, this.chunkBuffer.Length);
-                    this.output._VQA(this.chunkBuffer, 0, totalOut);
+                    this.output.AppendRange(this.chunkBuffer, 0, totalOut);
                 }
                 while (this.deflater.GetPendingLength() > 0);
             }

@@ -193,27 +193,27 @@ namespace PdfSigning {
 				return "";
 			}
 			Utilities.StringBuilderLite header = new Utilities.StringBuilderLite("Digest username=\"" + username + "\"");
-			header._yRG(", realm=\"" + realm + "\"");
+			header.Append(", realm=\"" + realm + "\"");
 			if (qop.Length > 0) {
-				header._yRG(", qop=\"" + qop + "\"");
+				header.Append(", qop=\"" + qop + "\"");
 			}
-			header._yRG(", algorithm=\"" + algorithm + "\"");
-			header._yRG(", uri=\"" + uri + "\"");
-			header._yRG(", nonce=\"" + nonce + "\"");
+			header.Append(", algorithm=\"" + algorithm + "\"");
+			header.Append(", uri=\"" + uri + "\"");
+			header.Append(", nonce=\"" + nonce + "\"");
 			// The counter is incremented here, before ComputeResponse runs, so the response is
 			// hashed with the same nc value that is sent; the first header carries nc=1.
 			byte[] nc = StringUtil.Encode(8, StringUtil.FlagsToNamedBits(++nonceCount, 4));
-			header._yRG(", nc=" + StringUtil.ToLatin1Text(nc));
+			header.Append(", nc=" + StringUtil.ToLatin1Text(nc));
 			var clientNonce = cnonce;
 			if (clientNonce.StartsWith("*", StringComparison.Ordinal)) {
 				clientNonce = StringUtil.SubstringFrom(clientNonce, 1);
 			}
-			header._yRG(", cnonce=\"" + clientNonce + "\"");
-			header._yRG(", response=\"" + ComputeResponse() + "\"");
+			header.Append(", cnonce=\"" + clientNonce + "\"");
+			header.Append(", response=\"" + ComputeResponse() + "\"");
 			if (opaque.Length > 0) {
-				header._yRG(", opaque=\"" + opaque + "\"");
+				header.Append(", opaque=\"" + opaque + "\"");
 			}
-			return header._ZkF();
+			return header.GetText();
 		}
 		// returns a challenge header and updates latest challenge data
 		public string CreateChallengeHeader(string realmName, string algorithmName) {
@@ -337,7 +337,7 @@ namespace PdfSigning {
 			}
 			// A missing nc counts as zero; otherwise the stored count is replaced by the client's
 			// value so the recomputed response uses the same nc.
-			nonceCount = StringUtil.IsNullOrEmptyText(authNc) ? 0 : (int)StringUtil._gCA(authNc);
+			nonceCount = StringUtil.IsNullOrEmptyText(authNc) ? 0 : (int)StringUtil.ParseLong(authNc);
 			qop = authQop;
 			cnonce = authCnonce;
 			if (authAlgorithm.Length == 0) {

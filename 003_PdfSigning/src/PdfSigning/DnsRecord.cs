@@ -590,7 +590,7 @@ namespace PdfSigning {
 
                                 if (fieldNum != 2) {
                                     _fieldBuffer.ResetLength();
-                                    _fieldBuffer._VQA(_buffer, offset, offset + _dataLength - 5);
+                                    _fieldBuffer.AppendRange(_buffer, offset, offset + _dataLength - 5);
                                 }
                             }
                         }
@@ -714,7 +714,7 @@ namespace PdfSigning {
                 if (d.Size() > 0)
                     d.AppendByte((byte)('.'));
 
-                d._VQA(buffer, offset + 1, offset + 1 + buffer[offset]);
+                d.AppendRange(buffer, offset + 1, offset + 1 + buffer[offset]);
                 int next = offset + 1 + buffer[offset];
                 // When pointers are not followed only the first label is read.
                 if (!followPointers)

@@ -298,7 +298,7 @@ if (isHuffman){ //HUFFMAN DECODING
 return Huffman.Decode(buffer.ReadBytes(length));
 
 }else{ //NORMAL ASCII CODE (NO NEED FOR UNICODE)
-return StringUtil._HTd(buffer.ReadBytes(length));
+return StringUtil.Latin1Text(buffer.ReadBytes(length));
 
 }
 }

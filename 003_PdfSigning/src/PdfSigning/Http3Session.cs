@@ -194,7 +194,7 @@ internal class Http3Session : ConnectionHost {
 			// flag. Once a read returns zero, the flag is sent on its own, so every body ends it.
 			while ((d = (await b._GvG(buffer, 0, buffer.Length))) > 0) {
 				if (_connection.GetLogLevel() >= 3) {
-					_connection.LogWarning(StringUtil._HTd(StringUtil.EncodeRangeCased(8, buffer, 0, d, true)), "RequestBody");
+					_connection.LogWarning(StringUtil.Latin1Text(StringUtil.EncodeRangeCased(8, buffer, 0, d, true)), "RequestBody");
 				}
 
 				DataFrame2 f = new DataFrame2();
@@ -317,7 +317,7 @@ internal class Http3Session : ConnectionHost {
 		_contentLength = -1;
 		for (int b = 0; b < a.Count; b += 2) {
 			if (StringUtil._H5A((string)a[b], "content-length")) {
-				_contentLength = StringUtil._gCA((string)a[b + 1]);
+				_contentLength = StringUtil.ParseLong((string)a[b + 1]);
 			}
 		}
 	}

@@ -101,7 +101,7 @@ namespace PdfSigning
 	                }
 	            }
 	        }	
-	        return result._ZkF();		   
+	        return result.GetText();		   
 		}
 	}
 }

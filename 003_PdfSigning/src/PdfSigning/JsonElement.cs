@@ -412,7 +412,7 @@ namespace PdfSigning {
 						// written.
 						if (next == '[' || next == ']' || next == '\\') {
 							++i;
-							builder._TCC(text[i]);
+							builder.AppendChar(text[i]);
 							++i;
 							continue;
 						}
@@ -425,10 +425,10 @@ namespace PdfSigning {
 							break;
 						}
 					}
-					builder._TCC(c);
+					builder.AppendChar(c);
 					++i;
 				}
-				return builder._ZkF();
+				return builder.GetText();
 			}
 			if (text.Contains("[")) {
 				int open = text.IndexOf("[", StringComparison.Ordinal);
@@ -622,12 +622,12 @@ namespace PdfSigning {
 
 		// returns the value of the node.
 		public String GetValue() {
-			return ValueBuffer._ZkF();
+			return ValueBuffer.GetText();
 		}
 
 		public void SetValue(string value) {
-			ValueBuffer._chc(0);
-			ValueBuffer._yRG(value);
+			ValueBuffer.SetLength(0);
+			ValueBuffer.Append(value);
 		}
 
 		public override Object Clone() {

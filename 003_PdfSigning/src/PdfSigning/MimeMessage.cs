@@ -1253,14 +1253,14 @@ namespace PdfSigning
 				if (!(_dontFoldHeaders)) {
 					// Header values are folded at 70 columns unless folding is turned off;
 					// int.MaxValue keeps each header on one line.
-					builder._yRG(CharsetState.FoldHeader(label, header.GetValue(), 70));
+					builder.Append(CharsetState.FoldHeader(label, header.GetValue(), 70));
 				} else {
-					builder._yRG(CharsetState.FoldHeader(label, header.GetValue(), int.MaxValue));
+					builder.Append(CharsetState.FoldHeader(label, header.GetValue(), int.MaxValue));
 				}
-				builder._yRG(NewLine);
+				builder.Append(NewLine);
 			}
 
-			return builder._ZkF();
+			return builder.GetText();
 		}
 
 		private void ApplyPendingHeaders(MimePart part)

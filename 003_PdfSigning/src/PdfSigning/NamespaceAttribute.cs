@@ -98,13 +98,13 @@ namespace PdfSigning
 			TextBuilder builder = new TextBuilder();
 			if (prefix.Length > 0)
 			{
-				builder._yRG(prefix + ":");
+				builder.Append(prefix + ":");
 			}
 			// Switches to single quotes when a double quote appears anywhere
 			// in the value.
 			char quote = attributeValue.IndexOf("\"", StringComparison.Ordinal) >= 0 ? '\'' : '"';
-			builder._yRG(localName + "=" + quote + attributeValue + quote);
-			return builder._ZkF();
+			builder.Append(localName + "=" + quote + attributeValue + quote);
+			return builder.GetText();
 		}
 		public override object Clone()
 		{

@@ -41,12 +41,12 @@ return base.GetHashCode();
 }
 public override String ToString(){
 TextBuilder b=new TextBuilder();
-b._yRG("xmlns");
+b.Append("xmlns");
 // A prefix of "xmlns" writes the default form xmlns="uri"; any other prefix writes
 // xmlns:prefix="uri".
-if(!prefix.Equals( "xmlns"))b._yRG(":"+prefix);
-b._yRG("=\""+namespaceUri+"\"");
-return b._ZkF();
+if(!prefix.Equals( "xmlns"))b.Append(":"+prefix);
+b.Append("=\""+namespaceUri+"\"");
+return b.GetText();
 }
 public override Object Clone(){
 return MemberwiseClone();

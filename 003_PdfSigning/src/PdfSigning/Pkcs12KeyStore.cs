@@ -43,7 +43,7 @@ namespace PdfSigning
 			ProviderType = providerType;
 			if (providerType == 2)
 			{
-				byte[] fileBytes = CertificateBuilder.ReadFileBytes(StringUtil._HTd(data));
+				byte[] fileBytes = CertificateBuilder.ReadFileBytes(StringUtil.Latin1Text(data));
 				if (fileBytes == null || fileBytes.Length == 0)
 				{
 					return;
@@ -750,7 +750,7 @@ namespace PdfSigning
 				byte[] storeBytes = CertificateBuilder.CreateKeyBytes(subject, keyType, SourceName, keySize, validity, issuer, info, items, serial, option1, option2, option3, option4);
 				if (ProviderType == 2)
 				{
-					CertFileWriter writer = new CertFileWriter(StringUtil._HTd(RawData));
+					CertFileWriter writer = new CertFileWriter(StringUtil.Latin1Text(RawData));
 					writer.WriteBuffer(storeBytes);
 					writer.Close();
 				}

@@ -87,7 +87,7 @@ namespace PdfSigning {
 					// (perhaps splice more stuff behind)
 					if (flOff >= fill.Offset && flOff < fill.GetEnd()) {
 						int sOff = (int)(flOff - fill.Offset);
-						buf._VQA(fill.Payload, sOff, fill.Payload.Length);
+						buf.AppendRange(fill.Payload, sOff, fill.Payload.Length);
 
 						flOff = fill.GetEnd();
 					}

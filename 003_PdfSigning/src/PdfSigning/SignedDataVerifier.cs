@@ -264,7 +264,7 @@ namespace PdfSigning
           switch (this._state)
           {
             case 0:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
@@ -275,7 +275,7 @@ namespace PdfSigning
               this._state = 1;
               goto case 1;
             case 1:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
@@ -287,7 +287,7 @@ namespace PdfSigning
                 this._state = 2;
                 break;
               }
-              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer._74h(this._buffer.ToByteArray(), this._boundary) >= index)
+              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer.IndexOf(this._buffer.ToByteArray(), this._boundary) >= index)
               {
                 chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
@@ -297,7 +297,7 @@ namespace PdfSigning
               this._state = 2;
               goto case 2;
             case 2:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
@@ -331,7 +331,7 @@ namespace PdfSigning
               this._state = 3;
               goto case 3;
             case 3:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
@@ -342,7 +342,7 @@ namespace PdfSigning
               this._state = 4;
               goto case 4;
             case 4:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index >= 0)
@@ -437,7 +437,7 @@ namespace PdfSigning
           switch (this._state)
           {
             case 0:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
@@ -448,7 +448,7 @@ namespace PdfSigning
               this._state = 1;
               goto case 1;
             case 1:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
@@ -460,7 +460,7 @@ namespace PdfSigning
                 this._state = 2;
                 break;
               }
-              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer._74h(this._buffer.ToByteArray(), this._boundary) >= index)
+              if (SecureMimeProcessor.IsValidHeaderBlock(this._buffer.ToByteArray(), true) && ByteBuffer.IndexOf(this._buffer.ToByteArray(), this._boundary) >= index)
               {
                 chunk = this._buffer.GetRange(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
                 this._buffer.Remove(0, index + SecurityProviderBase.DoubleCrLfBytes.Length);
@@ -470,7 +470,7 @@ namespace PdfSigning
               this._state = 2;
               goto case 2;
             case 2:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index < 0)
@@ -504,7 +504,7 @@ namespace PdfSigning
               this._state = 3;
               goto case 3;
             case 3:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(SecurityProviderBase.DoubleCrLfBytes);
               if (index < 0)
@@ -515,7 +515,7 @@ namespace PdfSigning
               this._state = 4;
               goto case 4;
             case 4:
-              this._buffer._VQA(data, offset, end);
+              this._buffer.AppendRange(data, offset, end);
               offset = end;
               index = this._buffer.IndexOfBytes(this._boundary);
               if (index >= 0)

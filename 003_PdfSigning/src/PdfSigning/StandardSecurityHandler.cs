@@ -990,7 +990,7 @@ namespace PdfSigning
         {
             if (password.ByteCount() > 0)
             {
-                string str = StringUtil._HTd(password.ToByteArray());
+                string str = StringUtil.Latin1Text(password.ToByteArray());
                 result.AssignString(str);
             }
             if (result.ByteCount() > 127)

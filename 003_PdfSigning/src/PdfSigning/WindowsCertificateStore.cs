@@ -41,7 +41,7 @@ namespace PdfSigning
             {
                 password = storePassword;
                 storeLocation = location == 0 ? System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser : System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine;
-                storeName = StringUtil._HTd(name);
+                storeName = StringUtil.Latin1Text(name);
                 store = new System.Security.Cryptography.X509Certificates.X509Store(storeName, storeLocation);
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
             }
@@ -735,7 +735,7 @@ namespace PdfSigning
 	            // list of well-known store names is used.
 	            if (IsWindows())
 	            {
-		            array = StringUtil._2Kb(AsyncResultHelper.WaitResult<string>(manager.EnumerateStoresAsync()), NewLine, true, false);
+		            array = StringUtil.Split(AsyncResultHelper.WaitResult<string>(manager.EnumerateStoresAsync()), NewLine, true, false);
 	            }
 	            else
 	            {
@@ -783,7 +783,7 @@ namespace PdfSigning
 	            string[] array2;
 	            if (IsWindows())
 	            {
-		            array2 = StringUtil._2Kb(AsyncResultHelper.WaitResult<string>(manager.EnumerateMachineStoresAsync()), NewLine, true, false);
+		            array2 = StringUtil.Split(AsyncResultHelper.WaitResult<string>(manager.EnumerateMachineStoresAsync()), NewLine, true, false);
 	            }
 	            else
 	            {

@@ -38,7 +38,7 @@ namespace PdfSigning
 			// Write the deflated output to the stream
 			if (read > 0)
 			{
-				output._VQA(_buffer, 0, read);
+				output.AppendRange(_buffer, 0, read);
 			}
 
 			return read;
@@ -52,7 +52,7 @@ namespace PdfSigning
 			// Write the deflated output to the stream
 			if (read > 0)
 			{
-				output._VQA(_buffer, 0, read);
+				output.AppendRange(_buffer, 0, read);
 			}
 
 			return read;
@@ -221,7 +221,7 @@ namespace PdfSigning
 			int size = _compressor.SyncFlush(_buffer, 0, _buffer.Length);
 
 			// Write the deflated output to the stream
-			output._VQA(_buffer, 0, size);
+			output.AppendRange(_buffer, 0, size);
 
 			return output.ToByteArray();
 		}
@@ -244,7 +244,7 @@ namespace PdfSigning
 			int size = _compressor.SyncFlush(_buffer, 0, _buffer.Length);
 
 			// Write the deflated output to the stream
-			output._VQA(_buffer, 0, size);
+			output.AppendRange(_buffer, 0, size);
 
 			return output.ToByteArray();
 		}
@@ -252,14 +252,14 @@ namespace PdfSigning
 		void WriteHeader(ByteBuffer output)
 		{
 			// Write the Zlib header
-			output._VQA(ZlibHeader, 0, 2);
+			output.AppendRange(ZlibHeader, 0, 2);
 		}
 
 		void WriteChecksum(ByteBuffer output)
 		{
 			// Write the Adler-32 value
 			byte[] checksum = _checksum.ToArray();
-			output._VQA(checksum, 0, checksum.Length);
+			output.AppendRange(checksum, 0, checksum.Length);
 		}
 
 		byte[] _buffer;
