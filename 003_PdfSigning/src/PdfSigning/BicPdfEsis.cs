@@ -373,7 +373,7 @@ namespace PdfSigning {
       if (padding > 0)
         symmetricAlgorithm.Padding = padding;
             
-      _mFd = decrypt;
+      decrypting = decrypt;
       if (decrypt) {
         cryptoTransform = symmetricAlgorithm.CreateDecryptor();
       } else {

@@ -67,7 +67,7 @@ internal partial class CertificateBuilder  {
 					// the parser sees is the point-format byte.
 					byte[] point = CryptoHelper2.TrimLeadingZero(keyData.Content);
 					EccCurveParams curve = new EccCurveParams();
-					curve._FMe(oid);
+					curve.SetCurveOid(oid);
 					curve._lid(point);
 					result = new EcPublicKey(new BigNumber(1, curve.PointX), new BigNumber(1, curve.PointY), domain, oid);
 				}

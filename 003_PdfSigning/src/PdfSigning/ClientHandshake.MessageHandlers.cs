@@ -29,7 +29,7 @@ namespace PdfSigning
 			int start = reader.GetPosition();
 			keyParams.SetPrime(reader.ReadBytes(reader.ReadInt16()));
 			keyParams._sb(reader.ReadBytes(reader.ReadInt16()));
-			keyParams._5wb(reader.ReadBytes(reader.ReadInt16()));
+			keyParams.SetPeerValue(reader.ReadBytes(reader.ReadInt16()));
 			// Unless weak keys are allowed (allowWeakCiphers holds the allow-weak-DH-keys
 			// setting), a prime shorter than 1024 bits (for example 128 bytes * 8 = 1024 passes,
 			// 127 bytes = 1016 fails) is fatal: alert level 2 is sent before the exception, so the

@@ -258,7 +258,7 @@ namespace PdfSigning
             for (var k = 0; k < this.keyShareEntries.Count; k++)
             {
               ClientCertificateSet hr = (ClientCertificateSet)this.keyShareEntries[k];
-              if (hr._1xC() == on.Group)
+              if (hr.GetGroupId() == on.Group)
               {
                 this.pendingContext.Session = hr;
                 break;

@@ -73,7 +73,7 @@ namespace PdfSigning
             }
             else if (ByteBuffer.RegionMatches(array, 0, BCryptNative2.RsaPrivateBlobMagic, offset, 4))
             {
-                text = BCryptNative2._Q1E;
+                text = BCryptNative2.RsaPrivateBlob;
             }
             else if (ByteBuffer.RegionMatches(array, 0, BCryptNative2.RsaPublicBlobMagic, offset, 4))
             {
@@ -92,7 +92,7 @@ namespace PdfSigning
             int prime2Length = 0;
             // Every blob kind carries the prime-length fields, but only the two private blob kinds
             // use them. For other kinds the 8 bytes are skipped.
-            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2._Q1E)
+            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2.RsaPrivateBlob)
             {
                 prime1Length = (int)StringUtil.ReadLittleEndian(array, offset, 4);
                 offset += 4;
@@ -111,7 +111,7 @@ namespace PdfSigning
             parameters.Modulus = new byte[modulusLength];
             Array.Copy(array, offset, parameters.Modulus, 0, modulusLength);
             offset += modulusLength;
-            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2._Q1E)
+            if (text == BCryptNative2.RsaFullPrivateBlob || text == BCryptNative2.RsaPrivateBlob)
             {
                 parameters.P = new byte[prime1Length];
                 Array.Copy(array, offset, parameters.P, 0, prime1Length);

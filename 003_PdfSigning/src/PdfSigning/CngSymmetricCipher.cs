@@ -84,7 +84,7 @@ namespace PdfSigning
             {
                 symmetricAlgorithm.Padding = padding;
             }
-            _mFd = decrypt;
+            decrypting = decrypt;
             if (decrypt)
             {
                 cryptoTransform = symmetricAlgorithm.CreateDecryptor();

@@ -196,7 +196,7 @@ namespace PdfSigning
 					{
 						throw new PdfException("Signing Error: Cannot sign with the hash algorithm: " + hashAlgorithm + " in PKCS#11.");
 					}
-					token._uJB();
+					token.Sign();
 					return token.GetOutputData();
 				}
 				else if (certificate.GetKeyAlgorithmKind() == 3)
@@ -206,14 +206,14 @@ namespace PdfSigning
 
 					token.SetMode(4161);
 					token.SetInputData(hash);
-					token._uJB();
+					token.Sign();
 
 					// signatureFormat 1 converts the token's raw output before returning it; any
 					// other value returns it unchanged.
 					if (signatureFormat == 1)
 					{
 
-						return EccCurveParams._kIe(token.GetOutputData());
+						return EccCurveParams.ConvertSignature(token.GetOutputData());
 					}
 					else
 					{
@@ -406,7 +406,7 @@ namespace PdfSigning
 		}
 		public void ClearKey()
 		{
-			algorithm.ExportParameters()._4wf();
+			algorithm.ExportParameters().Clear();
 		}
 		public EccCurveParams GetKey()
 		{
@@ -626,7 +626,7 @@ namespace PdfSigning
 				}
 				else if (hashAlgorithm is Ripemd160Hash)
 				{
-					copy.hashAlgorithm = (HashAlgorithm)((Ripemd160Hash)hashAlgorithm)._coD();
+					copy.hashAlgorithm = (HashAlgorithm)((Ripemd160Hash)hashAlgorithm).Clone();
 				}
 				else if (hashAlgorithm is PermutationHash256)
 				{

@@ -378,7 +378,7 @@ namespace PdfSigning {
 								counter++;
 								prefix = "ns" + PdfUtil.IntToText(counter);
 							} while (document.GetNamespaceMap().IndexOfPrefix(prefix) > -1);
-							document.GetNamespaceMap()._Nuf(prefix, namespaceUri);
+							document.GetNamespaceMap().Add(prefix, namespaceUri);
 							return CreateNode(prefix, localName, parts[1], document, parent, kind);
 						} else {
 							return null;
@@ -387,7 +387,7 @@ namespace PdfSigning {
 						// A known prefix is added to the document's map only when creating, and
 						// "xml" is never declared.
 						if ((kind != ObjectKind.Unknown) && !StringUtil._H5A(prefix, "xml")) {
-							document.GetNamespaceMap()._Nuf(prefix, namespaceUri);
+							document.GetNamespaceMap().Add(prefix, namespaceUri);
 						}
 					}
 				}
@@ -482,7 +482,7 @@ namespace PdfSigning {
 			if ((prefix.Length > 0) && document.GetNamespaceMap().IndexOfPrefix(prefix) == -1) {
 				int knownIndex = document.GetKnownNamespaces().IndexOfPrefix(prefix);
 				if (knownIndex > -1) {
-					document.GetNamespaceMap()._Nuf(prefix, document.GetKnownNamespaces().GetEntry(knownIndex).GetUri());
+					document.GetNamespaceMap().Add(prefix, document.GetKnownNamespaces().GetEntry(knownIndex).GetUri());
 				} else {
 					// A prefix in neither the document map nor the known namespaces cannot be
 					// resolved, so creation stops here.
@@ -497,7 +497,7 @@ namespace PdfSigning {
 				if (document.GetDescriptions().Count == 0) {
 					XmpDescription description = new XmpDescription();
 					document.GetDescriptions().Add(description);
-					document.GetNamespaceMap()._Nuf("rdf", document.GetKnownNamespaces().GetUriByPrefix("rdf"));
+					document.GetNamespaceMap().Add("rdf", document.GetKnownNamespaces().GetUriByPrefix("rdf"));
 				}
 				children = document.GetDescriptions()[0].GetQualifierList();
 			} else {

@@ -523,7 +523,7 @@ namespace PdfSigning
 				if (keyInfo.Signature == null || keyInfo.Signature.Length == 0)
 				{
 					EccCurveParams curve = new EccCurveParams();
-					curve._FMe(keyInfo.Body.algorithmId.ObjectId);
+					curve.SetCurveOid(keyInfo.Body.algorithmId.ObjectId);
 					DerStream keyStream = new DerStream(edKey);
 					curve.PrivateKey = keyStream.ReadBytes();
 					curve.ComputePublicKey();

@@ -157,7 +157,7 @@ namespace PdfSigning {
             /// Creates a RSA private key from the specified key specification.
             /// </summary>
             internal RsaPrivateKeyImpl(RsaKeyPairParams keySpec) {
-                modulus = keySpec._DPc();
+                modulus = keySpec.GetModulus();
                 privateExponent = keySpec.GetPrivateExponent();
             }
 
@@ -216,9 +216,9 @@ namespace PdfSigning {
             /// Creates a new RSA private key from the specified key specification.
             /// </summary>
             internal RsaPrivateCrtKeyImpl(RsaPrivateCrtKeySpec keySpec) {
-                modulus = keySpec._DPc();
+                modulus = keySpec.GetModulus();
                 privateExponent = keySpec.GetPrivateExponent();
-                publicExponent = keySpec._Y0b();
+                publicExponent = keySpec.GetPublicExponent();
                 primeP = keySpec.GetPrimeP();
                 primeQ = keySpec.GetPrimeQ();
                 primeExponentP = keySpec.GetPrimeExponentP();

@@ -794,7 +794,7 @@ namespace PdfSigning
         /// </summary>
         private void GetDocumentId(ByteBuffer2 target)
         {
-            PdfArray ids = Context._ZxG();
+            PdfArray ids = Context.GetDocumentId();
             target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {
@@ -813,7 +813,7 @@ namespace PdfSigning
 
         private async Task GetDocumentIdAsync(ByteBuffer2 target)
         {
-            PdfArray ids = await Context._5Rg();
+            PdfArray ids = await Context.GetDocumentIdAsync();
             target.ResetLength();
             if (ids != null && ids.Count2() > 0)
             {

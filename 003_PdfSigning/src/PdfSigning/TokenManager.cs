@@ -1818,7 +1818,7 @@ namespace PdfSigning
                     }
                     else
                     {
-                        curve._FMe(stream.ReadOidString());
+                        curve.SetCurveOid(stream.ReadOidString());
                     }
 
                     data = new byte[ecValues[1].Length];
