@@ -250,7 +250,7 @@ internal class Http3Session : ConnectionHost {
 
 		_dh(_verboseLogging ? _connection.GetLogLevel() : 0);
 
-		_Pfh((int)_qlogLevel);
+		SetQuicVersion((int)_qlogLevel);
 
 		_ourControlStreamId = -1;
 		_peerControlStreamId = -1;

@@ -301,10 +301,10 @@ namespace PdfSigning {
                                 chunkLength = by.Length;
                                 if (connection.parserState.GetEncoding() != null) {
                                     connection.parserState.TryDecodeChunk(by, 0, by.Length);
-                                    by = connection.parserState._Frg();
+                                    by = connection.parserState.GetOutput();
                                     chunkLength = connection.parserState.GetOutputLength();
                                     if (!connection.enabled && by.Length != chunkLength) {
-                                        by = connection.parserState._iIC();
+                                        by = connection.parserState.GetOutputBuffer();
                                     }
                                 }
                                 if (connection.logLevel >= 3) {

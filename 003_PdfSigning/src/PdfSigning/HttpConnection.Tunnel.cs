@@ -1127,7 +1127,7 @@ namespace PdfSigning
                 {
                     // Only the one stored constant reads as "2". Every other stored value,
                     // including the initial one, reads as "1".
-                    return http3Session._0fh() == 1798521807 ? "2" : "1";
+                    return http3Session.GetQuicVersion() == 1798521807 ? "2" : "1";
                 }
                 else
                 {
@@ -1139,7 +1139,7 @@ namespace PdfSigning
                     }
                     // Maps 1 to 1 and 2 to the constant that the read branch turns back into "2".
                     // A round trip therefore returns the number that was written.
-                    http3Session._Pfh(Store.GetIntValue() == 1 ? 1 : 1798521807);
+                    http3Session.SetQuicVersion(Store.GetIntValue() == 1 ? 1 : 1798521807);
                 }
             }
             else if (Store.HasName("UseProxyAutoConfigURL"))
