@@ -266,7 +266,7 @@ namespace PdfSigning
             {
                 if(Store.IsBareKey())
                 {
-                    return proxySettings._HiA();
+                    return proxySettings.GetAuthorizationHeader();
                 }
                 else
                 {
