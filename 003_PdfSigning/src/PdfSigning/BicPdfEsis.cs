@@ -337,8 +337,8 @@ namespace PdfSigning {
           if (parts.Length == 2) {
             var name = new TextBuilder ();
             var value = new TextBuilder ();
-            name.Append (parts[0]);
-            value.Append (parts[1]);
+            name.SetText (parts[0]);
+            value.SetText (parts[1]);
             if (name.EqualsText ("AESXTSInitialTweak")) {
               initialTweak = value.LongValue ();
             } else if (name.EqualsText ("AESXTSDataUnitLength")) {

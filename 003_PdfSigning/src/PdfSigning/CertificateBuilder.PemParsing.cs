@@ -501,7 +501,7 @@ namespace PdfSigning
 							if (!buffer.EndsWith("\\") && IsBase64Text(line[0]))
 							{
 								headerTable = ParseHeaders(buffer.GetText());
-								buffer.Append(line[0]);
+								buffer.SetText(line[0]);
 								state = 4;
 							}
 							else

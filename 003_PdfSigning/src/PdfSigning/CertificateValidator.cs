@@ -772,7 +772,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						events.SetFieldArrays(item.GetPemData(), item.GetSubjectIdentifier(), item.GetIssuerIdentifier(), momentText, itemResult, itemDetails);
 					}
 				}
-				errors.Append("No chain validation is attempted at all.");
+				errors.SetText("No chain validation is attempted at all.");
 				DebugLog(1, errors.GetText());
 				result[0] = 0;
 				details[0] = 0;
@@ -2276,7 +2276,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 
 		if(text.TextLength() == 0)
 		{
-			text.Append("NIL");
+			text.SetText("NIL");
 		}
 
 		output.AppendChar('[');

@@ -62,54 +62,54 @@ namespace PdfSigning {
                 int handshakeType = plain[5];
                 switch (handshakeType) {
                 case 0x01:
-                    description.Append("Handshake Protocol: Client Hello");
+                    description.SetText("Handshake Protocol: Client Hello");
                     break;
                 case 0x02:
-                    description.Append("Handshake Protocol: Server Hello");
+                    description.SetText("Handshake Protocol: Server Hello");
                     break;
                 case 0x0b:
-                    description.Append("Handshake Protocol: Certificate");
+                    description.SetText("Handshake Protocol: Certificate");
                     break;
                 case 0x0c:
-                    description.Append("Handshake Protocol: Server Key Exchange");
+                    description.SetText("Handshake Protocol: Server Key Exchange");
                     break;
                 case 0x0d:
-                    description.Append("Handshake Protocol: Certificate Request");
+                    description.SetText("Handshake Protocol: Certificate Request");
                     break;
                 case 0x0f:
-                    description.Append("Handshake Protocol: Certificate Verify");
+                    description.SetText("Handshake Protocol: Certificate Verify");
                     break;
                 case 0x0e:
-                    description.Append("Handshake Protocol: Server Hello Done");
+                    description.SetText("Handshake Protocol: Server Hello Done");
                     break;
                 case 0x10:
-                    description.Append("Handshake Protocol: Client Key Exchange");
+                    description.SetText("Handshake Protocol: Client Key Exchange");
                     break;
                 case 0x14:
-                    description.Append("Handshake Protocol: Finished");
+                    description.SetText("Handshake Protocol: Finished");
                     break;
                 case 0x0:
-                    description.Append("Handshake Protocol: Hello Request");
+                    description.SetText("Handshake Protocol: Hello Request");
                     break;
                 case 0x04:
-                    description.Append("Handshake Protocol: New Session Ticket");
+                    description.SetText("Handshake Protocol: New Session Ticket");
                     break;
                 case 0x08:
-                    description.Append("Handshake Protocol: Encrypted Extensions");
+                    description.SetText("Handshake Protocol: Encrypted Extensions");
                     break;
                 case 0x05:
-                    description.Append("Handshake Protocol: End of Early Data");
+                    description.SetText("Handshake Protocol: End of Early Data");
                     break;
                 default:
                     description.AppendFormat("Handshake Protocol: Unknown (%d)", new object[] { handshakeType });
                     break;
                 }
             } else if (contentType == ChangeCipherSpecContentType) {
-                description.Append("ChangeCipherSpecProtocol: ChangeCipherSpec");
+                description.SetText("ChangeCipherSpecProtocol: ChangeCipherSpec");
             } else if (contentType == 0x15) {
-                description.Append("Alert");
+                description.SetText("Alert");
             } else if (contentType == 0x17) {
-                description.Append("Application Data Protocol: Application Data");
+                description.SetText("Application Data Protocol: Application Data");
             } else {
                 description.AppendFormat("Unknown SSL Content Type (%d)", new object[] { contentType });
             }

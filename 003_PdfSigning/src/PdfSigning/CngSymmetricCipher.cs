@@ -47,8 +47,8 @@ namespace PdfSigning
                     {
                         TextBuilder name = new TextBuilder();
                         TextBuilder value = new TextBuilder();
-                        name.Append(array2[0]);
-                        value.Append(array2[1]);
+                        name.SetText(array2[0]);
+                        value.SetText(array2[1]);
                         if (name.EqualsText("AESXTSInitialTweak"))
                         {
                             tweak = value.LongValue();

@@ -102,7 +102,7 @@ internal partial class PdfDocument : DocumentBase {
                 TextBuilder text = new TextBuilder();
                 // A trailing dot leaves the minor part at 0, so "1." gives 100.
                 if (dot < VersionString.Length-1) { // make sure '.' is not the last character
-                    text.Append (StringUtil.SubstringFrom (VersionString, dot + 1));
+                    text.SetText (StringUtil.SubstringFrom (VersionString, dot + 1));
                     result = text.ToInt ();
                 }
                 if (result < 10) {
@@ -1260,7 +1260,7 @@ internal partial class PdfDocument : DocumentBase {
                 // mismatch throws code 1012, and the catch below can turn that into a rebuild.
                 if ((foundNumber != objectNumber) || (foundGeneration != generation)) {
                     TextBuilder message = new TextBuilder();
-                    message.Append ("Possible error in Xref table: indirect expected ");
+                    message.SetText ("Possible error in Xref table: indirect expected ");
                     message.AppendInt (objectNumber);
                     message.AppendChar (':');
                     message.AppendInt (generation);
@@ -1336,7 +1336,7 @@ internal partial class PdfDocument : DocumentBase {
             int objRevision = ((NumericField) value).AsInt ();  // second digits (revision of object)
             if ((objIndex != objectNumber) || (objRevision != generation)) {
                 TextBuilder tmp = new TextBuilder();
-                tmp.Append ("Possible error in Xref table: indirect expected ");
+                tmp.SetText ("Possible error in Xref table: indirect expected ");
                 tmp.AppendInt (objectNumber);
                 tmp.AppendChar (':');
                 tmp.AppendInt (generation);
