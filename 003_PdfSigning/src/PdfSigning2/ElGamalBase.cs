@@ -65,8 +65,8 @@ namespace PdfSigning2 {
         }
         public override void ImportElGamalParameters(ElGamalParameters parameters) {
             BigNumber parsedPrime = null;
-            // The prime is parsed as a positive big-endian number, and a zero value is rejected
-            // together with a missing generator or public value.
+            // The prime is parsed as a positive big-endian number; one whose low 32 bits (LowInt32)
+            // are zero is rejected, together with a missing generator or public value.
             if(parameters.Prime == null || ((parsedPrime = new BigNumber(1, parameters.Prime)).LowInt32() == 0)
                 || parameters.Generator == null || parameters.PublicValue == null)
                 throw new CryptographicException("Specified ElGamal parameters are invalid.");
