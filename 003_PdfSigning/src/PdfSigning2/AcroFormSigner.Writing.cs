@@ -262,7 +262,7 @@ namespace PdfSigning2
                             ListEntry entry = Document.FindXRefEntry(reference.GetObjectNumber(), reference.GetGeneration());
                             if (entry != null && entry.IsInObjectStream())
                             {
-                                // Objects whose cross-reference entry is already resolved are
+                                // Objects whose cross-reference entry lies in an object stream are
                                 // removed together with their whole subtree so they are not
                                 // processed again.
                                 RemoveObjectTree(targets, target.GetValue());

@@ -192,7 +192,7 @@ internal class EntryList : CloneableBase   {
                         throw new EngineException(805, stb.AsString());
                         }
                     // A tolerated duplicate keeps its position but takes the new offset and goes
-                    // back to pending, so any earlier resolved state is dropped.
+                    // back to pending, so any earlier object-stream state is dropped.
                     if (TOLERATE_EXISTENCE) {
                         e.SetOffset( offset);
                         e.SetState( ListEntry.StatePending);
@@ -216,7 +216,7 @@ internal class EntryList : CloneableBase   {
         }
 
     /// <summary>
-    /// Adds or updates the entry with the specified keys and marks it resolved.
+    /// Adds or updates the entry with the specified keys and marks it as stored in an object stream.
     /// </summary>
     /// <param name="first">The first key.</param>
     /// <param name="second">The second key.</param>
@@ -226,12 +226,12 @@ internal class EntryList : CloneableBase   {
     /// <param name="TOLERATE_EXISTENCE">if set to <c>true</c> [tolerate existence].</param>
     public void SetEntry( int first, int second, int priority, int depth, bool MUST_NOT_EXIST, bool TOLERATE_EXISTENCE)  {
         // The offset is always 0 here; a negative result means a duplicate was refused, so nothing
-        // is marked resolved.
+        // is marked.
         int res = AddEntry( first, second, 0, MUST_NOT_EXIST, TOLERATE_EXISTENCE);
         if (res >= 0) {
             ListEntry e = entries[res];
 
-            e.SetState( ListEntry.StateResolved);
+            e.SetState( ListEntry.StateInObjectStream);
             e.SetPriority( priority);
             e.SetDepth( depth);
             }

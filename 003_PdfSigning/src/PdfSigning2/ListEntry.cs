@@ -11,9 +11,9 @@ internal class ListEntry : CloneableBase   {
     /// </summary>
     public const int StatePending = 0;
     /// <summary>
-    /// The resolved state constant, V=1.
+    /// The state of an entry stored in an object stream, V=1.
     /// </summary>
-    public const int StateResolved = 1;
+    public const int StateInObjectStream = 1;
     /// <summary>
     /// The first key.
     /// </summary>
@@ -50,11 +50,11 @@ internal class ListEntry : CloneableBase   {
         depth = 0;
         }
     /// <summary>
-    /// Determines whether this instance is resolved.
+    /// Determines whether this entry is stored in an object stream.
     /// </summary>
-    /// <returns>true if this instance is resolved; otherwise, false.</returns>
+    /// <returns>true if this entry is stored in an object stream; otherwise, false.</returns>
     public bool IsInObjectStream(   ) {
-        // Only StateResolved counts as resolved; every other value, including StatePending, does
+        // Only StateInObjectStream counts; every other value, including StatePending, does
         // not.
         return (1 == state);
         }
