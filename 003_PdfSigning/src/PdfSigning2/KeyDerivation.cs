@@ -44,7 +44,7 @@ namespace PdfSigning2 {
 		/// Each round hashes i copies of a counter byte (starting at 0x41) with data and seed in
 		/// SHA-1, then hashes data and that digest in MD5.
 		/// </summary>
-		public static byte[] DerivePkcs12Key(byte[] data, byte[] seed, int length) {
+		public static byte[] DeriveSsl3Key(byte[] data, byte[] seed, int length) {
 			CryptoProvider md5 = new CryptoProvider();
 			md5.InitializeHash("MD5");
 			CryptoProvider bySha = new CryptoProvider();

@@ -785,7 +785,7 @@ internal class SecurityParameters {
 	}
 	public byte[] DeriveMasterSecret(byte[] a, byte[] b, int c) {
 		if (IsSsl3()) {
-			return KeyDerivation.DerivePkcs12Key(a, b, c);
+			return KeyDerivation.DeriveSsl3Key(a, b, c);
 		}
 		if (PrfHashType == 1) {
 			return KeyDerivation.ComputeHmacSha256(a, b, c);
