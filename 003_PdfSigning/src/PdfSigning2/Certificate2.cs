@@ -247,7 +247,7 @@ namespace PdfSigning2 {
 			else {
 				certData = store.LoadDocumentBytes(subjectName, encoded);
 			}
-			// For store types 0 and 1, a result with no content type counts as "not found".
+			// For store types 0 and 1, a result with no public key algorithm counts as "not found".
 			if (!PdfConstants.RunningOnWindows() && (type == 0 || type == 1) && StringHelper.IsNullOrEmptyText(certData.GetPublicKeyAlgorithm())) {
 				throw new EngineException(272, "Cannot find specified certificate.");
 			}

@@ -2424,7 +2424,7 @@ namespace PdfSigning2
 				info.LoadFromSummary(signature);
 				CollectSignatureInfo(info, handler, index);
 				signatures.Add(info);
-				// When a document timestamp (kind 2) follows a signature whose profile is 3,
+				// When a document timestamp (type 2) follows a signature whose profile is 3,
 				// that earlier signature is raised to profile 4.
 				if(index > 0 && info.GetSignatureType() == 2)
 				{

@@ -241,7 +241,7 @@ namespace PdfSigning2{
             widgetOffsetY = PdfHelper.FormatDoubleValue(appearance.Top);
             widgetPages = FormatWidgetPages(appearance);
             signatureType = 0;
-            // An encrypted signature is given kind 3 before any handler check is made.
+            // An encrypted signature is given signature type 3 before any handler check is made.
             if (signature.IsEncrypted){
                 signatureType = 3;
             } else if (SecurityHandler.IsSameHandler(handler, 6)){
@@ -272,7 +272,7 @@ namespace PdfSigning2{
         }
 
         /// <summary>
-        /// Marks the record as kind 3 and fills the rectangle text from the report. Fields that are
+        /// Marks the record as type 3 and fills the rectangle text from the report. Fields that are
         /// not listed here keep their earlier values.
         /// </summary>
         public void LoadFromReport(CertificateDetails details){
@@ -287,7 +287,7 @@ namespace PdfSigning2{
         }
 
         /// <summary>
-        /// The index defaults are -1 for update and revision count, meaning none. The rectangle
+        /// The signer and timestamp certificate indexes default to -1, meaning none. The rectangle
         /// text defaults are "70" and "0".
         /// </summary>
         public void Reset(){
