@@ -1066,7 +1066,7 @@ namespace PdfSigning2 {
         }
       }
       signature.SignatureKind=kind;
-      signature.IsTimestamped=invisible;
+      signature.IsWidgetInvisible=invisible;
       signature.SetPageIndex(pageIndex);
       if(buildProperties!=null)
       {

@@ -320,13 +320,13 @@ namespace PdfSigning2 {
 							annot.SetName("Subtype","Widget",true);
 							PdfSignature	prevSigInfo=signatures[0];	// prev sig info
 							// signatures[0] is assumed to be the MDP signature. A later visible
-							// widget under Adobe8Compatibility needs IsTimestamped, which sets
+							// widget under Adobe8Compatibility needs IsWidgetInvisible, which sets
 							// F=128; otherwise it throws so the earlier certification is not
 							// invalidated.
 							if(i>0 && prevSigInfo.SignatureKind==1) {	// non-zero index means there is a previous signature
 								if(!sigInfo.HasLongTermData) {
 									if(Adobe8Compatibility) {
-										if(sigInfo.IsTimestamped) {
+										if(sigInfo.IsWidgetInvisible) {
 											annot.SetInteger("F", 128, true);
 										}
 										else {
@@ -348,7 +348,7 @@ namespace PdfSigning2 {
 							double	width=0,height=0;
 							double	pageWidth=0,pageHeight=0;
 							double	offsetX=0,offsetY=0;
-							if(!sigInfo.IsTimestamped) {
+							if(!sigInfo.IsWidgetInvisible) {
 								if(sigInfo.PageState.ShowPublicKeyLabel) {
 									if(sigInfo.PageState.ShowTitle) {
 										width=70;
@@ -552,7 +552,7 @@ namespace PdfSigning2 {
 							// A new field's reference is added to the page /Annots. For a reused
 							// field, an indirect /Annots is only replaced with a direct copy of
 							// the array.
-							if(!sigInfo.IsTimestamped || ((sigInfo.ValidationStep&2)!=0)) {
+							if(!sigInfo.IsWidgetInvisible || ((sigInfo.ValidationStep&2)!=0)) {
 								// render to page content
 								PdfObject	pl=appRect.GetValue();
 								if(fieldReference!=null && PdfObject.IsType(pl,4)) {

@@ -1569,7 +1569,7 @@ namespace PdfSigning2
 
 			signature.SignatureDictionary = field.Dictionary;
 			signature.HasLongTermData = true;
-			signature.IsTimestamped = false;
+			signature.IsWidgetInvisible = false;
 			signature.TimeStampUrl = field.Subject;
 
 			signature.SetPageIndex(field.KeyUsage);

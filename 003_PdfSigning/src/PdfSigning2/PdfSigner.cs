@@ -2821,7 +2821,7 @@ namespace PdfSigning2
 			signature.Reason = contactInfo;
 			signature.ContactInfo = location;
 			signature.CertificateSubject = certificateSubject;
-			signature.IsTimestamped = invisible;
+			signature.IsWidgetInvisible = invisible;
 			signature.PageState = new SignatureAppearance();
 			signature.PageState.CopyFrom(appearance);
 			signature.PageState.SetDocument(signature);
@@ -3772,7 +3772,7 @@ namespace PdfSigning2
 				return;
 			}
 			// Invisible signatures and an empty font name always use standard Helvetica.
-			if(fontName.Length == 0 || signature.IsTimestamped)
+			if(fontName.Length == 0 || signature.IsWidgetInvisible)
 			{
 				widget.FieldKind = StandardFontKind.psfHelvetica;
 				return;
@@ -4871,7 +4871,7 @@ namespace PdfSigning2
 			}
 			if(CompareText("Invisible", name) == 0)
 			{
-				output.Set(signature.IsTimestamped ? "True" : "False");
+				output.Set(signature.IsWidgetInvisible ? "True" : "False");
 				return;
 			}
 			if(CompareText("OffsetX", name) == 0)

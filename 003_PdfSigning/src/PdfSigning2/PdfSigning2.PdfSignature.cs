@@ -17,7 +17,7 @@ namespace PdfSigning2
     public AcroFormSigner Document;
 
     public bool IsSealed;
-    public bool IsTimestamped;
+    public bool IsWidgetInvisible;
     public bool HasLongTermData;
     public bool IsDocumentOpen;
     public bool HasCertificate;
@@ -72,7 +72,7 @@ namespace PdfSigning2
     public void ResetState()
     {
       IsSealed = false;
-      IsTimestamped = false;
+      IsWidgetInvisible = false;
       HasLongTermData = false;
       IsDocumentOpen = false;
       HashAlgorithmId = 24;
