@@ -459,21 +459,21 @@ namespace PdfSigning
             this.storeName = StringUtil.CopyRange(buffer, offset, length);
         }
 
-        public void SetStorePassword(string name)
+        public void SetStorePassword(string password)
         {
             if (this.loaded)
             {
                 throw new PdfException(290, "This field cannot be set if a certificate is already loaded.");
             }
 
-            this.storePassword = name;
-            this.alias = name;
-            // Setting the name rebuilds the store at once, so it must follow SetStoreType and the
-            // name bytes if those are used.
+            this.storePassword = password;
+            this.alias = password;
+            // Setting the password rebuilds the store at once, so it must follow SetStoreType and the
+            // store name bytes if those are used.
             this.CreateStore();
         }
 
-        public void LoadWithPassword(string subjectName)
+        public void SetSubject(string subjectName)
         {
             if (this.loaded)
             {
@@ -481,7 +481,7 @@ namespace PdfSigning
             }
 
             this.subject = subjectName;
-            // The store is created lazily here, so LoadWithPassword also works when no store name
+            // The store is created lazily here, so SetSubject also works when no store name
             // was set before.
             if (this.store == null)
             {
@@ -510,7 +510,7 @@ namespace PdfSigning
                 throw new PdfException(290, "This field cannot be set if a certificate is already loaded.");
             }
 
-            // This method needs a store that already exists, so SetStorePassword or LoadWithPassword
+            // This method needs a store that already exists, so SetStorePassword or SetSubject
             // must run first. Otherwise it throws error 271.
             if (this.store == null)
             {

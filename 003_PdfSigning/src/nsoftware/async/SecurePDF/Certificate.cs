@@ -575,7 +575,7 @@ namespace nsoftware.@async.SecurePDF {
             }
             set {
                 try {
-                    obj.LoadWithPassword(value);
+                    obj.SetSubject(value);
                 }
                 catch (PdfException exc) {
                     throw new SecurePDFException(exc);
