@@ -121,8 +121,8 @@ namespace PdfSigning2
         private string hashAlgorithm = "";
         private string signingTime = "";
         private string pages = "";
+        private string reason = "";
         private string contactInfo = "";
-        private string location = "";
         private string widgetHeight = "";
         private string widgetWidth = "";
         private string offsetX = "";
@@ -976,25 +976,25 @@ namespace PdfSigning2
 		{
 			pages = value;
 		}
-		public string GetSignatureReason()
+		public string GetSignatureAuthorName()
 		{
 			return signerName;
 		}
-		public void SetSignatureReason(string value)
+		public void SetSignatureAuthorName(string value)
 		{
 			signerName = value;
 		}
-		public string GetSignatureLocation()
+		public string GetReason()
 		{
-			return contactInfo;
+			return reason;
 		}
-		public void SetSignatureLocation(string value)
+		public void SetReason(string value)
 		{
-			contactInfo = value;
+			reason = value;
 		}
 		public string GetContactInfo()
 		{
-			return location;
+			return contactInfo;
 		}
 		public string GetWidgetHeight()
 		{
@@ -1030,7 +1030,7 @@ namespace PdfSigning2
 		}
 		public void SetContactInfo(string value)
 		{
-			location = value;
+			contactInfo = value;
 		}
 		public int GetSignatureKind()
 		{
@@ -1573,8 +1573,8 @@ namespace PdfSigning2
 			signerName = "";
 			signingTime = "";
 			pages = "";
+			reason = "";
 			contactInfo = "";
-			location = "";
 			certificateSubject = "";
 			signatureKind = 0;
 			signatureLevel = 0;
@@ -1734,7 +1734,7 @@ namespace PdfSigning2
 			}
 			return policyIdentifier;
 		}
-		public string GetSignatureReasonAt(int index)
+		public string GetContactInfoAt(int index)
 		{
 			if(index >= 0)
 			{
@@ -1743,7 +1743,7 @@ namespace PdfSigning2
 			}
 			return GetContactInfo();
 		}
-		public void SetSignatureNameAt(int index, string value)
+		public void SetContactInfoAt(int index, string value)
 		{
 			if(index < 0)
 			{
@@ -2818,8 +2818,8 @@ namespace PdfSigning2
 				time = DateTimeValue.CreateNow();
 			}
 			signature.SigningTime = time;
-			signature.Reason = contactInfo;
-			signature.ContactInfo = location;
+			signature.Reason = reason;
+			signature.ContactInfo = contactInfo;
 			signature.CertificateSubject = certificateSubject;
 			signature.IsWidgetInvisible = invisible;
 			signature.PageState = new SignatureAppearance();

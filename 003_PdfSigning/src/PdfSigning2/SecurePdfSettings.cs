@@ -111,9 +111,9 @@ namespace PdfSigning2{
                 SetPolicyIdentifier(request.GetValue());
             } else if (request.Is("ContactInfo")){
                 if (request.IsQuery()){
-                    return GetSignatureReasonAt(request.GetIndex());
+                    return GetContactInfoAt(request.GetIndex());
                 }
-                SetSignatureNameAt(request.GetIndex(), request.GetText());
+                SetContactInfoAt(request.GetIndex(), request.GetText());
             } else if (request.Is("FullSignatureName")){
                 if (request.IsQuery()){
                     return GetSignatureText(request.GetIndex());

@@ -57,9 +57,9 @@ namespace PdfSigning2{
                 SetUseCache(request.GetBool());
             } else if (request.Is("ContactInfo")){
                 if (request.IsQuery()){
-                    return GetSignatureReasonAt(request.GetIndex());
+                    return GetContactInfoAt(request.GetIndex());
                 }
-                SetSignatureNameAt(request.GetIndex(), request.GetText());
+                SetContactInfoAt(request.GetIndex(), request.GetText());
             } else if (request.Is("FullSignatureName")){
                 if (request.IsQuery()){
                     return GetSignatureText(request.GetIndex());

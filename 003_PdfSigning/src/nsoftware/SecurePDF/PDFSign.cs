@@ -69,7 +69,7 @@ public class PDFSign : Component, PdfSigning2.ISignatureVerifyEvents {
 			obj.SetProductName("SecurePDF");
 			obj.SetBuildNumber("9350");
 			obj.SetUserPassword("");
-			obj.SetSignatureReason("");
+			obj.SetSignatureAuthorName("");
 			obj.SetHashAlgorithm("");
 			obj.SetDefaultHashAlgorithm("SHA256");
 			obj.SetSignatureLevel((int)PDFSignSignatureProfiles.pfNone);
@@ -605,14 +605,14 @@ public string Password {
 public string SignatureAuthorName {
 	get {
 		try {
-			return obj.GetSignatureReason();
+			return obj.GetSignatureAuthorName();
 		} catch (PdfSigning2.EngineException _e) {
 			throw new SecurePDFException(_e, "PDFSign");
 		}
 	}
 	set {
 		try {
-			obj.SetSignatureReason(value);
+			obj.SetSignatureAuthorName(value);
 		} catch (PdfSigning2.EngineException _e) {
 			throw new SecurePDFException(_e, "PDFSign");
 		}
