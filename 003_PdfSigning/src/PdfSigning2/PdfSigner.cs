@@ -120,7 +120,7 @@ namespace PdfSigning2
         private string signerName = "";
         private string hashAlgorithm = "";
         private string signingTime = "";
-        private string pages = "";
+        private string widgetPages = "";
         private string reason = "";
         private string contactInfo = "";
         private string widgetHeight = "";
@@ -952,11 +952,11 @@ namespace PdfSigning2
 		{
 			validationTime = value;
 		}
-		public string GetHashAlgorithm()
+		public string GetClaimedSigningTime()
 		{
 			return signingTime;
 		}
-		public void SetHashAlgorithm(string value)
+		public void SetClaimedSigningTime(string value)
 		{
 			signingTime = value;
 		}
@@ -968,13 +968,13 @@ namespace PdfSigning2
 		{
 			hashAlgorithm = value;
 		}
-		public string GetSigningTime()
+		public string GetWidgetPages()
 		{
-			return pages;
+			return widgetPages;
 		}
-		public void SetSigningTime(string value)
+		public void SetWidgetPages(string value)
 		{
-			pages = value;
+			widgetPages = value;
 		}
 		public string GetSignatureAuthorName()
 		{
@@ -1572,7 +1572,7 @@ namespace PdfSigning2
 			hashAlgorithm = "SHA256";
 			signerName = "";
 			signingTime = "";
-			pages = "";
+			widgetPages = "";
 			reason = "";
 			contactInfo = "";
 			certificateSubject = "";
@@ -2830,7 +2830,7 @@ namespace PdfSigning2
 			signature.PageState.HorizontalPadding = PdfHelper.ParseDoubleOrDefault(widgetWidth, 70.0);
 			signature.PageState.Left = PdfHelper.ParseDoubleOrDefault(offsetX, 0.0);
 			signature.PageState.Top = PdfHelper.ParseDoubleOrDefault(offsetY, 0.0);
-			ParsePages(pages, signerDocument.GetAttachmentCount(), signature.PageState);
+			ParsePages(widgetPages, signerDocument.GetAttachmentCount(), signature.PageState);
 		}
 		private void ApplyFilterName(SecurityHandler handler)
 		{
@@ -4485,9 +4485,9 @@ namespace PdfSigning2
 				}
 				if(CompareText("Pages", name) == 0)
 				{
-					// The Pages widget property is stored through SetSigningTime, which writes the
-					// pages field that ParsePages reads.
-					SetSigningTime(value);
+					// The Pages widget property is stored through SetWidgetPages, which writes the
+					// widgetPages field that ParsePages reads.
+					SetWidgetPages(value);
 					return;
 				}
 				if(CompareText("AlgorithmCaption", name) == 0)

@@ -70,7 +70,7 @@ public class PDFSign : Component, PdfSigning2.ISignatureVerifyEvents {
 			obj.SetBuildNumber("9350");
 			obj.SetUserPassword("");
 			obj.SetSignatureAuthorName("");
-			obj.SetHashAlgorithm("");
+			obj.SetClaimedSigningTime("");
 			obj.SetDefaultHashAlgorithm("SHA256");
 			obj.SetSignatureLevel((int)PDFSignSignatureProfiles.pfNone);
 			obj.SetTimestampServer("");
@@ -628,14 +628,14 @@ public string SignatureAuthorName {
 public string SignatureClaimedSigningTime {
 	get {
 		try {
-			return obj.GetHashAlgorithm();
+			return obj.GetClaimedSigningTime();
 		} catch (PdfSigning2.EngineException _e) {
 			throw new SecurePDFException(_e, "PDFSign");
 		}
 	}
 	set {
 		try {
-			obj.SetHashAlgorithm(value);
+			obj.SetClaimedSigningTime(value);
 		} catch (PdfSigning2.EngineException _e) {
 			throw new SecurePDFException(_e, "PDFSign");
 		}
