@@ -251,11 +251,11 @@ namespace PdfSigning2
 		{
 			ownerPassword = value;
 		}
-		public Certificate2 GetSignatureData()
+		public Certificate2 GetDecryptionCertificate()
 		{
 			return decryptionCertificate;
 		}
-		public void SetSignatureData(Certificate2 value)
+		public void SetDecryptionCertificate(Certificate2 value)
 		{
 			decryptionCertificate = value;
 			SecurityHandler handler = document.GetSecurityHandler();
@@ -264,111 +264,111 @@ namespace PdfSigning2
 				handler.Options = decryptionCertificate;
 			}
 		}
-		public byte[] GetSignatureDataBytes()
+		public byte[] GetDecryptionCertificateStoreNameBytes()
 		{
 			return decryptionCertificate.GetStoreNameBytes();
 		}
-		public string GetSignatureDataText()
+		public string GetDecryptionCertificateStorePassword()
 		{
 			return decryptionCertificate.GetStorePassword();
 		}
-		public int GetSignatureDataLength()
+		public int GetDecryptionCertificateStoreType()
 		{
 			return decryptionCertificate.GetStoreType();
 		}
-		public void SetSignatureDataLength(int value)
+		public void SetDecryptionCertificateStoreType(int value)
 		{
 			decryptionCertificate.SetStoreType(value);
 		}
-		public void WriteSignatureData(byte[] value)
+		public void SetDecryptionCertificateStoreNameBytes(byte[] value)
 		{
 			decryptionCertificate.SetStoreNameBytes(value);
 		}
-		public void AppendSignatureData(byte[] data, int offset, int length)
+		public void SetDecryptionCertificateStoreNameSegment(byte[] data, int offset, int length)
 		{
 			decryptionCertificate.SetStoreNameSegment(data, offset, length);
 		}
-		public void WriteSignatureDataText(string value)
+		public void SetDecryptionCertificateStorePassword(string value)
 		{
 			decryptionCertificate.SetStorePassword(value);
 		}
-		public void WriteSignatureDataLine(string value)
+		public void SetDecryptionCertificateSubject(string value)
 		{
 			decryptionCertificate.SetSubject(value);
 		}
-		public void WriteSignatureDataBytes(byte[] value)
+		public void SetDecryptionCertificatePrivateKeyBytes(byte[] value)
 		{
 			decryptionCertificate.SetPrivateKeyBytes(value);
 		}
-		public void WriteSignatureDataSegment(byte[] data, int offset, int length)
+		public void SetDecryptionCertificatePrivateKeySegment(byte[] data, int offset, int length)
 		{
 			decryptionCertificate.SetPrivateKeySegment(data, offset, length);
 		}
-		public byte[] ReadSignatureDataBytes()
+		public byte[] GetDecryptionCertificateEncoded()
 		{
 			return decryptionCertificate.GetEncodedCertificate();
 		}
-		public string ReadSignatureDataText()
+		public string GetDecryptionCertificateSubjectAlternativeNames()
 		{
 			return decryptionCertificate.GetSubjectAlternativeNames();
 		}
-		public string ReadSignatureDataLine()
+		public string GetDecryptionCertificateExtendedKeyUsage()
 		{
 			return decryptionCertificate.GetExtendedKeyUsage();
 		}
-		public void WriteSignatureDataString(string value)
+		public void SetDecryptionCertificateExtendedKeyUsage(string value)
 		{
 			decryptionCertificate.SetExtendedKeyUsage(value);
 		}
-		public string ReadSignatureDataString()
+		public string GetDecryptionCertificateValidFrom()
 		{
 			return decryptionCertificate.GetValidFrom();
 		}
-		public string ReadSignatureDataToken()
+		public string GetDecryptionCertificateValidTo()
 		{
 			return decryptionCertificate.GetValidTo();
 		}
-		public string ReadSignatureDataValue()
+		public string GetDecryptionCertificateSubjectDn()
 		{
 			return decryptionCertificate.GetSubjectDn();
 		}
-		public string ReadSignatureDataName()
+		public string GetDecryptionCertificateIssuerDn()
 		{
 			return decryptionCertificate.GetIssuerDn();
 		}
-		public string ReadSignatureDataField()
+		public string GetDecryptionCertificateStoreAlias()
 		{
 			return decryptionCertificate.GetStoreAlias();
 		}
-		public bool HasSignatureData()
+		public bool HasDecryptionCertificateStoredKey()
 		{
 			return decryptionCertificate.HasStoredKey();
 		}
-		public string ReadSignatureDataHeader()
+		public string GetDecryptionCertificateBase64()
 		{
 			return decryptionCertificate.GetCertificateBase64();
 		}
-		public string ReadSignatureDataFooter()
+		public string GetDecryptionCertificateXmlData()
 		{
 			return decryptionCertificate.GetCertificateXmlData();
 		}
-		public string ReadSignatureDataTrailer()
+		public string GetDecryptionCertificateKeyAlgorithmName()
 		{
 			return decryptionCertificate.GetKeyAlgorithmName();
 		}
-		public void SetSignatureDataName(string value)
+		public void SetDecryptionCertificateKeyContainer(string value)
 		{
 			decryptionCertificate.SetKeyContainer(value);
 		}
-		public int GetSignatureDataCount()
+		public int GetDecryptionCertificateKeySizeInBits()
 		{
 			return decryptionCertificate.GetKeySizeInBits();
 		}
-		public string GetSignatureDataKey()
+		public string GetDecryptionCertificateSerialNumber()
 		{
 			return decryptionCertificate.GetSerialNumber();
 		}
-		public string GetSignatureDataSubject()
+		public string GetDecryptionCertificateSigningAlgorithm()
 		{
 			return decryptionCertificate.GetSigningAlgorithm();
 		}
@@ -384,11 +384,11 @@ namespace PdfSigning2
 		{
 			return decryptionCertificate.GetSha256Thumbprint();
 		}
-		public string GetSignatureDataAlgorithm()
+		public string GetDecryptionCertificateKeyUsageText()
 		{
 			return decryptionCertificate.GetKeyUsageText();
 		}
-		public void SetSignatureDataAlgorithm(string value)
+		public void SetDecryptionCertificateKeyUsageText(string value)
 		{
 			decryptionCertificate.SetKeyUsageText(value);
 		}
@@ -396,11 +396,11 @@ namespace PdfSigning2
 		{
 			decryptionCertificate.GetKeyUsageFlags();
 		}
-		public void SetSignatureDataLimit(int value)
+		public void SetDecryptionCertificateKeyUsageFlags(int value)
 		{
 			decryptionCertificate.SetKeyUsageFlags(value);
 		}
-		public string GetSignatureDataPolicy()
+		public string GetDecryptionCertificateVersionText()
 		{
 			return decryptionCertificate.GetVersionText();
 		}

@@ -456,14 +456,14 @@ namespace nsoftware.SecurePDF {
     public Certificate DecryptionCert {
       get {
         try {
-          PdfSigning2.Certificate2 wCert = this.obj.GetSignatureData();return wCert == null ? null : new Certificate(wCert);
+          PdfSigning2.Certificate2 wCert = this.obj.GetDecryptionCertificate();return wCert == null ? null : new Certificate(wCert);
         } catch (PdfSigning2.EngineException ex) {
           throw new SecurePDFException(ex, "PDFDecrypt");
         }
       }
       set {
         try {
-          this.obj.SetSignatureData(value == null ? null : value.Unwrap());
+          this.obj.SetDecryptionCertificate(value == null ? null : value.Unwrap());
       } catch (PdfSigning2.EngineException ex) {
           throw new SecurePDFException(ex, "PDFDecrypt");
         }

@@ -456,7 +456,7 @@ namespace nsoftware.SecurePDF {
 		public Certificate DecryptionCert {
 			get {
 				try {
-					PdfSigning2.Certificate2 retVal = obj.GetSignatureData();
+					PdfSigning2.Certificate2 retVal = obj.GetDecryptionCertificate();
 					return (retVal == null) ? null : new Certificate(retVal);
 				} catch (PdfSigning2.EngineException e) {
 					throw new SecurePDFException(e,"PDFEdit");
@@ -464,7 +464,7 @@ namespace nsoftware.SecurePDF {
 			}
 			set {
 				try {
-					obj.SetSignatureData((value == null) ? null : value.Unwrap());
+					obj.SetDecryptionCertificate((value == null) ? null : value.Unwrap());
 				} catch (PdfSigning2.EngineException e) {
 					throw new SecurePDFException(e,"PDFEdit");
 				}

@@ -408,7 +408,7 @@ public class PDFForm : System.ComponentModel.Component, IDocumentInfoEvents {
   public Certificate DecryptionCert {
       get {
     try {
-                  Certificate2 v = obj.GetSignatureData();
+                  Certificate2 v = obj.GetDecryptionCertificate();
                   // Each read wraps the engine certificate in a new Certificate object, so two
                   // reads are not reference-equal.
                   return (v != null ? new Certificate(v) : null);
@@ -419,7 +419,7 @@ public class PDFForm : System.ComponentModel.Component, IDocumentInfoEvents {
     try {
             // Null clears the decryption certificate; otherwise the underlying certificate is
             // handed to the engine.
-            obj.SetSignatureData(value != null ? value.Unwrap() : null);
+            obj.SetDecryptionCertificate(value != null ? value.Unwrap() : null);
     }
     catch(EngineException ex) { throw new SecurePDFException(ex, "PDFForm"); }
       }

@@ -219,7 +219,7 @@ namespace nsoftware.SecurePDF {
 		public Certificate DecryptionCert {
 			get {
 				try {
-					PdfSigning2.Certificate2 r = obj.GetSignatureData();
+					PdfSigning2.Certificate2 r = obj.GetDecryptionCertificate();
 					// A null engine certificate maps to null rather than to an empty wrapper.
 					return r == null ? null : new Certificate(r);
 				} catch (PdfSigning2.EngineException e) {
@@ -230,7 +230,7 @@ namespace nsoftware.SecurePDF {
 				try {
 					// Null clears the certificate in the engine. Otherwise the wrapper hands over
 					// its underlying engine object.
-					obj.SetSignatureData(value == null ? null : value.Unwrap());
+					obj.SetDecryptionCertificate(value == null ? null : value.Unwrap());
 				} catch (PdfSigning2.EngineException e) {
 					throw new SecurePDFException(e, "PDFVerify");
 				}
