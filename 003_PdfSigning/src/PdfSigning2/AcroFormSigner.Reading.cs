@@ -700,15 +700,15 @@ namespace PdfSigning2 {
                   double y1=((PdfSigning2.PdfReal)rectY1).GetDouble();
                   double x2=((PdfSigning2.PdfReal)rectX2).GetDouble();
                   double y2=((PdfSigning2.PdfReal)rectY2).GetDouble();
-                  // The normalised rectangle is stored in swapped fields: RectRight holds the
-                  // smaller x, RectTop the smaller y, RectBottom the width and RectLeft the
+                  // The normalised rectangle is stored as corner and size: RectLeft holds the
+                  // smaller x, RectBottom the smaller y, RectWidth the width and RectHeight the
                   // height; for [100 50 300 80] these are 100, 50, 200 and 30.
-                  details.RectRight=PdfSigning2.PdfHelper.MinDouble(x1,x2);
-                  details.RectTop=PdfSigning2.PdfHelper.MinDouble(y1,y2);
-                  details.RectBottom=PdfSigning2.PdfHelper.MaxDouble(x1,x2)-details.RectRight;
-                  details.RectLeft=PdfSigning2.PdfHelper.MaxDouble(y1,y2)-details.RectTop;
+                  details.RectLeft=PdfSigning2.PdfHelper.MinDouble(x1,x2);
+                  details.RectBottom=PdfSigning2.PdfHelper.MinDouble(y1,y2);
+                  details.RectWidth=PdfSigning2.PdfHelper.MaxDouble(x1,x2)-details.RectLeft;
+                  details.RectHeight=PdfSigning2.PdfHelper.MaxDouble(y1,y2)-details.RectBottom;
                   // A width or height under 1e-05 makes the field count as invisible.
-                  if(details.RectBottom<1e-05||details.RectLeft<1e-05)
+                  if(details.RectWidth<1e-05||details.RectHeight<1e-05)
                   {
                     details.IsPrimary=true;
                   }
@@ -1056,9 +1056,9 @@ namespace PdfSigning2 {
             double y2=((PdfSigning2.PdfReal)rectY2).GetDouble();
             // Width and height are taken from the rectangle as given, without normalising corner
             // order, so reversed corners give negative sizes and count as invisible.
-            signature.PageState.HorizontalPadding=x2-signature.PageState.Left;
-            signature.PageState.VerticalPadding=y2-signature.PageState.Top;
-            if(signature.PageState.HorizontalPadding<1e-05||signature.PageState.VerticalPadding<1e-05)
+            signature.PageState.WidgetWidth=x2-signature.PageState.Left;
+            signature.PageState.WidgetHeight=y2-signature.PageState.Top;
+            if(signature.PageState.WidgetWidth<1e-05||signature.PageState.WidgetHeight<1e-05)
             {
               invisible=true;
             }

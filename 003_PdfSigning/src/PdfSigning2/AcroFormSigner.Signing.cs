@@ -370,8 +370,8 @@ namespace PdfSigning2 {
 									}
 								}
 								else {
-									width=sigInfo.PageState.HorizontalPadding;
-									height=sigInfo.PageState.VerticalPadding;
+									width=sigInfo.PageState.WidgetWidth;
+									height=sigInfo.PageState.WidgetHeight;
 								}
 								int	rotation=sigInfo.PageState.Rotation;
 								if(sigInfo.PageState.ShowFrame) {
@@ -391,8 +391,8 @@ namespace PdfSigning2 {
 									for(int i2=0;i2<signatureFields.Count;i2++) {
 										CertificateDetails	fs=signatureFields[i2];
 										if(fs.Dictionary==sigInfo.SignatureDictionary) {
-											width=fs.RectBottom;
-											height=fs.RectLeft;
+											width=fs.RectWidth;
+											height=fs.RectHeight;
 											break;
 										}
 									}

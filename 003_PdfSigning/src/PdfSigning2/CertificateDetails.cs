@@ -17,10 +17,10 @@ namespace PdfSigning2
 		public bool IsSelfSigned;
 		public System.Collections.Generic.IList<int> KeyUsageBits = new System.Collections.Generic.List<int>();
 		public FieldMatchMode KeyAlgorithm = FieldMatchMode.fmaUnknown;
+		public double RectHeight;
+		public double RectWidth;
 		public double RectLeft;
 		public double RectBottom;
-		public double RectRight;
-		public double RectTop;
 		public int KeyUsage;
 		public bool IsPrimary;
 		public int PathLength;

@@ -2826,8 +2826,8 @@ namespace PdfSigning2
 			signature.PageState.CopyFrom(appearance);
 			signature.PageState.SetDocument(signature);
 			// Width and height default to 70 and offsets to 0 when the strings do not parse.
-			signature.PageState.VerticalPadding = PdfHelper.ParseDoubleOrDefault(widgetHeight, 70.0);
-			signature.PageState.HorizontalPadding = PdfHelper.ParseDoubleOrDefault(widgetWidth, 70.0);
+			signature.PageState.WidgetHeight = PdfHelper.ParseDoubleOrDefault(widgetHeight, 70.0);
+			signature.PageState.WidgetWidth = PdfHelper.ParseDoubleOrDefault(widgetWidth, 70.0);
 			signature.PageState.Left = PdfHelper.ParseDoubleOrDefault(offsetX, 0.0);
 			signature.PageState.Top = PdfHelper.ParseDoubleOrDefault(offsetY, 0.0);
 			ParsePages(widgetPages, signerDocument.GetAttachmentCount(), signature.PageState);
@@ -3744,7 +3744,7 @@ namespace PdfSigning2
 			{
 				widget.ShowBackground = false;
 			}
-			if(widget.HorizontalPadding > 0.00001 || widget.VerticalPadding > 0.00001)
+			if(widget.WidgetWidth > 0.00001 || widget.WidgetHeight > 0.00001)
 			{
 				widget.ShowPublicKeyLabel = false;
 			}
@@ -4830,12 +4830,12 @@ namespace PdfSigning2
 			SignatureAppearance widget = signature.PageState;
 			if(CompareText("Width", name) == 0)
 			{
-				output.Set(PdfHelper.FormatDoubleValue(widget.HorizontalPadding));
+				output.Set(PdfHelper.FormatDoubleValue(widget.WidgetWidth));
 				return;
 			}
 			if(CompareText("Height", name) == 0)
 			{
-				output.Set(PdfHelper.FormatDoubleValue(widget.VerticalPadding));
+				output.Set(PdfHelper.FormatDoubleValue(widget.WidgetHeight));
 				return;
 			}
 			if(CompareText("Pages", name) == 0)

@@ -42,8 +42,8 @@ namespace PdfSigning2
 		public bool ShowCheckmark = true;
 		public bool ShowFrame = true;
 
-		public double HorizontalPadding = 70;
-		public double VerticalPadding = 70;
+		public double WidgetWidth = 70;
+		public double WidgetHeight = 70;
 		public BackgroundPosition Position;
 		public double OffsetX, OffsetY;
 		public int Rotation = 0;
@@ -117,8 +117,8 @@ namespace PdfSigning2
 			ShowFrame = true;
 			ShowBorder = true;
 
-			HorizontalPadding = 70;
-			VerticalPadding = 70;
+			WidgetWidth = 70;
+			WidgetHeight = 70;
 
 			Left = 0;
 			Top = 0;
@@ -200,8 +200,8 @@ namespace PdfSigning2
 			ShowCheckmark = other.ShowCheckmark;
 			ShowFrame = other.ShowFrame;
 
-			HorizontalPadding = other.HorizontalPadding;
-			VerticalPadding = other.VerticalPadding;
+			WidgetWidth = other.WidgetWidth;
+			WidgetHeight = other.WidgetHeight;
 
 			Left = other.Left;
 			Top = other.Top;

@@ -233,10 +233,10 @@ namespace PdfSigning2{
                 signedLength = 0;
             }
             SignatureAppearance appearance = signature.PageState;
-            // The appearance padding and position values are stored as formatted text in the widget
+            // The appearance size and position values are stored as formatted text in the widget
             // size and offset fields.
-            widgetHeight = PdfHelper.FormatDoubleValue(appearance.VerticalPadding);
-            widgetWidth = PdfHelper.FormatDoubleValue(appearance.HorizontalPadding);
+            widgetHeight = PdfHelper.FormatDoubleValue(appearance.WidgetHeight);
+            widgetWidth = PdfHelper.FormatDoubleValue(appearance.WidgetWidth);
             widgetOffsetX = PdfHelper.FormatDoubleValue(appearance.Left);
             widgetOffsetY = PdfHelper.FormatDoubleValue(appearance.Top);
             widgetPages = FormatWidgetPages(appearance);
@@ -278,10 +278,10 @@ namespace PdfSigning2{
         public void LoadFromReport(CertificateDetails details){
             signatureType = 3;
             detached = details.IsPrimary;
-            widgetHeight = PdfHelper.FormatDoubleValue(details.RectLeft);
-            widgetWidth = PdfHelper.FormatDoubleValue(details.RectBottom);
-            widgetOffsetX = PdfHelper.FormatDoubleValue(details.RectRight);
-            widgetOffsetY = PdfHelper.FormatDoubleValue(details.RectTop);
+            widgetHeight = PdfHelper.FormatDoubleValue(details.RectHeight);
+            widgetWidth = PdfHelper.FormatDoubleValue(details.RectWidth);
+            widgetOffsetX = PdfHelper.FormatDoubleValue(details.RectLeft);
+            widgetOffsetY = PdfHelper.FormatDoubleValue(details.RectBottom);
             widgetPages = details.KeyUsage.ToString();
             timestamped = false;
         }
