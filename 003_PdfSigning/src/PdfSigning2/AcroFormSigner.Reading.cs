@@ -406,7 +406,7 @@ namespace PdfSigning2 {
                 signature.IsSealed=true;
                 signature.SignatureDictionary=sigDict;
                 signature.TimeStampUrl=fieldName;
-                signature.CertificateSubject=BuildFieldName(sigDict,fieldName);
+                signature.FullFieldName=BuildFieldName(sigDict,fieldName);
                 signatures.Add(signature);
               }
               catch(PdfSigning2.EngineException ex)

@@ -21,7 +21,7 @@ namespace PdfSigning2 {
       base.ResetDefaults();
 
       // The policy identifier is cleared on every reset, after the base defaults.
-      SetPolicyIdentifier("");
+      SetSignatureFilterName("");
     }
     protected internal override string ProcessOption(
               SettingsReader option) {

@@ -109,7 +109,7 @@ namespace PdfSigning2
         private string fontName = "";
         private string fontFilePath = "";
         private string timestampHashAlgorithm = "";
-        private string policyIdentifier = "";
+        private string signatureFilterName = "";
         private string policyName = "";
         private string userPassword = "";
         private string ownerPassword = "";
@@ -127,7 +127,7 @@ namespace PdfSigning2
         private string widgetWidth = "";
         private string offsetX = "";
         private string offsetY = "";
-        private string certificateSubject = "";
+        private string fullFieldName = "";
         private string remoteSignature = "";
         private SignatureAppearance appearance = new SignatureAppearance();
         private FirewallSettings firewallSettings = new FirewallSettings();
@@ -687,13 +687,13 @@ namespace PdfSigning2
 		{
 			return lenientTimestamps;
 		}
-		public void SetPolicyIdentifier(string value)
+		public void SetSignatureFilterName(string value)
 		{
-			policyIdentifier = value;
+			signatureFilterName = value;
 		}
-		public string GetPolicyIdentifier()
+		public string GetSignatureFilterName()
 		{
-			return policyIdentifier;
+			return signatureFilterName;
 		}
 		public void SetProfileName(string value)
 		{
@@ -1575,7 +1575,7 @@ namespace PdfSigning2
 			widgetPages = "";
 			reason = "";
 			contactInfo = "";
-			certificateSubject = "";
+			fullFieldName = "";
 			signatureKind = 0;
 			signatureLevel = 0;
 			invisible = false;
@@ -1594,7 +1594,7 @@ namespace PdfSigning2
 			fontName = "";
 			fontFilePath = "";
 			timestampHashAlgorithm = "";
-			policyIdentifier = "";
+			signatureFilterName = "";
 			policyName = "";
 			ownerPassword = "";
 			userPassword = "";
@@ -1725,14 +1725,14 @@ namespace PdfSigning2
 			}
 			return "";
 		}
-		public string GetSignatureName(int index)
+		public string GetFilterNameAt(int index)
 		{
 			if(index >= 0)
 			{
 				CheckSignatureIndex(index);
 				return signatures[index].GetFilter();
 			}
-			return policyIdentifier;
+			return signatureFilterName;
 		}
 		public string GetContactInfoAt(int index)
 		{
@@ -1750,20 +1750,20 @@ namespace PdfSigning2
 				SetContactInfo(value);
 			}
 		}
-		public string GetSignatureText(int index)
+		public string GetFullFieldNameAt(int index)
 		{
 			if(index >= 0)
 			{
 				CheckSignatureIndex(index);
 				return signatures[index].GetFieldName();
 			}
-			return certificateSubject;
+			return fullFieldName;
 		}
-		public void SetSignatureText(int index, string value)
+		public void SetFullFieldNameAt(int index, string value)
 		{
 			if(index < 0)
 			{
-				certificateSubject = value;
+				fullFieldName = value;
 			}
 		}
 		/// <summary>
@@ -2820,7 +2820,7 @@ namespace PdfSigning2
 			signature.SigningTime = time;
 			signature.Reason = reason;
 			signature.ContactInfo = contactInfo;
-			signature.CertificateSubject = certificateSubject;
+			signature.FullFieldName = fullFieldName;
 			signature.IsWidgetInvisible = invisible;
 			signature.PageState = new SignatureAppearance();
 			signature.PageState.CopyFrom(appearance);
@@ -2834,9 +2834,9 @@ namespace PdfSigning2
 		}
 		private void ApplyFilterName(SecurityHandler handler)
 		{
-			if(policyIdentifier.Length > 0)
+			if(signatureFilterName.Length > 0)
 			{
-				handler.SetFilterName(policyIdentifier);
+				handler.SetFilterName(signatureFilterName);
 			}
 		}
 		private void ConfigureTimestampClient(RequestTransport transport, string url, string algorithm)
@@ -3621,7 +3621,7 @@ namespace PdfSigning2
 			handler.KeepValidationInfo = true;
 			ConfigureDownloader();
 			handler.ProfileFlags = profileFlags;
-			if(policyIdentifier.Equals("PBAD_PAdES"))
+			if(signatureFilterName.Equals("PBAD_PAdES"))
 			{
 				handler.ProfileFlags |= 256;
 				handler.CurrentProfile = TimestampArchiveType.pastEnhanced;

@@ -43,7 +43,7 @@ namespace PdfSigning2
     public string Location = "";
     public string Reason = "";
     public string TimeStampUrl = "";
-    public string CertificateSubject = "";
+    public string FullFieldName = "";
 
     public int HashAlgorithmId = 24;
     public FieldMatchMode Format = FieldMatchMode.fmaUnknown;
@@ -102,7 +102,7 @@ namespace PdfSigning2
       Location = "";
       Reason = "";
       TimeStampUrl = "";
-      CertificateSubject = "";
+      FullFieldName = "";
       Warnings.Clear();
       SignatureValue = PdfConstants.EmptyBytes;
       DocumentDigest = PdfConstants.EmptyBytes;

@@ -29,7 +29,7 @@ namespace PdfSigning2{
         /// </summary>
         protected internal override void ResetDefaults(){
             base.ResetDefaults();
-            SetPolicyIdentifier("nsoftware.SecurePDF");
+            SetSignatureFilterName("nsoftware.SecurePDF");
         }
 
         /// <summary>
@@ -106,9 +106,9 @@ namespace PdfSigning2{
                 SetSignatureFlags(request.GetInt());
             } else if (request.Is("FilterName")){
                 if (request.IsQuery()){
-                    return GetSignatureName(request.GetIndex());
+                    return GetFilterNameAt(request.GetIndex());
                 }
-                SetPolicyIdentifier(request.GetValue());
+                SetSignatureFilterName(request.GetValue());
             } else if (request.Is("ContactInfo")){
                 if (request.IsQuery()){
                     return GetContactInfoAt(request.GetIndex());
@@ -116,9 +116,9 @@ namespace PdfSigning2{
                 SetContactInfoAt(request.GetIndex(), request.GetText());
             } else if (request.Is("FullSignatureName")){
                 if (request.IsQuery()){
-                    return GetSignatureText(request.GetIndex());
+                    return GetFullFieldNameAt(request.GetIndex());
                 }
-                SetSignatureText(request.GetIndex(), request.GetText());
+                SetFullFieldNameAt(request.GetIndex(), request.GetText());
             } else if (request.Is("CustomProfile")){
                 if (request.IsQuery()){
                     return GetProfileName();

@@ -206,7 +206,7 @@ namespace PdfSigning2{
 
         /// <summary>
         /// The fields are filled from signature members whose names differ from the field names.
-        /// For example, fieldName takes CertificateSubject.
+        /// For example, fieldName takes FullFieldName.
         /// </summary>
         public void LoadFromSummary(PdfSignature signature){
             PublicKeySecurityHandler handler = null;
@@ -214,7 +214,7 @@ namespace PdfSigning2{
             signingTime = PdfHelper.FormatDate(signature.SigningTime);
             reason = signature.Reason;
             contactInfo = signature.ContactInfo;
-            fieldName = signature.CertificateSubject;
+            fieldName = signature.FullFieldName;
             filterName = signature.GetFilterName();
             // The token is taken only when a handler exists and HasNoKeyLength is true. In every
             // other case handler stays null.

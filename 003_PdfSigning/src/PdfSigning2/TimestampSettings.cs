@@ -43,7 +43,7 @@ namespace PdfSigning2{
                 SetSignatureCacheSize(request.GetInt());
             } else if (request.Is("FilterName")){
                 if (request.IsQuery()){
-                    return GetSignatureName(request.GetIndex());
+                    return GetFilterNameAt(request.GetIndex());
                 }
             } else if (request.Is("PreferEmbeddedRevocationInfo")){
                 if (request.IsQuery()){
@@ -62,9 +62,9 @@ namespace PdfSigning2{
                 SetContactInfoAt(request.GetIndex(), request.GetText());
             } else if (request.Is("FullSignatureName")){
                 if (request.IsQuery()){
-                    return GetSignatureText(request.GetIndex());
+                    return GetFullFieldNameAt(request.GetIndex());
                 }
-                SetSignatureText(request.GetIndex(), request.GetText());
+                SetFullFieldNameAt(request.GetIndex(), request.GetText());
             } else if (request.Is("OCSPHashAlgorithm")){
                 if (request.IsQuery()){
                     return GetDigestAlgorithm();
