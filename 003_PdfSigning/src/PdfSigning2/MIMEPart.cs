@@ -148,9 +148,9 @@ namespace PdfSigning2
     /// </summary>
     protected internal string name = "";
     /// <summary>
-    /// The string value of the MIMEPart. This is used for (implicit) MIMEParts
+    /// The path of the file that holds the MIMEPart's content. This is used for (implicit) MIMEParts
     /// </summary>
-    protected internal string textContent = "";
+    protected internal string sourceFilePath = "";
     /// <summary>
     /// A String that represents the MIME boundary for the MIMEPart
     /// </summary>
@@ -198,13 +198,13 @@ namespace PdfSigning2
     //
 
     /// <summary>
-    /// Instantiates a new <b>MIMEPart</b> object with a text value.
+    /// Instantiates a new <b>MIMEPart</b> object with a source file path.
     /// </summary>
-    /// <param name="text">A string containing the text of the part
+    /// <param name="text">The path of the file that holds the part's content
     /// </param>
     public MimePart(string text)
     {
-      SetText(text);
+      SetSourceFilePath(text);
     }
 
     /// <summary>
@@ -853,29 +853,29 @@ namespace PdfSigning2
 
 
     /// <summary>
-    /// Sets the string value of the MIMEPart. Anything set using this method is considered
+    /// Sets the path of the file that holds the MIMEPart's content. Anything set using this method is considered
     /// an explicit part of the MIMEPart.
     /// </summary>
-    /// <param name="body">The string value of the MIMEPart 
+    /// <param name="body">The path of the source file 
     /// </param>
-    public void SetText(string body)
+    public void SetSourceFilePath(string body)
     {
-      ApplyText(body, false);
+      ApplySourceFilePath(body, false);
     }
 
     /// <summary>
-    /// Sets the string value of the MIMEPart.
+    /// Sets the path of the file that holds the MIMEPart's content.
     /// </summary>
-    public void ApplyText(string body, bool force)
+    public void ApplySourceFilePath(string body, bool force)
     {
-      // null only clears the text. It leaves the bytes, type and encoding unchanged.
+      // null only clears the path. It leaves the bytes, type and encoding unchanged.
       if (body == null)
       {
-        textContent = "";
+        sourceFilePath = "";
         return;
       }
-      textContent = body;
-      // Text and bytes exclude each other. Setting text drops bytes and the type and encoding that
+      sourceFilePath = body;
+      // A source file and bytes exclude each other. Setting the path drops bytes and the type and encoding that
       // were guessed from them.
       if (contentBytes.Length != 0)
       {
@@ -883,7 +883,7 @@ namespace PdfSigning2
         transferEncodingName = "";
         contentType = "";
       }
-      // With no type or encoding (or with force) the text is handled as a Base64 attachment. Its
+      // With no type or encoding (or with force) the file is handled as a Base64 attachment. Its
       // name and type come from the TempFile name.
       if (force || transferEncodingName.Length == 0 && contentType.Length == 0)
       {
@@ -897,14 +897,14 @@ namespace PdfSigning2
     }
 
     /// <summary>
-    /// Gets the string value of the MIMEPart.
+    /// Gets the path of the file that holds the MIMEPart's content.
     /// </summary>
-    /// <returns>The string value of the MIMEPart
+    /// <returns>The path of the source file
     /// </returns>
-    public string GetTextContent()
+    public string GetSourceFilePath()
     {
       EnsureContentLoaded(true);
-      return textContent;
+      return sourceFilePath;
     }
 
     /// <summary>
@@ -935,15 +935,15 @@ namespace PdfSigning2
     {
       contentBytes = (bytes != null) ? bytes : PlatformInfo.EmptyBytes;
 
-      // The reverse of ApplyText: setting bytes drops the metadata set for text content.
-      if (textContent.Length != 0)
+      // The reverse of ApplySourceFilePath: setting bytes drops the metadata set for a source file.
+      if (sourceFilePath.Length != 0)
       {
         SetName("");
         SetContentDisposition("");
         SetFileNameRaw("");
         transferEncodingName = "";
         contentType = "";
-        textContent = "";
+        sourceFilePath = "";
       }
       if (transferEncodingName.Length == 0 && contentType.Length == 0)
       {
@@ -1047,8 +1047,8 @@ namespace PdfSigning2
       }
       else
       {
-        if (textContent.Length > 0)
-          return (int)new App.CertificateStorage.TempFile(textContent).Length;
+        if (sourceFilePath.Length > 0)
+          return (int)new App.CertificateStorage.TempFile(sourceFilePath).Length;
 
         if (contentBytes != null && contentBytes.Length != 0)
           return (contentBytes.Length);

@@ -494,7 +494,7 @@ namespace PdfSigning2
 
 				if(toTempFile)
 				{
-					part.SetText(tempFile.GetAbsolutePath());
+					part.SetSourceFilePath(tempFile.GetAbsolutePath());
 				}
 				else
 				{
@@ -537,11 +537,11 @@ namespace PdfSigning2
 		}
 
 		public string GetPartFileNameValue(int index) {
-			return GetPart(index).GetTextContent();
+			return GetPart(index).GetSourceFilePath();
 		}
 
 		public void SetPartFileName(int index, string value) {
-			GetPart(index).SetText(value);
+			GetPart(index).SetSourceFilePath(value);
 		}
 
 		public byte[] GetPartBodyBytes(int index) {
@@ -930,15 +930,15 @@ namespace PdfSigning2
 				}
 				else 
 				{
-					if(!StringHelper.IsNullOrEmptyText(part.GetTextContent()))
+					if(!StringHelper.IsNullOrEmptyText(part.GetSourceFilePath()))
 					{
 						try
 						{
-							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(part.GetTextContent()))));
+							source=StreamAdapter.FromStream(new StreamWrapper(StreamAdapter.ToSystemStream(new FileSource(part.GetSourceFilePath()))));
 						}
 						catch(System.IO.IOException)
 						{
-							throw new EngineException(4,"Could not open file \""+part.GetTextContent()+"\" for read.");
+							throw new EngineException(4,"Could not open file \""+part.GetSourceFilePath()+"\" for read.");
 						}
 					}
 					else
