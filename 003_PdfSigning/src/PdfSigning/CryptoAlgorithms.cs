@@ -421,7 +421,7 @@ namespace PdfSigning
 			algorithm.SetCurveId(curveId);
 			return algorithm.ExportCopy(true);
 		}
-		public void SetKeySize(int format)
+		public void SetSignatureOutputFormat(int format)
 		{
 			algorithm.SetEncodingFormat(format);
 		}

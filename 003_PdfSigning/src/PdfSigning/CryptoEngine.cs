@@ -442,7 +442,7 @@ namespace PdfSigning {
         public int SetCurveKind(int a) { return AsEcc().GetKey().CurveKind = a; }
         public byte[] ComputeEcdhSecret(byte[] a) { return ComputeEcdhSecretWithFlag(a, 0); }
         public byte[] ComputeEcdhSecretWithFlag(byte[] a, int b) {
-            AsEcc().SetKeySize(b);
+            AsEcc().SetSignatureOutputFormat(b);
             return AsEcc().Encrypt(a);
         }
         public bool VerifyEdDsa(byte[] a, byte[] b) { return AsEcc().VerifyData(a, b); }

@@ -245,7 +245,7 @@ namespace PdfSigning {
     void ClearKey();
     EccCurveParams GetKey();
     EccCurveParams GetKeyAt(int index);
-    void SetKeySize(int size);
+    void SetSignatureOutputFormat(int format);
     byte[] Encrypt(byte[] data);
     bool VerifyData(byte[] data, byte[] signature);
     byte[] Decrypt(byte[] data, bool flag, byte[] extra);

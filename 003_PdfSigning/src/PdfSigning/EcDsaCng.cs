@@ -81,7 +81,7 @@ namespace PdfSigning
         /// This stores the signature output format, not a key size. A value of 1 makes
         /// SignHashWithKey return DER instead of raw r||s.
         /// </summary>
-        public void SetKeySize(int a)
+        public void SetSignatureOutputFormat(int a)
         {
             this._signatureFormat = a;
         }

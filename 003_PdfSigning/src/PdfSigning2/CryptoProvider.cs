@@ -774,12 +774,12 @@ namespace PdfSigning2
 
         public byte[] SignEcData(byte[] data)
         {
-            return SignEcDataWithOffset(data, 0);
+            return SignEcDataWithFormat(data, 0);
         }
 
-        public byte[] SignEcDataWithOffset(byte[] data, int size)
+        public byte[] SignEcDataWithFormat(byte[] data, int format)
         {
-            GetKeyProvider().SetKeySize(size);
+            GetKeyProvider().SetSignatureOutputFormat(format);
             return GetKeyProvider().EncryptKeyData(data);
         }
 

@@ -31,7 +31,7 @@ namespace PdfSigning2 {
     private static String _algorithmEcdsaP521 = "ECDSA_P521";
     private static String _algorithmEcdsa = "ECDSA";
     private bool _includePrivate = false;
-    private int _keySize = 0;
+    private int _signatureFormat = 0;
     private IntPtr _keyHandle = IntPtr.Zero;
     private CurveNames _keyParams = new CurveNames();
 
@@ -72,8 +72,8 @@ namespace PdfSigning2 {
       throw new CryptographicException("EdDSA CNG Unsupported");
     }
 
-    public void SetKeySize(int keySize) {
-      _keySize = keySize;
+    public void SetSignatureOutputFormat(int format) {
+      _signatureFormat = format;
     }
 
     public void SetCurve(int curve) {
@@ -206,9 +206,9 @@ namespace PdfSigning2 {
       if (status != 0) {
         CheckStatus(status);
       }
-      // _keySize starts at 0. Only when it is set to 1 is the raw CNG
+      // _signatureFormat starts at 0. Only when it is set to 1 is the raw CNG
       // signature passed through ConvertSignature before it is returned.
-      if (_keySize == 1) {
+      if (_signatureFormat == 1) {
         signature = CurveNames.ConvertSignature(signature);
       }
       return signature;

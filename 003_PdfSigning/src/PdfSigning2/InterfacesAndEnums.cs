@@ -514,7 +514,7 @@ namespace PdfSigning2
 		void ResetKeyState();
 		CurveNames GetKeyHandle();
 		CurveNames GetKeyHandleAt(int p0);
-		void SetKeySize(int p0);
+		void SetSignatureOutputFormat(int p0);
 		byte[] EncryptKeyData(byte[] p0);
 		bool VerifyKeyData(byte[] p0, byte[] p1);
 		byte[] WrapKey(byte[] p0, bool p1, byte[] p2);

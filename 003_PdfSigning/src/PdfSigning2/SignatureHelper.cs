@@ -96,7 +96,7 @@ namespace PdfSigning2 {
 					if (hashBeforeSign) {
 						toBeSigned = CryptoProvider.ComputeHash(hashAlgorithm, toBeSigned);
 					}
-					return provider.SignEcDataWithOffset(toBeSigned, cacheFlags);
+					return provider.SignEcDataWithFormat(toBeSigned, cacheFlags);
 				}
 				else if (key.IsEdDsa()) { // if this is an Edwards (EdDSA) key
 					// EdDSA signs the message itself, so a pre-computed hash is refused rather

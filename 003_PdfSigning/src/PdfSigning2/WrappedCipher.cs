@@ -49,7 +49,7 @@ namespace PdfSigning2 {
 		/// <summary>
 		/// Sets the signature format.
 		/// </summary><param name="format">the format to use.</param>
-		public void SetKeySize(int format) {
+		public void SetSignatureOutputFormat(int format) {
 			_ecc.SetSignatureFormat(format);
 		}
 		
