@@ -723,13 +723,13 @@ namespace PdfSigning2
 		}
 
 		/// <summary>Inserts an unnamed value at position (0 before, 1 after, 2 first child, 3 last child of the current element).</summary>
-		public void AppendSegment(string value, int type, int position)
+		public void InsertValue(string value, int type, int position)
 		{
 			Insert(Build("", value, type), position);
 		}
 
-		/// <summary>Inserts a named value at position, as AppendSegment.</summary>
-		public void ReplaceRange(string name, string value, int type, int position)
+		/// <summary>Inserts a named value at position, as InsertValue.</summary>
+		public void InsertNamedValue(string name, string value, int type, int position)
 		{
 			Insert(Build(name ?? "", value, type), position);
 		}

@@ -460,14 +460,14 @@ namespace PdfSigning2 {
             engine.AppendRange(name, length);
         }
 
-        public void AppendSegment(string name, int length, int dataarea)
+        public void InsertValue(string value, int type, int position)
         {
-            engine.AppendSegment(name, length, dataarea);
+            engine.InsertValue(value, type, position);
         }
 
-        public void ReplaceRange(string ns, string name, int length, int dataarea)
+        public void InsertNamedValue(string name, string value, int type, int position)
         {
-            engine.ReplaceRange(ns, name, length, dataarea);
+            engine.InsertNamedValue(name, value, type, position);
         }
 
         public void SetInputSource(App.CertificateStorage.StreamAdapter stream)
