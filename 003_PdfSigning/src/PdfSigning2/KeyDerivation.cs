@@ -11,10 +11,10 @@ namespace PdfSigning2 {
 		/// <summary>
 		/// P_hash expansion with HMAC-SHA256 to length bytes.
 		/// </summary>
-		public static byte[] ComputeHmacSha256(byte[] k, byte[] data, int length) {
+		public static byte[] ComputeTlsPrfSha256(byte[] k, byte[] data, int length) {
 			return ComputePHash("hmacsha256", k, data, length);
 		}
-		public static byte[] ComputeHmacSha384(byte[] k, byte[] data, int length) {
+		public static byte[] ComputeTlsPrfSha384(byte[] k, byte[] data, int length) {
 			return ComputePHash("hmacsha384", k, data, length);
 		}
 		/// <summary>

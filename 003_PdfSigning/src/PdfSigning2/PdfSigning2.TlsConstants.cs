@@ -788,10 +788,10 @@ internal class SecurityParameters {
 			return KeyDerivation.DeriveSsl3Key(a, b, c);
 		}
 		if (PrfHashType == 1) {
-			return KeyDerivation.ComputeHmacSha256(a, b, c);
+			return KeyDerivation.ComputeTlsPrfSha256(a, b, c);
 		}
 		if (PrfHashType == 2) {
-			return KeyDerivation.ComputeHmacSha384(a, b, c);
+			return KeyDerivation.ComputeTlsPrfSha384(a, b, c);
 		}
 		return KeyDerivation.ComputeTlsPrf(a, b, c);
 	}
