@@ -646,7 +646,7 @@ namespace PdfSigning2
 			if (_recordType == TypeCert && _currentField == 3)
 				/* cert field */
 				/* Need to convert bytes to base64 */ {
-				return StringHelper.GetString (StringHelper.EncodeBase64(8, data));
+				return StringHelper.GetString (StringHelper.EncodeInFormat(8, data));
 			}
 			return StringHelper.GetString(data);
 		} //end method GetFieldText

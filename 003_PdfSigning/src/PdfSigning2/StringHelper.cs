@@ -516,7 +516,7 @@ namespace PdfSigning2
         internal static string Encode(int code, string text) { return BytesToString(Encode(code, GetBytes(text))); }
         internal static byte[] Transform(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] EncodeAs(int code, byte[] data) { return Encode(code, data); }
-        internal static byte[] EncodeBase64(int code, byte[] data) { return Encode(code, data); }
+        internal static byte[] EncodeInFormat(int code, byte[] data) { return Encode(code, data); }
         internal static byte[] EncodeCased(int code, byte[] data, bool upper) { return Encode(code, data, 0, data.Length, upper); }
         internal static byte[] EncodeRange(int code, byte[] data, int offset, int length) { return Encode(code, data, offset, length, false); }
         internal static byte[] EncodeRangeCased(int code, byte[] data, int offset, int length, bool upper) { return Encode(code, data, offset, length, upper); }
