@@ -1404,7 +1404,7 @@ namespace PdfSigning2 {
 
 
         // HKDF-Expand (RFC 5869); HkdfExpandLabel uses it for the TLS 1.3 key schedule
-        public static byte[] PHash(int a, byte[] b, byte[] c, int d) {
+        public static byte[] HkdfExpand(int a, byte[] b, byte[] c, int d) {
             try {
                 CryptoProvider k = new CryptoProvider();
                 k.InitializeHmac(GetHmacName(a), b);
@@ -1449,7 +1449,7 @@ namespace PdfSigning2 {
 
         public static byte[] HkdfExpandLabel(int hashId, byte[] secret, byte[] label, byte[] context, int length, byte[] prefix) {
             byte[] hkdfLabel = BuildHkdfLabel(label, length, context, prefix);
-            return PHash(hashId, secret, hkdfLabel, length);
+            return HkdfExpand(hashId, secret, hkdfLabel, length);
         }
 
         public static byte[] DeriveSecret(int hashId, byte[] secret, byte[] label, byte[] context, byte[] prefix) {
