@@ -272,7 +272,7 @@ namespace PdfSigning2
 		// subject, then by label; 0 (CK_INVALID_HANDLE) when none matches.
 		private ulong FindKeyObject(byte[] objectClass, byte[] id, byte[] subject, byte[] label)
 		{
-			int[] searchTypes = new int[] { IdAttribute, SubjectAttribute, StringAttributeType };
+			int[] searchTypes = new int[] { IdAttribute, SubjectAttribute, LabelAttribute };
 			byte[][] searchValues = new byte[][] { id, subject, label };
 			for (int i = 0; i < searchTypes.Length; i++)
 			{

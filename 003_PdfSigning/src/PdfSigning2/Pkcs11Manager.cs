@@ -66,7 +66,7 @@ namespace PdfSigning2
 		// Attribute type
 		private const int BoolAttributeType = 0x00000000;
 		private const int LongAttributeType = 0x00000001;
-		private const int StringAttributeType = 0x00000003;
+		private const int LabelAttribute = 0x00000003; // CKA_LABEL
 		
 		// Attribute Value
 		private const int ValueAttribute = 0x00000011; // CKA_VALUE
@@ -750,7 +750,7 @@ namespace PdfSigning2
 				ulong[] handles = FindObjects(secretTemplate);
 
 				// Get the relative attribute value
-				int[] attributeTypes = new int[]{ClassAttribute, KeyTypeAttribute, IdAttribute, StringAttributeType, ValueAttribute};
+				int[] attributeTypes = new int[]{ClassAttribute, KeyTypeAttribute, IdAttribute, LabelAttribute, ValueAttribute};
 
 				for (int i = 0; i < handles.Length; i++)
 				{
@@ -801,7 +801,7 @@ namespace PdfSigning2
 				ulong[] handles = FindObjects(certificateTemplate);
 
 				// Get the relative attribute value
-				int[] attributeTypes = new int[]{ClassAttribute, CertificateTypeAttribute, IdAttribute, StringAttributeType, SubjectAttribute, ValueAttribute};
+				int[] attributeTypes = new int[]{ClassAttribute, CertificateTypeAttribute, IdAttribute, LabelAttribute, SubjectAttribute, ValueAttribute};
 
 				for (int i = 0; i < handles.Length; i++)
 				{
