@@ -641,7 +641,7 @@ namespace PdfSigning2 {
 					if (i % 32 == 0) {
 						tweak = new byte[BlockSize];
 						byte[] tweakInput = new byte[BlockSize];
-						byte[] unitBytes = StringHelper.Int64ToBytes(unit++, 8);
+						byte[] unitBytes = StringHelper.ToLittleEndianBytes(unit++, 8);
 						Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
 						status = BCryptNative.Encrypt(_tweakKeyHandle, tweakInput, tweakInput.Length, IntPtr.Zero, null, 0, tweak, tweak.Length, out written, 0);
 						if (status != 0) {
@@ -727,7 +727,7 @@ namespace PdfSigning2 {
 					if (i % 32 == 0) {
 						tweak = new byte[BlockSize];
 						byte[] tweakInput = new byte[BlockSize];
-						byte[] unitBytes = StringHelper.Int64ToBytes(unit++, 8);
+						byte[] unitBytes = StringHelper.ToLittleEndianBytes(unit++, 8);
 						Array.Copy(unitBytes, 0, tweakInput, 0, unitBytes.Length);
 						status = BCryptNative.Encrypt(_tweakKeyHandle, tweakInput, tweakInput.Length, IntPtr.Zero, null, 0, tweak, tweak.Length, out written, 0);
 						if (status != 0) {

@@ -642,7 +642,7 @@ namespace PdfSigning2
         }
 
         /// <summary>Little-endian variant, used for XTS tweaks.</summary>
-        internal static byte[] Int64ToBytes(long value, int length)
+        internal static byte[] ToLittleEndianBytes(long value, int length)
         {
             byte[] result = new byte[length];
             WriteLittleEndian(value, result, 0, length);
