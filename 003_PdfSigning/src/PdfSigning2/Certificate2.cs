@@ -347,7 +347,7 @@ namespace PdfSigning2 {
 			return storeType;
 		}
 
-		public String GetKeyAlgorithmLabel() {
+		public String GetThumbprint() {
 			return GetSha1Thumbprint();
 		}
 
@@ -1131,7 +1131,7 @@ namespace PdfSigning2 {
 			return certData.GetPublicKeyAlgorithm();
 		}
 
-		public void SetKeyContainer(String value) {
+		public void SetKeyAlgorithmName(String value) {
 			if (canEdit) {
 				if (certData != null) {
 					certData.SetPublicKeyAlgorithm(value);

@@ -358,7 +358,7 @@ namespace PdfSigning2
 		}
 		public void SetDecryptionCertificateKeyContainer(string value)
 		{
-			decryptionCertificate.SetKeyContainer(value);
+			decryptionCertificate.SetKeyAlgorithmName(value);
 		}
 		public int GetDecryptionCertificateKeySizeInBits()
 		{
