@@ -191,11 +191,11 @@ internal class EntryList : CloneableBase   {
                         stb.AppendPart("] already exists");
                         throw new EngineException(805, stb.AsString());
                         }
-                    // A tolerated duplicate keeps its position but takes the new offset and goes
-                    // back to pending, so any earlier object-stream state is dropped.
+                    // A tolerated duplicate keeps its position but takes the new offset and state
+                    // StateNotInObjectStream, so any earlier object-stream state is dropped.
                     if (TOLERATE_EXISTENCE) {
                         e.SetOffset( offset);
-                        e.SetState( ListEntry.StatePending);
+                        e.SetState( ListEntry.StateNotInObjectStream);
                         res = mid;
                         break;
                         }

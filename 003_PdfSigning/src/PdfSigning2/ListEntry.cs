@@ -7,9 +7,9 @@ namespace PdfSigning2 {
 /// </summary>
 internal class ListEntry : CloneableBase   {
     /// <summary>
-    /// The pending state constant, V=0.
+    /// The state of an entry not stored in an object stream (at a file offset, or free), V=0.
     /// </summary>
-    public const int StatePending = 0;
+    public const int StateNotInObjectStream = 0;
     /// <summary>
     /// The state of an entry stored in an object stream, V=1.
     /// </summary>
@@ -54,7 +54,7 @@ internal class ListEntry : CloneableBase   {
     /// </summary>
     /// <returns>true if this entry is stored in an object stream; otherwise, false.</returns>
     public bool IsInObjectStream(   ) {
-        // Only StateInObjectStream counts; every other value, including StatePending, does
+        // Only StateInObjectStream counts; every other value, including StateNotInObjectStream, does
         // not.
         return (1 == state);
         }
