@@ -125,7 +125,7 @@ namespace PdfSigning2
 
 		/// <summary>
 		/// Only X.509 certificate bags are kept, under certificate type OID ...9.22.1. Shrouded key
-		/// bags go to PrivateKey and plain key bags to EncryptedKeyInfo. Any other bag type is
+		/// bags go to ShroudedKey and plain key bags to PlainKey. Any other bag type is
 		/// skipped.
 		/// </summary>
 		private void LoadSafeContents(byte[] data)
@@ -156,7 +156,7 @@ namespace PdfSigning2
 					KeyEntry keyEntry = new KeyEntry();
 					keyEntry.LocalKeyId = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
 					keyEntry.FriendlyName = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-					keyEntry.PrivateKey = (ShroudedKeyBag) bag.bagValue.Inner;
+					keyEntry.ShroudedKey = (ShroudedKeyBag) bag.bagValue.Inner;
 					keyEntries.Add(keyEntry);
 				}
 				else if (bag.bagValue.Inner is KeyBag)
@@ -164,7 +164,7 @@ namespace PdfSigning2
 					KeyEntry keyEntry = new KeyEntry();
 					keyEntry.LocalKeyId = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.21");
 					keyEntry.FriendlyName = GetAttributeValue(bag.bagAttributes.children, "1.2.840.113549.1.9.20");
-					keyEntry.EncryptedKeyInfo = (KeyBag) bag.bagValue.Inner;
+					keyEntry.PlainKey = (KeyBag) bag.bagValue.Inner;
 					keyEntries.Add(keyEntry);
 				}
 			}
@@ -436,8 +436,8 @@ namespace PdfSigning2
 			try
 			{
 				// Only shrouded keys are handled here. An entry loaded from a plain KeyBag has
-				// PrivateKey set to null, so this line throws and the catch reports code 289.
-				byte[] keyInfo = BuildPrivateKeyInfo(entry.PrivateKey.GetEncoded());
+				// ShroudedKey set to null, so this line throws and the catch reports code 289.
+				byte[] keyInfo = BuildPrivateKeyInfo(entry.ShroudedKey.GetEncoded());
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
 					return StringHelper.AsciiToString(StringHelper.PemEncode(keyInfo, "PRIVATE KEY"));
@@ -551,7 +551,7 @@ namespace PdfSigning2
 		{
 			if (keyEntries.Count > 0)
 			{
-				ShroudedKeyBag keyBag = ((KeyEntry) keyEntries[0]).PrivateKey;
+				ShroudedKeyBag keyBag = ((KeyEntry) keyEntries[0]).ShroudedKey;
 				byte[] decrypted = DecryptShroudedKey(keyBag.GetEncoded());
 				CertificateRequestInfo info = new CertificateRequestInfo();
 				info.DecodeExact(decrypted);
@@ -592,13 +592,13 @@ namespace PdfSigning2
 			{
 				byte[] keyData = null;
 				CertificateRequestInfo keyInfo = null;
-				if (entry.PrivateKey != null)
+				if (entry.ShroudedKey != null)
 				{
-					keyData = DecryptShroudedKey(entry.PrivateKey.GetEncoded());
+					keyData = DecryptShroudedKey(entry.ShroudedKey.GetEncoded());
 				}
-				else if (entry.EncryptedKeyInfo != null)
+				else if (entry.PlainKey != null)
 				{
-					keyInfo = entry.EncryptedKeyInfo;
+					keyInfo = entry.PlainKey;
 				}
 				// A plain KeyBag entry is used as it is. Only a shrouded key is decrypted and
 				// decoded here.
@@ -755,13 +755,13 @@ namespace PdfSigning2
 	}
 	
 	/// <summary>
-	/// One private key from the store. Only one of PrivateKey or EncryptedKeyInfo is set, depending
+	/// One private key from the store. Only one of ShroudedKey or PlainKey is set, depending
 	/// on the bag type it came from.
 	/// </summary>
 	internal class KeyEntry
 	{
-		internal ShroudedKeyBag PrivateKey;
-		internal KeyBag EncryptedKeyInfo;
+		internal ShroudedKeyBag ShroudedKey;
+		internal KeyBag PlainKey;
 		internal System.String LocalKeyId = "";
 		internal System.String FriendlyName = "";
 	}
