@@ -11,7 +11,7 @@ namespace PdfSigning2{
         public const int ValidityUnknown = 0;
         public const int ValidityValid = 1;
         public const int ValidityInvalid = 2;
-        public const int ValidityWarning = 3;
+        public const int ValiditySignerNotFound = 3;
         public const int ValidityError = 4;
         public const int ModeNone = 0;
         public const int ModeBasic = 1;
@@ -128,16 +128,16 @@ namespace PdfSigning2{
             validationStatus = value;
         }
 
-        public int GetTimestampKind(){
+        public int GetSignatureKind(){
             return signatureType;
         }
 
-        public void SetTimestampKind(int value){
+        public void SetSignatureKind(int value){
             signatureType = value;
         }
 
         /// <summary>
-        /// GetSignatureType and SetSignatureType use the same field as GetTimestampKind and SetTimestampKind.
+        /// GetSignatureType and SetSignatureType use the same field as GetSignatureKind and SetSignatureKind.
         /// Changing one pair changes the other.
         /// </summary>
         public int GetSignatureType(){
