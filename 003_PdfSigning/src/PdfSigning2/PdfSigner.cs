@@ -356,7 +356,7 @@ namespace PdfSigning2
 		{
 			return decryptionCertificate.GetKeyAlgorithmName();
 		}
-		public void SetDecryptionCertificateKeyContainer(string value)
+		public void SetDecryptionCertificateKeyAlgorithmName(string value)
 		{
 			decryptionCertificate.SetKeyAlgorithmName(value);
 		}
