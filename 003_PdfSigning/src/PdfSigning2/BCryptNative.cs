@@ -215,10 +215,6 @@ namespace PdfSigning2 {
       return SetProperty(handle, property, value, flags);
     }
 
-    internal static int SetPropertyValue(IntPtr handle, string property, byte[] value) {
-      return SetProperty(handle, property, value, 0);
-    }
-
     internal static int SetKeyProperty(IntPtr key, string property, byte[] value, int valueLength, int flags) {
       return BCryptSetProperty(key, property, value, valueLength, flags);
     }

@@ -39,7 +39,6 @@ namespace PdfSigning2
         public void Clear() { length = 0; }
         public void Reset() { length = 0; }
         public void ResetLength() { length = 0; }
-        public void MakeEmpty() { length = 0; }
 
         /// <summary>Cuts the content to newLength bytes; a longer length leaves it as it is.</summary>
         public void Truncate(int newLength) { if (newLength >= 0 && newLength < length) length = newLength; }
@@ -87,11 +86,9 @@ namespace PdfSigning2
         public byte[] TailFrom(int start) { return GetFrom(start); }
         public byte[] ToArrayFrom(int start) { return GetFrom(start); }
         public byte[] GetTail(int start) { return GetFrom(start); }
-        public byte[] BytesFrom(int start) { return GetFrom(start); }
 
         public string GetString() { return encoding.GetString(data, 0, length); }
         public string Decode() { return GetString(); }
-        public string AsText() { return GetString(); }
         public string ToText() { return GetString(); }
         public override string ToString() { return GetString(); }
 
@@ -114,11 +111,9 @@ namespace PdfSigning2
         public void WriteBytes(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void AppendAll(byte[] bytes) { Append(bytes, 0, bytes.Length); }
         public void AddBytes(byte[] bytes) { Append(bytes, 0, bytes.Length); }
-        public void AppendSegment(byte[] bytes, int offset, int count) { Append(bytes, offset, count); }
 
         /// <summary>Appends the bytes from start up to (not including) end.</summary>
         public void AppendRange(byte[] bytes, int start, int end) { Append(bytes, start, end - start); }
-        public void AppendBetween(byte[] bytes, int start, int end) { Append(bytes, start, end - start); }
 
         public ByteBuffer2 Append(byte b)
         {
@@ -193,10 +188,8 @@ namespace PdfSigning2
             if (aOffset < 0 || bOffset < 0 || aOffset + count > a.Length || bOffset + count > b.Length) return false;
             return a.AsSpan(aOffset, count).SequenceEqual(b.AsSpan(bOffset, count));
         }
-        public static bool RangesEqual(byte[] a, int aOffset, byte[] b, int bOffset, int count) { return RegionMatches(a, aOffset, b, bOffset, count); }
 
         public static bool StartsWith(byte[] bytes, byte[] prefix) { return RegionMatches(bytes, 0, prefix, 0, prefix.Length); }
-        public static bool HasPrefix(byte[] bytes, byte[] prefix) { return StartsWith(bytes, prefix); }
 
         /// <summary>True when part is a prefix of whole (part may be the whole).</summary>
         public static bool IsPrefixOf(byte[] whole, byte[] part) { return part.Length <= whole.Length && RegionMatches(whole, 0, part, 0, part.Length); }

@@ -185,7 +185,6 @@ namespace PdfSigning2
 
         public int CurveId { get { return Curve; } set { Curve = value; } }
         public int CurveType { get { return Curve; } set { Curve = value; } }
-        public int CurveNumber { get { return Curve; } set { Curve = value; } }
         public int GetCurve() => curve;
         public int GetCurrentCurveId() => curve;
 
@@ -233,8 +232,6 @@ namespace PdfSigning2
         public byte[] PublicY { get { return y; } set { y = value; } }
         public byte[] PointX { get { return x; } set { x = value; } }
         public byte[] PointY { get { return y; } set { y = value; } }
-        public byte[] CoordinateX { get { return x; } set { x = value; } }
-        public byte[] CoordinateY { get { return y; } set { y = value; } }
 
         /// <summary>
         /// The raw public key of an Edwards or Montgomery key.
@@ -267,8 +264,6 @@ namespace PdfSigning2
         public bool IsEd448() => curve == 4;
         public bool IsX25519() => curve == 5;
         public bool IsX448() => curve == 6;
-        public bool IsX25519Curve() => IsX25519();
-        public bool IsX448Curve() => IsX448();
         public bool IsEdDsa() => Kind == Edwards;
         public bool IsEdwardsCurve() => IsEdDsa();
         public bool IsCurve25519Based() => curve == 3 || curve == 5;
@@ -278,7 +273,6 @@ namespace PdfSigning2
         /// True for an Edwards or Montgomery key, whose keys are raw byte strings (RFC 8410).
         /// </summary>
         public bool IsRawKey() => Kind == Edwards || Kind == Montgomery;
-        public bool IsEdwardsOrMontgomery() => IsRawKey();
 
         /// <summary>
         /// True when the curve is a known Weierstrass curve, for which keys can be made.
@@ -296,7 +290,6 @@ namespace PdfSigning2
             return x != null && x.Length > 0 && y != null && y.Length > 0;
         }
 
-        public bool HoldsPublicKey() => HasPublicKey();
         public bool HasPublicPart() => HasPublicKey();
         public bool HasPublicValue() => HasPublicKey();
 
@@ -338,7 +331,6 @@ namespace PdfSigning2
             return !HasPublicKey() || (StripZeros(x).Length <= info.Length && StripZeros(y).Length <= info.Length);
         }
 
-        public bool IsValidKey(bool includePrivate) => IsValid(includePrivate);
 
         public void CopyFrom(CurveNames source, bool includePrivate)
         {
@@ -350,7 +342,6 @@ namespace PdfSigning2
             privateValue = includePrivate ? Clone(source.privateValue) : null;
         }
 
-        public void CopyKeyFrom(CurveNames source, bool includePrivate) => CopyFrom(source, includePrivate);
 
         /// <summary>
         /// Wipes and drops the key material; the curve stays.
@@ -613,7 +604,6 @@ namespace PdfSigning2
             return CryptoHelpers.EncodeDerSignature(r, s);
         }
 
-        public static byte[] RawSignatureToDer(byte[] signature) => ConvertSignature(signature);
 
         /// <summary>
         /// A DER signature as raw r || s, each at the coordinate length of the curve; input that

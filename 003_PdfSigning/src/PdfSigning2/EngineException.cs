@@ -43,7 +43,6 @@ namespace PdfSigning2
 
         internal int GetCode() { return code; }
         internal int GetErrorCode() { return code; }
-        internal int GetErrorNumber() { return code; }
 
         internal string GetMessage() { return Message; }
         internal string GetDescription() { return Message; }

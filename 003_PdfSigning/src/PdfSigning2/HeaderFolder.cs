@@ -30,7 +30,6 @@ namespace PdfSigning2
 
         /// <summary>The charset as set; empty when none was set.</summary>
         public string GetCharset() { return charset; }
-        public string GetCharsetName() { return charset; }
 
         /// <summary>The charset in effect: the one set, else UTF-8.</summary>
         public string GetEncodingName() { return charset.Length > 0 ? charset : DefaultCharset; }

@@ -36,7 +36,6 @@ namespace PdfSigning2
         }
 
         public static KeyFactory ForAlgorithm(string algorithm) => GetInstance(algorithm);                     // GetInstance
-        public static KeyFactory ForProvider(string algorithm, string provider) => GetInstance(algorithm, provider);
 
         public abstract EcParameters GeneratePublic(AsymmetricKeyParameter keySpec);
 

@@ -40,8 +40,6 @@ namespace PdfSigning2
         internal const int ErrorUnavailable = 9999;
         internal const int FipsNotSupportedError = 9999;
         internal const int ErrorFipsUnsupported = 9999;
-        internal const int OpenErrorCode = 303;
-        internal const int WriteFailedCode = 304;
         internal const int ReadErrorCode = 305;
         internal const int CsrErrorCode = 285;
 
@@ -50,7 +48,6 @@ namespace PdfSigning2
         internal static readonly byte[] EmptyBytes = new byte[0];
         internal static readonly byte[] CarriageReturn = { 13 };
         internal static readonly byte[] LineFeed = { 10 };
-        internal static readonly byte[] LineFeedBytes = { 10 };
         internal static readonly byte[] CrLf = { 13, 10 };
         internal static readonly byte[] Crlf = { 13, 10 };
         internal static readonly byte[] CrlfBytes = { 13, 10 };
@@ -59,7 +56,6 @@ namespace PdfSigning2
         internal static readonly byte[] Newline = { 13, 10 };
         internal static readonly byte[] SeparatorBytes = { 13, 10 };
         internal static readonly byte[] LineTerminator = { 13, 10 };
-        internal static readonly byte[] CrLfSequence = { 13, 10 };
         internal static readonly byte[] ArrayPrefixBytes = { 13, 10 };
         /// <summary>The blank line that ends a header block.</summary>
         internal static readonly byte[] HeaderTerminator = { 13, 10, 13, 10 };
@@ -103,7 +99,6 @@ namespace PdfSigning2
         internal static bool UseCng { get { return UseFipsCompliantApi; } }
         internal static bool ExtendedCipherNames { get { return UseFipsCompliantApi; } }
 
-        internal static bool AllowWeakCiphers { get { return AllowWeakAlgorithms; } }
         internal static bool AllowRc4 { get { return AllowWeakAlgorithms; } }
         internal static bool AllowDes { get { return AllowWeakAlgorithms; } }
         internal static bool AllowShortKeys { get { return AllowWeakKeyLengths; } }
@@ -124,11 +119,8 @@ namespace PdfSigning2
         // ------------------------------------------------------------ instance state
 
         protected internal object SyncRoot;
-        /// <summary>The synchronization root under the name some subclasses use.</summary>
-        protected internal object SyncLock { get { return SyncRoot; } }
         /// <summary>The charset setting of this instance.</summary>
         protected internal readonly HeaderFolder Encodings = new HeaderFolder();
-        protected internal HeaderFolder CharsetSettings { get { return Encodings; } }
         protected internal EngineException PendingException;
         protected internal EngineException DeferredException;
         protected internal bool IsDisposed;

@@ -58,7 +58,6 @@ namespace PdfSigning2
         public bool IsSetting(string candidate) { return Is(candidate); }
 
         public string GetName() { return name; }
-        public string GetSettingName() { return name; }
 
         // ------------------------------------------------------------ read or write
 

@@ -134,7 +134,6 @@ namespace PdfSigning2
         internal static string[] Split(string text, string separator) { return Split(text, separator, true, true); }
         internal static string[] Split(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
         internal static string[] SplitTokens(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
-        internal static string[] SplitText(string text, string separator, bool trim, bool keepEmpty) { return Split(text, separator, trim, keepEmpty); }
         internal static string[] SplitSimple(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] SplitUntrimmed(string text, string separator) { return Split(text, separator, false, true); }
         internal static string[] SplitKeepEmpty(string text, string separator, bool trim) { return Split(text, separator, trim, true); }
@@ -200,8 +199,6 @@ namespace PdfSigning2
         internal static byte[] StringToBytes(string text) { return GetBytes(text); }
         internal static byte[] ToByteArray(string text) { return GetBytes(text); }
         internal static byte[] DecodeBytes(string text) { return GetBytes(text); }
-        internal static byte[] Latin1ToBytes(string text) { return GetBytes(text); }
-        internal static byte[] EncodeLatin1(string text) { return GetBytes(text); }
         internal static byte[] Latin1Bytes(string text) { return GetBytes(text); }
         internal static byte[] GetTextBytes(string text) { return GetBytes(text); }
 
@@ -218,7 +215,6 @@ namespace PdfSigning2
         /// <summary>Encodes text with the named charset; an empty or unknown name falls back to UTF-8.</summary>
         internal static byte[] Encode(string text, string charset) { return GetEncoding(charset).GetBytes(text ?? ""); }
         internal static byte[] EncodeString(string text, string charset) { return Encode(text, charset); }
-        internal static byte[] EncodeWithCharset(string text, string charset) { return Encode(text, charset); }
 
         static StringHelper()
         {
@@ -272,7 +268,6 @@ namespace PdfSigning2
 
         internal static string DecodeBytes(byte[] data, string charset) { return data == null ? "" : GetEncoding(charset).GetString(data); }
         internal static string DecodeString(byte[] data, string charset) { return DecodeBytes(data, charset); }
-        internal static string DecodeWithCharset(byte[] data, string charset) { return DecodeBytes(data, charset); }
         internal static string Decode(byte[] data, int offset, int length, string charset) { return GetEncoding(charset).GetString(data, offset, length); }
 
         internal static string GetPrintableString(byte[] data)
@@ -678,7 +673,6 @@ namespace PdfSigning2
         internal static long ReadInt(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
         internal static int ReadNumber(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int BytesToInt(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
-        internal static int BigEndianToInt(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static int ReadBigEndian(byte[] buffer, int offset, int length) { return (int)GetNumber(buffer, offset, length); }
         internal static long ReadBigEndianWord(byte[] buffer) { return GetNumber(buffer, 0, Math.Min(buffer.Length, 4)); }
 
@@ -689,7 +683,6 @@ namespace PdfSigning2
             return value;
         }
         // CNG key blobs store their fields little-endian, except the big-endian DSA Count (GetBigEndianNumber).
-        internal static long GetLittleEndianNumber(byte[] buffer, int offset, int length) { return ReadLittleEndian(buffer, offset, length); }
         internal static long GetBigEndianNumber(byte[] buffer, int offset, int length) { return GetNumber(buffer, offset, length); }
 
         internal static int ReadInt32(byte[] buffer, int offset, int length, bool littleEndian) { return (int)(littleEndian ? ReadLittleEndian(buffer, offset, length) : GetNumber(buffer, offset, length)); }
@@ -730,7 +723,6 @@ namespace PdfSigning2
             long value;
             return long.TryParse(text.Substring(0, digits), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value) ? value : 0;
         }
-        internal static long ParseInt64(string text) { return ParseLong(text); }
 
         // ---------------------------------------------------------------- time and names
 

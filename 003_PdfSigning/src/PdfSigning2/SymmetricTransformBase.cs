@@ -21,7 +21,6 @@ namespace PdfSigning2
 
         protected SymmetricAlgorithm Algorithm { get { return algorithm; } set { algorithm = value; } }
         protected ICryptoTransform Transform { get { return transform; } set { transform = value; } }        // transform
-        protected bool Decrypting { get { return decrypting; } set { decrypting = value; } }                  // decrypting
 
         public abstract void InitializeCipher(string algorithmName, byte[] key, byte[] iv, bool decrypt, CipherMode mode, PaddingMode padding, string options);
 

@@ -15,7 +15,6 @@ namespace App.CertificateStorage
 
         /// <summary>Milliseconds since 1970-01-01 UTC.</summary>
         public static long CurrentTimeMillis() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
-        public static long UnixTimeMillis() { return CurrentTimeMillis(); }
 
         /// <summary>Milliseconds since the system started, for measuring intervals.</summary>
         public static long GetTickCount() { return Environment.TickCount64; }

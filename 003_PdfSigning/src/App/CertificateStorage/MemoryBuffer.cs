@@ -14,7 +14,6 @@ namespace App.CertificateStorage
         /// <summary>The bytes written so far; still available after the stream was closed.</summary>
         public byte[] ToArray() { return memory.ToArray(); }
         public byte[] ToByteArray() { return memory.ToArray(); }
-        public byte[] GetWrittenBytes() { return memory.ToArray(); }
 
         public int Size() { return (int)memory.Length; }
 

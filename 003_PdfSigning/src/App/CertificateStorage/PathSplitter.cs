@@ -37,6 +37,5 @@ namespace App.CertificateStorage
             while (position < text.Length && delimiters.IndexOf(text[position]) < 0) position++;
             return text.Substring(start, position - start);
         }
-        public string GetNextToken() { return NextToken(); }
     }
 }

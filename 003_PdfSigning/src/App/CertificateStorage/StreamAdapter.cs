@@ -47,7 +47,6 @@ namespace App.CertificateStorage
             return view != null ? view.Adapter : new StreamAdapter(stream);
         }
         public static StreamAdapter Wrap(Stream stream) { return FromStream(stream); }
-        public static StreamAdapter Adapt(Stream stream) { return FromStream(stream); }
 
         private static readonly ConcurrentDictionary<Type, bool> overriding = new ConcurrentDictionary<Type, bool>();
 
@@ -94,7 +93,6 @@ namespace App.CertificateStorage
             while (read < count && (c = ReadByte()) != -1) buffer[offset + read++] = (byte)c;
             return read;
         }
-        public int ReadInto(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
         public int ReadBuffer(byte[] buffer) { return Read(buffer); }
 
         /// <summary>Bytes that can still be read without blocking, as far as known.</summary>

@@ -25,7 +25,6 @@ namespace App.CertificateStorage
         public int Length() { return text.Length; }
         public int GetLength() { return text.Length; }
         public int TextLength() { return text.Length; }
-        public int CharCount { get { return text.Length; } }
 
         public char this[int index] { get { return text[index]; } }
         public char CharAt(int index) { return text[index]; }
@@ -34,7 +33,6 @@ namespace App.CertificateStorage
 
         /// <summary>Cuts the text to length chars, or pads it with NUL chars.</summary>
         public void SetLength(int length) { text.Length = Math.Max(0, length); }
-        public void ChangeLength(int length) { SetLength(length); }
 
         public void Clear() { text.Length = 0; }
         public void ClearText() { text.Length = 0; }
@@ -131,7 +129,6 @@ namespace App.CertificateStorage
         public void AppendPart(string value) { text.Append(value); }
         public void Append(char c) { text.Append(c); }
         public void AppendChar(char c) { text.Append(c); }
-        public void AddChar(char c) { text.Append(c); }
         public void AppendCharacter(char c) { text.Append(c); }
         public void AppendValue(object value) { text.Append(value); }
         public void AppendInt(int value) { text.Append(value.ToString(CultureInfo.InvariantCulture)); }
