@@ -44,9 +44,9 @@ namespace PdfSigning
 				a = latestRtt - b; // Adjust the latest RTT by the ack delay
 			}
 			// Example: smoothed 100 and sample 180 give (700 + 180) / 8 = 110, with variation
-			// updated from |110 - 180| = 70.
-			smoothedRtt = (7 * smoothedRtt + a) / 8;
+			// updated from |100 - 180| = 80.
 			int c = Math.Abs(smoothedRtt - a);
+			smoothedRtt = (7 * smoothedRtt + a) / 8;
 			rttVariation = (3 * rttVariation + c) / 4;
 		}
 		/// <summary>

@@ -1379,8 +1379,8 @@ namespace PdfSigning2 {
           latestRtt = LatestRtt - ackDelay;
 				}
         
-        SmoothedRtt = (7 * SmoothedRtt + latestRtt) / 8;
         int deviation = Math.Abs(SmoothedRtt - latestRtt);
+        SmoothedRtt = (7 * SmoothedRtt + latestRtt) / 8;
         RttVariation = (3 * RttVariation + deviation) / 4;
       }
       
