@@ -61,13 +61,11 @@ namespace PdfSigning
 			this.EnsureReady();
 			if (this.context.IsValidated())
 			{
-				// Both branches key the removal on the stored checksum; the id argument is not
-				// used.
-				await this.RemoveEntryAsync(this.checksum);
+				await this.RemoveEntryAsync(id);
 			}
 			else
 			{
-				await this.DeleteEntryAsync(this.checksum);
+				await this.DeleteEntryAsync(id);
 			}
 		}
 
