@@ -190,10 +190,8 @@ namespace PdfSigning
             int index = filePaths.IndexOf(FontName);
             if (index >= 0)
                 return Images[index];
-            // The name is recorded before loading. If resolving or initializing fails, filePaths
-            // is one entry ahead of Images, and a later lookup of this name reads an index that
-            // does not match it.
-            filePaths.Add(FontName);
+            // The name is recorded with its measurer once loading succeeds, so a name whose file
+            // cannot be resolved or initialized leaves filePaths and Images aligned.
             LayoutSession loader = new LayoutSession();
             Fonts.Add(loader);
             string fontPath = await ResolveNameAsync(FontName);
@@ -201,6 +199,7 @@ namespace PdfSigning
                 throw new PdfException(895, "Font file not found for " + FontName);
             await loader.InitializeAsync(fontPath);
             TextMeasurer measurer = new TextMeasurer(loader);
+            filePaths.Add(FontName);
             Images.Add(measurer);
             return measurer;
         }

@@ -295,13 +295,12 @@ namespace PdfSigning2 {
             return result;
         }
         public TextShaper GetOrLoadFont(string fontName) {
-            // Names are added to ExtraNames before loading, so ExtraNames, ExtraItems and
-            // ExtraRecords stay aligned by index only when the load succeeds.
+            // Names are added to ExtraNames with their shaper once the load succeeds, so
+            // ExtraNames and ExtraRecords stay aligned by index when a load fails.
             int index = ExtraNames.IndexOf(fontName);
             if (index >= 0) {
                 return ExtraRecords[index];
             }
-            ExtraNames.Add(fontName);
             FontLoader loader = new FontLoader();
             ExtraItems.Add(loader);
             string path = FindFontFile(fontName);
@@ -310,6 +309,7 @@ namespace PdfSigning2 {
             }
             loader.Load(path);
             TextShaper shaper = new TextShaper(loader);
+            ExtraNames.Add(fontName);
             ExtraRecords.Add(shaper);
             return shaper;
         }
