@@ -560,21 +560,20 @@ internal partial class CertificateBuilder  {
 		byte[] salt;
 		string cipherOid;
 		int keyLength, ivLength;
-		// The FIPS branch uses AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
-		// The other branch uses RC2-CBC with an 8-byte salt and IV.
+		// Both branches use AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
 		if (SecurityProviderBase.UseFipsCompliantApi) {
 			salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
 			cipherOid = "2.16.840.1.101.3.4.1.42";
 			keyLength = 32;
 			ivLength = BrainpoolP384CurveId;
 		} else {
-			salt = CryptoEngine.GenerateRandomBytes(8);
-			cipherOid = "1.2.840.113549.3.7";
-			keyLength = CurveBrainpoolP512t1;
-			ivLength = 8;
+			salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
+			cipherOid = "2.16.840.1.101.3.4.1.42";
+			keyLength = 32;
+			ivLength = BrainpoolP384CurveId;
 		}
 		int iterations = 2048;
-		string prf = "hmacsha1";
+		string prf = "hmacsha256";
 		byte[] key = new byte[keyLength];
 		byte[] iv = new byte[ivLength];
 		byte[] derived;
@@ -592,7 +591,7 @@ internal partial class CertificateBuilder  {
 		content.Algorithm.AlgorithmOid = "1.2.840.113549.1.5.13";
 		// The PBES2 parameters record the cipher, salt, iteration count and IV so that a reader
 		// can derive the same key again.
-		content.Algorithm.ParsedParameters = CreatePbkdf2Scheme(cipherOid, "1.2.840.113549.2.7", salt, iterations, iv);
+		content.Algorithm.ParsedParameters = CreatePbkdf2Scheme(cipherOid, "1.2.840.113549.2.9", salt, iterations, iv);
 		content.Data = EncryptPrivateKeyBag(keyData, cipherOid, key, iv);
 		writer = new Asn1Writer();
 		content.WriteEncrypted(writer);

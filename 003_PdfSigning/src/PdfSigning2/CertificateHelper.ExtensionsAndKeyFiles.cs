@@ -595,8 +595,8 @@ namespace PdfSigning2
 		}
 
 		/// <summary>
-		/// Output is PBES2 with PBKDF2-HMAC-SHA1 over 2048 iterations. A single derived run is
-		/// split into key then IV; with AES that is 32 + block-length bytes. The salt is random for
+		/// Output is PBES2 with AES-256-CBC and PBKDF2-HMAC-SHA256 over 2048 iterations. A single
+		/// derived run is split into key then IV: 32 + block-length bytes. The salt is random for
 		/// each call, so the output differs every time.
 		/// </summary>
 		public static byte[] EncryptPrivateKey(string _password, byte[] _data)
@@ -613,13 +613,13 @@ namespace PdfSigning2
 			}
 			else
 			{
-				_salt = CryptoProvider.GenerateRandomBytes(8);
-				_cipherOid = "1.2.840.113549.3.7";
-				_keyLength = Code24;
-				_ivLength = 8;
+				_salt = CryptoProvider.GenerateRandomBytes(BlockLength);
+				_cipherOid = "2.16.840.1.101.3.4.1.42";
+				_keyLength = 32;
+				_ivLength = BlockLength;
 			}
 			int _iterations = 2048;
-			string _prf = "hmacsha1";
+			string _prf = "hmacsha256";
 			byte[] _key = new byte[_keyLength];
 			byte[] _iv = new byte[_ivLength];
 			byte[] _derived;
@@ -635,7 +635,7 @@ namespace PdfSigning2
 			ArrayUtil.Copy(_derived, _key.Length, _iv, 0, _iv.Length);
 			EncryptedPayload _payload = new EncryptedPayload();
 			_payload.Fields.Algorithm = "1.2.840.113549.1.5.13";
-			_payload.Fields.ParsedParameters = BuildPbeParameters(_cipherOid, "1.2.840.113549.2.7", _salt, _iterations, _iv);
+			_payload.Fields.ParsedParameters = BuildPbeParameters(_cipherOid, "1.2.840.113549.2.9", _salt, _iterations, _iv);
 			_payload.Payload = EncryptWithPbe(_data, _cipherOid, _key, _iv);
 			AsnBuilder _builder = new AsnBuilder();
 			_payload.WriteTo(_builder);
