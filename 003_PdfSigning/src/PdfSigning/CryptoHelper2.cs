@@ -1257,14 +1257,13 @@ namespace PdfSigning
 		}
 
 		/// <summary>
-		/// count is clamped to the room left after offset. GetNonZeroBytes is used, so the filled
-		/// bytes never contain a zero.
+		/// count is clamped to the room left after offset.
 		/// </summary>
 		public static void FillRandomBytesCore(RandomNumberGenerator generator, byte[] buffer, int offset, int count)
 		{
 			count = Math.Min(count, buffer.Length - offset);
 			byte[] random = new byte[count];
-			generator.GetNonZeroBytes(random);
+			generator.GetBytes(random);
 			Array.Copy(random, 0, buffer, offset, count);
 		}
 

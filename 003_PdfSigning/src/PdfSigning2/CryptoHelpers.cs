@@ -390,12 +390,12 @@ static private RegexPattern SymmetricAlgorithmPattern = new RegexPattern( "((?:3
    }
    /// <summary>
    /// Count is clipped to the space after offset. For example, a 10-byte buffer with offset 4 and
-   /// count 8 receives 6 bytes. GetNonZeroBytes means none of the written bytes is zero.
+   /// count 8 receives 6 bytes.
    /// </summary>
    public static  void FillRandomBytesFromGenerator( RandomNumberGenerator generator, byte[] buffer, int offset, int count) {
       count = System.Math.Min( count, buffer.Length - offset);
       byte[] random = new byte[count];
-      generator.GetNonZeroBytes( random);
+      generator.GetBytes( random);
       Array.Copy( random, 0, buffer, offset, count);
    }
    public static byte[] SignData( object key, byte[] data, string hashAlgorithm) {
