@@ -516,8 +516,7 @@ namespace PdfSigning
                         }
                         else if ("X448".Equals(val))
                         {
-                            // X448 is assigned the same CurveId as X25519.
-                            a.EdParameters.CurveId = 5;
+                            a.EdParameters.CurveId = 6;
                         }
                         else
                         {

@@ -494,7 +494,7 @@ namespace PdfSigning2
                         if ("Ed25519".Equals(value)) store.EdDsaKey.CurveId = 3;
                         else if ("Ed448".Equals(value)) store.EdDsaKey.CurveId = 4;
                         else if ("X25519".Equals(value)) store.EdDsaKey.CurveId = 5;
-                        else if ("X448".Equals(value)) store.EdDsaKey.CurveId = 5;
+                        else if ("X448".Equals(value)) store.EdDsaKey.CurveId = 6;
                         else throw new EngineException(271, "Unsupported 'crv' value.");
                     }else if ("x".Equals(name)) store.EdDsaKey.PublicKey = StringHelper.Base64UrlDecode(value);
                     else if ("d".Equals(name)) store.EdDsaKey.PrivateKey = StringHelper.Base64UrlDecode(value);
