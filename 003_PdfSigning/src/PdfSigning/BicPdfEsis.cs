@@ -851,10 +851,11 @@ namespace PdfSigning {
       PaddingValue = System.Security.Cryptography.PaddingMode.None;
     }
     public override System.Security.Cryptography.ICryptoTransform CreateEncryptor(byte[] key, byte[] iv){
-      return new IdeaEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+      // IdeaDecryptor is the encrypting transform (its base is EncryptionTransform).
+      return new IdeaDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
     }
     public override System.Security.Cryptography.ICryptoTransform CreateDecryptor(byte[] key, byte[] iv){
-      return new IdeaDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+      return new IdeaEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
     }
     public override void GenerateKey(){
       SetKey (CryptoHelper2.GenerateRandomBytes (KeySizeValue / (1 << 3)));
