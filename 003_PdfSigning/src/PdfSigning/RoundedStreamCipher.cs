@@ -100,12 +100,12 @@ internal class RoundedStreamCipher : ExtendedSymmetricAlgorithm
 
     public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
     {
-        return new RoundedStreamDecryptor(key, iv, ModeValue, PaddingValue, Counter, rounds, startCounter);
+        return new RoundedStreamEncryptor(key, iv, ModeValue, PaddingValue, Counter, rounds, startCounter);
     }
 
     public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
     {
-        return new RoundedStreamEncryptor(key, iv, ModeValue, PaddingValue, Counter, rounds, startCounter);
+        return new RoundedStreamDecryptor(key, iv, ModeValue, PaddingValue, Counter, rounds, startCounter);
     }
 }
 }

@@ -108,12 +108,12 @@ namespace PdfSigning2
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
         {
-            return new RoundedDecryptor(key, iv, this.ModeValue, this.PaddingValue, this.counterValue, this.rounds, this.startBlock);
+            return new RoundedEncryptor(key, iv, this.ModeValue, this.PaddingValue, this.counterValue, this.rounds, this.startBlock);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
         {
-            return new RoundedEncryptor(key, iv, this.ModeValue, this.PaddingValue, this.counterValue, this.rounds, this.startBlock);
+            return new RoundedDecryptor(key, iv, this.ModeValue, this.PaddingValue, this.counterValue, this.rounds, this.startBlock);
         }
 
     }
