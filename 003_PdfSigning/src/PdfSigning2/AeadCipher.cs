@@ -29,10 +29,11 @@ namespace PdfSigning2
 			SetTagSizeInBits(128);
 		}
 
-		protected override bool IsValidTagSize(int tagSize)
+		protected bool IsValidNonceSize(int nonceSize)
 		{
-			// Only 64-bit and 96-bit tags pass this check.
-			return (tagSize == 64 || tagSize == 96);
+			// Only 64-bit and 96-bit nonces pass this check; the tag size is checked by the base
+			// against LegalTagSizes.
+			return (nonceSize == 64 || nonceSize == 96);
 		}
 
 		public override void GenerateKey()
