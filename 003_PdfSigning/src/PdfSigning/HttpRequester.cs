@@ -168,9 +168,9 @@ namespace PdfSigning
                 try
                 {
                     if (isPost)
-                        await client.HeadAsync(url);
-                    else
                         await client.PostAsync(url);
+                    else
+                        await client.GetAsync(url);
                     err = 0;
                     errm = "";
                     break;
