@@ -305,13 +305,15 @@ namespace PdfSigning {
         }
         /// <summary>
         /// Tries the seekable length minus the position first, then the stream's own available
-        /// count. Only IOException falls through; 0 means neither source could answer.
+        /// count. IOException, and NotSupportedException from a stream that cannot seek, fall
+        /// through; 0 means neither source could answer.
         /// </summary>
         public static long GetRemainingLength(ByteStream stream) {
             try {
                 Stream inner = stream.BaseStream;
                 return inner.Length - inner.Position;
             } catch (IOException) {
+            } catch (NotSupportedException) {
             }
             try {
                 return stream.GetAvailable();

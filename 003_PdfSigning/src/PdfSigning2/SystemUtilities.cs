@@ -280,8 +280,8 @@ internal class SystemUtilities {
 	}
 
 	/// <summary>
-	/// Length minus Position is tried first. If that throws IOException, Available is used, and if both
-	/// throw the result is 0.
+	/// Length minus Position is tried first. If that throws IOException, or NotSupportedException because
+	/// the stream cannot seek, Available is used, and if both throw the result is 0.
 	/// </summary>
 	public static long GetRemainingLength(StreamAdapter stream) {
 	  try {
@@ -289,6 +289,8 @@ internal class SystemUtilities {
 			return (inner.Length - inner.Position);
 		}
 		catch (IOException) {
+		}
+		catch (NotSupportedException) {
 		}
 
 		try {
