@@ -312,8 +312,8 @@ namespace PdfSigning {
 				}
 			}
 
-			// Stored values that are still empty are taken from the header; once a challenge has
-			// been created, they must match it exactly.
+			// A stored realm or opaque that is still empty is taken from the header; the nonce must
+			// come from a created challenge, and once one has been created, all must match it exactly.
 			if (realm.Length == 0) {
 				realm = authRealm;
 			}
@@ -321,7 +321,7 @@ namespace PdfSigning {
 				opaque = authOpaque;
 			}
 			if (nonce.Length == 0) {
-				nonce = authNonce;
+				throw new PdfException(0, "Invalid auth nonce");
 			}
 			if (!authRealm.Equals(realm)) {
 				throw new PdfException(0, "Invalid auth realm");

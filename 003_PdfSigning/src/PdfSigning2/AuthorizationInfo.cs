@@ -311,14 +311,14 @@ namespace PdfSigning2 {
                 }
             }
 
-            // A field that was never issued is taken from the client's value, so the comparisons
-            // below only reject values that differ from an issued challenge.
+            // A realm or opaque that was never issued is taken from the client's value. The nonce
+            // must come from an issued challenge, so a client-chosen one is refused.
             if (authRealm.Length == 0)
                 authRealm = realm;
             if (authOpaque.Length == 0)
                 authOpaque = opaque;
             if (authNonce.Length == 0)
-                authNonce = nonce;
+                throw new EngineException(0, "Invalid auth nonce");
             if (!realm.Equals(authRealm))
                 throw new EngineException(0, "Invalid auth realm");
             if (qop.Length > 0 &&
