@@ -560,18 +560,11 @@ internal partial class CertificateBuilder  {
 		byte[] salt;
 		string cipherOid;
 		int keyLength, ivLength;
-		// Both branches use AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
-		if (SecurityProviderBase.UseFipsCompliantApi) {
-			salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
-			cipherOid = "2.16.840.1.101.3.4.1.42";
-			keyLength = 32;
-			ivLength = BrainpoolP384CurveId;
-		} else {
-			salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
-			cipherOid = "2.16.840.1.101.3.4.1.42";
-			keyLength = 32;
-			ivLength = BrainpoolP384CurveId;
-		}
+		// AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
+		salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
+		cipherOid = "2.16.840.1.101.3.4.1.42";
+		keyLength = 32;
+		ivLength = BrainpoolP384CurveId;
 		int iterations = 2048;
 		string prf = "hmacsha256";
 		byte[] key = new byte[keyLength];

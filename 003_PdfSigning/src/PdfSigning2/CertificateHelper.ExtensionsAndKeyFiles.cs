@@ -604,20 +604,10 @@ namespace PdfSigning2
 			byte[] _salt;
 			string _cipherOid;
 			int _keyLength, _ivLength;
-			if (PdfConstants.UseAes)
-			{
-				_salt = CryptoProvider.GenerateRandomBytes(BlockLength);
-				_cipherOid = "2.16.840.1.101.3.4.1.42";
-				_keyLength = 32;
-				_ivLength = BlockLength;
-			}
-			else
-			{
-				_salt = CryptoProvider.GenerateRandomBytes(BlockLength);
-				_cipherOid = "2.16.840.1.101.3.4.1.42";
-				_keyLength = 32;
-				_ivLength = BlockLength;
-			}
+			_salt = CryptoProvider.GenerateRandomBytes(BlockLength);
+			_cipherOid = "2.16.840.1.101.3.4.1.42";
+			_keyLength = 32;
+			_ivLength = BlockLength;
 			int _iterations = 2048;
 			string _prf = "hmacsha256";
 			byte[] _key = new byte[_keyLength];

@@ -95,7 +95,6 @@ namespace PdfSigning2
         internal static bool FipsMode { get { return UseFipsCompliantApi; } }
         internal static bool IsFipsMode { get { return UseFipsCompliantApi; } }
         internal static bool FipsEnabled { get { return UseFipsCompliantApi; } }
-        internal static bool UseAes { get { return UseFipsCompliantApi; } }
         internal static bool UseCng { get { return UseFipsCompliantApi; } }
         internal static bool ExtendedCipherNames { get { return UseFipsCompliantApi; } }
 
