@@ -61,13 +61,13 @@ namespace PdfSigning
 
 		public override System.Security.Cryptography.ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-            return new PdfSigning.TeaDecryptor(key, iv, base.ModeValue, base.PaddingValue, this.rounds, this.variant, base.FeedbackSizeValue);
+            return new PdfSigning.TeaEncryptor(key, iv, base.ModeValue, base.PaddingValue, this.rounds, this.variant, base.FeedbackSizeValue);
 		}
 
 
 		public override System.Security.Cryptography.ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new PdfSigning.TeaEncryptor(key, iv, base.ModeValue, base.PaddingValue, this.rounds, this.variant, base.FeedbackSizeValue);
+			return new PdfSigning.TeaDecryptor(key, iv, base.ModeValue, base.PaddingValue, this.rounds, this.variant, base.FeedbackSizeValue);
 		}
 	}
 }

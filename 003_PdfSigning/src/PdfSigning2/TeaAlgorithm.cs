@@ -41,11 +41,12 @@ namespace PdfSigning2 {
         }
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
-            return new TeaEncryptor(key, iv, ModeValue, PaddingValue, rounds, variant, FeedbackSizeValue);
+            // TeaDecryptor is the encrypting transform (its base is EncryptionTransformBase).
+            return new TeaDecryptor(key, iv, ModeValue, PaddingValue, rounds, variant, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
-            return new TeaDecryptor(key, iv, ModeValue, PaddingValue, rounds, variant, FeedbackSizeValue);
+            return new TeaEncryptor(key, iv, ModeValue, PaddingValue, rounds, variant, FeedbackSizeValue);
         }
 
     }
