@@ -15,15 +15,12 @@ namespace PdfSigning {
 
 		override public ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			// The classes are swapped: encryption goes through TripleCipher64Decryptor, which is
-			// an EncryptionTransform despite its name, and decryption goes through the other
-			// class.
-			return new TripleCipher64Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new TripleCipher64Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new TripleCipher64Encryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+			return new TripleCipher64Decryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
 		}
 
 		public override void SetKey(byte[] key)

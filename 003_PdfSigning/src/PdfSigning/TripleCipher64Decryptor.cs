@@ -2,7 +2,8 @@ using System.Security.Cryptography;
 
 namespace PdfSigning {
     /// <summary>
-    /// Encrypt-side transform despite its name, handed out by CreateEncryptor.
+    /// Decrypt-side transform, handed out by CreateDecryptor. CFB and OFB use the forward triple
+    /// function, and other modes use the inverse.
     /// </summary>
     class TripleCipher64Decryptor : DecryptionTransform {
 		uint[] key1Schedule = new uint[32];

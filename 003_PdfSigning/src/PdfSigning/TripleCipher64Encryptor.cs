@@ -2,8 +2,7 @@ using System.Security.Cryptography;
 
 namespace PdfSigning {
     /// <summary>
-    /// Decrypt-side transform, handed out by CreateDecryptor. CFB and OFB use the forward triple
-    /// function, and other modes use the inverse.
+    /// Encrypt-side transform, handed out by CreateEncryptor.
     /// </summary>
     class TripleCipher64Encryptor : EncryptionTransform {
 		uint[] key1Schedule = new uint[32];
