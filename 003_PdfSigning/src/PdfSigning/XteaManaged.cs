@@ -38,13 +38,13 @@ namespace PdfSigning
 
 		public override System.Security.Cryptography.ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new PdfSigning.XteaDecryptor(key, iv, base.ModeValue, base.PaddingValue, base.FeedbackSizeValue);
+			return new PdfSigning.XteaEncryptor(key, iv, base.ModeValue, base.PaddingValue, base.FeedbackSizeValue);
 		}
 
 
 		public override System.Security.Cryptography.ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-            return new PdfSigning.XteaEncryptor(key, iv, base.ModeValue, base.PaddingValue, base.FeedbackSizeValue);
+            return new PdfSigning.XteaDecryptor(key, iv, base.ModeValue, base.PaddingValue, base.FeedbackSizeValue);
 		}
 	}
 }

@@ -28,11 +28,12 @@ namespace PdfSigning2 {
         }
 
         public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
-            return new XteaEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            // XteaDecryptor is the encrypting transform (its base is EncryptionTransformBase).
+            return new XteaDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
-            return new XteaDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new XteaEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
     }
