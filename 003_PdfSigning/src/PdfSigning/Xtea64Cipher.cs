@@ -42,12 +42,12 @@ namespace PdfSigning {
 
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new Xtea64Encryptor(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new Xtea64Decryptor(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new Xtea64Decryptor(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new Xtea64Encryptor(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
     }
 }

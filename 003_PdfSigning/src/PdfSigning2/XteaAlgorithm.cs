@@ -26,12 +26,10 @@ namespace PdfSigning2 {
 			rounds = roundCount;
 		}
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
-			// The encryptor uses XteaDecryptor2, which derives from EncryptionTransformBase, so
-			// the names are swapped but the roles match.
-			return new XteaDecryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new XteaEncryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
-			return new XteaEncryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
+			return new XteaDecryptor2(key, iv, ModeValue, PaddingValue, rounds, FeedbackSizeValue);
 		}
 	}
 }
