@@ -938,7 +938,8 @@ namespace PdfSigning
             if (!SecurityProviderBase.AllowWeakAlgorithms) {
                 throw new CryptographicException("DES is deprecated.");
             }
-            return new DesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            // DesDecryptor is the encrypting transform (its base is EncryptionTransform).
+            return new DesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
@@ -947,7 +948,7 @@ namespace PdfSigning
             if (!SecurityProviderBase.AllowWeakAlgorithms) {
                 throw new CryptographicException("DES is deprecated.");
             }
-            return new DesDecryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
+            return new DesEncryptor(key, iv, ModeValue, PaddingValue, FeedbackSizeValue);
         }
 
         public override void GenerateKey() {
@@ -979,7 +980,7 @@ namespace PdfSigning
         }
     }
 
-    // DES decipher
+    // DES cipher
     internal class DesDecryptor : EncryptionTransform
     {
         private uint[] keySchedule;
@@ -999,12 +1000,12 @@ namespace PdfSigning
         }
     }
 
-    // DES cipher
+    // DES decipher
     internal class DesEncryptor : DecryptionTransform
     {
         private uint[] keySchedule;
         /// <summary>
-        /// Same 8-byte block and feedback sizes as the decrypting transform.
+        /// Same 8-byte block and feedback sizes as the encrypting transform.
         /// </summary>
         internal DesEncryptor(byte[] key, byte[] iv, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) : base(iv, 8, 8, cipherMode, paddingMode, feedbackSize) {
             // Built once per transform from the key; the same schedule serves every block this
