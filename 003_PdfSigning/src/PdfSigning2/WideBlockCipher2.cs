@@ -62,12 +62,12 @@ namespace PdfSigning2
 
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv)
 		{
-			return new WideBlockDecryptor2(key, iv, ModeValue, PaddingValue, initialCounter);
+			return new WideBlockEncryptor(key, iv, ModeValue, PaddingValue, initialCounter);
 		}
 
 		public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv)
 		{
-			return new WideBlockEncryptor(key, iv, ModeValue, PaddingValue, initialCounter);
+			return new WideBlockDecryptor2(key, iv, ModeValue, PaddingValue, initialCounter);
 		}
 
 	}
