@@ -974,7 +974,7 @@ namespace PdfSigning
         protected static void ValidateWeakKey(byte[] key, int offset) {
             // A key that matches a DES weak or semi-weak key is rejected with a
             // CryptographicException, so such a key can never be stored through SetKey.
-            if (CryptoHelper2.IsSemiWeakDesKeyAt(key, 0) || CryptoHelper2.IsWeakDesKeyAt(key, 0)) {
+            if (CryptoHelper2.IsSemiWeakDesKeyAt(key, offset) || CryptoHelper2.IsWeakDesKeyAt(key, offset)) {
                 throw new CryptographicException("Invalid key: too weak.");
             }
         }
