@@ -25,11 +25,7 @@ namespace PdfSigning
                 IssuerAndSerial.Encode(writer);
             }
             else if (SubjectKeyIdentifier != null) {
-                // The key identifier is written inside a [0] element that is opened here, unlike
-                // IssuerChoice, which writes it with a single WriteElement.
-                writer.BeginElement(128);
                 writer.WriteElement(128, SubjectKeyIdentifier);
-                writer.EndElement();
             }
             else {
                 throw new PdfException(445, "SignerIdentifier must be specified.");

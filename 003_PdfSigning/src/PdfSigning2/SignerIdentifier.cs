@@ -27,10 +27,7 @@ public IssuerAndSerialNumber IssuerAndSerial;
 		}
 		if (SubjectKeyIdentifier != null)
 		{
-			builder.BeginElement(128);
-			// The key id is written as a [0] TLV inside another [0] element.
 			builder.WriteTlv(128, SubjectKeyIdentifier);
-			builder.EndElement();
 			return;
 		}
 		throw new EngineException(445, "SignerIdentifier must be specified.");
