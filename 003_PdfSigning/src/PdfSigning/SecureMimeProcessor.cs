@@ -111,7 +111,7 @@ namespace PdfSigning
 		{
 			if (this._outputStream is AttachmentWriter)
 			{
-				return ((AttachmentWriter)this._outputStream).GetContentType();
+				return ((AttachmentWriter)this._outputStream).GetFileName();
 			}
 			return "";
 		}
@@ -120,7 +120,7 @@ namespace PdfSigning
 		{
 			if (this._outputStream is AttachmentWriter)
 			{
-				return ((AttachmentWriter)this._outputStream).GetFileName();
+				return ((AttachmentWriter)this._outputStream).GetContentType();
 			}
 			return "";
 		}
