@@ -81,7 +81,7 @@ namespace PdfSigning2
 			StreamId = buffer.ReadVarInt();
 			Offset = (HasOffset() ? buffer.ReadVarInt() : 0);
 			Length = (HasLength() ? ((int)buffer.ReadVarInt()) : (-1));
-			if (Length > 0)
+			if (Length >= 0)
 			{
 				Data = buffer.ReadBytes(Length);
 			}
