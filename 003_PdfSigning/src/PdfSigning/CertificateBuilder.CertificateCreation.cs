@@ -598,7 +598,8 @@ namespace PdfSigning
 		public static bool VerifyCertificateSignature(EncryptedContentInfo certificate,Certificate2 issuer)
 		{
 			AlgorithmIdentifier algorithm = new AlgorithmIdentifier();
-			algorithm.AlgorithmOid = certificate.signerAlgorithm.AlgorithmId.Value;
+			// Read whole, so RSA-PSS keeps its parameters.
+			algorithm.ReadFrom(new Asn1Reader(certificate.signerAlgorithm.GetEncodedBytes()));
 			// The first byte of the BIT STRING, the unused-bits count, is dropped to get the raw
 			// signature.
 			byte[] signature = StringUtil.CopyRange(certificate.publicKey.Content, 1, certificate.publicKey.Content.Length - 1);
@@ -617,14 +618,20 @@ namespace PdfSigning
 						hashName = GetHashNameFromRsaOid(algorithm.AlgorithmOid);
 					}
 					// RSASSA-PSS verification uses the PSS parameters parsed from the algorithm
-					// identifier for the mask function and salt length.
+					// identifier for the hash, the mask function's hash and the salt length.
 					if (algorithm.AlgorithmOid.Equals("1.2.840.113549.1.1.10"))
 					{
 						CryptoEngine engine = new CryptoEngine();
 						engine.ImportRsaParameters((RSAParameters)ExportRsaParameters(certificate));
-						byte[] hash = CryptoEngine.ComputeHash(hashName, data);
 						OptionalTagged pssParameters = (OptionalTagged)algorithm.ParsedParameters;
-						return engine.VerifyHashInternal(signature, hash, hashName, true, pssParameters.Secondary.AlgorithmOid, pssParameters.Level, true);
+						// The MGF1 hash sits inside the mask function's identifier; each hash is
+						// SHA1 when left out.
+						AlgorithmIdentifier mgfHash = new AlgorithmIdentifier();
+						mgfHash.AlgorithmOid = "1.3.14.3.2.26";
+						if (pssParameters.Primary != null) hashName = AlgorithmNameNormalizer.HashNameFromOid(pssParameters.Primary.AlgorithmOid);
+						if (pssParameters.Secondary != null) mgfHash.ReadFrom(new Asn1Reader(pssParameters.Secondary.Parameters));
+						byte[] hash = CryptoEngine.ComputeHash(hashName, data);
+						return engine.VerifyHashInternal(signature, hash, hashName, true, AlgorithmNameNormalizer.HashNameFromOid(mgfHash.AlgorithmOid), pssParameters.Level, true);
 					}
 				}
 				else if (certificate.GetKeyAlgorithmKind() == 3)

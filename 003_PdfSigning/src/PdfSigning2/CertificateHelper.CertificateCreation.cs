@@ -468,7 +468,8 @@ namespace PdfSigning2
 		public static bool VerifyCertificateSignature(X509Certificate3 certificate, Certificate2 issuer)
 		{
 			AlgorithmIdentifier algorithm = new AlgorithmIdentifier();
-			algorithm.Algorithm = certificate.SignatureAlgorithm.AlgorithmOid.oidString;
+			// Read whole, so RSA-PSS keeps its parameters.
+			algorithm.ReadFrom(new AsnParser(certificate.SignatureAlgorithm.GetEncoded()));
 			byte[] signature = StringHelper.SliceBytes(certificate.Signature.content, 1, certificate.Signature.content.Length - 1);
 			return VerifySignatureData(issuer, signature, certificate.Tbs.GetEncoded(), algorithm);
 		}
@@ -488,9 +489,15 @@ namespace PdfSigning2
 					{
 						CryptoProvider provider = new CryptoProvider();
 						provider.ImportRsaParameters((RSAParameters)GetRsaKeyObject(issuer));
-						byte[] hash = CryptoProvider.ComputeHash(text, data);
 						ContextTaggedOptions pssParameters = (ContextTaggedOptions)algorithm.ParsedParameters;
-						return provider.VerifyRsaSignatureCore(signature, hash, text, true, pssParameters.SecondElement.Algorithm, pssParameters.Number, true);
+						// The parameters name the hash and, inside the MGF1 identifier, the mask
+						// hash; each is SHA1 when left out.
+						AlgorithmIdentifier mgfHash = new AlgorithmIdentifier();
+						mgfHash.Algorithm = "1.3.14.3.2.26";
+						if (pssParameters.FirstElement != null) text = ObjectIdentifiers.HashNameFromOid(pssParameters.FirstElement.Algorithm);
+						if (pssParameters.SecondElement != null) mgfHash.ReadFrom(new AsnParser(pssParameters.SecondElement.Parameters));
+						byte[] hash = CryptoProvider.ComputeHash(text, data);
+						return provider.VerifyRsaSignatureCore(signature, hash, text, true, ObjectIdentifiers.HashNameFromOid(mgfHash.Algorithm), pssParameters.Number, true);
 					}
 				}
 				else if (issuer.GetKeyAlgorithmId() == 3)
