@@ -205,8 +205,8 @@ namespace PdfSigning2
 		}
 
 
-		/// <summary> Returns the key algorithm parameters of the matching certificate in the store.
-		/// 
+		/// <summary> Returns the key algorithm parameters of the matching certificate in the store,
+		/// or "" when nothing matches.
 		/// </summary>
 		/// <param name="subject">Certificate subject.
 		/// </param>
@@ -231,6 +231,10 @@ namespace PdfSigning2
 				{
 					match = entry;
 				}
+			}
+			if (match == null)
+			{
+				return "";
 			}
 			return CertificateStoreBase.GetKeyAlgorithmParameters(match.Certificate);
 		}
