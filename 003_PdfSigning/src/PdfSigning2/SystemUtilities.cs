@@ -371,12 +371,11 @@ internal class RegexPattern {
 	}
 	public RegexPattern(string pattern, int flags) {
 		_options = RegexOptions.None;
-		// Flag value 1 maps to RegexOptions.Singleline. Because of the else, Multiline is applied
-		// only when flag 1 is clear.
+		// Flag value 1 maps to RegexOptions.Singleline.
 		if ((flags & CultureInvariant) == CultureInvariant) {
 			_options |= RegexOptions.Singleline;
 		}
-		else if ((flags & Multiline) == Multiline) {
+		if ((flags & Multiline) == Multiline) {
 			_options |= RegexOptions.Multiline;
 		}
 		if ((flags & IgnoreCase) == IgnoreCase) {
