@@ -557,14 +557,10 @@ internal partial class CertificateBuilder  {
 
 	public static byte[] EncryptPkcs8Key(string password, byte[] keyData)
 	{
-		byte[] salt;
-		string cipherOid;
-		int keyLength, ivLength;
 		// AES-256-CBC with a salt and IV of BrainpoolP384CurveId bytes each.
-		salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
-		cipherOid = "2.16.840.1.101.3.4.1.42";
-		keyLength = 32;
-		ivLength = BrainpoolP384CurveId;
+		byte[] salt = CryptoEngine.GenerateRandomBytes(BrainpoolP384CurveId);
+		string cipherOid = "2.16.840.1.101.3.4.1.42";
+		int keyLength = 32, ivLength = BrainpoolP384CurveId;
 		int iterations = 2048;
 		string prf = "hmacsha256";
 		byte[] key = new byte[keyLength];

@@ -601,13 +601,9 @@ namespace PdfSigning2
 		/// </summary>
 		public static byte[] EncryptPrivateKey(string _password, byte[] _data)
 		{
-			byte[] _salt;
-			string _cipherOid;
-			int _keyLength, _ivLength;
-			_salt = CryptoProvider.GenerateRandomBytes(BlockLength);
-			_cipherOid = "2.16.840.1.101.3.4.1.42";
-			_keyLength = 32;
-			_ivLength = BlockLength;
+			byte[] _salt = CryptoProvider.GenerateRandomBytes(BlockLength);
+			string _cipherOid = "2.16.840.1.101.3.4.1.42";
+			int _keyLength = 32, _ivLength = BlockLength;
 			int _iterations = 2048;
 			string _prf = "hmacsha256";
 			byte[] _key = new byte[_keyLength];
