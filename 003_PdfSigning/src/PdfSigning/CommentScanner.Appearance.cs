@@ -409,8 +409,9 @@ namespace PdfSigning {
 			}
 
 			// First tries to edit the existing normal appearance in place; a new stream is built
-			// only when none could be found.
-			if (ready) {
+			// only when none could be found. Both read the fonts of the widget's page, so a widget
+			// whose page is unknown (index -1) keeps its old appearance.
+			if (ready && this._pageIndex >= 0) {
 				ContentContainer writer = null;
 				PdfStream2 stream = null;
 				ConfigNode appearance = await (await this.GetDictionaryAsync()).GetNodeAsync("AP", false);

@@ -936,7 +936,9 @@ namespace PdfSigning2 {
                     widgetRef.ResolveTarget().IncrementRefCount();
                 }
 
-                if (rebuildAppearance) {
+                // The rebuild reads the fonts of the widget's page, so a widget whose page is
+                // unknown (index -1) keeps its old appearance.
+                if (rebuildAppearance && pageIndex >= 0) {
                     ContentContainer2 content = null;
                     PdfStream stream = null;
                     PdfDictionary apDict = GetWidgetDictionary().GetDictionary("AP", false);
@@ -958,8 +960,8 @@ namespace PdfSigning2 {
 
                             string source = StringHelper.BytesAsText(stream.GetDecodedData());
                             content = new ContentContainer2();
-                            // processor.contentStreams is indexed by pageIndex, so this path needs
-                            // the widget to sit on a known page. A page index of -1 fails here.
+                            // processor.contentStreams is indexed by pageIndex, which is known
+                            // here.
                             ContentStreamUtil.ParseContentStream(source, null, content, processor.contentStreams[pageIndex], processor);
                             bool changed = false;
                             string text = content.GetText();
