@@ -617,6 +617,7 @@ internal partial class AnnotationWriter : DocumentBase
         private TaskAwaiter<PdfObject> awaiter;
         private PdfArray kids;
         private int index;
+        private int insertAt;
 
         private bool AwaitLookup(TaskAwaiter<PdfObject> lookup, int resumeState)
         {
@@ -686,6 +687,7 @@ internal partial class AnnotationWriter : DocumentBase
                             {
                                 kids = (PdfArray)kidsValue;
                                 index = 0;
+                                insertAt = 1;
                                 step = NextKidStep;
                             }
                             else
@@ -714,17 +716,16 @@ internal partial class AnnotationWriter : DocumentBase
                             PdfObject kid = TakeLookup();
                             if (PdfObject.IsType(kid, 4))
                             {
-                                // Kid i is inserted at position i + 1, right behind the current
-                                // node and ahead of its later siblings. This keeps the kids in
-                                // their array order and gives pre-order. For example, if R has
-                                // kids A and B, pending becomes [R, A, B]. Once R is removed, A's
-                                // kids are inserted before B.
-                                pending.Insert(index + 1, (ConfigNode)kid);
+                                // Each kid is inserted right behind the current node and the kids
+                                // queued before it, ahead of its later siblings. This keeps the
+                                // kids in their array order and gives pre-order. For example, if R
+                                // has kids A and B, pending becomes [R, A, B]. Once R is removed,
+                                // A's kids are inserted before B.
+                                pending.Insert(insertAt++, (ConfigNode)kid);
                             }
                             // The index advances for every entry, including skipped ones, so it
-                            // always follows the position in the array. Because skipped entries
-                            // are not inserted, an entry can land further forward than i + 1. The
-                            // relative order of the kids is unchanged.
+                            // always follows the position in the array. A skipped entry takes no
+                            // slot in pending.
                             index++;
                             step = NextKidStep;
                             break;
