@@ -1708,10 +1708,11 @@ namespace PdfSigning2 {
 		public static void FlattenPageTree(PdfDictionary node, IList<PdfDictionary> pages)
 		{
 			// Pages nodes are replaced in place by their dictionary kids and the scan restarts,
-			// which keeps document order. A Pages node without Kids is simply dropped.
+			// which keeps document order, until a full pass finds no Pages node. A Pages node
+			// without Kids is simply dropped.
 			pages.Add(node);
-			bool expanded = false;
-			while (!(expanded)) {
+			bool expanded = true;
+			while (expanded) {
 				expanded = false;
 				int count = pages.Count;
 				for (int i = 0; i < count; i++) {
