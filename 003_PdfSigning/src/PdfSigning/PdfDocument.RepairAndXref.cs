@@ -268,6 +268,10 @@ namespace PdfSigning
 					remaining=1023;
 				}
 				else {
+					// With no line break before it, the line starts at the window's first byte.
+					if(lineStart<0){
+						lineStart=0;
+					}
 					lineStart=SkipToken(buffer,lineStart);
 					int tokenLength=lineStart;
 					tokenLength=SkipWhitespace(buffer,tokenLength);

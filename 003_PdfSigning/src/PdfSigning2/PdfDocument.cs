@@ -2156,6 +2156,8 @@ namespace PdfSigning2
                 }
                 else
                 {
+                    // With no line break before it, the line starts at the window's first byte.
+                    if (lineStart < 0) lineStart = 0;
                     lineStart = SkipLineBreaks(block, lineStart);
                     int lineLength = lineStart;
                     lineLength = FindLineEnd(block, lineLength);
