@@ -1382,20 +1382,20 @@ internal partial class PdfDocument : DocumentBase {
         // search. A failure elsewhere either accepts a "startxref" tail or restarts the rebuild
         // with a smaller limit.
         bool found = false;
-        // Entries from the damaged table are dropped first so that only offsets found by this scan
-        // stay in the table.
+        long startXref = FindStartXrefOffset (reader, limit);
+        // If the startxref offset lies beyond the limit, nothing is rebuilt, the table is left as
+        // it was and false is returned, and the caller decides what to do.
+        if (limit < startXref) {
+            return found;
+        }
+        // Entries from the damaged table are dropped before the scan so that only offsets found by
+        // this scan stay in the table.
         if (Xref.GetCount () > 0) {
             ResetXref ();
         }
         // Indirect objects added from here on are the ones this scan produced. The loop near the
         // end walks only those when it looks for xref streams.
         int firstNew = ((System.Collections.Generic.ICollection<PdfObject>) IndirectObjects).Count;
-        long startXref = FindStartXrefOffset (reader, limit);
-        // If the startxref offset lies beyond the limit, nothing is rebuilt and false is returned,
-        // and the caller decides what to do.
-        if (limit < startXref) {
-            return found;
-        }
         reader.SetPosition (0L);
         // These four offsets form a sliding window. At the top of the loop, startPrevStart is
         // where the object two steps back began, which is the number that opens an "n g obj" run.

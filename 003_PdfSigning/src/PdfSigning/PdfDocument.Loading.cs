@@ -9,14 +9,16 @@ namespace PdfSigning {
     /// </summary>
     private async Task<bool> LoadDocumentAsync(LineReader stream, long position) {
       bool hasStartXref = false;
+      long fileLength = await FindStartXrefOffsetAsync(stream, position);
+      // Nothing is rebuilt and the table is left as it was when the found offset lies beyond
+      // position.
+      if (position < fileLength) {
+        return hasStartXref;
+      }
       if (Xref.GetCount() > 0) {
         ResetXref();
       }
       int index = IndirectObjects.Count;
-      long fileLength = await FindStartXrefOffsetAsync(stream, position);
-      if (position < fileLength) {
-        return hasStartXref;
-      }
       stream.SetPosition(0);
       long offset = 0L, length = 0L, olderOffset = 0L, oldestOffset = 0L;
       PdfObject currentToken = null, previousToken = null, olderToken = null;

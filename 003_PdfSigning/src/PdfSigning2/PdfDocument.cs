@@ -1724,6 +1724,11 @@ namespace PdfSigning2
             // Each offset is where the object number begins.
             bool result = false;
 
+            long end = FindLastStartXRef(a, b);
+            // A %%EOF position beyond the limit means the limit cuts into the last section, so
+            // nothing is rebuilt and the table is left as it was.
+            if (b < end) return result;
+
             if (XRefTable.GetCount() > 0)
             {
                 ClearXRefTable();
@@ -1732,11 +1737,6 @@ namespace PdfSigning2
             // Only objects parsed from here on are searched for cross-reference streams at the
             // end.
             int firstNew = ParsedObjects.Count;
-
-            long end = FindLastStartXRef(a, b);
-            // A %%EOF position beyond the limit means the limit cuts into the last section, so
-            // nothing is rebuilt.
-            if (b < end) return result;
 
             a.Rewind(0);
 
