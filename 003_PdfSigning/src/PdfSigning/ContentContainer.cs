@@ -219,6 +219,24 @@ internal class ContentContainer: ContentContainer2
 								}
 							}
 						}
+						else if (block.GetChildren()[childIndex] is ContentContainer)
+						{
+							// A marked-content section inside the block searches its own text,
+							// which is part of blockText, so the next chunk starts after it.
+							// Matches that start inside it were handled there.
+							ContentContainer section = (ContentContainer)block.GetChildren()[childIndex];
+							chunkStart += chunkText.Length;
+							chunkText = section.ExtractText();
+							count += section.ReplaceText(searchText, replacementText);
+							if (matchIndex < chunkStart + chunkText.Length)
+							{
+								matchIndex = allText.IndexOf(searchText, chunkStart + chunkText.Length, StringComparison.CurrentCultureIgnoreCase);
+								if (matchIndex == -1)
+								{
+									return count;
+								}
+							}
+						}
 						childIndex++;
 					}
 				}
@@ -227,9 +245,36 @@ internal class ContentContainer: ContentContainer2
 			else if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				// Text shown directly in this container counts in allText, so offset moves past
-				// it; matches that start inside it are not replaced here.
-				offset += ((Operation)element).GetText().GetDecodedText().Length;
+				Operation operation = (Operation)element;
+				string chunkText = operation.GetText().GetDecodedText();
+				string newText = chunkText;
+				// Text shown directly in this container counts in allText. Matches lying wholly
+				// inside it are replaced in it, with positions moved by the change in length that
+				// newText has had so far.
+				while (matchIndex >= offset && matchIndex + searchText.Length <= offset + chunkText.Length)
+				{
+					string[] replacement = new string[] { replacementText };
+					if (AllowReplacement(offset, searchText, replacement))
+					{
+						int cut = matchIndex - offset + newText.Length - chunkText.Length;
+						newText = newText.Remove(cut, searchText.Length).Insert(cut, replacement[0]);
+					}
+					count++;
+					matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
+				}
+				if (!newText.Equals(chunkText))
+				{
+					PdfFont font = operation.GetText().GetFontInfo();
+					if (font != null && !font.CanEncode(newText))
+					{
+						operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddResource(font.GetBaseFont()));
+					}
+					operation.GetText().SetDecodedText(newText);
+					operation.SetDirty(true);
+				}
+				offset += chunkText.Length;
+				// A match that crosses into or out of this text is not found, as at a container
+				// boundary.
 				if (matchIndex < offset)
 				{
 					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);
@@ -369,6 +414,24 @@ internal class ContentContainer: ContentContainer2
 								}
 							}
 						}
+						else if (block.GetChildren()[childIndex] is ContentContainer)
+						{
+							// A marked-content section inside the block searches its own text,
+							// which is part of blockText, so the next chunk starts after it.
+							// Matches that start inside it were handled there.
+							ContentContainer section = (ContentContainer)block.GetChildren()[childIndex];
+							chunkStart += chunkText.Length;
+							chunkText = await section.ExtractTextAsync();
+							count += await section.ReplaceTextAsync(searchText, replacementText);
+							if (matchIndex < chunkStart + chunkText.Length)
+							{
+								matchIndex = allText.IndexOf(searchText, chunkStart + chunkText.Length, StringComparison.CurrentCultureIgnoreCase);
+								if (matchIndex == -1)
+								{
+									return count;
+								}
+							}
+						}
 						childIndex++;
 					}
 				}
@@ -377,9 +440,36 @@ internal class ContentContainer: ContentContainer2
 			else if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				// Text shown directly in this container counts in allText, so offset moves past
-				// it; matches that start inside it are not replaced here.
-				offset += ((Operation)element).GetText().GetDecodedText().Length;
+				Operation operation = (Operation)element;
+				string chunkText = operation.GetText().GetDecodedText();
+				string newText = chunkText;
+				// Text shown directly in this container counts in allText. Matches lying wholly
+				// inside it are replaced in it, with positions moved by the change in length that
+				// newText has had so far.
+				while (matchIndex >= offset && matchIndex + searchText.Length <= offset + chunkText.Length)
+				{
+					string[] replacement = new string[] { replacementText };
+					if (AllowReplacement(offset, searchText, replacement))
+					{
+						int cut = matchIndex - offset + newText.Length - chunkText.Length;
+						newText = newText.Remove(cut, searchText.Length).Insert(cut, replacement[0]);
+					}
+					count++;
+					matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
+				}
+				if (!newText.Equals(chunkText))
+				{
+					PdfFont font = operation.GetText().GetFontInfo();
+					if (font != null && !font.CanEncode(newText))
+					{
+						operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddResource(font.GetBaseFont()));
+					}
+					operation.GetText().SetDecodedText(newText);
+					operation.SetDirty(true);
+				}
+				offset += chunkText.Length;
+				// A match that crosses into or out of this text is not found, as at a container
+				// boundary.
 				if (matchIndex < offset)
 				{
 					matchIndex = allText.IndexOf(searchText, offset, StringComparison.CurrentCultureIgnoreCase);

@@ -175,6 +175,21 @@ namespace PdfSigning2
                                     }
 								}
 							}
+							else if (textObject.GetChildren()[i] is ContentContainer2) {
+								// A marked-content section inside the text object searches its
+								// own text, which is part of objectText, so the next run starts
+								// after it. Matches that start inside it were handled there.
+								ContentContainer2 section = (ContentContainer2)textObject.GetChildren()[i];
+								runStart = runStart + runText.Length;
+								runText = section.GetText();
+								count = count + section.ReplaceText(searchText, replacement);
+								if (matchIndex < runStart + runText.Length) {
+									matchIndex = fullText.IndexOf(searchText, runStart + runText.Length, StringComparison.OrdinalIgnoreCase);
+									if (matchIndex == -1) {
+										return count;
+									}
+								}
+							}
 							i++;
                         }
 					}
@@ -183,8 +198,31 @@ namespace PdfSigning2
 					textOffset = textOffset + objectText.Length;
                 }
 				else if (node is ContentOperator && ("TJ".Equals(((ContentOperator)node).GetOperatorName()) || "Tj".Equals(((ContentOperator)node).GetOperatorName()))) {
-                    textOffset = textOffset + ((ContentOperator)node).GetTextOperand().GetDecodedText().Length;
-                    // Matches that start inside this text are not replaced here.
+                    ContentOperator op = (ContentOperator)node;
+                    string runText = op.GetTextOperand().GetDecodedText();
+                    string newText = runText;
+                    // Matches lying wholly inside this text are replaced in it, with offsets moved
+                    // by the change in length that newText has had so far.
+                    while (matchIndex >= textOffset && matchIndex + searchText.Length <= textOffset + runText.Length) {
+                        string[] replacements = new string[] {replacement};
+                        if (IsReplacementAllowed(textOffset, searchText, replacements)) {
+                            int cut = matchIndex - textOffset + newText.Length - runText.Length;
+                            newText = newText.Remove(cut, searchText.Length).Insert(cut, replacements[0]);
+                        }
+                        count++;
+                        matchIndex = fullText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.OrdinalIgnoreCase);
+                    }
+                    if (!newText.Equals(runText)) {
+                        FontInfo font = op.GetTextOperand().GetFontInfo();
+                        if (font != null && !font.CanEncode(newText)) {
+                            op.GetTextOperand().SetFontInfo(op.GetTextOperand().GetOwnerBlock().GetOrAddFont(font.GetBaseFontName()));
+                        }
+                        op.GetTextOperand().SetDecodedText(newText);
+                        op.SetMarked(true);
+                    }
+                    textOffset = textOffset + runText.Length;
+                    // A match that crosses into or out of this text is not found, as at a
+                    // container boundary.
                     if (matchIndex < textOffset) {
                         matchIndex = fullText.IndexOf(searchText, textOffset, StringComparison.OrdinalIgnoreCase);
                         if (matchIndex == -1) {
