@@ -454,6 +454,7 @@ namespace PdfSigning
                 if (a.EndsWith("-XXxx", StringComparison.Ordinal))
                 {
                     a = StringUtil.SubstringRange(a, 0, a.Length - 5);
+                    dt = _dateTime;
                     // Uses the base offset only, so a date inside DST still prints the zone's
                     // standard offset.
                     int tzMilliseconds = (int)GetTimeZone().BaseUtcOffset.TotalMilliseconds;

@@ -512,6 +512,7 @@ internal class DateTimeValue {
       //if it ends with -XXxx add offset
       if (format.EndsWith("-XXxx", StringComparison.Ordinal)) {
         format = StringHelper.SubstringRange(format, 0, format.Length - 5);
+        date = dateTime;
 
         // Only the zone's base offset is used; daylight saving is not applied, so a local zone in
         // summer still prints its standard offset.
