@@ -753,7 +753,9 @@ namespace PdfSigning {
         return GetHashName ();
       }
       set {
+        SetBlockSize (value);
         SetHashAlgorithm (value);
+        ApplyKey (KeyValue);
       }
     }
     protected override void Dispose (bool disposing) {

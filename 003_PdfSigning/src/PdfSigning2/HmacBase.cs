@@ -82,8 +82,9 @@ namespace PdfSigning2 {
         }
         public string HashName {
             get { return GetHashName(); }
-            // Setting HashName recreates the hashes but keeps the old block size and pads.
-            set { InitializeHashes(value); }
+            // Setting HashName recreates the hashes, resizes the pads to the new block size and
+            // applies the stored key to them again.
+            set { ConfigureBlockSize(value); InitializeHashes(value); ApplyKey(KeyValue); }
         }
         protected override void Dispose(bool disposing) {
             base.Dispose(disposing);
