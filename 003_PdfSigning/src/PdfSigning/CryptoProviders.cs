@@ -892,7 +892,7 @@ namespace PdfSigning
         /// </summary>
         public override HashAlgorithm CreateTlsHashAlgorithm(string algorithm) {
             try {
-                return (HashAlgorithm)InvokeFactory(instance, "getHashAlgorithm", algorithm, "tls hash algorithm");
+                return (HashAlgorithm)InvokeFactory(instance, "getTLSHashAlgorithm", algorithm, "tls hash algorithm");
             }
             catch (CryptographicException) {
                 return CreateHashAlgorithm(algorithm);
