@@ -8,6 +8,7 @@ namespace PdfSigning {
 		private DnsQueryClient client;
 		private int recordLength;
 		private int headerBytesRead;
+		private System.IO.MemoryStream received = new System.IO.MemoryStream();
 		public SslControlProxy(object obj, DnsQueryClient client) : base(null, obj) {
 			this.client = client;
 			recordLength = 0;
@@ -17,6 +18,7 @@ namespace PdfSigning {
 			// Resets the reply header state so the reply to this record is parsed from scratch.
 			recordLength = 0;
 			headerBytesRead = 0;
+			received.SetLength(0);
 			ByteBuffer buffer = new ByteBuffer();
 			// Two-byte big-endian length prefix, so payloads longer than 65535 bytes wrap. For 300
 			// bytes the prefix is 0x01, 0x2C.
@@ -54,13 +56,15 @@ namespace PdfSigning {
 				CoreUtilities.CopyBytes(data, offset, rest, 0, rest.Length);
 				data = rest;
 			}
-			await client.SendDataAsync(data, GetRemoteHost(), GetRemotePort());
-			// recordLength counts down the payload still expected; the connection closes once it
-			// reaches zero or below.
+			// The chunks are collected, so a record split across reads reaches the client whole.
+			received.Write(data, 0, data.Length);
+			// recordLength counts down the payload still expected; the record is passed on and the
+			// connection closes once it reaches zero or below.
 			recordLength = recordLength - data.Length;
 			if (recordLength > 0) {
 				return;
 			}
+			await client.SendDataAsync(received.ToArray(), GetRemoteHost(), GetRemotePort());
 			try {
 				await CloseCoreAsync(false, false);
 			} catch (PdfException) {

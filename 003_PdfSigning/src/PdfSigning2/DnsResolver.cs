@@ -1288,6 +1288,7 @@ namespace PdfSigning2
 		private DnsResolver resolver;
 		private int remaining;
 		private int headerBytes;
+		private ByteBuffer2 received = new ByteBuffer2();
 
 		public TcpConnection2(object lockObject, DnsResolver owner)
 			: base(null, lockObject)
@@ -1306,6 +1307,7 @@ namespace PdfSigning2
 			// Receive framing state is reset per message, so only one reply is tracked at a time.
 			remaining = 0;
 			headerBytes = 0;
+			received.Clear();
 			ByteBuffer2 packet = new ByteBuffer2();
 			packet.AppendByte((byte)((message.Length >> 8) & 0xFF));
 			packet.AppendByte((byte)(message.Length & 0xFF));
@@ -1349,15 +1351,17 @@ namespace PdfSigning2
 					SystemUtilities.CopyBytes(data, index, rest, 0, rest.Length);
 					data = rest;
 				}
-				// Each chunk after the prefix is passed on separately, so a reply split across
-				// reads reaches ForwardData in parts.
-				resolver.ForwardData(
-					data, GetRemoteHost(), GetRemotePort()
-				);
+				// The chunks after the prefix are collected, so a reply split across reads reaches
+				// ForwardData whole.
+				received.AppendAll(data);
 				remaining -= data.Length;
-				// The connection is closed once the announced length has been received.
+				// The reply is passed on and the connection closed once the announced length has
+				// been received.
 				if (remaining <= 0)
 				{
+					resolver.ForwardData(
+						received.ToArray(), GetRemoteHost(), GetRemotePort()
+					);
 					try
 					{
 						ChangeConnection(false, false);
