@@ -73,9 +73,9 @@ namespace PdfSigning {
 				builder.Append(locations[i]);
 				builder.AppendChar('\n');
 				string content = contents[i];
-				// Content is written on one line after its location, so the format relies on one
-				// content line per location.
-				builder.AppendText(content, content.Length, false);
+				// Content is written in base64 on one line after its location, so content spanning
+				// several lines stays on one.
+				builder.Append(Convert.ToBase64String(StringUtil.StringToBytes(content)));
 				builder.AppendChar('\n');
 			}
 			}
@@ -84,7 +84,7 @@ namespace PdfSigning {
 
         ///<summary>Initializes the container with a series of [location] [content] pairs.</summary>
         ///<param name='cache'>The data to assign.</param>
-        ///<remarks>The format of each TSL is [location][LF][content][LF]. The global cache is cleared before the entries are added.</remarks>
+        ///<remarks>The format of each TSL is [location][LF][content in base64][LF]. The global cache is cleared before the entries are added.</remarks>
         public static void ImportCache(string cache) {
 			StringTokenizer tokenizer = new StringTokenizer();
 			tokenizer.Initialize(cache, "\n");
@@ -102,9 +102,9 @@ namespace PdfSigning {
 					// skipped.
 					if (line.Length != 0 && line.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("http", StringComparison.Ordinal)) {
 						string location = line;
-						// The content is converted to bytes and back to a string before it is
-						// stored.
-						string content = StringUtil.BytesToString(StringUtil.StringToBytes(tokenizer.NextToken()));
+						// The content is decoded from base64 and turned back into a string before
+						// it is stored.
+						string content = StringUtil.BytesToString(StringUtil.FromBase64(tokenizer.NextToken()));
 						AddToCache(location, content);
 					}
 				}

@@ -733,8 +733,9 @@ namespace PdfSigning2
     }
 
     /// <summary>
-    /// Each entry is written as a URL line followed by a content line. Like the other members,
-    /// this one reads the lists while holding the lock.
+    /// Each entry is written as a URL line followed by a line of its content in base64, so content
+    /// spanning several lines stays on one. Like the other members, this one reads the lists while
+    /// holding the lock.
     /// </summary>
     public static string Export()
     {
@@ -748,7 +749,7 @@ namespace PdfSigning2
           builder.Append(_urls[i]);
           builder.AppendChar('\n');
           string content = _contents[i];
-          builder.AppendRange(content, content.Length, false);
+          builder.Append(StringHelper.ToBase64(StringHelper.GetBytes(content)));
           builder.AppendChar('\n');
         }
       }
@@ -775,7 +776,7 @@ namespace PdfSigning2
           // its encoded content. Import replaces the whole cache.
           if (url.Length != 0 && url.ToLower(System.Globalization.CultureInfo.InvariantCulture).StartsWith("http", StringComparison.OrdinalIgnoreCase))
           {
-            string content = StringHelper.BytesToString(StringHelper.DecodeBytes(lines.NextToken()));
+            string content = StringHelper.BytesToString(StringHelper.DecodeBase64(lines.NextToken()));
             Store(url, content);
           }
         }
