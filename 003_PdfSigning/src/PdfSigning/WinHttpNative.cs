@@ -140,12 +140,12 @@ namespace PdfSigning {
       [MarshalAs(UnmanagedType.Bool)]
       public bool IsBypassed;
 
-      public uint Port;
+      public uint SchemeType;
 
       [MarshalAs(UnmanagedType.LPWStr)]
       public string Host;
 
-      public uint SchemeType;
+      public ushort Port;
     }
 
     /// <summary>
