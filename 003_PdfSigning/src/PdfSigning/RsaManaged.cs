@@ -724,7 +724,7 @@ namespace PdfSigning {
 
       public byte[] SignHashPss(byte[] rgbHash, bool usePss, string mgf1HashAlg, int saltLength) {
         if (usePss) {
-            return SignPss(rgbHash, EmptyHeader, mgf1HashAlg, saltLength);
+            return SignPss(rgbHash, mgf1HashAlg, mgf1HashAlg, saltLength);
         } else {
             return SignPkcs1(rgbHash, EmptyHeader);
         }

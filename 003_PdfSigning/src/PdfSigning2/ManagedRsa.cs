@@ -469,7 +469,7 @@ namespace PdfSigning2 {
 		}
 		public byte [] SignRawHash (byte [] hash, bool usePss, string mgfHashName, int saltLength) {
 			if (usePss)
-				return PssSign (hash, EmptyPrefix, mgfHashName, saltLength);
+				return PssSign (hash, mgfHashName, mgfHashName, saltLength);
 			return Pkcs1Sign (hash, EmptyPrefix);
 		}
 		public byte [] SignRaw (byte [] hash) {
