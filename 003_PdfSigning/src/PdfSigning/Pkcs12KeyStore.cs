@@ -559,17 +559,21 @@ namespace PdfSigning
 			}
 		}
 		/// <summary>
-		/// Decrypts only the first key bag, and returns 1 for RSA, 2 for DSA, 3 for EC, 4 for
-		/// Edwards keys and -1 when there is no key or the algorithm is unknown.
+		/// Reads only the first key bag, decrypting a shrouded one, and returns 1 for RSA, 2 for
+		/// DSA, 3 for EC, 4 for Edwards keys and -1 when there is no key or the algorithm is unknown.
 		/// </summary>
 		public override int GetCount()
 		{
 			if (keyEntries.Count > 0)
 			{
 				global::EncryptedContent encrypted = ((KeyEntry)keyEntries[0]).shroudedKey;
-				byte[] decrypted = DecryptEncryptedContent(encrypted.GetEncodedBytes());
-				SignatureBlock keyInfo = new SignatureBlock();
-				keyInfo.DecodeComplete(decrypted);
+				SignatureBlock keyInfo = ((KeyEntry)keyEntries[0]).keyBag;
+				if (encrypted != null)
+				{
+					byte[] decrypted = DecryptEncryptedContent(encrypted.GetEncodedBytes());
+					keyInfo = new SignatureBlock();
+					keyInfo.DecodeComplete(decrypted);
+				}
 				keyAlgorithmOid = keyInfo.Body.algorithmId.ObjectId;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{

@@ -556,9 +556,13 @@ namespace PdfSigning2
 			if (keyEntries.Count > 0)
 			{
 				ShroudedKeyBag keyBag = ((KeyEntry) keyEntries[0]).ShroudedKey;
-				byte[] decrypted = DecryptShroudedKey(keyBag.GetEncoded());
-				CertificateRequestInfo info = new CertificateRequestInfo();
-				info.DecodeExact(decrypted);
+				CertificateRequestInfo info = ((KeyEntry) keyEntries[0]).PlainKey;
+				if (keyBag != null)
+				{
+					byte[] decrypted = DecryptShroudedKey(keyBag.GetEncoded());
+					info = new CertificateRequestInfo();
+					info.DecodeExact(decrypted);
+				}
                 keyAlgorithmOid = info.PrivateKeyAlgorithm.AlgorithmOid.oidString;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
