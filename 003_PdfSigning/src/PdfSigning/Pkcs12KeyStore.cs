@@ -597,7 +597,8 @@ namespace PdfSigning
 
 		/// <summary>
 		/// Builds a usable private key from a plain or shrouded bag. Curve keys are imported from
-		/// the decrypted bytes. Returns null for an unknown algorithm, and any error becomes 289.
+		/// the encoded key info of either bag. Returns null for an unknown algorithm, and any error
+		/// becomes 289.
 		/// </summary>
 		public override AsymmetricKey GetLeaf(string localKeyId)
 		{
@@ -619,6 +620,7 @@ namespace PdfSigning
 					if (entry.keyBag != null)
 					{
 						keyInfo = entry.keyBag;
+						keyBytes = keyInfo.GetEncodedBytes();
 					}
 				}
 				if (keyInfo == null)

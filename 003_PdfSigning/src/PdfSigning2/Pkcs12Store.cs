@@ -607,6 +607,7 @@ namespace PdfSigning2
 				else if (entry.PlainKey != null)
 				{
 					keyInfo = entry.PlainKey;
+					keyData = keyInfo.GetEncoded();
 				}
 				// A plain KeyBag entry is used as it is. Only a shrouded key is decrypted and
 				// decoded here.
@@ -654,8 +655,8 @@ namespace PdfSigning2
 				else if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 				{
 					KeyStore store = new KeyStore();
-					// The EC and Edwards branches use keyData, which is only set for shrouded
-					// keys. A plain KeyBag entry reaches these branches with null.
+					// The EC and Edwards branches use keyData, the encoded PrivateKeyInfo of
+					// either bag type.
 					CertificateHelper.LoadKeyOfType(store, 3, keyData);
 					return CertificateHelper.CreateKeyFromState(store, Alias).GetPrivateKey();
 				}
