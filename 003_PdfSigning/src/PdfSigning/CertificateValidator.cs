@@ -1345,7 +1345,7 @@ internal class CertificateValidator : DocumentBase, IFormFillEvents, ISslEvents,
 						continue;
 					}
 
-					string serial = certificate.GetSerialNumber();
+					string serial = certificate.GetSignatureAlgorithmName();
 					if(serial.Length % 2 != 0)
 					{
 						serial = "0" + serial;
