@@ -81,6 +81,39 @@ internal class ContentContainer: ContentContainer2
 	}
 
 	/// <summary>
+	/// Text shown directly in this container counts in allText. Matches lying wholly inside it
+	/// are replaced in it, with positions moved by the change in length that newText has had so
+	/// far. Returns how many were found; matchIndex is left at the next match after them.
+	/// </summary>
+	private int ReplaceInDirectText(Operation operation, string chunkText, int offset, ref int matchIndex, string allText, string searchText, string replacementText)
+	{
+		int count = 0;
+		string newText = chunkText;
+		while (matchIndex >= offset && matchIndex + searchText.Length <= offset + chunkText.Length)
+		{
+			string[] replacement = new string[] { replacementText };
+			if (AllowReplacement(offset, searchText, replacement))
+			{
+				int cut = matchIndex - offset + newText.Length - chunkText.Length;
+				newText = newText.Remove(cut, searchText.Length).Insert(cut, replacement[0]);
+			}
+			count++;
+			matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
+		}
+		if (!newText.Equals(chunkText))
+		{
+			PdfFont font = operation.GetText().GetFontInfo();
+			if (font != null && !font.CanEncode(newText))
+			{
+				operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddResource(font.GetBaseFont()));
+			}
+			operation.GetText().SetDecodedText(newText);
+			operation.SetDirty(true);
+		}
+		return count;
+	}
+
+	/// <summary>
 	/// Replaces every case-insensitive match with replacementText, including matches that span
 	/// several show-text operations, and returns the number of matches handled. A match still
 	/// counts when the callback vetoes it.
@@ -245,33 +278,8 @@ internal class ContentContainer: ContentContainer2
 			else if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				Operation operation = (Operation)element;
-				string chunkText = operation.GetText().GetDecodedText();
-				string newText = chunkText;
-				// Text shown directly in this container counts in allText. Matches lying wholly
-				// inside it are replaced in it, with positions moved by the change in length that
-				// newText has had so far.
-				while (matchIndex >= offset && matchIndex + searchText.Length <= offset + chunkText.Length)
-				{
-					string[] replacement = new string[] { replacementText };
-					if (AllowReplacement(offset, searchText, replacement))
-					{
-						int cut = matchIndex - offset + newText.Length - chunkText.Length;
-						newText = newText.Remove(cut, searchText.Length).Insert(cut, replacement[0]);
-					}
-					count++;
-					matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
-				}
-				if (!newText.Equals(chunkText))
-				{
-					PdfFont font = operation.GetText().GetFontInfo();
-					if (font != null && !font.CanEncode(newText))
-					{
-						operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddResource(font.GetBaseFont()));
-					}
-					operation.GetText().SetDecodedText(newText);
-					operation.SetDirty(true);
-				}
+				string chunkText = ((Operation)element).GetText().GetDecodedText();
+				count += ReplaceInDirectText((Operation)element, chunkText, offset, ref matchIndex, allText, searchText, replacementText);
 				offset += chunkText.Length;
 				// A match that crosses into or out of this text is not found, as at a container
 				// boundary.
@@ -440,33 +448,8 @@ internal class ContentContainer: ContentContainer2
 			else if (element is Operation
 				&& (((Operation)element).GetOperator().Equals("TJ") || ((Operation)element).GetOperator().Equals("Tj")))
 			{
-				Operation operation = (Operation)element;
-				string chunkText = operation.GetText().GetDecodedText();
-				string newText = chunkText;
-				// Text shown directly in this container counts in allText. Matches lying wholly
-				// inside it are replaced in it, with positions moved by the change in length that
-				// newText has had so far.
-				while (matchIndex >= offset && matchIndex + searchText.Length <= offset + chunkText.Length)
-				{
-					string[] replacement = new string[] { replacementText };
-					if (AllowReplacement(offset, searchText, replacement))
-					{
-						int cut = matchIndex - offset + newText.Length - chunkText.Length;
-						newText = newText.Remove(cut, searchText.Length).Insert(cut, replacement[0]);
-					}
-					count++;
-					matchIndex = allText.IndexOf(searchText, matchIndex + searchText.Length, StringComparison.CurrentCultureIgnoreCase);
-				}
-				if (!newText.Equals(chunkText))
-				{
-					PdfFont font = operation.GetText().GetFontInfo();
-					if (font != null && !font.CanEncode(newText))
-					{
-						operation.GetText().SetFontInfo(operation.GetText().GetPage().GetOrAddResource(font.GetBaseFont()));
-					}
-					operation.GetText().SetDecodedText(newText);
-					operation.SetDirty(true);
-				}
+				string chunkText = ((Operation)element).GetText().GetDecodedText();
+				count += ReplaceInDirectText((Operation)element, chunkText, offset, ref matchIndex, allText, searchText, replacementText);
 				offset += chunkText.Length;
 				// A match that crosses into or out of this text is not found, as at a container
 				// boundary.
