@@ -395,6 +395,11 @@ internal class BigNumber
             {
                 result.Words[i] = source.Words[i] + 1;
                 i++;
+                while (i < source.WordCount)
+                {
+                    result.Words[i] = source.Words[i];
+                    i++;
+                }
             }
             else
             {
