@@ -2148,13 +2148,12 @@ namespace PdfSigning2
         }
 
         /// <summary>
-        /// The zeros are appended on the right, not the left. Example: value 5 with width 2 gives
-        /// "50".
+        /// Hex text left-padded with zeros to width. Example: value 5 with width 2 gives "05".
         /// </summary>
         public static string PadLeftWithZeros(int value, int width)
         {
             string hex = StringHelper.ToHex(value);
-            for (; hex.Length < width; hex += "0")
+            for (; hex.Length < width; hex = "0" + hex)
             {
             }
             return hex;
