@@ -28,18 +28,19 @@ namespace PdfSigning
 
 		public override void Write(byte[] data, int offset, int count)
 		{
-			// Grows to exactly readPosition + count, keeping the old bytes at their offsets.
-			if ((count + readPosition) > this.buffer.Length)
+			// Grows to exactly end + count, keeping the old bytes at their offsets.
+			int end = this.buffer.Length;
+			if ((count + end) > this.buffer.Length)
 			{
 				byte[] newData = new byte[this.buffer.Length];
 				Array.Copy(buffer, 0, newData, 0, buffer.Length);
-				this.buffer = new byte[count + readPosition];
+				this.buffer = new byte[count + end];
 				Array.Copy(newData, 0, buffer, 0, newData.Length);
 			}
 
-			// Writes start at readPosition, so unread bytes at and after that point are
-			// overwritten, not appended after.
-			Array.Copy(data, offset, buffer, readPosition, count);
+			// Writes are appended after the bytes already held, so unread bytes stay ahead of
+			// them.
+			Array.Copy(data, offset, buffer, end, count);
 		}
 
 		public override int ReadByte()

@@ -24,19 +24,20 @@ namespace PdfSigning2
         }
 
         /// <summary>
-        /// Grows the array to exactly fit the new data. Position is not advanced, so data is always
-        /// written at the current read position.
+        /// Grows the array to exactly fit the new data, which is appended after the bytes already
+        /// held; Position is not advanced, so unread bytes are read first.
         /// </summary>
         public override void Write(byte[] buffer, int offset, int count)
         {
-            if ((count + this.Position) > this.Data.Length)
+            int end = this.Data.Length;
+            if ((count + end) > this.Data.Length)
             {
                 byte[] previous = new byte[this.Data.Length];
                 App.CertificateStorage.ArrayUtil.Copy(this.Data, 0, previous, 0, this.Data.Length);
-                this.Data = new byte[count + this.Position];
+                this.Data = new byte[count + end];
                 App.CertificateStorage.ArrayUtil.Copy(previous, 0, this.Data, 0, previous.Length);
             }
-            App.CertificateStorage.ArrayUtil.Copy(buffer, offset, this.Data, this.Position, count);
+            App.CertificateStorage.ArrayUtil.Copy(buffer, offset, this.Data, end, count);
         }
 
         public override int ReadByte()
