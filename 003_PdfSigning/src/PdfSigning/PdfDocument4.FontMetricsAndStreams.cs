@@ -468,6 +468,7 @@ namespace PdfSigning
                         await adapter.FlushAsync();
                     }
                     catch (System.Exception) { }
+                    adapter.Close();
                 }
             }
         }

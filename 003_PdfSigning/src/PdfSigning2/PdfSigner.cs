@@ -2136,6 +2136,7 @@ namespace PdfSigning2
 					catch(Exception)
 					{
 					}
+					target.Close();
 				}
 			}
 		}
