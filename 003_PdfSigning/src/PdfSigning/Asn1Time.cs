@@ -710,7 +710,7 @@ namespace PdfSigning
 
         public int CompareWith(Asn1Time that)
         {
-            return this.GetDateTime().CompareTo(that.GetDateTime());
+            return this.ToUtc().GetDateTime().CompareTo(that.ToUtc().GetDateTime());
         }
 
 

@@ -745,9 +745,9 @@ internal class DateTimeValue {
   }
 
   public int CompareTo2(DateTimeValue other) {
-    // Compares after GetDateTime conversion, so offset-tagged values are compared on their
-    // converted ticks.
-    return GetDateTime().CompareTo(other.GetDateTime());
+    // Both sides are converted to UTC first, since DateTime.CompareTo ignores Kind: a local
+    // value and a UTC one are then compared on the same clock.
+    return ToUtc().GetDateTime().CompareTo(other.ToUtc().GetDateTime());
   }
 
   /**
