@@ -172,7 +172,7 @@ namespace PdfSigning {
     private static extern bool GetIEProxyConfigForCurrentUser(ref WinHttpNative.IEProxyConfig proxyConfig);
 
     [DllImport("Winhttp.dll", EntryPoint = "WinHttpOpen", SetLastError = true)]
-    private static extern IntPtr Open(string userAgent, uint accessType, [MarshalAs(UnmanagedType.LPWStr)] string proxyName, [MarshalAs(UnmanagedType.LPWStr)] string proxyBypass, uint flags);
+    private static extern IntPtr Open([MarshalAs(UnmanagedType.LPWStr)] string userAgent, uint accessType, [MarshalAs(UnmanagedType.LPWStr)] string proxyName, [MarshalAs(UnmanagedType.LPWStr)] string proxyBypass, uint flags);
 
     [DllImport("winhttp.dll", EntryPoint = "WinHttpGetProxyForUrl", CharSet = CharSet.Unicode, SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -216,7 +216,7 @@ namespace PdfSigning2 {
     private static extern bool WinHttpGetIEProxyConfigForCurrentUser(ref IeProxyConfig proxyConfig);
 
     [DllImport("Winhttp.dll", EntryPoint = "WinHttpOpen", SetLastError = true)]
-    private static extern IntPtr WinHttpOpen(string userAgent, uint accessType, [MarshalAs(UnmanagedType.LPWStr)] string proxyName, [MarshalAs(UnmanagedType.LPWStr)] string proxyBypass, uint flags);
+    private static extern IntPtr WinHttpOpen([MarshalAs(UnmanagedType.LPWStr)] string userAgent, uint accessType, [MarshalAs(UnmanagedType.LPWStr)] string proxyName, [MarshalAs(UnmanagedType.LPWStr)] string proxyBypass, uint flags);
 
     [DllImport("winhttp.dll", EntryPoint = "WinHttpGetProxyForUrl", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool WinHttpGetProxyForUrl(IntPtr session, [MarshalAs(UnmanagedType.LPWStr)] string url, ref AutoProxyOptions options, out ProxyInfo proxyInfo);
