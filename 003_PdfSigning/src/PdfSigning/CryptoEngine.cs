@@ -870,7 +870,7 @@ namespace PdfSigning {
             return NoneId;
         }
         public static bool IsValidKeySize(string a, int b) { return IsValidKeySizeById(GetSymmetricId(a), b); }
-        public static bool IsValidKeySizeById(int a, int b) {
+        public static bool IsValidBlockSizeById(int a, int b) {
             int c = 0, d = 0, e = 0;
             if (a == AesId || a == AesGcmId) { c = 128; d = 128; e = 0; }
             else if (a == DesId) { c = 64; d = 64; e = 0; }
@@ -888,14 +888,14 @@ namespace PdfSigning {
             else if (a == ChaCha20Id) { c = 512; d = 512; e = 0; }
             else if (a == ChaCha20Poly1305Id) { c = 512; d = 512; e = 0; }
             else if (a == Salsa20Id) { c = 512; d = 512; e = 0; }
-            // RC4 and the ChaCha20 and Salsa20 ciphers accept any key size. Their bounds are set
+            // RC4 and the ChaCha20 and Salsa20 ciphers accept any block size. Their bounds are set
             // above but never applied.
             if (a == Rc4Id || a == ChaCha20Id || a == ChaCha20Poly1305Id || a == Salsa20Id) { }
             else if (b < c || b > d || (e != 0 && b % e != 0)) { return false; }
             return true;
         }
         public static bool IsValidBlockSize(string a, int b) { return IsValidBlockSizeById(GetSymmetricId(a), b); }
-        public static bool IsValidBlockSizeById(int a, int b) {
+        public static bool IsValidKeySizeById(int a, int b) {
             int c = 0, d = 0, e = 0;
             if (a == AesId || a == RijndaelId) { c = 128; d = 256; e = 64; }
             else if (a == AesGcmId) { c = 128; d = 256; e = 8; }

@@ -1588,12 +1588,12 @@ namespace PdfSigning2
             return IsValidKeySizeById(GetSymmetricId(algorithm), size);
         }
 
-        public static bool IsValidKeySizeById(int id, int size)
+        public static bool IsValidBlockSizeById(int id, int size)
         {
             int min = 0;
             int max = 0;
             int step = 0;
-            // These min/max/step values feed IsValidKeySizeById. Step 0 means any size within the
+            // These min/max/step values are block sizes in bits. Step 0 means any size within the
             // range; otherwise the size must be a multiple of step.
             if (id == AesCipherId || id == AesGcmCipherId) { min = 128; max = 128; step = 0; }
             else if (id == DesCipherId) { min = 64; max = 64; step = 0; }
@@ -1636,7 +1636,7 @@ namespace PdfSigning2
             return IsValidBlockSizeById(GetSymmetricId(algorithm), size);
         }
 
-        public static bool IsValidBlockSizeById(int id, int size)
+        public static bool IsValidKeySizeById(int id, int size)
         {
             int min = 0;
             int max = 0;
