@@ -3707,6 +3707,7 @@ namespace PdfSigning2
 					outputBytes = outputWriter.GetBytes();
 				}
 				outputWriter.Flush();
+				outputWriter.Close();
 				outputWriter = null;
 			}
 		}
