@@ -30,7 +30,7 @@ namespace PdfSigning
 		{
 			// Grows to exactly end + count, keeping the old bytes at their offsets.
 			int end = this.buffer.Length;
-			if ((count + end) > this.buffer.Length)
+			if (count > 0)
 			{
 				byte[] newData = new byte[this.buffer.Length];
 				Array.Copy(buffer, 0, newData, 0, buffer.Length);

@@ -30,7 +30,7 @@ namespace PdfSigning2
         public override void Write(byte[] buffer, int offset, int count)
         {
             int end = this.Data.Length;
-            if ((count + end) > this.Data.Length)
+            if (count > 0)
             {
                 byte[] previous = new byte[this.Data.Length];
                 App.CertificateStorage.ArrayUtil.Copy(this.Data, 0, previous, 0, this.Data.Length);
